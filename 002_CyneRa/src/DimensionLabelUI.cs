@@ -1,0 +1,11 @@
+using DarkTonic.MasterAudio;
+using UnityEngine;
+using MadLevelManager;
+
+/// <summary>
+/// Scene UI base that exposes the squashDetection widget.
+/// </summary>
+public class DimensionLabelUI : SceneUIBase {
+
+  public UIWidget squashDetection;
+}

@@ -1,0 +1,417 @@
+using DataModel;
+using PaintIn3D;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class HeroEditor : MonoBehaviour
+{
+    //Begin paint mode for creating a full body mesh design
+    public void PartCreateSetCamera(DataModel.MeshType slottype, bool fromZero = false)
+    {
+        Hero mainHero = ReferenceManagerSplash.Instance.editorHero;
+        if ((GameMaker.Instance.activeGame != null) && (GameMaker.Instance.activeGame.avatar != null))
+        {
+            mainHero = GameMaker.Instance.activeGame.avatar.GetComponent<Hero>();
+        }
+
+        Debug.Log("slottype: " + slottype + " int " + (int)slottype +" fromzero: "+ fromZero);
+        if (fromZero)
+        {
+            mainHero.transform.position = Vector3.zero;
+            mainHero.transform.localScale = Vector3.one * 60f;
+        }
+        // The position is stored before moving, so PartCreateEditStop can put the hero back.
+        originalHeroPosition = mainHero.transform.localPosition;
+        Transform _mainHeroTransform = mainHero.transform;
+        Transform part = Instance.GetPartParentTransform(slottype, mainHero);
+        Debug.Log("Before: pos " + _mainHeroTransform.position + " rot + " + _mainHeroTransform.rotation + " scale " + _mainHeroTransform.lossyScale + " local " + _mainHeroTransform.localScale);
+        if (part != null)
+        {
+            Debug.Log("Modify: pos " + part.position + " rot + " + part.rotation + " scale " + part.lossyScale);
+            _mainHeroTransform.localScale = new Vector3((60f * _mainHeroTransform.localScale.x) / part.lossyScale.x, (60f * _mainHeroTransform.localScale.y) / part.lossyScale.y, (60f * _mainHeroTransform.lossyScale.z) / part.lossyScale.z);
+            // The hero's own rotation is cancelled, then a fixed -90 degree tilt about X is
+            // applied, so every slot faces the camera the same way.
+            _mainHeroTransform.rotation *= Quaternion.Inverse(mainHero.transform.rotation);
+            _mainHeroTransform.rotation *= Quaternion.Euler(-90f, 0f, 0f);
+            // The part is moved to the origin and then 40 units back along Z.
+            _mainHeroTransform.position -= part.position;
+            _mainHeroTransform.position += new Vector3(0f, 0f, -40f);
+            Debug.Log("After: pos " + _mainHeroTransform.position + " rot + " + _mainHeroTransform.rotation + " scale " + _mainHeroTransform.lossyScale);
+            Debug.Log("Should be zero: pos " + part.position + " rot + " + part.rotation + " scale " + part.lossyScale);
+            return;
+        }
+        Debug.Log("Error: null transform from GetPartParentTransform");
+    }
+
+    /// <summary>
+    /// Sets up the camera, hides the other parts and prepares a mesh for the slot, then starts a
+    /// shape design from the slot's template. It waits one frame before bounding the camera,
+    /// because currentVisisbleStructure is cleared at the start and filled again by StartDesign.
+    /// </summary>
+    IEnumerator PartCreateEdit(DataModel.MeshType slotType, EditType action)
+    {
+        MeshManager.Instance.currentVisisbleStructure = null;
+        ShapeManager.Instance.shapeCanvas.CloseCanvas();
+
+        PartCreateSetCamera(slotType);
+
+        tpvPlayerCameraController.Rotation = 211.5f;
+        tpvPlayerCameraController.Distance = 13f;
+        tpvPlayerCameraController.ApplyClampDistance = false;
+        tpvPlayerCameraController.Height = 5;
+        ReferenceManagerSplash.Instance.directionalLighting.transform.Rotate(new Vector3(0, 60, 0), Space.Self);
+        cameraChange.target = "editor.shapecameracontainer.shapecamera";
+        cameraChange.ChangeCamera();
+        tpvPlayerCameraController.Height = 5;
+        StartCoroutine(tpvPlayerCameraController.Reset());
+
+        ReferenceManagerSplash.Instance.editorPartsPanel.SetActive(false);
+        ReferenceManagerSplash.Instance.headerFooter.SetActive(false);
+
+        hero.SetPartsVisibility(false);
+
+        Hero mainHero = ReferenceManagerSplash.Instance.editorHero;
+        if ((GameMaker.Instance.activeGame != null) && (GameMaker.Instance.activeGame.avatar != null))
+        {
+            mainHero = GameMaker.Instance.activeGame.avatar.GetComponent<Hero>();
+        }
+
+        PartSelectionHideAllPartsExcept(slotType, mainHero);
+
+        DataModelMesh mesh = null;
+        DataModelMesh slotTypeMesh = null;
+        DataModelMesh templateMesh = null;
+        switch (slotType)
+        {
+            case DataModel.MeshType.BaseHero:
+                mesh = CreateNewCostume("");
+                mesh.isInHeroDrawer = true;
+                if (action == EditType.Create)
+                {
+                    mainHero.baseModelMesh.uniqueID = null;
+                    DesignDisplay baseModelParentsTest = mainHero.baseModelTransform.GetComponent<DesignDisplay>();
+                    baseModelParentsTest.includedMeshes.Clear();
+                    baseModelParentsTest.includedMeshes.Add(mainHero.baseModelMesh);
+
+                    SkinnedMeshRenderer baseModelRenderer = mainHero.baseModelTransform.GetComponent<SkinnedMeshRenderer>();
+                    baseModelRenderer.sharedMesh = null;
+                }
+                else
+                {
+                    // currently won't happen, edititing happens from Hero STATS page, not main editing page... clever
+                    mesh.uniqueID = _currentPartMesh.uniqueID;
+                    DesignDisplay baseModelParentsTest = mainHero.baseModelTransform.GetComponent<DesignDisplay>();
+                    baseModelParentsTest.includedMeshes.Clear();
+                    baseModelParentsTest.includedMeshes.Add(_currentPartMesh);
+                    BakeHeroMesh(mainHero.baseModelTransform.gameObject);// not sure this really has to happen, but won't exactly hurt
+                    //if the action is edit, we want to return to the previously equip costume
+                }
+                templateMesh = MeshManager.Instance.GetMeshData("Template_Base");
+                break;
+            case DataModel.MeshType.LowerBody:
+                mesh = MeshManager.Instance.CreateDataModelMesh(slotType);
+                mesh.isInHeroDrawer = true;
+                if (action == EditType.Create) // create - wipe
+                {
+                    mainHero.SetPartVisibility(DataModel.MeshType.LowerBody, false);
+                    slotTypeMesh = mainHero.GetPartInSlot(slotType);
+                    mainHero.baseModelMesh.uniqueID = slotTypeMesh != null ? slotTypeMesh.uniqueID : "LBPart";
+                }
+                else // edit - add from original
+                {
+                    mesh.uniqueID = _currentPartMesh.uniqueID;
+                    // Part slots are stored at enum value minus 100 in the parts array, so this
+                    // assumes part slot values start at 100.
+                    mainHero.parts[(int)slotType - 100].SetPartMesh(_currentPartMesh, null);
+                    if (!String.IsNullOrEmpty(mainHero.parts[(int)slotType - 100].meshTextureUid))
+                    {
+                        mainHero.parts[(int)slotType - 100].GetComponent<Renderer>().material.mainTexture = textureCache[mainHero.parts[(int)slotType - 100].meshTextureUid];
+                    }
+
+                    mainHero.baseModelMesh.uniqueID = _currentPartMesh.uniqueID;
+
+                    // The base renderer shows the edited part's mesh and texture, so painting
+                    // applies to the base model while the real part stays hidden.
+                    mainHero.baseModelRenderer.sharedMesh = mainHero.parts[(int)slotType - 100].GetComponent<MeshFilter>().mesh;
+                    mainHero.baseModelRenderer.material.mainTexture = mainHero.parts[(int)slotType - 100].GetComponent<Renderer>().material.mainTexture;
+                    mainHero.SetPartVisibility(DataModel.MeshType.LowerBody, false);
+                }
+                templateMesh = MeshManager.Instance.GetMeshData("Template_LowerBody");
+                break;
+            case DataModel.MeshType.ChestTorso:
+            case DataModel.MeshType.BackShoulder:
+            case DataModel.MeshType.Feet:
+            case DataModel.MeshType.Hands:
+            case DataModel.MeshType.Head:
+                mesh = MeshManager.Instance.CreateDataModelMesh(slotType);
+                mesh.isInHeroDrawer = true;
+                if (action == EditType.Create) // create - wipe
+                {
+                    mainHero.SetPartVisibility(slotType, false);
+                    slotTypeMesh = mainHero.GetPartInSlot(slotType);
+                    // With no part equipped, a placeholder id is built from the slot number.
+                    mainHero.baseModelMesh.uniqueID = slotTypeMesh != null ? slotTypeMesh.uniqueID : ((int)slotType).ToString() + "part";
+                }
+                else // edit - add from original
+                {
+                    mesh.uniqueID = _currentPartMesh.uniqueID;
+                    mainHero.parts[(int)slotType - 100].SetPartMesh(_currentPartMesh, null);
+                    if (!String.IsNullOrEmpty(mainHero.parts[(int)slotType - 100].meshTextureUid))
+                    {
+                        mainHero.parts[(int)slotType - 100].GetComponent<Renderer>().material.mainTexture = textureCache[mainHero.parts[(int)slotType - 100].meshTextureUid];
+                    }
+
+                    mainHero.baseModelMesh.uniqueID = _currentPartMesh.uniqueID;
+
+                    mainHero.baseModelRenderer.sharedMesh = mainHero.parts[(int)slotType - 100].GetComponent<MeshFilter>().mesh;
+                    mainHero.baseModelRenderer.material.mainTexture = mainHero.parts[(int)slotType - 100].GetComponent<Renderer>().material.mainTexture;
+                    mainHero.SetPartVisibility(slotType, false);
+                }
+                templateMesh = MeshManager.Instance.GetMeshData("Template_" + ((int)slotType).ToString());
+                break;
+            // Wings share the right hand template.
+            case DataModel.MeshType.Wings:// on both hands.
+            case DataModel.MeshType.Sword:
+                slotTypeMesh = mainHero.GetPartInSlot(slotType);
+                mainHero.baseModelMesh.uniqueID = slotTypeMesh != null ? slotTypeMesh.uniqueID : "RHPart2";
+                mainHero.SetPartVisibility(slotType, true);
+
+                if (action == EditType.Edit)
+                {
+                    // Editing reuses the stored mesh rather than a new one, so its design id loads
+                    // the existing design.
+                    mesh = MeshManager.Instance.GetMeshData(_currentPartMesh.uniqueID);
+                }
+                else
+                {
+                    mesh = MeshManager.Instance.CreateDataModelMesh(slotType);
+                    mainHero.SetPartVisibility(slotType, false);
+                }
+                mesh.isInHeroDrawer = true;
+                if (slotType == DataModel.MeshType.Wings)
+                {
+                    templateMesh = MeshManager.Instance.GetMeshData("Template_RightHand");
+                }
+                else
+                {
+                    templateMesh = MeshManager.Instance.GetMeshData("Template_" + ((int)slotType).ToString());
+                }
+                break;
+            case DataModel.MeshType.LeftHand:// lefthand and wings
+                slotTypeMesh = mainHero.GetPartInSlot(slotType);
+                mainHero.baseModelMesh.uniqueID = slotTypeMesh != null ? slotTypeMesh.uniqueID : "RHPart2";
+                mainHero.SetPartVisibility(DataModel.MeshType.LeftHand, true);
+
+                if (action == EditType.Edit)
+                {
+                    mesh = MeshManager.Instance.GetMeshData(_currentPartMesh.uniqueID);
+                }
+                else // we're creating a design because the user pressed the '+' icon when there were no designs in this slot type:
+                {
+                    mesh = MeshManager.Instance.CreateDataModelMesh(slotType);
+                    mainHero.SetPartVisibility(DataModel.MeshType.LeftHand, false);
+                }
+                mesh.isInHeroDrawer = true;
+                templateMesh = MeshManager.Instance.GetMeshData("Template_LeftHand");
+                break;
+        }
+
+        ShapeManager.Instance.StartDesign(mesh.designUid, true, DataModel.MeshType.AllHero, (action == EditType.Edit), templateMesh);
+        yield return null;
+        StartCoroutine(CameraOrbit.Instance.BoundCameraToMesh(MeshManager.Instance.currentVisisbleStructure.rootObject, MeshManager.Instance.currentVisisbleStructure.bottomPoint));// currently causes a bug where the screen zooms to 11.
+        if (action == EditType.Edit)
+        {
+            if (_currentEditType == EditType.Create)
+            {
+                designChanged = true;
+            }
+            else
+            {
+                // Only the editing of an existing design pushes each shape outward along its
+                // forward axis by the shadow scale, and pulses it green.
+                foreach (ViewShape shape in MeshManager.Instance.currentVisisbleStructure.includedShapes)
+                {
+                    shape.transform.localPosition += shape.transform.forward * ReferenceManagerEditor.Instance.editorShadows.transform.localScale.x;
+                    StartCoroutine(ObjectTransparencyController.Instance.ObjectPulseGreen(shape.gameObject));
+                }
+            }
+        }
+        RefreshUndoRedoClearButtons();
+    }
+
+    //https://answers.unity.com/questions/203141/transparencyfade-for-a-single-material.html
+    public void SetPartsTransparency(bool transparent, DataModel.MeshType selectedSlot)
+    {
+        Hero mainHero = ReferenceManagerSplash.Instance.editorHero;
+        if ((GameMaker.Instance.activeGame != null) && (GameMaker.Instance.activeGame.avatar != null))
+        {
+            mainHero = GameMaker.Instance.activeGame.avatar.GetComponent<Hero>();
+        }
+        // Loops over the slot values 100 to 116 and skips the selected slot and slots 111 and 112.
+        // The cached materials are keyed by renderer, so calling with true twice without a false
+        // in between makes Add throw on a duplicate key.
+        for (int slotType = 100; slotType < 117; slotType++)
+        {
+            DataModel.MeshType slotTypeEnu = (DataModel.MeshType)slotType;
+            if (slotTypeEnu != selectedSlot && slotType != 111 && slotType != 112)
+            {
+                if (slotTypeEnu == DataModel.MeshType.BaseHero)
+                {
+                    // For the base hero, only the first renderer found under the hero is swapped.
+                    Renderer thisChild = mainHero.GetComponentInChildren<Renderer>();
+                    if (transparent)
+                    {
+                        _cachedMats.Add(thisChild, thisChild.materials);
+                        thisChild.materials = new[] { transparentMaterial };
+                        thisChild.gameObject.AddComponent<TheAmazingWireframeGenerator>();
+                    }
+                    else
+                    {
+                        // When restoring, only renderers that were cached are touched. The
+                        // wireframe is removed at the same time, so the material and the wireframe
+                        // always go together.
+                        if (_cachedMats.ContainsKey(thisChild))
+                        {
+                            thisChild.materials = _cachedMats[thisChild];
+                            _cachedMats.Remove(thisChild);
+
+                            TheAmazingWireframeGenerator fuckOffWireframe = thisChild.gameObject.GetComponent<TheAmazingWireframeGenerator>();
+                            if (fuckOffWireframe != null)
+                            {
+                                Destroy(fuckOffWireframe);
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    int slotNumber = (int)slotTypeEnu - 100;
+                    if (displayedParts[slotNumber] != null)
+                    {
+                        DesignDisplay displayedPart = displayedParts[slotNumber].GetComponent<DesignDisplay>();
+                        if (displayedPart != null)
+                        {
+                            foreach (Transform child in displayedPart.transform)
+                            {
+                                Renderer thisPart = child.GetComponent<Renderer>();
+                                if (thisPart != null)
+                                {
+                                    if (transparent)
+                                    {
+                                        _cachedMats.Add(thisPart, thisPart.materials);
+                                        thisPart.materials = new[] { transparentMaterial };
+                                        thisPart.gameObject.AddComponent<TheAmazingWireframeGenerator>();
+                                    }
+                                    else
+                                    {
+                                        if (_cachedMats.ContainsKey(thisPart))
+                                        {
+                                            thisPart.materials = _cachedMats[thisPart];
+                                            _cachedMats.Remove(thisPart);
+
+                                            TheAmazingWireframeGenerator fuckOffWireframe = thisPart.gameObject.GetComponent<TheAmazingWireframeGenerator>();
+                                            if (fuckOffWireframe != null)
+                                            {
+                                                Destroy(fuckOffWireframe);
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                        else if (displayedParts[slotNumber].GetComponent<HeroPart>() != null)
+                        {
+                            Renderer thisPart = displayedParts[slotNumber].GetComponent<Renderer>();
+                            if (thisPart == null)
+                            {
+                                thisPart = displayedParts[slotNumber].GetComponentInChildren<Renderer>();
+                            }
+                            if (thisPart != null)
+                            {
+                                if (transparent)
+                                {
+                                    _cachedMats.Add(thisPart, thisPart.materials);
+                                    thisPart.materials = new[] { transparentMaterial };
+                                    thisPart.gameObject.AddComponent<TheAmazingWireframeGenerator>();
+                                }
+                                else
+                                {
+                                    if (_cachedMats.ContainsKey(thisPart))
+                                    {
+                                        thisPart.materials = _cachedMats[thisPart];
+                                        _cachedMats.Remove(thisPart);
+
+                                        TheAmazingWireframeGenerator fuckOffWireframe = thisPart.gameObject.GetComponent<TheAmazingWireframeGenerator>();
+                                        if (fuckOffWireframe != null)
+                                        {
+                                            Destroy(fuckOffWireframe);
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Does nothing unless a part edit or a paint session is active. Painting ends by turning off
+    /// the brushes and the orbit. A part edit ends by restoring the hero position, the lighting and
+    /// the camera offset. Both then show all parts again and re-enable the base collider.
+    /// </summary>
+    public void PartCreateEditStop()
+    {
+        if (!inPartSubedit && !_painting)
+        {
+            return;
+        }
+        
+        Hero mainHero = ReferenceManagerSplash.Instance.editorHero;
+        if ((GameMaker.Instance.activeGame != null) && (GameMaker.Instance.activeGame.avatar != null))
+        {
+            mainHero = GameMaker.Instance.activeGame.avatar.GetComponent<Hero>();
+        }
+        if (_painting)
+        {
+            paintComponentParent.SetActive(false);
+            DisableBrushes();
+            _painting = false;
+            ReferenceManagerSplash.Instance.editorShapesCamera.GetComponent<CameraOrbit>().DoOrbit(Vector2.zero);
+            SetPartColliderStates(true);
+        }
+        else
+        {
+            mainHero.transform.localPosition = originalHeroPosition;
+            ReferenceManagerEditor.Instance.directionalLighting.transform.localRotation = Quaternion.Euler(0, 0, 0);
+            ReferenceManagerSplash.Instance.cameraCubeController.GetComponent<CameraCubeController>().SetOffset(Vector2.zero);
+            inPartSubedit = false;
+        }
+        mainHero.SetPartsVisibility(true);
+        mainHero.baseModelTransform.GetComponent<MeshCollider>().enabled = true;
+        ReferenceManagerSplash.Instance.editorShapesCamera.GetComponent<UIViewport>().bottomRight = ReferenceManagerSplash.Instance.editorBottomRight;
+        showHidePartsButton.gameObject.SetActive(false);
+    }
+
+    /// <summary>
+    /// Backs out of a part creation with nothing to save. It restores the same panels as a finished
+    /// save, but passes false as the last LeaveEditor flag.
+    /// </summary>
+    void PartCreateEditCancel()
+    {
+        Debug.Log("No part to create");
+        RevealSlotTabs(false);
+        meshTitlePanel.SetActive(false);
+        paintPanel.SetActive(false);
+        for (int i = 0; i < stickerButtonTextures.Length; i++)
+        {
+            stickerButtonTextures[i].mainTexture = null;
+        }
+        partPanel.SetActive(true);
+        Instance.goToEditHero = true;
+        DesignManager.Instance.LeaveEditor(false, false, false, false, null, false, false, false);
+    }
+}
