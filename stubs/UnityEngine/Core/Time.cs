@@ -1,0 +1,26 @@
+// Stand-in of the Unity engine: the clock, advanced by Engine.Step.
+namespace UnityEngine
+{
+    public class Time
+    {
+        static float now, unscaledNow, delta = 1f / 60f;
+
+        public static float time { get { return now; } }
+        public static float timeSinceLevelLoad { get { return now; } }
+        public static float unscaledTime { get { return unscaledNow; } }
+        public static float realtimeSinceStartup { get { return unscaledNow; } }
+        public static double timeAsDouble { get { return now; } }
+        public static float deltaTime { get { return delta * timeScale; } }
+        public static float unscaledDeltaTime { get { return delta; } }
+        public static float smoothDeltaTime { get { return deltaTime; } }
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedTime { get { return now; } }
+        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        public static float timeScale { get; set; } = 1f;
+        public static int frameCount { get { return Engine.FrameCount; } }
+        public static int captureFramerate { get; set; }
+
+        internal static void Advance(float dt) { delta = dt; now += dt * timeScale; unscaledNow += dt; }
+        internal static void Reset() { now = 0; unscaledNow = 0; delta = 1f / 60f; timeScale = 1f; }
+    }
+}
