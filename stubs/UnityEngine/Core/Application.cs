@@ -80,5 +80,21 @@ namespace UnityEngine
         public static void OpenURL(string url) { openedUrls.Add(url); Debug.Log("OpenURL: " + url); }
         public static void CaptureScreenshot(string filename) { }
         public static bool CanStreamedLevelBeLoaded(string levelName) { return true; }
+        public static bool HasProLicense() { return true; }
+        public static void ExternalCall(string functionName, params object[] args) { Debug.Log("ExternalCall: " + functionName); }
+        public static void ExternalEval(string script) { }
+        [Obsolete] public static void CancelQuit() { quitRequested = false; }
+
+        [Obsolete] public static int loadedLevel { get { return SceneManagement.SceneManager.GetActiveScene().buildIndex; } }
+        [Obsolete] public static string loadedLevelName { get { return SceneManagement.SceneManager.GetActiveScene().name; } }
+        [Obsolete] public static bool isLoadingLevel { get { return false; } }
+        [Obsolete] public static void LoadLevel(string name) { SceneManagement.SceneManager.LoadScene(name); }
+        [Obsolete] public static void LoadLevel(int index) { SceneManagement.SceneManager.LoadScene(index); }
+        [Obsolete] public static AsyncOperation LoadLevelAsync(string name) { return SceneManagement.SceneManager.LoadSceneAsync(name); }
+        [Obsolete] public static AsyncOperation LoadLevelAsync(int index) { return SceneManagement.SceneManager.LoadSceneAsync(index); }
+        [Obsolete] public static void LoadLevelAdditive(string name) { SceneManagement.SceneManager.LoadScene(name, SceneManagement.LoadSceneMode.Additive); }
+        [Obsolete] public static void LoadLevelAdditive(int index) { SceneManagement.SceneManager.LoadScene(index, SceneManagement.LoadSceneMode.Additive); }
+        [Obsolete] public static AsyncOperation LoadLevelAdditiveAsync(string name) { return SceneManagement.SceneManager.LoadSceneAsync(name, SceneManagement.LoadSceneMode.Additive); }
+        [Obsolete] public static AsyncOperation LoadLevelAdditiveAsync(int index) { return SceneManagement.SceneManager.LoadSceneAsync(index, SceneManagement.LoadSceneMode.Additive); }
     }
 }

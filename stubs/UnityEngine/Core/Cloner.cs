@@ -8,6 +8,9 @@ using System.Reflection;
 
 namespace UnityEngine
 {
+    // An asset that makes its own copy for Instantiate (its data is not in plain fields).
+    interface IAssetCopy { Object CopyAsset(); }
+
     static class Cloner
     {
         const BindingFlags Instance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
@@ -62,6 +65,8 @@ namespace UnityEngine
 
         internal static Object CloneAsset(Object original)
         {
+            var own = original as IAssetCopy;
+            if (own != null) return own.CopyAsset();
             var copy = (Object)Activator.CreateInstance(original.GetType(), true);
             CopyFields(original, copy, new Dictionary<Object, Object>(), false);
             return copy;

@@ -17,6 +17,9 @@ namespace UnityEngine
         /// <summary>Frames stepped so far.</summary>
         public static int FrameCount { get; private set; }
 
+        /// <summary>Work that the engine checks once a frame (web requests finishing, scene loads), before coroutines resume.</summary>
+        internal static readonly List<Action> framePolls = new List<Action>();
+
         internal static void Register(Behaviour b) { behaviours.Add(b); }
         internal static void Unregister(Behaviour b) { behaviours.Remove(b); }
         internal static void ScheduleDestroy(Object obj, float delay) { pendingDestroy.Add((obj, Time.time + delay)); }
@@ -38,6 +41,7 @@ namespace UnityEngine
             }
             foreach (var b in Running().Where(b => b.started)) { Lifecycle.Call(b, "FixedUpdate"); }
             foreach (var b in Running().Where(b => b.started)) Lifecycle.Call(b, "Update");
+            foreach (var poll in framePolls.ToArray()) poll();
             foreach (var b in behaviours.OfType<MonoBehaviour>().ToArray())
                 foreach (var co in b.coroutines.ToArray()) if (co.Ready(false)) co.Step();
             foreach (var b in behaviours.OfType<MonoBehaviour>().ToArray())
@@ -86,6 +90,9 @@ namespace UnityEngine
             pendingDestroy.Clear();
             FrameCount = 0;
             Time.Reset();
+            framePolls.Clear();
+            Input.ResetInputAxes();
+            SceneManagement.SceneManager.Reset();
         }
     }
 }

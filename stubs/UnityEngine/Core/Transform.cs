@@ -147,5 +147,10 @@ namespace UnityEngine
             if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp);
         }
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+        public Matrix4x4 localToWorldMatrix
+        {
+            get { var m = Matrix4x4.TRS(localPos, localRot, localScl); return parentValue == null ? m : parentValue.localToWorldMatrix * m; }
+        }
+        public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
     }
 }
