@@ -1,0 +1,287 @@
+// Plain stand-in of the game's server: the `method`s of gateway.php that the game's jobs send, answered
+// from what was sent before. Licence keys, class codes, unlock codes and membership always fail, and
+// purchases with real money answer unpaid: such methods, like every other unknown one, get a failure reply.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace GameServer
+{
+    public sealed class Gateway
+    {
+        sealed class User
+        {
+            public int id; public string name, passwordMd5, session = "", clientToken = "";
+            public int points, tokens;
+        }
+
+        readonly List<User> users = new List<User>();
+        readonly Dictionary<string, Dictionary<string, string>> designs = new Dictionary<string, Dictionary<string, string>>();
+        readonly Dictionary<string, Dictionary<string, string>> meshes = new Dictionary<string, Dictionary<string, string>>();
+        readonly List<Dictionary<string, string>> comments = new List<Dictionary<string, string>>();
+        readonly Dictionary<string, Dictionary<string, string>> userChallenges = new Dictionary<string, Dictionary<string, string>>();
+        readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
+        readonly Random random = new Random();
+
+        /// <summary>Where downloads (mesh data) are served: the server's own root.</summary>
+        public string AssetRoot { get; set; } = "";
+        /// <summary>Methods received, oldest first.</summary>
+        public readonly List<string> Received = new List<string>();
+
+        static string Now { get { return DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture); } }
+        static string Md5(string s)
+        {
+            using (var md5 = MD5.Create())
+                return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(s)).Select(b => b.ToString("x2")));
+        }
+        static string Get(Dictionary<string, string> f, string key, string fallback = "") { string v; return f.TryGetValue(key, out v) ? v : fallback; }
+        static Dictionary<string, object> Reply(int result, params object[] pairs)
+        {
+            var d = new Dictionary<string, object> { { "result", result } };
+            for (int i = 0; i + 1 < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
+            return d;
+        }
+        static Dictionary<string, object> Fail(string msg) { return Reply(0, "msg", msg); }
+
+        public byte[] File(string path) { byte[] data; return files.TryGetValue(path, out data) ? data : null; }
+
+        public string Handle(Dictionary<string, string> f)
+        {
+            string method;
+            if (!f.TryGetValue("method", out method) || method == "")
+                return " {\"result\":0,\"msg\":\"you have to let us know which method you want to call\"}";
+            Received.Add(method);
+            return Json.Write(Dispatch(method, f));
+        }
+
+        Dictionary<string, object> Dispatch(string method, Dictionary<string, string> f)
+        {
+            switch (method)
+            {
+                case "AppOpen":
+                case "Ping": return Reply(1);
+                case "GetRandomUsername": return Reply(1, "randomUsername", FreeName(Get(f, "original", "Maker")));
+                case "CreateAccountWithUsername": return CreateAccount(f);
+                case "LoginUser": return Login(f);
+            }
+            var user = Authenticated(f);
+            if (user == null) return Reply(-1, "msg", "Invalid token");
+            switch (method)
+            {
+                case "LogoutUser": user.session = ""; return Reply(1);
+                case "SaveDesign": return SaveDesign(user, f);
+                case "GetOwnedDesigns": return OwnedDesigns(user);
+                case "GetDesignData": return DesignData(f, true);
+                case "PreviewDesign": return DesignData(f, false);
+                case "GetMatchingLevels": return MatchingLevels(user, f);
+                case "AddMesh": return AddMesh(user, f);
+                case "GetMeshData": return MeshRows(Get(f, "MeshUID"));
+                case "GetMissingMeshes": return MeshRows(Get(f, "MeshIDs"));
+                case "AddComment": return AddComment(user, f);
+                case "GetComments": return Comments(Get(f, "DesignUID"));
+                case "AwardPoints": return AwardPoints(user, f);
+                case "UpdateUserChallenge": return UpdateUserChallenge(user, f);
+                case "GetUserChallenges": return UserChallenges(user, f);
+            }
+            return Fail("Method " + method + " is not available");
+        }
+
+        string FreeName(string wanted)
+        {
+            var name = wanted;
+            while (users.Any(u => string.Equals(u.name, name, StringComparison.OrdinalIgnoreCase)))
+                name = wanted + random.Next(10, 10000);
+            return name;
+        }
+
+        // Session check: the session token itself, or md5(client token + session token).
+        User Authenticated(Dictionary<string, string> f)
+        {
+            int id;
+            var candidates = int.TryParse(Get(f, "user_id"), out id) ? users.Where(u => u.id == id) : users.Where(u => u.name == Get(f, "username"));
+            var pass = Get(f, "password");
+            return candidates.FirstOrDefault(u => u.session != "" && (pass == u.session || pass == Md5(Get(f, "token") + u.session)));
+        }
+
+        Dictionary<string, object> CreateAccount(Dictionary<string, string> f)
+        {
+            var name = Get(f, "username");
+            if (name == "") return Fail("Username missing");
+            if (users.Any(u => string.Equals(u.name, name, StringComparison.OrdinalIgnoreCase)))
+                return Reply(0, "msg", "Account with selected username already exists in the database", "requested_username", name, "suggested_username", FreeName(name));
+            var user = new User { id = users.Count + 1, name = name, passwordMd5 = Md5(Get(f, "password")) };
+            users.Add(user);
+            return LoggedIn(user, f);
+        }
+
+        Dictionary<string, object> Login(Dictionary<string, string> f)
+        {
+            User user;
+            if (Get(f, "useToken") == "1")
+            {
+                user = Authenticated(f);
+                return user == null ? Reply(-1, "msg", "Invalid token") : LoggedIn(user, f);
+            }
+            var name = Get(f, "username");
+            user = users.FirstOrDefault(u => string.Equals(u.name, name, StringComparison.OrdinalIgnoreCase));
+            if (user == null) return Fail("User cannot be found");
+            var clear = Get(f, "clearPassword");
+            if (Get(f, "password") != Md5(Get(f, "token") + user.passwordMd5) && (clear == "" || Md5(clear) != user.passwordMd5))
+                return Fail("Password incorrect");
+            return LoggedIn(user, f);
+        }
+
+        Dictionary<string, object> LoggedIn(User user, Dictionary<string, string> f)
+        {
+            user.clientToken = Get(f, "token");
+            user.session = Md5(Guid.NewGuid().ToString());
+            return Reply(1, "UserUID", user.id.ToString(), "UserName", user.name, "SessionToken", user.session,
+                "Email", "", "PictureUrl", "", "asset_url", AssetRoot, "finished_onboarding_tasks", "t",
+                "hasCreatedDesign", designs.Values.Any(d => d["OwnerUID"] == user.id.ToString()) ? 1 : 0,
+                "level_info", Level(user));
+        }
+
+        static Dictionary<string, object> Level(User user)
+        {
+            int level = user.points / 100 + 1;
+            return new Dictionary<string, object> {
+                { "level", level.ToString() }, { "current_points", user.points.ToString() },
+                { "level_end", (level * 100).ToString() }, { "points_required", "100" },
+                { "title", "Level " + level }, { "medals", "0" }, { "tokens", user.tokens.ToString() } };
+        }
+
+        Dictionary<string, object> SaveDesign(User user, Dictionary<string, string> f)
+        {
+            var uid = Get(f, "DesignUID");
+            if (uid == "") return Fail("DesignUID missing");
+            Dictionary<string, string> d;
+            if (designs.TryGetValue(uid, out d) && d["OwnerUID"] != user.id.ToString()) return Fail("Design belongs to another user");
+            if (d == null)
+                designs[uid] = d = new Dictionary<string, string> { { "DesignUID", uid }, { "OwnerUID", user.id.ToString() }, { "OwnerName", user.name },
+                    { "CreationDate", Now }, { "Likes", "0" }, { "ViewCount", "0" }, { "Comments", "0" }, { "PictureUrl", "" }, { "ThumbnailUrl", "" } };
+            foreach (var key in new[] { "DisplayName", "Description", "ParentUID", "BaseParentUID", "Type", "Tags", "OtherData", "MeshesUsed", "Data", "CameraData", "IsShared", "HasReplayData", "readOnly" })
+                if (f.ContainsKey(key)) d[key] = f[key];
+            d["ModificationDate"] = Now;
+            d["bg_color"] = Get(f, "bgColor", d.ContainsKey("bg_color") ? d["bg_color"] : "");
+            return Reply(1, "DesignUID", uid);
+        }
+
+        static Dictionary<string, object> Row(Dictionary<string, string> d)
+        {
+            return new Dictionary<string, object> {
+                { "DesignUID", d["DesignUID"] }, { "DisplayName", Get(d, "DisplayName") }, { "Description", Get(d, "Description") },
+                { "OwnerUID", d["OwnerUID"] }, { "OwnerName", d["OwnerName"] }, { "Type", Get(d, "Type", "0") },
+                { "CreationDate", d["CreationDate"] }, { "ModificationDate", d["ModificationDate"] }, { "ParentUID", Get(d, "ParentUID") },
+                { "PictureUrl", d["PictureUrl"] }, { "ThumbnailUrl", d["ThumbnailUrl"] }, { "Likes", d["Likes"] }, { "ViewCount", d["ViewCount"] },
+                { "Comments", d["Comments"] }, { "language_code", "en" }, { "cost", "0" }, { "bg_color", Get(d, "bg_color") },
+                { "HasReplayData", Get(d, "HasReplayData") == "True" ? "t" : "f" }, { "read_only", Get(d, "readOnly") == "True" ? "t" : "f" },
+                { "IsShared", Get(d, "IsShared") } };
+        }
+
+        Dictionary<string, object> OwnedDesigns(User user)
+        {
+            var rows = designs.Values.Where(d => d["OwnerUID"] == user.id.ToString()).Select(Row).ToArray();
+            return rows.Length == 0 ? Reply(0, "no_designs", 1) : Reply(1, "designs", rows);
+        }
+
+        Dictionary<string, object> DesignData(Dictionary<string, string> f, bool full)
+        {
+            Dictionary<string, string> d;
+            if (!designs.TryGetValue(Get(f, "DesignUID"), out d)) return Fail("Design not found");
+            var reply = Row(d);
+            reply["result"] = 1;
+            reply["OtherData"] = Get(d, "OtherData");
+            reply["CameraData"] = Get(d, "CameraData");
+            reply["AppVersion"] = "";
+            reply[full ? "encode" : "Data"] = Get(d, "Data");
+            return reply;
+        }
+
+        Dictionary<string, object> MatchingLevels(User user, Dictionary<string, string> f)
+        {
+            var words = Get(f, "Keywords").ToLowerInvariant();
+            bool mine = Get(f, "MyDesigns") == "True";
+            var rows = designs.Values.Where(d => (mine ? d["OwnerUID"] == user.id.ToString() : Get(d, "IsShared") == "True")
+                    && (words == "" || Get(d, "DisplayName").ToLowerInvariant().Contains(words) || Get(d, "Tags").ToLowerInvariant().Contains(words)))
+                .OrderByDescending(d => d["ModificationDate"]).Select(Row).ToArray();
+            int offset; int.TryParse(Get(f, "Offset", "0"), out offset);
+            int limit; if (!int.TryParse(Get(f, "Limit"), out limit) || limit <= 0) limit = rows.Length;
+            var page = rows.Skip(offset).Take(limit).ToArray();
+            return page.Length == 0 ? Reply(0, "offset", offset) : Reply(1, "designs", page, "offset", offset, "Date", Now);
+        }
+
+        Dictionary<string, object> AddMesh(User user, Dictionary<string, string> f)
+        {
+            var uid = Get(f, "MeshUID");
+            if (uid == "") return Fail("MeshUID missing");
+            var now = Now;
+            meshes[uid] = new Dictionary<string, string> { { "MeshUID", uid }, { "DisplayName", Get(f, "DisplayName") }, { "description", Get(f, "Description") },
+                { "IsPublic", Get(f, "IsPublic") == "True" ? "t" : "f" }, { "OwnerUID", user.id.ToString() }, { "OwnerName", user.name },
+                { "type", Get(f, "MeshType", "0") }, { "ModificationDate", now }, { "Tags", Get(f, "Tags") } };
+            files["meshes/" + uid + ".msh"] = Convert.FromBase64String(Get(f, "Data"));
+            return Reply(1, "MeshUID", uid, "ModificationDate", now);
+        }
+
+        Dictionary<string, object> MeshRows(string ids)
+        {
+            var rows = ids.Split(',').Where(meshes.ContainsKey).Select(id => meshes[id]).Select(m => (Dictionary<string, object>)new Dictionary<string, object> {
+                { "MeshUID", m["MeshUID"] }, { "DisplayName", m["DisplayName"] }, { "description", m["description"] }, { "IsPublic", m["IsPublic"] },
+                { "OwnerUID", m["OwnerUID"] }, { "OwnerName", m["OwnerName"] }, { "UseCount", "0" }, { "ModificationDate", m["ModificationDate"] },
+                { "type", m["type"] }, { "language_code", "en" }, { "source_link", "" }, { "picture_url", "" }, { "large_picture_url", "" },
+                { "localised_name", m["DisplayName"] }, { "localised_description", m["description"] },
+                { "data_url", AssetRoot + "meshes/" + m["MeshUID"] + ".msh" } }).ToArray();
+            return rows.Length == 0 ? Fail("No meshes found") : Reply(1, "meshes", rows);
+        }
+
+        Dictionary<string, object> AddComment(User user, Dictionary<string, string> f)
+        {
+            var design = Get(f, "DesignUID");
+            Dictionary<string, string> d;
+            if (!designs.TryGetValue(design, out d)) return Fail("Design not found");
+            var c = new Dictionary<string, string> { { "CommentUID", (comments.Count + 1).ToString() }, { "DesignUID", design }, { "UserUID", user.id.ToString() },
+                { "UserName", user.name }, { "PictureUrl", "" }, { "Text", Get(f, "Text") }, { "Date", Now }, { "Likes", "0" }, { "Dislikes", "0" }, { "MyRate", "0" } };
+            if (f.ContainsKey("parent_id")) c["parent_id"] = f["parent_id"];
+            comments.Add(c);
+            d["Comments"] = comments.Count(x => x["DesignUID"] == design).ToString();
+            var reply = Comments(design);
+            reply["addedID"] = c["CommentUID"];
+            return reply;
+        }
+
+        Dictionary<string, object> Comments(string design)
+        {
+            var rows = comments.Where(c => c["DesignUID"] == design).Select(c => c.ToDictionary(p => p.Key, p => (object)p.Value)).ToArray();
+            return rows.Length == 0 ? Reply(0, "DesignUID", design) : Reply(1, "DesignUID", design, "comments", rows);
+        }
+
+        Dictionary<string, object> AwardPoints(User user, Dictionary<string, string> f)
+        {
+            int points;
+            if (!int.TryParse(Get(f, "pointsValue"), out points) || points < 0) points = 10;
+            user.points += points;
+            var level = Level(user);
+            var info = new Dictionary<string, object> { { "points_added", points }, { "current_points", user.points },
+                { "level_end", level["level_end"] }, { "points_required", level["points_required"] }, { "level", level["level"] }, { "title", level["title"] } };
+            return Get(f, "silent") == "1" ? Reply(1) : Reply(1, "new_points_info", info);
+        }
+
+        Dictionary<string, object> UpdateUserChallenge(User user, Dictionary<string, string> f)
+        {
+            var key = user.id + ":" + Get(f, "challengeId");
+            userChallenges[key] = new Dictionary<string, string> { { "challenge_id", Get(f, "challengeId") }, { "user_design_uid", Get(f, "designId") },
+                { "status", Get(f, "status") }, { "score", Get(f, "score") }, { "is_complete", Get(f, "finished") == "1" ? "t" : "f" }, { "uc_updated_at", Now } };
+            return Reply(1, "challengeId", Get(f, "challengeId"));
+        }
+
+        Dictionary<string, object> UserChallenges(User user, Dictionary<string, string> f)
+        {
+            int page; int.TryParse(Get(f, "page", "0"), out page);
+            // The server stand-in holds no challenge catalogue: there is nothing to list but the user's progress.
+            var rows = userChallenges.Where(p => p.Key.StartsWith(user.id + ":", StringComparison.Ordinal)).Select(p => p.Value.ToDictionary(x => x.Key, x => (object)x.Value)).ToArray();
+            return rows.Length == 0 ? Reply(0, "page", page) : Reply(1, "page", page, "challenges", rows, "challenge_type", Get(f, "challengeType", "0"));
+        }
+    }
+}
