@@ -22,6 +22,7 @@ namespace GameServer
         readonly Dictionary<string, Dictionary<string, string>> designs = new Dictionary<string, Dictionary<string, string>>();
         readonly Dictionary<string, Dictionary<string, string>> meshes = new Dictionary<string, Dictionary<string, string>>();
         readonly List<Dictionary<string, string>> comments = new List<Dictionary<string, string>>();
+        readonly List<Dictionary<string, string>> challenges = new List<Dictionary<string, string>>();
         readonly Dictionary<string, Dictionary<string, string>> userChallenges = new Dictionary<string, Dictionary<string, string>>();
         readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
         readonly Random random = new Random();
@@ -83,6 +84,7 @@ namespace GameServer
                 case "AddComment": return AddComment(user, f);
                 case "GetComments": return Comments(Get(f, "DesignUID"));
                 case "AwardPoints": return AwardPoints(user, f);
+                case "AddUserChallenge": return AddUserChallenge(user, f);
                 case "UpdateUserChallenge": return UpdateUserChallenge(user, f);
                 case "GetUserChallenges": return UserChallenges(user, f);
             }
@@ -268,6 +270,15 @@ namespace GameServer
             return Get(f, "silent") == "1" ? Reply(1) : Reply(1, "new_points_info", info);
         }
 
+        Dictionary<string, object> AddUserChallenge(User user, Dictionary<string, string> f)
+        {
+            var c = new Dictionary<string, string> { { "id", (challenges.Count + 1).ToString() }, { "title", Get(f, "title") }, { "english_title", Get(f, "title") },
+                { "sub_title", "" }, { "description", Get(f, "description") }, { "module", Get(f, "module", "0") }, { "challenge_type", Get(f, "challengeType", "0") },
+                { "design_uid", Get(f, "templateDesignUID") }, { "author_id", user.id.ToString() }, { "username", user.name }, { "completes", "0" } };
+            challenges.Add(c);
+            return Reply(1, "challengeId", c["id"], "challengeType", c["challenge_type"], "templateUid", c["design_uid"]);
+        }
+
         Dictionary<string, object> UpdateUserChallenge(User user, Dictionary<string, string> f)
         {
             var key = user.id + ":" + Get(f, "challengeId");
@@ -276,12 +287,16 @@ namespace GameServer
             return Reply(1, "challengeId", Get(f, "challengeId"));
         }
 
+        // Challenges of the asked location (challengeType), made before with AddUserChallenge, each with the user's completions.
         Dictionary<string, object> UserChallenges(User user, Dictionary<string, string> f)
         {
-            int page; int.TryParse(Get(f, "page", "0"), out page);
-            // The server stand-in holds no challenge catalogue: there is nothing to list but the user's progress.
-            var rows = userChallenges.Where(p => p.Key.StartsWith(user.id + ":", StringComparison.Ordinal)).Select(p => p.Value.ToDictionary(x => x.Key, x => (object)x.Value)).ToArray();
-            return rows.Length == 0 ? Reply(0, "page", page) : Reply(1, "page", page, "challenges", rows, "challenge_type", Get(f, "challengeType", "0"));
+            int page; if (!int.TryParse(Get(f, "page"), out page)) page = 1;
+            int perPage; if (!int.TryParse(Get(f, "perPage"), out perPage) || perPage <= 0) perPage = 20;
+            var type = Get(f, "challengeType", "0");
+            var rows = challenges.Where(c => c["challenge_type"] == type).Skip((page - 1) * perPage).Take(perPage)
+                .Select(c => c.ToDictionary(p => p.Key, p => (object)p.Value)).ToArray();
+            int done = userChallenges.Count(p => p.Key.StartsWith(user.id + ":", StringComparison.Ordinal) && p.Value["is_complete"] == "t");
+            return rows.Length == 0 ? Reply(0, "page", page) : Reply(1, "page", page, "challenges", rows, "challenge_type", type, "numCompleted", done);
         }
     }
 }
