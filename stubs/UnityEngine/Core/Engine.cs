@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public static class Engine
+    public static partial class Engine
     {
         internal class Invocation { public MonoBehaviour owner; public string method; public float due; public float repeat; }
 
