@@ -55,7 +55,12 @@ namespace UnityEngine
             foreach (var b in behaviours.OfType<MonoBehaviour>().ToArray())
                 foreach (var co in b.coroutines.ToArray()) if (co.Ready(true)) co.Step();
             DestroyDue();
+            // Background work (web requests) runs in real time: give it a moment, so frames stepped
+            // back to back by a test do not race past a reply that is on its way.
+            if (System.Threading.Volatile.Read(ref backgroundWork) > 0) System.Threading.Thread.Sleep(1);
         }
+
+        internal static int backgroundWork;
 
         /// <summary>Steps frames until the condition holds or the frame budget runs out; true when it held.</summary>
         public static bool StepUntil(Func<bool> condition, int maxFrames = 600, float deltaTime = 1f / 60f)

@@ -31,7 +31,8 @@ namespace UnityEngine.Networking
         {
             uploadLength = payload == null ? 0 : payload.Length;
             if (timeoutSeconds > 0) cancel.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
-            task = Task.Run(() => Run(url, method, payload, contentType, headers));
+            Interlocked.Increment(ref Engine.backgroundWork);
+            task = Task.Run(async () => { try { await Run(url, method, payload, contentType, headers); } finally { Interlocked.Decrement(ref Engine.backgroundWork); } });
         }
 
         async Task Run(string url, string method, byte[] payload, string contentType, IDictionary<string, string> headers)
