@@ -1,0 +1,438 @@
+// Stand-in for NGUI's tweens (the NGUI UI plugin): each tween runs on the engine's frame loop from its
+// start value to its end value over `duration`, then (style Once) applies the end value, runs onFinished
+// and disables itself. TypewriterEffect, in the game's copy of NGUI, reveals a label's text the same way.
+using System.Collections.Generic;
+using UnityEngine;
+
+public abstract partial class UITweener : MonoBehaviour
+{
+    public enum Method { Linear, EaseIn, EaseOut, EaseInOut, BounceIn, BounceOut }
+    public enum Style { Once, Loop, PingPong }
+
+    public static UITweener current;
+    public Method method = Method.Linear;
+    public Style style = Style.Once;
+    public bool ignoreTimeScale = true;
+    public float delay;
+    public float duration = 1f;
+    public bool steeperCurves;
+    public int tweenGroup;
+    public List<EventDelegate> onFinished = new List<EventDelegate>();
+    public GameObject eventReceiver;
+    public string callWhenFinished;
+
+    protected bool mStarted;
+    protected float mStartTime;
+    protected float mDuration;
+    protected float mAmountPerDelta = 1000f;
+    protected float mFactor;
+
+    public float amountPerDelta
+    {
+        get
+        {
+            if (duration == 0f) return 1000f;
+            if (mDuration != duration) { mDuration = duration; mAmountPerDelta = Mathf.Abs(1f / duration) * Mathf.Sign(mAmountPerDelta); }
+            return mAmountPerDelta;
+        }
+    }
+    public float tweenFactor { get { return mFactor; } set { mFactor = Mathf.Clamp01(value); } }
+    public AnimationOrTween.Direction direction { get { return amountPerDelta < 0f ? AnimationOrTween.Direction.Reverse : AnimationOrTween.Direction.Forward; } }
+
+    protected virtual void Start() { DoUpdate(); }
+    protected void Update() { DoUpdate(); }
+
+    protected void DoUpdate()
+    {
+        float delta = ignoreTimeScale ? Time.unscaledDeltaTime : Time.deltaTime;
+        float time = ignoreTimeScale ? Time.unscaledTime : Time.time;
+        if (!mStarted) { delta = 0; mStarted = true; mStartTime = time + delay; }
+        if (time < mStartTime) return;
+        mFactor += duration == 0f ? (amountPerDelta > 0 ? 1f : -1f) : amountPerDelta * delta;
+        if (style == Style.Loop) { if (mFactor > 1f) mFactor -= Mathf.Floor(mFactor); }
+        else if (style == Style.PingPong)
+        {
+            if (mFactor > 1f) { mFactor = 1f - (mFactor - Mathf.Floor(mFactor)); mAmountPerDelta = -mAmountPerDelta; }
+            else if (mFactor < 0f) { mFactor = -mFactor; mFactor -= Mathf.Floor(mFactor); mAmountPerDelta = -mAmountPerDelta; }
+        }
+        if (style == Style.Once && (duration == 0f || mFactor > 1f || mFactor < 0f))
+        {
+            mFactor = Mathf.Clamp01(mFactor);
+            Sample(mFactor, true);
+            enabled = false;
+            Finish();
+        }
+        else Sample(mFactor, false);
+    }
+
+    // Runs onFinished (one-shot entries are dropped) and the named message of the receiver.
+    void Finish()
+    {
+        if (current != null) return;
+        var before = current;
+        current = this;
+        try
+        {
+            EventDelegate.Execute(onFinished);
+            if (eventReceiver != null && !string.IsNullOrEmpty(callWhenFinished))
+                eventReceiver.SendMessage(callWhenFinished, this, SendMessageOptions.DontRequireReceiver);
+        }
+        finally { current = before; }
+    }
+
+    public void SetOnFinished(EventDelegate.Callback del) { EventDelegate.Set(onFinished, del); }
+    public void AddOnFinished(EventDelegate.Callback del) { EventDelegate.Add(onFinished, del); }
+    public void RemoveOnFinished(EventDelegate del) { onFinished.Remove(del); }
+
+    public void Sample(float factor, bool isFinished)
+    {
+        float val = Mathf.Clamp01(factor);
+        if (method == Method.EaseIn) val = 1f - Mathf.Sin(0.5f * Mathf.PI * (1f - val));
+        else if (method == Method.EaseOut) val = Mathf.Sin(0.5f * Mathf.PI * val);
+        else if (method == Method.EaseInOut) { const float pi2 = Mathf.PI * 2f; val = val - Mathf.Sin(val * pi2) / pi2; }
+        else if (method == Method.BounceIn) val = BounceLogic(val);
+        else if (method == Method.BounceOut) val = 1f - BounceLogic(1f - val);
+        OnUpdate(ApplyCurve(val), isFinished);
+    }
+
+    protected virtual float ApplyCurve(float val) { return val; }
+
+    float BounceLogic(float val)
+    {
+        if (val < 0.363636f) val = 7.5685f * val * val;
+        else if (val < 0.727272f) val = 7.5625f * (val -= 0.545454f) * val + 0.75f;
+        else if (val < 0.909090f) val = 7.5625f * (val -= 0.818181f) * val + 0.9375f;
+        else val = 7.5625f * (val -= 0.9545454f) * val + 0.984375f;
+        return val;
+    }
+
+    public void Play() { Play(true); }
+    public void PlayForward() { Play(true); }
+    public void PlayReverse() { Play(false); }
+    public void Play(bool forward)
+    {
+        mAmountPerDelta = Mathf.Abs(amountPerDelta);
+        if (!forward) mAmountPerDelta = -mAmountPerDelta;
+        enabled = true;
+        Update();
+    }
+
+    public void ResetToBeginning()
+    {
+        mStarted = false;
+        mFactor = amountPerDelta < 0f ? 1f : 0f;
+        Sample(mFactor, false);
+    }
+
+    public void Toggle()
+    {
+        if (mFactor > 0f) mAmountPerDelta = -amountPerDelta;
+        else mAmountPerDelta = Mathf.Abs(amountPerDelta);
+        enabled = true;
+    }
+
+    protected abstract void OnUpdate(float factor, bool isFinished);
+
+    public virtual void SetStartToCurrentValue() { }
+    public virtual void SetEndToCurrentValue() { }
+
+    // Adds (or reuses) the tween of type T on the object and starts it from the beginning.
+    public static T Begin<T>(GameObject go, float duration, float delay = 0f) where T : UITweener
+    {
+        T comp = go.GetComponent<T>();
+        if (comp != null && comp.tweenGroup != 0) comp = null;
+        if (comp == null) comp = go.AddComponent<T>();
+        comp.mStarted = false;
+        comp.mFactor = 0f;
+        comp.duration = duration;
+        comp.mDuration = 0f;
+        comp.mAmountPerDelta = Mathf.Abs(comp.amountPerDelta);
+        comp.delay = delay;
+        comp.style = Style.Once;
+        comp.eventReceiver = null;
+        comp.callWhenFinished = null;
+        comp.onFinished.Clear();
+        comp.enabled = true;
+        return comp;
+    }
+}
+
+namespace AnimationOrTween
+{
+    public enum Direction { Reverse = -1, Toggle = 0, Forward = 1 }
+    public enum Trigger { OnClick, OnHover, OnPress, OnHoverTrue, OnHoverFalse, OnPressTrue, OnPressFalse, OnActivate, OnActivateTrue, OnActivateFalse, OnDoubleClick, OnSelect, OnSelectTrue, OnSelectFalse, None }
+    public enum EnableCondition { DoNothing, EnableThenPlay, IgnoreDisabledState }
+    public enum DisableCondition { DisableAfterReverse = -1, DoNotDisable = 0, DisableAfterForward = 1 }
+}
+
+public class TweenColor : UITweener
+{
+    public Color from = Color.white;
+    public Color to = Color.white;
+    UIWidget mWidget;
+    public Color value
+    {
+        get { if (mWidget == null) mWidget = GetComponent<UIWidget>(); return mWidget != null ? mWidget.color : Color.white; }
+        set { if (mWidget == null) mWidget = GetComponent<UIWidget>(); if (mWidget != null) mWidget.color = value; }
+    }
+    protected override void OnUpdate(float factor, bool isFinished) { value = Color.Lerp(from, to, factor); }
+    public static TweenColor Begin(GameObject go, float duration, Color color)
+    {
+        var c = Begin<TweenColor>(go, duration);
+        c.from = c.value; c.to = color;
+        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
+        return c;
+    }
+    public override void SetStartToCurrentValue() { from = value; }
+    public override void SetEndToCurrentValue() { to = value; }
+}
+
+public class TweenAlpha : UITweener
+{
+    public float from = 1f;
+    public float to = 1f;
+    UIRect mRect;
+    public float value
+    {
+        get { if (mRect == null) mRect = GetComponent<UIRect>(); return mRect != null ? mRect.alpha : 1f; }
+        set { if (mRect == null) mRect = GetComponent<UIRect>(); if (mRect != null) mRect.alpha = value; }
+    }
+    protected override void OnUpdate(float factor, bool isFinished) { value = Mathf.Lerp(from, to, factor); }
+    public static TweenAlpha Begin(GameObject go, float duration, float alpha, float delay = 0f)
+    {
+        var c = Begin<TweenAlpha>(go, duration, delay);
+        c.from = c.value; c.to = alpha;
+        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
+        return c;
+    }
+    public override void SetStartToCurrentValue() { from = value; }
+    public override void SetEndToCurrentValue() { to = value; }
+}
+
+public class TweenScale : UITweener
+{
+    public Vector3 from = Vector3.one;
+    public Vector3 to = Vector3.one;
+    public Vector3 value { get { return transform.localScale; } set { transform.localScale = value; } }
+    protected override void OnUpdate(float factor, bool isFinished) { value = from * (1f - factor) + to * factor; }
+    public static TweenScale Begin(GameObject go, float duration, Vector3 scale)
+    {
+        var c = Begin<TweenScale>(go, duration);
+        c.from = c.value; c.to = scale;
+        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
+        return c;
+    }
+    public override void SetStartToCurrentValue() { from = value; }
+    public override void SetEndToCurrentValue() { to = value; }
+}
+
+public class TweenPosition : UITweener
+{
+    public Vector3 from;
+    public Vector3 to;
+    public bool worldSpace;
+    public Vector3 value
+    {
+        get { return worldSpace ? transform.position : transform.localPosition; }
+        set { if (worldSpace) transform.position = value; else transform.localPosition = value; }
+    }
+    protected override void OnUpdate(float factor, bool isFinished) { value = from * (1f - factor) + to * factor; }
+    public static TweenPosition Begin(GameObject go, float duration, Vector3 pos)
+    {
+        var c = Begin<TweenPosition>(go, duration);
+        c.from = c.value; c.to = pos;
+        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
+        return c;
+    }
+    public override void SetStartToCurrentValue() { from = value; }
+    public override void SetEndToCurrentValue() { to = value; }
+}
+
+public class TweenRotation : UITweener
+{
+    public Vector3 from;
+    public Vector3 to;
+    public bool quaternionLerp;
+    public Quaternion value { get { return transform.localRotation; } set { transform.localRotation = value; } }
+    protected override void OnUpdate(float factor, bool isFinished)
+    {
+        value = quaternionLerp ? Quaternion.Slerp(Quaternion.Euler(from), Quaternion.Euler(to), factor)
+            : Quaternion.Euler(new Vector3(Mathf.Lerp(from.x, to.x, factor), Mathf.Lerp(from.y, to.y, factor), Mathf.Lerp(from.z, to.z, factor)));
+    }
+    public static TweenRotation Begin(GameObject go, float duration, Quaternion rot)
+    {
+        var c = Begin<TweenRotation>(go, duration);
+        c.from = c.value.eulerAngles; c.to = rot.eulerAngles;
+        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
+        return c;
+    }
+}
+
+public class TweenWidth : UITweener
+{
+    public int from = 100;
+    public int to = 100;
+    UIWidget mWidget;
+    public UIWidget cachedWidget { get { if (mWidget == null) mWidget = GetComponent<UIWidget>(); return mWidget; } }
+    public int value { get { return cachedWidget.width; } set { cachedWidget.width = value; } }
+    protected override void OnUpdate(float factor, bool isFinished) { value = Mathf.RoundToInt(from * (1f - factor) + to * factor); }
+    public static TweenWidth Begin(UIWidget widget, float duration, int width)
+    {
+        var c = Begin<TweenWidth>(widget.gameObject, duration);
+        c.from = widget.width; c.to = width;
+        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
+        return c;
+    }
+}
+
+public class TweenHeight : UITweener
+{
+    public int from = 100;
+    public int to = 100;
+    UIWidget mWidget;
+    public UIWidget cachedWidget { get { if (mWidget == null) mWidget = GetComponent<UIWidget>(); return mWidget; } }
+    public int value { get { return cachedWidget.height; } set { cachedWidget.height = value; } }
+    protected override void OnUpdate(float factor, bool isFinished) { value = Mathf.RoundToInt(from * (1f - factor) + to * factor); }
+    public static TweenHeight Begin(UIWidget widget, float duration, int height)
+    {
+        var c = Begin<TweenHeight>(widget.gameObject, duration);
+        c.from = widget.height; c.to = height;
+        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
+        return c;
+    }
+}
+
+// Moves the object from one transform's position, rotation and scale to another's.
+public class TweenTransform : UITweener
+{
+    public Transform from;
+    public Transform to;
+    public bool parentWhenFinished;
+    Vector3 mPos, mScale;
+    Quaternion mRot;
+
+    protected override void OnUpdate(float factor, bool isFinished)
+    {
+        if (to == null) return;
+        if (from == null) { from = new GameObject(name + " From").transform; from.position = transform.position; from.rotation = transform.rotation; from.localScale = transform.localScale; }
+        transform.position = from.position * (1f - factor) + to.position * factor;
+        transform.localScale = from.localScale * (1f - factor) + to.localScale * factor;
+        transform.rotation = Quaternion.Slerp(from.rotation, to.rotation, factor);
+        if (parentWhenFinished && isFinished) transform.parent = to;
+    }
+    public static TweenTransform Begin(GameObject go, float duration, Transform to) { return Begin(go, duration, null, to); }
+    public static TweenTransform Begin(GameObject go, float duration, Transform from, Transform to)
+    {
+        var c = Begin<TweenTransform>(go, duration);
+        c.from = from; c.to = to;
+        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
+        return c;
+    }
+}
+
+public class UIPlayTween : MonoBehaviour
+{
+    public static UIPlayTween current;
+    public GameObject tweenTarget;
+    public int tweenGroup;
+    public AnimationOrTween.Trigger trigger = AnimationOrTween.Trigger.OnClick;
+    public AnimationOrTween.Direction playDirection = AnimationOrTween.Direction.Forward;
+    public bool resetOnPlay;
+    public bool includeChildren;
+    public List<EventDelegate> onFinished = new List<EventDelegate>();
+
+    // Plays the target's tweens of the group; onFinished runs when all are done.
+    public void Play(bool forward)
+    {
+        var go = tweenTarget != null ? tweenTarget : gameObject;
+        var tweens = includeChildren ? go.GetComponentsInChildren<UITweener>(true) : go.GetComponents<UITweener>();
+        bool dir = playDirection == AnimationOrTween.Direction.Reverse ? !forward : forward;
+        int left = 0;
+        foreach (var tw in tweens)
+        {
+            if (tw.tweenGroup != tweenGroup) continue;
+            if (resetOnPlay) tw.ResetToBeginning();
+            left++;
+            EventDelegate.Add(tw.onFinished, () => { if (--left == 0) { current = this; EventDelegate.Execute(onFinished); current = null; } }, true);
+            tw.Play(dir);
+        }
+    }
+    void OnClick() { if (trigger == AnimationOrTween.Trigger.OnClick) Play(true); }
+}
+
+// The game's copy of NGUI's typewriter: it reveals the label's text a few characters a frame;
+// `unfixedText` is the text before the Arabic reshaping, `mFullText` the whole text being revealed.
+public class TypewriterEffect : MonoBehaviour
+{
+    public static TypewriterEffect current;
+    public int charsPerSecond = 20;
+    public float fadeInTime;
+    public float delayOnPeriod;
+    public float delayOnNewLine;
+    public bool keepFullDimensions;
+    public List<EventDelegate> onFinished = new List<EventDelegate>();
+    public string unfixedText;
+    public string mFullText = "";
+    protected UILabel mLabel;
+    protected int mCurrentOffset;
+    protected float mNextChar;
+    protected bool mReset = true;
+    protected bool mActive;
+
+    public bool isActive { get { return mActive; } }
+
+    public void ResetToBeginning()
+    {
+        Finish(false);
+        mReset = true;
+        mActive = true;
+        mNextChar = 0f;
+        mCurrentOffset = 0;
+        enabled = true;
+        Update();
+    }
+
+    // Shows the whole text at once; with notify the onFinished list runs.
+    public void Finish(bool notify = true)
+    {
+        if (!mActive) return;
+        mActive = false;
+        if (!mReset) { mCurrentOffset = mFullText.Length; if (mLabel != null) mLabel.text = mFullText; }
+        if (notify)
+        {
+            current = this;
+            EventDelegate.Execute(onFinished);
+            current = null;
+        }
+    }
+
+    void OnEnable() { mReset = true; mActive = true; }
+
+    void Update()
+    {
+        if (!mActive) return;
+        if (mReset)
+        {
+            mCurrentOffset = 0;
+            mReset = false;
+            mLabel = GetComponent<UILabel>();
+            mFullText = mLabel != null ? mLabel.text : "";
+            mNextChar = Time.unscaledTime;
+        }
+        if (mLabel == null) { mActive = false; return; }
+        while (mCurrentOffset < mFullText.Length && mNextChar <= Time.unscaledTime)
+        {
+            mCurrentOffset++;
+            mNextChar += 1f / Mathf.Max(1, charsPerSecond);
+        }
+        mLabel.text = mFullText.Substring(0, mCurrentOffset);
+        if (mCurrentOffset >= mFullText.Length)
+        {
+            mLabel.text = mFullText;
+            mActive = false;
+            current = this;
+            EventDelegate.Execute(onFinished);
+            current = null;
+        }
+    }
+}

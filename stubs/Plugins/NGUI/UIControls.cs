@@ -1,0 +1,482 @@
+// Stand-in for NGUI's interactive widgets (the NGUI UI plugin, in the game's locally modified copy):
+// buttons, toggles, sliders and scroll bars, text inputs, popup lists, event listeners. The engine's
+// OnClick/OnPress/OnSelect/OnSubmit messages (sent by UICamera, or by a test) drive them, and each runs
+// its EventDelegate lists with its static `current` set, as the game's handlers read it.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class UIWidgetContainer : MonoBehaviour { }
+
+public class UIButtonColor : UIWidgetContainer
+{
+    public enum State { Normal, Hover, Pressed, Disabled }
+    public GameObject tweenTarget;
+    public Color hover = new Color(225f / 255f, 200f / 255f, 150f / 255f, 1f);
+    public Color pressed = new Color(183f / 255f, 163f / 255f, 123f / 255f, 1f);
+    public Color disabledColor = Color.grey;
+    public float duration = 0.2f;
+    [SerializeField] protected Color mDefaultColor = Color.white;
+    protected bool mInitDone;
+    protected State mState = State.Normal;
+
+    public Color defaultColor { get { return mDefaultColor; } set { mDefaultColor = value; } }
+    public virtual State state { get { return mState; } set { SetState(value, false); } }
+    public virtual bool isEnabled { get { return enabled; } set { enabled = value; } }
+
+    protected virtual void OnEnable() { }
+
+    // The target widget takes the colour of the state.
+    public virtual void SetState(State s, bool instant)
+    {
+        mState = s;
+        UpdateColor(instant);
+    }
+    public void UpdateColor(bool instant)
+    {
+        var go = tweenTarget != null ? tweenTarget : gameObject;
+        var w = go.GetComponent<UIWidget>();
+        if (w == null) return;
+        w.color = mState == State.Hover ? hover : mState == State.Pressed ? pressed : mState == State.Disabled ? disabledColor : mDefaultColor;
+    }
+    protected virtual void OnHover(bool isOver) { if (isEnabled) SetState(isOver ? State.Hover : State.Normal, false); }
+    protected virtual void OnPress(bool isPressed) { if (isEnabled) SetState(isPressed ? State.Pressed : State.Normal, false); }
+}
+
+public class UIButton : UIButtonColor
+{
+    public static UIButton current;
+    public bool dragHighlight;
+    public string hoverSprite, pressedSprite, disabledSprite;
+    public List<EventDelegate> onClick = new List<EventDelegate>();
+    // The game's copy of NGUI: lists run when the pointer enters and leaves the button.
+    public List<EventDelegate> onHoverIn = new List<EventDelegate>();
+    public List<EventDelegate> onHoverOut = new List<EventDelegate>();
+
+    // A button is enabled while the component is and its collider (when it has one) is on.
+    public override bool isEnabled
+    {
+        get { return enabled && mButtonEnabled; }
+        set { if (mButtonEnabled == value) return; mButtonEnabled = value; SetState(value ? State.Normal : State.Disabled, false); }
+    }
+    bool mButtonEnabled = true;
+
+    protected override void OnHover(bool isOver)
+    {
+        base.OnHover(isOver);
+        if (!isEnabled) return;
+        var prev = current; current = this;
+        EventDelegate.Execute(isOver ? onHoverIn : onHoverOut);
+        current = prev;
+    }
+
+    public virtual void OnClick()
+    {
+        if (!isEnabled) return;
+        var prev = current;
+        current = this;
+        try { EventDelegate.Execute(onClick); }
+        finally { current = prev; }
+    }
+}
+
+public class UIButtonScale : MonoBehaviour
+{
+    public Transform tweenTarget;
+    public Vector3 hover = new Vector3(1.1f, 1.1f, 1.1f);
+    public Vector3 pressed = new Vector3(1.05f, 1.05f, 1.05f);
+    public float duration = 0.2f;
+}
+
+public class UIToggle : UIWidgetContainer
+{
+    public static List<UIToggle> list = new List<UIToggle>();
+    public static UIToggle current;
+    public int group;
+    public UIWidget activeSprite;
+    public bool startsActive;
+    public bool optionCanBeNone;
+    public List<EventDelegate> onChange = new List<EventDelegate>();
+    bool mIsActive = true;
+    bool mStarted;
+
+    public bool value
+    {
+        get { return mStarted ? mIsActive : startsActive; }
+        set { if (group == 0 || value || optionCanBeNone) Set(value, true); }
+    }
+    public bool isColliderEnabled { get { return enabled; } }
+
+    void OnEnable() { if (!list.Contains(this)) list.Add(this); }
+    void OnDisable() { list.Remove(this); }
+    void Start() { if (!mStarted) { mStarted = true; mIsActive = startsActive; if (activeSprite != null) activeSprite.alpha = mIsActive ? 1f : 0f; } }
+
+    void OnClick() { if (enabled && isColliderEnabled) value = !value; }
+
+    // Sets the state; with notify the onChange list runs with `current` set to this toggle.
+    public void Set(bool state, bool notify = true)
+    {
+        if (!mStarted) { mStarted = true; mIsActive = !state; }
+        if (mIsActive == state) return;
+        if (group != 0 && state)
+            foreach (var t in list.ToArray()) if (t != this && t.group == group) t.Set(false, notify);
+        mIsActive = state;
+        if (activeSprite != null) activeSprite.alpha = state ? 1f : 0f;
+        if (notify && current == null)
+        {
+            current = this;
+            try { EventDelegate.Execute(onChange); }
+            finally { current = null; }
+        }
+    }
+
+    public static UIToggle GetActiveToggle(int group)
+    {
+        foreach (var t in list) if (t != null && t.group == group && t.mIsActive) return t;
+        return null;
+    }
+}
+
+public class UIProgressBar : UIWidgetContainer
+{
+    public delegate void OnDragFinished();
+    public static UIProgressBar current;
+    public OnDragFinished onDragFinished;
+    public Transform thumb;
+    public UIWidget mBG;
+    public UIWidget mFG;
+    public int numberOfSteps;
+    public List<EventDelegate> onChange = new List<EventDelegate>();
+    [SerializeField] protected float mValue = 1f;
+
+    public UIWidget foregroundWidget { get { return mFG; } set { mFG = value; } }
+    public UIWidget backgroundWidget { get { return mBG; } set { mBG = value; } }
+
+    public float value
+    {
+        get { return numberOfSteps > 1 ? Mathf.Round(mValue * (numberOfSteps - 1)) / (numberOfSteps - 1) : mValue; }
+        set { Set(value); }
+    }
+    public float alpha
+    {
+        get { return mFG != null ? mFG.alpha : mBG != null ? mBG.alpha : 1f; }
+        set { if (mFG != null) mFG.alpha = value; if (mBG != null) mBG.alpha = value; }
+    }
+
+    // Keeps the value (clamped to 0..1); with notify the onChange list runs with `current` set.
+    public void Set(float val, bool notify = true)
+    {
+        val = Mathf.Clamp01(val);
+        if (mValue == val) return;
+        float before = value;
+        mValue = val;
+        ForceUpdate();
+        if (notify && before != value && current == null)
+        {
+            current = this;
+            try { EventDelegate.Execute(onChange); }
+            finally { current = null; }
+        }
+    }
+
+    public virtual void ForceUpdate()
+    {
+        if (mFG is UIBasicSprite s && s.type == UIBasicSprite.Type.Filled) s.fillAmount = value;
+    }
+}
+
+public class UISlider : UIProgressBar
+{
+    // The game's copy of NGUI: true while the thumb is being dragged.
+    public bool isDragged { get; protected set; }
+    protected virtual void OnPress(bool pressed)
+    {
+        isDragged = pressed;
+        if (!pressed && onDragFinished != null) onDragFinished();
+    }
+}
+
+public class UIScrollBar : UISlider
+{
+    public enum Direction { Horizontal, Vertical, Upgraded }
+    [SerializeField] protected float mSize = 1f;
+    public float barSize { get { return mSize; } set { mSize = Mathf.Clamp01(value); } }
+}
+
+public class UIInput : MonoBehaviour
+{
+    public enum InputType { Standard, AutoCorrect, Password }
+    public enum Validation { None, Integer, Float, Alphanumeric, Username, Name, Filename }
+    public enum KeyboardType { Default, ASCIICapable, NumbersAndPunctuation, URL, NumberPad, PhonePad, NamePhonePad, EmailAddress }
+    public enum OnReturnKey { Default, Submit, NewLine }
+    public delegate char OnValidate(string text, int charIndex, char addedChar);
+
+    public static UIInput current;
+    public static UIInput selection;
+
+    public UILabel label;
+    public InputType inputType = InputType.Standard;
+    public OnReturnKey onReturnKey = OnReturnKey.Default;
+    public KeyboardType keyboardType = KeyboardType.Default;
+    public Validation validation = Validation.None;
+    public int characterLimit;
+    public string savedAs;
+    public Color activeTextColor = Color.white;
+    public Color caretColor = new Color(1f, 1f, 1f, 0.8f);
+    public Color selectionColor = new Color(1f, 223f / 255f, 141f / 255f, 0.5f);
+    public bool hideInput;
+    public bool selectAllTextOnFocus = true;
+    public List<EventDelegate> onSubmit = new List<EventDelegate>();
+    public List<EventDelegate> onChange = new List<EventDelegate>();
+    // The game's copy of NGUI: lists run when the input gains and loses the focus, and the flags of the
+    // suggestion list shown under an input.
+    public List<EventDelegate> onSelect = new List<EventDelegate>();
+    public List<EventDelegate> onDeselect = new List<EventDelegate>();
+    public bool hasSuggestions;
+    public bool justSuggested;
+    public OnValidate onValidate;
+
+    [SerializeField] protected string mValue = "";
+    [SerializeField] protected string mDefaultText = "";
+    [SerializeField] protected Color mDefaultColor = new Color(0.7f, 0.7f, 0.7f, 1f);
+    protected int mSelectionStart, mSelectionEnd;
+    bool mLoaded;
+
+    public string defaultText { get { return mDefaultText; } set { mDefaultText = value; UpdateLabel(); } }
+    public Color defaultColor { get { return mDefaultColor; } set { mDefaultColor = value; UpdateLabel(); } }
+    public bool inputShouldBeHidden { get { return hideInput && label != null && !label.multiLine; } }
+    public string text { get { return value; } set { this.value = value; } }
+
+    public string value
+    {
+        get { return mValue; }
+        set { Set(value, true); }
+    }
+
+    public bool isSelected
+    {
+        get { return selection == this; }
+        set
+        {
+            if (value == isSelected) return;
+            if (value) { if (selection != null) selection.isSelected = false; OnSelect(true); }
+            else OnSelect(false);
+        }
+    }
+
+    public int cursorPosition { get { return isSelected ? mSelectionEnd : mValue.Length; } set { if (isSelected) { mSelectionEnd = Mathf.Clamp(value, 0, mValue.Length); mSelectionStart = mSelectionEnd; } } }
+    public int selectionStart { get { return isSelected ? mSelectionStart : mValue.Length; } set { if (isSelected) mSelectionStart = Mathf.Clamp(value, 0, mValue.Length); } }
+    public int selectionEnd { get { return isSelected ? mSelectionEnd : mValue.Length; } set { if (isSelected) mSelectionEnd = Mathf.Clamp(value, 0, mValue.Length); } }
+
+    void Awake() { if (label == null) label = GetComponentInChildren<UILabel>(); }
+    void Start()
+    {
+        if (mLoaded) return;
+        mLoaded = true;
+        if (!string.IsNullOrEmpty(savedAs) && PlayerPrefs.HasKey(savedAs)) Set(PlayerPrefs.GetString(savedAs), false);
+        else UpdateLabel();
+    }
+
+    // Keeps the new text (validated and cut to the character limit); with notify the onChange list runs.
+    public void Set(string val, bool notify = true)
+    {
+        val = Validate(val ?? "");
+        if (mValue == val) { UpdateLabel(); return; }
+        mValue = val;
+        mSelectionStart = mSelectionEnd = val.Length;
+        UpdateLabel();
+        if (notify) ExecuteOnChange();
+    }
+
+    protected string Validate(string val)
+    {
+        if (characterLimit > 0 && val.Length > characterLimit) val = val.Substring(0, characterLimit);
+        if (onValidate == null && validation == Validation.None) return val;
+        var sb = new System.Text.StringBuilder(val.Length);
+        foreach (char ch in val)
+        {
+            char c = onValidate != null ? onValidate(sb.ToString(), sb.Length, ch) : ValidateChar(sb.ToString(), ch);
+            if (c != 0) sb.Append(c);
+        }
+        return sb.ToString();
+    }
+
+    char ValidateChar(string text, char ch)
+    {
+        switch (validation)
+        {
+            case Validation.Integer: return char.IsDigit(ch) || (ch == '-' && text.Length == 0) ? ch : (char)0;
+            case Validation.Float: return char.IsDigit(ch) || (ch == '-' && text.Length == 0) || (ch == '.' && !text.Contains(".")) ? ch : (char)0;
+            case Validation.Alphanumeric: return char.IsLetterOrDigit(ch) ? ch : (char)0;
+            case Validation.Username: return char.IsLetterOrDigit(ch) || ch == '_' ? char.ToLowerInvariant(ch) : (char)0;
+            case Validation.Name: return char.IsLetter(ch) || ch == ' ' || ch == '\'' ? ch : (char)0;
+            case Validation.Filename: return System.Array.IndexOf(System.IO.Path.GetInvalidFileNameChars(), ch) >= 0 ? (char)0 : ch;
+        }
+        return ch;
+    }
+
+    protected void ExecuteOnChange()
+    {
+        if (current != null && current != this) { EventDelegate.Execute(onChange); return; }
+        var prev = current; current = this;
+        try { EventDelegate.Execute(onChange); }
+        finally { current = prev; }
+    }
+
+    // Runs the onSubmit list with `current` set, and keeps the value under `savedAs`.
+    public void Submit()
+    {
+        if (!NGUITools.GetActive(this)) return;
+        var prev = current; current = this;
+        try { EventDelegate.Execute(onSubmit); }
+        finally { current = prev; }
+        SaveValue();
+    }
+
+    public void SaveValue() { if (!string.IsNullOrEmpty(savedAs)) PlayerPrefs.SetString(savedAs, mValue); }
+    public void LoadValue() { if (!string.IsNullOrEmpty(savedAs) && PlayerPrefs.HasKey(savedAs)) value = PlayerPrefs.GetString(savedAs); }
+
+    // The label shows the text (stars for a password), or the default text in its colour when empty.
+    public void UpdateLabel()
+    {
+        if (label == null) return;
+        if (string.IsNullOrEmpty(mValue) && !isSelected)
+        {
+            label.text = mDefaultText;
+            label.color = mDefaultColor;
+            return;
+        }
+        label.text = inputType == InputType.Password ? new string('*', mValue.Length) : mValue;
+        label.color = activeTextColor;
+    }
+
+    protected void OnSelect(bool isSelectedNow)
+    {
+        if (isSelectedNow)
+        {
+            selection = this;
+            if (selectAllTextOnFocus) { mSelectionStart = 0; mSelectionEnd = mValue.Length; }
+            else mSelectionStart = mSelectionEnd = mValue.Length;
+            UpdateLabel();
+            Notify(onSelect);
+        }
+        else if (selection == this)
+        {
+            selection = null;
+            UpdateLabel();
+            Notify(onDeselect);
+        }
+    }
+
+    void Notify(List<EventDelegate> list)
+    {
+        var prev = current; current = this;
+        try { EventDelegate.Execute(list); }
+        finally { current = prev; }
+    }
+
+    public void RemoveFocus() { isSelected = false; }
+    public void HideTouchScreenKeyboard() { }
+    void OnDisable() { if (selection == this) RemoveFocus(); }
+}
+
+public class UIPopupList : UIWidgetContainer
+{
+    public static UIPopupList current;
+    public UILabel textLabel;
+    public List<string> items = new List<string>();
+    public List<object> itemData = new List<object>();
+    public List<EventDelegate> onChange = new List<EventDelegate>();
+    public int fontSize = 16;
+    [SerializeField] protected string mSelectedItem;
+    protected bool mOpen;
+
+    public bool isOpen { get { return mOpen; } }
+    public string value { get { return mSelectedItem; } set { Set(value, true); } }
+
+    // The data kept beside the selected item.
+    public object data
+    {
+        get { int i = items.IndexOf(mSelectedItem); return i > -1 && i < itemData.Count ? itemData[i] : null; }
+    }
+
+    public void Set(string val, bool notify = true)
+    {
+        if (mSelectedItem == val) return;
+        mSelectedItem = val;
+        if (textLabel != null) textLabel.text = val;
+        if (notify && current == null)
+        {
+            current = this;
+            try { EventDelegate.Execute(onChange); }
+            finally { current = null; }
+        }
+    }
+
+    public void Clear() { items.Clear(); itemData.Clear(); }
+    public void AddItem(string text) { items.Add(text); itemData.Add(null); }
+    public void AddItem(string text, object data) { items.Add(text); itemData.Add(data); }
+    public void RemoveItem(string text)
+    {
+        int i = items.IndexOf(text);
+        if (i < 0) return;
+        items.RemoveAt(i);
+        if (i < itemData.Count) itemData.RemoveAt(i);
+    }
+    public void Show() { mOpen = true; }
+    public void Close() { mOpen = false; }
+    protected void OnClick() { if (mOpen) Close(); else Show(); }
+}
+
+// Forwards the engine's UI messages of its object to C# delegates.
+public class UIEventListener : MonoBehaviour
+{
+    public delegate void VoidDelegate(GameObject go);
+    public delegate void BoolDelegate(GameObject go, bool state);
+    public delegate void FloatDelegate(GameObject go, float delta);
+    public delegate void VectorDelegate(GameObject go, Vector2 delta);
+    public delegate void ObjectDelegate(GameObject go, GameObject obj);
+    public delegate void KeyCodeDelegate(GameObject go, int key);
+
+    public object parameter;
+    public VoidDelegate onSubmit, onClick, onDoubleClick, onDragStart, onDragEnd, onDragOver, onDragOut;
+    public BoolDelegate onHover, onPress, onSelect;
+    public FloatDelegate onScroll;
+    public VectorDelegate onDrag;
+    public ObjectDelegate onDrop;
+
+    void OnSubmit() { onSubmit?.Invoke(gameObject); }
+    void OnClick() { onClick?.Invoke(gameObject); }
+    void OnDoubleClick() { onDoubleClick?.Invoke(gameObject); }
+    void OnHover(bool isOver) { onHover?.Invoke(gameObject, isOver); }
+    void OnPress(bool isPressed) { onPress?.Invoke(gameObject, isPressed); }
+    void OnSelect(bool selected) { onSelect?.Invoke(gameObject, selected); }
+    void OnScroll(float delta) { onScroll?.Invoke(gameObject, delta); }
+    void OnDragStart() { onDragStart?.Invoke(gameObject); }
+    void OnDrag(Vector2 delta) { onDrag?.Invoke(gameObject, delta); }
+    void OnDragEnd() { onDragEnd?.Invoke(gameObject); }
+    void OnDrop(GameObject go) { onDrop?.Invoke(gameObject, go); }
+
+    public static UIEventListener Get(GameObject go)
+    {
+        var listener = go.GetComponent<UIEventListener>();
+        if (listener == null) listener = go.AddComponent<UIEventListener>();
+        return listener;
+    }
+}
+
+public class UIPlaySound : MonoBehaviour
+{
+    public enum Trigger { OnClick, OnMouseOver, OnMouseOut, OnPress, OnRelease, Custom, OnEnable, OnDisable }
+    public Trigger trigger = Trigger.OnClick;
+    public float volume = 1f;
+    public float pitch = 1f;
+    public void Play() { }
+}
+
+public class UIKeyBinding : MonoBehaviour
+{
+    public enum Action { PressAndClick, Select, All }
+    public enum Modifier { Any, Shift, Control, Alt, None }
+    public Action action = Action.PressAndClick;
+    public Modifier modifier = Modifier.Any;
+}
