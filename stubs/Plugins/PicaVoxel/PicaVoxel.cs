@@ -1,0 +1,159 @@
+// Stand-in of the PicaVoxel plugin: a real voxel volume. A Volume holds frames (child objects "Frame N", each
+// with a "Chunks" child); a Frame holds XSize*YSize*ZSize voxels; a voxel whose data is 0 is empty. Positions
+// convert between voxel indices and world space (voxel centres, VoxelSize apart, from the volume's position).
+// Nothing is drawn: UpdateAllChunks and GenerateMeshColliders only count their calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace PicaVoxel
+{
+    public enum VoxelState : byte { Inactive = 0, Active = 1, Hidden = 2 }
+
+    [Serializable]
+    public struct Voxel
+    {
+        public byte _data;
+        public byte Value;
+        public Color32 Color;
+
+        /// <summary>The voxel's colour index; 0 is an empty voxel.</summary>
+        public byte data { get { return _data; } set { _data = value; } }
+        public bool Active { get { return _data != 0; } }
+        public VoxelState State { get { return _data != 0 ? VoxelState.Active : VoxelState.Inactive; } }
+    }
+
+    [Serializable]
+    public struct PicaVoxelPoint : IEquatable<PicaVoxelPoint>
+    {
+        public int X, Y, Z;
+
+        public PicaVoxelPoint(int x, int y, int z) { X = x; Y = y; Z = z; }
+        public PicaVoxelPoint(Vector3 v) { X = (int)v.x; Y = (int)v.y; Z = (int)v.z; }
+
+        public static PicaVoxelPoint operator +(PicaVoxelPoint a, PicaVoxelPoint b) { return new PicaVoxelPoint(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
+        public static PicaVoxelPoint operator -(PicaVoxelPoint a, PicaVoxelPoint b) { return new PicaVoxelPoint(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
+        public static bool operator ==(PicaVoxelPoint a, PicaVoxelPoint b) { return a.Equals(b); }
+        public static bool operator !=(PicaVoxelPoint a, PicaVoxelPoint b) { return !a.Equals(b); }
+        public bool Equals(PicaVoxelPoint o) { return X == o.X && Y == o.Y && Z == o.Z; }
+        public override bool Equals(object obj) { return obj is PicaVoxelPoint p && Equals(p); }
+        public override int GetHashCode() { return (X * 73856093) ^ (Y * 19349663) ^ (Z * 83492791); }
+        public override string ToString() { return "(" + X + "," + Y + "," + Z + ")"; }
+    }
+
+    [Serializable]
+    public class PicaVoxelBox
+    {
+        public PicaVoxelPoint BottomLeftFront, TopRightBack;
+
+        public PicaVoxelBox(int x1, int y1, int z1, int x2, int y2, int z2)
+        {
+            BottomLeftFront = new PicaVoxelPoint(Math.Min(x1, x2), Math.Min(y1, y2), Math.Min(z1, z2));
+            TopRightBack = new PicaVoxelPoint(Math.Max(x1, x2), Math.Max(y1, y2), Math.Max(z1, z2));
+        }
+
+        public PicaVoxelBox(PicaVoxelPoint a, PicaVoxelPoint b) : this(a.X, a.Y, a.Z, b.X, b.Y, b.Z) { }
+
+        public bool Contains(PicaVoxelPoint p)
+        {
+            return p.X >= BottomLeftFront.X && p.X <= TopRightBack.X && p.Y >= BottomLeftFront.Y && p.Y <= TopRightBack.Y && p.Z >= BottomLeftFront.Z && p.Z <= TopRightBack.Z;
+        }
+    }
+
+    public class Frame : MonoBehaviour
+    {
+        public Volume ParentVolume;
+        public int XSize = 32, YSize = 32, ZSize = 32;
+        public Voxel[] Voxels;
+        public Voxel[] EditingVoxels;
+        public bool isEditingVoxels;
+        public int ChunkUpdates, ColliderGenerations;
+
+        void Awake() { EnsureVoxels(); }
+
+        internal void EnsureVoxels()
+        {
+            if (Voxels == null || Voxels.Length != XSize * YSize * ZSize) Voxels = new Voxel[XSize * YSize * ZSize];
+        }
+
+        public bool IsPointOutsideOfFrame(PicaVoxelPoint p) { return p.X < 0 || p.Y < 0 || p.Z < 0 || p.X >= XSize || p.Y >= YSize || p.Z >= ZSize; }
+        int Index(int x, int y, int z) { return x + XSize * (y + YSize * z); }
+
+        public Voxel? GetVoxelAtArrayPosition(int x, int y, int z)
+        {
+            EnsureVoxels();
+            if (IsPointOutsideOfFrame(new PicaVoxelPoint(x, y, z))) return null;
+            return Voxels[Index(x, y, z)];
+        }
+
+        public void SetVoxelAtArrayPosition(PicaVoxelPoint p, Voxel v)
+        {
+            EnsureVoxels();
+            if (!IsPointOutsideOfFrame(p)) Voxels[Index(p.X, p.Y, p.Z)] = v;
+        }
+
+        float Size { get { return ParentVolume != null ? ParentVolume.VoxelSize : 0.1f; } }
+        Vector3 Origin { get { return ParentVolume != null ? ParentVolume.transform.position : transform.position; } }
+
+        public Vector3 GetVoxelWorldPosition(int x, int y, int z) { return Origin + new Vector3(x + 0.5f, y + 0.5f, z + 0.5f) * Size; }
+        public Vector3 GetVoxelWorldPosition(PicaVoxelPoint p) { return GetVoxelWorldPosition(p.X, p.Y, p.Z); }
+
+        public PicaVoxelPoint GetVoxelArrayPosition(Vector3 worldPosition)
+        {
+            var local = (worldPosition - Origin) / Size;
+            return new PicaVoxelPoint(Mathf.FloorToInt(local.x), Mathf.FloorToInt(local.y), Mathf.FloorToInt(local.z));
+        }
+
+        public Voxel? GetVoxelAtWorldPosition(Vector3 worldPosition)
+        {
+            var p = GetVoxelArrayPosition(worldPosition);
+            return GetVoxelAtArrayPosition(p.X, p.Y, p.Z);
+        }
+
+        public void UpdateAllChunks() { ChunkUpdates++; }
+        public void GenerateMeshColliders() { ColliderGenerations++; }
+    }
+
+    public class Volume : MonoBehaviour
+    {
+        public int XSize = 32, YSize = 32, ZSize = 32;
+        public float VoxelSize = 0.1f;
+        public List<Frame> Frames = new List<Frame>();
+        public int CurrentFrame;
+
+        void Awake() { if (Frames.Count == 0) AddFrame(); }
+
+        public Frame AddFrame()
+        {
+            var go = new GameObject("Frame " + (Frames.Count + 1));
+            go.transform.SetParent(transform, false);
+            new GameObject("Chunks").transform.SetParent(go.transform, false);
+            var frame = go.AddComponent<Frame>();
+            frame.ParentVolume = this; frame.XSize = XSize; frame.YSize = YSize; frame.ZSize = ZSize;
+            frame.EnsureVoxels();
+            Frames.Add(frame);
+            return frame;
+        }
+
+        public Frame GetCurrentFrame()
+        {
+            if (Frames.Count == 0) AddFrame();
+            return Frames[Mathf.Clamp(CurrentFrame, 0, Frames.Count - 1)];
+        }
+
+        public bool IsPointOutsideOfFrame(PicaVoxelPoint p) { return GetCurrentFrame().IsPointOutsideOfFrame(p); }
+        public PicaVoxelPoint GetVoxelArrayPosition(Vector3 worldPosition) { return GetCurrentFrame().GetVoxelArrayPosition(worldPosition); }
+        public Vector3 GetVoxelWorldPosition(int x, int y, int z) { return GetCurrentFrame().GetVoxelWorldPosition(x, y, z); }
+        public Voxel? GetVoxelAtArrayPosition(PicaVoxelPoint p, bool ignoreInactive = false) { return GetCurrentFrame().GetVoxelAtArrayPosition(p.X, p.Y, p.Z); }
+        public Voxel? GetVoxelAtWorldPosition(Vector3 worldPosition) { return GetCurrentFrame().GetVoxelAtWorldPosition(worldPosition); }
+
+        public void SetVoxelAtArrayPosition(PicaVoxelPoint p, Voxel v, bool updateImmediately = false)
+        {
+            var f = GetCurrentFrame();
+            f.SetVoxelAtArrayPosition(p, v);
+            if (updateImmediately) f.UpdateAllChunks();
+        }
+
+        public void UpdateAllChunks() { foreach (var f in Frames) f.UpdateAllChunks(); }
+    }
+}
