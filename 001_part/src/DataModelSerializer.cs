@@ -43,6 +43,18 @@ case 7:
 case 8:
       result = DataModelGameKitDataType.Trigger;
       break;
+case 9:
+      result = DataModelGameKitDataType.Event;
+      break;
+case 10:
+      result = DataModelGameKitDataType.Command;
+      break;
+case 11:
+      result = DataModelGameKitDataType.CLAUSE;
+      break;
+case 12:
+      result = DataModelGameKitDataType.DESIGN;
+      break;
 // An integer with no matching case is not kept as an unnamed enum value; ThrowEnumException
 // reports it, so data written with a newer member list fails to load here instead of being
 // silently mapped.

@@ -1,0 +1,9 @@
+namespace DataModel
+{
+    public enum GradientType
+    {
+        None,
+        Linear,
+        Radial
+    }
+}

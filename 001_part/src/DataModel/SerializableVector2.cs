@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace DataModel
+{
+    public partial class SerializableVector2
+    {
+        public float x;
+        public float y;
+    }
+}
