@@ -900,81 +900,97 @@ public sealed partial class DataModelSerializer {
       ProtoWriter.WriteFieldHeader(13, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.shearY, writer);
     }
+    if ((object)obj.extraMatrix != null) {
+      ProtoWriter.WriteFieldHeader(14, WireType.String, writer);
+      SubItemToken token = ProtoWriter.StartSubItem(obj.extraMatrix, writer);
+      Write(obj.extraMatrix, writer);
+      ProtoWriter.EndSubItem(token, writer);
+    }
     {
-      ProtoWriter.WriteFieldHeader(14, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(15, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.outlineWidth, writer);
     }
     if ((object)obj.colorPrimary != null) {
-      ProtoWriter.WriteFieldHeader(15, WireType.String, writer);
+      ProtoWriter.WriteFieldHeader(16, WireType.String, writer);
       SubItemToken token = ProtoWriter.StartSubItem(obj.colorPrimary, writer);
       Write(obj.colorPrimary, writer);
       ProtoWriter.EndSubItem(token, writer);
     }
     if ((object)obj.colorSecondary != null) {
-      ProtoWriter.WriteFieldHeader(16, WireType.String, writer);
+      ProtoWriter.WriteFieldHeader(17, WireType.String, writer);
       SubItemToken token = ProtoWriter.StartSubItem(obj.colorSecondary, writer);
       Write(obj.colorSecondary, writer);
       ProtoWriter.EndSubItem(token, writer);
     }
+    if ((object)obj.colorOutline != null) {
+      ProtoWriter.WriteFieldHeader(18, WireType.String, writer);
+      SubItemToken token = ProtoWriter.StartSubItem(obj.colorOutline, writer);
+      Write(obj.colorOutline, writer);
+      ProtoWriter.EndSubItem(token, writer);
+    }
+    if ((object)obj.colorRim != null) {
+      ProtoWriter.WriteFieldHeader(19, WireType.String, writer);
+      SubItemToken token = ProtoWriter.StartSubItem(obj.colorRim, writer);
+      Write(obj.colorRim, writer);
+      ProtoWriter.EndSubItem(token, writer);
+    }
+    if ((object)obj.colorOutline2 != null) {
+      ProtoWriter.WriteFieldHeader(20, WireType.String, writer);
+      SubItemToken token = ProtoWriter.StartSubItem(obj.colorOutline2, writer);
+      Write(obj.colorOutline2, writer);
+      ProtoWriter.EndSubItem(token, writer);
+    }
     if ((object)obj.colorGradient != null) {
-      ProtoWriter.WriteFieldHeader(17, WireType.String, writer);
+      ProtoWriter.WriteFieldHeader(21, WireType.String, writer);
       SubItemToken token = ProtoWriter.StartSubItem(obj.colorGradient, writer);
       Write(obj.colorGradient, writer);
       ProtoWriter.EndSubItem(token, writer);
     }
     if ((object)obj.colorTextureGradient != null) {
-      ProtoWriter.WriteFieldHeader(18, WireType.String, writer);
+      ProtoWriter.WriteFieldHeader(22, WireType.String, writer);
       SubItemToken token = ProtoWriter.StartSubItem(obj.colorTextureGradient, writer);
       Write(obj.colorTextureGradient, writer);
       ProtoWriter.EndSubItem(token, writer);
     }
     if (obj.gradientRamp != 0) {
-      ProtoWriter.WriteFieldHeader(19, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(23, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.gradientRamp, writer);
     }
-    if (obj.gradientRamp2 != 0) {
-      ProtoWriter.WriteFieldHeader(20, WireType.Fixed32, writer);
-      ProtoWriter.WriteSingle(obj.gradientRamp2, writer);
+    if (obj.gradientTextureRamp != 0) {
+      ProtoWriter.WriteFieldHeader(24, WireType.Fixed32, writer);
+      ProtoWriter.WriteSingle(obj.gradientTextureRamp, writer);
     }
     if (obj.matcap != 0) {
-      ProtoWriter.WriteFieldHeader(21, WireType.Variant, writer);
+      ProtoWriter.WriteFieldHeader(25, WireType.Variant, writer);
       ProtoWriter.WriteInt32(obj.matcap, writer);
     }
     if (obj.metallic != 0) {
-      ProtoWriter.WriteFieldHeader(22, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(26, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.metallic, writer);
     }
     if (obj.smoothness != 0) {
-      ProtoWriter.WriteFieldHeader(23, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(27, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.smoothness, writer);
     }
     if (obj.normalStrength != 0) {
-      ProtoWriter.WriteFieldHeader(24, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(28, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.normalStrength, writer);
     }
     if (obj.textureOffsetX != 0) {
-      ProtoWriter.WriteFieldHeader(25, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(29, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.textureOffsetX, writer);
     }
     if (obj.textureOffsetY != 0) {
-      ProtoWriter.WriteFieldHeader(26, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(30, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.textureOffsetY, writer);
     }
     {
-      ProtoWriter.WriteFieldHeader(27, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(31, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.textureScaleX, writer);
     }
     {
-      ProtoWriter.WriteFieldHeader(28, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(32, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.textureScaleY, writer);
-    }
-    if (obj.extrude != 0) {
-      ProtoWriter.WriteFieldHeader(29, WireType.Fixed32, writer);
-      ProtoWriter.WriteSingle(obj.extrude, writer);
-    }
-    if (obj.raise != 0) {
-      ProtoWriter.WriteFieldHeader(30, WireType.Fixed32, writer);
-      ProtoWriter.WriteSingle(obj.raise, writer);
     }
   }
 
@@ -1039,83 +1055,103 @@ public sealed partial class DataModelSerializer {
         continue;
       }
       case 14: {
-        obj.outlineWidth = reader.ReadSingle();
+        SubItemToken token = ProtoReader.StartSubItem(reader);
+        SerializableMatrix read = Read(obj.extraMatrix, reader);
+        ProtoReader.EndSubItem(token, reader);
+        if ((object)read != null) obj.extraMatrix = read;
         continue;
       }
       case 15: {
+        obj.outlineWidth = reader.ReadSingle();
+        continue;
+      }
+      case 16: {
         SubItemToken token = ProtoReader.StartSubItem(reader);
         SerializableColor read = Read(obj.colorPrimary, reader);
         ProtoReader.EndSubItem(token, reader);
         if ((object)read != null) obj.colorPrimary = read;
         continue;
       }
-      case 16: {
+      case 17: {
         SubItemToken token = ProtoReader.StartSubItem(reader);
         SerializableColor read = Read(obj.colorSecondary, reader);
         ProtoReader.EndSubItem(token, reader);
         if ((object)read != null) obj.colorSecondary = read;
         continue;
       }
-      case 17: {
+      case 18: {
+        SubItemToken token = ProtoReader.StartSubItem(reader);
+        SerializableColor read = Read(obj.colorOutline, reader);
+        ProtoReader.EndSubItem(token, reader);
+        if ((object)read != null) obj.colorOutline = read;
+        continue;
+      }
+      case 19: {
+        SubItemToken token = ProtoReader.StartSubItem(reader);
+        SerializableColor read = Read(obj.colorRim, reader);
+        ProtoReader.EndSubItem(token, reader);
+        if ((object)read != null) obj.colorRim = read;
+        continue;
+      }
+      case 20: {
+        SubItemToken token = ProtoReader.StartSubItem(reader);
+        SerializableColor read = Read(obj.colorOutline2, reader);
+        ProtoReader.EndSubItem(token, reader);
+        if ((object)read != null) obj.colorOutline2 = read;
+        continue;
+      }
+      case 21: {
         SubItemToken token = ProtoReader.StartSubItem(reader);
         SerializableColor read = Read(obj.colorGradient, reader);
         ProtoReader.EndSubItem(token, reader);
         if ((object)read != null) obj.colorGradient = read;
         continue;
       }
-      case 18: {
+      case 22: {
         SubItemToken token = ProtoReader.StartSubItem(reader);
         SerializableColor read = Read(obj.colorTextureGradient, reader);
         ProtoReader.EndSubItem(token, reader);
         if ((object)read != null) obj.colorTextureGradient = read;
         continue;
       }
-      case 19: {
+      case 23: {
         obj.gradientRamp = reader.ReadSingle();
         continue;
       }
-      case 20: {
-        obj.gradientRamp2 = reader.ReadSingle();
-        continue;
-      }
-      case 21: {
-        obj.matcap = reader.ReadInt32();
-        continue;
-      }
-      case 22: {
-        obj.metallic = reader.ReadSingle();
-        continue;
-      }
-      case 23: {
-        obj.smoothness = reader.ReadSingle();
-        continue;
-      }
       case 24: {
-        obj.normalStrength = reader.ReadSingle();
+        obj.gradientTextureRamp = reader.ReadSingle();
         continue;
       }
       case 25: {
-        obj.textureOffsetX = reader.ReadSingle();
+        obj.matcap = reader.ReadInt32();
         continue;
       }
       case 26: {
-        obj.textureOffsetY = reader.ReadSingle();
+        obj.metallic = reader.ReadSingle();
         continue;
       }
       case 27: {
-        obj.textureScaleX = reader.ReadSingle();
+        obj.smoothness = reader.ReadSingle();
         continue;
       }
       case 28: {
-        obj.textureScaleY = reader.ReadSingle();
+        obj.normalStrength = reader.ReadSingle();
         continue;
       }
       case 29: {
-        obj.extrude = reader.ReadSingle();
+        obj.textureOffsetX = reader.ReadSingle();
         continue;
       }
       case 30: {
-        obj.raise = reader.ReadSingle();
+        obj.textureOffsetY = reader.ReadSingle();
+        continue;
+      }
+      case 31: {
+        obj.textureScaleX = reader.ReadSingle();
+        continue;
+      }
+      case 32: {
+        obj.textureScaleY = reader.ReadSingle();
         continue;
       }
       default:
@@ -1981,17 +2017,25 @@ public sealed partial class DataModelSerializer {
       ProtoWriter.WriteFieldHeader(31, WireType.String, writer);
       ProtoWriter.WriteString(obj.source_link, writer);
     }
-    if (obj.rarity != 0) {
-      ProtoWriter.WriteFieldHeader(32, WireType.Variant, writer);
-      ProtoWriter.WriteInt32(obj.rarity, writer);
+    if ((object)obj.rarity != null) {
+      ProtoWriter.WriteFieldHeader(32, WireType.String, writer);
+      ProtoWriter.WriteString(obj.rarity, writer);
     }
     if (obj.drawerID != 0) {
       ProtoWriter.WriteFieldHeader(33, WireType.Variant, writer);
       ProtoWriter.WriteInt32(obj.drawerID, writer);
     }
+    if ((object)obj.languageCode != null) {
+      ProtoWriter.WriteFieldHeader(34, WireType.String, writer);
+      ProtoWriter.WriteString(obj.languageCode, writer);
+    }
+    if ((object)obj.description != null) {
+      ProtoWriter.WriteFieldHeader(35, WireType.String, writer);
+      ProtoWriter.WriteString(obj.description, writer);
+    }
     if ((object)obj.localisedNames != null) {
       foreach (KeyValuePair<string, string> item in obj.localisedNames) {
-        ProtoWriter.WriteFieldHeader(34, WireType.String, writer);
+        ProtoWriter.WriteFieldHeader(36, WireType.String, writer);
         SubItemToken token = ProtoWriter.StartSubItem(null, writer);
         Write(item, writer);
         ProtoWriter.EndSubItem(token, writer);
@@ -1999,7 +2043,7 @@ public sealed partial class DataModelSerializer {
     }
     if ((object)obj.localisedDescriptions != null) {
       foreach (KeyValuePair<string, string> item in obj.localisedDescriptions) {
-        ProtoWriter.WriteFieldHeader(35, WireType.String, writer);
+        ProtoWriter.WriteFieldHeader(37, WireType.String, writer);
         SubItemToken token = ProtoWriter.StartSubItem(null, writer);
         Write(item, writer);
         ProtoWriter.EndSubItem(token, writer);
@@ -2007,7 +2051,7 @@ public sealed partial class DataModelSerializer {
     }
     if ((object)obj.tagDatas != null) {
       foreach (DataModelTag item in obj.tagDatas) {
-        ProtoWriter.WriteFieldHeader(36, WireType.String, writer);
+        ProtoWriter.WriteFieldHeader(38, WireType.String, writer);
         SubItemToken token = ProtoWriter.StartSubItem(item, writer);
         Write(item, writer);
         ProtoWriter.EndSubItem(token, writer);
@@ -2148,7 +2192,7 @@ public sealed partial class DataModelSerializer {
         continue;
       }
       case 32: {
-        obj.rarity = reader.ReadInt32();
+        obj.rarity = reader.ReadString();
         continue;
       }
       case 33: {
@@ -2156,20 +2200,28 @@ public sealed partial class DataModelSerializer {
         continue;
       }
       case 34: {
+        obj.languageCode = reader.ReadString();
+        continue;
+      }
+      case 35: {
+        obj.description = reader.ReadString();
+        continue;
+      }
+      case 36: {
         if ((object)obj.localisedNames == null) obj.localisedNames = new List<KeyValuePair<string, string>>();
         SubItemToken token = ProtoReader.StartSubItem(reader);
         obj.localisedNames.Add(Read(default(KeyValuePair<string, string>), reader));
         ProtoReader.EndSubItem(token, reader);
         continue;
       }
-      case 35: {
+      case 37: {
         if ((object)obj.localisedDescriptions == null) obj.localisedDescriptions = new List<KeyValuePair<string, string>>();
         SubItemToken token = ProtoReader.StartSubItem(reader);
         obj.localisedDescriptions.Add(Read(default(KeyValuePair<string, string>), reader));
         ProtoReader.EndSubItem(token, reader);
         continue;
       }
-      case 36: {
+      case 38: {
         if ((object)obj.tagDatas == null) obj.tagDatas = new List<DataModelTag>();
         SubItemToken token = ProtoReader.StartSubItem(reader);
         obj.tagDatas.Add(Read(default(DataModelTag), reader));

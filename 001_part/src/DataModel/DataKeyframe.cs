@@ -18,13 +18,17 @@ namespace DataModel
         public float scaleZ = 1f;
         public float shearX;
         public float shearY;
+        public SerializableMatrix extraMatrix;
         public float outlineWidth = 1f;
         public SerializableColor colorPrimary;
         public SerializableColor colorSecondary;
+        public SerializableColor colorOutline;
+        public SerializableColor colorRim;
+        public SerializableColor colorOutline2;
         public SerializableColor colorGradient;
         public SerializableColor colorTextureGradient;
         public float gradientRamp;
-        public float gradientRamp2;
+        public float gradientTextureRamp;
         public int matcap;
         public float metallic;
         public float smoothness;
@@ -33,7 +37,5 @@ namespace DataModel
         public float textureOffsetY;
         public float textureScaleX = 1f;
         public float textureScaleY = 1f;
-        public float extrude;
-        public float raise;
     }
 }

@@ -36,8 +36,10 @@ namespace DataModel
         public string largePictureUrl;
         public string extraTextureUrl;
         public string source_link;
-        public int rarity;
+        public string rarity;
         public int drawerID;
+        public string languageCode;
+        public string description;
         public List<KeyValuePair<string, string>> localisedNames = new List<KeyValuePair<string, string>>();
         public List<KeyValuePair<string, string>> localisedDescriptions = new List<KeyValuePair<string, string>>();
         public List<DataModelTag> tagDatas = new List<DataModelTag>();
