@@ -880,116 +880,120 @@ public sealed partial class DataModelSerializer {
       ProtoWriter.WriteFieldHeader(8, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.snapRotationZ, writer);
     }
-    {
+    if (obj.snapOffsetZ != 0) {
       ProtoWriter.WriteFieldHeader(9, WireType.Fixed32, writer);
-      ProtoWriter.WriteSingle(obj.scaleX, writer);
+      ProtoWriter.WriteSingle(obj.snapOffsetZ, writer);
     }
     {
       ProtoWriter.WriteFieldHeader(10, WireType.Fixed32, writer);
-      ProtoWriter.WriteSingle(obj.scaleY, writer);
+      ProtoWriter.WriteSingle(obj.scaleX, writer);
     }
     {
       ProtoWriter.WriteFieldHeader(11, WireType.Fixed32, writer);
+      ProtoWriter.WriteSingle(obj.scaleY, writer);
+    }
+    {
+      ProtoWriter.WriteFieldHeader(12, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.scaleZ, writer);
     }
     if (obj.shearX != 0) {
-      ProtoWriter.WriteFieldHeader(12, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(13, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.shearX, writer);
     }
     if (obj.shearY != 0) {
-      ProtoWriter.WriteFieldHeader(13, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(14, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.shearY, writer);
     }
     if ((object)obj.extraMatrix != null) {
-      ProtoWriter.WriteFieldHeader(14, WireType.String, writer);
+      ProtoWriter.WriteFieldHeader(15, WireType.String, writer);
       SubItemToken token = ProtoWriter.StartSubItem(obj.extraMatrix, writer);
       Write(obj.extraMatrix, writer);
       ProtoWriter.EndSubItem(token, writer);
     }
     {
-      ProtoWriter.WriteFieldHeader(15, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(16, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.outlineWidth, writer);
     }
     if ((object)obj.colorPrimary != null) {
-      ProtoWriter.WriteFieldHeader(16, WireType.String, writer);
+      ProtoWriter.WriteFieldHeader(17, WireType.String, writer);
       SubItemToken token = ProtoWriter.StartSubItem(obj.colorPrimary, writer);
       Write(obj.colorPrimary, writer);
       ProtoWriter.EndSubItem(token, writer);
     }
     if ((object)obj.colorSecondary != null) {
-      ProtoWriter.WriteFieldHeader(17, WireType.String, writer);
+      ProtoWriter.WriteFieldHeader(18, WireType.String, writer);
       SubItemToken token = ProtoWriter.StartSubItem(obj.colorSecondary, writer);
       Write(obj.colorSecondary, writer);
       ProtoWriter.EndSubItem(token, writer);
     }
     if ((object)obj.colorOutline != null) {
-      ProtoWriter.WriteFieldHeader(18, WireType.String, writer);
+      ProtoWriter.WriteFieldHeader(19, WireType.String, writer);
       SubItemToken token = ProtoWriter.StartSubItem(obj.colorOutline, writer);
       Write(obj.colorOutline, writer);
       ProtoWriter.EndSubItem(token, writer);
     }
     if ((object)obj.colorRim != null) {
-      ProtoWriter.WriteFieldHeader(19, WireType.String, writer);
+      ProtoWriter.WriteFieldHeader(20, WireType.String, writer);
       SubItemToken token = ProtoWriter.StartSubItem(obj.colorRim, writer);
       Write(obj.colorRim, writer);
       ProtoWriter.EndSubItem(token, writer);
     }
     if ((object)obj.colorOutline2 != null) {
-      ProtoWriter.WriteFieldHeader(20, WireType.String, writer);
+      ProtoWriter.WriteFieldHeader(21, WireType.String, writer);
       SubItemToken token = ProtoWriter.StartSubItem(obj.colorOutline2, writer);
       Write(obj.colorOutline2, writer);
       ProtoWriter.EndSubItem(token, writer);
     }
     if ((object)obj.colorGradient != null) {
-      ProtoWriter.WriteFieldHeader(21, WireType.String, writer);
+      ProtoWriter.WriteFieldHeader(22, WireType.String, writer);
       SubItemToken token = ProtoWriter.StartSubItem(obj.colorGradient, writer);
       Write(obj.colorGradient, writer);
       ProtoWriter.EndSubItem(token, writer);
     }
     if ((object)obj.colorTextureGradient != null) {
-      ProtoWriter.WriteFieldHeader(22, WireType.String, writer);
+      ProtoWriter.WriteFieldHeader(23, WireType.String, writer);
       SubItemToken token = ProtoWriter.StartSubItem(obj.colorTextureGradient, writer);
       Write(obj.colorTextureGradient, writer);
       ProtoWriter.EndSubItem(token, writer);
     }
     if (obj.gradientRamp != 0) {
-      ProtoWriter.WriteFieldHeader(23, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(24, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.gradientRamp, writer);
     }
     if (obj.gradientTextureRamp != 0) {
-      ProtoWriter.WriteFieldHeader(24, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(25, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.gradientTextureRamp, writer);
     }
     if (obj.matcap != 0) {
-      ProtoWriter.WriteFieldHeader(25, WireType.Variant, writer);
+      ProtoWriter.WriteFieldHeader(26, WireType.Variant, writer);
       ProtoWriter.WriteInt32(obj.matcap, writer);
     }
     if (obj.metallic != 0) {
-      ProtoWriter.WriteFieldHeader(26, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(27, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.metallic, writer);
     }
     if (obj.smoothness != 0) {
-      ProtoWriter.WriteFieldHeader(27, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(28, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.smoothness, writer);
     }
     if (obj.normalStrength != 0) {
-      ProtoWriter.WriteFieldHeader(28, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(29, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.normalStrength, writer);
     }
     if (obj.textureOffsetX != 0) {
-      ProtoWriter.WriteFieldHeader(29, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(30, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.textureOffsetX, writer);
     }
     if (obj.textureOffsetY != 0) {
-      ProtoWriter.WriteFieldHeader(30, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(31, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.textureOffsetY, writer);
     }
     {
-      ProtoWriter.WriteFieldHeader(31, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(32, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.textureScaleX, writer);
     }
     {
-      ProtoWriter.WriteFieldHeader(32, WireType.Fixed32, writer);
+      ProtoWriter.WriteFieldHeader(33, WireType.Fixed32, writer);
       ProtoWriter.WriteSingle(obj.textureScaleY, writer);
     }
   }
@@ -1035,122 +1039,126 @@ public sealed partial class DataModelSerializer {
         continue;
       }
       case 9: {
-        obj.scaleX = reader.ReadSingle();
+        obj.snapOffsetZ = reader.ReadSingle();
         continue;
       }
       case 10: {
-        obj.scaleY = reader.ReadSingle();
+        obj.scaleX = reader.ReadSingle();
         continue;
       }
       case 11: {
-        obj.scaleZ = reader.ReadSingle();
+        obj.scaleY = reader.ReadSingle();
         continue;
       }
       case 12: {
-        obj.shearX = reader.ReadSingle();
+        obj.scaleZ = reader.ReadSingle();
         continue;
       }
       case 13: {
-        obj.shearY = reader.ReadSingle();
+        obj.shearX = reader.ReadSingle();
         continue;
       }
       case 14: {
+        obj.shearY = reader.ReadSingle();
+        continue;
+      }
+      case 15: {
         SubItemToken token = ProtoReader.StartSubItem(reader);
         SerializableMatrix read = Read(obj.extraMatrix, reader);
         ProtoReader.EndSubItem(token, reader);
         if ((object)read != null) obj.extraMatrix = read;
         continue;
       }
-      case 15: {
+      case 16: {
         obj.outlineWidth = reader.ReadSingle();
         continue;
       }
-      case 16: {
+      case 17: {
         SubItemToken token = ProtoReader.StartSubItem(reader);
         SerializableColor read = Read(obj.colorPrimary, reader);
         ProtoReader.EndSubItem(token, reader);
         if ((object)read != null) obj.colorPrimary = read;
         continue;
       }
-      case 17: {
+      case 18: {
         SubItemToken token = ProtoReader.StartSubItem(reader);
         SerializableColor read = Read(obj.colorSecondary, reader);
         ProtoReader.EndSubItem(token, reader);
         if ((object)read != null) obj.colorSecondary = read;
         continue;
       }
-      case 18: {
+      case 19: {
         SubItemToken token = ProtoReader.StartSubItem(reader);
         SerializableColor read = Read(obj.colorOutline, reader);
         ProtoReader.EndSubItem(token, reader);
         if ((object)read != null) obj.colorOutline = read;
         continue;
       }
-      case 19: {
+      case 20: {
         SubItemToken token = ProtoReader.StartSubItem(reader);
         SerializableColor read = Read(obj.colorRim, reader);
         ProtoReader.EndSubItem(token, reader);
         if ((object)read != null) obj.colorRim = read;
         continue;
       }
-      case 20: {
+      case 21: {
         SubItemToken token = ProtoReader.StartSubItem(reader);
         SerializableColor read = Read(obj.colorOutline2, reader);
         ProtoReader.EndSubItem(token, reader);
         if ((object)read != null) obj.colorOutline2 = read;
         continue;
       }
-      case 21: {
+      case 22: {
         SubItemToken token = ProtoReader.StartSubItem(reader);
         SerializableColor read = Read(obj.colorGradient, reader);
         ProtoReader.EndSubItem(token, reader);
         if ((object)read != null) obj.colorGradient = read;
         continue;
       }
-      case 22: {
+      case 23: {
         SubItemToken token = ProtoReader.StartSubItem(reader);
         SerializableColor read = Read(obj.colorTextureGradient, reader);
         ProtoReader.EndSubItem(token, reader);
         if ((object)read != null) obj.colorTextureGradient = read;
         continue;
       }
-      case 23: {
+      case 24: {
         obj.gradientRamp = reader.ReadSingle();
         continue;
       }
-      case 24: {
+      case 25: {
         obj.gradientTextureRamp = reader.ReadSingle();
         continue;
       }
-      case 25: {
+      case 26: {
         obj.matcap = reader.ReadInt32();
         continue;
       }
-      case 26: {
+      case 27: {
         obj.metallic = reader.ReadSingle();
         continue;
       }
-      case 27: {
+      case 28: {
         obj.smoothness = reader.ReadSingle();
         continue;
       }
-      case 28: {
+      case 29: {
         obj.normalStrength = reader.ReadSingle();
         continue;
       }
-      case 29: {
+      case 30: {
         obj.textureOffsetX = reader.ReadSingle();
         continue;
       }
-      case 30: {
+      case 31: {
         obj.textureOffsetY = reader.ReadSingle();
         continue;
       }
-      case 31: {
+      case 32: {
         obj.textureScaleX = reader.ReadSingle();
         continue;
       }
-      case 32: {
+      case 33: {
         obj.textureScaleY = reader.ReadSingle();
         continue;
       }

@@ -13,6 +13,7 @@ namespace DataModel
         public float snapRotationX;
         public float snapRotationY;
         public float snapRotationZ;
+        public float snapOffsetZ;
         public float scaleX = 1f;
         public float scaleY = 1f;
         public float scaleZ = 1f;
