@@ -1386,13 +1386,13 @@ public sealed partial class DataModelSerializer {
       Write(obj.cameraData, writer);
       ProtoWriter.EndSubItem(token, writer);
     }
-    if (obj.hotScore != 0) {
-      ProtoWriter.WriteFieldHeader(33, WireType.Fixed32, writer);
-      ProtoWriter.WriteSingle(obj.hotScore, writer);
+    if (obj.hotScore != default(DateTime)) {
+      ProtoWriter.WriteFieldHeader(33, WireType.String, writer);
+      BclHelpers.WriteDateTime(obj.hotScore, writer);
     }
-    if (obj.bgColor != 0) {
-      ProtoWriter.WriteFieldHeader(34, WireType.Variant, writer);
-      ProtoWriter.WriteInt32(obj.bgColor, writer);
+    if ((object)obj.bgColor != null) {
+      ProtoWriter.WriteFieldHeader(34, WireType.String, writer);
+      ProtoWriter.WriteString(obj.bgColor, writer);
     }
     {
       ProtoWriter.WriteFieldHeader(35, WireType.Variant, writer);
@@ -1633,11 +1633,11 @@ public sealed partial class DataModelSerializer {
         continue;
       }
       case 33: {
-        obj.hotScore = reader.ReadSingle();
+        obj.hotScore = BclHelpers.ReadDateTime(reader);
         continue;
       }
       case 34: {
-        obj.bgColor = reader.ReadInt32();
+        obj.bgColor = reader.ReadString();
         continue;
       }
       case 35: {
@@ -4295,41 +4295,15 @@ public sealed partial class DataModelSerializer {
     case 7:
       return ModifierType.CreateIntersect;
     case 8:
-      return ModifierType.BooleanUnion;
-    case 9:
-      return ModifierType.BooleanSubtract;
-    case 10:
       return ModifierType.AppliedCSG;
-    case 11:
+    case 9:
       return ModifierType.Mesh;
-    case 12:
+    case 10:
       return ModifierType.Shape;
-    case 13:
+    case 11:
       return ModifierType.hide;
-    case 14:
+    case 12:
       return ModifierType.Normal;
-    case 15:
-      return ModifierType.Additive;
-    case 16:
-      return ModifierType.Negative;
-    case 17:
-      return ModifierType.Union;
-    case 18:
-      return ModifierType.Subtraction;
-    case 19:
-      return ModifierType.Intersection;
-    case 20:
-      return ModifierType.AdditiveModifier;
-    case 21:
-      return ModifierType.SubtractModifer;
-    case 22:
-      return ModifierType.MODIFIER_BEND;
-    case 23:
-      return ModifierType.ModifierType_Undefined;
-    case 24:
-      return ModifierType.Operation_None;
-    case 25:
-      return ModifierType.none;
     default:
       reader.ThrowEnumException(typeof(ModifierType), raw);
       return value;
@@ -4348,174 +4322,152 @@ public sealed partial class DataModelSerializer {
     case 1:
       return UndoRedoType.Add;
     case 2:
-      return UndoRedoType.AddShape;
-    case 3:
       return UndoRedoType.Boolean;
-    case 4:
+    case 3:
       return UndoRedoType.BooleanEdit;
-    case 5:
+    case 4:
       return UndoRedoType.UnBoolean;
-    case 6:
+    case 5:
       return UndoRedoType.ChangeColour;
-    case 7:
+    case 6:
       return UndoRedoType.Comment;
-    case 8:
+    case 7:
       return UndoRedoType.Delete;
-    case 9:
-      return UndoRedoType.Deleted;
-    case 10:
+    case 8:
       return UndoRedoType.Duplicate;
-    case 11:
-      return UndoRedoType.DuplicateShape;
-    case 12:
+    case 9:
       return UndoRedoType.Group;
-    case 13:
+    case 10:
       return UndoRedoType.Ungroup;
-    case 14:
+    case 11:
       return UndoRedoType.GroupChanged;
-    case 15:
+    case 12:
       return UndoRedoType.GroupingChange;
-    case 16:
+    case 13:
       return UndoRedoType.GroupingTogether;
-    case 17:
+    case 14:
       return UndoRedoType.Mirror;
-    case 18:
-      return UndoRedoType.Flip;
-    case 19:
+    case 15:
       return UndoRedoType.FlipShape;
-    case 20:
+    case 16:
       return UndoRedoType.Move;
-    case 21:
+    case 17:
       return UndoRedoType.MoveTo;
-    case 22:
+    case 18:
       return UndoRedoType.MoveOffset;
-    case 23:
+    case 19:
       return UndoRedoType.SelectedMove;
-    case 24:
+    case 20:
       return UndoRedoType.Resize;
-    case 25:
+    case 21:
       return UndoRedoType.ResizeTo;
-    case 26:
+    case 22:
       return UndoRedoType.ResizeOffset;
-    case 27:
+    case 23:
       return UndoRedoType.Rotate;
-    case 28:
+    case 24:
       return UndoRedoType.RotateTo;
-    case 29:
+    case 25:
       return UndoRedoType.Scale;
-    case 30:
+    case 26:
       return UndoRedoType.Split;
-    case 31:
+    case 27:
       return UndoRedoType.Modify;
-    case 32:
+    case 28:
       return UndoRedoType.Magnet;
-    case 33:
+    case 29:
       return UndoRedoType.Remove;
-    case 34:
+    case 30:
       return UndoRedoType.RemoveShape;
-    case 35:
+    case 31:
       return UndoRedoType.ReplaceShape;
-    case 36:
+    case 32:
       return UndoRedoType.Reset;
-    case 37:
+    case 33:
       return UndoRedoType.SelectShape;
-    case 38:
+    case 34:
       return UndoRedoType.ShapeChanged;
-    case 39:
+    case 35:
       return UndoRedoType.ShapeChangeColour;
-    case 40:
+    case 36:
       return UndoRedoType.ShapeChangeMatcap;
-    case 41:
+    case 37:
       return UndoRedoType.StartDrawing;
-    case 42:
+    case 38:
       return UndoRedoType.TextAdded;
-    case 43:
+    case 39:
       return UndoRedoType.TransformShape;
-    case 44:
+    case 40:
       return UndoRedoType.UpdateColor;
-    case 45:
+    case 41:
       return UndoRedoType.UpdateText;
-    case 46:
+    case 42:
       return UndoRedoType.CreateBooleanMesh;
-    case 47:
-      return UndoRedoType.ADD_SHAPE;
-    case 48:
+    case 43:
       return UndoRedoType.ADD_DRAWN_SHAPE;
-    case 49:
+    case 44:
       return UndoRedoType.ADD_MESH_OR_TEXT;
-    case 50:
-      return UndoRedoType.CHANGE_COLOUR;
-    case 51:
-      return UndoRedoType.KCAction_Comment;
-    case 52:
+    case 45:
       return UndoRedoType.UndoRedoType_ChangeHeroParts;
-    case 53:
+    case 46:
       return UndoRedoType.UndoRedoType_ChangeHeroMaterial;
-    case 54:
+    case 47:
       return UndoRedoType.UndoRedoType_SelectCustomPart;
-    case 55:
+    case 48:
       return UndoRedoType.UndoRedoType_SelectWorldPart;
-    case 56:
+    case 49:
       return UndoRedoType.UndoRedoType_ChangeAccessories;
-    case 57:
+    case 50:
       return UndoRedoType.UndoRedoType_ReportsCaseMultipleChanges;
-    case 58:
+    case 51:
       return UndoRedoType.bendShape;
-    case 59:
+    case 52:
       return UndoRedoType.commentEvaluate;
-    case 60:
+    case 53:
       return UndoRedoType.createShape;
-    case 61:
+    case 54:
       return UndoRedoType.deleteGroup;
-    case 62:
-      return UndoRedoType.deleteshape;
-    case 63:
-      return UndoRedoType.flipShape;
-    case 64:
+    case 55:
       return UndoRedoType.heroHairColorActionType;
-    case 65:
+    case 56:
       return UndoRedoType.heroPartColorOrTextureSetting;
-    case 66:
+    case 57:
       return UndoRedoType.heroSkinColor;
-    case 67:
+    case 58:
       return UndoRedoType.importShape;
-    case 68:
+    case 59:
       return UndoRedoType.itemAdd;
-    case 69:
+    case 60:
       return UndoRedoType.itemDelete;
-    case 70:
+    case 61:
       return UndoRedoType.magnetSnapRotation;
-    case 71:
+    case 62:
       return UndoRedoType.mergeShapes;
-    case 72:
+    case 63:
       return UndoRedoType.multipleActionsDesignChange;
-    case 73:
+    case 64:
       return UndoRedoType.multipleHeroOperations;
-    case 74:
+    case 65:
       return UndoRedoType.readComment;
-    case 75:
+    case 66:
       return UndoRedoType.replaceShape;
-    case 76:
+    case 67:
       return UndoRedoType.replaceShapeMeshVoxelEdit;
-    case 77:
+    case 68:
       return UndoRedoType.rotateShapeKeepRig;
-    case 78:
-      return UndoRedoType.scaleShape;
-    case 79:
+    case 69:
       return UndoRedoType.selectPart;
-    case 80:
+    case 70:
       return UndoRedoType.setArmor;
-    case 81:
+    case 71:
       return UndoRedoType.shapeAdjust;
-    case 82:
+    case 72:
       return UndoRedoType.shapeColourChange;
-    case 83:
+    case 73:
       return UndoRedoType.splitLabel;
-    case 84:
+    case 74:
       return UndoRedoType.textChange;
-    case 85:
-      return UndoRedoType.transformShape;
-    case 86:
+    case 75:
       return UndoRedoType.uiCopyShape;
     default:
       reader.ThrowEnumException(typeof(UndoRedoType), raw);
@@ -4572,90 +4524,84 @@ public sealed partial class DataModelSerializer {
     case 5:
       return MeshType.Voxel;
     case 6:
-      return MeshType.voxel;
-    case 7:
-      return MeshType.shape;
-    case 8:
       return MeshType.Image;
-    case 9:
+    case 7:
       return MeshType.MaterialImage;
-    case 10:
+    case 8:
       return MeshType.Text;
-    case 11:
+    case 9:
       return MeshType.imported;
-    case 12:
+    case 10:
       return MeshType.STL;
-    case 13:
+    case 11:
       return MeshType.flat;
-    case 14:
+    case 12:
       return MeshType.FlatExtruded;
-    case 15:
+    case 13:
       return MeshType.Circle;
-    case 16:
+    case 14:
       return MeshType.Torus;
-    case 17:
+    case 15:
       return MeshType.MESH_BOX;
-    case 18:
+    case 16:
       return MeshType.Gear;
-    case 19:
-      return MeshType.gear;
-    case 20:
+    case 17:
       return MeshType.GearMaker;
-    case 21:
+    case 18:
       return MeshType.Prop;
-    case 22:
+    case 19:
       return MeshType.Design;
-    case 23:
+    case 20:
       return MeshType.Floor;
-    case 24:
+    case 21:
       return MeshType.SingleLevel;
-    case 25:
+    case 22:
       return MeshType.CaptureObj;
-    case 26:
+    case 23:
       return MeshType.FantasyCapture;
-    case 27:
+    case 24:
       return MeshType.user;
-    case 28:
+    case 25:
       return MeshType.free;
-    case 29:
+    case 26:
       return MeshType.hat;
-    case 30:
+    case 27:
       return MeshType.decoHat;
-    case 31:
+    case 28:
       return MeshType.Helmet;
-    case 32:
+    case 29:
       return MeshType.Glasses;
-    case 33:
+    case 30:
       return MeshType.Mask;
-    case 34:
+    case 31:
       return MeshType.PuppetFriend;
-    case 35:
+    case 32:
       return MeshType.Hat_Customisation;
-    case 36:
+    case 33:
       return MeshType.MeshType_Maker;
-    case 37:
+    case 34:
       return MeshType.head_acc;
-    case 38:
+    case 35:
       return MeshType.body;
-    case 39:
+    case 36:
       return MeshType.IntSkins;
-    case 40:
+    case 37:
       return MeshType.Eyebrows;
-    case 41:
+    case 38:
       return MeshType.Hair_Overlap;
-    case 42:
+    case 39:
       return MeshType.Hair_Front;
-    case 43:
+    case 40:
       return MeshType.Clothes;
-    case 44:
+    case 41:
       return MeshType.DLC;
-    case 45:
+    case 42:
       return MeshType.DLCHero;
-    case 46:
+    case 43:
       return MeshType.AchievementReward;
-    case 47:
+    case 44:
       return MeshType.Machinery;
-    case 48:
+    case 45:
       return MeshType.undecided;
     case 100:
       return MeshType.Hair;
@@ -4702,77 +4648,53 @@ public sealed partial class DataModelSerializer {
     case 121:
       return MeshType.Costume;
     case 122:
-      return MeshType.HeroCostume;
-    case 123:
-      return MeshType.HeroLook;
-    case 124:
       return MeshType.Hero;
-    case 125:
-      return MeshType.HeroHat;
-    case 126:
-      return MeshType.HeroHair;
-    case 127:
-      return MeshType.HeroFacialHair;
-    case 128:
-      return MeshType.HeroBase;
-    case 129:
-      return MeshType.HeroMaleCatEars;
-    case 130:
-      return MeshType.BaseHero;
-    case 131:
+    case 123:
       return MeshType.PaintColour;
-    case 132:
+    case 124:
       return MeshType.SkinColor;
-    case 133:
-      return MeshType.Hairstyle;
-    case 134:
+    case 125:
       return MeshType.HairColor;
-    case 135:
+    case 126:
       return MeshType.HeadAccessory;
-    case 136:
+    case 127:
       return MeshType.HeadExtended;
-    case 137:
+    case 128:
       return MeshType.FaceFeature;
-    case 138:
-      return MeshType.FacialHair;
-    case 139:
-      return MeshType.Ears;
-    case 140:
+    case 129:
       return MeshType.BackExtended;
-    case 141:
+    case 130:
       return MeshType.BackAttachment;
-    case 142:
+    case 131:
       return MeshType.BackShoulder;
-    case 143:
-      return MeshType.Hands;
-    case 144:
-      return MeshType.LeftHand;
-    case 145:
+    case 132:
       return MeshType.OffHand;
-    case 146:
+    case 133:
       return MeshType.CostumeHand;
-    case 147:
+    case 134:
       return MeshType.Sword;
-    case 148:
+    case 135:
       return MeshType.Wings;
-    case 149:
+    case 136:
       return MeshType.Body;
-    case 150:
+    case 137:
       return MeshType.Chest;
-    case 151:
+    case 138:
       return MeshType.ChestTorso;
-    case 152:
+    case 139:
       return MeshType.LowerBody;
-    case 153:
+    case 140:
       return MeshType.Feet;
-    case 154:
+    case 141:
       return MeshType.Heels;
-    case 155:
+    case 142:
       return MeshType.PopHat;
-    case 156:
+    case 143:
       return MeshType.Hanger;
-    case 157:
+    case 144:
       return MeshType.AllHero;
+    case 145:
+      return MeshType.HeroMaleCatEars;
     case 200:
       return MeshType.HAIR_BACK;
     case 201:

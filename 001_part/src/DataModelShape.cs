@@ -461,16 +461,6 @@ public class DataModelShape
                 case ModifierType.Add:
                 case ModifierType.Subtract:
                 case ModifierType.Intersect:
-                case ModifierType.Additive:
-                case ModifierType.Negative:
-                case ModifierType.Union:
-                case ModifierType.Subtraction:
-                case ModifierType.Intersection:
-                case ModifierType.BooleanUnion:
-                case ModifierType.BooleanSubtract:
-                case ModifierType.CreateAdd:
-                case ModifierType.CreateSubtract:
-                case ModifierType.CreateIntersect:
                     return type;
             }
         }

@@ -37,8 +37,8 @@ namespace DataModel
         public DataModelHero heroData;
         public DataModelGameData gameData;
         public DataModelCamera cameraData;
-        public float hotScore;
-        public int bgColor;
+        public DateTime hotScore;
+        public string bgColor;
         public int linkedId = -1;
         public string linkedTitle;
         public string linkedStatus;
