@@ -57,7 +57,7 @@ public class DesignDisplay : MonoBehaviour
         {
             canv.undoStates.Clear();
             canv.redoStates.Clear();
-            canv.ClearCanvas();
+            canv.ClearCanvas(null, false);
         }
         else
             Debug.Log("Display on " + this.name + " didn't have a canvas?");

@@ -382,7 +382,7 @@ public partial class DesignManager : MonoBehaviour
         }
     }
 
-    public string GetRelativeTimespan(DateTime creationDate, bool futureTime)
+    public string GetRelativeTimespan(DateTime creationDate, bool futureTime = false)
     {
         // set a few base constants
         const int SECOND = 1;

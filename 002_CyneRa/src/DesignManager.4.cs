@@ -419,7 +419,7 @@ public partial class DesignManager : MonoBehaviour
     public void FinishLoadingDesign ()
     {
         EventManager.EnableHomeScreenCameras (false);
-        EventManager.EnableEditorCameras ();
+        EventManager.EnableEditorCameras (true);
 
         if (Instance.selectedGalleryItemRoot.activeSelf)
         {
@@ -465,7 +465,7 @@ public partial class DesignManager : MonoBehaviour
         }
     }
 
-    public void StartGoToEditor (string action, GameObject button, bool showChallengeDescription = false, EnuDesignType setModule = EnuDesignType.NoModule)
+    public void StartGoToEditor (string action, GameObject button = null, bool showChallengeDescription = false, EnuDesignType setModule = EnuDesignType.NoModule)
     {
         StartCoroutine (GoToEditor (action, button, showChallengeDescription, setModule));
     }

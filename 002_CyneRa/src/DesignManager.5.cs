@@ -28,7 +28,7 @@ public partial class DesignManager : MonoBehaviour {
 			{
 				if(currentModule != EnuDesignType.Competition || Competition.Instance.CanEditSelectedDesign())
 				{
-					if(ShapeManager.Instance.GetDesign() != null && ShapeManager.Instance.GetDesign().designType != EnuDesignType.HeroLook && designLoadReason == DesignLoadReason.editMyOwnDesign)
+					if(ShapeManager.Instance.GetDesign() != null && ShapeManager.Instance.GetDesign().designType != EnuDesignType.HeroLook && designLoadReason == DesignLoadReason.normal)
 						ReferenceManagerSplash.Instance.cameraCubeController.SetActive(true);
 				}
 			}
@@ -227,13 +227,13 @@ public partial class DesignManager : MonoBehaviour {
 				// no challenge, or when a tutorial is going to run, and only for load reasons that
 				// allow editing.
 				ReferenceManagerStart.Instance.paletteButtons[0].transform.parent.gameObject.SetActive((ChallengeManager.Instance.activeChallenge == null 
-					| isGoingToTutorial) && (designLoadReason == DesignLoadReason.editMyOwnDesign || designLoadReason == DesignLoadReason.editTemplate || designLoadReason == DesignLoadReason.matchReplay));
+					| isGoingToTutorial) && (designLoadReason == DesignLoadReason.normal || designLoadReason == DesignLoadReason.editTemplate || designLoadReason == DesignLoadReason.matchReplay));
 				ReferenceManagerStart.Instance.viewportColorOptions.topLeft = designType == EnuDesignType.Voxel ? ReferenceManagerStart.Instance.voxelColorTopLeft : ReferenceManagerStart.Instance.shaperColorTopLeft;
 				ReferenceManagerStart.Instance.viewportColorOptions.bottomRight = designType == EnuDesignType.Voxel ? ReferenceManagerStart.Instance.voxelColorBottomRight : ReferenceManagerStart.Instance.shaperColorBottomRight;
 			}
 			if(!ownerOfCurrentDesign)
 			{
-				if(designLoadReason == DesignLoadReason.editMyOwnDesign || designLoadReason == DesignLoadReason.editTemplate || designLoadReason == DesignLoadReason.matchReplay)
+				if(designLoadReason == DesignLoadReason.normal || designLoadReason == DesignLoadReason.editTemplate || designLoadReason == DesignLoadReason.matchReplay)
 				{
 					// Designs the user doesn't own are bought automatically, without confirmation,
 					// in three cases: a tutorial, the active challenge's template, or a game
@@ -299,7 +299,7 @@ public partial class DesignManager : MonoBehaviour {
 			{
 				if(ShapeManager.Instance.GetDesign() != null && !DesignIsEmpty(ShapeManager.Instance.GetDesign()))
 				{
-					if(designLoadReason == DesignLoadReason.editMyOwnDesign || designLoadReason == DesignLoadReason.matchReplay)
+					if(designLoadReason == DesignLoadReason.normal || designLoadReason == DesignLoadReason.matchReplay)
 					{
 						SocialManager.Instance.UserEditingDesign(duplicatedOthersDesign);
 						userEditingDesignCalledThisSession = true;
@@ -480,7 +480,7 @@ public partial class DesignManager : MonoBehaviour {
 		if (designLoadReason == DesignLoadReason.matchReplay && ReplayManager.Instance.CurrentReplayerState != null && ReplayManager.Instance.CurrentReplayerState.actionType == UndoRedoType.ShapeChangeMatcap && ReplayManager.Instance.stateUsesMatcap)
 			ReplayManager.Instance.matcapChosen = true;
 		MasterAudio.PlaySoundAndForget("ButtonEffectUp");
-		if (designLoadReason == DesignLoadReason.editMyOwnDesign && ShapeManager.Instance.selectedShapes.Count > 0)
+		if (designLoadReason == DesignLoadReason.normal && ShapeManager.Instance.selectedShapes.Count > 0)
 			TODOList.Instance.DidTask(TODOList.Objective.SpecialEffect);
 	}
 

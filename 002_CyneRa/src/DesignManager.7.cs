@@ -63,7 +63,7 @@ public partial class DesignManager : MonoBehaviour
 
         if (CurrentFinishPanel != null && CurrentFinishPanel.inUse)
         {
-            CurrentFinishPanel.Close();
+            CurrentFinishPanel.Close(false);
         }
 
 

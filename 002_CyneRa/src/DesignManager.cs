@@ -101,8 +101,6 @@ public DesignManager.PlatformState platformState;
 	[HideInInspector]
 	public string searchOptionsWhenSwitchingGalleries;
 
-	public enum GalleryType {Other, Regular, Competition}
-
 	[HideInInspector]
 	public bool designFromGallery;
 
@@ -200,7 +198,6 @@ public DesignManager.PlatformState platformState;
 	NGUIText.Alignment originalTitleAlignment;
 	NGUIText.Alignment originaleDescriptionAlignment;
 
-	public enum DesignLoadReason{normal, duplicate, editTemplate, showChallengePage, makeDroid, showReplay, doAR, playGame, continueGame, recordVideo}
 	public DesignLoadReason designLoadReason;
 
 	public GameObject _designBrowserPrefab;

@@ -479,7 +479,7 @@ public class EventManager : MonoBehaviour
 					ReferenceManagerStart.Instance.speechBubbleMyDesigns.SaySomething("ShowLots");
 				}
 			}
-			else if (DesignManager.Instance.galleryType == GalleryType.Gallery)
+			else if (DesignManager.Instance.galleryType == DesignManager.GalleryType.Regular)
 			{
 				ReferenceManagerSplash.Instance.home3DSceneBackground.gradientTop = new Color(0.5058824f, 0.78039217f, 0.77254903f);
 				ReferenceManagerSplash.Instance.home3DSceneBackground.gradientBottom = new Color(0.0627451f, 0.68235296f, 0.65882355f);
@@ -737,11 +737,11 @@ public class EventManager : MonoBehaviour
 				ShapeEditor.Instance.ShowSaveDialog();
 				break;
 			}
-			PrinterManager.Instance.SetDesignPrintable(isPrintable: false);
+			PrinterManager.Instance.SetDesignPrintable(printable: false);
 			DesignInfo design4 = ShapeManager.Instance.GetDesign();
 			if (DesignInfo.IsShaperEditor(design4.designType))
 			{
-				ShapeManager.Instance.DeleteAllShapes(bClearAll: true, bInCollapse: true);
+				ShapeManager.Instance.DeleteAllShapes(bDelete: true, explode: true);
 				MasterAudio.PlaySoundAndForget("ClearAll");
 			}
 			if (design4.designType == EnuDesignType.Doodler)
@@ -1022,7 +1022,7 @@ public class EventManager : MonoBehaviour
 	/// </summary>
 	private IEnumerator PickUpAvatarAndSave()
 	{
-		DesignManager.Instance.ShowLoadingIndicator(forExport: false);
+		DesignManager.Instance.ShowLoadingIndicator(false);
 		while (Controller.Instance.loading)
 		{
 			yield return null;
@@ -1694,7 +1694,7 @@ public class EventManager : MonoBehaviour
 		if (bSwap)
 		{
 			PaintCurveMeshComponent painter = Singleton<DoodlerIO>.Instance.painter;
-			painter.ClearCurves(bKeepDesignType: true);
+			painter.ClearCurves(true);
 			painter.ClearModel();
 			painter.LoadModel(objectToUse.GetChildByName("Icon").GetComponent<UISprite>().spriteName);
 		}

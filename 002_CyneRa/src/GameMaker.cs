@@ -94,7 +94,7 @@ public class GameMaker : MonoBehaviour {
     /// Sets the active game and game state, toggling any state-specific flags
     /// on and off
     /// </summary>
-    public void SetGame(MakerGame game, GameState state)
+    public void SetGame(MakerGame game, GameState state = GameState.Inactive)
     {
         activeGame = game;
 
@@ -278,7 +278,7 @@ public class GameMaker : MonoBehaviour {
         // user.
         if (!SocialManager.Instance.gameZoneAvailableForUser)
         {
-            ChallengeManager.Instance.ConfigureChallengeTab(failed: false, hasNextChallenge: false, hasPreviousChallenge: false, initLocation: ChallengeManager.ChallengeLocation.navigationMap);
+            ChallengeManager.Instance.ConfigureChallengeTab(false, false, false, ChallengeManager.ChallengeLocation.navigationMap);
 
             return;
         }

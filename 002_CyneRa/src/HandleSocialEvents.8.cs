@@ -673,7 +673,7 @@ public partial class HandleSocialEvents : MonoBehaviour
     }
 
     //mark design as edited, for syncing to cloud
-    public void SaveChanges(DesignInfo canvasInfo, bool bIsAutoSave, float fSnapshotTime, bool savingNewHero = false, bool localOnly = false)
+    public void SaveChanges(DesignInfo canvasInfo, bool bIsAutoSave = false, float fSnapshotTime = 0f, bool savingNewHero = false, bool localOnly = false)
     {
         // A temporary hero being edited is not saved, unless this call is the save that creates a
         // new hero.
@@ -721,11 +721,11 @@ public partial class HandleSocialEvents : MonoBehaviour
         // call below sends it.
         if (bIsAutoSave || !canvasInfo.isDataLoaded)
         {
-            canvasInfo.SaveMetadata(bUploadToServer: true);
+            canvasInfo.SaveMetadata(true);
         }
         else
         {
-            canvasInfo.Save(bUploadToServer:false, bSaveMetadataOnly:false);
+            canvasInfo.Save(synced:false);
         }
 
         if (ChallengeManager.Instance.activeChallenge != null)

@@ -13,7 +13,7 @@ public partial class HeroEditor : MonoBehaviour
 	{
 		// The hero and the pending-fetch table are reset first. This keeps parts from an earlier
 		// look, or their late downloads, from mixing into this one.
-		hero.Clear();
+		hero.Clear(hero == ReferenceManagerSplash.Instance.editorHero);
 		_fetchingPartsForHero.Clear();
 
 		// Colours

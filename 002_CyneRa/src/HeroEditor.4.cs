@@ -132,7 +132,7 @@ public partial class HeroEditor : MonoBehaviour
 
                     // Call DisplayDesign
                     bool isCurrentlyDisplayedHero = PopupManager.Instance.currentUserPopup != null && PopupManager.Instance.currentUserPopup.hero == heroToUse;
-                    HeroPartLoadingState lss = new HeroPartLoadingState(heroToUse, meshType);
+                    HeroPartLoadingState lss = new HeroPartLoadingState(heroToUse, meshType, meshUid);
                     // -1 is passed straight through as DisplayDesign's third argument. The design
                     // is editable only when the current user owns the mesh.
                     dd.DisplayDesign(designId,

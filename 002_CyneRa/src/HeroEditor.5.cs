@@ -75,7 +75,7 @@ public partial class HeroEditor : MonoBehaviour
 	    SetSkinColour(Color.white, true, false, false);
 	    SelectPart(MeshType.HeroLook, "clear", null, true, hero);
 
-        hero.Clear();
+        hero.Clear(hero == ReferenceManagerSplash.Instance.editorHero);
         
 		if (DesignManager.Instance.GetUserHero() != null && DesignManager.Instance.GetUserHero().heroData != null 
 			&& DesignManager.Instance.GetUserHero().heroData.parts != null && DesignManager.Instance.GetUserHero().heroData.parts.Count > 0 && saveToDataModel) 

@@ -494,7 +494,7 @@ public partial class HeroEditor:MonoBehaviour
     {
         public Hero heroToUse;
         public MeshType mountPointOverride;
-        public HeroPartMountInfo(Hero h,MeshType m)
+        public HeroPartMountInfo(Hero h,MeshType m = default)
         {
             heroToUse=h;
             mountPointOverride=m;

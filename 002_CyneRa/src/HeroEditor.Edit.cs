@@ -257,7 +257,7 @@ public partial class HeroEditor : MonoBehaviour
                 shapeData.modelBase.isFlipped = !shapeData.modelBase.isFlipped;
 
                 shapeData.SetSnapRotation(Quaternion.Euler(Vector3.Scale(shapeData.GetSnapRotation().eulerAngles, new Vector3(1, -1, -1))));
-                viewShape.EvaluateShape();
+                viewShape.EvaluateShape(0f);
             }
         }
     }

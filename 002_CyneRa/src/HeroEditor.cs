@@ -906,7 +906,7 @@ public partial class HeroEditor : MonoBehaviour
         }
     }
 
-    public void SetHeroParentWithSpin(bool spinning, bool checkpoint = false)
+    public void SetHeroParentWithSpin(bool spinning = false, bool checkpoint = false)
     {
         Hero hero = ReferenceManagerSplash.Instance.editorHero;
         // rotate the spawnpoint of the hero, not the hero

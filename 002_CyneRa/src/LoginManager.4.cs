@@ -415,7 +415,7 @@ using DataModel;
                         var usernameSuggestion = (string) aData["user_name_suggestion"];
                         if (PopupManager.Instance.currentSyncUserPopup != null)
                         {
-                            PopupManager.Instance.currentSyncUserPopup.LoginUserResponse(result:false, errorMessageReferenceCode:2, requestedUsername:string.Empty, suggestedUsername:usernameSuggestion);
+                            PopupManager.Instance.currentSyncUserPopup.LoginUserResponse(success:false, failReason:2, requestedUsername:string.Empty, suggestedUsername:usernameSuggestion);
                         }
                         else
                         {

@@ -472,7 +472,7 @@ public partial class LoginManager : MonoBehaviour
 
         categorySectionStep3a[visibleIdx].SetActive(true);
         labelLicenceDescriptionStep3a[visibleIdx].text = codeDescription;
-        HideLicenceInputLoadingIndicator();
+        HideLicenceInputLoadingIndicator(true);
 
         // Possible a Alpha/Beta override key - so don't show the green tick
         if (UserSettings.Instance.GetCodeID() == 0)

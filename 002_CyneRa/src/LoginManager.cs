@@ -318,7 +318,7 @@ public partial class LoginManager : MonoBehaviour {
 
 	public void OpenURL(string url)
 	{
-		if(ProcessUriData(url))
+		if(ProcessUriData(url, PlayerPrefs.GetInt("AutoLogin", 1) == 1))
         {
         	if(hasStarted)
         	{
@@ -647,7 +647,7 @@ public partial class LoginManager : MonoBehaviour {
 	public void LoginWithApple()
 	{
 		AnalyticsManager.Instance.LogEvent("User:LoginWith:Apple");
-		AppleOAuth2.LoginLoopbackAddress();
+		AppleOAuth2.LoginLoopbackAddress(true);
 		
 		if (ChallengeManager.Instance != null && ChallengeManager.CheckpointActive)
 		{
@@ -658,7 +658,7 @@ public partial class LoginManager : MonoBehaviour {
 	public void LoginWithClever()
 	{
 		AnalyticsManager.Instance.LogEvent("User:LoginWith:Clever");
-		CleverOAuth2.LoginLoopbackAddress();
+		CleverOAuth2.LoginLoopbackAddress(true);
 		
 		if (ChallengeManager.Instance != null && ChallengeManager.CheckpointActive)
 		{
@@ -669,7 +669,7 @@ public partial class LoginManager : MonoBehaviour {
 	public void LoginWithGoogle()
 	{
 		AnalyticsManager.Instance.LogEvent("User:LoginWith:Google");
-		GoogleOAuth2.LoginLoopbackAddress();
+		GoogleOAuth2.LoginLoopbackAddress(true);
 		
 		if (ChallengeManager.Instance != null && ChallengeManager.CheckpointActive)
 		{
@@ -680,7 +680,7 @@ public partial class LoginManager : MonoBehaviour {
 	public void LoginWithMicrosoft()
 	{
 		AnalyticsManager.Instance.LogEvent("User:LoginWith:Microsoft");
-		MicrosoftOAuth2.LoginLoopbackAddress();
+		MicrosoftOAuth2.LoginLoopbackAddress(true);
 		
 		if (ChallengeManager.Instance != null && ChallengeManager.CheckpointActive)
 		{
@@ -691,7 +691,7 @@ public partial class LoginManager : MonoBehaviour {
 	public void LoginWithSchoology()
 	{
 		AnalyticsManager.Instance.LogEvent("User:LoginWith:Schoology");
-		SchoologyOAuth.LoginLoopbackAddress();
+		SchoologyOAuth.LoginLoopbackAddress(true);
 		
 		if (ChallengeManager.Instance != null && ChallengeManager.CheckpointActive)
 		{
@@ -702,7 +702,7 @@ public partial class LoginManager : MonoBehaviour {
 	public void LoginWithUAEMOE()
 	{
 		AnalyticsManager.Instance.LogEvent("User:LoginWith:UAEMOE");
-		UAEMOEOAuth2.LoginLoopbackAddress();
+		UAEMOEOAuth2.LoginLoopbackAddress(true);
 		
 		if (ChallengeManager.Instance != null && ChallengeManager.CheckpointActive)
 		{

@@ -286,7 +286,7 @@ public class MECharacterManager : MonoBehaviour
         }
     }
 
-	public void SetCharacterParent(MECharacter character, Transform parent, bool withMovement)
+	public void SetCharacterParent(MECharacter character, Transform parent, bool withMovement = false)
 	{
 		// The training lab character is shown only under the advanced or video parent and hidden
 		// under any other, but only while onboarding is inactive.

@@ -655,13 +655,13 @@ public class NotificationsManager : MonoBehaviour
 		string type, 
 		string icon_url, 
 		string text,
-		string text_argument, 
-		string target_design_uid,
-		string message,
-		string message_argument,
-		string message_argument_2,
-		int tokens,
-		bool isLocalized,
+		string text_argument = "", 
+		string target_design_uid = "",
+		string message = "",
+		string message_argument = "",
+		string message_argument_2 = "",
+		int tokens = 0,
+		bool isLocalized = false,
 		string location = "",
 		string nName = "",
 		string question = "",
@@ -1498,7 +1498,7 @@ public class NotificationsManager : MonoBehaviour
 					HomeMenu.Instance.OpenTab(HomeMenu.Instance.galleryTab, true);
 					ReferenceManagerStart.Instance.freeDesignPanel.SetActive(false);
 				}
-				EventManager.EnableHomeScreenCameras();
+				EventManager.EnableHomeScreenCameras(true);
 				DesignManager.Instance.ShowSelectedGalleryItem(DesignManager.Instance.selectedDesign != null && DesignManager.Instance.selectedDesign.hasReplayData);
 			}
 

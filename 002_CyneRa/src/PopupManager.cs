@@ -227,7 +227,7 @@ public class PopupManager : MonoBehaviour
     // Provide responseReceiver and call it with sResponseMessage as the response message, but only if it's not null
     // Optional PopupType sets the colour of the Popup's icon background and the sprite used for the icon, defaults to message
 
-    public GameObject ShowInfoPopup(string sTitle, string sMessage, string sButtonLabel, GameObject responseReceiver, string sResponseMessage, PopupType pType = PopupType.message, string messageLanguage = "", string url = "", bool worldUnlock = false)
+    public GameObject ShowInfoPopup(string sTitle, string sMessage, string sButtonLabel, GameObject responseReceiver = null, string sResponseMessage = "", PopupType pType = PopupType.message, string messageLanguage = "", string url = "", bool worldUnlock = false)
     {
         if (SocialManager.Instance.isImageMaker)
         {

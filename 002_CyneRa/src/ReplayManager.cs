@@ -1738,7 +1738,7 @@ public class ReplayManager : MonoBehaviour {
         // The learner's category is remembered so that EndReplay can restore it.
         _previousCategory = UserSettings.Instance.currentCategory;
         UserSettings.Instance.currentCategory = "Learn";
-        StartCoroutine(PopulateAssets.Instance.PopulateShapes());
+        StartCoroutine(PopulateAssets.Instance.PopulateShapes(false));
         if(ShapePanelManager.Instance) ShapePanelManager.Instance.RefreshUserCategories();
     }
 

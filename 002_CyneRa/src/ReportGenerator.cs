@@ -118,7 +118,7 @@ public class ReportGenerator : MonoBehaviour
         StartCoroutine(MakerAssets.Instance.ShowFileInput(FileInputType.Report));
     }
 
-    public void GenerateReportAtLocation(string path, bool cancelled)
+    public void GenerateReportAtLocation(string path, bool cancelled = false)
     {
         if (cancelled)
         {

@@ -833,7 +833,7 @@ public class SelectedGalleryItem : MonoBehaviour
 		ownerCost.SetActive(designBelongsToUser);
 		editDetailsButton.SetActive(designBelongsToUser);
 
-		if (DesignManager.Instance.galleryType == DesignManager.GalleryType.NotHero)
+		if (DesignManager.Instance.galleryType == DesignManager.GalleryType.Regular)
 		{
 			if (HomeMenu.Instance.myDesignsTab.isSelected)
 			{
@@ -887,7 +887,7 @@ public class SelectedGalleryItem : MonoBehaviour
 		}
 
 		editIconSprite.spriteName = (designBelongsToUser && designInfo.designType != EnuDesignType.HeroLook) ? "MAK_Gallery Icons_Edit pencil" : "64px_Search-New";
-		editButton.SetActive(designInfo.designType < EnuDesignType.HeroBeard || ((DesignManager.Instance.galleryType == DesignManager.GalleryType.NotHero) && designInfo.designType == EnuDesignType.HeroLook));
+		editButton.SetActive(designInfo.designType < EnuDesignType.HeroBeard || ((DesignManager.Instance.galleryType == DesignManager.GalleryType.Regular) && designInfo.designType == EnuDesignType.HeroLook));
 
 		// Author 0 and the default user count as the user's own designs, so they get delete and
 		// version instead of customise and more.

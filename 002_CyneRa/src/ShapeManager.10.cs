@@ -300,7 +300,7 @@ public partial class ShapeManager : MonoBehaviour
             case ShapeActionType.Rotate when IsRotationHandlesOn:
                 if (DesignInfo.IsShaperEditor(shapeCanvas.designType))
                 {
-                    CachedRotationHandler.SetAllAxis();
+                    CachedRotationHandler.SetAllAxis(true);
                 }
                 break;
         }

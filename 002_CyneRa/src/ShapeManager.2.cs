@@ -559,12 +559,12 @@ public partial class ShapeManager : MonoBehaviour
         }
     }
 
-    public void ZoomIn(bool zoomAtTouchPosition)
+    public void ZoomIn(bool zoomAtTouchPosition = false)
     {
         OnPinchOccurred(-zoomInStep, 1, zoomAtTouchPosition);
     }
 
-    public void OnPinchOccurred(float val, float zoomMultiplier, bool zoomAtTouchPosition)
+    public void OnPinchOccurred(float val, float zoomMultiplier, bool zoomAtTouchPosition = false)
     {
         // Pinch values are damped by 0.15 before they reach the camera. Example: -1 becomes -0.15.
         // zoomMultiplier is not used here.

@@ -507,7 +507,7 @@ public partial class ShapeManager : MonoBehaviour
         // sessions.
         bool showCameraCube = showPanel && DesignManager.Instance.ownerOfCurrentDesign &&
             (DesignManager.Instance.currentModule != EnuDesignType.Competition || Competition.Instance.CanEditSelectedDesign()) &&
-            (DesignManager.Instance.designLoadReason == DesignManager.DesignLoadReason.edit ||
+            (DesignManager.Instance.designLoadReason == DesignManager.DesignLoadReason.normal ||
              DesignManager.Instance.designLoadReason == DesignManager.DesignLoadReason.editTemplate);
         ReferenceManagerSplash.Instance.cameraCubeController.SetActive(showCameraCube);
     }

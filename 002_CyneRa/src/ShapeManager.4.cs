@@ -267,7 +267,7 @@ public partial class ShapeManager : MonoBehaviour
 		// makes.
 		if (!deletingAll)
 		{
-			ActionBegun(forMouseDrag: true);
+			ActionBegun(isDeleteShape: true);
 		}
 		List<GameObject> list = new List<GameObject>();
 		if (!deletingAll)
@@ -391,7 +391,7 @@ public partial class ShapeManager : MonoBehaviour
 		{
 			return;
 		}
-		ActionBegun(forMouseDrag: false);
+		ActionBegun(isDeleteShape: false);
 		if (WarningManager.Instance != null)
 		{
 			foreach (GameObject item in shapesToDelete)
@@ -552,7 +552,7 @@ public partial class ShapeManager : MonoBehaviour
 		needsASnapshot = true;
 	}
 
-	public IEnumerator GetSnapshotAndSave(bool leaveEditor, bool fromNotification = false, bool flash = false, bool fullScreen = false, bool openProfile = false, UIButtonSelectable fromTab = null, bool goToSettings = false, DataModelMesh _mesh = null, DesignInfo _costumeDesign = null)
+	public IEnumerator GetSnapshotAndSave(bool leaveEditor = false, bool fromNotification = false, bool flash = false, bool fullScreen = false, bool openProfile = false, UIButtonSelectable fromTab = null, bool goToSettings = false, DataModelMesh _mesh = null, DesignInfo _costumeDesign = null)
 	{
 		yield return GetSnapshotAndSave(shapeCanvas.editCanvasSaveInfo, leaveEditor, fromNotification, flash, fullScreen, openProfile, fromTab, goToSettings, _mesh, _costumeDesign);
 	}

@@ -565,7 +565,7 @@ public partial class ShapeManager : MonoBehaviour
 		}
 	}
 
-	public void StartFillCanvas(GameObject parentObject)
+	public void StartFillCanvas(GameObject parentObject = null)
 	{
 		StartCoroutine(FillCanvas(parentObject));
 	}

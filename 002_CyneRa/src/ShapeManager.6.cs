@@ -427,7 +427,7 @@ public partial class ShapeManager : MonoBehaviour
 					    // selections are exempt, since a text shape can be flat.
 					    if (currentSelectionBounds.size.x < Mathf.Epsilon || currentSelectionBounds.size.y < Mathf.Epsilon || currentSelectionBounds.size.z < Mathf.Epsilon)
 					    {
-						    DeleteShape(popupWarning: true, equateModel: false, recallableAction: true);
+						    DeleteShape(bDelete: true, deletingAll: false, addToUndo: true);
 					    }
 				    }
                 }
@@ -579,7 +579,7 @@ public partial class ShapeManager : MonoBehaviour
         }
     }
 
-    public void SelectShapeAtPosition(Vector2 mousePos, bool shouldAffectGroup, bool ignoreGroupedShapes = false)
+    public void SelectShapeAtPosition(Vector2 mousePos, bool shouldAffectGroup = false, bool ignoreGroupedShapes = false)
 	{
         if ((Competition.Instance.browsingCompetitionEntries && !Competition.Instance.CanEditSelectedDesign()) ||
             DesignManager.Instance.RecordingVideo || 

@@ -573,11 +573,11 @@ public partial class ShapeManager : MonoBehaviour {
                     currentShapeAction = ShapeActionType.Extrude;
                     // A forced gear size completes the extrude action immediately, without
                     // resetting the pivot, as it is not part of an ongoing drag.
-                    ActionComplete(resetPivot: false);
+                    ActionComplete(fromLoad: false);
                 }
 			}
 			else {
-                viewShape2.Scale(centreOfTopEdge, new Vector3(1, 1, scaleZ), modifyExtents: false, currentTime);
+                viewShape2.Scale(centreOfTopEdge, new Vector3(1, 1, scaleZ), bLocalScale: false, currentTime);
 
                 if (forcedZDimension != -1 && viewShape.IsGear == false) {
                     viewShape.meshForCollision = viewShape.meshForDisplay;
@@ -630,7 +630,7 @@ public partial class ShapeManager : MonoBehaviour {
         foreach (GameObject shape in selectedShapes)
 		{
 			// Without force, only the selected shapes move and not the whole model.
-			shape.GetComponent<ViewShape>().Move( worldSpaceDelta, currentTime, false, ignoreAgents: true); //Call move without force to avoid moving the whole model in a stop
+			shape.GetComponent<ViewShape>().Move( worldSpaceDelta, currentTime, false, moveChildren: true); //Call move without force to avoid moving the whole model in a stop
 		}
 
 		CalculateBounds();
@@ -703,7 +703,7 @@ public partial class ShapeManager : MonoBehaviour {
 			{
 				// Moves by the difference between the hit point and the top-face centre, so the
 				// top face lands on the surface found.
-				selectedShape.GetComponent<ViewShape>().Move( collisionPoint-rotateCentre, currentTime, true, ignoreAgents: true); //Call move with force to actually move the whole model into place
+				selectedShape.GetComponent<ViewShape>().Move( collisionPoint-rotateCentre, currentTime, true, moveChildren: true); //Call move with force to actually move the whole model into place
 			}
 		}
 
@@ -720,7 +720,7 @@ public partial class ShapeManager : MonoBehaviour {
     /// </summary>
     /// <param name="currentMousePos"></param>
     /// <param name="previousMousePos"></param>
-    public void RotateShape3D(Vector3 currentMousePos, Vector3 previousMousePos, Vector3 allowedAxes, bool useCameraAxis)
+    public void RotateShape3D(Vector3 currentMousePos, Vector3 previousMousePos, Vector3 allowedAxes, bool useCameraAxis = false)
     {
 		//Detect if an imported mesh is being previewed
 		bool previewingMesh = MeshImporter.Instance.panel.activeSelf && MeshImporter.Instance.CurrentObject != null;

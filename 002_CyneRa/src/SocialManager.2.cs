@@ -556,7 +556,7 @@ public partial class SocialManager : MonoBehaviour
 		}
 		if (HeroEditor.Instance != null)
 		{
-			HeroEditor.Instance.ClearDrawers();
+			HeroEditor.Instance.ClearDrawers(false);
 		}
 		//need to reactivate offline overlay for when logging in
 			foreach (GameObject go in LoginManager.Instance.offlineOverlays)

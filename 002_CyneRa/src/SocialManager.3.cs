@@ -18,7 +18,7 @@ public partial class SocialManager : MonoBehaviour {
 	///<summary>
 	/// Networking.
 	///</summary>
-	private IEnumerator PerformQuery(string sUrl, WWWForm sQuery, string sMethod, GameObject pReceiver, float wwwTimeout = 20f, int retries = 3, string clientData = null, Dictionary<string, string> headers = null, string extraUrlDebug = null) {
+	private IEnumerator PerformQuery(string sUrl, WWWForm sQuery, string sMethod, GameObject pReceiver = null, float wwwTimeout = 20f, int retries = 3, string clientData = null, Dictionary<string, string> headers = null, string extraUrlDebug = null) {
 		if(sQuery != null) lastQuery = System.Text.Encoding.UTF8.GetString(sQuery.data);
 
 		sUrl += "?" + appVersion + "-" + m_nUserID + "-" + sMethod + (extraUrlDebug == null ? "" : "-" + extraUrlDebug);

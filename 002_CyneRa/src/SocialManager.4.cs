@@ -383,7 +383,7 @@ public partial class SocialManager : MonoBehaviour
       ));
   }
 
-  public void UnlinkPolarAccount(GameObject pReceiver)
+  public void UnlinkPolarAccount(GameObject pReceiver = null)
   {
     string token = GetToken(false);
     string clientProof = m_sSessionToken;
@@ -668,8 +668,8 @@ public partial class SocialManager : MonoBehaviour
     StartCoroutine(PerformQuery(m_sServiceUrl, form, "EmailCrashReport", pReceiver, 20, 3));
   }
 
-  public void EmailUserQuestion(string question, string deviceInfo, string encodedLogFile,
-                                bool isFeedback, GameObject pReceiver)
+  public void EmailUserQuestion(string question, string deviceInfo, string encodedLogFile = "",
+                                bool isFeedback = false, GameObject pReceiver = null)
   {
     string token = GetToken(false);
     string clientProof = m_sSessionToken;

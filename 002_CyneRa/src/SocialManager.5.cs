@@ -332,7 +332,7 @@ public partial class SocialManager : MonoBehaviour
         ));
     }
 
-    public void AwardPoints(string completionName, GameObject pReceiver, bool silent = false, int pointsValue = -1)
+    public void AwardPoints(string completionName, GameObject pReceiver = null, bool silent = false, int pointsValue = -1)
     {
         string sManagementToken = GetToken(false);
         string sSessionToken = m_sSessionToken;
@@ -366,7 +366,7 @@ public partial class SocialManager : MonoBehaviour
         ));
     }
 
-    public void AwardTokens(int tokens, GameObject pReceiver)
+    public void AwardTokens(int tokens, GameObject pReceiver = null)
     {
         string sManagementToken = GetToken(false);
         string sSessionToken = m_sSessionToken;
@@ -390,7 +390,7 @@ public partial class SocialManager : MonoBehaviour
         ));
     }
 
-    public void RemoveTokensFromTeacherGroup(int tokens, GameObject pReceiver)
+    public void RemoveTokensFromTeacherGroup(int tokens, GameObject pReceiver = null)
     {
         string sManagementToken = GetToken(false);
         string sSessionToken = m_sSessionToken;
@@ -440,7 +440,7 @@ public partial class SocialManager : MonoBehaviour
         ));
     }
 
-    public void UserCreatedFirstDesign(GameObject pReceiver)
+    public void UserCreatedFirstDesign(GameObject pReceiver = null)
     {
         string sManagementToken = GetToken(false);
         string sSessionToken = m_sSessionToken;
@@ -517,7 +517,7 @@ public partial class SocialManager : MonoBehaviour
         ));
     }
 
-    public void UserEditingDesign(bool duplicated, GameObject pReceiver)
+    public void UserEditingDesign(bool duplicated, GameObject pReceiver = null)
     {
         string sManagementToken = GetToken(false);
         string sSessionToken = m_sSessionToken;
@@ -592,7 +592,7 @@ public partial class SocialManager : MonoBehaviour
             form,
             "GetUserInfo",
             pReceiver, 
-            timeout: 20f,
+            wwwTimeout: 20f,
             clientData: guid
         ));
     }

@@ -163,7 +163,7 @@ public partial class SocialManager : MonoBehaviour
      *          If so then go ahead and read back all *surrounding* data for this design (Look in SocialServices Constructor to see exactly what we ask for)
      *          If the design is in our database then in the C# we decrypt, load in material data and map it to the design object
      */
-    public void GetDesignData(string sDesignID, GameObject pReceiver)
+    public void GetDesignData(string sDesignID, GameObject pReceiver = null)
     {
         WWWForm w = new WWWForm();
 
@@ -852,7 +852,7 @@ public partial class SocialManager : MonoBehaviour
     }
    
     public IEnumerator LoadTextureWWW(string sLocation, string sTextureId, string sDesignId, bool bIsLoadPanelTexture,
-        bool bIsThumbnailTexture, bool bIsPhoto, GameObject pReceiver, string filePath = "")
+        bool bIsThumbnailTexture, bool bIsPhoto, GameObject pReceiver = null, string filePath = "")
     {
         yield return StartCoroutine(LoadTexturePerformQuery(sLocation, filePath));
         

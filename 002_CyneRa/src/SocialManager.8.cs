@@ -440,7 +440,7 @@ public partial class SocialManager : MonoBehaviour
 
 	}
 
-	public void LikeDesign(string sDesignID, GameObject pReceiver)
+	public void LikeDesign(string sDesignID, GameObject pReceiver = null)
 	{
 		string sToken = GetToken(false);
 		string sPasswordHash = GetMd5Hash(sToken + m_sSessionToken);
@@ -456,7 +456,7 @@ public partial class SocialManager : MonoBehaviour
 		StartCoroutine(PerformQuery(m_sServiceUrl, form, "LikeDesign", pReceiver));
 	}
 
-	public void UnlikeDesign(string sDesignID, GameObject pReceiver)
+	public void UnlikeDesign(string sDesignID, GameObject pReceiver = null)
 	{
 		string sToken = GetToken(false);
 		string sPasswordHash = GetMd5Hash(sToken + m_sSessionToken);

@@ -16,8 +16,6 @@ using BestHTTP;
 
 public partial class SocialManager : MonoBehaviour
 {
-    private UploadProgressBar downloadProgressBar;
-
     /// <summary>
     /// Sends the session token in the "password" field next to a fresh token from GetToken(false);
     /// the other credentialed calls in this class build the same form. "user_id" goes out only when
@@ -99,7 +97,7 @@ public partial class SocialManager : MonoBehaviour
     /// <summary>
     /// Adds "user_id" whether or not the user is logged in, unlike most calls here.
     /// </summary>
-    public void RemoveMeshTagByUser (string tagText, GameObject pReceiver)
+    public void RemoveMeshTagByUser (string tagText, GameObject pReceiver = null)
     {
         string sToken = GetToken (false);
         string sPasswordHash = m_sSessionToken;

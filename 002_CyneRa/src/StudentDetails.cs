@@ -60,7 +60,7 @@ public class StudentDetails : MonoBehaviour
         {
             imageLoadingIndicator.SetActive(true);
             // Runs on SocialManager so the download keeps going even if this card is disabled.
-            SocialManager.Instance.StartCoroutine(SocialManager.Instance.GetUserPicture(pictureUrl, heroTexture, imageLoadingIndicator: imageLoadingIndicator));
+            SocialManager.Instance.StartCoroutine(SocialManager.Instance.GetUserPicture(pictureUrl, heroTexture, loadingIndicator: imageLoadingIndicator));
         }
     }
 

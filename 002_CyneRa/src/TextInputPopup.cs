@@ -354,7 +354,7 @@ public class TextInputPopup : MonoBehaviour {
 			// state.
 			SocialManager.Instance.initialConnectionTestInProgress = false;
 			LoginManager.Instance.HideLoadingIndicator();
-			HandleSocialEvents.Instance.CancelDataRetrieval();
+			HandleSocialEvents.Instance.CancelDataRetrieval(true);
 		}
 		else if (type == EnuTextInputPopupType.SendSTLEmail) {
 			LanguageManager lm = LanguageManager.Instance;

@@ -1191,13 +1191,13 @@ public class UserSettings : MonoBehaviour
         {
             OnGoOfflineToggled(null);
         }
-        PopupManager.Instance.ShowSyncUserPopup(null);
+        PopupManager.Instance.ShowSyncUserPopup(null, "");
     }
 
     /// <summary>
     /// The parameters are not used. Only the online status is refreshed.
     /// </summary>
-    public void UpdateProfileButton(bool show, bool colliderEnabled, bool maintainProfileSelection = false)
+    public void UpdateProfileButton(bool show = true, bool colliderEnabled = true, bool maintainProfileSelection = false)
 	{
 
         UpdateProfileOnlineStatus();

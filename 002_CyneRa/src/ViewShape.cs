@@ -2534,7 +2534,7 @@ public class ViewShape : MonoBehaviour
 		EvaluateShape(fTime);
 	}
 
-	public Bounds GetBound(bool recalculateMeshBounds)
+	public Bounds GetBound(bool recalculateMeshBounds = false)
 	{
 		if (recalculateMeshBounds)
 		{

@@ -37,7 +37,7 @@ public class WebPipeClient
         httpWebRequests = new Dictionary<int, NativeWebRequest>();
 
     public NativeWebRequest SendHttpWebRequest(string url,
-        Dictionary<string, string> postHeaders, byte[] postData,
+        Dictionary<string, string> postHeaders = null, byte[] postData = null,
         int timeout = 20, string method = "POST")
     {
         if (timeout <= 0 || timeout > 2000000000)

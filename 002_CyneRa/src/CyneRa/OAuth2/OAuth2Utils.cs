@@ -78,7 +78,7 @@ namespace CyneRa.OAuth2
             StandaloneForeGrounder.StandaloneBringAppToForeground(currentWindow);
         }
 
-        public static int GetRandomUnusedPort(int maxPort, int minPort)
+        public static int GetRandomUnusedPort(int maxPort = 0, int minPort = 0)
         {
             //MEGA-4663. Start with the first port
             int newPort = maxPort;
