@@ -201,7 +201,7 @@ public class ButtonPopup : MonoBehaviour {
           createPopupButton.title == "Mazes" || createPopupButton.title == "HeroParts") {
           continue;
         }
-        if (DesignManager.Instance.galleryType == DesignManager.enuGallery.ShapeGallery) {
+        if (DesignManager.Instance.galleryType == DesignManager.GalleryType.Regular) {
           // The shared "all" entry is edited in place, so its icon and extended label follow
           // whichever gallery was opened last.
           if (createPopupButton.title.ToLower() == "all") {
@@ -419,7 +419,7 @@ public class ButtonPopup : MonoBehaviour {
     // "all" gets the icon for the current gallery type, since the same entry is shared by both
     // galleries.
     if ((isDesignTypePopup) && (popupButton.title.ToLower() == "all")) {
-      if (DesignManager.Instance.galleryType == DesignManager.enuGallery.ShapeGallery) {
+      if (DesignManager.Instance.galleryType == DesignManager.GalleryType.Regular) {
         popupButton.iconName = "MAK_64px_All_Rubix";
       }
       else {

@@ -336,12 +336,12 @@ public class ChallengeObject : MonoBehaviour
 	}
 
 	/// <summary>
-	/// An unlocked path is white; a locked one is tinted by location: teal on the journey, pale
+	/// An unlocked path is white; a locked one is tinted by location: teal on the first challenges, pale
 	/// yellow in curriculum challenges, lilac elsewhere.
 	/// </summary>
 	void SetPathStatus(bool locked)
 	{
-		Color pathColour = !locked ? Color.white : (ChallengeManager.Instance.currentLocation == ChallengeManager.ChallengeLocation.journey ? new Color (117f / 255f, 199f / 255f, 195f / 255f): (ChallengeManager.Instance.currentLocation == ChallengeManager.ChallengeLocation.curriculumChallenges ? new Color(255f/255f, 228f/255f, 171f/255f) : new Color (218f / 255f, 158f / 255f, 221f / 255f)));
+		Color pathColour = !locked ? Color.white : (ChallengeManager.Instance.currentLocation == ChallengeManager.ChallengeLocation.firstChallenges ? new Color (117f / 255f, 199f / 255f, 195f / 255f): (ChallengeManager.Instance.currentLocation == ChallengeManager.ChallengeLocation.curriculumChallenges ? new Color(255f/255f, 228f/255f, 171f/255f) : new Color (218f / 255f, 158f / 255f, 221f / 255f)));
 
 		for (int i = 0; i < GetNextPathParent.childCount; i++) {
 			GetNextPathParent.GetChild (i).GetComponent<UISprite> ().color = pathColour;

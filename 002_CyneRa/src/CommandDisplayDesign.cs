@@ -28,7 +28,7 @@ public class CommandDisplayDesign : CommandInvoke
         bool swapOldDisplayOut = false;
         // An existing display is replaced only while it is running a match; in any other state the
         // call is skipped as a duplicate.
-        if (designDisplayExists != null && designDisplayExists.gameObject.GetComponent<DesignDisplay>().state == DesignDisplay.DesignDisplayState.RunningMatch)
+        if (designDisplayExists != null && designDisplayExists.gameObject.GetComponent<DesignDisplay>().state == DesignDisplay.State.RunningMatch)
         {
             swapOldDisplayOut = true;
         }

@@ -10,6 +10,9 @@ public class CompleteStepsHandler : MonoBehaviour
 
 	public static CompleteStepsHandler Instance;
 
+	// The finish steps in the order of buttonShields.
+	public enum CompleteButtons { Rename, SaveImage, Broadcast, RecordVideo }
+
 	public GameObject completeMasterPanel;
 	public GameObject[] buttonShields;
 	public GameObject polaroidPanel;

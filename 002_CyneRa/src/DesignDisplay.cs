@@ -40,7 +40,8 @@ public class DesignDisplay : MonoBehaviour
         Loading,
         Filling,
         Ready,
-        Failed
+        Failed,
+        RunningMatch
     };
 
     public State state = State.Unassigned;

@@ -126,6 +126,8 @@ public class DesignInfo : ISearchable
     public event DesignChangeHandler onDesignChangedE = null;
 
     public int challengeType = 0;
+    // Tag prefix, followed by a challenge id, that links a design to the tutorial it was made in.
+    public const string CHALLENGE_TAG = "_challenge";
     public string appVersion = ""; //The version of the app used to create this design.  This could be useful for debugging and possibly for making old designs work in newer versions of the app if anything gets broken.
 
     public bool isNew = false;

@@ -382,6 +382,14 @@ public partial class DesignManager : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// True for the type itself, and for the hero part types (100 and up) under Hero.
+    /// </summary>
+    public static bool IsEqualOrChildEnuDesignType(EnuDesignType designType, EnuDesignType parentType)
+    {
+        return designType == parentType || (parentType == EnuDesignType.Hero && (int)designType >= 100);
+    }
+
     public string GetRelativeTimespan(DateTime creationDate, bool futureTime = false)
     {
         // set a few base constants

@@ -575,7 +575,7 @@ public partial class DesignManager : MonoBehaviour
                         if (selectedDesign == null)
                         {
                             SelectedGalleryItem.Instance.ShowFullScreenLoadingIndicator();
-                            SelectedGalleryItem.Instance.loadReason = (NotificationsManager.Instance.lastNotificationTypeClicked == "comment") ? SelectedGalleryItem.enuLoadReason.friendList : SelectedGalleryItem.enuLoadReason.notification;
+                            SelectedGalleryItem.Instance.loadReason = (NotificationsManager.Instance.lastNotificationTypeClicked == "comment") ? SelectedGalleryItem.enuLoadReason.DesignComment : SelectedGalleryItem.enuLoadReason.Notification;
                             StartCoroutine(SocialManager.Instance.PreviewDesign(NotificationsManager.Instance.currentlyDisplayedInAppNotification.target_uid, System.DateTime.MaxValue, HandleSocialEvents.Instance.gameObject));
                         }
                     }

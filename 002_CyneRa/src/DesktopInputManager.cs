@@ -1417,7 +1417,7 @@ public class DesktopInputManager : MonoBehaviour
         if (!mouseOverCanvas && IsoWorld.Instance.visible && IsoWorld.Instance.IsMouseOverWalkableTerrain(position, out hover, out hitPos))
         {
 	        if (IsoWorld.Instance.lookingAtDailyChallenge || ChallengeManager.Instance.checkpointRoot.activeSelf || Time.time <= minTimeForWorldClick ||
-		            (Onboarding.Instance.onboardingActive && (Onboarding.Instance.phase == Onboarding.Phase.IntroToCurriculum || Onboarding.Instance.phase == Onboarding.Phase.CurriculumIntro || Onboarding.Instance.phase == Onboarding.Phase.UnlockWorldIntro || Onboarding.Instance.phase == Onboarding.Phase.AdvancedTutorialIntro)))
+		            (Onboarding.Instance.onboardingActive && (Onboarding.Instance.phase == Onboarding.Phase.NewUserIntro || Onboarding.Instance.phase == Onboarding.Phase.CurriculumIntro || Onboarding.Instance.phase == Onboarding.Phase.UnlockWorldIntro || Onboarding.Instance.phase == Onboarding.Phase.AdvancedTutorialIntro)))
 	        {
 		        // do nothing
 	        }

@@ -369,7 +369,7 @@ public partial class HandleSocialEvents : MonoBehaviour
                 PopupManager.Instance.loadingPartsForUserPopup.Remove(design.globalUID);
                 DesignManager.Instance.AddPreviewedDesign(design, true);
             }
-            else if (LoginManager.Instance.designToLoadAfterLogin == design.globalUID || (DesignManager.Instance.selectedGalleryItemRoot.activeInHierarchy && (SelectedGalleryItem.Instance.loadReason == SelectedGalleryItem.enuLoadReason.ChallengeTop5 || SelectedGalleryItem.Instance.loadReason == SelectedGalleryItem.enuLoadReason.Notification)))
+            else if (LoginManager.Instance.designToLoadAfterLogin == design.globalUID || (DesignManager.Instance.selectedGalleryItemRoot.activeInHierarchy && (SelectedGalleryItem.Instance.loadReason == SelectedGalleryItem.enuLoadReason.ChallengeTop5 || SelectedGalleryItem.Instance.loadReason == SelectedGalleryItem.enuLoadReason.Notification || SelectedGalleryItem.Instance.loadReason == SelectedGalleryItem.enuLoadReason.DesignComment)))
             {
                 if (LoginManager.Instance.designToLoadAfterLogin != "" || SelectedGalleryItem.Instance.loadReason == SelectedGalleryItem.enuLoadReason.Notification)
                     NotificationsManager.Instance.cameThroughNotification = true;

@@ -351,7 +351,7 @@ public partial class HandleSocialEvents : MonoBehaviour
 				bool flag = designInfo.tagDatas.Exists((DataModelTag x) => x.text == "_maze_in_progress");
 				if (flag)
 				{
-					designInfo.challengeType = ChallengeManager.ChallengeType.Maze;
+					designInfo.challengeType = (int)Challenge.ChallengeType.maze;
 					designInfo.SaveMetadata(true);
 				}
 			}

@@ -196,7 +196,7 @@ public partial class HandleSocialEvents : MonoBehaviour
           IsoWorld.Instance.UpdateNoticeBoard();
       }
       if (Onboarding.Instance.onboardingActive)
-        HomeMenu.Instance.SetUnlockableTabsEnabledState(Onboarding.Instance.phase > Onboarding.Phase.LOGIN);
+        HomeMenu.Instance.SetUnlockableTabsEnabledState(Onboarding.Instance.phase > Onboarding.Phase.NewUserIntro);
       else
         HomeMenu.Instance.SetUnlockableTabsEnabledState(SocialManager.Instance.worldAvailableForUser);
     }

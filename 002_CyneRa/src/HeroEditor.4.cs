@@ -211,7 +211,7 @@ public partial class HeroEditor : MonoBehaviour
     }
 
     /// <summary>
-    /// Moves the costume's design display to Reset on success or Error on failure. This does
+    /// Moves the costume's design display to Unassigned on success or Failed on failure. This does
     /// nothing when no costume design is shown.
     /// </summary>
     public void OnCostumeLoaded(bool succeeded)
@@ -219,7 +219,7 @@ public partial class HeroEditor : MonoBehaviour
         int slot = (int)DataModel.MeshType.Machinery - 100;
         if (displayedParts[slot] != null)
         {
-            displayedParts[slot].GetComponent<DesignDisplay>().SetState(succeeded ? DesignDisplay.State.Reset : DesignDisplay.State.Error);
+            displayedParts[slot].GetComponent<DesignDisplay>().SetState(succeeded ? DesignDisplay.State.Unassigned : DesignDisplay.State.Failed);
         }
     }
 

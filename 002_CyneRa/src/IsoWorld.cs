@@ -27,7 +27,7 @@ public class IsoWorld : MonoBehaviour {
             // central once the curriculum phase is reached; any later phase uses the unlocked
             // target. This relies on the Phase enum being declared in progression order.
             if (Onboarding.Instance.phase <= Onboarding.Phase.UnlockWorldIntro)
-                return Onboarding.Instance.phase < Onboarding.Phase.Curriculum ? trainingLabCameraTarget : challengeCentralCameraTarget;
+                return Onboarding.Instance.phase < Onboarding.Phase.CurriculumIntro ? trainingLabCameraTarget : challengeCentralCameraTarget;
             return worldUnlockedCameraTarget;
         }
     }
@@ -304,7 +304,7 @@ public class IsoWorld : MonoBehaviour {
         visible = show;
 
         // The hero stays hidden during the ReadyForWorldIntro onboarding phase.
-        hero.SetActive(show && (!Onboarding.Instance.onboardingActive || Onboarding.Instance.phase != Onboarding.Phase.ReadyForWorldIntro));
+        hero.SetActive(show && (!Onboarding.Instance.onboardingActive || Onboarding.Instance.phase != Onboarding.Phase.ReadyForUnlockWorldIntro));
         noticeBoardUi.SetActive( show && lookingAtDailyChallenge );
         // The editor and UI cameras are off while the world is shown and back on when it is
         // hidden.
@@ -350,7 +350,7 @@ public class IsoWorld : MonoBehaviour {
             }
         }
 
-        missionMakerCharacter.gameObject.SetActive( !Onboarding.Instance.onboardingActive || Onboarding.Instance.phase>Onboarding.Phase.RocketFadeOut);
+        missionMakerCharacter.gameObject.SetActive( !Onboarding.Instance.onboardingActive || Onboarding.Instance.phase>Onboarding.Phase.ReadyForAdvancedTutorialIntro);
 
 
 
@@ -359,7 +359,7 @@ public class IsoWorld : MonoBehaviour {
             // The prompt hand is scheduled 4 seconds out, either for users outside onboarding
             // whose world is not available, or during the onboarding stretch after the world
             // intro, provided the news modal is not open. Hiding the world cancels it.
-            if ((!Onboarding.Instance.onboardingActive && !SocialManager.Instance.worldAvailableForUser) || (Onboarding.Instance.onboardingActive && Onboarding.Instance.phase>Onboarding.Phase.ReadyForWorldIntro && Onboarding.Instance.phase <=Onboarding.Phase.RocketFadeOut && !NewsManager.Instance.newsModal.activeSelf)) {
+            if ((!Onboarding.Instance.onboardingActive && !SocialManager.Instance.worldAvailableForUser) || (Onboarding.Instance.onboardingActive && Onboarding.Instance.phase>Onboarding.Phase.ReadyForUnlockWorldIntro && Onboarding.Instance.phase <=Onboarding.Phase.ReadyForAdvancedTutorialIntro && !NewsManager.Instance.newsModal.activeSelf)) {
                 ChallengeManager.Instance.Invoke("ShowTrainingLabPromptHand",4f);
             }
         }

@@ -1224,7 +1224,7 @@ using DataModel;
 
                         if (Onboarding.Instance.onboardingActive)
 						{
-							HomeMenu.Instance.SetUnlockableTabsEnabledState(Onboarding.Instance.phase > Onboarding.Phase.Home);
+							HomeMenu.Instance.SetUnlockableTabsEnabledState(Onboarding.Instance.phase > Onboarding.Phase.NewUserIntro);
 						}
 						else
 						{

@@ -752,7 +752,7 @@ public class MECharacter : Hero
   private Dialogue SetActiveDialogue()
   {
     Dialogue retDialogue = null;
-    if (Onboarding.Instance.phase == Onboarding.Phase.None) // the user info hasn't arrived
+    if (Onboarding.Instance.phase == Onboarding.Phase.NewUserIntro) // the user info hasn't arrived
     {
       retDialogue = GetRandomDialogueForCondition(Dialogue.Condition.NewUser);
     }
@@ -760,8 +760,8 @@ public class MECharacter : Hero
     if (retDialogue == null && Onboarding.Instance.phase == Onboarding.Phase.WaitingForLevel3)
     {
       Dialogue.Condition cond = (ChallengeManager.Instance.GetNumTutorialsCompleted() > 1)
-        ? Dialogue.Condition.NoTutorials2
-        : Dialogue.Condition.NoTutorials1;
+        ? Dialogue.Condition.WaitingForLevel3Started
+        : Dialogue.Condition.WaitingForLevel3NotStarted;
       retDialogue = GetRandomDialogueForCondition(cond);
     }
     
@@ -908,7 +908,7 @@ public class MECharacter : Hero
       if (GameMaker.Instance.activeGame == null)
       {
         // if we're in the critical phase of the tutorial, progress
-        if (Onboarding.Instance.phase == Onboarding.Phase.None ||
+        if (Onboarding.Instance.phase == Onboarding.Phase.NewUserIntro ||
             (Onboarding.Instance.phase == Onboarding.Phase.CurriculumIntro) ||
             (Onboarding.Instance.phase == Onboarding.Phase.AdvancedTutorialIntro) ||
             (Onboarding.Instance.phase == Onboarding.Phase.UnlockWorldIntro))

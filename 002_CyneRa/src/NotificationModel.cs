@@ -28,6 +28,15 @@ public class GroupNotification : ISearchable
     public bool downloading;
     public DateTime updatedAt;
 
+    // The server's names of the notification types that groupType holds.
+    public static class Type
+    {
+        public const string beat_maze_time = "beat_maze_time", challenge_outcome = "challenge_outcome", challenge_share = "challenge_share",
+            comment_reply = "comment_reply", design_comment = "design_comment", design_hot = "design_hot", design_hot_school = "design_hot_school",
+            design_like = "design_like", game_share = "game_share", new_followed_design = "new_followed_design", new_follower = "new_follower",
+            news_item = "news_item", sold_design = "sold_design", sold_shape = "sold_shape", stl_ready = "stl_ready", user_mention = "user_mention";
+    }
+
     /// <summary>
     /// Searches match on targetId, not on the numeric id.
     /// </summary>

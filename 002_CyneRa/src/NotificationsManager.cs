@@ -1524,7 +1524,7 @@ public class NotificationsManager : MonoBehaviour
 				CloseNotification(-1, false, true);
 			} else {
 				SelectedGalleryItem.Instance.ShowFullScreenLoadingIndicator();
-				SelectedGalleryItem.Instance.loadReason = isFromChallengeTop5 ? SelectedGalleryItem.enuLoadReason.FromTop5 : (lastNotificationTypeClicked == "comment" || lastNotificationTypeClicked == "user_mention" ? SelectedGalleryItem.enuLoadReason.FromNotificationComment : SelectedGalleryItem.enuLoadReason.FromNotificationGeneric);
+				SelectedGalleryItem.Instance.loadReason = isFromChallengeTop5 ? SelectedGalleryItem.enuLoadReason.ChallengeTop5 : (lastNotificationTypeClicked == "comment" || lastNotificationTypeClicked == "user_mention" ? SelectedGalleryItem.enuLoadReason.DesignComment : SelectedGalleryItem.enuLoadReason.Notification);
 				StartCoroutine(SocialManager.Instance.PreviewDesign(designInfo == null ? currentlyDisplayedInAppNotification.target_uid : designInfo.globalUID, DateTime.MaxValue, HandleSocialEvents.Instance.gameObject));
 			}
 		}

@@ -277,7 +277,7 @@ public class PopupSyncUser : MonoBehaviour
         DesignManager.Instance.ShowLoadingIndicator(false);
         SocialManager.Instance.syncInProgress = true;
         loginToUAEPanel.SetActive(false);
-        LoginManager.Instance.LoginWithBELVOLIN();
+        LoginManager.Instance.LoginWithUAEMOE();
     }
 
     public void CreateNewUser(string username)

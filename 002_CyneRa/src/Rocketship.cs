@@ -34,7 +34,7 @@ public class Rocketship : MonoBehaviour
     {
         // Shows the first non-deleted RocketBuilder design, which is checked only while the
         // display is Idle.
-        if (design.state == DesignDisplay.DesignState.Idle && DesignManager.Instance.ownedDesigns.Count > 0)
+        if (design.state == DesignDisplay.State.Unassigned && DesignManager.Instance.ownedDesigns.Count > 0)
         {
             foreach (string designId in DesignManager.Instance.ownedDesigns.Keys)
             {
