@@ -1,5 +1,4 @@
 using UnityEngine;
-using PIERStudio.NGUIDragAndDropList;
 
 /// <summary>
 /// Has no behaviour.

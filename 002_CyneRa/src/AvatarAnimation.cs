@@ -1,24 +1,10 @@
 using UnityEngine;
-using uMod;
 using UMA;
-using UMA.CharacterSystem;
-using Mapbox.Unity.Map;
-using Mapbox.Examples;
-using Mapbox.Unity.MeshGeneration.Factories;
-using Mapbox.Utils;
-using Mapbox.Unity.MeshGeneration;
-using Mapbox.Unity.MeshGeneration.Data;
-using Mapbox.Unity.Location;
-using Mapbox.Unity.Utilities;
 using UnityEngine.UI;
 using SmartLocalization;
 using Sentry;
-using UMA.CharacterSystem.Examples;
 using UnityEngine.SceneManagement;
 using Firebase;
-using Firebase.Analytics;
-using Firebase.AppCheck;
-using Firebase.Extensions;
 
 /// <summary>
 /// Plays, pauses and scrubs the avatar's current animation, keeping the timeline slider in step

@@ -1,5 +1,4 @@
 using UnityEngine;
-using MBComponents;
 using UnityEngine.UI;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using DarkTonic.MasterAudio;
-using MadLevelManager;
 using UnityEngine;
 
 /// <summary>

@@ -1,6 +1,4 @@
-using DigitalRuby.RainMaker;
 using UnityEngine;
-using static UnityEngine.UI.GridLayoutGroup;
 using UI = UnityEngine.UI;
 
 /// <summary>

@@ -7,7 +7,6 @@ using DarkTonic.MasterAudio;
 using DataModel;
 using SmartLocalization;
 using ArabicSupport;
-using Mad2D;
 using CyneRa;
 using CyneRa.PlatformPermissions;
 using DG.Tweening;

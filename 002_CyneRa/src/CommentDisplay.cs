@@ -1,8 +1,6 @@
 using UnityEngine;
 using System.Collections;
 using DarkTonic.MasterAudio;
-using MakerSplash.LocalNotification;
-using SimpleJSON;
 using UnityEngine.Rendering;
 
 /// <summary>

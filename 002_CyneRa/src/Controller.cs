@@ -2,8 +2,6 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using UMA;
-using UMA.Controls;
-using UMA.Examples;
 using SmartLocalization;
 using System.Linq;
 

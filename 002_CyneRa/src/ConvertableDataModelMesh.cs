@@ -1,4 +1,3 @@
-using enums;
 using UnityEngine;
 
 /// <summary>

@@ -1,17 +1,12 @@
 using System;
 using System.Linq;
-using Battlehub.Dispatcher;
 using System.Collections;
 using System.Collections.Generic;
-using Battlehub.RTBuilder;
-using Battlehub.RTGizmos;
-using BooleanRTLib;
 using DarkTonic.MasterAudio;
 using ICSharpCode.SharpZipLib.Zip;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Networking;
-using TMPro;
 using Object = UnityEngine.Object;
 using System.Security.Cryptography;
 using SmartLocalization;

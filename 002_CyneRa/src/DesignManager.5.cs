@@ -3,15 +3,12 @@ using SmartLocalization;
 using System;
 using System.Collections.Generic;
 using DarkTonic.MasterAudio;
-using BabylonExport.Entities;
 using DataModel;
 using Random = UnityEngine.Random;
 using ICSharpCode.SharpZipLib.Zip;
-using JsonFx.Json;
 using Firebase.Auth;
 using ArabicSupport;
 using QRCoder;
-using JsonFx.IO;
 
 public partial class DesignManager : MonoBehaviour {
 

@@ -5,11 +5,7 @@ using System.Linq;
 using System;
 using SmartLocalization;
 using UnityEngine.SceneManagement;
-using VacuumShaders.TextureAdjustments;
 using RenderHeads.Media.AVProMovieCapture;
-using Shape.DataModel;
-using JsonFx.Json;
-using NAK.AndroidNative;
 using ArabicSupport;
 
 public partial class DesignManager : MonoBehaviour

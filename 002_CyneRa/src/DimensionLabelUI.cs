@@ -1,6 +1,5 @@
 using DarkTonic.MasterAudio;
 using UnityEngine;
-using MadLevelManager;
 
 /// <summary>
 /// Scene UI base that exposes the squashDetection widget.

@@ -1,9 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
-using HutongGames.PlayMaker.Actions;
 using UnityEngine;
-using SimpleJSON;
 using SmartLocalization;
 
 /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using Vectrosity;
-using D2;
 using DarkTonic.MasterAudio;
 
 public class DisplayGesture : MonoBehaviour

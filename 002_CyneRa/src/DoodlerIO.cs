@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections;
-using FSA;
 using System;
 using System.IO;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using DarkTonic.MasterAudio;
 using DataModel;
-using Lean.Touch;
 using SmartLocalization;
 using System.Collections.Generic;
 using UnityEngine;

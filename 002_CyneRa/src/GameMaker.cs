@@ -1,5 +1,4 @@
 using DarkTonic.MasterAudio;
-using JsonFx.Json;
 using PicaVoxel;
 using UnityEngine;
 using System.Linq;

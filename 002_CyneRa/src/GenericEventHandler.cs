@@ -1,4 +1,3 @@
-using enums;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using enums;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;

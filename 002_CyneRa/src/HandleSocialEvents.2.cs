@@ -1,8 +1,6 @@
 using DataModel;
 using System.Collections.Generic;
 using UnityEngine;
-using QRCode;
-using DataModelSerializer;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Core;
 using System.Linq;
@@ -10,13 +8,8 @@ using System.Security.Cryptography;
 using SmartLocalization;
 using System;
 using System.Xml.Serialization;
-using BabylonExport.Entities;
 using UMA;
-using VacuumShaders.TextureAdjustments;
-using BooleanRTLib;
 using ArabicSupport;
-using GoogleMobileAds.Api;
-using AppleAuth;
 
 #if UNITY_IPHONE || UNITY_IOS
 using UnityEngine.Apple.ReplayKit;

@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using System;
-using WebViewExample;
 
 public partial class HandleSocialEvents : MonoBehaviour
 { // parsing the json file

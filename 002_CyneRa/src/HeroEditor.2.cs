@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using DataModel;
-using MadCommons;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 

@@ -1,6 +1,5 @@
 using DarkTonic.MasterAudio;
 using DataModel;
-using DataModelSerializer;
 using System;
 using System.Collections;
 using System.Collections.Generic;

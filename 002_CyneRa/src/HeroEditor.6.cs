@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 
 using DataModel;
-using DataModelSerializer;
-using RTLTMPro;
 
 public partial class HeroEditor:MonoBehaviour
 {

@@ -1,5 +1,4 @@
 using DataModel;
-using PaintIn3D;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -153,7 +153,7 @@ public class InfiniteScroll : MonoBehaviour
             return;
         }
 
-        if (realIndex < 0 && realIndex >= SortedList.Count)
+        if (realIndex < 0)
         {
             // Do nothing. Destroyed design producers can cause this.
         }
@@ -350,7 +350,7 @@ public class InfiniteScroll : MonoBehaviour
 
 	/// <summary>
 	/// Writes results into _searched at startIndex onward, skipping nulls and duplicates; a gap
-	/// before startIndex is padded with nulls so later pages can arrive before earlier ones.
+	/// before a result's index is padded with nulls so later pages can arrive before earlier ones.
 	/// </summary>
 	public virtual void AddSearchResults(List<ISearchable> searchResults, int startIndex, int focusIdx = -1)
     {
@@ -375,7 +375,7 @@ public class InfiniteScroll : MonoBehaviour
                 {
                     if (_searched.Count < idx)
                     {
-                        var howMany = startIndex - _searched.Count;
+                        var howMany = idx - _searched.Count;
                         
                         for (int f = 0; f < howMany; f++)
                         {

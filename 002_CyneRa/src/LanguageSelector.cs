@@ -1,6 +1,5 @@
 using System;
 using ArabicSupport;
-using Hellmade.Sound;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

@@ -3,24 +3,17 @@ using System.Collections;
 using DarkTonic.MasterAudio;
 using DG.Tweening;
 using System.Collections.Generic;
-using BabylonExport;
-using Honeti;
 using SmartLocalization;
 using UnityEngine.UI;
 using System.Linq;
-using MadLevelManager;
 using CyneRa;
 using CyneRa.Utilities;
 using Object = UnityEngine.Object;
-using TMPro;
 using UnityEngine.SceneManagement;
 using DataModel;
 
-using VacuumShaders.TextureAdjustments;
 using Random = UnityEngine.Random;
 using System;
-using AppleAuth;
-using AppleAuth.Extensions;
 
 public partial class LoginManager : MonoBehaviour
 {

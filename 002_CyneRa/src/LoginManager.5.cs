@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using BabylonExport.Entities;
 using DataModel;
 using SmartLocalization;
 using UnityEngine;

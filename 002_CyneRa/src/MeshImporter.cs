@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using ArabicSupport;
-using SimpleJSON;
 using DataModel;
 using UnityEngine;
 using UnityStandardAssets.ImageEffects;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using SmartLocalization;
-using Elephant;
 
 public class PhotoSelector : MonoBehaviour {
     public PhotoInfo photoInfo;

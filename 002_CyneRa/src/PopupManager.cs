@@ -3,9 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using DarkTonic.MasterAudio;
 using SmartLocalization;
-using CyneRa.Accounts.Models;
 using CyneRa.Utilities;
-using CyneRa.Firebase;
 
 /// <summary>
 /// Simple Popup Factory able to show Information or Confirmation Popups.

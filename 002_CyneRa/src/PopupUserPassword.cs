@@ -3,7 +3,6 @@ using System.Collections;
 using UnityEngine;
 
 using SmartLocalization;
-using Mad2D;
 
 
 /// <summary>

@@ -3,7 +3,6 @@ using UnityEngine;
 using ArabicSupport;
 using DataModel;
 using DG.Tweening;
-using AssetsPacket;
 using SmartLocalization;
 
 public class ReplayLearnUIUnit : UIBase {

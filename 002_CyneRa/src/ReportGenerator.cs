@@ -5,7 +5,6 @@ using System.IO;
 using System.Security;
 using UnityEngine;
 using DataModel;
-using JsonFx.Json;
 
 /// <summary>
 /// Builds one HTML progress report per selected local user, writing markup straight to a file as it

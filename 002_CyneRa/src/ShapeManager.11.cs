@@ -3,33 +3,17 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using DataModel;
-using com.ootii.Messages;
-using DesignProperties;
 using DG.Tweening;
-using GLTF;
-using GLTF.Schema;
-using HopsDesign;
-using I2.Loc;
-using JsonFx.Json;
 using LitJson;
-using Mad.MadCommons.DataStructures;
-using MADToy.Input;
-using MyColorReproduction_Type;
 using PicaVoxel;
-using SimpleFirebaseUnity;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using VacuumShaders.TextureAdjustments;
-using VoxLoader;
 using Object = UnityEngine.Object;
 using Quaternion = UnityEngine.Quaternion;
 using QRCoder;
-using QRCoder.Unity;
-using ShowPlaneGenerator;
-using VocabularyTool;
 
 public partial class ShapeManager : MonoBehaviour {
 

@@ -1,16 +1,9 @@
 using System;
 using UnityEngine;
 using System.Linq;
-using PolyToolkit;
-using GLTF;
 using Vectrosity;
-using BabylonExport.Entities;
 using UnityEngine.Rendering;
 using DataModel;
-using JsonFx.Json;
-using BooleanRTLib;
-using QRCode;
-using TRS.UI;
 
 public partial class ShapeManager : MonoBehaviour
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using DarkTonic.MasterAudio;
 using DataModel;
 using UnityEngine;
-using VacuumShaders.TextureAdjustments;
 
 public partial class ShapeManager : MonoBehaviour
 {

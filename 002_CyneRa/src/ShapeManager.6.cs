@@ -5,7 +5,6 @@ using DataModel;
 using UnityEngine;
 using System.Linq;
 using UnityEngine.Events;
-using Dreamteck.Splines;
 using DG.Tweening;
 using DarkTonic.MasterAudio;
 using UnityEngine.EventSystems;

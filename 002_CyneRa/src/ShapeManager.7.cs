@@ -1,7 +1,5 @@
 using DarkTonic.MasterAudio;
 using DataModel;
-using DataModel.Manipulation;
-using DesignGraph;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

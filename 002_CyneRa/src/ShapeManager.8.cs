@@ -1,9 +1,6 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
-using PathologicalGames;
 using System.Linq;
-using HR.Poly2Tri;
-using Mad2D;
 
 public partial class ShapeManager : MonoBehaviour
 {

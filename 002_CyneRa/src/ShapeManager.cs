@@ -1,22 +1,15 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using FullSerializer;
 using DataModel;
 using UnityEngine.UI;
 using System.Linq;
 using UnityEngine.EventSystems;
 
-using DataModel.ShapesBased;
-using BabylonExport.Entities;
 
-using Saving;
-using SocialPoint.Locale;
-using SimpleDebugManager;
 using Vectrosity;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
-using MergingDesigns;
 
 public partial class ShapeManager : MonoBehaviour 
 {

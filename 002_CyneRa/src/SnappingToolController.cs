@@ -1,11 +1,8 @@
-using Battlehub.RTEditor.ViewModels;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Battlehub.RTEditor.Models;
 using DarkTonic.MasterAudio;
 using DataModel;
-using uFileExplorer;
 using UnityEngine;
 using UnityEngine.EventSystems;
 

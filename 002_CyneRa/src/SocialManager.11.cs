@@ -9,10 +9,8 @@ using System.Text.RegularExpressions;
 using System.Text;
 using System.Timers;
 using DataModel;
-using DataModelSerializer;
 using Firebase;
 using Firebase.Auth;
-using Firebase.Extensions;
 using SmartLocalization;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
@@ -20,9 +18,6 @@ using QRCoder;
 using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Tar;
 using CyneRa.Utilities;
-using Velmeno.BackEnd.BetaPipe;
-using VacuumShaders;
-using VacuumShaders.TextureAdjustments;
 
 #if !UNITY_WSA
 using System.Security.Cryptography;

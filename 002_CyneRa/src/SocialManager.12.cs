@@ -9,20 +9,14 @@ using System.Security.Cryptography;
 using System.Net.NetworkInformation;
 using UnityEngine;
 using BestHTTP;
-using MadLevelManager;
-using JsonFx.Json;
 using UnityEngine.Networking;
 using System.Security.Cryptography.X509Certificates;
-using SmartThreads;
-using CyneRa.Core;
-using Firebase.Analytics;
 
 #if UNITY_IOS
 using iCloudPlugin;
 #endif
 
 using CyneRa.Utilities;
-using Network;
 
 public partial class SocialManager : MonoBehaviour
 {

@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Security;
 using System.Net.Sockets;
-using JsonFx.Json;
 using SmartLocalization;
 using UnityEngine;
 using Debug = UnityEngine.Debug;

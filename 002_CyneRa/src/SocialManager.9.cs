@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using UnityEngine;
 using UnityEngine.UI;
 using LitJson;
-using TMPro;
 using ICSharpCode.SharpZipLib.Zip;
 using SmartLocalization;
 using Vectrosity;

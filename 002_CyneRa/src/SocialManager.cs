@@ -1,10 +1,6 @@
 using ArabicSupport;
 using BestHTTP;
 using CyneRa;
-using CyneRa.BooleanFramework;
-using CyneRa.Controllers.Newsletter;
-using CyneRa.Database;
-using CyneRa.OfflineAssetLibrary;
 using CyneRa.Settings;
 using CyneRa.Utilities;
 using Microsoft.Win32;

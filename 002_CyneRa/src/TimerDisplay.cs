@@ -1,7 +1,6 @@
 using System.Collections;
 using DarkTonic.MasterAudio;
 using DG.Tweening;
-using UI.Modals;
 using UnityEngine;
 
 // Round timer display that counts down during learn challenges.

@@ -1,6 +1,4 @@
 using UnityEngine;
-using Mad2D;
-using DataModel.Util;
 
 public class UploadProgressBar : MonoBehaviour 
 {

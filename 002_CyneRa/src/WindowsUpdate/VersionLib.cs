@@ -1,5 +1,4 @@
 using System;
-using Serialization;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;

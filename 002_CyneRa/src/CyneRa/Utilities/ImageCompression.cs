@@ -35,7 +35,7 @@ namespace CyneRa.Utilities
 
         public static void EncodePNGToFile(Texture2D texture, string path)
         {
-            FileStream czB = new FileInfo(path += ".jpg").OpenWrite();
+            FileStream czB = new FileInfo(path += ".png").OpenWrite();
 
             try
             {
