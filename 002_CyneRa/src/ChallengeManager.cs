@@ -3938,12 +3938,12 @@ public class ChallengeManager : MonoBehaviour
 	public Challenge LoadChallenge(int challengeType, int challengeID)
 	{
 		// append user progress to challenge objects loaded from disk:
-		foreach (var challenge in challenges)
+		foreach (var loadedChallenge in challenges)
 		{
-			Debug.Log("Looking for " + challengeType + ", " + challengeID + ". Have " + (int)challenge.challengeType + ", " + challenge.id + ", " + challenge.idx);
-			if (challenge.id == challengeID && (int) challenge.challengeType == challengeType)
+			Debug.Log("Looking for " + challengeType + ", " + challengeID + ". Have " + (int)loadedChallenge.challengeType + ", " + loadedChallenge.id + ", " + loadedChallenge.idx);
+			if (loadedChallenge.id == challengeID && (int) loadedChallenge.challengeType == challengeType)
 			{
-				return challenge;
+				return loadedChallenge;
 			}
 		}
 

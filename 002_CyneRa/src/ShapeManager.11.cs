@@ -731,6 +731,50 @@ public partial class ShapeManager : MonoBehaviour {
   }
 
   /// <summary>
+  /// Puts a marker from attachmentPointPrefab on each attachment point of the selected shapes,
+  /// replacing the markers made before. The selected point's marker is drawn larger.
+  /// </summary>
+  void CreateAttachmentDisplay() {
+    if (_attachmentPoints != null) {
+      foreach (var marker in _attachmentPoints) {
+        if (marker != null) {
+          Destroy(marker);
+        }
+      }
+    }
+
+    var points = new List<Transform>();
+    foreach (var shape in selectedShapes) {
+      foreach (Transform child in shape.transform) {
+        if (child.name == "AttachmentPoint") {
+          points.Add(child);
+        }
+      }
+    }
+
+    _attachmentPoints = new GameObject[points.Count];
+    for (var i = 0; i < points.Count; i++) {
+      var marker = Instantiate(attachmentPointPrefab, points[i]);
+      marker.transform.localPosition = Vector3.zero;
+      marker.transform.localRotation = Quaternion.identity;
+      marker.transform.localScale = Vector3.one * (points[i].gameObject == selectedAttachmentPoint ? 1.5f : 1f);
+      _attachmentPoints[i] = marker;
+    }
+  }
+
+  /// <summary>
+  /// Creates the controls round the voxel box between two opposite corners given in world space.
+  /// </summary>
+  public void CreateVoxelManipulationControls(Vector3 bottomLeftFront, Vector3 topRightBack, Vector3 rotation,
+    bool showIcons = true) {
+    var bounds = new Bounds((bottomLeftFront + topRightBack) / 2, Vector3.zero);
+    bounds.Encapsulate(bottomLeftFront);
+    bounds.Encapsulate(topRightBack);
+    CreateManipulationControls(bounds, Quaternion.Euler(rotation), true);
+    SetActiveManipulationControls(showIcons);
+  }
+
+  /// <summary>
   /// Create icons around the selected voxels that modify them in 3D space.
   /// </summary> 
   public void CreateVoxelManipulationControls(PicaVoxelBox bounds, Vector3 rotation,

@@ -791,4 +791,92 @@ public partial class ShapeManager : MonoBehaviour
             RemoveAllWireframes();
         }
     }
+
+    /// <summary>
+    /// Draws the box round the selection as three lines, one per axis, each holding the four box
+    /// edges that run along that axis. The corners are in the group king's space unless global;
+    /// global boxes are turned by rotation about their centre. With show false the lines are only
+    /// updated and stay hidden.
+    /// </summary>
+    void Create3DBoxBorder(Bounds bounds, Quaternion rotation, bool global, bool show)
+    {
+        GameObject groupKing = GetGroupKing("");
+        Vector3[] corners = new Vector3[8];
+        for (int i = 0; i < 8; i++)
+        {
+            // Bit 1 picks the x side, bit 2 the y side and bit 4 the z side of the corner.
+            Vector3 offset = Vector3.Scale(bounds.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
+            corners[i] = (global || groupKing == null)
+                ? bounds.center + rotation * offset
+                : groupKing.transform.localToWorldMatrix.MultiplyPoint(bounds.center + offset);
+        }
+        DrawBoxBorderEdges(ref _3DlinesX, "Box Border X", corners, 1, show);
+        DrawBoxBorderEdges(ref _3DlinesY, "Box Border Y", corners, 2, show);
+        DrawBoxBorderEdges(ref _3DlinesZ, "Box Border Z", corners, 4, show);
+    }
+
+    // The edges along one axis join each corner without that axis bit to the corner with it.
+    void DrawBoxBorderEdges(ref VectorLine lineRef, string lineName, Vector3[] corners, int axisBit, bool show)
+    {
+        Vector3[] points = new Vector3[8];
+        int n = 0;
+        for (int i = 0; i < 8; i++)
+        {
+            if ((i & axisBit) != 0)
+                continue;
+            points[n++] = corners[i];
+            points[n++] = corners[i | axisBit];
+        }
+        DrawLines(ref lineRef, points, false, linecolor, false, lineName);
+        lineRef.active = show;
+    }
+
+    /// <summary>
+    /// Draws a line of separate segments through the points (each pair is one segment) in the
+    /// given colour, creating it on first use and refilling it afterwards. hideWireframe and dotted
+    /// are the callers' drawing hints; the segments are drawn the same either way.
+    /// </summary>
+    void DrawLines(ref VectorLine lineRef, Vector3[] points, bool hideWireframe, Color color, bool dotted, string lineName)
+    {
+        float lineWidth = sizeGuideLineWidth * currentControlScaler;
+        if (lineRef != null && lineRef.points3.Length != points.Length)
+        {
+            VectorLine.Destroy(ref lineRef);
+            lineRef = null;
+        }
+        if (lineRef == null)
+        {
+            lineRef = new VectorLine(lineName, points, selectionLineMaterial, lineWidth, LineType.Discrete);
+        }
+        else
+        {
+            lineRef.lineWidth = lineWidth;
+            for (int i = 0; i < points.Length; i++)
+            {
+                lineRef.points3[i] = points[i];
+            }
+        }
+        lineRef.color = color;
+        lineRef.active = true;
+        lineRef.Draw3D();
+    }
+
+    void HideLine(List<VectorLine> lines)
+    {
+        foreach (VectorLine line in lines)
+        {
+            if (line != null)
+            {
+                line.active = false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Hides the move displacement lines and their end marks.
+    /// </summary>
+    public void HideAllLines()
+    {
+        HideLine(new List<VectorLine> { _3DlinesPreviousX, _3DlinesPreviousY, _3DLineEndX, _3DLineEndY });
+    }
 }

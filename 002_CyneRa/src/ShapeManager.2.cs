@@ -728,6 +728,24 @@ public partial class ShapeManager : MonoBehaviour
         AverageDesignPosition();
     }
 
+    /// <summary>
+    /// Points the editor camera at the mean position of the design's shapes, keeping its distance.
+    /// An empty design leaves the camera where it is.
+    /// </summary>
+    void AverageDesignPosition()
+    {
+        if (shapeCanvas == null || shapeCanvas.shapesDict.Count == 0)
+            return;
+
+        Vector3 sum = Vector3.zero;
+        foreach (KeyValuePair<int, GameObject> kvp in shapeCanvas.shapesDict)
+            sum += kvp.Value.transform.position;
+
+        Camera editorCamera = ReferenceManagerSplash.Instance.editorShapesCamera;
+        CameraOrbit cameraOrbit = editorCamera.GetComponent<CameraOrbit>();
+        cameraOrbit.SetTargetPosition(sum / shapeCanvas.shapesDict.Count, cameraOrbit.distance, editorCamera.GetComponent<TweenTransform>());
+    }
+
     public void OnZoom()
     {
         foreach (KeyValuePair<int, GameObject> kvp in Instance.shapeCanvas.shapesDict)

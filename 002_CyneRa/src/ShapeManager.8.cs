@@ -901,4 +901,35 @@ public partial class ShapeManager : MonoBehaviour
         aViewShape.RemoveWireframeObject();
         PlayScaleSounds(aViewShape, localScale);
     }
+
+    /// <summary>
+    /// Keeps only the part of a drag step along the selection axis (global, or the group king's)
+    /// that the step follows most, so an axis-constrained drag moves on one axis.
+    /// </summary>
+    Vector3 SetOneSideMoveDelta(Vector3 deltaMove)
+    {
+        GameObject groupKing = GetGroupKing("");
+        bool global = IsGlobalPosition || groupKing == null;
+        Vector3[] axes = {
+            global ? Vector3.right : groupKing.transform.right,
+            global ? Vector3.up : groupKing.transform.up,
+            global ? Vector3.forward : groupKing.transform.forward };
+
+        Vector3 strongest = Vector3.zero;
+        foreach (Vector3 axis in axes)
+        {
+            Vector3 part = Vector3.Project(deltaMove, axis);
+            if (part.sqrMagnitude > strongest.sqrMagnitude)
+                strongest = part;
+        }
+        return strongest;
+    }
+
+    /// <summary>
+    /// Keeps only the part of a drag step along the axis locked at the start of the drag.
+    /// </summary>
+    Vector3 MoveOnCurrentPlane(Vector3 deltaMove, Vector3 lockedAxis)
+    {
+        return Vector3.Project(deltaMove, lockedAxis);
+    }
 }

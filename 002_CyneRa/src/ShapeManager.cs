@@ -399,6 +399,32 @@ public partial class ShapeManager : MonoBehaviour
 		}
 	}
 
+	/// <summary>
+	/// Keeps the colour for new shapes, and paints the selected shapes with it and with the palette
+	/// entry's material values. Repeated colour changes on the same shapes make one undo step.
+	/// </summary>
+	public void SetMaker3DColor(Color color, PaletteColor paletteColor)
+	{
+		colorMaker3DObject = color;
+		if (selectedShapes.Count == 0)
+			return;
+
+		List<int> shapeIDs = new List<int>();
+		foreach (GameObject shape in selectedShapes)
+			shapeIDs.Add(shape.GetComponent<ViewShape>().dataModelShape.modelBase.shapeID);
+		AddToUndo(new List<GameObject>(selectedShapes), DataModel.UndoRedoType.CHANGE_COLOUR, "", shapeIDs, true);
+
+		foreach (GameObject shape in selectedShapes)
+		{
+			ViewShape viewShape = shape.GetComponent<ViewShape>();
+			viewShape.SetColor("_Color", color, currentTime, false);
+			viewShape.SetMetallic(paletteColor.metallic, currentTime, false);
+			viewShape.SetSmoothness(paletteColor.smoothness, currentTime, false);
+			viewShape.SetNormalStrength(paletteColor.normalStrength, currentTime, false);
+			viewShape.SetMatcap(paletteColor.matcap, currentTime);
+		}
+	}
+
 	public void UpdateColourPicker(Color col) {
 		shaperCustomColorPicker.activeColor = col;
 		shaperCustomColorPicker.PointAtActiveColor();
@@ -470,6 +496,11 @@ public partial class ShapeManager : MonoBehaviour
 	{
 		return shapeCanvas.GetShapeById (shapeId);
 	}
+
+	public GameObject ShapeAtPosition (Vector3 position)
+	{
+		return shapeCanvas.ShapeAtPosition (position);
+	}
 			
 	#region Bends
 	private void InitialiseBend(ViewShape viewShape)
@@ -493,6 +524,23 @@ public partial class ShapeManager : MonoBehaviour
 		SetupBendModifier(viewShape);
 	}
 	
+	/// <summary>
+	/// Copies the shape's stored bend (parameter 0 the angle, 1 and 2 the centre's X and Y) onto
+	/// the bend modifiers of the shape and its children. A shape with no stored bend keeps the
+	/// modifiers as they are.
+	/// </summary>
+	private void SetupBendModifier(ViewShape viewShape)
+	{
+		var bendParams = viewShape.GetModifierParams(ModifierType.MeshBend);
+		if (bendParams == null || bendParams.Count < 3)
+			return;
+		foreach (MegaBend bend in viewShape.GetComponentsInChildren<MegaBend>())
+		{
+			bend.angle = bendParams[0];
+			bend.Offset = new Vector3(bendParams[1], bendParams[2], 0);
+		}
+	}
+
 	public void AdjustBendAngle()
 	{
 		float angle = UIProgressBar.current.value;
