@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
-using BoxFace = ShapeCanvas.BoxFace;
 using DataModel;
 
 public class DesignDisplay : MonoBehaviour

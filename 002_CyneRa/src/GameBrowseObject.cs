@@ -96,7 +96,7 @@ public class GameBrowseObject : WrapObject
 
     public override IEnumerator SetImage(ISearchable iSearchable)
     {
-        yield return GameBrowser.Instance.SetUITextureImage(new UITexture[] { designTex }, designLoading, _challenge);
+        yield return GameBrowser.Instance.SetUITextureImage(new UITexture[] { designTex }, designLoading, _challenge, true);
 
         float widthPanel = GameBrowser.Instance.gridPanel.GetComponent<UIPanel>().finalClipRegion.w;
         float clipRegionY = GameBrowser.Instance.gridPanel.GetComponent<UIPanel>().finalClipRegion.y;

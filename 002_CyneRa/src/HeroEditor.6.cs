@@ -275,14 +275,14 @@ public partial class HeroEditor:MonoBehaviour
         {
             //We're creating. Launch editor and say we're creating...
             Debug.Log("CREATING NEW DESIGN?");
-            DesignManager.Instance.StartGoToEditor("Create",null,false,selectedSlot);
+            DesignManager.Instance.StartGoToEditor("Create",null,false,(EnuDesignType)selectedSlot);
         }
         else if(action==EditType.Edit)
         {
             Debug.Log("Edit existing?");
             _currentPartMesh=selectedDesignMesh;
             DesignManager.Instance.selectedDesign=selectedDesign;
-            DesignManager.Instance.StartGoToEditor("Edit",null,false,selectedSlot);
+            DesignManager.Instance.StartGoToEditor("Edit",null,false,(EnuDesignType)selectedSlot);
         }
         else if(action==EditType.Duplicate)
         {
@@ -294,7 +294,7 @@ public partial class HeroEditor:MonoBehaviour
 			_currentPartMesh.uniqueID=SocialManager.Instance.GenerateGUID();
 			_currentPartMesh.Save(true,true,false,false);
             DesignManager.Instance.selectedDesign=selectedDesign;
-            DesignManager.Instance.StartGoToEditor("Customise",null,false,selectedSlot);
+            DesignManager.Instance.StartGoToEditor("Customise",null,false,(EnuDesignType)selectedSlot);
         }
 
         ShowHidePartsButtonPressed();

@@ -644,7 +644,7 @@ public partial class HeroEditor : MonoBehaviour
             }
             int profit = price - cost;
 
-            partListText += GetSaveSlotName(mesh.meshType) + "\n";
+            partListText += GetSaveSlotName((EnuDesignType)mesh.meshType) + "\n";
             priceListText += (price == 0 ? "-" : price.ToString()) + "\n";
             costListText += (cost == 0 ? "-" : cost.ToString()) + "\n";
             profitListText += (profit == 0 ? "-" : profit.ToString()) + "\n";

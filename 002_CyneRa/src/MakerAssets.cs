@@ -19,6 +19,11 @@ public class MakerAssets : MonoBehaviour
 
     public static MakerAssets Instance;
 
+    // Why an account sync failed, as LoginManager reports it to PopupSyncUser.LoginUserResponse:
+    // 0 when creating means the name is taken and when logging in the password is wrong, 1 the
+    // user is not found, 2 the name is wrong and a suggestion came back.
+    public enum EnuMakeAccountResult { ResultUsernameTaken = 0, ResultValidationFail = 0, ResultFail = 1, ResultUsernameWrongWithSuggestion = 2 }
+
     public delegate void TextureDelegate(Texture2D texture);
     public delegate void TextureFailedDelegate(string error);
 

@@ -73,7 +73,7 @@ public class PartInfoRow : MonoBehaviour
         // flagged.
         if (SocialManager.Instance.m_bIsConnectedToInternet)
         {
-            HandleSocialEvents.Instance.EditMesh(_dataModelMesh);
+            HandleSocialEvents.Instance.EditMesh(_dataModelMesh, true);
         }
     }
 }

@@ -348,7 +348,7 @@ public class PopupSyncUser : MonoBehaviour
 			loadingPanel.SetActive(false);
 			if(this._creating)
 			{
-				if(failReason == (int)MakerAsset.EnuMakeAccountResult.ResultUsernameTaken)
+				if(failReason == (int)MakerAssets.EnuMakeAccountResult.ResultUsernameTaken)
 				{
 					// We're creating an account and the suggested username was taken...
 					nameTakenLoading.SetActive(false);
@@ -362,18 +362,18 @@ public class PopupSyncUser : MonoBehaviour
 			{
 				// We are trying to login
 				// 'Normal' username/password login
-				if(failReason == (int)MakerAsset.EnuMakeAccountResult.ResultValidationFail)
+				if(failReason == (int)MakerAssets.EnuMakeAccountResult.ResultValidationFail)
 				{
 					loginErrorLabel.text = LanguageManager.Instance.GetTextValue("PopupSyncPasswordWrong");
 				}
 				
 				// Entered username/password but the user isn't there (at all)
-				else if(failReason == (int)MakerAsset.EnuMakeAccountResult.ResultFail)
+				else if(failReason == (int)MakerAssets.EnuMakeAccountResult.ResultFail)
 				{
 					loginErrorLabel.text = LanguageManager.Instance.GetTextValue("MMUserNotFound");
 				}
 				// we were trying to log in, but the username was wrong! give them a suggestion, if it's not an email
-				else if(failReason == (int)MakerAsset.EnuMakeAccountResult.ResultUsernameWrongWithSuggestion)
+				else if(failReason == (int)MakerAssets.EnuMakeAccountResult.ResultUsernameWrongWithSuggestion)
 				{
 					if(!SocialManager.IsEmail(SocialManager.Instance.m_sUsername))
 					{

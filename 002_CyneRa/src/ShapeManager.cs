@@ -451,7 +451,7 @@ public partial class ShapeManager : MonoBehaviour
         }
 	}
 	
-	public static void SetVectorLineCamera (Camera cam, bool destroy)
+	public static void SetVectorLineCamera (Camera cam, bool destroy = false)
 	{
 		VectorLine.SetCamera(cam);
 		// The camera destroyed is whichever camera Vectrosity reports after SetCamera, which is

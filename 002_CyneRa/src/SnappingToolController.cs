@@ -164,9 +164,9 @@ public class SnappingToolController : MonoBehaviour
 
             if (design != null)
             {
-                // For environment designs and later types, the base collider is enabled only while
+                // For hero part designs (types 100 and up), the base collider is enabled only while
                 // snapping so the base can be a snap target.
-                if (design.designType >= DesignType.ENVIRONMENT)
+                if ((int)design.designType >= 100)
                 {
                     MeshCollider baseCollider = ReferenceManagerSplash.Instance.editorHero.baseModelTransform.GetComponent<MeshCollider>();
                     if (baseCollider != null)
@@ -193,7 +193,7 @@ public class SnappingToolController : MonoBehaviour
 
             if (design != null)
             {
-                if (design.designType >= DesignType.ENVIRONMENT)
+                if ((int)design.designType >= 100)
                 {
                     MeshCollider baseCollider = ReferenceManagerSplash.Instance.editorHero.baseModelTransform.GetComponent<MeshCollider>();
                     if (baseCollider != null)

@@ -723,7 +723,7 @@ public partial class SocialManager : MonoBehaviour {
         StartCoroutine (PerformQuery (m_sServiceUrl, form, "UserHasSeenLevelUp", pReceiver));
     }
 
-    public void AddToUserMetricTally (int eventType, int eventValue,  GameObject pReceiver) {
+    public void AddToUserMetricTally (int eventType, int eventValue,  GameObject pReceiver = null) {
         string token = GetToken (false);
         string hashedToken = m_sSessionToken; // physically easier to store unhashed session on device
 

@@ -344,7 +344,7 @@ public partial class SocialManager : MonoBehaviour
         StartCoroutine(PerformQuery(m_sServiceUrl, w, "SaveDesign", pReceiver, 180f));
     }
 
-    public void UpdateUserChallenge(string designId, string status, int challengeId, GameObject pReceiver, int timeMs = -1, bool bestTime = false,
+    public void UpdateUserChallenge(string designId, string status, int challengeId, GameObject pReceiver = null, int timeMs = -1, bool bestTime = false,
          bool finished = true, int score = 0, int score2 = 0, int score3 = 0)
     {
         // Challenge id 0 means no challenge, so nothing is sent.
@@ -391,7 +391,7 @@ public partial class SocialManager : MonoBehaviour
         StartCoroutine(PerformQuery(m_sServiceUrl, w, "UpdateUserChallenge", pReceiver, 20f));
     }
 
-    public void IncrementTODOTask(int TODOTaskId, int incrementBy, GameObject pReceiver)
+    public void IncrementTODOTask(int TODOTaskId, int incrementBy, GameObject pReceiver = null)
     {
         string token = GetToken(false);
         string password = m_sSessionToken;

@@ -2454,7 +2454,7 @@ public class ViewShape : MonoBehaviour
 		colliderNeedsUpdating = true;
 	}
 
-	public void SetColor(string colProperty, Color col, float fTime, bool evaluate = true)
+	public void SetColor(string colProperty, Color col, float fTime = 0f, bool evaluate = true)
 	{
 		dataModelShape.SetColor(col, colProperty, fTime);
 		if (evaluate)
