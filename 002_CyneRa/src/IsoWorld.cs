@@ -487,9 +487,9 @@ public void StartDailyChallengePressed() {
     Challenge challenge = MakerAssets.Instance.GetDailyChallenge();
 
     // The design is looked up even when UserDesignUID is empty, which differs from
-    // UpdateNoticeBoard. Empty challenge types are never treated as offline.
+    // UpdateNoticeBoard. Challenges of type none are never treated as offline.
     DesignInfo userDesignInfo = DesignManager.Instance.GetDesign( challenge.UserDesignUID );
-    bool isOffline = challenge.challengeType != ChallengeType.Empty &&
+    bool isOffline = challenge.challengeType != Challenge.ChallengeType.none &&
                      challenge.UserDesignUID != "" &&
                      !SocialManager.Instance.m_bIsConnectedToInternet &&
                      (userDesignInfo == null || !userDesignInfo.isDataLoaded);

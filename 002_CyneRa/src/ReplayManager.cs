@@ -332,7 +332,7 @@ public class ReplayManager : MonoBehaviour {
 
         Debug.Log("SetupReplay: starting");
         System.DateTime updatedAt = System.DateTime.MinValue;
-        DataModel.DesignInfo d = DesignManager.Instance.GetDesign(designUid);
+        DesignInfo d = DesignManager.Instance.GetDesign(designUid);
         Debug.Log("SetupReplay: " + designUid + " is " + (d == null ? "NULL" : "not null")); 
         if (d != null) updatedAt = d.modificationDate;
         _finished = false;

@@ -32,7 +32,7 @@ public class ReplayerUIManager : MonoBehaviour
 	/// <summary>
 	/// The replay canvas's latest undo state, or null when there is no canvas or no states.
 	/// </summary>
-	public DataModel.DesignEditorState CurrentReplayerState
+	public DesignEditorState CurrentReplayerState
     {
         get
         {
