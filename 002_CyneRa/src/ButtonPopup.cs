@@ -4,15 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using DarkTonic.MasterAudio;
 using DG.Tweening;
-using FreeDraw;
-using MadLevelManager;
-using CyneRa.TouchControls;
-using CyneRa.UI;
 using CyneRa.Utilities;
-using MakerSplash.LocalNotification;
 using Newtonsoft.Json;
 using RotaryHeart.Lib.SerializableDictionary;
-using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -201,7 +195,7 @@ public class ButtonPopup : MonoBehaviour {
           createPopupButton.title == "Mazes" || createPopupButton.title == "HeroParts") {
           continue;
         }
-        if (DesignManager.Instance.galleryType == DesignManager.enuGallery.ShapeGallery) {
+        if (DesignManager.Instance.galleryType == DesignManager.GalleryType.Regular) {
           // The shared "all" entry is edited in place, so its icon and extended label follow
           // whichever gallery was opened last.
           if (createPopupButton.title.ToLower() == "all") {
@@ -419,7 +413,7 @@ public class ButtonPopup : MonoBehaviour {
     // "all" gets the icon for the current gallery type, since the same entry is shared by both
     // galleries.
     if ((isDesignTypePopup) && (popupButton.title.ToLower() == "all")) {
-      if (DesignManager.Instance.galleryType == DesignManager.enuGallery.ShapeGallery) {
+      if (DesignManager.Instance.galleryType == DesignManager.GalleryType.Regular) {
         popupButton.iconName = "MAK_64px_All_Rubix";
       }
       else {

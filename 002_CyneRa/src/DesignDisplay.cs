@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
-using BoxFace = ShapeCanvas.BoxFace;
 using DataModel;
 
 public class DesignDisplay : MonoBehaviour
@@ -40,7 +39,8 @@ public class DesignDisplay : MonoBehaviour
         Loading,
         Filling,
         Ready,
-        Failed
+        Failed,
+        RunningMatch
     };
 
     public State state = State.Unassigned;
@@ -57,7 +57,7 @@ public class DesignDisplay : MonoBehaviour
         {
             canv.undoStates.Clear();
             canv.redoStates.Clear();
-            canv.ClearCanvas();
+            canv.ClearCanvas(null, false);
         }
         else
             Debug.Log("Display on " + this.name + " didn't have a canvas?");

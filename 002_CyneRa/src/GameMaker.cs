@@ -1,5 +1,4 @@
 using DarkTonic.MasterAudio;
-using JsonFx.Json;
 using PicaVoxel;
 using UnityEngine;
 using System.Linq;
@@ -94,7 +93,7 @@ public class GameMaker : MonoBehaviour {
     /// Sets the active game and game state, toggling any state-specific flags
     /// on and off
     /// </summary>
-    public void SetGame(MakerGame game, GameState state)
+    public void SetGame(MakerGame game, GameState state = GameState.Inactive)
     {
         activeGame = game;
 
@@ -278,7 +277,7 @@ public class GameMaker : MonoBehaviour {
         // user.
         if (!SocialManager.Instance.gameZoneAvailableForUser)
         {
-            ChallengeManager.Instance.ConfigureChallengeTab(failed: false, hasNextChallenge: false, hasPreviousChallenge: false, initLocation: ChallengeManager.ChallengeLocation.navigationMap);
+            ChallengeManager.Instance.ConfigureChallengeTab(false, false, false, ChallengeManager.ChallengeLocation.navigationMap);
 
             return;
         }

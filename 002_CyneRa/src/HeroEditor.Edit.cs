@@ -257,7 +257,7 @@ public partial class HeroEditor : MonoBehaviour
                 shapeData.modelBase.isFlipped = !shapeData.modelBase.isFlipped;
 
                 shapeData.SetSnapRotation(Quaternion.Euler(Vector3.Scale(shapeData.GetSnapRotation().eulerAngles, new Vector3(1, -1, -1))));
-                viewShape.EvaluateShape();
+                viewShape.EvaluateShape(0f);
             }
         }
     }
@@ -644,7 +644,7 @@ public partial class HeroEditor : MonoBehaviour
             }
             int profit = price - cost;
 
-            partListText += GetSaveSlotName(mesh.meshType) + "\n";
+            partListText += GetSaveSlotName((EnuDesignType)mesh.meshType) + "\n";
             priceListText += (price == 0 ? "-" : price.ToString()) + "\n";
             costListText += (cost == 0 ? "-" : cost.ToString()) + "\n";
             profitListText += (profit == 0 ? "-" : profit.ToString()) + "\n";

@@ -655,13 +655,13 @@ public class NotificationsManager : MonoBehaviour
 		string type, 
 		string icon_url, 
 		string text,
-		string text_argument, 
-		string target_design_uid,
-		string message,
-		string message_argument,
-		string message_argument_2,
-		int tokens,
-		bool isLocalized,
+		string text_argument = "", 
+		string target_design_uid = "",
+		string message = "",
+		string message_argument = "",
+		string message_argument_2 = "",
+		int tokens = 0,
+		bool isLocalized = false,
 		string location = "",
 		string nName = "",
 		string question = "",
@@ -1498,7 +1498,7 @@ public class NotificationsManager : MonoBehaviour
 					HomeMenu.Instance.OpenTab(HomeMenu.Instance.galleryTab, true);
 					ReferenceManagerStart.Instance.freeDesignPanel.SetActive(false);
 				}
-				EventManager.EnableHomeScreenCameras();
+				EventManager.EnableHomeScreenCameras(true);
 				DesignManager.Instance.ShowSelectedGalleryItem(DesignManager.Instance.selectedDesign != null && DesignManager.Instance.selectedDesign.hasReplayData);
 			}
 
@@ -1524,7 +1524,7 @@ public class NotificationsManager : MonoBehaviour
 				CloseNotification(-1, false, true);
 			} else {
 				SelectedGalleryItem.Instance.ShowFullScreenLoadingIndicator();
-				SelectedGalleryItem.Instance.loadReason = isFromChallengeTop5 ? SelectedGalleryItem.enuLoadReason.FromTop5 : (lastNotificationTypeClicked == "comment" || lastNotificationTypeClicked == "user_mention" ? SelectedGalleryItem.enuLoadReason.FromNotificationComment : SelectedGalleryItem.enuLoadReason.FromNotificationGeneric);
+				SelectedGalleryItem.Instance.loadReason = isFromChallengeTop5 ? SelectedGalleryItem.enuLoadReason.ChallengeTop5 : (lastNotificationTypeClicked == "comment" || lastNotificationTypeClicked == "user_mention" ? SelectedGalleryItem.enuLoadReason.DesignComment : SelectedGalleryItem.enuLoadReason.Notification);
 				StartCoroutine(SocialManager.Instance.PreviewDesign(designInfo == null ? currentlyDisplayedInAppNotification.target_uid : designInfo.globalUID, DateTime.MaxValue, HandleSocialEvents.Instance.gameObject));
 			}
 		}

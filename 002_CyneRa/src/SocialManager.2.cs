@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Security;
 using System.Net.Sockets;
-using JsonFx.Json;
 using SmartLocalization;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
@@ -556,7 +555,7 @@ public partial class SocialManager : MonoBehaviour
 		}
 		if (HeroEditor.Instance != null)
 		{
-			HeroEditor.Instance.ClearDrawers();
+			HeroEditor.Instance.ClearDrawers(false);
 		}
 		//need to reactivate offline overlay for when logging in
 			foreach (GameObject go in LoginManager.Instance.offlineOverlays)
