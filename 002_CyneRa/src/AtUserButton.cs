@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class AtUserButton : MonoBehaviour
+{
+    public static AtUserButton Instance;
+}

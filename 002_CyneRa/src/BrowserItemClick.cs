@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class BrowserItemClick : MonoBehaviour
+{
+    public static BrowserItemClick Instance;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class Comment : MonoBehaviour
+{
+    public static Comment Instance;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class CommentSummary : MonoBehaviour
+{
+    public static CommentSummary Instance;
+}

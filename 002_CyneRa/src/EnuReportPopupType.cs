@@ -1,0 +1,7 @@
+/// <summary>What a ReportPopup reports.</summary>
+public enum EnuReportPopupType
+{
+	ReportDesign,
+	ReportComment,
+	ReportMaze,
+}

@@ -1,0 +1,136 @@
+using UnityEngine;
+
+/// <summary>
+/// The home screen's top bar and its tabs (challenges, gallery, my designs, me, design). A tab's
+/// button calls its *TabSelected method; OpenTab does the same from code, and SilentlySelectTab only
+/// moves the selection. Instance is set in Awake.
+/// </summary>
+public class HomeMenu : MonoBehaviour
+{
+    public static HomeMenu Instance;
+
+    public GameObject topBar;
+    public GameObject overlay;
+    public GameObject newDesignsBadge;
+    public GameObject meShieldObject;
+
+    public UIButtonSelectable challengeTab;
+    public UIButtonSelectable galleryTab;
+    public UIButtonSelectable myDesignsTab;
+    public UIButtonSelectable meTab;
+    public UIButtonSelectable designTab;
+
+    /// <summary>After a hero look is bought, my designs shows the hero only.</summary>
+    [HideInInspector] public bool heroOnly;
+
+    public UIButtonSelectable CurrentTab { get; private set; }
+
+    void Awake()
+    {
+        Instance = this;
+    }
+
+    public UIButtonSelectable GetSelectedTab()
+    {
+        return CurrentTab;
+    }
+
+    /// <summary>Marks the tab selected, and the others not, without opening its screen.</summary>
+    public void SilentlySelectTab(UIButtonSelectable tab)
+    {
+        CurrentTab = tab;
+        foreach (UIButtonSelectable t in new[] { challengeTab, galleryTab, myDesignsTab, meTab, designTab })
+        {
+            if (t != null)
+                t.ChangeSelection(t == tab);
+        }
+    }
+
+    /// <summary>Selects the tab and opens its screen; ignoreSpeech keeps the hero quiet.</summary>
+    public void OpenTab(UIButtonSelectable tab, bool ignoreSpeech = false)
+    {
+        if (tab == challengeTab)
+            ChallengeTabSelected();
+        else if (tab == galleryTab)
+            GalleryTabSelected(ignoreSpeech);
+        else if (tab == myDesignsTab)
+            MyDesignsTabSelected(ignoreSpeech);
+        else if (tab == meTab)
+            MeTabSelected();
+        else
+            SilentlySelectTab(tab);
+    }
+
+    public void ChallengeTabSelected()
+    {
+        SilentlySelectTab(challengeTab);
+        ActivityRecorder.SetScreen("Challenges", "");
+        AnalyticsManager.Instance.LogScreen("Challenges");
+        ChallengeManager.Instance.ShowChallengeScreen();
+    }
+
+    public void ChallengeTabSelectedAtLocation(ChallengeManager.ChallengeLocation location)
+    {
+        ChallengeManager.Instance.currentLocation = location;
+        ChallengeTabSelected();
+    }
+
+    public void GalleryTabSelected(bool ignoreSpeech)
+    {
+        SilentlySelectTab(galleryTab);
+        ActivityRecorder.SetScreen("Gallery", "");
+        AnalyticsManager.Instance.LogScreen("Gallery");
+        UserSettings.Instance.OnHideMyDesignsClicked();
+        DesignManager.Instance.ResetGallery(false, true);
+    }
+
+    public void MyDesignsTabSelected(bool ignoreSpeech)
+    {
+        SilentlySelectTab(myDesignsTab);
+        ActivityRecorder.SetScreen("My designs", "");
+        AnalyticsManager.Instance.LogScreen("MyDesigns");
+        if (newDesignsBadge != null)
+            newDesignsBadge.SetActive(false);
+        UserSettings.Instance.OnShowMyDesignsClicked(ignoreSpeech);
+    }
+
+    public void MeTabSelected()
+    {
+        SilentlySelectTab(meTab);
+        ActivityRecorder.SetScreen("Me", "");
+        AnalyticsManager.Instance.LogScreen("Me");
+        UserSettings.Instance.OnShowProfileMasterPanelClicked();
+    }
+
+    public void ToggleHeroOnly(bool heroOnly)
+    {
+        this.heroOnly = heroOnly;
+    }
+
+    /// <summary>The tabs that open once the onboarding lets the user past the first challenges.</summary>
+    public void SetUnlockableTabsEnabledState(bool enabled)
+    {
+        foreach (UIButtonSelectable tab in new[] { galleryTab, myDesignsTab, designTab })
+        {
+            Collider c = tab != null ? tab.GetComponent<Collider>() : null;
+            if (c != null)
+                c.enabled = enabled;
+        }
+    }
+
+    public void ShowTopBar()
+    {
+        topBar.SetActive(true);
+    }
+
+    public void HideTopBar()
+    {
+        topBar.SetActive(false);
+    }
+
+    /// <summary>True on a tab's own screen, with nothing opened over it.</summary>
+    public bool OnRootPanel()
+    {
+        return topBar.activeInHierarchy && CurrentTab != null && (overlay == null || !overlay.activeSelf);
+    }
+}

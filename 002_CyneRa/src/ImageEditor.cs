@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class ImageEditor : MonoBehaviour
+{
+    public static ImageEditor Instance;
+}

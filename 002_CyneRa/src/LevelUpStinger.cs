@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class LevelUpStinger : MonoBehaviour
+{
+    public static LevelUpStinger Instance;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class LoadingIndicator : MonoBehaviour
+{
+    public static LoadingIndicator Instance;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class MaskedMakers : MonoBehaviour
+{
+    public static MaskedMakers Instance;
+}

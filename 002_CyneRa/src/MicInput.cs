@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class MicInput : MonoBehaviour
+{
+    public static MicInput Instance;
+}

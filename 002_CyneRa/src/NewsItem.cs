@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class NewsItem : MonoBehaviour
+{
+    public static NewsItem Instance;
+}

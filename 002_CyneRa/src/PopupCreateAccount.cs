@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class PopupCreateAccount : MonoBehaviour
+{
+    public static PopupCreateAccount Instance;
+}

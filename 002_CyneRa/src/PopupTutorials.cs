@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class PopupTutorials : MonoBehaviour
+{
+    public static PopupTutorials Instance;
+}

@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>
+/// The editor scene's references: the scene's objects set in the inspector, and Instance, set in
+/// Awake. hasStarted tells the loader (LoginManager.LoadEditorScene) that the scene is up.
+/// </summary>
+public class ReferenceManagerEditor : MonoBehaviour
+{
+    public static ReferenceManagerEditor Instance;
+
+    [HideInInspector] public bool hasStarted;
+
+    public GameObject platformRoot;
+    public GameObject platformObject;
+    public GameObject simplePlatformObject;
+    public Transform cameraOrbitTargetPlatform;
+    public Renderer baseInnerRenderer;
+    public Renderer baseOuterRenderer;
+    public Projector baseGridProjector;
+    public Light platformLight;
+    public GameObject[] baseBoundsBars;
+    public List<GameObject> boundBarsForShaper = new List<GameObject>();
+    public Collider hitboxCollider;
+
+    public UILabel[] blockerDimensionsLabels;
+    public GameObject[] blockerDimensionsX;
+    public GameObject[] blockerDimensionsY;
+    public GameObject[] blockerDimensionsZ;
+
+    public GameObject avatarObject;
+    public GameObject doodlerObject;
+    public PaintCurveMeshComponent doodlerPainter;
+    public GameObject voxelObject;
+
+    public GameObject directionalLighting;
+    public GameObject editorShadows;
+    public ProductCreator productCreator;
+    public Camera[] sceneCameras;
+
+    private MeshRenderer simplePlatformObjectMeshRenderer;
+
+    public MeshRenderer CachedSimplePlatformObjectMeshRenderer
+    {
+        get
+        {
+            if (simplePlatformObjectMeshRenderer == null)
+                simplePlatformObjectMeshRenderer = simplePlatformObject.GetComponent<MeshRenderer>();
+            return simplePlatformObjectMeshRenderer;
+        }
+    }
+
+    void Awake()
+    {
+        Instance = this;
+    }
+
+    void Start()
+    {
+        hasStarted = true;
+    }
+}

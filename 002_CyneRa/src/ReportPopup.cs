@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class ReportPopup : MonoBehaviour
+{
+    public static ReportPopup Instance;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class UserPopup : MonoBehaviour
+{
+    public static UserPopup Instance;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class WrapObject : MonoBehaviour
+{
+    public static WrapObject Instance;
+}
