@@ -1,0 +1,75 @@
+using UnityEngine;
+
+/// <summary>
+/// The last step of drawing a shape: the drawn mesh is shown in the capture panel, under its own
+/// camera, and capturing it saves the mesh, puts it in the drawer and adds it to the design.
+/// </summary>
+public class ShapeCapture : MonoBehaviour
+{
+    public static ShapeCapture Instance;
+
+    public GameObject rootPanel;
+    public Camera CurrentCamera;
+    public Material materialMeshOutline;
+    public Material materialMeshShadow;
+
+    public DataModelMesh CurrentMesh { get; private set; }
+    public EnuDesignType CurrentDesignType { get; private set; }
+
+    void Awake()
+    {
+        Instance = this;
+    }
+
+    public void OpenCaptureProcess(EnuDesignType designType, DataModelMesh mesh)
+    {
+        if (mesh == null)
+        {
+            return;
+        }
+        CurrentMesh = mesh;
+        CurrentDesignType = designType;
+        if (rootPanel != null)
+        {
+            rootPanel.SetActive(true);
+        }
+    }
+
+    /// <summary>Keeps the drawn shape: saved, in the drawer and on the canvas.</summary>
+    public void Capture()
+    {
+        DataModelMesh mesh = CurrentMesh;
+        if (mesh == null)
+        {
+            return;
+        }
+        MeshManager.Instance.AddMeshData(mesh);
+        mesh.Save(includeMeshSerializeData: true, includeMeshMetadata: true, includeUsefulData: false, isOnServerRighNow: false);
+        mesh.isInDrawer = true;
+        if (PopulateAssets.Instance != null)
+        {
+            PopulateAssets.Instance.AddNewShape(mesh.uniqueID, "");
+        }
+        Close();
+        ShapeManager.Instance.AddAndSelectShape(Vector3.zero, mesh.uniqueID);
+    }
+
+    /// <summary>Closes the panel; without keeping, the drawn mesh is dropped.</summary>
+    public void Cancel(bool discardMesh = true)
+    {
+        if (discardMesh && CurrentMesh != null && !CurrentMesh.isOnServer)
+        {
+            MeshManager.Instance.RemoveMesh(CurrentMesh.uniqueID);
+        }
+        Close();
+    }
+
+    void Close()
+    {
+        CurrentMesh = null;
+        if (rootPanel != null)
+        {
+            rootPanel.SetActive(false);
+        }
+    }
+}

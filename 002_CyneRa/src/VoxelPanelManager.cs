@@ -1,0 +1,48 @@
+using UnityEngine;
+
+/// <summary>The block drawer panel of the Voxel module, with its category (theme) tabs.</summary>
+public class VoxelPanelManager : MonoBehaviour
+{
+    public static VoxelPanelManager Instance;
+
+    public GameObject categoryRootPanel;
+    public GameObject shapesLoadingIndicator;
+    public GameObject newShapesBadge;
+    public GameObject noResultsObject;
+
+    void Awake()
+    {
+        Instance = this;
+    }
+
+    public void CloseCategoryPanel()
+    {
+        if (categoryRootPanel != null)
+        {
+            categoryRootPanel.SetActive(false);
+        }
+    }
+
+    /// <summary>The block drawer shows another category of the user's.</summary>
+    public void UserCategoryChanged(string category, bool force = false)
+    {
+        if (!force && UserSettings.Instance.currentCategoryVoxel == category)
+        {
+            return;
+        }
+        UserSettings.Instance.currentCategoryVoxel = category;
+        CloseCategoryPanel();
+        if (PopulateAssets.Instance != null)
+        {
+            StartCoroutine(PopulateAssets.Instance.PopulateShapes(false, EnuDesignType.Voxel, true, force, category));
+        }
+    }
+
+    public void RefreshUserCategories()
+    {
+        if (PopulateAssets.Instance != null)
+        {
+            PopulateAssets.Instance.RefreshCurrentVoxelCategoryIndexes();
+        }
+    }
+}
