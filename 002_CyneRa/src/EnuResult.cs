@@ -1,0 +1,5 @@
+/// <summary>The "result" field of a server reply: 0 is a failure.</summary>
+public enum EnuResult
+{
+    Error = 0
+}
