@@ -144,15 +144,26 @@ public class CommentList : MonoBehaviour
         }
     }
 
-    /// <summary>A comment's data was updated from the server: its row shows it again.</summary>
+    /// <summary>
+    /// A comment posted here was confirmed by the server, which filled in its data: its row is
+    /// made again from it.
+    /// </summary>
     public void UpdateCommentSummary(int commentId)
     {
-        foreach (Comment comment in commentList)
+        for (int i = 0; i < commentList.Count; i++)
         {
+            Comment comment = commentList[i];
             if (comment != null && comment.commentData != null && comment.commentData.id == commentId)
             {
-                comment.SetCommentData(comment.commentData);
+                Comment row = MakeRow(comment.commentData);
+                comment.transform.parent = null;
+                Destroy(comment.gameObject);
+                commentList[i] = row;
             }
+        }
+        if (container != null)
+        {
+            container.Reposition();
         }
     }
 
@@ -192,7 +203,7 @@ public class CommentList : MonoBehaviour
         {
             row = go.AddComponent<Comment>();
         }
-        row.SetCommentData(data);
+        row.commentData = data;
         return row;
     }
 }
