@@ -1,6 +1,5 @@
 using DarkTonic.MasterAudio;
 using DataModel;
-using DataModelSerializer;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,7 +12,7 @@ public partial class HeroEditor : MonoBehaviour
 	{
 		// The hero and the pending-fetch table are reset first. This keeps parts from an earlier
 		// look, or their late downloads, from mixing into this one.
-		hero.Clear();
+		hero.Clear(hero == ReferenceManagerSplash.Instance.editorHero);
 		_fetchingPartsForHero.Clear();
 
 		// Colours
