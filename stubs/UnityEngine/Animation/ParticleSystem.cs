@@ -79,7 +79,7 @@ namespace UnityEngine
     {
         bool playing, paused;
         internal Settings s = new Settings();
-        internal class Settings
+        [Serializable] internal class Settings
         {
             public float duration = 5f, startSpeedMultiplier = 1f, startSizeMultiplier = 1f, startSizeXMultiplier = 1f, startSizeYMultiplier = 1f, startSizeZMultiplier = 1f, gravityModifierMultiplier, simulationSpeed = 1f;
             public MinMaxCurve startDelay, startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation, gravityModifier, rateOverTime = 10f, rateOverDistance;

@@ -74,16 +74,22 @@ namespace UnityEngine
 
         static void CopyFields(object source, object target, Dictionary<Object, Object> map, bool serializedOnly)
         {
-            for (var type = source.GetType(); type != null && type != typeof(Object) && !(serializedOnly && type.Assembly == typeof(Object).Assembly); type = type.BaseType)
+            // A script's serialized fields; an engine component's (renderer, filter, camera...) whole state,
+            // up to the base classes that hold the object's identity and lifecycle.
+            for (var type = source.GetType(); type != null && type != typeof(Object) && !(serializedOnly && IsEngineBase(type)); type = type.BaseType)
             {
+                bool engineType = type.Assembly == typeof(Object).Assembly;
                 foreach (var f in type.GetFields(Instance))
                 {
                     if (f.IsInitOnly || f.IsLiteral) continue;
-                    if (serializedOnly && !IsSerialized(f)) continue;
+                    if (serializedOnly && !engineType && !IsSerialized(f)) continue;
+                    if (serializedOnly && engineType && f.IsNotSerialized) continue;
                     f.SetValue(target, Copy(f.GetValue(source), map, 0));
                 }
             }
         }
+
+        static bool IsEngineBase(Type t) { return t == typeof(Component) || t == typeof(Behaviour) || t == typeof(MonoBehaviour) || t == typeof(Transform) || t == typeof(GameObject); }
 
         static bool IsSerialized(FieldInfo f)
         {

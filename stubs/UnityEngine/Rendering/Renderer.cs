@@ -97,7 +97,7 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         Mesh shared;
-        bool ownsMesh;
+        [NonSerialized] bool ownsMesh;
         public Mesh sharedMesh { get { return shared; } set { shared = value; ownsMesh = false; } }
         /// <summary>Reading mesh makes the filter's own copy of its shared mesh (or a new one), as in the engine.</summary>
         public Mesh mesh
