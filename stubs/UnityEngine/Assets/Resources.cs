@@ -1,7 +1,8 @@
 // Stand-in of the Unity engine: Resources loads from the folder Application.dataRoot/Resources (ResourcesRoot
 // may point elsewhere). Text files become TextAssets, PNG/JPG files Texture2Ds; art that is missing (prefabs,
 // textures, materials, clips, meshes) is a blank placeholder of the asked type, a missing text asset is null.
-// Prefabs are blank objects kept under an inactive holder, so that they run nothing until instantiated.
+// Prefabs are blank objects kept under an inactive holder, so that they run nothing until instantiated;
+// the Player's prefabBuilder hook may give them their components.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -52,6 +53,10 @@ namespace UnityEngine
         static readonly string[] imageExtensions = { ".png", ".jpg", ".jpeg" };
         static readonly Dictionary<string, Object> cache = new Dictionary<string, Object>();
         static GameObject holder;
+
+        /// <summary>Set by the Player: fills a blank prefab (the path it was loaded by, its inactive-held root)
+        /// with the components the prefab file would hold, as sceneBuilder does for scenes.</summary>
+        public static Action<string, GameObject> prefabBuilder;
         static string root;
 
         /// <summary>The folder that Resources.Load reads; Application.dataRoot/Resources unless set.</summary>
@@ -65,7 +70,7 @@ namespace UnityEngine
         {
             var basePath = Path.Combine(ResourcesRoot, path.Replace('\\', '/'));
             foreach (var e in extensions) if (File.Exists(basePath + e)) return basePath + e;
-            return null;
+            return extensions == textExtensions && File.Exists(basePath) ? basePath : null;
         }
 
         static Object FromFile(string file, Type type)
@@ -90,6 +95,7 @@ namespace UnityEngine
                 if (holder == null) { holder = new GameObject("Resources (prefabs)"); holder.SetActive(false); Object.DontDestroyOnLoad(holder); }
                 var go = new GameObject(name);
                 go.transform.SetParent(holder.transform, false);
+                prefabBuilder?.Invoke(path, go);
                 if (typeof(Component).IsAssignableFrom(type) && type != typeof(Transform) && !type.IsAbstract) return go.AddComponent(type);
                 return type == typeof(Object) || type == typeof(GameObject) ? go : null;
             }
