@@ -89,7 +89,7 @@ namespace UnityEngine
     public static class QualitySettings
     {
         static int level = 2;
-        public static string[] names { get; } = { "Very Low", "Low", "Medium", "High", "Very High", "Ultra" };
+        public static string[] names { get; } = { "Fastest", "Fast", "Simple", "Good", "Beautiful", "Fantastic" };
         public static int antiAliasing { get; set; }
         public static int vSyncCount { get; set; } = 1;
         public static float shadowDistance { get; set; } = 40f;
