@@ -134,10 +134,11 @@ namespace UnityEngine
             if (!Directory.Exists(dir)) return new Object[0];
             bool text = systemTypeInstance == typeof(TextAsset) || systemTypeInstance == typeof(Object);
             bool image = typeof(Texture).IsAssignableFrom(systemTypeInstance) || systemTypeInstance == typeof(Object);
-            return Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal)
+            var all = Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal)
                 .Where(f => (text && textExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())) || (image && imageExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())))
                 .Select(f => Load(Path.GetRelativePath(ResourcesRoot, f).Replace('\\', '/').Substring(0, Path.GetRelativePath(ResourcesRoot, f).Length - Path.GetExtension(f).Length), systemTypeInstance))
-                .Where(o => o != null).ToArray();
+                .Where(o => o != null).ToList();
+            return Object.TypedArray(systemTypeInstance, all);
         }
 
         public static ResourceRequest LoadAsync(string path) { return new ResourceRequest(Load(path)); }
@@ -145,7 +146,7 @@ namespace UnityEngine
         public static ResourceRequest LoadAsync(string path, Type type) { return new ResourceRequest(Load(path, type)); }
         public static void UnloadAsset(Object assetToUnload) { foreach (var k in cache.Where(p => ReferenceEquals(p.Value, assetToUnload)).Select(p => p.Key).ToList()) cache.Remove(k); }
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
-        public static Object[] FindObjectsOfTypeAll(Type type) { return Object.LiveOfType(type, true).ToArray(); }
+        public static Object[] FindObjectsOfTypeAll(Type type) { return Object.TypedArray(type, Object.LiveOfType(type, true)); }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Object.LiveOfType(typeof(T), true).Cast<T>().ToArray(); }
     }
 }

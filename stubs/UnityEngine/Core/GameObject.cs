@@ -107,7 +107,12 @@ namespace UnityEngine
         public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
         public Component GetComponent(string type) { return Live().FirstOrDefault(c => c.GetType().Name == type); }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public Component[] GetComponents(Type type) { return Live().Where(type.IsInstanceOfType).ToArray(); }
+        static Component[] Typed(Type type, IEnumerable<Component> items)
+        {
+            if (!typeof(Component).IsAssignableFrom(type)) return items.ToArray();
+            return (Component[])TypedArray(type, items);
+        }
+        public Component[] GetComponents(Type type) { return Typed(type, Live().Where(type.IsInstanceOfType)); }
         public T[] GetComponents<T>() { return Live().Where(c => c is T).Cast<T>().ToArray(); }
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
@@ -125,7 +130,7 @@ namespace UnityEngine
         public Component[] GetComponentsInChildren(Type type) { return GetComponentsInChildren(type, false); }
         public Component[] GetComponentsInChildren(Type type, bool includeInactive)
         {
-            return SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
+            return Typed(type, SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents(type)));
         }
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray(); }
@@ -137,7 +142,7 @@ namespace UnityEngine
             var list = new List<Component>();
             for (var t = transform; t != null; t = t.parent)
                 if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.GetComponents(type));
-            return list.ToArray();
+            return Typed(type, list);
         }
         public Component GetComponentInParent(Type type) { return GetComponentsInParent(type).FirstOrDefault(); }
         public T GetComponentInParent<T>() { return (T)(object)GetComponentInParent(typeof(T)); }

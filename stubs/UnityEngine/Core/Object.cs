@@ -75,8 +75,16 @@ namespace UnityEngine
         public static Object FindObjectOfType(Type type, bool includeInactive) { return LiveOfType(type, includeInactive).FirstOrDefault(); }
         public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T)); }
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object { return (T)FindObjectOfType(typeof(T), includeInactive); }
-        public static Object[] FindObjectsOfType(Type type) { return LiveOfType(type, false).ToArray(); }
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) { return LiveOfType(type, includeInactive).ToArray(); }
+        // As in the engine, the array's element type is the type asked for, so that "as T[]" works.
+        internal static Object[] TypedArray(Type type, IEnumerable<Object> items)
+        {
+            var list = items.ToList();
+            var arr = (Object[])Array.CreateInstance(typeof(Object).IsAssignableFrom(type) ? type : typeof(Object), list.Count);
+            for (int i = 0; i < list.Count; i++) arr[i] = list[i];
+            return arr;
+        }
+        public static Object[] FindObjectsOfType(Type type) { return TypedArray(type, LiveOfType(type, false)); }
+        public static Object[] FindObjectsOfType(Type type, bool includeInactive) { return TypedArray(type, LiveOfType(type, includeInactive)); }
         public static T[] FindObjectsOfType<T>() where T : Object { return LiveOfType(typeof(T), false).Cast<T>().ToArray(); }
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object { return LiveOfType(typeof(T), includeInactive).Cast<T>().ToArray(); }
         public static T FindAnyObjectByType<T>() where T : Object { return FindObjectOfType<T>(); }
