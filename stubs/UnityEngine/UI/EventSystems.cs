@@ -84,11 +84,14 @@ namespace UnityEngine.EventSystems
 
     public class EventSystem : UIBehaviour
     {
-        static readonly List<EventSystem> systems = new List<EventSystem>();
+        static EventSystem chosen;
+        /// <summary>The one set as current, else the first enabled event system of the active objects.</summary>
+        public static EventSystem current
+        {
+            get { return chosen != null && chosen.isActiveAndEnabled ? chosen : FindObjectOfType<EventSystem>(); }
+            set { chosen = value; }
+        }
         GameObject selected;
-        public static EventSystem current { get { return systems.Count > 0 ? systems[0] : null; } set { systems.Remove(value); if (value != null) systems.Insert(0, value); } }
-        protected override void OnEnable() { if (!systems.Contains(this)) systems.Add(this); }
-        protected override void OnDisable() { systems.Remove(this); }
         public GameObject currentSelectedGameObject { get { return selected; } }
         public GameObject firstSelectedGameObject { get; set; }
         public bool sendNavigationEvents { get; set; } = true;
