@@ -85,7 +85,7 @@ namespace UnityEngine.SceneManagement
             loaded.RemoveAll(s => s == scene);
             loaded.Add(scene);
             var old = active;
-            if (mode == LoadSceneMode.Single) active = scene;
+            if (mode == LoadSceneMode.Single) { active = scene; Time.levelLoadedAt = Time.time; }
             // Objects the builder makes belong to the scene being loaded.
             var keep = active; active = scene;
             try { sceneBuilder?.Invoke(name); }

@@ -6,7 +6,8 @@ namespace UnityEngine
         static float now, unscaledNow, delta = 1f / 60f;
 
         public static float time { get { return now; } }
-        public static float timeSinceLevelLoad { get { return now; } }
+        public static float timeSinceLevelLoad { get { return now - levelLoadedAt; } }
+        internal static float levelLoadedAt;
         public static float unscaledTime { get { return unscaledNow; } }
         public static float realtimeSinceStartup { get { return unscaledNow; } }
         public static double timeAsDouble { get { return now; } }
@@ -21,6 +22,6 @@ namespace UnityEngine
         public static int captureFramerate { get; set; }
 
         internal static void Advance(float dt) { delta = dt; now += dt * timeScale; unscaledNow += dt; }
-        internal static void Reset() { now = 0; unscaledNow = 0; delta = 1f / 60f; timeScale = 1f; }
+        internal static void Reset() { now = 0; levelLoadedAt = 0; unscaledNow = 0; delta = 1f / 60f; timeScale = 1f; }
     }
 }
