@@ -33,11 +33,12 @@ namespace UnityEngine
         static readonly Dictionary<string, KeyCode> buttons = new Dictionary<string, KeyCode> { { "Jump", KeyCode.Space }, { "Submit", KeyCode.Return }, { "Cancel", KeyCode.Escape }, { "Fire1", KeyCode.LeftControl } };
         static List<Touch> touchList = new List<Touch>();
 
-        /// <summary>Presses (true) or releases (false) a key or mouse button (KeyCode.Mouse0..6) from this frame on.</summary>
+        /// <summary>Presses (true) or releases (false) a key or mouse button (KeyCode.Mouse0..6); the next frame
+        /// stepped sees the change (GetKeyDown/GetKeyUp true in that frame only), as device input arrives between frames.</summary>
         public static void SetKey(KeyCode key, bool down)
         {
-            if (down && held.Add(key)) downFrame[key] = Time.frameCount;
-            else if (!down && held.Remove(key)) upFrame[key] = Time.frameCount;
+            if (down && held.Add(key)) downFrame[key] = Time.frameCount + 1;
+            else if (!down && held.Remove(key)) upFrame[key] = Time.frameCount + 1;
         }
         public static void SetMouseButton(int button, bool down) { SetKey(KeyCode.Mouse0 + button, down); }
         public static void SetAxis(string axisName, float value) { axes[axisName] = value; }
