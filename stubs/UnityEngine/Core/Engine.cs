@@ -89,8 +89,8 @@ namespace UnityEngine
         /// <summary>Destroys every object and clears the clock: a fresh world for the next test.</summary>
         public static void Reset()
         {
-            foreach (var go in Object.live.OfType<GameObject>().Where(g => g.transform.parent == null).ToArray()) go.DestroyNow();
-            foreach (var o in Object.live.ToArray()) o.DestroyNow();
+            foreach (var go in Object.Snapshot().OfType<GameObject>().Where(g => g.transform.parent == null).ToArray()) go.DestroyNow();
+            foreach (var o in Object.Snapshot()) o.DestroyNow();
             behaviours.Clear();
             pendingDestroy.Clear();
             FrameCount = 0;

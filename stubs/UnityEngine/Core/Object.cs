@@ -18,7 +18,9 @@ namespace UnityEngine
         internal bool destroyed;
         string objectName;
 
-        public Object() { live.Add(this); }
+        public Object() { lock (live) live.Add(this); }
+        // Objects may be made off the main thread (textures decoded by a worker): the list is guarded.
+        internal static Object[] Snapshot() { lock (live) return live.ToArray(); }
 
         public virtual string name { get { return objectName ?? ""; } set { objectName = value; } }
         public HideFlags hideFlags { get; set; }
@@ -35,7 +37,7 @@ namespace UnityEngine
         internal virtual void DestroyNow()
         {
             destroyed = true;
-            live.Remove(this);
+            lock (live) live.Remove(this);
         }
 
         public static void Destroy(Object obj) { Destroy(obj, 0f); }
@@ -57,7 +59,7 @@ namespace UnityEngine
         // Live objects of a type; inactive game objects' components are left out unless asked for.
         internal static IEnumerable<Object> LiveOfType(Type type, bool includeInactive)
         {
-            foreach (var o in live.ToArray())
+            foreach (var o in Snapshot())
             {
                 if (o.destroyed || !type.IsInstanceOfType(o)) continue;
                 if (!includeInactive)
