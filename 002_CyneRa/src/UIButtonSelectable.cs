@@ -15,6 +15,10 @@ public class UIButtonSelectable : UIButton
     public DataModel.ItemType buttonType;
     public Color selectedColor = new Color(0f, 173f / 255f, 168f / 255f);
     public List<EventDelegate> onClickWhenSelecting = new List<EventDelegate>();
+    /// <summary>A second widget whose colour follows the button's enabled state.</summary>
+    public GameObject additionalTweenTarget;
+    Color _additionalDefaultColor = Color.white;
+    GameObject _additionalCapturedFrom;
 
     void Start()
     {
@@ -77,5 +81,26 @@ public class UIButtonSelectable : UIButton
         if (widget == null) return;
         mState = shouldBeEnabled ? State.Normal : State.Disabled;
         widget.color = !shouldBeEnabled ? disabledColor : isSelected ? selectedColor : defaultColor;
+        UIWidget additional = additionalTweenTarget != null && additionalTweenTarget == _additionalCapturedFrom ? additionalTweenTarget.GetComponent<UIWidget>() : null;
+        if (additional != null) additional.color = shouldBeEnabled ? _additionalDefaultColor : disabledColor;
+    }
+
+    /// <summary>
+    /// Takes the current colours of the targets as their normal colours: the button's own target
+    /// and/or the additional target.
+    /// </summary>
+    public void ResetDefaultColours(bool mainTarget, bool additionalTarget)
+    {
+        if (mainTarget)
+        {
+            UIWidget widget = (tweenTarget != null ? tweenTarget : gameObject).GetComponent<UIWidget>();
+            if (widget != null) defaultColor = widget.color;
+        }
+        if (additionalTarget && additionalTweenTarget != null)
+        {
+            UIWidget additional = additionalTweenTarget.GetComponent<UIWidget>();
+            if (additional != null) { _additionalDefaultColor = additional.color; _additionalCapturedFrom = additionalTweenTarget; }
+        }
+        UpdateColor(isEnabled, true);
     }
 }

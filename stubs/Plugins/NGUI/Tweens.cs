@@ -95,7 +95,6 @@ public abstract partial class UITweener : MonoBehaviour
         OnUpdate(ApplyCurve(val), isFinished);
     }
 
-    protected virtual float ApplyCurve(float val) { return val; }
 
     float BounceLogic(float val)
     {

@@ -115,7 +115,8 @@ public class UIToggle : UIWidgetContainer
     // Sets the state; with notify the onChange list runs with `current` set to this toggle.
     public void Set(bool state, bool notify = true)
     {
-        if (!mStarted) { mStarted = true; mIsActive = !state; }
+        // Before its start a toggle only takes the state, as a scene's initial value.
+        if (!mStarted) { mStarted = true; startsActive = mIsActive = state; if (activeSprite != null) activeSprite.alpha = state ? 1f : 0f; return; }
         if (mIsActive == state) return;
         if (group != 0 && state)
             foreach (var t in list.ToArray()) if (t != this && t.group == group) t.Set(false, notify);
@@ -202,7 +203,7 @@ public class UIScrollBar : UISlider
     public float barSize { get { return mSize; } set { mSize = Mathf.Clamp01(value); } }
 }
 
-public class UIInput : MonoBehaviour
+public partial class UIInput : MonoBehaviour
 {
     public enum InputType { Standard, AutoCorrect, Password }
     public enum Validation { None, Integer, Float, Alphanumeric, Username, Name, Filename }
@@ -473,7 +474,7 @@ public class UIPlaySound : MonoBehaviour
     public void Play() { }
 }
 
-public class UIKeyBinding : MonoBehaviour
+public partial class UIKeyBinding : MonoBehaviour
 {
     public enum Action { PressAndClick, Select, All }
     public enum Modifier { Any, Shift, Control, Alt, None }

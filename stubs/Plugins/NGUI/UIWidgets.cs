@@ -86,7 +86,6 @@ public partial class UIWidget : UIRect
     public virtual void MakePixelPerfect() { }
     public void SetDimensions(int w, int h) { width = w; height = h; }
     public void SetRect(float x, float y, float w, float h) { transform.localPosition = new Vector3(x + w * pivotOffset.x, y + h * pivotOffset.y); width = Mathf.RoundToInt(w); height = Mathf.RoundToInt(h); }
-    public virtual void ResizeCollider() { }
 
     // The four corners (bottom-left, top-left, top-right, bottom-right) in the widget's own space.
     public override Vector3[] localCorners
@@ -272,7 +271,7 @@ public partial class UIPanel : UIRect
     void Awake() { all.Add(this); }
     void OnDestroy() { all.Remove(this); }
 
-    public Vector2 GetViewSize() { return hasClipping ? new Vector2(mClipW, mClipH) : new Vector2(1280f, 720f); }
+    public Vector2 GetViewSize() { return hasClipping ? new Vector2(mClipW, mClipH) : new Vector2(Screen.width, Screen.height); }
     public Vector2 GetWindowSize() { return GetViewSize(); }
 
     // Centre of the clipped view in the panel's own space (the clip centre moved by the clip offset).
@@ -295,6 +294,13 @@ public partial class UIPanel : UIRect
             for (int i = 0; i < 4; i++) c[i] = transform.TransformPoint(c[i]);
             return c;
         }
+    }
+
+    // Sets the clip region from its bottom-left corner and size.
+    public void SetRect(float x, float y, float width, float height)
+    {
+        mClipW = width; mClipH = height;
+        mClipX = x + width * 0.5f; mClipY = y + height * 0.5f;
     }
 
     public bool IsVisible(Vector3 worldPos)

@@ -20,7 +20,7 @@ public class iTween : MonoBehaviour
     enum Kind { MoveTo, MoveBy, ScaleTo, RotateTo, RotateBy, PunchScale, ShakePosition, FadeTo, ValueTo }
 
     public string id, type, method;
-    public new string name;
+    string tweenName;
     public float time, delay;
     public EaseType easeType = EaseType.easeOutExpo;
     public LoopType loopType = LoopType.none;
@@ -70,7 +70,7 @@ public class iTween : MonoBehaviour
         tw.type = kind.ToString();
         tw.args = lower;
         tw.id = Guid.NewGuid().ToString();
-        tw.name = lower.Contains("name") ? (string)lower["name"] : null;
+        tw.tweenName = lower.Contains("name") ? (string)lower["name"] : null;
         tw.time = lower.Contains("time") ? Convert.ToSingle(lower["time"]) : lower.Contains("speed") ? 1f : 1f;
         tw.delay = lower.Contains("delay") ? Convert.ToSingle(lower["delay"]) : 0f;
         if (lower.Contains("easetype")) tw.easeType = lower["easetype"] is EaseType et ? et : (EaseType)Enum.Parse(typeof(EaseType), lower["easetype"].ToString(), true);
@@ -268,5 +268,5 @@ public class iTween : MonoBehaviour
         if (includechildren && target != null) foreach (Transform child in target.transform) Stop(child.gameObject, true);
     }
     public static void Stop() { foreach (var tw in FindObjectsOfType<iTween>()) { tw.isRunning = false; Destroy(tw); } }
-    public static void StopByName(string name) { foreach (var tw in FindObjectsOfType<iTween>()) if (tw.name == name) { tw.isRunning = false; Destroy(tw); } }
+    public static void StopByName(string name) { foreach (var tw in FindObjectsOfType<iTween>()) if (tw.tweenName == name) { tw.isRunning = false; Destroy(tw); } }
 }
