@@ -66,7 +66,7 @@ public static partial class NGUITools
     public static bool GetActive(Behaviour mb) { return mb != null && mb.enabled && mb.gameObject.activeInHierarchy; }
     public static bool GetActive(GameObject go) { return go != null && go.activeInHierarchy; }
 
-    public static void SetLayer(GameObject go, int layer)
+    public static void SetLayer(this GameObject go, int layer)
     {
         go.layer = layer;
         var t = go.transform;
