@@ -201,12 +201,47 @@ public class UIWrapContent : MonoBehaviour
         {
             var t = mChildren[i];
             if (t == null || !t.gameObject.activeSelf) continue;
-            int row = itemSize > 0 ? Mathf.RoundToInt(-t.localPosition.y / itemSize) : i;
-            int col = itemSize > 0 ? Mathf.RoundToInt(t.localPosition.x / itemSize) : 0;
-            if (customSizes) { row = itemPositions.IndexOf(t.localPosition.y); if (row < 0) row = startIdx + i; col = 0; }
-            int real = customSizes ? row : row * Columns + col;
-            if (minIndex != maxIndex && (real < minIndex || real > maxIndex * Columns + Columns - 1)) continue;
+            int real = RealIndex(t, i);
+            if (!InRange(real)) continue;
             onInitializeItem?.Invoke(t.gameObject, i, real, changingGallery, true);
+        }
+    }
+
+    int RealIndex(Transform t, int i)
+    {
+        if (customSizes) { int r = itemPositions.IndexOf(t.localPosition.y); return r < 0 ? startIdx + i : r; }
+        int row = itemSize > 0 ? Mathf.RoundToInt(-t.localPosition.y / itemSize) : i;
+        int col = itemSize > 0 ? Mathf.RoundToInt(t.localPosition.x / itemSize) : 0;
+        return row * Columns + col;
+    }
+
+    bool InRange(int real) { return real >= 0 && (minIndex == maxIndex || (real >= minIndex * Columns && real <= maxIndex * Columns + Columns - 1)); }
+
+    // After the scroll view moved: rows that left the view on one side move to the other side and
+    // are handed to the delegate with their new real index (down: the view moved down the list).
+    public void OnScrolled()
+    {
+        if (customSizes || itemSize <= 0) return;
+        if (mScroll == null) mScroll = NGUITools.FindInParents<UIScrollView>(gameObject);
+        if (mScroll == null || mScroll.panel == null) return;
+        if (mChildren.Count == 0) CollectChildren();
+        var c = mScroll.panel.worldCorners;
+        var centre = transform.InverseTransformPoint((c[0] + c[2]) * 0.5f);
+        int rows = Mathf.CeilToInt(mChildren.Count / (float)Columns);
+        float extents = itemSize * rows * 0.5f;
+        for (int i = 0; i < mChildren.Count; i++)
+        {
+            var t = mChildren[i];
+            if (t == null) continue;
+            var p = t.localPosition;
+            float dy = p.y - centre.y;
+            bool down = dy > extents;
+            if (!down && dy >= -extents) continue;
+            var moved = new Vector3(p.x, down ? p.y - extents * 2f : p.y + extents * 2f, p.z);
+            t.localPosition = moved;
+            int real = RealIndex(t, i);
+            if (!InRange(real)) { t.localPosition = p; continue; }
+            if (t.gameObject.activeSelf) onInitializeItem?.Invoke(t.gameObject, i, real, false, down);
         }
     }
 
@@ -289,6 +324,7 @@ public partial class UIScrollView : MonoBehaviour
         transform.localPosition += relative;
         var p = panel;
         if (p != null) { var co = p.clipOffset; p.clipOffset = new Vector2(co.x - relative.x, co.y - relative.y); }
+        foreach (var wrap in GetComponentsInChildren<UIWrapContent>()) wrap.OnScrolled();
         UpdateScrollbars(false);
     }
     public void MoveAbsolute(Vector3 absolute)
@@ -311,6 +347,7 @@ public partial class UIScrollView : MonoBehaviour
         var delta = new Vector3(co.x - nx, co.y - ny, 0f);
         transform.localPosition += delta;
         panel.clipOffset = new Vector2(nx, ny);
+        foreach (var wrap in GetComponentsInChildren<UIWrapContent>()) wrap.OnScrolled();
         if (updateScrollbars) UpdateScrollbars(true);
     }
 
