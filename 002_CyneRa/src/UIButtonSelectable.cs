@@ -20,8 +20,9 @@ public class UIButtonSelectable : UIButton
     Color _additionalDefaultColor = Color.white;
     GameObject _additionalCapturedFrom;
 
-    void Start()
+    protected override void Start()
     {
+        base.Start();
         UpdateColor(isEnabled, true);
     }
 

@@ -19,15 +19,25 @@ public class UIButtonColor : UIWidgetContainer
     protected bool mInitDone;
     protected State mState = State.Normal;
 
-    public Color defaultColor { get { return mDefaultColor; } set { mDefaultColor = value; } }
+    public Color defaultColor { get { Init(); return mDefaultColor; } set { mInitDone = true; mDefaultColor = value; } }
     public virtual State state { get { return mState; } set { SetState(value, false); } }
     public virtual bool isEnabled { get { return enabled; } set { enabled = value; } }
 
-    protected virtual void OnEnable() { }
+    // The normal colour is the target widget's colour when the button first needs it.
+    protected void Init()
+    {
+        if (mInitDone) return;
+        mInitDone = true;
+        var w = (tweenTarget != null ? tweenTarget : gameObject).GetComponent<UIWidget>();
+        if (w != null) mDefaultColor = w.color;
+    }
+
+    protected virtual void Start() { Init(); }
 
     // The target widget takes the colour of the state.
     public virtual void SetState(State s, bool instant)
     {
+        Init();
         mState = s;
         UpdateColor(instant);
     }
