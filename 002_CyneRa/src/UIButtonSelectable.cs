@@ -2,10 +2,10 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// An NGUI button that stays selected once clicked: the tab and tool buttons of the interface.
-/// Buttons under the same selectableButtonRoot act as one group (selecting one deselects the
-/// others); a button without a root toggles its selection. onClickWhenSelecting runs when a click
-/// selects the button, onClick on every click.
+/// An NGUI button that a click selects and a second click deselects: the tab, tool and list
+/// buttons of the interface. Buttons under the same selectableButtonRoot act as one group
+/// (selecting one deselects the others). onClickWhenSelecting runs when a click selects the
+/// button, onClick on every click.
 /// </summary>
 public class UIButtonSelectable : UIButton
 {
@@ -31,16 +31,15 @@ public class UIButtonSelectable : UIButton
         if (!isEnabled) return;
         if (isSelectable)
         {
-            bool wasSelected = isSelected;
-            if (selectableButtonRoot != null)
+            bool select = !isSelected;
+            if (select && selectableButtonRoot != null)
             {
                 foreach (var other in selectableButtonRoot.GetComponentsInChildren<UIButtonSelectable>())
                     if (other != this && other.isSelected) other.ChangeSelection(false);
-                ChangeSelection(true);
             }
-            else ChangeSelection(!isSelected);
+            ChangeSelection(select);
 
-            if (isSelected && !wasSelected)
+            if (select)
             {
                 var prev = current;
                 current = this;

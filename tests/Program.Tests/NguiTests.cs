@@ -101,5 +101,62 @@ namespace Program.Tests
             UICamera.Notify(progress.cancelButton, "OnClick", null);
             Assert.Equal(1, cancels);
         }
+
+        [Fact]
+        public void AlphabeticalListSelectsOneItemAtATimeAndKnowsWhereEachLetterStarts()
+        {
+            Engine.Reset();
+            var camera = new GameObject("UICamera").AddComponent<Camera>();
+            camera.orthographic = true;
+            camera.transform.position = new Vector3(0f, 0f, -10f);
+            var listObject = new GameObject("Countries");
+            listObject.SetActive(false);
+            var list = listObject.AddComponent<AlphabeticalList>();
+            list.listPanel = new GameObject("List").AddComponent<UIScrollView>();
+            list.listPanel.gameObject.AddComponent<UIPanel>();
+            list.listPanel.movement = UIScrollView.Movement.Vertical;
+            list.itemTable = new GameObject("Table").AddComponent<UITable>();
+            list.itemTable.transform.SetParent(list.listPanel.transform);
+            list.itemTable.padding = new Vector2(0f, 4f);
+            list.itemHeight = 40f;
+            list.navigationCollider = new GameObject("Navigation");
+            list.navigationCollider.AddComponent<BoxCollider>();
+            list.navigationLetters = new UILabel[3];
+            for (int i = 0; i < 3; i++) list.navigationLetters[i] = new GameObject(((char)('A' + i)).ToString()).AddComponent<UILabel>();
+            var prefab = new GameObject("Item");
+            prefab.AddComponent<UIButtonSelectable>();
+            var items = new GameObject("Items").transform;
+            items.SetParent(prefab.transform);
+            new GameObject("Label").AddComponent<UILabel>().transform.SetParent(items);
+            new GameObject("Icon").AddComponent<UISprite>().transform.SetParent(items);
+            list.itemPrefab = prefab;
+            listObject.SetActive(true);
+
+            var names = new[] { "Austria", "Belgium", "Brazil", "Chile" };
+            var codes = new[] { "at", "be", "br", "cl" };
+            list.AddItemsToList(ref names, ref codes);
+            Engine.Step();
+            Assert.Equal(4, list.itemTable.transform.childCount);
+            var brazil = list.itemTable.transform.Find("Brazil");
+            Assert.Equal("Brazil", brazil.Find("Items/Label").GetComponent<UILabel>().text);
+            Assert.Equal("br", brazil.Find("Items/Icon").GetComponent<UISprite>().spriteName);
+            Assert.Equal(new[] { 0f, 44f, 132f }, list.startPositionForLetter);
+
+            var belgium = list.itemTable.transform.Find("Belgium");
+            UICamera.Notify(belgium.gameObject, "OnClick", null);
+            Assert.Equal("Belgium", list.currentItem);
+            UICamera.Notify(brazil.gameObject, "OnClick", null);
+            Assert.Equal("Brazil", list.currentItem);
+            Assert.False(belgium.GetComponent<UIButtonSelectable>().isSelected);
+            Assert.True(brazil.GetComponent<UIButtonSelectable>().isSelected);
+
+            // A second click deselects the item and leaves the current item as it was.
+            UICamera.Notify(brazil.gameObject, "OnClick", null);
+            Assert.False(brazil.GetComponent<UIButtonSelectable>().isSelected);
+            Assert.Equal("Brazil", list.currentItem);
+
+            list.SelectListItem("Chile");
+            Assert.Equal(new[] { false, false, false, true }, System.Array.ConvertAll(new[] { "Austria", "Belgium", "Brazil", "Chile" }, n => list.itemTable.transform.Find(n).GetComponent<UIButtonSelectable>().isSelected));
+        }
     }
 }
