@@ -125,6 +125,29 @@ public class iTween : MonoBehaviour
             case Kind.ValueTo:
                 fromValue = args["from"]; toValue = args["to"];
                 break;
+            case Kind.FadeTo:
+                from3.x = Alpha;
+                to3.x = args.Contains("alpha") ? Convert.ToSingle(args["alpha"]) : args.Contains("amount") ? Convert.ToSingle(args["amount"]) : from3.x;
+                break;
+        }
+    }
+
+    // The alpha of the object's widget, else of its renderer's material.
+    float Alpha
+    {
+        get
+        {
+            var w = GetComponent<UIWidget>();
+            if (w != null) return w.alpha;
+            var r = GetComponent<Renderer>();
+            return r != null && r.material != null ? r.material.color.a : 1f;
+        }
+        set
+        {
+            var w = GetComponent<UIWidget>();
+            if (w != null) { w.alpha = value; return; }
+            var r = GetComponent<Renderer>();
+            if (r != null && r.material != null) { var c = r.material.color; c.a = value; r.material.color = c; }
         }
     }
 
@@ -218,6 +241,7 @@ public class iTween : MonoBehaviour
                 if (isLocal) t.localPosition = start3 + shake; else t.position = start3 + shake;
                 break;
             case Kind.ValueTo: SendUpdate(Interpolate(f)); break;
+            case Kind.FadeTo: Alpha = Mathf.LerpUnclamped(from3.x, to3.x, f); break;
         }
     }
 
