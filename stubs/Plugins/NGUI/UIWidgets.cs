@@ -142,7 +142,15 @@ public partial class UIWidget : UIRect
         var rect = a.target.GetComponent<UIRect>();
         var parentT = transform.parent;
         Vector3 lo, hi;
+        var cam = rect == null ? a.target.GetComponent<Camera>() : null;
         if (rect != null) { var wc = rect.worldCorners; lo = wc[0]; hi = wc[2]; }
+        else if (cam != null)
+        {
+            // A camera target: the corners of its view in the widget's plane.
+            float dist = Vector3.Dot(transform.position - cam.transform.position, cam.transform.forward);
+            lo = cam.ViewportToWorldPoint(new Vector3(0f, 0f, dist));
+            hi = cam.ViewportToWorldPoint(new Vector3(1f, 1f, dist));
+        }
         else lo = hi = a.target.position;
         if (parentT != null) { lo = parentT.InverseTransformPoint(lo); hi = parentT.InverseTransformPoint(hi); }
         float v = horizontal ? Mathf.Lerp(lo.x, hi.x, a.relative) : Mathf.Lerp(lo.y, hi.y, a.relative);
