@@ -184,6 +184,7 @@ public partial class UICamera
     }
 
     MouseOrTouch mSimulated;
+    Vector2 mLastMouse = new Vector2(float.NaN, float.NaN);
 
     // One step of a touch: pressed at the position, moved there while held (drag), or released.
     public void SimulateTouchOnScreen(Vector2 pos, bool pressed, bool released, bool drag)
@@ -225,6 +226,7 @@ public partial class UICamera
                 if (touch.current == go && touch.totalDelta.magnitude < mouseClickThreshold) Notify(go, "OnClick", null);
                 touch.pressed = null;
                 mSimulated = null;
+                hoveredObject = null;
             }
         }
         finally { currentTouch = previous; }
@@ -235,6 +237,8 @@ public partial class UICamera
     {
         if (!useMouse || cachedCamera == null || list.Count == 0 || list[0] != this) return;
         Vector2 pos = Input.mousePosition;
+        // The mouse hovers over what is under it while no button is held.
+        if (!Input.GetMouseButton(0) && !Input.GetMouseButtonUp(0) && pos != mLastMouse) { mLastMouse = pos; hoveredObject = Raycast(pos); }
         if (Input.GetMouseButtonDown(0)) SimulateTouchOnScreen(pos, true, false, false);
         else if (Input.GetMouseButton(0) && mSimulated != null) SimulateTouchOnScreen(pos, false, false, true);
         if (Input.GetMouseButtonUp(0) && mSimulated != null) SimulateTouchOnScreen(pos, false, true, false);

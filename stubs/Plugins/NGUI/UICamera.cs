@@ -124,6 +124,8 @@ public partial class UICamera : MonoBehaviour
             selectedObject = go;
             Notify(go, "OnPress", false);
             Notify(go, "OnClick", null);
+            // A touch that ends hovers over nothing.
+            hoveredObject = null;
         }
         finally { currentTouch = previous; }
     }
