@@ -19,15 +19,25 @@ public class UIButtonColor : UIWidgetContainer
     protected bool mInitDone;
     protected State mState = State.Normal;
 
-    public Color defaultColor { get { return mDefaultColor; } set { mDefaultColor = value; } }
+    public Color defaultColor { get { Init(); return mDefaultColor; } set { mInitDone = true; mDefaultColor = value; } }
     public virtual State state { get { return mState; } set { SetState(value, false); } }
     public virtual bool isEnabled { get { return enabled; } set { enabled = value; } }
 
-    protected virtual void OnEnable() { }
+    // The normal colour is the target widget's colour when the button first needs it.
+    protected void Init()
+    {
+        if (mInitDone) return;
+        mInitDone = true;
+        var w = (tweenTarget != null ? tweenTarget : gameObject).GetComponent<UIWidget>();
+        if (w != null) mDefaultColor = w.color;
+    }
+
+    protected virtual void Start() { Init(); }
 
     // The target widget takes the colour of the state.
     public virtual void SetState(State s, bool instant)
     {
+        Init();
         mState = s;
         UpdateColor(instant);
     }
@@ -115,7 +125,8 @@ public class UIToggle : UIWidgetContainer
     // Sets the state; with notify the onChange list runs with `current` set to this toggle.
     public void Set(bool state, bool notify = true)
     {
-        if (!mStarted) { mStarted = true; mIsActive = !state; }
+        // Before its start a toggle only takes the state, as a scene's initial value.
+        if (!mStarted) { mStarted = true; startsActive = mIsActive = state; if (activeSprite != null) activeSprite.alpha = state ? 1f : 0f; return; }
         if (mIsActive == state) return;
         if (group != 0 && state)
             foreach (var t in list.ToArray()) if (t != this && t.group == group) t.Set(false, notify);
@@ -202,7 +213,7 @@ public class UIScrollBar : UISlider
     public float barSize { get { return mSize; } set { mSize = Mathf.Clamp01(value); } }
 }
 
-public class UIInput : MonoBehaviour
+public partial class UIInput : MonoBehaviour
 {
     public enum InputType { Standard, AutoCorrect, Password }
     public enum Validation { None, Integer, Float, Alphanumeric, Username, Name, Filename }
@@ -473,7 +484,7 @@ public class UIPlaySound : MonoBehaviour
     public void Play() { }
 }
 
-public class UIKeyBinding : MonoBehaviour
+public partial class UIKeyBinding : MonoBehaviour
 {
     public enum Action { PressAndClick, Select, All }
     public enum Modifier { Any, Shift, Control, Alt, None }
