@@ -28,7 +28,7 @@ namespace SmartLocalization
 
     public class LanguageManager : MonoBehaviour
     {
-        public const string DefaultLanguageCode = "en";
+        public const string DefaultLanguageCode = "en-US";
         static LanguageManager instance;
         readonly Dictionary<string, string> texts = new Dictionary<string, string>();
 

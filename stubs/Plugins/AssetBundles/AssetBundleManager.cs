@@ -1,0 +1,65 @@
+// Stand-in of Unity's AssetBundleManager sample. No asset bundles ship with the scripts: loading a bundled level
+// runs the builder that a stand-in registered for that level name (e.g. the TTF Text font store), else it
+// only logs the level as missing. The manager counts as initialised once its base directory is set.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace AssetBundles
+{
+    public abstract class AssetBundleLoadOperation : IEnumerator
+    {
+        public object Current { get { return null; } }
+        public bool MoveNext() { return !IsDone(); }
+        public void Reset() { }
+        public abstract bool IsDone();
+    }
+
+    public class AssetBundleLoadLevelOperation : AssetBundleLoadOperation
+    {
+        public readonly string assetBundleName, levelName;
+        public readonly bool isAdditive;
+        bool done;
+
+        public AssetBundleLoadLevelOperation(string assetBundleName, string levelName, bool isAdditive)
+        {
+            this.assetBundleName = assetBundleName; this.levelName = levelName; this.isAdditive = isAdditive;
+        }
+
+        public override bool IsDone()
+        {
+            if (!done)
+            {
+                done = true;
+                Action build;
+                if (AssetBundleManager.levelBuilders.TryGetValue(levelName, out build)) build();
+                else Debug.LogWarning("AssetBundleManager: level " + levelName + " of bundle " + assetBundleName + " is not available");
+            }
+            return true;
+        }
+    }
+
+    public class AssetBundleManager : MonoBehaviour
+    {
+        internal static readonly Dictionary<string, Action> levelBuilders = new Dictionary<string, Action>();
+        static string baseDownloadingURL;
+
+        /// <summary>Registers what a bundled level puts in the scene.</summary>
+        public static void RegisterLevel(string levelName, Action build) { levelBuilders[levelName] = build; }
+
+        public static string BaseDownloadingURL { get { return baseDownloadingURL; } set { baseDownloadingURL = value; } }
+
+        public static void SetSourceAssetBundleDirectoryBase()
+        {
+            baseDownloadingURL = System.IO.Path.Combine(Application.streamingAssetsPath, "AssetBundles");
+        }
+
+        public static bool IsInitialized() { return baseDownloadingURL != null; }
+
+        public static AssetBundleLoadOperation LoadLevelAsync(string assetBundleName, string levelName, bool isAdditive)
+        {
+            return new AssetBundleLoadLevelOperation(assetBundleName, levelName, isAdditive);
+        }
+    }
+}

@@ -1,0 +1,16 @@
+// Stand-in of the Smartlook analytics SDK (an analytics service that is not rebuilt): events are only recorded.
+using System.Collections.Generic;
+
+namespace SmartlookUnity
+{
+    public static class Smartlook
+    {
+        public static readonly List<string> TrackedEvents = new List<string>();
+        public static bool IsRecording { get; private set; }
+
+        public static void SetupAndStartRecording(string key) { IsRecording = true; }
+        public static void StartRecording() { IsRecording = true; }
+        public static void StopRecording() { IsRecording = false; }
+        public static void TrackCustomEvent(string eventName) { TrackedEvents.Add(eventName); }
+    }
+}

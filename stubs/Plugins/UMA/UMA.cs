@@ -1,0 +1,146 @@
+// Stand-in of the UMA character plugin: an avatar's recipe (race, slots, DNA values) that UMATextRecipe saves to
+// and loads from JSON text, the UMAData of a built avatar (its animator, renderer, generator state and skeleton)
+// and the skeleton's bones, found by the hash of their names under the avatar's hierarchy. No mesh is built.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace UMA
+{
+    public class UMAContext : MonoBehaviour { }
+
+    public class UMAGeneratorBase : MonoBehaviour
+    {
+        public bool animatorPlaying;
+    }
+
+    public abstract class UMARecipeBase : ScriptableObject
+    {
+        public abstract void Load(UMAData.UMARecipe umaRecipe, UMAContext context);
+        public abstract void Save(UMAData.UMARecipe umaRecipe, UMAContext context);
+    }
+
+    /// <summary>A recipe kept as text.</summary>
+    public class UMATextRecipe : UMARecipeBase
+    {
+        public string recipeString = "";
+        static readonly System.Text.Json.JsonSerializerOptions Options = new System.Text.Json.JsonSerializerOptions { IncludeFields = true };
+
+        public override void Save(UMAData.UMARecipe umaRecipe, UMAContext context)
+        {
+            recipeString = umaRecipe == null ? "" : System.Text.Json.JsonSerializer.Serialize(umaRecipe, Options);
+        }
+
+        public override void Load(UMAData.UMARecipe umaRecipe, UMAContext context)
+        {
+            if (umaRecipe == null || string.IsNullOrEmpty(recipeString)) return;
+            var read = System.Text.Json.JsonSerializer.Deserialize<UMAData.UMARecipe>(recipeString, Options);
+            umaRecipe.raceName = read.raceName;
+            umaRecipe.slots = read.slots ?? new List<string>();
+            umaRecipe.dna = read.dna ?? new Dictionary<string, float>();
+        }
+    }
+
+    /// <summary>The bones of an avatar, by the hash of their names.</summary>
+    public class UMASkeleton
+    {
+        readonly Dictionary<int, GameObject> bones = new Dictionary<int, GameObject>();
+
+        public UMASkeleton(Transform rootBone)
+        {
+            if (rootBone != null) Add(rootBone);
+        }
+
+        void Add(Transform t)
+        {
+            bones[UMAUtils.StringToHash(t.name)] = t.gameObject;
+            foreach (Transform child in t) Add(child);
+        }
+
+        public IEnumerable<int> BoneHashes { get { return bones.Keys.ToList(); } }
+        public GameObject GetBoneGameObject(int nameHash) { GameObject go; return bones.TryGetValue(nameHash, out go) ? go : null; }
+        public bool HasBone(int nameHash) { return bones.ContainsKey(nameHash); }
+    }
+
+    public static class UMAUtils
+    {
+        public static int StringToHash(string name) { return Animator.StringToHash(name); }
+    }
+
+    public class UMAData : MonoBehaviour
+    {
+        [Serializable]
+        public class UMARecipe
+        {
+            public string raceName = "";
+            public List<string> slots = new List<string>();
+            public Dictionary<string, float> dna = new Dictionary<string, float>();
+        }
+
+        public UMARecipe umaRecipe = new UMARecipe();
+        public UMAGeneratorBase umaGenerator;
+        public Animator animator;
+        public SkinnedMeshRenderer myRenderer;
+        public bool isTextureDirty;
+        public bool isMeshDirty;
+        UMASkeleton builtSkeleton;
+
+        /// <summary>The bones under the avatar's "Root" object.</summary>
+        public UMASkeleton skeleton
+        {
+            get
+            {
+                if (builtSkeleton == null)
+                {
+                    var root = transform.Find("Root");
+                    if (root != null) builtSkeleton = new UMASkeleton(root);
+                }
+                return builtSkeleton;
+            }
+            set { builtSkeleton = value; }
+        }
+
+        void Awake()
+        {
+            if (animator == null) animator = GetComponent<Animator>();
+            if (myRenderer == null) myRenderer = GetComponentInChildren<SkinnedMeshRenderer>();
+        }
+    }
+
+    public class UMAAvatarBase : MonoBehaviour
+    {
+        public UMAContext context;
+        public UMAData umaData;
+        public UMARecipeBase umaRecipe;
+        public UMAGeneratorBase umaGenerator;
+
+        /// <summary>Loads the recipe into the avatar's UMAData.</summary>
+        public virtual void Load(UMARecipeBase recipe)
+        {
+            umaRecipe = recipe;
+            if (umaData == null) umaData = GetComponent<UMAData>() ?? gameObject.AddComponent<UMAData>();
+            if (umaData.umaGenerator == null) umaData.umaGenerator = umaGenerator;
+            recipe?.Load(umaData.umaRecipe, context);
+        }
+    }
+
+    public class UMADynamicAvatar : UMAAvatarBase
+    {
+        public bool loadOnStart;
+        void Start() { if (loadOnStart && umaRecipe != null) Load(umaRecipe); }
+    }
+
+    /// <summary>The scene object that makes random avatars; the game only keeps a reference to it.</summary>
+    public class UMACrowd : MonoBehaviour
+    {
+        public UMAGeneratorBase generator;
+    }
+
+    /// <summary>The slots that avatars can be built from.</summary>
+    public class SlotLibrary : MonoBehaviour
+    {
+        public List<string> slotNames = new List<string>();
+        public bool HasSlot(string name) { return slotNames.Contains(name); }
+    }
+}
