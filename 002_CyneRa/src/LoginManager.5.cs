@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using BabylonExport.Entities;
 using DataModel;
 using SmartLocalization;
 using UnityEngine;
@@ -472,7 +471,7 @@ public partial class LoginManager : MonoBehaviour
 
         categorySectionStep3a[visibleIdx].SetActive(true);
         labelLicenceDescriptionStep3a[visibleIdx].text = codeDescription;
-        HideLicenceInputLoadingIndicator();
+        HideLicenceInputLoadingIndicator(true);
 
         // Possible a Alpha/Beta override key - so don't show the green tick
         if (UserSettings.Instance.GetCodeID() == 0)

@@ -559,12 +559,12 @@ public partial class ShapeManager : MonoBehaviour
         }
     }
 
-    public void ZoomIn(bool zoomAtTouchPosition)
+    public void ZoomIn(bool zoomAtTouchPosition = false)
     {
         OnPinchOccurred(-zoomInStep, 1, zoomAtTouchPosition);
     }
 
-    public void OnPinchOccurred(float val, float zoomMultiplier, bool zoomAtTouchPosition)
+    public void OnPinchOccurred(float val, float zoomMultiplier, bool zoomAtTouchPosition = false)
     {
         // Pinch values are damped by 0.15 before they reach the camera. Example: -1 becomes -0.15.
         // zoomMultiplier is not used here.
@@ -726,6 +726,24 @@ public partial class ShapeManager : MonoBehaviour
     public void ReCenterDesignToCamera()
     {
         AverageDesignPosition();
+    }
+
+    /// <summary>
+    /// Points the editor camera at the mean position of the design's shapes, keeping its distance.
+    /// An empty design leaves the camera where it is.
+    /// </summary>
+    void AverageDesignPosition()
+    {
+        if (shapeCanvas == null || shapeCanvas.shapesDict.Count == 0)
+            return;
+
+        Vector3 sum = Vector3.zero;
+        foreach (KeyValuePair<int, GameObject> kvp in shapeCanvas.shapesDict)
+            sum += kvp.Value.transform.position;
+
+        Camera editorCamera = ReferenceManagerSplash.Instance.editorShapesCamera;
+        CameraOrbit cameraOrbit = editorCamera.GetComponent<CameraOrbit>();
+        cameraOrbit.SetTargetPosition(sum / shapeCanvas.shapesDict.Count, cameraOrbit.distance, editorCamera.GetComponent<TweenTransform>());
     }
 
     public void OnZoom()
