@@ -26,6 +26,7 @@ namespace RenderHeads.Media.AVProVideo
 
     public interface IMediaControl
     {
+        bool CanPlay();
         bool IsPlaying();
         bool IsFinished();
         bool IsPaused();
@@ -110,6 +111,8 @@ namespace RenderHeads.Media.AVProVideo
         }
 
         public float GetDurationMs() { return DurationMs; }
+        /// <summary>True once the opened video's ReadyToPlay has been raised.</summary>
+        public bool CanPlay() { return opened && !due.Contains(MediaPlayerEvent.EventType.ReadyToPlay); }
         public bool IsPlaying() { return opened && playing; }
         public bool IsFinished() { return finished; }
         public bool IsPaused() { return paused; }

@@ -204,7 +204,7 @@ namespace CsgUnityMaster
 
     public class CsgOperation
     {
-        public enum ECsgOperation { CsgOper_Additive, CsgOper_Subtractive, CsgOper_Intersect }
+        public enum ECsgOperation { CsgOper_Additive, CsgOper_Subtractive, CsgOper_Intersection }
     }
 
     public class CSGObject : MonoBehaviour

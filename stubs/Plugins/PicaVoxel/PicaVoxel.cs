@@ -76,6 +76,30 @@ namespace PicaVoxel
             if (Voxels == null || Voxels.Length != XSize * YSize * ZSize) Voxels = new Voxel[XSize * YSize * ZSize];
         }
 
+        /// <summary>Changes the frame's size, keeping the voxels that still fit.</summary>
+        public void Resize(int x, int y, int z)
+        {
+            EnsureVoxels();
+            var old = Voxels; int ox = XSize, oy = YSize, oz = ZSize;
+            XSize = x; YSize = y; ZSize = z;
+            Voxels = new Voxel[x * y * z];
+            for (int k = 0; k < Math.Min(oz, z); k++)
+                for (int j = 0; j < Math.Min(oy, y); j++)
+                    for (int i = 0; i < Math.Min(ox, x); i++)
+                        Voxels[Index(i, j, k)] = old[i + ox * (j + oy * k)];
+        }
+
+        /// <summary>True when a filled voxel lies outside the given size.</summary>
+        public bool HasVoxelsOutside(int x, int y, int z)
+        {
+            EnsureVoxels();
+            for (int k = 0; k < ZSize; k++)
+                for (int j = 0; j < YSize; j++)
+                    for (int i = 0; i < XSize; i++)
+                        if ((i >= x || j >= y || k >= z) && Voxels[Index(i, j, k)].Active) return true;
+            return false;
+        }
+
         public bool IsPointOutsideOfFrame(PicaVoxelPoint p) { return p.X < 0 || p.Y < 0 || p.Z < 0 || p.X >= XSize || p.Y >= YSize || p.Z >= ZSize; }
         int Index(int x, int y, int z) { return x + XSize * (y + YSize * z); }
 
@@ -155,5 +179,23 @@ namespace PicaVoxel
         }
 
         public void UpdateAllChunks() { foreach (var f in Frames) f.UpdateAllChunks(); }
+
+        public bool WillWeLoseDataAtNewSize(int x, int y, int z) { return GetCurrentFrame().HasVoxelsOutside(x, y, z); }
+
+        /// <summary>Resizes the current frame (its voxels that fit stay) and rebuilds it.</summary>
+        public void ChangeCurrentFrameSize(int x, int y, int z, bool quiet = false)
+        {
+            XSize = x; YSize = y; ZSize = z;
+            var f = GetCurrentFrame();
+            f.Resize(x, y, z);
+            f.UpdateAllChunks();
+        }
+
+        /// <summary>Sets the size of the volume and of all its frames.</summary>
+        public void SetBounds(int x, int y, int z)
+        {
+            XSize = x; YSize = y; ZSize = z;
+            foreach (var f in Frames) f.Resize(x, y, z);
+        }
     }
 }

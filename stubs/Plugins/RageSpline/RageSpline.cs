@@ -33,6 +33,30 @@ public class RageCurve
     public RageCurve() { }
     public RageCurve(RageSplinePoint[] points) { this.points = points; }
 
+    /// <summary>True when two segments of the sampled closed outline cross (it is not a simple shape).</summary>
+    public bool HasIntersectingLines(int samplesPerSpan = 8)
+    {
+        int n = points.Length * Math.Max(1, samplesPerSpan);
+        if (points.Length < 3) return false;
+        var p = new Vector2[n];
+        for (int i = 0; i < n; i++) p[i] = GetPoint((float)i / n);
+        for (int i = 0; i < n; i++)
+            for (int j = i + 2; j < n; j++)
+            {
+                if (i == 0 && j == n - 1) continue;
+                if (SegmentsCross(p[i], p[(i + 1) % n], p[j], p[(j + 1) % n])) return true;
+            }
+        return false;
+    }
+
+    static bool SegmentsCross(Vector2 a, Vector2 b, Vector2 c, Vector2 d)
+    {
+        float d1 = Cross(d - c, a - c), d2 = Cross(d - c, b - c), d3 = Cross(b - a, c - a), d4 = Cross(b - a, d - a);
+        return ((d1 > 0 && d2 < 0) || (d1 < 0 && d2 > 0)) && ((d3 > 0 && d4 < 0) || (d3 < 0 && d4 > 0));
+    }
+
+    static float Cross(Vector2 u, Vector2 v) { return u.x * v.y - u.y * v.x; }
+
     /// <summary>The point at t in 0..1 along the closed outline.</summary>
     public Vector3 GetPoint(float t)
     {

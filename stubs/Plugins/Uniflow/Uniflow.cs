@@ -77,6 +77,14 @@ namespace gk
             transform.localRotation = Quaternion.Euler(0f, angle, 0f);
         }
 
+        /// <summary>A click on the thumbnail: it becomes the gallery's selected one, which then opens.</summary>
+        public void OnClickEvent()
+        {
+            if (gallery == null) return;
+            if (!selected) gallery.SendMessage("ForceChangeSelectedIndex", index, SendMessageOptions.DontRequireReceiver);
+            gallery.SendMessage("SelectedThumbnailClicked", SendMessageOptions.DontRequireReceiver);
+        }
+
         public void Replace(Vector3 localPosition) { transform.localPosition = localPosition; }
 
         public void ZoomIn(Vector3 worldPosition, Quaternion worldRotation)

@@ -1,6 +1,7 @@
 // Stand-in of the VacuumShaders plugins. Adjust_HueSaturateLightness is a hue/saturation/lightness setting that
 // really adjusts colours. TheAmazingWireframeGenerator rebuilds its object's mesh as separate triangles whose
-// vertex colours carry barycentric coordinates, the data a wireframe shader reads (nothing is drawn here).
+// vertex colours carry barycentric coordinates, the data a wireframe shader reads (nothing is drawn here);
+// WireframeManager keeps one such wire mesh per display mesh.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -40,6 +41,35 @@ namespace VacuumShaders.TextureAdjustments
 }
 
 
+/// <summary>The wire meshes made from display meshes, one per display mesh.</summary>
+public static class WireframeManager
+{
+    static readonly Dictionary<Mesh, Mesh> wires = new Dictionary<Mesh, Mesh>();
+
+    public static Mesh GetWireMesh(Mesh source)
+    {
+        Mesh wire;
+        if (wires.TryGetValue(source, out wire) && wire != null) return wire;
+        Vector3[] v = source.vertices; int[] t = source.triangles;
+        var verts = new Vector3[t.Length]; var cols = new Color[t.Length]; var tris = new int[t.Length];
+        Color[] corners = { new Color(1, 0, 0), new Color(0, 1, 0), new Color(0, 0, 1) };
+        for (int i = 0; i < t.Length; i++) { verts[i] = v[t[i]]; cols[i] = corners[i % 3]; tris[i] = i; }
+        wire = new Mesh { name = source.name + " (wireframe)" };
+        wire.vertices = verts; wire.colors = cols; wire.triangles = tris;
+        wire.RecalculateNormals(); wire.RecalculateBounds();
+        wires[source] = wire;
+        return wire;
+    }
+
+    public static void DestroyWireMesh(Mesh source)
+    {
+        Mesh wire;
+        if (source == null || !wires.TryGetValue(source, out wire)) return;
+        wires.Remove(source);
+        if (wire != null) UnityEngine.Object.Destroy(wire);
+    }
+}
+
 /// <summary>Turns the object's mesh into wireframe-ready triangles when it starts.</summary>
 public class TheAmazingWireframeGenerator : MonoBehaviour
 {
@@ -52,13 +82,6 @@ public class TheAmazingWireframeGenerator : MonoBehaviour
         var filter = GetComponent<MeshFilter>();
         if (filter == null || filter.sharedMesh == null) return;
         originalMesh = filter.sharedMesh;
-        Vector3[] v = originalMesh.vertices; int[] t = originalMesh.triangles;
-        var verts = new Vector3[t.Length]; var cols = new Color[t.Length]; var tris = new int[t.Length];
-        Color[] corners = { new Color(1, 0, 0), new Color(0, 1, 0), new Color(0, 0, 1) };
-        for (int i = 0; i < t.Length; i++) { verts[i] = v[t[i]]; cols[i] = corners[i % 3]; tris[i] = i; }
-        var mesh = new Mesh { name = originalMesh.name + " (wireframe)" };
-        mesh.vertices = verts; mesh.colors = cols; mesh.triangles = tris;
-        mesh.RecalculateNormals(); mesh.RecalculateBounds();
-        filter.sharedMesh = mesh;
+        filter.sharedMesh = WireframeManager.GetWireMesh(originalMesh);
     }
 }
