@@ -169,6 +169,12 @@ namespace BestHTTP
             pump.requests.Add(request);
         }
 
-        void Update() { requests.RemoveAll(r => r.Pump()); }
+        void Update()
+        {
+            requests.RemoveAll(r => r.Pump());
+            // The requests run in real time: a frame while one is on its way gives it a moment, so frames
+            // stepped back to back (by a test) do not race past its reply.
+            if (requests.Count > 0) System.Threading.Thread.Sleep(1);
+        }
     }
 }
