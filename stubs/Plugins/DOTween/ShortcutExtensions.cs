@@ -1,5 +1,5 @@
 // Stand-in of the DOTween plugin: the shortcut tweens of transforms (move, rotate, scale, punch, shake, path,
-// look-at). Punches and shakes wobble around the value that the transform had and end back on it.
+// look-at), cameras (field of view, orthographic size) and materials (colour, float). Punches and shakes wobble around the value that the transform had and end back on it.
 using System;
 using UnityEngine;
 
@@ -151,7 +151,18 @@ namespace DG.Tweening
             return 0.5f * (2f * p1 + (p2 - p0) * u + (2f * p0 - 5f * p1 + 4f * p2 - p3) * u * u + (3f * p1 - p0 - 3f * p2 + p3) * u * u * u);
         }
 
+        public static TweenerCore<float> DOFieldOfView(this Camera target, float endValue, float duration) { return F(target, () => target.fieldOfView, v => target.fieldOfView = v, endValue, duration); }
+        public static TweenerCore<float> DOOrthoSize(this Camera target, float endValue, float duration) { return F(target, () => target.orthographicSize, v => target.orthographicSize = v, endValue, duration); }
+
+        public static TweenerCore<Color> DOColor(this Material target, Color endValue, float duration) { return DOColor(target, endValue, "_Color", duration); }
+        public static TweenerCore<Color> DOColor(this Material target, Color endValue, string property, float duration)
+        {
+            var t = DOTween.To(() => target.GetColor(property), c => target.SetColor(property, c), endValue, duration); t.target = target; return t;
+        }
+        public static TweenerCore<float> DOFloat(this Material target, float endValue, string property, float duration) { return F(target, () => target.GetFloat(property), v => target.SetFloat(property, v), endValue, duration); }
+
         /// <summary>Kills the tweens of the target; complete puts them at their end first.</summary>
         public static int DOKill(this Component target, bool complete = false) { return DOTween.Kill(target, complete); }
+        public static int DOKill(this Material target, bool complete = false) { return DOTween.Kill(target, complete); }
     }
 }

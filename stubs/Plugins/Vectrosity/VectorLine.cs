@@ -16,6 +16,8 @@ namespace Vectrosity
 
         public string name;
         public Vector3[] points3;
+        /// <summary>The screen points of a line made from them.</summary>
+        public Vector2[] points2;
         public Material material;
         public float lineWidth;
         public LineType lineType;
@@ -47,6 +49,14 @@ namespace Vectrosity
         public static VectorLine SetLine(Color color, params Vector3[] points)
         {
             var line = new VectorLine("Line", points, null, 1f, LineType.Continuous) { color = color };
+            line.Draw3D();
+            return line;
+        }
+
+        /// <summary>A continuous line through screen points (pixels), drawn at once.</summary>
+        public static VectorLine SetLine(Color color, params Vector2[] points)
+        {
+            var line = new VectorLine("Line", Array.ConvertAll(points, p => new Vector3(p.x, p.y, 0f)), null, 1f, LineType.Continuous) { color = color, points2 = points };
             line.Draw3D();
             return line;
         }
