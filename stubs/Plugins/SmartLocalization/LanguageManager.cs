@@ -1,6 +1,6 @@
 // Stand-in of the SmartLocalization plugin's LanguageManager: the languages and their keyed texts are read from
-// the game's resource files, Application.dataRoot/Resources/Localization/Language.resx (the default texts) and
-// Language.<code>.resx (one per language, e.g. Language.ar.resx), in the .resx XML form
+// the game's resource files, Resources/Localization/Language.resx under the engine's resources folder (the default texts) and
+// Language.<code>.resx (one per language, e.g. Language.ar-AE.resx), in the .resx XML form
 // (<data name="key"><value>text</value></data>). ChangeLanguage loads another and raises OnChangeLanguage.
 using System;
 using System.Collections.Generic;
@@ -33,7 +33,7 @@ namespace SmartLocalization
         readonly Dictionary<string, string> texts = new Dictionary<string, string>();
 
         /// <summary>The folder of the language files.</summary>
-        public static string LanguageFolder { get { return Path.Combine(Application.dataRoot, "Resources", "Localization"); } }
+        public static string LanguageFolder { get { return Path.Combine(Resources.ResourcesRoot, "Localization"); } }
 
         public static bool HasInstance { get { return instance != null; } }
 
