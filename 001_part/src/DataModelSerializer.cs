@@ -55,6 +55,21 @@ case 11:
 case 12:
       result = DataModelGameKitDataType.DESIGN;
       break;
+case 13:
+      result = DataModelGameKitDataType.Object;
+      break;
+case 14:
+      result = DataModelGameKitDataType.BlockerColour;
+      break;
+case 15:
+      result = DataModelGameKitDataType.OneVector;
+      break;
+case 16:
+      result = DataModelGameKitDataType.TwoVectors;
+      break;
+case 17:
+      result = DataModelGameKitDataType.ThreeVectors;
+      break;
 // An integer with no matching case is not kept as an unnamed enum value; ThrowEnumException
 // reports it, so data written with a newer member list fails to load here instead of being
 // silently mapped.

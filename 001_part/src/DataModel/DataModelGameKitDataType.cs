@@ -15,6 +15,11 @@ namespace DataModel
         Command,
         CLAUSE,
         DESIGN,
+        Object,
+        BlockerColour,
+        OneVector,
+        TwoVectors,
+        ThreeVectors,
         COMMAND = Command
     }
 }
