@@ -1,17 +1,12 @@
 using System;
 using System.Linq;
-using Battlehub.Dispatcher;
 using System.Collections;
 using System.Collections.Generic;
-using Battlehub.RTBuilder;
-using Battlehub.RTGizmos;
-using BooleanRTLib;
 using DarkTonic.MasterAudio;
 using ICSharpCode.SharpZipLib.Zip;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Networking;
-using TMPro;
 using Object = UnityEngine.Object;
 using System.Security.Cryptography;
 using SmartLocalization;
@@ -382,7 +377,15 @@ public partial class DesignManager : MonoBehaviour
         }
     }
 
-    public string GetRelativeTimespan(DateTime creationDate, bool futureTime)
+    /// <summary>
+    /// True for the type itself, and for the hero part types (100 and up) under Hero.
+    /// </summary>
+    public static bool IsEqualOrChildEnuDesignType(EnuDesignType designType, EnuDesignType parentType)
+    {
+        return designType == parentType || (parentType == EnuDesignType.Hero && (int)designType >= 100);
+    }
+
+    public string GetRelativeTimespan(DateTime creationDate, bool futureTime = false)
     {
         // set a few base constants
         const int SECOND = 1;
