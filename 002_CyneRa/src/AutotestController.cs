@@ -406,7 +406,7 @@ public class AutotestController : MonoBehaviour
                 if (activity.pressed)
                 {
                     ReferenceManagerSplash.Instance.popupsCamera.GetComponent<UICamera>().SimulateTouchOnScreen(activity.touchPos, true, false, false);
-                    DesktopInputManager.Instance.OnMouse1Down(activity.touchPos);
+                    DesktopInputManager.Instance.OnMouse1Down(activity.touchPos, 0);
                     _fingerAnim.enabled = false;
                     // Child 0 and child 1 are taken as the finger's released and pressed visuals,
                     // and are swapped on press and release.
@@ -416,7 +416,7 @@ public class AutotestController : MonoBehaviour
                 else if (activity.unpressed)
                 {
                     ReferenceManagerSplash.Instance.popupsCamera.GetComponent<UICamera>().SimulateTouchOnScreen(activity.touchPos, false, true, false);
-                    DesktopInputManager.Instance.OnMouse1Up(activity.touchPos);
+                    DesktopInputManager.Instance.OnMouse1Up(activity.touchPos, 0);
                     _fingerAnim.enabled = false;
                     _fingerPointer.transform.GetChild(0).gameObject.SetActive(true);
                     _fingerPointer.transform.GetChild(1).gameObject.SetActive(false);

@@ -82,7 +82,7 @@ class ChallengeDisplay : MonoBehaviour {
 		}
 
 		//board challenges always use the template
-		if (challenge.challengeType == EnuChallengeType.Board) {
+		if ((int)challenge.challengeType == (int)EnuChallengeType.Board) {
 			displayedDesignUID = challenge.templateDesignUID;
 		}
 
@@ -121,7 +121,7 @@ class ChallengeDisplay : MonoBehaviour {
         kit.ClearItemObjects();
         kit.ClearItemDisplays();
 
-		if(challenge.challengeType == EnuChallengeType.Board){
+		if((int)challenge.challengeType == (int)EnuChallengeType.Board){
 			ChallengeManager.Instance.ChallengeActionButtonPressed(null,challenge, false,false);
 		}else if(!forceTemplate && design.displayedDesign != null && design.displayedDesign.globalUID != challenge.templateDesignUID ){
 			ChallengeManager.Instance.activeChallenge = challenge;

@@ -298,7 +298,7 @@ public partial class HandleSocialEvents : MonoBehaviour
 		}
 	}
 
-	public void ExtractMeshTags(DataModelMesh dataModelMesh, Dictionary<string, object>[] aTags)
+	public static void ExtractMeshTags(DataModelMesh dataModelMesh, Dictionary<string, object>[] aTags)
 	{
 		for (int i = 0; i < aTags.Length; i++)
 		{

@@ -734,21 +734,21 @@ public partial class HandleSocialEvents : MonoBehaviour
             {
                 //update the user challenge if this is a new user design
                 if (ChallengeManager.Instance.activeChallenge.challengeType == Challenge.ChallengeType.profile || ChallengeManager.Instance.activeChallenge.UserDesignUID != canvasInfo.globalUID
-                    || ChallengeManager.Instance.activeChallenge.Status == null || ChallengeManager.Instance.activeChallenge.Status == UserChallenge.STATUS_COMPLETE || ChallengeManager.Instance.activeChallenge.Status == UserChallenge.STATUS_FAIL)
+                    || ChallengeManager.Instance.activeChallenge.Status == null || ChallengeManager.Instance.activeChallenge.Status == Challenge.CompleteStatus || ChallengeManager.Instance.activeChallenge.Status == Challenge.FailStatus)
                 {
                     string status = ChallengeManager.Instance.activeChallenge.Status;
                     string downloadStatus = status;
                     // No status yet is recorded as started.
                     if (string.IsNullOrEmpty(status))
                     {
-                        downloadStatus = UserChallenge.STATUS_STARTED;
+                        downloadStatus = Challenge.StartedStatus;
                     }
 
                     //curriculum can be repeated, so this shouldn't be fully completed if we save another branch
                     if (ChallengeManager.Instance.activeChallenge.challengeType == Challenge.ChallengeType.curriculum &&
-                        (status == UserChallenge.STATUS_COMPLETE || status == UserChallenge.STATUS_PASS || status == UserChallenge.STATUS_FAIL))
+                        (status == Challenge.CompleteStatus || status == Challenge.PassStatus || status == Challenge.FailStatus))
                     {
-                        downloadStatus = UserChallenge.STATUS_STARTED;
+                        downloadStatus = Challenge.StartedStatus;
                     }
 
                     // The local record is always updated. The server call happens only when

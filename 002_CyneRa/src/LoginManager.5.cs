@@ -686,7 +686,7 @@ public partial class LoginManager : MonoBehaviour
                     }
                     else if (!SocialManager.IsLoggedIn)
                     {
-                        ReferenceManagerSplash.Instance.editorHero.SetActive(false);
+                        ReferenceManagerSplash.Instance.editorHero.gameObject.SetActive(false);
                         loginOrNewPanel.SetActive(false);
                         loginUserPanel.SetActive(true);
                     }
@@ -697,7 +697,7 @@ public partial class LoginManager : MonoBehaviour
                             UserSettings.Instance.linkToGoogleLoading.SetActive(false);
                             UserSettings.Instance.linkToGoogleButton.SetActive(true);
                             HomeMenu.Instance.topBar.SetActive(true);
-                            ReferenceManagerSplash.Instance.editorHero.SetActive(true);
+                            ReferenceManagerSplash.Instance.editorHero.gameObject.SetActive(true);
                         }
 						else if(UserSettings.Instance.profileMasterPanel.activeSelf)
 						{

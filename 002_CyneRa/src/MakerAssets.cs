@@ -1764,7 +1764,7 @@ public class MakerAssets : MonoBehaviour
             newDesign.shapeList.Add(shape);
 
             MeshManager.Instance.AddMeshData(newMesh);
-            DesignManager.Instance.ConfigureEditor(newDesign.designType);
+            DesignManager.Instance.ConfigureEditor(newDesign.designType, true);
 
             ProductCreator.Instance.LoadDesign(newDesign.GetAnimationLength(), newDesign);
         }
@@ -1899,7 +1899,7 @@ public class MakerAssets : MonoBehaviour
                         PopulateAssets.Instance.AddNewShape(newMesh.uniqueID, "");
                     }
 
-                    ShapeManager.Instance.AddAndSelectShape(Vector3.zero, newMesh.uniqueID, isAdded: true);
+                    ShapeManager.Instance.AddAndSelectShape(Vector3.zero, newMesh.uniqueID, true);
                     ShapeExplorer.Instance.Close();
 
                     LanguageManager localization = LanguageManager.Instance;

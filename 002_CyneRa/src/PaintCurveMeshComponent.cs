@@ -130,7 +130,7 @@ public class PaintCurveMeshComponent : MonoBehaviour
 		}
 	}
 
-	public void LoadModel(string input, bool icon)
+	public void LoadModel(string input, bool icon = true)
 	{
 		if (icon)
 		{

@@ -942,7 +942,7 @@ public class ProductCreator : MonoBehaviour
 
 		if ((int)designType >= 100 && (int)designType < 115)
 		{
-			Transform partType = HeroEditor.Instance.GetPartParentTransform (designType, ReferenceManagerSplash.Instance.editorHero);
+			Transform partType = HeroEditor.Instance.GetPartParentTransform ((DataModel.MeshType)designType, ReferenceManagerSplash.Instance.editorHero);
 			Transform td = ReferenceManagerSplash.Instance.editorHero.transform;
 			td.localScale = new Vector3 (Mathf.Abs (60 * td.localScale.x / partType.lossyScale.x), Mathf.Abs (60 * td.localScale.y / partType.lossyScale.y), Mathf.Abs (60 * td.lossyScale.z / partType.lossyScale.z));
 			td.rotation *= Quaternion.Inverse (ReferenceManagerSplash.Instance.editorHero.transform.rotation);
@@ -1033,7 +1033,7 @@ public class ProductCreator : MonoBehaviour
 			yield return HeroEditor.Instance.AssumeTPose ();
 			yield return null;
 			Debug.Log ("GetSnapshot for hero part - is design type still the same? " + currentDesign.designType);
-			HeroEditor.Instance.PartCreateSetCamera (currentDesign.designType);
+			HeroEditor.Instance.PartCreateSetCamera ((DataModel.MeshType)currentDesign.designType);
 			ReferenceManagerSplash.Instance.editorHero.gameObject.SetActive (true);
 		}
 		yield return null;
@@ -1193,7 +1193,7 @@ public class ProductCreator : MonoBehaviour
 			{
 				ReferenceManagerSplash.Instance.editorHero.baseModelTransform.gameObject.GetComponent<SkinnedMeshRenderer>().material = HeroEditor.Instance.WhiteMaterialForSnapshot;
 			}
-			HeroEditor.Instance.SetCameraForPart (currentDesign.designType);
+			HeroEditor.Instance.SetCameraForPart ((DataModel.MeshType)currentDesign.designType);
 			yield return new WaitForSeconds (2);
 			(ReferenceManagerSplash.Instance.editorShapesCamera).GetComponent<CameraOrbit>().SetPlatformVisibility (false);
 		} else if (ReferenceManagerSplash.Instance.editorHero == null) {

@@ -56,7 +56,7 @@ public class ReplayerUIManager : MonoBehaviour
 	/// <summary>
 	/// Showing one page hides every other page; hiding touches only the page given.
 	/// </summary>
-	public void SetReplayerUIPage(ReplayerUIPage page, bool to)
+	public void SetReplayerUIPage(ReplayerUIPage page, bool to = true)
 	{
 		if (to)
 		{

@@ -883,7 +883,7 @@ public partial class SocialManager : MonoBehaviour
         yield return null;
     }
 
-    public IEnumerator LoadMeshTextureWWW(string sLocation, string sMeshUID, UITexture uiTexture, bool shapeExplorer = false, Hero hero = null, WrapObject wrapObject = null)
+    public IEnumerator LoadMeshTextureWWW(string sLocation, string sMeshUID, UITexture uiTexture = null, bool shapeExplorer = false, Hero hero = null, WrapObject wrapObject = null)
     {
         yield return StartCoroutine(LoadTexturePerformQuery(sLocation));
         
