@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections.Generic;
 using System;
 using DataModel;
-using DataModel.CSG;
 using VacuumShaders.TextureAdjustments;
 
 // Used to record the complete state of the design editor at a particular point in time.

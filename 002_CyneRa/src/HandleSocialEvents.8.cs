@@ -554,7 +554,7 @@ public partial class HandleSocialEvents : MonoBehaviour
 
             // The location is flagged as fetched this session only on success, so a failure allows
             // another fetch.
-            ChallengeManager.Instance.locationsFetchedThisSession[(int)MakerLocation.AdvancedChallenges] = true;
+            ChallengeManager.Instance.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.advancedChallenges] = true;
             ChallengeManager.Instance.ShowAdvancedTutorialTags();
         } 
         else 

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using DarkTonic.MasterAudio;
 using DataModel;
+using SmartLocalization;
 using UnityEngine;
 using UnityEngine.EventSystems;
 

@@ -1,7 +1,6 @@
 using DataModel;
 using UnityEngine;
 using ProtoBuf.Meta;
-using DataModel.CSG;
 
 /// <summary>
 /// Snapshot of one shape for undo/redo: the shape ID plus its data model serialized to bytes,
