@@ -626,7 +626,7 @@ namespace GameKitScript
                     {
                         Debug.Log("  PARAM: " + p.type + ": " + p.ToString());
                         DataModel.DataModelGameKitAtom patom = new DataModelGameKitAtom();
-                        patom.type = p.type;
+                        patom.type = (DataModelGameKitDataType)p.type;
                         patom.str = p.str;
                         patom.i = p.i;
                         patom.f = p.f;
@@ -755,7 +755,7 @@ namespace GameKitScript
 
                     // The saved type is reused directly as the parameter's DataType, so the
                     // data-model enum and DataType must keep matching values.
-                    Atom param = new Atom(currentCommand, atom.type);
+                    Atom param = new Atom(currentCommand, (DataType)atom.type);
 
                     param.i = atom.i;
                     param.f = atom.f;
