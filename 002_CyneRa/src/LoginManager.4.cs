@@ -1521,7 +1521,7 @@ using DataModel;
 
 							ChallengeManager.Instance.CompleteHeroChallenge();
 
-							if(SocialManager.Instance.oAuthService != "uaemoe") {
+							if(SocialManager.Instance.oAuthService != "belvolin") {
 								ParseUnlockCodeInfo(aData);
 								
 								if (!SocialManager.Instance.WasPasswordSet()) {
