@@ -497,7 +497,7 @@ public partial class SocialManager : MonoBehaviour
         {
             languageCode = "zh-HK";
         }
-        else if (languageName == "Japanese(日本人)")
+        else if (languageName == "Japanese (日本人)")
         {
             languageCode = "ja-JP";
         }
