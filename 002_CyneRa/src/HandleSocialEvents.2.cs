@@ -289,6 +289,9 @@ public partial class HandleSocialEvents : MonoBehaviour
             case "SyncUserChallenge":
                 this.SyncUserChallengeReply(aData);
                 break;
+            case "SyncUserTODOTask":
+                this.SyncUserTODOTaskReply(aData);
+                break;
             case "PurchaseDesign":
                 this.PurchaseDesignReply(aData);
                 break;
