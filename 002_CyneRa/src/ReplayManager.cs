@@ -466,7 +466,7 @@ public class ReplayManager : MonoBehaviour {
             if(bs == null) continue;
 
             ViewShape replayerViewShape = bs.GetComponent<ViewShape>();
-            DataModelShape modelBase = replayerViewShape.dataModelShape;
+            DataModelShapeBase modelBase = replayerViewShape.dataModelShape.modelBase;
 
             ShapeLink shapeLink = shapeLinks.Where(x => x.replayShapeId == modelBase.shapeID).FirstOrDefault();
             if (shapeLink == null)
