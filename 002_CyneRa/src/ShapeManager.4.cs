@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using DarkTonic.MasterAudio;
 using DataModel;
 using UnityEngine;
+using VacuumShaders.TextureAdjustments;
 
 public partial class ShapeManager : MonoBehaviour
 {
