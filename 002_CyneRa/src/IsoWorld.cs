@@ -1,4 +1,3 @@
-using NGUIExtension;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using NGUIExtension;
 
 public class LabelScroller : MonoBehaviour {
 

@@ -3,7 +3,6 @@ using ArabicSupport;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using NGUIExtension;
 
 [Serializable]
 public class Language {
