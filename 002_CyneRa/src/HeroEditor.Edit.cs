@@ -252,7 +252,7 @@ public partial class HeroEditor : MonoBehaviour
 
                 Vector3 pos = shapeData.GetPosition();
                 pos.x *= -1;
-                shapeData.SetPosition(0f, pos);
+                shapeData.SetPosition(pos, 0f);
 
                 shapeData.modelBase.isFlipped = !shapeData.modelBase.isFlipped;
 
