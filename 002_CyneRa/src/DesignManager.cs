@@ -5,11 +5,7 @@ using System.Linq;
 using System;
 using SmartLocalization;
 using UnityEngine.SceneManagement;
-using VacuumShaders.TextureAdjustments;
 using RenderHeads.Media.AVProMovieCapture;
-using Shape.DataModel;
-using JsonFx.Json;
-using NAK.AndroidNative;
 using ArabicSupport;
 
 public partial class DesignManager : MonoBehaviour
@@ -100,8 +96,6 @@ public DesignManager.PlatformState platformState;
 	public UIButtonSelectable previousGallery;
 	[HideInInspector]
 	public string searchOptionsWhenSwitchingGalleries;
-
-	public enum GalleryType {Other, Regular, Competition}
 
 	[HideInInspector]
 	public bool designFromGallery;
@@ -200,7 +194,6 @@ public DesignManager.PlatformState platformState;
 	NGUIText.Alignment originalTitleAlignment;
 	NGUIText.Alignment originaleDescriptionAlignment;
 
-	public enum DesignLoadReason{normal, duplicate, editTemplate, showChallengePage, makeDroid, showReplay, doAR, playGame, continueGame, recordVideo}
 	public DesignLoadReason designLoadReason;
 
 	public GameObject _designBrowserPrefab;

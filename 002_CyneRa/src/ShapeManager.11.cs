@@ -3,33 +3,17 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using DataModel;
-using com.ootii.Messages;
-using DesignProperties;
 using DG.Tweening;
-using GLTF;
-using GLTF.Schema;
-using HopsDesign;
-using I2.Loc;
-using JsonFx.Json;
 using LitJson;
-using Mad.MadCommons.DataStructures;
-using MADToy.Input;
-using MyColorReproduction_Type;
 using PicaVoxel;
-using SimpleFirebaseUnity;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using VacuumShaders.TextureAdjustments;
-using VoxLoader;
 using Object = UnityEngine.Object;
 using Quaternion = UnityEngine.Quaternion;
 using QRCoder;
-using QRCoder.Unity;
-using ShowPlaneGenerator;
-using VocabularyTool;
 
 public partial class ShapeManager : MonoBehaviour {
 
@@ -744,6 +728,50 @@ public partial class ShapeManager : MonoBehaviour {
     // states then update a frame later through the coroutine.
     SetActiveManipulationControls(true);
     StartCoroutine(SetIconState()); 
+  }
+
+  /// <summary>
+  /// Puts a marker from attachmentPointPrefab on each attachment point of the selected shapes,
+  /// replacing the markers made before. The selected point's marker is drawn larger.
+  /// </summary>
+  void CreateAttachmentDisplay() {
+    if (_attachmentPoints != null) {
+      foreach (var marker in _attachmentPoints) {
+        if (marker != null) {
+          Destroy(marker);
+        }
+      }
+    }
+
+    var points = new List<Transform>();
+    foreach (var shape in selectedShapes) {
+      foreach (Transform child in shape.transform) {
+        if (child.name == "AttachmentPoint") {
+          points.Add(child);
+        }
+      }
+    }
+
+    _attachmentPoints = new GameObject[points.Count];
+    for (var i = 0; i < points.Count; i++) {
+      var marker = Instantiate(attachmentPointPrefab, points[i]);
+      marker.transform.localPosition = Vector3.zero;
+      marker.transform.localRotation = Quaternion.identity;
+      marker.transform.localScale = Vector3.one * (points[i].gameObject == selectedAttachmentPoint ? 1.5f : 1f);
+      _attachmentPoints[i] = marker;
+    }
+  }
+
+  /// <summary>
+  /// Creates the controls round the voxel box between two opposite corners given in world space.
+  /// </summary>
+  public void CreateVoxelManipulationControls(Vector3 bottomLeftFront, Vector3 topRightBack, Vector3 rotation,
+    bool showIcons = true) {
+    var bounds = new Bounds((bottomLeftFront + topRightBack) / 2, Vector3.zero);
+    bounds.Encapsulate(bottomLeftFront);
+    bounds.Encapsulate(topRightBack);
+    CreateManipulationControls(bounds, Quaternion.Euler(rotation), true);
+    SetActiveManipulationControls(showIcons);
   }
 
   /// <summary>

@@ -4,14 +4,9 @@ using System.Collections.Generic;
 using System.Net;
 using DataModel;
 using UnityEngine;
-using RSG;
 using System;
-using Assets.Scripts;
-using Facebook.Unity;
-using PhotoRoom;
 using UnityEngine.UI;
 using System.Text.RegularExpressions;
-using PhotoRoomClasses;
 using System.Linq;
 using Firebase.Auth;
 using System.Net.Http;
@@ -163,7 +158,7 @@ public partial class SocialManager : MonoBehaviour
      *          If so then go ahead and read back all *surrounding* data for this design (Look in SocialServices Constructor to see exactly what we ask for)
      *          If the design is in our database then in the C# we decrypt, load in material data and map it to the design object
      */
-    public void GetDesignData(string sDesignID, GameObject pReceiver)
+    public void GetDesignData(string sDesignID, GameObject pReceiver = null)
     {
         WWWForm w = new WWWForm();
 
@@ -349,7 +344,7 @@ public partial class SocialManager : MonoBehaviour
         StartCoroutine(PerformQuery(m_sServiceUrl, w, "SaveDesign", pReceiver, 180f));
     }
 
-    public void UpdateUserChallenge(string designId, string status, int challengeId, GameObject pReceiver, int timeMs = -1, bool bestTime = false,
+    public void UpdateUserChallenge(string designId, string status, int challengeId, GameObject pReceiver = null, int timeMs = -1, bool bestTime = false,
          bool finished = true, int score = 0, int score2 = 0, int score3 = 0)
     {
         // Challenge id 0 means no challenge, so nothing is sent.
@@ -396,7 +391,7 @@ public partial class SocialManager : MonoBehaviour
         StartCoroutine(PerformQuery(m_sServiceUrl, w, "UpdateUserChallenge", pReceiver, 20f));
     }
 
-    public void IncrementTODOTask(int TODOTaskId, int incrementBy, GameObject pReceiver)
+    public void IncrementTODOTask(int TODOTaskId, int incrementBy, GameObject pReceiver = null)
     {
         string token = GetToken(false);
         string password = m_sSessionToken;
@@ -852,7 +847,7 @@ public partial class SocialManager : MonoBehaviour
     }
    
     public IEnumerator LoadTextureWWW(string sLocation, string sTextureId, string sDesignId, bool bIsLoadPanelTexture,
-        bool bIsThumbnailTexture, bool bIsPhoto, GameObject pReceiver, string filePath = "")
+        bool bIsThumbnailTexture, bool bIsPhoto, GameObject pReceiver = null, string filePath = "")
     {
         yield return StartCoroutine(LoadTexturePerformQuery(sLocation, filePath));
         
