@@ -42,7 +42,7 @@ public class ActivityRecorder : MonoBehaviour
     }
 
     /// <summary>Notes the screen the user is now on.</summary>
-    public static void SetScreen(string screen, string subScreen)
+    public static void SetScreen(string screen, string subScreen = "")
     {
         Instance.screens.Add(DateTime.Now.ToString("HH:mm:ss") + "\t" + screen + (string.IsNullOrEmpty(subScreen) ? "" : "\t" + subScreen));
     }

@@ -9,7 +9,7 @@ using UnityEngine;
 /// (Deserialize, a DataModelChallenge), with the user's attempts at it (userChallenges; the last one
 /// is the current attempt).
 /// </summary>
-public class Challenge
+public class Challenge : ISearchable
 {
     public const string StartedStatus = "started";
     public const string WaitingStatus = "waiting";
@@ -134,6 +134,48 @@ public class Challenge
                 return i;
         }
         return -1;
+    }
+
+    public bool UserInBestTimes(string username)
+    {
+        return GetUserRank(username) != -1;
+    }
+
+    public string GetId() { return id.ToString(); }
+    public object GetValue() { return this; }
+
+    /// <summary>
+    /// Keeps the challenge as a local challenge file, where MakerAssets.GetChallenges looks for
+    /// them: under challenges/paths/&lt;language&gt;/&lt;curriculum&gt;/ for a curriculum path, else
+    /// under challenges/&lt;language&gt;/&lt;type&gt;/.
+    /// </summary>
+    public void Save(string languageCode, int curriculum = -1)
+    {
+        string folder = MakerAssets.PATH_ROOT + "challenges/" + (curriculum >= 0 ? "paths/" + languageCode + "/" + curriculum : languageCode + "/" + challengeType) + "/";
+        Directory.CreateDirectory(folder);
+
+        DataModelChallenge data = new DataModelChallenge();
+        data.id = id;
+        data.type = (int)challengeType;
+        data.module = (int)module;
+        data.title = title;
+        data.subtitle = subtitle;
+        data.description = description;
+        data.curriculumLevel = curriculumLevel;
+        data.curriculumInfo = curriculumInfo;
+        data.designUID = templateDesignUID;
+        data.authorId = authorId;
+        data.authorName = authorName;
+        data.languageCode = languageCode;
+        int points;
+        if (rewardType == RewardType.points && int.TryParse(rewardValue, out points))
+            data.points = points;
+
+        using (MemoryStream stream = new MemoryStream())
+        {
+            new DataModelSerializer().Serialize(stream, data);
+            File.WriteAllBytes(folder + id + ".chl", stream.ToArray());
+        }
     }
 
     /// <summary>Reads a challenge file (a DataModelChallenge); false when it does not parse.</summary>

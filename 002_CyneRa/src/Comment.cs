@@ -54,4 +54,5 @@ public class Comment : MonoBehaviour
 
     public CommentData commentData;
     public UITexture userPicture;
+    public GameObject heroPicLoadingIndicator;
 }

@@ -18,6 +18,7 @@ public enum EnuDesignType
 	Normal,
 	Shape,
 	Designer,
+	ShapeDesigner,
 	Blocker,
 	Character,
 	Cogger,

@@ -61,12 +61,17 @@ public class HomeMenu : MonoBehaviour
             SilentlySelectTab(tab);
     }
 
-    public void ChallengeTabSelected()
+    /// <summary>Selects the challenges tab; it opens the challenge screen and records the screen change unless told not to.</summary>
+    public void ChallengeTabSelected(bool openScreen = true, bool recordScreen = true)
     {
         SilentlySelectTab(challengeTab);
-        ActivityRecorder.SetScreen("Challenges", "");
-        AnalyticsManager.Instance.LogScreen("Challenges");
-        ChallengeManager.Instance.ShowChallengeScreen();
+        if (recordScreen)
+        {
+            ActivityRecorder.SetScreen("Challenges", "");
+            AnalyticsManager.Instance.LogScreen("Challenges");
+        }
+        if (openScreen)
+            ChallengeManager.Instance.ShowChallengeScreen();
     }
 
     public void ChallengeTabSelectedAtLocation(ChallengeManager.ChallengeLocation location)

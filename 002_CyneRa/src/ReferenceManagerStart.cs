@@ -89,8 +89,8 @@ public class ReferenceManagerStart : MonoBehaviour
     public GameObject customColourSelectedObject;
     public GameObject backgroundCustomColorPanel;
     public ColorPicker backgroundCustomColorPicker;
-    public GameObject[] bgColorButtons;
-    public GameObject selectedBgColorButton;
+    public UIButton[] bgColorButtons;
+    public UIButton selectedBgColorButton;
     public Color origColor;
     public UIViewport viewportColorOptions;
     public Transform shaperColorTopLeft;
