@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// Game analytics. The analytics and session-recording (Smartlook) services are outside services
-/// that are not rebuilt here: each event is recorded in events and logged.
+/// Game analytics. The analytics service is an outside service that is not rebuilt here: each event
+/// is recorded in events and logged. Session recording goes to the Smartlook SDK (its stand-in).
 /// </summary>
 public class AnalyticsManager : MonoBehaviour
 {
@@ -73,7 +73,10 @@ public class AnalyticsManager : MonoBehaviour
 
     public void StartSmartlook()
     {
+        if (smartlookStarted)
+            return;
         smartlookStarted = true;
+        SmartlookUnity.Smartlook.StartRecording();
         Record("Smartlook started");
     }
 

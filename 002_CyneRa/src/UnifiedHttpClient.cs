@@ -44,7 +44,7 @@ public static class UnifiedHttpClient
         {
             try
             {
-                handler.Proxy = WebRequest.GetSystemWebProxy();
+                handler.Proxy = HttpClient.DefaultProxy;
                 handler.DefaultProxyCredentials = CredentialCache.DefaultCredentials;
             }
             catch (Exception e)
