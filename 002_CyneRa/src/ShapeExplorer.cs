@@ -1,3 +1,4 @@
+using DataModel;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

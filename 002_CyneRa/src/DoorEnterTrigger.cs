@@ -1,0 +1,59 @@
+using System.Collections;
+using UnityEngine;
+
+/// <summary>
+/// A door of the iso world: clicking it walks the hero to its entrance, and the hero goes in when
+/// he gets there (unless another walk was started first). A character's door belongs to a guide
+/// or trainer (meCharacter).
+/// </summary>
+public class DoorEnterTrigger : MonoBehaviour
+{
+    public DoorType doorType;
+    public MECharacter meCharacter;
+    public Transform entranceTransform;
+    public float arrivalDistance = 1f;
+
+    public void EnterWhenHeroArrives()
+    {
+        IsoWorld.Instance.doorToEnter = transform;
+        StopAllCoroutines();
+        StartCoroutine(WaitForHero());
+    }
+
+    IEnumerator WaitForHero()
+    {
+        Vector3 entrance = entranceTransform != null ? entranceTransform.position : transform.position;
+        while (IsoWorld.Instance.doorToEnter == transform)
+        {
+            Vector3 offset = IsoWorld.Instance.hero.transform.position - entrance;
+            offset.y = 0f;
+            if (offset.magnitude <= arrivalDistance)
+            {
+                IsoWorld.Instance.doorToEnter = null;
+                Enter();
+                yield break;
+            }
+            yield return null;
+        }
+    }
+
+    void Enter()
+    {
+        IsoWorld.Instance.heroLocation = doorType;
+        switch (doorType)
+        {
+            case DoorType.daily:
+                ChallengeManager.Instance.EnterDailyChallenges();
+                break;
+            case DoorType.curriculum:
+                ChallengeManager.Instance.EnterCurriculumChallenges();
+                break;
+            case DoorType.academy:
+                ChallengeManager.Instance.EnterTutorialChallenges();
+                break;
+            default:
+                Debug.Log("DoorEnterTrigger: entered " + doorType);
+                break;
+        }
+    }
+}
