@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using SmartLocalization;
-using BinaryStorage;
-using GifAssets;
 using System.Linq;
-using CyneRa.Furnace;
 using CyneRa.OAuth2;
 using DG.Tweening;
 using DataModel;
@@ -415,7 +412,7 @@ using DataModel;
                         var usernameSuggestion = (string) aData["user_name_suggestion"];
                         if (PopupManager.Instance.currentSyncUserPopup != null)
                         {
-                            PopupManager.Instance.currentSyncUserPopup.LoginUserResponse(result:false, errorMessageReferenceCode:2, requestedUsername:string.Empty, suggestedUsername:usernameSuggestion);
+                            PopupManager.Instance.currentSyncUserPopup.LoginUserResponse(success:false, failReason:2, requestedUsername:string.Empty, suggestedUsername:usernameSuggestion);
                         }
                         else
                         {
@@ -1224,7 +1221,7 @@ using DataModel;
 
                         if (Onboarding.Instance.onboardingActive)
 						{
-							HomeMenu.Instance.SetUnlockableTabsEnabledState(Onboarding.Instance.phase > Onboarding.Phase.Home);
+							HomeMenu.Instance.SetUnlockableTabsEnabledState(Onboarding.Instance.phase > Onboarding.Phase.NewUserIntro);
 						}
 						else
 						{

@@ -332,7 +332,7 @@ public class ReplayManager : MonoBehaviour {
 
         Debug.Log("SetupReplay: starting");
         System.DateTime updatedAt = System.DateTime.MinValue;
-        DataModel.DesignInfo d = DesignManager.Instance.GetDesign(designUid);
+        DesignInfo d = DesignManager.Instance.GetDesign(designUid);
         Debug.Log("SetupReplay: " + designUid + " is " + (d == null ? "NULL" : "not null")); 
         if (d != null) updatedAt = d.modificationDate;
         _finished = false;
@@ -1738,7 +1738,7 @@ public class ReplayManager : MonoBehaviour {
         // The learner's category is remembered so that EndReplay can restore it.
         _previousCategory = UserSettings.Instance.currentCategory;
         UserSettings.Instance.currentCategory = "Learn";
-        StartCoroutine(PopulateAssets.Instance.PopulateShapes());
+        StartCoroutine(PopulateAssets.Instance.PopulateShapes(false));
         if(ShapePanelManager.Instance) ShapePanelManager.Instance.RefreshUserCategories();
     }
 
