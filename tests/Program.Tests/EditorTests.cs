@@ -1,0 +1,158 @@
+using System;
+using System.IO;
+using System.Linq;
+using CGAL_Dotnet;
+using DataModel;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The editor's mesh jobs: STL export and import, the OFF text of the CGAL pipeline, the OBJ
+    /// export, and the mesh records that MeshManager loads from the user's folder and shows.
+    /// </summary>
+    public class EditorTests
+    {
+        static string NewDataRoot()
+        {
+            Application.dataRoot = Path.Combine(Path.GetTempPath(), "editor-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Application.dataRoot);
+            return Application.dataRoot;
+        }
+
+        // Runs a coroutine and the enumerators it yields to the end, as the frame loop would.
+        static void Run(System.Collections.IEnumerator routine)
+        {
+            while (routine.MoveNext())
+            {
+                if (routine.Current is System.Collections.IEnumerator nested)
+                {
+                    Run(nested);
+                }
+            }
+        }
+
+        static MeshFilter Triangle(string name, Vector3 position)
+        {
+            var go = new GameObject(name);
+            go.transform.position = position;
+            var filter = go.AddComponent<MeshFilter>();
+            var mesh = new Mesh();
+            mesh.vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) };
+            mesh.triangles = new[] { 0, 1, 2 };
+            mesh.RecalculateNormals();
+            filter.sharedMesh = mesh;
+            return filter;
+        }
+
+        [Fact]
+        public void BinaryStlWrittenThenReadBackKeepsTheWorldTriangles()
+        {
+            Engine.Reset();
+            string path = Path.Combine(NewDataRoot(), "Export", "print.stl");
+            MeshFilter filter = Triangle("part", new Vector3(10, 0, 0));
+
+            Assert.True(STL.ExportBinary(new[] { filter }, path));
+            Assert.Equal(84 + 50, new FileInfo(path).Length);
+
+            Mesh read = STL.ImportMeshesFromData(File.ReadAllBytes(path)).Single();
+            Vector3[] v = read.vertices;
+            int[] t = read.triangles;
+            Assert.Equal(new Vector3(10, 0, 0), v[t[0]]);
+            Assert.Equal(new Vector3(11, 0, 0), v[t[1]]);
+            Assert.Equal(new Vector3(10, 1, 0), v[t[2]]);
+        }
+
+        [Fact]
+        public void AsciiStlSolidsBecomeMeshes()
+        {
+            string text = "solid cube\n facet normal 0 0 1\n  outer loop\n   vertex 0 0 0\n   vertex 2 0 0\n   vertex 0 2 0\n  endloop\n endfacet\nendsolid cube\n"
+                + "solid wedge\n facet normal 0 0 1\n  outer loop\n   vertex 0 0 5\n   vertex 1 0 5\n   vertex 1 1 5\n   vertex 0 1 5\n  endloop\n endfacet\nendsolid wedge\n";
+            Mesh[] meshes = STL.ImportMeshesFromData(System.Text.Encoding.ASCII.GetBytes(text));
+
+            Assert.Equal(2, meshes.Length);
+            Assert.Equal("cube", meshes[0].name);
+            Assert.Equal(3, meshes[0].triangles.Length);
+            // A four-corner facet is cut into two triangles; STL's Z up is the engine's Y up.
+            Assert.Equal(6, meshes[1].triangles.Length);
+            Assert.All(meshes[1].vertices, p => Assert.Equal(5f, p.y));
+        }
+
+        [Fact]
+        public void OffTextOfAShapeReadsBackInWorldSpace()
+        {
+            Engine.Reset();
+            MeshFilter filter = Triangle("shape", new Vector3(0, 3, 0));
+            filter.transform.localScale = new Vector3(2, 2, 2);
+
+            string off = ObjectFileFormat.MeshToOff(filter.sharedMesh, filter.transform);
+            Mesh read = ObjectFileFormat.OffToMesh(new StreamReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(off))));
+
+            Assert.Equal(new[] { new Vector3(0, 3, 0), new Vector3(2, 3, 0), new Vector3(0, 5, 0) }, read.vertices);
+            Assert.Equal(new[] { 0, 1, 2 }, read.triangles);
+
+            string unscaled = ObjectFileFormat.MeshToOff(filter.sharedMesh, filter.transform, false);
+            Mesh readUnscaled = ObjectFileFormat.OffToMesh(new StreamReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(unscaled))));
+            Assert.Equal(new Vector3(1, 3, 0), readUnscaled.vertices[1]);
+        }
+
+        [Fact]
+        public void ObjExportWritesTheMeshAndItsMaterial()
+        {
+            Engine.Reset();
+            string folder = Path.Combine(NewDataRoot(), "Export");
+            MeshFilter filter = Triangle("doodle", Vector3.zero);
+            var material = new Material(Shader.Find("Standard"));
+            material.name = "Paint";
+            filter.gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
+
+            ObjExporter.MeshesToFile(new[] { filter }, folder, "ExportedObj");
+
+            string[] obj = File.ReadAllLines(Path.Combine(folder, "ExportedObj.obj"));
+            Assert.Equal(3, obj.Count(l => l.StartsWith("v ")));
+            Assert.Single(obj, l => l.StartsWith("f "));
+            Assert.Contains("usemtl Paint", obj);
+            Assert.Contains("newmtl Paint", File.ReadAllText(Path.Combine(folder, "ExportedObj.mtl")));
+        }
+
+        [Fact]
+        public void LocalMeshesLoadIntoMeshManagerAndBecomeShapeMeshes()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            MakerAssets.PATH_MESHES = Application.persistentDataPath + "/Meshes/";
+            Directory.CreateDirectory(MakerAssets.PATH_MESHES);
+            var saved = new DataModelMesh
+            {
+                uniqueID = "drawn-1",
+                meshName = "Star",
+                meshType = MeshType.Shape,
+                vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) },
+                triangles = new[] { 0, 1, 2 },
+                uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1) },
+            };
+            saved.Save(true, true, false, false);
+
+            // The two managers as the splash scene holds them, woken but not started (MakerAssets'
+            // Start needs the server settings); the load runs as MakerAssets.LoadLocalContent starts it.
+            var root = new GameObject("managers");
+            var assets = root.AddComponent<MakerAssets>();
+            var meshes = root.AddComponent<MeshManager>();
+            assets.isLoadingLocalMeshes = true;
+            Run(meshes.LoadLocalMeshes());
+            Assert.False(assets.isLoadingLocalMeshes);
+
+            DataModelMesh record = meshes.GetMeshData("drawn-1");
+            Assert.NotNull(record);
+            Assert.True(meshes.IsMeshFileAvailable("drawn-1"));
+            Assert.Equal(1, meshes.GetNumMeshesNotOnServer());
+
+            var shape = new GameObject("shape");
+            Mesh shown = meshes.GenerateMesh(shape, record, true);
+            Assert.Equal(saved.vertices, shown.vertices);
+            Assert.Equal(saved.triangles, shown.triangles);
+            Assert.Same(shown, shape.GetComponent<MeshFilter>().sharedMesh);
+        }
+    }
+}
