@@ -23,6 +23,8 @@ public class ShapeExplorer : MonoBehaviour
         public string packDescription;
         public string orderBy;
         public System.DateTime updatedAt;
+        /// <summary>For a hero pack, the hero slot its parts fit.</summary>
+        public MeshType meshType;
     }
 
     /// <summary>The card that shows one mesh.</summary>

@@ -10,6 +10,9 @@ public class ShapePanelManager : MonoBehaviour
     public static ShapePanelManager Instance;
 
     public GameObject panelEditor;
+    public UILabel headerLabel;
+    /// <summary>The module whose skin the finish button wears.</summary>
+    public EnuDesignType finishSkin;
     public GameObject categoryRootPanel;
     public GameObject shapesLoadingIndicator;
     public GameObject newShapesBadge;
@@ -62,6 +65,12 @@ public class ShapePanelManager : MonoBehaviour
                 button.SetActive(enable);
             }
         }
+    }
+
+    /// <summary>The finish button takes the skin of the module being edited (the art is not drawn here).</summary>
+    public void SetFinishSkin(EnuDesignType designType)
+    {
+        finishSkin = designType;
     }
 
     public void CloseCategoryPanel()

@@ -1,5 +1,6 @@
 using SmartLocalization;
 using UnityEngine;
+using UnityEngine.UI;
 
 /// <summary>
 /// The text panel of the editor: its input edits the selected text shape; the panel opens when a
@@ -9,7 +10,7 @@ public class TextPanelState : MonoBehaviour
 {
     public static TextPanelState Instance;
 
-    public UIInput inputField;
+    public InputField inputField;
     public GameObject panel;
     public bool chineseFontsUsed;
     public bool isTextObjectSelected;
@@ -34,7 +35,7 @@ public class TextPanelState : MonoBehaviour
             ViewShape view = shape.GetComponent<ViewShape>();
             if (view != null && view.dataModelShape != null)
             {
-                inputField.value = view.dataModelShape.modelBase.text;
+                inputField.text = view.dataModelShape.modelBase.text;
             }
         }
     }
