@@ -187,7 +187,8 @@ public partial class UICamera
     Vector2 mLastMouse = new Vector2(float.NaN, float.NaN);
 
     // One step of a touch: pressed at the position, moved there while held (drag), or released.
-    public void SimulateTouchOnScreen(Vector2 pos, bool pressed, bool released, bool drag)
+    // dragDelta, when given on release, is the whole movement since the press (a drag, not a click).
+    public void SimulateTouchOnScreen(Vector2 pos, bool pressed, bool released, bool drag, Vector2 dragDelta = default)
     {
         current = this;
         currentCamera = cachedCamera;
@@ -218,6 +219,7 @@ public partial class UICamera
                 Notify(touch.pressed, "OnDrag", touch.delta);
                 isDragging = false;
             }
+            if (released && dragDelta != Vector2.zero) touch.totalDelta = dragDelta;
             if (released && touch.pressed != null)
             {
                 var go = touch.pressed;

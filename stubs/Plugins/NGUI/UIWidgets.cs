@@ -46,6 +46,16 @@ public abstract partial class UIRect : MonoBehaviour
         leftAnchor.absolute = left; bottomAnchor.absolute = bottom; rightAnchor.absolute = right; topAnchor.absolute = top;
         UpdateAnchors();
     }
+    // Each side follows a relative point of the target plus a pixel offset.
+    public void SetAnchor(GameObject go, float left, int leftOffset, float bottom, int bottomOffset, float right, int rightOffset, float top, int topOffset)
+    {
+        var t = go != null ? go.transform : null;
+        leftAnchor.Set(t, left, leftOffset);
+        bottomAnchor.Set(t, bottom, bottomOffset);
+        rightAnchor.Set(t, right, rightOffset);
+        topAnchor.Set(t, top, topOffset);
+        UpdateAnchors();
+    }
     public virtual void UpdateAnchors() { }
     public virtual void Invalidate(bool includeChildren) { }
     public virtual Vector3[] GetSides(Transform relativeTo) { return worldCorners; }
