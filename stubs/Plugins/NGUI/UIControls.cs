@@ -268,9 +268,18 @@ public partial class UIInput : MonoBehaviour
         get { return selection == this; }
         set
         {
+            // The focus goes through UICamera's selected object, as a tap gives it.
             if (value == isSelected) return;
-            if (value) { if (selection != null) selection.isSelected = false; OnSelect(true); }
-            else OnSelect(false);
+            if (value)
+            {
+                UICamera.selectedObject = gameObject;
+                if (!isSelected) { if (selection != null) selection.isSelected = false; OnSelect(true); }
+            }
+            else
+            {
+                if (UICamera.selectedObject == gameObject) UICamera.selectedObject = null;
+                if (isSelected) OnSelect(false);
+            }
         }
     }
 
