@@ -6,6 +6,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace Player
 {
@@ -41,6 +42,7 @@ namespace Player
         /// <summary>Builds the splash scene with the game pointed at the server at address (host:port).</summary>
         public static void Start(string address)
         {
+            SceneManager.sceneBuilder = name => Scenes.Build(name);
             Scenes.Build(Scenes.Splash, c => PointAtServer(c, address));
         }
 

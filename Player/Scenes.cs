@@ -1,10 +1,13 @@
 // The host's part of loading a scene: scenes are not written, so each scene's root objects are built here,
 // one object per manager that the scene holds, inactive while they are filled in, then activated together
-// so that Awake and OnEnable run as they do when the engine loads a scene. A manager whose class does not
-// compile yet is left out with a line in the log.
+// so that Awake and OnEnable run as they do when the engine loads a scene. As the scene file would, each
+// manager's serialized fields that name another root of the scene are pointed at it, and the other null
+// GameObject/Component fields get blank child objects (Engine.FillSerializedFields). A manager whose class
+// does not compile yet is left out with a line in the log.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 namespace Player
@@ -46,8 +49,23 @@ namespace Player
                 roots.Add(go);
                 built.Add(c);
             }
+            foreach (var c in built) Wire(c, built);
+            foreach (var c in built) Engine.FillSerializedFields(c);
             foreach (var go in roots) go.SetActive(true);
             return built;
+        }
+
+        // Points the component's null serialized fields that take one of the scene's roots at that root.
+        static void Wire(Component c, List<Component> roots)
+        {
+            for (var t = c.GetType(); t != null && t.Assembly == Game; t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsInitOnly || (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) || f.GetValue(c) as UnityEngine.Object != null) continue;
+                    var root = roots.FirstOrDefault(r => r != c && f.FieldType.IsInstanceOfType(r));
+                    if (root != null) f.SetValue(c, root);
+                    else if (f.FieldType == typeof(GameObject) && roots.Any(r => r.name == f.Name)) f.SetValue(c, roots.First(r => r.name == f.Name).gameObject);
+                }
         }
     }
 }
