@@ -298,8 +298,8 @@ public partial class UIScrollView : MonoBehaviour
     public bool isDragging { get; protected set; }
     public bool canMoveHorizontally { get { return movement == Movement.Horizontal || movement == Movement.Unrestricted; } }
     public bool canMoveVertically { get { return movement == Movement.Vertical || movement == Movement.Unrestricted; } }
-    public virtual bool shouldMoveHorizontally { get { CalcBounds(); float size = mMax.x - mMin.x; return canMoveHorizontally && (!disableDragIfFits || size > panel.GetViewSize().x); } }
-    public virtual bool shouldMoveVertically { get { CalcBounds(); float size = mMax.y - mMin.y; return canMoveVertically && (!disableDragIfFits || size > panel.GetViewSize().y); } }
+    public virtual bool shouldMoveHorizontally { get { CalcBounds(); float size = mMax.x - mMin.x; return canMoveHorizontally && (!disableDragIfFits || panel == null || size > panel.GetViewSize().x); } }
+    public virtual bool shouldMoveVertically { get { CalcBounds(); float size = mMax.y - mMin.y; return canMoveVertically && (!disableDragIfFits || panel == null || size > panel.GetViewSize().y); } }
 
     void Awake() { list.Add(this); }
     void OnDestroy() { list.Remove(this); }
