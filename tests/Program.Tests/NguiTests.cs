@@ -158,5 +158,30 @@ namespace Program.Tests
             list.SelectListItem("Chile");
             Assert.Equal(new[] { false, false, false, true }, System.Array.ConvertAll(new[] { "Austria", "Belgium", "Brazil", "Chile" }, n => list.itemTable.transform.Find(n).GetComponent<UIButtonSelectable>().isSelected));
         }
+
+        [Fact]
+        public void ShownObjectPopsInAndOnlyThenStartsItsSlide()
+        {
+            Engine.Reset();
+            var badge = new GameObject("NewBadge");
+            badge.SetActive(false);
+            var slide = badge.AddComponent<TweenPosition>();
+            slide.to = new Vector3(0f, 50f, 0f);
+            slide.enabled = false;
+            badge.AddComponent<EffectOnEnable>().effect = 0;
+
+            badge.SetActive(true);
+            Assert.Equal(Vector3.zero, badge.transform.localScale);
+            Engine.StepUntil(() => Time.time >= 0.3f, 100, 0.05f);
+            Assert.InRange(badge.transform.localScale.x, 0.1f, 1.2f);
+            Assert.False(slide.enabled);
+
+            // The scale tween ends at 0.75 s; its oncomplete starts the slide.
+            Engine.StepUntil(() => Time.time >= 0.85f, 100, 0.05f);
+            Assert.Equal(1f, badge.transform.localScale.x, 3);
+            Assert.True(slide.enabled);
+            Assert.True(Engine.StepUntil(() => !slide.enabled, 200, 0.05f));
+            Assert.Equal(50f, badge.transform.localPosition.y, 3);
+        }
     }
 }
