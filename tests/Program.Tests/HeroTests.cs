@@ -125,5 +125,55 @@ namespace Program.Tests
             Assert.Equal("nose-2", hero.noseTransform.GetComponentInChildren<HeroPart>().meshUid);
             Assert.Null(hero.hairTransform.GetComponentInChildren<HeroPart>());
         }
+    
+
+        [Fact]
+        public void WornPartTakesItsSavedColoursAndItsPresets()
+        {
+            Engine.Reset();
+            HeroEditor editor = MakeHeroEditor();
+            Hero hero = MakeHero("Friend");
+            hero.skinColour = new Color32(200, 150, 120, 255);
+            Engine.Step();
+            AddMesh("hair-1", "spiky", MeshType.Hair);
+
+            // The part's palette (green, and the skin colour) and one preset, in the hex codes
+            // file that the editor's colour picker writes for a part.
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "own9-hex-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(folder);
+            MakerAssets.PATH_HEX_CODES = folder + "/";
+            string partType = MeshType.Hair.ToString().Substring(4).ToLower();
+            System.IO.File.WriteAllText(MakerAssets.PATH_HEX_CODES + partType + "_spiky_hex_codes", "00FF00,0000FA\n112233,445566\n112233\n");
+
+            Color green = new Color32(0, 255, 0, 255);
+            Color purple = new Color32(128, 0, 128, 255);
+            var setup = new DataHeroPartSetup { meshUID = "hair-1" };
+            setup.colorReplacements = new List<DataColorReplacement>
+            {
+                new DataColorReplacement
+                {
+                    colorToReplace = DataModelShape.Color32ToSerializableColor(green),
+                    targetColor = DataModelShape.Color32ToSerializableColor(purple),
+                },
+            };
+
+            editor.SelectPart(MeshType.Hair, "hair-1", setup, true, hero);
+            Engine.StepUntil(() => hero.hairTransform.GetComponentInChildren<HeroPart>() != null);
+
+            HeroPart part = hero.hairTransform.GetComponentInChildren<HeroPart>();
+            Assert.Equal("hair-1", part.meshUid);
+            Dictionary<Color, Color> replacements = part.GetColorReplacements();
+            Assert.Equal((Color)(Color32)purple, replacements[(Color)(Color32)green]);
+            Assert.Equal(hero.skinColour, replacements[(Color)new Color32(0, 0, 250, 255)]);
+            Assert.Single(part.presets);
+
+            // Picking the preset recolours the part; the skin keeps the hero's colour.
+            part.SetColourPreset(0);
+            replacements = part.GetColorReplacements();
+            Assert.Equal((Color)new Color32(0x11, 0x22, 0x33, 255), replacements[(Color)(Color32)green]);
+            Assert.Equal(hero.skinColour, replacements[(Color)new Color32(0, 0, 250, 255)]);
+
+            System.IO.Directory.Delete(folder, true);
+        }
     }
 }
