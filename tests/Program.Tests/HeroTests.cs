@@ -141,6 +141,7 @@ namespace Program.Tests
             // file that the editor's colour picker writes for a part.
             string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "own9-hex-" + System.Guid.NewGuid().ToString("N"));
             System.IO.Directory.CreateDirectory(folder);
+            string hexCodesPath = MakerAssets.PATH_HEX_CODES;
             MakerAssets.PATH_HEX_CODES = folder + "/";
             string partType = MeshType.Hair.ToString().Substring(4).ToLower();
             System.IO.File.WriteAllText(MakerAssets.PATH_HEX_CODES + partType + "_spiky_hex_codes", "00FF00,0000FA\n112233,445566\n112233\n");
@@ -173,6 +174,7 @@ namespace Program.Tests
             Assert.Equal((Color)new Color32(0x11, 0x22, 0x33, 255), replacements[(Color)(Color32)green]);
             Assert.Equal(hero.skinColour, replacements[(Color)new Color32(0, 0, 250, 255)]);
 
+            MakerAssets.PATH_HEX_CODES = hexCodesPath;
             System.IO.Directory.Delete(folder, true);
         }
     }
