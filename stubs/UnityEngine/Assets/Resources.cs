@@ -1,7 +1,8 @@
 // Stand-in of the Unity engine: Resources loads from the folder Application.dataRoot/Resources (ResourcesRoot
 // may point elsewhere). Text files become TextAssets, PNG/JPG files Texture2Ds; art that is missing (prefabs,
 // textures, materials, clips, meshes) is a blank placeholder of the asked type, a missing text asset is null.
-// Prefabs are blank objects kept under an inactive holder, so that they run nothing until instantiated.
+// Prefabs are blank objects kept under an inactive holder, so that they run nothing until instantiated;
+// the Player's prefabBuilder hook may give them their components.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -52,6 +53,10 @@ namespace UnityEngine
         static readonly string[] imageExtensions = { ".png", ".jpg", ".jpeg" };
         static readonly Dictionary<string, Object> cache = new Dictionary<string, Object>();
         static GameObject holder;
+
+        /// <summary>Set by the Player: fills a blank prefab (the path it was loaded by, its inactive-held root)
+        /// with the components the prefab file would hold, as sceneBuilder does for scenes.</summary>
+        public static Action<string, GameObject> prefabBuilder;
         static string root;
 
         /// <summary>The folder that Resources.Load reads; Application.dataRoot/Resources unless set.</summary>
@@ -65,7 +70,7 @@ namespace UnityEngine
         {
             var basePath = Path.Combine(ResourcesRoot, path.Replace('\\', '/'));
             foreach (var e in extensions) if (File.Exists(basePath + e)) return basePath + e;
-            return null;
+            return extensions == textExtensions && File.Exists(basePath) ? basePath : null;
         }
 
         static Object FromFile(string file, Type type)
@@ -90,6 +95,7 @@ namespace UnityEngine
                 if (holder == null) { holder = new GameObject("Resources (prefabs)"); holder.SetActive(false); Object.DontDestroyOnLoad(holder); }
                 var go = new GameObject(name);
                 go.transform.SetParent(holder.transform, false);
+                prefabBuilder?.Invoke(path, go);
                 if (typeof(Component).IsAssignableFrom(type) && type != typeof(Transform) && !type.IsAbstract) return go.AddComponent(type);
                 return type == typeof(Object) || type == typeof(GameObject) ? go : null;
             }
@@ -128,10 +134,11 @@ namespace UnityEngine
             if (!Directory.Exists(dir)) return new Object[0];
             bool text = systemTypeInstance == typeof(TextAsset) || systemTypeInstance == typeof(Object);
             bool image = typeof(Texture).IsAssignableFrom(systemTypeInstance) || systemTypeInstance == typeof(Object);
-            return Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal)
+            var all = Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal)
                 .Where(f => (text && textExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())) || (image && imageExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())))
                 .Select(f => Load(Path.GetRelativePath(ResourcesRoot, f).Replace('\\', '/').Substring(0, Path.GetRelativePath(ResourcesRoot, f).Length - Path.GetExtension(f).Length), systemTypeInstance))
-                .Where(o => o != null).ToArray();
+                .Where(o => o != null).ToList();
+            return Object.TypedArray(systemTypeInstance, all);
         }
 
         public static ResourceRequest LoadAsync(string path) { return new ResourceRequest(Load(path)); }
@@ -139,7 +146,7 @@ namespace UnityEngine
         public static ResourceRequest LoadAsync(string path, Type type) { return new ResourceRequest(Load(path, type)); }
         public static void UnloadAsset(Object assetToUnload) { foreach (var k in cache.Where(p => ReferenceEquals(p.Value, assetToUnload)).Select(p => p.Key).ToList()) cache.Remove(k); }
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
-        public static Object[] FindObjectsOfTypeAll(Type type) { return Object.LiveOfType(type, true).ToArray(); }
+        public static Object[] FindObjectsOfTypeAll(Type type) { return Object.TypedArray(type, Object.LiveOfType(type, true)); }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Object.LiveOfType(typeof(T), true).Cast<T>().ToArray(); }
     }
 }
