@@ -160,6 +160,7 @@ namespace UnityEngine
         }
         internal byte[] Encode(bool png, int quality)
         {
+            if (w == 0 || h == 0) return new byte[0];
             using (var ms = new MemoryStream())
             {
                 var writer = new ImageWriter();
