@@ -57,6 +57,12 @@ namespace ArabicSupport
             return false;
         }
 
+        static bool HasUnshapedLetters(string text)
+        {
+            foreach (char c in text) if (forms.ContainsKey(c)) return true;
+            return false;
+        }
+
         static bool IsArabic(char c)
         {
             return (c >= '\u0600' && c <= '\u06FF') || (c >= '\u0750' && c <= '\u077F') || (c >= '\uFB50' && c <= '\uFDFF') || (c >= '\uFE70' && c <= '\uFEFF');
@@ -74,10 +80,10 @@ namespace ArabicSupport
         public static string Fix(string str, bool showTashkeel) { return Fix(str, showTashkeel, false); }
 
         /// <summary>Shapes the text and orders each of its lines for a left-to-right renderer. Text with no
-        /// Arabic letters comes back as it was.</summary>
+        /// Arabic letters, or whose letters are all shaped already (presentation forms), comes back as it was.</summary>
         public static string Fix(string str, bool showTashkeel, bool useHinduNumbers)
         {
-            if (!HasArabicCharacters(str)) return str;
+            if (!HasArabicCharacters(str) || !HasUnshapedLetters(str)) return str;
             var lines = str.Replace("\r", "").Split('\n');
             for (int i = 0; i < lines.Length; i++) lines[i] = Reorder(Shape(lines[i], showTashkeel, useHinduNumbers));
             return string.Join("\n", lines);
