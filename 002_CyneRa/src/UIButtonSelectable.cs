@@ -2,10 +2,10 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// An NGUI button that stays selected once clicked: the tab and tool buttons of the interface.
-/// Buttons under the same selectableButtonRoot act as one group (selecting one deselects the
-/// others); a button without a root toggles its selection. onClickWhenSelecting runs when a click
-/// selects the button, onClick on every click.
+/// An NGUI button that a click selects and a second click deselects: the tab, tool and list
+/// buttons of the interface. Buttons under the same selectableButtonRoot act as one group
+/// (selecting one deselects the others). onClickWhenSelecting runs when a click selects the
+/// button, onClick on every click.
 /// </summary>
 public class UIButtonSelectable : UIButton
 {
@@ -15,9 +15,14 @@ public class UIButtonSelectable : UIButton
     public DataModel.ItemType buttonType;
     public Color selectedColor = new Color(0f, 173f / 255f, 168f / 255f);
     public List<EventDelegate> onClickWhenSelecting = new List<EventDelegate>();
+    /// <summary>A second widget whose colour follows the button's enabled state.</summary>
+    public GameObject additionalTweenTarget;
+    Color _additionalDefaultColor = Color.white;
+    GameObject _additionalCapturedFrom;
 
-    void Start()
+    protected override void Start()
     {
+        base.Start();
         UpdateColor(isEnabled, true);
     }
 
@@ -26,16 +31,15 @@ public class UIButtonSelectable : UIButton
         if (!isEnabled) return;
         if (isSelectable)
         {
-            bool wasSelected = isSelected;
-            if (selectableButtonRoot != null)
+            bool select = !isSelected;
+            if (select && selectableButtonRoot != null)
             {
                 foreach (var other in selectableButtonRoot.GetComponentsInChildren<UIButtonSelectable>())
                     if (other != this && other.isSelected) other.ChangeSelection(false);
-                ChangeSelection(true);
             }
-            else ChangeSelection(!isSelected);
+            ChangeSelection(select);
 
-            if (isSelected && !wasSelected)
+            if (select)
             {
                 var prev = current;
                 current = this;
@@ -77,5 +81,26 @@ public class UIButtonSelectable : UIButton
         if (widget == null) return;
         mState = shouldBeEnabled ? State.Normal : State.Disabled;
         widget.color = !shouldBeEnabled ? disabledColor : isSelected ? selectedColor : defaultColor;
+        UIWidget additional = additionalTweenTarget != null && additionalTweenTarget == _additionalCapturedFrom ? additionalTweenTarget.GetComponent<UIWidget>() : null;
+        if (additional != null) additional.color = shouldBeEnabled ? _additionalDefaultColor : disabledColor;
+    }
+
+    /// <summary>
+    /// Takes the current colours of the targets as their normal colours: the button's own target
+    /// and/or the additional target.
+    /// </summary>
+    public void ResetDefaultColours(bool mainTarget, bool additionalTarget)
+    {
+        if (mainTarget)
+        {
+            UIWidget widget = (tweenTarget != null ? tweenTarget : gameObject).GetComponent<UIWidget>();
+            if (widget != null) defaultColor = widget.color;
+        }
+        if (additionalTarget && additionalTweenTarget != null)
+        {
+            UIWidget additional = additionalTweenTarget.GetComponent<UIWidget>();
+            if (additional != null) { _additionalDefaultColor = additional.color; _additionalCapturedFrom = additionalTweenTarget; }
+        }
+        UpdateColor(isEnabled, true);
     }
 }

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public static class Engine
+    public static partial class Engine
     {
         internal class Invocation { public MonoBehaviour owner; public string method; public float due; public float repeat; }
 
@@ -55,7 +55,12 @@ namespace UnityEngine
             foreach (var b in behaviours.OfType<MonoBehaviour>().ToArray())
                 foreach (var co in b.coroutines.ToArray()) if (co.Ready(true)) co.Step();
             DestroyDue();
+            // Background work (web requests) runs in real time: give it a moment, so frames stepped
+            // back to back by a test do not race past a reply that is on its way.
+            if (System.Threading.Volatile.Read(ref backgroundWork) > 0) System.Threading.Thread.Sleep(1);
         }
+
+        internal static int backgroundWork;
 
         /// <summary>Steps frames until the condition holds or the frame budget runs out; true when it held.</summary>
         public static bool StepUntil(Func<bool> condition, int maxFrames = 600, float deltaTime = 1f / 60f)
@@ -84,8 +89,8 @@ namespace UnityEngine
         /// <summary>Destroys every object and clears the clock: a fresh world for the next test.</summary>
         public static void Reset()
         {
-            foreach (var go in Object.live.OfType<GameObject>().Where(g => g.transform.parent == null).ToArray()) go.DestroyNow();
-            foreach (var o in Object.live.ToArray()) o.DestroyNow();
+            foreach (var go in Object.Snapshot().OfType<GameObject>().Where(g => g.transform.parent == null).ToArray()) go.DestroyNow();
+            foreach (var o in Object.Snapshot()) o.DestroyNow();
             behaviours.Clear();
             pendingDestroy.Clear();
             FrameCount = 0;

@@ -18,7 +18,9 @@ namespace UnityEngine
         internal bool destroyed;
         string objectName;
 
-        public Object() { live.Add(this); }
+        public Object() { lock (live) live.Add(this); }
+        // Objects may be made off the main thread (textures decoded by a worker): the list is guarded.
+        internal static Object[] Snapshot() { lock (live) return live.ToArray(); }
 
         public virtual string name { get { return objectName ?? ""; } set { objectName = value; } }
         public HideFlags hideFlags { get; set; }
@@ -35,7 +37,7 @@ namespace UnityEngine
         internal virtual void DestroyNow()
         {
             destroyed = true;
-            live.Remove(this);
+            lock (live) live.Remove(this);
         }
 
         public static void Destroy(Object obj) { Destroy(obj, 0f); }
@@ -57,7 +59,7 @@ namespace UnityEngine
         // Live objects of a type; inactive game objects' components are left out unless asked for.
         internal static IEnumerable<Object> LiveOfType(Type type, bool includeInactive)
         {
-            foreach (var o in live.ToArray())
+            foreach (var o in Snapshot())
             {
                 if (o.destroyed || !type.IsInstanceOfType(o)) continue;
                 if (!includeInactive)
@@ -75,8 +77,16 @@ namespace UnityEngine
         public static Object FindObjectOfType(Type type, bool includeInactive) { return LiveOfType(type, includeInactive).FirstOrDefault(); }
         public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T)); }
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object { return (T)FindObjectOfType(typeof(T), includeInactive); }
-        public static Object[] FindObjectsOfType(Type type) { return LiveOfType(type, false).ToArray(); }
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) { return LiveOfType(type, includeInactive).ToArray(); }
+        // As in the engine, the array's element type is the type asked for, so that "as T[]" works.
+        internal static Object[] TypedArray(Type type, IEnumerable<Object> items)
+        {
+            var list = items.ToList();
+            var arr = (Object[])Array.CreateInstance(typeof(Object).IsAssignableFrom(type) ? type : typeof(Object), list.Count);
+            for (int i = 0; i < list.Count; i++) arr[i] = list[i];
+            return arr;
+        }
+        public static Object[] FindObjectsOfType(Type type) { return TypedArray(type, LiveOfType(type, false)); }
+        public static Object[] FindObjectsOfType(Type type, bool includeInactive) { return TypedArray(type, LiveOfType(type, includeInactive)); }
         public static T[] FindObjectsOfType<T>() where T : Object { return LiveOfType(typeof(T), false).Cast<T>().ToArray(); }
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object { return LiveOfType(typeof(T), includeInactive).Cast<T>().ToArray(); }
         public static T FindAnyObjectByType<T>() where T : Object { return FindObjectOfType<T>(); }
