@@ -56,6 +56,9 @@ namespace DG.Tweening
         /// <summary>Puts the tween at the time t (over all its loops) and applies its value.</summary>
         internal void Goto(float t)
         {
+            // A tween whose target was destroyed is killed instead of touching it.
+            var o = target as UnityEngine.Object;
+            if (!ReferenceEquals(o, null) && o == null) { Kill(); return; }
             if (!started) { started = true; Startup(); onStart?.Invoke(); }
             position = t;
             bool done = loops >= 0 && t >= FullDuration;
