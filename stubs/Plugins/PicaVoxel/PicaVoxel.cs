@@ -1,7 +1,7 @@
 // Stand-in of the PicaVoxel plugin: a real voxel volume. A Volume holds frames (child objects "Frame N", each
 // with a "Chunks" child); a Frame holds XSize*YSize*ZSize voxels; a voxel whose data is 0 is empty. Positions
 // convert between voxel indices and world space (voxel centres, VoxelSize apart, from the volume's position).
-// Nothing is drawn: UpdateAllChunks and GenerateMeshColliders only count their calls.
+// UpdateAllChunks builds the chunk meshes (faces of filled voxels that border empty space); nothing is drawn.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -134,7 +134,67 @@ namespace PicaVoxel
             return GetVoxelAtArrayPosition(p.X, p.Y, p.Z);
         }
 
-        public void UpdateAllChunks() { ChunkUpdates++; }
+        public const int ChunkSize = 16;
+
+        /// <summary>Rebuilds the chunk meshes under the frame's "Chunks" object: one object per 16-voxel chunk
+        /// that holds filled voxels, with a mesh of the voxel faces that border empty space.</summary>
+        public void UpdateAllChunks()
+        {
+            ChunkUpdates++;
+            EnsureVoxels();
+            var chunksT = transform.Find("Chunks");
+            if (chunksT == null) { chunksT = new GameObject("Chunks").transform; chunksT.SetParent(transform, false); }
+            for (int i = chunksT.childCount - 1; i >= 0; i--) { var c = chunksT.GetChild(i).gameObject; c.transform.SetParent(null, false); Destroy(c); }
+            float size = Size;
+            for (int cz = 0; cz < ZSize; cz += ChunkSize)
+                for (int cy = 0; cy < YSize; cy += ChunkSize)
+                    for (int cx = 0; cx < XSize; cx += ChunkSize)
+                    {
+                        var verts = new List<Vector3>(); var cols = new List<Color32>(); var tris = new List<int>();
+                        for (int z = cz; z < Math.Min(ZSize, cz + ChunkSize); z++)
+                            for (int y = cy; y < Math.Min(YSize, cy + ChunkSize); y++)
+                                for (int x = cx; x < Math.Min(XSize, cx + ChunkSize); x++)
+                                {
+                                    var v = Voxels[Index(x, y, z)];
+                                    if (!v.Active) continue;
+                                    var colour = v.Color.a == 0 ? new Color32(255, 255, 255, 255) : v.Color;
+                                    var at = new Vector3(x - cx, y - cy, z - cz);
+                                    for (int f = 0; f < 6; f++)
+                                    {
+                                        var n = FaceNormals[f];
+                                        var nb = GetVoxelAtArrayPosition(x + (int)n.x, y + (int)n.y, z + (int)n.z);
+                                        if (nb.HasValue && nb.Value.Active) continue;
+                                        int b = verts.Count;
+                                        for (int k = 0; k < 4; k++) { verts.Add((at + FaceCorners[f, k]) * size); cols.Add(colour); }
+                                        tris.AddRange(new[] { b, b + 1, b + 2, b, b + 2, b + 3 });
+                                    }
+                                }
+                        if (verts.Count == 0) continue;
+                        var go = new GameObject("Chunk (" + cx / ChunkSize + "," + cy / ChunkSize + "," + cz / ChunkSize + ")");
+                        go.transform.SetParent(chunksT, false);
+                        go.transform.localPosition = new Vector3(cx, cy, cz) * size;
+                        var mesh = new Mesh { name = go.name };
+                        mesh.vertices = verts.ToArray(); mesh.colors32 = cols.ToArray(); mesh.triangles = tris.ToArray();
+                        mesh.RecalculateNormals(); mesh.RecalculateBounds();
+                        go.AddComponent<MeshFilter>().sharedMesh = mesh;
+                        var r = go.AddComponent<MeshRenderer>();
+                        if (ParentVolume != null && ParentVolume.Material != null) r.sharedMaterial = ParentVolume.Material;
+                    }
+        }
+
+        static readonly Vector3[] FaceNormals = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
+        // corners of each face, ordered so that cross(b - a, c - a) points out of the voxel
+        static readonly Vector3[,] FaceCorners =
+        {
+            { new Vector3(1, 0, 0), new Vector3(1, 1, 0), new Vector3(1, 1, 1), new Vector3(1, 0, 1) },
+            { new Vector3(0, 0, 1), new Vector3(0, 1, 1), new Vector3(0, 1, 0), new Vector3(0, 0, 0) },
+            { new Vector3(0, 1, 0), new Vector3(0, 1, 1), new Vector3(1, 1, 1), new Vector3(1, 1, 0) },
+            { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(1, 0, 1), new Vector3(0, 0, 1) },
+            { new Vector3(1, 0, 1), new Vector3(1, 1, 1), new Vector3(0, 1, 1), new Vector3(0, 0, 1) },
+            { new Vector3(0, 0, 0), new Vector3(0, 1, 0), new Vector3(1, 1, 0), new Vector3(1, 0, 0) },
+        };
+
+        /// <summary>Counts the calls; colliders are physics, which the engine stand-in does not run.</summary>
         public void GenerateMeshColliders() { ColliderGenerations++; }
     }
 
@@ -142,6 +202,7 @@ namespace PicaVoxel
     {
         public int XSize = 32, YSize = 32, ZSize = 32;
         public float VoxelSize = 0.1f;
+        public Material Material;
         public List<Frame> Frames = new List<Frame>();
         public int CurrentFrame;
 
