@@ -52,7 +52,13 @@ public class RageCurve
     static bool SegmentsCross(Vector2 a, Vector2 b, Vector2 c, Vector2 d)
     {
         float d1 = Cross(d - c, a - c), d2 = Cross(d - c, b - c), d3 = Cross(b - a, c - a), d4 = Cross(b - a, d - a);
-        return ((d1 > 0 && d2 < 0) || (d1 < 0 && d2 > 0)) && ((d3 > 0 && d4 < 0) || (d3 < 0 && d4 > 0));
+        if (((d1 > 0 && d2 < 0) || (d1 < 0 && d2 > 0)) && ((d3 > 0 && d4 < 0) || (d3 < 0 && d4 > 0))) return true;
+        return (d1 == 0 && OnSegment(c, d, a)) || (d2 == 0 && OnSegment(c, d, b)) || (d3 == 0 && OnSegment(a, b, c)) || (d4 == 0 && OnSegment(a, b, d));
+    }
+
+    static bool OnSegment(Vector2 p, Vector2 q, Vector2 r)
+    {
+        return r.x >= Mathf.Min(p.x, q.x) && r.x <= Mathf.Max(p.x, q.x) && r.y >= Mathf.Min(p.y, q.y) && r.y <= Mathf.Max(p.y, q.y);
     }
 
     static float Cross(Vector2 u, Vector2 v) { return u.x * v.y - u.y * v.x; }
