@@ -1,6 +1,7 @@
 // Stand-in of Unity's AssetBundleManager sample. No asset bundles ship with the scripts: loading a bundled level
-// runs the builder that a stand-in registered for that level name (e.g. the TTF Text font store), else it
-// only logs the level as missing. The manager counts as initialised once its base directory is set.
+// loads the scene of that name through the engine (whose scene builder makes its root objects) and then runs
+// the builder that a stand-in registered for that level name (e.g. the TTF Text font store). The manager counts
+// as initialised once its base directory is set.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -20,21 +21,23 @@ namespace AssetBundles
     {
         public readonly string assetBundleName, levelName;
         public readonly bool isAdditive;
+        readonly AsyncOperation load;
         bool done;
 
         public AssetBundleLoadLevelOperation(string assetBundleName, string levelName, bool isAdditive)
         {
             this.assetBundleName = assetBundleName; this.levelName = levelName; this.isAdditive = isAdditive;
+            load = UnityEngine.SceneManagement.SceneManager.LoadSceneAsync(levelName, isAdditive ? UnityEngine.SceneManagement.LoadSceneMode.Additive : UnityEngine.SceneManagement.LoadSceneMode.Single);
         }
 
         public override bool IsDone()
         {
+            if (!load.isDone) return false;
             if (!done)
             {
                 done = true;
                 Action build;
                 if (AssetBundleManager.levelBuilders.TryGetValue(levelName, out build)) build();
-                else Debug.LogWarning("AssetBundleManager: level " + levelName + " of bundle " + assetBundleName + " is not available");
             }
             return true;
         }
