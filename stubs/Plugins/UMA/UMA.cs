@@ -115,19 +115,30 @@ namespace UMA
         public UMARecipeBase umaRecipe;
         public UMAGeneratorBase umaGenerator;
 
-        /// <summary>Loads the recipe into the avatar's UMAData.</summary>
+        /// <summary>Builds the avatar from the recipe as far as the stand-in can: its UMAData with the recipe read
+        /// in, an animator, a "UMARenderer" child with a skinned renderer, a "Root" bone (when the avatar has
+        /// none) and a generator (the scene's, else one on the avatar).</summary>
         public virtual void Load(UMARecipeBase recipe)
         {
             umaRecipe = recipe;
             if (umaData == null) umaData = GetComponent<UMAData>() ?? gameObject.AddComponent<UMAData>();
+            if (umaGenerator == null) umaGenerator = FindObjectOfType<UMAGeneratorBase>() ?? gameObject.AddComponent<UMAGeneratorBase>();
             if (umaData.umaGenerator == null) umaData.umaGenerator = umaGenerator;
+            if (umaData.animator == null) umaData.animator = GetComponent<Animator>() ?? gameObject.AddComponent<Animator>();
+            if (umaData.myRenderer == null)
+            {
+                var r = new GameObject("UMARenderer");
+                r.transform.SetParent(transform, false);
+                umaData.myRenderer = r.AddComponent<SkinnedMeshRenderer>();
+            }
+            if (transform.Find("Root") == null) new GameObject("Root").transform.SetParent(transform, false);
             recipe?.Load(umaData.umaRecipe, context);
         }
     }
 
     public class UMADynamicAvatar : UMAAvatarBase
     {
-        public bool loadOnStart;
+        public bool loadOnStart = true;
         void Start() { if (loadOnStart && umaRecipe != null) Load(umaRecipe); }
     }
 
