@@ -38,5 +38,37 @@ namespace Program.Tests
             for (int i = 0; i < 60; i++) Engine.Step(1f / 60f);
             Assert.Equal(stopped, go.transform.localScale);
         }
+
+        [Fact]
+        public void MEButtonPopoutFansItsButtonsOutAfterTheDelayAndClosesAtOnce()
+        {
+            Engine.Reset();
+            var root = new GameObject("popout");
+            root.SetActive(false);
+            var popout = root.AddComponent<MEButtonPopout>();
+            popout.direction = MEButtonPopout.Direction.Left;
+            popout.gap = 10f;
+            popout.buttons = new GameObject[3];
+            for (int i = 0; i < 3; i++) { popout.buttons[i] = new GameObject("b" + i); popout.buttons[i].transform.SetParent(root.transform, false); popout.buttons[i].SetActive(false); }
+            popout.shiftTransform = new GameObject("shift").transform;
+            popout.shiftTransform.localPosition = new Vector3(5f, 0f, 0f);
+            root.SetActive(true);
+            int sounds = MasterAudio.History.Count;
+
+            popout.Toggle();
+            Assert.Equal("OpenPopup", MasterAudio.History.Skip(sounds).Single().group);
+            Engine.Step(0.05f);                      // still inside the delay
+            Assert.Equal(Vector3.zero, popout.buttons[0].transform.localPosition);
+            Assert.True(Engine.StepUntil(() => popout.buttons[0].transform.localPosition.x == -20f, 60, 0.02f));
+            Assert.Equal(-10f, popout.buttons[1].transform.localPosition.x);
+            Assert.Equal(0f, popout.buttons[2].transform.localPosition.x);
+            Assert.Equal(-15f, popout.shiftTransform.localPosition.x);
+
+            popout.Toggle();                         // closing is immediate
+            Assert.All(popout.buttons, b => Assert.False(b.activeSelf));
+            Assert.Equal(5f, popout.shiftTransform.localPosition.x);
+            Engine.Step(0.5f);
+            Assert.Equal(5f, popout.shiftTransform.localPosition.x);
+        }
     }
 }
