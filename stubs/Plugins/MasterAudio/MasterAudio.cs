@@ -1,7 +1,8 @@
 // Stand-in of the DarkTonic Master Audio plugin. No sound is heard: each sound group played is recorded (what,
 // at what volume and pitch, when), lasts until it is stopped when its group name ends in "Loop" or belongs to
-// LoopingGroups, and otherwise for SoundLength seconds, then fires its SoundFinished event. Buses are
-// named groups of sound groups (GroupBus); playlists only remember which one plays.
+// LoopingGroups, and otherwise for SoundLength seconds, then fires its SoundFinished event. A bus holds the
+// groups that GroupBus puts on it, else the groups named after it (IsOnBus); playlists only remember which one
+// plays.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -119,9 +120,19 @@ namespace DarkTonic.MasterAudio
             foreach (var v in playing.Where(v => v.sound.group == sType).ToArray()) v.Finish();
         }
 
+        /// <summary>The bus of a group: the one set in GroupBus, else by the game's naming, where a bus "XBus"
+        /// carries the groups whose names begin with "X" (QuizBus: QuizIntro, QuizEnd...).</summary>
+        public static bool IsOnBus(string group, string busName)
+        {
+            string bus;
+            if (GroupBus.TryGetValue(group, out bus)) return bus == busName;
+            string prefix = busName.EndsWith("Bus") ? busName.Substring(0, busName.Length - 3) : busName;
+            return prefix.Length > 0 && group.StartsWith(prefix, StringComparison.Ordinal);
+        }
+
         public static void StopBus(string busName)
         {
-            foreach (var v in playing.Where(v => GroupBus.TryGetValue(v.sound.group, out var bus) && bus == busName).ToArray()) v.Finish();
+            foreach (var v in playing.Where(v => IsOnBus(v.sound.group, busName)).ToArray()) v.Finish();
         }
 
         public static void SetGroupVolume(string sType, float volumeLevel) { GroupVolumes[sType] = volumeLevel; }
