@@ -1,8 +1,8 @@
 // Stand-in of the JsonFx reader bundled with the A* Pathfinding project (Pathfinding.Serialization.JsonFx):
 // JsonReader.Deserialize hands the text on to System.Text.Json and returns what the game's reply handlers read:
 // objects as Dictionary<string, object>, arrays as typed arrays when all items share one type
-// (Dictionary<string, object>[], string[], int[], ...) and object[] otherwise, whole numbers as int (long when
-// too large), other numbers as double, true/false as bool, null as null.
+// (Dictionary<string, object>[], string[], int[], ...; nulls may sit among objects and strings) and object[]
+// otherwise, whole numbers as int (long when too large), other numbers as double, true/false as bool, null as null.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -49,8 +49,9 @@ namespace Pathfinding.Serialization.JsonFx
                     return d;
                 case JsonValueKind.Array:
                     var items = e.EnumerateArray().Select(Convert).ToList();
-                    Type type = items.Count > 0 && items[0] != null ? items[0].GetType() : null;
-                    if (type == null || items.Any(i => i == null || i.GetType() != type)) return items.ToArray();
+                    var first = items.FirstOrDefault(i => i != null);
+                    Type type = first == null ? null : first.GetType();
+                    if (type == null || items.Any(i => i == null ? type.IsValueType : i.GetType() != type)) return items.ToArray();
                     var array = Array.CreateInstance(type, items.Count);
                     for (int i = 0; i < items.Count; i++) array.SetValue(items[i], i);
                     return array;
