@@ -3091,7 +3091,7 @@ public class ChallengeManager : MonoBehaviour
 		{
 			rootObject.SetActive(false);
 			HomeMenu.Instance.topBar.SetActive(false);
-			CameraTransform cameraTransform;
+			Transform cameraTransform;
 			// Users with no password outside China see the do-you-use camera. Everyone else sees
 			// the class-code framing.
 			if ((forcePassword || (!SocialManager.Instance.WasPasswordSet() && !showClassCode)) && !isChina)
