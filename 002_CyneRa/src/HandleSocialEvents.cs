@@ -12,7 +12,7 @@ public partial class HandleSocialEvents : MonoBehaviour
 
   // Object references
   public List<ConvertableDataModelMesh> meshesToConvert;
-  private List<string> meshGroupsReadyToProcess;
+  private List<string> meshGroupsReadyToProcess = new List<string>();
   public Dictionary<string, GameObject> receiversByGroupId;
   private static HandleSocialEvents instance;
 
@@ -20,9 +20,9 @@ public partial class HandleSocialEvents : MonoBehaviour
   public List<string> meshesToShare;
   [HideInInspector] public List<string> textureInDrawerIDs, videoInDrawerIDs;
   [HideInInspector] public List<string> meshInDrawerIDs;
-  public Dictionary<string, List<string>> meshInCategoriesIds;
-  public Dictionary<string, List<string>> meshInVoxelCategoriesIds;
-  public Dictionary<string, List<string>> meshInHeroCategoriesIds;
+  public Dictionary<string, List<string>> meshInCategoriesIds = new Dictionary<string, List<string>>();
+  public Dictionary<string, List<string>> meshInVoxelCategoriesIds = new Dictionary<string, List<string>>();
+  public Dictionary<string, List<string>> meshInHeroCategoriesIds = new Dictionary<string, List<string>>();
   [HideInInspector] public List<string> meshInToyDesignerDrawerIDs;
   [HideInInspector] public List<string> meshInVoxelDrawerIDs;
   [HideInInspector] public List<string> meshInHeroDrawerIDs;
@@ -47,16 +47,16 @@ public partial class HandleSocialEvents : MonoBehaviour
   private int _addMeshCallsInProgress;
 
   private bool _parsingOwnedDesigns;
-  private List<DesignInfo> _ownedDesigns;
+  private List<DesignInfo> _ownedDesigns = new List<DesignInfo>();
   System.Threading.Thread _ownedDesignsThread;
 
   // Coroutines
   public Coroutine loadLocalContentCoroutine;
 
   // Shapes
-  private List<string> _basicShapeIds;
+  private List<string> _basicShapeIds = new List<string>();
   public List<string> BasicShapeIds { get { return _basicShapeIds; } }
-  private List<string> _classicShapeIds;
+  private List<string> _classicShapeIds = new List<string>();
   public List<string> ClassicShapeIds { get { return _classicShapeIds; } }
 
   //STATE
