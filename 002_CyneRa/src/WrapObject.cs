@@ -10,6 +10,8 @@ public class WrapObject : MonoBehaviour
 {
     public int realIndex;
     public GameObject loadingIndicator;
+    /// <summary>The row's picture.</summary>
+    public UITexture uiTexture;
 
     /// <summary>The item shown, or null while the row is empty.</summary>
     protected ISearchable data;
