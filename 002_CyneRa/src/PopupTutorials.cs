@@ -12,7 +12,7 @@ public class PopupTutorials : MonoBehaviour
     public static PopupTutorials Instance;
 
     public List<PopupTutorial> popupTutorials = new List<PopupTutorial>();
-    public GameObject[] overlays;
+    public GameObject[] overlays = new GameObject[0];
     public Material dragLineMaterial;
     public float dragLineWidth = 4f;
     public int dragLineSteps = 20;

@@ -4,6 +4,7 @@ using UnityEngine;
 /// <summary>
 /// The editor scene's references: the scene's objects set in the inspector, and Instance, set in
 /// Awake. hasStarted tells the loader (LoginManager.LoadEditorScene) that the scene is up.
+/// Array fields start empty, as a loaded scene leaves them.
 /// </summary>
 public class ReferenceManagerEditor : MonoBehaviour
 {
@@ -19,14 +20,14 @@ public class ReferenceManagerEditor : MonoBehaviour
     public Renderer baseOuterRenderer;
     public Projector baseGridProjector;
     public Light platformLight;
-    public GameObject[] baseBoundsBars;
+    public GameObject[] baseBoundsBars = new GameObject[0];
     public List<GameObject> boundBarsForShaper = new List<GameObject>();
     public Collider hitboxCollider;
 
-    public UILabel[] blockerDimensionsLabels;
-    public GameObject[] blockerDimensionsX;
-    public GameObject[] blockerDimensionsY;
-    public GameObject[] blockerDimensionsZ;
+    public UILabel[] blockerDimensionsLabels = new UILabel[0];
+    public GameObject[] blockerDimensionsX = new GameObject[0];
+    public GameObject[] blockerDimensionsY = new GameObject[0];
+    public GameObject[] blockerDimensionsZ = new GameObject[0];
 
     public GameObject avatarObject;
     public GameObject doodlerObject;
@@ -36,7 +37,7 @@ public class ReferenceManagerEditor : MonoBehaviour
     public GameObject directionalLighting;
     public GameObject editorShadows;
     public ProductCreator productCreator;
-    public Camera[] sceneCameras;
+    public Camera[] sceneCameras = new Camera[0];
 
     private MeshRenderer simplePlatformObjectMeshRenderer;
 

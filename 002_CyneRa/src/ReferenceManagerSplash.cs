@@ -4,6 +4,7 @@ using UnityEngine;
 /// The splash scene's references (cameras, popup roots, tooltip parts, the hero of the editor,
 /// colours): the scene's objects set in the inspector, and Instance, set in Awake. Other scenes'
 /// managers look for Instance to know whether the splash scene came first.
+/// Array fields start empty, as a loaded scene leaves them.
 /// </summary>
 public class ReferenceManagerSplash : MonoBehaviour
 {
@@ -16,7 +17,7 @@ public class ReferenceManagerSplash : MonoBehaviour
     public Camera designBoundsCamera;
     public Camera manipulationControlsCamera;
     public Camera home3DSceneCamera;
-    public Camera[] sceneCameras;
+    public Camera[] sceneCameras = new Camera[0];
     public Animation shapesCameraAnim;
 
     [Header("Roots and panels")]
@@ -49,9 +50,9 @@ public class ReferenceManagerSplash : MonoBehaviour
     public Transform home3DSceneTransformMyDesigns;
     public Transform home3DSceneTransformSettings;
     public Transform home3DSceneTransformWelcomeHero;
-    public Transform[] home3DSceneTransformLoginOrNew;
-    public Transform[] home3DSceneTransformDoYouUse;
-    public Transform[] home3DSceneTransformLetsCreate;
+    public Transform[] home3DSceneTransformLoginOrNew = new Transform[0];
+    public Transform[] home3DSceneTransformDoYouUse = new Transform[0];
+    public Transform[] home3DSceneTransformLetsCreate = new Transform[0];
 
     [Header("Tooltip")]
     public GameObject tooltip;

@@ -5,6 +5,7 @@ using UnityEngine;
 /// zone, polaroid, token award): the scene's objects set in the inspector, and Instance, set in
 /// Awake. SocialManager holds server replies until Instance exists. It also keeps the editor's
 /// current palette colour and the selection of the blocker tools.
+/// Array fields start empty, as a loaded scene leaves them.
 /// </summary>
 public class ReferenceManagerStart : MonoBehaviour
 {
@@ -17,7 +18,7 @@ public class ReferenceManagerStart : MonoBehaviour
     public Camera uiBarsHomeScreenCamera;
     public Camera uiBarsEditorScreenCamera;
     public Camera FoldOutCategoryCamera;
-    public Camera[] sceneCameras;
+    public Camera[] sceneCameras = new Camera[0];
 
     [Header("Home and gallery")]
     public GameObject mainUiRoot;
@@ -37,7 +38,7 @@ public class ReferenceManagerStart : MonoBehaviour
 
     [Header("Editor tabs and panels")]
     public GameObject tabButtonParent;
-    public GameObject[] tabShields;
+    public GameObject[] tabShields = new GameObject[0];
     public UIButton toolsTabButton;
     public UIButton workspaceTabButton;
     public UIButton challengeTabButton;
@@ -55,15 +56,15 @@ public class ReferenceManagerStart : MonoBehaviour
     public GameObject challengeMarkButton;
     public UILabel challengeTitleLabel;
     public UILabel challengeDescriptionLabel;
-    public GameObject[] completeChallenge3DPanelObjects;
-    public UILabel[] finishLabels;
-    public UISprite[] finishSprites;
+    public GameObject[] completeChallenge3DPanelObjects = new GameObject[0];
+    public UILabel[] finishLabels = new UILabel[0];
+    public UISprite[] finishSprites = new UISprite[0];
     public PanelSlider slidePanel3D;
     public PanelSlider slidePanelDoodler;
     public PanelSlider slidePanelVoxel;
     public ShapePanelManager shapePanelManager;
     public VoxelPanelManager voxelPanelManager;
-    public EditorButtonDisplayHandler[] editorButtonHandlers;
+    public EditorButtonDisplayHandler[] editorButtonHandlers = new EditorButtonDisplayHandler[0];
 
     [Header("Shape grids")]
     public GameObject shape3DInShapePanelGrid;
@@ -80,7 +81,7 @@ public class ReferenceManagerStart : MonoBehaviour
     public UIScrollBar shape3DGridScrollBar;
 
     [Header("Colour")]
-    public PaletteColor[] paletteButtons;
+    public PaletteColor[] paletteButtons = new PaletteColor[0];
     public Transform currentColor;
     [HideInInspector] public bool colorEditIconShowing;
     public GameObject colorEditIcon;
@@ -89,7 +90,7 @@ public class ReferenceManagerStart : MonoBehaviour
     public GameObject customColourSelectedObject;
     public GameObject backgroundCustomColorPanel;
     public ColorPicker backgroundCustomColorPicker;
-    public UIButton[] bgColorButtons;
+    public UIButton[] bgColorButtons = new UIButton[0];
     public UIButton selectedBgColorButton;
     public Color origColor;
     public UIViewport viewportColorOptions;
@@ -157,7 +158,7 @@ public class ReferenceManagerStart : MonoBehaviour
     public GameObject avatarSilhouettePanel;
     public UIPopupListEx avatarPopup;
     public UILabel avatarDimensionLabel;
-    public GameObject[] sliderParentObjects;
+    public GameObject[] sliderParentObjects = new GameObject[0];
     public GameObject completeAvatarButton;
     public RenderHeads.Media.AVProVideo.MediaPlayer gestureVideoPlayer;
     public Transform gesturesParent;
