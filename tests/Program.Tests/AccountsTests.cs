@@ -10,6 +10,8 @@ namespace Program.Tests
     /// The account jobs through the game's own networking: SocialManager builds the form and posts it
     /// (PerformQuery) to the server stand-in, the reply is parsed on a thread into a ReplyToProcess and,
     /// once the start scene is up (ReferenceManagerStart), handed to the receiver's HandleReplies.
+    /// The web pipe helper (a Windows program) is switched off, as the registry's DisableWebPipe
+    /// does, so requests go out through WWW.
     /// </summary>
     public class AccountsTests
     {
