@@ -28,22 +28,29 @@ namespace Program.Tests
             return condition();
         }
 
+        /// <summary>Starts the game against the server and makes an account there through the game.</summary>
+        private static SocialManager StartWithAccount(GameServer.Server server, string username, string password)
+        {
+            Engine.Reset();
+            Player.Program.Start(server.Address);
+            new GameObject("ReferenceManagerStart").AddComponent<ReferenceManagerStart>();
+            SocialManager.usingWebPipe = false;
+            var sm = SocialManager.Instance;
+            sm.CreateAccountWithUsername(username, password, LoginManager.Instance.gameObject);
+            Assert.True(RunUntil(() => server.Gateway.Received.Contains("CreateAccountWithUsername") && !sm.m_bLoggingInOutInProgress));
+            sm.m_nUserID = 0;
+            sm.m_sSessionToken = "";
+            sm.m_bIsLoggedIn = false;
+            return sm;
+        }
+
         [Fact]
         public void CreatedAccountLogsInAndTakesTheServersSession()
         {
-            Engine.Reset();
             using (var server = new GameServer.Server().Start())
             {
-                Player.Program.Start(server.Address);
-                new GameObject("ReferenceManagerStart").AddComponent<ReferenceManagerStart>();
-                SocialManager.usingWebPipe = false;
-                var sm = SocialManager.Instance;
+                var sm = StartWithAccount(server, "AccountsTester", "secret1");
 
-                sm.CreateAccountWithUsername("AccountsTester", "secret1", LoginManager.Instance.gameObject);
-                Assert.True(RunUntil(() => server.Gateway.Received.Contains("CreateAccountWithUsername") && !sm.m_bLoggingInOutInProgress));
-
-                sm.m_nUserID = 0;
-                sm.m_sSessionToken = "";
                 sm.m_sPassword = sm.GetMd5Hash("secret1");
                 sm.LoginUser("AccountsTester", LoginManager.Instance.gameObject, null, "secret1");
 
@@ -56,26 +63,34 @@ namespace Program.Tests
         [Fact]
         public void WrongPasswordIsRefusedAndLeavesTheUserLoggedOut()
         {
-            Engine.Reset();
             using (var server = new GameServer.Server().Start())
             {
-                Player.Program.Start(server.Address);
-                new GameObject("ReferenceManagerStart").AddComponent<ReferenceManagerStart>();
-                SocialManager.usingWebPipe = false;
-                var sm = SocialManager.Instance;
+                var sm = StartWithAccount(server, "AccountsTester2", "secret2");
 
-                sm.CreateAccountWithUsername("AccountsTester2", "secret2", LoginManager.Instance.gameObject);
-                Assert.True(RunUntil(() => server.Gateway.Received.Contains("CreateAccountWithUsername") && !sm.m_bLoggingInOutInProgress));
-
-                sm.m_nUserID = 0;
-                sm.m_sSessionToken = "";
-                sm.m_bIsLoggedIn = false;
                 sm.m_sPassword = sm.GetMd5Hash("not the password");
                 sm.LoginUser("AccountsTester2", LoginManager.Instance.gameObject);
 
                 Assert.True(RunUntil(() => server.Gateway.Received.Contains("LoginUser") && !sm.m_bLoggingInOutInProgress));
                 Assert.Equal(0, sm.m_nUserID);
                 Assert.False(sm.m_bIsLoggedIn);
+            }
+        }
+
+        [Fact]
+        public void RecordedScreensAreSentToTheServerWhenTheRecorderStops()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartWithAccount(server, "AccountsTester3", "secret3");
+                sm.m_sPassword = sm.GetMd5Hash("secret3");
+                sm.LoginUser("AccountsTester3", LoginManager.Instance.gameObject, null, "secret3");
+                Assert.True(RunUntil(() => sm.m_nUserID != 0));
+
+                ActivityRecorder.Instance.StartScreenChangeRecorder(sm.m_nUserID);
+                ActivityRecorder.SetScreen("Gallery");
+                ActivityRecorder.Instance.StopScreenChangeRecorder();
+
+                Assert.True(RunUntil(() => server.Gateway.Received.Contains("SendScreenData")));
             }
         }
     }
