@@ -86,7 +86,6 @@ public partial class UIWidget : UIRect
     public virtual void MakePixelPerfect() { }
     public void SetDimensions(int w, int h) { width = w; height = h; }
     public void SetRect(float x, float y, float w, float h) { transform.localPosition = new Vector3(x + w * pivotOffset.x, y + h * pivotOffset.y); width = Mathf.RoundToInt(w); height = Mathf.RoundToInt(h); }
-    public virtual void ResizeCollider() { }
 
     // The four corners (bottom-left, top-left, top-right, bottom-right) in the widget's own space.
     public override Vector3[] localCorners
@@ -143,7 +142,15 @@ public partial class UIWidget : UIRect
         var rect = a.target.GetComponent<UIRect>();
         var parentT = transform.parent;
         Vector3 lo, hi;
+        var cam = rect == null ? a.target.GetComponent<Camera>() : null;
         if (rect != null) { var wc = rect.worldCorners; lo = wc[0]; hi = wc[2]; }
+        else if (cam != null)
+        {
+            // A camera target: the corners of its view in the widget's plane.
+            float dist = Vector3.Dot(transform.position - cam.transform.position, cam.transform.forward);
+            lo = cam.ViewportToWorldPoint(new Vector3(0f, 0f, dist));
+            hi = cam.ViewportToWorldPoint(new Vector3(1f, 1f, dist));
+        }
         else lo = hi = a.target.position;
         if (parentT != null) { lo = parentT.InverseTransformPoint(lo); hi = parentT.InverseTransformPoint(hi); }
         float v = horizontal ? Mathf.Lerp(lo.x, hi.x, a.relative) : Mathf.Lerp(lo.y, hi.y, a.relative);
@@ -272,7 +279,7 @@ public partial class UIPanel : UIRect
     void Awake() { all.Add(this); }
     void OnDestroy() { all.Remove(this); }
 
-    public Vector2 GetViewSize() { return hasClipping ? new Vector2(mClipW, mClipH) : new Vector2(1280f, 720f); }
+    public Vector2 GetViewSize() { return hasClipping ? new Vector2(mClipW, mClipH) : new Vector2(Screen.width, Screen.height); }
     public Vector2 GetWindowSize() { return GetViewSize(); }
 
     // Centre of the clipped view in the panel's own space (the clip centre moved by the clip offset).
@@ -295,6 +302,13 @@ public partial class UIPanel : UIRect
             for (int i = 0; i < 4; i++) c[i] = transform.TransformPoint(c[i]);
             return c;
         }
+    }
+
+    // Sets the clip region from its bottom-left corner and size.
+    public void SetRect(float x, float y, float width, float height)
+    {
+        mClipW = width; mClipH = height;
+        mClipX = x + width * 0.5f; mClipY = y + height * 0.5f;
     }
 
     public bool IsVisible(Vector3 worldPos)

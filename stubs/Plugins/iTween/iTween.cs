@@ -20,7 +20,7 @@ public class iTween : MonoBehaviour
     enum Kind { MoveTo, MoveBy, ScaleTo, RotateTo, RotateBy, PunchScale, ShakePosition, FadeTo, ValueTo }
 
     public string id, type, method;
-    public new string name;
+    string tweenName;
     public float time, delay;
     public EaseType easeType = EaseType.easeOutExpo;
     public LoopType loopType = LoopType.none;
@@ -70,7 +70,7 @@ public class iTween : MonoBehaviour
         tw.type = kind.ToString();
         tw.args = lower;
         tw.id = Guid.NewGuid().ToString();
-        tw.name = lower.Contains("name") ? (string)lower["name"] : null;
+        tw.tweenName = lower.Contains("name") ? (string)lower["name"] : null;
         tw.time = lower.Contains("time") ? Convert.ToSingle(lower["time"]) : lower.Contains("speed") ? 1f : 1f;
         tw.delay = lower.Contains("delay") ? Convert.ToSingle(lower["delay"]) : 0f;
         if (lower.Contains("easetype")) tw.easeType = lower["easetype"] is EaseType et ? et : (EaseType)Enum.Parse(typeof(EaseType), lower["easetype"].ToString(), true);
@@ -125,6 +125,29 @@ public class iTween : MonoBehaviour
             case Kind.ValueTo:
                 fromValue = args["from"]; toValue = args["to"];
                 break;
+            case Kind.FadeTo:
+                from3.x = Alpha;
+                to3.x = args.Contains("alpha") ? Convert.ToSingle(args["alpha"]) : args.Contains("amount") ? Convert.ToSingle(args["amount"]) : from3.x;
+                break;
+        }
+    }
+
+    // The alpha of the object's widget, else of its renderer's material.
+    float Alpha
+    {
+        get
+        {
+            var w = GetComponent<UIWidget>();
+            if (w != null) return w.alpha;
+            var r = GetComponent<Renderer>();
+            return r != null && r.material != null ? r.material.color.a : 1f;
+        }
+        set
+        {
+            var w = GetComponent<UIWidget>();
+            if (w != null) { w.alpha = value; return; }
+            var r = GetComponent<Renderer>();
+            if (r != null && r.material != null) { var c = r.material.color; c.a = value; r.material.color = c; }
         }
     }
 
@@ -218,6 +241,7 @@ public class iTween : MonoBehaviour
                 if (isLocal) t.localPosition = start3 + shake; else t.position = start3 + shake;
                 break;
             case Kind.ValueTo: SendUpdate(Interpolate(f)); break;
+            case Kind.FadeTo: Alpha = Mathf.LerpUnclamped(from3.x, to3.x, f); break;
         }
     }
 
@@ -268,5 +292,5 @@ public class iTween : MonoBehaviour
         if (includechildren && target != null) foreach (Transform child in target.transform) Stop(child.gameObject, true);
     }
     public static void Stop() { foreach (var tw in FindObjectsOfType<iTween>()) { tw.isRunning = false; Destroy(tw); } }
-    public static void StopByName(string name) { foreach (var tw in FindObjectsOfType<iTween>()) if (tw.name == name) { tw.isRunning = false; Destroy(tw); } }
+    public static void StopByName(string name) { foreach (var tw in FindObjectsOfType<iTween>()) if (tw.tweenName == name) { tw.isRunning = false; Destroy(tw); } }
 }
