@@ -1,0 +1,76 @@
+// Plain stand-in of Blender, the outside program that the image maker (ProductCreator) runs in the
+// background with the game's mesh scripts: "--background --python <script> -- <args>". Blender itself is
+// not rebuilt; the scripts' file work is done here so that the pipeline around them runs:
+//   mesh_import.py <folder> <file>          the uploaded STL goes to <folder>/modified/<file> (kept as it is;
+//                                           another format gets failure.txt, as a failed import does)
+//   merge_stls.py / merge_stls_and_test.py <folder> <out>   every STL of the folder joined into <folder>/<out>
+//                                           (boolean parts, the .nul transforms, are left out)
+//   mesh_test.py <folder> <out>             nothing to change
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using StandIns;
+
+namespace BlenderStandIn
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            int py = Array.IndexOf(args, "--python");
+            int dash = Array.IndexOf(args, "--");
+            if (py < 0 || py + 1 >= args.Length || dash < 0)
+            {
+                Console.Error.WriteLine("blender stand-in: expects --python <script> -- <args>");
+                return 1;
+            }
+            string script = Path.GetFileName(args[py + 1]);
+            string[] rest = args.Skip(dash + 1).Select(a => a.Trim('"')).ToArray();
+            try
+            {
+                switch (script)
+                {
+                    case "mesh_import.py": return Import(rest[0], rest[1]);
+                    case "merge_stls.py":
+                    case "merge_stls_and_test.py": return Merge(rest[0], rest[1]);
+                    case "mesh_test.py": return 0;
+                    default:
+                        Console.Error.WriteLine("blender stand-in: no script " + script);
+                        return 1;
+                }
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("blender stand-in: " + e.Message);
+                return 1;
+            }
+        }
+
+        static int Import(string folder, string file)
+        {
+            string modified = Path.Combine(folder, "modified");
+            Directory.CreateDirectory(modified);
+            string source = Path.Combine(folder, file);
+            if (!file.EndsWith(".stl", StringComparison.OrdinalIgnoreCase) || !File.Exists(source))
+            {
+                File.WriteAllLines(Path.Combine(modified, "failure.txt"), new[] { "ImportFailed", file });
+                return 1;
+            }
+            StlFile.Write(Path.Combine(modified, file), StlFile.Read(source));
+            return 0;
+        }
+
+        static int Merge(string folder, string name)
+        {
+            string output = Path.IsPathRooted(name) ? name : Path.Combine(folder, name);
+            var triangles = new List<float[]>();
+            foreach (string stl in Directory.GetFiles(folder, "*.stl").OrderBy(f => f, StringComparer.Ordinal))
+            {
+                if (Path.GetFullPath(stl) != Path.GetFullPath(output)) triangles.AddRange(StlFile.Read(stl));
+            }
+            StlFile.Write(output, triangles);
+            return triangles.Count > 0 ? 0 : 1;
+        }
+    }
+}
