@@ -22,7 +22,7 @@ namespace Player
             [Splash] = new[] { "ReferenceManagerSplash", "SocialManager", "LoginManager", "HandleSocialEvents", "PopupManager", "MakerAssets",
                 "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "PerfManager", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
-                "OperationCancelController", "MeshImporter", "PrinterManager", "DesktopInputManager", "FirebaseManager" },
+                "OperationCancelController", "MeshImporter", "PrinterManager", "DesktopInputManager", "FirebaseManager", "CameraFader" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
