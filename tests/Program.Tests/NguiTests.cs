@@ -183,5 +183,54 @@ namespace Program.Tests
             Assert.True(Engine.StepUntil(() => !slide.enabled, 200, 0.05f));
             Assert.Equal(50f, badge.transform.localPosition.y, 3);
         }
+        static UIInput MakeInput(string name)
+        {
+            var input = new GameObject(name).AddComponent<UIInput>();
+            input.label = new GameObject(name + " Label").AddComponent<UILabel>();
+            input.label.transform.SetParent(input.transform);
+            return input;
+        }
+
+        [Fact]
+        public void LoginNameFieldShowsTheLoginButtonAndReturnMovesToThePassword()
+        {
+            Engine.Reset();
+            // The login screen as its scene wires it: the name field's onChange calls UsernameTextChanged
+            // with the field's value, and its onSubmit OnInputLoginStep1Submit.
+            var loginObject = new GameObject("LoginManager");
+            loginObject.SetActive(false);
+            var login = loginObject.AddComponent<LoginManager>();
+            var username = MakeInput("Username");
+            var password = MakeInput("Password");
+            password.inputType = UIInput.InputType.Password;
+            login.existingUsernameInputStep1 = new[] { username };
+            login.passwordStep1Input = new[] { password };
+            login.loginButtonsC = new[] { new GameObject("LoginButton") };
+            login.loginDummyButtonsC = new[] { new GameObject("LoginDummyButton") };
+            var changed = new EventDelegate(login, "UsernameTextChanged");
+            changed.parameters[0] = new EventDelegate.Parameter(username, "value");
+            username.onChange.Add(changed);
+            username.onSubmit.Add(new EventDelegate(login, "OnInputLoginStep1Submit"));
+            Engine.Step();
+
+            UICamera.selectedObject = username.gameObject;
+            Assert.Same(username, UIInput.selection);
+            username.value = "maker42";
+            Assert.True(login.loginButtonsC[0].activeSelf);
+            Assert.False(login.loginDummyButtonsC[0].activeSelf);
+
+            Input.SetKey(KeyCode.Return, true);
+            Engine.Step();
+            Input.SetKey(KeyCode.Return, false);
+            Assert.Same(password, UIInput.selection);
+            Assert.False(username.isSelected);
+            Assert.Same(password.gameObject, UICamera.selectedObject);
+
+            password.value = "secret";
+            Assert.Equal("******", password.label.text);
+            username.value = "  ";
+            Assert.False(login.loginButtonsC[0].activeSelf);
+            Assert.True(login.loginDummyButtonsC[0].activeSelf);
+        }
     }
 }
