@@ -65,8 +65,15 @@ public class UIButton : UIButtonColor
     // A button is enabled while the component is and its collider (when it has one) is on.
     public override bool isEnabled
     {
-        get { return enabled && mButtonEnabled; }
-        set { if (mButtonEnabled == value) return; mButtonEnabled = value; SetState(value ? State.Normal : State.Disabled, false); }
+        get { var c = GetComponent<Collider>(); return enabled && (c != null ? c.enabled : mButtonEnabled); }
+        set
+        {
+            if (isEnabled == value && mButtonEnabled == value) return;
+            mButtonEnabled = value;
+            var c = GetComponent<Collider>();
+            if (c != null) c.enabled = value;
+            SetState(value ? State.Normal : State.Disabled, false);
+        }
     }
     bool mButtonEnabled = true;
 
