@@ -127,12 +127,10 @@ public partial class UICamera
 {
     public static RaycastHit lastHit;
     public static Camera currentCamera;
-    public static UICamera first { get { return list.Count > 0 ? list[0] : null; } }
     public LayerMask eventReceiverMask = -1;
     Camera mCam;
 
     public Camera cachedCamera { get { if (mCam == null) mCam = GetComponent<Camera>(); return mCam; } }
-    public static Camera mainCamera { get { var f = first; return f != null ? f.cachedCamera : null; } }
 
     // The object under a screen position: what the camera's ray hits (the widget of the highest depth
     // first), else the receiving widget whose rectangle holds the point.
@@ -254,18 +252,5 @@ public partial class UIInput
     {
         if (!isSelected || onReturnKey == OnReturnKey.NewLine) return;
         if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) Submit();
-    }
-}
-
-public partial class UIKeyBinding
-{
-    public KeyCode keyCode = KeyCode.None;
-
-    // The key acts as a click on the object (or selects it).
-    void Update()
-    {
-        if (keyCode == KeyCode.None || !Input.GetKeyDown(keyCode)) return;
-        if (action == Action.Select) UICamera.selectedObject = gameObject;
-        else { UICamera.Notify(gameObject, "OnPress", true); UICamera.Notify(gameObject, "OnPress", false); UICamera.Notify(gameObject, "OnClick", null); }
     }
 }

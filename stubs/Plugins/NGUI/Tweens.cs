@@ -15,7 +15,6 @@ public abstract partial class UITweener : MonoBehaviour
     public bool ignoreTimeScale = true;
     public float delay;
     public float duration = 1f;
-    public bool steeperCurves;
     public int tweenGroup;
     public List<EventDelegate> onFinished = new List<EventDelegate>();
     public GameObject eventReceiver;
@@ -36,8 +35,6 @@ public abstract partial class UITweener : MonoBehaviour
             return mAmountPerDelta;
         }
     }
-    public float tweenFactor { get { return mFactor; } set { mFactor = Mathf.Clamp01(value); } }
-    public AnimationOrTween.Direction direction { get { return amountPerDelta < 0f ? AnimationOrTween.Direction.Reverse : AnimationOrTween.Direction.Forward; } }
 
     protected virtual void Start() { DoUpdate(); }
     protected void Update() { DoUpdate(); }
@@ -80,10 +77,6 @@ public abstract partial class UITweener : MonoBehaviour
         finally { current = before; }
     }
 
-    public void SetOnFinished(EventDelegate.Callback del) { EventDelegate.Set(onFinished, del); }
-    public void AddOnFinished(EventDelegate.Callback del) { EventDelegate.Add(onFinished, del); }
-    public void RemoveOnFinished(EventDelegate del) { onFinished.Remove(del); }
-
     public void Sample(float factor, bool isFinished)
     {
         float val = Mathf.Clamp01(factor);
@@ -123,17 +116,7 @@ public abstract partial class UITweener : MonoBehaviour
         Sample(mFactor, false);
     }
 
-    public void Toggle()
-    {
-        if (mFactor > 0f) mAmountPerDelta = -amountPerDelta;
-        else mAmountPerDelta = Mathf.Abs(amountPerDelta);
-        enabled = true;
-    }
-
     protected abstract void OnUpdate(float factor, bool isFinished);
-
-    public virtual void SetStartToCurrentValue() { }
-    public virtual void SetEndToCurrentValue() { }
 
     // Adds (or reuses) the tween of type T on the object and starts it from the beginning.
     public static T Begin<T>(GameObject go, float duration, float delay = 0f) where T : UITweener
@@ -156,14 +139,6 @@ public abstract partial class UITweener : MonoBehaviour
     }
 }
 
-namespace AnimationOrTween
-{
-    public enum Direction { Reverse = -1, Toggle = 0, Forward = 1 }
-    public enum Trigger { OnClick, OnHover, OnPress, OnHoverTrue, OnHoverFalse, OnPressTrue, OnPressFalse, OnActivate, OnActivateTrue, OnActivateFalse, OnDoubleClick, OnSelect, OnSelectTrue, OnSelectFalse, None }
-    public enum EnableCondition { DoNothing, EnableThenPlay, IgnoreDisabledState }
-    public enum DisableCondition { DisableAfterReverse = -1, DoNotDisable = 0, DisableAfterForward = 1 }
-}
-
 public class TweenColor : UITweener
 {
     public Color from = Color.white;
@@ -175,15 +150,6 @@ public class TweenColor : UITweener
         set { if (mWidget == null) mWidget = GetComponent<UIWidget>(); if (mWidget != null) mWidget.color = value; }
     }
     protected override void OnUpdate(float factor, bool isFinished) { value = Color.Lerp(from, to, factor); }
-    public static TweenColor Begin(GameObject go, float duration, Color color)
-    {
-        var c = Begin<TweenColor>(go, duration);
-        c.from = c.value; c.to = color;
-        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
-        return c;
-    }
-    public override void SetStartToCurrentValue() { from = value; }
-    public override void SetEndToCurrentValue() { to = value; }
 }
 
 public class TweenAlpha : UITweener
@@ -197,15 +163,6 @@ public class TweenAlpha : UITweener
         set { if (mRect == null) mRect = GetComponent<UIRect>(); if (mRect != null) mRect.alpha = value; }
     }
     protected override void OnUpdate(float factor, bool isFinished) { value = Mathf.Lerp(from, to, factor); }
-    public static TweenAlpha Begin(GameObject go, float duration, float alpha, float delay = 0f)
-    {
-        var c = Begin<TweenAlpha>(go, duration, delay);
-        c.from = c.value; c.to = alpha;
-        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
-        return c;
-    }
-    public override void SetStartToCurrentValue() { from = value; }
-    public override void SetEndToCurrentValue() { to = value; }
 }
 
 public class TweenScale : UITweener
@@ -214,15 +171,6 @@ public class TweenScale : UITweener
     public Vector3 to = Vector3.one;
     public Vector3 value { get { return transform.localScale; } set { transform.localScale = value; } }
     protected override void OnUpdate(float factor, bool isFinished) { value = from * (1f - factor) + to * factor; }
-    public static TweenScale Begin(GameObject go, float duration, Vector3 scale)
-    {
-        var c = Begin<TweenScale>(go, duration);
-        c.from = c.value; c.to = scale;
-        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
-        return c;
-    }
-    public override void SetStartToCurrentValue() { from = value; }
-    public override void SetEndToCurrentValue() { to = value; }
 }
 
 public class TweenPosition : UITweener
@@ -236,34 +184,16 @@ public class TweenPosition : UITweener
         set { if (worldSpace) transform.position = value; else transform.localPosition = value; }
     }
     protected override void OnUpdate(float factor, bool isFinished) { value = from * (1f - factor) + to * factor; }
-    public static TweenPosition Begin(GameObject go, float duration, Vector3 pos)
-    {
-        var c = Begin<TweenPosition>(go, duration);
-        c.from = c.value; c.to = pos;
-        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
-        return c;
-    }
-    public override void SetStartToCurrentValue() { from = value; }
-    public override void SetEndToCurrentValue() { to = value; }
 }
 
 public class TweenRotation : UITweener
 {
     public Vector3 from;
     public Vector3 to;
-    public bool quaternionLerp;
     public Quaternion value { get { return transform.localRotation; } set { transform.localRotation = value; } }
     protected override void OnUpdate(float factor, bool isFinished)
     {
-        value = quaternionLerp ? Quaternion.Slerp(Quaternion.Euler(from), Quaternion.Euler(to), factor)
-            : Quaternion.Euler(new Vector3(Mathf.Lerp(from.x, to.x, factor), Mathf.Lerp(from.y, to.y, factor), Mathf.Lerp(from.z, to.z, factor)));
-    }
-    public static TweenRotation Begin(GameObject go, float duration, Quaternion rot)
-    {
-        var c = Begin<TweenRotation>(go, duration);
-        c.from = c.value.eulerAngles; c.to = rot.eulerAngles;
-        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
-        return c;
+        value = Quaternion.Euler(new Vector3(Mathf.Lerp(from.x, to.x, factor), Mathf.Lerp(from.y, to.y, factor), Mathf.Lerp(from.z, to.z, factor)));
     }
 }
 
@@ -306,9 +236,6 @@ public class TweenTransform : UITweener
 {
     public Transform from;
     public Transform to;
-    public bool parentWhenFinished;
-    Vector3 mPos, mScale;
-    Quaternion mRot;
 
     protected override void OnUpdate(float factor, bool isFinished)
     {
@@ -317,58 +244,16 @@ public class TweenTransform : UITweener
         transform.position = from.position * (1f - factor) + to.position * factor;
         transform.localScale = from.localScale * (1f - factor) + to.localScale * factor;
         transform.rotation = Quaternion.Slerp(from.rotation, to.rotation, factor);
-        if (parentWhenFinished && isFinished) transform.parent = to;
-    }
-    public static TweenTransform Begin(GameObject go, float duration, Transform to) { return Begin(go, duration, null, to); }
-    public static TweenTransform Begin(GameObject go, float duration, Transform from, Transform to)
-    {
-        var c = Begin<TweenTransform>(go, duration);
-        c.from = from; c.to = to;
-        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
-        return c;
     }
 }
 
-public class UIPlayTween : MonoBehaviour
-{
-    public static UIPlayTween current;
-    public GameObject tweenTarget;
-    public int tweenGroup;
-    public AnimationOrTween.Trigger trigger = AnimationOrTween.Trigger.OnClick;
-    public AnimationOrTween.Direction playDirection = AnimationOrTween.Direction.Forward;
-    public bool resetOnPlay;
-    public bool includeChildren;
-    public List<EventDelegate> onFinished = new List<EventDelegate>();
-
-    // Plays the target's tweens of the group; onFinished runs when all are done.
-    public void Play(bool forward)
-    {
-        var go = tweenTarget != null ? tweenTarget : gameObject;
-        var tweens = includeChildren ? go.GetComponentsInChildren<UITweener>(true) : go.GetComponents<UITweener>();
-        bool dir = playDirection == AnimationOrTween.Direction.Reverse ? !forward : forward;
-        int left = 0;
-        foreach (var tw in tweens)
-        {
-            if (tw.tweenGroup != tweenGroup) continue;
-            if (resetOnPlay) tw.ResetToBeginning();
-            left++;
-            EventDelegate.Add(tw.onFinished, () => { if (--left == 0) { current = this; EventDelegate.Execute(onFinished); current = null; } }, true);
-            tw.Play(dir);
-        }
-    }
-    void OnClick() { if (trigger == AnimationOrTween.Trigger.OnClick) Play(true); }
-}
+public class UIPlayTween : MonoBehaviour { }
 
 // The game's copy of NGUI's typewriter: it reveals the label's text a few characters a frame;
 // `unfixedText` is the text before the Arabic reshaping, `mFullText` the whole text being revealed.
 public class TypewriterEffect : MonoBehaviour
 {
-    public static TypewriterEffect current;
     public int charsPerSecond = 20;
-    public float fadeInTime;
-    public float delayOnPeriod;
-    public float delayOnNewLine;
-    public bool keepFullDimensions;
     public List<EventDelegate> onFinished = new List<EventDelegate>();
     public string unfixedText;
     public string mFullText = "";
@@ -397,12 +282,7 @@ public class TypewriterEffect : MonoBehaviour
         if (!mActive) return;
         mActive = false;
         if (!mReset) { mCurrentOffset = mFullText.Length; if (mLabel != null) mLabel.text = mFullText; }
-        if (notify)
-        {
-            current = this;
-            EventDelegate.Execute(onFinished);
-            current = null;
-        }
+        if (notify) EventDelegate.Execute(onFinished);
     }
 
     void OnEnable() { mReset = true; mActive = true; }
@@ -429,9 +309,7 @@ public class TypewriterEffect : MonoBehaviour
         {
             mLabel.text = mFullText;
             mActive = false;
-            current = this;
             EventDelegate.Execute(onFinished);
-            current = null;
         }
     }
 }

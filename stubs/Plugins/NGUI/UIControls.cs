@@ -14,7 +14,6 @@ public class UIButtonColor : UIWidgetContainer
     public Color hover = new Color(225f / 255f, 200f / 255f, 150f / 255f, 1f);
     public Color pressed = new Color(183f / 255f, 163f / 255f, 123f / 255f, 1f);
     public Color disabledColor = Color.grey;
-    public float duration = 0.2f;
     [SerializeField] protected Color mDefaultColor = Color.white;
     protected bool mInitDone;
     protected State mState = State.Normal;
@@ -55,8 +54,6 @@ public class UIButtonColor : UIWidgetContainer
 public class UIButton : UIButtonColor
 {
     public static UIButton current;
-    public bool dragHighlight;
-    public string hoverSprite, pressedSprite, disabledSprite;
     public List<EventDelegate> onClick = new List<EventDelegate>();
     // The game's copy of NGUI: lists run when the pointer enters and leaves the button.
     public List<EventDelegate> onHoverIn = new List<EventDelegate>();
@@ -96,13 +93,7 @@ public class UIButton : UIButtonColor
     }
 }
 
-public class UIButtonScale : MonoBehaviour
-{
-    public Transform tweenTarget;
-    public Vector3 hover = new Vector3(1.1f, 1.1f, 1.1f);
-    public Vector3 pressed = new Vector3(1.05f, 1.05f, 1.05f);
-    public float duration = 0.2f;
-}
+public class UIButtonScale : MonoBehaviour { }
 
 public class UIToggle : UIWidgetContainer
 {
@@ -146,12 +137,6 @@ public class UIToggle : UIWidgetContainer
             finally { current = null; }
         }
     }
-
-    public static UIToggle GetActiveToggle(int group)
-    {
-        foreach (var t in list) if (t != null && t.group == group && t.mIsActive) return t;
-        return null;
-    }
 }
 
 public class UIProgressBar : UIWidgetContainer
@@ -159,25 +144,16 @@ public class UIProgressBar : UIWidgetContainer
     public delegate void OnDragFinished();
     public static UIProgressBar current;
     public OnDragFinished onDragFinished;
-    public Transform thumb;
-    public UIWidget mBG;
     public UIWidget mFG;
-    public int numberOfSteps;
     public List<EventDelegate> onChange = new List<EventDelegate>();
     [SerializeField] protected float mValue = 1f;
 
     public UIWidget foregroundWidget { get { return mFG; } set { mFG = value; } }
-    public UIWidget backgroundWidget { get { return mBG; } set { mBG = value; } }
 
     public float value
     {
-        get { return numberOfSteps > 1 ? Mathf.Round(mValue * (numberOfSteps - 1)) / (numberOfSteps - 1) : mValue; }
+        get { return mValue; }
         set { Set(value); }
-    }
-    public float alpha
-    {
-        get { return mFG != null ? mFG.alpha : mBG != null ? mBG.alpha : 1f; }
-        set { if (mFG != null) mFG.alpha = value; if (mBG != null) mBG.alpha = value; }
     }
 
     // Keeps the value (clamped to 0..1); with notify the onChange list runs with `current` set.
@@ -185,10 +161,9 @@ public class UIProgressBar : UIWidgetContainer
     {
         val = Mathf.Clamp01(val);
         if (mValue == val) return;
-        float before = value;
         mValue = val;
         ForceUpdate();
-        if (notify && before != value && current == null)
+        if (notify && current == null)
         {
             current = this;
             try { EventDelegate.Execute(onChange); }
@@ -213,18 +188,11 @@ public class UISlider : UIProgressBar
     }
 }
 
-public class UIScrollBar : UISlider
-{
-    public enum Direction { Horizontal, Vertical, Upgraded }
-    [SerializeField] protected float mSize = 1f;
-    public float barSize { get { return mSize; } set { mSize = Mathf.Clamp01(value); } }
-}
+public class UIScrollBar : UISlider { }
 
 public partial class UIInput : MonoBehaviour
 {
     public enum InputType { Standard, AutoCorrect, Password }
-    public enum Validation { None, Integer, Float, Alphanumeric, Username, Name, Filename }
-    public enum KeyboardType { Default, ASCIICapable, NumbersAndPunctuation, URL, NumberPad, PhonePad, NamePhonePad, EmailAddress }
     public enum OnReturnKey { Default, Submit, NewLine }
     public delegate char OnValidate(string text, int charIndex, char addedChar);
 
@@ -234,14 +202,8 @@ public partial class UIInput : MonoBehaviour
     public UILabel label;
     public InputType inputType = InputType.Standard;
     public OnReturnKey onReturnKey = OnReturnKey.Default;
-    public KeyboardType keyboardType = KeyboardType.Default;
-    public Validation validation = Validation.None;
     public int characterLimit;
-    public string savedAs;
     public Color activeTextColor = Color.white;
-    public Color caretColor = new Color(1f, 1f, 1f, 0.8f);
-    public Color selectionColor = new Color(1f, 223f / 255f, 141f / 255f, 0.5f);
-    public bool hideInput;
     public bool selectAllTextOnFocus = true;
     public List<EventDelegate> onSubmit = new List<EventDelegate>();
     public List<EventDelegate> onChange = new List<EventDelegate>();
@@ -257,11 +219,9 @@ public partial class UIInput : MonoBehaviour
     [SerializeField] protected string mDefaultText = "";
     [SerializeField] protected Color mDefaultColor = new Color(0.7f, 0.7f, 0.7f, 1f);
     protected int mSelectionStart, mSelectionEnd;
-    bool mLoaded;
 
     public string defaultText { get { return mDefaultText; } set { mDefaultText = value; UpdateLabel(); } }
     public Color defaultColor { get { return mDefaultColor; } set { mDefaultColor = value; UpdateLabel(); } }
-    public bool inputShouldBeHidden { get { return hideInput && label != null && !label.multiLine; } }
     public string text { get { return value; } set { this.value = value; } }
 
     public string value
@@ -295,13 +255,7 @@ public partial class UIInput : MonoBehaviour
     public int selectionEnd { get { return isSelected ? mSelectionEnd : mValue.Length; } set { if (isSelected) mSelectionEnd = Mathf.Clamp(value, 0, mValue.Length); } }
 
     void Awake() { if (label == null) label = GetComponentInChildren<UILabel>(); }
-    void Start()
-    {
-        if (mLoaded) return;
-        mLoaded = true;
-        if (!string.IsNullOrEmpty(savedAs) && PlayerPrefs.HasKey(savedAs)) Set(PlayerPrefs.GetString(savedAs), false);
-        else UpdateLabel();
-    }
+    void Start() { UpdateLabel(); }
 
     // Keeps the new text (validated and cut to the character limit); with notify the onChange list runs.
     public void Set(string val, bool notify = true)
@@ -317,28 +271,14 @@ public partial class UIInput : MonoBehaviour
     protected string Validate(string val)
     {
         if (characterLimit > 0 && val.Length > characterLimit) val = val.Substring(0, characterLimit);
-        if (onValidate == null && validation == Validation.None) return val;
+        if (onValidate == null) return val;
         var sb = new System.Text.StringBuilder(val.Length);
         foreach (char ch in val)
         {
-            char c = onValidate != null ? onValidate(sb.ToString(), sb.Length, ch) : ValidateChar(sb.ToString(), ch);
+            char c = onValidate(sb.ToString(), sb.Length, ch);
             if (c != 0) sb.Append(c);
         }
         return sb.ToString();
-    }
-
-    char ValidateChar(string text, char ch)
-    {
-        switch (validation)
-        {
-            case Validation.Integer: return char.IsDigit(ch) || (ch == '-' && text.Length == 0) ? ch : (char)0;
-            case Validation.Float: return char.IsDigit(ch) || (ch == '-' && text.Length == 0) || (ch == '.' && !text.Contains(".")) ? ch : (char)0;
-            case Validation.Alphanumeric: return char.IsLetterOrDigit(ch) ? ch : (char)0;
-            case Validation.Username: return char.IsLetterOrDigit(ch) || ch == '_' ? char.ToLowerInvariant(ch) : (char)0;
-            case Validation.Name: return char.IsLetter(ch) || ch == ' ' || ch == '\'' ? ch : (char)0;
-            case Validation.Filename: return System.Array.IndexOf(System.IO.Path.GetInvalidFileNameChars(), ch) >= 0 ? (char)0 : ch;
-        }
-        return ch;
     }
 
     protected void ExecuteOnChange()
@@ -349,18 +289,14 @@ public partial class UIInput : MonoBehaviour
         finally { current = prev; }
     }
 
-    // Runs the onSubmit list with `current` set, and keeps the value under `savedAs`.
+    // Runs the onSubmit list with `current` set.
     public void Submit()
     {
         if (!NGUITools.GetActive(this)) return;
         var prev = current; current = this;
         try { EventDelegate.Execute(onSubmit); }
         finally { current = prev; }
-        SaveValue();
     }
-
-    public void SaveValue() { if (!string.IsNullOrEmpty(savedAs)) PlayerPrefs.SetString(savedAs, mValue); }
-    public void LoadValue() { if (!string.IsNullOrEmpty(savedAs) && PlayerPrefs.HasKey(savedAs)) value = PlayerPrefs.GetString(savedAs); }
 
     // The label shows the text (stars for a password), or the default text in its colour when empty.
     public void UpdateLabel()
@@ -413,11 +349,8 @@ public class UIPopupList : UIWidgetContainer
     public List<string> items = new List<string>();
     public List<object> itemData = new List<object>();
     public List<EventDelegate> onChange = new List<EventDelegate>();
-    public int fontSize = 16;
     [SerializeField] protected string mSelectedItem;
-    protected bool mOpen;
 
-    public bool isOpen { get { return mOpen; } }
     public string value { get { return mSelectedItem; } set { Set(value, true); } }
 
     // The data kept beside the selected item.
@@ -442,16 +375,6 @@ public class UIPopupList : UIWidgetContainer
     public void Clear() { items.Clear(); itemData.Clear(); }
     public void AddItem(string text) { items.Add(text); itemData.Add(null); }
     public void AddItem(string text, object data) { items.Add(text); itemData.Add(data); }
-    public void RemoveItem(string text)
-    {
-        int i = items.IndexOf(text);
-        if (i < 0) return;
-        items.RemoveAt(i);
-        if (i < itemData.Count) itemData.RemoveAt(i);
-    }
-    public void Show() { mOpen = true; }
-    public void Close() { mOpen = false; }
-    protected void OnClick() { if (mOpen) Close(); else Show(); }
 }
 
 // Forwards the engine's UI messages of its object to C# delegates.
@@ -459,29 +382,15 @@ public class UIEventListener : MonoBehaviour
 {
     public delegate void VoidDelegate(GameObject go);
     public delegate void BoolDelegate(GameObject go, bool state);
-    public delegate void FloatDelegate(GameObject go, float delta);
     public delegate void VectorDelegate(GameObject go, Vector2 delta);
-    public delegate void ObjectDelegate(GameObject go, GameObject obj);
-    public delegate void KeyCodeDelegate(GameObject go, int key);
 
-    public object parameter;
-    public VoidDelegate onSubmit, onClick, onDoubleClick, onDragStart, onDragEnd, onDragOver, onDragOut;
-    public BoolDelegate onHover, onPress, onSelect;
-    public FloatDelegate onScroll;
+    public VoidDelegate onClick;
+    public BoolDelegate onPress;
     public VectorDelegate onDrag;
-    public ObjectDelegate onDrop;
 
-    void OnSubmit() { onSubmit?.Invoke(gameObject); }
     void OnClick() { onClick?.Invoke(gameObject); }
-    void OnDoubleClick() { onDoubleClick?.Invoke(gameObject); }
-    void OnHover(bool isOver) { onHover?.Invoke(gameObject, isOver); }
     void OnPress(bool isPressed) { onPress?.Invoke(gameObject, isPressed); }
-    void OnSelect(bool selected) { onSelect?.Invoke(gameObject, selected); }
-    void OnScroll(float delta) { onScroll?.Invoke(gameObject, delta); }
-    void OnDragStart() { onDragStart?.Invoke(gameObject); }
     void OnDrag(Vector2 delta) { onDrag?.Invoke(gameObject, delta); }
-    void OnDragEnd() { onDragEnd?.Invoke(gameObject); }
-    void OnDrop(GameObject go) { onDrop?.Invoke(gameObject, go); }
 
     public static UIEventListener Get(GameObject go)
     {
@@ -491,19 +400,6 @@ public class UIEventListener : MonoBehaviour
     }
 }
 
-public class UIPlaySound : MonoBehaviour
-{
-    public enum Trigger { OnClick, OnMouseOver, OnMouseOut, OnPress, OnRelease, Custom, OnEnable, OnDisable }
-    public Trigger trigger = Trigger.OnClick;
-    public float volume = 1f;
-    public float pitch = 1f;
-    public void Play() { }
-}
+public class UIPlaySound : MonoBehaviour { }
 
-public partial class UIKeyBinding : MonoBehaviour
-{
-    public enum Action { PressAndClick, Select, All }
-    public enum Modifier { Any, Shift, Control, Alt, None }
-    public Action action = Action.PressAndClick;
-    public Modifier modifier = Modifier.Any;
-}
+public class UIKeyBinding : MonoBehaviour { }

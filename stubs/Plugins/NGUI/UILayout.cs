@@ -6,26 +6,18 @@ using UnityEngine;
 
 public class UIGrid : UIWidgetContainer
 {
-    public delegate void OnReposition();
     public enum Arrangement { Horizontal, Vertical, CellSnap }
-    public enum Sorting { None, Alphabetic, Horizontal, Vertical, Custom }
 
     public Arrangement arrangement = Arrangement.Horizontal;
-    public Sorting sorting = Sorting.None;
-    public UIWidget.Pivot pivot = UIWidget.Pivot.TopLeft;
     public int maxPerLine;
     public float cellWidth = 200f;
     public float cellHeight = 200f;
-    public bool animateSmoothly;
     public bool hideInactive;
-    public bool keepWithinPanel;
-    public OnReposition onReposition;
-    public System.Comparison<Transform> onCustomSort;
     [SerializeField] bool mReposition;
 
     public bool repositionNow { set { if (value) { mReposition = true; enabled = true; } } }
 
-    // The children that take part in the layout, in their sorted order.
+    // The children that take part in the layout, in their order.
     public List<Transform> GetChildList()
     {
         var list = new List<Transform>();
@@ -35,17 +27,11 @@ public class UIGrid : UIWidgetContainer
             var c = t.GetChild(i);
             if (!hideInactive || (c != null && c.gameObject.activeSelf)) list.Add(c);
         }
-        if (sorting == Sorting.Alphabetic) list.Sort((a, b) => string.CompareOrdinal(a.name, b.name));
-        else if (sorting == Sorting.Horizontal) list.Sort((a, b) => a.localPosition.x.CompareTo(b.localPosition.x));
-        else if (sorting == Sorting.Vertical) list.Sort((a, b) => b.localPosition.y.CompareTo(a.localPosition.y));
-        else if (sorting == Sorting.Custom && onCustomSort != null) list.Sort(onCustomSort);
         return list;
     }
 
     public Transform GetChild(int index) { var list = GetChildList(); return index < list.Count ? list[index] : null; }
-    public int GetIndex(Transform t) { return GetChildList().IndexOf(t); }
-    public void AddChild(Transform t) { AddChild(t, true); }
-    public void AddChild(Transform t, bool sort) { if (t == null) return; t.parent = transform; ResetPosition(GetChildList()); }
+    public void AddChild(Transform t) { if (t == null) return; t.parent = transform; ResetPosition(GetChildList()); }
     public bool RemoveChild(Transform t)
     {
         var list = GetChildList();
@@ -62,7 +48,6 @@ public class UIGrid : UIWidgetContainer
     {
         mReposition = false;
         ResetPosition(GetChildList());
-        onReposition?.Invoke();
     }
 
     protected void ResetPosition(List<Transform> list)
@@ -83,17 +68,9 @@ public class UIGrid : UIWidgetContainer
 
 public class UITable : UIWidgetContainer
 {
-    public delegate void OnReposition();
-    public enum Direction { Down, Up }
-    public enum Sorting { None, Alphabetic, Horizontal, Vertical, Custom }
-
     public int columns;
-    public Direction direction = Direction.Down;
-    public Sorting sorting = Sorting.None;
     public bool hideInactive = true;
-    public bool keepWithinPanel;
     public Vector2 padding = Vector2.zero;
-    public OnReposition onReposition;
     bool mReposition;
 
     public bool repositionNow { set { if (value) { mReposition = true; enabled = true; } } }
@@ -106,14 +83,13 @@ public class UITable : UIWidgetContainer
             var c = transform.GetChild(i);
             if (!hideInactive || c.gameObject.activeSelf) list.Add(c);
         }
-        if (sorting == Sorting.Alphabetic) list.Sort((a, b) => string.CompareOrdinal(a.name, b.name));
         return list;
     }
 
     void Start() { Reposition(); }
     void LateUpdate() { if (mReposition) Reposition(); }
 
-    // Stacks the children by their widgets' sizes, `columns` to a row (0: one column), with padding.
+    // Stacks the children downwards by their widgets' sizes, `columns` to a row (0: one column), with padding.
     public virtual void Reposition()
     {
         mReposition = false;
@@ -128,13 +104,12 @@ public class UITable : UIWidgetContainer
                 var t = list[j];
                 var w = t.GetComponent<UIWidget>();
                 float width = w != null ? w.width : 0f, height = w != null ? w.height : 0f;
-                t.localPosition = new Vector3(x + padding.x, direction == Direction.Down ? -(y + padding.y) : y + padding.y, t.localPosition.z);
+                t.localPosition = new Vector3(x + padding.x, -(y + padding.y), t.localPosition.z);
                 x += width + padding.x * 2f;
                 rowHeight = Mathf.Max(rowHeight, height);
             }
             y += rowHeight + padding.y * 2f;
         }
-        onReposition?.Invoke();
     }
 }
 
@@ -146,7 +121,6 @@ public class UIWrapContent : MonoBehaviour
 
     public int itemSize = 100;
     public int columnCount = 1;
-    public bool cullContent = true;
     public int minIndex;
     public int maxIndex;
     public int startIdx;
@@ -261,31 +235,19 @@ public class UIWrapContent : MonoBehaviour
         int last = itemPositions.Count - 1;
         return Mathf.Abs(itemPositions[last] - itemPositions[0]) + (last < itemHeights.Count ? itemHeights[last] : itemSize);
     }
-
-    public void SortBasedOnScrollMovement() { ResetChildPositions(); }
-    public void SortAlphabetically() { ResetChildPositions(); }
 }
 
 public partial class UIScrollView : MonoBehaviour
 {
     public enum Movement { Horizontal, Vertical, Unrestricted, Custom }
-    public enum DragEffect { None, Momentum, MomentumAndSpring }
-    public enum ShowCondition { Always, OnlyIfNeeded, WhenDragging }
     public delegate void OnDragNotification();
 
-    public static List<UIScrollView> list = new List<UIScrollView>();
     public Movement movement = Movement.Horizontal;
-    public DragEffect dragEffect = DragEffect.MomentumAndSpring;
-    public bool restrictWithinPanel = true;
+    public OnDragNotification onDragFinished;
     public bool disableDragIfFits;
-    public bool smoothDragStart = true;
     public float scrollWheelFactor = 0.25f;
-    public float momentumAmount = 35f;
     public UIProgressBar horizontalScrollBar;
     public UIProgressBar verticalScrollBar;
-    public ShowCondition showScrollBars = ShowCondition.OnlyIfNeeded;
-    public Vector2 contentPivot = Vector2.zero;
-    public OnDragNotification onDragStarted, onDragFinished, onMomentumMove, onStoppedMoving;
     public Vector3 currentMomentum = Vector3.zero;
     // The game's copy of NGUI: set to have the view reset its position on its next update.
     public bool resetPositionNow;
@@ -301,8 +263,6 @@ public partial class UIScrollView : MonoBehaviour
     public virtual bool shouldMoveHorizontally { get { CalcBounds(); float size = mMax.x - mMin.x; return canMoveHorizontally && (!disableDragIfFits || panel == null || size > panel.GetViewSize().x); } }
     public virtual bool shouldMoveVertically { get { CalcBounds(); float size = mMax.y - mMin.y; return canMoveVertically && (!disableDragIfFits || panel == null || size > panel.GetViewSize().y); } }
 
-    void Awake() { list.Add(this); }
-    void OnDestroy() { list.Remove(this); }
     void Update() { if (resetPositionNow) { resetPositionNow = false; ResetPosition(); } }
 
     // Extents of the content in the view's own space.
@@ -315,7 +275,6 @@ public partial class UIScrollView : MonoBehaviour
 
     public void InvalidateBounds() { mCalculatedBounds = false; }
     public void DisableScroll() { mScrollDisabled = true; currentMomentum = Vector3.zero; }
-    public void EnableScroll() { mScrollDisabled = false; }
     public void StopSpring() { }
 
     // Moves the content: the view's transform goes one way, the panel's clip the other.
@@ -381,7 +340,12 @@ public partial class UIScrollView : MonoBehaviour
         }
     }
 
-    public void Press(bool pressed) { if (mScrollDisabled) return; isDragging = pressed; if (!pressed) onDragFinished?.Invoke(); else onDragStarted?.Invoke(); }
+    public void Press(bool pressed)
+    {
+        if (mScrollDisabled) return;
+        isDragging = pressed;
+        if (!pressed) onDragFinished?.Invoke();
+    }
     public void Drag(Vector2 delta)
     {
         if (mScrollDisabled) return;
@@ -401,24 +365,12 @@ public class UIDragScrollView : MonoBehaviour
 
 public class UIDragObject : MonoBehaviour
 {
-    public enum DragEffect { None, Momentum, MomentumAndSpring }
-    public Transform target;
     public UIPanel panelRegion;
-    public Vector3 scrollMomentum = Vector3.zero;
-    public bool restrictWithinPanel;
-    public DragEffect dragEffect = DragEffect.MomentumAndSpring;
-    public float momentumAmount = 35f;
-    void OnDrag(Vector2 delta) { if (enabled && target != null) target.localPosition += new Vector3(delta.x, delta.y, 0f); }
 }
 
 public class UICenterOnChild : MonoBehaviour
 {
-    public delegate void OnCenterCallback(GameObject centeredObject);
-    public float springStrength = 8f;
-    public float nextPageThreshold;
-    public SpringPanel.OnFinished onFinished;
-    public OnCenterCallback onCenter;
-    public GameObject centeredObject { get; private set; }
+    public System.Action onFinished;
 
     // Moves the scroll view so that the child stands at the centre of the panel.
     public void CenterOn(Transform target)
@@ -433,17 +385,6 @@ public class UICenterOnChild : MonoBehaviour
         if (!sv.canMoveVertically) offset.y = 0f;
         offset.z = 0f;
         sv.MoveRelative(-offset);
-        centeredObject = target.gameObject;
-        onCenter?.Invoke(centeredObject);
         onFinished?.Invoke();
     }
-    public void Recenter() { }
-}
-
-public class SpringPanel : MonoBehaviour
-{
-    public delegate void OnFinished();
-    public Vector3 target = Vector3.zero;
-    public float strength = 10f;
-    public OnFinished onFinished;
 }

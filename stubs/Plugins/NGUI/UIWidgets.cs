@@ -1,7 +1,6 @@
 // Stand-in for NGUI's widgets (the NGUI UI plugin, in the game's locally modified copy): rects, widgets,
 // labels, sprites, textures, panels. Nothing is drawn; each keeps what is set and reads it back, and sizes
 // and corners follow the transform.
-using System.Collections.Generic;
 using UnityEngine;
 
 public abstract partial class UIRect : MonoBehaviour
@@ -16,7 +15,6 @@ public abstract partial class UIRect : MonoBehaviour
         public AnchorPoint(float relative) { this.relative = relative; }
         public void Set(float relative, float absolute) { this.relative = relative; this.absolute = Mathf.FloorToInt(absolute + 0.5f); }
         public void Set(Transform target, float relative, float absolute) { this.target = target; Set(relative, absolute); }
-        public void SetToNearest(float abs0, float abs1, float abs2) { absolute = Mathf.FloorToInt(abs0 + 0.5f); }
     }
 
     public AnchorPoint leftAnchor = new AnchorPoint();
@@ -57,7 +55,6 @@ public abstract partial class UIRect : MonoBehaviour
         UpdateAnchors();
     }
     public virtual void UpdateAnchors() { }
-    public virtual void Invalidate(bool includeChildren) { }
     public virtual Vector3[] GetSides(Transform relativeTo) { return worldCorners; }
 }
 
@@ -70,7 +67,6 @@ public partial class UIWidget : UIRect
     [SerializeField] protected int mWidth = 100;
     [SerializeField] protected int mHeight = 100;
     [SerializeField] protected int mDepth;
-    public bool autoResizeBoxCollider;
     public int minWidth { get { return 2; } }
     public int minHeight { get { return 2; } }
 
@@ -82,7 +78,6 @@ public partial class UIWidget : UIRect
     public int depth { get { return mDepth; } set { mDepth = value; } }
     public Vector2 localSize { get { return new Vector2(width, height); } }
     public bool isVisible { get { return enabled && gameObject.activeInHierarchy && finalAlpha > 0.001f; } }
-    public virtual bool isValid { get { return true; } }
     public Vector2 pivotOffset
     {
         get
@@ -95,7 +90,6 @@ public partial class UIWidget : UIRect
     public virtual void MarkAsChanged() { }
     public virtual void MakePixelPerfect() { }
     public void SetDimensions(int w, int h) { width = w; height = h; }
-    public void SetRect(float x, float y, float w, float h) { transform.localPosition = new Vector3(x + w * pivotOffset.x, y + h * pivotOffset.y); width = Mathf.RoundToInt(w); height = Mathf.RoundToInt(h); }
 
     // The four corners (bottom-left, top-left, top-right, bottom-right) in the widget's own space.
     public override Vector3[] localCorners
@@ -171,17 +165,11 @@ public partial class UIWidget : UIRect
 public partial class UIBasicSprite : UIWidget
 {
     public enum Type { Simple, Sliced, Tiled, Filled, Advanced }
-    public enum FillDirection { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-    public enum Flip { Nothing, Horizontally, Vertically, Both }
 
     [SerializeField] protected float mFillAmount = 1f;
     public Type type = Type.Simple;
-    public Flip flip = Flip.Nothing;
-    public bool invert;
-    public FillDirection fillDirection = FillDirection.Radial360;
     public Color gradientTop = Color.white;
     public Color gradientBottom = new Color(0.7f, 0.7f, 0.7f);
-    public bool applyGradient;
     public float fillAmount { get { return mFillAmount; } set { mFillAmount = Mathf.Clamp01(value); MarkAsChanged(); } }
 }
 
@@ -198,16 +186,11 @@ public partial class UITexture : UIBasicSprite
 
 // The sprite atlas and bitmap font assets: only their names are kept.
 public class UIAtlas : MonoBehaviour { }
-public class UIFont : MonoBehaviour
-{
-    public int defaultSize = 16;
-}
+public class UIFont : MonoBehaviour { }
 
 public partial class UILabel : UIWidget
 {
-    public enum Effect { None, Shadow, Outline, Outline8 }
     public enum Overflow { ShrinkContent, ClampContent, ResizeFreely, ResizeHeight }
-    public enum Crispness { Never, OnDesktop, Always }
 
     [SerializeField] string mText = "";
     [SerializeField] int mFontSize = 16;
@@ -215,11 +198,9 @@ public partial class UILabel : UIWidget
     [SerializeField] Overflow mOverflow = Overflow.ShrinkContent;
     public UIFont bitmapFont;
     public bool supportEncoding = true;
-    public Effect effectStyle;
-    public Color effectColor = Color.black;
     public int maxLineCount;
     public bool multiLine { get { return maxLineCount != 1; } set { maxLineCount = value ? 0 : 1; } }
-    public int spacingX, spacingY;
+    public int spacingY;
     // The game's copy of NGUI: the font size used when laying out Arabic text, and the text as it was
     // before the Arabic reshaping.
     public int ArabicFontSize;
@@ -261,22 +242,15 @@ public partial class UILabel : UIWidget
         }
     }
     public void UpdateNGUIText() { NGUIText.fontSize = mFontSize; NGUIText.alignment = mAlignment; NGUIText.rectWidth = mWidth; NGUIText.rectHeight = mHeight; }
-    public void ProcessText() { }
-    public void AssumeNaturalSize() { var s = printedSize; width = Mathf.RoundToInt(s.x); height = Mathf.RoundToInt(s.y); }
 }
 
 public partial class UIPanel : UIRect
 {
-    static readonly List<UIPanel> all = new List<UIPanel>();
-    public static List<UIPanel> list { get { all.RemoveAll(p => p == null); return all; } }
-
     [SerializeField] float mAlpha = 1f;
     [SerializeField] int mDepth;
     [SerializeField] UIDrawCall.Clipping mClipping = UIDrawCall.Clipping.None;
     [SerializeField] protected float mClipX, mClipY, mClipW = 300f, mClipH = 200f;
     [SerializeField] Vector2 mClipOffset = Vector2.zero;
-    public int sortingOrder;
-    public Vector2 clipSoftness = new Vector2(4f, 4f);
 
     public override float alpha { get { return mAlpha; } set { mAlpha = Mathf.Clamp01(value); } }
     public int depth { get { return mDepth; } set { mDepth = value; } }
@@ -286,11 +260,7 @@ public partial class UIPanel : UIRect
     public float width { get { return GetViewSize().x; } }
     public float height { get { return GetViewSize().y; } }
 
-    void Awake() { all.Add(this); }
-    void OnDestroy() { all.Remove(this); }
-
     public Vector2 GetViewSize() { return hasClipping ? new Vector2(mClipW, mClipH) : new Vector2(Screen.width, Screen.height); }
-    public Vector2 GetWindowSize() { return GetViewSize(); }
 
     // Centre of the clipped view in the panel's own space (the clip centre moved by the clip offset).
     Vector2 ViewCentre { get { return hasClipping ? new Vector2(mClipX + mClipOffset.x, mClipY + mClipOffset.y) : Vector2.zero; } }
@@ -321,6 +291,9 @@ public partial class UIPanel : UIRect
         mClipX = x + width * 0.5f; mClipY = y + height * 0.5f;
     }
 
+    // Nothing is drawn, so there is no draw call to rebuild.
+    public void Refresh() { }
+
     public bool IsVisible(Vector3 worldPos)
     {
         if (mAlpha < 0.001f) return false;
@@ -328,10 +301,6 @@ public partial class UIPanel : UIRect
         var c = worldCorners;
         return worldPos.x >= c[0].x && worldPos.y >= c[0].y && worldPos.x <= c[2].x && worldPos.y <= c[2].y;
     }
-    public bool IsVisible(UIWidget w) { return w != null && IsVisible(w.transform.position); }
-    public void Refresh() { }
-    public void RebuildAllDrawCalls() { }
-    public void SetDirty() { }
 }
 
 public class UIDrawCall : MonoBehaviour
@@ -339,15 +308,4 @@ public class UIDrawCall : MonoBehaviour
     public enum Clipping { None = 0, TextureMask = 1, SoftClip = 3, ConstrainButDontClip = 4 }
 }
 
-public class UIRoot : MonoBehaviour
-{
-    public enum Scaling { Flexible, Constrained, ConstrainedOnMobiles }
-    public Scaling scalingStyle = Scaling.Flexible;
-    public int manualWidth = 1280;
-    public int manualHeight = 720;
-    public int activeHeight { get { return manualHeight; } }
-    public float pixelSizeAdjustment { get { return 1f; } }
-    public static List<UIRoot> list = new List<UIRoot>();
-    void Awake() { list.Add(this); }
-    void OnDestroy() { list.Remove(this); }
-}
+public class UIRoot : MonoBehaviour { }

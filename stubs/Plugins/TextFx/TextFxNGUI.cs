@@ -31,8 +31,6 @@ namespace TextFx
             Playing = false;
             callback?.Invoke();
         }
-
-        public void ResetAnimation() { Playing = false; }
     }
 
     public class TextFxNGUI : UILabel

@@ -19,12 +19,10 @@ public class iTween : MonoBehaviour
 
     enum Kind { MoveTo, MoveBy, ScaleTo, RotateTo, RotateBy, PunchScale, ShakePosition, FadeTo, ValueTo }
 
-    public string id, type, method;
-    string tweenName;
     public float time, delay;
     public EaseType easeType = EaseType.easeOutExpo;
     public LoopType loopType = LoopType.none;
-    public bool isRunning;
+    bool isRunning;
 
     Kind kind;
     Hashtable args;
@@ -42,21 +40,14 @@ public class iTween : MonoBehaviour
         return table;
     }
 
-    public static void MoveTo(GameObject target, Vector3 position, float time) { MoveTo(target, Hash("position", position, "time", time)); }
     public static void MoveTo(GameObject target, Hashtable args) { Launch(target, args, Kind.MoveTo); }
-    public static void MoveBy(GameObject target, Vector3 amount, float time) { MoveBy(target, Hash("amount", amount, "time", time)); }
     public static void MoveBy(GameObject target, Hashtable args) { Launch(target, args, Kind.MoveBy); }
-    public static void ScaleTo(GameObject target, Vector3 scale, float time) { ScaleTo(target, Hash("scale", scale, "time", time)); }
     public static void ScaleTo(GameObject target, Hashtable args) { Launch(target, args, Kind.ScaleTo); }
     public static void RotateTo(GameObject target, Vector3 rotation, float time) { RotateTo(target, Hash("rotation", rotation, "time", time)); }
     public static void RotateTo(GameObject target, Hashtable args) { Launch(target, args, Kind.RotateTo); }
-    public static void RotateBy(GameObject target, Vector3 amount, float time) { RotateBy(target, Hash("amount", amount, "time", time)); }
     public static void RotateBy(GameObject target, Hashtable args) { Launch(target, args, Kind.RotateBy); }
-    public static void PunchScale(GameObject target, Vector3 amount, float time) { PunchScale(target, Hash("amount", amount, "time", time)); }
     public static void PunchScale(GameObject target, Hashtable args) { Launch(target, args, Kind.PunchScale); }
-    public static void ShakePosition(GameObject target, Vector3 amount, float time) { ShakePosition(target, Hash("amount", amount, "time", time)); }
     public static void ShakePosition(GameObject target, Hashtable args) { Launch(target, args, Kind.ShakePosition); }
-    public static void FadeTo(GameObject target, float alpha, float time) { FadeTo(target, Hash("alpha", alpha, "time", time)); }
     public static void FadeTo(GameObject target, Hashtable args) { Launch(target, args, Kind.FadeTo); }
     public static void ValueTo(GameObject target, Hashtable args) { Launch(target, args, Kind.ValueTo); }
 
@@ -67,11 +58,8 @@ public class iTween : MonoBehaviour
         foreach (DictionaryEntry e in args) lower[e.Key.ToString().ToLowerInvariant()] = e.Value;
         var tw = target.AddComponent<iTween>();
         tw.kind = kind;
-        tw.type = kind.ToString();
         tw.args = lower;
-        tw.id = Guid.NewGuid().ToString();
-        tw.tweenName = lower.Contains("name") ? (string)lower["name"] : null;
-        tw.time = lower.Contains("time") ? Convert.ToSingle(lower["time"]) : lower.Contains("speed") ? 1f : 1f;
+        tw.time = lower.Contains("time") ? Convert.ToSingle(lower["time"]) : 1f;
         tw.delay = lower.Contains("delay") ? Convert.ToSingle(lower["delay"]) : 0f;
         if (lower.Contains("easetype")) tw.easeType = lower["easetype"] is EaseType et ? et : (EaseType)Enum.Parse(typeof(EaseType), lower["easetype"].ToString(), true);
         if (lower.Contains("looptype")) tw.loopType = lower["looptype"] is LoopType lt ? lt : (LoopType)Enum.Parse(typeof(LoopType), lower["looptype"].ToString(), true);
@@ -291,6 +279,4 @@ public class iTween : MonoBehaviour
         Stop(target);
         if (includechildren && target != null) foreach (Transform child in target.transform) Stop(child.gameObject, true);
     }
-    public static void Stop() { foreach (var tw in FindObjectsOfType<iTween>()) { tw.isRunning = false; Destroy(tw); } }
-    public static void StopByName(string name) { foreach (var tw in FindObjectsOfType<iTween>()) if (tw.tweenName == name) { tw.isRunning = false; Destroy(tw); } }
 }

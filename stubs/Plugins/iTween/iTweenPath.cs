@@ -7,11 +7,8 @@ public class iTweenPath : MonoBehaviour
 {
     public static Dictionary<string, iTweenPath> paths = new Dictionary<string, iTweenPath>();
     public string pathName = "";
-    public Color pathColor = Color.cyan;
     public List<Vector3> nodes = new List<Vector3>() { Vector3.zero, Vector3.zero };
     public int nodeCount;
-    public bool initialized;
-    public string initialName = "";
 
     void OnEnable()
     {
