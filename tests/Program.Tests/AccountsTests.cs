@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -91,6 +92,25 @@ namespace Program.Tests
                 ActivityRecorder.Instance.StopScreenChangeRecorder();
 
                 Assert.True(RunUntil(() => server.Gateway.Received.Contains("SendScreenData")));
+            }
+        }
+
+        [Fact]
+        public void ChallengeCachedOnAPathIsReadBackByTheLocalChallengeList()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                Engine.Reset();
+                Player.Program.Start(server.Address);
+                MakerAssets.Instance.SetPaths(false);
+
+                var challenge = new Challenge { id = 4242, challengeType = Challenge.ChallengeType.curriculum, module = EnuDesignType.Voxel, title = "Bridge", curriculumLevel = 3 };
+                challenge.Save("en", 7);
+
+                var read = MakerAssets.Instance.GetChallenges((int)Challenge.ChallengeType.curriculum, 7).Single(c => c.id == 4242);
+                Assert.Equal("Bridge", read.title);
+                Assert.Equal(EnuDesignType.Voxel, read.module);
+                Assert.Equal(3, read.curriculumLevel);
             }
         }
     }
