@@ -51,8 +51,8 @@ public class ReferenceManagerSplash : MonoBehaviour
     public Transform home3DSceneTransformSettings;
     public Transform home3DSceneTransformWelcomeHero;
     public Transform[] home3DSceneTransformLoginOrNew = new Transform[0];
-    public CameraTransform[] home3DSceneTransformDoYouUse = new CameraTransform[0];
-    public CameraTransform[] home3DSceneTransformLetsCreate = new CameraTransform[0];
+    public Transform[] home3DSceneTransformDoYouUse = new Transform[0];
+    public Transform[] home3DSceneTransformLetsCreate = new Transform[0];
 
     [Header("Tooltip")]
     public GameObject tooltip;
