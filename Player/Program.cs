@@ -42,8 +42,18 @@ namespace Player
         /// <summary>Builds the splash scene with the game pointed at the server at address (host:port).</summary>
         public static void Start(string address)
         {
+            WriteRegistry();
             SceneManager.sceneBuilder = name => Scenes.Build(name);
             Scenes.Build(Scenes.Splash, c => PointAtServer(c, address));
+        }
+
+        // This machine's registry (the stand-in's file): no web pipe helper program here, so the game is told
+        // to go without it, as the registry's DisableWebPipe does on Windows.
+        static void WriteRegistry()
+        {
+            var path = Path.Combine(Application.dataRoot, "registry.reg");
+            if (!File.Exists(path))
+                File.WriteAllText(path, "[HKEY_LOCAL_MACHINE\\Software\\CyneRa\\CyneRa]\n\"DisableWebPipe\"=dword:00000001\n");
         }
 
         // The game's own setting for a development server: useDev with appServerAddressDebug.
