@@ -26,6 +26,9 @@ namespace GameServer
         readonly Dictionary<string, Dictionary<string, string>> userChallenges = new Dictionary<string, Dictionary<string, string>>();
         readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
         readonly Random random = new Random();
+        static readonly HashSet<string> SessionMethods = new HashSet<string> { "LogoutUser", "SaveDesign", "GetOwnedDesigns", "GetDesignData",
+            "PreviewDesign", "GetMatchingLevels", "AddMesh", "GetMeshData", "GetMissingMeshes", "AddComment", "GetComments", "AwardPoints",
+            "AddUserChallenge", "UpdateUserChallenge", "GetUserChallenges" };
 
         /// <summary>Where downloads (mesh data) are served: the server's own root.</summary>
         public string AssetRoot { get; set; } = "";
@@ -68,6 +71,7 @@ namespace GameServer
                 case "CreateAccountWithUsername": return CreateAccount(f);
                 case "LoginUser": return Login(f);
             }
+            if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
             if (user == null) return Reply(-1, "msg", "Invalid token");
             switch (method)
