@@ -44,6 +44,7 @@ namespace Player
         {
             WriteRegistry();
             SceneManager.sceneBuilder = name => Scenes.Build(name);
+            Resources.prefabBuilder = Prefabs.Build;
             Scenes.Build(Scenes.Splash, c => PointAtServer(c, address));
         }
 
@@ -51,6 +52,7 @@ namespace Player
         // to go without it, as the registry's DisableWebPipe does on Windows.
         static void WriteRegistry()
         {
+            Directory.CreateDirectory(Application.dataRoot);
             var path = Path.Combine(Application.dataRoot, "registry.reg");
             if (!File.Exists(path))
                 File.WriteAllText(path, "[HKEY_LOCAL_MACHINE\\Software\\CyneRa\\CyneRa]\n\"DisableWebPipe\"=dword:00000001\n");
