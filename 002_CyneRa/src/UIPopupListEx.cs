@@ -18,9 +18,6 @@ public class UIPopupListEx : UIWidgetContainer
     public string defaultItem;
     public int popupHeight;
     [SerializeField] string mSelectedItem;
-    bool mOpen;
-
-    public bool isOpen { get { return mOpen; } }
 
     public string value
     {
@@ -76,17 +73,5 @@ public class UIPopupListEx : UIWidgetContainer
     {
         items.Add(text);
         itemData.Add(data);
-    }
-
-    void OnClick()
-    {
-        mOpen = !mOpen && enabled && items.Count > 0;
-    }
-
-    /// <summary>Picks an item of the open list, as a click on its row does.</summary>
-    public void Select(string item)
-    {
-        mOpen = false;
-        if (items.Contains(item)) value = item;
     }
 }
