@@ -102,8 +102,15 @@ public class EventDelegate
         var m = FindMethod();
         if (m == null) { if (mTarget != null) Debug.LogError("EventDelegate: no method " + mMethodName + " on " + mTarget.GetType()); return false; }
         var ps = parameters;
+        var infos = m.GetParameters();
         var args = new object[ps.Length];
-        for (int i = 0; i < ps.Length; i++) args[i] = ps[i].value;
+        for (int i = 0; i < ps.Length; i++)
+        {
+            // A parameter left unset takes the method's default (or the type's empty value).
+            args[i] = ps[i].value;
+            if (args[i] == null && i < infos.Length)
+                args[i] = infos[i].HasDefaultValue ? infos[i].DefaultValue : infos[i].ParameterType.IsValueType ? Activator.CreateInstance(infos[i].ParameterType) : null;
+        }
         var result = m.Invoke(m.IsStatic ? null : mTarget, args);
         if (result is System.Collections.IEnumerator routine) mTarget.StartCoroutine(routine);
         return true;
