@@ -101,7 +101,7 @@ namespace UnityEngine
             }
             if (typeof(Texture).IsAssignableFrom(type)) return new Texture2D(2, 2) { name = name };
             if (type == typeof(Material)) return new Material(Shader.Find("Standard")) { name = name };
-            if (type == typeof(AudioClip)) return AudioClip.Create(name, 44100, 1, 44100, false);
+            if (type == typeof(AudioClip)) return AudioClip.Blank(name);
             if (type == typeof(Mesh)) return new Mesh { name = name };
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract) { var so = ScriptableObject.CreateInstance(type); so.name = name; return so; }
             return null;

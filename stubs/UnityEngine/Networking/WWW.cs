@@ -15,8 +15,7 @@ namespace UnityEngine
         readonly string boundary = "----StandinBoundary" + Guid.NewGuid().ToString("N").Substring(0, 16);
         bool hasFiles;
 
-        public void AddField(string fieldName, string value) { AddField(fieldName, value, Encoding.UTF8); }
-        public void AddField(string fieldName, string value, Encoding e) { fields.Add((fieldName, e.GetBytes(value ?? ""), null, "text/plain; charset=\"utf-8\"")); }
+        public void AddField(string fieldName, string value) { fields.Add((fieldName, Encoding.UTF8.GetBytes(value ?? ""), null, "text/plain; charset=\"utf-8\"")); }
         public void AddField(string fieldName, int i) { AddField(fieldName, i.ToString(System.Globalization.CultureInfo.InvariantCulture)); }
         public void AddBinaryData(string fieldName, byte[] contents) { AddBinaryData(fieldName, contents, null, null); }
         public void AddBinaryData(string fieldName, byte[] contents, string fileName) { AddBinaryData(fieldName, contents, fileName, null); }
@@ -61,14 +60,12 @@ namespace UnityEngine
 
         public WWW(string url) : this(url, null, null) { }
         public WWW(string url, WWWForm form) : this(url, form == null ? null : form.data, form == null ? null : form.headers) { }
-        public WWW(string url, byte[] postData) : this(url, postData, null) { }
         public WWW(string url, byte[] postData, Dictionary<string, string> headers)
         {
             this.url = url;
             string contentType = null;
-            if (headers != null && headers.TryGetValue("Content-Type", out contentType)) { }
-            request = new UnityWebRequest(url, postData == null ? UnityWebRequest.kHttpVerbGET : UnityWebRequest.kHttpVerbPOST, new DownloadHandlerBuffer(),
-                postData == null ? null : new UploadHandlerRaw(postData) { contentType = contentType ?? "application/x-www-form-urlencoded" });
+            if (headers != null) headers.TryGetValue("Content-Type", out contentType);
+            request = UnityWebRequest.Make(url, postData, postData == null ? null : contentType ?? "application/x-www-form-urlencoded");
             if (headers != null) foreach (var h in headers) if (h.Key != "Content-Type") request.SetRequestHeader(h.Key, h.Value);
             request.SendWebRequest();
         }
@@ -80,25 +77,13 @@ namespace UnityEngine
         public float uploadProgress { get { return isDone ? 1f : 0f; } }
         public int bytesDownloaded { get { return (int)request.downloadedBytes; } }
         /// <summary>Null on success; the connection or HTTP error otherwise.</summary>
-        public string error { get { return isDone ? request.error : null; } }
-        public bool isNetworkError { get { return request.isNetworkError; } }
-        public bool isHttpError { get { return request.isHttpError; } }
-        public long responseCode { get { return request.responseCode; } }
+        public string error { get { return request.error; } }
         public byte[] bytes { get { return isDone ? request.downloadHandler.data ?? new byte[0] : new byte[0]; } }
         public string text { get { return isDone ? request.downloadHandler.text ?? "" : ""; } }
-        public Dictionary<string, string> responseHeaders { get { return request.GetResponseHeaders() ?? new Dictionary<string, string>(); } }
         public Texture2D texture { get { if (tex == null) { tex = new Texture2D(2, 2); if (isDone) tex.LoadImage(bytes); } return tex; } }
-        public Texture2D textureNonReadable { get { return texture; } }
-        public AudioClip GetAudioClip() { return AudioClip.FromBytes(Path.GetFileNameWithoutExtension(url), bytes); }
-        public AudioClip GetAudioClip(bool threeD) { return GetAudioClip(); }
-        public AudioClip GetAudioClip(bool threeD, bool stream) { return GetAudioClip(); }
-        public AudioClip GetAudioClip(bool threeD, bool stream, AudioType audioType) { return GetAudioClip(); }
         public void LoadImageIntoTexture(Texture2D texture) { if (isDone && texture != null) texture.LoadImage(bytes); }
         public void Dispose() { if (!request.isDone) request.Abort(); }
 
         public static string EscapeURL(string s) { return UnityWebRequest.EscapeURL(s); }
-        public static string EscapeURL(string s, Encoding e) { return UnityWebRequest.EscapeURL(s, e); }
-        public static string UnEscapeURL(string s) { return UnityWebRequest.UnEscapeURL(s); }
-        public static string UnEscapeURL(string s, Encoding e) { return UnityWebRequest.UnEscapeURL(s, e); }
     }
 }

@@ -80,189 +80,100 @@ namespace UnityEngine.Networking
         internal void Abort() { cancel.Cancel(); }
     }
 
-    public enum UnityWebRequestResult { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-
     public class UnityWebRequest : IDisposable
     {
-        public const string kHttpVerbGET = "GET", kHttpVerbHEAD = "HEAD", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbCREATE = "CREATE", kHttpVerbDELETE = "DELETE";
         readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>();
-        internal HttpJob job;
-        bool aborted;
+        readonly string url, method;
+        readonly byte[] payload;
+        readonly string contentType;
+        HttpJob job;
 
-        public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
+        UnityWebRequest(string url, string method, DownloadHandler downloadHandler, byte[] payload, string contentType)
         {
-            this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler;
+            this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.payload = payload; this.contentType = contentType;
+        }
+        internal static UnityWebRequest Make(string url, byte[] postData, string contentType)
+        {
+            return new UnityWebRequest(url, postData == null ? "GET" : "POST", new DownloadHandler(), postData, contentType);
         }
 
-        public string url { get; set; }
-        public Uri uri { get { return new Uri(url); } set { url = value.ToString(); } }
-        public string method { get; set; } = kHttpVerbGET;
-        public int timeout { get; set; }
-        public bool chunkedTransfer { get; set; }
-        public bool useHttpContinue { get; set; } = true;
-        public int redirectLimit { get; set; } = 32;
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
-        public DownloadHandler downloadHandler { get; set; }
-        public UploadHandler uploadHandler { get; set; }
-        public CertificateHandler certificateHandler { get; set; }
-
+        public DownloadHandler downloadHandler { get; private set; }
         public void SetRequestHeader(string name, string value) { requestHeaders[name] = value; }
-        public string GetRequestHeader(string name) { string v; return requestHeaders.TryGetValue(name, out v) ? v : null; }
-        public string GetResponseHeader(string name) { string v; return job != null && job.done && job.responseHeaders.TryGetValue(name.ToUpperInvariant(), out v) ? v : null; }
-        public Dictionary<string, string> GetResponseHeaders() { return job != null && job.done ? new Dictionary<string, string>(job.responseHeaders) : null; }
+        internal Dictionary<string, string> ResponseHeaders { get { return job != null && job.done ? new Dictionary<string, string>(job.responseHeaders) : new Dictionary<string, string>(); } }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (job == null)
             {
                 job = new HttpJob();
-                byte[] payload = uploadHandler == null ? null : uploadHandler.data;
-                job.Start(url, method, payload, uploadHandler == null ? null : uploadHandler.contentType, requestHeaders, timeout);
+                job.Start(url, method, payload, contentType, requestHeaders, 0);
             }
             return new UnityWebRequestAsyncOperation(this);
         }
-        [Obsolete] public AsyncOperation Send() { return SendWebRequest(); }
-        public void Abort() { aborted = true; if (job != null) job.Abort(); }
+        internal void Abort() { if (job != null) job.Abort(); }
         public void Dispose() { }
 
-        internal void Finish()
+        public bool isDone
         {
-            if (downloadHandler != null && !downloadHandler.received) downloadHandler.Receive(job.body, job.responseHeaders);
+            get
+            {
+                if (job == null || !job.done) return false;
+                if (!downloadHandler.received) downloadHandler.Receive(job.body);
+                return true;
+            }
         }
+        public bool isNetworkError { get { return isDone && job.networkError; } }
+        public bool isHttpError { get { return isDone && !job.networkError && job.status >= 400; } }
+        /// <summary>Null on success; the connection or HTTP error otherwise.</summary>
+        public string error { get { return isDone ? job.error : null; } }
+        internal long downloadedBytes { get { return isDone ? job.body.Length : 0; } }
 
-        public bool isDone { get { if (job == null || !job.done) return aborted; Finish(); return true; } }
-        public bool isNetworkError { get { return isDone && job != null && job.networkError; } }
-        public bool isHttpError { get { return isDone && job != null && !job.networkError && job.status >= 400; } }
-        public UnityWebRequestResult result
-        {
-            get { return !isDone ? UnityWebRequestResult.InProgress : isNetworkError || aborted ? UnityWebRequestResult.ConnectionError : isHttpError ? UnityWebRequestResult.ProtocolError : UnityWebRequestResult.Success; }
-        }
-        public string error { get { return aborted ? "Request aborted" : isDone ? job.error : null; } }
-        public long responseCode { get { return isDone && job != null ? job.status : 0; } }
-        public float downloadProgress { get { return isDone ? 1f : job == null ? -1f : 0f; } }
-        public float uploadProgress { get { return job == null ? -1f : isDone ? 1f : 0f; } }
-        public ulong downloadedBytes { get { return isDone && job != null ? (ulong)job.body.Length : 0; } }
-        public ulong uploadedBytes { get { return isDone && job != null ? (ulong)job.uploadLength : 0; } }
-        public bool isModifiable { get { return job == null; } }
-
-        public static UnityWebRequest Get(string uri) { return new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null); }
-        public static UnityWebRequest Delete(string uri) { return new UnityWebRequest(uri, kHttpVerbDELETE); }
-        public static UnityWebRequest Head(string uri) { return new UnityWebRequest(uri, kHttpVerbHEAD); }
-        public static UnityWebRequest Put(string uri, byte[] bodyData) { return new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData) { contentType = "application/octet-stream" }); }
-        public static UnityWebRequest Put(string uri, string bodyData) { return Put(uri, Encoding.UTF8.GetBytes(bodyData ?? "")); }
-        public static UnityWebRequest Post(string uri, WWWForm formData)
-        {
-            var r = new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(formData.data) { contentType = formData.headers["Content-Type"] });
-            return r;
-        }
-        public static UnityWebRequest Post(string uri, string postData)
-        {
-            return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(EscapeURL(postData ?? "") ?? "")) { contentType = "application/x-www-form-urlencoded" });
-        }
-        public static UnityWebRequest Post(string uri, Dictionary<string, string> formFields)
-        {
-            var f = new WWWForm();
-            foreach (var p in formFields) f.AddField(p.Key, p.Value);
-            return Post(uri, f);
-        }
+        public static UnityWebRequest Put(string uri, byte[] bodyData) { return new UnityWebRequest(uri, "PUT", new DownloadHandler(), bodyData ?? new byte[0], "application/octet-stream"); }
+        internal static UnityWebRequest GetAudio(string uri) { return new UnityWebRequest(uri, "GET", new DownloadHandlerAudioClip(uri), null, null); }
 
         public static string EscapeURL(string s) { return s == null ? null : System.Web.HttpUtility.UrlEncode(s, Encoding.UTF8); }
-        public static string EscapeURL(string s, Encoding e) { return s == null ? null : System.Web.HttpUtility.UrlEncode(s, e); }
-        public static string UnEscapeURL(string s) { return s == null ? null : System.Web.HttpUtility.UrlDecode(s, Encoding.UTF8); }
-        public static string UnEscapeURL(string s, Encoding e) { return s == null ? null : System.Web.HttpUtility.UrlDecode(s, e); }
     }
 
+    /// <summary>Completes (on the frame loop) when its request has finished.</summary>
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
+        readonly UnityWebRequest request;
         internal UnityWebRequestAsyncOperation(UnityWebRequest request)
         {
-            webRequest = request;
+            this.request = request;
             Action poll = null;
             poll = () => { if (request.isDone) { Engine.framePolls.Remove(poll); Complete(); } };
             Engine.framePolls.Add(poll);
         }
-        public UnityWebRequest webRequest { get; private set; }
-        public override bool isDone { get { return webRequest.isDone; } }
-        public override float progress { get { return webRequest.isDone ? 1f : 0f; } }
+        public override bool isDone { get { return request.isDone; } }
     }
 
-    public class CertificateHandler : IDisposable
-    {
-        protected virtual bool ValidateCertificate(byte[] certificateData) { return true; }
-        public void Dispose() { }
-    }
-
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         internal bool received;
         byte[] bytes;
-        internal virtual void Receive(byte[] body, Dictionary<string, string> headers) { bytes = body; received = true; }
-        public bool isDone { get { return received; } }
+        internal void Receive(byte[] body) { bytes = body; received = true; }
         public byte[] data { get { return bytes; } }
-        public string text { get { return bytes == null ? null : Encoding.UTF8.GetString(bytes); } }
-        public void Dispose() { }
-        protected static T GetCheckedDownloader<T>(UnityWebRequest www) where T : DownloadHandler
-        {
-            if (www == null) throw new NullReferenceException("Cannot get content from a null UnityWebRequest object");
-            if (!www.isDone) throw new InvalidOperationException("Cannot get content from an unfinished UnityWebRequest object");
-            if (www.isNetworkError) throw new InvalidOperationException(www.error);
-            return (T)www.downloadHandler;
-        }
-    }
-    public sealed class DownloadHandlerBuffer : DownloadHandler
-    {
-        public static string GetContent(UnityWebRequest www) { return GetCheckedDownloader<DownloadHandlerBuffer>(www).text; }
-    }
-    public sealed class DownloadHandlerFile : DownloadHandler
-    {
-        readonly string path;
-        public DownloadHandlerFile(string path) { this.path = path; }
-        public bool removeFileOnAbort { get; set; }
-        internal override void Receive(byte[] body, Dictionary<string, string> headers) { File.WriteAllBytes(path, body); base.Receive(body, headers); }
-    }
-    public sealed class DownloadHandlerTexture : DownloadHandler
-    {
-        Texture2D tex;
-        readonly bool readable;
-        public DownloadHandlerTexture() : this(true) { }
-        public DownloadHandlerTexture(bool readable) { this.readable = readable; }
-        public Texture2D texture { get { if (tex == null && data != null) { tex = new Texture2D(2, 2); tex.LoadImage(data); } return tex; } }
-        public static Texture2D GetContent(UnityWebRequest www) { return GetCheckedDownloader<DownloadHandlerTexture>(www).texture; }
+        internal string text { get { return bytes == null ? null : Encoding.UTF8.GetString(bytes); } }
     }
     public sealed class DownloadHandlerAudioClip : DownloadHandler
     {
         readonly string url;
         AudioClip clip;
-        public DownloadHandlerAudioClip(string url, AudioType audioType) { this.url = url; }
-        public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
-        public AudioClip audioClip { get { if (clip == null && data != null) clip = AudioClip.FromBytes(Path.GetFileNameWithoutExtension(url ?? ""), data); return clip; } }
-        public static AudioClip GetContent(UnityWebRequest www) { return GetCheckedDownloader<DownloadHandlerAudioClip>(www).audioClip; }
+        internal DownloadHandlerAudioClip(string url) { this.url = url; }
+        public static AudioClip GetContent(UnityWebRequest www)
+        {
+            if (www == null) throw new NullReferenceException("Cannot get content from a null UnityWebRequest object");
+            if (!www.isDone) throw new InvalidOperationException("Cannot get content from an unfinished UnityWebRequest object");
+            if (www.isNetworkError) throw new InvalidOperationException(www.error);
+            var h = (DownloadHandlerAudioClip)www.downloadHandler;
+            if (h.clip == null) h.clip = AudioClip.FromBytes(Path.GetFileNameWithoutExtension(h.url ?? ""), h.data ?? new byte[0]);
+            return h.clip;
+        }
     }
 
-    public class UploadHandler : IDisposable
-    {
-        public byte[] data { get; protected set; }
-        public string contentType { get; set; }
-        public float progress { get { return 0f; } }
-        public void Dispose() { }
-    }
-    public sealed class UploadHandlerRaw : UploadHandler
-    {
-        public UploadHandlerRaw(byte[] data) { this.data = data; }
-    }
-
-    public static class UnityWebRequestTexture
-    {
-        public static UnityWebRequest GetTexture(string uri) { return new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(), null); }
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable) { return new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(!nonReadable), null); }
-    }
     public static class UnityWebRequestMultimedia
     {
-        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) { return new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null); }
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) { return UnityWebRequest.GetAudio(uri); }
     }
 }
