@@ -158,5 +158,79 @@ namespace Program.Tests
             list.SelectListItem("Chile");
             Assert.Equal(new[] { false, false, false, true }, System.Array.ConvertAll(new[] { "Austria", "Belgium", "Brazil", "Chile" }, n => list.itemTable.transform.Find(n).GetComponent<UIButtonSelectable>().isSelected));
         }
+
+        [Fact]
+        public void ShownObjectPopsInAndOnlyThenStartsItsSlide()
+        {
+            Engine.Reset();
+            var badge = new GameObject("NewBadge");
+            badge.SetActive(false);
+            var slide = badge.AddComponent<TweenPosition>();
+            slide.to = new Vector3(0f, 50f, 0f);
+            slide.enabled = false;
+            badge.AddComponent<EffectOnEnable>().effect = 0;
+
+            badge.SetActive(true);
+            Assert.Equal(Vector3.zero, badge.transform.localScale);
+            Engine.StepUntil(() => Time.time >= 0.3f, 100, 0.05f);
+            Assert.InRange(badge.transform.localScale.x, 0.1f, 1.2f);
+            Assert.False(slide.enabled);
+
+            // The scale tween ends at 0.75 s; its oncomplete starts the slide.
+            Engine.StepUntil(() => Time.time >= 0.85f, 100, 0.05f);
+            Assert.Equal(1f, badge.transform.localScale.x, 3);
+            Assert.True(slide.enabled);
+            Assert.True(Engine.StepUntil(() => !slide.enabled, 200, 0.05f));
+            Assert.Equal(50f, badge.transform.localPosition.y, 3);
+        }
+        static UIInput MakeInput(string name)
+        {
+            var input = new GameObject(name).AddComponent<UIInput>();
+            input.label = new GameObject(name + " Label").AddComponent<UILabel>();
+            input.label.transform.SetParent(input.transform);
+            return input;
+        }
+
+        [Fact]
+        public void LoginNameFieldShowsTheLoginButtonAndReturnMovesToThePassword()
+        {
+            Engine.Reset();
+            // The login screen as its scene wires it: the name field's onChange calls UsernameTextChanged
+            // with the field's value, and its onSubmit OnInputLoginStep1Submit.
+            var loginObject = new GameObject("LoginManager");
+            loginObject.SetActive(false);
+            var login = loginObject.AddComponent<LoginManager>();
+            var username = MakeInput("Username");
+            var password = MakeInput("Password");
+            password.inputType = UIInput.InputType.Password;
+            login.existingUsernameInputStep1 = new[] { username };
+            login.passwordStep1Input = new[] { password };
+            login.loginButtonsC = new[] { new GameObject("LoginButton") };
+            login.loginDummyButtonsC = new[] { new GameObject("LoginDummyButton") };
+            var changed = new EventDelegate(login, "UsernameTextChanged");
+            changed.parameters[0] = new EventDelegate.Parameter(username, "value");
+            username.onChange.Add(changed);
+            username.onSubmit.Add(new EventDelegate(login, "OnInputLoginStep1Submit"));
+            Engine.Step();
+
+            UICamera.selectedObject = username.gameObject;
+            Assert.Same(username, UIInput.selection);
+            username.value = "maker42";
+            Assert.True(login.loginButtonsC[0].activeSelf);
+            Assert.False(login.loginDummyButtonsC[0].activeSelf);
+
+            Input.SetKey(KeyCode.Return, true);
+            Engine.Step();
+            Input.SetKey(KeyCode.Return, false);
+            Assert.Same(password, UIInput.selection);
+            Assert.False(username.isSelected);
+            Assert.Same(password.gameObject, UICamera.selectedObject);
+
+            password.value = "secret";
+            Assert.Equal("******", password.label.text);
+            username.value = "  ";
+            Assert.False(login.loginButtonsC[0].activeSelf);
+            Assert.True(login.loginDummyButtonsC[0].activeSelf);
+        }
     }
 }
