@@ -50,6 +50,10 @@ public class IT_Gesture : MonoBehaviour
     static void Ensure()
     {
         if (driver != null) return;
+        // A new driver serves a new world (the engine was reset): handlers of the old one are dropped.
+        dragging = draggingEnd = mfDragging = mfDraggingEnd = null;
+        mouse1Down = mouse1Up = mouse2Down = mouse2Up = mouse3Down = mouse3Up = null;
+        touchDown = touchUp = null; pinch = null; rotate = null;
         var go = new GameObject("[IT_Gesture]");
         DontDestroyOnLoad(go);
         driver = go.AddComponent<IT_Gesture>();
