@@ -2,6 +2,7 @@
 // the game's resource files, Resources/Localization/Language.resx under the engine's resources folder (the default texts) and
 // Language.<code>.resx (one per language, e.g. Language.ar-AE.resx), in the .resx XML form
 // (<data name="key"><value>text</value></data>). ChangeLanguage loads another and raises OnChangeLanguage.
+// When no language file is there at all, a key stands in for its text (a placeholder, like blank art).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -107,13 +108,24 @@ namespace SmartLocalization
         public string GetTextValue(string key, bool unfixed)
         {
             string value;
-            if (key == null || !texts.TryGetValue(key, out value)) return null;
+            if (key == null) return null;
+            if (!texts.TryGetValue(key, out value))
+            {
+                // With no language file at all (the game's text data is not there) the key stands in for its
+                // text, as blank art stands in for missing art; with the data there, a missing key has no text.
+                if (!HasLanguageData) { if (!warned) { warned = true; Debug.LogWarning("LanguageManager: no language files in " + LanguageFolder + "; texts show their keys"); } return key; }
+                return null;
+            }
             if (!unfixed && ArabicSupport.ArabicFixer.IsCurrentLanguageArabic)
                 return ArabicSupport.ArabicFixer.Fix(value);
             return value;
         }
 
         public bool HasKey(string key) { return key != null && texts.ContainsKey(key); }
+
+        static bool warned;
+        /// <summary>True when the loaded language came from at least one file.</summary>
+        public bool HasLanguageData { get; private set; }
 
         void LoadDefault()
         {
@@ -123,6 +135,7 @@ namespace SmartLocalization
         void Load(string languageCode)
         {
             texts.Clear();
+            HasLanguageData = false;
             Read(Path.Combine(LanguageFolder, "Language.resx"));
             if (languageCode != DefaultLanguageCode || File.Exists(Path.Combine(LanguageFolder, "Language." + languageCode + ".resx")))
                 Read(Path.Combine(LanguageFolder, "Language." + languageCode + ".resx"));
@@ -136,6 +149,7 @@ namespace SmartLocalization
         void Read(string path)
         {
             if (!File.Exists(path)) return;
+            HasLanguageData = true;
             foreach (var data in XDocument.Load(path).Root.Elements("data"))
             {
                 var name = (string)data.Attribute("name");
