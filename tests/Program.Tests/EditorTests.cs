@@ -154,5 +154,78 @@ namespace Program.Tests
             Assert.Equal(saved.triangles, shown.triangles);
             Assert.Same(shown, shape.GetComponent<MeshFilter>().sharedMesh);
         }
+
+        // The editor as its scenes hold it: the splash, start and editor scenes' roots, the editor's
+        // managers that are not roots, the materials and palette the scene assigns, its cube mesh.
+        static ShapeManager OpenEditor(string server)
+        {
+            Player.Program.Start(server);
+            Engine.Step(0.02f);
+            Player.Scenes.Build("Maker3DStart");
+            Player.Scenes.Build("Maker3DEditor");
+            var managers = new GameObject("editor managers");
+            managers.SetActive(false);
+            foreach (var type in new[] { typeof(PopupTutorials), typeof(TextPanelState), typeof(PrecisionToolUIManager), typeof(ShapeCapture),
+                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours) })
+                Engine.FillSerializedFields(managers.AddComponent(type));
+            managers.SetActive(true);
+            Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<CameraOrbit>());
+            Engine.Step(0.02f);
+
+            ShapeManager editor = ShapeManager.Instance;
+            editor.cachedShapeUIs = new CachedShapeUIs();
+            foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType))) editor.cachedShapeUIs[type] = null;
+            foreach (var field in typeof(ShapeManager).GetFields().Where(f => f.FieldType == typeof(Material) && f.GetValue(editor) == null))
+                field.SetValue(editor, new Material(Shader.Find("Standard")) { name = field.Name });
+            var palette = new GameObject("palette");
+            var swatch = new GameObject("swatch");
+            swatch.transform.SetParent(palette.transform);
+            ReferenceManagerStart.Instance.paletteButtons = new[] { swatch.AddComponent<PaletteColor>() };
+            ReferenceManagerStart.Instance.currentColor = null;
+            ReferenceManagerEditor.Instance.doodlerObject.SetActive(false);
+            ShapeEditor.Instance.meshCreator.SetActive(false);
+            MakerAssets.Instance.SetPaths(true);
+            MeshManager.Instance.AddMeshData(new DataModelMesh
+            {
+                uniqueID = "cube", meshName = "Cube", meshType = MeshType.Shape, isBaseDataLoaded = true, unlocked = true,
+                vertices = new[] { new Vector3(-.5f, -.5f, -.5f), new Vector3(.5f, -.5f, -.5f), new Vector3(0, .5f, -.5f), new Vector3(0, 0, .5f) },
+                triangles = new[] { 0, 2, 1, 0, 1, 3, 1, 2, 3, 2, 0, 3 },
+                uv = new Vector2[4],
+            });
+            return editor;
+        }
+
+        [Fact]
+        public void ShapesAddedToTheCanvasAreSavedAndLoadBackEqual()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                Assert.NotNull(editor.AddShape("", "cube", new Vector3(10, 0, 0)));
+                Assert.NotNull(editor.AddShape("", "cube", new Vector3(-10, 0, 0)));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+
+                editor.PrepareCanvasToSave();
+                DesignInfo design = editor.GetDesign();
+                HandleSocialEvents.Instance.SaveChanges(design, false, 0f, false, true);
+                string file = MakerAssets.PATH_DESIGNS + design.globalUID + ".psv";
+                Assert.True(File.Exists(file));
+
+                var loaded = new DesignInfo();
+                Assert.True(loaded.Deserialize(File.ReadAllBytes(file)));
+                editor.LoadDesign(loaded, null, null, EnuDesignType.Shaper, false, false);
+                Assert.Empty(editor.shapeCanvas.shapesDict);
+                editor.StartCoroutine(editor.FillCanvas(null));
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+
+                var shapes = editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).ToList();
+                Assert.Equal(new[] { new Vector3(10, 0, 0), new Vector3(-10, 0, 0) }, shapes.Select(v => v.transform.localPosition));
+                Assert.All(shapes, v => Assert.Equal("cube", v.dataModelShape.modelBase.meshUID));
+                Assert.All(shapes, v => Assert.Equal(4, v.GetComponent<MeshFilter>().sharedMesh.vertexCount));
+            }
+        }
     }
 }
