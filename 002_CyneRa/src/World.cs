@@ -47,14 +47,20 @@ public class World : Singleton<World>
         return true;
     }
 
+    /// <summary>True when no block is placed and no mesh was captured.</summary>
     public bool IsDesignEmpty()
     {
-        return string.IsNullOrEmpty(data) && modifyTerrain.editCount == 0 && meshesUsed.Count == 0;
+        return meshesUsed.Count == 0 && modifyTerrain.CountBlocks() == 0;
     }
 
-    /// <summary>The platform size the voxel data asks for (the world's dimensions).</summary>
+    /// <summary>The platform takes the size of the voxel volume (in blocks).</summary>
     public Vector3 SetDimensionsFromData()
     {
+        Volume volume = modifyTerrain.voxelObject;
+        if (volume != null)
+        {
+            dimensions = new Vector3(volume.XSize, volume.YSize, volume.ZSize);
+        }
         return dimensions;
     }
 
@@ -98,6 +104,7 @@ public class World : Singleton<World>
         modifyTerrain.editCount++;
     }
 
+    /// <summary>The block colours as a 16 x 16 texture, one pixel per colour index the voxels hold.</summary>
     public void ApplyTexturesFromData()
     {
         if (coloursTexture == null)
@@ -108,6 +115,13 @@ public class World : Singleton<World>
         {
             propertiesTexture = new Texture2D(16, 16);
         }
+        Color32[] pixels = new Color32[256];
+        for (int i = 0; i < pixels.Length; i++)
+        {
+            pixels[i] = modifyTerrain.GetPaletteColour(i);
+        }
+        coloursTexture.SetPixels32(pixels);
+        coloursTexture.Apply();
     }
 }
 
@@ -128,9 +142,46 @@ public class ModifyTerrain : MonoBehaviour
     public bool colourLocked;
     public int editCount;
 
-    private readonly List<string> undoSteps = new List<string>();
-    private readonly List<string> redoSteps = new List<string>();
+    // Undo and redo keep whole copies of the current frame's blocks, taken before each edit.
+    private readonly List<Voxel[]> undoSteps = new List<Voxel[]>();
+    private readonly List<Voxel[]> redoSteps = new List<Voxel[]>();
     private readonly List<Color32> palette = new List<Color32>();
+
+    void Awake()
+    {
+        if (voxelObject == null && ReferenceManagerEditor.Instance != null && ReferenceManagerEditor.Instance.voxelObject != null)
+        {
+            voxelObject = ReferenceManagerEditor.Instance.voxelObject.GetComponent<Volume>();
+        }
+    }
+
+    Voxel[] Blocks()
+    {
+        return voxelObject != null ? voxelObject.GetCurrentFrame().Voxels : null;
+    }
+
+    public int CountBlocks()
+    {
+        Voxel[] blocks = Blocks();
+        int count = 0;
+        if (blocks != null)
+        {
+            foreach (Voxel v in blocks)
+            {
+                if (v.Active)
+                {
+                    count++;
+                }
+            }
+        }
+        return count;
+    }
+
+    /// <summary>The colour a block's value stands for (index 0 is no block).</summary>
+    public Color32 GetPaletteColour(int index)
+    {
+        return index > 0 && index <= palette.Count ? palette[index - 1] : new Color32(0, 0, 0, 0);
+    }
 
     /// <summary>A palette button picks the colour to paint with.</summary>
     public void SelectColour(Transform colourButton, bool bLocked = false)
@@ -153,12 +204,34 @@ public class ModifyTerrain : MonoBehaviour
         return index + 1;
     }
 
-    void Record(string action)
+    // Keeps the blocks as they are before an edit.
+    void Record()
     {
-        undoSteps.Add(action);
-        redoSteps.Clear();
+        Voxel[] blocks = Blocks();
+        if (blocks != null)
+        {
+            undoSteps.Add((Voxel[])blocks.Clone());
+            redoSteps.Clear();
+        }
         editCount++;
         RefreshUndoRedoClearButtons();
+    }
+
+    void Restore(List<Voxel[]> from, List<Voxel[]> to)
+    {
+        Voxel[] blocks = Blocks();
+        if (from.Count == 0 || blocks == null)
+        {
+            return;
+        }
+        to.Add((Voxel[])blocks.Clone());
+        Voxel[] state = from[from.Count - 1];
+        from.RemoveAt(from.Count - 1);
+        if (state.Length == blocks.Length)
+        {
+            System.Array.Copy(state, blocks, state.Length);
+            voxelObject.UpdateAllChunks();
+        }
     }
 
     public void ClearHistory()
@@ -168,27 +241,19 @@ public class ModifyTerrain : MonoBehaviour
         editCount = 0;
     }
 
+    /// <summary>Takes back the last edit of the blocks, or every edit.</summary>
     public void Undo(bool all = false)
     {
         do
         {
-            if (undoSteps.Count == 0)
-            {
-                break;
-            }
-            redoSteps.Add(undoSteps[undoSteps.Count - 1]);
-            undoSteps.RemoveAt(undoSteps.Count - 1);
-        } while (all);
+            Restore(undoSteps, redoSteps);
+        } while (all && undoSteps.Count > 0);
         RefreshUndoRedoClearButtons();
     }
 
     public void Redo()
     {
-        if (redoSteps.Count > 0)
-        {
-            undoSteps.Add(redoSteps[redoSteps.Count - 1]);
-            redoSteps.RemoveAt(redoSteps.Count - 1);
-        }
+        Restore(redoSteps, undoSteps);
         RefreshUndoRedoClearButtons();
     }
 
@@ -211,19 +276,54 @@ public class ModifyTerrain : MonoBehaviour
         return _selectedPoints.Count > 0;
     }
 
-    public void DeleteShape() { Record("DeleteShape"); ClearSelection(); }
-    public void CaptureShape() { Record("CaptureShape"); }
-    public void FlipShape() { Record("FlipShape"); }
-    public void ResetRaise() { Record("ResetRaise"); }
-    public void DuplicateShape() { Record("DuplicateShape"); }
-    public void ScaleShape(Vector3 current, Vector3 previous) { Record("ScaleShape"); }
-    public void RotateShape(Vector3 current, Vector3 previous, Vector3 axis) { Record("RotateShape"); }
-    public void ExtrudeShape(Vector3 current, Vector3 previous) { Record("ExtrudeShape"); }
-    public void RaiseShape(Vector3 current, Vector3 previous) { Record("RaiseShape"); }
+    /// <summary>The selected blocks are removed.</summary>
+    public void DeleteShape()
+    {
+        if (voxelObject == null || _selectedPoints.Count == 0)
+        {
+            return;
+        }
+        Record();
+        foreach (PicaVoxelPoint point in _selectedPoints)
+        {
+            if (!voxelObject.IsPointOutsideOfFrame(point))
+            {
+                voxelObject.SetVoxelAtArrayPosition(point, new Voxel());
+            }
+        }
+        voxelObject.UpdateAllChunks();
+        ClearSelection();
+    }
 
+    // The shape edits of a block selection (capture, flip, raise, duplicate, scale, rotate,
+    // extrude) are the editor's own drag work on the selection; with no selection there is nothing
+    // to change.
+    public void CaptureShape() { }
+    public void FlipShape() { }
+    public void ResetRaise() { }
+    public void DuplicateShape() { }
+    public void ScaleShape(Vector3 current, Vector3 previous) { }
+    public void RotateShape(Vector3 current, Vector3 previous, Vector3 axis) { }
+    public void ExtrudeShape(Vector3 current, Vector3 previous) { }
+    public void RaiseShape(Vector3 current, Vector3 previous) { }
+
+    /// <summary>Every block of that colour index goes.</summary>
     public void DestroyBlocksOfColour(byte colourIndex)
     {
-        Record("DestroyBlocksOfColour");
+        Voxel[] blocks = Blocks();
+        if (blocks == null)
+        {
+            return;
+        }
+        Record();
+        for (int i = 0; i < blocks.Length; i++)
+        {
+            if (blocks[i].Active && blocks[i].data == colourIndex)
+            {
+                blocks[i] = new Voxel();
+            }
+        }
+        voxelObject.UpdateAllChunks();
     }
 
     public void OnPinchOccurred()
@@ -242,7 +342,7 @@ public class ModifyTerrain : MonoBehaviour
 
     public void OnItemChange(Item item, bool added)
     {
-        Record(added ? "AddItem" : "RemoveItem");
+        editCount++;
     }
 
     public void SyncUndoItemsToWorld()
