@@ -227,5 +227,30 @@ namespace Program.Tests
                 Assert.All(shapes, v => Assert.Equal(4, v.GetComponent<MeshFilter>().sharedMesh.vertexCount));
             }
         }
+
+        [Fact]
+        public void ScriptCommandDestroysTheBlocksOfOneColourAndUndoBringsThemBack()
+        {
+            Engine.Reset();
+            var volume = new GameObject("voxels").AddComponent<PicaVoxel.Volume>();
+            var world = new GameObject("world");
+            world.SetActive(false);
+            world.AddComponent<ModifyTerrain>().voxelObject = volume;
+            world.AddComponent<World>();
+            world.SetActive(true);
+            volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(1, 1, 1), new PicaVoxel.Voxel { data = 3 });
+            volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1), new PicaVoxel.Voxel { data = 3 });
+            volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(3, 1, 1), new PicaVoxel.Voxel { data = 5 });
+
+            ScriptableObject.CreateInstance<DestroyColour>().Invoke(
+                new System.Collections.Generic.List<GameKitScript.Atom> { new GameKitScript.Atom(null, GameKitScript.DataType.BlockerColour) { i = 3 } }, null);
+
+            Assert.False(volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(1, 1, 1)).Value.Active);
+            Assert.True(volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(3, 1, 1)).Value.Active);
+            Assert.False(World.Instance.IsDesignEmpty());
+
+            World.Instance.modifyTerrain.Undo();
+            Assert.Equal(3, volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1)).Value.data);
+        }
     }
 }
