@@ -15,6 +15,8 @@ public class RuntimeEditor : MonoBehaviour
     public GameObject controlPrefab;
     public GameObject grid;
     public float outlineWidth = 0.1f;
+    /// <summary>The depth a drawn shape gets when the spline sets none.</summary>
+    public float defaultExtrudeDepth = 1f;
 
     private int amountOfDetail = 64;
     private bool shapeFill = true;
@@ -276,8 +278,10 @@ public class RuntimeEditor : MonoBehaviour
         Vector3[] vertices;
         int[] triangles;
         BuildGeometry(out vertices, out triangles);
+        float depth = rageSpline.extrudeDepth > 0f ? rageSpline.extrudeDepth : defaultExtrudeDepth;
+        Extrude(ref vertices, ref triangles, depth);
         Vector2[] uv = new Vector2[vertices.Length];
-        bounds = UVGeneratingAndMeshShrink(ref vertices, ref uv, false, true);
+        bounds = UVGeneratingAndMeshShrink(ref vertices, ref uv, true, true);
         mesh.vertices = vertices;
         mesh.triangles = triangles;
         mesh.uv = uv;
@@ -346,6 +350,46 @@ public class RuntimeEditor : MonoBehaviour
             int j = (i + 1) % n;
             tris.AddRange(new[] { i, j, n + i, j, n + j, n + i });
         }
+        triangles = tris.ToArray();
+    }
+
+    // The flat shape becomes a solid of that depth: its face at z 0, the same face turned round at
+    // z depth, and a wall along every edge that only one triangle uses (the shape's outlines).
+    static void Extrude(ref Vector3[] vertices, ref int[] triangles, float depth)
+    {
+        int n = vertices.Length;
+        var edgeUse = new Dictionary<long, int>();
+        var edges = new List<int[]>();
+        for (int i = 0; i + 2 < triangles.Length; i += 3)
+        {
+            for (int e = 0; e < 3; e++)
+            {
+                int a = triangles[i + e], b = triangles[i + (e + 1) % 3];
+                long key = (long)Mathf.Min(a, b) * n + Mathf.Max(a, b);
+                int used;
+                edgeUse[key] = edgeUse.TryGetValue(key, out used) ? used + 1 : 1;
+                edges.Add(new[] { a, b });
+            }
+        }
+        var solid = new Vector3[n * 2];
+        for (int i = 0; i < n; i++)
+        {
+            solid[i] = vertices[i];
+            solid[n + i] = vertices[i] + new Vector3(0f, 0f, depth);
+        }
+        var tris = new List<int>(triangles);
+        for (int i = 0; i + 2 < triangles.Length; i += 3)
+        {
+            tris.AddRange(new[] { n + triangles[i], n + triangles[i + 2], n + triangles[i + 1] });
+        }
+        foreach (int[] edge in edges)
+        {
+            if (edgeUse[(long)Mathf.Min(edge[0], edge[1]) * n + Mathf.Max(edge[0], edge[1])] == 1)
+            {
+                tris.AddRange(new[] { edge[0], n + edge[0], edge[1], edge[1], n + edge[0], n + edge[1] });
+            }
+        }
+        vertices = solid;
         triangles = tris.ToArray();
     }
 

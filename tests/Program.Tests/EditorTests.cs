@@ -182,6 +182,7 @@ namespace Program.Tests
             swatch.transform.SetParent(palette.transform);
             ReferenceManagerStart.Instance.paletteButtons = new[] { swatch.AddComponent<PaletteColor>() };
             ReferenceManagerStart.Instance.currentColor = null;
+            ReferenceManagerStart.Instance.shapePanelManager = ShapePanelManager.Instance;
             ReferenceManagerEditor.Instance.doodlerObject.SetActive(false);
             ShapeEditor.Instance.meshCreator.SetActive(false);
             MakerAssets.Instance.SetPaths(true);
@@ -251,6 +252,47 @@ namespace Program.Tests
 
             World.Instance.modifyTerrain.Undo();
             Assert.Equal(3, volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1)).Value.data);
+        }
+
+        [Fact]
+        public void DrawnShapeIsCapturedOntoTheCanvas()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                ShapeEditor drawer = ShapeEditor.Instance;
+                var spline = new GameObject("spline");
+                spline.transform.SetParent(drawer.meshCreator.transform);
+                spline.AddComponent<MeshFilter>();
+                var runtime = drawer.meshCreator.AddComponent<RuntimeEditor>();
+                runtime.rageSpline = spline.AddComponent<RageSpline>();
+                runtime.Init();
+                drawer.inputName.gameObject.AddComponent<SL_NGUIInput>().textBeforeFixes = "Box";
+                ShapeCapture.Instance.rootPanel.SetActive(false);
+                drawer.CreateOrEditShape(true);
+                runtime.GetRageCurve().points = new[] {
+                    new RageSplinePoint(new Vector3(0, 0, 0), Vector3.zero, Vector3.zero, 1, false),
+                    new RageSplinePoint(new Vector3(4, 0, 0), Vector3.zero, Vector3.zero, 1, false),
+                    new RageSplinePoint(new Vector3(4, 2, 0), Vector3.zero, Vector3.zero, 1, false),
+                    new RageSplinePoint(new Vector3(0, 2, 0), Vector3.zero, Vector3.zero, 1, false) };
+                drawer.StartCoroutine(drawer.SaveChanges());
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                Assert.True(ShapeCapture.Instance.rootPanel.activeSelf);
+                DataModelMesh drawn = ShapeCapture.Instance.CurrentMesh;
+                Assert.Equal("Box", drawn.meshName);
+                DimensionsManager.Instance = null; // no dimension labels: their prefabs are scene art
+                ShapeCapture.Instance.Capture();
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                ViewShape shape = editor.shapeCanvas.shapesDict.Values.Single().GetComponent<ViewShape>();
+                Assert.Equal(drawn.uniqueID, shape.dataModelShape.modelBase.meshUID);
+                // The drawn 4 x 2 outline, filled and given depth, keeps its proportions.
+                Bounds size = shape.GetComponent<MeshFilter>().sharedMesh.bounds;
+                Assert.Equal(2f, size.size.x / size.size.y, 2);
+                Assert.True(size.size.z > 0f);
+            }
         }
     }
 }
