@@ -66,11 +66,22 @@ public class GearsManager : MonoBehaviour
         Instance = this;
     }
 
-    /// <summary>A new gear shape joins the machine; the first one of a design gets the power.</summary>
+    /// <summary>
+    /// A gear shape gets its gear generator (which ViewShape fills from the shape's gear settings)
+    /// and joins the machine; the first gear of a design gets the power.
+    /// </summary>
     public void SetupGear(GameObject shapeObject, DataModelShape dataShape)
     {
+        if (shapeObject.GetComponent<GFGearGen>() == null)
+        {
+            shapeObject.AddComponent<GFGearGen>();
+        }
         GFGear gear = shapeObject.GetComponent<GFGear>();
-        if (gear == null || currentGearList.Contains(gear))
+        if (gear == null)
+        {
+            gear = shapeObject.AddComponent<GFGear>();
+        }
+        if (currentGearList.Contains(gear))
         {
             return;
         }
@@ -78,7 +89,6 @@ public class GearsManager : MonoBehaviour
         if (poweredGear == null)
         {
             poweredGear = gear;
-            addedInitialGear = dataShape == null;
         }
     }
 
@@ -183,13 +193,17 @@ public class GearsManager : MonoBehaviour
         UpdatePowerFlow(silent);
     }
 
-    public void InitialiseMachine(bool powerOff)
+    /// <summary>A new machine starts empty and switched off; a loaded one is joined up again.</summary>
+    public void InitialiseMachine(bool newMachine)
     {
-        SetJoinedShapes();
-        if (powerOff)
+        if (newMachine)
         {
-            machinePowered = false;
+            RemoveGearsFromList(null);
+            connectingRods.Clear();
+            addedInitialGear = false;
         }
+        machinePowered = false;
+        SetJoinedShapes();
         UpdatePowerFlow(true);
     }
 

@@ -184,6 +184,7 @@ namespace Program.Tests
             ReferenceManagerStart.Instance.currentColor = null;
             ReferenceManagerStart.Instance.shapePanelManager = ShapePanelManager.Instance;
             ReferenceManagerEditor.Instance.doodlerObject.SetActive(false);
+            ReferenceManagerEditor.Instance.baseInnerRenderer.gameObject.AddComponent<BoxCollider>();
             ShapeEditor.Instance.meshCreator.SetActive(false);
             MakerAssets.Instance.SetPaths(true);
             MeshManager.Instance.AddMeshData(new DataModelMesh
@@ -292,6 +293,34 @@ namespace Program.Tests
                 Bounds size = shape.GetComponent<MeshFilter>().sharedMesh.bounds;
                 Assert.Equal(2f, size.size.x / size.size.y, 2);
                 Assert.True(size.size.z > 0f);
+            }
+        }
+
+        [Fact]
+        public void GearShapesJoinTheMachineAndLeaveItWhenDeleted()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                MeshManager.Instance.GetMeshData("cube").meshType = MeshType.Gear;
+                editor.LoadDesign(null, null, null, EnuDesignType.Gears, true, false);
+                GameObject first = editor.AddShape("", "cube", new Vector3(10, 0, 0));
+                GameObject second = editor.AddShape("", "cube", new Vector3(-10, 0, 0));
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                GearsManager gears = GearsManager.Instance;
+                Assert.Equal(2, gears.currentGearList.Count);
+                Assert.Same(first.GetComponent<GFGear>(), gears.poweredGear);
+                Assert.True(first.GetComponent<ViewShape>().IsGear);
+
+                editor.selectedShapes.Clear();
+                editor.selectedShapes.Add(first);
+                editor.DeleteShape(true, false, false);
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Equal(new[] { second.GetComponent<GFGear>() }, gears.currentGearList);
+                Assert.Same(second.GetComponent<GFGear>(), gears.poweredGear);
             }
         }
     }
