@@ -154,5 +154,174 @@ namespace Program.Tests
             Assert.Equal(saved.triangles, shown.triangles);
             Assert.Same(shown, shape.GetComponent<MeshFilter>().sharedMesh);
         }
+
+        // The editor as its scenes hold it: the splash, start and editor scenes' roots, the editor's
+        // managers that are not roots, the materials and palette the scene assigns, its cube mesh.
+        static ShapeManager OpenEditor(string server)
+        {
+            Player.Program.Start(server);
+            Engine.Step(0.02f);
+            Player.Scenes.Build("Maker3DStart");
+            Player.Scenes.Build("Maker3DEditor");
+            var managers = new GameObject("editor managers");
+            managers.SetActive(false);
+            foreach (var type in new[] { typeof(PopupTutorials), typeof(TextPanelState), typeof(PrecisionToolUIManager), typeof(ShapeCapture),
+                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours) })
+                Engine.FillSerializedFields(managers.AddComponent(type));
+            managers.SetActive(true);
+            Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<CameraOrbit>());
+            Engine.Step(0.02f);
+
+            ShapeManager editor = ShapeManager.Instance;
+            editor.cachedShapeUIs = new CachedShapeUIs();
+            foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType))) editor.cachedShapeUIs[type] = null;
+            foreach (var field in typeof(ShapeManager).GetFields().Where(f => f.FieldType == typeof(Material) && f.GetValue(editor) == null))
+                field.SetValue(editor, new Material(Shader.Find("Standard")) { name = field.Name });
+            var palette = new GameObject("palette");
+            var swatch = new GameObject("swatch");
+            swatch.transform.SetParent(palette.transform);
+            ReferenceManagerStart.Instance.paletteButtons = new[] { swatch.AddComponent<PaletteColor>() };
+            ReferenceManagerStart.Instance.currentColor = null;
+            ReferenceManagerStart.Instance.shapePanelManager = ShapePanelManager.Instance;
+            ReferenceManagerEditor.Instance.doodlerObject.SetActive(false);
+            ReferenceManagerEditor.Instance.baseInnerRenderer.gameObject.AddComponent<BoxCollider>();
+            ShapeEditor.Instance.meshCreator.SetActive(false);
+            MakerAssets.Instance.SetPaths(true);
+            MeshManager.Instance.AddMeshData(new DataModelMesh
+            {
+                uniqueID = "cube", meshName = "Cube", meshType = MeshType.Shape, isBaseDataLoaded = true, unlocked = true,
+                vertices = new[] { new Vector3(-.5f, -.5f, -.5f), new Vector3(.5f, -.5f, -.5f), new Vector3(0, .5f, -.5f), new Vector3(0, 0, .5f) },
+                triangles = new[] { 0, 2, 1, 0, 1, 3, 1, 2, 3, 2, 0, 3 },
+                uv = new Vector2[4],
+            });
+            return editor;
+        }
+
+        [Fact]
+        public void ShapesAddedToTheCanvasAreSavedAndLoadBackEqual()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                Assert.NotNull(editor.AddShape("", "cube", new Vector3(10, 0, 0)));
+                Assert.NotNull(editor.AddShape("", "cube", new Vector3(-10, 0, 0)));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+
+                editor.PrepareCanvasToSave();
+                DesignInfo design = editor.GetDesign();
+                HandleSocialEvents.Instance.SaveChanges(design, false, 0f, false, true);
+                string file = MakerAssets.PATH_DESIGNS + design.globalUID + ".psv";
+                Assert.True(File.Exists(file));
+
+                var loaded = new DesignInfo();
+                Assert.True(loaded.Deserialize(File.ReadAllBytes(file)));
+                editor.LoadDesign(loaded, null, null, EnuDesignType.Shaper, false, false);
+                Assert.Empty(editor.shapeCanvas.shapesDict);
+                editor.StartCoroutine(editor.FillCanvas(null));
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+
+                var shapes = editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).ToList();
+                Assert.Equal(new[] { new Vector3(10, 0, 0), new Vector3(-10, 0, 0) }, shapes.Select(v => v.transform.localPosition));
+                Assert.All(shapes, v => Assert.Equal("cube", v.dataModelShape.modelBase.meshUID));
+                Assert.All(shapes, v => Assert.Equal(4, v.GetComponent<MeshFilter>().sharedMesh.vertexCount));
+            }
+        }
+
+        [Fact]
+        public void ScriptCommandDestroysTheBlocksOfOneColourAndUndoBringsThemBack()
+        {
+            Engine.Reset();
+            var volume = new GameObject("voxels").AddComponent<PicaVoxel.Volume>();
+            var world = new GameObject("world");
+            world.SetActive(false);
+            world.AddComponent<ModifyTerrain>().voxelObject = volume;
+            world.AddComponent<World>();
+            world.SetActive(true);
+            volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(1, 1, 1), new PicaVoxel.Voxel { data = 3 });
+            volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1), new PicaVoxel.Voxel { data = 3 });
+            volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(3, 1, 1), new PicaVoxel.Voxel { data = 5 });
+
+            ScriptableObject.CreateInstance<DestroyColour>().Invoke(
+                new System.Collections.Generic.List<GameKitScript.Atom> { new GameKitScript.Atom(null, GameKitScript.DataType.BlockerColour) { i = 3 } }, null);
+
+            Assert.False(volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(1, 1, 1)).Value.Active);
+            Assert.True(volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(3, 1, 1)).Value.Active);
+            Assert.False(World.Instance.IsDesignEmpty());
+
+            World.Instance.modifyTerrain.Undo();
+            Assert.Equal(3, volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1)).Value.data);
+        }
+
+        [Fact]
+        public void DrawnShapeIsCapturedOntoTheCanvas()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                ShapeEditor drawer = ShapeEditor.Instance;
+                var spline = new GameObject("spline");
+                spline.transform.SetParent(drawer.meshCreator.transform);
+                spline.AddComponent<MeshFilter>();
+                var runtime = drawer.meshCreator.AddComponent<RuntimeEditor>();
+                runtime.rageSpline = spline.AddComponent<RageSpline>();
+                runtime.Init();
+                drawer.inputName.gameObject.AddComponent<SL_NGUIInput>().textBeforeFixes = "Box";
+                ShapeCapture.Instance.rootPanel.SetActive(false);
+                drawer.CreateOrEditShape(true);
+                runtime.GetRageCurve().points = new[] {
+                    new RageSplinePoint(new Vector3(0, 0, 0), Vector3.zero, Vector3.zero, 1, false),
+                    new RageSplinePoint(new Vector3(4, 0, 0), Vector3.zero, Vector3.zero, 1, false),
+                    new RageSplinePoint(new Vector3(4, 2, 0), Vector3.zero, Vector3.zero, 1, false),
+                    new RageSplinePoint(new Vector3(0, 2, 0), Vector3.zero, Vector3.zero, 1, false) };
+                drawer.StartCoroutine(drawer.SaveChanges());
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                Assert.True(ShapeCapture.Instance.rootPanel.activeSelf);
+                DataModelMesh drawn = ShapeCapture.Instance.CurrentMesh;
+                Assert.Equal("Box", drawn.meshName);
+                DimensionsManager.Instance = null; // no dimension labels: their prefabs are scene art
+                ShapeCapture.Instance.Capture();
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                ViewShape shape = editor.shapeCanvas.shapesDict.Values.Single().GetComponent<ViewShape>();
+                Assert.Equal(drawn.uniqueID, shape.dataModelShape.modelBase.meshUID);
+                // The drawn 4 x 2 outline, filled and given depth, keeps its proportions.
+                Bounds size = shape.GetComponent<MeshFilter>().sharedMesh.bounds;
+                Assert.Equal(2f, size.size.x / size.size.y, 2);
+                Assert.True(size.size.z > 0f);
+            }
+        }
+
+        [Fact]
+        public void GearShapesJoinTheMachineAndLeaveItWhenDeleted()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                MeshManager.Instance.GetMeshData("cube").meshType = MeshType.Gear;
+                editor.LoadDesign(null, null, null, EnuDesignType.Gears, true, false);
+                GameObject first = editor.AddShape("", "cube", new Vector3(10, 0, 0));
+                GameObject second = editor.AddShape("", "cube", new Vector3(-10, 0, 0));
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                GearsManager gears = GearsManager.Instance;
+                Assert.Equal(2, gears.currentGearList.Count);
+                Assert.Same(first.GetComponent<GFGear>(), gears.poweredGear);
+                Assert.True(first.GetComponent<ViewShape>().IsGear);
+
+                editor.selectedShapes.Clear();
+                editor.selectedShapes.Add(first);
+                editor.DeleteShape(true, false, false);
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Equal(new[] { second.GetComponent<GFGear>() }, gears.currentGearList);
+                Assert.Same(second.GetComponent<GFGear>(), gears.poweredGear);
+            }
+        }
     }
 }
