@@ -4552,181 +4552,69 @@ public sealed partial class DataModelSerializer {
     case 19:
       return MeshType.Design;
     case 20:
-      return MeshType.Floor;
-    case 21:
       return MeshType.SingleLevel;
-    case 22:
+    case 21:
       return MeshType.CaptureObj;
-    case 23:
+    case 22:
       return MeshType.FantasyCapture;
-    case 24:
+    case 23:
       return MeshType.user;
-    case 25:
+    case 24:
       return MeshType.free;
-    case 26:
-      return MeshType.hat;
-    case 27:
-      return MeshType.decoHat;
-    case 28:
-      return MeshType.Helmet;
-    case 29:
-      return MeshType.Glasses;
-    case 30:
-      return MeshType.Mask;
-    case 31:
-      return MeshType.PuppetFriend;
-    case 32:
-      return MeshType.Hat_Customisation;
-    case 33:
+    case 25:
       return MeshType.MeshType_Maker;
-    case 34:
-      return MeshType.head_acc;
-    case 35:
-      return MeshType.body;
-    case 36:
-      return MeshType.IntSkins;
-    case 37:
-      return MeshType.Eyebrows;
-    case 38:
-      return MeshType.Hair_Overlap;
-    case 39:
-      return MeshType.Hair_Front;
-    case 40:
-      return MeshType.Clothes;
-    case 41:
-      return MeshType.DLC;
-    case 42:
-      return MeshType.DLCHero;
-    case 43:
+    case 26:
       return MeshType.AchievementReward;
-    case 44:
-      return MeshType.Machinery;
-    case 45:
+    case 27:
       return MeshType.undecided;
     case 100:
-      return MeshType.Hair;
+      return MeshType.HeroHair;
     case 101:
-      return MeshType.Skin;
+      return MeshType.HeroFacialHair;
     case 102:
-      return MeshType.Head;
+      return MeshType.HeroHat;
     case 103:
-      return MeshType.Face;
+      return MeshType.HeroEye;
     case 104:
-      return MeshType.Eye;
+      return MeshType.HeroNose;
     case 105:
-      return MeshType.Nose;
+      return MeshType.HeroMouth;
     case 106:
-      return MeshType.Mouth;
+      return MeshType.HeroEar;
     case 107:
-      return MeshType.Ear;
+      return MeshType.HeroCostume;
     case 108:
-      return MeshType.Beard;
+      return MeshType.HeroBack;
     case 109:
-      return MeshType.Back;
+      return MeshType.HeroHand;
     case 110:
-      return MeshType.Hand;
+      return MeshType.HeroBase;
     case 111:
-      return MeshType.HandLeft;
+      return MeshType.HeroAura;
     case 112:
-      return MeshType.HandLeftExtended;
+      return MeshType.HeroStand;
     case 113:
-      return MeshType.Aura;
+      return MeshType.HeroPose;
     case 114:
-      return MeshType.Base;
+      return MeshType.HeroLeftHand;
     case 115:
-      return MeshType.Pose;
+      return MeshType.HeroLook;
     case 116:
-      return MeshType.AnimatedSound;
+      return MeshType.HeroSound;
     case 117:
-      return MeshType.Tool;
+      return MeshType.Floor;
     case 118:
-      return MeshType.Logo;
-    case 119:
-      return MeshType.Sound;
-    case 120:
-      return MeshType.Look;
-    case 121:
-      return MeshType.Costume;
-    case 122:
       return MeshType.Hero;
-    case 123:
-      return MeshType.PaintColour;
-    case 124:
-      return MeshType.SkinColor;
-    case 125:
-      return MeshType.HairColor;
-    case 126:
-      return MeshType.HeadAccessory;
-    case 127:
-      return MeshType.HeadExtended;
-    case 128:
-      return MeshType.FaceFeature;
-    case 129:
-      return MeshType.BackExtended;
-    case 130:
-      return MeshType.BackAttachment;
-    case 131:
-      return MeshType.BackShoulder;
-    case 132:
-      return MeshType.OffHand;
-    case 133:
-      return MeshType.CostumeHand;
-    case 134:
-      return MeshType.Sword;
-    case 135:
-      return MeshType.Wings;
-    case 136:
-      return MeshType.Body;
-    case 137:
-      return MeshType.Chest;
-    case 138:
-      return MeshType.ChestTorso;
-    case 139:
-      return MeshType.LowerBody;
-    case 140:
-      return MeshType.Feet;
-    case 141:
-      return MeshType.Heels;
-    case 142:
-      return MeshType.PopHat;
-    case 143:
-      return MeshType.Hanger;
-    case 144:
-      return MeshType.AllHero;
-    case 145:
+    case 119:
       return MeshType.HeroMaleCatEars;
-    case 200:
-      return MeshType.HAIR_BACK;
-    case 201:
-      return MeshType.HAIR_FRONT;
-    case 202:
-      return MeshType.BASE;
-    case 203:
-      return MeshType.COSTUME_FRONT;
-    case 204:
-      return MeshType.POSE;
-    case 205:
-      return MeshType.STANDEE_STAND;
-    case 206:
-      return MeshType.STANDEE_BASE;
-    case 207:
-      return MeshType.STANDEE_PERSON;
-    case 208:
-      return MeshType.BODY_ITEM;
-    case 209:
-      return MeshType.HAND_LEFT;
-    case 210:
-      return MeshType.HAND_RIGHT;
-    case 211:
-      return MeshType.BACK_ITEM;
-    case 212:
-      return MeshType.HEAD_ITEM;
-    case 213:
-      return MeshType.EYES_ITEM;
-    case 214:
-      return MeshType.FACE_ITEM;
-    case 215:
-      return MeshType.COSMETIC_FRONT;
+    case 120:
+      return MeshType.FaceFeature;
+    case 121:
+      return MeshType.HairColor;
+    case 122:
+      return MeshType.Heels;
+    case 123:
+      return MeshType.Hanger;
     default:
       reader.ThrowEnumException(typeof(MeshType), raw);
       return value;

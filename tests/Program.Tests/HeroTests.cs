@@ -81,9 +81,7 @@ namespace Program.Tests
             return mesh;
         }
 
-        // Held back until the data model's MeshType numbers the hero slots once from 100
-        // (HAIR_BACK = Hair): LoadHeroDataOnHero indexes its slot flags by slot - HAIR_BACK.
-        [Fact(Skip = "MeshType: HAIR_BACK and the hero slots must share one numbering from 100")]
+        [Fact]
         public void SavedHeroPartsAreWornByAFigureAndKeepTheirColours()
         {
             Engine.Reset();
