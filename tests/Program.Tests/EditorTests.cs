@@ -14,7 +14,7 @@ namespace Program.Tests
     /// </summary>
     public class EditorTests
     {
-        static string NewDataRoot()
+        internal static string NewDataRoot()
         {
             Application.dataRoot = Path.Combine(Path.GetTempPath(), "editor-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Application.dataRoot);
@@ -157,7 +157,7 @@ namespace Program.Tests
 
         // The editor as its scenes hold it: the splash, start and editor scenes' roots, the editor's
         // managers that are not roots, the materials and palette the scene assigns, its cube mesh.
-        static ShapeManager OpenEditor(string server)
+        internal static ShapeManager OpenEditor(string server)
         {
             Player.Program.Start(server);
             Engine.Step(0.02f);
@@ -172,6 +172,20 @@ namespace Program.Tests
             Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<CameraOrbit>());
             Engine.Step(0.02f);
 
+            // A scene leaves no serialized field of an array or a [Serializable] class null: one it
+            // does not fill reads back empty.
+            foreach (var behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+                for (var t = behaviour.GetType(); t != null && t.Assembly == typeof(ShapeManager).Assembly; t = t.BaseType)
+                    foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly))
+                    {
+                        if (f.IsInitOnly || f.IsNotSerialized || f.GetValue(behaviour) != null) continue;
+                        Type ft = f.FieldType;
+                        if (ft.IsArray && typeof(UnityEngine.Object).IsAssignableFrom(ft.GetElementType()))
+                            f.SetValue(behaviour, Array.CreateInstance(ft.GetElementType(), 0));
+                        else if (ft.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(ft) && ft.IsSerializable && ft.Assembly == t.Assembly && ft.GetConstructor(Type.EmptyTypes) != null)
+                            f.SetValue(behaviour, Activator.CreateInstance(ft));
+                    }
+            ReferenceManagerSplash.Instance.editorHero.baseModelTransform = new GameObject("Base").transform;
             ShapeManager editor = ShapeManager.Instance;
             editor.cachedShapeUIs = new CachedShapeUIs();
             foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType))) editor.cachedShapeUIs[type] = null;
