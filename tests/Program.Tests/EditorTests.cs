@@ -166,7 +166,7 @@ namespace Program.Tests
             var managers = new GameObject("editor managers");
             managers.SetActive(false);
             foreach (var type in new[] { typeof(PopupTutorials), typeof(TextPanelState), typeof(PrecisionToolUIManager), typeof(ShapeCapture),
-                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours) })
+                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours), typeof(PopulateAssets) })
                 Engine.FillSerializedFields(managers.AddComponent(type));
             managers.SetActive(true);
             Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<CameraOrbit>());
@@ -186,6 +186,9 @@ namespace Program.Tests
                             f.SetValue(behaviour, Activator.CreateInstance(ft));
                     }
             ReferenceManagerSplash.Instance.editorHero.baseModelTransform = new GameObject("Base").transform;
+            var popups = UnityEngine.Object.FindObjectOfType<PopupManager>();
+            popups.loadingIndicatorPrefab.AddComponent<LoadingIndicator>();
+            Engine.FillSerializedFields(popups.popupInfoPrefab.AddComponent<SimplePopup>());
             ShapeManager editor = ShapeManager.Instance;
             editor.cachedShapeUIs = new CachedShapeUIs();
             foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType))) editor.cachedShapeUIs[type] = null;
