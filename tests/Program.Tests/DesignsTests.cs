@@ -12,7 +12,7 @@ namespace Program.Tests
     /// </summary>
     public class DesignsTests
     {
-        [Fact(Skip = "waits on a mend: HeroEditor.4.cs:694 indexes displayedParts with selectedSlot - 100 while no hero slot is selected")]
+        [Fact(Skip = "waits on two mends: HeroEditor.4.cs:694 (no hero slot selected) and UndoRedoType.createShape = Add (the action ShapeManager.AddShape records)")]
         public void UndoRemovesAnAddedShapeAndRedoBringsItBack()
         {
             Engine.Reset();
