@@ -97,5 +97,85 @@ namespace Program.Tests
             Assert.Equal(curve.Sizes, readCurve.Sizes);
             Assert.True(readCurve.isLoop);
         }
-    }
+    
+        static Doodle TwoCurves()
+        {
+            var doodle = new Doodle { scene = "DoodlerPlaque" };
+            for (int c = 0; c < 2; c++)
+            {
+                var curve = new FSA.Curve3();
+                for (int i = 0; i < 4 + c * 3; i++) curve.AddPoint(new Vector3(i * 10, c * 20, 0), Vector3.back, 1f);
+                doodle.curves.Add(curve);
+            }
+            return doodle;
+        }
+
+        static int[] FaceVertices(string line)
+        {
+            return line.Substring(2).Split(' ', System.StringSplitOptions.RemoveEmptyEntries).Select(corner => int.Parse(corner.Split('/')[0])).ToArray();
+        }
+
+        // Each group's faces name only that group's vertices (OBJ numbers them through the file from 1).
+        internal static void AssertFacesStayInTheirGroups(string[] obj, int groups)
+        {
+            int seen = 0, first = 0, count = 0, groupCount = 0;
+            foreach (string line in obj)
+            {
+                if (line.StartsWith("g ")) { first = seen; count = 0; groupCount++; }
+                else if (line.StartsWith("v ")) { seen++; count++; }
+                else if (line.StartsWith("f "))
+                    Assert.All(FaceVertices(line), v => Assert.InRange(v, first + 1, first + count));
+            }
+            Assert.Equal(groups, groupCount);
+        }
+
+        [Fact]
+        public void DoodlerDesignLoadsItsCurvesAsTubesAndExportsThemAsObj()
+        {
+            Engine.Reset();
+            string root = EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                // The editor scene's doodler: its painter, with the curve and model parents it finds
+                // when it starts, and DoodlerIO pointing at it.
+                var painterObject = new GameObject("Painter");
+                painterObject.SetActive(false);
+                new GameObject("Curves").transform.SetParent(painterObject.transform);
+                new GameObject("MainObject").transform.SetParent(painterObject.transform);
+                var painter = painterObject.AddComponent<PaintCurveMeshComponent>();
+                painter.material = new Material(Shader.Find("Standard")) { name = "Tube" };
+                ReferenceManagerEditor.Instance.doodlerPainter = painter;
+                GameObject doodler = ReferenceManagerEditor.Instance.doodlerObject;
+                doodler.AddComponent<DoodlerIO>().painter = painter;
+                doodler.SetActive(true);
+                painterObject.SetActive(true);
+                Engine.Step(0.02f);
+
+                Doodle drawn = TwoCurves();
+                var design = new DesignInfo { globalUID = "doodle-2", designType = EnuDesignType.Doodler, doodleData = drawn.ToDataModelDoodle() };
+                editor.LoadDesign(design, null, null, EnuDesignType.Doodler, false, false);
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                MeshFilter[] tubes = painter.transform.Find("Curves").GetComponentsInChildren<MeshFilter>();
+                Assert.Equal(2, tubes.Length);
+                Assert.All(tubes, t => Assert.True(t.sharedMesh.vertexCount > 0));
+                // The recipe that the design keeps reads back as the drawn curves.
+                string recipe = DoodlerIO.Instance.GetDoodlerRecipe();
+                Assert.True(DoodlerIO.Instance.LoadDoodler(recipe));
+                Engine.Step(0.02f);
+                Assert.Equal(drawn.curves.Select(c => c.Points), DoodlerIO.Instance.GetDoodlerDataModel().curves.Select(c => c.points.Select(p => new Vector3(p.x, p.y, p.z)).ToList()));
+
+                string cwd = Directory.GetCurrentDirectory();
+                try
+                {
+                    Directory.SetCurrentDirectory(root);
+                    DoodlerIO.Instance.SaveGeometry("doodle");
+                }
+                finally { Directory.SetCurrentDirectory(cwd); }
+                AssertFacesStayInTheirGroups(File.ReadAllLines(Path.Combine(root, "ExportedObj", "doodle.obj")), 2);
+                Assert.Equal(Vector3.zero, painter.transform.localEulerAngles);
+            }
+        }
+}
 }

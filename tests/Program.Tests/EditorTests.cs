@@ -116,6 +116,21 @@ namespace Program.Tests
             Assert.Contains("newmtl Paint", File.ReadAllText(Path.Combine(folder, "ExportedObj.mtl")));
         }
 
+        [Fact(Skip = "waits on a mend: ObjExporter.cs:84-85 adds the three offsets per corner, not per attribute")]
+        public void ObjOfMeshesWithoutTextureCoordinatesKeepsEachFaceOnItsOwnMesh()
+        {
+            Engine.Reset();
+            string folder = Path.Combine(NewDataRoot(), "Export");
+            var material = new Material(Shader.Find("Standard")) { name = "Paint" };
+            MeshFilter first = Triangle("first", Vector3.zero), second = Triangle("second", new Vector3(5, 0, 0));
+            first.gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
+            second.gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
+
+            ObjExporter.MeshesToFile(new[] { first, second }, folder, "Two");
+
+            DesignsTests.AssertFacesStayInTheirGroups(File.ReadAllLines(Path.Combine(folder, "Two.obj")), 2);
+        }
+
         [Fact]
         public void LocalMeshesLoadIntoMeshManagerAndBecomeShapeMeshes()
         {
