@@ -159,10 +159,15 @@ namespace UnityEngine
         public bool Equals(Matrix4x4 o) { for (int i = 0; i < 16; i++) if (this[i] != o[i]) return false; return true; }
         public override bool Equals(object o) { return o is Matrix4x4 && Equals((Matrix4x4)o); }
         public override int GetHashCode() { return GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1); }
-        public override string ToString()
+        public override string ToString() { return ToString("F5"); }
+        /// <summary>Row by row, values tab-separated, each row ending in a new line, as the engine writes it.</summary>
+        public string ToString(string format)
         {
-            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n{4:F5}\t{5:F5}\t{6:F5}\t{7:F5}\n{8:F5}\t{9:F5}\t{10:F5}\t{11:F5}\n{12:F5}\t{13:F5}\t{14:F5}\t{15:F5}\n",
-                m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33);
+            var sb = new System.Text.StringBuilder();
+            for (int r = 0; r < 4; r++)
+                for (int c = 0; c < 4; c++)
+                    sb.Append(this[r, c].ToString(format, System.Globalization.CultureInfo.InvariantCulture)).Append(c < 3 ? "\t" : "\n");
+            return sb.ToString();
         }
     }
 }

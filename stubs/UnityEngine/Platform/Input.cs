@@ -7,23 +7,16 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
-    public enum TouchType { Direct, Indirect, Stylus }
 
     public struct Touch
     {
         public int fingerId { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 rawPosition { get; set; }
         public Vector2 deltaPosition { get; set; }
         public float deltaTime { get; set; }
-        public int tapCount { get; set; }
         public TouchPhase phase { get; set; }
-        public TouchType type { get; set; }
-        public float pressure { get; set; }
-        public float radius { get; set; }
     }
 
-    public enum IMECompositionMode { Auto, On, Off }
 
     public static class Input
     {
@@ -48,22 +41,12 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
-        public static bool mousePresent { get; set; } = true;
         public static bool touchSupported { get; set; }
-        public static bool multiTouchEnabled { get; set; } = true;
-        public static bool simulateMouseWithTouches { get; set; } = true;
         public static string inputString { get; set; } = "";
-        public static string compositionString { get { return ""; } }
-        public static IMECompositionMode imeCompositionMode { get; set; }
-        public static Vector2 compositionCursorPos { get; set; }
-        public static Vector3 acceleration { get; set; }
-        public static DeviceOrientation deviceOrientation { get; set; }
 
-        public static bool anyKey { get { return held.Count > 0; } }
         public static bool anyKeyDown { get { return downFrame.Values.Any(f => f == Time.frameCount); } }
         public static bool GetKey(KeyCode key) { return held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { int f; return downFrame.TryGetValue(key, out f) && f == Time.frameCount; }
-        public static bool GetKeyUp(KeyCode key) { int f; return upFrame.TryGetValue(key, out f) && f == Time.frameCount; }
         static KeyCode Parse(string name)
         {
             KeyCode k;
@@ -72,16 +55,11 @@ namespace UnityEngine
             if (name.Length == 1 && char.IsDigit(name[0])) return KeyCode.Alpha0 + (name[0] - '0');
             return KeyCode.None;
         }
-        public static bool GetKey(string name) { return GetKey(Parse(name)); }
-        public static bool GetKeyDown(string name) { return GetKeyDown(Parse(name)); }
-        public static bool GetKeyUp(string name) { return GetKeyUp(Parse(name)); }
         public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
         public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
+        public static bool GetMouseButtonUp(int button) { int f; return upFrame.TryGetValue(KeyCode.Mouse0 + button, out f) && f == Time.frameCount; }
         static KeyCode Button(string name) { KeyCode k; return buttons.TryGetValue(name, out k) ? k : Parse(name); }
-        public static bool GetButton(string name) { return GetKey(Button(name)); }
         public static bool GetButtonDown(string name) { return GetKeyDown(Button(name)); }
-        public static bool GetButtonUp(string name) { return GetKeyUp(Button(name)); }
         public static float GetAxis(string name)
         {
             float v;
@@ -91,7 +69,6 @@ namespace UnityEngine
             if (name == "Mouse ScrollWheel") return mouseScrollDelta.y;
             return 0f;
         }
-        public static float GetAxisRaw(string name) { return GetAxis(name); }
 
         public static int touchCount { get { return touchList.Count; } }
         public static Touch[] touches { get { return touchList.ToArray(); } }
