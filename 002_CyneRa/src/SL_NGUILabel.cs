@@ -41,7 +41,7 @@ public class SL_NGUILabel : MonoBehaviour
     {
         if (_label == null) _label = GetComponent<UILabel>();
         if (_label == null || string.IsNullOrEmpty(localizedKey)) return;
-        string text = LanguageManager.Instance.GetTextValue(localizedKey);
+        string text = LanguageManager.Instance.GetTextValue(localizedKey, true);
         if (text == null) return;
         if (ArabicFixer.HasArabicCharacters(text))
         {
