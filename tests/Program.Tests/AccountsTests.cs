@@ -1,0 +1,117 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The account jobs through the game's own networking: SocialManager builds the form and posts it
+    /// (PerformQuery) to the server stand-in, the reply is parsed on a thread into a ReplyToProcess and,
+    /// once the start scene is up (ReferenceManagerStart), handed to the receiver's HandleReplies.
+    /// The web pipe helper (a Windows program) is switched off, as the registry's DisableWebPipe
+    /// does, so requests go out through WWW.
+    /// </summary>
+    public class AccountsTests
+    {
+        /// <summary>Steps frames, giving the network time, until the condition holds or 15 s pass.</summary>
+        private static bool RunUntil(Func<bool> condition)
+        {
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < 15)
+            {
+                if (condition()) return true;
+                Engine.Step();
+                Thread.Sleep(5);
+            }
+            return condition();
+        }
+
+        /// <summary>Starts the game against the server and makes an account there through the game.</summary>
+        private static SocialManager StartWithAccount(GameServer.Server server, string username, string password)
+        {
+            Engine.Reset();
+            Player.Program.Start(server.Address);
+            new GameObject("ReferenceManagerStart").AddComponent<ReferenceManagerStart>();
+            SocialManager.usingWebPipe = false;
+            var sm = SocialManager.Instance;
+            sm.CreateAccountWithUsername(username, password, LoginManager.Instance.gameObject);
+            Assert.True(RunUntil(() => server.Gateway.Received.Contains("CreateAccountWithUsername") && !sm.m_bLoggingInOutInProgress));
+            sm.m_nUserID = 0;
+            sm.m_sSessionToken = "";
+            sm.m_bIsLoggedIn = false;
+            return sm;
+        }
+
+        [Fact]
+        public void CreatedAccountLogsInAndTakesTheServersSession()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartWithAccount(server, "AccountsTester", "secret1");
+
+                sm.m_sPassword = sm.GetMd5Hash("secret1");
+                sm.LoginUser("AccountsTester", LoginManager.Instance.gameObject, null, "secret1");
+
+                Assert.True(RunUntil(() => sm.m_nUserID != 0 && sm.m_sSessionToken != ""));
+                Assert.Equal(1, sm.m_nUserID);
+                Assert.Contains("LoginUser", server.Gateway.Received);
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordIsRefusedAndLeavesTheUserLoggedOut()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartWithAccount(server, "AccountsTester2", "secret2");
+
+                sm.m_sPassword = sm.GetMd5Hash("not the password");
+                sm.LoginUser("AccountsTester2", LoginManager.Instance.gameObject);
+
+                Assert.True(RunUntil(() => server.Gateway.Received.Contains("LoginUser") && !sm.m_bLoggingInOutInProgress));
+                Assert.Equal(0, sm.m_nUserID);
+                Assert.False(sm.m_bIsLoggedIn);
+            }
+        }
+
+        [Fact]
+        public void RecordedScreensAreSentToTheServerWhenTheRecorderStops()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartWithAccount(server, "AccountsTester3", "secret3");
+                sm.m_sPassword = sm.GetMd5Hash("secret3");
+                sm.LoginUser("AccountsTester3", LoginManager.Instance.gameObject, null, "secret3");
+                Assert.True(RunUntil(() => sm.m_nUserID != 0));
+
+                ActivityRecorder.Instance.StartScreenChangeRecorder(sm.m_nUserID);
+                ActivityRecorder.SetScreen("Gallery");
+                ActivityRecorder.Instance.StopScreenChangeRecorder();
+
+                Assert.True(RunUntil(() => server.Gateway.Received.Contains("SendScreenData")));
+            }
+        }
+
+        [Fact]
+        public void ChallengeCachedOnAPathIsReadBackByTheLocalChallengeList()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                Engine.Reset();
+                Player.Program.Start(server.Address);
+                MakerAssets.Instance.SetPaths(false);
+
+                var challenge = new Challenge { id = 4242, challengeType = Challenge.ChallengeType.curriculum, module = EnuDesignType.Voxel, title = "Bridge", curriculumLevel = 3 };
+                challenge.Save("en", 7);
+
+                var read = MakerAssets.Instance.GetChallenges((int)Challenge.ChallengeType.curriculum, 7).Single(c => c.id == 4242);
+                Assert.Equal("Bridge", read.title);
+                Assert.Equal(EnuDesignType.Voxel, read.module);
+                Assert.Equal(3, read.curriculumLevel);
+            }
+        }
+    }
+}

@@ -1,0 +1,327 @@
+using System;
+using System.IO;
+using System.Linq;
+using CGAL_Dotnet;
+using DataModel;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The editor's mesh jobs: STL export and import, the OFF text of the CGAL pipeline, the OBJ
+    /// export, and the mesh records that MeshManager loads from the user's folder and shows.
+    /// </summary>
+    public class EditorTests
+    {
+        static string NewDataRoot()
+        {
+            Application.dataRoot = Path.Combine(Path.GetTempPath(), "editor-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Application.dataRoot);
+            return Application.dataRoot;
+        }
+
+        // Runs a coroutine and the enumerators it yields to the end, as the frame loop would.
+        static void Run(System.Collections.IEnumerator routine)
+        {
+            while (routine.MoveNext())
+            {
+                if (routine.Current is System.Collections.IEnumerator nested)
+                {
+                    Run(nested);
+                }
+            }
+        }
+
+        static MeshFilter Triangle(string name, Vector3 position)
+        {
+            var go = new GameObject(name);
+            go.transform.position = position;
+            var filter = go.AddComponent<MeshFilter>();
+            var mesh = new Mesh();
+            mesh.vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) };
+            mesh.triangles = new[] { 0, 1, 2 };
+            mesh.RecalculateNormals();
+            filter.sharedMesh = mesh;
+            return filter;
+        }
+
+        [Fact]
+        public void BinaryStlWrittenThenReadBackKeepsTheWorldTriangles()
+        {
+            Engine.Reset();
+            string path = Path.Combine(NewDataRoot(), "Export", "print.stl");
+            MeshFilter filter = Triangle("part", new Vector3(10, 0, 0));
+
+            Assert.True(STL.ExportBinary(new[] { filter }, path));
+            Assert.Equal(84 + 50, new FileInfo(path).Length);
+
+            Mesh read = STL.ImportMeshesFromData(File.ReadAllBytes(path)).Single();
+            Vector3[] v = read.vertices;
+            int[] t = read.triangles;
+            Assert.Equal(new Vector3(10, 0, 0), v[t[0]]);
+            Assert.Equal(new Vector3(11, 0, 0), v[t[1]]);
+            Assert.Equal(new Vector3(10, 1, 0), v[t[2]]);
+        }
+
+        [Fact]
+        public void AsciiStlSolidsBecomeMeshes()
+        {
+            string text = "solid cube\n facet normal 0 0 1\n  outer loop\n   vertex 0 0 0\n   vertex 2 0 0\n   vertex 0 2 0\n  endloop\n endfacet\nendsolid cube\n"
+                + "solid wedge\n facet normal 0 0 1\n  outer loop\n   vertex 0 0 5\n   vertex 1 0 5\n   vertex 1 1 5\n   vertex 0 1 5\n  endloop\n endfacet\nendsolid wedge\n";
+            Mesh[] meshes = STL.ImportMeshesFromData(System.Text.Encoding.ASCII.GetBytes(text));
+
+            Assert.Equal(2, meshes.Length);
+            Assert.Equal("cube", meshes[0].name);
+            Assert.Equal(3, meshes[0].triangles.Length);
+            // A four-corner facet is cut into two triangles; STL's Z up is the engine's Y up.
+            Assert.Equal(6, meshes[1].triangles.Length);
+            Assert.All(meshes[1].vertices, p => Assert.Equal(5f, p.y));
+        }
+
+        [Fact]
+        public void OffTextOfAShapeReadsBackInWorldSpace()
+        {
+            Engine.Reset();
+            MeshFilter filter = Triangle("shape", new Vector3(0, 3, 0));
+            filter.transform.localScale = new Vector3(2, 2, 2);
+
+            string off = ObjectFileFormat.MeshToOff(filter.sharedMesh, filter.transform);
+            Mesh read = ObjectFileFormat.OffToMesh(new StreamReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(off))));
+
+            Assert.Equal(new[] { new Vector3(0, 3, 0), new Vector3(2, 3, 0), new Vector3(0, 5, 0) }, read.vertices);
+            Assert.Equal(new[] { 0, 1, 2 }, read.triangles);
+
+            string unscaled = ObjectFileFormat.MeshToOff(filter.sharedMesh, filter.transform, false);
+            Mesh readUnscaled = ObjectFileFormat.OffToMesh(new StreamReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(unscaled))));
+            Assert.Equal(new Vector3(1, 3, 0), readUnscaled.vertices[1]);
+        }
+
+        [Fact]
+        public void ObjExportWritesTheMeshAndItsMaterial()
+        {
+            Engine.Reset();
+            string folder = Path.Combine(NewDataRoot(), "Export");
+            MeshFilter filter = Triangle("doodle", Vector3.zero);
+            var material = new Material(Shader.Find("Standard"));
+            material.name = "Paint";
+            filter.gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
+
+            ObjExporter.MeshesToFile(new[] { filter }, folder, "ExportedObj");
+
+            string[] obj = File.ReadAllLines(Path.Combine(folder, "ExportedObj.obj"));
+            Assert.Equal(3, obj.Count(l => l.StartsWith("v ")));
+            Assert.Single(obj, l => l.StartsWith("f "));
+            Assert.Contains("usemtl Paint", obj);
+            Assert.Contains("newmtl Paint", File.ReadAllText(Path.Combine(folder, "ExportedObj.mtl")));
+        }
+
+        [Fact]
+        public void LocalMeshesLoadIntoMeshManagerAndBecomeShapeMeshes()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            MakerAssets.PATH_MESHES = Application.persistentDataPath + "/Meshes/";
+            Directory.CreateDirectory(MakerAssets.PATH_MESHES);
+            var saved = new DataModelMesh
+            {
+                uniqueID = "drawn-1",
+                meshName = "Star",
+                meshType = MeshType.Shape,
+                vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) },
+                triangles = new[] { 0, 1, 2 },
+                uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1) },
+            };
+            saved.Save(true, true, false, false);
+
+            // The two managers as the splash scene holds them, woken but not started (MakerAssets'
+            // Start needs the server settings); the load runs as MakerAssets.LoadLocalContent starts it.
+            var root = new GameObject("managers");
+            var assets = root.AddComponent<MakerAssets>();
+            var meshes = root.AddComponent<MeshManager>();
+            assets.isLoadingLocalMeshes = true;
+            Run(meshes.LoadLocalMeshes());
+            Assert.False(assets.isLoadingLocalMeshes);
+
+            DataModelMesh record = meshes.GetMeshData("drawn-1");
+            Assert.NotNull(record);
+            Assert.True(meshes.IsMeshFileAvailable("drawn-1"));
+            Assert.Equal(1, meshes.GetNumMeshesNotOnServer());
+
+            var shape = new GameObject("shape");
+            Mesh shown = meshes.GenerateMesh(shape, record, true);
+            Assert.Equal(saved.vertices, shown.vertices);
+            Assert.Equal(saved.triangles, shown.triangles);
+            Assert.Same(shown, shape.GetComponent<MeshFilter>().sharedMesh);
+        }
+
+        // The editor as its scenes hold it: the splash, start and editor scenes' roots, the editor's
+        // managers that are not roots, the materials and palette the scene assigns, its cube mesh.
+        static ShapeManager OpenEditor(string server)
+        {
+            Player.Program.Start(server);
+            Engine.Step(0.02f);
+            Player.Scenes.Build("Maker3DStart");
+            Player.Scenes.Build("Maker3DEditor");
+            var managers = new GameObject("editor managers");
+            managers.SetActive(false);
+            foreach (var type in new[] { typeof(PopupTutorials), typeof(TextPanelState), typeof(PrecisionToolUIManager), typeof(ShapeCapture),
+                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours) })
+                Engine.FillSerializedFields(managers.AddComponent(type));
+            managers.SetActive(true);
+            Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<CameraOrbit>());
+            Engine.Step(0.02f);
+
+            ShapeManager editor = ShapeManager.Instance;
+            editor.cachedShapeUIs = new CachedShapeUIs();
+            foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType))) editor.cachedShapeUIs[type] = null;
+            foreach (var field in typeof(ShapeManager).GetFields().Where(f => f.FieldType == typeof(Material) && f.GetValue(editor) == null))
+                field.SetValue(editor, new Material(Shader.Find("Standard")) { name = field.Name });
+            var palette = new GameObject("palette");
+            var swatch = new GameObject("swatch");
+            swatch.transform.SetParent(palette.transform);
+            ReferenceManagerStart.Instance.paletteButtons = new[] { swatch.AddComponent<PaletteColor>() };
+            ReferenceManagerStart.Instance.currentColor = null;
+            ReferenceManagerStart.Instance.shapePanelManager = ShapePanelManager.Instance;
+            ReferenceManagerEditor.Instance.doodlerObject.SetActive(false);
+            ReferenceManagerEditor.Instance.baseInnerRenderer.gameObject.AddComponent<BoxCollider>();
+            ShapeEditor.Instance.meshCreator.SetActive(false);
+            MakerAssets.Instance.SetPaths(true);
+            MeshManager.Instance.AddMeshData(new DataModelMesh
+            {
+                uniqueID = "cube", meshName = "Cube", meshType = MeshType.Shape, isBaseDataLoaded = true, unlocked = true,
+                vertices = new[] { new Vector3(-.5f, -.5f, -.5f), new Vector3(.5f, -.5f, -.5f), new Vector3(0, .5f, -.5f), new Vector3(0, 0, .5f) },
+                triangles = new[] { 0, 2, 1, 0, 1, 3, 1, 2, 3, 2, 0, 3 },
+                uv = new Vector2[4],
+            });
+            return editor;
+        }
+
+        [Fact]
+        public void ShapesAddedToTheCanvasAreSavedAndLoadBackEqual()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                Assert.NotNull(editor.AddShape("", "cube", new Vector3(10, 0, 0)));
+                Assert.NotNull(editor.AddShape("", "cube", new Vector3(-10, 0, 0)));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+
+                editor.PrepareCanvasToSave();
+                DesignInfo design = editor.GetDesign();
+                HandleSocialEvents.Instance.SaveChanges(design, false, 0f, false, true);
+                string file = MakerAssets.PATH_DESIGNS + design.globalUID + ".psv";
+                Assert.True(File.Exists(file));
+
+                var loaded = new DesignInfo();
+                Assert.True(loaded.Deserialize(File.ReadAllBytes(file)));
+                editor.LoadDesign(loaded, null, null, EnuDesignType.Shaper, false, false);
+                Assert.Empty(editor.shapeCanvas.shapesDict);
+                editor.StartCoroutine(editor.FillCanvas(null));
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+
+                var shapes = editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).ToList();
+                Assert.Equal(new[] { new Vector3(10, 0, 0), new Vector3(-10, 0, 0) }, shapes.Select(v => v.transform.localPosition));
+                Assert.All(shapes, v => Assert.Equal("cube", v.dataModelShape.modelBase.meshUID));
+                Assert.All(shapes, v => Assert.Equal(4, v.GetComponent<MeshFilter>().sharedMesh.vertexCount));
+            }
+        }
+
+        [Fact]
+        public void ScriptCommandDestroysTheBlocksOfOneColourAndUndoBringsThemBack()
+        {
+            Engine.Reset();
+            var volume = new GameObject("voxels").AddComponent<PicaVoxel.Volume>();
+            var world = new GameObject("world");
+            world.SetActive(false);
+            world.AddComponent<ModifyTerrain>().voxelObject = volume;
+            world.AddComponent<World>();
+            world.SetActive(true);
+            volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(1, 1, 1), new PicaVoxel.Voxel { data = 3 });
+            volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1), new PicaVoxel.Voxel { data = 3 });
+            volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(3, 1, 1), new PicaVoxel.Voxel { data = 5 });
+
+            ScriptableObject.CreateInstance<DestroyColour>().Invoke(
+                new System.Collections.Generic.List<GameKitScript.Atom> { new GameKitScript.Atom(null, GameKitScript.DataType.BlockerColour) { i = 3 } }, null);
+
+            Assert.False(volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(1, 1, 1)).Value.Active);
+            Assert.True(volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(3, 1, 1)).Value.Active);
+            Assert.False(World.Instance.IsDesignEmpty());
+
+            World.Instance.modifyTerrain.Undo();
+            Assert.Equal(3, volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1)).Value.data);
+        }
+
+        [Fact]
+        public void DrawnShapeIsCapturedOntoTheCanvas()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                ShapeEditor drawer = ShapeEditor.Instance;
+                var spline = new GameObject("spline");
+                spline.transform.SetParent(drawer.meshCreator.transform);
+                spline.AddComponent<MeshFilter>();
+                var runtime = drawer.meshCreator.AddComponent<RuntimeEditor>();
+                runtime.rageSpline = spline.AddComponent<RageSpline>();
+                runtime.Init();
+                drawer.inputName.gameObject.AddComponent<SL_NGUIInput>().textBeforeFixes = "Box";
+                ShapeCapture.Instance.rootPanel.SetActive(false);
+                drawer.CreateOrEditShape(true);
+                runtime.GetRageCurve().points = new[] {
+                    new RageSplinePoint(new Vector3(0, 0, 0), Vector3.zero, Vector3.zero, 1, false),
+                    new RageSplinePoint(new Vector3(4, 0, 0), Vector3.zero, Vector3.zero, 1, false),
+                    new RageSplinePoint(new Vector3(4, 2, 0), Vector3.zero, Vector3.zero, 1, false),
+                    new RageSplinePoint(new Vector3(0, 2, 0), Vector3.zero, Vector3.zero, 1, false) };
+                drawer.StartCoroutine(drawer.SaveChanges());
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                Assert.True(ShapeCapture.Instance.rootPanel.activeSelf);
+                DataModelMesh drawn = ShapeCapture.Instance.CurrentMesh;
+                Assert.Equal("Box", drawn.meshName);
+                DimensionsManager.Instance = null; // no dimension labels: their prefabs are scene art
+                ShapeCapture.Instance.Capture();
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                ViewShape shape = editor.shapeCanvas.shapesDict.Values.Single().GetComponent<ViewShape>();
+                Assert.Equal(drawn.uniqueID, shape.dataModelShape.modelBase.meshUID);
+                // The drawn 4 x 2 outline, filled and given depth, keeps its proportions.
+                Bounds size = shape.GetComponent<MeshFilter>().sharedMesh.bounds;
+                Assert.Equal(2f, size.size.x / size.size.y, 2);
+                Assert.True(size.size.z > 0f);
+            }
+        }
+
+        [Fact]
+        public void GearShapesJoinTheMachineAndLeaveItWhenDeleted()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                MeshManager.Instance.GetMeshData("cube").meshType = MeshType.Gear;
+                editor.LoadDesign(null, null, null, EnuDesignType.Gears, true, false);
+                GameObject first = editor.AddShape("", "cube", new Vector3(10, 0, 0));
+                GameObject second = editor.AddShape("", "cube", new Vector3(-10, 0, 0));
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                GearsManager gears = GearsManager.Instance;
+                Assert.Equal(2, gears.currentGearList.Count);
+                Assert.Same(first.GetComponent<GFGear>(), gears.poweredGear);
+                Assert.True(first.GetComponent<ViewShape>().IsGear);
+
+                editor.selectedShapes.Clear();
+                editor.selectedShapes.Add(first);
+                editor.DeleteShape(true, false, false);
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Equal(new[] { second.GetComponent<GFGear>() }, gears.currentGearList);
+                Assert.Same(second.GetComponent<GFGear>(), gears.poweredGear);
+            }
+        }
+    }
+}
