@@ -576,8 +576,8 @@ public partial class SocialManager : MonoBehaviour
 
 
         // Registry values are read first and the config file afterwards, so a region set in the
-        // config file overrides one set in the registry. A host without a registry reads as no key.
-        RegistryKey regKey = Microsoft.Win32.Registry.LocalMachine?.OpenSubKey(@"Software\CyneRa\CyneRa");
+        // config file overrides one set in the registry.
+        RegistryKey regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\CyneRa\CyneRa");
         // The web pipe defaults on for everything but the image maker; the registry can only
         // switch it off.
         usingWebPipe = !isImageMaker;
