@@ -107,6 +107,21 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void NamesThatCallersReadBackAreTheOnesTheyExpect()
+        {
+            // The hero editor drops a four-letter prefix of a slot's name (ToString().Substring(4)),
+            // and the server replies count a mesh as a hero part when its name contains "Hero".
+            for (int slot = (int)MeshType.HAIR_BACK; slot <= (int)MeshType.COSMETIC_FRONT; slot++)
+            {
+                Assert.StartsWith("Hero", ((MeshType)slot).ToString());
+            }
+            Assert.Equal("hair", MeshType.Hair.ToString().Substring(4).ToLower());
+            Assert.Equal(17, MeshType.COSMETIC_FRONT - MeshType.HAIR_BACK + 1);
+            // The replay highlights the handle named "Precision" + action + "Handle".
+            Assert.Equal("Scale", UndoRedoType.Scale.ToString());
+        }
+
+        [Fact]
         public void DoodleCurvesKeepTheirArrays()
         {
             var doodle = new DataModelDoodle { scene = "park" };

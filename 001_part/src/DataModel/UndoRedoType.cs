@@ -27,7 +27,7 @@ namespace DataModel
         ResizeOffset,
         Rotate,
         RotateTo,
-        Scale,
+        scaleShape,
         Split,
         Modify,
         Magnet,
@@ -88,6 +88,8 @@ namespace DataModel
         CHANGE_COLOUR = ChangeColour,
         KCAction_Comment = Comment,
         transformShape = TransformShape,
-        scaleShape = Scale
+        // Declared here so that ToString gives "Scale": ReplayManager.HighlightHandle looks up
+        // "Precision" + name + "Handle".
+        Scale = scaleShape
     }
 }
