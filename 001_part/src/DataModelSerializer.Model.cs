@@ -4604,16 +4604,14 @@ public sealed partial class DataModelSerializer {
     case 117:
       return MeshType.Floor;
     case 118:
-      return MeshType.Hero;
-    case 119:
       return MeshType.HeroMaleCatEars;
-    case 120:
+    case 119:
       return MeshType.FaceFeature;
-    case 121:
+    case 120:
       return MeshType.HairColor;
-    case 122:
+    case 121:
       return MeshType.Heels;
-    case 123:
+    case 122:
       return MeshType.Hanger;
     default:
       reader.ThrowEnumException(typeof(MeshType), raw);

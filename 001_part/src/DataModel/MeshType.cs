@@ -44,24 +44,24 @@ namespace DataModel
 
         Hairstyle = 100,
         Hair = 100,
-        HeroHair = 100,
         Hair_Overlap = 100,
+        HeroHair = 100,
         HAIR_BACK = 100,
         Ears = 100,
 
-        Hair_Front = 101,
+        HeroFacialHair = 101,
         FacialHair = 101,
         Beard = 101,
         Eyebrows = 101,
-        HeroFacialHair = 101,
+        Hair_Front = 101,
         HAIR_FRONT = 101,
 
         hat = 102,
         Head = 102,
         HeadExtended = 102,
         HeadAccessory = 102,
-        HeroHat = 102,
         Helmet = 102,
+        HeroHat = 102,
         Hat_Customisation = 102,
         DLC = 102,
 
@@ -71,59 +71,61 @@ namespace DataModel
         Glasses = 103,
         Mask = 103,
         Chest = 103,
+        // Face features share this slot (HandleSocialEvents files both under Hero).
+        Hero = 103,
 
-        HeroNose = 104,
         Nose = 104,
+        HeroNose = 104,
 
-        Mouth = 105,
         HeroMouth = 105,
+        Mouth = 105,
 
-        Ear = 106,
         HeroEar = 106,
+        Ear = 106,
 
         PaintColour = 107,
         Costume = 107,
         Machinery = 107,
-        HeroCostume = 107,
         BaseHero = 107,
+        HeroCostume = 107,
         body = 107,
         Clothes = 107,
         BASE = 107,
         COSTUME_FRONT = 107,
 
-        PuppetFriend = 108,
+        HeroBack = 108,
         Back = 108,
         BackExtended = 108,
         BackAttachment = 108,
-        HeroBack = 108,
+        PuppetFriend = 108,
 
         Hand = 109,
-        HeroHand = 109,
+        FACE_ITEM = 109,
         Hands = 109,
         HandLeft = 109,
         Sword = 109,
         CostumeHand = 109,
-        FACE_ITEM = 109,
+        HeroHand = 109,
 
-        HeroBase = 110,
+        IntSkins = 110,
         Skin = 110,
         SkinColor = 110,
-        IntSkins = 110,
+        HeroBase = 110,
         PopHat = 110,
 
-        Aura = 111,
         HeroAura = 111,
+        Aura = 111,
         STANDEE_BASE = 111,
 
         STANDEE_STAND = 112,
         Base = 112,
-        Body = 112,
-        Tool = 112,
         HeroStand = 112,
+        Tool = 112,
+        Body = 112,
 
         Logo = 113,
-        Pose = 113,
         HeroPose = 113,
+        Pose = 113,
         POSE = 113,
 
         OffHand = 114,
@@ -134,23 +136,22 @@ namespace DataModel
         HAND_LEFT = 114,
 
         STANDEE_PERSON = 115,
-        Look = 115,
         HeroLook = 115,
+        Look = 115,
 
-        Sound = 116,
         HeroSound = 116,
+        Sound = 116,
         AnimatedSound = 116,
         COSMETIC_FRONT = 116,
 
         // One past the last slot: HeroEditor walks the slots from Ears up to Floor.
         Floor = 117,
-        Hero = 118,
-        decoHat = 119,
-        HeroMaleCatEars = 119,
-        DLCHero = 119,
-        FaceFeature = 120,
-        HairColor = 121,
-        Heels = 122,
-        Hanger = 123
+        decoHat = 118,
+        HeroMaleCatEars = 118,
+        DLCHero = 118,
+        FaceFeature = 119,
+        HairColor = 120,
+        Heels = 121,
+        Hanger = 122
     }
 }
