@@ -1,4 +1,5 @@
-// The start: does the host's part and no more. It starts the game's server stand-in on a loopback port,
+// The start: does the host's part and no more. It starts the game's server stand-in on a loopback port and the
+// stand-in of the web-pipe helper program that the game sends its requests through,
 // points the game at it (SocialManager.useDev with appServerAddressDebug), builds the splash scene's root
 // objects, and steps the engine stand-in's frame loop, printing the game's log, until the game quits or
 // the frame budget given with --frames runs out.
@@ -42,6 +43,7 @@ namespace Player
         /// <summary>Builds the splash scene with the game pointed at the server at address (host:port).</summary>
         public static void Start(string address)
         {
+            GameServer.WebPipe.Start();
             SceneManager.sceneBuilder = name => Scenes.Build(name);
             Scenes.Build(Scenes.Splash, c => PointAtServer(c, address));
         }

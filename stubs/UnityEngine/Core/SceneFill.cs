@@ -1,11 +1,17 @@
-// Stand-in of the Unity engine: the optional scene-fill helper. Scenes are not written, so a manager built in
-// code has null in the Component/GameObject fields that the scene file would have set. FillSerializedFields
-// stands in for that part of loading a scene: each null serialized field (public or [SerializeField]) whose type
-// is GameObject or a concrete Component gets a blank child object named after the field (with a component of
-// that type), made under the component's own object. Call it on a new root component before its object is
-// activated, so that the children wake with it; depth > 1 also fills the game's own scripts so made.
+// Stand-in of the Unity engine: the scene-fill helper. Scenes are not written, so a manager built in code lacks
+// what loading its scene would give it. FillSerializedFields does that part of loading, with the engine's
+// deserialization rules for each serialized field (public or [SerializeField], not static, readonly or
+// [NonSerialized]) of the game's and plugins' classes: no such field stays null. Strings become "", arrays and
+// List<T> empty, [Serializable] plain classes and structs new instances filled the same way; references to
+// objects are what the scene set, and where nothing set them the fill makes a blank child object named after the
+// field (GameObject, or one with a component of a concrete field type), filled in its turn down to a depth. A
+// field whose type is a singleton (a class with a static Instance of its own type) is pointed at the live one,
+// as a scene holds one manager of a kind; one that does not live yet stays null. Call it on a new root component
+// before its object is activated, so that the children wake with it.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine
@@ -13,43 +19,116 @@ namespace UnityEngine
     public static partial class Engine
     {
         const BindingFlags FieldFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+        static readonly Assembly EngineAssembly = typeof(Object).Assembly;
 
-        /// <summary>Fills the component's null serialized GameObject/Component fields with blank child objects; returns how many were made.</summary>
-        public static int FillSerializedFields(Component component, int depth = 1)
+        /// <summary>Fills the component's serialized fields as loading its scene would; returns how many blank objects were made.</summary>
+        public static int FillSerializedFields(Component component, int depth = 3)
         {
-            if (component == null || depth < 1) return 0;
-            int made = 0;
-            var filled = new List<Component>();
-            for (var type = component.GetType(); type != null && type.Assembly != typeof(Object).Assembly; type = type.BaseType)
+            if (component == null) return 0;
+            var made = new List<Component>();
+            FillObject(component, component.GetType(), component, depth, made, 0);
+            int count = made.Count;
+            foreach (var c in made) count += FillSerializedFields(c, depth - 1);
+            return count;
+        }
+
+        static bool IsSerialized(FieldInfo f)
+        {
+            return !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsNotSerialized
+                && (f.IsPublic || f.IsDefined(typeof(SerializeField), true));
+        }
+
+        static bool IsSystemType(Type t)
+        {
+            var name = t.Assembly.GetName().Name;
+            return t.Assembly == typeof(object).Assembly || name.StartsWith("System", StringComparison.Ordinal)
+                || name.StartsWith("Microsoft", StringComparison.Ordinal) || name == "netstandard" || name == "mscorlib";
+        }
+
+        // A plain class or struct that the engine serializes by value.
+        static bool IsPlainSerializable(Type t)
+        {
+            return !t.IsPrimitive && !t.IsEnum && !t.IsInterface && !t.IsAbstract && !t.IsArray && !t.IsPointer
+                && !typeof(Object).IsAssignableFrom(t) && !typeof(Delegate).IsAssignableFrom(t)
+                && !t.ContainsGenericParameters && (t.Attributes & TypeAttributes.Serializable) != 0 && !IsSystemType(t);
+        }
+
+        static bool IsElementSerializable(Type t)
+        {
+            return t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
+                || (t.IsValueType && t.Assembly == EngineAssembly) || IsPlainSerializable(t);
+        }
+
+        static Type ListElement(Type t)
+        {
+            return t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? t.GetGenericArguments()[0] : null;
+        }
+
+        static Type SingletonType(Type t)
+        {
+            const BindingFlags flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy;
+            foreach (var name in new[] { "Instance", "instance", "_instance", "_Instance" })
             {
-                foreach (var f in type.GetFields(FieldFlags))
-                {
-                    if (f.IsStatic || f.IsInitOnly || f.IsNotSerialized) continue;
-                    if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
-                    var ft = f.FieldType;
-                    bool isGo = ft == typeof(GameObject);
-                    bool isComp = typeof(Component).IsAssignableFrom(ft) && !ft.IsAbstract && ft != typeof(RectTransform);
-                    if (!isGo && !isComp) continue;
-                    var current = f.GetValue(component) as Object;
-                    if (current != null) continue;
-                    var child = new GameObject(f.Name, false);
-                    child.transform.SetParent(component.transform, false);
-                    child.SetActiveSilently(true);
-                    Object value;
-                    if (isGo) value = child;
-                    else if (ft == typeof(Transform)) value = child.transform;
-                    else
-                    {
-                        var c = child.AddComponent(ft);
-                        value = c;
-                        if (ft.Assembly != typeof(Object).Assembly) filled.Add(c);
-                    }
-                    f.SetValue(component, value);
-                    made++;
-                }
+                var f = t.GetField(name, flags);
+                if (f != null && f.FieldType == t) return t;
+                var p = t.GetProperty(name, flags);
+                if (p != null && p.PropertyType == t) return t;
             }
-            foreach (var c in filled) made += FillSerializedFields(c, depth - 1);
-            return made;
+            return null;
+        }
+
+        // Fills the serialized fields of target (a component or a plain serialized instance) declared by type and its
+        // bases below the engine's own classes; blank objects are made under owner.
+        static void FillObject(object target, Type type, Component owner, int depth, List<Component> made, int nesting)
+        {
+            for (var t = type; t != null && t.Assembly != EngineAssembly && !IsSystemType(t); t = t.BaseType)
+                foreach (var f in t.GetFields(FieldFlags))
+                {
+                    if (!IsSerialized(f)) continue;
+                    var value = f.GetValue(target);
+                    var filled = FillValue(f.FieldType, value, f.Name, owner, depth, made, nesting);
+                    if (!ReferenceEquals(filled, value) || f.FieldType.IsValueType) f.SetValue(target, filled);
+                }
+        }
+
+        static object FillValue(Type ft, object value, string name, Component owner, int depth, List<Component> made, int nesting)
+        {
+            if (ft == typeof(string)) return value ?? "";
+            if (typeof(Object).IsAssignableFrom(ft)) return (value as Object) != null ? value : Blank(ft, name, owner, depth, made) ?? value;
+            if (ft.IsArray)
+            {
+                var e = ft.GetElementType();
+                if (ft.GetArrayRank() != 1 || !IsElementSerializable(e)) return value;
+                return value ?? Array.CreateInstance(e, 0);
+            }
+            var le = ListElement(ft);
+            if (le != null) return IsElementSerializable(le) ? value ?? Activator.CreateInstance(ft) : value;
+            if (!IsPlainSerializable(ft) || nesting >= 7) return value;
+            if (value == null)
+            {
+                if (!ft.IsValueType && ft.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null) return null;
+                value = Activator.CreateInstance(ft, true);
+            }
+            FillObject(value, ft, owner, depth, made, nesting + 1);
+            return value;
+        }
+
+        // What the scene would hold for an unset object reference: the live singleton of that type, or a blank child object.
+        static Object Blank(Type ft, string name, Component owner, int depth, List<Component> made)
+        {
+            bool isGo = ft == typeof(GameObject);
+            bool isComp = typeof(Component).IsAssignableFrom(ft) && !ft.IsAbstract && ft != typeof(RectTransform);
+            if (!isGo && !isComp) return null;
+            if (isComp && SingletonType(ft) != null) return Object.FindObjectOfType(ft, true);
+            if (depth < 1) return null;
+            var child = new GameObject(name, false);
+            child.transform.SetParent(owner.transform, false);
+            child.SetActiveSilently(true);
+            if (isGo) return child;
+            if (ft == typeof(Transform)) return child.transform;
+            var c = child.AddComponent(ft);
+            if (ft.Assembly != EngineAssembly) made.Add(c);
+            return c;
         }
     }
 }
