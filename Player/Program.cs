@@ -45,6 +45,7 @@ namespace Player
         {
             GameServer.WebPipe.Start();
             SceneManager.sceneBuilder = name => Scenes.Build(name);
+            Resources.prefabBuilder = Scenes.BuildPrefab;
             Scenes.Build(Scenes.Splash, c => PointAtServer(c, address));
         }
 

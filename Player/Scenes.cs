@@ -19,15 +19,74 @@ namespace Player
         /// <summary>The root managers of each scene, by class name.</summary>
         public static readonly Dictionary<string, string[]> Roots = new Dictionary<string, string[]>
         {
-            [Splash] = new[] { "ReferenceManagerSplash", "SocialManager", "LoginManager", "HandleSocialEvents", "PopupManager", "MakerAssets",
-                "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "PerfManager", "AnalyticsManager",
+            // SocialManager wakes last: its Awake starts the connection manager, which at once waits on LoginManager.Instance.
+            [Splash] = new[] { "ReferenceManagerSplash", "PerfManager", "LoginManager", "HandleSocialEvents", "PopupManager", "MakerAssets",
+                "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
-                "OperationCancelController", "MeshImporter", "PrinterManager", "DesktopInputManager", "FirebaseManager", "CameraFader" },
+                "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader",
+                "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "GameMaker", "ShapePanelManager", "VoxelPanelManager", "ShapeExplorer" },
+                "HeroEditor", "Controller", "GameMaker", "DesktopInputManager", "ShapePanelManager", "VoxelPanelManager", "ShapeExplorer" },
         };
+
+        /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
+        /// object that holds a class (Class), beside the field's or class's own; the game gets them with GetComponent.</summary>
+        public static readonly Dictionary<string, string[]> SceneComponents = new Dictionary<string, string[]>
+        {
+            ["UserSettings.connectionIndicatorLabel"] = new[] { "TweenColor" },
+            ["ReferenceManagerSplash.loginScreenCamera"] = new[] { "UICamera" },
+            ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
+            ["ReferenceManagerStart.uiBarsHomeScreenCamera"] = new[] { "UICamera" },
+            ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
+        };
+
+        static void AddSceneComponents(Component root)
+        {
+            foreach (var c in root.GetComponentsInChildren<Component>(true))
+                foreach (var entry in SceneComponents)
+                {
+                    var parts = entry.Key.Split('.');
+                    if (parts[0] != c.GetType().Name) continue;
+                    var target = parts.Length == 1 ? c : c.GetType().GetField(parts[1], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(c);
+                    var go = target is Component ? ((Component)target).gameObject : target as GameObject;
+                    if (go == null) continue;
+                    foreach (var name in entry.Value)
+                    {
+                        var type = TypeOf(name);
+                        if (type != null && go.GetComponent(type) == null) Engine.FillSerializedFields(go.AddComponent(type), 1);
+                    }
+                }
+        }
+
+        static Type TypeOf(string name)
+        {
+            foreach (var a in new[] { Game, typeof(UICamera).Assembly, typeof(GameObject).Assembly })
+            {
+                var t = a.GetType(name) ?? a.GetType("UnityEngine." + name) ?? a.GetTypes().FirstOrDefault(x => x.Name == name && typeof(Component).IsAssignableFrom(x));
+                if (t != null) return t;
+            }
+            return null;
+        }
+
+        /// <summary>The game's own components that each prefab loaded from Resources holds, by path.</summary>
+        public static readonly Dictionary<string, string[]> Prefabs = new Dictionary<string, string[]>
+        {
+            ["Prefabs/StagingIndicator"] = new[] { "StagingServerIndicatorUI" },
+        };
+
+        /// <summary>Fills a blank prefab from Resources with its components (Resources.prefabBuilder).</summary>
+        public static void BuildPrefab(string path, GameObject prefab)
+        {
+            string[] names;
+            if (!Prefabs.TryGetValue(path, out names)) return;
+            foreach (var name in names)
+            {
+                var type = TypeOf(name);
+                if (type != null) Engine.FillSerializedFields(prefab.AddComponent(type));
+            }
+        }
 
         static readonly System.Reflection.Assembly Game = typeof(GzipUtil).Assembly;
 
@@ -40,7 +99,7 @@ namespace Player
             var roots = new List<GameObject>();
             foreach (var name in names)
             {
-                var type = Game.GetType(name);
+                var type = TypeOf(name);
                 if (type == null || !typeof(Component).IsAssignableFrom(type)) { Debug.Log("Player: " + scene + " leaves out " + name + " (not in the build)"); continue; }
                 var go = new GameObject(name);
                 go.SetActive(false);
@@ -51,7 +110,8 @@ namespace Player
             }
             foreach (var c in built) Wire(c, built);
             foreach (var c in built) Engine.FillSerializedFields(c);
-            foreach (var go in roots) go.SetActive(true);
+            foreach (var c in built) AddSceneComponents(c);
+            Engine.ActivateTogether(roots);
             return built;
         }
 

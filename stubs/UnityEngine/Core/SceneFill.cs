@@ -2,9 +2,10 @@
 // what loading its scene would give it. FillSerializedFields does that part of loading, with the engine's
 // deserialization rules for each serialized field (public or [SerializeField], not static, readonly or
 // [NonSerialized]) of the game's and plugins' classes: no such field stays null. Strings become "", arrays and
-// List<T> empty, [Serializable] plain classes and structs new instances filled the same way; references to
-// objects are what the scene set, and where nothing set them the fill makes a blank child object named after the
-// field (GameObject, or one with a component of a concrete field type), filled in its turn down to a depth. A
+// List<T> of values empty, [Serializable] plain classes and structs new instances filled the same way; references
+// to objects are what the scene set, and where nothing set them the fill makes a blank child object named after
+// the field (GameObject, or one with a component of a concrete field type), filled in its turn down to a depth;
+// an array of references gets one such entry (or its unset entries filled), a list of them stays empty. A
 // field whose type is a singleton (a class with a static Instance of its own type) is pointed at the live one,
 // as a scene holds one manager of a kind; one that does not live yet stays null. Call it on a new root component
 // before its object is activated, so that the children wake with it.
@@ -30,6 +31,14 @@ namespace UnityEngine
             int count = made.Count;
             foreach (var c in made) count += FillSerializedFields(c, depth - 1);
             return count;
+        }
+
+        /// <summary>Activates a loaded scene's root objects together: all are active (found by FindObjectOfType)
+        /// before the first Awake runs, then each wakes in turn, unless an earlier one's Awake deactivated it.</summary>
+        public static void ActivateTogether(IList<GameObject> roots)
+        {
+            foreach (var go in roots) go.SetActiveSilently(true);
+            foreach (var go in roots) if (go.activeInHierarchy) go.HierarchyActivationChanged(true);
         }
 
         static bool IsSerialized(FieldInfo f)
@@ -99,7 +108,12 @@ namespace UnityEngine
             {
                 var e = ft.GetElementType();
                 if (ft.GetArrayRank() != 1 || !IsElementSerializable(e)) return value;
-                return value ?? Array.CreateInstance(e, 0);
+                if (!typeof(Object).IsAssignableFrom(e)) return value ?? Array.CreateInstance(e, 0);
+                // An array of references that the scene would list: its unset entries, or one entry, stand in.
+                var array = (Array)value ?? Array.CreateInstance(e, 1);
+                for (int i = 0; i < array.Length; i++)
+                    if ((array.GetValue(i) as Object) == null) array.SetValue(Blank(e, name + i, owner, depth, made), i);
+                return array.Length == 1 && array.GetValue(0) == null && value == null ? Array.CreateInstance(e, 0) : array;
             }
             var le = ListElement(ft);
             if (le != null) return IsElementSerializable(le) ? value ?? Activator.CreateInstance(ft) : value;
