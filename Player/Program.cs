@@ -1,5 +1,4 @@
-// The start: does the host's part and no more. It starts the game's server stand-in on a loopback port and the
-// stand-in of the web-pipe helper program that the game sends its requests through,
+// The start: does the host's part and no more. It starts the game's server stand-in on a loopback port,
 // points the game at it (SocialManager.useDev with appServerAddressDebug), builds the splash scene's root
 // objects, and steps the engine stand-in's frame loop, printing the game's log, until the game quits or
 // the frame budget given with --frames runs out.
@@ -43,10 +42,20 @@ namespace Player
         /// <summary>Builds the splash scene with the game pointed at the server at address (host:port).</summary>
         public static void Start(string address)
         {
-            GameServer.WebPipe.Start();
+            WriteRegistry();
             SceneManager.sceneBuilder = name => Scenes.Build(name);
-            Resources.prefabBuilder = Scenes.BuildPrefab;
+            Resources.prefabBuilder = Prefabs.Build;
             Scenes.Build(Scenes.Splash, c => PointAtServer(c, address));
+        }
+
+        // This machine's registry (the stand-in's file): no web pipe helper program here, so the game is told
+        // to go without it, as the registry's DisableWebPipe does on Windows.
+        static void WriteRegistry()
+        {
+            Directory.CreateDirectory(Application.dataRoot);
+            var path = Path.Combine(Application.dataRoot, "registry.reg");
+            if (!File.Exists(path))
+                File.WriteAllText(path, "[HKEY_LOCAL_MACHINE\\Software\\CyneRa\\CyneRa]\n\"DisableWebPipe\"=dword:00000001\n");
         }
 
         // The game's own setting for a development server: useDev with appServerAddressDebug.

@@ -70,24 +70,6 @@ namespace Player
             return null;
         }
 
-        /// <summary>The game's own components that each prefab loaded from Resources holds, by path.</summary>
-        public static readonly Dictionary<string, string[]> Prefabs = new Dictionary<string, string[]>
-        {
-            ["Prefabs/StagingIndicator"] = new[] { "StagingServerIndicatorUI" },
-        };
-
-        /// <summary>Fills a blank prefab from Resources with its components (Resources.prefabBuilder).</summary>
-        public static void BuildPrefab(string path, GameObject prefab)
-        {
-            string[] names;
-            if (!Prefabs.TryGetValue(path, out names)) return;
-            foreach (var name in names)
-            {
-                var type = TypeOf(name);
-                if (type != null) Engine.FillSerializedFields(prefab.AddComponent(type));
-            }
-        }
-
         static readonly System.Reflection.Assembly Game = typeof(GzipUtil).Assembly;
 
         /// <summary>Builds a scene's root objects and activates them; configure runs on each component before activation.</summary>
