@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The game modes of the start and editor scenes, built as the Player builds them: maze
+    /// ratings and maze completions, reported to the server stand-in.
+    /// </summary>
+    public class GamesTests
+    {
+        /// <summary>The game started against the server, with the start and editor scenes loaded, its data in a fresh folder.</summary>
+        internal static void StartScenes(GameServer.Server server)
+        {
+            Engine.Reset();
+            Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobs567-" + Guid.NewGuid().ToString("N"));
+            Player.Program.Start(server.Address);
+            SocialManager.usingWebPipe = false;
+            Engine.Step();
+            Player.Scenes.Build("Maker3DStart");
+            Player.Scenes.Build("Maker3DEditor");
+            Engine.Step();
+        }
+
+        /// <summary>Makes an account on the server through the game, which logs the player in.</summary>
+        internal static SocialManager LogIn(GameServer.Server server, string username)
+        {
+            var sm = SocialManager.Instance;
+            sm.CreateAccountWithUsername(username, "secret567", LoginManager.Instance.gameObject);
+            Assert.True(RunUntil(() => server.Gateway.Received.Contains("CreateAccountWithUsername") && !sm.m_bLoggingInOutInProgress && sm.m_bIsLoggedIn));
+            return sm;
+        }
+
+        /// <summary>Steps frames, giving the network time, until the condition holds or 15 s pass.</summary>
+        internal static bool RunUntil(Func<bool> condition)
+        {
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < 15)
+            {
+                if (condition()) return true;
+                Engine.Step();
+                Thread.Sleep(5);
+            }
+            return condition();
+        }
+
+        /// <summary>A row of labels, as the scene gives the panels that hold arrays of them.</summary>
+        internal static UILabel[] Labels(int n)
+        {
+            return Enumerable.Range(0, n).Select(i => new GameObject("Label" + i).AddComponent<UILabel>()).ToArray();
+        }
+
+        static int Count(GameServer.Server server, string method)
+        {
+            lock (server.Gateway.Received) return server.Gateway.Received.Count(m => m == method);
+        }
+
+        [Fact]
+        public void MazeRatingUpdatesTheGamesTotalsOnceAndTellsTheServer()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                StartScenes(server);
+                LogIn(server, "MazeRater");
+                GameMaker maker = GameMaker.Instance;
+                // The panel's five stars, each named by its star count, as the scene holds them.
+                maker.rateGameStars = Enumerable.Range(1, 5).Select(i => new GameObject(i.ToString()).AddComponent<UISprite>()).ToArray();
+                GameBrowser.Instance.topTimeLabels = Labels(5);
+                var game = new Challenge { id = 31, challengeType = Challenge.ChallengeType.maze, myRating = -1, rateSum = 10, rateCount = 4 };
+                GameBrowser.Instance.SelectGame(game);
+
+                // A first rating adds to the count and the sum.
+                maker.ShowRateGamePanel();
+                Assert.True(maker.rateGamePanel.activeSelf);
+                maker.RateStarPressed(maker.rateGameStars[3].gameObject);
+                maker.CloseGameRating();
+                Assert.Equal(5, game.rateCount);
+                Assert.Equal(14, game.rateSum);
+                Assert.Equal(4, game.myRating);
+                Assert.False(maker.rateGamePanel.activeSelf);
+                Assert.True(RunUntil(() => Count(server, "RateChallenge") == 1));
+
+                // Re-rating replaces the player's stars in the sum; the panel shows the old rating first.
+                maker.ShowRateGamePanel();
+                Assert.Equal(4, maker.rateGameStars.Count(s => s.gameObject.activeSelf));
+                maker.RateStarPressed(maker.rateGameStars[1].gameObject);
+                maker.CloseGameRating();
+                Assert.Equal(5, game.rateCount);
+                Assert.Equal(12, game.rateSum);
+                Assert.True(RunUntil(() => Count(server, "RateChallenge") == 2));
+
+                // Closing without pressing a star, or pressing the same rating, sends nothing.
+                maker.ShowRateGamePanel();
+                maker.CloseGameRating();
+                maker.ShowRateGamePanel();
+                maker.RateStarPressed(maker.rateGameStars[1].gameObject);
+                maker.CloseGameRating();
+                for (int i = 0; i < 20; i++) { Engine.Step(); Thread.Sleep(5); }
+                Assert.Equal(2, Count(server, "RateChallenge"));
+                Assert.Equal(12, game.rateSum);
+            }
+        }
+    }
+}
