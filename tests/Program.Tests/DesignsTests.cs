@@ -110,25 +110,6 @@ namespace Program.Tests
             return doodle;
         }
 
-        static int[] FaceVertices(string line)
-        {
-            return line.Substring(2).Split(' ', System.StringSplitOptions.RemoveEmptyEntries).Select(corner => int.Parse(corner.Split('/')[0])).ToArray();
-        }
-
-        // Each group's faces name only that group's vertices (OBJ numbers them through the file from 1).
-        internal static void AssertFacesStayInTheirGroups(string[] obj, int groups)
-        {
-            int seen = 0, first = 0, count = 0, groupCount = 0;
-            foreach (string line in obj)
-            {
-                if (line.StartsWith("g ")) { first = seen; count = 0; groupCount++; }
-                else if (line.StartsWith("v ")) { seen++; count++; }
-                else if (line.StartsWith("f "))
-                    Assert.All(FaceVertices(line), v => Assert.InRange(v, first + 1, first + count));
-            }
-            Assert.Equal(groups, groupCount);
-        }
-
         [Fact]
         public void DoodlerDesignLoadsItsCurvesAsTubesAndExportsThemAsObj()
         {
@@ -173,7 +154,7 @@ namespace Program.Tests
                     DoodlerIO.Instance.SaveGeometry("doodle");
                 }
                 finally { Directory.SetCurrentDirectory(cwd); }
-                AssertFacesStayInTheirGroups(File.ReadAllLines(Path.Combine(root, "ExportedObj", "doodle.obj")), 2);
+                EditorTests.AssertFacesStayInTheirGroups(File.ReadAllLines(Path.Combine(root, "ExportedObj", "doodle.obj")), 2);
                 Assert.Equal(Vector3.zero, painter.transform.localEulerAngles);
             }
         }

@@ -116,6 +116,25 @@ namespace Program.Tests
             Assert.Contains("newmtl Paint", File.ReadAllText(Path.Combine(folder, "ExportedObj.mtl")));
         }
 
+        static int[] FaceVertices(string line)
+        {
+            return line.Substring(2).Split(' ', System.StringSplitOptions.RemoveEmptyEntries).Select(corner => int.Parse(corner.Split('/')[0])).ToArray();
+        }
+
+        // Each group's faces name only that group's vertices (OBJ numbers them through the file from 1).
+        internal static void AssertFacesStayInTheirGroups(string[] obj, int groups)
+        {
+            int seen = 0, first = 0, count = 0, groupCount = 0;
+            foreach (string line in obj)
+            {
+                if (line.StartsWith("g ")) { first = seen; count = 0; groupCount++; }
+                else if (line.StartsWith("v ")) { seen++; count++; }
+                else if (line.StartsWith("f "))
+                    Assert.All(FaceVertices(line), v => Assert.InRange(v, first + 1, first + count));
+            }
+            Assert.Equal(groups, groupCount);
+        }
+
         [Fact(Skip = "waits on a mend: ObjExporter.cs:84-85 adds the three offsets per corner, not per attribute")]
         public void ObjOfMeshesWithoutTextureCoordinatesKeepsEachFaceOnItsOwnMesh()
         {
@@ -128,7 +147,7 @@ namespace Program.Tests
 
             ObjExporter.MeshesToFile(new[] { first, second }, folder, "Two");
 
-            DesignsTests.AssertFacesStayInTheirGroups(File.ReadAllLines(Path.Combine(folder, "Two.obj")), 2);
+            AssertFacesStayInTheirGroups(File.ReadAllLines(Path.Combine(folder, "Two.obj")), 2);
         }
 
         [Fact]
