@@ -374,5 +374,64 @@ namespace Program.Tests
                 Assert.Same(second.GetComponent<GFGear>(), gears.poweredGear);
             }
         }
-    }
+    
+        [Fact]
+        public void PrinterPanelFollowsTheSearchTheChoiceAndThePrintersReports()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                OpenEditor(server.Address);
+                PrinterManager printers = PrinterManager.Instance;
+                // The panel as its scene holds it: the printer button prefab, the grid in its scroll
+                // view, the refresh button's parts.
+                GameObject prefab = printers.printerButton;
+                prefab.AddComponent<UISprite>();
+                prefab.AddComponent<UIButton>();
+                Engine.FillSerializedFields(prefab.AddComponent<PrinterButton>());
+                printers.printerButtonGrid.SetParent(new GameObject("scroll").AddComponent<UIScrollView>().transform);
+                printers.printerButtonGrid.gameObject.AddComponent<UIGrid>();
+                foreach (string part in new[] { "border", "inner", "icon" })
+                    new GameObject(part).AddComponent<UISprite>().transform.SetParent(printers.refreshPrinterListButton.transform);
+                printers.refreshPrinterListButton.gameObject.AddComponent<BoxCollider>();
+                var progressPanel = new GameObject("printer list progress");
+                progressPanel.transform.SetParent(printers.transform);
+                printers.phonePrinterListProgressBar.transform.SetParent(progressPanel.transform);
+                Func<string[]> listed = () => printers.printerButtonGrid.Cast<Transform>().Where(t => t != null).Select(t => t.name).OrderBy(n => n).ToArray();
+
+                // The printers' replies arrive one by one; the list is made a second after the last.
+                printers.SearchForPrinters();
+                printers.ReceivePrinterList("MiniToy_A,10.0.0.5");
+                printers.ReceivePrinterList("MiniToy_A,10.0.0.5/MiniToy_B,10.0.0.6/default,192.168.0.100");
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+                Assert.Equal(new[] { "MiniToy_A,10.0.0.5", "MiniToy_B,10.0.0.6" }, listed());
+
+                // A printer that a later search no longer sees leaves the list.
+                printers.SearchForPrinters();
+                printers.ReceivePrinterList("MiniToy_A,10.0.0.5");
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+                printers.StopSearching();
+                Engine.Step(0.02f);
+                Assert.Equal(new[] { "MiniToy_A,10.0.0.5" }, listed());
+                Assert.Equal(EnuConnectionProcessState.NotConnected, printers.connectionProcessStatus);
+
+                PrinterButton chosen = printers.printerButtonGrid.GetChild(0).GetComponent<PrinterButton>();
+                printers.ChoosePrinterAndConnect(chosen.name, chosen.gameObject);
+                Assert.Equal(EnuConnectionProcessState.ConnectingInSTAMode, printers.connectionProcessStatus);
+                printers.OnConnected("STA");
+                Assert.Equal(EnuConnectionProcessState.ConnectedSTAMode, printers.connectionProcessStatus);
+                Assert.True(chosen.connected);
+
+                // A lost printer is tried again within a second; another user's printer says whose.
+                printers.OnDisconnected();
+                Assert.Equal(EnuConnectionProcessState.LostConnection, printers.connectionProcessStatus);
+                Assert.False(printers.isConnected);
+                Assert.False(chosen.connected);
+                printers.OnConnectFail("OtherUser:Sam");
+                Assert.Equal(EnuConnectionProcessState.OtherUserConnected, printers.connectionProcessStatus);
+                Assert.Equal("Sam", printers.otherUserName);
+            }
+        }
+}
 }
