@@ -281,6 +281,31 @@ namespace Program.Tests
             }
         }
 
+        [Fact(Skip = "waits on a mend: ShapeCanvas.cs:361-365 evaluate the shape before SetupView has given it its mesh")]
+        public void ShapeAddedWhileAPaletteColourIsPickedTakesThatColour()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                PaletteColor swatch = ReferenceManagerStart.Instance.paletteButtons[0];
+                swatch.gameObject.AddComponent<MeshRenderer>().material = new Material(Shader.Find("Standard")) { color = Color.green };
+                swatch.matcap = 3;
+                DesignManager.Instance.matcapTextures = Enumerable.Range(0, 4).Select(i => new Texture2D(2, 2)).ToArray(); // scene art
+                ReferenceManagerStart.Instance.currentColor = swatch.transform;
+
+                GameObject shape = editor.AddShape("", "cube", new Vector3(10, 0, 0));
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                DataModelShape data = shape.GetComponent<ViewShape>().dataModelShape;
+                Assert.Equal((Color32)Color.green, DataModelShape.SerializableColorToColor32(data.modelBase.keyframes[0].colorPrimary));
+                Assert.Equal(3, data.GetMatcap(0));
+                Assert.Equal(4, shape.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+            }
+        }
+
         [Fact]
         public void ScriptCommandDestroysTheBlocksOfOneColourAndUndoBringsThemBack()
         {
