@@ -33,6 +33,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            Cloner.InitSerialized(so);
             Lifecycle.Call(so, "Awake");
             Lifecycle.Call(so, "OnEnable");
             return so;

@@ -89,6 +89,31 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>As the engine's serializer does for a new script: null serialized strings, arrays, lists and
+        /// [Serializable] classes of the game become "", empty, empty and new objects (nested up to a depth, as in the
+        /// engine). The engine's own data (curves, styles) stays null, since no scene fills it in.</summary>
+        internal static void InitSerialized(object target, int depth = 0)
+        {
+            if (depth > 7) return;
+            for (var type = target.GetType(); type != null && type.Assembly != typeof(Object).Assembly; type = type.BaseType)
+                foreach (var f in type.GetFields(Instance))
+                {
+                    if (f.IsInitOnly || f.IsLiteral || !IsSerialized(f) || f.GetValue(target) != null) continue;
+                    var t = f.FieldType;
+                    object value = null;
+                    if (t == typeof(string)) value = "";
+                    else if (typeof(Object).IsAssignableFrom(t)) continue;
+                    else if (t.IsArray && t.GetArrayRank() == 1) value = Array.CreateInstance(t.GetElementType(), 0);
+                    else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) value = Activator.CreateInstance(t);
+                    else if (t.IsClass && !t.IsAbstract && !t.IsGenericType && t.IsSerializable && t.Assembly != typeof(Object).Assembly && t.GetConstructor(Type.EmptyTypes) != null && !typeof(Delegate).IsAssignableFrom(t))
+                    {
+                        try { value = Activator.CreateInstance(t); } catch (Exception) { continue; }
+                        InitSerialized(value, depth + 1);
+                    }
+                    if (value != null) f.SetValue(target, value);
+                }
+        }
+
         static bool IsEngineBase(Type t) { return t == typeof(Component) || t == typeof(Behaviour) || t == typeof(MonoBehaviour) || t == typeof(Transform) || t == typeof(GameObject); }
 
         static bool IsSerialized(FieldInfo f)

@@ -84,6 +84,7 @@ namespace UnityEngine
         internal Component AddComponentInactive(Type type)
         {
             var c = (Component)Activator.CreateInstance(type, true);
+            if (c is MonoBehaviour) Cloner.InitSerialized(c);
             c.Attach(this);
             components.Add(c);
             return c;
