@@ -162,7 +162,7 @@ namespace UnityEngine
             foreach (var c in Live().OfType<MonoBehaviour>().ToArray())
                 received |= Messages.Invoke(c, methodName, value);
             if (!received && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
+                Debug.LogError("SendMessage " + methodName + " has no receiver! (" + name + (value == null ? "" : ", " + value.GetType().Name) + ")");
         }
         public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
