@@ -690,8 +690,9 @@ public partial class HeroEditor : MonoBehaviour
                     editPartShield.SetActive(true);
 
 
-                    // This prevents the user from editing looks / pictures that they don't own
-                    if (displayedParts[slot] != null && displayedParts[slot].GetComponent<DesignDisplay>() != null)
+                    // This prevents the user from editing looks / pictures that they don't own. With no
+                    // hero slot selected (None) there is no part, so both shields stay up.
+                    if (slot >= 0 && displayedParts[slot] != null && displayedParts[slot].GetComponent<DesignDisplay>() != null)
                     {
 
                         // The listed rewarded parts can never be duplicated or edited, even by
