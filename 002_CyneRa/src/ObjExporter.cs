@@ -80,9 +80,11 @@ public class ObjExporter {
 			{
             	// The first two indices are swapped to undo the mirror from negating X. OBJ
             	// indices start at 1 and count across the whole file, hence +1 plus the running
-            	// offset; the three offsets are applied per corner, not per attribute.
-            	sb.Append(string.Format("f {1}/{1}/{1} {0}/{0}/{0} {2}/{2}/{2}\n", 
-        		    triangles[i]+1 + vertexOffset, triangles[i+1]+1 + normalOffset, triangles[i+2]+1 + uvOffset));
+            	// offset of each attribute: vertex, then uv, then normal.
+            	sb.Append(string.Format("f {1}/{4}/{7} {0}/{3}/{6} {2}/{5}/{8}\n", 
+        		    triangles[i]+1 + vertexOffset, triangles[i+1]+1 + vertexOffset, triangles[i+2]+1 + vertexOffset,
+        		    triangles[i]+1 + uvOffset, triangles[i+1]+1 + uvOffset, triangles[i+2]+1 + uvOffset,
+        		    triangles[i]+1 + normalOffset, triangles[i+1]+1 + normalOffset, triangles[i+2]+1 + normalOffset));
 			}
 		}
 
