@@ -17,7 +17,7 @@ namespace Program.Tests
     public class AccountsTests
     {
         /// <summary>Steps frames, giving the network time, until the condition holds or 15 s pass.</summary>
-        private static bool RunUntil(Func<bool> condition)
+        internal static bool RunUntil(Func<bool> condition)
         {
             var clock = Stopwatch.StartNew();
             while (clock.Elapsed.TotalSeconds < 15)
@@ -30,7 +30,7 @@ namespace Program.Tests
         }
 
         /// <summary>Starts the game against the server and makes an account there through the game.</summary>
-        private static SocialManager StartWithAccount(GameServer.Server server, string username, string password)
+        internal static SocialManager StartWithAccount(GameServer.Server server, string username, string password)
         {
             Engine.Reset();
             Player.Program.Start(server.Address);

@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The social and settings jobs of the splash scene's managers, each through the game's own calls:
+    /// SocialManager builds the request, the server stand-in answers, and HandleSocialEvents (the receiver
+    /// that the game passes) applies the reply. The start scene is loaded the way the game loads it
+    /// (LoginManager.LoadStartScene), because the replies land in its managers (DesignManager, Search).
+    /// </summary>
+    public class SocialTests
+    {
+        /// <summary>
+        /// Starts the game in a fresh data folder with the start scene loaded, and makes and logs in an account.
+        /// The connection state is set online by hand: the game's own connection test does not run on the
+        /// engine stand-in yet (see the report), and the jobs below only act while online.
+        /// </summary>
+        static SocialManager StartLoggedIn(GameServer.Server server, string username)
+        {
+            Engine.Reset();
+            Application.dataRoot = Path.Combine(Path.GetTempPath(), "social-tests-" + Guid.NewGuid().ToString("N"));
+            Player.Program.Start(server.Address);
+            SocialManager.usingWebPipe = false;
+            LoginManager.Instance.StartCoroutine(LoginManager.Instance.LoadStartScene());
+            Assert.True(AccountsTests.RunUntil(() => ReferenceManagerStart.Instance != null && DesignManager.Instance != null));
+            var sm = SocialManager.Instance;
+            sm.CreateAccountWithUsername(username, "secret", LoginManager.Instance.gameObject);
+            Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+            sm.m_bIsConnectedToInternet = true;
+            return sm;
+        }
+
+        static DesignInfo NewDesign(SocialManager sm, string title)
+        {
+            return new DesignInfo { globalUID = Guid.NewGuid().ToString(), title = title, designType = EnuDesignType.Shaper, authorID = sm.m_nUserID, isShared = false };
+        }
+
+        [Fact(Skip = "Waits for the engine stand-in to give null serialized arrays and lists empty values, as a loaded scene does: DesignManager.GetDesign reads ChallengeBrowser.selectedTopDesigns")]
+        public void SavedDesignIsSentToTheServerAndMarkedSyncedByItsReply()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialSaver");
+                var design = NewDesign(sm, "Bridge");
+
+                HandleSocialEvents.Instance.SaveChanges(design);
+
+                Assert.False(design.isSynced);
+                Assert.Same(design, DesignManager.Instance.GetDesign(design.globalUID));
+                Assert.True(AccountsTests.RunUntil(() => design.isSynced));
+                Assert.Contains("SaveDesign", server.Gateway.Received);
+            }
+        }
+
+        [Fact(Skip = "Waits for the engine stand-in to give null serialized arrays and lists empty values, as a loaded scene does: DesignManager.GetDesign reads ChallengeBrowser.selectedTopDesigns")]
+        public void CommentOnASavedDesignComesBackInTheDesignsCommentList()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialCommenter");
+                var design = NewDesign(sm, "Tower");
+                HandleSocialEvents.Instance.SaveChanges(design);
+                Assert.True(AccountsTests.RunUntil(() => design.isSynced));
+
+                sm.AddComment(design.globalUID, "", "Nice tower", 0, HandleSocialEvents.Instance.gameObject);
+
+                Assert.True(AccountsTests.RunUntil(() => design.commentList.Count > 0));
+                var comment = design.commentList.Single();
+                Assert.Equal("Nice tower", comment.text);
+                Assert.Equal("SocialCommenter", comment.username);
+                Assert.True(comment.id > 0);
+            }
+        }
+
+        [Fact]
+        public void ProxyUserWithADomainIsStoredSplitAndTurnsOffThePlainWebPath()
+        {
+            Engine.Reset();
+            Application.dataRoot = Path.Combine(Path.GetTempPath(), "social-tests-" + Guid.NewGuid().ToString("N"));
+            using (var server = new GameServer.Server().Start())
+            {
+                Player.Program.Start(server.Address);
+                var sm = SocialManager.Instance;
+
+                sm.SetProxyInfo(true, "proxy.school.example", "8080", "SCHOOL\\jane", "pw", false);
+
+                Assert.Equal("SCHOOL", PlayerPrefs.GetString("proxyDomain"));
+                Assert.Equal("jane", PlayerPrefs.GetString("proxyUsername"));
+                Assert.Equal("proxy.school.example", PlayerPrefs.GetString("proxyHost"));
+                Assert.Equal("8080", PlayerPrefs.GetString("proxyPort"));
+                Assert.Equal(0, PlayerPrefs.GetInt("proxyEnabled"));
+            }
+        }
+    }
+}
