@@ -1,6 +1,5 @@
 // Stand-in of the Unity engine: Matrix4x4 (column vectors, as the engine) with real results.
 using System;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -161,12 +160,14 @@ namespace UnityEngine
         public override bool Equals(object o) { return o is Matrix4x4 && Equals((Matrix4x4)o); }
         public override int GetHashCode() { return GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1); }
         public override string ToString() { return ToString("F5"); }
+        /// <summary>Row by row, values tab-separated, each row ending in a new line, as the engine writes it.</summary>
         public string ToString(string format)
         {
-            var rows = new System.Text.StringBuilder();
+            var sb = new System.Text.StringBuilder();
             for (int r = 0; r < 4; r++)
-                rows.Append(string.Join("\t", new[] { this[r, 0], this[r, 1], this[r, 2], this[r, 3] }.Select(v => v.ToString(format, System.Globalization.CultureInfo.InvariantCulture)))).Append('\n');
-            return rows.ToString();
+                for (int c = 0; c < 4; c++)
+                    sb.Append(this[r, c].ToString(format, System.Globalization.CultureInfo.InvariantCulture)).Append(c < 3 ? "\t" : "\n");
+            return sb.ToString();
         }
     }
 }
