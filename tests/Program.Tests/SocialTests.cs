@@ -19,7 +19,7 @@ namespace Program.Tests
         /// The connection state is set online by hand: the game's own connection test does not run on the
         /// engine stand-in yet (see the report), and the jobs below only act while online.
         /// </summary>
-        static SocialManager StartLoggedIn(GameServer.Server server, string username)
+        static SocialManager StartGame(GameServer.Server server)
         {
             Engine.Reset();
             Application.dataRoot = Path.Combine(Path.GetTempPath(), "social-tests-" + Guid.NewGuid().ToString("N"));
@@ -27,7 +27,12 @@ namespace Program.Tests
             SocialManager.usingWebPipe = false;
             LoginManager.Instance.StartCoroutine(LoginManager.Instance.LoadStartScene());
             Assert.True(AccountsTests.RunUntil(() => ReferenceManagerStart.Instance != null && DesignManager.Instance != null));
-            var sm = SocialManager.Instance;
+            return SocialManager.Instance;
+        }
+
+        static SocialManager StartLoggedIn(GameServer.Server server, string username)
+        {
+            var sm = StartGame(server);
             sm.CreateAccountWithUsername(username, "secret", LoginManager.Instance.gameObject);
             Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
             sm.m_bIsConnectedToInternet = true;
@@ -93,6 +98,26 @@ namespace Program.Tests
                 Assert.Equal("proxy.school.example", PlayerPrefs.GetString("proxyHost"));
                 Assert.Equal("8080", PlayerPrefs.GetString("proxyPort"));
                 Assert.Equal(0, PlayerPrefs.GetInt("proxyEnabled"));
+            }
+        }
+
+        [Fact]
+        public void OfflineLoginRefusesAWrongPasswordAndAnOnlineUserWhenOnlyOfflineOnesMayLogIn()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartGame(server);
+                // The user folders that earlier log-ins left: <name>_<password md5>_<user id>; offline accounts have negative ids.
+                Directory.CreateDirectory(MakerAssets.PATH_ROOT + "Kim_" + sm.GetMd5Hash("kimpw") + "_-3");
+                Directory.CreateDirectory(MakerAssets.PATH_ROOT + "Lee_" + sm.GetMd5Hash("leepw") + "_12");
+
+                LoginManager.Instance.usernameInputText = "kim";
+                sm.m_sPassword = sm.GetMd5Hash("not kim's");
+                Assert.False(sm.LogInOffline());
+                LoginManager.Instance.usernameInputText = "Lee";
+                sm.m_sPassword = sm.GetMd5Hash("leepw");
+                Assert.False(sm.LogInOffline());
+                Assert.Equal(0, sm.m_nUserID);
             }
         }
     }
