@@ -44,7 +44,7 @@ namespace Program.Tests
             return new DesignInfo { globalUID = Guid.NewGuid().ToString(), title = title, designType = EnuDesignType.Shaper, authorID = sm.m_nUserID, isShared = false };
         }
 
-        [Fact(Skip = "Waits for the engine stand-in to give null serialized arrays and lists empty values, as a loaded scene does: DesignManager.GetDesign reads ChallengeBrowser.selectedTopDesigns")]
+        [Fact]
         public void SavedDesignIsSentToTheServerAndMarkedSyncedByItsReply()
         {
             using (var server = new GameServer.Server().Start())
@@ -61,7 +61,7 @@ namespace Program.Tests
             }
         }
 
-        [Fact(Skip = "Waits for the engine stand-in to give null serialized arrays and lists empty values, as a loaded scene does: DesignManager.GetDesign reads ChallengeBrowser.selectedTopDesigns")]
+        [Fact]
         public void CommentOnASavedDesignComesBackInTheDesignsCommentList()
         {
             using (var server = new GameServer.Server().Start())
