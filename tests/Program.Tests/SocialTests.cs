@@ -120,5 +120,49 @@ namespace Program.Tests
                 Assert.Equal(0, sm.m_nUserID);
             }
         }
+
+        [Fact]
+        public void GallerySearchFindsASharedDesignByAWordOfItsTitle()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialSearcher");
+                var design = NewDesign(sm, "Red rocket");
+                design.isShared = true;
+                HandleSocialEvents.Instance.SaveChanges(design);
+                Assert.True(AccountsTests.RunUntil(() => design.isSynced));
+
+                // The request that Search.OnSubmit makes for the world gallery (its gallery widgets are scene content
+                // that the scene stand-in leaves blank), tagged with the gallery and search options as Search tags it.
+                DesignManager.Instance.currentGallery = DesignManager.Instance.buttonGallery;
+                Search.Instance.sPreviousInputText = "rocket";
+                var galleryAndOptions = DesignManager.Instance.currentGallery.name + " " + Search.Instance.GetCurrentSearchOptions(false);
+                sm.GetMatchingLevels("rocket", -1, -1, false, -1, false, DesignManager.Instance.gallerySearchLimit, 0, Search.Instance.sCurrentOrderBy,
+                    Search.Instance.sCurrentShowBy, "World", false, false, HandleSocialEvents.Instance.gameObject, galleryAndOptions);
+
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Any(d => d.globalUID == design.globalUID)));
+                Assert.Equal("Red rocket", DesignManager.Instance.searchedDesigns.Single(d => d.globalUID == design.globalUID).title);
+            }
+        }
+
+        [Fact]
+        public void OwnedDesignsFetchedAfterALocalLossComeBackWithTheirTitles()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialFetcher");
+                var design = NewDesign(sm, "Castle");
+                HandleSocialEvents.Instance.SaveChanges(design);
+                Assert.True(AccountsTests.RunUntil(() => design.isSynced));
+                DesignManager.Instance.ownedDesigns.Remove(design.globalUID);
+
+                sm.StartCoroutine(sm.GetOwnedDesigns(HandleSocialEvents.Instance.gameObject));
+
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.ownedDesigns.ContainsKey(design.globalUID)));
+                var fetched = DesignManager.Instance.ownedDesigns[design.globalUID];
+                Assert.Equal("Castle", fetched.title);
+                Assert.Equal(sm.m_nUserID, fetched.authorID);
+            }
+        }
     }
 }
