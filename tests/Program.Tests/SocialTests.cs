@@ -122,7 +122,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void GallerySearchFindsASharedDesignByAWordOfItsTitle()
+        public void GallerySearchFindsASharedDesignByAWordOfItsTitleAndDropsRepliesForAnotherGallery()
         {
             using (var server = new GameServer.Server().Start())
             {
@@ -137,6 +137,13 @@ namespace Program.Tests
                 DesignManager.Instance.currentGallery = DesignManager.Instance.buttonGallery;
                 Search.Instance.sPreviousInputText = "rocket";
                 var galleryAndOptions = DesignManager.Instance.currentGallery.name + " " + Search.Instance.GetCurrentSearchOptions(false);
+
+                Search.Instance.isSearchRequestRunning = true;
+                sm.GetMatchingLevels("rocket", -1, -1, false, -1, false, DesignManager.Instance.gallerySearchLimit, 0, Search.Instance.sCurrentOrderBy,
+                    Search.Instance.sCurrentShowBy, "World", false, false, HandleSocialEvents.Instance.gameObject, "AnotherGallery " + Search.Instance.GetCurrentSearchOptions(false));
+                Assert.True(AccountsTests.RunUntil(() => !Search.Instance.isSearchRequestRunning));
+                Assert.Empty(DesignManager.Instance.searchedDesigns);
+
                 sm.GetMatchingLevels("rocket", -1, -1, false, -1, false, DesignManager.Instance.gallerySearchLimit, 0, Search.Instance.sCurrentOrderBy,
                     Search.Instance.sCurrentShowBy, "World", false, false, HandleSocialEvents.Instance.gameObject, galleryAndOptions);
 
