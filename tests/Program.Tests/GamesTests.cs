@@ -104,5 +104,68 @@ namespace Program.Tests
                 Assert.Equal(12, game.rateSum);
             }
         }
+
+        /// <summary>The maze game of the editor scene, with its avatar (a hero that walks the maze).</summary>
+        static MazeMaker MakeMaze()
+        {
+            var go = new GameObject("MazeMaker");
+            go.SetActive(false);
+            var maze = go.AddComponent<MazeMaker>();
+            maze.avatar = new GameObject("MazeAvatar", typeof(Animator), typeof(MazeAvatar));
+            maze.avatar.AddComponent<Hero>().voiceName = "VK";
+            maze.ghost = new GameObject("Ghost", typeof(Animator));
+            Engine.FillSerializedFields(maze);
+            go.SetActive(true);
+            GameMaker.Instance.activeGame = maze;
+            return maze;
+        }
+
+        [Fact]
+        public void FinishedMazeRunKeepsThePlayersBestTimeOnTheLeaderboard()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                StartScenes(server);
+                SocialManager sm = LogIn(server, "MazeRunner");
+                MazeMaker maze = MakeMaze();
+                GameBrowser.Instance.topTimeLabels = Labels(5);
+                var game = new Challenge { id = 32, challengeType = Challenge.ChallengeType.maze, bestScore = -1, authorId = 999 };
+                game.bestScores[0] = new BestScore("Ann", 10000);
+                game.bestScores[1] = new BestScore("Bob", 20000);
+                game.bestScores[2] = new BestScore("Cy", 30000);
+                GameBrowser.Instance.SelectGame(game);
+                ChallengeManager.Instance.activeChallenge = game;
+                DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.playGame;
+
+                // A first time between Ann's and Bob's takes second place.
+                maze.CompleteActiveGame(15000);
+                Assert.Equal(15000, game.bestScore);
+                Assert.Equal(new[] { "Ann", "MazeRunner", "Bob", "Cy" }, game.bestScores.Where(b => b != null).Select(b => b.username));
+                Assert.False(maze.confettiParticle.activeSelf);
+                Assert.True(RunUntil(() => Count(server, "UpdateUserChallenge") == 1));
+
+                // A faster run moves the player's own row, not a new one, to first: a world record.
+                maze.CompleteActiveGame(9000);
+                Assert.Equal(new[] { "MazeRunner", "Ann", "Bob", "Cy" }, game.bestScores.Where(b => b != null).Select(b => b.username));
+                Assert.Equal(9000, game.bestScores[0].score);
+                Assert.True(maze.confettiParticle.activeSelf);
+
+                // A slower run is reported but keeps the best time.
+                maze.CompleteActiveGame(50000);
+                Assert.Equal(9000, game.bestScore);
+                Assert.Equal(9000, game.bestScores[0].score);
+                Assert.True(RunUntil(() => Count(server, "UpdateUserChallenge") == 3));
+
+                // In the editor's test runs the time stays with this creation and is not sent.
+                DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.normal;
+                maze.CompleteActiveGame(7000);
+                maze.CompleteActiveGame(8000);
+                Assert.Equal(7000, maze.bestTimeThisCreation);
+                Assert.Equal(9000, game.bestScore);
+                Assert.True(maze.keepMakingButton.activeSelf);
+                for (int i = 0; i < 20; i++) { Engine.Step(); Thread.Sleep(5); }
+                Assert.Equal(3, Count(server, "UpdateUserChallenge"));
+            }
+        }
     }
 }
