@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The challenge and task jobs of the start scenes: the TODO list's progress and the
+    /// challenge records kept on the machine.
+    /// </summary>
+    public class ChallengesTests
+    {
+        static int Count(GameServer.Server server, string method)
+        {
+            lock (server.Gateway.Received) return server.Gateway.Received.Count(m => m == method);
+        }
+
+        /// <summary>The list's UI with its task row and popup prefabs, as the splash scene holds it.</summary>
+        static TODOListUI FillTaskListUI()
+        {
+            TODOListUI ui = TODOList.Instance.ui;
+            var row = new GameObject("TODOTaskDisplay");
+            row.SetActive(false);
+            Engine.FillSerializedFields(row.AddComponent<TODOTaskDisplay>());
+            ui.taskDisplayPrefab = row;
+            var popup = new GameObject("PopupTODOComplete");
+            popup.SetActive(false);
+            Engine.FillSerializedFields(popup.AddComponent<PopupTODOComplete>());
+            ui.taskCompletePopupPrefab = popup;
+            ui.iconInfos = new TODOListUI.IconInfo[0];
+            ui.progressColours = new[] { Color.red, Color.green };
+            Engine.FillSerializedFields(ui);
+            // Set at run time only, when a popup is open.
+            ui.currentTaskCompletePopup = null;
+            ui.currentNewTaskPopup = null;
+            return ui;
+        }
+
+        static Dictionary<string, object> Row(int id, string objective, int iValue, bool cumulative, string sValue = null)
+        {
+            return new Dictionary<string, object>
+            {
+                ["todo_task_id"] = id.ToString(), ["title"] = "Task " + id, ["objective"] = objective, ["points"] = "10",
+                ["i_value"] = iValue > 0 ? iValue.ToString() : null, ["s_value"] = sValue, ["progress"] = "0",
+                ["cumulative"] = cumulative ? "t" : "f", ["parent_id"] = null, ["done"] = "f", ["icon_type"] = "none",
+                ["time_remaining"] = "02:30:15",
+            };
+        }
+
+        [Fact]
+        public void DailyTasksCountProgressAndOfferTheirRewardWhenReached()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                GamesTests.LogIn(server, "TaskDoer");
+                TODOListUI ui = FillTaskListUI();
+                TODOList list = TODOList.Instance;
+                list.hasCompletedOnboardingTasks = true;
+                // As LoginManager does once the player is in (no onboarding tasks in the resources here).
+                list.LoadOnboardingTasksForUser();
+
+                // The day's tasks as the server hands them on.
+                list.AddTasks(new[]
+                {
+                    Row(1, "DesignLike", 3, true),
+                    Row(2, "MazeTop5", 5, false),
+                    Row(3, "WatchVideo", 0, false, "intro"),
+                });
+                Assert.True(list.hasExpiry);
+                Assert.InRange(list.expiresAt - Time.realtimeSinceStartup, 9015, 9017);
+                Engine.Step();
+                Assert.Equal(3, ui.taskGrid.GetComponentsInChildren<TODOTaskDisplay>().Length);
+
+                // Counted and cumulative: each liked design counts once.
+                list.DidTask(TODOList.Objective.DesignLike, 1, "design-a");
+                list.DidTask(TODOList.Objective.DesignLike, 1, "design-a");
+                list.DidTask(TODOList.Objective.DesignLike, 1, "design-b");
+                Assert.Equal(2, list.tasks[0].progress);
+                Assert.Null(ui.currentTaskCompletePopup);
+
+                // Not cumulative: the best single value counts.
+                list.DidTask(TODOList.Objective.MazeTop5, 4);
+                list.DidTask(TODOList.Objective.MazeTop5, 2);
+                Assert.Equal(4, list.tasks[1].progress);
+                Assert.True(GamesTests.RunUntil(() => Count(server, "IncrementTODOTask") == 4));
+
+                // A task with a value completes only on that value; its reward is offered.
+                list.DidTask(TODOList.Objective.WatchVideo, "other");
+                Assert.Null(ui.currentTaskCompletePopup);
+                list.DidTask(TODOList.Objective.WatchVideo, "intro");
+                Assert.NotNull(ui.currentTaskCompletePopup);
+                Assert.Equal("10 XP", ui.currentTaskCompletePopup.pointsLabel.text);
+
+                // Collecting asks the server; once it confirms, the task is done.
+                ui.currentTaskCompletePopup.CollectReward();
+                Assert.True(GamesTests.RunUntil(() => Count(server, "CompleteTODOTask") == 1));
+                ui.currentTaskCompletePopup.RewardReceived();
+                Assert.True(list.tasks[2].done);
+                Assert.Null(ui.currentTaskCompletePopup);
+            }
+        }
+    }
+}
