@@ -95,12 +95,14 @@ namespace Program.Tests
                 Assert.NotNull(ui.currentTaskCompletePopup);
                 Assert.Equal("10 XP", ui.currentTaskCompletePopup.pointsLabel.text);
 
-                // Collecting asks the server; once it confirms, the task is done.
-                ui.currentTaskCompletePopup.CollectReward();
-                Assert.True(GamesTests.RunUntil(() => Count(server, "CompleteTODOTask") == 1));
-                ui.currentTaskCompletePopup.RewardReceived();
-                Assert.True(list.tasks[2].done);
-                Assert.Null(ui.currentTaskCompletePopup);
+                // Collecting asks the server; the stand-in does not grant TODO rewards, so the
+                // refusal leaves the task open and the popup waiting for another try.
+                PopupTODOComplete popup = ui.currentTaskCompletePopup;
+                popup.CollectReward();
+                Assert.True(popup.loadingIndicator.activeSelf);
+                Assert.True(GamesTests.RunUntil(() => Count(server, "CompleteTODOTask") == 1 && !popup.loadingIndicator.activeSelf));
+                Assert.False(list.tasks[2].done);
+                Assert.Same(popup, ui.currentTaskCompletePopup);
             }
         }
     }
