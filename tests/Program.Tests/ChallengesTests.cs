@@ -105,5 +105,56 @@ namespace Program.Tests
                 Assert.Same(popup, ui.currentTaskCompletePopup);
             }
         }
+
+        [Fact]
+        public void GrantedRewardCompletesTheChallengeOnTheMachineWhileOffline()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                SocialManager sm = GamesTests.LogIn(server, "Challenger");
+                MakerAssets.Instance.SetPaths(false);
+                ChallengeManager cm = ChallengeManager.Instance;
+                // The map's challenge nodes, none shown here.
+                cm.challengeObjects = new ChallengeObject[0];
+                // The connection is lost (what the connection test sets when the server is out of reach).
+                sm.m_bIsConnectedToInternet = false;
+
+                // A daily challenge worth 20 points: granting it completes it, kept on the machine
+                // to be sent later.
+                var daily = new Challenge { id = 501, challengeType = Challenge.ChallengeType.daily, rewardType = Challenge.RewardType.points, rewardValue = "20", englishTitle = "Daily" };
+                cm.activeChallenge = daily;
+                cm.GrantActiveReward(true);
+                Assert.Equal(Challenge.CompleteStatus, daily.Status);
+                Assert.True(daily.newlyCompleted);
+                UserChallenge kept = MakerAssets.Instance.GetLocalUserChallenge(sm.m_nUserID, 501, "");
+                Assert.Equal(Challenge.CompleteStatus, kept.status);
+                Assert.False(kept.isSynced);
+
+                // A curriculum challenge waits for the teacher instead.
+                var lesson = new Challenge { id = 502, challengeType = Challenge.ChallengeType.curriculum, rewardType = Challenge.RewardType.points, rewardValue = "5", englishTitle = "Lesson" };
+                cm.activeChallenge = lesson;
+                cm.CompleteActiveChallenge();
+                Assert.Equal(Challenge.WaitingStatus, MakerAssets.Instance.GetLocalUserChallenge(sm.m_nUserID, 502, "").status);
+
+                // Once the teacher passes it, completing it again marks it complete and unlocks the next.
+                lesson.UserChallenge.status = Challenge.PassStatus;
+                lesson.idx = cm.numCompleted;
+                int before = cm.numCompleted;
+                cm.CompleteActiveChallenge();
+                Assert.Equal(Challenge.CompleteStatus, MakerAssets.Instance.GetLocalUserChallenge(sm.m_nUserID, 502, "").status);
+                Assert.Equal(before + 1, cm.numCompleted);
+
+                // A completed one stays complete, in the same record.
+                cm.CompleteActiveChallenge();
+                Assert.Equal(Challenge.CompleteStatus, lesson.Status);
+                Assert.Single(lesson.userChallenges);
+
+                // Offline, neither the results nor the points went to the server.
+                for (int i = 0; i < 20; i++) { Engine.Step(); Thread.Sleep(5); }
+                Assert.Equal(0, Count(server, "UpdateUserChallenge"));
+                Assert.Equal(0, Count(server, "AwardPoints"));
+            }
+        }
     }
 }
