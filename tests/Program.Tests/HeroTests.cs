@@ -175,5 +175,40 @@ namespace Program.Tests
             MakerAssets.PATH_HEX_CODES = hexCodesPath;
             System.IO.Directory.Delete(folder, true);
         }
+
+        [Fact]
+        public void NewPartsPriceStepsWithinItsRangeAndCanBeTakenOffSale()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                HeroEditor editor = HeroEditor.Instance;
+                editor.meshPriceInput.label = new GameObject("PriceLabel").AddComponent<UILabel>();
+
+                // A new part starts free and for sale.
+                editor.ShowMeshTitlePanel();
+                Assert.True(editor.meshTitlePanel.activeSelf);
+                Assert.Equal("0", editor.meshPriceInput.value);
+
+                // Minus stops at 0; plus stops at 50.
+                editor.MinusPriceButtonPressed();
+                Assert.Equal("0", editor.meshPriceInput.value);
+                for (int i = 0; i < 52; i++) editor.PlusPriceButtonPressed();
+                Assert.Equal("50", editor.meshPriceInput.value);
+                editor.MinusPriceButtonPressed();
+                Assert.Equal("49", editor.meshPriceInput.value);
+
+                // Not for sale hides the price; plus puts it back at the minimum price.
+                editor.NotForSaleButtonPressed();
+                Assert.True(editor.notForSaleObject.activeSelf);
+                Assert.False(editor.meshPriceInput.label.gameObject.activeSelf);
+                editor.MinusPriceButtonPressed();
+                Assert.True(editor.notForSaleObject.activeSelf);
+                editor.PlusPriceButtonPressed();
+                Assert.False(editor.notForSaleObject.activeSelf);
+                Assert.True(editor.meshPriceInput.label.gameObject.activeSelf);
+                Assert.Equal("0", editor.meshPriceInput.value);
+            }
+        }
     }
 }
