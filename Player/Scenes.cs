@@ -35,10 +35,12 @@ namespace Player
         /// object that holds a class (Class), beside the field's or class's own; the game gets them with GetComponent.</summary>
         public static readonly Dictionary<string, string[]> SceneComponents = new Dictionary<string, string[]>
         {
+            // The game's cameras are NGUI cameras: it switches each one's UICamera with it.
+            ["Camera"] = new[] { "UICamera" },
             ["UserSettings.connectionIndicatorLabel"] = new[] { "TweenColor" },
-            ["ReferenceManagerSplash.loginScreenCamera"] = new[] { "UICamera" },
+            ["UserSettings.pointsFill"] = new[] { "UISprite" },
+            ["UserSettings.incomingPointsFill"] = new[] { "UISprite" },
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
-            ["ReferenceManagerStart.uiBarsHomeScreenCamera"] = new[] { "UICamera" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
         };
 

@@ -1,0 +1,82 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The start as the Player does it: the splash scene's managers built and woken, the game pointed at the
+    /// server stand-in, then frames stepped. The game's own flow must reach the server (AppOpen), load the start
+    /// scene and show its login screen; the login screen's own handlers then make an account and log in.
+    /// </summary>
+    public class PlayerTests
+    {
+        // Steps frames, giving the network time, until the condition holds or the frame budget runs out.
+        private static bool Steps(Func<bool> condition, int frames = 600)
+        {
+            for (int i = 0; i < frames && !condition(); i++)
+            {
+                Engine.Step(1f / 30);
+                Thread.Sleep(5);
+            }
+            return condition();
+        }
+
+        private static bool LoginScreenShown()
+        {
+            var login = LoginManager.Instance;
+            return login != null && login.inLoginProcess && login.loginOrNewPanel.activeSelf && !login.loginUserPanel.activeSelf;
+        }
+
+        private static void StartGame(GameServer.Server server)
+        {
+            Engine.Reset();
+            Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "player-tests-" + Guid.NewGuid().ToString("N"));
+            Player.Program.Start(server.Address);
+            Assert.True(Steps(() => LoginScreenShown() && ReferenceManagerStart.Instance != null));
+        }
+
+        [Fact]
+        public void StartReachesTheServerLoadsTheStartSceneAndShowsTheLoginScreen()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                StartGame(server);
+
+                Assert.Contains("AppOpen", server.Gateway.Received);
+                Assert.True(SocialManager.IsConnectedToInternet);
+                Assert.False(SocialManager.Instance.m_bIsLoggedIn);
+            }
+        }
+
+        [Fact]
+        public void NewAccountFromTheLoginScreenThenLoginWithItsPassword()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                StartGame(server);
+                var login = LoginManager.Instance;
+                var sm = SocialManager.Instance;
+
+                login.newUsernameInput[login.visibleIdx].value = "PlayerTester";
+                login.SubmitNewUsername();
+                Assert.True(Steps(() => sm.m_nUserID != 0 && !sm.m_bLoggingInOutInProgress));
+                Assert.Contains("CreateAccountWithUsername", server.Gateway.Received);
+                int created = sm.m_nUserID;
+
+                sm.m_nUserID = 0;
+                sm.m_sSessionToken = "";
+                login.existingUsernameInputStep1[login.visibleIdx].value = "PlayerTester";
+                login.passwordStep1Input[login.visibleIdx].value = "";
+                login.OnLoginButtonPressed();
+                Assert.True(Steps(() => sm.m_nUserID != 0 && !sm.m_bLoggingInOutInProgress));
+
+                Assert.Contains("LoginUser", server.Gateway.Received);
+                Assert.Equal(created, sm.m_nUserID);
+                Assert.NotEqual("", sm.m_sSessionToken);
+            }
+        }
+    }
+}
