@@ -60,6 +60,8 @@ namespace Program.Tests
                 var login = LoginManager.Instance;
                 var sm = SocialManager.Instance;
 
+                // The new user's default password, made as the hero step before the name does.
+                MakerAssets.SetRunSettings();
                 login.newUsernameInput[login.visibleIdx].value = "PlayerTester";
                 login.SubmitNewUsername();
                 Assert.True(Steps(() => sm.m_nUserID != 0 && !sm.m_bLoggingInOutInProgress));
@@ -68,10 +70,11 @@ namespace Program.Tests
 
                 sm.m_nUserID = 0;
                 sm.m_sSessionToken = "";
+                sm.m_bIsLoggedIn = false;
                 login.existingUsernameInputStep1[login.visibleIdx].value = "PlayerTester";
                 login.passwordStep1Input[login.visibleIdx].value = "";
                 login.OnLoginButtonPressed();
-                Assert.True(Steps(() => sm.m_nUserID != 0 && !sm.m_bLoggingInOutInProgress));
+                Assert.True(Steps(() => sm.m_nUserID != 0 && !sm.m_bLoggingInOutInProgress), string.Join(",", server.Gateway.Received) + " " + sm.m_nUserID + " " + sm.m_bLoggingInOutInProgress);
 
                 Assert.Contains("LoginUser", server.Gateway.Received);
                 Assert.Equal(created, sm.m_nUserID);

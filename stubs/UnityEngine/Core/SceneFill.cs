@@ -5,7 +5,8 @@
 // List<T> of values empty, [Serializable] plain classes and structs new instances filled the same way; references
 // to objects are what the scene set, and where nothing set them the fill makes a blank child object named after
 // the field (GameObject, or one with a component of a concrete field type), filled in its turn down to a depth;
-// an array of references gets a few such entries (or its unset entries filled), a list of them stays empty. A
+// an array of references that is unset or empty gets a few such entries (the scene's list overrides the class's
+// initial one; a set one has its unset entries filled), a list of them stays empty. A
 // field whose type is a singleton (a class with a static Instance of its own type) is pointed at the live one,
 // as a scene holds one manager of a kind; one that does not live yet stays null. Call it on a new root component
 // before its object is activated, so that the children wake with it.
@@ -112,10 +113,11 @@ namespace UnityEngine
                 if (ft.GetArrayRank() != 1 || !IsElementSerializable(e)) return value;
                 if (!typeof(Object).IsAssignableFrom(e)) return value ?? Array.CreateInstance(e, 0);
                 // An array of references that the scene would list: its unset entries, or one entry, stand in.
-                var array = (Array)value ?? Array.CreateInstance(e, ListedEntries);
+                var array = (Array)value;
+                if (array == null || array.Length == 0) array = Array.CreateInstance(e, ListedEntries);
                 for (int i = 0; i < array.Length; i++)
                     if ((array.GetValue(i) as Object) == null) array.SetValue(Blank(e, name + i, owner, depth, made), i);
-                return value == null && array.GetValue(0) == null ? Array.CreateInstance(e, 0) : array;
+                return array.GetValue(0) == null && array.Length == ListedEntries && (value == null || ((Array)value).Length == 0) ? value ?? Array.CreateInstance(e, 0) : array;
             }
             var le = ListElement(ft);
             if (le != null) return IsElementSerializable(le) ? value ?? Activator.CreateInstance(ft) : value;
