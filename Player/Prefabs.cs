@@ -18,13 +18,14 @@ namespace Player
             ["Prefabs/DesignReplayerUI"] = "ReplayerUIManager",
             ["Prefabs/DesignBrowser"] = "InfiniteScrollDesigns",
             ["SnappingIndicator"] = "SnapIndicator",
+            ["prefab_UniflowBackground"] = "UniflowZoomBackground",
         };
 
         public static void Build(string path, GameObject prefab)
         {
             string name;
             if (!Components.TryGetValue(path, out name)) return;
-            var type = typeof(GzipUtil).Assembly.GetType(name);
+            var type = Scenes.TypeOf(name);
             if (type == null) return;
             var c = prefab.AddComponent(type);
             Engine.FillSerializedFields(c);

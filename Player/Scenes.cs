@@ -23,12 +23,12 @@ namespace Player
             [Splash] = new[] { "ReferenceManagerSplash", "PerfManager", "LoginManager", "HandleSocialEvents", "PopupManager", "MakerAssets",
                 "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
-                "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader",
+                "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView",
                 "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
-                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer" },
+                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "GameMaker", "DesktopInputManager", "ShapePanelManager", "VoxelPanelManager", "ShapeExplorer" },
+                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager", "ShapeExplorer" },
         };
 
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
@@ -41,6 +41,7 @@ namespace Player
             ["UserSettings.pointsFill"] = new[] { "UISprite" },
             ["SocialManager.versionLabel"] = new[] { "BoxCollider" },
             ["PopupManager.popupInfoPrefab"] = new[] { "SimplePopup" },
+            ["UniflowGallery.m_rThumbnailPrefab"] = new[] { "MeshRenderer" },
             ["PopupManager.loadingIndicatorPrefab"] = new[] { "LoadingIndicator", "UIPanel" },
             ["PopupManager.popupInfo2RowPrefab"] = new[] { "SimplePopup" },
             ["UserSettings.incomingPointsFill"] = new[] { "UISprite" },
@@ -66,7 +67,7 @@ namespace Player
                 }
         }
 
-        static Type TypeOf(string name)
+        internal static Type TypeOf(string name)
         {
             foreach (var a in new[] { Game, typeof(UICamera).Assembly, typeof(GameObject).Assembly })
             {
