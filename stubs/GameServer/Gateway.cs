@@ -70,6 +70,8 @@ namespace GameServer
                 case "GetRandomUsername": return Reply(1, "randomUsername", FreeName(Get(f, "original", "Maker")));
                 case "CreateAccountWithUsername": return CreateAccount(f);
                 case "LoginUser": return Login(f);
+                // No region of this server asks for the censored character.
+                case "GetShouldCensor": return Reply(1, "censor", false);
             }
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
