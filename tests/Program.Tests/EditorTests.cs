@@ -400,6 +400,26 @@ namespace Program.Tests
             }
         }
     
+        // The printer panel as its scene holds it: the printer button prefab, the grid in its scroll
+        // view, the refresh button's parts, the search progress bar in its own panel.
+        static PrinterManager PrinterPanel()
+        {
+            PrinterManager printers = PrinterManager.Instance;
+            GameObject prefab = printers.printerButton;
+            prefab.AddComponent<UISprite>();
+            prefab.AddComponent<UIButton>();
+            Engine.FillSerializedFields(prefab.AddComponent<PrinterButton>());
+            printers.printerButtonGrid.SetParent(new GameObject("scroll").AddComponent<UIScrollView>().transform);
+            printers.printerButtonGrid.gameObject.AddComponent<UIGrid>();
+            foreach (string part in new[] { "border", "inner", "icon" })
+                new GameObject(part).AddComponent<UISprite>().transform.SetParent(printers.refreshPrinterListButton.transform);
+            printers.refreshPrinterListButton.gameObject.AddComponent<BoxCollider>();
+            var progressPanel = new GameObject("printer list progress");
+            progressPanel.transform.SetParent(printers.transform);
+            printers.phonePrinterListProgressBar.transform.SetParent(progressPanel.transform);
+            return printers;
+        }
+
         [Fact]
         public void PrinterPanelFollowsTheSearchTheChoiceAndThePrintersReports()
         {
@@ -408,21 +428,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 OpenEditor(server.Address);
-                PrinterManager printers = PrinterManager.Instance;
-                // The panel as its scene holds it: the printer button prefab, the grid in its scroll
-                // view, the refresh button's parts.
-                GameObject prefab = printers.printerButton;
-                prefab.AddComponent<UISprite>();
-                prefab.AddComponent<UIButton>();
-                Engine.FillSerializedFields(prefab.AddComponent<PrinterButton>());
-                printers.printerButtonGrid.SetParent(new GameObject("scroll").AddComponent<UIScrollView>().transform);
-                printers.printerButtonGrid.gameObject.AddComponent<UIGrid>();
-                foreach (string part in new[] { "border", "inner", "icon" })
-                    new GameObject(part).AddComponent<UISprite>().transform.SetParent(printers.refreshPrinterListButton.transform);
-                printers.refreshPrinterListButton.gameObject.AddComponent<BoxCollider>();
-                var progressPanel = new GameObject("printer list progress");
-                progressPanel.transform.SetParent(printers.transform);
-                printers.phonePrinterListProgressBar.transform.SetParent(progressPanel.transform);
+                PrinterManager printers = PrinterPanel();
                 Func<string[]> listed = () => printers.printerButtonGrid.Cast<Transform>().Where(t => t != null).Select(t => t.name).OrderBy(n => n).ToArray();
 
                 // The printers' replies arrive one by one; the list is made a second after the last.
@@ -456,6 +462,38 @@ namespace Program.Tests
                 printers.OnConnectFail("OtherUser:Sam");
                 Assert.Equal(EnuConnectionProcessState.OtherUserConnected, printers.connectionProcessStatus);
                 Assert.Equal("Sam", printers.otherUserName);
+            }
+        }
+
+        [Fact]
+        public void PrintStartsOneSliceWithItsSettingsAndCancelDropsItsLateGcode()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                string design = editor.GetDesign().globalUID;
+                PrinterManager printers = PrinterPanel();
+                printers.currentPrinter = "MiniToy_A,10.0.0.5";
+                printers.OnConnected("STA");
+                PlayerPrefs.SetFloat("PrintSpeedQuality", 0.44f);
+                PlayerPrefs.SetInt("PrintSupports", 0);
+
+                printers.StartPrint();
+                Assert.Equal(EnuPrinterState.PrintGeneratingSTL, printers.printerStatus);
+                Assert.Equal(design, PlayerPrefs.GetString("PrintProcessStartedForDesign"));
+                Assert.Equal("-quality-0.4-strength-0.6-supports-f", PlayerPrefs.GetString("PrintProcessStartedSettings"));
+                // While that slice is pending, another print does not replace it.
+                printers.StartPrint(false, "another-design");
+                Assert.Equal(design, PlayerPrefs.GetString("PrintProcessStartedForDesign"));
+
+                printers.CancelPrint();
+                Assert.Equal(EnuPrinterState.Idle, printers.printerStatus);
+                Assert.Equal("", PlayerPrefs.GetString("PrintProcessStartedForDesign"));
+                printers.OnGcodeReceived(design + "-quality-0.4-strength-0.6-supports-f");
+                Assert.Equal(EnuPrinterState.Idle, printers.printerStatus);
             }
         }
 }
