@@ -75,6 +75,37 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ImportedDesignJoinsTheCanvasAsOneGroupWithNewIds()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                GameObject own = editor.AddShape("", "cube", new Vector3(0, 0, 0));
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                // Another design of two shapes, kept on this machine.
+                var other = new DesignInfo { globalUID = "tower", title = "Tower", designType = EnuDesignType.Shaper, modificationDate = System.DateTime.Now, isDataLoaded = true };
+                other.shapeList.Add(DataModelShape.CreateShape("cube", "", new Vector3(20, 0, 0), Vector3.one));
+                other.shapeList.Add(DataModelShape.CreateShape("cube", "", new Vector3(20, 10, 0), Vector3.one));
+                other.SaveMetadata(false);
+
+                editor.ImportDesign(other);
+                for (int i = 0; i < 120; i++) Engine.Step(0.02f);
+
+                var imported = editor.shapeCanvas.shapesDict.Values.Where(g => g != own).Select(g => g.GetComponent<ViewShape>()).ToList();
+                Assert.Equal(2, imported.Count);
+                Assert.Equal(new[] { new Vector3(20, 0, 0), new Vector3(20, 10, 0) }, imported.Select(v => v.transform.position).OrderBy(p => p.y));
+                Assert.Equal(3, editor.shapeCanvas.shapesDict.Keys.Distinct().Count());
+                Assert.Single(imported.Select(v => v.dataModelShape.modelBase.groupUID).Distinct());
+                Assert.NotEqual(own.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID, imported[0].dataModelShape.modelBase.groupUID);
+                Assert.Single(imported, v => v.dataModelShape.modelBase.isGroupKing);
+            }
+        }
+
+        [Fact]
         public void DoodleKeptInADesignReadsBackAsTheSameCurves()
         {
             var curve = new FSA.Curve3();
