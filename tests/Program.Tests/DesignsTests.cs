@@ -106,6 +106,37 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void CustomisingAnotherUsersDesignMakesANewRemixOfIt()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                var source = new DesignInfo { globalUID = "castle", title = "Castle", authorID = 99, authorName = "Ada", designType = EnuDesignType.Shaper, description = "mine" };
+                source.tagDatas.Add(new DataModelTag { text = "tower" });
+                source.shapeList.Add(DataModelShape.CreateShape("cube", "", new Vector3(10, 0, 0), Vector3.one));
+
+                editor.LoadDesign(source, null, null, EnuDesignType.Shaper, true, false);
+                editor.StartCoroutine(editor.FillCanvas(null));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+
+                DesignInfo remix = editor.GetDesign();
+                Assert.NotEqual("castle", remix.globalUID);
+                Assert.Equal("castle", remix.parentUID);
+                Assert.Equal("Castle", remix.parentTitle);
+                Assert.Equal("Ada", remix.parentAuthorName);
+                Assert.Equal("castle", remix.baseParentUID);
+                // Another user's tags and description stay with their design.
+                Assert.Empty(remix.tagDatas);
+                Assert.NotEqual("mine", remix.description);
+                ViewShape copied = editor.shapeCanvas.shapesDict.Values.Single().GetComponent<ViewShape>();
+                Assert.Equal(new Vector3(10, 0, 0), copied.transform.localPosition);
+                Assert.NotSame(source.shapeList[0], copied.dataModelShape);
+            }
+        }
+
+        [Fact]
         public void DoodleKeptInADesignReadsBackAsTheSameCurves()
         {
             var curve = new FSA.Curve3();
