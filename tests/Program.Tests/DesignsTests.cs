@@ -137,6 +137,40 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void WorkDoneBeforeLoginMovesIntoTheUsersFolderAndTheFoldersNameTheUsers()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                EditorTests.OpenEditor(server.Address);
+                MakerAssets assets = MakerAssets.Instance;
+                SocialManager social = SocialManager.Instance;
+                assets.SetPaths(true);
+                SavedDesign("before-login", 0);
+                Directory.CreateDirectory(MakerAssets.PATH_ROOT + "stray");
+
+                social.m_sUsername = "Ada_L";
+                social.m_sPassword = "9f86d081";
+                social.m_nUserID = 42;
+                assets.RenameTempPath();
+                assets.SetPaths();
+                Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + "before-login.psv"));
+                Assert.EndsWith("/Ada_L_9f86d081_42/Designs/", MakerAssets.PATH_DESIGNS);
+
+                social.m_sUsername = "Bob";
+                social.m_nUserID = 7;
+                assets.SetPaths();
+                var users = assets.GetLocalUsers().OrderBy(u => u.id).ToList();
+                Assert.Equal(new[] { "Bob", "Ada_L" }, users.Select(u => u.username));
+                Assert.Equal(new[] { 7, 42 }, users.Select(u => u.id));
+                Assert.Equal("9f86d081", users[1].password);
+                // A folder that names no user is not kept.
+                Assert.False(Directory.Exists(MakerAssets.PATH_ROOT + "stray"));
+            }
+        }
+
+        [Fact]
         public void DoodleKeptInADesignReadsBackAsTheSameCurves()
         {
             var curve = new FSA.Curve3();
