@@ -235,6 +235,7 @@ namespace Program.Tests
             ReferenceManagerStart.Instance.currentColor = null;
             ReferenceManagerStart.Instance.shapePanelManager = ShapePanelManager.Instance;
             ReferenceManagerEditor.Instance.doodlerObject.SetActive(false);
+            ReferenceManagerStart.Instance.challengePanel.SetActive(false); // shown only while a challenge is open
             ReferenceManagerEditor.Instance.baseInnerRenderer.gameObject.AddComponent<BoxCollider>();
             ShapeEditor.Instance.meshCreator.SetActive(false);
             MakerAssets.Instance.SetPaths(true);
@@ -494,6 +495,36 @@ namespace Program.Tests
                 Assert.Equal("", PlayerPrefs.GetString("PrintProcessStartedForDesign"));
                 printers.OnGcodeReceived(design + "-quality-0.4-strength-0.6-supports-f");
                 Assert.Equal(EnuPrinterState.Idle, printers.printerStatus);
+            }
+        }
+
+        [Fact(Skip = "not yet running: the subtract is not applied to the selected shape (ViewShape.appliedCSG stays false), so SetBoolean(None) falls back to a plain shape whose collision mesh has no uv and CreateMeshFromBoolean's Array.Copy (ShapeCanvas.cs:1671) throws")]
+        public void SubtractingOneShapeFromAnotherMakesANewSavedMeshShape()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                GameObject block = editor.AddShape("", "cube", new Vector3(0, 0, 0));
+                GameObject hole = editor.AddShape("", "cube", new Vector3(0.25f, 0, 0));
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                new GameObject("SpecialModeUI").AddComponent<SpecialModeUIController>(); // the prefab Prefabs/SpecialModeUI
+                editor.selectedShapes.Clear();
+                editor.selectedShapes.Add(hole);
+                editor.EnterBooleanMode();
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                editor.SetBoolean(ModifierType.None);
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+
+                ViewShape merged = editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).Single(v => !v.dataModelShape.modelBase.wasMergedByBoolean);
+                string meshUid = merged.dataModelShape.modelBase.meshUID;
+                Assert.NotEqual("cube", meshUid);
+                Assert.True(File.Exists(MakerAssets.PATH_MESHES + meshUid + ".msh"));
+                Assert.True(block.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
+                Assert.True(hole.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
             }
         }
 }
