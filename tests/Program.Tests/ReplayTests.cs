@@ -1,0 +1,79 @@
+using System;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The pro training replayer of the editor scene: the learn challenge's countdown.
+    /// </summary>
+    public class ReplayTests
+    {
+        /// <summary>The replayer of the editor scene.</summary>
+        static ReplayManager MakeReplayManager()
+        {
+            var go = new GameObject("ReplayManager");
+            go.SetActive(false);
+            var replay = go.AddComponent<ReplayManager>();
+            Engine.FillSerializedFields(replay);
+            go.SetActive(true);
+            return replay;
+        }
+
+        static TimerDisplay MakeTimer()
+        {
+            var go = new GameObject("TimerDisplay");
+            go.SetActive(false);
+            var timer = go.AddComponent<TimerDisplay>();
+            Engine.FillSerializedFields(timer);
+            go.SetActive(true);
+            return timer;
+        }
+
+        [Fact]
+        public void LearnTimerCountsDownHoldsWhilePausedAndExpiresOnce()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                ReplayManager replay = MakeReplayManager();
+                replay.learnMaxTime = 30;
+                TimerDisplay timer = MakeTimer();
+                // The editor's colour picker, hidden until opened (an open one holds the countdown).
+                ReferenceManagerStart.Instance.shaperCustomColorPickerPanel.SetActive(false);
+                int expired = 0;
+
+                timer.StartTimer(3, () => expired++);
+                Engine.Step(1f);
+                Assert.Equal(2f, timer.TimeRemaining, 3);
+                Assert.Equal("02", timer.timerLabel.text);
+
+                // Paused, no time passes; the pause panel shows only when asked for.
+                timer.SetTimerPaused(true, true);
+                Assert.True(timer.pausePanel.activeSelf);
+                Engine.Step(1f);
+                Assert.Equal(2f, timer.TimeRemaining, 3);
+                timer.SetTimerPaused(false);
+                Assert.False(timer.pausePanel.activeSelf);
+
+                // Time left shows red in the last five seconds; running out calls back once.
+                Assert.Equal(Colours.Instance.warmRed, timer.ringSprite.color);
+                for (int i = 0; i < 5; i++) Engine.Step(1f);
+                Assert.Equal(1, expired);
+                Assert.Equal(0f, timer.TimeRemaining);
+
+                // A disabled timer holds nothing and ignores pausing.
+                timer.StartTimer(20, () => expired++);
+                Engine.Step(1f);
+                Assert.Equal(Colours.Instance.lime, timer.ringSprite.color);
+                timer.Disable();
+                Assert.Equal("-", timer.timerLabel.text);
+                Assert.Equal(0f, timer.TimeRemaining);
+                timer.SetTimerPaused(true, true);
+                Assert.False(timer.pausePanel.activeSelf);
+                for (int i = 0; i < 25; i++) Engine.Step(1f);
+                Assert.Equal(1, expired);
+            }
+        }
+    }
+}
