@@ -93,5 +93,63 @@ namespace Program.Tests
             script.TriggerEvent(Script.OnTouch);
             Assert.Equal(0, kit.GameScore);
         }
+
+        [Fact]
+        public void ScriptEndsTheGameWonOrLostWithItsScore()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                // The editor scene's game kit, its avatar a hero that walks the game, and the
+                // commands the scripts name.
+                var kitGo = new GameObject("GameKit");
+                kitGo.SetActive(false);
+                var kit = kitGo.AddComponent<GameKit>();
+                kit.avatar = new GameObject("Avatar", typeof(Animator), typeof(MazeAvatar));
+                kit.avatar.AddComponent<Hero>().voiceName = "VK";
+                kit.commandDictionary = new CommandDictionary
+                {
+                    { Script.CommandAddPoints.name, ScriptableObject.CreateInstance<AddScore>() },
+                    { Script.CommandWin.name, ScriptableObject.CreateInstance<WinGame>() },
+                    { Script.CommandLose.name, ScriptableObject.CreateInstance<LoseGame>() },
+                };
+                Engine.FillSerializedFields(kit);
+                kitGo.SetActive(true);
+                GameMaker.Instance.activeGame = kit;
+                DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.playGame;
+
+                // Touching the goal scores 3 and wins; touching the trap loses.
+                var goal = new GameObject("Goal").AddComponent<Script>();
+                goal.Deserialise(new List<DataModelGameKitAtom>
+                {
+                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Event, str = Script.OnTouch.name },
+                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandAddPoints.name },
+                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Int, i = 3 },
+                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandWin.name },
+                });
+                var trap = new GameObject("Trap").AddComponent<Script>();
+                trap.Deserialise(new List<DataModelGameKitAtom>
+                {
+                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Event, str = Script.OnTouch.name },
+                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandLose.name },
+                });
+
+                goal.TriggerEvent(Script.OnTouch);
+                Assert.True(kit.endGamePanel.activeSelf);
+                Assert.Equal("You win!", kit.endGameHeaderLabel.text);
+                Assert.Equal("3", kit.endGameScoreLabel.text);
+                Assert.True(kit.confettiParticle.activeSelf);
+                // A player of someone's game is not offered to make one.
+                Assert.False(kit.endGameMakeButton.activeSelf);
+
+                // Tried from the editor, the same game lost offers to go back to making it.
+                DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.normal;
+                trap.TriggerEvent(Script.OnTouch);
+                Assert.Equal("GAME OVER", kit.endGameHeaderLabel.text);
+                Assert.Equal("3", kit.endGameScoreLabel.text);
+                Assert.False(kit.confettiParticle.activeSelf);
+                Assert.True(kit.endGameMakeButton.activeSelf);
+            }
+        }
     }
 }
