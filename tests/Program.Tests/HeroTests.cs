@@ -210,5 +210,44 @@ namespace Program.Tests
                 Assert.Equal("0", editor.meshPriceInput.value);
             }
         }
+
+        [Fact]
+        public void SkinAndHairPaletteColoursPickedEarlierAreBackInTheNextSession()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                Engine.Reset();
+                Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobs567-" + System.Guid.NewGuid().ToString("N"));
+                Color32 skin = new Color32(210, 160, 120, 255);
+                Color32 hair = new Color32(20, 200, 90, 128);
+                // Colours the player put on the palette last time, as the colour picker keeps them.
+                PlayerPrefs.SetInt("HeroSkinColour_Skin2", ColorPicker.ColorToInt(skin));
+                PlayerPrefs.SetInt("HeroHairColour_3", ColorPicker.ColorToInt(hair));
+
+                Player.Program.Start(server.Address);
+                Player.Scenes.Build("Maker3DStart");
+                // The editor scene's hero editor, with its palette buttons as the scene holds them.
+                Player.Scenes.Build("Maker3DEditor", c =>
+                {
+                    var editor = c as HeroEditor;
+                    if (editor == null) return;
+                    editor.hairColours = new Color[5];
+                    editor.skinButtonParent = new GameObject("SkinButtons").transform;
+                    foreach (var name in new[] { "Skin1", "Skin2" })
+                    {
+                        Transform button = Child(editor.skinButtonParent.gameObject, name);
+                        Child(button.gameObject, "Colour").gameObject.AddComponent<UISprite>().color = Color.white;
+                    }
+                    editor.heroFinishPanel = new GameObject("HeroFinishPanel");
+                    Child(editor.heroFinishPanel, "Finish").gameObject.AddComponent<UIButton>();
+                });
+
+                HeroEditor he = HeroEditor.Instance;
+                Assert.Equal((Color)skin, he.skinButtonParent.Find("Skin2").GetChild(0).GetComponent<UISprite>().color);
+                Assert.Equal(Color.white, he.skinButtonParent.Find("Skin1").GetChild(0).GetComponent<UISprite>().color);
+                Assert.Equal((Color)hair, he.hairColours[3]);
+                Assert.Equal(new Color(0, 0, 0, 0), he.hairColours[0]);
+            }
+        }
     }
 }
