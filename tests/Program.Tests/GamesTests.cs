@@ -167,5 +167,43 @@ namespace Program.Tests
                 Assert.Equal(3, Count(server, "UpdateUserChallenge"));
             }
         }
+
+        /// <summary>The game started with the quality the player chose last time.</summary>
+        static PerfManager StartWithQuality(GameServer.Server server, int saved)
+        {
+            Engine.Reset();
+            Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobs567-" + Guid.NewGuid().ToString("N"));
+            PlayerPrefs.SetInt("QualityLevel", saved);
+            Player.Program.Start(server.Address);
+            Engine.Step();
+            return PerfManager.Instance;
+        }
+
+        [Fact]
+        public void SavedQualityIsEitherTheLowOrTheHighLevelWithItsAntiAliasing()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // A level above high (from the old quality popup) starts high: shaders and 4x anti-aliasing.
+                PerfManager perf = StartWithQuality(server, 5);
+                Assert.Equal(3, QualitySettings.GetQualityLevel());
+                Assert.True(perf.highQualityShadersOn);
+                Assert.Equal(4, QualitySettings.antiAliasing);
+                Assert.False(UserSettings.Instance.qualityToggle.value);
+
+                // Anything below high starts low, with the low-quality toggle on.
+                perf = StartWithQuality(server, 2);
+                Assert.Equal(0, QualitySettings.GetQualityLevel());
+                Assert.False(perf.highQualityShadersOn);
+                Assert.Equal(0, QualitySettings.antiAliasing);
+                Assert.True(UserSettings.Instance.qualityToggle.value);
+
+                // The settings' choice is kept for the next start.
+                perf.SetQuality(5);
+                Assert.Equal(8, QualitySettings.antiAliasing);
+                Assert.False(perf.highQualityShadersOn);
+                Assert.Equal(5, PlayerPrefs.GetInt("QualityLevel"));
+            }
+        }
     }
 }
