@@ -249,5 +249,82 @@ namespace Program.Tests
                 Assert.Equal(new Color(0, 0, 0, 0), he.hairColours[0]);
             }
         }
+
+        /// <summary>The dialogue box of the splash scene, its label typing with a typewriter as the scene's label does.</summary>
+        private static MECharacterManager MakeDialogueBox()
+        {
+            var go = new GameObject("MECharacterManager");
+            go.SetActive(false);
+            var manager = go.AddComponent<MECharacterManager>();
+            manager.dialogueTextLabel = new GameObject("DialogueText").AddComponent<UILabel>();
+            manager.dialogueTextLabel.gameObject.AddComponent<TypewriterEffect>();
+            manager.dialogueTextLabel.transform.parent = go.transform;
+            Engine.FillSerializedFields(manager);
+            go.SetActive(true);
+            return manager;
+        }
+
+        private static MECharacter MakeGuide()
+        {
+            var npcGo = new GameObject("Guide");
+            npcGo.SetActive(false);
+            npcGo.AddComponent<Animator>();
+            var npc = npcGo.AddComponent<MECharacter>();
+            npc.loadType = MECharacter.LoadType.UserId;
+            npc.userId = 7;
+            npc.username = "Guide";
+            npc.dialogueFileName = "guide";
+            npc.playerEngageTransform = new GameObject("EngageHere").transform;
+            npcGo.SetActive(true);
+            return npc;
+        }
+
+        [Fact(Skip = "waits for the NGUI stand-in's TypewriterEffect to keep typing a text set after an empty one (jobs567's report)")]
+        public void CharacterSpeaksTheDialogueOfItsFileForThePlayersStage()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                GamesTests.LogIn(server, "Talker");
+                MakerAssets.Instance.SetPaths(false);
+                MECharacterManager box = MakeDialogueBox();
+                string lang = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode;
+                System.IO.File.WriteAllText(MakerAssets.PATH_DIALOGUES + lang + "_guide_7.txt",
+                    "NewUser\r\nNext:Hello {text|USERNAME}!{anim|wave}:1\r\nYesNo:Build a rocket?:2:3\r\nEnd:Great:-1\r\nEnd:Maybe later:-1\r\n"
+                    + "Offline\r\nEnd:No connection here:-1\r\nDefault\r\nEnd:Hi again:-1\r\n");
+
+                // An NPC of the world: when it wakes, it reads its dialogue file.
+                MECharacter npc = MakeGuide();
+
+                // A new user hears the new-user dialogue, with its name filled in; a press
+                // finishes the typing.
+                Onboarding.Instance.phase = Onboarding.Phase.NewUserIntro;
+                npc.ZoomedIn();
+                Assert.Equal(Dialogue.Condition.NewUser, npc.activeDialogue.condition);
+                Assert.True(box.dialogueBox.activeSelf);
+                box.DialogueBoxPressed();
+                Assert.Equal("Hello TALKER!", box.dialogueTextLabel.text);
+
+                // The next press moves on to the question, which waits for yes or no.
+                box.DialogueBoxPressed();
+                box.DialogueBoxPressed();
+                Assert.Equal("Build a rocket?", box.dialogueTextLabel.text);
+                Assert.True(box.dialogueYesNoButtons.activeSelf);
+                box.DialogueBoxPressed();
+                Assert.Equal("Build a rocket?", box.dialogueTextLabel.text);
+                box.SpeechNegativePressed();
+                box.DialogueBoxPressed();
+                Assert.Equal("Maybe later", box.dialogueTextLabel.text);
+
+                // Past the intro and with the connection lost, the offline dialogue is spoken.
+                Onboarding.Instance.phase = Onboarding.Phase.Unlocked;
+                SocialManager.Instance.m_bIsConnectedToInternet = false;
+                npc = MakeGuide();
+                npc.ZoomedIn();
+                Assert.Equal(Dialogue.Condition.Offline, npc.activeDialogue.condition);
+                box.DialogueBoxPressed();
+                Assert.Equal("No connection here", box.dialogueTextLabel.text);
+            }
+        }
     }
 }
