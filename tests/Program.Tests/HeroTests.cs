@@ -279,7 +279,7 @@ namespace Program.Tests
             return npc;
         }
 
-        [Fact(Skip = "waits for the NGUI stand-in's TypewriterEffect to keep typing a text set after an empty one (jobs567's report)")]
+        [Fact]
         public void CharacterSpeaksTheDialogueOfItsFileForThePlayersStage()
         {
             using (var server = new GameServer.Server().Start())

@@ -281,7 +281,7 @@ public class TypewriterEffect : MonoBehaviour
     {
         if (!mActive) return;
         mActive = false;
-        if (!mReset) { mCurrentOffset = mFullText.Length; if (mLabel != null) mLabel.text = mFullText; }
+        if (!mReset && !string.IsNullOrEmpty(mFullText)) { mCurrentOffset = mFullText.Length; if (mLabel != null) mLabel.text = mFullText; }
         if (notify) EventDelegate.Execute(onFinished);
     }
 
@@ -299,6 +299,7 @@ public class TypewriterEffect : MonoBehaviour
             mNextChar = Time.unscaledTime;
         }
         if (mLabel == null) { mActive = false; return; }
+        if (string.IsNullOrEmpty(mFullText)) return;
         while (mCurrentOffset < mFullText.Length && mNextChar <= Time.unscaledTime)
         {
             mCurrentOffset++;
