@@ -171,6 +171,40 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void EditorSavesTheDesignWithItsPicturesAndAutosavesOnlyAfterAChange()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                DesignManager.Instance.ownerOfCurrentDesign = true; // what ConfigureEditor sets for a new design (its panels are scene art)
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                editor.AddShape("", "cube", new Vector3(10, 0, 0));
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                string uid = editor.GetDesign().globalUID;
+                string file = MakerAssets.PATH_DESIGNS + uid + ".psv";
+                // The autosave every 30 s keeps the edits on this machine.
+                editor.AutoSaveDesignLocal();
+                var saved = new DesignInfo();
+                Assert.True(saved.Deserialize(File.ReadAllBytes(file)));
+                Assert.Single(saved.shapeList);
+
+                editor.SaveCanvas(false);
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.True(File.Exists(file));
+                Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + ".jpg"));
+                Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + "_thumb.jpg"));
+
+                // Nothing changed since: the autosave leaves the file alone.
+                File.Delete(file);
+                editor.AutoSaveDesignLocal();
+                Assert.False(File.Exists(file));
+            }
+        }
+
+        [Fact]
         public void DoodleKeptInADesignReadsBackAsTheSameCurves()
         {
             var curve = new FSA.Curve3();

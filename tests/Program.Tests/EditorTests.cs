@@ -200,10 +200,11 @@ namespace Program.Tests
             var managers = new GameObject("editor managers");
             managers.SetActive(false);
             foreach (var type in new[] { typeof(PopupTutorials), typeof(TextPanelState), typeof(PrecisionToolUIManager), typeof(ShapeCapture),
-                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours), typeof(PopulateAssets) })
+                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours), typeof(PopulateAssets), typeof(CompleteStepsHandler) })
                 Engine.FillSerializedFields(managers.AddComponent(type));
             managers.SetActive(true);
             Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<CameraOrbit>());
+            Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<UIViewport>());
             Engine.Step(0.02f);
 
             // A scene leaves no serialized field of an array or a [Serializable] class null: one it
@@ -236,6 +237,7 @@ namespace Program.Tests
             ReferenceManagerStart.Instance.shapePanelManager = ShapePanelManager.Instance;
             ReferenceManagerEditor.Instance.doodlerObject.SetActive(false);
             ReferenceManagerStart.Instance.challengePanel.SetActive(false); // shown only while a challenge is open
+            CompleteStepsHandler.Instance.completeMasterPanel.SetActive(false); // shown only when a design is finished
             ReferenceManagerEditor.Instance.baseInnerRenderer.gameObject.AddComponent<BoxCollider>();
             ShapeEditor.Instance.meshCreator.SetActive(false);
             MakerAssets.Instance.SetPaths(true);
