@@ -171,5 +171,23 @@ namespace Program.Tests
                 Assert.Equal(sm.m_nUserID, fetched.authorID);
             }
         }
+
+        [Fact(Skip = "OnLoggedOut resets the cached characters' heroes, whose model (a Renderer child) is art that the prefab stand-in does not make: Hero.Clear, Hero.cs:173")]
+        public void LogOutEndsTheServerSessionAndForgetsTheStoredPassword()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialLeaver");
+                PlayerPrefs.SetString("PasswordHash", sm.m_sPassword);
+                PlayerPrefs.SetInt("AutoLogin", 1);
+                LoginManager.Instance.massLoginScreen.SetActive(false);
+
+                LoginManager.Instance.LogOut();
+
+                Assert.Equal("", PlayerPrefs.GetString("PasswordHash"));
+                Assert.Equal(0, PlayerPrefs.GetInt("AutoLogin"));
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("LogoutUser") && !sm.m_bIsLoggedIn));
+            }
+        }
     }
 }
