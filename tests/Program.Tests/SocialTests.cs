@@ -189,5 +189,52 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("LogoutUser") && !sm.m_bIsLoggedIn));
             }
         }
+
+        static DataModelMesh NewMesh(SocialManager sm)
+        {
+            var mesh = new DataModelMesh
+            {
+                uniqueID = Guid.NewGuid().ToString(), meshName = "Star", meshType = DataModel.MeshType.Shape, ownerID = sm.m_nUserID,
+                vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) },
+                triangles = new[] { 0, 1, 2 },
+                uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1) },
+            };
+            MeshManager.Instance.AddMeshData(mesh);
+            return mesh;
+        }
+
+        [Fact]
+        public void NewMeshIsUploadedAndMarkedAsOnTheServerByTheReply()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialMeshMaker");
+                var mesh = NewMesh(sm);
+
+                HandleSocialEvents.Instance.AddMesh(mesh);
+
+                Assert.False(mesh.isOnServer);
+                Assert.True(AccountsTests.RunUntil(() => mesh.isOnServer));
+                Assert.Contains("AddMesh", server.Gateway.Received);
+            }
+        }
+
+        [Fact(Skip = "The server stand-in answers GetMeshData with a list of rows; HandleSocialEvents.GetMeshDataReply reads MeshUID, encode and ModificationDate at the top (see the report)")]
+        public void UploadedMeshGeometryComesBackFromTheServer()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialMeshFetcher");
+                var mesh = NewMesh(sm);
+                HandleSocialEvents.Instance.AddMesh(mesh);
+                Assert.True(AccountsTests.RunUntil(() => mesh.isOnServer));
+                mesh.vertices = new Vector3[0];
+
+                sm.GetMeshData(mesh.uniqueID, HandleSocialEvents.Instance.gameObject);
+
+                Assert.True(AccountsTests.RunUntil(() => mesh.vertices.Length == 3));
+                Assert.Equal(new Vector3(1, 0, 0), mesh.vertices[1]);
+            }
+        }
     }
 }
