@@ -116,6 +116,40 @@ namespace Program.Tests
             Assert.Contains("newmtl Paint", File.ReadAllText(Path.Combine(folder, "ExportedObj.mtl")));
         }
 
+        static int[] FaceVertices(string line)
+        {
+            return line.Substring(2).Split(' ', System.StringSplitOptions.RemoveEmptyEntries).Select(corner => int.Parse(corner.Split('/')[0])).ToArray();
+        }
+
+        // Each group's faces name only that group's vertices (OBJ numbers them through the file from 1).
+        internal static void AssertFacesStayInTheirGroups(string[] obj, int groups)
+        {
+            int seen = 0, first = 0, count = 0, groupCount = 0;
+            foreach (string line in obj)
+            {
+                if (line.StartsWith("g ")) { first = seen; count = 0; groupCount++; }
+                else if (line.StartsWith("v ")) { seen++; count++; }
+                else if (line.StartsWith("f "))
+                    Assert.All(FaceVertices(line), v => Assert.InRange(v, first + 1, first + count));
+            }
+            Assert.Equal(groups, groupCount);
+        }
+
+        [Fact(Skip = "waits on a mend: ObjExporter.cs:84-85 adds the three offsets per corner, not per attribute")]
+        public void ObjOfMeshesWithoutTextureCoordinatesKeepsEachFaceOnItsOwnMesh()
+        {
+            Engine.Reset();
+            string folder = Path.Combine(NewDataRoot(), "Export");
+            var material = new Material(Shader.Find("Standard")) { name = "Paint" };
+            MeshFilter first = Triangle("first", Vector3.zero), second = Triangle("second", new Vector3(5, 0, 0));
+            first.gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
+            second.gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
+
+            ObjExporter.MeshesToFile(new[] { first, second }, folder, "Two");
+
+            AssertFacesStayInTheirGroups(File.ReadAllLines(Path.Combine(folder, "Two.obj")), 2);
+        }
+
         [Fact]
         public void LocalMeshesLoadIntoMeshManagerAndBecomeShapeMeshes()
         {
@@ -166,7 +200,7 @@ namespace Program.Tests
             var managers = new GameObject("editor managers");
             managers.SetActive(false);
             foreach (var type in new[] { typeof(PopupTutorials), typeof(TextPanelState), typeof(PrecisionToolUIManager), typeof(ShapeCapture),
-                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours) })
+                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours), typeof(PopulateAssets) })
                 Engine.FillSerializedFields(managers.AddComponent(type));
             managers.SetActive(true);
             Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<CameraOrbit>());
@@ -186,6 +220,9 @@ namespace Program.Tests
                             f.SetValue(behaviour, Activator.CreateInstance(ft));
                     }
             ReferenceManagerSplash.Instance.editorHero.baseModelTransform = new GameObject("Base").transform;
+            var popups = UnityEngine.Object.FindObjectOfType<PopupManager>();
+            popups.loadingIndicatorPrefab.AddComponent<LoadingIndicator>();
+            Engine.FillSerializedFields(popups.popupInfoPrefab.AddComponent<SimplePopup>());
             ShapeManager editor = ShapeManager.Instance;
             editor.cachedShapeUIs = new CachedShapeUIs();
             foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType))) editor.cachedShapeUIs[type] = null;
