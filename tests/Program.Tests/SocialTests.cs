@@ -236,5 +236,36 @@ namespace Program.Tests
                 Assert.Equal(new Vector3(1, 0, 0), mesh.vertices[1]);
             }
         }
+
+        [Fact]
+        public void InappropriateDesignReportAsksForAnEmailAndIsSentOnlyWithAValidOne()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialReporter");
+                // The report popup prefab that the splash scene hands to PopupManager (scene content, made here).
+                var prefab = new GameObject("ReportDesignPopupPrefab");
+                Engine.FillSerializedFields(prefab.AddComponent<ReportPopup>());
+                PopupManager.Instance.reportDesignPrefab = prefab;
+                var popup = PopupManager.Instance.ShowReportPopup(EnuReportPopupType.ReportDesign, Guid.NewGuid().ToString());
+                popup.optionsScreen.buttonNext.AddComponent<UIButton>();
+                popup.optionsScreen.buttonNext.AddComponent<UIButtonScale>();
+                var label = new GameObject("Label3").AddComponent<UILabel>();
+                label.text = "Inappropriate";
+
+                popup.optionsScreen.OnOptionSelect(new GameObject("Option3"), new GameObject("Background3"), label);
+                popup.optionsScreen.OnNextButtonClick();
+                Assert.True(popup.emailInputScreen.gameObject.activeSelf);
+
+                popup.emailInputScreen.emailInput.value = "not an address";
+                popup.emailInputScreen.OnOkButtonClick();
+                popup.emailInputScreen.emailInput.value = "parent@school.org";
+                popup.emailInputScreen.OnOkButtonClick();
+
+                Assert.Equal("parent@school.org", popup.emailAddress);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("ReportAbuse")));
+                Assert.Single(server.Gateway.Received, "ReportAbuse");
+            }
+        }
     }
 }
