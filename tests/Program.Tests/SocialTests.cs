@@ -33,9 +33,9 @@ namespace Program.Tests
         static SocialManager StartLoggedIn(GameServer.Server server, string username)
         {
             var sm = StartGame(server);
+            sm.m_bIsConnectedToInternet = true;
             sm.CreateAccountWithUsername(username, "secret", LoginManager.Instance.gameObject);
             Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
-            sm.m_bIsConnectedToInternet = true;
             return sm;
         }
 
@@ -265,6 +265,25 @@ namespace Program.Tests
                 Assert.Equal("parent@school.org", popup.emailAddress);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("ReportAbuse")));
                 Assert.Single(server.Gateway.Received, "ReportAbuse");
+            }
+        }
+
+        [Fact]
+        public void UserInfoSavedForTheLoggedInUserIsReadBackFromTheUsersFile()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialKeeper");
+                sm.localUserInfo = new UserInfo { realname = "Kim Lee", onboardingStep = 4, hasMadeMaze = true };
+
+                sm.localUserInfo.Save();
+                sm.localUserInfo = null;
+                MakerAssets.Instance.SetLocalUserInfo();
+
+                Assert.True(File.Exists(MakerAssets.PATH_USER_ROOT + sm.m_nUserID + ".user"));
+                Assert.Equal("Kim Lee", sm.localUserInfo.realname);
+                Assert.Equal(4, sm.localUserInfo.onboardingStep);
+                Assert.True(sm.localUserInfo.hasMadeMaze);
             }
         }
     }
