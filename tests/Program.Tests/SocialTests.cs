@@ -286,5 +286,22 @@ namespace Program.Tests
                 Assert.True(sm.localUserInfo.hasMadeMaze);
             }
         }
+
+        [Fact]
+        public void GameMadeFromASavedDesignIsLinkedToTheChallengeTheServerCreates()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialGameMaker");
+                var design = NewDesign(sm, "Maze run");
+                HandleSocialEvents.Instance.SaveChanges(design);
+                Assert.True(AccountsTests.RunUntil(() => design.isSynced));
+
+                sm.AddUserChallenge("Maze run", "Reach the flag", (int)EnuDesignType.Shaper, design.globalUID, (int)Challenge.ChallengeType.maze, HandleSocialEvents.Instance.gameObject);
+
+                Assert.True(AccountsTests.RunUntil(() => design.linkedId > 0));
+                Assert.Equal(1, design.linkedId);
+            }
+        }
     }
 }
