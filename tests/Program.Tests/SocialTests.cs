@@ -9,31 +9,28 @@ namespace Program.Tests
     /// <summary>
     /// The social and settings jobs of the splash scene's managers, each through the game's own calls:
     /// SocialManager builds the request, the server stand-in answers, and HandleSocialEvents (the receiver
-    /// that the game passes) applies the reply. The start scene is loaded the way the game loads it
-    /// (LoginManager.LoadStartScene), because the replies land in its managers (DesignManager, Search).
+    /// that the game passes) applies the reply. The game's connection monitor loads the start scene, whose managers
+    /// (DesignManager, Search) the replies land in.
     /// </summary>
     public class SocialTests
     {
         /// <summary>
-        /// Starts the game in a fresh data folder with the start scene loaded, and makes and logs in an account.
-        /// The connection state is set online by hand: the game's own connection test does not run on the
-        /// engine stand-in yet (see the report), and the jobs below only act while online.
+        /// Starts the game in a fresh data folder and steps it until its connection monitor has reached the server
+        /// (AppOpen) and loaded the start scene, as the game does before its login screen.
         /// </summary>
         static SocialManager StartGame(GameServer.Server server)
         {
             Engine.Reset();
             Application.dataRoot = Path.Combine(Path.GetTempPath(), "social-tests-" + Guid.NewGuid().ToString("N"));
             Player.Program.Start(server.Address);
-            SocialManager.usingWebPipe = false;
-            LoginManager.Instance.StartCoroutine(LoginManager.Instance.LoadStartScene());
-            Assert.True(AccountsTests.RunUntil(() => ReferenceManagerStart.Instance != null && DesignManager.Instance != null));
+            Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsConnectedToInternet && ReferenceManagerStart.Instance != null && DesignManager.Instance != null));
             return SocialManager.Instance;
         }
 
+        /// <summary>Starts the game and makes and logs in an account through it.</summary>
         static SocialManager StartLoggedIn(GameServer.Server server, string username)
         {
             var sm = StartGame(server);
-            sm.m_bIsConnectedToInternet = true;
             sm.CreateAccountWithUsername(username, "secret", LoginManager.Instance.gameObject);
             Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
             return sm;
