@@ -300,5 +300,24 @@ namespace Program.Tests
                 Assert.Equal(1, design.linkedId);
             }
         }
+
+        [Fact]
+        public void ConnectionMonitorGoesOnlineWithAppOpenOrStaysOfflineWhenNoServerAnswers()
+        {
+            SocialManager sm;
+            using (var server = new GameServer.Server().Start())
+            {
+                sm = StartGame(server);
+                Assert.Equal("AppOpen", server.Gateway.Received.First(m => m == "AppOpen" || m == "Ping"));
+            }
+
+            string deadAddress;
+            using (var server = new GameServer.Server().Start()) deadAddress = server.Address;
+            Engine.Reset();
+            Player.Program.Start(deadAddress);
+            sm = SocialManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => !sm.initialConnectionTestInProgress));
+            Assert.False(sm.m_bIsConnectedToInternet);
+        }
     }
 }
