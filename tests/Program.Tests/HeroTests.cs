@@ -210,5 +210,121 @@ namespace Program.Tests
                 Assert.Equal("0", editor.meshPriceInput.value);
             }
         }
+
+        [Fact]
+        public void SkinAndHairPaletteColoursPickedEarlierAreBackInTheNextSession()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                Engine.Reset();
+                Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobs567-" + System.Guid.NewGuid().ToString("N"));
+                Color32 skin = new Color32(210, 160, 120, 255);
+                Color32 hair = new Color32(20, 200, 90, 128);
+                // Colours the player put on the palette last time, as the colour picker keeps them.
+                PlayerPrefs.SetInt("HeroSkinColour_Skin2", ColorPicker.ColorToInt(skin));
+                PlayerPrefs.SetInt("HeroHairColour_3", ColorPicker.ColorToInt(hair));
+
+                Player.Program.Start(server.Address);
+                Player.Scenes.Build("Maker3DStart");
+                // The editor scene's hero editor, with its palette buttons as the scene holds them.
+                Player.Scenes.Build("Maker3DEditor", c =>
+                {
+                    var editor = c as HeroEditor;
+                    if (editor == null) return;
+                    editor.hairColours = new Color[5];
+                    editor.skinButtonParent = new GameObject("SkinButtons").transform;
+                    foreach (var name in new[] { "Skin1", "Skin2" })
+                    {
+                        Transform button = Child(editor.skinButtonParent.gameObject, name);
+                        Child(button.gameObject, "Colour").gameObject.AddComponent<UISprite>().color = Color.white;
+                    }
+                    editor.heroFinishPanel = new GameObject("HeroFinishPanel");
+                    Child(editor.heroFinishPanel, "Finish").gameObject.AddComponent<UIButton>();
+                });
+
+                HeroEditor he = HeroEditor.Instance;
+                Assert.Equal((Color)skin, he.skinButtonParent.Find("Skin2").GetChild(0).GetComponent<UISprite>().color);
+                Assert.Equal(Color.white, he.skinButtonParent.Find("Skin1").GetChild(0).GetComponent<UISprite>().color);
+                Assert.Equal((Color)hair, he.hairColours[3]);
+                Assert.Equal(new Color(0, 0, 0, 0), he.hairColours[0]);
+            }
+        }
+
+        /// <summary>The dialogue box of the splash scene, its label typing with a typewriter as the scene's label does.</summary>
+        private static MECharacterManager MakeDialogueBox()
+        {
+            var go = new GameObject("MECharacterManager");
+            go.SetActive(false);
+            var manager = go.AddComponent<MECharacterManager>();
+            manager.dialogueTextLabel = new GameObject("DialogueText").AddComponent<UILabel>();
+            manager.dialogueTextLabel.gameObject.AddComponent<TypewriterEffect>();
+            manager.dialogueTextLabel.transform.parent = go.transform;
+            Engine.FillSerializedFields(manager);
+            go.SetActive(true);
+            return manager;
+        }
+
+        private static MECharacter MakeGuide()
+        {
+            var npcGo = new GameObject("Guide");
+            npcGo.SetActive(false);
+            npcGo.AddComponent<Animator>();
+            var npc = npcGo.AddComponent<MECharacter>();
+            npc.loadType = MECharacter.LoadType.UserId;
+            npc.userId = 7;
+            npc.username = "Guide";
+            npc.dialogueFileName = "guide";
+            npc.playerEngageTransform = new GameObject("EngageHere").transform;
+            npcGo.SetActive(true);
+            return npc;
+        }
+
+        [Fact]
+        public void CharacterSpeaksTheDialogueOfItsFileForThePlayersStage()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                GamesTests.LogIn(server, "Talker");
+                MakerAssets.Instance.SetPaths(false);
+                MECharacterManager box = MakeDialogueBox();
+                string lang = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode;
+                System.IO.File.WriteAllText(MakerAssets.PATH_DIALOGUES + lang + "_guide_7.txt",
+                    "NewUser\r\nNext:Hello {text|USERNAME}!{anim|wave}:1\r\nYesNo:Build a rocket?:2:3\r\nEnd:Great:-1\r\nEnd:Maybe later:-1\r\n"
+                    + "Offline\r\nEnd:No connection here:-1\r\nDefault\r\nEnd:Hi again:-1\r\n");
+
+                // An NPC of the world: when it wakes, it reads its dialogue file.
+                MECharacter npc = MakeGuide();
+
+                // A new user hears the new-user dialogue, with its name filled in; a press
+                // finishes the typing.
+                Onboarding.Instance.phase = Onboarding.Phase.NewUserIntro;
+                npc.ZoomedIn();
+                Assert.Equal(Dialogue.Condition.NewUser, npc.activeDialogue.condition);
+                Assert.True(box.dialogueBox.activeSelf);
+                box.DialogueBoxPressed();
+                Assert.Equal("Hello TALKER!", box.dialogueTextLabel.text);
+
+                // The next press moves on to the question, which waits for yes or no.
+                box.DialogueBoxPressed();
+                box.DialogueBoxPressed();
+                Assert.Equal("Build a rocket?", box.dialogueTextLabel.text);
+                Assert.True(box.dialogueYesNoButtons.activeSelf);
+                box.DialogueBoxPressed();
+                Assert.Equal("Build a rocket?", box.dialogueTextLabel.text);
+                box.SpeechNegativePressed();
+                box.DialogueBoxPressed();
+                Assert.Equal("Maybe later", box.dialogueTextLabel.text);
+
+                // Past the intro and with the connection lost, the offline dialogue is spoken.
+                Onboarding.Instance.phase = Onboarding.Phase.Unlocked;
+                SocialManager.Instance.m_bIsConnectedToInternet = false;
+                npc = MakeGuide();
+                npc.ZoomedIn();
+                Assert.Equal(Dialogue.Condition.Offline, npc.activeDialogue.condition);
+                box.DialogueBoxPressed();
+                Assert.Equal("No connection here", box.dialogueTextLabel.text);
+            }
+        }
     }
 }
