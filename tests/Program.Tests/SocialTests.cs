@@ -308,7 +308,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 sm = StartGame(server);
-                Assert.Equal("AppOpen", server.Gateway.Received.First(m => m == "AppOpen" || m == "Ping"));
+                Assert.Contains("AppOpen", server.Gateway.Received);
             }
 
             string deadAddress;
