@@ -135,7 +135,7 @@ namespace Program.Tests
             Assert.Equal(groups, groupCount);
         }
 
-        [Fact(Skip = "waits on a mend: ObjExporter.cs:84-85 adds the three offsets per corner, not per attribute")]
+        [Fact]
         public void ObjOfMeshesWithoutTextureCoordinatesKeepsEachFaceOnItsOwnMesh()
         {
             Engine.Reset();
