@@ -85,7 +85,7 @@ namespace GameServer
                 case "PreviewDesign": return DesignData(f, false);
                 case "GetMatchingLevels": return MatchingLevels(user, f);
                 case "AddMesh": return AddMesh(user, f);
-                case "GetMeshData": return MeshRows(Get(f, "MeshUID"));
+                case "GetMeshData": return MeshData(Get(f, "MeshUID"));
                 case "GetMissingMeshes": return MeshRows(Get(f, "MeshIDs"));
                 case "AddComment": return AddComment(user, f);
                 case "GetComments": return Comments(Get(f, "DesignUID"));
@@ -242,6 +242,17 @@ namespace GameServer
                 { "localised_name", m["DisplayName"] }, { "localised_description", m["description"] },
                 { "data_url", AssetRoot + "meshes/" + m["MeshUID"] + ".msh" } }).ToArray();
             return rows.Length == 0 ? Fail("No meshes found") : Reply(1, "meshes", rows);
+        }
+
+        // One mesh with its geometry inline (base64 "encode"), as HandleSocialEvents.GetMeshDataReply reads it.
+        Dictionary<string, object> MeshData(string uid)
+        {
+            var rows = MeshRows(uid);
+            if ((int)rows["result"] != 1) return rows;
+            var reply = ((Dictionary<string, object>[])rows["meshes"])[0];
+            reply["result"] = 1;
+            reply["encode"] = Convert.ToBase64String(files["meshes/" + uid + ".msh"]);
+            return reply;
         }
 
         Dictionary<string, object> AddComment(User user, Dictionary<string, string> f)

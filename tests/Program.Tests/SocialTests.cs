@@ -216,7 +216,7 @@ namespace Program.Tests
             }
         }
 
-        [Fact(Skip = "The server stand-in answers GetMeshData with a list of rows; HandleSocialEvents.GetMeshDataReply reads MeshUID, encode and ModificationDate at the top (see the report)")]
+        [Fact]
         public void UploadedMeshGeometryComesBackFromTheServer()
         {
             using (var server = new GameServer.Server().Start())
