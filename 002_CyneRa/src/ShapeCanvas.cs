@@ -355,14 +355,15 @@ public class ShapeCanvas : MonoBehaviour {
         
         if (ReferenceManagerStart.Instance.currentColor) {
 			// The data model is attached before the colour setters run, because they write into
-			// it. SetupView below then reattaches the same data.
+			// it. They leave the evaluation to SetupView below, which reattaches the same data once
+			// the shape has its mesh.
 			viewShape.dataModelShape = dataShape;
             PaletteColor pc = ReferenceManagerStart.Instance.currentColor.GetComponent<PaletteColor>();
-            viewShape.SetColor( "_Color", ReferenceManagerStart.Instance.currentColor.GetComponent<Renderer>().material.color, ShapeManager.Instance.CurrentTime );
-			viewShape.SetMetallic( pc.metallic, ShapeManager.Instance.currentTime );
-			viewShape.SetSmoothness( pc.smoothness, ShapeManager.Instance.currentTime );
-			viewShape.SetNormalStrength( pc.normalStrength, ShapeManager.Instance.currentTime );
-			viewShape.SetMatcap( pc.matcap, ShapeManager.Instance.currentTime );
+            viewShape.SetColor( "_Color", ReferenceManagerStart.Instance.currentColor.GetComponent<Renderer>().material.color, ShapeManager.Instance.CurrentTime, false );
+			viewShape.SetMetallic( pc.metallic, ShapeManager.Instance.currentTime, false );
+			viewShape.SetSmoothness( pc.smoothness, ShapeManager.Instance.currentTime, false );
+			viewShape.SetNormalStrength( pc.normalStrength, ShapeManager.Instance.currentTime, false );
+			viewShape.SetMatcap( pc.matcap, ShapeManager.Instance.currentTime, false );
         }
         
 		viewShape.SetupView( dataShape, ShapeManager.Instance.currentTime );

@@ -12,7 +12,7 @@ namespace Program.Tests
     /// </summary>
     public class DesignsTests
     {
-        [Fact(Skip = "waits on a mend: UndoRedoType.createShape = Add, the action that ShapeManager.AddShape records (001_part/src/DataModel/UndoRedoType.cs:58)")]
+        [Fact]
         public void UndoRemovesAnAddedShapeAndRedoBringsItBack()
         {
             Engine.Reset();

@@ -284,7 +284,7 @@ namespace Program.Tests
             }
         }
 
-        [Fact(Skip = "waits on a mend: ShapeCanvas.cs:361-365 evaluate the shape before SetupView has given it its mesh")]
+        [Fact]
         public void ShapeAddedWhileAPaletteColourIsPickedTakesThatColour()
         {
             Engine.Reset();
