@@ -11,7 +11,7 @@ using SmartLocalization;
 /// "_extra.png"). The two data files are DataModelMeshBase and DataModelMeshMetadata written by
 /// DataModelSerializer.
 /// </summary>
-public class DataModelMesh : ISearchable
+public class DataModelMesh : DataModelMeshMetadata, ISearchable
 {
     public delegate void MeshChangeHandler();
     public delegate void TextureChangeHandler();
@@ -19,42 +19,7 @@ public class DataModelMesh : ISearchable
     public event MeshChangeHandler onMeshChangedE;
     public event TextureChangeHandler onTextureChangedE;
 
-    public string uniqueID;
-    public string meshName;
-    public MeshType meshType;
-    public int ownerID;
-    public string ownerName;
-    public string designUid;
-    public string parentUID;
-    public string category;
-    public string languageCode;
-    public string description;
-    public int cost;
-    public int originalCost;
-    public int useCount;
-    public bool isPublic;
-    public bool isOnServer;
-    public bool isGenerated;
-    public bool unlocked;
-    public DateTime unlockedOn;
-    public DateTime modificationDate;
-    public bool isInDrawer;
-    public bool isInToyDesignerDrawer;
-    public bool isInVoxelDrawer;
-    public bool isInHeroDrawer;
-    public bool readOnly;
-    public bool wasDeleted;
-    public bool isText;
-    public bool isFilled;
-    public int vertexCount;
-    public float initialScale = 1f;
-    public string pictureUrl;
-    public string largePictureUrl;
-    public string extraTextureUrl;
-    public string source_link;
-    public string rarity;
-    public int drawerID;
-    public List<DataModelTag> tagDatas = new List<DataModelTag>();
+    // The stored fields (uniqueID, meshName, ... tagDatas) are those of DataModelMeshMetadata.
 
     // Geometry (the base data).
     public Vector3[] vertices;
@@ -162,7 +127,7 @@ public class DataModelMesh : ISearchable
         data.isText = isText;
         AddAll(data.attachmentPoints, attachmentPoints);
         AddAll(data.attachmentRotations, attachmentRotations);
-        return SerializeToBytes(data);
+        return DataModelBytes.ToBytes(data);
     }
 
     public bool DoDeserializeBase(byte[] bytes)
@@ -195,45 +160,11 @@ public class DataModelMesh : ISearchable
     public byte[] DoSerializeMetadata()
     {
         DataModelMeshMetadata data = new DataModelMeshMetadata();
-        data.uniqueID = uniqueID;
-        data.meshName = meshName;
-        data.meshType = meshType;
-        data.ownerID = ownerID;
-        data.ownerName = ownerName;
-        data.designUid = designUid;
-        data.parentUID = parentUID;
-        data.category = category;
-        data.cost = cost;
-        data.originalCost = originalCost;
-        data.useCount = useCount;
-        data.isPublic = isPublic;
-        data.isOnServer = isOnServer;
-        data.isGenerated = isGenerated;
-        data.unlocked = unlocked;
-        data.unlockedOn = unlockedOn;
-        data.modificationDate = modificationDate;
-        data.isInDrawer = isInDrawer;
-        data.isInToyDesignerDrawer = isInToyDesignerDrawer;
-        data.isInVoxelDrawer = isInVoxelDrawer;
-        data.isInHeroDrawer = isInHeroDrawer;
-        data.readOnly = readOnly;
-        data.wasDeleted = wasDeleted;
-        data.isText = isText;
-        data.isFilled = isFilled;
-        data.vertexCount = vertexCount;
-        data.initialScale = initialScale;
-        data.pictureUrl = pictureUrl;
-        data.largePictureUrl = largePictureUrl;
-        data.extraTextureUrl = extraTextureUrl;
-        data.source_link = source_link;
-        data.rarity = rarity;
-        data.drawerID = drawerID;
-        data.languageCode = languageCode;
-        data.description = description;
-        data.localisedNames.AddRange(localisationsName);
-        data.localisedDescriptions.AddRange(localisationsDescription);
-        if (tagDatas != null) data.tagDatas.AddRange(tagDatas);
-        return SerializeToBytes(data);
+        CopyMetadata(this, data);
+        data.localisedNames = new List<KeyValuePair<string, string>>(localisationsName);
+        data.localisedDescriptions = new List<KeyValuePair<string, string>>(localisationsDescription);
+        data.tagDatas = tagDatas != null ? new List<DataModelTag>(tagDatas) : new List<DataModelTag>();
+        return DataModelBytes.ToBytes(data);
     }
 
     public bool DoDeserializeMetadata(byte[] bytes)
@@ -243,41 +174,7 @@ public class DataModelMesh : ISearchable
         {
             return false;
         }
-        uniqueID = data.uniqueID;
-        meshName = data.meshName;
-        meshType = data.meshType;
-        ownerID = data.ownerID;
-        ownerName = data.ownerName;
-        designUid = data.designUid;
-        parentUID = data.parentUID;
-        category = data.category;
-        cost = data.cost;
-        originalCost = data.originalCost;
-        useCount = data.useCount;
-        isPublic = data.isPublic;
-        isOnServer = data.isOnServer;
-        isGenerated = data.isGenerated;
-        unlocked = data.unlocked;
-        unlockedOn = data.unlockedOn;
-        modificationDate = data.modificationDate;
-        isInDrawer = data.isInDrawer;
-        isInToyDesignerDrawer = data.isInToyDesignerDrawer;
-        isInVoxelDrawer = data.isInVoxelDrawer;
-        isInHeroDrawer = data.isInHeroDrawer;
-        readOnly = data.readOnly;
-        wasDeleted = data.wasDeleted;
-        isText = data.isText;
-        isFilled = data.isFilled;
-        vertexCount = data.vertexCount;
-        initialScale = data.initialScale;
-        pictureUrl = data.pictureUrl;
-        largePictureUrl = data.largePictureUrl;
-        extraTextureUrl = data.extraTextureUrl;
-        source_link = data.source_link;
-        rarity = data.rarity;
-        drawerID = data.drawerID;
-        languageCode = data.languageCode;
-        description = data.description;
+        CopyMetadata(data, this);
         localisationsName = new Dictionary<string, string>();
         foreach (KeyValuePair<string, string> pair in data.localisedNames)
         {
@@ -288,18 +185,16 @@ public class DataModelMesh : ISearchable
         {
             localisationsDescription[pair.Key] = pair.Value;
         }
-        tagDatas = data.tagDatas;
         return true;
     }
 
-    private static byte[] SerializeToBytes(object data)
+    /// <summary>Copies every stored field, as the metadata file holds them.</summary>
+    private static void CopyMetadata(DataModelMeshMetadata from, DataModelMeshMetadata to)
     {
-        DataModelSerializer model = new DataModelSerializer();
-        MemoryStream stream = new MemoryStream();
-        model.Serialize(stream, data);
-        byte[] bytes = stream.ToArray();
-        stream.Close();
-        return bytes;
+        foreach (System.Reflection.FieldInfo field in typeof(DataModelMeshMetadata).GetFields())
+        {
+            field.SetValue(to, field.GetValue(from));
+        }
     }
 
     private static bool DeserializeFromBytes(byte[] bytes, object data)

@@ -22,30 +22,16 @@ public class DataModelTODOTask : DataModel.DataModelTask
         data.parentId = parentId;
         data.iconType = iconType;
         data.onboarding = onboarding;
-        DataModelSerializer ser = new DataModelSerializer();
-        MemoryStream stream = new MemoryStream();
-        ser.Serialize(stream, data);
-        byte[] buffer = stream.ToArray();
-        stream.Close();
-        return buffer;
+        return DataModelBytes.ToBytes(data);
     }
 
     public bool Deserialize(byte[] bytes)
     {
         DataModel.DataModelTask data = new DataModel.DataModelTask();
-        DataModelSerializer ser = new DataModelSerializer();
-        MemoryStream stream = new MemoryStream(bytes, 0, bytes.Length);
-        try
+        if (!DataModelBytes.FromBytes(bytes, data))
         {
-            ser.Deserialize(stream, data, typeof(DataModel.DataModelTask));
-        }
-        catch (Exception e)
-        {
-            Debug.LogError("Deserialize error Code: " + e);
-            stream.Close();
             return false;
         }
-        stream.Close();
         id = data.id;
         title = data.title;
         objective = data.objective;
@@ -80,30 +66,16 @@ public class DataModelUserTODOTask : DataModel.DataModelUserTask
         data.done = done;
         data.isSynced = isSynced;
         data.updatedAt = updatedAt;
-        DataModelSerializer ser = new DataModelSerializer();
-        MemoryStream stream = new MemoryStream();
-        ser.Serialize(stream, data);
-        byte[] buffer = stream.ToArray();
-        stream.Close();
-        return buffer;
+        return DataModelBytes.ToBytes(data);
     }
 
     public bool Deserialize(byte[] bytes)
     {
         DataModel.DataModelUserTask data = new DataModel.DataModelUserTask();
-        DataModelSerializer ser = new DataModelSerializer();
-        MemoryStream stream = new MemoryStream(bytes, 0, bytes.Length);
-        try
+        if (!DataModelBytes.FromBytes(bytes, data))
         {
-            ser.Deserialize(stream, data, typeof(DataModel.DataModelUserTask));
-        }
-        catch (Exception e)
-        {
-            Debug.LogError("Deserialize error Code: " + e);
-            stream.Close();
             return false;
         }
-        stream.Close();
         taskId = data.taskId;
         userId = data.userId;
         progress = data.progress;
@@ -116,5 +88,37 @@ public class DataModelUserTODOTask : DataModel.DataModelUserTask
     public void Save()
     {
         File.WriteAllBytes(MakerAssets.PATH_USER_TODO_TASKS + userId + "_" + taskId + ".utask", Serialize());
+    }
+}
+
+/// <summary>The protobuf round trip of a plain data model record: a failed parse is logged and answers false.</summary>
+static class DataModelBytes
+{
+    public static byte[] ToBytes(object data)
+    {
+        DataModelSerializer ser = new DataModelSerializer();
+        MemoryStream stream = new MemoryStream();
+        ser.Serialize(stream, data);
+        byte[] buffer = stream.ToArray();
+        stream.Close();
+        return buffer;
+    }
+
+    public static bool FromBytes(byte[] bytes, object data)
+    {
+        DataModelSerializer ser = new DataModelSerializer();
+        MemoryStream stream = new MemoryStream(bytes, 0, bytes.Length);
+        try
+        {
+            ser.Deserialize(stream, data, data.GetType());
+        }
+        catch (Exception e)
+        {
+            Debug.LogError("Deserialize error Code: " + e);
+            stream.Close();
+            return false;
+        }
+        stream.Close();
+        return true;
     }
 }
