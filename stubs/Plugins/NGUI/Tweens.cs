@@ -197,38 +197,34 @@ public class TweenRotation : UITweener
     }
 }
 
-public class TweenWidth : UITweener
+// A widget's width or height tweened as a whole number.
+public abstract class TweenWidgetSize : UITweener
 {
     public int from = 100;
     public int to = 100;
     UIWidget mWidget;
     public UIWidget cachedWidget { get { if (mWidget == null) mWidget = GetComponent<UIWidget>(); return mWidget; } }
-    public int value { get { return cachedWidget.width; } set { cachedWidget.width = value; } }
+    public abstract int value { get; set; }
     protected override void OnUpdate(float factor, bool isFinished) { value = Mathf.RoundToInt(from * (1f - factor) + to * factor); }
-    public static TweenWidth Begin(UIWidget widget, float duration, int width)
+    protected static T Begin<T>(UIWidget widget, float duration, int from, int to) where T : TweenWidgetSize
     {
-        var c = Begin<TweenWidth>(widget.gameObject, duration);
-        c.from = widget.width; c.to = width;
+        var c = Begin<T>(widget.gameObject, duration);
+        c.from = from; c.to = to;
         if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
         return c;
     }
 }
 
-public class TweenHeight : UITweener
+public class TweenWidth : TweenWidgetSize
 {
-    public int from = 100;
-    public int to = 100;
-    UIWidget mWidget;
-    public UIWidget cachedWidget { get { if (mWidget == null) mWidget = GetComponent<UIWidget>(); return mWidget; } }
-    public int value { get { return cachedWidget.height; } set { cachedWidget.height = value; } }
-    protected override void OnUpdate(float factor, bool isFinished) { value = Mathf.RoundToInt(from * (1f - factor) + to * factor); }
-    public static TweenHeight Begin(UIWidget widget, float duration, int height)
-    {
-        var c = Begin<TweenHeight>(widget.gameObject, duration);
-        c.from = widget.height; c.to = height;
-        if (duration <= 0f) { c.Sample(1f, true); c.enabled = false; }
-        return c;
-    }
+    public override int value { get { return cachedWidget.width; } set { cachedWidget.width = value; } }
+    public static TweenWidth Begin(UIWidget widget, float duration, int width) { return Begin<TweenWidth>(widget, duration, widget.width, width); }
+}
+
+public class TweenHeight : TweenWidgetSize
+{
+    public override int value { get { return cachedWidget.height; } set { cachedWidget.height = value; } }
+    public static TweenHeight Begin(UIWidget widget, float duration, int height) { return Begin<TweenHeight>(widget, duration, widget.height, height); }
 }
 
 // Moves the object from one transform's position, rotation and scale to another's.

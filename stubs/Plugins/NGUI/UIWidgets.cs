@@ -25,7 +25,16 @@ public abstract partial class UIRect : MonoBehaviour
     public abstract float alpha { get; set; }
     public virtual float finalAlpha { get { var p = parent; return p != null ? p.finalAlpha * alpha : alpha; } }
     public abstract Vector3[] localCorners { get; }
-    public abstract Vector3[] worldCorners { get; }
+    // The local corners carried into world space.
+    public virtual Vector3[] worldCorners
+    {
+        get
+        {
+            var c = localCorners;
+            for (int i = 0; i < 4; i++) c[i] = transform.TransformPoint(c[i]);
+            return c;
+        }
+    }
 
     public UIRect parent { get { var t = transform.parent; return t != null ? t.GetComponentInParent<UIRect>() : null; } }
     public bool isAnchored { get { return leftAnchor.target != null || rightAnchor.target != null || bottomAnchor.target != null || topAnchor.target != null; } }
@@ -99,15 +108,6 @@ public partial class UIWidget : UIRect
             var po = pivotOffset;
             float x0 = -po.x * width, y0 = -po.y * height, x1 = x0 + width, y1 = y0 + height;
             return new[] { new Vector3(x0, y0), new Vector3(x0, y1), new Vector3(x1, y1), new Vector3(x1, y0) };
-        }
-    }
-    public override Vector3[] worldCorners
-    {
-        get
-        {
-            var c = localCorners;
-            for (int i = 0; i < 4; i++) c[i] = transform.TransformPoint(c[i]);
-            return c;
         }
     }
     public override Vector3[] GetSides(Transform relativeTo)
@@ -272,15 +272,6 @@ public partial class UIPanel : UIRect
             var s = GetViewSize(); var c = ViewCentre;
             float x0 = c.x - s.x * 0.5f, y0 = c.y - s.y * 0.5f, x1 = x0 + s.x, y1 = y0 + s.y;
             return new[] { new Vector3(x0, y0), new Vector3(x0, y1), new Vector3(x1, y1), new Vector3(x1, y0) };
-        }
-    }
-    public override Vector3[] worldCorners
-    {
-        get
-        {
-            var c = localCorners;
-            for (int i = 0; i < 4; i++) c[i] = transform.TransformPoint(c[i]);
-            return c;
         }
     }
 
