@@ -67,6 +67,16 @@ namespace Player
                 }
         }
 
+        // Values beyond references that the scene sets and the game's code relies on: the login screen's lists of
+        // earlier users start with their placeholder entry (item 0, "a new user"), before the names saved on this machine.
+        static void SetSceneValues(Component c)
+        {
+            var login = c as LoginManager;
+            if (login == null) return;
+            foreach (var list in login.usernameListStep1)
+                if (list != null && list.items.Count == 0) list.items.Add("");
+        }
+
         internal static Type TypeOf(string name)
         {
             foreach (var a in new[] { Game, typeof(UICamera).Assembly, typeof(GameObject).Assembly })
@@ -99,7 +109,7 @@ namespace Player
             }
             foreach (var c in built) Wire(c, built);
             foreach (var c in built) Engine.FillSerializedFields(c);
-            foreach (var c in built) AddSceneComponents(c);
+            foreach (var c in built) { AddSceneComponents(c); SetSceneValues(c); }
             Engine.ActivateTogether(roots);
             return built;
         }
