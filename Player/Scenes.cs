@@ -23,7 +23,7 @@ namespace Player
             [Splash] = new[] { "ReferenceManagerSplash", "PerfManager", "LoginManager", "HandleSocialEvents", "PopupManager", "MakerAssets",
                 "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
-                "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView",
+                "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
                 "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture" },
@@ -67,14 +67,26 @@ namespace Player
                 }
         }
 
-        // Values beyond references that the scene sets and the game's code relies on: the login screen's lists of
-        // earlier users start with their placeholder entry (item 0, "a new user"), before the names saved on this machine.
+        // What the scene sets beyond references and the game's code relies on: the login screen's lists of earlier
+        // users start with their placeholder entry (item 0, "a new user"), before the names saved on this machine;
+        // beside the challenge objects lies the "path" of steps that they find by name and colour.
         static void SetSceneValues(Component c)
         {
             var login = c as LoginManager;
-            if (login == null) return;
-            foreach (var list in login.usernameListStep1)
-                if (list != null && list.items.Count == 0) list.items.Add("");
+            if (login != null)
+                foreach (var list in login.usernameListStep1)
+                    if (list != null && list.items.Count == 0) list.items.Add("");
+            var challenges = c as ChallengeManager;
+            if (challenges != null)
+                foreach (var o in challenges.challengeObjects)
+                {
+                    if (o == null || o.transform.parent.Find("path") != null) continue;
+                    var path = new GameObject("path");
+                    path.transform.SetParent(o.transform.parent, false);
+                    var step = new GameObject("step");
+                    step.transform.SetParent(path.transform, false);
+                    step.AddComponent<UISprite>();
+                }
         }
 
         internal static Type TypeOf(string name)
