@@ -26,9 +26,9 @@ namespace Player
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
                 "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
-                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture" },
+                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager", "ShapeExplorer" },
+                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager" },
         };
 
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every

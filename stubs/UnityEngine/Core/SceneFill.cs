@@ -5,7 +5,7 @@
 // List<T> of values empty, [Serializable] plain classes and structs new instances filled the same way; references
 // to objects are what the scene set, and where nothing set them the fill makes a blank child object named after
 // the field (GameObject, or one with a component of a concrete field type), filled in its turn down to a depth;
-// an array of references that is unset or empty gets a few such entries (the scene's list overrides the class's
+// an array of references that is unset or empty gets ten such entries (the scene's list overrides the class's
 // initial one; a set one has its unset entries filled), a list of them stays empty. A
 // field whose type is a singleton (a class with a static Instance of its own type) is pointed at the live one,
 // as a scene holds one manager of a kind; one that does not live yet stays null. Call it on a new root component
@@ -22,8 +22,9 @@ namespace UnityEngine
     {
         const BindingFlags FieldFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         static readonly Assembly EngineAssembly = typeof(Object).Assembly;
-        /// <summary>How many blank entries an unset array of references gets (the game indexes such lists of UI parts by position).</summary>
-        public static int ListedEntries = 3;
+        /// <summary>How many blank entries an unset array of references gets: the game indexes such lists of scene parts by
+        /// position or by an enum (up to ten kinds).</summary>
+        public static int ListedEntries = 10;
 
         /// <summary>Fills the component's serialized fields as loading its scene would; returns how many blank objects were made.</summary>
         public static int FillSerializedFields(Component component, int depth = 3)
