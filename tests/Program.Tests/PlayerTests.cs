@@ -74,11 +74,12 @@ namespace Program.Tests
                 login.existingUsernameInputStep1[login.visibleIdx].value = "PlayerTester";
                 login.passwordStep1Input[login.visibleIdx].value = "";
                 login.OnLoginButtonPressed();
-                Assert.True(Steps(() => sm.m_nUserID != 0 && !sm.m_bLoggingInOutInProgress), string.Join(",", server.Gateway.Received) + " " + sm.m_nUserID + " " + sm.m_bLoggingInOutInProgress);
+                Assert.True(Steps(() => sm.m_nUserID != 0 && !sm.m_bLoggingInOutInProgress));
 
                 Assert.Contains("LoginUser", server.Gateway.Received);
                 Assert.Equal(created, sm.m_nUserID);
                 Assert.NotEqual("", sm.m_sSessionToken);
+                Assert.True(sm.m_bIsLoggedIn);
             }
         }
     }
