@@ -19,6 +19,7 @@ namespace Player
             ["Prefabs/DesignBrowser"] = "InfiniteScrollDesigns",
             ["SnappingIndicator"] = "SnapIndicator",
             ["prefab_UniflowBackground"] = "UniflowZoomBackground",
+            ["prefab_UniflowThumbnail"] = "MeshRenderer",
         };
 
         public static void Build(string path, GameObject prefab)

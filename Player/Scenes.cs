@@ -41,7 +41,6 @@ namespace Player
             ["UserSettings.pointsFill"] = new[] { "UISprite" },
             ["SocialManager.versionLabel"] = new[] { "BoxCollider" },
             ["PopupManager.popupInfoPrefab"] = new[] { "SimplePopup" },
-            ["UniflowGallery.m_rThumbnailPrefab"] = new[] { "MeshRenderer" },
             ["PopupManager.loadingIndicatorPrefab"] = new[] { "LoadingIndicator", "UIPanel" },
             ["PopupManager.popupInfo2RowPrefab"] = new[] { "SimplePopup" },
             ["UserSettings.incomingPointsFill"] = new[] { "UISprite" },
