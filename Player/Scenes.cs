@@ -1,9 +1,11 @@
 // The host's part of loading a scene: scenes are not written, so each scene's root objects are built here,
 // one object per manager that the scene holds, inactive while they are filled in, then activated together
-// so that Awake and OnEnable run as they do when the engine loads a scene. As the scene file would, each
-// manager's serialized fields that name another root of the scene are pointed at it, and the other null
-// GameObject/Component fields get blank child objects (Engine.FillSerializedFields). A manager whose class
-// does not compile yet is left out with a line in the log.
+// (Engine.ActivateTogether) so that Awake and OnEnable run as they do when the engine loads a scene. As the
+// scene file would, each manager's serialized fields that name another root of the scene are pointed at it, and
+// the rest are filled as deserializing gives them (Engine.FillSerializedFields: blank objects for references).
+// The few components and values that the game reads off those blank objects by GetComponent or by name, beside
+// the field's own type, are added here (SceneComponents, SetSceneValues). A manager whose class is not in the
+// build is left out with a line in the log.
 using System;
 using System.Collections.Generic;
 using System.Linq;
