@@ -4,7 +4,8 @@
 // [NonSerialized]) of the game's and plugins' classes: no such field stays null. Strings become "", arrays and
 // List<T> of values empty, [Serializable] plain classes and structs new instances filled the same way; references
 // to objects are what the scene set, and where nothing set them the fill makes a blank child object named after
-// the field (GameObject, or one with a component of a concrete field type), filled in its turn down to a depth;
+// the field (GameObject, or one with a component of a concrete field type; a renderer gets a blank material),
+// filled in its turn down to a depth;
 // an array of references that is unset or empty gets ten such entries (the scene's list overrides the class's
 // initial one; a set one has its unset entries filled), a list of them stays empty. A
 // field whose type is a singleton (a class with a static Instance of its own type) is pointed at the live one,
@@ -146,6 +147,9 @@ namespace UnityEngine
             if (isGo) return child;
             if (ft == typeof(Transform)) return child.transform;
             var c = child.AddComponent(ft);
+            // A scene's renderer draws with a material: a blank one stands in.
+            var renderer = c as Renderer;
+            if (renderer != null && renderer.sharedMaterial == null) renderer.sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
             if (ft.Assembly != EngineAssembly) made.Add(c);
             return c;
         }
