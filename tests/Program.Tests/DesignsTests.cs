@@ -12,7 +12,7 @@ namespace Program.Tests
     /// </summary>
     public class DesignsTests
     {
-        [Fact(Skip = "waits on two mends: HeroEditor.4.cs:694 (no hero slot selected) and UndoRedoType.createShape = Add (the action ShapeManager.AddShape records)")]
+        [Fact(Skip = "waits on a mend: UndoRedoType.createShape = Add, the action that ShapeManager.AddShape records (001_part/src/DataModel/UndoRedoType.cs:58)")]
         public void UndoRemovesAnAddedShapeAndRedoBringsItBack()
         {
             Engine.Reset();
@@ -71,6 +71,136 @@ namespace Program.Tests
                 Assert.True(reread.Deserialize(File.ReadAllBytes(MakerAssets.PATH_DESIGNS + "anonymous.psv")));
                 Assert.Equal(7, reread.authorID);
                 Assert.False(MakerAssets.Instance.isLoadingLocalDesigns);
+            }
+        }
+
+        [Fact]
+        public void ImportedDesignJoinsTheCanvasAsOneGroupWithNewIds()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                GameObject own = editor.AddShape("", "cube", new Vector3(0, 0, 0));
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                // Another design of two shapes, kept on this machine.
+                var other = new DesignInfo { globalUID = "tower", title = "Tower", designType = EnuDesignType.Shaper, modificationDate = System.DateTime.Now, isDataLoaded = true };
+                other.shapeList.Add(DataModelShape.CreateShape("cube", "", new Vector3(20, 0, 0), Vector3.one));
+                other.shapeList.Add(DataModelShape.CreateShape("cube", "", new Vector3(20, 10, 0), Vector3.one));
+                other.SaveMetadata(false);
+
+                editor.ImportDesign(other);
+                for (int i = 0; i < 120; i++) Engine.Step(0.02f);
+
+                var imported = editor.shapeCanvas.shapesDict.Values.Where(g => g != own).Select(g => g.GetComponent<ViewShape>()).ToList();
+                Assert.Equal(2, imported.Count);
+                Assert.Equal(new[] { new Vector3(20, 0, 0), new Vector3(20, 10, 0) }, imported.Select(v => v.transform.position).OrderBy(p => p.y));
+                Assert.Equal(3, editor.shapeCanvas.shapesDict.Keys.Distinct().Count());
+                Assert.Single(imported.Select(v => v.dataModelShape.modelBase.groupUID).Distinct());
+                Assert.NotEqual(own.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID, imported[0].dataModelShape.modelBase.groupUID);
+                Assert.Single(imported, v => v.dataModelShape.modelBase.isGroupKing);
+            }
+        }
+
+        [Fact]
+        public void CustomisingAnotherUsersDesignMakesANewRemixOfIt()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                var source = new DesignInfo { globalUID = "castle", title = "Castle", authorID = 99, authorName = "Ada", designType = EnuDesignType.Shaper, description = "mine" };
+                source.tagDatas.Add(new DataModelTag { text = "tower" });
+                source.shapeList.Add(DataModelShape.CreateShape("cube", "", new Vector3(10, 0, 0), Vector3.one));
+
+                editor.LoadDesign(source, null, null, EnuDesignType.Shaper, true, false);
+                editor.StartCoroutine(editor.FillCanvas(null));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+
+                DesignInfo remix = editor.GetDesign();
+                Assert.NotEqual("castle", remix.globalUID);
+                Assert.Equal("castle", remix.parentUID);
+                Assert.Equal("Castle", remix.parentTitle);
+                Assert.Equal("Ada", remix.parentAuthorName);
+                Assert.Equal("castle", remix.baseParentUID);
+                // Another user's tags and description stay with their design.
+                Assert.Empty(remix.tagDatas);
+                Assert.NotEqual("mine", remix.description);
+                ViewShape copied = editor.shapeCanvas.shapesDict.Values.Single().GetComponent<ViewShape>();
+                Assert.Equal(new Vector3(10, 0, 0), copied.transform.localPosition);
+                Assert.NotSame(source.shapeList[0], copied.dataModelShape);
+            }
+        }
+
+        [Fact]
+        public void WorkDoneBeforeLoginMovesIntoTheUsersFolderAndTheFoldersNameTheUsers()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                EditorTests.OpenEditor(server.Address);
+                MakerAssets assets = MakerAssets.Instance;
+                SocialManager social = SocialManager.Instance;
+                assets.SetPaths(true);
+                SavedDesign("before-login", 0);
+                Directory.CreateDirectory(MakerAssets.PATH_ROOT + "stray");
+
+                social.m_sUsername = "Ada_L";
+                social.m_sPassword = "9f86d081";
+                social.m_nUserID = 42;
+                assets.RenameTempPath();
+                assets.SetPaths();
+                Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + "before-login.psv"));
+                Assert.EndsWith("/Ada_L_9f86d081_42/Designs/", MakerAssets.PATH_DESIGNS);
+
+                social.m_sUsername = "Bob";
+                social.m_nUserID = 7;
+                assets.SetPaths();
+                var users = assets.GetLocalUsers().OrderBy(u => u.id).ToList();
+                Assert.Equal(new[] { "Bob", "Ada_L" }, users.Select(u => u.username));
+                Assert.Equal(new[] { 7, 42 }, users.Select(u => u.id));
+                Assert.Equal("9f86d081", users[1].password);
+                // A folder that names no user is not kept.
+                Assert.False(Directory.Exists(MakerAssets.PATH_ROOT + "stray"));
+            }
+        }
+
+        [Fact]
+        public void EditorSavesTheDesignWithItsPicturesAndAutosavesOnlyAfterAChange()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                DesignManager.Instance.ownerOfCurrentDesign = true; // what ConfigureEditor sets for a new design (its panels are scene art)
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                editor.AddShape("", "cube", new Vector3(10, 0, 0));
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                string uid = editor.GetDesign().globalUID;
+                string file = MakerAssets.PATH_DESIGNS + uid + ".psv";
+                // The autosave every 30 s keeps the edits on this machine.
+                editor.AutoSaveDesignLocal();
+                var saved = new DesignInfo();
+                Assert.True(saved.Deserialize(File.ReadAllBytes(file)));
+                Assert.Single(saved.shapeList);
+
+                editor.SaveCanvas(false);
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.True(File.Exists(file));
+                Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + ".jpg"));
+                Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + "_thumb.jpg"));
+
+                // Nothing changed since: the autosave leaves the file alone.
+                File.Delete(file);
+                editor.AutoSaveDesignLocal();
+                Assert.False(File.Exists(file));
             }
         }
 

@@ -135,7 +135,7 @@ namespace Program.Tests
             Assert.Equal(groups, groupCount);
         }
 
-        [Fact(Skip = "waits on a mend: ObjExporter.cs:84-85 adds the three offsets per corner, not per attribute")]
+        [Fact]
         public void ObjOfMeshesWithoutTextureCoordinatesKeepsEachFaceOnItsOwnMesh()
         {
             Engine.Reset();
@@ -200,10 +200,11 @@ namespace Program.Tests
             var managers = new GameObject("editor managers");
             managers.SetActive(false);
             foreach (var type in new[] { typeof(PopupTutorials), typeof(TextPanelState), typeof(PrecisionToolUIManager), typeof(ShapeCapture),
-                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours), typeof(PopulateAssets) })
+                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours), typeof(PopulateAssets), typeof(CompleteStepsHandler) })
                 Engine.FillSerializedFields(managers.AddComponent(type));
             managers.SetActive(true);
             Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<CameraOrbit>());
+            Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<UIViewport>());
             Engine.Step(0.02f);
 
             // A scene leaves no serialized field of an array or a [Serializable] class null: one it
@@ -235,6 +236,8 @@ namespace Program.Tests
             ReferenceManagerStart.Instance.currentColor = null;
             ReferenceManagerStart.Instance.shapePanelManager = ShapePanelManager.Instance;
             ReferenceManagerEditor.Instance.doodlerObject.SetActive(false);
+            ReferenceManagerStart.Instance.challengePanel.SetActive(false); // shown only while a challenge is open
+            CompleteStepsHandler.Instance.completeMasterPanel.SetActive(false); // shown only when a design is finished
             ReferenceManagerEditor.Instance.baseInnerRenderer.gameObject.AddComponent<BoxCollider>();
             ShapeEditor.Instance.meshCreator.SetActive(false);
             MakerAssets.Instance.SetPaths(true);
@@ -278,6 +281,31 @@ namespace Program.Tests
                 Assert.Equal(new[] { new Vector3(10, 0, 0), new Vector3(-10, 0, 0) }, shapes.Select(v => v.transform.localPosition));
                 Assert.All(shapes, v => Assert.Equal("cube", v.dataModelShape.modelBase.meshUID));
                 Assert.All(shapes, v => Assert.Equal(4, v.GetComponent<MeshFilter>().sharedMesh.vertexCount));
+            }
+        }
+
+        [Fact(Skip = "waits on a mend: ShapeCanvas.cs:361-365 evaluate the shape before SetupView has given it its mesh")]
+        public void ShapeAddedWhileAPaletteColourIsPickedTakesThatColour()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                PaletteColor swatch = ReferenceManagerStart.Instance.paletteButtons[0];
+                swatch.gameObject.AddComponent<MeshRenderer>().material = new Material(Shader.Find("Standard")) { color = Color.green };
+                swatch.matcap = 3;
+                DesignManager.Instance.matcapTextures = Enumerable.Range(0, 4).Select(i => new Texture2D(2, 2)).ToArray(); // scene art
+                ReferenceManagerStart.Instance.currentColor = swatch.transform;
+
+                GameObject shape = editor.AddShape("", "cube", new Vector3(10, 0, 0));
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                DataModelShape data = shape.GetComponent<ViewShape>().dataModelShape;
+                Assert.Equal((Color32)Color.green, DataModelShape.SerializableColorToColor32(data.modelBase.keyframes[0].colorPrimary));
+                Assert.Equal(3, data.GetMatcap(0));
+                Assert.Equal(4, shape.GetComponent<MeshFilter>().sharedMesh.vertexCount);
             }
         }
 
@@ -374,5 +402,132 @@ namespace Program.Tests
                 Assert.Same(second.GetComponent<GFGear>(), gears.poweredGear);
             }
         }
-    }
+    
+        // The printer panel as its scene holds it: the printer button prefab, the grid in its scroll
+        // view, the refresh button's parts, the search progress bar in its own panel.
+        static PrinterManager PrinterPanel()
+        {
+            PrinterManager printers = PrinterManager.Instance;
+            GameObject prefab = printers.printerButton;
+            prefab.AddComponent<UISprite>();
+            prefab.AddComponent<UIButton>();
+            Engine.FillSerializedFields(prefab.AddComponent<PrinterButton>());
+            printers.printerButtonGrid.SetParent(new GameObject("scroll").AddComponent<UIScrollView>().transform);
+            printers.printerButtonGrid.gameObject.AddComponent<UIGrid>();
+            foreach (string part in new[] { "border", "inner", "icon" })
+                new GameObject(part).AddComponent<UISprite>().transform.SetParent(printers.refreshPrinterListButton.transform);
+            printers.refreshPrinterListButton.gameObject.AddComponent<BoxCollider>();
+            var progressPanel = new GameObject("printer list progress");
+            progressPanel.transform.SetParent(printers.transform);
+            printers.phonePrinterListProgressBar.transform.SetParent(progressPanel.transform);
+            return printers;
+        }
+
+        [Fact]
+        public void PrinterPanelFollowsTheSearchTheChoiceAndThePrintersReports()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                OpenEditor(server.Address);
+                PrinterManager printers = PrinterPanel();
+                Func<string[]> listed = () => printers.printerButtonGrid.Cast<Transform>().Where(t => t != null).Select(t => t.name).OrderBy(n => n).ToArray();
+
+                // The printers' replies arrive one by one; the list is made a second after the last.
+                printers.SearchForPrinters();
+                printers.ReceivePrinterList("MiniToy_A,10.0.0.5");
+                printers.ReceivePrinterList("MiniToy_A,10.0.0.5/MiniToy_B,10.0.0.6/default,192.168.0.100");
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+                Assert.Equal(new[] { "MiniToy_A,10.0.0.5", "MiniToy_B,10.0.0.6" }, listed());
+
+                // A printer that a later search no longer sees leaves the list.
+                printers.SearchForPrinters();
+                printers.ReceivePrinterList("MiniToy_A,10.0.0.5");
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+                printers.StopSearching();
+                Engine.Step(0.02f);
+                Assert.Equal(new[] { "MiniToy_A,10.0.0.5" }, listed());
+                Assert.Equal(EnuConnectionProcessState.NotConnected, printers.connectionProcessStatus);
+
+                PrinterButton chosen = printers.printerButtonGrid.GetChild(0).GetComponent<PrinterButton>();
+                printers.ChoosePrinterAndConnect(chosen.name, chosen.gameObject);
+                Assert.Equal(EnuConnectionProcessState.ConnectingInSTAMode, printers.connectionProcessStatus);
+                printers.OnConnected("STA");
+                Assert.Equal(EnuConnectionProcessState.ConnectedSTAMode, printers.connectionProcessStatus);
+                Assert.True(chosen.connected);
+
+                // A lost printer is tried again within a second; another user's printer says whose.
+                printers.OnDisconnected();
+                Assert.Equal(EnuConnectionProcessState.LostConnection, printers.connectionProcessStatus);
+                Assert.False(printers.isConnected);
+                Assert.False(chosen.connected);
+                printers.OnConnectFail("OtherUser:Sam");
+                Assert.Equal(EnuConnectionProcessState.OtherUserConnected, printers.connectionProcessStatus);
+                Assert.Equal("Sam", printers.otherUserName);
+            }
+        }
+
+        [Fact]
+        public void PrintStartsOneSliceWithItsSettingsAndCancelDropsItsLateGcode()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                string design = editor.GetDesign().globalUID;
+                PrinterManager printers = PrinterPanel();
+                printers.currentPrinter = "MiniToy_A,10.0.0.5";
+                printers.OnConnected("STA");
+                PlayerPrefs.SetFloat("PrintSpeedQuality", 0.44f);
+                PlayerPrefs.SetInt("PrintSupports", 0);
+
+                printers.StartPrint();
+                Assert.Equal(EnuPrinterState.PrintGeneratingSTL, printers.printerStatus);
+                Assert.Equal(design, PlayerPrefs.GetString("PrintProcessStartedForDesign"));
+                Assert.Equal("-quality-0.4-strength-0.6-supports-f", PlayerPrefs.GetString("PrintProcessStartedSettings"));
+                // While that slice is pending, another print does not replace it.
+                printers.StartPrint(false, "another-design");
+                Assert.Equal(design, PlayerPrefs.GetString("PrintProcessStartedForDesign"));
+
+                printers.CancelPrint();
+                Assert.Equal(EnuPrinterState.Idle, printers.printerStatus);
+                Assert.Equal("", PlayerPrefs.GetString("PrintProcessStartedForDesign"));
+                printers.OnGcodeReceived(design + "-quality-0.4-strength-0.6-supports-f");
+                Assert.Equal(EnuPrinterState.Idle, printers.printerStatus);
+            }
+        }
+
+        [Fact(Skip = "not yet running: the subtract is not applied to the selected shape (ViewShape.appliedCSG stays false), so SetBoolean(None) falls back to a plain shape whose collision mesh has no uv and CreateMeshFromBoolean's Array.Copy (ShapeCanvas.cs:1671) throws")]
+        public void SubtractingOneShapeFromAnotherMakesANewSavedMeshShape()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                GameObject block = editor.AddShape("", "cube", new Vector3(0, 0, 0));
+                GameObject hole = editor.AddShape("", "cube", new Vector3(0.25f, 0, 0));
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                new GameObject("SpecialModeUI").AddComponent<SpecialModeUIController>(); // the prefab Prefabs/SpecialModeUI
+                editor.selectedShapes.Clear();
+                editor.selectedShapes.Add(hole);
+                editor.EnterBooleanMode();
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                editor.SetBoolean(ModifierType.None);
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+
+                ViewShape merged = editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).Single(v => !v.dataModelShape.modelBase.wasMergedByBoolean);
+                string meshUid = merged.dataModelShape.modelBase.meshUID;
+                Assert.NotEqual("cube", meshUid);
+                Assert.True(File.Exists(MakerAssets.PATH_MESHES + meshUid + ".msh"));
+                Assert.True(block.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
+                Assert.True(hole.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
+            }
+        }
+}
 }

@@ -9,33 +9,30 @@ namespace Program.Tests
     /// <summary>
     /// The social and settings jobs of the splash scene's managers, each through the game's own calls:
     /// SocialManager builds the request, the server stand-in answers, and HandleSocialEvents (the receiver
-    /// that the game passes) applies the reply. The start scene is loaded the way the game loads it
-    /// (LoginManager.LoadStartScene), because the replies land in its managers (DesignManager, Search).
+    /// that the game passes) applies the reply. The game's connection monitor loads the start scene, whose managers
+    /// (DesignManager, Search) the replies land in.
     /// </summary>
     public class SocialTests
     {
         /// <summary>
-        /// Starts the game in a fresh data folder with the start scene loaded, and makes and logs in an account.
-        /// The connection state is set online by hand: the game's own connection test does not run on the
-        /// engine stand-in yet (see the report), and the jobs below only act while online.
+        /// Starts the game in a fresh data folder and steps it until its connection monitor has reached the server
+        /// (AppOpen) and loaded the start scene, as the game does before its login screen.
         /// </summary>
         static SocialManager StartGame(GameServer.Server server)
         {
             Engine.Reset();
             Application.dataRoot = Path.Combine(Path.GetTempPath(), "social-tests-" + Guid.NewGuid().ToString("N"));
             Player.Program.Start(server.Address);
-            SocialManager.usingWebPipe = false;
-            LoginManager.Instance.StartCoroutine(LoginManager.Instance.LoadStartScene());
-            Assert.True(AccountsTests.RunUntil(() => ReferenceManagerStart.Instance != null && DesignManager.Instance != null));
+            Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsConnectedToInternet && ReferenceManagerStart.Instance != null && DesignManager.Instance != null));
             return SocialManager.Instance;
         }
 
+        /// <summary>Starts the game and makes and logs in an account through it.</summary>
         static SocialManager StartLoggedIn(GameServer.Server server, string username)
         {
             var sm = StartGame(server);
             sm.CreateAccountWithUsername(username, "secret", LoginManager.Instance.gameObject);
             Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
-            sm.m_bIsConnectedToInternet = true;
             return sm;
         }
 
@@ -170,6 +167,157 @@ namespace Program.Tests
                 Assert.Equal("Castle", fetched.title);
                 Assert.Equal(sm.m_nUserID, fetched.authorID);
             }
+        }
+
+        [Fact(Skip = "OnLoggedOut resets the cached characters' heroes, whose model (a Renderer child) is art that the prefab stand-in does not make: Hero.Clear, Hero.cs:173")]
+        public void LogOutEndsTheServerSessionAndForgetsTheStoredPassword()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialLeaver");
+                PlayerPrefs.SetString("PasswordHash", sm.m_sPassword);
+                PlayerPrefs.SetInt("AutoLogin", 1);
+                LoginManager.Instance.massLoginScreen.SetActive(false);
+
+                LoginManager.Instance.LogOut();
+
+                Assert.Equal("", PlayerPrefs.GetString("PasswordHash"));
+                Assert.Equal(0, PlayerPrefs.GetInt("AutoLogin"));
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("LogoutUser") && !sm.m_bIsLoggedIn));
+            }
+        }
+
+        static DataModelMesh NewMesh(SocialManager sm)
+        {
+            var mesh = new DataModelMesh
+            {
+                uniqueID = Guid.NewGuid().ToString(), meshName = "Star", meshType = DataModel.MeshType.Shape, ownerID = sm.m_nUserID,
+                vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) },
+                triangles = new[] { 0, 1, 2 },
+                uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1) },
+            };
+            MeshManager.Instance.AddMeshData(mesh);
+            return mesh;
+        }
+
+        [Fact]
+        public void NewMeshIsUploadedAndMarkedAsOnTheServerByTheReply()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialMeshMaker");
+                var mesh = NewMesh(sm);
+
+                HandleSocialEvents.Instance.AddMesh(mesh);
+
+                Assert.False(mesh.isOnServer);
+                Assert.True(AccountsTests.RunUntil(() => mesh.isOnServer));
+                Assert.Contains("AddMesh", server.Gateway.Received);
+            }
+        }
+
+        [Fact]
+        public void UploadedMeshGeometryComesBackFromTheServer()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialMeshFetcher");
+                var mesh = NewMesh(sm);
+                HandleSocialEvents.Instance.AddMesh(mesh);
+                Assert.True(AccountsTests.RunUntil(() => mesh.isOnServer));
+                mesh.vertices = new Vector3[0];
+
+                sm.GetMeshData(mesh.uniqueID, HandleSocialEvents.Instance.gameObject);
+
+                Assert.True(AccountsTests.RunUntil(() => mesh.vertices.Length == 3));
+                Assert.Equal(new Vector3(1, 0, 0), mesh.vertices[1]);
+            }
+        }
+
+        [Fact]
+        public void InappropriateDesignReportAsksForAnEmailAndIsSentOnlyWithAValidOne()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialReporter");
+                // The report popup prefab that the splash scene hands to PopupManager (scene content, made here).
+                var prefab = new GameObject("ReportDesignPopupPrefab");
+                Engine.FillSerializedFields(prefab.AddComponent<ReportPopup>());
+                PopupManager.Instance.reportDesignPrefab = prefab;
+                var popup = PopupManager.Instance.ShowReportPopup(EnuReportPopupType.ReportDesign, Guid.NewGuid().ToString());
+                popup.optionsScreen.buttonNext.AddComponent<UIButton>();
+                popup.optionsScreen.buttonNext.AddComponent<UIButtonScale>();
+                var label = new GameObject("Label3").AddComponent<UILabel>();
+                label.text = "Inappropriate";
+
+                popup.optionsScreen.OnOptionSelect(new GameObject("Option3"), new GameObject("Background3"), label);
+                popup.optionsScreen.OnNextButtonClick();
+                Assert.True(popup.emailInputScreen.gameObject.activeSelf);
+
+                popup.emailInputScreen.emailInput.value = "not an address";
+                popup.emailInputScreen.OnOkButtonClick();
+                popup.emailInputScreen.emailInput.value = "parent@school.org";
+                popup.emailInputScreen.OnOkButtonClick();
+
+                Assert.Equal("parent@school.org", popup.emailAddress);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("ReportAbuse")));
+                Assert.Single(server.Gateway.Received, "ReportAbuse");
+            }
+        }
+
+        [Fact]
+        public void UserInfoSavedForTheLoggedInUserIsReadBackFromTheUsersFile()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialKeeper");
+                sm.localUserInfo = new UserInfo { realname = "Kim Lee", onboardingStep = 4, hasMadeMaze = true };
+
+                sm.localUserInfo.Save();
+                sm.localUserInfo = null;
+                MakerAssets.Instance.SetLocalUserInfo();
+
+                Assert.True(File.Exists(MakerAssets.PATH_USER_ROOT + sm.m_nUserID + ".user"));
+                Assert.Equal("Kim Lee", sm.localUserInfo.realname);
+                Assert.Equal(4, sm.localUserInfo.onboardingStep);
+                Assert.True(sm.localUserInfo.hasMadeMaze);
+            }
+        }
+
+        [Fact]
+        public void GameMadeFromASavedDesignIsLinkedToTheChallengeTheServerCreates()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var sm = StartLoggedIn(server, "SocialGameMaker");
+                var design = NewDesign(sm, "Maze run");
+                HandleSocialEvents.Instance.SaveChanges(design);
+                Assert.True(AccountsTests.RunUntil(() => design.isSynced));
+
+                sm.AddUserChallenge("Maze run", "Reach the flag", (int)EnuDesignType.Shaper, design.globalUID, (int)Challenge.ChallengeType.maze, HandleSocialEvents.Instance.gameObject);
+
+                Assert.True(AccountsTests.RunUntil(() => design.linkedId > 0));
+                Assert.Equal(1, design.linkedId);
+            }
+        }
+
+        [Fact]
+        public void ConnectionMonitorGoesOnlineWithAppOpenOrStaysOfflineWhenNoServerAnswers()
+        {
+            SocialManager sm;
+            using (var server = new GameServer.Server().Start())
+            {
+                sm = StartGame(server);
+                Assert.Contains("AppOpen", server.Gateway.Received);
+            }
+
+            string deadAddress;
+            using (var server = new GameServer.Server().Start()) deadAddress = server.Address;
+            Engine.Reset();
+            Player.Program.Start(deadAddress);
+            sm = SocialManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => !sm.initialConnectionTestInProgress));
+            Assert.False(sm.m_bIsConnectedToInternet);
         }
     }
 }
