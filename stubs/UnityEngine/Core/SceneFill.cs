@@ -4,8 +4,9 @@
 // [NonSerialized]) of the game's and plugins' classes: no such field stays null. Strings become "", arrays and
 // List<T> of values empty, [Serializable] plain classes and structs new instances filled the same way; references
 // to objects are what the scene set, and where nothing set them the fill makes a blank child object named after
-// the field (GameObject, or one with a component of a concrete field type), filled in its turn down to a depth;
-// an array of references that is unset or empty gets a few such entries (the scene's list overrides the class's
+// the field (GameObject, or one with a component of a concrete field type; a renderer gets a blank material),
+// filled in its turn down to a depth;
+// an array of references that is unset or empty gets ten such entries (the scene's list overrides the class's
 // initial one; a set one has its unset entries filled), a list of them stays empty. A
 // field whose type is a singleton (a class with a static Instance of its own type) is pointed at the live one,
 // as a scene holds one manager of a kind; one that does not live yet stays null. Call it on a new root component
@@ -22,8 +23,9 @@ namespace UnityEngine
     {
         const BindingFlags FieldFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         static readonly Assembly EngineAssembly = typeof(Object).Assembly;
-        /// <summary>How many blank entries an unset array of references gets (the game indexes such lists of UI parts by position).</summary>
-        public static int ListedEntries = 3;
+        /// <summary>How many blank entries an unset array of references gets: the game indexes such lists of scene parts by
+        /// position or by an enum (up to ten kinds).</summary>
+        public static int ListedEntries = 10;
 
         /// <summary>Fills the component's serialized fields as loading its scene would; returns how many blank objects were made.</summary>
         public static int FillSerializedFields(Component component, int depth = 3)
@@ -145,6 +147,9 @@ namespace UnityEngine
             if (isGo) return child;
             if (ft == typeof(Transform)) return child.transform;
             var c = child.AddComponent(ft);
+            // A scene's renderer draws with a material: a blank one stands in.
+            var renderer = c as Renderer;
+            if (renderer != null && renderer.sharedMaterial == null) renderer.sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
             if (ft.Assembly != EngineAssembly) made.Add(c);
             return c;
         }
