@@ -7,8 +7,6 @@ using DataModel;
 /// </summary>
 public class BigMeshSplitter
 {
-    public const int MaxVertices = 65535;
-
     public void Process(DataModelMesh mesh)
     {
     }

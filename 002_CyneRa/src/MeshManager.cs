@@ -15,20 +15,11 @@ public class MeshManager : MonoBehaviour
 {
     public static MeshManager Instance;
 
-    /// <summary>The shapes of the hero part that is being painted, set by the hero editor.</summary>
-    public class VisibleStructure
-    {
-        public GameObject rootObject;
-        public Vector3 bottomPoint;
-        public List<ViewShape> includedShapes = new List<ViewShape>();
-    }
-
     public Dictionary<string, DataModelMesh> Meshes = new Dictionary<string, DataModelMesh>();
     public List<DataModelMesh> defaultMeshes = new List<DataModelMesh>();
     public List<string> initialHeroMeshUids = new List<string>();
     /// <summary>The metadata MakerAssets.LoadLocalMeshes read from the user's mesh folder.</summary>
     public List<DataModelMesh> localMeshList = new List<DataModelMesh>();
-    public VisibleStructure currentVisisbleStructure;
 
     void Awake()
     {
@@ -84,7 +75,6 @@ public class MeshManager : MonoBehaviour
     {
         Meshes.Clear();
         localMeshList.Clear();
-        currentVisisbleStructure = null;
     }
 
     /// <summary>Keeps only the default meshes, as after loading them or when the user changes.</summary>

@@ -35,7 +35,6 @@ public class ReferenceManagerEditor : MonoBehaviour
     public GameObject voxelObject;
 
     public GameObject directionalLighting;
-    public GameObject editorShadows;
     public ProductCreator productCreator;
     public Camera[] sceneCameras = new Camera[0];
 

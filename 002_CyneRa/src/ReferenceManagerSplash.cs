@@ -25,8 +25,6 @@ public class ReferenceManagerSplash : MonoBehaviour
     public GameObject overlayPanel;
     public GameObject infoPanel;
     public GameObject menuButtons;
-    public GameObject headerFooter;
-    public GameObject editorPartsPanel;
     public GameObject poweredBySprite;
     public GameObject logoPlane;
     public GameObject movieBase;
