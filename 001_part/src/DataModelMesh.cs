@@ -160,7 +160,7 @@ public class DataModelMesh : DataModelMeshMetadata, ISearchable
     public byte[] DoSerializeMetadata()
     {
         DataModelMeshMetadata data = new DataModelMeshMetadata();
-        CopyMetadata(this, data);
+        DataModelBytes.CopyFields<DataModelMeshMetadata>(this, data);
         data.localisedNames = new List<KeyValuePair<string, string>>(localisationsName);
         data.localisedDescriptions = new List<KeyValuePair<string, string>>(localisationsDescription);
         data.tagDatas = tagDatas != null ? new List<DataModelTag>(tagDatas) : new List<DataModelTag>();
@@ -174,7 +174,7 @@ public class DataModelMesh : DataModelMeshMetadata, ISearchable
         {
             return false;
         }
-        CopyMetadata(data, this);
+        DataModelBytes.CopyFields<DataModelMeshMetadata>(data, this);
         localisationsName = new Dictionary<string, string>();
         foreach (KeyValuePair<string, string> pair in data.localisedNames)
         {
@@ -186,15 +186,6 @@ public class DataModelMesh : DataModelMeshMetadata, ISearchable
             localisationsDescription[pair.Key] = pair.Value;
         }
         return true;
-    }
-
-    /// <summary>Copies every stored field, as the metadata file holds them.</summary>
-    private static void CopyMetadata(DataModelMeshMetadata from, DataModelMeshMetadata to)
-    {
-        foreach (System.Reflection.FieldInfo field in typeof(DataModelMeshMetadata).GetFields())
-        {
-            field.SetValue(to, field.GetValue(from));
-        }
     }
 
     private static bool DeserializeFromBytes(byte[] bytes, object data)

@@ -12,16 +12,7 @@ public class DataModelTODOTask : DataModel.DataModelTask
     public byte[] Serialize()
     {
         DataModel.DataModelTask data = new DataModel.DataModelTask();
-        data.id = id;
-        data.title = title;
-        data.objective = objective;
-        data.points = points;
-        data.iValue = iValue;
-        data.sValue = sValue;
-        data.cumulative = cumulative;
-        data.parentId = parentId;
-        data.iconType = iconType;
-        data.onboarding = onboarding;
+        DataModelBytes.CopyFields<DataModel.DataModelTask>(this, data);
         return DataModelBytes.ToBytes(data);
     }
 
@@ -32,16 +23,7 @@ public class DataModelTODOTask : DataModel.DataModelTask
         {
             return false;
         }
-        id = data.id;
-        title = data.title;
-        objective = data.objective;
-        points = data.points;
-        iValue = data.iValue;
-        sValue = data.sValue;
-        cumulative = data.cumulative;
-        parentId = data.parentId;
-        iconType = data.iconType;
-        onboarding = data.onboarding;
+        DataModelBytes.CopyFields<DataModel.DataModelTask>(data, this);
         return true;
     }
 
@@ -60,12 +42,7 @@ public class DataModelUserTODOTask : DataModel.DataModelUserTask
     public byte[] Serialize()
     {
         DataModel.DataModelUserTask data = new DataModel.DataModelUserTask();
-        data.taskId = taskId;
-        data.userId = userId;
-        data.progress = progress;
-        data.done = done;
-        data.isSynced = isSynced;
-        data.updatedAt = updatedAt;
+        DataModelBytes.CopyFields<DataModel.DataModelUserTask>(this, data);
         return DataModelBytes.ToBytes(data);
     }
 
@@ -76,12 +53,7 @@ public class DataModelUserTODOTask : DataModel.DataModelUserTask
         {
             return false;
         }
-        taskId = data.taskId;
-        userId = data.userId;
-        progress = data.progress;
-        done = data.done;
-        isSynced = data.isSynced;
-        updatedAt = data.updatedAt;
+        DataModelBytes.CopyFields<DataModel.DataModelUserTask>(data, this);
         return true;
     }
 
@@ -91,9 +63,20 @@ public class DataModelUserTODOTask : DataModel.DataModelUserTask
     }
 }
 
-/// <summary>The protobuf round trip of a plain data model record: a failed parse is logged and answers false.</summary>
+/// <summary>
+/// The protobuf round trip of a plain data model record (a failed parse is logged and answers
+/// false), and the copy of a record's fields between the plain type and a class built on it.
+/// </summary>
 static class DataModelBytes
 {
+    public static void CopyFields<T>(T from, T to)
+    {
+        foreach (System.Reflection.FieldInfo field in typeof(T).GetFields())
+        {
+            field.SetValue(to, field.GetValue(from));
+        }
+    }
+
     public static byte[] ToBytes(object data)
     {
         DataModelSerializer ser = new DataModelSerializer();
