@@ -48,6 +48,7 @@ namespace Player
             ["UserSettings.incomingPointsFill"] = new[] { "UISprite" },
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
+            ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
         };
 
         static void AddSceneComponents(Component root)
@@ -69,14 +70,19 @@ namespace Player
         }
 
         // What the scene sets beyond references and the game's code relies on: the login screen's lists of earlier
-        // users start with their placeholder entry (item 0, "a new user"), before the names saved on this machine;
+        // users start with their placeholder entry (item 0, "a new user"), before the names saved on this machine, and
+        // its makers logo fades to clear;
         // beside the challenge objects lies the "path" of steps that they find by name and colour.
         static void SetSceneValues(Component c)
         {
             var login = c as LoginManager;
             if (login != null)
+            {
                 foreach (var list in login.usernameListStep1)
                     if (list != null && list.items.Count == 0) list.items.Add("");
+                // The makers logo fades out when the login screen goes.
+                if (login.makersLogoTweener != null) { login.makersLogoTweener.to = Color.clear; login.makersLogoTweener.enabled = false; }
+            }
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)

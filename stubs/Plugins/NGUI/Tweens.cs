@@ -144,10 +144,19 @@ public class TweenColor : UITweener
     public Color from = Color.white;
     public Color to = Color.white;
     UIWidget mWidget;
+    Material mMat;
+    // A widget's colour, else the colour of the object's own renderer material.
     public Color value
     {
-        get { if (mWidget == null) mWidget = GetComponent<UIWidget>(); return mWidget != null ? mWidget.color : Color.white; }
-        set { if (mWidget == null) mWidget = GetComponent<UIWidget>(); if (mWidget != null) mWidget.color = value; }
+        get { Find(); return mWidget != null ? mWidget.color : mMat != null ? mMat.color : Color.white; }
+        set { Find(); if (mWidget != null) mWidget.color = value; else if (mMat != null) mMat.color = value; }
+    }
+    void Find()
+    {
+        if (mWidget != null || mMat != null) return;
+        mWidget = GetComponent<UIWidget>();
+        var ren = mWidget == null ? GetComponent<Renderer>() : null;
+        if (ren != null) mMat = ren.material;
     }
     protected override void OnUpdate(float factor, bool isFinished) { value = Color.Lerp(from, to, factor); }
 }
