@@ -46,7 +46,6 @@ namespace RenderHeads.Media.AVProVideo
 
         public bool m_Muted;
         public bool m_Loop;
-        public bool m_AutoStart = true;
         public string m_VideoPath;
         public FileLocation m_VideoLocation;
         /// <summary>The length of the opened video; 0 when unknown (then it plays until stopped).</summary>
@@ -164,6 +163,5 @@ namespace RenderHeads.Media.AVProMovieCapture
             File.WriteAllBytes(LastFilePath, new byte[0]);
         }
 
-        public void CancelCapture() { capturing = false; }
     }
 }

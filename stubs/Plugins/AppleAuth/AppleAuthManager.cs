@@ -13,7 +13,6 @@ namespace AppleAuth
     public class AppleAuthManager : IAppleAuthManager
     {
         readonly Queue<Action> pending = new Queue<Action>();
-        public static bool IsCurrentPlatformSupported { get { return false; } }
 
         public void Update() { while (pending.Count > 0) pending.Dequeue()(); }
         internal void Post(Action callback) { pending.Enqueue(callback); }

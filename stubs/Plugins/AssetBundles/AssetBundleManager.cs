@@ -51,7 +51,6 @@ namespace AssetBundles
         /// <summary>Registers what a bundled level puts in the scene.</summary>
         public static void RegisterLevel(string levelName, Action build) { levelBuilders[levelName] = build; }
 
-        public static string BaseDownloadingURL { get { return baseDownloadingURL; } set { baseDownloadingURL = value; } }
 
         public static void SetSourceAssetBundleDirectoryBase()
         {

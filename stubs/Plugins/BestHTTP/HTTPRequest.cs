@@ -23,7 +23,6 @@ namespace BestHTTP
         public string Message { get; internal set; }
         public byte[] Data { get; internal set; }
         public Dictionary<string, List<string>> Headers { get; } = new Dictionary<string, List<string>>();
-        public bool IsSuccess { get { return StatusCode >= 200 && StatusCode < 300; } }
         public string DataAsText { get { return Data == null ? null : System.Text.Encoding.UTF8.GetString(Data); } }
 
         public Texture2D DataAsTexture2D
@@ -71,8 +70,6 @@ namespace BestHTTP
             Uri = uri; MethodType = methodType; IsKeepAlive = isKeepAlive; DisableCache = disableCache; Callback = callback;
         }
 
-        public void SetHeader(string name, string value) { headers[name] = value; }
-        public byte[] RawData { get { return rawData; } set { rawData = value; } }
 
         /// <summary>The body of a form post: the form's bytes and content type.</summary>
         public void SetFields(WWWForm form)

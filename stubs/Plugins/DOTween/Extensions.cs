@@ -37,8 +37,6 @@ namespace DG.Tweening
         public static T Play<T>(this T t) where T : Tween { if (!t.killed) { t.backwards = false; t.isPlaying = true; t.onPlay?.Invoke(); } return t; }
         public static T Pause<T>(this T t) where T : Tween { t.isPlaying = false; return t; }
         public static void PlayForward(this Tween t) { if (!t.killed) { t.backwards = false; t.isPlaying = true; } }
-        public static void PlayBackwards(this Tween t) { if (!t.killed) { t.backwards = true; t.isPlaying = true; } }
-        public static void TogglePause(this Tween t) { t.isPlaying = !t.isPlaying; }
         public static void Restart(this Tween t, bool includeDelay = true, float changeDelayTo = -1f)
         {
             if (t.killed) return;
@@ -59,7 +57,6 @@ namespace DG.Tweening
         public static void Goto(this Tween t, float to, bool andPlay = false) { if (!t.killed) { t.Goto(to); t.isPlaying = andPlay; } }
         public static bool IsActive(this Tween t) { return t != null && !t.killed; }
         public static bool IsPlaying(this Tween t) { return t != null && !t.killed && t.isPlaying && !t.isComplete; }
-        public static bool IsComplete(this Tween t) { return t != null && t.isComplete; }
         public static float Duration(this Tween t, bool includeLoops = true) { return includeLoops ? t.FullDuration : t.duration; }
         public static float Elapsed(this Tween t, bool includeLoops = true) { return includeLoops ? t.position : t.position % (t.duration <= 0 ? 1 : t.duration); }
     }

@@ -18,13 +18,10 @@ namespace DG.Tweening
         }
 
         public static TweenerCore<Vector3> DOMove(this Transform target, Vector3 endValue, float duration, bool snapping = false) { return V3(target, () => target.position, v => target.position = v, endValue, duration); }
-        public static TweenerCore<float> DOMoveX(this Transform target, float endValue, float duration, bool snapping = false) { return F(target, () => target.position.x, x => { var p = target.position; p.x = x; target.position = p; }, endValue, duration); }
         public static TweenerCore<float> DOMoveY(this Transform target, float endValue, float duration, bool snapping = false) { return F(target, () => target.position.y, y => { var p = target.position; p.y = y; target.position = p; }, endValue, duration); }
-        public static TweenerCore<float> DOMoveZ(this Transform target, float endValue, float duration, bool snapping = false) { return F(target, () => target.position.z, z => { var p = target.position; p.z = z; target.position = p; }, endValue, duration); }
         public static TweenerCore<Vector3> DOLocalMove(this Transform target, Vector3 endValue, float duration, bool snapping = false) { return V3(target, () => target.localPosition, v => target.localPosition = v, endValue, duration); }
         public static TweenerCore<float> DOLocalMoveX(this Transform target, float endValue, float duration, bool snapping = false) { return F(target, () => target.localPosition.x, x => { var p = target.localPosition; p.x = x; target.localPosition = p; }, endValue, duration); }
         public static TweenerCore<float> DOLocalMoveY(this Transform target, float endValue, float duration, bool snapping = false) { return F(target, () => target.localPosition.y, y => { var p = target.localPosition; p.y = y; target.localPosition = p; }, endValue, duration); }
-        public static TweenerCore<float> DOLocalMoveZ(this Transform target, float endValue, float duration, bool snapping = false) { return F(target, () => target.localPosition.z, z => { var p = target.localPosition; p.z = z; target.localPosition = p; }, endValue, duration); }
 
         public static TweenerCore<Vector3> DOScale(this Transform target, Vector3 endValue, float duration) { return V3(target, () => target.localScale, v => target.localScale = v, endValue, duration); }
         public static TweenerCore<Vector3> DOScale(this Transform target, float endValue, float duration) { return DOScale(target, new Vector3(endValue, endValue, endValue), duration); }

@@ -288,6 +288,5 @@ namespace DG.Tweening
             return all.Count;
         }
 
-        public static bool IsTweening(object targetOrId) { return PlayingTweens().Any(t => (Equals(t.target, targetOrId) || Equals(t.id, targetOrId)) && t.isPlaying && !t.isComplete); }
     }
 }

@@ -65,7 +65,6 @@ public class IT_Gesture : MonoBehaviour
     public static event DraggingHandler onMFDraggingEndE { add { Ensure(); mfDraggingEnd += value; } remove { mfDraggingEnd -= value; } }
     public static event MouseHandler onMouse1DownE { add { Ensure(); mouse1Down += value; } remove { mouse1Down -= value; } }
     public static event MouseHandler onMouse1UpE { add { Ensure(); mouse1Up += value; } remove { mouse1Up -= value; } }
-    public static event MouseHandler onMouse2DownE { add { Ensure(); mouse2Down += value; } remove { mouse2Down -= value; } }
     public static event MouseHandler onMouse2UpE { add { Ensure(); mouse2Up += value; } remove { mouse2Up -= value; } }
     public static event MouseHandler onMouse3DownE { add { Ensure(); mouse3Down += value; } remove { mouse3Down -= value; } }
     public static event MouseHandler onMouse3UpE { add { Ensure(); mouse3Up += value; } remove { mouse3Up -= value; } }

@@ -47,7 +47,6 @@ namespace DarkTonic.MasterAudio
     public class PlaySoundResult
     {
         public bool SoundPlayed;
-        public bool SoundScheduled;
         public SoundGroupVariation ActingVariation;
     }
 

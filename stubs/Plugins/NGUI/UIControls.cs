@@ -220,7 +220,6 @@ public partial class UIInput : MonoBehaviour
     [SerializeField] protected Color mDefaultColor = new Color(0.7f, 0.7f, 0.7f, 1f);
     protected int mSelectionStart, mSelectionEnd;
 
-    public string defaultText { get { return mDefaultText; } set { mDefaultText = value; UpdateLabel(); } }
     public Color defaultColor { get { return mDefaultColor; } set { mDefaultColor = value; UpdateLabel(); } }
     public string text { get { return value; } set { this.value = value; } }
 

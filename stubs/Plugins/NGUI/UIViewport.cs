@@ -6,5 +6,4 @@ public partial class UIViewport : MonoBehaviour
 {
     public Transform topLeft;
     public Transform bottomRight;
-    public float fullSize = 1f;
 }

@@ -199,7 +199,6 @@ public partial class UILabel : UIWidget
     public UIFont bitmapFont;
     public bool supportEncoding = true;
     public int maxLineCount;
-    public bool multiLine { get { return maxLineCount != 1; } set { maxLineCount = value ? 0 : 1; } }
     public int spacingY;
     // The game's copy of NGUI: the font size used when laying out Arabic text, and the text as it was
     // before the Arabic reshaping.

@@ -71,7 +71,6 @@ namespace PaintIn3D
         }
 
         public void ClearStates() { StateCount = 0; }
-        public void Deactivate() { Activated = false; Current = null; }
     }
 
     public class P3dPaintSphere : MonoBehaviour

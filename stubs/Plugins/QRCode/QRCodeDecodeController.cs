@@ -11,7 +11,6 @@ public class QRCodeDecodeController : MonoBehaviour
     public event QRScanFinished onQRScanFinished;
     public bool IsWorking { get; private set; } = true;
 
-    public void StartWork() { IsWorking = true; }
     public void StopWork() { IsWorking = false; }
 
     public void ReportScan(string text)

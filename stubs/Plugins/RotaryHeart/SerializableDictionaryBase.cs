@@ -9,8 +9,6 @@ namespace RotaryHeart.Lib.SerializableDictionary
     [Serializable]
     public class SerializableDictionaryBase<TKey, TValue> : Dictionary<TKey, TValue>
     {
-        public List<TKey> KeysList { get { return Keys.ToList(); } }
-        public List<TValue> ValuesList { get { return Values.ToList(); } }
 
         public void CopyFrom(IDictionary<TKey, TValue> source)
         {

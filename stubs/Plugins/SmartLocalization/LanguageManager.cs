@@ -57,8 +57,6 @@ namespace SmartLocalization
 
         public SmartCultureInfo CurrentlyLoadedCulture { get; private set; }
 
-        /// <summary>The keys of the loaded language with their texts.</summary>
-        public Dictionary<string, string> LanguageDatabase { get { return texts; } }
 
         void Awake()
         {

@@ -8,9 +8,7 @@ namespace SmartlookUnity
         public static readonly List<string> TrackedEvents = new List<string>();
         public static bool IsRecording { get; private set; }
 
-        public static void SetupAndStartRecording(string key) { IsRecording = true; }
         public static void StartRecording() { IsRecording = true; }
-        public static void StopRecording() { IsRecording = false; }
         public static void TrackCustomEvent(string eventName) { TrackedEvents.Add(eventName); }
     }
 }

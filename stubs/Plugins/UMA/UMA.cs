@@ -60,7 +60,6 @@ namespace UMA
 
         public IEnumerable<int> BoneHashes { get { return bones.Keys.ToList(); } }
         public GameObject GetBoneGameObject(int nameHash) { GameObject go; return bones.TryGetValue(nameHash, out go) ? go : null; }
-        public bool HasBone(int nameHash) { return bones.ContainsKey(nameHash); }
     }
 
     public static class UMAUtils
@@ -83,7 +82,6 @@ namespace UMA
         public Animator animator;
         public SkinnedMeshRenderer myRenderer;
         public bool isTextureDirty;
-        public bool isMeshDirty;
         UMASkeleton builtSkeleton;
 
         /// <summary>The bones under the avatar's "Root" object.</summary>
@@ -152,6 +150,5 @@ namespace UMA
     public class SlotLibrary : MonoBehaviour
     {
         public List<string> slotNames = new List<string>();
-        public bool HasSlot(string name) { return slotNames.Contains(name); }
     }
 }

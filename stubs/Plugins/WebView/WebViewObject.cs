@@ -18,7 +18,6 @@ public class WebViewObject : MonoBehaviour
     public void LoadHTML(string html, string baseUrl = null) { Html = html; Url = baseUrl; }
     public void EvaluateJS(string js) { EvaluatedScripts.Add(js); }
     public void SetVisibility(bool v) { Visible = v; }
-    public bool GetVisibility() { return Visible; }
     public void SetMargins(int left, int top, int right, int bottom) { MarginLeft = left; MarginTop = top; MarginRight = right; MarginBottom = bottom; }
     public void ClearCookies() { }
 }

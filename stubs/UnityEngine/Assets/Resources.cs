@@ -18,7 +18,6 @@ namespace UnityEngine
         internal TextAsset(byte[] bytes) { data = bytes; }
         public string text { get { return System.Text.Encoding.UTF8.GetString(data); } }
         public byte[] bytes { get { return (byte[])data.Clone(); } }
-        public long dataSize { get { return data.Length; } }
         public override string ToString() { return text; }
     }
 

@@ -26,37 +26,22 @@ namespace UnityEngine
         public static string dataPath { get { return Folder("Data"); } }
         public static string streamingAssetsPath { get { return Folder(Path.Combine("Data", "StreamingAssets")); } }
         public static string persistentDataPath { get { return Folder("persistent"); } }
-        public static string temporaryCachePath { get { return Folder("cache"); } }
         public static string consoleLogPath { get { return Path.Combine(persistentDataPath, "output_log.txt"); } }
 
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsPlayer;
-        public static bool isEditor { get { return platform == RuntimePlatform.WindowsEditor || platform == RuntimePlatform.OSXEditor || platform == RuntimePlatform.LinuxEditor; } }
-        public static bool isMobilePlatform { get { return platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer; } }
-        public static bool isConsolePlatform { get { return false; } }
         public static bool isPlaying { get { return true; } }
         public static bool isFocused { get { return true; } }
         public static bool runInBackground { get; set; }
         public static string version { get; set; } = "1.0";
-        public static string unityVersion { get { return "2019.4.0f1"; } }
         public static string productName { get; set; } = "CyneRa";
-        public static string companyName { get; set; } = "CyneRa";
         public static string identifier { get; set; } = "com.cynera.app";
-        public static string bundleIdentifier { get { return identifier; } }
-        public static string absoluteURL { get { return ""; } }
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
-        public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
         public static int targetFrameRate { get; set; } = -1;
-        public static ThreadPriority backgroundLoadingPriority { get; set; }
-        public static bool genuine { get { return true; } }
-        public static bool genuineCheckAvailable { get { return false; } }
 
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
-        public static event Action<bool> focusChanged;
-        [Obsolete] public static void RegisterLogCallback(LogCallback handler) { logMessageReceived += handler; }
-        [Obsolete] public static void RegisterLogCallbackThreaded(LogCallback handler) { logMessageReceivedThreaded += handler; }
 
         internal static void RaiseLog(string text, string trace, LogType type)
         {
@@ -79,15 +64,10 @@ namespace UnityEngine
         public static readonly System.Collections.Generic.List<string> openedUrls = new System.Collections.Generic.List<string>();
         public static void OpenURL(string url) { openedUrls.Add(url); Debug.Log("OpenURL: " + url); }
         public static void CaptureScreenshot(string filename) { }
-        public static bool CanStreamedLevelBeLoaded(string levelName) { return true; }
         public static bool HasProLicense() { return true; }
         public static void ExternalCall(string functionName, params object[] args) { Debug.Log("ExternalCall: " + functionName); }
-        public static void ExternalEval(string script) { }
         [Obsolete] public static void CancelQuit() { quitRequested = false; }
 
-        [Obsolete] public static int loadedLevel { get { return SceneManagement.SceneManager.GetActiveScene().buildIndex; } }
-        [Obsolete] public static string loadedLevelName { get { return SceneManagement.SceneManager.GetActiveScene().name; } }
-        [Obsolete] public static bool isLoadingLevel { get { return false; } }
         [Obsolete] public static void LoadLevel(string name) { SceneManagement.SceneManager.LoadScene(name); }
         [Obsolete] public static void LoadLevel(int index) { SceneManagement.SceneManager.LoadScene(index); }
         [Obsolete] public static AsyncOperation LoadLevelAsync(string name) { return SceneManagement.SceneManager.LoadSceneAsync(name); }

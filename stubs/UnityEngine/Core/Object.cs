@@ -23,7 +23,6 @@ namespace UnityEngine
         internal static Object[] Snapshot() { lock (live) return live.ToArray(); }
 
         public virtual string name { get { return objectName ?? ""; } set { objectName = value; } }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() { return instanceId; }
         public override int GetHashCode() { return instanceId; }
         public override bool Equals(object other) { var o = other as Object; return ReferenceEquals(this, o) || (o == null && destroyed) || (other == null && destroyed); }

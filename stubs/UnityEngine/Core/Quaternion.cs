@@ -91,7 +91,6 @@ namespace UnityEngine
             set { this = Euler(value); }
         }
         static float Wrap(float a) { a %= 360f; return a < 0 ? a + 360f : a; }
-        public void SetEulerAngles(Vector3 e) { this = Euler(e); }
 
         public static Quaternion FromToRotation(Vector3 from, Vector3 to)
         {
@@ -107,7 +106,6 @@ namespace UnityEngine
             var c = Vector3.Cross(from, to);
             return Normalize(new Quaternion(c.x, c.y, c.z, 1f + d));
         }
-        public void SetFromToRotation(Vector3 from, Vector3 to) { this = FromToRotation(from, to); }
 
         public static Quaternion LookRotation(Vector3 forward) { return LookRotation(forward, Vector3.up); }
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)

@@ -14,7 +14,6 @@ namespace UnityEngine.SceneManagement
     public struct LoadSceneParameters
     {
         public LoadSceneMode loadSceneMode { get; set; }
-        public LocalPhysicsMode localPhysicsMode { get; set; }
         public LoadSceneParameters(LoadSceneMode mode) : this() { loadSceneMode = mode; }
     }
 
@@ -27,7 +26,6 @@ namespace UnityEngine.SceneManagement
         public string path { get { return name; } }
         public int handle { get { return name == null ? 0 : name.GetHashCode(); } }
         public bool IsValid() { return name != null; }
-        public int rootCount { get { return GetRootGameObjects().Length; } }
         public GameObject[] GetRootGameObjects()
         {
             var self = this;
@@ -61,9 +59,6 @@ namespace UnityEngine.SceneManagement
             if (old != scene) activeSceneChanged?.Invoke(old, scene);
             return true;
         }
-        public static int sceneCount { get { return loaded.Count; } }
-        public static int sceneCountInBuildSettings { get { return buildScenes.Count; } }
-        public static Scene GetSceneAt(int index) { return loaded[index]; }
         public static Scene GetSceneByName(string name) { return loaded.FirstOrDefault(s => s.name == name); }
         public static Scene GetSceneByBuildIndex(int index) { return loaded.FirstOrDefault(s => s.buildIndex == index); }
 
@@ -133,7 +128,6 @@ namespace UnityEngine.SceneManagement
             op.Complete();
             return op;
         }
-        [Obsolete] public static bool UnloadScene(string sceneName) { return UnloadSceneAsync(sceneName) != null; }
 
         internal static void Reset()
         {

@@ -10,13 +10,8 @@ namespace UnityEngine
         internal static float levelLoadedAt;
         public static float unscaledTime { get { return unscaledNow; } }
         public static float realtimeSinceStartup { get { return unscaledNow; } }
-        public static double timeAsDouble { get { return now; } }
         public static float deltaTime { get { return delta * timeScale; } }
         public static float unscaledDeltaTime { get { return delta; } }
-        public static float smoothDeltaTime { get { return deltaTime; } }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get { return now; } }
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get { return Engine.FrameCount; } }
         public static int captureFramerate { get; set; }

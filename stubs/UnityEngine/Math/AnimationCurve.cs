@@ -18,8 +18,6 @@ namespace UnityEngine
     public class AnimationCurve
     {
         public Keyframe[] keys = new Keyframe[0];
-        public WrapMode preWrapMode { get; set; }
-        public WrapMode postWrapMode { get; set; }
 
         public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { this.keys = (Keyframe[])keys.Clone(); Array.Sort(this.keys, (a, b) => a.time.CompareTo(b.time)); }
@@ -38,7 +36,6 @@ namespace UnityEngine
             return list.FindIndex(k => k.time == key.time);
         }
         public void RemoveKey(int index) { var list = new List<Keyframe>(keys); list.RemoveAt(index); keys = list.ToArray(); }
-        public int MoveKey(int index, Keyframe key) { RemoveKey(index); return AddKey(key); }
 
         public float Evaluate(float time)
         {

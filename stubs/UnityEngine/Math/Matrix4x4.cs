@@ -48,9 +48,6 @@ namespace UnityEngine
         public static Matrix4x4 identity { get { return new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 }; } }
 
         public Vector4 GetColumn(int i) { return new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]); }
-        public Vector4 GetRow(int i) { return new Vector4(this[i, 0], this[i, 1], this[i, 2], this[i, 3]); }
-        public void SetColumn(int i, Vector4 c) { this[0, i] = c.x; this[1, i] = c.y; this[2, i] = c.z; this[3, i] = c.w; }
-        public void SetRow(int i, Vector4 r) { this[i, 0] = r.x; this[i, 1] = r.y; this[i, 2] = r.z; this[i, 3] = r.w; }
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -102,7 +99,6 @@ namespace UnityEngine
             return m;
         }
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) { return Translate(pos) * Rotate(q) * Scale(s); }
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
         public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
         {
             var m = identity;
@@ -127,10 +123,8 @@ namespace UnityEngine
                 return f == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(f, u);
             }
         }
-        public bool isIdentity { get { return this == identity; } }
         public Matrix4x4 transpose { get { var r = new Matrix4x4(); for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i]; return r; } }
         public Matrix4x4 inverse { get { return Inverse(this); } }
-        public float determinant { get { return Det(this); } }
 
         static float Det(Matrix4x4 m)
         {
@@ -154,7 +148,6 @@ namespace UnityEngine
                     r[j, i] = (((i + j) & 1) == 0 ? 1 : -1) * Minor(m, i, j) / det;
             return r;
         }
-        public static Matrix4x4 Transpose(Matrix4x4 m) { return m.transpose; }
 
         public bool Equals(Matrix4x4 o) { for (int i = 0; i < 16; i++) if (this[i] != o[i]) return false; return true; }
         public override bool Equals(object o) { return o is Matrix4x4 && Equals((Matrix4x4)o); }

@@ -99,7 +99,6 @@ namespace UnityEngine.Networking
 
         public DownloadHandler downloadHandler { get; private set; }
         public void SetRequestHeader(string name, string value) { requestHeaders[name] = value; }
-        internal Dictionary<string, string> ResponseHeaders { get { return job != null && job.done ? new Dictionary<string, string>(job.responseHeaders) : new Dictionary<string, string>(); } }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {

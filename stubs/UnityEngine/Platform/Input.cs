@@ -34,8 +34,6 @@ namespace UnityEngine
             else if (!down && held.Remove(key)) upFrame[key] = Time.frameCount + 1;
         }
         public static void SetMouseButton(int button, bool down) { SetKey(KeyCode.Mouse0 + button, down); }
-        public static void SetAxis(string axisName, float value) { axes[axisName] = value; }
-        public static void SetTouches(params Touch[] touches) { touchList = touches.ToList(); }
         /// <summary>Releases everything and clears the pointer: a fresh device for the next test.</summary>
         public static void ResetInputAxes() { held.Clear(); downFrame.Clear(); upFrame.Clear(); axes.Clear(); touchList.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; }
 

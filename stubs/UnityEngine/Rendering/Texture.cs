@@ -62,8 +62,6 @@ namespace UnityEngine
             for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i];
         }
         public void SetPixels(Color[] colors, int miplevel) { SetPixels(colors); }
-        public void SetPixel(int x, int y, Color color) { Set(x, y, color); }
-        public Color32[] GetPixels32() { return (Color32[])pixels.Clone(); }
         public void SetPixels32(Color32[] colors)
         {
             if (colors.Length < pixels.Length) throw new ArgumentException("Array size must be at least width*height");

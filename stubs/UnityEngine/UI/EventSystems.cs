@@ -41,8 +41,6 @@ namespace UnityEngine.EventSystems
         public GameObject gameObject { get; set; }
         public float distance { get; set; }
         public Vector3 worldPosition { get; set; }
-        public Vector3 worldNormal { get; set; }
-        public Vector2 screenPosition { get; set; }
         public bool isValid { get { return gameObject != null; } }
     }
 
@@ -50,26 +48,11 @@ namespace UnityEngine.EventSystems
     {
         public enum InputButton { Left, Right, Middle }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
-        public GameObject rawPointerPress { get; set; }
-        public RaycastResult pointerCurrentRaycast { get; set; }
-        public RaycastResult pointerPressRaycast { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public Vector2 scrollDelta { get; set; }
         public int pointerId { get; set; }
-        public int clickCount { get; set; }
-        public float clickTime { get; set; }
-        public bool eligibleForClick { get; set; }
         public bool dragging { get; set; }
-        public bool useDragThreshold { get; set; } = true;
         public InputButton button { get; set; }
-        public Camera enterEventCamera { get { return null; } }
-        public Camera pressEventCamera { get { return null; } }
-        public bool IsPointerMoving() { return delta.sqrMagnitude > 0f; }
     }
 
     public abstract class UIBehaviour : MonoBehaviour
@@ -93,9 +76,6 @@ namespace UnityEngine.EventSystems
         }
         GameObject selected;
         public GameObject currentSelectedGameObject { get { return selected; } }
-        public GameObject firstSelectedGameObject { get; set; }
-        public bool sendNavigationEvents { get; set; } = true;
-        public int pixelDragThreshold { get; set; } = 10;
         public bool alreadySelecting { get; private set; }
         public bool isFocused { get { return true; } }
         public void SetSelectedGameObject(GameObject go) { SetSelectedGameObject(go, new BaseEventData(this)); }
