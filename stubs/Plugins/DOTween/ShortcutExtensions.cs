@@ -57,10 +57,6 @@ namespace DG.Tweening
             var t = DOTween.To(() => target.rotation, q => target.rotation = q, endValue, duration); t.target = target; return t;
         }
 
-        public static TweenerCore<Quaternion> DOLocalRotateQuaternion(this Transform target, Quaternion endValue, float duration)
-        {
-            var t = DOTween.To(() => target.localRotation, q => target.localRotation = q, endValue, duration); t.target = target; return t;
-        }
 
         public static TweenerCore<Quaternion> DOLookAt(this Transform target, Vector3 towards, float duration, AxisConstraint axisConstraint = AxisConstraint.None, Vector3? up = null)
         {
@@ -124,10 +120,6 @@ namespace DG.Tweening
 
         public static TweenerCore<float> DOPunchScale(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f)
         { return Wobble(target, duration, tr => tr.localScale, (tr, v) => tr.localScale = v, Punch(punch, vibrato, elasticity)); }
-        public static TweenerCore<float> DOPunchPosition(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f, bool snapping = false)
-        { return Wobble(target, duration, tr => tr.localPosition, (tr, v) => tr.localPosition = v, Punch(punch, vibrato, elasticity)); }
-        public static TweenerCore<float> DOPunchRotation(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f)
-        { return Wobble(target, duration, tr => tr.localEulerAngles, (tr, v) => tr.localEulerAngles = v, Punch(punch, vibrato, elasticity)); }
 
         /// <summary>Moves along the waypoints, from where the transform is, straight or through a Catmull-Rom curve.</summary>
         public static TweenerCore<float> DOPath(this Transform target, Vector3[] path, float duration, PathType pathType = PathType.Linear, PathMode pathMode = PathMode.Full3D, int resolution = 10, Color? gizmoColor = null)

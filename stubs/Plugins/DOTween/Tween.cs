@@ -133,12 +133,6 @@ namespace DG.Tweening
             setter(lerp(from, to, e));
         }
 
-        public TweenerCore<T> ChangeEndValue(T newEndValue, bool snapStartValue = false)
-        {
-            endValue = newEndValue;
-            if (snapStartValue && started) { startValue = getter(); changeValue = subtract != null ? subtract(endValue, startValue) : default(T); }
-            return this;
-        }
     }
 
     public sealed class Sequence : Tween
@@ -281,12 +275,6 @@ namespace DG.Tweening
             return n;
         }
 
-        public static int KillAll(bool complete = false)
-        {
-            var all = PlayingTweens();
-            foreach (var t in all) { if (complete) t.Goto(t.FullDuration); t.Kill(); }
-            return all.Count;
-        }
 
     }
 }

@@ -198,7 +198,6 @@ public partial class UILabel : UIWidget
     [SerializeField] Overflow mOverflow = Overflow.ShrinkContent;
     public UIFont bitmapFont;
     public bool supportEncoding = true;
-    public int maxLineCount;
     public int spacingY;
     // The game's copy of NGUI: the font size used when laying out Arabic text, and the text as it was
     // before the Arabic reshaping.

@@ -149,6 +149,5 @@ namespace UMA
     /// <summary>The slots that avatars can be built from.</summary>
     public class SlotLibrary : MonoBehaviour
     {
-        public List<string> slotNames = new List<string>();
     }
 }

@@ -10,7 +10,6 @@ using System.Linq;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
-    public enum LocalPhysicsMode { None, Physics2D, Physics3D }
     public struct LoadSceneParameters
     {
         public LoadSceneMode loadSceneMode { get; set; }
@@ -52,13 +51,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityEngine.Events.UnityAction<Scene, Scene> activeSceneChanged;
 
         public static Scene GetActiveScene() { return active; }
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded) return false;
-            var old = active; active = scene;
-            if (old != scene) activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
         public static Scene GetSceneByName(string name) { return loaded.FirstOrDefault(s => s.name == name); }
         public static Scene GetSceneByBuildIndex(int index) { return loaded.FirstOrDefault(s => s.buildIndex == index); }
 

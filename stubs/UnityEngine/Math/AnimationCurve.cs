@@ -12,7 +12,6 @@ namespace UnityEngine
         public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
 
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
 
     [Serializable]
     public class AnimationCurve
@@ -35,7 +34,6 @@ namespace UnityEngine
             keys = list.ToArray();
             return list.FindIndex(k => k.time == key.time);
         }
-        public void RemoveKey(int index) { var list = new List<Keyframe>(keys); list.RemoveAt(index); keys = list.ToArray(); }
 
         public float Evaluate(float time)
         {
@@ -65,10 +63,6 @@ namespace UnityEngine
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0, 0), new Keyframe(timeEnd, valueEnd, 0, 0));
-        }
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, value, 0, 0), new Keyframe(timeEnd, value, 0, 0));
         }
     }
 }

@@ -123,7 +123,6 @@ namespace UnityEngine
                 return f == Vector3.zero ? Quaternion.identity : Quaternion.LookRotation(f, u);
             }
         }
-        public Matrix4x4 transpose { get { var r = new Matrix4x4(); for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i]; return r; } }
         public Matrix4x4 inverse { get { return Inverse(this); } }
 
         static float Det(Matrix4x4 m)

@@ -23,7 +23,6 @@ namespace UnityEngine
         public float distance { get { return dist; } set { dist = value; } }
         public Plane flipped { get { return new Plane(-n, -dist); } }
         public float GetDistanceToPoint(Vector3 p) { return Vector3.Dot(n, p) + dist; }
-        public bool GetSide(Vector3 p) { return GetDistanceToPoint(p) > 0f; }
         public bool Raycast(Ray ray, out float enter)
         {
             float vdot = Vector3.Dot(ray.direction, n);

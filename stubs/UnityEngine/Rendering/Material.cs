@@ -18,10 +18,6 @@ namespace UnityEngine
             if (!found.TryGetValue(name, out s) || s == null) { s = new Shader { name = name }; found[name] = s; }
             return s;
         }
-        public static int PropertyToID(string name)
-        {
-            lock (ids) { int id; if (!ids.TryGetValue(name, out id)) { id = ids.Count + 1; ids[name] = id; } return id; }
-        }
         internal static string NameOf(int id) { lock (ids) return ids.FirstOrDefault(p => p.Value == id).Key ?? id.ToString(); }
     }
 
