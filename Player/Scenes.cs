@@ -81,7 +81,13 @@ namespace Player
                 foreach (var list in login.usernameListStep1)
                     if (list != null && list.items.Count == 0) list.items.Add("");
                 // The makers logo fades out when the login screen goes.
-                if (login.makersLogoTweener != null) { login.makersLogoTweener.to = Color.clear; login.makersLogoTweener.enabled = false; }
+                if (login.makersLogoTweener != null)
+                {
+                    login.makersLogoTweener.to = Color.clear;
+                    login.makersLogoTweener.enabled = false;
+                    var logo = login.makersLogoTweener.GetComponent<Renderer>();
+                    if (logo.sharedMaterial == null) logo.sharedMaterial = new Material(Shader.Find("Standard"));
+                }
             }
             var challenges = c as ChallengeManager;
             if (challenges != null)

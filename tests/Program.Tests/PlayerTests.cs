@@ -80,6 +80,8 @@ namespace Program.Tests
                 Assert.Equal(created, sm.m_nUserID);
                 Assert.NotEqual("", sm.m_sSessionToken);
                 Assert.True(sm.m_bIsLoggedIn);
+                // The login screen goes once the makers logo has faded out.
+                Assert.True(Steps(() => !ReferenceManagerSplash.Instance.loginScreenCamera.gameObject.activeSelf));
             }
         }
     }
