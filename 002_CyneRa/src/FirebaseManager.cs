@@ -15,7 +15,7 @@ public class FirebaseManager : MonoBehaviour
     // Start is called before the first frame update
     void Start()
     {
-
+        auth = FirebaseAuth.DefaultInstance;
     }
 
     // Update is called once per frame

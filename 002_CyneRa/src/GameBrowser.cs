@@ -199,6 +199,10 @@ public class GameBrowser : MonoBehaviour
         // Entering the game and setting the load reason both happen before the design loads, so
         // the editor opens in play mode.
         GameMaker.Instance.activeGame.EnterGame();
+        if (GameMaker.Instance.activeGame is MazeMaker)
+        {
+            FindAndSetGhost(_selectedGame);
+        }
 
         DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.playGame;
         DesignInfo designInfo = DesignManager.Instance.GetDesign(_selectedGame.templateDesignUID);

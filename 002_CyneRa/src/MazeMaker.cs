@@ -629,6 +629,7 @@ public class MazeMaker : MakerGame
         _timer = 0;
         _ghostFrame = 0;
         _counting = true;
+        _recording = true;
         // A race happens only when a ghost run with at least one frame is loaded.
         _racing = (ghostRun != null && ghostRun.ghostFrames.Count > 0);
         ghost.SetActive(_racing);

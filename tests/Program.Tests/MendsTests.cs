@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 using Xunit;
 
@@ -34,6 +35,69 @@ namespace Program.Tests
 
             Assert.Same(events.BasicShapeIds, events.meshInCategoriesIds["_44"]);
             Assert.Same(events.ClassicShapeIds, events.meshInVoxelCategoriesIds["_23"]);
+        }
+
+        [Fact]
+        public void FinishedMazeRunIsRecordedAndRacedAsAGhostOnTheNextPlay()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                GamesTests.LogIn(server, "GhostRunner");
+                MakerAssets.Instance.SetPaths(false);
+                var go = new GameObject("MazeMaker");
+                go.SetActive(false);
+                var maze = go.AddComponent<MazeMaker>();
+                maze.avatar = new GameObject("MazeAvatar", typeof(Animator), typeof(MazeAvatar));
+                maze.avatar.AddComponent<Hero>().voiceName = "VK";
+                maze.ghost = new GameObject("Ghost", typeof(Animator));
+                Engine.FillSerializedFields(maze);
+                go.SetActive(true);
+                GameMaker.Instance.activeGame = maze;
+                GameBrowser.Instance.topTimeLabels = GamesTests.Labels(5);
+                var game = new Challenge { id = 34, challengeType = Challenge.ChallengeType.maze, bestScore = -1, authorId = 999, templateDesignUID = "ghost-maze" };
+                GameBrowser.Instance.SelectGame(game);
+                ChallengeManager.Instance.activeChallenge = game;
+                DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.playGame;
+
+                // A played run after the countdown writes a frame every recordDelta and one at the finish.
+                maze.CountdownEnded();
+                for (int i = 1; i <= 20; i++)
+                {
+                    maze.avatar.transform.position = new Vector3(i, 0, 0);
+                    Engine.Step(0.05f);
+                }
+                maze.ReachedMazeEnd();
+                Assert.StartsWith(Application.persistentDataPath, MakerAssets.PATH_GHOSTS);
+                Assert.True(File.Exists(MakerAssets.PATH_GHOSTS + "34/34.grun"));
+
+                // Playing the game again loads that run, and the countdown starts the race against it.
+                GameBrowser.Instance.PlaySelectedGame();
+                Assert.True(GamesTests.RunUntil(() => maze.ghostRun != null));
+                Assert.True(maze.ghostRun.ghostFrames.Count >= 3);
+                Assert.Equal(20f, maze.ghostRun.ghostFrames[maze.ghostRun.ghostFrames.Count - 1].points.x);
+                maze.CountdownEnded();
+                Assert.True(maze.ghost.activeSelf);
+            }
+        }
+
+        [Fact]
+        public void GoogleSignInHandsTheFirebaseTokenToTheServer()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                Firebase.Auth.FirebaseAuth.TestUser = new Firebase.Auth.FirebaseUser { DisplayName = "Ann", Email = "ann@example.org", UserId = "g1", Token = "firebase-token" };
+                try
+                {
+                    FirebaseManager.instance.UserSignedInGoogle("google-id-token");
+                    Assert.True(GamesTests.RunUntil(() => server.Gateway.Received.Contains("LoginWithGoogleFirebase")));
+                }
+                finally
+                {
+                    Firebase.Auth.FirebaseAuth.TestUser = null;
+                }
+            }
         }
     }
 }
