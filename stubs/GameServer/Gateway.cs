@@ -10,7 +10,7 @@ using System.Text;
 
 namespace GameServer
 {
-    public sealed class Gateway
+    public sealed partial class Gateway
     {
         sealed class User
         {
@@ -73,6 +73,7 @@ namespace GameServer
                 // No region of this server asks for the censored character.
                 case "GetShouldCensor": return Reply(1, "censor", false);
             }
+            if (MoreMethods.Contains(method)) return More(method, f);
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
             if (user == null) return Reply(-1, "msg", "Invalid token");

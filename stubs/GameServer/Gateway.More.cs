@@ -1,0 +1,165 @@
+// Plain stand-in of the game's server, continued: abuse reports, the user's language, group notifications
+// (made from what others did to the user's designs), TODO task progress, hero slot meshes and print slicing
+// (an outside program that this server does not run), answered from what was sent before.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace GameServer
+{
+    public sealed partial class Gateway
+    {
+        sealed class TODOTask
+        {
+            public int id, points, iValue; public string title, objective; public bool cumulative;
+        }
+
+        sealed class UserTODOTask { public int progress; public bool done; public string updatedAt; }
+
+        // Reports may come from a user who is logged out; the other methods need a session.
+        static readonly HashSet<string> MoreMethods = new HashSet<string> { "ReportAbuse", "SetLanguage", "CheckGroupNotifications",
+            "GetGroupNotifications", "IncrementTODOTask", "CompleteTODOTask", "RefreshTODOTasks", "SyncUserTODOTask", "GetHeroSlotMeshes",
+            "SliceDesignForPrinting", "GetTimeUntilDesignSliced" };
+
+        /// <summary>Abuse reports received, oldest first: the form fields as sent.</summary>
+        public readonly List<Dictionary<string, string>> Reports = new List<Dictionary<string, string>>();
+        readonly Dictionary<int, string> languages = new Dictionary<int, string>();
+        readonly List<TODOTask> todoTasks = new List<TODOTask>();
+        readonly Dictionary<string, UserTODOTask> userTODOTasks = new Dictionary<string, UserTODOTask>();
+
+        /// <summary>
+        /// A TODO task that the server assigns to every user, as the server's own task list holds it (no game
+        /// request makes one). objective is a TODOList.Objective name; iValue 0 or less is a task done at once.
+        /// </summary>
+        public void AddTODOTask(int id, string title, string objective, int points, int iValue, bool cumulative)
+        {
+            todoTasks.Add(new TODOTask { id = id, title = title, objective = objective, points = points, iValue = iValue, cumulative = cumulative });
+        }
+
+        Dictionary<string, object> More(string method, Dictionary<string, string> f)
+        {
+            var user = Authenticated(f);
+            if (method == "ReportAbuse") return ReportAbuse(user, f);
+            if (user == null) return Reply(-1, "msg", "Invalid token");
+            switch (method)
+            {
+                case "SetLanguage": languages[user.id] = Get(f, "language_code"); return Reply(1);
+                case "CheckGroupNotifications": return Reply(1, "count", GroupNotifications(user).Count.ToString());
+                case "GetGroupNotifications": return GetGroupNotifications(user, f);
+                case "IncrementTODOTask": return IncrementTODOTask(user, f);
+                case "CompleteTODOTask": return CompleteTODOTask(user, f);
+                case "RefreshTODOTasks": return RefreshTODOTasks(user);
+                case "SyncUserTODOTask": return SyncUserTODOTask(user, f);
+                case "GetHeroSlotMeshes": return HeroSlotMeshes(f);
+                // Slicing a design for a printer is an outside program that this server does not run.
+                case "SliceDesignForPrinting":
+                    return designs.ContainsKey(Get(f, "DesignUID")) ? Fail("Slicing for printing is not available") : Fail("Design not found");
+                default: return Fail("Slicing for printing is not available");
+            }
+        }
+
+        Dictionary<string, object> ReportAbuse(User user, Dictionary<string, string> f)
+        {
+            if (user == null && Get(f, "email") == "") return Fail("Email missing");
+            var report = f.Where(p => p.Key != "password" && p.Key != "token" && p.Key != "method").ToDictionary(p => p.Key, p => p.Value);
+            report["Date"] = Now;
+            Reports.Add(report);
+            return Reply(1);
+        }
+
+        // One group notification a design of the user that others commented on, newest first.
+        List<Dictionary<string, object>> GroupNotifications(User user)
+        {
+            var owner = user.id.ToString();
+            return comments.Where(c => c["UserUID"] != owner && designs.ContainsKey(c["DesignUID"]) && designs[c["DesignUID"]]["OwnerUID"] == owner)
+                .GroupBy(c => c["DesignUID"]).Select(g => g.Last()).OrderByDescending(c => int.Parse(c["CommentUID"])).Select(c => new Dictionary<string, object> {
+                    { "id", c["CommentUID"] }, { "type_of", "design_comment" }, { "group_num", "0" }, { "target_id", c["DesignUID"] },
+                    { "param1", Get(designs[c["DesignUID"]], "DisplayName") }, { "param2", c["UserName"] },
+                    { "count", comments.Count(x => x["DesignUID"] == c["DesignUID"] && x["UserUID"] != owner).ToString() },
+                    { "points", null }, { "tokens", null }, { "read", "f" }, { "updated_at", c["Date"] } }).ToList();
+        }
+
+        Dictionary<string, object> GetGroupNotifications(User user, Dictionary<string, string> f)
+        {
+            var group = Get(f, "groupNum", "0");
+            int offset; int.TryParse(Get(f, "offset", "0"), out offset);
+            int limit; if (!int.TryParse(Get(f, "limit"), out limit) || limit <= 0) limit = int.MaxValue;
+            var rows = GroupNotifications(user).Where(n => (string)n["group_num"] == group).Skip(offset).Take(limit).ToArray();
+            return rows.Length == 0 ? Reply(0, "groupNum", group, "startIdx", offset.ToString())
+                : Reply(1, "groupNum", group, "startIdx", offset.ToString(), "groupNotifications", rows);
+        }
+
+        UserTODOTask Progress(User user, int taskId)
+        {
+            UserTODOTask t;
+            if (!userTODOTasks.TryGetValue(user.id + ":" + taskId, out t)) userTODOTasks[user.id + ":" + taskId] = t = new UserTODOTask { updatedAt = Now };
+            return t;
+        }
+
+        TODOTask KnownTask(Dictionary<string, string> f, string key)
+        {
+            int id;
+            return int.TryParse(Get(f, key), out id) ? todoTasks.FirstOrDefault(t => t.id == id) : null;
+        }
+
+        Dictionary<string, object> IncrementTODOTask(User user, Dictionary<string, string> f)
+        {
+            var task = KnownTask(f, "TODOTaskId");
+            int by;
+            if (task == null || !int.TryParse(Get(f, "incrementBy"), out by)) return Fail("Task not found");
+            var p = Progress(user, task.id);
+            p.progress = task.cumulative ? p.progress + by : Math.Max(p.progress, by);
+            p.updatedAt = Now;
+            return Reply(1, "progress", p.progress);
+        }
+
+        // The reward is collected once, when the task's target is reached.
+        Dictionary<string, object> CompleteTODOTask(User user, Dictionary<string, string> f)
+        {
+            var task = KnownTask(f, "TODOTaskId");
+            if (task == null) return Fail("Task not found");
+            var p = Progress(user, task.id);
+            if (p.done) return Fail("Task already completed");
+            if (task.iValue > 0 && p.progress < task.iValue) return Fail("Task not finished");
+            p.done = true;
+            p.updatedAt = Now;
+            user.points += task.points;
+            return Reply(1);
+        }
+
+        // The tasks of the day, each with the user's progress; they run until midnight UTC.
+        Dictionary<string, object> RefreshTODOTasks(User user)
+        {
+            if (todoTasks.Count == 0) return Fail("No tasks");
+            var left = (DateTime.UtcNow.Date.AddDays(1) - DateTime.UtcNow).ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture);
+            var rows = todoTasks.Select(t => { var p = Progress(user, t.id); return new Dictionary<string, object> {
+                { "todo_task_id", t.id.ToString() }, { "title", t.title }, { "objective", t.objective }, { "points", t.points.ToString() },
+                { "i_value", t.iValue > 0 ? t.iValue.ToString() : null }, { "s_value", null }, { "progress", p.progress.ToString() },
+                { "cumulative", t.cumulative ? "t" : "f" }, { "parent_id", null }, { "done", p.done ? "t" : "f" }, { "icon_type", "" },
+                { "time_remaining", left } }; }).ToArray();
+            return Reply(1, "tasks", rows);
+        }
+
+        Dictionary<string, object> SyncUserTODOTask(User user, Dictionary<string, string> f)
+        {
+            var task = KnownTask(f, "taskId");
+            int progress;
+            if (task == null || !int.TryParse(Get(f, "progress"), out progress)) return Fail("Task not found");
+            var p = Progress(user, task.id);
+            p.progress = progress;
+            p.done = Get(f, "done") == "True";
+            p.updatedAt = Get(f, "updatedAt", Now);
+            return Reply(1, "taskId", task.id.ToString());
+        }
+
+        // Hero part meshes of the asked type, added before with AddMesh; with none the slot gets the reply without meshes.
+        Dictionary<string, object> HeroSlotMeshes(Dictionary<string, string> f)
+        {
+            var type = Get(f, "meshType");
+            var rows = MeshRows(string.Join(",", meshes.Values.Where(m => m["type"] == type).Select(m => m["MeshUID"])));
+            if ((int)rows["result"] != 1) return Reply(1, "meshType", type);
+            return Reply(1, "meshType", type, "meshesFound", new Dictionary<string, object> { { "meshes", rows["meshes"] } });
+        }
+    }
+}
