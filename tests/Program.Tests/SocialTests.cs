@@ -262,6 +262,11 @@ namespace Program.Tests
                 Assert.Equal("parent@school.org", popup.emailAddress);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("ReportAbuse")));
                 Assert.Single(server.Gateway.Received, "ReportAbuse");
+                // The server takes the report; its reply shows the "sent" popup, not the failure one.
+                Assert.True(AccountsTests.RunUntil(() => GameObject.Find("PopupInfo") != null));
+                var lm = SmartLocalization.LanguageManager.Instance;
+                Assert.NotEqual(lm.GetTextValue("PopupTitle36"), lm.GetTextValue("PopupTitle35"));
+                Assert.Equal(lm.GetTextValue("PopupTitle35"), GameObject.Find("PopupInfo").GetComponent<SimplePopup>().titleLabel.text);
             }
         }
 
@@ -298,6 +303,57 @@ namespace Program.Tests
 
                 Assert.True(AccountsTests.RunUntil(() => design.linkedId > 0));
                 Assert.Equal(1, design.linkedId);
+            }
+        }
+
+        [Fact]
+        public void DailyTaskFromTheServerCountsProgressThereAndItsRewardIsCollectedOnceReached()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                server.Gateway.AddTODOTask(7, "Like two designs", "DesignLike", 10, 2, true);
+                GamesTests.StartScenes(server);
+                var sm = GamesTests.LogIn(server, "SocialTasker");
+                // The list's UI with its task row and popup prefabs, as the splash scene holds it.
+                TODOListUI ui = TODOList.Instance.ui;
+                var row = new GameObject("TODOTaskDisplay");
+                row.SetActive(false);
+                Engine.FillSerializedFields(row.AddComponent<TODOTaskDisplay>());
+                ui.taskDisplayPrefab = row;
+                var prefab = new GameObject("PopupTODOComplete");
+                prefab.SetActive(false);
+                Engine.FillSerializedFields(prefab.AddComponent<PopupTODOComplete>());
+                ui.taskCompletePopupPrefab = prefab;
+                ui.iconInfos = new TODOListUI.IconInfo[0];
+                ui.progressColours = new[] { Color.red, Color.green };
+                Engine.FillSerializedFields(ui);
+                ui.currentTaskCompletePopup = null;
+                ui.currentNewTaskPopup = null;
+                TODOList list = TODOList.Instance;
+                list.hasCompletedOnboardingTasks = true;
+                list.LoadOnboardingTasksForUser();
+
+                // The day's tasks, asked for as the list does when the last ones expire.
+                sm.RefreshTODOTasks(HandleSocialEvents.Instance.gameObject);
+                Assert.True(AccountsTests.RunUntil(() => list.tasks != null));
+                Assert.Equal(7, list.tasks.Single().TODOTaskId);
+                Assert.True(list.hasExpiry);
+
+                // Two liked designs reach the target; the server counts them and grants the reward.
+                list.DidTask(TODOList.Objective.DesignLike, 1, "design-a");
+                list.DidTask(TODOList.Objective.DesignLike, 1, "design-b");
+                Assert.NotNull(ui.currentTaskCompletePopup);
+                var popup = ui.currentTaskCompletePopup;
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "IncrementTODOTask") == 2));
+                popup.CollectReward();
+                Assert.True(AccountsTests.RunUntil(() => list.tasks[0].done));
+
+                // The progress was kept by the server: the next refresh hands the task back done.
+                sm.RefreshTODOTasks(HandleSocialEvents.Instance.gameObject);
+                var before = list.tasks;
+                Assert.True(AccountsTests.RunUntil(() => list.tasks != before));
+                Assert.Equal(2, list.tasks[0].progress);
+                Assert.True(list.tasks[0].done);
             }
         }
 
