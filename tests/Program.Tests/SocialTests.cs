@@ -358,6 +358,47 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void HatUploadedAsAHeroPartIsListedInTheHeroEditorsHatSlot()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                Engine.Reset();
+                Application.dataRoot = Path.Combine(Path.GetTempPath(), "social-tests-" + Guid.NewGuid().ToString("N"));
+                Player.Program.Start(server.Address);
+                Player.Scenes.Build("Maker3DStart");
+                // The editor scene's hero editor, with its finish button as the scene holds it.
+                Player.Scenes.Build("Maker3DEditor", c =>
+                {
+                    var he = c as HeroEditor;
+                    if (he == null) return;
+                    he.heroFinishPanel = new GameObject("HeroFinishPanel");
+                    var finish = new GameObject("Finish");
+                    finish.transform.SetParent(he.heroFinishPanel.transform);
+                    finish.AddComponent<UIButton>();
+                });
+                var sm = GamesTests.LogIn(server, "SocialHatter");
+                var shape = NewMesh(sm);
+                var hat = NewMesh(sm);
+                hat.meshName = "Top hat";
+                hat.meshType = DataModel.MeshType.HeroHat;
+                HandleSocialEvents.Instance.AddMesh(shape);
+                HandleSocialEvents.Instance.AddMesh(hat);
+                Assert.True(AccountsTests.RunUntil(() => shape.isOnServer && hat.isOnServer));
+                HeroEditor editor = HeroEditor.Instance;
+
+                editor.GetMeshPartsForSlot(DataModel.MeshType.HeroHat);
+
+                Assert.True(AccountsTests.RunUntil(() => editor.meshesBySlot[DataModel.MeshType.HeroHat] != null));
+                Assert.Equal(hat.uniqueID, editor.meshesBySlot[DataModel.MeshType.HeroHat].Single().uniqueID);
+
+                // A slot with no parts on the server still gets its (empty) list.
+                editor.GetMeshPartsForSlot(DataModel.MeshType.HeroHair);
+                Assert.True(AccountsTests.RunUntil(() => editor.meshesBySlot[DataModel.MeshType.HeroHair] != null));
+                Assert.Empty(editor.meshesBySlot[DataModel.MeshType.HeroHair]);
+            }
+        }
+
+        [Fact]
         public void ConnectionMonitorGoesOnlineWithAppOpenOrStaysOfflineWhenNoServerAnswers()
         {
             SocialManager sm;
