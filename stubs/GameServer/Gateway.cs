@@ -229,7 +229,8 @@ namespace GameServer
             var now = Now;
             meshes[uid] = new Dictionary<string, string> { { "MeshUID", uid }, { "DisplayName", Get(f, "DisplayName") }, { "description", Get(f, "Description") },
                 { "IsPublic", Get(f, "IsPublic") == "True" ? "t" : "f" }, { "OwnerUID", user.id.ToString() }, { "OwnerName", user.name },
-                { "type", Get(f, "MeshType", "0") }, { "ModificationDate", now }, { "Tags", Get(f, "Tags") } };
+                { "type", Get(f, "MeshType", "0") }, { "ModificationDate", now }, { "Tags", Get(f, "Tags") },
+                { "cost", Get(f, "cost", "0") }, { "design_uid", Get(f, "designUid") } };
             files["meshes/" + uid + ".msh"] = Convert.FromBase64String(Get(f, "Data"));
             return Reply(1, "MeshUID", uid, "ModificationDate", now);
         }
@@ -239,7 +240,7 @@ namespace GameServer
             var rows = ids.Split(',').Where(meshes.ContainsKey).Select(id => meshes[id]).Select(m => (Dictionary<string, object>)new Dictionary<string, object> {
                 { "MeshUID", m["MeshUID"] }, { "DisplayName", m["DisplayName"] }, { "description", m["description"] }, { "IsPublic", m["IsPublic"] },
                 { "OwnerUID", m["OwnerUID"] }, { "OwnerName", m["OwnerName"] }, { "UseCount", "0" }, { "ModificationDate", m["ModificationDate"] },
-                { "type", m["type"] }, { "language_code", "en" }, { "source_link", "" }, { "picture_url", "" }, { "large_picture_url", "" },
+                { "type", m["type"] }, { "cost", m["cost"] }, { "design_uid", m["design_uid"] }, { "language_code", "en" }, { "source_link", "" }, { "picture_url", "" }, { "large_picture_url", "" },
                 { "localised_name", m["DisplayName"] }, { "localised_description", m["description"] },
                 { "data_url", AssetRoot + "meshes/" + m["MeshUID"] + ".msh" } }).ToArray();
             return rows.Length == 0 ? Fail("No meshes found") : Reply(1, "meshes", rows);
