@@ -1,8 +1,11 @@
 // Stand-in of the RageSpline and RageSvgIn plugins: RageSpline is a closed Bezier outline (points with in/out
 // control offsets) with fill and outline colours; RefreshMesh samples the outline (vertexCount steps) and
-// triangulates its fill by ear clipping into rageMeshVerts/rageMeshTris. RageSvgIn.ImportData reads SVG text
-// (path, polygon, polyline, rect, circle, ellipse; fill and stroke as attributes or style; linear gradients by
-// their first and last stops) into one child RageSpline per closed outline, y up, later shapes in front.
+// triangulates its fill by ear clipping (or, without fill, a band of outlineWidth along it) into
+// rageMeshVerts/rageMeshTris, facing the camera (-z); with an extrudeDepth above 0 that face becomes a closed
+// solid reaching extrudeDepth back along +z. RageSvgIn.ImportData reads SVG text (path, polygon, polyline, rect,
+// circle, ellipse; fill, stroke and stroke-width as attributes or style; linear gradients by their first and last
+// stops) into one child RageSpline per closed outline, y up, later shapes in front, each extruded by ExtrudeDepth
+// times the drawing's larger side.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -85,6 +88,7 @@ public class RageSpline : MonoBehaviour
     public Fill fill = Fill.Solid;
     public Color fillColor1 = Color.white, fillColor2 = Color.white, outlineColor1 = Color.black;
     public float extrudeDepth;
+    public float outlineWidth = 0.01f;
     public int vertexCount = 64;
     public Vector3[] rageMeshVerts = new Vector3[0];
     public int[] rageMeshTris = new int[0];
@@ -104,8 +108,66 @@ public class RageSpline : MonoBehaviour
             var p = spline.GetPoint((float)i / samples);
             if (outline.Count == 0 || (outline[outline.Count - 1] - p).sqrMagnitude > 1e-10f) outline.Add(p);
         }
+        if (outline.Count > 1 && (outline[outline.Count - 1] - outline[0]).sqrMagnitude <= 1e-10f) outline.RemoveAt(outline.Count - 1);
+        if (SignedArea(outline) < 0) outline.Reverse();
+        // Counter-clockwise triangles (normal +z) first; the face shown turns them round.
+        int[] tris;
+        if (fill != Fill.None) tris = Triangulate(outline);
+        else
+        {
+            int n = outline.Count;
+            var band = new List<Vector3>(outline);
+            var bandTris = new List<int>();
+            for (int i = 0; i < n; i++)
+            {
+                Vector3 prev = outline[(i + n - 1) % n], next = outline[(i + 1) % n];
+                Vector3 along = (next - prev).normalized;
+                band.Add(outline[i] + new Vector3(-along.y, along.x, 0f) * outlineWidth);
+                int j = (i + 1) % n;
+                bandTris.AddRange(new[] { i, j, n + j, i, n + j, n + i });
+            }
+            outline = band;
+            tris = n >= 2 ? bandTris.ToArray() : new int[0];
+        }
+        if (extrudeDepth > 0f) Extrude(outline, ref tris, extrudeDepth);
+        else for (int i = 0; i + 2 < tris.Length; i += 3) { int t = tris[i + 1]; tris[i + 1] = tris[i + 2]; tris[i + 2] = t; }
         rageMeshVerts = outline.ToArray();
-        rageMeshTris = fill == Fill.None ? new int[0] : Triangulate(outline);
+        rageMeshTris = tris;
+    }
+
+    static float SignedArea(IList<Vector3> poly)
+    {
+        float area = 0f;
+        for (int i = 0; i < poly.Count; i++) { var a = poly[i]; var b = poly[(i + 1) % poly.Count]; area += a.x * b.y - b.x * a.y; }
+        return area * 0.5f;
+    }
+
+    /// <summary>Counter-clockwise flat triangles into a closed solid: the face turned to -z at z 0, the same at
+    /// z depth facing +z, and an outward wall along every edge that only one triangle has.</summary>
+    static void Extrude(List<Vector3> verts, ref int[] tris, float depth)
+    {
+        int n = verts.Count;
+        var uses = new Dictionary<long, int>();
+        for (int i = 0; i + 2 < tris.Length; i += 3)
+            for (int e = 0; e < 3; e++)
+            {
+                int a = tris[i + e], b = tris[i + (e + 1) % 3];
+                long key = (long)Math.Min(a, b) * n + Math.Max(a, b);
+                int used; uses.TryGetValue(key, out used); uses[key] = used + 1;
+            }
+        for (int i = 0; i < n; i++) verts.Add(verts[i] + new Vector3(0f, 0f, depth));
+        var solid = new List<int>();
+        for (int i = 0; i + 2 < tris.Length; i += 3)
+        {
+            solid.AddRange(new[] { tris[i], tris[i + 2], tris[i + 1] });
+            solid.AddRange(new[] { n + tris[i], n + tris[i + 1], n + tris[i + 2] });
+            for (int e = 0; e < 3; e++)
+            {
+                int a = tris[i + e], b = tris[i + (e + 1) % 3];
+                if (uses[(long)Math.Min(a, b) * n + Math.Max(a, b)] == 1) solid.AddRange(new[] { a, b, n + a, b, n + b, n + a });
+            }
+        }
+        tris = solid.ToArray();
     }
 
     /// <summary>Ear clipping of a simple polygon in the XY plane.</summary>
@@ -159,6 +221,8 @@ public class RageSvgIn : MonoBehaviour
 {
     public float AntialiasWidth = 1f;
     public float Scale = 0.01f;
+    /// <summary>Depth of every outline as a share of the drawing's larger side; 0 leaves them flat.</summary>
+    public float ExtrudeDepth = 0.1f;
 
     /// <summary>Reads the SVG into child RageSplines; false when the text is not SVG or holds no shape.</summary>
     public bool ImportData(ref string svgText)
@@ -172,6 +236,7 @@ public class RageSvgIn : MonoBehaviour
             if (stops.Count > 0 && (string)g.Attribute("id") != null) gradients[(string)g.Attribute("id")] = new[] { stops[0], stops[stops.Count - 1] };
         }
         int order = 0;
+        var splines = new List<RageSpline>();
         foreach (var e in doc.Descendants())
         {
             List<List<RageSplinePoint>> outlines;
@@ -197,8 +262,17 @@ public class RageSvgIn : MonoBehaviour
                 else if (m.Success && gradients.ContainsKey(m.Groups[1].Value)) { spline.fill = RageSpline.Fill.Gradient; spline.fillColor1 = gradients[m.Groups[1].Value][0]; spline.fillColor2 = gradients[m.Groups[1].Value][1]; }
                 else { spline.fill = RageSpline.Fill.Solid; spline.fillColor1 = spline.fillColor2 = ParseColor(fillText); }
                 if (stroke != null && stroke != "none") spline.outlineColor1 = ParseColor(stroke);
-                spline.RefreshMesh();
+                var strokeWidth = Numbers(Style(e, "stroke-width") ?? "1");
+                spline.outlineWidth = (strokeWidth.Count > 0 ? strokeWidth[0] : 1f) * Scale;
+                splines.Add(spline);
             }
+        }
+        var corners = splines.SelectMany(s => s.spline.points.Select(p => p.point)).ToList();
+        float side = corners.Count == 0 ? 0f : Mathf.Max(corners.Max(p => p.x) - corners.Min(p => p.x), corners.Max(p => p.y) - corners.Min(p => p.y));
+        foreach (var spline in splines)
+        {
+            spline.extrudeDepth = ExtrudeDepth * side;
+            spline.RefreshMesh();
         }
         return order > 0;
     }
