@@ -209,7 +209,7 @@ namespace CsgUnityMaster
 
     public class CSGObject : MonoBehaviour
     {
-        /// <summary>Progress 0..1, or error; the answer is ignored.</summary>
+        /// <summary>Progress 0..1, or error; answering false stops the operation, leaving the mesh as it was.</summary>
         public delegate bool ProgressUpdateDelegate(float progress, bool error);
 
         /// <summary>Combines this object's mesh with each of the others' in turn and keeps the result as its own
@@ -226,7 +226,7 @@ namespace CsgUnityMaster
             {
                 var f = list[i].GetComponent<MeshFilter>();
                 if (f != null && f.sharedMesh != null) result = CsgCore.Combine(result, CsgCore.FromMesh(f.sharedMesh, list[i].transform, i + 1), op);
-                progress?.Invoke((i + 1f) / (list.Count + 1f), false);
+                if (progress != null && !progress((i + 1f) / (list.Count + 1f), false)) yield break;
                 if (progressive) yield return null;
             }
             if (result.Count == 0 && op != CsgCore.Operation.Subtract) { progress?.Invoke(1f, true); yield break; }
@@ -234,14 +234,22 @@ namespace CsgUnityMaster
             progress?.Invoke(1f, false);
         }
 
-        /// <summary>Puts the mesh on the object's MeshFilter and MeshCollider.</summary>
+        /// <summary>Writes the mesh into the object's own mesh (so that whoever holds that Mesh sees the result),
+        /// or puts it on the object's MeshFilter when it has none; its MeshCollider gets it too.</summary>
         public static void ReconstructCSGObjectMesh(GameObject target, Mesh mesh)
         {
             if (target == null || mesh == null) return;
             var filter = target.GetComponent<MeshFilter>() ?? target.AddComponent<MeshFilter>();
-            filter.sharedMesh = mesh;
+            if (filter.sharedMesh != null && filter.sharedMesh != mesh)
+            {
+                var own = filter.sharedMesh;
+                own.Clear();
+                own.vertices = mesh.vertices; own.normals = mesh.normals; own.uv = mesh.uv; own.triangles = mesh.triangles;
+                own.RecalculateBounds();
+            }
+            else filter.sharedMesh = mesh;
             var collider = target.GetComponent<MeshCollider>();
-            if (collider != null) collider.sharedMesh = mesh;
+            if (collider != null) { collider.sharedMesh = null; collider.sharedMesh = filter.sharedMesh; }
         }
     }
 }
