@@ -1,9 +1,11 @@
 // The host's part of loading a scene: scenes are not written, so each scene's root objects are built here,
 // one object per manager that the scene holds, inactive while they are filled in, then activated together
-// so that Awake and OnEnable run as they do when the engine loads a scene. As the scene file would, each
-// manager's serialized fields that name another root of the scene are pointed at it, and the other null
-// GameObject/Component fields get blank child objects (Engine.FillSerializedFields). A manager whose class
-// does not compile yet is left out with a line in the log.
+// (Engine.ActivateTogether) so that Awake and OnEnable run as they do when the engine loads a scene. As the
+// scene file would, each manager's serialized fields that name another root of the scene are pointed at it, and
+// the rest are filled as deserializing gives them (Engine.FillSerializedFields: blank objects for references).
+// The few components and values that the game reads off those blank objects by GetComponent or by name, beside
+// the field's own type, are added here (SceneComponents, SetSceneValues). A manager whose class is not in the
+// build is left out with a line in the log.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,12 +25,12 @@ namespace Player
             [Splash] = new[] { "ReferenceManagerSplash", "PerfManager", "LoginManager", "HandleSocialEvents", "PopupManager", "MakerAssets",
                 "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
-                "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView",
+                "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
                 "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
-                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture" },
+                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager", "ShapeExplorer" },
+                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager" },
         };
 
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
@@ -41,12 +43,12 @@ namespace Player
             ["UserSettings.pointsFill"] = new[] { "UISprite" },
             ["SocialManager.versionLabel"] = new[] { "BoxCollider" },
             ["PopupManager.popupInfoPrefab"] = new[] { "SimplePopup" },
-            ["UniflowGallery.m_rThumbnailPrefab"] = new[] { "MeshRenderer" },
             ["PopupManager.loadingIndicatorPrefab"] = new[] { "LoadingIndicator", "UIPanel" },
             ["PopupManager.popupInfo2RowPrefab"] = new[] { "SimplePopup" },
             ["UserSettings.incomingPointsFill"] = new[] { "UISprite" },
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
+            ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
         };
 
         static void AddSceneComponents(Component root)
@@ -64,6 +66,33 @@ namespace Player
                         var type = TypeOf(name);
                         if (type != null && go.GetComponent(type) == null) Engine.FillSerializedFields(go.AddComponent(type), 1);
                     }
+                }
+        }
+
+        // What the scene sets beyond references and the game's code relies on: the login screen's lists of earlier
+        // users start with their placeholder entry (item 0, "a new user"), before the names saved on this machine, and
+        // its makers logo fades to clear;
+        // beside the challenge objects lies the "path" of steps that they find by name and colour.
+        static void SetSceneValues(Component c)
+        {
+            var login = c as LoginManager;
+            if (login != null)
+            {
+                foreach (var list in login.usernameListStep1)
+                    if (list != null && list.items.Count == 0) list.items.Add("");
+                // The makers logo fades out when the login screen goes.
+                if (login.makersLogoTweener != null) { login.makersLogoTweener.to = Color.clear; login.makersLogoTweener.enabled = false; }
+            }
+            var challenges = c as ChallengeManager;
+            if (challenges != null)
+                foreach (var o in challenges.challengeObjects)
+                {
+                    if (o == null || o.transform.parent.Find("path") != null) continue;
+                    var path = new GameObject("path");
+                    path.transform.SetParent(o.transform.parent, false);
+                    var step = new GameObject("step");
+                    step.transform.SetParent(path.transform, false);
+                    step.AddComponent<UISprite>();
                 }
         }
 
@@ -99,7 +128,7 @@ namespace Player
             }
             foreach (var c in built) Wire(c, built);
             foreach (var c in built) Engine.FillSerializedFields(c);
-            foreach (var c in built) AddSceneComponents(c);
+            foreach (var c in built) { AddSceneComponents(c); SetSceneValues(c); }
             Engine.ActivateTogether(roots);
             return built;
         }
