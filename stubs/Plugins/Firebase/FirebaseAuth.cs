@@ -45,6 +45,7 @@ namespace Firebase.Auth
     public class FirebaseAuth
     {
         static FirebaseAuth defaultInstance;
+        public static FirebaseAuth DefaultInstance { get { return defaultInstance ?? (defaultInstance = new FirebaseAuth()); } }
 
         /// <summary>Set only by a test: the user whom the next sign-in signs in.</summary>
         public static FirebaseUser TestUser;
