@@ -64,7 +64,11 @@ namespace Player
                     foreach (var name in entry.Value)
                     {
                         var type = TypeOf(name);
-                        if (type != null && go.GetComponent(type) == null) Engine.FillSerializedFields(go.AddComponent(type), 1);
+                        if (type == null || go.GetComponent(type) != null) continue;
+                        var added = go.AddComponent(type);
+                        Engine.FillSerializedFields(added, 1);
+                        var ren = added as Renderer;
+                        if (ren != null && ren.sharedMaterial == null) ren.sharedMaterial = new Material(Shader.Find("Standard"));
                     }
                 }
         }
@@ -85,8 +89,6 @@ namespace Player
                 {
                     login.makersLogoTweener.to = Color.clear;
                     login.makersLogoTweener.enabled = false;
-                    var logo = login.makersLogoTweener.GetComponent<Renderer>();
-                    if (logo.sharedMaterial == null) logo.sharedMaterial = new Material(Shader.Find("Standard"));
                 }
             }
             var challenges = c as ChallengeManager;
