@@ -22,7 +22,6 @@ namespace UnityEngine
         public Vector3 normal { get { return n; } set { n = value; } }
         public float distance { get { return dist; } set { dist = value; } }
         public Plane flipped { get { return new Plane(-n, -dist); } }
-        public float GetDistanceToPoint(Vector3 p) { return Vector3.Dot(n, p) + dist; }
         public bool Raycast(Ray ray, out float enter)
         {
             float vdot = Vector3.Dot(ray.direction, n);
