@@ -79,8 +79,10 @@ namespace GameServer
             }
             catch (Exception e)
             {
+                // A server stopped while it answers has nobody left to answer.
+                if (!listener.IsListening) return;
                 Console.Error.WriteLine("GameServer: " + e);
-                ctx.Response.StatusCode = 500;
+                try { ctx.Response.StatusCode = 500; } catch (Exception) { }
             }
             finally { try { ctx.Response.Close(); } catch (Exception) { } }
         }
