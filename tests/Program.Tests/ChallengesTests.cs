@@ -86,7 +86,7 @@ namespace Program.Tests
                 list.DidTask(TODOList.Objective.MazeTop5, 4);
                 list.DidTask(TODOList.Objective.MazeTop5, 2);
                 Assert.Equal(4, list.tasks[1].progress);
-                Assert.True(GamesTests.RunUntil(() => Count(server, "IncrementTODOTask") == 4));
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "IncrementTODOTask") == 4));
 
                 // A task with a value completes only on that value; its reward is offered.
                 list.DidTask(TODOList.Objective.WatchVideo, "other");
@@ -100,7 +100,7 @@ namespace Program.Tests
                 PopupTODOComplete popup = ui.currentTaskCompletePopup;
                 popup.CollectReward();
                 Assert.True(popup.loadingIndicator.activeSelf);
-                Assert.True(GamesTests.RunUntil(() => Count(server, "CompleteTODOTask") == 1 && !popup.loadingIndicator.activeSelf));
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "CompleteTODOTask") == 1 && !popup.loadingIndicator.activeSelf));
                 Assert.False(list.tasks[2].done);
                 Assert.Same(popup, ui.currentTaskCompletePopup);
             }

@@ -31,21 +31,8 @@ namespace Program.Tests
         {
             var sm = SocialManager.Instance;
             sm.CreateAccountWithUsername(username, "secret567", LoginManager.Instance.gameObject);
-            Assert.True(RunUntil(() => server.Gateway.Received.Contains("CreateAccountWithUsername") && !sm.m_bLoggingInOutInProgress && sm.m_bIsLoggedIn));
+            Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("CreateAccountWithUsername") && !sm.m_bLoggingInOutInProgress && sm.m_bIsLoggedIn));
             return sm;
-        }
-
-        /// <summary>Steps frames, giving the network time, until the condition holds or 15 s pass.</summary>
-        internal static bool RunUntil(Func<bool> condition)
-        {
-            var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < 15)
-            {
-                if (condition()) return true;
-                Engine.Step();
-                Thread.Sleep(5);
-            }
-            return condition();
         }
 
         /// <summary>A row of labels, as the scene gives the panels that hold arrays of them.</summary>
@@ -82,7 +69,7 @@ namespace Program.Tests
                 Assert.Equal(14, game.rateSum);
                 Assert.Equal(4, game.myRating);
                 Assert.False(maker.rateGamePanel.activeSelf);
-                Assert.True(RunUntil(() => Count(server, "RateChallenge") == 1));
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "RateChallenge") == 1));
 
                 // Re-rating replaces the player's stars in the sum; the panel shows the old rating first.
                 maker.ShowRateGamePanel();
@@ -91,7 +78,7 @@ namespace Program.Tests
                 maker.CloseGameRating();
                 Assert.Equal(5, game.rateCount);
                 Assert.Equal(12, game.rateSum);
-                Assert.True(RunUntil(() => Count(server, "RateChallenge") == 2));
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "RateChallenge") == 2));
 
                 // Closing without pressing a star, or pressing the same rating, sends nothing.
                 maker.ShowRateGamePanel();
@@ -142,7 +129,7 @@ namespace Program.Tests
                 Assert.Equal(15000, game.bestScore);
                 Assert.Equal(new[] { "Ann", "MazeRunner", "Bob", "Cy" }, game.bestScores.Where(b => b != null).Select(b => b.username));
                 Assert.False(maze.confettiParticle.activeSelf);
-                Assert.True(RunUntil(() => Count(server, "UpdateUserChallenge") == 1));
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 1));
 
                 // A faster run moves the player's own row, not a new one, to first: a world record.
                 maze.CompleteActiveGame(9000);
@@ -154,7 +141,7 @@ namespace Program.Tests
                 maze.CompleteActiveGame(50000);
                 Assert.Equal(9000, game.bestScore);
                 Assert.Equal(9000, game.bestScores[0].score);
-                Assert.True(RunUntil(() => Count(server, "UpdateUserChallenge") == 3));
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 3));
 
                 // In the editor's test runs the time stays with this creation and is not sent.
                 DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.normal;

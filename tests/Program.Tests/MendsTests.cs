@@ -73,7 +73,7 @@ namespace Program.Tests
 
                 // Playing the game again loads that run, and the countdown starts the race against it.
                 GameBrowser.Instance.PlaySelectedGame();
-                Assert.True(GamesTests.RunUntil(() => maze.ghostRun != null));
+                Assert.True(AccountsTests.RunUntil(() => maze.ghostRun != null));
                 Assert.True(maze.ghostRun.ghostFrames.Count >= 3);
                 Assert.Equal(20f, maze.ghostRun.ghostFrames[maze.ghostRun.ghostFrames.Count - 1].points.x);
                 maze.CountdownEnded();
@@ -91,7 +91,7 @@ namespace Program.Tests
                 try
                 {
                     FirebaseManager.instance.UserSignedInGoogle("google-id-token");
-                    Assert.True(GamesTests.RunUntil(() => server.Gateway.Received.Contains("LoginWithGoogleFirebase")));
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("LoginWithGoogleFirebase")));
                 }
                 finally
                 {
