@@ -43,7 +43,13 @@ namespace Program.Tests
 
         private static HeroEditor MakeHeroEditor()
         {
-            new GameObject("SocialManager").AddComponent<SocialManager>();
+            // The game's networking points at this machine, where no server answers.
+            var socialGo = new GameObject("SocialManager");
+            socialGo.SetActive(false);
+            var social = socialGo.AddComponent<SocialManager>();
+            social.useDev = true;
+            social.appServerAddressDebug = "127.0.0.1:9";
+            socialGo.SetActive(true);
             var splash = new GameObject("ReferenceManagerSplash").AddComponent<ReferenceManagerSplash>();
             splash.editorHero = MakeHero("EditorHero");
 
