@@ -93,7 +93,7 @@ namespace Program.Tests
         }
 
         /// <summary>The maze game of the editor scene, with its avatar (a hero that walks the maze).</summary>
-        static MazeMaker MakeMaze()
+        internal static MazeMaker MakeMaze()
         {
             var go = new GameObject("MazeMaker");
             go.SetActive(false);

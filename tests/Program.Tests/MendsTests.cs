@@ -45,15 +45,7 @@ namespace Program.Tests
                 GamesTests.StartScenes(server);
                 GamesTests.LogIn(server, "GhostRunner");
                 MakerAssets.Instance.SetPaths(false);
-                var go = new GameObject("MazeMaker");
-                go.SetActive(false);
-                var maze = go.AddComponent<MazeMaker>();
-                maze.avatar = new GameObject("MazeAvatar", typeof(Animator), typeof(MazeAvatar));
-                maze.avatar.AddComponent<Hero>().voiceName = "VK";
-                maze.ghost = new GameObject("Ghost", typeof(Animator));
-                Engine.FillSerializedFields(maze);
-                go.SetActive(true);
-                GameMaker.Instance.activeGame = maze;
+                var maze = GamesTests.MakeMaze();
                 GameBrowser.Instance.topTimeLabels = GamesTests.Labels(5);
                 var game = new Challenge { id = 34, challengeType = Challenge.ChallengeType.maze, bestScore = -1, authorId = 999, templateDesignUID = "ghost-maze" };
                 GameBrowser.Instance.SelectGame(game);
