@@ -10,8 +10,9 @@ public class CompleteStepsHandler : MonoBehaviour
 
 	public static CompleteStepsHandler Instance;
 
-	// The finish steps in the order of buttonShields.
-	public enum CompleteButtons { Rename, SaveImage, Broadcast, RecordVideo }
+	// The finish steps by their index in buttonShields: the broadcast button is the third, as the
+	// speech lines of ResetToStandardPanel and IconUsed order them ("BroadcastDesign" at index 2).
+	public enum CompleteButtons { Broadcast = 2 }
 
 	public GameObject completeMasterPanel;
 	public GameObject[] buttonShields;

@@ -159,10 +159,6 @@ namespace GameServer
             var type = Get(f, "meshType");
             var rows = MeshRows(string.Join(",", meshes.Values.Where(m => m["type"] == type).Select(m => m["MeshUID"])));
             if ((int)rows["result"] != 1) return Reply(1, "meshType", type);
-            // Fields that the game's mesh parser requires and that the shared mesh rows may leave out.
-            foreach (var row in (Dictionary<string, object>[])rows["meshes"])
-                foreach (var key in new[] { "cost", "design_uid" })
-                    if (!row.ContainsKey(key)) row[key] = Get(meshes[(string)row["MeshUID"]], key, key == "cost" ? "0" : "");
             return Reply(1, "meshType", type, "meshesFound", new Dictionary<string, object> { { "meshes", rows["meshes"] } });
         }
     }

@@ -28,6 +28,24 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void MeshRecordOverTheIndexLimitKeepsEachCornerOnceAndEveryTriangle()
+        {
+            // 66,000 vertices, each corner written twice: over the engine's 65,535.
+            var mesh = new DataModelMesh { vertices = new Vector3[66000], triangles = new int[66000] };
+            for (int i = 0; i < 66000; i++)
+            {
+                mesh.vertices[i] = new Vector3(i / 2, 0, 0);
+                mesh.triangles[i] = i;
+            }
+
+            new BigMeshSplitter().Process(mesh);
+
+            Assert.Equal(33000, mesh.vertices.Length);
+            Assert.Equal(66000, mesh.triangles.Length);
+            Assert.Equal(new Vector3(32999, 0, 0), mesh.vertices[mesh.triangles[65999]]);
+        }
+
+        [Fact]
         public void SocialEventsWakeWithTheStarterShapeCategories()
         {
             Engine.Reset();

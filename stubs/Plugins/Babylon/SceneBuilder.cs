@@ -51,21 +51,18 @@ namespace Unity3D2Babylon
 
     public class ExportationOptions
     {
-        public float DefaultQualityLevel = 1f;
-        public bool ExportCollisions;
     }
 
     public class SceneBuilder
     {
         readonly string outputPath, sceneName;
-        readonly ExportationOptions options;
         readonly List<BabylonMesh> meshes = new List<BabylonMesh>();
         readonly List<BabylonMaterial> pendingMaterials = new List<BabylonMaterial>();
         readonly List<BabylonMaterial> materials = new List<BabylonMaterial>();
 
         public SceneBuilder(string outputPath, string sceneName, ExportationOptions options)
         {
-            this.outputPath = outputPath; this.sceneName = sceneName; this.options = options ?? new ExportationOptions();
+            this.outputPath = outputPath; this.sceneName = sceneName;
         }
 
         public string OutputFile { get { return Path.Combine(outputPath, sceneName + ".babylon"); } }

@@ -1,5 +1,6 @@
 // Stand-in of the Unity engine: Input. There is no device: tests and the Player set the state through the
-// setters here (SetKey, SetMouseButton, mousePosition, touches, axes); the "Down"/"Up" edges last one frame.
+// setters here (SetKey, SetMouseButton, mousePosition, mouseScrollDelta); there are no touches, and the axes follow
+// the arrow/WASD keys and the scroll wheel. The "Down"/"Up" edges last one frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,9 +23,7 @@ namespace UnityEngine
     {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         static readonly Dictionary<KeyCode, int> downFrame = new Dictionary<KeyCode, int>(), upFrame = new Dictionary<KeyCode, int>();
-        static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
         static readonly Dictionary<string, KeyCode> buttons = new Dictionary<string, KeyCode> { { "Jump", KeyCode.Space }, { "Submit", KeyCode.Return }, { "Cancel", KeyCode.Escape }, { "Fire1", KeyCode.LeftControl } };
-        static List<Touch> touchList = new List<Touch>();
 
         /// <summary>Presses (true) or releases (false) a key or mouse button (KeyCode.Mouse0..6); the next frame
         /// stepped sees the change (GetKeyDown/GetKeyUp true in that frame only), as device input arrives between frames.</summary>
@@ -35,7 +34,7 @@ namespace UnityEngine
         }
         public static void SetMouseButton(int button, bool down) { SetKey(KeyCode.Mouse0 + button, down); }
         /// <summary>Releases everything and clears the pointer: a fresh device for the next test.</summary>
-        public static void ResetInputAxes() { held.Clear(); downFrame.Clear(); upFrame.Clear(); axes.Clear(); touchList.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; }
+        public static void ResetInputAxes() { held.Clear(); downFrame.Clear(); upFrame.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; }
 
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
@@ -60,17 +59,15 @@ namespace UnityEngine
         public static bool GetButtonDown(string name) { return GetKeyDown(Button(name)); }
         public static float GetAxis(string name)
         {
-            float v;
-            if (axes.TryGetValue(name, out v)) return v;
             if (name == "Horizontal") return (GetKey(KeyCode.RightArrow) || GetKey(KeyCode.D) ? 1 : 0) - (GetKey(KeyCode.LeftArrow) || GetKey(KeyCode.A) ? 1 : 0);
             if (name == "Vertical") return (GetKey(KeyCode.UpArrow) || GetKey(KeyCode.W) ? 1 : 0) - (GetKey(KeyCode.DownArrow) || GetKey(KeyCode.S) ? 1 : 0);
             if (name == "Mouse ScrollWheel") return mouseScrollDelta.y;
             return 0f;
         }
 
-        public static int touchCount { get { return touchList.Count; } }
-        public static Touch[] touches { get { return touchList.ToArray(); } }
-        public static Touch GetTouch(int index) { return touchList[index]; }
+        public static int touchCount { get { return 0; } }
+        public static Touch[] touches { get { return new Touch[0]; } }
+        public static Touch GetTouch(int index) { return touches[index]; }
     }
 
     public enum KeyCode
