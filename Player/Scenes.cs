@@ -26,15 +26,17 @@ namespace Player
                 "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
-                "SocialManager" },
+                "PopupTutorials", "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
-                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer" },
+                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
+                "ShapePanelManager", "MaskedMakers", "HighlightManager" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager" },
+                "HeroEditor", "Controller", "VoxelPanelManager", "PopulateAssets", "GearsManager", "CompleteStepsHandler", "ReplayManager", "TextPanelState" },
         };
 
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
-        /// object that holds a class (Class), beside the field's or class's own; the game gets them with GetComponent.</summary>
+        /// object that holds a class (Class), beside the field's or class's own; the game gets them with GetComponent.
+        /// A "/child" after the key puts them on a child object of that name.</summary>
         public static readonly Dictionary<string, string[]> SceneComponents = new Dictionary<string, string[]>
         {
             // The game's cameras are NGUI cameras: it switches each one's UICamera with it.
@@ -49,6 +51,30 @@ namespace Player
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
+            // A hero is animated, and its model is a child with a skinned renderer (Hero.Clear renames it "Base") and a collider.
+            ["Hero"] = new[] { "Animator" },
+            ["Hero.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
+            ["HeroEditor.heroFinishPanel/finishButton"] = new[] { "UIButton" },
+            ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
+            ["PaletteColor"] = new[] { "MeshRenderer" },
+            ["ReferenceManagerStart.bgColorButtons/color"] = new[] { "UISprite" },
+            ["ReferenceManagerStart.toolsTabButton"] = new[] { "UISprite" },
+            ["ReferenceManagerStart.workspaceTabButton"] = new[] { "UISprite" },
+            ["ReferenceManagerStart.challengeTabButton"] = new[] { "UISprite" },
+            ["ReferenceManagerEditor.simplePlatformObject"] = new[] { "MeshRenderer" },
+            // The doodler keeps its curves and its loaded model under these children (found by name).
+            ["PaintCurveMeshComponent/Curves"] = new string[0],
+            ["PaintCurveMeshComponent/MainObject"] = new string[0],
+        };
+
+        /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
+        public static readonly string[] HiddenPanels =
+        {
+            "LoginManager.massLoginScreen", "LoginManager.usernamePanel", "LoginManager.createNewUserPanel", "LoginManager.loginStep1_5",
+            "LoginManager.loginStep3a", "ChallengeManager.checkpointRoot", "ChallengeManager.rootObject", "LevelUpStinger.rootObject",
+            "MeshImporter.panel", "HomeMenu.topBar", "Competition.zonePanel", "DesignManager.selectedGalleryItemRoot",
+            "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
+            "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator",
         };
 
         static void AddSceneComponents(Component root)
@@ -56,11 +82,15 @@ namespace Player
             foreach (var c in root.GetComponentsInChildren<Component>(true))
                 foreach (var entry in SceneComponents)
                 {
-                    var parts = entry.Key.Split('.');
+                    var child = entry.Key.Split('/');
+                    var parts = child[0].Split('.');
                     if (parts[0] != c.GetType().Name) continue;
                     var target = parts.Length == 1 ? c : c.GetType().GetField(parts[1], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(c);
-                    var go = target is Component ? ((Component)target).gameObject : target as GameObject;
+                    foreach (var each in target is Array ? ((Array)target).Cast<object>() : new[] { target })
+                    {
+                    var go = each is Component ? ((Component)each).gameObject : each as GameObject;
                     if (go == null) continue;
+                    if (child.Length > 1) go = (go.transform.Find(child[1]) ?? NewChild(go, child[1])).gameObject;
                     foreach (var name in entry.Value)
                     {
                         var type = TypeOf(name);
@@ -70,7 +100,15 @@ namespace Player
                         var ren = added as Renderer;
                         if (ren != null && ren.sharedMaterial == null) ren.sharedMaterial = new Material(Shader.Find("Standard"));
                     }
+                    }
                 }
+        }
+
+        static Transform NewChild(GameObject parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            return go.transform;
         }
 
         // What the scene sets beyond references and the game's code relies on: the login screen's lists of earlier
@@ -79,6 +117,9 @@ namespace Player
         // beside the challenge objects lies the "path" of steps that they find by name and colour.
         static void SetSceneValues(Component c)
         {
+            foreach (var panel in HiddenPanels)
+                if (panel.StartsWith(c.GetType().Name + "."))
+                    (c.GetType().GetField(panel.Substring(c.GetType().Name.Length + 1)).GetValue(c) as GameObject)?.SetActive(false);
             var login = c as LoginManager;
             if (login != null)
             {
@@ -91,6 +132,14 @@ namespace Player
                     login.makersLogoTweener.enabled = false;
                 }
             }
+            // The materials that the scene gives a manager are art: blank ones stand in.
+            foreach (var f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+                if (f.FieldType == typeof(Material) && f.GetValue(c) as Material == null) f.SetValue(c, new Material(Shader.Find("Standard")) { name = f.Name });
+            // The shape editor's controls are listed in the scene, one entry per kind, made when first shown.
+            var shapes = c as ShapeManager;
+            if (shapes != null)
+                foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType)))
+                    if (!shapes.cachedShapeUIs.ContainsKey(type)) shapes.cachedShapeUIs[type] = null;
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)

@@ -67,7 +67,7 @@ namespace GameServer
             {
                 case "AppOpen":
                 case "Ping": return Reply(1);
-                case "GetRandomUsername": return Reply(1, "randomUsername", FreeName(Get(f, "original", "Maker")));
+                case "GetRandomUsername": return Reply(1, "randomUsername", RandomName(Get(f, "original")));
                 case "CreateAccountWithUsername": return CreateAccount(f);
                 case "LoginUser": return Login(f);
                 // No region of this server asks for the censored character.
@@ -104,6 +104,13 @@ namespace GameServer
             while (users.Any(u => string.Equals(u.name, name, StringComparison.OrdinalIgnoreCase)))
                 name = wanted + random.Next(10, 10000);
             return name;
+        }
+
+        // A free name offered in place of the typed one (or of none): the typed name with a number.
+        string RandomName(string typed)
+        {
+            var wanted = (typed == "" ? "Maker" : typed) + random.Next(10, 10000);
+            return FreeName(wanted);
         }
 
         // Session check: the session token itself, or md5(client token + session token).

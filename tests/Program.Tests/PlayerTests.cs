@@ -52,6 +52,45 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void NewUserMakesAHeroTakesARandomNameAndEndsLoggedIn()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                StartGame(server);
+                var login = LoginManager.Instance;
+                var sm = SocialManager.Instance;
+
+                login.StartMakeHeroButtonPressed();
+                Assert.True(Steps(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
+                Assert.True(login.EditingTempHero);
+                HeroEditor.Instance.FinishButtonPressed();
+                Assert.True(Steps(() => login.usernamePanel.activeSelf));
+
+                login.SelectNewUsernameInput();
+                login.newUsernameInput[login.visibleIdx].value = "NewHero";
+                login.RandomiseName();
+                Assert.True(Steps(() => login.newUsernameInput[login.visibleIdx].value.StartsWith("NewHero") && login.newUsernameInput[login.visibleIdx].value != "NewHero"));
+                string name = login.newUsernameInput[login.visibleIdx].value;
+                login.SubmitNewUsername();
+
+                // The account has no password of its own yet: the checkpoint asks for one, and the user skips it.
+                Assert.True(Steps(() => ChallengeManager.CheckpointActive && ChallengeManager.Instance.checkpointDoYouUse.activeSelf));
+                ChallengeManager.Instance.ChoosePasswordButtonPressed();
+                ChallengeManager.Instance.SkipPasswordPressed();
+                ChallengeManager.Instance.ConfirmSkipPassword();
+                // The welcome panel greets the new user; its next button shows after a moment.
+                Assert.True(Steps(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
+                login.WelcomeNextButtonPressed();
+
+                Assert.True(Steps(() => sm.m_bIsLoggedIn && !login.inLoginProcess));
+                Assert.Equal(name, sm.m_sUsername);
+                Assert.NotNull(sm.localUserInfo);
+                Assert.Contains("CreateAccountWithUsername", server.Gateway.Received);
+                Assert.False(ReferenceManagerSplash.Instance.loginScreenCamera.gameObject.activeSelf);
+            }
+        }
+
+        [Fact]
         public void NewAccountFromTheLoginScreenThenLoginWithItsPassword()
         {
             using (var server = new GameServer.Server().Start())
