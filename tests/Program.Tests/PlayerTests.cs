@@ -91,6 +91,36 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void NewUsernameThatIsShortEmptyBadOrTakenIsRefusedWithTheGamesMessage()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                StartGame(server);
+                var login = LoginManager.Instance;
+                // Another device made this account before.
+                server.Gateway.Handle(new System.Collections.Generic.Dictionary<string, string> { ["method"] = "CreateAccountWithUsername", ["username"] = "TakenName", ["password"] = "x" });
+                Func<string, string> submit = name =>
+                {
+                    login.newUsernameInput[login.visibleIdx].value = name;
+                    login.SubmitNewUsername();
+                    return login.usernameSubHeaderLabel[login.visibleIdx].text;
+                };
+
+                Assert.Equal("LoginUsernameSubHeaderTooShort", submit("abc"));
+                Assert.Equal("LoginUsernameSubHeaderSpecialChars", submit(""));
+                Assert.Equal("LoginUsernameSubHeaderSpecialChars", submit("bad<name>"));
+                Assert.Single(server.Gateway.Received, "CreateAccountWithUsername");
+
+                submit("takenname");
+                Assert.True(Steps(() => login.usernameSubHeaderLabel[login.visibleIdx].text == "LoginUsernameSubHeaderTaken"));
+                var suggested = login.newUsernameInput[login.visibleIdx].value;
+                Assert.StartsWith("takenname", suggested);
+                Assert.NotEqual("takenname", suggested);
+                Assert.Equal(0, SocialManager.Instance.m_nUserID);
+            }
+        }
+
+        [Fact]
         public void NewAccountFromTheLoginScreenThenLoginWithItsPassword()
         {
             using (var server = new GameServer.Server().Start())
