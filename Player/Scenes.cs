@@ -28,9 +28,10 @@ namespace Player
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
                 "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
-                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer" },
+                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer", "ShapePanelManager" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager" },
+                "HeroEditor", "Controller", "VoxelPanelManager",
+                "PopupTutorials", "TextPanelState", "PrecisionToolUIManager", "WarningManager", "HighlightManager", "GearsManager", "ReplayManager", "Colours", "PopulateAssets", "CompleteStepsHandler", "World" },
         };
 
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
@@ -49,6 +50,21 @@ namespace Player
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
+            // The editor: its camera orbits the design, the palette's swatches show their colour, the current one is a swatch.
+            ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
+            ["ReferenceManagerStart.currentColor"] = new[] { "PaletteColor" },
+            ["PaletteColor"] = new[] { "MeshRenderer" },
+            ["ReferenceManagerEditor.baseInnerRenderer"] = new[] { "BoxCollider" },
+            ["ReferenceManagerEditor.simplePlatformObject"] = new[] { "MeshRenderer" },
+            ["ReferenceManagerStart.toolsTabButton"] = new[] { "UISprite" },
+            ["ReferenceManagerStart.workspaceTabButton"] = new[] { "UISprite" },
+            ["ReferenceManagerStart.challengeTabButton"] = new[] { "UISprite" },
+            // The drawers' grids of shapes and models.
+            ["ReferenceManagerStart.shape3DInShapePanelGrid"] = new[] { "UIGrid" },
+            ["ReferenceManagerStart.shape3DInToyDesignerGrid"] = new[] { "UIGrid" },
+            ["ReferenceManagerStart.shape3DInGearsGrid"] = new[] { "UIGrid" },
+            ["ReferenceManagerStart.shape3DInVoxelGrid"] = new[] { "UIGrid" },
+            ["ReferenceManagerStart.doodlerShapeGrid"] = new[] { "UIGrid" },
         };
 
         static void AddSceneComponents(Component root)
@@ -90,6 +106,34 @@ namespace Player
                     login.makersLogoTweener.to = Color.clear;
                     login.makersLogoTweener.enabled = false;
                 }
+            }
+            // The editor scene's panels that start hidden, and its shape controls' slots (made when first shown).
+            var startRefs = c as ReferenceManagerStart;
+            if (startRefs != null)
+            {
+                startRefs.challengePanel.SetActive(false);
+                // Each background colour button shows its colour on a sprite named "color".
+                foreach (var button in startRefs.bgColorButtons)
+                {
+                    var colour = new GameObject("color");
+                    colour.transform.SetParent(button.transform, false);
+                    colour.AddComponent<UISprite>();
+                }
+            }
+            var editorRefs = c as ReferenceManagerEditor;
+            if (editorRefs != null)
+            {
+                editorRefs.doodlerObject.SetActive(false);
+                // The doodler's painter finds its parents of curves and of the model by name.
+                foreach (var part in new[] { "Curves", "MainObject" })
+                    new GameObject(part).transform.SetParent(editorRefs.doodlerPainter.transform, false);
+            }
+            if (c is CompleteStepsHandler) ((CompleteStepsHandler)c).completeMasterPanel.SetActive(false);
+            if (c is ShapeEditor) ((ShapeEditor)c).meshCreator.SetActive(false);
+            var editor = c as ShapeManager;
+            if (editor != null)
+            {
+                foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType))) editor.cachedShapeUIs[type] = null;
             }
             var challenges = c as ChallengeManager;
             if (challenges != null)
@@ -136,9 +180,17 @@ namespace Player
             }
             foreach (var c in built) Wire(c, built);
             foreach (var c in built) Engine.FillSerializedFields(c);
-            foreach (var c in built) { AddSceneComponents(c); SetSceneValues(c); }
+            foreach (var c in built) { AddSceneComponents(c); SetSceneValues(c); BlankMaterials(c); }
             Engine.ActivateTogether(roots);
             return built;
+        }
+
+        // The materials that the scene assigns to a manager's fields are art: a blank one, named after the field, stands in.
+        static void BlankMaterials(Component c)
+        {
+            foreach (var f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+                if (f.FieldType == typeof(Material) && f.GetValue(c) as Material == null)
+                    f.SetValue(c, new Material(Shader.Find("Standard")) { name = f.Name });
         }
 
         // Points the component's null serialized fields that take one of the scene's roots at that root.

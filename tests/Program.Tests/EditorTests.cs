@@ -189,66 +189,30 @@ namespace Program.Tests
             Assert.Same(shown, shape.GetComponent<MeshFilter>().sharedMesh);
         }
 
-        // The editor as its scenes hold it: the splash, start and editor scenes' roots, the editor's
-        // managers that are not roots, the materials and palette the scene assigns, its cube mesh.
+        // The editor as the user opens it: the game started, an account made and logged in with from the
+        // login screen (the start and editor scenes load with the login), then the home menu's create button.
         internal static ShapeManager OpenEditor(string server)
         {
             Player.Program.Start(server);
-            Engine.Step(0.02f);
-            Player.Scenes.Build("Maker3DStart");
-            Player.Scenes.Build("Maker3DEditor");
-            var managers = new GameObject("editor managers");
-            managers.SetActive(false);
-            foreach (var type in new[] { typeof(PopupTutorials), typeof(TextPanelState), typeof(PrecisionToolUIManager), typeof(ShapeCapture),
-                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours), typeof(PopulateAssets), typeof(CompleteStepsHandler) })
-                Engine.FillSerializedFields(managers.AddComponent(type));
-            managers.SetActive(true);
-            Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<CameraOrbit>());
-            Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<UIViewport>());
-            Engine.Step(0.02f);
-
-            // A scene leaves no serialized field of an array or a [Serializable] class null: one it
-            // does not fill reads back empty.
-            foreach (var behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
-                for (var t = behaviour.GetType(); t != null && t.Assembly == typeof(ShapeManager).Assembly; t = t.BaseType)
-                    foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly))
-                    {
-                        if (f.IsInitOnly || f.IsNotSerialized || f.GetValue(behaviour) != null) continue;
-                        Type ft = f.FieldType;
-                        if (ft.IsArray && typeof(UnityEngine.Object).IsAssignableFrom(ft.GetElementType()))
-                            f.SetValue(behaviour, Array.CreateInstance(ft.GetElementType(), 0));
-                        else if (ft.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(ft) && ft.IsSerializable && ft.Assembly == t.Assembly && ft.GetConstructor(Type.EmptyTypes) != null)
-                            f.SetValue(behaviour, Activator.CreateInstance(ft));
-                    }
-            ReferenceManagerSplash.Instance.editorHero.baseModelTransform = new GameObject("Base").transform;
-            var popups = UnityEngine.Object.FindObjectOfType<PopupManager>();
-            popups.loadingIndicatorPrefab.AddComponent<LoadingIndicator>();
-            Engine.FillSerializedFields(popups.popupInfoPrefab.AddComponent<SimplePopup>());
-            ShapeManager editor = ShapeManager.Instance;
-            editor.cachedShapeUIs = new CachedShapeUIs();
-            foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType))) editor.cachedShapeUIs[type] = null;
-            foreach (var field in typeof(ShapeManager).GetFields().Where(f => f.FieldType == typeof(Material) && f.GetValue(editor) == null))
-                field.SetValue(editor, new Material(Shader.Find("Standard")) { name = field.Name });
-            var palette = new GameObject("palette");
-            var swatch = new GameObject("swatch");
-            swatch.transform.SetParent(palette.transform);
-            ReferenceManagerStart.Instance.paletteButtons = new[] { swatch.AddComponent<PaletteColor>() };
-            ReferenceManagerStart.Instance.currentColor = null;
-            ReferenceManagerStart.Instance.shapePanelManager = ShapePanelManager.Instance;
-            ReferenceManagerEditor.Instance.doodlerObject.SetActive(false);
-            ReferenceManagerStart.Instance.challengePanel.SetActive(false); // shown only while a challenge is open
-            CompleteStepsHandler.Instance.completeMasterPanel.SetActive(false); // shown only when a design is finished
-            ReferenceManagerEditor.Instance.baseInnerRenderer.gameObject.AddComponent<BoxCollider>();
-            ShapeEditor.Instance.meshCreator.SetActive(false);
-            MakerAssets.Instance.SetPaths(true);
-            MeshManager.Instance.AddMeshData(new DataModelMesh
-            {
-                uniqueID = "cube", meshName = "Cube", meshType = MeshType.Shape, isBaseDataLoaded = true, unlocked = true,
-                vertices = new[] { new Vector3(-.5f, -.5f, -.5f), new Vector3(.5f, -.5f, -.5f), new Vector3(0, .5f, -.5f), new Vector3(0, 0, .5f) },
-                triangles = new[] { 0, 2, 1, 0, 1, 3, 1, 2, 3, 2, 0, 3 },
-                uv = new Vector2[4],
-            });
-            return editor;
+            var login = LoginManager.Instance;
+            var social = SocialManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => login.inLoginProcess && login.loginOrNewPanel.activeSelf && ReferenceManagerStart.Instance != null));
+            MakerAssets.SetRunSettings();
+            login.newUsernameInput[login.visibleIdx].value = "Editor" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            login.SubmitNewUsername();
+            Assert.True(AccountsTests.RunUntil(() => social.m_nUserID != 0 && !social.m_bLoggingInOutInProgress));
+            social.m_nUserID = 0;
+            social.m_sSessionToken = "";
+            social.m_bIsLoggedIn = false;
+            login.existingUsernameInputStep1[login.visibleIdx].value = login.newUsernameInput[login.visibleIdx].value;
+            login.passwordStep1Input[login.visibleIdx].value = "";
+            login.OnLoginButtonPressed();
+            Assert.True(AccountsTests.RunUntil(() => social.m_nUserID != 0 && !social.m_bLoggingInOutInProgress
+                && ReferenceManagerEditor.Instance != null && ReferenceManagerEditor.Instance.hasStarted));
+            for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+            for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+            return ShapeManager.Instance;
         }
 
         [Fact]
