@@ -45,6 +45,7 @@ namespace Player
             WriteRegistry();
             SceneManager.sceneBuilder = name => Scenes.Build(name);
             Resources.prefabBuilder = Prefabs.Build;
+            Resources.ResourcesRoot = Path.Combine(AppContext.BaseDirectory, "Resources");
             Scenes.Build(Scenes.Splash, c => PointAtServer(c, address));
         }
 

@@ -52,13 +52,17 @@ namespace Player
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
             // The editor: its camera orbits the design, the palette's swatches show their colour, the current one is a swatch.
             ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
-            ["ReferenceManagerStart.currentColor"] = new[] { "PaletteColor" },
+            ["ReferenceManagerStart.currentColor"] = new[] { "PaletteColor", "MeshRenderer" },
             ["PaletteColor"] = new[] { "MeshRenderer" },
             ["ReferenceManagerEditor.baseInnerRenderer"] = new[] { "BoxCollider" },
             ["ReferenceManagerEditor.simplePlatformObject"] = new[] { "MeshRenderer" },
             ["ReferenceManagerStart.toolsTabButton"] = new[] { "UISprite" },
             ["ReferenceManagerStart.workspaceTabButton"] = new[] { "UISprite" },
             ["ReferenceManagerStart.challengeTabButton"] = new[] { "UISprite" },
+            // The labels of the selection's dimensions, its precise move arrows and scale arrow (prefabs).
+            ["DimensionsManager._dimensionLabelPrefab"] = new[] { "DimensionLabelUI" },
+            ["DimensionsManager._preciseMovePrefab"] = new[] { "StepMoveUI" },
+            ["DimensionsManager._scaleArrowPrefab"] = new[] { "ScaleArrowUI" },
             // The drawers' grids of shapes and models.
             ["ReferenceManagerStart.shape3DInShapePanelGrid"] = new[] { "UIGrid" },
             ["ReferenceManagerStart.shape3DInToyDesignerGrid"] = new[] { "UIGrid" },
@@ -112,6 +116,10 @@ namespace Player
             if (startRefs != null)
             {
                 startRefs.challengePanel.SetActive(false);
+                // The palette's swatches, each in its own colour.
+                var colours = new[] { Color.white, Color.green, Color.blue, Color.red, Color.yellow, Color.cyan, Color.magenta, Color.grey, Color.black };
+                for (int i = 0; i < startRefs.paletteButtons.Length; i++)
+                    startRefs.paletteButtons[i].GetComponent<Renderer>().sharedMaterial.color = colours[i % colours.Length];
                 // Each background colour button shows its colour on a sprite named "color".
                 foreach (var button in startRefs.bgColorButtons)
                 {
@@ -130,10 +138,30 @@ namespace Player
             }
             if (c is CompleteStepsHandler) ((CompleteStepsHandler)c).completeMasterPanel.SetActive(false);
             if (c is ShapeEditor) ((ShapeEditor)c).meshCreator.SetActive(false);
+            var dimensions = c as DimensionsManager;
+            if (dimensions != null)
+            {
+                var label = dimensions.GetComponentInChildren<DimensionLabelUI>(true);
+                if (label != null) label.squashDetection.gameObject.AddComponent<TriggerOnSizeThreshold>();
+            }
             var editor = c as ShapeManager;
             if (editor != null)
             {
                 foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType))) editor.cachedShapeUIs[type] = null;
+                // The shape controls' prefabs (a blank icon each, kept out of the scene): the parts that the editor finds on them.
+                var prefabs = new GameObject("shape UI prefabs");
+                prefabs.SetActive(false);
+                foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType)))
+                {
+                    var prefab = new GameObject(type.ToString());
+                    prefab.transform.SetParent(prefabs.transform, false);
+                    foreach (var part in new[] { "Icon", "ForLabelPositioning", "dragOrigin", "Background" })
+                        new GameObject(part).transform.SetParent(prefab.transform, false);
+                    prefab.transform.GetChild(0).gameObject.AddComponent<UISprite>();
+                    var typeComponent = type == ShapeUIType.ScaleIcon ? "ResizeSwap" : type == ShapeUIType.MenuIcon ? "MenuControl" : type == ShapeUIType.FlipIcon ? "UIButtonSelectable" : null;
+                    if (typeComponent != null) Engine.FillSerializedFields(prefab.AddComponent(TypeOf(typeComponent)), 1);
+                    editor.shapeUIPrefabs[type] = prefab;
+                }
             }
             var challenges = c as ChallengeManager;
             if (challenges != null)

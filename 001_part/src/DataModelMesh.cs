@@ -284,7 +284,9 @@ public class DataModelMesh : DataModelMeshMetadata, ISearchable
         string path = FilePath(".msh");
         if (!File.Exists(path))
         {
-            return isBaseDataLoaded;
+            // A default mesh's geometry ships with the game, beside its metadata (MakerAssets.LoadDefaultAssets).
+            TextAsset shipped = Resources.Load<TextAsset>("DefaultAssets/MeshData/" + uniqueID);
+            return shipped != null ? DoDeserializeBase(shipped.bytes) : isBaseDataLoaded;
         }
         try
         {

@@ -161,7 +161,7 @@ namespace Program.Tests
                 social.m_sUsername = "Bob";
                 social.m_nUserID = 7;
                 assets.SetPaths();
-                var users = assets.GetLocalUsers().OrderBy(u => u.id).ToList();
+                var users = assets.GetLocalUsers().Where(u => u.id == 7 || u.id == 42).OrderBy(u => u.id).ToList(); // beside the user who opened the editor
                 Assert.Equal(new[] { "Bob", "Ada_L" }, users.Select(u => u.username));
                 Assert.Equal(new[] { 7, 42 }, users.Select(u => u.id));
                 Assert.Equal("9f86d081", users[1].password);

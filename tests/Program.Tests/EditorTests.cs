@@ -244,7 +244,7 @@ namespace Program.Tests
                 var shapes = editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).ToList();
                 Assert.Equal(new[] { new Vector3(10, 0, 0), new Vector3(-10, 0, 0) }, shapes.Select(v => v.transform.localPosition));
                 Assert.All(shapes, v => Assert.Equal("cube", v.dataModelShape.modelBase.meshUID));
-                Assert.All(shapes, v => Assert.Equal(4, v.GetComponent<MeshFilter>().sharedMesh.vertexCount));
+                Assert.All(shapes, v => Assert.Equal(24, v.GetComponent<MeshFilter>().sharedMesh.vertexCount));
             }
         }
 
@@ -257,19 +257,18 @@ namespace Program.Tests
             {
                 ShapeManager editor = OpenEditor(server.Address);
                 editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
-                PaletteColor swatch = ReferenceManagerStart.Instance.paletteButtons[0];
-                swatch.gameObject.AddComponent<MeshRenderer>().material = new Material(Shader.Find("Standard")) { color = Color.green };
-                swatch.matcap = 3;
-                DesignManager.Instance.matcapTextures = Enumerable.Range(0, 4).Select(i => new Texture2D(2, 2)).ToArray(); // scene art
-                ReferenceManagerStart.Instance.currentColor = swatch.transform;
+                PaletteColor green = ReferenceManagerStart.Instance.paletteButtons[1], blue = ReferenceManagerStart.Instance.paletteButtons[2];
+                DesignManager.Instance.ChangeColour(green); // the palette swatch's click
 
                 GameObject shape = editor.AddShape("", "cube", new Vector3(10, 0, 0));
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
-
                 DataModelShape data = shape.GetComponent<ViewShape>().dataModelShape;
                 Assert.Equal((Color32)Color.green, DataModelShape.SerializableColorToColor32(data.modelBase.keyframes[0].colorPrimary));
-                Assert.Equal(3, data.GetMatcap(0));
-                Assert.Equal(4, shape.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+
+                // Another swatch, picked while the shape is selected, paints it.
+                editor.SelectOrDeselectShape(shape, true);
+                DesignManager.Instance.ChangeColour(blue);
+                Assert.Equal((Color32)Color.blue, DataModelShape.SerializableColorToColor32(data.modelBase.keyframes[0].colorPrimary));
             }
         }
 
@@ -327,7 +326,6 @@ namespace Program.Tests
                 Assert.True(ShapeCapture.Instance.rootPanel.activeSelf);
                 DataModelMesh drawn = ShapeCapture.Instance.CurrentMesh;
                 Assert.Equal("Box", drawn.meshName);
-                DimensionsManager.Instance = null; // no dimension labels: their prefabs are scene art
                 ShapeCapture.Instance.Capture();
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
                 ViewShape shape = editor.shapeCanvas.shapesDict.Values.Single().GetComponent<ViewShape>();

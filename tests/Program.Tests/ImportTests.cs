@@ -35,7 +35,6 @@ namespace Program.Tests
             {
                 ShapeManager editor = EditorTests.OpenEditor(server.Address);
                 editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
-                DimensionsManager.Instance = null; // no dimension labels: their prefabs are scene art
                 Pick(Svg("<rect x=\"0\" y=\"0\" width=\"400\" height=\"200\" fill=\"#ff0000\"/><circle cx=\"600\" cy=\"100\" r=\"100\" fill=\"#00ff00\"/>"));
 
                 var shapes = editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).ToList();
