@@ -17,6 +17,7 @@ namespace Player
             ["Prefabs/HeroLookSavePanel"] = "HeroLookSavePanelUI",
             ["Prefabs/DesignReplayerUI"] = "ReplayerUIManager",
             ["Prefabs/DesignBrowser"] = "InfiniteScrollDesigns",
+            ["Prefabs/SpecialModeUI"] = "SpecialModeUIController",
             ["SnappingIndicator"] = "SnapIndicator",
             ["prefab_UniflowBackground"] = "UniflowZoomBackground",
             ["prefab_UniflowThumbnail"] = "MeshRenderer",

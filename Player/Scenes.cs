@@ -46,6 +46,7 @@ namespace Player
             ["PopupManager.popupInfoPrefab"] = new[] { "SimplePopup" },
             ["PopupManager.loadingIndicatorPrefab"] = new[] { "LoadingIndicator", "UIPanel" },
             ["PopupManager.popupInfo2RowPrefab"] = new[] { "SimplePopup" },
+            ["PopupManager.uploadProgressBarPrefab"] = new[] { "UploadProgressBar" },
             ["UserSettings.incomingPointsFill"] = new[] { "UISprite" },
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },

@@ -1691,6 +1691,7 @@ public class ShapeCanvas : MonoBehaviour {
 		}
 
 		mesh.triangles = newTris;
+		MeshManager.Instance.AddMeshData(mesh);
 
 		mesh.Save(true, true, true, false); //isTrueSave
 

@@ -462,7 +462,7 @@ namespace Program.Tests
             }
         }
 
-        [Fact(Skip = "the subtract now runs and leaves its result (with uv) in the master's collision mesh; waits on MeshManager.GetMeshData (MeshManager.cs:38) knowing the mesh that CreateMeshFromBoolean only saves to disk (ShapeManager.3.cs:232 throws), then on DimensionsManager.UpdateNow's labels, whose prefabs are scene art (DimensionsManager.cs:649), while ShowOrHidePanelShields needs DimensionsManager.Instance")]
+        [Fact]
         public void SubtractingOneShapeFromAnotherMakesANewSavedMeshShape()
         {
             Engine.Reset();
@@ -475,15 +475,8 @@ namespace Program.Tests
                 GameObject hole = editor.AddShape("", "cube", new Vector3(0.25f, 0, 0));
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
 
-                new GameObject("SpecialModeUI").AddComponent<SpecialModeUIController>(); // the prefab Prefabs/SpecialModeUI
-                var bar = new GameObject("UploadProgressBar").AddComponent<UploadProgressBar>(); // the progress bar prefab
-                bar.label = new GameObject("Label").AddComponent<UILabel>();
-                bar.cancelButton = new GameObject("Cancel");
-                bar.loadingDots = new[] { new GameObject("Dot") };
-                foreach (var part in new[] { bar.label.gameObject, bar.cancelButton, bar.loadingDots[0] }) part.transform.SetParent(bar.transform);
-                PopupManager.Instance.uploadProgressBarPrefab = bar.gameObject;
-                editor.selectedShapes.Clear();
-                editor.selectedShapes.Add(hole);
+                editor.DeselectAllShapes();
+                editor.SelectOrDeselectShape(hole, true);
                 editor.EnterBooleanMode();
                 editor.ActionComplete(); // the button's mouse release: DesktopInputManager completes the action made
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
