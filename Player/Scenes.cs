@@ -112,7 +112,7 @@ namespace Player
                     login.makersLogoTweener.enabled = false;
                 }
             }
-            // The editor scene's panels that start hidden, and its shape controls' slots (made when first shown).
+            // The editor scene's panels that start hidden, and its shape controls.
             var startRefs = c as ReferenceManagerStart;
             if (startRefs != null)
             {
@@ -148,7 +148,25 @@ namespace Player
             var editor = c as ShapeManager;
             if (editor != null)
             {
-                foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType))) editor.cachedShapeUIs[type] = null;
+                // The four shape controls and the bend centre are made when first shown; the menu's icons are in the scene.
+                var menu = new GameObject("menu icons");
+                menu.transform.SetParent(editor.transform, false);
+                foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType)))
+                {
+                    editor.cachedShapeUIs[type] = null;
+                    if (type == ShapeUIType.None || type == ShapeUIType.MoveIcon || type == ShapeUIType.RotateIcon || type == ShapeUIType.ScaleIcon
+                        || type == ShapeUIType.MenuIcon || type == ShapeUIType.BendCenterIcon) continue;
+                    var icon = new GameObject(type.ToString());
+                    icon.transform.SetParent(menu.transform, false);
+                    foreach (var part in new[] { "Background", "Icon" })
+                    {
+                        var sprite = new GameObject(part);
+                        sprite.transform.SetParent(icon.transform, false);
+                        sprite.AddComponent<UISprite>();
+                    }
+                    Engine.FillSerializedFields(icon.AddComponent<UIButtonSelectable>(), 1);
+                    editor.cachedShapeUIs[type] = icon;
+                }
                 // The shape controls' prefabs (a blank icon each, kept out of the scene): the parts that the editor finds on them.
                 var prefabs = new GameObject("shape UI prefabs");
                 prefabs.SetActive(false);

@@ -833,11 +833,23 @@ public partial class ShapeManager : MonoBehaviour
 
     /// <summary>
     /// Draws a line of separate segments through the points (each pair is one segment) in the
-    /// given colour, creating it on first use and refilling it afterwards. hideWireframe and dotted
-    /// are the callers' drawing hints; the segments are drawn the same either way.
+    /// given colour, creating it on first use and refilling it afterwards. A dotted line cuts each
+    /// segment into dashes with gaps between; with hideWireframe the line is kept but not shown.
     /// </summary>
     void DrawLines(ref VectorLine lineRef, Vector3[] points, bool hideWireframe, Color color, bool dotted, string lineName)
     {
+        if (dotted)
+        {
+            const int dashes = 8;
+            Vector3[] dashPoints = new Vector3[points.Length / 2 * dashes * 2];
+            for (int i = 0; i + 1 < points.Length; i += 2)
+                for (int d = 0; d < dashes; d++)
+                {
+                    dashPoints[(i / 2 * dashes + d) * 2] = Vector3.Lerp(points[i], points[i + 1], (float)d / dashes);
+                    dashPoints[(i / 2 * dashes + d) * 2 + 1] = Vector3.Lerp(points[i], points[i + 1], (d + 0.5f) / dashes);
+                }
+            points = dashPoints;
+        }
         float lineWidth = sizeGuideLineWidth * currentControlScaler;
         if (lineRef != null && lineRef.points3.Length != points.Length)
         {
@@ -857,7 +869,7 @@ public partial class ShapeManager : MonoBehaviour
             }
         }
         lineRef.color = color;
-        lineRef.active = true;
+        lineRef.active = !hideWireframe;
         lineRef.Draw3D();
     }
 

@@ -491,5 +491,94 @@ namespace Program.Tests
                 Assert.True(hole.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
             }
         }
+
+        // The editor opened from the home menu with a cube and a cylinder added as the drawer adds them;
+        // then only the first is selected, as a click on it does.
+        static ShapeManager EditorWithTwoShapes(string server, out GameObject first, out GameObject second)
+        {
+            ShapeManager editor = OpenEditor(server);
+            first = editor.AddAndSelectShape(new Vector3(-20, 0, 0), "cube").gameObject;
+            second = editor.AddAndSelectShape(new Vector3(20, 0, 0), "cylinder").gameObject;
+            for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+            editor.DeselectAllShapes();
+            editor.SelectOrDeselectShape(first, true);
+            Engine.Step(0.02f);
+            return editor;
+        }
+
+        // The shape's longest side in the scene.
+        static float Longest(GameObject shape)
+        {
+            Vector3 size = shape.GetComponent<Renderer>().bounds.size;
+            return Mathf.Max(size.x, size.y, size.z);
+        }
+
+        [Fact]
+        public void SelectedShapeMovesScalesRotatesAndFlipsAloneAndUndoTakesEachBack()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                Vector3 start = cube.transform.position, other = cylinder.transform.position, otherScale = cylinder.transform.localScale;
+                int undos = editor.shapeCanvas.undoStates.Count;
+                editor.RotateShapeByAngle(90, Vector3.forward);
+                editor.ActionComplete();
+                Assert.Equal(90, Mathf.Abs(Mathf.DeltaAngle(0, cube.transform.eulerAngles.z)), 1); // a quarter turn about the view's axis
+                editor.MoveShapeOnAxis(5, Vector3.right); // the precise move arrow
+                editor.ActionComplete();
+                Assert.Equal(start.x + 5, cube.transform.position.x, 3);
+                editor.ScaleShapeTo(DimensionType.Y, 30); // a height typed in
+                editor.ActionComplete();
+                Assert.Equal(30, Longest(cube), 1);
+                Func<bool> flipped = () => { var m = cube.GetComponent<ViewShape>().dataModelShape.modelBase; return m.isFlipped || m.isFlippedY || m.isFlippedZ; };
+                Assert.False(flipped());
+                editor.FlipShape(); // the menu's flip icon
+                editor.ActionComplete();
+                Assert.True(flipped());
+                Assert.Equal(other, cylinder.transform.position);
+                Assert.Equal(otherScale, cylinder.transform.localScale);
+
+                // The flip and the typed height are undone in turn, and redone.
+                editor.Undo();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.False(flipped());
+                editor.Undo();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Equal(10, Longest(cube), 1);
+                editor.Redo();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Equal(30, Longest(cube), 1);
+                Assert.Equal(undos + 1, editor.shapeCanvas.undoStates.Count);
+            }
+        }
+
+        [Fact]
+        public void DeletedShapeLeavesTheCanvasUndoBringsItBackAndDuplicateCopiesTheSelection()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                editor.DeleteShape();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Single(editor.shapeCanvas.shapesDict);
+                editor.Undo();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Equal(2, editor.shapeCanvas.shapesDict.Count);
+                editor.Redo();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Single(editor.shapeCanvas.shapesDict);
+
+                editor.DeselectAllShapes();
+                editor.SelectOrDeselectShape(cylinder, true);
+                editor.DuplicateLayers();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Equal(2, editor.shapeCanvas.shapesDict.Count);
+                Assert.All(editor.shapeCanvas.shapesDict.Values, g => Assert.Equal("cylinder", g.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID));
+            }
+        }
 }
 }
