@@ -266,7 +266,7 @@ namespace Program.Tests
                 Assert.Equal((Color32)Color.green, DataModelShape.SerializableColorToColor32(data.modelBase.keyframes[0].colorPrimary));
 
                 // Another swatch, picked while the shape is selected, paints it.
-                editor.SelectOrDeselectShape(shape, true);
+                editor.SelectOrDeselectShape(shape, false, false, true);
                 DesignManager.Instance.ChangeColour(blue);
                 Assert.Equal((Color32)Color.blue, DataModelShape.SerializableColorToColor32(data.modelBase.keyframes[0].colorPrimary));
             }
@@ -476,7 +476,7 @@ namespace Program.Tests
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
 
                 editor.DeselectAllShapes();
-                editor.SelectOrDeselectShape(hole, true);
+                editor.SelectOrDeselectShape(hole, false, false, true);
                 editor.EnterBooleanMode();
                 editor.ActionComplete(); // the button's mouse release: DesktopInputManager completes the action made
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
@@ -501,7 +501,7 @@ namespace Program.Tests
             second = editor.AddAndSelectShape(new Vector3(20, 0, 0), "cylinder").gameObject;
             for (int i = 0; i < 10; i++) Engine.Step(0.02f);
             editor.DeselectAllShapes();
-            editor.SelectOrDeselectShape(first, true);
+            editor.SelectOrDeselectShape(first, false, false, true); // a click on it
             Engine.Step(0.02f);
             return editor;
         }
@@ -573,11 +573,75 @@ namespace Program.Tests
                 Assert.Single(editor.shapeCanvas.shapesDict);
 
                 editor.DeselectAllShapes();
-                editor.SelectOrDeselectShape(cylinder, true);
+                editor.SelectOrDeselectShape(cylinder, false, false, true);
                 editor.DuplicateLayers();
                 for (int i = 0; i < 5; i++) Engine.Step(0.02f);
                 Assert.Equal(2, editor.shapeCanvas.shapesDict.Count);
                 Assert.All(editor.shapeCanvas.shapesDict.Values, g => Assert.Equal("cylinder", g.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID));
+            }
+        }
+
+        [Fact]
+        public void IntersectingTwoShapesKeepsOnlyTheirOverlap()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                GameObject block = editor.AddAndSelectShape(new Vector3(0, 0, 0), "cube").gameObject;
+                GameObject other = editor.AddAndSelectShape(new Vector3(5, 0, 0), "cube").gameObject;
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                editor.EnterBooleanMode(); // the menu's boolean icon, on the selected shape
+                editor.ActionComplete();
+                editor.SetBoolean(ModifierType.Intersect); // the side panel's toggle
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                editor.SetBoolean(ModifierType.None); // apply
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+
+                ViewShape merged = editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).Single(v => !v.dataModelShape.modelBase.wasMergedByBoolean);
+                Assert.NotNull(MeshManager.Instance.GetMeshData(merged.dataModelShape.modelBase.meshUID));
+                Bounds overlap = merged.GetComponent<MeshFilter>().sharedMesh.bounds;
+                Assert.Equal(5, overlap.size.x, 1);
+                Assert.Equal(10, overlap.size.y, 1);
+                Assert.True(block.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
+                Assert.True(other.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
+            }
+        }
+
+        [Fact]
+        public void GroupedShapesMoveTogetherAndAShapeTakenOutOfTheGroupStaysBehind()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                Func<GameObject, string> group = g => g.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID;
+                editor.ToggleGrouping(); // the menu's group icon
+                editor.SelectOrDeselectShape(cylinder, false, false, true);
+                editor.ToggleGrouping();
+                Assert.NotEqual("", group(cube));
+                Assert.Equal(group(cube), group(cylinder));
+
+                Vector3 cubeAt = cube.transform.position, cylinderAt = cylinder.transform.position;
+                editor.MoveShapeOnAxis(5, Vector3.up);
+                editor.ActionComplete();
+                Assert.Equal(cubeAt.y + 5, cube.transform.position.y, 3);
+                Assert.Equal(cylinderAt.y + 5, cylinder.transform.position.y, 3);
+
+                // Ungrouping: in the grouping mode a click on a grouped shape takes it out.
+                editor.ToggleGrouping();
+                editor.SelectOrDeselectShape(cylinder, false, false, true);
+                editor.ToggleGrouping();
+                Assert.Equal("", group(cylinder));
+                editor.DeselectAllShapes();
+                editor.SelectOrDeselectShape(cube, false, false, true);
+                editor.MoveShapeOnAxis(5, Vector3.up);
+                editor.ActionComplete();
+                Assert.Equal(cylinderAt.y + 5, cylinder.transform.position.y, 3);
+                Assert.Equal(cubeAt.y + 10, cube.transform.position.y, 3);
             }
         }
 }
