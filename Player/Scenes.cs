@@ -29,9 +29,10 @@ namespace Player
                 "PopupTutorials", "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
-                "ShapePanelManager", "MaskedMakers", "HighlightManager" },
+                "ShapePanelManager", "MaskedMakers" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "VoxelPanelManager", "PopulateAssets", "GearsManager", "CompleteStepsHandler", "ReplayManager", "TextPanelState" },
+                "HeroEditor", "Controller", "VoxelPanelManager",
+                "TextPanelState", "PrecisionToolUIManager", "WarningManager", "HighlightManager", "GearsManager", "ReplayManager", "Colours", "PopulateAssets", "CompleteStepsHandler", "World" },
         };
 
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
@@ -47,6 +48,7 @@ namespace Player
             ["PopupManager.popupInfoPrefab"] = new[] { "SimplePopup" },
             ["PopupManager.loadingIndicatorPrefab"] = new[] { "LoadingIndicator", "UIPanel" },
             ["PopupManager.popupInfo2RowPrefab"] = new[] { "SimplePopup" },
+            ["PopupManager.uploadProgressBarPrefab"] = new[] { "UploadProgressBar" },
             ["UserSettings.incomingPointsFill"] = new[] { "UISprite" },
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
@@ -65,6 +67,19 @@ namespace Player
             // The doodler keeps its curves and its loaded model under these children (found by name).
             ["PaintCurveMeshComponent/Curves"] = new string[0],
             ["PaintCurveMeshComponent/MainObject"] = new string[0],
+            // The editor: its camera orbits the design, the palette's swatches show their colour, the current one is a swatch.
+            ["ReferenceManagerStart.currentColor"] = new[] { "PaletteColor", "MeshRenderer" },
+            ["ReferenceManagerEditor.baseInnerRenderer"] = new[] { "BoxCollider" },
+            // The labels of the selection's dimensions, its precise move arrows and scale arrow (prefabs).
+            ["DimensionsManager._dimensionLabelPrefab"] = new[] { "DimensionLabelUI" },
+            ["DimensionsManager._preciseMovePrefab"] = new[] { "StepMoveUI" },
+            ["DimensionsManager._scaleArrowPrefab"] = new[] { "ScaleArrowUI" },
+            // The drawers' grids of shapes and models.
+            ["ReferenceManagerStart.shape3DInShapePanelGrid"] = new[] { "UIGrid" },
+            ["ReferenceManagerStart.shape3DInToyDesignerGrid"] = new[] { "UIGrid" },
+            ["ReferenceManagerStart.shape3DInGearsGrid"] = new[] { "UIGrid" },
+            ["ReferenceManagerStart.shape3DInVoxelGrid"] = new[] { "UIGrid" },
+            ["ReferenceManagerStart.doodlerShapeGrid"] = new[] { "UIGrid" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
@@ -74,7 +89,8 @@ namespace Player
             "LoginManager.loginStep3a", "ChallengeManager.checkpointRoot", "ChallengeManager.rootObject", "LevelUpStinger.rootObject",
             "MeshImporter.panel", "HomeMenu.topBar", "Competition.zonePanel", "DesignManager.selectedGalleryItemRoot",
             "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
-            "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator",
+            "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
+            "ReferenceManagerEditor.doodlerObject",
         };
 
         static void AddSceneComponents(Component root)
@@ -132,14 +148,58 @@ namespace Player
                     login.makersLogoTweener.enabled = false;
                 }
             }
-            // The materials that the scene gives a manager are art: blank ones stand in.
-            foreach (var f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
-                if (f.FieldType == typeof(Material) && f.GetValue(c) as Material == null) f.SetValue(c, new Material(Shader.Find("Standard")) { name = f.Name });
-            // The shape editor's controls are listed in the scene, one entry per kind, made when first shown.
-            var shapes = c as ShapeManager;
-            if (shapes != null)
+            // The editor scene's palette and its shape controls.
+            var startRefs = c as ReferenceManagerStart;
+            if (startRefs != null)
+            {
+                // The palette's swatches, each in its own colour.
+                var colours = new[] { Color.white, Color.green, Color.blue, Color.red, Color.yellow, Color.cyan, Color.magenta, Color.grey, Color.black };
+                for (int i = 0; i < startRefs.paletteButtons.Length; i++)
+                    startRefs.paletteButtons[i].GetComponent<Renderer>().sharedMaterial.color = colours[i % colours.Length];
+            }
+            var dimensions = c as DimensionsManager;
+            if (dimensions != null)
+            {
+                var label = dimensions.GetComponentInChildren<DimensionLabelUI>(true);
+                if (label != null) label.squashDetection.gameObject.AddComponent<TriggerOnSizeThreshold>();
+            }
+            var editor = c as ShapeManager;
+            if (editor != null)
+            {
+                // The four shape controls and the bend centre are made when first shown; the menu's icons are in the scene.
+                var menu = new GameObject("menu icons");
+                menu.transform.SetParent(editor.transform, false);
                 foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType)))
-                    if (!shapes.cachedShapeUIs.ContainsKey(type)) shapes.cachedShapeUIs[type] = null;
+                {
+                    editor.cachedShapeUIs[type] = null;
+                    if (type == ShapeUIType.None || type == ShapeUIType.MoveIcon || type == ShapeUIType.RotateIcon || type == ShapeUIType.ScaleIcon
+                        || type == ShapeUIType.MenuIcon || type == ShapeUIType.BendCenterIcon) continue;
+                    var icon = new GameObject(type.ToString());
+                    icon.transform.SetParent(menu.transform, false);
+                    foreach (var part in new[] { "Background", "Icon" })
+                    {
+                        var sprite = new GameObject(part);
+                        sprite.transform.SetParent(icon.transform, false);
+                        sprite.AddComponent<UISprite>();
+                    }
+                    Engine.FillSerializedFields(icon.AddComponent<UIButtonSelectable>(), 1);
+                    editor.cachedShapeUIs[type] = icon;
+                }
+                // The shape controls' prefabs (a blank icon each, kept out of the scene): the parts that the editor finds on them.
+                var prefabs = new GameObject("shape UI prefabs");
+                prefabs.SetActive(false);
+                foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType)))
+                {
+                    var prefab = new GameObject(type.ToString());
+                    prefab.transform.SetParent(prefabs.transform, false);
+                    foreach (var part in new[] { "Icon", "ForLabelPositioning", "dragOrigin", "Background" })
+                        new GameObject(part).transform.SetParent(prefab.transform, false);
+                    prefab.transform.GetChild(0).gameObject.AddComponent<UISprite>();
+                    var typeComponent = type == ShapeUIType.ScaleIcon ? "ResizeSwap" : type == ShapeUIType.MenuIcon ? "MenuControl" : type == ShapeUIType.FlipIcon ? "UIButtonSelectable" : null;
+                    if (typeComponent != null) Engine.FillSerializedFields(prefab.AddComponent(TypeOf(typeComponent)), 1);
+                    editor.shapeUIPrefabs[type] = prefab;
+                }
+            }
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)
@@ -185,9 +245,17 @@ namespace Player
             }
             foreach (var c in built) Wire(c, built);
             foreach (var c in built) Engine.FillSerializedFields(c);
-            foreach (var c in built) { AddSceneComponents(c); SetSceneValues(c); }
+            foreach (var c in built) { AddSceneComponents(c); SetSceneValues(c); BlankMaterials(c); }
             Engine.ActivateTogether(roots);
             return built;
+        }
+
+        // The materials that the scene assigns to a manager's fields are art: a blank one, named after the field, stands in.
+        static void BlankMaterials(Component c)
+        {
+            foreach (var f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+                if (f.FieldType == typeof(Material) && f.GetValue(c) as Material == null)
+                    f.SetValue(c, new Material(Shader.Find("Standard")) { name = f.Name });
         }
 
         // Points the component's null serialized fields that take one of the scene's roots at that root.
