@@ -30,7 +30,8 @@ namespace Player
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager" },
+                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager",
+                "TextPanelState", "PopulateAssets" },
         };
 
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
@@ -91,6 +92,20 @@ namespace Player
                     login.makersLogoTweener.enabled = false;
                 }
             }
+            // Each background colour button holds its selection mark and its colour swatch.
+            var start = c as ReferenceManagerStart;
+            if (start != null)
+                foreach (var button in start.bgColorButtons)
+                    if (button != null && button.transform.Find("color") == null)
+                    {
+                        new GameObject("selected").transform.SetParent(button.transform, false);
+                        var swatch = new GameObject("color");
+                        swatch.transform.SetParent(button.transform, false);
+                        swatch.AddComponent<UISprite>();
+                    }
+            // The skybox material that the background colour tints (art: a blank one).
+            var designs = c as DesignManager;
+            if (designs != null && designs.skyboxMat == null) designs.skyboxMat = new Material(Shader.Find("Standard")) { name = "skybox" };
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)

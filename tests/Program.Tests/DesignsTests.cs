@@ -37,6 +37,53 @@ namespace Program.Tests
             }
         }
 
+        // A new design, as the editor's create opens it (ShapeManager.LoadDesign from GoToEditor), with shapes at these places.
+        static string NewDesignWithShapes(ShapeManager editor, params Vector3[] places)
+        {
+            editor.LoadDesign(null, DesignManager.Instance.gameObject, null, EnuDesignType.Shaper, true, true);
+            for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+            foreach (Vector3 place in places) editor.AddShape("", "cube", place);
+            for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+            return editor.GetDesign().globalUID;
+        }
+
+        [Fact]
+        public void TwoSavedDesignsComeBackFromTheDesignListWithTheirShapes()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                GamesTests.LogIn(server, "Saver");
+                var designs = new System.Collections.Generic.Dictionary<string, Vector3[]>();
+                foreach (var places in new[] { new[] { new Vector3(10, 0, 0), new Vector3(-10, 0, 0) }, new[] { new Vector3(0, 5, 0) } })
+                {
+                    string uid = NewDesignWithShapes(editor, places);
+                    designs[uid] = places;
+                    int saves = server.Gateway.Received.Count(m => m == "SaveDesign");
+                    editor.SaveCanvas(false);
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "SaveDesign") > saves));
+                    Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + ".psv"));
+                    Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + "_thumb.jpg"));
+                }
+
+                // The design list is read again from this machine's files, as the login does.
+                DesignManager list = DesignManager.Instance;
+                list.StartCoroutine(list.LoadLocalDesigns());
+                Assert.True(AccountsTests.RunUntil(() => !MakerAssets.Instance.isLoadingLocalDesigns && list.localDesignList.Count == 2));
+                foreach (var saved in designs)
+                {
+                    // Edit: GoToEditor loads the listed design's data into the editor and fills the canvas.
+                    DesignInfo listed = list.localDesignList.Single(d => d.globalUID == saved.Key);
+                    editor.LoadDesign(listed, DesignManager.Instance.gameObject, null, listed.designType, false, true);
+                    Assert.True(AccountsTests.RunUntil(() => editor.shapeCanvas.shapesDict.Count == saved.Value.Length));
+                    Assert.Equal(saved.Key, editor.GetDesign().globalUID);
+                    Assert.Equal(saved.Value.OrderBy(p => p.x), editor.shapeCanvas.shapesDict.Values.Select(g => g.transform.localPosition).OrderBy(p => p.x));
+                }
+            }
+        }
+
         static DesignInfo SavedDesign(string uid, int author)
         {
             var design = new DesignInfo { globalUID = uid, title = uid, authorID = author, designType = EnuDesignType.Shaper };

@@ -199,8 +199,8 @@ namespace Program.Tests
             Player.Scenes.Build("Maker3DEditor");
             var managers = new GameObject("editor managers");
             managers.SetActive(false);
-            foreach (var type in new[] { typeof(PopupTutorials), typeof(TextPanelState), typeof(PrecisionToolUIManager), typeof(ShapeCapture),
-                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours), typeof(PopulateAssets), typeof(CompleteStepsHandler) })
+            foreach (var type in new[] { typeof(PopupTutorials), typeof(PrecisionToolUIManager), typeof(ShapeCapture),
+                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours), typeof(CompleteStepsHandler) })
                 Engine.FillSerializedFields(managers.AddComponent(type));
             managers.SetActive(true);
             Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<CameraOrbit>());
