@@ -50,6 +50,9 @@ namespace Player
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
+            // The shape drawer: its curve editor on the mesh creator, the name input's localisation glue.
+            ["ShapeEditor.meshCreator"] = new[] { "RuntimeEditor" },
+            ["ShapeEditor.inputName"] = new[] { "SL_NGUIInput" },
         };
 
         static void AddSceneComponents(Component root)
@@ -103,6 +106,13 @@ namespace Player
                         swatch.transform.SetParent(button.transform, false);
                         swatch.AddComponent<UISprite>();
                     }
+            // The drawer's draw button opens the shape drawer; the drawer and the capture panel start hidden.
+            var shapes = c as ShapePanelManager;
+            if (shapes != null && shapes.drawButton != null) EventDelegate.Add(shapes.drawButton.onClick, () => shapes.OnDrawButtonClicked());
+            var drawer = c as ShapeEditor;
+            if (drawer != null && drawer.meshCreator != null) drawer.meshCreator.SetActive(false);
+            var capture = c as ShapeCapture;
+            if (capture != null && capture.rootPanel != null) capture.rootPanel.SetActive(false);
             // The skybox material that the background colour tints (art: a blank one).
             var designs = c as DesignManager;
             if (designs != null && designs.skyboxMat == null) designs.skyboxMat = new Material(Shader.Find("Standard")) { name = "skybox" };

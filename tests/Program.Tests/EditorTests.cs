@@ -199,7 +199,7 @@ namespace Program.Tests
             Player.Scenes.Build("Maker3DEditor");
             var managers = new GameObject("editor managers");
             managers.SetActive(false);
-            foreach (var type in new[] { typeof(PopupTutorials), typeof(PrecisionToolUIManager), typeof(ShapeCapture),
+            foreach (var type in new[] { typeof(PopupTutorials), typeof(PrecisionToolUIManager),
                 typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours), typeof(CompleteStepsHandler) })
                 Engine.FillSerializedFields(managers.AddComponent(type));
             managers.SetActive(true);
@@ -239,7 +239,6 @@ namespace Program.Tests
             ReferenceManagerStart.Instance.challengePanel.SetActive(false); // shown only while a challenge is open
             CompleteStepsHandler.Instance.completeMasterPanel.SetActive(false); // shown only when a design is finished
             ReferenceManagerEditor.Instance.baseInnerRenderer.gameObject.AddComponent<BoxCollider>();
-            ShapeEditor.Instance.meshCreator.SetActive(false);
             MakerAssets.Instance.SetPaths(true);
             MeshManager.Instance.AddMeshData(new DataModelMesh
             {
@@ -344,21 +343,16 @@ namespace Program.Tests
                 ShapeManager editor = OpenEditor(server.Address);
                 editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 ShapeEditor drawer = ShapeEditor.Instance;
-                var spline = new GameObject("spline");
-                spline.transform.SetParent(drawer.meshCreator.transform);
-                spline.AddComponent<MeshFilter>();
-                var runtime = drawer.meshCreator.AddComponent<RuntimeEditor>();
-                runtime.rageSpline = spline.AddComponent<RageSpline>();
-                runtime.Init();
-                drawer.inputName.gameObject.AddComponent<SL_NGUIInput>().textBeforeFixes = "Box";
-                ShapeCapture.Instance.rootPanel.SetActive(false);
-                drawer.CreateOrEditShape(true);
-                runtime.GetRageCurve().points = new[] {
+                UICamera.Notify(ShapePanelManager.Instance.drawButton.gameObject, "OnClick", null);
+                Assert.True(ShapeEditor.IsShapeEditorEnabled);
+                // The outline (no click reaches the drawing here: the blank scene's editor camera has no viewport), then the typed name.
+                RuntimeEditor.Instance.GetRageCurve().points = new[] {
                     new RageSplinePoint(new Vector3(0, 0, 0), Vector3.zero, Vector3.zero, 1, false),
                     new RageSplinePoint(new Vector3(4, 0, 0), Vector3.zero, Vector3.zero, 1, false),
                     new RageSplinePoint(new Vector3(4, 2, 0), Vector3.zero, Vector3.zero, 1, false),
                     new RageSplinePoint(new Vector3(0, 2, 0), Vector3.zero, Vector3.zero, 1, false) };
-                drawer.StartCoroutine(drawer.SaveChanges());
+                drawer.inputName.value = "Box";
+                drawer.StartCoroutine(drawer.SaveChanges()); // the finish button's click (EventManager FinishMeshCreation)
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
                 Assert.True(ShapeCapture.Instance.rootPanel.activeSelf);
                 DataModelMesh drawn = ShapeCapture.Instance.CurrentMesh;
@@ -368,6 +362,7 @@ namespace Program.Tests
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
                 ViewShape shape = editor.shapeCanvas.shapesDict.Values.Single().GetComponent<ViewShape>();
                 Assert.Equal(drawn.uniqueID, shape.dataModelShape.modelBase.meshUID);
+                Assert.True(MeshManager.Instance.GetMeshData(drawn.uniqueID).isInDrawer);
                 // The drawn 4 x 2 outline, filled and given depth, keeps its proportions.
                 Bounds size = shape.GetComponent<MeshFilter>().sharedMesh.bounds;
                 Assert.Equal(2f, size.size.x / size.size.y, 2);

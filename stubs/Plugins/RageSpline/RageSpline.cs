@@ -80,6 +80,7 @@ public class RageCurve
     }
 }
 
+[RequireComponent(typeof(MeshFilter))]
 public class RageSpline : MonoBehaviour
 {
     public enum Fill { None, Solid, Gradient, Landscape }
