@@ -34,6 +34,11 @@ namespace Player
                 "TextPanelState", "PopulateAssets" },
         };
 
+        /// <summary>The doodler's base model scenes (PaintCurveMeshComponent.LoadModel): each holds one root,
+        /// "Doodler Model", over the model (art: a blank mesh with a blank material).</summary>
+        public static readonly string[] DoodlerModels = { "DoodlerOcto", "DoodlerCone", "DoodlerCube", "DoodlerLuggageTag", "DoodlerPlaque",
+            "DoodlerBearing", "DoodlerDoll", "DoodlerElephant", "DoodlerElfHead", "DoodlerMoai", "DoodlerNeko", "DoodlerSquirrel", "DoodlerTreeFrog" };
+
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
         /// object that holds a class (Class), beside the field's or class's own; the game gets them with GetComponent.</summary>
         public static readonly Dictionary<string, string[]> SceneComponents = new Dictionary<string, string[]>
@@ -113,6 +118,19 @@ namespace Player
             if (drawer != null && drawer.meshCreator != null) drawer.meshCreator.SetActive(false);
             var capture = c as ShapeCapture;
             if (capture != null && capture.rootPanel != null) capture.rootPanel.SetActive(false);
+            // The doodler: its painter with the parents of its curves and model and its tube materials, and
+            // DoodlerIO on the doodler object over that painter; the doodler is hidden until a doodle opens.
+            var editorRefs = c as ReferenceManagerEditor;
+            if (editorRefs != null && editorRefs.doodlerPainter != null && editorRefs.doodlerObject != null)
+            {
+                var painter = editorRefs.doodlerPainter;
+                foreach (var part in new[] { "Curves", "MainObject" })
+                    if (painter.transform.Find(part) == null) new GameObject(part).transform.SetParent(painter.transform, false);
+                if (painter.material == null) painter.material = new Material(Shader.Find("Standard")) { name = "Tube" };
+                if (painter.selectedMaterial == null) painter.selectedMaterial = new Material(Shader.Find("Standard")) { name = "Selected tube" };
+                (editorRefs.doodlerObject.GetComponent<DoodlerIO>() ?? editorRefs.doodlerObject.AddComponent<DoodlerIO>()).painter = painter;
+                editorRefs.doodlerObject.SetActive(false);
+            }
             // The skybox material that the background colour tints (art: a blank one).
             var designs = c as DesignManager;
             if (designs != null && designs.skyboxMat == null) designs.skyboxMat = new Material(Shader.Find("Standard")) { name = "skybox" };
@@ -146,6 +164,14 @@ namespace Player
         {
             var built = new List<Component>();
             string[] names;
+            if (Array.IndexOf(DoodlerModels, scene) >= 0)
+            {
+                var model = new GameObject(scene);
+                model.transform.SetParent(new GameObject("Doodler Model").transform, false);
+                model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = scene };
+                model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = scene };
+                return built;
+            }
             if (!Roots.TryGetValue(scene, out names)) { Debug.Log("Player: scene " + scene + " has no roots here"); return built; }
             var roots = new List<GameObject>();
             foreach (var name in names)

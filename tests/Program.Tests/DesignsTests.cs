@@ -295,25 +295,25 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                // The editor scene's doodler: its painter, with the curve and model parents it finds
-                // when it starts, and DoodlerIO pointing at it.
-                var painterObject = new GameObject("Painter");
-                painterObject.SetActive(false);
-                new GameObject("Curves").transform.SetParent(painterObject.transform);
-                new GameObject("MainObject").transform.SetParent(painterObject.transform);
-                var painter = painterObject.AddComponent<PaintCurveMeshComponent>();
-                painter.material = new Material(Shader.Find("Standard")) { name = "Tube" };
-                ReferenceManagerEditor.Instance.doodlerPainter = painter;
-                GameObject doodler = ReferenceManagerEditor.Instance.doodlerObject;
-                doodler.AddComponent<DoodlerIO>().painter = painter;
-                doodler.SetActive(true);
-                painterObject.SetActive(true);
+                PaintCurveMeshComponent painter = ReferenceManagerEditor.Instance.doodlerPainter;
+                ReferenceManagerEditor.Instance.doodlerObject.SetActive(true); // what ConfigureEditor does for a doodle (DesignManager.4.cs:275)
                 Engine.Step(0.02f);
 
                 Doodle drawn = TwoCurves();
                 var design = new DesignInfo { globalUID = "doodle-2", designType = EnuDesignType.Doodler, doodleData = drawn.ToDataModelDoodle() };
                 editor.LoadDesign(design, null, null, EnuDesignType.Doodler, false, false);
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                // The doodle's base model comes from its scene; picking another base model (the model button's icon) replaces it.
+                Transform model = painter.transform.Find("MainObject");
+                Assert.Equal("DoodlerPlaque", model.Cast<Transform>().Single().name);
+                foreach (var icon in new[] { "cube_icon", "cone_icon" })
+                {
+                    painter.LoadModel(icon);
+                    for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                }
+                Assert.Equal("DoodlerCone", model.Cast<Transform>().Single(t => t != null).name);
+                Assert.Equal("DoodlerCone", DoodlerIO.Instance.GetDoodlerDataModel().scene);
 
                 MeshFilter[] tubes = painter.transform.Find("Curves").GetComponentsInChildren<MeshFilter>();
                 Assert.Equal(2, tubes.Length);
@@ -331,7 +331,8 @@ namespace Program.Tests
                     DoodlerIO.Instance.SaveGeometry("doodle");
                 }
                 finally { Directory.SetCurrentDirectory(cwd); }
-                EditorTests.AssertFacesStayInTheirGroups(File.ReadAllLines(Path.Combine(root, "ExportedObj", "doodle.obj")), 2);
+                // The base model and the two tubes.
+                EditorTests.AssertFacesStayInTheirGroups(File.ReadAllLines(Path.Combine(root, "ExportedObj", "doodle.obj")), 3);
                 Assert.Equal(Vector3.zero, painter.transform.localEulerAngles);
             }
         }

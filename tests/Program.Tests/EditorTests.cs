@@ -235,7 +235,6 @@ namespace Program.Tests
             ReferenceManagerStart.Instance.paletteButtons = new[] { swatch.AddComponent<PaletteColor>() };
             ReferenceManagerStart.Instance.currentColor = null;
             ReferenceManagerStart.Instance.shapePanelManager = ShapePanelManager.Instance;
-            ReferenceManagerEditor.Instance.doodlerObject.SetActive(false);
             ReferenceManagerStart.Instance.challengePanel.SetActive(false); // shown only while a challenge is open
             CompleteStepsHandler.Instance.completeMasterPanel.SetActive(false); // shown only when a design is finished
             ReferenceManagerEditor.Instance.baseInnerRenderer.gameObject.AddComponent<BoxCollider>();
