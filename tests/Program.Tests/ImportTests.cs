@@ -34,6 +34,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                GamesTests.LogIn(server, "Importer");
                 editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 DimensionsManager.Instance = null; // no dimension labels: their prefabs are scene art
                 Pick(Svg("<rect x=\"0\" y=\"0\" width=\"400\" height=\"200\" fill=\"#ff0000\"/><circle cx=\"600\" cy=\"100\" r=\"100\" fill=\"#00ff00\"/>"));
@@ -47,6 +48,10 @@ namespace Program.Tests
                     Assert.True(File.Exists(MakerAssets.PATH_MESHES + uid + ".mshmeta"));
                     Assert.True(shape.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
                 }
+                // Saving the design sends its new meshes to the server.
+                int sent = server.Gateway.Received.Count(m => m == "AddMesh");
+                editor.SaveCanvas(false);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("SaveDesign") && server.Gateway.Received.Count(m => m == "AddMesh") == sent + 2));
             }
         }
 
