@@ -55,6 +55,8 @@ namespace Player
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
+            // The in-app notification banner opens and closes with its scale tween.
+            ["NotificationsManager.inAppNotificationObject"] = new[] { "TweenScale" },
             // The shape drawer: its curve editor on the mesh creator, the name input's localisation glue.
             ["ShapeEditor.meshCreator"] = new[] { "RuntimeEditor" },
             ["ShapeEditor.inputName"] = new[] { "SL_NGUIInput" },

@@ -74,6 +74,7 @@ namespace GameServer
                 case "GetShouldCensor": return Reply(1, "censor", false);
             }
             if (MoreMethods.Contains(method)) return More(method, f);
+            if (ImportMethods.Contains(method)) return Import(method, f);
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
             if (user == null) return Reply(-1, "msg", "Invalid token");

@@ -125,7 +125,8 @@ namespace GameServer
 
         static void Multipart(byte[] data, string boundary, Dictionary<string, string> fields)
         {
-            var text = Encoding.UTF8.GetString(data);
+            // Byte for byte (Latin-1), so that a file part keeps its bytes; text fields are read as UTF-8.
+            var text = Encoding.Latin1.GetString(data);
             foreach (var part in text.Split(new[] { "--" + boundary }, StringSplitOptions.None))
             {
                 int head = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
@@ -136,7 +137,7 @@ namespace GameServer
                 var name = headers.Substring(n + 6, headers.IndexOf('"', n + 6) - n - 6);
                 var value = part.Substring(head + 4);
                 if (value.EndsWith("\r\n", StringComparison.Ordinal)) value = value.Substring(0, value.Length - 2);
-                fields[name] = value;
+                fields[name] = headers.Contains("filename=") ? value : Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(value));
             }
         }
     }

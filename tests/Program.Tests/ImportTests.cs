@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using DataModel;
@@ -52,6 +53,35 @@ namespace Program.Tests
                 int sent = server.Gateway.Received.Count(m => m == "AddMesh");
                 editor.SaveCanvas(false);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("SaveDesign") && server.Gateway.Received.Count(m => m == "AddMesh") == sent + 2));
+            }
+        }
+
+        [Fact]
+        public void StlAndObjFilesAreUploadedForValidationAndTheServerCountsTheirTriangles()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                GamesTests.LogIn(server, "Uploader");
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                // A binary STL of one triangle, an OBJ of one square, and an STL that holds no facet.
+                var stl = new byte[84 + 50];
+                BitConverter.GetBytes(1u).CopyTo(stl, 80);
+                foreach (var (name, bytes) in new[] { ("part.stl", stl), ("square.obj", System.Text.Encoding.ASCII.GetBytes("v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nf 1 2 3 4\n")),
+                    ("empty.stl", System.Text.Encoding.ASCII.GetBytes("solid empty\nendsolid empty\n")) })
+                {
+                    string path = Path.Combine(Application.dataRoot, name);
+                    File.WriteAllBytes(path, bytes);
+                    int sent = server.Gateway.Received.Count(m => m == "UploadMeshForValidation");
+                    Pick(path);
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "UploadMeshForValidation") > sent && !MeshImporter.Instance.uploadProgressObject.activeSelf));
+                }
+
+                Assert.Equal(new[] { ("part.stl", 1), ("square.obj", 2) }, server.Gateway.Uploads.Values.Select(u => (u.filename, u.triangles)));
+                // The upload's end is told among the in-app notifications.
+                Assert.Contains(NotificationsManager.Instance.inAppNotifications, n => n.type == "mesh_uploaded");
             }
         }
 
