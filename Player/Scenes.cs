@@ -35,6 +35,11 @@ namespace Player
                 "TextPanelState", "PrecisionToolUIManager", "WarningManager", "HighlightManager", "GearsManager", "ReplayManager", "Colours", "PopulateAssets", "CompleteStepsHandler", "World" },
         };
 
+        /// <summary>The doodler's base model scenes (PaintCurveMeshComponent.LoadModel): each holds one root,
+        /// "Doodler Model", over the model (art: a blank mesh with a blank material).</summary>
+        public static readonly string[] DoodlerModels = { "DoodlerOcto", "DoodlerCone", "DoodlerCube", "DoodlerLuggageTag", "DoodlerPlaque",
+            "DoodlerBearing", "DoodlerDoll", "DoodlerElephant", "DoodlerElfHead", "DoodlerMoai", "DoodlerNeko", "DoodlerSquirrel", "DoodlerTreeFrog" };
+
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
         /// object that holds a class (Class), beside the field's or class's own; the game gets them with GetComponent.
         /// A "/child" after the key puts them on a child object of that name.</summary>
@@ -80,6 +85,13 @@ namespace Player
             ["ReferenceManagerStart.shape3DInGearsGrid"] = new[] { "UIGrid" },
             ["ReferenceManagerStart.shape3DInVoxelGrid"] = new[] { "UIGrid" },
             ["ReferenceManagerStart.doodlerShapeGrid"] = new[] { "UIGrid" },
+            // The in-app notification banner opens and closes with its scale tween.
+            ["NotificationsManager.inAppNotificationObject"] = new[] { "TweenScale" },
+            // The shape drawer: its curve editor on the mesh creator, the name input's localisation glue.
+            ["ShapeEditor.meshCreator"] = new[] { "RuntimeEditor" },
+            ["ShapeEditor.inputName"] = new[] { "SL_NGUIInput" },
+            // Each background colour button holds its selection mark beside its colour swatch.
+            ["ReferenceManagerStart.bgColorButtons/selected"] = new string[0],
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
@@ -90,7 +102,7 @@ namespace Player
             "MeshImporter.panel", "HomeMenu.topBar", "Competition.zonePanel", "DesignManager.selectedGalleryItemRoot",
             "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
             "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
-            "ReferenceManagerEditor.doodlerObject",
+            "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel",
         };
 
         static void AddSceneComponents(Component root)
@@ -200,6 +212,18 @@ namespace Player
                     editor.shapeUIPrefabs[type] = prefab;
                 }
             }
+            // The drawer's draw button opens the shape drawer.
+            var shapes = c as ShapePanelManager;
+            if (shapes != null && shapes.drawButton != null) EventDelegate.Add(shapes.drawButton.onClick, () => shapes.OnDrawButtonClicked());
+            // The doodler: its painter's tube materials, and DoodlerIO on the doodler object over that painter.
+            var editorRefs = c as ReferenceManagerEditor;
+            if (editorRefs != null && editorRefs.doodlerPainter != null && editorRefs.doodlerObject != null)
+            {
+                var painter = editorRefs.doodlerPainter;
+                if (painter.material == null) painter.material = new Material(Shader.Find("Standard")) { name = "Tube" };
+                if (painter.selectedMaterial == null) painter.selectedMaterial = new Material(Shader.Find("Standard")) { name = "Selected tube" };
+                (editorRefs.doodlerObject.GetComponent<DoodlerIO>() ?? editorRefs.doodlerObject.AddComponent<DoodlerIO>()).painter = painter;
+            }
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)
@@ -230,6 +254,14 @@ namespace Player
         {
             var built = new List<Component>();
             string[] names;
+            if (Array.IndexOf(DoodlerModels, scene) >= 0)
+            {
+                var model = new GameObject(scene);
+                model.transform.SetParent(new GameObject("Doodler Model").transform, false);
+                model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = scene };
+                model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = scene };
+                return built;
+            }
             if (!Roots.TryGetValue(scene, out names)) { Debug.Log("Player: scene " + scene + " has no roots here"); return built; }
             var roots = new List<GameObject>();
             foreach (var name in names)

@@ -307,21 +307,16 @@ namespace Program.Tests
                 ShapeManager editor = OpenEditor(server.Address);
                 editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 ShapeEditor drawer = ShapeEditor.Instance;
-                var spline = new GameObject("spline");
-                spline.transform.SetParent(drawer.meshCreator.transform);
-                spline.AddComponent<MeshFilter>();
-                var runtime = drawer.meshCreator.AddComponent<RuntimeEditor>();
-                runtime.rageSpline = spline.AddComponent<RageSpline>();
-                runtime.Init();
-                drawer.inputName.gameObject.AddComponent<SL_NGUIInput>().textBeforeFixes = "Box";
-                ShapeCapture.Instance.rootPanel.SetActive(false);
-                drawer.CreateOrEditShape(true);
-                runtime.GetRageCurve().points = new[] {
+                UICamera.Notify(ShapePanelManager.Instance.drawButton.gameObject, "OnClick", null);
+                Assert.True(ShapeEditor.IsShapeEditorEnabled);
+                // The outline (no click reaches the drawing here: the blank scene's editor camera has no viewport), then the typed name.
+                RuntimeEditor.Instance.GetRageCurve().points = new[] {
                     new RageSplinePoint(new Vector3(0, 0, 0), Vector3.zero, Vector3.zero, 1, false),
                     new RageSplinePoint(new Vector3(4, 0, 0), Vector3.zero, Vector3.zero, 1, false),
                     new RageSplinePoint(new Vector3(4, 2, 0), Vector3.zero, Vector3.zero, 1, false),
                     new RageSplinePoint(new Vector3(0, 2, 0), Vector3.zero, Vector3.zero, 1, false) };
-                drawer.StartCoroutine(drawer.SaveChanges());
+                drawer.inputName.value = "Box";
+                drawer.StartCoroutine(drawer.SaveChanges()); // the finish button's click (EventManager FinishMeshCreation)
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
                 Assert.True(ShapeCapture.Instance.rootPanel.activeSelf);
                 DataModelMesh drawn = ShapeCapture.Instance.CurrentMesh;
@@ -330,6 +325,7 @@ namespace Program.Tests
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
                 ViewShape shape = editor.shapeCanvas.shapesDict.Values.Single().GetComponent<ViewShape>();
                 Assert.Equal(drawn.uniqueID, shape.dataModelShape.modelBase.meshUID);
+                Assert.True(MeshManager.Instance.GetMeshData(drawn.uniqueID).isInDrawer);
                 // The drawn 4 x 2 outline, filled and given depth, keeps its proportions.
                 Bounds size = shape.GetComponent<MeshFilter>().sharedMesh.bounds;
                 Assert.Equal(2f, size.size.x / size.size.y, 2);
