@@ -49,7 +49,14 @@ namespace Player
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
+            ["DesignManager.gridPanel"] = new[] { "UIScrollView" },
         };
+
+        /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
+        public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem" };
+
+        /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
+        public const int GalleryTiles = 12;
 
         static void AddSceneComponents(Component root)
         {
@@ -91,6 +98,17 @@ namespace Player
                     login.makersLogoTweener.enabled = false;
                 }
             }
+            foreach (var field in LeftEmpty.Where(e => e.StartsWith(c.GetType().Name + ".", StringComparison.Ordinal)))
+                c.GetType().GetField(field.Substring(field.IndexOf('.') + 1)).SetValue(c, null);
+            // The gallery's tiles, each with its click handler, lie under its wrap content.
+            var designs = c as DesignManager;
+            if (designs != null && designs.wrapContent.transform.childCount == 0)
+                for (int i = 0; i < GalleryTiles; i++)
+                {
+                    var tile = new GameObject("BrowserItem" + i);
+                    tile.transform.SetParent(designs.wrapContent.transform, false);
+                    Engine.FillSerializedFields(tile.AddComponent<BrowserItemClick>(), 1);
+                }
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)

@@ -46,6 +46,13 @@ public class BrowserItemClick : MonoBehaviour
             loadingIndicator.SetActive(false);
     }
 
+    /// <summary>A click on a filled tile opens its design in the selected design page.</summary>
+    void OnClick()
+    {
+        if (designInfo != null)
+            DesignManager.Instance.SetCurrentGalleryItem(gameObject);
+    }
+
     public void SelectOrDeselect()
     {
         isSelected = !isSelected;

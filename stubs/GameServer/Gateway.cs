@@ -74,6 +74,7 @@ namespace GameServer
                 case "GetShouldCensor": return Reply(1, "censor", false);
             }
             if (MoreMethods.Contains(method)) return More(method, f);
+            if (SocialMethods.Contains(method)) return Social(method, f);
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
             if (user == null) return Reply(-1, "msg", "Invalid token");
@@ -147,10 +148,10 @@ namespace GameServer
         {
             user.clientToken = Get(f, "token");
             user.session = Md5(Guid.NewGuid().ToString());
-            return Reply(1, "UserUID", user.id.ToString(), "UserName", user.name, "SessionToken", user.session,
+            return WithLoginExtras(user, Reply(1, "UserUID", user.id.ToString(), "UserName", user.name, "SessionToken", user.session,
                 "Email", "", "PictureUrl", "", "asset_url", AssetRoot, "finished_onboarding_tasks", "t",
                 "hasCreatedDesign", designs.Values.Any(d => d["OwnerUID"] == user.id.ToString()) ? 1 : 0,
-                "level_info", Level(user));
+                "level_info", Level(user)));
         }
 
         static Dictionary<string, object> Level(User user)
@@ -171,7 +172,7 @@ namespace GameServer
             if (d == null)
                 designs[uid] = d = new Dictionary<string, string> { { "DesignUID", uid }, { "OwnerUID", user.id.ToString() }, { "OwnerName", user.name },
                     { "CreationDate", Now }, { "Likes", "0" }, { "ViewCount", "0" }, { "Comments", "0" }, { "PictureUrl", "" }, { "ThumbnailUrl", "" } };
-            foreach (var key in new[] { "DisplayName", "Description", "ParentUID", "BaseParentUID", "Type", "Tags", "OtherData", "MeshesUsed", "Data", "CameraData", "IsShared", "HasReplayData", "readOnly" })
+            foreach (var key in new[] { "DisplayName", "Description", "ParentUID", "BaseParentUID", "Type", "Tags", "OtherData", "MeshesUsed", "Data", "CameraData", "IsShared", "HasReplayData", "readOnly", "Cost", "IsCustomisable" })
                 if (f.ContainsKey(key)) d[key] = f[key];
             d["ModificationDate"] = Now;
             d["bg_color"] = Get(f, "bgColor", d.ContainsKey("bg_color") ? d["bg_color"] : "");
@@ -185,9 +186,9 @@ namespace GameServer
                 { "OwnerUID", d["OwnerUID"] }, { "OwnerName", d["OwnerName"] }, { "Type", Get(d, "Type", "0") },
                 { "CreationDate", d["CreationDate"] }, { "ModificationDate", d["ModificationDate"] }, { "ParentUID", Get(d, "ParentUID") },
                 { "PictureUrl", d["PictureUrl"] }, { "ThumbnailUrl", d["ThumbnailUrl"] }, { "Likes", d["Likes"] }, { "ViewCount", d["ViewCount"] },
-                { "Comments", d["Comments"] }, { "language_code", "en" }, { "cost", "0" }, { "bg_color", Get(d, "bg_color") },
+                { "Comments", d["Comments"] }, { "language_code", "en" }, { "cost", Get(d, "Cost", "0") }, { "bg_color", Get(d, "bg_color") },
                 { "HasReplayData", Get(d, "HasReplayData") == "True" ? "t" : "f" }, { "read_only", Get(d, "readOnly") == "True" ? "t" : "f" },
-                { "IsShared", Get(d, "IsShared") } };
+                { "IsShared", Get(d, "IsShared") }, { "IsCustomisable", Get(d, "IsCustomisable") == "True" ? "t" : "f" } };
         }
 
         Dictionary<string, object> OwnedDesigns(User user)
@@ -205,6 +206,7 @@ namespace GameServer
             reply["OtherData"] = Get(d, "OtherData");
             reply["CameraData"] = Get(d, "CameraData");
             reply["AppVersion"] = "";
+            MarkForUser(reply, Authenticated(f));
             reply[full ? "encode" : "Data"] = Get(d, "Data");
             return reply;
         }
@@ -213,12 +215,12 @@ namespace GameServer
         {
             var words = Get(f, "Keywords").ToLowerInvariant();
             bool mine = Get(f, "MyDesigns") == "True";
-            var rows = designs.Values.Where(d => (mine ? d["OwnerUID"] == user.id.ToString() : Get(d, "IsShared") == "True")
-                    && (words == "" || Get(d, "DisplayName").ToLowerInvariant().Contains(words) || Get(d, "Tags").ToLowerInvariant().Contains(words)))
-                .OrderByDescending(d => d["ModificationDate"]).Select(Row).ToArray();
+            var rows = Sorted(designs.Values.Where(d => (mine ? d["OwnerUID"] == user.id.ToString() : Get(d, "IsShared") == "True")
+                    && (InCompetition(d, f) || words.Split(' ').All(w => (Get(d, "DisplayName") + " " + Get(d, "Tags")).ToLowerInvariant().Contains(w)))), Get(f, "OrderBy")).Select(Row).ToArray();
             int offset; int.TryParse(Get(f, "Offset", "0"), out offset);
             int limit; if (!int.TryParse(Get(f, "Limit"), out limit) || limit <= 0) limit = rows.Length;
             var page = rows.Skip(offset).Take(limit).ToArray();
+            foreach (var row in page) MarkForUser(row, user);
             return page.Length == 0 ? Reply(0, "offset", offset) : Reply(1, "designs", page, "offset", offset, "Date", Now);
         }
 

@@ -1,0 +1,213 @@
+// Plain stand-in of the game's server, continued: what users do to each other's designs (likes, favourites,
+// sharing, views, follows, purchases with tokens), the user's token balance, the news items and the competition
+// that the server holds as its own lists, and competition entries, answered from what was sent before.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace GameServer
+{
+    public sealed partial class Gateway
+    {
+        sealed class NewsItem { public int id; public string title, textShort, textLong; }
+
+        sealed class CompetitionInfo { public int id, module; public string title, description; public DateTime endTime; }
+
+        static readonly HashSet<string> SocialMethods = new HashSet<string> { "LikeDesign", "UnlikeDesign", "FavoriteDesign", "UnfavoriteDesign",
+            "ShareDesign", "IncrementViewCount", "FollowUser", "UnfollowUser", "GetUserInfo", "AwardTokens", "PurchaseDesign", "CloseNewsForUser",
+            "SubmitDesignToCompetition", "GetDesignCompetitionStatus", "MarkGroupNotificationAsRead", "CloseInAppNotification" };
+
+        // user id -> ids of the designs (or users) that the user liked, favourited, followed, bought; closed news.
+        readonly Dictionary<string, HashSet<string>> liked = new Dictionary<string, HashSet<string>>(), favourites = new Dictionary<string, HashSet<string>>(),
+            follows = new Dictionary<string, HashSet<string>>(), closedNews = new Dictionary<string, HashSet<string>>(), readNotifications = new Dictionary<string, HashSet<string>>();
+        readonly List<NewsItem> news = new List<NewsItem>();
+        readonly List<CompetitionInfo> competitions = new List<CompetitionInfo>();
+        // Competition entries: id, competition_id, user_id, design_id, description.
+        readonly List<Dictionary<string, string>> submissions = new List<Dictionary<string, string>>();
+
+        /// <summary>A news item that the server shows every user once at login, until the user closes it (no game request makes one).</summary>
+        public void AddNews(int id, string title, string textShort, string textLong)
+        {
+            news.Add(new NewsItem { id = id, title = title, textShort = textShort, textLong = textLong });
+        }
+
+        /// <summary>A competition that the server runs until endTime (UTC), sent at login while it is open (no game request makes one).</summary>
+        public void AddCompetition(int id, int module, string title, string description, DateTime endTime)
+        {
+            competitions.Add(new CompetitionInfo { id = id, module = module, title = title, description = description, endTime = endTime });
+        }
+
+        /// <summary>Tokens that the server credits to an account (a prize, a teacher's gift), as its own records hold them.</summary>
+        public void CreditTokens(string username, int tokens)
+        {
+            users.First(u => string.Equals(u.name, username, StringComparison.OrdinalIgnoreCase)).tokens += tokens;
+        }
+
+        static HashSet<string> Of(Dictionary<string, HashSet<string>> sets, User user)
+        {
+            HashSet<string> set;
+            if (!sets.TryGetValue(user.id.ToString(), out set)) sets[user.id.ToString()] = set = new HashSet<string>();
+            return set;
+        }
+
+        // The login reply's parts beside the account: the token balance, the news not closed yet and the open competition.
+        Dictionary<string, object> WithLoginExtras(User user, Dictionary<string, object> reply)
+        {
+            reply["tokens"] = user.tokens.ToString();
+            var open = news.Where(n => !Of(closedNews, user).Contains(n.id.ToString())).ToDictionary(n => n.id.ToString(), n => (object)new Dictionary<string, object> {
+                { "id", n.id.ToString() }, { "title", n.title }, { "text_short", n.textShort }, { "text_long", n.textLong },
+                { "image_url", "" }, { "video_url", "" }, { "url", null } });
+            if (open.Count > 0) reply["news"] = open;
+            var comp = competitions.FirstOrDefault(c => c.endTime > DateTime.UtcNow);
+            if (comp != null)
+            {
+                var info = new Dictionary<string, object> { { "Competition", new[] { new Dictionary<string, object> {
+                    { "id", comp.id.ToString() }, { "module", comp.module.ToString() }, { "title", comp.title }, { "description", comp.description },
+                    { "email_subject", "" }, { "email_subject_extended", "" }, { "email_prize", "" }, { "terms_and_conditions", "" }, { "email_title", comp.title },
+                    { "language", "en" }, { "url", null }, { "end_time", comp.endTime.ToString("yyyy-MM-dd HH:mm:ss") } } } } };
+                var mine = submissions.Where(s => s["competition_id"] == comp.id.ToString() && s["user_id"] == user.id.ToString()).ToArray();
+                if (mine.Length > 0) info["CurrentUserSubmission"] = mine.Select(s => new Dictionary<string, object> { { "id", s["id"] }, { "design_id", s["design_id"] }, { "description", s["description"] } }).ToArray();
+                reply["ValidCompetition"] = info;
+            }
+            return reply;
+        }
+
+        // The asking user's own marks on a design row.
+        void MarkForUser(Dictionary<string, object> row, User user)
+        {
+            if (user == null) return;
+            row["IsLikedByMe"] = Of(liked, user).Contains((string)row["DesignUID"]) ? "1" : "0";
+            row["IsFavorited"] = Of(favourites, user).Contains((string)row["DesignUID"]) ? "1" : "0";
+        }
+
+        // The gallery's orders: hot (likes, then views), views, top (likes), dates (newest); newest first among equals.
+        static IEnumerable<Dictionary<string, string>> Sorted(IEnumerable<Dictionary<string, string>> rows, string orderBy)
+        {
+            var list = rows.ToList();
+            var byDate = list.Select((d, i) => new { d, i }).OrderByDescending(x => x.d["ModificationDate"]).ThenByDescending(x => x.i).Select(x => x.d);
+            switch ((orderBy ?? "").ToLowerInvariant())
+            {
+                case "hot": return byDate.OrderByDescending(d => int.Parse(d["Likes"])).ThenByDescending(d => int.Parse(d["ViewCount"]));
+                case "views": return byDate.OrderByDescending(d => int.Parse(d["ViewCount"]));
+                case "dates": case "": return byDate;
+                default: return orderBy.StartsWith("Top", StringComparison.OrdinalIgnoreCase) ? byDate.OrderByDescending(d => int.Parse(d["Likes"])) : byDate;
+            }
+        }
+
+        // Designs entered in a competition, for a search of "_cid<id>" or a competitionId.
+        bool InCompetition(Dictionary<string, string> d, Dictionary<string, string> f)
+        {
+            var id = Get(f, "competitionId", Get(f, "Keywords").StartsWith("_cid", StringComparison.Ordinal) ? Get(f, "Keywords").Substring(4) : "");
+            return id != "" && submissions.Any(s => s["competition_id"] == id && s["design_id"] == d["DesignUID"]);
+        }
+
+        Dictionary<string, object> Social(string method, Dictionary<string, string> f)
+        {
+            var user = Authenticated(f);
+            if (user == null) return Reply(-1, "msg", "Invalid token");
+            var uid = Get(f, "DesignUID", Get(f, "LevelUID"));
+            Dictionary<string, string> d;
+            designs.TryGetValue(uid, out d);
+            switch (method)
+            {
+                case "LikeDesign":
+                case "UnlikeDesign":
+                    if (d == null) return Fail("Design not found");
+                    if (method == "LikeDesign" ? Of(liked, user).Add(uid) : Of(liked, user).Remove(uid))
+                        d["Likes"] = (int.Parse(d["Likes"]) + (method == "LikeDesign" ? 1 : -1)).ToString();
+                    return Reply(1, "DesignUID", uid, "Likes", d["Likes"]);
+                case "FavoriteDesign":
+                case "UnfavoriteDesign":
+                    if (d == null) return Fail("Design not found");
+                    if (method == "FavoriteDesign") Of(favourites, user).Add(uid); else Of(favourites, user).Remove(uid);
+                    return Reply(1, "DesignUID", uid);
+                case "ShareDesign":
+                    if (d == null || d["OwnerUID"] != user.id.ToString()) return Fail("Design not found");
+                    d["IsShared"] = Get(f, "IsShared");
+                    return Reply(1, "DesignUID", uid, "IsShared", d["IsShared"]);
+                case "IncrementViewCount":
+                    if (d == null) return Fail("Design not found");
+                    d["ViewCount"] = (int.Parse(d["ViewCount"]) + 1).ToString();
+                    return Reply(1);
+                case "FollowUser":
+                case "UnfollowUser":
+                    var other = Get(f, method == "FollowUser" ? "toFollowId" : "toUnfollowId");
+                    if (!users.Any(u => u.id.ToString() == other) || other == user.id.ToString()) return Fail("User not found");
+                    if (method == "FollowUser") Of(follows, user).Add(other); else Of(follows, user).Remove(other);
+                    return Reply(1, "UserUID", other);
+                case "GetUserInfo": return UserInfo(user, Get(f, "UserUID"));
+                case "AwardTokens":
+                    int tokens;
+                    if (!int.TryParse(Get(f, "tokens"), out tokens) || user.tokens + tokens < 0) return Fail("Not enough tokens");
+                    user.tokens += tokens;
+                    return Reply(1, "tokens", user.tokens.ToString());
+                case "PurchaseDesign": return PurchaseDesign(user, f);
+                case "CloseNewsForUser": Of(closedNews, user).Add(Get(f, "newsId", Get(f, "id"))); return Reply(1);
+                case "SubmitDesignToCompetition": return Submit(user, f);
+                case "GetDesignCompetitionStatus":
+                    var entry = submissions.FirstOrDefault(s => s["design_id"] == Get(f, "design_id"));
+                    return entry == null ? Reply(0, "design_id", Get(f, "design_id")) : Reply(1, "design_id", entry["design_id"], "competition_id", entry["competition_id"], "status", "entered");
+                case "MarkGroupNotificationAsRead": Of(readNotifications, user).Add(Get(f, "targetUID", Get(f, "id"))); return Reply(1);
+                default: return Reply(1);
+            }
+        }
+
+        Dictionary<string, object> UserInfo(User asking, string id)
+        {
+            var user = users.FirstOrDefault(u => u.id.ToString() == id);
+            if (user == null) return Fail("User not found");
+            var own = designs.Values.Where(d => d["OwnerUID"] == id).ToArray();
+            return Reply(1, "UserUID", id, "UserName", user.name, "Description", "", "Location", "", "AccountCreationDate", Now,
+                "Designs", own.Length, "Views", own.Sum(d => int.Parse(d["ViewCount"])), "Likes", own.Sum(d => int.Parse(d["Likes"])),
+                "Comments", comments.Count(c => c["UserUID"] == id), "Downloads", 0,
+                "Followers", follows.Values.Count(s => s.Contains(id)).ToString(), "IsFollowedByMe", Of(follows, asking).Contains(id) ? "1" : "0",
+                "Blocked", "f", "LevelName", (string)Level(user)["title"], "LevelNum", (string)Level(user)["level"], "tokens", user.tokens.ToString(),
+                "mentions", 0, "heroUID", "");
+        }
+
+        // A bought design is copied to the buyer under the new uid the game chose; its price goes from the buyer's tokens to the owner's.
+        Dictionary<string, object> PurchaseDesign(User user, Dictionary<string, string> f)
+        {
+            Dictionary<string, string> d;
+            var original = Get(f, "originalUID");
+            if (!designs.TryGetValue(original, out d)) return Fail("Design not found");
+            int cost; int.TryParse(Get(d, "Cost", "0"), out cost);
+            if (cost < 0) return Fail("Design is not for sale");
+            if (user.tokens < cost) return Reply(0, "msg", "Not enough tokens", "tokens", user.tokens.ToString());
+            user.tokens -= cost;
+            var owner = users.FirstOrDefault(u => u.id.ToString() == d["OwnerUID"]);
+            if (owner != null && owner != user) owner.tokens += cost;
+            var newUid = Get(f, "newUid");
+            if (Get(f, "ignoreCopy") != "1" && newUid != "")
+            {
+                var copy = new Dictionary<string, string>(d);
+                copy["DesignUID"] = newUid; copy["OwnerUID"] = user.id.ToString(); copy["OwnerName"] = user.name;
+                copy["ParentUID"] = original; copy["IsShared"] = "False"; copy["Likes"] = "0"; copy["ViewCount"] = "0"; copy["Comments"] = "0";
+                copy["CreationDate"] = copy["ModificationDate"] = Now;
+                designs[newUid] = copy;
+            }
+            return Reply(1, "newUID", newUid, "originalUID", original, "tokens", user.tokens.ToString());
+        }
+
+        Dictionary<string, object> Submit(User user, Dictionary<string, string> f)
+        {
+            var comp = Get(f, "competition_id");
+            Dictionary<string, string> d;
+            if (!competitions.Any(c => c.id.ToString() == comp && c.endTime > DateTime.UtcNow)) return Fail("Competition is closed");
+            if (!designs.TryGetValue(Get(f, "design_id"), out d) || d["OwnerUID"] != user.id.ToString()) return Fail("Design not found");
+            var mine = submissions.FirstOrDefault(s => s["competition_id"] == comp && s["user_id"] == user.id.ToString());
+            var replace = Get(f, "id_to_replace");
+            if (mine != null && mine["design_id"] == d["DesignUID"])
+            {
+                mine["description"] = Get(f, "description");
+                return Reply(1, "updated", 1, "description", mine["description"]);
+            }
+            if (mine != null && mine["id"] != replace) return Reply(0, "ExistingSubmissionId", mine["id"], "ExistingSubmissionName", Get(designs[mine["design_id"]], "DisplayName"));
+            if (mine != null) submissions.Remove(mine);
+            var entry = new Dictionary<string, string> { { "id", (submissions.Count + 1).ToString() }, { "competition_id", comp }, { "user_id", user.id.ToString() },
+                { "design_id", d["DesignUID"] }, { "description", Get(f, "description") } };
+            submissions.Add(entry);
+            return Reply(1, "submission_id", entry["id"], "design_id", entry["design_id"], "description", entry["description"]);
+        }
+    }
+}

@@ -1,0 +1,112 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The gallery between two users against one server stand-in: user A shares designs, user B, on a fresh
+    /// start of the game, finds them through the gallery's own handlers and acts on them.
+    /// </summary>
+    public class GalleryTests
+    {
+        /// <summary>A fresh start of the game (its own data folder) against the server, logged in as username
+        /// through the login screen's name-and-password path; the account is made on first use.</summary>
+        internal static SocialManager StartAs(GameServer.Server server, string username)
+        {
+            Engine.Reset();
+            Application.dataRoot = Path.Combine(Path.GetTempPath(), "gallery-tests-" + Guid.NewGuid().ToString("N"));
+            Player.Program.Start(server.Address);
+            var sm = SocialManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => sm.m_bIsConnectedToInternet && ReferenceManagerStart.Instance != null && DesignManager.Instance != null));
+            if (!server.Gateway.Received.Contains("CreateAccountWithUsername") || !Known.Contains(server.Address + username))
+            {
+                sm.CreateAccountWithUsername(username, "secret", LoginManager.Instance.gameObject);
+                Known.Add(server.Address + username);
+            }
+            else
+            {
+                var login = LoginManager.Instance;
+                login.existingUsernameInputStep1[login.visibleIdx].value = username;
+                login.passwordStep1Input[login.visibleIdx].value = "secret";
+                login.OnLoginButtonPressed();
+            }
+            Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+            return sm;
+        }
+        static readonly System.Collections.Generic.HashSet<string> Known = new System.Collections.Generic.HashSet<string>();
+
+        /// <summary>User A's designs, saved through the game: two shared (one priced), one private.</summary>
+        static DesignInfo[] ShareDesigns(GameServer.Server server)
+        {
+            var sm = StartAs(server, "Ann");
+            var designs = new[] { ("Red rocket", true, 0), ("Blue rocket boat", true, 30), ("Secret rocket", false, 0) }.Select(t => new DesignInfo
+            { globalUID = Guid.NewGuid().ToString(), title = t.Item1, designType = EnuDesignType.Shaper, authorID = sm.m_nUserID, isShared = t.Item2, cost = t.Item3 }).ToArray();
+            foreach (var d in designs)
+            {
+                HandleSocialEvents.Instance.SaveChanges(d);
+                Assert.True(AccountsTests.RunUntil(() => d.isSynced));
+                System.Threading.Thread.Sleep(1100);
+            }
+            return designs;
+        }
+
+        [Fact]
+        public void SharedDesignsOfAnotherUserAreFoundSortedOpenedCommentedLikedAndReported()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var ann = ShareDesigns(server);
+                var sm = StartAs(server, "Ben");
+                var dm = DesignManager.Instance;
+
+                // B leaves My Designs (its toggle) for the gallery (Hot, World): A's two shared designs, none liked yet, newest first.
+                Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+                if (dm.buttonMyDesigns.isSelected) dm.buttonMyDesigns.OnClick();
+                dm.ChangeGallery(dm.buttonGallery);
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
+                Assert.Equal(new[] { ann[1].globalUID, ann[0].globalUID }, dm.searchedDesigns.Where(d => d != null).Select(d => d.globalUID));
+                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+                Assert.True(AccountsTests.RunUntil(() => tiles[1].designInfo != null));
+                Assert.Equal("Blue rocket boat", tiles[0].designInfo.title);
+                Assert.Equal(30, tiles[0].designInfo.cost);
+
+                // Two words find the one design with both; an empty search lists both again.
+                Search.Instance.searchInput.value = "rocket boat";
+                Search.Instance.SearchButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 1));
+                Assert.Equal(ann[1].globalUID, dm.searchedDesigns.Single(d => d != null).globalUID);
+                Search.Instance.ClearSearch();
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
+
+                // B opens the older design: its page shows; two comments go up, an empty one does not.
+                tiles[1].gameObject.SendMessage("OnClick");
+                Assert.Same(tiles[1].designInfo, dm.selectedDesign);
+                Assert.True(dm.selectedGalleryItemRoot.activeSelf);
+                var page = SelectedGalleryItem.Instance;
+                foreach (var text in new[] { "Lovely", "  ", "How did you make the fins?" })
+                {
+                    page.commentInput.value = text;
+                    page.SubmitComment(null);
+                }
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AddComment") == 2 && dm.selectedDesign.commentList.Count == 2));
+                Assert.Equal(2, server.Gateway.Received.Count(m => m == "AddComment"));
+
+                // Likes: liked, then unliked, then liked again; the server counts it and the Top sort puts it first.
+                EventManager.LikeOrUnlikeDesign();
+                EventManager.LikeOrUnlikeDesign();
+                EventManager.LikeOrUnlikeDesign();
+                Assert.True(dm.selectedDesign.isLikedByMe);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "LikeDesign") == 2 && server.Gateway.Received.Contains("UnlikeDesign")));
+                Search.Instance.OnSortButtonClicked("Top");
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2 && dm.searchedDesigns[0] != null && dm.searchedDesigns[0].globalUID == ann[0].globalUID));
+                Assert.True(dm.searchedDesigns[0].isLikedByMe);
+                Assert.Equal(1, dm.searchedDesigns[0].likes);
+                Search.Instance.OnSortButtonClicked("New");
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2 && dm.searchedDesigns[0].globalUID == ann[1].globalUID));
+            }
+        }
+    }
+}
