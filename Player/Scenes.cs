@@ -50,6 +50,7 @@ namespace Player
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
             ["DesignManager.gridPanel"] = new[] { "UIScrollView" },
+            ["AttributionPanel.authorLabel"] = new[] { "UIButton" },
         };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>

@@ -48,7 +48,6 @@ namespace Program.Tests
             {
                 HandleSocialEvents.Instance.SaveChanges(d);
                 Assert.True(AccountsTests.RunUntil(() => d.isSynced));
-                System.Threading.Thread.Sleep(1100);
             }
             return designs;
         }
@@ -79,11 +78,11 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 1));
                 Assert.Equal(ann[1].globalUID, dm.searchedDesigns.Single(d => d != null).globalUID);
                 Search.Instance.ClearSearch();
-                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2 && tiles[1].designInfo != null));
 
                 // B opens the older design: its page shows; two comments go up, an empty one does not.
                 tiles[1].gameObject.SendMessage("OnClick");
-                Assert.Same(tiles[1].designInfo, dm.selectedDesign);
+                Assert.Equal(ann[0].globalUID, dm.selectedDesign.globalUID);
                 Assert.True(dm.selectedGalleryItemRoot.activeSelf);
                 var page = SelectedGalleryItem.Instance;
                 foreach (var text in new[] { "Lovely", "  ", "How did you make the fins?" })
