@@ -51,6 +51,8 @@ namespace Player
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
             ["DesignManager.gridPanel"] = new[] { "UIScrollView" },
             ["AttributionPanel.authorLabel"] = new[] { "UIButton" },
+            ["SelectedGalleryItem.myDesignsHighlight"] = new[] { "Animator" },
+            ["PopupManager.userPopup"] = new[] { "UserPopup" },
         };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
@@ -110,6 +112,23 @@ namespace Player
                     tile.transform.SetParent(designs.wrapContent.transform, false);
                     Engine.FillSerializedFields(tile.AddComponent<BrowserItemClick>(), 1);
                 }
+            // The design page's buttons: the author's picture opens the user popup, whose follow button follows
+            // or unfollows; the more menu holds the report button.
+            var page = c as SelectedGalleryItem;
+            if (page != null && page.authorPicture.GetComponent<EventManager>() == null)
+            {
+                Button(page.authorPicture.gameObject, EventManager.enuClickType.ShowUserPopup).objectToUse = PopupManager.Instance.userPopup;
+                Button(Child(page.moreButtonPopout.gameObject, "Button (ReportDesign)"), EventManager.enuClickType.ShowTextInputPopup);
+            }
+            var popups = c as PopupManager;
+            if (popups != null && popups.reportDesignPrefab.GetComponent<ReportPopup>() == null)
+            {
+                Button(Child(popups.userPopup, "Button (Follow)"), EventManager.enuClickType.FollowOrUnfollowUser);
+                var report = popups.reportDesignPrefab.AddComponent<ReportPopup>();
+                Engine.FillSerializedFields(report);
+                report.optionsScreen.buttonNext.AddComponent<UIButton>();
+                report.optionsScreen.buttonNext.AddComponent<UIButtonScale>();
+            }
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)
@@ -121,6 +140,20 @@ namespace Player
                     step.transform.SetParent(path.transform, false);
                     step.AddComponent<UISprite>();
                 }
+        }
+
+        static GameObject Child(GameObject parent, string name)
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            return child;
+        }
+
+        static EventManager Button(GameObject go, EventManager.enuClickType click)
+        {
+            var button = go.AddComponent<EventManager>();
+            button.clicktype = click;
+            return button;
         }
 
         internal static Type TypeOf(string name)

@@ -101,6 +101,13 @@ namespace GameServer
             return id != "" && submissions.Any(s => s["competition_id"] == id && s["design_id"] == d["DesignUID"]);
         }
 
+        // The asked module (Type), where one is asked.
+        static bool OfType(Dictionary<string, string> d, Dictionary<string, string> f)
+        {
+            var type = Get(f, "Type", "-1");
+            return type == "-1" || Get(d, "Type", "0") == type;
+        }
+
         Dictionary<string, object> Social(string method, Dictionary<string, string> f)
         {
             var user = Authenticated(f);

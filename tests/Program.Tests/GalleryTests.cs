@@ -52,6 +52,54 @@ namespace Program.Tests
             return designs;
         }
 
+        /// <summary>B leaves My Designs (its toggle) for the gallery (Hot, World): A's two shared designs, none liked yet, newest first.</summary>
+        static BrowserItemClick[] OpenGallery(DesignInfo[] ann)
+        {
+            var dm = DesignManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+            if (dm.buttonMyDesigns.isSelected) dm.buttonMyDesigns.OnClick();
+            dm.ChangeGallery(dm.buttonGallery);
+            Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
+            Assert.Equal(new[] { ann[1].globalUID, ann[0].globalUID }, dm.searchedDesigns.Where(d => d != null).Select(d => d.globalUID));
+            var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+            Assert.True(AccountsTests.RunUntil(() => tiles[1].designInfo != null));
+            return tiles;
+        }
+
+        [Fact]
+        public void PricedDesignIsBoughtWithTheBuyersTokensAndRefusedWhenTooFewAreLeft()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var ann = ShareDesigns(server);
+                var sm = StartAs(server, "Ben");
+                server.Gateway.CreditTokens("Ben", 40);
+                sm = StartAs(server, "Ben");
+                Assert.Equal(40, sm.tokens);
+                var tiles = OpenGallery(ann);
+                var page = SelectedGalleryItem.Instance;
+
+                // The 30-token design: the buy panel offers it, and buying makes B its owner, 30 tokens down.
+                tiles[0].gameObject.SendMessage("OnClick");
+                Assert.Equal(30, DesignManager.Instance.selectedDesign.cost);
+                page.OpenBuyDesignPanel();
+                Assert.True(page.buyDesignYesButton.activeSelf);
+                page.PurchaseDesignFromGallery();
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.ownedDesigns.Values.Any(d => d.parentUID == ann[1].globalUID)));
+                Assert.Equal(10, sm.tokens);
+                Assert.Equal("Blue rocket boat", DesignManager.Instance.ownedDesigns.Values.Single(d => d.parentUID == ann[1].globalUID).title);
+
+                // With 10 tokens left the panel says there are too few and offers no buy button.
+                page.OpenBuyDesignPanel();
+                Assert.False(page.buyDesignYesButton.activeSelf);
+                Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("BuyDesignPanelNotEnoughTokens").Replace("<arg>", "30"), page.buyDesignLabel.text);
+
+                // The server kept the balance: a fresh start shows 10.
+                sm = StartAs(server, "Ben");
+                Assert.Equal(10, sm.tokens);
+            }
+        }
+
         [Fact]
         public void SharedDesignsOfAnotherUserAreFoundSortedOpenedCommentedLikedAndReported()
         {
@@ -60,15 +108,7 @@ namespace Program.Tests
                 var ann = ShareDesigns(server);
                 var sm = StartAs(server, "Ben");
                 var dm = DesignManager.Instance;
-
-                // B leaves My Designs (its toggle) for the gallery (Hot, World): A's two shared designs, none liked yet, newest first.
-                Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
-                if (dm.buttonMyDesigns.isSelected) dm.buttonMyDesigns.OnClick();
-                dm.ChangeGallery(dm.buttonGallery);
-                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
-                Assert.Equal(new[] { ann[1].globalUID, ann[0].globalUID }, dm.searchedDesigns.Where(d => d != null).Select(d => d.globalUID));
-                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
-                Assert.True(AccountsTests.RunUntil(() => tiles[1].designInfo != null));
+                var tiles = OpenGallery(ann);
                 Assert.Equal("Blue rocket boat", tiles[0].designInfo.title);
                 Assert.Equal(30, tiles[0].designInfo.cost);
 
@@ -105,6 +145,30 @@ namespace Program.Tests
                 Assert.Equal(1, dm.searchedDesigns[0].likes);
                 Search.Instance.OnSortButtonClicked("New");
                 Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2 && dm.searchedDesigns[0].globalUID == ann[1].globalUID));
+                // Each type scope and the World scope list the Shaper designs or none.
+                Search.Instance.OnTypeButtonSelected("Voxel");
+                Assert.True(AccountsTests.RunUntil(() => !Search.Instance.isSearchRequestRunning));
+                Assert.Empty(dm.searchedDesigns.Where(d => d != null));
+                Search.Instance.OnTypeButtonSelected("All");
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
+
+                // B opens the newest design again, opens its author's popup and follows A.
+                Assert.True(AccountsTests.RunUntil(() => tiles[0].designInfo != null));
+                tiles[0].gameObject.SendMessage("OnClick");
+                page.authorPicture.gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => UserPopup.Instance != null && UserPopup.Instance.followersLabel.text == "0"));
+                Assert.Equal(ann[0].authorID, UserPopup.Instance.currentUserId);
+                Assert.False(UserPopup.Instance.isFollowedByMe);
+                UserPopup.Instance.transform.Find("Button (Follow)").gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("FollowUser")));
+                UserPopup.Instance.ClosePopup();
+                page.authorPicture.gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => UserPopup.Instance != null && UserPopup.Instance.isFollowedByMe && UserPopup.Instance.followersLabel.text == "1"));
+
+                // The report button of the design page's menu opens the report popup for this design, which sends it.
+                page.moreButtonPopout.transform.Find("Button (ReportDesign)").gameObject.SendMessage("OnClick");
+                PopupManager.Instance.currentReportPopup.SendReport();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Reports.Any(r => r.Values.Contains(ann[1].globalUID))));
             }
         }
     }
