@@ -52,6 +52,7 @@ namespace Player
             ["DesignManager.gridPanel"] = new[] { "UIScrollView" },
             ["AttributionPanel.authorLabel"] = new[] { "UIButton" },
             ["SelectedGalleryItem.myDesignsHighlight"] = new[] { "Animator" },
+            ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
             ["PopupManager.userPopup"] = new[] { "UserPopup" },
         };
 

@@ -80,6 +80,13 @@ namespace GameServer
             row["IsFavorited"] = Of(favourites, user).Contains((string)row["DesignUID"]) ? "1" : "0";
         }
 
+        // A design's reply to the asking user: the user's marks, and the purchase flag that the game sent back.
+        void ForRequest(Dictionary<string, object> reply, Dictionary<string, string> f)
+        {
+            MarkForUser(reply, Authenticated(f));
+            if (f.ContainsKey("newPurchase")) reply["newPurchase"] = 1;
+        }
+
         // The gallery's orders: hot (likes, then views), views, top (likes), dates (newest); newest first among equals.
         static IEnumerable<Dictionary<string, string>> Sorted(IEnumerable<Dictionary<string, string>> rows, string orderBy)
         {

@@ -206,7 +206,7 @@ namespace GameServer
             reply["OtherData"] = Get(d, "OtherData");
             reply["CameraData"] = Get(d, "CameraData");
             reply["AppVersion"] = "";
-            MarkForUser(reply, Authenticated(f));
+            ForRequest(reply, f);
             reply[full ? "encode" : "Data"] = Get(d, "Data");
             return reply;
         }
