@@ -53,6 +53,7 @@ namespace Player
             ["AttributionPanel.authorLabel"] = new[] { "UIButton" },
             ["SelectedGalleryItem.myDesignsHighlight"] = new[] { "Animator" },
             ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
+            ["NotificationsManager.inAppNotificationObject"] = new[] { "TweenScale" },
             ["PopupManager.userPopup"] = new[] { "UserPopup" },
         };
 
@@ -130,6 +131,30 @@ namespace Player
                 report.optionsScreen.buttonNext.AddComponent<UIButton>();
                 report.optionsScreen.buttonNext.AddComponent<UIButtonScale>();
             }
+            // The notification types that the in-app banner (hidden until one comes) shows, and the message centre's groups (group 0: comments).
+            var notifications = c as NotificationsManager;
+            if (notifications != null && notifications.notificationTypes.Length == 0)
+            {
+                notifications.notificationTypes = new[] { "competition", "comment", "liked", "featured", "user_mention", "design_hot", "design_hot_school",
+                    "new_followed_design", "comment_multiple", "liked_multiple", "mesh_uploaded", "mesh_ready", "message", "direct_message", "graphics_change",
+                    "set_password", "tokens", "in_school_prompt", "teacher_challenge", "challenge_pass", "challenge_fail", "challenge_feedback", "challenge_share",
+                    "game_share", "prompt_to_review", "design_stl_ready", "design_zip_ready", "auto_update", "makers_promise" }
+                    .Select(t => new NotificationType { typeName = t }).ToArray();
+                notifications.inAppNotificationObject.SetActive(false);
+                notifications.notificationGroupMetaInfos = new[] { "Comments", "CyneRa", "Replies" }.Select(g => new NotificationGroupMetaInfo { name = g, labelKey = "" }).ToArray();
+            }
+            // A button popup's entries are copies of its button prefab: an NGUI button with an icon, an inner sprite and a label.
+            foreach (var popup in c.GetComponentsInChildren<ButtonPopup>(true))
+                if (popup.popupButtonPrefab != null && popup.popupButtonPrefab.GetComponent<UIButton>() == null)
+                {
+                    popup.popupButtonPrefab.AddComponent<UIButton>();
+                    Child(popup.popupButtonPrefab, "icon").AddComponent<UISprite>();
+                    Child(popup.popupButtonPrefab, "inner").AddComponent<UISprite>();
+                    Child(popup.popupButtonPrefab, "label").AddComponent<UILabel>();
+                }
+            // The message centre starts hidden.
+            var settings = c as UserSettings;
+            if (settings != null) settings.messagesPanel.SetActive(false);
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)

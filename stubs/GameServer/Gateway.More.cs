@@ -45,7 +45,7 @@ namespace GameServer
             switch (method)
             {
                 case "SetLanguage": languages[user.id] = Get(f, "language_code"); return Reply(1);
-                case "CheckGroupNotifications": return Reply(1, "count", GroupNotifications(user).Count.ToString());
+                case "CheckGroupNotifications": return WithInAppNotifications(user, Reply(1, "count", GroupNotifications(user).Count(n => (string)n["read"] == "f").ToString()));
                 case "GetGroupNotifications": return GetGroupNotifications(user, f);
                 case "IncrementTODOTask": return IncrementTODOTask(user, f);
                 case "CompleteTODOTask": return CompleteTODOTask(user, f);
@@ -77,7 +77,7 @@ namespace GameServer
                     { "id", c["CommentUID"] }, { "type_of", "design_comment" }, { "group_num", "0" }, { "target_id", c["DesignUID"] },
                     { "param1", Get(designs[c["DesignUID"]], "DisplayName") }, { "param2", c["UserName"] },
                     { "count", comments.Count(x => x["DesignUID"] == c["DesignUID"] && x["UserUID"] != owner).ToString() },
-                    { "points", null }, { "tokens", null }, { "read", "f" }, { "updated_at", c["Date"] } }).ToList();
+                    { "points", null }, { "tokens", null }, { "read", Of(readNotifications, user).Contains(c["CommentUID"]) ? "t" : "f" }, { "updated_at", c["Date"] } }).ToList();
         }
 
         Dictionary<string, object> GetGroupNotifications(User user, Dictionary<string, string> f)
@@ -85,7 +85,7 @@ namespace GameServer
             var group = Get(f, "groupNum", "0");
             int offset; int.TryParse(Get(f, "offset", "0"), out offset);
             int limit; if (!int.TryParse(Get(f, "limit"), out limit) || limit <= 0) limit = int.MaxValue;
-            var rows = GroupNotifications(user).Where(n => (string)n["group_num"] == group).Skip(offset).Take(limit).ToArray();
+            var rows = GroupNotifications(user).Where(n => group == "-1" || (string)n["group_num"] == group).Skip(offset).Take(limit).ToArray();
             return rows.Length == 0 ? Reply(0, "groupNum", group, "startIdx", offset.ToString())
                 : Reply(1, "groupNum", group, "startIdx", offset.ToString(), "groupNotifications", rows);
         }

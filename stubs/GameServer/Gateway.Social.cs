@@ -19,7 +19,7 @@ namespace GameServer
 
         // user id -> ids of the designs (or users) that the user liked, favourited, followed, bought; closed news.
         readonly Dictionary<string, HashSet<string>> liked = new Dictionary<string, HashSet<string>>(), favourites = new Dictionary<string, HashSet<string>>(),
-            follows = new Dictionary<string, HashSet<string>>(), closedNews = new Dictionary<string, HashSet<string>>(), readNotifications = new Dictionary<string, HashSet<string>>();
+            follows = new Dictionary<string, HashSet<string>>(), closedInApp = new Dictionary<string, HashSet<string>>(), closedNews = new Dictionary<string, HashSet<string>>(), readNotifications = new Dictionary<string, HashSet<string>>();
         readonly List<NewsItem> news = new List<NewsItem>();
         readonly List<CompetitionInfo> competitions = new List<CompetitionInfo>();
         // Competition entries: id, competition_id, user_id, design_id, description.
@@ -69,6 +69,19 @@ namespace GameServer
                 if (mine.Length > 0) info["CurrentUserSubmission"] = mine.Select(s => new Dictionary<string, object> { { "id", s["id"] }, { "design_id", s["design_id"] }, { "description", s["description"] } }).ToArray();
                 reply["ValidCompetition"] = info;
             }
+            return reply;
+        }
+
+        // The in-app banners beside the unread count: one a comment that others left on the user's designs, until closed.
+        Dictionary<string, object> WithInAppNotifications(User user, Dictionary<string, object> reply)
+        {
+            var owner = user.id.ToString();
+            reply["Notifications"] = comments.Where(c => c["UserUID"] != owner && designs.ContainsKey(c["DesignUID"]) && designs[c["DesignUID"]]["OwnerUID"] == owner
+                    && !Of(closedInApp, user).Contains(c["CommentUID"]))
+                .Select(c => new Dictionary<string, object> { { "id", c["CommentUID"] }, { "type_of", "comment" }, { "image_url", "" },
+                    { "text", "<arg> commented on " + Get(designs[c["DesignUID"]], "DisplayName") }, { "text_argument", c["UserName"] },
+                    { "design_uid", c["DesignUID"] }, { "message", c["Text"] }, { "message_argument", c["CommentUID"] }, { "message_argument_2", "" },
+                    { "tokens", "0" }, { "is_localized", "f" } }).ToArray();
             return reply;
         }
 
@@ -156,12 +169,13 @@ namespace GameServer
                     user.tokens += tokens;
                     return Reply(1, "tokens", user.tokens.ToString());
                 case "PurchaseDesign": return PurchaseDesign(user, f);
-                case "CloseNewsForUser": Of(closedNews, user).Add(Get(f, "newsId", Get(f, "id"))); return Reply(1);
+                case "CloseNewsForUser": Of(closedNews, user).UnionWith(Get(f, "idsToClose").Split(',')); return Reply(1);
                 case "SubmitDesignToCompetition": return Submit(user, f);
                 case "GetDesignCompetitionStatus":
                     var entry = submissions.FirstOrDefault(s => s["design_id"] == Get(f, "design_id"));
                     return entry == null ? Reply(0, "design_id", Get(f, "design_id")) : Reply(1, "design_id", entry["design_id"], "competition_id", entry["competition_id"], "status", "entered");
-                case "MarkGroupNotificationAsRead": Of(readNotifications, user).Add(Get(f, "targetUID", Get(f, "id"))); return Reply(1);
+                case "MarkGroupNotificationAsRead": Of(readNotifications, user).Add(Get(f, "groupNotificationId")); return Reply(1);
+                case "CloseInAppNotification": Of(closedInApp, user).Add(Get(f, "notification_id")); return Reply(1);
                 default: return Reply(1);
             }
         }

@@ -67,6 +67,30 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void CommentsOfAnotherUserReachTheOwnerAsABannerAndInTheMessageCentre()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var ann = ShareDesigns(server);
+                var sm = StartAs(server, "Ben");
+                sm.AddComment(ann[0].globalUID, "", "Lovely", 0, HandleSocialEvents.Instance.gameObject);
+                sm.AddComment(ann[0].globalUID, "", "Great fins", 0, HandleSocialEvents.Instance.gameObject);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AddComment") == 2));
+
+                sm = StartAs(server, "Ann");
+                var nm = NotificationsManager.Instance;
+                // The unread count (one group: the commented design) and a banner queued for each comment.
+                Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 1 && nm.inAppNotifications.Count == 2));
+                Assert.Equal("Ben commented on Red rocket", nm.inAppNotifications[0].text);
+
+                // The message centre lists the comments' group; opening it marks it read.
+                UserSettings.Instance.OnShowMessagesClicked();
+                Assert.True(UserSettings.Instance.messagesPanel.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("GetGroupNotifications")));
+            }
+        }
+
+        [Fact]
         public void PricedDesignIsBoughtWithTheBuyersTokensAndRefusedWhenTooFewAreLeft()
         {
             using (var server = new GameServer.Server().Start())
