@@ -54,6 +54,7 @@ namespace Player
             ["SelectedGalleryItem.myDesignsHighlight"] = new[] { "Animator" },
             ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
             ["NotificationsManager.inAppNotificationObject"] = new[] { "TweenScale" },
+            ["InfiniteScrollMessages.scrollView"] = new[] { "UIPanel" },
             ["PopupManager.userPopup"] = new[] { "UserPopup" },
         };
 
@@ -131,7 +132,8 @@ namespace Player
                 report.optionsScreen.buttonNext.AddComponent<UIButton>();
                 report.optionsScreen.buttonNext.AddComponent<UIButtonScale>();
             }
-            // The notification types that the in-app banner (hidden until one comes) shows, and the message centre's groups (group 0: comments).
+            // The notification types that the in-app banner (hidden until one comes) shows, the message centre's groups (group 0:
+            // comments) and its list's rows.
             var notifications = c as NotificationsManager;
             if (notifications != null && notifications.notificationTypes.Length == 0)
             {
@@ -141,6 +143,8 @@ namespace Player
                     "game_share", "prompt_to_review", "design_stl_ready", "design_zip_ready", "auto_update", "makers_promise" }
                     .Select(t => new NotificationType { typeName = t }).ToArray();
                 notifications.inAppNotificationObject.SetActive(false);
+                for (int i = 0; i < GalleryTiles; i++)
+                    Engine.FillSerializedFields(Child(notifications.messageScroller.wrapContent.gameObject, "Message" + i).AddComponent<NotificationDisplay>(), 1);
                 notifications.notificationGroupMetaInfos = new[] { "Comments", "CyneRa", "Replies" }.Select(g => new NotificationGroupMetaInfo { name = g, labelKey = "" }).ToArray();
             }
             // A button popup's entries are copies of its button prefab: an NGUI button with an icon, an inner sprite and a label.

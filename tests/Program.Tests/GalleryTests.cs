@@ -86,7 +86,12 @@ namespace Program.Tests
                 // The message centre lists the comments' group; opening it marks it read.
                 UserSettings.Instance.OnShowMessagesClicked();
                 Assert.True(UserSettings.Instance.messagesPanel.activeSelf);
-                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("GetGroupNotifications")));
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("MarkGroupNotificationAsRead")));
+                var row = (NotificationDisplay)nm.messageScroller.GetWrapObjectByIndex(0);
+                Assert.Equal(ann[0].globalUID, row.groupNotification.targetId);
+                Assert.Same(row.groupNotification, nm.messageScroller._selectedGroupNotification);
+                SocialManager.Instance.CheckGroupNotifications(nm.gameObject);
+                Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 0));
             }
         }
 
