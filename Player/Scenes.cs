@@ -159,6 +159,19 @@ namespace Player
             // The message centre starts hidden.
             var settings = c as UserSettings;
             if (settings != null) settings.messagesPanel.SetActive(false);
+            // The news modal starts hidden; its items (news item prefab copies) go into a grid inside a scroll view.
+            var news = c as NewsManager;
+            if (news != null && news.newsItemGrid.GetComponent<UIGrid>() == null)
+            {
+                news.newsModal.SetActive(false);
+                var view = Child(news.newsModal, "ScrollView");
+                view.AddComponent<UIPanel>();
+                view.AddComponent<UIScrollView>();
+                news.newsItemGrid.transform.SetParent(view.transform, false);
+                news.newsItemGrid.AddComponent<UIGrid>();
+                news.newsScrollBar.AddComponent<UIScrollBar>();
+                Engine.FillSerializedFields(news.newsItemPrefab.AddComponent<NewsItem>(), 1);
+            }
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)

@@ -96,6 +96,38 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void NewsShowsAtLoginUntilClosedAndADesignEnteredInTheCompetitionIsListedInItsEntries()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                server.Gateway.AddNews(3, "Space week", "Build a rocket", "Build a rocket and share it");
+                server.Gateway.AddCompetition(5, (int)EnuDesignType.Shaper, "Rockets", "The best rocket", DateTime.UtcNow.AddDays(7));
+                var ann = ShareDesigns(server);
+                var news = NewsManager.Instance;
+
+                // The news modal shows the item at login; closing it tells the server, and the next login shows none.
+                Assert.True(news.newsModal.activeSelf);
+                Assert.True(news.HasNewsItem(3));
+                news.CloseNewsModal();
+                Assert.False(news.newsModal.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("CloseNewsForUser")));
+                StartAs(server, "Ann");
+                Assert.False(NewsManager.Instance.newsModal.activeSelf);
+
+                // The open competition came with the login; its zone shows, A enters a design and the current entries list it.
+                var competition = Competition.Instance;
+                Assert.Equal(5, competition.currentCompetitionDetails.id);
+                competition.DisplayCompetitionZone(true);
+                Assert.True(competition.zonePanel.activeSelf);
+                competition.SetDesignAsMyEntry(ann[0]);
+                Assert.True(AccountsTests.RunUntil(() => competition.currentCompetitionDetails.userSubmission.id > 0));
+                competition.GoToCurrentEntries();
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Count(d => d != null) == 1));
+                Assert.Equal(ann[0].globalUID, DesignManager.Instance.searchedDesigns.Single(d => d != null).globalUID);
+            }
+        }
+
+        [Fact]
         public void PricedDesignIsBoughtWithTheBuyersTokensAndRefusedWhenTooFewAreLeft()
         {
             using (var server = new GameServer.Server().Start())
