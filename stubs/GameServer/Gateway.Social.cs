@@ -64,7 +64,7 @@ namespace GameServer
                 var info = new Dictionary<string, object> { { "Competition", new[] { new Dictionary<string, object> {
                     { "id", comp.id.ToString() }, { "module", comp.module.ToString() }, { "title", comp.title }, { "description", comp.description },
                     { "email_subject", "" }, { "email_subject_extended", "" }, { "email_prize", "" }, { "terms_and_conditions", "" }, { "email_title", comp.title },
-                    { "language", "en" }, { "url", null }, { "end_time", comp.endTime.ToString("yyyy-MM-dd HH:mm:ss") } } } } };
+                    { "language", "en" }, { "url", null }, { "end_time", comp.endTime.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) } } } } };
                 var mine = submissions.Where(s => s["competition_id"] == comp.id.ToString() && s["user_id"] == user.id.ToString()).ToArray();
                 if (mine.Length > 0) info["CurrentUserSubmission"] = mine.Select(s => new Dictionary<string, object> { { "id", s["id"] }, { "design_id", s["design_id"] }, { "description", s["description"] } }).ToArray();
                 reply["ValidCompetition"] = info;
