@@ -172,6 +172,10 @@ namespace Player
                 news.newsScrollBar.AddComponent<UIScrollBar>();
                 Engine.FillSerializedFields(news.newsItemPrefab.AddComponent<NewsItem>(), 1);
             }
+            // The hero editor's finish panel holds its finish button.
+            var hero = c as HeroEditor;
+            if (hero != null && hero.heroFinishPanel.GetComponentInChildren<UIButton>(true) == null)
+                Child(hero.heroFinishPanel, "Finish").AddComponent<UIButton>();
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)

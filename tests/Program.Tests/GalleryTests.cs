@@ -52,17 +52,17 @@ namespace Program.Tests
             return designs;
         }
 
-        /// <summary>B leaves My Designs (its toggle) for the gallery (Hot, World): A's two shared designs, none liked yet, newest first.</summary>
-        static BrowserItemClick[] OpenGallery(DesignInfo[] ann)
+        /// <summary>B leaves My Designs (its toggle) for the gallery (Hot, World): the shared designs, none liked yet, newest first.</summary>
+        static BrowserItemClick[] OpenGallery(params DesignInfo[] shared)
         {
             var dm = DesignManager.Instance;
             Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
             if (dm.buttonMyDesigns.isSelected) dm.buttonMyDesigns.OnClick();
             dm.ChangeGallery(dm.buttonGallery);
-            Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
-            Assert.Equal(new[] { ann[1].globalUID, ann[0].globalUID }, dm.searchedDesigns.Where(d => d != null).Select(d => d.globalUID));
+            Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == shared.Length));
+            Assert.Equal(shared.Select(d => d.globalUID), dm.searchedDesigns.Where(d => d != null).Select(d => d.globalUID));
             var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
-            Assert.True(AccountsTests.RunUntil(() => tiles[1].designInfo != null));
+            Assert.True(AccountsTests.RunUntil(() => tiles[shared.Length - 1].designInfo != null));
             return tiles;
         }
 
@@ -133,31 +133,41 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 var ann = ShareDesigns(server);
+                var look = new DesignInfo { globalUID = Guid.NewGuid().ToString(), title = "Gold look", designType = EnuDesignType.HeroLook, authorID = SocialManager.Instance.m_nUserID, isShared = true, cost = 5 };
+                HandleSocialEvents.Instance.SaveChanges(look);
+                Assert.True(AccountsTests.RunUntil(() => look.isSynced));
                 var sm = StartAs(server, "Ben");
                 server.Gateway.CreditTokens("Ben", 40);
                 sm = StartAs(server, "Ben");
                 Assert.Equal(40, sm.tokens);
-                var tiles = OpenGallery(ann);
+                var tiles = OpenGallery(look, ann[1], ann[0]);
                 var page = SelectedGalleryItem.Instance;
 
-                // The 30-token design: the buy panel offers it, and buying makes B its owner, 30 tokens down.
+                // A's hero look for 5 tokens: bought through the hero editor, owned by B.
                 tiles[0].gameObject.SendMessage("OnClick");
+                page.OpenBuyDesignPanel();
+                page.PurchaseDesignFromGallery();
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.ownedDesigns.Values.Any(d => d.parentUID == look.globalUID)));
+                Assert.Equal(35, sm.tokens);
+
+                // The 30-token design: the buy panel offers it, and buying makes B its owner, 30 tokens down.
+                tiles[1].gameObject.SendMessage("OnClick");
                 Assert.Equal(30, DesignManager.Instance.selectedDesign.cost);
                 page.OpenBuyDesignPanel();
                 Assert.True(page.buyDesignYesButton.activeSelf);
                 page.PurchaseDesignFromGallery();
                 Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.ownedDesigns.Values.Any(d => d.parentUID == ann[1].globalUID)));
-                Assert.Equal(10, sm.tokens);
+                Assert.Equal(5, sm.tokens);
                 Assert.Equal("Blue rocket boat", DesignManager.Instance.ownedDesigns.Values.Single(d => d.parentUID == ann[1].globalUID).title);
 
-                // With 10 tokens left the panel says there are too few and offers no buy button.
+                // With 5 tokens left the panel says there are too few and offers no buy button.
                 page.OpenBuyDesignPanel();
                 Assert.False(page.buyDesignYesButton.activeSelf);
                 Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("BuyDesignPanelNotEnoughTokens").Replace("<arg>", "30"), page.buyDesignLabel.text);
 
-                // The server kept the balance: a fresh start shows 10.
+                // The server kept the balance: a fresh start shows 5.
                 sm = StartAs(server, "Ben");
-                Assert.Equal(10, sm.tokens);
+                Assert.Equal(5, sm.tokens);
             }
         }
 
@@ -169,7 +179,7 @@ namespace Program.Tests
                 var ann = ShareDesigns(server);
                 var sm = StartAs(server, "Ben");
                 var dm = DesignManager.Instance;
-                var tiles = OpenGallery(ann);
+                var tiles = OpenGallery(ann[1], ann[0]);
                 Assert.Equal("Blue rocket boat", tiles[0].designInfo.title);
                 Assert.Equal(30, tiles[0].designInfo.cost);
 
