@@ -92,6 +92,12 @@ namespace Player
             ["ShapeEditor.inputName"] = new[] { "SL_NGUIInput" },
             // Each background colour button holds its selection mark beside its colour swatch.
             ["ReferenceManagerStart.bgColorButtons/selected"] = new string[0],
+            ["DesignManager.gridPanel"] = new[] { "UIScrollView" },
+            ["AttributionPanel.authorLabel"] = new[] { "UIButton" },
+            ["SelectedGalleryItem.myDesignsHighlight"] = new[] { "Animator" },
+            ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
+            ["InfiniteScrollMessages.scrollView"] = new[] { "UIPanel" },
+            ["PopupManager.userPopup"] = new[] { "UserPopup" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
@@ -102,8 +108,15 @@ namespace Player
             "MeshImporter.panel", "HomeMenu.topBar", "Competition.zonePanel", "DesignManager.selectedGalleryItemRoot",
             "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
             "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
-            "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel",
+            "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
+            "NewsManager.newsModal",
         };
+
+        /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
+        public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem" };
+
+        /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
+        public const int GalleryTiles = 12;
 
         static void AddSceneComponents(Component root)
         {
@@ -118,7 +131,7 @@ namespace Player
                     {
                     var go = each is Component ? ((Component)each).gameObject : each as GameObject;
                     if (go == null) continue;
-                    if (child.Length > 1) go = (go.transform.Find(child[1]) ?? NewChild(go, child[1])).gameObject;
+                    if (child.Length > 1) go = go.transform.Find(child[1])?.gameObject ?? Child(go, child[1]);
                     foreach (var name in entry.Value)
                     {
                         var type = TypeOf(name);
@@ -130,13 +143,6 @@ namespace Player
                     }
                     }
                 }
-        }
-
-        static Transform NewChild(GameObject parent, string name)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go.transform;
         }
 
         // What the scene sets beyond references and the game's code relies on: the login screen's lists of earlier
@@ -224,6 +230,69 @@ namespace Player
                 if (painter.selectedMaterial == null) painter.selectedMaterial = new Material(Shader.Find("Standard")) { name = "Selected tube" };
                 (editorRefs.doodlerObject.GetComponent<DoodlerIO>() ?? editorRefs.doodlerObject.AddComponent<DoodlerIO>()).painter = painter;
             }
+            foreach (var field in LeftEmpty.Where(e => e.StartsWith(c.GetType().Name + ".", StringComparison.Ordinal)))
+                c.GetType().GetField(field.Substring(field.IndexOf('.') + 1)).SetValue(c, null);
+            // The gallery's tiles, each with its click handler, lie under its wrap content.
+            var designs = c as DesignManager;
+            if (designs != null && designs.wrapContent.transform.childCount == 0)
+                for (int i = 0; i < GalleryTiles; i++)
+                {
+                    var tile = new GameObject("BrowserItem" + i);
+                    tile.transform.SetParent(designs.wrapContent.transform, false);
+                    Engine.FillSerializedFields(tile.AddComponent<BrowserItemClick>(), 1);
+                }
+            // The design page's buttons: the author's picture opens the user popup, whose follow button follows
+            // or unfollows; the more menu holds the report button.
+            var page = c as SelectedGalleryItem;
+            if (page != null && page.authorPicture.GetComponent<EventManager>() == null)
+            {
+                Button(page.authorPicture.gameObject, EventManager.enuClickType.ShowUserPopup).objectToUse = PopupManager.Instance.userPopup;
+                Button(Child(page.moreButtonPopout.gameObject, "Button (ReportDesign)"), EventManager.enuClickType.ShowTextInputPopup);
+            }
+            var popups = c as PopupManager;
+            if (popups != null && popups.reportDesignPrefab.GetComponent<ReportPopup>() == null)
+            {
+                Button(Child(popups.userPopup, "Button (Follow)"), EventManager.enuClickType.FollowOrUnfollowUser);
+                var report = popups.reportDesignPrefab.AddComponent<ReportPopup>();
+                Engine.FillSerializedFields(report);
+                report.optionsScreen.buttonNext.AddComponent<UIButton>();
+                report.optionsScreen.buttonNext.AddComponent<UIButtonScale>();
+            }
+            // The notification types that the in-app banner shows, the message centre's groups (group 0:
+            // comments) and its list's rows.
+            var notifications = c as NotificationsManager;
+            if (notifications != null && notifications.notificationTypes.Length == 0)
+            {
+                notifications.notificationTypes = new[] { "competition", "comment", "liked", "featured", "user_mention", "design_hot", "design_hot_school",
+                    "new_followed_design", "comment_multiple", "liked_multiple", "mesh_uploaded", "mesh_ready", "message", "direct_message", "graphics_change",
+                    "set_password", "tokens", "in_school_prompt", "teacher_challenge", "challenge_pass", "challenge_fail", "challenge_feedback", "challenge_share",
+                    "game_share", "prompt_to_review", "design_stl_ready", "design_zip_ready", "auto_update", "makers_promise" }
+                    .Select(t => new NotificationType { typeName = t }).ToArray();
+                for (int i = 0; i < GalleryTiles; i++)
+                    Engine.FillSerializedFields(Child(notifications.messageScroller.wrapContent.gameObject, "Message" + i).AddComponent<NotificationDisplay>(), 1);
+                notifications.notificationGroupMetaInfos = new[] { "Comments", "CyneRa", "Replies" }.Select(g => new NotificationGroupMetaInfo { name = g, labelKey = "" }).ToArray();
+            }
+            // A button popup's entries are copies of its button prefab: an NGUI button with an icon, an inner sprite and a label.
+            foreach (var popup in c.GetComponentsInChildren<ButtonPopup>(true))
+                if (popup.popupButtonPrefab != null && popup.popupButtonPrefab.GetComponent<UIButton>() == null)
+                {
+                    popup.popupButtonPrefab.AddComponent<UIButton>();
+                    Child(popup.popupButtonPrefab, "icon").AddComponent<UISprite>();
+                    Child(popup.popupButtonPrefab, "inner").AddComponent<UISprite>();
+                    Child(popup.popupButtonPrefab, "label").AddComponent<UILabel>();
+                }
+            // The news modal's items (news item prefab copies) go into a grid inside a scroll view.
+            var news = c as NewsManager;
+            if (news != null && news.newsItemGrid.GetComponent<UIGrid>() == null)
+            {
+                var view = Child(news.newsModal, "ScrollView");
+                view.AddComponent<UIPanel>();
+                view.AddComponent<UIScrollView>();
+                news.newsItemGrid.transform.SetParent(view.transform, false);
+                news.newsItemGrid.AddComponent<UIGrid>();
+                news.newsScrollBar.AddComponent<UIScrollBar>();
+                Engine.FillSerializedFields(news.newsItemPrefab.AddComponent<NewsItem>(), 1);
+            }
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)
@@ -235,6 +304,20 @@ namespace Player
                     step.transform.SetParent(path.transform, false);
                     step.AddComponent<UISprite>();
                 }
+        }
+
+        static GameObject Child(GameObject parent, string name)
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            return child;
+        }
+
+        static EventManager Button(GameObject go, EventManager.enuClickType click)
+        {
+            var button = go.AddComponent<EventManager>();
+            button.clicktype = click;
+            return button;
         }
 
         internal static Type TypeOf(string name)

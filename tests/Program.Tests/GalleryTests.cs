@@ -1,0 +1,246 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The gallery between two users against one server stand-in: user A shares designs, user B, on a fresh
+    /// start of the game, finds them through the gallery's own handlers and acts on them.
+    /// </summary>
+    public class GalleryTests
+    {
+        /// <summary>A fresh start of the game (its own data folder) against the server, logged in as username
+        /// through the login screen's name-and-password path; the account is made on first use.</summary>
+        internal static SocialManager StartAs(GameServer.Server server, string username)
+        {
+            Engine.Reset();
+            Application.dataRoot = Path.Combine(Path.GetTempPath(), "gallery-tests-" + Guid.NewGuid().ToString("N"));
+            Player.Program.Start(server.Address);
+            var sm = SocialManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => sm.m_bIsConnectedToInternet && ReferenceManagerStart.Instance != null && DesignManager.Instance != null));
+            if (!server.Gateway.Received.Contains("CreateAccountWithUsername") || !Known.Contains(server.Address + username))
+            {
+                sm.CreateAccountWithUsername(username, "secret", LoginManager.Instance.gameObject);
+                Known.Add(server.Address + username);
+            }
+            else
+            {
+                var login = LoginManager.Instance;
+                login.existingUsernameInputStep1[login.visibleIdx].value = username;
+                login.passwordStep1Input[login.visibleIdx].value = "secret";
+                login.OnLoginButtonPressed();
+            }
+            Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+            return sm;
+        }
+        static readonly System.Collections.Generic.HashSet<string> Known = new System.Collections.Generic.HashSet<string>();
+
+        /// <summary>User A's designs, saved through the game: two shared (one priced), one private.</summary>
+        static DesignInfo[] ShareDesigns(GameServer.Server server)
+        {
+            var sm = StartAs(server, "Ann");
+            var designs = new[] { ("Red rocket", true, 0), ("Blue rocket boat", true, 30), ("Secret rocket", false, 0) }.Select(t => new DesignInfo
+            { globalUID = Guid.NewGuid().ToString(), title = t.Item1, designType = EnuDesignType.Shaper, authorID = sm.m_nUserID, isShared = t.Item2, cost = t.Item3 }).ToArray();
+            foreach (var d in designs)
+            {
+                HandleSocialEvents.Instance.SaveChanges(d);
+                Assert.True(AccountsTests.RunUntil(() => d.isSynced));
+            }
+            return designs;
+        }
+
+        /// <summary>B leaves My Designs (its toggle) for the gallery (Hot, World): the shared designs, none liked yet, newest first.</summary>
+        static BrowserItemClick[] OpenGallery(params DesignInfo[] shared)
+        {
+            var dm = DesignManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+            if (dm.buttonMyDesigns.isSelected) dm.buttonMyDesigns.OnClick();
+            dm.ChangeGallery(dm.buttonGallery);
+            Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == shared.Length));
+            Assert.Equal(shared.Select(d => d.globalUID), dm.searchedDesigns.Where(d => d != null).Select(d => d.globalUID));
+            var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+            Assert.True(AccountsTests.RunUntil(() => tiles[shared.Length - 1].designInfo != null));
+            return tiles;
+        }
+
+        [Fact]
+        public void CommentsOfAnotherUserReachTheOwnerAsABannerAndInTheMessageCentre()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var ann = ShareDesigns(server);
+                var sm = StartAs(server, "Ben");
+                sm.AddComment(ann[0].globalUID, "", "Lovely", 0, HandleSocialEvents.Instance.gameObject);
+                sm.AddComment(ann[0].globalUID, "", "Great fins", 0, HandleSocialEvents.Instance.gameObject);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AddComment") == 2));
+
+                sm = StartAs(server, "Ann");
+                var nm = NotificationsManager.Instance;
+                // The unread count (one group: the commented design) and a banner queued for each comment.
+                Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 1 && nm.inAppNotifications.Count == 2));
+                Assert.Equal("Ben commented on Red rocket", nm.inAppNotifications[0].text);
+
+                // The message centre lists the comments' group; opening it marks it read.
+                UserSettings.Instance.OnShowMessagesClicked();
+                Assert.True(UserSettings.Instance.messagesPanel.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("MarkGroupNotificationAsRead")));
+                var row = (NotificationDisplay)nm.messageScroller.GetWrapObjectByIndex(0);
+                Assert.Equal(ann[0].globalUID, row.groupNotification.targetId);
+                Assert.Same(row.groupNotification, nm.messageScroller._selectedGroupNotification);
+                SocialManager.Instance.CheckGroupNotifications(nm.gameObject);
+                Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 0));
+            }
+        }
+
+        [Fact]
+        public void NewsShowsAtLoginUntilClosedAndADesignEnteredInTheCompetitionIsListedInItsEntries()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                server.Gateway.AddNews(3, "Space week", "Build a rocket", "Build a rocket and share it");
+                server.Gateway.AddCompetition(5, (int)EnuDesignType.Shaper, "Rockets", "The best rocket", DateTime.UtcNow.AddDays(7));
+                var ann = ShareDesigns(server);
+                var news = NewsManager.Instance;
+
+                // The news modal shows the item at login; closing it tells the server, and the next login shows none.
+                Assert.True(news.newsModal.activeSelf);
+                Assert.True(news.HasNewsItem(3));
+                news.CloseNewsModal();
+                Assert.False(news.newsModal.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("CloseNewsForUser")));
+                StartAs(server, "Ann");
+                Assert.False(NewsManager.Instance.newsModal.activeSelf);
+
+                // The open competition came with the login; its zone shows, A enters a design and the current entries list it.
+                var competition = Competition.Instance;
+                Assert.Equal(5, competition.currentCompetitionDetails.id);
+                competition.DisplayCompetitionZone(true);
+                Assert.True(competition.zonePanel.activeSelf);
+                competition.SetDesignAsMyEntry(ann[0]);
+                Assert.True(AccountsTests.RunUntil(() => competition.currentCompetitionDetails.userSubmission.id > 0));
+                competition.GoToCurrentEntries();
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Count(d => d != null) == 1));
+                Assert.Equal(ann[0].globalUID, DesignManager.Instance.searchedDesigns.Single(d => d != null).globalUID);
+            }
+        }
+
+        [Fact]
+        public void PricedDesignIsBoughtWithTheBuyersTokensAndRefusedWhenTooFewAreLeft()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var ann = ShareDesigns(server);
+                var look = new DesignInfo { globalUID = Guid.NewGuid().ToString(), title = "Gold look", designType = EnuDesignType.HeroLook, authorID = SocialManager.Instance.m_nUserID, isShared = true, cost = 5 };
+                HandleSocialEvents.Instance.SaveChanges(look);
+                Assert.True(AccountsTests.RunUntil(() => look.isSynced));
+                var sm = StartAs(server, "Ben");
+                server.Gateway.CreditTokens("Ben", 40);
+                sm = StartAs(server, "Ben");
+                Assert.Equal(40, sm.tokens);
+                var tiles = OpenGallery(look, ann[1], ann[0]);
+                var page = SelectedGalleryItem.Instance;
+
+                // A's hero look for 5 tokens: bought through the hero editor, owned by B.
+                tiles[0].gameObject.SendMessage("OnClick");
+                page.OpenBuyDesignPanel();
+                page.PurchaseDesignFromGallery();
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.ownedDesigns.Values.Any(d => d.parentUID == look.globalUID)));
+                Assert.Equal(35, sm.tokens);
+
+                // The 30-token design: the buy panel offers it, and buying makes B its owner, 30 tokens down.
+                tiles[1].gameObject.SendMessage("OnClick");
+                Assert.Equal(30, DesignManager.Instance.selectedDesign.cost);
+                page.OpenBuyDesignPanel();
+                Assert.True(page.buyDesignYesButton.activeSelf);
+                page.PurchaseDesignFromGallery();
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.ownedDesigns.Values.Any(d => d.parentUID == ann[1].globalUID)));
+                Assert.Equal(5, sm.tokens);
+                Assert.Equal("Blue rocket boat", DesignManager.Instance.ownedDesigns.Values.Single(d => d.parentUID == ann[1].globalUID).title);
+
+                // With 5 tokens left the panel says there are too few and offers no buy button.
+                page.OpenBuyDesignPanel();
+                Assert.False(page.buyDesignYesButton.activeSelf);
+                Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("BuyDesignPanelNotEnoughTokens").Replace("<arg>", "30"), page.buyDesignLabel.text);
+
+                // The server kept the balance: a fresh start shows 5.
+                sm = StartAs(server, "Ben");
+                Assert.Equal(5, sm.tokens);
+            }
+        }
+
+        [Fact]
+        public void SharedDesignsOfAnotherUserAreFoundSortedOpenedCommentedLikedAndReported()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var ann = ShareDesigns(server);
+                var sm = StartAs(server, "Ben");
+                var dm = DesignManager.Instance;
+                var tiles = OpenGallery(ann[1], ann[0]);
+                Assert.Equal("Blue rocket boat", tiles[0].designInfo.title);
+                Assert.Equal(30, tiles[0].designInfo.cost);
+
+                // Two words find the one design with both; an empty search lists both again.
+                Search.Instance.searchInput.value = "rocket boat";
+                Search.Instance.SearchButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 1));
+                Assert.Equal(ann[1].globalUID, dm.searchedDesigns.Single(d => d != null).globalUID);
+                Search.Instance.ClearSearch();
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2 && tiles[1].designInfo != null));
+
+                // B opens the older design: its page shows; two comments go up, an empty one does not.
+                tiles[1].gameObject.SendMessage("OnClick");
+                Assert.Equal(ann[0].globalUID, dm.selectedDesign.globalUID);
+                Assert.True(dm.selectedGalleryItemRoot.activeSelf);
+                var page = SelectedGalleryItem.Instance;
+                foreach (var text in new[] { "Lovely", "  ", "How did you make the fins?" })
+                {
+                    page.commentInput.value = text;
+                    page.SubmitComment(null);
+                }
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AddComment") == 2 && dm.selectedDesign.commentList.Count == 2));
+                Assert.Equal(2, server.Gateway.Received.Count(m => m == "AddComment"));
+
+                // Likes: liked, then unliked, then liked again; the server counts it and the Top sort puts it first.
+                EventManager.LikeOrUnlikeDesign();
+                EventManager.LikeOrUnlikeDesign();
+                EventManager.LikeOrUnlikeDesign();
+                Assert.True(dm.selectedDesign.isLikedByMe);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "LikeDesign") == 2 && server.Gateway.Received.Contains("UnlikeDesign")));
+                Search.Instance.OnSortButtonClicked("Top");
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2 && dm.searchedDesigns[0] != null && dm.searchedDesigns[0].globalUID == ann[0].globalUID));
+                Assert.True(dm.searchedDesigns[0].isLikedByMe);
+                Assert.Equal(1, dm.searchedDesigns[0].likes);
+                Search.Instance.OnSortButtonClicked("New");
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2 && dm.searchedDesigns[0].globalUID == ann[1].globalUID));
+                // Each type scope and the World scope list the Shaper designs or none.
+                Search.Instance.OnTypeButtonSelected("Voxel");
+                Assert.True(AccountsTests.RunUntil(() => !Search.Instance.isSearchRequestRunning));
+                Assert.Empty(dm.searchedDesigns.Where(d => d != null));
+                Search.Instance.OnTypeButtonSelected("All");
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
+
+                // B opens the newest design again, opens its author's popup and follows A.
+                Assert.True(AccountsTests.RunUntil(() => tiles[0].designInfo != null));
+                tiles[0].gameObject.SendMessage("OnClick");
+                page.authorPicture.gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => UserPopup.Instance != null && UserPopup.Instance.followersLabel.text == "0"));
+                Assert.Equal(ann[0].authorID, UserPopup.Instance.currentUserId);
+                Assert.False(UserPopup.Instance.isFollowedByMe);
+                UserPopup.Instance.transform.Find("Button (Follow)").gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("FollowUser")));
+                UserPopup.Instance.ClosePopup();
+                page.authorPicture.gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => UserPopup.Instance != null && UserPopup.Instance.isFollowedByMe && UserPopup.Instance.followersLabel.text == "1"));
+
+                // The report button of the design page's menu opens the report popup for this design, which sends it.
+                page.moreButtonPopout.transform.Find("Button (ReportDesign)").gameObject.SendMessage("OnClick");
+                PopupManager.Instance.currentReportPopup.SendReport();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Reports.Any(r => r.Values.Contains(ann[1].globalUID))));
+            }
+        }
+    }
+}
