@@ -26,15 +26,17 @@ namespace Player
                 "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
-                "SocialManager" },
+                "PopupTutorials", "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
-                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer" },
+                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer", "ShapePanelManager" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager" },
+                "HeroEditor", "Controller", "VoxelPanelManager",
+                "PopulateAssets", "ReplayManager" },
         };
 
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
-        /// object that holds a class (Class), beside the field's or class's own; the game gets them with GetComponent.</summary>
+        /// object that holds a class (Class), beside the field's or class's own; the game gets them with GetComponent.
+        /// A "/child" after the key puts them on a child object of that name.</summary>
         public static readonly Dictionary<string, string[]> SceneComponents = new Dictionary<string, string[]>
         {
             // The game's cameras are NGUI cameras: it switches each one's UICamera with it.
@@ -49,6 +51,18 @@ namespace Player
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
+            // A hero is animated, and its model is a child with a renderer (Hero.Clear renames it "Base").
+            ["Hero"] = new[] { "Animator" },
+            ["Hero/Body"] = new[] { "SkinnedMeshRenderer" },
+            ["HeroEditor.heroFinishPanel/finishButton"] = new[] { "UIButton" },
+            // The hero editor bakes the base model into a collider for clicking parts.
+            ["Hero.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
+            ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
+            ["PaletteColor"] = new[] { "MeshRenderer" },
+            // The doodler's painter finds its two holders by name.
+            ["ReferenceManagerEditor.doodlerPainter/MainObject"] = new string[0],
+            ["ReferenceManagerEditor.doodlerPainter/Curves"] = new string[0],
+            ["ReferenceManagerEditor.simplePlatformObject"] = new[] { "MeshRenderer" },
         };
 
         static void AddSceneComponents(Component root)
@@ -56,11 +70,13 @@ namespace Player
             foreach (var c in root.GetComponentsInChildren<Component>(true))
                 foreach (var entry in SceneComponents)
                 {
-                    var parts = entry.Key.Split('.');
+                    var child = entry.Key.Split('/');
+                    var parts = child[0].Split('.');
                     if (parts[0] != c.GetType().Name) continue;
                     var target = parts.Length == 1 ? c : c.GetType().GetField(parts[1], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(c);
                     var go = target is Component ? ((Component)target).gameObject : target as GameObject;
                     if (go == null) continue;
+                    if (child.Length > 1) go = (go.transform.Find(child[1]) ?? NewChild(go, child[1])).gameObject;
                     foreach (var name in entry.Value)
                     {
                         var type = TypeOf(name);
@@ -71,6 +87,15 @@ namespace Player
                         if (ren != null && ren.sharedMaterial == null) ren.sharedMaterial = new Material(Shader.Find("Standard"));
                     }
                 }
+        }
+
+        static Color Opaque(string rgb) { return ColorPicker.IntToColor(unchecked((int)0xFF000000) | Convert.ToInt32(rgb, 16)); }
+
+        static Transform NewChild(GameObject parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            return go.transform;
         }
 
         // What the scene sets beyond references and the game's code relies on: the login screen's lists of earlier
@@ -90,8 +115,39 @@ namespace Player
                     login.makersLogoTweener.to = Color.clear;
                     login.makersLogoTweener.enabled = false;
                 }
+                // The class login screen shows only when a class logs in.
+                login.massLoginScreen.SetActive(false);
+            }
+            // The hero editor's palette: ten hair colours, one a preset button ("Preset (n)", its tick hidden), and
+            // the skin buttons, each showing its colour on its first child.
+            var hero = c as HeroEditor;
+            if (hero != null)
+            {
+                if (hero.hairColours.Length == 0)
+                    hero.hairColours = new[] { "1A1A1A", "4B2E1E", "8B5A2B", "D8B25A", "E8D9A8", "B03A2E", "8E8E8E", "F2F2F2", "2E6FD8", "D84FA0" }
+                        .Select(Opaque).ToArray();
+                for (int i = 0; i < hero.presetColourButtons.Length; i++)
+                {
+                    hero.presetColourButtons[i].name = "Preset (" + i + ")";
+                    hero.presetColourButtons[i].selected.SetActive(false);
+                }
+                if (hero.skinButtonParent.childCount == 0)
+                    foreach (var skin in new[] { "F5D0B0", "E0AC80", "C68642", "8D5524", "5C3A1E" })
+                    {
+                        var button = NewChild(hero.skinButtonParent.gameObject, "Skin" + skin);
+                        NewChild(button.gameObject, "Colour").gameObject.AddComponent<UISprite>().color = Opaque(skin);
+                    }
+            }
+            var editor = c as ShapeManager;
+            if (editor != null)
+            {
+                foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType))) editor.cachedShapeUIs[type] = null;
+                foreach (var field in typeof(ShapeManager).GetFields().Where(f => f.FieldType == typeof(Material) && f.GetValue(editor) == null))
+                    field.SetValue(editor, new Material(Shader.Find("Standard")) { name = field.Name });
             }
             var challenges = c as ChallengeManager;
+            // The checkpoint screens show only while a checkpoint is running.
+            if (challenges != null) challenges.checkpointRoot.SetActive(false);
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)
                 {

@@ -332,5 +332,46 @@ namespace Program.Tests
                 Assert.Equal("No connection here", box.dialogueTextLabel.text);
             }
         }
+
+        /// <summary>Starts the game as the Player does and opens the hero editor as a new user does, from the login screen.</summary>
+        internal static HeroEditor OpenEditorAsNewUser(GameServer.Server server)
+        {
+            Engine.Reset();
+            Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "hero-" + System.Guid.NewGuid().ToString("N"));
+            Player.Program.Start(server.Address);
+            Assert.True(AccountsTests.RunUntil(() => LoginManager.Instance.inLoginProcess && ReferenceManagerStart.Instance != null));
+            LoginManager.Instance.StartMakeHeroButtonPressed();
+            Assert.True(AccountsTests.RunUntil(() => HeroEditor.Instance != null && HeroEditor.Instance.meshesBySlot != null
+                && DesignManager.Instance.selectedDesign != null && DesignManager.Instance.selectedDesign.designType == EnuDesignType.Hero
+                && ReferenceManagerStart.Instance.heroPanel.activeInHierarchy));
+            return HeroEditor.Instance;
+        }
+
+        [Fact]
+        public void NewUsersHeroTakesAHairColourFromThePaletteAndASkinColourFromItsButton()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                HeroEditor editor = OpenEditorAsNewUser(server);
+                Hero hero = ReferenceManagerSplash.Instance.editorHero;
+                Assert.True(LoginManager.Instance.EditingTempHero);
+
+                // The hair tab, then the fourth colour of the palette.
+                editor.SlotSelected("Hair");
+                Assert.Equal(MeshType.Hair, editor.selectedSlot);
+                Assert.True(editor.partPanel.activeSelf);
+                editor.SetColourPreset(editor.presetColourButtons[3].gameObject);
+                Assert.Equal(editor.hairColours[3], hero.hairColour);
+                Assert.NotEqual(editor.hairColours[0], hero.hairColour);
+
+                // The skin tab, then one of its colour buttons.
+                editor.SlotSelected("Base");
+                Assert.Equal(MeshType.Skin, editor.selectedSlot);
+                Assert.True(editor.skinPanel.activeSelf);
+                UISprite skin = editor.skinButtonParent.GetChild(2).GetChild(0).GetComponent<UISprite>();
+                editor.SetSkinColourButtonPressed(skin);
+                Assert.Equal(skin.color, hero.skinColour);
+            }
+        }
     }
 }
