@@ -63,6 +63,10 @@ namespace Player
             ["ReferenceManagerEditor.doodlerPainter/MainObject"] = new string[0],
             ["ReferenceManagerEditor.doodlerPainter/Curves"] = new string[0],
             ["ReferenceManagerEditor.simplePlatformObject"] = new[] { "MeshRenderer" },
+            // The dialogue box types its text out.
+            ["MECharacterManager.dialogueTextLabel"] = new[] { "TypewriterEffect" },
+            // The hero walks the world with a navigation agent.
+            ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
         };
 
         static void AddSceneComponents(Component root)
@@ -87,6 +91,18 @@ namespace Player
                         if (ren != null && ren.sharedMaterial == null) ren.sharedMaterial = new Material(Shader.Find("Standard"));
                     }
                 }
+        }
+
+        /// <summary>The user ids of the scene's two characters on the server's character list.</summary>
+        public const int MissionMakerId = 101, TrainingLabId = 102;
+
+        static void SetCharacter(MECharacter character, int userId, string dialogueFileName)
+        {
+            character.loadType = MECharacter.LoadType.UserId;
+            character.userId = userId;
+            character.dialogueFileName = dialogueFileName;
+            // Hidden until the place where it stands is shown.
+            character.gameObject.SetActive(false);
         }
 
         static Color Opaque(string rgb) { return ColorPicker.IntToColor(unchecked((int)0xFF000000) | Convert.ToInt32(rgb, 16)); }
@@ -138,6 +154,9 @@ namespace Player
                         NewChild(button.gameObject, "Colour").gameObject.AddComponent<UISprite>().color = Opaque(skin);
                     }
             }
+            // The two characters of the scene: each is a user of the server's character list, with its dialogue file.
+            if (c is IsoWorld) SetCharacter(((IsoWorld)c).missionMakerCharacter, MissionMakerId, "missionMaker");
+            if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");
             var editor = c as ShapeManager;
             if (editor != null)
             {

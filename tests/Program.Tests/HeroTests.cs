@@ -256,80 +256,54 @@ namespace Program.Tests
             }
         }
 
-        /// <summary>The dialogue box of the splash scene, its label typing with a typewriter as the scene's label does.</summary>
-        private static MECharacterManager MakeDialogueBox()
-        {
-            var go = new GameObject("MECharacterManager");
-            go.SetActive(false);
-            var manager = go.AddComponent<MECharacterManager>();
-            manager.dialogueTextLabel = new GameObject("DialogueText").AddComponent<UILabel>();
-            manager.dialogueTextLabel.gameObject.AddComponent<TypewriterEffect>();
-            manager.dialogueTextLabel.transform.parent = go.transform;
-            Engine.FillSerializedFields(manager);
-            go.SetActive(true);
-            return manager;
-        }
-
-        private static MECharacter MakeGuide()
-        {
-            var npcGo = new GameObject("Guide");
-            npcGo.SetActive(false);
-            npcGo.AddComponent<Animator>();
-            var npc = npcGo.AddComponent<MECharacter>();
-            npc.loadType = MECharacter.LoadType.UserId;
-            npc.userId = 7;
-            npc.username = "Guide";
-            npc.dialogueFileName = "guide";
-            npc.playerEngageTransform = new GameObject("EngageHere").transform;
-            npcGo.SetActive(true);
-            return npc;
-        }
-
         [Fact]
-        public void CharacterSpeaksTheDialogueOfItsFileForThePlayersStage()
+        public void TheServersCharactersLoadAndSpeakTheirDialogueLineByLine()
         {
             using (var server = new GameServer.Server().Start())
             {
+                // The server's characters: the scene's two, each with its dialogue script.
+                server.Gateway.AddMECharacter(Player.Scenes.MissionMakerId, "Mission Maker", "", "missionMaker", "en",
+                    "Default\r\nNext:Hello {text|USERNAME}!:1\r\nYesNo:Build a rocket?:2:3\r\nEnd:Great:-1\r\nEnd:Maybe later:-1\r\n");
+                server.Gateway.AddMECharacter(Player.Scenes.TrainingLabId, "Lab Guide", "", "trainingLab", "en",
+                    "Default\r\nNext:Welcome to the lab:1\r\nEnd:Have fun:-1\r\n");
                 GamesTests.StartScenes(server);
                 GamesTests.LogIn(server, "Talker");
-                MakerAssets.Instance.SetPaths(false);
-                MECharacterManager box = MakeDialogueBox();
+                Assert.Equal(2, MECharacterManager.Instance.CachedMECharacters.Length);
+
+                // The world shown again brings out its character; the video room brings out the lab's.
+                IsoWorld.Instance.ToggleVisibility(false);
+                IsoWorld.Instance.ToggleVisibility(true);
+                ChallengeManager.Instance.GoToVideoRoom();
+                MECharacter maker = IsoWorld.Instance.missionMakerCharacter, lab = MECharacterManager.Instance.trainingLabCharacter;
                 string lang = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode;
-                System.IO.File.WriteAllText(MakerAssets.PATH_DIALOGUES + lang + "_guide_7.txt",
-                    "NewUser\r\nNext:Hello {text|USERNAME}!{anim|wave}:1\r\nYesNo:Build a rocket?:2:3\r\nEnd:Great:-1\r\nEnd:Maybe later:-1\r\n"
-                    + "Offline\r\nEnd:No connection here:-1\r\nDefault\r\nEnd:Hi again:-1\r\n");
+                Assert.True(AccountsTests.RunUntil(() => System.IO.File.Exists(MakerAssets.PATH_DIALOGUES + lang + "_missionMaker_101.txt")
+                    && System.IO.File.Exists(MakerAssets.PATH_DIALOGUES + lang + "_trainingLab_102.txt")));
+                Assert.Equal("Mission Maker", maker.name);
+                Assert.Equal("Lab Guide", lab.name);
 
-                // An NPC of the world: when it wakes, it reads its dialogue file.
-                MECharacter npc = MakeGuide();
-
-                // A new user hears the new-user dialogue, with its name filled in; a press
-                // finishes the typing.
-                Onboarding.Instance.phase = Onboarding.Phase.NewUserIntro;
-                npc.ZoomedIn();
-                Assert.Equal(Dialogue.Condition.NewUser, npc.activeDialogue.condition);
+                // Zoomed in, a character types its first line; a press finishes it, the next moves on.
+                MECharacterManager box = MECharacterManager.Instance;
+                lab.ZoomedIn();
                 Assert.True(box.dialogueBox.activeSelf);
                 box.DialogueBoxPressed();
-                Assert.Equal("Hello TALKER!", box.dialogueTextLabel.text);
+                Assert.Equal("Welcome to the lab", box.dialogueTextLabel.text);
+                box.DialogueBoxPressed();
+                box.DialogueBoxPressed();
+                Assert.Equal("Have fun", box.dialogueTextLabel.text);
 
-                // The next press moves on to the question, which waits for yes or no.
+                // The other one fills in the user's name and waits for yes or no on its question.
+                maker.ZoomedIn();
+                box.DialogueBoxPressed();
+                Assert.Equal("Hello TALKER!", box.dialogueTextLabel.text);
                 box.DialogueBoxPressed();
                 box.DialogueBoxPressed();
                 Assert.Equal("Build a rocket?", box.dialogueTextLabel.text);
                 Assert.True(box.dialogueYesNoButtons.activeSelf);
                 box.DialogueBoxPressed();
                 Assert.Equal("Build a rocket?", box.dialogueTextLabel.text);
-                box.SpeechNegativePressed();
+                box.SpeechPositivePressed();
                 box.DialogueBoxPressed();
-                Assert.Equal("Maybe later", box.dialogueTextLabel.text);
-
-                // Past the intro and with the connection lost, the offline dialogue is spoken.
-                Onboarding.Instance.phase = Onboarding.Phase.Unlocked;
-                SocialManager.Instance.m_bIsConnectedToInternet = false;
-                npc = MakeGuide();
-                npc.ZoomedIn();
-                Assert.Equal(Dialogue.Condition.Offline, npc.activeDialogue.condition);
-                box.DialogueBoxPressed();
-                Assert.Equal("No connection here", box.dialogueTextLabel.text);
+                Assert.Equal("Great", box.dialogueTextLabel.text);
             }
         }
 

@@ -1,0 +1,79 @@
+// Plain stand-in of the game's server, continued: the non-player characters. The server's own list of characters
+// (as it holds its TODO tasks: no game request makes one), each with its dialogue scripts by language, answers
+// AppGetMECharacters (the list), GetUpdatedDialogue (a script newer than the client's copy) and GetUserInfo (a
+// character's or a user's name and hero look).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace GameServer
+{
+    public sealed partial class Gateway
+    {
+        sealed class MECharacter
+        {
+            public int id; public string name, heroUid, dialogueFileName; public DateTime updatedAt;
+            public readonly Dictionary<string, string> scripts = new Dictionary<string, string>();
+        }
+
+        static readonly HashSet<string> CharacterMethods = new HashSet<string> { "AppGetMECharacters", "GetUpdatedDialogue", "GetUserInfo" };
+        readonly List<MECharacter> meCharacters = new List<MECharacter>();
+
+        /// <summary>
+        /// A character of the server's list: its id (the user id that the game's scene gives it), name, hero look
+        /// (a design uid, or "" for none) and the dialogue script of its file (dialogueFileName) in one language.
+        /// </summary>
+        public void AddMECharacter(int id, string name, string heroUid, string dialogueFileName, string languageCode, string script)
+        {
+            var c = meCharacters.FirstOrDefault(x => x.id == id);
+            if (c == null) meCharacters.Add(c = new MECharacter { id = id });
+            c.name = name; c.heroUid = heroUid; c.dialogueFileName = dialogueFileName; c.updatedAt = DateTime.UtcNow;
+            c.scripts[languageCode] = script;
+        }
+
+        Dictionary<string, object> Characters(string method, Dictionary<string, string> f)
+        {
+            switch (method)
+            {
+                case "AppGetMECharacters":
+                    return Reply(1, "me_characters", meCharacters.Select(c => new Dictionary<string, object> {
+                        { "MECharacterID", c.id.ToString() }, { "MECharacterName", c.name }, { "MEHeroUID", c.heroUid },
+                        { "MEHeroUpdatedAt", c.updatedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) },
+                        { "MECharacterDataUrl", "me_characters/" + c.id + ".tar.gz" } }).ToArray());
+                case "GetUpdatedDialogue": return UpdatedDialogue(f);
+                default: return UserInfo(f);
+            }
+        }
+
+        // The script of the asked file ("<dialogueFileName>_<character id>") in the asked language, when it is newer
+        // than the client's copy (modifiedUTC).
+        Dictionary<string, object> UpdatedDialogue(Dictionary<string, string> f)
+        {
+            var file = Get(f, "dialogueFileName");
+            var lang = Get(f, "languageCode");
+            var c = meCharacters.FirstOrDefault(x => x.dialogueFileName + "_" + x.id == file);
+            string script;
+            // A script in a language serves its regional variants too ("en" for "en-US").
+            if (c == null || !(c.scripts.TryGetValue(lang, out script) || c.scripts.TryGetValue(lang.Split('-')[0], out script))) return Fail("Dialogue not found");
+            DateTime have;
+            if (DateTime.TryParseExact(Get(f, "modifiedUTC"), "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out have) && have >= c.updatedAt)
+                return Fail("Dialogue up to date");
+            return Reply(1, "text", script, "languageCode", lang, "dialogueFileName", file);
+        }
+
+        // A character's name and look, or a user's name (a user's look is none here).
+        Dictionary<string, object> UserInfo(Dictionary<string, string> f)
+        {
+            int id;
+            int.TryParse(Get(f, "UserUID"), out id);
+            var c = meCharacters.FirstOrDefault(x => x.id == id);
+            if (c != null)
+                return Reply(1, "UserUID", id.ToString(), "UserName", c.name, "heroUID", c.heroUid,
+                    "heroUpdatedAt", c.updatedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+            var user = users.FirstOrDefault(u => u.id == id);
+            return user == null ? Reply(0, "UserUID", id.ToString(), "msg", "User cannot be found")
+                : Reply(1, "UserUID", id.ToString(), "UserName", user.name, "heroUID", "");
+        }
+    }
+}
