@@ -147,6 +147,8 @@ namespace Player
                     hero.presetColourButtons[i].name = "Preset (" + i + ")";
                     hero.presetColourButtons[i].selected.SetActive(false);
                 }
+                // No part button is selected until one is picked.
+                hero.selectedPartButton = null;
                 if (hero.skinButtonParent.childCount == 0)
                     foreach (var skin in new[] { "F5D0B0", "E0AC80", "C68642", "8D5524", "5C3A1E" })
                     {

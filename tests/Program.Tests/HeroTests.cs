@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Collections.Generic;
 using DataModel;
 using UnityEngine;
@@ -345,6 +346,49 @@ namespace Program.Tests
                 UISprite skin = editor.skinButtonParent.GetChild(2).GetChild(0).GetComponent<UISprite>();
                 editor.SetSkinColourButtonPressed(skin);
                 Assert.Equal(skin.color, hero.skinColour);
+            }
+        }
+
+        /// <summary>Hero parts that a maker has uploaded through the game (SocialManager.AddMesh), as the server offers them.</summary>
+        internal static void UploadParts(GameServer.Server server, SocialManager sm, params (string uid, string name, MeshType type)[] parts)
+        {
+            foreach (var (uid, name, type) in parts)
+            {
+                var mesh = new DataModelMesh { uniqueID = uid, meshName = name, meshType = type,
+                    vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) }, triangles = new[] { 0, 1, 2 },
+                    uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1) } };
+                sm.AddMesh(uid, name, "", 0, "", "", false, true, false, false, false, true, type, "", mesh.DoSerializeBase(), null, null, null, false,
+                    sm.m_nUserID, false, false, HandleSocialEvents.Instance.gameObject);
+            }
+            Assert.True(AccountsTests.RunUntil(() => { lock (server.Gateway.Received) return server.Gateway.Received.Count(m => m == "AddMesh") >= parts.Length; }));
+        }
+
+        [Fact]
+        public void PartsOfTwoSlotsComeFromTheServerAndTheHeroWearsThem()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                SocialManager sm = GamesTests.LogIn(server, "PartPicker");
+                UploadParts(server, sm, ("hair-1", "Spiky", MeshType.Hair), ("hair-2", "Curly", MeshType.Hair), ("nose-1", "Button", MeshType.Nose));
+
+                // The profile's hero button opens the hero editor; each slot asks the server for its parts.
+                UserSettings.Instance.OnShowHeroClicked();
+                HeroEditor editor = HeroEditor.Instance;
+                Hero hero = ReferenceManagerSplash.Instance.editorHero;
+                editor.SlotSelected("Hair");
+                Assert.True(AccountsTests.RunUntil(() => editor.meshesBySlot[MeshType.Hair] != null && editor.meshesBySlot[MeshType.Hair].Count == 2));
+                Assert.Contains("GetHeroSlotMeshes", server.Gateway.Received);
+                editor.SelectPartFromHeroEditor(MeshType.Hair, "hair-2");
+                Assert.True(AccountsTests.RunUntil(() => hero.hairTransform.GetComponentInChildren<HeroPart>() != null));
+                Assert.Equal("hair-2", hero.hairTransform.GetComponentInChildren<HeroPart>().meshUid);
+
+                editor.SlotSelected("Nose");
+                Assert.True(AccountsTests.RunUntil(() => editor.meshesBySlot[MeshType.Nose] != null && editor.meshesBySlot[MeshType.Nose].Count == 1));
+                editor.SelectPartFromHeroEditor(MeshType.Nose, "nose-1");
+                Assert.True(AccountsTests.RunUntil(() => hero.noseTransform.GetComponentInChildren<HeroPart>() != null));
+                Assert.Equal("nose-1", hero.noseTransform.GetComponentInChildren<HeroPart>().meshUid);
+                Assert.Equal("hair-2", hero.hairTransform.GetComponentInChildren<HeroPart>().meshUid);
             }
         }
     }
