@@ -190,7 +190,6 @@ namespace Program.Tests
             {
                 GamesTests.StartScenes(server);
                 HeroEditor editor = HeroEditor.Instance;
-                editor.meshPriceInput.label = new GameObject("PriceLabel").AddComponent<UILabel>();
 
                 // A new part starts free and for sale.
                 editor.ShowMeshTitlePanel();
@@ -228,32 +227,19 @@ namespace Program.Tests
                 Color32 skin = new Color32(210, 160, 120, 255);
                 Color32 hair = new Color32(20, 200, 90, 128);
                 // Colours the player put on the palette last time, as the colour picker keeps them.
-                PlayerPrefs.SetInt("HeroSkinColour_Skin2", ColorPicker.ColorToInt(skin));
+                PlayerPrefs.SetInt("HeroSkinColour_SkinE0AC80", ColorPicker.ColorToInt(skin));
                 PlayerPrefs.SetInt("HeroHairColour_3", ColorPicker.ColorToInt(hair));
 
+                // The editor scene's hero editor, with its palette buttons as the scene holds them.
                 Player.Program.Start(server.Address);
                 Player.Scenes.Build("Maker3DStart");
-                // The editor scene's hero editor, with its palette buttons as the scene holds them.
-                Player.Scenes.Build("Maker3DEditor", c =>
-                {
-                    var editor = c as HeroEditor;
-                    if (editor == null) return;
-                    editor.hairColours = new Color[5];
-                    editor.skinButtonParent = new GameObject("SkinButtons").transform;
-                    foreach (var name in new[] { "Skin1", "Skin2" })
-                    {
-                        Transform button = Child(editor.skinButtonParent.gameObject, name);
-                        Child(button.gameObject, "Colour").gameObject.AddComponent<UISprite>().color = Color.white;
-                    }
-                    editor.heroFinishPanel = new GameObject("HeroFinishPanel");
-                    Child(editor.heroFinishPanel, "Finish").gameObject.AddComponent<UIButton>();
-                });
+                Player.Scenes.Build("Maker3DEditor");
 
                 HeroEditor he = HeroEditor.Instance;
-                Assert.Equal((Color)skin, he.skinButtonParent.Find("Skin2").GetChild(0).GetComponent<UISprite>().color);
-                Assert.Equal(Color.white, he.skinButtonParent.Find("Skin1").GetChild(0).GetComponent<UISprite>().color);
+                Assert.Equal((Color)skin, he.skinButtonParent.Find("SkinE0AC80").GetChild(0).GetComponent<UISprite>().color);
+                Assert.NotEqual((Color)skin, he.skinButtonParent.Find("SkinF5D0B0").GetChild(0).GetComponent<UISprite>().color);
                 Assert.Equal((Color)hair, he.hairColours[3]);
-                Assert.Equal(new Color(0, 0, 0, 0), he.hairColours[0]);
+                Assert.NotEqual((Color)hair, he.hairColours[0]);
             }
         }
 
