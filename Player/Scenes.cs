@@ -147,6 +147,9 @@ namespace Player
                     hero.presetColourButtons[i].name = "Preset (" + i + ")";
                     hero.presetColourButtons[i].selected.SetActive(false);
                 }
+                // Its costume materials (blank art).
+                foreach (var field in typeof(HeroEditor).GetFields().Where(f => f.FieldType == typeof(Material) && f.GetValue(hero) == null))
+                    field.SetValue(hero, new Material(Shader.Find("Standard")) { name = field.Name });
                 // No part button is selected until one is picked.
                 hero.selectedPartButton = null;
                 if (hero.skinButtonParent.childCount == 0)

@@ -8,76 +8,6 @@ namespace Program.Tests
 {
     public class HeroTests
     {
-        private static Transform Child(GameObject parent, string name)
-        {
-            var child = new GameObject(name);
-            child.transform.parent = parent.transform;
-            return child.transform;
-        }
-
-        /// <summary>A figure with a body renderer and its mount points, as the hero prefab has.</summary>
-        private static Hero MakeHero(string name)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            go.AddComponent<Animator>();
-            var body = Child(go, "Body");
-            var renderer = body.gameObject.AddComponent<MeshRenderer>();
-            renderer.material = new Material(Shader.Find("Standard"));
-            var hero = go.AddComponent<Hero>();
-            hero.headTransform = Child(go, "Head");
-            hero.backTransform = Child(go, "Back");
-            hero.rightHandTransform = Child(go, "RightHand");
-            hero.leftHandTransform = Child(go, "LeftHand");
-            hero.baseTransform = Child(go, "BaseMount");
-            hero.auraTransform = Child(go, "Aura");
-            hero.hairTransform = Child(go, "Hair");
-            hero.eyeTransform = Child(go, "Eye");
-            hero.noseTransform = Child(go, "Nose");
-            hero.mouthTransform = Child(go, "Mouth");
-            hero.earTransform = Child(go, "Ear");
-            hero.beardTransform = Child(go, "Beard");
-            hero.voiceName = "VK";
-            go.SetActive(true);
-            return hero;
-        }
-
-        private static HeroEditor MakeHeroEditor()
-        {
-            // The game's networking points at this machine, where no server answers.
-            var socialGo = new GameObject("SocialManager");
-            socialGo.SetActive(false);
-            var social = socialGo.AddComponent<SocialManager>();
-            social.useDev = true;
-            social.appServerAddressDebug = "127.0.0.1:9";
-            socialGo.SetActive(true);
-            var splash = new GameObject("ReferenceManagerSplash").AddComponent<ReferenceManagerSplash>();
-            splash.editorHero = MakeHero("EditorHero");
-
-            var makerGo = new GameObject("GameMaker");
-            makerGo.SetActive(false);
-            makerGo.AddComponent<GameMaker>().clickMarker = new GameObject("ClickMarker", typeof(Animator));
-            makerGo.SetActive(true);
-
-            new GameObject("MeshManager").AddComponent<MeshManager>();
-
-            var editorGo = new GameObject("HeroEditor");
-            editorGo.SetActive(false);
-            var editor = editorGo.AddComponent<HeroEditor>();
-            editor.heroFinishPanel = new GameObject("HeroFinishPanel");
-            Child(editor.heroFinishPanel, "Finish").gameObject.AddComponent<UIButton>();
-            editor.meshPriceInput = new GameObject("PriceInput").AddComponent<UIInput>();
-            editor.skinButtonParent = new GameObject("SkinButtons").transform;
-            editor.hairColours = new Color[5];
-            editor.slotHeaderLabel = new GameObject("SlotHeader").AddComponent<UILabel>();
-            editor.loadingParts = new List<string>();
-            editor.regularCostumeMat = new Material(Shader.Find("Standard"));
-            editor.defaultVoice = "VK";
-            editor.assetBundleLoader = editorGo.AddComponent<AssetBundleLoader>();
-            editorGo.SetActive(true);
-            return editor;
-        }
-
         private static DataModelMesh AddMesh(string uid, string name, MeshType type)
         {
             var mesh = new DataModelMesh();
@@ -91,9 +21,11 @@ namespace Program.Tests
         [Fact]
         public void SavedHeroPartsAreWornByAFigureAndKeepTheirColours()
         {
-            Engine.Reset();
-            HeroEditor editor = MakeHeroEditor();
-            Hero hero = MakeHero("Friend");
+            // The hero editor of the Player's editor scene, and the hero of its splash scene as the figure.
+            using var server = new GameServer.Server().Start();
+            GamesTests.StartScenes(server);
+            HeroEditor editor = HeroEditor.Instance;
+            Hero hero = ReferenceManagerSplash.Instance.editorHero;
             Engine.Step();
 
             AddMesh("hair-1", "spiky", MeshType.Hair);
@@ -135,9 +67,11 @@ namespace Program.Tests
         [Fact]
         public void WornPartTakesItsSavedColoursAndItsPresets()
         {
-            Engine.Reset();
-            HeroEditor editor = MakeHeroEditor();
-            Hero hero = MakeHero("Friend");
+            // The hero editor of the Player's editor scene, and the hero of its splash scene as the figure.
+            using var server = new GameServer.Server().Start();
+            GamesTests.StartScenes(server);
+            HeroEditor editor = HeroEditor.Instance;
+            Hero hero = ReferenceManagerSplash.Instance.editorHero;
             hero.skinColour = new Color32(200, 150, 120, 255);
             Engine.Step();
             AddMesh("hair-1", "spiky", MeshType.Hair);
