@@ -32,6 +32,10 @@ namespace Player
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
                 "HeroEditor", "Controller", "VoxelPanelManager",
                 "PopulateAssets", "ReplayManager" },
+            // The avatar designer's asset scenes, one a body type: the customization that the designer finds by name.
+            ["UMAAssetsMale"] = new[] { "UMACustomization" },
+            ["UMAAssetsFemale"] = new[] { "UMACustomization" },
+            ["UMAAssetsTroll"] = new[] { "UMACustomization" },
         };
 
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
@@ -65,6 +69,14 @@ namespace Player
             ["ReferenceManagerEditor.simplePlatformObject"] = new[] { "MeshRenderer" },
             // The dialogue box types its text out.
             ["MECharacterManager.dialogueTextLabel"] = new[] { "TypewriterEffect" },
+            // The avatar designer: its body type buttons, its bone targets' model and its three avatar prefabs.
+            ["ReferenceManagerStart.avatarGenderPanel/ButtonBoy"] = new[] { "UIButtonSelectable" },
+            ["ReferenceManagerStart.avatarGenderPanel/ButtonGirl"] = new[] { "UIButtonSelectable" },
+            ["ReferenceManagerStart.avatarGenderPanel/ButtonTroll"] = new[] { "UIButtonSelectable" },
+            ["CharacterPoser.boneTargetPrefab"] = new[] { "MeshRenderer" },
+            ["Controller.man"] = new[] { "UMA.UMADynamicAvatar" },
+            ["Controller.girl"] = new[] { "UMA.UMADynamicAvatar" },
+            ["Controller.troll"] = new[] { "UMA.UMADynamicAvatar" },
             // The hero walks the world with a navigation agent.
             ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
         };
@@ -162,6 +174,25 @@ namespace Player
             // The two characters of the scene: each is a user of the server's character list, with its dialogue file.
             if (c is IsoWorld) SetCharacter(((IsoWorld)c).missionMakerCharacter, MissionMakerId, "missionMaker");
             if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");
+            // The avatar designer's body type panel shows when a new avatar is started.
+            if (c is ReferenceManagerStart) ((ReferenceManagerStart)c).avatarGenderPanel.SetActive(false);
+            // The avatar designer's animations and the recipe of each body type's prefab.
+            var designer = c as Controller;
+            if (designer != null)
+            {
+                designer.umaData = null;
+                designer.animatorController = new RuntimeAnimatorController { animationClips = new[] { "Idle", "Walk", "Wave" }.Select(n => new AnimationClip { name = n }).ToArray() };
+                foreach (var (prefab, race) in new[] { (designer.man, "HumanMale"), (designer.girl, "HumanFemale"), (designer.troll, "Elven") })
+                {
+                    var recipe = ScriptableObject.CreateInstance<UMA.UMATextRecipe>();
+                    recipe.Save(new UMA.UMAData.UMARecipe { raceName = race }, null);
+                    var avatar = prefab.GetComponent<UMA.UMADynamicAvatar>();
+                    avatar.umaRecipe = recipe;
+                    // The avatar's data, context and generator are made when it is built, not held by the prefab.
+                    foreach (var made in new Component[] { avatar.umaData, avatar.context, avatar.umaGenerator }) UnityEngine.Object.DestroyImmediate(made.gameObject);
+                    avatar.umaData = null; avatar.context = null; avatar.umaGenerator = null;
+                }
+            }
             var editor = c as ShapeManager;
             if (editor != null)
             {

@@ -1,0 +1,48 @@
+using System;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>The avatar designer from the Player's start: its body type asset scenes and avatar prefabs come from the Player.</summary>
+    public class AvatarTests
+    {
+        [Fact]
+        public void PickedBodyTypeIsSavedAsARecipeAndLoadsBackTheSame()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                Engine.Reset();
+                Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "avatar-" + Guid.NewGuid().ToString("N"));
+                Player.Program.Start(server.Address);
+                Assert.True(AccountsTests.RunUntil(() => LoginManager.Instance.inLoginProcess && ReferenceManagerStart.Instance != null));
+                GamesTests.LogIn(server, "Avatarist");
+                Assert.True(AccountsTests.RunUntil(() => !ReferenceManagerSplash.Instance.loginScreenCamera.gameObject.activeSelf));
+
+                // A new avatar, as the module gallery's avatar entry starts it (UniflowGallery.SelectedThumbnailClicked).
+                DesignManager.Instance.currentModule = EnuDesignType.Avatar;
+                DesignManager.Instance.StartGoToEditor("Create", null, false);
+                GameObject bodyTypes = ReferenceManagerStart.Instance.avatarGenderPanel;
+                Assert.True(AccountsTests.RunUntil(() => bodyTypes.activeSelf && ShapeManager.Instance.GetDesign() != null
+                    && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Avatar));
+
+                // The girl's button loads her asset scene and builds her from her prefab.
+                Controller designer = Controller.Instance;
+                designer.UIButtonPress(bodyTypes.transform.Find("ButtonGirl").gameObject);
+                Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null));
+                Assert.False(bodyTypes.activeSelf);
+                Assert.Equal("HumanFemale", designer.umaData.umaRecipe.raceName);
+                string recipe = designer.GetAvatarRecipe();
+                Assert.Contains("HumanFemale", recipe);
+
+                // Leaving the designer drops the avatar; the saved recipe builds the same one again.
+                designer.SetActive(false);
+                Assert.Null(designer.GetAvatar());
+                designer.LoadAvatar(recipe);
+                Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null));
+                Assert.Equal("HumanFemale", designer.umaData.umaRecipe.raceName);
+                Assert.Equal(recipe, designer.GetAvatarRecipe());
+            }
+        }
+    }
+}
