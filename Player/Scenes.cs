@@ -33,6 +33,10 @@ namespace Player
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
                 "HeroEditor", "Controller", "VoxelPanelManager",
                 "TextPanelState", "PrecisionToolUIManager", "WarningManager", "HighlightManager", "GearsManager", "ReplayManager", "Colours", "PopulateAssets", "CompleteStepsHandler", "World" },
+            // The avatar designer's asset scenes, one a body type: the customization that the designer finds by name.
+            ["UMAAssetsMale"] = new[] { "UMACustomization" },
+            ["UMAAssetsFemale"] = new[] { "UMACustomization" },
+            ["UMAAssetsTroll"] = new[] { "UMACustomization" },
         };
 
         /// <summary>The doodler's base model scenes (PaintCurveMeshComponent.LoadModel): each holds one root,
@@ -61,6 +65,7 @@ namespace Player
             // A hero is animated, and its model is a child with a skinned renderer (Hero.Clear renames it "Base") and a collider.
             ["Hero"] = new[] { "Animator" },
             ["Hero.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
+            ["Hero/Body"] = new[] { "SkinnedMeshRenderer" },
             ["HeroEditor.heroFinishPanel/finishButton"] = new[] { "UIButton" },
             ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
             ["PaletteColor"] = new[] { "MeshRenderer" },
@@ -98,6 +103,18 @@ namespace Player
             ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
             ["InfiniteScrollMessages.scrollView"] = new[] { "UIPanel" },
             ["PopupManager.userPopup"] = new[] { "UserPopup" },
+            // The dialogue box types its text out.
+            ["MECharacterManager.dialogueTextLabel"] = new[] { "TypewriterEffect" },
+            // The avatar designer: its body type buttons, its bone targets' model and its three avatar prefabs.
+            ["ReferenceManagerStart.avatarGenderPanel/ButtonBoy"] = new[] { "UIButtonSelectable" },
+            ["ReferenceManagerStart.avatarGenderPanel/ButtonGirl"] = new[] { "UIButtonSelectable" },
+            ["ReferenceManagerStart.avatarGenderPanel/ButtonTroll"] = new[] { "UIButtonSelectable" },
+            ["CharacterPoser.boneTargetPrefab"] = new[] { "MeshRenderer" },
+            ["Controller.man"] = new[] { "UMA.UMADynamicAvatar" },
+            ["Controller.girl"] = new[] { "UMA.UMADynamicAvatar" },
+            ["Controller.troll"] = new[] { "UMA.UMADynamicAvatar" },
+            // The hero walks the world with a navigation agent.
+            ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
@@ -109,11 +126,11 @@ namespace Player
             "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
             "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
-            "NewsManager.newsModal",
+            "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel",
         };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
-        public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem" };
+        public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData" };
 
         /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
         public const int GalleryTiles = 12;
@@ -145,6 +162,20 @@ namespace Player
                 }
         }
 
+        /// <summary>The user ids of the scene's two characters on the server's character list.</summary>
+        public const int MissionMakerId = 101, TrainingLabId = 102;
+
+        static void SetCharacter(MECharacter character, int userId, string dialogueFileName)
+        {
+            character.loadType = MECharacter.LoadType.UserId;
+            character.userId = userId;
+            character.dialogueFileName = dialogueFileName;
+            // Hidden until the place where it stands is shown.
+            character.gameObject.SetActive(false);
+        }
+
+        static Color Opaque(string rgb) { return ColorPicker.IntToColor(unchecked((int)0xFF000000) | Convert.ToInt32(rgb, 16)); }
+
         // What the scene sets beyond references and the game's code relies on: the login screen's lists of earlier
         // users start with their placeholder entry (item 0, "a new user"), before the names saved on this machine, and
         // its makers logo fades to clear;
@@ -164,6 +195,45 @@ namespace Player
                 {
                     login.makersLogoTweener.to = Color.clear;
                     login.makersLogoTweener.enabled = false;
+                }
+            }
+            // The hero editor's palette: ten hair colours, one a preset button ("Preset (n)", its tick hidden), and
+            // the skin buttons, each showing its colour on its first child.
+            var hero = c as HeroEditor;
+            if (hero != null)
+            {
+                if (hero.hairColours.Length == 0)
+                    hero.hairColours = new[] { "1A1A1A", "4B2E1E", "8B5A2B", "D8B25A", "E8D9A8", "B03A2E", "8E8E8E", "F2F2F2", "2E6FD8", "D84FA0" }
+                        .Select(Opaque).ToArray();
+                for (int i = 0; i < hero.presetColourButtons.Length; i++)
+                {
+                    hero.presetColourButtons[i].name = "Preset (" + i + ")";
+                    hero.presetColourButtons[i].selected.SetActive(false);
+                }
+                if (hero.skinButtonParent.childCount == 0)
+                    foreach (var skin in new[] { "F5D0B0", "E0AC80", "C68642", "8D5524", "5C3A1E" })
+                    {
+                        var button = Child(hero.skinButtonParent.gameObject, "Skin" + skin);
+                        Child(button, "Colour").AddComponent<UISprite>().color = Opaque(skin);
+                    }
+            }
+            // The two characters of the scene: each is a user of the server's character list, with its dialogue file.
+            if (c is IsoWorld) SetCharacter(((IsoWorld)c).missionMakerCharacter, MissionMakerId, "missionMaker");
+            if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");
+            // The avatar designer's animations and the recipe of each body type's prefab.
+            var designer = c as Controller;
+            if (designer != null)
+            {
+                designer.animatorController = new RuntimeAnimatorController { animationClips = new[] { "Idle", "Walk", "Wave" }.Select(n => new AnimationClip { name = n }).ToArray() };
+                foreach (var (prefab, race) in new[] { (designer.man, "HumanMale"), (designer.girl, "HumanFemale"), (designer.troll, "Elven") })
+                {
+                    var recipe = ScriptableObject.CreateInstance<UMA.UMATextRecipe>();
+                    recipe.Save(new UMA.UMAData.UMARecipe { raceName = race }, null);
+                    var avatar = prefab.GetComponent<UMA.UMADynamicAvatar>();
+                    avatar.umaRecipe = recipe;
+                    // The avatar's data, context and generator are made when it is built, not held by the prefab.
+                    foreach (var made in new Component[] { avatar.umaData, avatar.context, avatar.umaGenerator }) UnityEngine.Object.DestroyImmediate(made.gameObject);
+                    avatar.umaData = null; avatar.context = null; avatar.umaGenerator = null;
                 }
             }
             // The editor scene's palette and its shape controls.

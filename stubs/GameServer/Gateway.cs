@@ -73,6 +73,7 @@ namespace GameServer
                 // No region of this server asks for the censored character.
                 case "GetShouldCensor": return Reply(1, "censor", false);
             }
+            if (CharacterMethods.Contains(method)) return Characters(method, f);
             if (MoreMethods.Contains(method)) return More(method, f);
             if (ImportMethods.Contains(method)) return Import(method, f);
             if (SocialMethods.Contains(method)) return Social(method, f);

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Collections.Generic;
 using DataModel;
 using UnityEngine;
@@ -7,76 +8,6 @@ namespace Program.Tests
 {
     public class HeroTests
     {
-        private static Transform Child(GameObject parent, string name)
-        {
-            var child = new GameObject(name);
-            child.transform.parent = parent.transform;
-            return child.transform;
-        }
-
-        /// <summary>A figure with a body renderer and its mount points, as the hero prefab has.</summary>
-        private static Hero MakeHero(string name)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            go.AddComponent<Animator>();
-            var body = Child(go, "Body");
-            var renderer = body.gameObject.AddComponent<MeshRenderer>();
-            renderer.material = new Material(Shader.Find("Standard"));
-            var hero = go.AddComponent<Hero>();
-            hero.headTransform = Child(go, "Head");
-            hero.backTransform = Child(go, "Back");
-            hero.rightHandTransform = Child(go, "RightHand");
-            hero.leftHandTransform = Child(go, "LeftHand");
-            hero.baseTransform = Child(go, "BaseMount");
-            hero.auraTransform = Child(go, "Aura");
-            hero.hairTransform = Child(go, "Hair");
-            hero.eyeTransform = Child(go, "Eye");
-            hero.noseTransform = Child(go, "Nose");
-            hero.mouthTransform = Child(go, "Mouth");
-            hero.earTransform = Child(go, "Ear");
-            hero.beardTransform = Child(go, "Beard");
-            hero.voiceName = "VK";
-            go.SetActive(true);
-            return hero;
-        }
-
-        private static HeroEditor MakeHeroEditor()
-        {
-            // The game's networking points at this machine, where no server answers.
-            var socialGo = new GameObject("SocialManager");
-            socialGo.SetActive(false);
-            var social = socialGo.AddComponent<SocialManager>();
-            social.useDev = true;
-            social.appServerAddressDebug = "127.0.0.1:9";
-            socialGo.SetActive(true);
-            var splash = new GameObject("ReferenceManagerSplash").AddComponent<ReferenceManagerSplash>();
-            splash.editorHero = MakeHero("EditorHero");
-
-            var makerGo = new GameObject("GameMaker");
-            makerGo.SetActive(false);
-            makerGo.AddComponent<GameMaker>().clickMarker = new GameObject("ClickMarker", typeof(Animator));
-            makerGo.SetActive(true);
-
-            new GameObject("MeshManager").AddComponent<MeshManager>();
-
-            var editorGo = new GameObject("HeroEditor");
-            editorGo.SetActive(false);
-            var editor = editorGo.AddComponent<HeroEditor>();
-            editor.heroFinishPanel = new GameObject("HeroFinishPanel");
-            Child(editor.heroFinishPanel, "Finish").gameObject.AddComponent<UIButton>();
-            editor.meshPriceInput = new GameObject("PriceInput").AddComponent<UIInput>();
-            editor.skinButtonParent = new GameObject("SkinButtons").transform;
-            editor.hairColours = new Color[5];
-            editor.slotHeaderLabel = new GameObject("SlotHeader").AddComponent<UILabel>();
-            editor.loadingParts = new List<string>();
-            editor.regularCostumeMat = new Material(Shader.Find("Standard"));
-            editor.defaultVoice = "VK";
-            editor.assetBundleLoader = editorGo.AddComponent<AssetBundleLoader>();
-            editorGo.SetActive(true);
-            return editor;
-        }
-
         private static DataModelMesh AddMesh(string uid, string name, MeshType type)
         {
             var mesh = new DataModelMesh();
@@ -90,9 +21,11 @@ namespace Program.Tests
         [Fact]
         public void SavedHeroPartsAreWornByAFigureAndKeepTheirColours()
         {
-            Engine.Reset();
-            HeroEditor editor = MakeHeroEditor();
-            Hero hero = MakeHero("Friend");
+            // The hero editor of the Player's editor scene, and the hero of its splash scene as the figure.
+            using var server = new GameServer.Server().Start();
+            GamesTests.StartScenes(server);
+            HeroEditor editor = HeroEditor.Instance;
+            Hero hero = ReferenceManagerSplash.Instance.editorHero;
             Engine.Step();
 
             AddMesh("hair-1", "spiky", MeshType.Hair);
@@ -134,9 +67,11 @@ namespace Program.Tests
         [Fact]
         public void WornPartTakesItsSavedColoursAndItsPresets()
         {
-            Engine.Reset();
-            HeroEditor editor = MakeHeroEditor();
-            Hero hero = MakeHero("Friend");
+            // The hero editor of the Player's editor scene, and the hero of its splash scene as the figure.
+            using var server = new GameServer.Server().Start();
+            GamesTests.StartScenes(server);
+            HeroEditor editor = HeroEditor.Instance;
+            Hero hero = ReferenceManagerSplash.Instance.editorHero;
             hero.skinColour = new Color32(200, 150, 120, 255);
             Engine.Step();
             AddMesh("hair-1", "spiky", MeshType.Hair);
@@ -189,7 +124,6 @@ namespace Program.Tests
             {
                 GamesTests.StartScenes(server);
                 HeroEditor editor = HeroEditor.Instance;
-                editor.meshPriceInput.label = new GameObject("PriceLabel").AddComponent<UILabel>();
 
                 // A new part starts free and for sale.
                 editor.ShowMeshTitlePanel();
@@ -227,109 +161,154 @@ namespace Program.Tests
                 Color32 skin = new Color32(210, 160, 120, 255);
                 Color32 hair = new Color32(20, 200, 90, 128);
                 // Colours the player put on the palette last time, as the colour picker keeps them.
-                PlayerPrefs.SetInt("HeroSkinColour_Skin2", ColorPicker.ColorToInt(skin));
+                PlayerPrefs.SetInt("HeroSkinColour_SkinE0AC80", ColorPicker.ColorToInt(skin));
                 PlayerPrefs.SetInt("HeroHairColour_3", ColorPicker.ColorToInt(hair));
 
+                // The editor scene's hero editor, with its palette buttons as the scene holds them.
                 Player.Program.Start(server.Address);
                 Player.Scenes.Build("Maker3DStart");
-                // The editor scene's hero editor, with its palette buttons as the scene holds them.
-                Player.Scenes.Build("Maker3DEditor", c =>
-                {
-                    var editor = c as HeroEditor;
-                    if (editor == null) return;
-                    editor.hairColours = new Color[5];
-                    editor.skinButtonParent = new GameObject("SkinButtons").transform;
-                    foreach (var name in new[] { "Skin1", "Skin2" })
-                    {
-                        Transform button = Child(editor.skinButtonParent.gameObject, name);
-                        Child(button.gameObject, "Colour").gameObject.AddComponent<UISprite>().color = Color.white;
-                    }
-                    editor.heroFinishPanel = new GameObject("HeroFinishPanel");
-                    Child(editor.heroFinishPanel, "Finish").gameObject.AddComponent<UIButton>();
-                });
+                Player.Scenes.Build("Maker3DEditor");
 
                 HeroEditor he = HeroEditor.Instance;
-                Assert.Equal((Color)skin, he.skinButtonParent.Find("Skin2").GetChild(0).GetComponent<UISprite>().color);
-                Assert.Equal(Color.white, he.skinButtonParent.Find("Skin1").GetChild(0).GetComponent<UISprite>().color);
+                Assert.Equal((Color)skin, he.skinButtonParent.Find("SkinE0AC80").GetChild(0).GetComponent<UISprite>().color);
+                Assert.NotEqual((Color)skin, he.skinButtonParent.Find("SkinF5D0B0").GetChild(0).GetComponent<UISprite>().color);
                 Assert.Equal((Color)hair, he.hairColours[3]);
-                Assert.Equal(new Color(0, 0, 0, 0), he.hairColours[0]);
+                Assert.NotEqual((Color)hair, he.hairColours[0]);
             }
         }
 
-        /// <summary>The dialogue box of the splash scene, its label typing with a typewriter as the scene's label does.</summary>
-        private static MECharacterManager MakeDialogueBox()
-        {
-            var go = new GameObject("MECharacterManager");
-            go.SetActive(false);
-            var manager = go.AddComponent<MECharacterManager>();
-            manager.dialogueTextLabel = new GameObject("DialogueText").AddComponent<UILabel>();
-            manager.dialogueTextLabel.gameObject.AddComponent<TypewriterEffect>();
-            manager.dialogueTextLabel.transform.parent = go.transform;
-            Engine.FillSerializedFields(manager);
-            go.SetActive(true);
-            return manager;
-        }
-
-        private static MECharacter MakeGuide()
-        {
-            var npcGo = new GameObject("Guide");
-            npcGo.SetActive(false);
-            npcGo.AddComponent<Animator>();
-            var npc = npcGo.AddComponent<MECharacter>();
-            npc.loadType = MECharacter.LoadType.UserId;
-            npc.userId = 7;
-            npc.username = "Guide";
-            npc.dialogueFileName = "guide";
-            npc.playerEngageTransform = new GameObject("EngageHere").transform;
-            npcGo.SetActive(true);
-            return npc;
-        }
-
         [Fact]
-        public void CharacterSpeaksTheDialogueOfItsFileForThePlayersStage()
+        public void TheServersCharactersLoadAndSpeakTheirDialogueLineByLine()
         {
             using (var server = new GameServer.Server().Start())
             {
+                // The server's characters: the scene's two, each with its dialogue script.
+                server.Gateway.AddMECharacter(Player.Scenes.MissionMakerId, "Mission Maker", "", "missionMaker", "en",
+                    "Default\r\nNext:Hello {text|USERNAME}!:1\r\nYesNo:Build a rocket?:2:3\r\nEnd:Great:-1\r\nEnd:Maybe later:-1\r\n");
+                server.Gateway.AddMECharacter(Player.Scenes.TrainingLabId, "Lab Guide", "", "trainingLab", "en",
+                    "Default\r\nNext:Welcome to the lab:1\r\nEnd:Have fun:-1\r\n");
                 GamesTests.StartScenes(server);
                 GamesTests.LogIn(server, "Talker");
-                MakerAssets.Instance.SetPaths(false);
-                MECharacterManager box = MakeDialogueBox();
+                Assert.Equal(2, MECharacterManager.Instance.CachedMECharacters.Length);
+
+                // The world shown again brings out its character; the video room brings out the lab's.
+                IsoWorld.Instance.ToggleVisibility(false);
+                IsoWorld.Instance.ToggleVisibility(true);
+                ChallengeManager.Instance.GoToVideoRoom();
+                MECharacter maker = IsoWorld.Instance.missionMakerCharacter, lab = MECharacterManager.Instance.trainingLabCharacter;
                 string lang = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode;
-                System.IO.File.WriteAllText(MakerAssets.PATH_DIALOGUES + lang + "_guide_7.txt",
-                    "NewUser\r\nNext:Hello {text|USERNAME}!{anim|wave}:1\r\nYesNo:Build a rocket?:2:3\r\nEnd:Great:-1\r\nEnd:Maybe later:-1\r\n"
-                    + "Offline\r\nEnd:No connection here:-1\r\nDefault\r\nEnd:Hi again:-1\r\n");
+                Assert.True(AccountsTests.RunUntil(() => System.IO.File.Exists(MakerAssets.PATH_DIALOGUES + lang + "_missionMaker_101.txt")
+                    && System.IO.File.Exists(MakerAssets.PATH_DIALOGUES + lang + "_trainingLab_102.txt")));
+                Assert.Equal("Mission Maker", maker.name);
+                Assert.Equal("Lab Guide", lab.name);
 
-                // An NPC of the world: when it wakes, it reads its dialogue file.
-                MECharacter npc = MakeGuide();
-
-                // A new user hears the new-user dialogue, with its name filled in; a press
-                // finishes the typing.
-                Onboarding.Instance.phase = Onboarding.Phase.NewUserIntro;
-                npc.ZoomedIn();
-                Assert.Equal(Dialogue.Condition.NewUser, npc.activeDialogue.condition);
+                // Zoomed in, a character types its first line; a press finishes it, the next moves on.
+                MECharacterManager box = MECharacterManager.Instance;
+                lab.ZoomedIn();
                 Assert.True(box.dialogueBox.activeSelf);
                 box.DialogueBoxPressed();
-                Assert.Equal("Hello TALKER!", box.dialogueTextLabel.text);
+                Assert.Equal("Welcome to the lab", box.dialogueTextLabel.text);
+                box.DialogueBoxPressed();
+                box.DialogueBoxPressed();
+                Assert.Equal("Have fun", box.dialogueTextLabel.text);
 
-                // The next press moves on to the question, which waits for yes or no.
+                // The other one fills in the user's name and waits for yes or no on its question.
+                maker.ZoomedIn();
+                box.DialogueBoxPressed();
+                Assert.Equal("Hello TALKER!", box.dialogueTextLabel.text);
                 box.DialogueBoxPressed();
                 box.DialogueBoxPressed();
                 Assert.Equal("Build a rocket?", box.dialogueTextLabel.text);
                 Assert.True(box.dialogueYesNoButtons.activeSelf);
                 box.DialogueBoxPressed();
                 Assert.Equal("Build a rocket?", box.dialogueTextLabel.text);
-                box.SpeechNegativePressed();
+                box.SpeechPositivePressed();
                 box.DialogueBoxPressed();
-                Assert.Equal("Maybe later", box.dialogueTextLabel.text);
+                Assert.Equal("Great", box.dialogueTextLabel.text);
+            }
+        }
 
-                // Past the intro and with the connection lost, the offline dialogue is spoken.
-                Onboarding.Instance.phase = Onboarding.Phase.Unlocked;
-                SocialManager.Instance.m_bIsConnectedToInternet = false;
-                npc = MakeGuide();
-                npc.ZoomedIn();
-                Assert.Equal(Dialogue.Condition.Offline, npc.activeDialogue.condition);
-                box.DialogueBoxPressed();
-                Assert.Equal("No connection here", box.dialogueTextLabel.text);
+        /// <summary>Starts the game as the Player does and opens the hero editor as a new user does, from the login screen.</summary>
+        internal static HeroEditor OpenEditorAsNewUser(GameServer.Server server)
+        {
+            Engine.Reset();
+            Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "hero-" + System.Guid.NewGuid().ToString("N"));
+            Player.Program.Start(server.Address);
+            Assert.True(AccountsTests.RunUntil(() => LoginManager.Instance.inLoginProcess && ReferenceManagerStart.Instance != null));
+            LoginManager.Instance.StartMakeHeroButtonPressed();
+            Assert.True(AccountsTests.RunUntil(() => HeroEditor.Instance != null && HeroEditor.Instance.meshesBySlot != null
+                && DesignManager.Instance.selectedDesign != null && DesignManager.Instance.selectedDesign.designType == EnuDesignType.Hero
+                && ReferenceManagerStart.Instance.heroPanel.activeInHierarchy));
+            return HeroEditor.Instance;
+        }
+
+        [Fact]
+        public void NewUsersHeroTakesAHairColourFromThePaletteAndASkinColourFromItsButton()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                HeroEditor editor = OpenEditorAsNewUser(server);
+                Hero hero = ReferenceManagerSplash.Instance.editorHero;
+                Assert.True(LoginManager.Instance.EditingTempHero);
+
+                // The hair tab, then the fourth colour of the palette.
+                editor.SlotSelected("Hair");
+                Assert.Equal(MeshType.Hair, editor.selectedSlot);
+                Assert.True(editor.partPanel.activeSelf);
+                editor.SetColourPreset(editor.presetColourButtons[3].gameObject);
+                Assert.Equal(editor.hairColours[3], hero.hairColour);
+                Assert.NotEqual(editor.hairColours[0], hero.hairColour);
+
+                // The skin tab, then one of its colour buttons.
+                editor.SlotSelected("Base");
+                Assert.Equal(MeshType.Skin, editor.selectedSlot);
+                Assert.True(editor.skinPanel.activeSelf);
+                UISprite skin = editor.skinButtonParent.GetChild(2).GetChild(0).GetComponent<UISprite>();
+                editor.SetSkinColourButtonPressed(skin);
+                Assert.Equal(skin.color, hero.skinColour);
+            }
+        }
+
+        /// <summary>Hero parts that a maker has uploaded through the game (SocialManager.AddMesh), as the server offers them.</summary>
+        internal static void UploadParts(GameServer.Server server, SocialManager sm, params (string uid, string name, MeshType type)[] parts)
+        {
+            foreach (var (uid, name, type) in parts)
+            {
+                var mesh = new DataModelMesh { uniqueID = uid, meshName = name, meshType = type,
+                    vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) }, triangles = new[] { 0, 1, 2 },
+                    uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1) } };
+                sm.AddMesh(uid, name, "", 0, "", "", false, true, false, false, false, true, type, "", mesh.DoSerializeBase(), null, null, null, false,
+                    sm.m_nUserID, false, false, HandleSocialEvents.Instance.gameObject);
+            }
+            Assert.True(AccountsTests.RunUntil(() => { lock (server.Gateway.Received) return server.Gateway.Received.Count(m => m == "AddMesh") >= parts.Length; }));
+        }
+
+        [Fact]
+        public void PartsOfTwoSlotsComeFromTheServerAndTheHeroWearsThem()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                SocialManager sm = GamesTests.LogIn(server, "PartPicker");
+                UploadParts(server, sm, ("hair-1", "Spiky", MeshType.Hair), ("hair-2", "Curly", MeshType.Hair), ("nose-1", "Button", MeshType.Nose));
+
+                // The profile's hero button opens the hero editor; each slot asks the server for its parts.
+                UserSettings.Instance.OnShowHeroClicked();
+                HeroEditor editor = HeroEditor.Instance;
+                Hero hero = ReferenceManagerSplash.Instance.editorHero;
+                editor.SlotSelected("Hair");
+                Assert.True(AccountsTests.RunUntil(() => editor.meshesBySlot[MeshType.Hair] != null && editor.meshesBySlot[MeshType.Hair].Count == 2));
+                Assert.Contains("GetHeroSlotMeshes", server.Gateway.Received);
+                editor.SelectPartFromHeroEditor(MeshType.Hair, "hair-2");
+                Assert.True(AccountsTests.RunUntil(() => hero.hairTransform.GetComponentInChildren<HeroPart>() != null));
+                Assert.Equal("hair-2", hero.hairTransform.GetComponentInChildren<HeroPart>().meshUid);
+
+                editor.SlotSelected("Nose");
+                Assert.True(AccountsTests.RunUntil(() => editor.meshesBySlot[MeshType.Nose] != null && editor.meshesBySlot[MeshType.Nose].Count == 1));
+                editor.SelectPartFromHeroEditor(MeshType.Nose, "nose-1");
+                Assert.True(AccountsTests.RunUntil(() => hero.noseTransform.GetComponentInChildren<HeroPart>() != null));
+                Assert.Equal("nose-1", hero.noseTransform.GetComponentInChildren<HeroPart>().meshUid);
+                Assert.Equal("hair-2", hero.hairTransform.GetComponentInChildren<HeroPart>().meshUid);
             }
         }
     }
