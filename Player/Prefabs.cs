@@ -20,11 +20,28 @@ namespace Player
             ["SnappingIndicator"] = "SnapIndicator",
             ["prefab_UniflowBackground"] = "UniflowZoomBackground",
             ["prefab_UniflowThumbnail"] = "MeshRenderer",
+            ["Prefabs/PathStatusDot"] = "UISprite",
+        };
+
+        /// <summary>Children of a prefab ("name:Component", the component left out where none is read) that the game
+        /// finds by name or with GetComponentInChildren.</summary>
+        public static readonly Dictionary<string, string[]> Children = new Dictionary<string, string[]>
+        {
+            ["Prefabs/PathStatusUI"] = new[] { "Table:UITable", "Label:UILabel", "Flag:", "FinishFlag:UISprite", "SentIcon:UISprite", "FeedbackButton:UIButton" },
         };
 
         public static void Build(string path, GameObject prefab)
         {
             string name;
+            string[] children;
+            if (Children.TryGetValue(path, out children))
+                foreach (var child in children)
+                {
+                    var go = new GameObject(child.Split(':')[0]);
+                    go.transform.SetParent(prefab.transform, false);
+                    var part = child.EndsWith(":") ? null : Scenes.TypeOf(child.Split(':')[1]);
+                    if (part != null) Engine.FillSerializedFields(go.AddComponent(part));
+                }
             if (!Components.TryGetValue(path, out name)) return;
             var type = Scenes.TypeOf(name);
             if (type == null) return;

@@ -43,6 +43,7 @@ namespace Player
         public static void Start(string address)
         {
             WriteRegistry();
+            CopyResources();
             SceneManager.sceneBuilder = name => Scenes.Build(name);
             Resources.prefabBuilder = Prefabs.Build;
             Scenes.Build(Scenes.Splash, c => PointAtServer(c, address));
@@ -56,6 +57,20 @@ namespace Player
             var path = Path.Combine(Application.dataRoot, "registry.reg");
             if (!File.Exists(path))
                 File.WriteAllText(path, "[HKEY_LOCAL_MACHINE\\Software\\CyneRa\\CyneRa]\n\"DisableWebPipe\"=dword:00000001\n");
+        }
+
+        // The game's bundled resources that are data, not art (Player/Resources: the training lab's challenges),
+        // installed in this machine's game folder beside what is there.
+        static void CopyResources()
+        {
+            var from = Path.Combine(AppContext.BaseDirectory, "Resources");
+            if (!Directory.Exists(from)) return;
+            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                var to = Path.Combine(Resources.ResourcesRoot, Path.GetRelativePath(from, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                if (!File.Exists(to)) File.Copy(file, to);
+            }
         }
 
         // The game's own setting for a development server: useDev with appServerAddressDebug.

@@ -49,6 +49,11 @@ namespace Player
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
+            ["ChallengeObject.lockedPanel"] = new[] { "UISprite" },
+            ["ChallengeObject.startButton"] = new[] { "BoxCollider" },
+            ["ChallengeObject.statusIcon"] = new[] { "TweenRotation" },
+            ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
+            ["ChallengeManager.rootObject"] = new[] { "Camera" },
         };
 
         static void AddSceneComponents(Component root)
@@ -92,9 +97,17 @@ namespace Player
                 }
             }
             var challenges = c as ChallengeManager;
+            // No challenge map is loaded when the scene starts.
+            if (challenges != null) challenges.currentLoadedChallenges = ChallengeManager.ChallengeLocation.navigationMap;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)
                 {
+                    // The status icon's first child pulses a copy of its sprite.
+                    var pulse = o == null || o.statusIcon.transform.childCount == 0 ? null : o.statusIcon.transform.GetChild(0).gameObject;
+                    if (pulse != null && pulse.GetComponent<TweenAlpha>() == null) { if (pulse.GetComponent<UISprite>() == null) pulse.AddComponent<UISprite>(); pulse.AddComponent<TweenAlpha>(); }
+                    // The daily countdown's labels, found by name.
+                    foreach (var name in new[] { "Label - timeHours", "Label - timeMins" })
+                        if (o != null && o.dailyCountdown.transform.Find(name) == null) new GameObject(name, typeof(UILabel)).transform.SetParent(o.dailyCountdown.transform, false);
                     if (o == null || o.transform.parent.Find("path") != null) continue;
                     var path = new GameObject("path");
                     path.transform.SetParent(o.transform.parent, false);

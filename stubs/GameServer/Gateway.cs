@@ -74,6 +74,7 @@ namespace GameServer
                 case "GetShouldCensor": return Reply(1, "censor", false);
             }
             if (MoreMethods.Contains(method)) return More(method, f);
+            if (ChallengeMethods.Contains(method)) return Challenges(method, f);
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
             if (user == null) return Reply(-1, "msg", "Invalid token");
@@ -147,10 +148,12 @@ namespace GameServer
         {
             user.clientToken = Get(f, "token");
             user.session = Md5(Guid.NewGuid().ToString());
-            return Reply(1, "UserUID", user.id.ToString(), "UserName", user.name, "SessionToken", user.session,
-                "Email", "", "PictureUrl", "", "asset_url", AssetRoot, "finished_onboarding_tasks", "t",
+            var reply = Reply(1, "UserUID", user.id.ToString(), "UserName", user.name, "SessionToken", user.session,
+                "Email", "", "PictureUrl", "", "asset_url", AssetRoot,
                 "hasCreatedDesign", designs.Values.Any(d => d["OwnerUID"] == user.id.ToString()) ? 1 : 0,
                 "level_info", Level(user));
+            AddLoginTasks(user, reply);
+            return reply;
         }
 
         static Dictionary<string, object> Level(User user)

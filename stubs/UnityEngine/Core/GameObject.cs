@@ -123,9 +123,10 @@ namespace UnityEngine
                 foreach (var g in child.gameObject.SelfAndDescendants(includeInactive)) yield return g;
         }
         public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
-        public Component GetComponentInChildren(Type type, bool includeInactive) { return GetComponentsInChildren(type, includeInactive).FirstOrDefault(); }
+        // As in the engine, the object's own component is found whether or not the object is active.
+        public Component GetComponentInChildren(Type type, bool includeInactive) { return GetComponentsInChildren(type, true).FirstOrDefault(c => c.gameObject == this) ?? GetComponentsInChildren(type, includeInactive).FirstOrDefault(); }
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
-        public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
+        public T GetComponentInChildren<T>(bool includeInactive) { return (T)(object)GetComponentInChildren(typeof(T), includeInactive); }
         public Component[] GetComponentsInChildren(Type type) { return GetComponentsInChildren(type, false); }
         public Component[] GetComponentsInChildren(Type type, bool includeInactive)
         {

@@ -1,0 +1,189 @@
+// Plain stand-in of the game's server, continued: the server's own challenges (the training lab's, the daily
+// ones and the curriculum path) with their quizzes, its own TODO and onboarding tasks, and each user's progress
+// on them (challenge results, ratings, quiz answers, onboarding step, videos watched), answered from what was sent before.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace GameServer
+{
+    public sealed partial class Gateway
+    {
+        sealed class OwnChallenge
+        {
+            public int id, location, type, module = 1, rewardType, points; public string title, description;
+        }
+
+        sealed class QuizAnswer { public int id, question, tokens; public string challenge, text, reply; public bool correct, required; }
+
+        static readonly HashSet<string> ChallengeMethods = new HashSet<string> { "GetUserChallengeInfo", "GetPathChallenges",
+            "RateChallenge", "SearchCustomChallenges", "GetCustomChallenge", "GetAdvancedChallengeTags", "GetQuizData", "SubmitQuizAnswer",
+            "UserPlayedVideo", "SetOnboardingStep", "GetOnboardingTasks", "CompleteOnboardingTasks" };
+
+        // The server's challenges by the map location (ChallengeManager.ChallengeLocation) that lists them; the
+        // training lab's are bundled with the game too (Resources/challenges), the curriculum path's are sent.
+        static readonly OwnChallenge[] OwnChallenges = {
+            new OwnChallenge { id = 1, location = 0, type = 0, title = "Stack it up", description = "Build a tower", points = 20 },
+            new OwnChallenge { id = 2, location = 0, type = 0, title = "Colour it in", description = "Paint your tower", points = 20 },
+            new OwnChallenge { id = 3, location = 2, type = 2, title = "Daily build", description = "Make a bridge", points = 30 },
+            new OwnChallenge { id = 4, location = 1, type = 1, title = "Path: a house", description = "Build a house with a door", points = 40 },
+            new OwnChallenge { id = 5, location = 1, type = 7, title = "Path: shapes quiz", description = "What do you know about shapes?", points = 10 },
+        };
+
+        static readonly QuizAnswer[] Quiz = {
+            new QuizAnswer { id = 1, question = 1, challenge = "5", text = "A cube", reply = "Yes: six square faces", correct = true, required = true, tokens = 5 },
+            new QuizAnswer { id = 2, question = 1, challenge = "5", text = "A sphere", reply = "No: a sphere has no faces", required = true, tokens = 5 },
+        };
+
+        // The tasks of the first days (onboarding), then the daily ones that every user gets.
+        static readonly string[][] OwnOnboardingTasks = { new[] { "201", "Enter the training lab", "EnterTrainingLab", "10" }, new[] { "202", "Complete a challenge", "CompleteChallenge", "20" } };
+        bool ownTODOTasksAdded;
+
+        readonly Dictionary<string, string> ratings = new Dictionary<string, string>();
+        readonly HashSet<string> quizAnswered = new HashSet<string>(), videosPlayed = new HashSet<string>(), onboardingDone = new HashSet<string>();
+        readonly Dictionary<int, string> onboardingSteps = new Dictionary<int, string>();
+
+        Dictionary<string, object> Challenges(string method, Dictionary<string, string> f)
+        {
+            var user = Authenticated(f);
+            if (user == null) return Reply(-1, "msg", "Invalid token");
+            switch (method)
+            {
+                case "GetUserChallengeInfo": return UserChallengeInfo(user, Get(f, "challengeType"));
+                case "GetPathChallenges": return PathChallenges(user, Get(f, "language", "en"));
+                case "RateChallenge": return RateChallenge(user, f);
+                case "SearchCustomChallenges": return SearchCustomChallenges(f);
+                case "GetCustomChallenge":
+                    var c = challenges.FirstOrDefault(x => x["id"] == Get(f, "challengeId"));
+                    return c == null ? Fail("Challenge not found") : Reply(1, "challenge", new[] { ChallengeRow(c, user) });
+                case "GetAdvancedChallengeTags":
+                    var tags = challenges.Where(x => x["challenge_type"] == "5" && designs.ContainsKey(x["design_uid"]))
+                        .SelectMany(x => Get(designs[x["design_uid"]], "Tags").Split(';')).Where(t => t != "").Distinct()
+                        .Select(t => new Dictionary<string, object> { { "tag_text", t } }).ToArray();
+                    return tags.Length == 0 ? Fail("No tags") : Reply(1, "tags", tags);
+                case "GetQuizData": return QuizData(user, Get(f, "challengeID"));
+                case "SubmitQuizAnswer": return SubmitQuizAnswer(user, f);
+                case "UserPlayedVideo": videosPlayed.Add(user.id + ":" + Get(f, "videoType") + ":" + Get(f, "videoID")); return Reply(1);
+                case "SetOnboardingStep": onboardingSteps[user.id] = Get(f, "step"); return Reply(1);
+                case "GetOnboardingTasks":
+                    return Reply(1, "tasks", OwnOnboardingTasks.Select(t => new Dictionary<string, object> { { "id", t[0] }, { "title", t[1] }, { "objective", t[2] },
+                        { "points", t[3] }, { "onboarding", "t" }, { "i_value", null }, { "s_value", null }, { "parent_id", null }, { "cumulative", "f" }, { "icon_type", "" } }).ToArray());
+                default:
+                    onboardingDone.Add(user.id.ToString());
+                    return Reply(1, "todo_tasks", TODORows(user));
+            }
+        }
+
+        /// <summary>Whether the user watched the video (type and id as the game sends them).</summary>
+        public bool PlayedVideo(int userId, int videoType, string videoId) { return videosPlayed.Contains(userId + ":" + videoType + ":" + videoId); }
+
+        // The login's task fields: the daily tasks once the onboarding ones are done, else the progress on those.
+        void AddLoginTasks(User user, Dictionary<string, object> reply)
+        {
+            bool done = onboardingDone.Contains(user.id.ToString());
+            reply["finished_onboarding_tasks"] = done ? "t" : "f";
+            reply["todo_tasks"] = done ? TODORows(user) : OwnOnboardingTasks.Select(t => { var p = Progress(user, int.Parse(t[0])); return new Dictionary<string, object> {
+                { "todo_task_id", t[0] }, { "progress", p.progress.ToString() }, { "done", p.done ? "t" : "f" }, { "updated_at", p.updatedAt } }; }).ToArray();
+            string step;
+            if (onboardingSteps.TryGetValue(user.id, out step)) reply["onboarding_step"] = step;
+        }
+
+        object TODORows(User user)
+        {
+            if (!ownTODOTasksAdded)
+            {
+                ownTODOTasksAdded = true;
+                AddTODOTask(101, "Enter the training lab", "EnterTrainingLab", 10, 0, false);
+                AddTODOTask(102, "Complete a challenge", "CompleteChallenge", 20, 0, false);
+                AddTODOTask(103, "Watch a video", "WatchVideo", 10, 0, false);
+            }
+            return RefreshTODOTasks(user)["tasks"];
+        }
+
+        Dictionary<string, string> Progress(User user, OwnChallenge c)
+        {
+            Dictionary<string, string> uc;
+            return userChallenges.TryGetValue(user.id + ":" + c.id, out uc) ? uc : null;
+        }
+
+        Dictionary<string, object> UserChallengeInfo(User user, string location)
+        {
+            var rows = OwnChallenges.Where(c => c.location.ToString() == location && Progress(user, c) != null).Select(c => { var uc = Progress(user, c);
+                return new Dictionary<string, object> { { "challenges_id", c.id.ToString() }, { "design_uid", uc["user_design_uid"] }, { "status", uc["status"] },
+                    { "best_time_ms", null }, { "created_at", uc["uc_updated_at"] }, { "updated_at", uc["uc_updated_at"] } }; }).ToArray();
+            // An empty list is left out: the game reads an empty JSON array as no rows of any kind.
+            return rows.Length == 0 ? Reply(1, "challengeType", location) : Reply(1, "challengeType", location, "userChallenges", rows);
+        }
+
+        static Dictionary<string, object> OwnRow(OwnChallenge c)
+        {
+            return new Dictionary<string, object> { { "id", c.id.ToString() }, { "challenge_type", c.type.ToString() }, { "title", c.title }, { "english_title", c.title },
+                { "description", c.description }, { "sub_title", "" }, { "module", c.module.ToString() }, { "reward_type", c.rewardType.ToString() },
+                { "reward_value", c.points.ToString() }, { "design_uid", null } };
+        }
+
+        // The curriculum path (curriculum 0), each challenge with the user's result on it.
+        Dictionary<string, object> PathChallenges(User user, string language)
+        {
+            var rows = OwnChallenges.Where(c => c.location == 1).Select(c => {
+                var row = OwnRow(c);
+                var uc = Progress(user, c);
+                row["status"] = uc == null ? null : uc["status"];
+                row["user_design_uid"] = uc == null ? null : uc["user_design_uid"];
+                row["uc_created_at"] = row["uc_updated_at"] = uc == null ? null : uc["uc_updated_at"];
+                row["is_complete"] = uc == null ? "f" : uc["is_complete"];
+                return row; }).ToArray();
+            return Reply(1, "curriculum", "0", "language", language.Substring(0, 2), "challenges", rows);
+        }
+
+        Dictionary<string, object> ChallengeRow(Dictionary<string, string> c, User user)
+        {
+            var row = c.ToDictionary(p => p.Key, p => (object)p.Value);
+            var stars = ratings.Where(r => r.Key.EndsWith(":" + c["id"], StringComparison.Ordinal)).Select(r => int.Parse(r.Value)).ToList();
+            row["rate_count"] = stars.Count.ToString();
+            row["rate_sum"] = stars.Sum().ToString();
+            string mine;
+            row["my_rating"] = ratings.TryGetValue(user.id + ":" + c["id"], out mine) ? mine : "-1";
+            return row;
+        }
+
+        Dictionary<string, object> RateChallenge(User user, Dictionary<string, string> f)
+        {
+            int stars;
+            var id = Get(f, "challengeId");
+            if (!challenges.Any(c => c["id"] == id) || !int.TryParse(Get(f, "stars"), out stars) || stars < 1 || stars > 5) return Fail("Challenge not found");
+            ratings[user.id + ":" + id] = stars.ToString();
+            return Reply(1, "challengeId", id);
+        }
+
+        // Challenges made by users (AddUserChallenge) of the asked type, by title words and author, newest first.
+        Dictionary<string, object> SearchCustomChallenges(Dictionary<string, string> f)
+        {
+            var user = Authenticated(f);
+            var words = Get(f, "keywords").ToLowerInvariant();
+            int offset; int.TryParse(Get(f, "offset", "0"), out offset);
+            int limit; if (!int.TryParse(Get(f, "limit"), out limit) || limit <= 0) limit = int.MaxValue;
+            var rows = challenges.Where(c => c["challenge_type"] == Get(f, "challengeType") && c["title"].ToLowerInvariant().Contains(words)
+                    && (Get(f, "authorId") == "" || c["author_id"] == Get(f, "authorId")))
+                .Reverse().Skip(offset).Take(limit).Select(c => ChallengeRow(c, user)).ToArray();
+            return Reply(rows.Length == 0 ? 0 : 1, "challengeType", Get(f, "challengeType"), "offset", offset.ToString(), "challenges", rows);
+        }
+
+        Dictionary<string, object> QuizData(User user, string challenge)
+        {
+            var rows = Quiz.Where(a => a.challenge == challenge).Select(a => new Dictionary<string, object> { { "quiz_question_id", a.question.ToString() },
+                { "question", "Which shape is this?" }, { "is_required", a.required ? "t" : "f" }, { "answered", quizAnswered.Contains(user.id + ":" + a.question) ? "t" : "f" },
+                { "tokens", a.tokens.ToString() }, { "quiz_answer_id", a.id.ToString() }, { "answer", a.text }, { "reply", a.reply }, { "is_correct", a.correct ? "t" : "f" } }).ToArray();
+            return rows.Length == 0 ? Fail("No quiz") : Reply(1, "quiz", rows);
+        }
+
+        // A right answer to a question not answered before gives its tokens.
+        Dictionary<string, object> SubmitQuizAnswer(User user, Dictionary<string, string> f)
+        {
+            var a = Quiz.FirstOrDefault(x => x.id.ToString() == Get(f, "answerID") && x.question.ToString() == Get(f, "questionID"));
+            if (a == null) return Fail("Answer not found");
+            if (a.correct && quizAnswered.Add(user.id + ":" + a.question)) user.tokens += a.tokens;
+            return Reply(1, "reply", a.reply, "is_correct", a.correct ? "t" : "f");
+        }
+    }
+}

@@ -1,0 +1,48 @@
+using System.Linq;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The challenge rooms of the world map, entered from the Player's start after the login: the bundled
+    /// challenges of each room with the user's results that the server kept, and starting one of them.
+    /// </summary>
+    public class ChallengeMapTests
+    {
+        [Fact]
+        public void TrainingLabListsItsChallengesWithTheResultsTheServerKeptAndStartsOne()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                SocialManager sm = GamesTests.LogIn(server, "MapUser");
+                ChallengeManager cm = ChallengeManager.Instance;
+                // The first challenge was completed on another machine: the server holds the result.
+                sm.UpdateUserChallenge("", Challenge.CompleteStatus, 1, null, -1, false, true);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("UpdateUserChallenge")));
+
+                cm.EnterTutorialChallenges();
+                Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.firstChallenges]));
+                Assert.Equal(ChallengeManager.ChallengeLocation.firstChallenges, cm.currentLocation);
+                Assert.Equal(new[] { 1, 2 }, cm.challenges.Select(c => c.id).OrderBy(i => i));
+                Assert.Equal(Challenge.CompleteStatus, cm.challenges.Single(c => c.id == 1).Status);
+                Assert.Null(cm.challenges.Single(c => c.id == 2).Status);
+                Assert.True(cm.challengeMap.activeSelf);
+
+                // The start button of the open challenge starts it.
+                ChallengeObject next = cm.challengeObjects.First(o => o.challenge != null && o.challenge.id == 2);
+                Assert.False(next.loadingPanel.activeSelf);
+                next.startButton.OnClick();
+                Assert.Equal(2, cm.activeChallenge.id);
+                Assert.True(cm.cameThroughChallenge);
+                Assert.NotNull(cm.activeChallenge.UserChallenge);
+
+                // The daily room lists its own challenge.
+                cm.ExitChallengeMap();
+                cm.EnterDailyChallenges();
+                Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.dailyChallenges]));
+                Assert.Equal("Daily build", cm.challenges.Single().title);
+            }
+        }
+    }
+}
