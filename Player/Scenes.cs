@@ -53,6 +53,9 @@ namespace Player
             ["ChallengeObject.startButton"] = new[] { "BoxCollider" },
             ["ChallengeObject.statusIcon"] = new[] { "TweenRotation" },
             ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
+            ["TODOListUI.taskDisplayPrefab"] = new[] { "TODOTaskDisplay" },
+            ["TODOListUI.taskCompletePopupPrefab"] = new[] { "PopupTODOComplete" },
+            ["TODOListUI.popupNewTaskPrefab"] = new[] { "PopupTODONew" },
             ["ChallengeManager.rootObject"] = new[] { "Camera" },
         };
 
@@ -95,6 +98,15 @@ namespace Player
                     login.makersLogoTweener.to = Color.clear;
                     login.makersLogoTweener.enabled = false;
                 }
+            }
+            var todo = c as TODOList;
+            // The task list's prefabs run nothing until made, its popups are set while one is open, its progress goes red to green.
+            if (todo != null)
+            {
+                foreach (var prefab in new[] { todo.ui.taskDisplayPrefab, todo.ui.taskCompletePopupPrefab, todo.ui.popupNewTaskPrefab }) prefab.SetActive(false);
+                todo.ui.currentTaskCompletePopup = null;
+                todo.ui.currentNewTaskPopup = null;
+                todo.ui.progressColours = new[] { Color.red, Color.green };
             }
             var challenges = c as ChallengeManager;
             // No challenge map is loaded when the scene starts.

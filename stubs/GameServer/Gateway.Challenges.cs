@@ -35,8 +35,6 @@ namespace GameServer
             new QuizAnswer { id = 2, question = 1, challenge = "5", text = "A sphere", reply = "No: a sphere has no faces", required = true, tokens = 5 },
         };
 
-        // The tasks of the first days (onboarding), then the daily ones that every user gets.
-        static readonly string[][] OwnOnboardingTasks = { new[] { "201", "Enter the training lab", "EnterTrainingLab", "10" }, new[] { "202", "Complete a challenge", "CompleteChallenge", "20" } };
         bool ownTODOTasksAdded;
 
         readonly Dictionary<string, string> ratings = new Dictionary<string, string>();
@@ -45,6 +43,7 @@ namespace GameServer
 
         Dictionary<string, object> Challenges(string method, Dictionary<string, string> f)
         {
+            AddOwnTODOTasks();
             var user = Authenticated(f);
             if (user == null) return Reply(-1, "msg", "Invalid token");
             switch (method)
@@ -66,8 +65,9 @@ namespace GameServer
                 case "UserPlayedVideo": videosPlayed.Add(user.id + ":" + Get(f, "videoType") + ":" + Get(f, "videoID")); return Reply(1);
                 case "SetOnboardingStep": onboardingSteps[user.id] = Get(f, "step"); return Reply(1);
                 case "GetOnboardingTasks":
-                    return Reply(1, "tasks", OwnOnboardingTasks.Select(t => new Dictionary<string, object> { { "id", t[0] }, { "title", t[1] }, { "objective", t[2] },
-                        { "points", t[3] }, { "onboarding", "t" }, { "i_value", null }, { "s_value", null }, { "parent_id", null }, { "cumulative", "f" }, { "icon_type", "" } }).ToArray());
+                    return Reply(1, "tasks", todoTasks.Where(t => t.onboarding).Select(t => new Dictionary<string, object> { { "id", t.id.ToString() }, { "title", t.title },
+                        { "objective", t.objective }, { "points", t.points.ToString() }, { "onboarding", "t" }, { "i_value", null }, { "s_value", null },
+                        { "parent_id", null }, { "cumulative", "f" }, { "icon_type", "" } }).ToArray());
                 default:
                     onboardingDone.Add(user.id.ToString());
                     return Reply(1, "todo_tasks", TODORows(user));
@@ -82,22 +82,26 @@ namespace GameServer
         {
             bool done = onboardingDone.Contains(user.id.ToString());
             reply["finished_onboarding_tasks"] = done ? "t" : "f";
-            reply["todo_tasks"] = done ? TODORows(user) : OwnOnboardingTasks.Select(t => { var p = Progress(user, int.Parse(t[0])); return new Dictionary<string, object> {
-                { "todo_task_id", t[0] }, { "progress", p.progress.ToString() }, { "done", p.done ? "t" : "f" }, { "updated_at", p.updatedAt } }; }).ToArray();
+            reply["todo_tasks"] = done ? TODORows(user) : todoTasks.Where(t => t.onboarding).Select(t => { var p = Progress(user, t.id); return new Dictionary<string, object> {
+                { "todo_task_id", t.id.ToString() }, { "progress", p.progress.ToString() }, { "done", p.done ? "t" : "f" }, { "updated_at", p.updatedAt } }; }).ToArray();
             string step;
             if (onboardingSteps.TryGetValue(user.id, out step)) reply["onboarding_step"] = step;
         }
 
+        // The server's own tasks: those of the first days (onboarding, bundled with the game too), then the daily ones.
         object TODORows(User user)
         {
-            if (!ownTODOTasksAdded)
-            {
-                ownTODOTasksAdded = true;
-                AddTODOTask(101, "Enter the training lab", "EnterTrainingLab", 10, 0, false);
-                AddTODOTask(102, "Complete a challenge", "CompleteChallenge", 20, 0, false);
-                AddTODOTask(103, "Watch a video", "WatchVideo", 10, 0, false);
-            }
             return RefreshTODOTasks(user)["tasks"];
+        }
+
+        void AddOwnTODOTasks()
+        {
+            if (ownTODOTasksAdded) return;
+            ownTODOTasksAdded = true;
+            todoTasks.Add(new TODOTask { id = 201, title = "Enter the training lab", objective = "EnterTrainingLab", points = 10, onboarding = true });
+            AddTODOTask(101, "Visit the training lab", "EnterTrainingLab", 10, 0, false);
+            AddTODOTask(102, "Complete a challenge", "CompleteChallenge", 20, 0, false);
+            AddTODOTask(103, "Watch a video", "WatchVideo", 10, 0, false);
         }
 
         Dictionary<string, string> Progress(User user, OwnChallenge c)

@@ -12,7 +12,7 @@ namespace GameServer
     {
         sealed class TODOTask
         {
-            public int id, points, iValue; public string title, objective; public bool cumulative;
+            public int id, points, iValue; public string title, objective; public bool cumulative, onboarding;
         }
 
         sealed class UserTODOTask { public int progress; public bool done; public string updatedAt; }
@@ -131,9 +131,9 @@ namespace GameServer
         // The tasks of the day, each with the user's progress; they run until midnight UTC.
         Dictionary<string, object> RefreshTODOTasks(User user)
         {
-            if (todoTasks.Count == 0) return Fail("No tasks");
+            if (todoTasks.Count(t => !t.onboarding) == 0) return Fail("No tasks");
             var left = (DateTime.UtcNow.Date.AddDays(1) - DateTime.UtcNow).ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture);
-            var rows = todoTasks.Select(t => { var p = Progress(user, t.id); return new Dictionary<string, object> {
+            var rows = todoTasks.Where(t => !t.onboarding).Select(t => { var p = Progress(user, t.id); return new Dictionary<string, object> {
                 { "todo_task_id", t.id.ToString() }, { "title", t.title }, { "objective", t.objective }, { "points", t.points.ToString() },
                 { "i_value", t.iValue > 0 ? t.iValue.ToString() : null }, { "s_value", null }, { "progress", p.progress.ToString() },
                 { "cumulative", t.cumulative ? "t" : "f" }, { "parent_id", null }, { "done", p.done ? "t" : "f" }, { "icon_type", "" },

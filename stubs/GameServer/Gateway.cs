@@ -152,6 +152,7 @@ namespace GameServer
                 "Email", "", "PictureUrl", "", "asset_url", AssetRoot,
                 "hasCreatedDesign", designs.Values.Any(d => d["OwnerUID"] == user.id.ToString()) ? 1 : 0,
                 "level_info", Level(user));
+            AddOwnTODOTasks();
             AddLoginTasks(user, reply);
             return reply;
         }

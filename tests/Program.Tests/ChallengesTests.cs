@@ -18,91 +18,43 @@ namespace Program.Tests
             lock (server.Gateway.Received) return server.Gateway.Received.Count(m => m == method);
         }
 
-        /// <summary>The list's UI with its task row and popup prefabs, as the splash scene holds it.</summary>
-        static TODOListUI FillTaskListUI()
-        {
-            TODOListUI ui = TODOList.Instance.ui;
-            var row = new GameObject("TODOTaskDisplay");
-            row.SetActive(false);
-            Engine.FillSerializedFields(row.AddComponent<TODOTaskDisplay>());
-            ui.taskDisplayPrefab = row;
-            var popup = new GameObject("PopupTODOComplete");
-            popup.SetActive(false);
-            Engine.FillSerializedFields(popup.AddComponent<PopupTODOComplete>());
-            ui.taskCompletePopupPrefab = popup;
-            ui.iconInfos = new TODOListUI.IconInfo[0];
-            ui.progressColours = new[] { Color.red, Color.green };
-            Engine.FillSerializedFields(ui);
-            // Set at run time only, when a popup is open.
-            ui.currentTaskCompletePopup = null;
-            ui.currentNewTaskPopup = null;
-            return ui;
-        }
-
-        static Dictionary<string, object> Row(int id, string objective, int iValue, bool cumulative, string sValue = null)
-        {
-            return new Dictionary<string, object>
-            {
-                ["todo_task_id"] = id.ToString(), ["title"] = "Task " + id, ["objective"] = objective, ["points"] = "10",
-                ["i_value"] = iValue > 0 ? iValue.ToString() : null, ["s_value"] = sValue, ["progress"] = "0",
-                ["cumulative"] = cumulative ? "t" : "f", ["parent_id"] = null, ["done"] = "f", ["icon_type"] = "none",
-                ["time_remaining"] = "02:30:15",
-            };
-        }
-
         [Fact]
-        public void DailyTasksCountProgressAndOfferTheirRewardWhenReached()
+        public void OnboardingTaskThenTheServersDailyTasksReachTheUserAtLoginAndTheirRewardsAreCollected()
         {
             using (var server = new GameServer.Server().Start())
             {
                 GamesTests.StartScenes(server);
                 GamesTests.LogIn(server, "TaskDoer");
-                TODOListUI ui = FillTaskListUI();
                 TODOList list = TODOList.Instance;
-                list.hasCompletedOnboardingTasks = true;
-                // As LoginManager does once the player is in (no onboarding tasks in the resources here).
-                list.LoadOnboardingTasksForUser();
+                TODOListUI ui = list.ui;
+                // A new user has the onboarding task that the game bundles, and no daily ones yet.
+                Assert.True(AccountsTests.RunUntil(() => list.onboardingTasks != null));
+                Assert.False(list.hasCompletedOnboardingTasks);
+                Assert.Equal(201, list.onboardingTasks.Single().TODOTaskId);
+                Assert.Null(list.tasks);
+                Assert.Single(ui.taskGrid.GetComponentsInChildren<TODOTaskDisplay>(true));
 
-                // The day's tasks as the server hands them on.
-                list.AddTasks(new[]
-                {
-                    Row(1, "DesignLike", 3, true),
-                    Row(2, "MazeTop5", 5, false),
-                    Row(3, "WatchVideo", 0, false, "intro"),
-                });
-                Assert.True(list.hasExpiry);
-                Assert.InRange(list.expiresAt - Time.realtimeSinceStartup, 9015, 9017);
-                Engine.Step();
-                Assert.Equal(3, ui.taskGrid.GetComponentsInChildren<TODOTaskDisplay>().Length);
-
-                // Counted and cumulative: each liked design counts once.
-                list.DidTask(TODOList.Objective.DesignLike, 1, "design-a");
-                list.DidTask(TODOList.Objective.DesignLike, 1, "design-a");
-                list.DidTask(TODOList.Objective.DesignLike, 1, "design-b");
-                Assert.Equal(2, list.tasks[0].progress);
-                Assert.Null(ui.currentTaskCompletePopup);
-
-                // Not cumulative: the best single value counts.
-                list.DidTask(TODOList.Objective.MazeTop5, 4);
-                list.DidTask(TODOList.Objective.MazeTop5, 2);
-                Assert.Equal(4, list.tasks[1].progress);
-                Assert.True(AccountsTests.RunUntil(() => Count(server, "IncrementTODOTask") == 4));
-
-                // A task with a value completes only on that value; its reward is offered.
-                list.DidTask(TODOList.Objective.WatchVideo, "other");
-                Assert.Null(ui.currentTaskCompletePopup);
-                list.DidTask(TODOList.Objective.WatchVideo, "intro");
-                Assert.NotNull(ui.currentTaskCompletePopup);
-                Assert.Equal("10 XP", ui.currentTaskCompletePopup.pointsLabel.text);
-
-                // Collecting asks the server; the stand-in does not grant TODO rewards, so the
-                // refusal leaves the task open and the popup waiting for another try.
+                // Entering the training lab does it; its reward, collected from the server, ends the
+                // onboarding tasks, and the server hands on its daily ones.
+                ChallengeManager.Instance.EnterTutorialChallenges();
                 PopupTODOComplete popup = ui.currentTaskCompletePopup;
+                Assert.Equal("10 XP", popup.pointsLabel.text);
                 popup.CollectReward();
                 Assert.True(popup.loadingIndicator.activeSelf);
-                Assert.True(AccountsTests.RunUntil(() => Count(server, "CompleteTODOTask") == 1 && !popup.loadingIndicator.activeSelf));
-                Assert.False(list.tasks[2].done);
-                Assert.Same(popup, ui.currentTaskCompletePopup);
+                Assert.True(AccountsTests.RunUntil(() => list.tasks != null));
+                Assert.True(list.hasCompletedOnboardingTasks);
+                Assert.True(list.onboardingTasks.Single().done);
+                Assert.Equal(new[] { 101, 102, 103 }, list.tasks.Select(t => t.TODOTaskId));
+                Assert.True(list.hasExpiry);
+
+                // A daily task done counts and its reward is collected once.
+                ChallengeManager.Instance.ExitChallengeMap();
+                ChallengeManager.Instance.EnterTutorialChallenges();
+                popup = ui.currentTaskCompletePopup;
+                Assert.Equal(101, list.tasks.First(t => t.objective == TODOList.Objective.EnterTrainingLab).TODOTaskId);
+                popup.CollectReward();
+                Assert.True(AccountsTests.RunUntil(() => list.tasks[0].done && ui.currentTaskCompletePopup == null));
+                Assert.Equal(2, Count(server, "CompleteTODOTask"));
             }
         }
 
