@@ -99,6 +99,12 @@ namespace Player
                     login.makersLogoTweener.enabled = false;
                 }
             }
+            var help = c as HelpManager;
+            // The scene's videos: the challenge's and competition's own (their urls come with them), and the editor's help clips.
+            if (help != null)
+                help.videos = new[] { "challenge", "competition", "Group", "Snap", "Mirror", "Raise", "Rotate", "Scale", "Shear" }.Select(title => new ShortVideo {
+                    title = title, extension = ".mp4", videoType = title == "challenge" ? EnuVideoType.Challenge : title == "competition" ? EnuVideoType.Competition : EnuVideoType.Other,
+                    path = title == "challenge" || title == "competition" ? "" : "Videos/" + title + ".mp4" }).ToArray();
             var todo = c as TODOList;
             // The task list's prefabs run nothing until made, its popups are set while one is open, its progress goes red to green.
             if (todo != null)

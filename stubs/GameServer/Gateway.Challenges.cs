@@ -75,7 +75,7 @@ namespace GameServer
         }
 
         /// <summary>Whether the user watched the video (type and id as the game sends them).</summary>
-        public bool PlayedVideo(int userId, int videoType, string videoId) { return videosPlayed.Contains(userId + ":" + videoType + ":" + videoId); }
+        public bool PlayedVideo(int userId, string videoType, string videoId) { return videosPlayed.Contains(userId + ":" + videoType + ":" + videoId); }
 
         // The login's task fields: the daily tasks once the onboarding ones are done, else the progress on those.
         void AddLoginTasks(User user, Dictionary<string, object> reply)
