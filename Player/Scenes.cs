@@ -28,7 +28,8 @@ namespace Player
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
                 "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
-                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer" },
+                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
+                "MazeMaker", "GameKit" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
                 "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager" },
         };
@@ -54,9 +55,14 @@ namespace Player
             ["ChallengeObject.statusIcon"] = new[] { "TweenRotation" },
             ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
             ["TODOListUI.taskDisplayPrefab"] = new[] { "TODOTaskDisplay" },
+            ["GameMaker.clickMarker"] = new[] { "Animator" },
+            ["UserSettings.descriptionInput"] = new[] { "SL_NGUIInput" },
+            ["MazeMaker.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
+            ["MazeMaker.ghost"] = new[] { "Animator" },
+            ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
             ["TODOListUI.taskCompletePopupPrefab"] = new[] { "PopupTODOComplete" },
             ["TODOListUI.popupNewTaskPrefab"] = new[] { "PopupTODONew" },
-            ["ChallengeManager.rootObject"] = new[] { "Camera" },
+            ["ChallengeManager.rootObject"] = new[] { "Camera", "UICamera" },
         };
 
         static void AddSceneComponents(Component root)
@@ -99,6 +105,29 @@ namespace Player
                     login.makersLogoTweener.enabled = false;
                 }
             }
+            // The game maker lists the scene's games, the maze first; a game kit runs each script command with its asset.
+            var maker = c as GameMaker;
+            if (maker != null)
+                maker.games = new MakerGame[] { UnityEngine.Object.FindObjectOfType<MazeMaker>(true), UnityEngine.Object.FindObjectOfType<GameKit>(true) };
+            var kit = c as GameKit;
+            if (kit != null)
+            {
+                kit.commandDictionary = new CommandDictionary();
+                foreach (var command in new[] { "Add Points:AddScore", "Win Game:WinGame", "Lose Game:LoseGame", "Hide:CommandHide", "Reveal:CommandReveal",
+                    "Move By:CommandMove", "Show Quiz Question:CommandShowQuizQuestion", "Display Challenge:CommandDisplayChallenge", "Go To Challenge:CommandGotoChallenge",
+                    "Display Design:CommandDisplayDesign", "New Design:CommandNewDesign", "Destroy Colour:DestroyColour", "Say:Say", "Display Image:DisplayImage" })
+                    kit.commandDictionary.Add(command.Split(':')[0], (CommandInvoke)ScriptableObject.CreateInstance(TypeOf(command.Split(':')[1])));
+            }
+            // The heroes that walk the games speak with the game's voice.
+            foreach (var hero in c.GetComponentsInChildren<Hero>(true)) if (hero.voiceName == "") hero.voiceName = "VK";
+            // The world's buildings: the hero walks to a door and goes in.
+            if (c is IsoWorld)
+                foreach (var type in new[] { DoorType.daily, DoorType.curriculum, DoorType.academy, DoorType.game })
+                {
+                    var door = new GameObject("Door " + type).AddComponent<DoorEnterTrigger>();
+                    door.transform.SetParent(c.transform, false);
+                    door.doorType = type;
+                }
             var help = c as HelpManager;
             // The scene's videos: the challenge's and competition's own (their urls come with them), and the editor's help clips.
             if (help != null)

@@ -51,6 +51,10 @@ public class DoorEnterTrigger : MonoBehaviour
             case DoorType.academy:
                 ChallengeManager.Instance.EnterTutorialChallenges();
                 break;
+            // The game cabinet opens the game browser on the maze, the first of the game maker's games.
+            case DoorType.game:
+                GameMaker.Instance.OpenGameBrowser(GameMaker.Instance.games[0]);
+                break;
             default:
                 Debug.Log("DoorEnterTrigger: entered " + doorType);
                 break;

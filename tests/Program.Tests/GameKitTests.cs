@@ -100,21 +100,9 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 GamesTests.StartScenes(server);
-                // The editor scene's game kit, its avatar a hero that walks the game, and the
+                // The start scene's game kit (GameMaker.games[1]), its avatar a hero that walks the game, and the
                 // commands the scripts name.
-                var kitGo = new GameObject("GameKit");
-                kitGo.SetActive(false);
-                var kit = kitGo.AddComponent<GameKit>();
-                kit.avatar = new GameObject("Avatar", typeof(Animator), typeof(MazeAvatar));
-                kit.avatar.AddComponent<Hero>().voiceName = "VK";
-                kit.commandDictionary = new CommandDictionary
-                {
-                    { Script.CommandAddPoints.name, ScriptableObject.CreateInstance<AddScore>() },
-                    { Script.CommandWin.name, ScriptableObject.CreateInstance<WinGame>() },
-                    { Script.CommandLose.name, ScriptableObject.CreateInstance<LoseGame>() },
-                };
-                Engine.FillSerializedFields(kit);
-                kitGo.SetActive(true);
+                var kit = (GameKit)GameMaker.Instance.games[1];
                 GameMaker.Instance.activeGame = kit;
                 DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.playGame;
 

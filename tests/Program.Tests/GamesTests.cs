@@ -92,17 +92,10 @@ namespace Program.Tests
             }
         }
 
-        /// <summary>The maze game of the editor scene, with its avatar (a hero that walks the maze).</summary>
+        /// <summary>The maze game of the start scene (GameMaker.games[0]), with its avatar (a hero that walks the maze), made the active game.</summary>
         internal static MazeMaker MakeMaze()
         {
-            var go = new GameObject("MazeMaker");
-            go.SetActive(false);
-            var maze = go.AddComponent<MazeMaker>();
-            maze.avatar = new GameObject("MazeAvatar", typeof(Animator), typeof(MazeAvatar));
-            maze.avatar.AddComponent<Hero>().voiceName = "VK";
-            maze.ghost = new GameObject("Ghost", typeof(Animator));
-            Engine.FillSerializedFields(maze);
-            go.SetActive(true);
+            var maze = (MazeMaker)GameMaker.Instance.games[0];
             GameMaker.Instance.activeGame = maze;
             return maze;
         }
