@@ -47,6 +47,9 @@ namespace Player
             if (type == null) return;
             var c = prefab.AddComponent(type);
             Engine.FillSerializedFields(c);
+            // What the scene tables give such an object, a prefab gives it too, its parts filled as loading it does.
+            Scenes.AddSceneComponents(c);
+            foreach (var part in prefab.GetComponentsInChildren<MonoBehaviour>(true)) Engine.FillSerializedFields(part, 1);
         }
     }
 }

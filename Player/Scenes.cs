@@ -56,6 +56,7 @@ namespace Player
             ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
             ["TODOListUI.taskDisplayPrefab"] = new[] { "TODOTaskDisplay" },
             ["GameMaker.clickMarker"] = new[] { "Animator" },
+            ["QuizDisplay.answerPrefab"] = new[] { "QuizAnswerUIUnit" },
             ["UserSettings.descriptionInput"] = new[] { "SL_NGUIInput" },
             ["MazeMaker.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
             ["MazeMaker.ghost"] = new[] { "Animator" },
@@ -65,7 +66,7 @@ namespace Player
             ["ChallengeManager.rootObject"] = new[] { "Camera", "UICamera" },
         };
 
-        static void AddSceneComponents(Component root)
+        internal static void AddSceneComponents(Component root)
         {
             foreach (var c in root.GetComponentsInChildren<Component>(true))
                 foreach (var entry in SceneComponents)
@@ -108,7 +109,11 @@ namespace Player
             // The game maker lists the scene's games, the maze first; a game kit runs each script command with its asset.
             var maker = c as GameMaker;
             if (maker != null)
+            {
                 maker.games = new MakerGame[] { UnityEngine.Object.FindObjectOfType<MazeMaker>(true), UnityEngine.Object.FindObjectOfType<GameKit>(true) };
+                // No game is active or paused when the scene starts.
+                maker.activeGame = maker.pausedGame = null;
+            }
             var kit = c as GameKit;
             if (kit != null)
             {

@@ -27,13 +27,17 @@ namespace GameServer
             new OwnChallenge { id = 2, location = 0, type = 0, title = "Colour it in", description = "Paint your tower", points = 20 },
             new OwnChallenge { id = 3, location = 2, type = 2, title = "Daily build", description = "Make a bridge", points = 30 },
             new OwnChallenge { id = 4, location = 1, type = 1, title = "Path: a house", description = "Build a house with a door", points = 40 },
-            new OwnChallenge { id = 5, location = 1, type = 7, title = "Path: shapes quiz", description = "What do you know about shapes?", points = 10 },
+            new OwnChallenge { id = 5, location = 2, type = 7, title = "Shapes quiz", description = "What do you know about shapes?", points = 10 },
         };
 
+        // The quiz of challenge 5: each row one answer of a question.
         static readonly QuizAnswer[] Quiz = {
             new QuizAnswer { id = 1, question = 1, challenge = "5", text = "A cube", reply = "Yes: six square faces", correct = true, required = true, tokens = 5 },
             new QuizAnswer { id = 2, question = 1, challenge = "5", text = "A sphere", reply = "No: a sphere has no faces", required = true, tokens = 5 },
+            new QuizAnswer { id = 3, question = 2, challenge = "5", text = "Three", reply = "No: that is a triangle", required = true, tokens = 5 },
+            new QuizAnswer { id = 4, question = 2, challenge = "5", text = "Four", reply = "Yes: four equal sides", correct = true, required = true, tokens = 5 },
         };
+        static readonly string[] Questions = { "Which shape has six square faces?", "How many sides has a square?" };
 
         bool ownTODOTasksAdded;
 
@@ -176,7 +180,7 @@ namespace GameServer
         Dictionary<string, object> QuizData(User user, string challenge)
         {
             var rows = Quiz.Where(a => a.challenge == challenge).Select(a => new Dictionary<string, object> { { "quiz_question_id", a.question.ToString() },
-                { "question", "Which shape is this?" }, { "is_required", a.required ? "t" : "f" }, { "answered", quizAnswered.Contains(user.id + ":" + a.question) ? "t" : "f" },
+                { "question", Questions[a.question - 1] }, { "is_required", a.required ? "t" : "f" }, { "answered", quizAnswered.Contains(user.id + ":" + a.question) ? "t" : "f" },
                 { "tokens", a.tokens.ToString() }, { "quiz_answer_id", a.id.ToString() }, { "answer", a.text }, { "reply", a.reply }, { "is_correct", a.correct ? "t" : "f" } }).ToArray();
             return rows.Length == 0 ? Fail("No quiz") : Reply(1, "quiz", rows);
         }

@@ -41,7 +41,7 @@ namespace Program.Tests
                 cm.ExitChallengeMap();
                 cm.EnterDailyChallenges();
                 Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.dailyChallenges]));
-                Assert.Equal("Daily build", cm.challenges.Single().title);
+                Assert.Equal(new[] { "Daily build", "Shapes quiz" }, cm.challenges.Select(c => c.title).OrderBy(t => t));
             }
         }
     }

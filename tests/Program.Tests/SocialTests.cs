@@ -336,7 +336,7 @@ namespace Program.Tests
                 // The day's tasks, asked for as the list does when the last ones expire.
                 sm.RefreshTODOTasks(HandleSocialEvents.Instance.gameObject);
                 Assert.True(AccountsTests.RunUntil(() => list.tasks != null));
-                Assert.Equal(7, list.tasks.Single().TODOTaskId);
+                Assert.Equal(7, list.tasks.First().TODOTaskId);
                 Assert.True(list.hasExpiry);
 
                 // Two liked designs reach the target; the server counts them and grants the reward.
