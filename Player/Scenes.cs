@@ -31,7 +31,7 @@ namespace Player
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
                 "MazeMaker", "GameKit" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager" },
+                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager", "ReplayManager" },
         };
 
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every

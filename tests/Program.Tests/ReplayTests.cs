@@ -9,17 +9,6 @@ namespace Program.Tests
     /// </summary>
     public class ReplayTests
     {
-        /// <summary>The replayer of the editor scene.</summary>
-        static ReplayManager MakeReplayManager()
-        {
-            var go = new GameObject("ReplayManager");
-            go.SetActive(false);
-            var replay = go.AddComponent<ReplayManager>();
-            Engine.FillSerializedFields(replay);
-            go.SetActive(true);
-            return replay;
-        }
-
         static TimerDisplay MakeTimer()
         {
             var go = new GameObject("TimerDisplay");
@@ -36,7 +25,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 GamesTests.StartScenes(server);
-                ReplayManager replay = MakeReplayManager();
+                ReplayManager replay = ReplayManager.Instance;
                 replay.learnMaxTime = 30;
                 TimerDisplay timer = MakeTimer();
                 // The editor's colour picker, hidden until opened (an open one holds the countdown).
