@@ -133,6 +133,14 @@ namespace Player
                     door.transform.SetParent(c.transform, false);
                     door.doorType = type;
                 }
+            // Each challenge list of the scene searches its own kind; the game browser's, the active game's.
+            if (c is ChallengeBrowser) ((ChallengeBrowser)c).missionScroller.challengeType = Challenge.ChallengeType.userChallenges;
+            if (c is GameBrowser) ((GameBrowser)c).gameScroller.challengeType = Challenge.ChallengeType.none;
+            if (c is ChallengeManager)
+            {
+                ((ChallengeManager)c).advancedScroller.challengeType = Challenge.ChallengeType.advanced;
+                ((ChallengeManager)c).videoScroller.challengeType = Challenge.ChallengeType.video;
+            }
             var help = c as HelpManager;
             // The scene's videos: the challenge's and competition's own (their urls come with them), and the editor's help clips.
             if (help != null)

@@ -174,7 +174,11 @@ namespace GameServer
             var rows = challenges.Where(c => c["challenge_type"] == Get(f, "challengeType") && c["title"].ToLowerInvariant().Contains(words)
                     && (Get(f, "authorId") == "" || c["author_id"] == Get(f, "authorId")))
                 .Reverse().Skip(offset).Take(limit).Select(c => ChallengeRow(c, user)).ToArray();
-            return Reply(rows.Length == 0 ? 0 : 1, "challengeType", Get(f, "challengeType"), "offset", offset.ToString(), "challenges", rows);
+            // The reply names the list that it fills by the server's own numbers: 5 the game browser's mazes, 12 the pro
+            // training room, 13 the video room, 0 the challenge gallery.
+            var sent = Get(f, "challengeType");
+            var list = sent == "3" ? "5" : sent == "5" ? "12" : sent == "4" ? "13" : "0";
+            return rows.Length == 0 ? Reply(0, "challengeType", list, "offset", offset.ToString()) : Reply(1, "challengeType", list, "offset", offset.ToString(), "challenges", rows);
         }
 
         Dictionary<string, object> QuizData(User user, string challenge)
