@@ -53,7 +53,7 @@ namespace Player
             ["ChallengeObject.lockedPanel"] = new[] { "UISprite" },
             ["ChallengeObject.startButton"] = new[] { "BoxCollider" },
             ["ChallengeObject.statusIcon"] = new[] { "TweenRotation" },
-            ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
+            ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["TODOListUI.taskDisplayPrefab"] = new[] { "TODOTaskDisplay" },
             ["GameMaker.clickMarker"] = new[] { "Animator" },
             ["QuizDisplay.answerPrefab"] = new[] { "QuizAnswerUIUnit" },

@@ -44,5 +44,47 @@ namespace Program.Tests
                 Assert.Equal(new[] { "Daily build", "Shapes quiz" }, cm.challenges.Select(c => c.title).OrderBy(t => t));
             }
         }
+
+        [Fact]
+        public void CurriculumDoorOpensTheCheckpointThatRefusesAWrongClassCode()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                GamesTests.LogIn(server, "Pupil");
+                ChallengeManager cm = ChallengeManager.Instance;
+                // A user with no class code is sent to the checkpoint, not into the curriculum.
+                cm.EnterCurriculumChallenges();
+                Assert.NotEqual(ChallengeManager.ChallengeLocation.curriculumChallenges, cm.currentLocation);
+                Assert.True(cm.checkpointClassCode.activeSelf);
+
+                int idx = LoginManager.Instance.visibleIdx;
+                cm.checkpointClassCodeInput[idx].value = "WRONG1";
+                cm.CheckpointSubmitClassCode();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("VerifyClassCode") && !cm.checkpointClassCodeLoadingPanel[idx].activeSelf));
+                Assert.True(cm.checkpointClassCode.activeSelf);
+                Assert.False(cm.checkpointRealNamePanel.activeSelf);
+            }
+        }
+
+        [Fact]
+        public void ProTrainingRoomListsTheProTrainingChallengesTheServerHolds()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                SocialManager sm = GamesTests.LogIn(server, "Pro");
+                sm.AddUserChallenge("Pro rocket", "Watch and learn", (int)EnuDesignType.Shaper, "rocket-design", (int)Challenge.ChallengeType.advanced, HandleSocialEvents.Instance.gameObject);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("AddUserChallenge")));
+                ChallengeManager cm = ChallengeManager.Instance;
+
+                cm.OpenChallengeChoice();
+                cm.GoToAdvancedChallenges();
+                Assert.True(cm.advancedPanel.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("GetAdvancedChallengeTags") && !cm.fetchingTagInfo));
+                Assert.True(AccountsTests.RunUntil(() => cm.advancedScroller._searched.Count == 1));
+                Assert.Equal("Pro rocket", ((Challenge)cm.advancedScroller._searched[0]).title);
+            }
+        }
     }
 }
