@@ -29,7 +29,7 @@ namespace Player
                 "PopupTutorials", "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
-                "ShapePanelManager", "MaskedMakers" },
+                "ShapePanelManager", "MaskedMakers", "MazeMaker", "GameKit" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
                 "HeroEditor", "Controller", "VoxelPanelManager",
                 "TextPanelState", "PrecisionToolUIManager", "WarningManager", "HighlightManager", "GearsManager", "ReplayManager", "Colours", "PopulateAssets", "CompleteStepsHandler", "World" },
@@ -115,6 +115,19 @@ namespace Player
             ["Controller.troll"] = new[] { "UMA.UMADynamicAvatar" },
             // The hero walks the world with a navigation agent.
             ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
+            ["ChallengeObject.lockedPanel"] = new[] { "UISprite" },
+            ["ChallengeObject.startButton"] = new[] { "BoxCollider" },
+            ["ChallengeObject.statusIcon"] = new[] { "TweenRotation" },
+            ["TODOListUI.taskDisplayPrefab"] = new[] { "TODOTaskDisplay" },
+            ["GameMaker.clickMarker"] = new[] { "Animator" },
+            ["QuizDisplay.answerPrefab"] = new[] { "QuizAnswerUIUnit" },
+            ["UserSettings.descriptionInput"] = new[] { "SL_NGUIInput" },
+            ["MazeMaker.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
+            ["MazeMaker.ghost"] = new[] { "Animator" },
+            ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
+            ["TODOListUI.taskCompletePopupPrefab"] = new[] { "PopupTODOComplete" },
+            ["TODOListUI.popupNewTaskPrefab"] = new[] { "PopupTODONew" },
+            ["ChallengeManager.rootObject"] = new[] { "Camera", "UICamera" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
@@ -130,12 +143,13 @@ namespace Player
         };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
-        public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData" };
+        public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
+            "GameMaker.activeGame", "GameMaker.pausedGame" };
 
         /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
         public const int GalleryTiles = 12;
 
-        static void AddSceneComponents(Component root)
+        internal static void AddSceneComponents(Component root)
         {
             foreach (var c in root.GetComponentsInChildren<Component>(true))
                 foreach (var entry in SceneComponents)
@@ -363,10 +377,64 @@ namespace Player
                 news.newsScrollBar.AddComponent<UIScrollBar>();
                 Engine.FillSerializedFields(news.newsItemPrefab.AddComponent<NewsItem>(), 1);
             }
+            // The game maker lists the scene's games, the maze first; a game kit runs each script command with its asset.
+            var maker = c as GameMaker;
+            if (maker != null)
+                maker.games = new MakerGame[] { UnityEngine.Object.FindObjectOfType<MazeMaker>(true), UnityEngine.Object.FindObjectOfType<GameKit>(true) };
+            var kit = c as GameKit;
+            if (kit != null)
+            {
+                kit.commandDictionary = new CommandDictionary();
+                foreach (var command in new[] { "Add Points:AddScore", "Win Game:WinGame", "Lose Game:LoseGame", "Hide:CommandHide", "Reveal:CommandReveal",
+                    "Move By:CommandMove", "Show Quiz Question:CommandShowQuizQuestion", "Display Challenge:CommandDisplayChallenge", "Go To Challenge:CommandGotoChallenge",
+                    "Display Design:CommandDisplayDesign", "New Design:CommandNewDesign", "Destroy Colour:DestroyColour", "Say:Say", "Display Image:DisplayImage" })
+                    kit.commandDictionary.Add(command.Split(':')[0], (CommandInvoke)ScriptableObject.CreateInstance(TypeOf(command.Split(':')[1])));
+            }
+            // The heroes that walk the games speak with the game's voice.
+            foreach (var walker in c.GetComponentsInChildren<Hero>(true)) if (walker.voiceName == "") walker.voiceName = "VK";
+            // The world's buildings: the hero walks to a door and goes in.
+            if (c is IsoWorld)
+                foreach (var type in new[] { DoorType.daily, DoorType.curriculum, DoorType.academy, DoorType.game })
+                {
+                    var door = new GameObject("Door " + type).AddComponent<DoorEnterTrigger>();
+                    door.transform.SetParent(c.transform, false);
+                    door.doorType = type;
+                }
+            // Each challenge list of the scene searches its own kind; the game browser's, the active game's.
+            if (c is ChallengeBrowser) ((ChallengeBrowser)c).missionScroller.challengeType = Challenge.ChallengeType.userChallenges;
+            if (c is GameBrowser) ((GameBrowser)c).gameScroller.challengeType = Challenge.ChallengeType.none;
+            if (c is ChallengeManager)
+            {
+                ((ChallengeManager)c).advancedScroller.challengeType = Challenge.ChallengeType.advanced;
+                ((ChallengeManager)c).videoScroller.challengeType = Challenge.ChallengeType.video;
+            }
+            var help = c as HelpManager;
+            // The scene's videos: the challenge's and competition's own (their urls come with them), and the editor's help clips.
+            if (help != null)
+                help.videos = new[] { "challenge", "competition", "Group", "Snap", "Mirror", "Raise", "Rotate", "Scale", "Shear" }.Select(title => new ShortVideo {
+                    title = title, extension = ".mp4", videoType = title == "challenge" ? EnuVideoType.Challenge : title == "competition" ? EnuVideoType.Competition : EnuVideoType.Other,
+                    path = title == "challenge" || title == "competition" ? "" : "Videos/" + title + ".mp4" }).ToArray();
+            var todo = c as TODOList;
+            // The task list's prefabs run nothing until made, its popups are set while one is open, its progress goes red to green.
+            if (todo != null)
+            {
+                foreach (var prefab in new[] { todo.ui.taskDisplayPrefab, todo.ui.taskCompletePopupPrefab, todo.ui.popupNewTaskPrefab }) prefab.SetActive(false);
+                todo.ui.currentTaskCompletePopup = null;
+                todo.ui.currentNewTaskPopup = null;
+                todo.ui.progressColours = new[] { Color.red, Color.green };
+            }
             var challenges = c as ChallengeManager;
+            // No challenge map is loaded when the scene starts.
+            if (challenges != null) challenges.currentLoadedChallenges = ChallengeManager.ChallengeLocation.navigationMap;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)
                 {
+                    // The status icon's first child pulses a copy of its sprite.
+                    var pulse = o == null || o.statusIcon.transform.childCount == 0 ? null : o.statusIcon.transform.GetChild(0).gameObject;
+                    if (pulse != null && pulse.GetComponent<TweenAlpha>() == null) { if (pulse.GetComponent<UISprite>() == null) pulse.AddComponent<UISprite>(); pulse.AddComponent<TweenAlpha>(); }
+                    // The daily countdown's labels, found by name.
+                    foreach (var name in new[] { "Label - timeHours", "Label - timeMins" })
+                        if (o != null && o.dailyCountdown.transform.Find(name) == null) new GameObject(name, typeof(UILabel)).transform.SetParent(o.dailyCountdown.transform, false);
                     if (o == null || o.transform.parent.Find("path") != null) continue;
                     var path = new GameObject("path");
                     path.transform.SetParent(o.transform.parent, false);
