@@ -138,12 +138,26 @@ namespace Player
                     new GameObject(part).transform.SetParent(editorRefs.doodlerPainter.transform, false);
             }
             if (c is CompleteStepsHandler) ((CompleteStepsHandler)c).completeMasterPanel.SetActive(false);
+            if (c is MeshImporter) ((MeshImporter)c).panel.SetActive(false);
+            if (c is ShapeExplorer) ((ShapeExplorer)c).rootObject.SetActive(false);
             if (c is ShapeEditor) ((ShapeEditor)c).meshCreator.SetActive(false);
+            // The precision tool's side panels for position and rotation, hidden until their tool opens.
+            var precision = c as PrecisionToolUIManager;
+            if (precision != null)
+                foreach (var panel in new[] { PrecisionUIType.Position, PrecisionUIType.Rotation })
+                {
+                    var go = new GameObject(panel + " panel");
+                    go.transform.SetParent(precision.transform, false);
+                    go.SetActive(false);
+                    var ui = (PrecisionToolUIBase)go.AddComponent(TypeOf(panel == PrecisionUIType.Position ? "PrecisePositionUI" : "PreciseRotationUI"));
+                    Engine.FillSerializedFields(ui, 2);
+                    precision.precisionSideUIDict[panel] = ui;
+                }
             var dimensions = c as DimensionsManager;
             if (dimensions != null)
             {
                 var label = dimensions.GetComponentInChildren<DimensionLabelUI>(true);
-                if (label != null) label.squashDetection.gameObject.AddComponent<TriggerOnSizeThreshold>();
+                if (label != null) Engine.FillSerializedFields(label.squashDetection.gameObject.AddComponent<TriggerOnSizeThreshold>(), 1);
             }
             var editor = c as ShapeManager;
             if (editor != null)
@@ -177,8 +191,9 @@ namespace Player
                     foreach (var part in new[] { "Icon", "ForLabelPositioning", "dragOrigin", "Background" })
                         new GameObject(part).transform.SetParent(prefab.transform, false);
                     prefab.transform.GetChild(0).gameObject.AddComponent<UISprite>();
-                    var typeComponent = type == ShapeUIType.ScaleIcon ? "ResizeSwap" : type == ShapeUIType.MenuIcon ? "MenuControl" : type == ShapeUIType.FlipIcon ? "UIButtonSelectable" : null;
+                    var typeComponent = type == ShapeUIType.ScaleIcon ? "ResizeSwap" : type == ShapeUIType.MenuIcon ? "MenuControl" : null;
                     if (typeComponent != null) Engine.FillSerializedFields(prefab.AddComponent(TypeOf(typeComponent)), 1);
+                    Engine.FillSerializedFields(prefab.AddComponent<UIButtonSelectable>(), 1);
                     editor.shapeUIPrefabs[type] = prefab;
                 }
             }

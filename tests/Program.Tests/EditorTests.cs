@@ -644,5 +644,65 @@ namespace Program.Tests
                 Assert.Equal(cubeAt.y + 10, cube.transform.position.y, 3);
             }
         }
+
+        [Fact]
+        public void DimensionLabelsShowTheSelectionsSizeInTheUnitsChosenInTheSettings()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                DimensionsManager dimensions = DimensionsManager.Instance;
+                UIInput width = dimensions.InSceneUIDictionary[InSceneUIType.Width].uiInput;
+                UIInput height = dimensions.InSceneUIDictionary[InSceneUIType.Height].uiInput;
+                Assert.Equal("10.0 [sup]mm", width.value);
+
+                editor.ScaleShapeTo(DimensionType.Y, 25.4f);
+                editor.ActionComplete();
+                dimensions.UpdateNow();
+                Assert.Equal("25.4 [sup]mm", height.value);
+
+                // Inches, chosen in the settings (the toggle's handler).
+                UserSettings.Instance.measurementSystemToggle.value = false;
+                UserSettings.Instance.OnMeasurementsToggled();
+                dimensions.UpdateNow();
+                Assert.Equal(1, PlayerPrefs.GetInt("imperialMeasurements"));
+                Assert.Equal("1.00 \"", height.value);
+                Assert.Equal("0.39 \"", width.value);
+            }
+        }
+
+        // One key pressed for a frame (with the keys held beside it), then released, as the desktop input reads it.
+        static void Press(KeyCode key, params KeyCode[] held)
+        {
+            foreach (KeyCode k in held) Input.SetKey(k, true);
+            Input.SetKey(key, true);
+            Engine.Step(0.02f);
+            Input.SetKey(key, false);
+            foreach (KeyCode k in held) Input.SetKey(k, false);
+            for (int i = 0; i < 3; i++) Engine.Step(0.02f);
+        }
+
+        [Fact]
+        public void DeleteKeyRemovesTheSelectionControlZBringsItBackControlYAgainAndAnArrowKeyNudges()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                Press(KeyCode.Delete);
+                Assert.Single(editor.shapeCanvas.shapesDict);
+                Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(2, editor.shapeCanvas.shapesDict.Count);
+                Press(KeyCode.Y, KeyCode.LeftControl);
+                Assert.Single(editor.shapeCanvas.shapesDict);
+                Vector3 at = cylinder.transform.position;
+                editor.SelectOrDeselectShape(cylinder, false, false, true);
+                Press(KeyCode.UpArrow);
+                Assert.NotEqual(at, cylinder.transform.position);
+            }
+        }
 }
 }
