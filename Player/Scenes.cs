@@ -57,6 +57,7 @@ namespace Player
             ["PaletteColor"] = new[] { "MeshRenderer" },
             ["ReferenceManagerEditor.baseInnerRenderer"] = new[] { "BoxCollider" },
             ["ReferenceManagerEditor.simplePlatformObject"] = new[] { "MeshRenderer" },
+            ["ReferenceManagerStart.bendShapePanel"] = new[] { "UISlider" },
             ["ReferenceManagerStart.toolsTabButton"] = new[] { "UISprite" },
             ["ReferenceManagerStart.workspaceTabButton"] = new[] { "UISprite" },
             ["ReferenceManagerStart.challengeTabButton"] = new[] { "UISprite" },
@@ -117,6 +118,7 @@ namespace Player
             if (startRefs != null)
             {
                 startRefs.challengePanel.SetActive(false);
+                startRefs.bendShapePanel.SetActive(false);
                 // The palette's swatches, each in its own colour.
                 var colours = new[] { Color.white, Color.green, Color.blue, Color.red, Color.yellow, Color.cyan, Color.magenta, Color.grey, Color.black };
                 for (int i = 0; i < startRefs.paletteButtons.Length; i++)

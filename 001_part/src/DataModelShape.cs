@@ -440,13 +440,24 @@ public class DataModelShape
     {
         if (!modelBase.modifiers.Contains(type))
         {
+            // Its run of parameters comes with it: a bend keeps its angle and its centre's x and y.
             modelBase.modifiers.Add(type);
+            SetModifierParams(type, new List<float>(new float[type == ModifierType.MeshBend ? 3 : 0]), 0);
         }
     }
 
     public void RemoveModifier(ModifierType type)
     {
+        List<float> rebuilt = new List<float>();
+        foreach (ModifierType modifier in modelBase.modifiers)
+        {
+            if (modifier == type) continue;
+            List<float> values = GetModifierParams(modifier, 0);
+            rebuilt.Add(values.Count);
+            rebuilt.AddRange(values);
+        }
         modelBase.modifiers.Remove(type);
+        modelBase.modifierParams = rebuilt;
     }
 
     /// <summary>

@@ -704,5 +704,45 @@ namespace Program.Tests
                 Assert.NotEqual(at, cylinder.transform.position);
             }
         }
+
+        [Fact]
+        public void BendSliderBendsTheSelectedShapeAndKeepsTheAngleInTheDesign()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                Vector3[] straight = cube.GetComponent<MeshFilter>().sharedMesh.vertices;
+                editor.ToggleBendMode(); // the menu's bend icon
+                GameObject panel = ReferenceManagerStart.Instance.bendShapePanel;
+                Assert.True(panel.activeSelf);
+                UISlider slider = panel.GetComponentInChildren<UISlider>();
+                slider.value = 0.25f; // dragged to a quarter turn
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+
+                Assert.Equal(90f, cube.GetComponent<ViewShape>().GetModifierParams(ModifierType.MeshBend)[0], 1);
+                Assert.NotEqual(straight, cube.GetComponent<MeshFilter>().sharedMesh.vertices);
+                editor.ToggleBendMode();
+                Assert.False(panel.activeSelf);
+            }
+        }
+
+        [Fact]
+        public void ScalingWithNothingSelectedChangesNoShape()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                editor.DeselectAllShapes();
+                int undos = editor.shapeCanvas.undoStates.Count;
+                float before = Longest(cube);
+                editor.ScaleShapeTo(DimensionType.X, 40); // a size typed with no shape selected
+                Assert.Equal(before, Longest(cube));
+                Assert.Equal(undos, editor.shapeCanvas.undoStates.Count);
+            }
+        }
 }
 }
