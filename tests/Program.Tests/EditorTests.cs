@@ -744,5 +744,25 @@ namespace Program.Tests
                 Assert.Equal(undos, editor.shapeCanvas.undoStates.Count);
             }
         }
+
+        [Fact]
+        public void ExtrudeDragDeepensTheSelectedShapeAndShearDragSlantsIt()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                float depth = cube.GetComponent<Renderer>().bounds.size.z;
+                editor.ExtrudeShape(new Vector3(0, 0, -6), Vector3.zero); // the extrude icon's drag, as the desktop input projects it
+                editor.ActionComplete();
+                Assert.Equal(depth + 6, cube.GetComponent<Renderer>().bounds.size.z, 2);
+
+                Vector3 width = cube.GetComponent<Renderer>().bounds.size;
+                editor.ShearShape(new Vector3(6, 0, 0), Vector3.zero); // the shear icon's drag
+                editor.ActionComplete();
+                Assert.NotEqual(width, cube.GetComponent<Renderer>().bounds.size);
+            }
+        }
 }
 }
