@@ -70,6 +70,7 @@ namespace Player
             ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
             ["PaletteColor"] = new[] { "MeshRenderer" },
             ["ReferenceManagerStart.bgColorButtons/color"] = new[] { "UISprite" },
+            ["ReferenceManagerStart.bendShapePanel"] = new[] { "UISlider" },
             ["ReferenceManagerStart.toolsTabButton"] = new[] { "UISprite" },
             ["ReferenceManagerStart.workspaceTabButton"] = new[] { "UISprite" },
             ["ReferenceManagerStart.challengeTabButton"] = new[] { "UISprite" },
@@ -139,7 +140,7 @@ namespace Player
             "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
             "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
-            "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel",
+            "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel",
         };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
@@ -259,11 +260,23 @@ namespace Player
                 for (int i = 0; i < startRefs.paletteButtons.Length; i++)
                     startRefs.paletteButtons[i].GetComponent<Renderer>().sharedMaterial.color = colours[i % colours.Length];
             }
+            // The precision tool's side panels for position and rotation, hidden until their tool opens.
+            var precision = c as PrecisionToolUIManager;
+            if (precision != null)
+                foreach (var panel in new[] { PrecisionUIType.Position, PrecisionUIType.Rotation })
+                {
+                    var go = new GameObject(panel + " panel");
+                    go.transform.SetParent(precision.transform, false);
+                    go.SetActive(false);
+                    var ui = (PrecisionToolUIBase)go.AddComponent(TypeOf(panel == PrecisionUIType.Position ? "PrecisePositionUI" : "PreciseRotationUI"));
+                    Engine.FillSerializedFields(ui, 2);
+                    precision.precisionSideUIDict[panel] = ui;
+                }
             var dimensions = c as DimensionsManager;
             if (dimensions != null)
             {
                 var label = dimensions.GetComponentInChildren<DimensionLabelUI>(true);
-                if (label != null) label.squashDetection.gameObject.AddComponent<TriggerOnSizeThreshold>();
+                if (label != null) Engine.FillSerializedFields(label.squashDetection.gameObject.AddComponent<TriggerOnSizeThreshold>(), 1);
             }
             var editor = c as ShapeManager;
             if (editor != null)
@@ -297,8 +310,9 @@ namespace Player
                     foreach (var part in new[] { "Icon", "ForLabelPositioning", "dragOrigin", "Background" })
                         new GameObject(part).transform.SetParent(prefab.transform, false);
                     prefab.transform.GetChild(0).gameObject.AddComponent<UISprite>();
-                    var typeComponent = type == ShapeUIType.ScaleIcon ? "ResizeSwap" : type == ShapeUIType.MenuIcon ? "MenuControl" : type == ShapeUIType.FlipIcon ? "UIButtonSelectable" : null;
+                    var typeComponent = type == ShapeUIType.ScaleIcon ? "ResizeSwap" : type == ShapeUIType.MenuIcon ? "MenuControl" : null;
                     if (typeComponent != null) Engine.FillSerializedFields(prefab.AddComponent(TypeOf(typeComponent)), 1);
+                    Engine.FillSerializedFields(prefab.AddComponent<UIButtonSelectable>(), 1);
                     editor.shapeUIPrefabs[type] = prefab;
                 }
             }
