@@ -30,7 +30,8 @@ namespace Player
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager" },
+                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager",
+                "PrecisionToolUIManager" },
         };
 
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
@@ -49,6 +50,11 @@ namespace Player
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
+            // The sound toggle's on and off events are set on PerfManager's object; the go-offline toggle greys the proxy toggle.
+            ["PerfManager"] = new[] { "EventSounds" },
+            ["UserSettings.proxyEnabledToggle"] = new[] { "BoxCollider" },
+            ["UserSettings.pointsStarPrefab"] = new[] { "ParticleSystem" },
+            ["UserSettings.proxyOverrideLabel"] = new[] { "SL_NGUILabel" },
         };
 
         static void AddSceneComponents(Component root)
@@ -91,6 +97,25 @@ namespace Player
                     login.makersLogoTweener.enabled = false;
                 }
             }
+            // The settings page's proxy toggle has its label, background and checkmark; the points star trails a
+            // second particle system; the level-up stinger and its precise-position panel start hidden.
+            var settings = c as UserSettings;
+            if (settings != null)
+            {
+                foreach (var part in new[] { "Label", "Background", "Checkmark" })
+                    if (settings.proxyEnabledToggle.transform.Find(part) == null)
+                        Child(settings.proxyEnabledToggle.gameObject, part, part == "Label" ? typeof(UILabel) : typeof(UISprite));
+                if (settings.pointsStarPrefab.transform.childCount == 0) Child(settings.pointsStarPrefab, "trail", typeof(ParticleSystem));
+            }
+            var stinger = c as LevelUpStinger;
+            if (stinger != null) stinger.rootObject.SetActive(false);
+            var precision = c as PrecisionToolUIManager;
+            if (precision != null && precision.precisionSideUIDict.Count == 0)
+            {
+                var position = (PrecisionToolUIBase)Child(precision.gameObject, "PrecisePositionUI", typeof(PrecisePositionUI), 3);
+                position.anchorRoot.SetActive(false);
+                precision.precisionSideUIDict[PrecisionUIType.Position] = position;
+            }
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)
@@ -102,6 +127,15 @@ namespace Player
                     step.transform.SetParent(path.transform, false);
                     step.AddComponent<UISprite>();
                 }
+        }
+
+        static Component Child(GameObject parent, string name, Type component, int depth = 1)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            var added = go.AddComponent(component);
+            Engine.FillSerializedFields(added, depth);
+            return added;
         }
 
         internal static Type TypeOf(string name)

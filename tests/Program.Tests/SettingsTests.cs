@@ -1,0 +1,91 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The profile and settings pages, points and level-up, reports and logs, printing and STL export, as a
+    /// logged-in user reaches them from the Player's start (the login loads the start and editor scenes).
+    /// </summary>
+    public class SettingsTests
+    {
+        /// <summary>The game started against the server with its data in root, the start and editor scenes loaded.</summary>
+        internal static void Start(GameServer.Server server, string root)
+        {
+            Engine.Reset();
+            Application.dataRoot = root;
+            Player.Program.Start(server.Address);
+            SocialManager.usingWebPipe = false;
+            Engine.Step();
+            Player.Scenes.Build("Maker3DStart");
+            Player.Scenes.Build("Maker3DEditor");
+            Engine.Step();
+        }
+
+        internal static string NewRoot() { return Path.Combine(Path.GetTempPath(), "settings-" + Guid.NewGuid().ToString("N")); }
+
+        static void Frames(int n) { for (int i = 0; i < n; i++) { Engine.Step(); System.Threading.Thread.Sleep(2); } }
+
+        [Fact]
+        public void ProfileAndSettingsPagesOpenAndEachSettingIsReadBackOnTheNextStart()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                string root = NewRoot();
+                Start(server, root);
+                var sm = GamesTests.LogIn(server, "SettingsTester");
+                var us = UserSettings.Instance;
+
+                us.OnShowProfileMasterPanelClicked();
+                Assert.True(us.profileMasterPanel.activeSelf);
+                us.OnShowSettingsClicked();
+                Assert.True(us.settingsSettings.activeSelf);
+
+                us.measurementSystemToggle.value = false;
+                us.OnMeasurementsToggled();
+                Assert.True(DimensionsManager.Instance.UsingImperialSystem);
+                us.tooltipsToggle.value = true;
+                us.OnTooltipsToggled();
+                us.soundToggle.value = false;
+                us.OnSoundToggled();
+                us.OnGoOfflineToggled(us.onlineToggle);
+                Assert.True(sm.forcedOfflineMode);
+                Assert.False(sm.m_bIsConnectedToInternet);
+
+                Start(server, root);
+                us = UserSettings.Instance;
+                Frames(5);
+                Assert.True(DimensionsManager.Instance.UsingImperialSystem);
+                Assert.True(us.tooltipsToggle.value);
+                Assert.False(us.soundToggle.value);
+            }
+        }
+
+        [Fact]
+        public void PointsFromTwoActionsFillTheBarAndTheLevelUpShowsOnce()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                Start(server, NewRoot());
+                var sm = GamesTests.LogIn(server, "PointsTester");
+                var stinger = LevelUpStinger.Instance;
+                Assert.False(stinger.IsVisible);
+
+                sm.AwardPoints("FirstAction", null, false, 60);
+                Assert.True(AccountsTests.RunUntil(() => UserSettings.Instance.pointsFill.value > 0.5f));
+                Assert.False(stinger.IsVisible);
+                sm.AwardPoints("SecondAction", null, false, 60);
+                Assert.True(AccountsTests.RunUntil(() => stinger.IsVisible));
+                Assert.Equal("2", stinger.levelLabel.text);
+
+                stinger.Close();
+                Frames(200);
+                Assert.False(stinger.IsVisible);
+                Assert.Single(AnalyticsManager.Instance.events, e => e.StartsWith("User:LevelUp"));
+            }
+        }
+    }
+}
