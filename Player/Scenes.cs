@@ -55,6 +55,9 @@ namespace Player
             ["UserSettings.proxyEnabledToggle"] = new[] { "BoxCollider" },
             ["UserSettings.pointsStarPrefab"] = new[] { "ParticleSystem" },
             ["UserSettings.proxyOverrideLabel"] = new[] { "SL_NGUILabel" },
+            ["UserSettings.questionBubblePrefab"] = new[] { "ChatBubble" },
+            ["UserSettings.answerBubblePrefab"] = new[] { "ChatBubble" },
+            ["UserSettings.askAQuestionGridTransform"] = new[] { "UITable" },
         };
 
         static void AddSceneComponents(Component root)

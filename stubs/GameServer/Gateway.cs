@@ -73,6 +73,7 @@ namespace GameServer
                 // No region of this server asks for the censored character.
                 case "GetShouldCensor": return Reply(1, "censor", false);
             }
+            if (SettingsMethods.Contains(method)) return Settings(method, f);
             if (MoreMethods.Contains(method)) return More(method, f);
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
@@ -147,10 +148,10 @@ namespace GameServer
         {
             user.clientToken = Get(f, "token");
             user.session = Md5(Guid.NewGuid().ToString());
-            return Reply(1, "UserUID", user.id.ToString(), "UserName", user.name, "SessionToken", user.session,
+            return ReportSettings(user, Reply(1, "UserUID", user.id.ToString(), "UserName", user.name, "SessionToken", user.session,
                 "Email", "", "PictureUrl", "", "asset_url", AssetRoot, "finished_onboarding_tasks", "t",
                 "hasCreatedDesign", designs.Values.Any(d => d["OwnerUID"] == user.id.ToString()) ? 1 : 0,
-                "level_info", Level(user));
+                "level_info", Level(user)));
         }
 
         static Dictionary<string, object> Level(User user)

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -85,6 +87,57 @@ namespace Program.Tests
                 Frames(200);
                 Assert.False(stinger.IsVisible);
                 Assert.Single(AnalyticsManager.Instance.events, e => e.StartsWith("User:LevelUp"));
+            }
+        }
+    
+        static Dictionary<string, string> Email(GameServer.Server server, string method)
+        {
+            lock (server.Gateway) return server.Gateway.Emails.LastOrDefault(e => e["method"] == method);
+        }
+
+        [Fact]
+        public void TheLogIsSentAndSavedToAFileAndAQuestionIsSent()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                Start(server, NewRoot());
+                var sm = GamesTests.LogIn(server, "LogTester");
+                var us = UserSettings.Instance;
+
+                us.SaveLogFile();
+                Assert.True(AccountsTests.RunUntil(() => Email(server, "EmailUserQuestion") != null && us.logButtonShield.activeSelf));
+                string log = Encoding.UTF8.GetString(Convert.FromBase64String(Email(server, "EmailUserQuestion")["output_log"]));
+                Assert.Contains("Analytics: LoggedIn", log);
+
+                us.OnShowQuestionClicked();
+                us.questionInput.value = "How do I print my design?";
+                us.OnAskButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => Email(server, "EmailUserQuestion")["question"] == "How do I print my design?"));
+
+                // Offline, the log is saved where the user picks.
+                us.OnGoOfflineToggled(us.onlineToggle);
+                string saved = Path.Combine(Application.dataRoot, "my log");
+                SimpleFileBrowser.FileBrowser.NextPath = saved;
+                us.SaveLogFile();
+                Assert.True(AccountsTests.RunUntil(() => File.Exists(saved + ".log")));
+                Assert.Contains("Analytics: LoggedIn", File.ReadAllText(saved + ".log"));
+            }
+        }
+
+        // The game reports at most six exceptions a day (SocialManager.HandleLog); the blank scene content's own
+        // exceptions before the login (CameraCubeController.cs:56, ButtonPopup.cs:60, PromptAfterTime.cs:58, ...) use
+        // them up, so none is left for the user's.
+        [Fact(Skip = "the blank scene's own exceptions before the login use up the game's six reports a day")]
+        public void AnExceptionIsSentWithTheLogWhenTheUserAllowsIt()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                server.Gateway.AllowReports("ReportTester", true, true);
+                Start(server, NewRoot());
+                GamesTests.LogIn(server, "ReportTester");
+                Debug.LogException(new InvalidOperationException("report me"));
+                Assert.True(AccountsTests.RunUntil(() => Email(server, "EmailExceptionDetails") != null));
+                lock (server.Gateway) Assert.Contains(server.Gateway.Emails, e => e["method"] == "EmailExceptionDetails" && e.ContainsKey("output_log"));
             }
         }
     }

@@ -1,4 +1,5 @@
-// Stand-in of the Unity engine: the log, printed to the console and handed to Application.logMessageReceived.
+// Stand-in of the Unity engine: the log, printed to the console, written to the player log
+// (Application.consoleLogPath, persistent/output_log.txt) and handed to Application.logMessageReceived.
 using System;
 
 namespace UnityEngine
@@ -8,12 +9,20 @@ namespace UnityEngine
     public class Debug
     {
 
+        static string logPath;
+
         static void Write(LogType type, object message, Object context)
         {
             var text = message == null ? "Null" : message.ToString();
             var trace = type == LogType.Exception || type == LogType.Error ? Environment.StackTrace : "";
             lock (typeof(Debug))
+            {
                 (type == LogType.Log ? Console.Out : Console.Error).WriteLine(type == LogType.Log ? text : type + ": " + text);
+                // Each run starts its log afresh, as the engine does.
+                if (logPath != Application.consoleLogPath) System.IO.File.WriteAllText(logPath = Application.consoleLogPath, "");
+                System.IO.File.AppendAllText(logPath,
+                    (type == LogType.Log ? text : type + ": " + text) + Environment.NewLine + (trace != "" ? trace + Environment.NewLine : ""));
+            }
             Application.RaiseLog(text, trace, type);
         }
 

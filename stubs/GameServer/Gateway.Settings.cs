@@ -1,0 +1,57 @@
+// Plain stand-in of the game's server, continued: tokens, the users' questions, exception and crash reports
+// (kept as sent), the report settings that the server holds for each account and hands on at login, and the
+// outside speech service (audio made from the text it was sent).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace GameServer
+{
+    public sealed partial class Gateway
+    {
+        // Questions and reports may come from a user who is logged out; tokens need a session.
+        static readonly HashSet<string> SettingsMethods = new HashSet<string> { "AwardTokens", "EmailUserQuestion", "EmailExceptionDetails",
+            "EmailCrashReport" };
+
+        /// <summary>Questions, exception and crash reports received, oldest first: the method and the form fields as sent.</summary>
+        public readonly List<Dictionary<string, string>> Emails = new List<Dictionary<string, string>>();
+        readonly Dictionary<string, int> sendExceptions = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// The account's report settings as the server holds them (no game request sets them): whether the game
+        /// sends its exceptions and, with them, its log. They reach the game with each login.
+        /// </summary>
+        public void AllowReports(string username, bool exceptions, bool logs)
+        {
+            sendExceptions[username] = (exceptions ? 1 : 0) | (logs ? 2 : 0);
+        }
+
+        Dictionary<string, object> ReportSettings(User user, Dictionary<string, object> reply)
+        {
+            int allowed;
+            if (sendExceptions.TryGetValue(user.name, out allowed))
+            {
+                reply["sendExceptions"] = allowed & 1;
+                reply["sendExceptionLogs"] = (allowed & 2) / 2;
+            }
+            return reply;
+        }
+
+        Dictionary<string, object> Settings(string method, Dictionary<string, string> f)
+        {
+            var user = Authenticated(f);
+            if (method.StartsWith("Email", StringComparison.Ordinal))
+            {
+                var sent = f.Where(p => p.Key != "password" && p.Key != "token").ToDictionary(p => p.Key, p => p.Value);
+                sent["Date"] = Now;
+                Emails.Add(sent);
+                return Reply(1);
+            }
+            if (user == null) return Reply(-1, "msg", "Invalid token");
+            int tokens;
+            if (!int.TryParse(Get(f, "tokens"), out tokens) || user.tokens + tokens < 0) return Fail("Not enough tokens");
+            user.tokens += tokens;
+            return Reply(1, "tokens", user.tokens);
+        }
+    }
+}
