@@ -1,7 +1,8 @@
 // Plain stand-in of CuraEngine, the outside slicer that the image maker (ProductCreator) runs as
 // "-v -p -s key=value ... -l <model.stl> -o <model.gcode>". The slicer is not rebuilt: this one cuts the
-// model's bounding box into layers of the given layerThickness (µm) and writes one outline pass per layer,
-// so that a G-code file with the print's settings comes back to the game's pipeline.
+// model into layers of the given layerThickness (µm) and, on each layer, walks the outline where the layer's
+// plane meets the model's triangles (one pass, no infill or supports), so that a G-code file with the
+// print's settings comes back to the game's pipeline.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -63,16 +64,60 @@ namespace CuraEngineStandIn
                 float z = (l + 1) * layer;
                 g.AppendLine(";LAYER:" + l);
                 g.AppendLine(string.Format(inv, "G0 Z{0:0.###}", z));
-                g.AppendLine(string.Format(inv, "G0 X{0:0.###} Y{1:0.###}", min[0] + ox, min[1] + oy));
-                g.AppendLine(string.Format(inv, "G1 X{0:0.###} Y{1:0.###} F{2:0}", max[0] + ox, min[1] + oy, speed));
-                g.AppendLine(string.Format(inv, "G1 X{0:0.###} Y{1:0.###}", max[0] + ox, max[1] + oy));
-                g.AppendLine(string.Format(inv, "G1 X{0:0.###} Y{1:0.###}", min[0] + ox, max[1] + oy));
-                g.AppendLine(string.Format(inv, "G1 X{0:0.###} Y{1:0.###}", min[0] + ox, min[1] + oy));
+                // The plane is taken half a layer down, through the middle of the layer's band.
+                foreach (List<float[]> outline in Outlines(triangles, min[2] + z - layer / 2f))
+                {
+                    g.AppendLine(string.Format(inv, "G0 X{0:0.###} Y{1:0.###}", outline[0][0] + ox, outline[0][1] + oy));
+                    for (int i = 1; i < outline.Count; i++)
+                        g.AppendLine(string.Format(inv, "G1 X{0:0.###} Y{1:0.###}" + (i == 1 ? " F{2:0}" : ""), outline[i][0] + ox, outline[i][1] + oy, speed));
+                }
             }
             g.AppendLine("M84");
             File.WriteAllText(output, g.ToString());
             return 0;
         }
+
+        // The segments where the plane z meets the triangles, joined end to end into outlines.
+        static List<List<float[]>> Outlines(List<float[]> triangles, float z)
+        {
+            var segments = new List<float[][]>();
+            foreach (float[] t in triangles)
+            {
+                var cut = new List<float[]>();
+                for (int e = 0; e < 3; e++)
+                {
+                    int a = e * 3, b = (e + 1) % 3 * 3;
+                    float za = t[a + 2] - z, zb = t[b + 2] - z;
+                    if ((za < 0) == (zb < 0)) continue;
+                    float k = za / (za - zb);
+                    cut.Add(new[] { t[a] + (t[b] - t[a]) * k, t[a + 1] + (t[b + 1] - t[a + 1]) * k });
+                }
+                if (cut.Count == 2) segments.Add(cut.ToArray());
+            }
+            var outlines = new List<List<float[]>>();
+            while (segments.Count > 0)
+            {
+                var outline = new List<float[]> { segments[0][0], segments[0][1] };
+                segments.RemoveAt(0);
+                for (bool joined = true; joined && segments.Count > 0;)
+                {
+                    joined = false;
+                    float[] end = outline[outline.Count - 1];
+                    for (int i = 0; i < segments.Count && !joined; i++)
+                        for (int side = 0; side < 2 && !joined; side++)
+                            if (Near(segments[i][side], end))
+                            {
+                                outline.Add(segments[i][1 - side]);
+                                segments.RemoveAt(i);
+                                joined = true;
+                            }
+                }
+                outlines.Add(outline);
+            }
+            return outlines;
+        }
+
+        static bool Near(float[] a, float[] b) { return Math.Abs(a[0] - b[0]) < 1e-4f && Math.Abs(a[1] - b[1]) < 1e-4f; }
 
         static float Setting(Dictionary<string, string> settings, string key, float fallback)
         {
