@@ -43,6 +43,7 @@ namespace Player
         public static void Start(string address)
         {
             WriteRegistry();
+            InstallResources();
             SceneManager.sceneBuilder = name => Scenes.Build(name);
             Resources.prefabBuilder = Prefabs.Build;
             Scenes.Build(Scenes.Splash, c => PointAtServer(c, address));
@@ -56,6 +57,19 @@ namespace Player
             var path = Path.Combine(Application.dataRoot, "registry.reg");
             if (!File.Exists(path))
                 File.WriteAllText(path, "[HKEY_LOCAL_MACHINE\\Software\\CyneRa\\CyneRa]\n\"DisableWebPipe\"=dword:00000001\n");
+        }
+
+        // The game's resources that ship with it (its language files) go into the engine's resources folder.
+        static void InstallResources()
+        {
+            var shipped = Path.Combine(AppContext.BaseDirectory, "Resources");
+            if (!Directory.Exists(shipped)) return;
+            foreach (var file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(Resources.ResourcesRoot, Path.GetRelativePath(shipped, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                if (!File.Exists(target)) File.Copy(file, target);
+            }
         }
 
         // The game's own setting for a development server: useDev with appServerAddressDebug.

@@ -100,7 +100,8 @@ namespace Player
                     login.makersLogoTweener.enabled = false;
                 }
             }
-            // The settings page's proxy toggle has its label, background and checkmark; the points star trails a
+            // The settings page's proxy toggle has its label, background and checkmark, its language picker its
+            // languages; the points star trails a
             // second particle system; the level-up stinger and its precise-position panel start hidden.
             var settings = c as UserSettings;
             if (settings != null)
@@ -109,6 +110,13 @@ namespace Player
                     if (settings.proxyEnabledToggle.transform.Find(part) == null)
                         Child(settings.proxyEnabledToggle.gameObject, part, part == "Label" ? typeof(UILabel) : typeof(UISprite));
                 if (settings.pointsStarPrefab.transform.childCount == 0) Child(settings.pointsStarPrefab, "trail", typeof(ParticleSystem));
+                // The language picker offers the game's languages and tells the settings when one is picked.
+                if (settings.languageList.items.Count == 0)
+                {
+                    settings.languageList.items.AddRange(new[] { "English (UK)", "English (US)", "Chinese (Simplified) (中文)", "Chinese (Traditional) (中文)",
+                        "Japanese (日本人)", "Korean (한국인)", "Persian (ف)", "Arabic (" + ArabicSupport.ArabicFixer.Fix("العربية", true) + ")" });
+                    EventDelegate.Add(settings.languageList.onChange, settings.OnLanguageOptionChanged);
+                }
             }
             var stinger = c as LevelUpStinger;
             if (stinger != null) stinger.rootObject.SetActive(false);

@@ -1,5 +1,5 @@
 // Plain stand-in of the game's server, continued: tokens, the users' questions, exception and crash reports
-// (kept as sent), the report settings that the server holds for each account and hands on at login, and the
+// (kept as sent), the account's settings that the server holds and hands on at login (reports, language), and the
 // outside speech service (audio made from the text it was sent).
 using System;
 using System.Collections.Generic;
@@ -26,8 +26,11 @@ namespace GameServer
             sendExceptions[username] = (exceptions ? 1 : 0) | (logs ? 2 : 0);
         }
 
-        Dictionary<string, object> ReportSettings(User user, Dictionary<string, object> reply)
+        // What the login reply carries of the account's settings: its report settings and the language it chose last.
+        Dictionary<string, object> AccountSettings(User user, Dictionary<string, object> reply)
         {
+            string language;
+            if (languages.TryGetValue(user.id, out language)) reply["language_code"] = language;
             int allowed;
             if (sendExceptions.TryGetValue(user.name, out allowed))
             {

@@ -148,7 +148,7 @@ namespace GameServer
         {
             user.clientToken = Get(f, "token");
             user.session = Md5(Guid.NewGuid().ToString());
-            return ReportSettings(user, Reply(1, "UserUID", user.id.ToString(), "UserName", user.name, "SessionToken", user.session,
+            return AccountSettings(user, Reply(1, "UserUID", user.id.ToString(), "UserName", user.name, "SessionToken", user.session,
                 "Email", "", "PictureUrl", "", "asset_url", AssetRoot, "finished_onboarding_tasks", "t",
                 "hasCreatedDesign", designs.Values.Any(d => d["OwnerUID"] == user.id.ToString()) ? 1 : 0,
                 "level_info", Level(user)));

@@ -67,6 +67,31 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ALanguagePickedInTheSettingsIsLoadedAndComesBackWithTheNextLogin()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                string root = NewRoot();
+                Start(server, root);
+                GamesTests.LogIn(server, "LanguageTester");
+                var us = UserSettings.Instance;
+                us.OnShowProfileMasterPanelClicked();
+                us.OnShowSettingsClicked();
+
+                us.languageList.value = "Japanese (日本人)";
+                Assert.Equal("ja-JP", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("SetLanguage")));
+
+                Start(server, root);
+                Assert.Equal("en-US", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
+                var sm = SocialManager.Instance;
+                sm.m_sPassword = sm.GetMd5Hash("secret567");
+                sm.LoginUser("LanguageTester", LoginManager.Instance.gameObject, null, "secret567");
+                Assert.True(AccountsTests.RunUntil(() => SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode == "ja-JP"));
+            }
+        }
+
+        [Fact]
         public void PointsFromTwoActionsFillTheBarAndTheLevelUpShowsOnce()
         {
             using (var server = new GameServer.Server().Start())

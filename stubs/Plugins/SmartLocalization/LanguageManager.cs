@@ -2,7 +2,8 @@
 // the game's resource files, Resources/Localization/Language.resx under the engine's resources folder (the default texts) and
 // Language.<code>.resx (one per language, e.g. Language.ar-AE.resx), in the .resx XML form
 // (<data name="key"><value>text</value></data>). ChangeLanguage loads another and raises OnChangeLanguage.
-// When no language file is there at all, a key stands in for its text (a placeholder, like blank art).
+// When no language file holds texts (the game's text data is not there), a key stands in for its text (a
+// placeholder, like blank art).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -122,7 +123,7 @@ namespace SmartLocalization
         public bool HasKey(string key) { return key != null && texts.ContainsKey(key); }
 
         static bool warned;
-        /// <summary>True when the loaded language came from at least one file.</summary>
+        /// <summary>True when the loaded language's files held at least one text.</summary>
         public bool HasLanguageData { get; private set; }
 
         void LoadDefault()
@@ -147,9 +148,9 @@ namespace SmartLocalization
         void Read(string path)
         {
             if (!File.Exists(path)) return;
-            HasLanguageData = true;
             foreach (var data in XDocument.Load(path).Root.Elements("data"))
             {
+                HasLanguageData = true;
                 var name = (string)data.Attribute("name");
                 var value = data.Element("value");
                 if (name != null) texts[name] = value != null ? value.Value : "";
