@@ -58,6 +58,9 @@ namespace Player
             ["UserSettings.questionBubblePrefab"] = new[] { "ChatBubble" },
             ["UserSettings.answerBubblePrefab"] = new[] { "ChatBubble" },
             ["UserSettings.askAQuestionGridTransform"] = new[] { "UITable" },
+            // The settings' report entry is the teacher's progress report.
+            ["UserSettings.downloadReport"] = new[] { "ReportGenerator" },
+            ["UserSettings.addChangePasswordButton"] = new[] { "SL_NGUILabel" },
         };
 
         static void AddSceneComponents(Component root)
@@ -101,7 +104,7 @@ namespace Player
                 }
             }
             // The settings page's proxy toggle has its label, background and checkmark, its language picker its
-            // languages; the points star trails a
+            // languages, its Google link and password buttons their own rows; the settings page starts hidden; the points star trails a
             // second particle system; the level-up stinger and its precise-position panel start hidden.
             var settings = c as UserSettings;
             if (settings != null)
@@ -109,6 +112,10 @@ namespace Player
                 foreach (var part in new[] { "Label", "Background", "Checkmark" })
                     if (settings.proxyEnabledToggle.transform.Find(part) == null)
                         Child(settings.proxyEnabledToggle.gameObject, part, part == "Label" ? typeof(UILabel) : typeof(UISprite));
+                settings.settingsSettings.SetActive(false);
+                foreach (var button in new[] { settings.linkToGoogleButton, settings.addChangePasswordButton })
+                    if (button.transform.parent == settings.transform)
+                        button.transform.SetParent(Child(settings.gameObject, button.name + " row", typeof(UIWidget)).transform, false);
                 if (settings.pointsStarPrefab.transform.childCount == 0) Child(settings.pointsStarPrefab, "trail", typeof(ParticleSystem));
                 // The language picker offers the game's languages and tells the settings when one is picked.
                 if (settings.languageList.items.Count == 0)
@@ -118,6 +125,8 @@ namespace Player
                     EventDelegate.Add(settings.languageList.onChange, settings.OnLanguageOptionChanged);
                 }
             }
+            var report = c as UserSettings != null ? ((UserSettings)c).downloadReport.GetComponent<ReportGenerator>() : null;
+            if (report != null && report.ContentDropdown.items.Count == 0) report.ContentDropdown.items.Add("All designs");
             var stinger = c as LevelUpStinger;
             if (stinger != null) stinger.rootObject.SetActive(false);
             var precision = c as PrecisionToolUIManager;

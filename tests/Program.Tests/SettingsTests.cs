@@ -115,6 +115,41 @@ namespace Program.Tests
             }
         }
     
+        [Fact]
+        public void InTheUAERegionTheTeachersPinAndTheReportButtonWriteTheProgressReport()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // This machine's registry: the UAE region, the teacher's PIN with the date it was set.
+                string root = NewRoot();
+                Directory.CreateDirectory(root);
+                File.WriteAllText(Path.Combine(root, "registry.reg"), "[HKEY_LOCAL_MACHINE\\Software\\CyneRa\\CyneRa]\n\"DisableWebPipe\"=dword:00000001\n" +
+                    "\"Region\"=\"uae\"\n\"TeacherPIN\"=\"4321\"\n\"TeacherPINDate\"=\"2026-01-05 10:00:00\"\n");
+                Start(server, root);
+                GamesTests.LogIn(server, "ReportTester");
+                var us = UserSettings.Instance;
+                us.OnShowProfileMasterPanelClicked();
+                us.OnShowSettingsClicked();
+                Assert.True(us.downloadReport.activeInHierarchy);
+
+                var report = us.downloadReport.GetComponent<ReportGenerator>();
+                report.ShowDialogue();
+                report.TeacherPassword.value = "1234";
+                report.GenerateReport();
+                Assert.True(report.DownloadErrorPanel.activeSelf);
+
+                string folder = Path.Combine(root, "reports");
+                Directory.CreateDirectory(folder);
+                SimpleFileBrowser.FileBrowser.NextPath = folder;
+                report.TeacherPassword.value = "4321";
+                report.GenerateReport();
+                Assert.True(AccountsTests.RunUntil(() => Directory.GetFiles(folder, "*.htm*").Length > 0));
+                Frames(100);
+                string html = File.ReadAllText(Directory.GetFiles(folder, "*.htm*")[0]);
+                Assert.Contains("ReportTester", html);
+            }
+        }
+
         static Dictionary<string, string> Email(GameServer.Server server, string method)
         {
             lock (server.Gateway) return server.Gateway.Emails.LastOrDefault(e => e["method"] == method);
