@@ -127,6 +127,15 @@ namespace Player
             }
             var report = c as UserSettings != null ? ((UserSettings)c).downloadReport.GetComponent<ReportGenerator>() : null;
             if (report != null && report.ContentDropdown.items.Count == 0) report.ContentDropdown.items.Add("All designs");
+            // The promise popup reads its welcome aloud: its audio button is a button that reads the message.
+            var popups = c as PopupManager;
+            if (popups != null && popups.popupPromisePrefab.GetComponent<PromisePopup>() == null)
+            {
+                var promise = popups.popupPromisePrefab.AddComponent<PromisePopup>();
+                Engine.FillSerializedFields(promise, 2);
+                promise.mainAudioButton.gameObject.AddComponent<UIButton>();
+                promise.mainAudioButton.labelsToRead = new[] { promise.messageLabel };
+            }
             var stinger = c as LevelUpStinger;
             if (stinger != null) stinger.rootObject.SetActive(false);
             var precision = c as PrecisionToolUIManager;

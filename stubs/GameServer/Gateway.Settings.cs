@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 
 namespace GameServer
 {
@@ -11,7 +12,7 @@ namespace GameServer
     {
         // Questions and reports may come from a user who is logged out; tokens need a session.
         static readonly HashSet<string> SettingsMethods = new HashSet<string> { "AwardTokens", "EmailUserQuestion", "EmailExceptionDetails",
-            "EmailCrashReport" };
+            "EmailCrashReport", "GetTextToSpeech" };
 
         /// <summary>Questions, exception and crash reports received, oldest first: the method and the form fields as sent.</summary>
         public readonly List<Dictionary<string, string>> Emails = new List<Dictionary<string, string>>();
@@ -40,6 +41,20 @@ namespace GameServer
             return reply;
         }
 
+        // The speech service's stand-in: a PCM WAV clip of silence, a fifteenth of a second a letter of the text.
+        static byte[] Speech(string text)
+        {
+            const int rate = 8000;
+            int samples = text.Length * rate / 15;
+            var wav = new System.IO.MemoryStream();
+            var w = new System.IO.BinaryWriter(wav);
+            w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + samples); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate); w.Write((short)1); w.Write((short)8);
+            w.Write(Encoding.ASCII.GetBytes("data")); w.Write(samples);
+            for (int i = 0; i < samples; i++) w.Write((byte)128);
+            return wav.ToArray();
+        }
+
         Dictionary<string, object> Settings(string method, Dictionary<string, string> f)
         {
             var user = Authenticated(f);
@@ -51,6 +66,8 @@ namespace GameServer
                 return Reply(1);
             }
             if (user == null) return Reply(-1, "msg", "Invalid token");
+            if (method == "GetTextToSpeech")
+                return Reply(1, "shortCode", Get(f, "shortCode"), "languageCode", Get(f, "languageCode"), "clip", Convert.ToBase64String(Speech(Get(f, "text"))));
             int tokens;
             if (!int.TryParse(Get(f, "tokens"), out tokens) || user.tokens + tokens < 0) return Fail("Not enough tokens");
             user.tokens += tokens;

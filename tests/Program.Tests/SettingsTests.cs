@@ -150,6 +150,28 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void ThePromisePopupsAudioButtonFetchesTheSpokenTextAndPlaysIt()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                Start(server, NewRoot());
+                GamesTests.LogIn(server, "SpeechTester");
+                PopupManager.Instance.ShowPromisePopup();
+                var promise = ReferenceManagerSplash.Instance.popupHighRoot.GetComponentsInChildren<PromisePopup>().Last();
+                Frames(2);
+
+                UICamera.Notify(promise.mainAudioButton.gameObject, "OnClick", null);
+                Func<AudioSource> playing = () => promise.mainAudioButton.GetComponents<AudioSource>().FirstOrDefault(a => a.isPlaying);
+                Assert.True(AccountsTests.RunUntil(() => playing() != null));
+                var source = playing();
+                Assert.Contains("GetTextToSpeech", server.Gateway.Received);
+                Assert.True(File.Exists(MakerAssets.PATH_AUDIO + "en-US" + promise.mainAudioButton.ShortCode + ".ogg"));
+                // The clip's length follows the text read: a fifteenth of a second a letter.
+                Assert.Equal(promise.messageLabel.text.Length + 1, source.clip.length * 15, 0);
+            }
+        }
+
         static Dictionary<string, string> Email(GameServer.Server server, string method)
         {
             lock (server.Gateway) return server.Gateway.Emails.LastOrDefault(e => e["method"] == method);

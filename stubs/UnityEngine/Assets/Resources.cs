@@ -101,7 +101,8 @@ namespace UnityEngine
             }
             if (typeof(Texture).IsAssignableFrom(type)) return new Texture2D(2, 2) { name = name };
             if (type == typeof(Material)) return new Material(Shader.Find("Standard")) { name = name };
-            if (type == typeof(AudioClip)) return AudioClip.Blank(name);
+            // No blank clip: the game looks clips up by a name made from the text to speak (AudioReader), and
+            // fetches the speech when none is bundled, as the engine answers null for a path it does not hold.
             if (type == typeof(Mesh)) return new Mesh { name = name };
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract) { var so = ScriptableObject.CreateInstance(type); so.name = name; return so; }
             return null;
