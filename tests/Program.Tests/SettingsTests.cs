@@ -172,6 +172,25 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void RunTestOnThePlayersCommandLineRunsTheGamesUITestsToTheirResult()
+        {
+            // The Player as a user starts it, in its own process: "Player RUNTEST", in a folder of its own.
+            string root = NewRoot();
+            Directory.CreateDirectory(root);
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { WorkingDirectory = root, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "RUNTEST", "--frames", "3000", "--data", root }) start.ArgumentList.Add(arg);
+            using (var player = System.Diagnostics.Process.Start(start))
+            {
+                string output = player.StandardOutput.ReadToEndAsync().Result + player.StandardError.ReadToEnd();
+                Assert.True(player.WaitForExit(120000));
+                Assert.Contains("Let's run some tests", output);
+            }
+            // The game's UI tests end in the "done" file: all passed, or the failure that stopped them.
+            string done = File.ReadAllText(Path.Combine(root, "done"));
+            Assert.True(done.Contains("All tests passed ok!") || done.Contains("Aborting due to fatal"), done);
+        }
+
         static Dictionary<string, string> Email(GameServer.Server server, string method)
         {
             lock (server.Gateway) return server.Gateway.Emails.LastOrDefault(e => e["method"] == method);
