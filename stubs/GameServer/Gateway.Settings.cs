@@ -1,5 +1,5 @@
 // Plain stand-in of the game's server, continued: tokens, the users' questions, exception and crash reports
-// (kept as sent), the account's settings that the server holds and hands on at login (reports, language), and the
+// (kept as sent), the account's settings that the server holds and hands on at login (reports, language, tokens), and the
 // outside speech service (audio made from the text it was sent).
 using System;
 using System.Collections.Generic;
@@ -32,6 +32,8 @@ namespace GameServer
         {
             string language;
             if (languages.TryGetValue(user.id, out language)) reply["language_code"] = language;
+            // The login handler looks for the tokens here and reads them from level_info.
+            reply["tokens"] = user.tokens.ToString();
             int allowed;
             if (sendExceptions.TryGetValue(user.name, out allowed))
             {

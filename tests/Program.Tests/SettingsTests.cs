@@ -67,6 +67,27 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void TokensGainedAreKeptByTheServerAndComeBackWithTheNextLogin()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                string root = NewRoot();
+                Start(server, root);
+                GamesTests.LogIn(server, "TokensTester");
+                SocialManager.Instance.GainedTokens(5);
+                SocialManager.Instance.UsedTokens(2);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AwardTokens") == 2));
+
+                Start(server, root);
+                var sm = SocialManager.Instance;
+                sm.m_sPassword = sm.GetMd5Hash("secret567");
+                sm.LoginUser("TokensTester", LoginManager.Instance.gameObject, null, "secret567");
+                Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+                Assert.Equal(3, sm.tokens);
+            }
+        }
+
+        [Fact]
         public void ALanguagePickedInTheSettingsIsLoadedAndComesBackWithTheNextLogin()
         {
             using (var server = new GameServer.Server().Start())
