@@ -104,9 +104,10 @@ namespace Player
                     login.makersLogoTweener.enabled = false;
                 }
             }
-            // The settings page's proxy toggle has its label, background and checkmark, its language picker its
-            // languages, its Google link and password buttons their own rows; the settings page starts hidden; the points star trails a
-            // second particle system; the level-up stinger and its precise-position panel start hidden.
+            // The settings page starts hidden; its proxy toggle has its label, background and checkmark, its language
+            // picker the game's languages, its Google link and password buttons their own rows, its report entry its
+            // content choice; the points star trails a second particle system; the level-up stinger and the editor's
+            // precise-position panel start hidden.
             var settings = c as UserSettings;
             if (settings != null)
             {
@@ -118,16 +119,16 @@ namespace Player
                     if (button.transform.parent == settings.transform)
                         button.transform.SetParent(Child(settings.gameObject, button.name + " row", typeof(UIWidget)).transform, false);
                 if (settings.pointsStarPrefab.transform.childCount == 0) Child(settings.pointsStarPrefab, "trail", typeof(ParticleSystem));
-                // The language picker offers the game's languages and tells the settings when one is picked.
+                // A pick in the language list tells the settings.
                 if (settings.languageList.items.Count == 0)
                 {
                     settings.languageList.items.AddRange(new[] { "English (UK)", "English (US)", "Chinese (Simplified) (中文)", "Chinese (Traditional) (中文)",
                         "Japanese (日本人)", "Korean (한국인)", "Persian (ف)", "Arabic (" + ArabicSupport.ArabicFixer.Fix("العربية", true) + ")" });
                     EventDelegate.Add(settings.languageList.onChange, settings.OnLanguageOptionChanged);
                 }
+                var report = settings.downloadReport.GetComponent<ReportGenerator>();
+                if (report.ContentDropdown.items.Count == 0) report.ContentDropdown.items.Add("All designs");
             }
-            var report = c as UserSettings != null ? ((UserSettings)c).downloadReport.GetComponent<ReportGenerator>() : null;
-            if (report != null && report.ContentDropdown.items.Count == 0) report.ContentDropdown.items.Add("All designs");
             // The promise popup reads its welcome aloud: its audio button is a button that reads the message.
             var popups = c as PopupManager;
             if (popups != null && popups.popupPromisePrefab.GetComponent<PromisePopup>() == null)

@@ -9,8 +9,9 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>
-    /// The profile and settings pages, points and level-up, reports and logs, printing and STL export, as a
-    /// logged-in user reaches them from the Player's start (the login loads the start and editor scenes).
+    /// The profile and settings pages, points, tokens and level-up, the log and reports, the teacher report,
+    /// text-to-speech and the UI test runner, as a logged-in user reaches them from the Player's start (the login
+    /// loads the start and editor scenes, built here as the login would).
     /// </summary>
     public class SettingsTests
     {
