@@ -71,7 +71,7 @@ namespace GameServer
             if (method == "GetTextToSpeech")
                 return Reply(1, "shortCode", Get(f, "shortCode"), "languageCode", Get(f, "languageCode"), "clip", Convert.ToBase64String(Speech(Get(f, "text"))));
             int tokens;
-            if (!int.TryParse(Get(f, "tokens"), out tokens) || user.tokens + tokens < 0) return Fail("Not enough tokens");
+            if (!int.TryParse(Get(f, "tokens"), out tokens)) return Fail("Tokens missing");
             user.tokens += tokens;
             return Reply(1, "tokens", user.tokens);
         }
