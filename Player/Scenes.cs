@@ -26,7 +26,7 @@ namespace Player
                 "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
-                "PopupTutorials", "SocialManager" },
+                "PopupTutorials", "UITestRunner", "AutotestController", "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
                 "ShapePanelManager", "MaskedMakers", "MazeMaker", "GameKit" },
@@ -129,6 +129,17 @@ namespace Player
             ["TODOListUI.taskCompletePopupPrefab"] = new[] { "PopupTODOComplete" },
             ["TODOListUI.popupNewTaskPrefab"] = new[] { "PopupTODONew" },
             ["ChallengeManager.rootObject"] = new[] { "Camera", "UICamera" },
+            // The sound toggle's on and off events are set on PerfManager's object; the go-offline toggle greys the proxy toggle.
+            ["PerfManager"] = new[] { "EventSounds" },
+            ["UserSettings.proxyEnabledToggle"] = new[] { "BoxCollider" },
+            ["UserSettings.pointsStarPrefab"] = new[] { "ParticleSystem" },
+            ["UserSettings.proxyOverrideLabel"] = new[] { "SL_NGUILabel" },
+            ["UserSettings.questionBubblePrefab"] = new[] { "ChatBubble" },
+            ["UserSettings.answerBubblePrefab"] = new[] { "ChatBubble" },
+            ["UserSettings.askAQuestionGridTransform"] = new[] { "UITable" },
+            // The settings' report entry is the teacher's progress report.
+            ["UserSettings.downloadReport"] = new[] { "ReportGenerator" },
+            ["UserSettings.addChangePasswordButton"] = new[] { "SL_NGUILabel" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
@@ -140,7 +151,7 @@ namespace Player
             "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
             "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
-            "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel",
+            "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
         };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
@@ -436,6 +447,37 @@ namespace Player
                 todo.ui.currentTaskCompletePopup = null;
                 todo.ui.currentNewTaskPopup = null;
                 todo.ui.progressColours = new[] { Color.red, Color.green };
+            // The settings page's proxy toggle has its label, background and checkmark, its language picker the game's
+            // languages, its Google link and password buttons their own rows, its report entry its content choice; the
+            // points star trails a second particle system.
+            var settings = c as UserSettings;
+            if (settings != null)
+            {
+                foreach (var part in new[] { "Label", "Background", "Checkmark" })
+                    if (settings.proxyEnabledToggle.transform.Find(part) == null)
+                        Child(settings.proxyEnabledToggle.gameObject, part, part == "Label" ? typeof(UILabel) : typeof(UISprite));
+                foreach (var button in new[] { settings.linkToGoogleButton, settings.addChangePasswordButton })
+                    if (button.transform.parent == settings.transform)
+                        button.transform.SetParent(Child(settings.gameObject, button.name + " row", typeof(UIWidget)).transform, false);
+                if (settings.pointsStarPrefab.transform.childCount == 0) Child(settings.pointsStarPrefab, "trail", typeof(ParticleSystem));
+                // A pick in the language list tells the settings.
+                if (settings.languageList.items.Count == 0)
+                {
+                    settings.languageList.items.AddRange(new[] { "English (UK)", "English (US)", "Chinese (Simplified) (中文)", "Chinese (Traditional) (中文)",
+                        "Japanese (日本人)", "Korean (한국인)", "Persian (ف)", "Arabic (" + ArabicSupport.ArabicFixer.Fix("العربية", true) + ")" });
+                    EventDelegate.Add(settings.languageList.onChange, settings.OnLanguageOptionChanged);
+                }
+                var report = settings.downloadReport.GetComponent<ReportGenerator>();
+                if (report.ContentDropdown.items.Count == 0) report.ContentDropdown.items.Add("All designs");
+            }
+            // The promise popup reads its welcome aloud: its audio button is a button that reads the message.
+            if (popups != null && popups.popupPromisePrefab.GetComponent<PromisePopup>() == null)
+            {
+                var promise = popups.popupPromisePrefab.AddComponent<PromisePopup>();
+                Engine.FillSerializedFields(promise, 2);
+                promise.mainAudioButton.gameObject.AddComponent<UIButton>();
+                promise.mainAudioButton.labelsToRead = new[] { promise.messageLabel };
+            }
             }
             var challenges = c as ChallengeManager;
             // No challenge map is loaded when the scene starts.
@@ -470,6 +512,13 @@ namespace Player
             var button = go.AddComponent<EventManager>();
             button.clicktype = click;
             return button;
+        }
+
+        static Component Child(GameObject parent, string name, Type component, int depth = 1)
+        {
+            var added = Child(parent, name).AddComponent(component);
+            Engine.FillSerializedFields(added, depth);
+            return added;
         }
 
         internal static Type TypeOf(string name)

@@ -74,6 +74,7 @@ namespace GameServer
                 case "GetShouldCensor": return Reply(1, "censor", false);
             }
             if (CharacterMethods.Contains(method)) return Characters(method, f);
+            if (SettingsMethods.Contains(method)) return Settings(method, f);
             if (MoreMethods.Contains(method)) return More(method, f);
             if (ImportMethods.Contains(method)) return Import(method, f);
             if (SocialMethods.Contains(method)) return Social(method, f);
@@ -164,7 +165,7 @@ namespace GameServer
                 "level_info", Level(user));
             AddOwnTODOTasks();
             AddLoginTasks(user, reply);
-            return WithLoginExtras(user, reply);
+            return AccountSettings(user, WithLoginExtras(user, reply));
         }
 
         static Dictionary<string, object> Level(User user)
