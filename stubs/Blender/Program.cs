@@ -5,7 +5,8 @@
 //                                           another format gets failure.txt, as a failed import does)
 //   merge_stls.py / merge_stls_and_test.py <folder> <out>   every STL of the folder joined into <folder>/<out>
 //                                           (boolean parts, the .nul transforms, are left out)
-//   mesh_test.py <folder> <out>             nothing to change
+//   mesh_test.py <folder> <out>             the folder's STL meshes tested: each must be closed (every edge
+//                                           shared by two triangles); 0 when they are, 1 with the faults else
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,7 +35,7 @@ namespace BlenderStandIn
                     case "mesh_import.py": return Import(rest[0], rest[1]);
                     case "merge_stls.py":
                     case "merge_stls_and_test.py": return Merge(rest[0], rest[1]);
-                    case "mesh_test.py": return 0;
+                    case "mesh_test.py": return Test(rest[0]);
                     default:
                         Console.Error.WriteLine("blender stand-in: no script " + script);
                         return 1;
@@ -59,6 +60,35 @@ namespace BlenderStandIn
             }
             StlFile.Write(Path.Combine(modified, file), StlFile.Read(source));
             return 0;
+        }
+
+        static int Test(string folder)
+        {
+            int faults = 0;
+            foreach (string stl in Directory.GetFiles(folder, "*.stl").OrderBy(f => f, StringComparer.Ordinal))
+            {
+                var edges = new Dictionary<string, int>();
+                List<float[]> triangles = StlFile.Read(stl);
+                foreach (float[] t in triangles)
+                    for (int i = 0; i < 3; i++)
+                    {
+                        string a = Corner(t, i), b = Corner(t, (i + 1) % 3);
+                        string key = string.CompareOrdinal(a, b) < 0 ? a + "|" + b : b + "|" + a;
+                        edges[key] = edges.TryGetValue(key, out int n) ? n + 1 : 1;
+                    }
+                int open = edges.Values.Count(n => n != 2);
+                if (triangles.Count == 0 || open > 0)
+                {
+                    Console.Error.WriteLine("blender stand-in: " + Path.GetFileName(stl) + ": " + triangles.Count + " triangles, " + open + " edges not shared by two");
+                    faults++;
+                }
+            }
+            return faults == 0 ? 0 : 1;
+        }
+
+        static string Corner(float[] t, int i)
+        {
+            return t[i * 3].ToString("R") + "," + t[i * 3 + 1].ToString("R") + "," + t[i * 3 + 2].ToString("R");
         }
 
         static int Merge(string folder, string name)
