@@ -15,15 +15,18 @@ namespace Player
         public static int Main(string[] args)
         {
             int frames = -1;
+            string generator = null;
             for (int i = 0; i + 1 < args.Length; i++)
             {
                 if (args[i] == "--frames") frames = int.Parse(args[i + 1]);
                 if (args[i] == "--data") Application.dataRoot = Path.GetFullPath(args[i + 1]);
+                if (args[i] == "--generator") generator = args[i + 1];
             }
-            using (var server = new GameServer.Server().Start())
+            // The image maker reads its queues over https at a host named without a port (443).
+            using (var server = generator == null ? new GameServer.Server().Start() : new GameServer.Server().Start().StartTls(443))
             {
                 Console.WriteLine("Player: game server stand-in at " + server.Address + ", data in " + Application.dataRoot);
-                Start(server.Address);
+                Start(generator == null ? server.Address : server.SecureAddress, generator);
                 var clock = Stopwatch.StartNew();
                 double last = 0;
                 Console.CancelKeyPress += (s, e) => { e.Cancel = true; Application.Quit(); };
@@ -39,13 +42,35 @@ namespace Player
             return 0;
         }
 
-        /// <summary>Builds the splash scene with the game pointed at the server at address (host:port).</summary>
-        public static void Start(string address)
+        /// <summary>Builds the splash scene with the game pointed at the server at address (host:port); with a
+        /// generator (an EnuProductType name) the game runs as the image maker that makes that product, and
+        /// address is the server's https one (Server.SecureAddress).</summary>
+        public static void Start(string address, string generator = null)
         {
             WriteRegistry();
-            SceneManager.sceneBuilder = name => Scenes.Build(name);
+            // The image maker's start scene holds the editor's content (its ProductCreator) too: the game reads
+            // the editor's managers before it would load that scene for a user.
+            SceneManager.sceneBuilder = name => { Scenes.Build(name); if (generator != null && name == "Maker3DStart") Scenes.Build("Maker3DEditor"); };
             Resources.prefabBuilder = Prefabs.Build;
-            Scenes.Build(Scenes.Splash, c => PointAtServer(c, address));
+            Scenes.Build(Scenes.Splash, c => { PointAtServer(c, address); if (generator != null) MakeImageMaker(c, generator, address); });
+        }
+
+        // The image maker's build: SocialManager.isImageMaker with the product it makes, and ProductCreator's
+        // queue mode (its static defaults are the editor's mesh-rendering test). Its job queues are read only
+        // with the production settings (queueurl in the config file), so the live server address and the queue
+        // host are this machine's server over https.
+        static void MakeImageMaker(Component c, string product, string address)
+        {
+            if (c.GetType().Name != "SocialManager") return;
+            c.GetType().GetField("isImageMaker").SetValue(c, true);
+            var type = c.GetType().GetField("productCreatorType");
+            type.SetValue(c, Enum.Parse(type.FieldType, product));
+            c.GetType().GetField("useDev").SetValue(c, false);
+            c.GetType().GetField("appServerAddressLive").SetValue(c, address);
+            c.GetType().Assembly.GetType("ProductCreator").GetField("meshRendering").SetValue(null, false);
+            Directory.CreateDirectory(Application.streamingAssetsPath);
+            File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "config.txt"),
+                "queueurl: " + address + "\nqueuesas: " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("sv=standin")) + "\n");
         }
 
         // This machine's registry (the stand-in's file): no web pipe helper program here, so the game is told

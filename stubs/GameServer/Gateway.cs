@@ -74,6 +74,7 @@ namespace GameServer
                 case "GetShouldCensor": return Reply(1, "censor", false);
             }
             if (MoreMethods.Contains(method)) return More(method, f);
+            if (GeneratorMethods.Contains(method) || (method == "PreviewDesign" && f.ContainsKey("GeneratorType"))) return Generator(method, f);
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
             if (user == null) return Reply(-1, "msg", "Invalid token");
@@ -175,6 +176,7 @@ namespace GameServer
                 if (f.ContainsKey(key)) d[key] = f[key];
             d["ModificationDate"] = Now;
             d["bg_color"] = Get(f, "bgColor", d.ContainsKey("bg_color") ? d["bg_color"] : "");
+            foreach (var queue in new[] { "image-queue", "stl-queue" }) Enqueue(queue, uid);
             return Reply(1, "DesignUID", uid);
         }
 

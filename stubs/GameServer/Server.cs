@@ -18,11 +18,15 @@ namespace GameServer
         readonly HttpListener listener = new HttpListener();
         readonly Gateway gateway = new Gateway();
         Thread thread;
+        Tls tls;
 
         public int Port { get; private set; }
         /// <summary>host:port, the form that the game's appServerAddressDebug setting takes.</summary>
         public string Address { get { return "127.0.0.1:" + Port; } }
         public Gateway Gateway { get { return gateway; } }
+        /// <summary>The same server over https (StartTls), as the game's production settings name it: the host, with
+        /// the port only when it is not https's own.</summary>
+        public string SecureAddress { get { return "127.0.0.1" + (tls.Port == 443 ? "" : ":" + tls.Port); } }
 
         public Server Start(int port = 0)
         {
@@ -32,6 +36,13 @@ namespace GameServer
             gateway.AssetRoot = "http://" + Address + "/";
             thread = new Thread(Serve) { IsBackground = true, Name = "GameServer" };
             thread.Start();
+            return this;
+        }
+
+        /// <summary>Also answers over https on the given loopback port (443 for a host named without a port).</summary>
+        public Server StartTls(int port)
+        {
+            tls = new Tls(Port, port);
             return this;
         }
 
@@ -69,7 +80,7 @@ namespace GameServer
                 }
                 else
                 {
-                    lock (gateway) body = gateway.File(path.TrimStart('/'));
+                    lock (gateway) body = gateway.Queue(ctx.Request.HttpMethod, path.TrimStart('/'), ctx.Request.Url.Query) ?? gateway.File(path.TrimStart('/'));
                     type = "application/octet-stream";
                     if (body == null) { ctx.Response.StatusCode = 404; body = new byte[0]; }
                 }
@@ -90,6 +101,7 @@ namespace GameServer
         public void Dispose()
         {
             try { listener.Stop(); listener.Close(); } catch (Exception) { }
+            tls?.Dispose();
         }
     }
 
@@ -125,7 +137,8 @@ namespace GameServer
 
         static void Multipart(byte[] data, string boundary, Dictionary<string, string> fields)
         {
-            var text = Encoding.UTF8.GetString(data);
+            // Byte for byte (Latin-1), so that files keep their bytes; other fields are read back as UTF-8.
+            var text = Encoding.Latin1.GetString(data);
             foreach (var part in text.Split(new[] { "--" + boundary }, StringSplitOptions.None))
             {
                 int head = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
@@ -136,7 +149,7 @@ namespace GameServer
                 var name = headers.Substring(n + 6, headers.IndexOf('"', n + 6) - n - 6);
                 var value = part.Substring(head + 4);
                 if (value.EndsWith("\r\n", StringComparison.Ordinal)) value = value.Substring(0, value.Length - 2);
-                fields[name] = value;
+                fields[name] = headers.Contains("filename=") ? value : Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(value));
             }
         }
     }

@@ -39,7 +39,8 @@ namespace BestHTTP
 
     public class HTTPRequest : IEnumerator
     {
-        static readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+        // Certificates are checked as usual, but this machine's own (loopback) servers are trusted.
+        static readonly HttpClient client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => e == System.Net.Security.SslPolicyErrors.None || m.RequestUri.IsLoopback }) { Timeout = TimeSpan.FromSeconds(60) };
         public static bool IgnoreHTTPS;
 
         public Uri Uri { get; private set; }

@@ -15,7 +15,7 @@ namespace UnityEngine.Networking
     // One HTTP exchange on HttpClient.
     internal sealed class HttpJob
     {
-        static readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+        static readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true, ServerCertificateCustomValidationCallback = TrustLoopback }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         readonly CancellationTokenSource cancel = new CancellationTokenSource();
         internal Task task;
         internal long status;
@@ -26,6 +26,13 @@ namespace UnityEngine.Networking
         internal long uploadLength;
 
         internal bool done { get { return task != null && task.IsCompleted; } }
+
+        /// <summary>Certificates are checked as usual, but this machine's own (loopback) servers are trusted.</summary>
+        internal static bool TrustLoopback(HttpRequestMessage request, System.Security.Cryptography.X509Certificates.X509Certificate2 certificate,
+            System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
+        {
+            return errors == System.Net.Security.SslPolicyErrors.None || request.RequestUri.IsLoopback;
+        }
 
         internal void Start(string url, string method, byte[] payload, string contentType, IDictionary<string, string> headers, int timeoutSeconds)
         {
