@@ -28,9 +28,10 @@ namespace Player
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
                 "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
-                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer" },
+                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer", "ShapePanelManager", "VoxelPanelManager" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager", "ProductCreator" },
+                "HeroEditor", "Controller", "ProductCreator", "PopupTutorials", "TextPanelState", "PrecisionToolUIManager", "WarningManager", "HighlightManager",
+                "GearsManager", "ReplayManager", "Colours", "PopulateAssets", "CompleteStepsHandler" },
         };
 
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
@@ -49,6 +50,11 @@ namespace Player
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
+            ["HeroEditor.heroFinishPanel"] = new[] { "UIButton" },
+            ["ReferenceManagerSplash.editorHero"] = new[] { "SkinnedMeshRenderer" },
+            ["PaletteColor"] = new[] { "MeshRenderer" },
+            ["ReferenceManagerEditor.simplePlatformObject"] = new[] { "MeshRenderer" },
+            ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
         };
 
         static void AddSceneComponents(Component root)
@@ -91,6 +97,25 @@ namespace Player
                     login.makersLogoTweener.enabled = false;
                 }
             }
+            // The editor's cache of shape controls lists each kind, none made yet.
+            var shapes = c as ShapeManager;
+            if (shapes != null)
+                foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType)))
+                    if (!shapes.cachedShapeUIs.ContainsKey(type)) shapes.cachedShapeUIs[type] = null;
+            // The editor's materials are art of the scene: blank ones.
+            if (c is ShapeManager || c is DesignManager)
+                foreach (var f in c.GetType().GetFields().Where(f => f.FieldType == typeof(Material) && f.GetValue(c) == null))
+                    f.SetValue(c, new Material(Shader.Find("Standard")) { name = f.Name });
+            // Each background colour button shows its colour on a "color" child.
+            var start = c as ReferenceManagerStart;
+            if (start != null)
+                foreach (var button in start.bgColorButtons)
+                    if (button != null && button.transform.Find("color") == null)
+                    {
+                        var color = new GameObject("color");
+                        color.transform.SetParent(button.transform, false);
+                        color.AddComponent<UISprite>();
+                    }
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)

@@ -37,6 +37,13 @@ namespace GameServer
             return message.id;
         }
 
+        // A saved design asks the image maker for its picture and its STL, once while a request waits.
+        void RequestProducts(string uid)
+        {
+            foreach (var queue in new[] { "image-queue", "stl-queue" })
+                if (!Queued(queue).Contains(uid)) Enqueue(queue, uid);
+        }
+
         /// <summary>The messages waiting on a queue (the texts), visible or not.</summary>
         public List<string> Queued(string queue)
         {
@@ -91,6 +98,7 @@ namespace GameServer
             {
                 if (!designs.ContainsKey(Get(f, "DesignUID"))) return Fail("Design was not found.");
                 var reply = DesignData(f, false);
+                reply["IsCustomisable"] = "f";
                 reply["GenerateRequests"] = new[] { new Dictionary<string, object> { { "attempts", Get(f, "DequeueCount", "1") } } };
                 return reply;
             }
@@ -116,12 +124,13 @@ namespace GameServer
             switch (method)
             {
                 case "SetDesignImage":
-                    files["images/" + uid + ".png"] = data("SnapshotData");
-                    if (f.ContainsKey("ThumbnailData")) files["images/" + uid + "thumb.png"] = data("ThumbnailData");
+                    // The game asks for a design's pictures as .jpg (it renames the urls' .png).
+                    files["images/" + uid + ".jpg"] = data("SnapshotData");
+                    files["images/" + uid + "_thumb.jpg"] = f.ContainsKey("ThumbnailData") ? data("ThumbnailData") : data("SnapshotData");
                     if (designs.ContainsKey(uid))
                     {
                         designs[uid]["PictureUrl"] = AssetRoot + "images/" + uid + ".png";
-                        designs[uid]["ThumbnailUrl"] = AssetRoot + "images/" + uid + (f.ContainsKey("ThumbnailData") ? "thumb.png" : ".png");
+                        designs[uid]["ThumbnailUrl"] = AssetRoot + "images/" + uid + "_thumb.png";
                     }
                     break;
                 case "SetDesignSTL": files["stl/" + uid.Substring(0, 2) + "/" + uid + (Get(f, "IsZip") == "True" ? ".zip" : ".stl")] = data("STLData"); break;

@@ -176,7 +176,7 @@ namespace GameServer
                 if (f.ContainsKey(key)) d[key] = f[key];
             d["ModificationDate"] = Now;
             d["bg_color"] = Get(f, "bgColor", d.ContainsKey("bg_color") ? d["bg_color"] : "");
-            foreach (var queue in new[] { "image-queue", "stl-queue" }) Enqueue(queue, uid);
+            RequestProducts(uid);
             return Reply(1, "DesignUID", uid);
         }
 
