@@ -55,6 +55,7 @@ namespace Player
             ["PaletteColor"] = new[] { "MeshRenderer" },
             ["ReferenceManagerEditor.simplePlatformObject"] = new[] { "MeshRenderer" },
             ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
+            ["PopupManager.uploadProgressBarPrefab"] = new[] { "UploadProgressBar" },
         };
 
         static void AddSceneComponents(Component root)

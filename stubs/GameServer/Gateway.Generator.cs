@@ -92,8 +92,16 @@ namespace GameServer
             return queue == null ? null : queue.First(m => m.id == id);
         }
 
+        // The image maker logs in as nobody: it sends a design's preview with its GeneratorType, and asks for the
+        // meshes of a design without a session (no user's client does).
+        static bool ImageMakerAsks(string method, Dictionary<string, string> f)
+        {
+            return (method == "PreviewDesign" && f.ContainsKey("GeneratorType")) || (method == "GetMissingMeshes" && !f.ContainsKey("password"));
+        }
+
         Dictionary<string, object> Generator(string method, Dictionary<string, string> f)
         {
+            if (method == "GetMissingMeshes") return MeshRows(Get(f, "MeshIDs"));
             if (method == "PreviewDesign")
             {
                 if (!designs.ContainsKey(Get(f, "DesignUID"))) return Fail("Design was not found.");

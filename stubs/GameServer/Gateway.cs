@@ -74,7 +74,7 @@ namespace GameServer
                 case "GetShouldCensor": return Reply(1, "censor", false);
             }
             if (MoreMethods.Contains(method)) return More(method, f);
-            if (GeneratorMethods.Contains(method) || (method == "PreviewDesign" && f.ContainsKey("GeneratorType"))) return Generator(method, f);
+            if (GeneratorMethods.Contains(method) || ImageMakerAsks(method, f)) return Generator(method, f);
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
             if (user == null) return Reply(-1, "msg", "Invalid token");

@@ -28,14 +28,37 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => sm.m_bIsConnectedToInternet && ReferenceManagerStart.Instance != null && DesignManager.Instance != null));
             sm.CreateAccountWithUsername("GeneratorTester", "secret", LoginManager.Instance.gameObject);
             Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+            // The user's own mesh, imported from an STL file.
+            string mesh = Guid.NewGuid().ToString();
+            byte[] stl = CubeStl();
+            MakerAssets.Instance.StlToMesh(mesh, "cube.stl", ref stl, false, new string[0], true, false);
+            Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("AddMesh")));
             return titles.Select(title =>
             {
                 var design = new DesignInfo { globalUID = Guid.NewGuid().ToString(), title = title, designType = EnuDesignType.Default, authorID = sm.m_nUserID };
-                design.shapeList.Add(DataModelShape.CreateShape("cube", "", Vector3.zero, Vector3.one * 10));
+                design.shapeList.Add(DataModelShape.CreateShape(mesh, "", Vector3.zero, Vector3.one * 10));
                 HandleSocialEvents.Instance.SaveChanges(design);
                 Assert.True(AccountsTests.RunUntil(() => design.isSynced));
                 return design.globalUID;
             }).ToArray();
+        }
+
+        // A binary STL file of a unit cube: twelve triangles.
+        static byte[] CubeStl()
+        {
+            var v = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(1, 1, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1), new Vector3(1, 0, 1), new Vector3(1, 1, 1), new Vector3(0, 1, 1) };
+            int[] t = { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7 };
+            var data = new MemoryStream();
+            var w = new BinaryWriter(data);
+            w.Write(new byte[80]);
+            w.Write(t.Length / 3);
+            for (int i = 0; i < t.Length; i += 3)
+            {
+                for (int k = 0; k < 3; k++) w.Write(0f);
+                for (int j = 0; j < 3; j++) { w.Write(v[t[i + j]].x); w.Write(v[t[i + j]].y); w.Write(v[t[i + j]].z); }
+                w.Write((short)0);
+            }
+            return data.ToArray();
         }
 
         [Fact]
