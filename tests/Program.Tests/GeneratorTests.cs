@@ -20,7 +20,8 @@ namespace Program.Tests
             Player.Program.Start(generator == null ? server.Address : server.SecureAddress, generator);
         }
 
-        // A user makes an account and saves designs of a cube each; the uids, as the server holds them.
+        // A user makes an account, imports a mesh and saves designs of it (an empty one for a title that starts with
+        // "Empty"); the uids, as the server holds them.
         static string[] SaveDesigns(GameServer.Server server, params string[] titles)
         {
             StartGame(server);
@@ -36,7 +37,7 @@ namespace Program.Tests
             return titles.Select(title =>
             {
                 var design = new DesignInfo { globalUID = Guid.NewGuid().ToString(), title = title, designType = EnuDesignType.Default, authorID = sm.m_nUserID };
-                design.shapeList.Add(DataModelShape.CreateShape(mesh, "", Vector3.zero, Vector3.one * 10));
+                if (!title.StartsWith("Empty")) design.shapeList.Add(DataModelShape.CreateShape(mesh, "", Vector3.zero, Vector3.one * 10));
                 HandleSocialEvents.Instance.SaveChanges(design);
                 Assert.True(AccountsTests.RunUntil(() => design.isSynced));
                 return design.globalUID;
@@ -62,18 +63,27 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void SavedDesignsComeBackFromTheImageMakerWithTheirSTL()
+        public void SavedDesignsComeBackFromTheImageMakerWithTheirSTLAndAnEmptyOneIsLoggedAsFailed()
         {
             using (var server = new GameServer.Server().Start().StartTls(443))
             {
-                string[] uids = SaveDesigns(server, "Tower", "Bridge");
+                string[] uids = SaveDesigns(server, "Tower", "Bridge", "Empty");
                 Assert.Equal(uids, server.Gateway.Queued("stl-queue"));
 
                 StartGame(server, "STLFile");
-                AccountsTests.RunUntil(() => server.Gateway.Queued("stl-queue").Count == 0);
-                Console.WriteLine("DBG " + string.Join(",", server.Gateway.Received));
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("stl-queue").Count == 0));
+
                 Assert.Same(ProductCreator.Instance, ReferenceManagerEditor.Instance.productCreator);
-                Assert.All(uids, uid => Assert.NotNull(server.Gateway.File("stl/" + uid.Substring(0, 2) + "/" + uid + ".stl")));
+                foreach (string uid in uids.Take(2))
+                {
+                    byte[] stl = server.Gateway.File("stl/" + uid.Substring(0, 2) + "/" + uid + ".stl");
+                    Assert.NotNull(stl);
+                    Assert.True(stl.Length >= 84);
+                }
+                var fail = Assert.Single(server.Gateway.GenerateFails);
+                Assert.Equal(uids[2], fail["DesignUID"]);
+                Assert.Equal("Design is empty", fail["ErrorMessage"]);
+                Assert.Equal("stl-queue", fail["QueueName"]);
             }
         }
     }
