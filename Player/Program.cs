@@ -56,7 +56,7 @@ namespace Player
         }
 
         // The image maker's build: SocialManager.isImageMaker with the product it makes, and ProductCreator's
-        // queue mode (its static defaults are the editor's mesh-rendering test). Its job queues are read only
+        // queue mode (its static defaults are the editor's mesh-rendering test: on, for meshes of type Model). Its job queues are read only
         // with the production settings (queueurl in the config file), so the live server address and the queue
         // host are this machine's server over https.
         static void MakeImageMaker(Component c, string product, string address)
@@ -67,7 +67,9 @@ namespace Player
             type.SetValue(c, Enum.Parse(type.FieldType, product));
             c.GetType().GetField("useDev").SetValue(c, false);
             c.GetType().GetField("appServerAddressLive").SetValue(c, address);
-            c.GetType().Assembly.GetType("ProductCreator").GetField("meshRendering").SetValue(null, false);
+            var creator = c.GetType().Assembly.GetType("ProductCreator");
+            creator.GetField("meshRendering").SetValue(null, false);
+            creator.GetField("meshTypeForTest").SetValue(null, 0);
             Directory.CreateDirectory(Application.streamingAssetsPath);
             File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "config.txt"),
                 "queueurl: " + address + "\nqueuesas: " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("sv=standin")) + "\n");

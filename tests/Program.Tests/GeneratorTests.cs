@@ -86,5 +86,19 @@ namespace Program.Tests
                 Assert.Equal("stl-queue", fail["QueueName"]);
             }
         }
+
+        [Fact]
+        public void SavedDesignsComeBackFromTheImageMakerWithTheirPictures()
+        {
+            using (var server = new GameServer.Server().Start().StartTls(443))
+            {
+                string[] uids = SaveDesigns(server, "Tower", "Bridge");
+
+                StartGame(server, "Image");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("image-queue").Count == 0));
+
+                Assert.All(uids, uid => Assert.NotNull(server.Gateway.File("images/" + uid + ".jpg")));
+            }
+        }
     }
 }
