@@ -56,9 +56,9 @@ namespace Player
         }
 
         // The image maker's build: SocialManager.isImageMaker with the product it makes, and ProductCreator's
-        // queue mode (its static defaults are the editor's mesh-rendering test: on, for meshes of type Model). Its job queues are read only
-        // with the production settings (queueurl in the config file), so the live server address and the queue
-        // host are this machine's server over https.
+        // queue mode (its static defaults are the editor's mesh-rendering test: on, for meshes of type Model).
+        // Its job queues are read only with the production settings (queueurl in the config file), so the live
+        // server address and the queue host are this machine's server over https.
         static void MakeImageMaker(Component c, string product, string address)
         {
             if (c.GetType().Name != "SocialManager") return;
