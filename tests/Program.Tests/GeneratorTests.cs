@@ -11,8 +11,15 @@ namespace Program.Tests
     /// ProductCreator (in the editor scene) works through the server stand-in's job queues, over https at the
     /// host that the config file names (the production settings), and sends its results back.
     /// </summary>
-    public class GeneratorTests
+    public class GeneratorTests : IDisposable
     {
+        // The image maker sets the window to its small size (PerfManager), which outlives Engine.Reset: the next
+        // test starts with the stand-in's own window again.
+        public void Dispose()
+        {
+            Screen.SetResolution(1280, 720, false);
+        }
+
         static void StartGame(GameServer.Server server, string generator = null)
         {
             Engine.Reset();
