@@ -29,9 +29,9 @@ namespace Player
                 "PopupTutorials", "UITestRunner", "AutotestController", "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
-                "ShapePanelManager", "MaskedMakers", "MazeMaker", "GameKit" },
+                "ShapePanelManager", "VoxelPanelManager", "MaskedMakers", "MazeMaker", "GameKit" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "VoxelPanelManager",
+                "HeroEditor", "Controller", "ProductCreator",
                 "TextPanelState", "PrecisionToolUIManager", "WarningManager", "HighlightManager", "GearsManager", "ReplayManager", "Colours", "PopulateAssets", "CompleteStepsHandler", "World" },
             // The avatar designer's asset scenes, one a body type: the customization that the designer finds by name.
             ["UMAAssetsMale"] = new[] { "UMACustomization" },

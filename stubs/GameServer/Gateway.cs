@@ -79,6 +79,7 @@ namespace GameServer
             if (ImportMethods.Contains(method)) return Import(method, f);
             if (SocialMethods.Contains(method)) return Social(method, f);
             if (ChallengeMethods.Contains(method)) return Challenges(method, f);
+            if (GeneratorMethods.Contains(method) || ImageMakerAsks(method, f)) return Generator(method, f);
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
             if (user == null) return Reply(-1, "msg", "Invalid token");
@@ -190,6 +191,7 @@ namespace GameServer
                 if (f.ContainsKey(key)) d[key] = f[key];
             d["ModificationDate"] = Now;
             d["bg_color"] = Get(f, "bgColor", d.ContainsKey("bg_color") ? d["bg_color"] : "");
+            RequestProducts(uid);
             return Reply(1, "DesignUID", uid);
         }
 

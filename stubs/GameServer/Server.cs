@@ -18,11 +18,15 @@ namespace GameServer
         readonly HttpListener listener = new HttpListener();
         readonly Gateway gateway = new Gateway();
         Thread thread;
+        Tls tls;
 
         public int Port { get; private set; }
         /// <summary>host:port, the form that the game's appServerAddressDebug setting takes.</summary>
         public string Address { get { return "127.0.0.1:" + Port; } }
         public Gateway Gateway { get { return gateway; } }
+        /// <summary>The same server over https (StartTls), as the game's production settings name it: the host, with
+        /// the port only when it is not https's own.</summary>
+        public string SecureAddress { get { return "127.0.0.1" + (tls.Port == 443 ? "" : ":" + tls.Port); } }
 
         public Server Start(int port = 0)
         {
@@ -32,6 +36,13 @@ namespace GameServer
             gateway.AssetRoot = "http://" + Address + "/";
             thread = new Thread(Serve) { IsBackground = true, Name = "GameServer" };
             thread.Start();
+            return this;
+        }
+
+        /// <summary>Also answers over https on the given loopback port (443 for a host named without a port).</summary>
+        public Server StartTls(int port)
+        {
+            tls = new Tls(Port, port);
             return this;
         }
 
@@ -69,7 +80,7 @@ namespace GameServer
                 }
                 else
                 {
-                    lock (gateway) body = gateway.File(path.TrimStart('/'));
+                    lock (gateway) body = gateway.Queue(ctx.Request.HttpMethod, path.TrimStart('/'), ctx.Request.Url.Query) ?? gateway.File(path.TrimStart('/'));
                     type = "application/octet-stream";
                     if (body == null) { ctx.Response.StatusCode = 404; body = new byte[0]; }
                 }
@@ -90,6 +101,7 @@ namespace GameServer
         public void Dispose()
         {
             try { listener.Stop(); listener.Close(); } catch (Exception) { }
+            tls?.Dispose();
         }
     }
 

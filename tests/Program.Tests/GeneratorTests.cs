@@ -1,0 +1,111 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The image maker (generator mode): the Player's generator start makes the game the image maker, whose
+    /// ProductCreator (in the editor scene) works through the server stand-in's job queues, over https at the
+    /// host that the config file names (the production settings), and sends its results back.
+    /// </summary>
+    public class GeneratorTests : IDisposable
+    {
+        // The image maker sets the window to its small size (PerfManager), which outlives Engine.Reset: the next
+        // test starts with the stand-in's own window again.
+        public void Dispose()
+        {
+            Screen.SetResolution(1280, 720, false);
+        }
+
+        static void StartGame(GameServer.Server server, string generator = null)
+        {
+            Engine.Reset();
+            Application.dataRoot = Path.Combine(Path.GetTempPath(), "generator-tests-" + Guid.NewGuid().ToString("N"));
+            Player.Program.Start(generator == null ? server.Address : server.SecureAddress, generator);
+        }
+
+        // A user makes an account, imports a mesh and saves designs of it (an empty one for a title that starts with
+        // "Empty"); the uids, as the server holds them.
+        static string[] SaveDesigns(GameServer.Server server, params string[] titles)
+        {
+            StartGame(server);
+            var sm = SocialManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => sm.m_bIsConnectedToInternet && ReferenceManagerStart.Instance != null && DesignManager.Instance != null));
+            sm.CreateAccountWithUsername("GeneratorTester", "secret", LoginManager.Instance.gameObject);
+            Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+            // The user's own mesh, imported from an STL file.
+            string mesh = Guid.NewGuid().ToString();
+            byte[] stl = CubeStl();
+            MakerAssets.Instance.StlToMesh(mesh, "cube.stl", ref stl, false, new string[0], true, false);
+            Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("AddMesh")));
+            return titles.Select(title =>
+            {
+                var design = new DesignInfo { globalUID = Guid.NewGuid().ToString(), title = title, designType = EnuDesignType.Default, authorID = sm.m_nUserID };
+                if (!title.StartsWith("Empty")) design.shapeList.Add(DataModelShape.CreateShape(mesh, "", Vector3.zero, Vector3.one * 10));
+                HandleSocialEvents.Instance.SaveChanges(design);
+                Assert.True(AccountsTests.RunUntil(() => design.isSynced));
+                return design.globalUID;
+            }).ToArray();
+        }
+
+        // A binary STL file of a unit cube: twelve triangles.
+        static byte[] CubeStl()
+        {
+            var v = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(1, 1, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1), new Vector3(1, 0, 1), new Vector3(1, 1, 1), new Vector3(0, 1, 1) };
+            int[] t = { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 1, 2, 6, 1, 6, 5, 2, 3, 7, 2, 7, 6, 3, 0, 4, 3, 4, 7 };
+            var data = new MemoryStream();
+            var w = new BinaryWriter(data);
+            w.Write(new byte[80]);
+            w.Write(t.Length / 3);
+            for (int i = 0; i < t.Length; i += 3)
+            {
+                for (int k = 0; k < 3; k++) w.Write(0f);
+                for (int j = 0; j < 3; j++) { w.Write(v[t[i + j]].x); w.Write(v[t[i + j]].y); w.Write(v[t[i + j]].z); }
+                w.Write((short)0);
+            }
+            return data.ToArray();
+        }
+
+        [Fact]
+        public void SavedDesignsComeBackFromTheImageMakerWithTheirSTLAndAnEmptyOneIsLoggedAsFailed()
+        {
+            using (var server = new GameServer.Server().Start().StartTls(443))
+            {
+                string[] uids = SaveDesigns(server, "Tower", "Bridge", "Empty");
+                Assert.Equal(uids, server.Gateway.Queued("stl-queue"));
+
+                StartGame(server, "STLFile");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("stl-queue").Count == 0));
+
+                Assert.Same(ProductCreator.Instance, ReferenceManagerEditor.Instance.productCreator);
+                foreach (string uid in uids.Take(2))
+                {
+                    byte[] stl = server.Gateway.File("stl/" + uid.Substring(0, 2) + "/" + uid + ".stl");
+                    Assert.NotNull(stl);
+                    Assert.True(stl.Length >= 84);
+                }
+                var fail = Assert.Single(server.Gateway.GenerateFails);
+                Assert.Equal(uids[2], fail["DesignUID"]);
+                Assert.Equal("Design is empty", fail["ErrorMessage"]);
+                Assert.Equal("stl-queue", fail["QueueName"]);
+            }
+        }
+
+        [Fact]
+        public void SavedDesignsComeBackFromTheImageMakerWithTheirPictures()
+        {
+            using (var server = new GameServer.Server().Start().StartTls(443))
+            {
+                string[] uids = SaveDesigns(server, "Tower", "Bridge");
+
+                StartGame(server, "Image");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("image-queue").Count == 0));
+
+                Assert.All(uids, uid => Assert.NotNull(server.Gateway.File("images/" + uid + ".jpg")));
+            }
+        }
+    }
+}
