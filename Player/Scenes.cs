@@ -447,6 +447,7 @@ namespace Player
                 todo.ui.currentTaskCompletePopup = null;
                 todo.ui.currentNewTaskPopup = null;
                 todo.ui.progressColours = new[] { Color.red, Color.green };
+            }
             // The settings page's proxy toggle has its label, background and checkmark, its language picker the game's
             // languages, its Google link and password buttons their own rows, its report entry its content choice; the
             // points star trails a second particle system.
@@ -477,7 +478,6 @@ namespace Player
                 Engine.FillSerializedFields(promise, 2);
                 promise.mainAudioButton.gameObject.AddComponent<UIButton>();
                 promise.mainAudioButton.labelsToRead = new[] { promise.messageLabel };
-            }
             }
             var challenges = c as ChallengeManager;
             // No challenge map is loaded when the scene starts.
