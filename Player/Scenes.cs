@@ -26,11 +26,11 @@ namespace Player
                 "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
-                "SocialManager" },
+                "MaskedMakers", "LocalAssessmentManager", "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager" },
+                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager", "CompleteStepsHandler" },
         };
 
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
@@ -59,7 +59,12 @@ namespace Player
         };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
-        public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem" };
+        public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "PopupManager.currentTextPopup" };
+
+        /// <summary>Panels (Class.field) that the scene holds hidden until the game shows them.</summary>
+        public static readonly string[] StartHidden = { "ChallengeManager.checkpointRoot", "UserSettings.settingsSettings", "MeshImporter.panel",
+            "MeshImporter.uploadProgressObject", "LevelUpStinger.rootObject", "CompleteStepsHandler.completeMasterPanel",
+            "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject", "ShapePanelManager.panelEditor" };
 
         /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
         public const int GalleryTiles = 12;
@@ -106,6 +111,8 @@ namespace Player
             }
             foreach (var field in LeftEmpty.Where(e => e.StartsWith(c.GetType().Name + ".", StringComparison.Ordinal)))
                 c.GetType().GetField(field.Substring(field.IndexOf('.') + 1)).SetValue(c, null);
+            foreach (var field in StartHidden.Where(e => e.StartsWith(c.GetType().Name + ".", StringComparison.Ordinal)))
+                ((GameObject)c.GetType().GetField(field.Substring(field.IndexOf('.') + 1)).GetValue(c)).SetActive(false);
             // The gallery's tiles, each with its click handler, lie under its wrap content.
             var designs = c as DesignManager;
             if (designs != null && designs.wrapContent.transform.childCount == 0)

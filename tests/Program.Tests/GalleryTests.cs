@@ -79,9 +79,14 @@ namespace Program.Tests
 
                 sm = StartAs(server, "Ann");
                 var nm = NotificationsManager.Instance;
-                // The unread count (one group: the commented design) and a banner queued for each comment.
+                // The unread count (one group: the commented design) and a banner for each comment, shown and closed.
                 Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 1 && nm.inAppNotifications.Count == 2));
-                Assert.Equal("Ben commented on Red rocket", nm.inAppNotifications[0].text);
+                Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf));
+                Assert.Equal("Ben commented on Red rocket", nm.currentlyDisplayedInAppNotification.text);
+                var shown = nm.currentlyDisplayedInAppNotification.id;
+                nm.CloseNotificationButtonPressed();
+                Assert.DoesNotContain(nm.inAppNotifications, n => n.id == shown);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("CloseInAppNotification")));
 
                 // The message centre lists the comments' group; opening it marks it read.
                 UserSettings.Instance.OnShowMessagesClicked();
@@ -219,7 +224,7 @@ namespace Program.Tests
                 // Each type scope and the World scope list the Shaper designs or none.
                 Search.Instance.OnTypeButtonSelected("Voxel");
                 Assert.True(AccountsTests.RunUntil(() => !Search.Instance.isSearchRequestRunning));
-                Assert.Empty(dm.searchedDesigns.Where(d => d != null));
+                Assert.DoesNotContain(dm.searchedDesigns, d => d != null);
                 Search.Instance.OnTypeButtonSelected("All");
                 Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
 

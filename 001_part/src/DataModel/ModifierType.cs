@@ -14,7 +14,7 @@ namespace DataModel
         Mesh,
         Shape,
         hide,
-        Normal,
+        Normal = None,
         none = None,
         Operation_None = None,
         ModifierType_Undefined = None,
