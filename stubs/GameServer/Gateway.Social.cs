@@ -14,7 +14,7 @@ namespace GameServer
         sealed class CompetitionInfo { public int id, module; public string title, description; public DateTime endTime; }
 
         static readonly HashSet<string> SocialMethods = new HashSet<string> { "LikeDesign", "UnlikeDesign", "FavoriteDesign", "UnfavoriteDesign",
-            "ShareDesign", "IncrementViewCount", "FollowUser", "UnfollowUser", "GetUserInfo", "AwardTokens", "PurchaseDesign", "CloseNewsForUser",
+            "ShareDesign", "IncrementViewCount", "FollowUser", "UnfollowUser", "AwardTokens", "PurchaseDesign", "CloseNewsForUser",
             "SubmitDesignToCompetition", "GetDesignCompetitionStatus", "MarkGroupNotificationAsRead", "CloseInAppNotification" };
 
         // user id -> ids of the designs (or users) that the user liked, favourited, followed, bought; closed news.
@@ -162,7 +162,6 @@ namespace GameServer
                     if (!users.Any(u => u.id.ToString() == other) || other == user.id.ToString()) return Fail("User not found");
                     if (method == "FollowUser") Of(follows, user).Add(other); else Of(follows, user).Remove(other);
                     return Reply(1, "UserUID", other);
-                case "GetUserInfo": return UserInfo(user, Get(f, "UserUID"));
                 case "AwardTokens":
                     int tokens;
                     if (!int.TryParse(Get(f, "tokens"), out tokens) || user.tokens + tokens < 0) return Fail("Not enough tokens");
@@ -180,6 +179,7 @@ namespace GameServer
             }
         }
 
+        // A user's profile as the user popup shows it (GetUserInfo, answered beside the characters' in Gateway.Characters.cs).
         Dictionary<string, object> UserInfo(User asking, string id)
         {
             var user = users.FirstOrDefault(u => u.id.ToString() == id);
@@ -188,7 +188,7 @@ namespace GameServer
             return Reply(1, "UserUID", id, "UserName", user.name, "Description", "", "Location", "", "AccountCreationDate", Now,
                 "Designs", own.Length, "Views", own.Sum(d => int.Parse(d["ViewCount"])), "Likes", own.Sum(d => int.Parse(d["Likes"])),
                 "Comments", comments.Count(c => c["UserUID"] == id), "Downloads", 0,
-                "Followers", follows.Values.Count(s => s.Contains(id)).ToString(), "IsFollowedByMe", Of(follows, asking).Contains(id) ? "1" : "0",
+                "Followers", follows.Values.Count(s => s.Contains(id)).ToString(), "IsFollowedByMe", asking != null && Of(follows, asking).Contains(id) ? "1" : "0",
                 "Blocked", "f", "LevelName", (string)Level(user)["title"], "LevelNum", (string)Level(user)["level"], "tokens", user.tokens.ToString(),
                 "mentions", 0, "heroUID", "");
         }

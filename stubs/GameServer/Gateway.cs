@@ -67,13 +67,15 @@ namespace GameServer
             {
                 case "AppOpen":
                 case "Ping": return Reply(1);
-                case "GetRandomUsername": return Reply(1, "randomUsername", FreeName(Get(f, "original", "Maker")));
+                case "GetRandomUsername": return Reply(1, "randomUsername", RandomName(Get(f, "original")));
                 case "CreateAccountWithUsername": return CreateAccount(f);
                 case "LoginUser": return Login(f);
                 // No region of this server asks for the censored character.
                 case "GetShouldCensor": return Reply(1, "censor", false);
             }
+            if (CharacterMethods.Contains(method)) return Characters(method, f);
             if (MoreMethods.Contains(method)) return More(method, f);
+            if (ImportMethods.Contains(method)) return Import(method, f);
             if (SocialMethods.Contains(method)) return Social(method, f);
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
@@ -105,6 +107,13 @@ namespace GameServer
             while (users.Any(u => string.Equals(u.name, name, StringComparison.OrdinalIgnoreCase)))
                 name = wanted + random.Next(10, 10000);
             return name;
+        }
+
+        // A free name offered in place of the typed one (or of none): the typed name with a number.
+        string RandomName(string typed)
+        {
+            var wanted = (typed == "" ? "Maker" : typed) + random.Next(10, 10000);
+            return FreeName(wanted);
         }
 
         // Session check: the session token itself, or md5(client token + session token).

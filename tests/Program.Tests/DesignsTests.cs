@@ -37,6 +37,54 @@ namespace Program.Tests
             }
         }
 
+        // A new design, as the editor's create opens it (ShapeManager.LoadDesign from GoToEditor), with shapes at these places.
+        static string NewDesignWithShapes(ShapeManager editor, params Vector3[] places)
+        {
+            editor.LoadDesign(null, DesignManager.Instance.gameObject, null, EnuDesignType.Shaper, true, true);
+            for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+            foreach (Vector3 place in places) editor.AddShape("", "cube", place);
+            for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+            return editor.GetDesign().globalUID;
+        }
+
+        [Fact]
+        public void TwoSavedDesignsComeBackFromTheDesignListWithTheirShapes()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                GamesTests.LogIn(server, "Saver");
+                var designs = new System.Collections.Generic.Dictionary<string, Vector3[]>();
+                foreach (var places in new[] { new[] { new Vector3(10, 0, 0), new Vector3(-10, 0, 0) }, new[] { new Vector3(0, 5, 0) } })
+                {
+                    string uid = NewDesignWithShapes(editor, places);
+                    designs[uid] = places;
+                    int saves = server.Gateway.Received.Count(m => m == "SaveDesign");
+                    editor.SaveCanvas(false);
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "SaveDesign") > saves));
+                    Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + ".psv"));
+                    Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + uid + "_thumb.jpg"));
+                }
+
+                // The design list is read again from this machine's files, as the login does.
+                DesignManager list = DesignManager.Instance;
+                list.StartCoroutine(list.LoadLocalDesigns());
+                // (The design that the editor opened with may be in it too: its autosave keeps it.)
+                Assert.True(AccountsTests.RunUntil(() => !MakerAssets.Instance.isLoadingLocalDesigns && list.localDesignList.Count(d => designs.ContainsKey(d.globalUID)) == 2));
+                foreach (var saved in designs)
+                {
+                    // Edit: GoToEditor loads the listed design's data into the editor and fills the canvas.
+                    DesignInfo listed = list.localDesignList.Single(d => d.globalUID == saved.Key);
+                    editor.LoadDesign(listed, DesignManager.Instance.gameObject, null, listed.designType, false, true);
+                    Assert.True(AccountsTests.RunUntil(() => editor.shapeCanvas.shapesDict.Count == saved.Value.Length));
+                    Assert.Equal(saved.Key, editor.GetDesign().globalUID);
+                    Assert.Equal(saved.Value.OrderBy(p => p.x), editor.shapeCanvas.shapesDict.Values.Select(g => g.transform.localPosition).OrderBy(p => p.x));
+                }
+            }
+        }
+
         static DesignInfo SavedDesign(string uid, int author)
         {
             var design = new DesignInfo { globalUID = uid, title = uid, authorID = author, designType = EnuDesignType.Shaper };
@@ -63,7 +111,8 @@ namespace Program.Tests
                 designs.StartCoroutine(designs.LoadLocalDesigns());
                 for (int i = 0; i < 5; i++) Engine.Step(0.02f);
 
-                Assert.Equal(new[] { "anonymous", "mine" }, designs.ownedDesigns.Keys.OrderBy(k => k));
+                Assert.Contains("anonymous", designs.ownedDesigns.Keys);
+                Assert.Contains("mine", designs.ownedDesigns.Keys);
                 Assert.Equal("maker", designs.GetDesign("anonymous").authorName);
                 Assert.Null(designs.GetDesign("someone-else"));
                 // The claim is saved: the file now names the user.
@@ -161,7 +210,7 @@ namespace Program.Tests
                 social.m_sUsername = "Bob";
                 social.m_nUserID = 7;
                 assets.SetPaths();
-                var users = assets.GetLocalUsers().OrderBy(u => u.id).ToList();
+                var users = assets.GetLocalUsers().Where(u => u.id == 7 || u.id == 42).OrderBy(u => u.id).ToList(); // beside the user who opened the editor
                 Assert.Equal(new[] { "Bob", "Ada_L" }, users.Select(u => u.username));
                 Assert.Equal(new[] { 7, 42 }, users.Select(u => u.id));
                 Assert.Equal("9f86d081", users[1].password);
@@ -248,25 +297,25 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                // The editor scene's doodler: its painter, with the curve and model parents it finds
-                // when it starts, and DoodlerIO pointing at it.
-                var painterObject = new GameObject("Painter");
-                painterObject.SetActive(false);
-                new GameObject("Curves").transform.SetParent(painterObject.transform);
-                new GameObject("MainObject").transform.SetParent(painterObject.transform);
-                var painter = painterObject.AddComponent<PaintCurveMeshComponent>();
-                painter.material = new Material(Shader.Find("Standard")) { name = "Tube" };
-                ReferenceManagerEditor.Instance.doodlerPainter = painter;
-                GameObject doodler = ReferenceManagerEditor.Instance.doodlerObject;
-                doodler.AddComponent<DoodlerIO>().painter = painter;
-                doodler.SetActive(true);
-                painterObject.SetActive(true);
+                PaintCurveMeshComponent painter = ReferenceManagerEditor.Instance.doodlerPainter;
+                ReferenceManagerEditor.Instance.doodlerObject.SetActive(true); // what ConfigureEditor does for a doodle (DesignManager.4.cs:275)
                 Engine.Step(0.02f);
 
                 Doodle drawn = TwoCurves();
                 var design = new DesignInfo { globalUID = "doodle-2", designType = EnuDesignType.Doodler, doodleData = drawn.ToDataModelDoodle() };
                 editor.LoadDesign(design, null, null, EnuDesignType.Doodler, false, false);
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                // The doodle's base model comes from its scene; picking another base model (the model button's icon) replaces it.
+                Transform model = painter.transform.Find("MainObject");
+                Assert.Equal("DoodlerPlaque", model.Cast<Transform>().Single().name);
+                foreach (var icon in new[] { "cube_icon", "cone_icon" })
+                {
+                    painter.LoadModel(icon);
+                    for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                }
+                Assert.Equal("DoodlerCone", model.Cast<Transform>().Single(t => t != null).name);
+                Assert.Equal("DoodlerCone", DoodlerIO.Instance.GetDoodlerDataModel().scene);
 
                 MeshFilter[] tubes = painter.transform.Find("Curves").GetComponentsInChildren<MeshFilter>();
                 Assert.Equal(2, tubes.Length);
@@ -284,7 +333,8 @@ namespace Program.Tests
                     DoodlerIO.Instance.SaveGeometry("doodle");
                 }
                 finally { Directory.SetCurrentDirectory(cwd); }
-                EditorTests.AssertFacesStayInTheirGroups(File.ReadAllLines(Path.Combine(root, "ExportedObj", "doodle.obj")), 2);
+                // The base model and the two tubes.
+                EditorTests.AssertFacesStayInTheirGroups(File.ReadAllLines(Path.Combine(root, "ExportedObj", "doodle.obj")), 3);
                 Assert.Equal(Vector3.zero, painter.transform.localEulerAngles);
             }
         }

@@ -189,66 +189,30 @@ namespace Program.Tests
             Assert.Same(shown, shape.GetComponent<MeshFilter>().sharedMesh);
         }
 
-        // The editor as its scenes hold it: the splash, start and editor scenes' roots, the editor's
-        // managers that are not roots, the materials and palette the scene assigns, its cube mesh.
+        // The editor as the user opens it: the game started, an account made and logged in with from the
+        // login screen (the start and editor scenes load with the login), then the home menu's create button.
         internal static ShapeManager OpenEditor(string server)
         {
             Player.Program.Start(server);
-            Engine.Step(0.02f);
-            Player.Scenes.Build("Maker3DStart");
-            Player.Scenes.Build("Maker3DEditor");
-            var managers = new GameObject("editor managers");
-            managers.SetActive(false);
-            foreach (var type in new[] { typeof(PopupTutorials), typeof(TextPanelState), typeof(PrecisionToolUIManager), typeof(ShapeCapture),
-                typeof(WarningManager), typeof(HighlightManager), typeof(GearsManager), typeof(ReplayManager), typeof(Colours), typeof(PopulateAssets), typeof(CompleteStepsHandler) })
-                Engine.FillSerializedFields(managers.AddComponent(type));
-            managers.SetActive(true);
-            Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<CameraOrbit>());
-            Engine.FillSerializedFields(ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.AddComponent<UIViewport>());
-            Engine.Step(0.02f);
-
-            // A scene leaves no serialized field of an array or a [Serializable] class null: one it
-            // does not fill reads back empty.
-            foreach (var behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
-                for (var t = behaviour.GetType(); t != null && t.Assembly == typeof(ShapeManager).Assembly; t = t.BaseType)
-                    foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly))
-                    {
-                        if (f.IsInitOnly || f.IsNotSerialized || f.GetValue(behaviour) != null) continue;
-                        Type ft = f.FieldType;
-                        if (ft.IsArray && typeof(UnityEngine.Object).IsAssignableFrom(ft.GetElementType()))
-                            f.SetValue(behaviour, Array.CreateInstance(ft.GetElementType(), 0));
-                        else if (ft.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(ft) && ft.IsSerializable && ft.Assembly == t.Assembly && ft.GetConstructor(Type.EmptyTypes) != null)
-                            f.SetValue(behaviour, Activator.CreateInstance(ft));
-                    }
-            ReferenceManagerSplash.Instance.editorHero.baseModelTransform = new GameObject("Base").transform;
-            var popups = UnityEngine.Object.FindObjectOfType<PopupManager>();
-            popups.loadingIndicatorPrefab.AddComponent<LoadingIndicator>();
-            Engine.FillSerializedFields(popups.popupInfoPrefab.AddComponent<SimplePopup>());
-            ShapeManager editor = ShapeManager.Instance;
-            editor.cachedShapeUIs = new CachedShapeUIs();
-            foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType))) editor.cachedShapeUIs[type] = null;
-            foreach (var field in typeof(ShapeManager).GetFields().Where(f => f.FieldType == typeof(Material) && f.GetValue(editor) == null))
-                field.SetValue(editor, new Material(Shader.Find("Standard")) { name = field.Name });
-            var palette = new GameObject("palette");
-            var swatch = new GameObject("swatch");
-            swatch.transform.SetParent(palette.transform);
-            ReferenceManagerStart.Instance.paletteButtons = new[] { swatch.AddComponent<PaletteColor>() };
-            ReferenceManagerStart.Instance.currentColor = null;
-            ReferenceManagerStart.Instance.shapePanelManager = ShapePanelManager.Instance;
-            ReferenceManagerEditor.Instance.doodlerObject.SetActive(false);
-            ReferenceManagerStart.Instance.challengePanel.SetActive(false); // shown only while a challenge is open
-            CompleteStepsHandler.Instance.completeMasterPanel.SetActive(false); // shown only when a design is finished
-            ReferenceManagerEditor.Instance.baseInnerRenderer.gameObject.AddComponent<BoxCollider>();
-            ShapeEditor.Instance.meshCreator.SetActive(false);
-            MakerAssets.Instance.SetPaths(true);
-            MeshManager.Instance.AddMeshData(new DataModelMesh
-            {
-                uniqueID = "cube", meshName = "Cube", meshType = MeshType.Shape, isBaseDataLoaded = true, unlocked = true,
-                vertices = new[] { new Vector3(-.5f, -.5f, -.5f), new Vector3(.5f, -.5f, -.5f), new Vector3(0, .5f, -.5f), new Vector3(0, 0, .5f) },
-                triangles = new[] { 0, 2, 1, 0, 1, 3, 1, 2, 3, 2, 0, 3 },
-                uv = new Vector2[4],
-            });
-            return editor;
+            var login = LoginManager.Instance;
+            var social = SocialManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => login.inLoginProcess && login.loginOrNewPanel.activeSelf && ReferenceManagerStart.Instance != null));
+            MakerAssets.SetRunSettings();
+            login.newUsernameInput[login.visibleIdx].value = "Editor" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            login.SubmitNewUsername();
+            Assert.True(AccountsTests.RunUntil(() => social.m_nUserID != 0 && !social.m_bLoggingInOutInProgress));
+            social.m_nUserID = 0;
+            social.m_sSessionToken = "";
+            social.m_bIsLoggedIn = false;
+            login.existingUsernameInputStep1[login.visibleIdx].value = login.newUsernameInput[login.visibleIdx].value;
+            login.passwordStep1Input[login.visibleIdx].value = "";
+            login.OnLoginButtonPressed();
+            Assert.True(AccountsTests.RunUntil(() => social.m_nUserID != 0 && !social.m_bLoggingInOutInProgress
+                && ReferenceManagerEditor.Instance != null && ReferenceManagerEditor.Instance.hasStarted));
+            for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+            for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+            return ShapeManager.Instance;
         }
 
         [Fact]
@@ -280,7 +244,7 @@ namespace Program.Tests
                 var shapes = editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).ToList();
                 Assert.Equal(new[] { new Vector3(10, 0, 0), new Vector3(-10, 0, 0) }, shapes.Select(v => v.transform.localPosition));
                 Assert.All(shapes, v => Assert.Equal("cube", v.dataModelShape.modelBase.meshUID));
-                Assert.All(shapes, v => Assert.Equal(4, v.GetComponent<MeshFilter>().sharedMesh.vertexCount));
+                Assert.All(shapes, v => Assert.Equal(24, v.GetComponent<MeshFilter>().sharedMesh.vertexCount));
             }
         }
 
@@ -293,19 +257,18 @@ namespace Program.Tests
             {
                 ShapeManager editor = OpenEditor(server.Address);
                 editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
-                PaletteColor swatch = ReferenceManagerStart.Instance.paletteButtons[0];
-                swatch.gameObject.AddComponent<MeshRenderer>().material = new Material(Shader.Find("Standard")) { color = Color.green };
-                swatch.matcap = 3;
-                DesignManager.Instance.matcapTextures = Enumerable.Range(0, 4).Select(i => new Texture2D(2, 2)).ToArray(); // scene art
-                ReferenceManagerStart.Instance.currentColor = swatch.transform;
+                PaletteColor green = ReferenceManagerStart.Instance.paletteButtons[1], blue = ReferenceManagerStart.Instance.paletteButtons[2];
+                DesignManager.Instance.ChangeColour(green); // the palette swatch's click
 
                 GameObject shape = editor.AddShape("", "cube", new Vector3(10, 0, 0));
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
-
                 DataModelShape data = shape.GetComponent<ViewShape>().dataModelShape;
                 Assert.Equal((Color32)Color.green, DataModelShape.SerializableColorToColor32(data.modelBase.keyframes[0].colorPrimary));
-                Assert.Equal(3, data.GetMatcap(0));
-                Assert.Equal(4, shape.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+
+                // Another swatch, picked while the shape is selected, paints it.
+                editor.SelectOrDeselectShape(shape, false, false, true);
+                DesignManager.Instance.ChangeColour(blue);
+                Assert.Equal((Color32)Color.blue, DataModelShape.SerializableColorToColor32(data.modelBase.keyframes[0].colorPrimary));
             }
         }
 
@@ -344,30 +307,25 @@ namespace Program.Tests
                 ShapeManager editor = OpenEditor(server.Address);
                 editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 ShapeEditor drawer = ShapeEditor.Instance;
-                var spline = new GameObject("spline");
-                spline.transform.SetParent(drawer.meshCreator.transform);
-                spline.AddComponent<MeshFilter>();
-                var runtime = drawer.meshCreator.AddComponent<RuntimeEditor>();
-                runtime.rageSpline = spline.AddComponent<RageSpline>();
-                runtime.Init();
-                drawer.inputName.gameObject.AddComponent<SL_NGUIInput>().textBeforeFixes = "Box";
-                ShapeCapture.Instance.rootPanel.SetActive(false);
-                drawer.CreateOrEditShape(true);
-                runtime.GetRageCurve().points = new[] {
+                UICamera.Notify(ShapePanelManager.Instance.drawButton.gameObject, "OnClick", null);
+                Assert.True(ShapeEditor.IsShapeEditorEnabled);
+                // The outline (no click reaches the drawing here: the blank scene's editor camera has no viewport), then the typed name.
+                RuntimeEditor.Instance.GetRageCurve().points = new[] {
                     new RageSplinePoint(new Vector3(0, 0, 0), Vector3.zero, Vector3.zero, 1, false),
                     new RageSplinePoint(new Vector3(4, 0, 0), Vector3.zero, Vector3.zero, 1, false),
                     new RageSplinePoint(new Vector3(4, 2, 0), Vector3.zero, Vector3.zero, 1, false),
                     new RageSplinePoint(new Vector3(0, 2, 0), Vector3.zero, Vector3.zero, 1, false) };
-                drawer.StartCoroutine(drawer.SaveChanges());
+                drawer.inputName.value = "Box";
+                drawer.StartCoroutine(drawer.SaveChanges()); // the finish button's click (EventManager FinishMeshCreation)
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
                 Assert.True(ShapeCapture.Instance.rootPanel.activeSelf);
                 DataModelMesh drawn = ShapeCapture.Instance.CurrentMesh;
                 Assert.Equal("Box", drawn.meshName);
-                DimensionsManager.Instance = null; // no dimension labels: their prefabs are scene art
                 ShapeCapture.Instance.Capture();
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
                 ViewShape shape = editor.shapeCanvas.shapesDict.Values.Single().GetComponent<ViewShape>();
                 Assert.Equal(drawn.uniqueID, shape.dataModelShape.modelBase.meshUID);
+                Assert.True(MeshManager.Instance.GetMeshData(drawn.uniqueID).isInDrawer);
                 // The drawn 4 x 2 outline, filled and given depth, keeps its proportions.
                 Bounds size = shape.GetComponent<MeshFilter>().sharedMesh.bounds;
                 Assert.Equal(2f, size.size.x / size.size.y, 2);
@@ -500,7 +458,7 @@ namespace Program.Tests
             }
         }
 
-        [Fact(Skip = "the subtract now runs and leaves its result (with uv) in the master's collision mesh; waits on MeshManager.GetMeshData (MeshManager.cs:38) knowing the mesh that CreateMeshFromBoolean only saves to disk (ShapeManager.3.cs:232 throws), then on DimensionsManager.UpdateNow's labels, whose prefabs are scene art (DimensionsManager.cs:649), while ShowOrHidePanelShields needs DimensionsManager.Instance")]
+        [Fact]
         public void SubtractingOneShapeFromAnotherMakesANewSavedMeshShape()
         {
             Engine.Reset();
@@ -513,15 +471,8 @@ namespace Program.Tests
                 GameObject hole = editor.AddShape("", "cube", new Vector3(0.25f, 0, 0));
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
 
-                new GameObject("SpecialModeUI").AddComponent<SpecialModeUIController>(); // the prefab Prefabs/SpecialModeUI
-                var bar = new GameObject("UploadProgressBar").AddComponent<UploadProgressBar>(); // the progress bar prefab
-                bar.label = new GameObject("Label").AddComponent<UILabel>();
-                bar.cancelButton = new GameObject("Cancel");
-                bar.loadingDots = new[] { new GameObject("Dot") };
-                foreach (var part in new[] { bar.label.gameObject, bar.cancelButton, bar.loadingDots[0] }) part.transform.SetParent(bar.transform);
-                PopupManager.Instance.uploadProgressBarPrefab = bar.gameObject;
-                editor.selectedShapes.Clear();
-                editor.selectedShapes.Add(hole);
+                editor.DeselectAllShapes();
+                editor.SelectOrDeselectShape(hole, false, false, true);
                 editor.EnterBooleanMode();
                 editor.ActionComplete(); // the button's mouse release: DesktopInputManager completes the action made
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
@@ -534,6 +485,159 @@ namespace Program.Tests
                 Assert.True(File.Exists(MakerAssets.PATH_MESHES + meshUid + ".msh"));
                 Assert.True(block.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
                 Assert.True(hole.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
+            }
+        }
+
+        // The editor opened from the home menu with a cube and a cylinder added as the drawer adds them;
+        // then only the first is selected, as a click on it does.
+        static ShapeManager EditorWithTwoShapes(string server, out GameObject first, out GameObject second)
+        {
+            ShapeManager editor = OpenEditor(server);
+            first = editor.AddAndSelectShape(new Vector3(-20, 0, 0), "cube").gameObject;
+            second = editor.AddAndSelectShape(new Vector3(20, 0, 0), "cylinder").gameObject;
+            for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+            editor.DeselectAllShapes();
+            editor.SelectOrDeselectShape(first, false, false, true); // a click on it
+            Engine.Step(0.02f);
+            return editor;
+        }
+
+        // The shape's longest side in the scene.
+        static float Longest(GameObject shape)
+        {
+            Vector3 size = shape.GetComponent<Renderer>().bounds.size;
+            return Mathf.Max(size.x, size.y, size.z);
+        }
+
+        [Fact]
+        public void SelectedShapeMovesScalesRotatesAndFlipsAloneAndUndoTakesEachBack()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                Vector3 start = cube.transform.position, other = cylinder.transform.position, otherScale = cylinder.transform.localScale;
+                int undos = editor.shapeCanvas.undoStates.Count;
+                editor.RotateShapeByAngle(90, Vector3.forward);
+                editor.ActionComplete();
+                Assert.Equal(90, Mathf.Abs(Mathf.DeltaAngle(0, cube.transform.eulerAngles.z)), 1); // a quarter turn about the view's axis
+                editor.MoveShapeOnAxis(5, Vector3.right); // the precise move arrow
+                editor.ActionComplete();
+                Assert.Equal(start.x + 5, cube.transform.position.x, 3);
+                editor.ScaleShapeTo(DimensionType.Y, 30); // a height typed in
+                editor.ActionComplete();
+                Assert.Equal(30, Longest(cube), 1);
+                Func<bool> flipped = () => { var m = cube.GetComponent<ViewShape>().dataModelShape.modelBase; return m.isFlipped || m.isFlippedY || m.isFlippedZ; };
+                Assert.False(flipped());
+                editor.FlipShape(); // the menu's flip icon
+                editor.ActionComplete();
+                Assert.True(flipped());
+                Assert.Equal(other, cylinder.transform.position);
+                Assert.Equal(otherScale, cylinder.transform.localScale);
+
+                // The flip and the typed height are undone in turn, and redone.
+                editor.Undo();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.False(flipped());
+                editor.Undo();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Equal(10, Longest(cube), 1);
+                editor.Redo();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Equal(30, Longest(cube), 1);
+                Assert.Equal(undos + 1, editor.shapeCanvas.undoStates.Count);
+            }
+        }
+
+        [Fact]
+        public void DeletedShapeLeavesTheCanvasUndoBringsItBackAndDuplicateCopiesTheSelection()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                editor.DeleteShape();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Single(editor.shapeCanvas.shapesDict);
+                editor.Undo();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Equal(2, editor.shapeCanvas.shapesDict.Count);
+                editor.Redo();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Single(editor.shapeCanvas.shapesDict);
+
+                editor.DeselectAllShapes();
+                editor.SelectOrDeselectShape(cylinder, false, false, true);
+                editor.DuplicateLayers();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Equal(2, editor.shapeCanvas.shapesDict.Count);
+                Assert.All(editor.shapeCanvas.shapesDict.Values, g => Assert.Equal("cylinder", g.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID));
+            }
+        }
+
+        [Fact]
+        public void IntersectingTwoShapesKeepsOnlyTheirOverlap()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                GameObject block = editor.AddAndSelectShape(new Vector3(0, 0, 0), "cube").gameObject;
+                GameObject other = editor.AddAndSelectShape(new Vector3(5, 0, 0), "cube").gameObject;
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                editor.EnterBooleanMode(); // the menu's boolean icon, on the selected shape
+                editor.ActionComplete();
+                editor.SetBoolean(ModifierType.Intersect); // the side panel's toggle
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                editor.SetBoolean(ModifierType.None); // apply
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+
+                ViewShape merged = editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).Single(v => !v.dataModelShape.modelBase.wasMergedByBoolean);
+                Assert.NotNull(MeshManager.Instance.GetMeshData(merged.dataModelShape.modelBase.meshUID));
+                Bounds overlap = merged.GetComponent<MeshFilter>().sharedMesh.bounds;
+                Assert.Equal(5, overlap.size.x, 1);
+                Assert.Equal(10, overlap.size.y, 1);
+                Assert.True(block.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
+                Assert.True(other.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
+            }
+        }
+
+        [Fact]
+        public void GroupedShapesMoveTogetherAndAShapeTakenOutOfTheGroupStaysBehind()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                Func<GameObject, string> group = g => g.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID;
+                editor.ToggleGrouping(); // the menu's group icon
+                editor.SelectOrDeselectShape(cylinder, false, false, true);
+                editor.ToggleGrouping();
+                Assert.NotEqual("", group(cube));
+                Assert.Equal(group(cube), group(cylinder));
+
+                Vector3 cubeAt = cube.transform.position, cylinderAt = cylinder.transform.position;
+                editor.MoveShapeOnAxis(5, Vector3.up);
+                editor.ActionComplete();
+                Assert.Equal(cubeAt.y + 5, cube.transform.position.y, 3);
+                Assert.Equal(cylinderAt.y + 5, cylinder.transform.position.y, 3);
+
+                // Ungrouping: in the grouping mode a click on a grouped shape takes it out.
+                editor.ToggleGrouping();
+                editor.SelectOrDeselectShape(cylinder, false, false, true);
+                editor.ToggleGrouping();
+                Assert.Equal("", group(cylinder));
+                editor.DeselectAllShapes();
+                editor.SelectOrDeselectShape(cube, false, false, true);
+                editor.MoveShapeOnAxis(5, Vector3.up);
+                editor.ActionComplete();
+                Assert.Equal(cylinderAt.y + 5, cylinder.transform.position.y, 3);
+                Assert.Equal(cubeAt.y + 10, cube.transform.position.y, 3);
             }
         }
 }
