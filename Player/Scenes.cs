@@ -26,7 +26,7 @@ namespace Player
                 "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
-                "PopupTutorials", "UITestRunner", "AutotestController", "SocialManager" },
+                "PopupTutorials", "UITestRunner", "AutotestController", "LocalAssessmentManager", "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
                 "ShapePanelManager", "VoxelPanelManager", "MaskedMakers", "MazeMaker", "GameKit" },
@@ -152,11 +152,13 @@ namespace Player
             "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
+            "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
+            "ShapePanelManager.panelEditor",
         };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
-            "GameMaker.activeGame", "GameMaker.pausedGame" };
+            "GameMaker.activeGame", "GameMaker.pausedGame", "PopupManager.currentTextPopup" };
 
         /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
         public const int GalleryTiles = 12;

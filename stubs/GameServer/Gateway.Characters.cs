@@ -73,7 +73,7 @@ namespace GameServer
                     "heroUpdatedAt", c.updatedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             var user = users.FirstOrDefault(u => u.id == id);
             return user == null ? Reply(0, "UserUID", id.ToString(), "msg", "User cannot be found")
-                : Reply(1, "UserUID", id.ToString(), "UserName", user.name, "heroUID", "");
+                : UserInfo(Authenticated(f), id.ToString());
         }
     }
 }
