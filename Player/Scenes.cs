@@ -31,7 +31,7 @@ namespace Player
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
                 "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager",
-                "TextPanelState", "PopulateAssets" },
+                "TextPanelState", "PopulateAssets", "World" },
         };
 
         /// <summary>The doodler's base model scenes (PaintCurveMeshComponent.LoadModel): each holds one root,
@@ -55,6 +55,8 @@ namespace Player
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
+            // The voxel module's volume, which the World's ModifyTerrain edits.
+            ["ReferenceManagerEditor.voxelObject"] = new[] { "PicaVoxel.Volume" },
             // The in-app notification banner opens and closes with its scale tween.
             ["NotificationsManager.inAppNotificationObject"] = new[] { "TweenScale" },
             // The shape drawer: its curve editor on the mesh creator, the name input's localisation glue.

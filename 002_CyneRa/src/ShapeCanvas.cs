@@ -1734,6 +1734,9 @@ public class ShapeCanvas : MonoBehaviour {
             editCanvasSaveInfo.doodleData = Singleton<DoodlerIO>.Instance.GetDoodlerDataModel();
             editCanvasSaveInfo.otherData = "";
         }
+        if (designType == EnuDesignType.Voxel) {
+            editCanvasSaveInfo.otherData = Singleton<World>.Instance.GetData();
+        }
         editCanvasSaveInfo.shapeList = dataShapes;
         editCanvasSaveInfo.modificationDate = System.DateTime.Now;
 		if( this == ShapeManager.Instance.shapeCanvas ) {

@@ -35,7 +35,7 @@ public class World : Singleton<World>
         modifyTerrain.world = this;
     }
 
-    /// <summary>Takes a design's voxel data; false when there is none.</summary>
+    /// <summary>Takes a design's voxel data (GetData's text) into the volume; false when there is none.</summary>
     public bool LoadData(string otherData)
     {
         ClearAllData();
@@ -44,7 +44,52 @@ public class World : Singleton<World>
             return false;
         }
         data = otherData;
+        Volume volume = modifyTerrain.voxelObject;
+        string[] parts = otherData.Split('|');
+        if (volume == null || parts.Length < 2)
+        {
+            return true;
+        }
+        byte[] blocks = System.Convert.FromBase64String(parts[1]);
+        Voxel[] voxels = volume.GetCurrentFrame().Voxels;
+        for (int i = 0; i < voxels.Length; i++)
+        {
+            voxels[i] = new Voxel { data = i < blocks.Length ? blocks[i] : (byte)0 };
+        }
+        if (parts.Length > 2)
+        {
+            foreach (string colour in parts[2].Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries))
+            {
+                Color32 c = new Color32(System.Convert.ToByte(colour.Substring(0, 2), 16), System.Convert.ToByte(colour.Substring(2, 2), 16), System.Convert.ToByte(colour.Substring(4, 2), 16), 255);
+                modifyTerrain.SelectColour(c, 0, 0, false);
+            }
+        }
+        volume.UpdateAllChunks();
         return true;
+    }
+
+    /// <summary>The volume as the design carries it: its size, each block's colour index (base64) and the palette.</summary>
+    public string GetData()
+    {
+        Volume volume = modifyTerrain.voxelObject;
+        if (volume == null)
+        {
+            return data;
+        }
+        Voxel[] voxels = volume.GetCurrentFrame().Voxels;
+        byte[] blocks = new byte[voxels.Length];
+        for (int i = 0; i < blocks.Length; i++)
+        {
+            blocks[i] = voxels[i].data;
+        }
+        List<string> colours = new List<string>();
+        for (int i = 1; i < 256 && modifyTerrain.GetPaletteColour(i).a > 0; i++)
+        {
+            Color32 c = modifyTerrain.GetPaletteColour(i);
+            colours.Add(c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2"));
+        }
+        data = volume.XSize + "," + volume.YSize + "," + volume.ZSize + "|" + System.Convert.ToBase64String(blocks) + "|" + string.Join(",", colours.ToArray());
+        return data;
     }
 
     /// <summary>True when no block is placed and no mesh was captured.</summary>

@@ -311,12 +311,10 @@ namespace Program.Tests
         public void ScriptCommandDestroysTheBlocksOfOneColourAndUndoBringsThemBack()
         {
             Engine.Reset();
-            var volume = new GameObject("voxels").AddComponent<PicaVoxel.Volume>();
-            var world = new GameObject("world");
-            world.SetActive(false);
-            world.AddComponent<ModifyTerrain>().voxelObject = volume;
-            world.AddComponent<World>();
-            world.SetActive(true);
+            NewDataRoot();
+            using var server = new GameServer.Server().Start();
+            OpenEditor(server.Address);
+            PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject; // the editor scene's voxel volume
             volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(1, 1, 1), new PicaVoxel.Voxel { data = 3 });
             volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1), new PicaVoxel.Voxel { data = 3 });
             volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(3, 1, 1), new PicaVoxel.Voxel { data = 5 });
