@@ -302,8 +302,20 @@ public class ModifyTerrain : MonoBehaviour
         RefreshUndoRedoClearButtons();
     }
 
+    /// <summary>As ShapeManager does for shapes: undo and redo are shielded with no step to take, clear and finish
+    /// while the world is empty.</summary>
     public void RefreshUndoRedoClearButtons()
     {
+        ShapePanelManager panel = ReferenceManagerStart.Instance != null ? ReferenceManagerStart.Instance.shapePanelManager : null;
+        if (panel == null)
+        {
+            return;
+        }
+        panel.undoButtonShield.SetActive(undoSteps.Count == 0);
+        panel.redoButtonShield.SetActive(redoSteps.Count == 0);
+        bool empty = world != null && world.IsDesignEmpty();
+        panel.clearButtonShield.SetActive(empty);
+        panel.finishButtonShield.SetActive(empty || ReplayManager.Instance.LearnModeInProgress());
     }
 
     public void ClearSelection()

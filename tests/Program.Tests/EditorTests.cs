@@ -326,8 +326,14 @@ namespace Program.Tests
             Assert.True(volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(3, 1, 1)).Value.Active);
             Assert.False(World.Instance.IsDesignEmpty());
 
+            ShapePanelManager panel = ShapePanelManager.Instance;
+            Assert.False(panel.undoButtonShield.activeSelf);
+            Assert.True(panel.redoButtonShield.activeSelf);
+
             World.Instance.modifyTerrain.Undo();
             Assert.Equal(3, volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1)).Value.data);
+            Assert.True(panel.undoButtonShield.activeSelf);
+            Assert.False(panel.redoButtonShield.activeSelf);
         }
 
         [Fact]
