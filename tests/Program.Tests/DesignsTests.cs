@@ -37,6 +37,14 @@ namespace Program.Tests
             }
         }
 
+        // A new user logs in; the login's follow-up (the user's designs fetched, the local ones read) ends before editing.
+        internal static void LogIn(GameServer.Server server, string username)
+        {
+            GamesTests.LogIn(server, username);
+            int frames = 0;
+            Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("GetOwnedDesigns") && !MakerAssets.Instance.isLoadingLocalDesigns && ++frames > 60));
+        }
+
         // A new design, as the editor's create opens it (ShapeManager.LoadDesign from GoToEditor), with shapes at these places.
         static string NewDesignWithShapes(ShapeManager editor, params Vector3[] places)
         {
@@ -55,7 +63,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                GamesTests.LogIn(server, "Saver");
+                LogIn(server, "Saver");
                 var designs = new System.Collections.Generic.Dictionary<string, Vector3[]>();
                 foreach (var places in new[] { new[] { new Vector3(10, 0, 0), new Vector3(-10, 0, 0) }, new[] { new Vector3(0, 5, 0) } })
                 {

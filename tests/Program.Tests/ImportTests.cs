@@ -35,7 +35,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                GamesTests.LogIn(server, "Importer");
+                DesignsTests.LogIn(server, "Importer");
                 editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 DimensionsManager.Instance = null; // no dimension labels: their prefabs are scene art
                 Pick(Svg("<rect x=\"0\" y=\"0\" width=\"400\" height=\"200\" fill=\"#ff0000\"/><circle cx=\"600\" cy=\"100\" r=\"100\" fill=\"#00ff00\"/>"));
@@ -64,7 +64,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                GamesTests.LogIn(server, "Uploader");
+                DesignsTests.LogIn(server, "Uploader");
                 editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 // A binary STL of one triangle, an OBJ of one square, and an STL that holds no facet.
                 var stl = new byte[84 + 50];
