@@ -26,12 +26,17 @@ namespace Player
                 "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
-                "SocialManager" },
+                "PopupTutorials", "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
-                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer" },
+                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
+                "ShapePanelManager", "MaskedMakers" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "ShapePanelManager", "VoxelPanelManager",
-                "TextPanelState", "PopulateAssets", "World" },
+                "HeroEditor", "Controller", "VoxelPanelManager",
+                "TextPanelState", "PrecisionToolUIManager", "WarningManager", "HighlightManager", "GearsManager", "ReplayManager", "Colours", "PopulateAssets", "CompleteStepsHandler", "World" },
+            // The avatar designer's asset scenes, one a body type: the customization that the designer finds by name.
+            ["UMAAssetsMale"] = new[] { "UMACustomization" },
+            ["UMAAssetsFemale"] = new[] { "UMACustomization" },
+            ["UMAAssetsTroll"] = new[] { "UMACustomization" },
         };
 
         /// <summary>The doodler's base model scenes (PaintCurveMeshComponent.LoadModel): each holds one root,
@@ -40,7 +45,8 @@ namespace Player
             "DoodlerBearing", "DoodlerDoll", "DoodlerElephant", "DoodlerElfHead", "DoodlerMoai", "DoodlerNeko", "DoodlerSquirrel", "DoodlerTreeFrog" };
 
         /// <summary>Components that the scene gives the object that a manager's field names (Class.field), or every
-        /// object that holds a class (Class), beside the field's or class's own; the game gets them with GetComponent.</summary>
+        /// object that holds a class (Class), beside the field's or class's own; the game gets them with GetComponent.
+        /// A "/child" after the key puts them on a child object of that name.</summary>
         public static readonly Dictionary<string, string[]> SceneComponents = new Dictionary<string, string[]>
         {
             // The game's cameras are NGUI cameras: it switches each one's UICamera with it.
@@ -51,29 +57,100 @@ namespace Player
             ["PopupManager.popupInfoPrefab"] = new[] { "SimplePopup" },
             ["PopupManager.loadingIndicatorPrefab"] = new[] { "LoadingIndicator", "UIPanel" },
             ["PopupManager.popupInfo2RowPrefab"] = new[] { "SimplePopup" },
+            ["PopupManager.uploadProgressBarPrefab"] = new[] { "UploadProgressBar" },
             ["UserSettings.incomingPointsFill"] = new[] { "UISprite" },
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
             // The voxel module's volume, which the World's ModifyTerrain edits.
             ["ReferenceManagerEditor.voxelObject"] = new[] { "PicaVoxel.Volume" },
+            // A hero is animated, and its model is a child with a skinned renderer (Hero.Clear renames it "Base") and a collider.
+            ["Hero"] = new[] { "Animator" },
+            ["Hero.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
+            ["Hero/Body"] = new[] { "SkinnedMeshRenderer" },
+            ["HeroEditor.heroFinishPanel/finishButton"] = new[] { "UIButton" },
+            ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
+            ["PaletteColor"] = new[] { "MeshRenderer" },
+            ["ReferenceManagerStart.bgColorButtons/color"] = new[] { "UISprite" },
+            ["ReferenceManagerStart.toolsTabButton"] = new[] { "UISprite" },
+            ["ReferenceManagerStart.workspaceTabButton"] = new[] { "UISprite" },
+            ["ReferenceManagerStart.challengeTabButton"] = new[] { "UISprite" },
+            ["ReferenceManagerEditor.simplePlatformObject"] = new[] { "MeshRenderer" },
+            // The doodler keeps its curves and its loaded model under these children (found by name).
+            ["PaintCurveMeshComponent/Curves"] = new string[0],
+            ["PaintCurveMeshComponent/MainObject"] = new string[0],
+            // The editor: its camera orbits the design, the palette's swatches show their colour, the current one is a swatch.
+            ["ReferenceManagerStart.currentColor"] = new[] { "PaletteColor", "MeshRenderer" },
+            ["ReferenceManagerEditor.baseInnerRenderer"] = new[] { "BoxCollider" },
+            // The labels of the selection's dimensions, its precise move arrows and scale arrow (prefabs).
+            ["DimensionsManager._dimensionLabelPrefab"] = new[] { "DimensionLabelUI" },
+            ["DimensionsManager._preciseMovePrefab"] = new[] { "StepMoveUI" },
+            ["DimensionsManager._scaleArrowPrefab"] = new[] { "ScaleArrowUI" },
+            // The drawers' grids of shapes and models.
+            ["ReferenceManagerStart.shape3DInShapePanelGrid"] = new[] { "UIGrid" },
+            ["ReferenceManagerStart.shape3DInToyDesignerGrid"] = new[] { "UIGrid" },
+            ["ReferenceManagerStart.shape3DInGearsGrid"] = new[] { "UIGrid" },
+            ["ReferenceManagerStart.shape3DInVoxelGrid"] = new[] { "UIGrid" },
+            ["ReferenceManagerStart.doodlerShapeGrid"] = new[] { "UIGrid" },
             // The in-app notification banner opens and closes with its scale tween.
             ["NotificationsManager.inAppNotificationObject"] = new[] { "TweenScale" },
             // The shape drawer: its curve editor on the mesh creator, the name input's localisation glue.
             ["ShapeEditor.meshCreator"] = new[] { "RuntimeEditor" },
             ["ShapeEditor.inputName"] = new[] { "SL_NGUIInput" },
+            // Each background colour button holds its selection mark beside its colour swatch.
+            ["ReferenceManagerStart.bgColorButtons/selected"] = new string[0],
+            ["DesignManager.gridPanel"] = new[] { "UIScrollView" },
+            ["AttributionPanel.authorLabel"] = new[] { "UIButton" },
+            ["SelectedGalleryItem.myDesignsHighlight"] = new[] { "Animator" },
+            ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
+            ["InfiniteScrollMessages.scrollView"] = new[] { "UIPanel" },
+            ["PopupManager.userPopup"] = new[] { "UserPopup" },
+            // The dialogue box types its text out.
+            ["MECharacterManager.dialogueTextLabel"] = new[] { "TypewriterEffect" },
+            // The avatar designer: its body type buttons, its bone targets' model and its three avatar prefabs.
+            ["ReferenceManagerStart.avatarGenderPanel/ButtonBoy"] = new[] { "UIButtonSelectable" },
+            ["ReferenceManagerStart.avatarGenderPanel/ButtonGirl"] = new[] { "UIButtonSelectable" },
+            ["ReferenceManagerStart.avatarGenderPanel/ButtonTroll"] = new[] { "UIButtonSelectable" },
+            ["CharacterPoser.boneTargetPrefab"] = new[] { "MeshRenderer" },
+            ["Controller.man"] = new[] { "UMA.UMADynamicAvatar" },
+            ["Controller.girl"] = new[] { "UMA.UMADynamicAvatar" },
+            ["Controller.troll"] = new[] { "UMA.UMADynamicAvatar" },
+            // The hero walks the world with a navigation agent.
+            ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
         };
+
+        /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
+        public static readonly string[] HiddenPanels =
+        {
+            "LoginManager.massLoginScreen", "LoginManager.usernamePanel", "LoginManager.createNewUserPanel", "LoginManager.loginStep1_5",
+            "LoginManager.loginStep3a", "ChallengeManager.checkpointRoot", "ChallengeManager.rootObject", "LevelUpStinger.rootObject",
+            "MeshImporter.panel", "HomeMenu.topBar", "Competition.zonePanel", "DesignManager.selectedGalleryItemRoot",
+            "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
+            "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
+            "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
+            "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel",
+        };
+
+        /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
+        public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData" };
+
+        /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
+        public const int GalleryTiles = 12;
 
         static void AddSceneComponents(Component root)
         {
             foreach (var c in root.GetComponentsInChildren<Component>(true))
                 foreach (var entry in SceneComponents)
                 {
-                    var parts = entry.Key.Split('.');
+                    var child = entry.Key.Split('/');
+                    var parts = child[0].Split('.');
                     if (parts[0] != c.GetType().Name) continue;
                     var target = parts.Length == 1 ? c : c.GetType().GetField(parts[1], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(c);
-                    var go = target is Component ? ((Component)target).gameObject : target as GameObject;
+                    foreach (var each in target is Array ? ((Array)target).Cast<object>() : new[] { target })
+                    {
+                    var go = each is Component ? ((Component)each).gameObject : each as GameObject;
                     if (go == null) continue;
+                    if (child.Length > 1) go = go.transform.Find(child[1])?.gameObject ?? Child(go, child[1]);
                     foreach (var name in entry.Value)
                     {
                         var type = TypeOf(name);
@@ -83,8 +160,23 @@ namespace Player
                         var ren = added as Renderer;
                         if (ren != null && ren.sharedMaterial == null) ren.sharedMaterial = new Material(Shader.Find("Standard"));
                     }
+                    }
                 }
         }
+
+        /// <summary>The user ids of the scene's two characters on the server's character list.</summary>
+        public const int MissionMakerId = 101, TrainingLabId = 102;
+
+        static void SetCharacter(MECharacter character, int userId, string dialogueFileName)
+        {
+            character.loadType = MECharacter.LoadType.UserId;
+            character.userId = userId;
+            character.dialogueFileName = dialogueFileName;
+            // Hidden until the place where it stands is shown.
+            character.gameObject.SetActive(false);
+        }
+
+        static Color Opaque(string rgb) { return ColorPicker.IntToColor(unchecked((int)0xFF000000) | Convert.ToInt32(rgb, 16)); }
 
         // What the scene sets beyond references and the game's code relies on: the login screen's lists of earlier
         // users start with their placeholder entry (item 0, "a new user"), before the names saved on this machine, and
@@ -92,6 +184,9 @@ namespace Player
         // beside the challenge objects lies the "path" of steps that they find by name and colour.
         static void SetSceneValues(Component c)
         {
+            foreach (var panel in HiddenPanels)
+                if (panel.StartsWith(c.GetType().Name + "."))
+                    (c.GetType().GetField(panel.Substring(c.GetType().Name.Length + 1)).GetValue(c) as GameObject)?.SetActive(false);
             var login = c as LoginManager;
             if (login != null)
             {
@@ -104,40 +199,172 @@ namespace Player
                     login.makersLogoTweener.enabled = false;
                 }
             }
-            // Each background colour button holds its selection mark and its colour swatch.
-            var start = c as ReferenceManagerStart;
-            if (start != null)
-                foreach (var button in start.bgColorButtons)
-                    if (button != null && button.transform.Find("color") == null)
+            // The hero editor's palette: ten hair colours, one a preset button ("Preset (n)", its tick hidden), and
+            // the skin buttons, each showing its colour on its first child.
+            var hero = c as HeroEditor;
+            if (hero != null)
+            {
+                if (hero.hairColours.Length == 0)
+                    hero.hairColours = new[] { "1A1A1A", "4B2E1E", "8B5A2B", "D8B25A", "E8D9A8", "B03A2E", "8E8E8E", "F2F2F2", "2E6FD8", "D84FA0" }
+                        .Select(Opaque).ToArray();
+                for (int i = 0; i < hero.presetColourButtons.Length; i++)
+                {
+                    hero.presetColourButtons[i].name = "Preset (" + i + ")";
+                    hero.presetColourButtons[i].selected.SetActive(false);
+                }
+                if (hero.skinButtonParent.childCount == 0)
+                    foreach (var skin in new[] { "F5D0B0", "E0AC80", "C68642", "8D5524", "5C3A1E" })
                     {
-                        new GameObject("selected").transform.SetParent(button.transform, false);
-                        var swatch = new GameObject("color");
-                        swatch.transform.SetParent(button.transform, false);
-                        swatch.AddComponent<UISprite>();
+                        var button = Child(hero.skinButtonParent.gameObject, "Skin" + skin);
+                        Child(button, "Colour").AddComponent<UISprite>().color = Opaque(skin);
                     }
-            // The drawer's draw button opens the shape drawer; the drawer and the capture panel start hidden.
+            }
+            // The two characters of the scene: each is a user of the server's character list, with its dialogue file.
+            if (c is IsoWorld) SetCharacter(((IsoWorld)c).missionMakerCharacter, MissionMakerId, "missionMaker");
+            if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");
+            // The avatar designer's animations and the recipe of each body type's prefab.
+            var designer = c as Controller;
+            if (designer != null)
+            {
+                designer.animatorController = new RuntimeAnimatorController { animationClips = new[] { "Idle", "Walk", "Wave" }.Select(n => new AnimationClip { name = n }).ToArray() };
+                foreach (var (prefab, race) in new[] { (designer.man, "HumanMale"), (designer.girl, "HumanFemale"), (designer.troll, "Elven") })
+                {
+                    var recipe = ScriptableObject.CreateInstance<UMA.UMATextRecipe>();
+                    recipe.Save(new UMA.UMAData.UMARecipe { raceName = race }, null);
+                    var avatar = prefab.GetComponent<UMA.UMADynamicAvatar>();
+                    avatar.umaRecipe = recipe;
+                    // The avatar's data, context and generator are made when it is built, not held by the prefab.
+                    foreach (var made in new Component[] { avatar.umaData, avatar.context, avatar.umaGenerator }) UnityEngine.Object.DestroyImmediate(made.gameObject);
+                    avatar.umaData = null; avatar.context = null; avatar.umaGenerator = null;
+                }
+            }
+            // The editor scene's palette and its shape controls.
+            var startRefs = c as ReferenceManagerStart;
+            if (startRefs != null)
+            {
+                // The palette's swatches, each in its own colour.
+                var colours = new[] { Color.white, Color.green, Color.blue, Color.red, Color.yellow, Color.cyan, Color.magenta, Color.grey, Color.black };
+                for (int i = 0; i < startRefs.paletteButtons.Length; i++)
+                    startRefs.paletteButtons[i].GetComponent<Renderer>().sharedMaterial.color = colours[i % colours.Length];
+            }
+            var dimensions = c as DimensionsManager;
+            if (dimensions != null)
+            {
+                var label = dimensions.GetComponentInChildren<DimensionLabelUI>(true);
+                if (label != null) label.squashDetection.gameObject.AddComponent<TriggerOnSizeThreshold>();
+            }
+            var editor = c as ShapeManager;
+            if (editor != null)
+            {
+                // The four shape controls and the bend centre are made when first shown; the menu's icons are in the scene.
+                var menu = new GameObject("menu icons");
+                menu.transform.SetParent(editor.transform, false);
+                foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType)))
+                {
+                    editor.cachedShapeUIs[type] = null;
+                    if (type == ShapeUIType.None || type == ShapeUIType.MoveIcon || type == ShapeUIType.RotateIcon || type == ShapeUIType.ScaleIcon
+                        || type == ShapeUIType.MenuIcon || type == ShapeUIType.BendCenterIcon) continue;
+                    var icon = new GameObject(type.ToString());
+                    icon.transform.SetParent(menu.transform, false);
+                    foreach (var part in new[] { "Background", "Icon" })
+                    {
+                        var sprite = new GameObject(part);
+                        sprite.transform.SetParent(icon.transform, false);
+                        sprite.AddComponent<UISprite>();
+                    }
+                    Engine.FillSerializedFields(icon.AddComponent<UIButtonSelectable>(), 1);
+                    editor.cachedShapeUIs[type] = icon;
+                }
+                // The shape controls' prefabs (a blank icon each, kept out of the scene): the parts that the editor finds on them.
+                var prefabs = new GameObject("shape UI prefabs");
+                prefabs.SetActive(false);
+                foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType)))
+                {
+                    var prefab = new GameObject(type.ToString());
+                    prefab.transform.SetParent(prefabs.transform, false);
+                    foreach (var part in new[] { "Icon", "ForLabelPositioning", "dragOrigin", "Background" })
+                        new GameObject(part).transform.SetParent(prefab.transform, false);
+                    prefab.transform.GetChild(0).gameObject.AddComponent<UISprite>();
+                    var typeComponent = type == ShapeUIType.ScaleIcon ? "ResizeSwap" : type == ShapeUIType.MenuIcon ? "MenuControl" : type == ShapeUIType.FlipIcon ? "UIButtonSelectable" : null;
+                    if (typeComponent != null) Engine.FillSerializedFields(prefab.AddComponent(TypeOf(typeComponent)), 1);
+                    editor.shapeUIPrefabs[type] = prefab;
+                }
+            }
+            // The drawer's draw button opens the shape drawer.
             var shapes = c as ShapePanelManager;
             if (shapes != null && shapes.drawButton != null) EventDelegate.Add(shapes.drawButton.onClick, () => shapes.OnDrawButtonClicked());
-            var drawer = c as ShapeEditor;
-            if (drawer != null && drawer.meshCreator != null) drawer.meshCreator.SetActive(false);
-            var capture = c as ShapeCapture;
-            if (capture != null && capture.rootPanel != null) capture.rootPanel.SetActive(false);
-            // The doodler: its painter with the parents of its curves and model and its tube materials, and
-            // DoodlerIO on the doodler object over that painter; the doodler is hidden until a doodle opens.
+            // The doodler: its painter's tube materials, and DoodlerIO on the doodler object over that painter.
             var editorRefs = c as ReferenceManagerEditor;
             if (editorRefs != null && editorRefs.doodlerPainter != null && editorRefs.doodlerObject != null)
             {
                 var painter = editorRefs.doodlerPainter;
-                foreach (var part in new[] { "Curves", "MainObject" })
-                    if (painter.transform.Find(part) == null) new GameObject(part).transform.SetParent(painter.transform, false);
                 if (painter.material == null) painter.material = new Material(Shader.Find("Standard")) { name = "Tube" };
                 if (painter.selectedMaterial == null) painter.selectedMaterial = new Material(Shader.Find("Standard")) { name = "Selected tube" };
                 (editorRefs.doodlerObject.GetComponent<DoodlerIO>() ?? editorRefs.doodlerObject.AddComponent<DoodlerIO>()).painter = painter;
-                editorRefs.doodlerObject.SetActive(false);
             }
-            // The skybox material that the background colour tints (art: a blank one).
+            foreach (var field in LeftEmpty.Where(e => e.StartsWith(c.GetType().Name + ".", StringComparison.Ordinal)))
+                c.GetType().GetField(field.Substring(field.IndexOf('.') + 1)).SetValue(c, null);
+            // The gallery's tiles, each with its click handler, lie under its wrap content.
             var designs = c as DesignManager;
-            if (designs != null && designs.skyboxMat == null) designs.skyboxMat = new Material(Shader.Find("Standard")) { name = "skybox" };
+            if (designs != null && designs.wrapContent.transform.childCount == 0)
+                for (int i = 0; i < GalleryTiles; i++)
+                {
+                    var tile = new GameObject("BrowserItem" + i);
+                    tile.transform.SetParent(designs.wrapContent.transform, false);
+                    Engine.FillSerializedFields(tile.AddComponent<BrowserItemClick>(), 1);
+                }
+            // The design page's buttons: the author's picture opens the user popup, whose follow button follows
+            // or unfollows; the more menu holds the report button.
+            var page = c as SelectedGalleryItem;
+            if (page != null && page.authorPicture.GetComponent<EventManager>() == null)
+            {
+                Button(page.authorPicture.gameObject, EventManager.enuClickType.ShowUserPopup).objectToUse = PopupManager.Instance.userPopup;
+                Button(Child(page.moreButtonPopout.gameObject, "Button (ReportDesign)"), EventManager.enuClickType.ShowTextInputPopup);
+            }
+            var popups = c as PopupManager;
+            if (popups != null && popups.reportDesignPrefab.GetComponent<ReportPopup>() == null)
+            {
+                Button(Child(popups.userPopup, "Button (Follow)"), EventManager.enuClickType.FollowOrUnfollowUser);
+                var report = popups.reportDesignPrefab.AddComponent<ReportPopup>();
+                Engine.FillSerializedFields(report);
+                report.optionsScreen.buttonNext.AddComponent<UIButton>();
+                report.optionsScreen.buttonNext.AddComponent<UIButtonScale>();
+            }
+            // The notification types that the in-app banner shows, the message centre's groups (group 0:
+            // comments) and its list's rows.
+            var notifications = c as NotificationsManager;
+            if (notifications != null && notifications.notificationTypes.Length == 0)
+            {
+                notifications.notificationTypes = new[] { "competition", "comment", "liked", "featured", "user_mention", "design_hot", "design_hot_school",
+                    "new_followed_design", "comment_multiple", "liked_multiple", "mesh_uploaded", "mesh_ready", "message", "direct_message", "graphics_change",
+                    "set_password", "tokens", "in_school_prompt", "teacher_challenge", "challenge_pass", "challenge_fail", "challenge_feedback", "challenge_share",
+                    "game_share", "prompt_to_review", "design_stl_ready", "design_zip_ready", "auto_update", "makers_promise" }
+                    .Select(t => new NotificationType { typeName = t }).ToArray();
+                for (int i = 0; i < GalleryTiles; i++)
+                    Engine.FillSerializedFields(Child(notifications.messageScroller.wrapContent.gameObject, "Message" + i).AddComponent<NotificationDisplay>(), 1);
+                notifications.notificationGroupMetaInfos = new[] { "Comments", "CyneRa", "Replies" }.Select(g => new NotificationGroupMetaInfo { name = g, labelKey = "" }).ToArray();
+            }
+            // A button popup's entries are copies of its button prefab: an NGUI button with an icon, an inner sprite and a label.
+            foreach (var popup in c.GetComponentsInChildren<ButtonPopup>(true))
+                if (popup.popupButtonPrefab != null && popup.popupButtonPrefab.GetComponent<UIButton>() == null)
+                {
+                    popup.popupButtonPrefab.AddComponent<UIButton>();
+                    Child(popup.popupButtonPrefab, "icon").AddComponent<UISprite>();
+                    Child(popup.popupButtonPrefab, "inner").AddComponent<UISprite>();
+                    Child(popup.popupButtonPrefab, "label").AddComponent<UILabel>();
+                }
+            // The news modal's items (news item prefab copies) go into a grid inside a scroll view.
+            var news = c as NewsManager;
+            if (news != null && news.newsItemGrid.GetComponent<UIGrid>() == null)
+            {
+                var view = Child(news.newsModal, "ScrollView");
+                view.AddComponent<UIPanel>();
+                view.AddComponent<UIScrollView>();
+                news.newsItemGrid.transform.SetParent(view.transform, false);
+                news.newsItemGrid.AddComponent<UIGrid>();
+                news.newsScrollBar.AddComponent<UIScrollBar>();
+                Engine.FillSerializedFields(news.newsItemPrefab.AddComponent<NewsItem>(), 1);
+            }
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)
@@ -149,6 +376,20 @@ namespace Player
                     step.transform.SetParent(path.transform, false);
                     step.AddComponent<UISprite>();
                 }
+        }
+
+        static GameObject Child(GameObject parent, string name)
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            return child;
+        }
+
+        static EventManager Button(GameObject go, EventManager.enuClickType click)
+        {
+            var button = go.AddComponent<EventManager>();
+            button.clicktype = click;
+            return button;
         }
 
         internal static Type TypeOf(string name)
@@ -191,9 +432,17 @@ namespace Player
             }
             foreach (var c in built) Wire(c, built);
             foreach (var c in built) Engine.FillSerializedFields(c);
-            foreach (var c in built) { AddSceneComponents(c); SetSceneValues(c); }
+            foreach (var c in built) { AddSceneComponents(c); SetSceneValues(c); BlankMaterials(c); }
             Engine.ActivateTogether(roots);
             return built;
+        }
+
+        // The materials that the scene assigns to a manager's fields are art: a blank one, named after the field, stands in.
+        static void BlankMaterials(Component c)
+        {
+            foreach (var f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+                if (f.FieldType == typeof(Material) && f.GetValue(c) as Material == null)
+                    f.SetValue(c, new Material(Shader.Find("Standard")) { name = f.Name });
         }
 
         // Points the component's null serialized fields that take one of the scene's roots at that root.

@@ -67,14 +67,16 @@ namespace GameServer
             {
                 case "AppOpen":
                 case "Ping": return Reply(1);
-                case "GetRandomUsername": return Reply(1, "randomUsername", FreeName(Get(f, "original", "Maker")));
+                case "GetRandomUsername": return Reply(1, "randomUsername", RandomName(Get(f, "original")));
                 case "CreateAccountWithUsername": return CreateAccount(f);
                 case "LoginUser": return Login(f);
                 // No region of this server asks for the censored character.
                 case "GetShouldCensor": return Reply(1, "censor", false);
             }
+            if (CharacterMethods.Contains(method)) return Characters(method, f);
             if (MoreMethods.Contains(method)) return More(method, f);
             if (ImportMethods.Contains(method)) return Import(method, f);
+            if (SocialMethods.Contains(method)) return Social(method, f);
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
             if (user == null) return Reply(-1, "msg", "Invalid token");
@@ -105,6 +107,13 @@ namespace GameServer
             while (users.Any(u => string.Equals(u.name, name, StringComparison.OrdinalIgnoreCase)))
                 name = wanted + random.Next(10, 10000);
             return name;
+        }
+
+        // A free name offered in place of the typed one (or of none): the typed name with a number.
+        string RandomName(string typed)
+        {
+            var wanted = (typed == "" ? "Maker" : typed) + random.Next(10, 10000);
+            return FreeName(wanted);
         }
 
         // Session check: the session token itself, or md5(client token + session token).
@@ -148,10 +157,10 @@ namespace GameServer
         {
             user.clientToken = Get(f, "token");
             user.session = Md5(Guid.NewGuid().ToString());
-            return Reply(1, "UserUID", user.id.ToString(), "UserName", user.name, "SessionToken", user.session,
+            return WithLoginExtras(user, Reply(1, "UserUID", user.id.ToString(), "UserName", user.name, "SessionToken", user.session,
                 "Email", "", "PictureUrl", "", "asset_url", AssetRoot, "finished_onboarding_tasks", "t",
                 "hasCreatedDesign", designs.Values.Any(d => d["OwnerUID"] == user.id.ToString()) ? 1 : 0,
-                "level_info", Level(user));
+                "level_info", Level(user)));
         }
 
         static Dictionary<string, object> Level(User user)
@@ -172,7 +181,7 @@ namespace GameServer
             if (d == null)
                 designs[uid] = d = new Dictionary<string, string> { { "DesignUID", uid }, { "OwnerUID", user.id.ToString() }, { "OwnerName", user.name },
                     { "CreationDate", Now }, { "Likes", "0" }, { "ViewCount", "0" }, { "Comments", "0" }, { "PictureUrl", "" }, { "ThumbnailUrl", "" } };
-            foreach (var key in new[] { "DisplayName", "Description", "ParentUID", "BaseParentUID", "Type", "Tags", "OtherData", "MeshesUsed", "Data", "CameraData", "IsShared", "HasReplayData", "readOnly" })
+            foreach (var key in new[] { "DisplayName", "Description", "ParentUID", "BaseParentUID", "Type", "Tags", "OtherData", "MeshesUsed", "Data", "CameraData", "IsShared", "HasReplayData", "readOnly", "Cost", "IsCustomisable" })
                 if (f.ContainsKey(key)) d[key] = f[key];
             d["ModificationDate"] = Now;
             d["bg_color"] = Get(f, "bgColor", d.ContainsKey("bg_color") ? d["bg_color"] : "");
@@ -186,9 +195,9 @@ namespace GameServer
                 { "OwnerUID", d["OwnerUID"] }, { "OwnerName", d["OwnerName"] }, { "Type", Get(d, "Type", "0") },
                 { "CreationDate", d["CreationDate"] }, { "ModificationDate", d["ModificationDate"] }, { "ParentUID", Get(d, "ParentUID") },
                 { "PictureUrl", d["PictureUrl"] }, { "ThumbnailUrl", d["ThumbnailUrl"] }, { "Likes", d["Likes"] }, { "ViewCount", d["ViewCount"] },
-                { "Comments", d["Comments"] }, { "language_code", "en" }, { "cost", "0" }, { "bg_color", Get(d, "bg_color") },
+                { "Comments", d["Comments"] }, { "language_code", "en" }, { "cost", Get(d, "Cost", "0") }, { "bg_color", Get(d, "bg_color") },
                 { "HasReplayData", Get(d, "HasReplayData") == "True" ? "t" : "f" }, { "read_only", Get(d, "readOnly") == "True" ? "t" : "f" },
-                { "IsShared", Get(d, "IsShared") } };
+                { "IsShared", Get(d, "IsShared") }, { "IsCustomisable", Get(d, "IsCustomisable") == "True" ? "t" : "f" } };
         }
 
         Dictionary<string, object> OwnedDesigns(User user)
@@ -206,6 +215,7 @@ namespace GameServer
             reply["OtherData"] = Get(d, "OtherData");
             reply["CameraData"] = Get(d, "CameraData");
             reply["AppVersion"] = "";
+            ForRequest(reply, f);
             reply[full ? "encode" : "Data"] = Get(d, "Data");
             return reply;
         }
@@ -214,12 +224,12 @@ namespace GameServer
         {
             var words = Get(f, "Keywords").ToLowerInvariant();
             bool mine = Get(f, "MyDesigns") == "True";
-            var rows = designs.Values.Where(d => (mine ? d["OwnerUID"] == user.id.ToString() : Get(d, "IsShared") == "True")
-                    && (words == "" || Get(d, "DisplayName").ToLowerInvariant().Contains(words) || Get(d, "Tags").ToLowerInvariant().Contains(words)))
-                .OrderByDescending(d => d["ModificationDate"]).Select(Row).ToArray();
+            var rows = Sorted(designs.Values.Where(d => (mine ? d["OwnerUID"] == user.id.ToString() : Get(d, "IsShared") == "True")
+                    && OfType(d, f) && (InCompetition(d, f) || words.Split(' ').All(w => (Get(d, "DisplayName") + " " + Get(d, "Tags")).ToLowerInvariant().Contains(w)))), Get(f, "OrderBy")).Select(Row).ToArray();
             int offset; int.TryParse(Get(f, "Offset", "0"), out offset);
             int limit; if (!int.TryParse(Get(f, "Limit"), out limit) || limit <= 0) limit = rows.Length;
             var page = rows.Skip(offset).Take(limit).ToArray();
+            foreach (var row in page) MarkForUser(row, user);
             return page.Length == 0 ? Reply(0, "offset", offset) : Reply(1, "designs", page, "offset", offset, "Date", Now);
         }
 

@@ -79,7 +79,8 @@ namespace Program.Tests
                 // The design list is read again from this machine's files, as the login does.
                 DesignManager list = DesignManager.Instance;
                 list.StartCoroutine(list.LoadLocalDesigns());
-                Assert.True(AccountsTests.RunUntil(() => !MakerAssets.Instance.isLoadingLocalDesigns && list.localDesignList.Count == 2));
+                // (The design that the editor opened with may be in it too: its autosave keeps it.)
+                Assert.True(AccountsTests.RunUntil(() => !MakerAssets.Instance.isLoadingLocalDesigns && list.localDesignList.Count(d => designs.ContainsKey(d.globalUID)) == 2));
                 foreach (var saved in designs)
                 {
                     // Edit: GoToEditor loads the listed design's data into the editor and fills the canvas.
@@ -152,7 +153,8 @@ namespace Program.Tests
                 designs.StartCoroutine(designs.LoadLocalDesigns());
                 for (int i = 0; i < 5; i++) Engine.Step(0.02f);
 
-                Assert.Equal(new[] { "anonymous", "mine" }, designs.ownedDesigns.Keys.OrderBy(k => k));
+                Assert.Contains("anonymous", designs.ownedDesigns.Keys);
+                Assert.Contains("mine", designs.ownedDesigns.Keys);
                 Assert.Equal("maker", designs.GetDesign("anonymous").authorName);
                 Assert.Null(designs.GetDesign("someone-else"));
                 // The claim is saved: the file now names the user.
@@ -250,7 +252,7 @@ namespace Program.Tests
                 social.m_sUsername = "Bob";
                 social.m_nUserID = 7;
                 assets.SetPaths();
-                var users = assets.GetLocalUsers().OrderBy(u => u.id).ToList();
+                var users = assets.GetLocalUsers().Where(u => u.id == 7 || u.id == 42).OrderBy(u => u.id).ToList(); // beside the user who opened the editor
                 Assert.Equal(new[] { "Bob", "Ada_L" }, users.Select(u => u.username));
                 Assert.Equal(new[] { 7, 42 }, users.Select(u => u.id));
                 Assert.Equal("9f86d081", users[1].password);
