@@ -62,6 +62,8 @@ namespace Player
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
+            // The voxel module's volume, which the World's ModifyTerrain edits.
+            ["ReferenceManagerEditor.voxelObject"] = new[] { "PicaVoxel.Volume" },
             // A hero is animated, and its model is a child with a skinned renderer (Hero.Clear renames it "Base") and a collider.
             ["Hero"] = new[] { "Animator" },
             ["Hero.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },

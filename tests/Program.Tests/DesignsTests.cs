@@ -37,6 +37,14 @@ namespace Program.Tests
             }
         }
 
+        // A new user logs in; the login's follow-up (the user's designs fetched, the local ones read) ends before editing.
+        internal static void LogIn(GameServer.Server server, string username)
+        {
+            GamesTests.LogIn(server, username);
+            int frames = 0;
+            Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("GetOwnedDesigns") && !MakerAssets.Instance.isLoadingLocalDesigns && ++frames > 60));
+        }
+
         // A new design, as the editor's create opens it (ShapeManager.LoadDesign from GoToEditor), with shapes at these places.
         static string NewDesignWithShapes(ShapeManager editor, params Vector3[] places)
         {
@@ -55,7 +63,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                GamesTests.LogIn(server, "Saver");
+                LogIn(server, "Saver");
                 var designs = new System.Collections.Generic.Dictionary<string, Vector3[]>();
                 foreach (var places in new[] { new[] { new Vector3(10, 0, 0), new Vector3(-10, 0, 0) }, new[] { new Vector3(0, 5, 0) } })
                 {
@@ -82,6 +90,40 @@ namespace Program.Tests
                     Assert.Equal(saved.Key, editor.GetDesign().globalUID);
                     Assert.Equal(saved.Value.OrderBy(p => p.x), editor.shapeCanvas.shapesDict.Values.Select(g => g.transform.localPosition).OrderBy(p => p.x));
                 }
+            }
+        }
+
+        [Fact]
+        public void VoxelDesignIsSavedWithItsBlocksAndLoadsThemBack()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                editor.LoadDesign(null, DesignManager.Instance.gameObject, null, EnuDesignType.Voxel, true, true);
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                ModifyTerrain terrain = World.Instance.modifyTerrain;
+                PicaVoxel.Volume volume = terrain.voxelObject;
+                byte red = (byte)terrain.SelectColour(new Color32(255, 0, 0, 255), 0, 0, false);
+                foreach (int x in new[] { 1, 2 }) volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(x, 1, 1), new PicaVoxel.Voxel { data = red });
+                string uid = editor.GetDesign().globalUID;
+                editor.SaveCanvas(false);
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+
+                // Another voxel design is opened, then the saved one from its file.
+                editor.LoadDesign(null, DesignManager.Instance.gameObject, null, EnuDesignType.Voxel, true, true);
+                volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1), new PicaVoxel.Voxel());
+                volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(5, 5, 5), new PicaVoxel.Voxel { data = red });
+                var saved = new DesignInfo();
+                Assert.True(saved.Deserialize(File.ReadAllBytes(MakerAssets.PATH_DESIGNS + uid + ".psv")));
+                editor.LoadDesign(saved, DesignManager.Instance.gameObject, null, EnuDesignType.Voxel, false, true);
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+
+                Assert.Equal(2, terrain.CountBlocks());
+                Assert.Equal(red, volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1)).Value.data);
+                Assert.False(volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(5, 5, 5)).Value.Active);
+                Assert.Equal(new Color32(255, 0, 0, 255), terrain.GetPaletteColour(red));
             }
         }
 
