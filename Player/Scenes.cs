@@ -29,7 +29,7 @@ namespace Player
                 "PopupTutorials", "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
-                "ShapePanelManager", "MaskedMakers", "HighlightManager" },
+                "ShapePanelManager", "MaskedMakers", "HighlightManager", "MazeMaker", "GameKit" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
                 "HeroEditor", "Controller", "VoxelPanelManager", "PopulateAssets", "GearsManager", "CompleteStepsHandler", "ReplayManager", "TextPanelState" },
         };
@@ -43,6 +43,11 @@ namespace Player
             ["Camera"] = new[] { "UICamera" },
             ["UserSettings.connectionIndicatorLabel"] = new[] { "TweenColor" },
             ["UserSettings.pointsFill"] = new[] { "UISprite" },
+            ["UserSettings.descriptionInput"] = new[] { "SL_NGUIInput" },
+            ["DesignManager.gridPanel"] = new[] { "UIScrollView" },
+            ["MazeMaker.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
+            ["MazeMaker.ghost"] = new[] { "Animator" },
+            ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
             ["SocialManager.versionLabel"] = new[] { "BoxCollider" },
             ["PopupManager.popupInfoPrefab"] = new[] { "SimplePopup" },
             ["PopupManager.loadingIndicatorPrefab"] = new[] { "LoadingIndicator", "UIPanel" },
@@ -54,6 +59,8 @@ namespace Player
             // A hero is animated, and its model is a child with a skinned renderer (Hero.Clear renames it "Base") and a collider.
             ["Hero"] = new[] { "Animator" },
             ["Hero.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
+            ["MECharacter"] = new[] { "Animator" },
+            ["MECharacter.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
             ["HeroEditor.heroFinishPanel/finishButton"] = new[] { "UIButton" },
             ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
             ["PaletteColor"] = new[] { "MeshRenderer" },
@@ -74,12 +81,16 @@ namespace Player
             "LoginManager.loginStep3a", "ChallengeManager.checkpointRoot", "ChallengeManager.rootObject", "LevelUpStinger.rootObject",
             "MeshImporter.panel", "HomeMenu.topBar", "Competition.zonePanel", "DesignManager.selectedGalleryItemRoot",
             "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
-            "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator",
+            "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator", "MazeMaker.avatar", "MazeMaker.ghost", "GameKit.avatar",
         };
+
+        /// <summary>Object fields (Class.field) that the scene leaves empty: the game sets them as it runs.</summary>
+        public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "GameMaker.activeGame", "GameMaker.pausedGame" };
 
         static void AddSceneComponents(Component root)
         {
             foreach (var c in root.GetComponentsInChildren<Component>(true))
+            {
                 foreach (var entry in SceneComponents)
                 {
                     var child = entry.Key.Split('/');
@@ -102,6 +113,7 @@ namespace Player
                     }
                     }
                 }
+            }
         }
 
         static Transform NewChild(GameObject parent, string name)
@@ -120,6 +132,9 @@ namespace Player
             foreach (var panel in HiddenPanels)
                 if (panel.StartsWith(c.GetType().Name + "."))
                     (c.GetType().GetField(panel.Substring(c.GetType().Name.Length + 1)).GetValue(c) as GameObject)?.SetActive(false);
+            foreach (var field in LeftEmpty)
+                if (field.StartsWith(c.GetType().Name + "."))
+                    c.GetType().GetField(field.Substring(c.GetType().Name.Length + 1)).SetValue(c, null);
             var login = c as LoginManager;
             if (login != null)
             {
@@ -140,6 +155,10 @@ namespace Player
             if (shapes != null)
                 foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType)))
                     if (!shapes.cachedShapeUIs.ContainsKey(type)) shapes.cachedShapeUIs[type] = null;
+            // The game maker lists the scene's games, the maze first.
+            var maker = c as GameMaker;
+            if (maker != null)
+                maker.games = new MakerGame[] { UnityEngine.Object.FindObjectOfType<MazeMaker>(true), UnityEngine.Object.FindObjectOfType<GameKit>(true) };
             var challenges = c as ChallengeManager;
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)

@@ -169,7 +169,7 @@ namespace Program.Tests
             }
         }
 
-        [Fact(Skip = "OnLoggedOut resets the cached characters' heroes, whose model (a Renderer child) is art that the prefab stand-in does not make: Hero.Clear, Hero.cs:173")]
+        [Fact]
         public void LogOutEndsTheServerSessionAndForgetsTheStoredPassword()
         {
             using (var server = new GameServer.Server().Start())
@@ -177,13 +177,14 @@ namespace Program.Tests
                 var sm = StartLoggedIn(server, "SocialLeaver");
                 PlayerPrefs.SetString("PasswordHash", sm.m_sPassword);
                 PlayerPrefs.SetInt("AutoLogin", 1);
-                LoginManager.Instance.massLoginScreen.SetActive(false);
 
                 LoginManager.Instance.LogOut();
 
                 Assert.Equal("", PlayerPrefs.GetString("PasswordHash"));
                 Assert.Equal(0, PlayerPrefs.GetInt("AutoLogin"));
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("LogoutUser") && !sm.m_bIsLoggedIn));
+                // The login screen comes back.
+                Assert.True(AccountsTests.RunUntil(() => LoginManager.Instance.inLoginProcess && ReferenceManagerSplash.Instance.loginScreenCamera.gameObject.activeSelf && LoginManager.Instance.loginOrNewPanel.activeSelf));
             }
         }
 
