@@ -7,7 +7,7 @@ using UnityEngine;
 /// </summary>
 public class ScreenShot : MonoBehaviour
 {
-    public static string folder = "Assets\\ScreenshotFolder";
+    public static string folder = Path.Combine(Application.dataPath, "ScreenshotFolder");
 
     public int frameRate = 25;
     public static ScreenShot Instance;

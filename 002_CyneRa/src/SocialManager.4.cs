@@ -243,6 +243,8 @@ public partial class SocialManager : MonoBehaviour
 
   public void LoginWithSchoology(GameObject pReceiver)
   {
+    thirdPartyLoginAttempts++;
+
     bool existingCheckpoint = ChallengeManager.Instance != null && ChallengeManager.CheckpointActive
                             || UserSettings.Instance.settingsSettings.activeSelf;
 

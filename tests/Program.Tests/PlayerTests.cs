@@ -48,6 +48,9 @@ namespace Program.Tests
                 Assert.Contains("AppOpen", server.Gateway.Received);
                 Assert.True(SocialManager.IsConnectedToInternet);
                 Assert.False(SocialManager.Instance.m_bIsLoggedIn);
+                // The screenshot folder lies in the game's data, not in the folder the game runs in.
+                Assert.EndsWith(System.IO.Path.Combine("Data", "ScreenshotFolder"), ScreenShot.folder);
+                Assert.Empty(System.IO.Directory.GetDirectories(Environment.CurrentDirectory, "Assets*"));
             }
         }
 
@@ -117,6 +120,22 @@ namespace Program.Tests
                 Assert.StartsWith("takenname", suggested);
                 Assert.NotEqual("takenname", suggested);
                 Assert.Equal(0, SocialManager.Instance.m_nUserID);
+            }
+        }
+
+        [Fact]
+        public void SchoologyDeepLinkIsRefusedAndItsRetriesStop()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                StartGame(server);
+
+                LoginManager.Instance.OpenURL("cynera://login?token=schoologytoken&uid=42");
+                Steps(() => false, 300);
+
+                int sent = server.Gateway.Received.FindAll(m => m == "LoginWithSchoology").Count;
+                Assert.InRange(sent, 1, 5);
+                Assert.False(SocialManager.Instance.m_bIsLoggedIn);
             }
         }
 
