@@ -140,6 +140,32 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void SignOnButtonsEndInTheLoggedWindowsCallAndTheGameRunsOn()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                StartGame(server);
+                var login = LoginManager.Instance;
+                var failures = new System.Collections.Generic.List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text); };
+                Application.logMessageReceived += log;
+                try
+                {
+                    // Each asks the server for its endpoint, then (awaited on the main thread) reads the
+                    // active window through user32, which this machine has not: the frame loop logs that.
+                    login.LoginWithGoogle();
+                    login.LoginWithMicrosoft();
+                    login.LoginWithClever();
+                    Assert.True(Steps(() => { lock (failures) return failures.FindAll(f => f.Contains("LoginLoopbackAddress") && f.Contains("user32")).Count == 3; }));
+                }
+                finally { Application.logMessageReceived -= log; }
+
+                Assert.True(Steps(() => LoginScreenShown(), 5));
+                Assert.False(SocialManager.Instance.m_bIsLoggedIn);
+            }
+        }
+
+        [Fact]
         public void NewAccountFromTheLoginScreenThenLoginWithItsPassword()
         {
             using (var server = new GameServer.Server().Start())

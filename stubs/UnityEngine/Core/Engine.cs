@@ -1,5 +1,5 @@
 // Stand-in of the Unity engine: the frame loop that the Player and the tests step.
-// Each Step is one frame: Start for new scripts, Update, coroutines, Invoke timers, LateUpdate,
+// Each Step is one frame: Start for new scripts, Update, awaits resuming (MainThreadContext), coroutines, Invoke timers, LateUpdate,
 // end-of-frame coroutines, then the objects destroyed during the frame go.
 using System;
 using System.Collections.Generic;
@@ -32,6 +32,7 @@ namespace UnityEngine
         /// <summary>Runs one frame of deltaTime seconds (1/60 s when not given).</summary>
         public static void Step(float deltaTime = 1f / 60f)
         {
+            UseMainThread();
             Time.Advance(deltaTime);
             FrameCount++;
             foreach (var b in Running().Where(b => !b.started).ToArray())
@@ -42,6 +43,7 @@ namespace UnityEngine
             foreach (var b in Running().Where(b => b.started)) { Lifecycle.Call(b, "FixedUpdate"); }
             foreach (var b in Running().Where(b => b.started)) Lifecycle.Call(b, "Update");
             foreach (var poll in framePolls.ToArray()) poll();
+            mainThread.Run();
             foreach (var b in behaviours.OfType<MonoBehaviour>().ToArray())
                 foreach (var co in b.coroutines.ToArray()) if (co.Ready(false)) co.Step();
             foreach (var b in behaviours.OfType<MonoBehaviour>().ToArray())
@@ -98,6 +100,7 @@ namespace UnityEngine
             framePolls.Clear();
             Input.ResetInputAxes();
             SceneManagement.SceneManager.Reset();
+            UseMainThread();
         }
     }
 }
