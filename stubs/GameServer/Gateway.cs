@@ -73,6 +73,7 @@ namespace GameServer
                 // No region of this server asks for the censored character.
                 case "GetShouldCensor": return Reply(1, "censor", false);
             }
+            if (AccountMethods.Contains(method)) return Account(method, f);
             if (MoreMethods.Contains(method)) return More(method, f);
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);

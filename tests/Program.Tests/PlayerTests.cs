@@ -76,11 +76,12 @@ namespace Program.Tests
                 string name = login.newUsernameInput[login.visibleIdx].value;
                 login.SubmitNewUsername();
 
-                // The account has no password of its own yet: the checkpoint asks for one, and the user skips it.
+                // The account has no password of its own yet: the checkpoint asks for one.
                 Assert.True(Steps(() => ChallengeManager.CheckpointActive && ChallengeManager.Instance.checkpointDoYouUse.activeSelf));
-                ChallengeManager.Instance.ChoosePasswordButtonPressed();
-                ChallengeManager.Instance.SkipPasswordPressed();
-                ChallengeManager.Instance.ConfirmSkipPassword();
+                var checkpoint = ChallengeManager.Instance;
+                checkpoint.ChoosePasswordButtonPressed();
+                checkpoint.checkpointPasswordInput[login.visibleIdx].value = "hero-secret";
+                checkpoint.CheckpointPasswordSubmit();
                 // The welcome panel greets the new user; its next button shows after a moment.
                 Assert.True(Steps(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
                 login.WelcomeNextButtonPressed();
@@ -90,6 +91,17 @@ namespace Program.Tests
                 Assert.NotNull(sm.localUserInfo);
                 Assert.Contains("CreateAccountWithUsername", server.Gateway.Received);
                 Assert.False(ReferenceManagerSplash.Instance.loginScreenCamera.gameObject.activeSelf);
+                Assert.Contains("ChangePassword", server.Gateway.Received);
+
+                // The next login takes the password set at the checkpoint.
+                int created = sm.m_nUserID;
+                login.LogOut();
+                Assert.True(Steps(() => !sm.m_bIsLoggedIn && LoginScreenShown()));
+                login.existingUsernameInputStep1[login.visibleIdx].value = name;
+                login.passwordStep1Input[login.visibleIdx].value = "hero-secret";
+                login.OnLoginButtonPressed();
+                Assert.True(Steps(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+                Assert.Equal(created, sm.m_nUserID);
             }
         }
 
