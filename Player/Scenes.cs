@@ -85,7 +85,8 @@ namespace Player
         };
 
         /// <summary>Object fields (Class.field) that the scene leaves empty: the game sets them as it runs.</summary>
-        public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "GameMaker.activeGame", "GameMaker.pausedGame" };
+        public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "GameMaker.activeGame", "GameMaker.pausedGame",
+            "LoginManager.popupCreateStudent", "UserSettings.popupPassword" };
 
         static void AddSceneComponents(Component root)
         {

@@ -178,6 +178,26 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ForgottenPasswordAsksForTheNameThenHasTheServerSendTheLink()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                StartGame(server);
+                var login = LoginManager.Instance;
+                server.Gateway.Handle(new System.Collections.Generic.Dictionary<string, string> { ["method"] = "CreateAccountWithUsername", ["username"] = "Forgetful", ["password"] = "x" });
+
+                login.existingUsernameInputStep1[login.visibleIdx].value = " ";
+                login.PressedForgotPassword();
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<SimplePopup>(), p => p.messageLabel.text == "PopupContent6");
+                Assert.DoesNotContain("SendForgetPasswordLink", server.Gateway.Received);
+
+                login.existingUsernameInputStep1[login.visibleIdx].value = "Forgetful";
+                login.PressedForgotPassword();
+                Assert.True(Steps(() => server.Gateway.ResetLinksSent.Contains("Forgetful") && MaskedMakers.Instance.leftSpeechBubble.activeSelf));
+            }
+        }
+
+        [Fact]
         public void NewAccountFromTheLoginScreenThenLoginWithItsPassword()
         {
             using (var server = new GameServer.Server().Start())
