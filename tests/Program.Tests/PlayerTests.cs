@@ -54,6 +54,16 @@ namespace Program.Tests
             }
         }
 
+        // The new user's first step: the hero editor opens with the temp hero, and its finish button leads on to the name.
+        internal static void MakeHeroAndReachTheUsernamePanel(LoginManager login)
+        {
+            login.StartMakeHeroButtonPressed();
+            Assert.True(Steps(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
+            Assert.True(login.EditingTempHero);
+            HeroEditor.Instance.FinishButtonPressed();
+            Assert.True(Steps(() => login.usernamePanel.activeSelf));
+        }
+
         [Fact]
         public void NewUserMakesAHeroTakesARandomNameAndEndsLoggedIn()
         {
@@ -63,11 +73,7 @@ namespace Program.Tests
                 var login = LoginManager.Instance;
                 var sm = SocialManager.Instance;
 
-                login.StartMakeHeroButtonPressed();
-                Assert.True(Steps(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
-                Assert.True(login.EditingTempHero);
-                HeroEditor.Instance.FinishButtonPressed();
-                Assert.True(Steps(() => login.usernamePanel.activeSelf));
+                MakeHeroAndReachTheUsernamePanel(login);
 
                 login.SelectNewUsernameInput();
                 login.newUsernameInput[login.visibleIdx].value = "NewHero";
@@ -195,6 +201,35 @@ namespace Program.Tests
                 login.PressedForgotPassword();
                 Assert.True(Steps(() => server.Gateway.ResetLinksSent.Contains("Forgetful") && MaskedMakers.Instance.leftSpeechBubble.activeSelf));
             }
+        }
+
+        [Fact]
+        public void NewUserWithTheServerDownEndsLoggedInOfflineAndIsSyncedWhenItIsBack()
+        {
+            var down = new GameServer.Server().Start();
+            string address = down.Address;
+            down.Dispose();
+            Engine.Reset();
+            Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "player-tests-" + Guid.NewGuid().ToString("N"));
+            Player.Program.Start(address);
+            Assert.True(Steps(() => LoginScreenShown() && ReferenceManagerStart.Instance != null));
+            var login = LoginManager.Instance;
+            var sm = SocialManager.Instance;
+            Assert.False(sm.m_bIsConnectedToInternet);
+
+            MakeHeroAndReachTheUsernamePanel(login);
+            login.newUsernameInput[login.visibleIdx].value = "OfflineHero";
+            login.SubmitNewUsername();
+            Assert.True(login.offlineAddPasswordPanel.activeSelf);
+            login.offlineAddPasswordInput[login.visibleIdx].value = "offline-secret";
+            login.SubmitOfflinePassword();
+            Assert.True(Steps(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
+            login.WelcomeNextButtonPressed();
+
+            Assert.True(Steps(() => sm.m_bIsLoggedIn && !login.inLoginProcess));
+            Assert.Equal("OfflineHero", sm.m_sUsername);
+            Assert.True(sm.m_nUserID < 0);
+            Assert.NotNull(sm.localUserInfo);
         }
 
         [Fact]
