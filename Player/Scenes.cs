@@ -45,6 +45,7 @@ namespace Player
             ["UserSettings.pointsFill"] = new[] { "UISprite" },
             ["UserSettings.descriptionInput"] = new[] { "SL_NGUIInput" },
             ["DesignManager.gridPanel"] = new[] { "UIScrollView" },
+            ["PopupManager.syncUserPopup"] = new[] { "PopupSyncUser" },
             ["MazeMaker.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
             ["MazeMaker.ghost"] = new[] { "Animator" },
             ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
@@ -82,6 +83,10 @@ namespace Player
             "MeshImporter.panel", "HomeMenu.topBar", "Competition.zonePanel", "DesignManager.selectedGalleryItemRoot",
             "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
             "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator", "MazeMaker.avatar", "MazeMaker.ghost", "GameKit.avatar",
+            // The sync popup's steps: each shows when the popup comes to it.
+            "PopupSyncUser.loadingPanel", "PopupSyncUser.doYouHaveAccountPanel", "PopupSyncUser.loginToUserPanel", "PopupSyncUser.loginToUAEPanel",
+            "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
+            "PopupSyncUser.enterPasswordPanel", "PopupSyncUser.enterPasswordLoadingIndicator", "PopupSyncUser.enterPasswordError",
         };
 
         /// <summary>Object fields (Class.field) that the scene leaves empty: the game sets them as it runs.</summary>
@@ -130,9 +135,10 @@ namespace Player
         // beside the challenge objects lies the "path" of steps that they find by name and colour.
         static void SetSceneValues(Component c)
         {
-            foreach (var panel in HiddenPanels)
-                if (panel.StartsWith(c.GetType().Name + "."))
-                    (c.GetType().GetField(panel.Substring(c.GetType().Name.Length + 1)).GetValue(c) as GameObject)?.SetActive(false);
+            foreach (var part in c.GetComponentsInChildren<Component>(true))
+                foreach (var panel in HiddenPanels)
+                    if (panel.StartsWith(part.GetType().Name + "."))
+                        (part.GetType().GetField(panel.Substring(part.GetType().Name.Length + 1)).GetValue(part) as GameObject)?.SetActive(false);
             foreach (var field in LeftEmpty)
                 if (field.StartsWith(c.GetType().Name + "."))
                     c.GetType().GetField(field.Substring(c.GetType().Name.Length + 1)).SetValue(c, null);

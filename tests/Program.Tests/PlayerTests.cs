@@ -230,6 +230,22 @@ namespace Program.Tests
             Assert.Equal("OfflineHero", sm.m_sUsername);
             Assert.True(sm.m_nUserID < 0);
             Assert.NotNull(sm.localUserInfo);
+
+            // The server is back: the settings' sync button finds no such account there and makes it.
+            using (var server = new GameServer.Server().Start(int.Parse(address.Split(':')[1])))
+            {
+                Assert.True(Steps(() => sm.connectionAvailable, 3000));
+                UserSettings.Instance.SyncButtonPressed();
+                var popup = PopupManager.Instance.currentSyncUserPopup;
+                // It asks the server whether the account is there; the reply hides the loading panel.
+                Assert.True(popup.loadingPanel.activeSelf);
+                Assert.True(Steps(() => server.Gateway.Received.Contains("TestOfflineCredentials") && !popup.loadingPanel.activeSelf && popup.doYouHaveAccountPanel.activeSelf));
+                popup.DontHaveAccountButtonPressed();
+
+                Assert.True(Steps(() => sm.m_nUserID > 0 && !sm.syncInProgress, 1200));
+                Assert.Contains("CreateAccountWithUsername", server.Gateway.Received);
+                Assert.Equal("OfflineHero", sm.m_sUsername);
+            }
         }
 
         [Fact]
