@@ -249,6 +249,31 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ClassCodeFromTheSettingsIsRefusedWithTheGamesMessage()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                StartGame(server);
+                var login = LoginManager.Instance;
+                var sm = SocialManager.Instance;
+                MakerAssets.SetRunSettings();
+                login.newUsernameInput[login.visibleIdx].value = "CodeTester";
+                login.SubmitNewUsername();
+                Assert.True(Steps(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+
+                UserSettings.Instance.AddClassCodeButtonPressed();
+                var checkpoint = ChallengeManager.Instance;
+                Assert.True(checkpoint.checkpointClassCode.activeSelf);
+                checkpoint.checkpointClassCodeInput[login.visibleIdx].value = "ABCD-1234";
+                checkpoint.CheckpointSubmitClassCode();
+
+                Assert.True(Steps(() => checkpoint.checkpointClassCodeSubHeaderLabel[login.visibleIdx].text == "CheckpointEnterCodeSubHeaderError"));
+                Assert.Contains("VerifyClassCode", server.Gateway.Received);
+                Assert.Equal(0, UserSettings.Instance.GetCodeID());
+            }
+        }
+
+        [Fact]
         public void NewAccountFromTheLoginScreenThenLoginWithItsPassword()
         {
             using (var server = new GameServer.Server().Start())
