@@ -46,6 +46,10 @@ namespace Player
             ["UserSettings.descriptionInput"] = new[] { "SL_NGUIInput" },
             ["DesignManager.gridPanel"] = new[] { "UIScrollView" },
             ["PopupManager.syncUserPopup"] = new[] { "PopupSyncUser" },
+            // The settings' password button names its popup by its label's key; the popups are prefabs.
+            ["UserSettings.addChangePasswordButton"] = new[] { "SL_NGUILabel" },
+            ["UserSettings.popupChangePasswordPrefab"] = new[] { "PopupUserPassword" },
+            ["UserSettings.popupAddPasswordPrefab"] = new[] { "PopupUserPassword" },
             ["MazeMaker.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
             ["MazeMaker.ghost"] = new[] { "Animator" },
             ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
@@ -83,6 +87,7 @@ namespace Player
             "MeshImporter.panel", "HomeMenu.topBar", "Competition.zonePanel", "DesignManager.selectedGalleryItemRoot",
             "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
             "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator", "MazeMaker.avatar", "MazeMaker.ghost", "GameKit.avatar",
+            "UserSettings.settingsSettings",
             // The sync popup's steps: each shows when the popup comes to it.
             "PopupSyncUser.loadingPanel", "PopupSyncUser.doYouHaveAccountPanel", "PopupSyncUser.loginToUserPanel", "PopupSyncUser.loginToUAEPanel",
             "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
@@ -162,6 +167,13 @@ namespace Player
             if (shapes != null)
                 foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType)))
                     if (!shapes.cachedShapeUIs.ContainsKey(type)) shapes.cachedShapeUIs[type] = null;
+            // The settings' password popups: one adds a first password, the other changes it.
+            var settings = c as UserSettings;
+            if (settings != null)
+            {
+                settings.popupAddPasswordPrefab.GetComponent<PopupUserPassword>().popupType = PopupUserPassword.PopupType.NEW;
+                settings.popupChangePasswordPrefab.GetComponent<PopupUserPassword>().popupType = PopupUserPassword.PopupType.CHANGE;
+            }
             // The game maker lists the scene's games, the maze first.
             var maker = c as GameMaker;
             if (maker != null)

@@ -108,6 +108,23 @@ namespace Program.Tests
                 login.OnLoginButtonPressed();
                 Assert.True(Steps(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
                 Assert.Equal(created, sm.m_nUserID);
+
+                // The settings change it (the current one typed first); the next login takes the new one.
+                UserSettings.Instance.ChangePasswordButtonPopup();
+                var popup = UserSettings.Instance.popupPassword;
+                Assert.Equal(PopupUserPassword.PopupType.CHANGE, popup.popupType);
+                Steps(() => false, 2);
+                popup.currentPasswordInput.value = "hero-secret";
+                popup.newPasswordInput.value = "changed-secret";
+                popup.SubmitPassword();
+                Assert.True(Steps(() => UserSettings.Instance.popupPassword == null || !UserSettings.Instance.isWaitingForServerResponse));
+                Assert.Equal(2, server.Gateway.Received.FindAll(m => m == "ChangePassword").Count);
+                login.LogOut();
+                Assert.True(Steps(() => !sm.m_bIsLoggedIn && LoginScreenShown()));
+                login.existingUsernameInputStep1[login.visibleIdx].value = name;
+                login.passwordStep1Input[login.visibleIdx].value = "changed-secret";
+                login.OnLoginButtonPressed();
+                Assert.True(Steps(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
             }
         }
 
