@@ -34,8 +34,8 @@ namespace Program.Tests
         {
             Engine.Reset();
             Player.Program.Start(server.Address);
-            new GameObject("ReferenceManagerStart").AddComponent<ReferenceManagerStart>();
-            SocialManager.usingWebPipe = false;
+            // Replies reach their receivers once the game has loaded its start scene.
+            Assert.True(RunUntil(() => ReferenceManagerStart.Instance != null && LoginManager.Instance.inLoginProcess));
             var sm = SocialManager.Instance;
             sm.CreateAccountWithUsername(username, password, LoginManager.Instance.gameObject);
             Assert.True(RunUntil(() => server.Gateway.Received.Contains("CreateAccountWithUsername") && !sm.m_bLoggingInOutInProgress));
@@ -66,14 +66,22 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                var sm = StartWithAccount(server, "AccountsTester2", "secret2");
+                Engine.Reset();
+                Player.Program.Start(server.Address);
+                Assert.True(RunUntil(() => ReferenceManagerStart.Instance != null && LoginManager.Instance.inLoginProcess));
+                // The account was made on another device.
+                server.Gateway.Handle(new System.Collections.Generic.Dictionary<string, string> { ["method"] = "CreateAccountWithUsername", ["username"] = "AccountsTester2", ["password"] = "secret2" });
+                var login = LoginManager.Instance;
+                var sm = SocialManager.Instance;
 
-                sm.m_sPassword = sm.GetMd5Hash("not the password");
-                sm.LoginUser("AccountsTester2", LoginManager.Instance.gameObject);
+                login.existingUsernameInputStep1[login.visibleIdx].value = "AccountsTester2";
+                login.passwordStep1Input[login.visibleIdx].value = "not the password";
+                login.OnLoginButtonPressed();
 
                 Assert.True(RunUntil(() => server.Gateway.Received.Contains("LoginUser") && !sm.m_bLoggingInOutInProgress));
                 Assert.Equal(0, sm.m_nUserID);
                 Assert.False(sm.m_bIsLoggedIn);
+                Assert.True(login.inLoginProcess);
             }
         }
 
