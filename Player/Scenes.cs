@@ -101,7 +101,6 @@ namespace Player
         static void AddSceneComponents(Component root)
         {
             foreach (var c in root.GetComponentsInChildren<Component>(true))
-            {
                 foreach (var entry in SceneComponents)
                 {
                     var child = entry.Key.Split('/');
@@ -110,21 +109,20 @@ namespace Player
                     var target = parts.Length == 1 ? c : c.GetType().GetField(parts[1], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(c);
                     foreach (var each in target is Array ? ((Array)target).Cast<object>() : new[] { target })
                     {
-                    var go = each is Component ? ((Component)each).gameObject : each as GameObject;
-                    if (go == null) continue;
-                    if (child.Length > 1) go = (go.transform.Find(child[1]) ?? NewChild(go, child[1])).gameObject;
-                    foreach (var name in entry.Value)
-                    {
-                        var type = TypeOf(name);
-                        if (type == null || go.GetComponent(type) != null) continue;
-                        var added = go.AddComponent(type);
-                        Engine.FillSerializedFields(added, 1);
-                        var ren = added as Renderer;
-                        if (ren != null && ren.sharedMaterial == null) ren.sharedMaterial = new Material(Shader.Find("Standard"));
-                    }
+                        var go = each is Component ? ((Component)each).gameObject : each as GameObject;
+                        if (go == null) continue;
+                        if (child.Length > 1) go = (go.transform.Find(child[1]) ?? NewChild(go, child[1])).gameObject;
+                        foreach (var name in entry.Value)
+                        {
+                            var type = TypeOf(name);
+                            if (type == null || go.GetComponent(type) != null) continue;
+                            var added = go.AddComponent(type);
+                            Engine.FillSerializedFields(added, 1);
+                            var ren = added as Renderer;
+                            if (ren != null && ren.sharedMaterial == null) ren.sharedMaterial = new Material(Shader.Find("Standard"));
+                        }
                     }
                 }
-            }
         }
 
         static Transform NewChild(GameObject parent, string name)
@@ -137,7 +135,8 @@ namespace Player
         // What the scene sets beyond references and the game's code relies on: the login screen's lists of earlier
         // users start with their placeholder entry (item 0, "a new user"), before the names saved on this machine, and
         // its makers logo fades to clear;
-        // beside the challenge objects lies the "path" of steps that they find by name and colour.
+        // beside the challenge objects lies the "path" of steps that they find by name and colour; the panels that the
+        // scene keeps hidden start hidden, the fields it leaves empty stay empty, and its materials are blank ones.
         static void SetSceneValues(Component c)
         {
             foreach (var part in c.GetComponentsInChildren<Component>(true))
