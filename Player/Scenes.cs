@@ -53,6 +53,16 @@ namespace Player
             ["Camera"] = new[] { "UICamera" },
             ["UserSettings.connectionIndicatorLabel"] = new[] { "TweenColor" },
             ["UserSettings.pointsFill"] = new[] { "UISprite" },
+            ["UserSettings.descriptionInput"] = new[] { "SL_NGUIInput" },
+            ["DesignManager.gridPanel"] = new[] { "UIScrollView" },
+            ["PopupManager.syncUserPopup"] = new[] { "PopupSyncUser" },
+            // The settings' password button names its popup by its label's key; the popups are prefabs.
+            ["UserSettings.addChangePasswordButton"] = new[] { "SL_NGUILabel" },
+            ["UserSettings.popupChangePasswordPrefab"] = new[] { "PopupUserPassword" },
+            ["UserSettings.popupAddPasswordPrefab"] = new[] { "PopupUserPassword" },
+            ["MazeMaker.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
+            ["MazeMaker.ghost"] = new[] { "Animator" },
+            ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
             ["SocialManager.versionLabel"] = new[] { "BoxCollider" },
             ["PopupManager.popupInfoPrefab"] = new[] { "SimplePopup" },
             ["PopupManager.loadingIndicatorPrefab"] = new[] { "LoadingIndicator", "UIPanel" },
@@ -68,6 +78,8 @@ namespace Player
             ["Hero"] = new[] { "Animator" },
             ["Hero.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
             ["Hero/Body"] = new[] { "SkinnedMeshRenderer" },
+            ["MECharacter"] = new[] { "Animator" },
+            ["MECharacter.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
             ["HeroEditor.heroFinishPanel/finishButton"] = new[] { "UIButton" },
             ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
             ["PaletteColor"] = new[] { "MeshRenderer" },
@@ -155,12 +167,16 @@ namespace Player
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
             "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
-            "ShapePanelManager.panelEditor",
+            "ShapePanelManager.panelEditor", "MazeMaker.avatar", "MazeMaker.ghost", "GameKit.avatar",
+            // The sync popup's steps: each shows when the popup comes to it.
+            "PopupSyncUser.loadingPanel", "PopupSyncUser.doYouHaveAccountPanel", "PopupSyncUser.loginToUserPanel", "PopupSyncUser.loginToUAEPanel",
+            "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
+            "PopupSyncUser.enterPasswordPanel", "PopupSyncUser.enterPasswordLoadingIndicator", "PopupSyncUser.enterPasswordError",
         };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
-            "GameMaker.activeGame", "GameMaker.pausedGame", "PopupManager.currentTextPopup" };
+            "GameMaker.activeGame", "GameMaker.pausedGame", "PopupManager.currentTextPopup", "LoginManager.popupCreateStudent", "UserSettings.popupPassword" };
 
         /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
         public const int GalleryTiles = 12;
@@ -209,12 +225,17 @@ namespace Player
         // What the scene sets beyond references and the game's code relies on: the login screen's lists of earlier
         // users start with their placeholder entry (item 0, "a new user"), before the names saved on this machine, and
         // its makers logo fades to clear;
-        // beside the challenge objects lies the "path" of steps that they find by name and colour.
+        // beside the challenge objects lies the "path" of steps that they find by name and colour; the panels that the
+        // scene keeps hidden start hidden, the fields it leaves empty stay empty, and its materials are blank ones.
         static void SetSceneValues(Component c)
         {
-            foreach (var panel in HiddenPanels)
-                if (panel.StartsWith(c.GetType().Name + "."))
-                    (c.GetType().GetField(panel.Substring(c.GetType().Name.Length + 1)).GetValue(c) as GameObject)?.SetActive(false);
+            foreach (var part in c.GetComponentsInChildren<Component>(true))
+                foreach (var panel in HiddenPanels)
+                    if (panel.StartsWith(part.GetType().Name + "."))
+                        (part.GetType().GetField(panel.Substring(part.GetType().Name.Length + 1)).GetValue(part) as GameObject)?.SetActive(false);
+            foreach (var field in LeftEmpty)
+                if (field.StartsWith(c.GetType().Name + "."))
+                    c.GetType().GetField(field.Substring(c.GetType().Name.Length + 1)).SetValue(c, null);
             var login = c as LoginManager;
             if (login != null)
             {
@@ -474,6 +495,9 @@ namespace Player
                 }
                 var report = settings.downloadReport.GetComponent<ReportGenerator>();
                 if (report.ContentDropdown.items.Count == 0) report.ContentDropdown.items.Add("All designs");
+                // The password popups: one adds a first password, the other changes it.
+                settings.popupAddPasswordPrefab.GetComponent<PopupUserPassword>().popupType = PopupUserPassword.PopupType.NEW;
+                settings.popupChangePasswordPrefab.GetComponent<PopupUserPassword>().popupType = PopupUserPassword.PopupType.CHANGE;
             }
             // The promise popup reads its welcome aloud: its audio button is a button that reads the message.
             if (popups != null && popups.popupPromisePrefab.GetComponent<PromisePopup>() == null)

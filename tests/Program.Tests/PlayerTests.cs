@@ -48,7 +48,20 @@ namespace Program.Tests
                 Assert.Contains("AppOpen", server.Gateway.Received);
                 Assert.True(SocialManager.IsConnectedToInternet);
                 Assert.False(SocialManager.Instance.m_bIsLoggedIn);
+                // The screenshot folder lies in the game's data, not in the folder the game runs in.
+                Assert.EndsWith(System.IO.Path.Combine("Data", "ScreenshotFolder"), ScreenShot.folder);
+                Assert.Empty(System.IO.Directory.GetDirectories(Environment.CurrentDirectory, "Assets*"));
             }
+        }
+
+        // The new user's first step: the hero editor opens with the temp hero, and its finish button leads on to the name.
+        internal static void MakeHeroAndReachTheUsernamePanel(LoginManager login)
+        {
+            login.StartMakeHeroButtonPressed();
+            Assert.True(Steps(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
+            Assert.True(login.EditingTempHero);
+            HeroEditor.Instance.FinishButtonPressed();
+            Assert.True(Steps(() => login.usernamePanel.activeSelf));
         }
 
         [Fact]
@@ -60,11 +73,7 @@ namespace Program.Tests
                 var login = LoginManager.Instance;
                 var sm = SocialManager.Instance;
 
-                login.StartMakeHeroButtonPressed();
-                Assert.True(Steps(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
-                Assert.True(login.EditingTempHero);
-                HeroEditor.Instance.FinishButtonPressed();
-                Assert.True(Steps(() => login.usernamePanel.activeSelf));
+                MakeHeroAndReachTheUsernamePanel(login);
 
                 login.SelectNewUsernameInput();
                 login.newUsernameInput[login.visibleIdx].value = "NewHero";
@@ -73,11 +82,12 @@ namespace Program.Tests
                 string name = login.newUsernameInput[login.visibleIdx].value;
                 login.SubmitNewUsername();
 
-                // The account has no password of its own yet: the checkpoint asks for one, and the user skips it.
+                // The account has no password of its own yet: the checkpoint asks for one.
                 Assert.True(Steps(() => ChallengeManager.CheckpointActive && ChallengeManager.Instance.checkpointDoYouUse.activeSelf));
-                ChallengeManager.Instance.ChoosePasswordButtonPressed();
-                ChallengeManager.Instance.SkipPasswordPressed();
-                ChallengeManager.Instance.ConfirmSkipPassword();
+                var checkpoint = ChallengeManager.Instance;
+                checkpoint.ChoosePasswordButtonPressed();
+                checkpoint.checkpointPasswordInput[login.visibleIdx].value = "hero-secret";
+                checkpoint.CheckpointPasswordSubmit();
                 // The welcome panel greets the new user; its next button shows after a moment.
                 Assert.True(Steps(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
                 login.WelcomeNextButtonPressed();
@@ -87,6 +97,34 @@ namespace Program.Tests
                 Assert.NotNull(sm.localUserInfo);
                 Assert.Contains("CreateAccountWithUsername", server.Gateway.Received);
                 Assert.False(ReferenceManagerSplash.Instance.loginScreenCamera.gameObject.activeSelf);
+                Assert.Contains("ChangePassword", server.Gateway.Received);
+
+                // The next login takes the password set at the checkpoint.
+                int created = sm.m_nUserID;
+                login.LogOut();
+                Assert.True(Steps(() => !sm.m_bIsLoggedIn && LoginScreenShown()));
+                login.existingUsernameInputStep1[login.visibleIdx].value = name;
+                login.passwordStep1Input[login.visibleIdx].value = "hero-secret";
+                login.OnLoginButtonPressed();
+                Assert.True(Steps(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+                Assert.Equal(created, sm.m_nUserID);
+
+                // The settings change it (the current one typed first); the next login takes the new one.
+                UserSettings.Instance.ChangePasswordButtonPopup();
+                var popup = UserSettings.Instance.popupPassword;
+                Assert.Equal(PopupUserPassword.PopupType.CHANGE, popup.popupType);
+                Steps(() => false, 2);
+                popup.currentPasswordInput.value = "hero-secret";
+                popup.newPasswordInput.value = "changed-secret";
+                popup.SubmitPassword();
+                Assert.True(Steps(() => UserSettings.Instance.popupPassword == null || !UserSettings.Instance.isWaitingForServerResponse));
+                Assert.Equal(2, server.Gateway.Received.FindAll(m => m == "ChangePassword").Count);
+                login.LogOut();
+                Assert.True(Steps(() => !sm.m_bIsLoggedIn && LoginScreenShown()));
+                login.existingUsernameInputStep1[login.visibleIdx].value = name;
+                login.passwordStep1Input[login.visibleIdx].value = "changed-secret";
+                login.OnLoginButtonPressed();
+                Assert.True(Steps(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
             }
         }
 
@@ -117,6 +155,138 @@ namespace Program.Tests
                 Assert.StartsWith("takenname", suggested);
                 Assert.NotEqual("takenname", suggested);
                 Assert.Equal(0, SocialManager.Instance.m_nUserID);
+            }
+        }
+
+        [Fact]
+        public void SchoologyDeepLinkIsRefusedAndItsRetriesStop()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                StartGame(server);
+
+                LoginManager.Instance.OpenURL("cynera://login?token=schoologytoken&uid=42");
+                Steps(() => false, 300);
+
+                int sent = server.Gateway.Received.FindAll(m => m == "LoginWithSchoology").Count;
+                Assert.InRange(sent, 1, 5);
+                Assert.False(SocialManager.Instance.m_bIsLoggedIn);
+            }
+        }
+
+        [Fact]
+        public void SignOnButtonsEndInTheLoggedWindowsCallAndTheGameRunsOn()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                StartGame(server);
+                var login = LoginManager.Instance;
+                var failures = new System.Collections.Generic.List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text); };
+                Application.logMessageReceived += log;
+                try
+                {
+                    // Each asks the server for its endpoint, then (awaited on the main thread) reads the
+                    // active window through user32, which this machine has not: the frame loop logs that.
+                    login.LoginWithGoogle();
+                    login.LoginWithMicrosoft();
+                    login.LoginWithClever();
+                    Assert.True(Steps(() => { lock (failures) return failures.FindAll(f => f.Contains("LoginLoopbackAddress") && f.Contains("user32")).Count == 3; }));
+                }
+                finally { Application.logMessageReceived -= log; }
+
+                Assert.True(Steps(() => LoginScreenShown(), 5));
+                Assert.False(SocialManager.Instance.m_bIsLoggedIn);
+            }
+        }
+
+        [Fact]
+        public void ForgottenPasswordAsksForTheNameThenHasTheServerSendTheLink()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                StartGame(server);
+                var login = LoginManager.Instance;
+                server.Gateway.Handle(new System.Collections.Generic.Dictionary<string, string> { ["method"] = "CreateAccountWithUsername", ["username"] = "Forgetful", ["password"] = "x" });
+
+                login.existingUsernameInputStep1[login.visibleIdx].value = " ";
+                login.PressedForgotPassword();
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<SimplePopup>(), p => p.messageLabel.text == "PopupContent6");
+                Assert.DoesNotContain("SendForgetPasswordLink", server.Gateway.Received);
+
+                login.existingUsernameInputStep1[login.visibleIdx].value = "Forgetful";
+                login.PressedForgotPassword();
+                Assert.True(Steps(() => server.Gateway.ResetLinksSent.Contains("Forgetful") && MaskedMakers.Instance.leftSpeechBubble.activeSelf));
+            }
+        }
+
+        [Fact]
+        public void NewUserWithTheServerDownEndsLoggedInOfflineAndIsSyncedWhenItIsBack()
+        {
+            var down = new GameServer.Server().Start();
+            string address = down.Address;
+            down.Dispose();
+            Engine.Reset();
+            Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "player-tests-" + Guid.NewGuid().ToString("N"));
+            Player.Program.Start(address);
+            Assert.True(Steps(() => LoginScreenShown() && ReferenceManagerStart.Instance != null));
+            var login = LoginManager.Instance;
+            var sm = SocialManager.Instance;
+            Assert.False(sm.m_bIsConnectedToInternet);
+
+            MakeHeroAndReachTheUsernamePanel(login);
+            login.newUsernameInput[login.visibleIdx].value = "OfflineHero";
+            login.SubmitNewUsername();
+            Assert.True(login.offlineAddPasswordPanel.activeSelf);
+            login.offlineAddPasswordInput[login.visibleIdx].value = "offline-secret";
+            login.SubmitOfflinePassword();
+            Assert.True(Steps(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
+            login.WelcomeNextButtonPressed();
+
+            Assert.True(Steps(() => sm.m_bIsLoggedIn && !login.inLoginProcess));
+            Assert.Equal("OfflineHero", sm.m_sUsername);
+            Assert.True(sm.m_nUserID < 0);
+            Assert.NotNull(sm.localUserInfo);
+
+            // The server is back: the settings' sync button finds no such account there and makes it.
+            using (var server = new GameServer.Server().Start(int.Parse(address.Split(':')[1])))
+            {
+                Assert.True(Steps(() => sm.connectionAvailable, 3000));
+                UserSettings.Instance.SyncButtonPressed();
+                var popup = PopupManager.Instance.currentSyncUserPopup;
+                // It asks the server whether the account is there; the reply hides the loading panel.
+                Assert.True(popup.loadingPanel.activeSelf);
+                Assert.True(Steps(() => server.Gateway.Received.Contains("TestOfflineCredentials") && !popup.loadingPanel.activeSelf && popup.doYouHaveAccountPanel.activeSelf));
+                popup.DontHaveAccountButtonPressed();
+
+                Assert.True(Steps(() => sm.m_nUserID > 0 && !sm.syncInProgress, 1200));
+                Assert.Contains("CreateAccountWithUsername", server.Gateway.Received);
+                Assert.Equal("OfflineHero", sm.m_sUsername);
+            }
+        }
+
+        [Fact]
+        public void ClassCodeFromTheSettingsIsRefusedWithTheGamesMessage()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                StartGame(server);
+                var login = LoginManager.Instance;
+                var sm = SocialManager.Instance;
+                MakerAssets.SetRunSettings();
+                login.newUsernameInput[login.visibleIdx].value = "CodeTester";
+                login.SubmitNewUsername();
+                Assert.True(Steps(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+
+                UserSettings.Instance.AddClassCodeButtonPressed();
+                var checkpoint = ChallengeManager.Instance;
+                Assert.True(checkpoint.checkpointClassCode.activeSelf);
+                checkpoint.checkpointClassCodeInput[login.visibleIdx].value = "ABCD-1234";
+                checkpoint.CheckpointSubmitClassCode();
+
+                Assert.True(Steps(() => checkpoint.checkpointClassCodeSubHeaderLabel[login.visibleIdx].text == "CheckpointEnterCodeSubHeaderError"));
+                Assert.Contains("VerifyClassCode", server.Gateway.Received);
+                Assert.Equal(0, UserSettings.Instance.GetCodeID());
             }
         }
 
