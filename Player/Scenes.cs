@@ -167,7 +167,7 @@ namespace Player
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
             "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
-            "ShapePanelManager.panelEditor", "MazeMaker.avatar", "MazeMaker.ghost", "GameKit.avatar",
+            "ShapePanelManager.panelEditor", "MazeMaker.ghost",
             // The sync popup's steps: each shows when the popup comes to it.
             "PopupSyncUser.loadingPanel", "PopupSyncUser.doYouHaveAccountPanel", "PopupSyncUser.loginToUserPanel", "PopupSyncUser.loginToUAEPanel",
             "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
