@@ -176,6 +176,15 @@ namespace Player
             if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");
             // The avatar designer's body type panel shows when a new avatar is started.
             if (c is ReferenceManagerStart) ((ReferenceManagerStart)c).avatarGenderPanel.SetActive(false);
+            // Its body sliders, in one group a body area, each named after the body value it sets.
+            if (c is ReferenceManagerStart && ((ReferenceManagerStart)c).sliderParentObjects.All(p => p.transform.childCount == 0))
+                ((ReferenceManagerStart)c).sliderParentObjects = new[] { ("overview", "height,weight"), ("head", "headSize,earsSize"),
+                    ("upper body", "armLength,handsSize"), ("lower body", "legsSize,feetSize") }.Select(g =>
+                    {
+                        var group = NewChild(c.gameObject, g.Item1).gameObject;
+                        foreach (var name in g.Item2.Split(',')) NewChild(group, name).gameObject.AddComponent<UISlider>().value = 0.5f;
+                        return group;
+                    }).ToArray();
             // The avatar designer's animations and the recipe of each body type's prefab.
             var designer = c as Controller;
             if (designer != null)

@@ -32,6 +32,13 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null));
                 Assert.False(bodyTypes.activeSelf);
                 Assert.Equal("HumanFemale", designer.umaData.umaRecipe.raceName);
+                // Two of the body sliders moved.
+                GameObject overview = ReferenceManagerStart.Instance.sliderParentObjects[0];
+                overview.transform.Find("height").GetComponent<UISlider>().value = 0.8f;
+                overview.transform.Find("weight").GetComponent<UISlider>().value = 0.3f;
+                Assert.Equal(0.8f, designer.cust.values["height"]);
+                Assert.Equal(0.3f, designer.cust.values["weight"]);
+
                 string recipe = designer.GetAvatarRecipe();
                 Assert.Contains("HumanFemale", recipe);
 
