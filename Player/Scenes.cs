@@ -77,6 +77,7 @@ namespace Player
             ["Controller.man"] = new[] { "UMA.UMADynamicAvatar" },
             ["Controller.girl"] = new[] { "UMA.UMADynamicAvatar" },
             ["Controller.troll"] = new[] { "UMA.UMADynamicAvatar" },
+            ["ReferenceManagerStart.avatarPlayPausePanel/ButtonPlayPause"] = new[] { "UIButtonSelectable" },
             // The hero walks the world with a navigation agent.
             ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
         };
@@ -176,6 +177,12 @@ namespace Player
             if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");
             // The avatar designer's body type panel shows when a new avatar is started.
             if (c is ReferenceManagerStart) ((ReferenceManagerStart)c).avatarGenderPanel.SetActive(false);
+            // Its animation buttons, each named after the animation it plays.
+            if (c is ReferenceManagerStart && ((ReferenceManagerStart)c).avatarAnimationsPanel.transform.Find("AvatarAnimations") == null)
+            {
+                var animations = NewChild(((ReferenceManagerStart)c).avatarAnimationsPanel, "AvatarAnimations").gameObject;
+                foreach (var name in new[] { "Idle", "Walk", "Wave" }) NewChild(animations, name).gameObject.AddComponent<UIButtonSelectable>();
+            }
             // Its body sliders, in one group a body area, each named after the body value it sets.
             if (c is ReferenceManagerStart && ((ReferenceManagerStart)c).sliderParentObjects.All(p => p.transform.childCount == 0))
                 ((ReferenceManagerStart)c).sliderParentObjects = new[] { ("overview", "height,weight"), ("head", "headSize,earsSize"),

@@ -39,7 +39,12 @@ namespace Program.Tests
                 Assert.Equal(0.8f, designer.cust.values["height"]);
                 Assert.Equal(0.3f, designer.cust.values["weight"]);
 
+                // An animation played from its button.
+                designer.UIButtonPress(ReferenceManagerStart.Instance.avatarAnimationsPanel.transform.Find("AvatarAnimations/Wave").gameObject);
+                Assert.Equal("Wave", designer.avatarAnimation.playingAnimationName);
+
                 string recipe = designer.GetAvatarRecipe();
+                Assert.StartsWith("Wave|", recipe);
                 Assert.Contains("HumanFemale", recipe);
 
                 // Leaving the designer drops the avatar; the saved recipe builds the same one again.
