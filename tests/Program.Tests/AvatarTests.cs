@@ -54,6 +54,14 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null));
                 Assert.Equal("HumanFemale", designer.umaData.umaRecipe.raceName);
                 Assert.Equal(recipe, designer.GetAvatarRecipe());
+
+                // Another new avatar takes the other body type.
+                designer.SetActive(false);
+                DesignManager.Instance.StartGoToEditor("Create", null, false);
+                Assert.True(AccountsTests.RunUntil(() => bodyTypes.activeSelf && designer.GetAvatar() == null));
+                designer.UIButtonPress(bodyTypes.transform.Find("ButtonBoy").gameObject);
+                Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null));
+                Assert.Equal("HumanMale", designer.umaData.umaRecipe.raceName);
             }
         }
     }
