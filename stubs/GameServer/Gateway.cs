@@ -77,6 +77,7 @@ namespace GameServer
             if (MoreMethods.Contains(method)) return More(method, f);
             if (ImportMethods.Contains(method)) return Import(method, f);
             if (SocialMethods.Contains(method)) return Social(method, f);
+            if (ChallengeMethods.Contains(method)) return Challenges(method, f);
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
             if (user == null) return Reply(-1, "msg", "Invalid token");
@@ -157,10 +158,13 @@ namespace GameServer
         {
             user.clientToken = Get(f, "token");
             user.session = Md5(Guid.NewGuid().ToString());
-            return WithLoginExtras(user, Reply(1, "UserUID", user.id.ToString(), "UserName", user.name, "SessionToken", user.session,
-                "Email", "", "PictureUrl", "", "asset_url", AssetRoot, "finished_onboarding_tasks", "t",
+            var reply = Reply(1, "UserUID", user.id.ToString(), "UserName", user.name, "SessionToken", user.session,
+                "Email", "", "PictureUrl", "", "asset_url", AssetRoot,
                 "hasCreatedDesign", designs.Values.Any(d => d["OwnerUID"] == user.id.ToString()) ? 1 : 0,
-                "level_info", Level(user)));
+                "level_info", Level(user));
+            AddOwnTODOTasks();
+            AddLoginTasks(user, reply);
+            return WithLoginExtras(user, reply);
         }
 
         static Dictionary<string, object> Level(User user)
