@@ -26,12 +26,12 @@ namespace Player
                 "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
-                "PopupTutorials", "SocialManager" },
+                "PopupTutorials", "UITestRunner", "AutotestController", "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
-                "ShapePanelManager", "MaskedMakers", "MazeMaker", "GameKit" },
+                "ShapePanelManager", "VoxelPanelManager", "MaskedMakers", "MazeMaker", "GameKit" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
-                "HeroEditor", "Controller", "VoxelPanelManager",
+                "HeroEditor", "Controller", "ProductCreator",
                 "TextPanelState", "PrecisionToolUIManager", "WarningManager", "HighlightManager", "GearsManager", "ReplayManager", "Colours", "PopulateAssets", "CompleteStepsHandler", "World" },
             // The avatar designer's asset scenes, one a body type: the customization that the designer finds by name.
             ["UMAAssetsMale"] = new[] { "UMACustomization" },
@@ -70,6 +70,7 @@ namespace Player
             ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
             ["PaletteColor"] = new[] { "MeshRenderer" },
             ["ReferenceManagerStart.bgColorButtons/color"] = new[] { "UISprite" },
+            ["ReferenceManagerStart.bendShapePanel"] = new[] { "UISlider" },
             ["ReferenceManagerStart.toolsTabButton"] = new[] { "UISprite" },
             ["ReferenceManagerStart.workspaceTabButton"] = new[] { "UISprite" },
             ["ReferenceManagerStart.challengeTabButton"] = new[] { "UISprite" },
@@ -129,6 +130,17 @@ namespace Player
             ["TODOListUI.taskCompletePopupPrefab"] = new[] { "PopupTODOComplete" },
             ["TODOListUI.popupNewTaskPrefab"] = new[] { "PopupTODONew" },
             ["ChallengeManager.rootObject"] = new[] { "Camera", "UICamera" },
+            // The sound toggle's on and off events are set on PerfManager's object; the go-offline toggle greys the proxy toggle.
+            ["PerfManager"] = new[] { "EventSounds" },
+            ["UserSettings.proxyEnabledToggle"] = new[] { "BoxCollider" },
+            ["UserSettings.pointsStarPrefab"] = new[] { "ParticleSystem" },
+            ["UserSettings.proxyOverrideLabel"] = new[] { "SL_NGUILabel" },
+            ["UserSettings.questionBubblePrefab"] = new[] { "ChatBubble" },
+            ["UserSettings.answerBubblePrefab"] = new[] { "ChatBubble" },
+            ["UserSettings.askAQuestionGridTransform"] = new[] { "UITable" },
+            // The settings' report entry is the teacher's progress report.
+            ["UserSettings.downloadReport"] = new[] { "ReportGenerator" },
+            ["UserSettings.addChangePasswordButton"] = new[] { "SL_NGUILabel" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
@@ -140,7 +152,7 @@ namespace Player
             "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
             "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
-            "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel",
+            "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
         };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
@@ -275,11 +287,23 @@ namespace Player
                             return group;
                         }).ToArray();
             }
+            // The precision tool's side panels for position and rotation, hidden until their tool opens.
+            var precision = c as PrecisionToolUIManager;
+            if (precision != null)
+                foreach (var panel in new[] { PrecisionUIType.Position, PrecisionUIType.Rotation })
+                {
+                    var go = new GameObject(panel + " panel");
+                    go.transform.SetParent(precision.transform, false);
+                    go.SetActive(false);
+                    var ui = (PrecisionToolUIBase)go.AddComponent(TypeOf(panel == PrecisionUIType.Position ? "PrecisePositionUI" : "PreciseRotationUI"));
+                    Engine.FillSerializedFields(ui, 2);
+                    precision.precisionSideUIDict[panel] = ui;
+                }
             var dimensions = c as DimensionsManager;
             if (dimensions != null)
             {
                 var label = dimensions.GetComponentInChildren<DimensionLabelUI>(true);
-                if (label != null) label.squashDetection.gameObject.AddComponent<TriggerOnSizeThreshold>();
+                if (label != null) Engine.FillSerializedFields(label.squashDetection.gameObject.AddComponent<TriggerOnSizeThreshold>(), 1);
             }
             var editor = c as ShapeManager;
             if (editor != null)
@@ -313,8 +337,9 @@ namespace Player
                     foreach (var part in new[] { "Icon", "ForLabelPositioning", "dragOrigin", "Background" })
                         new GameObject(part).transform.SetParent(prefab.transform, false);
                     prefab.transform.GetChild(0).gameObject.AddComponent<UISprite>();
-                    var typeComponent = type == ShapeUIType.ScaleIcon ? "ResizeSwap" : type == ShapeUIType.MenuIcon ? "MenuControl" : type == ShapeUIType.FlipIcon ? "UIButtonSelectable" : null;
+                    var typeComponent = type == ShapeUIType.ScaleIcon ? "ResizeSwap" : type == ShapeUIType.MenuIcon ? "MenuControl" : null;
                     if (typeComponent != null) Engine.FillSerializedFields(prefab.AddComponent(TypeOf(typeComponent)), 1);
+                    Engine.FillSerializedFields(prefab.AddComponent<UIButtonSelectable>(), 1);
                     editor.shapeUIPrefabs[type] = prefab;
                 }
             }
@@ -438,6 +463,37 @@ namespace Player
                 todo.ui.currentTaskCompletePopup = null;
                 todo.ui.currentNewTaskPopup = null;
                 todo.ui.progressColours = new[] { Color.red, Color.green };
+            // The settings page's proxy toggle has its label, background and checkmark, its language picker the game's
+            // languages, its Google link and password buttons their own rows, its report entry its content choice; the
+            // points star trails a second particle system.
+            var settings = c as UserSettings;
+            if (settings != null)
+            {
+                foreach (var part in new[] { "Label", "Background", "Checkmark" })
+                    if (settings.proxyEnabledToggle.transform.Find(part) == null)
+                        Child(settings.proxyEnabledToggle.gameObject, part, part == "Label" ? typeof(UILabel) : typeof(UISprite));
+                foreach (var button in new[] { settings.linkToGoogleButton, settings.addChangePasswordButton })
+                    if (button.transform.parent == settings.transform)
+                        button.transform.SetParent(Child(settings.gameObject, button.name + " row", typeof(UIWidget)).transform, false);
+                if (settings.pointsStarPrefab.transform.childCount == 0) Child(settings.pointsStarPrefab, "trail", typeof(ParticleSystem));
+                // A pick in the language list tells the settings.
+                if (settings.languageList.items.Count == 0)
+                {
+                    settings.languageList.items.AddRange(new[] { "English (UK)", "English (US)", "Chinese (Simplified) (中文)", "Chinese (Traditional) (中文)",
+                        "Japanese (日本人)", "Korean (한국인)", "Persian (ف)", "Arabic (" + ArabicSupport.ArabicFixer.Fix("العربية", true) + ")" });
+                    EventDelegate.Add(settings.languageList.onChange, settings.OnLanguageOptionChanged);
+                }
+                var report = settings.downloadReport.GetComponent<ReportGenerator>();
+                if (report.ContentDropdown.items.Count == 0) report.ContentDropdown.items.Add("All designs");
+            }
+            // The promise popup reads its welcome aloud: its audio button is a button that reads the message.
+            if (popups != null && popups.popupPromisePrefab.GetComponent<PromisePopup>() == null)
+            {
+                var promise = popups.popupPromisePrefab.AddComponent<PromisePopup>();
+                Engine.FillSerializedFields(promise, 2);
+                promise.mainAudioButton.gameObject.AddComponent<UIButton>();
+                promise.mainAudioButton.labelsToRead = new[] { promise.messageLabel };
+            }
             }
             var challenges = c as ChallengeManager;
             // No challenge map is loaded when the scene starts.
@@ -472,6 +528,13 @@ namespace Player
             var button = go.AddComponent<EventManager>();
             button.clicktype = click;
             return button;
+        }
+
+        static Component Child(GameObject parent, string name, Type component, int depth = 1)
+        {
+            var added = Child(parent, name).AddComponent(component);
+            Engine.FillSerializedFields(added, depth);
+            return added;
         }
 
         internal static Type TypeOf(string name)

@@ -74,10 +74,12 @@ namespace GameServer
                 case "GetShouldCensor": return Reply(1, "censor", false);
             }
             if (CharacterMethods.Contains(method)) return Characters(method, f);
+            if (SettingsMethods.Contains(method)) return Settings(method, f);
             if (MoreMethods.Contains(method)) return More(method, f);
             if (ImportMethods.Contains(method)) return Import(method, f);
             if (SocialMethods.Contains(method)) return Social(method, f);
             if (ChallengeMethods.Contains(method)) return Challenges(method, f);
+            if (GeneratorMethods.Contains(method) || ImageMakerAsks(method, f)) return Generator(method, f);
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
             if (user == null) return Reply(-1, "msg", "Invalid token");
@@ -164,7 +166,7 @@ namespace GameServer
                 "level_info", Level(user));
             AddOwnTODOTasks();
             AddLoginTasks(user, reply);
-            return WithLoginExtras(user, reply);
+            return AccountSettings(user, WithLoginExtras(user, reply));
         }
 
         static Dictionary<string, object> Level(User user)
@@ -189,6 +191,7 @@ namespace GameServer
                 if (f.ContainsKey(key)) d[key] = f[key];
             d["ModificationDate"] = Now;
             d["bg_color"] = Get(f, "bgColor", d.ContainsKey("bg_color") ? d["bg_color"] : "");
+            RequestProducts(uid);
             return Reply(1, "DesignUID", uid);
         }
 

@@ -640,5 +640,125 @@ namespace Program.Tests
                 Assert.Equal(cubeAt.y + 10, cube.transform.position.y, 3);
             }
         }
+
+        [Fact]
+        public void DimensionLabelsShowTheSelectionsSizeInTheUnitsChosenInTheSettings()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                DimensionsManager dimensions = DimensionsManager.Instance;
+                UIInput width = dimensions.InSceneUIDictionary[InSceneUIType.Width].uiInput;
+                UIInput height = dimensions.InSceneUIDictionary[InSceneUIType.Height].uiInput;
+                Assert.Equal("10.0 [sup]mm", width.value);
+
+                editor.ScaleShapeTo(DimensionType.Y, 25.4f);
+                editor.ActionComplete();
+                dimensions.UpdateNow();
+                Assert.Equal("25.4 [sup]mm", height.value);
+
+                // Inches, chosen in the settings (the toggle's handler).
+                UserSettings.Instance.measurementSystemToggle.value = false;
+                UserSettings.Instance.OnMeasurementsToggled();
+                dimensions.UpdateNow();
+                Assert.Equal(1, PlayerPrefs.GetInt("imperialMeasurements"));
+                Assert.Equal("1.00 \"", height.value);
+                Assert.Equal("0.39 \"", width.value);
+            }
+        }
+
+        // One key pressed for a frame (with the keys held beside it), then released, as the desktop input reads it.
+        static void Press(KeyCode key, params KeyCode[] held)
+        {
+            foreach (KeyCode k in held) Input.SetKey(k, true);
+            Input.SetKey(key, true);
+            Engine.Step(0.02f);
+            Input.SetKey(key, false);
+            foreach (KeyCode k in held) Input.SetKey(k, false);
+            for (int i = 0; i < 3; i++) Engine.Step(0.02f);
+        }
+
+        [Fact]
+        public void DeleteKeyRemovesTheSelectionControlZBringsItBackControlYAgainAndAnArrowKeyNudges()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                Press(KeyCode.Delete);
+                Assert.Single(editor.shapeCanvas.shapesDict);
+                Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(2, editor.shapeCanvas.shapesDict.Count);
+                Press(KeyCode.Y, KeyCode.LeftControl);
+                Assert.Single(editor.shapeCanvas.shapesDict);
+                Vector3 at = cylinder.transform.position;
+                editor.SelectOrDeselectShape(cylinder, false, false, true);
+                Press(KeyCode.UpArrow);
+                Assert.NotEqual(at, cylinder.transform.position);
+            }
+        }
+
+        [Fact]
+        public void BendSliderBendsTheSelectedShapeAndKeepsTheAngleInTheDesign()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                Vector3[] straight = cube.GetComponent<MeshFilter>().sharedMesh.vertices;
+                editor.ToggleBendMode(); // the menu's bend icon
+                GameObject panel = ReferenceManagerStart.Instance.bendShapePanel;
+                Assert.True(panel.activeSelf);
+                UISlider slider = panel.GetComponentInChildren<UISlider>();
+                slider.value = 0.25f; // dragged to a quarter turn
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+
+                Assert.Equal(90f, cube.GetComponent<ViewShape>().GetModifierParams(ModifierType.MeshBend)[0], 1);
+                Assert.NotEqual(straight, cube.GetComponent<MeshFilter>().sharedMesh.vertices);
+                editor.ToggleBendMode();
+                Assert.False(panel.activeSelf);
+            }
+        }
+
+        [Fact]
+        public void ScalingWithNothingSelectedChangesNoShape()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                editor.DeselectAllShapes();
+                int undos = editor.shapeCanvas.undoStates.Count;
+                float before = Longest(cube);
+                editor.ScaleShapeTo(DimensionType.X, 40); // a size typed with no shape selected
+                Assert.Equal(before, Longest(cube));
+                Assert.Equal(undos, editor.shapeCanvas.undoStates.Count);
+            }
+        }
+
+        [Fact]
+        public void ExtrudeDragDeepensTheSelectedShapeAndShearDragSlantsIt()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                float depth = cube.GetComponent<Renderer>().bounds.size.z;
+                editor.ExtrudeShape(new Vector3(0, 0, -6), Vector3.zero); // the extrude icon's drag, as the desktop input projects it
+                editor.ActionComplete();
+                Assert.Equal(depth + 6, cube.GetComponent<Renderer>().bounds.size.z, 2);
+
+                Vector3 width = cube.GetComponent<Renderer>().bounds.size;
+                editor.ShearShape(new Vector3(6, 0, 0), Vector3.zero); // the shear icon's drag
+                editor.ActionComplete();
+                Assert.NotEqual(width, cube.GetComponent<Renderer>().bounds.size);
+            }
+        }
 }
 }
