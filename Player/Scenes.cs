@@ -26,7 +26,7 @@ namespace Player
                 "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
-                "PopupTutorials", "UITestRunner", "AutotestController", "SocialManager" },
+                "PopupTutorials", "UITestRunner", "AutotestController", "LocalAssessmentManager", "SocialManager" },
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
                 "ShapePanelManager", "VoxelPanelManager", "MaskedMakers", "MazeMaker", "GameKit" },
@@ -62,6 +62,8 @@ namespace Player
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
+            // The voxel module's volume, which the World's ModifyTerrain edits.
+            ["ReferenceManagerEditor.voxelObject"] = new[] { "PicaVoxel.Volume" },
             // A hero is animated, and its model is a child with a skinned renderer (Hero.Clear renames it "Base") and a collider.
             ["Hero"] = new[] { "Animator" },
             ["Hero.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
@@ -153,11 +155,13 @@ namespace Player
             "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
+            "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
+            "ShapePanelManager.panelEditor",
         };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
-            "GameMaker.activeGame", "GameMaker.pausedGame" };
+            "GameMaker.activeGame", "GameMaker.pausedGame", "PopupManager.currentTextPopup" };
 
         /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
         public const int GalleryTiles = 12;
@@ -463,6 +467,7 @@ namespace Player
                 todo.ui.currentTaskCompletePopup = null;
                 todo.ui.currentNewTaskPopup = null;
                 todo.ui.progressColours = new[] { Color.red, Color.green };
+            }
             // The settings page's proxy toggle has its label, background and checkmark, its language picker the game's
             // languages, its Google link and password buttons their own rows, its report entry its content choice; the
             // points star trails a second particle system.
@@ -493,7 +498,6 @@ namespace Player
                 Engine.FillSerializedFields(promise, 2);
                 promise.mainAudioButton.gameObject.AddComponent<UIButton>();
                 promise.mainAudioButton.labelsToRead = new[] { promise.messageLabel };
-            }
             }
             var challenges = c as ChallengeManager;
             // No challenge map is loaded when the scene starts.
