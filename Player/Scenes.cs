@@ -128,6 +128,7 @@ namespace Player
             ["Controller.man"] = new[] { "UMA.UMADynamicAvatar" },
             ["Controller.girl"] = new[] { "UMA.UMADynamicAvatar" },
             ["Controller.troll"] = new[] { "UMA.UMADynamicAvatar" },
+            ["ReferenceManagerStart.avatarPlayPausePanel/ButtonPlayPause"] = new[] { "UIButtonSelectable" },
             // The hero walks the world with a navigation agent.
             ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
             ["ChallengeObject.lockedPanel"] = new[] { "UISprite" },
@@ -295,6 +296,21 @@ namespace Player
                 var colours = new[] { Color.white, Color.green, Color.blue, Color.red, Color.yellow, Color.cyan, Color.magenta, Color.grey, Color.black };
                 for (int i = 0; i < startRefs.paletteButtons.Length; i++)
                     startRefs.paletteButtons[i].GetComponent<Renderer>().sharedMaterial.color = colours[i % colours.Length];
+                // The avatar designer's animation buttons, each named after the animation it plays.
+                if (startRefs.avatarAnimationsPanel.transform.Find("AvatarAnimations") == null)
+                {
+                    var animations = Child(startRefs.avatarAnimationsPanel, "AvatarAnimations");
+                    foreach (var name in new[] { "Idle", "Walk", "Wave" }) Child(animations, name).AddComponent<UIButtonSelectable>();
+                }
+                // Its body sliders, in one group a body area, each named after the body value it sets.
+                if (startRefs.sliderParentObjects.All(p => p.transform.childCount == 0))
+                    startRefs.sliderParentObjects = new[] { ("overview", "height,weight"), ("head", "headSize,earsSize"),
+                        ("upper body", "armLength,handsSize"), ("lower body", "legsSize,feetSize") }.Select(g =>
+                        {
+                            var group = Child(startRefs.gameObject, g.Item1);
+                            foreach (var name in g.Item2.Split(',')) Child(group, name).AddComponent<UISlider>().value = 0.5f;
+                            return group;
+                        }).ToArray();
             }
             // The precision tool's side panels for position and rotation, hidden until their tool opens.
             var precision = c as PrecisionToolUIManager;

@@ -32,7 +32,19 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null));
                 Assert.False(bodyTypes.activeSelf);
                 Assert.Equal("HumanFemale", designer.umaData.umaRecipe.raceName);
+                // Two of the body sliders moved.
+                GameObject overview = ReferenceManagerStart.Instance.sliderParentObjects[0];
+                overview.transform.Find("height").GetComponent<UISlider>().value = 0.8f;
+                overview.transform.Find("weight").GetComponent<UISlider>().value = 0.3f;
+                Assert.Equal(0.8f, designer.cust.values["height"]);
+                Assert.Equal(0.3f, designer.cust.values["weight"]);
+
+                // An animation played from its button.
+                designer.UIButtonPress(ReferenceManagerStart.Instance.avatarAnimationsPanel.transform.Find("AvatarAnimations/Wave").gameObject);
+                Assert.Equal("Wave", designer.avatarAnimation.playingAnimationName);
+
                 string recipe = designer.GetAvatarRecipe();
+                Assert.StartsWith("Wave|", recipe);
                 Assert.Contains("HumanFemale", recipe);
 
                 // Leaving the designer drops the avatar; the saved recipe builds the same one again.
@@ -42,6 +54,14 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null));
                 Assert.Equal("HumanFemale", designer.umaData.umaRecipe.raceName);
                 Assert.Equal(recipe, designer.GetAvatarRecipe());
+
+                // Another new avatar takes the other body type.
+                designer.SetActive(false);
+                DesignManager.Instance.StartGoToEditor("Create", null, false);
+                Assert.True(AccountsTests.RunUntil(() => bodyTypes.activeSelf && designer.GetAvatar() == null));
+                designer.UIButtonPress(bodyTypes.transform.Find("ButtonBoy").gameObject);
+                Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null));
+                Assert.Equal("HumanMale", designer.umaData.umaRecipe.raceName);
             }
         }
     }
