@@ -77,7 +77,6 @@ namespace Player
             // A hero is animated, and its model is a child with a skinned renderer (Hero.Clear renames it "Base") and a collider.
             ["Hero"] = new[] { "Animator" },
             ["Hero.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
-            ["Hero/Body"] = new[] { "SkinnedMeshRenderer" },
             ["MECharacter"] = new[] { "Animator" },
             ["MECharacter.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
             ["HeroEditor.heroFinishPanel/finishButton"] = new[] { "UIButton" },
