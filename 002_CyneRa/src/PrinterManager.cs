@@ -2183,7 +2183,7 @@ public class PrinterManager : MonoBehaviour
 					Debug.Log("closing notification...");
 					SocialManager.Instance.CloseInAppNotification((int)aData["notificationId"], false);
 
-					SocialManager.Instance.GetFile(designUid, json, fileSuffix, false, false);
+					SocialManager.Instance.GetFile(designUid, json, fileSuffix, false, false, false, true);
 				}
 				else if (aData.ContainsKey("remain"))
 				{

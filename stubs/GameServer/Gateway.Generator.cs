@@ -147,6 +147,7 @@ namespace GameServer
                 case "SetDesignGlb": files["glb/" + uid + ".glb.gz"] = data("data"); break;
             }
             queue.Remove(message);
+            if (method == "SetDesignSTL") SendSTLExports();
             return Reply(1, "MessageID", message.id, "PopReceipt", Get(f, "PopReceipt"));
         }
     }

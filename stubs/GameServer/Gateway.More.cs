@@ -1,6 +1,6 @@
 // Plain stand-in of the game's server, continued: abuse reports, the user's language, group notifications
-// (made from what others did to the user's designs), TODO task progress, hero slot meshes and print slicing
-// (an outside program that this server does not run), answered from what was sent before.
+// (made from what others did to the user's designs), TODO task progress and hero slot meshes,
+// answered from what was sent before.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,8 +19,7 @@ namespace GameServer
 
         // Reports may come from a user who is logged out; the other methods need a session.
         static readonly HashSet<string> MoreMethods = new HashSet<string> { "ReportAbuse", "SetLanguage", "CheckGroupNotifications",
-            "GetGroupNotifications", "IncrementTODOTask", "CompleteTODOTask", "RefreshTODOTasks", "SyncUserTODOTask", "GetHeroSlotMeshes",
-            "SliceDesignForPrinting", "GetTimeUntilDesignSliced" };
+            "GetGroupNotifications", "IncrementTODOTask", "CompleteTODOTask", "RefreshTODOTasks", "SyncUserTODOTask", "GetHeroSlotMeshes" };
 
         /// <summary>Abuse reports received, oldest first: the form fields as sent.</summary>
         public readonly List<Dictionary<string, string>> Reports = new List<Dictionary<string, string>>();
@@ -51,11 +50,7 @@ namespace GameServer
                 case "CompleteTODOTask": return CompleteTODOTask(user, f);
                 case "RefreshTODOTasks": return RefreshTODOTasks(user);
                 case "SyncUserTODOTask": return SyncUserTODOTask(user, f);
-                case "GetHeroSlotMeshes": return HeroSlotMeshes(f);
-                // Slicing a design for a printer is an outside program that this server does not run.
-                case "SliceDesignForPrinting":
-                    return designs.ContainsKey(Get(f, "DesignUID")) ? Fail("Slicing for printing is not available") : Fail("Design not found");
-                default: return Fail("Slicing for printing is not available");
+                default: return HeroSlotMeshes(f);
             }
         }
 

@@ -81,7 +81,7 @@ namespace GameServer
                 .Select(c => new Dictionary<string, object> { { "id", c["CommentUID"] }, { "type_of", "comment" }, { "image_url", "" },
                     { "text", "<arg> commented on " + Get(designs[c["DesignUID"]], "DisplayName") }, { "text_argument", c["UserName"] },
                     { "design_uid", c["DesignUID"] }, { "message", c["Text"] }, { "message_argument", c["CommentUID"] }, { "message_argument_2", "" },
-                    { "tokens", "0" }, { "is_localized", "f" } }).ToArray();
+                    { "tokens", "0" }, { "is_localized", "f" } }).Concat(STLNotifications(user)).ToArray();
             return reply;
         }
 

@@ -76,6 +76,7 @@ namespace GameServer
             if (CharacterMethods.Contains(method)) return Characters(method, f);
             if (SettingsMethods.Contains(method)) return Settings(method, f);
             if (AccountMethods.Contains(method)) return Account(method, f);
+            if (PrintMethods.Contains(method)) return Print(method, f);
             if (MoreMethods.Contains(method)) return More(method, f);
             if (ImportMethods.Contains(method)) return Import(method, f);
             if (SocialMethods.Contains(method)) return Social(method, f);
