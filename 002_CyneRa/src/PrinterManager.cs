@@ -300,6 +300,8 @@ public class PrinterManager : MonoBehaviour
 
 	public void SetGcodePath()
 	{
+		// The printer's native side answers with its storage folder; here, the app's own data folder.
+		OnGotGcodePath(Application.persistentDataPath);
 	}
 
 	/// <summary>

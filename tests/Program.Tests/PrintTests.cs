@@ -1,0 +1,84 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// Printing and STL export, from the Player's start: designs made in the editor are saved to the server stand-in,
+    /// whose image maker queue asks for their STL; the server slices that STL with the CuraEngine stand-in and the
+    /// G-code comes back, or sends the STL back for an export.
+    /// </summary>
+    public class PrintTests
+    {
+        // A new design in the editor, with a cube on its canvas.
+        static DesignInfo MakeDesign(ShapeManager editor)
+        {
+            editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+            Assert.NotNull(editor.AddShape("", "cube", Vector3.zero));
+            for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+            return editor.GetDesign();
+        }
+
+        // The image maker's answer to the STL queue's request for the design (its work is GeneratorTests'): a binary STL.
+        static void ImageMakerSendsSTL(GameServer.Server server, string uid, params Vector3[] triangles)
+        {
+            for (int tries = 0; tries < 20; tries++)
+            {
+                var xml = Encoding.UTF8.GetString(server.Gateway.Queue("GET", "stl-queue/messages", "?visibilityTimeout=0"));
+                var m = Regex.Match(xml, "<MessageId>(.*?)</MessageId><PopReceipt>(.*?)</PopReceipt>.*<MessageText>(.*?)</MessageText>");
+                if (!m.Success || WebUtility.HtmlDecode(m.Groups[3].Value) != uid) continue;
+                var data = new MemoryStream();
+                var w = new BinaryWriter(data);
+                w.Write(new byte[80]);
+                w.Write(triangles.Length / 3);
+                for (int i = 0; i < triangles.Length; i += 3)
+                {
+                    w.Write(0f); w.Write(0f); w.Write(0f);
+                    for (int j = 0; j < 3; j++) { w.Write(triangles[i + j].x); w.Write(triangles[i + j].y); w.Write(triangles[i + j].z); }
+                    w.Write((short)0);
+                }
+                server.Gateway.Handle(new System.Collections.Generic.Dictionary<string, string> { { "method", "SetDesignSTL" }, { "MessageID", m.Groups[1].Value },
+                    { "PopReceipt", m.Groups[2].Value }, { "STLData", Encoding.Latin1.GetString(data.ToArray()) } });
+                return;
+            }
+            Assert.Fail("the design is not on the STL queue");
+        }
+
+        static readonly Vector3[] Pyramid = { new Vector3(0, 0, 0), new Vector3(10, 0, 0), new Vector3(0, 10, 0), new Vector3(0, 0, 0), new Vector3(0, 10, 0), new Vector3(0, 0, 10),
+            new Vector3(0, 0, 0), new Vector3(0, 0, 10), new Vector3(10, 0, 0), new Vector3(10, 0, 0), new Vector3(0, 0, 10), new Vector3(0, 10, 0) };
+        static readonly Vector3[] Wedge = { new Vector3(0, 0, 0), new Vector3(20, 0, 0), new Vector3(0, 20, 0), new Vector3(0, 0, 0), new Vector3(0, 20, 0), new Vector3(0, 0, 5),
+            new Vector3(0, 0, 0), new Vector3(0, 0, 5), new Vector3(20, 0, 0), new Vector3(20, 0, 0), new Vector3(0, 0, 5), new Vector3(0, 20, 0) };
+
+        [Fact]
+        public void TwoDesignsPrintedFromTheEditorComeBackAsGcode()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                var printer = PrinterManager.Instance;
+                var gcodes = new[] { Pyramid, Wedge }.Select(stl =>
+                {
+                    var design = MakeDesign(editor);
+                    printer.StartPrint();
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("GetTimeUntilDesignSliced")
+                        && PlayerPrefs.GetString("PrintProcessStartedForDesign") == design.globalUID));
+                    ImageMakerSendsSTL(server, design.globalUID, stl);
+                    Assert.True(AccountsTests.RunUntil(() => PlayerPrefs.GetString("PrintReadyForDesign") != ""));
+                    Assert.Equal(design.globalUID + "-quality-0.4-strength-0.6-supports-t", PlayerPrefs.GetString("PrintReadyForDesign"));
+                    server.Gateway.Received.Clear();
+                    return File.ReadAllText(Path.Combine(printer.gcodePath, design.globalUID.Substring(0, 6) + ".gcode"));
+                }).ToArray();
+                Assert.All(gcodes, g => Assert.Contains(";LAYER:0", g));
+                Assert.NotEqual(gcodes[0].Split(";LAYER_COUNT")[1], gcodes[1].Split(";LAYER_COUNT")[1]);
+            }
+        }
+    }
+}
