@@ -65,6 +65,7 @@ namespace Player
             ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
             ["SocialManager.versionLabel"] = new[] { "BoxCollider" },
             ["PopupManager.popupInfoPrefab"] = new[] { "SimplePopup" },
+            ["PopupManager.popupGetStlPrefab"] = new[] { "TextInputPopup" },
             ["PopupManager.loadingIndicatorPrefab"] = new[] { "LoadingIndicator", "UIPanel" },
             ["PopupManager.popupInfo2RowPrefab"] = new[] { "SimplePopup" },
             ["PopupManager.uploadProgressBarPrefab"] = new[] { "UploadProgressBar" },
@@ -415,7 +416,7 @@ namespace Player
                 notifications.notificationTypes = new[] { "competition", "comment", "liked", "featured", "user_mention", "design_hot", "design_hot_school",
                     "new_followed_design", "comment_multiple", "liked_multiple", "mesh_uploaded", "mesh_ready", "message", "direct_message", "graphics_change",
                     "set_password", "tokens", "in_school_prompt", "teacher_challenge", "challenge_pass", "challenge_fail", "challenge_feedback", "challenge_share",
-                    "game_share", "prompt_to_review", "design_stl_ready", "design_zip_ready", "auto_update", "makers_promise" }
+                    "game_share", "prompt_to_review", "design_stl_ready", "design_zip_ready", "auto_update", "makers_promise", "stl_on_server" }
                     .Select(t => new NotificationType { typeName = t }).ToArray();
                 for (int i = 0; i < GalleryTiles; i++)
                     Engine.FillSerializedFields(Child(notifications.messageScroller.wrapContent.gameObject, "Message" + i).AddComponent<NotificationDisplay>(), 1);

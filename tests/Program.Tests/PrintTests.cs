@@ -80,5 +80,51 @@ namespace Program.Tests
                 Assert.NotEqual(gcodes[0].Split(";LAYER_COUNT")[1], gcodes[1].Split(";LAYER_COUNT")[1]);
             }
         }
+
+        [Fact]
+        public void TwoDesignsExportedAsSTLComeBackByMailAndInTheApp()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                var designs = new[] { Pyramid, Wedge }.Select(stl =>
+                {
+                    var design = MakeDesign(editor);
+                    editor.AutoSaveDesign();
+                    Assert.True(AccountsTests.RunUntil(() => design.isSynced));
+                    ImageMakerSendsSTL(server, design.globalUID, stl);
+                    return design;
+                }).ToArray();
+
+                // The user's own designs, in the gallery; a tile's click selects its design.
+                var dm = DesignManager.Instance;
+                dm.ChangeGallery(dm.buttonMyDesigns);
+                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+                Assert.True(AccountsTests.RunUntil(() => designs.All(d => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == d.globalUID))));
+                tiles.First(t => t.designInfo.globalUID == designs[0].globalUID).gameObject.SendMessage("OnClick");
+                Assert.Equal(designs[0].globalUID, dm.selectedDesign.globalUID);
+
+                // The first by mail: the address typed into the Get STL popup.
+                PopupManager.Instance.ShowGetStlPopup();
+                var popup = PopupManager.Instance.currentTextPopup;
+                popup.emailInput.value = "teacher@school.org";
+                popup.OnLeftButtonClicked();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.STLMails.Count == 1));
+                Assert.Equal(new System.Collections.Generic.KeyValuePair<string, string>("teacher@school.org", designs[0].globalUID), server.Gateway.STLMails[0]);
+
+                // The second in the app: the file comes back to the user's designs folder.
+                tiles.First(t => t.designInfo.globalUID == designs[1].globalUID).gameObject.SendMessage("OnClick");
+                PopupManager.Instance.ShowGetStlPopup();
+                PopupManager.Instance.currentTextPopup.OnRightButtonClicked();
+                var file = MakerAssets.PATH_DESIGNS + designs[1].globalUID + ".stl";
+                // Notifications are polled once a minute.
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                while (!File.Exists(file) && clock.Elapsed.TotalSeconds < 30) { Engine.Step(0.25f); System.Threading.Thread.Sleep(5); }
+                Assert.True(File.Exists(file));
+                Assert.Equal(server.Gateway.File("stl/" + designs[1].globalUID.Substring(0, 2) + "/" + designs[1].globalUID + ".stl"), File.ReadAllBytes(file));
+            }
+        }
     }
 }
