@@ -104,6 +104,8 @@ namespace Player
             ["ReferenceManagerStart.shape3DInGearsGrid"] = new[] { "UIGrid" },
             ["ReferenceManagerStart.shape3DInVoxelGrid"] = new[] { "UIGrid" },
             ["ReferenceManagerStart.doodlerShapeGrid"] = new[] { "UIGrid" },
+            // A drawer item: its drag script shows the shape's icon and adds the shape when pressed.
+            ["PopulateAssets.shape3DInShapePanelPrefab"] = new[] { "OnDragShape" },
             // The in-app notification banner opens and closes with its scale tween.
             ["NotificationsManager.inAppNotificationObject"] = new[] { "TweenScale" },
             // The shape drawer: its curve editor on the mesh creator, the name input's localisation glue.
@@ -295,6 +297,8 @@ namespace Player
                 var colours = new[] { Color.white, Color.green, Color.blue, Color.red, Color.yellow, Color.cyan, Color.magenta, Color.grey, Color.black };
                 for (int i = 0; i < startRefs.paletteButtons.Length; i++)
                     startRefs.paletteButtons[i].GetComponent<Renderer>().sharedMaterial.color = colours[i % colours.Length];
+                // The shape drawer's grid lays out its items in rows of four.
+                startRefs.shape3DInShapePanelGrid.GetComponent<UIGrid>().maxPerLine = 4;
                 // The avatar designer's animation buttons, each named after the animation it plays.
                 if (startRefs.avatarAnimationsPanel.transform.Find("AvatarAnimations") == null)
                 {

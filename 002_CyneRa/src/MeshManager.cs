@@ -84,6 +84,11 @@ public class MeshManager : MonoBehaviour
         foreach (DataModelMesh mesh in defaultMeshes)
         {
             AddMeshData(mesh);
+            // The bundled shapes are the basic shapes, the drawer's basic category ("_44").
+            if (mesh.meshType == MeshType.Shape && HandleSocialEvents.Instance != null && !HandleSocialEvents.Instance.BasicShapeIds.Contains(mesh.uniqueID))
+            {
+                HandleSocialEvents.Instance.BasicShapeIds.Add(mesh.uniqueID);
+            }
         }
     }
 

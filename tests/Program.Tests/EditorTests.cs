@@ -764,5 +764,26 @@ namespace Program.Tests
                 Assert.NotEqual(width, cube.GetComponent<Renderer>().bounds.size);
             }
         }
+
+        [Fact]
+        public void ShapePickedFromTheDrawerLandsOnTheCanvas()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                // The drawer opens on the basic shapes, the ones the game ships.
+                OnDragShape[] items = ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>();
+                Assert.Equal(new[] { "cube", "cylinder", "pyramid" }, items.Select(i => i.uniqueID).OrderBy(id => id));
+                int shapes = editor.shapeCanvas.shapesDict.Count;
+
+                items.Single(i => i.uniqueID == "cylinder").TriggerOnPress(); // a tap on the drawer item
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+
+                Assert.Equal(shapes + 1, editor.shapeCanvas.shapesDict.Count);
+                Assert.Contains(editor.shapeCanvas.shapesDict.Values, g => g.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID == "cylinder");
+            }
+        }
 }
 }
