@@ -394,6 +394,21 @@ namespace Player
                     tile.transform.SetParent(designs.wrapContent.transform, false);
                     Engine.FillSerializedFields(tile.AddComponent<BrowserItemClick>(), 1);
                 }
+            // The material (matcap) buttons: the first, with no texture, is the plain material; each other shows its
+            // matcap (art: blank textures).
+            if (designs != null && (designs.matcapTextures == null || designs.matcapTextures.Length == 0))
+            {
+                designs.matcapTextures = new Texture[4];
+                designs.matcapButtons = new UIButtonSelectable[4];
+                for (int i = 0; i < 4; i++)
+                {
+                    designs.matcapTextures[i] = new Texture2D(4, 4) { name = "Matcap" + i };
+                    var button = Child(designs.gameObject, "Matcap" + i);
+                    designs.matcapButtons[i] = button.AddComponent<UIButtonSelectable>();
+                    Engine.FillSerializedFields(designs.matcapButtons[i], 1);
+                    if (i > 0) Child(button, "Texture").AddComponent<UITexture>().mainTexture = designs.matcapTextures[i];
+                }
+            }
             // The design page's buttons: the author's picture opens the user popup, whose follow button follows
             // or unfollows; the more menu holds the report button.
             var page = c as SelectedGalleryItem;

@@ -785,5 +785,30 @@ namespace Program.Tests
                 Assert.Contains(editor.shapeCanvas.shapesDict.Values, g => g.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID == "cylinder");
             }
         }
+
+        [Fact]
+        public void MaterialButtonGivesTheSelectedShapeAndTheNextShapeItsMatcap()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                Func<GameObject, int> matcap = g => g.GetComponent<ViewShape>().dataModelShape.modelBase.keyframes[0].matcap;
+                int undos = editor.shapeCanvas.undoStates.Count;
+
+                DesignManager.Instance.ChangeMatcap(DesignManager.Instance.matcapButtons[2].GetComponentInChildren<UITexture>()); // the button's click
+                Assert.Equal(2, matcap(cube));
+                Assert.Equal(0, matcap(cylinder));
+                Assert.Equal(2, ReferenceManagerStart.Instance.currentColor.GetComponent<PaletteColor>().matcap);
+                Assert.Equal(undos + 1, editor.shapeCanvas.undoStates.Count);
+
+                // A shape added next takes the chosen material; the plain button (no texture) takes it off the selection.
+                GameObject added = editor.AddShape("", "pyramid", new Vector3(0, 0, 20));
+                Assert.Equal(2, matcap(added));
+                DesignManager.Instance.ChangeMatcap(DesignManager.Instance.matcapButtons[0].GetComponentInChildren<UITexture>());
+                Assert.Equal(0, matcap(cube));
+            }
+        }
 }
 }
