@@ -105,6 +105,8 @@ namespace Player
             ["ReferenceManagerStart.shape3DInGearsGrid"] = new[] { "UIGrid" },
             ["ReferenceManagerStart.shape3DInVoxelGrid"] = new[] { "UIGrid" },
             ["ReferenceManagerStart.doodlerShapeGrid"] = new[] { "UIGrid" },
+            // A drawer item: its drag script shows the shape's icon and adds the shape when pressed.
+            ["PopulateAssets.shape3DInShapePanelPrefab"] = new[] { "OnDragShape" },
             // The in-app notification banner opens and closes with its scale tween.
             ["NotificationsManager.inAppNotificationObject"] = new[] { "TweenScale" },
             // The shape drawer: its curve editor on the mesh creator, the name input's localisation glue.
@@ -296,6 +298,8 @@ namespace Player
                 var colours = new[] { Color.white, Color.green, Color.blue, Color.red, Color.yellow, Color.cyan, Color.magenta, Color.grey, Color.black };
                 for (int i = 0; i < startRefs.paletteButtons.Length; i++)
                     startRefs.paletteButtons[i].GetComponent<Renderer>().sharedMaterial.color = colours[i % colours.Length];
+                // The shape drawer's grid lays out its items in rows of four.
+                startRefs.shape3DInShapePanelGrid.GetComponent<UIGrid>().maxPerLine = 4;
                 // The avatar designer's animation buttons, each named after the animation it plays.
                 if (startRefs.avatarAnimationsPanel.transform.Find("AvatarAnimations") == null)
                 {
@@ -391,6 +395,21 @@ namespace Player
                     tile.transform.SetParent(designs.wrapContent.transform, false);
                     Engine.FillSerializedFields(tile.AddComponent<BrowserItemClick>(), 1);
                 }
+            // The material (matcap) buttons: the first, with no texture, is the plain material; each other shows its
+            // matcap (art: blank textures).
+            if (designs != null && (designs.matcapTextures == null || designs.matcapTextures.Length == 0))
+            {
+                designs.matcapTextures = new Texture[4];
+                designs.matcapButtons = new UIButtonSelectable[4];
+                for (int i = 0; i < 4; i++)
+                {
+                    designs.matcapTextures[i] = new Texture2D(4, 4) { name = "Matcap" + i };
+                    var button = Child(designs.gameObject, "Matcap" + i);
+                    designs.matcapButtons[i] = button.AddComponent<UIButtonSelectable>();
+                    Engine.FillSerializedFields(designs.matcapButtons[i], 1);
+                    if (i > 0) Child(button, "Texture").AddComponent<UITexture>().mainTexture = designs.matcapTextures[i];
+                }
+            }
             // The design page's buttons: the author's picture opens the user popup, whose follow button follows
             // or unfollows; the more menu holds the report button.
             var page = c as SelectedGalleryItem;
