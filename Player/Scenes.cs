@@ -124,9 +124,9 @@ namespace Player
             ["ReferenceManagerStart.avatarGenderPanel/ButtonGirl"] = new[] { "UIButtonSelectable" },
             ["ReferenceManagerStart.avatarGenderPanel/ButtonTroll"] = new[] { "UIButtonSelectable" },
             ["CharacterPoser.boneTargetPrefab"] = new[] { "MeshRenderer" },
-            ["Controller.man"] = new[] { "UMA.UMADynamicAvatar" },
-            ["Controller.girl"] = new[] { "UMA.UMADynamicAvatar" },
-            ["Controller.troll"] = new[] { "UMA.UMADynamicAvatar" },
+            ["Controller.man"] = new[] { "UMA.UMADynamicAvatar", "UMADataFeeder" },
+            ["Controller.girl"] = new[] { "UMA.UMADynamicAvatar", "UMADataFeeder" },
+            ["Controller.troll"] = new[] { "UMA.UMADynamicAvatar", "UMADataFeeder" },
             ["ReferenceManagerStart.avatarPlayPausePanel/ButtonPlayPause"] = new[] { "UIButtonSelectable" },
             // The hero walks the world with a navigation agent.
             ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
@@ -285,6 +285,9 @@ namespace Player
                     // The avatar's data, context and generator are made when it is built, not held by the prefab.
                     foreach (var made in new Component[] { avatar.umaData, avatar.context, avatar.umaGenerator }) UnityEngine.Object.DestroyImmediate(made.gameObject);
                     avatar.umaData = null; avatar.context = null; avatar.umaGenerator = null;
+                    var feeder = prefab.GetComponent<UMADataFeeder>();
+                    UnityEngine.Object.DestroyImmediate(feeder.d.gameObject);
+                    feeder.d = null;
                 }
             }
             // The editor scene's palette and its shape controls.

@@ -22,17 +22,25 @@ public class UMACustomization : MonoBehaviour
 
     private bool _settingSliders;
 
-    /// <summary>A new avatar: every body value to the average, shown on the sliders.</summary>
+    /// <summary>A new avatar: every body value from its recipe's DNA, else the average, shown on the sliders.</summary>
     public void AvatarSetup()
     {
         foreach (UISlider slider in AllSliders())
         {
-            if (!values.ContainsKey(slider.name))
-            {
-                values[slider.name] = 0.5f;
-            }
+            float value;
+            SetValue(slider.name, umaData != null && umaData.umaRecipe.dna.TryGetValue(slider.name, out value) ? value : 0.5f);
         }
         SetSliders("overview");
+    }
+
+    /// <summary>Keeps a body value and writes it into the avatar's recipe, which the saved recipe holds.</summary>
+    private void SetValue(string name, float value)
+    {
+        values[name] = value;
+        if (umaData != null)
+        {
+            umaData.umaRecipe.dna[name] = value;
+        }
     }
 
     /// <summary>Shows the sliders of one body area; any other name ("empty") hides them all.</summary>
@@ -66,7 +74,7 @@ public class UMACustomization : MonoBehaviour
         {
             return;
         }
-        values[slider.name] = slider.value;
+        SetValue(slider.name, slider.value);
         if (updateAvatar)
         {
             GetAvatarWarnings();
@@ -77,7 +85,7 @@ public class UMACustomization : MonoBehaviour
     {
         foreach (UISlider slider in AllSliders())
         {
-            values[slider.name] = Random.Range(0.2f, 0.8f);
+            SetValue(slider.name, Random.Range(0.2f, 0.8f));
         }
         _settingSliders = true;
         foreach (UISlider slider in AllSliders())

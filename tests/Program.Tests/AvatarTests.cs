@@ -29,7 +29,7 @@ namespace Program.Tests
                 // The girl's button loads her asset scene and builds her from her prefab.
                 Controller designer = Controller.Instance;
                 designer.UIButtonPress(bodyTypes.transform.Find("ButtonGirl").gameObject);
-                Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null));
+                Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null && designer.cust.umaData == designer.umaData));
                 Assert.False(bodyTypes.activeSelf);
                 Assert.Equal("HumanFemale", designer.umaData.umaRecipe.raceName);
                 // Two of the body sliders moved.
@@ -53,6 +53,10 @@ namespace Program.Tests
                 designer.LoadAvatar(recipe);
                 Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null));
                 Assert.Equal("HumanFemale", designer.umaData.umaRecipe.raceName);
+                Assert.True(AccountsTests.RunUntil(() => designer.cust.umaData == designer.umaData));
+                Assert.Equal(0.8f, designer.cust.values["height"]);
+                Assert.Equal(0.3f, designer.cust.values["weight"]);
+                Assert.Equal(0.8f, overview.transform.Find("height").GetComponent<UISlider>().value);
                 Assert.Equal(recipe, designer.GetAvatarRecipe());
 
                 // Another new avatar takes the other body type.
