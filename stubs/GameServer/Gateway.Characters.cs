@@ -1,11 +1,16 @@
 // Plain stand-in of the game's server, continued: the non-player characters. The server's own list of characters
 // (as it holds its TODO tasks: no game request makes one), each with its dialogue scripts by language, answers
 // AppGetMECharacters (the list), GetUpdatedDialogue (a script newer than the client's copy) and GetUserInfo (a
-// character's or a user's name and hero look).
+// character's or a user's name and hero look). Each character's hero cache (a tar.gz of its hero design) is served
+// at the list's MECharacterDataUrl.
 using System;
 using System.Collections.Generic;
+using System.Formats.Tar;
 using System.Globalization;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Text;
 
 namespace GameServer
 {
@@ -32,11 +37,44 @@ namespace GameServer
             c.scripts[languageCode] = script;
         }
 
+        /// <summary>A character's hero look: a design of the given type and data (base64, as the game saves it) under heroUid.</summary>
+        public void SetMECharacterHero(int id, string heroUid, int type, string data)
+        {
+            var c = meCharacters.First(x => x.id == id);
+            c.heroUid = heroUid;
+            designs[heroUid] = new Dictionary<string, string> { { "DesignUID", heroUid }, { "OwnerUID", id.ToString() }, { "OwnerName", c.name },
+                { "DisplayName", c.name }, { "CreationDate", Now }, { "ModificationDate", Now }, { "Likes", "0" }, { "ViewCount", "0" },
+                { "Comments", "0" }, { "PictureUrl", "" }, { "ThumbnailUrl", "" }, { "Type", type.ToString() }, { "Data", data } };
+        }
+
+        // The character's hero cache: "designs/<uid>.jpsv", its hero design as base64 JSON, in a tar.gz.
+        byte[] HeroCache(MECharacter c)
+        {
+            var ms = new MemoryStream();
+            using (var gz = new GZipStream(ms, CompressionLevel.Fastest, true))
+            using (var tar = new TarWriter(gz, TarEntryFormat.Ustar, false))
+            {
+                Dictionary<string, string> d;
+                if (designs.TryGetValue(c.heroUid, out d))
+                {
+                    var row = Row(d);
+                    foreach (var key in new[] { "OwnerUID", "Type", "Likes", "ViewCount", "Comments", "cost" }) row[key] = int.Parse(row[key].ToString());
+                    row["original_cost"] = row["cost"];
+                    foreach (var key in new[] { "Data", "OtherData", "CameraData", "BaseParentUID" }) row[key] = Get(d, key);
+                    var entry = new UstarTarEntry(TarEntryType.RegularFile, "designs/" + c.heroUid + ".jpsv");
+                    entry.DataStream = new MemoryStream(Encoding.ASCII.GetBytes(Convert.ToBase64String(Encoding.UTF8.GetBytes(Json.Write(row)))));
+                    tar.WriteEntry(entry);
+                }
+            }
+            return ms.ToArray();
+        }
+
         Dictionary<string, object> Characters(string method, Dictionary<string, string> f)
         {
             switch (method)
             {
                 case "AppGetMECharacters":
+                    foreach (var c in meCharacters) files["me_characters/" + c.id + ".tar.gz"] = HeroCache(c);
                     return Reply(1, "me_characters", meCharacters.Select(c => new Dictionary<string, object> {
                         { "MECharacterID", c.id.ToString() }, { "MECharacterName", c.name }, { "MEHeroUID", c.heroUid },
                         { "MEHeroUpdatedAt", c.updatedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) },

@@ -187,9 +187,17 @@ namespace Program.Tests
                     "Default\r\nNext:Hello {text|USERNAME}!:1\r\nYesNo:Build a rocket?:2:3\r\nEnd:Great:-1\r\nEnd:Maybe later:-1\r\n");
                 server.Gateway.AddMECharacter(Player.Scenes.TrainingLabId, "Lab Guide", "", "trainingLab", "en",
                     "Default\r\nNext:Welcome to the lab:1\r\nEnd:Have fun:-1\r\n");
+                // The lab guide wears a hero look, which comes in the character's hero cache.
+                var look = new DesignInfo { heroData = new DataModelHero() };
+                look.heroData.skinColor = DataModelShape.Color32ToSerializableColor(new Color32(90, 60, 40, 255));
+                server.Gateway.SetMECharacterHero(Player.Scenes.TrainingLabId, "lab-look", (int)EnuDesignType.Hero, System.Convert.ToBase64String(look.HeroDataToByteArray()));
                 GamesTests.StartScenes(server);
                 GamesTests.LogIn(server, "Talker");
                 Assert.Equal(2, MECharacterManager.Instance.CachedMECharacters.Length);
+                Assert.True(AccountsTests.RunUntil(() => System.IO.File.Exists(MakerAssets.PATH_ME_CHARACTERS + "Designs/lab-look.psv")));
+                DesignInfo cached = MakerAssets.Instance.GetCachedDesign("lab-look", System.DateTime.MinValue);
+                Assert.Equal(EnuDesignType.Hero, cached.designType);
+                Assert.Equal(new Color32(90, 60, 40, 255), DataModelShape.SerializableColorToColor32(cached.heroData.skinColor));
 
                 // The world shown again brings out its character; the video room brings out the lab's.
                 IsoWorld.Instance.ToggleVisibility(false);
