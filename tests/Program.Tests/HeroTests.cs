@@ -319,5 +319,39 @@ namespace Program.Tests
                 Assert.Equal("hair-2", hero.hairTransform.GetComponentInChildren<HeroPart>().meshUid);
             }
         }
+        [Fact]
+        public void ASavedLookGoesToTheServerAndIsWornAgain()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // A new user's hero in the editor; the user makes an account while editing it.
+                HeroEditor editor = OpenEditorAsNewUser(server);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.GetDesign() != null && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
+                GamesTests.LogIn(server, "LookSaver");
+                editor.SlotSelected("Hair");
+                editor.SetColourPreset(editor.presetColourButtons[2].gameObject);
+
+                // The look panel's save, a name typed, then its next button.
+                editor.SaveThisLookPressed();
+                HeroLookSavePanelUI panel = editor.HeroLookSavePanelUI;
+                panel.designNameInput.value = "Green day";
+                Engine.Step();
+                EventDelegate.Execute(panel.GetComponentsInChildren<UIButton>(true).First(b => b.name == "_nextBtn").onClick);
+                Assert.True(AccountsTests.RunUntil(() => !editor.savingLook));
+                Assert.True(AccountsTests.RunUntil(() => { lock (server.Gateway.Received) return server.Gateway.Received.Contains("SaveDesign") && server.Gateway.Received.Contains("AddMesh"); }));
+                DataModelMesh look = editor.meshesBySlot[MeshType.HeroLook][0];
+                Assert.Equal("Green day", look.meshName);
+                Assert.Equal(MeshType.HeroLook, look.meshType);
+
+                // Another hair colour, then the look worn again brings its colour back.
+                Hero hero = ReferenceManagerSplash.Instance.editorHero;
+                editor.SlotSelected("Hair");
+                editor.SetColourPreset(editor.presetColourButtons[5].gameObject);
+                Assert.Equal(editor.hairColours[5], hero.hairColour);
+                Assert.NotEqual(editor.hairColours[2], hero.hairColour);
+                editor.SelectPartFromHeroEditor(MeshType.HeroLook, look.uniqueID);
+                Assert.True(AccountsTests.RunUntil(() => hero.hairColour == editor.hairColours[2]));
+            }
+        }
     }
 }
