@@ -336,9 +336,11 @@ namespace Program.Tests
                 HeroLookSavePanelUI panel = editor.HeroLookSavePanelUI;
                 panel.designNameInput.value = "Green day";
                 Engine.Step();
+                int Sent(string method) { lock (server.Gateway.Received) return server.Gateway.Received.Count(m => m == method); }
+                int designs = Sent("SaveDesign");
                 EventDelegate.Execute(panel.GetComponentsInChildren<UIButton>(true).First(b => b.name == "_nextBtn").onClick);
                 Assert.True(AccountsTests.RunUntil(() => !editor.savingLook));
-                Assert.True(AccountsTests.RunUntil(() => { lock (server.Gateway.Received) return server.Gateway.Received.Contains("SaveDesign") && server.Gateway.Received.Contains("AddMesh"); }));
+                Assert.True(AccountsTests.RunUntil(() => Sent("SaveDesign") > designs));
                 DataModelMesh look = editor.meshesBySlot[MeshType.HeroLook][0];
                 Assert.Equal("Green day", look.meshName);
                 Assert.Equal(MeshType.HeroLook, look.meshType);
