@@ -187,9 +187,17 @@ namespace Program.Tests
                     "Default\r\nNext:Hello {text|USERNAME}!:1\r\nYesNo:Build a rocket?:2:3\r\nEnd:Great:-1\r\nEnd:Maybe later:-1\r\n");
                 server.Gateway.AddMECharacter(Player.Scenes.TrainingLabId, "Lab Guide", "", "trainingLab", "en",
                     "Default\r\nNext:Welcome to the lab:1\r\nEnd:Have fun:-1\r\n");
+                // The lab guide wears a hero look, which comes in the character's hero cache.
+                var look = new DesignInfo { heroData = new DataModelHero() };
+                look.heroData.skinColor = DataModelShape.Color32ToSerializableColor(new Color32(90, 60, 40, 255));
+                server.Gateway.SetMECharacterHero(Player.Scenes.TrainingLabId, "lab-look", (int)EnuDesignType.Hero, System.Convert.ToBase64String(look.HeroDataToByteArray()));
                 GamesTests.StartScenes(server);
                 GamesTests.LogIn(server, "Talker");
                 Assert.Equal(2, MECharacterManager.Instance.CachedMECharacters.Length);
+                Assert.True(AccountsTests.RunUntil(() => System.IO.File.Exists(MakerAssets.PATH_ME_CHARACTERS + "Designs/lab-look.psv")));
+                DesignInfo cached = MakerAssets.Instance.GetCachedDesign("lab-look", System.DateTime.MinValue);
+                Assert.Equal(EnuDesignType.Hero, cached.designType);
+                Assert.Equal(new Color32(90, 60, 40, 255), DataModelShape.SerializableColorToColor32(cached.heroData.skinColor));
 
                 // The world shown again brings out its character; the video room brings out the lab's.
                 IsoWorld.Instance.ToggleVisibility(false);
@@ -309,6 +317,42 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => hero.noseTransform.GetComponentInChildren<HeroPart>() != null));
                 Assert.Equal("nose-1", hero.noseTransform.GetComponentInChildren<HeroPart>().meshUid);
                 Assert.Equal("hair-2", hero.hairTransform.GetComponentInChildren<HeroPart>().meshUid);
+            }
+        }
+        [Fact]
+        public void ASavedLookGoesToTheServerAndIsWornAgain()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // A new user's hero in the editor; the user makes an account while editing it.
+                HeroEditor editor = OpenEditorAsNewUser(server);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.GetDesign() != null && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
+                GamesTests.LogIn(server, "LookSaver");
+                editor.SlotSelected("Hair");
+                editor.SetColourPreset(editor.presetColourButtons[2].gameObject);
+
+                // The look panel's save, a name typed, then its next button.
+                editor.SaveThisLookPressed();
+                HeroLookSavePanelUI panel = editor.HeroLookSavePanelUI;
+                panel.designNameInput.value = "Green day";
+                Engine.Step();
+                int Sent(string method) { lock (server.Gateway.Received) return server.Gateway.Received.Count(m => m == method); }
+                int designs = Sent("SaveDesign");
+                EventDelegate.Execute(panel.GetComponentsInChildren<UIButton>(true).First(b => b.name == "_nextBtn").onClick);
+                Assert.True(AccountsTests.RunUntil(() => !editor.savingLook));
+                Assert.True(AccountsTests.RunUntil(() => Sent("SaveDesign") > designs));
+                DataModelMesh look = editor.meshesBySlot[MeshType.HeroLook][0];
+                Assert.Equal("Green day", look.meshName);
+                Assert.Equal(MeshType.HeroLook, look.meshType);
+
+                // Another hair colour, then the look worn again brings its colour back.
+                Hero hero = ReferenceManagerSplash.Instance.editorHero;
+                editor.SlotSelected("Hair");
+                editor.SetColourPreset(editor.presetColourButtons[5].gameObject);
+                Assert.Equal(editor.hairColours[5], hero.hairColour);
+                Assert.NotEqual(editor.hairColours[2], hero.hairColour);
+                editor.SelectPartFromHeroEditor(MeshType.HeroLook, look.uniqueID);
+                Assert.True(AccountsTests.RunUntil(() => hero.hairColour == editor.hairColours[2]));
             }
         }
     }
