@@ -128,6 +128,8 @@ namespace Player
             ["TODOListUI.taskCompletePopupPrefab"] = new[] { "PopupTODOComplete" },
             ["TODOListUI.popupNewTaskPrefab"] = new[] { "PopupTODONew" },
             ["ChallengeManager.rootObject"] = new[] { "Camera", "UICamera" },
+            // The finish panel's reward, clicked to collect it.
+            ["CompleteStepsHandler.standardRewardObject"] = new[] { "BoxCollider" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>

@@ -78,6 +78,9 @@ namespace GameServer
             }
         }
 
+        /// <summary>The points that the server's records hold for an account.</summary>
+        public int PointsOf(string username) { return users.First(u => string.Equals(u.name, username, StringComparison.OrdinalIgnoreCase)).points; }
+
         /// <summary>Whether the user watched the video (type and id as the game sends them).</summary>
         public bool PlayedVideo(int userId, string videoType, string videoId) { return videosPlayed.Contains(userId + ":" + videoType + ":" + videoId); }
 

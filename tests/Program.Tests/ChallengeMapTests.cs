@@ -1,4 +1,5 @@
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Program.Tests
@@ -42,6 +43,36 @@ namespace Program.Tests
                 cm.EnterDailyChallenges();
                 Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.dailyChallenges]));
                 Assert.Equal(new[] { "Daily build", "Shapes quiz" }, cm.challenges.Select(c => c.title).OrderBy(t => t));
+            }
+        }
+
+        [Fact]
+        public void TrainingLabChallengeBuiltAndFinishedGivesItsRewardOnTheServer()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                GamesTests.LogIn(server, "Finisher");
+                ChallengeManager cm = ChallengeManager.Instance;
+                cm.EnterTutorialChallenges();
+                Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.firstChallenges]));
+                int before = server.Gateway.PointsOf("Finisher");
+
+                // The challenge opens the editor, where the user builds and presses finish.
+                cm.challengeObjects.First(o => o.challenge != null && o.challenge.id == 1).startButton.OnClick();
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+                Assert.True(ShapeManager.Instance.isEditorEnabled);
+                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                DesignManager.Instance.CompleteDesignButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => CompleteStepsHandler.Instance.standardRewardPanel.activeInHierarchy));
+                Assert.True(CompleteStepsHandler.Instance.pointsRewardMesh.activeSelf);
+
+                // The reward clicked completes the challenge and its 20 points reach the server.
+                cm.RewardClicked();
+                Assert.Equal(Challenge.CompleteStatus, cm.challenges.Single(c => c.id == 1).Status);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.PointsOf("Finisher") == before + 20));
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("UpdateUserChallenge")));
             }
         }
 
