@@ -29,6 +29,8 @@ namespace Player
         public static readonly Dictionary<string, string[]> Children = new Dictionary<string, string[]>
         {
             ["Prefabs/PathStatusUI"] = new[] { "Table:UITable", "Label:UILabel", "Flag:", "FinishFlag:UISprite", "SentIcon:UISprite", "FeedbackButton:UIButton" },
+            // The replayer's pages, each named for its page (ReplayerUIPage).
+            ["Prefabs/DesignReplayerUI"] = new[] { "ReplayUI:ReplayUIUnit", "LearnUI:ReplayLearnUIUnit", "LearnFinishUI:ReplayerFinishUIUnit", "StartUI:ReplayerStartUIUnit" },
         };
 
         public static void Build(string path, GameObject prefab)
@@ -51,6 +53,13 @@ namespace Player
             // What the scene tables give such an object, a prefab gives it too, its parts filled as loading it does.
             Scenes.AddSceneComponents(c);
             foreach (var part in prefab.GetComponentsInChildren<MonoBehaviour>(true)) Engine.FillSerializedFields(part, 1);
+            var replayer = c as ReplayerUIManager;
+            if (replayer != null)
+                foreach (Transform child in prefab.transform)
+                {
+                    ReplayerUIPage page;
+                    if (System.Enum.TryParse(child.name, out page)) replayer.replayerUIDictionary[page] = child.GetComponent<UIBase>();
+                }
         }
     }
 }

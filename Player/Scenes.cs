@@ -130,6 +130,7 @@ namespace Player
             ["ChallengeManager.rootObject"] = new[] { "Camera", "UICamera" },
             // The finish panel's reward, clicked to collect it.
             ["CompleteStepsHandler.standardRewardObject"] = new[] { "BoxCollider" },
+            ["ReplayLearnCompleteUnit.spriteStrip"] = new[] { "UISprite" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>

@@ -5,7 +5,7 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>
-    /// The pro training replayer of the editor scene: the learn challenge's countdown.
+    /// The pro training replayer of the editor scene: a design replayed in show mode, the learn challenge's countdown.
     /// </summary>
     public class ReplayTests
     {
@@ -17,6 +17,40 @@ namespace Program.Tests
             Engine.FillSerializedFields(timer);
             go.SetActive(true);
             return timer;
+        }
+
+        [Fact]
+        public void ADesignsReplayPlaysItsStepsInShowMode()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                GamesTests.LogIn(server, "Author");
+                // The author builds two shapes in the editor and saves the design, its steps with it.
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                ShapeManager editor = ShapeManager.Instance;
+                Assert.NotNull(editor.AddShape("", "cube", new Vector3(10, 0, 0)));
+                Assert.NotNull(editor.AddShape("", "cube", new Vector3(-10, 0, 0)));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                editor.PrepareCanvasToSave();
+                DesignInfo design = editor.GetDesign();
+                HandleSocialEvents.Instance.SaveChanges(design, false, 0f, false, true);
+                DesignManager.Instance.selectedDesign = design;
+                DesignManager.Instance.LeaveEditor();
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+
+                // The design page's replay button: the replayer rewinds the design and plays its steps to the end.
+                SelectedGalleryItem.Instance.OnReplay();
+                ReplayManager rm = ReplayManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => rm.setup));
+                Assert.Equal(DesignManager.DesignLoadReason.showReplay, DesignManager.Instance.designLoadReason);
+                Assert.Equal(2, rm.TotalReplayerStep);
+                Assert.True(rm.IsPlaying);
+                Assert.True(rm.CurrentStep < 2);
+                Assert.True(AccountsTests.RunUntil(() => !rm.IsPlaying));
+                Assert.Equal(2, rm.CurrentStep);
+            }
         }
 
         [Fact]
