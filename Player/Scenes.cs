@@ -426,6 +426,8 @@ namespace Player
                 todo.ui.currentNewTaskPopup = null;
                 todo.ui.progressColours = new[] { Color.red, Color.green };
             }
+            // The replayer starts with no split step: a replay plays from its beginning (SetStartEndIndex sets it for learn mode).
+            if (c is ReplayManager) ((ReplayManager)c)._startIdx = -1;
             var challenges = c as ChallengeManager;
             // No challenge map is loaded when the scene starts.
             if (challenges != null) challenges.currentLoadedChallenges = ChallengeManager.ChallengeLocation.navigationMap;
