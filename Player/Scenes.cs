@@ -131,6 +131,10 @@ namespace Player
             // The finish panel's reward, clicked to collect it.
             ["CompleteStepsHandler.standardRewardObject"] = new[] { "BoxCollider" },
             ["ReplayLearnCompleteUnit.spriteStrip"] = new[] { "UISprite" },
+            // The learn page's box resizes with its border and mask.
+            ["ReplayLearnUIUnit.learnBoxAnimator"] = new[] { "UISprite" },
+            ["ReplayLearnUIUnit.learnBoxAnimator/border"] = new[] { "UISprite" },
+            ["ReplayLearnUIUnit.learnBoxAnimator/Sprite"] = new[] { "UISprite" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>

@@ -20,7 +20,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ADesignsReplayPlaysItsStepsInShowMode()
+        public void ADesignsReplayPlaysItsStepsInShowModeAndTakesTheLearnersMatchingStepInLearnMode()
         {
             using (var server = new GameServer.Server().Start())
             {
@@ -50,6 +50,19 @@ namespace Program.Tests
                 Assert.True(rm.CurrentStep < 2);
                 Assert.True(AccountsTests.RunUntil(() => !rm.IsPlaying));
                 Assert.Equal(2, rm.CurrentStep);
+
+                // Learn mode: the page's learn button shows the start page; started, the learner's own
+                // shape where the author's first one stood matches the step, and its feedback shows.
+                rm.EndReplay();
+                SelectedGalleryItem.Instance.OnLearn();
+                var start = (ReplayerStartUIUnit)rm.ReplayerUIManager.replayerUIDictionary[ReplayerUIPage.StartUI];
+                Assert.True(AccountsTests.RunUntil(() => start.anchorRoot.gameObject.activeSelf));
+                start.startButton.OnClick();
+                Assert.True(rm.LearnModeInProgress());
+                Assert.Equal(1, rm.CurrentStep);
+                Assert.False(rm.IsShowingFeedback());
+                ShapeManager.Instance.AddAndSelectShape(new Vector3(10, 0, 0), "cube");
+                Assert.True(AccountsTests.RunUntil(() => rm.IsShowingFeedback()));
             }
         }
 
