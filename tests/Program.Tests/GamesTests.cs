@@ -9,7 +9,7 @@ namespace Program.Tests
 {
     /// <summary>
     /// The game modes of the start and editor scenes, built as the Player builds them: maze
-    /// ratings and maze completions, reported to the server stand-in.
+    /// ratings and maze completions, reported to the server stand-in; the game door that opens the game browser.
     /// </summary>
     public class GamesTests
     {
@@ -145,6 +145,42 @@ namespace Program.Tests
                 Assert.True(maze.keepMakingButton.activeSelf);
                 for (int i = 0; i < 20; i++) { Engine.Step(); Thread.Sleep(5); }
                 Assert.Equal(3, Count(server, "UpdateUserChallenge"));
+            }
+        }
+
+        [Fact]
+        public void GameDoorOpensTheGameBrowserForANewUserWithAHero()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                Engine.Reset();
+                Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobs567-" + Guid.NewGuid().ToString("N"));
+                Player.Program.Start(server.Address);
+                var login = LoginManager.Instance;
+                var sm = SocialManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => login.inLoginProcess && login.loginOrNewPanel.activeSelf && ReferenceManagerStart.Instance != null));
+                // A new user makes a hero, takes a name, skips the password and is welcomed.
+                login.StartMakeHeroButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
+                HeroEditor.Instance.FinishButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => login.usernamePanel.activeSelf));
+                login.newUsernameInput[login.visibleIdx].value = "GameFan" + Guid.NewGuid().ToString("N").Substring(0, 6);
+                login.SubmitNewUsername();
+                Assert.True(AccountsTests.RunUntil(() => ChallengeManager.CheckpointActive && ChallengeManager.Instance.checkpointDoYouUse.activeSelf));
+                ChallengeManager.Instance.ChoosePasswordButtonPressed();
+                ChallengeManager.Instance.SkipPasswordPressed();
+                ChallengeManager.Instance.ConfirmSkipPassword();
+                Assert.True(AccountsTests.RunUntil(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
+                login.WelcomeNextButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !login.inLoginProcess));
+                Assert.NotNull(DesignManager.Instance.GetUserHero());
+
+                // The game cabinet's door: the hero walks to it and goes in; the browser opens on the maze, at its
+                // title screen for a user who has made no maze yet.
+                IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.game).EnterWhenHeroArrives();
+                Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
+                Assert.Same(GameMaker.Instance.games[0], GameMaker.Instance.activeGame);
+                Assert.True(GameBrowser.Instance.titleScreenPanel.activeSelf);
             }
         }
 
