@@ -314,22 +314,9 @@ namespace Program.Tests
                 server.Gateway.AddTODOTask(7, "Like two designs", "DesignLike", 10, 2, true);
                 GamesTests.StartScenes(server);
                 var sm = GamesTests.LogIn(server, "SocialTasker");
-                // The list's UI with its task row and popup prefabs, as the splash scene holds it.
                 TODOListUI ui = TODOList.Instance.ui;
-                var row = new GameObject("TODOTaskDisplay");
-                row.SetActive(false);
-                Engine.FillSerializedFields(row.AddComponent<TODOTaskDisplay>());
-                ui.taskDisplayPrefab = row;
-                var prefab = new GameObject("PopupTODOComplete");
-                prefab.SetActive(false);
-                Engine.FillSerializedFields(prefab.AddComponent<PopupTODOComplete>());
-                ui.taskCompletePopupPrefab = prefab;
-                ui.iconInfos = new TODOListUI.IconInfo[0];
-                ui.progressColours = new[] { Color.red, Color.green };
-                Engine.FillSerializedFields(ui);
-                ui.currentTaskCompletePopup = null;
-                ui.currentNewTaskPopup = null;
                 TODOList list = TODOList.Instance;
+                // A user past the onboarding tasks (ChallengesTests goes through them); here, a cumulative task's progress.
                 list.hasCompletedOnboardingTasks = true;
                 list.LoadOnboardingTasksForUser();
 
