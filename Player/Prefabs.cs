@@ -60,6 +60,14 @@ namespace Player
                     ReplayerUIPage page;
                     if (System.Enum.TryParse(child.name, out page)) replayer.replayerUIDictionary[page] = child.GetComponent<UIBase>();
                 }
+            // The learn page's feedback clip: the box punches once it shows, and the step moves on once it ends.
+            var feedback = replayer != null ? ((ReplayLearnUIUnit)replayer.replayerUIDictionary[ReplayerUIPage.LearnUI]).feedbackAnim : null;
+            if (feedback != null)
+            {
+                feedback.gameObject.AddComponent<AnimationEventReceiver>();
+                feedback.runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { new AnimationClip { name = "show", events = new[] {
+                    new AnimationEvent { functionName = "FeedbackOn", time = 0.5f }, new AnimationEvent { functionName = "FeedbackFinished", time = 1.5f } } } } };
+            }
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ADesignsReplayPlaysItsStepsInShowModeAndTakesTheLearnersMatchingStepInLearnMode()
+        public void ADesignsReplayPlaysItsStepsInShowModeAndScoresTheLearnersMatchingStepsInLearnMode()
         {
             using (var server = new GameServer.Server().Start())
             {
@@ -63,6 +63,14 @@ namespace Program.Tests
                 Assert.False(rm.IsShowingFeedback());
                 ShapeManager.Instance.AddAndSelectShape(new Vector3(10, 0, 0), "cube");
                 Assert.True(AccountsTests.RunUntil(() => rm.IsShowingFeedback()));
+                // Its feedback over, the next step is the author's second shape; matched too, the replay ends
+                // with the learner's score on the finish page.
+                Assert.True(AccountsTests.RunUntil(() => rm.CurrentStep == 2 && !rm.IsShowingFeedback()));
+                ShapeManager.Instance.AddAndSelectShape(new Vector3(-10, 0, 0), "cube");
+                Assert.True(AccountsTests.RunUntil(() => rm.ReplayerUIManager.GetFinishUI().completeUI.rootPanel.activeSelf));
+                Assert.False(rm.LearnModeInProgress());
+                Assert.Equal(2, rm.lastLearnResult.completedSteps);
+                Assert.Equal(100, rm.CalcualteTotalScore());
             }
         }
 

@@ -1,10 +1,12 @@
 // Stand-in of the Unity engine: animators and animations keep their parameters and the state last asked for.
-// Nothing is animated; a state's clip is a blank clip of that name.
+// Nothing is animated; a state's clip is a blank clip of that name. A clip of the controller that holds events calls
+// them (by message to the animator's object) once the state has played to each event's time.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class AnimationClip : Object { }
+    public class AnimationEvent { public string functionName { get; set; } public float time { get; set; } }
+    public class AnimationClip : Object { public AnimationEvent[] events { get; set; } = new AnimationEvent[0]; }
     public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = new AnimationClip[0]; }
     public class Avatar : Object { }
 
@@ -36,7 +38,23 @@ namespace UnityEngine
         public void SetFloat(string name, float value) { parameters[StringToHash(name)] = value; }
         public void SetLayerWeight(int layer, float weight) { parameters[StringToHash("layer weight " + layer)] = weight; }
 
-        void Enter(string state, int layer) { stateByLayer[layer < 0 ? 0 : layer] = state; stateStarted = Time.time; }
+        void Enter(string state, int layer)
+        {
+            stateByLayer[layer < 0 ? 0 : layer] = state;
+            float started = stateStarted = Time.time;
+            AnimationClip clip = null;
+            if (runtimeAnimatorController != null) foreach (var c in runtimeAnimatorController.animationClips) if (c.name == state) clip = c;
+            if (clip == null || clip.events.Length == 0) return;
+            int next = 0;
+            System.Action poll = null;
+            poll = () =>
+            {
+                if (this == null || stateStarted != started) { Engine.framePolls.Remove(poll); return; }
+                while (next < clip.events.Length && (Time.time - started) * speed >= clip.events[next].time) gameObject.SendMessage(clip.events[next++].functionName);
+                if (next == clip.events.Length) Engine.framePolls.Remove(poll);
+            };
+            Engine.framePolls.Add(poll);
+        }
         public void Play(string stateName) { Enter(stateName, 0); }
         public void Play(string stateName, int layer) { Enter(stateName, layer); }
         public void Play(string stateName, int layer, float normalizedTime) { Enter(stateName, layer); }
