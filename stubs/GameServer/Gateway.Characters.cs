@@ -72,8 +72,10 @@ namespace GameServer
                 return Reply(1, "UserUID", id.ToString(), "UserName", c.name, "heroUID", c.heroUid,
                     "heroUpdatedAt", c.updatedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             var user = users.FirstOrDefault(u => u.id == id);
+            // A logged-in user asking about another gets the user's whole profile (the gallery's user popup).
+            var asking = Authenticated(f);
             return user == null ? Reply(0, "UserUID", id.ToString(), "msg", "User cannot be found")
-                : Reply(1, "UserUID", id.ToString(), "UserName", user.name, "heroUID", "");
+                : asking != null ? UserInfo(asking, id.ToString()) : Reply(1, "UserUID", id.ToString(), "UserName", user.name, "heroUID", "");
         }
     }
 }
