@@ -157,6 +157,13 @@ namespace Player
             // The settings' report entry is the teacher's progress report.
             ["UserSettings.downloadReport"] = new[] { "ReportGenerator" },
             ["UserSettings.addChangePasswordButton"] = new[] { "SL_NGUILabel" },
+            // The finish panel's reward, clicked to collect it.
+            ["CompleteStepsHandler.standardRewardObject"] = new[] { "BoxCollider" },
+            ["ReplayLearnCompleteUnit.spriteStrip"] = new[] { "UISprite" },
+            // The learn page's box resizes with its border and mask.
+            ["ReplayLearnUIUnit.learnBoxAnimator"] = new[] { "UISprite" },
+            ["ReplayLearnUIUnit.learnBoxAnimator/border"] = new[] { "UISprite" },
+            ["ReplayLearnUIUnit.learnBoxAnimator/Sprite"] = new[] { "UISprite" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
@@ -545,6 +552,8 @@ namespace Player
                 promise.mainAudioButton.gameObject.AddComponent<UIButton>();
                 promise.mainAudioButton.labelsToRead = new[] { promise.messageLabel };
             }
+            // The replayer starts with no split step: a replay plays from its beginning (SetStartEndIndex sets it for learn mode).
+            if (c is ReplayManager) ((ReplayManager)c)._startIdx = -1;
             var challenges = c as ChallengeManager;
             // No challenge map is loaded when the scene starts.
             if (challenges != null) challenges.currentLoadedChallenges = ChallengeManager.ChallengeLocation.navigationMap;

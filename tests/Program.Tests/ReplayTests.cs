@@ -5,7 +5,7 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>
-    /// The pro training replayer of the editor scene: the learn challenge's countdown.
+    /// The pro training replayer of the editor scene: a design replayed in show mode, the learn challenge's countdown.
     /// </summary>
     public class ReplayTests
     {
@@ -17,6 +17,61 @@ namespace Program.Tests
             Engine.FillSerializedFields(timer);
             go.SetActive(true);
             return timer;
+        }
+
+        [Fact]
+        public void ADesignsReplayPlaysItsStepsInShowModeAndScoresTheLearnersMatchingStepsInLearnMode()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                GamesTests.LogIn(server, "Author");
+                // The author builds two shapes in the editor and saves the design, its steps with it.
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                ShapeManager editor = ShapeManager.Instance;
+                Assert.NotNull(editor.AddShape("", "cube", new Vector3(10, 0, 0)));
+                Assert.NotNull(editor.AddShape("", "cube", new Vector3(-10, 0, 0)));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                editor.PrepareCanvasToSave();
+                DesignInfo design = editor.GetDesign();
+                HandleSocialEvents.Instance.SaveChanges(design, false, 0f, false, true);
+                DesignManager.Instance.selectedDesign = design;
+                DesignManager.Instance.LeaveEditor();
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+
+                // The design page's replay button: the replayer rewinds the design and plays its steps to the end.
+                SelectedGalleryItem.Instance.OnReplay();
+                ReplayManager rm = ReplayManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => rm.setup));
+                Assert.Equal(DesignManager.DesignLoadReason.showReplay, DesignManager.Instance.designLoadReason);
+                Assert.Equal(2, rm.TotalReplayerStep);
+                Assert.True(rm.IsPlaying);
+                Assert.True(rm.CurrentStep < 2);
+                Assert.True(AccountsTests.RunUntil(() => !rm.IsPlaying));
+                Assert.Equal(2, rm.CurrentStep);
+
+                // Learn mode: the page's learn button shows the start page; started, the learner's own
+                // shape where the author's first one stood matches the step, and its feedback shows.
+                rm.EndReplay();
+                SelectedGalleryItem.Instance.OnLearn();
+                var start = (ReplayerStartUIUnit)rm.ReplayerUIManager.replayerUIDictionary[ReplayerUIPage.StartUI];
+                Assert.True(AccountsTests.RunUntil(() => start.anchorRoot.gameObject.activeSelf));
+                start.startButton.OnClick();
+                Assert.True(rm.LearnModeInProgress());
+                Assert.Equal(1, rm.CurrentStep);
+                Assert.False(rm.IsShowingFeedback());
+                ShapeManager.Instance.AddAndSelectShape(new Vector3(10, 0, 0), "cube");
+                Assert.True(AccountsTests.RunUntil(() => rm.IsShowingFeedback()));
+                // Its feedback over, the next step is the author's second shape; matched too, the replay ends
+                // with the learner's score on the finish page.
+                Assert.True(AccountsTests.RunUntil(() => rm.CurrentStep == 2 && !rm.IsShowingFeedback()));
+                ShapeManager.Instance.AddAndSelectShape(new Vector3(-10, 0, 0), "cube");
+                Assert.True(AccountsTests.RunUntil(() => rm.ReplayerUIManager.GetFinishUI().completeUI.rootPanel.activeSelf));
+                Assert.False(rm.LearnModeInProgress());
+                Assert.Equal(2, rm.lastLearnResult.completedSteps);
+                Assert.Equal(100, rm.CalcualteTotalScore());
+            }
         }
 
         [Fact]
