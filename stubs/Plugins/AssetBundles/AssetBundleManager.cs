@@ -1,7 +1,7 @@
 // Stand-in of Unity's AssetBundleManager sample. No asset bundles ship with the scripts: loading a bundled level
 // loads the scene of that name through the engine (whose scene builder makes its root objects) and then runs
 // the builder that a stand-in registered for that level name (e.g. the TTF Text font store). The manager counts
-// as initialised once its base directory is set.
+// as initialised once its base directory is set, until the engine is reset (a new player process starts without it).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -47,6 +47,8 @@ namespace AssetBundles
     {
         internal static readonly Dictionary<string, Action> levelBuilders = new Dictionary<string, Action>();
         static string baseDownloadingURL;
+
+        static AssetBundleManager() { Engine.Resetting += () => baseDownloadingURL = null; }
 
         /// <summary>Registers what a bundled level puts in the scene.</summary>
         public static void RegisterLevel(string levelName, Action build) { levelBuilders[levelName] = build; }

@@ -64,6 +64,9 @@ namespace UnityEngine
 
         internal static int backgroundWork;
 
+        /// <summary>Raised by Reset: stand-ins of plug-ins clear the state that a fresh player process starts without.</summary>
+        public static event Action Resetting;
+
         /// <summary>Steps frames until the condition holds or the frame budget runs out; true when it held.</summary>
         public static bool StepUntil(Func<bool> condition, int maxFrames = 600, float deltaTime = 1f / 60f)
         {
@@ -100,6 +103,7 @@ namespace UnityEngine
             framePolls.Clear();
             Input.ResetInputAxes();
             SceneManagement.SceneManager.Reset();
+            if (Resetting != null) Resetting();
             UseMainThread();
         }
     }
