@@ -67,6 +67,9 @@ namespace Program.Tests
                 var gcodes = new[] { Pyramid, Wedge }.Select(stl =>
                 {
                     var design = MakeDesign(editor);
+                    // The print button asks to prepare the print (no printer is connected); its confirm button starts it.
+                    printer.OnButtonPrint();
+                    Assert.True(printer.phonePrintConfirm.activeSelf);
                     printer.StartPrint();
                     Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("GetTimeUntilDesignSliced")
                         && PlayerPrefs.GetString("PrintProcessStartedForDesign") == design.globalUID));
