@@ -102,6 +102,7 @@ namespace Player
             ["SelectedGalleryItem.myDesignsHighlight"] = new[] { "Animator" },
             ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
             ["InfiniteScrollMessages.scrollView"] = new[] { "UIPanel" },
+            ["InfiniteScrollChallenges.scrollView"] = new[] { "UIPanel" },
             ["PopupManager.userPopup"] = new[] { "UserPopup" },
             // The dialogue box types its text out.
             ["MECharacterManager.dialogueTextLabel"] = new[] { "TypewriterEffect" },
@@ -413,6 +414,9 @@ namespace Player
             if (c is ChallengeManager)
             {
                 ((ChallengeManager)c).advancedScroller.challengeType = Challenge.ChallengeType.advanced;
+                // The pro training room's rows, each a pro training challenge's tile.
+                for (int i = 0; i < 4 && ((ChallengeManager)c).advancedScroller.wrapContent.transform.childCount < 4; i++)
+                    Engine.FillSerializedFields(Child(((ChallengeManager)c).advancedScroller.wrapContent.gameObject, "ProTraining" + i).AddComponent<TutorialBrowseObject>(), 1);
                 ((ChallengeManager)c).videoScroller.challengeType = Challenge.ChallengeType.video;
             }
             var help = c as HelpManager;

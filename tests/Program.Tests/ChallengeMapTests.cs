@@ -99,13 +99,24 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ProTrainingRoomListsTheProTrainingChallengesTheServerHolds()
+        public void ProTrainingRoomListsTheServersProTrainingChallengesAndOneIsLearnedToItsScore()
         {
             using (var server = new GameServer.Server().Start())
             {
                 GamesTests.StartScenes(server);
                 SocialManager sm = GamesTests.LogIn(server, "Pro");
-                sm.AddUserChallenge("Pro rocket", "Watch and learn", (int)EnuDesignType.Shaper, "rocket-design", (int)Challenge.ChallengeType.advanced, HandleSocialEvents.Instance.gameObject);
+                // The pro's design, built in the editor with its two steps.
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                ShapeManager.Instance.AddShape("", "cube", new Vector3(10, 0, 0));
+                ShapeManager.Instance.AddShape("", "cube", new Vector3(-10, 0, 0));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                ShapeManager.Instance.PrepareCanvasToSave();
+                DesignInfo design = ShapeManager.Instance.GetDesign();
+                HandleSocialEvents.Instance.SaveChanges(design, false, 0f, false, true);
+                DesignManager.Instance.LeaveEditor();
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                sm.AddUserChallenge("Pro rocket", "Watch and learn", (int)EnuDesignType.Shaper, design.globalUID, (int)Challenge.ChallengeType.advanced, HandleSocialEvents.Instance.gameObject);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("AddUserChallenge")));
                 ChallengeManager cm = ChallengeManager.Instance;
 
@@ -115,6 +126,22 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("GetAdvancedChallengeTags") && !cm.fetchingTagInfo));
                 Assert.True(AccountsTests.RunUntil(() => cm.advancedScroller._searched.Count == 1));
                 Assert.Equal("Pro rocket", ((Challenge)cm.advancedScroller._searched[0]).title);
+                Assert.True(AccountsTests.RunUntil(() => cm.advancedScroller.wrapContent.GetComponentsInChildren<TutorialBrowseObject>(true).Any(t => t.ChallengeId > 0)));
+                var tile = cm.advancedScroller.wrapContent.GetComponentsInChildren<TutorialBrowseObject>(true).First(t => t.ChallengeId > 0);
+                // Its tile opens it in learn mode on the pro's design: the learner builds the pro's two steps.
+                tile.OnClick();
+                ReplayManager rm = ReplayManager.Instance;
+                var start = (ReplayerStartUIUnit)rm.ReplayerUIManager.replayerUIDictionary[ReplayerUIPage.StartUI];
+                Assert.True(AccountsTests.RunUntil(() => start.anchorRoot.gameObject.activeSelf && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapeCanvas.editCanvasSaveInfo != null));
+                start.startButton.OnClick();
+                ShapeManager.Instance.AddAndSelectShape(new Vector3(10, 0, 0), "cube");
+                Assert.True(AccountsTests.RunUntil(() => rm.CurrentStep == 2 && !rm.IsShowingFeedback()));
+                ShapeManager.Instance.AddAndSelectShape(new Vector3(-10, 0, 0), "cube");
+                Assert.True(AccountsTests.RunUntil(() => rm.ReplayerUIManager.GetFinishUI().completeUI.rootPanel.activeSelf));
+                // Learned to the end, the challenge is complete with the learner's score, and the server is told.
+                Assert.Equal(Challenge.CompleteStatus, cm.activeChallenge.Status);
+                Assert.Equal(100, cm.activeChallenge.UserChallenge.score);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("UpdateUserChallenge")));
             }
         }
     }

@@ -5,7 +5,8 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>
-    /// The pro training replayer of the editor scene: a design replayed in show mode, the learn challenge's countdown.
+    /// The pro training replayer of the editor scene: a design replayed in show mode (learn mode: ChallengeMapTests' pro
+    /// training room), the learn challenge's countdown.
     /// </summary>
     public class ReplayTests
     {
@@ -20,7 +21,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ADesignsReplayPlaysItsStepsInShowModeAndScoresTheLearnersMatchingStepsInLearnMode()
+        public void ADesignsReplayPlaysItsStepsInShowMode()
         {
             using (var server = new GameServer.Server().Start())
             {
@@ -50,27 +51,6 @@ namespace Program.Tests
                 Assert.True(rm.CurrentStep < 2);
                 Assert.True(AccountsTests.RunUntil(() => !rm.IsPlaying));
                 Assert.Equal(2, rm.CurrentStep);
-
-                // Learn mode: the page's learn button shows the start page; started, the learner's own
-                // shape where the author's first one stood matches the step, and its feedback shows.
-                rm.EndReplay();
-                SelectedGalleryItem.Instance.OnLearn();
-                var start = (ReplayerStartUIUnit)rm.ReplayerUIManager.replayerUIDictionary[ReplayerUIPage.StartUI];
-                Assert.True(AccountsTests.RunUntil(() => start.anchorRoot.gameObject.activeSelf));
-                start.startButton.OnClick();
-                Assert.True(rm.LearnModeInProgress());
-                Assert.Equal(1, rm.CurrentStep);
-                Assert.False(rm.IsShowingFeedback());
-                ShapeManager.Instance.AddAndSelectShape(new Vector3(10, 0, 0), "cube");
-                Assert.True(AccountsTests.RunUntil(() => rm.IsShowingFeedback()));
-                // Its feedback over, the next step is the author's second shape; matched too, the replay ends
-                // with the learner's score on the finish page.
-                Assert.True(AccountsTests.RunUntil(() => rm.CurrentStep == 2 && !rm.IsShowingFeedback()));
-                ShapeManager.Instance.AddAndSelectShape(new Vector3(-10, 0, 0), "cube");
-                Assert.True(AccountsTests.RunUntil(() => rm.ReplayerUIManager.GetFinishUI().completeUI.rootPanel.activeSelf));
-                Assert.False(rm.LearnModeInProgress());
-                Assert.Equal(2, rm.lastLearnResult.completedSteps);
-                Assert.Equal(100, rm.CalcualteTotalScore());
             }
         }
 
