@@ -114,8 +114,9 @@ namespace Program.Tests
                 ShapeManager.Instance.PrepareCanvasToSave();
                 DesignInfo design = ShapeManager.Instance.GetDesign();
                 HandleSocialEvents.Instance.SaveChanges(design, false, 0f, false, true);
+                // Leaving the editor saves the design with its steps first.
                 DesignManager.Instance.LeaveEditor();
-                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                 sm.AddUserChallenge("Pro rocket", "Watch and learn", (int)EnuDesignType.Shaper, design.globalUID, (int)Challenge.ChallengeType.advanced, HandleSocialEvents.Instance.gameObject);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("AddUserChallenge")));
                 ChallengeManager cm = ChallengeManager.Instance;

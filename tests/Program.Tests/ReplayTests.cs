@@ -38,8 +38,9 @@ namespace Program.Tests
                 DesignInfo design = editor.GetDesign();
                 HandleSocialEvents.Instance.SaveChanges(design, false, 0f, false, true);
                 DesignManager.Instance.selectedDesign = design;
+                // Leaving the editor saves the design with its steps first.
                 DesignManager.Instance.LeaveEditor();
-                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
 
                 // The design page's replay button: the replayer rewinds the design and plays its steps to the end.
                 SelectedGalleryItem.Instance.OnReplay();
