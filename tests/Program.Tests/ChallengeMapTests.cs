@@ -135,6 +135,7 @@ namespace Program.Tests
                 var start = (ReplayerStartUIUnit)rm.ReplayerUIManager.replayerUIDictionary[ReplayerUIPage.StartUI];
                 Assert.True(AccountsTests.RunUntil(() => start.anchorRoot.gameObject.activeSelf && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapeCanvas.editCanvasSaveInfo != null));
                 start.startButton.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => rm.LearnModeInProgress() && rm.CurrentStep == 1));
                 ShapeManager.Instance.AddAndSelectShape(new Vector3(10, 0, 0), "cube");
                 Assert.True(AccountsTests.RunUntil(() => rm.CurrentStep == 2 && !rm.IsShowingFeedback()));
                 ShapeManager.Instance.AddAndSelectShape(new Vector3(-10, 0, 0), "cube");
