@@ -98,6 +98,26 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void ProTrainingRoomListsTheProTrainingChallengesTheServerHolds()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                SocialManager sm = GamesTests.LogIn(server, "Pro");
+                sm.AddUserChallenge("Pro rocket", "Watch and learn", (int)EnuDesignType.Shaper, "rocket-design", (int)Challenge.ChallengeType.advanced, HandleSocialEvents.Instance.gameObject);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("AddUserChallenge")));
+                ChallengeManager cm = ChallengeManager.Instance;
+
+                cm.OpenChallengeChoice();
+                cm.GoToAdvancedChallenges();
+                Assert.True(cm.advancedPanel.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("GetAdvancedChallengeTags") && !cm.fetchingTagInfo));
+                Assert.True(AccountsTests.RunUntil(() => cm.advancedScroller._searched.Count == 1));
+                Assert.Equal("Pro rocket", ((Challenge)cm.advancedScroller._searched[0]).title);
+            }
+        }
+
         [Fact(Skip = "Passes alone; in some full-suite orders the replayed design loads with no steps (TotalReplayerStep 0), cause not found yet")]
         public void ProTrainingRoomListsTheServersProTrainingChallengesAndOneIsLearnedToItsScore()
         {
