@@ -13,11 +13,11 @@ namespace Program.Tests
     /// </summary>
     public class GamesTests
     {
-        /// <summary>The game started against the server, with the start and editor scenes loaded, its data in a fresh folder.</summary>
-        internal static void StartScenes(GameServer.Server server)
+        /// <summary>The game started against the server, with the start and editor scenes loaded, its data in root (a fresh folder if none).</summary>
+        internal static void StartScenes(GameServer.Server server, string root = null)
         {
             Engine.Reset();
-            Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobs567-" + Guid.NewGuid().ToString("N"));
+            Application.dataRoot = root ?? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobs567-" + Guid.NewGuid().ToString("N"));
             Player.Program.Start(server.Address);
             SocialManager.usingWebPipe = false;
             Engine.Step();

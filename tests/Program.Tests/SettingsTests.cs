@@ -15,19 +15,6 @@ namespace Program.Tests
     /// </summary>
     public class SettingsTests
     {
-        /// <summary>The game started against the server with its data in root, the start and editor scenes loaded.</summary>
-        internal static void Start(GameServer.Server server, string root)
-        {
-            Engine.Reset();
-            Application.dataRoot = root;
-            Player.Program.Start(server.Address);
-            SocialManager.usingWebPipe = false;
-            Engine.Step();
-            Player.Scenes.Build("Maker3DStart");
-            Player.Scenes.Build("Maker3DEditor");
-            Engine.Step();
-        }
-
         internal static string NewRoot() { return Path.Combine(Path.GetTempPath(), "settings-" + Guid.NewGuid().ToString("N")); }
 
         static void Frames(int n) { for (int i = 0; i < n; i++) { Engine.Step(); System.Threading.Thread.Sleep(2); } }
@@ -38,7 +25,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 string root = NewRoot();
-                Start(server, root);
+                GamesTests.StartScenes(server, root);
                 var sm = GamesTests.LogIn(server, "SettingsTester");
                 var us = UserSettings.Instance;
 
@@ -58,7 +45,7 @@ namespace Program.Tests
                 Assert.True(sm.forcedOfflineMode);
                 Assert.False(sm.m_bIsConnectedToInternet);
 
-                Start(server, root);
+                GamesTests.StartScenes(server, root);
                 us = UserSettings.Instance;
                 Frames(5);
                 Assert.True(DimensionsManager.Instance.UsingImperialSystem);
@@ -73,13 +60,13 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 string root = NewRoot();
-                Start(server, root);
+                GamesTests.StartScenes(server, root);
                 GamesTests.LogIn(server, "TokensTester");
                 SocialManager.Instance.GainedTokens(5);
                 SocialManager.Instance.UsedTokens(2);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AwardTokens") == 2));
 
-                Start(server, root);
+                GamesTests.StartScenes(server, root);
                 var sm = SocialManager.Instance;
                 sm.m_sPassword = sm.GetMd5Hash("secret567");
                 sm.LoginUser("TokensTester", LoginManager.Instance.gameObject, null, "secret567");
@@ -94,7 +81,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 string root = NewRoot();
-                Start(server, root);
+                GamesTests.StartScenes(server, root);
                 GamesTests.LogIn(server, "LanguageTester");
                 var us = UserSettings.Instance;
                 us.OnShowProfileMasterPanelClicked();
@@ -104,7 +91,7 @@ namespace Program.Tests
                 Assert.Equal("ja-JP", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("SetLanguage")));
 
-                Start(server, root);
+                GamesTests.StartScenes(server, root);
                 Assert.Equal("en-US", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
                 var sm = SocialManager.Instance;
                 sm.m_sPassword = sm.GetMd5Hash("secret567");
@@ -118,7 +105,7 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                Start(server, NewRoot());
+                GamesTests.StartScenes(server, NewRoot());
                 var sm = GamesTests.LogIn(server, "PointsTester");
                 var stinger = LevelUpStinger.Instance;
                 Assert.False(stinger.IsVisible);
@@ -147,7 +134,7 @@ namespace Program.Tests
                 Directory.CreateDirectory(root);
                 File.WriteAllText(Path.Combine(root, "registry.reg"), "[HKEY_LOCAL_MACHINE\\Software\\CyneRa\\CyneRa]\n\"DisableWebPipe\"=dword:00000001\n" +
                     "\"Region\"=\"uae\"\n\"TeacherPIN\"=\"4321\"\n\"TeacherPINDate\"=\"2026-01-05 10:00:00\"\n");
-                Start(server, root);
+                GamesTests.StartScenes(server, root);
                 GamesTests.LogIn(server, "ReportTester");
                 var us = UserSettings.Instance;
                 us.OnShowProfileMasterPanelClicked();
@@ -177,7 +164,7 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                Start(server, NewRoot());
+                GamesTests.StartScenes(server, NewRoot());
                 GamesTests.LogIn(server, "SpeechTester");
                 PopupManager.Instance.ShowPromisePopup();
                 var promise = ReferenceManagerSplash.Instance.popupHighRoot.GetComponentsInChildren<PromisePopup>().Last();
@@ -223,7 +210,7 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                Start(server, NewRoot());
+                GamesTests.StartScenes(server, NewRoot());
                 var sm = GamesTests.LogIn(server, "LogTester");
                 var us = UserSettings.Instance;
 
@@ -256,7 +243,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 server.Gateway.AllowReports("ReportTester", true, true);
-                Start(server, NewRoot());
+                GamesTests.StartScenes(server, NewRoot());
                 GamesTests.LogIn(server, "ReportTester");
                 Debug.LogException(new InvalidOperationException("report me"));
                 Assert.True(AccountsTests.RunUntil(() => Email(server, "EmailExceptionDetails") != null));
