@@ -71,6 +71,12 @@ namespace Player
             var creator = c.GetType().Assembly.GetType("ProductCreator");
             creator.GetField("meshRendering").SetValue(null, false);
             creator.GetField("meshTypeForTest").SetValue(null, 0);
+            // The image maker's asset host (SocialManager.Start names it for the region) is this machine's server too,
+            // and its slicer (ProductCreator.curaPath, beside the game's data folder) the CuraEngine stand-in.
+            Engine.Hosts["files.cynera.example"] = "https://" + address;
+            var cura = Path.Combine(Application.dataPath, "..", "Cura", "CuraEngine.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(cura));
+            if (!File.Exists(cura)) File.CreateSymbolicLink(cura, Path.Combine(AppContext.BaseDirectory, "CuraEngine"));
             Directory.CreateDirectory(Application.streamingAssetsPath);
             File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "config.txt"),
                 "queueurl: " + address + "\nqueuesas: " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("sv=standin")) + "\n");

@@ -50,6 +50,8 @@ namespace GameServer
                 var settings = "-s layerThickness=" + (50 + (int)((1 - speed) * 5 * 50f)) + " -s insetCount=" + (strength == 1f ? 4 : (int)(1 + Math.Floor(strength * 2.5f)))
                     + " -s supportAngle=" + (supports ? 60 : -1) + " -s posx=75000 -s posy=62500";
                 sliceJobs[uid] = new[] { suffix, settings, null };
+                // The image maker's G-code job for the print: "<uid>,<speed>,<strength>,<supports t/f>,<printer version>".
+                Enqueue("gcode-queue", string.Join(",", uid, speed.ToString(CultureInfo.InvariantCulture), strength.ToString(CultureInfo.InvariantCulture), supports ? "t" : "f", ""));
                 return Reply(1, "printUid", uid);
             }
             string[] job;

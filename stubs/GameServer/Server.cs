@@ -80,7 +80,9 @@ namespace GameServer
                 }
                 else
                 {
-                    lock (gateway) body = gateway.Queue(ctx.Request.HttpMethod, path.TrimStart('/'), ctx.Request.Url.Query) ?? gateway.File(path.TrimStart('/'));
+                    // A file is also served under assets/, as the image maker's asset host names it.
+                    lock (gateway) body = gateway.Queue(ctx.Request.HttpMethod, path.TrimStart('/'), ctx.Request.Url.Query) ?? gateway.File(path.TrimStart('/'))
+                        ?? (path.StartsWith("/assets/", StringComparison.Ordinal) ? gateway.File(path.Substring(8)) : null);
                     type = "application/octet-stream";
                     if (body == null) { ctx.Response.StatusCode = 404; body = new byte[0]; }
                 }

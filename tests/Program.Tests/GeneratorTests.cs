@@ -95,6 +95,38 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void TwoDesignsPrintedByAUserComeBackFromTheImageMakerAsGcode()
+        {
+            using (var server = new GameServer.Server().Start().StartTls(443))
+            {
+                Engine.Reset();
+                EditorTests.NewDataRoot();
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                // Two designs made in the editor and sent to print: the server asks the image maker for the G-code
+                // with the print's settings. Their STL is merged in Blender, which ends at its start on this
+                // machine, so it comes as PrintTests' stand-in of the STL image maker sends it.
+                string[] uids = new[] { PrintTests.Pyramid, PrintTests.Wedge }.Select(stl =>
+                {
+                    string uid = PrintTests.MakeDesign(editor).globalUID;
+                    PrinterManager.Instance.OnButtonPrint();
+                    PrinterManager.Instance.StartPrint();
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("gcode-queue").Contains(uid + ",0.4,0.6,t,")));
+                    PrintTests.ImageMakerSendsSTL(server, uid, stl);
+                    return uid;
+                }).ToArray();
+
+                StartGame(server, "Gcode");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("gcode-queue").Count == 0));
+
+                var gcodes = uids.Select(uid => new StreamReader(new System.IO.Compression.GZipStream(new MemoryStream(server.Gateway.File("gcode/" + uid.Substring(0, 2) + "/" + uid + ".gcode.gz")),
+                    System.IO.Compression.CompressionMode.Decompress)).ReadToEnd()).ToArray();
+                Assert.All(gcodes, g => Assert.Contains(";LAYER:0", g));
+                Assert.NotEqual(gcodes[0].Split(";LAYER_COUNT")[1], gcodes[1].Split(";LAYER_COUNT")[1]);
+                Assert.Empty(server.Gateway.GenerateFails);
+            }
+        }
+
+        [Fact]
         public void SavedDesignsComeBackFromTheImageMakerWithTheirPictures()
         {
             using (var server = new GameServer.Server().Start().StartTls(443))

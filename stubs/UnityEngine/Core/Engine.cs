@@ -64,6 +64,10 @@ namespace UnityEngine
 
         internal static int backgroundWork;
 
+        /// <summary>This machine's hosts, as the host program sets them: a web request to a host named here goes to the
+        /// server given (scheme://host[:port]) instead.</summary>
+        public static readonly Dictionary<string, string> Hosts = new Dictionary<string, string>();
+
         /// <summary>Raised by Reset: stand-ins of plug-ins clear the state that a fresh player process starts without.</summary>
         public static event Action Resetting;
 
@@ -101,6 +105,7 @@ namespace UnityEngine
             FrameCount = 0;
             Time.Reset();
             framePolls.Clear();
+            Hosts.Clear();
             Input.ResetInputAxes();
             SceneManagement.SceneManager.Reset();
             if (Resetting != null) Resetting();

@@ -48,6 +48,8 @@ namespace UnityEngine.Networking
             {
                 Uri uri;
                 if (!Uri.TryCreate(url, UriKind.Absolute, out uri)) { networkError = true; error = "Cannot resolve destination host"; return; }
+                string to;
+                if (Engine.Hosts.TryGetValue(uri.Host, out to)) uri = new Uri(to + uri.PathAndQuery);
                 if (uri.IsFile)
                 {
                     var path = uri.LocalPath;
