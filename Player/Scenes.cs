@@ -187,7 +187,8 @@ namespace Player
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
-            "GameMaker.activeGame", "GameMaker.pausedGame", "PopupManager.currentTextPopup", "LoginManager.popupCreateStudent", "UserSettings.popupPassword" };
+            "GameMaker.activeGame", "GameMaker.pausedGame", "PopupManager.currentTextPopup", "LoginManager.popupCreateStudent", "UserSettings.popupPassword",
+            "World.modifyTerrain" };
 
         /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
         public const int GalleryTiles = 12;
@@ -395,6 +396,8 @@ namespace Player
                 if (painter.selectedMaterial == null) painter.selectedMaterial = new Material(Shader.Find("Standard")) { name = "Selected tube" };
                 (editorRefs.doodlerObject.GetComponent<DoodlerIO>() ?? editorRefs.doodlerObject.AddComponent<DoodlerIO>()).painter = painter;
             }
+            // The voxel volume, which the image maker finds by its name (ProductCreator.cs:1702).
+            if (editorRefs != null && editorRefs.voxelObject != null) editorRefs.voxelObject.name = "PicaVoxel Volume";
             foreach (var field in LeftEmpty.Where(e => e.StartsWith(c.GetType().Name + ".", StringComparison.Ordinal)))
                 c.GetType().GetField(field.Substring(field.IndexOf('.') + 1)).SetValue(c, null);
             // The gallery's tiles, each with its click handler, lie under its wrap content.

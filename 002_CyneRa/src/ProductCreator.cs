@@ -1553,6 +1553,12 @@ public class ProductCreator : MonoBehaviour
 				List<MeshFilter> mflsub = new List<MeshFilter>();
 				bool generateSTLinEditor = false;
 				GameObject tmpBounds = null;
+				string fileName = designType != EnuDesignType.Gears ? DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".stl" : 
+					".." + Path.DirectorySeparatorChar + "zip" + Path.DirectorySeparatorChar + gearPartName + (gearId + 1) + ".stl";
+				string resultPath = path + Path.DirectorySeparatorChar + fileName;
+				if (SocialManager.Instance.productCreatorType == EnuProductType.Obj) {
+					fileName = fileName.Replace (".stl", ".obj");
+				}
 				if (designType == EnuDesignType.Hero || designType == EnuDesignType.HeroLook)
 				{
 					SkinnedMeshRenderer anim = ReferenceManagerSplash.Instance.editorHero.GetComponentInChildren<Animator>().gameObject.GetComponentInChildren<SkinnedMeshRenderer>();
@@ -1748,13 +1754,7 @@ public class ProductCreator : MonoBehaviour
 				}
 				else
 				{
-					string fileName = designType != EnuDesignType.Gears ? DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".stl" : 
-						".." + Path.DirectorySeparatorChar + "zip" + Path.DirectorySeparatorChar + gearPartName + (gearId + 1) + ".stl";
-					string resultPath = path + Path.DirectorySeparatorChar + fileName;
 					string path2 = path + Path.DirectorySeparatorChar;
-					if (SocialManager.Instance.productCreatorType == EnuProductType.Obj) {
-						fileName = fileName.Replace (".stl", ".obj");
-					}
 
 					foreach (GameObject childShape in ShapeManager.Instance.shapeCanvas.shapes) {
 						ViewShape tmpViewShape = childShape.GetComponent<ViewShape> ();
@@ -1796,6 +1796,7 @@ public class ProductCreator : MonoBehaviour
 						}
 					}
 					generateSTLinEditor = true;
+				}
 
 					bool mergeInBlender = true;
 					if (!DesignInfo.IsShaperEditor(designType) || (designType == EnuDesignType.Gears && gearPartName == "gears")) {
@@ -1869,7 +1870,6 @@ public class ProductCreator : MonoBehaviour
 						PopupManager.Instance.ShowInfoPopup(languageManager.GetTextValue("PopupTitle2", true), string.Format("{0} {1}", languageManager.GetTextValue("PopupContent81", true), resultPath), languageManager.GetTextValue("ButtonOk", true), null, "", PopupType.message, "", "", false);
 					}
 					pathToReturn = designType == EnuDesignType.Gears ? PATH_EXPORT_REQUEST : resultPath;
-				}
 				if (tmpBounds) {
 					GameObject.Destroy (tmpBounds);
 				}

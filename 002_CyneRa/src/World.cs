@@ -65,6 +65,8 @@ public class World : Singleton<World>
             }
         }
         volume.UpdateAllChunks();
+        // The image maker's load of a voxel design ends with its blocks in, as an avatar's and a doodle's end.
+        if (SocialManager.Instance.isImageMaker) ProductCreator.Instance.SendMessage("FinishLoadingDesign");
         return true;
     }
 

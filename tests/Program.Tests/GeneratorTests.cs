@@ -95,31 +95,41 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void TwoDesignsPrintedByAUserComeBackFromTheImageMakerAsGcode()
+        public void TwoDesignsPrintedByAUserComeBackFromTheImageMakerWithTheirSTLAndGcode()
         {
             using (var server = new GameServer.Server().Start().StartTls(443))
             {
                 Engine.Reset();
                 EditorTests.NewDataRoot();
                 ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                // Two designs made in the editor and sent to print: the server asks the image maker for the G-code
-                // with the print's settings. Their STL is merged in Blender, which ends at its start on this
-                // machine, so it comes as PrintTests' stand-in of the STL image maker sends it.
-                string[] uids = new[] { PrintTests.Pyramid, PrintTests.Wedge }.Select(stl =>
+                // Two voxel designs (a row of two blocks, then of three), saved and sent to print: the server asks
+                // the image maker for their STL, and for their G-code with the print's settings.
+                string[] uids = new[] { 2, 3 }.Select(blocks =>
                 {
-                    string uid = PrintTests.MakeDesign(editor).globalUID;
+                    editor.LoadDesign(null, DesignManager.Instance.gameObject, null, EnuDesignType.Voxel, true, true);
+                    for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                    ModifyTerrain terrain = World.Instance.modifyTerrain;
+                    byte red = (byte)terrain.SelectColour(new Color32(255, 0, 0, 255), 0, 0, false);
+                    for (int x = 1; x <= blocks; x++) terrain.voxelObject.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(x, 1, 1), new PicaVoxel.Voxel { data = red });
+                    string uid = editor.GetDesign().globalUID;
+                    editor.SaveCanvas(false);
                     PrinterManager.Instance.OnButtonPrint();
                     PrinterManager.Instance.StartPrint();
                     Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("gcode-queue").Contains(uid + ",0.4,0.6,t,")));
-                    PrintTests.ImageMakerSendsSTL(server, uid, stl);
                     return uid;
                 }).ToArray();
 
+                StartGame(server, "STLFile");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("stl-queue").Count == 0));
                 StartGame(server, "Gcode");
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("gcode-queue").Count == 0));
 
-                var gcodes = uids.Select(uid => new StreamReader(new System.IO.Compression.GZipStream(new MemoryStream(server.Gateway.File("gcode/" + uid.Substring(0, 2) + "/" + uid + ".gcode.gz")),
-                    System.IO.Compression.CompressionMode.Decompress)).ReadToEnd()).ToArray();
+                var gcodes = uids.Select(uid =>
+                {
+                    Assert.True(server.Gateway.File("stl/" + uid.Substring(0, 2) + "/" + uid + ".stl").Length > 84);
+                    var gz = new System.IO.Compression.GZipStream(new MemoryStream(server.Gateway.File("gcode/" + uid.Substring(0, 2) + "/" + uid + ".gcode.gz")), System.IO.Compression.CompressionMode.Decompress);
+                    return new StreamReader(gz).ReadToEnd();
+                }).ToArray();
                 Assert.All(gcodes, g => Assert.Contains(";LAYER:0", g));
                 Assert.NotEqual(gcodes[0].Split(";LAYER_COUNT")[1], gcodes[1].Split(";LAYER_COUNT")[1]);
                 Assert.Empty(server.Gateway.GenerateFails);

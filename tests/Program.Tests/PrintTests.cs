@@ -17,7 +17,7 @@ namespace Program.Tests
     public class PrintTests
     {
         // A new design in the editor, with a cube on its canvas.
-        internal static DesignInfo MakeDesign(ShapeManager editor)
+        static DesignInfo MakeDesign(ShapeManager editor)
         {
             editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
             Assert.NotNull(editor.AddShape("", "cube", Vector3.zero));
@@ -26,7 +26,7 @@ namespace Program.Tests
         }
 
         // The image maker's answer to the STL queue's request for the design (its work is GeneratorTests'): a binary STL.
-        internal static void ImageMakerSendsSTL(GameServer.Server server, string uid, params Vector3[] triangles)
+        static void ImageMakerSendsSTL(GameServer.Server server, string uid, params Vector3[] triangles)
         {
             for (int tries = 0; tries < 20; tries++)
             {
@@ -50,9 +50,9 @@ namespace Program.Tests
             Assert.Fail("the design is not on the STL queue");
         }
 
-        internal static readonly Vector3[] Pyramid = { new Vector3(0, 0, 0), new Vector3(10, 0, 0), new Vector3(0, 10, 0), new Vector3(0, 0, 0), new Vector3(0, 10, 0), new Vector3(0, 0, 10),
+        static readonly Vector3[] Pyramid = { new Vector3(0, 0, 0), new Vector3(10, 0, 0), new Vector3(0, 10, 0), new Vector3(0, 0, 0), new Vector3(0, 10, 0), new Vector3(0, 0, 10),
             new Vector3(0, 0, 0), new Vector3(0, 0, 10), new Vector3(10, 0, 0), new Vector3(10, 0, 0), new Vector3(0, 0, 10), new Vector3(0, 10, 0) };
-        internal static readonly Vector3[] Wedge = { new Vector3(0, 0, 0), new Vector3(20, 0, 0), new Vector3(0, 20, 0), new Vector3(0, 0, 0), new Vector3(0, 20, 0), new Vector3(0, 0, 5),
+        static readonly Vector3[] Wedge = { new Vector3(0, 0, 0), new Vector3(20, 0, 0), new Vector3(0, 20, 0), new Vector3(0, 0, 0), new Vector3(0, 20, 0), new Vector3(0, 0, 5),
             new Vector3(0, 0, 0), new Vector3(0, 0, 5), new Vector3(20, 0, 0), new Vector3(20, 0, 0), new Vector3(0, 0, 5), new Vector3(0, 20, 0) };
 
         [Fact]
