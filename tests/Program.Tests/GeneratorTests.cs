@@ -102,7 +102,7 @@ namespace Program.Tests
                 Engine.Reset();
                 EditorTests.NewDataRoot();
                 ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                // Two voxel designs (a row of two blocks, then of three), saved and sent to print: the server asks
+                // Two voxel designs (a column of two blocks, then of three), saved and sent to print: the server asks
                 // the image maker for their STL, and for their G-code with the print's settings.
                 string[] uids = new[] { 2, 3 }.Select(blocks =>
                 {
@@ -110,7 +110,7 @@ namespace Program.Tests
                     for (int i = 0; i < 10; i++) Engine.Step(0.02f);
                     ModifyTerrain terrain = World.Instance.modifyTerrain;
                     byte red = (byte)terrain.SelectColour(new Color32(255, 0, 0, 255), 0, 0, false);
-                    for (int x = 1; x <= blocks; x++) terrain.voxelObject.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(x, 1, 1), new PicaVoxel.Voxel { data = red });
+                    for (int y = 1; y <= blocks; y++) terrain.voxelObject.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(1, y, 1), new PicaVoxel.Voxel { data = red });
                     string uid = editor.GetDesign().globalUID;
                     editor.SaveCanvas(false);
                     PrinterManager.Instance.OnButtonPrint();
@@ -131,7 +131,9 @@ namespace Program.Tests
                     return new StreamReader(gz).ReadToEnd();
                 }).ToArray();
                 Assert.All(gcodes, g => Assert.Contains(";LAYER:0", g));
-                Assert.NotEqual(gcodes[0].Split(";LAYER_COUNT")[1], gcodes[1].Split(";LAYER_COUNT")[1]);
+                // The taller design is sliced into more layers.
+                var layers = gcodes.Select(g => int.Parse(g.Split(";LAYER_COUNT:")[1].Split('\n')[0])).ToArray();
+                Assert.True(layers[1] > layers[0]);
                 Assert.Empty(server.Gateway.GenerateFails);
             }
         }
