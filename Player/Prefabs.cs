@@ -50,6 +50,8 @@ namespace Player
             if (type == null) return;
             var c = prefab.AddComponent(type);
             Engine.FillSerializedFields(c);
+            // A renderer's material is art: a blank one.
+            if (c is Renderer) ((Renderer)c).sharedMaterial = new Material(Shader.Find("Standard"));
             // What the scene tables give such an object, a prefab gives it too, its parts filled as loading it does.
             Scenes.AddSceneComponents(c);
             foreach (var part in prefab.GetComponentsInChildren<MonoBehaviour>(true)) Engine.FillSerializedFields(part, 1);

@@ -27,8 +27,8 @@ namespace Player
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
                 "PopupTutorials", "UITestRunner", "AutotestController", "LocalAssessmentManager", "SocialManager" },
-            ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
-                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
+            ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameMaker", "GameBrowser", "ChallengeBrowser",
+                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
                 "ShapePanelManager", "VoxelPanelManager", "MaskedMakers", "MazeMaker", "GameKit" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
                 "HeroEditor", "Controller", "ProductCreator",
@@ -79,6 +79,8 @@ namespace Player
             ["Hero"] = new[] { "Animator" },
             ["Hero.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
             ["MECharacter"] = new[] { "Animator" },
+            // A button reads its text aloud.
+            ["AudioReader"] = new[] { "UIButton" },
             ["MECharacter.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
             ["HeroEditor.heroFinishPanel/finishButton"] = new[] { "UIButton" },
             ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
@@ -178,12 +180,31 @@ namespace Player
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
             "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
-            "ShapePanelManager.panelEditor", "MazeMaker.ghost",
+            "ShapePanelManager.panelEditor", "MazeMaker.ghost", "MazeMaker.avatar", "GameKit.avatar",
             // The sync popup's steps: each shows when the popup comes to it.
             "PopupSyncUser.loadingPanel", "PopupSyncUser.doYouHaveAccountPanel", "PopupSyncUser.loginToUserPanel", "PopupSyncUser.loginToUAEPanel",
             "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
             "PopupSyncUser.enterPasswordPanel", "PopupSyncUser.enterPasswordLoadingIndicator", "PopupSyncUser.enterPasswordError",
         };
+
+        /// <summary>The entries of the scene's option menus (Class.field): each entry's title is the value that its click
+        /// hands to the menu's handler (a root, or a field of the menu's owner after '.', then its method); the first is selected.</summary>
+        public static readonly Dictionary<string, string> OptionMenus = new Dictionary<string, string>
+        {
+            ["DesignManager.searchScopeOptions"] = "Search OnSortButtonClicked World School Class Mine",
+            ["DesignManager.searchSortOptions"] = "Search OnSortButtonClicked Hot New Top",
+            ["DesignManager.searchTypeOptions"] = "Search OnTypeButtonSelected All Missions Mazes Users",
+            ["DesignManager.searchOwnerOptions"] = "Search OnOwnerButtonClicked All Me",
+            ["ChallengeBrowser.scopeButtonPopup"] = ".missionScroller OnScopeButtonClicked world school class teacher",
+            ["ChallengeBrowser.sortButtonPopup"] = ".missionScroller OnSortButtonClicked hot new top",
+            ["ChallengeBrowser.statusButtonPopup"] = ".missionScroller OnStatusButtonClicked all ready",
+            ["GameBrowser.scopeButtonPopup"] = ".gameScroller OnScopeButtonClicked world school class",
+            ["GameBrowser.sortButtonPopup"] = ".gameScroller OnSortButtonClicked hot new top",
+            ["GameBrowser.statusButtonPopup"] = ".gameScroller OnStatusButtonClicked all ready",
+        };
+
+        /// <summary>Fields (Class.field) that name a prefab: no scene object, it runs nothing until copied.</summary>
+        public static readonly string[] PrefabFields = { "Controller.man", "Controller.girl", "Controller.troll", "DesignManager.uniflowGallery" };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
@@ -194,7 +215,10 @@ namespace Player
 
         internal static void AddSceneComponents(Component root)
         {
-            foreach (var c in root.GetComponentsInChildren<Component>(true))
+            // Components that these add fill their own fields with more objects: those are visited too.
+            var seen = new HashSet<Component>();
+            for (var found = root.GetComponentsInChildren<Component>(true); found.Count(seen.Add) > 0; found = root.GetComponentsInChildren<Component>(true))
+            foreach (var c in found)
                 foreach (var entry in SceneComponents)
                 {
                     var child = entry.Key.Split('/');
@@ -278,6 +302,40 @@ namespace Player
                         var button = Child(hero.skinButtonParent.gameObject, "Skin" + skin);
                         Child(button, "Colour").AddComponent<UISprite>().color = Opaque(skin);
                     }
+            }
+            foreach (var menu in OptionMenus.Where(m => m.Key.StartsWith(c.GetType().Name + ".", StringComparison.Ordinal)))
+            {
+                var popup = (ButtonPopup)c.GetType().GetField(menu.Key.Split('.')[1]).GetValue(c);
+                var words = menu.Value.Split(' ');
+                var handler = (MonoBehaviour)(words[0][0] == '.' ? c.GetType().GetField(words[0].Substring(1)).GetValue(c) : UnityEngine.Object.FindObjectOfType(TypeOf(words[0]), true));
+                popup.popupButtons = words.Skip(2).Select(title =>
+                {
+                    var click = new EventDelegate(handler, words[1]);
+                    click.parameters[0].value = title;
+                    return new PopupButton { title = title, labelKey = title, iconName = "", extendedLabelKey = "", customLabel = "", onClick = click };
+                }).ToArray();
+            }
+            foreach (var field in PrefabFields.Where(e => e.StartsWith(c.GetType().Name + ".", StringComparison.Ordinal)))
+            {
+                var prefabs = c.transform.Find("prefabs") ?? Child(c.gameObject, "prefabs").transform;
+                prefabs.gameObject.SetActive(false);
+                var prefab = c.GetType().GetField(field.Substring(field.IndexOf('.') + 1)).GetValue(c);
+                (prefab as GameObject ?? ((Component)prefab).gameObject).transform.SetParent(prefabs, false);
+            }
+            // The messages menu lists the message centre's groups; the home menu's module gallery shows a picture a module (art: blank).
+            if (c is UserSettings) ((UserSettings)c).buttonMessagesPopup.isMessagesPopup = true;
+            foreach (var gallery in c.GetComponentsInChildren<UniflowGallery>(true))
+                if (gallery.photoList.Count == 0)
+                {
+                    gallery.photoList.AddRange(Enumerable.Range(0, 9).Select(i => new Texture2D(4, 4) { name = "Module" + i }));
+                    gallery.featuredBorderMaterial = new Material(Shader.Find("Standard"));
+                }
+            // A game's avatar is found on its avatar object when the game wakes.
+            var game = c as MakerGame;
+            if (game != null && game.mazeAvatar != null && game.mazeAvatar.gameObject != game.avatar)
+            {
+                UnityEngine.Object.DestroyImmediate(game.mazeAvatar.gameObject);
+                game.mazeAvatar = null;
             }
             // The two characters of the scene: each is a user of the server's character list, with its dialogue file.
             if (c is IsoWorld) SetCharacter(((IsoWorld)c).missionMakerCharacter, MissionMakerId, "missionMaker");

@@ -75,6 +75,7 @@ namespace GameServer
             {
                 case "AppGetMECharacters":
                     foreach (var c in meCharacters) files["me_characters/" + c.id + ".tar.gz"] = HeroCache(c);
+                    if (meCharacters.Count == 0) return Reply(1);
                     return Reply(1, "me_characters", meCharacters.Select(c => new Dictionary<string, object> {
                         { "MECharacterID", c.id.ToString() }, { "MECharacterName", c.name }, { "MEHeroUID", c.heroUid },
                         { "MEHeroUpdatedAt", c.updatedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) },

@@ -76,12 +76,14 @@ namespace GameServer
         Dictionary<string, object> WithInAppNotifications(User user, Dictionary<string, object> reply)
         {
             var owner = user.id.ToString();
-            reply["Notifications"] = comments.Where(c => c["UserUID"] != owner && designs.ContainsKey(c["DesignUID"]) && designs[c["DesignUID"]]["OwnerUID"] == owner
+            var notifications = comments.Where(c => c["UserUID"] != owner && designs.ContainsKey(c["DesignUID"]) && designs[c["DesignUID"]]["OwnerUID"] == owner
                     && !Of(closedInApp, user).Contains(c["CommentUID"]))
                 .Select(c => new Dictionary<string, object> { { "id", c["CommentUID"] }, { "type_of", "comment" }, { "image_url", "" },
                     { "text", "<arg> commented on " + Get(designs[c["DesignUID"]], "DisplayName") }, { "text_argument", c["UserName"] },
                     { "design_uid", c["DesignUID"] }, { "message", c["Text"] }, { "message_argument", c["CommentUID"] }, { "message_argument_2", "" },
                     { "tokens", "0" }, { "is_localized", "f" } }).Concat(STLNotifications(user)).ToArray();
+            // An empty list is left out: the game reads the list as one of rows.
+            if (notifications.Length > 0) reply["Notifications"] = notifications;
             return reply;
         }
 

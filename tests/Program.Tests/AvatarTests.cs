@@ -51,7 +51,7 @@ namespace Program.Tests
                 designer.SetActive(false);
                 Assert.Null(designer.GetAvatar());
                 designer.LoadAvatar(recipe);
-                Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null));
+                Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null && designer.umaData == designer.GetAvatar().GetComponent<UMA.UMAData>()));
                 Assert.Equal("HumanFemale", designer.umaData.umaRecipe.raceName);
                 Assert.True(AccountsTests.RunUntil(() => designer.cust.umaData == designer.umaData));
                 Assert.Equal(0.8f, designer.cust.values["height"]);
@@ -64,7 +64,7 @@ namespace Program.Tests
                 DesignManager.Instance.StartGoToEditor("Create", null, false);
                 Assert.True(AccountsTests.RunUntil(() => bodyTypes.activeSelf && designer.GetAvatar() == null));
                 designer.UIButtonPress(bodyTypes.transform.Find("ButtonBoy").gameObject);
-                Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null));
+                Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null && designer.umaData == designer.GetAvatar().GetComponent<UMA.UMAData>()));
                 Assert.Equal("HumanMale", designer.umaData.umaRecipe.raceName);
             }
         }

@@ -104,6 +104,8 @@ namespace Program.Tests
                 // commands the scripts name.
                 var kit = (GameKit)GameMaker.Instance.games[1];
                 GameMaker.Instance.activeGame = kit;
+                // Its avatar shows once the game plays (GameKit.ResetPlay); the scene keeps it hidden.
+                kit.avatar.SetActive(true);
                 DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.playGame;
 
                 // Touching the goal scores 3 and wins; touching the trap loses.

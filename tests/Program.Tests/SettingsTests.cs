@@ -234,10 +234,7 @@ namespace Program.Tests
             }
         }
 
-        // The game reports at most six exceptions a day (SocialManager.HandleLog); the blank scene content's own
-        // exceptions before the login (CameraCubeController.cs:56, ButtonPopup.cs:60, PromptAfterTime.cs:58, ...) use
-        // them up, so none is left for the user's.
-        [Fact(Skip = "the blank scene's own exceptions before the login use up the game's six reports a day")]
+        [Fact]
         public void AnExceptionIsSentWithTheLogWhenTheUserAllowsIt()
         {
             using (var server = new GameServer.Server().Start())

@@ -19,7 +19,8 @@ namespace UnityEngine
         public static bool fullScreen { get; set; }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
         public static int sleepTimeout { get; set; } = -2;
-        public static Resolution currentResolution { get { return new Resolution { width = width, height = height }; } }
+        // The desktop's resolution: the game's window is smaller than its monitor.
+        public static Resolution currentResolution { get; set; } = new Resolution { width = 1920, height = 1080 };
         public static Resolution[] resolutions
         {
             get { return new[] { new Resolution { width = 1024, height = 768 }, new Resolution { width = 1280, height = 720 }, new Resolution { width = 1920, height = 1080 } }; }
