@@ -39,9 +39,9 @@ namespace Program.Tests
             var sm = SocialManager.Instance;
             sm.CreateAccountWithUsername(username, password, LoginManager.Instance.gameObject);
             Assert.True(RunUntil(() => server.Gateway.Received.Contains("CreateAccountWithUsername") && !sm.m_bLoggingInOutInProgress));
-            sm.m_nUserID = 0;
-            sm.m_sSessionToken = "";
-            sm.m_bIsLoggedIn = false;
+            // The user logs out, as the settings' log-out button does.
+            LoginManager.Instance.LogOut();
+            Assert.True(RunUntil(() => !sm.m_bIsLoggedIn && sm.m_nUserID == 0 && !sm.m_bLoggingInOutInProgress));
             return sm;
         }
 
