@@ -239,6 +239,13 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
+                // A user who has not allowed reports sends none.
+                GamesTests.StartScenes(server, NewRoot());
+                GamesTests.LogIn(server, "QuietTester");
+                Debug.LogException(new InvalidOperationException("keep me"));
+                Frames(50);
+                Assert.Null(Email(server, "EmailExceptionDetails"));
+
                 server.Gateway.AllowReports("ReportTester", true, true);
                 GamesTests.StartScenes(server, NewRoot());
                 GamesTests.LogIn(server, "ReportTester");
