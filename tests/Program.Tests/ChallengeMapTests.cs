@@ -118,7 +118,7 @@ namespace Program.Tests
             }
         }
 
-        [Fact(Skip = "Passes alone; in some full-suite orders the replayed design loads with no steps (TotalReplayerStep 0), cause not found yet")]
+        [Fact]
         public void ProTrainingRoomListsTheServersProTrainingChallengesAndOneIsLearnedToItsScore()
         {
             using (var server = new GameServer.Server().Start())

@@ -26,12 +26,17 @@ namespace Program.Tests
             Engine.Step();
         }
 
-        /// <summary>Makes an account on the server through the game, which logs the player in.</summary>
+        /// <summary>
+        /// Makes an account on the server through the game, which logs the player in: once the login screen is up (it
+        /// turns auto-login off), until it is gone again (the home screen then opens the challenges tab).
+        /// </summary>
         internal static SocialManager LogIn(GameServer.Server server, string username)
         {
             var sm = SocialManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => PlayerPrefs.HasKey("AutoLogin")));
             sm.CreateAccountWithUsername(username, "secret567", LoginManager.Instance.gameObject);
-            Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("CreateAccountWithUsername") && !sm.m_bLoggingInOutInProgress && sm.m_bIsLoggedIn));
+            Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("CreateAccountWithUsername") && !sm.m_bLoggingInOutInProgress && sm.m_bIsLoggedIn
+                && !LoginManager.Instance.inLoginProcess));
             return sm;
         }
 

@@ -20,7 +20,7 @@ namespace Program.Tests
             return timer;
         }
 
-        [Fact(Skip = "Passes alone; in some full-suite orders the replayed design loads with no steps (TotalReplayerStep 0), cause not found yet")]
+        [Fact]
         public void ADesignsReplayPlaysItsStepsInShowMode()
         {
             using (var server = new GameServer.Server().Start())
