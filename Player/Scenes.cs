@@ -497,7 +497,17 @@ namespace Player
                     door.doorType = type;
                 }
             // Each challenge list of the scene searches its own kind; the game browser's, the active game's.
-            if (c is ChallengeBrowser) ((ChallengeBrowser)c).missionScroller.challengeType = Challenge.ChallengeType.userChallenges;
+            if (c is ChallengeBrowser)
+            {
+                ((ChallengeBrowser)c).missionScroller.challengeType = Challenge.ChallengeType.custom;
+                // The challenge gallery's rows, each a challenge's tile.
+                for (int i = 0; i < 4 && ((ChallengeBrowser)c).missionScroller.wrapContent.transform.childCount < 4; i++)
+                    Engine.FillSerializedFields(Child(((ChallengeBrowser)c).missionScroller.wrapContent.gameObject, "Mission" + i).AddComponent<ChallengeBrowseObject>(), 1);
+            }
+            // The finish panels' five rating stars, each named by its star count.
+            if (c is DesignManager)
+                foreach (var finish in new[] { ((DesignManager)c).regularFinishPanel, ((DesignManager)c).competitionFinishPanel })
+                    finish.rateChallengeStars = finish.rateChallengeStars.Take(5).Select((star, i) => { star.name = (i + 1).ToString(); return star; }).ToArray();
             if (c is GameBrowser) ((GameBrowser)c).gameScroller.challengeType = Challenge.ChallengeType.none;
             if (c is ChallengeManager)
             {

@@ -348,11 +348,38 @@ public class ChallengeBrowser : MonoBehaviour
 
     #region Making and sharing
 
-    /// <summary>The design that a new challenge starts from, and whether the player is editing it.</summary>
+    /// <summary>The create button: the panel where a new challenge gets its template design, title and description.</summary>
+    public void CreateChallengeButtonPressed()
+    {
+        browserPanel.SetActive(false);
+        createChallengePanel.SetActive(true);
+    }
+
+    /// <summary>
+    /// The design that a new challenge starts from. None given and not editing: the editor's design, unless empty (as
+    /// the editor is left). Editing marks the player as editing it; leaving the editor brings back the challenge screen.
+    /// </summary>
     public void SetTemplateDesign(DesignInfo design, bool editing)
     {
+        if (design == null && !editing)
+        {
+            design = ShapeManager.Instance.GetDesign();
+            if (DesignManager.Instance.DesignIsEmpty(design))
+            {
+                design = null;
+            }
+        }
         templateDesign = design;
-        editingTemplateDesign = editing;
+        editingTemplateDesign = editingTemplateDesign || editing;
+    }
+
+    /// <summary>The template's button: the editor opens on the template design, or on a new one.</summary>
+    public void EditTemplateDesign()
+    {
+        SetTemplateDesign(templateDesign, true);
+        ChallengeManager.Instance.HideChallengeScreen();
+        DesignManager.Instance.selectedDesign = templateDesign;
+        DesignManager.Instance.StartGoToEditor(templateDesign != null ? "Edit" : "Create", null, false, EnuDesignType.Shaper);
     }
 
     public void CreateChallenge()
@@ -370,7 +397,7 @@ public class ChallengeBrowser : MonoBehaviour
     public void AddedChallenge(int challengeId)
     {
         _lastAddedChallengeId = challengeId;
-        SetTemplateDesign(null, false);
+        templateDesign = null;
         createChallengePanel.SetActive(false);
         browserPanel.SetActive(true);
         ShowSharePanel();
@@ -379,11 +406,6 @@ public class ChallengeBrowser : MonoBehaviour
         sortButtonPopup.SetSelectedByTitle("new");
         statusButtonPopup.SetSelectedByTitle("all");
         missionScroller.Search("world", "new", "all", 0, true);
-    }
-
-    public void ShareSelectedChallenge()
-    {
-        ShowSharePanel();
     }
 
     public void ClearFavouriteUsers()
@@ -406,11 +428,6 @@ public class ChallengeBrowser : MonoBehaviour
         atUserButton.done.SetActive(true);
         SocialManager.Instance.SendChallengeToUser(atUserButton.userId, "", challengeId, HandleSocialEvents.Instance.gameObject);
         TODOList.Instance.DidTask(TODOList.Objective.ShareMission, 1, atUserButton.userId.ToString());
-    }
-
-    public void CloseSharePanel()
-    {
-        shareChallengePanel.SetActive(false);
     }
 
     private void ShowSharePanel()

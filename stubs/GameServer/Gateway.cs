@@ -309,13 +309,14 @@ namespace GameServer
             return Get(f, "silent") == "1" ? Reply(1) : Reply(1, "new_points_info", info);
         }
 
+        // A challenge made in the challenge gallery (type 14) is kept as a custom one (2), as the gallery lists, plays and rates it.
         Dictionary<string, object> AddUserChallenge(User user, Dictionary<string, string> f)
         {
             var c = new Dictionary<string, string> { { "id", (challenges.Count + 1).ToString() }, { "title", Get(f, "title") }, { "english_title", Get(f, "title") },
-                { "sub_title", "" }, { "description", Get(f, "description") }, { "module", Get(f, "module", "0") }, { "challenge_type", Get(f, "challengeType", "0") },
+                { "sub_title", "" }, { "description", Get(f, "description") }, { "module", Get(f, "module", "0") }, { "challenge_type", Get(f, "challengeType", "0") == "14" ? "2" : Get(f, "challengeType", "0") },
                 { "design_uid", Get(f, "templateDesignUID") }, { "author_id", user.id.ToString() }, { "username", user.name }, { "completes", "0" } };
             challenges.Add(c);
-            return Reply(1, "challengeId", c["id"], "challengeType", c["challenge_type"], "templateUid", c["design_uid"]);
+            return Reply(1, "challengeId", c["id"], "challengeType", Get(f, "challengeType", "0"), "templateUid", c["design_uid"]);
         }
 
         Dictionary<string, object> UpdateUserChallenge(User user, Dictionary<string, string> f)

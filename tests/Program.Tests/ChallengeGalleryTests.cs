@@ -1,28 +1,54 @@
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Program.Tests
 {
     /// <summary>
-    /// The challenge gallery: challenges that users made, as the server holds them, listed and found by a
-    /// title word, one of them selected.
+    /// The challenge gallery: challenges that users made from their designs, as the server holds them, listed and
+    /// found by a title word, one of them played and rated.
     /// </summary>
     public class ChallengeGalleryTests
     {
+        // The gallery's create button: the author builds the template design in the editor, then names the challenge.
+        static string MakeChallenge(GameServer.Server server, string title, string description, Vector3 shape)
+        {
+            ChallengeBrowser browser = ChallengeBrowser.Instance;
+            int before = server.Gateway.Received.Count(m => m == "AddUserChallenge");
+            browser.CreateChallengeButtonPressed();
+            Assert.True(browser.createChallengePanel.activeSelf);
+            browser.EditTemplateDesign();
+            Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+            for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+            Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", shape));
+            DesignManager.Instance.LeaveEditor();
+            // Left, the editor's design is the template, and the challenge screen is back.
+            Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && ChallengeManager.Instance.rootObject.activeSelf));
+            string design = browser.templateDesign.globalUID;
+            browser.createChallengeTitleInput.value = title;
+            browser.createChallengeDescriptionInput.value = description;
+            browser.CreateChallenge();
+            Assert.True(AccountsTests.RunUntil(() => !browser.createChallengePanel.activeSelf));
+            Assert.Equal(before + 1, server.Gateway.Received.Count(m => m == "AddUserChallenge"));
+            return design;
+        }
+
         [Fact]
-        public void GalleryListsTheChallengesUsersMadeAndFindsOneByItsTitle()
+        public void ChallengesMadeFromTwoDesignsAreFoundInTheGalleryAndOneIsPlayedAndRated()
         {
             using (var server = new GameServer.Server().Start())
             {
                 GamesTests.StartScenes(server);
                 SocialManager sm = GamesTests.LogIn(server, "Author");
-                // Two challenges made from two designs.
-                sm.AddUserChallenge("Bridge builder", "Build a bridge", (int)EnuDesignType.Shaper, "design-a", (int)Challenge.ChallengeType.userChallenges, HandleSocialEvents.Instance.gameObject);
-                sm.AddUserChallenge("Tower maker", "Build a tower", (int)EnuDesignType.Shaper, "design-b", (int)Challenge.ChallengeType.userChallenges, HandleSocialEvents.Instance.gameObject);
                 InfiniteScrollChallenges gallery = ChallengeBrowser.Instance.missionScroller;
+                // The challenges tab's world: the rocket launched from its pad goes to the players' challenges.
+                HomeMenu.Instance.OpenTab(HomeMenu.Instance.challengeTab);
+                IsoWorld.Instance.LaunchRocket();
+                Assert.True(AccountsTests.RunUntil(() => ChallengeBrowser.Instance.browserPanel.activeSelf));
 
-                ChallengeManager.Instance.OpenChallengeBrowser();
-                Assert.True(ChallengeBrowser.Instance.browserPanel.activeSelf);
+                string bridge = MakeChallenge(server, "Bridge builder", "Build a bridge", new Vector3(10, 0, 0));
+                string tower = MakeChallenge(server, "Tower maker", "Build a tower", new Vector3(-10, 0, 0));
+                Assert.NotEqual(bridge, tower);
                 Assert.True(AccountsTests.RunUntil(() => gallery._searched.Count == 2));
                 Assert.Equal(new[] { "Bridge builder", "Tower maker" }, gallery._searched.Cast<Challenge>().Select(c => c.title).OrderBy(t => t));
 
@@ -30,13 +56,32 @@ namespace Program.Tests
                 gallery.searchInput.value = "bridge";
                 gallery.SearchSubmit();
                 Assert.True(AccountsTests.RunUntil(() => gallery._searched.Count == 1));
-                Challenge found = (Challenge)gallery._searched.Single();
-                Assert.Equal("design-a", found.templateDesignUID);
-                Assert.Equal("Author", found.authorName);
+                int id = ((Challenge)gallery._searched.Single()).id;
 
-                ChallengeBrowser.Instance.SelectChallenge(found);
-                Assert.Same(found, ChallengeBrowser.Instance.GetSelectedChallenge());
+                // Its tile selects it.
+                Assert.True(AccountsTests.RunUntil(() => gallery.wrapContent.GetComponentsInChildren<ChallengeBrowseObject>(true).Any(t => t.ChallengeId == id)));
+                gallery.wrapContent.GetComponentsInChildren<ChallengeBrowseObject>(true).First(t => t.ChallengeId == id).ClickedObject();
+                Challenge found = ChallengeBrowser.Instance.GetSelectedChallenge();
+                Assert.Equal(bridge, found.templateDesignUID);
+                Assert.Equal("Author", found.authorName);
                 Assert.Equal("Bridge builder", ChallengeBrowser.Instance.selectedTitleLabel.text);
+
+                // Played: the editor opens on the challenge's design; built and finished, it is rated.
+                ChallengeBrowser.Instance.PlaySelectedChallenge();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+                Assert.Same(found, ChallengeManager.Instance.activeChallenge);
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
+                DesignManager.Instance.CompleteDesignButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.CurrentFinishPanel != null));
+                FinishPanel finish = DesignManager.Instance.CurrentFinishPanel;
+                finish.FinishButtonPressed();
+                Assert.True(finish.rateChallengePanel.activeSelf);
+                finish.RateStarPressed(finish.rateChallengeStars[3].gameObject);
+                finish.CloseChallengeRating();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("RateChallenge")));
+                Assert.Equal(Challenge.CompleteStatus, found.Status);
+                Assert.Equal(4, found.myRating);
             }
         }
     }
