@@ -317,14 +317,18 @@ namespace Program.Tests
                 var sm = GamesTests.LogIn(server, "SocialTasker");
                 TODOListUI ui = TODOList.Instance.ui;
                 TODOList list = TODOList.Instance;
-                // A user past the onboarding tasks (ChallengesTests goes through them); here, a cumulative task's progress.
-                list.hasCompletedOnboardingTasks = true;
-                list.LoadOnboardingTasksForUser();
+                // A user past the onboarding task (entering the training lab, its reward collected: ChallengesTests); here,
+                // a cumulative task's progress.
+                ChallengeManager.Instance.EnterTutorialChallenges();
+                ui.currentTaskCompletePopup.CollectReward();
+                Assert.True(AccountsTests.RunUntil(() => list.hasCompletedOnboardingTasks && list.tasks != null));
+                ChallengeManager.Instance.ExitChallengeMap();
 
                 // The day's tasks, asked for as the list does when the last ones expire.
+                var earlier = list.tasks;
                 sm.RefreshTODOTasks(HandleSocialEvents.Instance.gameObject);
-                Assert.True(AccountsTests.RunUntil(() => list.tasks != null));
-                Assert.Equal(7, list.tasks.First().TODOTaskId);
+                Assert.True(AccountsTests.RunUntil(() => list.tasks != earlier));
+                TODOTask likes = list.tasks.Single(t => t.TODOTaskId == 7);
                 Assert.True(list.hasExpiry);
 
                 // Two liked designs reach the target; the server counts them and grants the reward.
@@ -334,14 +338,15 @@ namespace Program.Tests
                 var popup = ui.currentTaskCompletePopup;
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "IncrementTODOTask") == 2));
                 popup.CollectReward();
-                Assert.True(AccountsTests.RunUntil(() => list.tasks[0].done));
+                Assert.True(AccountsTests.RunUntil(() => likes.done));
 
                 // The progress was kept by the server: the next refresh hands the task back done.
                 sm.RefreshTODOTasks(HandleSocialEvents.Instance.gameObject);
                 var before = list.tasks;
                 Assert.True(AccountsTests.RunUntil(() => list.tasks != before));
-                Assert.Equal(2, list.tasks[0].progress);
-                Assert.True(list.tasks[0].done);
+                likes = list.tasks.Single(t => t.TODOTaskId == 7);
+                Assert.Equal(2, likes.progress);
+                Assert.True(likes.done);
             }
         }
 
