@@ -19,6 +19,7 @@ namespace Player
             ["Prefabs/DesignBrowser"] = "InfiniteScrollDesigns",
             ["Prefabs/SpecialModeUI"] = "SpecialModeUIController",
             ["SnappingIndicator"] = "SnapIndicator",
+            ["Prefabs/SnappingToolController"] = "SnappingToolController",
             ["prefab_UniflowBackground"] = "UniflowZoomBackground",
             ["prefab_UniflowThumbnail"] = "MeshRenderer",
             ["Prefabs/PathStatusDot"] = "UISprite",

@@ -345,6 +345,22 @@ namespace Player
                 var label = dimensions.GetComponentInChildren<DimensionLabelUI>(true);
                 if (label != null) Engine.FillSerializedFields(label.squashDetection.gameObject.AddComponent<TriggerOnSizeThreshold>(), 1);
             }
+            // The editor's camera sits in the scene's 3D UI root, whose scale sets the design's space: a new design's camera
+            // (DesignInfo.defaultCameraPosition, a local position) stands at CameraOrbit's first distance, 120, from the centre.
+            var splash = c as ReferenceManagerSplash;
+            if (splash != null && splash.editorShapesCamera.transform.parent == splash.transform)
+            {
+                var root = Child(splash.gameObject, "UI Root (3D)");
+                root.transform.localScale = Vector3.one * (120f / DesignInfo.defaultCameraPosition.magnitude);
+                splash.editorShapesCamera.transform.SetParent(root.transform, false);
+                // Its viewport's corners are UI layout, with no source camera here (none is the main one): it draws the whole screen.
+                var viewport = splash.editorShapesCamera.GetComponent<UIViewport>();
+                UnityEngine.Object.DestroyImmediate(viewport.sourceCamera.gameObject);
+                viewport.sourceCamera = null;
+            }
+            // An orbit camera turns the camera it sits on (its field is left empty in the scene: Awake takes its own).
+            foreach (var orbit in c.GetComponentsInChildren<CameraOrbit>(true))
+                if (orbit._camera != null && orbit._camera.gameObject != orbit.gameObject) { UnityEngine.Object.DestroyImmediate(orbit._camera.gameObject); orbit._camera = orbit.GetComponent<Camera>(); }
             var editor = c as ShapeManager;
             if (editor != null)
             {

@@ -1817,7 +1817,7 @@ public class ShapeCanvas : MonoBehaviour {
         bool resizeMode = undo.resizeMode;
         PrecisionType precisionType = undo.precisionType;
 
-        if( undo.actionType == UndoRedoType.transformShape || undo.actionType == UndoRedoType.scaleShape || undo.actionType == UndoRedoType.flipShape || undo.actionType == UndoRedoType.rotateShapeKeepRig || undo.actionType == UndoRedoType.magnetSnapRotation || undo.actionType == UndoRedoType.shapeColourChange || undo.actionType == UndoRedoType.bendShape || undo.actionType == UndoRedoType.replaceShape ) {
+        if( undo.actionType == UndoRedoType.transformShape || undo.actionType == UndoRedoType.scaleShape || undo.actionType == UndoRedoType.flipShape || undo.actionType == UndoRedoType.rotateShapeKeepRig || undo.actionType == UndoRedoType.magnetSnapRotation || undo.actionType == UndoRedoType.shapeColourChange || undo.actionType == UndoRedoType.bendShape || undo.actionType == UndoRedoType.replaceShape || undo.actionType == UndoRedoType.ShapeChangeMatcap || undo.actionType == UndoRedoType.ShapeChanged || undo.actionType == UndoRedoType.SelectedMove ) {
 			List<int> shapeIDs = new List<int>();
 			foreach (UndoRedoState state in undo.shapeStatesList) {
 				shapeIDs.Add(state.shapeID);
@@ -2321,7 +2321,7 @@ public class ShapeCanvas : MonoBehaviour {
 			}
 		}
         
-		if (redo.actionType == UndoRedoType.transformShape || redo.actionType == UndoRedoType.scaleShape || redo.actionType == UndoRedoType.flipShape || redo.actionType == UndoRedoType.rotateShapeKeepRig || redo.actionType == UndoRedoType.magnetSnapRotation || redo.actionType == UndoRedoType.shapeColourChange || redo.actionType == UndoRedoType.bendShape || redo.actionType == UndoRedoType.replaceShape) {
+		if (redo.actionType == UndoRedoType.transformShape || redo.actionType == UndoRedoType.scaleShape || redo.actionType == UndoRedoType.flipShape || redo.actionType == UndoRedoType.rotateShapeKeepRig || redo.actionType == UndoRedoType.magnetSnapRotation || redo.actionType == UndoRedoType.shapeColourChange || redo.actionType == UndoRedoType.bendShape || redo.actionType == UndoRedoType.replaceShape || redo.actionType == UndoRedoType.ShapeChangeMatcap || redo.actionType == UndoRedoType.ShapeChanged || redo.actionType == UndoRedoType.SelectedMove) {
             List<int> shapeIDs = new List<int>();
             foreach (UndoRedoState state in redo.shapeStatesList)
             {

@@ -802,12 +802,52 @@ namespace Program.Tests
                 Assert.Equal(0, matcap(cylinder));
                 Assert.Equal(2, ReferenceManagerStart.Instance.currentColor.GetComponent<PaletteColor>().matcap);
                 Assert.Equal(undos + 1, editor.shapeCanvas.undoStates.Count);
+                // Undo takes the material back off, redo puts it on again.
+                editor.Undo();
+                Assert.Equal(0, matcap(cube));
+                editor.Redo();
+                Assert.Equal(2, matcap(cube));
 
                 // A shape added next takes the chosen material; the plain button (no texture) takes it off the selection.
                 GameObject added = editor.AddShape("", "pyramid", new Vector3(0, 0, 20));
                 Assert.Equal(2, matcap(added));
                 DesignManager.Instance.ChangeMatcap(DesignManager.Instance.matcapButtons[0].GetComponentInChildren<UITexture>());
                 Assert.Equal(0, matcap(cube));
+            }
+        }
+
+        // A left click at a point of the scene, as the editor camera sees it.
+        static void Click(Vector3 world)
+        {
+            Input.mousePosition = ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(world);
+            Input.SetMouseButton(0, true);
+            Engine.Step(0.02f);
+            Input.SetMouseButton(0, false);
+            for (int i = 0; i < 3; i++) Engine.Step(0.02f);
+        }
+
+        [Fact]
+        public void SnapIconThenAClickOnAnotherShapeSnapsTheSelectionOntoItAndUndoTakesItBack()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                Vector3 start = cube.transform.position;
+                int undos = editor.shapeCanvas.undoStates.Count;
+                editor.ToggleSnapping(); // the menu's snapping icon
+                Assert.True(editor.SnappingActive);
+                Assert.False(cube.GetComponent<Renderer>().bounds.Intersects(cylinder.GetComponent<Renderer>().bounds));
+
+                Click(cylinder.transform.position); // the surface that the cube snaps to
+                Assert.False(editor.SnappingActive);
+                Assert.True(cube.GetComponent<Renderer>().bounds.Intersects(cylinder.GetComponent<Renderer>().bounds));
+                Assert.Equal(new Vector3(20, 0, 0), cylinder.transform.position);
+                Assert.Equal(undos + 1, editor.shapeCanvas.undoStates.Count);
+                editor.Undo();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Equal(start, cube.transform.position);
             }
         }
 }

@@ -46,8 +46,8 @@ namespace UnityEngine
             }
             set { projectionValue = value; }
         }
-        /// <summary>World to camera space: the camera looks down its -z, as in the engine.</summary>
-        public Matrix4x4 worldToCameraMatrix { get { return Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix; } }
+        /// <summary>World to camera space: the camera looks down its -z, as in the engine; its place and turn only, not its scale.</summary>
+        public Matrix4x4 worldToCameraMatrix { get { return Matrix4x4.Scale(new Vector3(1, 1, -1)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse; } }
 
         public Vector3 WorldToViewportPoint(Vector3 p)
         {
