@@ -492,6 +492,35 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void DesignHoldingAUnionWhoseMeshIsNotOnThisMachineIsRebuiltAsOneSolidOfBothShapes()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                // Another user's design: two cubes joined by a union (the first is its master), the joined mesh not sent.
+                var design = new DesignInfo { globalUID = "joined", title = "Joined", authorID = 99, designType = EnuDesignType.Shaper };
+                DataModelShape master = DataModelShape.CreateShape("cube", "", Vector3.zero, Vector3.one, 501), other = DataModelShape.CreateShape("cube", "", new Vector3(5, 0, 0), Vector3.one, 502);
+                master.AddModifier(ModifierType.Union);
+                DataModelShape joined = DataModelShape.CreateShape("joined-mesh", "", Vector3.zero, Vector3.one, 503);
+                joined.modelBase.createdByShapes = new System.Collections.Generic.List<int> { 501, 502 };
+                joined.modelBase.booleanMaster = 501;
+                foreach (DataModelShape shape in new[] { master, other, joined }) { shape.modelBase.wasMergedByBoolean = shape != joined; design.shapeList.Add(shape); }
+
+                editor.LoadDesign(design, null, null, EnuDesignType.Shaper, false, false);
+                editor.StartCoroutine(editor.FillCanvas(null));
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+
+                ViewShape result = editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).Single(v => !v.dataModelShape.modelBase.wasMergedByBoolean);
+                Assert.NotNull(MeshManager.Instance.GetMeshData(result.dataModelShape.modelBase.meshUID));
+                Bounds both = result.GetComponent<MeshFilter>().sharedMesh.bounds;
+                Assert.Equal(15, both.size.x, 1);
+                Assert.Equal(10, both.size.y, 1);
+            }
+        }
+
         // The editor opened from the home menu with a cube and a cylinder added as the drawer adds them;
         // then only the first is selected, as a click on it does.
         static ShapeManager EditorWithTwoShapes(string server, out GameObject first, out GameObject second)

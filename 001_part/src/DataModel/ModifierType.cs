@@ -7,10 +7,12 @@ namespace DataModel
         Subtract,
         Intersect,
         MeshBend,
-        CreateAdd,
-        CreateSubtract,
-        CreateIntersect,
-        AppliedCSG,
+        // The operation that made a boolean's mesh is the one its master carries (ShapeCanvas adds CreateSubtract
+        // to a master with none and reads it back with GetCSGType): one value each; the values after them keep their numbers.
+        CreateAdd = Add,
+        CreateSubtract = Subtract,
+        CreateIntersect = Intersect,
+        AppliedCSG = 8,
         Mesh,
         Shape,
         hide,
