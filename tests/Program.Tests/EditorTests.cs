@@ -21,18 +21,6 @@ namespace Program.Tests
             return Application.dataRoot;
         }
 
-        // Runs a coroutine and the enumerators it yields to the end, as the frame loop would.
-        static void Run(System.Collections.IEnumerator routine)
-        {
-            while (routine.MoveNext())
-            {
-                if (routine.Current is System.Collections.IEnumerator nested)
-                {
-                    Run(nested);
-                }
-            }
-        }
-
         static MeshFilter Triangle(string name, Vector3 position)
         {
             var go = new GameObject(name);
@@ -151,42 +139,47 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void LocalMeshesLoadIntoMeshManagerAndBecomeShapeMeshes()
+        public void MeshKeptInTheUsersFolderLoadsAtTheLoginAndAShapeTakesIt()
         {
             Engine.Reset();
             NewDataRoot();
-            MakerAssets.PATH_MESHES = Application.persistentDataPath + "/Meshes/";
-            Directory.CreateDirectory(MakerAssets.PATH_MESHES);
-            var saved = new DataModelMesh
+            using (var server = new GameServer.Server().Start())
             {
-                uniqueID = "drawn-1",
-                meshName = "Star",
-                meshType = MeshType.Shape,
-                vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) },
-                triangles = new[] { 0, 1, 2 },
-                uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1) },
-            };
-            saved.Save(true, true, false, false);
+                ShapeManager editor = OpenEditor(server.Address);
+                var saved = new DataModelMesh
+                {
+                    uniqueID = "drawn-1",
+                    meshName = "Star",
+                    meshType = MeshType.Shape,
+                    vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) },
+                    triangles = new[] { 0, 1, 2 },
+                    uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1) },
+                };
+                saved.Save(true, true, false, false); // in the user's mesh folder
 
-            // The two managers as the splash scene holds them, woken but not started (MakerAssets'
-            // Start needs the server settings); the load runs as MakerAssets.LoadLocalContent starts it.
-            var root = new GameObject("managers");
-            var assets = root.AddComponent<MakerAssets>();
-            var meshes = root.AddComponent<MeshManager>();
-            assets.isLoadingLocalMeshes = true;
-            Run(meshes.LoadLocalMeshes());
-            Assert.False(assets.isLoadingLocalMeshes);
+                LogInAgain();
+                MeshManager meshes = MeshManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => meshes.GetMeshData("drawn-1") != null && !MakerAssets.Instance.isLoadingLocalMeshes));
+                Assert.True(meshes.IsMeshFileAvailable("drawn-1"));
+                GameObject shape = editor.AddShape("", "drawn-1", Vector3.zero);
+                Assert.Equal(saved.vertices, shape.GetComponent<MeshFilter>().sharedMesh.vertices);
+                Assert.Equal(saved.triangles, shape.GetComponent<MeshFilter>().sharedMesh.triangles);
+            }
+        }
 
-            DataModelMesh record = meshes.GetMeshData("drawn-1");
-            Assert.NotNull(record);
-            Assert.True(meshes.IsMeshFileAvailable("drawn-1"));
-            Assert.Equal(1, meshes.GetNumMeshesNotOnServer());
-
-            var shape = new GameObject("shape");
-            Mesh shown = meshes.GenerateMesh(shape, record, true);
-            Assert.Equal(saved.vertices, shown.vertices);
-            Assert.Equal(saved.triangles, shown.triangles);
-            Assert.Same(shown, shape.GetComponent<MeshFilter>().sharedMesh);
+        // The user logs in again from the login screen, with the name made there and no password.
+        static void LogInAgain()
+        {
+            var login = LoginManager.Instance;
+            var social = SocialManager.Instance;
+            social.m_nUserID = 0;
+            social.m_sSessionToken = "";
+            social.m_bIsLoggedIn = false;
+            login.existingUsernameInputStep1[login.visibleIdx].value = login.newUsernameInput[login.visibleIdx].value;
+            login.passwordStep1Input[login.visibleIdx].value = "";
+            login.OnLoginButtonPressed();
+            Assert.True(AccountsTests.RunUntil(() => social.m_nUserID != 0 && !social.m_bLoggingInOutInProgress
+                && ReferenceManagerEditor.Instance != null && ReferenceManagerEditor.Instance.hasStarted));
         }
 
         // The editor as the user opens it: the game started, an account made and logged in with from the
@@ -201,14 +194,7 @@ namespace Program.Tests
             login.newUsernameInput[login.visibleIdx].value = "Editor" + Guid.NewGuid().ToString("N").Substring(0, 8);
             login.SubmitNewUsername();
             Assert.True(AccountsTests.RunUntil(() => social.m_nUserID != 0 && !social.m_bLoggingInOutInProgress));
-            social.m_nUserID = 0;
-            social.m_sSessionToken = "";
-            social.m_bIsLoggedIn = false;
-            login.existingUsernameInputStep1[login.visibleIdx].value = login.newUsernameInput[login.visibleIdx].value;
-            login.passwordStep1Input[login.visibleIdx].value = "";
-            login.OnLoginButtonPressed();
-            Assert.True(AccountsTests.RunUntil(() => social.m_nUserID != 0 && !social.m_bLoggingInOutInProgress
-                && ReferenceManagerEditor.Instance != null && ReferenceManagerEditor.Instance.hasStarted));
+            LogInAgain();
             for (int i = 0; i < 30; i++) Engine.Step(0.02f);
             DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
             for (int i = 0; i < 30; i++) Engine.Step(0.02f);
@@ -356,8 +342,8 @@ namespace Program.Tests
                 Assert.Same(first.GetComponent<GFGear>(), gears.poweredGear);
                 Assert.True(first.GetComponent<ViewShape>().IsGear);
 
-                editor.selectedShapes.Clear();
-                editor.selectedShapes.Add(first);
+                editor.DeselectAllShapes();
+                editor.SelectOrDeselectShape(first, false, false, true); // a click on it
                 editor.DeleteShape(true, false, false);
                 for (int i = 0; i < 5; i++) Engine.Step(0.02f);
                 Assert.Equal(new[] { second.GetComponent<GFGear>() }, gears.currentGearList);
