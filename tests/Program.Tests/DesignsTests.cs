@@ -20,7 +20,6 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 editor.AddShape("", "cube", new Vector3(10, 0, 0));
                 editor.AddShape("", "cube", new Vector3(-10, 0, 0));
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
@@ -173,7 +172,6 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 GameObject own = editor.AddShape("", "cube", new Vector3(0, 0, 0));
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
 
@@ -268,9 +266,8 @@ namespace Program.Tests
             EditorTests.NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
-                ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                DesignManager.Instance.ownerOfCurrentDesign = true; // what ConfigureEditor sets for a new design (its panels are scene art)
-                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                ShapeManager editor = EditorTests.OpenEditor(server.Address); // the home menu's create: a new design of the user's
+                Assert.True(DesignManager.Instance.ownerOfCurrentDesign);
                 editor.AddShape("", "cube", new Vector3(10, 0, 0));
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
 

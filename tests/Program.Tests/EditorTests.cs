@@ -209,7 +209,6 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = OpenEditor(server.Address);
-                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 Assert.NotNull(editor.AddShape("", "cube", new Vector3(10, 0, 0)));
                 Assert.NotNull(editor.AddShape("", "cube", new Vector3(-10, 0, 0)));
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
@@ -242,7 +241,6 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = OpenEditor(server.Address);
-                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 PaletteColor green = ReferenceManagerStart.Instance.paletteButtons[1], blue = ReferenceManagerStart.Instance.paletteButtons[2];
                 DesignManager.Instance.ChangeColour(green); // the palette swatch's click
 
@@ -295,7 +293,6 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = OpenEditor(server.Address);
-                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 ShapeEditor drawer = ShapeEditor.Instance;
                 UICamera.Notify(ShapePanelManager.Instance.drawButton.gameObject, "OnClick", null);
                 Assert.True(ShapeEditor.IsShapeEditorEnabled);
@@ -456,7 +453,6 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = OpenEditor(server.Address);
-                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 GameObject block = editor.AddShape("", "cube", new Vector3(0, 0, 0));
                 GameObject hole = editor.AddShape("", "cube", new Vector3(0.25f, 0, 0));
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
