@@ -234,6 +234,18 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void EditorStepsKeptInASavedDesignReadBackAsTheSameActions()
+        {
+            var design = new DesignInfo { globalUID = "steps", designType = EnuDesignType.Shaper };
+            var actions = new[] { UndoRedoType.TransformShape, UndoRedoType.ShapeChangeMatcap, UndoRedoType.CreateBooleanMesh, UndoRedoType.mergeShapes, UndoRedoType.uiCopyShape };
+            foreach (UndoRedoType action in actions) design.undoList.Add(new DataModelUndoHistory { actionType = action });
+
+            var read = new DesignInfo();
+            Assert.True(read.Deserialize(design.Serialize()));
+            Assert.Equal(actions, read.undoList.Select(step => step.actionType));
+        }
+
+        [Fact]
         public void ShapeAddedWhileAPaletteColourIsPickedTakesThatColour()
         {
             Engine.Reset();
