@@ -21,18 +21,6 @@ namespace Program.Tests
             return Application.dataRoot;
         }
 
-        // Runs a coroutine and the enumerators it yields to the end, as the frame loop would.
-        static void Run(System.Collections.IEnumerator routine)
-        {
-            while (routine.MoveNext())
-            {
-                if (routine.Current is System.Collections.IEnumerator nested)
-                {
-                    Run(nested);
-                }
-            }
-        }
-
         static MeshFilter Triangle(string name, Vector3 position)
         {
             var go = new GameObject(name);
@@ -151,42 +139,47 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void LocalMeshesLoadIntoMeshManagerAndBecomeShapeMeshes()
+        public void MeshKeptInTheUsersFolderLoadsAtTheLoginAndAShapeTakesIt()
         {
             Engine.Reset();
             NewDataRoot();
-            MakerAssets.PATH_MESHES = Application.persistentDataPath + "/Meshes/";
-            Directory.CreateDirectory(MakerAssets.PATH_MESHES);
-            var saved = new DataModelMesh
+            using (var server = new GameServer.Server().Start())
             {
-                uniqueID = "drawn-1",
-                meshName = "Star",
-                meshType = MeshType.Shape,
-                vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) },
-                triangles = new[] { 0, 1, 2 },
-                uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1) },
-            };
-            saved.Save(true, true, false, false);
+                ShapeManager editor = OpenEditor(server.Address);
+                var saved = new DataModelMesh
+                {
+                    uniqueID = "drawn-1",
+                    meshName = "Star",
+                    meshType = MeshType.Shape,
+                    vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0) },
+                    triangles = new[] { 0, 1, 2 },
+                    uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1) },
+                };
+                saved.Save(true, true, false, false); // in the user's mesh folder
 
-            // The two managers as the splash scene holds them, woken but not started (MakerAssets'
-            // Start needs the server settings); the load runs as MakerAssets.LoadLocalContent starts it.
-            var root = new GameObject("managers");
-            var assets = root.AddComponent<MakerAssets>();
-            var meshes = root.AddComponent<MeshManager>();
-            assets.isLoadingLocalMeshes = true;
-            Run(meshes.LoadLocalMeshes());
-            Assert.False(assets.isLoadingLocalMeshes);
+                LogInAgain();
+                MeshManager meshes = MeshManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => meshes.GetMeshData("drawn-1") != null && !MakerAssets.Instance.isLoadingLocalMeshes));
+                Assert.True(meshes.IsMeshFileAvailable("drawn-1"));
+                GameObject shape = editor.AddShape("", "drawn-1", Vector3.zero);
+                Assert.Equal(saved.vertices, shape.GetComponent<MeshFilter>().sharedMesh.vertices);
+                Assert.Equal(saved.triangles, shape.GetComponent<MeshFilter>().sharedMesh.triangles);
+            }
+        }
 
-            DataModelMesh record = meshes.GetMeshData("drawn-1");
-            Assert.NotNull(record);
-            Assert.True(meshes.IsMeshFileAvailable("drawn-1"));
-            Assert.Equal(1, meshes.GetNumMeshesNotOnServer());
-
-            var shape = new GameObject("shape");
-            Mesh shown = meshes.GenerateMesh(shape, record, true);
-            Assert.Equal(saved.vertices, shown.vertices);
-            Assert.Equal(saved.triangles, shown.triangles);
-            Assert.Same(shown, shape.GetComponent<MeshFilter>().sharedMesh);
+        // The user logs in again from the login screen, with the name made there and no password.
+        static void LogInAgain()
+        {
+            var login = LoginManager.Instance;
+            var social = SocialManager.Instance;
+            social.m_nUserID = 0;
+            social.m_sSessionToken = "";
+            social.m_bIsLoggedIn = false;
+            login.existingUsernameInputStep1[login.visibleIdx].value = login.newUsernameInput[login.visibleIdx].value;
+            login.passwordStep1Input[login.visibleIdx].value = "";
+            login.OnLoginButtonPressed();
+            Assert.True(AccountsTests.RunUntil(() => social.m_nUserID != 0 && !social.m_bLoggingInOutInProgress
+                && ReferenceManagerEditor.Instance != null && ReferenceManagerEditor.Instance.hasStarted));
         }
 
         // The editor as the user opens it: the game started, an account made and logged in with from the
@@ -201,14 +194,7 @@ namespace Program.Tests
             login.newUsernameInput[login.visibleIdx].value = "Editor" + Guid.NewGuid().ToString("N").Substring(0, 8);
             login.SubmitNewUsername();
             Assert.True(AccountsTests.RunUntil(() => social.m_nUserID != 0 && !social.m_bLoggingInOutInProgress));
-            social.m_nUserID = 0;
-            social.m_sSessionToken = "";
-            social.m_bIsLoggedIn = false;
-            login.existingUsernameInputStep1[login.visibleIdx].value = login.newUsernameInput[login.visibleIdx].value;
-            login.passwordStep1Input[login.visibleIdx].value = "";
-            login.OnLoginButtonPressed();
-            Assert.True(AccountsTests.RunUntil(() => social.m_nUserID != 0 && !social.m_bLoggingInOutInProgress
-                && ReferenceManagerEditor.Instance != null && ReferenceManagerEditor.Instance.hasStarted));
+            LogInAgain();
             for (int i = 0; i < 30; i++) Engine.Step(0.02f);
             DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
             for (int i = 0; i < 30; i++) Engine.Step(0.02f);
@@ -223,7 +209,6 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = OpenEditor(server.Address);
-                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 Assert.NotNull(editor.AddShape("", "cube", new Vector3(10, 0, 0)));
                 Assert.NotNull(editor.AddShape("", "cube", new Vector3(-10, 0, 0)));
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
@@ -249,6 +234,18 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void EditorStepsKeptInASavedDesignReadBackAsTheSameActions()
+        {
+            var design = new DesignInfo { globalUID = "steps", designType = EnuDesignType.Shaper };
+            var actions = new[] { UndoRedoType.TransformShape, UndoRedoType.ShapeChangeMatcap, UndoRedoType.CreateBooleanMesh, UndoRedoType.mergeShapes, UndoRedoType.uiCopyShape };
+            foreach (UndoRedoType action in actions) design.undoList.Add(new DataModelUndoHistory { actionType = action });
+
+            var read = new DesignInfo();
+            Assert.True(read.Deserialize(design.Serialize()));
+            Assert.Equal(actions, read.undoList.Select(step => step.actionType));
+        }
+
+        [Fact]
         public void ShapeAddedWhileAPaletteColourIsPickedTakesThatColour()
         {
             Engine.Reset();
@@ -256,7 +253,6 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = OpenEditor(server.Address);
-                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 PaletteColor green = ReferenceManagerStart.Instance.paletteButtons[1], blue = ReferenceManagerStart.Instance.paletteButtons[2];
                 DesignManager.Instance.ChangeColour(green); // the palette swatch's click
 
@@ -309,7 +305,6 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = OpenEditor(server.Address);
-                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 ShapeEditor drawer = ShapeEditor.Instance;
                 UICamera.Notify(ShapePanelManager.Instance.drawButton.gameObject, "OnClick", null);
                 Assert.True(ShapeEditor.IsShapeEditorEnabled);
@@ -356,8 +351,8 @@ namespace Program.Tests
                 Assert.Same(first.GetComponent<GFGear>(), gears.poweredGear);
                 Assert.True(first.GetComponent<ViewShape>().IsGear);
 
-                editor.selectedShapes.Clear();
-                editor.selectedShapes.Add(first);
+                editor.DeselectAllShapes();
+                editor.SelectOrDeselectShape(first, false, false, true); // a click on it
                 editor.DeleteShape(true, false, false);
                 for (int i = 0; i < 5; i++) Engine.Step(0.02f);
                 Assert.Equal(new[] { second.GetComponent<GFGear>() }, gears.currentGearList);
@@ -470,7 +465,6 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = OpenEditor(server.Address);
-                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 GameObject block = editor.AddShape("", "cube", new Vector3(0, 0, 0));
                 GameObject hole = editor.AddShape("", "cube", new Vector3(0.25f, 0, 0));
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
@@ -489,6 +483,35 @@ namespace Program.Tests
                 Assert.True(File.Exists(MakerAssets.PATH_MESHES + meshUid + ".msh"));
                 Assert.True(block.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
                 Assert.True(hole.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
+            }
+        }
+
+        [Fact]
+        public void DesignHoldingAUnionWhoseMeshIsNotOnThisMachineIsRebuiltAsOneSolidOfBothShapes()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address);
+                // Another user's design: two cubes joined by a union (the first is its master), the joined mesh not sent.
+                var design = new DesignInfo { globalUID = "joined", title = "Joined", authorID = 99, designType = EnuDesignType.Shaper };
+                DataModelShape master = DataModelShape.CreateShape("cube", "", Vector3.zero, Vector3.one, 501), other = DataModelShape.CreateShape("cube", "", new Vector3(5, 0, 0), Vector3.one, 502);
+                master.AddModifier(ModifierType.Union);
+                DataModelShape joined = DataModelShape.CreateShape("joined-mesh", "", Vector3.zero, Vector3.one, 503);
+                joined.modelBase.createdByShapes = new System.Collections.Generic.List<int> { 501, 502 };
+                joined.modelBase.booleanMaster = 501;
+                foreach (DataModelShape shape in new[] { master, other, joined }) { shape.modelBase.wasMergedByBoolean = shape != joined; design.shapeList.Add(shape); }
+
+                editor.LoadDesign(design, null, null, EnuDesignType.Shaper, false, false);
+                editor.StartCoroutine(editor.FillCanvas(null));
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+
+                ViewShape result = editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).Single(v => !v.dataModelShape.modelBase.wasMergedByBoolean);
+                Assert.NotNull(MeshManager.Instance.GetMeshData(result.dataModelShape.modelBase.meshUID));
+                Bounds both = result.GetComponent<MeshFilter>().sharedMesh.bounds;
+                Assert.Equal(15, both.size.x, 1);
+                Assert.Equal(10, both.size.y, 1);
             }
         }
 
@@ -802,12 +825,52 @@ namespace Program.Tests
                 Assert.Equal(0, matcap(cylinder));
                 Assert.Equal(2, ReferenceManagerStart.Instance.currentColor.GetComponent<PaletteColor>().matcap);
                 Assert.Equal(undos + 1, editor.shapeCanvas.undoStates.Count);
+                // Undo takes the material back off, redo puts it on again.
+                editor.Undo();
+                Assert.Equal(0, matcap(cube));
+                editor.Redo();
+                Assert.Equal(2, matcap(cube));
 
                 // A shape added next takes the chosen material; the plain button (no texture) takes it off the selection.
                 GameObject added = editor.AddShape("", "pyramid", new Vector3(0, 0, 20));
                 Assert.Equal(2, matcap(added));
                 DesignManager.Instance.ChangeMatcap(DesignManager.Instance.matcapButtons[0].GetComponentInChildren<UITexture>());
                 Assert.Equal(0, matcap(cube));
+            }
+        }
+
+        // A left click at a point of the scene, as the editor camera sees it.
+        static void Click(Vector3 world)
+        {
+            Input.mousePosition = ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(world);
+            Input.SetMouseButton(0, true);
+            Engine.Step(0.02f);
+            Input.SetMouseButton(0, false);
+            for (int i = 0; i < 3; i++) Engine.Step(0.02f);
+        }
+
+        [Fact]
+        public void SnapIconThenAClickOnAnotherShapeSnapsTheSelectionOntoItAndUndoTakesItBack()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                Vector3 start = cube.transform.position;
+                int undos = editor.shapeCanvas.undoStates.Count;
+                editor.ToggleSnapping(); // the menu's snapping icon
+                Assert.True(editor.SnappingActive);
+                Assert.False(cube.GetComponent<Renderer>().bounds.Intersects(cylinder.GetComponent<Renderer>().bounds));
+
+                Click(cylinder.transform.position); // the surface that the cube snaps to
+                Assert.False(editor.SnappingActive);
+                Assert.True(cube.GetComponent<Renderer>().bounds.Intersects(cylinder.GetComponent<Renderer>().bounds));
+                Assert.Equal(new Vector3(20, 0, 0), cylinder.transform.position);
+                Assert.Equal(undos + 1, editor.shapeCanvas.undoStates.Count);
+                editor.Undo();
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                Assert.Equal(start, cube.transform.position);
             }
         }
 }
