@@ -77,7 +77,7 @@ namespace Player
             ["ReferenceManagerEditor.voxelObject"] = new[] { "PicaVoxel.Volume" },
             // A hero is animated, and its model is a child with a skinned renderer (Hero.Clear renames it "Base") and a collider.
             ["Hero"] = new[] { "Animator" },
-            ["Hero.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
+            ["Hero.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider", "MeshCollider" },
             ["MECharacter"] = new[] { "Animator" },
             ["MECharacter.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
             ["HeroEditor.heroFinishPanel/finishButton"] = new[] { "UIButton" },
@@ -165,6 +165,9 @@ namespace Player
             ["ReplayLearnUIUnit.learnBoxAnimator"] = new[] { "UISprite" },
             ["ReplayLearnUIUnit.learnBoxAnimator/border"] = new[] { "UISprite" },
             ["ReplayLearnUIUnit.learnBoxAnimator/Sprite"] = new[] { "UISprite" },
+            // The editor's view cube turns with the camera; a list's scroll view clips it with its panel.
+            ["ReferenceManagerSplash.cameraCubeController"] = new[] { "CameraCubeController" },
+            ["InfiniteScroll.scrollView"] = new[] { "UIPanel" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
@@ -278,6 +281,20 @@ namespace Player
                         var button = Child(hero.skinButtonParent.gameObject, "Skin" + skin);
                         Child(button, "Colour").AddComponent<UISprite>().color = Opaque(skin);
                     }
+                // The part list is its own wrap content: its rows are part buttons (each over its border), its other parts lie beside it.
+                var parts = hero.partScroller;
+                if (parts.GetComponentInChildren<HeroPartButton>(true) == null)
+                {
+                    UnityEngine.Object.DestroyImmediate(parts.wrapContent.gameObject);
+                    foreach (var other in parts.transform.Cast<Transform>().ToArray()) other.SetParent(parts.transform.parent, false);
+                    parts.wrapContent = parts.gameObject.AddComponent<UIWrapContent>();
+                    for (int i = 0; i < 8; i++)
+                    {
+                        var row = Child(parts.gameObject, "Part" + i);
+                        Child(row, "Border").AddComponent<UISprite>();
+                        Engine.FillSerializedFields(row.AddComponent<HeroPartButton>(), 1);
+                    }
+                }
             }
             // The two characters of the scene: each is a user of the server's character list, with its dialogue file.
             if (c is IsoWorld) SetCharacter(((IsoWorld)c).missionMakerCharacter, MissionMakerId, "missionMaker");
@@ -438,6 +455,17 @@ namespace Player
                 report.optionsScreen.buttonNext.AddComponent<UIButton>();
                 report.optionsScreen.buttonNext.AddComponent<UIButtonScale>();
             }
+            // The info and yes/no popups' left and right buttons answer through the popup's own handlers (EventManager.ClosePopup);
+            // their "don't ask again" toggle shows only when asked for.
+            if (popups != null)
+                foreach (var popup in new[] { popups.popupInfoPrefab, popups.popupInfo2RowPrefab }.Select(p => p.GetComponent<SimplePopup>()))
+                    foreach (var (button, side) in new[] { (popup.buttonLeft, "Left"), (popup.buttonRight, "Right") })
+                        if (button.GetComponent<EventManager>() == null)
+                        {
+                            button.name = "Button (" + side + ")";
+                            Button(button.gameObject, EventManager.enuClickType.ClosePopup).objectToUse = popup.gameObject;
+                            popup.toggle.gameObject.SetActive(false);
+                        }
             // The notification types that the in-app banner shows, the message centre's groups (group 0:
             // comments) and its list's rows.
             var notifications = c as NotificationsManager;

@@ -74,6 +74,7 @@ namespace GameServer
                 case "GetShouldCensor": return Reply(1, "censor", false);
             }
             if (CharacterMethods.Contains(method)) return Characters(method, f);
+            if (HeroMethods.Contains(method)) return Hero(method, f);
             if (SettingsMethods.Contains(method)) return Settings(method, f);
             if (AccountMethods.Contains(method)) return Account(method, f);
             if (PrintMethods.Contains(method)) return Print(method, f);
@@ -193,6 +194,7 @@ namespace GameServer
                 if (f.ContainsKey(key)) d[key] = f[key];
             d["ModificationDate"] = Now;
             d["bg_color"] = Get(f, "bgColor", d.ContainsKey("bg_color") ? d["bg_color"] : "");
+            if (Get(f, "MeshUid") != "") SaveDesignPart(user, uid, f);
             RequestProducts(uid);
             return Reply(1, "DesignUID", uid);
         }

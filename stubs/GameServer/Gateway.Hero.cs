@@ -1,0 +1,37 @@
+// Plain stand-in of the game's server, continued: the hero editor's own parts. A part made in the editor is saved
+// as its design, which names the part's mesh (MeshUid); the part is offered in its slot as that design, and when its
+// maker deletes it, it goes with that design.
+using System.Collections.Generic;
+
+namespace GameServer
+{
+    public sealed partial class Gateway
+    {
+        static readonly HashSet<string> HeroMethods = new HashSet<string> { "DeleteMeshAndAssociatedDesign" };
+
+        // The part of a design saved with its mesh's uid: a mesh of the design's type, name and price, made from that design.
+        void SaveDesignPart(User user, string design, Dictionary<string, string> f)
+        {
+            var uid = Get(f, "MeshUid");
+            if (meshes.ContainsKey(uid)) { meshes[uid]["design_uid"] = design; return; }
+            meshes[uid] = new Dictionary<string, string> { { "MeshUID", uid }, { "DisplayName", Get(f, "DisplayName") }, { "description", Get(f, "Description") },
+                { "IsPublic", "t" }, { "OwnerUID", user.id.ToString() }, { "OwnerName", user.name }, { "type", Get(f, "Type", "0") },
+                { "ModificationDate", Now }, { "Tags", Get(f, "Tags") }, { "cost", Get(f, "Cost", "0") }, { "design_uid", design } };
+            files["meshes/" + uid + ".msh"] = new byte[0];
+        }
+
+        Dictionary<string, object> Hero(string method, Dictionary<string, string> f)
+        {
+            var user = Authenticated(f);
+            if (user == null) return Reply(-1, "msg", "Invalid token");
+            var uid = Get(f, "meshUid");
+            Dictionary<string, string> mesh;
+            if (!meshes.TryGetValue(uid, out mesh) || mesh["OwnerUID"] != user.id.ToString()) return Reply(0, "MeshUID", uid, "msg", "Mesh not found");
+            meshes.Remove(uid);
+            files.Remove("meshes/" + uid + ".msh");
+            var design = mesh["design_uid"];
+            if (design == "" || !designs.Remove(design)) return Reply(1, "MeshUID", uid);
+            return Reply(1, "MeshUID", uid, "DesignUID", design);
+        }
+    }
+}
