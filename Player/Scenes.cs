@@ -263,7 +263,7 @@ namespace Player
                 }
             }
             // The hero editor's palette: ten hair colours, one a preset button ("Preset (n)", its tick hidden), and
-            // the skin buttons, each showing its colour on its first child.
+            // the skin buttons (selectable), each showing its colour on its first child.
             var hero = c as HeroEditor;
             if (hero != null)
             {
@@ -279,6 +279,7 @@ namespace Player
                     foreach (var skin in new[] { "F5D0B0", "E0AC80", "C68642", "8D5524", "5C3A1E" })
                     {
                         var button = Child(hero.skinButtonParent.gameObject, "Skin" + skin);
+                        button.AddComponent<UIButtonSelectable>();
                         Child(button, "Colour").AddComponent<UISprite>().color = Opaque(skin);
                     }
                 // The part list is its own wrap content: its rows are part buttons (each over its border), its other parts lie beside it.

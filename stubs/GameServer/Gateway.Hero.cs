@@ -1,13 +1,13 @@
 // Plain stand-in of the game's server, continued: the hero editor's own parts. A part made in the editor is saved
 // as its design, which names the part's mesh (MeshUid); the part is offered in its slot as that design, and when its
-// maker deletes it, it goes with that design.
+// maker deletes it, it goes with that design. A worn look's parts are asked for by uid.
 using System.Collections.Generic;
 
 namespace GameServer
 {
     public sealed partial class Gateway
     {
-        static readonly HashSet<string> HeroMethods = new HashSet<string> { "DeleteMeshAndAssociatedDesign" };
+        static readonly HashSet<string> HeroMethods = new HashSet<string> { "DeleteMeshAndAssociatedDesign", "GetBasicMeshInfo" };
 
         // The part of a design saved with its mesh's uid: a mesh of the design's type, name and price, made from that design.
         void SaveDesignPart(User user, string design, Dictionary<string, string> f)
@@ -22,6 +22,8 @@ namespace GameServer
 
         Dictionary<string, object> Hero(string method, Dictionary<string, string> f)
         {
+            // The rows of meshes asked for by uid (a worn look's parts).
+            if (method == "GetBasicMeshInfo") return MeshRows(Get(f, "meshIds"));
             var user = Authenticated(f);
             if (user == null) return Reply(-1, "msg", "Invalid token");
             var uid = Get(f, "meshUid");

@@ -26,32 +26,41 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !login.inLoginProcess && DesignManager.Instance.GetUserHero() != null));
         }
 
+        /// <summary>The user's hero, opened again from the profile's hero button.</summary>
+        static HeroEditor OpenHeroFromTheProfile()
+        {
+            UserSettings.Instance.OnShowHeroClicked();
+            Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
+            return HeroEditor.Instance;
+        }
+
+        /// <summary>The nose tab's make button opens the shape editor on a new nose: a cube, then save with a name and a price.</summary>
+        static DataModelMesh MakeNose(HeroEditor editor, string name, int price)
+        {
+            editor.SlotSelected("Nose");
+            editor.MakeButtonPressed();
+            Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.HeroNose));
+            ShapeManager.Instance.AddAndSelectShape(new Vector3(0, 0, 0), "cube");
+            editor.SavePartPressed();
+            Assert.True(editor.meshTitlePanel.activeSelf);
+            editor.meshTitleInput.value = name;
+            for (int i = 0; i < price; i++) editor.PlusPriceButtonPressed();
+            editor.CompleteNewPart();
+            Hero hero = ReferenceManagerSplash.Instance.editorHero;
+            Assert.True(AccountsTests.RunUntil(() => editor.meshesBySlot[MeshType.Nose].Any(m => m.meshName == name)
+                && hero.noseTransform.GetComponentInChildren<HeroPart>() != null && !editor.inPartSubedit));
+            return editor.meshesBySlot[MeshType.Nose].First(m => m.meshName == name);
+        }
+
         [Fact]
         public void PartMadeInTheEditorIsWornWithItsPriceThenDeleted()
         {
             using (var server = new GameServer.Server().Start())
             {
-                // A new user's hero, opened again from the profile's hero button.
                 NewUserWithAHero(server, "PartMaker");
-                UserSettings.Instance.OnShowHeroClicked();
-                HeroEditor editor = HeroEditor.Instance;
+                HeroEditor editor = OpenHeroFromTheProfile();
                 Hero hero = ReferenceManagerSplash.Instance.editorHero;
-                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
-
-                // The nose tab's make button opens the shape editor on a new nose; a cube, then save with a name and a price of 2.
-                editor.SlotSelected("Nose");
-                editor.MakeButtonPressed();
-                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.HeroNose));
-                ShapeManager.Instance.AddAndSelectShape(new Vector3(0, 0, 0), "cube");
-                editor.SavePartPressed();
-                Assert.True(editor.meshTitlePanel.activeSelf);
-                editor.meshTitleInput.value = "Button nose";
-                editor.PlusPriceButtonPressed();
-                editor.PlusPriceButtonPressed();
-                editor.CompleteNewPart();
-                Assert.True(AccountsTests.RunUntil(() => editor.meshesBySlot[MeshType.Nose].Any(m => m.meshName == "Button nose")
-                    && hero.noseTransform.GetComponentInChildren<HeroPart>() != null));
-                DataModelMesh part = editor.meshesBySlot[MeshType.Nose].First(m => m.meshName == "Button nose");
+                DataModelMesh part = MakeNose(editor, "Button nose", 2);
                 Assert.Equal(2, part.cost);
                 Assert.Equal(part.uniqueID, hero.noseTransform.GetComponentInChildren<HeroPart>().meshUid);
                 DesignInfo design = DesignManager.Instance.GetDesign(part.designUid);
@@ -67,6 +76,41 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => MeshManager.Instance.GetMeshData(part.uniqueID) == null && !DesignManager.Instance.ownedDesigns.ContainsKey(design.globalUID)));
                 Assert.DoesNotContain(part, editor.meshesBySlot[MeshType.Nose]);
                 Assert.Null(hero.noseTransform.GetComponentInChildren<HeroPart>());
+            }
+        }
+
+        [Fact]
+        public void LookWithTheUsersOwnPartKeepsACopyOfItAndIsWornAgain()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                NewUserWithAHero(server, "LookMaker");
+                HeroEditor editor = OpenHeroFromTheProfile();
+                Hero hero = ReferenceManagerSplash.Instance.editorHero;
+                DataModelMesh part = MakeNose(editor, "Red nose", 3);
+
+                // The look panel's save, a name, then its next button: the look holds a read-only copy of the part, priced as it.
+                editor.SaveThisLookPressed();
+                HeroLookSavePanelUI panel = editor.HeroLookSavePanelUI;
+                panel.designNameInput.value = "Clown";
+                Engine.Step();
+                EventDelegate.Execute(panel.GetComponentsInChildren<UIButton>(true).First(b => b.name == "_nextBtn").onClick);
+                Assert.True(AccountsTests.RunUntil(() => !editor.savingLook && editor.meshesBySlot[MeshType.HeroLook].Any(m => m.meshName == "Clown")));
+                DataModelMesh look = editor.meshesBySlot[MeshType.HeroLook].First(m => m.meshName == "Clown");
+                string copy = DesignManager.Instance.GetDesign(look.designUid).heroData.parts.Single().meshUID;
+                Assert.NotEqual(part.uniqueID, copy);
+                DesignInfo copyDesign = DesignManager.Instance.ownedDesigns.Values.Single(d => d.meshUid == copy);
+                Assert.True(copyDesign.readOnly);
+                Assert.Equal(3, copyDesign.cost);
+                Assert.Equal("Red nose", copyDesign.parentTitle);
+                Assert.True(AccountsTests.RunUntil(() => copyDesign.isSynced));
+
+                // The nose taken off, the look worn again brings back the copy.
+                editor.SelectPartFromHeroEditor(MeshType.Nose, "clear");
+                Assert.True(AccountsTests.RunUntil(() => hero.noseTransform.GetComponentInChildren<HeroPart>() == null));
+                editor.SelectPartFromHeroEditor(MeshType.HeroLook, look.uniqueID);
+                Assert.True(AccountsTests.RunUntil(() => hero.noseTransform.GetComponentInChildren<HeroPart>() != null));
+                Assert.Equal(copy, hero.noseTransform.GetComponentInChildren<HeroPart>().meshUid);
             }
         }
     }
