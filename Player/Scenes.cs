@@ -447,6 +447,8 @@ namespace Player
                 Button(page.authorPicture.gameObject, EventManager.enuClickType.ShowUserPopup).objectToUse = PopupManager.Instance.userPopup;
                 Button(Child(page.moreButtonPopout.gameObject, "Button (ReportDesign)"), EventManager.enuClickType.ShowTextInputPopup);
             }
+            // The page's customise button, named as a design load's receiver is checked (DesignManager.RetryLoadingDesign).
+            if (page != null) page.customiseButtonSmall.name = "Button (Customise)";
             var popups = c as PopupManager;
             if (popups != null && popups.reportDesignPrefab.GetComponent<ReportPopup>() == null)
             {

@@ -214,7 +214,7 @@ namespace GameServer
                 copy["CreationDate"] = copy["ModificationDate"] = Now;
                 designs[newUid] = copy;
             }
-            return Reply(1, "newUID", newUid, "originalUID", original, "tokens", user.tokens.ToString());
+            return WithBoughtLook(user, f, original, Reply(1, "newUID", newUid, "originalUID", original, "tokens", user.tokens.ToString()));
         }
 
         Dictionary<string, object> Submit(User user, Dictionary<string, string> f)

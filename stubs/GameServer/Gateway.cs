@@ -190,7 +190,7 @@ namespace GameServer
             if (d == null)
                 designs[uid] = d = new Dictionary<string, string> { { "DesignUID", uid }, { "OwnerUID", user.id.ToString() }, { "OwnerName", user.name },
                     { "CreationDate", Now }, { "Likes", "0" }, { "ViewCount", "0" }, { "Comments", "0" }, { "PictureUrl", "" }, { "ThumbnailUrl", "" } };
-            foreach (var key in new[] { "DisplayName", "Description", "ParentUID", "BaseParentUID", "Type", "Tags", "OtherData", "MeshesUsed", "Data", "CameraData", "IsShared", "HasReplayData", "readOnly", "Cost", "IsCustomisable" })
+            foreach (var key in new[] { "DisplayName", "Description", "ParentUID", "BaseParentUID", "Type", "Tags", "OtherData", "MeshesUsed", "Data", "CameraData", "IsShared", "HasReplayData", "readOnly", "Cost", "IsCustomisable", "MeshUid" })
                 if (f.ContainsKey(key)) d[key] = f[key];
             d["ModificationDate"] = Now;
             d["bg_color"] = Get(f, "bgColor", d.ContainsKey("bg_color") ? d["bg_color"] : "");
@@ -201,7 +201,7 @@ namespace GameServer
 
         static Dictionary<string, object> Row(Dictionary<string, string> d)
         {
-            return new Dictionary<string, object> {
+            var row = new Dictionary<string, object> {
                 { "DesignUID", d["DesignUID"] }, { "DisplayName", Get(d, "DisplayName") }, { "Description", Get(d, "Description") },
                 { "OwnerUID", d["OwnerUID"] }, { "OwnerName", d["OwnerName"] }, { "Type", Get(d, "Type", "0") },
                 { "CreationDate", d["CreationDate"] }, { "ModificationDate", d["ModificationDate"] }, { "ParentUID", Get(d, "ParentUID") },
@@ -209,6 +209,9 @@ namespace GameServer
                 { "Comments", d["Comments"] }, { "language_code", "en" }, { "cost", Get(d, "Cost", "0") }, { "bg_color", Get(d, "bg_color") },
                 { "HasReplayData", Get(d, "HasReplayData") == "True" ? "t" : "f" }, { "read_only", Get(d, "readOnly") == "True" ? "t" : "f" },
                 { "IsShared", Get(d, "IsShared") }, { "IsCustomisable", Get(d, "IsCustomisable") == "True" ? "t" : "f" } };
+            // A hero part's or look's design names its mesh.
+            if (Get(d, "MeshUid") != "") row["mesh_uid"] = d["MeshUid"];
+            return row;
         }
 
         Dictionary<string, object> OwnedDesigns(User user)

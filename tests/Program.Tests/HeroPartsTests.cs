@@ -52,6 +52,18 @@ namespace Program.Tests
             return editor.meshesBySlot[MeshType.Nose].First(m => m.meshName == name);
         }
 
+        /// <summary>The look panel's save, a name, then its next button.</summary>
+        static DataModelMesh SaveLook(HeroEditor editor, string name)
+        {
+            editor.SaveThisLookPressed();
+            HeroLookSavePanelUI panel = editor.HeroLookSavePanelUI;
+            panel.designNameInput.value = name;
+            Engine.Step();
+            EventDelegate.Execute(panel.GetComponentsInChildren<UIButton>(true).First(b => b.name == "_nextBtn").onClick);
+            Assert.True(AccountsTests.RunUntil(() => !editor.savingLook && editor.meshesBySlot[MeshType.HeroLook].Any(m => m.meshName == name)));
+            return editor.meshesBySlot[MeshType.HeroLook].First(m => m.meshName == name);
+        }
+
         [Fact]
         public void PartMadeInTheEditorIsWornWithItsPriceThenDeleted()
         {
@@ -89,14 +101,8 @@ namespace Program.Tests
                 Hero hero = ReferenceManagerSplash.Instance.editorHero;
                 DataModelMesh part = MakeNose(editor, "Red nose", 3);
 
-                // The look panel's save, a name, then its next button: the look holds a read-only copy of the part, priced as it.
-                editor.SaveThisLookPressed();
-                HeroLookSavePanelUI panel = editor.HeroLookSavePanelUI;
-                panel.designNameInput.value = "Clown";
-                Engine.Step();
-                EventDelegate.Execute(panel.GetComponentsInChildren<UIButton>(true).First(b => b.name == "_nextBtn").onClick);
-                Assert.True(AccountsTests.RunUntil(() => !editor.savingLook && editor.meshesBySlot[MeshType.HeroLook].Any(m => m.meshName == "Clown")));
-                DataModelMesh look = editor.meshesBySlot[MeshType.HeroLook].First(m => m.meshName == "Clown");
+                // The look holds a read-only copy of the part, priced as it.
+                DataModelMesh look = SaveLook(editor, "Clown");
                 string copy = DesignManager.Instance.GetDesign(look.designUid).heroData.parts.Single().meshUID;
                 Assert.NotEqual(part.uniqueID, copy);
                 DesignInfo copyDesign = DesignManager.Instance.ownedDesigns.Values.Single(d => d.meshUid == copy);
@@ -111,6 +117,40 @@ namespace Program.Tests
                 editor.SelectPartFromHeroEditor(MeshType.HeroLook, look.uniqueID);
                 Assert.True(AccountsTests.RunUntil(() => hero.noseTransform.GetComponentInChildren<HeroPart>() != null));
                 Assert.Equal(copy, hero.noseTransform.GetComponentInChildren<HeroPart>().meshUid);
+            }
+        }
+
+        [Fact]
+        public void LookOfAnotherUserOpenedFromTheGalleryIsBoughtInTheEditorAndWorn()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // A's free look, with A's own part.
+                NewUserWithAHero(server, "LookSeller");
+                HeroEditor editor = OpenHeroFromTheProfile();
+                MakeNose(editor, "Gold nose", 0);
+                DesignInfo look = DesignManager.Instance.GetDesign(SaveLook(editor, "Gold").designUid);
+                Assert.True(AccountsTests.RunUntil(() => look.isSynced));
+                string copy = look.heroData.parts.Single().meshUID;
+
+                // B opens it from the gallery: the editor's curator offers it; its buy button buys it, then B wears it.
+                NewUserWithAHero(server, "LookBuyer");
+                var dm = DesignManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+                if (dm.buttonMyDesigns.isSelected) dm.buttonMyDesigns.OnClick();
+                dm.ChangeGallery(dm.buttonGallery);
+                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+                Assert.True(AccountsTests.RunUntil(() => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == look.globalUID)));
+                tiles.First(t => t.designInfo != null && t.designInfo.globalUID == look.globalUID).gameObject.SendMessage("OnClick");
+                SelectedGalleryItem.Instance.OpenDesign();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.HeroLook
+                    && dm.buyDesignControls.activeSelf));
+                dm.PurchaseActiveDesign();
+                Assert.True(AccountsTests.RunUntil(() => dm.wearItNowButton.activeSelf && !dm.wearItNowLoadingIndicator.activeSelf));
+                DesignInfo bought = DesignManager.Instance.ownedDesigns.Values.Single(d => d.designType == EnuDesignType.HeroLook);
+                Assert.Equal(look.globalUID, bought.parentUID);
+                HeroEditor.Instance.WearItNowButtonClicked();
+                Assert.Equal(copy, DesignManager.Instance.GetUserHero().heroData.parts.Single().meshUID);
             }
         }
     }
