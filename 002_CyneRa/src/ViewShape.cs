@@ -296,6 +296,8 @@ public class ViewShape : MonoBehaviour
 			// Shapes.
 			gameObject.layer = (drawnShape || importingMesh) ? LayerMask.NameToLayer("ImportedMesh") : unlockingShape ? ChallengeManager.Instance.awaitingMeshReward ? LayerMask.NameToLayer("Popups") : LayerMask.NameToLayer("PopupScrollLayer") : LayerMask.NameToLayer("Shapes");			
 		}
+		// The tag by which the mouse's hit is known as a shape (ShapeManager.FindMouseHoveredShape).
+		gameObject.tag = "Layer";
 
 		// The ID is based on ticks, so two shapes set up in the same tick get equal IDs.
 		timestampID = DateTime.Now.Ticks.ToString();

@@ -521,11 +521,13 @@ namespace Program.Tests
         {
             ShapeManager editor = OpenEditor(server);
             first = editor.AddAndSelectShape(new Vector3(-20, 0, 0), "cube").gameObject;
+            editor.ActionComplete(); // the drawer tap's release, which DesktopInputManager completes
             second = editor.AddAndSelectShape(new Vector3(20, 0, 0), "cylinder").gameObject;
+            editor.ActionComplete();
             for (int i = 0; i < 10; i++) Engine.Step(0.02f);
             editor.DeselectAllShapes();
-            editor.SelectOrDeselectShape(first, false, false, true); // a click on it
-            Engine.Step(0.02f);
+            Click(first.transform.position); // a click on it
+            Assert.Equal(new[] { first }, editor.selectedShapes);
             return editor;
         }
 
