@@ -184,7 +184,7 @@ namespace Program.Tests
 
         // The editor as the user opens it: the game started, an account made and logged in with from the
         // login screen (the start and editor scenes load with the login), then the home menu's create button.
-        internal static ShapeManager OpenEditor(string server)
+        internal static ShapeManager OpenEditor(string server, EnuDesignType module = EnuDesignType.Shaper)
         {
             Player.Program.Start(server);
             var login = LoginManager.Instance;
@@ -196,7 +196,7 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => social.m_nUserID != 0 && !social.m_bLoggingInOutInProgress));
             LogInAgain();
             for (int i = 0; i < 30; i++) Engine.Step(0.02f);
-            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+            DesignManager.Instance.StartGoToEditor("Create", null, false, module);
             for (int i = 0; i < 30; i++) Engine.Step(0.02f);
             return ShapeManager.Instance;
         }
@@ -339,12 +339,15 @@ namespace Program.Tests
             NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
-                ShapeManager editor = OpenEditor(server.Address);
-                MeshManager.Instance.GetMeshData("cube").meshType = MeshType.Gear;
-                editor.LoadDesign(null, null, null, EnuDesignType.Gears, true, false);
-                GameObject first = editor.AddShape("", "cube", new Vector3(10, 0, 0));
-                GameObject second = editor.AddShape("", "cube", new Vector3(-10, 0, 0));
+                ShapeManager editor = OpenEditor(server.Address, EnuDesignType.Gears); // the home menu's gears machine
+                // The gear that the game ships, in the drawer's gears grid, tapped twice.
+                OnDragShape gear = ReferenceManagerStart.Instance.shape3DInGearsGrid.GetComponentsInChildren<OnDragShape>().Single(i => i.uniqueID == "involute-gear");
+                gear.TriggerOnPress();
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                GameObject first = editor.selectedShapes.Single();
+                gear.TriggerOnPress();
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                GameObject second = editor.selectedShapes.Single();
 
                 GearsManager gears = GearsManager.Instance;
                 Assert.Equal(2, gears.currentGearList.Count);
