@@ -2,6 +2,7 @@
 // loads by path comes as a blank object (the engine stand-in's Resources), and this gives it the component
 // that the game reads off it, as the prefab file would.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Player
@@ -16,7 +17,6 @@ namespace Player
             ["Prefabs/PopupMembersOnly"] = "PopupMembersOnly",
             ["Prefabs/HeroLookSavePanel"] = "HeroLookSavePanelUI",
             ["Prefabs/DesignReplayerUI"] = "ReplayerUIManager",
-            ["Prefabs/DesignBrowser"] = "InfiniteScrollDesigns",
             ["Prefabs/SpecialModeUI"] = "SpecialModeUIController",
             ["SnappingIndicator"] = "SnapIndicator",
             ["prefab_UniflowBackground"] = "UniflowZoomBackground",
@@ -31,6 +31,8 @@ namespace Player
             ["Prefabs/PathStatusUI"] = new[] { "Table:UITable", "Label:UILabel", "Flag:", "FinishFlag:UISprite", "SentIcon:UISprite", "FeedbackButton:UIButton" },
             // The replayer's pages, each named for its page (ReplayerUIPage).
             ["Prefabs/DesignReplayerUI"] = new[] { "ReplayUI:ReplayUIUnit", "LearnUI:ReplayLearnUIUnit", "LearnFinishUI:ReplayerFinishUIUnit", "StartUI:ReplayerStartUIUnit" },
+            ["Prefabs/PopupShaperImport"] = new[] { "Button (Design):UIButton", "Button (STL):UIButton", "Button (Close):UIButton", "overlay:UIWidget" },
+            ["Prefabs/DesignBrowser"] = new[] { "scrollPanel:UIPanel" },
         };
 
         public static void Build(string path, GameObject prefab)
@@ -45,6 +47,28 @@ namespace Player
                     var part = child.EndsWith(":") ? null : Scenes.TypeOf(child.Split(':')[1]);
                     if (part != null) Engine.FillSerializedFields(go.AddComponent(part));
                 }
+            // The design browser's list is its scroll view's wrap content, over rows that import the design clicked.
+            if (path == "Prefabs/DesignBrowser")
+            {
+                var panel = prefab.transform.GetChild(0).gameObject;
+                Engine.FillSerializedFields(panel.AddComponent<UIScrollView>(), 1);
+                var wrap = new GameObject("Designs");
+                wrap.transform.SetParent(panel.transform, false);
+                for (int i = 0; i < Scenes.GalleryTiles; i++)
+                {
+                    var row = new GameObject("Design" + i, typeof(UIButton));
+                    row.transform.SetParent(wrap.transform, false);
+                    Engine.FillSerializedFields(row.AddComponent<DesignScrollItemDisplay>(), 1);
+                }
+                var list = wrap.AddComponent<InfiniteScrollDesigns>();
+                list.wrapContent = wrap.AddComponent<UIWrapContent>();
+                list.scrollView = panel.GetComponent<UIScrollView>();
+                list.root = prefab;
+                Engine.FillSerializedFields(list, 1);
+                // Its search input, buttons and indicators lie elsewhere in the browser, not among the rows.
+                foreach (var part in wrap.GetComponentsInChildren<Transform>(true).Where(t => t.parent == wrap.transform && t.GetComponent<WrapObject>() == null).ToList())
+                    part.SetParent(prefab.transform, false);
+            }
             if (!Components.TryGetValue(path, out name)) return;
             var type = Scenes.TypeOf(name);
             if (type == null) return;

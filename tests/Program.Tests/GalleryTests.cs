@@ -170,6 +170,18 @@ namespace Program.Tests
                 Assert.False(page.buyDesignYesButton.activeSelf);
                 Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("BuyDesignPanelNotEnoughTokens").Replace("<arg>", "30"), page.buyDesignLabel.text);
 
+                // In the editor, the import popup's design browser lists the bought design (not the look); a row imports it.
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled));
+                PopupManager.Instance.ShowShaperImportPopup();
+                UnityEngine.Object.FindObjectsOfType<UIButton>().Single(b => b.name == "Button (Design)").SendMessage("OnClick");
+                var browser = UnityEngine.Object.FindObjectOfType<InfiniteScrollDesigns>();
+                Assert.True(AccountsTests.RunUntil(() => ((DesignScrollItemDisplay)browser.GetWrapObjectByIndex(0)).titleLabel.text != ""));
+                Assert.Equal(new[] { "Blue rocket boat" }, browser._searched.Cast<DesignInfo>().Select(d => d.title));
+                browser.GetWrapObjectByIndex(0).gameObject.SendMessage("OnClick");
+                Assert.True(ShapeManager.Instance.designDisplaySelected);
+                Assert.True(AccountsTests.RunUntil(() => browser == null));
+
                 // The server kept the balance: a fresh start shows 5.
                 sm = StartAs(server, "Ben");
                 Assert.Equal(5, sm.tokens);
