@@ -438,6 +438,25 @@ namespace Player
                 Engine.FillSerializedFields(report);
                 report.optionsScreen.buttonNext.AddComponent<UIButton>();
                 report.optionsScreen.buttonNext.AddComponent<UIButtonScale>();
+                // Its three options pick themselves (with their background and label, which names them), Next goes on to the
+                // screen the option leads to (hidden until then), and each of those screens' Ok button ends that screen.
+                var options = report.optionsScreen;
+                for (int i = 0; i < 3; i++)
+                {
+                    var option = Child(options.gameObject, "Option" + (i + 1));
+                    var pick = new EventDelegate(options, "OnOptionSelect");
+                    pick.parameters[0].obj = option;
+                    pick.parameters[1].obj = options.optionsBackground[i];
+                    pick.parameters[2].obj = options.optionsLabel[i];
+                    options.optionsLabel[i].text = new[] { "ReportOptionDontLike", "ReportOptionTooHard", "ReportOptionInappropriate" }[i];
+                    option.AddComponent<UIButton>().onClick.Add(pick);
+                }
+                options.buttonNext.GetComponent<UIButton>().onClick.Add(new EventDelegate(options, "OnNextButtonClick"));
+                foreach (var screen in new MonoBehaviour[] { report.messageIconScreen, report.messageOnlyScreen, report.emailInputScreen })
+                {
+                    screen.gameObject.SetActive(false);
+                    Child(screen.gameObject, "Button (Ok)").AddComponent<UIButton>().onClick.Add(new EventDelegate(screen, "OnOkButtonClick"));
+                }
             }
             // The notification types that the in-app banner shows, the message centre's groups (group 0:
             // comments) and its list's rows.

@@ -200,11 +200,17 @@ namespace Program.Tests
                 Assert.Equal("Blue rocket boat", tiles[0].designInfo.title);
                 Assert.Equal(30, tiles[0].designInfo.cost);
 
-                // Two words find the one design with both; an empty search lists both again.
+                // Two words find the one design with both; an empty search word, or clearing the search, lists both again.
                 Search.Instance.searchInput.value = "rocket boat";
                 Search.Instance.SearchButtonPressed();
                 Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 1));
                 Assert.Equal(ann[1].globalUID, dm.searchedDesigns.Single(d => d != null).globalUID);
+                Search.Instance.searchInput.value = "";
+                Search.Instance.OnInputSubmit();
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
+                Search.Instance.searchInput.value = "rocket boat";
+                Search.Instance.OnInputSubmit();
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 1));
                 Search.Instance.ClearSearch();
                 Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2 && tiles[1].designInfo != null));
 
@@ -237,6 +243,8 @@ namespace Program.Tests
                 Search.Instance.OnTypeButtonSelected("Voxel");
                 Assert.True(AccountsTests.RunUntil(() => !Search.Instance.isSearchRequestRunning));
                 Assert.DoesNotContain(dm.searchedDesigns, d => d != null);
+                Search.Instance.OnTypeButtonSelected("Users");
+                Assert.Equal("Voxel", Search.Instance.CurrentSelectedType);
                 Search.Instance.OnTypeButtonSelected("All");
                 Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
 
@@ -252,11 +260,31 @@ namespace Program.Tests
                 UserPopup.Instance.ClosePopup();
                 page.authorPicture.gameObject.SendMessage("OnClick");
                 Assert.True(AccountsTests.RunUntil(() => UserPopup.Instance != null && UserPopup.Instance.isFollowedByMe && UserPopup.Instance.followersLabel.text == "1"));
+                // Pressed again, the button unfollows: the next opening counts no follower.
+                UserPopup.Instance.transform.Find("Button (Follow)").gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("UnfollowUser")));
+                UserPopup.Instance.ClosePopup();
+                page.authorPicture.gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => UserPopup.Instance != null && !UserPopup.Instance.isFollowedByMe && UserPopup.Instance.followersLabel.text == "0"));
+                UserPopup.Instance.ClosePopup();
 
-                // The report button of the design page's menu opens the report popup for this design, which sends it.
-                page.moreButtonPopout.transform.Find("Button (ReportDesign)").gameObject.SendMessage("OnClick");
-                PopupManager.Instance.currentReportPopup.SendReport();
+                // The report button of the design page's menu opens the report popup for this design: "don't like it" only
+                // answers and closes; "inappropriate", with no address given, sends the report.
+                var report = page.moreButtonPopout.transform.Find("Button (ReportDesign)").gameObject;
+                foreach (var option in new[] { "Option1", "Option3" })
+                {
+                    report.SendMessage("OnClick");
+                    var popup = PopupManager.Instance.currentReportPopup;
+                    popup.optionsScreen.transform.Find(option).gameObject.SendMessage("OnClick");
+                    popup.optionsScreen.buttonNext.SendMessage("OnClick");
+                    var screen = option == "Option1" ? (MonoBehaviour)popup.messageIconScreen : popup.emailInputScreen;
+                    Assert.True(screen.gameObject.activeSelf);
+                    screen.transform.Find("Button (Ok)").gameObject.SendMessage("OnClick");
+                    Assert.Equal(option == "Option3", popup.messageOnlyScreen.gameObject.activeSelf);
+                    Assert.True(AccountsTests.RunUntil(() => popup == null || option == "Option3"));
+                }
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Reports.Any(r => r.Values.Contains(ann[1].globalUID))));
+                Assert.Single(server.Gateway.Reports);
             }
         }
     }

@@ -241,24 +241,19 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 var sm = StartLoggedIn(server, "SocialReporter");
-                // The report popup prefab that the splash scene hands to PopupManager (scene content, made here).
-                var prefab = new GameObject("ReportDesignPopupPrefab");
-                Engine.FillSerializedFields(prefab.AddComponent<ReportPopup>());
-                PopupManager.Instance.reportDesignPrefab = prefab;
                 var popup = PopupManager.Instance.ShowReportPopup(EnuReportPopupType.ReportDesign, Guid.NewGuid().ToString());
-                popup.optionsScreen.buttonNext.AddComponent<UIButton>();
-                popup.optionsScreen.buttonNext.AddComponent<UIButtonScale>();
-                var label = new GameObject("Label3").AddComponent<UILabel>();
-                label.text = "Inappropriate";
+                Assert.False(popup.emailInputScreen.gameObject.activeSelf);
 
-                popup.optionsScreen.OnOptionSelect(new GameObject("Option3"), new GameObject("Background3"), label);
-                popup.optionsScreen.OnNextButtonClick();
+                // "Inappropriate", then Next: the popup asks for an address.
+                popup.optionsScreen.transform.Find("Option3").gameObject.SendMessage("OnClick");
+                popup.optionsScreen.buttonNext.SendMessage("OnClick");
                 Assert.True(popup.emailInputScreen.gameObject.activeSelf);
+                var ok = popup.emailInputScreen.transform.Find("Button (Ok)").gameObject;
 
                 popup.emailInputScreen.emailInput.value = "not an address";
-                popup.emailInputScreen.OnOkButtonClick();
+                ok.SendMessage("OnClick");
                 popup.emailInputScreen.emailInput.value = "parent@school.org";
-                popup.emailInputScreen.OnOkButtonClick();
+                ok.SendMessage("OnClick");
 
                 Assert.Equal("parent@school.org", popup.emailAddress);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("ReportAbuse")));

@@ -1,21 +1,25 @@
 // Stand-in for NGUI's EventDelegate (the NGUI UI plugin): a callback kept in the lists of the widgets,
 // either a C# delegate or a target MonoBehaviour with a method name (called by reflection, with parameters).
+// As in NGUI, the target, method and parameter objects are serialized (a copied widget calls the copy's target); a
+// C# delegate and a parameter's set value are not.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 
+[Serializable]
 public class EventDelegate
 {
     public delegate void Callback();
 
     // A value handed to the named method: set directly (value) or read from a field/property of an object.
+    [Serializable]
     public class Parameter
     {
         public UnityEngine.Object obj;
         public string field;
-        object mValue;
-        public Type expectedType = typeof(void);
+        [NonSerialized] object mValue;
+        [NonSerialized] public Type expectedType = typeof(void);
 
         public Parameter() { }
         public Parameter(UnityEngine.Object obj, string field) { this.obj = obj; this.field = field; }
@@ -44,7 +48,7 @@ public class EventDelegate
     MonoBehaviour mTarget;
     string mMethodName;
     Parameter[] mParameters;
-    Callback mCachedCallback;
+    [NonSerialized] Callback mCachedCallback;
     public bool oneShot;
 
     public EventDelegate() { }
