@@ -72,12 +72,17 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 var ann = ShareDesigns(server);
-                var sm = StartAs(server, "Ben");
-                sm.AddComment(ann[0].globalUID, "", "Lovely", 0, HandleSocialEvents.Instance.gameObject);
-                sm.AddComment(ann[0].globalUID, "", "Great fins", 0, HandleSocialEvents.Instance.gameObject);
+                // B opens A's older design from the gallery and comments on it twice.
+                StartAs(server, "Ben");
+                OpenGallery(ann[1], ann[0])[1].gameObject.SendMessage("OnClick");
+                foreach (var text in new[] { "Lovely", "Great fins" })
+                {
+                    SelectedGalleryItem.Instance.commentInput.value = text;
+                    SelectedGalleryItem.Instance.SubmitComment(null);
+                }
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AddComment") == 2));
 
-                sm = StartAs(server, "Ann");
+                var sm = StartAs(server, "Ann");
                 var nm = NotificationsManager.Instance;
                 // The unread count (one group: the commented design) and a banner for each comment, shown and closed.
                 Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 1 && nm.inAppNotifications.Count == 2));
