@@ -119,7 +119,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void GallerySearchFindsASharedDesignByAWordOfItsTitleAndDropsRepliesForAnotherGallery()
+        public void GallerySearchFindsASharedDesignByAWordOfItsTitleAndDropsRepliesForOptionsNoLongerShown()
         {
             using (var server = new GameServer.Server().Start())
             {
@@ -129,23 +129,25 @@ namespace Program.Tests
                 HandleSocialEvents.Instance.SaveChanges(design);
                 Assert.True(AccountsTests.RunUntil(() => design.isSynced));
 
-                // The request that Search.OnSubmit makes for the world gallery (its gallery widgets are scene content
-                // that the scene stand-in leaves blank), tagged with the gallery and search options as Search tags it.
-                DesignManager.Instance.currentGallery = DesignManager.Instance.buttonGallery;
-                Search.Instance.sPreviousInputText = "rocket";
-                var galleryAndOptions = DesignManager.Instance.currentGallery.name + " " + Search.Instance.GetCurrentSearchOptions(false);
+                var dm = DesignManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+                if (dm.buttonMyDesigns.isSelected) dm.buttonMyDesigns.OnClick();
+                dm.ChangeGallery(dm.buttonGallery);
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Any(d => d != null)));
 
-                Search.Instance.isSearchRequestRunning = true;
-                sm.GetMatchingLevels("rocket", -1, -1, false, -1, false, DesignManager.Instance.gallerySearchLimit, 0, Search.Instance.sCurrentOrderBy,
-                    Search.Instance.sCurrentShowBy, "World", false, false, HandleSocialEvents.Instance.gameObject, "AnotherGallery " + Search.Instance.GetCurrentSearchOptions(false));
-                Assert.True(AccountsTests.RunUntil(() => !Search.Instance.isSearchRequestRunning));
-                Assert.Empty(DesignManager.Instance.searchedDesigns);
+                // A search for a word of its title, and at once another type picked: the search's reply is for options no
+                // longer shown and is dropped; the Voxel one finds nothing.
+                int asked = server.Gateway.Received.Count(m => m == "GetMatchingLevels");
+                Search.Instance.searchInput.value = "rocket";
+                Search.Instance.SearchButtonPressed();
+                Search.Instance.OnTypeButtonSelected("Voxel");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "GetMatchingLevels") == asked + 2 && !Search.Instance.isSearchRequestRunning));
+                for (int i = 0; i < 30; i++) { Engine.Step(); System.Threading.Thread.Sleep(5); }
+                Assert.DoesNotContain(dm.searchedDesigns, d => d != null);
 
-                sm.GetMatchingLevels("rocket", -1, -1, false, -1, false, DesignManager.Instance.gallerySearchLimit, 0, Search.Instance.sCurrentOrderBy,
-                    Search.Instance.sCurrentShowBy, "World", false, false, HandleSocialEvents.Instance.gameObject, galleryAndOptions);
-
-                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Any(d => d.globalUID == design.globalUID)));
-                Assert.Equal("Red rocket", DesignManager.Instance.searchedDesigns.Single(d => d.globalUID == design.globalUID).title);
+                Search.Instance.OnTypeButtonSelected("All");
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Any(d => d != null && d.globalUID == design.globalUID)));
+                Assert.Equal("Red rocket", DesignManager.Instance.searchedDesigns.Single(d => d != null && d.globalUID == design.globalUID).title);
             }
         }
 
