@@ -120,6 +120,8 @@ namespace Player
             ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
             ["InfiniteScrollMessages.scrollView"] = new[] { "UIPanel" },
             ["InfiniteScrollChallenges.scrollView"] = new[] { "UIPanel" },
+            // The competition's terms label is a link, clickable where it has one.
+            ["ReferenceManagerStart.competitionTermsLabel"] = new[] { "BoxCollider" },
             ["PopupManager.userPopup"] = new[] { "UserPopup" },
             // The dialogue box types its text out.
             ["MECharacterManager.dialogueTextLabel"] = new[] { "TypewriterEffect" },

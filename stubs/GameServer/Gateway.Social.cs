@@ -72,7 +72,8 @@ namespace GameServer
             return reply;
         }
 
-        // The in-app banners beside the unread count: one a comment that others left on the user's designs, until closed.
+        // The in-app banners beside the unread count: one a comment that others left on the user's designs, or an open
+        // competition, until closed.
         Dictionary<string, object> WithInAppNotifications(User user, Dictionary<string, object> reply)
         {
             var owner = user.id.ToString();
@@ -81,8 +82,16 @@ namespace GameServer
                 .Select(c => new Dictionary<string, object> { { "id", c["CommentUID"] }, { "type_of", "comment" }, { "image_url", "" },
                     { "text", "<arg> commented on " + Get(designs[c["DesignUID"]], "DisplayName") }, { "text_argument", c["UserName"] },
                     { "design_uid", c["DesignUID"] }, { "message", c["Text"] }, { "message_argument", c["CommentUID"] }, { "message_argument_2", "" },
-                    { "tokens", "0" }, { "is_localized", "f" } }).Concat(STLNotifications(user)).ToArray();
+                    { "tokens", "0" }, { "is_localized", "f" } }).Concat(STLNotifications(user)).Concat(CompetitionNotifications(user)).ToArray();
             return reply;
+        }
+
+        // A banner for each open competition, until the user closes it; its ids follow the competition's from 800000.
+        IEnumerable<Dictionary<string, object>> CompetitionNotifications(User user)
+        {
+            return competitions.Where(c => c.endTime > DateTime.UtcNow && !Of(closedInApp, user).Contains((800000 + c.id).ToString())).Select(c => new Dictionary<string, object> {
+                { "id", (800000 + c.id).ToString() }, { "type_of", "competition" }, { "image_url", "" }, { "text", c.title }, { "text_argument", "" }, { "design_uid", "" },
+                { "message", c.description }, { "message_argument", "" }, { "message_argument_2", "" }, { "tokens", "0" }, { "is_localized", "f" } });
         }
 
         // The asking user's own marks on a design row.

@@ -124,10 +124,16 @@ namespace Program.Tests
                 StartAs(server, "Ann");
                 Assert.False(NewsManager.Instance.newsModal.activeSelf);
 
-                // The open competition came with the login; its zone shows, A enters a design and the current entries list it.
+                // The open competition came with the login, and its banner: clicked, it shows the competition's zone; A enters a
+                // design and the current entries list it.
                 var competition = Competition.Instance;
                 Assert.Equal(5, competition.currentCompetitionDetails.id);
-                competition.DisplayCompetitionZone(true);
+                var nm = NotificationsManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+                if (DesignManager.Instance.buttonMyDesigns.isSelected) DesignManager.Instance.buttonMyDesigns.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf && nm.currentlyDisplayedInAppNotification.type == "competition"));
+                Assert.Equal("Rockets", nm.currentlyDisplayedInAppNotification.text);
+                nm.OnInAppNotificationClicked();
                 Assert.True(competition.zonePanel.activeSelf);
                 competition.SetDesignAsMyEntry(ann[0]);
                 Assert.True(AccountsTests.RunUntil(() => competition.currentCompetitionDetails.userSubmission.id > 0));
