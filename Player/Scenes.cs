@@ -27,8 +27,8 @@ namespace Player
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
                 "PopupTutorials", "UITestRunner", "AutotestController", "LocalAssessmentManager", "SocialManager" },
-            ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameBrowser", "ChallengeBrowser",
-                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "GameMaker", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
+            ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameMaker", "GameBrowser", "ChallengeBrowser",
+                "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
                 "ShapePanelManager", "VoxelPanelManager", "MaskedMakers", "MazeMaker", "GameKit" },
             ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
                 "HeroEditor", "Controller", "ProductCreator",
@@ -79,6 +79,8 @@ namespace Player
             ["Hero"] = new[] { "Animator" },
             ["Hero.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
             ["MECharacter"] = new[] { "Animator" },
+            // A button reads its text aloud.
+            ["AudioReader"] = new[] { "UIButton" },
             ["MECharacter.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
             ["HeroEditor.heroFinishPanel/finishButton"] = new[] { "UIButton" },
             ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
@@ -180,24 +182,46 @@ namespace Player
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
             "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
-            "ShapePanelManager.panelEditor", "MazeMaker.ghost",
+            "ShapePanelManager.panelEditor", "MazeMaker.ghost", "MazeMaker.avatar", "GameKit.avatar",
             // The sync popup's steps: each shows when the popup comes to it.
             "PopupSyncUser.loadingPanel", "PopupSyncUser.doYouHaveAccountPanel", "PopupSyncUser.loginToUserPanel", "PopupSyncUser.loginToUAEPanel",
             "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
             "PopupSyncUser.enterPasswordPanel", "PopupSyncUser.enterPasswordLoadingIndicator", "PopupSyncUser.enterPasswordError",
         };
 
+        /// <summary>The entries of the scene's option menus (Class.field): each entry's title is the value that its click
+        /// hands to the menu's handler (a root, or a field of the menu's owner after '.', then its method); the first is selected.</summary>
+        public static readonly Dictionary<string, string> OptionMenus = new Dictionary<string, string>
+        {
+            ["DesignManager.searchScopeOptions"] = "Search OnSortButtonClicked World School Class Mine",
+            ["DesignManager.searchSortOptions"] = "Search OnSortButtonClicked Hot New Top",
+            ["DesignManager.searchTypeOptions"] = "Search OnTypeButtonSelected All Missions Mazes Users",
+            ["DesignManager.searchOwnerOptions"] = "Search OnOwnerButtonClicked All Me",
+            ["ChallengeBrowser.scopeButtonPopup"] = ".missionScroller OnScopeButtonClicked world school class teacher",
+            ["ChallengeBrowser.sortButtonPopup"] = ".missionScroller OnSortButtonClicked hot new top",
+            ["ChallengeBrowser.statusButtonPopup"] = ".missionScroller OnStatusButtonClicked all ready",
+            ["GameBrowser.scopeButtonPopup"] = ".gameScroller OnScopeButtonClicked world school class",
+            ["GameBrowser.sortButtonPopup"] = ".gameScroller OnSortButtonClicked hot new top",
+            ["GameBrowser.statusButtonPopup"] = ".gameScroller OnStatusButtonClicked all ready",
+        };
+
+        /// <summary>Fields (Class.field) that name a prefab: no scene object, it runs nothing until copied.</summary>
+        public static readonly string[] PrefabFields = { "Controller.man", "Controller.girl", "Controller.troll", "DesignManager.uniflowGallery" };
+
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
             "GameMaker.activeGame", "GameMaker.pausedGame", "PopupManager.currentTextPopup", "LoginManager.popupCreateStudent", "UserSettings.popupPassword",
-            "DesignManager._designBrowserPrefab" };
+            "World.modifyTerrain", "DesignManager._designBrowserPrefab" };
 
         /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
         public const int GalleryTiles = 12;
 
         internal static void AddSceneComponents(Component root)
         {
-            foreach (var c in root.GetComponentsInChildren<Component>(true))
+            // Components that these add fill their own fields with more objects: those are visited too.
+            var seen = new HashSet<Component>();
+            for (var found = root.GetComponentsInChildren<Component>(true); found.Count(seen.Add) > 0; found = root.GetComponentsInChildren<Component>(true))
+            foreach (var c in found)
                 foreach (var entry in SceneComponents)
                 {
                     var child = entry.Key.Split('/');
@@ -282,6 +306,40 @@ namespace Player
                         Child(button, "Colour").AddComponent<UISprite>().color = Opaque(skin);
                     }
             }
+            foreach (var menu in OptionMenus.Where(m => m.Key.StartsWith(c.GetType().Name + ".", StringComparison.Ordinal)))
+            {
+                var popup = (ButtonPopup)c.GetType().GetField(menu.Key.Split('.')[1]).GetValue(c);
+                var words = menu.Value.Split(' ');
+                var handler = (MonoBehaviour)(words[0][0] == '.' ? c.GetType().GetField(words[0].Substring(1)).GetValue(c) : UnityEngine.Object.FindObjectOfType(TypeOf(words[0]), true));
+                popup.popupButtons = words.Skip(2).Select(title =>
+                {
+                    var click = new EventDelegate(handler, words[1]);
+                    click.parameters[0].value = title;
+                    return new PopupButton { title = title, labelKey = title, iconName = "", extendedLabelKey = "", customLabel = "", onClick = click };
+                }).ToArray();
+            }
+            foreach (var field in PrefabFields.Where(e => e.StartsWith(c.GetType().Name + ".", StringComparison.Ordinal)))
+            {
+                var prefabs = c.transform.Find("prefabs") ?? Child(c.gameObject, "prefabs").transform;
+                prefabs.gameObject.SetActive(false);
+                var prefab = c.GetType().GetField(field.Substring(field.IndexOf('.') + 1)).GetValue(c);
+                (prefab as GameObject ?? ((Component)prefab).gameObject).transform.SetParent(prefabs, false);
+            }
+            // The messages menu lists the message centre's groups; the home menu's module gallery shows a picture a module (art: blank).
+            if (c is UserSettings) ((UserSettings)c).buttonMessagesPopup.isMessagesPopup = true;
+            foreach (var gallery in c.GetComponentsInChildren<UniflowGallery>(true))
+                if (gallery.photoList.Count == 0)
+                {
+                    gallery.photoList.AddRange(Enumerable.Range(0, 9).Select(i => new Texture2D(4, 4) { name = "Module" + i }));
+                    gallery.featuredBorderMaterial = new Material(Shader.Find("Standard"));
+                }
+            // A game's avatar is found on its avatar object when the game wakes.
+            var game = c as MakerGame;
+            if (game != null && game.mazeAvatar != null && game.mazeAvatar.gameObject != game.avatar)
+            {
+                UnityEngine.Object.DestroyImmediate(game.mazeAvatar.gameObject);
+                game.mazeAvatar = null;
+            }
             // The two characters of the scene: each is a user of the server's character list, with its dialogue file.
             if (c is IsoWorld) SetCharacter(((IsoWorld)c).missionMakerCharacter, MissionMakerId, "missionMaker");
             if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");
@@ -348,6 +406,22 @@ namespace Player
                 var label = dimensions.GetComponentInChildren<DimensionLabelUI>(true);
                 if (label != null) Engine.FillSerializedFields(label.squashDetection.gameObject.AddComponent<TriggerOnSizeThreshold>(), 1);
             }
+            // The editor's camera sits in the scene's 3D UI root, whose scale sets the design's space: a new design's camera
+            // (DesignInfo.defaultCameraPosition, a local position) stands at CameraOrbit's first distance, 120, from the centre.
+            var splash = c as ReferenceManagerSplash;
+            if (splash != null && splash.editorShapesCamera.transform.parent == splash.transform)
+            {
+                var root = Child(splash.gameObject, "UI Root (3D)");
+                root.transform.localScale = Vector3.one * (120f / DesignInfo.defaultCameraPosition.magnitude);
+                splash.editorShapesCamera.transform.SetParent(root.transform, false);
+                // Its viewport's corners are UI layout, with no source camera here (none is the main one): it draws the whole screen.
+                var viewport = splash.editorShapesCamera.GetComponent<UIViewport>();
+                UnityEngine.Object.DestroyImmediate(viewport.sourceCamera.gameObject);
+                viewport.sourceCamera = null;
+            }
+            // An orbit camera turns the camera it sits on (its field is left empty in the scene: Awake takes its own).
+            foreach (var orbit in c.GetComponentsInChildren<CameraOrbit>(true))
+                if (orbit._camera != null && orbit._camera.gameObject != orbit.gameObject) { UnityEngine.Object.DestroyImmediate(orbit._camera.gameObject); orbit._camera = orbit.GetComponent<Camera>(); }
             var editor = c as ShapeManager;
             if (editor != null)
             {
@@ -398,6 +472,8 @@ namespace Player
                 if (painter.selectedMaterial == null) painter.selectedMaterial = new Material(Shader.Find("Standard")) { name = "Selected tube" };
                 (editorRefs.doodlerObject.GetComponent<DoodlerIO>() ?? editorRefs.doodlerObject.AddComponent<DoodlerIO>()).painter = painter;
             }
+            // The voxel volume, which the image maker finds by its name (ProductCreator.cs:1702).
+            if (editorRefs != null && editorRefs.voxelObject != null) editorRefs.voxelObject.name = "PicaVoxel Volume";
             foreach (var field in LeftEmpty.Where(e => e.StartsWith(c.GetType().Name + ".", StringComparison.Ordinal)))
                 c.GetType().GetField(field.Substring(field.IndexOf('.') + 1)).SetValue(c, null);
             // The gallery's tiles, each with its click handler, lie under its wrap content.
@@ -519,7 +595,17 @@ namespace Player
                     door.doorType = type;
                 }
             // Each challenge list of the scene searches its own kind; the game browser's, the active game's.
-            if (c is ChallengeBrowser) ((ChallengeBrowser)c).missionScroller.challengeType = Challenge.ChallengeType.userChallenges;
+            if (c is ChallengeBrowser)
+            {
+                ((ChallengeBrowser)c).missionScroller.challengeType = Challenge.ChallengeType.custom;
+                // The challenge gallery's rows, each a challenge's tile.
+                for (int i = 0; i < 4 && ((ChallengeBrowser)c).missionScroller.wrapContent.transform.childCount < 4; i++)
+                    Engine.FillSerializedFields(Child(((ChallengeBrowser)c).missionScroller.wrapContent.gameObject, "Mission" + i).AddComponent<ChallengeBrowseObject>(), 1);
+            }
+            // The finish panels' five rating stars, each named by its star count.
+            if (c is DesignManager)
+                foreach (var finish in new[] { ((DesignManager)c).regularFinishPanel, ((DesignManager)c).competitionFinishPanel })
+                    finish.rateChallengeStars = finish.rateChallengeStars.Take(5).Select((star, i) => { star.name = (i + 1).ToString(); return star; }).ToArray();
             if (c is GameBrowser) ((GameBrowser)c).gameScroller.challengeType = Challenge.ChallengeType.none;
             if (c is ChallengeManager)
             {

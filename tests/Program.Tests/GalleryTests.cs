@@ -239,11 +239,13 @@ namespace Program.Tests
                 Assert.Equal(2, server.Gateway.Received.Count(m => m == "AddComment"));
 
                 // Likes: liked, then unliked, then liked again; the server counts it and the Top sort puts it first.
-                EventManager.LikeOrUnlikeDesign();
-                EventManager.LikeOrUnlikeDesign();
-                EventManager.LikeOrUnlikeDesign();
+                // (each click once the last one has reached the server: the requests travel apart, and may overtake each other)
+                foreach (var (method, count) in new[] { ("LikeDesign", 1), ("UnlikeDesign", 1), ("LikeDesign", 2) })
+                {
+                    EventManager.LikeOrUnlikeDesign();
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == method) == count));
+                }
                 Assert.True(dm.selectedDesign.isLikedByMe);
-                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "LikeDesign") == 2 && server.Gateway.Received.Contains("UnlikeDesign")));
                 Search.Instance.OnSortButtonClicked("Top");
                 Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2 && dm.searchedDesigns[0] != null && dm.searchedDesigns[0].globalUID == ann[0].globalUID));
                 Assert.True(dm.searchedDesigns[0].isLikedByMe);

@@ -95,6 +95,50 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void TwoDesignsPrintedByAUserComeBackFromTheImageMakerWithTheirSTLAndGcode()
+        {
+            using (var server = new GameServer.Server().Start().StartTls(443))
+            {
+                Engine.Reset();
+                EditorTests.NewDataRoot();
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                // Two voxel designs (a column of two blocks, then of three), saved and sent to print: the server asks
+                // the image maker for their STL, and for their G-code with the print's settings.
+                string[] uids = new[] { 2, 3 }.Select(blocks =>
+                {
+                    editor.LoadDesign(null, DesignManager.Instance.gameObject, null, EnuDesignType.Voxel, true, true);
+                    for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                    ModifyTerrain terrain = World.Instance.modifyTerrain;
+                    byte red = (byte)terrain.SelectColour(new Color32(255, 0, 0, 255), 0, 0, false);
+                    for (int y = 1; y <= blocks; y++) terrain.voxelObject.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(1, y, 1), new PicaVoxel.Voxel { data = red });
+                    string uid = editor.GetDesign().globalUID;
+                    editor.SaveCanvas(false);
+                    PrinterManager.Instance.OnButtonPrint();
+                    PrinterManager.Instance.StartPrint();
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("gcode-queue").Contains(uid + ",0.4,0.6,t,")));
+                    return uid;
+                }).ToArray();
+
+                StartGame(server, "STLFile");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("stl-queue").Count == 0));
+                StartGame(server, "Gcode");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("gcode-queue").Count == 0));
+
+                var gcodes = uids.Select(uid =>
+                {
+                    Assert.True(server.Gateway.File("stl/" + uid.Substring(0, 2) + "/" + uid + ".stl").Length > 84);
+                    var gz = new System.IO.Compression.GZipStream(new MemoryStream(server.Gateway.File("gcode/" + uid.Substring(0, 2) + "/" + uid + ".gcode.gz")), System.IO.Compression.CompressionMode.Decompress);
+                    return new StreamReader(gz).ReadToEnd();
+                }).ToArray();
+                Assert.All(gcodes, g => Assert.Contains(";LAYER:0", g));
+                // The taller design is sliced into more layers.
+                var layers = gcodes.Select(g => int.Parse(g.Split(";LAYER_COUNT:")[1].Split('\n')[0])).ToArray();
+                Assert.True(layers[1] > layers[0]);
+                Assert.Empty(server.Gateway.GenerateFails);
+            }
+        }
+
+        [Fact]
         public void SavedDesignsComeBackFromTheImageMakerWithTheirPictures()
         {
             using (var server = new GameServer.Server().Start().StartTls(443))

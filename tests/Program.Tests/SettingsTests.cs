@@ -234,14 +234,18 @@ namespace Program.Tests
             }
         }
 
-        // The game reports at most six exceptions a day (SocialManager.HandleLog); the blank scene content's own
-        // exceptions before the login (CameraCubeController.cs:56, ButtonPopup.cs:60, PromptAfterTime.cs:58, ...) use
-        // them up, so none is left for the user's.
-        [Fact(Skip = "the blank scene's own exceptions before the login use up the game's six reports a day")]
+        [Fact]
         public void AnExceptionIsSentWithTheLogWhenTheUserAllowsIt()
         {
             using (var server = new GameServer.Server().Start())
             {
+                // A user who has not allowed reports sends none.
+                GamesTests.StartScenes(server, NewRoot());
+                GamesTests.LogIn(server, "QuietTester");
+                Debug.LogException(new InvalidOperationException("keep me"));
+                Frames(50);
+                Assert.Null(Email(server, "EmailExceptionDetails"));
+
                 server.Gateway.AllowReports("ReportTester", true, true);
                 GamesTests.StartScenes(server, NewRoot());
                 GamesTests.LogIn(server, "ReportTester");

@@ -1,7 +1,7 @@
 // Stand-in for NGUI's EventDelegate (the NGUI UI plugin): a callback kept in the lists of the widgets,
 // either a C# delegate or a target MonoBehaviour with a method name (called by reflection, with parameters).
-// As in NGUI, the target, method and parameter objects are serialized (a copied widget calls the copy's target); a
-// C# delegate and a parameter's set value are not.
+// As in NGUI, the target, method and parameters are serialized (a copied widget calls the copy's target); a C#
+// delegate is not.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -18,7 +18,7 @@ public class EventDelegate
     {
         public UnityEngine.Object obj;
         public string field;
-        [NonSerialized] object mValue;
+        object mValue;
         [NonSerialized] public Type expectedType = typeof(void);
 
         public Parameter() { }
