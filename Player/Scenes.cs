@@ -122,6 +122,8 @@ namespace Player
             ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
             ["InfiniteScrollMessages.scrollView"] = new[] { "UIPanel" },
             ["InfiniteScrollChallenges.scrollView"] = new[] { "UIPanel" },
+            // The competition's terms label is a link, clickable where it has one.
+            ["ReferenceManagerStart.competitionTermsLabel"] = new[] { "BoxCollider" },
             ["PopupManager.userPopup"] = new[] { "UserPopup" },
             // The dialogue box types its text out.
             ["MECharacterManager.dialogueTextLabel"] = new[] { "TypewriterEffect" },
@@ -212,7 +214,7 @@ namespace Player
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
             "GameMaker.activeGame", "GameMaker.pausedGame", "PopupManager.currentTextPopup", "LoginManager.popupCreateStudent", "UserSettings.popupPassword",
-            "World.modifyTerrain" };
+            "World.modifyTerrain", "DesignManager._designBrowserPrefab" };
 
         /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
         public const int GalleryTiles = 12;
@@ -534,6 +536,25 @@ namespace Player
                 Engine.FillSerializedFields(report);
                 report.optionsScreen.buttonNext.AddComponent<UIButton>();
                 report.optionsScreen.buttonNext.AddComponent<UIButtonScale>();
+                // Its three options pick themselves (with their background and label, which names them), Next goes on to the
+                // screen the option leads to (hidden until then), and each of those screens' Ok button ends that screen.
+                var options = report.optionsScreen;
+                for (int i = 0; i < 3; i++)
+                {
+                    var option = Child(options.gameObject, "Option" + (i + 1));
+                    var pick = new EventDelegate(options, "OnOptionSelect");
+                    pick.parameters[0].obj = option;
+                    pick.parameters[1].obj = options.optionsBackground[i];
+                    pick.parameters[2].obj = options.optionsLabel[i];
+                    options.optionsLabel[i].text = new[] { "ReportOptionDontLike", "ReportOptionTooHard", "ReportOptionInappropriate" }[i];
+                    option.AddComponent<UIButton>().onClick.Add(pick);
+                }
+                options.buttonNext.GetComponent<UIButton>().onClick.Add(new EventDelegate(options, "OnNextButtonClick"));
+                foreach (var screen in new MonoBehaviour[] { report.messageIconScreen, report.messageOnlyScreen, report.emailInputScreen })
+                {
+                    screen.gameObject.SetActive(false);
+                    Child(screen.gameObject, "Button (Ok)").AddComponent<UIButton>().onClick.Add(new EventDelegate(screen, "OnOkButtonClick"));
+                }
             }
             // The info and yes/no popups' left and right buttons answer through the popup's own handlers (EventManager.ClosePopup);
             // their "don't ask again" toggle shows only when asked for.

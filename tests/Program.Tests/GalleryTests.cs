@@ -72,12 +72,17 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 var ann = ShareDesigns(server);
-                var sm = StartAs(server, "Ben");
-                sm.AddComment(ann[0].globalUID, "", "Lovely", 0, HandleSocialEvents.Instance.gameObject);
-                sm.AddComment(ann[0].globalUID, "", "Great fins", 0, HandleSocialEvents.Instance.gameObject);
+                // B opens A's older design from the gallery and comments on it twice.
+                StartAs(server, "Ben");
+                OpenGallery(ann[1], ann[0])[1].gameObject.SendMessage("OnClick");
+                foreach (var text in new[] { "Lovely", "Great fins" })
+                {
+                    SelectedGalleryItem.Instance.commentInput.value = text;
+                    SelectedGalleryItem.Instance.SubmitComment(null);
+                }
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AddComment") == 2));
 
-                sm = StartAs(server, "Ann");
+                var sm = StartAs(server, "Ann");
                 var nm = NotificationsManager.Instance;
                 // The unread count (one group: the commented design) and a banner for each comment, shown and closed.
                 Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 1 && nm.inAppNotifications.Count == 2));
@@ -119,10 +124,16 @@ namespace Program.Tests
                 StartAs(server, "Ann");
                 Assert.False(NewsManager.Instance.newsModal.activeSelf);
 
-                // The open competition came with the login; its zone shows, A enters a design and the current entries list it.
+                // The open competition came with the login, and its banner: clicked, it shows the competition's zone; A enters a
+                // design and the current entries list it.
                 var competition = Competition.Instance;
                 Assert.Equal(5, competition.currentCompetitionDetails.id);
-                competition.DisplayCompetitionZone(true);
+                var nm = NotificationsManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+                if (DesignManager.Instance.buttonMyDesigns.isSelected) DesignManager.Instance.buttonMyDesigns.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf && nm.currentlyDisplayedInAppNotification.type == "competition"));
+                Assert.Equal("Rockets", nm.currentlyDisplayedInAppNotification.text);
+                nm.OnInAppNotificationClicked();
                 Assert.True(competition.zonePanel.activeSelf);
                 competition.SetDesignAsMyEntry(ann[0]);
                 Assert.True(AccountsTests.RunUntil(() => competition.currentCompetitionDetails.userSubmission.id > 0));
@@ -170,6 +181,18 @@ namespace Program.Tests
                 Assert.False(page.buyDesignYesButton.activeSelf);
                 Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("BuyDesignPanelNotEnoughTokens").Replace("<arg>", "30"), page.buyDesignLabel.text);
 
+                // In the editor, the import popup's design browser lists the bought design (not the look); a row imports it.
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled));
+                PopupManager.Instance.ShowShaperImportPopup();
+                UnityEngine.Object.FindObjectsOfType<UIButton>().Single(b => b.name == "Button (Design)").SendMessage("OnClick");
+                var browser = UnityEngine.Object.FindObjectOfType<InfiniteScrollDesigns>();
+                Assert.True(AccountsTests.RunUntil(() => ((DesignScrollItemDisplay)browser.GetWrapObjectByIndex(0)).titleLabel.text != ""));
+                Assert.Equal(new[] { "Blue rocket boat" }, browser._searched.Cast<DesignInfo>().Select(d => d.title));
+                browser.GetWrapObjectByIndex(0).gameObject.SendMessage("OnClick");
+                Assert.True(ShapeManager.Instance.designDisplaySelected);
+                Assert.True(AccountsTests.RunUntil(() => browser == null));
+
                 // The server kept the balance: a fresh start shows 5.
                 sm = StartAs(server, "Ben");
                 Assert.Equal(5, sm.tokens);
@@ -188,11 +211,17 @@ namespace Program.Tests
                 Assert.Equal("Blue rocket boat", tiles[0].designInfo.title);
                 Assert.Equal(30, tiles[0].designInfo.cost);
 
-                // Two words find the one design with both; an empty search lists both again.
+                // Two words find the one design with both; an empty search word, or clearing the search, lists both again.
                 Search.Instance.searchInput.value = "rocket boat";
                 Search.Instance.SearchButtonPressed();
                 Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 1));
                 Assert.Equal(ann[1].globalUID, dm.searchedDesigns.Single(d => d != null).globalUID);
+                Search.Instance.searchInput.value = "";
+                Search.Instance.OnInputSubmit();
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
+                Search.Instance.searchInput.value = "rocket boat";
+                Search.Instance.OnInputSubmit();
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 1));
                 Search.Instance.ClearSearch();
                 Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2 && tiles[1].designInfo != null));
 
@@ -210,11 +239,13 @@ namespace Program.Tests
                 Assert.Equal(2, server.Gateway.Received.Count(m => m == "AddComment"));
 
                 // Likes: liked, then unliked, then liked again; the server counts it and the Top sort puts it first.
-                EventManager.LikeOrUnlikeDesign();
-                EventManager.LikeOrUnlikeDesign();
-                EventManager.LikeOrUnlikeDesign();
+                // (each click once the last one has reached the server: the requests travel apart, and may overtake each other)
+                foreach (var (method, count) in new[] { ("LikeDesign", 1), ("UnlikeDesign", 1), ("LikeDesign", 2) })
+                {
+                    EventManager.LikeOrUnlikeDesign();
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == method) == count));
+                }
                 Assert.True(dm.selectedDesign.isLikedByMe);
-                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "LikeDesign") == 2 && server.Gateway.Received.Contains("UnlikeDesign")));
                 Search.Instance.OnSortButtonClicked("Top");
                 Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2 && dm.searchedDesigns[0] != null && dm.searchedDesigns[0].globalUID == ann[0].globalUID));
                 Assert.True(dm.searchedDesigns[0].isLikedByMe);
@@ -225,6 +256,8 @@ namespace Program.Tests
                 Search.Instance.OnTypeButtonSelected("Voxel");
                 Assert.True(AccountsTests.RunUntil(() => !Search.Instance.isSearchRequestRunning));
                 Assert.DoesNotContain(dm.searchedDesigns, d => d != null);
+                Search.Instance.OnTypeButtonSelected("Users");
+                Assert.Equal("Voxel", Search.Instance.CurrentSelectedType);
                 Search.Instance.OnTypeButtonSelected("All");
                 Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
 
@@ -240,11 +273,31 @@ namespace Program.Tests
                 UserPopup.Instance.ClosePopup();
                 page.authorPicture.gameObject.SendMessage("OnClick");
                 Assert.True(AccountsTests.RunUntil(() => UserPopup.Instance != null && UserPopup.Instance.isFollowedByMe && UserPopup.Instance.followersLabel.text == "1"));
+                // Pressed again, the button unfollows: the next opening counts no follower.
+                UserPopup.Instance.transform.Find("Button (Follow)").gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("UnfollowUser")));
+                UserPopup.Instance.ClosePopup();
+                page.authorPicture.gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => UserPopup.Instance != null && !UserPopup.Instance.isFollowedByMe && UserPopup.Instance.followersLabel.text == "0"));
+                UserPopup.Instance.ClosePopup();
 
-                // The report button of the design page's menu opens the report popup for this design, which sends it.
-                page.moreButtonPopout.transform.Find("Button (ReportDesign)").gameObject.SendMessage("OnClick");
-                PopupManager.Instance.currentReportPopup.SendReport();
+                // The report button of the design page's menu opens the report popup for this design: "don't like it" only
+                // answers and closes; "inappropriate", with no address given, sends the report.
+                var report = page.moreButtonPopout.transform.Find("Button (ReportDesign)").gameObject;
+                foreach (var option in new[] { "Option1", "Option3" })
+                {
+                    report.SendMessage("OnClick");
+                    var popup = PopupManager.Instance.currentReportPopup;
+                    popup.optionsScreen.transform.Find(option).gameObject.SendMessage("OnClick");
+                    popup.optionsScreen.buttonNext.SendMessage("OnClick");
+                    var screen = option == "Option1" ? (MonoBehaviour)popup.messageIconScreen : popup.emailInputScreen;
+                    Assert.True(screen.gameObject.activeSelf);
+                    screen.transform.Find("Button (Ok)").gameObject.SendMessage("OnClick");
+                    Assert.Equal(option == "Option3", popup.messageOnlyScreen.gameObject.activeSelf);
+                    Assert.True(AccountsTests.RunUntil(() => popup == null || option == "Option3"));
+                }
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Reports.Any(r => r.Values.Contains(ann[1].globalUID))));
+                Assert.Single(server.Gateway.Reports);
             }
         }
     }
