@@ -138,6 +138,10 @@ namespace Player
             ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
             ["ChallengeObject.lockedPanel"] = new[] { "UISprite" },
             ["ChallengeObject.startButton"] = new[] { "BoxCollider" },
+            // The games' item button bars scroll.
+            ["EditorButtonDisplayHandler"] = new[] { "UIScrollView" },
+            // A game's item prefabs turn their model (child) as they stand in the maze.
+            ["MazeMaker.itemPrefabs/model"] = new string[0],
             ["ChallengeObject.statusIcon"] = new[] { "TweenRotation" },
             ["TODOListUI.taskDisplayPrefab"] = new[] { "TODOTaskDisplay" },
             ["GameMaker.clickMarker"] = new[] { "Animator" },
@@ -331,8 +335,13 @@ namespace Player
                     gallery.photoList.AddRange(Enumerable.Range(0, 9).Select(i => new Texture2D(4, 4) { name = "Module" + i }));
                     gallery.featuredBorderMaterial = new Material(Shader.Find("Standard"));
                 }
+            // The game browser's template page: five tiles, one a starter design.
+            var games = c as GameBrowser;
+            if (games != null && games.templateItems.Length > 5) games.templateItems = games.templateItems.Take(5).ToArray();
             // A game's avatar is found on its avatar object when the game wakes.
             var game = c as MakerGame;
+            // Each game is set to the kind of challenge it makes.
+            if (game != null) game.challengeType = game is GameKit ? Challenge.ChallengeType.gameKit : Challenge.ChallengeType.maze;
             if (game != null && game.mazeAvatar != null && game.mazeAvatar.gameObject != game.avatar)
             {
                 UnityEngine.Object.DestroyImmediate(game.mazeAvatar.gameObject);

@@ -153,39 +153,76 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>A new user, with a hero made, goes through the game cabinet's door: the game browser opens.</summary>
+        internal static void NewUserAtGameBrowser(GameServer.Server server)
+        {
+            Engine.Reset();
+            Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobs567-" + Guid.NewGuid().ToString("N"));
+            Player.Program.Start(server.Address);
+            var login = LoginManager.Instance;
+            var sm = SocialManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => login.inLoginProcess && login.loginOrNewPanel.activeSelf && ReferenceManagerStart.Instance != null));
+            // A new user makes a hero, takes a name, skips the password and is welcomed.
+            login.StartMakeHeroButtonPressed();
+            Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
+            HeroEditor.Instance.FinishButtonPressed();
+            Assert.True(AccountsTests.RunUntil(() => login.usernamePanel.activeSelf));
+            login.newUsernameInput[login.visibleIdx].value = "GameFan" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            login.SubmitNewUsername();
+            Assert.True(AccountsTests.RunUntil(() => ChallengeManager.CheckpointActive && ChallengeManager.Instance.checkpointDoYouUse.activeSelf));
+            ChallengeManager.Instance.ChoosePasswordButtonPressed();
+            ChallengeManager.Instance.SkipPasswordPressed();
+            ChallengeManager.Instance.ConfirmSkipPassword();
+            Assert.True(AccountsTests.RunUntil(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
+            login.WelcomeNextButtonPressed();
+            Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !login.inLoginProcess));
+            Assert.NotNull(DesignManager.Instance.GetUserHero());
+
+            // The game cabinet's door: the hero walks to it and goes in; the browser opens on the maze, at its
+            // title screen for a user who has made no maze yet.
+            IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.game).EnterWhenHeroArrives();
+            Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
+        }
+
         [Fact]
         public void GameDoorOpensTheGameBrowserForANewUserWithAHero()
         {
             using (var server = new GameServer.Server().Start())
             {
-                Engine.Reset();
-                Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobs567-" + Guid.NewGuid().ToString("N"));
-                Player.Program.Start(server.Address);
-                var login = LoginManager.Instance;
-                var sm = SocialManager.Instance;
-                Assert.True(AccountsTests.RunUntil(() => login.inLoginProcess && login.loginOrNewPanel.activeSelf && ReferenceManagerStart.Instance != null));
-                // A new user makes a hero, takes a name, skips the password and is welcomed.
-                login.StartMakeHeroButtonPressed();
-                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
-                HeroEditor.Instance.FinishButtonPressed();
-                Assert.True(AccountsTests.RunUntil(() => login.usernamePanel.activeSelf));
-                login.newUsernameInput[login.visibleIdx].value = "GameFan" + Guid.NewGuid().ToString("N").Substring(0, 6);
-                login.SubmitNewUsername();
-                Assert.True(AccountsTests.RunUntil(() => ChallengeManager.CheckpointActive && ChallengeManager.Instance.checkpointDoYouUse.activeSelf));
-                ChallengeManager.Instance.ChoosePasswordButtonPressed();
-                ChallengeManager.Instance.SkipPasswordPressed();
-                ChallengeManager.Instance.ConfirmSkipPassword();
-                Assert.True(AccountsTests.RunUntil(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
-                login.WelcomeNextButtonPressed();
-                Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !login.inLoginProcess));
-                Assert.NotNull(DesignManager.Instance.GetUserHero());
-
-                // The game cabinet's door: the hero walks to it and goes in; the browser opens on the maze, at its
-                // title screen for a user who has made no maze yet.
-                IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.game).EnterWhenHeroArrives();
-                Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
+                NewUserAtGameBrowser(server);
                 Assert.Same(GameMaker.Instance.games[0], GameMaker.Instance.activeGame);
                 Assert.True(GameBrowser.Instance.titleScreenPanel.activeSelf);
+            }
+        }
+
+        [Fact]
+        public void MazeMadeFromAStarterDesignIsPlayedInTheEditor()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                NewUserAtGameBrowser(server);
+                GameBrowser browser = GameBrowser.Instance;
+                // Make: the template browser shows the game's five starter designs (shipped with the game).
+                browser.CreateGameButtonPressed();
+                Assert.True(browser.templatePanel.activeSelf);
+                Assert.Equal(5, browser.templateDesigns.Count);
+                Assert.Equal("Starter 1", browser.templateItems[0].designInfo.title);
+
+                // A starter opens in the maze editor as the user's own copy.
+                browser.SelectTemplate(browser.templateItems[0]);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                DesignInfo maze = ShapeManager.Instance.GetDesign();
+                Assert.Equal(EnuDesignType.Voxel, maze.designType);
+                Assert.NotEqual(browser.templateDesigns[0].globalUID, maze.globalUID);
+
+                // It holds the starter's start and end; the user plays it from the editor: the hero stands on the start.
+                Assert.Equal(new[] { DataModel.ItemType.StartPoint, DataModel.ItemType.EndPoint }, maze.gameData.items.Select(i => i.itemType));
+                var mazeGame = (MazeMaker)GameMaker.Instance.activeGame;
+                Assert.True(mazeGame.needTestShield.activeSelf);
+                GameMaker.Instance.Play();
+                Assert.Equal(GameState.Playing, GameMaker.Instance.gameState);
+                Assert.True(mazeGame.avatar.activeSelf);
+                Assert.False(mazeGame.needStartHint.activeSelf);
             }
         }
 
