@@ -149,7 +149,7 @@ namespace Player
             ["UserSettings.descriptionInput"] = new[] { "SL_NGUIInput" },
             ["MazeMaker.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
             ["MazeMaker.ghost"] = new[] { "Animator" },
-            ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
+            ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero", "SkinnedMeshRenderer" },
             ["TODOListUI.taskCompletePopupPrefab"] = new[] { "PopupTODOComplete" },
             ["TODOListUI.popupNewTaskPrefab"] = new[] { "PopupTODONew" },
             ["ChallengeManager.rootObject"] = new[] { "Camera", "UICamera" },
@@ -373,6 +373,12 @@ namespace Player
             var startRefs = c as ReferenceManagerStart;
             if (startRefs != null)
             {
+                // The palette's swatches stand in a row of their own, which the editor shows and hides.
+                if (startRefs.paletteButtons.Length > 0 && startRefs.paletteButtons[0].transform.parent == startRefs.transform)
+                {
+                    var row = Child(startRefs.gameObject, "palette");
+                    foreach (var swatch in startRefs.paletteButtons) swatch.transform.SetParent(row.transform, false);
+                }
                 // The palette's swatches, each in its own colour.
                 var colours = new[] { Color.white, Color.green, Color.blue, Color.red, Color.yellow, Color.cyan, Color.magenta, Color.grey, Color.black };
                 for (int i = 0; i < startRefs.paletteButtons.Length; i++)
@@ -555,6 +561,11 @@ namespace Player
                     "Move By:CommandMove", "Show Quiz Question:CommandShowQuizQuestion", "Display Challenge:CommandDisplayChallenge", "Go To Challenge:CommandGotoChallenge",
                     "Display Design:CommandDisplayDesign", "New Design:CommandNewDesign", "Destroy Colour:DestroyColour", "Say:Say", "Display Image:DisplayImage" })
                     kit.commandDictionary.Add(command.Split(':')[0], (CommandInvoke)ScriptableObject.CreateInstance(TypeOf(command.Split(':')[1])));
+                // Its item prefabs, one an item type, each turning its model (a child); its avatar item is animated.
+                if (kit.itemPrefabs.Length <= (int)DataModel.ItemType.DESIGN_TIMER)
+                    kit.itemPrefabs = Enumerable.Range(0, (int)DataModel.ItemType.DESIGN_TIMER + 1).Select(i => i < kit.itemPrefabs.Length ? kit.itemPrefabs[i] : Child(kit.gameObject, "itemPrefabs" + i)).ToArray();
+                foreach (var prefab in kit.itemPrefabs.Where(p => p.transform.Find("model") == null)) Child(prefab, "model");
+                if (kit.itemPrefabs[(int)DataModel.ItemType.DESIGN_AVATAR].GetComponent<Animator>() == null) kit.itemPrefabs[(int)DataModel.ItemType.DESIGN_AVATAR].AddComponent<Animator>();
             }
             // The heroes that walk the games speak with the game's voice.
             foreach (var walker in c.GetComponentsInChildren<Hero>(true)) if (walker.voiceName == "") walker.voiceName = "VK";

@@ -91,7 +91,7 @@ public class MazeAvatar : MonoBehaviour
 
 		Vector3 prevPosition = transform.position;
 
-		SetEnvironmentVolume();
+		if (makerGame is MazeMaker) SetEnvironmentVolume();
 		if (makerGame.controlsLocked)
 		{
 			return;

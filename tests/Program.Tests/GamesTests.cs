@@ -156,13 +156,22 @@ namespace Program.Tests
         /// <summary>A new user, with a hero made, goes through the game cabinet's door: the game browser opens.</summary>
         internal static void NewUserAtGameBrowser(GameServer.Server server)
         {
+            NewUserWithHero(server);
+            // The game cabinet's door: the hero walks to it and goes in; the browser opens on the maze, at its
+            // title screen for a user who has made no maze yet.
+            IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.game).EnterWhenHeroArrives();
+            Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
+        }
+
+        /// <summary>The game started; a new user makes a hero, takes a name, skips the password and is welcomed.</summary>
+        internal static void NewUserWithHero(GameServer.Server server)
+        {
             Engine.Reset();
             Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobs567-" + Guid.NewGuid().ToString("N"));
             Player.Program.Start(server.Address);
             var login = LoginManager.Instance;
             var sm = SocialManager.Instance;
             Assert.True(AccountsTests.RunUntil(() => login.inLoginProcess && login.loginOrNewPanel.activeSelf && ReferenceManagerStart.Instance != null));
-            // A new user makes a hero, takes a name, skips the password and is welcomed.
             login.StartMakeHeroButtonPressed();
             Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
             HeroEditor.Instance.FinishButtonPressed();
@@ -177,11 +186,6 @@ namespace Program.Tests
             login.WelcomeNextButtonPressed();
             Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !login.inLoginProcess));
             Assert.NotNull(DesignManager.Instance.GetUserHero());
-
-            // The game cabinet's door: the hero walks to it and goes in; the browser opens on the maze, at its
-            // title screen for a user who has made no maze yet.
-            IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.game).EnterWhenHeroArrives();
-            Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
         }
 
         [Fact]

@@ -8,9 +8,8 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>
-    /// The quiz of a quiz challenge, shown by its game kit game's script (Show Quiz Question): its questions come
-    /// from the server, each answer is sent there and scored. (The quiz host, an avatar item of the game's
-    /// design, comes with the design loaded in the editor: the next question waits on that, QuizDisplay.cs:358.)
+    /// The quiz of a quiz challenge, shown by its game kit game's script (Show Quiz Question, on the game's avatar
+    /// item): its questions come from the server, each answer is sent there and scored.
     /// </summary>
     public class QuizTests
     {
@@ -32,8 +31,7 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                GamesTests.StartScenes(server);
-                GamesTests.LogIn(server, "QuizTaker");
+                GamesTests.NewUserWithHero(server);
                 ChallengeManager cm = ChallengeManager.Instance;
                 cm.EnterDailyChallenges();
                 Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.dailyChallenges]));
@@ -42,15 +40,9 @@ namespace Program.Tests
                 Assert.Equal(Challenge.ChallengeType.quiz, cm.activeChallenge.challengeType);
                 Assert.Same(GameMaker.Instance.games[1], GameMaker.Instance.activeGame);
 
-                // The game's host runs its script when the game loads: it shows the quiz.
-                var host = new GameObject("Host").AddComponent<Script>();
-                host.Deserialise(new List<DataModelGameKitAtom>
-                {
-                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Event, str = Script.OnLoad.name },
-                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandShowQuizQuestion.name },
-                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Int, i = 1 },
-                });
-                host.TriggerEvent(Script.OnLoad);
+                // The quiz challenge's game (a design shipped with the game) plays at once: its host, an avatar item,
+                // runs its script as the game loads, which shows the quiz.
+                Assert.True(AccountsTests.RunUntil(() => GameMaker.GetGameKit().GetCurrentQuizUI(false) != null));
                 QuizDisplay quiz = GameMaker.GetGameKit().GetCurrentQuizUI(false);
                 Assert.True(quiz.titleRootPanel.activeSelf);
                 Assert.True(AccountsTests.RunUntil(() => Count(server, "GetQuizData") == 1));
@@ -61,6 +53,14 @@ namespace Program.Tests
                 Answer(quiz, "A cube", "Yes: six square faces");
                 Assert.Equal(1, quiz.currentQuestionScore);
                 Assert.Equal(1, Count(server, "SubmitQuizAnswer"));
+
+                // The host answers (with the quiz game's avatar) and the next question follows; a wrong answer scores nothing.
+                Assert.True(AccountsTests.RunUntil(() => quiz.GetStage() == QuizDisplay.Stage.HostResponse));
+                quiz.OnNextClicked();
+                Assert.True(AccountsTests.RunUntil(() => quiz.questionLabel.text == "How many sides has a square?"));
+                Answer(quiz, "Three", "No: that is a triangle");
+                Assert.Equal(0, quiz.currentQuestionScore);
+                Assert.Equal(2, Count(server, "SubmitQuizAnswer"));
             }
         }
     }
