@@ -28,6 +28,7 @@ namespace GameServer
             new OwnChallenge { id = 3, location = 2, type = 2, title = "Daily build", description = "Make a bridge", points = 30 },
             new OwnChallenge { id = 4, location = 1, type = 1, title = "Path: a house", description = "Build a house with a door", points = 40 },
             new OwnChallenge { id = 5, location = 2, type = 7, title = "Shapes quiz", description = "What do you know about shapes?", points = 10 },
+            new OwnChallenge { id = 6, location = 2, type = 11, title = "Points game", description = "Score three to win", points = 10 },
         };
 
         // The quiz of challenge 5: each row one answer of a question.

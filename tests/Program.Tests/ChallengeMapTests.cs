@@ -42,7 +42,7 @@ namespace Program.Tests
                 cm.ExitChallengeMap();
                 cm.EnterDailyChallenges();
                 Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.dailyChallenges]));
-                Assert.Equal(new[] { "Daily build", "Shapes quiz" }, cm.challenges.Select(c => c.title).OrderBy(t => t));
+                Assert.Equal(new[] { "Daily build", "Points game", "Shapes quiz" }, cm.challenges.Select(c => c.title).OrderBy(t => t));
             }
         }
 

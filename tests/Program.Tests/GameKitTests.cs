@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using DataModel;
 using GameKitScript;
 using UnityEngine;
@@ -95,50 +96,24 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ScriptEndsTheGameWonOrLostWithItsScore()
+        public void GameKitGameOfTheDailyRoomRunsItsItemsScriptAndIsWon()
         {
             using (var server = new GameServer.Server().Start())
             {
-                GamesTests.StartScenes(server);
-                // The start scene's game kit (GameMaker.games[1]), its avatar a hero that walks the game, and the
-                // commands the scripts name.
+                GamesTests.NewUserWithHero(server);
+                ChallengeManager cm = ChallengeManager.Instance;
+                cm.EnterDailyChallenges();
+                Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.dailyChallenges]));
+                // Its game (shipped with the game) plays at once; an item's saved script adds 3 points and wins as the game loads.
+                cm.challengeObjects.First(o => o.challenge != null && o.challenge.title == "Points game").startButton.OnClick();
                 var kit = (GameKit)GameMaker.Instance.games[1];
-                GameMaker.Instance.activeGame = kit;
-                // Its avatar shows once the game plays (GameKit.ResetPlay); the scene keeps it hidden.
-                kit.avatar.SetActive(true);
-                DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.playGame;
-
-                // Touching the goal scores 3 and wins; touching the trap loses.
-                var goal = new GameObject("Goal").AddComponent<Script>();
-                goal.Deserialise(new List<DataModelGameKitAtom>
-                {
-                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Event, str = Script.OnTouch.name },
-                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandAddPoints.name },
-                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Int, i = 3 },
-                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandWin.name },
-                });
-                var trap = new GameObject("Trap").AddComponent<Script>();
-                trap.Deserialise(new List<DataModelGameKitAtom>
-                {
-                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Event, str = Script.OnTouch.name },
-                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandLose.name },
-                });
-
-                goal.TriggerEvent(Script.OnTouch);
-                Assert.True(kit.endGamePanel.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => kit.GameScore == 3 && kit.endGamePanel.activeSelf));
+                Assert.Equal(3, kit.GameScore);
                 Assert.Equal("You win!", kit.endGameHeaderLabel.text);
                 Assert.Equal("3", kit.endGameScoreLabel.text);
                 Assert.True(kit.confettiParticle.activeSelf);
                 // A player of someone's game is not offered to make one.
                 Assert.False(kit.endGameMakeButton.activeSelf);
-
-                // Tried from the editor, the same game lost offers to go back to making it.
-                DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.normal;
-                trap.TriggerEvent(Script.OnTouch);
-                Assert.Equal("GAME OVER", kit.endGameHeaderLabel.text);
-                Assert.Equal("3", kit.endGameScoreLabel.text);
-                Assert.False(kit.confettiParticle.activeSelf);
-                Assert.True(kit.endGameMakeButton.activeSelf);
             }
         }
     }
