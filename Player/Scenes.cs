@@ -140,6 +140,10 @@ namespace Player
             ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
             ["ChallengeObject.lockedPanel"] = new[] { "UISprite" },
             ["ChallengeObject.startButton"] = new[] { "BoxCollider" },
+            // The games' item button bars scroll.
+            ["EditorButtonDisplayHandler"] = new[] { "UIScrollView" },
+            // A game's item prefabs turn their model (child) as they stand in the maze.
+            ["MazeMaker.itemPrefabs/model"] = new string[0],
             ["ChallengeObject.statusIcon"] = new[] { "TweenRotation" },
             ["TODOListUI.taskDisplayPrefab"] = new[] { "TODOTaskDisplay" },
             ["GameMaker.clickMarker"] = new[] { "Animator" },
@@ -147,7 +151,7 @@ namespace Player
             ["UserSettings.descriptionInput"] = new[] { "SL_NGUIInput" },
             ["MazeMaker.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
             ["MazeMaker.ghost"] = new[] { "Animator" },
-            ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
+            ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero", "SkinnedMeshRenderer" },
             ["TODOListUI.taskCompletePopupPrefab"] = new[] { "PopupTODOComplete" },
             ["TODOListUI.popupNewTaskPrefab"] = new[] { "PopupTODONew" },
             ["ChallengeManager.rootObject"] = new[] { "Camera", "UICamera" },
@@ -351,8 +355,13 @@ namespace Player
                     gallery.photoList.AddRange(Enumerable.Range(0, 9).Select(i => new Texture2D(4, 4) { name = "Module" + i }));
                     gallery.featuredBorderMaterial = new Material(Shader.Find("Standard"));
                 }
+            // The game browser's template page: five tiles, one a starter design.
+            var games = c as GameBrowser;
+            if (games != null && games.templateItems.Length > 5) games.templateItems = games.templateItems.Take(5).ToArray();
             // A game's avatar is found on its avatar object when the game wakes.
             var game = c as MakerGame;
+            // Each game is set to the kind of challenge it makes.
+            if (game != null) game.challengeType = game is GameKit ? Challenge.ChallengeType.gameKit : Challenge.ChallengeType.maze;
             if (game != null && game.mazeAvatar != null && game.mazeAvatar.gameObject != game.avatar)
             {
                 UnityEngine.Object.DestroyImmediate(game.mazeAvatar.gameObject);
@@ -384,6 +393,12 @@ namespace Player
             var startRefs = c as ReferenceManagerStart;
             if (startRefs != null)
             {
+                // The palette's swatches stand in a row of their own, which the editor shows and hides.
+                if (startRefs.paletteButtons.Length > 0 && startRefs.paletteButtons[0].transform.parent == startRefs.transform)
+                {
+                    var row = Child(startRefs.gameObject, "palette");
+                    foreach (var swatch in startRefs.paletteButtons) swatch.transform.SetParent(row.transform, false);
+                }
                 // The palette's swatches, each in its own colour.
                 var colours = new[] { Color.white, Color.green, Color.blue, Color.red, Color.yellow, Color.cyan, Color.magenta, Color.grey, Color.black };
                 for (int i = 0; i < startRefs.paletteButtons.Length; i++)
@@ -614,6 +629,11 @@ namespace Player
                     "Move By:CommandMove", "Show Quiz Question:CommandShowQuizQuestion", "Display Challenge:CommandDisplayChallenge", "Go To Challenge:CommandGotoChallenge",
                     "Display Design:CommandDisplayDesign", "New Design:CommandNewDesign", "Destroy Colour:DestroyColour", "Say:Say", "Display Image:DisplayImage" })
                     kit.commandDictionary.Add(command.Split(':')[0], (CommandInvoke)ScriptableObject.CreateInstance(TypeOf(command.Split(':')[1])));
+                // Its item prefabs, one an item type, each turning its model (a child); its avatar item is animated.
+                if (kit.itemPrefabs.Length <= (int)DataModel.ItemType.DESIGN_TIMER)
+                    kit.itemPrefabs = Enumerable.Range(0, (int)DataModel.ItemType.DESIGN_TIMER + 1).Select(i => i < kit.itemPrefabs.Length ? kit.itemPrefabs[i] : Child(kit.gameObject, "itemPrefabs" + i)).ToArray();
+                foreach (var prefab in kit.itemPrefabs.Where(p => p.transform.Find("model") == null)) Child(prefab, "model");
+                if (kit.itemPrefabs[(int)DataModel.ItemType.DESIGN_AVATAR].GetComponent<Animator>() == null) kit.itemPrefabs[(int)DataModel.ItemType.DESIGN_AVATAR].AddComponent<Animator>();
             }
             // The heroes that walk the games speak with the game's voice.
             foreach (var walker in c.GetComponentsInChildren<Hero>(true)) if (walker.voiceName == "") walker.voiceName = "VK";
