@@ -62,7 +62,7 @@ namespace Player
             ["UserSettings.popupAddPasswordPrefab"] = new[] { "PopupUserPassword" },
             ["MazeMaker.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
             ["MazeMaker.ghost"] = new[] { "Animator" },
-            ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
+            ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero", "SkinnedMeshRenderer" },
             ["SocialManager.versionLabel"] = new[] { "BoxCollider" },
             ["PopupManager.popupInfoPrefab"] = new[] { "SimplePopup" },
             ["PopupManager.popupGetStlPrefab"] = new[] { "TextInputPopup" },
@@ -116,7 +116,6 @@ namespace Player
             ["ShapeEditor.inputName"] = new[] { "SL_NGUIInput" },
             // Each background colour button holds its selection mark beside its colour swatch.
             ["ReferenceManagerStart.bgColorButtons/selected"] = new string[0],
-            ["DesignManager.gridPanel"] = new[] { "UIScrollView" },
             ["AttributionPanel.authorLabel"] = new[] { "UIButton" },
             ["SelectedGalleryItem.myDesignsHighlight"] = new[] { "Animator" },
             ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
@@ -148,10 +147,6 @@ namespace Player
             ["TODOListUI.taskDisplayPrefab"] = new[] { "TODOTaskDisplay" },
             ["GameMaker.clickMarker"] = new[] { "Animator" },
             ["QuizDisplay.answerPrefab"] = new[] { "QuizAnswerUIUnit" },
-            ["UserSettings.descriptionInput"] = new[] { "SL_NGUIInput" },
-            ["MazeMaker.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
-            ["MazeMaker.ghost"] = new[] { "Animator" },
-            ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero", "SkinnedMeshRenderer" },
             ["TODOListUI.taskCompletePopupPrefab"] = new[] { "PopupTODOComplete" },
             ["TODOListUI.popupNewTaskPrefab"] = new[] { "PopupTODONew" },
             ["ChallengeManager.rootObject"] = new[] { "Camera", "UICamera" },
@@ -165,7 +160,6 @@ namespace Player
             ["UserSettings.askAQuestionGridTransform"] = new[] { "UITable" },
             // The settings' report entry is the teacher's progress report.
             ["UserSettings.downloadReport"] = new[] { "ReportGenerator" },
-            ["UserSettings.addChangePasswordButton"] = new[] { "SL_NGUILabel" },
             // The finish panel's reward, clicked to collect it.
             ["CompleteStepsHandler.standardRewardObject"] = new[] { "BoxCollider" },
             ["ReplayLearnCompleteUnit.spriteStrip"] = new[] { "UISprite" },
