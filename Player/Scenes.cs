@@ -83,6 +83,9 @@ namespace Player
             ["AudioReader"] = new[] { "UIButton" },
             ["MECharacter.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
             ["HeroEditor.heroFinishPanel/finishButton"] = new[] { "UIButton" },
+            // The finish panel's form errors flash.
+            ["FinishPanel.missingTitleError"] = new[] { "TweenColor" }, ["FinishPanel.missingDescriptionError"] = new[] { "TweenColor" },
+            ["FinishPanel.missingEmailError"] = new[] { "TweenColor" }, ["FinishPanel.ageGroupError"] = new[] { "TweenColor" }, ["FinishPanel.notAgreedError"] = new[] { "TweenColor" },
             ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
             ["PaletteColor"] = new[] { "MeshRenderer" },
             ["ReferenceManagerStart.bgColorButtons/color"] = new[] { "UISprite" },
@@ -637,6 +640,8 @@ namespace Player
             if (c is DesignManager)
                 foreach (var finish in new[] { ((DesignManager)c).regularFinishPanel, ((DesignManager)c).competitionFinishPanel })
                     finish.rateChallengeStars = finish.rateChallengeStars.Take(5).Select((star, i) => { star.name = (i + 1).ToString(); return star; }).ToArray();
+            // The competition's finish panel asks for the entry's details.
+            if (c is DesignManager) ((DesignManager)c).competitionFinishPanel.panelType = PanelType.competition;
             if (c is GameBrowser) ((GameBrowser)c).gameScroller.challengeType = Challenge.ChallengeType.none;
             if (c is ChallengeManager)
             {

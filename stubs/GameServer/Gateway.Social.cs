@@ -125,7 +125,7 @@ namespace GameServer
             }
         }
 
-        // Designs entered in a competition, for a search of "_cid<id>" or a competitionId.
+        // Designs entered in a competition, for a search of "_cid<id>" or a competitionId: listed there even when not shared.
         bool InCompetition(Dictionary<string, string> d, Dictionary<string, string> f)
         {
             var id = Get(f, "competitionId", Get(f, "Keywords").StartsWith("_cid", StringComparison.Ordinal) ? Get(f, "Keywords").Substring(4) : "");
@@ -233,18 +233,19 @@ namespace GameServer
             var comp = Get(f, "competition_id");
             Dictionary<string, string> d;
             if (!competitions.Any(c => c.id.ToString() == comp && c.endTime > DateTime.UtcNow)) return Fail("Competition is closed");
-            if (!designs.TryGetValue(Get(f, "design_id"), out d) || d["OwnerUID"] != user.id.ToString()) return Fail("Design not found");
             var mine = submissions.FirstOrDefault(s => s["competition_id"] == comp && s["user_id"] == user.id.ToString());
-            var replace = Get(f, "id_to_replace");
-            if (mine != null && mine["design_id"] == d["DesignUID"])
+            if (mine != null && mine["design_id"] == Get(f, "design_id"))
             {
                 mine["description"] = Get(f, "description");
                 return Reply(1, "updated", 1, "description", mine["description"]);
             }
-            if (mine != null && mine["id"] != replace) return Reply(0, "ExistingSubmissionId", mine["id"], "ExistingSubmissionName", Get(designs[mine["design_id"]], "DisplayName"));
+            // A draft entry (not_finalized, sent as the editor makes the design, finished and saved later) may name a design not saved yet.
+            if (designs.TryGetValue(Get(f, "design_id"), out d) ? d["OwnerUID"] != user.id.ToString() : Get(f, "not_finalized") != "1") return Fail("Design not found");
+            var replace = Get(f, "id_to_replace");
+            if (mine != null && mine["id"] != replace) return Reply(0, "ExistingSubmissionId", mine["id"], "ExistingSubmissionName", designs.TryGetValue(mine["design_id"], out d) ? Get(d, "DisplayName") : "");
             if (mine != null) submissions.Remove(mine);
             var entry = new Dictionary<string, string> { { "id", (submissions.Count + 1).ToString() }, { "competition_id", comp }, { "user_id", user.id.ToString() },
-                { "design_id", d["DesignUID"] }, { "description", Get(f, "description") } };
+                { "design_id", Get(f, "design_id") }, { "description", Get(f, "description") } };
             submissions.Add(entry);
             return Reply(1, "submission_id", entry["id"], "design_id", entry["design_id"], "description", entry["description"]);
         }

@@ -135,11 +135,31 @@ namespace Program.Tests
                 Assert.Equal("Rockets", nm.currentlyDisplayedInAppNotification.text);
                 nm.OnInAppNotificationClicked();
                 Assert.True(competition.zonePanel.activeSelf);
-                competition.SetDesignAsMyEntry(ann[0]);
+                // The zone's entry button opens the editor on a new design, entered as a draft; built and finished, the
+                // competition's finish panel asks for a description, an email, an age group and the agreement, then enters it.
+                competition.CurrentEntryButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled));
+                var entry = ShapeManager.Instance.GetDesign();
                 Assert.True(AccountsTests.RunUntil(() => competition.currentCompetitionDetails.userSubmission.id > 0));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
+                DesignManager.Instance.CompleteDesignButtonPressed();
+                var finish = DesignManager.Instance.competitionFinishPanel;
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.CurrentFinishPanel == finish && finish.rootPanel.activeSelf));
+                finish.titleInput.value = "Moon rocket";
+                finish.descriptionInput.value = "It flies to the moon";
+                finish.emailInput.value = "ann@example.com";
+                finish.ageRangePopup.value = "8-10";
+                // Not agreed yet, the panel stays open and sends nothing; agreed, it enters the design.
+                finish.FinishButtonPressed();
+                Assert.True(finish.rootPanel.activeSelf);
+                Assert.Single(server.Gateway.Received, "SubmitDesignToCompetition");
+                finish.agreementToggle.value = true;
+                finish.FinishButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => competition.currentCompetitionDetails.userSubmission.submission_description == "It flies to the moon"));
                 competition.GoToCurrentEntries();
                 Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Count(d => d != null) == 1));
-                Assert.Equal(ann[0].globalUID, DesignManager.Instance.searchedDesigns.Single(d => d != null).globalUID);
+                Assert.Equal(entry.globalUID, DesignManager.Instance.searchedDesigns.Single(d => d != null).globalUID);
             }
         }
 
