@@ -201,6 +201,11 @@ namespace Program.Tests
                 Assert.False(page.buyDesignYesButton.activeSelf);
                 Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("BuyDesignPanelNotEnoughTokens").Replace("<arg>", "30"), page.buyDesignLabel.text);
 
+                // The Mine scope shows B's own designs (the game filters those it holds, with no server search): the two bought.
+                Search.Instance.OnSortButtonClicked("Mine");
+                Assert.True(AccountsTests.RunUntil(() => tiles.Count(t => t.gameObject.activeSelf && t.designInfo != null) == 2));
+                Assert.Equal(DesignManager.Instance.ownedDesigns.Values.Select(d => d.globalUID).OrderBy(u => u),
+                    tiles.Where(t => t.gameObject.activeSelf).Select(t => t.designInfo.globalUID).OrderBy(u => u));
                 // In the editor, the import popup's design browser lists the bought design (not the look); a row imports it.
                 DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled));
