@@ -83,7 +83,7 @@ namespace Player
             ["AudioReader"] = new[] { "UIButton" },
             ["MECharacter.baseModelTransform"] = new[] { "SkinnedMeshRenderer", "BoxCollider" },
             ["HeroEditor.heroFinishPanel/finishButton"] = new[] { "UIButton" },
-            ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport" },
+            ["ReferenceManagerSplash.editorShapesCamera"] = new[] { "CameraOrbit", "UIViewport", "TweenTransform" },
             ["PaletteColor"] = new[] { "MeshRenderer" },
             ["ReferenceManagerStart.bgColorButtons/color"] = new[] { "UISprite" },
             ["ReferenceManagerStart.bendShapePanel"] = new[] { "UISlider" },
@@ -129,7 +129,14 @@ namespace Player
             ["ReferenceManagerStart.avatarGenderPanel/ButtonBoy"] = new[] { "UIButtonSelectable" },
             ["ReferenceManagerStart.avatarGenderPanel/ButtonGirl"] = new[] { "UIButtonSelectable" },
             ["ReferenceManagerStart.avatarGenderPanel/ButtonTroll"] = new[] { "UIButtonSelectable" },
-            ["CharacterPoser.boneTargetPrefab"] = new[] { "MeshRenderer" },
+            ["CharacterPoser.boneTargetPrefab"] = new[] { "MeshRenderer", "BoxCollider" },
+            // Its mode buttons (one selected at a time); the poser's rotation handles, one an axis, are dragged.
+            ["ReferenceManagerStart.avatarModePanel/ButtonAttributes"] = new[] { "UIButtonSelectable" },
+            ["ReferenceManagerStart.avatarModePanel/ButtonPose"] = new[] { "UIButtonSelectable" },
+            ["ReferenceManagerStart.avatarModePanel/ButtonBones"] = new[] { "UIButtonSelectable" },
+            ["CharacterPoser.rotationHandlesPrefb/rotate_x"] = new[] { "BoxCollider" },
+            ["CharacterPoser.rotationHandlesPrefb/rotate_y"] = new[] { "BoxCollider" },
+            ["CharacterPoser.rotationHandlesPrefb/rotate_z"] = new[] { "BoxCollider" },
             ["Controller.man"] = new[] { "UMA.UMADynamicAvatar", "UMADataFeeder" },
             ["Controller.girl"] = new[] { "UMA.UMADynamicAvatar", "UMADataFeeder" },
             ["Controller.troll"] = new[] { "UMA.UMADynamicAvatar", "UMADataFeeder" },
@@ -179,7 +186,7 @@ namespace Player
             "LoginManager.loginStep3a", "ChallengeManager.checkpointRoot", "ChallengeManager.rootObject", "LevelUpStinger.rootObject",
             "MeshImporter.panel", "HomeMenu.topBar", "Competition.zonePanel", "DesignManager.selectedGalleryItemRoot",
             "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
-            "CompleteStepsHandler.completeMasterPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
+            "CompleteStepsHandler.completeMasterPanel", "CompleteStepsHandler.standardRewardPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
             "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
@@ -377,6 +384,25 @@ namespace Player
                     UnityEngine.Object.DestroyImmediate(feeder.d.gameObject);
                     feeder.d = null;
                 }
+                // The mode buttons press the designer's handler; the poser turns the bones of its list, clicked on their targets.
+                foreach (var button in ReferenceManagerStart.Instance.avatarModePanel.GetComponentsInChildren<UIButtonSelectable>(true))
+                {
+                    button.selectableButtonRoot = button.transform.parent;
+                    var press = new EventDelegate(designer, "UIButtonPress");
+                    press.parameters[0].value = button.gameObject;
+                    button.onClick.Add(press);
+                }
+                var poser = designer.characterPoser;
+                poser.rotatableBoneNames = new List<string> { "Hips", "LowerBack", "Head", "RightFoot" };
+                poser.boneTargetPrefab.name = "BoneTarget";
+                var held = Child(poser.gameObject, "prefabs");
+                held.SetActive(false);
+                foreach (var prefab in new[] { poser.boneTargetPrefab, poser.rotationHandlesPrefb })
+                {
+                    prefab.transform.SetParent(held.transform, false);
+                    foreach (var part in prefab.GetComponentsInChildren<Transform>(true)) part.gameObject.layer = LayerMask.NameToLayer("ManipulationControls");
+                }
+                foreach (Transform axis in poser.rotationHandlesPrefb.transform) axis.localPosition = axis.name == "rotate_x" ? Vector3.right : axis.name == "rotate_y" ? Vector3.up : Vector3.forward;
             }
             // The editor scene's palette and its shape controls.
             var startRefs = c as ReferenceManagerStart;
@@ -388,6 +414,12 @@ namespace Player
                     startRefs.paletteButtons[i].GetComponent<Renderer>().sharedMaterial.color = colours[i % colours.Length];
                 // The shape drawer's grid lays out its items in rows of four.
                 startRefs.shape3DInShapePanelGrid.GetComponent<UIGrid>().maxPerLine = 4;
+                // The avatar designer's attributes button is the first of its mode panel.
+                if (startRefs.buttonAttributes.transform.parent != startRefs.avatarModePanel.transform)
+                {
+                    UnityEngine.Object.DestroyImmediate(startRefs.buttonAttributes);
+                    startRefs.buttonAttributes = startRefs.avatarModePanel.transform.Find("ButtonAttributes").gameObject;
+                }
                 // The avatar designer's animation buttons, each named after the animation it plays.
                 if (startRefs.avatarAnimationsPanel.transform.Find("AvatarAnimations") == null)
                 {
@@ -430,6 +462,8 @@ namespace Player
                 var root = Child(splash.gameObject, "UI Root (3D)");
                 root.transform.localScale = Vector3.one * (120f / DesignInfo.defaultCameraPosition.magnitude);
                 splash.editorShapesCamera.transform.SetParent(root.transform, false);
+                // Its reset tween runs between two points of that root, not of the camera.
+                foreach (var end in new[] { splash.editorShapesCamera.GetComponent<TweenTransform>().from, splash.editorShapesCamera.GetComponent<TweenTransform>().to }) end.SetParent(root.transform, false);
                 // Its viewport's corners are UI layout, with no source camera here (none is the main one): it draws the whole screen.
                 var viewport = splash.editorShapesCamera.GetComponent<UIViewport>();
                 UnityEngine.Object.DestroyImmediate(viewport.sourceCamera.gameObject);

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using DataModel;
 using UnityEngine;
 using Xunit;
 
@@ -12,19 +14,7 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                Engine.Reset();
-                Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "avatar-" + Guid.NewGuid().ToString("N"));
-                Player.Program.Start(server.Address);
-                Assert.True(AccountsTests.RunUntil(() => LoginManager.Instance.inLoginProcess && ReferenceManagerStart.Instance != null));
-                GamesTests.LogIn(server, "Avatarist");
-                Assert.True(AccountsTests.RunUntil(() => !ReferenceManagerSplash.Instance.loginScreenCamera.gameObject.activeSelf));
-
-                // A new avatar, as the module gallery's avatar entry starts it (UniflowGallery.SelectedThumbnailClicked).
-                DesignManager.Instance.currentModule = EnuDesignType.Avatar;
-                DesignManager.Instance.StartGoToEditor("Create", null, false);
-                GameObject bodyTypes = ReferenceManagerStart.Instance.avatarGenderPanel;
-                Assert.True(AccountsTests.RunUntil(() => bodyTypes.activeSelf && ShapeManager.Instance.GetDesign() != null
-                    && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Avatar));
+                GameObject bodyTypes = NewAvatar(server, "Avatarist");
 
                 // The girl's button loads her asset scene and builds her from her prefab.
                 Controller designer = Controller.Instance;
@@ -67,6 +57,73 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null && designer.umaData == designer.GetAvatar().GetComponent<UMA.UMAData>()));
                 Assert.Equal("HumanMale", designer.umaData.umaRecipe.raceName);
             }
+        }
+
+        // A new avatar from the Player's start, as the module gallery's avatar entry starts it (UniflowGallery.SelectedThumbnailClicked): its body type panel.
+        static GameObject NewAvatar(GameServer.Server server, string user)
+        {
+            Engine.Reset();
+            Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "avatar-" + Guid.NewGuid().ToString("N"));
+            Player.Program.Start(server.Address);
+            Assert.True(AccountsTests.RunUntil(() => LoginManager.Instance.inLoginProcess && ReferenceManagerStart.Instance != null));
+            GamesTests.LogIn(server, user);
+            Assert.True(AccountsTests.RunUntil(() => !ReferenceManagerSplash.Instance.loginScreenCamera.gameObject.activeSelf));
+            DesignManager.Instance.currentModule = EnuDesignType.Avatar;
+            DesignManager.Instance.StartGoToEditor("Create", null, false);
+            GameObject bodyTypes = ReferenceManagerStart.Instance.avatarGenderPanel;
+            Assert.True(AccountsTests.RunUntil(() => bodyTypes.activeSelf && ShapeManager.Instance.GetDesign() != null
+                && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Avatar));
+            return bodyTypes;
+        }
+
+        [Fact]
+        public void BoneClickedInBonesModeAndItsHandleDraggedPosesTheAvatarAndTheDesignKeepsThePose()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                NewAvatar(server, "Poser");
+                Controller designer = Controller.Instance;
+                designer.UIButtonPress(ReferenceManagerStart.Instance.avatarGenderPanel.transform.Find("ButtonBoy").gameObject);
+                Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && !designer.loading && GameObject.Find("Head") != null));
+                // The camera has come to its overview of the avatar.
+                Assert.True(AccountsTests.RunUntil(() => ReferenceManagerSplash.Instance.editorShapesCamera.GetComponents<TweenTransform>().All(t => !t.enabled)));
+
+                // The bones button stops the animation and shows a target on each bone that turns; a click on the head's picks it.
+                ReferenceManagerStart.Instance.avatarModePanel.transform.Find("ButtonBones").GetComponent<UIButtonSelectable>().OnClick();
+                Assert.False(designer.umaData.animator.enabled);
+                Engine.Step(0.02f);
+                GameObject head = GameObject.Find("Head");
+                Quaternion before = head.transform.rotation;
+                Click(head.transform.position, head.transform.position);
+                Assert.Same(head, designer.characterPoser.CurrentBone);
+
+                // Its handle dragged turns the head about that axis; the design holds the pose for saving.
+                Transform handle = head.transform.GetComponentsInChildren<Transform>().First(t => t.name == "rotate_x");
+                Vector3 to = handle.position - ReferenceManagerSplash.Instance.editorShapesCamera.transform.up * 8;
+                Click(handle.position, to);
+                Assert.True(designer.characterPoser.isPosed);
+                Assert.True(Quaternion.Angle(before, head.transform.rotation) > 1);
+                DataModelCharacter pose = ShapeManager.Instance.GetDesign().characterBoneData;
+                Vector3 euler = head.transform.localEulerAngles;
+                Assert.Contains(pose.boneRotations, r => r.x == euler.x && r.y == euler.y && r.z == euler.z);
+            }
+        }
+
+        // A left press at one point of the scene, as the editor camera sees it, dragged to another and let go.
+        static void Click(Vector3 from, Vector3 to)
+        {
+            Camera camera = ReferenceManagerSplash.Instance.editorShapesCamera;
+            Input.mousePosition = camera.WorldToScreenPoint(from);
+            Input.SetMouseButton(0, true);
+            Engine.Step(0.02f);
+            for (int i = 1; i <= 5 && from != to; i++)
+            {
+                Input.mousePosition = camera.WorldToScreenPoint(Vector3.Lerp(from, to, i / 5f));
+                Engine.Step(0.02f);
+            }
+            Input.SetMouseButton(0, false);
+            // A pause after it, so that the next press makes no double click.
+            for (int i = 0; i < 30; i++) Engine.Step(0.02f);
         }
     }
 }

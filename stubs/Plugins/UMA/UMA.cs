@@ -3,6 +3,7 @@
 // and the skeleton's bones, found by the hash of their names under the avatar's hierarchy. No mesh is built.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
@@ -108,13 +109,17 @@ namespace UMA
 
     public class UMAAvatarBase : MonoBehaviour
     {
+        /// <summary>The plain skeleton under "Root": the bones that the game names, by path, each placed from its parent
+        /// (x, y, z); it stands along -z, the up of the editor's camera.</summary>
+        static readonly string[] Skeleton = { "Global 0 0 0", "Global/Hips 0 0 -1", "Global/Hips/LowerBack 0 0 -1.5", "Global/Hips/LowerBack/Spine1Adjust 0 0 -1",
+            "Global/Hips/LowerBack/Head 0 0 -2", "Global/Hips/RightFoot -2 0 1" };
         public UMAContext context;
         public UMAData umaData;
         public UMARecipeBase umaRecipe;
         public UMAGeneratorBase umaGenerator;
 
         /// <summary>Builds the avatar from the recipe as far as the stand-in can: its UMAData with the recipe read
-        /// in, an animator, a "UMARenderer" child with a skinned renderer, a "Root" bone (when the avatar has
+        /// in, an animator, a "UMARenderer" child with a skinned renderer, a "Root" over the skeleton (when the avatar has
         /// none) and a generator (the scene's, else one on the avatar).</summary>
         public virtual void Load(UMARecipeBase recipe)
         {
@@ -128,8 +133,20 @@ namespace UMA
                 var r = new GameObject("UMARenderer");
                 r.transform.SetParent(transform, false);
                 umaData.myRenderer = r.AddComponent<SkinnedMeshRenderer>();
+                umaData.myRenderer.sharedMaterial = new Material(Shader.Find("Standard"));
             }
-            if (transform.Find("Root") == null) new GameObject("Root").transform.SetParent(transform, false);
+            if (transform.Find("Root") == null)
+            {
+                var root = new GameObject("Root").transform;
+                root.SetParent(transform, false);
+                foreach (var bone in Skeleton)
+                {
+                    var p = bone.Split(' ');
+                    var t = new GameObject(p[0].Substring(p[0].LastIndexOf('/') + 1)).transform;
+                    t.SetParent(root.Find(p[0].Substring(0, Math.Max(0, p[0].LastIndexOf('/')))), false);
+                    t.localPosition = new Vector3(float.Parse(p[1], CultureInfo.InvariantCulture), float.Parse(p[2], CultureInfo.InvariantCulture), float.Parse(p[3], CultureInfo.InvariantCulture));
+                }
+            }
             recipe?.Load(umaData.umaRecipe, context);
         }
     }
