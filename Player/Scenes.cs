@@ -376,6 +376,7 @@ namespace Player
                     var recipe = ScriptableObject.CreateInstance<UMA.UMATextRecipe>();
                     recipe.Save(new UMA.UMAData.UMARecipe { raceName = race }, null);
                     var avatar = prefab.GetComponent<UMA.UMADynamicAvatar>();
+                    prefab.tag = "avatar";
                     avatar.umaRecipe = recipe;
                     // The avatar's data, context and generator are made when it is built, not held by the prefab.
                     foreach (var made in new Component[] { avatar.umaData, avatar.context, avatar.umaGenerator }) UnityEngine.Object.DestroyImmediate(made.gameObject);
@@ -462,8 +463,10 @@ namespace Player
                 var root = Child(splash.gameObject, "UI Root (3D)");
                 root.transform.localScale = Vector3.one * (120f / DesignInfo.defaultCameraPosition.magnitude);
                 splash.editorShapesCamera.transform.SetParent(root.transform, false);
-                // Its reset tween runs between two points of that root, not of the camera.
-                foreach (var end in new[] { splash.editorShapesCamera.GetComponent<TweenTransform>().from, splash.editorShapesCamera.GetComponent<TweenTransform>().to }) end.SetParent(root.transform, false);
+                // Its tween (off until the camera orbit plays it) runs between two points of that root, not of the camera.
+                var tween = splash.editorShapesCamera.GetComponent<TweenTransform>();
+                tween.enabled = false;
+                foreach (var end in new[] { tween.from, tween.to }) end.SetParent(root.transform, false);
                 // Its viewport's corners are UI layout, with no source camera here (none is the main one): it draws the whole screen.
                 var viewport = splash.editorShapesCamera.GetComponent<UIViewport>();
                 UnityEngine.Object.DestroyImmediate(viewport.sourceCamera.gameObject);

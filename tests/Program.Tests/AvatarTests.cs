@@ -106,6 +106,21 @@ namespace Program.Tests
                 DataModelCharacter pose = ShapeManager.Instance.GetDesign().characterBoneData;
                 Vector3 euler = head.transform.localEulerAngles;
                 Assert.Contains(pose.boneRotations, r => r.x == euler.x && r.y == euler.y && r.z == euler.z);
+
+                // Saved, the designer left, then opened again from the design list (as DesignsTests does), the new avatar stands in that pose.
+                ShapeManager editor = ShapeManager.Instance;
+                string uid = editor.GetDesign().globalUID;
+                int saves = server.Gateway.Received.Count(m => m == "SaveDesign");
+                editor.SaveCanvas(false);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "SaveDesign") > saves));
+                DesignManager list = DesignManager.Instance;
+                designer.SetActive(false); // as leaving the editor does
+                Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() == null && GameObject.Find("Head") == null));
+                list.StartCoroutine(list.LoadLocalDesigns());
+                Assert.True(AccountsTests.RunUntil(() => !MakerAssets.Instance.isLoadingLocalDesigns && list.localDesignList.Any(d => d.globalUID == uid)));
+                editor.LoadDesign(list.localDesignList.Single(d => d.globalUID == uid), list.gameObject, null, EnuDesignType.Avatar, false, true);
+                Assert.True(AccountsTests.RunUntil(() => GameObject.Find("Head") != null && Quaternion.Angle(Quaternion.Euler(euler), GameObject.Find("Head").transform.localRotation) < 0.1f));
+                Assert.False(designer.umaData.animator.enabled);
             }
         }
 
