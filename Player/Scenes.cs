@@ -385,8 +385,11 @@ namespace Player
                     UnityEngine.Object.DestroyImmediate(feeder.d.gameObject);
                     feeder.d = null;
                 }
-                // The mode buttons press the designer's handler; the poser turns the bones of its list, clicked on their targets.
-                foreach (var button in ReferenceManagerStart.Instance.avatarModePanel.GetComponentsInChildren<UIButtonSelectable>(true))
+                // Its buttons (modes, body types, animations, play) press the designer's handler, one selected at a time in
+                // each group; the poser turns the bones of its list, clicked on their targets.
+                var refs = ReferenceManagerStart.Instance;
+                foreach (var button in new[] { refs.avatarModePanel, refs.avatarGenderPanel, refs.avatarAnimationsPanel, refs.avatarPlayPausePanel }
+                    .SelectMany(panel => panel.GetComponentsInChildren<UIButtonSelectable>(true)))
                 {
                     button.selectableButtonRoot = button.transform.parent;
                     var press = new EventDelegate(designer, "UIButtonPress");

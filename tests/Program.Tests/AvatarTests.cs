@@ -18,7 +18,7 @@ namespace Program.Tests
 
                 // The girl's button loads her asset scene and builds her from her prefab.
                 Controller designer = Controller.Instance;
-                designer.UIButtonPress(bodyTypes.transform.Find("ButtonGirl").gameObject);
+                bodyTypes.transform.Find("ButtonGirl").GetComponent<UIButtonSelectable>().OnClick();
                 Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null && designer.cust.umaData == designer.umaData));
                 Assert.False(bodyTypes.activeSelf);
                 Assert.Equal("HumanFemale", designer.umaData.umaRecipe.raceName);
@@ -30,7 +30,7 @@ namespace Program.Tests
                 Assert.Equal(0.3f, designer.cust.values["weight"]);
 
                 // An animation played from its button.
-                designer.UIButtonPress(ReferenceManagerStart.Instance.avatarAnimationsPanel.transform.Find("AvatarAnimations/Wave").gameObject);
+                ReferenceManagerStart.Instance.avatarAnimationsPanel.transform.Find("AvatarAnimations/Wave").GetComponent<UIButtonSelectable>().OnClick();
                 Assert.Equal("Wave", designer.avatarAnimation.playingAnimationName);
 
                 string recipe = designer.GetAvatarRecipe();
@@ -53,7 +53,7 @@ namespace Program.Tests
                 designer.SetActive(false);
                 DesignManager.Instance.StartGoToEditor("Create", null, false);
                 Assert.True(AccountsTests.RunUntil(() => bodyTypes.activeSelf && designer.GetAvatar() == null));
-                designer.UIButtonPress(bodyTypes.transform.Find("ButtonBoy").gameObject);
+                bodyTypes.transform.Find("ButtonBoy").GetComponent<UIButtonSelectable>().OnClick();
                 Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null && designer.umaData == designer.GetAvatar().GetComponent<UMA.UMAData>()));
                 Assert.Equal("HumanMale", designer.umaData.umaRecipe.raceName);
             }
@@ -83,7 +83,7 @@ namespace Program.Tests
             {
                 NewAvatar(server, "Poser");
                 Controller designer = Controller.Instance;
-                designer.UIButtonPress(ReferenceManagerStart.Instance.avatarGenderPanel.transform.Find("ButtonBoy").gameObject);
+                ReferenceManagerStart.Instance.avatarGenderPanel.transform.Find("ButtonBoy").GetComponent<UIButtonSelectable>().OnClick();
                 Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && !designer.loading && GameObject.Find("Head") != null));
                 // The camera has come to its overview of the avatar.
                 Assert.True(AccountsTests.RunUntil(() => ReferenceManagerSplash.Instance.editorShapesCamera.GetComponents<TweenTransform>().All(t => !t.enabled)));
