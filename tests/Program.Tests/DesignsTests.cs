@@ -268,16 +268,16 @@ namespace Program.Tests
             EditorTests.NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
+                // The editor's create opens a new design of the user's own; a shape from the drawer changes it.
                 ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                DesignManager.Instance.ownerOfCurrentDesign = true; // what ConfigureEditor sets for a new design (its panels are scene art)
-                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
-                editor.AddShape("", "cube", new Vector3(10, 0, 0));
+                editor.AddAndSelectShape(new Vector3(10, 0, 0), "cube");
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
 
                 string uid = editor.GetDesign().globalUID;
                 string file = MakerAssets.PATH_DESIGNS + uid + ".psv";
                 // The autosave every 30 s keeps the edits on this machine.
-                editor.AutoSaveDesignLocal();
+                Assert.False(File.Exists(file));
+                for (int i = 0; i < 160 && !File.Exists(file); i++) Engine.Step(0.25f);
                 var saved = new DesignInfo();
                 Assert.True(saved.Deserialize(File.ReadAllBytes(file)));
                 Assert.Single(saved.shapeList);
@@ -290,7 +290,7 @@ namespace Program.Tests
 
                 // Nothing changed since: the autosave leaves the file alone.
                 File.Delete(file);
-                editor.AutoSaveDesignLocal();
+                for (int i = 0; i < 160; i++) Engine.Step(0.25f);
                 Assert.False(File.Exists(file));
             }
         }
