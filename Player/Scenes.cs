@@ -179,6 +179,10 @@ namespace Player
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
             "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
             "ShapePanelManager.panelEditor", "MazeMaker.ghost",
+            // The finish panel's reward shows when a reward is given (else a click on the editor goes to it).
+            "CompleteStepsHandler.standardRewardPanel",
+            // A character's dialogue box shows when a dialogue starts (else the voxel world takes no mouse release).
+            "MECharacterManager.dialogueBox",
             // The sync popup's steps: each shows when the popup comes to it.
             "PopupSyncUser.loadingPanel", "PopupSyncUser.doYouHaveAccountPanel", "PopupSyncUser.loginToUserPanel", "PopupSyncUser.loginToUAEPanel",
             "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
@@ -394,6 +398,45 @@ namespace Player
                 if (painter.material == null) painter.material = new Material(Shader.Find("Standard")) { name = "Tube" };
                 if (painter.selectedMaterial == null) painter.selectedMaterial = new Material(Shader.Find("Standard")) { name = "Selected tube" };
                 (editorRefs.doodlerObject.GetComponent<DoodlerIO>() ?? editorRefs.doodlerObject.AddComponent<DoodlerIO>()).painter = painter;
+            }
+            // The World edits the editor scene's voxel volume (ModifyTerrain takes it when it wakes), not a volume of its own.
+            var world = c as World;
+            if (world != null && world.modifyTerrain != null && world.modifyTerrain.voxelObject != null)
+            {
+                UnityEngine.Object.DestroyImmediate(world.modifyTerrain.voxelObject.gameObject);
+                world.modifyTerrain.voxelObject = null;
+            }
+            // The voxel world's hitbox: a box on the shapes' layer over the voxel volume (as large as a volume may grow,
+            // 256 blocks a side), that a click on the world meets.
+            if (editorRefs != null && !(editorRefs.hitboxCollider is BoxCollider))
+            {
+                // Its blocks are 10 units a side: a volume of 80 fills the view of the blocker camera as it settles.
+                var volume = editorRefs.voxelObject.GetComponent<PicaVoxel.Volume>();
+                volume.VoxelSize = 10f;
+                var hitbox = editorRefs.hitboxCollider.gameObject;
+                UnityEngine.Object.DestroyImmediate(editorRefs.hitboxCollider);
+                hitbox.name = "Hitbox";
+                hitbox.layer = LayerMask.NameToLayer("Shapes");
+                var box = hitbox.AddComponent<BoxCollider>();
+                box.size = Vector3.one * 256 * volume.VoxelSize;
+                box.center = volume.transform.position + box.size / 2 - hitbox.transform.position;
+                editorRefs.hitboxCollider = box;
+            }
+            // The editor camera orbits itself, and its view fills the screen: its viewport's corners lie at the corners
+            // of its source camera's view.
+            var splash = c as ReferenceManagerSplash;
+            if (splash != null && splash.editorShapesCamera != null && splash.editorShapesCamera.GetComponent<CameraOrbit>()._camera != splash.editorShapesCamera)
+            {
+                var orbit = splash.editorShapesCamera.GetComponent<CameraOrbit>();
+                UnityEngine.Object.DestroyImmediate(orbit._camera.gameObject);
+                orbit._camera = splash.editorShapesCamera;
+                var viewport = splash.editorShapesCamera.GetComponent<UIViewport>();
+                viewport.bottomRight = splash.editorBottomRight;
+                foreach (var (corner, at) in new[] { (viewport.topLeft, new Vector3(0, 1, 1)), (viewport.bottomRight, new Vector3(1, 0, 1)) })
+                {
+                    corner.SetParent(viewport.sourceCamera.transform, false);
+                    corner.position = viewport.sourceCamera.ViewportToWorldPoint(at);
+                }
             }
             foreach (var field in LeftEmpty.Where(e => e.StartsWith(c.GetType().Name + ".", StringComparison.Ordinal)))
                 c.GetType().GetField(field.Substring(field.IndexOf('.') + 1)).SetValue(c, null);

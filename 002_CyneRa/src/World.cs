@@ -228,11 +228,16 @@ public class ModifyTerrain : MonoBehaviour
         return index > 0 && index <= palette.Count ? palette[index - 1] : new Color32(0, 0, 0, 0);
     }
 
-    /// <summary>A palette button picks the colour to paint with.</summary>
+    /// <summary>A palette button picks the colour to paint with: its swatch's.</summary>
     public void SelectColour(Transform colourButton, bool bLocked = false)
     {
         selectedColourButton = colourButton;
         colourLocked = bLocked;
+        Renderer swatch = colourButton != null ? colourButton.GetComponent<Renderer>() : null;
+        if (swatch != null)
+        {
+            selectedColour = swatch.sharedMaterial.color;
+        }
     }
 
     /// <summary>Picks a colour and answers its index in the palette, adding it when new.</summary>
@@ -323,14 +328,305 @@ public class ModifyTerrain : MonoBehaviour
         _selectedPoints.Clear();
     }
 
-    public void MouseActivity(Vector2 position, bool down, bool up, bool drag, Vector2 previousPosition)
+    // The blocks of the stroke that the mouse is drawing (placed, or removed in destroy mode).
+    private readonly List<PicaVoxelPoint> stroke = new List<PicaVoxelPoint>();
+    private float raiseLeft;
+
+    /// <summary>Follows the editor camera's ray through the screen position across the volume: the first block it
+    /// meets (that the stroke did not make), and the empty cell before it, or the last cell it crosses when it meets none.</summary>
+    bool CellAt(Vector2 position, out PicaVoxelPoint block, out PicaVoxelPoint empty)
     {
-        mouseDownWithAction = down && _selectedPoints.Count > 0;
+        block = empty = new PicaVoxelPoint(-1, -1, -1);
+        Camera camera = ReferenceManagerSplash.Instance != null ? ReferenceManagerSplash.Instance.editorShapesCamera : null;
+        if (voxelObject == null || camera == null)
+        {
+            return false;
+        }
+        Ray ray = camera.ScreenPointToRay(position);
+        Vector3 origin = voxelObject.transform.position;
+        Bounds box = new Bounds();
+        box.SetMinMax(origin, origin + new Vector3(voxelObject.XSize, voxelObject.YSize, voxelObject.ZSize) * voxelObject.VoxelSize);
+        float distance;
+        if (!box.IntersectRay(ray, out distance))
+        {
+            return false;
+        }
+        float step = voxelObject.VoxelSize / 8f;
+        bool inside = false;
+        for (float d = Mathf.Max(distance, 0f); ; d += step)
+        {
+            PicaVoxelPoint cell = voxelObject.GetVoxelArrayPosition(ray.GetPoint(d));
+            if (voxelObject.IsPointOutsideOfFrame(cell))
+            {
+                if (inside)
+                {
+                    return true;
+                }
+                if (d > distance + box.size.magnitude)
+                {
+                    return false;
+                }
+                continue;
+            }
+            inside = true;
+            Voxel? voxel = voxelObject.GetVoxelAtArrayPosition(cell);
+            if (voxel.HasValue && voxel.Value.Active && !stroke.Contains(cell))
+            {
+                block = cell;
+                return true;
+            }
+            empty = cell;
+        }
     }
 
+    // A stroke's step: a block of the selected colour in the empty cell, or the block met taken away.
+    void Paint(Vector2 position)
+    {
+        PicaVoxelPoint block, empty;
+        if (!CellAt(position, out block, out empty))
+        {
+            return;
+        }
+        PicaVoxelPoint cell = destroyMode ? block : empty;
+        if (voxelObject.IsPointOutsideOfFrame(cell) || stroke.Contains(cell))
+        {
+            return;
+        }
+        byte colour = destroyMode ? (byte)0 : (byte)SelectColour(selectedColour, 0, 0, colourLocked);
+        voxelObject.SetVoxelAtArrayPosition(cell, new Voxel { data = colour });
+        stroke.Add(cell);
+        voxelObject.UpdateAllChunks();
+    }
+
+    /// <summary>The mouse on the voxel world: a press starts a stroke (as an undo step) and the drag goes on with it;
+    /// the release selects the stroke's blocks, or, with no stroke, the block under the mouse.</summary>
+    public void MouseActivity(Vector2 position, bool down, bool up, bool drag, Vector2 previousPosition)
+    {
+        PicaVoxelPoint block, empty;
+        if (down)
+        {
+            stroke.Clear();
+            mouseDownWithAction = !IsMouseClickOnBox(position) && CellAt(position, out block, out empty);
+            if (mouseDownWithAction)
+            {
+                Record();
+                Paint(position);
+            }
+        }
+        else if (drag && mouseDownWithAction)
+        {
+            Paint(position);
+        }
+        else if (up)
+        {
+            if (mouseDownWithAction)
+            {
+                _selectedPoints = destroyMode ? new List<PicaVoxelPoint>() : new List<PicaVoxelPoint>(stroke);
+            }
+            else if (CellAt(position, out block, out empty) && !voxelObject.IsPointOutsideOfFrame(block))
+            {
+                _selectedPoints = new List<PicaVoxelPoint> { block };
+            }
+            mouseDownWithAction = false;
+            stroke.Clear();
+            RefreshUndoRedoClearButtons();
+            if (_selectedPoints.Count > 0)
+            {
+                PicaVoxelPoint min, max;
+                SelectionBox(out min, out max);
+                ShapeManager.Instance.CreateVoxelManipulationControls(new PicaVoxelBox(min, max), Vector3.zero);
+            }
+        }
+    }
+
+    /// <summary>True when the block under the mouse is one of the selected blocks.</summary>
     public bool IsMouseClickOnBox(Vector2 position)
     {
-        return _selectedPoints.Count > 0;
+        PicaVoxelPoint block, empty;
+        return _selectedPoints.Count > 0 && CellAt(position, out block, out empty) && _selectedPoints.Contains(block);
+    }
+
+    // The selected blocks move to where map puts each one (an undo step); with keep, they stay and the copies join them.
+    void MoveSelection(System.Func<PicaVoxelPoint, PicaVoxelPoint> map, bool keep = false)
+    {
+        if (voxelObject == null || _selectedPoints.Count == 0)
+        {
+            return;
+        }
+        Record();
+        List<Voxel> moved = new List<Voxel>();
+        foreach (PicaVoxelPoint point in _selectedPoints)
+        {
+            moved.Add(voxelObject.GetVoxelAtArrayPosition(point) ?? new Voxel());
+            if (!keep)
+            {
+                voxelObject.SetVoxelAtArrayPosition(point, new Voxel());
+            }
+        }
+        List<PicaVoxelPoint> selection = new List<PicaVoxelPoint>();
+        for (int i = 0; i < moved.Count; i++)
+        {
+            PicaVoxelPoint to = map(_selectedPoints[i]);
+            if (!voxelObject.IsPointOutsideOfFrame(to))
+            {
+                voxelObject.SetVoxelAtArrayPosition(to, moved[i]);
+                selection.Add(to);
+            }
+        }
+        _selectedPoints = selection;
+        voxelObject.UpdateAllChunks();
+    }
+
+    // The selection's smallest and largest cell.
+    void SelectionBox(out PicaVoxelPoint min, out PicaVoxelPoint max)
+    {
+        min = new PicaVoxelPoint(int.MaxValue, int.MaxValue, int.MaxValue);
+        max = new PicaVoxelPoint(int.MinValue, int.MinValue, int.MinValue);
+        foreach (PicaVoxelPoint p in _selectedPoints)
+        {
+            min = new PicaVoxelPoint(Mathf.Min(min.X, p.X), Mathf.Min(min.Y, p.Y), Mathf.Min(min.Z, p.Z));
+            max = new PicaVoxelPoint(Mathf.Max(max.X, p.X), Mathf.Max(max.Y, p.Y), Mathf.Max(max.Z, p.Z));
+        }
+    }
+
+    // Capturing the selected blocks as a drawer shape is the editor's own mesh work on the selection; not done here.
+    public void CaptureShape() { }
+
+    /// <summary>The selection is mirrored left to right within its own box.</summary>
+    public void FlipShape()
+    {
+        PicaVoxelPoint min, max;
+        SelectionBox(out min, out max);
+        MoveSelection(p => new PicaVoxelPoint(min.X + max.X - p.X, p.Y, p.Z));
+    }
+
+    /// <summary>The selection comes down to the volume's floor.</summary>
+    public void ResetRaise()
+    {
+        PicaVoxelPoint min, max;
+        SelectionBox(out min, out max);
+        MoveSelection(p => new PicaVoxelPoint(p.X, p.Y - min.Y, p.Z));
+    }
+
+    /// <summary>A copy of the selection is put beside it (on the side with room) and becomes the selection.</summary>
+    public void DuplicateShape()
+    {
+        if (voxelObject == null)
+        {
+            return;
+        }
+        PicaVoxelPoint min, max;
+        SelectionBox(out min, out max);
+        int width = max.X - min.X + 1, offset = max.X + width < voxelObject.XSize ? width : -width;
+        MoveSelection(p => new PicaVoxelPoint(p.X + offset, p.Y, p.Z), true);
+    }
+
+    // Whole blocks that a drag from previous to current makes along the axis (the rest is kept for the next drag).
+    int Steps(float along)
+    {
+        raiseLeft += along / voxelObject.VoxelSize;
+        int steps = (int)raiseLeft;
+        raiseLeft -= steps;
+        return steps;
+    }
+
+    /// <summary>The selection is scaled from its corner: a block larger for each block that the drag moves away from it
+    /// (smaller towards it), each block filling the cells that now fall to it.</summary>
+    public void ScaleShape(Vector3 current, Vector3 previous)
+    {
+        if (voxelObject == null || _selectedPoints.Count == 0)
+        {
+            return;
+        }
+        PicaVoxelPoint min, max;
+        SelectionBox(out min, out max);
+        Vector3 corner = voxelObject.GetVoxelWorldPosition(min.X, min.Y, min.Z);
+        int steps = Steps(Vector3.Distance(current, corner) - Vector3.Distance(previous, corner));
+        int size = Mathf.Max(max.X - min.X, Mathf.Max(max.Y - min.Y, max.Z - min.Z)) + 1, to = Mathf.Max(1, size + steps);
+        if (to == size)
+        {
+            return;
+        }
+        Record();
+        Dictionary<PicaVoxelPoint, Voxel> blocks = new Dictionary<PicaVoxelPoint, Voxel>();
+        foreach (PicaVoxelPoint p in _selectedPoints)
+        {
+            blocks[p] = voxelObject.GetVoxelAtArrayPosition(p) ?? new Voxel();
+            voxelObject.SetVoxelAtArrayPosition(p, new Voxel());
+        }
+        List<PicaVoxelPoint> selection = new List<PicaVoxelPoint>();
+        for (int x = 0; x < (max.X - min.X + 1) * to / size; x++)
+            for (int y = 0; y < (max.Y - min.Y + 1) * to / size; y++)
+                for (int z = 0; z < (max.Z - min.Z + 1) * to / size; z++)
+                {
+                    Voxel block;
+                    PicaVoxelPoint at = new PicaVoxelPoint(min.X + x, min.Y + y, min.Z + z);
+                    if (blocks.TryGetValue(new PicaVoxelPoint(min.X + x * size / to, min.Y + y * size / to, min.Z + z * size / to), out block) && !voxelObject.IsPointOutsideOfFrame(at))
+                    {
+                        voxelObject.SetVoxelAtArrayPosition(at, block);
+                        selection.Add(at);
+                    }
+                }
+        _selectedPoints = selection;
+        voxelObject.UpdateAllChunks();
+    }
+
+    /// <summary>The selection turns a quarter about the axis nearest the view's for each quarter that the drag turns round its centre.</summary>
+    public void RotateShape(Vector3 current, Vector3 previous, Vector3 axis)
+    {
+        if (voxelObject == null || _selectedPoints.Count == 0)
+        {
+            return;
+        }
+        PicaVoxelPoint min, max;
+        SelectionBox(out min, out max);
+        Vector3 centre = (voxelObject.GetVoxelWorldPosition(min.X, min.Y, min.Z) + voxelObject.GetVoxelWorldPosition(max.X, max.Y, max.Z)) / 2f;
+        raiseLeft += Vector3.SignedAngle(previous - centre, current - centre, axis) / 90f;
+        int quarters = (int)raiseLeft;
+        raiseLeft -= quarters;
+        Vector3 a = new Vector3(Mathf.Abs(axis.x), Mathf.Abs(axis.y), Mathf.Abs(axis.z));
+        int turns = ((quarters % 4) + 4) % 4;
+        for (int i = 0; i < turns; i++)
+        {
+            SelectionBox(out min, out max);
+            int cx = (min.X + max.X) / 2, cy = (min.Y + max.Y) / 2, cz = (min.Z + max.Z) / 2;
+            if (a.y >= a.x && a.y >= a.z) MoveSelection(p => new PicaVoxelPoint(cx + (p.Z - cz), p.Y, cz - (p.X - cx)));
+            else if (a.x >= a.z) MoveSelection(p => new PicaVoxelPoint(p.X, cy - (p.Z - cz), cz + (p.Y - cy)));
+            else MoveSelection(p => new PicaVoxelPoint(cx - (p.Y - cy), cy + (p.X - cx), p.Z));
+        }
+    }
+
+    /// <summary>The selection's top layer is built up one block for each block of upward drag.</summary>
+    public void ExtrudeShape(Vector3 current, Vector3 previous)
+    {
+        if (voxelObject == null || _selectedPoints.Count == 0)
+        {
+            return;
+        }
+        int steps = Steps(current.y - previous.y);
+        for (int i = 0; i < steps; i++)
+        {
+            PicaVoxelPoint min, max;
+            SelectionBox(out min, out max);
+            List<PicaVoxelPoint> all = _selectedPoints;
+            _selectedPoints = all.FindAll(p => p.Y == max.Y);
+            MoveSelection(p => new PicaVoxelPoint(p.X, p.Y + 1, p.Z), true);
+            _selectedPoints.AddRange(all);
+        }
+    }
+
+    /// <summary>The selection rises (or sinks) one block for each block of vertical drag.</summary>
+    public void RaiseShape(Vector3 current, Vector3 previous)
+    {
+        if (voxelObject == null || _selectedPoints.Count == 0)
+        {
+            return;
+        }
+        int steps = Steps(current.y - previous.y);
+        if (steps != 0)
+        {
+            MoveSelection(p => new PicaVoxelPoint(p.X, p.Y + steps, p.Z));
+        }
     }
 
     /// <summary>The selected blocks are removed.</summary>
@@ -351,18 +647,6 @@ public class ModifyTerrain : MonoBehaviour
         voxelObject.UpdateAllChunks();
         ClearSelection();
     }
-
-    // The shape edits of a block selection (capture, flip, raise, duplicate, scale, rotate,
-    // extrude) are the editor's own drag work on the selection; with no selection there is nothing
-    // to change.
-    public void CaptureShape() { }
-    public void FlipShape() { }
-    public void ResetRaise() { }
-    public void DuplicateShape() { }
-    public void ScaleShape(Vector3 current, Vector3 previous) { }
-    public void RotateShape(Vector3 current, Vector3 previous, Vector3 axis) { }
-    public void ExtrudeShape(Vector3 current, Vector3 previous) { }
-    public void RaiseShape(Vector3 current, Vector3 previous) { }
 
     /// <summary>Every block of that colour index goes.</summary>
     public void DestroyBlocksOfColour(byte colourIndex)

@@ -127,6 +127,90 @@ namespace Program.Tests
             }
         }
 
+        // The editor's create opens a voxel design; it waits until the blocker camera has settled.
+        static ModifyTerrain NewVoxelDesign(GameServer.Server server)
+        {
+            EditorTests.OpenEditor(server.Address);
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Voxel);
+            for (int i = 0; i < 300; i++) Engine.Step(0.02f);
+            return World.Instance.modifyTerrain;
+        }
+
+        // The mouse pressed over one block's place, dragged to another's in steps, and let go.
+        static void Stroke(PicaVoxel.PicaVoxelPoint from, PicaVoxel.PicaVoxelPoint to)
+        {
+            Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
+            PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject;
+            Vector3 a = view.WorldToScreenPoint(volume.GetVoxelWorldPosition(from.X, from.Y, from.Z)), b = view.WorldToScreenPoint(volume.GetVoxelWorldPosition(to.X, to.Y, to.Z));
+            Input.mousePosition = a;
+            Engine.Step(0.02f);
+            Input.SetMouseButton(0, true);
+            Engine.Step(0.02f);
+            for (int i = 1; i <= 10; i++)
+            {
+                Input.mousePosition = Vector3.Lerp(a, b, i / 10f);
+                Engine.Step(0.02f);
+            }
+            Input.SetMouseButton(0, false);
+            for (int i = 0; i < 2; i++) Engine.Step(0.02f);
+        }
+
+        [Fact]
+        public void VoxelsDrawnWithTheMouseTakeThePickedColourAndCtrlZTakesThemBack()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ModifyTerrain terrain = NewVoxelDesign(server);
+                PicaVoxel.Volume volume = terrain.voxelObject;
+                DesignManager.Instance.ChangeColour(ReferenceManagerStart.Instance.paletteButtons[1]); // the green swatch's click
+
+                // The stroke lays blocks where the mouse's ray meets the far side of the volume; they are the selection.
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(60, 40, 40));
+                int drawn = terrain.CountBlocks();
+                Assert.True(drawn >= 5);
+                Assert.Equal(drawn, terrain._selectedPoints.Distinct().Count());
+                Assert.All(terrain._selectedPoints, p => Assert.Equal((Color32)Color.green, terrain.GetPaletteColour(volume.GetVoxelAtArrayPosition(p).Value.data)));
+                Assert.False(ShapePanelManager.Instance.undoButtonShield.activeSelf);
+
+                EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(0, terrain.CountBlocks());
+                EditorTests.Press(KeyCode.Y, KeyCode.LeftControl);
+                Assert.Equal(drawn, terrain.CountBlocks());
+            }
+        }
+
+        [Fact]
+        public void SelectedVoxelsAreFlippedDuplicatedAndDroppedAsTheMenuIconsDo()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ModifyTerrain terrain = NewVoxelDesign(server);
+                PicaVoxel.Volume volume = terrain.voxelObject;
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(60, 40, 40));
+                var drawn = terrain._selectedPoints.ToList();
+                int minX = drawn.Min(p => p.X), maxX = drawn.Max(p => p.X), minY = drawn.Min(p => p.Y);
+
+                // The flip icon's release: mirrored left to right within the selection's box.
+                terrain.FlipShape();
+                Assert.Equal(drawn.Select(p => (minX + maxX - p.X, p.Y, p.Z)).OrderBy(p => p), terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
+                Assert.Equal(drawn.Count, terrain.CountBlocks());
+                // The duplicate icon's: a copy beside it, which becomes the selection.
+                terrain.DuplicateShape();
+                Assert.Equal(2 * drawn.Count, terrain.CountBlocks());
+                Assert.True(terrain._selectedPoints.Min(p => p.X) > maxX || terrain._selectedPoints.Max(p => p.X) < minX);
+                // The raise icon's: the selection comes down to the floor; undo puts it back.
+                terrain.ResetRaise();
+                Assert.Equal(0, terrain._selectedPoints.Min(p => p.Y));
+                Assert.Equal(2 * drawn.Count, terrain.CountBlocks());
+                terrain.Undo();
+                Assert.Equal(minY, Enumerable.Range(0, 80).First(y => Enumerable.Range(0, 80).Any(x => Enumerable.Range(0, 80).Any(z => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(x, y, z)).Value.Active))));
+            }
+        }
+
         static DesignInfo SavedDesign(string uid, int author)
         {
             var design = new DesignInfo { globalUID = uid, title = uid, authorID = author, designType = EnuDesignType.Shaper };

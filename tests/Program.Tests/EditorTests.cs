@@ -674,7 +674,7 @@ namespace Program.Tests
         }
 
         // One key pressed for a frame (with the keys held beside it), then released, as the desktop input reads it.
-        static void Press(KeyCode key, params KeyCode[] held)
+        internal static void Press(KeyCode key, params KeyCode[] held)
         {
             foreach (KeyCode k in held) Input.SetKey(k, true);
             Input.SetKey(key, true);
