@@ -33,6 +33,59 @@ public class RuntimeEditor : MonoBehaviour
         }
     }
 
+    /// <summary>How near (in pixels) a press must come to a point to take hold of it.</summary>
+    public float pickRadius = 12f;
+    private bool draggingPoint;
+
+    // The mouse on the drawing, seen by the editor camera: a press near a point takes hold of it and the drag moves
+    // it; a press elsewhere adds a point there, at the end of the outline. Each change is an undo step of the drawer.
+    void Update()
+    {
+        RageCurve curve = GetRageCurve();
+        Camera view = ReferenceManagerSplash.Instance != null ? ReferenceManagerSplash.Instance.editorShapesCamera : null;
+        if (curve == null || view == null || !ShapeEditor.IsShapeEditorEnabled || !Input.GetMouseButton(0))
+        {
+            draggingPoint = false;
+            return;
+        }
+        Transform drawing = rageSpline.transform;
+        Ray ray = view.ScreenPointToRay(Input.mousePosition);
+        float distance;
+        if (!new Plane(drawing.forward, drawing.position).Raycast(ray, out distance))
+        {
+            return;
+        }
+        Vector3 at = drawing.InverseTransformPoint(ray.GetPoint(distance));
+        at.z = 0f;
+        if (Input.GetMouseButtonDown(0))
+        {
+            activeControlIndex = -1;
+            for (int i = 0; i < curve.points.Length; i++)
+            {
+                if (Vector2.Distance(view.WorldToScreenPoint(drawing.TransformPoint(curve.points[i].point)), Input.mousePosition) <= pickRadius)
+                {
+                    activeControlIndex = i;
+                }
+            }
+            ShapeEditor.Instance.AddToUndo(EnuShapeEditorUndoRedoType.BasicShapeChange);
+            draggingPoint = activeControlIndex >= 0;
+            if (!draggingPoint)
+            {
+                List<RageSplinePoint> points = new List<RageSplinePoint>(curve.points);
+                points.Add(new RageSplinePoint(at, Vector3.zero, Vector3.zero, 1, false));
+                curve.points = points.ToArray();
+                CreateControl(points.Count - 1);
+                activeControlIndex = points.Count - 1;
+            }
+        }
+        else if (draggingPoint && activeControlIndex < curve.points.Length)
+        {
+            curve.points[activeControlIndex].point = at;
+            RefreshControl(activeControlIndex);
+        }
+        RefreshMesh();
+    }
+
     public RageCurve GetRageCurve()
     {
         return rageSpline != null ? rageSpline.spline : null;

@@ -313,12 +313,23 @@ namespace Program.Tests
                 ShapeEditor drawer = ShapeEditor.Instance;
                 UICamera.Notify(ShapePanelManager.Instance.drawButton.gameObject, "OnClick", null);
                 Assert.True(ShapeEditor.IsShapeEditorEnabled);
-                // The outline (no click reaches the drawing here: the blank scene's editor camera has no viewport), then the typed name.
-                RuntimeEditor.Instance.GetRageCurve().points = new[] {
-                    new RageSplinePoint(new Vector3(0, 0, 0), Vector3.zero, Vector3.zero, 1, false),
-                    new RageSplinePoint(new Vector3(4, 0, 0), Vector3.zero, Vector3.zero, 1, false),
-                    new RageSplinePoint(new Vector3(4, 2, 0), Vector3.zero, Vector3.zero, 1, false),
-                    new RageSplinePoint(new Vector3(0, 2, 0), Vector3.zero, Vector3.zero, 1, false) };
+                // The outline, clicked point by point on the drawing as the editor camera sees it (from afar: in units of
+                // 100), the third point then dragged to its place. Then the typed name.
+                Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
+                for (int i = 0; i < 600; i++) Engine.Step(0.02f); // the camera comes to rest
+                Transform drawing = RuntimeEditor.Instance.rageSpline.transform;
+                Func<float, float, Vector3> screen = (x, y) => view.WorldToScreenPoint(drawing.TransformPoint(new Vector3(x, y, 0) * 100));
+                foreach (var (from, to) in new[] { (screen(0, 0), screen(0, 0)), (screen(40, 0), screen(40, 0)), (screen(40, 10), screen(40, 10)), (screen(0, 20), screen(0, 20)), (screen(40, 10), screen(40, 20)) })
+                {
+                    Input.mousePosition = from;
+                    Input.SetMouseButton(0, true);
+                    Engine.Step(0.02f);
+                    Input.mousePosition = to;
+                    Engine.Step(0.02f);
+                    Input.SetMouseButton(0, false);
+                    Engine.Step(0.02f);
+                }
+                Assert.Equal(4, RuntimeEditor.Instance.GetPointCount());
                 drawer.inputName.value = "Box";
                 drawer.StartCoroutine(drawer.SaveChanges()); // the finish button's click (EventManager FinishMeshCreation)
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
