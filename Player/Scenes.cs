@@ -40,7 +40,7 @@ namespace Player
         };
 
         /// <summary>The doodler's base model scenes (PaintCurveMeshComponent.LoadModel): each holds one root,
-        /// "Doodler Model", over the model (art: a blank mesh with a blank material).</summary>
+        /// "Doodler Model", over the model (art: a blank mesh with a blank material, and a box for its shape).</summary>
         public static readonly string[] DoodlerModels = { "DoodlerOcto", "DoodlerCone", "DoodlerCube", "DoodlerLuggageTag", "DoodlerPlaque",
             "DoodlerBearing", "DoodlerDoll", "DoodlerElephant", "DoodlerElfHead", "DoodlerMoai", "DoodlerNeko", "DoodlerSquirrel", "DoodlerTreeFrog" };
 
@@ -398,6 +398,11 @@ namespace Player
                 if (painter.material == null) painter.material = new Material(Shader.Find("Standard")) { name = "Tube" };
                 if (painter.selectedMaterial == null) painter.selectedMaterial = new Material(Shader.Find("Standard")) { name = "Selected tube" };
                 (editorRefs.doodlerObject.GetComponent<DoodlerIO>() ?? editorRefs.doodlerObject.AddComponent<DoodlerIO>()).painter = painter;
+                // It paints what the editor camera sees on the base model (its layer), and the doodler's touch input
+                // (BasicTouch) is on the doodler object.
+                if (ReferenceManagerSplash.Instance != null) painter.cam = ReferenceManagerSplash.Instance.editorShapesCamera;
+                painter.mainObjectLayerMask = 1 << LayerMask.NameToLayer("SaveOptionLayer");
+                if (editorRefs.doodlerObject.GetComponent<BasicTouch>() == null) Engine.FillSerializedFields(editorRefs.doodlerObject.AddComponent<BasicTouch>(), 1);
             }
             // The World edits the editor scene's voxel volume (ModifyTerrain takes it when it wakes), not a volume of its own.
             var world = c as World;
@@ -666,6 +671,7 @@ namespace Player
                 model.transform.SetParent(new GameObject("Doodler Model").transform, false);
                 model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = scene };
                 model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = scene };
+                model.AddComponent<BoxCollider>().size = new Vector3(100, 100, 20); // the model's shape, that the doodler paints on
                 return built;
             }
             if (!Roots.TryGetValue(scene, out names)) { Debug.Log("Player: scene " + scene + " has no roots here"); return built; }

@@ -415,6 +415,50 @@ namespace Program.Tests
             return doodle;
         }
 
+        // The editor's create opens a doodle (on its plaque); it waits the given frames (the camera rests after 600).
+        static ShapeManager NewDoodle(GameServer.Server server, int frames)
+        {
+            EditorTests.OpenEditor(server.Address);
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Doodler);
+            for (int i = 0; i < frames; i++) Engine.Step(0.02f);
+            return ShapeManager.Instance;
+        }
+
+        [Fact]
+        public void CurvePaintedWithTheMouseOnTheModelBecomesATubeOfTheRecipe()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                NewDoodle(server, 600);
+                PaintCurveMeshComponent painter = ReferenceManagerEditor.Instance.doodlerPainter;
+                Transform model = painter.transform.Find("MainObject").GetChild(0);
+                Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
+                Vector3 a = view.WorldToScreenPoint(model.position + new Vector3(-30, -30, 0)), b = view.WorldToScreenPoint(model.position + new Vector3(30, 30, 0));
+
+                // Pressed on the model, dragged across it, let go.
+                Input.mousePosition = a;
+                Engine.Step(0.02f);
+                Input.SetMouseButton(0, true);
+                for (int i = 0; i <= 20; i++)
+                {
+                    Input.mousePosition = Vector3.Lerp(a, b, i / 20f);
+                    Engine.Step(0.02f);
+                }
+                Input.SetMouseButton(0, false);
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+
+                MeshFilter tube = painter.transform.Find("Curves").GetComponentsInChildren<MeshFilter>().Single();
+                Assert.True(tube.sharedMesh.vertexCount > 0);
+                var curve = DoodlerIO.Instance.GetDoodlerDataModel().curves.Single();
+                Assert.True(curve.points.Count() > 5);
+                // The stroke lies on the model's face toward the camera, from corner to corner.
+                Assert.All(curve.points, p => Assert.True(Mathf.Abs(p.x) <= 50.01f && Mathf.Abs(p.y) <= 50.01f));
+                Assert.True(curve.points.Last().x - curve.points.First().x > 40);
+            }
+        }
+
         [Fact]
         public void DoodlerDesignLoadsItsCurvesAsTubesAndExportsThemAsObj()
         {
@@ -422,10 +466,8 @@ namespace Program.Tests
             string root = EditorTests.NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
-                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                ShapeManager editor = NewDoodle(server, 30);
                 PaintCurveMeshComponent painter = ReferenceManagerEditor.Instance.doodlerPainter;
-                ReferenceManagerEditor.Instance.doodlerObject.SetActive(true); // what ConfigureEditor does for a doodle (DesignManager.4.cs:275)
-                Engine.Step(0.02f);
 
                 Doodle drawn = TwoCurves();
                 var design = new DesignInfo { globalUID = "doodle-2", designType = EnuDesignType.Doodler, doodleData = drawn.ToDataModelDoodle() };
