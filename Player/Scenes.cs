@@ -179,8 +179,9 @@ namespace Player
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
             "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
             "ShapePanelManager.panelEditor", "MazeMaker.ghost",
-            // The finish panel's reward shows when a reward is given (else a click on the editor goes to it).
-            "CompleteStepsHandler.standardRewardPanel",
+            // The finish's standard panel (over its reward panel) shows when a design is finished (else a click on the
+            // editor goes to the reward).
+            "CompleteStepsHandler.standardMasterPanel",
             // A character's dialogue box shows when a dialogue starts (else the voxel world takes no mouse release).
             "MECharacterManager.dialogueBox",
             // The sync popup's steps: each shows when the popup comes to it.
@@ -411,6 +412,8 @@ namespace Player
                 UnityEngine.Object.DestroyImmediate(world.modifyTerrain.voxelObject.gameObject);
                 world.modifyTerrain.voxelObject = null;
             }
+            var steps = c as CompleteStepsHandler;
+            if (steps != null) steps.standardRewardPanel.transform.SetParent(steps.standardMasterPanel.transform, false);
             // The voxel world's hitbox: a box on the shapes' layer over the voxel volume (as large as a volume may grow,
             // 256 blocks a side), that a click on the world meets.
             if (editorRefs != null && !(editorRefs.hitboxCollider is BoxCollider))
