@@ -100,30 +100,26 @@ namespace Program.Tests
             EditorTests.NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
-                ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                editor.LoadDesign(null, DesignManager.Instance.gameObject, null, EnuDesignType.Voxel, true, true);
-                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
-                ModifyTerrain terrain = World.Instance.modifyTerrain;
+                ModifyTerrain terrain = NewVoxelDesign(server);
+                ShapeManager editor = ShapeManager.Instance;
                 PicaVoxel.Volume volume = terrain.voxelObject;
-                byte red = (byte)terrain.SelectColour(new Color32(255, 0, 0, 255), 0, 0, false);
-                foreach (int x in new[] { 1, 2 }) volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(x, 1, 1), new PicaVoxel.Voxel { data = red });
+                DesignManager.Instance.ChangeColour(ReferenceManagerStart.Instance.paletteButtons[3]); // the red swatch's click
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(60, 40, 40));
+                var drawn = terrain._selectedPoints.ToList();
                 string uid = editor.GetDesign().globalUID;
                 editor.SaveCanvas(false);
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
 
-                // Another voxel design is opened, then the saved one from its file.
-                editor.LoadDesign(null, DesignManager.Instance.gameObject, null, EnuDesignType.Voxel, true, true);
-                volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1), new PicaVoxel.Voxel());
-                volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(5, 5, 5), new PicaVoxel.Voxel { data = red });
+                // More is drawn after the save; then the saved design is opened from its file.
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 20, 40), new PicaVoxel.PicaVoxelPoint(40, 30, 40));
+                Assert.True(terrain.CountBlocks() > drawn.Count);
                 var saved = new DesignInfo();
                 Assert.True(saved.Deserialize(File.ReadAllBytes(MakerAssets.PATH_DESIGNS + uid + ".psv")));
                 editor.LoadDesign(saved, DesignManager.Instance.gameObject, null, EnuDesignType.Voxel, false, true);
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
 
-                Assert.Equal(2, terrain.CountBlocks());
-                Assert.Equal(red, volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1)).Value.data);
-                Assert.False(volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(5, 5, 5)).Value.Active);
-                Assert.Equal(new Color32(255, 0, 0, 255), terrain.GetPaletteColour(red));
+                Assert.Equal(drawn.Count, terrain.CountBlocks());
+                Assert.All(drawn, p => Assert.Equal((Color32)Color.red, terrain.GetPaletteColour(volume.GetVoxelAtArrayPosition(p).Value.data)));
             }
         }
 
