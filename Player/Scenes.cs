@@ -391,6 +391,13 @@ namespace Player
             // The drawer's draw button opens the shape drawer.
             var shapes = c as ShapePanelManager;
             if (shapes != null && shapes.drawButton != null) EventDelegate.Add(shapes.drawButton.onClick, () => shapes.OnDrawButtonClicked());
+            // Its clear button (under its shield) clears the design.
+            if (shapes != null && shapes.clearButtonShield != null && shapes.clearButtonShield.transform.parent == shapes.transform)
+            {
+                var clear = Child(shapes.gameObject, "ButtonClear");
+                Button(clear, EventManager.enuClickType.ClearAll);
+                shapes.clearButtonShield.transform.SetParent(clear.transform, false);
+            }
             // The doodler: its painter's tube materials, and DoodlerIO on the doodler object over that painter.
             var editorRefs = c as ReferenceManagerEditor;
             if (editorRefs != null && editorRefs.doodlerPainter != null && editorRefs.doodlerObject != null)

@@ -109,18 +109,22 @@ public class World : Singleton<World>
         return dimensions;
     }
 
+    /// <summary>The design's voxel data goes, with its blocks, selection and history (a design is closed or loaded).</summary>
     public void ClearAllData()
     {
         data = "";
         meshesUsed.Clear();
         modifyTerrain.ClearSelection();
         modifyTerrain.ClearHistory();
+        modifyTerrain.ClearBlocks(false);
     }
 
+    /// <summary>The clear button: every block goes, as one step that undo takes back.</summary>
     public void ClearAll()
     {
-        ClearAllData();
-        isActive = false;
+        meshesUsed.Clear();
+        modifyTerrain.ClearSelection();
+        modifyTerrain.ClearBlocks(true);
     }
 
     /// <summary>A mesh from the drawer is captured into the world as blocks.</summary>
@@ -281,6 +285,26 @@ public class ModifyTerrain : MonoBehaviour
         {
             System.Array.Copy(state, blocks, state.Length);
             voxelObject.UpdateAllChunks();
+        }
+    }
+
+    /// <summary>Empties the volume; with record, as an undo step.</summary>
+    public void ClearBlocks(bool record)
+    {
+        Voxel[] blocks = Blocks();
+        if (blocks == null)
+        {
+            return;
+        }
+        if (record)
+        {
+            Record();
+        }
+        System.Array.Clear(blocks, 0, blocks.Length);
+        voxelObject.UpdateAllChunks();
+        if (record)
+        {
+            RefreshUndoRedoClearButtons();
         }
     }
 

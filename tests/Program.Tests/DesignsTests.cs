@@ -152,7 +152,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void VoxelsDrawnWithTheMouseTakeThePickedColourAndCtrlZTakesThemBack()
+        public void VoxelsDrawnWithTheMouseTakeThePickedColourAndUndoAndClearTakeThemAway()
         {
             Engine.Reset();
             EditorTests.NewDataRoot();
@@ -174,6 +174,12 @@ namespace Program.Tests
                 Assert.Equal(0, terrain.CountBlocks());
                 EditorTests.Press(KeyCode.Y, KeyCode.LeftControl);
                 Assert.Equal(drawn, terrain.CountBlocks());
+
+                // The clear button takes every block away, as a step that undo can take back.
+                UICamera.Notify(ShapePanelManager.Instance.clearButtonShield.transform.parent.gameObject, "OnClick", null);
+                Assert.Equal(0, terrain.CountBlocks());
+                Assert.False(ShapePanelManager.Instance.undoButtonShield.activeSelf);
+                Assert.True(ShapePanelManager.Instance.clearButtonShield.activeSelf);
             }
         }
 
