@@ -40,7 +40,7 @@ namespace Player
         };
 
         /// <summary>The doodler's base model scenes (PaintCurveMeshComponent.LoadModel): each holds one root,
-        /// "Doodler Model", over the model (art: a blank mesh with a blank material).</summary>
+        /// "Doodler Model", over the model (art: a blank mesh with a blank material, and a box for its shape).</summary>
         public static readonly string[] DoodlerModels = { "DoodlerOcto", "DoodlerCone", "DoodlerCube", "DoodlerLuggageTag", "DoodlerPlaque",
             "DoodlerBearing", "DoodlerDoll", "DoodlerElephant", "DoodlerElfHead", "DoodlerMoai", "DoodlerNeko", "DoodlerSquirrel", "DoodlerTreeFrog" };
 
@@ -186,6 +186,8 @@ namespace Player
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
             "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
             "ShapePanelManager.panelEditor", "MazeMaker.ghost", "MazeMaker.avatar", "GameKit.avatar",
+            // A character's dialogue box shows when a dialogue starts (else the voxel world takes no mouse release).
+            "MECharacterManager.dialogueBox",
             // The sync popup's steps: each shows when the popup comes to it.
             "PopupSyncUser.loadingPanel", "PopupSyncUser.doYouHaveAccountPanel", "PopupSyncUser.loginToUserPanel", "PopupSyncUser.loginToUAEPanel",
             "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
@@ -481,6 +483,13 @@ namespace Player
             // The drawer's draw button opens the shape drawer.
             var shapes = c as ShapePanelManager;
             if (shapes != null && shapes.drawButton != null) EventDelegate.Add(shapes.drawButton.onClick, () => shapes.OnDrawButtonClicked());
+            // Its clear button (under its shield) clears the design.
+            if (shapes != null && shapes.clearButtonShield != null && shapes.clearButtonShield.transform.parent == shapes.transform)
+            {
+                var clear = Child(shapes.gameObject, "ButtonClear");
+                Button(clear, EventManager.enuClickType.ClearAll);
+                shapes.clearButtonShield.transform.SetParent(clear.transform, false);
+            }
             // The doodler: its painter's tube materials, and DoodlerIO on the doodler object over that painter.
             var editorRefs = c as ReferenceManagerEditor;
             if (editorRefs != null && editorRefs.doodlerPainter != null && editorRefs.doodlerObject != null)
@@ -489,6 +498,27 @@ namespace Player
                 if (painter.material == null) painter.material = new Material(Shader.Find("Standard")) { name = "Tube" };
                 if (painter.selectedMaterial == null) painter.selectedMaterial = new Material(Shader.Find("Standard")) { name = "Selected tube" };
                 (editorRefs.doodlerObject.GetComponent<DoodlerIO>() ?? editorRefs.doodlerObject.AddComponent<DoodlerIO>()).painter = painter;
+                // It paints what the editor camera sees on the base model (its layer), and the doodler's touch input
+                // (BasicTouch) is on the doodler object.
+                if (ReferenceManagerSplash.Instance != null) painter.cam = ReferenceManagerSplash.Instance.editorShapesCamera;
+                painter.mainObjectLayerMask = 1 << LayerMask.NameToLayer("SaveOptionLayer");
+                if (editorRefs.doodlerObject.GetComponent<BasicTouch>() == null) Engine.FillSerializedFields(editorRefs.doodlerObject.AddComponent<BasicTouch>(), 1);
+            }
+            // The voxel world's hitbox: a box on the shapes' layer over the voxel volume (as large as a volume may grow,
+            // 256 blocks a side), that a click on the world meets.
+            if (editorRefs != null && !(editorRefs.hitboxCollider is BoxCollider))
+            {
+                // Its blocks are 10 units a side: a volume of 80 fills the view of the blocker camera as it settles.
+                var volume = editorRefs.voxelObject.GetComponent<PicaVoxel.Volume>();
+                volume.VoxelSize = 10f;
+                var hitbox = editorRefs.hitboxCollider.gameObject;
+                UnityEngine.Object.DestroyImmediate(editorRefs.hitboxCollider);
+                hitbox.name = "Hitbox";
+                hitbox.layer = LayerMask.NameToLayer("Shapes");
+                var box = hitbox.AddComponent<BoxCollider>();
+                box.size = Vector3.one * 256 * volume.VoxelSize;
+                box.center = volume.transform.position + box.size / 2 - hitbox.transform.position;
+                editorRefs.hitboxCollider = box;
             }
             // The voxel volume, which the image maker finds by its name (ProductCreator.cs:1702).
             if (editorRefs != null && editorRefs.voxelObject != null) editorRefs.voxelObject.name = "PicaVoxel Volume";
@@ -762,6 +792,7 @@ namespace Player
                 model.transform.SetParent(new GameObject("Doodler Model").transform, false);
                 model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = scene };
                 model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = scene };
+                model.AddComponent<BoxCollider>().size = new Vector3(100, 100, 20); // the model's shape, that the doodler paints on
                 return built;
             }
             if (!Roots.TryGetValue(scene, out names)) { Debug.Log("Player: scene " + scene + " has no roots here"); return built; }

@@ -99,30 +99,116 @@ namespace Program.Tests
             EditorTests.NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
-                ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                editor.LoadDesign(null, DesignManager.Instance.gameObject, null, EnuDesignType.Voxel, true, true);
-                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
-                ModifyTerrain terrain = World.Instance.modifyTerrain;
+                ModifyTerrain terrain = NewVoxelDesign(server);
+                ShapeManager editor = ShapeManager.Instance;
                 PicaVoxel.Volume volume = terrain.voxelObject;
-                byte red = (byte)terrain.SelectColour(new Color32(255, 0, 0, 255), 0, 0, false);
-                foreach (int x in new[] { 1, 2 }) volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(x, 1, 1), new PicaVoxel.Voxel { data = red });
+                DesignManager.Instance.ChangeColour(ReferenceManagerStart.Instance.paletteButtons[3]); // the red swatch's click
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(60, 40, 40));
+                var drawn = terrain._selectedPoints.ToList();
                 string uid = editor.GetDesign().globalUID;
                 editor.SaveCanvas(false);
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
 
-                // Another voxel design is opened, then the saved one from its file.
-                editor.LoadDesign(null, DesignManager.Instance.gameObject, null, EnuDesignType.Voxel, true, true);
-                volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1), new PicaVoxel.Voxel());
-                volume.SetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(5, 5, 5), new PicaVoxel.Voxel { data = red });
+                // More is drawn after the save; then the saved design is opened from its file.
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 20, 40), new PicaVoxel.PicaVoxelPoint(40, 30, 40));
+                Assert.True(terrain.CountBlocks() > drawn.Count);
                 var saved = new DesignInfo();
                 Assert.True(saved.Deserialize(File.ReadAllBytes(MakerAssets.PATH_DESIGNS + uid + ".psv")));
                 editor.LoadDesign(saved, DesignManager.Instance.gameObject, null, EnuDesignType.Voxel, false, true);
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
 
-                Assert.Equal(2, terrain.CountBlocks());
-                Assert.Equal(red, volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(2, 1, 1)).Value.data);
-                Assert.False(volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(5, 5, 5)).Value.Active);
-                Assert.Equal(new Color32(255, 0, 0, 255), terrain.GetPaletteColour(red));
+                Assert.Equal(drawn.Count, terrain.CountBlocks());
+                Assert.All(drawn, p => Assert.Equal((Color32)Color.red, terrain.GetPaletteColour(volume.GetVoxelAtArrayPosition(p).Value.data)));
+            }
+        }
+
+        // The editor's create opens a voxel design; it waits until the blocker camera has settled.
+        static ModifyTerrain NewVoxelDesign(GameServer.Server server)
+        {
+            EditorTests.OpenEditor(server.Address);
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Voxel);
+            for (int i = 0; i < 300; i++) Engine.Step(0.02f);
+            return World.Instance.modifyTerrain;
+        }
+
+        // The mouse pressed over one block's place, dragged to another's in steps, and let go.
+        static void Stroke(PicaVoxel.PicaVoxelPoint from, PicaVoxel.PicaVoxelPoint to)
+        {
+            Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
+            PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject;
+            Vector3 a = view.WorldToScreenPoint(volume.GetVoxelWorldPosition(from.X, from.Y, from.Z)), b = view.WorldToScreenPoint(volume.GetVoxelWorldPosition(to.X, to.Y, to.Z));
+            Input.mousePosition = a;
+            Engine.Step(0.02f);
+            Input.SetMouseButton(0, true);
+            Engine.Step(0.02f);
+            for (int i = 1; i <= 10; i++)
+            {
+                Input.mousePosition = Vector3.Lerp(a, b, i / 10f);
+                Engine.Step(0.02f);
+            }
+            Input.SetMouseButton(0, false);
+            for (int i = 0; i < 2; i++) Engine.Step(0.02f);
+        }
+
+        [Fact]
+        public void VoxelsDrawnWithTheMouseTakeThePickedColourAndUndoAndClearTakeThemAway()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ModifyTerrain terrain = NewVoxelDesign(server);
+                PicaVoxel.Volume volume = terrain.voxelObject;
+                DesignManager.Instance.ChangeColour(ReferenceManagerStart.Instance.paletteButtons[1]); // the green swatch's click
+
+                // The stroke lays blocks where the mouse's ray meets the far side of the volume; they are the selection.
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(60, 40, 40));
+                int drawn = terrain.CountBlocks();
+                Assert.True(drawn >= 5);
+                Assert.Equal(drawn, terrain._selectedPoints.Distinct().Count());
+                Assert.All(terrain._selectedPoints, p => Assert.Equal((Color32)Color.green, terrain.GetPaletteColour(volume.GetVoxelAtArrayPosition(p).Value.data)));
+                Assert.False(ShapePanelManager.Instance.undoButtonShield.activeSelf);
+
+                EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(0, terrain.CountBlocks());
+                EditorTests.Press(KeyCode.Y, KeyCode.LeftControl);
+                Assert.Equal(drawn, terrain.CountBlocks());
+
+                // The clear button takes every block away, as a step that undo can take back.
+                UICamera.Notify(ShapePanelManager.Instance.clearButtonShield.transform.parent.gameObject, "OnClick", null);
+                Assert.Equal(0, terrain.CountBlocks());
+                Assert.False(ShapePanelManager.Instance.undoButtonShield.activeSelf);
+                Assert.True(ShapePanelManager.Instance.clearButtonShield.activeSelf);
+            }
+        }
+
+        [Fact]
+        public void SelectedVoxelsAreFlippedDuplicatedAndDroppedAsTheMenuIconsDo()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ModifyTerrain terrain = NewVoxelDesign(server);
+                PicaVoxel.Volume volume = terrain.voxelObject;
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(60, 40, 40));
+                var drawn = terrain._selectedPoints.ToList();
+                int minX = drawn.Min(p => p.X), maxX = drawn.Max(p => p.X), minY = drawn.Min(p => p.Y);
+
+                // The flip icon's release: mirrored left to right within the selection's box.
+                terrain.FlipShape();
+                Assert.Equal(drawn.Select(p => (minX + maxX - p.X, p.Y, p.Z)).OrderBy(p => p), terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
+                Assert.Equal(drawn.Count, terrain.CountBlocks());
+                // The duplicate icon's: a copy beside it, which becomes the selection.
+                terrain.DuplicateShape();
+                Assert.Equal(2 * drawn.Count, terrain.CountBlocks());
+                Assert.True(terrain._selectedPoints.Min(p => p.X) > maxX || terrain._selectedPoints.Max(p => p.X) < minX);
+                // The raise icon's: the selection comes down to the floor; undo puts it back.
+                terrain.ResetRaise();
+                Assert.Equal(0, terrain._selectedPoints.Min(p => p.Y));
+                Assert.Equal(2 * drawn.Count, terrain.CountBlocks());
+                terrain.Undo();
+                Assert.Equal(minY, Enumerable.Range(0, 80).First(y => Enumerable.Range(0, 80).Any(x => Enumerable.Range(0, 80).Any(z => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(x, y, z)).Value.Active))));
             }
         }
 
@@ -274,7 +360,8 @@ namespace Program.Tests
                 string uid = editor.GetDesign().globalUID;
                 string file = MakerAssets.PATH_DESIGNS + uid + ".psv";
                 // The autosave every 30 s keeps the edits on this machine.
-                editor.AutoSaveDesignLocal();
+                Assert.False(File.Exists(file));
+                for (int i = 0; i < 160 && !File.Exists(file); i++) Engine.Step(0.25f);
                 var saved = new DesignInfo();
                 Assert.True(saved.Deserialize(File.ReadAllBytes(file)));
                 Assert.Single(saved.shapeList);
@@ -287,7 +374,7 @@ namespace Program.Tests
 
                 // Nothing changed since: the autosave leaves the file alone.
                 File.Delete(file);
-                editor.AutoSaveDesignLocal();
+                for (int i = 0; i < 160; i++) Engine.Step(0.25f);
                 Assert.False(File.Exists(file));
             }
         }
@@ -328,6 +415,50 @@ namespace Program.Tests
             return doodle;
         }
 
+        // The editor's create opens a doodle (on its plaque); it waits the given frames (the camera rests after 600).
+        static ShapeManager NewDoodle(GameServer.Server server, int frames)
+        {
+            EditorTests.OpenEditor(server.Address);
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Doodler);
+            for (int i = 0; i < frames; i++) Engine.Step(0.02f);
+            return ShapeManager.Instance;
+        }
+
+        [Fact]
+        public void CurvePaintedWithTheMouseOnTheModelBecomesATubeOfTheRecipe()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                NewDoodle(server, 600);
+                PaintCurveMeshComponent painter = ReferenceManagerEditor.Instance.doodlerPainter;
+                Transform model = painter.transform.Find("MainObject").GetChild(0);
+                Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
+                Vector3 a = view.WorldToScreenPoint(model.position + new Vector3(-30, -30, 0)), b = view.WorldToScreenPoint(model.position + new Vector3(30, 30, 0));
+
+                // Pressed on the model, dragged across it, let go.
+                Input.mousePosition = a;
+                Engine.Step(0.02f);
+                Input.SetMouseButton(0, true);
+                for (int i = 0; i <= 20; i++)
+                {
+                    Input.mousePosition = Vector3.Lerp(a, b, i / 20f);
+                    Engine.Step(0.02f);
+                }
+                Input.SetMouseButton(0, false);
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+
+                MeshFilter tube = painter.transform.Find("Curves").GetComponentsInChildren<MeshFilter>().Single();
+                Assert.True(tube.sharedMesh.vertexCount > 0);
+                var curve = DoodlerIO.Instance.GetDoodlerDataModel().curves.Single();
+                Assert.True(curve.points.Count() > 5);
+                // The stroke lies on the model's face toward the camera, from corner to corner.
+                Assert.All(curve.points, p => Assert.True(Mathf.Abs(p.x) <= 50.01f && Mathf.Abs(p.y) <= 50.01f));
+                Assert.True(curve.points.Last().x - curve.points.First().x > 40);
+            }
+        }
+
         [Fact]
         public void DoodlerDesignLoadsItsCurvesAsTubesAndExportsThemAsObj()
         {
@@ -335,10 +466,8 @@ namespace Program.Tests
             string root = EditorTests.NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
-                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                ShapeManager editor = NewDoodle(server, 30);
                 PaintCurveMeshComponent painter = ReferenceManagerEditor.Instance.doodlerPainter;
-                ReferenceManagerEditor.Instance.doodlerObject.SetActive(true); // what ConfigureEditor does for a doodle (DesignManager.4.cs:275)
-                Engine.Step(0.02f);
 
                 Doodle drawn = TwoCurves();
                 var design = new DesignInfo { globalUID = "doodle-2", designType = EnuDesignType.Doodler, doodleData = drawn.ToDataModelDoodle() };
