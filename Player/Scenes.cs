@@ -508,9 +508,9 @@ namespace Player
             // 256 blocks a side), that a click on the world meets.
             if (editorRefs != null && !(editorRefs.hitboxCollider is BoxCollider))
             {
-                // Its blocks are 10 units a side: a volume of 80 fills the view of the blocker camera as it settles.
+                // Its blocks are 1 unit a side: a volume of 80 fills the view of the blocker camera, 55 units away.
                 var volume = editorRefs.voxelObject.GetComponent<PicaVoxel.Volume>();
-                volume.VoxelSize = 10f;
+                volume.VoxelSize = 1f;
                 var hitbox = editorRefs.hitboxCollider.gameObject;
                 UnityEngine.Object.DestroyImmediate(editorRefs.hitboxCollider);
                 hitbox.name = "Hitbox";

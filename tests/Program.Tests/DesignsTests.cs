@@ -127,7 +127,7 @@ namespace Program.Tests
         {
             EditorTests.OpenEditor(server.Address);
             DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Voxel);
-            for (int i = 0; i < 300; i++) Engine.Step(0.02f);
+            for (int i = 0; i < 50; i++) Engine.Step(0.02f);
             return World.Instance.modifyTerrain;
         }
 
@@ -415,7 +415,7 @@ namespace Program.Tests
             return doodle;
         }
 
-        // The editor's create opens a doodle (on its plaque); it waits the given frames (the camera rests after 600).
+        // The editor's create opens a doodle (on its plaque); it waits the given frames (the camera rests after 50).
         static ShapeManager NewDoodle(GameServer.Server server, int frames)
         {
             EditorTests.OpenEditor(server.Address);
@@ -431,7 +431,7 @@ namespace Program.Tests
             EditorTests.NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
-                NewDoodle(server, 600);
+                NewDoodle(server, 50);
                 PaintCurveMeshComponent painter = ReferenceManagerEditor.Instance.doodlerPainter;
                 Transform model = painter.transform.Find("MainObject").GetChild(0);
                 Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;

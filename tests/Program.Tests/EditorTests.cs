@@ -311,7 +311,7 @@ namespace Program.Tests
                 // The outline, clicked point by point on the drawing as the editor camera sees it (from afar: in units of
                 // 100), the third point then dragged to its place. Then the typed name.
                 Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
-                for (int i = 0; i < 600; i++) Engine.Step(0.02f); // the camera comes to rest
+                for (int i = 0; i < 50; i++) Engine.Step(0.02f); // the camera comes to rest
                 Transform drawing = RuntimeEditor.Instance.rageSpline.transform;
                 Func<float, float, Vector3> screen = (x, y) => view.WorldToScreenPoint(drawing.TransformPoint(new Vector3(x, y, 0) * 100));
                 foreach (var (from, to) in new[] { (screen(0, 0), screen(0, 0)), (screen(40, 0), screen(40, 0)), (screen(40, 10), screen(40, 10)), (screen(0, 20), screen(0, 20)), (screen(40, 10), screen(40, 20)) })
