@@ -515,8 +515,36 @@ public class ModifyTerrain : MonoBehaviour
         }
     }
 
-    // Capturing the selected blocks as a drawer shape is the editor's own mesh work on the selection; not done here.
-    public void CaptureShape() { }
+    // The selected blocks become a drawn shape, as the shape drawer's capture takes one: a mesh of their outer faces
+    // (each block side with no selected block beside it), shown in the capture panel.
+    public void CaptureShape()
+    {
+        if (_selectedPoints.Count == 0)
+        {
+            return;
+        }
+        List<Vector3> vertices = new List<Vector3>();
+        List<int> triangles = new List<int>();
+        Vector3[] sides = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
+        foreach (PicaVoxelPoint p in _selectedPoints)
+        {
+            foreach (Vector3 n in sides)
+            {
+                if (_selectedPoints.Contains(new PicaVoxelPoint(p.X + (int)n.x, p.Y + (int)n.y, p.Z + (int)n.z)))
+                {
+                    continue;
+                }
+                Vector3 centre = new Vector3(p.X, p.Y, p.Z) + n * 0.5f, u = n.x != 0 ? Vector3.up : Vector3.right, v = Vector3.Cross(n, u);
+                int start = vertices.Count;
+                vertices.AddRange(new[] { centre - (u + v) * 0.5f, centre + (u - v) * 0.5f, centre + (u + v) * 0.5f, centre - (u - v) * 0.5f });
+                triangles.AddRange(new[] { start, start + 1, start + 2, start, start + 2, start + 3 });
+            }
+        }
+        DataModelMesh mesh = new DataModelMesh { uniqueID = SocialManager.Instance.GenerateGUID(), meshName = "Shape", isOnServer = false, isBaseDataLoaded = true,
+            modificationDate = System.DateTime.Now, ownerID = SocialManager.Instance.m_nUserID, vertices = vertices.ToArray(), triangles = triangles.ToArray(), uv = new Vector2[vertices.Count] };
+        MeshManager.Instance.AddMeshData(mesh);
+        ShapeCapture.Instance.OpenCaptureProcess(EnuDesignType.Voxel, mesh);
+    }
 
     /// <summary>The selection is mirrored left to right within its own box.</summary>
     public void FlipShape()

@@ -195,6 +195,16 @@ namespace Program.Tests
                 var drawn = terrain._selectedPoints.ToList();
                 int minX = drawn.Min(p => p.X), maxX = drawn.Max(p => p.X), minY = drawn.Min(p => p.Y);
 
+                // The capture icon's: the selection's outer faces become a shape in the capture panel, kept into the drawer.
+                terrain.CaptureShape();
+                var captured = ShapeCapture.Instance.CurrentMesh;
+                Assert.True(ShapeCapture.Instance.rootPanel.activeSelf);
+                // Six sides of two triangles a block, less the side that each neighbour covers.
+                int covered = drawn.Sum(p => drawn.Count(q => Mathf.Abs(p.X - q.X) + Mathf.Abs(p.Y - q.Y) + Mathf.Abs(p.Z - q.Z) == 1));
+                Assert.Equal(36 * drawn.Count - 6 * covered, captured.triangles.Length);
+                ShapeCapture.Instance.Capture();
+                Assert.True(MeshManager.Instance.GetMeshData(captured.uniqueID).isInDrawer);
+
                 // The flip icon's release: mirrored left to right within the selection's box.
                 terrain.FlipShape();
                 Assert.Equal(drawn.Select(p => (minX + maxX - p.X, p.Y, p.Z)).OrderBy(p => p), terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
