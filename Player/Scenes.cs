@@ -172,6 +172,12 @@ namespace Player
             // The editor's view cube turns with the camera; a list's scroll view clips it with its panel.
             ["ReferenceManagerSplash.cameraCubeController"] = new[] { "CameraCubeController" },
             ["InfiniteScroll.scrollView"] = new[] { "UIPanel" },
+            // The mesh import wizard's camera orbits the mesh; its icon snap turns off the model camera's viewport and blurs the shadow.
+            ["MeshImporter.meshImportCameraObject"] = new[] { "Camera", "CameraOrbit" },
+            ["MeshImporter.modelCamera"] = new[] { "UIViewport" },
+            ["MeshImporter.shadowCamera"] = new[] { "Blur" },
+            // The start scene's NGUI root: its widgets (the drawer's grids) sit under it.
+            ["ReferenceManagerStart"] = new[] { "UIRoot" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
@@ -556,11 +562,11 @@ namespace Player
                     Child(screen.gameObject, "Button (Ok)").AddComponent<UIButton>().onClick.Add(new EventDelegate(screen, "OnOkButtonClick"));
                 }
             }
-            // The info and yes/no popups' left and right buttons answer through the popup's own handlers (EventManager.ClosePopup);
+            // The info and yes/no popups' left, right and centre buttons answer through the popup's own handlers (EventManager.ClosePopup);
             // their "don't ask again" toggle shows only when asked for.
             if (popups != null)
                 foreach (var popup in new[] { popups.popupInfoPrefab, popups.popupInfo2RowPrefab }.Select(p => p.GetComponent<SimplePopup>()))
-                    foreach (var (button, side) in new[] { (popup.buttonLeft, "Left"), (popup.buttonRight, "Right") })
+                    foreach (var (button, side) in new[] { (popup.buttonLeft, "Left"), (popup.buttonRight, "Right"), (popup.buttonCenter, "Center") })
                         if (button.GetComponent<EventManager>() == null)
                         {
                             button.name = "Button (" + side + ")";

@@ -82,7 +82,7 @@ namespace GameServer
                 .Select(c => new Dictionary<string, object> { { "id", c["CommentUID"] }, { "type_of", "comment" }, { "image_url", "" },
                     { "text", "<arg> commented on " + Get(designs[c["DesignUID"]], "DisplayName") }, { "text_argument", c["UserName"] },
                     { "design_uid", c["DesignUID"] }, { "message", c["Text"] }, { "message_argument", c["CommentUID"] }, { "message_argument_2", "" },
-                    { "tokens", "0" }, { "is_localized", "f" } }).Concat(STLNotifications(user)).Concat(CompetitionNotifications(user)).ToArray();
+                    { "tokens", "0" }, { "is_localized", "f" } }).Concat(STLNotifications(user)).Concat(CompetitionNotifications(user)).Concat(MeshNotifications(user)).ToArray();
             // An empty list is left out: the game reads the list as one of rows.
             if (notifications.Length > 0) reply["Notifications"] = notifications;
             return reply;

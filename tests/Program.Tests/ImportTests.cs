@@ -85,6 +85,55 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void StlAndObjGoThroughTheImportWizardToTheDrawerTheCanvasAndTheServer()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorTests.OpenEditor(server.Address);
+                DesignsTests.LogIn(server, "Wizard");
+                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                var nm = NotificationsManager.Instance;
+                var importer = MeshImporter.Instance;
+                // An ASCII STL of one triangle, and an OBJ of a unit square (two triangles).
+                foreach (var (name, text, triangles) in new[] { ("wedge.stl", "solid w\nfacet normal 0 0 1\nouter loop\nvertex 0 0 0\nvertex 20 0 0\nvertex 0 10 0\nendloop\nendfacet\nendsolid w\n", 1),
+                    ("tile.obj", "v 0 0 0\nv 10 0 0\nv 10 10 0\nv 0 10 0\nf 1 2 3 4\n", 2) })
+                {
+                    string path = Path.Combine(Application.dataRoot, name);
+                    File.WriteAllText(path, text);
+                    Pick(path);
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Uploads.Values.Any(u => u.filename == name) && !importer.uploadProgressObject.activeSelf));
+                    string uid = server.Gateway.Uploads.Single(u => u.Value.filename == name).Key;
+
+                    // The server's mesh_ready banner comes with the next poll; a tap on it opens the wizard on the processed mesh.
+                    SocialManager.Instance.CheckGroupNotifications(nm.gameObject);
+                    Assert.True(AccountsTests.RunUntil(() => nm.currentlyDisplayedInAppNotification != null && nm.currentlyDisplayedInAppNotification.type == "mesh_ready"
+                        && nm.currentlyDisplayedInAppNotification.target_uid == uid));
+                    nm.OnInAppNotificationClicked();
+                    Assert.True(importer.panel.activeSelf);
+                    Assert.True(AccountsTests.RunUntil(() => importer.CurrentObject != null && !importer.loadingProgressObject.activeSelf));
+                    Assert.Equal(Path.GetFileNameWithoutExtension(name), importer.meshTitleInput.value);
+                    Assert.Equal(3 * triangles, importer.CurrentObject.GetComponent<ViewShape>().meshForDisplay.triangles.Length);
+
+                    // Next through the stages, the user's own mesh, the licence ticked, done.
+                    for (int stage = 1; stage < importer.tabButtons.Length; stage++) importer.NextButtonPressed();
+                    Assert.True(importer.stagePanels[importer.tabButtons.Length - 1].activeSelf);
+                    importer.OnYesOrNoLicenseButtonPressed("yes");
+                    importer.licenseToggle.value = true;
+                    importer.NextButtonPressed();
+                    Assert.True(AccountsTests.RunUntil(() => !importer.panel.activeSelf && server.Gateway.Received.Contains("AddMeshToDrawer")));
+                    Assert.True(MeshManager.Instance.GetMeshData(uid).isInDrawer);
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Drawers.Values.Any(d => d.Contains(uid)) && server.Gateway.Received.Contains("EditMesh")));
+                    // The "shape ready" popup's OK closes it.
+                    PopupManager.Instance.CurrentPopup.buttonCenter.gameObject.SendMessage("OnClick");
+                    for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                    Assert.Null(PopupManager.Instance.CurrentPopup);
+                }
+            }
+        }
+
+        [Fact]
         public void PickedFileOfAnotherTypeIsRefusedWithAPopup()
         {
             Engine.Reset();
