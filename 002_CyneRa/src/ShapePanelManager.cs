@@ -90,7 +90,12 @@ public class ShapePanelManager : MonoBehaviour
         }
         UserSettings.Instance.currentCategory = category;
         CloseCategoryPanel();
-        if (PopulateAssets.Instance != null)
+        // A category whose meshes are not known yet is asked of the server; its reply fills the drawer.
+        if (!HandleSocialEvents.Instance.meshInCategoriesIds.ContainsKey(category) && SocialManager.Instance.m_bIsConnectedToInternet)
+        {
+            SocialManager.Instance.GetMeshInfoForCategory(category, false, HandleSocialEvents.Instance.gameObject);
+        }
+        else if (PopulateAssets.Instance != null)
         {
             StartCoroutine(PopulateAssets.Instance.PopulateShapes(false, EnuDesignType.Shaper, true, force, category));
         }

@@ -13,7 +13,7 @@ namespace GameServer
 {
     public sealed partial class Gateway
     {
-        static readonly HashSet<string> ImportMethods = new HashSet<string> { "UploadMeshForValidation", "EditMesh", "AddMeshToDrawer" };
+        static readonly HashSet<string> ImportMethods = new HashSet<string> { "UploadMeshForValidation", "EditMesh", "AddMeshToDrawer", "GetMeshInfoForCategory" };
 
         /// <summary>The meshes that each user (by id) has added to the drawer.</summary>
         public readonly Dictionary<int, HashSet<string>> Drawers = new Dictionary<int, HashSet<string>>();
@@ -25,6 +25,16 @@ namespace GameServer
         {
             var user = Authenticated(f);
             if (user == null) return Reply(-1, "msg", "Invalid token");
+            if (method == "GetMeshInfoForCategory")
+            {
+                // The meshes in the user's drawer that are tagged with the category.
+                var category = Get(f, "category");
+                var ids = Drawers.ContainsKey(user.id) ? Drawers[user.id].Where(m => meshes.ContainsKey(m) && meshes[m]["Tags"].Split(',').Contains(category)) : new string[0];
+                var found = ids.Any() ? MeshRows(string.Join(",", ids)) : Reply(1, "meshes", new Dictionary<string, object>[0]);
+                // A mesh in the user's drawer is unlocked for the user.
+                foreach (var row in (Dictionary<string, object>[])found["meshes"]) { row["unlocked"] = "t"; row["category"] = category; }
+                return Reply(1, "category", category, "meshesFound", found);
+            }
             if (method != "UploadMeshForValidation")
             {
                 // The user's own mesh, edited from the import wizard (its name, tags, cost, licence and placed geometry), or added to the drawer.
@@ -45,7 +55,7 @@ namespace GameServer
             var uid = Guid.NewGuid().ToString();
             Uploads[uid] = (user.id, filename, triangles);
             meshes[uid] = new Dictionary<string, string> { { "MeshUID", uid }, { "DisplayName", System.IO.Path.GetFileNameWithoutExtension(filename) }, { "description", "" },
-                { "IsPublic", "f" }, { "OwnerUID", user.id.ToString() }, { "OwnerName", user.name }, { "type", "10" }, { "ModificationDate", Now }, { "Tags", "" },
+                { "IsPublic", "f" }, { "OwnerUID", user.id.ToString() }, { "OwnerName", user.name }, { "type", "2" } /* a plain shape */, { "ModificationDate", Now }, { "Tags", "" },
                 { "cost", "0" }, { "design_uid", "" } };
             files["meshes/" + uid + ".msh"] = files["mesh/" + uid.Substring(0, 2) + "/" + uid + ".msh"] = Msh(uid, corners);
             return Reply(1, "mesh_uid", uid, "triangles", triangles.ToString(CultureInfo.InvariantCulture));

@@ -85,7 +85,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void StlAndObjGoThroughTheImportWizardToTheDrawerTheCanvasAndTheServer()
+        public void StlAndObjGoThroughTheImportWizardToTheDrawerAndTheServer()
         {
             Engine.Reset();
             EditorTests.NewDataRoot();
@@ -129,6 +129,10 @@ namespace Program.Tests
                     PopupManager.Instance.CurrentPopup.buttonCenter.gameObject.SendMessage("OnClick");
                     for (int i = 0; i < 10; i++) Engine.Step(0.02f);
                     Assert.Null(PopupManager.Instance.CurrentPopup);
+
+                    // The new shape is in the drawer's imported category (the category list's pick, asked of the server the first time).
+                    ShapePanelManager.Instance.UserCategoryChanged("_imported");
+                    Assert.True(AccountsTests.RunUntil(() => ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Any(i => i.uniqueID == uid)));
                 }
             }
         }
