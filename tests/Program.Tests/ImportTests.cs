@@ -85,7 +85,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void StlAndObjGoThroughTheImportWizardToTheDrawerAndTheServer()
+        public void StlAndObjGoThroughTheImportWizardToTheServerTheDrawerAndTheCanvas()
         {
             Engine.Reset();
             EditorTests.NewDataRoot();
@@ -96,9 +96,9 @@ namespace Program.Tests
                 editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 var nm = NotificationsManager.Instance;
                 var importer = MeshImporter.Instance;
-                // An ASCII STL of one triangle, and an OBJ of a unit square (two triangles).
-                foreach (var (name, text, triangles) in new[] { ("wedge.stl", "solid w\nfacet normal 0 0 1\nouter loop\nvertex 0 0 0\nvertex 20 0 0\nvertex 0 10 0\nendloop\nendfacet\nendsolid w\n", 1),
-                    ("tile.obj", "v 0 0 0\nv 10 0 0\nv 10 10 0\nv 0 10 0\nf 1 2 3 4\n", 2) })
+                // An ASCII STL of one triangle and an OBJ of a square (two triangles), tilted so that they have depth.
+                foreach (var (name, text, triangles) in new[] { ("wedge.stl", "solid w\nfacet normal 0 0 1\nouter loop\nvertex 0 0 0\nvertex 20 0 0\nvertex 0 10 5\nendloop\nendfacet\nendsolid w\n", 1),
+                    ("tile.obj", "v 0 0 0\nv 10 0 0\nv 10 10 5\nv 0 10 5\nf 1 2 3 4\n", 2) })
                 {
                     string path = Path.Combine(Application.dataRoot, name);
                     File.WriteAllText(path, text);
@@ -133,6 +133,12 @@ namespace Program.Tests
                     // The new shape is in the drawer's imported category (the category list's pick, asked of the server the first time).
                     ShapePanelManager.Instance.UserCategoryChanged("_imported");
                     Assert.True(AccountsTests.RunUntil(() => ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Any(i => i.uniqueID == uid)));
+                    // A tap on it puts it on the canvas.
+                    int shapes = editor.shapeCanvas.shapesDict.Count;
+                    ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Single(i => i.uniqueID == uid).TriggerOnPress();
+                    for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                    Assert.Equal(shapes + 1, editor.shapeCanvas.shapesDict.Count);
+                    Assert.Equal(uid, editor.selectedShapes.Single().GetComponent<ViewShape>().dataModelShape.modelBase.meshUID);
                 }
             }
         }
