@@ -182,6 +182,9 @@ namespace GameServer
             // training room, 13 the video room, 0 the challenge gallery.
             var sent = Get(f, "challengeType");
             var list = sent == "3" ? "5" : sent == "5" ? "12" : sent == "4" ? "13" : "0";
+            // The game browser's rows carry their maze's design as well.
+            Dictionary<string, string> d;
+            foreach (var r in rows) if (list == "5" && designs.TryGetValue((string)r["design_uid"], out d)) foreach (var p in Row(d)) r[p.Key] = p.Value;
             return rows.Length == 0 ? Reply(0, "challengeType", list, "offset", offset.ToString()) : Reply(1, "challengeType", list, "offset", offset.ToString(), "challenges", rows);
         }
 

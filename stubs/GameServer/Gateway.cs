@@ -82,6 +82,7 @@ namespace GameServer
             if (ImportMethods.Contains(method)) return Import(method, f);
             if (SocialMethods.Contains(method)) return Social(method, f);
             if (ChallengeMethods.Contains(method)) return Challenges(method, f);
+            if (GameMethods.Contains(method)) return AddCompletion(f);
             if (GeneratorMethods.Contains(method) || ImageMakerAsks(method, f)) return Generator(method, f);
             if (!SessionMethods.Contains(method)) return Fail("Method " + method + " is not available");
             var user = Authenticated(f);
@@ -169,6 +170,7 @@ namespace GameServer
                 "level_info", Level(user));
             AddOwnTODOTasks();
             AddLoginTasks(user, reply);
+            AddCompletions(user, reply);
             return AccountSettings(user, WithLoginExtras(user, reply));
         }
 

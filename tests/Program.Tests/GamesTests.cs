@@ -230,6 +230,49 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void MazeSharedByOneUserIsListedInAnotherMazeMakersGameBrowser()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // A makes a maze from a starter, tests it, finishes and publishes it with a title and description.
+                NewUserAtGameBrowser(server);
+                GameBrowser browser = GameBrowser.Instance;
+                browser.CreateGameButtonPressed();
+                browser.SelectTemplate(browser.templateItems[0]);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                GameMaker.Instance.Play();
+                GameMaker.Instance.EditorFinishButtonPressed();
+                DesignManager.Instance.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => browser.createGamePanel.activeSelf));
+                browser.createGameTitleInput.value = "Twisty maze";
+                browser.createGameDescriptionInput.value = "Find the way out";
+                browser.InputChanged();
+                browser.CreateGame();
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserChallenge") == 1));
+
+                // B has made a maze before (the tutorial's end tells the server); at the next login the game door
+                // opens B's maze list, which holds A's maze.
+                NewUserAtGameBrowser(server);
+                SocialManager.Instance.AddUserCompletionByName("has_made_maze", "", HandleSocialEvents.Instance.gameObject);
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserCompletionByName") == 1));
+                var root = Application.dataRoot;
+                Engine.Reset();
+                Application.dataRoot = root;
+                Player.Program.Start(server.Address);
+                Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !LoginManager.Instance.inLoginProcess));
+                Assert.True(SocialManager.Instance.localUserInfo.hasMadeMaze);
+                IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.game).EnterWhenHeroArrives();
+                InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;
+                Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.browserPanel.activeSelf && list._searched.Count == 1));
+                var game = (Challenge)list._searched[0];
+                Assert.Equal("Twisty maze", game.title);
+                // Its maze design comes with it, for the browser to show and play.
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Any(d => d != null && d.globalUID == game.templateDesignUID)));
+                Assert.False(GameBrowser.Instance.titleScreenPanel.activeSelf);
+            }
+        }
+
         /// <summary>The game started with the quality the player chose last time.</summary>
         static PerfManager StartWithQuality(GameServer.Server server, int saved)
         {
