@@ -733,6 +733,10 @@ namespace Player
             // The competition's finish panel asks for the entry's details.
             if (c is DesignManager) ((DesignManager)c).competitionFinishPanel.panelType = PanelType.competition;
             if (c is GameBrowser) ((GameBrowser)c).gameScroller.challengeType = Challenge.ChallengeType.none;
+            // The game browser's rows, each a game's tile.
+            if (c is GameBrowser)
+                for (int i = 0; i < 4 && ((GameBrowser)c).gameScroller.wrapContent.transform.childCount < 4; i++)
+                    Engine.FillSerializedFields(Child(((GameBrowser)c).gameScroller.wrapContent.gameObject, "Game" + i).AddComponent<GameBrowseObject>(), 1);
             if (c is ChallengeManager)
             {
                 ((ChallengeManager)c).advancedScroller.challengeType = Challenge.ChallengeType.advanced;

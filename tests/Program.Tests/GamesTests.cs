@@ -270,6 +270,17 @@ namespace Program.Tests
                 // Its maze design comes with it, for the browser to show and play.
                 Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Any(d => d != null && d.globalUID == game.templateDesignUID)));
                 Assert.False(GameBrowser.Instance.titleScreenPanel.activeSelf);
+
+                // Its row shows it; B clicks the row, sees the game's page and plays it: the maze opens to play.
+                Assert.True(AccountsTests.RunUntil(() => list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).Any(r => r.ChallengeId == game.id)));
+                var row = list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).First(r => r.ChallengeId == game.id);
+                Assert.Equal("Twisty maze", row.titleLabel.text);
+                row.OnClick();
+                Assert.True(GameBrowser.Instance.selectedGamePanel.activeSelf);
+                Assert.Equal("Find the way out", GameBrowser.Instance.selectedDescriptionLabel.text);
+                GameBrowser.Instance.PlaySelectedGame();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
+                Assert.Same(game, ChallengeManager.Instance.activeChallenge);
             }
         }
 
