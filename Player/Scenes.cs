@@ -577,6 +577,8 @@ namespace Player
                 box.size = Vector3.one * 256 * volume.VoxelSize;
                 box.center = volume.transform.position + box.size / 2 - hitbox.transform.position;
                 editorRefs.hitboxCollider = box;
+                // It stands centred over the world's origin, its top (z grows downward) at the ground: a maze's hero starts there (MazeMaker.cs:1561).
+                volume.transform.position = new Vector3(-volume.XSize / 2f, -volume.YSize / 2f, -volume.ZSize) * volume.VoxelSize;
             }
             // The voxel volume, which the image maker finds by its name (ProductCreator.cs:1702).
             if (editorRefs != null && editorRefs.voxelObject != null) editorRefs.voxelObject.name = "PicaVoxel Volume";
@@ -694,6 +696,8 @@ namespace Player
             var maker = c as GameMaker;
             if (maker != null)
                 maker.games = new MakerGame[] { UnityEngine.Object.FindObjectOfType<MazeMaker>(true), UnityEngine.Object.FindObjectOfType<GameKit>(true) };
+            // The maze's end marker, that the hero's sweep meets by name (MazeAvatar.cs:407).
+            if (c is MazeMaker) ((MazeMaker)c).itemPrefabs[1].name = "EndMarker";
             var kit = c as GameKit;
             if (kit != null)
             {

@@ -227,6 +227,11 @@ namespace Program.Tests
                 Assert.Equal(GameState.Playing, GameMaker.Instance.gameState);
                 Assert.True(mazeGame.avatar.activeSelf);
                 Assert.False(mazeGame.needStartHint.activeSelf);
+                // The hero walks ahead (the camera looks from the start to the end) until it meets the end marker: the
+                // maze is won in its test run, so it may be finished.
+                Input.SetKey(KeyCode.W, true);
+                Assert.True(AccountsTests.RunUntil(() => !mazeGame.needTestShield.activeSelf));
+                Input.SetKey(KeyCode.W, false);
             }
         }
 

@@ -46,7 +46,8 @@ namespace UnityEngine
             {
                 var b = c.bounds; b.Expand(grow * 2f);
                 float d;
-                if (b.IntersectRay(ray, out d) && d <= maxDistance && d < best) { best = d; hitInfo = new RaycastHit { point = ray.GetPoint(d), distance = d, normal = -ray.direction, collider = c }; }
+                // As in the engine, a collider that the shape overlaps where the cast starts is not met.
+                if (!b.Contains(ray.origin) && b.IntersectRay(ray, out d) && d <= maxDistance && d < best) { best = d; hitInfo = new RaycastHit { point = ray.GetPoint(d), distance = d, normal = -ray.direction, collider = c }; }
             }
             return best < float.PositiveInfinity;
         }
