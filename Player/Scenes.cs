@@ -695,7 +695,12 @@ namespace Player
             // The game maker lists the scene's games, the maze first; a game kit runs each script command with its asset.
             var maker = c as GameMaker;
             if (maker != null)
+            {
                 maker.games = new MakerGame[] { UnityEngine.Object.FindObjectOfType<MazeMaker>(true), UnityEngine.Object.FindObjectOfType<GameKit>(true) };
+                // The rating panel's five stars, each named by its star count (GameMaker.RateStarPressed).
+                maker.rateGameStars = Enumerable.Range(0, 5).Select(i => i < maker.rateGameStars.Length ? maker.rateGameStars[i] : Child(maker.rateGamePanel, "star").AddComponent<UISprite>()).ToArray();
+                for (int i = 0; i < 5; i++) maker.rateGameStars[i].name = (i + 1).ToString();
+            }
             // The maze's end marker, that the hero's sweep meets by name (MazeAvatar.cs:407).
             if (c is MazeMaker) ((MazeMaker)c).itemPrefabs[1].name = "EndMarker";
             var kit = c as GameKit;

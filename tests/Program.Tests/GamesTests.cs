@@ -59,8 +59,6 @@ namespace Program.Tests
                 StartScenes(server);
                 LogIn(server, "MazeRater");
                 GameMaker maker = GameMaker.Instance;
-                // The panel's five stars, each named by its star count, as the scene holds them.
-                maker.rateGameStars = Enumerable.Range(1, 5).Select(i => new GameObject(i.ToString()).AddComponent<UISprite>()).ToArray();
                 GameBrowser.Instance.topTimeLabels = Labels(5);
                 var game = new Challenge { id = 31, challengeType = Challenge.ChallengeType.maze, myRating = -1, rateSum = 10, rateCount = 4 };
                 GameBrowser.Instance.SelectGame(game);
@@ -275,6 +273,29 @@ namespace Program.Tests
                 // Its maze design comes with it, for the browser to show and play.
                 Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Any(d => d != null && d.globalUID == game.templateDesignUID)));
                 Assert.False(GameBrowser.Instance.titleScreenPanel.activeSelf);
+
+                // B plays it: after the countdown the hero walks to the end; the run is kept as B's ghost.
+                GameBrowser.Instance.SelectGame(game);
+                GameBrowser.Instance.PlaySelectedGame();
+                var maze = (MazeMaker)GameMaker.Instance.activeGame;
+                Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameState == GameState.Playing && !maze.isCountdownActive));
+                Input.SetKey(KeyCode.W, true);
+                Assert.True(AccountsTests.RunUntil(() => System.IO.File.Exists(MakerAssets.PATH_GHOSTS + game.id + "/" + game.id + ".grun")));
+                Input.SetKey(KeyCode.W, false);
+                // Its end panel's finish button asks B to rate the maze; B gives it four stars, which the server is told.
+                Assert.True(maze.endGameUiPanel.activeSelf);
+                maze.CloseEndGameUi();
+                GameMaker maker = GameMaker.Instance;
+                Assert.True(maker.rateGamePanel.activeSelf);
+                maker.RateStarPressed(maker.rateGameStars[3].gameObject);
+                maker.CloseGameRating();
+                Assert.Equal(4, game.myRating);
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "RateChallenge") == 1));
+
+                // B plays it again: the ghost of B's run races B after the countdown.
+                GameBrowser.Instance.PlaySelectedGame();
+                Assert.True(AccountsTests.RunUntil(() => maze.ghostRun != null && GameMaker.Instance.gameState == GameState.Playing && !maze.isCountdownActive));
+                Assert.True(maze.ghost.activeSelf);
             }
         }
 
