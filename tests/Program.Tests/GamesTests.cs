@@ -245,6 +245,9 @@ namespace Program.Tests
                 browser.SelectTemplate(browser.templateItems[0]);
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
                 GameMaker.Instance.Play();
+                Input.SetKey(KeyCode.W, true);
+                Assert.True(AccountsTests.RunUntil(() => !((MazeMaker)GameMaker.Instance.activeGame).needTestShield.activeSelf));
+                Input.SetKey(KeyCode.W, false);
                 GameMaker.Instance.EditorFinishButtonPressed();
                 DesignManager.Instance.LeaveEditor();
                 Assert.True(AccountsTests.RunUntil(() => browser.createGamePanel.activeSelf));
