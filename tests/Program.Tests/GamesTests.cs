@@ -59,8 +59,6 @@ namespace Program.Tests
                 StartScenes(server);
                 LogIn(server, "MazeRater");
                 GameMaker maker = GameMaker.Instance;
-                // The panel's five stars, each named by its star count, as the scene holds them.
-                maker.rateGameStars = Enumerable.Range(1, 5).Select(i => new GameObject(i.ToString()).AddComponent<UISprite>()).ToArray();
                 GameBrowser.Instance.topTimeLabels = Labels(5);
                 var game = new Challenge { id = 31, challengeType = Challenge.ChallengeType.maze, myRating = -1, rateSum = 10, rateCount = 4 };
                 GameBrowser.Instance.SelectGame(game);
@@ -227,6 +225,11 @@ namespace Program.Tests
                 Assert.Equal(GameState.Playing, GameMaker.Instance.gameState);
                 Assert.True(mazeGame.avatar.activeSelf);
                 Assert.False(mazeGame.needStartHint.activeSelf);
+                // The hero walks ahead (the camera looks from the start to the end) until it meets the end marker: the
+                // maze is won in its test run, so it may be finished.
+                Input.SetKey(KeyCode.W, true);
+                Assert.True(AccountsTests.RunUntil(() => !mazeGame.needTestShield.activeSelf));
+                Input.SetKey(KeyCode.W, false);
             }
         }
 
@@ -242,6 +245,9 @@ namespace Program.Tests
                 browser.SelectTemplate(browser.templateItems[0]);
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
                 GameMaker.Instance.Play();
+                Input.SetKey(KeyCode.W, true);
+                Assert.True(AccountsTests.RunUntil(() => !((MazeMaker)GameMaker.Instance.activeGame).needTestShield.activeSelf));
+                Input.SetKey(KeyCode.W, false);
                 GameMaker.Instance.EditorFinishButtonPressed();
                 DesignManager.Instance.LeaveEditor();
                 Assert.True(AccountsTests.RunUntil(() => browser.createGamePanel.activeSelf));
@@ -281,6 +287,26 @@ namespace Program.Tests
                 GameBrowser.Instance.PlaySelectedGame();
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
                 Assert.Same(game, ChallengeManager.Instance.activeChallenge);
+                // After the countdown B's hero walks to the end; the run is kept as B's ghost.
+                var maze = (MazeMaker)GameMaker.Instance.activeGame;
+                Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameState == GameState.Playing && !maze.isCountdownActive));
+                Input.SetKey(KeyCode.W, true);
+                Assert.True(AccountsTests.RunUntil(() => System.IO.File.Exists(MakerAssets.PATH_GHOSTS + game.id + "/" + game.id + ".grun")));
+                Input.SetKey(KeyCode.W, false);
+                // Its end panel's finish button asks B to rate the maze; B gives it four stars, which the server is told.
+                Assert.True(maze.endGameUiPanel.activeSelf);
+                maze.CloseEndGameUi();
+                GameMaker maker = GameMaker.Instance;
+                Assert.True(maker.rateGamePanel.activeSelf);
+                maker.RateStarPressed(maker.rateGameStars[3].gameObject);
+                maker.CloseGameRating();
+                Assert.Equal(4, game.myRating);
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "RateChallenge") == 1));
+
+                // B plays it again: the ghost of B's run races B after the countdown.
+                GameBrowser.Instance.PlaySelectedGame();
+                Assert.True(AccountsTests.RunUntil(() => maze.ghostRun != null && GameMaker.Instance.gameState == GameState.Playing && !maze.isCountdownActive));
+                Assert.True(maze.ghost.activeSelf);
             }
         }
 
