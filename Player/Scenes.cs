@@ -562,7 +562,7 @@ namespace Player
                 painter.mainObjectLayerMask = 1 << LayerMask.NameToLayer("SaveOptionLayer");
                 if (editorRefs.doodlerObject.GetComponent<BasicTouch>() == null) Engine.FillSerializedFields(editorRefs.doodlerObject.AddComponent<BasicTouch>(), 1);
             }
-            // The voxel world's hitbox: a box on the shapes' layer over the voxel volume (as large as a volume may grow,
+            // The voxel world's hitbox: a box on the shapes' layer where the volume first stands (as large as a volume may grow,
             // 256 blocks a side), that a click on the world meets.
             if (editorRefs != null && !(editorRefs.hitboxCollider is BoxCollider))
             {
