@@ -161,20 +161,16 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
         }
 
-        /// <summary>The game started; a new user makes a hero, takes a name, skips the password and is welcomed.</summary>
-        internal static void NewUserWithHero(GameServer.Server server)
+        /// <summary>The game started; a new user makes a hero, takes a name (a new one unless given), skips the password and
+        /// is welcomed (the game's new-user flow).</summary>
+        internal static void NewUserWithHero(GameServer.Server server, string name = null)
         {
-            Engine.Reset();
-            Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobs567-" + Guid.NewGuid().ToString("N"));
-            Player.Program.Start(server.Address);
+            HeroTests.OpenEditorAsNewUser(server);
             var login = LoginManager.Instance;
-            var sm = SocialManager.Instance;
-            Assert.True(AccountsTests.RunUntil(() => login.inLoginProcess && login.loginOrNewPanel.activeSelf && ReferenceManagerStart.Instance != null));
-            login.StartMakeHeroButtonPressed();
-            Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
+            Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
             HeroEditor.Instance.FinishButtonPressed();
             Assert.True(AccountsTests.RunUntil(() => login.usernamePanel.activeSelf));
-            login.newUsernameInput[login.visibleIdx].value = "GameFan" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            login.newUsernameInput[login.visibleIdx].value = name ?? "GameFan" + Guid.NewGuid().ToString("N").Substring(0, 6);
             login.SubmitNewUsername();
             Assert.True(AccountsTests.RunUntil(() => ChallengeManager.CheckpointActive && ChallengeManager.Instance.checkpointDoYouUse.activeSelf));
             ChallengeManager.Instance.ChoosePasswordButtonPressed();
@@ -182,8 +178,7 @@ namespace Program.Tests
             ChallengeManager.Instance.ConfirmSkipPassword();
             Assert.True(AccountsTests.RunUntil(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
             login.WelcomeNextButtonPressed();
-            Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !login.inLoginProcess));
-            Assert.NotNull(DesignManager.Instance.GetUserHero());
+            Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !login.inLoginProcess && DesignManager.Instance.GetUserHero() != null));
         }
 
         [Fact]

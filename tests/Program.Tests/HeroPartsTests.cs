@@ -7,25 +7,6 @@ namespace Program.Tests
 {
     public class HeroPartsTests
     {
-        /// <summary>A new user makes a hero, takes a name, skips the password and is welcomed (the game's new-user flow).</summary>
-        internal static void NewUserWithAHero(GameServer.Server server, string name)
-        {
-            HeroTests.OpenEditorAsNewUser(server);
-            LoginManager login = LoginManager.Instance;
-            Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
-            HeroEditor.Instance.FinishButtonPressed();
-            Assert.True(AccountsTests.RunUntil(() => login.usernamePanel.activeSelf));
-            login.newUsernameInput[login.visibleIdx].value = name;
-            login.SubmitNewUsername();
-            Assert.True(AccountsTests.RunUntil(() => ChallengeManager.CheckpointActive && ChallengeManager.Instance.checkpointDoYouUse.activeSelf));
-            ChallengeManager.Instance.ChoosePasswordButtonPressed();
-            ChallengeManager.Instance.SkipPasswordPressed();
-            ChallengeManager.Instance.ConfirmSkipPassword();
-            Assert.True(AccountsTests.RunUntil(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
-            login.WelcomeNextButtonPressed();
-            Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !login.inLoginProcess && DesignManager.Instance.GetUserHero() != null));
-        }
-
         /// <summary>The user's hero, opened again from the profile's hero button.</summary>
         static HeroEditor OpenHeroFromTheProfile()
         {
@@ -69,7 +50,7 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                NewUserWithAHero(server, "PartMaker");
+                GamesTests.NewUserWithHero(server, "PartMaker");
                 HeroEditor editor = OpenHeroFromTheProfile();
                 Hero hero = ReferenceManagerSplash.Instance.editorHero;
                 DataModelMesh part = MakeNose(editor, "Button nose", 2);
@@ -96,7 +77,7 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                NewUserWithAHero(server, "LookMaker");
+                GamesTests.NewUserWithHero(server, "LookMaker");
                 HeroEditor editor = OpenHeroFromTheProfile();
                 Hero hero = ReferenceManagerSplash.Instance.editorHero;
                 DataModelMesh part = MakeNose(editor, "Red nose", 3);
@@ -126,7 +107,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 // A's free look, with A's own part.
-                NewUserWithAHero(server, "LookSeller");
+                GamesTests.NewUserWithHero(server, "LookSeller");
                 HeroEditor editor = OpenHeroFromTheProfile();
                 MakeNose(editor, "Gold nose", 0);
                 DesignInfo look = DesignManager.Instance.GetDesign(SaveLook(editor, "Gold").designUid);
@@ -134,7 +115,7 @@ namespace Program.Tests
                 string copy = look.heroData.parts.Single().meshUID;
 
                 // B opens it from the gallery: the editor's curator offers it; its buy button buys it, then B wears it.
-                NewUserWithAHero(server, "LookBuyer");
+                GamesTests.NewUserWithHero(server, "LookBuyer");
                 var dm = DesignManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
                 if (dm.buttonMyDesigns.isSelected) dm.buttonMyDesigns.OnClick();
