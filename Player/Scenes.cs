@@ -129,6 +129,11 @@ namespace Player
             ["PopupManager.userPopup"] = new[] { "UserPopup" },
             // The dialogue box types its text out.
             ["MECharacterManager.dialogueTextLabel"] = new[] { "TypewriterEffect" },
+            // A dialogue's own buttons: each a button over its label, its background and its icon.
+            ["MECharacterManager.customButtonPrefab"] = new[] { "UIButton" },
+            ["MECharacterManager.customButtonPrefab/label"] = new[] { "UILabel" },
+            ["MECharacterManager.customButtonPrefab/inner"] = new[] { "UISprite" },
+            ["MECharacterManager.customButtonPrefab/icon"] = new[] { "UISprite" },
             // The avatar designer: its body type buttons, its bone targets' model and its three avatar prefabs.
             ["ReferenceManagerStart.avatarGenderPanel/ButtonBoy"] = new[] { "UIButtonSelectable" },
             ["ReferenceManagerStart.avatarGenderPanel/ButtonGirl"] = new[] { "UIButtonSelectable" },
@@ -146,7 +151,7 @@ namespace Player
             ["Controller.troll"] = new[] { "UMA.UMADynamicAvatar", "UMADataFeeder" },
             ["ReferenceManagerStart.avatarPlayPausePanel/ButtonPlayPause"] = new[] { "UIButtonSelectable" },
             // The hero walks the world with a navigation agent.
-            ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
+            ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent", "AvatarMovement" },
             ["ChallengeObject.lockedPanel"] = new[] { "UISprite" },
             ["ChallengeObject.startButton"] = new[] { "BoxCollider" },
             // The games' item button bars scroll.
@@ -156,6 +161,7 @@ namespace Player
             ["ChallengeObject.statusIcon"] = new[] { "TweenRotation" },
             ["TODOListUI.taskDisplayPrefab"] = new[] { "TODOTaskDisplay" },
             ["GameMaker.clickMarker"] = new[] { "Animator" },
+            ["IsoWorld.clickMarker"] = new[] { "Animator" },
             ["QuizDisplay.answerPrefab"] = new[] { "QuizAnswerUIUnit" },
             ["TODOListUI.taskCompletePopupPrefab"] = new[] { "PopupTODOComplete" },
             ["TODOListUI.popupNewTaskPrefab"] = new[] { "PopupTODONew" },
@@ -382,6 +388,31 @@ namespace Player
             // The two characters of the scene: each is a user of the server's character list, with its dialogue file.
             if (c is IsoWorld) SetCharacter(((IsoWorld)c).missionMakerCharacter, MissionMakerId, "missionMaker");
             if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");
+            // The training lab's character is the onboarding's guide, clicked as a door of its own to talk.
+            var lab = (c as MECharacterManager)?.trainingLabCharacter;
+            if (lab != null && lab.GetComponent<DoorEnterTrigger>() == null)
+            {
+                lab.guide = true;
+                var talk = lab.gameObject.AddComponent<DoorEnterTrigger>();
+                talk.doorType = DoorType.MECharacter;
+                talk.meCharacter = lab;
+            }
+            // The onboarding's intros, one a phase that starts one (Onboarding.StartPhase): the hero walks in, the training
+            // lab's character walks up and talks (the world's intro then turns the camera to the world and talks again);
+            // where each stands and the camera's aim are blank places.
+            var onboarding = c as Onboarding;
+            if (onboarding != null && onboarding.locationIntroductions.Length == 0)
+                onboarding.locationIntroductions = new[] { Onboarding.Phase.NewUserIntro, Onboarding.Phase.CurriculumIntro,
+                    Onboarding.Phase.UnlockWorldIntro, Onboarding.Phase.AdvancedTutorialIntro }.Select(phase => new Onboarding.LocationIntro {
+                    phase = phase, character = UnityEngine.Object.FindObjectOfType<MECharacterManager>(true).trainingLabCharacter,
+                    stages = ("EnterPlayer,EnterCharacter,StartDialogue" + (phase == Onboarding.Phase.UnlockWorldIntro ? ",TweenCamera,StartDialogue" : ""))
+                        .Split(',').Select(s => new Onboarding.LocationIntro.Stage {
+                        stageEnum = Enum.Parse<Onboarding.LocationIntro.StageEnum>(s),
+                        nextEnum = s == "StartDialogue" ? Onboarding.LocationIntro.Stage.NextEnum.None : Onboarding.LocationIntro.Stage.NextEnum.OnComplete }).ToList(),
+                    cameraZoomTrans = Child(onboarding.gameObject, phase + " camera").transform, cameraZoomSize = 10,
+                    playerStartTransform = Child(onboarding.gameObject, phase + " hero start").transform, playerEndTransform = Child(onboarding.gameObject, phase + " hero end").transform,
+                    characterStartTrans = Child(onboarding.gameObject, phase + " character start").transform, characterEndTrans = Child(onboarding.gameObject, phase + " character end").transform
+                    }).ToArray();
             // The avatar designer's animations and the recipe of each body type's prefab.
             var designer = c as Controller;
             if (designer != null)
@@ -483,6 +514,14 @@ namespace Player
             // The editor's camera sits in the scene's 3D UI root, whose scale sets the design's space: a new design's camera
             // (DesignInfo.defaultCameraPosition, a local position) stands at CameraOrbit's first distance, 120, from the centre.
             var splash = c as ReferenceManagerSplash;
+            // The hero walks by its own agent and movement (the onboarding and the world find them on it).
+            if (splash != null && splash.editorHero.avatarMovement.gameObject != splash.editorHero.gameObject)
+            {
+                UnityEngine.Object.DestroyImmediate(splash.editorHero.avatarMovement.gameObject);
+                UnityEngine.Object.DestroyImmediate(splash.editorHero.navMeshAgent.gameObject);
+                splash.editorHero.avatarMovement = splash.editorHero.GetComponent<AvatarMovement>();
+                splash.editorHero.navMeshAgent = splash.editorHero.GetComponent<UnityEngine.AI.NavMeshAgent>();
+            }
             if (splash != null && splash.editorShapesCamera.transform.parent == splash.transform)
             {
                 var root = Child(splash.gameObject, "UI Root (3D)");

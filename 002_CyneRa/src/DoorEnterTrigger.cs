@@ -55,6 +55,10 @@ public class DoorEnterTrigger : MonoBehaviour
             case DoorType.game:
                 GameMaker.Instance.OpenGameBrowser(GameMaker.Instance.games[0]);
                 break;
+            // A character's door: the hero has come up to it, and they talk.
+            case DoorType.MECharacter:
+                meCharacter.Engage(IsoWorld.Instance.hero);
+                break;
             default:
                 Debug.Log("DoorEnterTrigger: entered " + doorType);
                 break;

@@ -45,6 +45,19 @@ namespace GameServer
         readonly Dictionary<string, string> ratings = new Dictionary<string, string>();
         readonly HashSet<string> quizAnswered = new HashSet<string>(), videosPlayed = new HashSet<string>(), onboardingDone = new HashSet<string>();
         readonly Dictionary<int, string> onboardingSteps = new Dictionary<int, string>();
+        int onboardingFromUser, onboardingCharacterId, onboardingPracticeChallengeId;
+
+        /// <summary>
+        /// The server's onboarding (off until set, as the login's Onboarding block names its guide and practice challenge):
+        /// each account made from now on is sent through the game's onboarding phases, guided by the character of the
+        /// server's list (its id) and practising on the challenge given, until it reports the last phase (Unlocked).
+        /// </summary>
+        public void SetOnboarding(int characterId, int practiceChallengeId)
+        {
+            onboardingFromUser = users.Count + 1;
+            onboardingCharacterId = characterId;
+            onboardingPracticeChallengeId = practiceChallengeId;
+        }
 
         Dictionary<string, object> Challenges(string method, Dictionary<string, string> f)
         {
@@ -93,7 +106,10 @@ namespace GameServer
             reply["todo_tasks"] = done ? TODORows(user) : todoTasks.Where(t => t.onboarding).Select(t => { var p = Progress(user, t.id); return new Dictionary<string, object> {
                 { "todo_task_id", t.id.ToString() }, { "progress", p.progress.ToString() }, { "done", p.done ? "t" : "f" }, { "updated_at", p.updatedAt } }; }).ToArray();
             string step;
-            if (onboardingSteps.TryGetValue(user.id, out step)) reply["onboarding_step"] = step;
+            bool onboarding = onboardingFromUser > 0 && user.id >= onboardingFromUser;
+            if (onboardingSteps.TryGetValue(user.id, out step) || onboarding) reply["onboarding_step"] = step ?? "0";
+            if (onboarding) reply["Onboarding"] = new Dictionary<string, object> { { "Active", step == "9" ? "f" : "t" },
+                { "CharacterId", onboardingCharacterId.ToString() }, { "PracticeChallengeId", onboardingPracticeChallengeId.ToString() } };
         }
 
         // The server's own tasks: those of the first days (onboarding, bundled with the game too), then the daily ones.

@@ -42,6 +42,8 @@ namespace UnityEngine
             }
             foreach (var b in Running().Where(b => b.started)) { Lifecycle.Call(b, "FixedUpdate"); }
             foreach (var b in Running().Where(b => b.started)) Lifecycle.Call(b, "Update");
+            // An animated object's scripts place it themselves where they take over its root motion.
+            foreach (var b in Running().Where(b => b.started && Lifecycle.Has(b, "OnAnimatorMove") && b.GetComponent<Animator>() != null)) Lifecycle.Call(b, "OnAnimatorMove");
             foreach (var poll in framePolls.ToArray()) poll();
             mainThread.Run();
             foreach (var b in behaviours.OfType<MonoBehaviour>().ToArray())

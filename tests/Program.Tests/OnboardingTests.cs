@@ -1,0 +1,114 @@
+using System;
+using System.Linq;
+using DataModel;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The onboarding of a new user, as the server runs it (its guide is the training lab's character of its list): the
+    /// phases' intros run from the login through the game's own movement, dialogue and world triggers, and the phase
+    /// reached is kept on the server for the next login.
+    /// </summary>
+    public class OnboardingTests
+    {
+        /// <summary>The server's onboarding, guided by the training lab's character with the given dialogue script and a look.</summary>
+        static void SetOnboarding(GameServer.Server server, string script)
+        {
+            server.Gateway.AddMECharacter(Player.Scenes.TrainingLabId, "Lab Guide", "", "trainingLab", "en", script);
+            var look = new DesignInfo { heroData = new DataModelHero() };
+            server.Gateway.SetMECharacterHero(Player.Scenes.TrainingLabId, "lab-look", (int)EnuDesignType.Hero, Convert.ToBase64String(look.HeroDataToByteArray()));
+            server.Gateway.SetOnboarding(Player.Scenes.TrainingLabId, -1);
+        }
+
+        /// <summary>Presses the dialogue box until the guide has typed the text out.</summary>
+        static string Said(MECharacterManager box)
+        {
+            box.DialogueBoxPressed();
+            return box.dialogueTextLabel.text;
+        }
+
+        [Fact]
+        public void NewUsersIntroRunsFromTheLoginAndItsPhaseIsKeptForTheNextLogin()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                SetOnboarding(server, "NewUser\r\nNext:Welcome, {text|username}:1\r\nEnd:Let's train:-1\r\nDefault\r\nEnd:Hello:-1\r\n");
+                string name = "Newcomer" + Guid.NewGuid().ToString("N").Substring(0, 6);
+                GamesTests.NewUserWithHero(server, name);
+                Onboarding onboarding = Onboarding.Instance;
+                MECharacterManager box = MECharacterManager.Instance;
+                Assert.True(onboarding.onboardingActive);
+                Assert.Equal(Onboarding.Phase.NewUserIntro, onboarding.phase);
+                Assert.Equal(464f, HomeMenu.Instance.topBar.transform.localPosition.y);
+                // The hero walks in, the guide walks up to the hero and speaks; the world's doors stay shut meanwhile.
+                Assert.True(AccountsTests.RunUntil(() => box.dialogueBox.activeSelf));
+                Assert.Equal(2, onboarding.currentIntroIdx);
+                Assert.True(box.trainingLabCharacter.HasSpawned);
+                Assert.False(onboarding.IsBuildingEnabled(DoorType.daily));
+                Assert.Equal("Welcome, " + name, Said(box));
+                box.DialogueBoxPressed();
+                Assert.Equal("Let's train", Said(box));
+
+                // The end of the talk ends the phase: the top bar comes back with the onboarding task, and the server keeps the step.
+                box.DialogueBoxPressed();
+                Assert.Equal(Onboarding.Phase.WaitingForLevel3, onboarding.phase);
+                Assert.NotNull(TODOList.Instance.ui.currentNewTaskPopup);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("SetOnboardingStep") && HomeMenu.Instance.topBar.activeSelf));
+                Assert.False(onboarding.IsBuildingEnabled(DoorType.daily));
+
+                // The next login goes on from that phase, with no intro.
+                var root = Application.dataRoot;
+                Engine.Reset();
+                Application.dataRoot = root;
+                Player.Program.Start(server.Address);
+                Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !LoginManager.Instance.inLoginProcess));
+                Assert.True(Onboarding.Instance.onboardingActive);
+                Assert.Equal(Onboarding.Phase.WaitingForLevel3, Onboarding.Instance.phase);
+                Assert.False(MECharacterManager.Instance.dialogueBox.activeSelf);
+            }
+        }
+
+        [Fact]
+        public void GuidesButtonMakesTheUserReadyWhichOpensTheDoorsAndTheWorldShownAgainRunsTheCurriculumIntro()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                SetOnboarding(server, "NewUser\r\nEnd:Welcome:-1\r\nWaitingForLevel3NotStarted\r\n"
+                    + "Buttons{Ready,FFFFFF,star,10,10,PhaseComplete,Onboarding}:Ready for challenge central?:0\r\n"
+                    + "CurriculumIntro\r\nEnd:This is challenge central:-1\r\nDefault\r\nEnd:Hello:-1\r\n");
+                GamesTests.NewUserWithHero(server);
+                Onboarding onboarding = Onboarding.Instance;
+                MECharacterManager box = MECharacterManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => box.dialogueBox.activeSelf));
+                Assert.Equal("Welcome", Said(box));
+                box.DialogueBoxPressed();
+                Assert.Equal(Onboarding.Phase.WaitingForLevel3, onboarding.phase);
+
+                // In the world (the challenges tab), the user clicks the guide: the hero walks up and they talk; the
+                // guide's button makes the user ready for challenge central, which opens the doors.
+                HomeMenu.Instance.ChallengeTabSelected();
+                box.trainingLabCharacter.GetComponent<DoorEnterTrigger>().EnterWhenHeroArrives();
+                Assert.True(AccountsTests.RunUntil(() => box.customButtonGrid.GetComponentInChildren<UIButton>(true) != null));
+                Assert.Equal("Ready for challenge central?", box.dialogueTextLabel.text);
+                box.customButtonGrid.GetComponentInChildren<UIButton>(true).OnClick();
+                Assert.Equal(Onboarding.Phase.ReadyForCurriculumIntro, onboarding.phase);
+                Assert.True(onboarding.IsBuildingEnabled(DoorType.daily));
+
+                // Back in the world from the training lab, the curriculum intro runs: its talk's end leaves the user
+                // waiting for the curriculum, at challenge central; the server keeps each step.
+                IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.academy).EnterWhenHeroArrives();
+                Assert.True(AccountsTests.RunUntil(() => ChallengeManager.Instance.currentLocation == ChallengeManager.ChallengeLocation.firstChallenges));
+                ChallengeManager.Instance.ExitChallengeMap();
+                Assert.Equal(Onboarding.Phase.CurriculumIntro, onboarding.phase);
+                Assert.True(AccountsTests.RunUntil(() => onboarding.currentIntroIdx == 2 && box.dialogueTextLabel.text == "This is challenge central"));
+                Assert.Equal("This is challenge central", Said(box));
+                box.DialogueBoxPressed();
+                Assert.Equal(Onboarding.Phase.WaitingForCurriculum, onboarding.phase);
+                Assert.Equal(DoorType.curriculum, IsoWorld.Instance.heroLocation);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "SetOnboardingStep") == 4));
+            }
+        }
+    }
+}
