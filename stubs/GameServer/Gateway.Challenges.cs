@@ -105,6 +105,8 @@ namespace GameServer
             reply["finished_onboarding_tasks"] = done ? "t" : "f";
             reply["todo_tasks"] = done ? TODORows(user) : todoTasks.Where(t => t.onboarding).Select(t => { var p = Progress(user, t.id); return new Dictionary<string, object> {
                 { "todo_task_id", t.id.ToString() }, { "progress", p.progress.ToString() }, { "done", p.done ? "t" : "f" }, { "updated_at", p.updatedAt } }; }).ToArray();
+            // An account onboarded (made since the server's onboarding was set) starts at the first phase, 0, and is
+            // done at the last, 9 (Unlocked).
             string step;
             bool onboarding = onboardingFromUser > 0 && user.id >= onboardingFromUser;
             if (onboardingSteps.TryGetValue(user.id, out step) || onboarding) reply["onboarding_step"] = step ?? "0";

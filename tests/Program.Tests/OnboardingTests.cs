@@ -71,13 +71,14 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void GuidesButtonMakesTheUserReadyWhichOpensTheDoorsAndTheWorldShownAgainRunsTheCurriculumIntro()
+        public void GuidesButtonsTakeTheUserThroughTheCurriculumIntroToTheUnlockedWorld()
         {
             using (var server = new GameServer.Server().Start())
             {
                 SetOnboarding(server, "NewUser\r\nEnd:Welcome:-1\r\nWaitingForLevel3NotStarted\r\n"
                     + "Buttons{Ready,FFFFFF,star,10,10,PhaseComplete,Onboarding}:Ready for challenge central?:0\r\n"
-                    + "CurriculumIntro\r\nEnd:This is challenge central:-1\r\nDefault\r\nEnd:Hello:-1\r\n");
+                    + "CurriculumIntro\r\nEnd:This is challenge central:-1\r\nWaitingForCurriculum\r\n"
+                    + "Buttons{Unlock,FFFFFF,star,10,10,UnlockWorld,ChallengeManager}:Unlock the world?:0\r\nDefault\r\nEnd:Hello:-1\r\n");
                 GamesTests.NewUserWithHero(server);
                 Onboarding onboarding = Onboarding.Instance;
                 MECharacterManager box = MECharacterManager.Instance;
@@ -108,6 +109,22 @@ namespace Program.Tests
                 Assert.Equal(Onboarding.Phase.WaitingForCurriculum, onboarding.phase);
                 Assert.Equal(DoorType.curriculum, IsoWorld.Instance.heroLocation);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "SetOnboardingStep") == 4));
+
+                // The guide's other button unlocks the world: the onboarding is complete, and the next login has none.
+                box.trainingLabCharacter.GetComponent<DoorEnterTrigger>().EnterWhenHeroArrives();
+                Assert.True(AccountsTests.RunUntil(() => box.dialogueTextLabel.text == "Unlock the world?" && box.customButtonGrid.GetComponentInChildren<UIButton>(true) != null));
+                box.customButtonGrid.GetComponentInChildren<UIButton>(true).OnClick();
+                Assert.Equal(Onboarding.Phase.Unlocked, onboarding.phase);
+                Assert.False(onboarding.onboardingActive);
+                Assert.True(SocialManager.Instance.worldAvailableForUser);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "SetOnboardingStep") == 5));
+                var root = Application.dataRoot;
+                Engine.Reset();
+                Application.dataRoot = root;
+                Player.Program.Start(server.Address);
+                Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !LoginManager.Instance.inLoginProcess));
+                Assert.False(Onboarding.Instance.onboardingActive);
+                Assert.Equal(Onboarding.Phase.Unlocked, Onboarding.Instance.phase);
             }
         }
     }
