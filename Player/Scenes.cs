@@ -156,6 +156,12 @@ namespace Player
             ["ChallengeObject.statusIcon"] = new[] { "TweenRotation" },
             ["TODOListUI.taskDisplayPrefab"] = new[] { "TODOTaskDisplay" },
             ["GameMaker.clickMarker"] = new[] { "Animator" },
+            // The game kit's script editor rows: an event's (its name, add and clear buttons), a command's (its pick list), a parameter's (its input).
+            ["GameKit.scriptEventUIPrefab"] = new[] { "UILabel" },
+            ["GameKit.scriptEventUIPrefab/button (Add)"] = new[] { "UIButton" },
+            ["GameKit.scriptEventUIPrefab/button (Clear)"] = new[] { "UIButton" },
+            ["GameKit.scriptCommandUIPrefab"] = new[] { "UIPopupListEx" },
+            ["GameKit.scriptParameterUIPrefab"] = new[] { "UIInput" },
             ["QuizDisplay.answerPrefab"] = new[] { "QuizAnswerUIUnit" },
             ["TODOListUI.taskCompletePopupPrefab"] = new[] { "PopupTODOComplete" },
             ["TODOListUI.popupNewTaskPrefab"] = new[] { "PopupTODONew" },
@@ -200,6 +206,8 @@ namespace Player
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
             "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
             "ShapePanelManager.panelEditor", "MazeMaker.ghost", "MazeMaker.avatar", "GameKit.avatar",
+            // The game kit's script editor opens when an item is selected.
+            "GameKit.scriptEditorPanel",
             // A character's dialogue box shows when a dialogue starts (else the voxel world takes no mouse release).
             "MECharacterManager.dialogueBox",
             // The sync popup's steps: each shows when the popup comes to it.
@@ -700,6 +708,10 @@ namespace Player
                 // The rating panel's five stars, each named by its star count (GameMaker.RateStarPressed).
                 maker.rateGameStars = Enumerable.Range(0, 5).Select(i => i < maker.rateGameStars.Length ? maker.rateGameStars[i] : Child(maker.rateGamePanel, "star").AddComponent<UISprite>()).ToArray();
                 for (int i = 0; i < 5; i++) maker.rateGameStars[i].name = (i + 1).ToString();
+                // The game browser's game kit button opens it on the game kit (the game door opens it on the maze).
+                var kitButton = Child(maker.gameBrowserPanel, "Button (GameKit)").AddComponent<UIButton>();
+                kitButton.onClick.Add(new EventDelegate(maker, "OpenGameBrowser"));
+                kitButton.onClick[0].parameters[0].value = maker.games[1];
             }
             // The maze's end marker, that the hero's sweep meets by name (MazeAvatar.cs:407).
             if (c is MazeMaker) ((MazeMaker)c).itemPrefabs[1].name = "EndMarker";
@@ -716,6 +728,19 @@ namespace Player
                     kit.itemPrefabs = Enumerable.Range(0, (int)DataModel.ItemType.DESIGN_TIMER + 1).Select(i => i < kit.itemPrefabs.Length ? kit.itemPrefabs[i] : Child(kit.gameObject, "itemPrefabs" + i)).ToArray();
                 foreach (var prefab in kit.itemPrefabs.Where(p => p.transform.Find("model") == null)) Child(prefab, "model");
                 if (kit.itemPrefabs[(int)DataModel.ItemType.DESIGN_AVATAR].GetComponent<Animator>() == null) kit.itemPrefabs[(int)DataModel.ItemType.DESIGN_AVATAR].AddComponent<Animator>();
+                // Its items stand on their block, a block high: the hero's sweep meets them.
+                foreach (var prefab in kit.itemPrefabs.Skip((int)DataModel.ItemType.DESIGN_BUTTON).Where(p => p.GetComponent<Collider>() == null))
+                    prefab.AddComponent<BoxCollider>().center = new Vector3(0, 0, -0.5f);
+                // Its item bar: the editor's buttons of the start, the end and the kit's items, each over its icon.
+                var refs = UnityEngine.Object.FindObjectOfType<ReferenceManagerStart>(true);
+                if (kit.itemButtonParent.childCount == 0)
+                    foreach (var button in new[] { refs.addStartPointButton, refs.addEndPointButton, refs.addButtonButton, refs.addBillboardButton, refs.addPersonButton,
+                        refs.addCheckpointButton, refs.addDesignDisplayButton, refs.addCameraPositionButton, refs.addCameraTargetButton, refs.addQuizButton, refs.addTimerButton })
+                    {
+                        button.transform.SetParent(kit.itemButtonParent, false);
+                        var icon = button.transform.childCount > 0 ? button.transform.GetChild(0).gameObject : Child(button.gameObject, "icon");
+                        if (icon.GetComponent<UISprite>() == null) icon.AddComponent<UISprite>();
+                    }
             }
             // The heroes that walk the games speak with the game's voice.
             foreach (var walker in c.GetComponentsInChildren<Hero>(true)) if (walker.voiceName == "") walker.voiceName = "VK";

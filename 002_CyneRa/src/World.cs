@@ -425,10 +425,28 @@ public class ModifyTerrain : MonoBehaviour
     }
 
     /// <summary>The mouse on the voxel world: a press starts a stroke (as an undo step) and the drag goes on with it;
-    /// the release selects the stroke's blocks, or, with no stroke, the block under the mouse.</summary>
+    /// the release selects the stroke's blocks, or, with no stroke, the block under the mouse. While a game is edited,
+    /// a press with one of its items picked places the item on the block under the mouse, and in a game kit a release
+    /// on a placed item selects it (its script editor opens).</summary>
     public void MouseActivity(Vector2 position, bool down, bool up, bool drag, Vector2 previousPosition)
     {
         PicaVoxelPoint block, empty;
+        MakerGame game = GameMaker.Instance != null && GameMaker.Instance.gameState == GameState.Editing ? GameMaker.Instance.activeGame : null;
+        if (down && game != null && game.GetPlacingItemType() >= 0)
+        {
+            stroke.Clear();
+            mouseDownWithAction = false;
+            if (CellAt(position, out block, out empty) && !voxelObject.IsPointOutsideOfFrame(block))
+            {
+                game.PlaceItem(voxelObject.GetVoxelAtArrayPosition(block).Value, voxelObject.GetVoxelWorldPosition(block.X, block.Y, block.Z), block, (ItemType)game.GetPlacingItemType(), false);
+            }
+            return;
+        }
+        if (up && !mouseDownWithAction && game is GameKit && CellAt(position, out block, out empty) && game.GetItemObjectAtPoint(block) != null)
+        {
+            ((GameKit)game).SelectItemObject(game.GetItemObjectAtPoint(block), block);
+            return;
+        }
         if (down)
         {
             stroke.Clear();

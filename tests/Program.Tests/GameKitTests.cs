@@ -116,5 +116,75 @@ namespace Program.Tests
                 Assert.False(kit.endGameMakeButton.activeSelf);
             }
         }
+
+        [Fact]
+        public void GameKitGameMadeWithTwoCommandsIsPlayedAndItsItemTouched()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // From the game door, the game browser's game kit button; the user makes a game from a starter (its start, end and floor).
+                GamesTests.NewUserAtGameBrowser(server);
+                var kit = (GameKit)GameMaker.Instance.games[1];
+                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
+                GameBrowser browser = GameBrowser.Instance;
+                browser.CreateGameButtonPressed();
+                browser.SelectTemplate(browser.templateItems[0]);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                Assert.Same(kit, GameMaker.Instance.activeGame);
+                for (int i = 0; i < 50; i++) Engine.Step(0.02f);
+                DesignInfo design = ShapeManager.Instance.GetDesign();
+
+                // The item bar's button item, placed with a click on a block of the floor, is selected: its script editor opens.
+                ReferenceManagerStart.Instance.addButtonButton.OnClick();
+                // The user first turns the mouse wheel to zoom out, so that the starter's floor is in view.
+                Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2);
+                Input.mouseScrollDelta = new Vector2(0, -1);
+                for (int i = 0; i < 2; i++) Engine.Step(0.02f);
+                Input.mouseScrollDelta = Vector2.zero;
+                Click(new PicaVoxel.PicaVoxelPoint(3, 4, 0));
+                DataModel.Item item = design.gameData.items.Single(i => i.itemType == DataModel.ItemType.DESIGN_BUTTON);
+                Assert.Equal(new[] { 3f, 4f, 0f }, new[] { item.itemPosition.x, item.itemPosition.y, item.itemPosition.z });
+                Assert.True(kit.scriptEditorPanel.activeSelf);
+                Assert.Equal(Script.EventTypes.Select(e => e.name), Rows(kit).Select(r => r.GetComponentInChildren<UILabel>().text));
+
+                // Through the script editor's buttons: On Touch gets two commands, Add Points (the value typed) and Win Game.
+                for (int n = 0; n < 2; n++)
+                    Rows(kit).First(r => r.GetComponentInChildren<UILabel>().text == Script.OnTouch.name).GetChildByName("button (Add)").GetComponent<UIButton>().OnClick();
+                Rows(kit).Where(r => r.GetComponentInChildren<UIPopupListEx>() != null).First().GetComponentInChildren<UIPopupListEx>().value = Script.CommandAddPoints.name;
+                Rows(kit).Where(r => r.GetComponentInChildren<UIPopupListEx>() != null).Last().GetComponentInChildren<UIPopupListEx>().value = Script.CommandWin.name;
+                Rows(kit).Single(r => r.GetComponent<UIInput>() != null).GetComponent<UIInput>().value = "5";
+                // The item keeps its script in the design.
+                Assert.Equal(new[] { "On Load", "On Ready", "On Touch", "Add Points", "5", "Win Game" }, item.itemAtoms.Select(a => a.type == DataModelGameKitDataType.Int ? a.i.ToString() : a.str).Take(6));
+
+                // Played: the hero walks from the start onto the item, which adds 5 points and wins.
+                GameMaker.Instance.Play();
+                Assert.Equal(GameState.Playing, GameMaker.Instance.gameState);
+                Input.SetKey(KeyCode.W, true);
+                Assert.True(AccountsTests.RunUntil(() => kit.endGamePanel.activeSelf));
+                Input.SetKey(KeyCode.W, false);
+                Assert.Equal(5, kit.GameScore);
+                Assert.Equal("You win!", kit.endGameHeaderLabel.text);
+                Assert.Equal("5", kit.endGameScoreLabel.text);
+                // Its maker is offered to make it a game.
+                Assert.True(kit.endGameMakeButton.activeSelf);
+            }
+        }
+
+        /// <summary>The rows of the game kit's script editor.</summary>
+        static List<GameObject> Rows(GameKit kit)
+        {
+            return kit.scriptEditorGrid.transform.Cast<Transform>().Select(r => r.gameObject).ToList();
+        }
+
+        /// <summary>A click (press and release) of the mouse on the top of a block of the voxel volume (z grows downward).</summary>
+        static void Click(PicaVoxel.PicaVoxelPoint block)
+        {
+            Input.mousePosition = ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(World.Instance.modifyTerrain.voxelObject.GetVoxelWorldPosition(block.X, block.Y, block.Z) - Vector3.forward * 0.5f);
+            Engine.Step(0.02f);
+            Input.SetMouseButton(0, true);
+            Engine.Step(0.02f);
+            Input.SetMouseButton(0, false);
+            for (int i = 0; i < 2; i++) Engine.Step(0.02f);
+        }
     }
 }
