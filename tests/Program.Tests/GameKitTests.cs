@@ -36,46 +36,6 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ScriptSavedOnAnItemRunsItsCommandsWhenTouched()
-        {
-            Engine.Reset();
-            GameKit kit = MakeActiveGameKit();
-
-            // The item's saved script: when touched, add 5 points and hide the item.
-            var saved = new List<DataModelGameKitAtom>
-            {
-                new DataModelGameKitAtom { type = DataModelGameKitDataType.Event, str = Script.OnTouch.name },
-                new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandAddPoints.name },
-                new DataModelGameKitAtom { type = DataModelGameKitDataType.Int, i = 5 },
-                new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandHide.name },
-            };
-
-            var itemGo = new GameObject("DESIGN_BUTTON");
-            var model = new GameObject("model");
-            model.transform.parent = itemGo.transform;
-            var script = itemGo.AddComponent<Script>();
-            script.Deserialise(saved);
-            script.itemObject = new ItemObject(itemGo, new PicaVoxel.PicaVoxelPoint[0], ItemType.DESIGN_BUTTON);
-
-            Assert.True(script.RespondsToEvent(Script.OnTouch));
-            Assert.False(script.RespondsToEvent(Script.OnLoad));
-
-            script.TriggerEvent(Script.OnLoad);
-            Assert.Equal(0, kit.GameScore);
-            Assert.True(model.activeSelf);
-
-            script.TriggerEvent(Script.OnTouch);
-            Assert.Equal(5, kit.GameScore);
-            Assert.False(model.activeSelf);
-
-            // Saving the script again gives back what it was loaded from.
-            List<DataModelGameKitAtom> resaved = script.Serialise();
-            Assert.Equal(saved.Count, resaved.Count);
-            Assert.Equal(DataModelGameKitDataType.Int, resaved[2].type);
-            Assert.Equal(5, resaved[2].i);
-        }
-
-        [Fact]
         public void CommandWithAParameterOfTheWrongTypeDoesNotRun()
         {
             Engine.Reset();
@@ -167,6 +127,23 @@ namespace Program.Tests
                 Assert.Equal("5", kit.endGameScoreLabel.text);
                 // Its maker is offered to make it a game.
                 Assert.True(kit.endGameMakeButton.activeSelf);
+
+                // Finished, the game is saved; the user comes back to it (the game browser's game kit button, "keep making")
+                // and plays it again: its item's saved script runs when the hero walks onto it.
+                GameMaker.Instance.EditorFinishButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameBrowserPanel.activeSelf));
+                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
+                browser.CreateGameButtonPressed();
+                Assert.Equal(design.globalUID, kit.templateDesign.globalUID);
+                browser.SelectTemplate(null);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                GameMaker.Instance.Play();
+                Assert.Equal(0, kit.GameScore);
+                Assert.False(kit.endGamePanel.activeSelf);
+                Input.SetKey(KeyCode.W, true);
+                Assert.True(AccountsTests.RunUntil(() => kit.endGamePanel.activeSelf));
+                Input.SetKey(KeyCode.W, false);
+                Assert.Equal(5, kit.GameScore);
             }
         }
 
