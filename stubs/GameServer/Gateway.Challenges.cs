@@ -178,10 +178,10 @@ namespace GameServer
             var rows = challenges.Where(c => c["challenge_type"] == Get(f, "challengeType") && c["title"].ToLowerInvariant().Contains(words)
                     && (Get(f, "authorId") == "" || c["author_id"] == Get(f, "authorId")))
                 .Reverse().Skip(offset).Take(limit).Select(c => ChallengeRow(c, user)).ToArray();
-            // The reply names the list that it fills by the server's own numbers: 5 the game browser's mazes, 12 the pro
-            // training room, 13 the video room, 0 the challenge gallery.
+            // The reply names the list that it fills by the server's own numbers: 5 the game browser's mazes (and game kit
+            // games), 12 the pro training room, 13 the video room, 0 the challenge gallery.
             var sent = Get(f, "challengeType");
-            var list = sent == "3" ? "5" : sent == "5" ? "12" : sent == "4" ? "13" : "0";
+            var list = sent == "3" || sent == "11" ? "5" : sent == "5" ? "12" : sent == "4" ? "13" : "0";
             // The game browser's rows carry their maze's design as well.
             Dictionary<string, string> d;
             foreach (var r in rows) if (list == "5" && designs.TryGetValue((string)r["design_uid"], out d)) foreach (var p in Row(d)) r[p.Key] = p.Value;

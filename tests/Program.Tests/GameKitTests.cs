@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using DataModel;
 using GameKitScript;
 using UnityEngine;
@@ -9,50 +12,48 @@ namespace Program.Tests
 {
     public class GameKitTests
     {
-        /// <summary>
-        /// A game kit with its commands, as the scene sets it up, made the active game.
-        /// </summary>
-        private static GameKit MakeActiveGameKit()
-        {
-            var makerGo = new GameObject("GameMaker");
-            makerGo.SetActive(false);
-            var gameMaker = makerGo.AddComponent<GameMaker>();
-            gameMaker.clickMarker = new GameObject("ClickMarker", typeof(Animator));
-            makerGo.SetActive(true);
-
-            var kitGo = new GameObject("GameKit");
-            kitGo.SetActive(false);
-            var kit = kitGo.AddComponent<GameKit>();
-            kit.itemButtonParent = new GameObject("ItemButtons").transform;
-            kit.avatar = new GameObject("Avatar");
-            kit.commandDictionary = new CommandDictionary
-            {
-                { Script.CommandAddPoints.name, ScriptableObject.CreateInstance<AddScore>() },
-                { Script.CommandHide.name, ScriptableObject.CreateInstance<CommandHide>() },
-            };
-            kitGo.SetActive(true);
-            gameMaker.activeGame = kit;
-            return kit;
-        }
-
         [Fact]
-        public void CommandWithAParameterOfTheWrongTypeDoesNotRun()
+        public void CommandOfASavedScriptWithAParameterOfTheWrongTypeDoesNotRun()
         {
-            Engine.Reset();
-            GameKit kit = MakeActiveGameKit();
-
-            var saved = new List<DataModelGameKitAtom>
+            using (var server = new GameServer.Server().Start())
             {
-                new DataModelGameKitAtom { type = DataModelGameKitDataType.Event, str = Script.OnTouch.name },
-                new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandAddPoints.name },
-                new DataModelGameKitAtom { type = DataModelGameKitDataType.String, str = "5" },
-            };
-            var itemGo = new GameObject("DESIGN_BUTTON");
-            var script = itemGo.AddComponent<Script>();
-            script.Deserialise(saved);
+                // Another maker's game kit game reaches the server as made-up data: a starter's floor and start, and a button
+                // item whose On Touch script gives Add Points a String ("5") where it wants an Int, then hides the item.
+                Func<Dictionary<string, string>, string> send = f => server.Gateway.Handle(f);
+                string reply = send(new Dictionary<string, string> { ["method"] = "CreateAccountWithUsername", ["username"] = "KitMaker", ["password"] = "x" });
+                string id = Regex.Match(reply, "\"UserUID\":\"?(\\d+)").Groups[1].Value, session = Regex.Match(reply, "\"SessionToken\":\"([^\"]*)").Groups[1].Value;
+                var starter = new DesignInfo();
+                Assert.True(starter.Deserialize(File.ReadAllBytes("Resources/DefaultAssets/Designs/b404d13c-0006-4f15-ae49-f47dfe44846f.bytes")));
+                starter.gameData.items.Add(new Item { itemType = ItemType.DESIGN_BUTTON, itemPosition = new SerializableVector3(1, 4, 0), itemAtoms = new List<DataModelGameKitAtom>
+                {
+                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Event, str = Script.OnTouch.name },
+                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandAddPoints.name },
+                    new DataModelGameKitAtom { type = DataModelGameKitDataType.String, str = "5" },
+                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandHide.name },
+                } });
+                string uid = Guid.NewGuid().ToString();
+                send(new Dictionary<string, string> { ["method"] = "SaveDesign", ["user_id"] = id, ["password"] = session, ["DesignUID"] = uid, ["DisplayName"] = "Button game",
+                    ["Type"] = ((int)EnuDesignType.Voxel).ToString(), ["Data"] = Convert.ToBase64String(starter.ItemsToGameData()), ["OtherData"] = starter.otherData, ["IsShared"] = "True" });
+                send(new Dictionary<string, string> { ["method"] = "AddUserChallenge", ["user_id"] = id, ["password"] = session, ["title"] = "Button game",
+                    ["description"] = "Walk onto the button", ["challengeType"] = ((int)Challenge.ChallengeType.gameKit).ToString(), ["templateDesignUID"] = uid });
 
-            script.TriggerEvent(Script.OnTouch);
-            Assert.Equal(0, kit.GameScore);
+                // A new user finds it in the game kit's game browser and plays it; the hero walks onto the button: it hides,
+                // but no points are added.
+                GamesTests.NewUserAtGameBrowser(server);
+                var kit = (GameKit)GameMaker.Instance.games[1];
+                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
+                InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;
+                Assert.True(AccountsTests.RunUntil(() => list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).Any(r => r.titleLabel.text == "Button game")));
+                list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).First(r => r.titleLabel.text == "Button game").OnClick();
+                GameBrowser.Instance.PlaySelectedGame();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
+                Transform button = kit.GetItemObjectAtPoint(new PicaVoxel.PicaVoxelPoint(1, 4, 0)).itemObj.transform.Find("model");
+                Assert.True(button.gameObject.activeSelf);
+                Input.SetKey(KeyCode.W, true);
+                Assert.True(AccountsTests.RunUntil(() => !button.gameObject.activeSelf));
+                Input.SetKey(KeyCode.W, false);
+                Assert.Equal(0, kit.GameScore);
+            }
         }
 
         [Fact]
