@@ -129,8 +129,9 @@ namespace Program.Tests
                 // Its maker is offered to make it a game.
                 Assert.True(kit.endGameMakeButton.activeSelf);
 
-                // Finished, the game is saved; the user comes back to it (the game browser's game kit button, "keep making")
-                // and plays it again: its item's saved script runs when the hero walks onto it.
+                // Finished, the game is saved (the editor leaves to the game browser on the maze: ChallengeManager.cs:710); the
+                // user comes back to it (the game kit button, "keep making") and plays it again: its item's saved script runs
+                // when the hero walks onto it.
                 GameMaker.Instance.EditorFinishButtonPressed();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameBrowserPanel.activeSelf));
                 GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
