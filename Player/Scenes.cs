@@ -186,6 +186,15 @@ namespace Player
             ["MeshImporter.shadowCamera"] = new[] { "Blur" },
             // The start scene's NGUI root: its widgets (the drawer's grids) sit under it.
             ["ReferenceManagerStart"] = new[] { "UIRoot" },
+            // The printer list: its button prefab (a sprite button), its grid, its refresh button (a collider over a border, an
+            // inner sprite and an icon), and the button that opens the printer connection popup.
+            ["PrinterManager.printerButton"] = new[] { "UISprite", "UIButton", "PrinterButton" },
+            ["PrinterManager.printerButtonGrid"] = new[] { "UIGrid" },
+            ["PrinterManager.refreshPrinterListButton"] = new[] { "BoxCollider" },
+            ["PrinterManager.refreshPrinterListButton/border"] = new[] { "UISprite" },
+            ["PrinterManager.refreshPrinterListButton/inner"] = new[] { "UISprite" },
+            ["PrinterManager.refreshPrinterListButton/icon"] = new[] { "UISprite" },
+            ["PrinterManager.phoneButtonConnection"] = new[] { "UIButton" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
@@ -206,6 +215,7 @@ namespace Player
             "PopupSyncUser.loadingPanel", "PopupSyncUser.doYouHaveAccountPanel", "PopupSyncUser.loginToUserPanel", "PopupSyncUser.loginToUAEPanel",
             "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
             "PopupSyncUser.enterPasswordPanel", "PopupSyncUser.enterPasswordLoadingIndicator", "PopupSyncUser.enterPasswordError",
+            "PrinterManager.phoneConnectionPopup",
         };
 
         /// <summary>The entries of the scene's option menus (Class.field): each entry's title is the value that its click
@@ -225,12 +235,13 @@ namespace Player
         };
 
         /// <summary>Fields (Class.field) that name a prefab: no scene object, it runs nothing until copied.</summary>
-        public static readonly string[] PrefabFields = { "Controller.man", "Controller.girl", "Controller.troll", "DesignManager.uniflowGallery" };
+        public static readonly string[] PrefabFields = { "Controller.man", "Controller.girl", "Controller.troll", "DesignManager.uniflowGallery",
+            "PrinterManager.printerButton" };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
             "GameMaker.activeGame", "GameMaker.pausedGame", "PopupManager.currentTextPopup", "LoginManager.popupCreateStudent", "UserSettings.popupPassword",
-            "World.modifyTerrain", "DesignManager._designBrowserPrefab" };
+            "World.modifyTerrain", "DesignManager._designBrowserPrefab", "PrinterManager.currentPrinterButton" };
 
         /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
         public const int GalleryTiles = 12;
@@ -579,6 +590,22 @@ namespace Player
                 editorRefs.hitboxCollider = box;
                 // It stands centred over the world's origin, its top (z grows downward) at the ground: a maze's hero starts there (MazeMaker.cs:1561).
                 volume.transform.position = new Vector3(-volume.XSize / 2f, -volume.YSize / 2f, -volume.ZSize) * volume.VoxelSize;
+            }
+            // The printer connection popup's list step holds the printers' grid in its scroll view, the refresh button (which
+            // searches) and the search's progress bar in its own panel; the connection button opens the popup with its contents.
+            var printers = c as PrinterManager;
+            if (printers != null && printers.printerButtonGrid.parent == printers.transform)
+            {
+                var list = printers.phoneConnectionStep4Contents;
+                list.transform.SetParent(printers.phoneConnectionPopup.transform, false);
+                var view = Child(list, "Scroll View");
+                view.AddComponent<UIPanel>();
+                view.AddComponent<UIScrollView>();
+                printers.printerButtonGrid.SetParent(view.transform, false);
+                printers.phonePrinterListProgressBar.transform.SetParent(Child(list, "Progress").transform, false);
+                foreach (var part in new Component[] { printers.refreshPrinterListButton, printers.noPrintersFoundLabel, printers.printersFoundLabel }) part.transform.SetParent(list.transform, false);
+                EventDelegate.Add(printers.refreshPrinterListButton.onClick, printers.OnRefreshPrinterListButtonPressed);
+                EventDelegate.Add(printers.phoneButtonConnection.GetComponent<UIButton>().onClick, () => { printers.phoneConnectionPopup.SetActive(true); printers.OnShowConnectionContents(); });
             }
             // The voxel volume, which the image maker finds by its name (ProductCreator.cs:1702).
             if (editorRefs != null && editorRefs.voxelObject != null) editorRefs.voxelObject.name = "PicaVoxel Volume";

@@ -374,24 +374,25 @@ namespace Program.Tests
             }
         }
     
-        // The printer panel as its scene holds it: the printer button prefab, the grid in its scroll
-        // view, the refresh button's parts, the search progress bar in its own panel.
-        static PrinterManager PrinterPanel()
+        // The printer connection popup, opened by its button: its list of the printers found.
+        static PrinterManager OpenPrinterList()
         {
             PrinterManager printers = PrinterManager.Instance;
-            GameObject prefab = printers.printerButton;
-            prefab.AddComponent<UISprite>();
-            prefab.AddComponent<UIButton>();
-            Engine.FillSerializedFields(prefab.AddComponent<PrinterButton>());
-            printers.printerButtonGrid.SetParent(new GameObject("scroll").AddComponent<UIScrollView>().transform);
-            printers.printerButtonGrid.gameObject.AddComponent<UIGrid>();
-            foreach (string part in new[] { "border", "inner", "icon" })
-                new GameObject(part).AddComponent<UISprite>().transform.SetParent(printers.refreshPrinterListButton.transform);
-            printers.refreshPrinterListButton.gameObject.AddComponent<BoxCollider>();
-            var progressPanel = new GameObject("printer list progress");
-            progressPanel.transform.SetParent(printers.transform);
-            printers.phonePrinterListProgressBar.transform.SetParent(progressPanel.transform);
+            UICamera.Notify(printers.phoneButtonConnection, "OnClick", null);
+            Assert.True(printers.phoneConnectionStep4Contents.activeInHierarchy);
             return printers;
+        }
+
+        // The refresh button's search, the printers' replies (the printer plugin's messages), and a click on one of them.
+        static PrinterButton ChoosePrinter(PrinterManager printers, string replies, string name)
+        {
+            UICamera.Notify(printers.refreshPrinterListButton.gameObject, "OnClick", null);
+            foreach (string reply in replies.Split(' ')) printers.ReceivePrinterList(reply);
+            for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+            if (name == null) return null;
+            PrinterButton chosen = printers.printerButtonGrid.Find(name).GetComponent<PrinterButton>();
+            UICamera.Notify(chosen.gameObject, "OnClick", null);
+            return chosen;
         }
 
         [Fact]
@@ -402,28 +403,20 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 OpenEditor(server.Address);
-                PrinterManager printers = PrinterPanel();
+                PrinterManager printers = OpenPrinterList();
                 Func<string[]> listed = () => printers.printerButtonGrid.Cast<Transform>().Where(t => t != null).Select(t => t.name).OrderBy(n => n).ToArray();
+                Assert.True(printers.noPrintersFoundLabel.gameObject.activeSelf);
 
                 // The printers' replies arrive one by one; the list is made a second after the last.
-                printers.SearchForPrinters();
-                printers.ReceivePrinterList("MiniToy_A,10.0.0.5");
-                printers.ReceivePrinterList("MiniToy_A,10.0.0.5/MiniToy_B,10.0.0.6/default,192.168.0.100");
-                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+                ChoosePrinter(printers, "MiniToy_A,10.0.0.5 MiniToy_A,10.0.0.5/MiniToy_B,10.0.0.6/default,192.168.0.100", null);
                 Assert.Equal(new[] { "MiniToy_A,10.0.0.5", "MiniToy_B,10.0.0.6" }, listed());
 
-                // A printer that a later search no longer sees leaves the list.
-                printers.SearchForPrinters();
-                printers.ReceivePrinterList("MiniToy_A,10.0.0.5");
-                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+                // A printer that a later search no longer sees leaves the list (the connection monitor stops a search after 10 s).
+                PrinterButton chosen = ChoosePrinter(printers, "MiniToy_A,10.0.0.5", "MiniToy_A,10.0.0.5");
+                Assert.Equal(EnuConnectionProcessState.ConnectingInSTAMode, printers.connectionProcessStatus);
                 printers.StopSearching();
                 Engine.Step(0.02f);
                 Assert.Equal(new[] { "MiniToy_A,10.0.0.5" }, listed());
-                Assert.Equal(EnuConnectionProcessState.NotConnected, printers.connectionProcessStatus);
-
-                PrinterButton chosen = printers.printerButtonGrid.GetChild(0).GetComponent<PrinterButton>();
-                printers.ChoosePrinterAndConnect(chosen.name, chosen.gameObject);
-                Assert.Equal(EnuConnectionProcessState.ConnectingInSTAMode, printers.connectionProcessStatus);
                 printers.OnConnected("STA");
                 Assert.Equal(EnuConnectionProcessState.ConnectedSTAMode, printers.connectionProcessStatus);
                 Assert.True(chosen.connected);
@@ -449,8 +442,8 @@ namespace Program.Tests
                 ShapeManager editor = OpenEditor(server.Address);
                 editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
                 string design = editor.GetDesign().globalUID;
-                PrinterManager printers = PrinterPanel();
-                printers.currentPrinter = "MiniToy_A,10.0.0.5";
+                PrinterManager printers = OpenPrinterList();
+                ChoosePrinter(printers, "MiniToy_A,10.0.0.5", "MiniToy_A,10.0.0.5");
                 printers.OnConnected("STA");
                 PlayerPrefs.SetFloat("PrintSpeedQuality", 0.44f);
                 PlayerPrefs.SetInt("PrintSupports", 0);
