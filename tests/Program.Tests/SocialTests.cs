@@ -108,13 +108,19 @@ namespace Program.Tests
                 Directory.CreateDirectory(MakerAssets.PATH_ROOT + "Kim_" + sm.GetMd5Hash("kimpw") + "_-3");
                 Directory.CreateDirectory(MakerAssets.PATH_ROOT + "Lee_" + sm.GetMd5Hash("leepw") + "_12");
 
-                LoginManager.Instance.usernameInputText = "kim";
-                sm.m_sPassword = sm.GetMd5Hash("not kim's");
-                Assert.False(sm.LogInOffline());
-                LoginManager.Instance.usernameInputText = "Lee";
-                sm.m_sPassword = sm.GetMd5Hash("leepw");
-                Assert.False(sm.LogInOffline());
-                Assert.Equal(0, sm.m_nUserID);
+                var login = LoginManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => login.inLoginProcess));
+
+                // Each typed into the login screen: not logged in offline, the login goes on to the server (which knows neither).
+                foreach (var (name, password) in new[] { ("kim", "not kim's"), ("Lee", "leepw") })
+                {
+                    int asked = server.Gateway.Received.Count(m => m == "LoginUser");
+                    login.existingUsernameInputStep1[login.visibleIdx].value = name;
+                    login.passwordStep1Input[login.visibleIdx].value = password;
+                    login.OnLoginButtonPressed();
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "LoginUser") == asked + 1 && !sm.m_bLoggingInOutInProgress));
+                    Assert.Equal(0, sm.m_nUserID);
+                }
             }
         }
 
@@ -274,10 +280,8 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 var sm = StartLoggedIn(server, "SocialKeeper");
-                sm.localUserInfo = new UserInfo { realname = "Kim Lee", onboardingStep = 4, hasMadeMaze = true };
-
-                sm.localUserInfo.Save();
-                sm.localUserInfo = null;
+                // A record saved for this user (the file is named by the logged-in user), then read as the game does at login.
+                new UserInfo { realname = "Kim Lee", onboardingStep = 4, hasMadeMaze = true }.Save();
                 MakerAssets.Instance.SetLocalUserInfo();
 
                 Assert.True(File.Exists(MakerAssets.PATH_USER_ROOT + sm.m_nUserID + ".user"));
@@ -352,20 +356,7 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                Engine.Reset();
-                Application.dataRoot = Path.Combine(Path.GetTempPath(), "social-tests-" + Guid.NewGuid().ToString("N"));
-                Player.Program.Start(server.Address);
-                Player.Scenes.Build("Maker3DStart");
-                // The editor scene's hero editor, with its finish button as the scene holds it.
-                Player.Scenes.Build("Maker3DEditor", c =>
-                {
-                    var he = c as HeroEditor;
-                    if (he == null) return;
-                    he.heroFinishPanel = new GameObject("HeroFinishPanel");
-                    var finish = new GameObject("Finish");
-                    finish.transform.SetParent(he.heroFinishPanel.transform);
-                    finish.AddComponent<UIButton>();
-                });
+                GamesTests.StartScenes(server);
                 var sm = GamesTests.LogIn(server, "SocialHatter");
                 var shape = NewMesh(sm);
                 var hat = NewMesh(sm);
@@ -374,15 +365,16 @@ namespace Program.Tests
                 HandleSocialEvents.Instance.AddMesh(shape);
                 HandleSocialEvents.Instance.AddMesh(hat);
                 Assert.True(AccountsTests.RunUntil(() => shape.isOnServer && hat.isOnServer));
+                // The profile's hero button opens the hero editor; its hat tab asks the server for the hat slot's parts.
+                UserSettings.Instance.OnShowHeroClicked();
                 HeroEditor editor = HeroEditor.Instance;
-
-                editor.GetMeshPartsForSlot(DataModel.MeshType.HeroHat);
+                editor.SlotSelected("Hat");
 
                 Assert.True(AccountsTests.RunUntil(() => editor.meshesBySlot[DataModel.MeshType.HeroHat] != null));
                 Assert.Equal(hat.uniqueID, editor.meshesBySlot[DataModel.MeshType.HeroHat].Single().uniqueID);
 
                 // A slot with no parts on the server still gets its (empty) list.
-                editor.GetMeshPartsForSlot(DataModel.MeshType.HeroHair);
+                editor.SlotSelected("Hair");
                 Assert.True(AccountsTests.RunUntil(() => editor.meshesBySlot[DataModel.MeshType.HeroHair] != null));
                 Assert.Empty(editor.meshesBySlot[DataModel.MeshType.HeroHair]);
             }
