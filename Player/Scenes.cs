@@ -195,6 +195,10 @@ namespace Player
             ["PrinterManager.refreshPrinterListButton/inner"] = new[] { "UISprite" },
             ["PrinterManager.refreshPrinterListButton/icon"] = new[] { "UISprite" },
             ["PrinterManager.phoneButtonConnection"] = new[] { "UIButton" },
+            // The design page's details popup (a prefab): its title and description inputs' localisation glue.
+            ["PopupManager.editDetailsPrefab"] = new[] { "EditDetailsUI" },
+            ["EditDetailsUI.titleInput"] = new[] { "SL_NGUIInput" },
+            ["EditDetailsUI.descriptionInput"] = new[] { "SL_NGUIInput" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
@@ -236,7 +240,7 @@ namespace Player
 
         /// <summary>Fields (Class.field) that name a prefab: no scene object, it runs nothing until copied.</summary>
         public static readonly string[] PrefabFields = { "Controller.man", "Controller.girl", "Controller.troll", "DesignManager.uniflowGallery",
-            "PrinterManager.printerButton" };
+            "PrinterManager.printerButton", "PopupManager.editDetailsPrefab" };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
@@ -673,6 +677,8 @@ namespace Player
                     Child(screen.gameObject, "Button (Ok)").AddComponent<UIButton>().onClick.Add(new EventDelegate(screen, "OnOkButtonClick"));
                 }
             }
+            // The details popup's inputs show their text on a label.
+            if (popups != null) foreach (var input in popups.editDetailsPrefab.GetComponentsInChildren<UIInput>(true)) Engine.FillSerializedFields(input, 1);
             // The info and yes/no popups' left, right and centre buttons answer through the popup's own handlers (EventManager.ClosePopup);
             // their "don't ask again" toggle shows only when asked for.
             if (popups != null)

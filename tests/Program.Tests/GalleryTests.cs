@@ -38,16 +38,38 @@ namespace Program.Tests
         }
         static readonly System.Collections.Generic.HashSet<string> Known = new System.Collections.Generic.HashSet<string>();
 
-        /// <summary>User A's designs, saved through the game: two shared (one priced), one private.</summary>
+        /// <summary>User A's designs, each made in the editor (a cube), then named in its page's details: two shared (one
+        /// priced), one private.</summary>
         static DesignInfo[] ShareDesigns(GameServer.Server server)
         {
-            var sm = StartAs(server, "Ann");
-            var designs = new[] { ("Red rocket", true, 0), ("Blue rocket boat", true, 30), ("Secret rocket", false, 0) }.Select(t => new DesignInfo
-            { globalUID = Guid.NewGuid().ToString(), title = t.Item1, designType = EnuDesignType.Shaper, authorID = sm.m_nUserID, isShared = t.Item2, cost = t.Item3 }).ToArray();
-            foreach (var d in designs)
+            StartAs(server, "Ann");
+            var dm = DesignManager.Instance;
+            var made = new[] { ("Red rocket", true, 0), ("Blue rocket boat", true, 30), ("Secret rocket", false, 0) };
+            var designs = made.Select(t =>
             {
-                HandleSocialEvents.Instance.SaveChanges(d);
-                Assert.True(AccountsTests.RunUntil(() => d.isSynced));
+                dm.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() != null));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
+                var design = ShapeManager.Instance.GetDesign();
+                ShapeManager.Instance.AutoSaveDesign();
+                Assert.True(AccountsTests.RunUntil(() => design.isSynced));
+                return design;
+            }).ToArray();
+            // Her designs in the gallery: a tile's click opens its page, whose details popup takes the title typed, the price and the share toggle.
+            dm.ChangeGallery(dm.buttonMyDesigns);
+            var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+            Assert.True(AccountsTests.RunUntil(() => designs.All(d => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == d.globalUID))));
+            for (int i = 0; i < designs.Length; i++)
+            {
+                tiles.First(t => t.designInfo.globalUID == designs[i].globalUID).gameObject.SendMessage("OnClick");
+                SelectedGalleryItem.Instance.EditDesignDetails();
+                var details = UnityEngine.Object.FindObjectOfType<EditDetailsUI>();
+                details.titleInput.value = made[i].Item1;
+                details.costInput.value = made[i].Item3.ToString();
+                details.privacyToggle.value = made[i].Item2;
+                details.Close();
+                Assert.True(AccountsTests.RunUntil(() => designs[i].isSynced && (!designs[i].isShared || server.Gateway.Received.Count(m => m == "ShareDesign") == i + 1)));
             }
             return designs;
         }
