@@ -191,25 +191,36 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 var ann = ShareDesigns(server);
-                var look = new DesignInfo { globalUID = Guid.NewGuid().ToString(), title = "Gold look", designType = EnuDesignType.HeroLook, authorID = SocialManager.Instance.m_nUserID, isShared = true, cost = 5 };
-                HandleSocialEvents.Instance.SaveChanges(look);
+                // Another user's hero wears a nose made for 5 tokens; the look saved with it is for sale at that price.
+                GamesTests.NewUserWithHero(server, "Cleo");
+                HeroEditor editor = HeroPartsTests.OpenHeroFromTheProfile();
+                HeroPartsTests.MakeNose(editor, "Gold nose", 5);
+                var look = DesignManager.Instance.GetDesign(HeroPartsTests.SaveLook(editor, "Gold look").designUid);
                 Assert.True(AccountsTests.RunUntil(() => look.isSynced));
+                Assert.Equal(5, look.cost);
                 var sm = StartAs(server, "Ben");
                 server.Gateway.CreditTokens("Ben", 40);
                 sm = StartAs(server, "Ben");
                 Assert.Equal(40, sm.tokens);
-                var tiles = OpenGallery(look, ann[1], ann[0]);
+                // The gallery lists the look and A's designs among the shared ones (the seller's hero and parts too).
+                var dm = DesignManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+                if (dm.buttonMyDesigns.isSelected) dm.buttonMyDesigns.OnClick();
+                dm.ChangeGallery(dm.buttonGallery);
+                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+                Func<DesignInfo, BrowserItemClick> tile = d => tiles.FirstOrDefault(t => t.designInfo != null && t.designInfo.globalUID == d.globalUID);
+                Assert.True(AccountsTests.RunUntil(() => tile(look) != null && tile(ann[1]) != null));
                 var page = SelectedGalleryItem.Instance;
 
-                // A's hero look for 5 tokens: bought through the hero editor, owned by B.
-                tiles[0].gameObject.SendMessage("OnClick");
+                // The look for 5 tokens: bought through the hero editor, owned by B.
+                tile(look).gameObject.SendMessage("OnClick");
                 page.OpenBuyDesignPanel();
                 page.PurchaseDesignFromGallery();
                 Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.ownedDesigns.Values.Any(d => d.parentUID == look.globalUID)));
                 Assert.Equal(35, sm.tokens);
 
                 // The 30-token design: the buy panel offers it, and buying makes B its owner, 30 tokens down.
-                tiles[1].gameObject.SendMessage("OnClick");
+                tile(ann[1]).gameObject.SendMessage("OnClick");
                 Assert.Equal(30, DesignManager.Instance.selectedDesign.cost);
                 page.OpenBuyDesignPanel();
                 Assert.True(page.buyDesignYesButton.activeSelf);

@@ -8,7 +8,7 @@ namespace Program.Tests
     public class HeroPartsTests
     {
         /// <summary>The user's hero, opened again from the profile's hero button.</summary>
-        static HeroEditor OpenHeroFromTheProfile()
+        internal static HeroEditor OpenHeroFromTheProfile()
         {
             UserSettings.Instance.OnShowHeroClicked();
             Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
@@ -16,7 +16,7 @@ namespace Program.Tests
         }
 
         /// <summary>The nose tab's make button opens the shape editor on a new nose: a cube, then save with a name and a price.</summary>
-        static DataModelMesh MakeNose(HeroEditor editor, string name, int price)
+        internal static DataModelMesh MakeNose(HeroEditor editor, string name, int price)
         {
             editor.SlotSelected("Nose");
             editor.MakeButtonPressed();
@@ -34,7 +34,7 @@ namespace Program.Tests
         }
 
         /// <summary>The look panel's save, a name, then its next button.</summary>
-        static DataModelMesh SaveLook(HeroEditor editor, string name)
+        internal static DataModelMesh SaveLook(HeroEditor editor, string name)
         {
             editor.SaveThisLookPressed();
             HeroLookSavePanelUI panel = editor.HeroLookSavePanelUI;
