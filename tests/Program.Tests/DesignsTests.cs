@@ -238,10 +238,9 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 EditorTests.OpenEditor(server.Address);
-                SocialManager.Instance.m_nUserID = 7;
-                SocialManager.Instance.m_sUsername = "maker";
+                int me = SocialManager.Instance.m_nUserID;
                 SavedDesign("anonymous", 0);
-                SavedDesign("mine", 7);
+                SavedDesign("mine", me);
                 SavedDesign("someone-else", 99);
 
                 DesignManager designs = DesignManager.Instance;
@@ -250,12 +249,12 @@ namespace Program.Tests
 
                 Assert.Contains("anonymous", designs.ownedDesigns.Keys);
                 Assert.Contains("mine", designs.ownedDesigns.Keys);
-                Assert.Equal("maker", designs.GetDesign("anonymous").authorName);
+                Assert.Equal(SocialManager.Instance.m_sUsername, designs.GetDesign("anonymous").authorName);
                 Assert.Null(designs.GetDesign("someone-else"));
                 // The claim is saved: the file now names the user.
                 var reread = new DesignInfo();
                 Assert.True(reread.Deserialize(File.ReadAllBytes(MakerAssets.PATH_DESIGNS + "anonymous.psv")));
-                Assert.Equal(7, reread.authorID);
+                Assert.Equal(me, reread.authorID);
                 Assert.False(MakerAssets.Instance.isLoadingLocalDesigns);
             }
         }
