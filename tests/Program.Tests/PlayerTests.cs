@@ -307,9 +307,9 @@ namespace Program.Tests
                 Assert.Contains("CreateAccountWithUsername", server.Gateway.Received);
                 int created = sm.m_nUserID;
 
-                sm.m_nUserID = 0;
-                sm.m_sSessionToken = "";
-                sm.m_bIsLoggedIn = false;
+                // The settings' log-out button, then the login screen's name and (no) password.
+                login.LogOut();
+                Assert.True(Steps(() => !sm.m_bIsLoggedIn && sm.m_nUserID == 0 && !sm.m_bLoggingInOutInProgress && login.inLoginProcess));
                 login.existingUsernameInputStep1[login.visibleIdx].value = "PlayerTester";
                 login.passwordStep1Input[login.visibleIdx].value = "";
                 login.OnLoginButtonPressed();

@@ -54,6 +54,19 @@ namespace Program.Tests
             }
         }
 
+        // The user logs in again from the login screen with the name and password of the account made by GamesTests.LogIn.
+        static SocialManager LogInAgain(string name)
+        {
+            var login = LoginManager.Instance;
+            var sm = SocialManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => login.inLoginProcess && PlayerPrefs.HasKey("AutoLogin")));
+            login.existingUsernameInputStep1[login.visibleIdx].value = name;
+            login.passwordStep1Input[login.visibleIdx].value = "secret567";
+            login.OnLoginButtonPressed();
+            Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+            return sm;
+        }
+
         [Fact]
         public void TokensGainedAreKeptByTheServerAndComeBackWithTheNextLogin()
         {
@@ -67,10 +80,7 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AwardTokens") == 2));
 
                 GamesTests.StartScenes(server, root);
-                var sm = SocialManager.Instance;
-                sm.m_sPassword = sm.GetMd5Hash("secret567");
-                sm.LoginUser("TokensTester", LoginManager.Instance.gameObject, null, "secret567");
-                Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+                var sm = LogInAgain("TokensTester");
                 Assert.Equal(3, sm.tokens);
             }
         }
@@ -93,9 +103,7 @@ namespace Program.Tests
 
                 GamesTests.StartScenes(server, root);
                 Assert.Equal("en-US", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
-                var sm = SocialManager.Instance;
-                sm.m_sPassword = sm.GetMd5Hash("secret567");
-                sm.LoginUser("LanguageTester", LoginManager.Instance.gameObject, null, "secret567");
+                LogInAgain("LanguageTester");
                 Assert.True(AccountsTests.RunUntil(() => SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode == "ja-JP"));
             }
         }
