@@ -72,16 +72,15 @@ namespace Program.Tests
             GamesTests.StartScenes(server);
             HeroEditor editor = HeroEditor.Instance;
             Hero hero = ReferenceManagerSplash.Instance.editorHero;
-            hero.skinColour = new Color32(200, 150, 120, 255);
-            Engine.Step();
+            GamesTests.LogIn(server, "PartWearer"); // the user's folders, where the hex codes file lies
+            // A skin colour picked from its button.
+            editor.SetSkinColourButtonPressed(editor.skinButtonParent.GetChild(1).GetChild(0).GetComponent<UISprite>());
+            Assert.Equal((Color)new Color32(0xE0, 0xAC, 0x80, 255), hero.skinColour);
             AddMesh("hair-1", "spiky", MeshType.Hair);
 
             // The part's palette (green, and the skin colour) and one preset, in the hex codes
             // file that the editor's colour picker writes for a part.
-            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "own9-hex-" + System.Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(folder);
-            string hexCodesPath = MakerAssets.PATH_HEX_CODES;
-            MakerAssets.PATH_HEX_CODES = folder + "/";
+            System.IO.Directory.CreateDirectory(MakerAssets.PATH_HEX_CODES);
             string partType = MeshType.Hair.ToString().Substring(4).ToLower();
             System.IO.File.WriteAllText(MakerAssets.PATH_HEX_CODES + partType + "_spiky_hex_codes", "00FF00,0000FA\n112233,445566\n112233\n");
 
@@ -113,8 +112,6 @@ namespace Program.Tests
             Assert.Equal((Color)new Color32(0x11, 0x22, 0x33, 255), replacements[(Color)(Color32)green]);
             Assert.Equal(hero.skinColour, replacements[(Color)new Color32(0, 0, 250, 255)]);
 
-            MakerAssets.PATH_HEX_CODES = hexCodesPath;
-            System.IO.Directory.Delete(folder, true);
         }
 
         [Fact]
