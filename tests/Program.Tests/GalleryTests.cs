@@ -38,16 +38,38 @@ namespace Program.Tests
         }
         static readonly System.Collections.Generic.HashSet<string> Known = new System.Collections.Generic.HashSet<string>();
 
-        /// <summary>User A's designs, saved through the game: two shared (one priced), one private.</summary>
+        /// <summary>User A's designs, each made in the editor (a cube), then named in its page's details: two shared (one
+        /// priced), one private.</summary>
         static DesignInfo[] ShareDesigns(GameServer.Server server)
         {
-            var sm = StartAs(server, "Ann");
-            var designs = new[] { ("Red rocket", true, 0), ("Blue rocket boat", true, 30), ("Secret rocket", false, 0) }.Select(t => new DesignInfo
-            { globalUID = Guid.NewGuid().ToString(), title = t.Item1, designType = EnuDesignType.Shaper, authorID = sm.m_nUserID, isShared = t.Item2, cost = t.Item3 }).ToArray();
-            foreach (var d in designs)
+            StartAs(server, "Ann");
+            var dm = DesignManager.Instance;
+            var made = new[] { ("Red rocket", true, 0), ("Blue rocket boat", true, 30), ("Secret rocket", false, 0) };
+            var designs = made.Select(t =>
             {
-                HandleSocialEvents.Instance.SaveChanges(d);
-                Assert.True(AccountsTests.RunUntil(() => d.isSynced));
+                dm.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() != null));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
+                var design = ShapeManager.Instance.GetDesign();
+                ShapeManager.Instance.AutoSaveDesign();
+                Assert.True(AccountsTests.RunUntil(() => design.isSynced));
+                return design;
+            }).ToArray();
+            // Her designs in the gallery: a tile's click opens its page, whose details popup takes the title typed, the price and the share toggle.
+            dm.ChangeGallery(dm.buttonMyDesigns);
+            var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+            Assert.True(AccountsTests.RunUntil(() => designs.All(d => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == d.globalUID))));
+            for (int i = 0; i < designs.Length; i++)
+            {
+                tiles.First(t => t.designInfo.globalUID == designs[i].globalUID).gameObject.SendMessage("OnClick");
+                SelectedGalleryItem.Instance.EditDesignDetails();
+                var details = UnityEngine.Object.FindObjectOfType<EditDetailsUI>();
+                details.titleInput.value = made[i].Item1;
+                details.costInput.value = made[i].Item3.ToString();
+                details.privacyToggle.value = made[i].Item2;
+                details.Close();
+                Assert.True(AccountsTests.RunUntil(() => designs[i].isSynced && (!designs[i].isShared || server.Gateway.Received.Count(m => m == "ShareDesign") == i + 1)));
             }
             return designs;
         }
@@ -169,25 +191,36 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 var ann = ShareDesigns(server);
-                var look = new DesignInfo { globalUID = Guid.NewGuid().ToString(), title = "Gold look", designType = EnuDesignType.HeroLook, authorID = SocialManager.Instance.m_nUserID, isShared = true, cost = 5 };
-                HandleSocialEvents.Instance.SaveChanges(look);
+                // Another user's hero wears a nose made for 5 tokens; the look saved with it is for sale at that price.
+                GamesTests.NewUserWithHero(server, "Cleo");
+                HeroEditor editor = HeroPartsTests.OpenHeroFromTheProfile();
+                HeroPartsTests.MakeNose(editor, "Gold nose", 5);
+                var look = DesignManager.Instance.GetDesign(HeroPartsTests.SaveLook(editor, "Gold look").designUid);
                 Assert.True(AccountsTests.RunUntil(() => look.isSynced));
+                Assert.Equal(5, look.cost);
                 var sm = StartAs(server, "Ben");
                 server.Gateway.CreditTokens("Ben", 40);
                 sm = StartAs(server, "Ben");
                 Assert.Equal(40, sm.tokens);
-                var tiles = OpenGallery(look, ann[1], ann[0]);
+                // The gallery lists the look and A's designs among the shared ones (the seller's hero and parts too).
+                var dm = DesignManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+                if (dm.buttonMyDesigns.isSelected) dm.buttonMyDesigns.OnClick();
+                dm.ChangeGallery(dm.buttonGallery);
+                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+                Func<DesignInfo, BrowserItemClick> tile = d => tiles.FirstOrDefault(t => t.designInfo != null && t.designInfo.globalUID == d.globalUID);
+                Assert.True(AccountsTests.RunUntil(() => tile(look) != null && tile(ann[1]) != null));
                 var page = SelectedGalleryItem.Instance;
 
-                // A's hero look for 5 tokens: bought through the hero editor, owned by B.
-                tiles[0].gameObject.SendMessage("OnClick");
+                // The look for 5 tokens: bought through the hero editor, owned by B.
+                tile(look).gameObject.SendMessage("OnClick");
                 page.OpenBuyDesignPanel();
                 page.PurchaseDesignFromGallery();
                 Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.ownedDesigns.Values.Any(d => d.parentUID == look.globalUID)));
                 Assert.Equal(35, sm.tokens);
 
                 // The 30-token design: the buy panel offers it, and buying makes B its owner, 30 tokens down.
-                tiles[1].gameObject.SendMessage("OnClick");
+                tile(ann[1]).gameObject.SendMessage("OnClick");
                 Assert.Equal(30, DesignManager.Instance.selectedDesign.cost);
                 page.OpenBuyDesignPanel();
                 Assert.True(page.buyDesignYesButton.activeSelf);
