@@ -760,6 +760,8 @@ namespace Player
                 help.videos = new[] { "challenge", "competition", "Group", "Snap", "Mirror", "Raise", "Rotate", "Scale", "Shear" }.Select(title => new ShortVideo {
                     title = title, extension = ".mp4", videoType = title == "challenge" ? EnuVideoType.Challenge : title == "competition" ? EnuVideoType.Competition : EnuVideoType.Other,
                     path = title == "challenge" || title == "competition" ? "" : "Videos/" + title + ".mp4" }).ToArray();
+            // In help mode the tools' buttons flash between two colours.
+            if (help != null) help.flashColours = new[] { Color.white, Color.yellow };
             var todo = c as TODOList;
             // The task list's prefabs run nothing until made, its popups are set while one is open, its progress goes red to green.
             if (todo != null)

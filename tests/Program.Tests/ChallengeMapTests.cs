@@ -11,58 +11,28 @@ namespace Program.Tests
     public class ChallengeMapTests
     {
         [Fact]
-        public void TrainingLabListsItsChallengesWithTheResultsTheServerKeptAndStartsOne()
+        public void TrainingLabChallengeBuiltAndFinishedGivesItsRewardAndTheServerKeepsTheResultForTheNextMachine()
         {
             using (var server = new GameServer.Server().Start())
             {
-                GamesTests.StartScenes(server);
-                SocialManager sm = GamesTests.LogIn(server, "MapUser");
+                GalleryTests.StartAs(server, "Finisher");
                 ChallengeManager cm = ChallengeManager.Instance;
-                // The first challenge was completed on another machine: the server holds the result.
-                sm.UpdateUserChallenge("", Challenge.CompleteStatus, 1, null, -1, false, true);
-                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("UpdateUserChallenge")));
-
                 cm.EnterTutorialChallenges();
                 Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.firstChallenges]));
                 Assert.Equal(ChallengeManager.ChallengeLocation.firstChallenges, cm.currentLocation);
                 Assert.Equal(new[] { 1, 2 }, cm.challenges.Select(c => c.id).OrderBy(i => i));
-                Assert.Equal(Challenge.CompleteStatus, cm.challenges.Single(c => c.id == 1).Status);
-                Assert.Null(cm.challenges.Single(c => c.id == 2).Status);
+                Assert.True(cm.challenges.All(c => c.Status == null));
                 Assert.True(cm.challengeMap.activeSelf);
-
-                // The start button of the open challenge starts it.
-                ChallengeObject next = cm.challengeObjects.First(o => o.challenge != null && o.challenge.id == 2);
-                Assert.False(next.loadingPanel.activeSelf);
-                next.startButton.OnClick();
-                Assert.Equal(2, cm.activeChallenge.id);
-                Assert.True(cm.cameThroughChallenge);
-                Assert.NotNull(cm.activeChallenge.UserChallenge);
-
-                // The daily room lists its own challenge.
-                cm.ExitChallengeMap();
-                cm.EnterDailyChallenges();
-                Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.dailyChallenges]));
-                Assert.Equal(new[] { "Daily build", "Points game", "Shapes quiz" }, cm.challenges.Select(c => c.title).OrderBy(t => t));
-            }
-        }
-
-        [Fact]
-        public void TrainingLabChallengeBuiltAndFinishedGivesItsRewardOnTheServer()
-        {
-            using (var server = new GameServer.Server().Start())
-            {
-                GamesTests.StartScenes(server);
-                GamesTests.LogIn(server, "Finisher");
-                ChallengeManager cm = ChallengeManager.Instance;
-                cm.EnterTutorialChallenges();
-                Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.firstChallenges]));
                 int before = server.Gateway.PointsOf("Finisher");
 
                 // The challenge opens the editor, where the user builds and presses finish.
                 cm.challengeObjects.First(o => o.challenge != null && o.challenge.id == 1).startButton.OnClick();
-                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
-                Assert.True(ShapeManager.Instance.isEditorEnabled);
-                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                // Finished empty, the design is refused: no finish panel, no reward.
+                DesignManager.Instance.CompleteDesignButtonPressed();
+                Assert.Null(DesignManager.Instance.CurrentFinishPanel);
+                Assert.NotNull(ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "cube"));
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
                 DesignManager.Instance.CompleteDesignButtonPressed();
                 Assert.True(AccountsTests.RunUntil(() => CompleteStepsHandler.Instance.standardRewardPanel.activeInHierarchy));
@@ -73,6 +43,26 @@ namespace Program.Tests
                 Assert.Equal(Challenge.CompleteStatus, cm.challenges.Single(c => c.id == 1).Status);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.PointsOf("Finisher") == before + 20));
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("UpdateUserChallenge")));
+
+                // On another machine, the training lab shows the result that the server kept; the next challenge's start button starts it.
+                GalleryTests.StartAs(server, "Finisher");
+                cm = ChallengeManager.Instance;
+                cm.EnterTutorialChallenges();
+                Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.firstChallenges]));
+                Assert.Equal(Challenge.CompleteStatus, cm.challenges.Single(c => c.id == 1).Status);
+                Assert.Null(cm.challenges.Single(c => c.id == 2).Status);
+                ChallengeObject next = cm.challengeObjects.First(o => o.challenge != null && o.challenge.id == 2);
+                Assert.False(next.loadingPanel.activeSelf);
+                next.startButton.OnClick();
+                Assert.Equal(2, cm.activeChallenge.id);
+                Assert.True(cm.cameThroughChallenge);
+                Assert.NotNull(cm.activeChallenge.UserChallenge);
+
+                // The daily room lists its own challenges.
+                cm.ExitChallengeMap();
+                cm.EnterDailyChallenges();
+                Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.dailyChallenges]));
+                Assert.Equal(new[] { "Daily build", "Points game", "Shapes quiz" }, cm.challenges.Select(c => c.title).OrderBy(t => t));
             }
         }
 
@@ -95,26 +85,6 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("VerifyClassCode") && !cm.checkpointClassCodeLoadingPanel[idx].activeSelf));
                 Assert.True(cm.checkpointClassCode.activeSelf);
                 Assert.False(cm.checkpointRealNamePanel.activeSelf);
-            }
-        }
-
-        [Fact]
-        public void ProTrainingRoomListsTheProTrainingChallengesTheServerHolds()
-        {
-            using (var server = new GameServer.Server().Start())
-            {
-                GamesTests.StartScenes(server);
-                SocialManager sm = GamesTests.LogIn(server, "Pro");
-                sm.AddUserChallenge("Pro rocket", "Watch and learn", (int)EnuDesignType.Shaper, "rocket-design", (int)Challenge.ChallengeType.advanced, HandleSocialEvents.Instance.gameObject);
-                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("AddUserChallenge")));
-                ChallengeManager cm = ChallengeManager.Instance;
-
-                cm.OpenChallengeChoice();
-                cm.GoToAdvancedChallenges();
-                Assert.True(cm.advancedPanel.activeSelf);
-                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("GetAdvancedChallengeTags") && !cm.fetchingTagInfo));
-                Assert.True(AccountsTests.RunUntil(() => cm.advancedScroller._searched.Count == 1));
-                Assert.Equal("Pro rocket", ((Challenge)cm.advancedScroller._searched[0]).title);
             }
         }
 

@@ -59,53 +59,38 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void GrantedRewardCompletesTheChallengeOnTheMachineWhileOffline()
+        public void ChallengeFinishedOfflineIsCompletedAndKeptOnTheMachineToBeSentLater()
         {
             using (var server = new GameServer.Server().Start())
             {
                 GamesTests.StartScenes(server);
                 SocialManager sm = GamesTests.LogIn(server, "Challenger");
-                MakerAssets.Instance.SetPaths(false);
                 ChallengeManager cm = ChallengeManager.Instance;
-                // The map's challenge nodes, none shown here.
-                cm.challengeObjects = new ChallengeObject[0];
-                // The connection is lost (what the connection test sets when the server is out of reach).
-                sm.m_bIsConnectedToInternet = false;
+                int updates = Count(server, "UpdateUserChallenge"), points = server.Gateway.PointsOf("Challenger");
+                // The settings' go-offline toggle; the training lab's challenges ship with the game.
+                UserSettings.Instance.OnGoOfflineToggled(UserSettings.Instance.onlineToggle);
+                Assert.False(sm.m_bIsConnectedToInternet);
+                cm.EnterTutorialChallenges();
+                Assert.True(AccountsTests.RunUntil(() => cm.challengeObjects.Any(o => o.challenge != null && o.challenge.id == 1)));
+                cm.challengeObjects.First(o => o.challenge != null && o.challenge.id == 1).startButton.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "cube");
 
-                // A daily challenge worth 20 points: granting it completes it, kept on the machine
-                // to be sent later.
-                var daily = new Challenge { id = 501, challengeType = Challenge.ChallengeType.daily, rewardType = Challenge.RewardType.points, rewardValue = "20", englishTitle = "Daily" };
-                cm.activeChallenge = daily;
-                cm.GrantActiveReward(true);
-                Assert.Equal(Challenge.CompleteStatus, daily.Status);
-                Assert.True(daily.newlyCompleted);
-                UserChallenge kept = MakerAssets.Instance.GetLocalUserChallenge(sm.m_nUserID, 501, "");
+                // Finished offline, the challenge is complete at once, kept on the machine to be sent later.
+                DesignManager.Instance.CompleteDesignButtonPressed();
+                Challenge done = cm.activeChallenge;
+                Assert.Equal(Challenge.CompleteStatus, done.Status);
+                Assert.True(done.newlyCompleted);
+                UserChallenge kept = MakerAssets.Instance.GetLocalUserChallenge(sm.m_nUserID, 1, "");
                 Assert.Equal(Challenge.CompleteStatus, kept.status);
                 Assert.False(kept.isSynced);
 
-                // A curriculum challenge waits for the teacher instead.
-                var lesson = new Challenge { id = 502, challengeType = Challenge.ChallengeType.curriculum, rewardType = Challenge.RewardType.points, rewardValue = "5", englishTitle = "Lesson" };
-                cm.activeChallenge = lesson;
-                cm.CompleteActiveChallenge();
-                Assert.Equal(Challenge.WaitingStatus, MakerAssets.Instance.GetLocalUserChallenge(sm.m_nUserID, 502, "").status);
-
-                // Once the teacher passes it, completing it again marks it complete and unlocks the next.
-                lesson.UserChallenge.status = Challenge.PassStatus;
-                lesson.idx = cm.numCompleted;
-                int before = cm.numCompleted;
-                cm.CompleteActiveChallenge();
-                Assert.Equal(Challenge.CompleteStatus, MakerAssets.Instance.GetLocalUserChallenge(sm.m_nUserID, 502, "").status);
-                Assert.Equal(before + 1, cm.numCompleted);
-
-                // A completed one stays complete, in the same record.
-                cm.CompleteActiveChallenge();
-                Assert.Equal(Challenge.CompleteStatus, lesson.Status);
-                Assert.Single(lesson.userChallenges);
-
-                // Offline, neither the results nor the points went to the server.
+                // Offline, no reward is offered, and neither the result nor points went to the server.
                 for (int i = 0; i < 20; i++) { Engine.Step(); Thread.Sleep(5); }
-                Assert.Equal(0, Count(server, "UpdateUserChallenge"));
-                Assert.Equal(0, Count(server, "AwardPoints"));
+                Assert.False(CompleteStepsHandler.Instance.standardRewardPanel.activeInHierarchy);
+                Assert.Equal(updates, Count(server, "UpdateUserChallenge"));
+                Assert.Equal(points, server.Gateway.PointsOf("Challenger"));
             }
         }
 

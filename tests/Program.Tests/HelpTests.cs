@@ -1,10 +1,11 @@
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Program.Tests
 {
     /// <summary>
-    /// The help videos: the challenge's video from the editor's video button and a help clip in help mode,
+    /// The help videos: the challenge's video from the editor's video button and a tool's clip in help mode (the help button),
     /// each played and closed, the time watched told to the server.
     /// </summary>
     public class HelpTests
@@ -30,12 +31,16 @@ namespace Program.Tests
                 Assert.False(help.movieTexturePanel.activeSelf);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.PlayedVideo(sm.m_nUserID, "challenge", "1")));
 
-                // The help button: outside the editor no tool offers help, so help mode turns itself off again.
+                // The help button, a shape selected in the editor: its tools flash, and the snapping icon pressed plays its clip.
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+                ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "cube");
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
                 help.OnHelpButtonClicked();
-                Assert.False(help.helping);
-                // A tool's help clip.
-                help.PlayMovie("Rotate");
+                Assert.True(help.helping);
+                ShapeManager.Instance.ToggleSnapping();
+                Assert.Equal("Snap", help._currentMovie.title);
                 Assert.True(help.movieTexturePanel.activeSelf);
+                Assert.False(help.helping);
                 help.CloseMoviePanel();
                 Assert.False(help.overlay.activeSelf);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.PlayedVideo(sm.m_nUserID, "other", "0")));

@@ -14,8 +14,9 @@ namespace DataModel
         CreateIntersect = Intersect,
         AppliedCSG = 8,
         Mesh,
-        Shape,
-        hide,
+        hide = 11,
+        // The plain shape mode (no boolean) that the editor's icons check for.
+        Shape = None,
         Normal = None,
         none = None,
         Operation_None = None,
