@@ -1,6 +1,6 @@
 // Plain stand-in of the game's server, continued: the server's own challenges (the training lab's, the daily
 // ones and the curriculum path) with their quizzes, its own TODO and onboarding tasks, and each user's progress
-// on them (challenge results, ratings, quiz answers, onboarding step, videos watched), answered from what was sent before.
+// on them (challenge results, also those kept offline and synced later, ratings, quiz answers, onboarding step, videos watched), answered from what was sent before.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +18,7 @@ namespace GameServer
 
         static readonly HashSet<string> ChallengeMethods = new HashSet<string> { "GetUserChallengeInfo", "GetPathChallenges",
             "RateChallenge", "SearchCustomChallenges", "GetCustomChallenge", "GetAdvancedChallengeTags", "GetQuizData", "SubmitQuizAnswer",
-            "UserPlayedVideo", "SetOnboardingStep", "GetOnboardingTasks", "CompleteOnboardingTasks" };
+            "UserPlayedVideo", "SetOnboardingStep", "GetOnboardingTasks", "CompleteOnboardingTasks", "SyncUserChallenge" };
 
         // The server's challenges by the map location (ChallengeManager.ChallengeLocation) that lists them; the
         // training lab's are bundled with the game too (Resources/challenges), the curriculum path's are sent.
@@ -67,6 +67,12 @@ namespace GameServer
                     return tags.Length == 0 ? Fail("No tags") : Reply(1, "tags", tags);
                 case "GetQuizData": return QuizData(user, Get(f, "challengeID"));
                 case "SubmitQuizAnswer": return SubmitQuizAnswer(user, f);
+                // A result kept on the machine while offline, sent once online again.
+                case "SyncUserChallenge":
+                    userChallenges[user.id + ":" + Get(f, "challengeId")] = new Dictionary<string, string> { { "challenge_id", Get(f, "challengeId") },
+                        { "user_design_uid", Get(f, "designUid") }, { "status", Get(f, "status") }, { "score", Get(f, "score") },
+                        { "is_complete", Get(f, "status") == "complete" ? "t" : "f" }, { "uc_updated_at", Get(f, "updatedAt") } };
+                    return Reply(1, "challengeId", Get(f, "challengeId"), "designUid", Get(f, "designUid"));
                 case "UserPlayedVideo": videosPlayed.Add(user.id + ":" + Get(f, "videoType") + ":" + Get(f, "videoID")); return Reply(1);
                 case "SetOnboardingStep": onboardingSteps[user.id] = Get(f, "step"); return Reply(1);
                 case "GetOnboardingTasks":

@@ -91,6 +91,10 @@ namespace Program.Tests
                 Assert.False(CompleteStepsHandler.Instance.standardRewardPanel.activeInHierarchy);
                 Assert.Equal(updates, Count(server, "UpdateUserChallenge"));
                 Assert.Equal(points, server.Gateway.PointsOf("Challenger"));
+
+                // Online again (the toggle once more), the kept result is sent (SyncUserChallenge): the server's answer marks it sent.
+                UserSettings.Instance.OnGoOfflineToggled(UserSettings.Instance.onlineToggle);
+                Assert.True(AccountsTests.RunUntil(() => MakerAssets.Instance.GetLocalUserChallenge(sm.m_nUserID, 1, "").isSynced));
             }
         }
 
