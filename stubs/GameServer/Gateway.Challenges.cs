@@ -87,6 +87,7 @@ namespace GameServer
 
         /// <summary>The points that the server's records hold for an account.</summary>
         public int PointsOf(string username) { return users.First(u => string.Equals(u.name, username, StringComparison.OrdinalIgnoreCase)).points; }
+        public int TokensOf(string username) { return users.First(u => string.Equals(u.name, username, StringComparison.OrdinalIgnoreCase)).tokens; }
 
         /// <summary>Whether the user watched the video (type and id as the game sends them).</summary>
         public bool PlayedVideo(int userId, string videoType, string videoId) { return videosPlayed.Contains(userId + ":" + videoType + ":" + videoId); }
@@ -202,12 +203,12 @@ namespace GameServer
             return rows.Length == 0 ? Fail("No quiz") : Reply(1, "quiz", rows);
         }
 
-        // A right answer to a question not answered before gives its tokens.
+        // A right answer marks its question answered; the tokens won are the game's to award at the quiz's end (AwardTokens).
         Dictionary<string, object> SubmitQuizAnswer(User user, Dictionary<string, string> f)
         {
             var a = Quiz.FirstOrDefault(x => x.id.ToString() == Get(f, "answerID") && x.question.ToString() == Get(f, "questionID"));
             if (a == null) return Fail("Answer not found");
-            if (a.correct && quizAnswered.Add(user.id + ":" + a.question)) user.tokens += a.tokens;
+            if (a.correct) quizAnswered.Add(user.id + ":" + a.question);
             return Reply(1, "reply", a.reply, "is_correct", a.correct ? "t" : "f");
         }
     }

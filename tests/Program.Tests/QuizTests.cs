@@ -31,7 +31,7 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                GamesTests.NewUserWithHero(server);
+                GamesTests.NewUserWithHero(server, "QuizTaker");
                 ChallengeManager cm = ChallengeManager.Instance;
                 cm.EnterDailyChallenges();
                 Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.dailyChallenges]));
@@ -61,6 +61,12 @@ namespace Program.Tests
                 Answer(quiz, "Three", "No: that is a triangle");
                 Assert.Equal(0, quiz.currentQuestionScore);
                 Assert.Equal(2, Count(server, "SubmitQuizAnswer"));
+                // The last question answered ends the quiz: the right answer's tokens are won, and reach the server.
+                Assert.True(AccountsTests.RunUntil(() => quiz.GetStage() == QuizDisplay.Stage.HostResponse));
+                quiz.OnNextClicked();
+                Assert.True(AccountsTests.RunUntil(() => quiz.GetStage() == QuizDisplay.Stage.GameOver));
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.TokensOf("QuizTaker") == 5));
+                Assert.Equal(5, SocialManager.Instance.tokens);
             }
         }
     }
