@@ -23,8 +23,7 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                GamesTests.StartScenes(server);
-                GamesTests.LogIn(server, "TaskDoer");
+                GalleryTests.StartAs(server, "TaskDoer");
                 TODOList list = TODOList.Instance;
                 TODOListUI ui = list.ui;
                 // A new user has the onboarding task that the game bundles, and no daily ones yet.
@@ -55,6 +54,15 @@ namespace Program.Tests
                 popup.CollectReward();
                 Assert.True(AccountsTests.RunUntil(() => list.tasks[0].done && ui.currentTaskCompletePopup == null));
                 Assert.Equal(2, Count(server, "CompleteTODOTask"));
+
+                // On another machine, the login brings the server's daily tasks, the one done among them.
+                GalleryTests.StartAs(server, "TaskDoer");
+                list = TODOList.Instance;
+                Assert.True(AccountsTests.RunUntil(() => list.tasks != null));
+                Assert.True(list.hasCompletedOnboardingTasks);
+                Assert.Equal(new[] { 101, 102, 103 }, list.tasks.Select(t => t.TODOTaskId));
+                Assert.True(list.tasks[0].done);
+                Assert.False(list.tasks[1].done);
             }
         }
 
