@@ -310,21 +310,18 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 server.Gateway.AddTODOTask(7, "Like two designs", "DesignLike", 10, 2, true);
-                GamesTests.StartScenes(server);
-                var sm = GamesTests.LogIn(server, "SocialTasker");
+                GalleryTests.StartAs(server, "SocialTasker");
                 TODOListUI ui = TODOList.Instance.ui;
                 TODOList list = TODOList.Instance;
                 // A user past the onboarding task (entering the training lab, its reward collected: ChallengesTests); here,
                 // a cumulative task's progress.
+                Assert.True(AccountsTests.RunUntil(() => list.onboardingTasks != null));
                 ChallengeManager.Instance.EnterTutorialChallenges();
                 ui.currentTaskCompletePopup.CollectReward();
                 Assert.True(AccountsTests.RunUntil(() => list.hasCompletedOnboardingTasks && list.tasks != null));
                 ChallengeManager.Instance.ExitChallengeMap();
 
-                // The day's tasks, asked for as the list does when the last ones expire.
-                var earlier = list.tasks;
-                sm.RefreshTODOTasks(HandleSocialEvents.Instance.gameObject);
-                Assert.True(AccountsTests.RunUntil(() => list.tasks != earlier));
+                // The day's tasks came with the onboarding's end.
                 TODOTask likes = list.tasks.Single(t => t.TODOTaskId == 7);
                 Assert.True(list.hasExpiry);
 
@@ -337,10 +334,10 @@ namespace Program.Tests
                 popup.CollectReward();
                 Assert.True(AccountsTests.RunUntil(() => likes.done));
 
-                // The progress was kept by the server: the next refresh hands the task back done.
-                sm.RefreshTODOTasks(HandleSocialEvents.Instance.gameObject);
-                var before = list.tasks;
-                Assert.True(AccountsTests.RunUntil(() => list.tasks != before));
+                // The progress was kept by the server: the login on another machine hands the task back done.
+                GalleryTests.StartAs(server, "SocialTasker");
+                list = TODOList.Instance;
+                Assert.True(AccountsTests.RunUntil(() => list.tasks != null));
                 likes = list.tasks.Single(t => t.TODOTaskId == 7);
                 Assert.Equal(2, likes.progress);
                 Assert.True(likes.done);
