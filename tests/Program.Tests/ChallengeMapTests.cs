@@ -98,13 +98,11 @@ namespace Program.Tests
                 // The pro's design, built in the editor with its two steps.
                 DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
-                ShapeManager.Instance.AddShape("", "cube", new Vector3(10, 0, 0));
-                ShapeManager.Instance.AddShape("", "cube", new Vector3(-10, 0, 0));
+                ShapeManager.Instance.AddAndSelectShape(new Vector3(10, 0, 0), "cube");
+                ShapeManager.Instance.AddAndSelectShape(new Vector3(-10, 0, 0), "cube");
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
-                ShapeManager.Instance.PrepareCanvasToSave();
                 DesignInfo design = ShapeManager.Instance.GetDesign();
-                HandleSocialEvents.Instance.SaveChanges(design, false, 0f, false, true);
-                // Leaving the editor saves the design with its steps first.
+                // Leaving the editor saves the design with its steps.
                 DesignManager.Instance.LeaveEditor();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                 sm.AddUserChallenge("Pro rocket", "Watch and learn", (int)EnuDesignType.Shaper, design.globalUID, (int)Challenge.ChallengeType.advanced, HandleSocialEvents.Instance.gameObject);
