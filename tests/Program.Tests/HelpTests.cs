@@ -37,6 +37,7 @@ namespace Program.Tests
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
                 help.OnHelpButtonClicked();
                 Assert.True(help.helping);
+                Assert.Contains(help.validHelpButtons, b => b.isVisible && b.GetComponent<TweenColor>() != null);
                 ShapeManager.Instance.ToggleSnapping();
                 Assert.Equal("Snap", help._currentMovie.title);
                 Assert.True(help.movieTexturePanel.activeSelf);
