@@ -129,6 +129,11 @@ namespace Player
             ["PopupManager.userPopup"] = new[] { "UserPopup" },
             // The dialogue box types its text out.
             ["MECharacterManager.dialogueTextLabel"] = new[] { "TypewriterEffect" },
+            // A dialogue's own buttons: each a button over its label, its background and its icon.
+            ["MECharacterManager.customButtonPrefab"] = new[] { "UIButton" },
+            ["MECharacterManager.customButtonPrefab/label"] = new[] { "UILabel" },
+            ["MECharacterManager.customButtonPrefab/inner"] = new[] { "UISprite" },
+            ["MECharacterManager.customButtonPrefab/icon"] = new[] { "UISprite" },
             // The avatar designer: its body type buttons, its bone targets' model and its three avatar prefabs.
             ["ReferenceManagerStart.avatarGenderPanel/ButtonBoy"] = new[] { "UIButtonSelectable" },
             ["ReferenceManagerStart.avatarGenderPanel/ButtonGirl"] = new[] { "UIButtonSelectable" },
@@ -146,7 +151,7 @@ namespace Player
             ["Controller.troll"] = new[] { "UMA.UMADynamicAvatar", "UMADataFeeder" },
             ["ReferenceManagerStart.avatarPlayPausePanel/ButtonPlayPause"] = new[] { "UIButtonSelectable" },
             // The hero walks the world with a navigation agent.
-            ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent" },
+            ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent", "AvatarMovement" },
             ["ChallengeObject.lockedPanel"] = new[] { "UISprite" },
             ["ChallengeObject.startButton"] = new[] { "BoxCollider" },
             // The games' item button bars scroll.
@@ -156,6 +161,13 @@ namespace Player
             ["ChallengeObject.statusIcon"] = new[] { "TweenRotation" },
             ["TODOListUI.taskDisplayPrefab"] = new[] { "TODOTaskDisplay" },
             ["GameMaker.clickMarker"] = new[] { "Animator" },
+            ["IsoWorld.clickMarker"] = new[] { "Animator" },
+            // The game kit's script editor rows: an event's (its name, add and clear buttons), a command's (its pick list), a parameter's (its input).
+            ["GameKit.scriptEventUIPrefab"] = new[] { "UILabel" },
+            ["GameKit.scriptEventUIPrefab/button (Add)"] = new[] { "UIButton" },
+            ["GameKit.scriptEventUIPrefab/button (Clear)"] = new[] { "UIButton" },
+            ["GameKit.scriptCommandUIPrefab"] = new[] { "UIPopupListEx" },
+            ["GameKit.scriptParameterUIPrefab"] = new[] { "UIInput" },
             ["QuizDisplay.answerPrefab"] = new[] { "QuizAnswerUIUnit" },
             ["TODOListUI.taskCompletePopupPrefab"] = new[] { "PopupTODOComplete" },
             ["TODOListUI.popupNewTaskPrefab"] = new[] { "PopupTODONew" },
@@ -200,6 +212,8 @@ namespace Player
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
             "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
             "ShapePanelManager.panelEditor", "MazeMaker.ghost", "MazeMaker.avatar", "GameKit.avatar",
+            // The game kit's script editor opens when an item is selected.
+            "GameKit.scriptEditorPanel",
             // A character's dialogue box shows when a dialogue starts (else the voxel world takes no mouse release).
             "MECharacterManager.dialogueBox",
             // The sync popup's steps: each shows when the popup comes to it.
@@ -382,6 +396,31 @@ namespace Player
             // The two characters of the scene: each is a user of the server's character list, with its dialogue file.
             if (c is IsoWorld) SetCharacter(((IsoWorld)c).missionMakerCharacter, MissionMakerId, "missionMaker");
             if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");
+            // The training lab's character is the onboarding's guide, clicked as a door of its own to talk.
+            var lab = (c as MECharacterManager)?.trainingLabCharacter;
+            if (lab != null && lab.GetComponent<DoorEnterTrigger>() == null)
+            {
+                lab.guide = true;
+                var talk = lab.gameObject.AddComponent<DoorEnterTrigger>();
+                talk.doorType = DoorType.MECharacter;
+                talk.meCharacter = lab;
+            }
+            // The onboarding's intros, one a phase that starts one (Onboarding.StartPhase): the hero walks in, the training
+            // lab's character walks up and talks (the world's intro then turns the camera to the world and talks again);
+            // where each stands and the camera's aim are blank places.
+            var onboarding = c as Onboarding;
+            if (onboarding != null && onboarding.locationIntroductions.Length == 0)
+                onboarding.locationIntroductions = new[] { Onboarding.Phase.NewUserIntro, Onboarding.Phase.CurriculumIntro,
+                    Onboarding.Phase.UnlockWorldIntro, Onboarding.Phase.AdvancedTutorialIntro }.Select(phase => new Onboarding.LocationIntro {
+                    phase = phase, character = UnityEngine.Object.FindObjectOfType<MECharacterManager>(true).trainingLabCharacter,
+                    stages = ("EnterPlayer,EnterCharacter,StartDialogue" + (phase == Onboarding.Phase.UnlockWorldIntro ? ",TweenCamera,StartDialogue" : ""))
+                        .Split(',').Select(s => new Onboarding.LocationIntro.Stage {
+                        stageEnum = Enum.Parse<Onboarding.LocationIntro.StageEnum>(s),
+                        nextEnum = s == "StartDialogue" ? Onboarding.LocationIntro.Stage.NextEnum.None : Onboarding.LocationIntro.Stage.NextEnum.OnComplete }).ToList(),
+                    cameraZoomTrans = Child(onboarding.gameObject, phase + " camera").transform, cameraZoomSize = 10,
+                    playerStartTransform = Child(onboarding.gameObject, phase + " hero start").transform, playerEndTransform = Child(onboarding.gameObject, phase + " hero end").transform,
+                    characterStartTrans = Child(onboarding.gameObject, phase + " character start").transform, characterEndTrans = Child(onboarding.gameObject, phase + " character end").transform
+                    }).ToArray();
             // The avatar designer's animations and the recipe of each body type's prefab.
             var designer = c as Controller;
             if (designer != null)
@@ -483,6 +522,14 @@ namespace Player
             // The editor's camera sits in the scene's 3D UI root, whose scale sets the design's space: a new design's camera
             // (DesignInfo.defaultCameraPosition, a local position) stands at CameraOrbit's first distance, 120, from the centre.
             var splash = c as ReferenceManagerSplash;
+            // The hero walks by its own agent and movement (the onboarding and the world find them on it).
+            if (splash != null && splash.editorHero.avatarMovement.gameObject != splash.editorHero.gameObject)
+            {
+                UnityEngine.Object.DestroyImmediate(splash.editorHero.avatarMovement.gameObject);
+                UnityEngine.Object.DestroyImmediate(splash.editorHero.navMeshAgent.gameObject);
+                splash.editorHero.avatarMovement = splash.editorHero.GetComponent<AvatarMovement>();
+                splash.editorHero.navMeshAgent = splash.editorHero.GetComponent<UnityEngine.AI.NavMeshAgent>();
+            }
             if (splash != null && splash.editorShapesCamera.transform.parent == splash.transform)
             {
                 var root = Child(splash.gameObject, "UI Root (3D)");
@@ -700,6 +747,10 @@ namespace Player
                 // The rating panel's five stars, each named by its star count (GameMaker.RateStarPressed).
                 maker.rateGameStars = Enumerable.Range(0, 5).Select(i => i < maker.rateGameStars.Length ? maker.rateGameStars[i] : Child(maker.rateGamePanel, "star").AddComponent<UISprite>()).ToArray();
                 for (int i = 0; i < 5; i++) maker.rateGameStars[i].name = (i + 1).ToString();
+                // The game browser's game kit button opens it on the game kit (the game door opens it on the maze).
+                var kitButton = Child(maker.gameBrowserPanel, "Button (GameKit)").AddComponent<UIButton>();
+                kitButton.onClick.Add(new EventDelegate(maker, "OpenGameBrowser"));
+                kitButton.onClick[0].parameters[0].value = maker.games[1];
             }
             // The maze's end marker, that the hero's sweep meets by name (MazeAvatar.cs:407).
             if (c is MazeMaker) ((MazeMaker)c).itemPrefabs[1].name = "EndMarker";
@@ -716,6 +767,19 @@ namespace Player
                     kit.itemPrefabs = Enumerable.Range(0, (int)DataModel.ItemType.DESIGN_TIMER + 1).Select(i => i < kit.itemPrefabs.Length ? kit.itemPrefabs[i] : Child(kit.gameObject, "itemPrefabs" + i)).ToArray();
                 foreach (var prefab in kit.itemPrefabs.Where(p => p.transform.Find("model") == null)) Child(prefab, "model");
                 if (kit.itemPrefabs[(int)DataModel.ItemType.DESIGN_AVATAR].GetComponent<Animator>() == null) kit.itemPrefabs[(int)DataModel.ItemType.DESIGN_AVATAR].AddComponent<Animator>();
+                // Its items stand on their block, a block high: the hero's sweep meets them.
+                foreach (var prefab in kit.itemPrefabs.Skip((int)DataModel.ItemType.DESIGN_BUTTON).Where(p => p.GetComponent<Collider>() == null))
+                    prefab.AddComponent<BoxCollider>().center = new Vector3(0, 0, -0.5f);
+                // Its item bar: the editor's buttons of the start, the end and the kit's items, each over its icon.
+                var refs = UnityEngine.Object.FindObjectOfType<ReferenceManagerStart>(true);
+                if (kit.itemButtonParent.childCount == 0)
+                    foreach (var button in new[] { refs.addStartPointButton, refs.addEndPointButton, refs.addButtonButton, refs.addBillboardButton, refs.addPersonButton,
+                        refs.addCheckpointButton, refs.addDesignDisplayButton, refs.addCameraPositionButton, refs.addCameraTargetButton, refs.addQuizButton, refs.addTimerButton })
+                    {
+                        button.transform.SetParent(kit.itemButtonParent, false);
+                        var icon = button.transform.childCount > 0 ? button.transform.GetChild(0).gameObject : Child(button.gameObject, "icon");
+                        if (icon.GetComponent<UISprite>() == null) icon.AddComponent<UISprite>();
+                    }
             }
             // The heroes that walk the games speak with the game's voice.
             foreach (var walker in c.GetComponentsInChildren<Hero>(true)) if (walker.voiceName == "") walker.voiceName = "VK";

@@ -45,6 +45,19 @@ namespace GameServer
         readonly Dictionary<string, string> ratings = new Dictionary<string, string>();
         readonly HashSet<string> quizAnswered = new HashSet<string>(), videosPlayed = new HashSet<string>(), onboardingDone = new HashSet<string>();
         readonly Dictionary<int, string> onboardingSteps = new Dictionary<int, string>();
+        int onboardingFromUser, onboardingCharacterId, onboardingPracticeChallengeId;
+
+        /// <summary>
+        /// The server's onboarding (off until set, as the login's Onboarding block names its guide and practice challenge):
+        /// each account made from now on is sent through the game's onboarding phases, guided by the character of the
+        /// server's list (its id) and practising on the challenge given, until it reports the last phase (Unlocked).
+        /// </summary>
+        public void SetOnboarding(int characterId, int practiceChallengeId)
+        {
+            onboardingFromUser = users.Count + 1;
+            onboardingCharacterId = characterId;
+            onboardingPracticeChallengeId = practiceChallengeId;
+        }
 
         Dictionary<string, object> Challenges(string method, Dictionary<string, string> f)
         {
@@ -99,8 +112,13 @@ namespace GameServer
             reply["finished_onboarding_tasks"] = done ? "t" : "f";
             reply["todo_tasks"] = done ? TODORows(user) : todoTasks.Where(t => t.onboarding).Select(t => { var p = Progress(user, t.id); return new Dictionary<string, object> {
                 { "todo_task_id", t.id.ToString() }, { "progress", p.progress.ToString() }, { "done", p.done ? "t" : "f" }, { "updated_at", p.updatedAt } }; }).ToArray();
+            // An account onboarded (made since the server's onboarding was set) starts at the first phase, 0, and is
+            // done at the last, 9 (Unlocked).
             string step;
-            if (onboardingSteps.TryGetValue(user.id, out step)) reply["onboarding_step"] = step;
+            bool onboarding = onboardingFromUser > 0 && user.id >= onboardingFromUser;
+            if (onboardingSteps.TryGetValue(user.id, out step) || onboarding) reply["onboarding_step"] = step ?? "0";
+            if (onboarding) reply["Onboarding"] = new Dictionary<string, object> { { "Active", step == "9" ? "f" : "t" },
+                { "CharacterId", onboardingCharacterId.ToString() }, { "PracticeChallengeId", onboardingPracticeChallengeId.ToString() } };
         }
 
         // The server's own tasks: those of the first days (onboarding, bundled with the game too), then the daily ones.
@@ -185,10 +203,10 @@ namespace GameServer
             var rows = challenges.Where(c => c["challenge_type"] == Get(f, "challengeType") && c["title"].ToLowerInvariant().Contains(words)
                     && (Get(f, "authorId") == "" || c["author_id"] == Get(f, "authorId")))
                 .Reverse().Skip(offset).Take(limit).Select(c => ChallengeRow(c, user)).ToArray();
-            // The reply names the list that it fills by the server's own numbers: 5 the game browser's mazes, 12 the pro
-            // training room, 13 the video room, 0 the challenge gallery.
+            // The reply names the list that it fills by the server's own numbers: 5 the game browser's mazes (and game kit
+            // games), 12 the pro training room, 13 the video room, 0 the challenge gallery.
             var sent = Get(f, "challengeType");
-            var list = sent == "3" ? "5" : sent == "5" ? "12" : sent == "4" ? "13" : "0";
+            var list = sent == "3" || sent == "11" ? "5" : sent == "5" ? "12" : sent == "4" ? "13" : "0";
             // The game browser's rows carry their maze's design as well.
             Dictionary<string, string> d;
             foreach (var r in rows) if (list == "5" && designs.TryGetValue((string)r["design_uid"], out d)) foreach (var p in Row(d)) r[p.Key] = p.Value;

@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using DataModel;
 using GameKitScript;
 using UnityEngine;
@@ -9,90 +12,48 @@ namespace Program.Tests
 {
     public class GameKitTests
     {
-        /// <summary>
-        /// A game kit with its commands, as the scene sets it up, made the active game.
-        /// </summary>
-        private static GameKit MakeActiveGameKit()
-        {
-            var makerGo = new GameObject("GameMaker");
-            makerGo.SetActive(false);
-            var gameMaker = makerGo.AddComponent<GameMaker>();
-            gameMaker.clickMarker = new GameObject("ClickMarker", typeof(Animator));
-            makerGo.SetActive(true);
-
-            var kitGo = new GameObject("GameKit");
-            kitGo.SetActive(false);
-            var kit = kitGo.AddComponent<GameKit>();
-            kit.itemButtonParent = new GameObject("ItemButtons").transform;
-            kit.avatar = new GameObject("Avatar");
-            kit.commandDictionary = new CommandDictionary
-            {
-                { Script.CommandAddPoints.name, ScriptableObject.CreateInstance<AddScore>() },
-                { Script.CommandHide.name, ScriptableObject.CreateInstance<CommandHide>() },
-            };
-            kitGo.SetActive(true);
-            gameMaker.activeGame = kit;
-            return kit;
-        }
-
         [Fact]
-        public void ScriptSavedOnAnItemRunsItsCommandsWhenTouched()
+        public void CommandOfASavedScriptWithAParameterOfTheWrongTypeDoesNotRun()
         {
-            Engine.Reset();
-            GameKit kit = MakeActiveGameKit();
-
-            // The item's saved script: when touched, add 5 points and hide the item.
-            var saved = new List<DataModelGameKitAtom>
+            using (var server = new GameServer.Server().Start())
             {
-                new DataModelGameKitAtom { type = DataModelGameKitDataType.Event, str = Script.OnTouch.name },
-                new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandAddPoints.name },
-                new DataModelGameKitAtom { type = DataModelGameKitDataType.Int, i = 5 },
-                new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandHide.name },
-            };
+                // Another maker's game kit game reaches the server as made-up data: a starter's floor and start, and a button
+                // item whose On Touch script gives Add Points a String ("5") where it wants an Int, then hides the item.
+                Func<Dictionary<string, string>, string> send = f => server.Gateway.Handle(f);
+                string reply = send(new Dictionary<string, string> { ["method"] = "CreateAccountWithUsername", ["username"] = "KitMaker", ["password"] = "x" });
+                string id = Regex.Match(reply, "\"UserUID\":\"?(\\d+)").Groups[1].Value, session = Regex.Match(reply, "\"SessionToken\":\"([^\"]*)").Groups[1].Value;
+                var starter = new DesignInfo();
+                Assert.True(starter.Deserialize(File.ReadAllBytes("Resources/DefaultAssets/Designs/b404d13c-0006-4f15-ae49-f47dfe44846f.bytes")));
+                starter.gameData.items.Add(new Item { itemType = ItemType.DESIGN_BUTTON, itemPosition = new SerializableVector3(1, 4, 0), itemAtoms = new List<DataModelGameKitAtom>
+                {
+                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Event, str = Script.OnTouch.name },
+                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandAddPoints.name },
+                    new DataModelGameKitAtom { type = DataModelGameKitDataType.String, str = "5" },
+                    new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandHide.name },
+                } });
+                string uid = Guid.NewGuid().ToString();
+                send(new Dictionary<string, string> { ["method"] = "SaveDesign", ["user_id"] = id, ["password"] = session, ["DesignUID"] = uid, ["DisplayName"] = "Button game",
+                    ["Type"] = ((int)EnuDesignType.Voxel).ToString(), ["Data"] = Convert.ToBase64String(starter.ItemsToGameData()), ["OtherData"] = starter.otherData, ["IsShared"] = "True" });
+                send(new Dictionary<string, string> { ["method"] = "AddUserChallenge", ["user_id"] = id, ["password"] = session, ["title"] = "Button game",
+                    ["description"] = "Walk onto the button", ["challengeType"] = ((int)Challenge.ChallengeType.gameKit).ToString(), ["templateDesignUID"] = uid });
 
-            var itemGo = new GameObject("DESIGN_BUTTON");
-            var model = new GameObject("model");
-            model.transform.parent = itemGo.transform;
-            var script = itemGo.AddComponent<Script>();
-            script.Deserialise(saved);
-            script.itemObject = new ItemObject(itemGo, new PicaVoxel.PicaVoxelPoint[0], ItemType.DESIGN_BUTTON);
-
-            Assert.True(script.RespondsToEvent(Script.OnTouch));
-            Assert.False(script.RespondsToEvent(Script.OnLoad));
-
-            script.TriggerEvent(Script.OnLoad);
-            Assert.Equal(0, kit.GameScore);
-            Assert.True(model.activeSelf);
-
-            script.TriggerEvent(Script.OnTouch);
-            Assert.Equal(5, kit.GameScore);
-            Assert.False(model.activeSelf);
-
-            // Saving the script again gives back what it was loaded from.
-            List<DataModelGameKitAtom> resaved = script.Serialise();
-            Assert.Equal(saved.Count, resaved.Count);
-            Assert.Equal(DataModelGameKitDataType.Int, resaved[2].type);
-            Assert.Equal(5, resaved[2].i);
-        }
-
-        [Fact]
-        public void CommandWithAParameterOfTheWrongTypeDoesNotRun()
-        {
-            Engine.Reset();
-            GameKit kit = MakeActiveGameKit();
-
-            var saved = new List<DataModelGameKitAtom>
-            {
-                new DataModelGameKitAtom { type = DataModelGameKitDataType.Event, str = Script.OnTouch.name },
-                new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandAddPoints.name },
-                new DataModelGameKitAtom { type = DataModelGameKitDataType.String, str = "5" },
-            };
-            var itemGo = new GameObject("DESIGN_BUTTON");
-            var script = itemGo.AddComponent<Script>();
-            script.Deserialise(saved);
-
-            script.TriggerEvent(Script.OnTouch);
-            Assert.Equal(0, kit.GameScore);
+                // A new user finds it in the game kit's game browser and plays it; the hero walks onto the button: it hides,
+                // but no points are added.
+                GamesTests.NewUserAtGameBrowser(server);
+                var kit = (GameKit)GameMaker.Instance.games[1];
+                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
+                InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;
+                Assert.True(AccountsTests.RunUntil(() => list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).Any(r => r.titleLabel.text == "Button game")));
+                list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).First(r => r.titleLabel.text == "Button game").OnClick();
+                GameBrowser.Instance.PlaySelectedGame();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
+                Transform button = kit.GetItemObjectAtPoint(new PicaVoxel.PicaVoxelPoint(1, 4, 0)).itemObj.transform.Find("model");
+                Assert.True(button.gameObject.activeSelf);
+                Input.SetKey(KeyCode.W, true);
+                Assert.True(AccountsTests.RunUntil(() => !button.gameObject.activeSelf));
+                Input.SetKey(KeyCode.W, false);
+                Assert.Equal(0, kit.GameScore);
+            }
         }
 
         [Fact]
@@ -115,6 +76,94 @@ namespace Program.Tests
                 // A player of someone's game is not offered to make one.
                 Assert.False(kit.endGameMakeButton.activeSelf);
             }
+        }
+
+        [Fact]
+        public void GameKitGameMadeWithTwoCommandsIsPlayedAndItsItemTouched()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // From the game door, the game browser's game kit button; the user makes a game from a starter (its start, end and floor).
+                GamesTests.NewUserAtGameBrowser(server);
+                var kit = (GameKit)GameMaker.Instance.games[1];
+                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
+                GameBrowser browser = GameBrowser.Instance;
+                browser.CreateGameButtonPressed();
+                browser.SelectTemplate(browser.templateItems[0]);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                Assert.Same(kit, GameMaker.Instance.activeGame);
+                for (int i = 0; i < 50; i++) Engine.Step(0.02f);
+                DesignInfo design = ShapeManager.Instance.GetDesign();
+
+                // The item bar's button item, placed with a click on a block of the floor, is selected: its script editor opens.
+                ReferenceManagerStart.Instance.addButtonButton.OnClick();
+                // The user first turns the mouse wheel to zoom out, so that the starter's floor is in view.
+                Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2);
+                Input.mouseScrollDelta = new Vector2(0, -1);
+                for (int i = 0; i < 2; i++) Engine.Step(0.02f);
+                Input.mouseScrollDelta = Vector2.zero;
+                Click(new PicaVoxel.PicaVoxelPoint(3, 4, 0));
+                DataModel.Item item = design.gameData.items.Single(i => i.itemType == DataModel.ItemType.DESIGN_BUTTON);
+                Assert.Equal(new[] { 3f, 4f, 0f }, new[] { item.itemPosition.x, item.itemPosition.y, item.itemPosition.z });
+                Assert.True(kit.scriptEditorPanel.activeSelf);
+                Assert.Equal(Script.EventTypes.Select(e => e.name), Rows(kit).Select(r => r.GetComponentInChildren<UILabel>().text));
+
+                // Through the script editor's buttons: On Touch gets two commands, Add Points (the value typed) and Win Game.
+                for (int n = 0; n < 2; n++)
+                    Rows(kit).First(r => r.GetComponentInChildren<UILabel>().text == Script.OnTouch.name).GetChildByName("button (Add)").GetComponent<UIButton>().OnClick();
+                Rows(kit).Where(r => r.GetComponentInChildren<UIPopupListEx>() != null).First().GetComponentInChildren<UIPopupListEx>().value = Script.CommandAddPoints.name;
+                Rows(kit).Where(r => r.GetComponentInChildren<UIPopupListEx>() != null).Last().GetComponentInChildren<UIPopupListEx>().value = Script.CommandWin.name;
+                Rows(kit).Single(r => r.GetComponent<UIInput>() != null).GetComponent<UIInput>().value = "5";
+                // The item keeps its script in the design.
+                Assert.Equal(new[] { "On Load", "On Ready", "On Touch", "Add Points", "5", "Win Game" }, item.itemAtoms.Select(a => a.type == DataModelGameKitDataType.Int ? a.i.ToString() : a.str).Take(6));
+
+                // Played: the hero walks from the start onto the item, which adds 5 points and wins.
+                GameMaker.Instance.Play();
+                Assert.Equal(GameState.Playing, GameMaker.Instance.gameState);
+                Input.SetKey(KeyCode.W, true);
+                Assert.True(AccountsTests.RunUntil(() => kit.endGamePanel.activeSelf));
+                Input.SetKey(KeyCode.W, false);
+                Assert.Equal(5, kit.GameScore);
+                Assert.Equal("You win!", kit.endGameHeaderLabel.text);
+                Assert.Equal("5", kit.endGameScoreLabel.text);
+                // Its maker is offered to make it a game.
+                Assert.True(kit.endGameMakeButton.activeSelf);
+
+                // Finished, the game is saved (the editor leaves to the game browser on the maze: ChallengeManager.cs:710); the
+                // user comes back to it (the game kit button, "keep making") and plays it again: its item's saved script runs
+                // when the hero walks onto it.
+                GameMaker.Instance.EditorFinishButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameBrowserPanel.activeSelf));
+                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
+                browser.CreateGameButtonPressed();
+                Assert.Equal(design.globalUID, kit.templateDesign.globalUID);
+                browser.SelectTemplate(null);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                GameMaker.Instance.Play();
+                Assert.Equal(0, kit.GameScore);
+                Assert.False(kit.endGamePanel.activeSelf);
+                Input.SetKey(KeyCode.W, true);
+                Assert.True(AccountsTests.RunUntil(() => kit.endGamePanel.activeSelf));
+                Input.SetKey(KeyCode.W, false);
+                Assert.Equal(5, kit.GameScore);
+            }
+        }
+
+        /// <summary>The rows of the game kit's script editor.</summary>
+        static List<GameObject> Rows(GameKit kit)
+        {
+            return kit.scriptEditorGrid.transform.Cast<Transform>().Select(r => r.gameObject).ToList();
+        }
+
+        /// <summary>A click (press and release) of the mouse on the top of a block of the voxel volume (z grows downward).</summary>
+        static void Click(PicaVoxel.PicaVoxelPoint block)
+        {
+            Input.mousePosition = ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(World.Instance.modifyTerrain.voxelObject.GetVoxelWorldPosition(block.X, block.Y, block.Z) - Vector3.forward * 0.5f);
+            Engine.Step(0.02f);
+            Input.SetMouseButton(0, true);
+            Engine.Step(0.02f);
+            Input.SetMouseButton(0, false);
+            for (int i = 0; i < 2; i++) Engine.Step(0.02f);
         }
     }
 }
