@@ -61,7 +61,7 @@ namespace Player
             ["UserSettings.popupChangePasswordPrefab"] = new[] { "PopupUserPassword" },
             ["UserSettings.popupAddPasswordPrefab"] = new[] { "PopupUserPassword" },
             ["MazeMaker.avatar"] = new[] { "Animator", "MazeAvatar", "Hero" },
-            ["MazeMaker.ghost"] = new[] { "Animator" },
+            ["MazeMaker.ghost"] = new[] { "Animator", "MECharacter" },
             ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero", "SkinnedMeshRenderer" },
             ["SocialManager.versionLabel"] = new[] { "BoxCollider" },
             ["PopupManager.popupInfoPrefab"] = new[] { "SimplePopup" },
@@ -200,6 +200,10 @@ namespace Player
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
             "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
             "ShapePanelManager.panelEditor", "MazeMaker.ghost", "MazeMaker.avatar", "GameKit.avatar",
+            // The editor's colour picker opens when asked for (an open one holds the learn timer).
+            "ReferenceManagerStart.shaperCustomColorPickerPanel",
+            // A maze's end panels show when its hero reaches the end.
+            "MazeMaker.endGameUiPanel", "MazeMaker.raceEndGamePanel",
             // A character's dialogue box shows when a dialogue starts (else the voxel world takes no mouse release).
             "MECharacterManager.dialogueBox",
             // The sync popup's steps: each shows when the popup comes to it.
@@ -808,6 +812,9 @@ namespace Player
             var challenges = c as ChallengeManager;
             // No challenge map is loaded when the scene starts.
             if (challenges != null) challenges.currentLoadedChallenges = ChallengeManager.ChallengeLocation.navigationMap;
+            // The training lab's three doors, each numbered by its room: the video room's, the basic challenges', the pro training room's.
+            if (challenges != null && challenges.choiceDoors.Length > 3)
+                challenges.choiceDoors = challenges.choiceDoors.Take(3).Select((door, i) => { door.doorType = i; door.zoomTime = 0.5f; return door; }).ToArray();
             if (challenges != null)
                 foreach (var o in challenges.challengeObjects)
                 {

@@ -156,6 +156,9 @@ namespace GameServer
             row["rate_sum"] = stars.Sum().ToString();
             string mine;
             row["my_rating"] = ratings.TryGetValue(user.id + ":" + c["id"], out mine) ? mine : "-1";
+            // The user's own time on it (a maze's), none yet being -1.
+            Dictionary<string, string> uc;
+            row["my_best_time"] = userChallenges.TryGetValue(user.id + ":" + c["id"], out uc) && uc["score"] != "" ? uc["score"] : "-1";
             return row;
         }
 

@@ -147,6 +147,14 @@ namespace UnityEngine
                 return nl;
             }
             if (type.IsValueType || !type.IsSerializable || type.GetConstructor(Type.EmptyTypes) == null) return value;
+            // A serializable dictionary (its keys and values are serialized as lists): its entries are copied the same way.
+            var dict = value as IDictionary;
+            if (dict != null)
+            {
+                var nd = (IDictionary)Activator.CreateInstance(type);
+                foreach (DictionaryEntry e in dict) nd[Copy(e.Key, map, depth + 1)] = Copy(e.Value, map, depth + 1);
+                return nd;
+            }
             var copy = Activator.CreateInstance(type);
             for (var t = type; t != null && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(Instance))
