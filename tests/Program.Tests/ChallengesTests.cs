@@ -109,30 +109,18 @@ namespace Program.Tests
             }
         }
 
-        static Door MakeDoor(int type)
-        {
-            var go = new GameObject("Door" + type);
-            go.SetActive(false);
-            var door = go.AddComponent<Door>();
-            door.doorType = type;
-            door.zoomTime = 0.5f;
-            Engine.FillSerializedFields(door);
-            go.SetActive(true);
-            return door;
-        }
-
         [Fact]
         public void WorldDoorLeadsToItsChallengeRoomAndOnlyTheBasicOneOpensOffline()
         {
             using (var server = new GameServer.Server().Start())
             {
                 GamesTests.StartScenes(server);
-                SocialManager.Instance.m_bIsConnectedToInternet = false;
+                // The settings' go-offline toggle.
+                UserSettings.Instance.OnGoOfflineToggled(UserSettings.Instance.onlineToggle);
                 ChallengeManager cm = ChallengeManager.Instance;
-                cm.currentLocation = ChallengeManager.ChallengeLocation.navigationMap;
 
                 // Offline, the video room's door shakes and tells why instead of opening.
-                Door videoDoor = MakeDoor(0);
+                Door videoDoor = cm.choiceDoors[0];
                 videoDoor.Open();
                 Assert.NotNull(PopupManager.Instance.CurrentPopup);
                 Assert.False(CameraFader.Instance.FadedOut);
@@ -140,7 +128,7 @@ namespace Program.Tests
                 Assert.Equal(ChallengeManager.ChallengeLocation.navigationMap, cm.currentLocation);
 
                 // The basic challenges' door opens: the camera fades out into the room.
-                Door basicDoor = MakeDoor(1);
+                Door basicDoor = cm.choiceDoors[1];
                 basicDoor.Open();
                 Assert.True(CameraFader.Instance.FadedOut);
                 for (int i = 0; i < 60; i++) Engine.Step(0.05f);

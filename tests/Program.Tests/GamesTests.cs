@@ -40,115 +40,9 @@ namespace Program.Tests
             return sm;
         }
 
-        /// <summary>A row of labels, as the scene gives the panels that hold arrays of them.</summary>
-        internal static UILabel[] Labels(int n)
-        {
-            return Enumerable.Range(0, n).Select(i => new GameObject("Label" + i).AddComponent<UILabel>()).ToArray();
-        }
-
         static int Count(GameServer.Server server, string method)
         {
             lock (server.Gateway.Received) return server.Gateway.Received.Count(m => m == method);
-        }
-
-        [Fact]
-        public void MazeRatingUpdatesTheGamesTotalsOnceAndTellsTheServer()
-        {
-            using (var server = new GameServer.Server().Start())
-            {
-                StartScenes(server);
-                LogIn(server, "MazeRater");
-                GameMaker maker = GameMaker.Instance;
-                GameBrowser.Instance.topTimeLabels = Labels(5);
-                var game = new Challenge { id = 31, challengeType = Challenge.ChallengeType.maze, myRating = -1, rateSum = 10, rateCount = 4 };
-                GameBrowser.Instance.SelectGame(game);
-
-                // A first rating adds to the count and the sum.
-                maker.ShowRateGamePanel();
-                Assert.True(maker.rateGamePanel.activeSelf);
-                maker.RateStarPressed(maker.rateGameStars[3].gameObject);
-                maker.CloseGameRating();
-                Assert.Equal(5, game.rateCount);
-                Assert.Equal(14, game.rateSum);
-                Assert.Equal(4, game.myRating);
-                Assert.False(maker.rateGamePanel.activeSelf);
-                Assert.True(AccountsTests.RunUntil(() => Count(server, "RateChallenge") == 1));
-
-                // Re-rating replaces the player's stars in the sum; the panel shows the old rating first.
-                maker.ShowRateGamePanel();
-                Assert.Equal(4, maker.rateGameStars.Count(s => s.gameObject.activeSelf));
-                maker.RateStarPressed(maker.rateGameStars[1].gameObject);
-                maker.CloseGameRating();
-                Assert.Equal(5, game.rateCount);
-                Assert.Equal(12, game.rateSum);
-                Assert.True(AccountsTests.RunUntil(() => Count(server, "RateChallenge") == 2));
-
-                // Closing without pressing a star, or pressing the same rating, sends nothing.
-                maker.ShowRateGamePanel();
-                maker.CloseGameRating();
-                maker.ShowRateGamePanel();
-                maker.RateStarPressed(maker.rateGameStars[1].gameObject);
-                maker.CloseGameRating();
-                for (int i = 0; i < 20; i++) { Engine.Step(); Thread.Sleep(5); }
-                Assert.Equal(2, Count(server, "RateChallenge"));
-                Assert.Equal(12, game.rateSum);
-            }
-        }
-
-        /// <summary>The maze game of the start scene (GameMaker.games[0]), with its avatar (a hero that walks the maze), made the active game.</summary>
-        internal static MazeMaker MakeMaze()
-        {
-            var maze = (MazeMaker)GameMaker.Instance.games[0];
-            GameMaker.Instance.activeGame = maze;
-            return maze;
-        }
-
-        [Fact]
-        public void FinishedMazeRunKeepsThePlayersBestTimeOnTheLeaderboard()
-        {
-            using (var server = new GameServer.Server().Start())
-            {
-                StartScenes(server);
-                SocialManager sm = LogIn(server, "MazeRunner");
-                MazeMaker maze = MakeMaze();
-                GameBrowser.Instance.topTimeLabels = Labels(5);
-                var game = new Challenge { id = 32, challengeType = Challenge.ChallengeType.maze, bestScore = -1, authorId = 999 };
-                game.bestScores[0] = new BestScore("Ann", 10000);
-                game.bestScores[1] = new BestScore("Bob", 20000);
-                game.bestScores[2] = new BestScore("Cy", 30000);
-                GameBrowser.Instance.SelectGame(game);
-                ChallengeManager.Instance.activeChallenge = game;
-                DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.playGame;
-
-                // A first time between Ann's and Bob's takes second place.
-                maze.CompleteActiveGame(15000);
-                Assert.Equal(15000, game.bestScore);
-                Assert.Equal(new[] { "Ann", "MazeRunner", "Bob", "Cy" }, game.bestScores.Where(b => b != null).Select(b => b.username));
-                Assert.False(maze.confettiParticle.activeSelf);
-                Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 1));
-
-                // A faster run moves the player's own row, not a new one, to first: a world record.
-                maze.CompleteActiveGame(9000);
-                Assert.Equal(new[] { "MazeRunner", "Ann", "Bob", "Cy" }, game.bestScores.Where(b => b != null).Select(b => b.username));
-                Assert.Equal(9000, game.bestScores[0].score);
-                Assert.True(maze.confettiParticle.activeSelf);
-
-                // A slower run is reported but keeps the best time.
-                maze.CompleteActiveGame(50000);
-                Assert.Equal(9000, game.bestScore);
-                Assert.Equal(9000, game.bestScores[0].score);
-                Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 3));
-
-                // In the editor's test runs the time stays with this creation and is not sent.
-                DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.normal;
-                maze.CompleteActiveGame(7000);
-                maze.CompleteActiveGame(8000);
-                Assert.Equal(7000, maze.bestTimeThisCreation);
-                Assert.Equal(9000, game.bestScore);
-                Assert.True(maze.keepMakingButton.activeSelf);
-                for (int i = 0; i < 20; i++) { Engine.Step(); Thread.Sleep(5); }
-                Assert.Equal(3, Count(server, "UpdateUserChallenge"));
-            }
         }
 
         /// <summary>A new user, with a hero made, goes through the game cabinet's door: the game browser opens.</summary>
@@ -228,80 +122,164 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>A makes a maze from a starter, tests it in the editor, finishes and publishes it; B, who has made a maze
+        /// before, opens A's maze from the game door's list and plays it: returns it once the countdown is over.</summary>
+        internal static Challenge PlaySharedMaze(GameServer.Server server)
+        {
+            // A makes a maze from a starter, tests it, finishes and publishes it with a title and description.
+            NewUserAtGameBrowser(server);
+            GameBrowser browser = GameBrowser.Instance;
+            browser.CreateGameButtonPressed();
+            browser.SelectTemplate(browser.templateItems[0]);
+            Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+            GameMaker.Instance.Play();
+            var test = (MazeMaker)GameMaker.Instance.activeGame;
+            Input.SetKey(KeyCode.W, true);
+            Assert.True(AccountsTests.RunUntil(() => !test.needTestShield.activeSelf));
+            Input.SetKey(KeyCode.W, false);
+            // The editor's test run: its time stays with this creation and is not sent.
+            Assert.True(test.bestTimeThisCreation > 0 && test.keepMakingButton.activeSelf);
+            GameMaker.Instance.EditorFinishButtonPressed();
+            DesignManager.Instance.LeaveEditor();
+            Assert.True(AccountsTests.RunUntil(() => browser.createGamePanel.activeSelf));
+            browser.createGameTitleInput.value = "Twisty maze";
+            browser.createGameDescriptionInput.value = "Find the way out";
+            browser.InputChanged();
+            browser.CreateGame();
+            Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserChallenge") == 1));
+            Assert.Equal(0, Count(server, "UpdateUserChallenge"));
+
+            // B has made a maze before (the tutorial's end tells the server); at the next login the game door
+            // opens B's maze list, which holds A's maze.
+            NewUserAtGameBrowser(server);
+            SocialManager.Instance.AddUserCompletionByName("has_made_maze", "", HandleSocialEvents.Instance.gameObject);
+            Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserCompletionByName") == 1));
+            var root = Application.dataRoot;
+            Engine.Reset();
+            Application.dataRoot = root;
+            Player.Program.Start(server.Address);
+            Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !LoginManager.Instance.inLoginProcess));
+            Assert.True(SocialManager.Instance.localUserInfo.hasMadeMaze);
+            IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.game).EnterWhenHeroArrives();
+            InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;
+            Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.browserPanel.activeSelf && list._searched.Count == 1));
+            var game = (Challenge)list._searched[0];
+            Assert.Equal("Twisty maze", game.title);
+            // Its maze design comes with it, for the browser to show and play.
+            Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Any(d => d != null && d.globalUID == game.templateDesignUID)));
+            Assert.False(GameBrowser.Instance.titleScreenPanel.activeSelf);
+
+            // Its row shows it; B clicks the row, sees the game's page and plays it: the maze opens to play.
+            Assert.True(AccountsTests.RunUntil(() => list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).Any(r => r.ChallengeId == game.id)));
+            var row = list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).First(r => r.ChallengeId == game.id);
+            Assert.Equal("Twisty maze", row.titleLabel.text);
+            row.OnClick();
+            Assert.True(GameBrowser.Instance.selectedGamePanel.activeSelf);
+            Assert.Equal("Find the way out", GameBrowser.Instance.selectedDescriptionLabel.text);
+            PlayAgain();
+            Assert.Same(game, ChallengeManager.Instance.activeChallenge);
+            return game;
+        }
+
+        /// <summary>The game page's play button (once the editor is left): the maze opens to play, until its countdown is over.</summary>
+        static MazeMaker PlayAgain()
+        {
+            Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+            GameBrowser.Instance.PlaySelectedGame();
+            Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.activeGame is MazeMaker && GameMaker.Instance.activeGame.isCountdownActive));
+            var maze = (MazeMaker)GameMaker.Instance.activeGame;
+            Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameState == GameState.Playing && !maze.isCountdownActive));
+            return maze;
+        }
+
+        /// <summary>The hero stands for the given seconds, then walks ahead to the maze's end: its end panel (or its race's) shows.</summary>
+        static void RunToTheEnd(MazeMaker maze, int waitSeconds = 0)
+        {
+            for (int i = 0; i < waitSeconds * 20; i++) Engine.Step(0.05f);
+            Input.SetKey(KeyCode.W, true);
+            Assert.True(AccountsTests.RunUntil(() => maze.endGameUiPanel.activeSelf || maze.raceEndGamePanel.activeSelf));
+            Input.SetKey(KeyCode.W, false);
+        }
+
         [Fact]
         public void MazeSharedByOneUserIsListedInAnotherMazeMakersGameBrowser()
         {
             using (var server = new GameServer.Server().Start())
             {
-                // A makes a maze from a starter, tests it, finishes and publishes it with a title and description.
-                NewUserAtGameBrowser(server);
-                GameBrowser browser = GameBrowser.Instance;
-                browser.CreateGameButtonPressed();
-                browser.SelectTemplate(browser.templateItems[0]);
-                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
-                GameMaker.Instance.Play();
-                Input.SetKey(KeyCode.W, true);
-                Assert.True(AccountsTests.RunUntil(() => !((MazeMaker)GameMaker.Instance.activeGame).needTestShield.activeSelf));
-                Input.SetKey(KeyCode.W, false);
-                GameMaker.Instance.EditorFinishButtonPressed();
-                DesignManager.Instance.LeaveEditor();
-                Assert.True(AccountsTests.RunUntil(() => browser.createGamePanel.activeSelf));
-                browser.createGameTitleInput.value = "Twisty maze";
-                browser.createGameDescriptionInput.value = "Find the way out";
-                browser.InputChanged();
-                browser.CreateGame();
-                Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserChallenge") == 1));
-
-                // B has made a maze before (the tutorial's end tells the server); at the next login the game door
-                // opens B's maze list, which holds A's maze.
-                NewUserAtGameBrowser(server);
-                SocialManager.Instance.AddUserCompletionByName("has_made_maze", "", HandleSocialEvents.Instance.gameObject);
-                Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserCompletionByName") == 1));
-                var root = Application.dataRoot;
-                Engine.Reset();
-                Application.dataRoot = root;
-                Player.Program.Start(server.Address);
-                Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !LoginManager.Instance.inLoginProcess));
-                Assert.True(SocialManager.Instance.localUserInfo.hasMadeMaze);
-                IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.game).EnterWhenHeroArrives();
-                InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;
-                Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.browserPanel.activeSelf && list._searched.Count == 1));
-                var game = (Challenge)list._searched[0];
-                Assert.Equal("Twisty maze", game.title);
-                // Its maze design comes with it, for the browser to show and play.
-                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Any(d => d != null && d.globalUID == game.templateDesignUID)));
-                Assert.False(GameBrowser.Instance.titleScreenPanel.activeSelf);
-
-                // Its row shows it; B clicks the row, sees the game's page and plays it: the maze opens to play.
-                Assert.True(AccountsTests.RunUntil(() => list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).Any(r => r.ChallengeId == game.id)));
-                var row = list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).First(r => r.ChallengeId == game.id);
-                Assert.Equal("Twisty maze", row.titleLabel.text);
-                row.OnClick();
-                Assert.True(GameBrowser.Instance.selectedGamePanel.activeSelf);
-                Assert.Equal("Find the way out", GameBrowser.Instance.selectedDescriptionLabel.text);
-                GameBrowser.Instance.PlaySelectedGame();
-                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
-                Assert.Same(game, ChallengeManager.Instance.activeChallenge);
-                // After the countdown B's hero walks to the end; the run is kept as B's ghost.
+                Challenge game = PlaySharedMaze(server);
+                // B's hero walks to the end; the run is kept as B's ghost, in the game's data.
                 var maze = (MazeMaker)GameMaker.Instance.activeGame;
-                Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameState == GameState.Playing && !maze.isCountdownActive));
-                Input.SetKey(KeyCode.W, true);
+                RunToTheEnd(maze);
                 Assert.True(AccountsTests.RunUntil(() => System.IO.File.Exists(MakerAssets.PATH_GHOSTS + game.id + "/" + game.id + ".grun")));
-                Input.SetKey(KeyCode.W, false);
-                // Its end panel's finish button asks B to rate the maze; B gives it four stars, which the server is told.
-                Assert.True(maze.endGameUiPanel.activeSelf);
+                Assert.StartsWith(Application.persistentDataPath, MakerAssets.PATH_GHOSTS);
+                // Its end panel's finish button asks B to rate the maze; B gives it four stars: counted in the game's
+                // totals and told to the server.
                 maze.CloseEndGameUi();
                 GameMaker maker = GameMaker.Instance;
                 Assert.True(maker.rateGamePanel.activeSelf);
                 maker.RateStarPressed(maker.rateGameStars[3].gameObject);
                 maker.CloseGameRating();
                 Assert.Equal(4, game.myRating);
+                Assert.Equal((1, 4), (game.rateCount, game.rateSum));
                 Assert.True(AccountsTests.RunUntil(() => Count(server, "RateChallenge") == 1));
 
                 // B plays it again: the ghost of B's run races B after the countdown.
-                GameBrowser.Instance.PlaySelectedGame();
-                Assert.True(AccountsTests.RunUntil(() => maze.ghostRun != null && GameMaker.Instance.gameState == GameState.Playing && !maze.isCountdownActive));
-                Assert.True(maze.ghost.activeSelf);
+                maze = PlayAgain();
+                Assert.True(maze.ghostRun != null && maze.ghost.activeSelf);
+                // At its end the rating panel shows B's four stars; two stars replace them in the sum, not the count.
+                RunToTheEnd(maze);
+                Assert.True(maze.raceEndGamePanel.activeSelf);
+                maze.CloseEndGameUi();
+                Assert.Equal(4, maker.rateGameStars.Count(s => s.gameObject.activeSelf));
+                maker.RateStarPressed(maker.rateGameStars[1].gameObject);
+                maker.CloseGameRating();
+                Assert.Equal((1, 2), (game.rateCount, game.rateSum));
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "RateChallenge") == 2));
+            }
+        }
+
+        [Fact]
+        public void FinishedMazeRunKeepsThePlayersBestTimeOnTheLeaderboard()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                Challenge game = PlaySharedMaze(server);
+                string me = SocialManager.Instance.m_sUsername;
+                GameMaker maker = GameMaker.Instance;
+                // B waits two seconds, then walks to the end: B's first time tops the leaderboard (a world record) and is sent.
+                var maze = (MazeMaker)maker.activeGame;
+                RunToTheEnd(maze, 2);
+                int first = game.bestScore;
+                Assert.True(first > 2000);
+                Assert.Equal(new[] { (me, first) }, game.bestScores.Where(b => b != null).Select(b => (b.username, b.score)));
+                Assert.True(maze.confettiParticle.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 1));
+                // The rating panel closed with no star pressed sends nothing.
+                maze.CloseEndGameUi();
+                maker.CloseGameRating();
+
+                // Without waiting, B is faster: B's own row takes the new time, no second row; B rates it three stars.
+                maze = PlayAgain();
+                RunToTheEnd(maze);
+                int best = game.bestScore;
+                Assert.True(best < first);
+                Assert.Equal(new[] { (me, best) }, game.bestScores.Where(b => b != null).Select(b => (b.username, b.score)));
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 2));
+                maze.CloseEndGameUi();
+                maker.RateStarPressed(maker.rateGameStars[2].gameObject);
+                maker.CloseGameRating();
+
+                // A slower run is sent but keeps the best time; the same three stars again send no rating.
+                maze = PlayAgain();
+                RunToTheEnd(maze, 2);
+                Assert.Equal(best, game.bestScore);
+                Assert.Equal(new[] { (me, best) }, game.bestScores.Where(b => b != null).Select(b => (b.username, b.score)));
+                maze.CloseEndGameUi();
+                maker.RateStarPressed(maker.rateGameStars[2].gameObject);
+                maker.CloseGameRating();
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 3));
+                for (int i = 0; i < 20; i++) { Engine.Step(); Thread.Sleep(5); }
+                Assert.Equal(1, Count(server, "RateChallenge"));
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -10,16 +11,6 @@ namespace Program.Tests
     /// </summary>
     public class ReplayTests
     {
-        static TimerDisplay MakeTimer()
-        {
-            var go = new GameObject("TimerDisplay");
-            go.SetActive(false);
-            var timer = go.AddComponent<TimerDisplay>();
-            Engine.FillSerializedFields(timer);
-            go.SetActive(true);
-            return timer;
-        }
-
         [Fact]
         public void ADesignsReplayPlaysItsStepsInShowMode()
         {
@@ -37,12 +28,18 @@ namespace Program.Tests
                 editor.PrepareCanvasToSave();
                 DesignInfo design = editor.GetDesign();
                 HandleSocialEvents.Instance.SaveChanges(design, false, 0f, false, true);
-                DesignManager.Instance.selectedDesign = design;
                 // Leaving the editor saves the design with its steps first.
                 DesignManager.Instance.LeaveEditor();
-                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && design.isSynced));
 
-                // The design page's replay button: the replayer rewinds the design and plays its steps to the end.
+                // The author opens the design's page from My designs (its tile's click); its replay button: the replayer
+                // rewinds the design and plays its steps to the end.
+                var dm = DesignManager.Instance;
+                dm.ChangeGallery(dm.buttonMyDesigns);
+                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+                Assert.True(AccountsTests.RunUntil(() => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID)));
+                tiles.First(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID).gameObject.SendMessage("OnClick");
+                Assert.Equal(design.globalUID, dm.selectedDesign.globalUID);
                 SelectedGalleryItem.Instance.OnReplay();
                 ReplayManager rm = ReplayManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => rm.setup));
@@ -61,11 +58,11 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 GamesTests.StartScenes(server);
-                ReplayManager replay = ReplayManager.Instance;
-                replay.learnMaxTime = 30;
-                TimerDisplay timer = MakeTimer();
-                // The editor's colour picker, hidden until opened (an open one holds the countdown).
-                ReferenceManagerStart.Instance.shaperCustomColorPickerPanel.SetActive(false);
+                // The learn page's timer, shown with its page (as learn mode shows it).
+                ReplayerUIManager ui = ReplayManager.Instance.ReplayerUIManager;
+                ui.SetGlobalReplayerUI(true);
+                ui.SetReplayerUIPage(ReplayerUIPage.LearnUI);
+                TimerDisplay timer = ui.GetLearnUI().timerDisplay;
                 int expired = 0;
 
                 timer.StartTimer(3, () => expired++);
