@@ -156,9 +156,12 @@ namespace GameServer
             row["rate_sum"] = stars.Sum().ToString();
             string mine;
             row["my_rating"] = ratings.TryGetValue(user.id + ":" + c["id"], out mine) ? mine : "-1";
-            // The user's own time on it (a maze's), none yet being -1.
+            // The user's own best time on it (a maze's), none yet being -1; the five best times of all users.
             Dictionary<string, string> uc;
-            row["my_best_time"] = userChallenges.TryGetValue(user.id + ":" + c["id"], out uc) && uc["score"] != "" ? uc["score"] : "-1";
+            row["my_best_time"] = userChallenges.TryGetValue(user.id + ":" + c["id"], out uc) && uc["best_time_ms"] != "" ? uc["best_time_ms"] : "-1";
+            var best = userChallenges.Values.Where(u => u["challenge_id"] == c["id"] && u["best_time_ms"] != "").OrderBy(u => int.Parse(u["best_time_ms"])).Take(5)
+                .Select(u => new Dictionary<string, object> { { "username", u["username"] }, { "best_time_ms", u["best_time_ms"] } }).ToArray();
+            if (best.Length > 0) row["bestTimes"] = best;
             return row;
         }
 

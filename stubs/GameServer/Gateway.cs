@@ -329,8 +329,12 @@ namespace GameServer
         Dictionary<string, object> UpdateUserChallenge(User user, Dictionary<string, string> f)
         {
             var key = user.id + ":" + Get(f, "challengeId");
+            // A best time (a maze's) is kept until a better one is sent.
+            Dictionary<string, string> before;
+            var best = Get(f, "bestTimeMs", userChallenges.TryGetValue(key, out before) ? before["best_time_ms"] : "");
             userChallenges[key] = new Dictionary<string, string> { { "challenge_id", Get(f, "challengeId") }, { "user_design_uid", Get(f, "designId") },
-                { "status", Get(f, "status") }, { "score", Get(f, "score") }, { "is_complete", Get(f, "finished") == "1" ? "t" : "f" }, { "uc_updated_at", Now } };
+                { "status", Get(f, "status") }, { "score", Get(f, "score") }, { "is_complete", Get(f, "finished") == "1" ? "t" : "f" }, { "uc_updated_at", Now },
+                { "best_time_ms", best }, { "username", user.name } };
             return Reply(1, "challengeId", Get(f, "challengeId"));
         }
 

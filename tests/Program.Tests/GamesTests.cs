@@ -122,9 +122,10 @@ namespace Program.Tests
             }
         }
 
-        /// <summary>A makes a maze from a starter, tests it in the editor, finishes and publishes it; B, who has made a maze
-        /// before, opens A's maze from the game door's list and plays it: returns it once the countdown is over.</summary>
-        internal static Challenge PlaySharedMaze(GameServer.Server server)
+        /// <summary>A makes a maze from a starter, tests it in the editor, finishes and publishes it (and, unless authorWaits is
+        /// -1, runs it from the browser, standing that many seconds first); B, who has made a maze before, opens A's maze
+        /// from the game door's list and plays it: returns it once the countdown is over.</summary>
+        internal static Challenge PlaySharedMaze(GameServer.Server server, int authorWaits = -1)
         {
             // A makes a maze from a starter, tests it, finishes and publishes it with a title and description.
             NewUserAtGameBrowser(server);
@@ -148,6 +149,17 @@ namespace Program.Tests
             browser.CreateGame();
             Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserChallenge") == 1));
             Assert.Equal(0, Count(server, "UpdateUserChallenge"));
+            // The browser then lists the newest mazes, A's first: A plays it from its page.
+            if (authorWaits >= 0)
+            {
+                browser.CloseShareGamePanel();
+                OpenGamePage("Twisty maze");
+                var own = PlayAgain();
+                RunToTheEnd(own, authorWaits);
+                own.CloseEndGameUi();
+                GameMaker.Instance.CloseGameRating();
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 1));
+            }
 
             // B has made a maze before (the tutorial's end tells the server); at the next login the game door
             // opens B's maze list, which holds A's maze.
@@ -170,15 +182,21 @@ namespace Program.Tests
             Assert.False(GameBrowser.Instance.titleScreenPanel.activeSelf);
 
             // Its row shows it; B clicks the row, sees the game's page and plays it: the maze opens to play.
-            Assert.True(AccountsTests.RunUntil(() => list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).Any(r => r.ChallengeId == game.id)));
-            var row = list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).First(r => r.ChallengeId == game.id);
-            Assert.Equal("Twisty maze", row.titleLabel.text);
-            row.OnClick();
-            Assert.True(GameBrowser.Instance.selectedGamePanel.activeSelf);
+            Assert.Same(game, OpenGamePage("Twisty maze"));
             Assert.Equal("Find the way out", GameBrowser.Instance.selectedDescriptionLabel.text);
             PlayAgain();
             Assert.Same(game, ChallengeManager.Instance.activeChallenge);
             return game;
+        }
+
+        /// <summary>The browser's row of the maze of that title, clicked: the game's page shows it.</summary>
+        static Challenge OpenGamePage(string title)
+        {
+            InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;
+            Assert.True(AccountsTests.RunUntil(() => list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).Any(r => r.titleLabel.text == title)));
+            list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).First(r => r.titleLabel.text == title).OnClick();
+            Assert.True(GameBrowser.Instance.selectedGamePanel.activeSelf);
+            return GameBrowser.Instance.GetSelectedGame();
         }
 
         /// <summary>The game page's play button (once the editor is left): the maze opens to play, until its countdown is over.</summary>
@@ -243,28 +261,33 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                Challenge game = PlaySharedMaze(server);
+                // A, the author, ran it in about 1.8 s: the leaderboard that the server sends with the maze.
+                Challenge game = PlaySharedMaze(server, 1);
                 string me = SocialManager.Instance.m_sUsername;
+                BestScore author = game.bestScores[0];
+                Assert.Equal(-1, game.bestScore);
+                Assert.True(author.username != me && author.score > 1000 && author.score < 2500);
                 GameMaker maker = GameMaker.Instance;
-                // B waits two seconds, then walks to the end: B's first time tops the leaderboard (a world record) and is sent.
+                // B waits two seconds, then walks to the end: B's first time takes second place, after A's, and is sent.
                 var maze = (MazeMaker)maker.activeGame;
                 RunToTheEnd(maze, 2);
                 int first = game.bestScore;
-                Assert.True(first > 2000);
-                Assert.Equal(new[] { (me, first) }, game.bestScores.Where(b => b != null).Select(b => (b.username, b.score)));
-                Assert.True(maze.confettiParticle.activeSelf);
-                Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 1));
+                Assert.True(first > author.score);
+                Assert.Equal(new[] { (author.username, author.score), (me, first) }, game.bestScores.Where(b => b != null).Select(b => (b.username, b.score)));
+                Assert.False(maze.confettiParticle.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 2));
                 // The rating panel closed with no star pressed sends nothing.
                 maze.CloseEndGameUi();
                 maker.CloseGameRating();
 
-                // Without waiting, B is faster: B's own row takes the new time, no second row; B rates it three stars.
+                // Without waiting, B is faster than A: B's own row moves to first, no new row (a world record); B rates it three stars.
                 maze = PlayAgain();
                 RunToTheEnd(maze);
                 int best = game.bestScore;
-                Assert.True(best < first);
-                Assert.Equal(new[] { (me, best) }, game.bestScores.Where(b => b != null).Select(b => (b.username, b.score)));
-                Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 2));
+                Assert.True(best < author.score);
+                Assert.Equal(new[] { (me, best), (author.username, author.score) }, game.bestScores.Where(b => b != null).Select(b => (b.username, b.score)));
+                Assert.True(maze.confettiParticle.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 3));
                 maze.CloseEndGameUi();
                 maker.RateStarPressed(maker.rateGameStars[2].gameObject);
                 maker.CloseGameRating();
@@ -273,11 +296,11 @@ namespace Program.Tests
                 maze = PlayAgain();
                 RunToTheEnd(maze, 2);
                 Assert.Equal(best, game.bestScore);
-                Assert.Equal(new[] { (me, best) }, game.bestScores.Where(b => b != null).Select(b => (b.username, b.score)));
+                Assert.Equal(new[] { (me, best), (author.username, author.score) }, game.bestScores.Where(b => b != null).Select(b => (b.username, b.score)));
                 maze.CloseEndGameUi();
                 maker.RateStarPressed(maker.rateGameStars[2].gameObject);
                 maker.CloseGameRating();
-                Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 3));
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 4));
                 for (int i = 0; i < 20; i++) { Engine.Step(); Thread.Sleep(5); }
                 Assert.Equal(1, Count(server, "RateChallenge"));
             }
