@@ -86,60 +86,41 @@ namespace Program.Tests
             }
         }
 
-        [Fact]
-        public void MazeMadeFromAStarterDesignIsPlayedInTheEditor()
-        {
-            using (var server = new GameServer.Server().Start())
-            {
-                NewUserAtGameBrowser(server);
-                GameBrowser browser = GameBrowser.Instance;
-                // Make: the template browser shows the game's five starter designs (shipped with the game).
-                browser.CreateGameButtonPressed();
-                Assert.True(browser.templatePanel.activeSelf);
-                Assert.Equal(5, browser.templateDesigns.Count);
-                Assert.Equal("Starter 1", browser.templateItems[0].designInfo.title);
-
-                // A starter opens in the maze editor as the user's own copy.
-                browser.SelectTemplate(browser.templateItems[0]);
-                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
-                DesignInfo maze = ShapeManager.Instance.GetDesign();
-                Assert.Equal(EnuDesignType.Voxel, maze.designType);
-                Assert.NotEqual(browser.templateDesigns[0].globalUID, maze.globalUID);
-
-                // It holds the starter's start and end; the user plays it from the editor: the hero stands on the start.
-                Assert.Equal(new[] { DataModel.ItemType.StartPoint, DataModel.ItemType.EndPoint }, maze.gameData.items.Select(i => i.itemType));
-                var mazeGame = (MazeMaker)GameMaker.Instance.activeGame;
-                Assert.True(mazeGame.needTestShield.activeSelf);
-                GameMaker.Instance.Play();
-                Assert.Equal(GameState.Playing, GameMaker.Instance.gameState);
-                Assert.True(mazeGame.avatar.activeSelf);
-                Assert.False(mazeGame.needStartHint.activeSelf);
-                // The hero walks ahead (the camera looks from the start to the end) until it meets the end marker: the
-                // maze is won in its test run, so it may be finished.
-                Input.SetKey(KeyCode.W, true);
-                Assert.True(AccountsTests.RunUntil(() => !mazeGame.needTestShield.activeSelf));
-                Input.SetKey(KeyCode.W, false);
-            }
-        }
-
         /// <summary>A makes a maze from a starter, tests it in the editor, finishes and publishes it (and, unless authorWaits is
         /// -1, runs it from the browser, standing that many seconds first); B, who has made a maze before, opens A's maze
         /// from the game door's list and plays it: returns it once the countdown is over.</summary>
         internal static Challenge PlaySharedMaze(GameServer.Server server, int authorWaits = -1)
         {
-            // A makes a maze from a starter, tests it, finishes and publishes it with a title and description.
+            // A makes a maze: the template browser shows the game's five starter designs (shipped with the game).
             NewUserAtGameBrowser(server);
             GameBrowser browser = GameBrowser.Instance;
             browser.CreateGameButtonPressed();
+            Assert.True(browser.templatePanel.activeSelf);
+            Assert.Equal(5, browser.templateDesigns.Count);
+            Assert.Equal("Starter 1", browser.templateItems[0].designInfo.title);
+
+            // A starter opens in the maze editor as the user's own copy, with the starter's start and end.
             browser.SelectTemplate(browser.templateItems[0]);
             Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
-            GameMaker.Instance.Play();
+            DesignInfo made = ShapeManager.Instance.GetDesign();
+            Assert.Equal(EnuDesignType.Voxel, made.designType);
+            Assert.NotEqual(browser.templateDesigns[0].globalUID, made.globalUID);
+            Assert.Equal(new[] { DataModel.ItemType.StartPoint, DataModel.ItemType.EndPoint }, made.gameData.items.Select(i => i.itemType));
+
+            // A plays it in the editor: the hero stands on the start, then walks ahead (the camera looks from the start
+            // to the end) until it meets the end marker: the maze is won in its test run, so it may be finished.
             var test = (MazeMaker)GameMaker.Instance.activeGame;
+            Assert.True(test.needTestShield.activeSelf);
+            GameMaker.Instance.Play();
+            Assert.Equal(GameState.Playing, GameMaker.Instance.gameState);
+            Assert.True(test.avatar.activeSelf);
+            Assert.False(test.needStartHint.activeSelf);
             Input.SetKey(KeyCode.W, true);
             Assert.True(AccountsTests.RunUntil(() => !test.needTestShield.activeSelf));
             Input.SetKey(KeyCode.W, false);
             // The editor's test run: its time stays with this creation and is not sent.
             Assert.True(test.bestTimeThisCreation > 0 && test.keepMakingButton.activeSelf);
+            // A finishes and publishes it with a title and description.
             GameMaker.Instance.EditorFinishButtonPressed();
             DesignManager.Instance.LeaveEditor();
             Assert.True(AccountsTests.RunUntil(() => browser.createGamePanel.activeSelf));
