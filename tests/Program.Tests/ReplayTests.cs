@@ -18,17 +18,15 @@ namespace Program.Tests
             {
                 GamesTests.StartScenes(server);
                 GamesTests.LogIn(server, "Author");
-                // The author builds two shapes in the editor and saves the design, its steps with it.
+                // The author builds two shapes in the editor.
                 DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
                 ShapeManager editor = ShapeManager.Instance;
                 Assert.NotNull(editor.AddShape("", "cube", new Vector3(10, 0, 0)));
                 Assert.NotNull(editor.AddShape("", "cube", new Vector3(-10, 0, 0)));
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
-                editor.PrepareCanvasToSave();
                 DesignInfo design = editor.GetDesign();
-                HandleSocialEvents.Instance.SaveChanges(design, false, 0f, false, true);
-                // Leaving the editor saves the design with its steps first.
+                // Leaving the editor saves the design, its steps with it.
                 DesignManager.Instance.LeaveEditor();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && design.isSynced));
 
