@@ -109,7 +109,7 @@ public class Onboarding : MonoBehaviour
 
 	public void SetPracticeChallengeId(int id)
 	{
-
+		practiceChallengeId = id;
 	}
 
 	public void SetDefaultPracticeChallenge()
