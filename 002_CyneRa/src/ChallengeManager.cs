@@ -2501,8 +2501,8 @@ public class ChallengeManager : MonoBehaviour
 			return;
 		}
 
-		// co may be null when setChallenge is given, but later steps such as tapGesture and the
-		// reward effects still dereference co.
+		// co may be null when setChallenge is given (the practice challenge's help answer), but
+		// the reward effects still dereference co.
 		Challenge challenge = setChallenge != null ? setChallenge : co.challenge;
 
 		// hero hasn't loaded yet
@@ -2522,7 +2522,7 @@ public class ChallengeManager : MonoBehaviour
 			return;
 		}
 
-		co.tapGesture.SetActive(false);
+		if (co != null) co.tapGesture.SetActive(false);
 
 		DesignInfo design = DesignManager.Instance.GetDesign(challenge.UserDesignUID);
 

@@ -11,7 +11,7 @@ namespace Program.Tests
     public class ChallengeGalleryTests
     {
         // The gallery's create button: the author builds the template design in the editor, then names the challenge.
-        static string MakeChallenge(GameServer.Server server, string title, string description, Vector3 shape)
+        internal static string MakeChallenge(GameServer.Server server, string title, string description, Vector3 shape)
         {
             ChallengeBrowser browser = ChallengeBrowser.Instance;
             int before = server.Gateway.Received.Count(m => m == "AddUserChallenge");

@@ -14,12 +14,12 @@ namespace Program.Tests
     public class OnboardingTests
     {
         /// <summary>The server's onboarding, guided by the training lab's character with the given dialogue script and a look.</summary>
-        static void SetOnboarding(GameServer.Server server, string script)
+        static void SetOnboarding(GameServer.Server server, string script, int practiceChallengeId = -1)
         {
             server.Gateway.AddMECharacter(Player.Scenes.TrainingLabId, "Lab Guide", "", "trainingLab", "en", script);
             var look = new DesignInfo { heroData = new DataModelHero() };
             server.Gateway.SetMECharacterHero(Player.Scenes.TrainingLabId, "lab-look", (int)EnuDesignType.Hero, Convert.ToBase64String(look.HeroDataToByteArray()));
-            server.Gateway.SetOnboarding(Player.Scenes.TrainingLabId, -1);
+            server.Gateway.SetOnboarding(Player.Scenes.TrainingLabId, practiceChallengeId);
         }
 
         /// <summary>Presses the dialogue box until the guide has typed the text out.</summary>
@@ -75,10 +75,19 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
+                // The practice challenge: one that another user made in the challenge gallery.
+                GamesTests.StartScenes(server);
+                GamesTests.LogIn(server, "Coach");
+                HomeMenu.Instance.OpenTab(HomeMenu.Instance.challengeTab);
+                IsoWorld.Instance.LaunchRocket();
+                Assert.True(AccountsTests.RunUntil(() => ChallengeBrowser.Instance.browserPanel.activeSelf));
+                ChallengeGalleryTests.MakeChallenge(server, "Practice", "Build a cube", new Vector3(10, 0, 0));
+                Assert.True(AccountsTests.RunUntil(() => ChallengeBrowser.Instance.missionScroller._searched.Count == 1));
+                int practiceId = ((Challenge)ChallengeBrowser.Instance.missionScroller._searched[0]).id;
                 SetOnboarding(server, "NewUser\r\nEnd:Welcome:-1\r\nWaitingForLevel3NotStarted\r\n"
                     + "Buttons{Ready,FFFFFF,star,10,10,PhaseComplete,Onboarding}:Ready for challenge central?:0\r\n"
-                    + "CurriculumIntro\r\nEnd:This is challenge central:-1\r\nWaitingForCurriculum\r\n"
-                    + "Buttons{Unlock,FFFFFF,star,10,10,UnlockWorld,ChallengeManager}:Unlock the world?:0\r\nDefault\r\nEnd:Hello:-1\r\n");
+                    + "CurriculumIntro\r\nEnd:This is challenge central:-1\r\nWorldUnlockedIntroNoSchool\r\n"
+                    + "Buttons{Unlock,FFFFFF,star,10,10,UnlockWorld,ChallengeManager}:Unlock the world?:0\r\nDefault\r\nEnd:Hello:-1\r\n", practiceId);
                 GamesTests.NewUserWithHero(server);
                 Onboarding onboarding = Onboarding.Instance;
                 MECharacterManager box = MECharacterManager.Instance;
@@ -110,14 +119,38 @@ namespace Program.Tests
                 Assert.Equal(DoorType.curriculum, IsoWorld.Instance.heroLocation);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "SetOnboardingStep") == 4));
 
-                // The guide's other button unlocks the world: the onboarding is complete, and the next login has none.
+                // The training lab fetches the practice challenge (its id came with the login); back in, it heads the
+                // list. Played without help and finished, it completes the phase, and the unlock-world intro starts.
+                ChallengeManager cm = ChallengeManager.Instance;
+                DoorEnterTrigger lab = IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.academy);
+                lab.EnterWhenHeroArrives();
+                Assert.True(AccountsTests.RunUntil(() => onboarding.dummyCurriculumChallenge != null));
+                Assert.Equal(practiceId, onboarding.dummyCurriculumChallenge.id);
+                cm.ExitChallengeMap();
+                lab.EnterWhenHeroArrives();
+                Assert.True(AccountsTests.RunUntil(() => cm.challengeObjects.Any(o => o.challenge == onboarding.dummyCurriculumChallenge)));
+                cm.challengeObjects.First(o => o.challenge == onboarding.dummyCurriculumChallenge).startButton.OnClick();
+                PopupManager.Instance.CurrentPopup.buttonRight.gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
+                DesignManager.Instance.CompleteDesignButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.CurrentFinishPanel != null));
+                FinishPanel finish = DesignManager.Instance.CurrentFinishPanel;
+                finish.FinishButtonPressed();
+                Assert.True(finish.rateChallengePanel.activeSelf);
+                finish.CloseChallengeRating();
+                Assert.Equal(Onboarding.Phase.UnlockWorldIntro, onboarding.phase);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "SetOnboardingStep") == 6));
+
+                // In that intro the guide's other button unlocks the world: the onboarding is complete, and the next login has none.
                 box.trainingLabCharacter.GetComponent<DoorEnterTrigger>().EnterWhenHeroArrives();
                 Assert.True(AccountsTests.RunUntil(() => box.dialogueTextLabel.text == "Unlock the world?" && box.customButtonGrid.GetComponentInChildren<UIButton>(true) != null));
                 box.customButtonGrid.GetComponentInChildren<UIButton>(true).OnClick();
                 Assert.Equal(Onboarding.Phase.Unlocked, onboarding.phase);
                 Assert.False(onboarding.onboardingActive);
                 Assert.True(SocialManager.Instance.worldAvailableForUser);
-                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "SetOnboardingStep") == 5));
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "SetOnboardingStep") == 7));
                 var root = Application.dataRoot;
                 Engine.Reset();
                 Application.dataRoot = root;
