@@ -29,6 +29,16 @@ namespace Program.Tests
             return condition();
         }
 
+        /// <summary>The game started again on the same machine (its data folder kept): the saved login logs the user in.</summary>
+        internal static void StartAgain(GameServer.Server server)
+        {
+            var root = Application.dataRoot;
+            Engine.Reset();
+            Application.dataRoot = root;
+            Player.Program.Start(server.Address);
+            Assert.True(RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !LoginManager.Instance.inLoginProcess));
+        }
+
         /// <summary>Starts the game against the server and makes an account there through the game.</summary>
         internal static SocialManager StartWithAccount(GameServer.Server server, string username, string password)
         {

@@ -10,6 +10,20 @@ namespace Program.Tests
     /// </summary>
     public class ChallengeGalleryTests
     {
+        /// <summary>The challenge's editor, once open: a cube added, finished, and the finish panel's finish pressed: its rating shows.</summary>
+        internal static FinishPanel BuildAndFinish()
+        {
+            Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+            for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+            Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
+            DesignManager.Instance.CompleteDesignButtonPressed();
+            Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.CurrentFinishPanel != null));
+            FinishPanel finish = DesignManager.Instance.CurrentFinishPanel;
+            finish.FinishButtonPressed();
+            Assert.True(finish.rateChallengePanel.activeSelf);
+            return finish;
+        }
+
         // The gallery's create button: the author builds the template design in the editor, then names the challenge.
         internal static string MakeChallenge(GameServer.Server server, string title, string description, Vector3 shape)
         {
@@ -68,15 +82,8 @@ namespace Program.Tests
 
                 // Played: the editor opens on the challenge's design; built and finished, it is rated.
                 ChallengeBrowser.Instance.PlaySelectedChallenge();
-                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+                FinishPanel finish = BuildAndFinish();
                 Assert.Same(found, ChallengeManager.Instance.activeChallenge);
-                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
-                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
-                DesignManager.Instance.CompleteDesignButtonPressed();
-                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.CurrentFinishPanel != null));
-                FinishPanel finish = DesignManager.Instance.CurrentFinishPanel;
-                finish.FinishButtonPressed();
-                Assert.True(finish.rateChallengePanel.activeSelf);
                 finish.RateStarPressed(finish.rateChallengeStars[3].gameObject);
                 finish.CloseChallengeRating();
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("RateChallenge")));

@@ -147,11 +147,7 @@ namespace Program.Tests
             NewUserAtGameBrowser(server);
             SocialManager.Instance.AddUserCompletionByName("has_made_maze", "", HandleSocialEvents.Instance.gameObject);
             Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserCompletionByName") == 1));
-            var root = Application.dataRoot;
-            Engine.Reset();
-            Application.dataRoot = root;
-            Player.Program.Start(server.Address);
-            Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !LoginManager.Instance.inLoginProcess));
+            AccountsTests.StartAgain(server);
             Assert.True(SocialManager.Instance.localUserInfo.hasMadeMaze);
             IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.game).EnterWhenHeroArrives();
             InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;

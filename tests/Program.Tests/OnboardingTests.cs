@@ -59,11 +59,7 @@ namespace Program.Tests
                 Assert.False(onboarding.IsBuildingEnabled(DoorType.daily));
 
                 // The next login goes on from that phase, with no intro.
-                var root = Application.dataRoot;
-                Engine.Reset();
-                Application.dataRoot = root;
-                Player.Program.Start(server.Address);
-                Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !LoginManager.Instance.inLoginProcess));
+                AccountsTests.StartAgain(server);
                 Assert.True(Onboarding.Instance.onboardingActive);
                 Assert.Equal(Onboarding.Phase.WaitingForLevel3, Onboarding.Instance.phase);
                 Assert.False(MECharacterManager.Instance.dialogueBox.activeSelf);
@@ -131,15 +127,7 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => cm.challengeObjects.Any(o => o.challenge == onboarding.dummyCurriculumChallenge)));
                 cm.challengeObjects.First(o => o.challenge == onboarding.dummyCurriculumChallenge).startButton.OnClick();
                 PopupManager.Instance.CurrentPopup.buttonRight.gameObject.SendMessage("OnClick");
-                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
-                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
-                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
-                DesignManager.Instance.CompleteDesignButtonPressed();
-                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.CurrentFinishPanel != null));
-                FinishPanel finish = DesignManager.Instance.CurrentFinishPanel;
-                finish.FinishButtonPressed();
-                Assert.True(finish.rateChallengePanel.activeSelf);
-                finish.CloseChallengeRating();
+                ChallengeGalleryTests.BuildAndFinish().CloseChallengeRating();
                 Assert.Equal(Onboarding.Phase.UnlockWorldIntro, onboarding.phase);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "SetOnboardingStep") == 6));
 
@@ -151,11 +139,7 @@ namespace Program.Tests
                 Assert.False(onboarding.onboardingActive);
                 Assert.True(SocialManager.Instance.worldAvailableForUser);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "SetOnboardingStep") == 7));
-                var root = Application.dataRoot;
-                Engine.Reset();
-                Application.dataRoot = root;
-                Player.Program.Start(server.Address);
-                Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !LoginManager.Instance.inLoginProcess));
+                AccountsTests.StartAgain(server);
                 Assert.False(Onboarding.Instance.onboardingActive);
                 Assert.Equal(Onboarding.Phase.Unlocked, Onboarding.Instance.phase);
             }
