@@ -82,9 +82,8 @@ namespace GameServer
                 case "SubmitQuizAnswer": return SubmitQuizAnswer(user, f);
                 // A result kept on the machine while offline, sent once online again.
                 case "SyncUserChallenge":
-                    userChallenges[user.id + ":" + Get(f, "challengeId")] = new Dictionary<string, string> { { "challenge_id", Get(f, "challengeId") },
-                        { "user_design_uid", Get(f, "designUid") }, { "status", Get(f, "status") }, { "score", Get(f, "score") },
-                        { "is_complete", Get(f, "status") == "complete" ? "t" : "f" }, { "uc_updated_at", Get(f, "updatedAt") } };
+                    userChallenges[user.id + ":" + Get(f, "challengeId")] = UserChallenge(user, Get(f, "challengeId"), Get(f, "designUid"), Get(f, "status"), Get(f, "score"),
+                        Get(f, "status") == "complete", Get(f, "updatedAt"), "");
                     return Reply(1, "challengeId", Get(f, "challengeId"), "designUid", Get(f, "designUid"));
                 case "UserPlayedVideo": videosPlayed.Add(user.id + ":" + Get(f, "videoType") + ":" + Get(f, "videoID")); return Reply(1);
                 case "SetOnboardingStep": onboardingSteps[user.id] = Get(f, "step"); return Reply(1);

@@ -332,10 +332,15 @@ namespace GameServer
             // A best time (a maze's) is kept until a better one is sent.
             Dictionary<string, string> before;
             var best = Get(f, "bestTimeMs", userChallenges.TryGetValue(key, out before) ? before["best_time_ms"] : "");
-            userChallenges[key] = new Dictionary<string, string> { { "challenge_id", Get(f, "challengeId") }, { "user_design_uid", Get(f, "designId") },
-                { "status", Get(f, "status") }, { "score", Get(f, "score") }, { "is_complete", Get(f, "finished") == "1" ? "t" : "f" }, { "uc_updated_at", Now },
-                { "best_time_ms", best }, { "username", user.name } };
+            userChallenges[key] = UserChallenge(user, Get(f, "challengeId"), Get(f, "designId"), Get(f, "status"), Get(f, "score"), Get(f, "finished") == "1", Now, best);
             return Reply(1, "challengeId", Get(f, "challengeId"));
+        }
+
+        // A user's record of a challenge, as UpdateUserChallenge and SyncUserChallenge keep it.
+        static Dictionary<string, string> UserChallenge(User user, string challengeId, string designUid, string status, string score, bool complete, string updatedAt, string bestTimeMs)
+        {
+            return new Dictionary<string, string> { { "challenge_id", challengeId }, { "user_design_uid", designUid }, { "status", status }, { "score", score },
+                { "is_complete", complete ? "t" : "f" }, { "uc_updated_at", updatedAt }, { "best_time_ms", bestTimeMs }, { "username", user.name } };
         }
 
         // Challenges of the asked location (challengeType), made before with AddUserChallenge, each with the user's completions.
