@@ -260,7 +260,7 @@ public class ModifyTerrain : MonoBehaviour
         return index + 1;
     }
 
-    // Keeps the blocks as they are before an edit.
+    // Keeps the blocks as they are before an edit, and marks the design changed (so leaving the editor and the autosave save it).
     void Record()
     {
         Voxel[] blocks = Blocks();
@@ -270,6 +270,7 @@ public class ModifyTerrain : MonoBehaviour
             redoSteps.Clear();
         }
         editCount++;
+        ShapeManager.Instance.GetDesign().lastChange = System.DateTime.Now.Ticks;
         RefreshUndoRedoClearButtons();
     }
 
@@ -287,7 +288,10 @@ public class ModifyTerrain : MonoBehaviour
         {
             System.Array.Copy(state, blocks, state.Length);
             voxelObject.UpdateAllChunks();
+            // The selection keeps only the blocks that are still there.
+            _selectedPoints.RemoveAll(p => !voxelObject.GetVoxelAtArrayPosition(p).Value.Active);
         }
+        ShapeManager.Instance.GetDesign().lastChange = System.DateTime.Now.Ticks;
     }
 
     /// <summary>Empties the volume; with record, as an undo step.</summary>
@@ -317,13 +321,11 @@ public class ModifyTerrain : MonoBehaviour
         editCount = 0;
     }
 
-    /// <summary>Takes back the last edit of the blocks, or every edit.</summary>
-    public void Undo(bool all = false)
+    /// <summary>Takes back the last edit of the blocks: one step, as the shape canvas's Undo(animate) takes one (the
+    /// blocks are not animated).</summary>
+    public void Undo(bool animate = false)
     {
-        do
-        {
-            Restore(undoSteps, redoSteps);
-        } while (all && undoSteps.Count > 0);
+        Restore(undoSteps, redoSteps);
         RefreshUndoRedoClearButtons();
     }
 

@@ -105,16 +105,21 @@ namespace Program.Tests
                 DesignManager.Instance.ChangeColour(ReferenceManagerStart.Instance.paletteButtons[3]); // the red swatch's click
                 Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(60, 40, 40));
                 var drawn = terrain._selectedPoints.ToList();
-                string uid = editor.GetDesign().globalUID;
-                editor.SaveCanvas(false);
-                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                DesignInfo design = editor.GetDesign();
+                // Leaving the editor saves the design, on the server and in its file.
+                DesignManager.Instance.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled && design.isSynced));
+                Assert.Contains("SaveDesign", server.Gateway.Received);
+                Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + design.globalUID + ".psv"));
 
-                // More is drawn after the save; then the saved design is opened from its file.
-                Stroke(new PicaVoxel.PicaVoxelPoint(40, 20, 40), new PicaVoxel.PicaVoxelPoint(40, 30, 40));
-                Assert.True(terrain.CountBlocks() > drawn.Count);
-                var saved = new DesignInfo();
-                Assert.True(saved.Deserialize(File.ReadAllBytes(MakerAssets.PATH_DESIGNS + uid + ".psv")));
-                editor.LoadDesign(saved, DesignManager.Instance.gameObject, null, EnuDesignType.Voxel, false, true);
+                // It is opened again from My designs (its tile's click, then open).
+                var dm = DesignManager.Instance;
+                dm.ChangeGallery(dm.buttonMyDesigns);
+                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+                Assert.True(AccountsTests.RunUntil(() => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID)));
+                tiles.First(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID).gameObject.SendMessage("OnClick");
+                SelectedGalleryItem.Instance.OpenDesign();
+                Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && editor.GetDesign().globalUID == design.globalUID && terrain.CountBlocks() > 0));
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
 
                 Assert.Equal(drawn.Count, terrain.CountBlocks());
@@ -169,10 +174,15 @@ namespace Program.Tests
                 Assert.All(terrain._selectedPoints, p => Assert.Equal((Color32)Color.green, terrain.GetPaletteColour(volume.GetVoxelAtArrayPosition(p).Value.data)));
                 Assert.False(ShapePanelManager.Instance.undoButtonShield.activeSelf);
 
+                // Ctrl+Z takes back the last stroke alone, and its blocks leave the selection; Ctrl+Y brings them back.
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 20, 40), new PicaVoxel.PicaVoxelPoint(40, 30, 40));
+                int both = terrain.CountBlocks();
+                Assert.True(both > drawn);
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
-                Assert.Equal(0, terrain.CountBlocks());
-                EditorTests.Press(KeyCode.Y, KeyCode.LeftControl);
                 Assert.Equal(drawn, terrain.CountBlocks());
+                Assert.Empty(terrain._selectedPoints);
+                EditorTests.Press(KeyCode.Y, KeyCode.LeftControl);
+                Assert.Equal(both, terrain.CountBlocks());
 
                 // The clear button takes every block away, as a step that undo can take back.
                 UICamera.Notify(ShapePanelManager.Instance.clearButtonShield.transform.parent.gameObject, "OnClick", null);
