@@ -196,6 +196,8 @@ namespace Player
             ["MeshImporter.meshImportCameraObject"] = new[] { "Camera", "CameraOrbit" },
             ["MeshImporter.modelCamera"] = new[] { "UIViewport" },
             ["MeshImporter.shadowCamera"] = new[] { "Blur" },
+            // Its licence error is a sprite that fades out.
+            ["MeshImporter.licenseErrorObject"] = new[] { "UISprite", "TweenColor" },
             // The start scene's NGUI root: its widgets (the drawer's grids) sit under it.
             ["ReferenceManagerStart"] = new[] { "UIRoot" },
             // The printer list: its button prefab (a sprite button), its grid, its refresh button (a collider over a border, an
