@@ -15,7 +15,7 @@ public class RuntimeEditor : MonoBehaviour
     public GameObject controlPrefab;
     public GameObject grid;
     public float outlineWidth = 0.1f;
-    /// <summary>The depth a drawn shape gets when the spline sets none.</summary>
+    /// <summary>The depth a drawn shape gets when the spline sets none, as a share of the outline's larger side.</summary>
     public float defaultExtrudeDepth = 1f;
 
     private int amountOfDetail = 64;
@@ -331,7 +331,12 @@ public class RuntimeEditor : MonoBehaviour
         Vector3[] vertices;
         int[] triangles;
         BuildGeometry(out vertices, out triangles);
-        float depth = rageSpline.extrudeDepth > 0f ? rageSpline.extrudeDepth : defaultExtrudeDepth;
+        Bounds outline = new Bounds(vertices[0], Vector3.zero);
+        foreach (Vector3 v in vertices)
+        {
+            outline.Encapsulate(v);
+        }
+        float depth = rageSpline.extrudeDepth > 0f ? rageSpline.extrudeDepth : defaultExtrudeDepth * Mathf.Max(outline.size.x, outline.size.y);
         Extrude(ref vertices, ref triangles, depth);
         Vector2[] uv = new Vector2[vertices.Length];
         bounds = UVGeneratingAndMeshShrink(ref vertices, ref uv, true, true);
