@@ -104,6 +104,8 @@ namespace Player
             ["DimensionsManager._dimensionLabelPrefab"] = new[] { "DimensionLabelUI" },
             ["DimensionsManager._preciseMovePrefab"] = new[] { "StepMoveUI" },
             ["DimensionsManager._scaleArrowPrefab"] = new[] { "ScaleArrowUI" },
+            // The labels of a move's displacement (a prefab): a label on its own panel.
+            ["DimensionsManager._displacementUIPrefab"] = new[] { "SceneUIBase", "UIPanel" },
             // The drawers' grids of shapes and models.
             ["ReferenceManagerStart.shape3DInShapePanelGrid"] = new[] { "UIGrid" },
             ["ReferenceManagerStart.shape3DInToyDesignerGrid"] = new[] { "UIGrid" },
@@ -537,6 +539,8 @@ namespace Player
             {
                 var label = dimensions.GetComponentInChildren<DimensionLabelUI>(true);
                 if (label != null) Engine.FillSerializedFields(label.squashDetection.gameObject.AddComponent<TriggerOnSizeThreshold>(), 1);
+                // Each label's input shows its text on the label's own UILabel, which it holds.
+                foreach (var ui in dimensions.GetComponentsInChildren<SceneUIBase>(true)) ui.uiLabel.transform.SetParent(ui.uiInput.transform, false);
             }
             // The editor's camera sits in the scene's 3D UI root, whose scale sets the design's space: a new design's camera
             // (DesignInfo.defaultCameraPosition, a local position) stands at CameraOrbit's first distance, 120, from the centre.
@@ -570,6 +574,10 @@ namespace Player
             if (editor != null)
             {
                 // The four shape controls and the bend centre are made when first shown; the menu's icons are in the scene.
+                // Each control is a collider on the layer that the editor's press ray meets (the made ones take it from
+                // the canvas they stand on); the menu's icons stand around the selection (SelectionIconPlace).
+                int controls = LayerMask.NameToLayer("ManipulationControls"), placed = 0;
+                editor.panelManipulationControl.layer = controls;
                 var menu = new GameObject("menu icons");
                 menu.transform.SetParent(editor.transform, false);
                 foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType)))
@@ -586,6 +594,12 @@ namespace Player
                         sprite.AddComponent<UISprite>();
                     }
                     Engine.FillSerializedFields(icon.AddComponent<UIButtonSelectable>(), 1);
+                    icon.layer = controls;
+                    icon.AddComponent<BoxCollider>().size = ControlSize;
+                    // Shear on the lower edge, extrude on the left one, the other icons in a row above the menu icon.
+                    var place = icon.AddComponent<SelectionIconPlace>();
+                    (place.from, place.to, place.along) = type == ShapeUIType.ShearIcon ? (ShapeUIType.MoveIcon, ShapeUIType.RotateIcon, 0.5f)
+                        : type == ShapeUIType.ExtrudeIcon ? (ShapeUIType.MenuIcon, ShapeUIType.MoveIcon, 0.5f) : (ShapeUIType.MenuIcon, ShapeUIType.MoveIcon, -0.4f * ++placed);
                     editor.cachedShapeUIs[type] = icon;
                 }
                 // The shape controls' prefabs (a blank icon each, kept out of the scene): the parts that the editor finds on them.
@@ -601,6 +615,7 @@ namespace Player
                     var typeComponent = type == ShapeUIType.ScaleIcon ? "ResizeSwap" : type == ShapeUIType.MenuIcon ? "MenuControl" : null;
                     if (typeComponent != null) Engine.FillSerializedFields(prefab.AddComponent(TypeOf(typeComponent)), 1);
                     Engine.FillSerializedFields(prefab.AddComponent<UIButtonSelectable>(), 1);
+                    prefab.AddComponent<BoxCollider>().size = ControlSize;
                     editor.shapeUIPrefabs[type] = prefab;
                 }
             }
@@ -911,6 +926,11 @@ namespace Player
             var challenges = c as ChallengeManager;
             // No challenge map is loaded when the scene starts.
             if (challenges != null) challenges.currentLoadedChallenges = ChallengeManager.ChallengeLocation.navigationMap;
+            // The checkpoint's inputs stand under their panels: hiding a panel takes the focus from its input.
+            if (challenges != null)
+                foreach (var (inputs, panel) in new[] { (challenges.checkpointPasswordInput, challenges.checkpointPassword), (challenges.checkpointPasswordInput2, challenges.checkpointPassword),
+                    (challenges.checkpointClassCodeInput, challenges.checkpointClassCode), (challenges.checkpointRealNameInput, challenges.checkpointRealNamePanel) })
+                    foreach (var input in inputs) input.transform.SetParent(panel.transform, false);
             // The training lab's three doors, each numbered by its room: the video room's, the basic challenges', the pro training room's.
             if (challenges != null && challenges.choiceDoors.Length > 3)
                 challenges.choiceDoors = challenges.choiceDoors.Take(3).Select((door, i) => { door.doorType = i; door.zoomTime = 0.5f; return door; }).ToArray();
@@ -931,6 +951,9 @@ namespace Player
                     step.AddComponent<UISprite>();
                 }
         }
+
+        /// <summary>The size of a shape control's icon (its collider), at the control's scale.</summary>
+        static readonly Vector3 ControlSize = new Vector3(6, 6, 1);
 
         static GameObject Child(GameObject parent, string name)
         {
@@ -1018,6 +1041,26 @@ namespace Player
                     if (root != null) f.SetValue(c, root);
                     else if (f.FieldType == typeof(GameObject) && roots.Any(r => r.name == f.Name)) f.SetValue(c, roots.First(r => r.name == f.Name).gameObject);
                 }
+        }
+    }
+
+    /// <summary>The scene's layout of one of the editor's menu icons (its anchors, which no engine lays out here): it
+    /// stands on the line through two of the corner controls that the editor places around the selection, at along of
+    /// the way from the first (before it when negative), turned and sized as they are; it can be pressed while they show.</summary>
+    public class SelectionIconPlace : MonoBehaviour
+    {
+        public ShapeUIType from, to;
+        public float along;
+
+        void LateUpdate()
+        {
+            var editor = ShapeManager.Instance;
+            GameObject a = editor == null ? null : editor.cachedShapeUIs[from], b = editor == null ? null : editor.cachedShapeUIs[to];
+            GetComponent<Collider>().enabled = a != null && b != null && a.activeInHierarchy;
+            if (a == null || b == null) return;
+            transform.position = Vector3.LerpUnclamped(a.transform.position, b.transform.position, along);
+            transform.rotation = a.transform.rotation;
+            transform.localScale = a.transform.localScale;
         }
     }
 }

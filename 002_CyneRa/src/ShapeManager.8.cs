@@ -213,6 +213,8 @@ public partial class ShapeManager : MonoBehaviour
 
 
         CalculateBounds();
+        // The move's displacement lines and labels follow the selection.
+        if (selectedShapes.Count > 0) DrawMoveLines(false);
         PlayMoveSounds(deltaMove);
     }
 

@@ -196,6 +196,12 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => social.m_nUserID != 0 && !social.m_bLoggingInOutInProgress));
             LogInAgain();
             for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+            return CreateDesign(module);
+        }
+
+        // The home menu's create button, for the user logged in.
+        static ShapeManager CreateDesign(EnuDesignType module = EnuDesignType.Shaper)
+        {
             DesignManager.Instance.StartGoToEditor("Create", null, false, module);
             for (int i = 0; i < 30; i++) Engine.Step(0.02f);
             return ShapeManager.Instance;
@@ -522,11 +528,12 @@ namespace Program.Tests
             }
         }
 
-        // The editor opened from the home menu with a cube and a cylinder added as the drawer adds them;
-        // then only the first is selected, as a click on it does.
+        // The editor opened from the home menu (by a new user from the login screen, or with no server by the user
+        // logged in already) with a cube and a cylinder added as the drawer adds them; then only the first is
+        // selected, as a click on it does.
         static ShapeManager EditorWithTwoShapes(string server, out GameObject first, out GameObject second)
         {
-            ShapeManager editor = OpenEditor(server);
+            ShapeManager editor = server == null ? CreateDesign() : OpenEditor(server);
             first = editor.AddAndSelectShape(new Vector3(-20, 0, 0), "cube").gameObject;
             editor.ActionComplete(); // the drawer tap's release, which DesktopInputManager completes
             second = editor.AddAndSelectShape(new Vector3(20, 0, 0), "cylinder").gameObject;
@@ -690,10 +697,21 @@ namespace Program.Tests
                 UIInput height = dimensions.InSceneUIDictionary[InSceneUIType.Height].uiInput;
                 Assert.Equal("10.0 [sup]mm", width.value);
 
-                editor.ScaleShapeTo(DimensionType.Y, 25.4f);
-                editor.ActionComplete();
-                dimensions.UpdateNow();
+                // A height typed into its label (a tap gives it the focus), then a tap elsewhere: one undo step; a mistake
+                // shows its message and changes nothing.
+                int undos = editor.shapeCanvas.undoStates.Count;
+                height.isSelected = true;
+                height.value = "25.4";
+                height.isSelected = false;
                 Assert.Equal("25.4 [sup]mm", height.value);
+                Assert.Equal(undos + 1, editor.shapeCanvas.undoStates.Count);
+                height.isSelected = true;
+                height.value = "abc";
+                height.isSelected = false;
+                Assert.True(editor.messagePanel.activeSelf);
+                Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("EditorScreenMeasurementFail"), editor.messageLabel.text);
+                Assert.Equal("25.4 [sup]mm", height.value);
+                Assert.Equal(undos + 1, editor.shapeCanvas.undoStates.Count);
 
                 // Inches, chosen in the settings (the toggle's handler).
                 UserSettings.Instance.measurementSystemToggle.value = false;
@@ -717,21 +735,23 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void DeleteKeyRemovesTheSelectionControlZBringsItBackControlYAgainAndAnArrowKeyNudges()
+        public void DeleteKeyRemovesTheSelectionControlZBringsItBackControlYAgainControlASelectsWhatIsLeftAndAnArrowKeyNudgesIt()
         {
-            Engine.Reset();
-            NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
-                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                // A new user who skipped the checkpoint's password (its input had the focus) then opens the editor.
+                GamesTests.NewUserWithHero(server);
+                ShapeManager editor = EditorWithTwoShapes(null, out GameObject cube, out GameObject cylinder);
                 Press(KeyCode.Delete);
                 Assert.Single(editor.shapeCanvas.shapesDict);
                 Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.Equal(2, editor.shapeCanvas.shapesDict.Count);
                 Press(KeyCode.Y, KeyCode.LeftControl);
                 Assert.Single(editor.shapeCanvas.shapesDict);
+                Assert.DoesNotContain(cylinder, editor.selectedShapes);
+                Press(KeyCode.A, KeyCode.LeftControl); // all that is left
+                Assert.Equal(new[] { cylinder }, editor.selectedShapes);
                 Vector3 at = cylinder.transform.position;
-                editor.SelectOrDeselectShape(cylinder, false, false, true);
                 Press(KeyCode.UpArrow);
                 Assert.NotEqual(at, cylinder.transform.position);
             }
@@ -777,23 +797,71 @@ namespace Program.Tests
             }
         }
 
+        // A press on a point of the scene, as the editor camera sees it, dragged to another point and released there
+        // (held: what is seen before the release).
+        static void Drag(Vector3 from, Vector3 to, Action held = null)
+        {
+            Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
+            for (int i = 0; i < 20; i++) Engine.Step(0.02f); // a while after the last click: no double click
+            Input.mousePosition = view.WorldToScreenPoint(from);
+            Input.SetMouseButton(0, true);
+            Engine.Step(0.02f);
+            for (int i = 1; i <= 10; i++)
+            {
+                Input.mousePosition = Vector3.Lerp(view.WorldToScreenPoint(from), view.WorldToScreenPoint(to), i / 10f);
+                Engine.Step(0.02f);
+            }
+            held?.Invoke();
+            Input.SetMouseButton(0, false);
+            for (int i = 0; i < 3; i++) Engine.Step(0.02f);
+        }
+
         [Fact]
-        public void ExtrudeDragDeepensTheSelectedShapeAndShearDragSlantsIt()
+        public void ControlsAroundTheSelectionPressedAndDraggedScaleShearRotateAndExtrudeIt()
         {
             Engine.Reset();
             NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
-                float depth = cube.GetComponent<Renderer>().bounds.size.z;
-                editor.ExtrudeShape(new Vector3(0, 0, -6), Vector3.zero); // the extrude icon's drag, as the desktop input projects it
-                editor.ActionComplete();
-                Assert.Equal(depth + 6, cube.GetComponent<Renderer>().bounds.size.z, 2);
+                Func<ShapeUIType, Vector3> control = type => editor.cachedShapeUIs[type].transform.position;
+                Func<Vector3> size = () => cube.GetComponent<Renderer>().bounds.size;
 
-                Vector3 width = cube.GetComponent<Renderer>().bounds.size;
-                editor.ShearShape(new Vector3(6, 0, 0), Vector3.zero); // the shear icon's drag
-                editor.ActionComplete();
-                Assert.NotEqual(width, cube.GetComponent<Renderer>().bounds.size);
+                Drag(control(ShapeUIType.ScaleIcon), control(ShapeUIType.ScaleIcon) + new Vector3(5, 5, 0));
+                Assert.True(Longest(cube) > 12);
+                Vector3 scaled = size();
+                Drag(control(ShapeUIType.ShearIcon), control(ShapeUIType.ShearIcon) + new Vector3(5, 0, 0));
+                Assert.NotEqual(scaled.x, size().x, 1);
+                Drag(control(ShapeUIType.RotateIcon), control(ShapeUIType.RotateIcon) + new Vector3(0, 10, 0));
+                Assert.InRange(Mathf.Abs(Mathf.DeltaAngle(0, cube.transform.eulerAngles.z)), 10f, 90f);
+
+                // Extrude deepens the shape along the view's depth: the view is first turned (a drag on the background,
+                // which leaves the selection) until that depth lies across the screen, then the cube is clicked again.
+                float depth = size().z;
+                Drag(new Vector3(0, -40, 0), new Vector3(0, 60, 0));
+                Click(cube.transform.position);
+                Assert.Equal(Vector3.up, editor.selectionControlsForwardNormalised);
+                Drag(control(ShapeUIType.ExtrudeIcon), control(ShapeUIType.ExtrudeIcon) + new Vector3(0, 0, 5));
+                Assert.NotEqual(depth, size().z, 1);
+            }
+        }
+
+        [Fact]
+        public void SelectedShapeDraggedWithTheMouseMovesAndShowsItsDisplacement()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                Vector3 start = cube.transform.position;
+                bool shown = false;
+                // Pressed above its centre (where the camera, from below, sees the shear icon in front of it) and dragged up.
+                Drag(start + new Vector3(0, 3, 0), start + new Vector3(0, 8, 0), () => shown =
+                    DimensionsManager.Instance.InSceneUIDictionary[InSceneUIType.DisplacementX].childRoot.activeInHierarchy
+                    && DimensionsManager.Instance.InSceneUIDictionary[InSceneUIType.DisplacementY].childRoot.activeInHierarchy);
+                Assert.True(shown);
+                Assert.True(cube.transform.position.y > start.y + 2);
             }
         }
 
