@@ -345,7 +345,7 @@ namespace Program.Tests
                 // The drawn 4 x 2 outline, filled and given depth, keeps its proportions.
                 Bounds size = shape.GetComponent<MeshFilter>().sharedMesh.bounds;
                 Assert.Equal(2f, size.size.x / size.size.y, 2);
-                Assert.True(size.size.z > 0f);
+                Assert.Equal(size.size.x, size.size.z, 2);
             }
         }
 
