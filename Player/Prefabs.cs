@@ -34,6 +34,8 @@ namespace Player
             ["Prefabs/DesignReplayerUI"] = new[] { "ReplayUI:ReplayUIUnit", "LearnUI:ReplayLearnUIUnit", "LearnFinishUI:ReplayerFinishUIUnit", "StartUI:ReplayerStartUIUnit" },
             ["Prefabs/PopupShaperImport"] = new[] { "Button (Design):UIButton", "Button (STL):UIButton", "Button (Close):UIButton", "overlay:UIWidget" },
             ["Prefabs/DesignBrowser"] = new[] { "scrollPanel:UIPanel" },
+            // The side panel of each special mode, named for its mode (SpecialModeUIType).
+            ["Prefabs/SpecialModeUI"] = new[] { "Boolean:BooleanSidePanelUI", "Grouping:GroupingSidePanelUI" },
         };
 
         public static void Build(string path, GameObject prefab)
@@ -86,6 +88,13 @@ namespace Player
                 {
                     ReplayerUIPage page;
                     if (System.Enum.TryParse(child.name, out page)) replayer.replayerUIDictionary[page] = child.GetComponent<UIBase>();
+                }
+            var modes = c as SpecialModeUIController;
+            if (modes != null)
+                foreach (Transform child in prefab.transform)
+                {
+                    SpecialModeUIType mode;
+                    if (System.Enum.TryParse(child.name, out mode)) modes.specialModeUIDictionary[mode] = child.GetComponent<SpecialModeUIBase>();
                 }
             // The learn page's feedback clip: the box punches once it shows, and the step moves on once it ends.
             var feedback = replayer != null ? ((ReplayLearnUIUnit)replayer.replayerUIDictionary[ReplayerUIPage.LearnUI]).feedbackAnim : null;

@@ -2636,7 +2636,6 @@ public class ReplayManager : MonoBehaviour {
                         
                         info.iconName = "MAK_Shaper_Move";
                         break;
-                    case UndoRedoType.Resize:
                     case UndoRedoType.Scale:
                         _uniformScale = thisDesignEditorState.resizeMode;
                         if(_uniformScale) 

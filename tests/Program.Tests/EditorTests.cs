@@ -243,6 +243,8 @@ namespace Program.Tests
             var read = new DesignInfo();
             Assert.True(read.Deserialize(design.Serialize()));
             Assert.Equal(actions, read.undoList.Select(step => step.actionType));
+            // A drag's step, one value with the step that ShapeCanvas undoes, keeps the name that the replay's handles are found by.
+            Assert.Equal(new[] { "Move", "Rotate", "Scale" }, new[] { UndoRedoType.Move, UndoRedoType.Rotate, UndoRedoType.Resize }.Select(a => a.ToString()));
         }
 
         [Fact]
@@ -465,31 +467,45 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void SubtractingOneShapeFromAnotherMakesANewSavedMeshShape()
+        public void SubtractingOneShapeFromAnotherLeavesTheRestAsANewSavedMeshShapeThatControlZTakesBack()
         {
             Engine.Reset();
             NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = OpenEditor(server.Address);
-                GameObject block = editor.AddShape("", "cube", new Vector3(0, 0, 0));
-                GameObject hole = editor.AddShape("", "cube", new Vector3(0.25f, 0, 0));
+                GameObject other = editor.AddShape("", "cube", new Vector3(0, 0, 0));
+                GameObject selected = editor.AddShape("", "cube", new Vector3(5, 0, 0));
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
 
                 editor.DeselectAllShapes();
-                editor.SelectOrDeselectShape(hole, false, false, true);
+                editor.SelectOrDeselectShape(selected, false, false, true);
                 editor.EnterBooleanMode();
                 editor.ActionComplete(); // the button's mouse release: DesktopInputManager completes the action made
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
-                editor.SetBoolean(ModifierType.None);
+                UICamera.Notify(BooleanPanelPart("_applyBtn"), "OnClick", null);
                 for (int i = 0; i < 60; i++) Engine.Step(0.02f);
 
-                ViewShape merged = editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).Single(v => !v.dataModelShape.modelBase.wasMergedByBoolean);
+                Func<ViewShape[]> live = () => editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).Where(v => !v.dataModelShape.modelBase.wasMergedByBoolean).ToArray();
+                ViewShape merged = live().Single();
                 string meshUid = merged.dataModelShape.modelBase.meshUID;
                 Assert.NotEqual("cube", meshUid);
                 Assert.True(File.Exists(MakerAssets.PATH_MESHES + meshUid + ".msh"));
-                Assert.True(block.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
-                Assert.True(hole.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
+                Vector3 rest = merged.GetComponent<MeshFilter>().sharedMesh.bounds.size; // the selected cube's half that the other does not take
+                Assert.Equal(5, rest.x, 1);
+                Assert.Equal(10, rest.y, 1);
+                Assert.Equal(10, rest.z, 1);
+                Assert.True(other.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
+                Assert.True(selected.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean);
+
+                // Ctrl+Z brings the two cubes back and takes the result away; Ctrl+Y makes it again.
+                Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(new[] { other, selected }, live().Select(v => v.gameObject).OrderBy(g => g.transform.position.x));
+                Assert.True(selected.GetComponent<Renderer>().enabled);
+                Press(KeyCode.Y, KeyCode.LeftControl);
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.Equal(meshUid, live().Single().dataModelShape.modelBase.meshUID);
+                Assert.False(selected.GetComponent<Renderer>().enabled);
             }
         }
 
@@ -613,8 +629,14 @@ namespace Program.Tests
             }
         }
 
+        // A part of the boolean side panel (the special mode UI), by the name of its field.
+        static GameObject BooleanPanelPart(string name)
+        {
+            return SpecialModeUIController.Instance.GetComponentInChildren<BooleanSidePanelUI>().transform.Find(name).gameObject;
+        }
+
         [Fact]
-        public void IntersectingTwoShapesKeepsOnlyTheirOverlap()
+        public void IntersectingTwoShapesFromTheBooleanPanelKeepsOnlyTheirOverlap()
         {
             Engine.Reset();
             NewDataRoot();
@@ -625,11 +647,22 @@ namespace Program.Tests
                 GameObject other = editor.AddAndSelectShape(new Vector3(5, 0, 0), "cube").gameObject;
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
 
-                editor.EnterBooleanMode(); // the menu's boolean icon, on the selected shape
+                // The menu's boolean icon, on the selected shape, opens the side panel; its cancel button leaves both shapes.
+                editor.EnterBooleanMode();
                 editor.ActionComplete();
-                editor.SetBoolean(ModifierType.Intersect); // the side panel's toggle
+                Assert.True(editor.IsSpecialModeOpen(SpecialModeUIType.Boolean));
+                UICamera.Notify(BooleanPanelPart("_cancelBtn"), "OnClick", null);
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
-                editor.SetBoolean(ModifierType.None); // apply
+                Assert.Equal(ModifierType.None, editor.booleanMode);
+                Assert.All(editor.shapeCanvas.shapesDict.Values, g => Assert.False(g.GetComponent<ViewShape>().dataModelShape.modelBase.wasMergedByBoolean));
+
+                // Again, its toggle picks intersect and its apply button makes it.
+                editor.EnterBooleanMode();
+                editor.ActionComplete();
+                UICamera.Notify(BooleanPanelPart("_modeToggle"), "OnClick", null);
+                Assert.Equal(ModifierType.Intersect, editor.booleanMode);
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                UICamera.Notify(BooleanPanelPart("_applyBtn"), "OnClick", null);
                 for (int i = 0; i < 60; i++) Engine.Step(0.02f);
 
                 ViewShape merged = editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).Single(v => !v.dataModelShape.modelBase.wasMergedByBoolean);
@@ -717,7 +750,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void DeleteKeyRemovesTheSelectionControlZBringsItBackControlYAgainAndAnArrowKeyNudges()
+        public void DeleteKeyRemovesTheSelectionControlZBringsItBackControlYAgainAndAnArrowKeyNudgesThatControlZTakesBack()
         {
             Engine.Reset();
             NewDataRoot();
@@ -734,6 +767,8 @@ namespace Program.Tests
                 editor.SelectOrDeselectShape(cylinder, false, false, true);
                 Press(KeyCode.UpArrow);
                 Assert.NotEqual(at, cylinder.transform.position);
+                Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(at, cylinder.transform.position);
             }
         }
 
@@ -856,6 +891,43 @@ namespace Program.Tests
             Engine.Step(0.02f);
             Input.SetMouseButton(0, false);
             for (int i = 0; i < 3; i++) Engine.Step(0.02f);
+        }
+
+        // The left button pressed at a point of the scene, as the editor camera sees it, dragged in steps to another and let go;
+        // pressed after a pause, as a press that soon after a click is taken as a double click.
+        static void Drag(Vector3 from, Vector3 to)
+        {
+            for (int i = 0; i < 50; i++) Engine.Step(0.02f);
+            Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
+            Input.mousePosition = view.WorldToScreenPoint(from);
+            Input.SetMouseButton(0, true);
+            Engine.Step(0.02f);
+            for (int i = 1; i <= 10; i++)
+            {
+                Input.mousePosition = view.WorldToScreenPoint(Vector3.Lerp(from, to, i / 10f));
+                Engine.Step(0.02f);
+            }
+            Input.SetMouseButton(0, false);
+            for (int i = 0; i < 3; i++) Engine.Step(0.02f);
+        }
+
+        [Fact]
+        public void SelectedShapeDraggedByTheMouseMovesAndControlZTakesItBackControlYAgain()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                Vector3 start = cube.transform.position;
+                Drag(start, start + new Vector3(0, 10, 0));
+                Vector3 moved = cube.transform.position;
+                Assert.True(Vector3.Distance(start, moved) > 5);
+                Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(start, cube.transform.position);
+                Press(KeyCode.Y, KeyCode.LeftControl);
+                Assert.Equal(moved, cube.transform.position);
+            }
         }
 
         [Fact]

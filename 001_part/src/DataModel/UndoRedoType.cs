@@ -18,15 +18,12 @@ namespace DataModel
         GroupingTogether,
         Mirror,
         FlipShape,
-        Move,
-        MoveTo,
+        MoveTo = 17,
         MoveOffset,
         SelectedMove,
-        Resize,
-        ResizeTo,
+        ResizeTo = 21,
         ResizeOffset,
-        Rotate,
-        RotateTo,
+        RotateTo = 24,
         scaleShape,
         Split,
         Modify,
@@ -37,8 +34,8 @@ namespace DataModel
         Reset,
         SelectShape,
         ShapeChanged,
-        // The values after each alias below keep the numbers that the serializer reads (35 ShapeChangeColour,
-        // 53 createShape, 72 shapeColourChange are read as their aliases).
+        // The values after each alias below keep the numbers that the serializer reads (16 Move, 20 Resize,
+        // 23 Rotate, 35 ShapeChangeColour, 53 createShape, 62 mergeShapes, 72 shapeColourChange are read as their aliases).
         ShapeChangeMatcap = 36,
         StartDrawing,
         TextAdded,
@@ -64,8 +61,7 @@ namespace DataModel
         itemAdd,
         itemDelete,
         magnetSnapRotation,
-        mergeShapes,
-        multipleActionsDesignChange,
+        multipleActionsDesignChange = 63,
         multipleHeroOperations,
         readComment,
         replaceShape,
@@ -89,9 +85,16 @@ namespace DataModel
         shapeColourChange = ChangeColour,
         createShape = Add,
         KCAction_Comment = Comment,
+        // A mouse drag records Move, Rotate or Resize; ShapeCanvas undoes and redoes the same steps as
+        // transformShape, rotateShapeKeepRig and scaleShape. ToString picks one of the names of a value, as their
+        // order falls: in this order it gives "Move", "Rotate" and "Scale", the names that
+        // ReplayManager.HighlightHandle looks up ("Precision" + name + "Handle").
+        Move = TransformShape,
+        Rotate = rotateShapeKeepRig,
+        // A boolean is recorded as CreateBooleanMesh (its result first, then the shapes it took) and undone as mergeShapes.
+        mergeShapes = CreateBooleanMesh,
         transformShape = TransformShape,
-        // Declared here so that ToString gives "Scale": ReplayManager.HighlightHandle looks up
-        // "Precision" + name + "Handle".
-        Scale = scaleShape
+        Scale = scaleShape,
+        Resize = scaleShape
     }
 }
