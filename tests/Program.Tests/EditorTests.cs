@@ -202,6 +202,27 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void LeavingTheEditorWithJapanesePickedInTheSettingsGoesBackToTheChallengeWorld()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                OpenEditor(server.Address);
+                UserSettings settings = UserSettings.Instance;
+                settings.OnShowProfileMasterPanelClicked();
+                settings.OnShowSettingsClicked();
+                settings.languageList.value = "Japanese (日本人)"; // picked from the list
+                Assert.Equal("ja-JP", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+
+                DesignManager.Instance.LeaveEditor(); // the editor's home button
+                // Back on the challenges tab's world map, whose rocket ship challenge is read from the challenges of that language.
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && IsoWorld.Instance.isoWorldRoot.activeInHierarchy));
+            }
+        }
+
+        [Fact]
         public void ShapesAddedToTheCanvasAreSavedAndLoadBackEqual()
         {
             Engine.Reset();
