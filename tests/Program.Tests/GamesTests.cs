@@ -120,13 +120,16 @@ namespace Program.Tests
             Input.SetKey(KeyCode.W, false);
             // The editor's test run: its time stays with this creation and is not sent.
             Assert.True(test.bestTimeThisCreation > 0 && test.keepMakingButton.activeSelf);
-            // A finishes and publishes it with a title and description.
+            // A finishes it (the finish saves the maze and leaves the editor: no second leave) and publishes it with a title and description.
             GameMaker.Instance.EditorFinishButtonPressed();
-            DesignManager.Instance.LeaveEditor();
             Assert.True(AccountsTests.RunUntil(() => browser.createGamePanel.activeSelf));
-            browser.createGameTitleInput.value = "Twisty maze";
-            browser.createGameDescriptionInput.value = "Find the way out";
-            browser.InputChanged();
+            // A types the title and the description, a few frames each, then publishes.
+            foreach (var (input, text) in new[] { (browser.createGameTitleInput, "Twisty maze"), (browser.createGameDescriptionInput, "Find the way out") })
+            {
+                for (int i = 0; i < 5; i++) Engine.Step();
+                input.value = text;
+                browser.InputChanged();
+            }
             browser.CreateGame();
             Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserChallenge") == 1));
             Assert.Equal(0, Count(server, "UpdateUserChallenge"));
