@@ -50,7 +50,8 @@ public class ChallengeBrowser : MonoBehaviour
     public bool seenUserChallenges;
     public bool isSearchRequestRunning;
 
-    public DesignInfo templateDesign;
+    /// <summary>The design the challenge is made from: none until the user makes one (runtime state, not the scene's).</summary>
+    [NonSerialized] public DesignInfo templateDesign;
 
     private Challenge _selectedChallenge;
     private Challenge _startingChallenge;

@@ -35,11 +35,15 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
             for (int i = 0; i < 30; i++) Engine.Step(0.02f);
             Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", shape));
+            // A new design of its own (the first challenge too: the template's button found no design before).
+            string design = ShapeManager.Instance.GetDesign().globalUID;
+            Assert.NotEqual("", design);
             DesignManager.Instance.LeaveEditor();
-            // Left, the editor's design is the template, and the challenge screen is back.
+            // Left, the editor's design is the template, and the challenge screen is back; the author types the title and description.
             Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && ChallengeManager.Instance.rootObject.activeSelf));
-            string design = browser.templateDesign.globalUID;
+            Assert.Equal(design, browser.templateDesign.globalUID);
             browser.createChallengeTitleInput.value = title;
+            for (int i = 0; i < 5; i++) Engine.Step();
             browser.createChallengeDescriptionInput.value = description;
             browser.CreateChallenge();
             Assert.True(AccountsTests.RunUntil(() => !browser.createChallengePanel.activeSelf));
