@@ -210,7 +210,7 @@ namespace GameServer
                 { "PictureUrl", d["PictureUrl"] }, { "ThumbnailUrl", d["ThumbnailUrl"] }, { "Likes", d["Likes"] }, { "ViewCount", d["ViewCount"] },
                 { "Comments", d["Comments"] }, { "language_code", "en" }, { "cost", Get(d, "Cost", "0") }, { "bg_color", Get(d, "bg_color") },
                 { "HasReplayData", Get(d, "HasReplayData") == "True" ? "t" : "f" }, { "read_only", Get(d, "readOnly") == "True" ? "t" : "f" },
-                { "IsShared", Get(d, "IsShared") }, { "IsCustomisable", Get(d, "IsCustomisable") == "True" ? "t" : "f" } };
+                { "IsShared", Get(d, "IsShared") == "True" ? "t" : "f" }, { "IsCustomisable", Get(d, "IsCustomisable") == "True" ? "t" : "f" } };
             // A hero part's or look's design names its mesh.
             if (Get(d, "MeshUid") != "") row["mesh_uid"] = d["MeshUid"];
             return row;

@@ -124,6 +124,22 @@ namespace Program.Tests
                 Assert.Same(row.groupNotification, nm.messageScroller._selectedGroupNotification);
                 SocialManager.Instance.CheckGroupNotifications(nm.gameObject);
                 Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 0));
+
+                // Her designs came back with this login as shared as they were: she sets the commented one private in its
+                // page's details, and B's gallery no longer lists it.
+                var dm = DesignManager.Instance;
+                dm.ChangeGallery(dm.buttonMyDesigns);
+                var tile = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>());
+                Assert.True(AccountsTests.RunUntil(() => tile.Any(t => t.designInfo != null && t.designInfo.globalUID == ann[0].globalUID)));
+                tile.First(t => t.designInfo != null && t.designInfo.globalUID == ann[0].globalUID).gameObject.SendMessage("OnClick");
+                SelectedGalleryItem.Instance.EditDesignDetails();
+                var details = UnityEngine.Object.FindObjectOfType<EditDetailsUI>();
+                Assert.True(details.privacyToggle.value);
+                details.privacyToggle.value = false;
+                details.Close();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "ShareDesign") == 3));
+                StartAs(server, "Ben");
+                OpenGallery(ann[1]);
             }
         }
 
