@@ -68,6 +68,9 @@ namespace Player
             ["PopupManager.popupGetStlPrefab"] = new[] { "TextInputPopup" },
             ["PopupManager.loadingIndicatorPrefab"] = new[] { "LoadingIndicator", "UIPanel" },
             ["PopupManager.popupInfo2RowPrefab"] = new[] { "SimplePopup" },
+            // The store's key popup (have a key or not) and the key entry popup it leads to.
+            ["PopupManager.needKeyPopup"] = new[] { "SimplePopup" },
+            ["PopupManager.popupInfoLicensePrefab"] = new[] { "TextInputPopup" },
             ["PopupManager.uploadProgressBarPrefab"] = new[] { "UploadProgressBar" },
             ["UserSettings.incomingPointsFill"] = new[] { "UISprite" },
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
@@ -216,7 +219,7 @@ namespace Player
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
         public static readonly string[] HiddenPanels =
         {
-            "LoginManager.massLoginScreen", "LoginManager.usernamePanel", "LoginManager.createNewUserPanel", "LoginManager.loginStep1_5",
+            "LoginManager.massLoginScreen", "LoginManager.usernamePanel", "LoginManager.classChoicePanel", "LoginManager.createNewUserPanel", "LoginManager.loginStep1_5",
             "LoginManager.loginStep3a", "ChallengeManager.checkpointRoot", "ChallengeManager.rootObject", "LevelUpStinger.rootObject",
             "MeshImporter.panel", "HomeMenu.topBar", "Competition.zonePanel", "DesignManager.selectedGalleryItemRoot",
             "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
@@ -238,6 +241,8 @@ namespace Player
             "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
             "PopupSyncUser.enterPasswordPanel", "PopupSyncUser.enterPasswordLoadingIndicator", "PopupSyncUser.enterPasswordError",
             "PrinterManager.phoneConnectionPopup",
+            // A key entry popup's checking indicator and its error show once a key is sent, and refused.
+            "TextInputPopup.licenseLoadingIndicator", "TextInputPopup.licenseError",
         };
 
         /// <summary>The entries of the scene's option menus (Class.field): each entry's title is the value that its click
@@ -730,10 +735,10 @@ namespace Player
             }
             // The details popup's inputs show their text on a label.
             if (popups != null) foreach (var input in popups.editDetailsPrefab.GetComponentsInChildren<UIInput>(true)) Engine.FillSerializedFields(input, 1);
-            // The info and yes/no popups' left, right and centre buttons answer through the popup's own handlers (EventManager.ClosePopup);
+            // The info, yes/no and key popups' left, right and centre buttons answer through the popup's own handlers (EventManager.ClosePopup);
             // their "don't ask again" toggle shows only when asked for.
             if (popups != null)
-                foreach (var popup in new[] { popups.popupInfoPrefab, popups.popupInfo2RowPrefab }.Select(p => p.GetComponent<SimplePopup>()))
+                foreach (var popup in new[] { popups.popupInfoPrefab, popups.popupInfo2RowPrefab, popups.needKeyPopup }.Select(p => p.GetComponent<SimplePopup>()))
                     foreach (var (button, side) in new[] { (popup.buttonLeft, "Left"), (popup.buttonRight, "Right"), (popup.buttonCenter, "Center") })
                         if (button.GetComponent<EventManager>() == null)
                         {
@@ -741,6 +746,8 @@ namespace Player
                             Button(button.gameObject, EventManager.enuClickType.ClosePopup).objectToUse = popup.gameObject;
                             popup.toggle.gameObject.SetActive(false);
                         }
+            // The key popup asks yes (a key) or no: it has no centre button.
+            if (popups != null) popups.needKeyPopup.GetComponent<SimplePopup>().buttonCenter.gameObject.SetActive(false);
             // The notification types that the in-app banner shows, the message centre's groups (group 0:
             // comments) and its list's rows.
             var notifications = c as NotificationsManager;

@@ -250,6 +250,23 @@ namespace Program.Tests
                 Assert.False(page.buyDesignYesButton.activeSelf);
                 Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("BuyDesignPanelNotEnoughTokens").Replace("<arg>", "30"), page.buyDesignLabel.text);
 
+                // The page's Get STL button (its click's handler): B may not export, so the store's key popup shows; B has a key,
+                // and the key typed into the key popup is refused.
+                EventManager.ShowExportPopup();
+                SimplePopup keyPopup = PopupManager.Instance.CurrentPopup;
+                Assert.Equal(PopupManager.Instance.needKeyPopup.name, keyPopup.name);
+                for (int i = 0; i < 5; i++) Engine.Step();
+                keyPopup.buttonLeft.gameObject.SendMessage("OnClick");
+                TextInputPopup keyEntry = PopupManager.Instance.currentTextPopup;
+                Assert.Equal("EnterKeyPopup", keyEntry.name);
+                for (int i = 0; i < 5; i++) Engine.Step();
+                keyEntry.licenseInput.value = "KEY-1234-5678";
+                keyEntry.SubmitLicenceCode(keyEntry.licenseInput);
+                Assert.True(AccountsTests.RunUntil(() => keyEntry.licenseError.activeSelf));
+                Assert.False(keyEntry.licenseTick.enabled);
+                Assert.False(sm.m_bCanExportKeychain);
+                keyEntry.OnRightButtonClicked();
+
                 // The Mine scope shows B's own designs (the game filters those it holds, with no server search): the two bought.
                 Search.Instance.OnSortButtonClicked("Mine");
                 Assert.True(AccountsTests.RunUntil(() => tiles.Count(t => t.gameObject.activeSelf && t.designInfo != null) == 2));
