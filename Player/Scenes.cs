@@ -746,6 +746,13 @@ namespace Player
                             Button(button.gameObject, EventManager.enuClickType.ClosePopup).objectToUse = popup.gameObject;
                             popup.toggle.gameObject.SetActive(false);
                         }
+            // The sync popup's heroes are heroes as the scene's are: their slots, and their model a child with a skinned renderer.
+            if (popups != null)
+                foreach (var shown in popups.syncUserPopup.GetComponent<PopupSyncUser>().heroes.Where(h => h.baseModelTransform == null))
+                {
+                    Engine.FillSerializedFields(shown, 1);
+                    AddSceneComponents(shown);
+                }
             // The key popup asks yes (a key) or no: it has no centre button.
             if (popups != null) popups.needKeyPopup.GetComponent<SimplePopup>().buttonCenter.gameObject.SetActive(false);
             // The notification types that the in-app banner shows, the message centre's groups (group 0:

@@ -96,6 +96,71 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void OfflineUserSyncedIntoAnAccountOfThisMachineKeepsTheHeroPicked()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // Long waits step a thirtieth of a second a frame: the connection test runs every few seconds.
+                Func<Func<bool>, bool> wait = condition => { for (int i = 0; i < 3000 && !condition(); i++) { Engine.Step(1f / 30); Thread.Sleep(5); } return condition(); };
+                // The account, made online on this machine by the new-user flow: its hero, its name and a password at the checkpoint.
+                Engine.Reset();
+                Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "accounts-" + Guid.NewGuid().ToString("N"));
+                Player.Program.Start(server.Address);
+                Assert.True(RunUntil(() => ReferenceManagerStart.Instance != null && LoginManager.Instance.inLoginProcess));
+                var login = LoginManager.Instance;
+                var sm = SocialManager.Instance;
+                PlayerTests.MakeHeroAndReachTheUsernamePanel(login);
+                login.newUsernameInput[login.visibleIdx].value = "SyncTarget";
+                login.SubmitNewUsername();
+                Assert.True(RunUntil(() => ChallengeManager.CheckpointActive && ChallengeManager.Instance.checkpointDoYouUse.activeSelf));
+                ChallengeManager.Instance.ChoosePasswordButtonPressed();
+                ChallengeManager.Instance.checkpointPasswordInput[login.visibleIdx].value = "sync-secret";
+                ChallengeManager.Instance.CheckpointPasswordSubmit();
+                Assert.True(RunUntil(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
+                login.WelcomeNextButtonPressed();
+                Assert.True(RunUntil(() => sm.m_bIsLoggedIn && !login.inLoginProcess && DesignManager.Instance.GetUserHero() != null && DesignManager.Instance.GetUserHero().isSynced));
+                login.LogOut();
+                Assert.True(RunUntil(() => !sm.m_bIsLoggedIn && login.inLoginProcess));
+
+                // The server out of reach (this machine's hosts send its address nowhere): a new user is made offline.
+                Engine.Hosts["127.0.0.1"] = "http://127.0.0.1:9";
+                Assert.True(wait(() => !sm.m_bIsConnectedToInternet));
+                PlayerTests.MakeHeroAndReachTheUsernamePanel(login);
+                login.newUsernameInput[login.visibleIdx].value = "OfflineSyncer";
+                login.SubmitNewUsername();
+                Assert.True(RunUntil(() => login.offlineAddPasswordPanel.activeSelf));
+                login.offlineAddPasswordInput[login.visibleIdx].value = "offline-secret";
+                login.SubmitOfflinePassword();
+                Assert.True(RunUntil(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
+                login.WelcomeNextButtonPressed();
+                Assert.True(RunUntil(() => sm.m_bIsLoggedIn && !login.inLoginProcess && sm.m_nUserID < 0));
+
+                // The server back: the settings' sync button; the user has an account, and gives its name and password.
+                Engine.Hosts.Remove("127.0.0.1");
+                Assert.True(wait(() => sm.connectionAvailable));
+                UserSettings.Instance.SyncButtonPressed();
+                var popup = PopupManager.Instance.currentSyncUserPopup;
+                Assert.True(RunUntil(() => !popup.loadingPanel.activeSelf && popup.doYouHaveAccountPanel.activeSelf));
+                popup.HaveAccountButtonPressed();
+                Assert.True(popup.loginToUserPanel.activeSelf);
+                popup.usernameInput.value = "SyncTarget";
+                popup.passwordInput.value = "sync-secret";
+                popup.SubmitSyncCredentials();
+
+                // Logged in to the account, with the offline user's hero beside its own: both show, each dressed from its design
+                // (its body model takes the hero's look), and the user picks the right-hand one.
+                Assert.True(RunUntil(() => popup.multiHeroPanel.activeSelf && popup.heroes.Take(2).All(h => h.GetComponentInChildren<HeroPart>() != null)));
+                for (int i = 0; i < 5; i++) Engine.Step();
+                popup.ChoseRightHero();
+                for (int i = 0; i < 5; i++) Engine.Step();
+                popup.HeroChoiceComplete();
+                Assert.True(RunUntil(() => !sm.syncInProgress && popup.successPanel.activeSelf));
+                Assert.Equal("SyncTarget", sm.m_sUsername);
+                Assert.Single(DesignManager.Instance.ownedDesigns.Values, d => d.designType == EnuDesignType.Hero && !d.isDeleted);
+            }
+        }
+
+        [Fact]
         public void RecordedScreensAreSentToTheServerWhenTheRecorderStops()
         {
             using (var server = new GameServer.Server().Start())
