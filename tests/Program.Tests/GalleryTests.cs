@@ -124,6 +124,22 @@ namespace Program.Tests
                 Assert.Same(row.groupNotification, nm.messageScroller._selectedGroupNotification);
                 SocialManager.Instance.CheckGroupNotifications(nm.gameObject);
                 Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 0));
+
+                // Her designs came back with this login as shared as they were: she sets the commented one private in its
+                // page's details, and B's gallery no longer lists it.
+                var dm = DesignManager.Instance;
+                dm.ChangeGallery(dm.buttonMyDesigns);
+                var tile = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>());
+                Assert.True(AccountsTests.RunUntil(() => tile.Any(t => t.designInfo != null && t.designInfo.globalUID == ann[0].globalUID)));
+                tile.First(t => t.designInfo != null && t.designInfo.globalUID == ann[0].globalUID).gameObject.SendMessage("OnClick");
+                SelectedGalleryItem.Instance.EditDesignDetails();
+                var details = UnityEngine.Object.FindObjectOfType<EditDetailsUI>();
+                Assert.True(details.privacyToggle.value);
+                details.privacyToggle.value = false;
+                details.Close();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "ShareDesign") == 3));
+                StartAs(server, "Ben");
+                OpenGallery(ann[1]);
             }
         }
 
@@ -233,6 +249,23 @@ namespace Program.Tests
                 page.OpenBuyDesignPanel();
                 Assert.False(page.buyDesignYesButton.activeSelf);
                 Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("BuyDesignPanelNotEnoughTokens").Replace("<arg>", "30"), page.buyDesignLabel.text);
+
+                // The page's Get STL button (its click's handler): B may not export, so the store's key popup shows; B has a key,
+                // and the key typed into the key popup is refused.
+                EventManager.ShowExportPopup();
+                SimplePopup keyPopup = PopupManager.Instance.CurrentPopup;
+                Assert.Equal(PopupManager.Instance.needKeyPopup.name, keyPopup.name);
+                for (int i = 0; i < 5; i++) Engine.Step();
+                keyPopup.buttonLeft.gameObject.SendMessage("OnClick");
+                TextInputPopup keyEntry = PopupManager.Instance.currentTextPopup;
+                Assert.Equal("EnterKeyPopup", keyEntry.name);
+                for (int i = 0; i < 5; i++) Engine.Step();
+                keyEntry.licenseInput.value = "KEY-1234-5678";
+                keyEntry.SubmitLicenceCode(keyEntry.licenseInput);
+                Assert.True(AccountsTests.RunUntil(() => keyEntry.licenseError.activeSelf));
+                Assert.False(keyEntry.licenseTick.enabled);
+                Assert.False(sm.m_bCanExportKeychain);
+                keyEntry.OnRightButtonClicked();
 
                 // The Mine scope shows B's own designs (the game filters those it holds, with no server search): the two bought.
                 Search.Instance.OnSortButtonClicked("Mine");
