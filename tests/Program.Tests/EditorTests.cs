@@ -903,7 +903,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void SelectedShapeDraggedWithTheMouseMovesAndShowsItsDisplacement()
+        public void SelectedShapeDraggedWithTheMouseMovesAndShowsItsDisplacementAndControlZTakesItBackControlYAgain()
         {
             Engine.Reset();
             NewDataRoot();
@@ -917,7 +917,12 @@ namespace Program.Tests
                     DimensionsManager.Instance.InSceneUIDictionary[InSceneUIType.DisplacementX].childRoot.activeInHierarchy
                     && DimensionsManager.Instance.InSceneUIDictionary[InSceneUIType.DisplacementY].childRoot.activeInHierarchy);
                 Assert.True(shown);
-                Assert.True(cube.transform.position.y > start.y + 2);
+                Vector3 moved = cube.transform.position;
+                Assert.True(moved.y > start.y + 2);
+                Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(start, cube.transform.position);
+                Press(KeyCode.Y, KeyCode.LeftControl);
+                Assert.Equal(moved, cube.transform.position);
             }
         }
 
@@ -980,43 +985,6 @@ namespace Program.Tests
             Engine.Step(0.02f);
             Input.SetMouseButton(0, false);
             for (int i = 0; i < 3; i++) Engine.Step(0.02f);
-        }
-
-        // The left button pressed at a point of the scene, as the editor camera sees it, dragged in steps to another and let go;
-        // pressed after a pause, as a press that soon after a click is taken as a double click.
-        static void Drag(Vector3 from, Vector3 to)
-        {
-            for (int i = 0; i < 50; i++) Engine.Step(0.02f);
-            Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
-            Input.mousePosition = view.WorldToScreenPoint(from);
-            Input.SetMouseButton(0, true);
-            Engine.Step(0.02f);
-            for (int i = 1; i <= 10; i++)
-            {
-                Input.mousePosition = view.WorldToScreenPoint(Vector3.Lerp(from, to, i / 10f));
-                Engine.Step(0.02f);
-            }
-            Input.SetMouseButton(0, false);
-            for (int i = 0; i < 3; i++) Engine.Step(0.02f);
-        }
-
-        [Fact]
-        public void SelectedShapeDraggedByTheMouseMovesAndControlZTakesItBackControlYAgain()
-        {
-            Engine.Reset();
-            NewDataRoot();
-            using (var server = new GameServer.Server().Start())
-            {
-                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
-                Vector3 start = cube.transform.position;
-                Drag(start, start + new Vector3(0, 10, 0));
-                Vector3 moved = cube.transform.position;
-                Assert.True(Vector3.Distance(start, moved) > 5);
-                Press(KeyCode.Z, KeyCode.LeftControl);
-                Assert.Equal(start, cube.transform.position);
-                Press(KeyCode.Y, KeyCode.LeftControl);
-                Assert.Equal(moved, cube.transform.position);
-            }
         }
 
         [Fact]
