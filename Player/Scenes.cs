@@ -22,7 +22,7 @@ namespace Player
         public static readonly Dictionary<string, string[]> Roots = new Dictionary<string, string[]>
         {
             // SocialManager wakes last: its Awake starts the connection manager, which at once waits on LoginManager.Instance.
-            [Splash] = new[] { "ReferenceManagerSplash", "PerfManager", "LoginManager", "HandleSocialEvents", "PopupManager", "MakerAssets",
+            [Splash] = new[] { "ReferenceManagerSplash", "PerfManager", "LoginManager", "PopupManager", "MakerAssets",
                 "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
@@ -64,6 +64,8 @@ namespace Player
             ["MazeMaker.ghost"] = new[] { "Animator", "MECharacter" },
             ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero", "SkinnedMeshRenderer" },
             ["SocialManager.versionLabel"] = new[] { "BoxCollider" },
+            // The manager's own replies (AppGetMECharacters, AddMesh from MakerAssets) come to its object: the reply handler stands beside it.
+            ["SocialManager"] = new[] { "HandleSocialEvents" },
             ["PopupManager.popupInfoPrefab"] = new[] { "SimplePopup" },
             ["PopupManager.popupGetStlPrefab"] = new[] { "TextInputPopup" },
             ["PopupManager.loadingIndicatorPrefab"] = new[] { "LoadingIndicator", "UIPanel" },
@@ -237,7 +239,7 @@ namespace Player
             "PopupSyncUser.loadingPanel", "PopupSyncUser.doYouHaveAccountPanel", "PopupSyncUser.loginToUserPanel", "PopupSyncUser.loginToUAEPanel",
             "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
             "PopupSyncUser.enterPasswordPanel", "PopupSyncUser.enterPasswordLoadingIndicator", "PopupSyncUser.enterPasswordError",
-            "PrinterManager.phoneConnectionPopup",
+            "PrinterManager.phoneConnectionPopup", "GameMaker.gameBrowserPanel",
         };
 
         /// <summary>The entries of the scene's option menus (Class.field): each entry's title is the value that its click
@@ -843,6 +845,8 @@ namespace Player
             // The competition's finish panel asks for the entry's details.
             if (c is DesignManager) ((DesignManager)c).competitionFinishPanel.panelType = PanelType.competition;
             if (c is GameBrowser) ((GameBrowser)c).gameScroller.challengeType = Challenge.ChallengeType.none;
+            // The game browser's list stands under the maps browser's root, hidden until a game is chosen.
+            if (c is GameBrowser) ((GameBrowser)c).gameScroller.transform.SetParent(UnityEngine.Object.FindObjectOfType<GameMaker>(true).gameBrowserPanel.transform, false);
             // The game browser's rows, each a game's tile.
             if (c is GameBrowser)
                 for (int i = 0; i < 4 && ((GameBrowser)c).gameScroller.wrapContent.transform.childCount < 4; i++)

@@ -43,7 +43,13 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                StartGame(server);
+                // Before a login the game logs no exception and no error (such as a reply with no receiver).
+                var failures = new System.Collections.Generic.List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception || type == LogType.Error) lock (failures) failures.Add(text); };
+                Application.logMessageReceived += log;
+                try { StartGame(server); Steps(() => false, 60); }
+                finally { Application.logMessageReceived -= log; }
+                Assert.Empty(failures);
 
                 Assert.Contains("AppOpen", server.Gateway.Received);
                 Assert.True(SocialManager.IsConnectedToInternet);
