@@ -335,7 +335,7 @@ public partial class HeroEditor : MonoBehaviour
 
 		// A whole-look change replaces every part, so the full hero data is copied into undo here.
 		// Single-part changes are recorded further down.
-		if (DataModel.MeshType.STANDEE_PERSON == meshType && isEditorHero && existingPart == null)
+		if (DataModel.MeshType.STANDEE_PERSON == meshType && isEditorHero && existingPart == null && !ignoreUndo)
 		{
 			DesignInfo heroDesign = DesignManager.Instance.GetUserHero();
 			if (heroDesign != null)

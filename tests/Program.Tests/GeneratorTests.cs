@@ -74,11 +74,24 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start().StartTls(443))
             {
+                // First on the queue, the hero that a new user makes on the way in.
+                GamesTests.NewUserWithHero(server);
+                string hero = DesignManager.Instance.GetUserHero().globalUID;
                 string[] uids = SaveDesigns(server, "Tower", "Bridge", "Empty");
-                Assert.Equal(uids, server.Gateway.Queued("stl-queue"));
+                Assert.Equal(uids.Prepend(hero), server.Gateway.Queued("stl-queue"));
 
-                StartGame(server, "STLFile");
-                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("stl-queue").Count == 0));
+                var log = new System.Collections.Generic.List<string>();
+                Application.LogCallback listen = (text, trace, type) => { lock (log) log.Add(text); };
+                Application.logMessageReceived += listen;
+                try
+                {
+                    StartGame(server, "STLFile");
+                    // The hero's parts are given twelve seconds to show, then its parts are merged in Blender, whose start
+                    // ends it on this machine (left on the queue for a later try); the queue goes on.
+                    Assert.True(PlayerTests.Steps(() => server.Gateway.Queued("stl-queue").SequenceEqual(new[] { hero })));
+                }
+                finally { Application.logMessageReceived -= listen; }
+                lock (log) Assert.Contains(log, line => line.StartsWith("Start process:") && line.Contains(hero) && line.Contains("merge_stls.py"));
 
                 Assert.Same(ProductCreator.Instance, ReferenceManagerEditor.Instance.productCreator);
                 foreach (string uid in uids.Take(2))

@@ -14,7 +14,7 @@ namespace Program.Tests
     public class PlayerTests
     {
         // Steps frames, giving the network time, until the condition holds or the frame budget runs out.
-        private static bool Steps(Func<bool> condition, int frames = 600)
+        internal static bool Steps(Func<bool> condition, int frames = 600)
         {
             for (int i = 0; i < frames && !condition(); i++)
             {
