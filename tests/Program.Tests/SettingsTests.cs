@@ -203,9 +203,10 @@ namespace Program.Tests
                 Assert.True(player.WaitForExit(120000));
                 Assert.Contains("Let's run some tests", output);
             }
-            // The game's UI tests end in the "done" file: all passed, or the failure that stopped them.
+            // The game's UI tests end in the "done" file: the recording shipped in the game's data ran to its last step.
             string done = File.ReadAllText(Path.Combine(root, "done"));
-            Assert.True(done.Contains("All tests passed ok!") || done.Contains("Aborting due to fatal"), done);
+            Assert.StartsWith("All tests passed ok!", done);
+            Assert.Contains("TEST: completed test LoginScreenButtons", done);
         }
 
         static Dictionary<string, string> Email(GameServer.Server server, string method)
