@@ -48,8 +48,9 @@ namespace Player
         public static void Start(string address, string generator = null)
         {
             WriteRegistry();
-            // The recordings of the game's UI tests ship in its data folder, where PlayUITests reads them.
+            // The recordings of the game's UI tests ship in its data folder, where PlayUITests reads them: a link to this build's.
             var tests = Path.Combine(Application.dataPath, "tests");
+            if (new FileInfo(tests).LinkTarget != null) File.Delete(tests);
             if (!Directory.Exists(tests)) Directory.CreateSymbolicLink(tests, Path.Combine(AppContext.BaseDirectory, "Data", "tests"));
             Resources.prefabBuilder = Prefabs.Build;
             Resources.ResourcesRoot = Path.Combine(AppContext.BaseDirectory, "Resources");
