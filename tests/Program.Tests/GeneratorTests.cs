@@ -86,7 +86,7 @@ namespace Program.Tests
                 try
                 {
                     StartGame(server, "STLFile");
-                    // The hero's parts are given twelve seconds to show, then its parts are merged in Blender, whose start
+                    // The hero.s parts are given twelve seconds to show, then its STL is merged in Blender, whose start
                     // ends it on this machine (left on the queue for a later try); the queue goes on.
                     Assert.True(PlayerTests.Steps(() => server.Gateway.Queued("stl-queue").SequenceEqual(new[] { hero })));
                 }
