@@ -22,7 +22,7 @@ namespace Player
         public static readonly Dictionary<string, string[]> Roots = new Dictionary<string, string[]>
         {
             // SocialManager wakes last: its Awake starts the connection manager, which at once waits on LoginManager.Instance.
-            [Splash] = new[] { "ReferenceManagerSplash", "PerfManager", "LoginManager", "HandleSocialEvents", "PopupManager", "MakerAssets",
+            [Splash] = new[] { "ReferenceManagerSplash", "PerfManager", "LoginManager", "PopupManager", "MakerAssets",
                 "UserSettings", "MeshManager", "NotificationsManager", "NewsManager", "Competition", "AnalyticsManager",
                 "ChallengeManager", "Onboarding", "TODOList", "HelpManager", "MECharacterManager", "GenericEventHandler",
                 "OperationCancelController", "MeshImporter", "PrinterManager", "FirebaseManager", "CameraFader", "SampleWebView", "LevelUpStinger",
@@ -64,6 +64,8 @@ namespace Player
             ["MazeMaker.ghost"] = new[] { "Animator", "MECharacter" },
             ["GameKit.avatar"] = new[] { "Animator", "MazeAvatar", "Hero", "SkinnedMeshRenderer" },
             ["SocialManager.versionLabel"] = new[] { "BoxCollider" },
+            // The manager's own replies (AppGetMECharacters, AddMesh from MakerAssets) come to its object: the reply handler stands beside it.
+            ["SocialManager"] = new[] { "HandleSocialEvents" },
             ["PopupManager.popupInfoPrefab"] = new[] { "SimplePopup" },
             ["PopupManager.popupGetStlPrefab"] = new[] { "TextInputPopup" },
             ["PopupManager.loadingIndicatorPrefab"] = new[] { "LoadingIndicator", "UIPanel" },
@@ -244,7 +246,7 @@ namespace Player
             "PopupSyncUser.loadingPanel", "PopupSyncUser.doYouHaveAccountPanel", "PopupSyncUser.loginToUserPanel", "PopupSyncUser.loginToUAEPanel",
             "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
             "PopupSyncUser.enterPasswordPanel", "PopupSyncUser.enterPasswordLoadingIndicator", "PopupSyncUser.enterPasswordError",
-            "PrinterManager.phoneConnectionPopup",
+            "PrinterManager.phoneConnectionPopup", "GameMaker.gameBrowserPanel",
             // A key entry popup's checking indicator and its error show once a key is sent, and refused.
             "TextInputPopup.licenseLoadingIndicator", "TextInputPopup.licenseError",
         };
@@ -272,7 +274,7 @@ namespace Player
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
             "GameMaker.activeGame", "GameMaker.pausedGame", "PopupManager.currentTextPopup", "LoginManager.popupCreateStudent", "UserSettings.popupPassword",
-            "World.modifyTerrain", "DesignManager._designBrowserPrefab", "PrinterManager.currentPrinterButton" };
+            "World.modifyTerrain", "DesignManager._designBrowserPrefab", "PrinterManager.currentPrinterButton", "GenericEventHandler.visiblePanel" };
 
         /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
         public const int GalleryTiles = 12;
@@ -874,6 +876,8 @@ namespace Player
             // The competition's finish panel asks for the entry's details.
             if (c is DesignManager) ((DesignManager)c).competitionFinishPanel.panelType = PanelType.competition;
             if (c is GameBrowser) ((GameBrowser)c).gameScroller.challengeType = Challenge.ChallengeType.none;
+            // The game browser's list stands under the maps browser's root, hidden until a game is chosen.
+            if (c is GameBrowser) ((GameBrowser)c).gameScroller.transform.SetParent(UnityEngine.Object.FindObjectOfType<GameMaker>(true).gameBrowserPanel.transform, false);
             // The game browser's rows, each a game's tile.
             if (c is GameBrowser)
                 for (int i = 0; i < 4 && ((GameBrowser)c).gameScroller.wrapContent.transform.childCount < 4; i++)
