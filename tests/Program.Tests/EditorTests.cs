@@ -886,10 +886,20 @@ namespace Program.Tests
                 Drag(control(ShapeUIType.ScaleIcon), control(ShapeUIType.ScaleIcon) + new Vector3(5, 5, 0));
                 Assert.True(Longest(cube) > 12);
                 Vector3 scaled = size();
+                // Ctrl+Z takes the resize back, Ctrl+Y makes it again (and so for the rotation below).
+                Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(10f, Longest(cube), 1);
+                Press(KeyCode.Y, KeyCode.LeftControl);
+                Assert.Equal(scaled, size());
                 Drag(control(ShapeUIType.ShearIcon), control(ShapeUIType.ShearIcon) + new Vector3(5, 0, 0));
                 Assert.NotEqual(scaled.x, size().x, 1);
                 Drag(control(ShapeUIType.RotateIcon), control(ShapeUIType.RotateIcon) + new Vector3(0, 10, 0));
                 Assert.InRange(Mathf.Abs(Mathf.DeltaAngle(0, cube.transform.eulerAngles.z)), 10f, 90f);
+                Quaternion turned = cube.transform.rotation;
+                Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(0f, Mathf.DeltaAngle(0, cube.transform.eulerAngles.z), 1);
+                Press(KeyCode.Y, KeyCode.LeftControl);
+                Assert.Equal(0f, Quaternion.Angle(turned, cube.transform.rotation), 1);
 
                 // Extrude deepens the shape along the view's depth: the view is first turned (a drag on the background,
                 // which leaves the selection) until that depth lies across the screen, then the cube is clicked again.
