@@ -530,7 +530,8 @@ public class RuntimeEditor : MonoBehaviour
     }
 
     /// <summary>
-    /// Centres a drawn mesh and shrinks it to a unit size (its largest side 1), with texture
+    /// Centres a drawn mesh and shrinks it to the size of a drawing on the canvas (its largest side 20, the span
+    /// that the SVG import lays its drawings out across, MakerAssets.cs:2008), with texture
     /// coordinates from its place in its bounds. Answers the bounds it had before.
     /// </summary>
     public static Bounds UVGeneratingAndMeshShrink(ref Vector3[] vertices, ref Vector2[] uv, bool extruded, bool updateBounds)
@@ -548,7 +549,7 @@ public class RuntimeEditor : MonoBehaviour
         Bounds bounds = new Bounds((min + max) * 0.5f, max - min);
         Vector3 size = bounds.size;
         float largest = Mathf.Max(size.x, size.y);
-        float scale = largest > 0f ? 1f / largest : 1f;
+        float scale = largest > 0f ? 20f / largest : 1f;
         if (uv == null || uv.Length != vertices.Length)
         {
             uv = new Vector2[vertices.Length];

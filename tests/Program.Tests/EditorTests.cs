@@ -365,8 +365,9 @@ namespace Program.Tests
                 ViewShape shape = editor.shapeCanvas.shapesDict.Values.Single().GetComponent<ViewShape>();
                 Assert.Equal(drawn.uniqueID, shape.dataModelShape.modelBase.meshUID);
                 Assert.True(MeshManager.Instance.GetMeshData(drawn.uniqueID).isInDrawer);
-                // The drawn 4 x 2 outline, filled and given depth, keeps its proportions.
+                // The drawn 4 x 2 outline, filled and given depth, keeps its proportions, as large as a drawing on the canvas.
                 Bounds size = shape.GetComponent<MeshFilter>().sharedMesh.bounds;
+                Assert.Equal(20f, size.size.x, 2);
                 Assert.Equal(2f, size.size.x / size.size.y, 2);
                 Assert.Equal(size.size.x, size.size.z, 2);
             }
