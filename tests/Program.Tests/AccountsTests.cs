@@ -100,8 +100,6 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                // Long waits step a thirtieth of a second a frame: the connection test runs every few seconds.
-                Func<Func<bool>, bool> wait = condition => { for (int i = 0; i < 3000 && !condition(); i++) { Engine.Step(1f / 30); Thread.Sleep(5); } return condition(); };
                 // The account, made online on this machine by the new-user flow: its hero, its name and a password at the checkpoint.
                 Engine.Reset();
                 Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "accounts-" + Guid.NewGuid().ToString("N"));
@@ -124,20 +122,12 @@ namespace Program.Tests
 
                 // The server out of reach (this machine's hosts send its address nowhere): a new user is made offline.
                 Engine.Hosts["127.0.0.1"] = "http://127.0.0.1:9";
-                Assert.True(wait(() => !sm.m_bIsConnectedToInternet));
-                PlayerTests.MakeHeroAndReachTheUsernamePanel(login);
-                login.newUsernameInput[login.visibleIdx].value = "OfflineSyncer";
-                login.SubmitNewUsername();
-                Assert.True(RunUntil(() => login.offlineAddPasswordPanel.activeSelf));
-                login.offlineAddPasswordInput[login.visibleIdx].value = "offline-secret";
-                login.SubmitOfflinePassword();
-                Assert.True(RunUntil(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
-                login.WelcomeNextButtonPressed();
-                Assert.True(RunUntil(() => sm.m_bIsLoggedIn && !login.inLoginProcess && sm.m_nUserID < 0));
+                Assert.True(PlayerTests.Steps(() => !sm.m_bIsConnectedToInternet, 3000)); // the connection test runs every few seconds
+                PlayerTests.NewUserOffline(login, "OfflineSyncer");
 
                 // The server back: the settings' sync button; the user has an account, and gives its name and password.
                 Engine.Hosts.Remove("127.0.0.1");
-                Assert.True(wait(() => sm.connectionAvailable));
+                Assert.True(PlayerTests.Steps(() => sm.connectionAvailable, 3000));
                 UserSettings.Instance.SyncButtonPressed();
                 var popup = PopupManager.Instance.currentSyncUserPopup;
                 Assert.True(RunUntil(() => !popup.loadingPanel.activeSelf && popup.doYouHaveAccountPanel.activeSelf));

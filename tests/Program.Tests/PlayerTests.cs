@@ -226,6 +226,20 @@ namespace Program.Tests
             }
         }
 
+        // A new user made with the server out of reach: hero, name, the offline password, welcome's next; logged in offline.
+        internal static void NewUserOffline(LoginManager login, string name)
+        {
+            MakeHeroAndReachTheUsernamePanel(login);
+            login.newUsernameInput[login.visibleIdx].value = name;
+            login.SubmitNewUsername();
+            Assert.True(login.offlineAddPasswordPanel.activeSelf);
+            login.offlineAddPasswordInput[login.visibleIdx].value = "offline-secret";
+            login.SubmitOfflinePassword();
+            Assert.True(Steps(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
+            login.WelcomeNextButtonPressed();
+            Assert.True(Steps(() => SocialManager.Instance.m_bIsLoggedIn && !login.inLoginProcess && SocialManager.Instance.m_nUserID < 0));
+        }
+
         [Fact]
         public void NewUserWithTheServerDownEndsLoggedInOfflineAndIsSyncedWhenItIsBack()
         {
@@ -240,16 +254,7 @@ namespace Program.Tests
             var sm = SocialManager.Instance;
             Assert.False(sm.m_bIsConnectedToInternet);
 
-            MakeHeroAndReachTheUsernamePanel(login);
-            login.newUsernameInput[login.visibleIdx].value = "OfflineHero";
-            login.SubmitNewUsername();
-            Assert.True(login.offlineAddPasswordPanel.activeSelf);
-            login.offlineAddPasswordInput[login.visibleIdx].value = "offline-secret";
-            login.SubmitOfflinePassword();
-            Assert.True(Steps(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
-            login.WelcomeNextButtonPressed();
-
-            Assert.True(Steps(() => sm.m_bIsLoggedIn && !login.inLoginProcess));
+            NewUserOffline(login, "OfflineHero");
             Assert.Equal("OfflineHero", sm.m_sUsername);
             Assert.True(sm.m_nUserID < 0);
             Assert.NotNull(sm.localUserInfo);
