@@ -422,7 +422,7 @@ public partial class HandleSocialEvents : MonoBehaviour
     {
         Debug.Log("[" + Time.realtimeSinceStartup + "] start ParseOwnedDesigns");
         _parsingOwnedDesigns = true;
-        if (_ownedDesignsThread != null)
+        if (_ownedDesignsThread != null && _ownedDesignsThread.IsAlive)
         {
             _ownedDesignsThread.Abort();
         }

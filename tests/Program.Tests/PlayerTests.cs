@@ -131,6 +131,10 @@ namespace Program.Tests
                 login.passwordStep1Input[login.visibleIdx].value = "changed-secret";
                 login.OnLoginButtonPressed();
                 Assert.True(Steps(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+                // This third login of the session loads the user's designs from the server as the first did, then the
+                // login screen's close runs to its end (the top bar).
+                Assert.True(Steps(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns && HomeMenu.Instance.topBar.activeSelf));
+                Assert.Contains(DesignManager.Instance.ownedDesigns.Values, d => d.designType == EnuDesignType.Hero);
             }
         }
 
