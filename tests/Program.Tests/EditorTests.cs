@@ -639,6 +639,10 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
+                // A shape destroyed by the delete, the undo and the redo logs no exception (its OnDestroy reads its mesh filter).
+                var failures = new System.Collections.Generic.List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text); };
+                Application.logMessageReceived += log;
                 editor.DeleteShape();
                 for (int i = 0; i < 5; i++) Engine.Step(0.02f);
                 Assert.Single(editor.shapeCanvas.shapesDict);
@@ -648,6 +652,8 @@ namespace Program.Tests
                 editor.Redo();
                 for (int i = 0; i < 5; i++) Engine.Step(0.02f);
                 Assert.Single(editor.shapeCanvas.shapesDict);
+                Application.logMessageReceived -= log;
+                Assert.Empty(failures);
 
                 editor.DeselectAllShapes();
                 editor.SelectOrDeselectShape(cylinder, false, false, true);

@@ -66,7 +66,7 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         bool enabledValue = true;
-        internal bool awoken, onEnableCalled, started;
+        internal bool awoken, onEnableCalled, started, destroying;
 
         public bool enabled
         {
@@ -105,7 +105,8 @@ namespace UnityEngine
 
         internal void OnDestroying(bool wasActive)
         {
-            if (destroyed) return;
+            if (destroyed || destroying) return;
+            destroying = true;
             if (onEnableCalled) CallDisable();
             var mb = this as MonoBehaviour;
             if (mb != null) mb.StopAllCoroutines();

@@ -198,17 +198,24 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
+            OnDestroying();
             foreach (Transform child in transform.Children().ToArray()) child.gameObject.DestroyNow();
+            foreach (var c in components.ToArray().Reverse()) c.DestroyNow();
+            var p = transform.parent;
+            if (p != null) p.RemoveChild(transform);
+            base.DestroyNow();
+        }
+
+        // As in the engine, every OnDestroy of the object and its children runs before any of their components goes.
+        void OnDestroying()
+        {
+            foreach (Transform child in transform.Children().ToArray()) child.gameObject.OnDestroying();
             bool wasActive = activeInHierarchy;
             foreach (var c in components.ToArray().Reverse())
             {
                 var b = c as Behaviour;
                 if (b != null) b.OnDestroying(wasActive);
-                c.DestroyNow();
             }
-            var p = transform.parent;
-            if (p != null) p.RemoveChild(transform);
-            base.DestroyNow();
         }
     }
 
