@@ -30,9 +30,11 @@ namespace Player
             ["Maker3DStart"] = new[] { "ReferenceManagerStart", "DesignManager", "SelectedGalleryItem", "Search", "GameMaker", "GameBrowser", "ChallengeBrowser",
                 "IsoWorld", "HomeMenu", "TemplateBrowser", "ScreenShot", "GetSnapShot", "ColourQuantizer", "DesktopInputManager", "ShapeCapture", "ShapeExplorer",
                 "ShapePanelManager", "VoxelPanelManager", "MaskedMakers", "MazeMaker", "GameKit" },
-            ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "DimensionsManager", "CameraCubeController",
+            // The precision tool's panels subscribe to the unit system's change (PrecisePositionUI.InitPrecisionUI) before
+            // DimensionsManager's Start first changes it (DimensionsManager.cs:59).
+            ["Maker3DEditor"] = new[] { "ReferenceManagerEditor", "ShapeManager", "ShapeEditor", "PrecisionToolUIManager", "DimensionsManager", "CameraCubeController",
                 "HeroEditor", "Controller", "ProductCreator",
-                "TextPanelState", "PrecisionToolUIManager", "WarningManager", "HighlightManager", "GearsManager", "ReplayManager", "Colours", "PopulateAssets", "CompleteStepsHandler", "World" },
+                "TextPanelState", "WarningManager", "HighlightManager", "GearsManager", "ReplayManager", "Colours", "PopulateAssets", "CompleteStepsHandler", "World" },
             // The avatar designer's asset scenes, one a body type: the customization that the designer finds by name.
             ["UMAAssetsMale"] = new[] { "UMACustomization" },
             ["UMAAssetsFemale"] = new[] { "UMACustomization" },
@@ -78,6 +80,9 @@ namespace Player
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },
             ["AvatarMovement"] = new[] { "AI.NavMeshAgent", "Animator" },
             ["LoginManager.makersLogoTweener"] = new[] { "MeshRenderer" },
+            // The login screen's log-in and create buttons: NGUI buttons (a sprite on a collider); the create button's tooltip shows when creating is locked.
+            ["LoginManager.loginButton"] = new[] { "UISprite", "UIButton", "UIButtonScale", "BoxCollider" },
+            ["LoginManager.createNewButton"] = new[] { "UISprite", "UIButton", "UIButtonScale", "Tooltip", "BoxCollider" },
             // The voxel module's volume, which the World's ModifyTerrain edits.
             ["ReferenceManagerEditor.voxelObject"] = new[] { "PicaVoxel.Volume" },
             // A hero is animated, and its model is a child with a skinned renderer (Hero.Clear renames it "Base") and a collider.
@@ -347,6 +352,17 @@ namespace Player
                 {
                     login.makersLogoTweener.to = Color.clear;
                     login.makersLogoTweener.enabled = false;
+                }
+                // Its buttons press its handlers: they stand in the login screen camera's view, the log-in button below its
+                // middle, the create button above it, drawn over the scene behind them; the tooltip is off until creating is
+                // locked (SocialManager.2.cs:398).
+                foreach (var button in login.loginButton.Concat(login.createNewButton))
+                {
+                    bool create = Array.IndexOf(login.createNewButton, button) >= 0;
+                    EventDelegate.Add(button.GetComponent<UIButton>().onClick, create ? login.CreateNewButtonPressed : login.LoginButtonPressed);
+                    button.transform.localPosition = new Vector3(0, create ? 1 : -1, 10);
+                    button.GetComponent<UISprite>().depth = 1;
+                    if (create) button.GetComponent<Tooltip>().enabled = false;
                 }
             }
             // The hero editor's palette: ten hair colours, one a preset button ("Preset (n)", its tick hidden), and
@@ -932,6 +948,8 @@ namespace Player
                 // The password popups: one adds a first password, the other changes it.
                 settings.popupAddPasswordPrefab.GetComponent<PopupUserPassword>().popupType = PopupUserPassword.PopupType.NEW;
                 settings.popupChangePasswordPrefab.GetComponent<PopupUserPassword>().popupType = PopupUserPassword.PopupType.CHANGE;
+                // The units toggle starts on metric; the game turns it off for imperial units (DimensionsManager.SetMeasurementLabel).
+                settings.measurementSystemToggle.startsActive = true;
             }
             // The promise popup reads its welcome aloud: its audio button is a button that reads the message.
             if (popups != null && popups.popupPromisePrefab.GetComponent<PromisePopup>() == null)
@@ -946,6 +964,10 @@ namespace Player
             var challenges = c as ChallengeManager;
             // No challenge map is loaded when the scene starts.
             if (challenges != null) challenges.currentLoadedChallenges = ChallengeManager.ChallengeLocation.navigationMap;
+            // The pro training room's tags button: "close" while all its tags show, "more" while one row does (ChallengeManager.cs:582/595).
+            if (challenges != null && challenges.advancedTagsFlow.moreButton.myStates.Length == 0)
+                challenges.advancedTagsFlow.moreButton.myStates = new[] { "close", "more" }.Select(id => new MEButton.ButtonState {
+                    id = id, iconSpriteName = "", labelKey = "", enable = new GameObject[0], disable = new GameObject[0] }).ToArray();
             // The checkpoint's inputs stand under their panels: hiding a panel takes the focus from its input.
             if (challenges != null)
                 foreach (var (inputs, panel) in new[] { (challenges.checkpointPasswordInput, challenges.checkpointPassword), (challenges.checkpointPasswordInput2, challenges.checkpointPassword),

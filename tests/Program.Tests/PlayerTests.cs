@@ -318,9 +318,18 @@ namespace Program.Tests
                 Assert.Contains("CreateAccountWithUsername", server.Gateway.Received);
                 int created = sm.m_nUserID;
 
-                // The settings' log-out button, then the login screen's name and (no) password.
-                login.LogOut();
-                Assert.True(Steps(() => !sm.m_bIsLoggedIn && sm.m_nUserID == 0 && !sm.m_bLoggingInOutInProgress && login.inLoginProcess));
+                // The settings' log-out button, then the login screen's name and (no) password. Leaving the logged-in
+                // screens logs no error (such as a state that one of their buttons lacks).
+                var errors = new System.Collections.Generic.List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Error) lock (errors) errors.Add(text); };
+                Application.logMessageReceived += log;
+                try
+                {
+                    login.LogOut();
+                    Assert.True(Steps(() => !sm.m_bIsLoggedIn && sm.m_nUserID == 0 && !sm.m_bLoggingInOutInProgress && login.inLoginProcess));
+                }
+                finally { Application.logMessageReceived -= log; }
+                Assert.Empty(errors);
                 login.existingUsernameInputStep1[login.visibleIdx].value = "PlayerTester";
                 login.passwordStep1Input[login.visibleIdx].value = "";
                 login.OnLoginButtonPressed();

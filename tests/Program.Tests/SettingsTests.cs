@@ -45,10 +45,16 @@ namespace Program.Tests
                 Assert.True(sm.forcedOfflineMode);
                 Assert.False(sm.m_bIsConnectedToInternet);
 
-                GamesTests.StartScenes(server, root);
+                // The next start reads the units back as the editor's scene starts: the precision tool listens for them first.
+                var failures = new List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
+                Application.logMessageReceived += log;
+                try { GamesTests.StartScenes(server, root); Frames(5); }
+                finally { Application.logMessageReceived -= log; }
                 us = UserSettings.Instance;
-                Frames(5);
+                Assert.DoesNotContain(failures, f => f.Contains("DimensionsManager"));
                 Assert.True(DimensionsManager.Instance.UsingImperialSystem);
+                Assert.False(us.measurementSystemToggle.value);
                 Assert.True(us.tooltipsToggle.value);
                 Assert.False(us.soundToggle.value);
             }
@@ -202,6 +208,8 @@ namespace Program.Tests
                 string output = player.StandardOutput.ReadToEndAsync().Result + player.StandardError.ReadToEnd();
                 Assert.True(player.WaitForExit(120000));
                 Assert.Contains("Let's run some tests", output);
+                // The recording's press on the login button opened the login panel.
+                Assert.Contains("Analytics: User:Login:PressLogin", output);
             }
             // The game's UI tests end in the "done" file: the recording shipped in the game's data ran to its last step.
             string done = File.ReadAllText(Path.Combine(root, "done"));
