@@ -531,18 +531,28 @@ namespace Player
                             return group;
                         }).ToArray();
             }
-            // The precision tool's side panels for position and rotation, hidden until their tool opens.
+            // The precision tool's tab buttons (size, position, rotation; one selected at a time) and its side panels for
+            // position and rotation, each its own anchor: hidden, with its inputs, until its tool opens.
             var precision = c as PrecisionToolUIManager;
             if (precision != null)
-                foreach (var panel in new[] { PrecisionUIType.Position, PrecisionUIType.Rotation })
+            {
+                var tabs = Child(precision.gameObject, "tabs");
+                foreach (PrecisionUIType panel in Enum.GetValues(typeof(PrecisionUIType)))
                 {
+                    var tab = Child(tabs, panel + " tab").AddComponent<UIButtonSelectable>();
+                    tab.selectableButtonRoot = tabs.transform;
+                    Engine.FillSerializedFields(tab, 1);
+                    precision.tabButtonDict[panel] = tab;
+                    if (panel == PrecisionUIType.Dimension) continue;
                     var go = new GameObject(panel + " panel");
                     go.transform.SetParent(precision.transform, false);
                     go.SetActive(false);
                     var ui = (PrecisionToolUIBase)go.AddComponent(TypeOf(panel == PrecisionUIType.Position ? "PrecisePositionUI" : "PreciseRotationUI"));
+                    ui.anchorRoot = go;
                     Engine.FillSerializedFields(ui, 2);
                     precision.precisionSideUIDict[panel] = ui;
                 }
+            }
             var dimensions = c as DimensionsManager;
             if (dimensions != null)
             {
@@ -582,19 +592,20 @@ namespace Player
             var editor = c as ShapeManager;
             if (editor != null)
             {
-                // The four shape controls and the bend centre are made when first shown; the menu's icons are in the scene.
-                // Each control is a collider on the layer that the editor's press ray meets (the made ones take it from
-                // the canvas they stand on); the menu's icons stand around the selection (SelectionIconPlace).
+                // The four shape controls and the bend centre are made when first shown; the menu's icons are in the scene,
+                // each named as the editor's click handler knows it (DesktopInputManager.cs:1640-1800; boolean, duplicate,
+                // bend and capture have no ShapeUIType; the boolean icon's side panel picks subtract or intersect). Each
+                // control is a collider on the layer that the editor's press ray meets, with the controls' tag (the made ones
+                // take both as they are made); the menu's icons stand around the selection (SelectionIconPlace).
                 int controls = LayerMask.NameToLayer("ManipulationControls"), placed = 0;
                 editor.panelManipulationControl.layer = controls;
                 var menu = new GameObject("menu icons");
                 menu.transform.SetParent(editor.transform, false);
-                foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType)))
+                foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType))) editor.cachedShapeUIs[type] = null;
+                foreach (var name in new[] { "DeleteIcon", "FlipIcon", "GroupIcon", "MenuBooleanIcon", "DuplicateIcon", "RaiseIcon",
+                    "SnappingIcon", "BendIcon", "CaptureIcon", "ShearIcon", "ExtrudeIcon" })
                 {
-                    editor.cachedShapeUIs[type] = null;
-                    if (type == ShapeUIType.None || type == ShapeUIType.MoveIcon || type == ShapeUIType.RotateIcon || type == ShapeUIType.ScaleIcon
-                        || type == ShapeUIType.MenuIcon || type == ShapeUIType.BendCenterIcon) continue;
-                    var icon = new GameObject(type.ToString());
+                    var icon = new GameObject(name);
                     icon.transform.SetParent(menu.transform, false);
                     foreach (var part in new[] { "Background", "Icon" })
                     {
@@ -604,12 +615,13 @@ namespace Player
                     }
                     Engine.FillSerializedFields(icon.AddComponent<UIButtonSelectable>(), 1);
                     icon.layer = controls;
+                    icon.tag = "ManipulationControls";
                     icon.AddComponent<BoxCollider>().size = ControlSize;
                     // Shear on the lower edge, extrude on the left one, the other icons in a row above the menu icon.
                     var place = icon.AddComponent<SelectionIconPlace>();
-                    (place.from, place.to, place.along) = type == ShapeUIType.ShearIcon ? (ShapeUIType.MoveIcon, ShapeUIType.RotateIcon, 0.5f)
-                        : type == ShapeUIType.ExtrudeIcon ? (ShapeUIType.MenuIcon, ShapeUIType.MoveIcon, 0.5f) : (ShapeUIType.MenuIcon, ShapeUIType.MoveIcon, -0.4f * ++placed);
-                    editor.cachedShapeUIs[type] = icon;
+                    (place.from, place.to, place.along) = name == "ShearIcon" ? (ShapeUIType.MoveIcon, ShapeUIType.RotateIcon, 0.5f)
+                        : name == "ExtrudeIcon" ? (ShapeUIType.MenuIcon, ShapeUIType.MoveIcon, 0.5f) : (ShapeUIType.MenuIcon, ShapeUIType.MoveIcon, -0.4f * ++placed);
+                    if (Enum.TryParse(name, out ShapeUIType type)) editor.cachedShapeUIs[type] = icon;
                 }
                 // The shape controls' prefabs (a blank icon each, kept out of the scene): the parts that the editor finds on them.
                 var prefabs = new GameObject("shape UI prefabs");

@@ -913,6 +913,86 @@ namespace Program.Tests
             }
         }
 
+        // A click on one of the menu's icons beside the selection, where the scene places it, a while after the last click.
+        static void ClickIcon(string name)
+        {
+            for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+            Click(ShapeManager.Instance.transform.Find("menu icons/" + name).position);
+        }
+
+        [Fact]
+        public void MenuIconsClickedEnterBooleanModeDuplicateTheSelectionAndOpenTheBendPanel()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.NewUserWithHero(server);
+                ShapeManager editor = EditorWithTwoShapes(null, out GameObject cube, out GameObject cylinder);
+                ClickIcon("MenuBooleanIcon");
+                Assert.True(editor.IsSpecialModeOpen(SpecialModeUIType.Boolean));
+                Assert.Equal(ModifierType.BooleanSubtract, editor.booleanMode);
+                UICamera.Notify(BooleanPanelPart("_cancelBtn"), "OnClick", null);
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.Equal(ModifierType.None, editor.booleanMode);
+
+                ClickIcon("DuplicateIcon");
+                Assert.Equal(3, editor.shapeCanvas.shapesDict.Count);
+                Assert.Equal(2, editor.shapeCanvas.shapesDict.Values.Count(g => g.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID == "cube"));
+                ClickIcon("BendIcon");
+                Assert.True(ReferenceManagerStart.Instance.bendShapePanel.activeSelf);
+            }
+        }
+
+        [Fact]
+        public void ScaleControlTappedOpensThePreciseSizeToolWhereATypedHeightSizesTheShapeAndATapOnShearAsksForADrag()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.NewUserWithHero(server);
+                ShapeManager editor = EditorWithTwoShapes(null, out GameObject cube, out GameObject cylinder);
+                Func<ShapeUIType, Vector3> control = type => editor.cachedShapeUIs[type].transform.position;
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f); // a while after the click on the cube: no double click
+                Click(control(ShapeUIType.ShearIcon));
+                Assert.True(editor.messagePanel.activeSelf);
+                Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("EditorScreenDragNotTap"), editor.messageLabel.text);
+
+                // A height typed into its label (a tap gives it the focus, a tap elsewhere applies it).
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Click(control(ShapeUIType.ScaleIcon));
+                Assert.True(editor.IsPreciseScaleUIOn);
+                Assert.True(PrecisionToolUIManager.Instance.tabButtonDict[PrecisionUIType.Dimension].isSelected);
+                UIInput height = DimensionsManager.Instance.InSceneUIDictionary[InSceneUIType.Height].uiInput;
+                height.isSelected = true;
+                height.value = "30";
+                height.isSelected = false;
+                Assert.Equal(30, Longest(cube), 1);
+            }
+        }
+
+        [Fact]
+        public void MoveControlTappedOpensThePreciseMovePanelWhereATypedXMovesTheShape()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.NewUserWithHero(server);
+                ShapeManager editor = EditorWithTwoShapes(null, out GameObject cube, out GameObject cylinder);
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f); // a while after the click on the cube: no double click
+                Click(editor.cachedShapeUIs[ShapeUIType.MoveIcon].transform.position);
+                Assert.True(editor.IsPreciseMoveUIOn);
+                Assert.True(PrecisionToolUIManager.Instance.tabButtonDict[PrecisionUIType.Position].isSelected);
+                PrecisionToolUIBase panel = PrecisionToolUIManager.Instance.precisionSideUIDict[PrecisionUIType.Position];
+                Assert.True(panel.gameObject.activeInHierarchy);
+
+                Vector3 at = cube.transform.position;
+                UIInput x = panel.transform.Find("_inputX").GetComponent<UIInput>();
+                float shown = float.Parse(x.value.Split(' ')[0]);
+                x.isSelected = true;
+                x.value = "12";
+                x.Submit();
+                Assert.Equal(at.x + 12 - shown, cube.transform.position.x, 3);
+                Assert.Equal(at.y, cube.transform.position.y, 3);
+            }
+        }
+
         [Fact]
         public void SelectedShapeDraggedWithTheMouseMovesAndShowsItsDisplacementAndControlZTakesItBackControlYAgain()
         {
