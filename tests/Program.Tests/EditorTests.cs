@@ -534,6 +534,32 @@ namespace Program.Tests
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
                 Assert.Equal(meshUid, live().Single().dataModelShape.modelBase.meshUID);
                 Assert.False(selected.GetComponent<Renderer>().enabled);
+
+                // Beside it, a cube and one moved 5 mm up by the arrow key; in boolean mode a while, the panel's toggle
+                // picks intersect (its mouse release completes the change, which shows the overlap) and apply makes it.
+                GameObject lower = editor.AddAndSelectShape(new Vector3(40, 0, 0), "cube").gameObject;
+                editor.ActionComplete();
+                GameObject upper = editor.AddAndSelectShape(new Vector3(40, 0, 0), "cube").gameObject;
+                editor.ActionComplete();
+                for (int i = 0; i < 5; i++) Press(KeyCode.UpArrow);
+                Assert.Equal(5, upper.transform.position.y - lower.transform.position.y, 1);
+                editor.EnterBooleanMode();
+                editor.ActionComplete();
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                UICamera.Notify(BooleanPanelPart("_modeToggle"), "OnClick", null);
+                editor.ActionComplete();
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                UICamera.Notify(BooleanPanelPart("_applyBtn"), "OnClick", null);
+                for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+                Func<ViewShape[]> beside = () => live().Where(v => v.transform.position.x > 20).ToArray();
+                ViewShape overlap = beside().Single();
+                Vector3 size = overlap.GetComponent<MeshFilter>().sharedMesh.bounds.size;
+                Assert.Equal(new Vector3(10, 5, 10), new Vector3(Mathf.Round(size.x), Mathf.Round(size.y), Mathf.Round(size.z)));
+                Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(new[] { lower, upper }, beside().Select(v => v.gameObject).OrderBy(g => g.transform.position.y));
+                Press(KeyCode.Y, KeyCode.LeftControl);
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.Equal(overlap.dataModelShape.modelBase.meshUID, beside().Single().dataModelShape.modelBase.meshUID);
             }
         }
 
@@ -659,7 +685,7 @@ namespace Program.Tests
         }
 
         // A part of the boolean side panel (the special mode UI), by the name of its field.
-        static GameObject BooleanPanelPart(string name)
+        internal static GameObject BooleanPanelPart(string name)
         {
             return SpecialModeUIController.Instance.GetComponentInChildren<BooleanSidePanelUI>().transform.Find(name).gameObject;
         }
@@ -689,6 +715,7 @@ namespace Program.Tests
                 editor.EnterBooleanMode();
                 editor.ActionComplete();
                 UICamera.Notify(BooleanPanelPart("_modeToggle"), "OnClick", null);
+                editor.ActionComplete(); // the toggle's mouse release
                 Assert.Equal(ModifierType.Intersect, editor.booleanMode);
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
                 UICamera.Notify(BooleanPanelPart("_applyBtn"), "OnClick", null);

@@ -50,6 +50,64 @@ namespace Program.Tests
             }
         }
 
+        // Two cubes, the second 5 mm along and cut from the first from the boolean panel, then the result moved up by
+        // the arrow key; before each of the four steps, the step's number is handed to before.
+        static void CubeCutAndMoved(Action<int> before)
+        {
+            ShapeManager editor = ShapeManager.Instance;
+            before(1);
+            editor.AddAndSelectShape(new Vector3(0, 0, 0), "cube");
+            editor.ActionComplete();
+            before(2);
+            editor.AddAndSelectShape(new Vector3(5, 0, 0), "cube");
+            editor.ActionComplete();
+            before(3);
+            editor.EnterBooleanMode();
+            editor.ActionComplete();
+            for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+            UICamera.Notify(EditorTests.BooleanPanelPart("_applyBtn"), "OnClick", null);
+            for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+            before(4);
+            EditorTests.Press(KeyCode.UpArrow);
+        }
+
+        [Fact]
+        public void ADesignsBooleanStepIsPromptedInLearnModeAndTheStepsAfterItAreLearned()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                GamesTests.LogIn(server, "Cutter");
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                CubeCutAndMoved(step => { });
+                DesignInfo design = ShapeManager.Instance.GetDesign();
+                DesignManager.Instance.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && design.isSynced));
+
+                // The design's page, its learn button: the learner makes the author's steps, each once it is prompted.
+                var dm = DesignManager.Instance;
+                dm.ChangeGallery(dm.buttonMyDesigns);
+                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+                Assert.True(AccountsTests.RunUntil(() => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID)));
+                tiles.First(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID).gameObject.SendMessage("OnClick");
+                SelectedGalleryItem.Instance.OnLearn();
+                ReplayManager rm = ReplayManager.Instance;
+                var start = (ReplayerStartUIUnit)rm.ReplayerUIManager.replayerUIDictionary[ReplayerUIPage.StartUI];
+                Assert.True(AccountsTests.RunUntil(() => start.anchorRoot.gameObject.activeSelf && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapeCanvas.editCanvasSaveInfo != null));
+                start.startButton.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => rm.LearnModeInProgress()));
+                Assert.Equal(4, rm.TotalReplayerStep);
+                CubeCutAndMoved(step =>
+                {
+                    Assert.True(AccountsTests.RunUntil(() => rm.CurrentStep == step && !rm.IsShowingFeedback()));
+                    for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                    if (step == 3) Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("PromptBooleanSubtract"), rm.ReplayerUIManager.GetLearnUI().descriptionLabel.text);
+                });
+                Assert.True(AccountsTests.RunUntil(() => rm.ReplayerUIManager.GetFinishUI().completeUI.rootPanel.activeSelf));
+            }
+        }
+
         [Fact]
         public void LearnTimerCountsDownHoldsWhilePausedAndExpiresOnce()
         {

@@ -4,8 +4,7 @@ namespace DataModel
     {
         None = 0,
         Add,
-        Boolean,
-        BooleanEdit,
+        BooleanEdit = 3,
         UnBoolean,
         ChangeColour,
         Comment,
@@ -91,10 +90,12 @@ namespace DataModel
         // ReplayManager.HighlightHandle looks up ("Precision" + name + "Handle").
         Move = TransformShape,
         Rotate = rotateShapeKeepRig,
-        // A boolean is recorded as CreateBooleanMesh (its result first, then the shapes it took) and undone as mergeShapes.
+        // A boolean is recorded as CreateBooleanMesh (its result first, then the shapes it took), undone as mergeShapes
+        // and looked for by the replay as Boolean (2 is read as Boolean).
         mergeShapes = CreateBooleanMesh,
+        Boolean = CreateBooleanMesh,
         transformShape = TransformShape,
-        Scale = scaleShape,
-        Resize = scaleShape
+        Resize = scaleShape,
+        Scale = scaleShape
     }
 }
