@@ -369,8 +369,8 @@ namespace Player
                         button.AddComponent<UIButtonSelectable>();
                         Child(button, "Colour").AddComponent<UISprite>().color = Opaque(skin);
                     }
-                // The part list is its own wrap content: its rows are part buttons (each over its border), its other parts lie beside it.
-                var parts = hero.partScroller;
+                // The part and look lists are each their own wrap content: their rows are part buttons (each over its border), their other parts lie beside them.
+                foreach (var parts in new[] { hero.partScroller, hero.lookScroller })
                 if (parts.GetComponentInChildren<HeroPartButton>(true) == null)
                 {
                     UnityEngine.Object.DestroyImmediate(parts.wrapContent.gameObject);

@@ -320,8 +320,8 @@ public class DesignEditorState
 		long time,
 		string authorName)
 	{
-		// Maker mesh means a custom part; every other mesh type is recorded as a world part.
-		this.actionType = meshType == MeshType.MeshType_Maker ? UndoRedoType.UndoRedoType_SelectCustomPart : UndoRedoType.UndoRedoType_SelectWorldPart;
+		// A skin colour is undone as heroSkinColor; the other colour step, the hair colour, as heroHairColorActionType.
+		this.actionType = meshType == MeshType.Skin ? UndoRedoType.UndoRedoType_SelectCustomPart : UndoRedoType.UndoRedoType_SelectWorldPart;
 		this.modificationTime = time;
 		this.meshType = meshType;
 		this.singleColour = colour;

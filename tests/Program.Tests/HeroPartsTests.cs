@@ -73,6 +73,65 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void PartColourPartPickAndSkinColourAreUndoneWithControlZAndRedoneWithControlY()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // Two noses that a maker has uploaded; a new user, whose editor asks the server for a slot's parts once the game,
+                // started again, has logged the user back in.
+                GamesTests.StartScenes(server);
+                HeroTests.UploadParts(server, GamesTests.LogIn(server, "NoseMaker"), ("nose-1", "Plain", MeshType.Nose), ("nose-2", "Round", MeshType.Nose));
+                GamesTests.NewUserWithHero(server, "Undoer");
+                string root = Application.dataRoot;
+                Engine.Reset();
+                Application.dataRoot = root;
+                Player.Program.Start(server.Address);
+                Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !LoginManager.Instance.inLoginProcess && DesignManager.Instance.GetUserHero() != null));
+                // The plain nose's palette (green) and two presets (green, and another), in the hex codes file that the editor's colour picker writes for a part.
+                System.IO.File.WriteAllText(MakerAssets.PATH_HEX_CODES + "nose_Plain_hex_codes", "00FF00\n00FF00,00FF00\n00FF00\n112233,112233\n112233\n");
+                HeroEditor editor = OpenHeroFromTheProfile();
+                Hero hero = ReferenceManagerSplash.Instance.editorHero;
+                editor.SlotSelected("Nose");
+                HeroPartButton Row(string uid) => editor.partScroller.GetComponentsInChildren<HeroPartButton>().Single(r => r.GetPartId == uid);
+                string Nose() => hero.noseTransform.GetComponentInChildren<HeroPart>()?.meshUid;
+                Assert.True(AccountsTests.RunUntil(() => editor.partScroller.GetComponentsInChildren<HeroPartButton>().Count(r => r.GetPartId.StartsWith("nose-")) == 2));
+                Row("nose-1").SelectPart();
+                Assert.True(AccountsTests.RunUntil(() => Nose() == "nose-1"));
+                Color green = new Color32(0, 255, 0, 255), preset = new Color32(0x11, 0x22, 0x33, 255);
+                Color NoseColour() => hero.noseTransform.GetComponentInChildren<HeroPart>().crep[0].targetColor;
+                void Control(KeyCode key) => EditorTests.Press(key, KeyCode.LeftControl);
+
+                // The part's second preset colour.
+                editor.SetColourPreset(editor.presetColourButtons[1].gameObject);
+                Assert.Equal(preset, NoseColour());
+                Control(KeyCode.Z);
+                Assert.Equal(green, NoseColour());
+                Control(KeyCode.Y);
+                Assert.Equal(preset, NoseColour());
+
+                // The other nose picked from its row.
+                Row("nose-2").SelectPart();
+                Assert.True(AccountsTests.RunUntil(() => Nose() == "nose-2"));
+                Control(KeyCode.Z);
+                Assert.True(AccountsTests.RunUntil(() => Nose() == "nose-1"));
+                Control(KeyCode.Y);
+                Assert.True(AccountsTests.RunUntil(() => Nose() == "nose-2"));
+
+                // A skin colour from its button; the hair colour stays.
+                editor.SlotSelected("Base");
+                Color before = hero.skinColour, hair = hero.hairColour;
+                UISprite skin = editor.skinButtonParent.GetChild(3).GetChild(0).GetComponent<UISprite>();
+                editor.SetSkinColourButtonPressed(skin);
+                Assert.Equal(skin.color, hero.skinColour);
+                Control(KeyCode.Z);
+                Assert.Equal(before, hero.skinColour);
+                Control(KeyCode.Y);
+                Assert.Equal(skin.color, hero.skinColour);
+                Assert.Equal(hair, hero.hairColour);
+            }
+        }
+
+        [Fact]
         public void LookWithTheUsersOwnPartKeepsACopyOfItAndIsWornAgain()
         {
             using (var server = new GameServer.Server().Start())

@@ -317,7 +317,7 @@ namespace Program.Tests
             }
         }
         [Fact]
-        public void ASavedLookGoesToTheServerAndIsWornAgain()
+        public void ASavedLookGoesToTheServerIsWornAgainFromTheLooksListAndDeletedThere()
         {
             using (var server = new GameServer.Server().Start())
             {
@@ -348,8 +348,20 @@ namespace Program.Tests
                 editor.SetColourPreset(editor.presetColourButtons[5].gameObject);
                 Assert.Equal(editor.hairColours[5], hero.hairColour);
                 Assert.NotEqual(editor.hairColours[2], hero.hairColour);
-                editor.SelectPartFromHeroEditor(MeshType.HeroLook, look.uniqueID);
+                // The looks tab lists it; its row wears it again.
+                editor.SlotSelected("Look");
+                HeroPartButton Row() => editor.lookScroller.GetComponentsInChildren<HeroPartButton>().SingleOrDefault(r => r.GetPartId == look.uniqueID);
+                Assert.True(AccountsTests.RunUntil(() => Row() != null));
+                Row().SelectPart();
                 Assert.True(AccountsTests.RunUntil(() => hero.hairColour == editor.hairColours[2]));
+
+                // Its delete button, then yes in the popup, deletes it, on the server too.
+                editor.ToggleDeleteOnHeroPartButtons();
+                Assert.True(Row().deletePanel.activeSelf);
+                Row().DeletePart();
+                PopupManager.Instance.CurrentPopup.buttonLeft.gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => Sent("DeleteMeshAndAssociatedDesign") == 1 && Row() == null));
+                Assert.DoesNotContain(look, editor.meshesBySlot[MeshType.HeroLook]);
             }
         }
     }

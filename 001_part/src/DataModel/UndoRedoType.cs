@@ -54,21 +54,16 @@ namespace DataModel
         bendShape,
         commentEvaluate,
         deleteGroup = 54,
-        heroHairColorActionType,
-        heroPartColorOrTextureSetting,
-        heroSkinColor,
-        importShape,
+        importShape = 58,
         itemAdd,
         itemDelete,
         magnetSnapRotation,
         multipleActionsDesignChange = 63,
-        multipleHeroOperations,
-        readComment,
+        readComment = 65,
         replaceShape,
         replaceShapeMeshVoxelEdit,
         rotateShapeKeepRig,
-        selectPart,
-        setArmor,
+        setArmor = 70,
         shapeAdjust,
         splitLabel = 73,
         textChange,
@@ -85,6 +80,14 @@ namespace DataModel
         shapeColourChange = ChangeColour,
         createShape = Add,
         KCAction_Comment = Comment,
+        // The hero editor records its steps under the first names and undoes and redoes them under the second
+        // (55 heroHairColorActionType, 56 heroPartColorOrTextureSetting, 57 heroSkinColor, 64 multipleHeroOperations
+        // and 69 selectPart are read as these aliases).
+        selectPart = UndoRedoType_ChangeHeroParts,
+        heroPartColorOrTextureSetting = UndoRedoType_ChangeHeroMaterial,
+        heroSkinColor = UndoRedoType_SelectCustomPart,
+        heroHairColorActionType = UndoRedoType_SelectWorldPart,
+        multipleHeroOperations = UndoRedoType_ChangeAccessories,
         // A mouse drag records Move, Rotate or Resize; ShapeCanvas undoes and redoes the same steps as
         // transformShape, rotateShapeKeepRig and scaleShape. ToString picks one of the names of a value, as their
         // order falls: in this order it gives "Move", "Rotate" and "Scale", the names that
