@@ -203,8 +203,9 @@ namespace Player
             ["MeshImporter.meshImportCameraObject"] = new[] { "Camera", "CameraOrbit" },
             ["MeshImporter.modelCamera"] = new[] { "UIViewport" },
             ["MeshImporter.shadowCamera"] = new[] { "Blur" },
-            // Its licence error is a sprite that fades out.
+            // Its licence and URL errors are sprites that fade out.
             ["MeshImporter.licenseErrorObject"] = new[] { "UISprite", "TweenColor" },
+            ["MeshImporter.urlErrorObject"] = new[] { "UISprite", "TweenColor" },
             // The start scene's NGUI root: its widgets (the drawer's grids) sit under it.
             ["ReferenceManagerStart"] = new[] { "UIRoot" },
             // The printer list: its button prefab (a sprite button), its grid, its refresh button (a collider over a border, an
@@ -631,13 +632,16 @@ namespace Player
             // The drawer's draw button opens the shape drawer.
             var shapes = c as ShapePanelManager;
             if (shapes != null && shapes.drawButton != null) EventDelegate.Add(shapes.drawButton.onClick, () => shapes.OnDrawButtonClicked());
-            // Its clear button (under its shield) clears the design.
-            if (shapes != null && shapes.clearButtonShield != null && shapes.clearButtonShield.transform.parent == shapes.transform)
-            {
-                var clear = Child(shapes.gameObject, "ButtonClear");
-                Button(clear, EventManager.enuClickType.ClearAll);
-                shapes.clearButtonShield.transform.SetParent(clear.transform, false);
-            }
+            // Its clear, undo and redo buttons (each under its shield) clear the design and take a step back and forth.
+            if (shapes != null)
+                foreach (var (shield, name, click) in new[] { (shapes.clearButtonShield, "ButtonClear", EventManager.enuClickType.ClearAll),
+                    (shapes.undoButtonShield, "ButtonUndo", EventManager.enuClickType.Undo), (shapes.redoButtonShield, "ButtonRedo", EventManager.enuClickType.Redo) })
+                    if (shield != null && shield.transform.parent == shapes.transform)
+                    {
+                        var button = Child(shapes.gameObject, name);
+                        Button(button, click);
+                        shield.transform.SetParent(button.transform, false);
+                    }
             // The doodler: its painter's tube materials, and DoodlerIO on the doodler object over that painter.
             var editorRefs = c as ReferenceManagerEditor;
             if (editorRefs != null && editorRefs.doodlerPainter != null && editorRefs.doodlerObject != null)

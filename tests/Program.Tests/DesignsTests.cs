@@ -183,6 +183,13 @@ namespace Program.Tests
                 Assert.Empty(terrain._selectedPoints);
                 EditorTests.Press(KeyCode.Y, KeyCode.LeftControl);
                 Assert.Equal(both, terrain.CountBlocks());
+                // The undo and redo buttons (under their shields) do the same.
+                Assert.True(ShapePanelManager.Instance.redoButtonShield.activeSelf);
+                UICamera.Notify(ShapePanelManager.Instance.undoButtonShield.transform.parent.gameObject, "OnClick", null);
+                Assert.Equal(drawn, terrain.CountBlocks());
+                Assert.False(ShapePanelManager.Instance.redoButtonShield.activeSelf);
+                UICamera.Notify(ShapePanelManager.Instance.redoButtonShield.transform.parent.gameObject, "OnClick", null);
+                Assert.Equal(both, terrain.CountBlocks());
 
                 // The clear button takes every block away, as a step that undo can take back.
                 UICamera.Notify(ShapePanelManager.Instance.clearButtonShield.transform.parent.gameObject, "OnClick", null);

@@ -116,18 +116,21 @@ namespace Program.Tests
                     Assert.Equal(Path.GetFileNameWithoutExtension(name), importer.meshTitleInput.value);
                     Assert.Equal(3 * triangles, importer.CurrentObject.GetComponent<ViewShape>().meshForDisplay.triangles.Length);
 
-                    // Next through the stages, the user's own mesh; Next with the licence not ticked shows its error, which
-                    // fades after 3 s; the licence ticked, done.
+                    // Next through the stages; not the user's own mesh, Next with its URL empty shows the URL error, the user's
+                    // own, Next with the licence not ticked shows the licence error; each fades after 3 s; the licence ticked, done.
                     for (int stage = 1; stage < importer.tabButtons.Length; stage++) importer.NextButtonPressed();
                     Assert.True(importer.stagePanels[importer.tabButtons.Length - 1].activeSelf);
-                    importer.OnYesOrNoLicenseButtonPressed("yes");
-                    importer.NextButtonPressed();
-                    Assert.True(importer.licenseErrorObject.activeSelf);
-                    var fade = importer.licenseErrorObject.GetComponent<TweenColor>();
-                    Assert.False(fade.enabled);
-                    Assert.True(AccountsTests.RunUntil(() => fade.enabled));
-                    Assert.True(AccountsTests.RunUntil(() => !fade.enabled));
-                    Assert.True(importer.panel.activeSelf);
+                    foreach (var (answer, error) in new[] { ("no", importer.urlErrorObject), ("yes", importer.licenseErrorObject) })
+                    {
+                        importer.OnYesOrNoLicenseButtonPressed(answer);
+                        importer.NextButtonPressed();
+                        Assert.True(error.activeSelf);
+                        var fade = error.GetComponent<TweenColor>();
+                        Assert.False(fade.enabled);
+                        Assert.True(AccountsTests.RunUntil(() => fade.enabled));
+                        Assert.True(AccountsTests.RunUntil(() => !fade.enabled));
+                        Assert.True(importer.panel.activeSelf);
+                    }
                     importer.licenseToggle.value = true;
                     importer.NextButtonPressed();
                     Assert.True(AccountsTests.RunUntil(() => !importer.panel.activeSelf && server.Gateway.Received.Contains("AddMeshToDrawer")));
