@@ -87,18 +87,18 @@ namespace DataModel
         heroSkinColor = UndoRedoType_SelectCustomPart,
         heroHairColorActionType = UndoRedoType_SelectWorldPart,
         multipleHeroOperations = UndoRedoType_ChangeAccessories,
-        // A mouse drag records Move, Rotate or Resize; ShapeCanvas undoes and redoes the same steps as
-        // transformShape, rotateShapeKeepRig and scaleShape. ToString picks one of the names of a value, as their
-        // order falls: in this order it gives "Move", "Rotate" and "Scale", the names that
-        // ReplayManager.HighlightHandle looks up ("Precision" + name + "Handle").
-        Move = TransformShape,
-        Rotate = rotateShapeKeepRig,
         // A boolean is recorded as CreateBooleanMesh (its result first, then the shapes it took), undone as mergeShapes
         // and looked for by the replay as Boolean (2 is read as Boolean).
+        // A mouse drag records Move, Rotate or Resize; ShapeCanvas undoes and redoes the same steps as
+        // transformShape, rotateShapeKeepRig and scaleShape. ToString picks one of the names of a value, as the order of
+        // the whole list falls: in this order it gives "Move", "Rotate" and "Scale", the names that
+        // ReplayManager.HighlightHandle looks up ("Precision" + name + "Handle").
+        Move = TransformShape,
         mergeShapes = CreateBooleanMesh,
         Boolean = CreateBooleanMesh,
-        transformShape = TransformShape,
         Resize = scaleShape,
-        Scale = scaleShape
+        Scale = scaleShape,
+        Rotate = rotateShapeKeepRig,
+        transformShape = TransformShape
     }
 }
