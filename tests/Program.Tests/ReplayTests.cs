@@ -11,33 +11,39 @@ namespace Program.Tests
     /// </summary>
     public class ReplayTests
     {
+        // The author logs in, builds a design in the editor, leaves the editor (which saves the design, its steps with
+        // it) and opens the design's page from My designs (its tile's click).
+        static void DesignOpenedFromMyDesigns(GameServer.Server server, string author, Action build)
+        {
+            GamesTests.StartScenes(server);
+            GamesTests.LogIn(server, author);
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+            for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+            build();
+            for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+            DesignInfo design = ShapeManager.Instance.GetDesign();
+            DesignManager.Instance.LeaveEditor();
+            Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && design.isSynced));
+            var dm = DesignManager.Instance;
+            dm.ChangeGallery(dm.buttonMyDesigns);
+            var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+            Assert.True(AccountsTests.RunUntil(() => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID)));
+            tiles.First(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID).gameObject.SendMessage("OnClick");
+            Assert.Equal(design.globalUID, dm.selectedDesign.globalUID);
+        }
+
         [Fact]
         public void ADesignsReplayPlaysItsStepsInShowMode()
         {
             using (var server = new GameServer.Server().Start())
             {
-                GamesTests.StartScenes(server);
-                GamesTests.LogIn(server, "Author");
-                // The author builds two shapes in the editor.
-                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
-                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
-                ShapeManager editor = ShapeManager.Instance;
-                Assert.NotNull(editor.AddShape("", "cube", new Vector3(10, 0, 0)));
-                Assert.NotNull(editor.AddShape("", "cube", new Vector3(-10, 0, 0)));
-                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
-                DesignInfo design = editor.GetDesign();
-                // Leaving the editor saves the design, its steps with it.
-                DesignManager.Instance.LeaveEditor();
-                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && design.isSynced));
-
-                // The author opens the design's page from My designs (its tile's click); its replay button: the replayer
-                // rewinds the design and plays its steps to the end.
-                var dm = DesignManager.Instance;
-                dm.ChangeGallery(dm.buttonMyDesigns);
-                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
-                Assert.True(AccountsTests.RunUntil(() => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID)));
-                tiles.First(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID).gameObject.SendMessage("OnClick");
-                Assert.Equal(design.globalUID, dm.selectedDesign.globalUID);
+                // The author builds two shapes in the editor, and opens the design's page from My designs; its replay
+                // button: the replayer rewinds the design and plays its steps to the end.
+                DesignOpenedFromMyDesigns(server, "Author", () =>
+                {
+                    Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", new Vector3(10, 0, 0)));
+                    Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", new Vector3(-10, 0, 0)));
+                });
                 SelectedGalleryItem.Instance.OnReplay();
                 ReplayManager rm = ReplayManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => rm.setup));
@@ -76,21 +82,9 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                GamesTests.StartScenes(server);
-                GamesTests.LogIn(server, "Cutter");
-                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
-                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
-                CubeCutAndMoved(step => { });
-                DesignInfo design = ShapeManager.Instance.GetDesign();
-                DesignManager.Instance.LeaveEditor();
-                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && design.isSynced));
-
-                // The design's page, its learn button: the learner makes the author's steps, each once it is prompted.
-                var dm = DesignManager.Instance;
-                dm.ChangeGallery(dm.buttonMyDesigns);
-                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
-                Assert.True(AccountsTests.RunUntil(() => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID)));
-                tiles.First(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID).gameObject.SendMessage("OnClick");
+                // The author's design with a boolean step; its page's learn button: the learner makes the author's steps,
+                // each once it is prompted.
+                DesignOpenedFromMyDesigns(server, "Cutter", () => CubeCutAndMoved(step => { }));
                 SelectedGalleryItem.Instance.OnLearn();
                 ReplayManager rm = ReplayManager.Instance;
                 var start = (ReplayerStartUIUnit)rm.ReplayerUIManager.replayerUIDictionary[ReplayerUIPage.StartUI];
