@@ -148,8 +148,9 @@ namespace Program.Tests
             // B has made a maze before (the tutorial's end tells the server); at the next login the game door
             // opens B's maze list, which holds A's maze.
             NewUserAtGameBrowser(server);
+            int completions = Count(server, "AddUserCompletionByName"); // A's editor has told of its edited game
             SocialManager.Instance.AddUserCompletionByName("has_made_maze", "", HandleSocialEvents.Instance.gameObject);
-            Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserCompletionByName") == 1));
+            Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserCompletionByName") == completions + 1));
             AccountsTests.StartAgain(server);
             Assert.True(SocialManager.Instance.localUserInfo.hasMadeMaze);
             IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.game).EnterWhenHeroArrives();
