@@ -285,7 +285,8 @@ namespace Program.Tests
                 sm.AddMesh(uid, name, "", 0, "", "", false, true, false, false, false, true, type, "", mesh.DoSerializeBase(), null, null, null, false,
                     sm.m_nUserID, false, false, HandleSocialEvents.Instance.gameObject);
             }
-            Assert.True(AccountsTests.RunUntil(() => { lock (server.Gateway.Received) return server.Gateway.Received.Count(m => m == "AddMesh") >= parts.Length; }));
+            // The server holds each part (the game may send AddMesh for meshes of its own as well).
+            Assert.True(AccountsTests.RunUntil(() => { lock (server.Gateway) return parts.All(p => server.Gateway.File("meshes/" + p.uid + ".msh") != null); }));
         }
 
         [Fact]
