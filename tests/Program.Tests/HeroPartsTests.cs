@@ -82,11 +82,8 @@ namespace Program.Tests
                 GamesTests.StartScenes(server);
                 HeroTests.UploadParts(server, GamesTests.LogIn(server, "NoseMaker"), ("nose-1", "Plain", MeshType.Nose), ("nose-2", "Round", MeshType.Nose));
                 GamesTests.NewUserWithHero(server, "Undoer");
-                string root = Application.dataRoot;
-                Engine.Reset();
-                Application.dataRoot = root;
-                Player.Program.Start(server.Address);
-                Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !LoginManager.Instance.inLoginProcess && DesignManager.Instance.GetUserHero() != null));
+                AccountsTests.StartAgain(server);
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero() != null));
                 // The plain nose's palette (green) and two presets (green, and another), in the hex codes file that the editor's colour picker writes for a part.
                 System.IO.File.WriteAllText(MakerAssets.PATH_HEX_CODES + "nose_Plain_hex_codes", "00FF00\n00FF00,00FF00\n00FF00\n112233,112233\n112233\n");
                 HeroEditor editor = OpenHeroFromTheProfile();
