@@ -954,7 +954,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void MenuIconsClickedEnterBooleanModeDuplicateTheSelectionAndOpenTheBendPanel()
+        public void MenuIconsClickedEnterBooleanModeDuplicateTheSelectionAndOpenTheBendPanelAndControlZTakesTheCopyBackControlYAgain()
         {
             using (var server = new GameServer.Server().Start())
             {
@@ -972,6 +972,12 @@ namespace Program.Tests
                 Assert.Equal(2, editor.shapeCanvas.shapesDict.Values.Count(g => g.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID == "cube"));
                 ClickIcon("BendIcon");
                 Assert.True(ReferenceManagerStart.Instance.bendShapePanel.activeSelf);
+
+                // Ctrl+Z takes the copy away (a bend records no step), Ctrl+Y makes it again.
+                Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(new[] { "cube", "cylinder" }, editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID).OrderBy(m => m));
+                Press(KeyCode.Y, KeyCode.LeftControl);
+                Assert.Equal(2, editor.shapeCanvas.shapesDict.Values.Count(g => g.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID == "cube"));
             }
         }
 

@@ -66,12 +66,13 @@ namespace DataModel
         shapeAdjust,
         splitLabel = 73,
         textChange,
-        uiCopyShape,
         AddShape = Add,
         ADD_SHAPE = Add,
         Deleted = Delete,
         deleteshape = Delete,
+        // A duplicate is recorded as DuplicateShape, undone and redone as uiCopyShape (75 is read as uiCopyShape).
         DuplicateShape = Duplicate,
+        uiCopyShape = Duplicate,
         Flip = FlipShape,
         flipShape = FlipShape,
         CHANGE_COLOUR = ChangeColour,
@@ -93,12 +94,12 @@ namespace DataModel
         // transformShape, rotateShapeKeepRig and scaleShape. ToString picks one of the names of a value, as the order of
         // the whole list falls: in this order it gives "Move", "Rotate" and "Scale", the names that
         // ReplayManager.HighlightHandle looks up ("Precision" + name + "Handle").
-        Move = TransformShape,
         mergeShapes = CreateBooleanMesh,
         Boolean = CreateBooleanMesh,
         Resize = scaleShape,
         Scale = scaleShape,
         Rotate = rotateShapeKeepRig,
+        Move = TransformShape,
         transformShape = TransformShape
     }
 }
