@@ -211,9 +211,9 @@ public class ReplayManager : MonoBehaviour {
         foreach(ShapeLink key in shapeLinks) {
             GameObject replayShape = display.canv.GetShapeById(key.replayShapeId);
             GameObject userShape = ShapeManager.Instance.shapeCanvas.GetShapeById(key.userShapeId);
-            // Only the first stale link is removed per call. For Add steps a missing learner shape
+            // Only the first stale link is removed per call. For Add and Boolean steps a missing learner shape
             // also makes the link stale.
-            if(replayShape == null || (CurrentReplayerState.actionType == UndoRedoType.Add && userShape == null)) {
+            if(replayShape == null || ((CurrentReplayerState.actionType == UndoRedoType.Add || CurrentReplayerState.actionType == UndoRedoType.Boolean) && userShape == null)) {
                 found = key;
                 break;
             }

@@ -245,7 +245,7 @@ public class ReplayerScoreManager : MonoBehaviour
 				}
 			}
 		}
-		else if (actionType == UndoRedoType.BooleanEdit)
+		else if (actionType == UndoRedoType.Boolean)
 		{
 
 			if ((!ReplayManager.Instance.appliedBoolean || !ReplayManager.Instance.correctBoolean) && !scoring)

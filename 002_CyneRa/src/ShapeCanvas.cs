@@ -2176,7 +2176,7 @@ public class ShapeCanvas : MonoBehaviour {
 				}
 				ReplayManager.Instance.NextStep( true );
 				ReplayManager.Instance.RemoveUndoStepForLastMatch();
-			} else if( ReplayManager.Instance.CurrentReplayerState.actionType == UndoRedoType.createShape ) {
+			} else if( ReplayManager.Instance.CurrentReplayerState.actionType == UndoRedoType.createShape || ReplayManager.Instance.CurrentReplayerState.actionType == UndoRedoType.Boolean ) {
 				ReplayManager.Instance.RemoveOldShapeLink();
 			}
 		}

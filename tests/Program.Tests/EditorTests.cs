@@ -1108,7 +1108,7 @@ namespace Program.Tests
         }
 
         // A left click at a point of the scene, as the editor camera sees it.
-        static void Click(Vector3 world)
+        internal static void Click(Vector3 world)
         {
             Input.mousePosition = ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(world);
             Input.SetMouseButton(0, true);

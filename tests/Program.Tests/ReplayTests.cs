@@ -83,7 +83,9 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 // The author's design with a boolean step; its page's learn button: the learner makes the author's steps,
-                // each once it is prompted.
+                // each once it is prompted. At the boolean step an added pyramid, then an intersect where a subtract is
+                // asked, are refused (the step stays and the learn asks for an undo after the intersect); Ctrl+Z takes
+                // each back and a click on the second cube selects it again, and then the subtract passes.
                 DesignOpenedFromMyDesigns(server, "Cutter", () => CubeCutAndMoved(step => { }));
                 SelectedGalleryItem.Instance.OnLearn();
                 ReplayManager rm = ReplayManager.Instance;
@@ -96,7 +98,33 @@ namespace Program.Tests
                 {
                     Assert.True(AccountsTests.RunUntil(() => rm.CurrentStep == step && !rm.IsShowingFeedback()));
                     for (int i = 0; i < 30; i++) Engine.Step(0.02f);
-                    if (step == 3) Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("PromptBooleanSubtract"), rm.ReplayerUIManager.GetLearnUI().descriptionLabel.text);
+                    if (step != 3) return;
+                    Func<string> prompt = () => rm.ReplayerUIManager.GetLearnUI().descriptionLabel.text;
+                    string subtract = SmartLocalization.LanguageManager.Instance.GetTextValue("PromptBooleanSubtract");
+                    Assert.Equal(subtract, prompt());
+                    ShapeManager editor = ShapeManager.Instance;
+                    GameObject second = editor.selectedShapes[0];
+                    Action refusedAndTakenBack = () =>
+                    {
+                        for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                        Assert.Equal(3, rm.CurrentStep);
+                        Assert.False(rm.IsShowingFeedback());
+                        EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
+                        EditorTests.Click(second.transform.position + new Vector3(3, 0, 0)); // beside the first cube
+                        Assert.Equal(subtract, prompt());
+                    };
+                    editor.AddAndSelectShape(new Vector3(0, 0, 20), "pyramid");
+                    editor.ActionComplete();
+                    refusedAndTakenBack();
+                    editor.EnterBooleanMode();
+                    editor.ActionComplete();
+                    UICamera.Notify(EditorTests.BooleanPanelPart("_modeToggle"), "OnClick", null);
+                    editor.ActionComplete(); // the toggle's mouse release
+                    for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                    UICamera.Notify(EditorTests.BooleanPanelPart("_applyBtn"), "OnClick", null);
+                    for (int i = 0; i < 60; i++) Engine.Step(0.02f);
+                    Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("PromptUndo"), prompt());
+                    refusedAndTakenBack();
                 });
                 Assert.True(AccountsTests.RunUntil(() => rm.ReplayerUIManager.GetFinishUI().completeUI.rootPanel.activeSelf));
             }
