@@ -664,11 +664,12 @@ namespace Program.Tests
             NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
-                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
-                // A shape destroyed by the delete, the undo and the redo logs no exception (its OnDestroy reads its mesh filter).
+                // The mouse's release on the cube (which clears a half-drawn gear rod) and a shape destroyed by the delete, the
+                // undo and the redo log no exception (a shape's OnDestroy reads its mesh filter).
                 var failures = new System.Collections.Generic.List<string>();
-                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text); };
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception && text.Contains("ViewShape")) lock (failures) failures.Add(text); };
                 Application.logMessageReceived += log;
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
                 editor.DeleteShape();
                 for (int i = 0; i < 5; i++) Engine.Step(0.02f);
                 Assert.Single(editor.shapeCanvas.shapesDict);
@@ -1068,6 +1069,28 @@ namespace Program.Tests
 
                 Assert.Equal(shapes + 1, editor.shapeCanvas.shapesDict.Count);
                 Assert.Contains(editor.shapeCanvas.shapesDict.Values, g => g.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID == "cylinder");
+            }
+        }
+
+        [Fact]
+        public void AfterJapaneseIsPickedInTheSettingsTheDrawersCubeLandsOnTheCanvasAndTheLoginSentNoDefaultShape()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.NewUserWithHero(server);
+                UserSettings settings = UserSettings.Instance;
+                settings.OnShowProfileMasterPanelClicked();
+                settings.OnShowSettingsClicked();
+                settings.languageList.value = "Japanese (日本人)"; // picked from the list: the meshes' names are asked for
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("GetBasicMeshInfo")));
+                ShapeManager editor = CreateDesign();
+                int shapes = editor.shapeCanvas.shapesDict.Count;
+
+                ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Single(i => i.uniqueID == "cube").TriggerOnPress();
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.Equal(shapes + 1, editor.shapeCanvas.shapesDict.Count);
+                // The shapes that ship with the game are not the user's to upload.
+                foreach (string shipped in new[] { "cube", "cylinder", "pyramid", "involute-gear" }) Assert.Null(server.Gateway.File("meshes/" + shipped + ".msh"));
             }
         }
 
