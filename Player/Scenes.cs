@@ -549,7 +549,7 @@ namespace Player
                         }).ToArray();
             }
             // The precision tool's tab buttons (size, position, rotation; one selected at a time) and its side panels for
-            // position and rotation, each its own anchor: hidden, with its inputs, until its tool opens.
+            // size, position and rotation, each its own anchor: hidden, with its inputs, until its tool opens.
             var precision = c as PrecisionToolUIManager;
             if (precision != null)
             {
@@ -560,11 +560,10 @@ namespace Player
                     tab.selectableButtonRoot = tabs.transform;
                     Engine.FillSerializedFields(tab, 1);
                     precision.tabButtonDict[panel] = tab;
-                    if (panel == PrecisionUIType.Dimension) continue;
                     var go = new GameObject(panel + " panel");
                     go.transform.SetParent(precision.transform, false);
                     go.SetActive(false);
-                    var ui = (PrecisionToolUIBase)go.AddComponent(TypeOf(panel == PrecisionUIType.Position ? "PrecisePositionUI" : "PreciseRotationUI"));
+                    var ui = (PrecisionToolUIBase)go.AddComponent(TypeOf("Precise" + panel + "UI"));
                     ui.anchorRoot = go;
                     Engine.FillSerializedFields(ui, 2);
                     precision.precisionSideUIDict[panel] = ui;
@@ -577,6 +576,17 @@ namespace Player
                 if (label != null) Engine.FillSerializedFields(label.squashDetection.gameObject.AddComponent<TriggerOnSizeThreshold>(), 1);
                 // Each label's input shows its text on the label's own UILabel, which it holds.
                 foreach (var ui in dimensions.GetComponentsInChildren<SceneUIBase>(true)) ui.uiLabel.transform.SetParent(ui.uiInput.transform, false);
+                // The precise size tool's arrows (the scale arrow prefab's buttons), each named as the editor's press handler
+                // knows it (DesktopInputManager.cs:1071), are controls: a collider on the controls' layer.
+                var arrows = dimensions.GetComponentInChildren<ScaleArrowUI>(true);
+                foreach (var (field, side) in new[] { ("_topArrowButton", "Top"), ("_botArrowButton", "Down"), ("_leftArrowButton", "Left"), ("_rightArrowButton", "Right") })
+                {
+                    var arrow = arrows?.transform.Find(field)?.gameObject;
+                    if (arrow == null) continue;
+                    arrow.name = "PreciseScale" + side + "Arrow";
+                    arrow.layer = LayerMask.NameToLayer("ManipulationControls");
+                    arrow.AddComponent<BoxCollider>().size = ControlSize;
+                }
             }
             // The editor's camera sits in the scene's 3D UI root, whose scale sets the design's space: a new design's camera
             // (DesignInfo.defaultCameraPosition, a local position) stands at CameraOrbit's first distance, 120, from the centre.

@@ -976,7 +976,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ScaleControlTappedOpensThePreciseSizeToolWhereATypedHeightSizesTheShapeAndATapOnShearAsksForADrag()
+        public void ScaleControlTappedOpensThePreciseSizeToolWhereATypedSizeAndAnArrowClickSizeTheShapeAndATapOnShearAsksForADrag()
         {
             using (var server = new GameServer.Server().Start())
             {
@@ -988,16 +988,46 @@ namespace Program.Tests
                 Assert.True(editor.messagePanel.activeSelf);
                 Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("EditorScreenDragNotTap"), editor.messageLabel.text);
 
-                // A height typed into its label (a tap gives it the focus, a tap elsewhere applies it).
+                // A drag on the scale control (the tool open) shows its arrows once it ends.
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
                 Click(control(ShapeUIType.ScaleIcon));
                 Assert.True(editor.IsPreciseScaleUIOn);
                 Assert.True(PrecisionToolUIManager.Instance.tabButtonDict[PrecisionUIType.Dimension].isSelected);
-                UIInput height = DimensionsManager.Instance.InSceneUIDictionary[InSceneUIType.Height].uiInput;
-                height.isSelected = true;
-                height.value = "30";
-                height.isSelected = false;
-                Assert.Equal(30, Longest(cube), 1);
+                Drag(control(ShapeUIType.ScaleIcon), control(ShapeUIType.ScaleIcon) + new Vector3(3, 3, 0));
+                GameObject top = DimensionsManager.Instance.InSceneUIDictionary[InSceneUIType.ScaleArrow].transform.Find("PreciseScaleTopArrow").gameObject;
+                Assert.True(top.activeInHierarchy);
+
+                // The size panel: a height typed and submitted; a wrong one keeps the size.
+                PrecisionToolUIBase panel = PrecisionToolUIManager.Instance.precisionSideUIDict[PrecisionUIType.Dimension];
+                Assert.True(panel.gameObject.activeInHierarchy);
+                UIInput y = panel.transform.Find("_inputY").GetComponent<UIInput>();
+                y.isSelected = true;
+                y.value = "30";
+                y.Submit();
+                Assert.Equal(30, cube.GetComponent<Renderer>().bounds.size.y, 1);
+                Assert.Equal("30.0 [sup]mm", y.value);
+                y.isSelected = true;
+                y.value = "abc";
+                y.Submit();
+                Assert.Equal(30, cube.GetComponent<Renderer>().bounds.size.y, 1);
+
+                // A click on the top arrow: the press meets the arrow (a control, not the canvas behind it), its button's
+                // click grows the height by 1 mm, and the release keeps the selection.
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Input.mousePosition = ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(top.transform.position);
+                Input.SetMouseButton(0, true);
+                Engine.Step(0.02f);
+                Assert.Equal(ShapeManager.ShapeActionType.Scale, editor.currentShapeAction);
+                UICamera.Notify(top, "OnClick", null);
+                Input.SetMouseButton(0, false);
+                for (int i = 0; i < 3; i++) Engine.Step(0.02f);
+                Assert.Equal(new[] { cube }, editor.selectedShapes);
+                Assert.Equal(31, cube.GetComponent<Renderer>().bounds.size.y, 1);
+
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Click(control(ShapeUIType.ScaleIcon));
+                Assert.False(editor.IsPreciseScaleUIOn);
+                Assert.False(panel.gameObject.activeInHierarchy);
             }
         }
 
