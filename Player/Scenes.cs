@@ -577,8 +577,10 @@ namespace Player
                 // Each label's input shows its text on the label's own UILabel, which it holds.
                 foreach (var ui in dimensions.GetComponentsInChildren<SceneUIBase>(true)) ui.uiLabel.transform.SetParent(ui.uiInput.transform, false);
                 // The precise size tool's arrows (the scale arrow prefab's buttons), each named as the editor's press handler
-                // knows it (DesktopInputManager.cs:1071), are controls: a collider on the controls' layer.
+                // knows it (DesktopInputManager.cs:1071), are controls: a collider on the controls' layer. The prefab is kept
+                // out of the scene, as the shape controls' prefabs are.
                 var arrows = dimensions.GetComponentInChildren<ScaleArrowUI>(true);
+                arrows?.gameObject.SetActive(false);
                 foreach (var (field, side) in new[] { ("_topArrowButton", "Top"), ("_botArrowButton", "Down"), ("_leftArrowButton", "Left"), ("_rightArrowButton", "Right") })
                 {
                     var arrow = arrows?.transform.Find(field)?.gameObject;
