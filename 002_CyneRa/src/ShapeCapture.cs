@@ -3,7 +3,8 @@ using UnityEngine;
 
 /// <summary>
 /// The last step of drawing a shape: the drawn mesh is shown in the capture panel, under its own
-/// camera, and capturing it saves the mesh, puts it in the drawer and adds it to the design.
+/// camera, and capturing it saves the mesh, puts it in the drawer and adds it to the design (blocks captured in a
+/// voxel design go to the voxel drawer alone).
 /// </summary>
 public class ShapeCapture : MonoBehaviour
 {
@@ -36,7 +37,10 @@ public class ShapeCapture : MonoBehaviour
         }
     }
 
-    /// <summary>Keeps the drawn shape: saved, in the drawer and on the canvas.</summary>
+    /// <summary>
+    /// Keeps the drawn shape: saved, in the drawer and on the canvas. Blocks captured in a voxel design go into the
+    /// voxel drawer, in their category, and the design keeps only its blocks.
+    /// </summary>
     public void Capture()
     {
         DataModelMesh mesh = CurrentMesh;
@@ -44,15 +48,20 @@ public class ShapeCapture : MonoBehaviour
         {
             return;
         }
+        bool voxel = CurrentDesignType == EnuDesignType.Voxel;
         MeshManager.Instance.AddMeshData(mesh);
+        mesh.isInDrawer = !voxel;
+        mesh.isInVoxelDrawer = voxel;
         mesh.Save(includeMeshSerializeData: true, includeMeshMetadata: true, includeUsefulData: false, isOnServerRighNow: false);
-        mesh.isInDrawer = true;
         if (PopulateAssets.Instance != null)
         {
-            PopulateAssets.Instance.AddNewShape(mesh.uniqueID, "");
+            PopulateAssets.Instance.AddNewShape(mesh.uniqueID, voxel ? mesh.category : "");
         }
         Close();
-        ShapeManager.Instance.AddAndSelectShape(Vector3.zero, mesh.uniqueID);
+        if (!voxel)
+        {
+            ShapeManager.Instance.AddAndSelectShape(Vector3.zero, mesh.uniqueID);
+        }
     }
 
     /// <summary>Closes the panel; without keeping, the drawn mesh is dropped.</summary>

@@ -536,7 +536,7 @@ public class ModifyTerrain : MonoBehaviour
     }
 
     // The selected blocks become a drawn shape, as the shape drawer's capture takes one: a mesh of their outer faces
-    // (each block side with no selected block beside it), shown in the capture panel.
+    // (each block side with no selected block beside it), shown in the capture panel; a voxel mesh of the user's own ("_mine").
     public void CaptureShape()
     {
         if (_selectedPoints.Count == 0)
@@ -560,7 +560,7 @@ public class ModifyTerrain : MonoBehaviour
                 triangles.AddRange(new[] { start, start + 1, start + 2, start, start + 2, start + 3 });
             }
         }
-        DataModelMesh mesh = new DataModelMesh { uniqueID = SocialManager.Instance.GenerateGUID(), meshName = "Shape", isOnServer = false, isBaseDataLoaded = true,
+        DataModelMesh mesh = new DataModelMesh { uniqueID = SocialManager.Instance.GenerateGUID(), meshName = "Shape", meshType = MeshType.Voxel, category = "_mine", isOnServer = false, isBaseDataLoaded = true,
             modificationDate = System.DateTime.Now, ownerID = SocialManager.Instance.m_nUserID, vertices = vertices.ToArray(), triangles = triangles.ToArray(), uv = new Vector2[vertices.Count] };
         MeshManager.Instance.AddMeshData(mesh);
         ShapeCapture.Instance.OpenCaptureProcess(EnuDesignType.Voxel, mesh);

@@ -212,16 +212,6 @@ namespace Program.Tests
                 var drawn = terrain._selectedPoints.ToList();
                 int minX = drawn.Min(p => p.X), maxX = drawn.Max(p => p.X), minY = drawn.Min(p => p.Y);
 
-                // The capture icon's: the selection's outer faces become a shape in the capture panel, kept into the drawer.
-                terrain.CaptureShape();
-                var captured = ShapeCapture.Instance.CurrentMesh;
-                Assert.True(ShapeCapture.Instance.rootPanel.activeSelf);
-                // Six sides of two triangles a block, less the side that each neighbour covers.
-                int covered = drawn.Sum(p => drawn.Count(q => Mathf.Abs(p.X - q.X) + Mathf.Abs(p.Y - q.Y) + Mathf.Abs(p.Z - q.Z) == 1));
-                Assert.Equal(36 * drawn.Count - 6 * covered, captured.triangles.Length);
-                ShapeCapture.Instance.Capture();
-                Assert.True(MeshManager.Instance.GetMeshData(captured.uniqueID).isInDrawer);
-
                 // The flip icon's release: mirrored left to right within the selection's box.
                 terrain.FlipShape();
                 Assert.Equal(drawn.Select(p => (minX + maxX - p.X, p.Y, p.Z)).OrderBy(p => p), terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
@@ -236,6 +226,34 @@ namespace Program.Tests
                 Assert.Equal(2 * drawn.Count, terrain.CountBlocks());
                 terrain.Undo();
                 Assert.Equal(minY, Enumerable.Range(0, 80).First(y => Enumerable.Range(0, 80).Any(x => Enumerable.Range(0, 80).Any(z => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(x, y, z)).Value.Active))));
+
+                // The capture icon's click: the selected blocks' outer faces become a shape in the capture panel.
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 20, 40), new PicaVoxel.PicaVoxelPoint(60, 20, 40));
+                drawn = terrain._selectedPoints.ToList();
+                EditorTests.ClickIcon("CaptureIcon");
+                var captured = ShapeCapture.Instance.CurrentMesh;
+                Assert.True(ShapeCapture.Instance.rootPanel.activeSelf);
+                // Six sides of two triangles a block, less the side that each neighbour covers.
+                int covered = drawn.Sum(p => drawn.Count(q => Mathf.Abs(p.X - q.X) + Mathf.Abs(p.Y - q.Y) + Mathf.Abs(p.Z - q.Z) == 1));
+                Assert.Equal(36 * drawn.Count - 6 * covered, captured.triangles.Length);
+                // Keep: the shape goes into the voxel drawer's grid; the design keeps its blocks alone, and the next
+                // stroke and menu click work, with no exception logged.
+                var failures = new System.Collections.Generic.List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text); };
+                Application.logMessageReceived += log;
+                ShapeCapture.Instance.Capture();
+                Assert.Contains(captured.uniqueID, ReferenceManagerStart.Instance.shape3DInVoxelGrid.GetComponentsInChildren<OnDragShape>(true).Select(s => s.uniqueID));
+                Assert.Empty(ShapeManager.Instance.shapeCanvas.shapesDict);
+                int blocks = terrain.CountBlocks();
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f); // a while after the last click: no double click
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 50, 40), new PicaVoxel.PicaVoxelPoint(60, 50, 40));
+                drawn = terrain._selectedPoints.ToList();
+                Assert.True(drawn.Count >= 5);
+                Assert.Equal(blocks + drawn.Count, terrain.CountBlocks());
+                EditorTests.ClickIcon("DeleteIcon");
+                Assert.Equal(blocks, terrain.CountBlocks());
+                Application.logMessageReceived -= log;
+                Assert.Empty(failures);
             }
         }
 

@@ -947,7 +947,7 @@ namespace Program.Tests
         }
 
         // A click on one of the menu's icons beside the selection, where the scene places it, a while after the last click.
-        static void ClickIcon(string name)
+        internal static void ClickIcon(string name)
         {
             for (int i = 0; i < 20; i++) Engine.Step(0.02f);
             Click(ShapeManager.Instance.transform.Find("menu icons/" + name).position);
