@@ -386,6 +386,14 @@ namespace Player
                         button.AddComponent<UIButtonSelectable>();
                         Child(button, "Colour").AddComponent<UISprite>().color = Opaque(skin);
                     }
+                // The look and skin tabs press their slot, as a tab press reaches SlotSelected.
+                foreach (var (tab, slot) in new[] { (hero.lookButton, "Look"), (hero.skinButton, "Base") })
+                    if (tab.onClick.Count == 0)
+                    {
+                        var press = new EventDelegate(hero, "SlotSelected");
+                        press.parameters[0].value = slot;
+                        tab.onClick.Add(press);
+                    }
                 // The part and look lists are each their own wrap content: their rows are part buttons (each over its border), their other parts lie beside them.
                 foreach (var parts in new[] { hero.partScroller, hero.lookScroller })
                 if (parts.GetComponentInChildren<HeroPartButton>(true) == null)

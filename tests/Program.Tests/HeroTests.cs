@@ -365,5 +365,38 @@ namespace Program.Tests
                 Assert.DoesNotContain(look, editor.meshesBySlot[MeshType.HeroLook]);
             }
         }
+
+        [Fact]
+        public void ASecondNewUserOfTheSessionOpensTheHeroEditorOnTheSkinTabAsTheFirstDid()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // The first new user's editor opens on the skin tab; the user goes the whole route and logs out.
+                GamesTests.NewUserWithHero(server);
+                HeroEditor editor = HeroEditor.Instance;
+                Assert.Equal(MeshType.Skin, editor.selectedSlot);
+                var login = LoginManager.Instance;
+                var failures = new List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception || type == LogType.Error) lock (failures) failures.Add(text); };
+                Application.logMessageReceived += log;
+                try
+                {
+                    login.LogOut();
+                    Assert.True(PlayerTests.Steps(() => !SocialManager.Instance.m_bIsLoggedIn && login.inLoginProcess && login.loginOrNewPanel.activeSelf));
+
+                    // The second opens it from the login screen on the same tab, and the editor's opening ends: the
+                    // start's timeout (5 s) passes with no report of a broken start.
+                    login.StartMakeHeroButtonPressed();
+                    Assert.True(PlayerTests.Steps(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero && editor.heroPanel.activeInHierarchy));
+                    PlayerTests.Steps(() => false, 200);
+                }
+                finally { Application.logMessageReceived -= log; }
+                Assert.Empty(failures);
+                Assert.Equal(MeshType.Skin, editor.selectedSlot);
+                Assert.True(editor.skinPanel.activeSelf);
+                Assert.True(login.EditingTempHero);
+                lock (server.Gateway.Received) Assert.DoesNotContain("EmailUserQuestion", server.Gateway.Received);
+            }
+        }
     }
 }
