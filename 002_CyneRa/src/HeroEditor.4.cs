@@ -1054,6 +1054,7 @@ public partial class HeroEditor : MonoBehaviour
             heroToUse = GameMaker.Instance.activeGame.avatar.GetComponent<Hero>();
         }
 
+        heroToUse.hairColour = colour;
         HeroPart[] heroParts = heroToUse.GetComponentsInChildren<HeroPart>();
         foreach (HeroPart part in heroParts)
         {

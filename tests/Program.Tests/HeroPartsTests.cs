@@ -80,12 +80,15 @@ namespace Program.Tests
                 // Two noses that a maker has uploaded; a new user, whose editor asks the server for a slot's parts once the game,
                 // started again, has logged the user back in.
                 GamesTests.StartScenes(server);
-                HeroTests.UploadParts(server, GamesTests.LogIn(server, "NoseMaker"), ("nose-1", "Plain", MeshType.Nose), ("nose-2", "Round", MeshType.Nose));
+                HeroTests.UploadParts(server, GamesTests.LogIn(server, "NoseMaker"), ("nose-1", "Plain", MeshType.Nose), ("nose-2", "Round", MeshType.Nose),
+                    ("hair-1", "Spiky", MeshType.Hair));
                 GamesTests.NewUserWithHero(server, "Undoer");
                 AccountsTests.StartAgain(server);
                 Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero() != null));
                 // The plain nose's palette (green) and two presets (green, and another), in the hex codes file that the editor's colour picker writes for a part.
                 System.IO.File.WriteAllText(MakerAssets.PATH_HEX_CODES + "nose_Plain_hex_codes", "00FF00\n00FF00,00FF00\n00FF00\n112233,112233\n112233\n");
+                // The spiky hair's palette holds the hair key colour, which takes the hero's hair colour.
+                System.IO.File.WriteAllText(MakerAssets.PATH_HEX_CODES + "hair_Spiky_hex_codes", "FA0000\n");
                 HeroEditor editor = OpenHeroFromTheProfile();
                 Hero hero = ReferenceManagerSplash.Instance.editorHero;
                 editor.SlotSelected("Nose");
@@ -125,6 +128,16 @@ namespace Program.Tests
                 Control(KeyCode.Y);
                 Assert.Equal(skin.color, hero.skinColour);
                 Assert.Equal(hair, hero.hairColour);
+
+                // A hair colour, then another, undone: a hair part put on after it takes the colour before the undone one.
+                editor.SlotSelected("Hair");
+                editor.SetColourPreset(editor.presetColourButtons[3].gameObject);
+                editor.SetColourPreset(editor.presetColourButtons[5].gameObject);
+                Control(KeyCode.Z);
+                Assert.True(AccountsTests.RunUntil(() => editor.partScroller.GetComponentsInChildren<HeroPartButton>().Any(r => r.GetPartId == "hair-1")));
+                Row("hair-1").SelectPart();
+                Assert.True(AccountsTests.RunUntil(() => hero.hairTransform.GetComponentInChildren<HeroPart>() != null));
+                Assert.Equal(editor.hairColours[3], hero.hairTransform.GetComponentInChildren<HeroPart>().crep[0].targetColor);
             }
         }
 
