@@ -135,6 +135,7 @@ namespace Player
             ["SelectedGalleryItem.myDesignsHighlight"] = new[] { "Animator" },
             ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
             ["InfiniteScrollMessages.scrollView"] = new[] { "UIPanel" },
+            ["InfiniteScrollSelectedMessages.scrollView"] = new[] { "UIPanel" },
             ["InfiniteScrollChallenges.scrollView"] = new[] { "UIPanel" },
             // The competition's terms label is a link, clickable where it has one.
             ["ReferenceManagerStart.competitionTermsLabel"] = new[] { "BoxCollider" },
@@ -807,7 +808,7 @@ namespace Player
             // The key popup asks yes (a key) or no: it has no centre button.
             if (popups != null) popups.needKeyPopup.GetComponent<SimplePopup>().buttonCenter.gameObject.SetActive(false);
             // The notification types that the in-app banner shows, the message centre's groups (group 0:
-            // comments) and its list's rows.
+            // comments), its list's rows and the selected group's rows.
             var notifications = c as NotificationsManager;
             if (notifications != null && notifications.notificationTypes.Length == 0)
             {
@@ -818,6 +819,9 @@ namespace Player
                     .Select(t => new NotificationType { typeName = t }).ToArray();
                 for (int i = 0; i < GalleryTiles; i++)
                     Engine.FillSerializedFields(Child(notifications.messageScroller.wrapContent.gameObject, "Message" + i).AddComponent<NotificationDisplay>(), 1);
+                // The selected group's items, a row each.
+                for (int i = 0; i < GalleryTiles; i++)
+                    Engine.FillSerializedFields(Child(notifications.messageScroller.selectedMessageScroll.wrapContent.gameObject, "Item" + i).AddComponent<SelectedNotificationDisplay>(), 1);
                 notifications.notificationGroupMetaInfos = new[] { "Comments", "CyneRa", "Replies" }.Select(g => new NotificationGroupMetaInfo { name = g, labelKey = "" }).ToArray();
             }
             // A button popup's entries are copies of its button prefab: an NGUI button with an icon, an inner sprite and a label.

@@ -19,7 +19,7 @@ namespace GameServer
 
         // Reports may come from a user who is logged out; the other methods need a session.
         static readonly HashSet<string> MoreMethods = new HashSet<string> { "ReportAbuse", "SetLanguage", "CheckGroupNotifications",
-            "GetGroupNotifications", "IncrementTODOTask", "CompleteTODOTask", "RefreshTODOTasks", "SyncUserTODOTask", "GetHeroSlotMeshes" };
+            "GetGroupNotifications", "GetSelectedGroupNotificationInfo", "IncrementTODOTask", "CompleteTODOTask", "RefreshTODOTasks", "SyncUserTODOTask", "GetHeroSlotMeshes" };
 
         /// <summary>Abuse reports received, oldest first: the form fields as sent.</summary>
         public readonly List<Dictionary<string, string>> Reports = new List<Dictionary<string, string>>();
@@ -46,6 +46,7 @@ namespace GameServer
                 case "SetLanguage": languages[user.id] = Get(f, "language_code"); return Reply(1);
                 case "CheckGroupNotifications": return WithInAppNotifications(user, Reply(1, "count", GroupNotifications(user).Count(n => (string)n["read"] == "f").ToString()));
                 case "GetGroupNotifications": return GetGroupNotifications(user, f);
+                case "GetSelectedGroupNotificationInfo": return SelectedGroupNotificationInfo(user, f);
                 case "IncrementTODOTask": return IncrementTODOTask(user, f);
                 case "CompleteTODOTask": return CompleteTODOTask(user, f);
                 case "RefreshTODOTasks": return RefreshTODOTasks(user);
@@ -83,6 +84,24 @@ namespace GameServer
             var rows = GroupNotifications(user).Where(n => group == "-1" || (string)n["group_num"] == group).Skip(offset).Take(limit).ToArray();
             return rows.Length == 0 ? Reply(0, "groupNum", group, "startIdx", offset.ToString())
                 : Reply(1, "groupNum", group, "startIdx", offset.ToString(), "groupNotifications", rows);
+        }
+
+        // A group's items: for a design's comments group, the comments of others on the user's design, each reply after its
+        // root comment.
+        Dictionary<string, object> SelectedGroupNotificationInfo(User user, Dictionary<string, string> f)
+        {
+            string type = Get(f, "groupType"), target = Get(f, "targetId");
+            int offset; int.TryParse(Get(f, "offset", "0"), out offset);
+            int limit; if (!int.TryParse(Get(f, "limit"), out limit) || limit <= 0) limit = int.MaxValue;
+            var rows = GroupNotifications(user).Any(n => (string)n["type_of"] == type && (string)n["target_id"] == target)
+                ? comments.Where(c => c["DesignUID"] == target && c["UserUID"] != user.id.ToString())
+                    .OrderBy(c => int.Parse(Get(c, "parent_id", "0") == "0" ? c["CommentUID"] : c["parent_id"])).ThenBy(c => int.Parse(c["CommentUID"]))
+                    .Skip(offset).Take(limit).Select(c => new Dictionary<string, object> { { "id", c["CommentUID"] }, { "user_id", c["UserUID"] },
+                        { "username", c["UserName"] }, { "picture_url", c["PictureUrl"] }, { "text", c["Text"] }, { "parent_id", Get(c, "parent_id", "0") },
+                        { "rate", c["MyRate"] }, { "created_at", c["Date"] } }).ToArray()
+                : new Dictionary<string, object>[0];
+            return rows.Length == 0 ? Reply(0, "groupType", type, "targetId", target, "startIdx", offset.ToString())
+                : Reply(1, "groupType", type, "targetId", target, "startIdx", offset.ToString(), "info", rows);
         }
 
         UserTODOTask Progress(User user, int taskId)

@@ -122,6 +122,10 @@ namespace Program.Tests
                 var row = (NotificationDisplay)nm.messageScroller.GetWrapObjectByIndex(0);
                 Assert.Equal(ann[0].globalUID, row.groupNotification.targetId);
                 Assert.Same(row.groupNotification, nm.messageScroller._selectedGroupNotification);
+                // The opened group lists B's comments, a row each.
+                var items = nm.messageScroller.selectedMessageScroll.wrapContent.GetComponentsInChildren<SelectedNotificationDisplay>(true);
+                Assert.True(AccountsTests.RunUntil(() => items.Count(r => r.gameObject.activeSelf) == 2));
+                Assert.Equal(new[] { "Lovely", "Great fins" }, items.Where(r => r.gameObject.activeSelf).Select(r => r.textLabel.text.Split('\n').Last()));
                 SocialManager.Instance.CheckGroupNotifications(nm.gameObject);
                 Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 0));
 
