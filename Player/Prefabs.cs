@@ -79,6 +79,27 @@ namespace Player
             Engine.FillSerializedFields(c);
             // A renderer's material is art: a blank one.
             if (c is Renderer) ((Renderer)c).sharedMaterial = new Material(Shader.Find("Standard"));
+            // The members popup's panels, one of each kind and hidden until it opens one: a message label where it writes one,
+            // an input and a loading mark where a code or an email is typed.
+            var members = c as PopupMembersOnly;
+            if (members != null)
+                members.panels = ((PopupMembersOnly.PanelType[])System.Enum.GetValues(typeof(PopupMembersOnly.PanelType))).Select(kind =>
+                {
+                    var panel = new PopupMembersOnly.Panel { panelType = kind, obj = new GameObject(kind.ToString()) };
+                    System.Func<string, GameObject> child = label => { var go = new GameObject(label); go.transform.SetParent(panel.obj.transform, false); return go; };
+                    panel.obj.transform.SetParent(prefab.transform, false);
+                    panel.obj.SetActive(false);
+                    bool typed = kind == PopupMembersOnly.PanelType.EnterClassCode || kind == PopupMembersOnly.PanelType.EnterEmail;
+                    if (typed || kind == PopupMembersOnly.PanelType.Age || kind == PopupMembersOnly.PanelType.Edit || kind == PopupMembersOnly.PanelType.ComingSoon)
+                        panel.messageLabel = child("Message").AddComponent<UILabel>();
+                    if (typed)
+                    {
+                        panel.input = child("Input").AddComponent<UIInput>();
+                        panel.loading = child("Loading");
+                        panel.loading.SetActive(false);
+                    }
+                    return panel;
+                }).ToArray();
             // What the scene tables give such an object, a prefab gives it too, its parts filled as loading it does.
             Scenes.AddSceneComponents(c);
             foreach (var part in prefab.GetComponentsInChildren<MonoBehaviour>(true)) Engine.FillSerializedFields(part, 1);

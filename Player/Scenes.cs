@@ -281,7 +281,8 @@ namespace Player
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
             "GameMaker.activeGame", "GameMaker.pausedGame", "PopupManager.currentTextPopup", "LoginManager.popupCreateStudent", "UserSettings.popupPassword",
-            "World.modifyTerrain", "DesignManager._designBrowserPrefab", "PrinterManager.currentPrinterButton", "GenericEventHandler.visiblePanel" };
+            "World.modifyTerrain", "DesignManager._designBrowserPrefab", "PrinterManager.currentPrinterButton", "GenericEventHandler.visiblePanel",
+            "PopupManager.currentMembersOnlyPopup" };
 
         /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
         public const int GalleryTiles = 12;

@@ -74,6 +74,38 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AClassCodeRefusedInTheMembersPopupShowsItsError()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server, NewRoot());
+                GamesTests.LogIn(server, "MemberTester");
+                var failures = new List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
+                Application.logMessageReceived += log;
+                try
+                {
+                    // The settings' join button opens the popup; next, then "in a school" (its class code panel), a code typed and sent.
+                    UserSettings.Instance.MemberJoinButtonPressed();
+                    var popup = PopupManager.Instance.currentMembersOnlyPopup;
+                    popup.NextButtonPressed();
+                    popup.SetPanelByName("EnterClassCode");
+                    var panel = popup.panels.Single(p => p.panelType == PopupMembersOnly.PanelType.EnterClassCode);
+                    Assert.True(panel.obj.activeInHierarchy);
+                    panel.input.value = "WRONG1";
+                    popup.NextButtonPressed();
+                    Assert.True(panel.loading.activeSelf);
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("VerifyClassCode") && !panel.loading.activeSelf));
+                    Assert.True(panel.obj.activeInHierarchy);
+                    Assert.Equal("CheckpointEnterCodeSubHeaderError", panel.messageLabel.text);
+                    Assert.Equal(Colours.Instance.warmRed, panel.messageLabel.color);
+                }
+                finally { Application.logMessageReceived -= log; }
+                Assert.Empty(failures);
+            }
+        }
+
+        [Fact]
         public void TokensGainedAreKeptByTheServerAndComeBackWithTheNextLogin()
         {
             using (var server = new GameServer.Server().Start())

@@ -3,7 +3,9 @@
 // objects inside the copied hierarchy are pointed at their copies.
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine
@@ -14,6 +16,7 @@ namespace UnityEngine
     static class Cloner
     {
         const BindingFlags Instance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+        static readonly ConcurrentDictionary<Type, bool> structsWithReferences = new ConcurrentDictionary<Type, bool>();
 
         internal static GameObject CloneGameObject(GameObject original, Transform parent, bool worldPositionStays)
         {
@@ -146,7 +149,11 @@ namespace UnityEngine
                 foreach (var item in (IList)value) nl.Add(Copy(item, map, depth + 1));
                 return nl;
             }
-            if (type.IsValueType || !type.IsSerializable || type.GetConstructor(Type.EmptyTypes) == null) return value;
+            // A serializable struct of the game that holds references is copied field by field, as a class is, so that they
+            // point into the copy.
+            if (type.IsValueType ? !structsWithReferences.GetOrAdd(type, t => t.IsSerializable && t.Assembly != typeof(Object).Assembly
+                    && t.Assembly != typeof(object).Assembly && t.GetFields(Instance).Any(f => !f.FieldType.IsValueType && f.FieldType != typeof(string)))
+                : !type.IsSerializable || type.GetConstructor(Type.EmptyTypes) == null) return value;
             // A serializable dictionary (its keys and values are serialized as lists): its entries are copied the same way.
             var dict = value as IDictionary;
             if (dict != null)
