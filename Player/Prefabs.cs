@@ -104,6 +104,16 @@ namespace Player
                 feedback.runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { new AnimationClip { name = "show", events = new[] {
                     new AnimationEvent { functionName = "FeedbackOn", time = 0.5f }, new AnimationEvent { functionName = "FeedbackFinished", time = 1.5f } } } } };
             }
+            // The replayer's buttons and the states their pages set (ReplayLearnUIUnit.cs:91/121-122, ReplayerUIManager.cs:91/99); a disabled one takes no click.
+            if (replayer != null)
+            {
+                var learn = (ReplayLearnUIUnit)replayer.replayerUIDictionary[ReplayerUIPage.LearnUI];
+                var replay = (ReplayUIUnit)replayer.replayerUIDictionary[ReplayerUIPage.ReplayUI];
+                foreach (var (button, ids) in new[] { (learn.previousButton, new[] { "previous", "disabled" }), (learn.commentNextButton, new[] { "disabled", "done", "next" }),
+                    (replay.playPauseButton, new[] { "pause", "play" }), (replay.spinButton, new[] { "pause", "play" }) })
+                    button.myStates = ids.Select(id => new MEButton.ButtonState {
+                        id = id, iconSpriteName = "", labelKey = "", clickable = id != "disabled", enable = new GameObject[0], disable = new GameObject[0] }).ToArray();
+            }
         }
     }
 }

@@ -83,6 +83,8 @@ namespace Player
             // The login screen's log-in and create buttons: NGUI buttons (a sprite on a collider); the create button's tooltip shows when creating is locked.
             ["LoginManager.loginButton"] = new[] { "UISprite", "UIButton", "UIButtonScale", "BoxCollider" },
             ["LoginManager.createNewButton"] = new[] { "UISprite", "UIButton", "UIButtonScale", "Tooltip", "BoxCollider" },
+            // The log-in panel's back button, the same kind of button.
+            ["LoginManager.loginBackButton"] = new[] { "UISprite", "UIButton", "BoxCollider" },
             // The voxel module's volume, which the World's ModifyTerrain edits.
             ["ReferenceManagerEditor.voxelObject"] = new[] { "PicaVoxel.Volume" },
             // A hero is animated, and its model is a child with a skinned renderer (Hero.Clear renames it "Base") and a collider.
@@ -232,13 +234,15 @@ namespace Player
         public static readonly string[] HiddenPanels =
         {
             "LoginManager.massLoginScreen", "LoginManager.usernamePanel", "LoginManager.classChoicePanel", "LoginManager.createNewUserPanel", "LoginManager.loginStep1_5",
+            // The new user's "let's create" panel shows when the login-or-new panel's create button is pressed (LoginManager.CreateNewButtonPressed).
+            "LoginManager.letsCreatePanel",
             "LoginManager.loginStep3a", "ChallengeManager.checkpointRoot", "ChallengeManager.rootObject", "LevelUpStinger.rootObject",
             "MeshImporter.panel", "HomeMenu.topBar", "Competition.zonePanel", "DesignManager.selectedGalleryItemRoot",
             "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
             "CompleteStepsHandler.completeMasterPanel", "CompleteStepsHandler.standardRewardPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
-            "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
+            "MeshImporter.uploadProgressObject", "MeshImporter.licenseErrorObject", "MeshImporter.urlErrorObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
             "ShapePanelManager.panelEditor", "MazeMaker.ghost", "MazeMaker.avatar", "GameKit.avatar",
             // The game kit's script editor opens when an item is selected.
             "GameKit.scriptEditorPanel",
@@ -354,18 +358,35 @@ namespace Player
                     login.makersLogoTweener.to = Color.clear;
                     login.makersLogoTweener.enabled = false;
                 }
-                // Its buttons press its handlers: they stand in the login screen camera's view, the log-in button below its
+                // Its buttons press its handlers: they stand on the login-or-new panel (loginOptionFirstPanels[0], LoginManager.Awake;
+                // the panel that BackToLoginOrNewPanel shows again) in the login screen camera's view, the log-in button below its
                 // middle, the create button above it, drawn over the scene behind them; the tooltip is off until creating is
                 // locked (SocialManager.2.cs:398).
                 foreach (var button in login.loginButton.Concat(login.createNewButton))
                 {
                     bool create = Array.IndexOf(login.createNewButton, button) >= 0;
                     EventDelegate.Add(button.GetComponent<UIButton>().onClick, create ? login.CreateNewButtonPressed : login.LoginButtonPressed);
+                    button.transform.SetParent(login.loginOptionFirstPanels[0].transform, false);
                     button.transform.localPosition = new Vector3(0, create ? 1 : -1, 10);
                     button.GetComponent<UISprite>().depth = 1;
                     if (create) button.GetComponent<Tooltip>().enabled = false;
                 }
+                // The log-in panel's back button, at its top left, goes back to the login-or-new panel.
+                EventDelegate.Add(login.loginBackButton.GetComponent<UIButton>().onClick, login.BackToLoginOrNewPanel);
+                login.loginBackButton.transform.SetParent(login.loginUserPanel.transform, false);
+                login.loginBackButton.transform.localPosition = new Vector3(-1.5f, 1, 10);
+                login.loginBackButton.GetComponent<UISprite>().depth = 1;
             }
+            // The import wizard's licence and URL errors fade out as the makers logo does, shown until their fade is played.
+            var importer = c as MeshImporter;
+            if (importer != null)
+                foreach (var error in new[] { importer.licenseErrorObject, importer.urlErrorObject })
+                {
+                    var fade = error.GetComponent<TweenColor>();
+                    fade.from = Color.white;
+                    fade.to = Color.clear;
+                    fade.enabled = false;
+                }
             // The hero editor's palette: ten hair colours, one a preset button ("Preset (n)", its tick hidden), and
             // the skin buttons (selectable), each showing its colour on its first child.
             var hero = c as HeroEditor;

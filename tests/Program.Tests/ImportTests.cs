@@ -127,8 +127,10 @@ namespace Program.Tests
                         Assert.True(error.activeSelf);
                         var fade = error.GetComponent<TweenColor>();
                         Assert.False(fade.enabled);
+                        Assert.Equal(1f, error.GetComponent<UISprite>().color.a);
                         Assert.True(AccountsTests.RunUntil(() => fade.enabled));
                         Assert.True(AccountsTests.RunUntil(() => !fade.enabled));
+                        Assert.Equal(0f, error.GetComponent<UISprite>().color.a);
                         Assert.True(importer.panel.activeSelf);
                     }
                     importer.licenseToggle.value = true;

@@ -85,6 +85,10 @@ namespace Program.Tests
                 // The author's design with a boolean step; its page's learn button: the learner makes the author's steps,
                 // each once it is prompted.
                 DesignOpenedFromMyDesigns(server, "Cutter", () => CubeCutAndMoved(step => { }));
+                // The replayer's buttons take each state that the learn sets on them.
+                var failures = new System.Collections.Generic.List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (text.StartsWith("failed to set state")) lock (failures) failures.Add(text); };
+                Application.logMessageReceived += log;
                 SelectedGalleryItem.Instance.OnLearn();
                 ReplayManager rm = ReplayManager.Instance;
                 var start = (ReplayerStartUIUnit)rm.ReplayerUIManager.replayerUIDictionary[ReplayerUIPage.StartUI];
@@ -99,6 +103,8 @@ namespace Program.Tests
                     if (step == 3) Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("PromptBooleanSubtract"), rm.ReplayerUIManager.GetLearnUI().descriptionLabel.text);
                 });
                 Assert.True(AccountsTests.RunUntil(() => rm.ReplayerUIManager.GetFinishUI().completeUI.rootPanel.activeSelf));
+                Application.logMessageReceived -= log;
+                Assert.Empty(failures);
             }
         }
 

@@ -208,8 +208,11 @@ namespace Program.Tests
                 string output = player.StandardOutput.ReadToEndAsync().Result + player.StandardError.ReadToEnd();
                 Assert.True(player.WaitForExit(120000));
                 Assert.Contains("Let's run some tests", output);
-                // The recording's press on the login button opened the login panel.
+                // The recording's press on the login button opened the login panel, whose back button led to the login-or-new
+                // panel, whose create button ran to its end: the new user's screen shows, and nothing threw on the way.
                 Assert.Contains("Analytics: User:Login:PressLogin", output);
+                Assert.Contains("Analytics: User:Create:CreateNewPressed", output);
+                Assert.DoesNotContain("Exception", output);
             }
             // The game's UI tests end in the "done" file: the recording shipped in the game's data ran to its last step.
             string done = File.ReadAllText(Path.Combine(root, "done"));
