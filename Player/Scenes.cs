@@ -242,8 +242,10 @@ namespace Player
             "CompleteStepsHandler.completeMasterPanel", "CompleteStepsHandler.standardRewardPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
-            "MeshImporter.uploadProgressObject", "MeshImporter.licenseErrorObject", "MeshImporter.urlErrorObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
+            "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
             "ShapePanelManager.panelEditor", "MazeMaker.ghost", "MazeMaker.avatar", "GameKit.avatar",
+            // The import wizard's licence and URL errors show when its Next is refused (MeshImporter.cs:515/531).
+            "MeshImporter.licenseErrorObject", "MeshImporter.urlErrorObject",
             // The game kit's script editor opens when an item is selected.
             "GameKit.scriptEditorPanel",
             // The editor's colour picker opens when asked for (an open one holds the learn timer).
