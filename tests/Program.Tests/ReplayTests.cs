@@ -87,6 +87,10 @@ namespace Program.Tests
                 // asked, are refused (the step stays and the learn asks for an undo after the intersect); Ctrl+Z takes
                 // each back and a click on the second cube selects it again, and then the subtract passes.
                 DesignOpenedFromMyDesigns(server, "Cutter", () => CubeCutAndMoved(step => { }));
+                // The replayer's buttons take each state that the learn sets on them.
+                var failures = new System.Collections.Generic.List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (text.StartsWith("failed to set state")) lock (failures) failures.Add(text); };
+                Application.logMessageReceived += log;
                 SelectedGalleryItem.Instance.OnLearn();
                 ReplayManager rm = ReplayManager.Instance;
                 var start = (ReplayerStartUIUnit)rm.ReplayerUIManager.replayerUIDictionary[ReplayerUIPage.StartUI];
@@ -127,6 +131,8 @@ namespace Program.Tests
                     refusedAndTakenBack();
                 });
                 Assert.True(AccountsTests.RunUntil(() => rm.ReplayerUIManager.GetFinishUI().completeUI.rootPanel.activeSelf));
+                Application.logMessageReceived -= log;
+                Assert.Empty(failures);
             }
         }
 
