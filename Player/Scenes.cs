@@ -288,8 +288,7 @@ namespace Player
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
             "GameMaker.activeGame", "GameMaker.pausedGame", "PopupManager.currentTextPopup", "LoginManager.popupCreateStudent", "UserSettings.popupPassword",
             "World.modifyTerrain", "DesignManager._designBrowserPrefab", "PrinterManager.currentPrinterButton", "GenericEventHandler.visiblePanel",
-            "GearsManager.inProgressRod",
-            "PopupManager.currentMembersOnlyPopup" };
+            "GearsManager.inProgressRod", "PopupManager.currentMembersOnlyPopup" };
 
         /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
         public const int GalleryTiles = 12;
