@@ -8,6 +8,9 @@ using UnityEngine;
 /// </summary>
 public class PreciseDimensionUI : PrecisionToolUIBase
 {
+	// The number in a field's text ("25.4 [sup]mm" holds 25.4).
+	const string Number = @"(\d+(\.\d+)?)|(\.\d+)";
+
 	public override void InitPrecisionUI()
 	{
 		foreach (var (input, axis) in new[] { (_inputX, DimensionType.X), (_inputY, DimensionType.Y), (_inputZ, DimensionType.Z) })
@@ -15,7 +18,7 @@ public class PreciseDimensionUI : PrecisionToolUIBase
 			EventDelegate.Set(input.onSubmit, () => SetSize(input, axis));
 			EventDelegate.Set(input.onDeselect, () => SetSize(input, axis));
 			// While editing the field shows the bare number: "25.4 [sup]mm" becomes "25.4".
-			EventDelegate.Set(input.onSelect, () => input.value = Regex.Match(input.value, @"(\d+(\.\d+)?)|(\.\d+)").Value);
+			EventDelegate.Set(input.onSelect, () => input.value = Regex.Match(input.value, Number).Value);
 		}
 	}
 
@@ -38,7 +41,7 @@ public class PreciseDimensionUI : PrecisionToolUIBase
 	private void SetSize(UIInput input, DimensionType axis)
 	{
 		float value;
-		if (float.TryParse(Regex.Match(input.value.Replace(",", "."), @"(\d+(\.\d+)?)|(\.\d+)").Value, out value))
+		if (float.TryParse(Regex.Match(input.value.Replace(",", "."), Number).Value, out value))
 		{
 			if (DimensionsManager.Instance.UsingImperialSystem) value *= DimensionsManager.INCH_TO_MM;
 			ShapeManager.Instance.ScaleShapeTo(axis, Mathf.Clamp(value, ShapeManager.Instance.minimumShapeScale, ShapeManager.Instance.maximumShapeScale));
