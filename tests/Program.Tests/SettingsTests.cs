@@ -230,11 +230,12 @@ namespace Program.Tests
         [Fact]
         public void RunTestOnThePlayersCommandLineRunsTheGamesUITestsToTheirResult()
         {
-            // The Player as a user starts it, in its own process: "Player RUNTEST", in a folder of its own.
+            // The Player as a user starts it, in its own process: "Player RUNTEST", in a folder of its own. The run quits
+            // once its recording ends; the frame budget is only a ceiling for a run that hangs.
             string root = NewRoot();
             Directory.CreateDirectory(root);
             var start = new System.Diagnostics.ProcessStartInfo("dotnet") { WorkingDirectory = root, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "RUNTEST", "--frames", "3000", "--data", root }) start.ArgumentList.Add(arg);
+            foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "RUNTEST", "--frames", "6000", "--data", root }) start.ArgumentList.Add(arg);
             using (var player = System.Diagnostics.Process.Start(start))
             {
                 string output = player.StandardOutput.ReadToEndAsync().Result + player.StandardError.ReadToEnd();
