@@ -113,7 +113,10 @@ namespace Program.Tests
                 string root = NewRoot();
                 GamesTests.StartScenes(server, root);
                 GamesTests.LogIn(server, "TokensTester");
+                // The tokens are spent once the gain has reached the server (sent at once, the spending could come first and
+                // be refused: not enough tokens).
                 SocialManager.Instance.GainedTokens(5);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AwardTokens") == 1));
                 SocialManager.Instance.UsedTokens(2);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AwardTokens") == 2));
 
