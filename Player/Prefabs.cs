@@ -134,6 +134,14 @@ namespace Player
                     (replay.playPauseButton, new[] { "pause", "play" }), (replay.spinButton, new[] { "pause", "play" }) })
                     button.myStates = ids.Select(id => new MEButton.ButtonState {
                         id = id, iconSpriteName = "", labelKey = "", clickable = id != "disabled", enable = new GameObject[0], disable = new GameObject[0] }).ToArray();
+                // Each button's UIButton and collider are its own (the click reaches them); the replay page's two buttons play/pause and spin.
+                foreach (var button in new[] { learn.previousButton, learn.commentNextButton, replay.playPauseButton, replay.spinButton })
+                {
+                    button.button = button.GetComponent<UIButton>();
+                    button.collider = button.gameObject.AddComponent<BoxCollider>();
+                }
+                replay.playPauseButton.button.onClick.Add(new EventDelegate(replay.grabberManager, "ToggleReplay"));
+                replay.spinButton.button.onClick.Add(new EventDelegate(replay.grabberManager, "ToggleSpin"));
             }
         }
     }

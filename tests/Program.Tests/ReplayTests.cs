@@ -51,6 +51,25 @@ namespace Program.Tests
                 Assert.Equal(2, rm.TotalReplayerStep);
                 Assert.True(rm.IsPlaying);
                 Assert.True(rm.CurrentStep < 2);
+                // The replay page's play/pause button pauses the replay where it is and plays it on; its spin button
+                // stops the camera's spin and starts it again.
+                var replay = (ReplayUIUnit)rm.ReplayerUIManager.replayerUIDictionary[ReplayerUIPage.ReplayUI];
+                UICamera.Notify(replay.playPauseButton.gameObject, "OnClick", null);
+                Assert.False(rm.IsPlaying);
+                int paused = rm.CurrentStep;
+                for (int i = 0; i < 100; i++) Engine.Step(0.02f);
+                Assert.Equal(paused, rm.CurrentStep);
+                Assert.Equal("play", replay.playPauseButton.currentState);
+                UICamera.Notify(replay.playPauseButton.gameObject, "OnClick", null);
+                Assert.True(rm.IsPlaying);
+                Assert.Equal("pause", replay.playPauseButton.currentState);
+                bool spinning = rm.isSpinEnabled;
+                UICamera.Notify(replay.spinButton.gameObject, "OnClick", null);
+                Assert.Equal(!spinning, rm.isSpinEnabled);
+                Assert.Equal(!spinning, rm.EditorShapeCamOrbit.constantRotationActive);
+                UICamera.Notify(replay.spinButton.gameObject, "OnClick", null);
+                Assert.Equal(spinning, rm.isSpinEnabled);
+                Assert.Equal(spinning, rm.EditorShapeCamOrbit.constantRotationActive);
                 Assert.True(AccountsTests.RunUntil(() => !rm.IsPlaying));
                 Assert.Equal(2, rm.CurrentStep);
             }
@@ -102,6 +121,15 @@ namespace Program.Tests
                 {
                     Assert.True(AccountsTests.RunUntil(() => rm.CurrentStep == step && !rm.IsShowingFeedback()));
                     for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                    if (step == 1)
+                    {
+                        // The learn page's next button moves to the next step before it is made, its previous button back.
+                        ReplayLearnUIUnit learn = rm.ReplayerUIManager.GetLearnUI();
+                        UICamera.Notify(learn.commentNextButton.gameObject, "OnClick", null);
+                        Assert.True(AccountsTests.RunUntil(() => rm.CurrentStep == 2 && !rm.AnimationLock));
+                        UICamera.Notify(learn.previousButton.gameObject, "OnClick", null);
+                        Assert.True(AccountsTests.RunUntil(() => rm.CurrentStep == 1 && !rm.IsShowingFeedback()));
+                    }
                     if (step != 3) return;
                     Func<string> prompt = () => rm.ReplayerUIManager.GetLearnUI().descriptionLabel.text;
                     string subtract = SmartLocalization.LanguageManager.Instance.GetTextValue("PromptBooleanSubtract");
