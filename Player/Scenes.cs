@@ -75,6 +75,8 @@ namespace Player
             // The store's key popup (have a key or not) and the key entry popup it leads to.
             ["PopupManager.needKeyPopup"] = new[] { "SimplePopup" },
             ["PopupManager.popupInfoLicensePrefab"] = new[] { "TextInputPopup" },
+            // The message centre's reply to a comment: a popup with a text input and its send button.
+            ["PopupManager.popupCommentReplyPrefab"] = new[] { "TextInputPopup" },
             ["PopupManager.uploadProgressBarPrefab"] = new[] { "UploadProgressBar" },
             ["UserSettings.incomingPointsFill"] = new[] { "UISprite" },
             ["ReferenceManagerSplash.movieBase"] = new[] { "CaptureBase" },

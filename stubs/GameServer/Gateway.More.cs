@@ -86,15 +86,15 @@ namespace GameServer
                 : Reply(1, "groupNum", group, "startIdx", offset.ToString(), "groupNotifications", rows);
         }
 
-        // A group's items: for a design's comments group, the comments of others on the user's design, each reply after its
-        // root comment.
+        // A group's items: for a design's comments group (made by the comments of others), the design's comments, the user's own
+        // replies too, each reply after its root comment.
         Dictionary<string, object> SelectedGroupNotificationInfo(User user, Dictionary<string, string> f)
         {
             string type = Get(f, "groupType"), target = Get(f, "targetId");
             int offset; int.TryParse(Get(f, "offset", "0"), out offset);
             int limit; if (!int.TryParse(Get(f, "limit"), out limit) || limit <= 0) limit = int.MaxValue;
             var rows = GroupNotifications(user).Any(n => (string)n["type_of"] == type && (string)n["target_id"] == target)
-                ? comments.Where(c => c["DesignUID"] == target && c["UserUID"] != user.id.ToString())
+                ? comments.Where(c => c["DesignUID"] == target)
                     .OrderBy(c => int.Parse(Get(c, "parent_id", "0") == "0" ? c["CommentUID"] : c["parent_id"])).ThenBy(c => int.Parse(c["CommentUID"]))
                     .Skip(offset).Take(limit).Select(c => new Dictionary<string, object> { { "id", c["CommentUID"] }, { "user_id", c["UserUID"] },
                         { "username", c["UserName"] }, { "picture_url", c["PictureUrl"] }, { "text", c["Text"] }, { "parent_id", Get(c, "parent_id", "0") },

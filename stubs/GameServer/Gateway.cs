@@ -291,7 +291,7 @@ namespace GameServer
             if (!designs.TryGetValue(design, out d)) return Fail("Design not found");
             var c = new Dictionary<string, string> { { "CommentUID", (comments.Count + 1).ToString() }, { "DesignUID", design }, { "UserUID", user.id.ToString() },
                 { "UserName", user.name }, { "PictureUrl", "" }, { "Text", Get(f, "Text") }, { "Date", Now }, { "Likes", "0" }, { "Dislikes", "0" }, { "MyRate", "0" } };
-            if (f.ContainsKey("parent_id")) c["parent_id"] = f["parent_id"];
+            if (f.ContainsKey("parent_id") || f.ContainsKey("replyToId")) c["parent_id"] = Get(f, "parent_id", Get(f, "replyToId"));
             comments.Add(c);
             d["Comments"] = comments.Count(x => x["DesignUID"] == design).ToString();
             var reply = Comments(design);

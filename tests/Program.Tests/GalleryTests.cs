@@ -126,6 +126,15 @@ namespace Program.Tests
                 var items = nm.messageScroller.selectedMessageScroll.wrapContent.GetComponentsInChildren<SelectedNotificationDisplay>(true);
                 Assert.True(AccountsTests.RunUntil(() => items.Count(r => r.gameObject.activeSelf) == 2));
                 Assert.Equal(new[] { "Lovely", "Great fins" }, items.Where(r => r.gameObject.activeSelf).Select(r => r.textLabel.text.Split('\n').Last()));
+                // She replies to B's first comment from its row: the reply button opens the popup, which sends the text typed; the
+                // server keeps it under that comment, so the group, fetched again once the reply is confirmed, lists it after its root.
+                var fetched = server.Gateway.Received.Count(m => m == "GetSelectedGroupNotificationInfo");
+                items.First(r => r.gameObject.activeSelf).ReplyButtonPressed();
+                var reply = PopupManager.Instance.currentTextPopup;
+                reply.textInput.value = "Thank you, Ben";
+                reply.OnLeftButtonClicked();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "GetSelectedGroupNotificationInfo") > fetched && items.Count(r => r.gameObject.activeSelf) == 3));
+                Assert.Equal(new[] { "Lovely", "Thank you, Ben", "Great fins" }, items.Where(r => r.gameObject.activeSelf).Select(r => r.textLabel.text.Split('\n').Last()));
                 SocialManager.Instance.CheckGroupNotifications(nm.gameObject);
                 Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 0));
 
