@@ -659,9 +659,9 @@ public partial class ShapeManager : MonoBehaviour
 					viewShapeInstance.RemoveModifier(ModifierType.BooleanSubtract);
 					viewShapeInstance.dataModelShape.RemoveModifier(ModifierType.Mesh);
 					viewShapeInstance.OnMeshChanged ();
-				} else if (viewShapeInstance.dataModelShape.modelBase.modifiers.Contains(ModifierType.BooleanUnion))
+				} else if (viewShapeInstance.dataModelShape.GetCSGType() != ModifierType.None) // a union or an intersect
 				{
-					viewShapeInstance.RemoveModifier(ModifierType.BooleanUnion);
+					viewShapeInstance.RemoveModifier(viewShapeInstance.dataModelShape.GetCSGType());
 					viewShapeInstance.dataModelShape.RemoveModifier(ModifierType.Mesh);
 					viewShapeInstance.OnMeshChanged ();
 				}

@@ -511,11 +511,19 @@ namespace Program.Tests
                 editor.EnterBooleanMode();
                 editor.ActionComplete(); // the button's mouse release: DesktopInputManager completes the action made
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                // The panel's toggle picks intersect and, pressed again, subtract back: apply makes the subtract.
+                for (int t = 0; t < 2; t++)
+                {
+                    UICamera.Notify(BooleanPanelPart("_modeToggle"), "OnClick", null);
+                    editor.ActionComplete();
+                    for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                }
                 UICamera.Notify(BooleanPanelPart("_applyBtn"), "OnClick", null);
                 for (int i = 0; i < 60; i++) Engine.Step(0.02f);
 
                 Func<ViewShape[]> live = () => editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).Where(v => !v.dataModelShape.modelBase.wasMergedByBoolean).ToArray();
                 ViewShape merged = live().Single();
+                Assert.Equal(7.5f, merged.transform.TransformPoint(merged.GetComponent<MeshFilter>().sharedMesh.bounds.center).x, 1);
                 string meshUid = merged.dataModelShape.modelBase.meshUID;
                 Assert.NotEqual("cube", meshUid);
                 Assert.True(File.Exists(MakerAssets.PATH_MESHES + meshUid + ".msh"));

@@ -102,6 +102,11 @@ namespace Program.Tests
                 {
                     Assert.True(AccountsTests.RunUntil(() => rm.CurrentStep == step && !rm.IsShowingFeedback()));
                     for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                    if (step == 4) // the subtract's shape, where the author's is (the intersect's would be at x 2.5)
+                    {
+                        ViewShape cut = ShapeManager.Instance.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>()).Single(v => !v.dataModelShape.modelBase.wasMergedByBoolean);
+                        Assert.Equal(7.5f, cut.transform.TransformPoint(cut.GetComponent<MeshFilter>().sharedMesh.bounds.center).x, 1);
+                    }
                     if (step != 3) return;
                     Func<string> prompt = () => rm.ReplayerUIManager.GetLearnUI().descriptionLabel.text;
                     string subtract = SmartLocalization.LanguageManager.Instance.GetTextValue("PromptBooleanSubtract");
