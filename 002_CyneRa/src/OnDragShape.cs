@@ -230,7 +230,7 @@ public class OnDragShape : MonoBehaviour
                     {
                         ShapeManager.Instance.ReplaceShape(uniqueID);
                     }
-                    else if (dataModelMesh.meshType == DataModel.MeshType.FantasyCapture)
+                    else if (dataModelMesh.meshType == DataModel.MeshType.FantasyCapture || (design != null && design.designType == EnuDesignType.Voxel))
                     {
                         if (!World.Instance.blockerTutorialActive)
                         {

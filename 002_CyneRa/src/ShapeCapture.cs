@@ -52,6 +52,7 @@ public class ShapeCapture : MonoBehaviour
         MeshManager.Instance.AddMeshData(mesh);
         mesh.isInDrawer = !voxel;
         mesh.isInVoxelDrawer = voxel;
+        mesh.unlocked = true;
         mesh.Save(includeMeshSerializeData: true, includeMeshMetadata: true, includeUsefulData: false, isOnServerRighNow: false);
         if (PopulateAssets.Instance != null)
         {

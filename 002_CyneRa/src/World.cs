@@ -129,7 +129,7 @@ public class World : Singleton<World>
         modifyTerrain.ClearBlocks(true);
     }
 
-    /// <summary>A mesh from the drawer is captured into the world as blocks.</summary>
+    /// <summary>A mesh from the drawer is captured into the world as blocks, in the selected colour, as one undo step.</summary>
     public IEnumerator AddCapture(DataModelMesh mesh)
     {
         if (mesh == null)
@@ -145,7 +145,7 @@ public class World : Singleton<World>
         {
             meshesUsed.Add(mesh.uniqueID);
         }
-        modifyTerrain.editCount++;
+        modifyTerrain.AddMeshBlocks(mesh.vertices, mesh.triangles);
     }
 
     /// <summary>An imported picture becomes the colours of the blocker.</summary>
@@ -564,6 +564,30 @@ public class ModifyTerrain : MonoBehaviour
             modificationDate = System.DateTime.Now, ownerID = SocialManager.Instance.m_nUserID, vertices = vertices.ToArray(), triangles = triangles.ToArray(), uv = new Vector2[vertices.Count] };
         MeshManager.Instance.AddMeshData(mesh);
         ShapeCapture.Instance.OpenCaptureProcess(EnuDesignType.Voxel, mesh);
+    }
+
+    /// <summary>A mesh's blocks are put in the selected colour, as one undo step: the block behind each face (its centre
+    /// less half its normal), as a captured shape's faces are the outer sides of its blocks.</summary>
+    public void AddMeshBlocks(Vector3[] vertices, int[] triangles)
+    {
+        if (voxelObject == null || vertices == null || triangles == null)
+        {
+            return;
+        }
+        Record();
+        byte colour = (byte)SelectColour(selectedColour, 0, 0, colourLocked);
+        for (int i = 0; i + 2 < triangles.Length; i += 3)
+        {
+            Vector3 a = vertices[triangles[i]], b = vertices[triangles[i + 1]], c = vertices[triangles[i + 2]];
+            Vector3 block = (a + b + c) / 3f - Vector3.Cross(b - a, c - a).normalized * 0.5f;
+            PicaVoxelPoint point = new PicaVoxelPoint(Mathf.RoundToInt(block.x), Mathf.RoundToInt(block.y), Mathf.RoundToInt(block.z));
+            if (!voxelObject.IsPointOutsideOfFrame(point))
+            {
+                voxelObject.SetVoxelAtArrayPosition(point, new Voxel { data = colour });
+            }
+        }
+        voxelObject.UpdateAllChunks();
+        RefreshUndoRedoClearButtons();
     }
 
     /// <summary>The selection is mirrored left to right within its own box.</summary>

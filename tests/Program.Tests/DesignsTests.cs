@@ -239,12 +239,24 @@ namespace Program.Tests
                 // Keep: the shape goes into the voxel drawer's grid; the design keeps its blocks alone, and the next
                 // stroke and menu click work, with no exception logged.
                 var failures = new System.Collections.Generic.List<string>();
-                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text); };
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception || text.Contains("LockedShape")) lock (failures) failures.Add(text); };
                 Application.logMessageReceived += log;
                 ShapeCapture.Instance.Capture();
-                Assert.Contains(captured.uniqueID, ReferenceManagerStart.Instance.shape3DInVoxelGrid.GetComponentsInChildren<OnDragShape>(true).Select(s => s.uniqueID));
+                OnDragShape tile = ReferenceManagerStart.Instance.shape3DInVoxelGrid.GetComponentsInChildren<OnDragShape>(true).Single(s => s.uniqueID == captured.uniqueID);
                 Assert.Empty(ShapeManager.Instance.shapeCanvas.shapesDict);
+                // The captured blocks deleted, a tap on the kept shape's tile puts them back, as a step that Ctrl+Z takes back.
+                var kept = drawn;
+                EditorTests.ClickIcon("DeleteIcon");
                 int blocks = terrain.CountBlocks();
+                Assert.DoesNotContain(kept, p => volume.GetVoxelAtArrayPosition(p).Value.Active);
+                UICamera.Notify(tile.gameObject, "OnPress", true);
+                UICamera.Notify(tile.gameObject, "OnPress", false);
+                Assert.True(AccountsTests.RunUntil(() => terrain.CountBlocks() > blocks));
+                Assert.Equal(blocks + kept.Count, terrain.CountBlocks());
+                Assert.All(kept, p => Assert.True(volume.GetVoxelAtArrayPosition(p).Value.Active));
+                Assert.Empty(ShapeManager.Instance.shapeCanvas.shapesDict);
+                EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(blocks, terrain.CountBlocks());
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f); // a while after the last click: no double click
                 Stroke(new PicaVoxel.PicaVoxelPoint(40, 50, 40), new PicaVoxel.PicaVoxelPoint(60, 50, 40));
                 drawn = terrain._selectedPoints.ToList();
@@ -252,6 +264,15 @@ namespace Program.Tests
                 Assert.Equal(blocks + drawn.Count, terrain.CountBlocks());
                 EditorTests.ClickIcon("DeleteIcon");
                 Assert.Equal(blocks, terrain.CountBlocks());
+                // After the next login (which uploads the capture), its tile is still in the voxel drawer, a voxel mesh that
+                // puts the blocks back.
+                EditorTests.LogInAgain();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("AddMesh")));
+                Assert.Equal(MeshType.Voxel, MeshManager.Instance.GetMeshData(captured.uniqueID).meshType);
+                tile = ReferenceManagerStart.Instance.shape3DInVoxelGrid.GetComponentsInChildren<OnDragShape>(true).Single(s => s.uniqueID == captured.uniqueID);
+                UICamera.Notify(tile.gameObject, "OnPress", true);
+                UICamera.Notify(tile.gameObject, "OnPress", false);
+                Assert.True(AccountsTests.RunUntil(() => terrain.CountBlocks() == blocks + kept.Count));
                 Application.logMessageReceived -= log;
                 Assert.Empty(failures);
             }

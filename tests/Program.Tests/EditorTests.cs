@@ -168,7 +168,7 @@ namespace Program.Tests
         }
 
         // The user logs in again from the login screen, with the name made there and no password.
-        static void LogInAgain()
+        internal static void LogInAgain()
         {
             var login = LoginManager.Instance;
             var social = SocialManager.Instance;
