@@ -262,6 +262,8 @@ namespace Player
             "PrinterManager.phoneConnectionPopup", "GameMaker.gameBrowserPanel",
             // A key entry popup's checking indicator and its error show once a key is sent, and refused.
             "TextInputPopup.licenseLoadingIndicator", "TextInputPopup.licenseError",
+            // The checkpoint's class code spinner (one a layout) shows once a code is sent (ChallengeManager.CheckpointSubmitClassCode).
+            "ChallengeManager.checkpointClassCodeLoadingPanel",
         };
 
         /// <summary>The entries of the scene's option menus (Class.field): each entry's title is the value that its click
@@ -347,7 +349,10 @@ namespace Player
             foreach (var part in c.GetComponentsInChildren<Component>(true))
                 foreach (var panel in HiddenPanels)
                     if (panel.StartsWith(part.GetType().Name + "."))
-                        (part.GetType().GetField(panel.Substring(part.GetType().Name.Length + 1)).GetValue(part) as GameObject)?.SetActive(false);
+                    {
+                        object value = part.GetType().GetField(panel.Substring(part.GetType().Name.Length + 1)).GetValue(part);
+                        foreach (var go in value as GameObject[] ?? new[] { value as GameObject }) go?.SetActive(false);
+                    }
             foreach (var field in LeftEmpty)
                 if (field.StartsWith(c.GetType().Name + "."))
                     c.GetType().GetField(field.Substring(c.GetType().Name.Length + 1)).SetValue(c, null);

@@ -70,10 +70,10 @@ public class MeshManager : MonoBehaviour
         }
     }
 
-    /// <summary>Forgets every mesh, as on logging out.</summary>
+    /// <summary>Forgets every mesh but the default ones, as on logging out.</summary>
     public void ClearMeshes()
     {
-        Meshes.Clear();
+        RemoveNonDefaultMeshes();
         localMeshList.Clear();
     }
 

@@ -78,8 +78,9 @@ namespace Program.Tests
                 cm.EnterCurriculumChallenges();
                 Assert.NotEqual(ChallengeManager.ChallengeLocation.curriculumChallenges, cm.currentLocation);
                 Assert.True(cm.checkpointClassCode.activeSelf);
-
                 int idx = LoginManager.Instance.visibleIdx;
+                Assert.False(cm.checkpointClassCodeLoadingPanel[idx].activeSelf); // no spinner before a code is sent
+
                 cm.checkpointClassCodeInput[idx].value = "WRONG1";
                 cm.CheckpointSubmitClassCode();
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("VerifyClassCode") && !cm.checkpointClassCodeLoadingPanel[idx].activeSelf));

@@ -1131,6 +1131,29 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AfterALogOutATypedLoginsDrawerCubeLandsOnTheCanvas()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.NewUserWithHero(server, "DrawerReturner");
+                LoginManager login = LoginManager.Instance;
+                SocialManager sm = SocialManager.Instance;
+                login.LogOut();
+                Assert.True(AccountsTests.RunUntil(() => !sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress && login.inLoginProcess && login.loginOrNewPanel.activeSelf));
+                login.existingUsernameInputStep1[login.visibleIdx].value = "DrawerReturner";
+                login.passwordStep1Input[login.visibleIdx].value = ""; // the default password, as the skipped one
+                login.OnLoginButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress && !ReferenceManagerSplash.Instance.loginScreenCamera.gameObject.activeSelf));
+                ShapeManager editor = CreateDesign();
+                int shapes = editor.shapeCanvas.shapesDict.Count;
+
+                ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Single(i => i.uniqueID == "cube").TriggerOnPress();
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.Equal(shapes + 1, editor.shapeCanvas.shapesDict.Count);
+            }
+        }
+
+        [Fact]
         public void MaterialButtonGivesTheSelectedShapeAndTheNextShapeItsMatcap()
         {
             Engine.Reset();
