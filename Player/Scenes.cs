@@ -282,13 +282,13 @@ namespace Player
 
         /// <summary>Fields (Class.field) that name a prefab: no scene object, it runs nothing until copied.</summary>
         public static readonly string[] PrefabFields = { "Controller.man", "Controller.girl", "Controller.troll", "DesignManager.uniflowGallery",
-            "PrinterManager.printerButton", "PopupManager.editDetailsPrefab" };
+            "PrinterManager.printerButton", "PopupManager.editDetailsPrefab", "ShapeManager.rotationHandlePrefab" };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
             "GameMaker.activeGame", "GameMaker.pausedGame", "PopupManager.currentTextPopup", "LoginManager.popupCreateStudent", "UserSettings.popupPassword",
             "World.modifyTerrain", "DesignManager._designBrowserPrefab", "PrinterManager.currentPrinterButton", "GenericEventHandler.visiblePanel",
-            "GearsManager.inProgressRod", "PopupManager.currentMembersOnlyPopup" };
+            "GearsManager.inProgressRod", "PopupManager.currentMembersOnlyPopup", "ShapeManager.cachedRotationHAndlerGO" };
 
         /// <summary>How many design tiles the gallery's wrap content holds; the game recycles them as it scrolls.</summary>
         public const int GalleryTiles = 12;
@@ -700,6 +700,18 @@ namespace Player
                     Engine.FillSerializedFields(prefab.AddComponent<UIButtonSelectable>(), 1);
                     prefab.AddComponent<BoxCollider>().size = ControlSize;
                     editor.shapeUIPrefabs[type] = prefab;
+                }
+                // The rotation tool's handles (a prefab, copied when first shown): one an axis and a free one, each a control
+                // named as the editor's press handler knows it (DesktopInputManager.cs:1166-1200), standing on its axis.
+                var handler = editor.rotationHandlePrefab.AddComponent<RotationHandler>();
+                Engine.FillSerializedFields(handler, 1);
+                foreach (RotationHandlerType axis in Enum.GetValues(typeof(RotationHandlerType)))
+                {
+                    var handle = Child(editor.rotationHandlePrefab, "rotate_" + axis.ToString().ToLower());
+                    handle.layer = controls;
+                    handle.AddComponent<BoxCollider>().size = ControlSize;
+                    handle.transform.localPosition = axis == RotationHandlerType.X ? Vector3.right : axis == RotationHandlerType.Y ? Vector3.up : axis == RotationHandlerType.Z ? Vector3.forward : -Vector3.one;
+                    handler.rotationHandleAxis[axis] = new GameObjectList { gameobjects = { handle } };
                 }
             }
             // The drawer's draw button opens the shape drawer.

@@ -74,6 +74,10 @@ public class PrecisionToolUIManager : MonoBehaviour
                 panel.SetPanelActive(false);
             }
         }
+        foreach (UIButtonSelectable tab in tabButtonDict.Values)
+        {
+            if (tab != null) tab.ChangeSelection(false);
+        }
     }
 
     public void TogglePrecisionSidePanelUI(PrecisionUIType type, bool on)

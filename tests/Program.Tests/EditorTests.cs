@@ -1035,11 +1035,16 @@ namespace Program.Tests
                 Click(control(ShapeUIType.ScaleIcon));
                 Assert.False(editor.IsPreciseScaleUIOn);
                 Assert.False(panel.gameObject.activeInHierarchy);
+                // Opened again, its tab is lit again and its panel shown.
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Click(control(ShapeUIType.ScaleIcon));
+                Assert.True(PrecisionToolUIManager.Instance.tabButtonDict[PrecisionUIType.Dimension].isSelected);
+                Assert.True(panel.gameObject.activeInHierarchy);
             }
         }
 
         [Fact]
-        public void MoveControlTappedOpensThePreciseMovePanelWhereATypedXMovesTheShape()
+        public void MoveControlTappedOpensThePreciseMovePanelWhereATypedXMovesTheShapeAndTheRotateControlOpensTheRotationTool()
         {
             using (var server = new GameServer.Server().Start())
             {
@@ -1060,6 +1065,22 @@ namespace Program.Tests
                 x.Submit();
                 Assert.Equal(at.x + 12 - shown, cube.transform.position.x, 3);
                 Assert.Equal(at.y, cube.transform.position.y, 3);
+
+                // Closed, the rotate control opens the rotation tool: its handles, its lit tab and its panel; so again
+                // after it is closed.
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Click(editor.cachedShapeUIs[ShapeUIType.MoveIcon].transform.position);
+                Assert.False(panel.gameObject.activeInHierarchy);
+                PrecisionToolUIBase rotation = PrecisionToolUIManager.Instance.precisionSideUIDict[PrecisionUIType.Rotation];
+                foreach (bool open in new[] { true, false, true })
+                {
+                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                    Click(editor.cachedShapeUIs[ShapeUIType.RotateIcon].transform.position);
+                    Assert.Equal(open, editor.IsRotationHandlesOn);
+                    Assert.Equal(open, editor.cachedRotationHAndlerGO.activeInHierarchy);
+                    Assert.Equal(open, PrecisionToolUIManager.Instance.tabButtonDict[PrecisionUIType.Rotation].isSelected);
+                    Assert.Equal(open, rotation.gameObject.activeInHierarchy);
+                }
             }
         }
 
