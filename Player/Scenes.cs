@@ -702,7 +702,7 @@ namespace Player
                     editor.shapeUIPrefabs[type] = prefab;
                 }
                 // The rotation tool's handles (a prefab, copied when first shown): one an axis and a free one, each a control
-                // named as the editor's press handler knows it (DesktopInputManager.cs:1166-1200), standing on its axis.
+                // named as the editor's press handler knows it (DesktopInputManager.cs:1166-1200), each on its axis, the free one on the back diagonal.
                 var handler = editor.rotationHandlePrefab.AddComponent<RotationHandler>();
                 Engine.FillSerializedFields(handler, 1);
                 foreach (RotationHandlerType axis in Enum.GetValues(typeof(RotationHandlerType)))
