@@ -683,6 +683,7 @@ namespace Player
                     var place = icon.AddComponent<SelectionIconPlace>();
                     (place.from, place.to, place.along) = name == "ShearIcon" ? (ShapeUIType.MoveIcon, ShapeUIType.RotateIcon, 0.5f)
                         : name == "ExtrudeIcon" ? (ShapeUIType.MenuIcon, ShapeUIType.MoveIcon, 0.5f) : (ShapeUIType.MenuIcon, ShapeUIType.MoveIcon, -0.4f * ++placed);
+                    if (place.along < 0) place.least = 3; // the row's step: 0.4 of that line, 1.2 icons at the least
                     if (Enum.TryParse(name, out ShapeUIType type)) editor.cachedShapeUIs[type] = icon;
                 }
                 // The shape controls' prefabs (a blank icon each, kept out of the scene): the parts that the editor finds on them.
@@ -1152,11 +1153,13 @@ namespace Player
 
     /// <summary>The scene's layout of one of the editor's menu icons (its anchors, which no engine lays out here): it
     /// stands on the line through two of the corner controls that the editor places around the selection, at along of
-    /// the way from the first (before it when negative), turned and sized as they are; it can be pressed while they show.</summary>
+    /// the way from the first (before it when negative), turned and sized as they are; it can be pressed while they show.
+    /// That line counts at least `least` of the icon's own heights (straight up from the first control where the two
+    /// meet), so that the icons on it keep spots of their own when the two controls nearly meet (a flat selection).</summary>
     public class SelectionIconPlace : MonoBehaviour
     {
         public ShapeUIType from, to;
-        public float along;
+        public float along, least;
 
         void LateUpdate()
         {
@@ -1164,9 +1167,12 @@ namespace Player
             GameObject a = editor == null ? null : editor.cachedShapeUIs[from], b = editor == null ? null : editor.cachedShapeUIs[to];
             GetComponent<Collider>().enabled = a != null && b != null && a.activeInHierarchy;
             if (a == null || b == null) return;
-            transform.position = Vector3.LerpUnclamped(a.transform.position, b.transform.position, along);
             transform.rotation = a.transform.rotation;
             transform.localScale = a.transform.localScale;
+            Vector3 line = b.transform.position - a.transform.position;
+            float shortest = least * GetComponent<BoxCollider>().size.y * transform.lossyScale.y;
+            if (line.magnitude < shortest) line = (line.magnitude > shortest / 100 ? line.normalized : -a.transform.up) * shortest;
+            transform.position = a.transform.position + along * line;
         }
     }
 }

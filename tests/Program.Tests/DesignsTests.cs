@@ -252,6 +252,16 @@ namespace Program.Tests
                 Assert.Equal(blocks + drawn.Count, terrain.CountBlocks());
                 EditorTests.ClickIcon("DeleteIcon");
                 Assert.Equal(blocks, terrain.CountBlocks());
+                // A row of blocks along one face (one block high): the menu and move controls nearly meet, yet each icon
+                // keeps its own spot (a click on capture opens the capture panel and deletes nothing).
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 50, 40), new PicaVoxel.PicaVoxelPoint(44, 50, 40));
+                blocks = terrain.CountBlocks();
+                Assert.Single(terrain._selectedPoints.Select(p => p.Y).Distinct());
+                Assert.False(ShapeCapture.Instance.rootPanel.activeSelf);
+                EditorTests.ClickIcon("CaptureIcon");
+                Assert.True(ShapeCapture.Instance.rootPanel.activeSelf);
+                Assert.Equal(blocks, terrain.CountBlocks());
                 Application.logMessageReceived -= log;
                 Assert.Empty(failures);
             }
