@@ -132,14 +132,14 @@ namespace Player
                 var replay = (ReplayUIUnit)replayer.replayerUIDictionary[ReplayerUIPage.ReplayUI];
                 foreach (var (button, ids) in new[] { (learn.previousButton, new[] { "previous", "disabled" }), (learn.commentNextButton, new[] { "disabled", "done", "next" }),
                     (replay.playPauseButton, new[] { "pause", "play" }), (replay.spinButton, new[] { "pause", "play" }) })
+                {
                     button.myStates = ids.Select(id => new MEButton.ButtonState {
                         id = id, iconSpriteName = "", labelKey = "", clickable = id != "disabled", enable = new GameObject[0], disable = new GameObject[0] }).ToArray();
-                // Each button's UIButton and collider are its own (the click reaches them); the replay page's two buttons play/pause and spin.
-                foreach (var button in new[] { learn.previousButton, learn.commentNextButton, replay.playPauseButton, replay.spinButton })
-                {
+                    // Each button's UIButton and collider are its own (the click reaches them).
                     button.button = button.GetComponent<UIButton>();
                     button.collider = button.gameObject.AddComponent<BoxCollider>();
                 }
+                // The replay page's two buttons: play/pause and spin.
                 replay.playPauseButton.button.onClick.Add(new EventDelegate(replay.grabberManager, "ToggleReplay"));
                 replay.spinButton.button.onClick.Add(new EventDelegate(replay.grabberManager, "ToggleSpin"));
             }

@@ -587,7 +587,6 @@ public class ModifyTerrain : MonoBehaviour
             }
         }
         voxelObject.UpdateAllChunks();
-        RefreshUndoRedoClearButtons();
     }
 
     /// <summary>The selection is mirrored left to right within its own box.</summary>

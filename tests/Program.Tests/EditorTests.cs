@@ -1137,6 +1137,16 @@ namespace Program.Tests
             }
         }
 
+        // A new design, and a tap on the drawer's cube: it lands on the canvas.
+        static void DrawersCubeLandsInANewDesign()
+        {
+            ShapeManager editor = CreateDesign();
+            int shapes = editor.shapeCanvas.shapesDict.Count;
+            ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Single(i => i.uniqueID == "cube").TriggerOnPress();
+            for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+            Assert.Equal(shapes + 1, editor.shapeCanvas.shapesDict.Count);
+        }
+
         [Fact]
         public void AfterJapaneseIsPickedInTheSettingsTheDrawersCubeLandsOnTheCanvasAndTheLoginSentNoDefaultShape()
         {
@@ -1148,12 +1158,7 @@ namespace Program.Tests
                 settings.OnShowSettingsClicked();
                 settings.languageList.value = "Japanese (日本人)"; // picked from the list: the meshes' names are asked for
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("GetBasicMeshInfo")));
-                ShapeManager editor = CreateDesign();
-                int shapes = editor.shapeCanvas.shapesDict.Count;
-
-                ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Single(i => i.uniqueID == "cube").TriggerOnPress();
-                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
-                Assert.Equal(shapes + 1, editor.shapeCanvas.shapesDict.Count);
+                DrawersCubeLandsInANewDesign();
                 // The shapes that ship with the game are not the user's to upload.
                 foreach (string shipped in new[] { "cube", "cylinder", "pyramid", "involute-gear" }) Assert.Null(server.Gateway.File("meshes/" + shipped + ".msh"));
             }
@@ -1173,12 +1178,7 @@ namespace Program.Tests
                 login.passwordStep1Input[login.visibleIdx].value = ""; // the default password, as the skipped one
                 login.OnLoginButtonPressed();
                 Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress && !ReferenceManagerSplash.Instance.loginScreenCamera.gameObject.activeSelf));
-                ShapeManager editor = CreateDesign();
-                int shapes = editor.shapeCanvas.shapesDict.Count;
-
-                ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Single(i => i.uniqueID == "cube").TriggerOnPress();
-                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
-                Assert.Equal(shapes + 1, editor.shapeCanvas.shapesDict.Count);
+                DrawersCubeLandsInANewDesign();
             }
         }
 
