@@ -64,16 +64,30 @@ namespace GameServer
             return Reply(1);
         }
 
-        // One group notification a design of the user that others commented on, newest first.
+        // One group notification a design of the user that others commented on, and one a comment of the user that others
+        // replied to (target "design:comment"), newest first; a group's id is its newest comment's, so a new one makes it unread.
         List<Dictionary<string, object>> GroupNotifications(User user)
         {
             var owner = user.id.ToString();
+            Func<Dictionary<string, string>, string, string, string, string, int, Dictionary<string, object>> group = (c, type, target, param1, param2, count) =>
+                new Dictionary<string, object> { { "id", c["CommentUID"] }, { "type_of", type }, { "group_num", "0" }, { "target_id", target },
+                    { "param1", param1 }, { "param2", param2 }, { "count", count.ToString() },
+                    { "points", null }, { "tokens", null }, { "read", Of(readNotifications, user).Contains(c["CommentUID"]) ? "t" : "f" }, { "updated_at", c["Date"] } };
             return comments.Where(c => c["UserUID"] != owner && designs.ContainsKey(c["DesignUID"]) && designs[c["DesignUID"]]["OwnerUID"] == owner)
-                .GroupBy(c => c["DesignUID"]).Select(g => g.Last()).OrderByDescending(c => int.Parse(c["CommentUID"])).Select(c => new Dictionary<string, object> {
-                    { "id", c["CommentUID"] }, { "type_of", "design_comment" }, { "group_num", "0" }, { "target_id", c["DesignUID"] },
-                    { "param1", Get(designs[c["DesignUID"]], "DisplayName") }, { "param2", c["UserName"] },
-                    { "count", comments.Count(x => x["DesignUID"] == c["DesignUID"] && x["UserUID"] != owner).ToString() },
-                    { "points", null }, { "tokens", null }, { "read", Of(readNotifications, user).Contains(c["CommentUID"]) ? "t" : "f" }, { "updated_at", c["Date"] } }).ToList();
+                .GroupBy(c => c["DesignUID"]).Select(g => g.Last()).Select(c => group(c, "design_comment", c["DesignUID"], Get(designs[c["DesignUID"]], "DisplayName"), c["UserName"],
+                    comments.Count(x => x["DesignUID"] == c["DesignUID"] && x["UserUID"] != owner)))
+                .Concat(RepliesTo(user).GroupBy(r => r["DesignUID"] + ":" + r["parent_id"]).Select(g => group(g.Last(), "comment_reply", g.Key, g.Last()["UserName"],
+                    Get(designs[g.Last()["DesignUID"]], "DisplayName"), g.Count())))
+                .OrderByDescending(n => int.Parse((string)n["id"])).ToList();
+        }
+
+        // The replies of others to the user's comments on designs of others (on the user's own, they reach the user as the
+        // design's comments).
+        IEnumerable<Dictionary<string, string>> RepliesTo(User user)
+        {
+            var me = user.id.ToString();
+            return comments.Where(r => r["UserUID"] != me && designs.ContainsKey(r["DesignUID"]) && designs[r["DesignUID"]]["OwnerUID"] != me
+                && comments.Any(c => c["CommentUID"] == Get(r, "parent_id") && c["UserUID"] == me));
         }
 
         Dictionary<string, object> GetGroupNotifications(User user, Dictionary<string, string> f)
@@ -87,15 +101,17 @@ namespace GameServer
         }
 
         // A group's items: for a design's comments group (made by the comments of others), the design's comments, the user's own
-        // replies too, each reply after its root comment.
+        // replies too, each reply after its root comment; for a reply group, the user's comment and its replies.
         Dictionary<string, object> SelectedGroupNotificationInfo(User user, Dictionary<string, string> f)
         {
             string type = Get(f, "groupType"), target = Get(f, "targetId");
             int offset; int.TryParse(Get(f, "offset", "0"), out offset);
             int limit; if (!int.TryParse(Get(f, "limit"), out limit) || limit <= 0) limit = int.MaxValue;
+            var replied = target.Split(':');
             var rows = GroupNotifications(user).Any(n => (string)n["type_of"] == type && (string)n["target_id"] == target)
-                ? comments.Where(c => c["DesignUID"] == target)
-                    .OrderBy(c => int.Parse(Get(c, "parent_id", "0") == "0" ? c["CommentUID"] : c["parent_id"])).ThenBy(c => int.Parse(c["CommentUID"]))
+                ? (type == "comment_reply" ? comments.Where(c => c["DesignUID"] == replied[0] && (c["CommentUID"] == replied[1] || Get(c, "parent_id") == replied[1]))
+                    : comments.Where(c => c["DesignUID"] == target)
+                    .OrderBy(c => int.Parse(Get(c, "parent_id", "0") == "0" ? c["CommentUID"] : c["parent_id"])).ThenBy(c => int.Parse(c["CommentUID"])))
                     .Skip(offset).Take(limit).Select(c => new Dictionary<string, object> { { "id", c["CommentUID"] }, { "user_id", c["UserUID"] },
                         { "username", c["UserName"] }, { "picture_url", c["PictureUrl"] }, { "text", c["Text"] }, { "parent_id", Get(c, "parent_id", "0") },
                         { "rate", c["MyRate"] }, { "created_at", c["Date"] } }).ToArray()

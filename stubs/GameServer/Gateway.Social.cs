@@ -72,8 +72,8 @@ namespace GameServer
             return reply;
         }
 
-        // The in-app banners beside the unread count: one a comment that others left on the user's designs, or an open
-        // competition, until closed.
+        // The in-app banners beside the unread count: one a comment that others left on the user's designs or a reply to the
+        // user's comments, or an open competition, until closed.
         Dictionary<string, object> WithInAppNotifications(User user, Dictionary<string, object> reply)
         {
             var owner = user.id.ToString();
@@ -82,10 +82,18 @@ namespace GameServer
                 .Select(c => new Dictionary<string, object> { { "id", c["CommentUID"] }, { "type_of", "comment" }, { "image_url", "" },
                     { "text", "<arg> commented on " + Get(designs[c["DesignUID"]], "DisplayName") }, { "text_argument", c["UserName"] },
                     { "design_uid", c["DesignUID"] }, { "message", c["Text"] }, { "message_argument", c["CommentUID"] }, { "message_argument_2", "" },
-                    { "tokens", "0" }, { "is_localized", "f" } }).Concat(STLNotifications(user)).Concat(CompetitionNotifications(user)).Concat(MeshNotifications(user)).ToArray();
+                    { "tokens", "0" }, { "is_localized", "f" } }).Concat(ReplyNotifications(user)).Concat(STLNotifications(user)).Concat(CompetitionNotifications(user)).Concat(MeshNotifications(user)).ToArray();
             // An empty list is left out: the game reads the list as one of rows.
             if (notifications.Length > 0) reply["Notifications"] = notifications;
             return reply;
+        }
+
+        IEnumerable<Dictionary<string, object>> ReplyNotifications(User user)
+        {
+            return RepliesTo(user).Where(r => !Of(closedInApp, user).Contains(r["CommentUID"])).Select(r => new Dictionary<string, object> {
+                { "id", r["CommentUID"] }, { "type_of", "comment" }, { "image_url", "" }, { "text", "<arg> replied to your comment on " + Get(designs[r["DesignUID"]], "DisplayName") },
+                { "text_argument", r["UserName"] }, { "design_uid", r["DesignUID"] }, { "message", r["Text"] }, { "message_argument", r["CommentUID"] },
+                { "message_argument_2", "" }, { "tokens", "0" }, { "is_localized", "f" } });
         }
 
         // A banner for each open competition, until the user closes it; its ids follow the competition's from 800000.

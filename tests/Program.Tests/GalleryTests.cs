@@ -153,6 +153,20 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "ShareDesign") == 3));
                 StartAs(server, "Ben");
                 OpenGallery(ann[1]);
+
+                // B hears of her reply: an unread group and a banner; the group lists his comment and her reply, and opening it
+                // marks it read.
+                nm = NotificationsManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 1 && nm.inAppNotificationObject.activeSelf));
+                Assert.Equal("Ann replied to your comment on Red rocket", nm.currentlyDisplayedInAppNotification.text);
+                UserSettings.Instance.OnShowMessagesClicked();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "MarkGroupNotificationAsRead") == 2));
+                Assert.Equal("comment_reply", nm.messageScroller._selectedGroupNotification.groupType);
+                items = nm.messageScroller.selectedMessageScroll.wrapContent.GetComponentsInChildren<SelectedNotificationDisplay>(true);
+                Assert.True(AccountsTests.RunUntil(() => items.Count(r => r.gameObject.activeSelf) == 2));
+                Assert.Equal(new[] { "Lovely", "Thank you, Ben" }, items.Where(r => r.gameObject.activeSelf).Select(r => r.textLabel.text.Split('\n').Last()));
+                SocialManager.Instance.CheckGroupNotifications(nm.gameObject);
+                Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 0));
             }
         }
 
