@@ -711,16 +711,21 @@ namespace Player
                 }
                 // The rotation tool's handles (a prefab, copied when first shown): one an axis and a free one, each a control
                 // named as the editor's press handler knows it (DesktopInputManager.cs:1166-1200), each on its axis, the free one on the back diagonal.
+                // The handler, at the selection's centre, is scaled so that 20 units are at least half the selection's diagonal
+                // (ShapeManager.11.cs:707): the handles stand 25 out, outside the selection and apart, a cube that a press meets from any side.
                 var handler = editor.rotationHandlePrefab.AddComponent<RotationHandler>();
                 Engine.FillSerializedFields(handler, 1);
                 foreach (RotationHandlerType axis in Enum.GetValues(typeof(RotationHandlerType)))
                 {
                     var handle = Child(editor.rotationHandlePrefab, "rotate_" + axis.ToString().ToLower());
                     handle.layer = controls;
-                    handle.AddComponent<BoxCollider>().size = ControlSize;
-                    handle.transform.localPosition = axis == RotationHandlerType.X ? Vector3.right : axis == RotationHandlerType.Y ? Vector3.up : axis == RotationHandlerType.Z ? Vector3.forward : -Vector3.one;
+                    handle.AddComponent<BoxCollider>().size = Vector3.one * ControlSize.x;
+                    handle.transform.localPosition = 25 * (axis == RotationHandlerType.X ? Vector3.right : axis == RotationHandlerType.Y ? Vector3.up : axis == RotationHandlerType.Z ? Vector3.forward : -Vector3.one.normalized);
                     handler.rotationHandleAxis[axis] = new GameObjectList { gameobjects = { handle } };
                 }
+                // A free drag turns by the mouse's move times this curve's value at the controls' scale (ShapeManager.9.cs:755):
+                // a plain 3 degrees a unit, as an axis drag turns (180 degrees over 60 units).
+                editor.freeRotateSpeedCurveByScalar = new AnimationCurve(new Keyframe(0, 3));
             }
             // The drawer's draw button opens the shape drawer.
             var shapes = c as ShapePanelManager;

@@ -1089,6 +1089,22 @@ namespace Program.Tests
                     Assert.Equal(open, PrecisionToolUIManager.Instance.tabButtonDict[PrecisionUIType.Rotation].isSelected);
                     Assert.Equal(open, rotation.gameObject.activeInHierarchy);
                 }
+
+                // A drag on each handle turns the cube about its own axis in whole steps of the panel's 15 degrees (the
+                // free one about another); Ctrl+Z takes the last turn back.
+                Quaternion turned = cube.transform.rotation;
+                foreach (var (name, axis) in new[] { ("x", Vector3.right), ("y", Vector3.up), ("z", Vector3.forward), ("free", Vector3.zero) })
+                {
+                    turned = cube.transform.rotation;
+                    Vector3 handle = editor.cachedRotationHAndlerGO.transform.Find("rotate_" + name).position;
+                    Drag(handle, handle + new Vector3(15, 15, 0));
+                    (Quaternion.Inverse(turned) * cube.transform.rotation).ToAngleAxis(out float angle, out Vector3 about);
+                    Assert.InRange(angle, 14f, 346f);
+                    Assert.InRange(Mathf.Repeat(angle + 1, 15), 0f, 2f); // a whole number of 15-degree steps
+                    if (axis != Vector3.zero) Assert.Equal(1f, Mathf.Abs(Vector3.Dot(about, axis)), 2);
+                }
+                Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(0f, Quaternion.Angle(turned, cube.transform.rotation), 1);
             }
         }
 
