@@ -133,6 +133,12 @@ namespace Player
             // The shape drawer: its curve editor on the mesh creator, the name input's localisation glue.
             ["ShapeEditor.meshCreator"] = new[] { "RuntimeEditor" },
             ["ShapeEditor.inputName"] = new[] { "SL_NGUIInput" },
+            // The shape drawer's category list, in its category panel, and the button that it copies a category: a label,
+            // the category's new shapes' count (with its label), its delete button last.
+            ["ShapePanelManager.categoryRootPanel"] = new[] { "FoldOutList" },
+            ["FoldOutList.buttonPrefab"] = new[] { "UIButton", "UILabel" },
+            ["FoldOutList.buttonPrefab/new_shapes"] = new[] { "UILabel" },
+            ["FoldOutList.buttonPrefab/delete"] = new[] { "UIButton" },
             // Each background colour button holds its selection mark beside its colour swatch.
             ["ReferenceManagerStart.bgColorButtons/selected"] = new string[0],
             ["AttributionPanel.authorLabel"] = new[] { "UIButton" },
@@ -246,7 +252,7 @@ namespace Player
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
             "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
-            "ShapePanelManager.panelEditor", "MazeMaker.ghost", "MazeMaker.avatar", "GameKit.avatar",
+            "ShapePanelManager.panelEditor", "ShapePanelManager.categoryRootPanel", "MazeMaker.ghost", "MazeMaker.avatar", "GameKit.avatar",
             // The import wizard's licence and URL errors show when its Next is refused (MeshImporter.cs:515/531).
             "MeshImporter.licenseErrorObject", "MeshImporter.urlErrorObject",
             // The game kit's script editor opens when an item is selected.
@@ -725,6 +731,19 @@ namespace Player
             // The drawer's draw button opens the shape drawer.
             var shapes = c as ShapePanelManager;
             if (shapes != null && shapes.drawButton != null) EventDelegate.Add(shapes.drawButton.onClick, () => shapes.OnDrawButtonClicked());
+            // Its category button shows the category panel and opens its list (both toggles); the list's button prefab is kept
+            // out of the scene, its new shapes' count and delete button shrunk to nothing until the list shows them.
+            if (shapes != null && shapes.transform.Find("ButtonCategories") == null)
+            {
+                var list = shapes.categoryRootPanel.GetComponent<FoldOutList>();
+                var button = Child(shapes.gameObject, "ButtonCategories");
+                Button(button, EventManager.enuClickType.EnableOrDisableObject).objectToUse = shapes.categoryRootPanel;
+                button.AddComponent<UIButton>().onClick.Add(new EventDelegate(list, "OpenList"));
+                var held = Child(shapes.gameObject, "prefabs");
+                held.SetActive(false);
+                list.buttonPrefab.transform.SetParent(held.transform, false);
+                foreach (Transform part in list.buttonPrefab.transform) part.localScale = Vector3.zero;
+            }
             // Its clear, undo and redo buttons (each under its shield) clear the design and take a step back and forth.
             if (shapes != null)
                 foreach (var (shield, name, click) in new[] { (shapes.clearButtonShield, "ButtonClear", EventManager.enuClickType.ClearAll),
@@ -1032,6 +1051,8 @@ namespace Player
                 // The password popups: one adds a first password, the other changes it.
                 settings.popupAddPasswordPrefab.GetComponent<PopupUserPassword>().popupType = PopupUserPassword.PopupType.NEW;
                 settings.popupChangePasswordPrefab.GetComponent<PopupUserPassword>().popupType = PopupUserPassword.PopupType.CHANGE;
+                // The shape drawer's own categories: the basic shapes, the user's drawn and imported shapes (HandleSocialEvents.cs:579).
+                if (settings.internalCategories.Length == 0) settings.internalCategories = new[] { "_44", "_drawn", "_imported" };
                 // The units toggle starts on metric; the game turns it off for imperial units (DimensionsManager.SetMeasurementLabel).
                 settings.measurementSystemToggle.startsActive = true;
             }

@@ -143,8 +143,20 @@ namespace Program.Tests
                     for (int i = 0; i < 10; i++) Engine.Step(0.02f);
                     Assert.Null(PopupManager.Instance.CurrentPopup);
 
-                    // The new shape is in the drawer's imported category (the category list's pick, asked of the server the first time).
-                    ShapePanelManager.Instance.UserCategoryChanged("_imported");
+                    // The new shape is in the drawer's imported category: the category button opens the category list, whose
+                    // imported button (a built-in category, which has no delete button) picks it, asked of the server the first time.
+                    if (UserSettings.Instance.currentCategory != "_imported")
+                    {
+                        GameObject panel = ShapePanelManager.Instance.categoryRootPanel;
+                        int asked = server.Gateway.Received.Count(m => m == "GetMeshInfoForCategory");
+                        UICamera.Notify(ShapePanelManager.Instance.transform.Find("ButtonCategories").gameObject, "OnClick", null);
+                        Assert.True(panel.activeSelf);
+                        UIButton imported = panel.GetComponentsInChildren<UIButton>().First(b => b.GetComponent<UILabel>().text == "Categoryimported");
+                        Assert.False(imported.transform.GetChild(imported.transform.childCount - 1).gameObject.activeSelf);
+                        UICamera.Notify(imported.gameObject, "OnClick", null);
+                        Assert.False(panel.activeSelf);
+                        Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "GetMeshInfoForCategory") > asked));
+                    }
                     Assert.True(AccountsTests.RunUntil(() => ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Any(i => i.uniqueID == uid)));
                     // A tap on it puts it on the canvas.
                     int shapes = editor.shapeCanvas.shapesDict.Count;
