@@ -139,7 +139,10 @@ public partial class SocialManager : MonoBehaviour
             }
         }
 		if (PopulateAssets.Instance)
+		{
 			PopulateAssets.Instance.hasPopulatedDrawers = false;
+			PopulateAssets.Instance.ResetCurrentCategories();
+		}
 		if (SelectedGalleryItem.Instance)
 			SelectedGalleryItem.Instance.ResetPurchaseState();
 		if (ImageEditor.Instance)

@@ -288,6 +288,40 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void AfterALogOutTheNextNewUsersDrawersHoldTheDefaultsAndNotTheFirstUsersCapture()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                // The first user keeps a capture: its tile is in the voxel drawer.
+                NewVoxelDesign(server);
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 20, 40), new PicaVoxel.PicaVoxelPoint(60, 20, 40));
+                EditorTests.ClickIcon("CaptureIcon");
+                string captured = ShapeCapture.Instance.CurrentMesh.uniqueID;
+                ShapeCapture.Instance.Capture();
+                System.Func<GameObject, string[]> tiles = g => g.GetComponentsInChildren<OnDragShape>(true).Select(s => s.uniqueID).ToArray();
+                GameObject voxels = ReferenceManagerStart.Instance.shape3DInVoxelGrid, shapes = ReferenceManagerStart.Instance.shape3DInShapePanelGrid;
+                Assert.Contains(captured, tiles(voxels));
+                OnDragShape cube = shapes.GetComponentsInChildren<OnDragShape>(true).Single(s => s.uniqueID == "cube");
+                // The editor's home button, a log-out, and a new user made next, who opens a voxel design.
+                DesignManager.Instance.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                LoginManager.Instance.LogOut();
+                Assert.True(AccountsTests.RunUntil(() => !SocialManager.Instance.m_bIsLoggedIn && LoginManager.Instance.loginOrNewPanel.activeSelf));
+                GamesTests.NewUserWithHero(null);
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Voxel);
+                Assert.True(AccountsTests.RunUntil(() => PopulateAssets.Instance.hasPopulatedDrawers && !VoxelPanelManager.Instance.shapesLoadingIndicator.activeSelf));
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                // The drawers are cleared and filled again, from this user's meshes: a new tile of the shipped cube, and
+                // not the capture.
+                Assert.DoesNotContain(captured, tiles(voxels));
+                Assert.True(cube == null);
+                Assert.Single(tiles(shapes), "cube");
+            }
+        }
+
         static DesignInfo SavedDesign(string uid, int author)
         {
             var design = new DesignInfo { globalUID = uid, title = uid, authorID = author, designType = EnuDesignType.Shaper };

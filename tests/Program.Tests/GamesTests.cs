@@ -57,9 +57,11 @@ namespace Program.Tests
 
         /// <summary>The game started; a new user makes a hero, takes a name (a new one unless given), skips the password and
         /// is welcomed (the game's new-user flow).</summary>
+        // With no server: the next new user of the session, from the login screen that a log-out shows.
         internal static void NewUserWithHero(GameServer.Server server, string name = null)
         {
-            HeroTests.OpenEditorAsNewUser(server);
+            if (server != null) HeroTests.OpenEditorAsNewUser(server);
+            else LoginManager.Instance.StartMakeHeroButtonPressed();
             var login = LoginManager.Instance;
             Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
             HeroEditor.Instance.FinishButtonPressed();
