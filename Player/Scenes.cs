@@ -1048,6 +1048,10 @@ namespace Player
             var challenges = c as ChallengeManager;
             // No challenge map is loaded when the scene starts.
             if (challenges != null) challenges.currentLoadedChallenges = ChallengeManager.ChallengeLocation.navigationMap;
+            // The challenge screen, the root's first child, holds its map: the profile hides it while the root stays open,
+            // and back shows it again (UserSettings.cs:2203, LoginManager.5.cs:636).
+            if (challenges != null && challenges.rootObject.transform.childCount == 0)
+                challenges.challengeMap.transform.SetParent(Child(challenges.rootObject, "ChallengeScreen").transform, false);
             // The pro training room's tags button: "close" while all its tags show, "more" while one row does (ChallengeManager.cs:582/595).
             if (challenges != null && challenges.advancedTagsFlow.moreButton.myStates.Length == 0)
                 challenges.advancedTagsFlow.moreButton.myStates = new[] { "close", "more" }.Select(id => new MEButton.ButtonState {

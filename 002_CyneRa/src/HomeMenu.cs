@@ -133,9 +133,11 @@ public class HomeMenu : MonoBehaviour
         topBar.SetActive(false);
     }
 
-    /// <summary>True on a tab's own screen, with nothing opened over it.</summary>
+    /// <summary>True on a tab's own screen, with nothing opened over it. The profile opened over the challenge screen,
+    /// which stays open under it, is not: back goes back to that screen (LoginManager.OnBackButtonClicked).</summary>
     public bool OnRootPanel()
     {
-        return topBar.activeInHierarchy && CurrentTab != null && (overlay == null || !overlay.activeSelf);
+        return topBar.activeInHierarchy && CurrentTab != null && (overlay == null || !overlay.activeSelf)
+            && !(CurrentTab == meTab && ChallengeManager.Instance.rootObject.activeInHierarchy);
     }
 }

@@ -621,7 +621,7 @@ public partial class LoginManager : MonoBehaviour
             // They are in competition terms and conditions
             ReferenceManagerStart.Instance.competitionTermsAndConditionsPanel.SetActive(false);
         }
-        else if (!UserSettings.Instance.profileMasterPanel.activeSelf)
+        else if (!UserSettings.Instance.profileMasterPanel.activeSelf || ChallengeManager.Instance.rootObject.activeInHierarchy)
         {
             if (ChallengeManager.Instance.rootObject.activeInHierarchy)
             {

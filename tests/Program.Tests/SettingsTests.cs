@@ -29,6 +29,30 @@ namespace Program.Tests
                 var sm = GamesTests.LogIn(server, "SettingsTester");
                 var us = UserSettings.Instance;
 
+                // From the challenge screen the me tab opens the profile over it (the screen, its root's first child, hidden),
+                // and settings; back closes them and shows the challenge screen again.
+                var failures = new List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
+                var challenges = ChallengeManager.Instance.rootObject.transform;
+                Application.logMessageReceived += log;
+                try
+                {
+                    HomeMenu.Instance.ChallengeTabSelected();
+                    Frames(5);
+                    HomeMenu.Instance.MeTabSelected();
+                    Frames(5);
+                    Assert.True(us.profileMasterPanel.activeSelf);
+                    Assert.False(challenges.GetChild(0).gameObject.activeInHierarchy);
+                    us.OnShowSettingsClicked();
+                    Assert.True(us.settingsSettings.activeSelf);
+                    LoginManager.Instance.OnBackButtonClicked();
+                    Frames(5);
+                    Assert.False(us.profileMasterPanel.activeSelf || us.settingsSettings.activeSelf);
+                    Assert.True(challenges.GetChild(0).gameObject.activeInHierarchy && challenges.GetComponent<Camera>().enabled);
+                }
+                finally { Application.logMessageReceived -= log; }
+                Assert.Empty(failures);
+
                 us.OnShowProfileMasterPanelClicked();
                 Assert.True(us.profileMasterPanel.activeSelf);
                 us.OnShowSettingsClicked();
@@ -46,8 +70,7 @@ namespace Program.Tests
                 Assert.False(sm.m_bIsConnectedToInternet);
 
                 // The next start reads the units back as the editor's scene starts: the precision tool listens for them first.
-                var failures = new List<string>();
-                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
+                failures.Clear();
                 Application.logMessageReceived += log;
                 try { GamesTests.StartScenes(server, root); Frames(5); }
                 finally { Application.logMessageReceived -= log; }
