@@ -266,6 +266,8 @@ namespace Player
             "TextInputPopup.licenseLoadingIndicator", "TextInputPopup.licenseError",
             // The checkpoint's class code spinner (one a layout) shows once a code is sent (ChallengeManager.CheckpointSubmitClassCode).
             "ChallengeManager.checkpointClassCodeLoadingPanel",
+            // The voxel drawer's category panel opens by its category button.
+            "VoxelPanelManager.categoryRootPanel",
         };
 
         /// <summary>The entries of the scene's option menus (Class.field): each entry's title is the value that its click
@@ -735,6 +737,19 @@ namespace Player
                         Button(button, click);
                         shield.transform.SetParent(button.transform, false);
                     }
+            // The voxel drawer's category button opens and closes its category panel, which holds a tab a voxel category of
+            // the user's (UserSettings.internalCategoriesVoxel, the ones without packs): a tab's click shows its category.
+            var voxels = c as VoxelPanelManager;
+            if (voxels != null && voxels.transform.Find("ButtonCategories") == null)
+            {
+                Button(Child(voxels.gameObject, "ButtonCategories"), EventManager.enuClickType.EnableOrDisableObject).objectToUse = voxels.categoryRootPanel;
+                foreach (var category in VoxelCategories)
+                {
+                    var tab = new EventDelegate(voxels, "UserCategoryChanged");
+                    tab.parameters[0].value = category;
+                    Child(voxels.categoryRootPanel, "Tab " + category).AddComponent<UIButton>().onClick.Add(tab);
+                }
+            }
             // The doodler: its painter's tube materials, and DoodlerIO on the doodler object over that painter.
             var editorRefs = c as ReferenceManagerEditor;
             if (editorRefs != null && editorRefs.doodlerPainter != null && editorRefs.doodlerObject != null)
@@ -1034,6 +1049,8 @@ namespace Player
                 settings.popupChangePasswordPrefab.GetComponent<PopupUserPassword>().popupType = PopupUserPassword.PopupType.CHANGE;
                 // The units toggle starts on metric; the game turns it off for imperial units (DimensionsManager.SetMeasurementLabel).
                 settings.measurementSystemToggle.startsActive = true;
+                // The voxel drawer's own categories: the classic blocks, the user's own (captures) and the community's.
+                settings.internalCategoriesVoxel = VoxelCategories;
             }
             // The promise popup reads its welcome aloud: its audio button is a button that reads the message.
             if (popups != null && popups.popupPromisePrefab.GetComponent<PromisePopup>() == null)
@@ -1077,6 +1094,8 @@ namespace Player
                     step.AddComponent<UISprite>();
                 }
         }
+
+        static readonly string[] VoxelCategories = { "_23", "_mine", "_community" };
 
         /// <summary>The size of a shape control's icon (its collider), at the control's scale.</summary>
         static readonly Vector3 ControlSize = new Vector3(6, 6, 1);

@@ -32,7 +32,12 @@ public class VoxelPanelManager : MonoBehaviour
         }
         UserSettings.Instance.currentCategoryVoxel = category;
         CloseCategoryPanel();
-        if (PopulateAssets.Instance != null)
+        // A category whose meshes are not known yet is asked of the server; its reply fills the drawer.
+        if (!HandleSocialEvents.Instance.meshInVoxelCategoriesIds.ContainsKey(category) && SocialManager.Instance.m_bIsConnectedToInternet)
+        {
+            SocialManager.Instance.GetMeshInfoForVoxelCategory(category, false, HandleSocialEvents.Instance.gameObject);
+        }
+        else if (PopulateAssets.Instance != null)
         {
             StartCoroutine(PopulateAssets.Instance.PopulateShapes(false, EnuDesignType.Voxel, true, force, category));
         }

@@ -28,7 +28,7 @@ namespace GameServer
         readonly Random random = new Random();
         static readonly HashSet<string> SessionMethods = new HashSet<string> { "LogoutUser", "SaveDesign", "GetOwnedDesigns", "GetDesignData",
             "PreviewDesign", "GetMatchingLevels", "AddMesh", "GetMeshData", "GetMissingMeshes", "AddComment", "GetComments", "AwardPoints",
-            "AddUserChallenge", "UpdateUserChallenge", "GetUserChallenges" };
+            "AddUserChallenge", "UpdateUserChallenge", "GetUserChallenges", "GetMeshInfoForVoxelCategory" };
 
         /// <summary>Where downloads (mesh data) are served: the server's own root.</summary>
         public string AssetRoot { get; set; } = "";
@@ -98,6 +98,7 @@ namespace GameServer
                 case "AddMesh": return AddMesh(user, f);
                 case "GetMeshData": return MeshData(Get(f, "MeshUID"));
                 case "GetMissingMeshes": return MeshRows(Get(f, "MeshIDs"));
+                case "GetMeshInfoForVoxelCategory": return VoxelCategory(user, Get(f, "category"));
                 case "AddComment": return AddComment(user, f);
                 case "GetComments": return Comments(Get(f, "DesignUID"));
                 case "AwardPoints": return AwardPoints(user, f);
@@ -271,6 +272,22 @@ namespace GameServer
                 { "localised_name", m["DisplayName"] }, { "localised_description", m["description"] },
                 { "data_url", AssetRoot + "meshes/" + m["MeshUID"] + ".msh" } }).ToArray();
             return rows.Length == 0 ? Fail("No meshes found") : Reply(1, "meshes", rows);
+        }
+
+        // The voxel meshes (type 5) of a voxel drawer category: the user's own ("_mine"), the other users' shared ones
+        // ("_community"), or those tagged with a pack's category. The user's own and the free ones are unlocked for the user.
+        Dictionary<string, object> VoxelCategory(User user, string category)
+        {
+            var me = user.id.ToString();
+            var ids = meshes.Values.Where(m => m["type"] == "5" && (category == "_mine" ? m["OwnerUID"] == me
+                : category == "_community" ? m["OwnerUID"] != me && m["IsPublic"] == "t" : m["Tags"].Split(',').Contains(category))).Select(m => m["MeshUID"]);
+            var found = ids.Any() ? MeshRows(string.Join(",", ids)) : Reply(1, "meshes", new Dictionary<string, object>[0]);
+            foreach (var row in (Dictionary<string, object>[])found["meshes"])
+            {
+                row["category"] = category;
+                row["unlocked"] = (string)row["OwnerUID"] == me || (string)row["cost"] == "0" ? "t" : "f";
+            }
+            return Reply(1, "category", category, "meshesFound", found);
         }
 
         // One mesh with its geometry inline (base64 "encode"), as HandleSocialEvents.GetMeshDataReply reads it.

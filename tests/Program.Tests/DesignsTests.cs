@@ -131,6 +131,11 @@ namespace Program.Tests
         static ModifyTerrain NewVoxelDesign(GameServer.Server server)
         {
             EditorTests.OpenEditor(server.Address);
+            return CreateVoxelDesign();
+        }
+
+        static ModifyTerrain CreateVoxelDesign()
+        {
             DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Voxel);
             for (int i = 0; i < 50; i++) Engine.Step(0.02f);
             return World.Instance.modifyTerrain;
@@ -286,6 +291,64 @@ namespace Program.Tests
                 Application.logMessageReceived -= log;
                 Assert.Empty(failures);
             }
+        }
+
+        [Fact]
+        public void KeptVoxelCaptureIsInTheVoxelDrawersMineTabAfterARestartOnAnotherMachine()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // A new user keeps a voxel capture; the next login uploads it.
+                string name = "Capturer" + System.Guid.NewGuid().ToString("N").Substring(0, 6), password = "capture-secret";
+                GamesTests.NewUserWithHero(server, name, password);
+                ModifyTerrain terrain = CreateVoxelDesign();
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 20, 40), new PicaVoxel.PicaVoxelPoint(60, 20, 40));
+                int kept = terrain._selectedPoints.Count;
+                EditorTests.ClickIcon("CaptureIcon");
+                string captured = ShapeCapture.Instance.CurrentMesh.uniqueID;
+                ShapeCapture.Instance.Capture();
+                DesignManager.Instance.LeaveEditor();
+                LoginManager.Instance.LogOut();
+                TypedLogIn(name, password);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("AddMesh")));
+
+                // The game started on another machine (a new data folder): the user logs in and opens a voxel design; the
+                // drawer shows the classic blocks.
+                Engine.Reset();
+                EditorTests.NewDataRoot();
+                Player.Program.Start(server.Address);
+                TypedLogIn(name, password);
+                terrain = CreateVoxelDesign();
+                var grid = ReferenceManagerStart.Instance.shape3DInVoxelGrid;
+                Assert.DoesNotContain(grid.GetComponentsInChildren<OnDragShape>(true), s => s.uniqueID == captured);
+
+                // The drawer's category button opens its category panel; the "_mine" tab asks the server for the user's own.
+                VoxelPanelManager drawer = VoxelPanelManager.Instance;
+                UICamera.Notify(drawer.transform.Find("ButtonCategories").gameObject, "OnClick", null);
+                Assert.True(drawer.categoryRootPanel.activeSelf);
+                Assert.Equal(UserSettings.Instance.userCategoriesVoxel.Select(c => "Tab " + c), drawer.categoryRootPanel.transform.Cast<Transform>().Select(t => t.name));
+                UICamera.Notify(drawer.categoryRootPanel.transform.Find("Tab _mine").gameObject, "OnClick", null);
+                Assert.False(drawer.categoryRootPanel.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => grid.GetComponentsInChildren<OnDragShape>(true).Any(s => s.uniqueID == captured)));
+                Assert.Contains("GetMeshInfoForVoxelCategory", server.Gateway.Received);
+                OnDragShape tile = grid.GetComponentsInChildren<OnDragShape>(true).Single(s => s.uniqueID == captured);
+                int blocks = terrain.CountBlocks();
+                UICamera.Notify(tile.gameObject, "OnPress", true);
+                UICamera.Notify(tile.gameObject, "OnPress", false);
+                Assert.True(AccountsTests.RunUntil(() => terrain.CountBlocks() == blocks + kept));
+            }
+        }
+
+        // The login screen's log-in, with a name and a password typed.
+        static void TypedLogIn(string name, string password)
+        {
+            var login = LoginManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => login.inLoginProcess && login.loginOrNewPanel.activeSelf && SocialManager.Instance.m_bIsConnectedToInternet
+                && ReferenceManagerStart.Instance != null && !SocialManager.Instance.m_bLoggingInOutInProgress));
+            login.existingUsernameInputStep1[login.visibleIdx].value = name;
+            login.passwordStep1Input[login.visibleIdx].value = password;
+            login.OnLoginButtonPressed();
+            Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !SocialManager.Instance.m_bLoggingInOutInProgress && !login.inLoginProcess));
         }
 
         static DesignInfo SavedDesign(string uid, int author)

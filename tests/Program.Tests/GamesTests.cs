@@ -55,9 +55,9 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
         }
 
-        /// <summary>The game started; a new user makes a hero, takes a name (a new one unless given), skips the password and
-        /// is welcomed (the game's new-user flow).</summary>
-        internal static void NewUserWithHero(GameServer.Server server, string name = null)
+        /// <summary>The game started; a new user makes a hero, takes a name (a new one unless given), skips the password (or
+        /// chooses the one given) and is welcomed (the game's new-user flow).</summary>
+        internal static void NewUserWithHero(GameServer.Server server, string name = null, string password = null)
         {
             HeroTests.OpenEditorAsNewUser(server);
             var login = LoginManager.Instance;
@@ -68,8 +68,16 @@ namespace Program.Tests
             login.SubmitNewUsername();
             Assert.True(AccountsTests.RunUntil(() => ChallengeManager.CheckpointActive && ChallengeManager.Instance.checkpointDoYouUse.activeSelf));
             ChallengeManager.Instance.ChoosePasswordButtonPressed();
-            ChallengeManager.Instance.SkipPasswordPressed();
-            ChallengeManager.Instance.ConfirmSkipPassword();
+            if (password != null)
+            {
+                ChallengeManager.Instance.checkpointPasswordInput[login.visibleIdx].value = password;
+                ChallengeManager.Instance.CheckpointPasswordSubmit();
+            }
+            else
+            {
+                ChallengeManager.Instance.SkipPasswordPressed();
+                ChallengeManager.Instance.ConfirmSkipPassword();
+            }
             Assert.True(AccountsTests.RunUntil(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
             login.WelcomeNextButtonPressed();
             Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !login.inLoginProcess && DesignManager.Instance.GetUserHero() != null));
