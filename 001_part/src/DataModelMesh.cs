@@ -110,6 +110,8 @@ public class DataModelMesh : DataModelMeshMetadata, ISearchable
 
     public byte[] DoSerializeBase()
     {
+        // A mesh read back at login holds its metadata alone: its geometry is in its file (as MeshManager.GetMesh reads it).
+        if (!isBaseDataLoaded && vertices == null) GetBaseData();
         DataModelMeshBase data = new DataModelMeshBase();
         data.uniqueID = uniqueID;
         AddAll(data.vertices, vertices);

@@ -34,7 +34,6 @@ public partial class HandleSocialEvents : MonoBehaviour
                 Texture2D meshLargeTexture = meshData.GetLargeTexture();
                 Texture2D meshExtraTexture = meshData.GetExtraTexture();
 
-                meshData.GetBaseData(); // a mesh read back at login holds its metadata alone: its geometry is in its file
                 _addMeshCallsInProgress++;
                 SocialManager.Instance.AddMesh(meshData.uniqueID, meshData.meshName,
                     (meshData.GetLocalisedDescription() != null) ? meshData.GetLocalisedDescription() : "",

@@ -74,7 +74,7 @@ namespace GameServer
                     { "param1", param1 }, { "param2", param2 }, { "count", count.ToString() },
                     { "points", null }, { "tokens", null }, { "read", Of(readNotifications, user).Contains(c["CommentUID"]) ? "t" : "f" }, { "updated_at", c["Date"] } };
             return comments.Where(c => c["UserUID"] != owner && designs.ContainsKey(c["DesignUID"]) && designs[c["DesignUID"]]["OwnerUID"] == owner)
-                .GroupBy(c => c["DesignUID"]).Select(g => g.Last()).Select(c => group(c, "design_comment", c["DesignUID"], Get(designs[c["DesignUID"]], "DisplayName"), c["UserName"],
+                .GroupBy(c => c["DesignUID"]).Select(g => g.Last()).Select(c => group(c, "design_comment", c["DesignUID"], c["UserName"], Get(designs[c["DesignUID"]], "DisplayName"),
                     comments.Count(x => x["DesignUID"] == c["DesignUID"] && x["UserUID"] != owner)))
                 .Concat(RepliesTo(user).GroupBy(r => r["DesignUID"] + ":" + r["parent_id"]).Select(g => group(g.Last(), "comment_reply", g.Key, g.Last()["UserName"],
                     Get(designs[g.Last()["DesignUID"]], "DisplayName"), g.Count())))
