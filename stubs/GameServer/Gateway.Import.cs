@@ -30,10 +30,8 @@ namespace GameServer
                 // The meshes in the user's drawer that are tagged with the category.
                 var category = Get(f, "category");
                 var ids = Drawers.ContainsKey(user.id) ? Drawers[user.id].Where(m => meshes.ContainsKey(m) && meshes[m]["Tags"].Split(',').Contains(category)) : new string[0];
-                var found = ids.Any() ? MeshRows(string.Join(",", ids)) : Reply(1, "meshes", new Dictionary<string, object>[0]);
                 // A mesh in the user's drawer is unlocked for the user.
-                foreach (var row in (Dictionary<string, object>[])found["meshes"]) { row["unlocked"] = "t"; row["category"] = category; }
-                return Reply(1, "category", category, "meshesFound", found);
+                return CategoryMeshes(category, ids, row => true);
             }
             if (method != "UploadMeshForValidation")
             {

@@ -281,11 +281,17 @@ namespace GameServer
             var me = user.id.ToString();
             var ids = meshes.Values.Where(m => m["type"] == "5" && (category == "_mine" ? m["OwnerUID"] == me
                 : category == "_community" ? m["OwnerUID"] != me && m["IsPublic"] == "t" : m["Tags"].Split(',').Contains(category))).Select(m => m["MeshUID"]);
+            return CategoryMeshes(category, ids, row => (string)row["OwnerUID"] == me || (string)row["cost"] == "0");
+        }
+
+        // A drawer category's reply: the meshes' rows, each marked with the category and whether it is unlocked for the user.
+        Dictionary<string, object> CategoryMeshes(string category, IEnumerable<string> ids, Func<Dictionary<string, object>, bool> unlocked)
+        {
             var found = ids.Any() ? MeshRows(string.Join(",", ids)) : Reply(1, "meshes", new Dictionary<string, object>[0]);
             foreach (var row in (Dictionary<string, object>[])found["meshes"])
             {
                 row["category"] = category;
-                row["unlocked"] = (string)row["OwnerUID"] == me || (string)row["cost"] == "0" ? "t" : "f";
+                row["unlocked"] = unlocked(row) ? "t" : "f";
             }
             return Reply(1, "category", category, "meshesFound", found);
         }

@@ -316,7 +316,7 @@ namespace Program.Tests
                 LoginManager.Instance.LogOut();
                 Assert.True(AccountsTests.RunUntil(() => !SocialManager.Instance.m_bIsLoggedIn && LoginManager.Instance.loginOrNewPanel.activeSelf));
                 GamesTests.NewUserWithHero(null);
-                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Voxel);
+                CreateVoxelDesign();
                 Assert.True(AccountsTests.RunUntil(() => PopulateAssets.Instance.hasPopulatedDrawers && !VoxelPanelManager.Instance.shapesLoadingIndicator.activeSelf));
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
                 // The drawers are cleared and filled again, from this user's meshes: a new tile of the shipped cube, and
