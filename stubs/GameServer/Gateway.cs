@@ -285,9 +285,12 @@ namespace GameServer
         }
 
         // A drawer category's reply: the meshes' rows, each marked with the category and whether it is unlocked for the user.
+        // An empty category has no rows ("meshes" null, which the game reads as an empty category it now knows), and an empty
+        // "_mine" (the user's own voxel meshes) fails, which the game answers with the voxel drawer's no-results sign.
         Dictionary<string, object> CategoryMeshes(string category, IEnumerable<string> ids, Func<Dictionary<string, object>, bool> unlocked)
         {
-            var found = ids.Any() ? MeshRows(string.Join(",", ids)) : Reply(1, "meshes", new Dictionary<string, object>[0]);
+            if (!ids.Any()) return category == "_mine" ? Reply(0, "category", category, "msg", "No meshes found") : Reply(1, "category", category, "meshesFound", Reply(1, "meshes", null));
+            var found = MeshRows(string.Join(",", ids));
             foreach (var row in (Dictionary<string, object>[])found["meshes"])
             {
                 row["category"] = category;

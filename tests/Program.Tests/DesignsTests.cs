@@ -324,6 +324,21 @@ namespace Program.Tests
                 Assert.DoesNotContain(captured, tiles(voxels));
                 Assert.True(cube == null);
                 Assert.Single(tiles(shapes), "cube");
+
+                // This user has no blocks of their own: the voxel drawer's "_mine" tab is asked of the server once and shows
+                // the drawer's no-results sign, with no exception; picked again, it is not asked again.
+                var failures = new System.Collections.Generic.List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
+                Application.logMessageReceived += log;
+                int asked = server.Gateway.Received.Count(m => m == "GetMeshInfoForVoxelCategory");
+                PickVoxelCategory("_mine");
+                Assert.True(AccountsTests.RunUntil(() => VoxelPanelManager.Instance.noResultsObject.activeSelf));
+                PickVoxelCategory("_23");
+                PickVoxelCategory("_mine");
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.Equal(asked + 1, server.Gateway.Received.Count(m => m == "GetMeshInfoForVoxelCategory"));
+                Application.logMessageReceived -= log;
+                Assert.Empty(failures);
             }
         }
 
@@ -370,7 +385,26 @@ namespace Program.Tests
                 UICamera.Notify(tile.gameObject, "OnPress", true);
                 UICamera.Notify(tile.gameObject, "OnPress", false);
                 Assert.True(AccountsTests.RunUntil(() => terrain.CountBlocks() == blocks + kept));
+
+                // No other user shares a block: the community tab empties the drawer; back on "_mine" the capture is there
+                // again, and neither tab is asked of the server a second time.
+                int asked = server.Gateway.Received.Count(m => m == "GetMeshInfoForVoxelCategory");
+                PickVoxelCategory("_community");
+                Assert.True(AccountsTests.RunUntil(() => !grid.GetComponentsInChildren<OnDragShape>(true).Any()));
+                PickVoxelCategory("_mine");
+                Assert.True(AccountsTests.RunUntil(() => grid.GetComponentsInChildren<OnDragShape>(true).Any(s => s.uniqueID == captured)));
+                PickVoxelCategory("_community");
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.Empty(grid.GetComponentsInChildren<OnDragShape>(true));
+                Assert.Equal(asked + 1, server.Gateway.Received.Count(m => m == "GetMeshInfoForVoxelCategory"));
             }
+        }
+
+        // The voxel drawer's category button, then a category's tab.
+        static void PickVoxelCategory(string category)
+        {
+            UICamera.Notify(VoxelPanelManager.Instance.transform.Find("ButtonCategories").gameObject, "OnClick", null);
+            UICamera.Notify(VoxelPanelManager.Instance.categoryRootPanel.transform.Find("Tab " + category).gameObject, "OnClick", null);
         }
 
         // The login screen's log-in, with a name and a password typed.

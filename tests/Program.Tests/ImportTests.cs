@@ -94,6 +94,22 @@ namespace Program.Tests
                 ShapeManager editor = EditorTests.OpenEditor(server.Address);
                 DesignsTests.LogIn(server, "Wizard");
                 editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
+                // Nothing drawn yet: the drawer's drawn category, picked, is asked of the server once and empties the drawer,
+                // with no exception.
+                var failures = new System.Collections.Generic.List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
+                Application.logMessageReceived += log;
+                GameObject grid = ReferenceManagerStart.Instance.shape3DInShapePanelGrid;
+                Assert.True(AccountsTests.RunUntil(() => grid.GetComponentsInChildren<OnDragShape>().Any()));
+                int before = server.Gateway.Received.Count(m => m == "GetMeshInfoForCategory");
+                UICamera.Notify(ShapePanelManager.Instance.transform.Find("ButtonCategories").gameObject, "OnClick", null);
+                UICamera.Notify(ShapePanelManager.Instance.categoryRootPanel.GetComponentsInChildren<UIButton>().First(b => b.GetComponent<UILabel>().text == "Categorydrawn").gameObject, "OnClick", null);
+                Assert.True(AccountsTests.RunUntil(() => HandleSocialEvents.Instance.meshInCategoriesIds.ContainsKey("_drawn")));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.Empty(grid.GetComponentsInChildren<OnDragShape>());
+                Assert.Equal(before + 1, server.Gateway.Received.Count(m => m == "GetMeshInfoForCategory"));
+                Application.logMessageReceived -= log;
+                Assert.Empty(failures);
                 var nm = NotificationsManager.Instance;
                 var importer = MeshImporter.Instance;
                 // An ASCII STL of one triangle and an OBJ of a square (two triangles), tilted so that they have depth.
