@@ -321,6 +321,7 @@ public class RuntimeEditor : MonoBehaviour
         DataModelMesh mesh = new DataModelMesh();
         mesh.uniqueID = SocialManager.Instance.GenerateGUID();
         mesh.meshName = name;
+        mesh.meshType = MeshType.Shape; // a shape of the drawer, as its categories and grid take it
         mesh.isOnServer = false;
         mesh.isBaseDataLoaded = true;
         mesh.isFilled = shapeFill;

@@ -3,8 +3,8 @@ using UnityEngine;
 
 /// <summary>
 /// The last step of drawing a shape: the drawn mesh is shown in the capture panel, under its own
-/// camera, and capturing it saves the mesh, puts it in the drawer and adds it to the design (blocks captured in a
-/// voxel design go to the voxel drawer alone).
+/// camera, and capturing it saves the mesh, puts it in the drawer's "_drawn" category and adds it to the design
+/// (blocks captured in a voxel design go to the voxel drawer alone).
 /// </summary>
 public class ShapeCapture : MonoBehaviour
 {
@@ -53,10 +53,21 @@ public class ShapeCapture : MonoBehaviour
         mesh.isInDrawer = !voxel;
         mesh.isInVoxelDrawer = voxel;
         mesh.unlocked = true;
+        if (!voxel)
+        {
+            // A drawn shape is kept in the drawer's "_drawn" category, as an import is kept in "_imported"
+            // (MeshImporter): its tag goes to the server with the mesh.
+            mesh.category = "_drawn";
+            mesh.tagDatas.Add(new DataModelTag { text = "_drawn", userID = SocialManager.Instance.m_nUserID, languageCode = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode });
+            if (HandleSocialEvents.Instance.meshInCategoriesIds.ContainsKey("_drawn"))
+            {
+                HandleSocialEvents.Instance.meshInCategoriesIds["_drawn"].Insert(0, mesh.uniqueID);
+            }
+        }
         mesh.Save(includeMeshSerializeData: true, includeMeshMetadata: true, includeUsefulData: false, isOnServerRighNow: false);
         if (PopulateAssets.Instance != null)
         {
-            PopulateAssets.Instance.AddNewShape(mesh.uniqueID, voxel ? mesh.category : "");
+            PopulateAssets.Instance.AddNewShape(mesh.uniqueID, mesh.category);
         }
         Close();
         if (!voxel)

@@ -329,11 +329,11 @@ namespace Program.Tests
         [Fact]
         public void DrawnShapeIsCapturedOntoTheCanvas()
         {
-            Engine.Reset();
-            NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
-                ShapeManager editor = OpenEditor(server.Address);
+                string name = "Drawer" + Guid.NewGuid().ToString("N").Substring(0, 6), password = "drawn-secret";
+                GamesTests.NewUserWithHero(server, name, password);
+                ShapeManager editor = CreateDesign();
                 ShapeEditor drawer = ShapeEditor.Instance;
                 UICamera.Notify(ShapePanelManager.Instance.drawButton.gameObject, "OnClick", null);
                 Assert.True(ShapeEditor.IsShapeEditorEnabled);
@@ -370,6 +370,25 @@ namespace Program.Tests
                 Assert.Equal(20f, size.size.x, 2);
                 Assert.Equal(2f, size.size.x / size.size.y, 2);
                 Assert.Equal(size.size.x, size.size.z, 2);
+
+                // Saving the design uploads the shape; the category list's drawn button lists its tile, after a restart on
+                // another machine too (a new data folder, the typed log-in).
+                editor.SaveCanvas(false);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("AddMesh")));
+                Action drawnListed = () =>
+                {
+                    UICamera.Notify(ShapePanelManager.Instance.transform.Find("ButtonCategories").gameObject, "OnClick", null);
+                    UIButton button = ShapePanelManager.Instance.categoryRootPanel.GetComponentsInChildren<UIButton>().First(b => b.GetComponent<UILabel>().text == "Categorydrawn");
+                    UICamera.Notify(button.gameObject, "OnClick", null);
+                    Assert.True(AccountsTests.RunUntil(() => ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Any(i => i.uniqueID == drawn.uniqueID)));
+                };
+                drawnListed();
+                Engine.Reset();
+                NewDataRoot();
+                Player.Program.Start(server.Address);
+                DesignsTests.TypedLogIn(name, password);
+                CreateDesign();
+                drawnListed();
             }
         }
 
