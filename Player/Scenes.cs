@@ -718,17 +718,19 @@ namespace Player
                     editor.shapeUIPrefabs[type] = prefab;
                 }
                 // The rotation tool's handles (a prefab, copied when first shown): one an axis and a free one, each a control
-                // named as the editor's press handler knows it (DesktopInputManager.cs:1166-1200), each on its axis, the free one on the back diagonal.
+                // named as the editor's press handler knows it (DesktopInputManager.cs:1166-1200), each a ring round its axis, the free one round the diagonal.
                 // The handler, at the selection's centre, is scaled so that 20 units are at least half the selection's diagonal
-                // (ShapeManager.11.cs:707): the handles stand 25 out, outside the selection and apart, a cube that a press meets from any side.
+                // (ShapeManager.11.cs:707): the axis rings have a radius of 25, outside the selection, the free one 33, outside them. However the
+                // handler is turned, each ring shows a curve (a line when seen edge-on) that the others, in other planes, cross at a few points
+                // only, and that an icon covers only in part: each has spots where a press meets it alone.
                 var handler = editor.rotationHandlePrefab.AddComponent<RotationHandler>();
                 Engine.FillSerializedFields(handler, 1);
                 foreach (RotationHandlerType axis in Enum.GetValues(typeof(RotationHandlerType)))
                 {
                     var handle = Child(editor.rotationHandlePrefab, "rotate_" + axis.ToString().ToLower());
                     handle.layer = controls;
-                    handle.AddComponent<BoxCollider>().size = Vector3.one * ControlSize.x;
-                    handle.transform.localPosition = 25 * (axis == RotationHandlerType.X ? Vector3.right : axis == RotationHandlerType.Y ? Vector3.up : axis == RotationHandlerType.Z ? Vector3.forward : -Vector3.one.normalized);
+                    handle.AddComponent<MeshCollider>().sharedMesh = Ring(axis == RotationHandlerType.X ? Vector3.right : axis == RotationHandlerType.Y ? Vector3.up
+                        : axis == RotationHandlerType.Z ? Vector3.forward : Vector3.one.normalized, axis == RotationHandlerType.Free ? 33 : 25);
                     handler.rotationHandleAxis[axis] = new GameObjectList { gameobjects = { handle } };
                 }
                 // A free drag turns by the mouse's move times this curve's value at the controls' scale (ShapeManager.9.cs:755):
@@ -1135,6 +1137,25 @@ namespace Player
             var child = new GameObject(name);
             child.transform.SetParent(parent.transform, false);
             return child;
+        }
+
+        /// <summary>A ring round an axis through the origin: a tube of a control's half width bent round a circle of the radius.</summary>
+        static Mesh Ring(Vector3 axis, float radius)
+        {
+            const int around = 48, tube = 6;
+            Vector3 u = Vector3.Cross(axis, Mathf.Abs(axis.y) < 0.9f ? Vector3.up : Vector3.right).normalized, v = Vector3.Cross(axis, u);
+            var vertices = new Vector3[around * tube];
+            var triangles = new List<int>();
+            for (int i = 0; i < around; i++)
+                for (int j = 0; j < tube; j++)
+                {
+                    float a = 2 * Mathf.PI * i / around, b = 2 * Mathf.PI * j / tube;
+                    Vector3 spoke = Mathf.Cos(a) * u + Mathf.Sin(a) * v;
+                    vertices[i * tube + j] = radius * spoke + ControlSize.x / 4 * (Mathf.Cos(b) * spoke + Mathf.Sin(b) * axis);
+                    int next = (i + 1) % around * tube, up = (j + 1) % tube;
+                    triangles.AddRange(new[] { i * tube + j, next + j, next + up, i * tube + j, next + up, i * tube + up });
+                }
+            return new Mesh { name = "ring", vertices = vertices, triangles = triangles.ToArray() };
         }
 
         static EventManager Button(GameObject go, EventManager.enuClickType click)

@@ -1090,21 +1090,42 @@ namespace Program.Tests
                     Assert.Equal(open, rotation.gameObject.activeInHierarchy);
                 }
 
-                // A drag on each handle turns the cube about its own axis in whole steps of the panel's 15 degrees (the
-                // free one about another); Ctrl+Z takes the last turn back.
+                // Each handle is a ring round its axis (the free one, larger, round the diagonal): a drag across it, from a spot
+                // where a press meets it alone, turns the selection about that axis in whole steps of the panel's 15 degrees (the
+                // free one about another): the cube, then the cylinder right of the view's centre, then that cylinder once
+                // turned. Ctrl+Z takes the last turn back.
+                Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
                 Quaternion turned = cube.transform.rotation;
-                foreach (var (name, axis) in new[] { ("x", Vector3.right), ("y", Vector3.up), ("z", Vector3.forward), ("free", Vector3.zero) })
+                foreach (GameObject shape in new[] { cube, cylinder, cylinder })
                 {
-                    turned = cube.transform.rotation;
-                    Vector3 handle = editor.cachedRotationHAndlerGO.transform.Find("rotate_" + name).position;
-                    Drag(handle, handle + new Vector3(15, 15, 0));
-                    (Quaternion.Inverse(turned) * cube.transform.rotation).ToAngleAxis(out float angle, out Vector3 about);
-                    Assert.InRange(angle, 14f, 346f);
-                    Assert.InRange(Mathf.Repeat(angle + 1, 15), 0f, 2f); // a whole number of 15-degree steps
-                    if (axis != Vector3.zero) Assert.Equal(1f, Mathf.Abs(Vector3.Dot(about, axis)), 2);
+                    if (editor.selectedShapes[0] != shape)
+                    {
+                        foreach (var point in new Func<Vector3>[] { () => editor.cachedShapeUIs[ShapeUIType.RotateIcon].transform.position, () => shape.transform.position,
+                            () => editor.cachedShapeUIs[ShapeUIType.RotateIcon].transform.position })
+                        {
+                            for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                            Click(point());
+                        }
+                        Assert.Equal(new[] { shape }, editor.selectedShapes);
+                    }
+                    foreach (var (name, axis, radius) in new[] { ("x", Vector3.right, 25f), ("y", Vector3.up, 25f), ("z", Vector3.forward, 25f), ("free", Vector3.one.normalized, 33f) })
+                    {
+                        turned = shape.transform.rotation;
+                        Transform handle = editor.cachedRotationHAndlerGO.transform.Find("rotate_" + name);
+                        Vector3 spot = Enumerable.Range(0, 72).Select(i => handle.TransformPoint(Quaternion.AngleAxis(5 * i, axis) * Vector3.Cross(axis, new Vector3(1, 2, 3)).normalized * radius))
+                            .First(p => view.pixelRect.Contains(view.WorldToScreenPoint(p)) && Physics.RaycastAll(view.ScreenPointToRay(view.WorldToScreenPoint(p)), Mathf.Infinity, 1 << handle.gameObject.layer)
+                                .Select(h => h.collider.transform).Distinct().SequenceEqual(new[] { handle }));
+                        Vector3 along = handle.TransformDirection(axis).normalized, seen = (handle.position - view.transform.position).normalized;
+                        Vector3 across = Vector3.Cross(along, Mathf.Abs(Vector3.Dot(along, seen)) < 0.9f ? seen : spot - handle.position).normalized;
+                        Drag(spot, spot + 15 * across);
+                        (Quaternion.Inverse(turned) * shape.transform.rotation).ToAngleAxis(out float angle, out Vector3 about);
+                        Assert.InRange(angle, 14f, 346f);
+                        Assert.InRange(Mathf.Repeat(angle + 1, 15), 0f, 2f); // a whole number of 15-degree steps
+                        if (name != "free") Assert.Equal(1f, Mathf.Abs(Vector3.Dot(turned * about, along)), 2);
+                    }
                 }
                 Press(KeyCode.Z, KeyCode.LeftControl);
-                Assert.Equal(0f, Quaternion.Angle(turned, cube.transform.rotation), 1);
+                Assert.Equal(0f, Quaternion.Angle(turned, cylinder.transform.rotation), 1);
             }
         }
 
