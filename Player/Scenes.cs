@@ -396,6 +396,14 @@ namespace Player
                 login.loginBackButton.transform.localPosition = new Vector3(-1.5f, 1, 10);
                 login.loginBackButton.GetComponent<UISprite>().depth = 1;
             }
+            // The top bar's gallery, my designs and me tabs open their screens (HomeMenu's handlers).
+            var homeMenu = c as HomeMenu;
+            if (homeMenu != null && homeMenu.galleryTab.onClick.Count == 0)
+            {
+                EventDelegate.Add(homeMenu.galleryTab.onClick, () => homeMenu.GalleryTabSelected(false));
+                EventDelegate.Add(homeMenu.myDesignsTab.onClick, () => homeMenu.MyDesignsTabSelected(false));
+                EventDelegate.Add(homeMenu.meTab.onClick, homeMenu.MeTabSelected);
+            }
             // The import wizard's licence and URL errors fade out as the makers logo does, shown until their fade is played.
             var importer = c as MeshImporter;
             if (importer != null)

@@ -71,7 +71,12 @@ public class HomeMenu : MonoBehaviour
             AnalyticsManager.Instance.LogScreen("Challenges");
         }
         if (openScreen)
+        {
+            // The profile opened over the challenge screen hid the screen, its root's first child (UserSettings.cs:2203):
+            // shown again as back shows it (LoginManager.OnBackButtonClicked).
+            ChallengeManager.Instance.rootObject.transform.GetChild(0).gameObject.SetActive(true);
             ChallengeManager.Instance.ShowChallengeScreen();
+        }
     }
 
     public void ChallengeTabSelectedAtLocation(ChallengeManager.ChallengeLocation location)
@@ -85,8 +90,9 @@ public class HomeMenu : MonoBehaviour
         SilentlySelectTab(galleryTab);
         ActivityRecorder.SetScreen("Gallery", "");
         AnalyticsManager.Instance.LogScreen("Gallery");
-        UserSettings.Instance.OnHideMyDesignsClicked();
-        DesignManager.Instance.ResetGallery(false, true);
+        LeaveChallengeScreenAndProfile();
+        DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonGallery);
+        EventManager.EnableHomeScreenCameras(true, false);
     }
 
     public void MyDesignsTabSelected(bool ignoreSpeech)
@@ -96,7 +102,18 @@ public class HomeMenu : MonoBehaviour
         AnalyticsManager.Instance.LogScreen("MyDesigns");
         if (newDesignsBadge != null)
             newDesignsBadge.SetActive(false);
+        LeaveChallengeScreenAndProfile();
         UserSettings.Instance.OnShowMyDesignsClicked(ignoreSpeech);
+    }
+
+    /// <summary>The gallery and my designs tabs leave the challenge screen and the profile, as the challenge tab leaves
+    /// the profile (ChallengeManager.ShowChallengeScreen); before their screen shows, as closing the profile turns home's cameras off.</summary>
+    void LeaveChallengeScreenAndProfile()
+    {
+        if (ChallengeManager.Instance.rootObject.activeSelf)
+            ChallengeManager.Instance.HideChallengeScreen();
+        if (UserSettings.Instance.profileMasterPanel.activeSelf)
+            UserSettings.Instance.HideMasterPanel();
     }
 
     public void MeTabSelected()

@@ -637,6 +637,7 @@ public partial class LoginManager : MonoBehaviour
                     ChallengeManager.Instance.rootObject.GetComponent<Camera>().enabled = true;
                     ChallengeManager.Instance.rootObject.GetComponent<UICamera>().enabled = true;
                     UserSettings.Instance.HideMasterPanel();
+                    HomeMenu.Instance.SilentlySelectTab(HomeMenu.Instance.challengeTab);
                 }
                 else
                 {

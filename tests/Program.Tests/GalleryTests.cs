@@ -74,13 +74,12 @@ namespace Program.Tests
             return designs;
         }
 
-        /// <summary>B leaves My Designs (its toggle) for the gallery (Hot, World): the shared designs, none liked yet, newest first.</summary>
+        /// <summary>B leaves My Designs by the gallery tab (Hot, World): the shared designs, none liked yet, newest first.</summary>
         static BrowserItemClick[] OpenGallery(params DesignInfo[] shared)
         {
             var dm = DesignManager.Instance;
             Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
-            if (dm.buttonMyDesigns.isSelected) dm.buttonMyDesigns.OnClick();
-            dm.ChangeGallery(dm.buttonGallery);
+            HomeMenu.Instance.galleryTab.OnClick();
             Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == shared.Length));
             Assert.Equal(shared.Select(d => d.globalUID), dm.searchedDesigns.Where(d => d != null).Select(d => d.globalUID));
             var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
@@ -195,7 +194,7 @@ namespace Program.Tests
                 Assert.Equal(5, competition.currentCompetitionDetails.id);
                 var nm = NotificationsManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
-                if (DesignManager.Instance.buttonMyDesigns.isSelected) DesignManager.Instance.buttonMyDesigns.OnClick();
+                HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf && nm.currentlyDisplayedInAppNotification.type == "competition"));
                 Assert.Equal("Rockets", nm.currentlyDisplayedInAppNotification.text);
                 nm.OnInAppNotificationClicked();
@@ -248,8 +247,7 @@ namespace Program.Tests
                 // The gallery lists the look and A's designs among the shared ones (the seller's hero and parts too).
                 var dm = DesignManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
-                if (dm.buttonMyDesigns.isSelected) dm.buttonMyDesigns.OnClick();
-                dm.ChangeGallery(dm.buttonGallery);
+                HomeMenu.Instance.galleryTab.OnClick();
                 var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
                 Func<DesignInfo, BrowserItemClick> tile = d => tiles.FirstOrDefault(t => t.designInfo != null && t.designInfo.globalUID == d.globalUID);
                 Assert.True(AccountsTests.RunUntil(() => tile(look) != null && tile(ann[1]) != null));

@@ -187,8 +187,7 @@ namespace Program.Tests
                 GamesTests.NewUserWithHero(server, "LookBuyer");
                 var dm = DesignManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
-                if (dm.buttonMyDesigns.isSelected) dm.buttonMyDesigns.OnClick();
-                dm.ChangeGallery(dm.buttonGallery);
+                HomeMenu.Instance.galleryTab.OnClick();
                 var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
                 Assert.True(AccountsTests.RunUntil(() => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == look.globalUID)));
                 tiles.First(t => t.designInfo != null && t.designInfo.globalUID == look.globalUID).gameObject.SendMessage("OnClick");

@@ -30,16 +30,18 @@ namespace Program.Tests
                 var us = UserSettings.Instance;
 
                 // From the challenge screen the me tab opens the profile over it (the screen, its root's first child, hidden),
-                // and settings; back closes them and shows the challenge screen again.
+                // and settings; back closes them and shows the challenge screen again. The tabs are pressed as a user would
+                // (the challenge tab through its handler: the login presses that tab, LoginManager.3.cs:346).
                 var failures = new List<string>();
                 Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
                 var challenges = ChallengeManager.Instance.rootObject.transform;
+                var menu = HomeMenu.Instance;
                 Application.logMessageReceived += log;
                 try
                 {
-                    HomeMenu.Instance.ChallengeTabSelected();
+                    menu.ChallengeTabSelected();
                     Frames(5);
-                    HomeMenu.Instance.MeTabSelected();
+                    menu.meTab.OnClick();
                     Frames(5);
                     Assert.True(us.profileMasterPanel.activeSelf);
                     Assert.False(challenges.GetChild(0).gameObject.activeInHierarchy);
@@ -49,6 +51,27 @@ namespace Program.Tests
                     Frames(5);
                     Assert.False(us.profileMasterPanel.activeSelf || us.settingsSettings.activeSelf);
                     Assert.True(challenges.GetChild(0).gameObject.activeInHierarchy && challenges.GetComponent<Camera>().enabled);
+                    // The challenge tab is selected again, so a further back stays on the challenge screen.
+                    Assert.True(menu.challengeTab.isSelected && menu.OnRootPanel());
+                    LoginManager.Instance.OnBackButtonClicked();
+                    Assert.True(challenges.gameObject.activeSelf);
+
+                    // From the profile over the challenge screen the challenge tab shows that screen again; the gallery and
+                    // my designs tabs leave the challenge screen and the profile for their own screen.
+                    menu.meTab.OnClick(); Frames(5);
+                    menu.ChallengeTabSelected(); Frames(5);
+                    Assert.True(challenges.GetChild(0).gameObject.activeInHierarchy && !us.profileMasterPanel.activeSelf);
+                    menu.meTab.OnClick(); Frames(5);
+                    menu.galleryTab.OnClick(); Frames(5);
+                    var start = ReferenceManagerStart.Instance;
+                    Assert.False(challenges.gameObject.activeSelf || us.profileMasterPanel.activeSelf);
+                    Assert.True(DesignManager.Instance.galleryRoot.activeInHierarchy && start.isoGalleryScene.activeSelf && start.homePageCamera.enabled);
+                    menu.ChallengeTabSelected(); Frames(5);
+                    menu.myDesignsTab.OnClick(); Frames(5);
+                    Assert.True(!challenges.gameObject.activeSelf && start.isoMyDesigns.activeSelf);
+                    menu.meTab.OnClick(); Frames(5);
+                    menu.myDesignsTab.OnClick(); Frames(5);
+                    Assert.True(!us.profileMasterPanel.activeSelf && start.isoMyDesigns.activeSelf);
                 }
                 finally { Application.logMessageReceived -= log; }
                 Assert.Empty(failures);

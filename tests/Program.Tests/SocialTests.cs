@@ -137,8 +137,7 @@ namespace Program.Tests
 
                 var dm = DesignManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
-                if (dm.buttonMyDesigns.isSelected) dm.buttonMyDesigns.OnClick();
-                dm.ChangeGallery(dm.buttonGallery);
+                HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Any(d => d != null)));
 
                 // A search for a word of its title, and at once another type picked: the search's reply is for options no
