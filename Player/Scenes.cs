@@ -470,6 +470,8 @@ namespace Player
             }
             // The messages menu lists the message centre's groups; the home menu's module gallery shows a picture a module (art: blank).
             if (c is UserSettings) ((UserSettings)c).buttonMessagesPopup.isMessagesPopup = true;
+            // The profile's object, by the name that a design's data fetched for it is sent back to (DesignManager.4.cs:448).
+            if (c is UserSettings) c.gameObject.name = "User Settings";
             foreach (var gallery in c.GetComponentsInChildren<UniflowGallery>(true))
                 if (gallery.photoList.Count == 0)
                 {

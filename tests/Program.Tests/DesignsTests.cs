@@ -374,7 +374,7 @@ namespace Program.Tests
         }
 
         // The login screen's log-in, with a name and a password typed.
-        static void TypedLogIn(string name, string password)
+        internal static void TypedLogIn(string name, string password)
         {
             var login = LoginManager.Instance;
             Assert.True(AccountsTests.RunUntil(() => login.inLoginProcess && login.loginOrNewPanel.activeSelf && SocialManager.Instance.m_bIsConnectedToInternet

@@ -21,7 +21,8 @@ namespace Program.Tests
             Player.Program.Start(server.Address);
             var sm = SocialManager.Instance;
             Assert.True(AccountsTests.RunUntil(() => sm.m_bIsConnectedToInternet && ReferenceManagerStart.Instance != null && DesignManager.Instance != null));
-            if (!server.Gateway.Received.Contains("CreateAccountWithUsername") || !Known.Contains(server.Address + username))
+            bool made = !server.Gateway.Received.Contains("CreateAccountWithUsername") || !Known.Contains(server.Address + username);
+            if (made)
             {
                 sm.CreateAccountWithUsername(username, "secret", LoginManager.Instance.gameObject);
                 Known.Add(server.Address + username);
@@ -34,6 +35,7 @@ namespace Program.Tests
                 login.OnLoginButtonPressed();
             }
             Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+            if (made) GamesTests.LeaveDefaultHero();
             return sm;
         }
         static readonly System.Collections.Generic.HashSet<string> Known = new System.Collections.Generic.HashSet<string>();
@@ -294,10 +296,11 @@ namespace Program.Tests
                 Assert.False(sm.m_bCanExportKeychain);
                 keyEntry.OnRightButtonClicked();
 
-                // The Mine scope shows B's own designs (the game filters those it holds, with no server search): the two bought.
+                // The Mine scope shows B's own designs (the game filters those it holds, with no server search): the two bought, and
+                // not B's hero.
                 Search.Instance.OnSortButtonClicked("Mine");
                 Assert.True(AccountsTests.RunUntil(() => tiles.Count(t => t.gameObject.activeSelf && t.designInfo != null) == 2));
-                Assert.Equal(DesignManager.Instance.ownedDesigns.Values.Select(d => d.globalUID).OrderBy(u => u),
+                Assert.Equal(DesignManager.Instance.ownedDesigns.Values.Where(d => d.designType != EnuDesignType.Hero).Select(d => d.globalUID).OrderBy(u => u),
                     tiles.Where(t => t.gameObject.activeSelf).Select(t => t.designInfo.globalUID).OrderBy(u => u));
                 // In the editor, the import popup's design browser lists the bought design (not the look); a row imports it.
                 DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);

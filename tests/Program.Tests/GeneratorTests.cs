@@ -36,6 +36,7 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => sm.m_bIsConnectedToInternet && ReferenceManagerStart.Instance != null && DesignManager.Instance != null));
             sm.CreateAccountWithUsername("GeneratorTester", "secret", LoginManager.Instance.gameObject);
             Assert.True(AccountsTests.RunUntil(() => sm.m_bIsLoggedIn && !sm.m_bLoggingInOutInProgress));
+            GamesTests.LeaveDefaultHero();
             // The user's own mesh, imported from an STL file.
             string mesh = Guid.NewGuid().ToString();
             byte[] stl = CubeStl();
@@ -74,11 +75,13 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start().StartTls(443))
             {
-                // First on the queue, the hero that a new user makes on the way in.
+                // First on the queue, the hero that a new user makes on the way in, then the default hero of the account made
+                // without one.
                 GamesTests.NewUserWithHero(server);
                 string hero = DesignManager.Instance.GetUserHero().globalUID;
                 string[] uids = SaveDesigns(server, "Tower", "Bridge", "Empty");
-                Assert.Equal(uids.Prepend(hero), server.Gateway.Queued("stl-queue"));
+                string[] heroes = { hero, DesignManager.Instance.GetUserHero().globalUID };
+                Assert.Equal(heroes.Concat(uids), server.Gateway.Queued("stl-queue"));
 
                 var log = new System.Collections.Generic.List<string>();
                 Application.LogCallback listen = (text, trace, type) => { lock (log) log.Add(text); };
@@ -86,12 +89,12 @@ namespace Program.Tests
                 try
                 {
                     StartGame(server, "STLFile");
-                    // The hero.s parts are given twelve seconds to show, then its STL is merged in Blender, whose start
+                    // Each hero's parts are given twelve seconds to show, then its STL is merged in Blender, whose start
                     // ends it on this machine (left on the queue for a later try); the queue goes on.
-                    Assert.True(PlayerTests.Steps(() => server.Gateway.Queued("stl-queue").SequenceEqual(new[] { hero })));
+                    Assert.True(PlayerTests.Steps(() => server.Gateway.Queued("stl-queue").SequenceEqual(heroes), 1200));
                 }
                 finally { Application.logMessageReceived -= listen; }
-                lock (log) Assert.Contains(log, line => line.StartsWith("Start process:") && line.Contains(hero) && line.Contains("merge_stls.py"));
+                lock (log) Assert.All(heroes, h => Assert.Contains(log, line => line.StartsWith("Start process:") && line.Contains(h) && line.Contains("merge_stls.py")));
 
                 Assert.Same(ProductCreator.Instance, ReferenceManagerEditor.Instance.productCreator);
                 foreach (string uid in uids.Take(2))
@@ -132,8 +135,9 @@ namespace Program.Tests
                     return uid;
                 }).ToArray();
 
+                // The designs' STLs are made (the account's default hero, merged in Blender, stays on the queue).
                 StartGame(server, "STLFile");
-                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("stl-queue").Count == 0));
+                Assert.True(AccountsTests.RunUntil(() => !server.Gateway.Queued("stl-queue").Intersect(uids).Any()));
                 StartGame(server, "Gcode");
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("gcode-queue").Count == 0));
 

@@ -17,6 +17,7 @@ namespace Program.Tests
             {
                 GamesTests.StartScenes(server);
                 SocialManager sm = GamesTests.LogIn(server, "Watcher");
+                GamesTests.LeaveDefaultHero();
                 ChallengeManager cm = ChallengeManager.Instance;
                 HelpManager help = HelpManager.Instance;
                 cm.EnterTutorialChallenges();

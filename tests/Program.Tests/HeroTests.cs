@@ -367,6 +367,29 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AUsersHeroLoadsOnAnotherMachineAndTheProfilesHeroButtonOpensItInTheEditor()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                string name = "Traveller" + System.Guid.NewGuid().ToString("N").Substring(0, 6), password = "hero-secret";
+                GamesTests.NewUserWithHero(server, name, password);
+                string hero = DesignManager.Instance.GetUserHero().globalUID;
+
+                // The game started on another machine (a new data folder): the typed login loads the hero from the server,
+                // and the profile's hero button opens the hero editor with it.
+                Engine.Reset();
+                EditorTests.NewDataRoot();
+                Player.Program.Start(server.Address);
+                DesignsTests.TypedLogIn(name, password);
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero() != null && DesignManager.Instance.GetUserHero().heroData != null
+                    && !UserSettings.Instance.loadingHero));
+                HeroPartsTests.OpenHeroFromTheProfile();
+                Assert.Equal(hero, ShapeManager.Instance.GetDesign().globalUID);
+                Assert.True(HeroEditor.Instance.heroPanel.activeInHierarchy);
+            }
+        }
+
+        [Fact]
         public void ASecondNewUserOfTheSessionOpensTheHeroEditorOnTheSkinTabAsTheFirstDid()
         {
             using (var server = new GameServer.Server().Start())

@@ -25,12 +25,13 @@ namespace Program.Tests
             return editor.GetDesign();
         }
 
-        // The image maker's answer to the STL queue's request for the design (its work is GeneratorTests'): a binary STL.
+        // The image maker's answer to the STL queue's request for the design (its work is GeneratorTests'): a binary STL. Another
+        // design's request (the account's default hero) is passed over for a second.
         static void ImageMakerSendsSTL(GameServer.Server server, string uid, params Vector3[] triangles)
         {
             for (int tries = 0; tries < 20; tries++)
             {
-                var xml = Encoding.UTF8.GetString(server.Gateway.Queue("GET", "stl-queue/messages", "?visibilityTimeout=0"));
+                var xml = Encoding.UTF8.GetString(server.Gateway.Queue("GET", "stl-queue/messages", "?visibilityTimeout=1"));
                 var m = Regex.Match(xml, "<MessageId>(.*?)</MessageId><PopReceipt>(.*?)</PopReceipt>.*<MessageText>(.*?)</MessageText>");
                 if (!m.Success || WebUtility.HtmlDecode(m.Groups[3].Value) != uid) continue;
                 var data = new MemoryStream();

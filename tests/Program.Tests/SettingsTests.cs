@@ -179,6 +179,7 @@ namespace Program.Tests
             {
                 GamesTests.StartScenes(server, NewRoot());
                 var sm = GamesTests.LogIn(server, "PointsTester");
+                GamesTests.LeaveDefaultHero();
                 var stinger = LevelUpStinger.Instance;
                 Assert.False(stinger.IsVisible);
 

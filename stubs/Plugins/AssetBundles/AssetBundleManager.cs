@@ -1,7 +1,7 @@
 // Stand-in of Unity's AssetBundleManager sample. No asset bundles ship with the scripts: loading a bundled level
 // loads the scene of that name through the engine (whose scene builder makes its root objects) and then runs
-// the builder that a stand-in registered for that level name (e.g. the TTF Text font store). The manager counts
-// as initialised once its base directory is set, until the engine is reset (a new player process starts without it).
+// the builder that a stand-in registered for that level name (e.g. the TTF Text font store). With no bundles to
+// wait for, the manager is initialised from the start, as a loaded one is, and an engine reset leaves it so.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -46,9 +46,9 @@ namespace AssetBundles
     public class AssetBundleManager : MonoBehaviour
     {
         internal static readonly Dictionary<string, Action> levelBuilders = new Dictionary<string, Action>();
-        static string baseDownloadingURL;
+        static string baseDownloadingURL = "AssetBundles";
 
-        static AssetBundleManager() { Engine.Resetting += () => baseDownloadingURL = null; }
+        static AssetBundleManager() { Engine.Resetting += () => baseDownloadingURL = "AssetBundles"; }
 
         /// <summary>Registers what a bundled level puts in the scene.</summary>
         public static void RegisterLevel(string levelName, Action build) { levelBuilders[levelName] = build; }
