@@ -27,6 +27,7 @@ namespace Program.Tests
                 string root = NewRoot();
                 GamesTests.StartScenes(server, root);
                 var sm = GamesTests.LogIn(server, "SettingsTester");
+                GamesTests.LeaveDefaultHero();
                 var us = UserSettings.Instance;
 
                 // From the challenge screen the me tab opens the profile over it (the screen, its root's first child, hidden),
