@@ -396,10 +396,11 @@ namespace Player
                 login.loginBackButton.transform.localPosition = new Vector3(-1.5f, 1, 10);
                 login.loginBackButton.GetComponent<UISprite>().depth = 1;
             }
-            // The top bar's gallery, my designs and me tabs open their screens (HomeMenu's handlers).
+            // The top bar's challenge, gallery, my designs and me tabs open their screens (HomeMenu's handlers).
             var homeMenu = c as HomeMenu;
             if (homeMenu != null && homeMenu.galleryTab.onClick.Count == 0)
             {
+                EventDelegate.Add(homeMenu.challengeTab.onClick, () => homeMenu.ChallengeTabSelected());
                 EventDelegate.Add(homeMenu.galleryTab.onClick, () => homeMenu.GalleryTabSelected(false));
                 EventDelegate.Add(homeMenu.myDesignsTab.onClick, () => homeMenu.MyDesignsTabSelected(false));
                 EventDelegate.Add(homeMenu.meTab.onClick, homeMenu.MeTabSelected);
