@@ -31,8 +31,7 @@ namespace Program.Tests
                 var us = UserSettings.Instance;
 
                 // From the challenge screen the me tab opens the profile over it (the screen, its root's first child, hidden),
-                // and settings; back closes them and shows the challenge screen again. The tabs are pressed as a user would
-                // (the challenge tab through its handler: the login presses that tab, LoginManager.3.cs:346).
+                // and settings; back closes them and shows the challenge screen again. The tabs are pressed as a user would.
                 var failures = new List<string>();
                 Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
                 var challenges = ChallengeManager.Instance.rootObject.transform;
@@ -40,7 +39,7 @@ namespace Program.Tests
                 Application.logMessageReceived += log;
                 try
                 {
-                    menu.ChallengeTabSelected();
+                    menu.challengeTab.OnClick();
                     Frames(5);
                     menu.meTab.OnClick();
                     Frames(5);
@@ -60,14 +59,14 @@ namespace Program.Tests
                     // From the profile over the challenge screen the challenge tab shows that screen again; the gallery and
                     // my designs tabs leave the challenge screen and the profile for their own screen.
                     menu.meTab.OnClick(); Frames(5);
-                    menu.ChallengeTabSelected(); Frames(5);
+                    menu.challengeTab.OnClick(); Frames(5);
                     Assert.True(challenges.GetChild(0).gameObject.activeInHierarchy && !us.profileMasterPanel.activeSelf);
                     menu.meTab.OnClick(); Frames(5);
                     menu.galleryTab.OnClick(); Frames(5);
                     var start = ReferenceManagerStart.Instance;
                     Assert.False(challenges.gameObject.activeSelf || us.profileMasterPanel.activeSelf);
                     Assert.True(DesignManager.Instance.galleryRoot.activeInHierarchy && start.isoGalleryScene.activeSelf && start.homePageCamera.enabled);
-                    menu.ChallengeTabSelected(); Frames(5);
+                    menu.challengeTab.OnClick(); Frames(5);
                     menu.myDesignsTab.OnClick(); Frames(5);
                     Assert.True(!challenges.gameObject.activeSelf && start.isoMyDesigns.activeSelf);
                     menu.meTab.OnClick(); Frames(5);
