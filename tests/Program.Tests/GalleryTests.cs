@@ -98,12 +98,13 @@ namespace Program.Tests
                 // B opens A's older design from the gallery and comments on it twice.
                 StartAs(server, "Ben");
                 OpenGallery(ann[1], ann[0])[1].gameObject.SendMessage("OnClick");
-                foreach (var text in new[] { "Lovely", "Great fins" })
+                // Each is sent before the next is typed, as a user waits for it (two requests at once may reach the server either way round).
+                foreach (var (text, sent) in new[] { ("Lovely", 1), ("Great fins", 2) })
                 {
                     SelectedGalleryItem.Instance.commentInput.value = text;
                     SelectedGalleryItem.Instance.SubmitComment(null);
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AddComment") == sent));
                 }
-                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AddComment") == 2));
 
                 var sm = StartAs(server, "Ann");
                 var nm = NotificationsManager.Instance;
