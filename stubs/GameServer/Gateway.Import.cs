@@ -21,6 +21,11 @@ namespace GameServer
         /// <summary>The meshes accepted for validation, by uid: the owner, the file name and the triangle count.</summary>
         public readonly Dictionary<string, (int owner, string filename, int triangles)> Uploads = new Dictionary<string, (int, string, int)>();
 
+        void PutInDrawer(User user, string mesh)
+        {
+            (Drawers.ContainsKey(user.id) ? Drawers[user.id] : Drawers[user.id] = new HashSet<string>()).Add(mesh);
+        }
+
         Dictionary<string, object> Import(string method, Dictionary<string, string> f)
         {
             var user = Authenticated(f);
@@ -38,7 +43,7 @@ namespace GameServer
                 // The user's own mesh, edited from the import wizard (its name, tags, cost, licence and placed geometry), or added to the drawer.
                 var mesh = Get(f, "MeshUID");
                 if (!meshes.ContainsKey(mesh) || meshes[mesh]["OwnerUID"] != user.id.ToString()) return Reply(0, "MeshUID", mesh, "msg", "Mesh not found");
-                if (method == "AddMeshToDrawer") { (Drawers.ContainsKey(user.id) ? Drawers[user.id] : Drawers[user.id] = new HashSet<string>()).Add(mesh); return Reply(1, "MeshUID", mesh); }
+                if (method == "AddMeshToDrawer") { PutInDrawer(user, mesh); return Reply(1, "MeshUID", mesh); }
                 foreach (var (field, key) in new[] { ("DisplayName", "DisplayName"), ("Tags", "Tags"), ("cost", "cost"), ("source_link", "source_link") })
                     if (f.ContainsKey(field)) meshes[mesh][key] = f[field];
                 if (f.ContainsKey("Data")) files["meshes/" + mesh + ".msh"] = Convert.FromBase64String(f["Data"]);

@@ -261,7 +261,7 @@ namespace GameServer
                 { "cost", Get(f, "cost", "0") }, { "design_uid", Get(f, "designUid") } };
             files["meshes/" + uid + ".msh"] = Convert.FromBase64String(Get(f, "Data"));
             // A mesh sent for the drawer (a drawn shape) is in the user's drawer, where its tags' categories find it.
-            if (Get(f, "IsInDrawer") == "1") (Drawers.ContainsKey(user.id) ? Drawers[user.id] : Drawers[user.id] = new HashSet<string>()).Add(uid);
+            if (Get(f, "IsInDrawer") == "1") PutInDrawer(user, uid);
             return Reply(1, "MeshUID", uid, "ModificationDate", now);
         }
 

@@ -377,9 +377,7 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("AddMesh")));
                 Action drawnListed = () =>
                 {
-                    UICamera.Notify(ShapePanelManager.Instance.transform.Find("ButtonCategories").gameObject, "OnClick", null);
-                    UIButton button = ShapePanelManager.Instance.categoryRootPanel.GetComponentsInChildren<UIButton>().First(b => b.GetComponent<UILabel>().text == "Categorydrawn");
-                    UICamera.Notify(button.gameObject, "OnClick", null);
+                    ImportTests.PickShapeCategory("Categorydrawn");
                     Assert.True(AccountsTests.RunUntil(() => ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Any(i => i.uniqueID == drawn.uniqueID)));
                 };
                 drawnListed();

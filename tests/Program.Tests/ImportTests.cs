@@ -27,6 +27,13 @@ namespace Program.Tests
             for (int i = 0; i < 30; i++) Engine.Step(0.02f);
         }
 
+        // The shape drawer's category button, then the list's button of that label.
+        internal static void PickShapeCategory(string label)
+        {
+            UICamera.Notify(ShapePanelManager.Instance.transform.Find("ButtonCategories").gameObject, "OnClick", null);
+            UICamera.Notify(ShapePanelManager.Instance.categoryRootPanel.GetComponentsInChildren<UIButton>().First(b => b.GetComponent<UILabel>().text == label).gameObject, "OnClick", null);
+        }
+
         [Fact]
         public void SvgWithTwoOutlinesBecomesTwoSavedMeshesOnTheCanvas()
         {
@@ -102,8 +109,7 @@ namespace Program.Tests
                 GameObject grid = ReferenceManagerStart.Instance.shape3DInShapePanelGrid;
                 Assert.True(AccountsTests.RunUntil(() => grid.GetComponentsInChildren<OnDragShape>().Any()));
                 int before = server.Gateway.Received.Count(m => m == "GetMeshInfoForCategory");
-                UICamera.Notify(ShapePanelManager.Instance.transform.Find("ButtonCategories").gameObject, "OnClick", null);
-                UICamera.Notify(ShapePanelManager.Instance.categoryRootPanel.GetComponentsInChildren<UIButton>().First(b => b.GetComponent<UILabel>().text == "Categorydrawn").gameObject, "OnClick", null);
+                PickShapeCategory("Categorydrawn");
                 Assert.True(AccountsTests.RunUntil(() => HandleSocialEvents.Instance.meshInCategoriesIds.ContainsKey("_drawn")));
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
                 Assert.Empty(grid.GetComponentsInChildren<OnDragShape>());
