@@ -17,10 +17,12 @@ namespace Program.Tests
     public class AccountsTests
     {
         /// <summary>Steps frames, giving the network time, until the condition holds or 15 s pass.</summary>
+        // Steps frames of 1/60 s until the condition holds, for at least 15 s of the clock (the server's replies) and
+        // 1,800 frames (30 s of game time: the game's own timed waits, however slow each frame is).
         internal static bool RunUntil(Func<bool> condition)
         {
             var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < 15)
+            for (int frames = 0; clock.Elapsed.TotalSeconds < 15 || frames < 1800; frames++)
             {
                 if (condition()) return true;
                 Engine.Step();

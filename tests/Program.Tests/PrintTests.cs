@@ -123,9 +123,9 @@ namespace Program.Tests
                 PopupManager.Instance.ShowGetStlPopup();
                 PopupManager.Instance.currentTextPopup.OnRightButtonClicked();
                 var file = MakerAssets.PATH_DESIGNS + designs[1].globalUID + ".stl";
-                // Notifications are polled once a minute.
+                // Notifications are polled once a minute: 30 s of the clock and 480 frames (2 minutes of game time).
                 var clock = System.Diagnostics.Stopwatch.StartNew();
-                while (!File.Exists(file) && clock.Elapsed.TotalSeconds < 30) { Engine.Step(0.25f); System.Threading.Thread.Sleep(5); }
+                for (int frames = 0; !File.Exists(file) && (clock.Elapsed.TotalSeconds < 30 || frames < 480); frames++) { Engine.Step(0.25f); System.Threading.Thread.Sleep(5); }
                 Assert.True(File.Exists(file));
                 Assert.Equal(server.Gateway.File("stl/" + designs[1].globalUID.Substring(0, 2) + "/" + designs[1].globalUID + ".stl"), File.ReadAllBytes(file));
             }
