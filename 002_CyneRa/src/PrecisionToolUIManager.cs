@@ -50,6 +50,15 @@ public class PrecisionToolUIManager : MonoBehaviour
         }
     }
 
+    // The open panels follow the selection as it changes (a drag, an arrow, an undo); a field being edited keeps its text.
+    void LateUpdate()
+    {
+        foreach (PrecisionUIType type in precisionSideUIDict.Keys)
+        {
+            UpdateUI(type);
+        }
+    }
+
     public void TogglePrecisionToolMoveUI()
     {
         ShapeManager.Instance.TogglePreciseMoveUI();

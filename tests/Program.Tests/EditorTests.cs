@@ -1029,10 +1029,13 @@ namespace Program.Tests
                 GameObject top = DimensionsManager.Instance.InSceneUIDictionary[InSceneUIType.ScaleArrow].transform.Find("PreciseScaleTopArrow").gameObject;
                 Assert.True(top.activeInHierarchy);
 
-                // The size panel: a height typed and submitted; a wrong one keeps the size.
+                // The size panel reads the size the drag left; a height typed and submitted sizes the shape; a wrong one keeps it.
                 PrecisionToolUIBase panel = PrecisionToolUIManager.Instance.precisionSideUIDict[PrecisionUIType.Dimension];
                 Assert.True(panel.gameObject.activeInHierarchy);
-                UIInput y = panel.transform.Find("_inputY").GetComponent<UIInput>();
+                UIInput x = panel.transform.Find("_inputX").GetComponent<UIInput>(), y = panel.transform.Find("_inputY").GetComponent<UIInput>();
+                Assert.NotEqual(10, cube.GetComponent<Renderer>().bounds.size.x, 1);
+                Assert.Equal(cube.GetComponent<Renderer>().bounds.size.x, float.Parse(x.value.Split(' ')[0]), 1);
+                Assert.Equal(cube.GetComponent<Renderer>().bounds.size.y, float.Parse(y.value.Split(' ')[0]), 1);
                 y.isSelected = true;
                 y.value = "30";
                 y.Submit();
@@ -1055,6 +1058,7 @@ namespace Program.Tests
                 for (int i = 0; i < 3; i++) Engine.Step(0.02f);
                 Assert.Equal(new[] { cube }, editor.selectedShapes);
                 Assert.Equal(31, cube.GetComponent<Renderer>().bounds.size.y, 1);
+                Assert.Equal("31.0 [sup]mm", y.value);
 
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
                 Click(control(ShapeUIType.ScaleIcon));
@@ -1090,6 +1094,13 @@ namespace Program.Tests
                 x.Submit();
                 Assert.Equal(at.x + 12 - shown, cube.transform.position.x, 3);
                 Assert.Equal(at.y, cube.transform.position.y, 3);
+                // Dragged up, the shape's new place shows in the panel.
+                UIInput y = panel.transform.Find("_inputY").GetComponent<UIInput>();
+                at = cube.transform.position;
+                shown = float.Parse(y.value.Split(' ')[0]);
+                Drag(at + new Vector3(0, 3, 0), at + new Vector3(0, 8, 0));
+                Assert.True(cube.transform.position.y > at.y + 2);
+                Assert.Equal(shown + cube.transform.position.y - at.y, float.Parse(y.value.Split(' ')[0]), 1);
 
                 // Closed, the rotate control opens the rotation tool: its handles, its lit tab and its panel; so again
                 // after it is closed.
