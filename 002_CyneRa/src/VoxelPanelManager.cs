@@ -1,3 +1,4 @@
+using System.Collections;
 using UnityEngine;
 
 /// <summary>The block drawer panel of the Voxel module, with its category (theme) tabs.</summary>
@@ -39,7 +40,17 @@ public class VoxelPanelManager : MonoBehaviour
         }
         else if (PopulateAssets.Instance != null)
         {
-            StartCoroutine(PopulateAssets.Instance.PopulateShapes(false, EnuDesignType.Voxel, true, force, category));
+            StartCoroutine(ShowCategory(category, force));
+        }
+    }
+
+    /// <summary>The grid fills with the category's tiles; once it shows any, the no-results sign leaves, as the shape browser's does (InfiniteScroll.ShowComplete).</summary>
+    IEnumerator ShowCategory(string category, bool force)
+    {
+        yield return PopulateAssets.Instance.PopulateShapes(false, EnuDesignType.Voxel, true, force, category);
+        if (ReferenceManagerStart.Instance.shape3DInVoxelGrid.transform.childCount > 0)
+        {
+            noResultsObject.SetActive(false);
         }
     }
 

@@ -325,8 +325,13 @@ namespace Program.Tests
                 Assert.True(cube == null);
                 Assert.Single(tiles(shapes), "cube");
 
-                // This user has no blocks of their own: the voxel drawer's "_mine" tab is asked of the server once and shows
-                // the drawer's no-results sign, with no exception; picked again, it is not asked again.
+                // This user has no blocks of their own on the server (a capture goes there with the next login): the voxel
+                // drawer's "_mine" tab is asked of the server once and shows the drawer's no-results sign, with no exception;
+                // picked again, it is not asked again, and shows the capture with the sign gone.
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 20, 40), new PicaVoxel.PicaVoxelPoint(60, 20, 40));
+                EditorTests.ClickIcon("CaptureIcon");
+                captured = ShapeCapture.Instance.CurrentMesh.uniqueID;
+                ShapeCapture.Instance.Capture();
                 var failures = new System.Collections.Generic.List<string>();
                 Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
                 Application.logMessageReceived += log;
@@ -335,6 +340,7 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => VoxelPanelManager.Instance.noResultsObject.activeSelf));
                 PickVoxelCategory("_23");
                 PickVoxelCategory("_mine");
+                Assert.True(AccountsTests.RunUntil(() => tiles(voxels).Contains(captured) && !VoxelPanelManager.Instance.noResultsObject.activeSelf));
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
                 Assert.Equal(asked + 1, server.Gateway.Received.Count(m => m == "GetMeshInfoForVoxelCategory"));
                 Application.logMessageReceived -= log;
