@@ -65,6 +65,11 @@ public class ShapeCapture : MonoBehaviour
             }
         }
         mesh.Save(includeMeshSerializeData: true, includeMeshMetadata: true, includeUsefulData: false, isOnServerRighNow: false);
+        if (!voxel)
+        {
+            // Sent at once, in the drawer (as an import is when kept), so the server's "_drawn" lists it before the design's save.
+            HandleSocialEvents.Instance.AddMesh(mesh);
+        }
         if (PopulateAssets.Instance != null)
         {
             PopulateAssets.Instance.AddNewShape(mesh.uniqueID, mesh.category);

@@ -334,34 +334,40 @@ namespace Program.Tests
                 string name = "Drawer" + Guid.NewGuid().ToString("N").Substring(0, 6), password = "drawn-secret";
                 GamesTests.NewUserWithHero(server, name, password);
                 ShapeManager editor = CreateDesign();
-                ShapeEditor drawer = ShapeEditor.Instance;
-                UICamera.Notify(ShapePanelManager.Instance.drawButton.gameObject, "OnClick", null);
-                Assert.True(ShapeEditor.IsShapeEditorEnabled);
                 // The outline, clicked point by point on the drawing as the editor camera sees it (from afar: in units of
-                // 100), the third point then dragged to its place. Then the typed name.
-                Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
-                for (int i = 0; i < 50; i++) Engine.Step(0.02f); // the camera comes to rest
-                Transform drawing = RuntimeEditor.Instance.rageSpline.transform;
-                Func<float, float, Vector3> screen = (x, y) => view.WorldToScreenPoint(drawing.TransformPoint(new Vector3(x, y, 0) * 100));
-                foreach (var (from, to) in new[] { (screen(0, 0), screen(0, 0)), (screen(40, 0), screen(40, 0)), (screen(40, 10), screen(40, 10)), (screen(0, 20), screen(0, 20)), (screen(40, 10), screen(40, 20)) })
+                // 100), the third point then dragged to its place. Then the typed name, the finish and the capture's keep.
+                Func<string, DataModelMesh> draw = title =>
                 {
-                    Input.mousePosition = from;
-                    Input.SetMouseButton(0, true);
-                    Engine.Step(0.02f);
-                    Input.mousePosition = to;
-                    Engine.Step(0.02f);
-                    Input.SetMouseButton(0, false);
-                    Engine.Step(0.02f);
-                }
-                Assert.Equal(4, RuntimeEditor.Instance.GetPointCount());
-                drawer.inputName.value = "Box";
-                drawer.StartCoroutine(drawer.SaveChanges()); // the finish button's click (EventManager FinishMeshCreation)
-                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
-                Assert.True(ShapeCapture.Instance.rootPanel.activeSelf);
-                DataModelMesh drawn = ShapeCapture.Instance.CurrentMesh;
-                Assert.Equal("Box", drawn.meshName);
-                ShapeCapture.Instance.Capture();
-                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                    ShapeEditor drawer = ShapeEditor.Instance;
+                    UICamera.Notify(ShapePanelManager.Instance.drawButton.gameObject, "OnClick", null);
+                    Assert.True(ShapeEditor.IsShapeEditorEnabled);
+                    Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
+                    for (int i = 0; i < 50; i++) Engine.Step(0.02f); // the camera comes to rest
+                    Transform drawing = RuntimeEditor.Instance.rageSpline.transform;
+                    Func<float, float, Vector3> screen = (x, y) => view.WorldToScreenPoint(drawing.TransformPoint(new Vector3(x, y, 0) * 100));
+                    foreach (var (from, to) in new[] { (screen(0, 0), screen(0, 0)), (screen(40, 0), screen(40, 0)), (screen(40, 10), screen(40, 10)), (screen(0, 20), screen(0, 20)), (screen(40, 10), screen(40, 20)) })
+                    {
+                        Input.mousePosition = from;
+                        Input.SetMouseButton(0, true);
+                        Engine.Step(0.02f);
+                        Input.mousePosition = to;
+                        Engine.Step(0.02f);
+                        Input.SetMouseButton(0, false);
+                        Engine.Step(0.02f);
+                    }
+                    Assert.Equal(4, RuntimeEditor.Instance.GetPointCount());
+                    drawer.inputName.value = title;
+                    drawer.StartCoroutine(drawer.SaveChanges()); // the finish button's click (EventManager FinishMeshCreation)
+                    for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                    Assert.True(ShapeCapture.Instance.rootPanel.activeSelf);
+                    DataModelMesh kept = ShapeCapture.Instance.CurrentMesh;
+                    Assert.Equal(title, kept.meshName);
+                    ShapeCapture.Instance.Capture();
+                    for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                    return kept;
+                };
+                int saves = server.Gateway.Received.Count(m => m == "SaveDesign");
+                DataModelMesh drawn = draw("Box");
                 ViewShape shape = editor.shapeCanvas.shapesDict.Values.Single().GetComponent<ViewShape>();
                 Assert.Equal(drawn.uniqueID, shape.dataModelShape.modelBase.meshUID);
                 Assert.True(MeshManager.Instance.GetMeshData(drawn.uniqueID).isInDrawer);
@@ -371,22 +377,22 @@ namespace Program.Tests
                 Assert.Equal(2f, size.size.x / size.size.y, 2);
                 Assert.Equal(size.size.x, size.size.z, 2);
 
-                // Saving the design uploads the shape; the category list's drawn button lists its tile, after a restart on
-                // another machine too (a new data folder, the typed log-in).
-                editor.SaveCanvas(false);
-                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("AddMesh")));
-                Action drawnListed = () =>
-                {
-                    ImportTests.PickShapeCategory("Categorydrawn");
-                    Assert.True(AccountsTests.RunUntil(() => ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Any(i => i.uniqueID == drawn.uniqueID)));
-                };
-                drawnListed();
+                // The kept shape goes to the server's drawer at once, before the design is saved: the category list's drawn
+                // button lists its tile; so it does after a restart on another machine (a new data folder, the typed log-in),
+                // and a shape drawn once the drawn category is open is listed there too.
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Drawers.Values.Any(d => d.Contains(drawn.uniqueID))));
+                Assert.Equal(saves, server.Gateway.Received.Count(m => m == "SaveDesign"));
+                Func<string, bool> listed = uid => AccountsTests.RunUntil(() => ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Any(i => i.uniqueID == uid));
+                ImportTests.PickShapeCategory("Categorydrawn");
+                Assert.True(listed(drawn.uniqueID));
                 Engine.Reset();
                 NewDataRoot();
                 Player.Program.Start(server.Address);
                 DesignsTests.TypedLogIn(name, password);
                 CreateDesign();
-                drawnListed();
+                ImportTests.PickShapeCategory("Categorydrawn");
+                Assert.True(listed(drawn.uniqueID));
+                Assert.True(listed(draw("Tile").uniqueID));
             }
         }
 
