@@ -103,6 +103,7 @@ public class HomeMenu : MonoBehaviour
         if (newDesignsBadge != null)
             newDesignsBadge.SetActive(false);
         LeaveChallengeScreenAndProfile();
+        DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonMyDesigns);
         UserSettings.Instance.OnShowMyDesignsClicked(ignoreSpeech);
     }
 

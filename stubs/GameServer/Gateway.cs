@@ -241,8 +241,10 @@ namespace GameServer
         {
             var words = Get(f, "Keywords").ToLowerInvariant();
             bool mine = Get(f, "MyDesigns") == "True";
+            // An author search (an author's name pressed) names the author.
+            var author = Get(f, "OwnerUID");
             var rows = Sorted(designs.Values.Where(d => (mine ? d["OwnerUID"] == user.id.ToString() : Get(d, "IsShared") == "True" || InCompetition(d, f))
-                    && OfType(d, f) && (InCompetition(d, f) || words.Split(' ').All(w => (Get(d, "DisplayName") + " " + Get(d, "Tags")).ToLowerInvariant().Contains(w)))), Get(f, "OrderBy")).Select(Row).ToArray();
+                    && (author == "" || d["OwnerUID"] == author) && OfType(d, f) && (InCompetition(d, f) || words.Split(' ').All(w => (Get(d, "DisplayName") + " " + Get(d, "Tags")).ToLowerInvariant().Contains(w)))), Get(f, "OrderBy")).Select(Row).ToArray();
             int offset; int.TryParse(Get(f, "Offset", "0"), out offset);
             int limit; if (!int.TryParse(Get(f, "Limit"), out limit) || limit <= 0) limit = rows.Length;
             var page = rows.Skip(offset).Take(limit).ToArray();

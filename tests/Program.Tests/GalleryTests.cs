@@ -40,16 +40,44 @@ namespace Program.Tests
         }
         static readonly System.Collections.Generic.HashSet<string> Known = new System.Collections.Generic.HashSet<string>();
 
-        /// <summary>User A's designs, each made in the editor (a cube), then named in its page's details: two shared (one
-        /// priced), one private.</summary>
+        /// <summary>User A's designs: two shared (one priced), one private.</summary>
         static DesignInfo[] ShareDesigns(GameServer.Server server)
         {
             StartAs(server, "Ann");
-            var dm = DesignManager.Instance;
-            var made = new[] { ("Red rocket", true, 0), ("Blue rocket boat", true, 30), ("Secret rocket", false, 0) };
-            var designs = made.Select(t =>
+            return DetailDesigns(server, ("Red rocket", true, 0), ("Blue rocket boat", true, 30), ("Secret rocket", false, 0));
+        }
+
+        /// <summary>The logged-in user's designs, each made in the editor (a cube), then named in its page's details (title,
+        /// price, shared) from the my designs tab, which lists them alone.</summary>
+        static DesignInfo[] DetailDesigns(GameServer.Server server, params (string, bool, int)[] made)
+        {
+            var designs = MakeDesigns(made.Length);
+            int shared = server.Gateway.Received.Count(m => m == "ShareDesign");
+            // A tile's click opens its page, whose details popup takes the title typed, the price and the share toggle.
+            HomeMenu.Instance.myDesignsTab.OnClick();
+            Assert.Equal(designs.Select(d => d.globalUID).OrderBy(u => u), Listed(designs.Length).Select(d => d.globalUID).OrderBy(u => u));
+            var tiles = DesignManager.Instance.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+            for (int i = 0; i < designs.Length; i++)
             {
-                dm.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                tiles.First(t => t.designInfo != null && t.designInfo.globalUID == designs[i].globalUID).gameObject.SendMessage("OnClick");
+                SelectedGalleryItem.Instance.EditDesignDetails();
+                var details = UnityEngine.Object.FindObjectOfType<EditDetailsUI>();
+                details.titleInput.value = made[i].Item1;
+                details.costInput.value = made[i].Item3.ToString();
+                details.privacyToggle.value = made[i].Item2;
+                details.Close();
+                int sharedNow = shared + made.Take(i + 1).Count(t => t.Item2);
+                Assert.True(AccountsTests.RunUntil(() => designs[i].isSynced && (!designs[i].isShared || server.Gateway.Received.Count(m => m == "ShareDesign") == sharedNow)));
+            }
+            return designs;
+        }
+
+        /// <summary>The logged-in user's designs, each made in the editor (a cube) and saved; the user goes home after the last.</summary>
+        internal static DesignInfo[] MakeDesigns(int count)
+        {
+            var designs = Enumerable.Range(0, count).Select(n =>
+            {
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() != null));
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
                 Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
@@ -58,22 +86,19 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => design.isSynced));
                 return design;
             }).ToArray();
-            // Her designs in the gallery: a tile's click opens its page, whose details popup takes the title typed, the price and the share toggle.
-            dm.ChangeGallery(dm.buttonMyDesigns);
-            var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
-            Assert.True(AccountsTests.RunUntil(() => designs.All(d => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == d.globalUID))));
-            for (int i = 0; i < designs.Length; i++)
-            {
-                tiles.First(t => t.designInfo.globalUID == designs[i].globalUID).gameObject.SendMessage("OnClick");
-                SelectedGalleryItem.Instance.EditDesignDetails();
-                var details = UnityEngine.Object.FindObjectOfType<EditDetailsUI>();
-                details.titleInput.value = made[i].Item1;
-                details.costInput.value = made[i].Item3.ToString();
-                details.privacyToggle.value = made[i].Item2;
-                details.Close();
-                Assert.True(AccountsTests.RunUntil(() => designs[i].isSynced && (!designs[i].isShared || server.Gateway.Received.Count(m => m == "ShareDesign") == i + 1)));
-            }
+            DesignManager.Instance.LeaveEditor();
+            Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
             return designs;
+        }
+
+        /// <summary>The designs on the gallery's tiles that show, once at least count of them show (and a few frames more, for the rest).</summary>
+        internal static DesignInfo[] Listed(int count)
+        {
+            var tiles = DesignManager.Instance.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>());
+            Func<DesignInfo[]> shown = () => tiles.Where(t => t.gameObject.activeSelf && t.designInfo != null).Select(t => t.designInfo).ToArray();
+            Assert.True(AccountsTests.RunUntil(() => shown().Length >= count));
+            for (int i = 0; i < 10; i++) Engine.Step();
+            return shown();
         }
 
         /// <summary>B leaves My Designs by the gallery tab (Hot, World): the shared designs, none liked yet, newest first.</summary>
@@ -418,6 +443,14 @@ namespace Program.Tests
                 }
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Reports.Any(r => r.Values.Contains(ann[1].globalUID))));
                 Assert.Single(server.Gateway.Reports);
+
+                // B's own designs, one shared: the my designs tab lists them alone (not A's, which the gallery listed), the
+                // gallery all three shared; A's name on her design's page lists her shared designs alone.
+                var ben = DetailDesigns(server, ("Green boat", true, 0), ("Grey boat", false, 0));
+                tiles = OpenGallery(ben[0], ann[1], ann[0]);
+                tiles.First(t => t.designInfo.globalUID == ann[1].globalUID).gameObject.SendMessage("OnClick");
+                page.baseAuthorLabel.gameObject.SendMessage("OnClick");
+                Assert.Equal(new[] { ann[0].globalUID, ann[1].globalUID }.OrderBy(u => u), Listed(2).Select(d => d.globalUID).OrderBy(u => u));
             }
         }
     }

@@ -28,6 +28,7 @@ namespace Program.Tests
                 GamesTests.StartScenes(server, root);
                 var sm = GamesTests.LogIn(server, "SettingsTester");
                 GamesTests.LeaveDefaultHero();
+                var mine = GalleryTests.MakeDesigns(2);
                 var us = UserSettings.Instance;
 
                 // From the challenge screen the me tab opens the profile over it (the screen, its root's first child, hidden),
@@ -57,7 +58,7 @@ namespace Program.Tests
                     Assert.True(challenges.gameObject.activeSelf);
 
                     // From the profile over the challenge screen the challenge tab shows that screen again; the gallery and
-                    // my designs tabs leave the challenge screen and the profile for their own screen.
+                    // my designs tabs leave the challenge screen and the profile for their own screen, my designs listing the user's two.
                     menu.meTab.OnClick(); Frames(5);
                     menu.challengeTab.OnClick(); Frames(5);
                     Assert.True(challenges.GetChild(0).gameObject.activeInHierarchy && !us.profileMasterPanel.activeSelf);
@@ -69,9 +70,11 @@ namespace Program.Tests
                     menu.challengeTab.OnClick(); Frames(5);
                     menu.myDesignsTab.OnClick(); Frames(5);
                     Assert.True(!challenges.gameObject.activeSelf && start.isoMyDesigns.activeSelf);
+                    Assert.Equal(mine.Select(d => d.globalUID).OrderBy(u => u), GalleryTests.Listed(2).Select(d => d.globalUID).OrderBy(u => u));
                     menu.meTab.OnClick(); Frames(5);
                     menu.myDesignsTab.OnClick(); Frames(5);
                     Assert.True(!us.profileMasterPanel.activeSelf && start.isoMyDesigns.activeSelf);
+                    Assert.Equal(mine.Select(d => d.globalUID).OrderBy(u => u), GalleryTests.Listed(2).Select(d => d.globalUID).OrderBy(u => u));
                 }
                 finally { Application.logMessageReceived -= log; }
                 Assert.Empty(failures);
