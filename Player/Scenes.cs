@@ -268,6 +268,8 @@ namespace Player
             "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
             "PopupSyncUser.enterPasswordPanel", "PopupSyncUser.enterPasswordLoadingIndicator", "PopupSyncUser.enterPasswordError",
             "PrinterManager.phoneConnectionPopup", "GameMaker.gameBrowserPanel",
+            // The video panel, its overlay and the home screen's overlay show only while a video plays (HelpManager.StartPlayVideo).
+            "HelpManager.overlay", "HelpManager.movieTexturePanel", "HomeMenu.overlay",
             // A key entry popup's checking indicator and its error show once a key is sent, and refused.
             "TextInputPopup.licenseLoadingIndicator", "TextInputPopup.licenseError",
             // The checkpoint's class code spinner (one a layout) shows once a code is sent (ChallengeManager.CheckpointSubmitClassCode).

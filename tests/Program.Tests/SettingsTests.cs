@@ -159,6 +159,7 @@ namespace Program.Tests
                 string root = NewRoot();
                 GamesTests.StartScenes(server, root);
                 GamesTests.LogIn(server, "TokensTester");
+                GamesTests.LeaveDefaultHero();
                 // The tokens are spent once the gain has reached the server (sent at once, the spending could come first and
                 // be refused: not enough tokens).
                 SocialManager.Instance.GainedTokens(5);
@@ -169,6 +170,20 @@ namespace Program.Tests
                 GamesTests.StartScenes(server, root);
                 var sm = LogInAgain("TokensTester");
                 Assert.Equal(3, sm.tokens);
+
+                // The returning login lands on the challenge screen with no video panel over it: back stays there, and the
+                // me tab opens the profile with no video to report.
+                var menu = HomeMenu.Instance;
+                var challenges = ChallengeManager.Instance.rootObject.transform.GetChild(0).gameObject;
+                Assert.True(AccountsTests.RunUntil(() => !LoginManager.Instance.inLoginProcess && challenges.activeInHierarchy));
+                Assert.False(menu.overlay.activeSelf || HelpManager.Instance.overlay.activeSelf || HelpManager.Instance.movieTexturePanel.activeSelf);
+                Assert.True(menu.OnRootPanel());
+                LoginManager.Instance.OnBackButtonClicked();
+                Assert.True(challenges.activeInHierarchy && menu.challengeTab.isSelected);
+                menu.meTab.OnClick();
+                Assert.True(UserSettings.Instance.profileMasterPanel.activeSelf);
+                Frames(30);
+                Assert.DoesNotContain("UserPlayedVideo", server.Gateway.Received);
             }
         }
 
