@@ -177,6 +177,7 @@ namespace Player
             ["ReferenceManagerSplash.editorHero"] = new[] { "AI.NavMeshAgent", "AvatarMovement" },
             ["ChallengeObject.lockedPanel"] = new[] { "UISprite" },
             ["ChallengeObject.startButton"] = new[] { "BoxCollider" },
+            ["ChallengeObject.galleryButton"] = new[] { "UIButton", "BoxCollider" },
             // The games' item button bars scroll.
             ["EditorButtonDisplayHandler"] = new[] { "UIScrollView" },
             // A game's item prefabs turn their model (child) as they stand in the maze.
@@ -1131,6 +1132,8 @@ namespace Player
                     // The daily countdown's labels, found by name.
                     foreach (var name in new[] { "Label - timeHours", "Label - timeMins" })
                         if (o != null && o.dailyCountdown.transform.Find(name) == null) new GameObject(name, typeof(UILabel)).transform.SetParent(o.dailyCountdown.transform, false);
+                    // Its gallery button opens the challenge's page (ChallengeObject.GalleryButtonPressed).
+                    if (o != null && o.galleryButton.GetComponent<UIButton>().onClick.Count == 0) EventDelegate.Add(o.galleryButton.GetComponent<UIButton>().onClick, o.GalleryButtonPressed);
                     if (o == null || o.transform.parent.Find("path") != null) continue;
                     var path = new GameObject("path");
                     path.transform.SetParent(o.transform.parent, false);

@@ -150,11 +150,17 @@ public class HomeMenu : MonoBehaviour
         topBar.SetActive(false);
     }
 
-    /// <summary>True on a tab's own screen, with nothing opened over it. The profile opened over the challenge screen,
-    /// which stays open under it, is not: back goes back to that screen (LoginManager.OnBackButtonClicked).</summary>
+    /// <summary>True on a tab's own screen while it shows, with nothing opened over it (a video, a design's page, the editor,
+    /// the challenge screen under the profile): back goes back from those (LoginManager.OnBackButtonClicked).</summary>
     public bool OnRootPanel()
     {
-        return topBar.activeInHierarchy && CurrentTab != null && (overlay == null || !overlay.activeSelf)
-            && !(CurrentTab == meTab && ChallengeManager.Instance.rootObject.activeInHierarchy);
+        if (!topBar.activeInHierarchy || CurrentTab == null || (overlay != null && overlay.activeSelf) || ShapeManager.Instance.isEditorEnabled
+            || DesignManager.Instance.selectedGalleryItemRoot.activeSelf)
+            return false;
+        if (CurrentTab == challengeTab)
+            return ChallengeManager.Instance.rootObject.transform.GetChild(0).gameObject.activeInHierarchy;
+        if (CurrentTab == meTab)
+            return UserSettings.Instance.profileMasterPanel.activeSelf && !ChallengeManager.Instance.rootObject.activeInHierarchy;
+        return ReferenceManagerStart.Instance.homePageCamera.enabled;
     }
 }

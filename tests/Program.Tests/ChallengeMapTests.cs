@@ -51,6 +51,19 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.firstChallenges]));
                 Assert.Equal(Challenge.CompleteStatus, cm.challenges.Single(c => c.id == 1).Status);
                 Assert.Null(cm.challenges.Single(c => c.id == 2).Status);
+                // The finished challenge's node opens its page (the gallery of its designs, the challenge screen hidden): back,
+                // and Escape, leave it for the lab, where a further back stays.
+                Assert.True(AccountsTests.RunUntil(() => !LoginManager.Instance.inLoginProcess && cm.rootObject.activeInHierarchy));
+                ChallengeObject done = cm.challengeObjects.First(o => o.challenge != null && o.challenge.id == 1);
+                foreach (System.Action back in new System.Action[] { LoginManager.Instance.OnBackButtonClicked, () => EditorTests.Press(KeyCode.Escape) })
+                {
+                    done.galleryButton.GetComponent<UIButton>().OnClick();
+                    Assert.True(ReferenceManagerStart.Instance.homePageCamera.enabled && !cm.rootObject.activeSelf);
+                    back();
+                    Assert.True(cm.rootObject.activeInHierarchy && cm.challengeMap.activeSelf && !ReferenceManagerStart.Instance.homePageCamera.enabled);
+                }
+                LoginManager.Instance.OnBackButtonClicked();
+                Assert.True(cm.rootObject.activeInHierarchy && cm.challengeMap.activeSelf);
                 ChallengeObject next = cm.challengeObjects.First(o => o.challenge != null && o.challenge.id == 2);
                 Assert.False(next.loadingPanel.activeSelf);
                 next.startButton.OnClick();
