@@ -390,6 +390,38 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AnAccountMadeElsewhereGetsItsDefaultHeroInTheEditorAtItsFirstLoginAndTheFinishButtonLeavesIt()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // The account was made on another device, with no hero: the first typed login makes the default one and opens
+                // it in the hero editor, as the login opens the challenge screen.
+                Engine.Reset();
+                EditorTests.NewDataRoot();
+                Player.Program.Start(server.Address);
+                server.Gateway.Handle(new Dictionary<string, string> { ["method"] = "CreateAccountWithUsername", ["username"] = "Elsewhere", ["password"] = "elsewhere-secret" });
+                var failures = new List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
+                Application.logMessageReceived += log;
+                try
+                {
+                    DesignsTests.TypedLogIn("Elsewhere", "elsewhere-secret");
+                    Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero() != null && ShapeManager.Instance.isEditorEnabled && !UserSettings.Instance.loadingHero));
+                    // Back leaves the challenge screen that stands over the editor; the editor's finish button (back) leaves the
+                    // editor for the challenge tab's map.
+                    Assert.True(ChallengeManager.Instance.rootObject.activeSelf);
+                    LoginManager.Instance.OnBackButtonClicked();
+                    Assert.True(HeroEditor.Instance.heroPanel.activeInHierarchy && ShapeManager.Instance.isEditorEnabled && !ChallengeManager.Instance.rootObject.activeSelf);
+                    HeroEditor.Instance.FinishButtonPressed();
+                    Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                    Assert.True(HomeMenu.Instance.challengeTab.isSelected && HomeMenu.Instance.topBar.activeSelf && IsoWorld.Instance.isoWorldRoot.activeInHierarchy);
+                }
+                finally { Application.logMessageReceived -= log; }
+                Assert.Empty(failures);
+            }
+        }
+
+        [Fact]
         public void ASecondNewUserOfTheSessionOpensTheHeroEditorOnTheSkinTabAsTheFirstDid()
         {
             using (var server = new GameServer.Server().Start())
