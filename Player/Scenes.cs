@@ -277,6 +277,8 @@ namespace Player
             "ChallengeManager.checkpointClassCodeLoadingPanel",
             // The voxel drawer's category panel opens by its category button.
             "VoxelPanelManager.categoryRootPanel",
+            // The world shows when the challenge tab first shows it (ChallengeManager.ConfigureChallengeTab, IsoWorld.ToggleVisibility).
+            "IsoWorld.isoWorldRoot",
         };
 
         /// <summary>The entries of the scene's option menus (Class.field): each entry's title is the value that its click

@@ -111,6 +111,7 @@ public class HomeMenu : MonoBehaviour
     /// the profile (ChallengeManager.ShowChallengeScreen); before their screen shows, as closing the profile turns home's cameras off.</summary>
     void LeaveChallengeScreenAndProfile()
     {
+        IsoWorld.Instance.ToggleVisibility(false);
         if (ChallengeManager.Instance.rootObject.activeSelf)
             ChallengeManager.Instance.HideChallengeScreen();
         if (UserSettings.Instance.profileMasterPanel.activeSelf)

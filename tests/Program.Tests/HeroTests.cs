@@ -196,9 +196,7 @@ namespace Program.Tests
                 Assert.Equal(EnuDesignType.Hero, cached.designType);
                 Assert.Equal(new Color32(90, 60, 40, 255), DataModelShape.SerializableColorToColor32(cached.heroData.skinColor));
 
-                // The world shown again brings out its character; the video room brings out the lab's.
-                IsoWorld.Instance.ToggleVisibility(false);
-                IsoWorld.Instance.ToggleVisibility(true);
+                // The world that the login shows brings out its character; the video room brings out the lab's.
                 ChallengeManager.Instance.GoToVideoRoom();
                 MECharacter maker = IsoWorld.Instance.missionMakerCharacter, lab = MECharacterManager.Instance.trainingLabCharacter;
                 string lang = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode;
@@ -409,12 +407,12 @@ namespace Program.Tests
                     Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero() != null && ShapeManager.Instance.isEditorEnabled && !UserSettings.Instance.loadingHero));
                     // Back leaves the challenge screen that stands over the editor; the editor's finish button (back) leaves the
                     // editor for the challenge tab's map.
-                    Assert.True(ChallengeManager.Instance.rootObject.activeSelf);
+                    Assert.True(ChallengeManager.Instance.rootObject.activeSelf && IsoWorld.Instance.visible);
                     LoginManager.Instance.OnBackButtonClicked();
                     Assert.True(HeroEditor.Instance.heroPanel.activeInHierarchy && ShapeManager.Instance.isEditorEnabled && !ChallengeManager.Instance.rootObject.activeSelf);
                     HeroEditor.Instance.FinishButtonPressed();
                     Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
-                    Assert.True(HomeMenu.Instance.challengeTab.isSelected && HomeMenu.Instance.topBar.activeSelf && IsoWorld.Instance.isoWorldRoot.activeInHierarchy);
+                    Assert.True(HomeMenu.Instance.challengeTab.isSelected && HomeMenu.Instance.topBar.activeSelf && IsoWorld.Instance.visible);
                 }
                 finally { Application.logMessageReceived -= log; }
                 Assert.Empty(failures);

@@ -67,10 +67,21 @@ namespace Program.Tests
                     var start = ReferenceManagerStart.Instance;
                     Assert.False(challenges.gameObject.activeSelf || us.profileMasterPanel.activeSelf);
                     Assert.True(DesignManager.Instance.galleryRoot.activeInHierarchy && start.isoGalleryScene.activeSelf && start.homePageCamera.enabled);
+                    // The challenge tab shows the world, which turns the editor's camera off; my designs hides it and turns it on,
+                    // and a design opens in the editor from there.
                     menu.challengeTab.OnClick(); Frames(5);
+                    var editorCamera = ReferenceManagerSplash.Instance.editorShapesCamera.gameObject;
+                    Assert.True(IsoWorld.Instance.visible && !editorCamera.activeSelf);
                     menu.myDesignsTab.OnClick(); Frames(5);
-                    Assert.True(!challenges.gameObject.activeSelf && start.isoMyDesigns.activeSelf);
+                    Assert.True(!challenges.gameObject.activeSelf && start.isoMyDesigns.activeSelf && !IsoWorld.Instance.visible && editorCamera.activeSelf);
                     Assert.Equal(mine.Select(d => d.globalUID).OrderBy(u => u), GalleryTests.Listed(2).Select(d => d.globalUID).OrderBy(u => u));
+                    DesignManager.Instance.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>())
+                        .First(t => t.designInfo != null && t.designInfo.globalUID == mine[0].globalUID).gameObject.SendMessage("OnClick");
+                    SelectedGalleryItem.Instance.OpenDesign();
+                    Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().globalUID == mine[0].globalUID
+                        && ShapeManager.Instance.shapeCanvas.shapesDict.Count > 0 && editorCamera.activeSelf && !IsoWorld.Instance.visible));
+                    DesignManager.Instance.LeaveEditor();
+                    Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                     menu.meTab.OnClick(); Frames(5);
                     menu.myDesignsTab.OnClick(); Frames(5);
                     Assert.True(!us.profileMasterPanel.activeSelf && start.isoMyDesigns.activeSelf);
