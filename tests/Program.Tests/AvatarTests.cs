@@ -68,6 +68,8 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => LoginManager.Instance.inLoginProcess && ReferenceManagerStart.Instance != null));
             GamesTests.LogIn(server, user);
             Assert.True(AccountsTests.RunUntil(() => !ReferenceManagerSplash.Instance.loginScreenCamera.gameObject.activeSelf));
+            // The gallery tab leaves the world that the login shows for the home screen.
+            HomeMenu.Instance.galleryTab.OnClick();
             DesignManager.Instance.currentModule = EnuDesignType.Avatar;
             DesignManager.Instance.StartGoToEditor("Create", null, false);
             GameObject bodyTypes = ReferenceManagerStart.Instance.avatarGenderPanel;
