@@ -115,6 +115,8 @@ public class HomeMenu : MonoBehaviour
             ChallengeManager.Instance.HideChallengeScreen();
         if (UserSettings.Instance.profileMasterPanel.activeSelf)
             UserSettings.Instance.HideMasterPanel();
+        if (Competition.Instance.zonePanel.activeSelf) // left as its back button leaves it (ZoneBackButtonPress), for this tab's screen
+        { Competition.Instance.DisplayCompetitionZone(false, false, true, false); DesignManager.Instance.currentModule = EnuDesignType.Shaper; }
     }
 
     public void MeTabSelected()

@@ -249,9 +249,21 @@ namespace Program.Tests
                 finish.agreementToggle.value = true;
                 finish.FinishButtonPressed();
                 Assert.True(AccountsTests.RunUntil(() => competition.currentCompetitionDetails.userSubmission.submission_description == "It flies to the moon"));
+                // The editor is left for the zone again, whose current entries list the design.
+                Assert.True(AccountsTests.RunUntil(() => competition.zonePanel.activeSelf && !ShapeManager.Instance.isEditorEnabled));
                 competition.GoToCurrentEntries();
                 Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Count(d => d != null) == 1));
                 Assert.Equal(entry.globalUID, DesignManager.Instance.searchedDesigns.Single(d => d != null).globalUID);
+                // The my designs tab leaves the zone; the entry, opened from there in the editor, is left by back for my designs.
+                HomeMenu.Instance.myDesignsTab.OnClick();
+                Assert.False(competition.zonePanel.activeSelf);
+                Listed(1).Single(d => d.globalUID == entry.globalUID);
+                DesignManager.Instance.wrapContent.GetComponentsInChildren<BrowserItemClick>().First(t => t.designInfo == entry).gameObject.SendMessage("OnClick");
+                SelectedGalleryItem.Instance.OpenDesign();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() == entry));
+                LoginManager.Instance.OnBackButtonClicked();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                Assert.True(HomeMenu.Instance.topBar.activeSelf && !ChallengeManager.Instance.rootObject.activeSelf && HomeMenu.Instance.myDesignsTab.isSelected);
             }
         }
 
