@@ -78,6 +78,8 @@ public class UMACustomization : MonoBehaviour
         if (updateAvatar)
         {
             GetAvatarWarnings();
+            // A changed body is a change of the design, saved on leaving as an animation picked is.
+            ShapeManager.Instance.GetDesign().lastChange = System.DateTime.Now.Ticks;
         }
     }
 

@@ -22,25 +22,25 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null && designer.cust.umaData == designer.umaData));
                 Assert.False(bodyTypes.activeSelf);
                 Assert.Equal("HumanFemale", designer.umaData.umaRecipe.raceName);
-                // Two of the body sliders moved.
+                // Two of the body sliders moved, and nothing else: back leaves the designer and saves the avatar with them.
                 GameObject overview = ReferenceManagerStart.Instance.sliderParentObjects[0];
                 overview.transform.Find("height").GetComponent<UISlider>().value = 0.8f;
                 overview.transform.Find("weight").GetComponent<UISlider>().value = 0.3f;
                 Assert.Equal(0.8f, designer.cust.values["height"]);
                 Assert.Equal(0.3f, designer.cust.values["weight"]);
-
-                // An animation played from its button.
-                ReferenceManagerStart.Instance.avatarAnimationsPanel.transform.Find("AvatarAnimations/Wave").GetComponent<UIButtonSelectable>().OnClick();
-                Assert.Equal("Wave", designer.avatarAnimation.playingAnimationName);
-
-                string recipe = designer.GetAvatarRecipe();
-                Assert.StartsWith("Wave|", recipe);
+                string uid = ShapeManager.Instance.GetDesign().globalUID, recipe = designer.GetAvatarRecipe();
+                Assert.StartsWith("Idle|", recipe);
                 Assert.Contains("HumanFemale", recipe);
-
-                // Leaving the designer drops the avatar; the saved recipe builds the same one again.
-                designer.SetActive(false);
+                Assert.Equal(recipe, LeftByBack(server, uid));
                 Assert.Null(designer.GetAvatar());
-                designer.LoadAvatar(recipe);
+
+                // Opened again from My designs, the saved recipe builds the same avatar, its sliders showing its body.
+                var dm = DesignManager.Instance;
+                dm.ChangeGallery(dm.buttonMyDesigns);
+                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+                Assert.True(AccountsTests.RunUntil(() => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == uid)));
+                tiles.First(t => t.designInfo != null && t.designInfo.globalUID == uid).gameObject.SendMessage("OnClick");
+                SelectedGalleryItem.Instance.OpenDesign();
                 Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null && designer.umaData == designer.GetAvatar().GetComponent<UMA.UMAData>()));
                 Assert.Equal("HumanFemale", designer.umaData.umaRecipe.raceName);
                 Assert.True(AccountsTests.RunUntil(() => designer.cust.umaData == designer.umaData));
@@ -49,14 +49,39 @@ namespace Program.Tests
                 Assert.Equal(0.8f, overview.transform.Find("height").GetComponent<UISlider>().value);
                 Assert.Equal(recipe, designer.GetAvatarRecipe());
 
+                // A slider moved on the saved avatar alone is saved on leaving too.
+                overview.transform.Find("height").GetComponent<UISlider>().value = 0.6f;
+                Assert.NotEqual(recipe, recipe = designer.GetAvatarRecipe());
+                Assert.Equal(recipe, LeftByBack(server, uid));
+
                 // Another new avatar takes the other body type.
-                designer.SetActive(false);
-                DesignManager.Instance.StartGoToEditor("Create", null, false);
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Avatar);
                 Assert.True(AccountsTests.RunUntil(() => bodyTypes.activeSelf && designer.GetAvatar() == null));
                 bodyTypes.transform.Find("ButtonBoy").GetComponent<UIButtonSelectable>().OnClick();
                 Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null && designer.umaData == designer.GetAvatar().GetComponent<UMA.UMAData>()));
                 Assert.Equal("HumanMale", designer.umaData.umaRecipe.raceName);
+                // An animation played from its button goes into the recipe.
+                ReferenceManagerStart.Instance.avatarAnimationsPanel.transform.Find("AvatarAnimations/Wave").GetComponent<UIButtonSelectable>().OnClick();
+                Assert.Equal("Wave", designer.avatarAnimation.playingAnimationName);
+                Assert.StartsWith("Wave|", designer.GetAvatarRecipe());
             }
+        }
+
+        // The game's back button in the designer (a first press closes the challenge screen that it was opened over), then the
+        // avatar's recipe as the server holds it, once leaving has saved the design.
+        static string LeftByBack(GameServer.Server server, string uid)
+        {
+            int saves = server.Gateway.Received.Count(m => m == "SaveDesign");
+            if (ChallengeManager.Instance.rootObject.activeInHierarchy)
+            {
+                LoginManager.Instance.OnBackButtonClicked();
+                Assert.True(PlayerTests.Steps(() => !ChallengeManager.Instance.rootObject.activeInHierarchy, 10));
+            }
+            LoginManager.Instance.OnBackButtonClicked();
+            Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && server.Gateway.Received.Count(m => m == "SaveDesign") > saves));
+            string reply = server.Gateway.Handle(new System.Collections.Generic.Dictionary<string, string> { ["method"] = "GetDesignData",
+                ["user_id"] = SocialManager.Instance.m_nUserID.ToString(), ["password"] = SocialManager.Instance.m_sSessionToken, ["DesignUID"] = uid });
+            return System.Text.Json.JsonDocument.Parse(reply).RootElement.GetProperty("OtherData").GetString();
         }
 
         // A new avatar from the Player's start, as the module gallery's avatar entry starts it (UniflowGallery.SelectedThumbnailClicked): its body type panel.
