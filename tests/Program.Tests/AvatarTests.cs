@@ -22,7 +22,8 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null && designer.cust.umaData == designer.umaData));
                 Assert.False(bodyTypes.activeSelf);
                 Assert.Equal("HumanFemale", designer.umaData.umaRecipe.raceName);
-                // Two of the body sliders moved, and nothing else: back leaves the designer and saves the avatar with them.
+                // Two of the body sliders moved, and nothing else: back leaves the designer, and the avatar is saved with them.
+                int saves = server.Gateway.Received.Count(m => m == "SaveDesign");
                 GameObject overview = ReferenceManagerStart.Instance.sliderParentObjects[0];
                 overview.transform.Find("height").GetComponent<UISlider>().value = 0.8f;
                 overview.transform.Find("weight").GetComponent<UISlider>().value = 0.3f;
@@ -31,7 +32,7 @@ namespace Program.Tests
                 string uid = ShapeManager.Instance.GetDesign().globalUID, recipe = designer.GetAvatarRecipe();
                 Assert.StartsWith("Idle|", recipe);
                 Assert.Contains("HumanFemale", recipe);
-                Assert.Equal(recipe, LeftByBack(server, uid));
+                Assert.Equal(recipe, LeftByBack(server, uid, saves));
                 Assert.Null(designer.GetAvatar());
 
                 // Opened again from My designs, the saved recipe builds the same avatar, its sliders showing its body.
@@ -50,9 +51,10 @@ namespace Program.Tests
                 Assert.Equal(recipe, designer.GetAvatarRecipe());
 
                 // A slider moved on the saved avatar alone is saved on leaving too.
+                saves = server.Gateway.Received.Count(m => m == "SaveDesign");
                 overview.transform.Find("height").GetComponent<UISlider>().value = 0.6f;
                 Assert.NotEqual(recipe, recipe = designer.GetAvatarRecipe());
-                Assert.Equal(recipe, LeftByBack(server, uid));
+                Assert.Equal(recipe, LeftByBack(server, uid, saves));
 
                 // Another new avatar takes the other body type.
                 DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Avatar);
@@ -68,10 +70,10 @@ namespace Program.Tests
         }
 
         // The game's back button in the designer (a first press closes the challenge screen that it was opened over), then the
-        // avatar's recipe as the server holds it, once leaving has saved the design.
-        static string LeftByBack(GameServer.Server server, string uid)
+        // avatar's recipe as the server holds it, once the design is saved (by leaving, or by the autosave if it came first)
+        // since there were that many saves.
+        static string LeftByBack(GameServer.Server server, string uid, int saves)
         {
-            int saves = server.Gateway.Received.Count(m => m == "SaveDesign");
             if (ChallengeManager.Instance.rootObject.activeInHierarchy)
             {
                 LoginManager.Instance.OnBackButtonClicked();
