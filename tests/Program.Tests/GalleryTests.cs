@@ -41,9 +41,9 @@ namespace Program.Tests
         static readonly System.Collections.Generic.HashSet<string> Known = new System.Collections.Generic.HashSet<string>();
 
         /// <summary>User A's designs: two shared (one priced), one private.</summary>
-        static DesignInfo[] ShareDesigns(GameServer.Server server)
+        static DesignInfo[] ShareDesigns(GameServer.Server server, string author = "Ann")
         {
-            StartAs(server, "Ann");
+            StartAs(server, author);
             return DetailDesigns(server, ("Red rocket", true, 0), ("Blue rocket boat", true, 30), ("Secret rocket", false, 0));
         }
 
@@ -264,15 +264,21 @@ namespace Program.Tests
                 // Another user's hero wears a nose made for 5 tokens; the look saved with it is for sale at that price.
                 GamesTests.NewUserWithHero(server, "Cleo");
                 HeroEditor editor = HeroPartsTests.OpenHeroFromTheProfile();
-                HeroPartsTests.MakeNose(editor, "Gold nose", 5);
+                var nose = HeroPartsTests.MakeNose(editor, "Gold nose", 5);
                 var look = DesignManager.Instance.GetDesign(HeroPartsTests.SaveLook(editor, "Gold look").designUid);
                 Assert.True(AccountsTests.RunUntil(() => look.isSynced));
                 Assert.Equal(5, look.cost);
+                // The hero editor's shop button on the nose tab opens the hero gallery on noses: hers, and no other design.
+                editor.SlotSelected("Nose");
+                editor.ShopButtonClicked();
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Any(d => d != null)));
+                Assert.Contains(nose.designUid, DesignManager.Instance.searchedDesigns.Where(d => d != null).Select(d => d.globalUID));
+                Assert.All(DesignManager.Instance.searchedDesigns.Where(d => d != null), d => Assert.Equal(EnuDesignType.HeroNose, d.designType));
                 var sm = StartAs(server, "Ben");
                 server.Gateway.CreditTokens("Ben", 40);
                 sm = StartAs(server, "Ben");
                 Assert.Equal(40, sm.tokens);
-                // The gallery lists the look and A's designs among the shared ones (the seller's hero and parts too).
+                // The gallery lists the look and A's designs among the shared ones (the seller's parts too; no hero).
                 var dm = DesignManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
                 HomeMenu.Instance.galleryTab.OnClick();
@@ -349,8 +355,15 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                var ann = ShareDesigns(server);
-                var sm = StartAs(server, "Ben");
+                // Both users made by the new-user flow, whose hero is saved shared: no gallery below lists a hero.
+                foreach (var name in new[] { "Anne", "Benn" })
+                {
+                    GamesTests.NewUserWithHero(server, name, "secret");
+                    Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero().isSynced));
+                    Known.Add(server.Address + name);
+                }
+                var ann = ShareDesigns(server, "Anne");
+                var sm = StartAs(server, "Benn");
                 var dm = DesignManager.Instance;
                 var tiles = OpenGallery(ann[1], ann[0]);
                 Assert.Equal("Blue rocket boat", tiles[0].designInfo.title);
@@ -445,7 +458,7 @@ namespace Program.Tests
                 Assert.Single(server.Gateway.Reports);
 
                 // B's own designs, one shared: the my designs tab lists them alone (not A's, which the gallery listed), the
-                // gallery all three shared; A's name on her design's page lists her shared designs alone.
+                // gallery all three shared; A's name on her design's page lists her shared designs alone (not her hero).
                 var ben = DetailDesigns(server, ("Green boat", true, 0), ("Grey boat", false, 0));
                 tiles = OpenGallery(ben[0], ann[1], ann[0]);
                 tiles.First(t => t.designInfo.globalUID == ann[1].globalUID).gameObject.SendMessage("OnClick");
