@@ -107,8 +107,9 @@ public class HomeMenu : MonoBehaviour
         UserSettings.Instance.OnShowMyDesignsClicked(ignoreSpeech);
     }
 
-    /// <summary>The gallery and my designs tabs leave the challenge screen and the profile, as the challenge tab leaves
-    /// the profile (ChallengeManager.ShowChallengeScreen); before their screen shows, as closing the profile turns home's cameras off.</summary>
+    /// <summary>The gallery and my designs tabs leave the world, the challenge screen, the profile and the competition zone, as
+    /// the challenge tab leaves the profile (ChallengeManager.ShowChallengeScreen); before their screen shows, as closing the
+    /// profile turns home's cameras off. The zone is left as its back button leaves it (Competition.ZoneBackButtonPress).</summary>
     void LeaveChallengeScreenAndProfile()
     {
         IsoWorld.Instance.ToggleVisibility(false);
@@ -116,8 +117,11 @@ public class HomeMenu : MonoBehaviour
             ChallengeManager.Instance.HideChallengeScreen();
         if (UserSettings.Instance.profileMasterPanel.activeSelf)
             UserSettings.Instance.HideMasterPanel();
-        if (Competition.Instance.zonePanel.activeSelf) // left as its back button leaves it (ZoneBackButtonPress), for this tab's screen
-        { Competition.Instance.DisplayCompetitionZone(false, false, true, false); DesignManager.Instance.currentModule = EnuDesignType.Shaper; }
+        if (Competition.Instance.zonePanel.activeSelf)
+        {
+            Competition.Instance.DisplayCompetitionZone(false, false, true, false);
+            DesignManager.Instance.currentModule = EnuDesignType.Shaper;
+        }
     }
 
     public void MeTabSelected()

@@ -69,16 +69,10 @@ namespace Program.Tests
             }
         }
 
-        // The game's back button in the designer (a first press closes the challenge screen that it was opened over), then the
-        // avatar's recipe as the server holds it, once the design is saved (by leaving, or by the autosave if it came first)
-        // since there were that many saves.
+        // The game's back button in the designer, then the avatar's recipe as the server holds it, once the design is saved (by
+        // leaving, or by the autosave if it came first) since there were that many saves.
         static string LeftByBack(GameServer.Server server, string uid, int saves)
         {
-            if (ChallengeManager.Instance.rootObject.activeInHierarchy)
-            {
-                LoginManager.Instance.OnBackButtonClicked();
-                Assert.True(PlayerTests.Steps(() => !ChallengeManager.Instance.rootObject.activeInHierarchy, 10));
-            }
             LoginManager.Instance.OnBackButtonClicked();
             Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && server.Gateway.Received.Count(m => m == "SaveDesign") > saves));
             string reply = server.Gateway.Handle(new System.Collections.Generic.Dictionary<string, string> { ["method"] = "GetDesignData",
