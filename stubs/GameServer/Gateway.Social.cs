@@ -140,13 +140,12 @@ namespace GameServer
             return id != "" && submissions.Any(s => s["competition_id"] == id && s["design_id"] == d["DesignUID"]);
         }
 
-        // The asked module (Type), where one is asked. The hero gallery (HeroGallery, SocialManager.7.cs:98-101) lists hero parts
-        // and looks (types from 100), any other gallery no hero (type 5), as the game's own filter of its designs (Search.cs:111-117).
+        // The asked module (Type), where one is asked; heroes (type 5) only in the hero gallery (HeroGallery, SocialManager.7.cs:98-101).
         static bool OfType(Dictionary<string, string> d, Dictionary<string, string> f)
         {
             var type = Get(f, "Type", "-1");
             var own = Get(d, "Type", "0");
-            return (type == "-1" || own == type) && (Get(f, "HeroGallery") == "1" ? int.Parse(own) >= 100 : own != "5");
+            return (type == "-1" || own == type) && (own != "5" || Get(f, "HeroGallery") == "1");
         }
 
         Dictionary<string, object> Social(string method, Dictionary<string, string> f)

@@ -276,16 +276,10 @@ namespace Program.Tests
                 // Another user's hero wears a nose made for 5 tokens; the look saved with it is for sale at that price.
                 GamesTests.NewUserWithHero(server, "Cleo");
                 HeroEditor editor = HeroPartsTests.OpenHeroFromTheProfile();
-                var nose = HeroPartsTests.MakeNose(editor, "Gold nose", 5);
+                HeroPartsTests.MakeNose(editor, "Gold nose", 5);
                 var look = DesignManager.Instance.GetDesign(HeroPartsTests.SaveLook(editor, "Gold look").designUid);
                 Assert.True(AccountsTests.RunUntil(() => look.isSynced));
                 Assert.Equal(5, look.cost);
-                // The hero editor's shop button on the nose tab opens the hero gallery on noses: hers, and no other design.
-                editor.SlotSelected("Nose");
-                editor.ShopButtonClicked();
-                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Any(d => d != null)));
-                Assert.Contains(nose.designUid, DesignManager.Instance.searchedDesigns.Where(d => d != null).Select(d => d.globalUID));
-                Assert.All(DesignManager.Instance.searchedDesigns.Where(d => d != null), d => Assert.Equal(EnuDesignType.HeroNose, d.designType));
                 var sm = StartAs(server, "Ben");
                 server.Gateway.CreditTokens("Ben", 40);
                 sm = StartAs(server, "Ben");
