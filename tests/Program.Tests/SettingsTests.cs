@@ -80,7 +80,7 @@ namespace Program.Tests
                     SelectedGalleryItem.Instance.OpenDesign();
                     Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().globalUID == mine[0].globalUID
                         && ShapeManager.Instance.shapeCanvas.shapesDict.Count > 0 && editorCamera.activeSelf && !IsoWorld.Instance.visible));
-                    DesignManager.Instance.LeaveEditor();
+                    LoginManager.Instance.OnBackButtonClicked();
                     Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                     menu.meTab.OnClick(); Frames(5);
                     menu.myDesignsTab.OnClick(); Frames(5);
