@@ -38,9 +38,7 @@ namespace Program.Tests
                 // Opened again from My designs, the saved recipe builds the same avatar, its sliders showing its body.
                 var dm = DesignManager.Instance;
                 dm.ChangeGallery(dm.buttonMyDesigns);
-                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
-                Assert.True(AccountsTests.RunUntil(() => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == uid)));
-                tiles.First(t => t.designInfo != null && t.designInfo.globalUID == uid).gameObject.SendMessage("OnClick");
+                GalleryTests.ClickTile(uid);
                 SelectedGalleryItem.Instance.OpenDesign();
                 Assert.True(AccountsTests.RunUntil(() => designer.GetAvatar() != null && designer.umaData != null && designer.umaData == designer.GetAvatar().GetComponent<UMA.UMAData>()));
                 Assert.Equal("HumanFemale", designer.umaData.umaRecipe.raceName);

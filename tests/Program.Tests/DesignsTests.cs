@@ -115,9 +115,7 @@ namespace Program.Tests
                 // It is opened again from My designs (its tile's click, then open).
                 var dm = DesignManager.Instance;
                 dm.ChangeGallery(dm.buttonMyDesigns);
-                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
-                Assert.True(AccountsTests.RunUntil(() => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID)));
-                tiles.First(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID).gameObject.SendMessage("OnClick");
+                GalleryTests.ClickTile(design.globalUID);
                 SelectedGalleryItem.Instance.OpenDesign();
                 Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && editor.GetDesign().globalUID == design.globalUID && terrain.CountBlocks() > 0));
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);

@@ -101,6 +101,14 @@ namespace Program.Tests
             return shown();
         }
 
+        /// <summary>The listed design with this id: its tile's click, once it shows (the design's page opens).</summary>
+        internal static void ClickTile(string uid)
+        {
+            var tiles = DesignManager.Instance.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
+            Assert.True(AccountsTests.RunUntil(() => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == uid)));
+            tiles.First(t => t.designInfo != null && t.designInfo.globalUID == uid).gameObject.SendMessage("OnClick");
+        }
+
         /// <summary>B leaves My Designs by the gallery tab (Hot, World): the shared designs, none liked yet, newest first.</summary>
         static BrowserItemClick[] OpenGallery(params DesignInfo[] shared)
         {
@@ -258,7 +266,7 @@ namespace Program.Tests
                 HomeMenu.Instance.myDesignsTab.OnClick();
                 Assert.False(competition.zonePanel.activeSelf);
                 Listed(1).Single(d => d.globalUID == entry.globalUID);
-                DesignManager.Instance.wrapContent.GetComponentsInChildren<BrowserItemClick>().First(t => t.designInfo == entry).gameObject.SendMessage("OnClick");
+                ClickTile(entry.globalUID);
                 SelectedGalleryItem.Instance.OpenDesign();
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() == entry));
                 LoginManager.Instance.OnBackButtonClicked();

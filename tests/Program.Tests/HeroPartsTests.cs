@@ -188,9 +188,7 @@ namespace Program.Tests
                 var dm = DesignManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
                 HomeMenu.Instance.galleryTab.OnClick();
-                var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
-                Assert.True(AccountsTests.RunUntil(() => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == look.globalUID)));
-                tiles.First(t => t.designInfo != null && t.designInfo.globalUID == look.globalUID).gameObject.SendMessage("OnClick");
+                GalleryTests.ClickTile(look.globalUID);
                 SelectedGalleryItem.Instance.OpenDesign();
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.HeroLook
                     && dm.buyDesignControls.activeSelf));

@@ -26,9 +26,7 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && design.isSynced));
             var dm = DesignManager.Instance;
             dm.ChangeGallery(dm.buttonMyDesigns);
-            var tiles = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
-            Assert.True(AccountsTests.RunUntil(() => tiles.Any(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID)));
-            tiles.First(t => t.designInfo != null && t.designInfo.globalUID == design.globalUID).gameObject.SendMessage("OnClick");
+            GalleryTests.ClickTile(design.globalUID);
             Assert.Equal(design.globalUID, dm.selectedDesign.globalUID);
         }
 

@@ -75,8 +75,7 @@ namespace Program.Tests
                     menu.myDesignsTab.OnClick(); Frames(5);
                     Assert.True(!challenges.gameObject.activeSelf && start.isoMyDesigns.activeSelf && !IsoWorld.Instance.visible && editorCamera.activeSelf);
                     Assert.Equal(mine.Select(d => d.globalUID).OrderBy(u => u), GalleryTests.Listed(2).Select(d => d.globalUID).OrderBy(u => u));
-                    DesignManager.Instance.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>())
-                        .First(t => t.designInfo != null && t.designInfo.globalUID == mine[0].globalUID).gameObject.SendMessage("OnClick");
+                    GalleryTests.ClickTile(mine[0].globalUID);
                     SelectedGalleryItem.Instance.OpenDesign();
                     Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().globalUID == mine[0].globalUID
                         && ShapeManager.Instance.shapeCanvas.shapesDict.Count > 0 && editorCamera.activeSelf && !IsoWorld.Instance.visible));
