@@ -193,7 +193,7 @@ namespace GameServer
             if (d == null)
                 designs[uid] = d = new Dictionary<string, string> { { "DesignUID", uid }, { "OwnerUID", user.id.ToString() }, { "OwnerName", user.name },
                     { "CreationDate", Now }, { "Likes", "0" }, { "ViewCount", "0" }, { "Comments", "0" }, { "PictureUrl", "" }, { "ThumbnailUrl", "" } };
-            foreach (var key in new[] { "DisplayName", "Description", "ParentUID", "BaseParentUID", "Type", "Tags", "OtherData", "MeshesUsed", "Data", "CameraData", "IsShared", "HasReplayData", "readOnly", "Cost", "IsCustomisable", "MeshUid" })
+            foreach (var key in new[] { "DisplayName", "Description", "ParentUID", "BaseParentUID", "Type", "Tags", "OtherData", "MeshesUsed", "Data", "CameraData", "IsShared", "HasReplayData", "readOnly", "Cost", "IsCustomisable", "MeshUid", "ChallengeID" })
                 if (f.ContainsKey(key)) d[key] = f[key];
             d["ModificationDate"] = Now;
             d["bg_color"] = Get(f, "bgColor", d.ContainsKey("bg_color") ? d["bg_color"] : "");
@@ -243,8 +243,9 @@ namespace GameServer
             bool mine = Get(f, "MyDesigns") == "True";
             // An author search (an author's name pressed) names the author.
             var author = Get(f, "OwnerUID");
+            // A challenge's designs ("_challenge" and its id) are those saved for it (the save's ChallengeID), or tagged with it.
             var rows = Sorted(designs.Values.Where(d => (mine ? d["OwnerUID"] == user.id.ToString() : Get(d, "IsShared") == "True" || InCompetition(d, f))
-                    && (author == "" || d["OwnerUID"] == author) && OfType(d, f) && (InCompetition(d, f) || words.Split(' ').All(w => (Get(d, "DisplayName") + " " + Get(d, "Tags")).ToLowerInvariant().Contains(w)))), Get(f, "OrderBy")).Select(Row).ToArray();
+                    && (author == "" || d["OwnerUID"] == author) && OfType(d, f) && (InCompetition(d, f) || words.Split(' ').All(w => w == "_challenge" + Get(d, "ChallengeID", "0") && w != "_challenge0" || (Get(d, "DisplayName") + " " + Get(d, "Tags")).ToLowerInvariant().Contains(w)))), Get(f, "OrderBy")).Select(Row).ToArray();
             int offset; int.TryParse(Get(f, "Offset", "0"), out offset);
             int limit; if (!int.TryParse(Get(f, "Limit"), out limit) || limit <= 0) limit = rows.Length;
             var page = rows.Skip(offset).Take(limit).ToArray();

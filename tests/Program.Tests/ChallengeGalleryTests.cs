@@ -95,5 +95,39 @@ namespace Program.Tests
                 Assert.Equal(4, found.myRating);
             }
         }
+
+        [Fact]
+        public void ADesignFinishedAtOnceIsListedOnItsChallengesPageForAnotherUser()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // The first user finishes the training lab's first challenge at once (one save, at the finish) and makes it public.
+                GalleryTests.StartAs(server, "Quick");
+                ChallengeManager cm = ChallengeManager.Instance;
+                cm.EnterTutorialChallenges();
+                Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.firstChallenges]));
+                cm.challengeObjects.First(o => o.challenge != null && o.challenge.id == 1).startButton.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.NotNull(ShapeManager.Instance.AddAndSelectShape(Vector3.zero, "cube"));
+                DesignManager.Instance.CompleteDesignButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => CompleteStepsHandler.Instance.standardRewardPanel.activeInHierarchy));
+                DesignInfo quick = ShapeManager.Instance.GetDesign();
+                CompleteStepsHandler.Instance.PublicButtonPressed();
+                Assert.True(quick.isShared);
+                cm.RewardClicked();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("ShareDesign")));
+                Assert.DoesNotContain(quick.tagDatas, t => t.text.StartsWith("_challenge"));
+
+                // Another user's press of the challenge's gallery button lists it.
+                GalleryTests.StartAs(server, "Other");
+                cm = ChallengeManager.Instance;
+                cm.EnterTutorialChallenges();
+                Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.firstChallenges]
+                    && !LoginManager.Instance.inLoginProcess && cm.rootObject.activeInHierarchy));
+                cm.challengeObjects.First(o => o.challenge != null && o.challenge.id == 1).galleryButton.GetComponent<UIButton>().OnClick();
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Any(d => d != null && d.globalUID == quick.globalUID)));
+            }
+        }
     }
 }
