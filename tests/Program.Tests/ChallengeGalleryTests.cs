@@ -101,8 +101,8 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
-                // The first user finishes the training lab's first challenge at once (one save, at the finish) and makes it public.
-                GalleryTests.StartAs(server, "Quick");
+                // A new user finishes the training lab's first challenge at once (one save, at the finish) and makes it public.
+                GamesTests.NewUserWithHero(server, "Quick");
                 ChallengeManager cm = ChallengeManager.Instance;
                 cm.EnterTutorialChallenges();
                 Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.firstChallenges]));
@@ -119,8 +119,8 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("ShareDesign")));
                 Assert.DoesNotContain(quick.tagDatas, t => t.text.StartsWith("_challenge"));
 
-                // Another user's press of the challenge's gallery button lists it.
-                GalleryTests.StartAs(server, "Other");
+                // Another new user's press of the challenge's gallery button lists it.
+                GamesTests.NewUserWithHero(server, "Other");
                 cm = ChallengeManager.Instance;
                 cm.EnterTutorialChallenges();
                 Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.firstChallenges]
