@@ -1,4 +1,3 @@
-using System.Collections;
 using UnityEngine;
 
 /// <summary>The block drawer panel of the Voxel module, with its category (theme) tabs.</summary>
@@ -40,17 +39,17 @@ public class VoxelPanelManager : MonoBehaviour
         }
         else if (PopulateAssets.Instance != null)
         {
-            StartCoroutine(ShowCategory(category, force));
+            StartCoroutine(PopulateAssets.Instance.PopulateShapes(false, EnuDesignType.Voxel, true, force, category));
         }
     }
 
-    /// <summary>The grid fills with the category's tiles; once it shows any, the no-results sign leaves, as the shape browser's does (InfiniteScroll.ShowComplete).</summary>
-    IEnumerator ShowCategory(string category, bool force)
+    /// <summary>Once the grid holds the category shown, however it was filled (a tab, the server's reply, the editor's
+    /// start), the no-results sign shows exactly when it holds no tiles, as the shape browser's does (InfiniteScroll.ShowComplete).</summary>
+    void LateUpdate()
     {
-        yield return PopulateAssets.Instance.PopulateShapes(false, EnuDesignType.Voxel, true, force, category);
-        if (ReferenceManagerStart.Instance.shape3DInVoxelGrid.transform.childCount > 0)
+        if (PopulateAssets.Instance != null && PopulateAssets.Instance.displayedEditorCategoryVoxel == UserSettings.Instance.currentCategoryVoxel)
         {
-            noResultsObject.SetActive(false);
+            noResultsObject.SetActive(ReferenceManagerStart.Instance.shape3DInVoxelGrid.transform.childCount == 0);
         }
     }
 

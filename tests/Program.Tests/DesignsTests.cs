@@ -375,7 +375,8 @@ namespace Program.Tests
                 var grid = ReferenceManagerStart.Instance.shape3DInVoxelGrid;
                 Assert.DoesNotContain(grid.GetComponentsInChildren<OnDragShape>(true), s => s.uniqueID == captured);
 
-                // The drawer's category button opens its category panel; the "_mine" tab asks the server for the user's own.
+                // The drawer's category button opens its category panel; the "_mine" tab asks the server for the user's own,
+                // shown with no no-results sign.
                 VoxelPanelManager drawer = VoxelPanelManager.Instance;
                 UICamera.Notify(drawer.transform.Find("ButtonCategories").gameObject, "OnClick", null);
                 Assert.True(drawer.categoryRootPanel.activeSelf);
@@ -383,6 +384,7 @@ namespace Program.Tests
                 UICamera.Notify(drawer.categoryRootPanel.transform.Find("Tab _mine").gameObject, "OnClick", null);
                 Assert.False(drawer.categoryRootPanel.activeSelf);
                 Assert.True(AccountsTests.RunUntil(() => grid.GetComponentsInChildren<OnDragShape>(true).Any(s => s.uniqueID == captured)));
+                Assert.False(drawer.noResultsObject.activeSelf);
                 Assert.Contains("GetMeshInfoForVoxelCategory", server.Gateway.Received);
                 OnDragShape tile = grid.GetComponentsInChildren<OnDragShape>(true).Single(s => s.uniqueID == captured);
                 int blocks = terrain.CountBlocks();
@@ -391,7 +393,7 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => terrain.CountBlocks() == blocks + kept));
 
                 // No other user shares a block: the community tab empties the drawer; back on "_mine" the capture is there
-                // again, and neither tab is asked of the server a second time.
+                // again, and neither tab is asked of the server a second time; the community tab, picked after tiles, shows the sign.
                 int asked = server.Gateway.Received.Count(m => m == "GetMeshInfoForVoxelCategory");
                 PickVoxelCategory("_community");
                 Assert.True(AccountsTests.RunUntil(() => !grid.GetComponentsInChildren<OnDragShape>(true).Any()));
@@ -400,6 +402,7 @@ namespace Program.Tests
                 PickVoxelCategory("_community");
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
                 Assert.Empty(grid.GetComponentsInChildren<OnDragShape>(true));
+                Assert.True(drawer.noResultsObject.activeSelf);
                 Assert.Equal(asked + 1, server.Gateway.Received.Count(m => m == "GetMeshInfoForVoxelCategory"));
             }
         }
