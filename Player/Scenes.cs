@@ -287,7 +287,8 @@ namespace Player
         {
             ["DesignManager.searchScopeOptions"] = "Search OnSortButtonClicked World School Class Mine",
             ["DesignManager.searchSortOptions"] = "Search OnSortButtonClicked Hot New Top",
-            ["DesignManager.searchTypeOptions"] = "Search OnTypeButtonSelected All Missions Mazes Users",
+            // The design type menu: "All" (NoModule, Search.cs:94-96) and the design types by name (Search.cs:99); Default is Shaper's.
+            ["DesignManager.searchTypeOptions"] = "Search OnTypeButtonSelected All " + string.Join(" ", Enum.GetNames(typeof(EnuDesignType)).Except(new[] { "Default", "NoModule" })),
             ["DesignManager.searchOwnerOptions"] = "Search OnOwnerButtonClicked All Me",
             ["ChallengeBrowser.scopeButtonPopup"] = ".missionScroller OnScopeButtonClicked world school class teacher",
             ["ChallengeBrowser.sortButtonPopup"] = ".missionScroller OnSortButtonClicked hot new top",
@@ -484,6 +485,8 @@ namespace Player
             }
             // The messages menu lists the message centre's groups; the home menu's module gallery shows a picture a module (art: blank).
             if (c is UserSettings) ((UserSettings)c).buttonMessagesPopup.isMessagesPopup = true;
+            // The type menu offers the kinds of the gallery shown (ButtonPopup.cs:190-221).
+            if (c is DesignManager) ((DesignManager)c).searchTypeOptions.isDesignTypePopup = true;
             // The profile's object, by the name that a design's data fetched for it is sent back to (DesignManager.4.cs:448).
             if (c is UserSettings) c.gameObject.name = "User Settings";
             foreach (var gallery in c.GetComponentsInChildren<UniflowGallery>(true))

@@ -141,11 +141,16 @@ namespace GameServer
         }
 
         // The asked module (Type), where one is asked; heroes (type 5) only in the hero gallery (HeroGallery, SocialManager.7.cs:98-101).
+        // None asked ("All", Search.cs:313) is the game's own rule (Search.DoesDesignMatchType, Search.cs:108-117): the hero gallery
+        // holds the hero types (from 100), another gallery the designs below 100 but heroes, and looks.
         static bool OfType(Dictionary<string, string> d, Dictionary<string, string> f)
         {
             var type = Get(f, "Type", "-1");
             var own = Get(d, "Type", "0");
-            return (type == "-1" || own == type) && (own != "5" || Get(f, "HeroGallery") == "1");
+            var heroGallery = Get(f, "HeroGallery") == "1";
+            int number; int.TryParse(own, out number);
+            if (type == "-1") return heroGallery ? number >= 100 : number < 100 && own != "5" || own == LookDesign;
+            return own == type && (own != "5" || heroGallery);
         }
 
         Dictionary<string, object> Social(string method, Dictionary<string, string> f)

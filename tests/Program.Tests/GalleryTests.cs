@@ -48,14 +48,14 @@ namespace Program.Tests
         }
 
         /// <summary>The logged-in user's designs, each made in the editor (a cube), then named in its page's details (title,
-        /// price, shared) from the my designs tab, which lists them alone.</summary>
+        /// price, shared) from the my designs tab, which lists them alone (beside the user's looks).</summary>
         static DesignInfo[] DetailDesigns(GameServer.Server server, params (string, bool, int)[] made)
         {
             var designs = MakeDesigns(made.Length);
             int shared = server.Gateway.Received.Count(m => m == "ShareDesign");
             // A tile's click opens its page, whose details popup takes the title typed, the price and the share toggle.
             HomeMenu.Instance.myDesignsTab.OnClick();
-            Assert.Equal(designs.Select(d => d.globalUID).OrderBy(u => u), Listed(designs.Length).Select(d => d.globalUID).OrderBy(u => u));
+            Assert.Equal(designs.Select(d => d.globalUID).OrderBy(u => u), Listed(designs.Length).Where(d => d.designType != EnuDesignType.HeroLook).Select(d => d.globalUID).OrderBy(u => u));
             var tiles = DesignManager.Instance.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()).ToArray();
             for (int i = 0; i < designs.Length; i++)
             {
@@ -364,22 +364,43 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>The type menu pressed, then its entry of this type clicked.</summary>
+        static void PickType(string type)
+        {
+            var menu = DesignManager.Instance.searchTypeOptions;
+            menu.gameObject.SendMessage("OnClick");
+            menu.buttonGrid.transform.Find(type).gameObject.SendMessage("OnClick");
+        }
+
         [Fact]
         public void SharedDesignsOfAnotherUserAreFoundSortedOpenedCommentedLikedAndReported()
         {
             using (var server = new GameServer.Server().Start())
             {
-                // Both users made by the new-user flow, whose hero is saved shared: no gallery below lists a hero.
+                // Both users made by the new-user flow, whose hero is saved shared: no gallery below lists a hero. A then makes a
+                // nose part and a look with it (and the look's untitled copy of the part).
+                DesignInfo look = null;
                 foreach (var name in new[] { "Anne", "Benn" })
                 {
                     GamesTests.NewUserWithHero(server, name, "secret");
                     Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero().isSynced));
                     Known.Add(server.Address + name);
+                    if (look != null) continue;
+                    var editor = HeroPartsTests.OpenHeroFromTheProfile();
+                    HeroPartsTests.MakeNose(editor, "Pointy nose", 0);
+                    look = DesignManager.Instance.GetDesign(HeroPartsTests.SaveLook(editor, "Rocket look").designUid);
+                    Assert.True(AccountsTests.RunUntil(() => look.isSynced));
                 }
                 var ann = ShareDesigns(server, "Anne");
                 var sm = StartAs(server, "Benn");
                 var dm = DesignManager.Instance;
-                var tiles = OpenGallery(ann[1], ann[0]);
+                // B's gallery, "All", lists the look beside A's designs, no part; the type menu's picks list the looks alone,
+                // then the Shaper designs alone (as below).
+                var tiles = OpenGallery(ann[1], ann[0], look);
+                PickType("HeroLook");
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Where(d => d != null).Select(d => d.globalUID).SequenceEqual(new[] { look.globalUID })));
+                PickType("Shaper");
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2 && tiles[1].designInfo != null));
                 Assert.Equal("Blue rocket boat", tiles[0].designInfo.title);
                 Assert.Equal(30, tiles[0].designInfo.cost);
 
@@ -424,17 +445,9 @@ namespace Program.Tests
                 Assert.Equal(1, dm.searchedDesigns[0].likes);
                 Search.Instance.OnSortButtonClicked("New");
                 Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2 && dm.searchedDesigns[0].globalUID == ann[1].globalUID));
-                // Each type scope and the World scope list the Shaper designs or none.
-                Search.Instance.OnTypeButtonSelected("Voxel");
-                Assert.True(AccountsTests.RunUntil(() => !Search.Instance.isSearchRequestRunning));
-                Assert.DoesNotContain(dm.searchedDesigns, d => d != null);
-                Search.Instance.OnTypeButtonSelected("Users");
-                Assert.Equal("Voxel", Search.Instance.CurrentSelectedType);
-                Search.Instance.OnTypeButtonSelected("All");
-                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
 
                 // B opens the newest design again, opens its author's popup and follows A.
-                Assert.True(AccountsTests.RunUntil(() => tiles[0].designInfo != null));
+                Assert.True(AccountsTests.RunUntil(() => tiles[0].designInfo != null && tiles[0].designInfo.globalUID == ann[1].globalUID));
                 tiles[0].gameObject.SendMessage("OnClick");
                 page.authorPicture.gameObject.SendMessage("OnClick");
                 Assert.True(AccountsTests.RunUntil(() => UserPopup.Instance != null && UserPopup.Instance.followersLabel.text == "0"));
@@ -474,6 +487,11 @@ namespace Program.Tests
                 // B's own designs, one shared: the my designs tab lists them alone (not A's, which the gallery listed), the
                 // gallery all three shared; A's name on her design's page lists her shared designs alone (not her hero).
                 var ben = DetailDesigns(server, ("Green boat", true, 0), ("Grey boat", false, 0));
+                // My designs' own type pick: Voxel lists none of B's (Shaper) designs.
+                PickType("Voxel");
+                for (int i = 0; i < 10; i++) Engine.Step();
+                Assert.Equal("Voxel", Search.Instance.selectedMyDesignsType);
+                Assert.DoesNotContain(dm.wrapContent.transform.Cast<Transform>(), t => t.gameObject.activeSelf && t.GetComponent<BrowserItemClick>().designInfo != null);
                 tiles = OpenGallery(ben[0], ann[1], ann[0]);
                 tiles.First(t => t.designInfo.globalUID == ann[1].globalUID).gameObject.SendMessage("OnClick");
                 page.baseAuthorLabel.gameObject.SendMessage("OnClick");
