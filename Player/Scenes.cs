@@ -279,6 +279,9 @@ namespace Player
             "VoxelPanelManager.categoryRootPanel",
             // The world shows when the challenge tab first shows it (ChallengeManager.ConfigureChallengeTab, IsoWorld.ToggleVisibility).
             "IsoWorld.isoWorldRoot",
+            // The world's click marker shows where a click sends the hero (IsoWorld.MoveHeroToLocation); the hero editor's
+            // panel shows when a hero opens in the editor (DesignManager.ConfigureEditor).
+            "IsoWorld.clickMarker", "ReferenceManagerStart.heroPanel",
         };
 
         /// <summary>The entries of the scene's option menus (Class.field): each entry's title is the value that its click
@@ -506,6 +509,13 @@ namespace Player
             }
             // The two characters of the scene: each is a user of the server's character list, with its dialogue file.
             if (c is IsoWorld) SetCharacter(((IsoWorld)c).missionMakerCharacter, MissionMakerId, "missionMaker");
+            // The world's characters stand in the world, under its root, shown and hidden with it (IsoWorld.ToggleVisibility):
+            // its mission maker, and the place of the training lab's character there.
+            if (c is IsoWorld)
+            {
+                ((IsoWorld)c).missionMakerCharacter.transform.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);
+                ((IsoWorld)c).trainingCharacterDefaultTrans.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);
+            }
             if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");
             // The training lab's character is the onboarding's guide, clicked as a door of its own to talk.
             var lab = (c as MECharacterManager)?.trainingLabCharacter;

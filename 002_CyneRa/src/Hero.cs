@@ -170,10 +170,10 @@ public class Hero : MonoBehaviour
         loadingUids.Clear();
 
         //Set to naked model
-        GetComponentInChildren<Renderer>().material.mainTexture = null;
+        GetComponentInChildren<Renderer>(true).material.mainTexture = null;
         // Picks the first Renderer in the hierarchy, the same one whose texture was just cleared;
         // this assumes the base body renderer comes before any part renderer.
-        var fresh = GetComponentInChildren<Renderer>();
+        var fresh = GetComponentInChildren<Renderer>(true);
         fresh.name = "Base";
         var freshpart = fresh.gameObject.GetComponent<HeroPart>();
         if (freshpart == null)

@@ -184,10 +184,11 @@ namespace Program.Tests
                     "Default\r\nNext:Hello {text|USERNAME}!:1\r\nYesNo:Build a rocket?:2:3\r\nEnd:Great:-1\r\nEnd:Maybe later:-1\r\n");
                 server.Gateway.AddMECharacter(Player.Scenes.TrainingLabId, "Lab Guide", "", "trainingLab", "en",
                     "Default\r\nNext:Welcome to the lab:1\r\nEnd:Have fun:-1\r\n");
-                // The lab guide wears a hero look, which comes in the character's hero cache.
+                // Each wears a hero look, which comes in the character's hero cache.
                 var look = new DesignInfo { heroData = new DataModelHero() };
                 look.heroData.skinColor = DataModelShape.Color32ToSerializableColor(new Color32(90, 60, 40, 255));
                 server.Gateway.SetMECharacterHero(Player.Scenes.TrainingLabId, "lab-look", (int)EnuDesignType.Hero, System.Convert.ToBase64String(look.HeroDataToByteArray()));
+                server.Gateway.SetMECharacterHero(Player.Scenes.MissionMakerId, "maker-look", (int)EnuDesignType.Hero, System.Convert.ToBase64String(look.HeroDataToByteArray()));
                 GamesTests.StartScenes(server);
                 GamesTests.LogIn(server, "Talker");
                 Assert.Equal(2, MECharacterManager.Instance.CachedMECharacters.Length);
@@ -196,9 +197,18 @@ namespace Program.Tests
                 Assert.Equal(EnuDesignType.Hero, cached.designType);
                 Assert.Equal(new Color32(90, 60, 40, 255), DataModelShape.SerializableColorToColor32(cached.heroData.skinColor));
 
-                // The world that the login shows brings out its character; the video room brings out the lab's.
-                ChallengeManager.Instance.GoToVideoRoom();
+                // The world that the login shows brings out its character. The user leaves the hero that the login opened and
+                // logs out, which clears him; a typed login of the same session shows the world, which brings him out again.
                 MECharacter maker = IsoWorld.Instance.missionMakerCharacter, lab = MECharacterManager.Instance.trainingLabCharacter;
+                Assert.True(AccountsTests.RunUntil(() => maker.HasSpawned));
+                GamesTests.LeaveDefaultHero();
+                LoginManager.Instance.LogOut();
+                Assert.True(AccountsTests.RunUntil(() => !maker.HasSpawned && !IsoWorld.Instance.visible));
+                DesignsTests.TypedLogIn("Talker", "secret567");
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible && maker.HasSpawned));
+
+                // The video room brings out the lab's.
+                ChallengeManager.Instance.GoToVideoRoom();
                 string lang = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode;
                 Assert.True(AccountsTests.RunUntil(() => System.IO.File.Exists(MakerAssets.PATH_DIALOGUES + lang + "_missionMaker_101.txt")
                     && System.IO.File.Exists(MakerAssets.PATH_DIALOGUES + lang + "_trainingLab_102.txt")));
@@ -381,9 +391,16 @@ namespace Program.Tests
                 DesignsTests.TypedLogIn(name, password);
                 Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero() != null && DesignManager.Instance.GetUserHero().heroData != null
                     && !UserSettings.Instance.loadingHero));
+                // The hero editor's panel and the world's click marker stay hidden on the challenge screen, my designs and the
+                // gallery; the hero editor's panel shows when the hero opens.
+                foreach (var tab in new[] { HomeMenu.Instance.challengeTab, HomeMenu.Instance.myDesignsTab, HomeMenu.Instance.galleryTab })
+                {
+                    tab.OnClick();
+                    Assert.True(tab.isSelected && !ReferenceManagerStart.Instance.heroPanel.activeInHierarchy && !IsoWorld.Instance.clickMarker.activeInHierarchy);
+                }
                 HeroPartsTests.OpenHeroFromTheProfile();
                 Assert.Equal(hero, ShapeManager.Instance.GetDesign().globalUID);
-                Assert.True(HeroEditor.Instance.heroPanel.activeInHierarchy);
+                Assert.True(HeroEditor.Instance.heroPanel.activeInHierarchy && ReferenceManagerStart.Instance.heroPanel.activeInHierarchy);
             }
         }
 
