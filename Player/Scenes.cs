@@ -448,6 +448,9 @@ namespace Player
                         press.parameters[0].value = slot;
                         tab.onClick.Add(press);
                     }
+                // The part panel's shop button opens the hero gallery on the slot's parts.
+                if (hero.partPanel.transform.Find("shopButton") == null)
+                    Child(hero.partPanel, "shopButton").AddComponent<UIButton>().onClick.Add(new EventDelegate(hero, "ShopButtonClicked"));
                 // The part and look lists are each their own wrap content: their rows are part buttons (each over its border), their other parts lie beside them.
                 foreach (var parts in new[] { hero.partScroller, hero.lookScroller })
                 if (parts.GetComponentInChildren<HeroPartButton>(true) == null)

@@ -91,6 +91,10 @@ public class HomeMenu : MonoBehaviour
         ActivityRecorder.SetScreen("Gallery", "");
         AnalyticsManager.Instance.LogScreen("Gallery");
         LeaveChallengeScreenAndProfile();
+        // The design gallery of all types, as an author search goes back to it (DesignManager.cs:419): a hero slot's shop left the
+        // hero gallery on that slot's part type (HeroEditor.6.cs:70-76).
+        if (DesignManager.Instance.galleryType == DesignManager.GalleryType.Hero) Search.Instance.CurrentSelectedType = "All";
+        DesignManager.Instance.SetGalleryType(DesignManager.GalleryType.Regular);
         DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonGallery);
         EventManager.EnableHomeScreenCameras(true, false);
     }

@@ -16,21 +16,25 @@ namespace Program.Tests
         }
 
         /// <summary>The nose tab's make button opens the shape editor on a new nose: a cube, then save with a name and a price.</summary>
-        internal static DataModelMesh MakeNose(HeroEditor editor, string name, int price)
+        internal static DataModelMesh MakeNose(HeroEditor editor, string name, int price) => MakePart(editor, "Nose", name, price);
+
+        /// <summary>A slot's tab, then its make button: the shape editor on a new part, a cube, then save with a name and a price.</summary>
+        internal static DataModelMesh MakePart(HeroEditor editor, string slot, string name, int price)
         {
-            editor.SlotSelected("Nose");
+            editor.SlotSelected(slot);
+            MeshType type = editor.selectedSlot;
             editor.MakeButtonPressed();
-            Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.HeroNose));
+            Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == (EnuDesignType)type));
             ShapeManager.Instance.AddAndSelectShape(new Vector3(0, 0, 0), "cube");
             editor.SavePartPressed();
             Assert.True(editor.meshTitlePanel.activeSelf);
             editor.meshTitleInput.value = name;
             for (int i = 0; i < price; i++) editor.PlusPriceButtonPressed();
             editor.CompleteNewPart();
-            Hero hero = ReferenceManagerSplash.Instance.editorHero;
-            Assert.True(AccountsTests.RunUntil(() => editor.meshesBySlot[MeshType.Nose].Any(m => m.meshName == name)
-                && hero.noseTransform.GetComponentInChildren<HeroPart>() != null && !editor.inPartSubedit));
-            return editor.meshesBySlot[MeshType.Nose].First(m => m.meshName == name);
+            Transform mount = editor.GetPartParentTransform(type, ReferenceManagerSplash.Instance.editorHero);
+            Assert.True(AccountsTests.RunUntil(() => editor.meshesBySlot[type].Any(m => m.meshName == name)
+                && mount.GetComponentInChildren<HeroPart>() != null && !editor.inPartSubedit));
+            return editor.meshesBySlot[type].First(m => m.meshName == name);
         }
 
         /// <summary>The look panel's save, a name, then its next button.</summary>
@@ -198,6 +202,34 @@ namespace Program.Tests
                 Assert.Equal(look.globalUID, bought.parentUID);
                 HeroEditor.Instance.WearItNowButtonClicked();
                 Assert.Equal(copy, DesignManager.Instance.GetUserHero().heroData.parts.Single().meshUID);
+            }
+        }
+
+        [Fact]
+        public void HairPartOfOneUserIsInTheOthersHairShopAndTheGalleryTabThenShowsTheDesignGallery()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // A's hair part, saved as the hair slot's type, and a look.
+                GamesTests.NewUserWithHero(server, "HairSeller");
+                HeroEditor editor = OpenHeroFromTheProfile();
+                DesignInfo hair = DesignManager.Instance.GetDesign(MakePart(editor, "Hair", "Cone hair", 0).designUid);
+                Assert.Equal(EnuDesignType.HeroHair, hair.designType);
+                DesignInfo look = DesignManager.Instance.GetDesign(SaveLook(editor, "Cone look").designUid);
+                Assert.True(AccountsTests.RunUntil(() => hair.isSynced && look.isSynced));
+
+                // B's hair tab, then the part panel's shop button: the hero gallery lists A's hair.
+                GamesTests.NewUserWithHero(server, "HairBuyer");
+                editor = OpenHeroFromTheProfile();
+                editor.SlotSelected("Hair");
+                EventDelegate.Execute(editor.partPanel.transform.Find("shopButton").GetComponent<UIButton>().onClick);
+                GalleryTests.ClickTile(hair.globalUID);
+                Assert.Equal(DesignManager.GalleryType.Hero, DesignManager.Instance.galleryType);
+
+                // The top bar's gallery tab shows the design gallery again, with A's look.
+                HomeMenu.Instance.galleryTab.OnClick();
+                Assert.Equal(DesignManager.GalleryType.Regular, DesignManager.Instance.galleryType);
+                GalleryTests.ClickTile(look.globalUID);
             }
         }
     }

@@ -59,7 +59,8 @@ namespace DataModel
         hat = 102,
         Head = 102,
         HeadExtended = 102,
-        HeadAccessory = 102,
+        // Head accessories: their meshes are listed in the head slot (HandleSocialEvents.6.cs:667), whose shop asks for them.
+        HeadAccessory = 118,
         Helmet = 102,
         HeroHat = 102,
         Hat_Customisation = 102,
@@ -67,15 +68,15 @@ namespace DataModel
 
         Face = 103,
         Eye = 103,
-        HeroEye = 103,
         Glasses = 103,
+        HeroEye = 103,
         Mask = 103,
         Chest = 103,
         // Face features share this slot (HandleSocialEvents files both under Hero).
         Hero = 103,
 
-        Nose = 104,
         HeroNose = 104,
+        Nose = 104,
 
         HeroMouth = 105,
         Mouth = 105,
@@ -87,8 +88,8 @@ namespace DataModel
         Costume = 107,
         Machinery = 107,
         BaseHero = 107,
-        HeroCostume = 107,
         body = 107,
+        HeroCostume = 107,
         Clothes = 107,
         BASE = 107,
         COSTUME_FRONT = 107,
@@ -102,30 +103,30 @@ namespace DataModel
         Hand = 109,
         FACE_ITEM = 109,
         Hands = 109,
-        HandLeft = 109,
+        HeroHand = 109,
         Sword = 109,
         CostumeHand = 109,
-        HeroHand = 109,
+        HandLeft = 109,
 
         IntSkins = 110,
         Skin = 110,
-        SkinColor = 110,
         HeroBase = 110,
+        SkinColor = 110,
         PopHat = 110,
 
-        HeroAura = 111,
-        Aura = 111,
         STANDEE_BASE = 111,
+        Aura = 111,
+        HeroAura = 111,
 
-        STANDEE_STAND = 112,
-        Base = 112,
         HeroStand = 112,
+        Base = 112,
+        STANDEE_STAND = 112,
         Tool = 112,
         Body = 112,
 
         Logo = 113,
-        HeroPose = 113,
         Pose = 113,
+        HeroPose = 113,
         POSE = 113,
 
         OffHand = 114,
@@ -135,12 +136,12 @@ namespace DataModel
         head_acc = 114,
         HAND_LEFT = 114,
 
-        STANDEE_PERSON = 115,
         HeroLook = 115,
+        STANDEE_PERSON = 115,
         Look = 115,
 
-        HeroSound = 116,
         Sound = 116,
+        HeroSound = 116,
         AnimatedSound = 116,
         COSMETIC_FRONT = 116,
 
