@@ -59,7 +59,8 @@ namespace DataModel
         hat = 102,
         Head = 102,
         HeadExtended = 102,
-        // Head accessories: their meshes are listed in the head slot (HandleSocialEvents.6.cs:667), whose shop asks for them.
+        // Head accessories: listed in the head slot (HandleSocialEvents.6.cs:667), whose shop asks for them (HeroEditor.6.cs:73);
+        // declared where it stood, so that the slots' names above keep their positions.
         HeadAccessory = 118,
         Helmet = 102,
         HeroHat = 102,
