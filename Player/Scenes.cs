@@ -290,8 +290,8 @@ namespace Player
         {
             ["DesignManager.searchScopeOptions"] = "Search OnSortButtonClicked World School Class Mine",
             ["DesignManager.searchSortOptions"] = "Search OnSortButtonClicked Hot New Top",
-            // The design type menu: "All" (NoModule, Search.cs:94-96) and the design types by name (Search.cs:99); Default is Shaper's.
-            ["DesignManager.searchTypeOptions"] = "Search OnTypeButtonSelected All " + string.Join(" ", Enum.GetNames(typeof(EnuDesignType)).Except(new[] { "Default", "NoModule" })),
+            // The design type menu: "All" (NoModule, Search.cs:94-96) and each design type once, by name (Search.cs:99); Default is Shaper's.
+            ["DesignManager.searchTypeOptions"] = "Search OnTypeButtonSelected All " + string.Join(" ", Enum.GetValues(typeof(EnuDesignType)).Cast<EnuDesignType>().Distinct().Except(new[] { EnuDesignType.Default, EnuDesignType.NoModule })),
             ["DesignManager.searchOwnerOptions"] = "Search OnOwnerButtonClicked All Me",
             ["ChallengeBrowser.scopeButtonPopup"] = ".missionScroller OnScopeButtonClicked world school class teacher",
             ["ChallengeBrowser.sortButtonPopup"] = ".missionScroller OnSortButtonClicked hot new top",
