@@ -515,6 +515,12 @@ namespace Player
                 var talk = lab.gameObject.AddComponent<DoorEnterTrigger>();
                 talk.doorType = DoorType.MECharacter;
                 talk.meCharacter = lab;
+                // Its body takes the world's click as a door's does (IsoWorld.IsMouseOverWalkableTerrain: a collider tagged Door on the Hero layer).
+                var body = lab.gameObject.AddComponent<BoxCollider>();
+                body.center = new Vector3(0, 1, 0);
+                body.size = new Vector3(1, 2, 1);
+                lab.tag = "Door";
+                lab.gameObject.layer = LayerMask.NameToLayer("Hero");
             }
             // The onboarding's intros, one a phase that starts one (Onboarding.StartPhase): the hero walks in, the training
             // lab's character walks up and talks (the world's intro then turns the camera to the world and talks again);
@@ -532,6 +538,14 @@ namespace Player
                     playerStartTransform = Child(onboarding.gameObject, phase + " hero start").transform, playerEndTransform = Child(onboarding.gameObject, phase + " hero end").transform,
                     characterStartTrans = Child(onboarding.gameObject, phase + " character start").transform, characterEndTrans = Child(onboarding.gameObject, phase + " character end").transform
                     }).ToArray();
+            // The guide stands where an intro leaves it, in the world, beside the hero, and takes that place's layer
+            // (MECharacterManager.SetCharacterParent): the world click's.
+            if (onboarding != null)
+                foreach (var intro in onboarding.locationIntroductions)
+                {
+                    intro.characterEndTrans.gameObject.layer = LayerMask.NameToLayer("Hero");
+                    intro.characterEndTrans.localPosition = new Vector3(2, 0, 0);
+                }
             // The avatar designer's animations and the recipe of each body type's prefab.
             var designer = c as Controller;
             if (designer != null)
@@ -678,6 +692,8 @@ namespace Player
                 var viewport = splash.editorShapesCamera.GetComponent<UIViewport>();
                 UnityEngine.Object.DestroyImmediate(viewport.sourceCamera.gameObject);
                 viewport.sourceCamera = null;
+                // It is off until an editor opens (EventManager.EnableEditorCameras), so that a click on the world is not taken for one on the canvas (DesktopInputManager.cs:798).
+                splash.editorShapesCamera.enabled = false;
             }
             // An orbit camera turns the camera it sits on (its field is left empty in the scene: Awake takes its own).
             foreach (var orbit in c.GetComponentsInChildren<CameraOrbit>(true))
@@ -1010,14 +1026,40 @@ namespace Player
             }
             // The heroes that walk the games speak with the game's voice.
             foreach (var walker in c.GetComponentsInChildren<Hero>(true)) if (walker.voiceName == "") walker.voiceName = "VK";
-            // The world's buildings: the hero walks to a door and goes in.
-            if (c is IsoWorld)
-                foreach (var type in new[] { DoorType.daily, DoorType.curriculum, DoorType.academy, DoorType.game })
+            // The world's buildings: the hero walks to a door and goes in. The world's click (IsoWorld.IsMouseOverWalkableTerrain)
+            // meets colliders on the Hero layer tagged Walkable (the ground, walked on) or Door (DesktopInputManager.cs:1424-1435):
+            // each door stands in a row behind the ground's middle, its entrance before it; the world's camera looks down on
+            // them, orthographic at the sizes that its zooms come back to (IsoWorld.IsoCameraSize).
+            var world = c as IsoWorld;
+            if (world != null)
+            {
+                var ground = Child(world.isoWorldRoot, "Ground").AddComponent<BoxCollider>();
+                ground.center = new Vector3(0, -0.05f, 0);
+                ground.size = new Vector3(40, 0.1f, 40);
+                ground.tag = "Walkable";
+                ground.gameObject.layer = LayerMask.NameToLayer("Hero");
+                var types = new[] { DoorType.daily, DoorType.curriculum, DoorType.academy, DoorType.game };
+                for (int i = 0; i < types.Length; i++)
                 {
-                    var door = new GameObject("Door " + type).AddComponent<DoorEnterTrigger>();
-                    door.transform.SetParent(c.transform, false);
-                    door.doorType = type;
+                    var door = Child(world.isoWorldRoot, "Door " + types[i]).AddComponent<DoorEnterTrigger>();
+                    door.transform.localPosition = new Vector3(-9 + 6 * i, 0, 8);
+                    door.doorType = types[i];
+                    var frame = door.gameObject.AddComponent<BoxCollider>();
+                    frame.center = new Vector3(0, 1.5f, 0);
+                    frame.size = new Vector3(2, 3, 1);
+                    door.tag = "Door";
+                    door.gameObject.layer = LayerMask.NameToLayer("Hero");
+                    door.entranceTransform = Child(door.gameObject, "entrance").transform;
+                    door.entranceTransform.localPosition = new Vector3(0, 0, -2);
                 }
+                // The training lab's character stands beside the place where the hero meets it (Onboarding.GetGuideEngagePosition), on the click's layer.
+                world.trainingCharacterDefaultTrans.gameObject.layer = LayerMask.NameToLayer("Hero");
+                world.trainingCharacterDefaultTrans.localPosition = new Vector3(2, 0, 0);
+                world.isoWorldCamera.orthographic = true;
+                world.isoWorldCamera.orthographicSize = world.worldLockedIsoCameraSize = world.worldUnlockedIsoCameraSize = 12;
+                world.isoWorldCamera.transform.position = new Vector3(0, 20, -20);
+                world.isoWorldCamera.transform.rotation = Quaternion.Euler(45, 0, 0);
+            }
             // Each challenge list of the scene searches its own kind; the game browser's, the active game's.
             if (c is ChallengeBrowser)
             {

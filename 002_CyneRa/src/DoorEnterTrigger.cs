@@ -22,7 +22,9 @@ public class DoorEnterTrigger : MonoBehaviour
 
     IEnumerator WaitForHero()
     {
-        Vector3 entrance = entranceTransform != null ? entranceTransform.position : transform.position;
+        // The hero is waited for where the click sent him, which the click marker marks (IsoWorld.MoveHeroToLocation): the
+        // door's entrance, or for a guide the onboarding's engage position (DesktopInputManager.cs:1486-1500).
+        Vector3 entrance = IsoWorld.Instance.clickMarker.transform.position;
         while (IsoWorld.Instance.doorToEnter == transform)
         {
             Vector3 offset = IsoWorld.Instance.hero.transform.position - entrance;

@@ -43,6 +43,12 @@ namespace GameServer
             users.First(u => string.Equals(u.name, username, StringComparison.OrdinalIgnoreCase)).tokens += tokens;
         }
 
+        /// <summary>Points that the server credits to an account (a teacher's award), as its own records hold them: the next login's level counts them.</summary>
+        public void CreditPoints(string username, int points)
+        {
+            users.First(u => string.Equals(u.name, username, StringComparison.OrdinalIgnoreCase)).points += points;
+        }
+
         static HashSet<string> Of(Dictionary<string, HashSet<string>> sets, User user)
         {
             HashSet<string> set;

@@ -59,10 +59,31 @@ namespace Program.Tests
         internal static void NewUserAtGameBrowser(GameServer.Server server)
         {
             NewUserWithHero(server);
-            // The game cabinet's door: the hero walks to it and goes in; the browser opens on the maze, at its
+            // The world opens at level 3 (LoginManager.4.cs:1206): the server credits the user 200 points, the next login counts them.
+            server.Gateway.CreditPoints(SocialManager.Instance.m_sUsername, 200);
+            AccountsTests.StartAgain(server);
+            // The game cabinet's door, clicked: the hero walks to it and goes in; the browser opens on the maze, at its
             // title screen for a user who has made no maze yet.
-            IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.game).EnterWhenHeroArrives();
+            ClickDoor(DoorType.game);
             Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
+        }
+
+        /// <summary>A left click at a point of the world, where the world's camera shows it, a moment after the last step.</summary>
+        internal static void ClickWorld(Vector3 world)
+        {
+            for (int i = 0; i < 20; i++) Engine.Step();
+            Input.mousePosition = IsoWorld.Instance.isoWorldCamera.WorldToScreenPoint(world);
+            Input.SetMouseButton(0, true);
+            Engine.Step();
+            Input.SetMouseButton(0, false);
+            for (int i = 0; i < 3; i++) Engine.Step();
+        }
+
+        /// <summary>A click on the middle of the world's door of that type, once the world shows.</summary>
+        internal static void ClickDoor(DoorType type)
+        {
+            Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
+            ClickWorld(IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == type).GetComponent<Collider>().bounds.center);
         }
 
         /// <summary>The game started; a new user makes a hero, takes a name (a new one unless given), skips the password (or
@@ -173,7 +194,7 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserCompletionByName") == completions + 1));
             AccountsTests.StartAgain(server);
             Assert.True(SocialManager.Instance.localUserInfo.hasMadeMaze);
-            IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.game).EnterWhenHeroArrives();
+            ClickDoor(DoorType.game);
             InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;
             Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.browserPanel.activeSelf && list._searched.Count == 1));
             var game = (Challenge)list._searched[0];

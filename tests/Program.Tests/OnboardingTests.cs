@@ -92,10 +92,17 @@ namespace Program.Tests
                 box.DialogueBoxPressed();
                 Assert.Equal(Onboarding.Phase.WaitingForLevel3, onboarding.phase);
 
-                // In the world (the challenges tab), the user clicks the guide: the hero walks up and they talk; the
-                // guide's button makes the user ready for challenge central, which opens the doors.
+                // In the world (the challenges tab), a click on the ground walks the hero there, under the click marker.
                 HomeMenu.Instance.ChallengeTabSelected();
-                box.trainingLabCharacter.GetComponent<DoorEnterTrigger>().EnterWhenHeroArrives();
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
+                GamesTests.ClickWorld(new Vector3(3, 0, 2));
+                Assert.True(Vector3.Distance(new Vector3(3, 0, 2), IsoWorld.Instance.clickMarker.transform.position) < 0.01f);
+                Assert.True(IsoWorld.Instance.clickMarker.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => Vector3.Distance(IsoWorld.Instance.hero.transform.position, new Vector3(3, 0, 2)) < 0.1f));
+
+                // The user clicks the guide: the hero walks up and they talk; the guide's button makes the user ready
+                // for challenge central, which opens the doors.
+                GamesTests.ClickWorld(box.trainingLabCharacter.GetComponent<Collider>().bounds.center);
                 Assert.True(AccountsTests.RunUntil(() => box.customButtonGrid.GetComponentInChildren<UIButton>(true) != null));
                 Assert.Equal("Ready for challenge central?", box.dialogueTextLabel.text);
                 box.customButtonGrid.GetComponentInChildren<UIButton>(true).OnClick();
@@ -104,7 +111,7 @@ namespace Program.Tests
 
                 // Back in the world from the training lab, the curriculum intro runs: its talk's end leaves the user
                 // waiting for the curriculum, at challenge central; the server keeps each step.
-                IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.academy).EnterWhenHeroArrives();
+                GamesTests.ClickDoor(DoorType.academy);
                 Assert.True(AccountsTests.RunUntil(() => ChallengeManager.Instance.currentLocation == ChallengeManager.ChallengeLocation.firstChallenges));
                 ChallengeManager.Instance.ExitChallengeMap();
                 Assert.Equal(Onboarding.Phase.CurriculumIntro, onboarding.phase);
@@ -118,12 +125,11 @@ namespace Program.Tests
                 // The training lab fetches the practice challenge (its id came with the login); back in, it heads the
                 // list. Played without help and finished, it completes the phase, and the unlock-world intro starts.
                 ChallengeManager cm = ChallengeManager.Instance;
-                DoorEnterTrigger lab = IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>(true).Single(d => d.doorType == DoorType.academy);
-                lab.EnterWhenHeroArrives();
+                GamesTests.ClickDoor(DoorType.academy);
                 Assert.True(AccountsTests.RunUntil(() => onboarding.dummyCurriculumChallenge != null));
                 Assert.Equal(practiceId, onboarding.dummyCurriculumChallenge.id);
                 cm.ExitChallengeMap();
-                lab.EnterWhenHeroArrives();
+                GamesTests.ClickDoor(DoorType.academy);
                 Assert.True(AccountsTests.RunUntil(() => cm.challengeObjects.Any(o => o.challenge == onboarding.dummyCurriculumChallenge)));
                 cm.challengeObjects.First(o => o.challenge == onboarding.dummyCurriculumChallenge).startButton.OnClick();
                 PopupManager.Instance.CurrentPopup.buttonRight.gameObject.SendMessage("OnClick");
@@ -131,8 +137,8 @@ namespace Program.Tests
                 Assert.Equal(Onboarding.Phase.UnlockWorldIntro, onboarding.phase);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "SetOnboardingStep") == 6));
 
-                // In that intro the guide's other button unlocks the world: the onboarding is complete, and the next login has none.
-                box.trainingLabCharacter.GetComponent<DoorEnterTrigger>().EnterWhenHeroArrives();
+                // That intro's talk comes by itself (the world takes no click while an intro runs, DesktopInputManager.cs:1420): the
+                // guide's other button unlocks the world; the onboarding is complete, and the next login has none.
                 Assert.True(AccountsTests.RunUntil(() => box.dialogueTextLabel.text == "Unlock the world?" && box.customButtonGrid.GetComponentInChildren<UIButton>(true) != null));
                 box.customButtonGrid.GetComponentInChildren<UIButton>(true).OnClick();
                 Assert.Equal(Onboarding.Phase.Unlocked, onboarding.phase);
