@@ -128,6 +128,8 @@ namespace Player
             ["ReferenceManagerStart.doodlerShapeGrid"] = new[] { "UIGrid" },
             // A drawer item: its drag script shows the shape's icon and adds the shape when pressed.
             ["PopulateAssets.shape3DInShapePanelPrefab"] = new[] { "OnDragShape" },
+            // A doodler's model drawer item: its icon names the model, its click swaps the base model (EventManager.SwapDoodlerModels).
+            ["PopulateAssets.modelInModelPanelPrefab/Icon"] = new[] { "UISprite" },
             // The in-app notification banner opens and closes with its scale tween.
             ["NotificationsManager.inAppNotificationObject"] = new[] { "TweenScale" },
             // The shape drawer: its curve editor on the mesh creator, the name input's localisation glue.
@@ -299,7 +301,8 @@ namespace Player
 
         /// <summary>Fields (Class.field) that name a prefab: no scene object, it runs nothing until copied.</summary>
         public static readonly string[] PrefabFields = { "Controller.man", "Controller.girl", "Controller.troll", "DesignManager.uniflowGallery",
-            "PrinterManager.printerButton", "PopupManager.editDetailsPrefab", "ShapeManager.rotationHandlePrefab" };
+            "PrinterManager.printerButton", "PopupManager.editDetailsPrefab", "ShapeManager.rotationHandlePrefab",
+            "PopulateAssets.modelInModelPanelPrefab" };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",
@@ -588,8 +591,9 @@ namespace Player
                 var colours = new[] { Color.white, Color.green, Color.blue, Color.red, Color.yellow, Color.cyan, Color.magenta, Color.grey, Color.black };
                 for (int i = 0; i < startRefs.paletteButtons.Length; i++)
                     startRefs.paletteButtons[i].GetComponent<Renderer>().sharedMaterial.color = colours[i % colours.Length];
-                // The shape drawer's grid lays out its items in rows of four.
+                // The shape and model drawers' grids lay out their items in rows of four.
                 startRefs.shape3DInShapePanelGrid.GetComponent<UIGrid>().maxPerLine = 4;
+                startRefs.doodlerShapeGrid.GetComponent<UIGrid>().maxPerLine = 4;
                 // The avatar designer's attributes button is the first of its mode panel.
                 if (startRefs.buttonAttributes.transform.parent != startRefs.avatarModePanel.transform)
                 {
@@ -792,20 +796,29 @@ namespace Player
                     Child(voxels.categoryRootPanel, "Tab " + category).AddComponent<UIButton>().onClick.Add(tab);
                 }
             }
-            // The doodler: its painter's tube materials, and DoodlerIO on the doodler object over that painter.
+            // The doodler: its painter's tube materials, and DoodlerIO over that painter, beside it and awake from the scene's start: the
+            // model drawer is filled when the editor first opens, before the doodler object shows (DesignManager.4.cs:509, PopulateAssets.cs:631).
             var editorRefs = c as ReferenceManagerEditor;
             if (editorRefs != null && editorRefs.doodlerPainter != null && editorRefs.doodlerObject != null)
             {
                 var painter = editorRefs.doodlerPainter;
                 if (painter.material == null) painter.material = new Material(Shader.Find("Standard")) { name = "Tube" };
                 if (painter.selectedMaterial == null) painter.selectedMaterial = new Material(Shader.Find("Standard")) { name = "Selected tube" };
-                (editorRefs.doodlerObject.GetComponent<DoodlerIO>() ?? editorRefs.doodlerObject.AddComponent<DoodlerIO>()).painter = painter;
+                (painter.GetComponent<DoodlerIO>() ?? painter.gameObject.AddComponent<DoodlerIO>()).painter = painter;
                 // It paints what the editor camera sees on the base model (its layer), and the doodler's touch input
                 // (BasicTouch) is on the doodler object.
                 if (ReferenceManagerSplash.Instance != null) painter.cam = ReferenceManagerSplash.Instance.editorShapesCamera;
                 painter.mainObjectLayerMask = 1 << LayerMask.NameToLayer("SaveOptionLayer");
                 if (editorRefs.doodlerObject.GetComponent<BasicTouch>() == null) Engine.FillSerializedFields(editorRefs.doodlerObject.AddComponent<BasicTouch>(), 1);
+                // Its base models, one a model drawer item (PopulateAssets.PopulateModels), by the icon names that LoadModel knows.
+                if (painter.iconNames.Length == 0)
+                    painter.iconNames = new[] { "octo_icon", "cone_icon", "cube_icon", "luggageTag_icon", "plaque_icon", "bearing_icon", "doll_icon",
+                        "elephant_icon", "elf_head_icon", "moai_icon", "neko_icon", "squirrel_icon", "treefrog_icon" };
             }
+            // The model drawer's item asks whether to clear the doodles and swaps the model that its own icon names.
+            var assets = c as PopulateAssets;
+            if (assets != null && assets.modelInModelPanelPrefab.GetComponent<EventManager>() == null)
+                Button(assets.modelInModelPanelPrefab, EventManager.enuClickType.SwapDoodlerModels).objectToUse = assets.modelInModelPanelPrefab;
             // The voxel world's hitbox: a box on the shapes' layer where the volume first stands (as large as a volume may grow,
             // 256 blocks a side), that a click on the world meets.
             if (editorRefs != null && !(editorRefs.hitboxCollider is BoxCollider))

@@ -666,6 +666,19 @@ namespace Program.Tests
                 // The stroke lies on the model's face toward the camera, from corner to corner.
                 Assert.All(curve.points, p => Assert.True(Mathf.Abs(p.x) <= 50.01f && Mathf.Abs(p.y) <= 50.01f));
                 Assert.True(curve.points.Last().x - curve.points.First().x > 40);
+
+                // The model drawer lists the base models; picking the cone and answering the popup's yes clears the curves and loads it.
+                GameObject[] items = ReferenceManagerStart.Instance.doodlerShapeGrid.transform.Cast<Transform>().Select(t => t.gameObject).ToArray();
+                Assert.Equal(painter.iconNames, items.Select(i => i.GetChildByName("Icon").GetComponent<UISprite>().spriteName));
+                Assert.True(items.Length == 13 && items.All(i => i.activeInHierarchy));
+                items.Single(i => i.GetChildByName("Icon").GetComponent<UISprite>().spriteName == "cone_icon").SendMessage("OnClick");
+                Engine.Step(0.02f);
+                PopupManager.Instance.CurrentPopup.buttonLeft.gameObject.SendMessage("OnClick");
+                for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                Assert.Empty(painter.transform.Find("Curves").GetComponentsInChildren<MeshFilter>());
+                Assert.Empty(DoodlerIO.Instance.GetDoodlerDataModel().curves);
+                Assert.Equal("DoodlerCone", painter.transform.Find("MainObject").Cast<Transform>().Single().name);
+                Assert.Equal("DoodlerCone", DoodlerIO.Instance.GetDoodlerDataModel().scene);
             }
         }
 
@@ -684,16 +697,8 @@ namespace Program.Tests
                 editor.LoadDesign(design, null, null, EnuDesignType.Doodler, false, false);
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
 
-                // The doodle's base model comes from its scene; picking another base model (the model button's icon) replaces it.
-                Transform model = painter.transform.Find("MainObject");
-                Assert.Equal("DoodlerPlaque", model.Cast<Transform>().Single().name);
-                foreach (var icon in new[] { "cube_icon", "cone_icon" })
-                {
-                    painter.LoadModel(icon);
-                    for (int i = 0; i < 10; i++) Engine.Step(0.02f);
-                }
-                Assert.Equal("DoodlerCone", model.Cast<Transform>().Single(t => t != null).name);
-                Assert.Equal("DoodlerCone", DoodlerIO.Instance.GetDoodlerDataModel().scene);
+                // The doodle's base model comes from its scene.
+                Assert.Equal("DoodlerPlaque", painter.transform.Find("MainObject").Cast<Transform>().Single().name);
 
                 MeshFilter[] tubes = painter.transform.Find("Curves").GetComponentsInChildren<MeshFilter>();
                 Assert.Equal(2, tubes.Length);
