@@ -146,6 +146,8 @@ namespace Player
             ["AttributionPanel.authorLabel"] = new[] { "UIButton" },
             ["SelectedGalleryItem.myDesignsHighlight"] = new[] { "Animator" },
             ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
+            // The design page's comment row, which its list copies: the row, with its picture and the delete and edit buttons.
+            ["CommentList.commentPrefab"] = new[] { "Comment" },
             ["InfiniteScrollMessages.scrollView"] = new[] { "UIPanel" },
             ["InfiniteScrollSelectedMessages.scrollView"] = new[] { "UIPanel" },
             ["InfiniteScrollChallenges.scrollView"] = new[] { "UIPanel" },
@@ -271,6 +273,8 @@ namespace Player
             "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
             "PopupSyncUser.enterPasswordPanel", "PopupSyncUser.enterPasswordLoadingIndicator", "PopupSyncUser.enterPasswordError",
             "PrinterManager.phoneConnectionPopup", "GameMaker.gameBrowserPanel",
+            // The comment row that the design page's list copies: hidden, while its copies show.
+            "CommentList.commentPrefab",
             // The video panel, its overlay and the home screen's overlay show only while a video plays (HelpManager.StartPlayVideo).
             "HelpManager.overlay", "HelpManager.movieTexturePanel", "HomeMenu.overlay",
             // A key entry popup's checking indicator and its error show once a key is sent, and refused.
@@ -921,6 +925,20 @@ namespace Player
                 Button(page.authorPicture.gameObject, EventManager.enuClickType.ShowUserPopup).objectToUse = PopupManager.Instance.userPopup;
                 Button(Child(page.moreButtonPopout.gameObject, "Button (ReportDesign)"), EventManager.enuClickType.ShowTextInputPopup);
             }
+            // A comment row's delete and edit buttons hand the page their row (DeleteComment takes a child of it, a copy's own);
+            // the delete asks first, in the page's confirm panel: its yes deletes, its no keeps the comment.
+            var commentRow = page != null ? page.commentList.commentPrefab.GetComponent<Comment>() : null;
+            if (commentRow != null && commentRow.deleteButton.onClick.Count == 0)
+            {
+                var delete = new EventDelegate(page, "DeleteComment");
+                delete.parameters[0].obj = commentRow.deleteButton.gameObject;
+                commentRow.deleteButton.onClick.Add(delete);
+                var edit = new EventDelegate(page, "EditExistingComment");
+                edit.parameters[0].obj = commentRow;
+                commentRow.editButton.onClick.Add(edit);
+                Child(page.deleteCommentConfirmPanel, "Button (Yes)").AddComponent<UIButton>().onClick.Add(new EventDelegate(page, "DeleteCommentConfirmed"));
+                Child(page.deleteCommentConfirmPanel, "Button (No)").AddComponent<UIButton>().onClick.Add(new EventDelegate(page, "DeleteCommentCanceled"));
+            }
             // The page's customise button, named as a design load's receiver is checked (DesignManager.RetryLoadingDesign).
             if (page != null) page.customiseButtonSmall.name = "Button (Customise)";
             var popups = c as PopupManager;
@@ -985,9 +1003,14 @@ namespace Player
                     .Select(t => new NotificationType { typeName = t }).ToArray();
                 for (int i = 0; i < GalleryTiles; i++)
                     Engine.FillSerializedFields(Child(notifications.messageScroller.wrapContent.gameObject, "Message" + i).AddComponent<NotificationDisplay>(), 1);
-                // The selected group's items, a row each.
+                // The selected group's items, a row each; a comment's like and dislike icons are outlined until rated (solid).
                 for (int i = 0; i < GalleryTiles; i++)
-                    Engine.FillSerializedFields(Child(notifications.messageScroller.selectedMessageScroll.wrapContent.gameObject, "Item" + i).AddComponent<SelectedNotificationDisplay>(), 1);
+                {
+                    var item = Child(notifications.messageScroller.selectedMessageScroll.wrapContent.gameObject, "Item" + i).AddComponent<SelectedNotificationDisplay>();
+                    Engine.FillSerializedFields(item, 1);
+                    item.likeSprite.spriteName = "likeOutline";
+                    item.dislikeSprite.spriteName = "dislikeOutline";
+                }
                 notifications.notificationGroupMetaInfos = new[] { "Comments", "CyneRa", "Replies" }.Select(g => new NotificationGroupMetaInfo { name = g, labelKey = "" }).ToArray();
             }
             // A button popup's entries are copies of its button prefab: an NGUI button with an icon, an inner sprite and a label.

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// A comment row under a design: the comment it shows (commentData) and its author's picture.
+/// A comment row under a design: the comment it shows (commentData), its author's picture, and the delete and edit
+/// buttons of the user's own comments.
 /// </summary>
 public class Comment : MonoBehaviour
 {
@@ -55,4 +56,6 @@ public class Comment : MonoBehaviour
     public CommentData commentData;
     public UITexture userPicture;
     public GameObject heroPicLoadingIndicator;
+    public UIButton deleteButton;
+    public UIButton editButton;
 }

@@ -204,6 +204,10 @@ public class CommentList : MonoBehaviour
             row = go.AddComponent<Comment>();
         }
         row.commentData = data;
+        // Only the user's own comments may be deleted or edited.
+        bool own = data.userId == SocialManager.Instance.m_nUserID;
+        if (row.deleteButton != null) row.deleteButton.gameObject.SetActive(own);
+        if (row.editButton != null) row.editButton.gameObject.SetActive(own);
         return row;
     }
 }

@@ -1,6 +1,6 @@
 // Plain stand-in of the game's server, continued: abuse reports, the user's language, group notifications
-// (made from what others did to the user's designs), TODO task progress and hero slot meshes,
-// answered from what was sent before.
+// (made from what others did to the user's designs), TODO task progress, hero slot meshes, and comments deleted, edited
+// and rated, answered from what was sent before.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,13 +19,18 @@ namespace GameServer
 
         // Reports may come from a user who is logged out; the other methods need a session.
         static readonly HashSet<string> MoreMethods = new HashSet<string> { "ReportAbuse", "SetLanguage", "CheckGroupNotifications",
-            "GetGroupNotifications", "GetSelectedGroupNotificationInfo", "IncrementTODOTask", "CompleteTODOTask", "RefreshTODOTasks", "SyncUserTODOTask", "GetHeroSlotMeshes" };
+            "GetGroupNotifications", "GetSelectedGroupNotificationInfo", "IncrementTODOTask", "CompleteTODOTask", "RefreshTODOTasks", "SyncUserTODOTask", "GetHeroSlotMeshes",
+            "DeleteComment", "UpdateComment", "RateComment" };
 
         /// <summary>Abuse reports received, oldest first: the form fields as sent.</summary>
         public readonly List<Dictionary<string, string>> Reports = new List<Dictionary<string, string>>();
         readonly Dictionary<int, string> languages = new Dictionary<int, string>();
         readonly List<TODOTask> todoTasks = new List<TODOTask>();
         readonly Dictionary<string, UserTODOTask> userTODOTasks = new Dictionary<string, UserTODOTask>();
+        // Each user's rate of a comment (1 like, -1 dislike, 0 none), by comment id, then user id.
+        readonly Dictionary<string, Dictionary<int, int>> commentRates = new Dictionary<string, Dictionary<int, int>>();
+        // The last comment id given: a deleted comment's id is not given again.
+        int lastCommentId;
 
         /// <summary>
         /// A TODO task that the server assigns to every user, as the server's own task list holds it (no game
@@ -51,6 +56,9 @@ namespace GameServer
                 case "CompleteTODOTask": return CompleteTODOTask(user, f);
                 case "RefreshTODOTasks": return RefreshTODOTasks(user);
                 case "SyncUserTODOTask": return SyncUserTODOTask(user, f);
+                case "DeleteComment": return DeleteComment(user, f);
+                case "UpdateComment": return UpdateComment(user, f);
+                case "RateComment": return RateComment(user, f);
                 default: return HeroSlotMeshes(f);
             }
         }
@@ -114,10 +122,62 @@ namespace GameServer
                     .OrderBy(c => int.Parse(Get(c, "parent_id", "0") == "0" ? c["CommentUID"] : c["parent_id"])).ThenBy(c => int.Parse(c["CommentUID"])))
                     .Skip(offset).Take(limit).Select(c => new Dictionary<string, object> { { "id", c["CommentUID"] }, { "user_id", c["UserUID"] },
                         { "username", c["UserName"] }, { "picture_url", c["PictureUrl"] }, { "text", c["Text"] }, { "parent_id", Get(c, "parent_id", "0") },
-                        { "rate", c["MyRate"] }, { "created_at", c["Date"] } }).ToArray()
+                        { "rate", RateOf(c, user) }, { "created_at", c["Date"] } }).ToArray()
                 : new Dictionary<string, object>[0];
             return rows.Length == 0 ? Reply(0, "groupType", type, "targetId", target, "startIdx", offset.ToString())
                 : Reply(1, "groupType", type, "targetId", target, "startIdx", offset.ToString(), "info", rows);
+        }
+
+        // A comment of the user's own, by its id (and its design, where one is sent); null for another's or an unknown one.
+        Dictionary<string, string> OwnComment(User user, string id, string design = null)
+        {
+            return comments.FirstOrDefault(c => c["CommentUID"] == id && c["UserUID"] == user.id.ToString() && (design == null || c["DesignUID"] == design));
+        }
+
+        // Its author takes a comment off its design (its replies stay); the design's count follows.
+        Dictionary<string, object> DeleteComment(User user, Dictionary<string, string> f)
+        {
+            string id = Get(f, "comment_id"), design = Get(f, "design_uid");
+            var c = OwnComment(user, id, design);
+            if (c == null) return Reply(0, "comment_id", id, "msg", "Comment not found");
+            comments.Remove(c);
+            Dictionary<string, string> d;
+            if (designs.TryGetValue(design, out d)) d["Comments"] = comments.Count(x => x["DesignUID"] == design).ToString();
+            return Reply(1, "design_uid", design, "comment_id", id);
+        }
+
+        // Its author changes a comment's text.
+        Dictionary<string, object> UpdateComment(User user, Dictionary<string, string> f)
+        {
+            string id = Get(f, "comment_id");
+            var c = OwnComment(user, id);
+            if (c == null) return Reply(0, "comment_id", id, "msg", "Comment not found");
+            c["Text"] = Get(f, "updated_text");
+            return Reply(1, "comment_id", id, "updated_text", c["Text"], "design_id", c["DesignUID"]);
+        }
+
+        // A user's rate of a comment on a design (the message centre sends its group's target, "design" or "design:comment"); the
+        // comment's likes and dislikes count the rates.
+        Dictionary<string, object> RateComment(User user, Dictionary<string, string> f)
+        {
+            string id = Get(f, "CommentUID"), design = Get(f, "DesignUID");
+            var c = comments.FirstOrDefault(x => x["CommentUID"] == id && x["DesignUID"] == design.Split(':')[0]);
+            int rate;
+            if (c == null || !int.TryParse(Get(f, "MyRate"), out rate) || rate < -1 || rate > 1) return Fail("Comment not found");
+            Dictionary<int, int> rates;
+            if (!commentRates.TryGetValue(id, out rates)) commentRates[id] = rates = new Dictionary<int, int>();
+            rates[user.id] = rate;
+            c["Likes"] = rates.Values.Count(r => r == 1).ToString();
+            c["Dislikes"] = rates.Values.Count(r => r == -1).ToString();
+            return Reply(1, "DesignUID", design, "CommentUID", id);
+        }
+
+        // The asking user's rate of a comment, as the comment lists give it.
+        string RateOf(Dictionary<string, string> c, User user)
+        {
+            Dictionary<int, int> rates;
+            int rate;
+            return user != null && commentRates.TryGetValue(c["CommentUID"], out rates) && rates.TryGetValue(user.id, out rate) ? rate.ToString() : "0";
         }
 
         UserTODOTask Progress(User user, int taskId)

@@ -100,7 +100,7 @@ namespace GameServer
                 case "GetMissingMeshes": return MeshRows(Get(f, "MeshIDs"));
                 case "GetMeshInfoForVoxelCategory": return VoxelCategory(user, Get(f, "category"));
                 case "AddComment": return AddComment(user, f);
-                case "GetComments": return Comments(Get(f, "DesignUID"));
+                case "GetComments": return Comments(Get(f, "DesignUID"), user);
                 case "AwardPoints": return AwardPoints(user, f);
                 case "AddUserChallenge": return AddUserChallenge(user, f);
                 case "UpdateUserChallenge": return UpdateUserChallenge(user, f);
@@ -320,19 +320,20 @@ namespace GameServer
             var design = Get(f, "DesignUID");
             Dictionary<string, string> d;
             if (!designs.TryGetValue(design, out d)) return Fail("Design not found");
-            var c = new Dictionary<string, string> { { "CommentUID", (comments.Count + 1).ToString() }, { "DesignUID", design }, { "UserUID", user.id.ToString() },
+            var c = new Dictionary<string, string> { { "CommentUID", (++lastCommentId).ToString() }, { "DesignUID", design }, { "UserUID", user.id.ToString() },
                 { "UserName", user.name }, { "PictureUrl", "" }, { "Text", Get(f, "Text") }, { "Date", Now }, { "Likes", "0" }, { "Dislikes", "0" }, { "MyRate", "0" } };
             if (f.ContainsKey("parent_id") || f.ContainsKey("replyToId")) c["parent_id"] = Get(f, "parent_id", Get(f, "replyToId"));
             comments.Add(c);
             d["Comments"] = comments.Count(x => x["DesignUID"] == design).ToString();
-            var reply = Comments(design);
+            var reply = Comments(design, user);
             reply["addedID"] = c["CommentUID"];
             return reply;
         }
 
-        Dictionary<string, object> Comments(string design)
+        // A design's comments, each with the asking user's rate.
+        Dictionary<string, object> Comments(string design, User user)
         {
-            var rows = comments.Where(c => c["DesignUID"] == design).Select(c => c.ToDictionary(p => p.Key, p => (object)p.Value)).ToArray();
+            var rows = comments.Where(c => c["DesignUID"] == design).Select(c => c.ToDictionary(p => p.Key, p => p.Key == "MyRate" ? RateOf(c, user) : (object)p.Value)).ToArray();
             return rows.Length == 0 ? Reply(0, "DesignUID", design) : Reply(1, "DesignUID", design, "comments", rows);
         }
 

@@ -128,16 +128,28 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 var ann = ShareDesigns(server);
-                // B opens A's older design from the gallery and comments on it twice.
+                // B opens A's older design from the gallery and comments on it three times.
                 StartAs(server, "Ben");
                 OpenGallery(ann[1], ann[0])[1].gameObject.SendMessage("OnClick");
                 // Each is sent before the next is typed, as a user waits for it (two requests at once may reach the server either way round).
-                foreach (var (text, sent) in new[] { ("Lovely", 1), ("Great fins", 2) })
+                var page = SelectedGalleryItem.Instance;
+                foreach (var (text, sent) in new[] { ("Lovely", 1), ("Great fins", 2), ("Oops", 3) })
                 {
-                    SelectedGalleryItem.Instance.commentInput.value = text;
-                    SelectedGalleryItem.Instance.SubmitComment(null);
-                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AddComment") == sent));
+                    page.commentInput.value = text;
+                    page.SubmitComment(null);
+                    Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AddComment") == sent && page.commentList.commentList.All(c => c.commentData.id > 0)));
                 }
+                // From his own rows he edits one (its edit button, then the text sent) and deletes another (its delete button, the confirm's yes).
+                Func<string, Comment> rowOf = text => page.commentList.commentList.Single(c => c.commentData.text == text);
+                Assert.True(rowOf("Oops").editButton.gameObject.activeSelf && rowOf("Oops").deleteButton.gameObject.activeSelf);
+                rowOf("Great fins").editButton.OnClick();
+                page.commentInput.value = "Great wings";
+                page.SubmitComment(null);
+                rowOf("Oops").deleteButton.OnClick();
+                page.deleteCommentConfirmPanel.transform.Find("Button (Yes)").GetComponent<UIButton>().OnClick();
+                Assert.False(page.deleteCommentConfirmPanel.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("UpdateComment") && server.Gateway.Received.Contains("DeleteComment")));
+                Assert.Equal(new[] { "Great wings", "Lovely" }, page.commentList.commentList.Select(c => c.commentData.text).OrderBy(t => t));
 
                 var sm = StartAs(server, "Ann");
                 var nm = NotificationsManager.Instance;
@@ -160,7 +172,10 @@ namespace Program.Tests
                 // The opened group lists B's comments, a row each.
                 var items = nm.messageScroller.selectedMessageScroll.wrapContent.GetComponentsInChildren<SelectedNotificationDisplay>(true);
                 Assert.True(AccountsTests.RunUntil(() => items.Count(r => r.gameObject.activeSelf) == 2));
-                Assert.Equal(new[] { "Lovely", "Great fins" }, items.Where(r => r.gameObject.activeSelf).Select(r => r.textLabel.text.Split('\n').Last()));
+                Assert.Equal(new[] { "Lovely", "Great wings" }, items.Where(r => r.gameObject.activeSelf).Select(r => r.textLabel.text.Split('\n').Last()));
+                // She likes his second comment.
+                items.Where(r => r.gameObject.activeSelf).Last().LikeOrClearLike();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("RateComment")));
                 // She replies to B's first comment from its row: the reply button opens the popup, which sends the text typed; the
                 // server keeps it under that comment, so the group, fetched again once the reply is confirmed, lists it after its root.
                 var fetched = server.Gateway.Received.Count(m => m == "GetSelectedGroupNotificationInfo");
@@ -169,7 +184,9 @@ namespace Program.Tests
                 reply.textInput.value = "Thank you, Ben";
                 reply.OnLeftButtonClicked();
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "GetSelectedGroupNotificationInfo") > fetched && items.Count(r => r.gameObject.activeSelf) == 3));
-                Assert.Equal(new[] { "Lovely", "Thank you, Ben", "Great fins" }, items.Where(r => r.gameObject.activeSelf).Select(r => r.textLabel.text.Split('\n').Last()));
+                Assert.Equal(new[] { "Lovely", "Thank you, Ben", "Great wings" }, items.Where(r => r.gameObject.activeSelf).Select(r => r.textLabel.text.Split('\n').Last()));
+                // The group fetched again still shows her like.
+                Assert.Equal("likeSolid", items.Where(r => r.gameObject.activeSelf).Last().likeSprite.spriteName);
                 SocialManager.Instance.CheckGroupNotifications(nm.gameObject);
                 Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 0));
 
@@ -180,6 +197,14 @@ namespace Program.Tests
                 var tile = dm.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>());
                 Assert.True(AccountsTests.RunUntil(() => tile.Any(t => t.designInfo != null && t.designInfo.globalUID == ann[0].globalUID)));
                 tile.First(t => t.designInfo != null && t.designInfo.globalUID == ann[0].globalUID).gameObject.SendMessage("OnClick");
+                // Its page lists B's comments as he left them, and her reply: his deleted one is gone from the list and from the count
+                // that her login brought (his two, before her reply); the one she liked comes first, with her like; only her own row
+                // offers its delete.
+                page = SelectedGalleryItem.Instance;
+                Assert.True(AccountsTests.RunUntil(() => page.commentList.commentList.Count == 3));
+                Assert.Equal(new[] { "Great wings", "Lovely", "Thank you, Ben" }, page.commentList.commentList.Select(c => c.commentData.text));
+                Assert.Equal((2, 1, (short)1), (dm.selectedDesign.comments, page.commentList.commentList[0].commentData.likes, page.commentList.commentList[0].commentData.myRate));
+                Assert.Equal(new[] { false, false, true }, page.commentList.commentList.Select(c => c.deleteButton.gameObject.activeSelf));
                 SelectedGalleryItem.Instance.EditDesignDetails();
                 var details = UnityEngine.Object.FindObjectOfType<EditDetailsUI>();
                 Assert.True(details.privacyToggle.value);
