@@ -240,6 +240,9 @@ namespace Player
             ["PopupManager.editDetailsPrefab"] = new[] { "EditDetailsUI" },
             ["EditDetailsUI.titleInput"] = new[] { "SL_NGUIInput" },
             ["EditDetailsUI.descriptionInput"] = new[] { "SL_NGUIInput" },
+            // The share panels' user button (a prefab): the user's name, the button that shares, the mark of a user shared with.
+            ["ChallengeBrowser.shareChallengeUserButtonPrefab"] = new[] { "AtUserButton" },
+            ["GameBrowser.shareGameUserButtonPrefab"] = new[] { "AtUserButton" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>
@@ -306,7 +309,8 @@ namespace Player
         /// <summary>Fields (Class.field) that name a prefab: no scene object, it runs nothing until copied.</summary>
         public static readonly string[] PrefabFields = { "Controller.man", "Controller.girl", "Controller.troll", "DesignManager.uniflowGallery",
             "PrinterManager.printerButton", "PopupManager.editDetailsPrefab", "ShapeManager.rotationHandlePrefab",
-            "PopulateAssets.modelInModelPanelPrefab" };
+            "PopulateAssets.modelInModelPanelPrefab",
+            "ChallengeBrowser.shareChallengeUserButtonPrefab", "GameBrowser.shareGameUserButtonPrefab" };
 
         /// <summary>Serialized fields (Class.field) that the scene leaves empty: runtime state that the game sets itself.</summary>
         public static readonly string[] LeftEmpty = { "DesignManager.selectedGalleryItem", "HeroEditor.selectedPartButton", "Controller.umaData",

@@ -1,6 +1,7 @@
 // Plain stand-in of the game's server, continued: the server's own challenges (the training lab's, the daily
 // ones and the curriculum path) with their quizzes, its own TODO and onboarding tasks, and each user's progress
-// on them (challenge results, also those kept offline and synced later, ratings, quiz answers, onboarding step, videos watched), answered from what was sent before.
+// on them (challenge results, also those kept offline and synced later, ratings, quiz answers, onboarding step, videos watched),
+// the challenges and games that users share with the users whom they follow, and each user's waiting missions, answered from what was sent before.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +19,8 @@ namespace GameServer
 
         static readonly HashSet<string> ChallengeMethods = new HashSet<string> { "GetUserChallengeInfo", "GetPathChallenges",
             "RateChallenge", "SearchCustomChallenges", "GetCustomChallenge", "GetAdvancedChallengeTags", "GetQuizData", "SubmitQuizAnswer",
-            "UserPlayedVideo", "SetOnboardingStep", "GetOnboardingTasks", "CompleteOnboardingTasks", "SyncUserChallenge" };
+            "UserPlayedVideo", "SetOnboardingStep", "GetOnboardingTasks", "CompleteOnboardingTasks", "SyncUserChallenge",
+            "GetFavouriteUsers", "SendChallengeToUser", "UpdateWaitingMissions" };
 
         // The server's challenges by the map location (ChallengeManager.ChallengeLocation) that lists them; the
         // training lab's are bundled with the game too (Resources/challenges), the curriculum path's are sent.
@@ -46,6 +48,10 @@ namespace GameServer
         readonly HashSet<string> quizAnswered = new HashSet<string>(), videosPlayed = new HashSet<string>(), onboardingDone = new HashSet<string>();
         readonly Dictionary<int, string> onboardingSteps = new Dictionary<int, string>();
         int onboardingFromUser, onboardingCharacterId, onboardingPracticeChallengeId;
+        // Challenges and games shared with a user: id (from 900000), challenge_id, type (of the notifications), title, from_id, from_name, to_id, date.
+        readonly List<Dictionary<string, string>> shares = new List<Dictionary<string, string>>();
+        // user id -> the waiting missions (challenge ids joined with commas) as the game last sent them.
+        readonly Dictionary<int, string> waitingMissions = new Dictionary<int, string>();
 
         /// <summary>
         /// The server's onboarding (off until set, as the login's Onboarding block names its guide and practice challenge):
@@ -87,6 +93,9 @@ namespace GameServer
                     return Reply(1, "challengeId", Get(f, "challengeId"), "designUid", Get(f, "designUid"));
                 case "UserPlayedVideo": videosPlayed.Add(user.id + ":" + Get(f, "videoType") + ":" + Get(f, "videoID")); return Reply(1);
                 case "SetOnboardingStep": onboardingSteps[user.id] = Get(f, "step"); return Reply(1);
+                case "GetFavouriteUsers": return FavouriteUsers(user, f);
+                case "SendChallengeToUser": return SendChallengeToUser(user, f);
+                case "UpdateWaitingMissions": waitingMissions[user.id] = Get(f, "waiting_missions"); return Reply(1);
                 case "GetOnboardingTasks":
                     return Reply(1, "tasks", todoTasks.Where(t => t.onboarding).Select(t => new Dictionary<string, object> { { "id", t.id.ToString() }, { "title", t.title },
                         { "objective", t.objective }, { "points", t.points.ToString() }, { "onboarding", "t" }, { "i_value", null }, { "s_value", null },
@@ -233,6 +242,66 @@ namespace GameServer
             if (a == null) return Fail("Answer not found");
             if (a.correct) quizAnswered.Add(user.id + ":" + a.question);
             return Reply(1, "reply", a.reply, "is_correct", a.correct ? "t" : "f");
+        }
+
+        // The users whom the user follows (FollowUser), as many as asked.
+        Dictionary<string, object> FavouriteUsers(User user, Dictionary<string, string> f)
+        {
+            int limit; if (!int.TryParse(Get(f, "limit"), out limit) || limit <= 0) limit = int.MaxValue;
+            var rows = users.Where(u => Of(follows, user).Contains(u.id.ToString())).Take(limit)
+                .Select(u => new Dictionary<string, object> { { "id", u.id.ToString() }, { "username", u.name }, { "picture_url", "" } }).ToArray();
+            return rows.Length == 0 ? Reply(0, "msg", "No users followed") : Reply(1, "users", rows);
+        }
+
+        // A challenge made by a user, shared with a user named by id or by name: the recipient finds it in the message centre and as
+        // a banner; a game (the game browser's maze or game kit game) as a game share.
+        Dictionary<string, object> SendChallengeToUser(User user, Dictionary<string, string> f)
+        {
+            var to = f.ContainsKey("recipientId") ? users.FirstOrDefault(u => u.id.ToString() == Get(f, "recipientId"))
+                : users.FirstOrDefault(u => string.Equals(u.name, Get(f, "recipientName"), StringComparison.OrdinalIgnoreCase));
+            if (to == null) return Fail("User not found");
+            var c = challenges.FirstOrDefault(x => x["id"] == Get(f, "challengeId"));
+            if (c == null) return Fail("Challenge not found");
+            shares.Add(new Dictionary<string, string> { { "id", (900000 + shares.Count).ToString() }, { "challenge_id", c["id"] },
+                { "type", c["challenge_type"] == "3" || c["challenge_type"] == "11" ? "game_share" : "challenge_share" }, { "title", c["title"] },
+                { "from_id", user.id.ToString() }, { "from_name", user.name }, { "to_id", to.id.ToString() }, { "date", Now } });
+            return Reply(1, "challengeId", c["id"]);
+        }
+
+        IEnumerable<Dictionary<string, string>> SharesTo(User user) { return shares.Where(s => s["to_id"] == user.id.ToString()); }
+
+        // One message centre group a challenge shared with the user, named after its newest sharer; its id is the newest share's.
+        IEnumerable<Dictionary<string, object>> ShareGroups(User user)
+        {
+            return SharesTo(user).GroupBy(s => s["challenge_id"]).Select(g => g.Last()).Select(s => new Dictionary<string, object> { { "id", s["id"] },
+                { "type_of", s["type"] }, { "group_num", "0" }, { "target_id", s["challenge_id"] }, { "param1", s["from_name"] }, { "param2", s["title"] },
+                { "count", SharesTo(user).Count(x => x["challenge_id"] == s["challenge_id"]).ToString() }, { "points", null }, { "tokens", null },
+                { "read", Of(readNotifications, user).Contains(s["id"]) ? "t" : "f" }, { "updated_at", s["date"] } });
+        }
+
+        // A share group's items: each share of the challenge with the user, in the order sent.
+        Dictionary<string, object> ShareGroupInfo(User user, string type, string target, int offset, int limit)
+        {
+            var rows = SharesTo(user).Where(s => s["type"] == type && s["challenge_id"] == target).Skip(offset).Take(limit).Select(s => new Dictionary<string, object> {
+                { "id", s["id"] }, { "user_id", s["from_id"] }, { "username", s["from_name"] }, { "picture_url", "" }, { "challenge_name", s["title"] },
+                { "created_at", s["date"] } }).ToArray();
+            return rows.Length == 0 ? Reply(0, "groupType", type, "targetId", target, "startIdx", offset.ToString())
+                : Reply(1, "groupType", type, "targetId", target, "startIdx", offset.ToString(), "info", rows);
+        }
+
+        // A banner for each share with the user, until closed: its message is the challenge's id (the game's target), its argument the title.
+        IEnumerable<Dictionary<string, object>> ShareNotifications(User user)
+        {
+            return SharesTo(user).Where(s => !Of(closedInApp, user).Contains(s["id"])).Select(s => new Dictionary<string, object> { { "id", s["id"] },
+                { "type_of", s["type"] }, { "image_url", "" }, { "text", "<arg> shared <arg2> with you" }, { "text_argument", s["from_name"] }, { "design_uid", "" },
+                { "message", s["challenge_id"] }, { "message_argument", s["title"] }, { "message_argument_2", "" }, { "tokens", "0" }, { "is_localized", "f" } });
+        }
+
+        // The login's waiting missions, as the game last sent them (none left out: the game reads an empty one as a bad number).
+        void AddWaitingMissions(User user, Dictionary<string, object> reply)
+        {
+            string waiting;
+            if (waitingMissions.TryGetValue(user.id, out waiting) && waiting != "") reply["waiting_missions"] = waiting;
         }
     }
 }

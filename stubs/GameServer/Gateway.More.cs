@@ -78,6 +78,7 @@ namespace GameServer
                     comments.Count(x => x["DesignUID"] == c["DesignUID"] && x["UserUID"] != owner)))
                 .Concat(RepliesTo(user).GroupBy(r => r["DesignUID"] + ":" + r["parent_id"]).Select(g => group(g.Last(), "comment_reply", g.Key, g.Last()["UserName"],
                     Get(designs[g.Last()["DesignUID"]], "DisplayName"), g.Count())))
+                .Concat(ShareGroups(user)) // and one a challenge or game shared with the user
                 .OrderByDescending(n => int.Parse((string)n["id"])).ToList();
         }
 
@@ -107,6 +108,7 @@ namespace GameServer
             string type = Get(f, "groupType"), target = Get(f, "targetId");
             int offset; int.TryParse(Get(f, "offset", "0"), out offset);
             int limit; if (!int.TryParse(Get(f, "limit"), out limit) || limit <= 0) limit = int.MaxValue;
+            if (type == "challenge_share" || type == "game_share") return ShareGroupInfo(user, type, target, offset, limit);
             var replied = target.Split(':');
             var rows = GroupNotifications(user).Any(n => (string)n["type_of"] == type && (string)n["target_id"] == target)
                 ? (type == "comment_reply" ? comments.Where(c => c["DesignUID"] == replied[0] && (c["CommentUID"] == replied[1] || Get(c, "parent_id") == replied[1]))

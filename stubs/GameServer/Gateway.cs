@@ -172,6 +172,7 @@ namespace GameServer
             AddOwnTODOTasks();
             AddLoginTasks(user, reply);
             AddCompletions(user, reply);
+            AddWaitingMissions(user, reply);
             return AccountSettings(user, WithLoginExtras(user, reply));
         }
 

@@ -129,5 +129,65 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Any(d => d != null && d.globalUID == quick.globalUID)));
             }
         }
+
+        [Fact]
+        public void AChallengeSharedWithAFollowedUserReachesHimInTheMessageCentreAndWaitsWithTheMissionMaker()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // B, a new user, makes a design and shares it; the server credits him the points that open his world.
+                GamesTests.NewUserWithHero(server, "Beatrix");
+                string beaMachine = Application.dataRoot, design = GalleryTests.DetailDesigns(server, ("Boat", true, 0))[0].globalUID;
+                server.Gateway.CreditPoints("Beatrix", 200);
+                // A, a new user, finds it in the gallery and follows its author from his popup.
+                GamesTests.NewUserWithHero(server, "Abel");
+                HomeMenu.Instance.galleryTab.OnClick();
+                GalleryTests.ClickTile(design);
+                SelectedGalleryItem.Instance.authorPicture.gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => UserPopup.Instance != null && UserPopup.Instance.followersLabel.text == "0"));
+                UserPopup.Instance.transform.Find("Button (Follow)").gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("FollowUser")));
+                UserPopup.Instance.ClosePopup();
+
+                // A makes a challenge in the challenge gallery: its share panel lists B, whose button shares it with him.
+                HomeMenu.Instance.OpenTab(HomeMenu.Instance.challengeTab);
+                IsoWorld.Instance.LaunchRocket();
+                ChallengeBrowser browser = ChallengeBrowser.Instance;
+                Assert.True(AccountsTests.RunUntil(() => browser.browserPanel.activeSelf));
+                MakeChallenge(server, "Bridge for Beatrix", "Build a bridge", Vector3.zero);
+                Assert.True(AccountsTests.RunUntil(() => browser.shareChallengePanel.activeSelf && !browser.shareChallengeLoading.activeSelf
+                    && browser.missionScroller._searched.Count == 1));
+                int id = ((Challenge)browser.missionScroller._searched[0]).id;
+                AtUserButton bea = browser.shareChallengeUserGrid.GetComponentsInChildren<AtUserButton>(true).Single();
+                Assert.Equal("@Beatrix", bea.label.text);
+                bea.button.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("SendChallengeToUser")));
+                Assert.True(bea.done.activeSelf);
+
+                // B's next start: the share's banner, which he closes, and the mission waiting with the mission maker.
+                Application.dataRoot = beaMachine;
+                AccountsTests.StartAgain(server);
+                NotificationsManager nm = NotificationsManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf && server.Gateway.Received.Contains("UpdateWaitingMissions")));
+                Assert.Equal(("challenge_share", id), (nm.currentlyDisplayedInAppNotification.type, nm.currentlyDisplayedInAppNotification.targetId));
+                Assert.Equal(new[] { id }, SocialManager.Instance.waitingMissions);
+                nm.CloseNotificationButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("CloseInAppNotification")));
+                // The message centre lists the share: the challenge, A and its title.
+                UserSettings.Instance.OnShowMessagesClicked();
+                Assert.True(AccountsTests.RunUntil(() => nm.messageScroller._selectedGroupNotification != null));
+                GroupNotification share = nm.messageScroller._selectedGroupNotification;
+                Assert.Equal(("challenge_share", id.ToString(), "Abel", "Bridge for Beatrix"), (share.groupType, share.targetId, share.param1, share.param2));
+                // Opened, it lists A's share, with the button that goes to the challenge.
+                var items = nm.messageScroller.selectedMessageScroll.wrapContent.GetComponentsInChildren<SelectedNotificationDisplay>(true);
+                Assert.True(AccountsTests.RunUntil(() => items.Count(r => r.gameObject.activeSelf) == 1));
+                Assert.True(items.Single(r => r.gameObject.activeSelf).goButton.activeSelf);
+
+                // Started again, his login brings the waiting mission back (the banner closed), and the mission maker waves.
+                AccountsTests.StartAgain(server);
+                Assert.Equal(new[] { id }, SocialManager.Instance.waitingMissions);
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.missionMakerCharacter._anim.GetCurrentAnimatorClipInfo(0).Any(c => c.clip.name.StartsWith("urgent"))));
+            }
+        }
     }
 }

@@ -49,7 +49,7 @@ namespace Program.Tests
 
         /// <summary>The logged-in user's designs, each made in the editor (a cube), then named in its page's details (title,
         /// price, shared) from the my designs tab, which lists them alone (beside the user's looks).</summary>
-        static DesignInfo[] DetailDesigns(GameServer.Server server, params (string, bool, int)[] made)
+        internal static DesignInfo[] DetailDesigns(GameServer.Server server, params (string, bool, int)[] made)
         {
             var designs = MakeDesigns(made.Length);
             int shared = server.Gateway.Received.Count(m => m == "ShareDesign");
