@@ -920,6 +920,8 @@ namespace Player
             {
                 Button(page.authorPicture.gameObject, EventManager.enuClickType.ShowUserPopup).objectToUse = PopupManager.Instance.userPopup;
                 Button(Child(page.moreButtonPopout.gameObject, "Button (ReportDesign)"), EventManager.enuClickType.ShowTextInputPopup);
+                // Its delete button asks, then deletes the user's own design (DesignManager.DeleteDesignByUserRequest).
+                Button(page.deleteButton, EventManager.enuClickType.DeleteDesign);
             }
             // The page's customise button, named as a design load's receiver is checked (DesignManager.RetryLoadingDesign).
             if (page != null) page.customiseButtonSmall.name = "Button (Customise)";

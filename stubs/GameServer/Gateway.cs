@@ -28,7 +28,7 @@ namespace GameServer
         readonly Random random = new Random();
         static readonly HashSet<string> SessionMethods = new HashSet<string> { "LogoutUser", "SaveDesign", "GetOwnedDesigns", "GetDesignData",
             "PreviewDesign", "GetMatchingLevels", "AddMesh", "GetMeshData", "GetMissingMeshes", "AddComment", "GetComments", "AwardPoints",
-            "AddUserChallenge", "UpdateUserChallenge", "GetUserChallenges", "GetMeshInfoForVoxelCategory" };
+            "AddUserChallenge", "UpdateUserChallenge", "GetUserChallenges", "GetMeshInfoForVoxelCategory", "DeleteLevel" };
 
         /// <summary>Where downloads (mesh data) are served: the server's own root.</summary>
         public string AssetRoot { get; set; } = "";
@@ -92,6 +92,7 @@ namespace GameServer
                 case "LogoutUser": user.session = ""; return Reply(1);
                 case "SaveDesign": return SaveDesign(user, f);
                 case "GetOwnedDesigns": return OwnedDesigns(user);
+                case "DeleteLevel": return DeleteLevel(user, Get(f, "LevelUID"));
                 case "GetDesignData": return DesignData(f, true);
                 case "PreviewDesign": return DesignData(f, false);
                 case "GetMatchingLevels": return MatchingLevels(user, f);
@@ -221,6 +222,15 @@ namespace GameServer
         {
             var rows = designs.Values.Where(d => d["OwnerUID"] == user.id.ToString()).Select(Row).ToArray();
             return rows.Length == 0 ? Reply(0, "no_designs", 1) : Reply(1, "designs", rows);
+        }
+
+        // An owner's design leaves the server, and with it every list and search; one the server never had is gone already.
+        Dictionary<string, object> DeleteLevel(User user, string uid)
+        {
+            Dictionary<string, string> d;
+            if (designs.TryGetValue(uid, out d) && d["OwnerUID"] != user.id.ToString()) return Fail("Design belongs to another user");
+            designs.Remove(uid);
+            return Reply(1, "LevelUID", uid);
         }
 
         Dictionary<string, object> DesignData(Dictionary<string, string> f, bool full)

@@ -373,6 +373,39 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void DesignDeletedFromItsPageLeavesTheGalleryTheSearchesAndMyDesignsOnAnotherMachine()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // A shares two designs, then deletes one from its page in my designs: the delete button, then the popup's yes.
+                GamesTests.NewUserWithHero(server, "Demolisher", "secret");
+                Known.Add(server.Address + "Demolisher");
+                var made = DetailDesigns(server, ("Doomed tower", true, 0), ("Kept tower", true, 0));
+                ClickTile(made[0].globalUID);
+                SelectedGalleryItem.Instance.deleteButton.SendMessage("OnClick");
+                PopupManager.Instance.CurrentPopup.buttonLeft.gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("DeleteLevel") && !DesignManager.Instance.ownedDesigns.ContainsKey(made[0].globalUID)));
+
+                // B's gallery lists the kept one alone; a search for the deleted one finds none.
+                GamesTests.NewUserWithHero(server);
+                OpenGallery(made[1]);
+                int asked = server.Gateway.Received.Count(m => m == "GetMatchingLevels");
+                Search.Instance.searchInput.value = "doomed";
+                Search.Instance.SearchButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "GetMatchingLevels") > asked && !Search.Instance.isSearchRequestRunning));
+                for (int i = 0; i < 10; i++) Engine.Step();
+                Assert.DoesNotContain(DesignManager.Instance.searchedDesigns, d => d != null);
+
+                // A on another machine: my designs lists the kept one alone.
+                StartAs(server, "Demolisher");
+                Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+                HomeMenu.Instance.myDesignsTab.OnClick();
+                Assert.Equal(new[] { made[1].globalUID }, Listed(1).Select(d => d.globalUID));
+                Assert.False(DesignManager.Instance.ownedDesigns.ContainsKey(made[0].globalUID));
+            }
+        }
+
+        [Fact]
         public void SharedDesignsOfAnotherUserAreFoundSortedOpenedCommentedLikedAndReported()
         {
             using (var server = new GameServer.Server().Start())
