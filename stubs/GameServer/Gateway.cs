@@ -254,7 +254,8 @@ namespace GameServer
             // An author search (an author's name pressed) names the author.
             var author = Get(f, "OwnerUID");
             // A challenge's designs ("_challenge" and its id) are those saved for it (the save's ChallengeID), or tagged with it.
-            var rows = Sorted(designs.Values.Where(d => (mine ? d["OwnerUID"] == user.id.ToString() : Get(d, "IsShared") == "True" || InCompetition(d, f))
+            // Read-only designs (a look's copies of its parts) are kept out, as the game keeps them out of what a user browses.
+            var rows = Sorted(designs.Values.Where(d => Get(d, "readOnly") != "True" && (mine ? d["OwnerUID"] == user.id.ToString() : Get(d, "IsShared") == "True" || InCompetition(d, f))
                     && (author == "" || d["OwnerUID"] == author) && OfType(d, f) && (InCompetition(d, f) || words.Split(' ').All(w => w == "_challenge" + Get(d, "ChallengeID", "0") && w != "_challenge0" || (Get(d, "DisplayName") + " " + Get(d, "Tags")).ToLowerInvariant().Contains(w)))), Get(f, "OrderBy")).Select(Row).ToArray();
             int offset; int.TryParse(Get(f, "Offset", "0"), out offset);
             int limit; if (!int.TryParse(Get(f, "Limit"), out limit) || limit <= 0) limit = rows.Length;

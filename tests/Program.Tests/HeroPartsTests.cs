@@ -218,11 +218,12 @@ namespace Program.Tests
                 DesignInfo look = DesignManager.Instance.GetDesign(SaveLook(editor, "Cone look").designUid);
                 Assert.True(AccountsTests.RunUntil(() => hair.isSynced && look.isSynced));
 
-                // B's hair tab, then the part panel's shop button: the hero gallery lists A's hair.
+                // B's hair tab, then the part panel's shop button: the hero gallery lists A's hair alone (not the look's read-only copy).
                 GamesTests.NewUserWithHero(server, "HairBuyer");
                 editor = OpenHeroFromTheProfile();
                 editor.SlotSelected("Hair");
                 EventDelegate.Execute(editor.partPanel.transform.Find("shopButton").GetComponent<UIButton>().onClick);
+                Assert.Equal(new[] { hair.globalUID }, GalleryTests.Listed(1).Select(d => d.globalUID));
                 GalleryTests.ClickTile(hair.globalUID);
                 Assert.Equal(DesignManager.GalleryType.Hero, DesignManager.Instance.galleryType);
 
