@@ -928,6 +928,8 @@ namespace Player
             {
                 Button(page.authorPicture.gameObject, EventManager.enuClickType.ShowUserPopup).objectToUse = PopupManager.Instance.userPopup;
                 Button(Child(page.moreButtonPopout.gameObject, "Button (ReportDesign)"), EventManager.enuClickType.ShowTextInputPopup);
+                // Its delete button asks, then deletes the user's own design (DesignManager.DeleteDesignByUserRequest).
+                Button(page.deleteButton, EventManager.enuClickType.DeleteDesign);
             }
             // A comment row's delete and edit buttons hand the page their row (DeleteComment takes a child of it, a copy's own);
             // the delete asks first, in the page's confirm panel: its yes deletes, its no keeps the comment.

@@ -28,7 +28,7 @@ namespace GameServer
         readonly Random random = new Random();
         static readonly HashSet<string> SessionMethods = new HashSet<string> { "LogoutUser", "SaveDesign", "GetOwnedDesigns", "GetDesignData",
             "PreviewDesign", "GetMatchingLevels", "AddMesh", "GetMeshData", "GetMissingMeshes", "AddComment", "GetComments", "AwardPoints",
-            "AddUserChallenge", "UpdateUserChallenge", "GetUserChallenges", "GetMeshInfoForVoxelCategory" };
+            "AddUserChallenge", "UpdateUserChallenge", "GetUserChallenges", "GetMeshInfoForVoxelCategory", "DeleteLevel" };
 
         /// <summary>Where downloads (mesh data) are served: the server's own root.</summary>
         public string AssetRoot { get; set; } = "";
@@ -92,6 +92,7 @@ namespace GameServer
                 case "LogoutUser": user.session = ""; return Reply(1);
                 case "SaveDesign": return SaveDesign(user, f);
                 case "GetOwnedDesigns": return OwnedDesigns(user);
+                case "DeleteLevel": return DeleteLevel(user, Get(f, "LevelUID"));
                 case "GetDesignData": return DesignData(f, true);
                 case "PreviewDesign": return DesignData(f, false);
                 case "GetMatchingLevels": return MatchingLevels(user, f);
@@ -224,6 +225,15 @@ namespace GameServer
             return rows.Length == 0 ? Reply(0, "no_designs", 1) : Reply(1, "designs", rows);
         }
 
+        // An owner's design leaves the server, and with it every list and search; one the server never had is gone already.
+        Dictionary<string, object> DeleteLevel(User user, string uid)
+        {
+            Dictionary<string, string> d;
+            if (designs.TryGetValue(uid, out d) && d["OwnerUID"] != user.id.ToString()) return Fail("Design belongs to another user");
+            designs.Remove(uid);
+            return Reply(1, "LevelUID", uid);
+        }
+
         Dictionary<string, object> DesignData(Dictionary<string, string> f, bool full)
         {
             Dictionary<string, string> d;
@@ -245,7 +255,8 @@ namespace GameServer
             // An author search (an author's name pressed) names the author.
             var author = Get(f, "OwnerUID");
             // A challenge's designs ("_challenge" and its id) are those saved for it (the save's ChallengeID), or tagged with it.
-            var rows = Sorted(designs.Values.Where(d => (mine ? d["OwnerUID"] == user.id.ToString() : Get(d, "IsShared") == "True" || InCompetition(d, f))
+            // Read-only designs (a look's copies of its parts) are kept out, as the game keeps them out of what a user browses.
+            var rows = Sorted(designs.Values.Where(d => Get(d, "readOnly") != "True" && (mine ? d["OwnerUID"] == user.id.ToString() : Get(d, "IsShared") == "True" || InCompetition(d, f))
                     && (author == "" || d["OwnerUID"] == author) && OfType(d, f) && (InCompetition(d, f) || words.Split(' ').All(w => w == "_challenge" + Get(d, "ChallengeID", "0") && w != "_challenge0" || (Get(d, "DisplayName") + " " + Get(d, "Tags")).ToLowerInvariant().Contains(w)))), Get(f, "OrderBy")).Select(Row).ToArray();
             int offset; int.TryParse(Get(f, "Offset", "0"), out offset);
             int limit; if (!int.TryParse(Get(f, "Limit"), out limit) || limit <= 0) limit = rows.Length;
