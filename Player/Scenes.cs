@@ -273,6 +273,8 @@ namespace Player
             "PrinterManager.phoneConnectionPopup", "GameMaker.gameBrowserPanel",
             // The video panel, its overlay and the home screen's overlay show only while a video plays (HelpManager.StartPlayVideo).
             "HelpManager.overlay", "HelpManager.movieTexturePanel", "HomeMenu.overlay",
+            // The locked doors' popups show when such a door is clicked (DesktopInputManager.cs:1472, 1528).
+            "ChallengeManager.popupTutorialUnlockedAt", "ChallengeManager.popupTutorialGameZoneLocked",
             // A key entry popup's checking indicator and its error show once a key is sent, and refused.
             "TextInputPopup.licenseLoadingIndicator", "TextInputPopup.licenseError",
             // The checkpoint's class code spinner (one a layout) shows once a code is sent (ChallengeManager.CheckpointSubmitClassCode).
@@ -523,23 +525,29 @@ namespace Player
             if (c is IsoWorld)
             {
                 ((IsoWorld)c).missionMakerCharacter.transform.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);
+                // The mission maker stands at a place of his own, off the hero's start and the doors' row.
+                ((IsoWorld)c).missionMakerCharacter.transform.localPosition = new Vector3(-6, 0, 2);
                 ((IsoWorld)c).trainingCharacterDefaultTrans.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);
             }
             if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");
-            // The training lab's character is the onboarding's guide, clicked as a door of its own to talk.
+            // Each character is clicked as a door of its own to talk: the hero walks to its entrance, before it (the training
+            // lab's character, the onboarding's guide, is met elsewhere until the advanced tutorial).
             var lab = (c as MECharacterManager)?.trainingLabCharacter;
-            if (lab != null && lab.GetComponent<DoorEnterTrigger>() == null)
+            if (lab != null) lab.guide = true;
+            foreach (var character in new[] { lab, (c as IsoWorld)?.missionMakerCharacter })
+            if (character != null && character.GetComponent<DoorEnterTrigger>() == null)
             {
-                lab.guide = true;
-                var talk = lab.gameObject.AddComponent<DoorEnterTrigger>();
+                var talk = character.gameObject.AddComponent<DoorEnterTrigger>();
                 talk.doorType = DoorType.MECharacter;
-                talk.meCharacter = lab;
+                talk.meCharacter = character;
+                talk.entranceTransform = Child(character.gameObject, "entrance").transform;
+                talk.entranceTransform.localPosition = new Vector3(0, 0, -2);
                 // Its body takes the world's click as a door's does (IsoWorld.IsMouseOverWalkableTerrain: a collider tagged Door on the Hero layer).
-                var body = lab.gameObject.AddComponent<BoxCollider>();
+                var body = character.gameObject.AddComponent<BoxCollider>();
                 body.center = new Vector3(0, 1, 0);
                 body.size = new Vector3(1, 2, 1);
-                lab.tag = "Door";
-                lab.gameObject.layer = LayerMask.NameToLayer("Hero");
+                character.tag = "Door";
+                character.gameObject.layer = LayerMask.NameToLayer("Hero");
             }
             // The onboarding's intros, one a phase that starts one (Onboarding.StartPhase): the hero walks in, the training
             // lab's character walks up and talks (the world's intro then turns the camera to the world and talks again);

@@ -59,6 +59,12 @@ namespace Program.Tests
         internal static void NewUserAtGameBrowser(GameServer.Server server)
         {
             NewUserWithHero(server);
+            // Below level 3, the game cabinet's door clicked says when it opens; that popup and the game zone's start hidden.
+            var cm = ChallengeManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
+            Assert.False(cm.popupTutorialUnlockedAt.activeSelf || cm.popupTutorialGameZoneLocked.activeSelf);
+            ClickDoor(DoorType.game);
+            Assert.True(AccountsTests.RunUntil(() => cm.popupTutorialUnlockedAt.activeSelf));
             // The world opens at level 3 (LoginManager.4.cs:1206): the server credits the user 200 points, the next login counts them.
             server.Gateway.CreditPoints(SocialManager.Instance.m_sUsername, 200);
             AccountsTests.StartAgain(server);

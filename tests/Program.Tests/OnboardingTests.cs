@@ -17,8 +17,11 @@ namespace Program.Tests
         static void SetOnboarding(GameServer.Server server, string script, int practiceChallengeId = -1)
         {
             server.Gateway.AddMECharacter(Player.Scenes.TrainingLabId, "Lab Guide", "", "trainingLab", "en", script);
+            // The mission maker, out once the onboarding is over, wears a look too.
+            server.Gateway.AddMECharacter(Player.Scenes.MissionMakerId, "Mission Maker", "", "missionMaker", "en", "Default\r\nEnd:Any missions?:-1\r\n");
             var look = new DesignInfo { heroData = new DataModelHero() };
-            server.Gateway.SetMECharacterHero(Player.Scenes.TrainingLabId, "lab-look", (int)EnuDesignType.Hero, Convert.ToBase64String(look.HeroDataToByteArray()));
+            foreach (int id in new[] { Player.Scenes.TrainingLabId, Player.Scenes.MissionMakerId })
+                server.Gateway.SetMECharacterHero(id, id + "-look", (int)EnuDesignType.Hero, Convert.ToBase64String(look.HeroDataToByteArray()));
             server.Gateway.SetOnboarding(Player.Scenes.TrainingLabId, practiceChallengeId);
         }
 
@@ -148,6 +151,13 @@ namespace Program.Tests
                 AccountsTests.StartAgain(server);
                 Assert.False(Onboarding.Instance.onboardingActive);
                 Assert.Equal(Onboarding.Phase.Unlocked, Onboarding.Instance.phase);
+
+                // Then the mission maker is out in the world: clicked, the hero walks up to him and he talks.
+                MECharacter maker = IsoWorld.Instance.missionMakerCharacter;
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible && maker.HasSpawned));
+                GamesTests.ClickWorld(maker.GetComponent<Collider>().bounds.center);
+                Assert.True(AccountsTests.RunUntil(() => MECharacterManager.Instance.dialogueBox.activeSelf));
+                Assert.Equal("Any missions?", Said(MECharacterManager.Instance));
             }
         }
     }
