@@ -542,8 +542,7 @@ namespace Player
             // lab's character, the onboarding's guide, is met elsewhere until the advanced tutorial).
             var lab = (c as MECharacterManager)?.trainingLabCharacter;
             if (lab != null) lab.guide = true;
-            foreach (var character in new[] { lab, (c as IsoWorld)?.missionMakerCharacter })
-            if (character != null && character.GetComponent<DoorEnterTrigger>() == null)
+            foreach (var character in new[] { lab, (c as IsoWorld)?.missionMakerCharacter }.Where(ch => ch != null && ch.GetComponent<DoorEnterTrigger>() == null))
             {
                 var talk = character.gameObject.AddComponent<DoorEnterTrigger>();
                 talk.doorType = DoorType.MECharacter;
