@@ -144,6 +144,10 @@ namespace Player
             // Each background colour button holds its selection mark beside its colour swatch.
             ["ReferenceManagerStart.bgColorButtons/selected"] = new string[0],
             ["AttributionPanel.authorLabel"] = new[] { "UIButton" },
+            // The attribution panel's rows of who edited a design are copies of a label that is a button; the design page's
+            // others button opens the panel.
+            ["AttributionPanel.editedByPrefab"] = new[] { "UILabel", "UIButton" },
+            ["SelectedGalleryItem.othersButton"] = new[] { "UIButton", "BoxCollider" },
             ["SelectedGalleryItem.myDesignsHighlight"] = new[] { "Animator" },
             ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
             ["InfiniteScrollMessages.scrollView"] = new[] { "UIPanel" },
@@ -923,6 +927,9 @@ namespace Player
             }
             // The page's customise button, named as a design load's receiver is checked (DesignManager.RetryLoadingDesign).
             if (page != null) page.customiseButtonSmall.name = "Button (Customise)";
+            // The page's others button (a remix of a remix) shows who edited the design in the attribution panel, hidden until then.
+            if (page != null && page.othersButton.GetComponent<UIButton>().onClick.Count == 0) EventDelegate.Add(page.othersButton.GetComponent<UIButton>().onClick, page.ShowAttribution);
+            if (designs != null) designs.galleryAttributionPanel.gameObject.SetActive(false);
             var popups = c as PopupManager;
             if (popups != null && popups.reportDesignPrefab.GetComponent<ReportPopup>() == null)
             {

@@ -13,7 +13,7 @@ namespace GameServer
 {
     public sealed partial class Gateway
     {
-        static readonly HashSet<string> ImportMethods = new HashSet<string> { "UploadMeshForValidation", "EditMesh", "AddMeshToDrawer", "GetMeshInfoForCategory" };
+        static readonly HashSet<string> ImportMethods = new HashSet<string> { "UploadMeshForValidation", "EditMesh", "AddMeshToDrawer", "GetMeshInfoForCategory", "MakeMeshesPublic" };
 
         /// <summary>The meshes that each user (by id) has added to the drawer.</summary>
         public readonly Dictionary<int, HashSet<string>> Drawers = new Dictionary<int, HashSet<string>>();
@@ -37,6 +37,13 @@ namespace GameServer
                 var ids = Drawers.ContainsKey(user.id) ? Drawers[user.id].Where(m => meshes.ContainsKey(m) && meshes[m]["Tags"].Split(',').Contains(category)) : new string[0];
                 // A mesh in the user's drawer is unlocked for the user.
                 return CategoryMeshes(category, ids, row => true);
+            }
+            if (method == "MakeMeshesPublic")
+            {
+                // A shared design's meshes: those of the list that the user owns become public; the reply names them.
+                var own = Get(f, "MeshIDs").Split(',').Where(m => meshes.ContainsKey(m) && meshes[m]["OwnerUID"] == user.id.ToString()).ToArray();
+                foreach (var mesh in own) meshes[mesh]["IsPublic"] = "t";
+                return Reply(own.Length > 0 ? 1 : 0, "MeshIDs", string.Join(",", own));
             }
             if (method != "UploadMeshForValidation")
             {

@@ -15,7 +15,7 @@ namespace GameServer
 
         static readonly HashSet<string> SocialMethods = new HashSet<string> { "LikeDesign", "UnlikeDesign", "FavoriteDesign", "UnfavoriteDesign",
             "ShareDesign", "IncrementViewCount", "FollowUser", "UnfollowUser", "AwardTokens", "PurchaseDesign", "CloseNewsForUser",
-            "SubmitDesignToCompetition", "GetDesignCompetitionStatus", "MarkGroupNotificationAsRead", "CloseInAppNotification" };
+            "SubmitDesignToCompetition", "GetDesignCompetitionStatus", "MarkGroupNotificationAsRead", "CloseInAppNotification", "GetDesignHeirarchy" };
 
         // user id -> ids of the designs (or users) that the user liked, favourited, followed, bought; closed news.
         readonly Dictionary<string, HashSet<string>> liked = new Dictionary<string, HashSet<string>>(), favourites = new Dictionary<string, HashSet<string>>(),
@@ -183,6 +183,7 @@ namespace GameServer
                     if (d == null || d["OwnerUID"] != user.id.ToString()) return Fail("Design not found");
                     d["IsShared"] = Get(f, "IsShared");
                     return Reply(1, "DesignUID", uid, "IsShared", d["IsShared"]);
+                case "GetDesignHeirarchy": return Heirarchy(Get(f, "designUid"), Get(f, "limit"));
                 case "IncrementViewCount":
                     if (d == null) return Fail("Design not found");
                     d["ViewCount"] = (int.Parse(d["ViewCount"]) + 1).ToString();
@@ -208,6 +209,20 @@ namespace GameServer
                 case "CloseInAppNotification": Of(closedInApp, user).Add(Get(f, "notification_id")); return Reply(1);
                 default: return Reply(1);
             }
+        }
+
+        // Who edited a design (GetDesignHeirarchy): the design, then each parent that its save named (ParentUID), up to the
+        // first design of the chain (the saves' BaseParentUID), last; at most limit editors before that first one.
+        Dictionary<string, object> Heirarchy(string uid, string limit)
+        {
+            var chain = new List<Dictionary<string, string>>();
+            Dictionary<string, string> d;
+            for (var next = uid; designs.TryGetValue(next, out d) && !chain.Contains(d); next = Get(d, "ParentUID")) chain.Add(d);
+            if (chain.Count == 0) return Fail("Design not found");
+            if (designs.TryGetValue(Get(chain[0], "BaseParentUID"), out d) && !chain.Contains(d)) chain.Add(d);
+            int most;
+            if (int.TryParse(limit, out most) && most > 0 && chain.Count > most + 1) chain = chain.Take(most).Concat(new[] { chain.Last() }).ToList();
+            return Reply(1, "heirarchy", chain.Select(c => new Dictionary<string, object> { { "uid", c["DesignUID"] }, { "user_id", c["OwnerUID"] }, { "username", c["OwnerName"] } }).ToArray());
         }
 
         // A user's profile as the user popup shows it (GetUserInfo, answered beside the characters' in Gateway.Characters.cs).

@@ -202,7 +202,7 @@ namespace GameServer
             return Reply(1, "DesignUID", uid);
         }
 
-        static Dictionary<string, object> Row(Dictionary<string, string> d)
+        Dictionary<string, object> Row(Dictionary<string, string> d)
         {
             var row = new Dictionary<string, object> {
                 { "DesignUID", d["DesignUID"] }, { "DisplayName", Get(d, "DisplayName") }, { "Description", Get(d, "Description") },
@@ -214,6 +214,9 @@ namespace GameServer
                 { "IsShared", Get(d, "IsShared") == "True" ? "t" : "f" }, { "IsCustomisable", Get(d, "IsCustomisable") == "True" ? "t" : "f" } };
             // A hero part's or look's design names its mesh.
             if (Get(d, "MeshUid") != "") row["mesh_uid"] = d["MeshUid"];
+            // A remix names the first design of its chain (its saves' BaseParentUID) and that design's author.
+            Dictionary<string, string> b;
+            if (designs.TryGetValue(Get(d, "BaseParentUID"), out b)) { row["base_parent_uid"] = b["DesignUID"]; row["base_author_id"] = b["OwnerUID"]; row["base_username"] = b["OwnerName"]; }
             return row;
         }
 

@@ -525,6 +525,69 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void RemixOfARemixShowsItsFirstAuthorAndEachEditorInTheDesignPagesAttribution()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // A shares a design; B customises it from the gallery and shares the remix; C customises B's remix.
+                string[] names = new[] { "Ada", "Bo", "Cy" }.Select(n => n + System.Guid.NewGuid().ToString("N").Substring(0, 6)).ToArray();
+                GamesTests.NewUserWithHero(server, names[0]);
+                string castle = GalleryTests.MakeDesigns(1)[0].globalUID;
+                EditDetails(castle, "Castle", true);
+                GamesTests.NewUserWithHero(server, names[1]);
+                string remix = Remix(castle);
+                EditDetails(remix, "Castle remix", true);
+                GamesTests.NewUserWithHero(server, names[2]);
+                string again = Remix(remix);
+
+                // C's page of that design: its others button shows the attribution panel, A as the first author, then who
+                // edited it, the latest first.
+                HomeMenu.Instance.myDesignsTab.OnClick();
+                GalleryTests.ClickTile(again);
+                GameObject others = SelectedGalleryItem.Instance.othersButton;
+                AttributionPanel panel = DesignManager.Instance.galleryAttributionPanel;
+                Assert.True(others.activeInHierarchy);
+                Assert.False(panel.gameObject.activeSelf);
+                UICamera.Notify(others, "OnClick", null);
+                Assert.True(panel.gameObject.activeSelf);
+                Assert.Equal(names[0], panel.authorLabel.text);
+                Assert.True(AccountsTests.RunUntil(() => !panel.loadingIndicator.activeSelf));
+                Assert.Equal(new[] { names[2], names[1] }, panel.editedByGrid.transform.Cast<Transform>().Select(t => t.GetComponent<UILabel>().text));
+            }
+        }
+
+        // Another user's design opened from its gallery page and customised (the editor's buy controls, free): the remix, saved, then the editor left.
+        static string Remix(string uid)
+        {
+            Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+            HomeMenu.Instance.galleryTab.OnClick();
+            GalleryTests.ClickTile(uid);
+            SelectedGalleryItem.Instance.OpenDesign();
+            Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && DesignManager.Instance.buyDesignControls.activeSelf));
+            DesignManager.Instance.PurchaseActiveDesign();
+            DesignInfo remix = ShapeManager.Instance.GetDesign();
+            Assert.Equal(uid, remix.parentUID);
+            Assert.True(AccountsTests.RunUntil(() => remix.isSynced));
+            DesignManager.Instance.LeaveEditor();
+            Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+            return remix.globalUID;
+        }
+
+        // The user's design, from its page in my designs: the details popup takes the title typed and the share toggle.
+        internal static void EditDetails(string uid, string title, bool shared)
+        {
+            Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+            HomeMenu.Instance.myDesignsTab.OnClick();
+            GalleryTests.ClickTile(uid);
+            SelectedGalleryItem.Instance.EditDesignDetails();
+            var details = Object.FindObjectOfType<EditDetailsUI>();
+            details.titleInput.value = title;
+            details.privacyToggle.value = shared;
+            details.Close();
+            Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetDesign(uid).isSynced));
+        }
+
+        [Fact]
         public void WorkDoneBeforeLoginMovesIntoTheUsersFolderAndTheFoldersNameTheUsers()
         {
             Engine.Reset();

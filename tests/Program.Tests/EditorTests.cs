@@ -385,6 +385,14 @@ namespace Program.Tests
                 Func<string, bool> listed = uid => AccountsTests.RunUntil(() => ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Any(i => i.uniqueID == uid));
                 ImportTests.PickShapeCategory("Categorydrawn");
                 Assert.True(listed(drawn.uniqueID));
+                // Shared from its page's details, the design makes its own drawn shape public, once: a later save sends it no more.
+                string design = editor.GetDesign().globalUID;
+                DesignManager.Instance.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                DesignsTests.EditDetails(design, "Box", true);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("MakeMeshesPublic") && HandleSocialEvents.Instance.meshesToShare.Count == 0));
+                DesignsTests.EditDetails(design, "Boxes", true);
+                Assert.Single(server.Gateway.Received, "MakeMeshesPublic");
                 Engine.Reset();
                 NewDataRoot();
                 Player.Program.Start(server.Address);
