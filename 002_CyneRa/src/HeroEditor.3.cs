@@ -481,7 +481,7 @@ public partial class HeroEditor : MonoBehaviour
 	private string ClearCostume(Hero heroToUse, bool isInEditor, bool isEditorHero)
 	{
 		string removedPartUID = "";
-		Material heroMat = isInEditor ? _heroMat : heroToUse.GetComponentInChildren<Renderer>().material;
+		Material heroMat = isInEditor ? _heroMat : heroToUse.GetComponentInChildren<Renderer>(true).material;
 		// 7 is the costume slot's index in displayedParts.
 		int slotIndex = 7;
 
@@ -489,7 +489,7 @@ public partial class HeroEditor : MonoBehaviour
 		if (isEditorHero)
 		{
 			bool hasTexture = false;
-			foreach (Material mat in heroToUse.GetComponentInChildren<Renderer>().materials)
+			foreach (Material mat in heroToUse.GetComponentInChildren<Renderer>(true).materials)
 			{
 				if (mat.mainTexture != null)
 				{
@@ -501,7 +501,7 @@ public partial class HeroEditor : MonoBehaviour
 			// costume's UID. Without a texture, the slot was already empty.
 			if (hasTexture)
 			{
-				removedPartUID = heroToUse.GetComponentInChildren<Renderer>().gameObject.name;
+				removedPartUID = heroToUse.GetComponentInChildren<Renderer>(true).gameObject.name;
 				if (isInEditor)
 				{
 					RemoveFromDataModel(DataModel.MeshType.COSTUME_FRONT);
@@ -522,10 +522,10 @@ public partial class HeroEditor : MonoBehaviour
 
 		// Destroy the old part model - Always do this incase we messed up with our displayedParts array
 		heroMat.mainTexture = null;
-		SwitchToRegularCostumeMaterial(heroToUse, heroToUse.GetComponentInChildren<Renderer>());
+		SwitchToRegularCostumeMaterial(heroToUse, heroToUse.GetComponentInChildren<Renderer>(true));
 
 		// Set Renderer name
-		Renderer skinTextureRenderer = heroToUse.GetComponentInChildren<Renderer>();
+		Renderer skinTextureRenderer = heroToUse.GetComponentInChildren<Renderer>(true);
 		skinTextureRenderer.name = "Base";
 
 		// Make Hero Part Script Component

@@ -260,7 +260,7 @@ public partial class HeroEditor : MonoBehaviour
 	void Start () 
 	{
         Hero hero = ReferenceManagerSplash.Instance.editorHero;
-        _heroMat = hero.GetComponentInChildren<Renderer>().material;
+        _heroMat = hero.GetComponentInChildren<Renderer>(true).material;
 
         slotHeaderLabel.text = GetFriendlySlotName(selectedSlot);
     }

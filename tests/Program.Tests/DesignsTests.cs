@@ -132,7 +132,7 @@ namespace Program.Tests
             return CreateVoxelDesign();
         }
 
-        static ModifyTerrain CreateVoxelDesign()
+        internal static ModifyTerrain CreateVoxelDesign()
         {
             DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Voxel);
             for (int i = 0; i < 50; i++) Engine.Step(0.02f);
@@ -140,7 +140,7 @@ namespace Program.Tests
         }
 
         // The mouse pressed over one block's place, dragged to another's in steps, and let go.
-        static void Stroke(PicaVoxel.PicaVoxelPoint from, PicaVoxel.PicaVoxelPoint to)
+        internal static void Stroke(PicaVoxel.PicaVoxelPoint from, PicaVoxel.PicaVoxelPoint to)
         {
             Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
             PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject;
@@ -415,11 +415,17 @@ namespace Program.Tests
         }
 
         // The login screen's log-in, with a name and a password typed.
-        internal static void TypedLogIn(string name, string password)
+        internal static void TypedLogIn(string name, string password, bool byTheLogInChoice = false)
         {
             var login = LoginManager.Instance;
             Assert.True(AccountsTests.RunUntil(() => login.inLoginProcess && login.loginOrNewPanel.activeSelf && SocialManager.Instance.m_bIsConnectedToInternet
                 && ReferenceManagerStart.Instance != null && !SocialManager.Instance.m_bLoggingInOutInProgress));
+            // Once the login screen is up (the makers logo fades out), its "log in" button opens the log-in panel and hides the editor's hero.
+            if (byTheLogInChoice && AccountsTests.RunUntil(() => login.makersLogoTweener.enabled || login.makersLogoTweener.value == Color.clear))
+            {
+                EventDelegate.Execute(login.loginButton[login.visibleIdx].GetComponent<UIButton>().onClick);
+                Assert.True(login.loginUserPanel.activeSelf && !ReferenceManagerSplash.Instance.editorHero.gameObject.activeSelf);
+            }
             login.existingUsernameInputStep1[login.visibleIdx].value = name;
             login.passwordStep1Input[login.visibleIdx].value = password;
             login.OnLoginButtonPressed();

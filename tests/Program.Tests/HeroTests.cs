@@ -383,14 +383,23 @@ namespace Program.Tests
                 GamesTests.NewUserWithHero(server, name, password);
                 string hero = DesignManager.Instance.GetUserHero().globalUID;
 
-                // The game started on another machine (a new data folder): the typed login loads the hero from the server,
-                // and the profile's hero button opens the hero editor with it.
+                // The game started on another machine (a new data folder): the login screen's "log in" choice (which hides the
+                // editor's hero, the world's) and the typed login load the hero from the server to its end, with no exception;
+                // the profile's hero button opens the hero editor with it.
                 Engine.Reset();
                 EditorTests.NewDataRoot();
                 Player.Program.Start(server.Address);
-                DesignsTests.TypedLogIn(name, password);
-                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero() != null && DesignManager.Instance.GetUserHero().heroData != null
-                    && !UserSettings.Instance.loadingHero));
+                var failures = new List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
+                Application.logMessageReceived += log;
+                try
+                {
+                    DesignsTests.TypedLogIn(name, password, true);
+                    Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero() != null && DesignManager.Instance.GetUserHero().heroData != null
+                        && !UserSettings.Instance.loadingHero));
+                }
+                finally { Application.logMessageReceived -= log; }
+                Assert.Empty(failures);
                 // The hero editor's panel and the world's click marker stay hidden on the challenge screen, my designs and the
                 // gallery; the hero editor's panel shows when the hero opens.
                 foreach (var tab in new[] { HomeMenu.Instance.challengeTab, HomeMenu.Instance.myDesignsTab, HomeMenu.Instance.galleryTab })
