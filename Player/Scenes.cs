@@ -74,6 +74,10 @@ namespace Player
             ["PopupManager.popupInfo2RowPrefab"] = new[] { "SimplePopup" },
             // The store's key popup (have a key or not) and the key entry popup it leads to.
             ["PopupManager.needKeyPopup"] = new[] { "SimplePopup" },
+            // The STL download's questions after "no key": at school (yes/no without a header), student or educator, then the educators' popup.
+            ["PopupManager.popupYesNoWithoutHeaderPrefab"] = new[] { "SimplePopup" },
+            ["PopupManager.yesNoStudentPrefab"] = new[] { "SimplePopup" },
+            ["PopupManager.popupForEducatorsPrefab"] = new[] { "SimplePopup" },
             ["PopupManager.popupInfoLicensePrefab"] = new[] { "TextInputPopup" },
             // The message centre's reply to a comment: a popup with a text input and its send button.
             ["PopupManager.popupCommentReplyPrefab"] = new[] { "TextInputPopup" },
@@ -956,7 +960,8 @@ namespace Player
             // The info, yes/no and key popups' left, right and centre buttons answer through the popup's own handlers (EventManager.ClosePopup);
             // their "don't ask again" toggle shows only when asked for.
             if (popups != null)
-                foreach (var popup in new[] { popups.popupInfoPrefab, popups.popupInfo2RowPrefab, popups.needKeyPopup }.Select(p => p.GetComponent<SimplePopup>()))
+                foreach (var popup in new[] { popups.popupInfoPrefab, popups.popupInfo2RowPrefab, popups.needKeyPopup, popups.popupYesNoWithoutHeaderPrefab,
+                    popups.yesNoStudentPrefab, popups.popupForEducatorsPrefab }.Select(p => p.GetComponent<SimplePopup>()))
                     foreach (var (button, side) in new[] { (popup.buttonLeft, "Left"), (popup.buttonRight, "Right"), (popup.buttonCenter, "Center") })
                         if (button.GetComponent<EventManager>() == null)
                         {

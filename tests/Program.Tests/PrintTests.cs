@@ -130,5 +130,53 @@ namespace Program.Tests
                 Assert.Equal(server.Gateway.File("stl/" + designs[1].globalUID.Substring(0, 2) + "/" + designs[1].globalUID + ".stl"), File.ReadAllBytes(file));
             }
         }
+
+        [Fact]
+        public void AVoxelDesignsSTLButtonWithNoKeyAsksAtSchoolThenStudentOrEducatorThenShowsTheEducatorsPopup()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // A new user draws a voxel design, leaves the editor and opens its page from My designs.
+                GamesTests.NewUserWithHero(server);
+                DesignsTests.CreateVoxelDesign();
+                DesignsTests.Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(60, 40, 40));
+                DesignInfo design = ShapeManager.Instance.GetDesign();
+                DesignManager.Instance.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && design.isSynced));
+                DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonMyDesigns);
+                GalleryTests.ClickTile(design.globalUID);
+                var failures = new System.Collections.Generic.List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
+                Application.logMessageReceived += log;
+                var popups = PopupManager.Instance;
+                var lm = SmartLocalization.LanguageManager.Instance;
+                // The popup shown answers; the next one shown (not a prefab under the manager) is returned: a right button's answer
+                // leaves none as the current popup.
+                SimplePopup shown = null;
+                SimplePopup Answer(string button)
+                {
+                    for (int i = 0; i < 5; i++) Engine.Step();
+                    (button == "yes" ? shown.buttonLeft : shown.buttonRight).gameObject.SendMessage("OnClick");
+                    Engine.Step();
+                    return shown = UnityEngine.Object.FindObjectsOfType<SimplePopup>().Single(p => p.transform.parent != popups.transform);
+                }
+                try
+                {
+                    // The page's STL button (its click's handler): the user may not export blocks, so the key popup asks; no key,
+                    // then yes (at school), then yes (an educator) show each next question, then the educators' popup.
+                    EventManager.ShowExportPopup();
+                    shown = popups.CurrentPopup;
+                    Assert.Equal(popups.needKeyPopup.name, shown.name);
+                    Assert.Equal(lm.GetTextValue("PopupTitleUseAtSchool"), Answer("no").titleLabel.text);
+                    Assert.Equal(lm.GetTextValue("PopupTitleTeacherStudent"), Answer("yes").titleLabel.text);
+                    Assert.Equal("PopupForEducators", Answer("yes").name);
+                }
+                finally { Application.logMessageReceived -= log; }
+                Assert.Empty(failures);
+                // No key is granted, and no STL is exported.
+                Assert.False(SocialManager.Instance.m_bCanExportBlocker);
+                Assert.False(File.Exists(MakerAssets.PATH_DESIGNS + design.globalUID + ".stl"));
+            }
+        }
     }
 }
