@@ -945,6 +945,8 @@ namespace Player
                 Button(Child(page.moreButtonPopout.gameObject, "Button (ReportDesign)"), EventManager.enuClickType.ShowTextInputPopup);
                 // Its delete button asks, then deletes the user's own design (DesignManager.DeleteDesignByUserRequest).
                 Button(page.deleteButton, EventManager.enuClickType.DeleteDesign);
+                // Its save button downloads the design's STL (EventManager.ShowExportPopup: the export right, or the key popup).
+                Button(page.saveButton, EventManager.enuClickType.SaveToDisk);
             }
             // A comment row's delete and edit buttons hand the page their row (DeleteComment takes a child of it, a copy's own);
             // the delete asks first, in the page's confirm panel: its yes deletes, its no keeps the comment.

@@ -348,9 +348,9 @@ namespace Program.Tests
                 Assert.False(page.buyDesignYesButton.activeSelf);
                 Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("BuyDesignPanelNotEnoughTokens").Replace("<arg>", "30"), page.buyDesignLabel.text);
 
-                // The page's Get STL button (its click's handler): B may not export, so the store's key popup shows; B has a key,
+                // The page's Get STL button (its save button): B may not export, so the store's key popup shows; B has a key,
                 // and the key typed into the key popup is refused.
-                EventManager.ShowExportPopup();
+                page.saveButton.SendMessage("OnClick");
                 SimplePopup keyPopup = PopupManager.Instance.CurrentPopup;
                 Assert.Equal(PopupManager.Instance.needKeyPopup.name, keyPopup.name);
                 for (int i = 0; i < 5; i++) Engine.Step();

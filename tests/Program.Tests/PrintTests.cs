@@ -162,9 +162,9 @@ namespace Program.Tests
                 }
                 try
                 {
-                    // The page's STL button (its click's handler): the user may not export blocks, so the key popup asks; no key,
+                    // The page's STL button (its save button): the user may not export blocks, so the key popup asks; no key,
                     // then yes (at school), then yes (an educator) show each next question, then the educators' popup.
-                    EventManager.ShowExportPopup();
+                    SelectedGalleryItem.Instance.saveButton.SendMessage("OnClick");
                     shown = popups.CurrentPopup;
                     Assert.Equal(popups.needKeyPopup.name, shown.name);
                     Assert.Equal(lm.GetTextValue("PopupTitleUseAtSchool"), Answer("no").titleLabel.text);
