@@ -1155,6 +1155,12 @@ namespace Player
                         "Japanese (日本人)", "Korean (한국인)", "Persian (ف)", "Arabic (" + ArabicSupport.ArabicFixer.Fix("العربية", true) + ")" });
                     EventDelegate.Add(settings.languageList.onChange, settings.OnLanguageOptionChanged);
                 }
+                // Who may comment on the user's designs: a pick tells the settings.
+                if (settings.whoCanCommentPopupList.items.Count == 0)
+                {
+                    settings.whoCanCommentPopupList.items.AddRange(new[] { "Everyone", "People I follow", "Nobody" });
+                    EventDelegate.Add(settings.whoCanCommentPopupList.onChange, settings.OnCommentsOptionChanged);
+                }
                 var report = settings.downloadReport.GetComponent<ReportGenerator>();
                 if (report.ContentDropdown.items.Count == 0) report.ContentDropdown.items.Add("All designs");
                 // The password popups: one adds a first password, the other changes it.

@@ -15,7 +15,7 @@ namespace GameServer
 
         static readonly HashSet<string> SocialMethods = new HashSet<string> { "LikeDesign", "UnlikeDesign", "FavoriteDesign", "UnfavoriteDesign",
             "ShareDesign", "IncrementViewCount", "FollowUser", "UnfollowUser", "AwardTokens", "PurchaseDesign", "CloseNewsForUser",
-            "SubmitDesignToCompetition", "GetDesignCompetitionStatus", "MarkGroupNotificationAsRead", "CloseInAppNotification" };
+            "SubmitDesignToCompetition", "GetDesignCompetitionStatus", "FetchCompetitionEntryDescription", "MarkGroupNotificationAsRead", "CloseInAppNotification" };
 
         // user id -> ids of the designs (or users) that the user liked, favourited, followed, bought; closed news.
         readonly Dictionary<string, HashSet<string>> liked = new Dictionary<string, HashSet<string>>(), favourites = new Dictionary<string, HashSet<string>>(),
@@ -204,6 +204,9 @@ namespace GameServer
                 case "GetDesignCompetitionStatus":
                     var entry = submissions.FirstOrDefault(s => s["design_id"] == Get(f, "design_id"));
                     return entry == null ? Reply(0, "design_id", Get(f, "design_id")) : Reply(1, "design_id", entry["design_id"], "competition_id", entry["competition_id"], "status", "entered");
+                case "FetchCompetitionEntryDescription":
+                    var entered = submissions.FirstOrDefault(s => s["competition_id"] == Get(f, "competition_id") && s["design_id"] == Get(f, "design_id"));
+                    return entered == null ? Fail("Entry not found") : Reply(1, "design_id", entered["design_id"], "description", entered["description"]);
                 case "MarkGroupNotificationAsRead": Of(readNotifications, user).Add(Get(f, "groupNotificationId")); return Reply(1);
                 case "CloseInAppNotification": Of(closedInApp, user).Add(Get(f, "notification_id")); return Reply(1);
                 default: return Reply(1);
@@ -216,7 +219,7 @@ namespace GameServer
             var user = users.FirstOrDefault(u => u.id.ToString() == id);
             if (user == null) return Fail("User not found");
             var own = designs.Values.Where(d => d["OwnerUID"] == id).ToArray();
-            return Reply(1, "UserUID", id, "UserName", user.name, "Description", "", "Location", "", "AccountCreationDate", Now,
+            return Reply(1, "UserUID", id, "UserName", Get(Profile(user), "DisplayName", user.name), "Description", Get(Profile(user), "Description"), "Location", "", "AccountCreationDate", Now,
                 "Designs", own.Length, "Views", own.Sum(d => int.Parse(d["ViewCount"])), "Likes", own.Sum(d => int.Parse(d["Likes"])),
                 "Comments", comments.Count(c => c["UserUID"] == id), "Downloads", 0,
                 "Followers", follows.Values.Count(s => s.Contains(id)).ToString(), "IsFollowedByMe", asking != null && Of(follows, asking).Contains(id) ? "1" : "0",

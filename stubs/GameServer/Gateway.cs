@@ -320,6 +320,8 @@ namespace GameServer
             var design = Get(f, "DesignUID");
             Dictionary<string, string> d;
             if (!designs.TryGetValue(design, out d)) return Fail("Design not found");
+            // A comment that the owner's choice leaves out is refused with that choice (ValidUsers): the page shows comments as off.
+            if (!MayComment(user, d)) return Reply(0, "DesignUID", design, "ValidUsers", WhoCanComment(d), "msg", "Comments are off");
             var c = new Dictionary<string, string> { { "CommentUID", (comments.Count + 1).ToString() }, { "DesignUID", design }, { "UserUID", user.id.ToString() },
                 { "UserName", user.name }, { "PictureUrl", "" }, { "Text", Get(f, "Text") }, { "Date", Now }, { "Likes", "0" }, { "Dislikes", "0" }, { "MyRate", "0" } };
             if (f.ContainsKey("parent_id") || f.ContainsKey("replyToId")) c["parent_id"] = Get(f, "parent_id", Get(f, "replyToId"));

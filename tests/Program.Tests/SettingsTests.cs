@@ -89,6 +89,20 @@ namespace Program.Tests
                 finally { Application.logMessageReceived -= log; }
                 Assert.Empty(failures);
 
+                // A description typed in the profile and who may comment, picked in the settings, are kept by the server:
+                // leaving the profile (for my designs) shows no error, and both come back with a typed login after a log-out.
+                us.OnShowProfileMasterPanelClicked();
+                us.descriptionInput.value = "I build bridges";
+                us.OnShowSettingsClicked();
+                us.whoCanCommentPopupList.value = "Nobody";
+                HomeMenu.Instance.myDesignsTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("SetUserInfo") && server.Gateway.Received.Contains("UpdateWhoCanComment")));
+                Frames(30);
+                Assert.Null(PopupManager.Instance.CurrentPopup);
+                LoginManager.Instance.LogOut();
+                LogInAgain("SettingsTester");
+                Assert.True(AccountsTests.RunUntil(() => us.descriptionInput.value == "I build bridges" && us.whoCanCommentPopupList.value == "Nobody"));
+
                 us.OnShowProfileMasterPanelClicked();
                 Assert.True(us.profileMasterPanel.activeSelf);
                 us.OnShowSettingsClicked();
@@ -116,6 +130,12 @@ namespace Program.Tests
                 Assert.False(us.measurementSystemToggle.value);
                 Assert.True(us.tooltipsToggle.value);
                 Assert.False(us.soundToggle.value);
+
+                // On a fresh machine the typed login brings them back too.
+                GamesTests.StartScenes(server, NewRoot());
+                LogInAgain("SettingsTester");
+                us = UserSettings.Instance;
+                Assert.True(AccountsTests.RunUntil(() => us.descriptionInput.value == "I build bridges" && us.whoCanCommentPopupList.value == "Nobody"));
             }
         }
 
