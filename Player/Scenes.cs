@@ -498,6 +498,8 @@ namespace Player
             if (c is DesignManager) ((DesignManager)c).searchTypeOptions.isDesignTypePopup = true;
             // The profile's object, by the name that a design's data fetched for it is sent back to (DesignManager.4.cs:448).
             if (c is UserSettings) c.gameObject.name = "User Settings";
+            // The competition's object, by the name that an entry's data fetched for it is sent back to (DesignManager.4.cs:444).
+            if (c is Competition) c.gameObject.name = "competition_manager";
             foreach (var gallery in c.GetComponentsInChildren<UniflowGallery>(true))
                 if (gallery.photoList.Count == 0)
                 {

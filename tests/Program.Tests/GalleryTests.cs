@@ -272,6 +272,30 @@ namespace Program.Tests
                 LoginManager.Instance.OnBackButtonClicked();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                 Assert.True(HomeMenu.Instance.topBar.activeSelf && !ChallengeManager.Instance.rootObject.activeSelf && HomeMenu.Instance.myDesignsTab.isSelected);
+
+                // A lets nobody comment (the settings' list). B, a new user, closes the news and opens the zone from its banner:
+                // the entry's page, from its current entries, refuses his comment (comments off), and the entry, opened, shows
+                // the description it was entered with.
+                UserSettings.Instance.OnShowProfileMasterPanelClicked();
+                UserSettings.Instance.OnShowSettingsClicked();
+                UserSettings.Instance.whoCanCommentPopupList.value = "Nobody";
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("UpdateWhoCanComment")));
+                GamesTests.NewUserWithHero(server, "Benny");
+                NewsManager.Instance.CloseNewsModal();
+                Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+                HomeMenu.Instance.galleryTab.OnClick();
+                nm = NotificationsManager.Instance;
+                // The banner comes with the next poll of the notifications, a minute after the new user's login.
+                Assert.True(PlayerTests.Steps(() => nm.inAppNotificationObject.activeSelf && nm.currentlyDisplayedInAppNotification.type == "competition", 2400));
+                nm.OnInAppNotificationClicked();
+                Competition.Instance.GoToCurrentEntries();
+                ClickTile(entry.globalUID);
+                var page = SelectedGalleryItem.Instance;
+                page.commentInput.value = "Nice rocket";
+                page.SubmitComment(null);
+                Assert.True(AccountsTests.RunUntil(() => page.commentsUnavailablePanel.activeSelf && server.Gateway.Received.Contains("AddComment")));
+                page.OpenDesign();
+                Assert.True(AccountsTests.RunUntil(() => Competition.Instance.descriptionPanel_descriptionLabel.text == "It flies to the moon"));
             }
         }
 
