@@ -516,6 +516,8 @@ namespace Player
             if (c is DesignManager) ((DesignManager)c).searchTypeOptions.isDesignTypePopup = true;
             // The profile's object, by the name that a design's data fetched for it is sent back to (DesignManager.4.cs:448).
             if (c is UserSettings) c.gameObject.name = "User Settings";
+            // The competition's object, by the name that an entry's data fetched for it is sent back to (DesignManager.4.cs:444).
+            if (c is Competition) c.gameObject.name = "competition_manager";
             foreach (var gallery in c.GetComponentsInChildren<UniflowGallery>(true))
                 if (gallery.photoList.Count == 0)
                 {
@@ -1204,6 +1206,12 @@ namespace Player
                     settings.languageList.items.AddRange(new[] { "English (UK)", "English (US)", "Chinese (Simplified) (中文)", "Chinese (Traditional) (中文)",
                         "Japanese (日本人)", "Korean (한국인)", "Persian (ف)", "Arabic (" + ArabicSupport.ArabicFixer.Fix("العربية", true) + ")" });
                     EventDelegate.Add(settings.languageList.onChange, settings.OnLanguageOptionChanged);
+                }
+                // Who may comment on the user's designs: a pick tells the settings.
+                if (settings.whoCanCommentPopupList.items.Count == 0)
+                {
+                    settings.whoCanCommentPopupList.items.AddRange(new[] { "Everyone", "People I follow", "Nobody" });
+                    EventDelegate.Add(settings.whoCanCommentPopupList.onChange, settings.OnCommentsOptionChanged);
                 }
                 var report = settings.downloadReport.GetComponent<ReportGenerator>();
                 if (report.ContentDropdown.items.Count == 0) report.ContentDropdown.items.Add("All designs");
