@@ -286,6 +286,8 @@ namespace Player
             "PrinterManager.phoneConnectionPopup", "GameMaker.gameBrowserPanel",
             // The comment row that the design page's list copies: hidden, while its copies show.
             "CommentList.commentPrefab",
+            // The attribution panel shows when the design page's others button is pressed.
+            "DesignManager.galleryAttributionPanel",
             // The video panel, its overlay and the home screen's overlay show only while a video plays (HelpManager.StartPlayVideo).
             "HelpManager.overlay", "HelpManager.movieTexturePanel", "HomeMenu.overlay",
             // The locked doors' popups show when such a door is clicked (DesktopInputManager.cs:1472, 1528).
@@ -391,7 +393,7 @@ namespace Player
                     if (panel.StartsWith(part.GetType().Name + "."))
                     {
                         object value = part.GetType().GetField(panel.Substring(part.GetType().Name.Length + 1)).GetValue(part);
-                        foreach (var go in value as GameObject[] ?? new[] { value as GameObject }) go?.SetActive(false);
+                        foreach (var go in value as GameObject[] ?? new[] { value as GameObject ?? (value as Component)?.gameObject }) go?.SetActive(false);
                     }
             foreach (var field in LeftEmpty)
                 if (field.StartsWith(c.GetType().Name + "."))
@@ -966,9 +968,8 @@ namespace Player
             }
             // The page's customise button, named as a design load's receiver is checked (DesignManager.RetryLoadingDesign).
             if (page != null) page.customiseButtonSmall.name = "Button (Customise)";
-            // The page's others button (a remix of a remix) shows who edited the design in the attribution panel, hidden until then.
+            // The page's others button (a remix of a remix) shows who edited the design in the attribution panel.
             if (page != null && page.othersButton.GetComponent<UIButton>().onClick.Count == 0) EventDelegate.Add(page.othersButton.GetComponent<UIButton>().onClick, page.ShowAttribution);
-            if (designs != null) designs.galleryAttributionPanel.gameObject.SetActive(false);
             var popups = c as PopupManager;
             if (popups != null && popups.reportDesignPrefab.GetComponent<ReportPopup>() == null)
             {
