@@ -207,7 +207,8 @@ namespace GameServer
             return Reply(1, "challengeId", id);
         }
 
-        // Challenges made by users (AddUserChallenge) of the asked type, by title words and author, newest first.
+        // Challenges made by users (AddUserChallenge) of the asked type, by title words and author, newest first; the
+        // scope "teacher" (the mission maker's list) only those shared with the user (SendChallengeToUser).
         Dictionary<string, object> SearchCustomChallenges(Dictionary<string, string> f)
         {
             var user = Authenticated(f);
@@ -215,7 +216,8 @@ namespace GameServer
             int offset; int.TryParse(Get(f, "offset", "0"), out offset);
             int limit; if (!int.TryParse(Get(f, "limit"), out limit) || limit <= 0) limit = int.MaxValue;
             var rows = challenges.Where(c => c["challenge_type"] == Get(f, "challengeType") && c["title"].ToLowerInvariant().Contains(words)
-                    && (Get(f, "authorId") == "" || c["author_id"] == Get(f, "authorId")))
+                    && (Get(f, "authorId") == "" || c["author_id"] == Get(f, "authorId"))
+                    && (Get(f, "scope") != "teacher" || SharesTo(user).Any(s => s["challenge_id"] == c["id"])))
                 .Reverse().Skip(offset).Take(limit).Select(c => ChallengeRow(c, user)).ToArray();
             // The reply names the list that it fills by the server's own numbers: 5 the game browser's mazes (and game kit
             // games), 12 the pro training room, 13 the video room, 0 the challenge gallery.

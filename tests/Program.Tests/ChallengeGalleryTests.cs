@@ -163,6 +163,9 @@ namespace Program.Tests
                 bea.button.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("SendChallengeToUser")));
                 Assert.True(bea.done.activeSelf);
+                // And one that he shares with nobody.
+                MakeChallenge(server, "Tower for all", "Build a tower", new Vector3(10, 0, 0));
+                Assert.True(AccountsTests.RunUntil(() => browser.missionScroller._searched.Count == 2));
 
                 // B's next start: the share's banner, which he closes, and the mission waiting with the mission maker.
                 Application.dataRoot = beaMachine;
@@ -187,6 +190,11 @@ namespace Program.Tests
                 AccountsTests.StartAgain(server);
                 Assert.Equal(new[] { id }, SocialManager.Instance.waitingMissions);
                 Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.missionMakerCharacter._anim.GetCurrentAnimatorClipInfo(0).Any(c => c.clip.name.StartsWith("urgent"))));
+                // His challenge gallery opens on his missions: the one shared with him, not A's other one.
+                HomeMenu.Instance.OpenTab(HomeMenu.Instance.challengeTab);
+                IsoWorld.Instance.LaunchRocket();
+                Assert.True(AccountsTests.RunUntil(() => ChallengeBrowser.Instance.missionScroller._searched.Count > 0));
+                Assert.Equal(new[] { id }, ChallengeBrowser.Instance.missionScroller._searched.Select(c => ((Challenge)c).id));
             }
         }
     }
