@@ -53,11 +53,11 @@ namespace GameServer
         }
 
         // What the login reply carries of the account's settings: its report settings, the language it chose last, its
-        // profile's description and who may comment.
+        // profile's description and who may comment (everyone until the user picks).
         Dictionary<string, object> AccountSettings(User user, Dictionary<string, object> reply)
         {
             reply["Description"] = Get(Profile(user), "Description");
-            if (Profile(user).ContainsKey("who_can_comment")) reply["who_can_comment"] = Profile(user)["who_can_comment"];
+            reply["who_can_comment"] = Get(Profile(user), "who_can_comment", "everyone");
             string language;
             if (languages.TryGetValue(user.id, out language)) reply["language_code"] = language;
             int allowed;

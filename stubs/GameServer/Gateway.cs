@@ -347,9 +347,12 @@ namespace GameServer
             return reply;
         }
 
-        // A design's comments, each with the asking user's rate.
+        // A design's comments, each with the asking user's rate; to a user whom the owner's choice leaves out, a failure with
+        // that choice (ValidUsers), which the page reads as comments off.
         Dictionary<string, object> Comments(string design, User user)
         {
+            Dictionary<string, string> d;
+            if (designs.TryGetValue(design, out d) && !MayComment(user, d)) return Reply(0, "DesignUID", design, "ValidUsers", WhoCanComment(d));
             var rows = comments.Where(c => c["DesignUID"] == design).Select(c => c.ToDictionary(p => p.Key, p => p.Key == "MyRate" ? RateOf(c, user) : (object)p.Value)).ToArray();
             return rows.Length == 0 ? Reply(0, "DesignUID", design) : Reply(1, "DesignUID", design, "comments", rows);
         }

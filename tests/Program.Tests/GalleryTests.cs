@@ -298,14 +298,15 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                 Assert.True(HomeMenu.Instance.topBar.activeSelf && !ChallengeManager.Instance.rootObject.activeSelf && HomeMenu.Instance.myDesignsTab.isSelected);
 
-                // A lets nobody comment (the settings' list). B, a new user, closes the news and opens the zone from its banner:
-                // the entry's page, from its current entries, refuses his comment (comments off), and the entry, opened, shows
-                // the description it was entered with.
+                // A lets nobody comment (the settings' list). B, a new user, whose settings list shows the default (everyone), closes
+                // the news and opens the zone from its banner: the entry's page, from its current entries, shows comments off (no
+                // connection error), and the entry, opened, shows the description it was entered with.
                 UserSettings.Instance.OnShowProfileMasterPanelClicked();
                 UserSettings.Instance.OnShowSettingsClicked();
                 UserSettings.Instance.whoCanCommentPopupList.value = "Nobody";
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("UpdateWhoCanComment")));
                 GamesTests.NewUserWithHero(server, "Benny");
+                Assert.Equal("Everyone", UserSettings.Instance.whoCanCommentPopupList.value);
                 NewsManager.Instance.CloseNewsModal();
                 Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
                 HomeMenu.Instance.galleryTab.OnClick();
@@ -316,9 +317,9 @@ namespace Program.Tests
                 Competition.Instance.GoToCurrentEntries();
                 ClickTile(entry.globalUID);
                 var page = SelectedGalleryItem.Instance;
-                page.commentInput.value = "Nice rocket";
-                page.SubmitComment(null);
-                Assert.True(AccountsTests.RunUntil(() => page.commentsUnavailablePanel.activeSelf && server.Gateway.Received.Contains("AddComment")));
+                Assert.True(AccountsTests.RunUntil(() => page.commentsUnavailablePanel.activeSelf && !page.commentsAvailablePanel.activeSelf));
+                Assert.True(page.commentsDisabledMark.activeSelf);
+                Assert.Null(PopupManager.Instance.CurrentPopup);
                 page.OpenDesign();
                 Assert.True(AccountsTests.RunUntil(() => Competition.Instance.descriptionPanel_descriptionLabel.text == "It flies to the moon"));
             }
