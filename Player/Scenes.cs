@@ -529,6 +529,13 @@ namespace Player
             // The game browser's template page: five tiles, one a starter design.
             var games = c as GameBrowser;
             if (games != null && games.templateItems.Length > 5) games.templateItems = games.templateItems.Take(5).ToArray();
+            // Its share panel also takes a typed name: the send button shares the game with that user (GameBrowser.ShareGameToUsername).
+            if (games != null && games.shareGamePanel.GetComponentInChildren<UIInput>(true) == null)
+            {
+                var send = new EventDelegate(games, "ShareGameToUsername");
+                send.parameters[0].obj = Child(games.shareGamePanel, "Input (Username)", typeof(UIInput));
+                Child(games.shareGamePanel, "Button (Send)").AddComponent<UIButton>().onClick.Add(send);
+            }
             // A game's avatar is found on its avatar object when the game wakes.
             var game = c as MakerGame;
             // Each game is set to the kind of challenge it makes.

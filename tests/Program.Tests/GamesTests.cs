@@ -133,11 +133,19 @@ namespace Program.Tests
             }
         }
 
-        /// <summary>A makes a maze from a starter, tests it in the editor, finishes and publishes it (and, unless authorWaits is
-        /// -1, runs it from the browser, standing that many seconds first); B, who has made a maze before, opens A's maze
-        /// from the game door's list and plays it: returns it once the countdown is over.</summary>
+        /// <summary>B, a new user, has made a maze before; A makes a maze from a starter, tests it in the editor, finishes and
+        /// publishes it, shares it with B by name (and, unless authorWaits is -1, runs it from the browser, standing that many
+        /// seconds first); B, at the next start, sees the share, opens A's maze from the game door's list and plays it: returns
+        /// it once the countdown is over.</summary>
         internal static Challenge PlaySharedMaze(GameServer.Server server, int authorWaits = -1)
         {
+            // B has made a maze before (the tutorial's end tells the server).
+            NewUserAtGameBrowser(server);
+            string bMachine = Application.dataRoot, b = SocialManager.Instance.m_sUsername;
+            int completions = Count(server, "AddUserCompletionByName");
+            SocialManager.Instance.AddUserCompletionByName("has_made_maze", "", HandleSocialEvents.Instance.gameObject);
+            Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserCompletionByName") == completions + 1));
+
             // A makes a maze: the template browser shows the game's five starter designs (shipped with the game).
             NewUserAtGameBrowser(server);
             GameBrowser browser = GameBrowser.Instance;
@@ -180,6 +188,14 @@ namespace Program.Tests
             browser.CreateGame();
             Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserChallenge") == 1));
             Assert.Equal(0, Count(server, "UpdateUserChallenge"));
+            // The share panel shows: A types B's name in its input and presses its send button.
+            Assert.True(AccountsTests.RunUntil(() => browser.shareGamePanel.activeSelf));
+            var name = browser.shareGamePanel.GetComponentInChildren<UIInput>(true);
+            for (int i = 0; i < 5; i++) Engine.Step();
+            name.value = b;
+            browser.shareGamePanel.transform.Find("Button (Send)").GetComponent<UIButton>().OnClick();
+            Assert.True(AccountsTests.RunUntil(() => Count(server, "SendChallengeToUser") == 1));
+            Assert.True(browser.sentTween.gameObject.activeSelf && name.value == "");
             // The browser then lists the newest mazes, A's first: A plays it from its page.
             if (authorWaits >= 0)
             {
@@ -192,19 +208,20 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 1));
             }
 
-            // B has made a maze before (the tutorial's end tells the server); at the next login the game door
-            // opens B's maze list, which holds A's maze.
-            NewUserAtGameBrowser(server);
-            int completions = Count(server, "AddUserCompletionByName"); // A's editor has told of its edited game
-            SocialManager.Instance.AddUserCompletionByName("has_made_maze", "", HandleSocialEvents.Instance.gameObject);
-            Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserCompletionByName") == completions + 1));
+            // B's next start: the share's banner, which B closes; the game door opens B's maze list, which holds A's maze.
+            Application.dataRoot = bMachine;
             AccountsTests.StartAgain(server);
             Assert.True(SocialManager.Instance.localUserInfo.hasMadeMaze);
+            NotificationsManager nm = NotificationsManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf));
+            var share = nm.currentlyDisplayedInAppNotification;
+            Assert.Equal("game_share", share.type);
+            nm.CloseNotificationButtonPressed();
             ClickDoor(DoorType.game);
             InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;
             Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.browserPanel.activeSelf && list._searched.Count == 1));
             var game = (Challenge)list._searched[0];
-            Assert.Equal("Twisty maze", game.title);
+            Assert.Equal(("Twisty maze", game.id), (game.title, share.targetId));
             // Its maze design comes with it, for the browser to show and play.
             Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Any(d => d != null && d.globalUID == game.templateDesignUID)));
             Assert.False(GameBrowser.Instance.titleScreenPanel.activeSelf);
