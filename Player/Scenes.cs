@@ -1247,11 +1247,16 @@ namespace Player
             if (challenges != null && challenges.advancedTagsFlow.moreButton.myStates.Length == 0)
                 challenges.advancedTagsFlow.moreButton.myStates = new[] { "close", "more" }.Select(id => new MEButton.ButtonState {
                     id = id, iconSpriteName = "", labelKey = "", enable = new GameObject[0], disable = new GameObject[0] }).ToArray();
-            // The checkpoint's inputs stand under their panels: hiding a panel takes the focus from its input.
+            // The checkpoint's inputs stand under their panels, and its panels under its root: hiding a panel, or the root
+            // (ChallengeManager.CloseCheckpoint), takes the focus from its input.
             if (challenges != null)
                 foreach (var (inputs, panel) in new[] { (challenges.checkpointPasswordInput, challenges.checkpointPassword), (challenges.checkpointPasswordInput2, challenges.checkpointPassword),
                     (challenges.checkpointClassCodeInput, challenges.checkpointClassCode), (challenges.checkpointRealNameInput, challenges.checkpointRealNamePanel) })
                     foreach (var input in inputs) input.transform.SetParent(panel.transform, false);
+            if (challenges != null)
+                foreach (var panel in new[] { challenges.checkpointPassword, challenges.checkpointClassCode, challenges.checkpointRealNamePanel,
+                    challenges.checkpointDoYouUse, challenges.checkpointNoPassword })
+                    panel.transform.SetParent(challenges.checkpointRoot.transform, false);
             // The training lab's three doors, each numbered by its room: the video room's, the basic challenges', the pro training room's.
             if (challenges != null && challenges.choiceDoors.Length > 3)
                 challenges.choiceDoors = challenges.choiceDoors.Take(3).Select((door, i) => { door.doorType = i; door.zoomTime = 0.5f; return door; }).ToArray();

@@ -67,26 +67,22 @@ namespace Program.Tests
             }
         }
 
-        // The game's back button in the designer, then the avatar's recipe as the server holds it, once the design is saved (by
-        // leaving, or by the autosave if it came first) since there were that many saves.
+        // Escape, the designer's back key (once the checkpoint's password input has gone with its panel), then the avatar's recipe
+        // as the server holds it, once the design is saved (by leaving, or by the autosave if it came first) since there were that many saves.
         static string LeftByBack(GameServer.Server server, string uid, int saves)
         {
-            LoginManager.Instance.OnBackButtonClicked();
+            EditorTests.Press(KeyCode.Escape);
             Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && server.Gateway.Received.Count(m => m == "SaveDesign") > saves));
             string reply = server.Gateway.Handle(new System.Collections.Generic.Dictionary<string, string> { ["method"] = "GetDesignData",
                 ["user_id"] = SocialManager.Instance.m_nUserID.ToString(), ["password"] = SocialManager.Instance.m_sSessionToken, ["DesignUID"] = uid });
             return System.Text.Json.JsonDocument.Parse(reply).RootElement.GetProperty("OtherData").GetString();
         }
 
-        // A new avatar from the Player's start, as the module gallery's avatar entry starts it (UniflowGallery.SelectedThumbnailClicked): its body type panel.
+        // A new user who typed a password at the checkpoint, then a new avatar, as the module gallery's avatar entry starts it
+        // (UniflowGallery.SelectedThumbnailClicked): its body type panel.
         static GameObject NewAvatar(GameServer.Server server, string user)
         {
-            Engine.Reset();
-            Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "avatar-" + Guid.NewGuid().ToString("N"));
-            Player.Program.Start(server.Address);
-            Assert.True(AccountsTests.RunUntil(() => LoginManager.Instance.inLoginProcess && ReferenceManagerStart.Instance != null));
-            GamesTests.LogIn(server, user);
-            Assert.True(AccountsTests.RunUntil(() => !ReferenceManagerSplash.Instance.loginScreenCamera.gameObject.activeSelf));
+            GamesTests.NewUserWithHero(server, user, "avatar-secret");
             // The gallery tab leaves the world that the login shows for the home screen.
             HomeMenu.Instance.galleryTab.OnClick();
             DesignManager.Instance.currentModule = EnuDesignType.Avatar;
