@@ -8,5 +8,6 @@ public enum EnuChallengeType
 	Custom = 2,
 	Game = 10,
 	Board = 24,
-	RocketBuilder = 25,
+	// The rocket ship challenge is the first competition challenge (ChallengeManager.GetRocketShipChallenge).
+	RocketBuilder = 12,
 }

@@ -195,7 +195,7 @@ namespace GameServer
             if (d == null)
                 designs[uid] = d = new Dictionary<string, string> { { "DesignUID", uid }, { "OwnerUID", user.id.ToString() }, { "OwnerName", user.name },
                     { "CreationDate", Now }, { "Likes", "0" }, { "ViewCount", "0" }, { "Comments", "0" }, { "PictureUrl", "" }, { "ThumbnailUrl", "" } };
-            foreach (var key in new[] { "DisplayName", "Description", "ParentUID", "BaseParentUID", "Type", "Tags", "OtherData", "MeshesUsed", "Data", "CameraData", "IsShared", "HasReplayData", "readOnly", "Cost", "IsCustomisable", "MeshUid", "ChallengeID" })
+            foreach (var key in new[] { "DisplayName", "Description", "ParentUID", "BaseParentUID", "Type", "Tags", "OtherData", "MeshesUsed", "Data", "CameraData", "IsShared", "HasReplayData", "readOnly", "Cost", "IsCustomisable", "MeshUid", "ChallengeID", "ChallengeType" })
                 if (f.ContainsKey(key)) d[key] = f[key];
             d["ModificationDate"] = Now;
             d["bg_color"] = Get(f, "bgColor", d.ContainsKey("bg_color") ? d["bg_color"] : "");
@@ -214,6 +214,11 @@ namespace GameServer
                 { "Comments", d["Comments"] }, { "language_code", "en" }, { "cost", Get(d, "Cost", "0") }, { "bg_color", Get(d, "bg_color") },
                 { "HasReplayData", Get(d, "HasReplayData") == "True" ? "t" : "f" }, { "read_only", Get(d, "readOnly") == "True" ? "t" : "f" },
                 { "IsShared", Get(d, "IsShared") == "True" ? "t" : "f" }, { "IsCustomisable", Get(d, "IsCustomisable") == "True" ? "t" : "f" } };
+            // A design made for a challenge names it (the title of one that the server holds, else the empty text).
+            string cid = Get(d, "ChallengeID", "0"), ctype = Get(d, "ChallengeType", "0");
+            var oc = OwnChallenges.FirstOrDefault(c => c.id.ToString() == cid && c.type.ToString() == ctype);
+            var uc = challenges.FirstOrDefault(c => c["id"] == cid && c["challenge_type"] == ctype);
+            row["challenge_id"] = cid; row["challenge_type"] = ctype; row["challenge_title"] = oc != null ? oc.title : uc != null ? uc["title"] : "";
             // A hero part's or look's design names its mesh.
             if (Get(d, "MeshUid") != "") row["mesh_uid"] = d["MeshUid"];
             // A remix names the first design of its chain (its saves' BaseParentUID) and that design's author.

@@ -97,6 +97,57 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void TheRocketBuiltForTheMissionMakerStandsOnThePadAlsoOnAnotherMachine()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // The mission maker's dialogue, as the server gives it: with no rocket his button builds one, then he offers the launch.
+                server.Gateway.AddMECharacter(Player.Scenes.MissionMakerId, "Mission Maker", "", "missionMaker", "en",
+                    "NoRocket\r\nButtons{Build,FFFFFF,star,10,10,EditRocket,IsoWorld}:Build a rocket?:0\r\n"
+                    + "Default\r\nButtons{Launch,FFFFFF,star,10,10,LaunchRocket,IsoWorld}:Launch your rocket?:0\r\n");
+                var look = new DesignInfo { heroData = new DataModel.DataModelHero() };
+                server.Gateway.SetMECharacterHero(Player.Scenes.MissionMakerId, "maker-look", (int)EnuDesignType.Hero, System.Convert.ToBase64String(look.HeroDataToByteArray()));
+                string name = "Pilot" + System.Guid.NewGuid().ToString("N").Substring(0, 6), password = "rocket-secret";
+                GamesTests.NewUserWithHero(server, name, password);
+                HomeMenu.Instance.ChallengeTabSelected();
+                MECharacter maker = IsoWorld.Instance.missionMakerCharacter;
+                MECharacterManager box = MECharacterManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible && maker.HasSpawned));
+                GamesTests.ClickWorld(maker.GetComponent<Collider>().bounds.center);
+                Assert.True(AccountsTests.RunUntil(() => box.customButtonGrid.GetComponentInChildren<UIButton>(true) != null));
+                Assert.Equal("Build a rocket?", box.dialogueTextLabel.text);
+
+                // His button opens the editor on the rocket ship challenge; the rocket built and finished stands on the pad.
+                box.customButtonGrid.GetComponentInChildren<UIButton>(true).OnClick();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+                Assert.Equal(ChallengeManager.Instance.GetRocketShipChallenge().id, ChallengeManager.Instance.activeChallenge.id);
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
+                string rocket = ShapeManager.Instance.GetDesign().globalUID;
+                DesignManager.Instance.CompleteDesignButtonPressed();
+                // The finish shows the challenge's gallery over the editor; the pad shows the rocket at once.
+                Assert.True(AccountsTests.RunUntil(() => ChallengeManager.Instance.galleryRootObject.activeSelf
+                    && IsoWorld.Instance.RocketPad.design.state != DesignDisplay.State.Unassigned && Rocketship.hasRocketDesign));
+                Assert.Equal((int)Challenge.ChallengeType.competition, DesignManager.Instance.ownedDesigns[rocket].challengeType);
+                // The editor left (its home button, which closes the gallery), the world is back, and he offers the launch.
+                DesignManager.Instance.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && IsoWorld.Instance.visible));
+                GamesTests.ClickWorld(maker.GetComponent<Collider>().bounds.center);
+                Assert.True(AccountsTests.RunUntil(() => box.customButtonGrid.GetComponentInChildren<UIButton>(true) != null));
+                Assert.Equal("Launch your rocket?", box.dialogueTextLabel.text);
+
+                // On another machine (a new data folder), the typed login brings the rocket back to the pad.
+                Engine.Reset();
+                EditorTests.NewDataRoot();
+                Player.Program.Start(server.Address);
+                DesignsTests.TypedLogIn(name, password, true);
+                HomeMenu.Instance.ChallengeTabSelected();
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible && IsoWorld.Instance.RocketPad.design.state != DesignDisplay.State.Unassigned));
+                Assert.Equal(ChallengeManager.Instance.GetRocketShipChallenge().id, DesignManager.Instance.ownedDesigns[rocket].linkedId);
+            }
+        }
+
+        [Fact]
         public void ADesignFinishedAtOnceIsListedOnItsChallengesPageForAnotherUser()
         {
             using (var server = new GameServer.Server().Start())
