@@ -1262,7 +1262,7 @@ namespace Player
                     foreach (var input in inputs) input.transform.SetParent(panel.transform, false);
             if (challenges != null)
                 foreach (var panel in new[] { challenges.checkpointPassword, challenges.checkpointClassCode, challenges.checkpointRealNamePanel,
-                    challenges.checkpointDoYouUse, challenges.checkpointNoPassword })
+                    challenges.checkpointDoYouUse, challenges.checkpointNoPassword, challenges.alreadySafe })
                     panel.transform.SetParent(challenges.checkpointRoot.transform, false);
             // The training lab's three doors, each numbered by its room: the video room's, the basic challenges', the pro training room's.
             if (challenges != null && challenges.choiceDoors.Length > 3)

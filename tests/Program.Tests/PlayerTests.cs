@@ -78,6 +78,8 @@ namespace Program.Tests
                 StartGame(server);
                 var login = LoginManager.Instance;
                 var sm = SocialManager.Instance;
+                // The checkpoint's "already safe" panel stands hidden with the checkpoint until the checkpoint shows it.
+                Assert.False(ChallengeManager.Instance.alreadySafe.activeInHierarchy);
 
                 MakeHeroAndReachTheUsernamePanel(login);
 
@@ -91,6 +93,7 @@ namespace Program.Tests
                 // The account has no password of its own yet: the checkpoint asks for one.
                 Assert.True(Steps(() => ChallengeManager.CheckpointActive && ChallengeManager.Instance.checkpointDoYouUse.activeSelf));
                 var checkpoint = ChallengeManager.Instance;
+                Assert.False(checkpoint.alreadySafe.activeInHierarchy);
                 checkpoint.ChoosePasswordButtonPressed();
                 checkpoint.checkpointPasswordInput[login.visibleIdx].value = "hero-secret";
                 checkpoint.CheckpointPasswordSubmit();
@@ -100,6 +103,7 @@ namespace Program.Tests
 
                 Assert.True(Steps(() => sm.m_bIsLoggedIn && !login.inLoginProcess));
                 Assert.Equal(name, sm.m_sUsername);
+                Assert.False(checkpoint.alreadySafe.activeInHierarchy);
                 Assert.NotNull(sm.localUserInfo);
                 Assert.Contains("CreateAccountWithUsername", server.Gateway.Received);
                 Assert.False(ReferenceManagerSplash.Instance.loginScreenCamera.gameObject.activeSelf);
