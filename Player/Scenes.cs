@@ -973,8 +973,9 @@ namespace Player
                 Child(page.deleteCommentConfirmPanel, "Button (Yes)").AddComponent<UIButton>().onClick.Add(new EventDelegate(page, "DeleteCommentConfirmed"));
                 Child(page.deleteCommentConfirmPanel, "Button (No)").AddComponent<UIButton>().onClick.Add(new EventDelegate(page, "DeleteCommentCanceled"));
             }
-            // The page's customise button, named as a design load's receiver is checked (DesignManager.RetryLoadingDesign).
+            // The page's customise and edit buttons, named as a design load's receiver is checked (DesignManager.RetryLoadingDesign).
             if (page != null) page.customiseButtonSmall.name = "Button (Customise)";
+            if (page != null) page.editButton.name = "Button (Edit)";
             // The page's others button (a remix of a remix) shows who edited the design in the attribution panel.
             if (page != null && page.othersButton.GetComponent<UIButton>().onClick.Count == 0) EventDelegate.Add(page.othersButton.GetComponent<UIButton>().onClick, page.ShowAttribution);
             var popups = c as PopupManager;

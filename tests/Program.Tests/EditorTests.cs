@@ -397,7 +397,15 @@ namespace Program.Tests
                 NewDataRoot();
                 Player.Program.Start(server.Address);
                 DesignsTests.TypedLogIn(name, password);
-                CreateDesign();
+                // There he opens his design from My designs, its page's edit pressed once: its data is fetched, then the editor opens on it.
+                Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+                HomeMenu.Instance.myDesignsTab.OnClick();
+                GalleryTests.ClickTile(design);
+                int fetched = server.Gateway.Received.Count(m => m == "GetDesignData");
+                SelectedGalleryItem.Instance.OpenDesign();
+                editor = ShapeManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && editor.GetDesign().globalUID == design && editor.shapeCanvas.shapesDict.Count == 1));
+                Assert.True(server.Gateway.Received.Count(m => m == "GetDesignData") > fetched);
                 ImportTests.PickShapeCategory("Categorydrawn");
                 Assert.True(listed(drawn.uniqueID));
                 Assert.True(listed(draw("Tile").uniqueID));
