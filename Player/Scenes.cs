@@ -152,6 +152,7 @@ namespace Player
             // others button opens the panel.
             ["AttributionPanel.editedByPrefab"] = new[] { "UILabel", "UIButton" },
             ["SelectedGalleryItem.othersButton"] = new[] { "UIButton", "BoxCollider" },
+            ["SelectedGalleryItem.editButton"] = new[] { "UIButton" },
             ["SelectedGalleryItem.myDesignsHighlight"] = new[] { "Animator" },
             ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
             // The design page's comment row, which its list copies: the row, with its picture and the delete and edit buttons.
@@ -976,6 +977,8 @@ namespace Player
             // The page's customise and edit buttons, named as a design load's receiver is checked (DesignManager.RetryLoadingDesign).
             if (page != null) page.customiseButtonSmall.name = "Button (Customise)";
             if (page != null) page.editButton.name = "Button (Edit)";
+            // The page's edit button opens the design in its editor.
+            if (page != null && page.editButton.GetComponent<UIButton>().onClick.Count == 0) EventDelegate.Add(page.editButton.GetComponent<UIButton>().onClick, page.OpenDesign);
             // The page's others button (a remix of a remix) shows who edited the design in the attribution panel.
             if (page != null && page.othersButton.GetComponent<UIButton>().onClick.Count == 0) EventDelegate.Add(page.othersButton.GetComponent<UIButton>().onClick, page.ShowAttribution);
             var popups = c as PopupManager;

@@ -402,7 +402,7 @@ namespace Program.Tests
                 HomeMenu.Instance.myDesignsTab.OnClick();
                 GalleryTests.ClickTile(design);
                 int fetched = server.Gateway.Received.Count(m => m == "GetDesignData");
-                SelectedGalleryItem.Instance.OpenDesign();
+                SelectedGalleryItem.Instance.editButton.GetComponent<UIButton>().OnClick();
                 editor = ShapeManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && editor.GetDesign().globalUID == design && editor.shapeCanvas.shapesDict.Count == 1));
                 Assert.True(server.Gateway.Received.Count(m => m == "GetDesignData") > fetched);
