@@ -959,6 +959,9 @@ namespace Player
                 // Its save button downloads the design's STL (EventManager.ShowExportPopup: the export right, or the key popup).
                 Button(page.saveButton, EventManager.enuClickType.SaveToDisk);
             }
+            // The page's comment input and list stand in its comments panel, which comments switched off hide (SelectedGalleryItem.cs:651).
+            if (page != null && page.commentInput.transform.parent != page.commentsAvailablePanel.transform)
+                foreach (var part in new Component[] { page.commentInput, page.commentList }) part.transform.SetParent(page.commentsAvailablePanel.transform, false);
             // A comment row's delete and edit buttons hand the page their row (DeleteComment takes a child of it, a copy's own);
             // the delete asks first, in the page's confirm panel: its yes deletes, its no keeps the comment.
             var commentRow = page != null ? page.commentList.commentPrefab.GetComponent<Comment>() : null;

@@ -133,6 +133,7 @@ namespace Program.Tests
                 OpenGallery(ann[1], ann[0])[1].gameObject.SendMessage("OnClick");
                 // Each is sent before the next is typed, as a user waits for it (two requests at once may reach the server either way round).
                 var page = SelectedGalleryItem.Instance;
+                Assert.True(page.commentInput.gameObject.activeInHierarchy);
                 foreach (var (text, sent) in new[] { ("Lovely", 1), ("Great fins", 2), ("Oops", 3) })
                 {
                     page.commentInput.value = text;
@@ -318,6 +319,8 @@ namespace Program.Tests
                 ClickTile(entry.globalUID);
                 var page = SelectedGalleryItem.Instance;
                 Assert.True(AccountsTests.RunUntil(() => page.commentsUnavailablePanel.activeSelf && !page.commentsAvailablePanel.activeSelf));
+                // Nor does it offer the comment input.
+                Assert.False(page.commentInput.gameObject.activeInHierarchy);
                 Assert.True(page.commentsDisabledMark.activeSelf);
                 Assert.Null(PopupManager.Instance.CurrentPopup);
                 page.OpenDesign();
