@@ -548,10 +548,13 @@ namespace Player
             // The two characters of the scene: each is a user of the server's character list, with its dialogue file.
             if (c is IsoWorld) SetCharacter(((IsoWorld)c).missionMakerCharacter, MissionMakerId, "missionMaker");
             // The world's characters stand in the world, under its root, shown and hidden with it (IsoWorld.ToggleVisibility):
-            // its mission maker, and the place of the training lab's character there.
+            // its mission maker, and the place of the training lab's character there; so do the rocket on the pad and the
+            // flight rocket, which IsoWorld.EditRocket clears while the world is hidden, to redraw the design when it is back.
             if (c is IsoWorld)
             {
                 ((IsoWorld)c).missionMakerCharacter.transform.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);
+                ((IsoWorld)c).RocketPad.transform.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);
+                ((IsoWorld)c).RocketFlight.transform.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);
                 // The mission maker stands at a place of his own, off the hero's start and the doors' row.
                 ((IsoWorld)c).missionMakerCharacter.transform.localPosition = new Vector3(-6, 0, 2);
                 ((IsoWorld)c).trainingCharacterDefaultTrans.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);

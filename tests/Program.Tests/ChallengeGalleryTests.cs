@@ -104,7 +104,7 @@ namespace Program.Tests
                 // The mission maker's dialogue, as the server gives it: with no rocket his button builds one, then he offers the launch.
                 server.Gateway.AddMECharacter(Player.Scenes.MissionMakerId, "Mission Maker", "", "missionMaker", "en",
                     "NoRocket\r\nButtons{Build,FFFFFF,star,10,10,EditRocket,IsoWorld}:Build a rocket?:0\r\n"
-                    + "Default\r\nButtons{Launch,FFFFFF,star,10,10,LaunchRocket,IsoWorld}:Launch your rocket?:0\r\n");
+                    + "Default\r\nButtons{Launch,FFFFFF,star,10,10,LaunchRocket,IsoWorld|Rebuild,FFFFFF,star,10,10,EditRocket,IsoWorld}:Launch your rocket?:0:0\r\n");
                 var look = new DesignInfo { heroData = new DataModel.DataModelHero() };
                 server.Gateway.SetMECharacterHero(Player.Scenes.MissionMakerId, "maker-look", (int)EnuDesignType.Hero, System.Convert.ToBase64String(look.HeroDataToByteArray()));
                 string name = "Pilot" + System.Guid.NewGuid().ToString("N").Substring(0, 6), password = "rocket-secret";
@@ -125,16 +125,31 @@ namespace Program.Tests
                 Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
                 string rocket = ShapeManager.Instance.GetDesign().globalUID;
                 DesignManager.Instance.CompleteDesignButtonPressed();
-                // The finish shows the challenge's gallery over the editor; the pad shows the rocket at once.
-                Assert.True(AccountsTests.RunUntil(() => ChallengeManager.Instance.galleryRootObject.activeSelf
-                    && IsoWorld.Instance.RocketPad.design.state != DesignDisplay.State.Unassigned && Rocketship.hasRocketDesign));
+                // The finish shows the challenge's gallery over the editor.
+                Assert.True(AccountsTests.RunUntil(() => ChallengeManager.Instance.galleryRootObject.activeSelf));
                 Assert.Equal((int)Challenge.ChallengeType.competition, DesignManager.Instance.ownedDesigns[rocket].challengeType);
-                // The editor left (its home button, which closes the gallery), the world is back, and he offers the launch.
+                // The editor left (its home button, which closes the gallery), the world is back with the rocket on the pad,
+                // and he offers the launch.
                 DesignManager.Instance.LeaveEditor();
-                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && IsoWorld.Instance.visible));
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && IsoWorld.Instance.visible
+                    && IsoWorld.Instance.RocketPad.design.state == DesignDisplay.State.Ready && Rocketship.hasRocketDesign));
                 GamesTests.ClickWorld(maker.GetComponent<Collider>().bounds.center);
                 Assert.True(AccountsTests.RunUntil(() => box.customButtonGrid.GetComponentInChildren<UIButton>(true) != null));
                 Assert.Equal("Launch your rocket?", box.dialogueTextLabel.text);
+                // His other button builds it again: a second cube, finished, and back in the world the pad shows the new design.
+                ShapeCanvas pad = IsoWorld.Instance.RocketPad.design.GetComponent<ShapeCanvas>();
+                int shapes = pad.shapes.Count;
+                box.customButtonGrid.GetComponentsInChildren<UIButton>(true).Single(b => b.GetComponentInChildren<UILabel>().text == "Rebuild").OnClick();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Assert.Equal(rocket, ShapeManager.Instance.GetDesign().globalUID);
+                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", new Vector3(0, 10, 0)));
+                DesignManager.Instance.CompleteDesignButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => ChallengeManager.Instance.galleryRootObject.activeSelf));
+                DesignManager.Instance.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && IsoWorld.Instance.visible
+                    && IsoWorld.Instance.RocketPad.design.state == DesignDisplay.State.Ready));
+                Assert.Equal(shapes + 1, pad.shapes.Count);
 
                 // On another machine (a new data folder), the typed login brings the rocket back to the pad.
                 Engine.Reset();
