@@ -275,8 +275,8 @@ namespace Player
             "GameKit.scriptEditorPanel",
             // The editor's colour picker opens when asked for (an open one holds the learn timer).
             "ReferenceManagerStart.shaperCustomColorPickerPanel",
-            // A maze's end panels show when its hero reaches the end.
-            "MazeMaker.endGameUiPanel", "MazeMaker.raceEndGamePanel",
+            // A maze's end panels show when its hero reaches the end; the game kit's at a game's end (GameKit.cs:1305).
+            "MazeMaker.endGameUiPanel", "MazeMaker.raceEndGamePanel", "GameKit.endGamePanel",
             // A character's dialogue box shows when a dialogue starts (else the voxel world takes no mouse release).
             "MECharacterManager.dialogueBox",
             // The sync popup's steps: each shows when the popup comes to it.

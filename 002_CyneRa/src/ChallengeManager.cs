@@ -707,7 +707,7 @@ public class ChallengeManager : MonoBehaviour
 
             bool openGameBrowser = currentLocation == ChallengeLocation.gameBrowser;
             if (openGameBrowser)
-				GameMaker.Instance.OpenGameBrowser(GameMaker.Instance.games[0]);
+				GameMaker.Instance.OpenGameBrowser(GameMaker.Instance.activeGame != null ? GameMaker.Instance.activeGame : GameMaker.Instance.games[0]);
             else
             {
                 GameBrowser.Instance.browserPanel.SetActive(false);

@@ -42,9 +42,7 @@ namespace Program.Tests
                 GamesTests.NewUserAtGameBrowser(server);
                 var kit = (GameKit)GameMaker.Instance.games[1];
                 GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
-                InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;
-                Assert.True(AccountsTests.RunUntil(() => list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).Any(r => r.titleLabel.text == "Button game")));
-                list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).First(r => r.titleLabel.text == "Button game").OnClick();
+                Listed("Button game").OnClick();
                 GameBrowser.Instance.PlaySelectedGame();
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
                 Transform button = kit.GetItemObjectAtPoint(new PicaVoxel.PicaVoxelPoint(1, 4, 0)).itemObj.transform.Find("model");
@@ -129,24 +127,48 @@ namespace Program.Tests
                 // Its maker is offered to make it a game.
                 Assert.True(kit.endGameMakeButton.activeSelf);
 
-                // Finished, the game is saved (the editor leaves to the game browser on the maze: ChallengeManager.cs:710); the
-                // user comes back to it (the game kit button, "keep making") and plays it again: its item's saved script runs
-                // when the hero walks onto it.
+                // Finished, the game is saved and the browser comes back on it: the create panel shows with the game's title.
                 GameMaker.Instance.EditorFinishButtonPressed();
-                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameBrowserPanel.activeSelf));
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && browser.createGamePanel.activeSelf));
+                Assert.Same(kit, GameMaker.Instance.activeGame);
+                Assert.Equal(design.title, browser.createGameTitleInput.value);
+                // A blank title leaves create unclickable; a title typed, the game is sent (game kit type) and listed.
+                foreach (var (input, text) in new[] { (browser.createGameTitleInput, "  "), (browser.createGameDescriptionInput, "Walk onto the button") })
+                {
+                    for (int i = 0; i < 5; i++) Engine.Step();
+                    input.value = text;
+                    browser.InputChanged();
+                }
+                Assert.True(browser.createUnclickableNext.activeSelf && !browser.createClickableNext.activeSelf);
+                browser.createGameTitleInput.value = "Button game";
+                browser.InputChanged();
+                Assert.True(browser.createClickableNext.activeSelf && !browser.createUnclickableNext.activeSelf);
+                browser.CreateGame();
+                Assert.True(AccountsTests.RunUntil(() => browser.shareGamePanel.activeSelf));
+                Listed("Button game");
+
+                // Another new user's game kit list holds it; played from its page, no end panel shows at the start, and the
+                // hero walks onto the item: 5 points, a win.
+                GamesTests.NewUserAtGameBrowser(server);
+                kit = (GameKit)GameMaker.Instance.games[1];
                 GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
-                browser.CreateGameButtonPressed();
-                Assert.Equal(design.globalUID, kit.templateDesign.globalUID);
-                browser.SelectTemplate(null);
-                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
-                GameMaker.Instance.Play();
-                Assert.Equal(0, kit.GameScore);
+                Listed("Button game").OnClick();
+                GameBrowser.Instance.PlaySelectedGame();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
                 Assert.False(kit.endGamePanel.activeSelf);
                 Input.SetKey(KeyCode.W, true);
                 Assert.True(AccountsTests.RunUntil(() => kit.endGamePanel.activeSelf));
                 Input.SetKey(KeyCode.W, false);
-                Assert.Equal(5, kit.GameScore);
+                Assert.Equal((5, "You win!"), (kit.GameScore, kit.endGameHeaderLabel.text));
             }
+        }
+
+        /// <summary>The game browser's row of the game of that title, once listed.</summary>
+        static GameBrowseObject Listed(string title)
+        {
+            InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;
+            Assert.True(AccountsTests.RunUntil(() => list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).Any(r => r.titleLabel.text == title)));
+            return list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).First(r => r.titleLabel.text == title);
         }
 
         /// <summary>The rows of the game kit's script editor.</summary>
