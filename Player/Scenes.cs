@@ -537,6 +537,13 @@ namespace Player
                 send.parameters[0].obj = Child(games.shareGamePanel, "Input (Username)", typeof(UIInput));
                 Child(games.shareGamePanel, "Button (Send)").AddComponent<UIButton>().onClick.Add(send);
             }
+            // Its create panel: typing a title or description sets the create button's state (GameBrowser.InputChanged), and
+            // the clickable create button publishes the game.
+            if (games != null && games.createGameTitleInput.onChange.Count == 0)
+            {
+                foreach (var input in new[] { games.createGameTitleInput, games.createGameDescriptionInput }) EventDelegate.Add(input.onChange, games.InputChanged);
+                games.createClickableNext.AddComponent<UIButton>().onClick.Add(new EventDelegate(games.CreateGame));
+            }
             // A game's avatar is found on its avatar object when the game wakes.
             var game = c as MakerGame;
             // Each game is set to the kind of challenge it makes.

@@ -137,13 +137,11 @@ namespace Program.Tests
                 {
                     for (int i = 0; i < 5; i++) Engine.Step();
                     input.value = text;
-                    browser.InputChanged();
                 }
                 Assert.True(browser.createUnclickableNext.activeSelf && !browser.createClickableNext.activeSelf);
                 browser.createGameTitleInput.value = "Button game";
-                browser.InputChanged();
                 Assert.True(browser.createClickableNext.activeSelf && !browser.createUnclickableNext.activeSelf);
-                browser.CreateGame();
+                browser.createClickableNext.GetComponent<UIButton>().OnClick();
                 Assert.True(AccountsTests.RunUntil(() => browser.shareGamePanel.activeSelf));
                 Listed("Button game");
 

@@ -183,9 +183,8 @@ namespace Program.Tests
             {
                 for (int i = 0; i < 5; i++) Engine.Step();
                 input.value = text;
-                browser.InputChanged();
             }
-            browser.CreateGame();
+            browser.createClickableNext.GetComponent<UIButton>().OnClick();
             Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserChallenge") == 1));
             Assert.Equal(0, Count(server, "UpdateUserChallenge"));
             // The share panel shows: A types B's name in its input and presses its send button.
