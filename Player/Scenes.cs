@@ -303,6 +303,8 @@ namespace Player
             // The world's click marker shows where a click sends the hero (IsoWorld.MoveHeroToLocation); the hero editor's
             // panel shows when a hero opens in the editor (DesignManager.ConfigureEditor).
             "IsoWorld.clickMarker", "ReferenceManagerStart.heroPanel",
+            // The share panels' user button marks a user shared with, or picked with the keys, once he is (ChallengeBrowser.cs:429, SuggestionInput.cs:443).
+            "AtUserButton.done", "AtUserButton.selected",
         };
 
         /// <summary>The entries of the scene's option menus (Class.field): each entry's title is the value that its click

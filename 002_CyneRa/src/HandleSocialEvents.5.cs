@@ -447,7 +447,7 @@ public partial class HandleSocialEvents : MonoBehaviour {
 
 		if (aData.ContainsKey("users")) {
 			List<FavouriteUser> favourites = new List<FavouriteUser>();
-			Dictionary<string, object>[] usersData = (Dictionary<string, object>[])aData["users"];
+			Dictionary<string, object>[] usersData = aData["users"] as Dictionary<string, object>[] ?? new Dictionary<string, object>[0];
 
 			foreach (Dictionary<string, object> data in usersData) {
 				FavouriteUser user = new FavouriteUser();

@@ -252,7 +252,7 @@ namespace GameServer
             int limit; if (!int.TryParse(Get(f, "limit"), out limit) || limit <= 0) limit = int.MaxValue;
             var rows = users.Where(u => Of(follows, user).Contains(u.id.ToString())).Take(limit)
                 .Select(u => new Dictionary<string, object> { { "id", u.id.ToString() }, { "username", u.name }, { "picture_url", "" } }).ToArray();
-            return rows.Length == 0 ? Reply(0, "msg", "No users followed") : Reply(1, "users", rows);
+            return Reply(1, "users", rows);
         }
 
         // A challenge made by a user, shared with a user named by id or by name: the recipient finds it in the message centre and as

@@ -211,6 +211,8 @@ namespace Program.Tests
                 int id = ((Challenge)browser.missionScroller._searched[0]).id;
                 AtUserButton bea = browser.shareChallengeUserGrid.GetComponentsInChildren<AtUserButton>(true).Single();
                 Assert.Equal("@Beatrix", bea.label.text);
+                // Neither shared with nor picked yet: both its marks hidden, until the press shows done.
+                Assert.False(bea.done.activeSelf || bea.selected.activeSelf);
                 bea.button.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("SendChallengeToUser")));
                 Assert.True(bea.done.activeSelf);

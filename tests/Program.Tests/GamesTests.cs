@@ -188,8 +188,9 @@ namespace Program.Tests
             browser.CreateGame();
             Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserChallenge") == 1));
             Assert.Equal(0, Count(server, "UpdateUserChallenge"));
-            // The share panel shows: A types B's name in its input and presses its send button.
-            Assert.True(AccountsTests.RunUntil(() => browser.shareGamePanel.activeSelf));
+            // The share panel shows, with no user buttons (A follows nobody): A types B's name in its input and presses its send button.
+            Assert.True(AccountsTests.RunUntil(() => browser.shareGamePanel.activeSelf && !browser.shareGameLoading.activeSelf));
+            Assert.Empty(browser.shareGameUserGrid.GetComponentsInChildren<AtUserButton>(true));
             var name = browser.shareGamePanel.GetComponentInChildren<UIInput>(true);
             for (int i = 0; i < 5; i++) Engine.Step();
             name.value = b;
