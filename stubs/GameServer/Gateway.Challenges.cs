@@ -78,7 +78,9 @@ namespace GameServer
                 case "SearchCustomChallenges": return SearchCustomChallenges(f);
                 case "GetCustomChallenge":
                     var c = challenges.FirstOrDefault(x => x["id"] == Get(f, "challengeId"));
-                    return c == null ? Fail("Challenge not found") : Reply(1, "challenge", new[] { ChallengeRow(c, user) });
+                    if (c == null) return Fail("Challenge not found");
+                    var row = ChallengeRow(c, user);
+                    return Reply(1, "challenge", new[] { c["challenge_type"] == "3" || c["challenge_type"] == "11" ? GameRow(row) : row });
                 case "GetAdvancedChallengeTags":
                     var tags = challenges.Where(x => x["challenge_type"] == "5" && designs.ContainsKey(x["design_uid"]))
                         .SelectMany(x => Get(designs[x["design_uid"]], "Tags").Split(';')).Where(t => t != "").Distinct()
@@ -223,10 +225,16 @@ namespace GameServer
             // games), 12 the pro training room, 13 the video room, 0 the challenge gallery.
             var sent = Get(f, "challengeType");
             var list = sent == "3" || sent == "11" ? "5" : sent == "5" ? "12" : sent == "4" ? "13" : "0";
-            // The game browser's rows carry their maze's design as well.
-            Dictionary<string, string> d;
-            foreach (var r in rows) if (list == "5" && designs.TryGetValue((string)r["design_uid"], out d)) foreach (var p in Row(d)) r[p.Key] = p.Value;
+            if (list == "5") foreach (var r in rows) GameRow(r);
             return rows.Length == 0 ? Reply(0, "challengeType", list, "offset", offset.ToString()) : Reply(1, "challengeType", list, "offset", offset.ToString(), "challenges", rows);
+        }
+
+        // A game's row (the game browser's maze or game kit game) carries its maze's design as well.
+        Dictionary<string, object> GameRow(Dictionary<string, object> r)
+        {
+            Dictionary<string, string> d;
+            if (designs.TryGetValue((string)r["design_uid"], out d)) foreach (var p in Row(d)) r[p.Key] = p.Value;
+            return r;
         }
 
         Dictionary<string, object> QuizData(User user, string challenge)

@@ -135,7 +135,7 @@ namespace Program.Tests
 
         /// <summary>B, a new user, has made a maze before; A makes a maze from a starter, tests it in the editor, finishes and
         /// publishes it, shares it with B by name (and, unless authorWaits is -1, runs it from the browser, standing that many
-        /// seconds first); B, at the next start, sees the share, opens A's maze from the game door's list and plays it: returns
+        /// seconds first); B, at the next start, opens the share's banner: A's maze's page, and back from it B's list, which holds it; B plays it: returns
         /// it once the countdown is over.</summary>
         internal static Challenge PlaySharedMaze(GameServer.Server server, int authorWaits = -1)
         {
@@ -208,7 +208,7 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => Count(server, "UpdateUserChallenge") == 1));
             }
 
-            // B's next start: the share's banner, which B closes; the game door opens B's maze list, which holds A's maze.
+            // B's next start: the share's banner, which B clicks: the game's page opens on A's maze, with its design fetched.
             Application.dataRoot = bMachine;
             AccountsTests.StartAgain(server);
             Assert.True(SocialManager.Instance.localUserInfo.hasMadeMaze);
@@ -216,8 +216,13 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf));
             var share = nm.currentlyDisplayedInAppNotification;
             Assert.Equal("game_share", share.type);
-            nm.CloseNotificationButtonPressed();
-            ClickDoor(DoorType.game);
+            nm.OnInAppNotificationClicked();
+            GameBrowser gb = GameBrowser.Instance;
+            Assert.True(AccountsTests.RunUntil(() => gb.GetSelectedGame() != null && !gb.selectedLoading.activeSelf));
+            Assert.Equal((share.targetId, "Twisty maze"), (gb.GetSelectedGame().id, gb.selectedTitleLabel.text));
+            Assert.True(gb.selectedGamePanel.activeSelf && DesignManager.Instance.GetDesign(gb.GetSelectedGame().templateDesignUID) != null);
+            // B goes back from the page: B's maze list shows, which holds A's maze.
+            gb.HideSelectedGame();
             InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;
             Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.browserPanel.activeSelf && list._searched.Count == 1));
             var game = (Challenge)list._searched[0];
