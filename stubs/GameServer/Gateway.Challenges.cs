@@ -229,11 +229,11 @@ namespace GameServer
             return rows.Length == 0 ? Reply(0, "challengeType", list, "offset", offset.ToString()) : Reply(1, "challengeType", list, "offset", offset.ToString(), "challenges", rows);
         }
 
-        // A game's row (the game browser's maze or game kit game) carries its maze's design as well.
+        // A game's row (the game browser's maze or game kit game) carries its maze's design as well (its own fields stand).
         Dictionary<string, object> GameRow(Dictionary<string, object> r)
         {
             Dictionary<string, string> d;
-            if (designs.TryGetValue((string)r["design_uid"], out d)) foreach (var p in Row(d)) r[p.Key] = p.Value;
+            if (designs.TryGetValue((string)r["design_uid"], out d)) foreach (var p in Row(d)) r.TryAdd(p.Key, p.Value);
             return r;
         }
 
