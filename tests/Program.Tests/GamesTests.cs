@@ -135,7 +135,7 @@ namespace Program.Tests
 
         /// <summary>B, a new user, has made a maze before; A makes a maze from a starter, tests it in the editor, finishes and
         /// publishes it, shares it with B by name (and, unless authorWaits is -1, runs it from the browser, standing that many
-        /// seconds first); B, at the next start, opens the share's banner: A's maze's page, and back from it B's list, which holds it; B plays it: returns
+        /// seconds first); B, at the next start, opens the share's banner: A's maze's page, and back from it B's list, which holds it, as the game door's list does; B plays it: returns
         /// it once the countdown is over.</summary>
         internal static Challenge PlaySharedMaze(GameServer.Server server, int authorWaits = -1)
         {
@@ -225,6 +225,11 @@ namespace Program.Tests
             gb.HideSelectedGame();
             InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;
             Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.browserPanel.activeSelf && list._searched.Count == 1));
+            // B goes back to the world; the game door opens the list anew (for a user who has made a maze, at once: no title screen),
+            // once the browser shows again (till then the list may hold a late reply to the searches before).
+            gb.BackButtonPressed();
+            ClickDoor(DoorType.game);
+            Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf && list._searched.Count == 1));
             var game = (Challenge)list._searched[0];
             Assert.Equal(("Twisty maze", game.id), (game.title, share.targetId));
             // Its maze design comes with it, for the browser to show and play.
