@@ -80,7 +80,7 @@ namespace GameServer
                     var c = challenges.FirstOrDefault(x => x["id"] == Get(f, "challengeId"));
                     if (c == null) return Fail("Challenge not found");
                     var row = ChallengeRow(c, user);
-                    return Reply(1, "challenge", new[] { c["challenge_type"] == "3" || c["challenge_type"] == "11" ? GameRow(row) : row });
+                    return Reply(1, "challenge", new[] { IsGame(c["challenge_type"]) ? GameRow(row) : row });
                 case "GetAdvancedChallengeTags":
                     var tags = challenges.Where(x => x["challenge_type"] == "5" && designs.ContainsKey(x["design_uid"]))
                         .SelectMany(x => Get(designs[x["design_uid"]], "Tags").Split(';')).Where(t => t != "").Distinct()
@@ -224,12 +224,15 @@ namespace GameServer
             // The reply names the list that it fills by the server's own numbers: 5 the game browser's mazes (and game kit
             // games), 12 the pro training room, 13 the video room, 0 the challenge gallery.
             var sent = Get(f, "challengeType");
-            var list = sent == "3" || sent == "11" ? "5" : sent == "5" ? "12" : sent == "4" ? "13" : "0";
+            var list = IsGame(sent) ? "5" : sent == "5" ? "12" : sent == "4" ? "13" : "0";
             if (list == "5") foreach (var r in rows) GameRow(r);
             return rows.Length == 0 ? Reply(0, "challengeType", list, "offset", offset.ToString()) : Reply(1, "challengeType", list, "offset", offset.ToString(), "challenges", rows);
         }
 
-        // A game's row (the game browser's maze or game kit game) carries its maze's design as well (its own fields stand).
+        // The game browser's challenge types: a maze (3) and a game kit game (11).
+        static bool IsGame(string challengeType) => challengeType == "3" || challengeType == "11";
+
+        // A game's row (the game browser's maze or game kit game) carries its design as well (its own fields stand).
         Dictionary<string, object> GameRow(Dictionary<string, object> r)
         {
             Dictionary<string, string> d;
@@ -273,7 +276,7 @@ namespace GameServer
             var c = challenges.FirstOrDefault(x => x["id"] == Get(f, "challengeId"));
             if (c == null) return Fail("Challenge not found");
             shares.Add(new Dictionary<string, string> { { "id", (900000 + shares.Count).ToString() }, { "challenge_id", c["id"] },
-                { "type", c["challenge_type"] == "3" || c["challenge_type"] == "11" ? "game_share" : "challenge_share" }, { "title", c["title"] },
+                { "type", IsGame(c["challenge_type"]) ? "game_share" : "challenge_share" }, { "title", c["title"] },
                 { "from_id", user.id.ToString() }, { "from_name", user.name }, { "to_id", to.id.ToString() }, { "date", Now } });
             return Reply(1, "challengeId", c["id"]);
         }

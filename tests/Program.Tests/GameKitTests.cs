@@ -42,7 +42,7 @@ namespace Program.Tests
                 GamesTests.NewUserAtGameBrowser(server);
                 var kit = (GameKit)GameMaker.Instance.games[1];
                 GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
-                Listed("Button game").OnClick();
+                GamesTests.ListedGame("Button game").OnClick();
                 GameBrowser.Instance.PlaySelectedGame();
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
                 Transform button = kit.GetItemObjectAtPoint(new PicaVoxel.PicaVoxelPoint(1, 4, 0)).itemObj.transform.Find("model");
@@ -143,14 +143,14 @@ namespace Program.Tests
                 Assert.True(browser.createClickableNext.activeSelf && !browser.createUnclickableNext.activeSelf);
                 browser.createClickableNext.GetComponent<UIButton>().OnClick();
                 Assert.True(AccountsTests.RunUntil(() => browser.shareGamePanel.activeSelf));
-                Listed("Button game");
+                GamesTests.ListedGame("Button game");
 
                 // Another new user's game kit list holds it; played from its page, no end panel shows at the start, and the
                 // hero walks onto the item: 5 points, a win.
                 GamesTests.NewUserAtGameBrowser(server);
                 kit = (GameKit)GameMaker.Instance.games[1];
                 GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
-                Listed("Button game").OnClick();
+                GamesTests.ListedGame("Button game").OnClick();
                 GameBrowser.Instance.PlaySelectedGame();
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
                 Assert.False(kit.endGamePanel.activeSelf);
@@ -159,14 +159,6 @@ namespace Program.Tests
                 Input.SetKey(KeyCode.W, false);
                 Assert.Equal((5, "You win!"), (kit.GameScore, kit.endGameHeaderLabel.text));
             }
-        }
-
-        /// <summary>The game browser's row of the game of that title, once listed.</summary>
-        static GameBrowseObject Listed(string title)
-        {
-            InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;
-            Assert.True(AccountsTests.RunUntil(() => list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).Any(r => r.titleLabel.text == title)));
-            return list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).First(r => r.titleLabel.text == title);
         }
 
         /// <summary>The rows of the game kit's script editor.</summary>

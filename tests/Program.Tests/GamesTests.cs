@@ -244,12 +244,18 @@ namespace Program.Tests
             return game;
         }
 
-        /// <summary>The browser's row of the maze of that title, clicked: the game's page shows it.</summary>
-        static Challenge OpenGamePage(string title)
+        /// <summary>The game browser's row of the game of that title, once listed.</summary>
+        internal static GameBrowseObject ListedGame(string title)
         {
             InfiniteScrollChallenges list = GameBrowser.Instance.gameScroller;
             Assert.True(AccountsTests.RunUntil(() => list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).Any(r => r.titleLabel.text == title)));
-            list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).First(r => r.titleLabel.text == title).OnClick();
+            return list.wrapContent.GetComponentsInChildren<GameBrowseObject>(true).First(r => r.titleLabel.text == title);
+        }
+
+        /// <summary>The browser's row of the maze of that title, clicked: the game's page shows it.</summary>
+        static Challenge OpenGamePage(string title)
+        {
+            ListedGame(title).OnClick();
             Assert.True(GameBrowser.Instance.selectedGamePanel.activeSelf);
             return GameBrowser.Instance.GetSelectedGame();
         }
