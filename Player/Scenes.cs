@@ -280,6 +280,8 @@ namespace Player
             "MazeMaker.endGameUiPanel", "MazeMaker.raceEndGamePanel", "GameKit.endGamePanel",
             // A character's dialogue box shows when a dialogue starts (else the voxel world takes no mouse release).
             "MECharacterManager.dialogueBox",
+            // Its yes/no buttons show at a yes/no question (MECharacterManager.cs:379); the world's notice board at the daily challenge (IsoWorld.cs:462).
+            "MECharacterManager.dialogueYesNoButtons", "IsoWorld.noticeBoardUi",
             // The sync popup's steps: each shows when the popup comes to it.
             "PopupSyncUser.loadingPanel", "PopupSyncUser.doYouHaveAccountPanel", "PopupSyncUser.loginToUserPanel", "PopupSyncUser.loginToUAEPanel",
             "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
@@ -567,6 +569,8 @@ namespace Player
                 ((IsoWorld)c).RocketFlight.transform.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);
                 // The mission maker stands at a place of his own, off the hero's start and the doors' row.
                 ((IsoWorld)c).missionMakerCharacter.transform.localPosition = new Vector3(-6, 0, 2);
+                // The pad stands at a place of its own too, where the rocket rests again after a launch (Rocketship.Launch).
+                ((IsoWorld)c).RocketPad.transform.localPosition = new Vector3(6, 0, 2);
                 ((IsoWorld)c).trainingCharacterDefaultTrans.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);
             }
             if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");

@@ -113,6 +113,8 @@ namespace Program.Tests
                 MECharacter maker = IsoWorld.Instance.missionMakerCharacter;
                 MECharacterManager box = MECharacterManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible && maker.HasSpawned));
+                // The dialogue's yes/no buttons wait hidden for a yes/no question (his are buttons of their own).
+                Assert.False(box.dialogueYesNoButtons.activeSelf);
                 GamesTests.ClickWorld(maker.GetComponent<Collider>().bounds.center);
                 Assert.True(AccountsTests.RunUntil(() => box.customButtonGrid.GetComponentInChildren<UIButton>(true) != null));
                 Assert.Equal("Build a rocket?", box.dialogueTextLabel.text);
@@ -150,6 +152,21 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && IsoWorld.Instance.visible
                     && IsoWorld.Instance.RocketPad.design.state == DesignDisplay.State.Ready));
                 Assert.Equal(shapes + 1, pad.shapes.Count);
+                // His "Launch" flies the rocket up from the pad to the challenge gallery; back in the world (the challenge
+                // screen's back) it stands on the pad at its place, and the second launch starts from there.
+                Rocketship onPad = IsoWorld.Instance.RocketPad;
+                Vector3 place = onPad.transform.localPosition;
+                for (int launch = 0; launch < 2; launch++)
+                {
+                    GamesTests.ClickWorld(maker.GetComponent<Collider>().bounds.center);
+                    Assert.True(AccountsTests.RunUntil(() => box.customButtonGrid.GetComponentInChildren<UIButton>(true) != null));
+                    box.customButtonGrid.GetComponentsInChildren<UIButton>(true).Single(b => b.GetComponentInChildren<UILabel>().text == "Launch").OnClick();
+                    Assert.True(AccountsTests.RunUntil(() => onPad.IsLaunching() && onPad.transform.localPosition.y > place.y + 1));
+                    Assert.True(AccountsTests.RunUntil(() => !IsoWorld.Instance.visible && ChallengeBrowser.Instance.browserPanel.activeInHierarchy));
+                    ChallengeManager.Instance.ExitChallengeMap();
+                    Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
+                    Assert.Equal(place, onPad.transform.localPosition);
+                }
 
                 // On another machine (a new data folder), the typed login brings the rocket back to the pad.
                 Engine.Reset();
