@@ -306,6 +306,33 @@ namespace Player
             "IsoWorld.clickMarker", "ReferenceManagerStart.heroPanel",
             // The share panels' user button marks a user shared with, or picked with the keys, once he is (ChallengeBrowser.cs:429, SuggestionInput.cs:443).
             "AtUserButton.done", "AtUserButton.selected",
+            // The login screen's steps, errors and spinners, each shown at its step, press or reply (LoginManager.2-6, ChallengeManager.ShowClassFlowIfNeeded).
+            "LoginManager.classesPopup", "LoginManager.ipDetectedPanel", "LoginManager.offlineAddPasswordPanel", "LoginManager.parentCarerPanel",
+            "LoginManager.realNamePanel", "LoginManager.thanksPanel", "LoginManager.teacherPasswordPanel", "LoginManager.productKeyFailObject",
+            "LoginManager.followUsernameNotFoundError", "LoginManager.tellMeMoreErrorEmail", "LoginManager.newUserLoadingIndicator",
+            "LoginManager.forgotPasswordLoadingIndicator", "LoginManager.classChoiceLoading", "LoginManager.realNameLoadingIndicator",
+            // The gallery's and design page's popups, purchase controls and spinners, shown when asked for (DesignManager.3.cs, SelectedGalleryItem.cs).
+            "DesignManager.multiClassPopup", "DesignManager.wearItNowLoadingIndicator", "DesignManager.buyDesignControls",
+            "SelectedGalleryItem.deleteCommentConfirmPanel", "SelectedGalleryItem.yesNoPanel", "SelectedGalleryItem.buyDesignPanel",
+            "SelectedGalleryItem.authorPictureLoadingIndicator", "CommentList.mainLoadingIndicator", "ReferenceManagerSplash.overlayPanel",
+            // Spinners while a video, the drawers' shapes, a picture or a message's STL load; the tooltip while hovered.
+            "HelpManager.loadingIndicator", "ShapePanelManager.shapesLoadingIndicator", "VoxelPanelManager.shapesLoadingIndicator",
+            "TextureLoader.loadingIndicator", "InfiniteScrollMessages.downloadingSTLPanel", "ReferenceManagerSplash.tooltip",
+            // The popups' errors and spinners, shown once their input is sent or refused; menus' panels once pressed.
+            "PopupSyncUser.nameTakenError", "PopupSyncUser.nameTakenLoading", "PopupUserPassword.loadPanel", "TextInputPopup.incorrectEmailError",
+            "TextInputPopup.missingNameError", "TextInputPopup.missingSchoolError", "SimplePopup.incorrectPasswordRegion", "UserPopup.heroLoading",
+            "ButtonPopup.popupPanel", "MEButtonPopout.panel",
+            // The editor's token award, flash, shields, background colour panel and top message, each at its event (NotificationsManager, ShapeManager, DesignManager.8).
+            "ReferenceManagerStart.tokenAwardPanel", "ReferenceManagerStart.flashObject", "ReferenceManagerStart.panelShield",
+            "ReferenceManagerStart.backgroundCustomColorPanel", "ShapeManager.messagePanel", "ShapeExplorer.outOfOrderSign",
+            // The hero editor's price warnings and not-for-sale list, shown when a price or part is refused (HeroEditor.Edit.cs:583, HeroEditor.2.cs:714).
+            "HeroEditor.minimumPriceDetailPanel", "HeroEditor.minimumPriceWarningPanel", "HeroEditor.partNotForSalePanel",
+            // The finish's panels show when it opens on its standard panel, or records, or shares (CompleteStepsHandler.ResetToStandardPanel, ClearForRecord).
+            "CompleteStepsHandler.broadcastPanel", "CompleteStepsHandler.recordMasterPanel", "CompleteStepsHandler.standardMasterPanel",
+            "CompleteStepsHandler.overlay", "CompleteStepsHandler.broadcastErrorTerms", "CompleteStepsHandler.broadcastErrorTokens",
+            "CompleteStepsHandler.descriptionError", "CompleteStepsHandler.deleteVideoWarningObject",
+            // The import's progress while a mesh loads (MeshImporter.OpenMesh); the printer's settings once opened (ShowCurrentPrinterSettings).
+            "MeshImporter.loadingProgressObject", "PrinterManager.printerSettingsPanel",
         };
 
         /// <summary>The entries of the scene's option menus (Class.field): each entry's title is the value that its click
