@@ -254,6 +254,14 @@ namespace Player
             // The share panels' user button (a prefab): the user's name, the button that shares, the mark of a user shared with.
             ["ChallengeBrowser.shareChallengeUserButtonPrefab"] = new[] { "AtUserButton" },
             ["GameBrowser.shareGameUserButtonPrefab"] = new[] { "AtUserButton" },
+            // The game list's panel clips its rows: a row whose image comes in within it pops in (GameBrowseObject.cs:101).
+            ["GameBrowser.gridPanel"] = new[] { "UIPanel" },
+            // The countdown (a prefab) is a particle effect: its copy goes once it has played (MazeMaker.cs:655, FinishPanel.cs:920).
+            ["ReferenceManagerStart.toonCountdownPrefab"] = new[] { "ParticleSystem" },
+            // A quiz token (a prefab) shatters by its animation, then goes (QuizDisplay.cs:480).
+            ["QuizDisplay.dropTokenPrefab"] = new[] { "Animator" },
+            // The game avatars' orbit camera (MazeAvatar.Awake then takes the editor camera's) turns a camera on its own object (CameraOrbit.cs:92, 335).
+            ["MazeAvatar.mazeCam"] = new[] { "Camera" },
         };
 
         /// <summary>Panels (Class.field) that the scene keeps hidden until the game shows them.</summary>

@@ -227,6 +227,7 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.browserPanel.activeSelf && list._searched.Count == 1));
             // B goes back to the world; the game door opens the list anew (for a user who has made a maze, at once: no title screen),
             // once the browser shows again (till then the list may hold a late reply to the searches before).
+            int sounds = DarkTonic.MasterAudio.MasterAudio.History.Count;
             gb.BackButtonPressed();
             ClickDoor(DoorType.game);
             Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf && list._searched.Count == 1));
@@ -235,6 +236,8 @@ namespace Program.Tests
             // Its maze design comes with it, for the browser to show and play.
             Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Any(d => d != null && d.globalUID == game.templateDesignUID)));
             Assert.False(GameBrowser.Instance.titleScreenPanel.activeSelf);
+            // Its row's image, come in within the list's panel, pops in.
+            Assert.True(AccountsTests.RunUntil(() => DarkTonic.MasterAudio.MasterAudio.History.Skip(sounds).Any(s => s.group == "ItemPopIn")));
 
             // Its row shows it; B clicks the row, sees the game's page and plays it: the maze opens to play.
             Assert.Same(game, OpenGamePage("Twisty maze"));
@@ -286,6 +289,8 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 Challenge game = PlaySharedMaze(server);
+                // The countdown's particle effect goes once it has played.
+                Assert.True(AccountsTests.RunUntil(() => ReferenceManagerStart.Instance.toonCountdownObject == null));
                 // B's hero walks to the end; the run is kept as B's ghost, in the game's data.
                 var maze = (MazeMaker)GameMaker.Instance.activeGame;
                 RunToTheEnd(maze);

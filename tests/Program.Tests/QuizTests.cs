@@ -35,7 +35,10 @@ namespace Program.Tests
                 ChallengeManager cm = ChallengeManager.Instance;
                 cm.EnterDailyChallenges();
                 Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.dailyChallenges]));
-                // Starting the quiz challenge opens the game kit.
+                // Starting the quiz challenge opens the game kit (its avatar's orbit camera logs no exception on the way).
+                var failures = new List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception && text.Contains("CameraOrbit")) lock (failures) failures.Add(text); };
+                Application.logMessageReceived += log;
                 cm.challengeObjects.First(o => o.challenge != null && o.challenge.title == "Shapes quiz").startButton.OnClick();
                 Assert.Equal(Challenge.ChallengeType.quiz, cm.activeChallenge.challengeType);
                 Assert.Same(GameMaker.Instance.games[1], GameMaker.Instance.activeGame);
@@ -67,6 +70,10 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => quiz.GetStage() == QuizDisplay.Stage.GameOver));
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.TokensOf("QuizTaker") == 5));
                 Assert.Equal(5, SocialManager.Instance.tokens);
+                // The wrong answer's tokens have shattered and gone.
+                Assert.True(AccountsTests.RunUntil(() => quiz.dropTokenParent.childCount == 0));
+                Application.logMessageReceived -= log;
+                Assert.Empty(failures);
             }
         }
     }
