@@ -278,6 +278,10 @@ namespace Player
             "ReferenceManagerStart.shaperCustomColorPickerPanel",
             // A maze's end panels show when its hero reaches the end; the game kit's at a game's end (GameKit.cs:1305).
             "MazeMaker.endGameUiPanel", "MazeMaker.raceEndGamePanel", "GameKit.endGamePanel",
+            // The games' rating panel shows after a maze's end (GameMaker.ShowRateGamePanel); a tutorial's end panel, the confetti
+            // and a game's title at their game's end and start (GameKit.cs:1060, 1157, 2092; MazeMaker.cs:579, 785).
+            "GameMaker.rateGamePanel", "GameKit.endGameTutorialUiPanel", "GameKit.confettiParticle", "GameKit.titlePanel",
+            "MazeMaker.endGameTutorialUiPanel", "MazeMaker.titlePanel",
             // A character's dialogue box shows when a dialogue starts (else the voxel world takes no mouse release).
             "MECharacterManager.dialogueBox",
             // The sync popup's steps: each shows when the popup comes to it.
@@ -1109,6 +1113,11 @@ namespace Player
             if (kit != null)
             {
                 kit.commandDictionary = new CommandDictionary();
+                // One end panel under two names, as the maze's endGameUiPanel: a timed finish shows it as endGameUiPanel, a win or a loss
+                // as endGamePanel (GameKit.cs:1295, 2093), each close hides it (:1305, 1329); its close button closes it (CloseEndGameUi).
+                if (kit.endGameUiPanel != kit.endGamePanel) UnityEngine.Object.DestroyImmediate(kit.endGameUiPanel);
+                kit.endGameUiPanel = kit.endGamePanel;
+                Child(kit.endGamePanel, "Button (Close)").AddComponent<UIButton>().onClick.Add(new EventDelegate(kit.CloseEndGameUi));
                 foreach (var command in new[] { "Add Points:AddScore", "Win Game:WinGame", "Lose Game:LoseGame", "Hide:CommandHide", "Reveal:CommandReveal",
                     "Move By:CommandMove", "Show Quiz Question:CommandShowQuizQuestion", "Display Challenge:CommandDisplayChallenge", "Go To Challenge:CommandGotoChallenge",
                     "Display Design:CommandDisplayDesign", "New Design:CommandNewDesign", "Destroy Colour:DestroyColour", "Say:Say", "Display Image:DisplayImage" })

@@ -145,19 +145,37 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => browser.shareGamePanel.activeSelf));
                 GamesTests.ListedGame("Button game");
 
-                // Another new user's game kit list holds it; played from its page, no end panel shows at the start, and the
-                // hero walks onto the item: 5 points, a win.
+                // Another new user's game kit list holds it; B plays it twice in a session, from the browser's game kit button and
+                // the game's page: each time no end panel shows at the start (nor the rating panel, a maze's), and the hero walks
+                // onto the item: 5 points, a win, which shows the end panel; its close button hides it, and B goes home as the
+                // editor's home button does, with no exception, back to the game's page.
                 GamesTests.NewUserAtGameBrowser(server);
                 kit = (GameKit)GameMaker.Instance.games[1];
-                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
-                GamesTests.ListedGame("Button game").OnClick();
-                GameBrowser.Instance.PlaySelectedGame();
-                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
-                Assert.False(kit.endGamePanel.activeSelf);
-                Input.SetKey(KeyCode.W, true);
-                Assert.True(AccountsTests.RunUntil(() => kit.endGamePanel.activeSelf));
-                Input.SetKey(KeyCode.W, false);
-                Assert.Equal((5, "You win!"), (kit.GameScore, kit.endGameHeaderLabel.text));
+                for (int play = 0; play < 2; play++)
+                {
+                    GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
+                    GamesTests.ListedGame("Button game").OnClick();
+                    Assert.False(GameMaker.Instance.rateGamePanel.activeSelf);
+                    GameBrowser.Instance.PlaySelectedGame();
+                    Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
+                    Assert.False(kit.endGamePanel.activeSelf);
+                    Input.SetKey(KeyCode.W, true);
+                    Assert.True(AccountsTests.RunUntil(() => kit.endGamePanel.activeSelf));
+                    Input.SetKey(KeyCode.W, false);
+                    Assert.Equal((5, "You win!"), (kit.GameScore, kit.endGameHeaderLabel.text));
+                    var failures = new List<string>();
+                    Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
+                    Application.logMessageReceived += log;
+                    try
+                    {
+                        kit.endGamePanel.transform.Find("Button (Close)").GetComponent<UIButton>().OnClick();
+                        Assert.False(kit.endGamePanel.activeSelf || GameMaker.Instance.rateGamePanel.activeSelf);
+                        DesignManager.Instance.LeaveEditor();
+                        Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && GameBrowser.Instance.selectedGamePanel.activeSelf));
+                    }
+                    finally { Application.logMessageReceived -= log; }
+                    Assert.Empty(failures);
+                }
             }
         }
 
