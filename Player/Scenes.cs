@@ -285,6 +285,23 @@ namespace Player
             "PopupSyncUser.successPanel", "PopupSyncUser.multiHeroPanel", "PopupSyncUser.nameTakenPanel", "PopupSyncUser.errorPanel",
             "PopupSyncUser.enterPasswordPanel", "PopupSyncUser.enterPasswordLoadingIndicator", "PopupSyncUser.enterPasswordError",
             "PrinterManager.phoneConnectionPopup", "GameMaker.gameBrowserPanel",
+            // The game browser's panels show as a game is picked, made or shared, its loading signs while the server answers.
+            "GameBrowser.shareGamePanel", "GameBrowser.shareGameLoading", "GameBrowser.browserPanel", "GameBrowser.selectedGamePanel", "GameBrowser.createGamePanel",
+            "GameBrowser.createGameLoading", "GameBrowser.selectedLoading", "GameBrowser.templatePanel", "GameBrowser.newToMazesPanel", "GameBrowser.titleScreenPanel",
+            "GameBrowser.sentTween",
+            // The challenge browser's the same, as a challenge is opened, made or shared.
+            "ChallengeBrowser.shareChallengePanel", "ChallengeBrowser.shareChallengeLoading", "ChallengeBrowser.selectedChallengePanel",
+            "ChallengeBrowser.createChallengeLoading", "ChallengeBrowser.createChallengePanel", "ChallengeBrowser.selectedLoading",
+            // The challenge rooms' panels show as the user enters a room (ChallengeManager.ConfigureChallengeTab), its gallery, prompt and
+            // more tags when asked for, the checkpoint's spinners (one a layout) once a password or name is sent.
+            "ChallengeManager.galleryRootObject", "ChallengeManager.advancedTagsOverlayPanel", "ChallengeManager.advancedChallengeTagLoading",
+            "ChallengeManager.newRoomsPrompt", "ChallengeManager.choicePanel", "ChallengeManager.videoPanel", "ChallengeManager.advancedPanel",
+            "ChallengeManager.checkpointPasswordLoading", "ChallengeManager.checkpointRealNameLoadingIndicator",
+            // The finish panels show when a design is finished (FinishPanel.cs:387), their rating when a challenge is rated.
+            "FinishPanel.rateChallengePanel", "FinishPanel.rootPanel",
+            // The competition zone's banner shows by its info button (Competition.GoToInfoPanel), an entry's description when opened.
+            "Competition.descriptionPanel_loadingObject", "Competition.zone_bannerLoadingIndicator", "Competition.competitionDescriptionPanel",
+            "ReferenceManagerStart.bannerPanel",
             // The comment row that the design page's list copies: hidden, while its copies show.
             "CommentList.commentPrefab",
             // The attribution panel shows when the design page's others button is pressed.
@@ -658,6 +675,9 @@ namespace Player
             var startRefs = c as ReferenceManagerStart;
             if (startRefs != null)
             {
+                // The competition zone's info button shows its banner (Competition.GoToInfoPanel), as the zone's opening presses it.
+                if (startRefs.zone_infoPanelButton.onClick.Count == 0)
+                    EventDelegate.Add(startRefs.zone_infoPanelButton.onClick, UnityEngine.Object.FindObjectOfType<Competition>(true).GoToInfoPanel);
                 // The palette's swatches stand in a row of their own, which the editor shows and hides.
                 if (startRefs.paletteButtons.Length > 0 && startRefs.paletteButtons[0].transform.parent == startRefs.transform)
                 {

@@ -220,7 +220,10 @@ namespace Program.Tests
                 IsoWorld.Instance.LaunchRocket();
                 ChallengeBrowser browser = ChallengeBrowser.Instance;
                 Assert.True(AccountsTests.RunUntil(() => browser.browserPanel.activeSelf));
+                // Nothing shared yet: the share panel and its loading sign stand hidden; made, the challenge shows them.
+                Assert.False(browser.shareChallengePanel.activeSelf || browser.shareChallengeLoading.activeSelf);
                 MakeChallenge(server, "Bridge for Beatrix", "Build a bridge", Vector3.zero);
+                Assert.True(browser.shareChallengePanel.activeSelf && browser.shareChallengeLoading.activeSelf);
                 Assert.True(AccountsTests.RunUntil(() => browser.shareChallengePanel.activeSelf && !browser.shareChallengeLoading.activeSelf
                     && browser.missionScroller._searched.Count == 1));
                 int id = ((Challenge)browser.missionScroller._searched[0]).id;

@@ -259,8 +259,10 @@ namespace Program.Tests
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf && nm.currentlyDisplayedInAppNotification.type == "competition"));
                 Assert.Equal("Rockets", nm.currentlyDisplayedInAppNotification.text);
+                // The zone's banner stands hidden until the zone opens by its info button, which shows it.
+                Assert.False(ReferenceManagerStart.Instance.bannerPanel.activeSelf);
                 nm.OnInAppNotificationClicked();
-                Assert.True(competition.zonePanel.activeSelf);
+                Assert.True(competition.zonePanel.activeSelf && ReferenceManagerStart.Instance.bannerPanel.activeSelf);
                 // The zone's entry button opens the editor on a new design, entered as a draft; built and finished, the
                 // competition's finish panel asks for a description, an email, an age group and the agreement, then enters it.
                 competition.CurrentEntryButtonPressed();

@@ -149,6 +149,8 @@ namespace Program.Tests
             // A makes a maze: the template browser shows the game's five starter designs (shipped with the game).
             NewUserAtGameBrowser(server);
             GameBrowser browser = GameBrowser.Instance;
+            // Nothing shared yet: the share panel and its loading sign stand hidden.
+            Assert.False(browser.shareGamePanel.activeSelf || browser.shareGameLoading.activeSelf);
             browser.CreateGameButtonPressed();
             Assert.True(browser.templatePanel.activeSelf);
             Assert.Equal(5, browser.templateDesigns.Count);
@@ -187,8 +189,11 @@ namespace Program.Tests
             browser.createClickableNext.GetComponent<UIButton>().OnClick();
             Assert.True(AccountsTests.RunUntil(() => Count(server, "AddUserChallenge") == 1));
             Assert.Equal(0, Count(server, "UpdateUserChallenge"));
-            // The share panel shows, with no user buttons (A follows nobody): A types B's name in its input and presses its send button.
-            Assert.True(AccountsTests.RunUntil(() => browser.shareGamePanel.activeSelf && !browser.shareGameLoading.activeSelf));
+            // The share panel shows at the reply, loading A's followed users, then with no user buttons (A follows nobody): A types
+            // B's name in its input and presses its send button.
+            Assert.True(AccountsTests.RunUntil(() => browser.shareGamePanel.activeSelf));
+            Assert.True(browser.shareGameLoading.activeSelf);
+            Assert.True(AccountsTests.RunUntil(() => !browser.shareGameLoading.activeSelf));
             Assert.Empty(browser.shareGameUserGrid.GetComponentsInChildren<AtUserButton>(true));
             var name = browser.shareGamePanel.GetComponentInChildren<UIInput>(true);
             for (int i = 0; i < 5; i++) Engine.Step();
