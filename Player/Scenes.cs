@@ -157,6 +157,8 @@ namespace Player
             ["SelectedGalleryItem.baseAuthorLabel"] = new[] { "BoxCollider" },
             // The design page's comment row, which its list copies: the row, with its picture and the delete and edit buttons.
             ["CommentList.commentPrefab"] = new[] { "Comment" },
+            // The page's comment input offers the users named after "@" (SuggestionInput) and keeps the text as typed.
+            ["SelectedGalleryItem.commentInput"] = new[] { "SL_NGUIInput", "SuggestionInput" },
             ["InfiniteScrollMessages.scrollView"] = new[] { "UIPanel" },
             ["InfiniteScrollSelectedMessages.scrollView"] = new[] { "UIPanel" },
             ["InfiniteScrollChallenges.scrollView"] = new[] { "UIPanel" },
@@ -287,6 +289,8 @@ namespace Player
             "PrinterManager.phoneConnectionPopup", "GameMaker.gameBrowserPanel",
             // The comment row that the design page's list copies: hidden, while its copies show.
             "CommentList.commentPrefab",
+            // The comment input's suggestions show while "@" and a name's first letters are typed (SuggestionInput.OpenSuggestions).
+            "SuggestionInput.suggestionPanel",
             // The attribution panel shows when the design page's others button is pressed.
             "DesignManager.galleryAttributionPanel",
             // The video panel, its overlay and the home screen's overlay show only while a video plays (HelpManager.StartPlayVideo).
@@ -988,6 +992,19 @@ namespace Player
                 commentRow.editButton.onClick.Add(edit);
                 Child(page.deleteCommentConfirmPanel, "Button (Yes)").AddComponent<UIButton>().onClick.Add(new EventDelegate(page, "DeleteCommentConfirmed"));
                 Child(page.deleteCommentConfirmPanel, "Button (No)").AddComponent<UIButton>().onClick.Add(new EventDelegate(page, "DeleteCommentCanceled"));
+            }
+            // The comment input's suggestion panel holds its grid of up to five of the share panels' user buttons (each pressed on its
+            // own object); the input's change and submit (Return) reach it.
+            var suggest = page != null ? page.commentInput.GetComponent<SuggestionInput>() : null;
+            if (suggest != null && suggest.maxSuggestions == 0)
+            {
+                UnityEngine.Object.DestroyImmediate(suggest.suggestionButtonPrefab);
+                suggest.suggestionButtonPrefab = UnityEngine.Object.FindObjectOfType<ChallengeBrowser>(true).shareChallengeUserButtonPrefab;
+                suggest.suggestionButtonPrefab.AddComponent<UIButton>();
+                suggest.suggestionGrid.transform.SetParent(suggest.suggestionPanel.transform, false);
+                suggest.maxSuggestions = 5;
+                EventDelegate.Add(page.commentInput.onChange, suggest.OnValueChanged);
+                EventDelegate.Add(page.commentInput.onSubmit, suggest.OnSubmit);
             }
             // The page's customise and edit buttons, named as a design load's receiver is checked (DesignManager.RetryLoadingDesign).
             if (page != null) page.customiseButtonSmall.name = "Button (Customise)";

@@ -86,6 +86,8 @@ namespace GameServer
                     comments.Count(x => x["DesignUID"] == c["DesignUID"] && x["UserUID"] != owner)))
                 .Concat(RepliesTo(user).GroupBy(r => r["DesignUID"] + ":" + r["parent_id"]).Select(g => group(g.Last(), "comment_reply", g.Key, g.Last()["UserName"],
                     Get(designs[g.Last()["DesignUID"]], "DisplayName"), g.Count())))
+                .Concat(MentionsOf(user).GroupBy(c => c["DesignUID"]).Select(g => group(g.Last(), "user_mention", g.Key, g.Last()["UserName"],
+                    Get(designs[g.Key], "DisplayName"), g.Count()))) // and one a design on whose comments others named the user
                 .Concat(ShareGroups(user)) // and one a challenge or game shared with the user
                 .OrderByDescending(n => int.Parse((string)n["id"])).ToList();
         }
@@ -97,6 +99,15 @@ namespace GameServer
             var me = user.id.ToString();
             return comments.Where(r => r["UserUID"] != me && designs.ContainsKey(r["DesignUID"]) && designs[r["DesignUID"]]["OwnerUID"] != me
                 && comments.Any(c => c["CommentUID"] == Get(r, "parent_id") && c["UserUID"] == me));
+        }
+
+        // The names that a comment (or an AddComment/UpdateComment form) mentions, joined by "[{}]".
+        static IEnumerable<string> Names(Dictionary<string, string> c) { return Get(c, "mentions").Split(new[] { "[{}]" }, StringSplitOptions.RemoveEmptyEntries); }
+
+        // The comments of others on designs that name the user: a name that is no user's reaches nobody.
+        IEnumerable<Dictionary<string, string>> MentionsOf(User user)
+        {
+            return comments.Where(c => c["UserUID"] != user.id.ToString() && designs.ContainsKey(c["DesignUID"]) && Names(c).Any(n => Named(n) == user));
         }
 
         Dictionary<string, object> GetGroupNotifications(User user, Dictionary<string, string> f)
@@ -148,13 +159,14 @@ namespace GameServer
             return Reply(1, "design_uid", design, "comment_id", id);
         }
 
-        // Its author changes a comment's text.
+        // Its author changes a comment's text; the names that the edit adds join those it named (the game sends a name once).
         Dictionary<string, object> UpdateComment(User user, Dictionary<string, string> f)
         {
             string id = Get(f, "comment_id");
             var c = OwnComment(user, id);
             if (c == null) return Reply(0, "comment_id", id, "msg", "Comment not found");
             c["Text"] = Get(f, "updated_text");
+            c["mentions"] = string.Join("[{}]", Names(c).Concat(Names(f)).Distinct());
             return Reply(1, "comment_id", id, "updated_text", c["Text"], "design_id", c["DesignUID"]);
         }
 

@@ -78,8 +78,8 @@ namespace GameServer
             return reply;
         }
 
-        // The in-app banners beside the unread count: one a comment that others left on the user's designs or a reply to the
-        // user's comments, or an open competition, until closed.
+        // The in-app banners beside the unread count: one a comment that others left on the user's designs, a reply to the
+        // user's comments or a comment naming the user, or an open competition, until closed.
         Dictionary<string, object> WithInAppNotifications(User user, Dictionary<string, object> reply)
         {
             var owner = user.id.ToString();
@@ -88,7 +88,7 @@ namespace GameServer
                 .Select(c => new Dictionary<string, object> { { "id", c["CommentUID"] }, { "type_of", "comment" }, { "image_url", "" },
                     { "text", "<arg> commented on " + Get(designs[c["DesignUID"]], "DisplayName") }, { "text_argument", c["UserName"] },
                     { "design_uid", c["DesignUID"] }, { "message", c["Text"] }, { "message_argument", c["CommentUID"] }, { "message_argument_2", "" },
-                    { "tokens", "0" }, { "is_localized", "f" } }).Concat(ReplyNotifications(user)).Concat(STLNotifications(user)).Concat(CompetitionNotifications(user)).Concat(MeshNotifications(user))
+                    { "tokens", "0" }, { "is_localized", "f" } }).Concat(ReplyNotifications(user)).Concat(MentionNotifications(user)).Concat(STLNotifications(user)).Concat(CompetitionNotifications(user)).Concat(MeshNotifications(user))
                 .Concat(ShareNotifications(user)).ToArray();
             // An empty list is left out: the game reads the list as one of rows.
             if (notifications.Length > 0) reply["Notifications"] = notifications;
@@ -100,6 +100,16 @@ namespace GameServer
             return RepliesTo(user).Where(r => !Of(closedInApp, user).Contains(r["CommentUID"])).Select(r => new Dictionary<string, object> {
                 { "id", r["CommentUID"] }, { "type_of", "comment" }, { "image_url", "" }, { "text", "<arg> replied to your comment on " + Get(designs[r["DesignUID"]], "DisplayName") },
                 { "text_argument", r["UserName"] }, { "design_uid", r["DesignUID"] }, { "message", r["Text"] }, { "message_argument", r["CommentUID"] },
+                { "message_argument_2", "" }, { "tokens", "0" }, { "is_localized", "f" } });
+        }
+
+        // A banner for each comment of another that names the user, until closed: its click opens the design at that comment; its
+        // ids follow the comment's from 900000 (the owner's banner of the same comment has the comment's).
+        IEnumerable<Dictionary<string, object>> MentionNotifications(User user)
+        {
+            return MentionsOf(user).Where(c => !Of(closedInApp, user).Contains((900000 + int.Parse(c["CommentUID"])).ToString())).Select(c => new Dictionary<string, object> {
+                { "id", (900000 + int.Parse(c["CommentUID"])).ToString() }, { "type_of", "user_mention" }, { "image_url", "" }, { "text", "<arg> mentioned you on " + Get(designs[c["DesignUID"]], "DisplayName") },
+                { "text_argument", c["UserName"] }, { "design_uid", c["DesignUID"] }, { "message", c["Text"] }, { "message_argument", c["CommentUID"] },
                 { "message_argument_2", "" }, { "tokens", "0" }, { "is_localized", "f" } });
         }
 
@@ -240,7 +250,7 @@ namespace GameServer
                 "Comments", comments.Count(c => c["UserUID"] == id), "Downloads", 0,
                 "Followers", follows.Values.Count(s => s.Contains(id)).ToString(), "IsFollowedByMe", asking != null && Of(follows, asking).Contains(id) ? "1" : "0",
                 "Blocked", "f", "LevelName", (string)Level(user)["title"], "LevelNum", (string)Level(user)["level"], "tokens", user.tokens.ToString(),
-                "mentions", 0, "heroUID", "");
+                "mentions", MentionsOf(user).Count(), "heroUID", "");
         }
 
         // A bought design is copied to the buyer under the new uid the game chose; its price goes from the buyer's tokens to the owner's.

@@ -345,6 +345,7 @@ namespace GameServer
             var c = new Dictionary<string, string> { { "CommentUID", (++lastCommentId).ToString() }, { "DesignUID", design }, { "UserUID", user.id.ToString() },
                 { "UserName", user.name }, { "PictureUrl", "" }, { "Text", Get(f, "Text") }, { "Date", Now }, { "Likes", "0" }, { "Dislikes", "0" }, { "MyRate", "0" } };
             if (f.ContainsKey("parent_id") || f.ContainsKey("replyToId")) c["parent_id"] = Get(f, "parent_id", Get(f, "replyToId"));
+            c["mentions"] = Get(f, "mentions");
             comments.Add(c);
             d["Comments"] = comments.Count(x => x["DesignUID"] == design).ToString();
             var reply = Comments(design, user);

@@ -232,6 +232,85 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AUserNamedWithAtInACommentIsOfferedWhileTypingAndToldOfIt()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                var ann = ShareDesigns(server);
+                StartAs(server, "Cara");
+                var cara = DetailDesigns(server, ("Green kite", true, 0));
+                // B sees C's design in the gallery (its author joins the users he may name) and opens A's older design.
+                StartAs(server, "Ben");
+                OpenGallery(cara[0], ann[1], ann[0])[2].gameObject.SendMessage("OnClick");
+                var page = SelectedGalleryItem.Instance;
+                var input = page.commentInput;
+                var suggest = input.GetComponent<SuggestionInput>();
+                Action<string> type = text => { foreach (var ch in text) input.value += ch; };
+                // He taps the comment input and types "Nice, @Ca": the suggestions show C alone, and her button's press puts her name in.
+                Assert.False(suggest.suggestionPanel.activeSelf);
+                input.isSelected = true;
+                type("Nice, @Ca");
+                Assert.True(suggest.suggestionPanel.activeInHierarchy);
+                Engine.Step();
+                var buttons = suggest.suggestionGrid.GetComponentsInChildren<AtUserButton>();
+                Assert.Equal(new[] { "@Cara" }, buttons.Select(b => b.label.text));
+                buttons[0].GetComponent<UIButton>().OnClick();
+                Assert.Equal("Nice, @Cara ", input.value);
+                Assert.False(suggest.suggestionPanel.activeSelf);
+                // He types on and presses Return: the comment is sent naming her, and his page shows it, her name marked.
+                type("great rocket");
+                EditorTests.Press(KeyCode.Return);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AddComment") == 1 && page.commentList.commentList.All(c => c.commentData.id > 0)));
+                Assert.Equal("Nice, [c][9E58A2]@Cara[-][/c] great rocket", page.commentList.commentList.Single().commentData.text);
+                // A name typed by hand that is no user's: the comment is sent, and reaches nobody.
+                input.isSelected = true;
+                type("Hello @Nobody");
+                EditorTests.Press(KeyCode.Return);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AddComment") == 2 && page.commentList.commentList.All(c => c.commentData.id > 0)));
+                // He edits that one with the keys: Down and Return pick A's name (that Return sends nothing); the next Return sends the
+                // edit, which names her too.
+                page.commentList.commentList.Single(c => c.commentData.text.Contains("Nobody")).editButton.OnClick();
+                input.isSelected = true;
+                type("Thanks @An");
+                EditorTests.Press(KeyCode.DownArrow);
+                EditorTests.Press(KeyCode.Return);
+                Assert.Equal("Thanks @Ann ", input.value);
+                type("too");
+                EditorTests.Press(KeyCode.Return);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("UpdateComment")));
+
+                // C's next start: her mention's banner, whose click opens A's design at its comments.
+                StartAs(server, "Cara");
+                var nm = NotificationsManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf));
+                Assert.Equal(("user_mention", "Ben mentioned you on Red rocket"), (nm.currentlyDisplayedInAppNotification.type, nm.currentlyDisplayedInAppNotification.text));
+                var mentioned = nm.currentlyDisplayedInAppNotification.targetId;
+                nm.OnInAppNotificationClicked();
+                page = SelectedGalleryItem.Instance;
+                Assert.True(AccountsTests.RunUntil(() => page.gameObject.activeInHierarchy && page.commentList.commentList.Any(c => c.commentData.id == mentioned)));
+                Assert.Equal(ann[0].globalUID, DesignManager.Instance.selectedDesign.globalUID);
+                Assert.Equal("Nice, [c][9E58A2]@Cara[-][/c] great rocket", page.commentList.commentList.Single(c => c.commentData.id == mentioned).commentData.text);
+                // Her profile counts one mention; her message centre holds the mention's group, which lists B's comments there.
+                HomeMenu.Instance.meTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => UserSettings.Instance.mentionsLabel.text == "1"));
+                UserSettings.Instance.OnShowMessagesClicked();
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("MarkGroupNotificationAsRead")));
+                var row = (NotificationDisplay)nm.messageScroller.GetWrapObjectByIndex(0);
+                Assert.Equal(("user_mention", ann[0].globalUID, "Ben", "Red rocket", 1), (row.groupNotification.groupType, row.groupNotification.targetId,
+                    row.groupNotification.param1, row.groupNotification.param2, row.groupNotification.count));
+                var items = nm.messageScroller.selectedMessageScroll.wrapContent.GetComponentsInChildren<SelectedNotificationDisplay>(true);
+                Assert.True(AccountsTests.RunUntil(() => items.Count(r => r.gameObject.activeSelf) == 2));
+                Assert.Contains(items, r => r.gameObject.activeSelf && r.textLabel.text.EndsWith("Nice, [c][9E58A2]@Cara[-][/c] great rocket"));
+
+                // A, the owner, gets her comment banners as before, and the banner of the edit that named her.
+                StartAs(server, "Ann");
+                nm = NotificationsManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => nm.inAppNotifications.Count == 3 && nm.inAppNotificationObject.activeSelf));
+                Assert.Equal(new[] { "comment", "comment", "user_mention" }, nm.inAppNotifications.Select(n => n.type).OrderBy(t => t));
+            }
+        }
+
+        [Fact]
         public void NewsShowsAtLoginUntilClosedAndADesignEnteredInTheCompetitionIsListedInItsEntries()
         {
             using (var server = new GameServer.Server().Start())

@@ -247,10 +247,13 @@ public partial class UICamera
 
 public partial class UIInput
 {
-    // Return submits the focused input (a multi-line one takes it as a new line).
-    void Update()
+    // Return submits the focused input (a multi-line one takes it as a new line), after the frame's scripts have seen the key
+    // (as the engine's GUI events come after them): a Return that picked a suggestion (justSuggested) submits nothing.
+    void LateUpdate()
     {
         if (!isSelected || onReturnKey == OnReturnKey.NewLine) return;
-        if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) Submit();
+        if (!Input.GetKeyDown(KeyCode.Return) && !Input.GetKeyDown(KeyCode.KeypadEnter)) return;
+        if (justSuggested) justSuggested = false;
+        else Submit();
     }
 }
