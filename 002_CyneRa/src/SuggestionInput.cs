@@ -448,8 +448,8 @@ public class SuggestionInput : MonoBehaviour
     /// </summary>
     private void SelectUp()
     {
-        // With nothing selected (-1), Up goes on to -2 and the index read throws.
-        if (_selectedIdx == 0)
+        // Stops at the first button, and with nothing selected (-1).
+        if (_selectedIdx <= 0)
         {
             return;
         }

@@ -267,11 +267,12 @@ namespace Program.Tests
                 type("Hello @Nobody");
                 EditorTests.Press(KeyCode.Return);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "AddComment") == 2 && page.commentList.commentList.All(c => c.commentData.id > 0)));
-                // He edits that one with the keys: Down and Return pick A's name (that Return sends nothing); the next Return sends the
-                // edit, which names her too.
+                // He edits that one with the keys: Up (none picked yet) keeps to the list, Down and Return pick A's name (that Return
+                // sends nothing); the next Return sends the edit, which names her too.
                 page.commentList.commentList.Single(c => c.commentData.text.Contains("Nobody")).editButton.OnClick();
                 input.isSelected = true;
                 type("Thanks @An");
+                EditorTests.Press(KeyCode.UpArrow);
                 EditorTests.Press(KeyCode.DownArrow);
                 EditorTests.Press(KeyCode.Return);
                 Assert.Equal("Thanks @Ann ", input.value);
