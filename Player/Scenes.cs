@@ -634,6 +634,14 @@ namespace Player
                 ((IsoWorld)c).trainingCharacterDefaultTrans.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);
             }
             if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");
+            // The dialogue box's press goes on to the next line (DialogueBoxPressed); its yes and no buttons answer a question.
+            var speech = c as MECharacterManager;
+            if (speech != null && speech.dialogueYesNoButtons.transform.childCount == 0)
+            {
+                speech.dialogueBox.AddComponent<UIButton>().onClick.Add(new EventDelegate(speech.DialogueBoxPressed));
+                Child(speech.dialogueYesNoButtons, "Button (Yes)").AddComponent<UIButton>().onClick.Add(new EventDelegate(speech.SpeechPositivePressed));
+                Child(speech.dialogueYesNoButtons, "Button (No)").AddComponent<UIButton>().onClick.Add(new EventDelegate(speech.SpeechNegativePressed));
+            }
             // Each character is clicked as a door of its own to talk: the hero walks to its entrance, before it (the training
             // lab's character, the onboarding's guide, is met elsewhere until the advanced tutorial).
             var lab = (c as MECharacterManager)?.trainingLabCharacter;

@@ -219,24 +219,24 @@ namespace Program.Tests
                 MECharacterManager box = MECharacterManager.Instance;
                 lab.ZoomedIn();
                 Assert.True(box.dialogueBox.activeSelf);
-                box.DialogueBoxPressed();
+                box.dialogueBox.GetComponent<UIButton>().OnClick();
                 Assert.Equal("Welcome to the lab", box.dialogueTextLabel.text);
-                box.DialogueBoxPressed();
-                box.DialogueBoxPressed();
+                box.dialogueBox.GetComponent<UIButton>().OnClick();
+                box.dialogueBox.GetComponent<UIButton>().OnClick();
                 Assert.Equal("Have fun", box.dialogueTextLabel.text);
 
                 // The other one fills in the user's name and waits for yes or no on its question.
                 maker.ZoomedIn();
-                box.DialogueBoxPressed();
+                box.dialogueBox.GetComponent<UIButton>().OnClick();
                 Assert.Equal("Hello TALKER!", box.dialogueTextLabel.text);
-                box.DialogueBoxPressed();
-                box.DialogueBoxPressed();
+                box.dialogueBox.GetComponent<UIButton>().OnClick();
+                box.dialogueBox.GetComponent<UIButton>().OnClick();
                 Assert.Equal("Build a rocket?", box.dialogueTextLabel.text);
                 Assert.True(box.dialogueYesNoButtons.activeSelf);
-                box.DialogueBoxPressed();
+                box.dialogueBox.GetComponent<UIButton>().OnClick();
                 Assert.Equal("Build a rocket?", box.dialogueTextLabel.text);
-                box.SpeechPositivePressed();
-                box.DialogueBoxPressed();
+                box.dialogueYesNoButtons.transform.Find("Button (Yes)").GetComponent<UIButton>().OnClick();
+                box.dialogueBox.GetComponent<UIButton>().OnClick();
                 Assert.Equal("Great", box.dialogueTextLabel.text);
             }
         }

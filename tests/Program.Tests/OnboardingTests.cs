@@ -28,7 +28,7 @@ namespace Program.Tests
         /// <summary>Presses the dialogue box until the guide has typed the text out.</summary>
         static string Said(MECharacterManager box)
         {
-            box.DialogueBoxPressed();
+            box.dialogueBox.GetComponent<UIButton>().OnClick();
             return box.dialogueTextLabel.text;
         }
 
@@ -51,11 +51,11 @@ namespace Program.Tests
                 Assert.True(box.trainingLabCharacter.HasSpawned);
                 Assert.False(onboarding.IsBuildingEnabled(DoorType.daily));
                 Assert.Equal("Welcome, " + name, Said(box));
-                box.DialogueBoxPressed();
+                box.dialogueBox.GetComponent<UIButton>().OnClick();
                 Assert.Equal("Let's train", Said(box));
 
                 // The end of the talk ends the phase: the top bar comes back with the onboarding task, and the server keeps the step.
-                box.DialogueBoxPressed();
+                box.dialogueBox.GetComponent<UIButton>().OnClick();
                 Assert.Equal(Onboarding.Phase.WaitingForLevel3, onboarding.phase);
                 Assert.NotNull(TODOList.Instance.ui.currentNewTaskPopup);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("SetOnboardingStep") && HomeMenu.Instance.topBar.activeSelf));
@@ -92,7 +92,7 @@ namespace Program.Tests
                 MECharacterManager box = MECharacterManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => box.dialogueBox.activeSelf));
                 Assert.Equal("Welcome", Said(box));
-                box.DialogueBoxPressed();
+                box.dialogueBox.GetComponent<UIButton>().OnClick();
                 Assert.Equal(Onboarding.Phase.WaitingForLevel3, onboarding.phase);
 
                 // In the world (the challenges tab), a click on the ground walks the hero there, under the click marker.
@@ -120,7 +120,7 @@ namespace Program.Tests
                 Assert.Equal(Onboarding.Phase.CurriculumIntro, onboarding.phase);
                 Assert.True(AccountsTests.RunUntil(() => onboarding.currentIntroIdx == 2 && box.dialogueTextLabel.text == "This is challenge central"));
                 Assert.Equal("This is challenge central", Said(box));
-                box.DialogueBoxPressed();
+                box.dialogueBox.GetComponent<UIButton>().OnClick();
                 Assert.Equal(Onboarding.Phase.WaitingForCurriculum, onboarding.phase);
                 Assert.Equal(DoorType.curriculum, IsoWorld.Instance.heroLocation);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "SetOnboardingStep") == 4));
