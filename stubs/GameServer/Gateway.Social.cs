@@ -83,34 +83,25 @@ namespace GameServer
         Dictionary<string, object> WithInAppNotifications(User user, Dictionary<string, object> reply)
         {
             var owner = user.id.ToString();
-            var notifications = comments.Where(c => c["UserUID"] != owner && designs.ContainsKey(c["DesignUID"]) && designs[c["DesignUID"]]["OwnerUID"] == owner
-                    && !Of(closedInApp, user).Contains(c["CommentUID"]))
-                .Select(c => new Dictionary<string, object> { { "id", c["CommentUID"] }, { "type_of", "comment" }, { "image_url", "" },
-                    { "text", "<arg> commented on " + Get(designs[c["DesignUID"]], "DisplayName") }, { "text_argument", c["UserName"] },
-                    { "design_uid", c["DesignUID"] }, { "message", c["Text"] }, { "message_argument", c["CommentUID"] }, { "message_argument_2", "" },
-                    { "tokens", "0" }, { "is_localized", "f" } }).Concat(ReplyNotifications(user)).Concat(MentionNotifications(user)).Concat(STLNotifications(user)).Concat(CompetitionNotifications(user)).Concat(MeshNotifications(user))
+            var notifications = CommentBanners(user, comments.Where(c => c["UserUID"] != owner && designs.ContainsKey(c["DesignUID"])
+                    && designs[c["DesignUID"]]["OwnerUID"] == owner), 0, "comment", "<arg> commented on ")
+                .Concat(CommentBanners(user, RepliesTo(user), 0, "comment", "<arg> replied to your comment on "))
+                .Concat(CommentBanners(user, MentionsOf(user), 900000, "user_mention", "<arg> mentioned you on "))
+                .Concat(STLNotifications(user)).Concat(CompetitionNotifications(user)).Concat(MeshNotifications(user))
                 .Concat(ShareNotifications(user)).ToArray();
             // An empty list is left out: the game reads the list as one of rows.
             if (notifications.Length > 0) reply["Notifications"] = notifications;
             return reply;
         }
 
-        IEnumerable<Dictionary<string, object>> ReplyNotifications(User user)
+        // A banner for each of the comments, until the user closes it: its click opens the design at that comment. Its id is the
+        // comment's after idFrom (a mention's from 900000, as the owner's banner of the same comment has the comment's).
+        IEnumerable<Dictionary<string, object>> CommentBanners(User user, IEnumerable<Dictionary<string, string>> of, int idFrom, string type, string text)
         {
-            return RepliesTo(user).Where(r => !Of(closedInApp, user).Contains(r["CommentUID"])).Select(r => new Dictionary<string, object> {
-                { "id", r["CommentUID"] }, { "type_of", "comment" }, { "image_url", "" }, { "text", "<arg> replied to your comment on " + Get(designs[r["DesignUID"]], "DisplayName") },
-                { "text_argument", r["UserName"] }, { "design_uid", r["DesignUID"] }, { "message", r["Text"] }, { "message_argument", r["CommentUID"] },
-                { "message_argument_2", "" }, { "tokens", "0" }, { "is_localized", "f" } });
-        }
-
-        // A banner for each comment of another that names the user, until closed: its click opens the design at that comment; its
-        // ids follow the comment's from 900000 (the owner's banner of the same comment has the comment's).
-        IEnumerable<Dictionary<string, object>> MentionNotifications(User user)
-        {
-            return MentionsOf(user).Where(c => !Of(closedInApp, user).Contains((900000 + int.Parse(c["CommentUID"])).ToString())).Select(c => new Dictionary<string, object> {
-                { "id", (900000 + int.Parse(c["CommentUID"])).ToString() }, { "type_of", "user_mention" }, { "image_url", "" }, { "text", "<arg> mentioned you on " + Get(designs[c["DesignUID"]], "DisplayName") },
-                { "text_argument", c["UserName"] }, { "design_uid", c["DesignUID"] }, { "message", c["Text"] }, { "message_argument", c["CommentUID"] },
-                { "message_argument_2", "" }, { "tokens", "0" }, { "is_localized", "f" } });
+            return of.Select(c => (c, id: (idFrom + int.Parse(c["CommentUID"])).ToString())).Where(b => !Of(closedInApp, user).Contains(b.id))
+                .Select(b => new Dictionary<string, object> { { "id", b.id }, { "type_of", type }, { "image_url", "" },
+                    { "text", text + Get(designs[b.c["DesignUID"]], "DisplayName") }, { "text_argument", b.c["UserName"] }, { "design_uid", b.c["DesignUID"] },
+                    { "message", b.c["Text"] }, { "message_argument", b.c["CommentUID"] }, { "message_argument_2", "" }, { "tokens", "0" }, { "is_localized", "f" } });
         }
 
         // A banner for each open competition, until the user closes it; its ids follow the competition's from 800000.
