@@ -1084,6 +1084,20 @@ namespace Player
             if (page != null && page.editButton.GetComponent<UIButton>().onClick.Count == 0) EventDelegate.Add(page.editButton.GetComponent<UIButton>().onClick, page.OpenDesign);
             // The page's others button (a remix of a remix) shows who edited the design in the attribution panel.
             if (page != null && page.othersButton.GetComponent<UIButton>().onClick.Count == 0) EventDelegate.Add(page.othersButton.GetComponent<UIButton>().onClick, page.ShowAttribution);
+            // The page's token button opens its buy panel (SelectedGalleryItem.cs:972), whose yes button, in it, buys the design
+            // (PurchaseDesignFromGallery) and whose close button hides it (SelectedGalleryItem.cs:1008-1021).
+            if (page != null && page.costButton.GetComponent<UIButton>() == null)
+            {
+                page.costButton.AddComponent<UIButton>().onClick.Add(new EventDelegate(page, "TokenPressed"));
+                page.buyDesignYesButton.transform.SetParent(page.buyDesignPanel.transform, false);
+                page.buyDesignYesButton.AddComponent<UIButton>().onClick.Add(new EventDelegate(page, "PurchaseDesignFromGallery"));
+                page.buyDesignCloseButton.transform.SetParent(page.buyDesignPanel.transform, false);
+                Button(page.buyDesignCloseButton, EventManager.enuClickType.EnableOrDisableObject).objectToUse = page.buyDesignPanel;
+                // The editor's buy controls (the curator's question, shown at DesignManager.3.cs:238) hold the button that buys the
+                // design opened (DesignManager.3.cs:267).
+                var editorDesigns = UnityEngine.Object.FindObjectOfType<DesignManager>(true);
+                Child(editorDesigns.buyDesignControls, "Button (Buy)").AddComponent<UIButton>().onClick.Add(new EventDelegate(editorDesigns, "PurchaseActiveDesign"));
+            }
             var popups = c as PopupManager;
             if (popups != null && popups.reportDesignPrefab.GetComponent<ReportPopup>() == null)
             {

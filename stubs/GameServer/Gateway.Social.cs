@@ -245,6 +245,8 @@ namespace GameServer
         }
 
         // A bought design is copied to the buyer under the new uid the game chose; its price goes from the buyer's tokens to the owner's.
+        // With ignoreCopy (the editor's buy controls, whose game took the price by AwardTokens first: DesignManager.3.cs:273) the owner
+        // is paid and nothing more.
         Dictionary<string, object> PurchaseDesign(User user, Dictionary<string, string> f)
         {
             Dictionary<string, string> d;
@@ -252,12 +254,13 @@ namespace GameServer
             if (!designs.TryGetValue(original, out d)) return Fail("Design not found");
             int cost; int.TryParse(Get(d, "Cost", "0"), out cost);
             if (cost < 0) return Fail("Design is not for sale");
-            if (user.tokens < cost) return Reply(0, "msg", "Not enough tokens", "tokens", user.tokens.ToString());
-            user.tokens -= cost;
+            var paid = Get(f, "ignoreCopy") == "1";
+            if (!paid && user.tokens < cost) return Reply(0, "msg", "Not enough tokens", "tokens", user.tokens.ToString());
+            if (!paid) user.tokens -= cost;
             var owner = users.FirstOrDefault(u => u.id.ToString() == d["OwnerUID"]);
             if (owner != null && owner != user) owner.tokens += cost;
             var newUid = Get(f, "newUid");
-            if (Get(f, "ignoreCopy") != "1" && newUid != "")
+            if (!paid && newUid != "")
             {
                 var copy = new Dictionary<string, string>(d);
                 copy["DesignUID"] = newUid; copy["OwnerUID"] = user.id.ToString(); copy["OwnerName"] = user.name;

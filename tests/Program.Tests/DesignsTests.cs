@@ -568,9 +568,9 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
             HomeMenu.Instance.galleryTab.OnClick();
             GalleryTests.ClickTile(uid);
-            SelectedGalleryItem.Instance.OpenDesign();
+            SelectedGalleryItem.Instance.editButton.SendMessage("OnClick");
             Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && DesignManager.Instance.buyDesignControls.activeSelf));
-            DesignManager.Instance.PurchaseActiveDesign();
+            DesignManager.Instance.buyDesignControls.transform.Find("Button (Buy)").gameObject.SendMessage("OnClick");
             DesignInfo remix = ShapeManager.Instance.GetDesign();
             Assert.Equal(uid, remix.parentUID);
             Assert.True(AccountsTests.RunUntil(() => remix.isSynced));

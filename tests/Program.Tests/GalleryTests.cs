@@ -424,9 +424,9 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => look.isSynced));
                 Assert.Equal(5, look.cost);
                 var sm = StartAs(server, "Ben");
-                server.Gateway.CreditTokens("Ben", 40);
+                server.Gateway.CreditTokens("Ben", 70);
                 sm = StartAs(server, "Ben");
-                Assert.Equal(40, sm.tokens);
+                Assert.Equal(70, sm.tokens);
                 // The gallery lists the look and A's designs among the shared ones (the seller's parts too; no hero).
                 var dm = DesignManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
@@ -436,27 +436,48 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => tile(look) != null && tile(ann[1]) != null));
                 var page = SelectedGalleryItem.Instance;
 
-                // The look for 5 tokens: bought through the hero editor, owned by B.
+                // The look for 5 tokens: the page's token button opens the buy panel, its yes buys the look through the hero editor, owned by B.
                 tile(look).gameObject.SendMessage("OnClick");
-                page.OpenBuyDesignPanel();
-                page.PurchaseDesignFromGallery();
+                page.costButton.SendMessage("OnClick");
+                Assert.True(page.buyDesignPanel.activeSelf);
+                page.buyDesignYesButton.SendMessage("OnClick");
+                Assert.False(page.buyDesignPanel.activeSelf);
                 Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.ownedDesigns.Values.Any(d => d.parentUID == look.globalUID)));
-                Assert.Equal(35, sm.tokens);
+                Assert.Equal(65, sm.tokens);
 
-                // The 30-token design: the buy panel offers it, and buying makes B its owner, 30 tokens down.
+                // The 30-token design opened in the editor from its page: the curator's buy controls buy it, paid once (the game took
+                // the price), so that the game and the server agree and A is paid.
                 tile(ann[1]).gameObject.SendMessage("OnClick");
                 Assert.Equal(30, DesignManager.Instance.selectedDesign.cost);
-                page.OpenBuyDesignPanel();
-                Assert.True(page.buyDesignYesButton.activeSelf);
-                page.PurchaseDesignFromGallery();
-                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.ownedDesigns.Values.Any(d => d.parentUID == ann[1].globalUID)));
-                Assert.Equal(5, sm.tokens);
-                Assert.Equal("Blue rocket boat", DesignManager.Instance.ownedDesigns.Values.Single(d => d.parentUID == ann[1].globalUID).title);
+                int annTokens = server.Gateway.TokensOf("Ann"), awards = server.Gateway.Received.Count(m => m == "AwardTokens");
+                page.editButton.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && dm.buyDesignControls.activeSelf));
+                dm.buyDesignControls.transform.Find("Button (Buy)").gameObject.SendMessage("OnClick");
+                DesignInfo customised = ShapeManager.Instance.GetDesign();
+                Assert.Equal(ann[1].globalUID, customised.parentUID);
+                Assert.Equal(35, sm.tokens);
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "PurchaseDesign") == 2 && server.Gateway.Received.Count(m => m == "AwardTokens") == awards + 1
+                    && server.Gateway.TokensOf("Ben") == 35 && server.Gateway.TokensOf("Ann") == annTokens + 30));
+                dm.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
 
-                // With 5 tokens left the panel says there are too few and offers no buy button.
-                page.OpenBuyDesignPanel();
+                // From its page again: the buy panel offers it, and its yes makes B its owner once more, 30 tokens down.
+                HomeMenu.Instance.galleryTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => tile(ann[1]) != null));
+                tile(ann[1]).gameObject.SendMessage("OnClick");
+                page.costButton.SendMessage("OnClick");
+                Assert.True(page.buyDesignYesButton.activeSelf);
+                page.buyDesignYesButton.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.ownedDesigns.Values.Count(d => d.parentUID == ann[1].globalUID) == 2));
+                Assert.Equal(5, sm.tokens);
+                Assert.Equal("Blue rocket boat", DesignManager.Instance.ownedDesigns.Values.Single(d => d.parentUID == ann[1].globalUID && d != customised).title);
+
+                // With 5 tokens left the panel says there are too few and offers no buy button; its close button hides it.
+                page.costButton.SendMessage("OnClick");
                 Assert.False(page.buyDesignYesButton.activeSelf);
                 Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("BuyDesignPanelNotEnoughTokens").Replace("<arg>", "30"), page.buyDesignLabel.text);
+                page.buyDesignCloseButton.SendMessage("OnClick");
+                Assert.False(page.buyDesignPanel.activeSelf);
 
                 // The page's Get STL button (its save button): B may not export, so the store's key popup shows; B has a key,
                 // and the key typed into the key popup is refused.
@@ -475,20 +496,21 @@ namespace Program.Tests
                 Assert.False(sm.m_bCanExportKeychain);
                 keyEntry.OnRightButtonClicked();
 
-                // The Mine scope shows B's own designs (the game filters those it holds, with no server search): the two bought, and
+                // The Mine scope shows B's own designs (the game filters those it holds, with no server search): the three bought, and
                 // not B's hero.
                 Search.Instance.OnSortButtonClicked("Mine");
-                Assert.True(AccountsTests.RunUntil(() => tiles.Count(t => t.gameObject.activeSelf && t.designInfo != null) == 2));
+                Assert.True(AccountsTests.RunUntil(() => tiles.Count(t => t.gameObject.activeSelf && t.designInfo != null) == 3));
                 Assert.Equal(DesignManager.Instance.ownedDesigns.Values.Where(d => d.designType != EnuDesignType.Hero).Select(d => d.globalUID).OrderBy(u => u),
                     tiles.Where(t => t.gameObject.activeSelf).Select(t => t.designInfo.globalUID).OrderBy(u => u));
-                // In the editor, the import popup's design browser lists the bought design (not the look); a row imports it.
+                // In the editor, the import popup's design browser lists the bought designs (not the look; the customised copy untitled);
+                // a row imports one.
                 DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled));
                 PopupManager.Instance.ShowShaperImportPopup();
                 UnityEngine.Object.FindObjectsOfType<UIButton>().Single(b => b.name == "Button (Design)").SendMessage("OnClick");
                 var browser = UnityEngine.Object.FindObjectOfType<InfiniteScrollDesigns>();
                 Assert.True(AccountsTests.RunUntil(() => ((DesignScrollItemDisplay)browser.GetWrapObjectByIndex(0)).titleLabel.text != ""));
-                Assert.Equal(new[] { "Blue rocket boat" }, browser._searched.Cast<DesignInfo>().Select(d => d.title));
+                Assert.Equal(new[] { "", "Blue rocket boat" }, browser._searched.Cast<DesignInfo>().Select(d => d.title).OrderBy(t => t));
                 browser.GetWrapObjectByIndex(0).gameObject.SendMessage("OnClick");
                 Assert.True(ShapeManager.Instance.designDisplaySelected);
                 Assert.True(AccountsTests.RunUntil(() => browser == null));

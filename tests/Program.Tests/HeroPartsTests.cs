@@ -193,10 +193,10 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
                 HomeMenu.Instance.galleryTab.OnClick();
                 GalleryTests.ClickTile(look.globalUID);
-                SelectedGalleryItem.Instance.OpenDesign();
+                SelectedGalleryItem.Instance.editButton.SendMessage("OnClick");
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.HeroLook
                     && dm.buyDesignControls.activeSelf));
-                dm.PurchaseActiveDesign();
+                dm.buyDesignControls.transform.Find("Button (Buy)").gameObject.SendMessage("OnClick");
                 Assert.True(AccountsTests.RunUntil(() => dm.wearItNowButton.activeSelf && !dm.wearItNowLoadingIndicator.activeSelf));
                 DesignInfo bought = DesignManager.Instance.ownedDesigns.Values.Single(d => d.designType == EnuDesignType.HeroLook);
                 Assert.Equal(look.globalUID, bought.parentUID);
