@@ -1276,8 +1276,23 @@ namespace Player
             // The competition's finish panel asks for the entry's details.
             if (c is DesignManager) ((DesignManager)c).competitionFinishPanel.panelType = PanelType.competition;
             if (c is GameBrowser) ((GameBrowser)c).gameScroller.challengeType = Challenge.ChallengeType.none;
-            // The game browser's list stands under the maps browser's root, hidden until a game is chosen.
-            if (c is GameBrowser) ((GameBrowser)c).gameScroller.transform.SetParent(UnityEngine.Object.FindObjectOfType<GameMaker>(true).gameBrowserPanel.transform, false);
+            // The game browser's list and panels stand under the maps browser's root, hidden until a game is chosen: the code
+            // shows them with that root and hides only the root as the user leaves (GameMaker.cs:306-321, 354-357;
+            // ChallengeManager.cs:632, 713-715; GameKit.cs:1759-1762). Each panel's parts that the code shows with it (its
+            // loading signs, time row, next buttons, steps: GameBrowser.cs:577, 647, 847, 907-915, 932-945, 992, 1011, 1161)
+            // stand under that panel; the game's page has its play button (GameBrowser.PlaySelectedGame).
+            if (games != null && games.gameScroller.transform.parent == games.transform)
+            {
+                foreach (var panel in new[] { games.gameScroller.gameObject, games.browserPanel, games.selectedGamePanel, games.titleScreenPanel,
+                    games.templatePanel, games.createGamePanel, games.shareGamePanel, games.newToMazesPanel })
+                    panel.transform.SetParent(UnityEngine.Object.FindObjectOfType<GameMaker>(true).gameBrowserPanel.transform, false);
+                foreach (var (panel, parts) in new[] { (games.selectedGamePanel, new[] { games.selectedLoading, games.selectedTextureLoading, games.myTimePanel }),
+                    (games.createGamePanel, new[] { games.createGameLoading, games.createClickableNext, games.createUnclickableNext }),
+                    (games.shareGamePanel, new[] { games.shareGameLoading, games.sentTween.gameObject }),
+                    (games.templatePanel, new[] { games.templateOwnPlus }), (games.newToMazesPanel, games.newToMazesSteps) })
+                    foreach (var part in parts) part.transform.SetParent(panel.transform, false);
+                Child(games.selectedGamePanel, "Button (Play)").AddComponent<UIButton>().onClick.Add(new EventDelegate(games.PlaySelectedGame));
+            }
             // The game browser's rows, each a game's tile.
             if (c is GameBrowser)
                 for (int i = 0; i < 4 && ((GameBrowser)c).gameScroller.wrapContent.transform.childCount < 4; i++)

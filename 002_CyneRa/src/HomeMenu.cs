@@ -111,7 +111,8 @@ public class HomeMenu : MonoBehaviour
         UserSettings.Instance.OnShowMyDesignsClicked(ignoreSpeech);
     }
 
-    /// <summary>The gallery and my designs tabs leave the world, the challenge screen, the profile and the competition zone, as
+    /// <summary>The gallery and my designs tabs leave the world, the challenge screen, the profile, the competition zone and the
+    /// game browser (as the profile's opening leaves it, UserSettings.TurnOffAllCameras), as
     /// the challenge tab leaves the profile (ChallengeManager.ShowChallengeScreen); before their screen shows, as closing the
     /// profile turns home's cameras off. The zone is left as its back button leaves it (Competition.ZoneBackButtonPress).</summary>
     void LeaveChallengeScreenAndProfile()
@@ -126,6 +127,7 @@ public class HomeMenu : MonoBehaviour
             Competition.Instance.DisplayCompetitionZone(false, false, true, false);
             DesignManager.Instance.currentModule = EnuDesignType.Shaper;
         }
+        GameMaker.Instance.gameBrowserPanel.SetActive(false);
     }
 
     public void MeTabSelected()

@@ -156,7 +156,7 @@ namespace Program.Tests
                     GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
                     GamesTests.ListedGame("Button game").OnClick();
                     Assert.False(GameMaker.Instance.rateGamePanel.activeSelf);
-                    GameBrowser.Instance.PlaySelectedGame();
+                    GameBrowser.Instance.selectedGamePanel.transform.Find("Button (Play)").GetComponent<UIButton>().OnClick();
                     Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
                     Assert.False(kit.endGamePanel.activeSelf);
                     Input.SetKey(KeyCode.W, true);
@@ -176,6 +176,17 @@ namespace Program.Tests
                     finally { Application.logMessageReceived -= log; }
                     Assert.Empty(failures);
                 }
+                // Home, nothing of the browser shows over the world; the game door opens it again, its game kit button the list:
+                // the game's page, and its play button plays it.
+                browser = GameBrowser.Instance;
+                Assert.DoesNotContain(new[] { browser.browserPanel, browser.selectedGamePanel, browser.myTimePanel, browser.createClickableNext }, p => p.activeInHierarchy);
+                GamesTests.ClickDoor(DoorType.game);
+                Assert.True(AccountsTests.RunUntil(() => browser.titleScreenPanel.activeInHierarchy));
+                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
+                GamesTests.ListedGame("Button game").OnClick();
+                Assert.True(browser.selectedGamePanel.activeInHierarchy && !browser.titleScreenPanel.activeInHierarchy);
+                browser.selectedGamePanel.transform.Find("Button (Play)").GetComponent<UIButton>().OnClick();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
             }
         }
 

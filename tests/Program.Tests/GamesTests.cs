@@ -130,6 +130,9 @@ namespace Program.Tests
                 NewUserAtGameBrowser(server);
                 Assert.Same(GameMaker.Instance.games[0], GameMaker.Instance.activeGame);
                 Assert.True(GameBrowser.Instance.titleScreenPanel.activeSelf);
+                // The gallery tab leaves the whole game browser.
+                HomeMenu.Instance.galleryTab.OnClick();
+                Assert.False(GameMaker.Instance.gameBrowserPanel.activeSelf || GameBrowser.Instance.titleScreenPanel.activeInHierarchy);
             }
         }
 
