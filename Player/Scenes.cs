@@ -315,9 +315,10 @@ namespace Player
             "ChallengeManager.checkpointPasswordLoading", "ChallengeManager.checkpointRealNameLoadingIndicator",
             // The finish panels show when a design is finished (FinishPanel.cs:387), their rating when a challenge is rated.
             "FinishPanel.rateChallengePanel", "FinishPanel.rootPanel",
-            // The competition zone's banner shows by its info button (Competition.GoToInfoPanel), an entry's description when opened.
+            // The competition zone's banner shows by its info button (Competition.GoToInfoPanel), an entry's description when opened,
+            // its terms when asked for (back closes them first in a competition, LoginManager.5.cs:619-623).
             "Competition.descriptionPanel_loadingObject", "Competition.zone_bannerLoadingIndicator", "Competition.competitionDescriptionPanel",
-            "ReferenceManagerStart.bannerPanel",
+            "ReferenceManagerStart.bannerPanel", "ReferenceManagerStart.competitionTermsAndConditionsPanel",
             // The comment row that the design page's list copies: hidden, while its copies show.
             "CommentList.commentPrefab",
             // The comment input's suggestions show while "@" and a name's first letters are typed (SuggestionInput.OpenSuggestions).
@@ -585,6 +586,14 @@ namespace Player
             if (c is UserSettings) c.gameObject.name = "User Settings";
             // The competition's object, by the name that an entry's data fetched for it is sent back to (DesignManager.4.cs:444).
             if (c is Competition) c.gameObject.name = "competition_manager";
+            // The zone's banner loading sign shows as the zone opens and is hidden only while it shows (Competition.cs:329, 381-384):
+            // it stands under the zone's panel, with the zone's back button (ZoneBackButtonPress, that no code calls: the scene wires it).
+            var competition = c as Competition;
+            if (competition != null && competition.zonePanel.transform.Find("Button (Back)") == null)
+            {
+                competition.zone_bannerLoadingIndicator.transform.SetParent(competition.zonePanel.transform, false);
+                Child(competition.zonePanel, "Button (Back)").AddComponent<UIButton>().onClick.Add(new EventDelegate(competition.ZoneBackButtonPress));
+            }
             foreach (var gallery in c.GetComponentsInChildren<UniflowGallery>(true))
                 if (gallery.photoList.Count == 0)
                 {
@@ -733,6 +742,12 @@ namespace Player
                 // The competition zone's info button shows its banner (Competition.GoToInfoPanel), as the zone's opening presses it.
                 if (startRefs.zone_infoPanelButton.onClick.Count == 0)
                     EventDelegate.Add(startRefs.zone_infoPanelButton.onClick, UnityEngine.Object.FindObjectOfType<Competition>(true).GoToInfoPanel);
+                // The zone's banner, sort buttons, countdown, referee and panels show only with the zone (Competition.cs:262, 469-475, 267;
+                // EventManager.cs:428-430): they stand under its panel, which its back and the top bar's tabs hide (Competition.cs:251). The
+                // entry's description panel shows in the editor, without the zone (DesignManager.5.cs:207-208), and stays beside it.
+                foreach (var part in new[] { startRefs.bannerPanel, startRefs.competitionSortButtons, startRefs.competitionCountdown,
+                    startRefs.zoneUiPanel, startRefs.zoneIsoPanel, startRefs.refereeSpeechBubble.gameObject })
+                    part.transform.SetParent(UnityEngine.Object.FindObjectOfType<Competition>(true).zonePanel.transform, false);
                 // The palette's swatches stand in a row of their own, which the editor shows and hides.
                 if (startRefs.paletteButtons.Length > 0 && startRefs.paletteButtons[0].transform.parent == startRefs.transform)
                 {

@@ -339,8 +339,9 @@ namespace Program.Tests
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf && nm.currentlyDisplayedInAppNotification.type == "competition"));
                 Assert.Equal("Rockets", nm.currentlyDisplayedInAppNotification.text);
-                // The zone's banner stands hidden until the zone opens by its info button, which shows it.
-                Assert.False(ReferenceManagerStart.Instance.bannerPanel.activeSelf);
+                // The zone's banner stands hidden until the zone opens by its info button, which shows it; its sort buttons and countdown too.
+                var refs = ReferenceManagerStart.Instance;
+                Assert.False(refs.bannerPanel.activeSelf || refs.competitionSortButtons.activeInHierarchy || refs.competitionCountdown.activeInHierarchy);
                 nm.OnInAppNotificationClicked();
                 Assert.True(competition.zonePanel.activeSelf && ReferenceManagerStart.Instance.bannerPanel.activeSelf);
                 // The zone's entry button opens the editor on a new design, entered as a draft; built and finished, the
@@ -407,6 +408,17 @@ namespace Program.Tests
                 Assert.Null(PopupManager.Instance.CurrentPopup);
                 page.OpenDesign();
                 Assert.True(AccountsTests.RunUntil(() => Competition.Instance.descriptionPanel_descriptionLabel.text == "It flies to the moon"));
+                // Escape goes back from the entry to its page and to the zone, whose info button shows its banner and countdown again; the
+                // zone's back and the gallery tab leave it, and they, its loading sign and sort buttons, show nothing over the gallery.
+                EditorTests.Press(KeyCode.Escape);
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && DesignManager.Instance.selectedGalleryItemRoot.activeSelf));
+                EditorTests.Press(KeyCode.Escape);
+                refs = ReferenceManagerStart.Instance;
+                refs.zone_infoPanelButton.OnClick();
+                Assert.True(refs.bannerPanel.activeInHierarchy && refs.competitionCountdown.activeInHierarchy && refs.competitionSortButtons.activeInHierarchy);
+                Competition.Instance.zonePanel.transform.Find("Button (Back)").GetComponent<UIButton>().OnClick();
+                HomeMenu.Instance.galleryTab.OnClick();
+                Assert.DoesNotContain(new[] { refs.bannerPanel, Competition.Instance.zone_bannerLoadingIndicator, refs.competitionSortButtons, refs.competitionCountdown }, p => p.activeInHierarchy);
             }
         }
 
