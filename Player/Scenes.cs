@@ -631,6 +631,12 @@ namespace Player
                 ((IsoWorld)c).missionMakerCharacter.transform.localPosition = new Vector3(-6, 0, 2);
                 // The pad stands at a place of its own too, where the rocket rests again after a launch (Rocketship.Launch).
                 ((IsoWorld)c).RocketPad.transform.localPosition = new Vector3(6, 0, 2);
+                // The pad's building stands there (its sound's distance, IsoWorld.cs:158), its exit before it: the mission maker's
+                // "Not now" walks the hero there (IsoWorld.CancelRocket). Both beside the rocket, which flies off at a launch.
+                foreach (var place in new[] { ((IsoWorld)c).buildings[(int)DoorType.rocketPad].transform, ((IsoWorld)c).heroExitRoomTransforms[(int)DoorType.rocketPad] })
+                    place.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);
+                ((IsoWorld)c).buildings[(int)DoorType.rocketPad].transform.localPosition = new Vector3(6, 0, 2);
+                ((IsoWorld)c).heroExitRoomTransforms[(int)DoorType.rocketPad].localPosition = new Vector3(6, 0, 0);
                 ((IsoWorld)c).trainingCharacterDefaultTrans.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);
             }
             if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");
@@ -1252,7 +1258,16 @@ namespace Player
                     door.gameObject.layer = LayerMask.NameToLayer("Hero");
                     door.entranceTransform = Child(door.gameObject, "entrance").transform;
                     door.entranceTransform.localPosition = new Vector3(0, 0, -2);
+                    // Its exit, where the hero comes out of its room (IsoWorld.HeroExitRoom, ChallengeManager.cs:830), is its entrance;
+                    // its building is the door (its greying, ChallengeManager.SetBuildingEnabled). Both arrays are indexed by DoorType.
+                    world.heroExitRoomTransforms[(int)types[i]].SetParent(door.entranceTransform, false);
+                    world.buildings[(int)types[i]].transform.SetParent(door.transform, false);
+                    // The rocket's building is challenge central's, whose teleporter the hero hears by distance (IsoWorld.cs:145-153,
+                    // _loopChallengeCentral): the curriculum's door ("Challenge Central", DesktopInputManager.cs:1465).
+                    if (types[i] == DoorType.curriculum) world.buildings[(int)DoorType.rocket].transform.SetParent(door.transform, false);
                 }
+                // The mission maker's exit is his entrance: a mission begun with him comes back there (ChallengeManager.cs:830).
+                world.heroExitRoomTransforms[(int)DoorType.MECharacter].SetParent(world.missionMakerCharacter.GetComponent<DoorEnterTrigger>().entranceTransform, false);
                 // The training lab's character stands beside the place where the hero meets it (Onboarding.GetGuideEngagePosition), on the click's layer.
                 world.trainingCharacterDefaultTrans.gameObject.layer = LayerMask.NameToLayer("Hero");
                 world.trainingCharacterDefaultTrans.localPosition = new Vector3(2, 0, 0);

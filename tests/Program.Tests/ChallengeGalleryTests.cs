@@ -104,7 +104,7 @@ namespace Program.Tests
                 // The mission maker's dialogue, as the server gives it: with no rocket his button builds one, then he offers the launch.
                 server.Gateway.AddMECharacter(Player.Scenes.MissionMakerId, "Mission Maker", "", "missionMaker", "en",
                     "NoRocket\r\nButtons{Build,FFFFFF,star,10,10,EditRocket,IsoWorld}:Build a rocket?:0\r\n"
-                    + "Default\r\nButtons{Launch,FFFFFF,star,10,10,LaunchRocket,IsoWorld|Rebuild,FFFFFF,star,10,10,EditRocket,IsoWorld}:Launch your rocket?:0:0\r\n");
+                    + "Default\r\nButtons{Launch,FFFFFF,star,10,10,LaunchRocket,IsoWorld|Rebuild,FFFFFF,star,10,10,EditRocket,IsoWorld|Not now,FFFFFF,star,10,10,CancelRocket,IsoWorld}:Launch your rocket?:0:0:0\r\n");
                 var look = new DesignInfo { heroData = new DataModel.DataModelHero() };
                 server.Gateway.SetMECharacterHero(Player.Scenes.MissionMakerId, "maker-look", (int)EnuDesignType.Hero, System.Convert.ToBase64String(look.HeroDataToByteArray()));
                 string name = "Pilot" + System.Guid.NewGuid().ToString("N").Substring(0, 6), password = "rocket-secret";
@@ -152,9 +152,16 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && IsoWorld.Instance.visible
                     && IsoWorld.Instance.RocketPad.design.state == DesignDisplay.State.Ready));
                 Assert.Equal(shapes + 1, pad.shapes.Count);
-                // His "Launch" flies the rocket up from the pad to the challenge gallery; back in the world (the challenge
-                // screen's back) it stands on the pad at its place, and the second launch starts from there.
+                // His "Not now" walks the hero to the pad, before it.
                 Rocketship onPad = IsoWorld.Instance.RocketPad;
+                Transform hero = IsoWorld.Instance.hero.transform;
+                GamesTests.ClickWorld(maker.GetComponent<Collider>().bounds.center);
+                Assert.True(AccountsTests.RunUntil(() => box.customButtonGrid.GetComponentInChildren<UIButton>(true) != null));
+                box.customButtonGrid.GetComponentsInChildren<UIButton>(true).Single(b => b.GetComponentInChildren<UILabel>().text == "Not now").OnClick();
+                Assert.True(AccountsTests.RunUntil(() => Vector3.Distance(hero.position, IsoWorld.Instance.clickMarker.transform.position) < 0.1f));
+                Assert.True(Vector3.Distance(hero.position, onPad.transform.position) < 2.5f);
+                // His "Launch" flies the rocket up from the pad to the challenge gallery; back in the world (the challenge
+                // screen's back) it stands on the pad at its place, the hero before him, and the second launch starts from there.
                 Vector3 place = onPad.transform.localPosition;
                 for (int launch = 0; launch < 2; launch++)
                 {
@@ -166,7 +173,14 @@ namespace Program.Tests
                     ChallengeManager.Instance.ExitChallengeMap();
                     Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
                     Assert.Equal(place, onPad.transform.localPosition);
+                    Assert.True(Vector3.Distance(hero.position, maker.GetComponent<DoorEnterTrigger>().entranceTransform.position) < 0.1f);
                 }
+                // The training lab left, the hero stands before its door.
+                GamesTests.ClickDoor(DoorType.academy);
+                Assert.True(AccountsTests.RunUntil(() => ChallengeManager.Instance.currentLocation == ChallengeManager.ChallengeLocation.firstChallenges && !IsoWorld.Instance.visible));
+                ChallengeManager.Instance.ExitChallengeMap();
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
+                Assert.True(Vector3.Distance(hero.position, IsoWorld.Instance.GetComponentsInChildren<DoorEnterTrigger>().Single(d => d.doorType == DoorType.academy).entranceTransform.position) < 0.1f);
 
                 // On another machine (a new data folder), the typed login brings the rocket back to the pad.
                 Engine.Reset();
