@@ -1298,6 +1298,12 @@ namespace Player
                     path = title == "challenge" || title == "competition" ? "" : "Videos/" + title + ".mp4" }).ToArray();
             // In help mode the tools' buttons flash between two colours.
             if (help != null) help.flashColours = new[] { Color.white, Color.yellow };
+            // Each side panel's hide button (PanelSlider.hideButton, the editors' panels and the game maker's) is its tab, whose click
+            // slides it (EventManager.SlidePanel, EventManager.cs:1104); a click outside the open panel hides it through that click
+            // (GenericEventHandler.OnClick, PanelSlider.ForceHide, PanelSlider.cs:254-259).
+            foreach (var slider in c.GetComponentsInChildren<PanelSlider>(true))
+                if (slider.hideButton != null && slider.hideButton.GetComponent<EventManager>() == null)
+                    Button(slider.hideButton, EventManager.enuClickType.PanelSlider).objectToUse = slider.gameObject;
             var todo = c as TODOList;
             // The task list's prefabs run nothing until made, its popups are set while one is open, its progress goes red to green.
             if (todo != null)

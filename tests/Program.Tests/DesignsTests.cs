@@ -199,6 +199,19 @@ namespace Program.Tests
                 Assert.Equal(0, terrain.CountBlocks());
                 Assert.False(ShapePanelManager.Instance.undoButtonShield.activeSelf);
                 Assert.True(ShapePanelManager.Instance.clearButtonShield.activeSelf);
+
+                // Those clicks, outside the voxel panel, slid it away through its tab; the tab slides it back, and the next click outside slides it away again.
+                PanelSlider panel = ReferenceManagerStart.Instance.slidePanelVoxel;
+                var unheard = new System.Collections.Generic.List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (text.Contains("no receiver")) lock (unheard) unheard.Add(text); };
+                Application.logMessageReceived += log;
+                Assert.True(AccountsTests.RunUntil(() => !panel.IsVisible && !panel.currentlySliding));
+                UICamera.Notify(panel.hideButton, "OnClick", null);
+                Assert.True(AccountsTests.RunUntil(() => panel.IsVisible && !panel.currentlySliding));
+                UICamera.Notify(ShapePanelManager.Instance.undoButtonShield.transform.parent.gameObject, "OnClick", null);
+                Assert.True(AccountsTests.RunUntil(() => !panel.IsVisible && !panel.currentlySliding));
+                Application.logMessageReceived -= log;
+                Assert.Empty(unheard);
             }
         }
 
