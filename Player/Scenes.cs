@@ -308,6 +308,8 @@ namespace Player
             // The challenge browser's the same, as a challenge is opened, made or shared.
             "ChallengeBrowser.shareChallengePanel", "ChallengeBrowser.shareChallengeLoading", "ChallengeBrowser.selectedChallengePanel",
             "ChallengeBrowser.createChallengeLoading", "ChallengeBrowser.createChallengePanel", "ChallengeBrowser.selectedLoading",
+            // Its promotion shows once, as a user first opens it (ChallengeManager.cs:416).
+            "ChallengeBrowser.newToUserChallengesPanel",
             // The challenge rooms' panels show as the user enters a room (ChallengeManager.ConfigureChallengeTab), its gallery, prompt and
             // more tags when asked for, the checkpoint's spinners (one a layout) once a password or name is sent.
             "ChallengeManager.galleryRootObject", "ChallengeManager.advancedTagsOverlayPanel", "ChallengeManager.advancedChallengeTagLoading",
@@ -1268,6 +1270,12 @@ namespace Player
                 // The challenge gallery's rows, each a challenge's tile.
                 for (int i = 0; i < 4 && ((ChallengeBrowser)c).missionScroller.wrapContent.transform.childCount < 4; i++)
                     Engine.FillSerializedFields(Child(((ChallengeBrowser)c).missionScroller.wrapContent.gameObject, "Mission" + i).AddComponent<ChallengeBrowseObject>(), 1);
+                // The challenge gallery's background, list and a challenge's page show only within the challenge screen
+                // (ChallengeManager.cs:390-395, 660-686): they stand in it, so that hiding its root (HideChallengeScreen) or
+                // the screen under the profile (UserSettings.cs:2203) hides them too.
+                var screen = UnityEngine.Object.FindObjectOfType<ChallengeManager>(true).rootObject.transform.GetChild(0);
+                foreach (var panel in new[] { ((ChallengeBrowser)c).spaceBackground, ((ChallengeBrowser)c).browserPanel, ((ChallengeBrowser)c).selectedChallengePanel })
+                    panel.transform.SetParent(screen, false);
             }
             // The finish panels' five rating stars, each named by its star count.
             if (c is DesignManager)
@@ -1362,6 +1370,10 @@ namespace Player
             // and back shows it again (UserSettings.cs:2203, LoginManager.5.cs:636).
             if (challenges != null && challenges.rootObject.transform.childCount == 0)
                 challenges.challengeMap.transform.SetParent(Child(challenges.rootObject, "ChallengeScreen").transform, false);
+            // The training lab's rooms show only within the challenge screen (ChallengeManager.cs:834-905, 1064-1068): they stand in it beside its map.
+            if (challenges != null)
+                foreach (var room in new[] { challenges.choicePanel, challenges.videoPanel, challenges.advancedPanel })
+                    room.transform.SetParent(challenges.rootObject.transform.GetChild(0), false);
             // The pro training room's tags button: "close" while all its tags show, "more" while one row does (ChallengeManager.cs:582/595).
             if (challenges != null && challenges.advancedTagsFlow.moreButton.myStates.Length == 0)
                 challenges.advancedTagsFlow.moreButton.myStates = new[] { "close", "more" }.Select(id => new MEButton.ButtonState {

@@ -57,12 +57,16 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 GamesTests.StartScenes(server);
+                // The gallery's promotion to a new user waits hidden at the login screen, and shows as he first opens the gallery.
+                Assert.True(AccountsTests.RunUntil(() => LoginManager.Instance.inLoginProcess));
+                Assert.False(ChallengeBrowser.Instance.newToUserChallengesPanel.activeInHierarchy);
                 SocialManager sm = GamesTests.LogIn(server, "Author");
                 InfiniteScrollChallenges gallery = ChallengeBrowser.Instance.missionScroller;
                 // The challenges tab's world: the rocket launched from its pad goes to the players' challenges.
                 HomeMenu.Instance.OpenTab(HomeMenu.Instance.challengeTab);
                 IsoWorld.Instance.LaunchRocket();
-                Assert.True(AccountsTests.RunUntil(() => ChallengeBrowser.Instance.browserPanel.activeSelf));
+                Assert.True(AccountsTests.RunUntil(() => ChallengeBrowser.Instance.browserPanel.activeInHierarchy));
+                Assert.True(ChallengeBrowser.Instance.newToUserChallengesPanel.activeInHierarchy);
 
                 string bridge = MakeChallenge(server, "Bridge builder", "Build a bridge", new Vector3(10, 0, 0));
                 string tower = MakeChallenge(server, "Tower maker", "Build a tower", new Vector3(-10, 0, 0));
@@ -83,6 +87,12 @@ namespace Program.Tests
                 Assert.Equal(bridge, found.templateDesignUID);
                 Assert.Equal("Author", found.authorName);
                 Assert.Equal("Bridge builder", ChallengeBrowser.Instance.selectedTitleLabel.text);
+                // The gallery tab leaves the challenge screen with its background and the page; the challenges tab shows the page again.
+                Assert.True(ChallengeBrowser.Instance.selectedChallengePanel.activeInHierarchy);
+                HomeMenu.Instance.galleryTab.OnClick();
+                Assert.False(ChallengeBrowser.Instance.spaceBackground.activeInHierarchy || ChallengeBrowser.Instance.selectedChallengePanel.activeInHierarchy);
+                HomeMenu.Instance.challengeTab.OnClick();
+                Assert.True(ChallengeBrowser.Instance.selectedChallengePanel.activeInHierarchy && ChallengeBrowser.Instance.spaceBackground.activeInHierarchy);
 
                 // Played: the editor opens on the challenge's design; built and finished, it is rated.
                 ChallengeBrowser.Instance.PlaySelectedChallenge();

@@ -130,6 +130,18 @@ namespace Program.Tests
                 Assert.True(CameraFader.Instance.FadedOut);
                 for (int i = 0; i < 60; i++) Engine.Step(0.05f);
                 Assert.Equal(ChallengeManager.ChallengeLocation.firstChallenges, cm.currentLocation);
+
+                // Online again, the video room's door opens its room, the pro training room's its room; the gallery and my
+                // designs tabs leave each, and nothing of the training lab's rooms shows over their screens.
+                UserSettings.Instance.OnGoOfflineToggled(UserSettings.Instance.onlineToggle);
+                Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsConnectedToInternet));
+                foreach (var (door, room, tab) in new[] { (videoDoor, cm.videoPanel, HomeMenu.Instance.galleryTab), (cm.choiceDoors[2], cm.advancedPanel, HomeMenu.Instance.myDesignsTab) })
+                {
+                    door.Open();
+                    Assert.True(AccountsTests.RunUntil(() => room.activeInHierarchy && !CameraFader.Instance.FadedOut));
+                    tab.OnClick();
+                    Assert.False(cm.choicePanel.activeInHierarchy || cm.videoPanel.activeInHierarchy || cm.advancedPanel.activeInHierarchy);
+                }
             }
         }
     }
