@@ -1314,12 +1314,17 @@ namespace Player
                 // The challenge gallery's rows, each a challenge's tile.
                 for (int i = 0; i < 4 && ((ChallengeBrowser)c).missionScroller.wrapContent.transform.childCount < 4; i++)
                     Engine.FillSerializedFields(Child(((ChallengeBrowser)c).missionScroller.wrapContent.gameObject, "Mission" + i).AddComponent<ChallengeBrowseObject>(), 1);
-                // The challenge gallery's background, list and a challenge's page show only within the challenge screen
-                // (ChallengeManager.cs:390-395, 660-686): they stand in it, so that hiding its root (HideChallengeScreen) or
-                // the screen under the profile (UserSettings.cs:2203) hides them too.
+                // The challenge gallery's background, list, a challenge's page and its create and share panels show only within the
+                // challenge screen (ChallengeManager.cs:390-395, 660-686; ChallengeBrowser.cs:356, 437): they stand in it, so that hiding
+                // its root (HideChallengeScreen) or the screen under the profile (UserSettings.cs:2203) hides them too; each loading
+                // sign stands in its panel.
+                var browser = (ChallengeBrowser)c;
                 var screen = UnityEngine.Object.FindObjectOfType<ChallengeManager>(true).rootObject.transform.GetChild(0);
-                foreach (var panel in new[] { ((ChallengeBrowser)c).spaceBackground, ((ChallengeBrowser)c).browserPanel, ((ChallengeBrowser)c).selectedChallengePanel })
+                foreach (var panel in new[] { browser.spaceBackground, browser.browserPanel, browser.selectedChallengePanel, browser.createChallengePanel, browser.shareChallengePanel })
                     panel.transform.SetParent(screen, false);
+                foreach (var (panel, loading) in new[] { (browser.selectedChallengePanel, browser.selectedLoading), (browser.createChallengePanel, browser.createChallengeLoading),
+                    (browser.shareChallengePanel, browser.shareChallengeLoading) })
+                    loading.transform.SetParent(panel.transform, false);
             }
             // The finish panels' five rating stars, each named by its star count.
             if (c is DesignManager)

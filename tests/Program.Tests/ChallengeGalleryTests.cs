@@ -278,6 +278,9 @@ namespace Program.Tests
                 // And one that he shares with nobody.
                 MakeChallenge(server, "Tower for all", "Build a tower", new Vector3(10, 0, 0));
                 Assert.True(AccountsTests.RunUntil(() => browser.missionScroller._searched.Count == 2));
+                // The gallery tab leaves the challenge screen with its share panel.
+                HomeMenu.Instance.galleryTab.OnClick();
+                Assert.False(browser.shareChallengePanel.activeInHierarchy);
 
                 // B's next start: the share's banner, which he closes, and the mission waiting with the mission maker.
                 Application.dataRoot = beaMachine;
