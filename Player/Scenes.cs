@@ -1116,10 +1116,6 @@ namespace Player
                 page.buyDesignYesButton.AddComponent<UIButton>().onClick.Add(new EventDelegate(page, "PurchaseDesignFromGallery"));
                 page.buyDesignCloseButton.transform.SetParent(page.buyDesignPanel.transform, false);
                 Button(page.buyDesignCloseButton, EventManager.enuClickType.EnableOrDisableObject).objectToUse = page.buyDesignPanel;
-                // The editor's buy controls (the curator's question, shown at DesignManager.3.cs:238) hold the button that buys the
-                // design opened (DesignManager.3.cs:267).
-                var editorDesigns = UnityEngine.Object.FindObjectOfType<DesignManager>(true);
-                Child(editorDesigns.buyDesignControls, "Button (Buy)").AddComponent<UIButton>().onClick.Add(new EventDelegate(editorDesigns, "PurchaseActiveDesign"));
             }
             var popups = c as PopupManager;
             if (popups != null && popups.reportDesignPrefab.GetComponent<ReportPopup>() == null)
@@ -1330,6 +1326,10 @@ namespace Player
             if (c is DesignManager)
                 foreach (var finish in new[] { ((DesignManager)c).regularFinishPanel, ((DesignManager)c).competitionFinishPanel })
                     finish.rateChallengeStars = finish.rateChallengeStars.Take(5).Select((star, i) => { star.name = (i + 1).ToString(); return star; }).ToArray();
+            // The editor's buy controls (the curator's question, shown at DesignManager.3.cs:238) hold the button that buys the
+            // design opened (DesignManager.3.cs:267).
+            if (c is DesignManager && ((DesignManager)c).buyDesignControls.transform.Find("Button (Buy)") == null)
+                Child(((DesignManager)c).buyDesignControls, "Button (Buy)").AddComponent<UIButton>().onClick.Add(new EventDelegate((DesignManager)c, "PurchaseActiveDesign"));
             // The competition's finish panel asks for the entry's details.
             if (c is DesignManager) ((DesignManager)c).competitionFinishPanel.panelType = PanelType.competition;
             if (c is GameBrowser) ((GameBrowser)c).gameScroller.challengeType = Challenge.ChallengeType.none;
