@@ -646,8 +646,8 @@ namespace Player
                 // "Not now" walks the hero there (IsoWorld.CancelRocket). Both beside the rocket, which flies off at a launch.
                 foreach (var place in new[] { ((IsoWorld)c).buildings[(int)DoorType.rocketPad].transform, ((IsoWorld)c).heroExitRoomTransforms[(int)DoorType.rocketPad] })
                     place.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);
-                ((IsoWorld)c).buildings[(int)DoorType.rocketPad].transform.localPosition = new Vector3(6, 0, 2);
-                ((IsoWorld)c).heroExitRoomTransforms[(int)DoorType.rocketPad].localPosition = new Vector3(6, 0, 0);
+                ((IsoWorld)c).buildings[(int)DoorType.rocketPad].transform.localPosition = ((IsoWorld)c).RocketPad.transform.localPosition;
+                ((IsoWorld)c).heroExitRoomTransforms[(int)DoorType.rocketPad].localPosition = ((IsoWorld)c).RocketPad.transform.localPosition + new Vector3(0, 0, -2);
                 ((IsoWorld)c).trainingCharacterDefaultTrans.SetParent(((IsoWorld)c).isoWorldRoot.transform, false);
             }
             if (c is MECharacterManager) SetCharacter(((MECharacterManager)c).trainingLabCharacter, TrainingLabId, "trainingLab");
@@ -748,14 +748,15 @@ namespace Player
             if (startRefs != null)
             {
                 // The competition zone's info button shows its banner (Competition.GoToInfoPanel), as the zone's opening presses it.
+                var zone = UnityEngine.Object.FindObjectOfType<Competition>(true);
                 if (startRefs.zone_infoPanelButton.onClick.Count == 0)
-                    EventDelegate.Add(startRefs.zone_infoPanelButton.onClick, UnityEngine.Object.FindObjectOfType<Competition>(true).GoToInfoPanel);
+                    EventDelegate.Add(startRefs.zone_infoPanelButton.onClick, zone.GoToInfoPanel);
                 // The zone's banner, sort buttons, countdown, referee and panels show only with the zone (Competition.cs:262, 469-475, 267;
                 // EventManager.cs:428-430): they stand under its panel, which its back and the top bar's tabs hide (Competition.cs:251). The
                 // entry's description panel shows in the editor, without the zone (DesignManager.5.cs:207-208), and stays beside it.
                 foreach (var part in new[] { startRefs.bannerPanel, startRefs.competitionSortButtons, startRefs.competitionCountdown,
                     startRefs.zoneUiPanel, startRefs.zoneIsoPanel, startRefs.refereeSpeechBubble.gameObject })
-                    part.transform.SetParent(UnityEngine.Object.FindObjectOfType<Competition>(true).zonePanel.transform, false);
+                    part.transform.SetParent(zone.zonePanel.transform, false);
                 // The palette's swatches stand in a row of their own, which the editor shows and hides.
                 if (startRefs.paletteButtons.Length > 0 && startRefs.paletteButtons[0].transform.parent == startRefs.transform)
                 {
@@ -1340,9 +1341,10 @@ namespace Player
             // stand under that panel; the game's page has its play button (GameBrowser.PlaySelectedGame).
             if (games != null && games.gameScroller.transform.parent == games.transform)
             {
+                var mapsBrowser = UnityEngine.Object.FindObjectOfType<GameMaker>(true).gameBrowserPanel.transform;
                 foreach (var panel in new[] { games.gameScroller.gameObject, games.browserPanel, games.selectedGamePanel, games.titleScreenPanel,
                     games.templatePanel, games.createGamePanel, games.shareGamePanel, games.newToMazesPanel })
-                    panel.transform.SetParent(UnityEngine.Object.FindObjectOfType<GameMaker>(true).gameBrowserPanel.transform, false);
+                    panel.transform.SetParent(mapsBrowser, false);
                 foreach (var (panel, parts) in new[] { (games.selectedGamePanel, new[] { games.selectedLoading, games.selectedTextureLoading, games.myTimePanel }),
                     (games.createGamePanel, new[] { games.createGameLoading, games.createClickableNext, games.createUnclickableNext }),
                     (games.shareGamePanel, new[] { games.shareGameLoading, games.sentTween.gameObject }),
@@ -1438,12 +1440,13 @@ namespace Player
             if (challenges != null) challenges.currentLoadedChallenges = ChallengeManager.ChallengeLocation.navigationMap;
             // The challenge screen, the root's first child, holds its map: the profile hides it while the root stays open,
             // and back shows it again (UserSettings.cs:2203, LoginManager.5.cs:636).
-            if (challenges != null && challenges.rootObject.transform.childCount == 0)
-                challenges.challengeMap.transform.SetParent(Child(challenges.rootObject, "ChallengeScreen").transform, false);
             // The training lab's rooms show only within the challenge screen (ChallengeManager.cs:834-905, 1064-1068): they stand in it beside its map.
-            if (challenges != null)
-                foreach (var room in new[] { challenges.choicePanel, challenges.videoPanel, challenges.advancedPanel })
-                    room.transform.SetParent(challenges.rootObject.transform.GetChild(0), false);
+            if (challenges != null && challenges.rootObject.transform.childCount == 0)
+            {
+                var screen = Child(challenges.rootObject, "ChallengeScreen").transform;
+                foreach (var part in new[] { challenges.challengeMap, challenges.choicePanel, challenges.videoPanel, challenges.advancedPanel })
+                    part.transform.SetParent(screen, false);
+            }
             // The pro training room's tags button: "close" while all its tags show, "more" while one row does (ChallengeManager.cs:582/595).
             if (challenges != null && challenges.advancedTagsFlow.moreButton.myStates.Length == 0)
                 challenges.advancedTagsFlow.moreButton.myStates = new[] { "close", "more" }.Select(id => new MEButton.ButtonState {
