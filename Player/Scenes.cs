@@ -1322,6 +1322,10 @@ namespace Player
                 foreach (var (panel, loading) in new[] { (browser.selectedChallengePanel, browser.selectedLoading), (browser.createChallengePanel, browser.createChallengeLoading),
                     (browser.shareChallengePanel, browser.shareChallengeLoading) })
                     loading.transform.SetParent(panel.transform, false);
+                // Its promotion shows over the list at the gallery's first opening (ChallengeManager.cs:395-416) and stands in it;
+                // its close button hides it (EventManager.cs:724).
+                browser.newToUserChallengesPanel.transform.SetParent(browser.browserPanel.transform, false);
+                Button(Child(browser.newToUserChallengesPanel, "Button (Close)"), EventManager.enuClickType.EnableOrDisableObject).objectToUse = browser.newToUserChallengesPanel;
             }
             // The finish panels' five rating stars, each named by its star count.
             if (c is DesignManager)

@@ -66,7 +66,16 @@ namespace Program.Tests
                 HomeMenu.Instance.OpenTab(HomeMenu.Instance.challengeTab);
                 IsoWorld.Instance.LaunchRocket();
                 Assert.True(AccountsTests.RunUntil(() => ChallengeBrowser.Instance.browserPanel.activeInHierarchy));
-                Assert.True(ChallengeBrowser.Instance.newToUserChallengesPanel.activeInHierarchy);
+                GameObject promotion = ChallengeBrowser.Instance.newToUserChallengesPanel;
+                Assert.True(promotion.activeInHierarchy);
+                // It goes with the gallery, comes back with it, and its close button hides it.
+                HomeMenu.Instance.galleryTab.OnClick();
+                Assert.False(promotion.activeInHierarchy);
+                HomeMenu.Instance.challengeTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => ChallengeBrowser.Instance.browserPanel.activeInHierarchy));
+                Assert.True(promotion.activeInHierarchy);
+                promotion.transform.Find("Button (Close)").gameObject.SendMessage("OnClick");
+                Assert.False(promotion.activeInHierarchy);
 
                 string bridge = MakeChallenge(server, "Bridge builder", "Build a bridge", new Vector3(10, 0, 0));
                 string tower = MakeChallenge(server, "Tower maker", "Build a tower", new Vector3(-10, 0, 0));
