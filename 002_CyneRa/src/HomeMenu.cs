@@ -114,12 +114,15 @@ public class HomeMenu : MonoBehaviour
     /// <summary>The gallery and my designs tabs leave the world, the challenge screen, the profile, the competition zone and the
     /// game browser (as the profile's opening leaves it, UserSettings.TurnOffAllCameras), as
     /// the challenge tab leaves the profile (ChallengeManager.ShowChallengeScreen); before their screen shows, as closing the
-    /// profile turns home's cameras off. The zone is left as its back button leaves it (Competition.ZoneBackButtonPress).</summary>
+    /// profile turns home's cameras off. The challenge screen that the profile hid (UserSettings.cs:2203) is shown again under
+    /// its hidden root, as the profile's back shows it (LoginManager.5.cs:636). The zone is left as its back button leaves it
+    /// (Competition.ZoneBackButtonPress).</summary>
     void LeaveChallengeScreenAndProfile()
     {
         IsoWorld.Instance.ToggleVisibility(false);
         if (ChallengeManager.Instance.rootObject.activeSelf)
             ChallengeManager.Instance.HideChallengeScreen();
+        ChallengeManager.Instance.rootObject.transform.GetChild(0).gameObject.SetActive(true);
         if (UserSettings.Instance.profileMasterPanel.activeSelf)
             UserSettings.Instance.HideMasterPanel();
         if (Competition.Instance.zonePanel.activeSelf)

@@ -25,6 +25,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 string root = NewRoot();
+                server.Gateway.AddCompetition(5, (int)EnuDesignType.Shaper, "Rockets", "The best rocket", DateTime.UtcNow.AddDays(7));
                 GamesTests.StartScenes(server, root);
                 var sm = GamesTests.LogIn(server, "SettingsTester");
                 GamesTests.LeaveDefaultHero();
@@ -67,6 +68,16 @@ namespace Program.Tests
                     var start = ReferenceManagerStart.Instance;
                     Assert.False(challenges.gameObject.activeSelf || us.profileMasterPanel.activeSelf);
                     Assert.True(DesignManager.Instance.galleryRoot.activeInHierarchy && start.isoGalleryScene.activeSelf && start.homePageCamera.enabled);
+                    // The challenge screen is shown again as the profile is left: a way in that shows only its root (the competition
+                    // zone's back, Competition.cs:221) shows the world, and the training lab's door its room within the screen.
+                    var nm = NotificationsManager.Instance;
+                    Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf && nm.currentlyDisplayedInAppNotification.type == "competition"));
+                    nm.OnInAppNotificationClicked();
+                    Competition.Instance.zonePanel.transform.Find("Button (Back)").GetComponent<UIButton>().OnClick();
+                    GamesTests.ClickDoor(DoorType.academy);
+                    Assert.True(AccountsTests.RunUntil(() => ChallengeManager.Instance.challengeMap.activeSelf && !IsoWorld.Instance.visible));
+                    Assert.True(ChallengeManager.Instance.challengeMap.activeInHierarchy);
+                    ChallengeManager.Instance.ExitChallengeMap();
                     // The challenge tab shows the world, which turns the editor's camera off; my designs hides it and turns it on,
                     // and a design opens in the editor from there.
                     menu.challengeTab.OnClick(); Frames(5);
