@@ -184,6 +184,9 @@ namespace Program.Tests
                     Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
                     Assert.Equal(place, onPad.transform.localPosition);
                     Assert.True(Vector3.Distance(hero.position, maker.GetComponent<DoorEnterTrigger>().entranceTransform.position) < 0.1f);
+                    // Placed there, he stays (his agent disabled for the placement, IsoWorld.cs:437-441, drops the walk to the pad).
+                    for (int i = 0; i < 60; i++) Engine.Step();
+                    Assert.True(Vector3.Distance(hero.position, maker.GetComponent<DoorEnterTrigger>().entranceTransform.position) < 0.1f);
                 }
                 // The training lab left, the hero stands before its door.
                 GamesTests.ClickDoor(DoorType.academy);

@@ -25,6 +25,8 @@ namespace UnityEngine.AI
             if (updatePosition) transform.position = simulated;
         }
 
+        // A disabled agent leaves the nav mesh and its path: enabled again, it stands until the next destination.
+        internal override void EnabledChanged() { if (!enabled) hasDest = false; }
         public bool SetDestination(Vector3 target) { destinationValue = target; hasDest = true; Advance(); return true; }
         public Vector3 nextPosition { get { return Current; } set { simulated = value; simInit = true; } }
         public float remainingDistance { get { return hasDest ? Vector3.Distance(Current, destinationValue) : 0f; } }

@@ -75,12 +75,15 @@ namespace UnityEngine
             {
                 if (enabledValue == value) return;
                 enabledValue = value;
+                EnabledChanged();
                 if (gameObject == null || !gameObject.activeInHierarchy || !awoken) return;
                 if (value) CallEnable(); else CallDisable();
             }
         }
         public bool isActiveAndEnabled { get { return enabledValue && gameObject != null && gameObject.activeInHierarchy; } }
         internal void SetEnabledSilently(bool value) { enabledValue = value; }
+        // Engine types that act on their own enabled changes (their OnEnable/OnDisable are not called).
+        internal virtual void EnabledChanged() { }
 
         internal void OnHierarchyActivated()
         {
