@@ -1374,10 +1374,17 @@ namespace Player
             if (help != null) help.flashColours = new[] { Color.white, Color.yellow };
             // Each side panel's hide button (PanelSlider.hideButton, the editors' panels and the game maker's) is its tab, whose click
             // slides it (EventManager.SlidePanel, EventManager.cs:1104); a click outside the open panel hides it through that click
-            // (GenericEventHandler.OnClick, PanelSlider.ForceHide, PanelSlider.cs:254-259).
+            // (GenericEventHandler.OnClick, PanelSlider.ForceHide, PanelSlider.cs:254-259), which skips the listed tabs' own clicks
+            // (GenericEventHandler.cs:23). The editors' panels are named as the slide's end looks for them (PanelSlider.cs:241).
             foreach (var slider in c.GetComponentsInChildren<PanelSlider>(true))
                 if (slider.hideButton != null && slider.hideButton.GetComponent<EventManager>() == null)
+                {
                     Button(slider.hideButton, EventManager.enuClickType.PanelSlider).objectToUse = slider.gameObject;
+                    UnityEngine.Object.FindObjectOfType<GenericEventHandler>(true).buttonsToSkip.Add(slider.hideButton);
+                }
+            var start = c as ReferenceManagerStart;
+            if (start != null)
+                foreach (var panel in new[] { start.slidePanel3D, start.slidePanelDoodler, start.slidePanelVoxel }) panel.name = "S" + panel.name.Substring(1);
             var todo = c as TODOList;
             // The task list's prefabs run nothing until made, its popups are set while one is open, its progress goes red to green.
             if (todo != null)

@@ -200,15 +200,25 @@ namespace Program.Tests
                 Assert.False(ShapePanelManager.Instance.undoButtonShield.activeSelf);
                 Assert.True(ShapePanelManager.Instance.clearButtonShield.activeSelf);
 
-                // Those clicks, outside the voxel panel, slid it away through its tab; the tab slides it back, and the next click outside slides it away again.
+                // Those clicks, outside the voxel panel, slid it away through its tab, the block-size panel with it (PanelSlider.cs:245-248);
+                // the tab slides them back, one press of it slides them away, and after it reopens them a click outside slides them away.
                 PanelSlider panel = ReferenceManagerStart.Instance.slidePanelVoxel;
+                GameObject blockSize = ReferenceManagerStart.Instance.blockSizePanel, outside = ShapePanelManager.Instance.undoButtonShield.transform.parent.gameObject;
+                System.Action<GameObject> click = go => { UICamera.hoveredObject = go; UICamera.Notify(go, "OnClick", null); }; // the mouse over it
                 var unheard = new System.Collections.Generic.List<string>();
                 Application.LogCallback log = (text, trace, type) => { if (text.Contains("no receiver")) lock (unheard) unheard.Add(text); };
                 Application.logMessageReceived += log;
                 Assert.True(AccountsTests.RunUntil(() => !panel.IsVisible && !panel.currentlySliding));
-                UICamera.Notify(panel.hideButton, "OnClick", null);
+                Assert.False(blockSize.activeSelf);
+                click(panel.hideButton);
                 Assert.True(AccountsTests.RunUntil(() => panel.IsVisible && !panel.currentlySliding));
-                UICamera.Notify(ShapePanelManager.Instance.undoButtonShield.transform.parent.gameObject, "OnClick", null);
+                Assert.True(blockSize.activeSelf);
+                click(panel.hideButton);
+                Assert.True(AccountsTests.RunUntil(() => !panel.IsVisible && !panel.currentlySliding));
+                Assert.False(blockSize.activeSelf);
+                click(panel.hideButton);
+                Assert.True(AccountsTests.RunUntil(() => panel.IsVisible && !panel.currentlySliding));
+                click(outside);
                 Assert.True(AccountsTests.RunUntil(() => !panel.IsVisible && !panel.currentlySliding));
                 Application.logMessageReceived -= log;
                 Assert.Empty(unheard);
