@@ -272,6 +272,8 @@ namespace Player
             "LoginManager.massLoginScreen", "LoginManager.usernamePanel", "LoginManager.classChoicePanel", "LoginManager.createNewUserPanel", "LoginManager.loginStep1_5",
             // The new user's "let's create" panel shows when the login-or-new panel's create button is pressed (LoginManager.CreateNewButtonPressed).
             "LoginManager.letsCreatePanel",
+            // The welcome panel shows once an account is made (LoginManager.2.cs:381); ConfigureLoginScreen hides it (LoginManager.3.cs:590).
+            "LoginManager.welcomeUserPanel",
             "LoginManager.loginStep3a", "ChallengeManager.checkpointRoot", "ChallengeManager.rootObject", "LevelUpStinger.rootObject",
             "MeshImporter.panel", "HomeMenu.topBar", "Competition.zonePanel", "DesignManager.selectedGalleryItemRoot",
             "UserSettings.profileMasterPanel", "ShapeExplorer.rootObject", "ReferenceManagerSplash.infoPanel", "HeroEditor.meshTitlePanel",
@@ -1446,6 +1448,8 @@ namespace Player
                 var screen = Child(challenges.rootObject, "ChallengeScreen").transform;
                 foreach (var part in new[] { challenges.challengeMap, challenges.choicePanel, challenges.videoPanel, challenges.advancedPanel })
                     part.transform.SetParent(screen, false);
+                // The pro training room's tag row shows and hides with that room (ChallengeManager.cs:666-668, 888-890): it stands in it.
+                challenges.advancedTagsFlow.transform.SetParent(challenges.advancedPanel.transform, false);
             }
             // The pro training room's tags button: "close" while all its tags show, "more" while one row does (ChallengeManager.cs:582/595).
             if (challenges != null && challenges.advancedTagsFlow.moreButton.myStates.Length == 0)

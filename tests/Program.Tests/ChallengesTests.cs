@@ -142,6 +142,13 @@ namespace Program.Tests
                     tab.OnClick();
                     Assert.False(cm.choicePanel.activeInHierarchy || cm.videoPanel.activeInHierarchy || cm.advancedPanel.activeInHierarchy);
                 }
+
+                // The pro training room shows its tag row; the me tab opened from that room shows the profile, with no tag row over it.
+                cm.choiceDoors[2].Open();
+                Assert.True(AccountsTests.RunUntil(() => cm.advancedTagsFlow.gameObject.activeInHierarchy && !CameraFader.Instance.FadedOut));
+                HomeMenu.Instance.meTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => UserSettings.Instance.profileMasterPanel.activeInHierarchy));
+                Assert.False(cm.advancedTagsFlow.gameObject.activeInHierarchy);
             }
         }
     }

@@ -30,12 +30,12 @@ namespace Program.Tests
             return login != null && login.inLoginProcess && login.loginOrNewPanel.activeSelf && !login.loginUserPanel.activeSelf;
         }
 
-        private static void StartGame(GameServer.Server server)
+        private static void StartGame(GameServer.Server server, Action eachFrame = null)
         {
             Engine.Reset();
             Application.dataRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "player-tests-" + Guid.NewGuid().ToString("N"));
             Player.Program.Start(server.Address);
-            Assert.True(Steps(() => LoginScreenShown() && ReferenceManagerStart.Instance != null));
+            Assert.True(Steps(() => { eachFrame?.Invoke(); return LoginScreenShown() && ReferenceManagerStart.Instance != null; }));
         }
 
         [Fact]
@@ -47,9 +47,13 @@ namespace Program.Tests
                 var failures = new System.Collections.Generic.List<string>();
                 Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception || type == LogType.Error) lock (failures) failures.Add(text); };
                 Application.logMessageReceived += log;
-                try { StartGame(server); Steps(() => false, 60); }
+                // A fresh machine's first start: at no frame does a welcome panel stand beside the login-or-new panel (no account made yet).
+                bool welcome = false;
+                Action watch = () => welcome |= LoginManager.Instance != null && LoginManager.Instance.welcomeUserPanel.activeInHierarchy;
+                try { StartGame(server, watch); Steps(() => { watch(); return false; }, 60); }
                 finally { Application.logMessageReceived -= log; }
                 Assert.Empty(failures);
+                Assert.False(welcome);
 
                 Assert.Contains("AppOpen", server.Gateway.Received);
                 Assert.True(SocialManager.IsConnectedToInternet);
