@@ -1192,6 +1192,8 @@ namespace Player
                     item.dislikeSprite.spriteName = "dislikeOutline";
                 }
                 notifications.notificationGroupMetaInfos = new[] { "Comments", "CyneRa", "Replies" }.Select(g => new NotificationGroupMetaInfo { name = g, labelKey = "" }).ToArray();
+                // The in-app banner's click opens what it tells of (OnInAppNotificationClicked: nothing else calls it).
+                notifications.inAppNotificationObject.AddComponent<UIButton>().onClick.Add(new EventDelegate(notifications, "OnInAppNotificationClicked"));
             }
             // A button popup's entries are copies of its button prefab: an NGUI button with an icon, an inner sprite and a label.
             foreach (var popup in c.GetComponentsInChildren<ButtonPopup>(true))

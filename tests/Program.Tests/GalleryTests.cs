@@ -286,7 +286,7 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf));
                 Assert.Equal(("user_mention", "Ben mentioned you on Red rocket"), (nm.currentlyDisplayedInAppNotification.type, nm.currentlyDisplayedInAppNotification.text));
                 var mentioned = nm.currentlyDisplayedInAppNotification.targetId;
-                nm.OnInAppNotificationClicked();
+                nm.inAppNotificationObject.GetComponent<UIButton>().OnClick();
                 page = SelectedGalleryItem.Instance;
                 Assert.True(AccountsTests.RunUntil(() => page.gameObject.activeInHierarchy && page.commentList.commentList.Any(c => c.commentData.id == mentioned)));
                 Assert.Equal(ann[0].globalUID, DesignManager.Instance.selectedDesign.globalUID);
@@ -342,7 +342,7 @@ namespace Program.Tests
                 // The zone's banner stands hidden until the zone opens by its info button, which shows it; its sort buttons and countdown too.
                 var refs = ReferenceManagerStart.Instance;
                 Assert.False(refs.bannerPanel.activeSelf || refs.competitionSortButtons.activeInHierarchy || refs.competitionCountdown.activeInHierarchy);
-                nm.OnInAppNotificationClicked();
+                nm.inAppNotificationObject.GetComponent<UIButton>().OnClick();
                 Assert.True(competition.zonePanel.activeSelf && ReferenceManagerStart.Instance.bannerPanel.activeSelf);
                 // The zone's entry button opens the editor on a new design, entered as a draft; built and finished, the
                 // competition's finish panel asks for a description, an email, an age group and the agreement, then enters it.
@@ -397,7 +397,7 @@ namespace Program.Tests
                 nm = NotificationsManager.Instance;
                 // The banner comes with the next poll of the notifications, a minute after the new user's login.
                 Assert.True(PlayerTests.Steps(() => nm.inAppNotificationObject.activeSelf && nm.currentlyDisplayedInAppNotification.type == "competition", 2400));
-                nm.OnInAppNotificationClicked();
+                nm.inAppNotificationObject.GetComponent<UIButton>().OnClick();
                 Competition.Instance.GoToCurrentEntries();
                 ClickTile(entry.globalUID);
                 var page = SelectedGalleryItem.Instance;

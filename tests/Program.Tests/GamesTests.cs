@@ -224,7 +224,7 @@ namespace Program.Tests
             Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf));
             var share = nm.currentlyDisplayedInAppNotification;
             Assert.Equal("game_share", share.type);
-            nm.OnInAppNotificationClicked();
+            nm.inAppNotificationObject.GetComponent<UIButton>().OnClick();
             GameBrowser gb = GameBrowser.Instance;
             Assert.True(AccountsTests.RunUntil(() => gb.GetSelectedGame() != null && !gb.selectedLoading.activeSelf));
             Assert.Equal((share.targetId, "Twisty maze"), (gb.GetSelectedGame().id, gb.selectedTitleLabel.text));

@@ -132,7 +132,7 @@ namespace Program.Tests
                     SocialManager.Instance.CheckGroupNotifications(nm.gameObject);
                     Assert.True(AccountsTests.RunUntil(() => nm.currentlyDisplayedInAppNotification != null && nm.currentlyDisplayedInAppNotification.type == "mesh_ready"
                         && nm.currentlyDisplayedInAppNotification.target_uid == uid));
-                    nm.OnInAppNotificationClicked();
+                    nm.inAppNotificationObject.GetComponent<UIButton>().OnClick();
                     Assert.True(importer.panel.activeSelf);
                     Assert.True(AccountsTests.RunUntil(() => importer.CurrentObject != null && !importer.loadingProgressObject.activeSelf));
                     Assert.Equal(Path.GetFileNameWithoutExtension(name), importer.meshTitleInput.value);

@@ -72,7 +72,7 @@ namespace Program.Tests
                     // zone's back, Competition.cs:221) shows the world, and the training lab's door its room within the screen.
                     var nm = NotificationsManager.Instance;
                     Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf && nm.currentlyDisplayedInAppNotification.type == "competition"));
-                    nm.OnInAppNotificationClicked();
+                    nm.inAppNotificationObject.GetComponent<UIButton>().OnClick();
                     Competition.Instance.zonePanel.transform.Find("Button (Back)").GetComponent<UIButton>().OnClick();
                     GamesTests.ClickDoor(DoorType.academy);
                     Assert.True(AccountsTests.RunUntil(() => ChallengeManager.Instance.challengeMap.activeSelf && !IsoWorld.Instance.visible));
