@@ -1331,6 +1331,10 @@ namespace Player
             // design opened (DesignManager.3.cs:267).
             if (c is DesignManager && ((DesignManager)c).buyDesignControls.transform.Find("Button (Buy)") == null)
                 Child(((DesignManager)c).buyDesignControls, "Button (Buy)").AddComponent<UIButton>().onClick.Add(new EventDelegate((DesignManager)c, "PurchaseActiveDesign"));
+            // Its wear-it-now button, shown once a look is bought (DesignManager.3.cs:295), puts the look on (HeroEditor.6.cs:83); the
+            // hero editor comes after this manager, so it is found at the press.
+            if (c is DesignManager && ((DesignManager)c).wearItNowButton.GetComponent<UIButton>() == null)
+                ((DesignManager)c).wearItNowButton.AddComponent<UIButton>().onClick.Add(new EventDelegate(() => HeroEditor.Instance.WearItNowButtonClicked()));
             // The competition's finish panel asks for the entry's details.
             if (c is DesignManager) ((DesignManager)c).competitionFinishPanel.panelType = PanelType.competition;
             if (c is GameBrowser) ((GameBrowser)c).gameScroller.challengeType = Challenge.ChallengeType.none;

@@ -270,7 +270,11 @@ public partial class DesignManager : MonoBehaviour
         if (!SocialManager.Instance.isTeacher && selectedDesign.cost > 0)
         {
             var cost = selectedDesign.cost;
-            SocialManager.Instance.UsedTokens(cost);
+            // A look's purchase takes the price on the server (HeroEditor.2.cs:805), so only the game's count is charged here.
+            if (selectedDesign.designType == EnuDesignType.HeroLook)
+                SocialManager.Instance.GainedTokens(-cost, true, true);
+            else
+                SocialManager.Instance.UsedTokens(cost);
         }
 
         // only play the sound if it is the result of a manual button press

@@ -436,9 +436,9 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => look.isSynced));
                 Assert.Equal(5, look.cost);
                 var sm = StartAs(server, "Ben");
-                server.Gateway.CreditTokens("Ben", 70);
+                server.Gateway.CreditTokens("Ben", 75);
                 sm = StartAs(server, "Ben");
-                Assert.Equal(70, sm.tokens);
+                Assert.Equal(75, sm.tokens);
                 // The gallery lists the look and A's designs among the shared ones (the seller's parts too; no hero).
                 var dm = DesignManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
@@ -455,7 +455,26 @@ namespace Program.Tests
                 page.buyDesignYesButton.SendMessage("OnClick");
                 Assert.False(page.buyDesignPanel.activeSelf);
                 Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.ownedDesigns.Values.Any(d => d.parentUID == look.globalUID)));
+                Assert.Equal(70, sm.tokens);
+
+                // The look again, opened in the editor from its page: the curator's buy controls buy it, charged once (its purchase takes
+                // the price on the server: HeroEditor.2.cs:805), so that the game and the server agree and its maker is paid once; the wear-it-now
+                // button puts it on B's hero, opened in the hero editor (and kept by the server: see the fresh start below).
+                int cleoTokens = server.Gateway.TokensOf("Cleo");
+                tile(look).gameObject.SendMessage("OnClick");
+                page.editButton.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && dm.buyDesignControls.activeSelf));
+                dm.buyDesignControls.transform.Find("Button (Buy)").gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => dm.wearItNowButton.activeSelf && !dm.wearItNowLoadingIndicator.activeSelf));
                 Assert.Equal(65, sm.tokens);
+                Assert.Equal(65, server.Gateway.TokensOf("Ben"));
+                Assert.Equal(cleoTokens + 5, server.Gateway.TokensOf("Cleo"));
+                dm.wearItNowButton.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() == dm.GetUserHero()));
+                dm.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                HomeMenu.Instance.galleryTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => tile(ann[1]) != null));
 
                 // The 30-token design opened in the editor from its page: the curator's buy controls buy it, paid once (the game took
                 // the price), so that the game and the server agree and A is paid.
@@ -468,7 +487,7 @@ namespace Program.Tests
                 DesignInfo customised = ShapeManager.Instance.GetDesign();
                 Assert.Equal(ann[1].globalUID, customised.parentUID);
                 Assert.Equal(35, sm.tokens);
-                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "PurchaseDesign") == 2 && server.Gateway.Received.Count(m => m == "AwardTokens") == awards + 1
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "PurchaseDesign") == 3 && server.Gateway.Received.Count(m => m == "AwardTokens") == awards + 1
                     && server.Gateway.TokensOf("Ben") == 35 && server.Gateway.TokensOf("Ann") == annTokens + 30));
                 dm.LeaveEditor();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
@@ -508,10 +527,10 @@ namespace Program.Tests
                 Assert.False(sm.m_bCanExportKeychain);
                 keyEntry.OnRightButtonClicked();
 
-                // The Mine scope shows B's own designs (the game filters those it holds, with no server search): the three bought, and
+                // The Mine scope shows B's own designs (the game filters those it holds, with no server search): the four bought, and
                 // not B's hero.
                 Search.Instance.OnSortButtonClicked("Mine");
-                Assert.True(AccountsTests.RunUntil(() => tiles.Count(t => t.gameObject.activeSelf && t.designInfo != null) == 3));
+                Assert.True(AccountsTests.RunUntil(() => tiles.Count(t => t.gameObject.activeSelf && t.designInfo != null) == 4));
                 Assert.Equal(DesignManager.Instance.ownedDesigns.Values.Where(d => d.designType != EnuDesignType.Hero).Select(d => d.globalUID).OrderBy(u => u),
                     tiles.Where(t => t.gameObject.activeSelf).Select(t => t.designInfo.globalUID).OrderBy(u => u));
                 // In the editor, the import popup's design browser lists the bought designs (not the look; the customised copy untitled);
@@ -527,9 +546,12 @@ namespace Program.Tests
                 Assert.True(ShapeManager.Instance.designDisplaySelected);
                 Assert.True(AccountsTests.RunUntil(() => browser == null));
 
-                // The server kept the balance: a fresh start shows 5.
+                // The server kept the balance: a fresh start shows 5; B's hero wears the look's part.
                 sm = StartAs(server, "Ben");
                 Assert.Equal(5, sm.tokens);
+                Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero() != null && DesignManager.Instance.GetUserHero().heroData != null
+                    && !UserSettings.Instance.loadingHero));
+                Assert.Equal(look.heroData.parts.Single().meshUID, DesignManager.Instance.GetUserHero().heroData.parts.Single().meshUID);
             }
         }
 
