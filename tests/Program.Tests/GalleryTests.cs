@@ -134,6 +134,9 @@ namespace Program.Tests
                 // Each is sent before the next is typed, as a user waits for it (two requests at once may reach the server either way round).
                 var page = SelectedGalleryItem.Instance;
                 Assert.True(page.commentInput.gameObject.activeInHierarchy);
+                // He waits for the page's comments to load (a comment typed before may come back twice).
+                Assert.True(page.commentList.mainLoadingIndicator.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => !page.commentList.mainLoadingIndicator.activeSelf));
                 foreach (var (text, sent) in new[] { ("Lovely", 1), ("Great fins", 2), ("Oops", 3) })
                 {
                     page.commentInput.value = text;
@@ -243,6 +246,7 @@ namespace Program.Tests
                 StartAs(server, "Ben");
                 OpenGallery(cara[0], ann[1], ann[0])[2].gameObject.SendMessage("OnClick");
                 var page = SelectedGalleryItem.Instance;
+                Assert.True(AccountsTests.RunUntil(() => !page.commentList.mainLoadingIndicator.activeSelf));
                 var input = page.commentInput;
                 var suggest = input.GetComponent<SuggestionInput>();
                 Action<string> type = text => { foreach (var ch in text) input.value += ch; };
@@ -647,6 +651,7 @@ namespace Program.Tests
                 Assert.Equal(ann[0].globalUID, dm.selectedDesign.globalUID);
                 Assert.True(dm.selectedGalleryItemRoot.activeSelf);
                 var page = SelectedGalleryItem.Instance;
+                Assert.True(AccountsTests.RunUntil(() => !page.commentList.mainLoadingIndicator.activeSelf));
                 foreach (var text in new[] { "Lovely", "  ", "How did you make the fins?" })
                 {
                     page.commentInput.value = text;
