@@ -344,6 +344,8 @@ namespace Player
             // The world's click marker shows where a click sends the hero (IsoWorld.MoveHeroToLocation); the hero editor's
             // panel shows when a hero opens in the editor (DesignManager.ConfigureEditor).
             "IsoWorld.clickMarker", "ReferenceManagerStart.heroPanel",
+            // The block-size panel shows with the voxel panel's slide and the tools tab (PanelSlider.cs:245-248, DesignManager.8.cs:88-91).
+            "ReferenceManagerStart.blockSizePanel",
             // The share panels' user button marks a user shared with, or picked with the keys, once he is (ChallengeBrowser.cs:429, SuggestionInput.cs:443).
             "AtUserButton.done", "AtUserButton.selected",
             // The login screen's steps, errors and spinners, each shown at its step, press or reply (LoginManager.2-6, ChallengeManager.ShowClassFlowIfNeeded).
@@ -759,6 +761,9 @@ namespace Player
                 foreach (var part in new[] { startRefs.bannerPanel, startRefs.competitionSortButtons, startRefs.competitionCountdown,
                     startRefs.zoneUiPanel, startRefs.zoneIsoPanel, startRefs.refereeSpeechBubble.gameObject })
                     part.transform.SetParent(zone.zonePanel.transform, false);
+                // The block-size panel belongs to the voxel editor's tools tab (DesignManager.8.cs:88): it stands in the voxel panel,
+                // which only the voxel editor shows and leaving the editor hides (ShapeManager.3.cs:479-485, EventManager.cs:380).
+                startRefs.blockSizePanel.transform.SetParent(startRefs.slidePanelVoxel.transform, false);
                 // The palette's swatches stand in a row of their own, which the editor shows and hides.
                 if (startRefs.paletteButtons.Length > 0 && startRefs.paletteButtons[0].transform.parent == startRefs.transform)
                 {

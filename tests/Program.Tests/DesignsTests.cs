@@ -212,7 +212,7 @@ namespace Program.Tests
                 Assert.False(blockSize.activeSelf);
                 click(panel.hideButton);
                 Assert.True(AccountsTests.RunUntil(() => panel.IsVisible && !panel.currentlySliding));
-                Assert.True(blockSize.activeSelf);
+                Assert.True(blockSize.activeInHierarchy);
                 click(panel.hideButton);
                 Assert.True(AccountsTests.RunUntil(() => !panel.IsVisible && !panel.currentlySliding));
                 Assert.False(blockSize.activeSelf);
@@ -222,6 +222,14 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => !panel.IsVisible && !panel.currentlySliding));
                 Application.logMessageReceived -= log;
                 Assert.Empty(unheard);
+
+                // The editor's home button hides the block-size panel with the voxel panel: not at home, nor in the 3D shape editor next.
+                DesignManager.Instance.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                Assert.False(blockSize.activeInHierarchy);
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+                Assert.False(blockSize.activeInHierarchy);
             }
         }
 

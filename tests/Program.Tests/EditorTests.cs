@@ -333,7 +333,9 @@ namespace Program.Tests
             {
                 string name = "Drawer" + Guid.NewGuid().ToString("N").Substring(0, 6), password = "drawn-secret";
                 GamesTests.NewUserWithHero(server, name, password);
+                Assert.False(ReferenceManagerStart.Instance.blockSizePanel.activeInHierarchy); // the voxel editor's: not at home, nor in the 3D shape editor
                 ShapeManager editor = CreateDesign();
+                Assert.False(ReferenceManagerStart.Instance.blockSizePanel.activeInHierarchy);
                 // The outline, clicked point by point on the drawing as the editor camera sees it (from afar: in units of
                 // 100), the third point then dragged to its place. Then the typed name, the finish and the capture's keep.
                 Func<string, DataModelMesh> draw = title =>
