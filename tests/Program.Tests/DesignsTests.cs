@@ -223,8 +223,9 @@ namespace Program.Tests
                 Application.logMessageReceived -= log;
                 Assert.Empty(unheard);
 
-                // The editor's home button hides the block-size panel with the voxel panel: not at home, nor in the 3D shape editor next.
-                DesignManager.Instance.LeaveEditor();
+                // Escape closes the open popup, then (the editor's back) leaves the editor: no block-size panel at home, nor in the 3D shape editor next.
+                EditorTests.Press(KeyCode.Escape);
+                EditorTests.Press(KeyCode.Escape);
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                 Assert.False(blockSize.activeInHierarchy);
                 DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
