@@ -172,9 +172,9 @@ public partial class DesignManager : MonoBehaviour {
 				{
 					// Opens the look tab for a normal hero and the skin tab for a temporary hero.
 					// If the editor was reached through goToEditHero, or the tab is already
-					// selected, the current slot is reselected instead. goToEditHero is consumed
-					// right after.
-					if(!HeroEditor.Instance.goToEditHero && !LoginManager.Instance.EditingTempHero && !HeroEditor.Instance.lookButton.isSelected)
+					// selected, the current slot is reselected instead; a normal hero with no slot
+					// picked yet gets the look tab. goToEditHero is consumed right after.
+					if((!HeroEditor.Instance.goToEditHero || HeroEditor.Instance.selectedSlot == MeshType.None) && !LoginManager.Instance.EditingTempHero && !HeroEditor.Instance.lookButton.isSelected)
 						HeroEditor.Instance.lookButton.OnClick ();
 					else if(!HeroEditor.Instance.goToEditHero && LoginManager.Instance.EditingTempHero && !HeroEditor.Instance.skinButton.isSelected)
                         HeroEditor.Instance.skinButton.OnClick();

@@ -473,10 +473,20 @@ namespace Program.Tests
                 Assert.Equal(65, sm.tokens);
                 Assert.Equal(65, server.Gateway.TokensOf("Ben"));
                 Assert.Equal(cleoTokens + 5, server.Gateway.TokensOf("Cleo"));
+                // B picked no hero slot in this session: the hero editor opens on the look tab, and its back leaves it for good.
+                var failures = new System.Collections.Generic.List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
+                Application.logMessageReceived += log;
                 dm.wearItNowButton.SendMessage("OnClick");
-                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() == dm.GetUserHero()));
-                dm.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() == dm.GetUserHero()
+                    && HeroEditor.Instance.lookPanel.activeSelf));
+                Assert.Equal(look.heroData.parts.Single().meshUID, dm.GetUserHero().heroData.parts.Single().meshUID);
+                LoginManager.Instance.OnBackButtonClicked();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                Application.logMessageReceived -= log;
+                Assert.False(HeroEditor.Instance.goToEditHero || ShapeManager.Instance.isEditorEnabled);
+                Assert.Empty(failures);
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => tile(ann[1]) != null));
 

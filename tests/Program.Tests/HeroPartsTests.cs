@@ -200,7 +200,8 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => dm.wearItNowButton.activeSelf && !dm.wearItNowLoadingIndicator.activeSelf));
                 DesignInfo bought = DesignManager.Instance.ownedDesigns.Values.Single(d => d.designType == EnuDesignType.HeroLook);
                 Assert.Equal(look.globalUID, bought.parentUID);
-                HeroEditor.Instance.WearItNowButtonClicked();
+                dm.wearItNowButton.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() == dm.GetUserHero()));
                 Assert.Equal(copy, DesignManager.Instance.GetUserHero().heroData.parts.Single().meshUID);
             }
         }
