@@ -607,6 +607,14 @@ namespace Player
             // The game browser's template page: five tiles, one a starter design.
             var games = c as GameBrowser;
             if (games != null && games.templateItems.Length > 5) games.templateItems = games.templateItems.Take(5).ToArray();
+            // A click on a tile picks its starter (GameBrowser.SelectTemplate, with that tile).
+            if (games != null && games.templateItems[0].GetComponent<UIButton>() == null)
+                foreach (var tile in games.templateItems)
+                {
+                    var select = new EventDelegate(games, "SelectTemplate");
+                    select.parameters[0].obj = tile;
+                    tile.gameObject.AddComponent<UIButton>().onClick.Add(select);
+                }
             // Its share panel also takes a typed name: the send button shares the game with that user (GameBrowser.ShareGameToUsername).
             if (games != null && games.shareGamePanel.GetComponentInChildren<UIInput>(true) == null)
             {
@@ -753,11 +761,21 @@ namespace Player
                 var zone = UnityEngine.Object.FindObjectOfType<Competition>(true);
                 if (startRefs.zone_infoPanelButton.onClick.Count == 0)
                     EventDelegate.Add(startRefs.zone_infoPanelButton.onClick, zone.GoToInfoPanel);
-                // The zone's banner, sort buttons, countdown, referee and panels show only with the zone (Competition.cs:262, 469-475, 267;
+                // Its entry button (its flag icon, Competition.cs:275) opens the editor on the user's entry or a new one
+                // (Competition.CurrentEntryButtonPressed); the gallery's current entries button, one of the zone's sort
+                // buttons, lists the competition's entries (Competition.GoToCurrentEntries).
+                var entries = UnityEngine.Object.FindObjectOfType<DesignManager>(true).buttonCurrentEntries;
+                if (entries.onClick.Count == 0)
+                {
+                    startRefs.currentEntryIcon.gameObject.AddComponent<UIButton>().onClick.Add(new EventDelegate(zone.CurrentEntryButtonPressed));
+                    EventDelegate.Add(entries.onClick, zone.GoToCurrentEntries);
+                    entries.transform.SetParent(startRefs.competitionSortButtons.transform, false);
+                }
+                // The zone's banner, sort buttons, entry button, countdown, referee and panels show only with the zone (Competition.cs:262, 469-475, 267;
                 // EventManager.cs:428-430): they stand under its panel, which its back and the top bar's tabs hide (Competition.cs:251). The
                 // entry's description panel shows in the editor, without the zone (DesignManager.5.cs:207-208), and stays beside it.
                 foreach (var part in new[] { startRefs.bannerPanel, startRefs.competitionSortButtons, startRefs.competitionCountdown,
-                    startRefs.zoneUiPanel, startRefs.zoneIsoPanel, startRefs.refereeSpeechBubble.gameObject })
+                    startRefs.zoneUiPanel, startRefs.zoneIsoPanel, startRefs.refereeSpeechBubble.gameObject, startRefs.currentEntryIcon.gameObject })
                     part.transform.SetParent(zone.zonePanel.transform, false);
                 // The palette's swatches stand in a row of their own, which the editor shows and hides.
                 if (startRefs.paletteButtons.Length > 0 && startRefs.paletteButtons[0].transform.parent == startRefs.transform)
@@ -1349,7 +1367,7 @@ namespace Player
             // The game browser's list and panels stand under the maps browser's root, hidden until a game is chosen: the code
             // shows them with that root and hides only the root as the user leaves (GameMaker.cs:306-321, 354-357;
             // ChallengeManager.cs:632, 713-715; GameKit.cs:1759-1762). Each panel's parts that the code shows with it (its
-            // loading signs, time row, next buttons, steps: GameBrowser.cs:577, 647, 847, 907-915, 932-945, 992, 1011, 1161)
+            // loading signs, time row, next buttons, steps, template tiles: GameBrowser.cs:241, 577, 647, 847, 907-915, 932-945, 992, 1011, 1161)
             // stand under that panel; the game's page has its play button (GameBrowser.PlaySelectedGame).
             if (games != null && games.gameScroller.transform.parent == games.transform)
             {
@@ -1360,9 +1378,11 @@ namespace Player
                 foreach (var (panel, parts) in new[] { (games.selectedGamePanel, new[] { games.selectedLoading, games.selectedTextureLoading, games.myTimePanel }),
                     (games.createGamePanel, new[] { games.createGameLoading, games.createClickableNext, games.createUnclickableNext }),
                     (games.shareGamePanel, new[] { games.shareGameLoading, games.sentTween.gameObject }),
-                    (games.templatePanel, new[] { games.templateOwnPlus }), (games.newToMazesPanel, games.newToMazesSteps) })
+                    (games.templatePanel, games.templateItems.Select(t => t.gameObject).Append(games.templateOwnPlus).ToArray()), (games.newToMazesPanel, games.newToMazesSteps) })
                     foreach (var part in parts) part.transform.SetParent(panel.transform, false);
                 Child(games.selectedGamePanel, "Button (Play)").AddComponent<UIButton>().onClick.Add(new EventDelegate(games.PlaySelectedGame));
+                // The maps browser's create button, over its title screen and its list, opens the template page (GameBrowser.CreateGameButtonPressed).
+                Child(mapsBrowser.gameObject, "Button (Create)").AddComponent<UIButton>().onClick.Add(new EventDelegate(games.CreateGameButtonPressed));
             }
             // The game browser's rows, each a game's tile.
             if (c is GameBrowser)

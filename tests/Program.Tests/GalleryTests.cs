@@ -350,7 +350,7 @@ namespace Program.Tests
                 Assert.True(competition.zonePanel.activeSelf && ReferenceManagerStart.Instance.bannerPanel.activeSelf);
                 // The zone's entry button opens the editor on a new design, entered as a draft; built and finished, the
                 // competition's finish panel asks for a description, an email, an age group and the agreement, then enters it.
-                competition.CurrentEntryButtonPressed();
+                refs.currentEntryIcon.GetComponent<UIButton>().OnClick();
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled));
                 var entry = ShapeManager.Instance.GetDesign();
                 Assert.True(AccountsTests.RunUntil(() => competition.currentCompetitionDetails.userSubmission.id > 0));
@@ -372,7 +372,7 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => competition.currentCompetitionDetails.userSubmission.submission_description == "It flies to the moon"));
                 // The editor is left for the zone again, whose current entries list the design.
                 Assert.True(AccountsTests.RunUntil(() => competition.zonePanel.activeSelf && !ShapeManager.Instance.isEditorEnabled));
-                competition.GoToCurrentEntries();
+                DesignManager.Instance.buttonCurrentEntries.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.searchedDesigns.Count(d => d != null) == 1));
                 Assert.Equal(entry.globalUID, DesignManager.Instance.searchedDesigns.Single(d => d != null).globalUID);
                 // The my designs tab leaves the zone; the entry, opened from there in the editor, is left by back for my designs.
@@ -402,7 +402,7 @@ namespace Program.Tests
                 // The banner comes with the next poll of the notifications, a minute after the new user's login.
                 Assert.True(PlayerTests.Steps(() => nm.inAppNotificationObject.activeSelf && nm.currentlyDisplayedInAppNotification.type == "competition", 2400));
                 nm.inAppNotificationObject.GetComponent<UIButton>().OnClick();
-                Competition.Instance.GoToCurrentEntries();
+                DesignManager.Instance.buttonCurrentEntries.OnClick();
                 ClickTile(entry.globalUID);
                 var page = SelectedGalleryItem.Instance;
                 Assert.True(AccountsTests.RunUntil(() => page.commentsUnavailablePanel.activeSelf && !page.commentsAvailablePanel.activeSelf));

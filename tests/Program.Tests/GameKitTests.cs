@@ -86,8 +86,8 @@ namespace Program.Tests
                 var kit = (GameKit)GameMaker.Instance.games[1];
                 GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
                 GameBrowser browser = GameBrowser.Instance;
-                browser.CreateGameButtonPressed();
-                browser.SelectTemplate(browser.templateItems[0]);
+                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
+                browser.templateItems[0].GetComponent<UIButton>().OnClick();
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
                 Assert.Same(kit, GameMaker.Instance.activeGame);
                 for (int i = 0; i < 50; i++) Engine.Step(0.02f);

@@ -154,13 +154,13 @@ namespace Program.Tests
             GameBrowser browser = GameBrowser.Instance;
             // Nothing shared yet: the share panel and its loading sign stand hidden.
             Assert.False(browser.shareGamePanel.activeSelf || browser.shareGameLoading.activeSelf);
-            browser.CreateGameButtonPressed();
+            GameMaker.Instance.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
             Assert.True(browser.templatePanel.activeSelf);
             Assert.Equal(5, browser.templateDesigns.Count);
             Assert.Equal("Starter 1", browser.templateItems[0].designInfo.title);
 
             // A starter opens in the maze editor as the user's own copy, with the starter's start and end.
-            browser.SelectTemplate(browser.templateItems[0]);
+            browser.templateItems[0].GetComponent<UIButton>().OnClick();
             Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
             DesignInfo made = ShapeManager.Instance.GetDesign();
             Assert.Equal(EnuDesignType.Voxel, made.designType);
