@@ -609,14 +609,6 @@ namespace Player
             // The game browser's template page: five tiles, one a starter design.
             var games = c as GameBrowser;
             if (games != null && games.templateItems.Length > 5) games.templateItems = games.templateItems.Take(5).ToArray();
-            // A click on a tile picks its starter (GameBrowser.SelectTemplate, with that tile).
-            if (games != null && games.templateItems[0].GetComponent<UIButton>() == null)
-                foreach (var tile in games.templateItems)
-                {
-                    var select = new EventDelegate(games, "SelectTemplate");
-                    select.parameters[0].obj = tile;
-                    tile.gameObject.AddComponent<UIButton>().onClick.Add(select);
-                }
             // Its share panel also takes a typed name: the send button shares the game with that user (GameBrowser.ShareGameToUsername).
             if (games != null && games.shareGamePanel.GetComponentInChildren<UIInput>(true) == null)
             {

@@ -46,10 +46,13 @@ public class BrowserItemClick : MonoBehaviour
             loadingIndicator.SetActive(false);
     }
 
-    /// <summary>A click on a filled tile opens its design in the selected design page.</summary>
+    /// <summary>A click on a template tile picks its starter (GameBrowser.SelectTemplate); on any other filled tile it
+    /// opens its design in the selected design page.</summary>
     void OnClick()
     {
-        if (designInfo != null)
+        if (GameBrowser.Instance != null && System.Array.IndexOf(GameBrowser.Instance.templateItems, this) >= 0)
+            GameBrowser.Instance.SelectTemplate(this);
+        else if (designInfo != null)
             DesignManager.Instance.SetCurrentGalleryItem(gameObject);
     }
 

@@ -481,7 +481,7 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() == dm.GetUserHero()
                     && HeroEditor.Instance.lookPanel.activeSelf));
                 Assert.Equal(look.heroData.parts.Single().meshUID, dm.GetUserHero().heroData.parts.Single().meshUID);
-                LoginManager.Instance.OnBackButtonClicked();
+                EditorTests.Press(KeyCode.Escape);
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                 for (int i = 0; i < 30; i++) Engine.Step(0.02f);
                 Application.logMessageReceived -= log;

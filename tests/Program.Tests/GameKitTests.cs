@@ -87,7 +87,7 @@ namespace Program.Tests
                 GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
                 GameBrowser browser = GameBrowser.Instance;
                 GameMaker.Instance.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
-                browser.templateItems[0].GetComponent<UIButton>().OnClick();
+                browser.templateItems[0].SendMessage("OnClick");
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
                 Assert.Same(kit, GameMaker.Instance.activeGame);
                 for (int i = 0; i < 50; i++) Engine.Step(0.02f);

@@ -160,7 +160,7 @@ namespace Program.Tests
             Assert.Equal("Starter 1", browser.templateItems[0].designInfo.title);
 
             // A starter opens in the maze editor as the user's own copy, with the starter's start and end.
-            browser.templateItems[0].GetComponent<UIButton>().OnClick();
+            browser.templateItems[0].SendMessage("OnClick");
             Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
             DesignInfo made = ShapeManager.Instance.GetDesign();
             Assert.Equal(EnuDesignType.Voxel, made.designType);
