@@ -497,6 +497,13 @@ namespace Player
                 login.loginBackButton.transform.SetParent(login.loginUserPanel.transform, false);
                 login.loginBackButton.transform.localPosition = new Vector3(-1.5f, 1, 10);
                 login.loginBackButton.GetComponent<UISprite>().depth = 1;
+                // The welcome panel holds the new user's name and its next button (LoginManager.2.cs:379-381), which goes on into the game.
+                foreach (var next in login.welcomeUserNextButton)
+                {
+                    EventDelegate.Add(next.onClick, login.WelcomeNextButtonPressed);
+                    next.transform.SetParent(login.welcomeUserPanel.transform, false);
+                }
+                foreach (var label in login.welcomeUsernameLabel) label.transform.SetParent(login.welcomeUserPanel.transform, false);
             }
             // The top bar's challenge, gallery, my designs and me tabs open their screens (HomeMenu's handlers).
             var homeMenu = c as HomeMenu;

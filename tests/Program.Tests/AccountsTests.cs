@@ -116,8 +116,8 @@ namespace Program.Tests
                 ChallengeManager.Instance.ChoosePasswordButtonPressed();
                 ChallengeManager.Instance.checkpointPasswordInput[login.visibleIdx].value = "sync-secret";
                 ChallengeManager.Instance.CheckpointPasswordSubmit();
-                Assert.True(RunUntil(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
-                login.WelcomeNextButtonPressed();
+                Assert.True(RunUntil(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeInHierarchy));
+                login.welcomeUserNextButton[login.visibleIdx].OnClick();
                 Assert.True(RunUntil(() => sm.m_bIsLoggedIn && !login.inLoginProcess && DesignManager.Instance.GetUserHero() != null && DesignManager.Instance.GetUserHero().isSynced));
                 login.LogOut();
                 Assert.True(RunUntil(() => !sm.m_bIsLoggedIn && login.inLoginProcess));

@@ -117,8 +117,8 @@ namespace Program.Tests
                 ChallengeManager.Instance.SkipPasswordPressed();
                 ChallengeManager.Instance.ConfirmSkipPassword();
             }
-            Assert.True(AccountsTests.RunUntil(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
-            login.WelcomeNextButtonPressed();
+            Assert.True(AccountsTests.RunUntil(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeInHierarchy));
+            login.welcomeUserNextButton[login.visibleIdx].OnClick();
             Assert.True(AccountsTests.RunUntil(() => SocialManager.Instance.m_bIsLoggedIn && !login.inLoginProcess && DesignManager.Instance.GetUserHero() != null));
         }
 

@@ -47,9 +47,10 @@ namespace Program.Tests
                 var failures = new System.Collections.Generic.List<string>();
                 Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception || type == LogType.Error) lock (failures) failures.Add(text); };
                 Application.logMessageReceived += log;
-                // A fresh machine's first start: at no frame does a welcome panel stand beside the login-or-new panel (no account made yet).
+                // A fresh machine's first start: at no frame does a welcome panel or its next button stand beside the login-or-new panel (no account made yet).
                 bool welcome = false;
-                Action watch = () => welcome |= LoginManager.Instance != null && LoginManager.Instance.welcomeUserPanel.activeInHierarchy;
+                Action watch = () => welcome |= LoginManager.Instance != null && (LoginManager.Instance.welcomeUserPanel.activeInHierarchy
+                    || LoginManager.Instance.welcomeUserNextButton[LoginManager.Instance.visibleIdx].gameObject.activeInHierarchy);
                 try { StartGame(server, watch); Steps(() => { watch(); return false; }, 60); }
                 finally { Application.logMessageReceived -= log; }
                 Assert.Empty(failures);
@@ -101,11 +102,11 @@ namespace Program.Tests
                 checkpoint.ChoosePasswordButtonPressed();
                 checkpoint.checkpointPasswordInput[login.visibleIdx].value = "hero-secret";
                 checkpoint.CheckpointPasswordSubmit();
-                // The welcome panel greets the new user; its next button shows after a moment.
-                Assert.True(Steps(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
-                login.WelcomeNextButtonPressed();
+                // The welcome panel greets the new user; its next button shows in it after a moment, and leads to the challenge screen.
+                Assert.True(Steps(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeInHierarchy));
+                login.welcomeUserNextButton[login.visibleIdx].OnClick();
 
-                Assert.True(Steps(() => sm.m_bIsLoggedIn && !login.inLoginProcess));
+                Assert.True(Steps(() => sm.m_bIsLoggedIn && !login.inLoginProcess && ChallengeManager.Instance.rootObject.activeSelf));
                 Assert.Equal(name, sm.m_sUsername);
                 Assert.False(checkpoint.alreadySafe.activeInHierarchy);
                 Assert.NotNull(sm.localUserInfo);
@@ -117,6 +118,7 @@ namespace Program.Tests
                 int created = sm.m_nUserID;
                 login.LogOut();
                 Assert.True(Steps(() => !sm.m_bIsLoggedIn && LoginScreenShown()));
+                Assert.False(login.welcomeUserNextButton[login.visibleIdx].gameObject.activeInHierarchy);
                 login.existingUsernameInputStep1[login.visibleIdx].value = name;
                 login.passwordStep1Input[login.visibleIdx].value = "hero-secret";
                 login.OnLoginButtonPressed();
@@ -247,8 +249,8 @@ namespace Program.Tests
             Assert.True(login.offlineAddPasswordPanel.activeSelf);
             login.offlineAddPasswordInput[login.visibleIdx].value = "offline-secret";
             login.SubmitOfflinePassword();
-            Assert.True(Steps(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeSelf));
-            login.WelcomeNextButtonPressed();
+            Assert.True(Steps(() => login.welcomeUserPanel.activeSelf && login.welcomeUserNextButton[login.visibleIdx].gameObject.activeInHierarchy));
+            login.welcomeUserNextButton[login.visibleIdx].OnClick();
             Assert.True(Steps(() => SocialManager.Instance.m_bIsLoggedIn && !login.inLoginProcess && SocialManager.Instance.m_nUserID < 0));
         }
 
