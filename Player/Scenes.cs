@@ -758,10 +758,12 @@ namespace Player
             var startRefs = c as ReferenceManagerStart;
             if (startRefs != null)
             {
-                // The competition zone's info button shows its banner (Competition.GoToInfoPanel), as the zone's opening presses it.
+                // The competition zone's info button shows its banner (Competition.GoToInfoPanel), as the zone's opening presses it
+                // (Competition.cs:286); it is one of the zone's sort buttons (Competition.cs:466) and stands with them.
                 var zone = UnityEngine.Object.FindObjectOfType<Competition>(true);
                 if (startRefs.zone_infoPanelButton.onClick.Count == 0)
                     EventDelegate.Add(startRefs.zone_infoPanelButton.onClick, zone.GoToInfoPanel);
+                startRefs.zone_infoPanelButton.transform.SetParent(startRefs.competitionSortButtons.transform, false);
                 // Its entry button (its flag icon, Competition.cs:275) opens the editor on the user's entry or a new one
                 // (Competition.CurrentEntryButtonPressed); the gallery's current entries button, one of the zone's sort
                 // buttons, lists the competition's entries (Competition.GoToCurrentEntries).

@@ -333,6 +333,9 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("CloseNewsForUser")));
                 StartAs(server, "Ann");
                 Assert.False(NewsManager.Instance.newsModal.activeSelf);
+                // The zone's info button stands in the zone with its sort buttons: not at the world, the gallery or my designs.
+                var info = ReferenceManagerStart.Instance.zone_infoPanelButton.gameObject;
+                Assert.False(info.activeInHierarchy);
 
                 // The open competition came with the login, and its banner: clicked, it shows the competition's zone; A enters a
                 // design and the current entries list it.
@@ -343,11 +346,13 @@ namespace Program.Tests
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf && nm.currentlyDisplayedInAppNotification.type == "competition"));
                 Assert.Equal("Rockets", nm.currentlyDisplayedInAppNotification.text);
+                Assert.False(info.activeInHierarchy);
                 // The zone's banner stands hidden until the zone opens by its info button, which shows it; its sort buttons and countdown too.
                 var refs = ReferenceManagerStart.Instance;
                 Assert.False(refs.bannerPanel.activeSelf || refs.competitionSortButtons.activeInHierarchy || refs.competitionCountdown.activeInHierarchy);
                 nm.inAppNotificationObject.GetComponent<UIButton>().OnClick();
                 Assert.True(competition.zonePanel.activeSelf && ReferenceManagerStart.Instance.bannerPanel.activeSelf);
+                Assert.Contains(refs.zone_infoPanelButton, competition.zonePanel.GetComponentsInChildren<UIButtonSelectable>());
                 // The zone's entry button opens the editor on a new design, entered as a draft; built and finished, the
                 // competition's finish panel asks for a description, an email, an age group and the agreement, then enters it.
                 refs.currentEntryIcon.GetComponent<UIButton>().OnClick();
@@ -378,6 +383,7 @@ namespace Program.Tests
                 // The my designs tab leaves the zone; the entry, opened from there in the editor, is left by back for my designs.
                 HomeMenu.Instance.myDesignsTab.OnClick();
                 Assert.False(competition.zonePanel.activeSelf);
+                Assert.False(info.activeInHierarchy);
                 Listed(1).Single(d => d.globalUID == entry.globalUID);
                 ClickTile(entry.globalUID);
                 SelectedGalleryItem.Instance.OpenDesign();
@@ -418,7 +424,7 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && DesignManager.Instance.selectedGalleryItemRoot.activeSelf));
                 EditorTests.Press(KeyCode.Escape);
                 refs = ReferenceManagerStart.Instance;
-                refs.zone_infoPanelButton.OnClick();
+                UICamera.Notify(refs.zone_infoPanelButton.gameObject, "OnClick", null);
                 Assert.True(refs.bannerPanel.activeInHierarchy && refs.competitionCountdown.activeInHierarchy && refs.competitionSortButtons.activeInHierarchy);
                 Competition.Instance.zonePanel.transform.Find("Button (Back)").GetComponent<UIButton>().OnClick();
                 HomeMenu.Instance.galleryTab.OnClick();
