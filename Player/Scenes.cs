@@ -1371,8 +1371,9 @@ namespace Player
             // The game browser's list and panels stand under the maps browser's root, hidden until a game is chosen: the code
             // shows them with that root and hides only the root as the user leaves (GameMaker.cs:306-321, 354-357;
             // ChallengeManager.cs:632, 713-715; GameKit.cs:1759-1762). Each panel's parts that the code shows with it (its
-            // loading signs, time row, next buttons, steps, template tiles: GameBrowser.cs:241, 577, 647, 847, 907-915, 932-945, 992, 1011, 1161)
-            // stand under that panel; the game's page has its play button (GameBrowser.PlaySelectedGame).
+            // loading signs, time row, next buttons, steps, template tiles and own tile: GameBrowser.cs:241, 577, 647, 847, 907-915, 932-945, 985-997,
+            // 1011, 1161) stand under that panel; the game's page has its play button (GameBrowser.PlaySelectedGame), the own tile its
+            // click, with no starter: keep making the user's own maze or start a blank one (GameBrowser.SelectTemplate(null), GameBrowser.cs:289-300).
             if (games != null && games.gameScroller.transform.parent == games.transform)
             {
                 var mapsBrowser = UnityEngine.Object.FindObjectOfType<GameMaker>(true).gameBrowserPanel.transform;
@@ -1382,9 +1383,11 @@ namespace Player
                 foreach (var (panel, parts) in new[] { (games.selectedGamePanel, new[] { games.selectedLoading, games.selectedTextureLoading, games.myTimePanel }),
                     (games.createGamePanel, new[] { games.createGameLoading, games.createClickableNext, games.createUnclickableNext }),
                     (games.shareGamePanel, new[] { games.shareGameLoading, games.sentTween.gameObject }),
-                    (games.templatePanel, games.templateItems.Select(t => t.gameObject).Append(games.templateOwnPlus).ToArray()), (games.newToMazesPanel, games.newToMazesSteps) })
+                    (games.templatePanel, games.templateItems.Select(t => t.gameObject)
+                        .Concat(new[] { games.templateOwnPlus, games.templateMakeYourOwnTex.gameObject, games.templateOwnLabel.gameObject }).ToArray()), (games.newToMazesPanel, games.newToMazesSteps) })
                     foreach (var part in parts) part.transform.SetParent(panel.transform, false);
                 Child(games.selectedGamePanel, "Button (Play)").AddComponent<UIButton>().onClick.Add(new EventDelegate(games.PlaySelectedGame));
+                games.templateMakeYourOwnTex.gameObject.AddComponent<UIButton>().onClick.Add(new EventDelegate(games, "SelectTemplate"));
                 // The maps browser's create button, over its title screen and its list, opens the template page (GameBrowser.CreateGameButtonPressed).
                 Child(mapsBrowser.gameObject, "Button (Create)").AddComponent<UIButton>().onClick.Add(new EventDelegate(games.CreateGameButtonPressed));
             }

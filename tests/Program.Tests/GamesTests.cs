@@ -130,9 +130,29 @@ namespace Program.Tests
                 NewUserAtGameBrowser(server);
                 Assert.Same(GameMaker.Instance.games[0], GameMaker.Instance.activeGame);
                 Assert.True(GameBrowser.Instance.titleScreenPanel.activeSelf);
+                // The own tile and its label stand in the template page only, which the maps browser's create button opens.
+                GameBrowser browser = GameBrowser.Instance;
+                GameObject own = browser.templateMakeYourOwnTex.gameObject, label = browser.templateOwnLabel.gameObject;
+                Assert.False(own.activeInHierarchy || label.activeInHierarchy);
+                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
+                Assert.True(own.activeInHierarchy && label.activeInHierarchy);
+                // With no maze of the user's own, the own tile starts a blank one; he leaves it (kept as his: MazeMaker.SetTemplateDesign),
+                // back to the template page, where the own tile opens that maze of his again in the editor.
+                UICamera.Notify(own, "OnClick", null);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                DesignInfo made = ShapeManager.Instance.GetDesign();
+                Assert.True(made.designType == EnuDesignType.Voxel && made.gameData.items.Count == 0);
+                Assert.DoesNotContain(browser.templateDesigns, d => d.globalUID == made.globalUID);
+                DesignManager.Instance.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && own.activeInHierarchy));
+                UICamera.Notify(own, "OnClick", null);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                Assert.Same(made, ShapeManager.Instance.GetDesign());
+                DesignManager.Instance.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                 // The gallery tab leaves the whole game browser.
                 HomeMenu.Instance.galleryTab.OnClick();
-                Assert.False(GameMaker.Instance.gameBrowserPanel.activeSelf || GameBrowser.Instance.titleScreenPanel.activeInHierarchy);
+                Assert.False(GameMaker.Instance.gameBrowserPanel.activeSelf || GameBrowser.Instance.titleScreenPanel.activeInHierarchy || own.activeInHierarchy);
             }
         }
 
