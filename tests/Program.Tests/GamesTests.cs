@@ -143,12 +143,12 @@ namespace Program.Tests
                 DesignInfo made = ShapeManager.Instance.GetDesign();
                 Assert.True(made.designType == EnuDesignType.Voxel && made.gameData.items.Count == 0);
                 Assert.DoesNotContain(browser.templateDesigns, d => d.globalUID == made.globalUID);
-                DesignManager.Instance.LeaveEditor();
+                EditorTests.Press(KeyCode.Escape);
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && own.activeInHierarchy));
                 UICamera.Notify(own, "OnClick", null);
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
                 Assert.Same(made, ShapeManager.Instance.GetDesign());
-                DesignManager.Instance.LeaveEditor();
+                EditorTests.Press(KeyCode.Escape);
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                 // The gallery tab leaves the whole game browser.
                 HomeMenu.Instance.galleryTab.OnClick();
