@@ -772,6 +772,13 @@ namespace Player
                     EventDelegate.Add(entries.onClick, zone.GoToCurrentEntries);
                     entries.transform.SetParent(startRefs.competitionSortButtons.transform, false);
                 }
+                // Beside it, the hall of fame button (DesignManager.cs:77, 464-480) lists the judged entries (Competition.GoToHallOfFame).
+                var hallOfFame = UnityEngine.Object.FindObjectOfType<DesignManager>(true).buttonHallOfFame;
+                if (hallOfFame.onClick.Count == 0)
+                {
+                    EventDelegate.Add(hallOfFame.onClick, zone.GoToHallOfFame);
+                    hallOfFame.transform.SetParent(startRefs.competitionSortButtons.transform, false);
+                }
                 // The zone's banner, sort buttons, entry button, countdown, referee and panels show only with the zone (Competition.cs:262, 469-475, 267;
                 // EventManager.cs:428-430): they stand under its panel, which its back and the top bar's tabs hide (Competition.cs:251). The
                 // entry's description panel shows in the editor, without the zone (DesignManager.5.cs:207-208), and stays beside it.

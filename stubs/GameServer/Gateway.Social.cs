@@ -1,6 +1,7 @@
 // Plain stand-in of the game's server, continued: what users do to each other's designs (likes, favourites,
 // sharing, views, follows, purchases with tokens), the user's token balance, the news items and the competition
-// that the server holds as its own lists, and competition entries, answered from what was sent before.
+// that the server holds as its own lists, and competition entries, answered from what was sent before, with the
+// judges' picks among them (the hall of fame), also one of its own lists.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +14,8 @@ namespace GameServer
 
         sealed class CompetitionInfo { public int id, module; public string title, description; public DateTime endTime; }
 
+        sealed class JudgedEntry { public string result, comment, schoolName; }
+
         static readonly HashSet<string> SocialMethods = new HashSet<string> { "LikeDesign", "UnlikeDesign", "FavoriteDesign", "UnfavoriteDesign",
             "ShareDesign", "IncrementViewCount", "FollowUser", "UnfollowUser", "AwardTokens", "PurchaseDesign", "CloseNewsForUser",
             "SubmitDesignToCompetition", "GetDesignCompetitionStatus", "FetchCompetitionEntryDescription", "MarkGroupNotificationAsRead", "CloseInAppNotification", "GetDesignHeirarchy" };
@@ -24,6 +27,8 @@ namespace GameServer
         readonly List<CompetitionInfo> competitions = new List<CompetitionInfo>();
         // Competition entries: id, competition_id, user_id, design_id, description.
         readonly List<Dictionary<string, string>> submissions = new List<Dictionary<string, string>>();
+        // The judges' picks: design id of an entry -> its result and their comment.
+        readonly Dictionary<string, JudgedEntry> judged = new Dictionary<string, JudgedEntry>();
 
         /// <summary>A news item that the server shows every user once at login, until the user closes it (no game request makes one).</summary>
         public void AddNews(int id, string title, string textShort, string textLong)
@@ -35,6 +40,14 @@ namespace GameServer
         public void AddCompetition(int id, int module, string title, string description, DateTime endTime)
         {
             competitions.Add(new CompetitionInfo { id = id, module = module, title = title, description = description, endTime = endTime });
+        }
+
+        /// <summary>The judges' pick of a competition's entry (its design): its result ("winner", "runner up", "school winner",
+        /// "school runner up"), their comment and, for a school result, the school; listed in the hall of fame (no game request makes one).</summary>
+        public void JudgeEntry(string designId, string result, string judgesComment, string schoolName = "")
+        {
+            if (!submissions.Any(s => s["design_id"] == designId)) throw new ArgumentException("No competition entry " + designId);
+            judged[designId] = new JudgedEntry { result = result, comment = judgesComment, schoolName = schoolName };
         }
 
         /// <summary>Tokens that the server credits to an account (a prize, a teacher's gift), as its own records hold them.</summary>
@@ -141,9 +154,11 @@ namespace GameServer
             }
         }
 
-        // Designs entered in a competition, for a search of "_cid<id>" or a competitionId: listed there even when not shared.
+        // Designs entered in a competition, for a search of "_cid<id>" or a competitionId, and the judged entries for the hall of
+        // fame (HallOfFame): listed there even when not shared.
         bool InCompetition(Dictionary<string, string> d, Dictionary<string, string> f)
         {
+            if (Get(f, "HallOfFame") == "True") return judged.ContainsKey(d["DesignUID"]);
             var id = Get(f, "competitionId", Get(f, "Keywords").StartsWith("_cid", StringComparison.Ordinal) ? Get(f, "Keywords").Substring(4) : "");
             return id != "" && submissions.Any(s => s["competition_id"] == id && s["design_id"] == d["DesignUID"]);
         }
@@ -207,13 +222,27 @@ namespace GameServer
                 case "GetDesignCompetitionStatus":
                     var entry = submissions.FirstOrDefault(s => s["design_id"] == Get(f, "design_id"));
                     return entry == null ? Reply(0, "design_id", Get(f, "design_id")) : Reply(1, "design_id", entry["design_id"], "competition_id", entry["competition_id"], "status", "entered");
-                case "FetchCompetitionEntryDescription":
-                    var entered = submissions.FirstOrDefault(s => s["competition_id"] == Get(f, "competition_id") && s["design_id"] == Get(f, "design_id"));
-                    return entered == null ? Fail("Entry not found") : Reply(1, "design_id", entered["design_id"], "description", entered["description"]);
+                case "FetchCompetitionEntryDescription": return EntryDescription(f);
                 case "MarkGroupNotificationAsRead": Of(readNotifications, user).Add(Get(f, "groupNotificationId")); return Reply(1);
                 case "CloseInAppNotification": Of(closedInApp, user).Add(Get(f, "notification_id")); return Reply(1);
                 default: return Reply(1);
             }
+        }
+
+        // An entry's description; a judged entry's (asked with the open competition's id, found by its design) also its result.
+        Dictionary<string, object> EntryDescription(Dictionary<string, string> f)
+        {
+            JudgedEntry pick;
+            var entered = submissions.FirstOrDefault(s => s["design_id"] == Get(f, "design_id") && (s["competition_id"] == Get(f, "competition_id") || judged.ContainsKey(s["design_id"])));
+            if (entered == null) return Fail("Entry not found");
+            var reply = Reply(1, "design_id", entered["design_id"], "description", entered["description"]);
+            if (judged.TryGetValue(entered["design_id"], out pick))
+            {
+                var result = new Dictionary<string, object> { { "teacher_email_title", competitions.First(c => c.id.ToString() == entered["competition_id"]).title }, { "judges_comment", pick.comment } };
+                if (pick.result.StartsWith("school", StringComparison.Ordinal)) result["schoolName"] = pick.schoolName;
+                reply["hall_of_fame_array"] = result;
+            }
+            return reply;
         }
 
         // Who edited a design (GetDesignHeirarchy): the design, then each parent that its save named (ParentUID), up to the

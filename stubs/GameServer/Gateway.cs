@@ -224,6 +224,10 @@ namespace GameServer
             // A remix names the first design of its chain (its saves' BaseParentUID) and that design's author.
             Dictionary<string, string> b;
             if (designs.TryGetValue(Get(d, "BaseParentUID"), out b)) { row["base_parent_uid"] = b["DesignUID"]; row["base_author_id"] = b["OwnerUID"]; row["base_username"] = b["OwnerName"]; }
+            // A competition's entry is marked as one, or with its result once judged.
+            JudgedEntry pick;
+            if (judged.TryGetValue(d["DesignUID"], out pick)) row["winner_status"] = pick.result;
+            else if (submissions.Any(s => s["design_id"] == d["DesignUID"])) row["is_competition_entry"] = "t";
             return row;
         }
 
@@ -265,7 +269,7 @@ namespace GameServer
             // A challenge's designs ("_challenge" and its id) are those saved for it (the save's ChallengeID), or tagged with it.
             // Read-only designs (a look's copies of its parts) are kept out, as the game keeps them out of what a user browses.
             var rows = Sorted(designs.Values.Where(d => Get(d, "readOnly") != "True" && (mine ? d["OwnerUID"] == user.id.ToString() : Get(d, "IsShared") == "True" || InCompetition(d, f))
-                    && (author == "" || d["OwnerUID"] == author) && OfType(d, f) && (InCompetition(d, f) || words.Split(' ').All(w => w == "_challenge" + Get(d, "ChallengeID", "0") && w != "_challenge0" || (Get(d, "DisplayName") + " " + Get(d, "Tags")).ToLowerInvariant().Contains(w)))), Get(f, "OrderBy")).Select(Row).ToArray();
+                    && (author == "" || d["OwnerUID"] == author) && OfType(d, f) && (Get(f, "HallOfFame") != "True" || InCompetition(d, f)) && (InCompetition(d, f) || words.Split(' ').All(w => w == "_challenge" + Get(d, "ChallengeID", "0") && w != "_challenge0" || (Get(d, "DisplayName") + " " + Get(d, "Tags")).ToLowerInvariant().Contains(w)))), Get(f, "OrderBy")).Select(Row).ToArray();
             int offset; int.TryParse(Get(f, "Offset", "0"), out offset);
             int limit; if (!int.TryParse(Get(f, "Limit"), out limit) || limit <= 0) limit = rows.Length;
             var page = rows.Skip(offset).Take(limit).ToArray();

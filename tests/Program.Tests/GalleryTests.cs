@@ -426,6 +426,75 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>The user (made on first use) logs in and, from the world, takes the gallery tab, where the open competition's
+        /// banner opens its zone; the zone's hall of fame button stands at neither.</summary>
+        static void OpenZone(GameServer.Server server, string username)
+        {
+            if (!Known.Contains(server.Address + username)) StartAs(server, username);
+            StartAs(server, username);
+            var nm = NotificationsManager.Instance;
+            Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+            Assert.False(DesignManager.Instance.buttonHallOfFame.gameObject.activeInHierarchy);
+            HomeMenu.Instance.galleryTab.OnClick();
+            Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf && nm.currentlyDisplayedInAppNotification.type == "competition"));
+            Assert.False(DesignManager.Instance.buttonHallOfFame.gameObject.activeInHierarchy);
+            nm.inAppNotificationObject.GetComponent<UIButton>().OnClick();
+            Assert.True(Competition.Instance.zonePanel.activeSelf);
+        }
+
+        [Fact]
+        public void HallOfFameListsTheJudgedEntriesWithTheirResultsAndAJudgedEntryShowsTheJudgesComment()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                server.Gateway.AddCompetition(5, (int)EnuDesignType.Shaper, "Rockets", "The best rocket", DateTime.UtcNow.AddDays(7));
+                // A and B each enter a design from the zone's entry button, through the competition's finish panel.
+                var entries = new[] { "Ann", "Ben" }.Select(name =>
+                {
+                    OpenZone(server, name);
+                    ReferenceManagerStart.Instance.currentEntryIcon.GetComponent<UIButton>().OnClick();
+                    Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && Competition.Instance.currentCompetitionDetails.userSubmission.id > 0));
+                    var entry = ShapeManager.Instance.GetDesign();
+                    for (int i = 0; i < 30; i++) Engine.Step(0.02f);
+                    Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
+                    DesignManager.Instance.CompleteDesignButtonPressed();
+                    var finish = DesignManager.Instance.competitionFinishPanel;
+                    Assert.True(AccountsTests.RunUntil(() => finish.rootPanel.activeSelf));
+                    (finish.titleInput.value, finish.descriptionInput.value, finish.emailInput.value, finish.ageRangePopup.value) = (name + "'s rocket", "It flies", "a@example.com", "8-10");
+                    finish.agreementToggle.value = true;
+                    finish.FinishButtonPressed();
+                    Assert.True(AccountsTests.RunUntil(() => Competition.Instance.zonePanel.activeSelf && !ShapeManager.Instance.isEditorEnabled));
+                    return entry.globalUID;
+                }).ToArray();
+                // The judges pick A's entry as the winner and B's as the runner up.
+                server.Gateway.JudgeEntry(entries[0], "winner", "Flies highest");
+                server.Gateway.JudgeEntry(entries[1], "runner up", "A fine nose cone");
+
+                // C, in the zone, presses its hall of fame button: both entries are listed once, each with its result.
+                OpenZone(server, "Cara");
+                var dm = DesignManager.Instance;
+                Assert.True(dm.buttonHallOfFame.gameObject.activeInHierarchy);
+                dm.buttonHallOfFame.OnClick();
+                Assert.Equal(new[] { (entries[0], "winner"), (entries[1], "runner up") }.OrderBy(e => e.Item1), Listed(2).Select(d => (d.globalUID, d.linkedStatus)).OrderBy(e => e.Item1));
+                // A's entry, opened from its tile, shows its result, its competition's title and the judges' comment beside its description.
+                ClickTile(entries[0]);
+                SelectedGalleryItem.Instance.OpenDesign();
+                var competition = Competition.Instance;
+                Assert.True(AccountsTests.RunUntil(() => competition.hallOfFameDecisionLabel.text == "'Flies highest'"));
+                var lm = SmartLocalization.LanguageManager.Instance;
+                Assert.Equal(lm.GetTextValue("CompResult").Replace("<arg>", "[fada9e]" + lm.GetTextValue("CompResultWinner") + "[-]").Replace("<arg2>", "Rockets"), competition.hallOfFameResultLabel.text);
+                Assert.True(competition.hallOfFamePanelRibbonSprite.gameObject.activeSelf && competition.hallOfFameTabDecision.gameObject.activeSelf);
+                Assert.Equal("All Icons_2021_64px_Comp - Gold", competition.hallOfFamePanelRibbonSprite.spriteName);
+                // Back in the zone, its current entries button still lists the open competition's entries.
+                EditorTests.Press(KeyCode.Escape);
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && dm.selectedGalleryItemRoot.activeSelf));
+                EditorTests.Press(KeyCode.Escape);
+                dm.buttonCurrentEntries.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => dm.searchedDesigns.Count(d => d != null) == 2));
+                Assert.Equal(entries.OrderBy(e => e), dm.searchedDesigns.Where(d => d != null).Select(d => d.globalUID).OrderBy(e => e));
+            }
+        }
+
         [Fact]
         public void PricedDesignIsBoughtWithTheBuyersTokensAndRefusedWhenTooFewAreLeft()
         {
