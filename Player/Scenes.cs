@@ -765,21 +765,16 @@ namespace Player
                     EventDelegate.Add(startRefs.zone_infoPanelButton.onClick, zone.GoToInfoPanel);
                 startRefs.zone_infoPanelButton.transform.SetParent(startRefs.competitionSortButtons.transform, false);
                 // Its entry button (its flag icon, Competition.cs:275) opens the editor on the user's entry or a new one
-                // (Competition.CurrentEntryButtonPressed); the gallery's current entries button, one of the zone's sort
-                // buttons, lists the competition's entries (Competition.GoToCurrentEntries).
-                var entries = UnityEngine.Object.FindObjectOfType<DesignManager>(true).buttonCurrentEntries;
-                if (entries.onClick.Count == 0)
+                // (Competition.CurrentEntryButtonPressed); the gallery's current entries and hall of fame buttons (DesignManager.cs:77,
+                // 464-480), among the zone's sort buttons, list the competition's entries and the judged ones (Competition.GoToCurrentEntries, GoToHallOfFame).
+                var designManager = UnityEngine.Object.FindObjectOfType<DesignManager>(true);
+                if (designManager.buttonCurrentEntries.onClick.Count == 0)
                 {
                     startRefs.currentEntryIcon.gameObject.AddComponent<UIButton>().onClick.Add(new EventDelegate(zone.CurrentEntryButtonPressed));
-                    EventDelegate.Add(entries.onClick, zone.GoToCurrentEntries);
-                    entries.transform.SetParent(startRefs.competitionSortButtons.transform, false);
-                }
-                // Beside it, the hall of fame button (DesignManager.cs:77, 464-480) lists the judged entries (Competition.GoToHallOfFame).
-                var hallOfFame = UnityEngine.Object.FindObjectOfType<DesignManager>(true).buttonHallOfFame;
-                if (hallOfFame.onClick.Count == 0)
-                {
-                    EventDelegate.Add(hallOfFame.onClick, zone.GoToHallOfFame);
-                    hallOfFame.transform.SetParent(startRefs.competitionSortButtons.transform, false);
+                    EventDelegate.Add(designManager.buttonCurrentEntries.onClick, zone.GoToCurrentEntries);
+                    EventDelegate.Add(designManager.buttonHallOfFame.onClick, zone.GoToHallOfFame);
+                    designManager.buttonCurrentEntries.transform.SetParent(startRefs.competitionSortButtons.transform, false);
+                    designManager.buttonHallOfFame.transform.SetParent(startRefs.competitionSortButtons.transform, false);
                 }
                 // The zone's banner, sort buttons, entry button, countdown, referee and panels show only with the zone (Competition.cs:262, 469-475, 267;
                 // EventManager.cs:428-430): they stand under its panel, which its back and the top bar's tabs hide (Competition.cs:251). The

@@ -484,7 +484,7 @@ namespace Program.Tests
                 Assert.Equal(new[] { (entries[0], "winner"), (entries[1], "runner up") }.OrderBy(e => e.Item1), Listed(2).Select(d => (d.globalUID, d.linkedStatus)).OrderBy(e => e.Item1));
                 // A's entry, opened from its tile, shows its result, its competition's title and the judges' comment beside its description.
                 ClickTile(entries[0]);
-                SelectedGalleryItem.Instance.OpenDesign();
+                SelectedGalleryItem.Instance.editButton.GetComponent<UIButton>().OnClick();
                 var competition = Competition.Instance;
                 Assert.True(AccountsTests.RunUntil(() => competition.hallOfFameDecisionLabel.text == "'Flies highest'"));
                 var lm = SmartLocalization.LanguageManager.Instance;
