@@ -781,6 +781,15 @@ namespace Player
                 // The block-size panel belongs to the voxel editor's tools tab (DesignManager.8.cs:88): it stands in the voxel panel,
                 // which only the voxel editor shows and leaving the editor hides (ShapeManager.3.cs:479-485, EventManager.cs:380).
                 startRefs.blockSizePanel.transform.SetParent(startRefs.slidePanelVoxel.transform, false);
+                // Its slider stands in it, at its start (a block of 1), and sets the block size as it moves (ReferenceManagerStart.SetBlockSize;
+                // MazeMaker.cs:264, 320, GameKit.cs:242 set it back).
+                startRefs.blockSizeSlider.transform.SetParent(startRefs.blockSizePanel.transform, false);
+                startRefs.blockSizeSlider.Set(0, false);
+                EventDelegate.Add(startRefs.blockSizeSlider.onChange, startRefs.SetBlockSize);
+                // The add and subtract tools set a stroke's mode by their names (EventManager.cs:939-948: ButtonDestroy clears destroy mode, ButtonPlace sets it).
+                startRefs.selectableAdd.name = "ButtonDestroy";
+                startRefs.selectableSubtract.name = "ButtonPlace";
+                foreach (var tool in new[] { startRefs.selectableAdd, startRefs.selectableSubtract }) Button(tool.gameObject, EventManager.enuClickType.SetBlockerMode);
                 // The palette's swatches stand in a row of their own, which the editor shows and hides.
                 if (startRefs.paletteButtons.Length > 0 && startRefs.paletteButtons[0].transform.parent == startRefs.transform)
                 {

@@ -407,7 +407,8 @@ public class ModifyTerrain : MonoBehaviour
         }
     }
 
-    // A stroke's step: a block of the selected colour in the empty cell, or the block met taken away.
+    // A stroke's step: a block of the block size's edge (ReferenceManagerStart.blockSize) of the selected colour, from the
+    // empty cell back towards the camera, or taken away from the block met on along the ray; what falls outside the frame is left out.
     void Paint(Vector2 position)
     {
         PicaVoxelPoint block, empty;
@@ -421,8 +422,23 @@ public class ModifyTerrain : MonoBehaviour
             return;
         }
         byte colour = destroyMode ? (byte)0 : (byte)SelectColour(selectedColour, 0, 0, colourLocked);
-        voxelObject.SetVoxelAtArrayPosition(cell, new Voxel { data = colour });
-        stroke.Add(cell);
+        int size = ReferenceManagerStart.Instance != null ? ReferenceManagerStart.Instance.blockSize : 1;
+        Vector3 along = ReferenceManagerSplash.Instance.editorShapesCamera.ScreenPointToRay(position).direction * (destroyMode ? 1f : -1f);
+        for (int x = 0; x < size; x++)
+        {
+            for (int y = 0; y < size; y++)
+            {
+                for (int z = 0; z < size; z++)
+                {
+                    PicaVoxelPoint at = new PicaVoxelPoint(cell.X + (along.x < 0 ? -x : x), cell.Y + (along.y < 0 ? -y : y), cell.Z + (along.z < 0 ? -z : z));
+                    if (!voxelObject.IsPointOutsideOfFrame(at) && !stroke.Contains(at))
+                    {
+                        voxelObject.SetVoxelAtArrayPosition(at, new Voxel { data = colour });
+                        stroke.Add(at);
+                    }
+                }
+            }
+        }
         voxelObject.UpdateAllChunks();
     }
 

@@ -99,12 +99,17 @@ namespace Program.Tests
             EditorTests.NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
-                ModifyTerrain terrain = NewVoxelDesign(server);
+                // A user who may play games (back from the game browser) strokes with the block-size slider at its middle: blocks of 3.
+                GamesTests.NewUserAtGameBrowser(server);
+                GameBrowser.Instance.BackButtonPressed();
+                ModifyTerrain terrain = CreateVoxelDesign();
                 ShapeManager editor = ShapeManager.Instance;
                 PicaVoxel.Volume volume = terrain.voxelObject;
                 DesignManager.Instance.ChangeColour(ReferenceManagerStart.Instance.paletteButtons[3]); // the red swatch's click
+                ReferenceManagerStart.Instance.blockSizeSlider.value = 0.5f; // dragged to its middle
                 Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(60, 40, 40));
                 var drawn = terrain._selectedPoints.ToList();
+                Assert.True(drawn.Count >= 27);
                 DesignInfo design = editor.GetDesign();
                 // Leaving the editor saves the design, on the server and in its file.
                 DesignManager.Instance.LeaveEditor();
@@ -122,6 +127,19 @@ namespace Program.Tests
 
                 Assert.Equal(drawn.Count, terrain.CountBlocks());
                 Assert.All(drawn, p => Assert.Equal((Color32)Color.red, terrain.GetPaletteColour(volume.GetVoxelAtArrayPosition(p).Value.data)));
+
+                // A maze made next (the game door, create, a starter) lays single blocks: the maze sets the slider back as its design loads (MazeMaker.cs:320).
+                DesignManager.Instance.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled));
+                GamesTests.ClickDoor(DoorType.game);
+                Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
+                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
+                GameBrowser.Instance.templateItems[0].SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                for (int i = 0; i < 50; i++) Engine.Step(0.02f);
+                int blocks = terrain.CountBlocks();
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(40, 40, 40));
+                Assert.Equal(blocks + 1, terrain.CountBlocks());
             }
         }
 
@@ -223,11 +241,31 @@ namespace Program.Tests
                 Application.logMessageReceived -= log;
                 Assert.Empty(unheard);
 
+                // With the panel open, a click at the block-size slider's start lays one block; the slider dragged to its end, each click
+                // lays a cube of its edge (5). The subtract tool's click on the first cube's corner nearest the camera (which looks along
+                // +x, +y, +z), away from the second, selected, cube's controls, takes it away; Ctrl+Z brings it back.
+                click(panel.hideButton);
+                Assert.True(AccountsTests.RunUntil(() => panel.IsVisible && !panel.currentlySliding));
+                int before = terrain.CountBlocks();
+                Stroke(new PicaVoxel.PicaVoxelPoint(20, 60, 40), new PicaVoxel.PicaVoxelPoint(20, 60, 40));
+                Assert.Equal(before + 1, terrain.CountBlocks());
+                ReferenceManagerStart.Instance.blockSizeSlider.value = 1f; // dragged to its end
+                Stroke(new PicaVoxel.PicaVoxelPoint(30, 30, 50), new PicaVoxel.PicaVoxelPoint(30, 30, 50));
+                var cube = terrain._selectedPoints;
+                var corner = new PicaVoxel.PicaVoxelPoint(cube.Min(p => p.X), cube.Min(p => p.Y), cube.Min(p => p.Z));
+                Stroke(new PicaVoxel.PicaVoxelPoint(60, 20, 30), new PicaVoxel.PicaVoxelPoint(60, 20, 30));
+                Assert.Equal(before + 251, terrain.CountBlocks());
+                click(ReferenceManagerStart.Instance.selectableSubtract.gameObject);
+                Stroke(corner, corner);
+                Assert.Equal(before + 126, terrain.CountBlocks());
+                EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(before + 251, terrain.CountBlocks());
+
                 // Escape closes the open popup, then (the editor's back) leaves the editor: no block-size panel at home, nor in the 3D shape editor next.
                 EditorTests.Press(KeyCode.Escape);
                 EditorTests.Press(KeyCode.Escape);
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
-                Assert.False(blockSize.activeInHierarchy);
+                Assert.False(blockSize.activeInHierarchy || ReferenceManagerStart.Instance.blockSizeSlider.gameObject.activeInHierarchy);
                 DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
                 Assert.False(blockSize.activeInHierarchy);
