@@ -422,7 +422,7 @@ public class ModifyTerrain : MonoBehaviour
             return;
         }
         byte colour = destroyMode ? (byte)0 : (byte)SelectColour(selectedColour, 0, 0, colourLocked);
-        int size = ReferenceManagerStart.Instance != null ? ReferenceManagerStart.Instance.blockSize : 1;
+        int size = ReferenceManagerStart.Instance.blockSize;
         Vector3 along = ReferenceManagerSplash.Instance.editorShapesCamera.ScreenPointToRay(position).direction * (destroyMode ? 1f : -1f);
         for (int x = 0; x < size; x++)
         {
