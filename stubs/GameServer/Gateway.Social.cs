@@ -46,7 +46,6 @@ namespace GameServer
         /// "school runner up"), their comment and, for a school result, the school; listed in the hall of fame (no game request makes one).</summary>
         public void JudgeEntry(string designId, string result, string judgesComment, string schoolName = "")
         {
-            if (!submissions.Any(s => s["design_id"] == designId)) throw new ArgumentException("No competition entry " + designId);
             judged[designId] = new JudgedEntry { result = result, comment = judgesComment, schoolName = schoolName };
         }
 
