@@ -442,8 +442,9 @@ public class ModifyTerrain : MonoBehaviour
         voxelObject.UpdateAllChunks();
     }
 
-    /// <summary>The mouse on the voxel world: a press starts a stroke (as an undo step) and the drag goes on with it;
-    /// the release selects the stroke's blocks, or, with no stroke, the block under the mouse. While a game is edited,
+    /// <summary>The mouse on the voxel world: a press starts a stroke (as an undo step) and the drag goes on with it, in
+    /// destroy mode only on a block that it meets, else only off the selection (a press on it is left to the camera,
+    /// DesktopInputManager.cs:1334-1340); the release selects the stroke's blocks, or, with no stroke, the block under the mouse. While a game is edited,
     /// a press with one of its items picked places the item on the block under the mouse, and in a game kit a release
     /// on a placed item selects it (its script editor opens).</summary>
     public void MouseActivity(Vector2 position, bool down, bool up, bool drag, Vector2 previousPosition)
@@ -468,7 +469,7 @@ public class ModifyTerrain : MonoBehaviour
         if (down)
         {
             stroke.Clear();
-            mouseDownWithAction = !IsMouseClickOnBox(position) && CellAt(position, out block, out empty);
+            mouseDownWithAction = CellAt(position, out block, out empty) && (destroyMode ? !voxelObject.IsPointOutsideOfFrame(block) : !IsMouseClickOnBox(position));
             if (mouseDownWithAction)
             {
                 Record();

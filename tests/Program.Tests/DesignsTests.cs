@@ -260,6 +260,18 @@ namespace Program.Tests
                 Assert.Equal(before + 126, terrain.CountBlocks());
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.Equal(before + 251, terrain.CountBlocks());
+                // In subtract mode a click on the row just laid (still the selection), in its middle (away from its controls), takes
+                // blocks away as on any block; a click whose ray crosses the volume and meets no block is no step: Ctrl+Z then brings them back.
+                click(ReferenceManagerStart.Instance.selectableAdd.gameObject);
+                Stroke(new PicaVoxel.PicaVoxelPoint(60, 60, 50), new PicaVoxel.PicaVoxelPoint(30, 60, 50));
+                var middle = terrain._selectedPoints[terrain._selectedPoints.Count / 2];
+                int laid = terrain.CountBlocks();
+                click(ReferenceManagerStart.Instance.selectableSubtract.gameObject);
+                Stroke(middle, middle);
+                Assert.True(terrain.CountBlocks() < laid);
+                Stroke(new PicaVoxel.PicaVoxelPoint(79, 0, 79), new PicaVoxel.PicaVoxelPoint(79, 0, 79));
+                EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(laid, terrain.CountBlocks());
 
                 // Escape closes the open popup, then (the editor's back) leaves the editor: no block-size panel at home, nor in the 3D shape editor next.
                 EditorTests.Press(KeyCode.Escape);
