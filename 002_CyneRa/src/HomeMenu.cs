@@ -112,11 +112,11 @@ public class HomeMenu : MonoBehaviour
     }
 
     /// <summary>The gallery and my designs tabs leave the world, the challenge screen, the profile, the competition zone and the
-    /// game browser (as the profile's opening leaves it, UserSettings.TurnOffAllCameras), as
-    /// the challenge tab leaves the profile (ChallengeManager.ShowChallengeScreen); before their screen shows, as closing the
-    /// profile turns home's cameras off. The challenge screen that the profile hid (UserSettings.cs:2203) is shown again under
-    /// its hidden root, as the profile's back shows it (LoginManager.5.cs:636). The zone is left as its back button leaves it
-    /// (Competition.ZoneBackButtonPress).</summary>
+    /// game browser with its game (as the browser's own ways out leave both, GameBrowser.cs:795-799, so that the next design is
+    /// not taken for the game's: ShapeManager.5.cs:401-405), as the challenge tab leaves the profile
+    /// (ChallengeManager.ShowChallengeScreen); before their screen shows, as closing the profile turns home's cameras off. The
+    /// challenge screen that the profile hid (UserSettings.cs:2203) is shown again under its hidden root, as the profile's back
+    /// shows it (LoginManager.5.cs:636). The zone is left as its back button leaves it (Competition.ZoneBackButtonPress).</summary>
     void LeaveChallengeScreenAndProfile()
     {
         IsoWorld.Instance.ToggleVisibility(false);
@@ -130,7 +130,11 @@ public class HomeMenu : MonoBehaviour
             Competition.Instance.DisplayCompetitionZone(false, false, true, false);
             DesignManager.Instance.currentModule = EnuDesignType.Shaper;
         }
-        GameMaker.Instance.gameBrowserPanel.SetActive(false);
+        if (GameMaker.Instance.gameBrowserPanel.activeSelf)
+        {
+            GameMaker.Instance.HideGameBrowser();
+            GameMaker.Instance.activeGame = null;
+        }
     }
 
     public void MeTabSelected()

@@ -99,11 +99,22 @@ namespace Program.Tests
             EditorTests.NewDataRoot();
             using (var server = new GameServer.Server().Start())
             {
-                // A user who may play games (back from the game browser) strokes with the block-size slider at its middle: blocks of 3.
+                // A user who may play games makes a blank maze (the maps browser's create, the own tile), leaves it by Escape, goes to
+                // My designs by its tab and creates a voxel design: an ordinary one, no game's (the tab left the browser's game), whose
+                // tools tab shows the block-size panel; he strokes with its slider at its middle: blocks of 3.
                 GamesTests.NewUserAtGameBrowser(server);
-                GameBrowser.Instance.BackButtonPressed();
-                ModifyTerrain terrain = CreateVoxelDesign();
+                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
+                GameObject own = GameBrowser.Instance.templateMakeYourOwnTex.gameObject;
+                UICamera.Notify(own, "OnClick", null);
                 ShapeManager editor = ShapeManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                DesignInfo maze = editor.GetDesign();
+                EditorTests.Press(KeyCode.Escape);
+                Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled && own.activeInHierarchy));
+                HomeMenu.Instance.myDesignsTab.OnClick();
+                ModifyTerrain terrain = CreateVoxelDesign();
+                Assert.Null(editor.GetDesign().gameData);
+                Assert.True(ReferenceManagerStart.Instance.blockSizePanel.activeInHierarchy);
                 PicaVoxel.Volume volume = terrain.voxelObject;
                 DesignManager.Instance.ChangeColour(ReferenceManagerStart.Instance.paletteButtons[3]); // the red swatch's click
                 ReferenceManagerStart.Instance.blockSizeSlider.value = 0.5f; // dragged to its middle
@@ -128,14 +139,17 @@ namespace Program.Tests
                 Assert.Equal(drawn.Count, terrain.CountBlocks());
                 Assert.All(drawn, p => Assert.Equal((Color32)Color.red, terrain.GetPaletteColour(volume.GetVoxelAtArrayPosition(p).Value.data)));
 
-                // A maze made next (the game door, create, a starter) lays single blocks: the maze sets the slider back as its design loads (MazeMaker.cs:320).
+                // Back at the game door (the challenges tab), the own tile opens the user's maze, not the voxel design; it lays single
+                // blocks: the maze sets the slider back as its design loads (MazeMaker.cs:320).
                 DesignManager.Instance.LeaveEditor();
                 Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled));
+                HomeMenu.Instance.challengeTab.OnClick();
                 GamesTests.ClickDoor(DoorType.game);
                 Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
                 GameMaker.Instance.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
-                GameBrowser.Instance.templateItems[0].SendMessage("OnClick");
+                UICamera.Notify(own, "OnClick", null);
                 Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                Assert.Equal(maze.globalUID, editor.GetDesign().globalUID);
                 for (int i = 0; i < 50; i++) Engine.Step(0.02f);
                 int blocks = terrain.CountBlocks();
                 Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(40, 40, 40));

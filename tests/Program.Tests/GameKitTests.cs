@@ -144,6 +144,10 @@ namespace Program.Tests
                 browser.createClickableNext.GetComponent<UIButton>().OnClick();
                 Assert.True(AccountsTests.RunUntil(() => browser.shareGamePanel.activeSelf));
                 GamesTests.ListedGame("Button game");
+                // The my designs tab leaves the browser and its game: a voxel design made next is an ordinary one, no game kit's.
+                HomeMenu.Instance.myDesignsTab.OnClick();
+                DesignsTests.CreateVoxelDesign();
+                Assert.Null(ShapeManager.Instance.GetDesign().gameData);
 
                 // Another new user's game kit list holds it; B plays it twice in a session, from the browser's game kit button and
                 // the game's page: each time no end panel shows at the start (nor the rating panel, a maze's), and the hero walks

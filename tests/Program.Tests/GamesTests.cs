@@ -150,9 +150,11 @@ namespace Program.Tests
                 Assert.Same(made, ShapeManager.Instance.GetDesign());
                 EditorTests.Press(KeyCode.Escape);
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
-                // The gallery tab leaves the whole game browser.
+                // The gallery tab leaves the whole game browser and its game: a voxel design made next is an ordinary one, no maze.
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.False(GameMaker.Instance.gameBrowserPanel.activeSelf || GameBrowser.Instance.titleScreenPanel.activeInHierarchy || own.activeInHierarchy);
+                DesignsTests.CreateVoxelDesign();
+                Assert.Null(ShapeManager.Instance.GetDesign().gameData);
             }
         }
 
