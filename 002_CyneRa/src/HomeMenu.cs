@@ -130,11 +130,8 @@ public class HomeMenu : MonoBehaviour
             Competition.Instance.DisplayCompetitionZone(false, false, true, false);
             DesignManager.Instance.currentModule = EnuDesignType.Shaper;
         }
-        if (GameMaker.Instance.gameBrowserPanel.activeSelf)
-        {
-            GameMaker.Instance.HideGameBrowser();
-            GameMaker.Instance.activeGame = null;
-        }
+        GameMaker.Instance.HideGameBrowser();
+        GameMaker.Instance.activeGame = null;
     }
 
     public void MeTabSelected()
