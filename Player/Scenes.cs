@@ -790,6 +790,19 @@ namespace Player
                 startRefs.blockSizeSlider.transform.SetParent(startRefs.blockSizePanel.transform, false);
                 startRefs.blockSizeSlider.Set(0, false);
                 EventDelegate.Add(startRefs.blockSizeSlider.onChange, startRefs.SetBlockSize);
+                // The nine blocker tools are the voxel panel's too (SelectedBlockerMode; the voxel editor, the maze and the kit pick them,
+                // DesignManager.5.cs:146-162, MazeMaker.cs:244-250, GameKit.cs:1021): they stand in it, one group under one root, so that
+                // selecting one deselects the others (UIButtonSelectable.cs:35-38). A press on one is a press in the open panel, which the
+                // outside-click handler skips (GenericEventHandler.cs:23-27; here the panel's collider has no extent, a press no hit point).
+                var tools = Child(startRefs.slidePanelVoxel.gameObject, "tools");
+                foreach (var tool in new[] { startRefs.selectableCamera, startRefs.selectableAdd, startRefs.selectableSubtract, startRefs.selectablePaint,
+                    startRefs.selectableFillPaint, startRefs.selectableFace, startRefs.selectableBoxAdd, startRefs.selectableBoxSubtract, startRefs.selectableBoxPaint })
+                {
+                    UnityEngine.Object.DestroyImmediate(tool.selectableButtonRoot.gameObject);
+                    tool.selectableButtonRoot = tools.transform;
+                    tool.transform.SetParent(tools.transform, false);
+                    UnityEngine.Object.FindObjectOfType<GenericEventHandler>(true).buttonsToSkip.Add(tool.gameObject);
+                }
                 // The add and subtract tools set a stroke's mode by their names (EventManager.cs:939-948: ButtonDestroy clears destroy mode, ButtonPlace sets it).
                 startRefs.selectableAdd.name = "ButtonDestroy";
                 startRefs.selectableSubtract.name = "ButtonPlace";

@@ -255,20 +255,40 @@ namespace Program.Tests
                 var corner = new PicaVoxel.PicaVoxelPoint(cube.Min(p => p.X), cube.Min(p => p.Y), cube.Min(p => p.Z));
                 Stroke(new PicaVoxel.PicaVoxelPoint(60, 20, 30), new PicaVoxel.PicaVoxelPoint(60, 20, 30));
                 Assert.Equal(before + 251, terrain.CountBlocks());
-                click(ReferenceManagerStart.Instance.selectableSubtract.gameObject);
+                // The tools stand in the panel, one group: a tool's press leaves it open, and shows that tool alone selected.
+                var refs = ReferenceManagerStart.Instance;
+                var tools = new[] { refs.selectableCamera, refs.selectableAdd, refs.selectableSubtract, refs.selectablePaint, refs.selectableFillPaint,
+                    refs.selectableFace, refs.selectableBoxAdd, refs.selectableBoxSubtract, refs.selectableBoxPaint };
+                click(refs.selectableSubtract.gameObject);
+                Assert.False(panel.currentlySliding);
+                Assert.Equal(new[] { refs.selectableSubtract }, tools.Where(t => t.isSelected));
                 Stroke(corner, corner);
                 Assert.Equal(before + 126, terrain.CountBlocks());
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.Equal(before + 251, terrain.CountBlocks());
 
-                // Escape closes the open popup, then (the editor's back) leaves the editor: no block-size panel at home, nor in the 3D shape editor next.
+                // The add tool's click shows it alone selected, and a click lays a cube again.
+                click(refs.selectableAdd.gameObject);
+                Assert.Equal(new[] { refs.selectableAdd }, tools.Where(t => t.isSelected));
+                Stroke(new PicaVoxel.PicaVoxelPoint(50, 60, 50), new PicaVoxel.PicaVoxelPoint(50, 60, 50));
+                Assert.Equal(before + 376, terrain.CountBlocks());
+
+                // Escape closes the open popup, then (the editor's back) leaves the editor: no block-size panel or tools at home, nor in the 3D
+                // shape editor next, nor in the doodler.
                 EditorTests.Press(KeyCode.Escape);
                 EditorTests.Press(KeyCode.Escape);
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                 Assert.False(blockSize.activeInHierarchy || ReferenceManagerStart.Instance.blockSizeSlider.gameObject.activeInHierarchy);
+                Assert.DoesNotContain(tools, t => t.gameObject.activeInHierarchy);
                 DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
                 Assert.False(blockSize.activeInHierarchy);
+                Assert.DoesNotContain(tools, t => t.gameObject.activeInHierarchy);
+                EditorTests.Press(KeyCode.Escape);
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Doodler);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+                Assert.DoesNotContain(tools, t => t.gameObject.activeInHierarchy);
             }
         }
 
