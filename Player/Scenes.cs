@@ -795,13 +795,14 @@ namespace Player
                 // selecting one deselects the others (UIButtonSelectable.cs:35-38). A press on one is a press in the open panel, which the
                 // outside-click handler skips (GenericEventHandler.cs:23-27; here the panel's collider has no extent, a press no hit point).
                 var tools = Child(startRefs.slidePanelVoxel.gameObject, "tools");
+                var outsideClicks = UnityEngine.Object.FindObjectOfType<GenericEventHandler>(true);
                 foreach (var tool in new[] { startRefs.selectableCamera, startRefs.selectableAdd, startRefs.selectableSubtract, startRefs.selectablePaint,
                     startRefs.selectableFillPaint, startRefs.selectableFace, startRefs.selectableBoxAdd, startRefs.selectableBoxSubtract, startRefs.selectableBoxPaint })
                 {
                     UnityEngine.Object.DestroyImmediate(tool.selectableButtonRoot.gameObject);
                     tool.selectableButtonRoot = tools.transform;
                     tool.transform.SetParent(tools.transform, false);
-                    UnityEngine.Object.FindObjectOfType<GenericEventHandler>(true).buttonsToSkip.Add(tool.gameObject);
+                    outsideClicks.buttonsToSkip.Add(tool.gameObject);
                 }
                 // The add and subtract tools set a stroke's mode by their names (EventManager.cs:939-948: ButtonDestroy clears destroy mode, ButtonPlace sets it).
                 startRefs.selectableAdd.name = "ButtonDestroy";

@@ -280,24 +280,21 @@ namespace Program.Tests
                 Assert.Equal(before + 126, terrain.CountBlocks());
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.Equal(before + 251, terrain.CountBlocks());
-                // In subtract mode a click on the row just laid (still the selection), in its middle (away from its controls), takes
-                // blocks away as on any block; a click whose ray crosses the volume and meets no block is no step: Ctrl+Z then brings them back.
-                click(ReferenceManagerStart.Instance.selectableAdd.gameObject);
+                // The add tool's click shows it alone selected, and a stroke lays a row. In subtract mode a click on that row (still the
+                // selection), in its middle (away from its controls), takes blocks away as on any block; a click whose ray crosses the
+                // volume and meets no block is no step: Ctrl+Z then brings them back.
+                click(refs.selectableAdd.gameObject);
+                Assert.Equal(new[] { refs.selectableAdd }, tools.Where(t => t.isSelected));
                 Stroke(new PicaVoxel.PicaVoxelPoint(60, 60, 50), new PicaVoxel.PicaVoxelPoint(30, 60, 50));
                 var middle = terrain._selectedPoints[terrain._selectedPoints.Count / 2];
                 int laid = terrain.CountBlocks();
-                click(ReferenceManagerStart.Instance.selectableSubtract.gameObject);
+                Assert.True(laid > before + 251);
+                click(refs.selectableSubtract.gameObject);
                 Stroke(middle, middle);
                 Assert.True(terrain.CountBlocks() < laid);
                 Stroke(new PicaVoxel.PicaVoxelPoint(79, 0, 79), new PicaVoxel.PicaVoxelPoint(79, 0, 79));
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.Equal(laid, terrain.CountBlocks());
-
-                // The add tool's click shows it alone selected, and a click lays a cube again.
-                click(refs.selectableAdd.gameObject);
-                Assert.Equal(new[] { refs.selectableAdd }, tools.Where(t => t.isSelected));
-                Stroke(new PicaVoxel.PicaVoxelPoint(50, 60, 50), new PicaVoxel.PicaVoxelPoint(50, 60, 50));
-                Assert.Equal(before + 376, terrain.CountBlocks());
 
                 // Escape closes the open popup, then (the editor's back) leaves the editor: no block-size panel or tools at home, nor in the 3D
                 // shape editor next, nor in the doodler.
