@@ -790,10 +790,12 @@ namespace Player
                 startRefs.blockSizeSlider.transform.SetParent(startRefs.blockSizePanel.transform, false);
                 startRefs.blockSizeSlider.Set(0, false);
                 EventDelegate.Add(startRefs.blockSizeSlider.onChange, startRefs.SetBlockSize);
-                // The add and subtract tools set a stroke's mode by their names (EventManager.cs:939-948: ButtonDestroy clears destroy mode, ButtonPlace sets it).
+                // The add and subtract tools set a stroke's mode by their names (EventManager.cs:939-948: ButtonDestroy clears destroy mode, ButtonPlace sets it),
+                // also when the game selects one by its OnClick (DesignManager.5.cs:146-151, MazeMaker.cs:533, GameKit.cs:1021): their selection runs that click.
                 startRefs.selectableAdd.name = "ButtonDestroy";
                 startRefs.selectableSubtract.name = "ButtonPlace";
-                foreach (var tool in new[] { startRefs.selectableAdd, startRefs.selectableSubtract }) Button(tool.gameObject, EventManager.enuClickType.SetBlockerMode);
+                foreach (var tool in new[] { startRefs.selectableAdd, startRefs.selectableSubtract })
+                    tool.onClickWhenSelecting.Add(new EventDelegate(Button(tool.gameObject, EventManager.enuClickType.SetBlockerMode).OnClick));
                 // The palette's swatches stand in a row of their own, which the editor shows and hides.
                 if (startRefs.paletteButtons.Length > 0 && startRefs.paletteButtons[0].transform.parent == startRefs.transform)
                 {

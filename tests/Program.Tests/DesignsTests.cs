@@ -273,6 +273,60 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void EachNewBlockEditorStartsInAddModeAfterADesignLeftInSubtractMode()
+        {
+            Engine.Reset();
+            EditorTests.NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                // A user who may play games (back from the game browser) leaves each block editor with the subtract tool's click; the next
+                // (a new voxel design, a maze, a kit game) shows the add tool selected, and a click lays a block.
+                GamesTests.NewUserAtGameBrowser(server);
+                GameBrowser.Instance.BackButtonPressed();
+                GameObject subtract = ReferenceManagerStart.Instance.selectableSubtract.gameObject;
+                void LeaveInSubtractMode()
+                {
+                    UICamera.hoveredObject = subtract;
+                    UICamera.Notify(subtract, "OnClick", null);
+                    EditorTests.Press(KeyCode.Escape); // the editor's back
+                    Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                }
+                void OpenStarter(params string[] browserButtons)
+                {
+                    foreach (string button in browserButtons)
+                        GameMaker.Instance.gameBrowserPanel.transform.Find(button).GetComponent<UIButton>().OnClick();
+                    GameBrowser.Instance.templateItems[0].SendMessage("OnClick");
+                    Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                    for (int i = 0; i < 50; i++) Engine.Step(0.02f);
+                }
+                void LaysBlocksInAddMode()
+                {
+                    Assert.True(ReferenceManagerStart.Instance.selectableAdd.isSelected);
+                    ModifyTerrain terrain = World.Instance.modifyTerrain;
+                    int blocks = terrain.CountBlocks();
+                    Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(40, 40, 40));
+                    Assert.Equal(blocks + 1, terrain.CountBlocks());
+                }
+                CreateVoxelDesign();
+                EditorTests.Press(KeyCode.Escape); // hides the challenge world, which stands open behind this first editor
+                LeaveInSubtractMode();
+                CreateVoxelDesign();
+                LaysBlocksInAddMode();
+                LeaveInSubtractMode();
+                // A maze, from the game door and the maps browser's create; left, the browser shows again, where its game kit button leads to a kit game.
+                GamesTests.ClickDoor(DoorType.game);
+                Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
+                OpenStarter("Button (Create)");
+                LaysBlocksInAddMode();
+                LeaveInSubtractMode();
+                Assert.True(GameMaker.Instance.gameBrowserPanel.activeSelf);
+                OpenStarter("Button (GameKit)", "Button (Create)");
+                Assert.Same(GameMaker.Instance.games[1], GameMaker.Instance.activeGame);
+                LaysBlocksInAddMode();
+            }
+        }
+
+        [Fact]
         public void SelectedVoxelsAreFlippedDuplicatedAndDroppedAsTheMenuIconsDo()
         {
             Engine.Reset();
