@@ -75,6 +75,10 @@ public class HomeMenu : MonoBehaviour
             // The profile opened over the challenge screen hid the screen, its root's first child (UserSettings.cs:2203):
             // shown again as back shows it (LoginManager.OnBackButtonClicked).
             ChallengeManager.Instance.rootObject.transform.GetChild(0).gameObject.SetActive(true);
+            // Away from the game browser's places (over its title screen the place is still the world's: GameMaker.OpenGameBrowser
+            // sets the browser's for its list only) the screen leaves the browser, and so its game, as its back does (GameBrowser.BackButtonPressed).
+            if (!AtGameBrowser())
+                GameMaker.Instance.activeGame = null;
             ChallengeManager.Instance.ShowChallengeScreen();
         }
     }
@@ -112,8 +116,9 @@ public class HomeMenu : MonoBehaviour
     }
 
     /// <summary>The gallery and my designs tabs leave the world, the challenge screen, the profile, the competition zone and the
-    /// game browser with its game (as the browser's own ways out leave both, GameBrowser.cs:795-799, so that the next design is
-    /// not taken for the game's: ShapeManager.5.cs:401-405), as the challenge tab leaves the profile
+    /// game browser with its game and its place (as the browser's own ways out leave them, GameBrowser.cs:795-799, 826-838, so that
+    /// the next design is not taken for the game's, ShapeManager.5.cs:401-405, and the challenge screen opens no page with no
+    /// game: the world's place, as back gives), as the challenge tab leaves the profile
     /// (ChallengeManager.ShowChallengeScreen); before their screen shows, as closing the profile turns home's cameras off. The
     /// challenge screen that the profile hid (UserSettings.cs:2203) is shown again under its hidden root, as the profile's back
     /// shows it (LoginManager.5.cs:636). The zone is left as its back button leaves it (Competition.ZoneBackButtonPress).</summary>
@@ -132,6 +137,15 @@ public class HomeMenu : MonoBehaviour
         }
         GameMaker.Instance.HideGameBrowser();
         GameMaker.Instance.activeGame = null;
+        if (AtGameBrowser())
+            ChallengeManager.Instance.currentLocation = ChallengeManager.ChallengeLocation.navigationMap;
+    }
+
+    /// <summary>True where the challenge screen opens the game browser, on its list or a game's page (ChallengeManager.ConfigureChallengeTab).</summary>
+    static bool AtGameBrowser()
+    {
+        ChallengeManager.ChallengeLocation location = ChallengeManager.Instance.currentLocation;
+        return location == ChallengeManager.ChallengeLocation.gameBrowser || location == ChallengeManager.ChallengeLocation.gameSelectedGame;
     }
 
     public void MeTabSelected()

@@ -130,6 +130,25 @@ namespace Program.Tests
                 NewUserAtGameBrowser(server);
                 Assert.Same(GameMaker.Instance.games[0], GameMaker.Instance.activeGame);
                 Assert.True(GameBrowser.Instance.titleScreenPanel.activeSelf);
+                // The challenges tab over the title screen (the world's place) shows the world, with no game (the mission maker's own
+                // dialogue is picked: MECharacter.ZoomedIn); over the kit list, the browser's place, the kit list again; after the
+                // gallery tab, the world, not the maze's title screen.
+                GameMaker maker = GameMaker.Instance;
+                foreach (bool overKitList in new[] { false, true })
+                {
+                    if (overKitList)
+                    {
+                        maker.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
+                        HomeMenu.Instance.challengeTab.OnClick();
+                        Assert.True(GameBrowser.Instance.browserPanel.activeInHierarchy && maker.activeGame == maker.games[1]);
+                        HomeMenu.Instance.galleryTab.OnClick();
+                    }
+                    HomeMenu.Instance.challengeTab.OnClick();
+                    Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
+                    Assert.False(maker.gameBrowserPanel.activeSelf || maker.activeGame != null);
+                    ClickDoor(DoorType.game);
+                    Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.titleScreenPanel.activeInHierarchy));
+                }
                 // The own tile and its label stand in the template page only, which the maps browser's create button opens.
                 GameBrowser browser = GameBrowser.Instance;
                 GameObject own = browser.templateMakeYourOwnTex.gameObject, label = browser.templateOwnLabel.gameObject;
@@ -349,6 +368,17 @@ namespace Program.Tests
                 maker.CloseGameRating();
                 Assert.Equal((1, 2), (game.rateCount, game.rateSum));
                 Assert.True(AccountsTests.RunUntil(() => Count(server, "RateChallenge") == 2));
+
+                // Back at the game's page, the my designs tab, then the challenges tab: the world, with no game, not the page with none;
+                // the game door opens B's list (B has made a maze), where the page's play button plays it.
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && GameBrowser.Instance.selectedGamePanel.activeInHierarchy));
+                HomeMenu.Instance.myDesignsTab.OnClick();
+                HomeMenu.Instance.challengeTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
+                Assert.False(maker.gameBrowserPanel.activeSelf || maker.activeGame != null);
+                ClickDoor(DoorType.game);
+                Assert.Equal(game.id, OpenGamePage("Twisty maze").id);
+                PlayAgain();
             }
         }
 
