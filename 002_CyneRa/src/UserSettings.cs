@@ -2635,6 +2635,14 @@ public class UserSettings : MonoBehaviour
 		
         if (ChallengeManager.Instance.rootObject.activeSelf)
 			ChallengeManager.Instance.HideChallengeScreen();
+		// The game browser that the profile opened over is left with its game and its place, as its back leaves them
+		// (GameBrowser.BackButtonPressed): the hero loaded next is the user's, not the game's (DesignManager.5.cs:345-352).
+		if (GameMaker.Instance.gameBrowserPanel.activeSelf)
+		{
+			GameMaker.Instance.HideGameBrowser();
+			GameMaker.Instance.activeGame = null;
+			ChallengeManager.Instance.currentLocation = ChallengeManager.ChallengeLocation.navigationMap;
+		}
 
 		DesignInfo heroDesign = DesignManager.Instance.GetUserHero();
 		// If there is an editor population then we are currently editing a design and need to transition to the HeroEditor

@@ -50,12 +50,22 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void PartMadeInTheEditorIsWornWithItsPriceThenDeleted()
+        public void PartMadeInTheEditorOpenedByTheMeTabOverTheGameBrowserIsWornWithItsPriceThenDeleted()
         {
             using (var server = new GameServer.Server().Start())
             {
-                GamesTests.NewUserWithHero(server, "PartMaker");
+                // The me tab over the maze's title screen, the profile's back: the browser with its game; its kit list (no game yet),
+                // the me tab, the profile's hero button: the hero editor, with no game and no browser.
+                GamesTests.NewUserAtGameBrowser(server);
+                GameMaker maker = GameMaker.Instance;
+                HomeMenu.Instance.meTab.OnClick();
+                EditorTests.Press(KeyCode.Escape);
+                Assert.True(GameBrowser.Instance.titleScreenPanel.activeInHierarchy && maker.activeGame == maker.games[0]);
+                maker.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
+                Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.gameScroller.noResultsObject.activeInHierarchy));
+                HomeMenu.Instance.meTab.OnClick();
                 HeroEditor editor = OpenHeroFromTheProfile();
+                Assert.False(maker.activeGame != null || maker.gameBrowserPanel.activeSelf);
                 Hero hero = ReferenceManagerSplash.Instance.editorHero;
                 DataModelMesh part = MakeNose(editor, "Button nose", 2);
                 Assert.Equal(2, part.cost);
@@ -73,6 +83,11 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => MeshManager.Instance.GetMeshData(part.uniqueID) == null && !DesignManager.Instance.ownedDesigns.ContainsKey(design.globalUID)));
                 Assert.DoesNotContain(part, editor.meshesBySlot[MeshType.Nose]);
                 Assert.Null(hero.noseTransform.GetComponentInChildren<HeroPart>());
+                // Back leaves the editor for the profile; the challenges tab then shows the world, not a game browser.
+                EditorTests.Press(KeyCode.Escape);
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && UserSettings.Instance.profileMasterPanel.activeSelf));
+                HomeMenu.Instance.challengeTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible) && !maker.gameBrowserPanel.activeSelf);
             }
         }
 
