@@ -50,6 +50,11 @@ public class World : Singleton<World>
         {
             return true;
         }
+        // The volume takes the design's own size (GetData's "X,Y,Z") before its blocks, as the platform's size change does, and
+        // the platform and its size inputs show it (SetPlatformSize's load: height first, no voxel frame update).
+        string[] size = parts[0].Split(',');
+        volume.ChangeCurrentFrameSize(int.Parse(size[0]), int.Parse(size[1]), int.Parse(size[2]), true);
+        DesignManager.Instance.SetPlatformSize(volume.YSize, volume.XSize, volume.ZSize, EnuDesignType.Voxel, true);
         byte[] blocks = System.Convert.FromBase64String(parts[1]);
         Voxel[] voxels = volume.GetCurrentFrame().Voxels;
         for (int i = 0; i < voxels.Length; i++)

@@ -127,8 +127,13 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled && design.isSynced));
                 Assert.Contains("SaveDesign", server.Gateway.Received);
                 Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + design.globalUID + ".psv"));
+                // The 3D shape editor (My designs' create) sets the volume to its platform's 80 blocks a side; he leaves it.
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && volume.XSize == 80));
+                EditorTests.Press(KeyCode.Escape);
+                Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled));
 
-                // It is opened again from My designs (its tile's click, then open).
+                // It is opened again from My designs (its tile's click, then open): at its own size, 32 a side, each block in its cell.
                 var dm = DesignManager.Instance;
                 dm.ChangeGallery(dm.buttonMyDesigns);
                 GalleryTests.ClickTile(design.globalUID);
@@ -136,8 +141,18 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && editor.GetDesign().globalUID == design.globalUID && terrain.CountBlocks() > 0));
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
 
+                Assert.Equal((32, 32, 32), (volume.XSize, volume.YSize, volume.ZSize));
                 Assert.Equal(drawn.Count, terrain.CountBlocks());
                 Assert.All(drawn, p => Assert.Equal((Color32)Color.red, terrain.GetPaletteColour(volume.GetVoxelAtArrayPosition(p).Value.data)));
+                // He types a depth of 40 into the platform's size inputs (the others show its own 32), lays a block more, and leaves (it is saved).
+                UIInput depth = DesignManager.Instance.resizePlatformControlUI.platformDepthInput;
+                depth.isSelected = true;
+                depth.value = "40";
+                depth.isSelected = false;
+                Assert.Equal((32, 32, 40), (volume.XSize, volume.YSize, volume.ZSize));
+                Stroke(new PicaVoxel.PicaVoxelPoint(10, 10, 36), new PicaVoxel.PicaVoxelPoint(10, 10, 36));
+                int kept = terrain.CountBlocks();
+                Assert.True(kept > drawn.Count);
 
                 // Back at the game door (the challenges tab), the own tile opens the user's maze, not the voxel design; it lays single
                 // blocks: the maze sets the slider back as its design loads (MazeMaker.cs:320).
@@ -154,6 +169,17 @@ namespace Program.Tests
                 int blocks = terrain.CountBlocks();
                 Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(40, 40, 40));
                 Assert.Equal(blocks + 1, terrain.CountBlocks());
+
+                // After a fresh start, the voxel design opens from My designs at its new size, each block in its cell.
+                DesignManager.Instance.LeaveEditor();
+                AccountsTests.StartAgain(server);
+                HomeMenu.Instance.myDesignsTab.OnClick();
+                GalleryTests.ClickTile(design.globalUID);
+                SelectedGalleryItem.Instance.OpenDesign();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && World.Instance.modifyTerrain.CountBlocks() == kept));
+                volume = World.Instance.modifyTerrain.voxelObject;
+                Assert.Equal((32, 32, 40), (volume.XSize, volume.YSize, volume.ZSize));
+                Assert.All(drawn, p => Assert.Equal((Color32)Color.red, World.Instance.modifyTerrain.GetPaletteColour(volume.GetVoxelAtArrayPosition(p).Value.data)));
             }
         }
 

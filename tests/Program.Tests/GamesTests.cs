@@ -155,6 +155,24 @@ namespace Program.Tests
                 Assert.False(GameMaker.Instance.gameBrowserPanel.activeSelf || GameBrowser.Instance.titleScreenPanel.activeInHierarchy || own.activeInHierarchy);
                 DesignsTests.CreateVoxelDesign();
                 Assert.Null(ShapeManager.Instance.GetDesign().gameData);
+                // After a 3D shape design (My designs' create: a volume of 80 a side), a starter from the game door opens at its own
+                // size, 32 a side, each block in its cell.
+                PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject;
+                EditorTests.Press(KeyCode.Escape);
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && volume.XSize == 80));
+                EditorTests.Press(KeyCode.Escape);
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                HomeMenu.Instance.challengeTab.OnClick();
+                ClickDoor(DoorType.game);
+                Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
+                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
+                browser.templateItems[0].SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                Assert.Equal((32, 32, 32), (volume.XSize, volume.YSize, volume.ZSize));
+                byte[] blocks = Convert.FromBase64String(browser.templateDesigns[0].otherData.Split('|')[1]); // its first cells' colours
+                Assert.Equal(blocks.Concat(new byte[32 * 32 * 32 - blocks.Length]), volume.GetCurrentFrame().Voxels.Select(v => v.data));
             }
         }
 

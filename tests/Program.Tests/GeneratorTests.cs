@@ -141,9 +141,13 @@ namespace Program.Tests
                 StartGame(server, "Gcode");
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Queued("gcode-queue").Count == 0));
 
-                var gcodes = uids.Select(uid =>
+                var gcodes = uids.Select((uid, n) =>
                 {
-                    Assert.True(server.Gateway.File("stl/" + uid.Substring(0, 2) + "/" + uid + ".stl").Length > 84);
+                    // Each is loaded at its own size (80 a side): its STL is its column, one block across and as high as its blocks.
+                    byte[] stl = server.Gateway.File("stl/" + uid.Substring(0, 2) + "/" + uid + ".stl");
+                    Assert.True(stl.Length > 84);
+                    var vertices = Enumerable.Range(0, (stl.Length - 84) / 50).SelectMany(t => new[] { 1, 2, 3 }.Select(v => 84 + t * 50 + v * 12)).ToList();
+                    Assert.Equal(new float[] { 1, 1, n + 2 }, new[] { 0, 4, 8 }.Select(a => vertices.Max(v => BitConverter.ToSingle(stl, v + a)) - vertices.Min(v => BitConverter.ToSingle(stl, v + a))));
                     var gz = new System.IO.Compression.GZipStream(new MemoryStream(server.Gateway.File("gcode/" + uid.Substring(0, 2) + "/" + uid + ".gcode.gz")), System.IO.Compression.CompressionMode.Decompress);
                     return new StreamReader(gz).ReadToEnd();
                 }).ToArray();
