@@ -966,6 +966,8 @@ namespace Player
                     if (typeComponent != null) Engine.FillSerializedFields(prefab.AddComponent(TypeOf(typeComponent)), 1);
                     Engine.FillSerializedFields(prefab.AddComponent<UIButtonSelectable>(), 1);
                     prefab.AddComponent<BoxCollider>().size = ControlSize;
+                    if (type == ShapeUIType.MenuIcon || type == ShapeUIType.MoveIcon || type == ShapeUIType.RotateIcon || type == ShapeUIType.ScaleIcon)
+                        prefab.AddComponent<SelectionIconPlace>().corner = true; // the four corner controls (ShapeManager.11.cs:548-553)
                     editor.shapeUIPrefabs[type] = prefab;
                 }
                 // The rotation tool's handles (a prefab, copied when first shown): one an axis and a free one, each a control
@@ -1563,8 +1565,9 @@ namespace Player
 
         static readonly string[] VoxelCategories = { "_23", "_mine", "_community" };
 
-        /// <summary>The size of a shape control's icon (its collider), at the control's scale.</summary>
-        static readonly Vector3 ControlSize = new Vector3(6, 6, 1);
+        /// <summary>The size of a shape control's icon (its collider), at the control's scale: flat, as a widget is, so that
+        /// seen at a slant it stands over no more than its face.</summary>
+        static readonly Vector3 ControlSize = new Vector3(6, 6, 0);
 
         static GameObject Child(GameObject parent, string name)
         {
@@ -1678,24 +1681,35 @@ namespace Player
     /// stands on the line through two of the corner controls that the editor places around the selection, at along of
     /// the way from the first (before it when negative), turned and sized as they are; it can be pressed while they show.
     /// That line counts at least `least` of the icon's own heights (straight up from the first control where the two
-    /// meet), so that the icons on it keep spots of their own when the two controls nearly meet (a flat selection).</summary>
+    /// meet), so that the icons on it keep spots of their own when the two controls nearly meet (a flat selection).
+    /// Each icon, a corner control's too (which the editor places), is drawn beside its place, on the side away from the
+    /// selection's middle (half-way between the menu and rotate controls, at opposite corners): however small the
+    /// selection (a single block), a press on it meets no icon.</summary>
     public class SelectionIconPlace : MonoBehaviour
     {
         public ShapeUIType from, to;
         public float along, least;
+        public bool corner;
 
         void LateUpdate()
         {
             var editor = ShapeManager.Instance;
             GameObject a = editor == null ? null : editor.cachedShapeUIs[from], b = editor == null ? null : editor.cachedShapeUIs[to];
-            GetComponent<Collider>().enabled = a != null && b != null && a.activeInHierarchy;
-            if (a == null || b == null) return;
-            transform.rotation = a.transform.rotation;
-            transform.localScale = a.transform.localScale;
-            Vector3 line = b.transform.position - a.transform.position;
-            float shortest = least * GetComponent<BoxCollider>().size.y * transform.lossyScale.y;
-            if (line.magnitude < shortest) line = (line.magnitude > shortest / 100 ? line.normalized : -a.transform.up) * shortest;
-            transform.position = a.transform.position + along * line;
+            var box = GetComponent<BoxCollider>();
+            if (!corner) box.enabled = a != null && b != null && a.activeInHierarchy;
+            GameObject menu = editor == null ? null : editor.cachedShapeUIs[ShapeUIType.MenuIcon], rotate = editor == null ? null : editor.cachedShapeUIs[ShapeUIType.RotateIcon];
+            if (menu == null || rotate == null || !corner && (a == null || b == null)) return;
+            if (!corner)
+            {
+                transform.rotation = a.transform.rotation;
+                transform.localScale = a.transform.localScale;
+                Vector3 line = b.transform.position - a.transform.position;
+                float shortest = least * box.size.y * transform.lossyScale.y;
+                if (line.magnitude < shortest) line = (line.magnitude > shortest / 100 ? line.normalized : -a.transform.up) * shortest;
+                transform.position = a.transform.position + along * line;
+            }
+            Vector3 outward = transform.InverseTransformDirection(transform.position - (menu.transform.position + rotate.transform.position) / 2).normalized;
+            box.center = Vector3.Scale(new Vector3(Mathf.Round(outward.x), Mathf.Round(outward.y), 0), box.size / 2);
         }
     }
 }

@@ -255,20 +255,15 @@ namespace Program.Tests
                 Application.logMessageReceived -= log;
                 Assert.Empty(unheard);
 
-                // With the panel open, a click at the block-size slider's start lays one block; the slider dragged to its end, each click
-                // lays a cube of its edge (5). The subtract tool's click on the first cube's corner nearest the camera (which looks along
-                // +x, +y, +z), away from the second, selected, cube's controls, takes it away; Ctrl+Z brings it back.
+                // With the panel open, a click at the block-size slider's start lays one block. The subtract tool's click, then a
+                // click on the block's middle, still the selection, takes it away; so with a cube of the slider's end (5), which
+                // Ctrl+Z brings back.
                 click(panel.hideButton);
                 Assert.True(AccountsTests.RunUntil(() => panel.IsVisible && !panel.currentlySliding));
                 int before = terrain.CountBlocks();
                 Stroke(new PicaVoxel.PicaVoxelPoint(20, 60, 40), new PicaVoxel.PicaVoxelPoint(20, 60, 40));
                 Assert.Equal(before + 1, terrain.CountBlocks());
-                ReferenceManagerStart.Instance.blockSizeSlider.value = 1f; // dragged to its end
-                Stroke(new PicaVoxel.PicaVoxelPoint(30, 30, 50), new PicaVoxel.PicaVoxelPoint(30, 30, 50));
-                var cube = terrain._selectedPoints;
-                var corner = new PicaVoxel.PicaVoxelPoint(cube.Min(p => p.X), cube.Min(p => p.Y), cube.Min(p => p.Z));
-                Stroke(new PicaVoxel.PicaVoxelPoint(60, 20, 30), new PicaVoxel.PicaVoxelPoint(60, 20, 30));
-                Assert.Equal(before + 251, terrain.CountBlocks());
+                var single = terrain._selectedPoints.Single();
                 // The tools stand in the panel, one group: a tool's press leaves it open, and shows that tool alone selected.
                 var refs = ReferenceManagerStart.Instance;
                 var tools = new[] { refs.selectableCamera, refs.selectableAdd, refs.selectableSubtract, refs.selectablePaint, refs.selectableFillPaint,
@@ -276,23 +271,38 @@ namespace Program.Tests
                 click(refs.selectableSubtract.gameObject);
                 Assert.False(panel.currentlySliding);
                 Assert.Equal(new[] { refs.selectableSubtract }, tools.Where(t => t.isSelected));
-                Stroke(corner, corner);
-                Assert.Equal(before + 126, terrain.CountBlocks());
+                Stroke(single, single);
+                Assert.Equal(before, terrain.CountBlocks());
+                click(refs.selectableAdd.gameObject);
+                ReferenceManagerStart.Instance.blockSizeSlider.value = 1f; // dragged to its end
+                Stroke(new PicaVoxel.PicaVoxelPoint(30, 30, 50), new PicaVoxel.PicaVoxelPoint(30, 30, 50));
+                Assert.Equal(before + 125, terrain.CountBlocks());
+                var cube = terrain._selectedPoints;
+                var centre = new PicaVoxel.PicaVoxelPoint((cube.Min(p => p.X) + cube.Max(p => p.X)) / 2, (cube.Min(p => p.Y) + cube.Max(p => p.Y)) / 2, (cube.Min(p => p.Z) + cube.Max(p => p.Z)) / 2);
+                click(refs.selectableSubtract.gameObject);
+                Stroke(centre, centre);
+                Assert.Equal(before, terrain.CountBlocks());
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
-                Assert.Equal(before + 251, terrain.CountBlocks());
+                Assert.Equal(before + 125, terrain.CountBlocks());
                 // The add tool's click shows it alone selected, and a stroke lays a row. In subtract mode a click on that row (still the
-                // selection), in its middle (away from its controls), takes blocks away as on any block; a click whose ray crosses the
-                // volume and meets no block is no step: Ctrl+Z then brings them back.
+                // selection) takes blocks away as on any block; a click whose ray crosses the volume and meets no block is no step. Nothing
+                // selected, no icon of the selection is left to meet a press, and a stroke from the row's start takes blocks away: Ctrl+Z
+                // twice then brings them back.
                 click(refs.selectableAdd.gameObject);
                 Assert.Equal(new[] { refs.selectableAdd }, tools.Where(t => t.isSelected));
                 Stroke(new PicaVoxel.PicaVoxelPoint(60, 60, 50), new PicaVoxel.PicaVoxelPoint(30, 60, 50));
                 var middle = terrain._selectedPoints[terrain._selectedPoints.Count / 2];
                 int laid = terrain.CountBlocks();
-                Assert.True(laid > before + 251);
+                Assert.True(laid > before + 125);
                 click(refs.selectableSubtract.gameObject);
                 Stroke(middle, middle);
                 Assert.True(terrain.CountBlocks() < laid);
                 Stroke(new PicaVoxel.PicaVoxelPoint(79, 0, 79), new PicaVoxel.PicaVoxelPoint(79, 0, 79));
+                Assert.DoesNotContain(ShapeManager.Instance.cachedShapeUIs.Values, icon => icon != null && icon.activeInHierarchy && icon.GetComponent<Collider>().enabled);
+                int left = terrain.CountBlocks();
+                Stroke(new PicaVoxel.PicaVoxelPoint(32, 60, 50), new PicaVoxel.PicaVoxelPoint(36, 60, 50));
+                Assert.True(terrain.CountBlocks() < left);
+                EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.Equal(laid, terrain.CountBlocks());
 

@@ -964,7 +964,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out GameObject cylinder);
-                Func<ShapeUIType, Vector3> control = type => editor.cachedShapeUIs[type].transform.position;
+                Func<ShapeUIType, Vector3> control = type => Icon(editor.cachedShapeUIs[type]);
                 Func<Vector3> size = () => cube.GetComponent<Renderer>().bounds.size;
 
                 Drag(control(ShapeUIType.ScaleIcon), control(ShapeUIType.ScaleIcon) + new Vector3(5, 5, 0));
@@ -996,11 +996,14 @@ namespace Program.Tests
             }
         }
 
+        // Where a control's icon is drawn (beside its place round the selection, SelectionIconPlace): its middle.
+        internal static Vector3 Icon(GameObject control) => control.GetComponent<Collider>().bounds.center;
+
         // A click on one of the menu's icons beside the selection, where the scene places it, a while after the last click.
         internal static void ClickIcon(string name)
         {
             for (int i = 0; i < 20; i++) Engine.Step(0.02f);
-            Click(ShapeManager.Instance.transform.Find("menu icons/" + name).position);
+            Click(Icon(ShapeManager.Instance.transform.Find("menu icons/" + name).gameObject));
         }
 
         [Fact]
@@ -1038,7 +1041,7 @@ namespace Program.Tests
             {
                 GamesTests.NewUserWithHero(server);
                 ShapeManager editor = EditorWithTwoShapes(null, out GameObject cube, out GameObject cylinder);
-                Func<ShapeUIType, Vector3> control = type => editor.cachedShapeUIs[type].transform.position;
+                Func<ShapeUIType, Vector3> control = type => Icon(editor.cachedShapeUIs[type]);
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f); // a while after the click on the cube: no double click
                 Click(control(ShapeUIType.ShearIcon));
                 Assert.True(editor.messagePanel.activeSelf);
@@ -1104,7 +1107,7 @@ namespace Program.Tests
                 GamesTests.NewUserWithHero(server);
                 ShapeManager editor = EditorWithTwoShapes(null, out GameObject cube, out GameObject cylinder);
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f); // a while after the click on the cube: no double click
-                Click(editor.cachedShapeUIs[ShapeUIType.MoveIcon].transform.position);
+                Click(Icon(editor.cachedShapeUIs[ShapeUIType.MoveIcon]));
                 Assert.True(editor.IsPreciseMoveUIOn);
                 Assert.True(PrecisionToolUIManager.Instance.tabButtonDict[PrecisionUIType.Position].isSelected);
                 PrecisionToolUIBase panel = PrecisionToolUIManager.Instance.precisionSideUIDict[PrecisionUIType.Position];
@@ -1129,13 +1132,13 @@ namespace Program.Tests
                 // Closed, the rotate control opens the rotation tool: its handles, its lit tab and its panel; so again
                 // after it is closed.
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
-                Click(editor.cachedShapeUIs[ShapeUIType.MoveIcon].transform.position);
+                Click(Icon(editor.cachedShapeUIs[ShapeUIType.MoveIcon]));
                 Assert.False(panel.gameObject.activeInHierarchy);
                 PrecisionToolUIBase rotation = PrecisionToolUIManager.Instance.precisionSideUIDict[PrecisionUIType.Rotation];
                 foreach (bool open in new[] { true, false, true })
                 {
                     for (int i = 0; i < 20; i++) Engine.Step(0.02f);
-                    Click(editor.cachedShapeUIs[ShapeUIType.RotateIcon].transform.position);
+                    Click(Icon(editor.cachedShapeUIs[ShapeUIType.RotateIcon]));
                     Assert.Equal(open, editor.IsRotationHandlesOn);
                     Assert.Equal(open, editor.cachedRotationHAndlerGO.activeInHierarchy);
                     Assert.Equal(open, PrecisionToolUIManager.Instance.tabButtonDict[PrecisionUIType.Rotation].isSelected);
@@ -1152,8 +1155,8 @@ namespace Program.Tests
                 {
                     if (editor.selectedShapes[0] != shape)
                     {
-                        foreach (var point in new Func<Vector3>[] { () => editor.cachedShapeUIs[ShapeUIType.RotateIcon].transform.position, () => shape.transform.position,
-                            () => editor.cachedShapeUIs[ShapeUIType.RotateIcon].transform.position })
+                        foreach (var point in new Func<Vector3>[] { () => Icon(editor.cachedShapeUIs[ShapeUIType.RotateIcon]), () => shape.transform.position,
+                            () => Icon(editor.cachedShapeUIs[ShapeUIType.RotateIcon]) })
                         {
                             for (int i = 0; i < 20; i++) Engine.Step(0.02f);
                             Click(point());
