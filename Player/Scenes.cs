@@ -344,6 +344,10 @@ namespace Player
             // The world's click marker shows where a click sends the hero (IsoWorld.MoveHeroToLocation); the hero editor's
             // panel shows when a hero opens in the editor (DesignManager.ConfigureEditor).
             "IsoWorld.clickMarker", "ReferenceManagerStart.heroPanel",
+            // The editors' side panels and tab buttons show as an editor opens (ShapeManager.3.cs:458-504, DesignManager.4.cs:231, 289, 322;
+            // EventManager.cs:361); closing it hides them (EventManager.cs:378-381).
+            "ReferenceManagerStart.slidePanel3D", "ReferenceManagerStart.slidePanelVoxel", "ReferenceManagerStart.slidePanelDoodler",
+            "ReferenceManagerStart.tabButtonParent",
             // The block-size panel shows with the voxel panel's slide and the tools tab (PanelSlider.cs:245-248, DesignManager.8.cs:88-91).
             "ReferenceManagerStart.blockSizePanel",
             // The share panels' user button marks a user shared with, or picked with the keys, once he is (ChallengeBrowser.cs:429, SuggestionInput.cs:443).

@@ -94,6 +94,7 @@ namespace Program.Tests
                 Assert.Equal(0, sm.m_nUserID);
                 Assert.False(sm.m_bIsLoggedIn);
                 Assert.True(login.inLoginProcess);
+                Assert.Empty(PlayerTests.EditorPanelsShown());
             }
         }
 

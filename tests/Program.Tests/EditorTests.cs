@@ -399,8 +399,10 @@ namespace Program.Tests
                 NewDataRoot();
                 Player.Program.Start(server.Address);
                 DesignsTests.TypedLogIn(name, password);
-                // There he opens his design from My designs, its page's edit pressed once: its data is fetched, then the editor opens on it.
+                // There he opens his design from My designs, its page's edit pressed once: its data is fetched, then the editor opens on it,
+                // the first since the start, with its own side panel and tab buttons, and no other editor's.
                 Assert.True(AccountsTests.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns));
+                Assert.Empty(PlayerTests.EditorPanelsShown());
                 HomeMenu.Instance.myDesignsTab.OnClick();
                 GalleryTests.ClickTile(design);
                 int fetched = server.Gateway.Received.Count(m => m == "GetDesignData");
@@ -408,6 +410,7 @@ namespace Program.Tests
                 editor = ShapeManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && editor.GetDesign().globalUID == design && editor.shapeCanvas.shapesDict.Count == 1));
                 Assert.True(server.Gateway.Received.Count(m => m == "GetDesignData") > fetched);
+                Assert.Equal(new[] { ReferenceManagerStart.Instance.slidePanel3D.gameObject, ReferenceManagerStart.Instance.tabButtonParent }, PlayerTests.EditorPanelsShown());
                 ImportTests.PickShapeCategory("Categorydrawn");
                 Assert.True(listed(drawn.uniqueID));
                 Assert.True(listed(draw("Tile").uniqueID));

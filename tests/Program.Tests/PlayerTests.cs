@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -30,6 +31,13 @@ namespace Program.Tests
             return login != null && login.inLoginProcess && login.loginOrNewPanel.activeSelf && !login.loginUserPanel.activeSelf;
         }
 
+        // The editors' side panels (the voxel panel holds its tools and the block-size panel) and tab buttons that stand in the hierarchy.
+        internal static GameObject[] EditorPanelsShown()
+        {
+            var refs = ReferenceManagerStart.Instance;
+            return new[] { refs.slidePanel3D.gameObject, refs.slidePanelVoxel.gameObject, refs.slidePanelDoodler.gameObject, refs.tabButtonParent }.Where(p => p.activeInHierarchy).ToArray();
+        }
+
         private static void StartGame(GameServer.Server server, Action eachFrame = null)
         {
             Engine.Reset();
@@ -55,6 +63,7 @@ namespace Program.Tests
                 finally { Application.logMessageReceived -= log; }
                 Assert.Empty(failures);
                 Assert.False(welcome);
+                Assert.Empty(EditorPanelsShown());
 
                 Assert.Contains("AppOpen", server.Gateway.Received);
                 Assert.True(SocialManager.IsConnectedToInternet);
@@ -71,6 +80,7 @@ namespace Program.Tests
             login.StartMakeHeroButtonPressed();
             Assert.True(Steps(() => ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
             Assert.True(login.EditingTempHero);
+            Assert.Empty(EditorPanelsShown());
             HeroEditor.Instance.FinishButtonPressed();
             Assert.True(Steps(() => login.usernamePanel.activeSelf));
         }
@@ -344,6 +354,7 @@ namespace Program.Tests
                 }
                 finally { Application.logMessageReceived -= log; }
                 Assert.Empty(errors);
+                Assert.Empty(EditorPanelsShown());
                 login.existingUsernameInputStep1[login.visibleIdx].value = "PlayerTester";
                 login.passwordStep1Input[login.visibleIdx].value = "";
                 login.OnLoginButtonPressed();
@@ -355,6 +366,14 @@ namespace Program.Tests
                 Assert.True(sm.m_bIsLoggedIn);
                 // The login screen goes once the makers logo has faded out.
                 Assert.True(Steps(() => !ReferenceManagerSplash.Instance.loginScreenCamera.gameObject.activeSelf));
+
+                // A fresh start logs in by the saved login: no editor's panel at home; a voxel design, the first editor, shows its own with its tools.
+                AccountsTests.StartAgain(server);
+                Assert.Empty(EditorPanelsShown());
+                DesignsTests.CreateVoxelDesign();
+                var refs = ReferenceManagerStart.Instance;
+                Assert.Equal(new[] { refs.slidePanelVoxel.gameObject, refs.tabButtonParent }, EditorPanelsShown());
+                Assert.True(refs.selectableAdd.gameObject.activeInHierarchy && refs.blockSizePanel.activeInHierarchy);
             }
         }
     }
