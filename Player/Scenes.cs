@@ -1494,6 +1494,8 @@ namespace Player
                     settings.whoCanCommentPopupList.items.AddRange(new[] { "Everyone", "People I follow", "Nobody" });
                     EventDelegate.Add(settings.whoCanCommentPopupList.onChange, settings.OnCommentsOptionChanged);
                 }
+                // The profile's hero button opens the user's hero in the editor (UserSettings.OnShowHeroClicked, "Profile:Button:Hero").
+                if (settings.buttonHero.onClick.Count == 0) EventDelegate.Add(settings.buttonHero.onClick, () => settings.OnShowHeroClicked());
                 var report = settings.downloadReport.GetComponent<ReportGenerator>();
                 if (report.ContentDropdown.items.Count == 0) report.ContentDropdown.items.Add("All designs");
                 // The password popups: one adds a first password, the other changes it.

@@ -10,7 +10,7 @@ namespace Program.Tests
         /// <summary>The user's hero, opened again from the profile's hero button.</summary>
         internal static HeroEditor OpenHeroFromTheProfile()
         {
-            UserSettings.Instance.OnShowHeroClicked();
+            UserSettings.Instance.buttonHero.OnClick();
             Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign().designType == EnuDesignType.Hero));
             return HeroEditor.Instance;
         }

@@ -307,7 +307,7 @@ namespace Program.Tests
                 UploadParts(server, sm, ("hair-1", "Spiky", MeshType.Hair), ("hair-2", "Curly", MeshType.Hair), ("nose-1", "Button", MeshType.Nose));
 
                 // The profile's hero button opens the hero editor; each slot asks the server for its parts.
-                UserSettings.Instance.OnShowHeroClicked();
+                UserSettings.Instance.buttonHero.OnClick();
                 HeroEditor editor = HeroEditor.Instance;
                 Hero hero = ReferenceManagerSplash.Instance.editorHero;
                 editor.SlotSelected("Hair");

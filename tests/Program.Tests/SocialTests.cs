@@ -362,7 +362,7 @@ namespace Program.Tests
                 HandleSocialEvents.Instance.AddMesh(hat);
                 Assert.True(AccountsTests.RunUntil(() => shape.isOnServer && hat.isOnServer));
                 // The profile's hero button opens the hero editor; its hat tab asks the server for the hat slot's parts.
-                UserSettings.Instance.OnShowHeroClicked();
+                UserSettings.Instance.buttonHero.OnClick();
                 HeroEditor editor = HeroEditor.Instance;
                 editor.SlotSelected("Hat");
 
