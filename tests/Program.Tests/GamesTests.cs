@@ -139,6 +139,7 @@ namespace Program.Tests
                     if (overKitList)
                     {
                         maker.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
+                        Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.gameScroller.noResultsObject.activeInHierarchy));
                         HomeMenu.Instance.challengeTab.OnClick();
                         Assert.True(GameBrowser.Instance.browserPanel.activeInHierarchy && maker.activeGame == maker.games[1]);
                         HomeMenu.Instance.galleryTab.OnClick();
