@@ -1700,13 +1700,12 @@ namespace Player
         void LateUpdate()
         {
             var editor = ShapeManager.Instance;
-            GameObject a = editor == null ? null : editor.cachedShapeUIs[from], b = editor == null ? null : editor.cachedShapeUIs[to];
             var box = GetComponent<BoxCollider>();
-            if (!corner) box.enabled = a != null && b != null && a.activeInHierarchy;
-            GameObject menu = editor == null ? null : editor.cachedShapeUIs[ShapeUIType.MenuIcon], rotate = editor == null ? null : editor.cachedShapeUIs[ShapeUIType.RotateIcon];
-            if (menu == null || rotate == null || !corner && (a == null || b == null)) return;
             if (!corner)
             {
+                GameObject a = editor == null ? null : editor.cachedShapeUIs[from], b = editor == null ? null : editor.cachedShapeUIs[to];
+                box.enabled = a != null && b != null && a.activeInHierarchy;
+                if (a == null || b == null) return;
                 transform.rotation = a.transform.rotation;
                 transform.localScale = a.transform.localScale;
                 Vector3 line = b.transform.position - a.transform.position;
@@ -1714,6 +1713,8 @@ namespace Player
                 if (line.magnitude < shortest) line = (line.magnitude > shortest / 100 ? line.normalized : -a.transform.up) * shortest;
                 transform.position = a.transform.position + along * line;
             }
+            GameObject menu = editor == null ? null : editor.cachedShapeUIs[ShapeUIType.MenuIcon], rotate = editor == null ? null : editor.cachedShapeUIs[ShapeUIType.RotateIcon];
+            if (menu == null || rotate == null) return;
             Vector3 outward = transform.InverseTransformDirection(transform.position - (menu.transform.position + rotate.transform.position) / 2).normalized;
             box.center = Vector3.Scale(new Vector3(Mathf.Round(outward.x), Mathf.Round(outward.y), 0), box.size / 2);
         }
