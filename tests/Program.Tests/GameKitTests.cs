@@ -24,7 +24,7 @@ namespace Program.Tests
                 string id = Regex.Match(reply, "\"UserUID\":\"?(\\d+)").Groups[1].Value, session = Regex.Match(reply, "\"SessionToken\":\"([^\"]*)").Groups[1].Value;
                 var starter = new DesignInfo();
                 Assert.True(starter.Deserialize(File.ReadAllBytes("Resources/DefaultAssets/Designs/b404d13c-0006-4f15-ae49-f47dfe44846f.bytes")));
-                starter.gameData.items.Add(new Item { itemType = ItemType.DESIGN_BUTTON, itemPosition = new SerializableVector3(1, 4, 0), itemAtoms = new List<DataModelGameKitAtom>
+                starter.gameData.items.Add(new Item { itemType = ItemType.DESIGN_BUTTON, itemPosition = new SerializableVector3(1, 4, 31), itemAtoms = new List<DataModelGameKitAtom>
                 {
                     new DataModelGameKitAtom { type = DataModelGameKitDataType.Event, str = Script.OnTouch.name },
                     new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandAddPoints.name },
@@ -45,7 +45,7 @@ namespace Program.Tests
                 GamesTests.ListedGame("Button game").OnClick();
                 GameBrowser.Instance.PlaySelectedGame();
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
-                Transform button = kit.GetItemObjectAtPoint(new PicaVoxel.PicaVoxelPoint(1, 4, 0)).itemObj.transform.Find("model");
+                Transform button = kit.GetItemObjectAtPoint(new PicaVoxel.PicaVoxelPoint(1, 4, 31)).itemObj.transform.Find("model");
                 Assert.True(button.gameObject.activeSelf);
                 Input.SetKey(KeyCode.W, true);
                 Assert.True(AccountsTests.RunUntil(() => !button.gameObject.activeSelf));
@@ -100,9 +100,9 @@ namespace Program.Tests
                 Input.mouseScrollDelta = new Vector2(0, -1);
                 for (int i = 0; i < 2; i++) Engine.Step(0.02f);
                 Input.mouseScrollDelta = Vector2.zero;
-                Click(new PicaVoxel.PicaVoxelPoint(3, 4, 0));
+                Click(new PicaVoxel.PicaVoxelPoint(3, 4, 31));
                 DataModel.Item item = design.gameData.items.Single(i => i.itemType == DataModel.ItemType.DESIGN_BUTTON);
-                Assert.Equal(new[] { 3f, 4f, 0f }, new[] { item.itemPosition.x, item.itemPosition.y, item.itemPosition.z });
+                Assert.Equal(new[] { 3f, 4f, 31f }, new[] { item.itemPosition.x, item.itemPosition.y, item.itemPosition.z });
                 Assert.True(kit.scriptEditorPanel.activeSelf);
                 Assert.Equal(Script.EventTypes.Select(e => e.name), Rows(kit).Select(r => r.GetComponentInChildren<UILabel>().text));
 
