@@ -111,11 +111,26 @@ namespace Program.Tests
                 DesignInfo maze = editor.GetDesign();
                 EditorTests.Press(KeyCode.Escape);
                 Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled && own.activeInHierarchy));
+                // A 3D shape design first (My designs' create): its editor sets the volume to its platform's 80 blocks a side; he leaves it.
                 HomeMenu.Instance.myDesignsTab.OnClick();
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && World.Instance.modifyTerrain.voxelObject.XSize == 80));
+                EditorTests.Press(KeyCode.Escape);
+                Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled));
                 ModifyTerrain terrain = CreateVoxelDesign();
                 Assert.Null(editor.GetDesign().gameData);
                 Assert.True(ReferenceManagerStart.Instance.blockSizePanel.activeInHierarchy);
                 PicaVoxel.Volume volume = terrain.voxelObject;
+                // The new design starts at the volume's starting 32 a side (no size typed in a voxel design yet), which its size
+                // inputs show; a depth of 36 typed changes that side only.
+                ResizePlatformControlUI size = DesignManager.Instance.resizePlatformControlUI;
+                Assert.Equal((32, 32, 32), (volume.XSize, volume.YSize, volume.ZSize));
+                Assert.All(new[] { size.platformWidthInput, size.platformHeightInput, size.platformDepthInput }, i => Assert.Equal("32.0 [sup]mm", i.value));
+                UIInput depth = size.platformDepthInput;
+                depth.isSelected = true;
+                depth.value = "36";
+                depth.isSelected = false;
+                Assert.Equal((32, 32, 36), (volume.XSize, volume.YSize, volume.ZSize));
                 DesignManager.Instance.ChangeColour(ReferenceManagerStart.Instance.paletteButtons[3]); // the red swatch's click
                 ReferenceManagerStart.Instance.blockSizeSlider.value = 0.5f; // dragged to its middle
                 Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(60, 40, 40));
@@ -127,13 +142,13 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled && design.isSynced));
                 Assert.Contains("SaveDesign", server.Gateway.Received);
                 Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + design.globalUID + ".psv"));
-                // The 3D shape editor (My designs' create) sets the volume to its platform's 80 blocks a side; he leaves it.
+                // The 3D shape editor again; he leaves it.
                 DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
                 Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && volume.XSize == 80));
                 EditorTests.Press(KeyCode.Escape);
                 Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled));
 
-                // It is opened again from My designs (its tile's click, then open): at its own size, 32 a side, each block in its cell.
+                // It is opened again from My designs (its tile's click, then open): at its own size, 32×32×36, each block in its cell.
                 var dm = DesignManager.Instance;
                 dm.ChangeGallery(dm.buttonMyDesigns);
                 GalleryTests.ClickTile(design.globalUID);
@@ -141,11 +156,10 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && editor.GetDesign().globalUID == design.globalUID && terrain.CountBlocks() > 0));
                 for (int i = 0; i < 10; i++) Engine.Step(0.02f);
 
-                Assert.Equal((32, 32, 32), (volume.XSize, volume.YSize, volume.ZSize));
+                Assert.Equal((32, 32, 36), (volume.XSize, volume.YSize, volume.ZSize));
                 Assert.Equal(drawn.Count, terrain.CountBlocks());
                 Assert.All(drawn, p => Assert.Equal((Color32)Color.red, terrain.GetPaletteColour(volume.GetVoxelAtArrayPosition(p).Value.data)));
                 // He types a depth of 40 into the platform's size inputs (the others show its own 32), lays a block more, and leaves (it is saved).
-                UIInput depth = DesignManager.Instance.resizePlatformControlUI.platformDepthInput;
                 depth.isSelected = true;
                 depth.value = "40";
                 depth.isSelected = false;
@@ -169,6 +183,12 @@ namespace Program.Tests
                 int blocks = terrain.CountBlocks();
                 Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(40, 40, 40));
                 Assert.Equal(blocks + 1, terrain.CountBlocks());
+                // A new voxel design from My designs starts at the size last typed in a voxel design.
+                DesignManager.Instance.LeaveEditor();
+                Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled));
+                HomeMenu.Instance.myDesignsTab.OnClick();
+                CreateVoxelDesign();
+                Assert.Equal((32, 32, 40), (volume.XSize, volume.YSize, volume.ZSize));
 
                 // After a fresh start, the voxel design opens from My designs at its new size, each block in its cell.
                 DesignManager.Instance.LeaveEditor();
@@ -432,7 +452,7 @@ namespace Program.Tests
                 Assert.Equal(0, terrain._selectedPoints.Min(p => p.Y));
                 Assert.Equal(2 * drawn.Count, terrain.CountBlocks());
                 terrain.Undo();
-                Assert.Equal(minY, Enumerable.Range(0, 80).First(y => Enumerable.Range(0, 80).Any(x => Enumerable.Range(0, 80).Any(z => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(x, y, z)).Value.Active))));
+                Assert.Equal(minY, Enumerable.Range(0, volume.YSize).First(y => Enumerable.Range(0, volume.XSize).Any(x => Enumerable.Range(0, volume.ZSize).Any(z => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(x, y, z)).Value.Active))));
 
                 // The capture icon's click: the selected blocks' outer faces become a shape in the capture panel.
                 Stroke(new PicaVoxel.PicaVoxelPoint(40, 20, 40), new PicaVoxel.PicaVoxelPoint(60, 20, 40));

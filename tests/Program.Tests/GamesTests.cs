@@ -150,18 +150,29 @@ namespace Program.Tests
                     ClickDoor(DoorType.game);
                     Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.titleScreenPanel.activeInHierarchy));
                 }
+                // After a 3D shape design (My designs' create: a volume of 80 a side), back at the game door.
+                HomeMenu.Instance.myDesignsTab.OnClick();
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject;
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && volume.XSize == 80));
+                EditorTests.Press(KeyCode.Escape);
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                HomeMenu.Instance.challengeTab.OnClick();
+                ClickDoor(DoorType.game);
+                Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.titleScreenPanel.activeInHierarchy));
                 // The own tile and its label stand in the template page only, which the maps browser's create button opens.
                 GameBrowser browser = GameBrowser.Instance;
                 GameObject own = browser.templateMakeYourOwnTex.gameObject, label = browser.templateOwnLabel.gameObject;
                 Assert.False(own.activeInHierarchy || label.activeInHierarchy);
                 GameMaker.Instance.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
                 Assert.True(own.activeInHierarchy && label.activeInHierarchy);
-                // With no maze of the user's own, the own tile starts a blank one; he leaves it (kept as his: MazeMaker.SetTemplateDesign),
+                // With no maze of the user's own, the own tile starts a blank one, at a new voxel design's 32 a side; he leaves it (kept as his: MazeMaker.SetTemplateDesign),
                 // back to the template page, where the own tile opens that maze of his again in the editor.
                 UICamera.Notify(own, "OnClick", null);
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
                 DesignInfo made = ShapeManager.Instance.GetDesign();
                 Assert.True(made.designType == EnuDesignType.Voxel && made.gameData.items.Count == 0);
+                Assert.Equal((32, 32, 32), (volume.XSize, volume.YSize, volume.ZSize));
                 Assert.DoesNotContain(browser.templateDesigns, d => d.globalUID == made.globalUID);
                 EditorTests.Press(KeyCode.Escape);
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && own.activeInHierarchy));
@@ -177,7 +188,6 @@ namespace Program.Tests
                 Assert.Null(ShapeManager.Instance.GetDesign().gameData);
                 // After a 3D shape design (My designs' create: a volume of 80 a side), a starter from the game door opens at its own
                 // size, 32 a side, each block in its cell.
-                PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject;
                 EditorTests.Press(KeyCode.Escape);
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                 DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
