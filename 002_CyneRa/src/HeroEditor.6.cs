@@ -45,6 +45,8 @@ public partial class HeroEditor:MonoBehaviour
         inPartSubedit = false;
 
         hero.transform.localPosition = originalHeroPosition;
+        hero.transform.localScale = originalHeroScale;
+        hero.transform.localRotation = originalHeroRotation;
         ReferenceManagerEditor.Instance.directionalLighting.transform.localRotation = Quaternion.Euler(0.0f, 0.0f, 0.0f);
         ReferenceManagerSplash.Instance.cameraCubeController.GetComponent<CameraCubeController>().SetOffset(Vector2.zero);
 
@@ -208,8 +210,10 @@ public partial class HeroEditor:MonoBehaviour
         // in that pose.
         yield return StartCoroutine("AssumeTPose");
 
-        // PartCreateEditCancelComplete puts the hero back at this saved position.
+        // PartCreateEditCancelComplete puts the hero back at this saved position, scale and turn.
         originalHeroPosition=hero.transform.localPosition;
+        originalHeroScale=hero.transform.localScale;
+        originalHeroRotation=hero.transform.localRotation;
 
         //Re-orient hero so the current part is the focus.
         Transform parent2=GetPartParentTransform(heroPartEditingType,hero);

@@ -21,8 +21,10 @@ public partial class HeroEditor : MonoBehaviour
             mainHero.transform.position = Vector3.zero;
             mainHero.transform.localScale = Vector3.one * 60f;
         }
-        // The position is stored before moving, so PartCreateEditStop can put the hero back.
+        // The position, scale and turn are stored before moving, so PartCreateEditStop can put the hero back.
         originalHeroPosition = mainHero.transform.localPosition;
+        originalHeroScale = mainHero.transform.localScale;
+        originalHeroRotation = mainHero.transform.localRotation;
         Transform _mainHeroTransform = mainHero.transform;
         Transform part = Instance.GetPartParentTransform(slottype, mainHero);
         Debug.Log("Before: pos " + _mainHeroTransform.position + " rot + " + _mainHeroTransform.rotation + " scale " + _mainHeroTransform.lossyScale + " local " + _mainHeroTransform.localScale);
@@ -189,6 +191,8 @@ public partial class HeroEditor : MonoBehaviour
         else
         {
             mainHero.transform.localPosition = originalHeroPosition;
+            mainHero.transform.localScale = originalHeroScale;
+            mainHero.transform.localRotation = originalHeroRotation;
             ReferenceManagerEditor.Instance.directionalLighting.transform.localRotation = Quaternion.Euler(0, 0, 0);
             ReferenceManagerSplash.Instance.cameraCubeController.GetComponent<CameraCubeController>().SetOffset(Vector2.zero);
             inPartSubedit = false;

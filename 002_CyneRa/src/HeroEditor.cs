@@ -198,6 +198,10 @@ public partial class HeroEditor : MonoBehaviour
 
     private Vector3 originalHeroPosition;
 
+    private Vector3 originalHeroScale;
+
+    private Quaternion originalHeroRotation;
+
     private bool heroPartsAreClickable = false;
 
     public InfiniteScroll CurrentScroller

@@ -2519,8 +2519,7 @@ public class UserSettings : MonoBehaviour
                 {
                     yield return null;
                 }
-				DesignManager.Instance.ConfigureEditor(EnuDesignType.Hero, true);
-				ShapeManager.Instance.LoadDesign(null, gameObject, null, EnuDesignType.Hero, true);
+				ShapeManager.Instance.LoadDesign(null, gameObject, null, EnuDesignType.Hero, true, false);
 				HandleSocialEvents.Instance.SaveChanges(ShapeManager.Instance.GetDesign(), true, ShapeManager.Instance.CurrentTime);
 			}
 		}

@@ -40,14 +40,12 @@ namespace Program.Tests
             return sm;
         }
 
-        /// <summary>An account made without the new-user route has no hero: its login makes the default one, opens it in the
-        /// editor and saves it (UserSettings.LoadHero); the user goes home, as the editor's home button does.</summary>
+        /// <summary>An account made without the new-user route has no hero: its login makes the default one and saves it
+        /// (UserSettings.LoadHero), leaving the user in the world.</summary>
         internal static void LeaveDefaultHero()
         {
-            Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero() != null && DesignManager.Instance.GetUserHero().isSynced && ShapeManager.Instance.isEditorEnabled
+            Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero() != null && DesignManager.Instance.GetUserHero().isSynced
                 && !UserSettings.Instance.loadingHero));
-            DesignManager.Instance.LeaveEditor();
-            Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
         }
 
         static int Count(GameServer.Server server, string method)

@@ -83,11 +83,16 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => MeshManager.Instance.GetMeshData(part.uniqueID) == null && !DesignManager.Instance.ownedDesigns.ContainsKey(design.globalUID)));
                 Assert.DoesNotContain(part, editor.meshesBySlot[MeshType.Nose]);
                 Assert.Null(hero.noseTransform.GetComponentInChildren<HeroPart>());
-                // Back leaves the editor for the profile; the challenges tab then shows the world, not a game browser.
+                // Back leaves the editor for the profile; the challenges tab then shows the world, not a game browser, where the
+                // hero, of his size again, walks to a ground click and goes in at the game door.
                 EditorTests.Press(KeyCode.Escape);
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && UserSettings.Instance.profileMasterPanel.activeSelf));
                 HomeMenu.Instance.challengeTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible) && !maker.gameBrowserPanel.activeSelf);
+                GamesTests.ClickWorld(new Vector3(3, 0, 2));
+                Assert.True(AccountsTests.RunUntil(() => Vector3.Distance(hero.transform.position, new Vector3(3, 0, 2)) < 0.1f));
+                GamesTests.ClickDoor(DoorType.game);
+                Assert.True(AccountsTests.RunUntil(() => maker.gameBrowserPanel.activeSelf));
             }
         }
 

@@ -197,7 +197,7 @@ namespace Program.Tests
                 Assert.Equal(EnuDesignType.Hero, cached.designType);
                 Assert.Equal(new Color32(90, 60, 40, 255), DataModelShape.SerializableColorToColor32(cached.heroData.skinColor));
 
-                // The world that the login shows brings out its character. The user leaves the hero that the login opened and
+                // The world that the login shows brings out its character. Once the login has saved his default hero, the user
                 // logs out, which clears him; a typed login of the same session shows the world, which brings him out again.
                 MECharacter maker = IsoWorld.Instance.missionMakerCharacter, lab = MECharacterManager.Instance.trainingLabCharacter;
                 Assert.True(AccountsTests.RunUntil(() => maker.HasSpawned));
@@ -414,12 +414,12 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void AnAccountMadeElsewhereGetsItsDefaultHeroInTheEditorAtItsFirstLoginAndTheFinishButtonLeavesIt()
+        public void AnAccountMadeElsewhereGetsItsDefaultHeroAtItsFirstLoginAndLandsInTheWorld()
         {
             using (var server = new GameServer.Server().Start())
             {
-                // The account was made on another device, with no hero: the first typed login makes the default one and opens
-                // it in the hero editor, as the login opens the challenge screen.
+                // The account was made on another device, with no hero: the first typed login makes the default one and saves it,
+                // as the login opens the challenge screen, and leaves the user in the world.
                 Engine.Reset();
                 EditorTests.NewDataRoot();
                 Player.Program.Start(server.Address);
@@ -430,15 +430,18 @@ namespace Program.Tests
                 try
                 {
                     DesignsTests.TypedLogIn("Elsewhere", "elsewhere-secret");
-                    Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero() != null && ShapeManager.Instance.isEditorEnabled && !UserSettings.Instance.loadingHero));
-                    // Back leaves the challenge screen that stands over the editor; the editor's finish button (back) leaves the
-                    // editor for the challenge tab's map.
-                    Assert.True(ChallengeManager.Instance.rootObject.activeSelf && IsoWorld.Instance.visible);
-                    LoginManager.Instance.OnBackButtonClicked();
-                    Assert.True(HeroEditor.Instance.heroPanel.activeInHierarchy && ShapeManager.Instance.isEditorEnabled && !ChallengeManager.Instance.rootObject.activeSelf);
-                    HeroEditor.Instance.FinishButtonPressed();
-                    Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
-                    Assert.True(HomeMenu.Instance.challengeTab.isSelected && HomeMenu.Instance.topBar.activeSelf && IsoWorld.Instance.visible);
+                    Assert.True(AccountsTests.RunUntil(() => DesignManager.Instance.GetUserHero() != null && DesignManager.Instance.GetUserHero().isSynced && !UserSettings.Instance.loadingHero));
+                    DesignInfo hero = DesignManager.Instance.GetUserHero();
+                    // A ground click walks the hero there; the training lab's door opens its room.
+                    Assert.True(HomeMenu.Instance.challengeTab.isSelected && IsoWorld.Instance.visible);
+                    GamesTests.ClickWorld(new Vector3(3, 0, 2));
+                    Assert.True(AccountsTests.RunUntil(() => Vector3.Distance(IsoWorld.Instance.hero.transform.position, new Vector3(3, 0, 2)) < 0.1f));
+                    GamesTests.ClickDoor(DoorType.academy);
+                    Assert.True(AccountsTests.RunUntil(() => ChallengeManager.Instance.challengeMap.activeSelf && !IsoWorld.Instance.visible));
+                    // The me tab's hero button opens that default hero in the hero editor.
+                    HomeMenu.Instance.meTab.OnClick();
+                    HeroPartsTests.OpenHeroFromTheProfile();
+                    Assert.Equal(hero, ShapeManager.Instance.GetDesign());
                 }
                 finally { Application.logMessageReceived -= log; }
                 Assert.Empty(failures);
