@@ -791,12 +791,13 @@ public class GameBrowser : MonoBehaviour
         selectedGamePanel.SetActive(false);
 
         // When opened from a notification, closing returns to the messages screen instead of the
-        // browser.
+        // browser, which is left with its game and its place, as its back leaves them (BackButtonPressed).
         if (NotificationsManager.Instance.messageScroller.selectedNotification)
         {
             gameScroller.Clear();
             GameMaker.Instance.HideGameBrowser();
             GameMaker.Instance.activeGame = null;
+            ChallengeManager.Instance.currentLocation = ChallengeManager.ChallengeLocation.navigationMap;
             UserSettings.Instance.OnShowProfileMasterPanelClicked(false);
             UserSettings.Instance.buttonMessages.OnClick();
         }

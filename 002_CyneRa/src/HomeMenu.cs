@@ -121,8 +121,9 @@ public class HomeMenu : MonoBehaviour
     /// game: the world's place, as back gives), as the challenge tab leaves the profile
     /// (ChallengeManager.ShowChallengeScreen); before their screen shows, as closing the profile turns home's cameras off. The
     /// challenge screen that the profile hid (UserSettings.cs:2203) is shown again under its hidden root, as the profile's back
-    /// shows it (LoginManager.5.cs:636). The zone is left as its back button leaves it (Competition.ZoneBackButtonPress).</summary>
-    void LeaveChallengeScreenAndProfile()
+    /// shows it (LoginManager.5.cs:636). The zone is left as its back button leaves it (Competition.ZoneBackButtonPress). The
+    /// competition banner pressed over the game browser leaves them so too (Competition.OnCompetitionNotificationClicked).</summary>
+    internal void LeaveChallengeScreenAndProfile()
     {
         IsoWorld.Instance.ToggleVisibility(false);
         if (ChallengeManager.Instance.rootObject.activeSelf)

@@ -127,9 +127,51 @@ namespace Program.Tests
         {
             using (var server = new GameServer.Server().Start())
             {
+                // Two competitions announced, a banner each, pressed once (the zone shows the first, the current one).
+                server.Gateway.AddCompetition(5, (int)EnuDesignType.Avatar, "Avatars", "The best avatar", DateTime.UtcNow.AddDays(7));
+                server.Gateway.AddCompetition(6, (int)EnuDesignType.Avatar, "Robots", "The best robot", DateTime.UtcNow.AddDays(14));
                 NewUserAtGameBrowser(server);
                 Assert.Same(GameMaker.Instance.games[0], GameMaker.Instance.activeGame);
                 Assert.True(GameBrowser.Instance.titleScreenPanel.activeSelf);
+                // A competition's banner over the title screen, then (the zone left by its back, the game door again) over the profile
+                // opened over it, opens the zone as from the world, the browser left with its game: the zone's entry button makes an
+                // ordinary avatar (no game data, the platform shown, no edited_game completion), then opens that entry; back leaves the
+                // designer for the zone.
+                string entry = null;
+                foreach (bool overProfile in new[] { false, true })
+                {
+                    if (overProfile)
+                    {
+                        Competition.Instance.zonePanel.transform.Find("Button (Back)").GetComponent<UIButton>().OnClick();
+                        ClickDoor(DoorType.game);
+                        Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.titleScreenPanel.activeInHierarchy));
+                        HomeMenu.Instance.meTab.OnClick();
+                    }
+                    var nm = NotificationsManager.Instance;
+                    Assert.True(AccountsTests.RunUntil(() => nm.inAppNotificationObject.activeSelf && nm.currentlyDisplayedInAppNotification.type == "competition"));
+                    int completions = Count(server, "AddUserCompletionByName");
+                    nm.inAppNotificationObject.GetComponent<UIButton>().OnClick();
+                    Assert.True(Competition.Instance.zonePanel.activeSelf);
+                    Assert.False(GameMaker.Instance.gameBrowserPanel.activeSelf || GameMaker.Instance.activeGame != null || UserSettings.Instance.profileMasterPanel.activeSelf);
+                    ReferenceManagerStart.Instance.currentEntryIcon.GetComponent<UIButton>().OnClick();
+                    // A new avatar shows its body type panel (a body picked and made taller, it is entered and kept); the entry opened is built.
+                    GameObject bodyTypes = ReferenceManagerStart.Instance.avatarGenderPanel;
+                    Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && (entry == null ? bodyTypes.activeSelf : Controller.Instance.GetAvatar() != null)));
+                    DesignInfo avatar = ShapeManager.Instance.GetDesign();
+                    Assert.Equal((EnuDesignType.Avatar, false, true), (avatar.designType, avatar.gameData != null, ReferenceManagerEditor.Instance.platformRoot.activeSelf));
+                    Assert.Equal(entry ?? avatar.globalUID, avatar.globalUID);
+                    if (entry == null)
+                        bodyTypes.transform.Find("ButtonGirl").GetComponent<UIButtonSelectable>().OnClick();
+                    Assert.True(AccountsTests.RunUntil(() => Controller.Instance.GetAvatar() != null && Competition.Instance.currentCompetitionDetails.userSubmission.id > 0));
+                    ReferenceManagerStart.Instance.sliderParentObjects[0].transform.Find("height").GetComponent<UISlider>().value = 0.8f;
+                    entry = avatar.globalUID;
+                    EditorTests.Press(KeyCode.Escape);
+                    Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && Competition.Instance.zonePanel.activeSelf));
+                    Assert.Equal(completions, Count(server, "AddUserCompletionByName"));
+                }
+                Competition.Instance.zonePanel.transform.Find("Button (Back)").GetComponent<UIButton>().OnClick();
+                ClickDoor(DoorType.game);
+                Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.titleScreenPanel.activeInHierarchy));
                 // The challenges tab over the title screen (the world's place) shows the world, with no game (the mission maker's own
                 // dialogue is picked: MECharacter.ZoomedIn); over the kit list, the browser's place, the kit list again; after the
                 // gallery tab, the world, not the maze's title screen.
@@ -392,6 +434,23 @@ namespace Program.Tests
                 // the game door opens B's list (B has made a maze), where the page's play button plays it.
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && GameBrowser.Instance.selectedGamePanel.activeInHierarchy));
                 HomeMenu.Instance.myDesignsTab.OnClick();
+                HomeMenu.Instance.challengeTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
+                Assert.False(maker.gameBrowserPanel.activeSelf || maker.activeGame != null);
+                // The share's row in the profile's messages opens the maze's page; closed, it gives the profile back, and the challenges
+                // tab then shows the world with no game, as after the browser's back.
+                HomeMenu.Instance.meTab.OnClick();
+                UserSettings.Instance.OnShowMessagesClicked();
+                NotificationsManager nm = NotificationsManager.Instance;
+                Assert.True(AccountsTests.RunUntil(() => nm.messageScroller._selectedGroupNotification != null));
+                Assert.Equal("game_share", nm.messageScroller._selectedGroupNotification.groupType);
+                var rows = nm.messageScroller.selectedMessageScroll.wrapContent.GetComponentsInChildren<SelectedNotificationDisplay>(true);
+                Assert.True(AccountsTests.RunUntil(() => rows.Any(r => r.gameObject.activeSelf)));
+                rows.First(r => r.gameObject.activeSelf).NotificationClicked();
+                GameBrowser gb = GameBrowser.Instance;
+                Assert.True(AccountsTests.RunUntil(() => gb.GetSelectedGame() != null && gb.GetSelectedGame().id == game.id));
+                gb.HideSelectedGame();
+                Assert.True(UserSettings.Instance.profileMasterPanel.activeSelf);
                 HomeMenu.Instance.challengeTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
                 Assert.False(maker.gameBrowserPanel.activeSelf || maker.activeGame != null);
