@@ -264,6 +264,10 @@ public partial class ShapeManager : MonoBehaviour
 				}
 				DesignManager.Instance.LeaveEditor(fromNotification, false, false, false, fromTab, goToSettings);
 			}
+			else if (openProfile)
+			{
+				UserSettings.Instance.OnShowProfileMasterPanelClicked();
+			}
 		}
 	}
 

@@ -2102,9 +2102,9 @@ public class UserSettings : MonoBehaviour
     public Vector3 lightNormalRotation = new Vector3(331f, 44f, 112f);
 
 	/// <summary>
-	/// In the editor, unsaved changes are saved with a snapshot and the panel is not opened on this
-	/// call. An empty, saved design owned by the user prompts for deletion, and openingProfile
-	/// records that the profile was requested. Pass force to skip both checks.
+	/// In the editor, unsaved changes are saved with a snapshot first, and the panel opens after the
+	/// save (GetSnapshotAndSave's openProfile). An empty, saved design owned by the user prompts for
+	/// deletion, and openingProfile records that the profile was requested. Pass force to skip both checks.
 	/// </summary>
 	public void OnShowProfileMasterPanelClicked(bool force = false)
 	{
@@ -2629,6 +2629,10 @@ public class UserSettings : MonoBehaviour
 			}
 		}
 
+		// A game's editor under the profile is left first, as its back leaves it: the game's LeftEditor and the maze kept as its
+		// template need the game (DesignManager.7.cs:602-609, 690-697); the browser it shows again is left with its game below.
+		if (GameMaker.Instance.activeGame != null && ShapeManager.Instance.isEditorEnabled)
+			DesignManager.Instance.LeaveEditor(false);
 		HideMasterPanel(false, true);
 		//				Set back button visibility for return to profile
 		LoginManager.Instance.backButton.SetActive(true);

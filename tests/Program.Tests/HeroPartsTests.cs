@@ -249,5 +249,50 @@ namespace Program.Tests
                 GalleryTests.ClickTile(look.globalUID);
             }
         }
+
+        [Fact]
+        public void HeroButtonFromAMazesEditorOpensTheUsersHeroWithNoGameAndTheMazeKeepsItsBlocks()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // The game door, the maps browser's create, the own tile: a blank maze, blocks laid in it by two clicks.
+                GamesTests.NewUserAtGameBrowser(server);
+                GameMaker maker = GameMaker.Instance;
+                GameObject own = GameBrowser.Instance.templateMakeYourOwnTex.gameObject;
+                maker.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
+                UICamera.Notify(own, "OnClick", null);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && maker.gameState == GameState.Editing));
+                DesignInfo maze = ShapeManager.Instance.GetDesign();
+                ModifyTerrain terrain = World.Instance.modifyTerrain;
+                Transform view = ReferenceManagerSplash.Instance.editorShapesCamera.transform;
+                EditorTests.Click(view.position + view.forward * 8);
+                EditorTests.Click(view.position + view.forward * 8 + view.right * 2);
+                int blocks = terrain.CountBlocks();
+                Assert.True(blocks > 0);
+                // The me tab, once: the maze saved, then the profile over the editor.
+                HomeMenu.Instance.meTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => UserSettings.Instance.profileMasterPanel.activeSelf));
+                // The hero button: the user's hero, with no game; a part made there is saved and worn; once the hero editor is back
+                // (its loading sign gone), finish leaves the editor.
+                HeroEditor editor = OpenHeroFromTheProfile();
+                Assert.Null(maker.activeGame);
+                Assert.Same(DesignManager.Instance.GetUserHero(), ShapeManager.Instance.GetDesign());
+                DataModelMesh part = MakeNose(editor, "Maze nose", 0);
+                Assert.Equal(part.uniqueID, ReferenceManagerSplash.Instance.editorHero.noseTransform.GetComponentInChildren<HeroPart>().meshUid);
+                Assert.True(AccountsTests.RunUntil(() => SelectedGalleryItem.Instance.fullScreenLoadingIndicator == null));
+                editor.FinishButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                Assert.Null(maker.activeGame);
+                // The game door's own tile opens the maze again, with its blocks, in the maze editor.
+                HomeMenu.Instance.challengeTab.OnClick();
+                GamesTests.ClickDoor(DoorType.game);
+                Assert.True(AccountsTests.RunUntil(() => maker.gameBrowserPanel.activeSelf));
+                maker.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
+                UICamera.Notify(own, "OnClick", null);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && maker.gameState == GameState.Editing));
+                Assert.Same(maze, ShapeManager.Instance.GetDesign());
+                Assert.Equal(blocks, terrain.CountBlocks());
+            }
+        }
     }
 }
