@@ -1688,19 +1688,29 @@ namespace Player
     /// the way from the first (before it when negative), turned and sized as they are; it can be pressed while they show.
     /// That line counts at least `least` of the icon's own heights (straight up from the first control where the two
     /// meet), so that the icons on it keep spots of their own when the two controls nearly meet (a flat selection).
-    /// Each icon, a corner control's too (which the editor places), is drawn beside its place, on the side away from the
-    /// selection's middle (half-way between the menu and rotate controls, at opposite corners): however small the
-    /// selection (a single block), a press on it meets no icon.</summary>
+    /// Each icon, a corner control's too (which the editor places), is drawn beside its place, its sprites and collider
+    /// with it, half an icon off it on the side away from the selection's middle (half-way between the menu and rotate
+    /// controls, at opposite corners): however small the selection (a single block), and seen at a slant, a press on it
+    /// meets no icon. The places are the controls' own, less that shift.</summary>
     public class SelectionIconPlace : MonoBehaviour
     {
         public ShapeUIType from, to;
         public float along, least;
         public bool corner;
+        Vector3 placed, shift; // where it was last put, and how far beside its place
+
+        // A control's place: where the editor put it, less the shift beside it once it has been put there.
+        static Vector3 Place(GameObject control)
+        {
+            var icon = control.GetComponent<SelectionIconPlace>();
+            return icon != null && control.transform.position == icon.placed ? icon.placed - icon.shift : control.transform.position;
+        }
 
         void LateUpdate()
         {
             var editor = ShapeManager.Instance;
             var box = GetComponent<BoxCollider>();
+            Vector3 place = Place(gameObject);
             if (!corner)
             {
                 GameObject a = editor == null ? null : editor.cachedShapeUIs[from], b = editor == null ? null : editor.cachedShapeUIs[to];
@@ -1708,15 +1718,16 @@ namespace Player
                 if (a == null || b == null) return;
                 transform.rotation = a.transform.rotation;
                 transform.localScale = a.transform.localScale;
-                Vector3 line = b.transform.position - a.transform.position;
+                Vector3 line = Place(b) - Place(a);
                 float shortest = least * box.size.y * transform.lossyScale.y;
                 if (line.magnitude < shortest) line = (line.magnitude > shortest / 100 ? line.normalized : -a.transform.up) * shortest;
-                transform.position = a.transform.position + along * line;
+                place = Place(a) + along * line;
             }
             GameObject menu = editor == null ? null : editor.cachedShapeUIs[ShapeUIType.MenuIcon], rotate = editor == null ? null : editor.cachedShapeUIs[ShapeUIType.RotateIcon];
             if (menu == null || rotate == null) return;
-            Vector3 outward = transform.InverseTransformDirection(transform.position - (menu.transform.position + rotate.transform.position) / 2).normalized;
-            box.center = Vector3.Scale(new Vector3(Mathf.Round(outward.x), Mathf.Round(outward.y), 0), box.size / 2);
+            Vector3 outward = transform.InverseTransformDirection(place - (Place(menu) + Place(rotate)) / 2).normalized;
+            shift = transform.TransformVector(Vector3.Scale(new Vector3(Mathf.Round(outward.x), Mathf.Round(outward.y), 0), box.size));
+            transform.position = placed = place + shift;
         }
     }
 }

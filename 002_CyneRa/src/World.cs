@@ -449,7 +449,7 @@ public class ModifyTerrain : MonoBehaviour
 
     /// <summary>The mouse on the voxel world: a press starts a stroke (as an undo step) and the drag goes on with it, in
     /// destroy mode only on a block that it meets, else only off the selection (a press on it is left to the camera,
-    /// DesktopInputManager.cs:1334-1340); the release selects the stroke's blocks, or, with no stroke, the block under the mouse (with none selected, the selection's controls hide). While a game is edited,
+    /// DesktopInputManager.cs:1334-1340); the release selects the stroke's blocks, or, with no stroke, the block under the mouse (a stroke that leaves none selected hides the selection's controls; a release off the world, as in the 3D shape editor after a voxel design, leaves the editor's controls). While a game is edited,
     /// a press with one of its items picked places the item on the block under the mouse, and in a game kit a release
     /// on a placed item selects it (its script editor opens).</summary>
     public void MouseActivity(Vector2 position, bool down, bool up, bool drag, Vector2 previousPosition)
@@ -487,6 +487,7 @@ public class ModifyTerrain : MonoBehaviour
         }
         else if (up)
         {
+            bool stroked = mouseDownWithAction;
             if (mouseDownWithAction)
             {
                 _selectedPoints = destroyMode ? new List<PicaVoxelPoint>() : new List<PicaVoxelPoint>(stroke);
@@ -504,7 +505,7 @@ public class ModifyTerrain : MonoBehaviour
                 SelectionBox(out min, out max);
                 ShapeManager.Instance.CreateVoxelManipulationControls(new PicaVoxelBox(min, max), Vector3.zero);
             }
-            else
+            else if (stroked)
             {
                 ShapeManager.Instance.HideManipulationControls();
             }

@@ -282,8 +282,8 @@ namespace Program.Tests
                 Assert.Empty(unheard);
 
                 // With the panel open, a click at the block-size slider's start lays one block. The subtract tool's click, then a
-                // click on the block's middle, still the selection, takes it away; so with a cube of the slider's end (5), which
-                // Ctrl+Z brings back.
+                // click a quarter block left of its middle (the selection's icons stand off it), still the selection, takes it away; so a
+                // click on the middle of a cube of the slider's end (5), which Ctrl+Z brings back.
                 click(panel.hideButton);
                 Assert.True(AccountsTests.RunUntil(() => panel.IsVisible && !panel.currentlySliding));
                 int before = terrain.CountBlocks();
@@ -297,8 +297,9 @@ namespace Program.Tests
                 click(refs.selectableSubtract.gameObject);
                 Assert.False(panel.currentlySliding);
                 Assert.Equal(new[] { refs.selectableSubtract }, tools.Where(t => t.isSelected));
-                Stroke(single, single);
+                EditorTests.Click(volume.GetVoxelWorldPosition(single.X, single.Y, single.Z) - Vector3.right * volume.VoxelSize / 4);
                 Assert.Equal(before, terrain.CountBlocks());
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f); // a while after the click: no double click
                 click(refs.selectableAdd.gameObject);
                 ReferenceManagerStart.Instance.blockSizeSlider.value = 1f; // dragged to its end
                 Stroke(new PicaVoxel.PicaVoxelPoint(30, 30, 50), new PicaVoxel.PicaVoxelPoint(30, 30, 50));
@@ -483,7 +484,7 @@ namespace Program.Tests
                 // A row of blocks along one face (one block high): the menu and move controls nearly meet, yet each icon
                 // keeps its own spot (a click on capture opens the capture panel and deletes nothing).
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
-                Stroke(new PicaVoxel.PicaVoxelPoint(40, 50, 40), new PicaVoxel.PicaVoxelPoint(44, 50, 40));
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 60, 40), new PicaVoxel.PicaVoxelPoint(44, 60, 40));
                 blocks = terrain.CountBlocks();
                 Assert.Single(terrain._selectedPoints.Select(p => p.Y).Distinct());
                 Assert.False(ShapeCapture.Instance.rootPanel.activeSelf);

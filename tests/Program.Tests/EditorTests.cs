@@ -999,8 +999,8 @@ namespace Program.Tests
             }
         }
 
-        // Where a control's icon is drawn (beside its place round the selection, SelectionIconPlace): its middle.
-        internal static Vector3 Icon(GameObject control) => control.GetComponent<Collider>().bounds.center;
+        // Where a control's icon is drawn (beside its place round the selection, SelectionIconPlace): its sprite's middle.
+        internal static Vector3 Icon(GameObject control) => control.transform.Find("Icon").position;
 
         // A click on one of the menu's icons beside the selection, where the scene places it, a while after the last click.
         internal static void ClickIcon(string name)
@@ -1108,6 +1108,7 @@ namespace Program.Tests
             using (var server = new GameServer.Server().Start())
             {
                 GamesTests.NewUserWithHero(server);
+                DesignsTests.CreateVoxelDesign(); // first a voxel design: the voxel world's releases leave the 3D design's controls
                 ShapeManager editor = EditorWithTwoShapes(null, out GameObject cube, out GameObject cylinder);
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f); // a while after the click on the cube: no double click
                 Click(Icon(editor.cachedShapeUIs[ShapeUIType.MoveIcon]));
