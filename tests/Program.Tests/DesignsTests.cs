@@ -486,7 +486,7 @@ namespace Program.Tests
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.Equal(blocks, terrain.CountBlocks());
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f); // a while after the last click: no double click
-                Stroke(new PicaVoxel.PicaVoxelPoint(40, 50, 40), new PicaVoxel.PicaVoxelPoint(60, 50, 40));
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 10, 40), new PicaVoxel.PicaVoxelPoint(60, 10, 40));
                 drawn = terrain._selectedPoints.ToList();
                 Assert.True(drawn.Count >= 5);
                 Assert.Equal(blocks + drawn.Count, terrain.CountBlocks());
