@@ -192,13 +192,17 @@ namespace Program.Tests
                 }
                 // After a 3D shape design (My designs' create: a volume of 80 a side), back at the game door.
                 HomeMenu.Instance.myDesignsTab.OnClick();
-                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
                 PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject;
-                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && volume.XSize == 80));
-                EditorTests.Press(KeyCode.Escape);
-                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
-                HomeMenu.Instance.challengeTab.OnClick();
-                ClickDoor(DoorType.game);
+                Action shapeDesignThenGameDoor = () =>
+                {
+                    DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                    Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && volume.XSize == 80));
+                    EditorTests.Press(KeyCode.Escape);
+                    Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                    HomeMenu.Instance.challengeTab.OnClick();
+                    ClickDoor(DoorType.game);
+                };
+                shapeDesignThenGameDoor();
                 Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.titleScreenPanel.activeInHierarchy));
                 // The own tile and its label stand in the template page only, which the maps browser's create button opens.
                 GameBrowser browser = GameBrowser.Instance;
@@ -230,12 +234,7 @@ namespace Program.Tests
                 // size, 32 a side, each block in its cell.
                 EditorTests.Press(KeyCode.Escape);
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
-                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
-                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && volume.XSize == 80));
-                EditorTests.Press(KeyCode.Escape);
-                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
-                HomeMenu.Instance.challengeTab.OnClick();
-                ClickDoor(DoorType.game);
+                shapeDesignThenGameDoor();
                 Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
                 GameMaker.Instance.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
                 browser.templateItems[0].SendMessage("OnClick");
