@@ -113,10 +113,7 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled && own.activeInHierarchy));
                 // A 3D shape design first (My designs' create): its editor sets the volume to its platform's 80 blocks a side; he leaves it.
                 HomeMenu.Instance.myDesignsTab.OnClick();
-                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
-                Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && World.Instance.modifyTerrain.voxelObject.XSize == 80));
-                EditorTests.Press(KeyCode.Escape);
-                Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled));
+                ShapeDesignOpenedAndLeft();
                 ModifyTerrain terrain = CreateVoxelDesign();
                 Assert.Null(editor.GetDesign().gameData);
                 Assert.True(ReferenceManagerStart.Instance.blockSizePanel.activeInHierarchy);
@@ -143,10 +140,7 @@ namespace Program.Tests
                 Assert.Contains("SaveDesign", server.Gateway.Received);
                 Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + design.globalUID + ".psv"));
                 // The 3D shape editor again; he leaves it.
-                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
-                Assert.True(AccountsTests.RunUntil(() => editor.isEditorEnabled && volume.XSize == 80));
-                EditorTests.Press(KeyCode.Escape);
-                Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled));
+                ShapeDesignOpenedAndLeft();
 
                 // It is opened again from My designs (its tile's click, then open): at its own size, 32×32×36, each block in its cell.
                 var dm = DesignManager.Instance;
@@ -201,6 +195,15 @@ namespace Program.Tests
                 Assert.Equal((32, 32, 40), (volume.XSize, volume.YSize, volume.ZSize));
                 Assert.All(drawn, p => Assert.Equal((Color32)Color.red, World.Instance.modifyTerrain.GetPaletteColour(volume.GetVoxelAtArrayPosition(p).Value.data)));
             }
+        }
+
+        // A 3D shape design (My designs' create), whose editor sets the volume to its platform's 80 blocks a side, left by Escape.
+        internal static void ShapeDesignOpenedAndLeft()
+        {
+            DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+            Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && World.Instance.modifyTerrain.voxelObject.XSize == 80));
+            EditorTests.Press(KeyCode.Escape);
+            Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
         }
 
         // The editor's create opens a voxel design; it waits until the blocker camera has settled.

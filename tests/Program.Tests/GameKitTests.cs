@@ -96,10 +96,7 @@ namespace Program.Tests
                 // The item bar's button item, placed with a click on a block of the floor, is selected: its script editor opens.
                 ReferenceManagerStart.Instance.addButtonButton.OnClick();
                 // The user first turns the mouse wheel to zoom out, so that the starter's floor is in view.
-                Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2);
-                Input.mouseScrollDelta = new Vector2(0, -1);
-                for (int i = 0; i < 2; i++) Engine.Step(0.02f);
-                Input.mouseScrollDelta = Vector2.zero;
+                ZoomOut();
                 Click(new PicaVoxel.PicaVoxelPoint(3, 4, 31));
                 DataModel.Item item = design.gameData.items.Single(i => i.itemType == DataModel.ItemType.DESIGN_BUTTON);
                 Assert.Equal(new[] { 3f, 4f, 31f }, new[] { item.itemPosition.x, item.itemPosition.y, item.itemPosition.z });
@@ -200,8 +197,17 @@ namespace Program.Tests
             return kit.scriptEditorGrid.transform.Cast<Transform>().Select(r => r.gameObject).ToList();
         }
 
+        /// <summary>A turn of the mouse wheel, the mouse in the middle of the screen: the editor's view zooms out.</summary>
+        internal static void ZoomOut()
+        {
+            Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2);
+            Input.mouseScrollDelta = new Vector2(0, -1);
+            for (int i = 0; i < 2; i++) Engine.Step(0.02f);
+            Input.mouseScrollDelta = Vector2.zero;
+        }
+
         /// <summary>A click (press and release) of the mouse on the top of a block of the voxel volume (z grows downward).</summary>
-        static void Click(PicaVoxel.PicaVoxelPoint block)
+        internal static void Click(PicaVoxel.PicaVoxelPoint block)
         {
             Input.mousePosition = ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(World.Instance.modifyTerrain.voxelObject.GetVoxelWorldPosition(block.X, block.Y, block.Z) - Vector3.forward * 0.5f);
             Engine.Step(0.02f);

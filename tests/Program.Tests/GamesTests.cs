@@ -193,16 +193,9 @@ namespace Program.Tests
                 // After a 3D shape design (My designs' create: a volume of 80 a side), back at the game door.
                 HomeMenu.Instance.myDesignsTab.OnClick();
                 PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject;
-                Action shapeDesignThenGameDoor = () =>
-                {
-                    DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
-                    Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && volume.XSize == 80));
-                    EditorTests.Press(KeyCode.Escape);
-                    Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
-                    HomeMenu.Instance.challengeTab.OnClick();
-                    ClickDoor(DoorType.game);
-                };
-                shapeDesignThenGameDoor();
+                DesignsTests.ShapeDesignOpenedAndLeft();
+                HomeMenu.Instance.challengeTab.OnClick();
+                ClickDoor(DoorType.game);
                 Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.titleScreenPanel.activeInHierarchy));
                 // The own tile and its label stand in the template page only, which the maps browser's create button opens.
                 GameBrowser browser = GameBrowser.Instance;
@@ -234,7 +227,9 @@ namespace Program.Tests
                 // size, 32 a side, each block in its cell.
                 EditorTests.Press(KeyCode.Escape);
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
-                shapeDesignThenGameDoor();
+                DesignsTests.ShapeDesignOpenedAndLeft();
+                HomeMenu.Instance.challengeTab.OnClick();
+                ClickDoor(DoorType.game);
                 Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
                 GameMaker.Instance.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
                 browser.templateItems[0].SendMessage("OnClick");
@@ -247,11 +242,8 @@ namespace Program.Tests
                 // the end, which stops his test run.
                 ModifyTerrain terrain = World.Instance.modifyTerrain;
                 int count = terrain.CountBlocks();
-                Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2);
-                Input.mouseScrollDelta = new Vector2(0, -1);
-                for (int i = 0; i < 2; i++) Engine.Step(0.02f);
-                Input.mouseScrollDelta = Vector2.zero;
-                EditorTests.Click(volume.GetVoxelWorldPosition(7, 7, 31) - Vector3.forward * 0.5f);
+                GameKitTests.ZoomOut();
+                GameKitTests.Click(new PicaVoxel.PicaVoxelPoint(7, 7, 31));
                 Assert.Equal(count + 1, terrain.CountBlocks());
                 Assert.True(volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(7, 7, 30)).Value.Active);
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
