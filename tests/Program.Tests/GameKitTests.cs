@@ -24,7 +24,7 @@ namespace Program.Tests
                 string id = Regex.Match(reply, "\"UserUID\":\"?(\\d+)").Groups[1].Value, session = Regex.Match(reply, "\"SessionToken\":\"([^\"]*)").Groups[1].Value;
                 var starter = new DesignInfo();
                 Assert.True(starter.Deserialize(File.ReadAllBytes("Resources/DefaultAssets/Designs/b404d13c-0006-4f15-ae49-f47dfe44846f.bytes")));
-                starter.gameData.items.Add(new Item { itemType = ItemType.DESIGN_BUTTON, itemPosition = new SerializableVector3(1, 4, 31), itemAtoms = new List<DataModelGameKitAtom>
+                starter.gameData.items.Add(new Item { itemType = ItemType.DESIGN_BUTTON, itemPosition = new SerializableVector3(13, 16, 31), itemAtoms = new List<DataModelGameKitAtom>
                 {
                     new DataModelGameKitAtom { type = DataModelGameKitDataType.Event, str = Script.OnTouch.name },
                     new DataModelGameKitAtom { type = DataModelGameKitDataType.Command, str = Script.CommandAddPoints.name },
@@ -45,7 +45,7 @@ namespace Program.Tests
                 GamesTests.ListedGame("Button game").OnClick();
                 GameBrowser.Instance.PlaySelectedGame();
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Playing));
-                Transform button = kit.GetItemObjectAtPoint(new PicaVoxel.PicaVoxelPoint(1, 4, 31)).itemObj.transform.Find("model");
+                Transform button = kit.GetItemObjectAtPoint(new PicaVoxel.PicaVoxelPoint(13, 16, 31)).itemObj.transform.Find("model");
                 Assert.True(button.gameObject.activeSelf);
                 Input.SetKey(KeyCode.W, true);
                 Assert.True(AccountsTests.RunUntil(() => !button.gameObject.activeSelf));
@@ -95,11 +95,9 @@ namespace Program.Tests
 
                 // The item bar's button item, placed with a click on a block of the floor, is selected: its script editor opens.
                 ReferenceManagerStart.Instance.addButtonButton.OnClick();
-                // The user first turns the mouse wheel to zoom out, so that the starter's floor is in view.
-                ZoomOut();
-                Click(new PicaVoxel.PicaVoxelPoint(3, 4, 31));
+                Click(new PicaVoxel.PicaVoxelPoint(15, 16, 31));
                 DataModel.Item item = design.gameData.items.Single(i => i.itemType == DataModel.ItemType.DESIGN_BUTTON);
-                Assert.Equal(new[] { 3f, 4f, 31f }, new[] { item.itemPosition.x, item.itemPosition.y, item.itemPosition.z });
+                Assert.Equal(new[] { 15f, 16f, 31f }, new[] { item.itemPosition.x, item.itemPosition.y, item.itemPosition.z });
                 Assert.True(kit.scriptEditorPanel.activeSelf);
                 Assert.Equal(Script.EventTypes.Select(e => e.name), Rows(kit).Select(r => r.GetComponentInChildren<UILabel>().text));
 
@@ -195,15 +193,6 @@ namespace Program.Tests
         static List<GameObject> Rows(GameKit kit)
         {
             return kit.scriptEditorGrid.transform.Cast<Transform>().Select(r => r.gameObject).ToList();
-        }
-
-        /// <summary>A turn of the mouse wheel, the mouse in the middle of the screen: the editor's view zooms out.</summary>
-        internal static void ZoomOut()
-        {
-            Input.mousePosition = new Vector3(Screen.width / 2, Screen.height / 2);
-            Input.mouseScrollDelta = new Vector2(0, -1);
-            for (int i = 0; i < 2; i++) Engine.Step(0.02f);
-            Input.mouseScrollDelta = Vector2.zero;
         }
 
         /// <summary>A click (press and release) of the mouse on the top of a block of the voxel volume (z grows downward).</summary>

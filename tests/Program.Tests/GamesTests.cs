@@ -237,24 +237,23 @@ namespace Program.Tests
                 Assert.Equal((32, 32, 32), (volume.XSize, volume.YSize, volume.ZSize));
                 byte[] blocks = Convert.FromBase64String(browser.templateDesigns[0].otherData.Split('|')[1]); // its cells' colours
                 Assert.Equal(blocks.Concat(new byte[32 * 32 * 32 - blocks.Length]), volume.GetCurrentFrame().Voxels.Select(v => v.data));
-                // Its floor lies in the far layer, under the side that the hero stands on: after a wheel zoom, a click on a floor block
-                // lays a block on it, toward the camera; a moment later, a stroke across the floor lays a wall across the hero's way to
-                // the end, which stops his test run.
+                // Its floor lies in the far layer, under the side that the hero stands on, where the editor's camera first looks: a
+                // click on a floor block lays a block on it, toward the camera; a moment later, a stroke across the floor lays a wall
+                // across the hero's way to the end, which stops his test run.
                 ModifyTerrain terrain = World.Instance.modifyTerrain;
                 int count = terrain.CountBlocks();
-                GameKitTests.ZoomOut();
-                GameKitTests.Click(new PicaVoxel.PicaVoxelPoint(7, 7, 31));
+                GameKitTests.Click(new PicaVoxel.PicaVoxelPoint(19, 19, 31));
                 Assert.Equal(count + 1, terrain.CountBlocks());
-                Assert.True(volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(7, 7, 30)).Value.Active);
+                Assert.True(volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(19, 19, 30)).Value.Active);
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
-                DesignsTests.Stroke(new PicaVoxel.PicaVoxelPoint(7, 0, 31), new PicaVoxel.PicaVoxelPoint(0, 7, 31));
+                DesignsTests.Stroke(new PicaVoxel.PicaVoxelPoint(19, 12, 31), new PicaVoxel.PicaVoxelPoint(12, 19, 31));
                 var maze = (MazeMaker)GameMaker.Instance.activeGame;
                 GameMaker.Instance.Play();
                 Input.SetKey(KeyCode.W, true);
                 for (int i = 0; i < 150; i++) Engine.Step(0.02f);
                 Input.SetKey(KeyCode.W, false);
                 PicaVoxel.PicaVoxelPoint hero = volume.GetVoxelArrayPosition(maze.avatar.transform.position - Vector3.forward * 0.5f);
-                Assert.True(maze.needTestShield.activeSelf && hero.Z == 30 && hero.X + hero.Y < 7);
+                Assert.True(maze.needTestShield.activeSelf && hero.Z == 30 && hero.X + hero.Y < 31);
             }
         }
 
