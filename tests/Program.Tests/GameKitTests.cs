@@ -195,10 +195,11 @@ namespace Program.Tests
             return kit.scriptEditorGrid.transform.Cast<Transform>().Select(r => r.gameObject).ToList();
         }
 
-        /// <summary>A click (press and release) of the mouse on the top of a block of the voxel volume (z grows downward).</summary>
+        /// <summary>A click (press and release) of the mouse on the top of a block of the voxel volume (z grows downward), where it is drawn on the screen.</summary>
         internal static void Click(PicaVoxel.PicaVoxelPoint block)
         {
             Input.mousePosition = ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(World.Instance.modifyTerrain.voxelObject.GetVoxelWorldPosition(block.X, block.Y, block.Z) - Vector3.forward * 0.5f);
+            Assert.True(Input.mousePosition.x >= 0 && Input.mousePosition.x <= Screen.width && Input.mousePosition.y >= 0 && Input.mousePosition.y <= Screen.height, "the block is off the screen");
             Engine.Step(0.02f);
             Input.SetMouseButton(0, true);
             Engine.Step(0.02f);
