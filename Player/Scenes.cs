@@ -280,6 +280,8 @@ namespace Player
             "CompleteStepsHandler.completeMasterPanel", "CompleteStepsHandler.standardRewardPanel", "ShapeEditor.meshCreator", "ReferenceManagerStart.challengePanel",
             "ReferenceManagerEditor.doodlerObject", "ShapeCapture.rootPanel", "UserSettings.messagesPanel", "NotificationsManager.inAppNotificationObject",
             "NewsManager.newsModal", "ReferenceManagerStart.avatarGenderPanel", "ReferenceManagerStart.bendShapePanel", "UserSettings.settingsSettings",
+            // The chatbot page shows when its button opens it, with its welcome (UserSettings.OnShowQuestionClicked).
+            "UserSettings.questionSettings",
             "MeshImporter.uploadProgressObject", "LocalAssessmentManager.PasswordPanel", "LocalAssessmentManager.LocalAssessmentPanel", "MaskedMakers.rootObject",
             "ShapePanelManager.panelEditor", "ShapePanelManager.categoryRootPanel", "MazeMaker.ghost", "MazeMaker.avatar", "GameKit.avatar",
             // The import wizard's licence and URL errors show when its Next is refused (MeshImporter.cs:515/531).
@@ -1129,6 +1131,8 @@ namespace Player
                 Button(page.deleteButton, EventManager.enuClickType.DeleteDesign);
                 // Its save button downloads the design's STL (EventManager.ShowExportPopup: the export right, or the key popup).
                 Button(page.saveButton, EventManager.enuClickType.SaveToDisk);
+                // Its back button closes it, back where it was opened from (BackButtonPressed: a message's row, SelectedGalleryItem.cs:585-598).
+                page.backButton.AddComponent<UIButton>().onClick.Add(new EventDelegate(page.BackButtonPressed));
             }
             // The page's comment input and list stand in its comments panel, which comments switched off hide (SelectedGalleryItem.cs:651).
             if (page != null && page.commentInput.transform.parent != page.commentsAvailablePanel.transform)
@@ -1496,6 +1500,26 @@ namespace Player
                 }
                 // The profile's hero button opens the user's hero in the editor (UserSettings.OnShowHeroClicked, "Profile:Button:Hero").
                 if (settings.buttonHero.onClick.Count == 0) EventDelegate.Add(settings.buttonHero.onClick, () => settings.OnShowHeroClicked());
+                // The profile's pages stand in the profile, its profile, messages, settings and chatbot buttons in one group (one selected
+                // at a time): a tap hides the other pages and shows its own (UserSettings.cs:2230-2239, 2775, 2800-2835, NotificationsManager.cs:1620-1622).
+                // Its page shows from the start, so the profile button is selected.
+                var pages = new[] { settings.profileSettings, settings.messagesPanel, settings.settingsSettings, settings.questionSettings };
+                var tabs = new[] { settings.buttonProfile, settings.buttonMessages, settings.buttonSettings, settings.buttonQuestion };
+                var shows = new EventDelegate.Callback[] { settings.OnShowProfileSettingsClicked, settings.OnShowMessagesClicked, settings.OnShowSettingsClicked, settings.OnShowQuestionClicked };
+                var hides = new EventDelegate.Callback[] { settings.OnHideProfileSettingsClicked, settings.OnMessagesClosed, () => settings.OnHideSettingsClicked(), settings.OnHideQuestionClicked };
+                if (settings.buttonMessages.onClick.Count == 0)
+                {
+                    var group = Child(settings.profileMasterPanel, "Tabs").transform;
+                    for (int i = 0; i < tabs.Length; i++)
+                    {
+                        pages[i].transform.SetParent(settings.profileMasterPanel.transform, false);
+                        tabs[i].transform.SetParent(group, false);
+                        tabs[i].selectableButtonRoot = group;
+                        for (int j = 0; j < hides.Length; j++) if (j != i) EventDelegate.Add(tabs[i].onClick, hides[j]);
+                        EventDelegate.Add(tabs[i].onClick, shows[i]);
+                    }
+                    settings.buttonProfile.isSelected = true;
+                }
                 var report = settings.downloadReport.GetComponent<ReportGenerator>();
                 if (report.ContentDropdown.items.Count == 0) report.ContentDropdown.items.Add("All designs");
                 // The password popups: one adds a first password, the other changes it.

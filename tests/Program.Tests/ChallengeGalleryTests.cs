@@ -304,7 +304,8 @@ namespace Program.Tests
                 nm.CloseNotificationButtonPressed();
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("CloseInAppNotification")));
                 // The message centre lists the share: the challenge, A and its title.
-                UserSettings.Instance.OnShowMessagesClicked();
+                HomeMenu.Instance.meTab.OnClick();
+                UserSettings.Instance.buttonMessages.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => nm.messageScroller._selectedGroupNotification != null));
                 GroupNotification share = nm.messageScroller._selectedGroupNotification;
                 Assert.Equal(("challenge_share", id.ToString(), "Abel", "Bridge for Beatrix"), (share.groupType, share.targetId, share.param1, share.param2));

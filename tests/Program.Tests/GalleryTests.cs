@@ -166,9 +166,20 @@ namespace Program.Tests
                 Assert.DoesNotContain(nm.inAppNotifications, n => n.id == shown);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("CloseInAppNotification")));
 
-                // The message centre lists the comments' group; opening it marks it read.
-                UserSettings.Instance.OnShowMessagesClicked();
-                Assert.True(UserSettings.Instance.messagesPanel.activeSelf);
+                // The me tab shows the profile's page alone, its button alone selected; the messages button the message centre alone,
+                // which lists the comments' group; opening it marks it read.
+                var us = UserSettings.Instance;
+                var pages = new[] { us.profileSettings, us.messagesPanel, us.settingsSettings, us.questionSettings };
+                var buttons = new[] { us.buttonProfile, us.buttonMessages, us.buttonSettings, us.buttonQuestion };
+                Action<int> alone = i =>
+                {
+                    Assert.Equal(pages.Select((p, j) => j == i), pages.Select(p => p.activeInHierarchy));
+                    Assert.Equal(buttons.Select((b, j) => j == i), buttons.Select(b => b.isSelected));
+                };
+                HomeMenu.Instance.meTab.OnClick();
+                alone(0);
+                us.buttonMessages.OnClick();
+                alone(1);
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("MarkGroupNotificationAsRead")));
                 var row = (NotificationDisplay)nm.messageScroller.GetWrapObjectByIndex(0);
                 Assert.Equal(ann[0].globalUID, row.groupNotification.targetId);
@@ -193,6 +204,15 @@ namespace Program.Tests
                 Assert.Equal("likeSolid", items.Where(r => r.gameObject.activeSelf).Last().likeSprite.spriteName);
                 SocialManager.Instance.CheckGroupNotifications(nm.gameObject);
                 Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 0));
+                // The settings, chatbot (with its welcome) and profile buttons the same; leaving the profile by the my designs tab leaves none shown.
+                foreach (var i in new[] { 2, 3, 0 })
+                {
+                    buttons[i].OnClick();
+                    alone(i);
+                }
+                Assert.Single(us.askAQuestionGridTransform.Cast<Transform>());
+                HomeMenu.Instance.myDesignsTab.OnClick();
+                Assert.DoesNotContain(pages, p => p.activeInHierarchy);
 
                 // Her designs came back with this login as shared as they were: she sets the commented one private in its
                 // page's details, and B's gallery no longer lists it.
@@ -223,7 +243,8 @@ namespace Program.Tests
                 nm = NotificationsManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 1 && nm.inAppNotificationObject.activeSelf));
                 Assert.Equal("Ann replied to your comment on Red rocket", nm.currentlyDisplayedInAppNotification.text);
-                UserSettings.Instance.OnShowMessagesClicked();
+                HomeMenu.Instance.meTab.OnClick();
+                UserSettings.Instance.buttonMessages.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Count(m => m == "MarkGroupNotificationAsRead") == 2));
                 Assert.Equal("comment_reply", nm.messageScroller._selectedGroupNotification.groupType);
                 items = nm.messageScroller.selectedMessageScroll.wrapContent.GetComponentsInChildren<SelectedNotificationDisplay>(true);
@@ -298,7 +319,7 @@ namespace Program.Tests
                 // Her profile counts one mention; her message centre holds the mention's group, which lists B's comments there.
                 HomeMenu.Instance.meTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => UserSettings.Instance.mentionsLabel.text == "1"));
-                UserSettings.Instance.OnShowMessagesClicked();
+                UserSettings.Instance.buttonMessages.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("MarkGroupNotificationAsRead")));
                 var row = (NotificationDisplay)nm.messageScroller.GetWrapObjectByIndex(0);
                 Assert.Equal(("user_mention", ann[0].globalUID, "Ben", "Red rocket", 1), (row.groupNotification.groupType, row.groupNotification.targetId,
@@ -306,6 +327,19 @@ namespace Program.Tests
                 var items = nm.messageScroller.selectedMessageScroll.wrapContent.GetComponentsInChildren<SelectedNotificationDisplay>(true);
                 Assert.True(AccountsTests.RunUntil(() => items.Count(r => r.gameObject.activeSelf) == 2));
                 Assert.Contains(items, r => r.gameObject.activeSelf && r.textLabel.text.EndsWith("Nice, [c][9E58A2]@Cara[-][/c] great rocket"));
+                // A row opens A's design page; its back gives the messages list again (the next close is the usual one): a page opened
+                // from the gallery and closed leaves the gallery, not the profile.
+                var us = UserSettings.Instance;
+                var dm = DesignManager.Instance;
+                items.First(r => r.gameObject.activeSelf).NotificationClicked();
+                Assert.True(AccountsTests.RunUntil(() => dm.selectedGalleryItemRoot.activeSelf && !us.profileMasterPanel.activeSelf));
+                page.backButton.GetComponent<UIButton>().OnClick();
+                Assert.True(us.messagesPanel.activeInHierarchy && us.buttonMessages.isSelected && !us.profileSettings.activeSelf);
+                Assert.False(nm.messageScroller.selectedNotification);
+                OpenGallery(cara[0], ann[1], ann[0])[2].gameObject.SendMessage("OnClick");
+                Assert.True(dm.selectedGalleryItemRoot.activeSelf);
+                page.backButton.GetComponent<UIButton>().OnClick();
+                Assert.Equal((false, false, true), (us.profileMasterPanel.activeSelf, dm.selectedGalleryItemRoot.activeSelf, dm.galleryRoot.activeSelf));
 
                 // A, the owner, gets her comment banners as before, and the banner of the edit that named her.
                 StartAs(server, "Ann");

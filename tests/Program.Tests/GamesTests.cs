@@ -460,7 +460,7 @@ namespace Program.Tests
                 // The share's row in the profile's messages opens the maze's page; closed, it gives the profile back, and the challenges
                 // tab then shows the world with no game, as after the browser's back.
                 HomeMenu.Instance.meTab.OnClick();
-                UserSettings.Instance.OnShowMessagesClicked();
+                UserSettings.Instance.buttonMessages.OnClick();
                 NotificationsManager nm = NotificationsManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => nm.messageScroller._selectedGroupNotification != null));
                 Assert.Equal("game_share", nm.messageScroller._selectedGroupNotification.groupType);
