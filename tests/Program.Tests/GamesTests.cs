@@ -457,7 +457,7 @@ namespace Program.Tests
                 HomeMenu.Instance.challengeTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
                 Assert.False(maker.gameBrowserPanel.activeSelf || maker.activeGame != null);
-                // The share's row in the profile's messages opens the maze's page; closed, it gives the profile back, and the challenges
+                // The share's row in the profile's messages opens the maze's page; closed, it gives the messages back, and the challenges
                 // tab then shows the world with no game, as after the browser's back.
                 HomeMenu.Instance.meTab.OnClick();
                 UserSettings.Instance.buttonMessages.OnClick();
@@ -470,7 +470,7 @@ namespace Program.Tests
                 GameBrowser gb = GameBrowser.Instance;
                 Assert.True(AccountsTests.RunUntil(() => gb.GetSelectedGame() != null && gb.GetSelectedGame().id == game.id));
                 gb.HideSelectedGame();
-                Assert.True(UserSettings.Instance.profileMasterPanel.activeSelf);
+                Assert.True(UserSettings.Instance.messagesPanel.activeInHierarchy && !nm.messageScroller.selectedNotification);
                 HomeMenu.Instance.challengeTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
                 Assert.False(maker.gameBrowserPanel.activeSelf || maker.activeGame != null);
