@@ -1252,6 +1252,8 @@ namespace Player
                     item.likeSprite.spriteName = "likeOutline";
                     item.dislikeSprite.spriteName = "dislikeOutline";
                 }
+                // The list stands in the profile's messages page (UserSettings.OnShowMessagesClicked fills it as the page shows).
+                notifications.messageScroller.transform.SetParent(UnityEngine.Object.FindObjectOfType<UserSettings>(true).messagesPanel.transform, false);
                 notifications.notificationGroupMetaInfos = new[] { "Comments", "CyneRa", "Replies" }.Select(g => new NotificationGroupMetaInfo { name = g, labelKey = "" }).ToArray();
                 // The in-app banner's click opens what it tells of (OnInAppNotificationClicked: nothing else calls it).
                 notifications.inAppNotificationObject.AddComponent<UIButton>().onClick.Add(new EventDelegate(notifications, "OnInAppNotificationClicked"));

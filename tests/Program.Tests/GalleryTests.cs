@@ -213,6 +213,7 @@ namespace Program.Tests
                 Assert.Single(us.askAQuestionGridTransform.Cast<Transform>());
                 HomeMenu.Instance.myDesignsTab.OnClick();
                 Assert.DoesNotContain(pages, p => p.activeInHierarchy);
+                Assert.False(nm.messageScroller.gameObject.activeInHierarchy);
 
                 // Her designs came back with this login as shared as they were: she sets the commented one private in its
                 // page's details, and B's gallery no longer lists it.
