@@ -928,17 +928,20 @@ namespace Player
                 // each named as the editor's click handler knows it (DesktopInputManager.cs:1640-1800; boolean, duplicate,
                 // bend and capture have no ShapeUIType; the boolean icon's side panel picks subtract or intersect). Each
                 // control is a collider on the layer that the editor's press ray meets, with the controls' tag (the made ones
-                // take both as they are made); the menu's icons stand around the selection (SelectionIconPlace).
+                // take both as they are made); the menu's icons stand beside the menu control (SelectionIconPlace). They are the
+                // menu's items, which the editor hides (_menuItemParent, ShapeManager.11.cs:25-27, made only when the scene has
+                // none, 530) and the menu control's tap shows (its menuRoot, DesktopInputManager.cs:1654): hidden until then.
                 int controls = LayerMask.NameToLayer("ManipulationControls"), placed = 0;
                 editor.panelManipulationControl.layer = controls;
-                var menu = new GameObject("menu icons");
+                var menu = editor._menuItemParent = new GameObject("menu icons");
                 menu.transform.SetParent(editor.transform, false);
+                menu.SetActive(false);
                 foreach (ShapeUIType type in Enum.GetValues(typeof(ShapeUIType))) editor.cachedShapeUIs[type] = null;
                 foreach (var name in new[] { "DeleteIcon", "FlipIcon", "GroupIcon", "MenuBooleanIcon", "DuplicateIcon", "RaiseIcon",
                     "SnappingIcon", "BendIcon", "CaptureIcon", "ShearIcon", "ExtrudeIcon" })
                 {
                     var icon = new GameObject(name);
-                    icon.transform.SetParent(menu.transform, false);
+                    icon.transform.SetParent(name == "ShearIcon" || name == "ExtrudeIcon" ? editor.transform : menu.transform, false);
                     foreach (var part in new[] { "Background", "Icon" })
                     {
                         var sprite = new GameObject(part);
@@ -949,11 +952,11 @@ namespace Player
                     icon.layer = controls;
                     icon.tag = "ManipulationControls";
                     icon.AddComponent<BoxCollider>().size = ControlSize;
-                    // Shear on the lower edge, extrude on the left one, the other icons in a row above the menu icon.
+                    // Shear on the lower edge, extrude on the left one (not the menu's), the menu's items beside the menu control.
                     var place = icon.AddComponent<SelectionIconPlace>();
                     (place.from, place.to, place.along) = name == "ShearIcon" ? (ShapeUIType.MoveIcon, ShapeUIType.RotateIcon, 0.5f)
-                        : name == "ExtrudeIcon" ? (ShapeUIType.MenuIcon, ShapeUIType.MoveIcon, 0.5f) : (ShapeUIType.MenuIcon, ShapeUIType.MoveIcon, -0.4f * ++placed);
-                    if (place.along < 0) place.least = 3; // the row's step: 0.4 of that line, 1.2 icons at the least
+                        : (ShapeUIType.MenuIcon, ShapeUIType.MoveIcon, 0.5f);
+                    if (icon.transform.parent == menu.transform) place.slot = ++placed;
                     if (Enum.TryParse(name, out ShapeUIType type)) editor.cachedShapeUIs[type] = icon;
                 }
                 // The shape controls' prefabs (a blank icon each, kept out of the scene): the parts that the editor finds on them.
@@ -968,6 +971,7 @@ namespace Player
                     prefab.transform.GetChild(0).gameObject.AddComponent<UISprite>();
                     var typeComponent = type == ShapeUIType.ScaleIcon ? "ResizeSwap" : type == ShapeUIType.MenuIcon ? "MenuControl" : null;
                     if (typeComponent != null) Engine.FillSerializedFields(prefab.AddComponent(TypeOf(typeComponent)), 1);
+                    if (type == ShapeUIType.MenuIcon) prefab.GetComponent<MenuControl>().menuRoot = menu; // the menu's items above
                     Engine.FillSerializedFields(prefab.AddComponent<UIButtonSelectable>(), 1);
                     prefab.AddComponent<BoxCollider>().size = ControlSize;
                     if (type == ShapeUIType.MenuIcon || type == ShapeUIType.MoveIcon || type == ShapeUIType.RotateIcon || type == ShapeUIType.ScaleIcon)
@@ -1683,19 +1687,22 @@ namespace Player
         }
     }
 
-    /// <summary>The scene's layout of one of the editor's menu icons (its anchors, which no engine lays out here): it
-    /// stands on the line through two of the corner controls that the editor places around the selection, at along of
-    /// the way from the first (before it when negative), turned and sized as they are; it can be pressed while they show.
-    /// That line counts at least `least` of the icon's own heights (straight up from the first control where the two
-    /// meet), so that the icons on it keep spots of their own when the two controls nearly meet (a flat selection).
-    /// Each icon, a corner control's too (which the editor places), is drawn beside its place, its sprites and collider
+    /// <summary>The scene's layout of one of the editor's selection icons (its anchors, which no engine lays out here).
+    /// Shear and extrude stand on the line through two of the corner controls that the editor places around the
+    /// selection, at along of the way from the first, turned and sized as they are; they can be pressed while the first shows.
+    /// Each of them, a corner control too (which the editor places), is drawn beside its place, its sprites and collider
     /// with it, half an icon off it on the side away from the selection's middle (half-way between the menu and rotate
     /// controls, at opposite corners): however small the selection (a single block), and seen at a slant, a press on it
-    /// meets no icon. The places are the controls' own, less that shift.</summary>
+    /// meets no icon. The places are the controls' own, less that shift.
+    /// The menu's items (slot 1 on) are laid on the screen, facing the camera at the menu control's depth, in rows of three
+    /// beside the drawn menu control, 1.2 icons apart as the editor steps its menu items (ShapeManager.11.cs:637-638): on the
+    /// first of the four sides round it, away from the selection's middle first, where all are on the screen and none meets
+    /// another control shown; however the corner controls' face stands and the view is turned.</summary>
     public class SelectionIconPlace : MonoBehaviour
     {
         public ShapeUIType from, to;
-        public float along, least;
+        public float along;
+        public int slot;
         public bool corner;
         Vector3 placed, shift; // where it was last put, and how far beside its place
 
@@ -1711,6 +1718,12 @@ namespace Player
             var editor = ShapeManager.Instance;
             var box = GetComponent<BoxCollider>();
             Vector3 place = Place(gameObject);
+            GameObject menu = editor == null ? null : editor.cachedShapeUIs[ShapeUIType.MenuIcon], rotate = editor == null ? null : editor.cachedShapeUIs[ShapeUIType.RotateIcon];
+            if (slot > 0)
+            {
+                if (menu != null && rotate != null) BesideMenu(editor, menu, rotate);
+                return;
+            }
             if (!corner)
             {
                 GameObject a = editor == null ? null : editor.cachedShapeUIs[from], b = editor == null ? null : editor.cachedShapeUIs[to];
@@ -1718,16 +1731,34 @@ namespace Player
                 if (a == null || b == null) return;
                 transform.rotation = a.transform.rotation;
                 transform.localScale = a.transform.localScale;
-                Vector3 line = Place(b) - Place(a);
-                float shortest = least * box.size.y * transform.lossyScale.y;
-                if (line.magnitude < shortest) line = (line.magnitude > shortest / 100 ? line.normalized : -a.transform.up) * shortest;
-                place = Place(a) + along * line;
+                place = Place(a) + along * (Place(b) - Place(a));
             }
-            GameObject menu = editor == null ? null : editor.cachedShapeUIs[ShapeUIType.MenuIcon], rotate = editor == null ? null : editor.cachedShapeUIs[ShapeUIType.RotateIcon];
             if (menu == null || rotate == null) return;
             Vector3 outward = transform.InverseTransformDirection(place - (Place(menu) + Place(rotate)) / 2).normalized;
-            shift = transform.TransformVector(Vector3.Scale(new Vector3(Mathf.Round(outward.x), Mathf.Round(outward.y), 0), box.size));
+            // A corner control goes off both of its edges, so that two at the ends of a short edge (a row of blocks) stand apart.
+            outward = corner ? new Vector3(Mathf.Sign(outward.x), Mathf.Sign(outward.y), 0) : new Vector3(Mathf.Round(outward.x), Mathf.Round(outward.y), 0);
+            shift = transform.TransformVector(Vector3.Scale(outward, box.size));
             transform.position = placed = place + shift;
+        }
+
+        void BesideMenu(ShapeManager editor, GameObject menu, GameObject rotate)
+        {
+            Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
+            transform.rotation = view.transform.rotation;
+            transform.localScale = menu.transform.localScale;
+            Vector3 at = view.WorldToScreenPoint(menu.transform.position), middle = view.WorldToScreenPoint((Place(menu) + Place(rotate)) / 2);
+            float step = 1.2f * (view.WorldToScreenPoint(menu.transform.position + view.transform.up * menu.GetComponent<BoxCollider>().size.y * menu.transform.lossyScale.y) - at).magnitude;
+            Rect screen = view.pixelRect;
+            var others = editor.cachedShapeUIs.Values.Where(c => c != null && c != menu && c.activeInHierarchy && c.transform.parent != transform.parent)
+                .Select(c => (Vector2)view.WorldToScreenPoint(c.transform.position)).ToList();
+            Vector2 outward = new Vector2(at.x < middle.x ? -1 : 1, at.y < middle.y ? -1 : 1);
+            Func<Vector2, int, Vector2> spot = (side, i) => new Vector2(at.x + side.x * (i % 3 + 1) * step, at.y + side.y * (i / 3) * step);
+            Func<Vector2, bool> fits = side => Enumerable.Range(0, transform.parent.GetComponentsInChildren<SelectionIconPlace>().Length).Select(i => spot(side, i)).All(p =>
+                p.x - step / 2 > screen.xMin && p.x + step / 2 < screen.xMax && p.y - step / 2 > screen.yMin && p.y + step / 2 < screen.yMax
+                && others.All(o => Mathf.Max(Mathf.Abs(o.x - p.x), Mathf.Abs(o.y - p.y)) >= step));
+            Vector2 side = new[] { outward, new Vector2(outward.x, -outward.y), new Vector2(-outward.x, outward.y), -outward }.FirstOrDefault(fits);
+            Vector2 here = spot(side == Vector2.zero ? outward : side, slot - 1); // no side clear: away from the selection
+            transform.position = view.ScreenToWorldPoint(new Vector3(here.x, here.y, at.z));
         }
     }
 }

@@ -2,7 +2,7 @@ using UnityEngine;
 
 /// <summary>
 /// The menu icon beside a selected shape: a tap opens or closes its ring of actions (delete,
-/// flip, group...); a new selection closes it at once.
+/// flip, group...); a new selection closes it at once, and so does hiding the menu icon.
 /// </summary>
 public class MenuControl : MonoBehaviour
 {
@@ -26,5 +26,10 @@ public class MenuControl : MonoBehaviour
         {
             menuRoot.SetActive(false);
         }
+    }
+
+    void OnDisable()
+    {
+        CloseInstant();
     }
 }

@@ -296,8 +296,11 @@ public class ModifyTerrain : MonoBehaviour
         {
             System.Array.Copy(state, blocks, state.Length);
             voxelObject.UpdateAllChunks();
-            // The selection keeps only the blocks that are still there.
-            _selectedPoints.RemoveAll(p => !voxelObject.GetVoxelAtArrayPosition(p).Value.Active);
+            // The selection keeps only the blocks that are still there; with none left, its controls go.
+            if (_selectedPoints.RemoveAll(p => !voxelObject.GetVoxelAtArrayPosition(p).Value.Active) > 0 && _selectedPoints.Count == 0)
+            {
+                ShapeManager.Instance.HideManipulationControls();
+            }
         }
         ShapeManager.Instance.GetDesign().lastChange = System.DateTime.Now.Ticks;
     }
@@ -756,7 +759,7 @@ public class ModifyTerrain : MonoBehaviour
         }
     }
 
-    /// <summary>The selected blocks are removed.</summary>
+    /// <summary>The selected blocks are removed, and the selection's controls with them.</summary>
     public void DeleteShape()
     {
         if (voxelObject == null || _selectedPoints.Count == 0)
@@ -773,6 +776,7 @@ public class ModifyTerrain : MonoBehaviour
         }
         voxelObject.UpdateAllChunks();
         ClearSelection();
+        ShapeManager.Instance.HideManipulationControls();
     }
 
     /// <summary>Every block of that colour index goes.</summary>

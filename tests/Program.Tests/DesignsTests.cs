@@ -495,6 +495,29 @@ namespace Program.Tests
                 Assert.Equal(blocks + drawn.Count, terrain.CountBlocks());
                 EditorTests.ClickIcon("DeleteIcon");
                 Assert.Equal(blocks, terrain.CountBlocks());
+                // Deleted by the menu, or undone, a selection leaves none of its controls, and the next press on a block meets it: a row
+                // laid again, a click on its middle block selects that block, deleted by the menu; a click where its extrude control stood
+                // meets the row's next block and lays a block on it, which Ctrl+Z takes away.
+                System.Action noControls = () => Assert.DoesNotContain(ShapeManager.Instance.cachedShapeUIs.Values, icon => icon != null && icon.activeInHierarchy && icon.GetComponent<Collider>().enabled);
+                noControls();
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 10, 40), new PicaVoxel.PicaVoxelPoint(60, 10, 40));
+                var row = terrain._selectedPoints[terrain._selectedPoints.Count / 2];
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                EditorTests.Click(volume.GetVoxelWorldPosition(row.X, row.Y, row.Z));
+                Assert.Equal(new[] { row }, terrain._selectedPoints);
+                Vector3 extrude = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ExtrudeIcon]);
+                EditorTests.ClickIcon("DeleteIcon");
+                noControls();
+                int left = terrain.CountBlocks();
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                EditorTests.Click(extrude);
+                Assert.Equal(left + 1, terrain.CountBlocks());
+                EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
+                noControls();
+                EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
+                EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(blocks, terrain.CountBlocks());
                 // After the next login (which uploads the capture), its tile is still in the voxel drawer, a voxel mesh that
                 // puts the blocks back.
                 EditorTests.LogInAgain();

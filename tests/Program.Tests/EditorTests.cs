@@ -1002,10 +1002,16 @@ namespace Program.Tests
         // Where a control's icon is drawn (beside its place round the selection, SelectionIconPlace): its sprite's middle.
         internal static Vector3 Icon(GameObject control) => control.transform.Find("Icon").position;
 
-        // A click on one of the menu's icons beside the selection, where the scene places it, a while after the last click.
+        // A click on one of the menu's icons beside the menu control, where the scene places it, a while after the last click;
+        // the menu control's tap opens the menu first when it is closed.
         internal static void ClickIcon(string name)
         {
             for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+            if (!ShapeManager.Instance.MenuOpen)
+            {
+                Click(Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.MenuIcon]));
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+            }
             Click(Icon(ShapeManager.Instance.transform.Find("menu icons/" + name).gameObject));
         }
 
@@ -1016,6 +1022,22 @@ namespace Program.Tests
             {
                 GamesTests.NewUserWithHero(server);
                 ShapeManager editor = EditorWithTwoShapes(null, out GameObject cube, out GameObject cylinder);
+                // The menu's items show only while its control is tapped open: tapped open and closed again, a press where delete
+                // was drawn deletes nothing.
+                GameObject menu = editor.cachedShapeUIs[ShapeUIType.MenuIcon], delete = editor.transform.Find("menu icons/DeleteIcon").gameObject;
+                Assert.False(delete.activeInHierarchy);
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Click(Icon(menu));
+                Assert.True(delete.activeInHierarchy);
+                Vector3 drawn = Icon(delete);
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Click(Icon(menu));
+                Assert.False(delete.activeInHierarchy);
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Click(drawn);
+                Assert.Equal(2, editor.shapeCanvas.shapesDict.Count);
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Click(cube.transform.position); // the press met the background: the cube is selected again
                 ClickIcon("MenuBooleanIcon");
                 Assert.True(editor.IsSpecialModeOpen(SpecialModeUIType.Boolean));
                 Assert.Equal(ModifierType.BooleanSubtract, editor.booleanMode);
@@ -1034,6 +1056,24 @@ namespace Program.Tests
                 Assert.Equal(new[] { "cube", "cylinder" }, editor.shapeCanvas.shapesDict.Values.Select(g => g.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID).OrderBy(m => m));
                 Press(KeyCode.Y, KeyCode.LeftControl);
                 Assert.Equal(2, editor.shapeCanvas.shapesDict.Values.Count(g => g.GetComponent<ViewShape>().dataModelShape.modelBase.meshUID == "cube"));
+
+                // The bend panel closed by its icon, the cube moved up by its move control and raise pressed (the corner controls then
+                // stand on a face seen at a slant, the menu closed as they are laid again), the menu tapped open: its items are drawn
+                // on the screen, apart from each other, and snapping pressed where it is drawn works.
+                ClickIcon("BendIcon");
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Click(cube.transform.position);
+                Drag(Icon(editor.cachedShapeUIs[ShapeUIType.MoveIcon]), Icon(editor.cachedShapeUIs[ShapeUIType.MoveIcon]) + new Vector3(0, 12, 0));
+                Assert.Equal(12f, cube.transform.position.y, 0);
+                ClickIcon("RaiseIcon");
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Click(Icon(menu));
+                Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
+                var items = editor.transform.Find("menu icons").Cast<Transform>().Select(t => (Vector2)view.WorldToScreenPoint(Icon(t.gameObject))).ToList();
+                Assert.All(items, p => Assert.True(view.pixelRect.Contains(p)));
+                Assert.All(items, p => Assert.Single(items, q => (q - p).magnitude < 20));
+                ClickIcon("SnappingIcon");
+                Assert.True(editor.SnappingActive);
             }
         }
 
