@@ -70,7 +70,7 @@ public class HomeMenu : MonoBehaviour
             ActivityRecorder.SetScreen("Challenges", "");
             AnalyticsManager.Instance.LogScreen("Challenges");
         }
-        if (openScreen)
+        if (openScreen && !LeftEditorFor(challengeTab))
         {
             // The profile opened over the challenge screen hid the screen, its root's first child (UserSettings.cs:2203):
             // shown again as back shows it (LoginManager.OnBackButtonClicked).
@@ -79,8 +79,27 @@ public class HomeMenu : MonoBehaviour
             // sets the browser's for its list only) the screen leaves the browser, and so its game, as its back does (GameBrowser.BackButtonPressed).
             if (!AtGameBrowser())
                 GameMaker.Instance.activeGame = null;
-            ChallengeManager.Instance.ShowChallengeScreen();
+            // Over the competition zone (also back there, LoginManager.5.cs:711-713) the zone is left as its own back button leaves it.
+            if (Competition.Instance.zonePanel.activeSelf)
+                Competition.Instance.ZoneBackButtonPress();
+            else
+                ChallengeManager.Instance.ShowChallengeScreen();
         }
+    }
+
+    /// <summary>A tab pressed while an editor is enabled, also under the profile opened over it by the me tab, leaves the editor as
+    /// the first commit leaves it for a tab: LeaveEditor with the tab saves a changed design, closes the editor, then opens the
+    /// selected tab's screen, the game's way out (LeftEditor) or the competition zone (DesignManager.7.cs:14, 610-686); the author
+    /// search from the editor waits for it (DesignManager._SearchUserInGalleryWhenReady). An enabled editor hides the top bar: the
+    /// login shows it and presses the challenges tab over the editor that it restored (LoginManager.3.cs:229-263, 345-346), kept.</summary>
+    bool LeftEditorFor(UIButtonSelectable tab)
+    {
+        if (!ShapeManager.Instance.isEditorEnabled || topBar.activeSelf)
+            return false;
+        if (UserSettings.Instance.profileMasterPanel.activeSelf)
+            UserSettings.Instance.HideMasterPanel();
+        DesignManager.Instance.LeaveEditor(false, false, false, false, tab);
+        return true;
     }
 
     public void ChallengeTabSelectedAtLocation(ChallengeManager.ChallengeLocation location)
@@ -94,13 +113,16 @@ public class HomeMenu : MonoBehaviour
         SilentlySelectTab(galleryTab);
         ActivityRecorder.SetScreen("Gallery", "");
         AnalyticsManager.Instance.LogScreen("Gallery");
-        LeaveChallengeScreenAndProfile();
+        bool leftEditor = LeftEditorFor(galleryTab);
+        if (!leftEditor)
+            LeaveChallengeScreenAndProfile();
         // The design gallery of all types, as an author search goes back to it (DesignManager.cs:419): a hero slot's shop left the
-        // hero gallery on that slot's part type (HeroEditor.6.cs:70-76).
+        // hero gallery on that slot's part type (HeroEditor.6.cs:70-76), also over the hero editor that the tab leaves.
         if (DesignManager.Instance.galleryType == DesignManager.GalleryType.Hero) Search.Instance.CurrentSelectedType = "All";
         DesignManager.Instance.SetGalleryType(DesignManager.GalleryType.Regular);
         DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonGallery);
-        EventManager.EnableHomeScreenCameras(true, false);
+        if (!leftEditor)
+            EventManager.EnableHomeScreenCameras(true, false);
     }
 
     public void MyDesignsTabSelected(bool ignoreSpeech)
@@ -110,6 +132,8 @@ public class HomeMenu : MonoBehaviour
         AnalyticsManager.Instance.LogScreen("MyDesigns");
         if (newDesignsBadge != null)
             newDesignsBadge.SetActive(false);
+        if (LeftEditorFor(myDesignsTab))
+            return;
         LeaveChallengeScreenAndProfile();
         DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonMyDesigns);
         UserSettings.Instance.OnShowMyDesignsClicked(ignoreSpeech);

@@ -133,8 +133,8 @@ namespace Program.Tests
                 Assert.True(GameBrowser.Instance.titleScreenPanel.activeSelf);
                 // A competition's banner over the title screen, then (the zone left by its back, the game door again) over the profile
                 // opened over it, opens the zone as from the world, the browser left with its game: the zone's entry button makes an
-                // ordinary avatar (no game data, the platform shown, no edited_game completion), then opens that entry; back leaves the
-                // designer for the zone.
+                // ordinary avatar (no game data, the platform shown, no edited_game completion), then opens that entry; back, then the
+                // challenges tab, leaves the designer for the zone.
                 string entry = null;
                 foreach (bool overProfile in new[] { false, true })
                 {
@@ -163,11 +163,14 @@ namespace Program.Tests
                     Assert.True(AccountsTests.RunUntil(() => Controller.Instance.GetAvatar() != null && Competition.Instance.currentCompetitionDetails.userSubmission.id > 0));
                     ReferenceManagerStart.Instance.sliderParentObjects[0].transform.Find("height").GetComponent<UISlider>().value = 0.8f;
                     entry = avatar.globalUID;
-                    EditorTests.Press(KeyCode.Escape);
+                    if (overProfile) HomeMenu.Instance.challengeTab.OnClick();
+                    else EditorTests.Press(KeyCode.Escape);
                     Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && Competition.Instance.zonePanel.activeSelf));
                     Assert.Equal(completions, Count(server, "AddUserCompletionByName"));
                 }
-                Competition.Instance.zonePanel.transform.Find("Button (Back)").GetComponent<UIButton>().OnClick();
+                // The challenges tab leaves the zone as its back does: the world, with nothing of the zone, no longer its module.
+                HomeMenu.Instance.challengeTab.OnClick();
+                Assert.False(Competition.Instance.zonePanel.activeSelf || DesignManager.Instance.currentModule == EnuDesignType.Competition);
                 ClickDoor(DoorType.game);
                 Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.titleScreenPanel.activeInHierarchy));
                 // The challenges tab over the title screen (the world's place) shows the world, with no game (the mission maker's own
@@ -190,11 +193,22 @@ namespace Program.Tests
                     ClickDoor(DoorType.game);
                     Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.titleScreenPanel.activeInHierarchy));
                 }
-                // After a 3D shape design (My designs' create: a volume of 80 a side), back at the game door.
+                // A 3D shape design (My designs' create: a volume of 80 a side) with a cube, the me tab (the design saved, the profile
+                // over the editor), then the challenges tab: the editor left for the world, where the hero walks to a ground click and
+                // goes in at the game door.
                 HomeMenu.Instance.myDesignsTab.OnClick();
                 PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject;
-                DesignsTests.ShapeDesignOpenedAndLeft();
+                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && volume.XSize == 80));
+                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
+                DesignInfo shaped = ShapeManager.Instance.GetDesign();
+                HomeMenu.Instance.meTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => UserSettings.Instance.profileMasterPanel.activeSelf && shaped.isSynced));
                 HomeMenu.Instance.challengeTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
+                Assert.False(ShapeManager.Instance.isEditorEnabled || LoginManager.Instance.backButton.activeSelf || !HomeMenu.Instance.topBar.activeSelf);
+                ClickWorld(new Vector3(3, 0, 2));
+                Assert.True(AccountsTests.RunUntil(() => Vector3.Distance(IsoWorld.Instance.hero.transform.position, new Vector3(3, 0, 2)) < 0.1f));
                 ClickDoor(DoorType.game);
                 Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.titleScreenPanel.activeInHierarchy));
                 // The own tile and its label stand in the template page only, which the maps browser's create button opens.
@@ -223,10 +237,10 @@ namespace Program.Tests
                 Assert.False(GameMaker.Instance.gameBrowserPanel.activeSelf || GameBrowser.Instance.titleScreenPanel.activeInHierarchy || own.activeInHierarchy);
                 DesignsTests.CreateVoxelDesign();
                 Assert.Null(ShapeManager.Instance.GetDesign().gameData);
-                // After a 3D shape design (My designs' create: a volume of 80 a side), a starter from the game door opens at its own
-                // size, 32 a side, each block in its cell.
-                EditorTests.Press(KeyCode.Escape);
-                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                // The gallery tab leaves its editor. After a 3D shape design (My designs' create: a volume of 80 a side), a starter from
+                // the game door opens at its own size, 32 a side, each block in its cell.
+                HomeMenu.Instance.galleryTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && HomeMenu.Instance.topBar.activeSelf));
                 DesignsTests.ShapeDesignOpenedAndLeft();
                 HomeMenu.Instance.challengeTab.OnClick();
                 ClickDoor(DoorType.game);
