@@ -1509,12 +1509,12 @@ namespace Player
                 // The profile's pages stand in the profile, its profile, messages, settings and chatbot buttons in one group (one selected
                 // at a time): a tap hides the other pages and shows its own (UserSettings.cs:2230-2239, 2775, 2800-2835, NotificationsManager.cs:1620-1622).
                 // Its page shows from the start, so the profile button is selected.
-                var pages = new[] { settings.profileSettings, settings.messagesPanel, settings.settingsSettings, settings.questionSettings };
-                var tabs = new[] { settings.buttonProfile, settings.buttonMessages, settings.buttonSettings, settings.buttonQuestion };
-                var shows = new EventDelegate.Callback[] { settings.OnShowProfileSettingsClicked, settings.OnShowMessagesClicked, settings.OnShowSettingsClicked, settings.OnShowQuestionClicked };
-                var hides = new EventDelegate.Callback[] { settings.OnHideProfileSettingsClicked, settings.OnMessagesClosed, () => settings.OnHideSettingsClicked(), settings.OnHideQuestionClicked };
                 if (settings.buttonMessages.onClick.Count == 0)
                 {
+                    var pages = new[] { settings.profileSettings, settings.messagesPanel, settings.settingsSettings, settings.questionSettings };
+                    var tabs = new[] { settings.buttonProfile, settings.buttonMessages, settings.buttonSettings, settings.buttonQuestion };
+                    var shows = new EventDelegate.Callback[] { settings.OnShowProfileSettingsClicked, settings.OnShowMessagesClicked, settings.OnShowSettingsClicked, settings.OnShowQuestionClicked };
+                    var hides = new EventDelegate.Callback[] { settings.OnHideProfileSettingsClicked, settings.OnMessagesClosed, () => settings.OnHideSettingsClicked(), settings.OnHideQuestionClicked };
                     var group = Child(settings.profileMasterPanel, "Tabs").transform;
                     for (int i = 0; i < tabs.Length; i++)
                     {
@@ -1779,7 +1779,8 @@ namespace Player
                 .Select(c => (Vector2)view.WorldToScreenPoint(c.transform.position)).ToList();
             Vector2 outward = new Vector2(at.x < middle.x ? -1 : 1, at.y < middle.y ? -1 : 1);
             Func<Vector2, int, Vector2> spot = (side, i) => new Vector2(at.x + side.x * (i % 3 + 1) * step, at.y + side.y * (i / 3) * step);
-            Func<Vector2, bool> fits = side => Enumerable.Range(0, transform.parent.GetComponentsInChildren<SelectionIconPlace>().Length).Select(i => spot(side, i)).All(p =>
+            int items = transform.parent.childCount; // the menu's items, each laid by its own SelectionIconPlace
+            Func<Vector2, bool> fits = side => Enumerable.Range(0, items).Select(i => spot(side, i)).All(p =>
                 p.x - step / 2 > screen.xMin && p.x + step / 2 < screen.xMax && p.y - step / 2 > screen.yMin && p.y + step / 2 < screen.yMax
                 && others.All(o => Mathf.Max(Mathf.Abs(o.x - p.x), Mathf.Abs(o.y - p.y)) >= step));
             Vector2 side = new[] { outward, new Vector2(outward.x, -outward.y), new Vector2(-outward.x, outward.y), -outward }.FirstOrDefault(fits);

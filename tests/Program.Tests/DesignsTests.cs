@@ -197,11 +197,17 @@ namespace Program.Tests
             }
         }
 
-        // A 3D shape design (My designs' create), whose editor sets the volume to its platform's 80 blocks a side, left by Escape.
-        internal static void ShapeDesignOpenedAndLeft()
+        // A 3D shape design (My designs' create), whose editor sets the volume to its platform's 80 blocks a side.
+        internal static void ShapeDesignOpened()
         {
             DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
             Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && World.Instance.modifyTerrain.voxelObject.XSize == 80));
+        }
+
+        // The same, left by Escape.
+        internal static void ShapeDesignOpenedAndLeft()
+        {
+            ShapeDesignOpened();
             EditorTests.Press(KeyCode.Escape);
             Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
         }

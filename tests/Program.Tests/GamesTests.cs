@@ -198,8 +198,7 @@ namespace Program.Tests
                 // goes in at the game door.
                 HomeMenu.Instance.myDesignsTab.OnClick();
                 PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject;
-                DesignManager.Instance.StartGoToEditor("Create", null, false, EnuDesignType.Shaper);
-                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && volume.XSize == 80));
+                DesignsTests.ShapeDesignOpened();
                 Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
                 DesignInfo shaped = ShapeManager.Instance.GetDesign();
                 HomeMenu.Instance.meTab.OnClick();
