@@ -1525,6 +1525,11 @@ namespace Player
                         EventDelegate.Add(tabs[i].onClick, shows[i]);
                     }
                     settings.buttonProfile.isSelected = true;
+                    // The chatbot's conversation stands in its page's scroll view: a bubble is added only while the page shows
+                    // (UserSettings.cs:1910-1912), the hide hides the page alone (UserSettings.cs:2886-2888), and the bubbles
+                    // are measured against that view (UserSettings.cs:1863).
+                    settings.questionUIPanel.transform.SetParent(settings.questionSettings.transform, false);
+                    settings.askAQuestionGridTransform.SetParent(settings.questionUIPanel.transform, false);
                 }
                 var report = settings.downloadReport.GetComponent<ReportGenerator>();
                 if (report.ContentDropdown.items.Count == 0) report.ContentDropdown.items.Add("All designs");

@@ -204,15 +204,19 @@ namespace Program.Tests
                 Assert.Equal("likeSolid", items.Where(r => r.gameObject.activeSelf).Last().likeSprite.spriteName);
                 SocialManager.Instance.CheckGroupNotifications(nm.gameObject);
                 Assert.True(AccountsTests.RunUntil(() => nm.unreadNotificationCount == 0));
-                // The settings, chatbot (with its welcome) and profile buttons the same; leaving the profile by the my designs tab leaves none shown.
-                foreach (var i in new[] { 2, 3, 0 })
+                // The settings, chatbot (with its welcome, shown with its page alone), profile and chatbot buttons the same; leaving
+                // the profile by the my designs tab leaves none shown.
+                Func<bool> bubbles = () => us.askAQuestionGridTransform.Cast<Transform>().Any(t => t.gameObject.activeInHierarchy);
+                foreach (var i in new[] { 2, 3, 0, 3 })
                 {
                     buttons[i].OnClick();
                     alone(i);
+                    Assert.Equal(i == 3, bubbles());
                 }
                 Assert.Single(us.askAQuestionGridTransform.Cast<Transform>());
                 HomeMenu.Instance.myDesignsTab.OnClick();
                 Assert.DoesNotContain(pages, p => p.activeInHierarchy);
+                Assert.False(bubbles());
                 Assert.False(nm.messageScroller.gameObject.activeInHierarchy);
 
                 // Her designs came back with this login as shared as they were: she sets the commented one private in its
