@@ -980,6 +980,10 @@ namespace Player
                         prefab.AddComponent<SelectionIconPlace>().corner = true; // the four corner controls (ShapeManager.11.cs:548-553)
                     editor.shapeUIPrefabs[type] = prefab;
                 }
+                // Extrude goes with the selection's controls, which the editor shows and hides (ShapeManager.11.cs:20-47, the menu control at
+                // 288-292) without it: it stands on the menu control (its edge's first end), a child of that prefab that each made menu control holds.
+                editor.cachedShapeUIs[ShapeUIType.ExtrudeIcon].transform.SetParent(editor.shapeUIPrefabs[ShapeUIType.MenuIcon].transform, false);
+                editor.cachedShapeUIs[ShapeUIType.ExtrudeIcon] = null;
                 // The rotation tool's handles (a prefab, copied when first shown): one an axis and a free one, each a control
                 // named as the editor's press handler knows it (DesktopInputManager.cs:1166-1200), each a ring round its axis, the free one round the diagonal.
                 // The handler, at the selection's centre, is scaled so that 20 units are at least half the selection's diagonal
@@ -1755,8 +1759,7 @@ namespace Player
                 GameObject a = editor == null ? null : editor.cachedShapeUIs[from], b = editor == null ? null : editor.cachedShapeUIs[to];
                 box.enabled = a != null && b != null && a.activeInHierarchy;
                 if (a == null || b == null) return;
-                transform.rotation = a.transform.rotation;
-                transform.localScale = a.transform.localScale;
+                if (transform.parent != a.transform) (transform.rotation, transform.localScale) = (a.transform.rotation, a.transform.localScale);
                 place = Place(a) + along * (Place(b) - Place(a));
             }
             if (menu == null || rotate == null) return;
@@ -1775,7 +1778,7 @@ namespace Player
             Vector3 at = view.WorldToScreenPoint(menu.transform.position), middle = view.WorldToScreenPoint((Place(menu) + Place(rotate)) / 2);
             float step = 1.2f * (view.WorldToScreenPoint(menu.transform.position + view.transform.up * menu.GetComponent<BoxCollider>().size.y * menu.transform.lossyScale.y) - at).magnitude;
             Rect screen = view.pixelRect;
-            var others = editor.cachedShapeUIs.Values.Where(c => c != null && c != menu && c.activeInHierarchy && c.transform.parent != transform.parent)
+            var others = editor.cachedShapeUIs.Values.Append(menu.transform.Find("ExtrudeIcon")?.gameObject).Where(c => c != null && c != menu && c.activeInHierarchy && c.transform.parent != transform.parent)
                 .Select(c => (Vector2)view.WorldToScreenPoint(c.transform.position)).ToList();
             Vector2 outward = new Vector2(at.x < middle.x ? -1 : 1, at.y < middle.y ? -1 : 1);
             Func<Vector2, int, Vector2> spot = (side, i) => new Vector2(at.x + side.x * (i % 3 + 1) * step, at.y + side.y * (i / 3) * step);

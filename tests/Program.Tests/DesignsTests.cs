@@ -134,9 +134,10 @@ namespace Program.Tests
                 var drawn = terrain._selectedPoints.ToList();
                 Assert.True(drawn.Count >= 27);
                 DesignInfo design = editor.GetDesign();
-                // Leaving the editor saves the design, on the server and in its file.
+                // Leaving the editor saves the design, on the server and in its file; the selection's controls go with it.
                 DesignManager.Instance.LeaveEditor();
                 Assert.True(AccountsTests.RunUntil(() => !editor.isEditorEnabled && design.isSynced));
+                Assert.Empty(GameObject.FindGameObjectsWithTag("ManipulationControls"));
                 Assert.Contains("SaveDesign", server.Gateway.Received);
                 Assert.True(File.Exists(MakerAssets.PATH_DESIGNS + design.globalUID + ".psv"));
                 // The 3D shape editor again; he leaves it.
@@ -354,7 +355,7 @@ namespace Program.Tests
                 Stroke(middle, middle);
                 Assert.True(terrain.CountBlocks() < laid);
                 Stroke(new PicaVoxel.PicaVoxelPoint(79, 0, 79), new PicaVoxel.PicaVoxelPoint(79, 0, 79));
-                Assert.DoesNotContain(ShapeManager.Instance.cachedShapeUIs.Values, icon => icon != null && icon.activeInHierarchy && icon.GetComponent<Collider>().enabled);
+                Assert.Empty(GameObject.FindGameObjectsWithTag("ManipulationControls"));
                 int left = terrain.CountBlocks();
                 Stroke(new PicaVoxel.PicaVoxelPoint(32, 60, 50), new PicaVoxel.PicaVoxelPoint(36, 60, 50));
                 Assert.True(terrain.CountBlocks() < left);
@@ -504,7 +505,7 @@ namespace Program.Tests
                 // Deleted by the menu, or undone, a selection leaves none of its controls, and the next press on a block meets it: a row
                 // laid again, a click on its middle block selects that block, deleted by the menu; a click where its extrude control stood
                 // meets the row's next block and lays a block on it, which Ctrl+Z takes away.
-                System.Action noControls = () => Assert.DoesNotContain(ShapeManager.Instance.cachedShapeUIs.Values, icon => icon != null && icon.activeInHierarchy && icon.GetComponent<Collider>().enabled);
+                System.Action noControls = () => Assert.Empty(GameObject.FindGameObjectsWithTag("ManipulationControls"));
                 noControls();
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
                 Stroke(new PicaVoxel.PicaVoxelPoint(40, 10, 40), new PicaVoxel.PicaVoxelPoint(60, 10, 40));
@@ -512,7 +513,7 @@ namespace Program.Tests
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
                 EditorTests.Click(volume.GetVoxelWorldPosition(row.X, row.Y, row.Z));
                 Assert.Equal(new[] { row }, terrain._selectedPoints);
-                Vector3 extrude = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ExtrudeIcon]);
+                Vector3 extrude = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.MenuIcon].transform.Find("ExtrudeIcon").gameObject);
                 EditorTests.ClickIcon("DeleteIcon");
                 noControls();
                 int left = terrain.CountBlocks();

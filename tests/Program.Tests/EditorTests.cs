@@ -988,13 +988,18 @@ namespace Program.Tests
                 Press(KeyCode.Y, KeyCode.LeftControl);
                 Assert.Equal(0f, Quaternion.Angle(turned, cube.transform.rotation), 1);
 
-                // Extrude deepens the shape along the view's depth: the view is first turned (a drag on the background,
-                // which leaves the selection) until that depth lies across the screen, then the cube is clicked again.
+                // Extrude deepens the shape along the view's depth: a click on the empty canvas leaves the selection, its
+                // extrude control with the others; the view is turned (a drag on the background) until that depth lies across
+                // the screen, then the cube is clicked again.
                 float depth = size().z;
+                GameObject extrude = editor.cachedShapeUIs[ShapeUIType.MenuIcon].transform.Find("ExtrudeIcon").gameObject;
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Click(new Vector3(0, -40, 0));
+                Assert.False(extrude.activeInHierarchy);
                 Drag(new Vector3(0, -40, 0), new Vector3(0, 60, 0));
                 Click(cube.transform.position);
                 Assert.Equal(Vector3.up, editor.selectionControlsForwardNormalised);
-                Drag(control(ShapeUIType.ExtrudeIcon), control(ShapeUIType.ExtrudeIcon) + new Vector3(0, 0, 5));
+                Drag(Icon(extrude), Icon(extrude) + new Vector3(0, 0, 5));
                 Assert.NotEqual(depth, size().z, 1);
             }
         }
