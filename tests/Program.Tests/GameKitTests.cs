@@ -23,7 +23,7 @@ namespace Program.Tests
                 string reply = send(new Dictionary<string, string> { ["method"] = "CreateAccountWithUsername", ["username"] = "KitMaker", ["password"] = "x" });
                 string id = Regex.Match(reply, "\"UserUID\":\"?(\\d+)").Groups[1].Value, session = Regex.Match(reply, "\"SessionToken\":\"([^\"]*)").Groups[1].Value;
                 var starter = new DesignInfo();
-                Assert.True(starter.Deserialize(File.ReadAllBytes("Resources/DefaultAssets/Designs/b404d13c-0006-4f15-ae49-f47dfe44846f.bytes")));
+                Assert.True(starter.Deserialize(File.ReadAllBytes("Resources/DefaultAssets/Designs/b404d13c-0006-4f15-ae49-f47dfe44846f_data.bytes")));
                 starter.gameData.items.Add(new Item { itemType = ItemType.DESIGN_BUTTON, itemPosition = new SerializableVector3(13, 16, 31), itemAtoms = new List<DataModelGameKitAtom>
                 {
                     new DataModelGameKitAtom { type = DataModelGameKitDataType.Event, str = Script.OnTouch.name },
@@ -143,6 +143,30 @@ namespace Program.Tests
                 HomeMenu.Instance.myDesignsTab.OnClick();
                 DesignsTests.CreateVoxelDesign();
                 Assert.Null(ShapeManager.Instance.GetDesign().gameData);
+                // From there the game door, the kit list's create and Starter 2: a block laid on its floor, the gallery tab leaves the
+                // editor with no exception, the game's LeftEditor run (the design its template, the create panel), and the starter's
+                // page shows its shipped picture.
+                HomeMenu.Instance.challengeTab.OnClick();
+                GamesTests.ClickDoor(DoorType.game);
+                Assert.True(AccountsTests.RunUntil(() => browser.titleScreenPanel.activeInHierarchy));
+                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
+                GameMaker.Instance.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
+                browser.templateItems[1].SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                design = ShapeManager.Instance.GetDesign();
+                Click(new PicaVoxel.PicaVoxelPoint(19, 19, 31));
+                var failures = new List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
+                Application.logMessageReceived += log;
+                try
+                {
+                    HomeMenu.Instance.galleryTab.OnClick();
+                    Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                }
+                finally { Application.logMessageReceived -= log; }
+                Assert.Empty(failures);
+                Assert.True(browser.createGamePanel.activeSelf && kit.templateDesign == design && DesignManager.Instance.selectedGalleryItemRoot.activeSelf);
+                Assert.Equal(browser.templateDesigns[1].globalUID, SelectedGalleryItem.Instance.designImage.mainTexture.name);
 
                 // Another new user's game kit list holds it; B plays it twice in a session, from the browser's game kit button and
                 // the game's page: each time no end panel shows at the start (nor the rating panel, a maze's), and the hero walks
@@ -162,8 +186,6 @@ namespace Program.Tests
                     Assert.True(AccountsTests.RunUntil(() => kit.endGamePanel.activeSelf));
                     Input.SetKey(KeyCode.W, false);
                     Assert.Equal((5, "You win!"), (kit.GameScore, kit.endGameHeaderLabel.text));
-                    var failures = new List<string>();
-                    Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
                     Application.logMessageReceived += log;
                     try
                     {
