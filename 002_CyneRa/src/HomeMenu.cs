@@ -1,3 +1,5 @@
+using System;
+using System.Collections;
 using UnityEngine;
 
 /// <summary>
@@ -89,17 +91,40 @@ public class HomeMenu : MonoBehaviour
 
     /// <summary>A tab pressed while an editor is enabled, also under the profile opened over it by the me tab, leaves the editor as
     /// the first commit leaves it for a tab: LeaveEditor with the tab saves a changed design, closes the editor, then opens the
-    /// selected tab's screen, the game's way out (LeftEditor) or the competition zone (DesignManager.7.cs:14, 610-686); the author
-    /// search from the editor waits for it (DesignManager._SearchUserInGalleryWhenReady). An enabled editor hides the top bar: the
-    /// login shows it and presses the challenges tab over the editor that it restored (LoginManager.3.cs:229-263, 345-346), kept.</summary>
-    bool LeftEditorFor(UIButtonSelectable tab)
+    /// selected tab's screen, the game's way out (LeftEditor) or the competition zone (DesignManager.7.cs:14, 610-686). Its
+    /// challenges branch configures the challenge screen (DesignManager.7.cs:636) in the root that an editor opened from that
+    /// screen keeps shown; the profile over the world hid the screen and the root's cameras, its hero button or the gallery and my
+    /// designs tabs the root (UserSettings.cs:2201-2205, 2639-2640): shown first, as the challenges tab shows them with no editor.
+    /// The gallery and my designs tabs open their screen as with no editor once the editor is left (a changed design's save
+    /// leaves it some frames later, ShapeManager.5.cs:265; a game's LeftEditor opens its browser first), as the author search
+    /// from the editor waits for it (DesignManager._SearchUserInGalleryWhenReady). An enabled editor hides the top bar: the login
+    /// shows it and presses the challenges tab over the editor that it restored (LoginManager.3.cs:229-263, 345-346), kept.</summary>
+    bool LeftEditorFor(UIButtonSelectable tab, Action openScreen = null)
     {
         if (!ShapeManager.Instance.isEditorEnabled || topBar.activeSelf)
             return false;
         if (UserSettings.Instance.profileMasterPanel.activeSelf)
             UserSettings.Instance.HideMasterPanel();
+        if (tab == challengeTab)
+        {
+            GameObject root = ChallengeManager.Instance.rootObject;
+            root.SetActive(true);
+            root.transform.GetChild(0).gameObject.SetActive(true);
+            root.GetComponent<Camera>().enabled = true;
+            root.GetComponent<UICamera>().enabled = true;
+        }
         DesignManager.Instance.LeaveEditor(false, false, false, false, tab);
+        if (openScreen != null)
+            StartCoroutine(_OpenScreenWhenEditorLeft(tab, openScreen));
         return true;
+    }
+
+    IEnumerator _OpenScreenWhenEditorLeft(UIButtonSelectable tab, Action openScreen)
+    {
+        while (ShapeManager.Instance.isEditorEnabled)
+            yield return null;
+        if (CurrentTab == tab)
+            openScreen();
     }
 
     public void ChallengeTabSelectedAtLocation(ChallengeManager.ChallengeLocation location)
@@ -113,16 +138,18 @@ public class HomeMenu : MonoBehaviour
         SilentlySelectTab(galleryTab);
         ActivityRecorder.SetScreen("Gallery", "");
         AnalyticsManager.Instance.LogScreen("Gallery");
-        bool leftEditor = LeftEditorFor(galleryTab);
-        if (!leftEditor)
+        Action openScreen = () =>
+        {
             LeaveChallengeScreenAndProfile();
-        // The design gallery of all types, as an author search goes back to it (DesignManager.cs:419): a hero slot's shop left the
-        // hero gallery on that slot's part type (HeroEditor.6.cs:70-76), also over the hero editor that the tab leaves.
-        if (DesignManager.Instance.galleryType == DesignManager.GalleryType.Hero) Search.Instance.CurrentSelectedType = "All";
-        DesignManager.Instance.SetGalleryType(DesignManager.GalleryType.Regular);
-        DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonGallery);
-        if (!leftEditor)
+            // The design gallery of all types, as an author search goes back to it (DesignManager.cs:419): a hero slot's shop left the
+            // hero gallery on that slot's part type (HeroEditor.6.cs:70-76), also over the hero editor that the tab leaves.
+            if (DesignManager.Instance.galleryType == DesignManager.GalleryType.Hero) Search.Instance.CurrentSelectedType = "All";
+            DesignManager.Instance.SetGalleryType(DesignManager.GalleryType.Regular);
+            DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonGallery);
             EventManager.EnableHomeScreenCameras(true, false);
+        };
+        if (!LeftEditorFor(galleryTab, openScreen))
+            openScreen();
     }
 
     public void MyDesignsTabSelected(bool ignoreSpeech)
@@ -132,11 +159,14 @@ public class HomeMenu : MonoBehaviour
         AnalyticsManager.Instance.LogScreen("MyDesigns");
         if (newDesignsBadge != null)
             newDesignsBadge.SetActive(false);
-        if (LeftEditorFor(myDesignsTab))
-            return;
-        LeaveChallengeScreenAndProfile();
-        DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonMyDesigns);
-        UserSettings.Instance.OnShowMyDesignsClicked(ignoreSpeech);
+        Action openScreen = () =>
+        {
+            LeaveChallengeScreenAndProfile();
+            DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonMyDesigns);
+            UserSettings.Instance.OnShowMyDesignsClicked(ignoreSpeech);
+        };
+        if (!LeftEditorFor(myDesignsTab, openScreen))
+            openScreen();
     }
 
     /// <summary>The gallery and my designs tabs leave the world, the challenge screen, the profile, the competition zone and the

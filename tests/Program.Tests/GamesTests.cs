@@ -193,10 +193,19 @@ namespace Program.Tests
                     ClickDoor(DoorType.game);
                     Assert.True(AccountsTests.RunUntil(() => GameBrowser.Instance.titleScreenPanel.activeInHierarchy));
                 }
-                // A 3D shape design (My designs' create: a volume of 80 a side) with a cube, the me tab (the design saved, the profile
-                // over the editor), then the challenges tab: the editor left for the world, where the hero walks to a ground click and
-                // goes in at the game door.
-                HomeMenu.Instance.myDesignsTab.OnClick();
+                // The hero editor opened by the profile's hero button over the world, then the challenges tab: the world, where the
+                // training lab's door opens its choice room, in the challenge screen's camera.
+                HomeMenu.Instance.challengeTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
+                HomeMenu.Instance.meTab.OnClick();
+                HeroPartsTests.OpenHeroFromTheProfile();
+                HomeMenu.Instance.challengeTab.OnClick();
+                ClickDoor(DoorType.academy);
+                Assert.True(AccountsTests.RunUntil(() => ChallengeManager.Instance.choicePanel.activeInHierarchy && !IsoWorld.Instance.visible && ChallengeManager.Instance.rootObject.GetComponent<Camera>().enabled));
+                ChallengeManager.Instance.ExitChallengeMap();
+                // A 3D shape design (a volume of 80 a side) with a cube, the me tab (the design saved, the profile over the editor),
+                // then the challenges tab: the editor left for the world, where the hero walks to a ground click and goes in at the
+                // game door.
                 PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject;
                 DesignsTests.ShapeDesignOpened();
                 Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
@@ -236,11 +245,33 @@ namespace Program.Tests
                 Assert.False(GameMaker.Instance.gameBrowserPanel.activeSelf || GameBrowser.Instance.titleScreenPanel.activeInHierarchy || own.activeInHierarchy);
                 DesignsTests.CreateVoxelDesign();
                 Assert.Null(ShapeManager.Instance.GetDesign().gameData);
-                // The gallery tab leaves its editor. After a 3D shape design (My designs' create: a volume of 80 a side), a starter from
-                // the game door opens at its own size, 32 a side, each block in its cell.
+                // The gallery tab leaves its editor. A 3D shape design (a volume of 80 a side) with a cube opened over the world, the me
+                // tab, the messages page, then the gallery tab: nothing of the world or the challenge screen under the gallery.
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && HomeMenu.Instance.topBar.activeSelf));
-                DesignsTests.ShapeDesignOpenedAndLeft();
+                HomeMenu.Instance.challengeTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
+                DesignsTests.ShapeDesignOpened();
+                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
+                HomeMenu.Instance.meTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => UserSettings.Instance.profileMasterPanel.activeSelf && ShapeManager.Instance.GetDesign().isSynced));
+                UserSettings.Instance.buttonMessages.OnClick();
+                HomeMenu.Instance.galleryTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && DesignManager.Instance.galleryRoot.activeInHierarchy));
+                Assert.False(IsoWorld.Instance.visible || ChallengeManager.Instance.rootObject.activeSelf);
+                // Another with a cube, the me tab, then the my designs tab: the design listed at once, its tile opens it with its cube.
+                // After it, a starter from the game door opens at its own size, 32 a side, each block in its cell.
+                DesignsTests.ShapeDesignOpened();
+                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
+                shaped = ShapeManager.Instance.GetDesign();
+                HomeMenu.Instance.meTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => UserSettings.Instance.profileMasterPanel.activeSelf && shaped.isSynced));
+                HomeMenu.Instance.myDesignsTab.OnClick();
+                GalleryTests.ClickTile(shaped.globalUID);
+                SelectedGalleryItem.Instance.OpenDesign();
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() == shaped && ShapeManager.Instance.shapeCanvas.shapesDict.Count == 1));
+                EditorTests.Press(KeyCode.Escape);
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                 HomeMenu.Instance.challengeTab.OnClick();
                 ClickDoor(DoorType.game);
                 Assert.True(AccountsTests.RunUntil(() => GameMaker.Instance.gameBrowserPanel.activeSelf));
@@ -267,6 +298,10 @@ namespace Program.Tests
                 Input.SetKey(KeyCode.W, false);
                 PicaVoxel.PicaVoxelPoint hero = volume.GetVoxelArrayPosition(maze.avatar.transform.position - Vector3.forward * 0.5f);
                 Assert.True(maze.needTestShield.activeSelf && hero.Z == 30 && hero.X + hero.Y < 31);
+                // The gallery tab leaves the maze's editor, its browser and its game, as it leaves them with no editor.
+                HomeMenu.Instance.galleryTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && !GameMaker.Instance.gameBrowserPanel.activeSelf));
+                Assert.False(GameBrowser.Instance.titleScreenPanel.activeInHierarchy || GameMaker.Instance.activeGame != null || !DesignManager.Instance.galleryRoot.activeInHierarchy);
             }
         }
 
