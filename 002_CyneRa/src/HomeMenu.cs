@@ -95,11 +95,12 @@ public class HomeMenu : MonoBehaviour
     /// challenges branch configures the challenge screen (DesignManager.7.cs:636) in the root that an editor opened from that
     /// screen keeps shown; the profile over the world hid the screen and the root's cameras, its hero button or the gallery and my
     /// designs tabs the root (UserSettings.cs:2201-2205, 2639-2640): shown first, as the challenges tab shows them with no editor.
-    /// The gallery and my designs tabs open their screen as with no editor once the editor is left (a changed design's save
+    /// The gallery and my designs tabs list their designs first, under the left design's page that LeaveEditor shows
+    /// (DesignManager.7.cs:667-684), and leave what the tab leaves with no editor once the editor is left (a changed design's save
     /// leaves it some frames later, ShapeManager.5.cs:265; a game's LeftEditor opens its browser first), as the author search
     /// from the editor waits for it (DesignManager._SearchUserInGalleryWhenReady). An enabled editor hides the top bar: the login
     /// shows it and presses the challenges tab over the editor that it restored (LoginManager.3.cs:229-263, 345-346), kept.</summary>
-    bool LeftEditorFor(UIButtonSelectable tab, Action openScreen = null)
+    bool LeftEditorFor(UIButtonSelectable tab, Action listScreen = null, Action openScreen = null)
     {
         if (!ShapeManager.Instance.isEditorEnabled || topBar.activeSelf)
             return false;
@@ -113,6 +114,8 @@ public class HomeMenu : MonoBehaviour
             root.GetComponent<Camera>().enabled = true;
             root.GetComponent<UICamera>().enabled = true;
         }
+        if (listScreen != null)
+            listScreen();
         DesignManager.Instance.LeaveEditor(false, false, false, false, tab);
         if (openScreen != null)
             StartCoroutine(_OpenScreenWhenEditorLeft(tab, openScreen));
@@ -138,18 +141,19 @@ public class HomeMenu : MonoBehaviour
         SilentlySelectTab(galleryTab);
         ActivityRecorder.SetScreen("Gallery", "");
         AnalyticsManager.Instance.LogScreen("Gallery");
-        Action openScreen = () =>
+        Action listScreen = () =>
         {
-            LeaveChallengeScreenAndProfile();
             // The design gallery of all types, as an author search goes back to it (DesignManager.cs:419): a hero slot's shop left the
             // hero gallery on that slot's part type (HeroEditor.6.cs:70-76), also over the hero editor that the tab leaves.
             if (DesignManager.Instance.galleryType == DesignManager.GalleryType.Hero) Search.Instance.CurrentSelectedType = "All";
             DesignManager.Instance.SetGalleryType(DesignManager.GalleryType.Regular);
             DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonGallery);
-            EventManager.EnableHomeScreenCameras(true, false);
         };
-        if (!LeftEditorFor(galleryTab, openScreen))
-            openScreen();
+        if (LeftEditorFor(galleryTab, listScreen, () => { LeaveChallengeScreenAndProfile(); EventManager.EnableHomeScreenCameras(true, false); }))
+            return;
+        LeaveChallengeScreenAndProfile();
+        listScreen();
+        EventManager.EnableHomeScreenCameras(true, false);
     }
 
     public void MyDesignsTabSelected(bool ignoreSpeech)
@@ -159,14 +163,12 @@ public class HomeMenu : MonoBehaviour
         AnalyticsManager.Instance.LogScreen("MyDesigns");
         if (newDesignsBadge != null)
             newDesignsBadge.SetActive(false);
-        Action openScreen = () =>
-        {
-            LeaveChallengeScreenAndProfile();
-            DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonMyDesigns);
-            UserSettings.Instance.OnShowMyDesignsClicked(ignoreSpeech);
-        };
-        if (!LeftEditorFor(myDesignsTab, openScreen))
-            openScreen();
+        Action listScreen = () => DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonMyDesigns);
+        if (LeftEditorFor(myDesignsTab, listScreen, () => { LeaveChallengeScreenAndProfile(); UserSettings.Instance.OnShowMyDesignsClicked(ignoreSpeech); }))
+            return;
+        LeaveChallengeScreenAndProfile();
+        listScreen();
+        UserSettings.Instance.OnShowMyDesignsClicked(ignoreSpeech);
     }
 
     /// <summary>The gallery and my designs tabs leave the world, the challenge screen, the profile, the competition zone and the

@@ -144,8 +144,8 @@ namespace Program.Tests
                 DesignsTests.CreateVoxelDesign();
                 Assert.Null(ShapeManager.Instance.GetDesign().gameData);
                 // From there the game door, the kit list's create and Starter 2: a block laid on its floor, the gallery tab leaves the
-                // editor with no exception, the game's LeftEditor run (the design its template, the create panel), and the starter's
-                // page shows its shipped picture.
+                // editor with no exception, the game's LeftEditor run (the design its template, the create panel), then the browser and
+                // its game, as from a maze's; the starter's page shows its shipped picture, and the next challenges tab the world.
                 HomeMenu.Instance.challengeTab.OnClick();
                 GamesTests.ClickDoor(DoorType.game);
                 Assert.True(AccountsTests.RunUntil(() => browser.titleScreenPanel.activeInHierarchy));
@@ -161,12 +161,15 @@ namespace Program.Tests
                 try
                 {
                     HomeMenu.Instance.galleryTab.OnClick();
-                    Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                    Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.activeGame == null));
                 }
                 finally { Application.logMessageReceived -= log; }
                 Assert.Empty(failures);
                 Assert.True(browser.createGamePanel.activeSelf && kit.templateDesign == design && DesignManager.Instance.selectedGalleryItemRoot.activeSelf);
+                Assert.False(GameMaker.Instance.gameBrowserPanel.activeInHierarchy);
                 Assert.Equal(browser.templateDesigns[1].globalUID, SelectedGalleryItem.Instance.designImage.mainTexture.name);
+                HomeMenu.Instance.challengeTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible && !GameMaker.Instance.gameBrowserPanel.activeInHierarchy));
 
                 // Another new user's game kit list holds it; B plays it twice in a session, from the browser's game kit button and
                 // the game's page: each time no end panel shows at the start (nor the rating panel, a maze's), and the hero walks

@@ -246,7 +246,8 @@ namespace Program.Tests
                 DesignsTests.CreateVoxelDesign();
                 Assert.Null(ShapeManager.Instance.GetDesign().gameData);
                 // The gallery tab leaves its editor. A 3D shape design (a volume of 80 a side) with a cube opened over the world, the me
-                // tab, the messages page, then the gallery tab: nothing of the world or the challenge screen under the gallery.
+                // tab, the messages page, then the gallery tab: its page, closed to the gallery; nothing of the world or the challenge
+                // screen under them.
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && HomeMenu.Instance.topBar.activeSelf));
                 HomeMenu.Instance.challengeTab.OnClick();
@@ -257,8 +258,10 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => UserSettings.Instance.profileMasterPanel.activeSelf && ShapeManager.Instance.GetDesign().isSynced));
                 UserSettings.Instance.buttonMessages.OnClick();
                 HomeMenu.Instance.galleryTab.OnClick();
-                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && DesignManager.Instance.galleryRoot.activeInHierarchy));
-                Assert.False(IsoWorld.Instance.visible || ChallengeManager.Instance.rootObject.activeSelf);
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && !ChallengeManager.Instance.rootObject.activeSelf));
+                Assert.False(IsoWorld.Instance.visible || !DesignManager.Instance.selectedGalleryItemRoot.activeSelf);
+                SelectedGalleryItem.Instance.backButton.GetComponent<UIButton>().OnClick();
+                Assert.True(DesignManager.Instance.galleryRoot.activeInHierarchy);
                 // Another with a cube, the me tab, then the my designs tab: the design listed at once, its tile opens it with its cube.
                 // After it, a starter from the game door opens at its own size, 32 a side, each block in its cell.
                 DesignsTests.ShapeDesignOpened();
