@@ -207,11 +207,16 @@ namespace Program.Tests
                 // then the challenges tab: the editor left for the world, where the hero walks to a ground click and goes in at the
                 // game door.
                 PicaVoxel.Volume volume = World.Instance.modifyTerrain.voxelObject;
-                DesignsTests.ShapeDesignOpened();
-                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
-                DesignInfo shaped = ShapeManager.Instance.GetDesign();
-                HomeMenu.Instance.meTab.OnClick();
-                Assert.True(AccountsTests.RunUntil(() => UserSettings.Instance.profileMasterPanel.activeSelf && shaped.isSynced));
+                DesignInfo ShapedUnderTheProfile()
+                {
+                    DesignsTests.ShapeDesignOpened();
+                    Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
+                    DesignInfo design = ShapeManager.Instance.GetDesign();
+                    HomeMenu.Instance.meTab.OnClick();
+                    Assert.True(AccountsTests.RunUntil(() => UserSettings.Instance.profileMasterPanel.activeSelf && design.isSynced));
+                    return design;
+                }
+                ShapedUnderTheProfile();
                 HomeMenu.Instance.challengeTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
                 Assert.False(ShapeManager.Instance.isEditorEnabled || LoginManager.Instance.backButton.activeSelf || !HomeMenu.Instance.topBar.activeSelf);
@@ -252,10 +257,7 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && HomeMenu.Instance.topBar.activeSelf));
                 HomeMenu.Instance.challengeTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
-                DesignsTests.ShapeDesignOpened();
-                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
-                HomeMenu.Instance.meTab.OnClick();
-                Assert.True(AccountsTests.RunUntil(() => UserSettings.Instance.profileMasterPanel.activeSelf && ShapeManager.Instance.GetDesign().isSynced));
+                ShapedUnderTheProfile();
                 UserSettings.Instance.buttonMessages.OnClick();
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && !ChallengeManager.Instance.rootObject.activeSelf));
@@ -264,11 +266,7 @@ namespace Program.Tests
                 Assert.True(DesignManager.Instance.galleryRoot.activeInHierarchy);
                 // Another with a cube, the me tab, then the my designs tab: the design listed at once, its tile opens it with its cube.
                 // After it, a starter from the game door opens at its own size, 32 a side, each block in its cell.
-                DesignsTests.ShapeDesignOpened();
-                Assert.NotNull(ShapeManager.Instance.AddShape("", "cube", Vector3.zero));
-                shaped = ShapeManager.Instance.GetDesign();
-                HomeMenu.Instance.meTab.OnClick();
-                Assert.True(AccountsTests.RunUntil(() => UserSettings.Instance.profileMasterPanel.activeSelf && shaped.isSynced));
+                DesignInfo shaped = ShapedUnderTheProfile();
                 HomeMenu.Instance.myDesignsTab.OnClick();
                 GalleryTests.ClickTile(shaped.globalUID);
                 SelectedGalleryItem.Instance.OpenDesign();
