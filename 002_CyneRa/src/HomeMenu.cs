@@ -149,7 +149,15 @@ public class HomeMenu : MonoBehaviour
             DesignManager.Instance.SetGalleryType(DesignManager.GalleryType.Regular);
             DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonGallery);
         };
-        if (LeftEditorFor(galleryTab, listScreen, () => { LeaveChallengeScreenAndProfile(); EventManager.EnableHomeScreenCameras(true, false); }))
+        // LeaveEditor shows the left design's page, also with no design selected (a new one, DesignManager.7.cs:666-671): that
+        // page is closed as the gallery deselects its item (SetCurrentGalleryItem(null)), and the list shows alone.
+        Action openScreen = () =>
+        {
+            if (DesignManager.Instance.selectedDesign == null) DesignManager.Instance.SetCurrentGalleryItem(null);
+            LeaveChallengeScreenAndProfile();
+            EventManager.EnableHomeScreenCameras(true, false);
+        };
+        if (LeftEditorFor(galleryTab, listScreen, openScreen))
             return;
         LeaveChallengeScreenAndProfile();
         listScreen();

@@ -251,8 +251,8 @@ namespace Program.Tests
                 DesignsTests.CreateVoxelDesign();
                 Assert.Null(ShapeManager.Instance.GetDesign().gameData);
                 // The gallery tab leaves its editor. A 3D shape design (a volume of 80 a side) with a cube opened over the world, the me
-                // tab, the messages page, then the gallery tab: its page, closed to the gallery; nothing of the world or the challenge
-                // screen under them.
+                // tab, the messages page, then the gallery tab: the gallery, with no page over it (the design came from none); nothing
+                // of the world or the challenge screen under it.
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && HomeMenu.Instance.topBar.activeSelf));
                 HomeMenu.Instance.challengeTab.OnClick();
@@ -261,9 +261,7 @@ namespace Program.Tests
                 UserSettings.Instance.buttonMessages.OnClick();
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && !ChallengeManager.Instance.rootObject.activeSelf));
-                Assert.False(IsoWorld.Instance.visible || !DesignManager.Instance.selectedGalleryItemRoot.activeSelf);
-                SelectedGalleryItem.Instance.backButton.GetComponent<UIButton>().OnClick();
-                Assert.True(DesignManager.Instance.galleryRoot.activeInHierarchy);
+                Assert.False(IsoWorld.Instance.visible || DesignManager.Instance.selectedGalleryItemRoot.activeSelf || !DesignManager.Instance.galleryRoot.activeInHierarchy);
                 // Another with a cube, the me tab, then the my designs tab: the design listed at once, its tile opens it with its cube.
                 // After it, a starter from the game door opens at its own size, 32 a side, each block in its cell.
                 DesignInfo shaped = ShapedUnderTheProfile();
