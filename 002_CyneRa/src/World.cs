@@ -525,10 +525,11 @@ public class ModifyTerrain : MonoBehaviour
         return _selectedPoints.Count > 0 && CellAt(position, out block, out empty) && _selectedPoints.Contains(block);
     }
 
-    // The selected blocks move to where map puts each one (an undo step); with keep, they stay and the copies join them.
+    // The selected blocks move to where map puts each one (an undo step), unless one would leave the volume; with keep, they
+    // stay and the copies join them (those outside left out).
     void MoveSelection(System.Func<PicaVoxelPoint, PicaVoxelPoint> map, bool keep = false)
     {
-        if (voxelObject == null || _selectedPoints.Count == 0)
+        if (voxelObject == null || _selectedPoints.Count == 0 || !keep && _selectedPoints.Exists(p => voxelObject.IsPointOutsideOfFrame(map(p))))
         {
             return;
         }

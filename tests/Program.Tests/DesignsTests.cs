@@ -464,6 +464,19 @@ namespace Program.Tests
                 Assert.Equal(2 * drawn.Count, terrain.CountBlocks());
                 terrain.Undo();
                 Assert.Equal(minY, Enumerable.Range(0, volume.YSize).First(y => Enumerable.Range(0, volume.XSize).Any(x => Enumerable.Range(0, volume.ZSize).Any(z => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(x, y, z)).Value.Active))));
+                // A row at the volume's top, raised (the menu control's tap, raise dragged up): none of its blocks lost, the row still
+                // selected. (A turn that takes a block past the top is refused by the same check in MoveSelection.)
+                int top = volume.YSize - 1, before = terrain.CountBlocks();
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(10, top, 5), new PicaVoxel.PicaVoxelPoint(14, top, 5));
+                var atTop = terrain._selectedPoints.ToList();
+                Assert.All(atTop, p => Assert.Equal(top, p.Y));
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                EditorTests.Click(EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.MenuIcon]));
+                GameObject raise = ShapeManager.Instance.transform.Find("menu icons/RaiseIcon").gameObject;
+                EditorTests.Drag(EditorTests.Icon(raise), EditorTests.Icon(raise) + new Vector3(0, 5, 0));
+                Assert.Equal(before + atTop.Count, terrain.CountBlocks());
+                Assert.Equal(atTop, terrain._selectedPoints);
 
                 // The capture icon's click: the selected blocks' outer faces become a shape in the capture panel.
                 Stroke(new PicaVoxel.PicaVoxelPoint(40, 20, 40), new PicaVoxel.PicaVoxelPoint(60, 20, 40));
