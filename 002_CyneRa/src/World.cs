@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using DataModel;
 using PicaVoxel;
 using UnityEngine;
@@ -268,13 +269,13 @@ public class ModifyTerrain : MonoBehaviour
         return index + 1;
     }
 
-    // Keeps the blocks as they are before an edit, and marks the design changed (so leaving the editor and the autosave save it).
-    void Record()
+    // Keeps the blocks as they are before an edit (or as taken before it), and marks the design changed (so leaving the editor and the autosave save it).
+    void Record(Voxel[] before = null)
     {
-        Voxel[] blocks = Blocks();
+        Voxel[] blocks = before ?? (Voxel[])Blocks()?.Clone();
         if (blocks != null)
         {
-            undoSteps.Add((Voxel[])blocks.Clone());
+            undoSteps.Add(blocks);
             redoSteps.Clear();
         }
         editCount++;
@@ -525,14 +526,14 @@ public class ModifyTerrain : MonoBehaviour
         return _selectedPoints.Count > 0 && CellAt(position, out block, out empty) && _selectedPoints.Contains(block);
     }
 
-    // The selected blocks move to where map puts each one (an undo step); with keep, they stay and the copies join them.
+    // The selected blocks move to where map puts each one (an undo step when a block changes); with keep, they stay and the copies join them.
     void MoveSelection(System.Func<PicaVoxelPoint, PicaVoxelPoint> map, bool keep = false)
     {
         if (voxelObject == null || _selectedPoints.Count == 0)
         {
             return;
         }
-        Record();
+        Voxel[] before = (Voxel[])Blocks().Clone();
         List<Voxel> moved = new List<Voxel>();
         foreach (PicaVoxelPoint point in _selectedPoints)
         {
@@ -554,6 +555,11 @@ public class ModifyTerrain : MonoBehaviour
         }
         _selectedPoints = selection;
         voxelObject.UpdateAllChunks();
+        // A step that changes no block (copies that all fall outside the volume) is no undo step.
+        if (!before.Select(v => v.data).SequenceEqual(Blocks().Select(v => v.data)))
+        {
+            Record(before);
+        }
     }
 
     // The selection's smallest and largest cell.

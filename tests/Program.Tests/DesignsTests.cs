@@ -534,6 +534,18 @@ namespace Program.Tests
                 UICamera.Notify(tile.gameObject, "OnPress", true);
                 UICamera.Notify(tile.gameObject, "OnPress", false);
                 Assert.True(AccountsTests.RunUntil(() => terrain.CountBlocks() == blocks + kept.Count));
+                // Extrude's control dragged up on past the volume's top: the selection's top layer is built up to the top and
+                // stops there, and the drag's steps past it record nothing, so one Ctrl+Z takes back the top layer alone.
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(40, 30, 40), new PicaVoxel.PicaVoxelPoint(44, 30, 40));
+                int highest = terrain._selectedPoints.Max(p => p.Y), top = volume.YSize - 1;
+                var ends = terrain._selectedPoints.Where(p => p.Y == highest).ToList();
+                System.Func<PicaVoxel.PicaVoxelPoint, int, bool> filled = (p, y) => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(p.X, y, p.Z)).Value.Active;
+                Vector3 extrudeIcon = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.MenuIcon].transform.Find("ExtrudeIcon").gameObject);
+                EditorTests.Drag(extrudeIcon, extrudeIcon + Vector3.up * 100);
+                Assert.All(ends, p => Assert.True(filled(p, top) && filled(p, top - 1)));
+                EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.All(ends, p => Assert.True(!filled(p, top) && filled(p, top - 1)));
                 // A row of blocks along one face (one block high): the menu and move controls nearly meet, yet each icon
                 // keeps its own spot (a click on capture opens the capture panel and deletes nothing).
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);

@@ -942,7 +942,7 @@ namespace Program.Tests
 
         // A press on a point of the scene, as the editor camera sees it, dragged to another point and released there
         // (held: what is seen before the release).
-        static void Drag(Vector3 from, Vector3 to, Action held = null)
+        internal static void Drag(Vector3 from, Vector3 to, Action held = null)
         {
             Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
             for (int i = 0; i < 20; i++) Engine.Step(0.02f); // a while after the last click: no double click
