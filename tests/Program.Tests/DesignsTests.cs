@@ -551,7 +551,7 @@ namespace Program.Tests
                 // stops there, and the drag's steps past it record nothing, so one Ctrl+Z takes back the top layer alone.
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
                 Stroke(new PicaVoxel.PicaVoxelPoint(40, 30, 40), new PicaVoxel.PicaVoxelPoint(44, 30, 40));
-                int highest = terrain._selectedPoints.Max(p => p.Y), top = volume.YSize - 1;
+                int highest = terrain._selectedPoints.Max(p => p.Y);
                 var ends = terrain._selectedPoints.Where(p => p.Y == highest).ToList();
                 System.Func<PicaVoxel.PicaVoxelPoint, int, bool> filled = (p, y) => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(p.X, y, p.Z)).Value.Active;
                 Vector3 extrudeIcon = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.MenuIcon].transform.Find("ExtrudeIcon").gameObject);
