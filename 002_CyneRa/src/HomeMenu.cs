@@ -89,9 +89,10 @@ public class HomeMenu : MonoBehaviour
         }
     }
 
-    /// <summary>A tab pressed while an editor is enabled, also under the profile opened over it by the me tab, leaves the editor as
-    /// the first commit leaves it for a tab: LeaveEditor with the tab saves a changed design, closes the editor, then opens the
-    /// selected tab's screen, the game's way out (LeftEditor) or the competition zone (DesignManager.7.cs:14, 610-686). Its
+    /// <summary>A tab pressed while an editor is enabled, also under the profile opened over it by the me tab, stops a game that
+    /// plays in it as back stops it (LoginManager.5.cs:798-803), then leaves the editor as the first commit leaves it for a tab:
+    /// LeaveEditor with the tab saves a changed design, closes the editor, then opens the selected tab's screen, the game's way
+    /// out (LeftEditor) or the competition zone (DesignManager.7.cs:14, 610-686). Its
     /// challenges branch configures the challenge screen (DesignManager.7.cs:636) in the root that an editor opened from that
     /// screen keeps shown; the profile over the world hid the screen and the root's cameras, its hero button or the gallery and my
     /// designs tabs the root (UserSettings.cs:2201-2205, 2639-2640): shown first, as the challenges tab shows them with no editor.
@@ -104,6 +105,8 @@ public class HomeMenu : MonoBehaviour
     {
         if (!ShapeManager.Instance.isEditorEnabled || topBar.activeSelf)
             return false;
+        if (GameMaker.Instance.gameState == GameState.Playing)
+            GameMaker.Instance.SetState(GameState.Inactive);
         if (UserSettings.Instance.profileMasterPanel.activeSelf)
             UserSettings.Instance.HideMasterPanel();
         if (tab == challengeTab)
