@@ -527,10 +527,10 @@ public class ModifyTerrain : MonoBehaviour
     }
 
     // The selected blocks move to where map puts each one (an undo step when a block changes), unless one would leave the
-    // volume; with keep, they stay and the copies join them (those outside left out).
+    // volume or land on a block that is not selected; with keep, they stay and the copies join them (those outside left out).
     void MoveSelection(System.Func<PicaVoxelPoint, PicaVoxelPoint> map, bool keep = false)
     {
-        if (voxelObject == null || _selectedPoints.Count == 0 || !keep && _selectedPoints.Exists(p => voxelObject.IsPointOutsideOfFrame(map(p))))
+        if (voxelObject == null || _selectedPoints.Count == 0 || !keep && _selectedPoints.Exists(p => voxelObject.IsPointOutsideOfFrame(map(p)) || Taken(map(p))))
         {
             return;
         }
@@ -637,12 +637,30 @@ public class ModifyTerrain : MonoBehaviour
         MoveSelection(p => new PicaVoxelPoint(min.X + max.X - p.X, p.Y, p.Z));
     }
 
-    /// <summary>The selection comes down to the volume's floor.</summary>
+    // A block that is there and not selected.
+    bool Taken(PicaVoxelPoint point)
+    {
+        return voxelObject.GetVoxelAtArrayPosition(point)?.Active == true && !_selectedPoints.Contains(point);
+    }
+
+    /// <summary>The selection comes down as a whole until one of its blocks rests on a block that is not selected, or on the volume's floor.</summary>
     public void ResetRaise()
     {
-        PicaVoxelPoint min, max;
-        SelectionBox(out min, out max);
-        MoveSelection(p => new PicaVoxelPoint(p.X, p.Y - min.Y, p.Z));
+        if (voxelObject == null || _selectedPoints.Count == 0)
+        {
+            return;
+        }
+        int drop = int.MaxValue;
+        foreach (PicaVoxelPoint p in _selectedPoints)
+        {
+            int y = p.Y;
+            while (y > 0 && !Taken(new PicaVoxelPoint(p.X, y - 1, p.Z)))
+            {
+                y--;
+            }
+            drop = Mathf.Min(drop, p.Y - y);
+        }
+        MoveSelection(p => new PicaVoxelPoint(p.X, p.Y - drop, p.Z));
     }
 
     /// <summary>A copy of the selection is put beside it (on the side with room) and becomes the selection.</summary>

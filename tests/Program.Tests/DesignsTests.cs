@@ -464,6 +464,20 @@ namespace Program.Tests
                 Assert.Equal(2 * drawn.Count, terrain.CountBlocks());
                 terrain.Undo();
                 Assert.Equal(minY, Enumerable.Range(0, volume.YSize).First(y => Enumerable.Range(0, volume.XSize).Any(x => Enumerable.Range(0, volume.ZSize).Any(z => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(x, y, z)).Value.Active))));
+                // A row laid at the top, the raise control's tap: it comes down to the floor; a row laid above it, the tap: it comes down
+                // onto the first (y 1), and raise dragged down then does not move it into the first: no block lost.
+                int count = terrain.CountBlocks();
+                for (int i = 0; i < 2; i++)
+                {
+                    for (int j = 0; j < 20; j++) Engine.Step(0.02f);
+                    Stroke(new PicaVoxel.PicaVoxelPoint(20, volume.YSize - 1, 15), new PicaVoxel.PicaVoxelPoint(24, volume.YSize - 1, 15));
+                    EditorTests.ClickIcon("RaiseIcon");
+                }
+                Assert.All(terrain._selectedPoints, p => Assert.Equal(1, p.Y));
+                Assert.Equal(count + 2 * terrain._selectedPoints.Count, count = terrain.CountBlocks());
+                Vector3 raiseIcon = EditorTests.Icon(ShapeManager.Instance.transform.Find("menu icons/RaiseIcon").gameObject);
+                EditorTests.Drag(raiseIcon, raiseIcon - new Vector3(0, 5, 0));
+                Assert.Equal(count, terrain.CountBlocks());
                 // A row at the volume's top, raised (the menu control's tap, raise dragged up): none of its blocks lost, the row still
                 // selected. (A turn that takes a block past the top is refused by the same check in MoveSelection.)
                 int top = volume.YSize - 1, before = terrain.CountBlocks();
