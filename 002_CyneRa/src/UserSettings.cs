@@ -2628,10 +2628,15 @@ public class UserSettings : MonoBehaviour
 			}
 		}
 
-		// A game's editor under the profile is left first, as its back leaves it: the game's LeftEditor and the maze kept as its
-		// template need the game (DesignManager.7.cs:602-609, 690-697); the browser it shows again is left with its game below.
+		// A game's editor under the profile is left first, as its back leaves it (a playing game stopped first, LoginManager.5.cs:798-803):
+		// the game's LeftEditor and the maze kept as its template need the game (DesignManager.7.cs:602-609, 690-697); the browser it
+		// shows again is left with its game below.
 		if (GameMaker.Instance.activeGame != null && ShapeManager.Instance.isEditorEnabled)
+		{
+			if (GameMaker.Instance.gameState == GameState.Playing)
+				GameMaker.Instance.SetState(GameState.Inactive);
 			DesignManager.Instance.LeaveEditor(false);
+		}
 		HideMasterPanel(false, true);
 		//				Set back button visibility for return to profile
 		LoginManager.Instance.backButton.SetActive(true);

@@ -301,23 +301,34 @@ namespace Program.Tests
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && !GameMaker.Instance.gameBrowserPanel.activeSelf));
                 Assert.False(GameBrowser.Instance.titleScreenPanel.activeInHierarchy || GameMaker.Instance.activeGame != null || !DesignManager.Instance.galleryRoot.activeInHierarchy);
-                // The daily room's kit game played and won, its end panel closed, then the gallery tab: the game stopped as back stops
+                // The daily room's kit game played and won, its end panel closed, then the gallery tab (or the me tab and the profile's
+                // hero button: the hero editor, its finish leads out to the profile, no exception): the game stopped as back stops
                 // it, the next voxel design's first stroke lays its row (the camera does not take the press) and Escape leaves it.
-                HomeMenu.Instance.challengeTab.OnClick();
-                ClickDoor(DoorType.daily);
-                ChallengeManager cm = ChallengeManager.Instance;
-                Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.dailyChallenges]));
-                cm.challengeObjects.First(o => o.challenge != null && o.challenge.title == "Points game").startButton.OnClick();
-                var kit = (GameKit)GameMaker.Instance.games[1];
-                Assert.True(AccountsTests.RunUntil(() => kit.endGamePanel.activeSelf));
-                kit.endGamePanel.transform.Find("Button (Close)").GetComponent<UIButton>().OnClick();
-                HomeMenu.Instance.galleryTab.OnClick();
-                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
-                terrain = DesignsTests.CreateVoxelDesign();
-                DesignsTests.Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(44, 40, 40));
-                Assert.Equal(5, terrain.CountBlocks());
-                EditorTests.Press(KeyCode.Escape);
-                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                foreach (bool heroButton in new[] { false, true })
+                {
+                    HomeMenu.Instance.challengeTab.OnClick();
+                    ClickDoor(DoorType.daily);
+                    ChallengeManager cm = ChallengeManager.Instance;
+                    Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.dailyChallenges]));
+                    cm.challengeObjects.First(o => o.challenge != null && o.challenge.title == "Points game").startButton.OnClick();
+                    var kit = (GameKit)GameMaker.Instance.games[1];
+                    Assert.True(AccountsTests.RunUntil(() => kit.endGamePanel.activeSelf));
+                    kit.endGamePanel.transform.Find("Button (Close)").GetComponent<UIButton>().OnClick();
+                    if (heroButton)
+                    {
+                        HomeMenu.Instance.meTab.OnClick();
+                        for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                        HeroPartsTests.OpenHeroFromTheProfile().FinishButtonPressed();
+                        Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && UserSettings.Instance.profileMasterPanel.activeSelf));
+                    }
+                    HomeMenu.Instance.galleryTab.OnClick();
+                    Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                    terrain = DesignsTests.CreateVoxelDesign();
+                    DesignsTests.Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(44, 40, 40));
+                    Assert.Equal(5, terrain.CountBlocks());
+                    EditorTests.Press(KeyCode.Escape);
+                    Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                }
             }
         }
 
