@@ -684,28 +684,42 @@ public class ModifyTerrain : MonoBehaviour
         {
             return;
         }
-        Record();
-        Dictionary<PicaVoxelPoint, Voxel> blocks = new Dictionary<PicaVoxelPoint, Voxel>();
+        Dictionary<PicaVoxelPoint, Voxel> blocks = new Dictionary<PicaVoxelPoint, Voxel>(), scaled = new Dictionary<PicaVoxelPoint, Voxel>();
         foreach (PicaVoxelPoint p in _selectedPoints)
         {
             blocks[p] = voxelObject.GetVoxelAtArrayPosition(p) ?? new Voxel();
-            voxelObject.SetVoxelAtArrayPosition(p, new Voxel());
         }
-        List<PicaVoxelPoint> selection = new List<PicaVoxelPoint>();
         for (int x = 0; x < (max.X - min.X + 1) * to / size; x++)
             for (int y = 0; y < (max.Y - min.Y + 1) * to / size; y++)
                 for (int z = 0; z < (max.Z - min.Z + 1) * to / size; z++)
                 {
                     Voxel block;
-                    PicaVoxelPoint at = new PicaVoxelPoint(min.X + x, min.Y + y, min.Z + z);
-                    if (blocks.TryGetValue(new PicaVoxelPoint(min.X + x * size / to, min.Y + y * size / to, min.Z + z * size / to), out block) && !voxelObject.IsPointOutsideOfFrame(at))
+                    if (blocks.TryGetValue(new PicaVoxelPoint(min.X + x * size / to, min.Y + y * size / to, min.Z + z * size / to), out block))
                     {
-                        voxelObject.SetVoxelAtArrayPosition(at, block);
-                        selection.Add(at);
+                        scaled[new PicaVoxelPoint(min.X + x, min.Y + y, min.Z + z)] = block;
                     }
                 }
-        _selectedPoints = selection;
+        // A step that would take a block out of the volume is not made, as MoveSelection refuses one.
+        if (scaled.Keys.Any(p => voxelObject.IsPointOutsideOfFrame(p)))
+        {
+            return;
+        }
+        Voxel[] before = (Voxel[])Blocks().Clone();
+        foreach (PicaVoxelPoint p in _selectedPoints)
+        {
+            voxelObject.SetVoxelAtArrayPosition(p, new Voxel());
+        }
+        foreach (KeyValuePair<PicaVoxelPoint, Voxel> block in scaled)
+        {
+            voxelObject.SetVoxelAtArrayPosition(block.Key, block.Value);
+        }
+        _selectedPoints = scaled.Keys.ToList();
         voxelObject.UpdateAllChunks();
+        // A step that changes no block is no undo step.
+        if (!before.Select(v => v.data).SequenceEqual(Blocks().Select(v => v.data)))
+        {
+            Record(before);
+        }
     }
 
     /// <summary>The selection turns a quarter about the axis nearest the view's for each quarter that the drag turns round its centre.</summary>

@@ -559,6 +559,18 @@ namespace Program.Tests
                 Assert.All(ends, p => Assert.True(filled(p, top) && filled(p, top - 1)));
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.All(ends, p => Assert.True(!filled(p, top) && filled(p, top - 1)));
+                // The scale control dragged outward on a column up the back wall to the volume's top (drawn quickly, with a gap): a
+                // step that would take a block past the top is not made, so none is lost or moved, and records nothing: one Ctrl+Z
+                // takes back the column's stroke.
+                blocks = terrain.CountBlocks();
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(4, top - 4, top), new PicaVoxel.PicaVoxelPoint(4, top, top));
+                var column = terrain._selectedPoints.ToList();
+                Vector3 scale = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]);
+                EditorTests.Drag(scale, scale + new Vector3(5, -5, 0));
+                Assert.Equal(column, terrain._selectedPoints);
+                EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(blocks, terrain.CountBlocks());
                 // A row of blocks along one face (one block high): the menu and move controls nearly meet, yet each icon
                 // keeps its own spot (a click on capture opens the capture panel and deletes nothing).
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
