@@ -718,18 +718,26 @@ public class ModifyTerrain : MonoBehaviour
         PicaVoxelPoint min, max;
         SelectionBox(out min, out max);
         Vector3 centre = (voxelObject.GetVoxelWorldPosition(min.X, min.Y, min.Z) + voxelObject.GetVoxelWorldPosition(max.X, max.Y, max.Z)) / 2f;
-        raiseLeft += Vector3.SignedAngle(previous - centre, current - centre, axis) / 90f;
+        Vector3 a = new Vector3(Mathf.Abs(axis.x), Mathf.Abs(axis.y), Mathf.Abs(axis.z));
+        Vector3 along = a.y >= a.x && a.y >= a.z ? Vector3.up : a.x >= a.z ? Vector3.right : Vector3.forward;
+        // The drag's points lie on the drag plane, away from the centre's depth, so the angle is taken round the centre as the view
+        // shows it; its sign turns when the view looks against the axis, a turn below being anticlockwise as seen along the axis.
+        Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
+        Vector2 middle = view.WorldToScreenPoint(centre), from = view.WorldToScreenPoint(previous), to = view.WorldToScreenPoint(current);
+        raiseLeft += Vector2.SignedAngle(from - middle, to - middle) * Mathf.Sign(Vector3.Dot(along, view.transform.forward)) / 90f;
         int quarters = (int)raiseLeft;
         raiseLeft -= quarters;
-        Vector3 a = new Vector3(Mathf.Abs(axis.x), Mathf.Abs(axis.y), Mathf.Abs(axis.z));
-        int turns = ((quarters % 4) + 4) % 4;
-        for (int i = 0; i < turns; i++)
+        // A clockwise quarter is one quarter the other way. The turns are taken about twice the box's middle: a half cell rounds
+        // down in an anticlockwise quarter and up in a clockwise one, so that each undoes the other.
+        int turn = quarters > 0 ? 1 : -1;
+        System.Func<int, int> half = n => Mathf.FloorToInt((n + (turn < 0 ? 1 : 0)) / 2f);
+        for (int i = 0; i < Mathf.Abs(quarters); i++)
         {
             SelectionBox(out min, out max);
-            int cx = (min.X + max.X) / 2, cy = (min.Y + max.Y) / 2, cz = (min.Z + max.Z) / 2;
-            if (a.y >= a.x && a.y >= a.z) MoveSelection(p => new PicaVoxelPoint(cx + (p.Z - cz), p.Y, cz - (p.X - cx)));
-            else if (a.x >= a.z) MoveSelection(p => new PicaVoxelPoint(p.X, cy - (p.Z - cz), cz + (p.Y - cy)));
-            else MoveSelection(p => new PicaVoxelPoint(cx - (p.Y - cy), cy + (p.X - cx), p.Z));
+            int cx = min.X + max.X, cy = min.Y + max.Y, cz = min.Z + max.Z;
+            if (along == Vector3.up) MoveSelection(p => new PicaVoxelPoint(half(cx + turn * (2 * p.Z - cz)), p.Y, half(cz - turn * (2 * p.X - cx))));
+            else if (along == Vector3.right) MoveSelection(p => new PicaVoxelPoint(p.X, half(cy - turn * (2 * p.Z - cz)), half(cz + turn * (2 * p.Y - cy))));
+            else MoveSelection(p => new PicaVoxelPoint(half(cx - turn * (2 * p.Y - cy)), half(cy + turn * (2 * p.X - cx)), p.Z));
         }
     }
 

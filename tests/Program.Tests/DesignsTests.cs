@@ -477,6 +477,41 @@ namespace Program.Tests
                 EditorTests.Drag(EditorTests.Icon(raise), EditorTests.Icon(raise) + new Vector3(0, 5, 0));
                 Assert.Equal(before + atTop.Count, terrain.CountBlocks());
                 Assert.Equal(atTop, terrain._selectedPoints);
+                // The turn control dragged round the selection's middle as drawn, a quarter and a bit anticlockwise: a row (laid under
+                // the top row, one block of which is selected first) turns a quarter, its blocks along another axis; dragged clockwise
+                // (past a quarter, as a drag's leftover may carry), it is back where it was, one step that Ctrl+Z takes back.
+                void Turn(float degrees)
+                {
+                    Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
+                    Vector3 middle = view.WorldToScreenPoint(terrain._selectedPoints.Aggregate(Vector3.zero, (sum, p) => sum + volume.GetVoxelWorldPosition(p.X, p.Y, p.Z)) / terrain._selectedPoints.Count);
+                    Vector3 from = view.WorldToScreenPoint(EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.RotateIcon])) - middle;
+                    middle.z = from.z = 0;
+                    Input.mousePosition = middle + from;
+                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                    Input.SetMouseButton(0, true);
+                    for (int i = 0; i <= 20; i++)
+                    {
+                        Input.mousePosition = middle + Quaternion.Euler(0, 0, degrees * i / 20) * from;
+                        Engine.Step(0.02f);
+                    }
+                    Input.SetMouseButton(0, false);
+                    for (int i = 0; i < 3; i++) Engine.Step(0.02f);
+                }
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                EditorTests.Click(volume.GetVoxelWorldPosition(10, top, 5));
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(13, top - 1, 5), new PicaVoxel.PicaVoxelPoint(14, top - 1, 5));
+                var laid = terrain._selectedPoints.OrderBy(p => (p.X, p.Y, p.Z)).ToList();
+                Assert.Single(laid.Select(p => p.Y).Distinct());
+                Turn(110);
+                var turned = terrain._selectedPoints.OrderBy(p => (p.X, p.Y, p.Z)).ToList();
+                Assert.Equal(laid.Count, turned.Distinct().Count(p => volume.GetVoxelAtArrayPosition(p).Value.Active));
+                Assert.Single(turned.Select(p => p.X).Distinct());
+                Turn(-165);
+                Assert.Equal(laid, terrain._selectedPoints.OrderBy(p => (p.X, p.Y, p.Z)));
+                EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.All(turned, p => Assert.True(volume.GetVoxelAtArrayPosition(p).Value.Active));
+                Assert.Equal(before + atTop.Count + laid.Count, terrain.CountBlocks());
 
                 // The capture icon's click: the selected blocks' outer faces become a shape in the capture panel.
                 Stroke(new PicaVoxel.PicaVoxelPoint(40, 20, 40), new PicaVoxel.PicaVoxelPoint(60, 20, 40));
