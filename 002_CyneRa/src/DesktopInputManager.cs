@@ -790,6 +790,11 @@ public class DesktopInputManager : MonoBehaviour
         // keeps the old location for tap checks.
         mouseDownLocation = position;
         ShapeManager.Instance.currentShapeAction = ShapeManager.ShapeActionType.None;
+        // Each drag of a voxel selection's control starts afresh, with no part block or quarter left from the last.
+        if (Singleton<World>.Instance)
+        {
+            Singleton<World>.Instance.modifyTerrain.raiseLeft = 0f;
+        }
 
 		Transform hover = null;
 		Vector3 hitPos = Vector3.zero;

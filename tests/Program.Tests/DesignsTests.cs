@@ -569,6 +569,23 @@ namespace Program.Tests
                 EditorTests.ClickIcon("CaptureIcon");
                 Assert.True(ShapeCapture.Instance.rootPanel.activeSelf);
                 Assert.Equal(blocks, terrain.CountBlocks());
+                // A drag of a selection's control keeps the selection at its release, wherever the mouse is: a row laid beside a
+                // column, its extrude control dragged up (a layer built past the tap's reach) and let go over the column.
+                ShapeCapture.Instance.Cancel(); // the capture panel's cancel
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(6, 13, 31), new PicaVoxel.PicaVoxelPoint(6, 18, 31));
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(10, 15, 31), new PicaVoxel.PicaVoxelPoint(14, 15, 31));
+                var laid = terrain._selectedPoints.ToList();
+                System.Func<Vector3> extrudeControl = () => EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.MenuIcon].transform.Find("ExtrudeIcon").gameObject);
+                EditorTests.Drag(extrudeControl(), extrudeControl() + Vector3.up * 2.5f);
+                Assert.All(laid, p => Assert.Contains(p, terrain._selectedPoints));
+                Assert.True(terrain._selectedPoints.Count > laid.Count);
+                // Each drag starts afresh: two drags of it that each make less than a block past the tap's reach build nothing.
+                blocks = terrain.CountBlocks();
+                EditorTests.Drag(extrudeControl(), extrudeControl() + Vector3.up * 1.7f);
+                EditorTests.Drag(extrudeControl(), extrudeControl() + Vector3.up * 1.5f);
+                Assert.Equal(blocks, terrain.CountBlocks());
                 Application.logMessageReceived -= log;
                 Assert.Empty(failures);
             }
