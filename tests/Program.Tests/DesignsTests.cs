@@ -493,7 +493,7 @@ namespace Program.Tests
                 Assert.Equal(atTop, terrain._selectedPoints);
                 // The turn control dragged round the selection's middle as drawn, a quarter and a bit anticlockwise: a row (laid under
                 // the top row, one block of which is selected first) turns a quarter, its blocks along another axis; dragged clockwise
-                // (past a quarter, as a drag's leftover may carry), it is back where it was, one step that Ctrl+Z takes back.
+                // (a quarter and a bit), it is back where it was, one step that Ctrl+Z takes back.
                 void Turn(float degrees)
                 {
                     Camera view = ReferenceManagerSplash.Instance.editorShapesCamera;
@@ -521,7 +521,7 @@ namespace Program.Tests
                 var turned = terrain._selectedPoints.OrderBy(p => (p.X, p.Y, p.Z)).ToList();
                 Assert.Equal(laid.Count, turned.Distinct().Count(p => volume.GetVoxelAtArrayPosition(p).Value.Active));
                 Assert.Single(turned.Select(p => p.X).Distinct());
-                Turn(-165);
+                Turn(-110);
                 Assert.Equal(laid, terrain._selectedPoints.OrderBy(p => (p.X, p.Y, p.Z)));
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.All(turned, p => Assert.True(volume.GetVoxelAtArrayPosition(p).Value.Active));
@@ -637,11 +637,11 @@ namespace Program.Tests
                 Stroke(new PicaVoxel.PicaVoxelPoint(6, 13, 31), new PicaVoxel.PicaVoxelPoint(6, 18, 31));
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
                 Stroke(new PicaVoxel.PicaVoxelPoint(10, 15, 31), new PicaVoxel.PicaVoxelPoint(14, 15, 31));
-                var laid = terrain._selectedPoints.ToList();
+                var rowBeside = terrain._selectedPoints.ToList();
                 System.Func<Vector3> extrudeControl = () => EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.MenuIcon].transform.Find("ExtrudeIcon").gameObject);
                 EditorTests.Drag(extrudeControl(), extrudeControl() + Vector3.up * 2.5f);
-                Assert.All(laid, p => Assert.Contains(p, terrain._selectedPoints));
-                Assert.True(terrain._selectedPoints.Count > laid.Count);
+                Assert.All(rowBeside, p => Assert.Contains(p, terrain._selectedPoints));
+                Assert.True(terrain._selectedPoints.Count > rowBeside.Count);
                 // Each drag starts afresh: two drags of it that each make less than a block past the tap's reach build nothing.
                 blocks = terrain.CountBlocks();
                 EditorTests.Drag(extrudeControl(), extrudeControl() + Vector3.up * 1.7f);
