@@ -270,8 +270,13 @@ public class ModifyTerrain : MonoBehaviour
     }
 
     // Keeps the blocks as they are before an edit (or as taken before it), and marks the design changed (so leaving the editor and the autosave save it).
+    // An edit whose blocks were taken before it and that changed none (copies that all fall outside the volume) is no undo step.
     void Record(Voxel[] before = null)
     {
+        if (before != null && before.Select(v => v.data).SequenceEqual(Blocks().Select(v => v.data)))
+        {
+            return;
+        }
         Voxel[] blocks = before ?? (Voxel[])Blocks()?.Clone();
         if (blocks != null)
         {
@@ -558,11 +563,7 @@ public class ModifyTerrain : MonoBehaviour
         }
         _selectedPoints = selection;
         voxelObject.UpdateAllChunks();
-        // A step that changes no block (copies that all fall outside the volume) is no undo step.
-        if (!before.Select(v => v.data).SequenceEqual(Blocks().Select(v => v.data)))
-        {
-            Record(before);
-        }
+        Record(before);
     }
 
     // The selection's smallest and largest cell.
@@ -735,11 +736,7 @@ public class ModifyTerrain : MonoBehaviour
         }
         _selectedPoints = scaled.Keys.ToList();
         voxelObject.UpdateAllChunks();
-        // A step that changes no block is no undo step.
-        if (!before.Select(v => v.data).SequenceEqual(Blocks().Select(v => v.data)))
-        {
-            Record(before);
-        }
+        Record(before);
     }
 
     /// <summary>The selection turns a quarter about the axis nearest the view's for each quarter that the drag turns round its centre.</summary>
