@@ -689,7 +689,7 @@ public class ModifyTerrain : MonoBehaviour
     }
 
     /// <summary>The selection is scaled from its corner: a block larger for each block that the drag moves away from it
-    /// (smaller towards it), each block filling the cells that now fall to it.</summary>
+    /// (smaller towards it, each side keeping at least one block), each block filling the cells that now fall to it.</summary>
     public void ScaleShape(Vector3 current, Vector3 previous)
     {
         if (voxelObject == null || _selectedPoints.Count == 0)
@@ -710,9 +710,9 @@ public class ModifyTerrain : MonoBehaviour
         {
             blocks[p] = voxelObject.GetVoxelAtArrayPosition(p) ?? new Voxel();
         }
-        for (int x = 0; x < (max.X - min.X + 1) * to / size; x++)
-            for (int y = 0; y < (max.Y - min.Y + 1) * to / size; y++)
-                for (int z = 0; z < (max.Z - min.Z + 1) * to / size; z++)
+        for (int x = 0; x < Mathf.Max(1, (max.X - min.X + 1) * to / size); x++)
+            for (int y = 0; y < Mathf.Max(1, (max.Y - min.Y + 1) * to / size); y++)
+                for (int z = 0; z < Mathf.Max(1, (max.Z - min.Z + 1) * to / size); z++)
                 {
                     Voxel block;
                     if (blocks.TryGetValue(new PicaVoxelPoint(min.X + x * size / to, min.Y + y * size / to, min.Z + z * size / to), out block))
@@ -720,8 +720,8 @@ public class ModifyTerrain : MonoBehaviour
                         scaled[new PicaVoxelPoint(min.X + x, min.Y + y, min.Z + z)] = block;
                     }
                 }
-        // A step that would take a block out of the volume is not made, as MoveSelection refuses one.
-        if (scaled.Keys.Any(p => voxelObject.IsPointOutsideOfFrame(p)))
+        // A step that would leave no block is not made, nor one that would take a block out of the volume, as MoveSelection refuses one.
+        if (scaled.Count == 0 || scaled.Keys.Any(p => voxelObject.IsPointOutsideOfFrame(p)))
         {
             return;
         }

@@ -620,6 +620,14 @@ namespace Program.Tests
                 Assert.Equal(column, terrain._selectedPoints);
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.Equal(blocks, terrain.CountBlocks());
+                // The scale control dragged toward the corner of a row one block thick: the row is shorter and still one block thick.
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(20, 5, top), new PicaVoxel.PicaVoxelPoint(25, 5, top));
+                var shrinkRow = terrain._selectedPoints.ToList();
+                Vector3 shrinkScale = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]);
+                EditorTests.Drag(shrinkScale, volume.GetVoxelWorldPosition(shrinkRow.Min(p => p.X), 5, top));
+                Assert.InRange(terrain._selectedPoints.Count, 1, shrinkRow.Count - 1);
+                Assert.All(terrain._selectedPoints, p => Assert.True(p.Y == 5 && p.Z == top && volume.GetVoxelAtArrayPosition(p).Value.Active));
                 // A row of blocks along one face (one block high): the menu and move controls nearly meet, yet each icon
                 // keeps its own spot (a click on capture opens the capture panel and deletes nothing).
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
