@@ -647,6 +647,21 @@ namespace Program.Tests
                 EditorTests.Drag(extrudeControl(), extrudeControl() + Vector3.up * 1.7f);
                 EditorTests.Drag(extrudeControl(), extrudeControl() + Vector3.up * 1.5f);
                 Assert.Equal(blocks, terrain.CountBlocks());
+                // A tap on the menu control keeps the selection, though a block of another row is drawn behind the control: a row laid
+                // where the next row's menu control stands, that row laid, its menu control tapped twice (the menu shut, then open).
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(18, 15, 31), new PicaVoxel.PicaVoxelPoint(22, 15, 31));
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(24, 10, 31), new PicaVoxel.PicaVoxelPoint(27, 10, 31));
+                var menuTapRow = terrain._selectedPoints.ToList();
+                for (int menuTap = 0; menuTap < 2; menuTap++)
+                {
+                    bool menuTapOpen = ShapeManager.Instance.MenuOpen;
+                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                    EditorTests.Click(EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.MenuIcon]));
+                    Assert.NotEqual(menuTapOpen, ShapeManager.Instance.MenuOpen);
+                    Assert.Equal(menuTapRow, terrain._selectedPoints);
+                }
                 Application.logMessageReceived -= log;
                 Assert.Empty(failures);
             }
