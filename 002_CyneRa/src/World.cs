@@ -758,17 +758,20 @@ public class ModifyTerrain : MonoBehaviour
         raiseLeft += Vector2.SignedAngle(from - middle, to - middle) * Mathf.Sign(Vector3.Dot(along, view.transform.forward)) / 90f;
         int quarters = (int)raiseLeft;
         raiseLeft -= quarters;
-        // A clockwise quarter is one quarter the other way. The turns are taken about twice the box's middle: a half cell rounds
-        // down in an anticlockwise quarter and up in a clockwise one, so that each undoes the other.
+        // A clockwise quarter is one quarter the other way. The turns are taken about twice the box's middle (on an axis, n is a
+        // block's doubled place, c the box's doubled middle and w its width less one, which the quarter makes to); where a half cell
+        // must go, the box goes half a cell down an axis that it grows along and up one that it shrinks along, so that any run of
+        // quarters keeps to the same two boxes (a quarter and the quarter back, or four the same way, leave the selection where it
+        // was), and up where down would take the grown box out of the volume.
         int turn = quarters > 0 ? 1 : -1;
-        System.Func<int, int> half = n => Mathf.FloorToInt((n + (turn < 0 ? 1 : 0)) / 2f);
+        System.Func<int, int, int, int, int> half = (n, c, w, to) => (n + (n & 1) * (to < w || c < to ? 1 : -1)) / 2;
         for (int i = 0; i < Mathf.Abs(quarters); i++)
         {
             SelectionBox(out min, out max);
-            int cx = min.X + max.X, cy = min.Y + max.Y, cz = min.Z + max.Z;
-            if (along == Vector3.up) MoveSelection(p => new PicaVoxelPoint(half(cx + turn * (2 * p.Z - cz)), p.Y, half(cz - turn * (2 * p.X - cx))));
-            else if (along == Vector3.right) MoveSelection(p => new PicaVoxelPoint(p.X, half(cy - turn * (2 * p.Z - cz)), half(cz + turn * (2 * p.Y - cy))));
-            else MoveSelection(p => new PicaVoxelPoint(half(cx - turn * (2 * p.Y - cy)), half(cy + turn * (2 * p.X - cx)), p.Z));
+            int cx = min.X + max.X, cy = min.Y + max.Y, cz = min.Z + max.Z, wx = max.X - min.X, wy = max.Y - min.Y, wz = max.Z - min.Z;
+            if (along == Vector3.up) MoveSelection(p => new PicaVoxelPoint(half(cx + turn * (2 * p.Z - cz), cx, wx, wz), p.Y, half(cz - turn * (2 * p.X - cx), cz, wz, wx)));
+            else if (along == Vector3.right) MoveSelection(p => new PicaVoxelPoint(p.X, half(cy - turn * (2 * p.Z - cz), cy, wy, wz), half(cz + turn * (2 * p.Y - cy), cz, wz, wy)));
+            else MoveSelection(p => new PicaVoxelPoint(half(cx - turn * (2 * p.Y - cy), cx, wx, wy), half(cy + turn * (2 * p.X - cx), cy, wy, wx), p.Z));
         }
     }
 

@@ -526,6 +526,32 @@ namespace Program.Tests
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.All(turned, p => Assert.True(volume.GetVoxelAtArrayPosition(p).Value.Active));
                 Assert.Equal(before + atTop.Count + laid.Count, terrain.CountBlocks());
+                // Quarters the same way keep to the same two boxes: a shape laid on the back wall, dragged round its middle two quarters
+                // anticlockwise, keeps its box, and two more put it back on its own cells.
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(20, 22, top), new PicaVoxel.PicaVoxelPoint(22, 22, top));
+                var quarterShape = terrain._selectedPoints.OrderBy(p => (p.X, p.Y, p.Z)).ToList();
+                (int, int, int, int) QuarterBox() => (terrain._selectedPoints.Min(p => p.X), terrain._selectedPoints.Max(p => p.X), terrain._selectedPoints.Min(p => p.Y), terrain._selectedPoints.Max(p => p.Y));
+                var quarterBox = QuarterBox();
+                Turn(200);
+                Assert.Equal(quarterBox, QuarterBox());
+                Turn(200);
+                Assert.Equal(quarterShape, terrain._selectedPoints.OrderBy(p => (p.X, p.Y, p.Z)));
+                // A row of two at the volume's top turned a quarter clockwise (a 100° drag) is made down from the top; turned back and let
+                // down to the floor (the raise control's tap), a quarter anticlockwise is made up from it: each where its half cell keeps
+                // it in the volume, no block lost.
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(4, top, 20), new PicaVoxel.PicaVoxelPoint(5, top, 20));
+                int quarterBlocks = terrain.CountBlocks();
+                Turn(-100);
+                Assert.Single(terrain._selectedPoints.Select(p => p.X).Distinct());
+                Assert.Equal(new[] { top - 1, top }, terrain._selectedPoints.Select(p => p.Y).OrderBy(y => y));
+                Turn(100);
+                EditorTests.ClickIcon("RaiseIcon");
+                Turn(100);
+                Assert.Single(terrain._selectedPoints.Select(p => p.X).Distinct());
+                Assert.Equal(new[] { 0, 1 }, terrain._selectedPoints.Select(p => p.Y).OrderBy(y => y));
+                Assert.Equal(quarterBlocks, terrain.CountBlocks());
 
                 // The capture icon's click: the selected blocks' outer faces become a shape in the capture panel.
                 Stroke(new PicaVoxel.PicaVoxelPoint(40, 20, 40), new PicaVoxel.PicaVoxelPoint(60, 20, 40));
