@@ -552,6 +552,29 @@ namespace Program.Tests
                 Assert.Single(terrain._selectedPoints.Select(p => p.X).Distinct());
                 Assert.Equal(new[] { 0, 1 }, terrain._selectedPoints.Select(p => p.Y).OrderBy(y => y));
                 Assert.Equal(quarterBlocks, terrain.CountBlocks());
+                // The turn control drawn near a short row's middle (the view zoomed out three wheel notches, so that it stands under
+                // 50 px from it) counts the drag from its press: a 100° drag round the middle turns the row a quarter, into a column,
+                // its blocks kept (the view zoomed back).
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(24, 26, top), new PicaVoxel.PicaVoxelPoint(27, 26, top));
+                var nearTurnRow = terrain._selectedPoints.ToList();
+                int nearTurnBlocks = terrain.CountBlocks();
+                System.Action<float> nearTurnZoom = notches =>
+                {
+                    Input.mouseScrollDelta = new Vector2(0, notches);
+                    Engine.Step(0.02f);
+                    Input.mouseScrollDelta = Vector2.zero;
+                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                };
+                nearTurnZoom(-3);
+                Camera nearTurnView = ReferenceManagerSplash.Instance.editorShapesCamera;
+                Vector3 nearTurnMiddle = nearTurnRow.Aggregate(Vector3.zero, (sum, p) => sum + volume.GetVoxelWorldPosition(p.X, p.Y, p.Z)) / nearTurnRow.Count;
+                Assert.True(Vector2.Distance(nearTurnView.WorldToScreenPoint(nearTurnMiddle), nearTurnView.WorldToScreenPoint(EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.RotateIcon]))) < 50);
+                Turn(100);
+                nearTurnZoom(3);
+                Assert.Single(terrain._selectedPoints.Select(p => p.X).Distinct());
+                Assert.Equal(nearTurnRow.Count, terrain._selectedPoints.Select(p => p.Y).Distinct().Count());
+                Assert.Equal(nearTurnBlocks, terrain.CountBlocks());
 
                 // The capture icon's click: the selected blocks' outer faces become a shape in the capture panel.
                 Stroke(new PicaVoxel.PicaVoxelPoint(40, 20, 40), new PicaVoxel.PicaVoxelPoint(60, 20, 40));
