@@ -689,7 +689,8 @@ public class ModifyTerrain : MonoBehaviour
     }
 
     /// <summary>The selection is scaled from its corner: a block larger for each block that the drag moves away from it
-    /// (smaller towards it, each side keeping at least one block), each block filling the cells that now fall to it.</summary>
+    /// (smaller towards it, each side keeping at least one block), each block filling the cells that now fall to it; scaled down,
+    /// a new cell holds a block where its share of the old box held one.</summary>
     public void ScaleShape(Vector3 current, Vector3 previous)
     {
         if (voxelObject == null || _selectedPoints.Count == 0)
@@ -710,6 +711,17 @@ public class ModifyTerrain : MonoBehaviour
         {
             blocks[p] = voxelObject.GetVoxelAtArrayPosition(p) ?? new Voxel();
         }
+        // Scaled down, each block falls to the new cell whose share [x * size / to, (x + 1) * size / to) of its side holds it, a
+        // side's last cell taking the side's rest; scaled up, each new cell is filled from the block that it falls in.
+        int Cell(int i, int side) => Mathf.Min(Mathf.Max(1, side * to / size) - 1, ((i + 1) * to - 1) / size);
+        if (to < size)
+        {
+            foreach (KeyValuePair<PicaVoxelPoint, Voxel> block in blocks)
+            {
+                scaled[new PicaVoxelPoint(min.X + Cell(block.Key.X - min.X, max.X - min.X + 1), min.Y + Cell(block.Key.Y - min.Y, max.Y - min.Y + 1), min.Z + Cell(block.Key.Z - min.Z, max.Z - min.Z + 1))] = block.Value;
+            }
+        }
+        else
         for (int x = 0; x < Mathf.Max(1, (max.X - min.X + 1) * to / size); x++)
             for (int y = 0; y < Mathf.Max(1, (max.Y - min.Y + 1) * to / size); y++)
                 for (int z = 0; z < Mathf.Max(1, (max.Z - min.Z + 1) * to / size); z++)

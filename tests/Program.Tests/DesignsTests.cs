@@ -654,6 +654,23 @@ namespace Program.Tests
                 EditorTests.Drag(shrinkScale, volume.GetVoxelWorldPosition(shrinkRow.Min(p => p.X), 5, top));
                 Assert.InRange(terrain._selectedPoints.Count, 1, shrinkRow.Count - 1);
                 Assert.All(terrain._selectedPoints, p => Assert.True(p.Y == 5 && p.Z == top && volume.GetVoxelAtArrayPosition(p).Value.Active));
+                // The L x6-9 y22 with its arm x9 y23-25 laid on the back wall in one stroke, its scale control dragged a quarter of the way
+                // to its corner (one step): a 3x3 L, its arm on the box's far side kept.
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Vector3 ScaleLAt(int x, int y) => ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(1.5f * volume.GetVoxelWorldPosition(x, y, top) - 0.5f * volume.GetVoxelWorldPosition(x, y, top - 1)); // on the wall
+                Input.mousePosition = ScaleLAt(6, 22);
+                Input.SetMouseButton(0, true);
+                for (int i = 0; i <= 20; i++)
+                {
+                    Input.mousePosition = i <= 10 ? Vector3.Lerp(ScaleLAt(6, 22), ScaleLAt(9, 22), i / 10f) : Vector3.Lerp(ScaleLAt(9, 22), ScaleLAt(9, 25), (i - 10) / 10f);
+                    Engine.Step(0.02f);
+                }
+                Input.SetMouseButton(0, false);
+                Engine.Step(0.02f);
+                Assert.Equal(7, terrain._selectedPoints.Count);
+                Vector3 scaleLIcon = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]);
+                EditorTests.Drag(scaleLIcon, Vector3.Lerp(scaleLIcon, volume.GetVoxelWorldPosition(6, 22, top), 0.25f));
+                Assert.Equal(new[] { (6, 22, top), (7, 22, top), (8, 22, top), (8, 23, top), (8, 24, top) }, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
                 // A row of blocks along one face (one block high): the menu and move controls nearly meet, yet each icon
                 // keeps its own spot (a click on capture opens the capture panel and deletes nothing).
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
