@@ -722,16 +722,18 @@ public class ModifyTerrain : MonoBehaviour
             }
         }
         else
-        for (int x = 0; x < Mathf.Max(1, (max.X - min.X + 1) * to / size); x++)
-            for (int y = 0; y < Mathf.Max(1, (max.Y - min.Y + 1) * to / size); y++)
-                for (int z = 0; z < Mathf.Max(1, (max.Z - min.Z + 1) * to / size); z++)
-                {
-                    Voxel block;
-                    if (blocks.TryGetValue(new PicaVoxelPoint(min.X + x * size / to, min.Y + y * size / to, min.Z + z * size / to), out block))
+        {
+            for (int x = 0; x < Mathf.Max(1, (max.X - min.X + 1) * to / size); x++)
+                for (int y = 0; y < Mathf.Max(1, (max.Y - min.Y + 1) * to / size); y++)
+                    for (int z = 0; z < Mathf.Max(1, (max.Z - min.Z + 1) * to / size); z++)
                     {
-                        scaled[new PicaVoxelPoint(min.X + x, min.Y + y, min.Z + z)] = block;
+                        Voxel block;
+                        if (blocks.TryGetValue(new PicaVoxelPoint(min.X + x * size / to, min.Y + y * size / to, min.Z + z * size / to), out block))
+                        {
+                            scaled[new PicaVoxelPoint(min.X + x, min.Y + y, min.Z + z)] = block;
+                        }
                     }
-                }
+        }
         // A step that would leave no block is not made, nor one that would take a block out of the volume, as MoveSelection refuses one.
         if (scaled.Count == 0 || scaled.Keys.Any(p => voxelObject.IsPointOutsideOfFrame(p)))
         {
