@@ -552,13 +552,18 @@ namespace Player
                         button.AddComponent<UIButtonSelectable>();
                         Child(button, "Colour").AddComponent<UISprite>().color = Opaque(skin);
                     }
-                // The look and skin tabs press their slot, as a tab press reaches SlotSelected.
-                foreach (var (tab, slot) in new[] { (hero.lookButton, "Look"), (hero.skinButton, "Base") })
+                // The look and skin tabs, and the slot tabs (slot 100 + their index), press their slot, as a tab press reaches
+                // SlotSelected; they are one group, where a pressed tab is the selected one.
+                var slotTabs = hero.transform.Find("SlotTabs") ?? Child(hero.gameObject, "SlotTabs").transform;
+                var slotNames = new[] { "Hair", "FacialHair", "Hat", "Eye", "Nose", "Mouth", "Ear", "Costume", "Back", "Hand" };
+                foreach (var (tab, slot) in hero.slotTabButtons.Select((tab, i) => (tab, slotNames[i])).Append((hero.lookButton, "Look")).Append((hero.skinButton, "Base")))
                     if (tab.onClick.Count == 0)
                     {
                         var press = new EventDelegate(hero, "SlotSelected");
                         press.parameters[0].value = slot;
                         tab.onClick.Add(press);
+                        tab.transform.SetParent(slotTabs, false);
+                        tab.selectableButtonRoot = slotTabs;
                     }
                 // The part panel's shop button opens the hero gallery on the slot's parts.
                 if (hero.partPanel.transform.Find("shopButton") == null)
@@ -1067,7 +1072,7 @@ namespace Player
             if (assets != null && assets.modelInModelPanelPrefab.GetComponent<EventManager>() == null)
                 Button(assets.modelInModelPanelPrefab, EventManager.enuClickType.SwapDoodlerModels).objectToUse = assets.modelInModelPanelPrefab;
             // The voxel world's hitbox: a box on the shapes' layer where the volume first stands (as large as a volume may grow,
-            // 256 blocks a side), that a click on the world meets.
+            // 256 blocks a side), that a click on the world meets; a child of the volume, it is hidden with the voxel world.
             if (editorRefs != null && !(editorRefs.hitboxCollider is BoxCollider))
             {
                 // Its blocks are 1 unit a side: a volume of 80 fills the view of the blocker camera, 55 units away.
@@ -1083,6 +1088,7 @@ namespace Player
                 editorRefs.hitboxCollider = box;
                 // It stands centred over the world's origin, its top (z grows downward) at the ground: a maze's hero starts there (MazeMaker.cs:1561).
                 volume.transform.position = new Vector3(-volume.XSize / 2f, -volume.YSize / 2f, -volume.ZSize) * volume.VoxelSize;
+                hitbox.transform.SetParent(volume.transform, true);
             }
             // The printer connection popup's list step holds the printers' grid in its scroll view, the refresh button (which
             // searches) and the search's progress bar in its own panel; the connection button opens the popup with its contents.

@@ -74,6 +74,27 @@ namespace Program.Tests
                 Assert.Equal(EnuDesignType.HeroNose, design.designType);
                 Assert.True(AccountsTests.RunUntil(() => design.isSynced));
 
+                // The hair tab pressed, then, once the camera has come to rest, a press and release on the worn nose where the editor's
+                // camera draws it selects the nose's slot and tab; a click beside the hero picks no part.
+                Assert.True(AccountsTests.RunUntil(() => hero.noseTransform.GetComponentInChildren<Renderer>() != null));
+                editor.slotTabButtons[(int)MeshType.Hair - 100].OnClick();
+                Assert.Equal(MeshType.Hair, editor.selectedSlot);
+                void HeroClickAt(Vector3 heroClickPoint)
+                {
+                    for (int i = 0; i < 50; i++) Engine.Step(0.02f);
+                    Input.mousePosition = ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(heroClickPoint);
+                    Engine.Step(0.02f);
+                    Input.SetMouseButton(0, true);
+                    Engine.Step(0.02f);
+                    Input.SetMouseButton(0, false);
+                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                }
+                HeroClickAt(hero.noseTransform.GetComponentInChildren<Renderer>().bounds.center);
+                Assert.Equal(MeshType.Nose, editor.selectedSlot);
+                Assert.True(editor.slotTabButtons[(int)MeshType.Nose - 100].isSelected && !editor.slotTabButtons[(int)MeshType.Hair - 100].isSelected);
+                HeroClickAt(hero.noseTransform.position + ReferenceManagerSplash.Instance.editorShapesCamera.transform.right * 5);
+                Assert.True(editor.selectedSlot == MeshType.Nose && editor.slotTabButtons[(int)MeshType.Nose - 100].isSelected);
+
                 // The delete button shows on the user's own part; yes in the popup deletes it on the server too.
                 editor.ToggleDeleteOnHeroPartButtons();
                 HeroPartButton row = editor.partScroller.GetComponentsInChildren<HeroPartButton>().Single(r => r.GetPartId == part.uniqueID);

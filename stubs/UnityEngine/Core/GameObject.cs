@@ -94,6 +94,9 @@ namespace UnityEngine
                 foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
                     if (t != null && GetComponent(t) == null) AddComponent(t);
             var c = AddComponentInactive(componentType);
+            // As in the engine, a new mesh collider takes the mesh of the object's mesh filter.
+            var mc = c as MeshCollider; var f = GetComponent<MeshFilter>();
+            if (mc != null && f != null) mc.sharedMesh = f.sharedMesh;
             var b = c as Behaviour;
             if (b != null && activeInHierarchy) b.OnHierarchyActivated();
             return c;
