@@ -463,8 +463,8 @@ public class ModifyTerrain : MonoBehaviour
     /// <summary>The mouse on the voxel world: a press starts a stroke (as an undo step) and the drag goes on with it, in
     /// destroy mode only on a block that it meets, else only off the selection (a press on it is left to the camera,
     /// DesktopInputManager.cs:1334-1340); the release selects the stroke's blocks, or, with no stroke, the block under the mouse unless one of the selection's controls acted on the press or its tap (ShapeManager.currentShapeAction other than none or the camera's, or uiActionMade, as the menu control's tap sets it: the selection is kept; a stroke that leaves none selected hides the selection's controls; a release off the world, as in the 3D shape editor after a voxel design, leaves the editor's controls). While a game is edited,
-    /// a press with one of its items picked places the item on the block under the mouse, and in a game kit a release
-    /// on a placed item selects it (its script editor opens).</summary>
+    /// a press with one of its items picked places the item on the block under the mouse, and in a game kit a press on a
+    /// placed item starts no stroke and its release selects the item (its script editor opens).</summary>
     public void MouseActivity(Vector2 position, bool down, bool up, bool drag, Vector2 previousPosition)
     {
         PicaVoxelPoint block, empty;
@@ -487,7 +487,7 @@ public class ModifyTerrain : MonoBehaviour
         if (down)
         {
             stroke.Clear();
-            mouseDownWithAction = CellAt(position, out block, out empty) && (destroyMode ? !voxelObject.IsPointOutsideOfFrame(block) : !IsMouseClickOnBox(position));
+            mouseDownWithAction = CellAt(position, out block, out empty) && !(game is GameKit && game.GetItemObjectAtPoint(block) != null) && (destroyMode ? !voxelObject.IsPointOutsideOfFrame(block) : !IsMouseClickOnBox(position));
             if (mouseDownWithAction)
             {
                 Record();

@@ -109,6 +109,21 @@ namespace Program.Tests
                 Rows(kit).Single(r => r.GetComponent<UIInput>() != null).GetComponent<UIInput>().value = "5";
                 // The item keeps its script in the design.
                 Assert.Equal(new[] { "On Load", "On Ready", "On Touch", "Add Points", "5", "Win Game" }, item.itemAtoms.Select(a => a.type == DataModelGameKitDataType.Int ? a.i.ToString() : a.str).Take(6));
+                // The tools tab's click closes the script editor (DesignManager.8.cs:94-97) and a swatch's drops the picked item: a click
+                // on the floor away from the items lays a block (Ctrl+Z takes it back), and one on the placed item selects it again and
+                // opens its script editor, with no block laid.
+                DesignManager.Instance.SetVisibleTab(ReferenceManagerStart.Instance.toolsTabButton);
+                DesignManager.Instance.ChangeColour(ReferenceManagerStart.Instance.paletteButtons[1]);
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Assert.True(!kit.scriptEditorPanel.activeSelf && kit.GetPlacingItemType() < 0);
+                int kitClickBlocks = World.Instance.modifyTerrain.CountBlocks();
+                Click(new PicaVoxel.PicaVoxelPoint(18, 13, 31));
+                Assert.Equal(kitClickBlocks + 1, World.Instance.modifyTerrain.CountBlocks());
+                EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Click(new PicaVoxel.PicaVoxelPoint(15, 16, 31));
+                Assert.True(kit.scriptEditorPanel.activeSelf && kit.selectedItemObject.itemType == DataModel.ItemType.DESIGN_BUTTON);
+                Assert.Equal(kitClickBlocks, World.Instance.modifyTerrain.CountBlocks());
 
                 // Played: the hero walks from the start onto the item, which adds 5 points and wins.
                 GameMaker.Instance.Play();
