@@ -787,6 +787,14 @@ namespace Player
                     designManager.buttonCurrentEntries.transform.SetParent(startRefs.competitionSortButtons.transform, false);
                     designManager.buttonHallOfFame.transform.SetParent(startRefs.competitionSortButtons.transform, false);
                 }
+                // The editor's tabs each show their own panel (DesignManager.SetVisibleTab, which also closes a kit item's script editor).
+                foreach (var tab in new[] { startRefs.toolsTabButton, startRefs.workspaceTabButton, startRefs.challengeTabButton, startRefs.printerTabButton })
+                    if (tab.onClick.Count == 0)
+                    {
+                        var show = new EventDelegate(designManager, "SetVisibleTab");
+                        show.parameters[0].value = tab;
+                        tab.onClick.Add(show);
+                    }
                 // The zone's banner, sort buttons, entry button, countdown, referee and panels show only with the zone (Competition.cs:262, 469-475, 267;
                 // EventManager.cs:428-430): they stand under its panel, which its back and the top bar's tabs hide (Competition.cs:251). The
                 // entry's description panel shows in the editor, without the zone (DesignManager.5.cs:207-208), and stays beside it.

@@ -112,7 +112,7 @@ namespace Program.Tests
                 // The tools tab's click closes the script editor (DesignManager.8.cs:94-97) and a swatch's drops the picked item: a click
                 // on the floor away from the items lays a block (Ctrl+Z takes it back), and one on the placed item selects it again and
                 // opens its script editor, with no block laid.
-                DesignManager.Instance.SetVisibleTab(ReferenceManagerStart.Instance.toolsTabButton);
+                ReferenceManagerStart.Instance.toolsTabButton.OnClick();
                 DesignManager.Instance.ChangeColour(ReferenceManagerStart.Instance.paletteButtons[1]);
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
                 Assert.True(!kit.scriptEditorPanel.activeSelf && kit.GetPlacingItemType() < 0);
