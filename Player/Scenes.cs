@@ -1323,10 +1323,17 @@ namespace Player
                 // Its items stand on their block, a block high: the hero's sweep meets them.
                 foreach (var prefab in kit.itemPrefabs.Skip((int)DataModel.ItemType.DESIGN_BUTTON).Where(p => p.GetComponent<Collider>() == null))
                     prefab.AddComponent<BoxCollider>().center = new Vector3(0, 0, -0.5f);
-                // Its item bar: the editor's buttons of the start, the end and the kit's items, each over its icon.
+                // Its item bar, the maze's too (both makers read the same buttons, GetPlacingItemType, and show the same shields): the editor's
+                // buttons of the start, the end, the maze's blocks and items and the kit's items, each over its icon.
                 var refs = UnityEngine.Object.FindObjectOfType<ReferenceManagerStart>(true);
+                var mazeMaker = UnityEngine.Object.FindObjectOfType<MazeMaker>(true);
+                mazeMaker.itemButtonParent = kit.itemButtonParent;
+                mazeMaker.itemSelectedShields = kit.itemSelectedShields;
+                mazeMaker.boxAddShield = kit.boxAddShield;
                 if (kit.itemButtonParent.childCount == 0)
-                    foreach (var button in new[] { refs.addStartPointButton, refs.addEndPointButton, refs.addButtonButton, refs.addBillboardButton, refs.addPersonButton,
+                    foreach (var button in new[] { refs.addStartPointButton, refs.addEndPointButton, refs.addIceBlockButton, refs.addLavaBlockButton, refs.addGrassBlockButton,
+                        refs.addBrickBlockButton, refs.addStoneBlockButton, refs.addWoodBlockButton, refs.addPortalBlockButton, refs.addZombieBlockButton,
+                        refs.addSingleJumpButton, refs.addInfiniteJumpButton, refs.addButtonButton, refs.addBillboardButton, refs.addPersonButton,
                         refs.addCheckpointButton, refs.addDesignDisplayButton, refs.addCameraPositionButton, refs.addCameraTargetButton, refs.addQuizButton, refs.addTimerButton })
                     {
                         button.transform.SetParent(kit.itemButtonParent, false);

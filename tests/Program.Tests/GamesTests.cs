@@ -297,6 +297,39 @@ namespace Program.Tests
                 Input.SetKey(KeyCode.W, false);
                 PicaVoxel.PicaVoxelPoint hero = volume.GetVoxelArrayPosition(maze.avatar.transform.position - Vector3.forward * 0.5f);
                 Assert.True(maze.needTestShield.activeSelf && hero.Z == 30 && hero.X + hero.Y < 31);
+                // Back to edit (the editor's button): each of the maze's item buttons selects its item alone. A palette colour deselects
+                // them: a floor click lays a block and a stroke a row. The end and start buttons still move them, each by a floor
+                // click, along the wall's near side, and the test run is won.
+                GameMaker.Instance.Edit();
+                ReferenceManagerStart mazeItemRefs = ReferenceManagerStart.Instance;
+                UIButtonSelectable[] mazeItemButtons = { mazeItemRefs.addStartPointButton, mazeItemRefs.addEndPointButton, mazeItemRefs.addIceBlockButton, mazeItemRefs.addLavaBlockButton,
+                    mazeItemRefs.addGrassBlockButton, mazeItemRefs.addBrickBlockButton, mazeItemRefs.addStoneBlockButton, mazeItemRefs.addWoodBlockButton,
+                    mazeItemRefs.addPortalBlockButton, mazeItemRefs.addZombieBlockButton, mazeItemRefs.addSingleJumpButton, mazeItemRefs.addInfiniteJumpButton };
+                foreach (UIButtonSelectable mazeItemButton in mazeItemButtons)
+                {
+                    mazeItemButton.OnClick();
+                    Assert.Equal(new[] { mazeItemButton }, mazeItemButtons.Where(b => b.isSelected));
+                }
+                DesignManager.Instance.ChangeColour(mazeItemRefs.paletteButtons[1]); // the green swatch's click
+                Assert.True(maze.GetPlacingItemType() < 0 && !mazeItemButtons.Any(b => b.isSelected));
+                count = terrain.CountBlocks();
+                GameKitTests.Click(new PicaVoxel.PicaVoxelPoint(12, 12, 31));
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                DesignsTests.Stroke(new PicaVoxel.PicaVoxelPoint(14, 12, 31), new PicaVoxel.PicaVoxelPoint(16, 12, 31));
+                Assert.Equal(count + 4, terrain.CountBlocks());
+                Assert.True(volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(12, 12, 30)).Value.Active);
+                foreach (var (mazeItemButton, mazeItemType, mazeItemX) in new[] { (mazeItemRefs.addEndPointButton, DataModel.ItemType.EndPoint, 17), (mazeItemRefs.addStartPointButton, DataModel.ItemType.StartPoint, 15) })
+                {
+                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                    mazeItemButton.OnClick();
+                    GameKitTests.Click(new PicaVoxel.PicaVoxelPoint(mazeItemX, 12, 31));
+                    DataModel.Item mazeItem = ShapeManager.Instance.GetDesign().gameData.items.Single(i => i.itemType == mazeItemType);
+                    Assert.Equal(new[] { mazeItemX, 12f, 31f }, new[] { mazeItem.itemPosition.x, mazeItem.itemPosition.y, mazeItem.itemPosition.z });
+                }
+                GameMaker.Instance.Play();
+                Input.SetKey(KeyCode.W, true);
+                Assert.True(AccountsTests.RunUntil(() => !maze.needTestShield.activeSelf));
+                Input.SetKey(KeyCode.W, false);
                 // The gallery tab leaves the maze's editor, its browser and its game, as it leaves them with no editor.
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && !GameMaker.Instance.gameBrowserPanel.activeSelf));
