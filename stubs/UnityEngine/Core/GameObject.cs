@@ -95,8 +95,8 @@ namespace UnityEngine
                     if (t != null && GetComponent(t) == null) AddComponent(t);
             var c = AddComponentInactive(componentType);
             // As in the engine, a new mesh collider takes the mesh of the object's mesh filter.
-            var mc = c as MeshCollider; var f = GetComponent<MeshFilter>();
-            if (mc != null && f != null) mc.sharedMesh = f.sharedMesh;
+            var mc = c as MeshCollider;
+            if (mc != null) mc.sharedMesh = GetComponent<MeshFilter>()?.sharedMesh;
             var b = c as Behaviour;
             if (b != null && activeInHierarchy) b.OnHierarchyActivated();
             return c;
