@@ -723,9 +723,9 @@ public class ModifyTerrain : MonoBehaviour
         }
         else
         {
-            for (int x = 0; x < Mathf.Max(1, (max.X - min.X + 1) * to / size); x++)
-                for (int y = 0; y < Mathf.Max(1, (max.Y - min.Y + 1) * to / size); y++)
-                    for (int z = 0; z < Mathf.Max(1, (max.Z - min.Z + 1) * to / size); z++)
+            for (int x = 0; x < (max.X - min.X + 1) * to / size; x++)
+                for (int y = 0; y < (max.Y - min.Y + 1) * to / size; y++)
+                    for (int z = 0; z < (max.Z - min.Z + 1) * to / size; z++)
                     {
                         Voxel block;
                         if (blocks.TryGetValue(new PicaVoxelPoint(min.X + x * size / to, min.Y + y * size / to, min.Z + z * size / to), out block))
