@@ -2643,6 +2643,9 @@ public class UserSettings : MonoBehaviour
 		
         if (ChallengeManager.Instance.rootObject.activeSelf)
 			ChallengeManager.Instance.HideChallengeScreen();
+		// The world that the profile opened over is hidden, as the other ways into an editor hide it (IsoWorld.StartDailyChallengePressed,
+		// HeroEditor.StartCustomPartTutorial): its ground and doors are not met by the editor's click, and the editor's cameras are back.
+		IsoWorld.Instance.ToggleVisibility(false);
 		// The game browser that the profile opened over is left with its game and its place, as its back leaves them
 		// (GameBrowser.BackButtonPressed): the hero loaded next is the user's, not the game's (DesignManager.5.cs:345-352).
 		if (GameMaker.Instance.gameBrowserPanel.activeSelf)

@@ -110,6 +110,22 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && UserSettings.Instance.profileMasterPanel.activeSelf));
                 HomeMenu.Instance.challengeTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible) && !maker.gameBrowserPanel.activeSelf);
+                // So too in the editor opened by the me tab over the world: the worn nose's click selects its slot and tab, not a
+                // click beside; the profile, then the challenges tab, show the world again.
+                HomeMenu.Instance.meTab.OnClick();
+                HeroEditor groundEditor = OpenHeroFromTheProfile();
+                MakeNose(groundEditor, "Ground nose", 1);
+                Assert.True(AccountsTests.RunUntil(() => hero.noseTransform.GetComponentInChildren<Renderer>() != null));
+                groundEditor.slotTabButtons[(int)MeshType.Hair - 100].OnClick();
+                HeroClickAt(hero.noseTransform.GetComponentInChildren<Renderer>().bounds.center);
+                Assert.True(groundEditor.selectedSlot == MeshType.Nose && groundEditor.slotTabButtons[(int)MeshType.Nose - 100].isSelected
+                    && !groundEditor.slotTabButtons[(int)MeshType.Hair - 100].isSelected);
+                HeroClickAt(hero.noseTransform.position + ReferenceManagerSplash.Instance.editorShapesCamera.transform.right * 5);
+                Assert.True(groundEditor.selectedSlot == MeshType.Nose && groundEditor.slotTabButtons[(int)MeshType.Nose - 100].isSelected);
+                EditorTests.Press(KeyCode.Escape);
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && UserSettings.Instance.profileMasterPanel.activeSelf));
+                HomeMenu.Instance.challengeTab.OnClick();
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible));
                 GamesTests.ClickWorld(new Vector3(3, 0, 2));
                 Assert.True(AccountsTests.RunUntil(() => Vector3.Distance(hero.transform.position, new Vector3(3, 0, 2)) < 0.1f));
                 GamesTests.ClickDoor(DoorType.game);
