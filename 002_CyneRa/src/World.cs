@@ -712,8 +712,10 @@ public class ModifyTerrain : MonoBehaviour
             blocks[p] = voxelObject.GetVoxelAtArrayPosition(p) ?? new Voxel();
         }
         // Scaled down, each block falls to the new cell whose share [x * size / to, (x + 1) * size / to) of its side holds it, a
-        // side's last cell taking the side's rest; scaled up, each new cell is filled from the block that it falls in.
+        // side's last cell taking the side's rest; scaled up, each side grows to side * to / size cells, each new cell filled from
+        // the old cell of that side that its share falls in (its own side's ratio, so that a shape keeps its form).
         int Cell(int i, int side) => Mathf.Min(Mathf.Max(1, side * to / size) - 1, ((i + 1) * to - 1) / size);
+        int Old(int i, int side) => i * side / (side * to / size);
         if (to < size)
         {
             foreach (KeyValuePair<PicaVoxelPoint, Voxel> block in blocks)
@@ -728,7 +730,7 @@ public class ModifyTerrain : MonoBehaviour
                     for (int z = 0; z < (max.Z - min.Z + 1) * to / size; z++)
                     {
                         Voxel block;
-                        if (blocks.TryGetValue(new PicaVoxelPoint(min.X + x * size / to, min.Y + y * size / to, min.Z + z * size / to), out block))
+                        if (blocks.TryGetValue(new PicaVoxelPoint(min.X + Old(x, max.X - min.X + 1), min.Y + Old(y, max.Y - min.Y + 1), min.Z + Old(z, max.Z - min.Z + 1)), out block))
                         {
                             scaled[new PicaVoxelPoint(min.X + x, min.Y + y, min.Z + z)] = block;
                         }

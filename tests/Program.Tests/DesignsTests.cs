@@ -694,6 +694,24 @@ namespace Program.Tests
                 Vector3 scaleLIcon = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]);
                 EditorTests.Drag(scaleLIcon, Vector3.Lerp(scaleLIcon, volume.GetVoxelWorldPosition(6, 22, top), 0.25f));
                 Assert.Equal(new[] { (6, 22, top), (7, 22, top), (8, 22, top), (8, 23, top), (8, 24, top) }, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
+                // An L 4 wide and 3 high (x10-13 y14, its arm x13 y15-16) laid the same way, its scale control dragged outward one step:
+                // a 5x3 L, its arm on the far side and its notch empty; Ctrl+Z gives the old L back.
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Input.mousePosition = ScaleLAt(10, 14);
+                Input.SetMouseButton(0, true);
+                for (int i = 0; i <= 20; i++)
+                {
+                    Input.mousePosition = i <= 10 ? Vector3.Lerp(ScaleLAt(10, 14), ScaleLAt(13, 14), i / 10f) : Vector3.Lerp(ScaleLAt(13, 14), ScaleLAt(13, 16), (i - 10) / 10f);
+                    Engine.Step(0.02f);
+                }
+                Input.SetMouseButton(0, false);
+                Engine.Step(0.02f);
+                var growL = terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p).ToList();
+                Vector3 growIcon = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]), growCorner = volume.GetVoxelWorldPosition(10, 14, top);
+                EditorTests.Drag(growIcon, growIcon + (growIcon - growCorner).normalized * 2.5f * volume.VoxelSize);
+                Assert.Equal(new[] { (10, 14, top), (11, 14, top), (12, 14, top), (13, 14, top), (14, 14, top), (14, 15, top), (14, 16, top) }, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
+                EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
+                Assert.Equal(growL, Enumerable.Range(10, 5).SelectMany(x => Enumerable.Range(14, 3).Select(y => (x, y, top))).Where(p => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(p.x, p.y, top)).Value.Active));
                 // A row of blocks along one face (one block high): the menu and move controls nearly meet, yet each icon
                 // keeps its own spot (a click on capture opens the capture panel and deletes nothing).
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
