@@ -989,8 +989,13 @@ namespace Player
                     if (type == ShapeUIType.MenuIcon) prefab.GetComponent<MenuControl>().menuRoot = menu; // the menu's items above
                     Engine.FillSerializedFields(prefab.AddComponent<UIButtonSelectable>(), 1);
                     prefab.AddComponent<BoxCollider>().size = ControlSize;
+                    // The four corner controls (ShapeManager.11.cs:548-553) are saved hidden: a copy shows once placed round a selection
+                    // (ShapeManager.11.cs:727-729), and one made with no selection (a press on the empty canvas, ShapeManager.3.cs:676-683) stays hidden.
                     if (type == ShapeUIType.MenuIcon || type == ShapeUIType.MoveIcon || type == ShapeUIType.RotateIcon || type == ShapeUIType.ScaleIcon)
-                        prefab.AddComponent<SelectionIconPlace>().corner = true; // the four corner controls (ShapeManager.11.cs:548-553)
+                    {
+                        prefab.AddComponent<SelectionIconPlace>().corner = true;
+                        prefab.SetActive(false);
+                    }
                     editor.shapeUIPrefabs[type] = prefab;
                 }
                 // Extrude goes with the selection's controls, which the editor shows and hides (ShapeManager.11.cs:20-47, the menu control at

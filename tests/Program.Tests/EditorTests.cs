@@ -937,6 +937,21 @@ namespace Program.Tests
                 editor.ScaleShapeTo(DimensionType.X, 40); // a size typed with no shape selected
                 Assert.Equal(before, Longest(cube));
                 Assert.Equal(undos, editor.shapeCanvas.undoStates.Count);
+
+                // A click at a new shape design's middle, with nothing selected, meets no hidden control: it logs nothing and changes nothing.
+                Engine.Reset();
+                NewDataRoot();
+                ShapeManager emptyEditor = OpenEditor(server.Address);
+                int emptyUndos = emptyEditor.shapeCanvas.undoStates.Count;
+                var emptyLogs = new System.Collections.Generic.List<string>();
+                Application.LogCallback emptyLog = (text, trace, type) => { lock (emptyLogs) emptyLogs.Add(text); };
+                Application.logMessageReceived += emptyLog;
+                Click(Vector3.zero);
+                Application.logMessageReceived -= emptyLog;
+                Assert.Empty(emptyLogs);
+                Assert.Empty(emptyEditor.selectedShapes);
+                Assert.Empty(emptyEditor.shapeCanvas.shapesDict);
+                Assert.Equal(emptyUndos, emptyEditor.shapeCanvas.undoStates.Count);
             }
         }
 
