@@ -375,6 +375,8 @@ public class ModifyTerrain : MonoBehaviour
 
     // The blocks of the stroke that the mouse is drawing (placed, or removed in destroy mode).
     private readonly List<PicaVoxelPoint> stroke = new List<PicaVoxelPoint>();
+    // Where the stroke's last step stood on the screen: the press, until a drag step or the release goes on from it.
+    private Vector2 strokeAt;
     // The part block (or quarter) that a control's drag has not yet made, dropped at each press (DesktopInputManager.OnMouse1Down).
     public float raiseLeft;
 
@@ -460,7 +462,19 @@ public class ModifyTerrain : MonoBehaviour
         voxelObject.UpdateAllChunks();
     }
 
-    /// <summary>The mouse on the voxel world: a press starts a stroke (as an undo step) and the drag goes on with it, in
+    // The stroke goes on from its last step to position a pixel at a time, so that it lays each cell that the mouse passed over
+    // (at any speed, and from the press through the drag's tap threshold, DesktopInputManager.MAX_DRAG_THRESHOLD_FOR_TAP).
+    void PaintAlong(Vector2 position)
+    {
+        int steps = Mathf.CeilToInt(Vector2.Distance(strokeAt, position));
+        for (int i = 1; i <= steps; i++)
+        {
+            Paint(Vector2.Lerp(strokeAt, position, i / (float)steps));
+        }
+        strokeAt = position;
+    }
+
+    /// <summary>The mouse on the voxel world: a press starts a stroke (as an undo step) and the drag and the release go on with it along the mouse's way, in
     /// destroy mode only on a block that it meets, else only off the selection (a press on it is left to the camera,
     /// DesktopInputManager.cs:1334-1340); the release selects the stroke's blocks, or, with no stroke, the block under the mouse unless one of the selection's controls acted on the press or its tap (ShapeManager.currentShapeAction other than none or the camera's, or uiActionMade, as the menu control's tap sets it: the selection is kept; a stroke that leaves none selected hides the selection's controls; a release off the world, as in the 3D shape editor after a voxel design, leaves the editor's controls). While a game is edited,
     /// a press with one of its items picked places the item on the block under the mouse, and in a game kit a press on a
@@ -488,6 +502,7 @@ public class ModifyTerrain : MonoBehaviour
         {
             stroke.Clear();
             mouseDownWithAction = CellAt(position, out block, out empty) && !(game is GameKit && game.GetItemObjectAtPoint(block) != null) && (destroyMode ? !voxelObject.IsPointOutsideOfFrame(block) : !IsMouseClickOnBox(position));
+            strokeAt = position;
             if (mouseDownWithAction)
             {
                 Record();
@@ -496,7 +511,7 @@ public class ModifyTerrain : MonoBehaviour
         }
         else if (drag && mouseDownWithAction)
         {
-            Paint(position);
+            PaintAlong(position);
         }
         else if (up)
         {
@@ -504,6 +519,7 @@ public class ModifyTerrain : MonoBehaviour
             ShapeManager.ShapeActionType action = ShapeManager.Instance.currentShapeAction;
             if (mouseDownWithAction)
             {
+                PaintAlong(position);
                 _selectedPoints = destroyMode ? new List<PicaVoxelPoint>() : new List<PicaVoxelPoint>(stroke);
             }
             else if ((action == ShapeManager.ShapeActionType.None || action >= ShapeManager.ShapeActionType.CameraOrbit && action <= ShapeManager.ShapeActionType.CameraZoom) && !ShapeManager.Instance.uiActionMade && CellAt(position, out block, out empty) && !voxelObject.IsPointOutsideOfFrame(block))

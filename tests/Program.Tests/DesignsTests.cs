@@ -281,6 +281,30 @@ namespace Program.Tests
                 Assert.False(ShapePanelManager.Instance.redoButtonShield.activeSelf);
                 UICamera.Notify(ShapePanelManager.Instance.redoButtonShield.transform.parent.gameObject, "OnClick", null);
                 Assert.Equal(both, terrain.CountBlocks());
+                // A fast stroke, the mouse moved once, lays each cell of the row of 4 that it passes over (they are the selection); so,
+                // zoomed out two wheel notches (a cell a few pixels wide, within the drag's tap threshold), does a stroke over 2 cells.
+                Camera fastView = ReferenceManagerSplash.Instance.editorShapesCamera;
+                Input.mousePosition = fastView.WorldToScreenPoint(volume.GetVoxelWorldPosition(6, 16, 31));
+                Engine.Step(0.02f);
+                Input.SetMouseButton(0, true);
+                Engine.Step(0.02f);
+                Input.mousePosition = fastView.WorldToScreenPoint(volume.GetVoxelWorldPosition(9, 16, 31));
+                Engine.Step(0.02f);
+                Input.SetMouseButton(0, false);
+                for (int i = 0; i < 2; i++) Engine.Step(0.02f);
+                Assert.Equal(Enumerable.Range(6, 4).Select(x => new PicaVoxel.PicaVoxelPoint(x, 16, 31)), terrain._selectedPoints.OrderBy(p => p.X));
+                System.Action<float> fastZoom = notches =>
+                {
+                    Input.mouseScrollDelta = new Vector2(0, notches);
+                    Engine.Step(0.02f);
+                    Input.mouseScrollDelta = Vector2.zero;
+                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                };
+                fastZoom(-2);
+                Stroke(new PicaVoxel.PicaVoxelPoint(6, 20, 31), new PicaVoxel.PicaVoxelPoint(7, 20, 31));
+                Assert.Equal(new[] { new PicaVoxel.PicaVoxelPoint(6, 20, 31), new PicaVoxel.PicaVoxelPoint(7, 20, 31) }, terrain._selectedPoints.OrderBy(p => p.X));
+                Assert.Equal(both + 6, terrain.CountBlocks());
+                fastZoom(2);
 
                 // The clear button takes every block away, as a step that undo can take back.
                 UICamera.Notify(ShapePanelManager.Instance.clearButtonShield.transform.parent.gameObject, "OnClick", null);

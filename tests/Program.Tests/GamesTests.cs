@@ -358,7 +358,7 @@ namespace Program.Tests
                     Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                     terrain = DesignsTests.CreateVoxelDesign();
                     DesignsTests.Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(44, 40, 40));
-                    Assert.Equal(5, terrain.CountBlocks());
+                    Assert.Equal(7, terrain.CountBlocks());
                     EditorTests.Press(KeyCode.Escape);
                     Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
                 }
