@@ -479,6 +479,8 @@ public class ChallengeManager : MonoBehaviour
 		AnalyticsManager.Instance.LogScreen("world");
 		currentLocation = ChallengeLocation.navigationMap;
 		ClearChallenges();
+		// The world leaves the game browser that ConfigureChallengeTab hides, and its game, as its back does (GameBrowser.BackButtonPressed).
+		GameMaker.Instance.activeGame = null;
 
 		ConfigureChallengeTab(false, false, false);
 		// The new-rooms prompt appears 1 s after leaving, and only right after an unlock that

@@ -185,6 +185,37 @@ namespace Program.Tests
                 Assert.Equal(browser.templateDesigns[1].globalUID, SelectedGalleryItem.Instance.designImage.mainTexture.name);
                 HomeMenu.Instance.challengeTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible && !GameMaker.Instance.gameBrowserPanel.activeInHierarchy));
+                // The game door, the kit's create and Starter 1 (its replace question's yes), an item placed, the challenges tab: the
+                // browser's finished-game step. The map's world button, the me tab, the profile's hero button and its finish: no game
+                // is active, the hero stays the user's; the next starter's yes replaces the kit's game, never the hero.
+                DesignInfo leaveHero = DesignManager.Instance.GetUserHero(), leaveGame = null;
+                for (int leaveRound = 0; leaveRound < 2; leaveRound++)
+                {
+                    GamesTests.ClickDoor(DoorType.game);
+                    Assert.True(AccountsTests.RunUntil(() => browser.titleScreenPanel.activeInHierarchy));
+                    GameMaker.Instance.gameBrowserPanel.transform.Find("Button (GameKit)").GetComponent<UIButton>().OnClick();
+                    GameMaker.Instance.gameBrowserPanel.transform.Find("Button (Create)").GetComponent<UIButton>().OnClick();
+                    browser.templateItems[0].SendMessage("OnClick");
+                    for (int i = 0; i < 5; i++) Engine.Step();
+                    PopupManager.Instance.CurrentPopup.buttonLeft.gameObject.SendMessage("OnClick");
+                    Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                    Assert.False(leaveHero.isDeleted || leaveGame != null && !leaveGame.isDeleted);
+                    if (leaveRound == 1) break;
+                    leaveGame = ShapeManager.Instance.GetDesign();
+                    for (int i = 0; i < 50; i++) Engine.Step(0.02f);
+                    ReferenceManagerStart.Instance.addButtonButton.OnClick();
+                    Click(new PicaVoxel.PicaVoxelPoint(15, 16, 31));
+                    HomeMenu.Instance.challengeTab.OnClick();
+                    Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && browser.createGamePanel.activeInHierarchy));
+                    ChallengeManager.Instance.WorldButtonPressed();
+                    Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible && GameMaker.Instance.activeGame == null));
+                    HomeMenu.Instance.meTab.OnClick();
+                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                    HeroPartsTests.OpenHeroFromTheProfile().FinishButtonPressed();
+                    Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && UserSettings.Instance.profileMasterPanel.activeSelf));
+                    Assert.True(leaveHero == DesignManager.Instance.GetUserHero() && kit.templateDesign == leaveGame && GameMaker.Instance.activeGame == null);
+                    HomeMenu.Instance.challengeTab.OnClick();
+                }
 
                 // Another new user's game kit list holds it; B plays it twice in a session, from the browser's game kit button and
                 // the game's page: each time no end panel shows at the start (nor the rating panel, a maze's), and the hero walks
