@@ -1591,6 +1591,8 @@ namespace Player
                     part.transform.SetParent(screen, false);
                 // The pro training room's tag row shows and hides with that room (ChallengeManager.cs:666-668, 888-890): it stands in it.
                 challenges.advancedTagsFlow.transform.SetParent(challenges.advancedPanel.transform, false);
+                // The map's world button leaves it for the world (ChallengeManager.WorldButtonPressed).
+                Child(challenges.challengeMap, "Button (World)").AddComponent<UIButton>().onClick.Add(new EventDelegate(challenges.WorldButtonPressed));
             }
             // The pro training room's tags button: "close" while all its tags show, "more" while one row does (ChallengeManager.cs:582/595).
             if (challenges != null && challenges.advancedTagsFlow.moreButton.myStates.Length == 0)

@@ -207,7 +207,7 @@ namespace Program.Tests
                     Click(new PicaVoxel.PicaVoxelPoint(15, 16, 31));
                     HomeMenu.Instance.challengeTab.OnClick();
                     Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && browser.createGamePanel.activeInHierarchy));
-                    ChallengeManager.Instance.WorldButtonPressed();
+                    ChallengeManager.Instance.challengeMap.transform.Find("Button (World)").GetComponent<UIButton>().OnClick();
                     Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.visible && GameMaker.Instance.activeGame == null));
                     HomeMenu.Instance.meTab.OnClick();
                     for (int i = 0; i < 20; i++) Engine.Step(0.02f);
