@@ -193,8 +193,6 @@ namespace Player
             ["ChallengeObject.lockedPanel"] = new[] { "UISprite" },
             ["ChallengeObject.startButton"] = new[] { "BoxCollider" },
             ["ChallengeObject.galleryButton"] = new[] { "UIButton", "BoxCollider" },
-            // The games' item button bars scroll.
-            ["EditorButtonDisplayHandler"] = new[] { "UIScrollView" },
             // A game's item prefabs turn their model (child) as they stand in the maze.
             ["MazeMaker.itemPrefabs/model"] = new string[0],
             ["ChallengeObject.statusIcon"] = new[] { "TweenRotation" },
@@ -286,8 +284,9 @@ namespace Player
             "ShapePanelManager.panelEditor", "ShapePanelManager.categoryRootPanel", "MazeMaker.ghost", "MazeMaker.avatar", "GameKit.avatar",
             // The import wizard's licence and URL errors show when its Next is refused (MeshImporter.cs:515/531).
             "MeshImporter.licenseErrorObject", "MeshImporter.urlErrorObject",
-            // The game kit's script editor opens when an item is selected.
-            "GameKit.scriptEditorPanel",
+            // The game kit's script editor opens when an item is selected; its item bar in a game's editor (SwitchVoxelPanel), its shields
+            // while an item is picked (MazeMaker.cs:525-526, GameKit.cs:994-1005); the tap-to-place panel is only ever hidden (MazeMaker.cs:1469).
+            "GameKit.scriptEditorPanel", "GameKit.itemButtonParent", "GameKit.itemSelectedShields", "GameKit.boxAddShield", "GameMaker.tapToPlaceItemPanel",
             // The editor's colour picker opens when asked for (an open one holds the learn timer).
             "ReferenceManagerStart.shaperCustomColorPickerPanel",
             // A maze's end panels show when its hero reaches the end; the game kit's at a game's end (GameKit.cs:1305).
@@ -1344,16 +1343,36 @@ namespace Player
                 mazeMaker.itemButtonParent = kit.itemButtonParent;
                 mazeMaker.itemSelectedShields = kit.itemSelectedShields;
                 mazeMaker.boxAddShield = kit.boxAddShield;
+                // The bar is the one handler that the games ask to show their items (ShowCorrectButtons), each button with the item type
+                // that the makers' GetPlacingItemType gives it, the scroll view over its drag collider: the maze's 12 types, the kit's start,
+                // end and own items. It shows in a game's editor alone (SwitchVoxelPanel, a panel that starts hidden).
+                var mazeTypes = new[] { DataModel.ItemType.StartPoint, DataModel.ItemType.EndPoint, DataModel.ItemType.Ice, DataModel.ItemType.Lava, DataModel.ItemType.Grass,
+                    DataModel.ItemType.Brick, DataModel.ItemType.Stone, DataModel.ItemType.Wood, DataModel.ItemType.Portal, DataModel.ItemType.Zombie,
+                    DataModel.ItemType.SingleJump, DataModel.ItemType.InfiniteJump };
+                var kitTypes = Enumerable.Range((int)DataModel.ItemType.DESIGN_BUTTON, 9).Cast<DataModel.ItemType>();
+                mazeMaker.validItemTypes = mazeTypes;
+                kit.validItemTypes = mazeTypes.Take(2).Concat(kitTypes).ToArray();
                 if (kit.itemButtonParent.childCount == 0)
-                    foreach (var button in new[] { refs.addStartPointButton, refs.addEndPointButton, refs.addIceBlockButton, refs.addLavaBlockButton, refs.addGrassBlockButton,
+                {
+                    var bar = kit.itemButtonParent.gameObject.AddComponent<EditorButtonDisplayHandler>();
+                    kit.itemButtonParent.gameObject.AddComponent<UIScrollView>();
+                    foreach (var blank in refs.editorButtonHandlers) UnityEngine.Object.DestroyImmediate(blank.gameObject);
+                    refs.editorButtonHandlers = new[] { bar };
+                    bar.buttons = new List<UIButtonSelectable> { refs.addStartPointButton, refs.addEndPointButton, refs.addIceBlockButton, refs.addLavaBlockButton, refs.addGrassBlockButton,
                         refs.addBrickBlockButton, refs.addStoneBlockButton, refs.addWoodBlockButton, refs.addPortalBlockButton, refs.addZombieBlockButton,
                         refs.addSingleJumpButton, refs.addInfiniteJumpButton, refs.addButtonButton, refs.addBillboardButton, refs.addPersonButton,
-                        refs.addCheckpointButton, refs.addDesignDisplayButton, refs.addCameraPositionButton, refs.addCameraTargetButton, refs.addQuizButton, refs.addTimerButton })
+                        refs.addCheckpointButton, refs.addDesignDisplayButton, refs.addCameraPositionButton, refs.addCameraTargetButton, refs.addQuizButton, refs.addTimerButton };
+                    var types = mazeTypes.Concat(kitTypes).ToArray();
+                    for (int i = 0; i < bar.buttons.Count; i++)
                     {
+                        var button = bar.buttons[i];
+                        button.buttonType = types[i];
                         button.transform.SetParent(kit.itemButtonParent, false);
                         var icon = button.transform.childCount > 0 ? button.transform.GetChild(0).gameObject : Child(button.gameObject, "icon");
                         if (icon.GetComponent<UISprite>() == null) icon.AddComponent<UISprite>();
                     }
+                    bar.dragCollider = Child(kit.itemButtonParent.gameObject, "dragCollider");
+                }
             }
             // The heroes that walk the games speak with the game's voice.
             foreach (var walker in c.GetComponentsInChildren<Hero>(true)) if (walker.voiceName == "") walker.voiceName = "VK";

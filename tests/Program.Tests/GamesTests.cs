@@ -310,6 +310,8 @@ namespace Program.Tests
                     mazeItemButton.OnClick();
                     Assert.Equal(new[] { mazeItemButton }, mazeItemButtons.Where(b => b.isSelected));
                 }
+                // The item bar shows the maze's 12 items alone, none of the kit's.
+                Assert.Equal(mazeItemButtons, maze.itemButtonParent.GetComponentsInChildren<UIButtonSelectable>(true).Where(b => b.gameObject.activeInHierarchy));
                 DesignManager.Instance.ChangeColour(mazeItemRefs.paletteButtons[1]); // the green swatch's click
                 Assert.True(maze.GetPlacingItemType() < 0 && !mazeItemButtons.Any(b => b.isSelected));
                 count = terrain.CountBlocks();
@@ -359,8 +361,12 @@ namespace Program.Tests
                     terrain = DesignsTests.CreateVoxelDesign();
                     DesignsTests.Stroke(new PicaVoxel.PicaVoxelPoint(40, 40, 40), new PicaVoxel.PicaVoxelPoint(44, 40, 40));
                     Assert.Equal(5, terrain.CountBlocks());
+                    // A plain voxel design shows no item bar, no item shields and no tap-to-place panel.
+                    GameObject[] barHidden = { kit.itemButtonParent.gameObject, kit.itemSelectedShields, kit.boxAddShield, GameMaker.Instance.tapToPlaceItemPanel };
+                    Assert.DoesNotContain(barHidden, b => b.activeInHierarchy);
                     EditorTests.Press(KeyCode.Escape);
                     Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+                    Assert.DoesNotContain(barHidden, b => b.activeInHierarchy);
                 }
             }
         }
