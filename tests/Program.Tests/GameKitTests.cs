@@ -92,11 +92,9 @@ namespace Program.Tests
                 Assert.Same(kit, GameMaker.Instance.activeGame);
                 for (int i = 0; i < 50; i++) Engine.Step(0.02f);
                 DesignInfo design = ShapeManager.Instance.GetDesign();
-                // Its item bar shows the kit's start, end and own items, none of the maze's blocks, jumps, zombie or portal.
-                ReferenceManagerStart barRefs = ReferenceManagerStart.Instance;
-                Assert.Equal(new[] { barRefs.addStartPointButton, barRefs.addEndPointButton, barRefs.addButtonButton, barRefs.addBillboardButton, barRefs.addPersonButton,
-                    barRefs.addCheckpointButton, barRefs.addDesignDisplayButton, barRefs.addCameraPositionButton, barRefs.addCameraTargetButton, barRefs.addQuizButton, barRefs.addTimerButton },
-                    kit.itemButtonParent.GetComponentsInChildren<UIButtonSelectable>(true).Where(b => b.gameObject.activeInHierarchy));
+                // Its item bar shows each item that the kit places (GameKit.GetPlacingItemType), all but the maze's portal.
+                UIButtonSelectable[] barButtons = kit.itemButtonParent.GetComponentsInChildren<UIButtonSelectable>(true);
+                Assert.Equal(barButtons.Where(b => b != ReferenceManagerStart.Instance.addPortalBlockButton), barButtons.Where(b => b.gameObject.activeInHierarchy));
 
                 // The item bar's button item, placed with a click on a block of the floor, is selected: its script editor opens.
                 ReferenceManagerStart.Instance.addButtonButton.OnClick();
