@@ -1316,6 +1316,44 @@ namespace Player
             }
             // The maze's end marker, that the hero's sweep meets by name (MazeAvatar.cs:407).
             if (c is MazeMaker) ((MazeMaker)c).itemPrefabs[1].name = "EndMarker";
+            // The maze's portal pairs' colours (MazeMaker.cs:1245), plain ones; its item prefabs, no scene objects, only copied.
+            var mazeItems = c as MazeMaker;
+            if (mazeItems != null && mazeItems.portalColours.Length == 0)
+            {
+                mazeItems.portalColours = new[] { Color.cyan, Color.magenta, Color.yellow, Color.green, Color.red };
+                var held = Child(mazeItems.gameObject, "prefabs");
+                held.SetActive(false);
+                foreach (var prefab in mazeItems.itemPrefabs) prefab.transform.SetParent(held.transform, false);
+                // A portal: over its cell a block-high trigger, tagged Portal and named by its pair (MazeMaker.cs:1241), that the hero's
+                // sweep (its pickup sends him to the pair, ItemPickup.cs:47) and a walking zombie meet (Zombie.cs:68); its particles take its pair's colour.
+                GameObject portal = mazeItems.itemPrefabs[(int)DataModel.ItemType.Portal];
+                portal.tag = "Portal";
+                portal.AddComponent<BoxCollider>().center = new Vector3(0, 0, -1);
+                portal.AddComponent<ItemPickup>().itemType = DataModel.ItemType.Portal;
+                var glow = Child(portal, "particles").AddComponent<ParticleSystem>();
+                var flash = Child(portal, "activation").AddComponent<ParticleSystem>();
+                var effect = portal.AddComponent<Portal>();
+                effect.particleSystems = new[] { glow };
+                effect.particleRenderers = new Renderer[] { glow.gameObject.AddComponent<MeshRenderer>() };
+                effect.particleRenderers[0].sharedMaterial = new Material(Shader.Find("Standard"));
+                effect.activationParticle = flash;
+                effect.allParticleSystems = new[] { glow };
+                // A zombie stands upright (z grows downward), looking along the floor for the hero on the Default layer; its model is
+                // animated, its body (tagged Zombie, Zombie.cs:58) stands over its feet, clear of the ray it looks along from them; its
+                // mark shows when it sees the hero.
+                GameObject zombie = mazeItems.itemPrefabs[(int)DataModel.ItemType.Zombie];
+                zombie.transform.rotation = Quaternion.LookRotation(Vector3.up, Vector3.back);
+                var walker = zombie.AddComponent<Zombie>();
+                walker.model = zombie.transform.Find("model").gameObject;
+                walker.model.AddComponent<Animator>();
+                var body = walker.model.AddComponent<BoxCollider>();
+                (body.center, body.size, body.tag) = (new Vector3(0, 0.5f, 0), new Vector3(0.6f, 0.8f, 0.6f), "Zombie");
+                walker.senselayerMask = 1 << LayerMask.NameToLayer("Default");
+                Engine.FillSerializedFields(walker, 1);
+                walker.exclamation.SetActive(false);
+                // The hero that it meets is tagged Hero (Zombie.cs:45, 82).
+                mazeItems.avatar.GetComponent<Hero>().baseModelTransform.tag = "Hero";
+            }
             var kit = c as GameKit;
             if (kit != null)
             {

@@ -330,6 +330,41 @@ namespace Program.Tests
                 Input.SetKey(KeyCode.W, true);
                 Assert.True(AccountsTests.RunUntil(() => !maze.needTestShield.activeSelf));
                 Input.SetKey(KeyCode.W, false);
+                // Back to edit, with no exception: the zombie button and a floor click lay a zombie off the hero's way, and the maze is
+                // won again. Back to edit, the end moved, the portal button and two floor clicks lay a pair of portals, each on its cell
+                // in its pair's colour: the hero walking into the first (on his way to the end) comes out of the other.
+                var portalFailures = new System.Collections.Generic.List<string>();
+                Application.LogCallback portalLog = (text, trace, type) => { if (type == LogType.Exception) lock (portalFailures) portalFailures.Add(text + trace); };
+                Application.logMessageReceived += portalLog;
+                try
+                {
+                    GameMaker.Instance.Edit();
+                    mazeItemRefs.addZombieBlockButton.OnClick();
+                    GameKitTests.Click(new PicaVoxel.PicaVoxelPoint(12, 17, 31));
+                    Assert.Equal(volume.GetVoxelWorldPosition(12, 17, 31) - Vector3.forward * 0.5f, UnityEngine.Object.FindObjectOfType<Zombie>().transform.position);
+                    GameMaker.Instance.Play();
+                    Input.SetKey(KeyCode.W, true);
+                    Assert.True(AccountsTests.RunUntil(() => !maze.needTestShield.activeSelf));
+                    Input.SetKey(KeyCode.W, false);
+                    GameMaker.Instance.Edit();
+                    foreach (var (portalButton, portalCell) in new[] { (mazeItemRefs.addEndPointButton, new PicaVoxel.PicaVoxelPoint(12, 15, 31)),
+                        (mazeItemRefs.addPortalBlockButton, new PicaVoxel.PicaVoxelPoint(14, 13, 31)), (null, new PicaVoxel.PicaVoxelPoint(12, 16, 31)) })
+                    {
+                        for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                        portalButton?.OnClick();
+                        GameKitTests.Click(portalCell);
+                    }
+                    Portal[] portals = UnityEngine.Object.FindObjectsOfType<Portal>().OrderBy(p => p.transform.position.x).ToArray();
+                    Assert.Equal(new[] { volume.GetVoxelWorldPosition(12, 16, 31), volume.GetVoxelWorldPosition(14, 13, 31) }, portals.Select(p => p.transform.position));
+                    Assert.All(portals, p => Assert.Equal(maze.portalColours[0], p.particleRenderers[0].material.color));
+                    GameMaker.Instance.Play();
+                    Input.SetKey(KeyCode.W, true);
+                    Assert.True(AccountsTests.RunUntil(() => portals[0].activationParticle.isPlaying));
+                    Assert.True(Vector3.Distance(maze.avatar.transform.position, portals[0].transform.position) < 1.5f);
+                    Input.SetKey(KeyCode.W, false);
+                }
+                finally { Application.logMessageReceived -= portalLog; }
+                Assert.Empty(portalFailures);
                 // The gallery tab leaves the maze's editor, its browser and its game, as it leaves them with no editor.
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && !GameMaker.Instance.gameBrowserPanel.activeSelf));
