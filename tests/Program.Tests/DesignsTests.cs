@@ -246,6 +246,15 @@ namespace Program.Tests
             for (int i = 0; i < 2; i++) Engine.Step(0.02f);
         }
 
+        /// <summary>The mouse wheel turned that many notches (less than 0 zooms out), then a moment for the camera.</summary>
+        internal static void Zoom(float notches)
+        {
+            Input.mouseScrollDelta = new Vector2(0, notches);
+            Engine.Step(0.02f);
+            Input.mouseScrollDelta = Vector2.zero;
+            for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+        }
+
         [Fact]
         public void VoxelsDrawnWithTheMouseTakeThePickedColourAndUndoAndClearTakeThemAway()
         {
@@ -293,18 +302,11 @@ namespace Program.Tests
                 Input.SetMouseButton(0, false);
                 for (int i = 0; i < 2; i++) Engine.Step(0.02f);
                 Assert.Equal(Enumerable.Range(6, 4).Select(x => new PicaVoxel.PicaVoxelPoint(x, 16, 31)), terrain._selectedPoints.OrderBy(p => p.X));
-                System.Action<float> fastZoom = notches =>
-                {
-                    Input.mouseScrollDelta = new Vector2(0, notches);
-                    Engine.Step(0.02f);
-                    Input.mouseScrollDelta = Vector2.zero;
-                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
-                };
-                fastZoom(-2);
+                Zoom(-2);
                 Stroke(new PicaVoxel.PicaVoxelPoint(6, 20, 31), new PicaVoxel.PicaVoxelPoint(7, 20, 31));
                 Assert.Equal(new[] { new PicaVoxel.PicaVoxelPoint(6, 20, 31), new PicaVoxel.PicaVoxelPoint(7, 20, 31) }, terrain._selectedPoints.OrderBy(p => p.X));
                 Assert.Equal(both + 6, terrain.CountBlocks());
-                fastZoom(2);
+                Zoom(2);
 
                 // The clear button takes every block away, as a step that undo can take back.
                 UICamera.Notify(ShapePanelManager.Instance.clearButtonShield.transform.parent.gameObject, "OnClick", null);
@@ -583,19 +585,12 @@ namespace Program.Tests
                 Stroke(new PicaVoxel.PicaVoxelPoint(24, 26, top), new PicaVoxel.PicaVoxelPoint(27, 26, top));
                 var nearTurnRow = terrain._selectedPoints.ToList();
                 int nearTurnBlocks = terrain.CountBlocks();
-                System.Action<float> nearTurnZoom = notches =>
-                {
-                    Input.mouseScrollDelta = new Vector2(0, notches);
-                    Engine.Step(0.02f);
-                    Input.mouseScrollDelta = Vector2.zero;
-                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
-                };
-                nearTurnZoom(-3);
+                Zoom(-3);
                 Camera nearTurnView = ReferenceManagerSplash.Instance.editorShapesCamera;
                 Vector3 nearTurnMiddle = nearTurnRow.Aggregate(Vector3.zero, (sum, p) => sum + volume.GetVoxelWorldPosition(p.X, p.Y, p.Z)) / nearTurnRow.Count;
                 Assert.True(Vector2.Distance(nearTurnView.WorldToScreenPoint(nearTurnMiddle), nearTurnView.WorldToScreenPoint(EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.RotateIcon]))) < 50);
                 Turn(100);
-                nearTurnZoom(3);
+                Zoom(3);
                 Assert.Single(terrain._selectedPoints.Select(p => p.X).Distinct());
                 Assert.Equal(nearTurnRow.Count, terrain._selectedPoints.Select(p => p.Y).Distinct().Count());
                 Assert.Equal(nearTurnBlocks, terrain.CountBlocks());
@@ -703,33 +698,28 @@ namespace Program.Tests
                 Assert.All(terrain._selectedPoints, p => Assert.True(p.Y == 5 && p.Z == top && volume.GetVoxelAtArrayPosition(p).Value.Active));
                 // The L x6-9 y22 with its arm x9 y23-25 laid on the back wall in one stroke, its scale control dragged a quarter of the way
                 // to its corner (one step): a 3x3 L, its arm on the box's far side kept.
-                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
                 Vector3 ScaleLAt(int x, int y) => ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(1.5f * volume.GetVoxelWorldPosition(x, y, top) - 0.5f * volume.GetVoxelWorldPosition(x, y, top - 1)); // on the wall
-                Input.mousePosition = ScaleLAt(6, 22);
-                Input.SetMouseButton(0, true);
-                for (int i = 0; i <= 20; i++)
+                void StrokeL(int x0, int y0, int x1, int y1) // along the row from x0 to x1, then up the arm to y1
                 {
-                    Input.mousePosition = i <= 10 ? Vector3.Lerp(ScaleLAt(6, 22), ScaleLAt(9, 22), i / 10f) : Vector3.Lerp(ScaleLAt(9, 22), ScaleLAt(9, 25), (i - 10) / 10f);
+                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                    Input.mousePosition = ScaleLAt(x0, y0);
+                    Input.SetMouseButton(0, true);
+                    for (int i = 0; i <= 20; i++)
+                    {
+                        Input.mousePosition = i <= 10 ? Vector3.Lerp(ScaleLAt(x0, y0), ScaleLAt(x1, y0), i / 10f) : Vector3.Lerp(ScaleLAt(x1, y0), ScaleLAt(x1, y1), (i - 10) / 10f);
+                        Engine.Step(0.02f);
+                    }
+                    Input.SetMouseButton(0, false);
                     Engine.Step(0.02f);
                 }
-                Input.SetMouseButton(0, false);
-                Engine.Step(0.02f);
+                StrokeL(6, 22, 9, 25);
                 Assert.Equal(7, terrain._selectedPoints.Count);
                 Vector3 scaleLIcon = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]);
                 EditorTests.Drag(scaleLIcon, Vector3.Lerp(scaleLIcon, volume.GetVoxelWorldPosition(6, 22, top), 0.25f));
                 Assert.Equal(new[] { (6, 22, top), (7, 22, top), (8, 22, top), (8, 23, top), (8, 24, top) }, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
                 // An L 4 wide and 3 high (x10-13 y14, its arm x13 y15-16) laid the same way, its scale control dragged outward one step:
                 // a 5x3 L, its arm on the far side and its notch empty; Ctrl+Z gives the old L back.
-                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
-                Input.mousePosition = ScaleLAt(10, 14);
-                Input.SetMouseButton(0, true);
-                for (int i = 0; i <= 20; i++)
-                {
-                    Input.mousePosition = i <= 10 ? Vector3.Lerp(ScaleLAt(10, 14), ScaleLAt(13, 14), i / 10f) : Vector3.Lerp(ScaleLAt(13, 14), ScaleLAt(13, 16), (i - 10) / 10f);
-                    Engine.Step(0.02f);
-                }
-                Input.SetMouseButton(0, false);
-                Engine.Step(0.02f);
+                StrokeL(10, 14, 13, 16);
                 var growL = terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p).ToList();
                 Vector3 growIcon = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]), growCorner = volume.GetVoxelWorldPosition(10, 14, top);
                 EditorTests.Drag(growIcon, growIcon + (growIcon - growCorner).normalized * 2.5f * volume.VoxelSize);
