@@ -1342,16 +1342,20 @@ namespace Player
                 effect.particleRenderers[0].sharedMaterial = new Material(Shader.Find("Standard"));
                 effect.activationParticle = flash;
                 effect.allParticleSystems = new[] { glow };
-                // A zombie stands upright (z grows downward), looking along the floor for the hero on the Default layer; its model is
-                // animated, its body (tagged Zombie, Zombie.cs:58) stands over its feet, clear of the ray it looks along from them; its
-                // mark shows when it sees the hero.
+                // A zombie stands upright (z grows downward), looking along the floor (toward -y) for the hero on the Default layer; its
+                // model, animated, keeps the volume's axes (a holder turns it back), so that it looks down for the ground and at its feet
+                // for a wall (Zombie.cs:93-94) and turns round about the upright (Flip); its body (tagged Zombie, Zombie.cs:58) stands
+                // over its feet, clear of the ray it looks along from them; its mark shows when it sees the hero.
                 GameObject zombie = mazeItems.itemPrefabs[(int)DataModel.ItemType.Zombie];
-                zombie.transform.rotation = Quaternion.LookRotation(Vector3.up, Vector3.back);
+                zombie.transform.rotation = Quaternion.LookRotation(Vector3.down, Vector3.back);
                 var walker = zombie.AddComponent<Zombie>();
                 walker.model = zombie.transform.Find("model").gameObject;
+                var holder = Child(zombie, "holder");
+                holder.transform.localRotation = Quaternion.Inverse(zombie.transform.rotation);
+                walker.model.transform.SetParent(holder.transform, false);
                 walker.model.AddComponent<Animator>();
                 var body = walker.model.AddComponent<BoxCollider>();
-                (body.center, body.size, body.tag) = (new Vector3(0, 0.5f, 0), new Vector3(0.6f, 0.8f, 0.6f), "Zombie");
+                (body.center, body.size, body.tag) = (new Vector3(0, 0, -0.5f), new Vector3(0.6f, 0.6f, 0.8f), "Zombie");
                 walker.senselayerMask = 1 << LayerMask.NameToLayer("Default");
                 Engine.FillSerializedFields(walker, 1);
                 walker.exclamation.SetActive(false);

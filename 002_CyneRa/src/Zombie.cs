@@ -118,7 +118,7 @@ public class Zombie : MonoBehaviour {
 						// Walking direction follows the flip flag, since Flip rotates the model
 						// but movement is along this object's forward.
 						Vector3 dir = _flipped ? -transform.forward : transform.forward;
-						model.transform.Translate (dir * speedAssist * Time.deltaTime);
+						model.transform.Translate (dir * speedAssist * Time.deltaTime, Space.World);
 					} else {
                         model.transform.Translate (-transform.up * fallSpeed * Time.deltaTime);
 					}
@@ -135,7 +135,7 @@ public class Zombie : MonoBehaviour {
 		_flipped = !_flipped;
 		if (shift) {
 			Vector3 dir = _flipped ? -transform.forward : transform.forward;
-			model.transform.Translate (dir * flipDistance);
+			model.transform.Translate (dir * flipDistance, Space.World);
 		}
 	}
 

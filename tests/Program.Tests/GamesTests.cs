@@ -348,6 +348,34 @@ namespace Program.Tests
                     Input.SetKey(KeyCode.W, true);
                     Assert.True(AccountsTests.RunUntil(() => !maze.needTestShield.activeSelf));
                     Input.SetKey(KeyCode.W, false);
+                    // Back to edit, the end moved on past a zombie laid in the hero's way, facing him: it sees him coming, walks at him
+                    // and meets him; he dies, unwon, and the maze starts again, he at the start and it on its cell.
+                    GameMaker.Instance.Edit();
+                    foreach (var (zombieButton, zombieCell) in new[] { (mazeItemRefs.addEndPointButton, new PicaVoxel.PicaVoxelPoint(14, 15, 31)),
+                        (mazeItemRefs.addZombieBlockButton, new PicaVoxel.PicaVoxelPoint(15, 14, 31)) })
+                    {
+                        for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                        zombieButton.OnClick();
+                        GameKitTests.Click(zombieCell);
+                    }
+                    Vector3 zombieAt = volume.GetVoxelWorldPosition(15, 14, 31) - Vector3.forward * 0.5f, zombieHeroAt = volume.GetVoxelWorldPosition(15, 12, 31) - Vector3.forward * 0.5f;
+                    Zombie zombie = UnityEngine.Object.FindObjectsOfType<Zombie>().Single(z => z.transform.position == zombieAt);
+                    GameMaker.Instance.Play();
+                    Input.SetKey(KeyCode.W, true);
+                    Assert.True(AccountsTests.RunUntil(() => maze.cameraLocked));
+                    Input.SetKey(KeyCode.W, false);
+                    Assert.True(zombie.model.transform.position.y < zombieAt.y && maze.needTestShield.activeSelf);
+                    Assert.True(AccountsTests.RunUntil(() => !maze.cameraLocked));
+                    Assert.Equal((zombieHeroAt, zombieAt), (maze.avatar.transform.position, zombie.model.transform.position));
+                    // The end back where it was, off the zombie's way: the maze is won again.
+                    GameMaker.Instance.Edit();
+                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                    mazeItemRefs.addEndPointButton.OnClick();
+                    GameKitTests.Click(new PicaVoxel.PicaVoxelPoint(17, 12, 31));
+                    GameMaker.Instance.Play();
+                    Input.SetKey(KeyCode.W, true);
+                    Assert.True(AccountsTests.RunUntil(() => !maze.needTestShield.activeSelf));
+                    Input.SetKey(KeyCode.W, false);
                     GameMaker.Instance.Edit();
                     foreach (var (portalButton, portalCell) in new[] { (mazeItemRefs.addEndPointButton, new PicaVoxel.PicaVoxelPoint(12, 15, 31)),
                         (mazeItemRefs.addPortalBlockButton, new PicaVoxel.PicaVoxelPoint(14, 13, 31)), (null, new PicaVoxel.PicaVoxelPoint(12, 16, 31)) })
