@@ -19,7 +19,7 @@ namespace UnityEngine
 
         public bool hasChanged { get; set; }
         public Vector3 localPosition { get { return localPos; } set { localPos = value; hasChanged = true; } }
-        public Quaternion localRotation { get { return localRot; } set { localRot = Quaternion.Dot(value, value) < Mathf.Epsilon ? Quaternion.identity : value; hasChanged = true; } }
+        public Quaternion localRotation { get { return localRot; } set { localRot = value; hasChanged = true; } }
         public Vector3 localScale { get { return localScl; } set { localScl = value; hasChanged = true; } }
         public Vector3 localEulerAngles { get { return localRot.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
 
