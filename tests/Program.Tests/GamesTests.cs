@@ -291,6 +291,15 @@ namespace Program.Tests
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
                 DesignsTests.Stroke(new PicaVoxel.PicaVoxelPoint(19, 12, 31), new PicaVoxel.PicaVoxelPoint(12, 19, 31));
                 var maze = (MazeMaker)GameMaker.Instance.activeGame;
+                // The test run, W held until the given state (true once reached).
+                bool PlayUntil(System.Func<bool> reached)
+                {
+                    GameMaker.Instance.Play();
+                    Input.SetKey(KeyCode.W, true);
+                    bool done = AccountsTests.RunUntil(reached);
+                    Input.SetKey(KeyCode.W, false);
+                    return done;
+                }
                 GameMaker.Instance.Play();
                 Input.SetKey(KeyCode.W, true);
                 for (int i = 0; i < 150; i++) Engine.Step(0.02f);
@@ -328,10 +337,7 @@ namespace Program.Tests
                     DataModel.Item mazeItem = ShapeManager.Instance.GetDesign().gameData.items.Single(i => i.itemType == mazeItemType);
                     Assert.Equal(new[] { mazeItemX, 12f, 31f }, new[] { mazeItem.itemPosition.x, mazeItem.itemPosition.y, mazeItem.itemPosition.z });
                 }
-                GameMaker.Instance.Play();
-                Input.SetKey(KeyCode.W, true);
-                Assert.True(AccountsTests.RunUntil(() => !maze.needTestShield.activeSelf));
-                Input.SetKey(KeyCode.W, false);
+                Assert.True(PlayUntil(() => !maze.needTestShield.activeSelf));
                 // Back to edit, with no exception: the zombie button and a floor click lay a zombie off the hero's way, and the maze is
                 // won again. Back to edit, the end moved, the portal button and two floor clicks lay a pair of portals, each on its cell
                 // in its pair's colour: the hero walking into the first (on his way to the end) comes out of the other.
@@ -344,10 +350,7 @@ namespace Program.Tests
                     mazeItemRefs.addZombieBlockButton.OnClick();
                     GameKitTests.Click(new PicaVoxel.PicaVoxelPoint(12, 17, 31));
                     Assert.Equal(volume.GetVoxelWorldPosition(12, 17, 31) - Vector3.forward * 0.5f, UnityEngine.Object.FindObjectOfType<Zombie>().transform.position);
-                    GameMaker.Instance.Play();
-                    Input.SetKey(KeyCode.W, true);
-                    Assert.True(AccountsTests.RunUntil(() => !maze.needTestShield.activeSelf));
-                    Input.SetKey(KeyCode.W, false);
+                    Assert.True(PlayUntil(() => !maze.needTestShield.activeSelf));
                     // Back to edit, the end moved on past a zombie laid in the hero's way, facing him: it sees him coming, walks at him
                     // and meets him; he dies, unwon, and the maze starts again, he at the start and it on its cell.
                     GameMaker.Instance.Edit();
@@ -360,10 +363,7 @@ namespace Program.Tests
                     }
                     Vector3 zombieAt = volume.GetVoxelWorldPosition(15, 14, 31) - Vector3.forward * 0.5f, zombieHeroAt = volume.GetVoxelWorldPosition(15, 12, 31) - Vector3.forward * 0.5f;
                     Zombie zombie = UnityEngine.Object.FindObjectsOfType<Zombie>().Single(z => z.transform.position == zombieAt);
-                    GameMaker.Instance.Play();
-                    Input.SetKey(KeyCode.W, true);
-                    Assert.True(AccountsTests.RunUntil(() => maze.cameraLocked));
-                    Input.SetKey(KeyCode.W, false);
+                    Assert.True(PlayUntil(() => maze.cameraLocked));
                     Assert.True(zombie.model.transform.position.y < zombieAt.y && maze.needTestShield.activeSelf);
                     Assert.True(AccountsTests.RunUntil(() => !maze.cameraLocked));
                     Assert.Equal((zombieHeroAt, zombieAt), (maze.avatar.transform.position, zombie.model.transform.position));
@@ -372,10 +372,7 @@ namespace Program.Tests
                     for (int i = 0; i < 20; i++) Engine.Step(0.02f);
                     mazeItemRefs.addEndPointButton.OnClick();
                     GameKitTests.Click(new PicaVoxel.PicaVoxelPoint(17, 12, 31));
-                    GameMaker.Instance.Play();
-                    Input.SetKey(KeyCode.W, true);
-                    Assert.True(AccountsTests.RunUntil(() => !maze.needTestShield.activeSelf));
-                    Input.SetKey(KeyCode.W, false);
+                    Assert.True(PlayUntil(() => !maze.needTestShield.activeSelf));
                     GameMaker.Instance.Edit();
                     foreach (var (portalButton, portalCell) in new[] { (mazeItemRefs.addEndPointButton, new PicaVoxel.PicaVoxelPoint(12, 15, 31)),
                         (mazeItemRefs.addPortalBlockButton, new PicaVoxel.PicaVoxelPoint(14, 13, 31)), (null, new PicaVoxel.PicaVoxelPoint(12, 16, 31)) })
@@ -387,11 +384,8 @@ namespace Program.Tests
                     Portal[] portals = UnityEngine.Object.FindObjectsOfType<Portal>().OrderBy(p => p.transform.position.x).ToArray();
                     Assert.Equal(new[] { volume.GetVoxelWorldPosition(12, 16, 31), volume.GetVoxelWorldPosition(14, 13, 31) }, portals.Select(p => p.transform.position));
                     Assert.All(portals, p => Assert.Equal(maze.portalColours[0], p.particleRenderers[0].material.color));
-                    GameMaker.Instance.Play();
-                    Input.SetKey(KeyCode.W, true);
-                    Assert.True(AccountsTests.RunUntil(() => portals[0].activationParticle.isPlaying));
+                    Assert.True(PlayUntil(() => portals[0].activationParticle.isPlaying));
                     Assert.True(Vector3.Distance(maze.avatar.transform.position, portals[0].transform.position) < 1.5f);
-                    Input.SetKey(KeyCode.W, false);
                 }
                 finally { Application.logMessageReceived -= portalLog; }
                 Assert.Empty(portalFailures);
