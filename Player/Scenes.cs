@@ -1391,14 +1391,16 @@ namespace Player
                 mazeMaker.itemSelectedShields = kit.itemSelectedShields;
                 mazeMaker.boxAddShield = kit.boxAddShield;
                 // The bar is the one handler that the games ask to show their items (ShowCorrectButtons), each button with the item type
-                // that the makers' GetPlacingItemType gives it, the scroll view over its drag collider: the maze's 12 types, the kit's those
-                // but the portal, and its own items. It shows in a game's editor alone (SwitchVoxelPanel, a panel that starts hidden).
+                // that the makers' GetPlacingItemType gives it, the scroll view over its drag collider: the maze's 12 types, the kit's those it
+                // draws and plays (UpdateMazeData): the start, the end, the zombie, the jumps and its own items. It shows in a game's
+                // editor alone (SwitchVoxelPanel, a panel that starts hidden).
                 var mazeTypes = new[] { DataModel.ItemType.StartPoint, DataModel.ItemType.EndPoint, DataModel.ItemType.Ice, DataModel.ItemType.Lava, DataModel.ItemType.Grass,
                     DataModel.ItemType.Brick, DataModel.ItemType.Stone, DataModel.ItemType.Wood, DataModel.ItemType.Portal, DataModel.ItemType.Zombie,
                     DataModel.ItemType.SingleJump, DataModel.ItemType.InfiniteJump };
                 var kitTypes = Enumerable.Range((int)DataModel.ItemType.DESIGN_BUTTON, 9).Cast<DataModel.ItemType>();
                 mazeMaker.validItemTypes = mazeTypes;
-                kit.validItemTypes = mazeTypes.Where(t => t != DataModel.ItemType.Portal).Concat(kitTypes).ToArray();
+                kit.validItemTypes = new[] { DataModel.ItemType.StartPoint, DataModel.ItemType.EndPoint, DataModel.ItemType.Zombie, DataModel.ItemType.SingleJump,
+                    DataModel.ItemType.InfiniteJump }.Concat(kitTypes).ToArray();
                 if (kit.itemButtonParent.childCount == 0)
                 {
                     var bar = kit.itemButtonParent.gameObject.AddComponent<EditorButtonDisplayHandler>();

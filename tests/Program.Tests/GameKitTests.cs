@@ -92,9 +92,11 @@ namespace Program.Tests
                 Assert.Same(kit, GameMaker.Instance.activeGame);
                 for (int i = 0; i < 50; i++) Engine.Step(0.02f);
                 DesignInfo design = ShapeManager.Instance.GetDesign();
-                // Its item bar shows each item that the kit places (GameKit.GetPlacingItemType), all but the maze's portal.
+                // Its item bar shows each item that the kit draws (GameKit.UpdateMazeData), not the maze's portal and six blocks.
                 UIButtonSelectable[] barButtons = kit.itemButtonParent.GetComponentsInChildren<UIButtonSelectable>(true);
-                Assert.Equal(barButtons.Where(b => b != ReferenceManagerStart.Instance.addPortalBlockButton), barButtons.Where(b => b.gameObject.activeInHierarchy));
+                ReferenceManagerStart barRefs = ReferenceManagerStart.Instance;
+                Assert.Equal(barButtons.Except(new[] { barRefs.addPortalBlockButton, barRefs.addIceBlockButton, barRefs.addLavaBlockButton, barRefs.addGrassBlockButton,
+                    barRefs.addBrickBlockButton, barRefs.addStoneBlockButton, barRefs.addWoodBlockButton }), barButtons.Where(b => b.gameObject.activeInHierarchy));
 
                 // The item bar's button item, placed with a click on a block of the floor, is selected: its script editor opens.
                 ReferenceManagerStart.Instance.addButtonButton.OnClick();
