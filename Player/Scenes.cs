@@ -1345,20 +1345,16 @@ namespace Player
                 // A zombie stands upright (z grows downward), looking along the floor (toward -y) for the hero on the Default layer; its
                 // model, animated, keeps the volume's axes (a holder turns it back), so that it looks down for the ground and at its feet
                 // for a wall (Zombie.cs:93-94) and turns round about the upright (Flip); its body (tagged Zombie, Zombie.cs:58) stands
-                // over its feet, clear of the ray it looks along from them; its mark shows when it sees the hero.
+                // over its feet, clear of the ray it looks along from them.
                 GameObject zombie = mazeItems.itemPrefabs[(int)DataModel.ItemType.Zombie];
                 zombie.transform.rotation = Quaternion.LookRotation(Vector3.down, Vector3.back);
-                var walker = zombie.AddComponent<Zombie>();
-                walker.model = zombie.transform.Find("model").gameObject;
+                var walker = Walker(zombie);
                 var holder = Child(zombie, "holder");
                 holder.transform.localRotation = Quaternion.Inverse(zombie.transform.rotation);
                 walker.model.transform.SetParent(holder.transform, false);
-                walker.model.AddComponent<Animator>();
                 var body = walker.model.AddComponent<BoxCollider>();
                 (body.center, body.size, body.tag) = (new Vector3(0, 0, -0.5f), new Vector3(0.6f, 0.6f, 0.8f), "Zombie");
                 walker.senselayerMask = 1 << LayerMask.NameToLayer("Default");
-                Engine.FillSerializedFields(walker, 1);
-                walker.exclamation.SetActive(false);
                 // The hero that it meets is tagged Hero (Zombie.cs:45, 82).
                 mazeItems.avatar.GetComponent<Hero>().baseModelTransform.tag = "Hero";
             }
@@ -1367,10 +1363,12 @@ namespace Player
             {
                 kit.commandDictionary = new CommandDictionary();
                 // One end panel under two names, as the maze's endGameUiPanel: a timed finish shows it as endGameUiPanel, a win or a loss
-                // as endGamePanel (GameKit.cs:1295, 2093), each close hides it (:1305, 1329); its close button closes it (CloseEndGameUi).
+                // as endGamePanel (GameKit.cs:1295, 2093), each close hides it (:1305, 1329); its close button closes it (CloseEndGameUi),
+                // its restart button plays the game again (RestartGame).
                 if (kit.endGameUiPanel != kit.endGamePanel) UnityEngine.Object.DestroyImmediate(kit.endGameUiPanel);
                 kit.endGameUiPanel = kit.endGamePanel;
                 Child(kit.endGamePanel, "Button (Close)").AddComponent<UIButton>().onClick.Add(new EventDelegate(kit.CloseEndGameUi));
+                Child(kit.endGamePanel, "Button (Restart)").AddComponent<UIButton>().onClick.Add(new EventDelegate(kit.RestartGame));
                 foreach (var command in new[] { "Add Points:AddScore", "Win Game:WinGame", "Lose Game:LoseGame", "Hide:CommandHide", "Reveal:CommandReveal",
                     "Move By:CommandMove", "Show Quiz Question:CommandShowQuizQuestion", "Display Challenge:CommandDisplayChallenge", "Go To Challenge:CommandGotoChallenge",
                     "Display Design:CommandDisplayDesign", "New Design:CommandNewDesign", "Destroy Colour:DestroyColour", "Say:Say", "Display Image:DisplayImage" })
@@ -1379,6 +1377,15 @@ namespace Player
                 if (kit.itemPrefabs.Length <= (int)DataModel.ItemType.DESIGN_TIMER)
                     kit.itemPrefabs = Enumerable.Range(0, (int)DataModel.ItemType.DESIGN_TIMER + 1).Select(i => i < kit.itemPrefabs.Length ? kit.itemPrefabs[i] : Child(kit.gameObject, "itemPrefabs" + i)).ToArray();
                 foreach (var prefab in kit.itemPrefabs.Where(p => p.transform.Find("model") == null)) Child(prefab, "model");
+                // They are only copied, no scene objects, as the maze's; its zombie stands still (Zombie.Update acts in a maze), but the
+                // game's end stops it and its restart resets it (GameKit.StopZombies, ResetZombies).
+                if (kit.itemPrefabs[(int)DataModel.ItemType.Zombie].GetComponent<Zombie>() == null)
+                {
+                    var kitHeld = Child(kit.gameObject, "prefabs");
+                    kitHeld.SetActive(false);
+                    foreach (var prefab in kit.itemPrefabs) prefab.transform.SetParent(kitHeld.transform, false);
+                    Walker(kit.itemPrefabs[(int)DataModel.ItemType.Zombie]);
+                }
                 if (kit.itemPrefabs[(int)DataModel.ItemType.DESIGN_AVATAR].GetComponent<Animator>() == null) kit.itemPrefabs[(int)DataModel.ItemType.DESIGN_AVATAR].AddComponent<Animator>();
                 // Its items stand on their block, a block high: the hero's sweep meets them.
                 foreach (var prefab in kit.itemPrefabs.Skip((int)DataModel.ItemType.DESIGN_BUTTON).Where(p => p.GetComponent<Collider>() == null))
@@ -1702,6 +1709,18 @@ namespace Player
         /// <summary>The size of a shape control's icon (its collider), at the control's scale: flat, as a widget is, so that
         /// seen at a slant it stands over no more than its face.</summary>
         static readonly Vector3 ControlSize = new Vector3(6, 6, 0);
+
+        /// <summary>A zombie item's prefab, the maze's or the kit's: a Zombie over its model (a child), which is animated; its mark,
+        /// hidden, shows when it sees the hero.</summary>
+        static Zombie Walker(GameObject zombie)
+        {
+            var walker = zombie.AddComponent<Zombie>();
+            walker.model = zombie.transform.Find("model").gameObject;
+            walker.model.AddComponent<Animator>();
+            Engine.FillSerializedFields(walker, 1);
+            walker.exclamation.SetActive(false);
+            return walker;
+        }
 
         static GameObject Child(GameObject parent, string name)
         {

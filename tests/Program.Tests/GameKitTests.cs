@@ -139,6 +139,33 @@ namespace Program.Tests
                 Assert.Equal("5", kit.endGameScoreLabel.text);
                 // Its maker is offered to make it a game.
                 Assert.True(kit.endGameMakeButton.activeSelf);
+                // Back to edit, a zombie placed off the hero's way, played again: he walks onto the item and wins, and the end panel's
+                // restart plays it again, its items shown and its timer counting from 0, all with no exception.
+                var zombieFailures = new List<string>();
+                Application.LogCallback zombieLog = (text, trace, type) => { if (type == LogType.Exception) lock (zombieFailures) zombieFailures.Add(text + trace); };
+                Application.logMessageReceived += zombieLog;
+                try
+                {
+                    GameMaker.Instance.Edit();
+                    ReferenceManagerStart.Instance.addZombieBlockButton.OnClick();
+                    Click(new PicaVoxel.PicaVoxelPoint(18, 13, 31));
+                    GameObject zombieItem = kit.GetItemObjectAtPoint(new PicaVoxel.PicaVoxelPoint(18, 13, 31)).itemObj;
+                    GameMaker.Instance.Play();
+                    Input.SetKey(KeyCode.W, true);
+                    Assert.True(AccountsTests.RunUntil(() => kit.endGamePanel.activeSelf));
+                    Input.SetKey(KeyCode.W, false);
+                    Assert.Equal((5, "You win!"), (kit.GameScore, kit.endGameHeaderLabel.text));
+                    var zombieTimer = typeof(GameKit).GetField("_timer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                    float zombieTimeAtWin = (float)zombieTimer.GetValue(kit);
+                    kit.endGamePanel.transform.Find("Button (Restart)").GetComponent<UIButton>().OnClick();
+                    Assert.False(kit.endGamePanel.activeSelf);
+                    Assert.True(zombieItem.activeSelf && zombieItem.transform.Find("model").gameObject.activeSelf && kit.GetItemObjectAtPoint(new PicaVoxel.PicaVoxelPoint(15, 16, 31)).itemObj.activeSelf);
+                    Assert.True((float)zombieTimer.GetValue(kit) < zombieTimeAtWin);
+                    for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                    Assert.True((float)zombieTimer.GetValue(kit) > 0);
+                }
+                finally { Application.logMessageReceived -= zombieLog; }
+                Assert.Empty(zombieFailures);
 
                 // Finished, the game is saved and the browser comes back on it: the create panel shows with the game's title.
                 GameMaker.Instance.EditorFinishButtonPressed();
