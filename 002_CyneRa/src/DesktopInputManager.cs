@@ -794,6 +794,7 @@ public class DesktopInputManager : MonoBehaviour
         if (Singleton<World>.Instance)
         {
             Singleton<World>.Instance.modifyTerrain.raiseLeft = 0f;
+            Singleton<World>.Instance.modifyTerrain.scaleFrom = null;
         }
 
 		Transform hover = null;

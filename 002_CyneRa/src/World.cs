@@ -377,8 +377,11 @@ public class ModifyTerrain : MonoBehaviour
     private readonly List<PicaVoxelPoint> stroke = new List<PicaVoxelPoint>();
     // Where the stroke's last step stood on the screen: the press, until a drag step or the release goes on from it.
     private Vector2 strokeAt;
-    // The part block (or quarter) that a control's drag has not yet made, dropped at each press (DesktopInputManager.OnMouse1Down).
+    // The part block (or quarter) that a control's drag has not yet made (the scale's: the blocks its whole drag has moved), dropped at
+    // each press (DesktopInputManager.OnMouse1Down), as is the selection that the scale's drag found at its start (its blocks and box).
     public float raiseLeft;
+    public Dictionary<PicaVoxelPoint, Voxel> scaleFrom;
+    PicaVoxelPoint scaleMin, scaleMax;
 
     /// <summary>Follows the editor camera's ray through the screen position across the volume: the first block it
     /// meets (that the stroke did not make), and the empty cell before it, or the last cell it crosses when it meets none.</summary>
@@ -704,56 +707,57 @@ public class ModifyTerrain : MonoBehaviour
         return steps;
     }
 
-    /// <summary>The selection is scaled from its corner: a block larger for each block that the drag moves away from it
-    /// (smaller towards it, each side keeping at least one block), each block filling the cells that now fall to it; scaled down,
-    /// a new cell holds a block where its share of the old box held one.</summary>
+    /// <summary>The selection is scaled from its corner, as it stood at the drag's start: its longest side a block larger for each
+    /// block that the whole drag has moved away from it (smaller towards it), each other side in proportion to the nearest block
+    /// (at least one), so that a drag in many moves and one in a single move make the same shape. Scaled up, each new cell is
+    /// filled from the old cell that its centre falls in; scaled down, a new cell holds a block where its share of the old box held a
+    /// block's centre.</summary>
     public void ScaleShape(Vector3 current, Vector3 previous)
     {
         if (voxelObject == null || _selectedPoints.Count == 0)
         {
             return;
         }
-        PicaVoxelPoint min, max;
-        SelectionBox(out min, out max);
+        if (scaleFrom == null)
+        {
+            SelectionBox(out scaleMin, out scaleMax);
+            scaleFrom = _selectedPoints.ToDictionary(p => p, p => voxelObject.GetVoxelAtArrayPosition(p) ?? new Voxel());
+        }
+        PicaVoxelPoint min = scaleMin, max = scaleMax;
         Vector3 corner = voxelObject.GetVoxelWorldPosition(min.X, min.Y, min.Z);
-        int steps = Steps(Vector3.Distance(current, corner) - Vector3.Distance(previous, corner));
-        int size = Mathf.Max(max.X - min.X, Mathf.Max(max.Y - min.Y, max.Z - min.Z)) + 1, to = Mathf.Max(1, size + steps);
-        if (to == size)
-        {
-            return;
-        }
-        Dictionary<PicaVoxelPoint, Voxel> blocks = new Dictionary<PicaVoxelPoint, Voxel>(), scaled = new Dictionary<PicaVoxelPoint, Voxel>();
-        foreach (PicaVoxelPoint p in _selectedPoints)
-        {
-            blocks[p] = voxelObject.GetVoxelAtArrayPosition(p) ?? new Voxel();
-        }
-        // Scaled down, each block falls to the new cell whose share [x * size / to, (x + 1) * size / to) of its side holds it, a
-        // side's last cell taking the side's rest; scaled up, each side grows to side * to / size cells, each new cell filled from
-        // the old cell of that side that its share falls in (its own side's ratio, so that a shape keeps its form).
-        int Cell(int i, int side) => Mathf.Min(Mathf.Max(1, side * to / size) - 1, ((i + 1) * to - 1) / size);
-        int Old(int i, int side) => i * side / (side * to / size);
+        raiseLeft += (Vector3.Distance(current, corner) - Vector3.Distance(previous, corner)) / voxelObject.VoxelSize;
+        int size = Mathf.Max(max.X - min.X, Mathf.Max(max.Y - min.Y, max.Z - min.Z)) + 1, to = Mathf.Max(1, size + (int)raiseLeft);
+        Dictionary<PicaVoxelPoint, Voxel> scaled = new Dictionary<PicaVoxelPoint, Voxel>();
+        // Each side of the start's box becomes side * to / size cells, to the nearest. Scaled down, each block falls to the new cell
+        // whose share [x * side / n, (x + 1) * side / n) of its side holds the block's centre, so a side's last block keeps the
+        // side's last cell; scaled up, each new cell is filled from the old cell that its centre falls in, so that a repeated row
+        // or column falls inside its side, the parts at either side keep the same width, and a step down undoes a step up.
+        int New(int side) => Mathf.Max(1, (2 * side * to + size) / (2 * size));
+        int Cell(int i, int side) => (2 * i + 1) * New(side) / (2 * side);
+        int Old(int i, int side) => (2 * i + 1) * side / (2 * New(side));
         if (to < size)
         {
-            foreach (KeyValuePair<PicaVoxelPoint, Voxel> block in blocks)
+            foreach (KeyValuePair<PicaVoxelPoint, Voxel> block in scaleFrom)
             {
                 scaled[new PicaVoxelPoint(min.X + Cell(block.Key.X - min.X, max.X - min.X + 1), min.Y + Cell(block.Key.Y - min.Y, max.Y - min.Y + 1), min.Z + Cell(block.Key.Z - min.Z, max.Z - min.Z + 1))] = block.Value;
             }
         }
         else
         {
-            for (int x = 0; x < (max.X - min.X + 1) * to / size; x++)
-                for (int y = 0; y < (max.Y - min.Y + 1) * to / size; y++)
-                    for (int z = 0; z < (max.Z - min.Z + 1) * to / size; z++)
+            for (int x = 0; x < New(max.X - min.X + 1); x++)
+                for (int y = 0; y < New(max.Y - min.Y + 1); y++)
+                    for (int z = 0; z < New(max.Z - min.Z + 1); z++)
                     {
                         Voxel block;
-                        if (blocks.TryGetValue(new PicaVoxelPoint(min.X + Old(x, max.X - min.X + 1), min.Y + Old(y, max.Y - min.Y + 1), min.Z + Old(z, max.Z - min.Z + 1)), out block))
+                        if (scaleFrom.TryGetValue(new PicaVoxelPoint(min.X + Old(x, max.X - min.X + 1), min.Y + Old(y, max.Y - min.Y + 1), min.Z + Old(z, max.Z - min.Z + 1)), out block))
                         {
                             scaled[new PicaVoxelPoint(min.X + x, min.Y + y, min.Z + z)] = block;
                         }
                     }
         }
-        // A step that would leave no block is not made, nor one that would take a block out of the volume, as MoveSelection refuses one.
-        if (scaled.Count == 0 || scaled.Keys.Any(p => voxelObject.IsPointOutsideOfFrame(p)))
+        // A step that would leave no block is not made, nor one that would take a block out of the volume, as MoveSelection refuses one,
+        // nor one that leaves the blocks where they are.
+        if (scaled.Count == 0 || scaled.Keys.Any(p => voxelObject.IsPointOutsideOfFrame(p)) || (scaled.Count == _selectedPoints.Count && _selectedPoints.All(scaled.ContainsKey)))
         {
             return;
         }

@@ -718,14 +718,30 @@ namespace Program.Tests
                 EditorTests.Drag(scaleLIcon, Vector3.Lerp(scaleLIcon, volume.GetVoxelWorldPosition(6, 22, top), 0.25f));
                 Assert.Equal(new[] { (6, 22, top), (7, 22, top), (8, 22, top), (8, 23, top), (8, 24, top) }, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
                 // An L 4 wide and 3 high (x10-13 y14, its arm x13 y15-16) laid the same way, its scale control dragged outward one step:
-                // a 5x3 L, its arm on the far side and its notch empty; Ctrl+Z gives the old L back.
+                // a 5x4 L, its arm on the far side and its notch empty; Ctrl+Z gives the old L back.
                 StrokeL(10, 14, 13, 16);
                 var growL = terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p).ToList();
                 Vector3 growIcon = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]), growCorner = volume.GetVoxelWorldPosition(10, 14, top);
                 EditorTests.Drag(growIcon, growIcon + (growIcon - growCorner).normalized * 2.5f * volume.VoxelSize);
-                Assert.Equal(new[] { (10, 14, top), (11, 14, top), (12, 14, top), (13, 14, top), (14, 14, top), (14, 15, top), (14, 16, top) }, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
+                Assert.Equal(new[] { (10, 14, top), (11, 14, top), (12, 14, top), (13, 14, top), (14, 14, top), (14, 15, top), (14, 16, top), (14, 17, top) }, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
-                Assert.Equal(growL, Enumerable.Range(10, 5).SelectMany(x => Enumerable.Range(14, 3).Select(y => (x, y, top))).Where(p => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(p.x, p.y, top)).Value.Active));
+                Assert.Equal(growL, Enumerable.Range(10, 5).SelectMany(x => Enumerable.Range(14, 4).Select(y => (x, y, top))).Where(p => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(p.x, p.y, top)).Value.Active));
+                // A 4x3 L (x0-3 y2, its arm x3 y3-4) dragged one step outward, then, in a separate drag, one step toward its corner: the
+                // same L on the same cells. An L 6 wide and 4 high dragged outward two blocks in the drag's ten small moves: the 8x5 L, as
+                // in one move.
+                void ScaleDrag(int x, int y, float blocks) // the scale control dragged from the selection's corner x, y (toward it for blocks < 0)
+                {
+                    Vector3 scaleAt = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]);
+                    EditorTests.Drag(scaleAt, scaleAt + (scaleAt - volume.GetVoxelWorldPosition(x, y, top)).normalized * blocks * volume.VoxelSize);
+                }
+                StrokeL(0, 2, 3, 4);
+                var scaleL = terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p).ToList();
+                ScaleDrag(0, 2, 2.5f);
+                ScaleDrag(0, 2, -2.5f);
+                Assert.Equal(scaleL, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
+                StrokeL(0, 8, 5, 11);
+                ScaleDrag(0, 8, 5f);
+                Assert.Equal(Enumerable.Range(0, 8).Select(x => (x, 8, top)).Concat(Enumerable.Range(9, 4).Select(y => (7, y, top))), terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
                 // A row of blocks along one face (one block high): the menu and move controls nearly meet, yet each icon
                 // keeps its own spot (a click on capture opens the capture panel and deletes nothing).
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
