@@ -727,8 +727,8 @@ namespace Program.Tests
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.Equal(growL, Enumerable.Range(10, 5).SelectMany(x => Enumerable.Range(14, 4).Select(y => (x, y, top))).Where(p => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(p.x, p.y, top)).Value.Active));
                 // A 4x3 L (x0-3 y2, its arm x3 y3-4) dragged one step outward, then, in a separate drag, one step toward its corner: the
-                // same L on the same cells. An L 6 wide and 4 high dragged outward two blocks in the drag's ten small moves: the 8x5 L, as
-                // in one move.
+                // same L on the same cells. Another dragged outward four blocks in the drag's ten small moves: the 8x6 L, each block 2x2,
+                // as in one move.
                 void ScaleDrag(int x, int y, float blocks) // the scale control dragged from the selection's corner x, y (toward it for blocks < 0)
                 {
                     Vector3 scaleAt = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]);
@@ -739,9 +739,9 @@ namespace Program.Tests
                 ScaleDrag(0, 2, 2.5f);
                 ScaleDrag(0, 2, -2.5f);
                 Assert.Equal(scaleL, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
-                StrokeL(0, 8, 5, 11);
-                ScaleDrag(0, 8, 5f);
-                Assert.Equal(Enumerable.Range(0, 8).Select(x => (x, 8, top)).Concat(Enumerable.Range(9, 4).Select(y => (7, y, top))), terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
+                StrokeL(0, 8, 3, 10);
+                ScaleDrag(0, 8, 5.5f);
+                Assert.Equal(Enumerable.Range(0, 8).SelectMany(x => Enumerable.Range(8, 6).Select(y => (x, y, top))).Where(p => p.y < 10 || p.x > 5), terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
                 // A row of blocks along one face (one block high): the menu and move controls nearly meet, yet each icon
                 // keeps its own spot (a click on capture opens the capture panel and deletes nothing).
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
