@@ -709,9 +709,9 @@ public class ModifyTerrain : MonoBehaviour
 
     /// <summary>The selection is scaled from its corner, as it stood at the drag's start: its longest side a block larger for each
     /// block that the whole drag has moved away from it (smaller towards it), each other side in proportion to the nearest block
-    /// (at least one; a flat shape stays flat), so that a drag in many moves and one in a single move make the same shape. Scaled up, each new cell is
-    /// filled from the old cell that its centre falls in; scaled down, a new cell holds a block where its share of the old box held a
-    /// block's centre.</summary>
+    /// (at least one; a flat shape stays flat), so that a drag in many moves and one in a single move make the same shape. Scaled
+    /// up, each new cell is filled from the old cell that its centre falls in; scaled down, a new cell holds a block where its share
+    /// of the old box held a block's centre.</summary>
     public void ScaleShape(Vector3 current, Vector3 previous)
     {
         if (voxelObject == null || _selectedPoints.Count == 0)
@@ -729,9 +729,9 @@ public class ModifyTerrain : MonoBehaviour
         int size = Mathf.Max(max.X - min.X, Mathf.Max(max.Y - min.Y, max.Z - min.Z)) + 1, to = Mathf.Max(1, size + (int)raiseLeft);
         Dictionary<PicaVoxelPoint, Voxel> scaled = new Dictionary<PicaVoxelPoint, Voxel>();
         // Each side of the start's box becomes side * to / size cells, to the nearest; a side of one block stays one where a side is
-        // longer, so that a flat shape stays flat, each block growing across the face that it was laid on. Scaled down, each block falls to the new cell
-        // whose share [x * side / n, (x + 1) * side / n) of its side holds the block's centre, so a side's last block keeps the
-        // side's last cell; scaled up, each new cell is filled from the old cell that its centre falls in, so that a repeated row
+        // longer, so that a flat shape stays flat, each block growing across the face that it was laid on. Scaled down, each block
+        // falls to the new cell whose share [x * side / n, (x + 1) * side / n) of its side holds the block's centre, so a side's last
+        // block keeps the side's last cell; scaled up, each new cell is filled from the old cell that its centre falls in, so that a repeated row
         // or column falls inside its side, the parts at either side keep the same width, and a step down undoes a step up.
         int New(int side) => side == 1 && size > 1 ? 1 : Mathf.Max(1, (2 * side * to + size) / (2 * size));
         int Cell(int i, int side) => (2 * i + 1) * New(side) / (2 * side);
