@@ -295,6 +295,8 @@ namespace Player
             // and a game's title at their game's end and start (GameKit.cs:1060, 1157, 2092; MazeMaker.cs:579, 785).
             "GameMaker.rateGamePanel", "GameKit.endGameTutorialUiPanel", "GameKit.confettiParticle", "GameKit.titlePanel",
             "MazeMaker.endGameTutorialUiPanel", "MazeMaker.titlePanel",
+            // A maze's jump button shows while its hero has jumps (MazeMaker.UpdateJumps).
+            "MazeMaker.jumpButton",
             // A character's dialogue box shows when a dialogue starts (else the voxel world takes no mouse release).
             "MECharacterManager.dialogueBox",
             // Its yes/no buttons show at a yes/no question (MECharacterManager.cs:379); the world's notice board at the daily challenge (IsoWorld.cs:462).
@@ -1342,6 +1344,16 @@ namespace Player
                 effect.particleRenderers[0].sharedMaterial = new Material(Shader.Find("Standard"));
                 effect.activationParticle = flash;
                 effect.allParticleSystems = new[] { glow };
+                // A single and an infinite jump: over its cell, as a portal, a trigger that the hero's sweep meets (its pickup gives him
+                // his jumps, ItemPickup.cs:25-40); the jump button holds its icon, its counts and its prompt; the reset button restarts a run.
+                foreach (var jump in new[] { DataModel.ItemType.SingleJump, DataModel.ItemType.InfiniteJump })
+                {
+                    mazeItems.itemPrefabs[(int)jump].AddComponent<BoxCollider>().center = new Vector3(0, 0, -0.5f);
+                    mazeItems.itemPrefabs[(int)jump].AddComponent<ItemPickup>().itemType = jump;
+                }
+                foreach (var part in new Component[] { mazeItems.jumpIconTexture, mazeItems.jumpCountCircle.transform, mazeItems.jumpCountLabel, mazeItems.jumpCountInfinite.transform, mazeItems.jumpSpacePrompt.transform })
+                    part.transform.SetParent(mazeItems.jumpButton.transform, false);
+                mazeItems.resetButton.AddComponent<UIButton>().onClick.Add(new EventDelegate(mazeItems.RestartMaze));
                 // A zombie stands upright (z grows downward), looking along the floor (toward -y) for the hero on the Default layer; its
                 // model, animated, keeps the volume's axes (a holder turns it back), so that it looks down for the ground and at its feet
                 // for a wall (Zombie.cs:93-94) and turns round about the upright (Flip); its body (tagged Zombie, Zombie.cs:58) stands

@@ -389,6 +389,54 @@ namespace Program.Tests
                 }
                 finally { Application.logMessageReceived -= portalLog; }
                 Assert.Empty(portalFailures);
+                // He comes out of the far portal off the floor and falls: the maze starts again. Back to edit, Escape leads back to the
+                // template page, where the starter opens a new maze, seen from above again (the popup's yes: in place of his own). Along
+                // its floor, a single jump laid on the hero's way from the start to the end (on a second wall), before a wall one block
+                // high. Walked into, it is taken: the jump button shows a count of 1. W held, he stops at the wall; the jump key lifts
+                // him over it, on to the second wall; there it lifts him no more.
+                Assert.True(AccountsTests.RunUntil(() => !maze.cameraLocked));
+                GameMaker.Instance.Edit();
+                EditorTests.Press(KeyCode.Escape);
+                Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && own.activeInHierarchy));
+                browser.templateItems[0].SendMessage("OnClick");
+                Engine.Step(0.02f);
+                PopupManager.Instance.CurrentPopup.buttonLeft.gameObject.SendMessage("OnClick");
+                Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
+                foreach (var (jumpButton, jumpX, jumpZ) in new[] { (mazeItemRefs.addStartPointButton, 12, 31), (mazeItemRefs.addSingleJumpButton, 13, 31), (null, 15, 31), (null, 19, 31), (mazeItemRefs.addEndPointButton, 19, 30) })
+                {
+                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                    if (jumpButton == null) DesignManager.Instance.ChangeColour(mazeItemRefs.paletteButtons[1]);
+                    else jumpButton.OnClick();
+                    GameKitTests.Click(new PicaVoxel.PicaVoxelPoint(jumpX, 17, jumpZ));
+                }
+                MazeAvatar jumpHero = maze.avatar.GetComponent<MazeAvatar>();
+                GameObject jumpSingle = UnityEngine.Object.FindObjectsOfType<ItemPickup>().Single(p => p.itemType == DataModel.ItemType.SingleJump).gameObject;
+                Assert.True(PlayUntil(() => jumpHero.jumps == 1));
+                Assert.True(!jumpSingle.activeSelf && maze.jumpButton.activeSelf && maze.jumpCountLabel.text == "1");
+                Input.SetKey(KeyCode.W, true);
+                var jumpRuns = new System.Collections.Generic.List<(bool, int)>();
+                foreach (bool jumpKey in new[] { false, true, true })
+                {
+                    float jumpHeight = maze.avatar.transform.position.z;
+                    if (jumpKey) EditorTests.Press(KeyCode.Space);
+                    bool jumpRose = maze.avatar.transform.position.z < jumpHeight;
+                    for (int i = 0; i < 100; i++) Engine.Step(0.02f);
+                    jumpRuns.Add((jumpRose, volume.GetVoxelArrayPosition(maze.avatar.transform.position - Vector3.forward * 0.5f).X));
+                }
+                Input.SetKey(KeyCode.W, false);
+                Assert.Equal(new[] { (false, 14), (true, 18), (false, 18) }, jumpRuns);
+                Assert.True(jumpHero.jumps == 0 && !maze.jumpButton.activeSelf && maze.needTestShield.activeSelf);
+                // Back to edit, an infinite jump laid after the single: both taken, jumps without limit (the infinite sign); the reset
+                // button restarts the run: both shown again, no jumps.
+                GameMaker.Instance.Edit();
+                mazeItemRefs.addInfiniteJumpButton.OnClick();
+                GameKitTests.Click(new PicaVoxel.PicaVoxelPoint(14, 17, 31));
+                ItemPickup[] jumpItems = UnityEngine.Object.FindObjectsOfType<ItemPickup>();
+                Assert.Equal(new[] { DataModel.ItemType.SingleJump, DataModel.ItemType.InfiniteJump }, jumpItems.Select(p => p.itemType).OrderBy(t => t));
+                Assert.True(PlayUntil(() => jumpItems.All(p => !p.gameObject.activeSelf)));
+                Assert.True(jumpHero.jumps == -1 && maze.jumpCountInfinite.activeSelf && !maze.jumpCountLabel.gameObject.activeSelf);
+                maze.resetButton.GetComponent<UIButton>().OnClick();
+                Assert.True(jumpItems.All(p => p.gameObject.activeSelf) && jumpHero.jumps == 0 && !maze.jumpButton.activeSelf);
                 // The gallery tab leaves the maze's editor, its browser and its game, as it leaves them with no editor.
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && !GameMaker.Instance.gameBrowserPanel.activeSelf));
