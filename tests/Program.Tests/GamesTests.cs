@@ -431,12 +431,14 @@ namespace Program.Tests
                 GameMaker.Instance.Edit();
                 mazeItemRefs.addInfiniteJumpButton.OnClick();
                 GameKitTests.Click(new PicaVoxel.PicaVoxelPoint(14, 17, 31));
-                ItemPickup[] jumpItems = UnityEngine.Object.FindObjectsOfType<ItemPickup>();
-                Assert.Equal(new[] { DataModel.ItemType.SingleJump, DataModel.ItemType.InfiniteJump }, jumpItems.Select(p => p.itemType).OrderBy(t => t));
-                Assert.True(PlayUntil(() => jumpItems.All(p => !p.gameObject.activeSelf)));
-                Assert.True(jumpHero.jumps == -1 && maze.jumpCountInfinite.activeSelf && !maze.jumpCountLabel.gameObject.activeSelf);
+                // (The items are drawn again at each change of the maze: they are looked up as they stand.)
+                System.Func<DataModel.ItemType[]> jumpItemsShown = () => UnityEngine.Object.FindObjectsOfType<ItemPickup>().Select(p => p.itemType).OrderBy(t => t).ToArray();
+                Assert.Equal(new[] { DataModel.ItemType.SingleJump, DataModel.ItemType.InfiniteJump }, jumpItemsShown());
+                Assert.True(PlayUntil(() => jumpHero.jumps == -1 && jumpItemsShown().Length == 0));
+                Assert.True(maze.jumpCountInfinite.activeSelf && !maze.jumpCountLabel.gameObject.activeSelf);
                 maze.resetButton.GetComponent<UIButton>().OnClick();
-                Assert.True(jumpItems.All(p => p.gameObject.activeSelf) && jumpHero.jumps == 0 && !maze.jumpButton.activeSelf);
+                Assert.Equal(new[] { DataModel.ItemType.SingleJump, DataModel.ItemType.InfiniteJump }, jumpItemsShown());
+                Assert.True(jumpHero.jumps == 0 && !maze.jumpButton.activeSelf);
                 // The gallery tab leaves the maze's editor, its browser and its game, as it leaves them with no editor.
                 HomeMenu.Instance.galleryTab.OnClick();
                 Assert.True(AccountsTests.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && !GameMaker.Instance.gameBrowserPanel.activeSelf));
