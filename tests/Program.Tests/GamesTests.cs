@@ -426,15 +426,20 @@ namespace Program.Tests
                 Input.SetKey(KeyCode.W, false);
                 Assert.Equal(new[] { (false, 14), (true, 18), (false, 18) }, jumpRuns);
                 Assert.True(jumpHero.jumps == 0 && !maze.jumpButton.activeSelf && maze.needTestShield.activeSelf);
-                // Back to edit, an infinite jump laid after the single: both taken, jumps without limit (the infinite sign); the reset
-                // button restarts the run: both shown again, no jumps.
+                // Back to edit, an infinite jump laid past the wall: the single taken, the jump key lifts him over the wall onto it,
+                // and it is taken: jumps without limit (the infinite sign); the reset button restarts the run: both shown again, no jumps.
                 GameMaker.Instance.Edit();
                 mazeItemRefs.addInfiniteJumpButton.OnClick();
-                GameKitTests.Click(new PicaVoxel.PicaVoxelPoint(14, 17, 31));
+                GameKitTests.Click(new PicaVoxel.PicaVoxelPoint(17, 17, 31));
                 // (The items are drawn again at each change of the maze: they are looked up as they stand.)
                 System.Func<DataModel.ItemType[]> jumpItemsShown = () => UnityEngine.Object.FindObjectsOfType<ItemPickup>().Select(p => p.itemType).OrderBy(t => t).ToArray();
                 Assert.Equal(new[] { DataModel.ItemType.SingleJump, DataModel.ItemType.InfiniteJump }, jumpItemsShown());
-                Assert.True(PlayUntil(() => jumpHero.jumps == -1 && jumpItemsShown().Length == 0));
+                Assert.True(PlayUntil(() => jumpHero.jumps == 1));
+                Input.SetKey(KeyCode.W, true);
+                for (int i = 0; i < 100; i++) Engine.Step(0.02f);
+                EditorTests.Press(KeyCode.Space);
+                Assert.True(AccountsTests.RunUntil(() => jumpHero.jumps == -1 && jumpItemsShown().Length == 0));
+                Input.SetKey(KeyCode.W, false);
                 Assert.True(maze.jumpCountInfinite.activeSelf && !maze.jumpCountLabel.gameObject.activeSelf);
                 maze.resetButton.GetComponent<UIButton>().OnClick();
                 Assert.Equal(new[] { DataModel.ItemType.SingleJump, DataModel.ItemType.InfiniteJump }, jumpItemsShown());
