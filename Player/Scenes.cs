@@ -1351,7 +1351,8 @@ namespace Player
                     mazeItems.itemPrefabs[(int)jump].AddComponent<BoxCollider>().center = new Vector3(0, 0, -0.5f);
                     mazeItems.itemPrefabs[(int)jump].AddComponent<ItemPickup>().itemType = jump;
                 }
-                foreach (var part in new Component[] { mazeItems.jumpIconTexture, mazeItems.jumpCountCircle.transform, mazeItems.jumpCountLabel, mazeItems.jumpCountInfinite.transform, mazeItems.jumpSpacePrompt.transform })
+                foreach (var part in new Component[] { mazeItems.jumpIconTexture, mazeItems.jumpCountCircle.transform, mazeItems.jumpCountLabel,
+                    mazeItems.jumpCountInfinite.transform, mazeItems.jumpSpacePrompt.transform })
                     part.transform.SetParent(mazeItems.jumpButton.transform, false);
                 mazeItems.resetButton.AddComponent<UIButton>().onClick.Add(new EventDelegate(mazeItems.RestartMaze));
                 // A zombie stands upright (z grows downward), looking along the floor (toward -y) for the hero on the Default layer; its

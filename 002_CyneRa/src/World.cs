@@ -731,8 +731,8 @@ public class ModifyTerrain : MonoBehaviour
         // Each side of the start's box becomes side * to / size cells, to the nearest; a side of one block stays one where a side is
         // longer, so that a flat shape stays flat, each block growing across the face that it was laid on. Scaled down, each block
         // falls to the new cell whose share [x * side / n, (x + 1) * side / n) of its side holds the block's centre, so a side's last
-        // block keeps the side's last cell; scaled up, each new cell is filled from the old cell that its centre falls in, so that a repeated row
-        // or column falls inside its side, the parts at either side keep the same width, and a step down undoes a step up.
+        // block keeps the side's last cell; scaled up, each new cell is filled from the old cell that its centre falls in, so that a
+        // repeated row or column falls inside its side, the parts at either side keep the same width, and a step down undoes a step up.
         int New(int side) => side == 1 && size > 1 ? 1 : Mathf.Max(1, (2 * side * to + size) / (2 * size));
         int Cell(int i, int side) => (2 * i + 1) * New(side) / (2 * side);
         int Old(int i, int side) => (2 * i + 1) * side / (2 * New(side));
