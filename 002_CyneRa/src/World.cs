@@ -723,10 +723,17 @@ public class ModifyTerrain : MonoBehaviour
             SelectionBox(out scaleMin, out scaleMax);
             scaleFrom = _selectedPoints.ToDictionary(p => p, p => voxelObject.GetVoxelAtArrayPosition(p) ?? new Voxel());
         }
-        PicaVoxelPoint min = scaleMin, max = scaleMax;
+        PicaVoxelPoint min = scaleMin, max = scaleMax, now, nowMax;
+        SelectionBox(out now, out nowMax);
         Vector3 corner = voxelObject.GetVoxelWorldPosition(min.X, min.Y, min.Z);
         raiseLeft += (Vector3.Distance(current, corner) - Vector3.Distance(previous, corner)) / voxelObject.VoxelSize;
-        int size = Mathf.Max(max.X - min.X, Mathf.Max(max.Y - min.Y, max.Z - min.Z)) + 1, to = Mathf.Max(1, size + (int)raiseLeft);
+        int Longest(PicaVoxelPoint from, PicaVoxelPoint until) => Mathf.Max(until.X - from.X, Mathf.Max(until.Y - from.Y, until.Z - from.Z)) + 1;
+        int size = Longest(min, max), to = Mathf.Max(1, size + (int)raiseLeft);
+        // A step makes the longest side `to`: where the selection's already is, it would leave the blocks where they are.
+        if (to == Longest(now, nowMax))
+        {
+            return;
+        }
         Dictionary<PicaVoxelPoint, Voxel> scaled = new Dictionary<PicaVoxelPoint, Voxel>();
         // Each side of the start's box becomes side * to / size cells, to the nearest; a side of one block stays one where a side is
         // longer, so that a flat shape stays flat, each block growing across the face that it was laid on. Scaled down, each block
@@ -756,9 +763,8 @@ public class ModifyTerrain : MonoBehaviour
                         }
                     }
         }
-        // A step that would leave no block is not made, nor one that would take a block out of the volume, as MoveSelection refuses one,
-        // nor one that leaves the blocks where they are.
-        if (scaled.Count == 0 || scaled.Keys.Any(p => voxelObject.IsPointOutsideOfFrame(p)) || (scaled.Count == _selectedPoints.Count && _selectedPoints.All(scaled.ContainsKey)))
+        // A step that would leave no block is not made, nor one that would take a block out of the volume, as MoveSelection refuses one.
+        if (scaled.Count == 0 || scaled.Keys.Any(p => voxelObject.IsPointOutsideOfFrame(p)))
         {
             return;
         }
