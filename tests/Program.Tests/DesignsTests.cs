@@ -719,21 +719,20 @@ namespace Program.Tests
                 Assert.Equal(new[] { (6, 22, top), (7, 22, top), (8, 22, top), (8, 23, top), (8, 24, top) }, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
                 // An L 4 wide and 3 high (x10-13 y14, its arm x13 y15-16) laid the same way, its scale control dragged outward one step:
                 // a 5x4 L, its arm on the far side and its notch empty; Ctrl+Z gives the old L back.
+                void ScaleDrag(int x, int y, float blocks) // the scale control dragged from the selection's corner x, y (toward it for blocks < 0)
+                {
+                    Vector3 scaleAt = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]);
+                    EditorTests.Drag(scaleAt, scaleAt + (scaleAt - volume.GetVoxelWorldPosition(x, y, top)).normalized * blocks * volume.VoxelSize);
+                }
                 StrokeL(10, 14, 13, 16);
                 var growL = terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p).ToList();
-                Vector3 growIcon = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]), growCorner = volume.GetVoxelWorldPosition(10, 14, top);
-                EditorTests.Drag(growIcon, growIcon + (growIcon - growCorner).normalized * 2.5f * volume.VoxelSize);
+                ScaleDrag(10, 14, 2.5f);
                 Assert.Equal(new[] { (10, 14, top), (11, 14, top), (12, 14, top), (13, 14, top), (14, 14, top), (14, 15, top), (14, 16, top), (14, 17, top) }, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.Equal(growL, Enumerable.Range(10, 5).SelectMany(x => Enumerable.Range(14, 4).Select(y => (x, y, top))).Where(p => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(p.x, p.y, top)).Value.Active));
                 // A 4x3 L (x0-3 y2, its arm x3 y3-4) dragged one step outward, then, in a separate drag, one step toward its corner: the
                 // same L on the same cells. Another dragged outward four blocks in the drag's ten small moves: the 8x6 L, each block 2x2,
                 // as in one move.
-                void ScaleDrag(int x, int y, float blocks) // the scale control dragged from the selection's corner x, y (toward it for blocks < 0)
-                {
-                    Vector3 scaleAt = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]);
-                    EditorTests.Drag(scaleAt, scaleAt + (scaleAt - volume.GetVoxelWorldPosition(x, y, top)).normalized * blocks * volume.VoxelSize);
-                }
                 StrokeL(0, 2, 3, 4);
                 var scaleL = terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p).ToList();
                 ScaleDrag(0, 2, 2.5f);

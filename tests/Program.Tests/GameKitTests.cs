@@ -143,9 +143,9 @@ namespace Program.Tests
                 Assert.True(kit.endGameMakeButton.activeSelf);
                 // Back to edit, a zombie placed off the hero's way, played again: he walks onto the item and wins, and the end panel's
                 // restart plays it again, its items shown and its timer counting from 0, all with no exception.
-                var zombieFailures = new List<string>();
-                Application.LogCallback zombieLog = (text, trace, type) => { if (type == LogType.Exception) lock (zombieFailures) zombieFailures.Add(text + trace); };
-                Application.logMessageReceived += zombieLog;
+                var failures = new List<string>();
+                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
+                Application.logMessageReceived += log;
                 try
                 {
                     GameMaker.Instance.Edit();
@@ -166,8 +166,8 @@ namespace Program.Tests
                     for (int i = 0; i < 10; i++) Engine.Step(0.02f);
                     Assert.True((float)zombieTimer.GetValue(kit) > 0);
                 }
-                finally { Application.logMessageReceived -= zombieLog; }
-                Assert.Empty(zombieFailures);
+                finally { Application.logMessageReceived -= log; }
+                Assert.Empty(failures);
 
                 // Finished, the game is saved and the browser comes back on it: the create panel shows with the game's title.
                 GameMaker.Instance.EditorFinishButtonPressed();
@@ -202,8 +202,6 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => ShapeManager.Instance.isEditorEnabled && GameMaker.Instance.gameState == GameState.Editing));
                 design = ShapeManager.Instance.GetDesign();
                 Click(new PicaVoxel.PicaVoxelPoint(19, 19, 31));
-                var failures = new List<string>();
-                Application.LogCallback log = (text, trace, type) => { if (type == LogType.Exception) lock (failures) failures.Add(text + trace); };
                 Application.logMessageReceived += log;
                 try
                 {
