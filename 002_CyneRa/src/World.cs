@@ -707,7 +707,8 @@ public class ModifyTerrain : MonoBehaviour
         return steps;
     }
 
-    /// <summary>The selection is scaled from its corner, as it stood at the drag's start: its longest side a block larger for each
+    /// <summary>The selection is scaled from its bottom left back corner, as it stood at the drag's start (its bottom and back kept
+    /// where they stand, so that a shape on the back wall grows toward the front): its longest side a block larger for each
     /// block that the whole drag has moved away from it (smaller towards it), each other side in proportion to the nearest block
     /// (at least one; a flat shape stays flat), so that a drag in many moves and one in a single move make the same shape. Scaled
     /// up, each new cell is filled from the old cell that its centre falls in; scaled down, a new cell holds a block where its share
@@ -725,7 +726,7 @@ public class ModifyTerrain : MonoBehaviour
         }
         PicaVoxelPoint min = scaleMin, max = scaleMax, now, nowMax;
         SelectionBox(out now, out nowMax);
-        Vector3 corner = voxelObject.GetVoxelWorldPosition(min.X, min.Y, min.Z);
+        Vector3 corner = voxelObject.GetVoxelWorldPosition(min.X, min.Y, max.Z);
         raiseLeft += (Vector3.Distance(current, corner) - Vector3.Distance(previous, corner)) / voxelObject.VoxelSize;
         int Longest(PicaVoxelPoint from, PicaVoxelPoint until) => Mathf.Max(until.X - from.X, Mathf.Max(until.Y - from.Y, until.Z - from.Z)) + 1;
         int size = Longest(min, max), to = Mathf.Max(1, size + (int)raiseLeft);
@@ -743,11 +744,18 @@ public class ModifyTerrain : MonoBehaviour
         int New(int side) => side == 1 && size > 1 ? 1 : Mathf.Max(1, (2 * side * to + size) / (2 * size));
         int Cell(int i, int side) => (2 * i + 1) * New(side) / (2 * side);
         int Old(int i, int side) => (2 * i + 1) * side / (2 * New(side));
+        // The box's back (its largest z) stays where it stands, and the box grows toward the front. A step that would take it out of
+        // the volume is not made, as MoveSelection refuses one; its far corner (right, top, front) tells so before a cell is built.
+        int front = max.Z + 1 - New(max.Z - min.Z + 1);
+        if (voxelObject.IsPointOutsideOfFrame(new PicaVoxelPoint(min.X + New(max.X - min.X + 1) - 1, min.Y + New(max.Y - min.Y + 1) - 1, front)))
+        {
+            return;
+        }
         if (to < size)
         {
             foreach (KeyValuePair<PicaVoxelPoint, Voxel> block in scaleFrom)
             {
-                scaled[new PicaVoxelPoint(min.X + Cell(block.Key.X - min.X, max.X - min.X + 1), min.Y + Cell(block.Key.Y - min.Y, max.Y - min.Y + 1), min.Z + Cell(block.Key.Z - min.Z, max.Z - min.Z + 1))] = block.Value;
+                scaled[new PicaVoxelPoint(min.X + Cell(block.Key.X - min.X, max.X - min.X + 1), min.Y + Cell(block.Key.Y - min.Y, max.Y - min.Y + 1), front + Cell(block.Key.Z - min.Z, max.Z - min.Z + 1))] = block.Value;
             }
         }
         else
@@ -759,12 +767,12 @@ public class ModifyTerrain : MonoBehaviour
                         Voxel block;
                         if (scaleFrom.TryGetValue(new PicaVoxelPoint(min.X + Old(x, max.X - min.X + 1), min.Y + Old(y, max.Y - min.Y + 1), min.Z + Old(z, max.Z - min.Z + 1)), out block))
                         {
-                            scaled[new PicaVoxelPoint(min.X + x, min.Y + y, min.Z + z)] = block;
+                            scaled[new PicaVoxelPoint(min.X + x, min.Y + y, front + z)] = block;
                         }
                     }
         }
-        // A step that would leave no block is not made, nor one that would take a block out of the volume, as MoveSelection refuses one.
-        if (scaled.Count == 0 || scaled.Keys.Any(p => voxelObject.IsPointOutsideOfFrame(p)))
+        // A step that would leave no block is not made.
+        if (scaled.Count == 0)
         {
             return;
         }

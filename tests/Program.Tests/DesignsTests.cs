@@ -741,6 +741,35 @@ namespace Program.Tests
                 StrokeL(0, 8, 3, 10);
                 ScaleDrag(0, 8, 5.5f);
                 Assert.Equal(Enumerable.Range(0, 8).SelectMany(x => Enumerable.Range(8, 6).Select(y => (x, y, top))).Where(p => p.y < 10 || p.x > 5), terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
+                // A single block laid on the back wall, its scale control dragged outward two steps: the 3x3x3 cube, its back on the wall
+                // (grown toward the front, as upward).
+                StrokeL(17, 29, 17, 29);
+                ScaleDrag(17, 29, 4.5f);
+                var wallCube = Enumerable.Range(17, 3).SelectMany(x => Enumerable.Range(29, 3).SelectMany(y => Enumerable.Range(top - 2, 3).Select(z => (x, y, z)))).ToList();
+                Assert.Equal(wallCube, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
+                // Dragged 400 px on, past the volume's top, in the mouse's small moves: each step is refused before a cell is built, so the
+                // drag ends in a moment, the cube as it was.
+                Camera wallView = ReferenceManagerSplash.Instance.editorShapesCamera;
+                Vector3 wallFrom = wallView.WorldToScreenPoint(EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]));
+                Vector3 wallAway = wallFrom - wallView.WorldToScreenPoint(volume.GetVoxelWorldPosition(17, 29, top));
+                wallAway.z = 0;
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Input.mousePosition = wallFrom;
+                Input.SetMouseButton(0, true);
+                Engine.Step(0.02f);
+                var wallTime = System.Diagnostics.Stopwatch.StartNew();
+                for (int i = 1; i <= 100 && wallTime.ElapsedMilliseconds < 20000; i++)
+                {
+                    Input.mousePosition = wallFrom + wallAway.normalized * 4 * i;
+                    Engine.Step(0.02f);
+                }
+                Input.SetMouseButton(0, false);
+                for (int i = 0; i < 3; i++) Engine.Step(0.02f);
+                Assert.InRange(wallTime.ElapsedMilliseconds, 0, 20000);
+                Assert.Equal(wallCube, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
+                // Dragged back two steps: the block on its own cell.
+                ScaleDrag(17, 29, -4.5f);
+                Assert.Equal(new[] { (17, 29, top) }, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)));
                 // A row of blocks along one face (one block high): the menu and move controls nearly meet, yet each icon
                 // keeps its own spot (a click on capture opens the capture panel and deletes nothing).
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
