@@ -763,8 +763,10 @@ public class ModifyTerrain : MonoBehaviour
                         }
                     }
         }
-        // A step that would leave no block is not made, nor one that would take a block out of the volume, as MoveSelection refuses one.
-        if (scaled.Count == 0 || scaled.Keys.Any(p => voxelObject.IsPointOutsideOfFrame(p)))
+        // A step that would leave no block is not made, nor one that would take a block out of the volume or lay one on a block that is
+        // not selected (Taken's test, against a set of the selection: a shape may be thousands of cells), as MoveSelection refuses one.
+        HashSet<PicaVoxelPoint> selected = new HashSet<PicaVoxelPoint>(_selectedPoints);
+        if (scaled.Count == 0 || scaled.Keys.Any(p => voxelObject.IsPointOutsideOfFrame(p) || voxelObject.GetVoxelAtArrayPosition(p)?.Active == true && !selected.Contains(p)))
         {
             return;
         }

@@ -741,6 +741,15 @@ namespace Program.Tests
                 StrokeL(0, 8, 3, 10);
                 ScaleDrag(0, 8, 5.5f);
                 Assert.Equal(Enumerable.Range(0, 8).SelectMany(x => Enumerable.Range(8, 6).Select(y => (x, y, top))).Where(p => p.y < 10 || p.x > 5), terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
+                // A row of 5 (x26-30 y3) laid in the way of a 4x3 L (x24-27 y2, its arm x24 y3-4), the L's scale control dragged outward
+                // over it and back within one drag: the steps that would lay a block on the row are not made, and its blocks all stay,
+                // not selected.
+                StrokeL(26, 3, 30, 3);
+                var otherRow = terrain._selectedPoints.ToList();
+                StrokeL(27, 2, 24, 4);
+                Vector3 otherScale = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]), otherOut = otherScale + (otherScale - volume.GetVoxelWorldPosition(24, 2, top)).normalized * 5.5f * volume.VoxelSize;
+                EditorTests.Drag(otherScale, otherOut, () => { for (int i = 9; i >= 0; i--) { Input.mousePosition = ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(Vector3.Lerp(otherScale, otherOut, i / 10f)); Engine.Step(0.02f); } }); // and back to the press
+                Assert.All(otherRow, p => Assert.True(volume.GetVoxelAtArrayPosition(p).Value.Active && !terrain._selectedPoints.Contains(p)));
                 // A row of blocks along one face (one block high): the menu and move controls nearly meet, yet each icon
                 // keeps its own spot (a click on capture opens the capture panel and deletes nothing).
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
