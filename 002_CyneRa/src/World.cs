@@ -771,8 +771,10 @@ public class ModifyTerrain : MonoBehaviour
                         }
                     }
         }
-        // A step that would leave no block is not made.
-        if (scaled.Count == 0)
+        // A step that would leave no block is not made, nor one that would lay a block on a block that is not selected (Taken's test,
+        // against a set of the selection: a shape may be thousands of cells), as MoveSelection refuses one.
+        HashSet<PicaVoxelPoint> selected = new HashSet<PicaVoxelPoint>(_selectedPoints);
+        if (scaled.Count == 0 || scaled.Keys.Any(p => voxelObject.GetVoxelAtArrayPosition(p)?.Active == true && !selected.Contains(p)))
         {
             return;
         }
