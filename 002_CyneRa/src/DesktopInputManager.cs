@@ -2202,10 +2202,10 @@ public class DesktopInputManager : MonoBehaviour
 
             // get world position for the current mouse position
             Ray currentRay = ReferenceManagerSplash.Instance.editorShapesCamera.ScreenPointToRay(position);
-            // A voxel selection's turn counts the mouse's way round its middle from the press: the drag's first step is taken
-            // from there, not from where the mouse last stood within the tap's reach.
-            bool turnFromPress = !isDragStarted && design != null && design.designType == EnuDesignType.Voxel && ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Rotate;
-            Ray previousRay = ReferenceManagerSplash.Instance.editorShapesCamera.ScreenPointToRay(turnFromPress ? mouseDownLocation : previousPosition);
+            // A voxel selection's turn (the mouse's way round its middle) and scale count from the press: the drag's first step is
+            // taken from there, not from where the mouse last stood within the tap's reach.
+            bool fromPress = !isDragStarted && design != null && design.designType == EnuDesignType.Voxel && (ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Rotate || ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Scale);
+            Ray previousRay = ReferenceManagerSplash.Instance.editorShapesCamera.ScreenPointToRay(fromPress ? mouseDownLocation : previousPosition);
 
             if (ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Rotate3Dx ||
                 ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Rotate3Dy ||

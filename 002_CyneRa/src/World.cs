@@ -378,10 +378,12 @@ public class ModifyTerrain : MonoBehaviour
     // Where the stroke's last step stood on the screen: the press, until a drag step or the release goes on from it.
     private Vector2 strokeAt;
     // The part block (or quarter) that a control's drag has not yet made (the scale's: the blocks its whole drag has moved), dropped at
-    // each press (DesktopInputManager.OnMouse1Down), as is the selection that the scale's drag found at its start (its blocks and box).
+    // each press (DesktopInputManager.OnMouse1Down), as is the selection that the scale's drag found at its start (its blocks and box,
+    // and the press).
     public float raiseLeft;
     public Dictionary<PicaVoxelPoint, Voxel> scaleFrom;
     PicaVoxelPoint scaleMin, scaleMax;
+    Vector3 scalePress;
 
     /// <summary>Follows the editor camera's ray through the screen position across the volume: the first block it
     /// meets (that the stroke did not make), and the empty cell before it, or the last cell it crosses when it meets none.</summary>
@@ -708,10 +710,10 @@ public class ModifyTerrain : MonoBehaviour
     }
 
     /// <summary>The selection is scaled from its corner, as it stood at the drag's start: its longest side a block larger for each
-    /// block that the whole drag has moved away from it (smaller towards it), each other side in proportion to the nearest block
-    /// (at least one; a flat shape stays flat), so that a drag in many moves and one in a single move make the same shape. Scaled
-    /// up, each new cell is filled from the old cell that its centre falls in; scaled down, a new cell holds a block where its share
-    /// of the old box held a block's centre.</summary>
+    /// block that the whole drag has moved away from it (smaller towards it, and still smaller on past it, its far side from the
+    /// press counting below nothing), each other side in proportion to the nearest block (at least one; a flat shape stays flat), so
+    /// that a drag in many moves and one in a single move make the same shape. Scaled up, each new cell is filled from the old cell
+    /// that its centre falls in; scaled down, a new cell holds a block where its share of the old box held a block's centre.</summary>
     public void ScaleShape(Vector3 current, Vector3 previous)
     {
         if (voxelObject == null || _selectedPoints.Count == 0)
@@ -722,11 +724,14 @@ public class ModifyTerrain : MonoBehaviour
         {
             SelectionBox(out scaleMin, out scaleMax);
             scaleFrom = _selectedPoints.ToDictionary(p => p, p => voxelObject.GetVoxelAtArrayPosition(p) ?? new Voxel());
+            scalePress = previous;
         }
         PicaVoxelPoint min = scaleMin, max = scaleMax, now, nowMax;
         SelectionBox(out now, out nowMax);
         Vector3 corner = voxelObject.GetVoxelWorldPosition(min.X, min.Y, min.Z);
-        raiseLeft += (Vector3.Distance(current, corner) - Vector3.Distance(previous, corner)) / voxelObject.VoxelSize;
+        // How far a point stands from the corner, below nothing on the corner's far side from the press, so it keeps falling past it.
+        float Away(Vector3 p) => Vector3.Distance(p, corner) * Mathf.Sign(Vector3.Dot(p - corner, scalePress - corner));
+        raiseLeft += (Away(current) - Away(previous)) / voxelObject.VoxelSize;
         int Longest(PicaVoxelPoint from, PicaVoxelPoint until) => Mathf.Max(until.X - from.X, Mathf.Max(until.Y - from.Y, until.Z - from.Z)) + 1;
         int size = Longest(min, max), to = Mathf.Max(1, size + (int)raiseLeft);
         // A step makes the longest side `to`: where the selection's already is, it would leave the blocks where they are.

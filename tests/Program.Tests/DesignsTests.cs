@@ -696,8 +696,8 @@ namespace Program.Tests
                 EditorTests.Drag(shrinkScale, volume.GetVoxelWorldPosition(shrinkRow.Min(p => p.X), 5, top));
                 Assert.InRange(terrain._selectedPoints.Count, 1, shrinkRow.Count - 1);
                 Assert.All(terrain._selectedPoints, p => Assert.True(p.Y == 5 && p.Z == top && volume.GetVoxelAtArrayPosition(p).Value.Active));
-                // The L x6-9 y22 with its arm x9 y23-25 laid on the back wall in one stroke, its scale control dragged a quarter of the way
-                // to its corner (one step): a 3x3 L, its arm on the box's far side kept.
+                // The L x6-9 y22 with its arm x9 y23-25 laid on the back wall in one stroke, its scale control dragged 1.8 blocks
+                // toward its corner (one step): a 3x3 L, its arm on the box's far side kept.
                 Vector3 ScaleLAt(int x, int y) => ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(1.5f * volume.GetVoxelWorldPosition(x, y, top) - 0.5f * volume.GetVoxelWorldPosition(x, y, top - 1)); // on the wall
                 void StrokeL(int x0, int y0, int x1, int y1) // along the row from x0 to x1, then up the arm to y1
                 {
@@ -714,8 +714,7 @@ namespace Program.Tests
                 }
                 StrokeL(6, 22, 9, 25);
                 Assert.Equal(7, terrain._selectedPoints.Count);
-                Vector3 scaleLIcon = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]);
-                EditorTests.Drag(scaleLIcon, Vector3.Lerp(scaleLIcon, volume.GetVoxelWorldPosition(6, 22, top), 0.25f));
+                ScaleDrag(6, 22, -1.8f);
                 Assert.Equal(new[] { (6, 22, top), (7, 22, top), (8, 22, top), (8, 23, top), (8, 24, top) }, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
                 // An L 4 wide and 3 high (x10-13 y14, its arm x13 y15-16) laid the same way, its scale control dragged outward one step:
                 // a 5x4 L, its arm on the far side and its notch empty; Ctrl+Z gives the old L back.
@@ -726,7 +725,7 @@ namespace Program.Tests
                 }
                 StrokeL(10, 14, 13, 16);
                 var growL = terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p).ToList();
-                ScaleDrag(10, 14, 2.5f);
+                ScaleDrag(10, 14, 1.8f);
                 Assert.Equal(new[] { (10, 14, top), (11, 14, top), (12, 14, top), (13, 14, top), (14, 14, top), (14, 15, top), (14, 16, top), (14, 17, top) }, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
                 EditorTests.Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.Equal(growL, Enumerable.Range(10, 5).SelectMany(x => Enumerable.Range(14, 4).Select(y => (x, y, top))).Where(p => volume.GetVoxelAtArrayPosition(new PicaVoxel.PicaVoxelPoint(p.x, p.y, top)).Value.Active));
@@ -735,12 +734,43 @@ namespace Program.Tests
                 // as in one move.
                 StrokeL(0, 2, 3, 4);
                 var scaleL = terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p).ToList();
-                ScaleDrag(0, 2, 2.5f);
-                ScaleDrag(0, 2, -2.5f);
+                ScaleDrag(0, 2, 1.8f);
+                ScaleDrag(0, 2, -1.8f);
                 Assert.Equal(scaleL, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
                 StrokeL(0, 8, 3, 10);
-                ScaleDrag(0, 8, 5.5f);
+                ScaleDrag(0, 8, 4.5f);
                 Assert.Equal(Enumerable.Range(0, 8).SelectMany(x => Enumerable.Range(8, 6).Select(y => (x, y, top))).Where(p => p.y < 10 || p.x > 5), terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
+                // A 3x2 L (x16-18 y18, its arm x18 y19) whose scale control is dragged out three steps and back to the press in one
+                // press: the same L on the same cells.
+                void PressDrag(Vector3 pressFrom, Vector3 pressTo, System.Action pressHeld = null) // from the press to pressTo and back
+                {
+                    Camera pressView = ReferenceManagerSplash.Instance.editorShapesCamera;
+                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                    Input.mousePosition = pressView.WorldToScreenPoint(pressFrom);
+                    Input.SetMouseButton(0, true);
+                    Engine.Step(0.02f);
+                    for (int i = 1; i <= 20; i++)
+                    {
+                        Input.mousePosition = Vector3.Lerp(pressView.WorldToScreenPoint(pressFrom), pressView.WorldToScreenPoint(pressTo), i <= 10 ? i / 10f : (20 - i) / 10f);
+                        Engine.Step(0.02f);
+                        if (i == 10) pressHeld?.Invoke();
+                    }
+                    Input.SetMouseButton(0, false);
+                    for (int i = 0; i < 3; i++) Engine.Step(0.02f);
+                }
+                StrokeL(16, 18, 18, 19);
+                var pressL = terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p).ToList();
+                Vector3 pressScale = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]);
+                PressDrag(pressScale, pressScale + (pressScale - volume.GetVoxelWorldPosition(16, 18, top)).normalized * 3.5f * volume.VoxelSize);
+                Assert.Equal(pressL, terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p));
+                // A column x16 y23-26 whose scale control is dragged past its corner as far again: a single block at the corner; back out
+                // to the press in the same press: the column again.
+                for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                Stroke(new PicaVoxel.PicaVoxelPoint(16, 22, top), new PicaVoxel.PicaVoxelPoint(16, 25, top));
+                var pressColumn = terrain._selectedPoints.OrderBy(p => p.Y).ToList();
+                pressScale = EditorTests.Icon(ShapeManager.Instance.cachedShapeUIs[ShapeUIType.ScaleIcon]);
+                PressDrag(pressScale, 2 * volume.GetVoxelWorldPosition(pressColumn[0].X, pressColumn[0].Y, top) - pressScale, () => Assert.Equal(new[] { pressColumn[0] }, terrain._selectedPoints));
+                Assert.Equal(pressColumn, terrain._selectedPoints.OrderBy(p => p.Y));
                 // A row of blocks along one face (one block high): the menu and move controls nearly meet, yet each icon
                 // keeps its own spot (a click on capture opens the capture panel and deletes nothing).
                 for (int i = 0; i < 20; i++) Engine.Step(0.02f);
