@@ -110,9 +110,10 @@ namespace Program.Tests
                 for (int n = 0; n < 2; n++)
                     Rows(kit).First(r => r.GetComponentInChildren<UILabel>().text == Script.OnTouch.name).GetChildByName("button (Add)").GetComponent<UIButton>().OnClick();
                 Rows(kit).Where(r => r.GetComponentInChildren<UIPopupListEx>() != null).First().GetComponentInChildren<UIPopupListEx>().value = Script.CommandAddPoints.name;
-                Rows(kit).Where(r => r.GetComponentInChildren<UIPopupListEx>() != null).Last().GetComponentInChildren<UIPopupListEx>().value = Script.CommandWin.name;
                 Rows(kit).Single(r => r.GetComponent<UIInput>() != null).GetComponent<UIInput>().value = "5";
-                // The item keeps its script in the design.
+                Rows(kit).Where(r => r.GetComponentInChildren<UIPopupListEx>() != null).Last().GetComponentInChildren<UIPopupListEx>().value = Script.CommandWin.name;
+                for (int i = 0; i < 5; i++) Engine.Step(0.02f);
+                // The item keeps its script in the design, Win Game too, picked last with no value typed (its new row reports it at its start).
                 Assert.Equal(new[] { "On Load", "On Ready", "On Touch", "Add Points", "5", "Win Game" }, item.itemAtoms.Select(a => a.type == DataModelGameKitDataType.Int ? a.i.ToString() : a.str).Take(6));
                 // The tools tab's click closes the script editor (DesignManager.8.cs:94-97) and a swatch's drops the picked item: a click
                 // on the floor away from the items lays a block (Ctrl+Z takes it back), and one on the placed item selects it again and
