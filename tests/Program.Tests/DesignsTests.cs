@@ -745,18 +745,15 @@ namespace Program.Tests
                 void PressDrag(Vector3 pressFrom, Vector3 pressTo, System.Action pressHeld = null) // from the press to pressTo and back
                 {
                     Camera pressView = ReferenceManagerSplash.Instance.editorShapesCamera;
-                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
-                    Input.mousePosition = pressView.WorldToScreenPoint(pressFrom);
-                    Input.SetMouseButton(0, true);
-                    Engine.Step(0.02f);
-                    for (int i = 1; i <= 20; i++)
+                    EditorTests.Drag(pressFrom, pressTo, () =>
                     {
-                        Input.mousePosition = Vector3.Lerp(pressView.WorldToScreenPoint(pressFrom), pressView.WorldToScreenPoint(pressTo), i <= 10 ? i / 10f : (20 - i) / 10f);
-                        Engine.Step(0.02f);
-                        if (i == 10) pressHeld?.Invoke();
-                    }
-                    Input.SetMouseButton(0, false);
-                    for (int i = 0; i < 3; i++) Engine.Step(0.02f);
+                        pressHeld?.Invoke();
+                        for (int i = 9; i >= 0; i--)
+                        {
+                            Input.mousePosition = Vector3.Lerp(pressView.WorldToScreenPoint(pressFrom), pressView.WorldToScreenPoint(pressTo), i / 10f);
+                            Engine.Step(0.02f);
+                        }
+                    });
                 }
                 StrokeL(16, 18, 18, 19);
                 var pressL = terrain._selectedPoints.Select(p => (p.X, p.Y, p.Z)).OrderBy(p => p).ToList();
