@@ -43,6 +43,7 @@ public class AudioReader : MonoBehaviour
         {
             _source.Stop();
             CancelInvoke("StopTalking");
+            StopTalking();
             return;
         }
 
@@ -104,9 +105,10 @@ public class AudioReader : MonoBehaviour
         }
         else
         {
-            // The player's name is used as a regex pattern and spoken as "Maker"; an empty name
-            // would match everywhere.
-            text = Regex.Replace(text, SocialManager.Instance.m_sUsername, "Maker", RegexOptions.IgnoreCase);
+            // The player's name is matched literally and spoken as "Maker"; an empty name is
+            // skipped.
+            if (!string.IsNullOrEmpty(SocialManager.Instance.m_sUsername))
+                text = Regex.Replace(text, Regex.Escape(SocialManager.Instance.m_sUsername), "Maker", RegexOptions.IgnoreCase);
             text = Regex.Replace(text, @"\[(.*?)\]", "");
         }
 
@@ -127,7 +129,8 @@ public class AudioReader : MonoBehaviour
     private static string ReplaceEnglishWordsWithArabicTranslation(string text)
     {
         text = Regex.Replace(text, "مرحبا", "مَرْحَباً");
-        text = Regex.Replace(text, SocialManager.Instance.m_sUsername, "أيها المبدعْ");
+        if (!string.IsNullOrEmpty(SocialManager.Instance.m_sUsername))
+            text = Regex.Replace(text, Regex.Escape(SocialManager.Instance.m_sUsername), "أيها المبدعْ");
         text = Regex.Replace(text, "CyneRa", "إمبراطورية المبدعين");
         text = Regex.Replace(text, "Maker Space", "فضاء المبدعين");
         text = Regex.Replace(text, "MakerSpace", "فضاء المبدعين");
@@ -216,6 +219,8 @@ public class AudioReader : MonoBehaviour
         // Only the reply for the text last requested triggers a replay; older replies are ignored.
         if (shortCode == ShortCode)
         {
+            _fetchingClip = false;
+            HandleSocialEvents.Instance.audioReceivedEvent -= AudioReceived;
             Read();
         }
     }

@@ -337,6 +337,27 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void PressingTheAudioButtonAgainStopsTheSpeechAndTurnsTheSoundBackUp()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server, NewRoot());
+                GamesTests.LogIn(server, "SpeechStopper");
+                PopupManager.Instance.ShowPromisePopup();
+                var button = ReferenceManagerSplash.Instance.popupHighRoot.GetComponentsInChildren<PromisePopup>().Last().mainAudioButton;
+                Frames(2);
+
+                UICamera.Notify(button.gameObject, "OnClick", null);
+                Assert.True(AccountsTests.RunUntil(() => button.GetComponents<AudioSource>().Any(a => a.isPlaying)));
+                // The other sounds are turned down while it speaks, and back up when the user stops it.
+                Assert.Equal(0.25f, DarkTonic.MasterAudio.MasterAudio.MasterVolumeLevel);
+                UICamera.Notify(button.gameObject, "OnClick", null);
+                Assert.DoesNotContain(button.GetComponents<AudioSource>(), a => a.isPlaying);
+                Assert.Equal(1f, DarkTonic.MasterAudio.MasterAudio.MasterVolumeLevel);
+            }
+        }
+
+        [Fact]
         public void RunTestOnThePlayersCommandLineRunsTheGamesUITestsToTheirResult()
         {
             // The Player as a user starts it, in its own process: "Player RUNTEST", in a folder of its own. The run quits
