@@ -7,6 +7,7 @@ using System;
 using System.Linq;
 using UnityEngine.SceneManagement;
 using System.Text.RegularExpressions;
+using System.Globalization;
 
 /// <summary>
 /// Drives either random autotesting or replay of a recorded activity log, and owns the on-screen
@@ -100,8 +101,9 @@ public class AutotestController : MonoBehaviour
 
             _activities = GetActivitiesFromFile(Application.persistentDataPath + "/activity_log.txt");
 
-            // InitialiseTestbot can also start DoActivityLog while _replaying is true, so calling
-            // both runs two replay loops over the same list.
+            // Marking the testbot initialised keeps InitialiseTestbot from starting a second
+            // replay loop over the same list.
+            _initialised = true;
             StartCoroutine("DoActivityLog");
         }
         else
@@ -219,6 +221,8 @@ public class AutotestController : MonoBehaviour
         List<Activity> activities = new List<Activity>();
         int i = 0;
         StreamReader sr = new StreamReader(path);
+        try
+        {
         while(!sr.EndOfStream)
         {
             string line = sr.ReadLine();
@@ -238,7 +242,7 @@ public class AutotestController : MonoBehaviour
                 string[] split2 = line.Split(new[] { ':' });
                 activity.objectPath = split2[1];
                 // "#if" lines take the form "#if:objectPath:time".
-                activity.time = float.Parse(split2[2]);
+                activity.time = float.Parse(split2[2], CultureInfo.InvariantCulture);
             }
             else if (line.StartsWith("#endif"))
             {
@@ -252,43 +256,43 @@ public class AutotestController : MonoBehaviour
                 string x = split2[0];
                 string y = split2[1];
                 // The first field is always the recording resolution as "width:height".
-                Vector2 refResolution = new Vector2(float.Parse(x), float.Parse(y));
+                Vector2 refResolution = new Vector2(float.Parse(x, CultureInfo.InvariantCulture), float.Parse(y, CultureInfo.InvariantCulture));
                 if (split[1].StartsWith("input:"))
                 {
                     string input = split[1].Substring(split[1].IndexOf(':') + 1);
                     bool submit = bool.Parse(split[2]);
                     string path2 = split[3];
-                    float time = float.Parse(split[4]);
+                    float time = float.Parse(split[4], CultureInfo.InvariantCulture);
                     activity = new Activity(refResolution, input, path2, submit, time);
                 }
                 else if (split[1].StartsWith("platform:"))
                 {
                     int subPlatformInfo = int.Parse(split[1].Split(new[] { ':' })[1]);
-                    float time = float.Parse(split[2]);
+                    float time = float.Parse(split[2], CultureInfo.InvariantCulture);
                     activity = new Activity(refResolution, subPlatformInfo, time);
                 }
                 else if (split[1].StartsWith("drag"))
                 {
                     bool useGui = split[1].StartsWith("dragngui");
                     string[] touch = split[1].Split(new[] { ':' });
-                    Vector2 touchPos = new Vector2(float.Parse(touch[1]), float.Parse(touch[2]));
+                    Vector2 touchPos = new Vector2(float.Parse(touch[1], CultureInfo.InvariantCulture), float.Parse(touch[2], CultureInfo.InvariantCulture));
                     string[] drag = split[2].Split(new[] { ':' });
-                    Vector2 dragPos = new Vector2(float.Parse(drag[0]), float.Parse(drag[1]));
-                    float time = float.Parse(split[3]);
+                    Vector2 dragPos = new Vector2(float.Parse(drag[0], CultureInfo.InvariantCulture), float.Parse(drag[1], CultureInfo.InvariantCulture));
+                    float time = float.Parse(split[3], CultureInfo.InvariantCulture);
                     activity = new Activity(refResolution, touchPos, dragPos, time, useGui);
                 }
                 else if (split[1].StartsWith("scroll:"))
                 {
                     string[] scroll = split[1].Split(new[] { ':' });
-                    Vector2 dragPos = new Vector2(float.Parse(scroll[1]), float.Parse(scroll[2]));
+                    Vector2 dragPos = new Vector2(float.Parse(scroll[1], CultureInfo.InvariantCulture), float.Parse(scroll[2], CultureInfo.InvariantCulture));
                     string path2 = split[2];
-                    float time = float.Parse(split[3]);
+                    float time = float.Parse(split[3], CultureInfo.InvariantCulture);
                     activity = new Activity(refResolution, path2, dragPos, time);
                 }
                 else if (split[1].StartsWith("screentest:"))
                 {
                     string[] names = split[1].Substring(split[1].IndexOf(':') + 1).Split(new[] { '@' });
-                    float time = float.Parse(split[2]);
+                    float time = float.Parse(split[2], CultureInfo.InvariantCulture);
                     activity = new Activity(refResolution, names, time);
                 }
                 else if (split[1].StartsWith("keycode:"))
@@ -296,7 +300,7 @@ public class AutotestController : MonoBehaviour
                     int keycode = int.Parse(split[1].Substring(split[1].IndexOf(':') + 1));
                     bool shift = bool.Parse(split[2]);
                     bool pressed = bool.Parse(split[3]);
-                    float time = float.Parse(split[4]);
+                    float time = float.Parse(split[4], CultureInfo.InvariantCulture);
                     activity = new Activity(refResolution, keycode, shift, pressed, time);
                 }
                 else
@@ -304,7 +308,7 @@ public class AutotestController : MonoBehaviour
                     string[] split3 = split[1].Split(new[] { ':' });
                     string x3 = split3[0];
                     string y3 = split3[1];
-                    Vector2 conversionTouchResolution = new Vector2(float.Parse(x3), float.Parse(y3));
+                    Vector2 conversionTouchResolution = new Vector2(float.Parse(x3, CultureInfo.InvariantCulture), float.Parse(y3, CultureInfo.InvariantCulture));
                     // Touches are rescaled to a 768-pixel-high UI; with Screen.height 1536 the
                     // factor is 0.5.
                     float conversionHeight = (768f / Screen.height);
@@ -312,10 +316,10 @@ public class AutotestController : MonoBehaviour
                     float yOffset = (refResolution.y / 2f) * (-1);
                     // Converts recorded pixels to positions centred on the screen: at 1080x1920,
                     // x3=540, y3=960 gives (0,0).
-                    Vector2 touchPos = new Vector2(xOffset + float.Parse(x3), yOffset + float.Parse(y3));
+                    Vector2 touchPos = new Vector2(xOffset + float.Parse(x3, CultureInfo.InvariantCulture), yOffset + float.Parse(y3, CultureInfo.InvariantCulture));
                     touchPos = touchPos * conversionHeight;
                     string path2 = split[2];
-                    float time = float.Parse(split[3]);
+                    float time = float.Parse(split[3], CultureInfo.InvariantCulture);
                     bool pressed = bool.Parse(split[4]); // To know if we just press (down) the button
                     bool unPressed = bool.Parse(split[5]); // To know if we release (up) the button
 
@@ -326,7 +330,11 @@ public class AutotestController : MonoBehaviour
             activities.Add(activity);
             i++;
         }
+        }
+        finally
+        {
         sr.Close();
+        }
         return activities;
     }
 
@@ -468,7 +476,11 @@ public class AutotestController : MonoBehaviour
             }
             yield return null;
         }
-        // When paused, completion is never called, so a waiting caller stays blocked until reset.
+        // When paused, completion waits until play resumes.
+        while (_pause)
+        {
+            yield return null;
+        }
         if(!_pause)
         {
             if (_testing)
@@ -492,7 +504,10 @@ public class AutotestController : MonoBehaviour
     public void PlayAutotests()
     {
         _pause = false;
-        StartCoroutine("DoAutotesting");
+        if (!_replaying)
+        {
+            StartCoroutine("DoAutotesting");
+        }
     }
 
     public void CreatedTestbot()
