@@ -5,7 +5,7 @@ using System.IO;
 
 /// <summary>
 /// Writes an HTML report; the file is only flushed and closed if the writer is closed, and Close
-/// here writes the footer but leaves the stream open.
+/// here writes the footer and closes the stream.
 /// </summary>
 public class AutotestLogger
 {
@@ -48,6 +48,7 @@ public class AutotestLogger
         screenshotImage.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
         screenshotImage.Apply();
         string base64 = Convert.ToBase64String(screenshotImage.EncodeToPNG());
+        UnityEngine.Object.Destroy(screenshotImage);
 
         logfile.Write("<img src=\"data:image/png;base64," + base64 + "\">\n");
     }
@@ -59,5 +60,6 @@ public class AutotestLogger
   </body>
 </html> 
 ");
+        logfile.Close();
     }
 }
