@@ -66,7 +66,7 @@ public class AutotestTaskLogin : AutotestTask
         }));
 
         // Runs right after the second move starts, not after its tap completes.
-        SocialManager.Instance.ChangePassword("autotest", HandleSocialEvents.Instance.gameObject);
+        SocialManager.Instance.ChangePassword("TestBot", HandleSocialEvents.Instance.gameObject);
 
     }
 }
