@@ -28,7 +28,12 @@ public class AutotestTaskMenu : AutotestTask
         }
         else
         {
-            // An empty thumbnails list throws here.
+            // An empty thumbnails list ends the pass at once.
+            if (uniflow.thumbnails.Count == 0)
+            {
+                completion();
+                return;
+            }
             int rdm = UnityEngine.Random.Range(0, uniflow.thumbnails.Count);
 
             var point = uniflow.transform.root.GetComponent<Camera>().WorldToScreenPoint(uniflow.thumbnails[rdm].transform.position);
