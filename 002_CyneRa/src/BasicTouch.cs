@@ -217,6 +217,7 @@ public class BasicTouch : MonoBehaviour
             {
                 OnSwipeEnded(mouseGesture);
             }
+            mouseGesture.hitCollider = null;
             mouseDown = false;
         }
         this.touches[mouseGesture.id] = mouseGesture;
