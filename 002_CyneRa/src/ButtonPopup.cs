@@ -64,9 +64,8 @@ public class ButtonPopup : MonoBehaviour {
   private void Start()
   {
     if (isMessagesPopup) {
-      // Sized for every group, but "Replies" is skipped, so when that group exists the last slot
-      // stays null.
-      popupButtons = new PopupButton[NotificationsManager.Instance.notificationGroupMetaInfos.Length];
+      // Sized for every group except "Replies", which is skipped, plus one slot for "All".
+      popupButtons = new PopupButton[NotificationsManager.Instance.notificationGroupMetaInfos.Count(g => g.name != "Replies") + 1];
       int addIndex = 0;
       for (int i = 0; i < NotificationsManager.Instance.notificationGroupMetaInfos.Length; ++i) {
         if (NotificationsManager.Instance.notificationGroupMetaInfos[i].name == "Replies") {
@@ -174,6 +173,8 @@ public class ButtonPopup : MonoBehaviour {
         // Open.
         for (int i = 0; i < SocialManager.Instance.googleClasses.Count; ++i) {
           GoogleClass googleClass = SocialManager.Instance.googleClasses[i];
+          if (_selectedPopupButton != null && _selectedPopupButton.customLabel == googleClass.title)
+            continue;
           PopupButton createdPopUpButton = new PopupButton();
           createdPopUpButton.iconName = "google-classroom64";
           createdPopUpButton.title = googleClass.title;
@@ -381,7 +382,7 @@ public class ButtonPopup : MonoBehaviour {
       // removed. The first match in array order wins.
       if (potentialSelected.title.ToLower() == title.ToLower() ||
           (title.StartsWith("top") && potentialSelected.title.StartsWith("top")) ||
-          title.ToLower() == potentialSelected.title.Replace(" ", "")) {
+          title.ToLower() == potentialSelected.title.Replace(" ", "").ToLower()) {
         SetSelected(potentialSelected);
         return;
       }
