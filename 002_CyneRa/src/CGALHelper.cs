@@ -86,6 +86,7 @@ public class CGALHelper : MonoBehaviour
 	public static Mesh FlipMeshInDirection(Mesh targetMesh, float xDir, float yDir, float zDir)
     {
 		Mesh originalMesh = new Mesh();
+		originalMesh.indexFormat = targetMesh.indexFormat;
 		Vector3[] originalVertices = new Vector3[targetMesh.vertexCount];
 
 		//negatively scaled objects flip all their vertices over their pivots
@@ -117,7 +118,7 @@ public class CGALHelper : MonoBehaviour
 		bool result = true;
 		for (int i = 0; i < objs.Length; i++)
 		{
-			result = FreeObject(objs[i], type);
+			result &= FreeObject(objs[i], type);
 		}
 		return result;
     }

@@ -26,6 +26,7 @@ namespace UnityEngine
         internal void CopyFrom(Mesh o) { verts = Copy(o.verts); norms = Copy(o.norms); uv0 = Copy(o.uv0); cols = Copy(o.cols); box = o.box; subMeshes = o.subMeshes.Select(Copy).ToList(); }
 
         public int vertexCount { get { return verts.Length; } }
+        public Rendering.IndexFormat indexFormat { get; set; }
         public int subMeshCount
         {
             get { return subMeshes.Count; }
@@ -110,4 +111,5 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
     public enum GraphicsDeviceType { Null = 4, Metal = 16, OpenGLCore = 17 }
+    public enum IndexFormat { UInt16, UInt32 }
 }
