@@ -124,15 +124,15 @@ public class CGALHelper : MonoBehaviour
     }
 
     /// <summary>
-    /// Only PointerType.Mesh is freed, through Marshal.FreeHGlobal, so the pointer must come from
-    /// an HGlobal allocation. Other types are left allocated and return false. Exceptions are
+    /// PointerType.Mesh and PointerType.DotNet (the Marshal.StringToHGlobalAnsi buffers) are freed
+    /// through Marshal.FreeHGlobal. Other types are left allocated and return false. Exceptions are
     /// logged, not rethrown.
     /// </summary>
     public static bool FreeObject(IntPtr obj, PointerType type)
     {
 		try
 		{
-			if (type == PointerType.Mesh)
+			if (type == PointerType.Mesh || type == PointerType.DotNet)
 			{
 				Marshal.FreeHGlobal(obj);
 			}

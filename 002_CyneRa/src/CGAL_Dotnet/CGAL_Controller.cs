@@ -474,10 +474,12 @@ namespace CGAL_Dotnet
             {
                 Debug.LogError(e.Message);
             }
-
-            CGALHelper.FreeObject(result, PointerType.DotNet);
-            CGALHelper.FreeObject(shapeCountResult, PointerType.DotNet);
-            CGALHelper.FreeObject(totalVolumeResult, PointerType.CPlusPlus);
+            finally
+            {
+                CGALHelper.FreeObject(result, PointerType.DotNet);
+                CGALHelper.FreeObject(shapeCountResult, PointerType.DotNet);
+                CGALHelper.FreeObject(totalVolumeResult, PointerType.CPlusPlus);
+            }
 
             return -1;
         }
