@@ -30,7 +30,7 @@ public class CGAL_ThreadJob : MonoBehaviour
 	private WaitForSeconds _oneSec = new WaitForSeconds(1.0f);
 	/// <summary>
 	/// Keyed by hash code, mapping to whether that job has finished; it is read and written from
-	/// both worker and main threads without a lock.
+	/// both worker and main threads under a lock on the dictionary itself.
 	/// </summary>
 	private Dictionary<int, Boolean> _workTracker = new Dictionary<int, Boolean>();
 	private ConcurrentDictionary<Int32,CGAL_Dotnet.BooleanOperationResult> _concurrentBooleanResultDict = new ConcurrentDictionary<int, BooleanOperationResult>();
@@ -52,6 +52,7 @@ public class CGAL_ThreadJob : MonoBehaviour
 	/// </summary>
 	public void CancelThreadJobs()
 	{
+		lock (_cancellationTokens)
 		if (_cancellationTokens != null && _cancellationTokens.Count > 0)
 		{
 			List<CancellationToken> keysToRemove = new List<CancellationToken>(_cancellationTokens.Keys);
@@ -67,7 +68,14 @@ public class CGAL_ThreadJob : MonoBehaviour
 				}
 				
 				// Cancel the operation
-				_cancellationTokens[token].Cancel();
+				try
+				{
+					_cancellationTokens[token].Cancel();
+				}
+				catch (ObjectDisposedException)
+				{
+					// A job that already saw the cancellation has disposed its own source.
+				}
 			}
 		}
 	}
@@ -78,6 +86,7 @@ public class CGAL_ThreadJob : MonoBehaviour
 	/// </summary>
 	public void ClearThreadJobs()
 	{
+		lock (_cancellationTokens)
 		if (_cancellationTokens != null && _cancellationTokens.Count > 0)
 		{
 			List<CancellationToken> keysToRemove = new List<CancellationToken>(_cancellationTokens.Keys);
@@ -113,12 +122,18 @@ public class CGAL_ThreadJob : MonoBehaviour
 				}
 			}
 			
-			// Clear after the pop loop catches anything pushed by a worker between the last Count
-			// check and here.
-			_concurrentPointers.Clear();
+			// Drain again after the pop loop to free anything pushed by a worker between the last
+			// Count check and here.
+			while (_concurrentPointers.TryPop(out IntPointer late))
+			{
+				CGALHelper.FreeObject(late.obj, late.pointType);
+			}
 		}
 		
-		_workTracker.Clear();
+		lock (_workTracker)
+		{
+			_workTracker.Clear();
+		}
 		_concurrentBooleanResultDict.Clear();
 		_concurrentMeshProcessResultDict.Clear();
 	}
@@ -133,14 +148,20 @@ public class CGAL_ThreadJob : MonoBehaviour
 	/// </summary>
 	public void StartBooleanOperationTask(BooleanArg booleanArg)
 	{
-		_workTracker.Add(booleanArg.refGO.GetHashCode(), false);
+		lock (_workTracker)
+		{
+			_workTracker.Add(booleanArg.refGO.GetHashCode(), false);
+		}
 				
 		CancellationTokenSource cts = new CancellationTokenSource();
 		CancellationToken token = cts.Token;
 				
 		// The token is both the key and the work item state, so the job can find and dispose its
 		// own source.
-		_cancellationTokens.Add(token, cts);
+		lock (_cancellationTokens)
+		{
+			_cancellationTokens.Add(token, cts);
+		}
 		
 		ThreadPool.QueueUserWorkItem(
 			ts => BooleanJob(ts, booleanArg, OnBooleanComplete),
@@ -154,6 +175,7 @@ public class CGAL_ThreadJob : MonoBehaviour
 	/// </summary>
 	private void OnBooleanComplete(BooleanOperationResult operationResult)
 	{
+		lock (_workTracker)
 		if (_workTracker.ContainsKey(operationResult.baseShapeRef.GetHashCode()))
 		{
 			_workTracker[operationResult.baseShapeRef.GetHashCode()] = true;
@@ -184,9 +206,12 @@ public class CGAL_ThreadJob : MonoBehaviour
 			// Cancellation is checked only once at the start; after that the job runs to the end.
 			if (token.IsCancellationRequested)
 			{
-				if (_cancellationTokens.ContainsKey(token))
+				lock (_cancellationTokens)
 				{
-					_cancellationTokens[token].Dispose();
+					if (_cancellationTokens.ContainsKey(token))
+					{
+						_cancellationTokens[token].Dispose();
+					}
 				}
 				
 				BooleanOperationResult cancelRes =  new BooleanOperationResult
@@ -335,12 +360,18 @@ public class CGAL_ThreadJob : MonoBehaviour
 	/// </summary>
 	public void StartUnionTask(GameObject targetShape, List<string> meshStrToMerge, Action<string, CGALOperationType> toDO, bool tryFix)
 	{
-		_workTracker.Add(targetShape.GetHashCode(), false);
+		lock (_workTracker)
+		{
+			_workTracker.Add(targetShape.GetHashCode(), false);
+		}
 		
 		CancellationTokenSource cts = new CancellationTokenSource();
 		CancellationToken token = cts.Token;
 		
-		_cancellationTokens.Add(token, cts);
+		lock (_cancellationTokens)
+		{
+			_cancellationTokens.Add(token, cts);
+		}
 		
 		ThreadPool.QueueUserWorkItem(
 			ts => UnionMutipleShapesJob(ts, targetShape, meshStrToMerge, toDO, tryFix),
@@ -350,6 +381,7 @@ public class CGAL_ThreadJob : MonoBehaviour
 	
 	private void OnMultiShapeUnionComplete(MeshOpArg resArg)
 	{
+		lock (_workTracker)
 		if (_workTracker.ContainsKey(resArg.refShape.GetHashCode()))
 		{
 			_workTracker[resArg.refShape.GetHashCode()] = true;
@@ -440,12 +472,18 @@ public class CGAL_ThreadJob : MonoBehaviour
 	/// </summary>
 	public void StartMeshProcessTask(MeshOpArg meshOpArg)
 	{
-		_workTracker.Add(meshOpArg.GetHashCode(), false);
+		lock (_workTracker)
+		{
+			_workTracker.Add(meshOpArg.GetHashCode(), false);
+		}
 				
 		CancellationTokenSource cts = new CancellationTokenSource();
 		CancellationToken token = cts.Token;
 				
-		_cancellationTokens.Add(token, cts);
+		lock (_cancellationTokens)
+		{
+			_cancellationTokens.Add(token, cts);
+		}
 		
 		ThreadPool.QueueUserWorkItem(
 			ts => MeshProcessJob(ts, meshOpArg, OnMeshProcessComplete),
@@ -459,6 +497,7 @@ public class CGAL_ThreadJob : MonoBehaviour
 	/// </summary>
 	private void OnMeshProcessComplete(MeshOpArg operationResult)
 	{
+		lock (_workTracker)
 		if (_workTracker.ContainsKey(operationResult.GetHashCode()))
 		{
 			_workTracker[operationResult.GetHashCode()] = true;
@@ -489,9 +528,12 @@ public class CGAL_ThreadJob : MonoBehaviour
 
 			if (token.IsCancellationRequested)
 			{
-				if (_cancellationTokens.ContainsKey(token))
+				lock (_cancellationTokens)
 				{
-					_cancellationTokens[token].Dispose();
+					if (_cancellationTokens.ContainsKey(token))
+					{
+						_cancellationTokens[token].Dispose();
+					}
 				}
 				
 				operationArg.meshStr = string.Empty;
@@ -643,10 +685,15 @@ public class CGAL_ThreadJob : MonoBehaviour
 	{
 		bool isCompleted = true;
 		
-		List<int> workTrackingKeys = new List<int>(_workTracker.Keys);
+		List<int> workTrackingKeys;
+		lock (_workTracker)
+		{
+			workTrackingKeys = new List<int>(_workTracker.Keys);
+		}
 		
 		// Finished entries are removed as they are seen; the scan stops at the first unfinished
 		// one, and the rest are checked on the next poll.
+		lock (_workTracker)
 		foreach (int trackingKey in workTrackingKeys)
 		{
 			if (_workTracker.ContainsKey(trackingKey))
@@ -688,8 +735,13 @@ public class CGAL_ThreadJob : MonoBehaviour
 	{
 		bool isCompleted = true;
 		
-		List<int> workTrackingKeys = new List<int>(_workTracker.Keys);
+		List<int> workTrackingKeys;
+		lock (_workTracker)
+		{
+			workTrackingKeys = new List<int>(_workTracker.Keys);
+		}
 		
+		lock (_workTracker)
 		foreach (int trackingKey in workTrackingKeys)
 		{
 			if (_workTracker.ContainsKey(trackingKey))
@@ -728,8 +780,13 @@ public class CGAL_ThreadJob : MonoBehaviour
 	{
 		bool isCompleted = true;
 		
-		List<int> workTrackingKeys = new List<int>(_workTracker.Keys);
+		List<int> workTrackingKeys;
+		lock (_workTracker)
+		{
+			workTrackingKeys = new List<int>(_workTracker.Keys);
+		}
 		
+		lock (_workTracker)
 		foreach (int trackingKey in workTrackingKeys)
 		{
 			if (_workTracker.ContainsKey(trackingKey))
