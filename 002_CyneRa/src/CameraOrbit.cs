@@ -207,9 +207,10 @@ public class CameraOrbit : MonoBehaviour
 				{
 					constantRotationCurrentDuration = constantRotationDuration;
 				}
-				// A new incremental, relative, endless tween is stacked on the parent every 0.2
-				// seconds until the period settles; Destroy of the parent in StopConstantRotation
-				// is what ends them.
+				// The previous tween is killed and a new incremental, relative, endless tween
+				// replaces it on the parent every 0.2 seconds until the period settles; Destroy of
+				// the parent in StopConstantRotation is what ends the last one.
+				constantRotationParent.transform.DOKill();
 				constantRotationParent.transform.DORotate(-Vector3.forward * 360, constantRotationCurrentDuration, RotateMode.FastBeyond360).SetLoops(-1, LoopType.Incremental).SetEase(Ease.Linear).SetRelative();
 				// Exact float comparison holds here because the value was assigned from
 				// constantRotationDuration just above.
