@@ -150,13 +150,12 @@ public class ChallengeBrowseObject : WrapObject
         if (transform.parent.GetComponent<UIWrapContent> () != null && transform.parent.parent.GetComponent<UIPanel>()!=null) {
             float myHeight = transform.parent.parent.GetComponent<UIPanel> ().finalClipRegion.w;
             float panelClipStart = transform.parent.parent.GetComponent<UIPanel> ().finalClipRegion.y;
-            float clipOffSet = transform.parent.parent.GetComponent<UIPanel> ().clipOffset.y;
             float wrapItemHeightCenter = this.transform.localPosition.y+transform.parent.transform.localPosition.y;
             float wrapItemHeightTop = wrapItemHeightCenter+0.5f*transform.parent.GetComponent<UIWrapContent> ().itemSize;
             float wrapItemHeightBottom = wrapItemHeightCenter-0.5f*transform.parent.GetComponent<UIWrapContent> ().itemSize;
             // Tests overlap: the item's bottom is below the clip top and its top is above the clip
             // bottom, each half an item size from the item's centre.
-            playPitch = (wrapItemHeightBottom<panelClipStart+0.5f*myHeight) && (wrapItemHeightTop>clipOffSet-0.5f*myHeight);
+            playPitch = (wrapItemHeightBottom<panelClipStart+0.5f*myHeight) && (wrapItemHeightTop>panelClipStart-0.5f*myHeight);
         }
         if(playPitch){
             MasterAudio.PlaySoundAndForget("ItemPopIn",1f,HelperExtension.GetRandomMusicalPitch());
