@@ -128,7 +128,7 @@ class ChallengeDisplay : MonoBehaviour {
 			DesignManager.Instance.selectedDesign = design.displayedDesign;
             DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.normal;
             DesignManager.Instance.StartGoToEditor ("Edit", null,false,design.displayedDesign.designType);
-		}else if(challenge.templateDesignUID != ""){
+		}else if(challenge.templateDesignUID != "" && DesignManager.Instance.GetDesign (challenge.templateDesignUID) != null){
             ChallengeManager.Instance.activeChallenge = challenge;
             DesignManager.Instance.designLoadReason = DesignManager.DesignLoadReason.matchReplay;
 			// GetDesign is expected to return the template here, which relies on the pre-cache
