@@ -83,7 +83,7 @@ public class ChallengeObject : MonoBehaviour
 	public void SetLoadingState(bool loading)
 	{
 		loadingPanel.SetActive (loading);
-		iconButton.SetActive (!loading);
+		iconButton.SetActive (!loading && !offlineImage.activeSelf);
 
 		if (loading) {
 			titleLabel.text = string.Empty;
