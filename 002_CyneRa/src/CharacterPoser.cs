@@ -125,7 +125,14 @@ public class CharacterPoser : MonoBehaviour
         // Null skeleton.
         _skeleton = null;
 
-        // Clear list.
+        // Destroy the target material instances, then clear list.
+        foreach (GameObject obj in _boneTargetObjs)
+        {
+            if (obj)
+            {
+                Destroy(obj.GetComponent<Renderer>().sharedMaterial);
+            }
+        }
         _boneTargetObjs.Clear();
 
         // Delete the rotation handles and bone target objects.
@@ -154,7 +161,7 @@ public class CharacterPoser : MonoBehaviour
 
         // Get the min/max constraints for this bone.
         Vector2 limits = new Vector2(-90f, 90f);
-        BoneConstraints bc = GetBoneConstraintsByName(UIProgressBar.current.name);
+        BoneConstraints bc = GetBoneConstraintsByName(_currentlySelectedBone.name);
 
         if (bc != null)
         {
@@ -247,7 +254,7 @@ public class CharacterPoser : MonoBehaviour
                         boneTarget.transform.parent = _boneTargetParent;
 
                         // Make target material instance so we can change its colour.
-                        Material t_material = Instantiate(boneTarget.GetComponent<Renderer>().material);
+                        Material t_material = Instantiate(boneTarget.GetComponent<Renderer>().sharedMaterial);
                         boneTarget.GetComponent<Renderer>().material = t_material;
 
                         // Add as a list.
