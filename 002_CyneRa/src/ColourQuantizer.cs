@@ -116,8 +116,8 @@ public class ColourQuantizer : MonoBehaviour
     {
         var result = new List<Color32>();
         var sortedDict = slotIndexCounts.ToList();
-        // Sorts ascending, so the least used cells come first and survive the cut to colorCount.
-        sortedDict.Sort((x, y) => x.Value.CompareTo(y.Value));
+        // Sorts descending, so the most used cells come first and survive the cut to colorCount.
+        sortedDict.Sort((x, y) => y.Value.CompareTo(x.Value));
 
         foreach (var pair in sortedDict)
         {
