@@ -31,6 +31,9 @@ public class CommandDisplayDesign : CommandInvoke
         if (designDisplayExists != null && designDisplayExists.gameObject.GetComponent<DesignDisplay>().state == DesignDisplay.State.RunningMatch)
         {
             swapOldDisplayOut = true;
+            DesignDisplay oldDisplay = designDisplayExists.gameObject.GetComponent<DesignDisplay>();
+            (GameMaker.Instance.activeGame as GameKit).displayedDesigns.Remove(oldDisplay);
+            Destroy(designDisplayExists.gameObject);
         }
         if (designDisplayExists == null || swapOldDisplayOut)
         {
