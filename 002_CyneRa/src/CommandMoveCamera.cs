@@ -29,13 +29,15 @@ public class CommandMoveCamera : CommandInvoke
 
         if (easeParams.Length == 3)
         {
-            if (Enum.TryParse<Ease>(easeParams[0], out tweenEase))
+            if (Enum.TryParse<Ease>(easeParams[0], out Ease parsedTweenEase))
             {
+                tweenEase = parsedTweenEase;
                 Debug.Log("Tween ease type set to " + tweenEase);
             }
 
-            if (Enum.TryParse<Ease>(easeParams[1], out sequenceEaseType))
+            if (Enum.TryParse<Ease>(easeParams[1], out Ease parsedSequenceEase))
             {
+                sequenceEaseType = parsedSequenceEase;
                 Debug.Log("Sequence ease type set to " + sequenceEaseType);
             }
 
@@ -51,8 +53,9 @@ public class CommandMoveCamera : CommandInvoke
                 tweenFromCurrentPosition = true;
             }
         }
-        else if (Enum.TryParse<Ease>(easeParams[0], out tweenEase))
+        else if (Enum.TryParse<Ease>(easeParams[0], out Ease parsedSingleEase))
         {
+            tweenEase = parsedSingleEase;
             Debug.Log("Tween ease type set to " + tweenEase);
         }
 
