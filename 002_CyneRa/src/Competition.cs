@@ -20,9 +20,12 @@ public class Competition : MonoBehaviour
 	{
 		if (this.zonePanel != null && this.zonePanel.activeInHierarchy && this.currentCompetitionDetails != null)
 		{
-			// Once end_time has passed the span is negative and the labels show negative values;
-			// nothing clamps it to zero.
+			// Once end_time has passed the span is clamped to zero.
 			TimeSpan timeSpan = this.currentCompetitionDetails.end_time - DateTime.UtcNow;
+			if (timeSpan < TimeSpan.Zero)
+			{
+				timeSpan = TimeSpan.Zero;
+			}
 			// Days is not capped, so "D2" widens to three digits past 99 days.
 			ReferenceManagerStart.Instance.countdownLabelDays.text = timeSpan.Days.ToString("D2");
 			ReferenceManagerStart.Instance.countdownLabelHours.text = timeSpan.Hours.ToString("D2");
@@ -391,6 +394,10 @@ public class Competition : MonoBehaviour
 			this.zone_bannerLoadingIndicator.gameObject.SetActive(false);
 			this.zone_bannerImage.mainTexture = texture;
 		}
+		else if (texture != null)
+		{
+			UnityEngine.Object.Destroy(texture);
+		}
 		yield break;
 	}
 
@@ -553,6 +560,15 @@ public class Competition : MonoBehaviour
 			// popup.
 			if ((int)aData["result"] == 0)
 			{
+				if (this.currentCompetitionDetails.userSubmission != null && this.currentCompetitionDetails.userSubmission.id == -1)
+				{
+					DesignInfo pendingDesign = DesignManager.Instance.GetDesign(this.currentCompetitionDetails.userSubmission.design_id);
+					if (pendingDesign != null && pendingDesign.linkedStatus == "entry")
+					{
+						pendingDesign.linkedStatus = string.Empty;
+					}
+					this.currentCompetitionDetails.userSubmission = null;
+				}
 				if (aData.ContainsKey("ExistingSubmissionId"))
 				{
 					string value = (string)aData["ExistingSubmissionId"];
