@@ -16,7 +16,7 @@ public static class HelperExtension
 	{
 		float[] pitches = new float[] { 0.6674385f, 0.7491657f, 0.8409045f, 0.89092827f, 1.0f, 1.1224886f, 1.2599264f, 1.334877f };
 		
-		return pitches[UnityEngine.Random.Range(0, pitches.Length - 1)];
+		return pitches[UnityEngine.Random.Range(0, pitches.Length)];
 	}
 	
 	public static bool AreRoughlyEqual(float a, float b)
