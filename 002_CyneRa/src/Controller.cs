@@ -603,7 +603,8 @@ public class Controller : MonoBehaviour
 				if (avatarObject != null && avatarObjectCount != 1)
 					Destroy(avatarObject);
 				avatarObject = _myAnim != null ? _myAnim.avatar : null;
-				avatarObject.name = "avatar "+(avatarObjectCount++);
+				if (avatarObject != null)
+					avatarObject.name = "avatar "+(avatarObjectCount++);
 			}
 		}
 		DimensionsManager.Instance.UpdateNow();
