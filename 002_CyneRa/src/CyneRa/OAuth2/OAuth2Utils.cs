@@ -31,7 +31,7 @@ namespace CyneRa.OAuth2
                 string responseString = await response.Content.ReadAsStringAsync();
                 AuthorizationEndpointInfo authorizationEndpointInfo = global::FullSerializerAPI.Deserialize(typeof(AuthorizationEndpointInfo), responseString) as AuthorizationEndpointInfo;
 
-                if (authorizationEndpointInfo.result == 1)
+                if (authorizationEndpointInfo != null && authorizationEndpointInfo.result == 1)
                 {
                     return authorizationEndpointInfo;
                 }
@@ -71,6 +71,7 @@ namespace CyneRa.OAuth2
             }
 
             context.Response.Redirect(loginSuccessURI);
+            context.Response.Close();
 
             http.Stop();
 
