@@ -24,6 +24,8 @@ namespace CyneRa.OAuth2
         
         static bool isLogInProcess = false;
 
+        static HttpListener activeListener = null;
+
         const string serviceName = "schoology";
         const string oAuthMethod = "LoginWithSchoologyOAuth";
         const string codeChallengeMethod = "S256";
@@ -83,7 +85,13 @@ namespace CyneRa.OAuth2
             // Pause fullscreen mode 
             var currentWindow = StandaloneForeGrounder.StandaloneGetActiveWindow();
 
+            if (activeListener != null)
+            {
+                activeListener.Close();
+            }
+
             HttpListener http = new HttpListener();
+            activeListener = http;
 
             // Create State with Local port
             string state = OAuth2Utils.GenarateStateWithLocalPort();
@@ -93,7 +101,24 @@ namespace CyneRa.OAuth2
 
             Application.OpenURL(CreateAuthorizationRequest(state, nonce, authorizationToken, code_challenge, url));
 
-            HttpListenerContext context = await http.GetContextAsync();
+            HttpListenerContext context;
+            try
+            {
+                context = await http.GetContextAsync();
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+            catch (HttpListenerException)
+            {
+                return;
+            }
+
+            if (activeListener == http)
+            {
+                activeListener = null;
+            }
 
             // Closing http post listening
             OAuth2Utils.StopHttpListener(currentWindow, http, context);
@@ -108,7 +133,7 @@ namespace CyneRa.OAuth2
             }
             if (context.Request.QueryString.Get("oauth_token") == null)
             {
-                OAuth2Utils.ShowErrorPopup("[{0}] Malformed authorization response. {1}", serviceName, context.Request.QueryString.ToString());
+                OAuth2Utils.ShowErrorPopup("[{0}] Malformed authorization response. {1}", serviceName, context.Request.Url.Query);
                 isLogInProcess = false;
                 return;
             }
@@ -187,7 +212,7 @@ namespace CyneRa.OAuth2
                 string responseString = await response.Content.ReadAsStringAsync();
                 
                 RequestTokenResponse requestTokenResponse = global::FullSerializerAPI.Deserialize(typeof(RequestTokenResponse), responseString) as RequestTokenResponse;
-                return requestTokenResponse.request_token;
+                return requestTokenResponse != null ? requestTokenResponse.request_token : null;
             }
 
             return null;
