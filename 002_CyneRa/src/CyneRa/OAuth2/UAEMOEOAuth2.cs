@@ -20,6 +20,8 @@ namespace CyneRa.OAuth2
 
         static bool isLogInProcess = false;
 
+        static HttpListener activeListener = null;
+
         public const string serviceName = "belvolin";
         const string oAuthMethod = "LoginWithUAEMOEOAuth";
 
@@ -75,7 +77,14 @@ namespace CyneRa.OAuth2
             // Pause fullscreen mode 
             var currentWindow = StandaloneForeGrounder.StandaloneGetActiveWindow();
 
+            // Release the listener of an earlier attempt that never received a redirect
+            if (activeListener != null)
+            {
+                activeListener.Close();
+            }
+
             HttpListener http = new HttpListener();
+            activeListener = http;
 
             // This value must be set, when Authorisation Server has a state and such response must be sent back to the Client
             int unusedPort = OAuth2Utils.GetRandomUnusedPort(0, 0);
@@ -91,7 +100,25 @@ namespace CyneRa.OAuth2
 
             Application.OpenURL(CreateAuthorizationRequest(state, registeredRedirectURI));
 
-            HttpListenerContext context = await http.GetContextAsync();
+            HttpListenerContext context;
+            try
+            {
+                context = await http.GetContextAsync();
+            }
+            catch (Exception)
+            {
+                if (http != activeListener)
+                {
+                    // Listener was closed by a newer login attempt
+                    return;
+                }
+                throw;
+            }
+
+            if (activeListener == http)
+            {
+                activeListener = null;
+            }
 
             // Closing http post listening
             OAuth2Utils.StopHttpListener(currentWindow, http, context);
@@ -113,7 +140,7 @@ namespace CyneRa.OAuth2
             }
             if (context.Request.QueryString.Get("code") == null || context.Request.QueryString.Get("state") == null)
             {
-                OAuth2Utils.ShowErrorPopup("[{0}] Malformed authorization response. {1}", serviceName, context.Request.QueryString.ToString());
+                OAuth2Utils.ShowErrorPopup("[{0}] Malformed authorization response. {1}", serviceName, context.Request.Url.Query);
                 isLogInProcess = false;
                 return;
             }
