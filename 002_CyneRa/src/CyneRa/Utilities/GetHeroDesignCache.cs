@@ -297,8 +297,14 @@ namespace CyneRa.Utilities
         {
             yield return new WaitWhile(() => string.IsNullOrEmpty(SocialManager.Instance.m_sAssetRootUrl));
             yield return SocialManager.Instance.DownloadCoroutine(SocialManager.Instance.m_sAssetRootUrl + dataPath, savePath);
-            GenerateCache(savePath, extractDir, characterID);
-            coroutines.Remove(characterID);
+            try
+            {
+                GenerateCache(savePath, extractDir, characterID);
+            }
+            finally
+            {
+                coroutines.Remove(characterID);
+            }
         }
 
         public static void GenerateCache(string cacheGzPath, string extractDir, string characterID)
@@ -310,6 +316,7 @@ namespace CyneRa.Utilities
             catch (Exception e1)
             {
                 Debug.Log("Exception extracting hero design cache " + e1.Message);
+                return;
             }
             Directory.CreateDirectory(MakerAssets.PATH_ME_CHARACTERS + "/Designs");
             GeneratePSV(extractDir + "/designs/", MakerAssets.PATH_ME_CHARACTERS + "Designs/");
