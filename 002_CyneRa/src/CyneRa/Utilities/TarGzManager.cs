@@ -39,7 +39,7 @@ namespace CyneRa.Utilities
 
             while (true)
             {
-                bytesRead += stream.Read(buffer, 0, 100);  // file name
+                bytesRead += ReadFully(stream, buffer, 100);  // file name
                 string name = Encoding.ASCII.GetString(buffer).Trim('\0');  // remove trailing nulls
 
                 if (string.IsNullOrWhiteSpace(name))
@@ -50,7 +50,7 @@ namespace CyneRa.Utilities
                 FakeSeekForward(stream, 24);  // move from file  name to file size
                 bytesRead += 24;
 
-                bytesRead += stream.Read(buffer, 0, 12);  // file size
+                bytesRead += ReadFully(stream, buffer, 12);  // file size
                 long size = System.Convert.ToInt64(Encoding.UTF8.GetString(buffer, 0, 12).Trim('\0').Trim(), 8);
 
                 FakeSeekForward(stream, 376);  // move past the end of the file header (512 bytes total)
@@ -63,9 +63,9 @@ namespace CyneRa.Utilities
                     Directory.CreateDirectory(Path.GetDirectoryName(output));
                 }
 
-                if (!name.Equals("./", System.StringComparison.InvariantCulture))
+                if (!name.EndsWith("/", System.StringComparison.Ordinal))
                 {
-                    using (Stream fs = insideOutputDir ? (Stream)File.Open(output, FileMode.OpenOrCreate, FileAccess.Write) : Stream.Null)
+                    using (Stream fs = insideOutputDir ? (Stream)File.Open(output, FileMode.Create, FileAccess.Write) : Stream.Null)
                     {
                         byte[] fileData = new byte[size];
                         int total = 0;
@@ -88,6 +88,19 @@ namespace CyneRa.Utilities
                 FakeSeekForward(stream, p);  // move to the next TarHeader
                 bytesRead += p;
             }
+        }
+
+        private static int ReadFully(Stream stream, byte[] buffer, int count)
+        {
+            int total = 0;
+            while (total < count)
+            {
+                int read = stream.Read(buffer, total, count - total);
+                if (read == 0)
+                    break;
+                total += read;
+            }
+            return total;
         }
 
         private static bool IsWithinDirectory(string baseDir, string path)
