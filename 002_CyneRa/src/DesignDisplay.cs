@@ -70,8 +70,9 @@ public class DesignDisplay : MonoBehaviour
         collisionEnabled = enableCollision;
         loadTimeout = 20;
         // This uid stays in the shared list until SetState or a finished LoadDesign removes it.
-        // Add does not check for duplicates and Remove takes out only one entry, so repeated calls
-        // can leave copies behind.
+        // An entry left by this display's unfinished earlier load is taken out before adding.
+        if ((state == State.Loading || state == State.Filling) && loadingIds.Contains(displayUid))
+            loadingIds.Remove(displayUid);
         DesignDisplay.loadingIds.Add(uid);
         
         canv = this.gameObject.GetComponent<ShapeCanvas>();
@@ -254,16 +255,15 @@ public class DesignDisplay : MonoBehaviour
 
 
         int timeout = 200;
-        // Waits up to about 200 x 0.1 s, roughly 20 seconds, for missing meshes. On timeout only
-        // the state is set to Failed, so the callback is not invoked and the uid stays in
-        // loadingIds.
+        // Waits up to about 200 x 0.1 s, roughly 20 seconds, for missing meshes. On timeout the
+        // state is set to Failed through SetState, which invokes the callback and clears the uid.
         while (canv.bIsWaitingForMissingMeshes || DesignManager.Instance.gettingMeshesForDesign )
         {
             yield return new WaitForSeconds(.1f);
             if (timeout-- <= 0)
             {
                 Debug.Log("Design display " + displayUid + " timed out waiting for meshes");
-                state = State.Failed;
+                SetState(State.Failed);
                 yield break;
             }
         }
@@ -321,10 +321,9 @@ public class DesignDisplay : MonoBehaviour
                 for (int i = 0; i < verts.Length; i++)
                 {
                     Vector3 vPos = verts[i];
-                    // MultiplyVector applies the child's rotation and scale but not its
-                    // translation, so the box is built from shape extents around each child's
-                    // origin rather than its world position.
-                    Vector3 worldPos = go.transform.localToWorldMatrix.MultiplyVector(Vector3.Scale(vPos, vs.currentScale));
+                    // The child's local position, rotation and scale are applied, so the box is
+                    // built in this object's space.
+                    Vector3 worldPos = Matrix4x4.TRS(go.transform.localPosition, go.transform.localRotation, go.transform.localScale).MultiplyPoint3x4(Vector3.Scale(vPos, vs.currentScale));
                     for (int j = 0; j < 3; ++j)
                     {
                         if (worldPos[j] > max[j])
