@@ -237,10 +237,10 @@ public class DesignInfo : ISearchable
             {
                 DataModelShape dataShape = new DataModelShape(shapeBase, maxID + 1);
                 
-                // Shapes with any NaN transform value in their first keyframe are dropped rather
-                // than loaded. The first keyframe is read before its null check below, so a shape
-                // whose keyframe list is empty throws here.
-                if (!float.IsNaN(dataShape.modelBase.keyframes[0].positionX) && 
+                // Shapes with no keyframes, or with any NaN transform value in their first keyframe,
+                // are dropped rather than loaded.
+                if (dataShape.modelBase != null && dataShape.modelBase.keyframes != null && dataShape.modelBase.keyframes.Count > 0 &&
+                    !float.IsNaN(dataShape.modelBase.keyframes[0].positionX) && 
                     !float.IsNaN(dataShape.modelBase.keyframes[0].positionY) && 
                     !float.IsNaN(dataShape.modelBase.keyframes[0].positionZ) &&
                     !float.IsNaN(dataShape.modelBase.keyframes[0].rotation) && 
@@ -479,6 +479,7 @@ public class DesignInfo : ISearchable
         dataModelDesignToSerialize.readOnly = readOnly;
 
         dataModelDesignToSerialize.appVersion = appVersion;
+        dataModelDesignToSerialize.languageCode = languageCode;
         dataModelDesignToSerialize.isSyncedWithServer = isSynced;
 
         // When isDataLoaded is true, hasReplayData is recomputed from undoList. An empty list
@@ -555,8 +556,9 @@ public class DesignInfo : ISearchable
                 continue;
             }
 
-            //Check for NaN position values
-            if (float.IsNaN(dataShape.modelBase.keyframes[0].positionX) || 
+            //Check for missing keyframes and NaN position values
+            if (dataShape.modelBase.keyframes == null || dataShape.modelBase.keyframes.Count == 0 ||
+                float.IsNaN(dataShape.modelBase.keyframes[0].positionX) || 
                 float.IsNaN(dataShape.modelBase.keyframes[0].positionY) || 
                 float.IsNaN(dataShape.modelBase.keyframes[0].positionZ) || 
                 float.IsNaN(dataShape.modelBase.keyframes[0].rotation) || 
@@ -570,8 +572,7 @@ public class DesignInfo : ISearchable
                 continue;
             }
 
-            // This empty-keyframes guard runs after keyframes[0] has already been read by the NaN
-            // test above.
+            // This empty-keyframes guard repeats the check made together with the NaN test above.
             if (dataShape.modelBase.keyframes == null || dataShape.modelBase.keyframes.Count == 0)
             {
                 continue;
@@ -893,6 +894,7 @@ public class DesignInfo : ISearchable
         {
             // Load the image and create a thumbnail if required.
             bool toReleaseFullSnap = false;
+            bool createdThumb = false;
             FileInfo fi = null;
             string filePath = MakerAssets.PATH_DESIGNS + globalUID + "_thumb.png";
             bool loadAsPvr = false;
@@ -965,6 +967,7 @@ public class DesignInfo : ISearchable
             if (snapshotThumbnail == null)
             {
                 CreateThumbnailSnapshot(designType == EnuDesignType.Hero);
+                createdThumb = true;
             }
 
             if (toReleaseFullSnap && snapshotTexture != null)
@@ -974,18 +977,16 @@ public class DesignInfo : ISearchable
             }
 
             //If it saved a shitty thumbnail overwrite it with a new one we created
-            if (snapshotThumbnail != null)
+            if (snapshotThumbnail != null && createdThumb)
             {
                 //Only save it if it's our design
                 if (authorID == SocialManager.Instance.m_nUserID || authorID == 0 || authorID == SocialManager.Instance.m_nDefaultUserID || authorID == -1)
                 {
-                    // snapshotTexture is hidden during SaveImages so only the thumbnail path can
-                    // run. Because SaveImages writes files only when snapshotTexture is set, this
-                    // call then writes nothing.
-                    Texture2D tempTex = snapshotTexture;
-                    snapshotTexture = null;
-                    SaveImages();
-                    snapshotTexture = tempTex;
+                    // Only the thumbnail is written here; the full snapshot is left as it is.
+                    if (!SocialManager.Instance.isImageMaker && !ListContains(MakerAssets.Instance.defaultDesigns, this))
+                    {
+                        CyneRa.Utilities.ImageCompression.EncodeJPGToFile(snapshotThumbnail, 95, MakerAssets.PATH_DESIGNS + globalUID + "_thumb");
+                    }
                 }
             }
         }
@@ -1038,6 +1039,7 @@ public class DesignInfo : ISearchable
                 }
                 if ((!loadAsPvr && !snapshotTexture.LoadImage(data)) || ((snapshotTexture.width <= 8) || (snapshotTexture.height <= 8)))
                 {
+                    UnityEngine.Object.Destroy(snapshotTexture);
                     snapshotTexture = null;
                 }
                 else
