@@ -434,7 +434,7 @@ public partial class DesignManager : MonoBehaviour {
             // example, with 12 stored designs and startIndex 20, 8 nulls are added and the first
             // result lands at index 20. Later results in the same batch then append at their own
             // index.
-            int listPaddings = startIndex-searchedDesigns.Count;
+            int listPaddings = atIdx-searchedDesigns.Count;
             for (int p = 0; p < listPaddings; p++) {
               // insert nulls so that the displayed list indexes match the list index
               searchedDesigns.Add(null);
