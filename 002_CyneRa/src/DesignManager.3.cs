@@ -421,7 +421,7 @@ public partial class DesignManager : MonoBehaviour
         {
             if (delta < 1 * MINUTE)
             {
-                outputString = lanManager.GetTextValue((timeSpan.Seconds <= 10 ? "TimeSecond" : "TimeSeconds")) + " " +
+                outputString = lanManager.GetTextValue((timeSpan.Seconds <= 10 ? "TimeSeconds" : "TimeSecond")) + " " +
                                (timeSpan.Seconds) + " " + outputString;
             }
             else if (delta < 2 * MINUTE)
@@ -650,7 +650,7 @@ public partial class DesignManager : MonoBehaviour
 
         // The || binds last. Because of that, a selected My Designs tab turns the home screen
         // camera back on even during a competition, or when ignoreHomeScreenCameras is set.
-        if (!isCompetition && ReferenceManagerStart.Instance.uiBarsHomeScreenCamera != null && !ignoreHomeScreenCameras || HomeMenu.Instance.myDesignsTab.isSelected)
+        if (ReferenceManagerStart.Instance.uiBarsHomeScreenCamera != null && (!isCompetition && !ignoreHomeScreenCameras || HomeMenu.Instance.myDesignsTab.isSelected))
         {
             ReferenceManagerStart.Instance.uiBarsHomeScreenCamera.enabled = true;
             ReferenceManagerStart.Instance.uiBarsHomeScreenCamera.GetComponent<UICamera>().enabled = true;
