@@ -354,7 +354,8 @@ public partial class DesignManager : MonoBehaviour {
 				if (designLoadReason != DesignLoadReason.playGame)
 				{
 					ActivityRecorder.SetScreen ("Making maze", "");
-					SocialManager.Instance.AddUserCompletionByName ("edited_game", ShapeManager.Instance.GetDesign().globalUID, HandleSocialEvents.Instance.gameObject);
+					if (ShapeManager.Instance.GetDesign() != null)
+						SocialManager.Instance.AddUserCompletionByName ("edited_game", ShapeManager.Instance.GetDesign().globalUID, HandleSocialEvents.Instance.gameObject);
 				}
 				else
 					ActivityRecorder.SetScreen ("Playing maze", "");
