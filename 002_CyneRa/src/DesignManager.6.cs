@@ -299,9 +299,12 @@ public partial class DesignManager : MonoBehaviour
         // 101.6 is stored as 101.
         if (ShapeManager.Instance.GetDesign().designType == EnuDesignType.Voxel)
         {
-            PlayerPrefs.SetInt("BlockerEditingSizeX", (int)width);
-            PlayerPrefs.SetInt("BlockerEditingSizeY", (int)height);
-            PlayerPrefs.SetInt("BlockerEditingSizeZ", (int)depth);
+            if (hasChanged)
+            {
+                PlayerPrefs.SetInt("BlockerEditingSizeX", (int)width);
+                PlayerPrefs.SetInt("BlockerEditingSizeY", (int)height);
+                PlayerPrefs.SetInt("BlockerEditingSizeZ", (int)depth);
+            }
         }
 
         else
@@ -417,6 +420,9 @@ public partial class DesignManager : MonoBehaviour
             // _resizeInput was stored as (width, height, depth), so it is reordered here to match
             // the height-first signature.
             SetPlatformSize(_resizeInput.y, _resizeInput.x, _resizeInput.z, ShapeManager.Instance.GetDesign().designType, false, true);
+            PlayerPrefs.SetInt("BlockerEditingSizeX", (int)_resizeInput.x);
+            PlayerPrefs.SetInt("BlockerEditingSizeY", (int)_resizeInput.y);
+            PlayerPrefs.SetInt("BlockerEditingSizeZ", (int)_resizeInput.z);
             if (GameMaker.Instance.activeGame != null)
                 GameMaker.Instance.activeGame.PlatformResized();
         }

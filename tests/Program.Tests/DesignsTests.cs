@@ -162,6 +162,14 @@ namespace Program.Tests
                 Stroke(new PicaVoxel.PicaVoxelPoint(10, 10, 36), new PicaVoxel.PicaVoxelPoint(10, 10, 36));
                 int kept = terrain.CountBlocks();
                 Assert.True(kept > drawn.Count);
+                // A depth of 30 typed would cut that block off: the warning asks, and his no keeps the size, also for the next new design.
+                depth.isSelected = true;
+                depth.value = "30";
+                depth.isSelected = false;
+                SimplePopup warning = PopupManager.Instance.CurrentPopup;
+                for (int i = 0; i < 5; i++) Engine.Step();
+                warning.buttonRight.gameObject.SendMessage("OnClick");
+                Assert.Equal((32, 32, 40, kept), (volume.XSize, volume.YSize, volume.ZSize, terrain.CountBlocks()));
 
                 // Back at the game door (the challenges tab), the own tile opens the user's maze, not the voxel design; it lays single
                 // blocks: the maze sets the slider back as its design loads (MazeMaker.cs:320).
