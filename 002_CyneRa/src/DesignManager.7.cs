@@ -564,7 +564,7 @@ public partial class DesignManager : MonoBehaviour
                         HomeMenu.Instance.SilentlySelectTab(HomeMenu.Instance.meTab);
                         NotificationsManager.Instance.FillChatbotResponse();
                     }
-                    else if (NotificationsManager.Instance.currentlyDisplayedInAppNotification.target_uid != null)
+                    else if (NotificationsManager.Instance.currentlyDisplayedInAppNotification != null && NotificationsManager.Instance.currentlyDisplayedInAppNotification.target_uid != null)
                     {
                         HomeMenu.Instance.SilentlySelectTab(HomeMenu.Instance.galleryTab);
                         //design should be already downloaded
