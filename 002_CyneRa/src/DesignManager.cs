@@ -212,8 +212,8 @@ public DesignManager.PlatformState platformState;
 			GameObject go = Instantiate(_designBrowserPrefab, ReferenceManagerSplash.Instance.popupHighRoot.transform);
 			_designBrowser = go.transform.Find("scrollPanel").GetComponentInChildren<InfiniteScrollDesigns>();
 		}
-		// With shouldCreateIfNotExist false and no existing browser, the Search call below is made
-		// on a null reference.
+		// With shouldCreateIfNotExist false and no existing browser, null is returned.
+		if (!_designBrowser) return null;
 		ReferenceManagerSplash.Instance.overlayPanel.SetActive(true);
 		_designBrowser.Search();
 		return _designBrowser;
@@ -712,6 +712,7 @@ public DesignManager.PlatformState platformState;
 		}
 
 		designs.Clear();
+		if (designs == recentlyUsedDesigns) recentlyUsedDesignKeys.Clear();
 	}
 
 	public void ClearDesigns()
