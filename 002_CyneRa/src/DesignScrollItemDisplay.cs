@@ -17,6 +17,7 @@ public class DesignScrollItemDisplay : WrapObject {
   public UITexture snapshotTexture;
   
   DesignInfo _designData;
+  Texture2D _loadedTexture;
 
   public override void SetData(ISearchable iSearchable) {
     DesignInfo designInfo = iSearchable as DesignInfo;
@@ -50,6 +51,11 @@ public class DesignScrollItemDisplay : WrapObject {
     }
 
     snapshotTexture.mainTexture = null;
+    if (_loadedTexture != null)
+    {
+      Destroy(_loadedTexture);
+      _loadedTexture = null;
+    }
 
     titleLabel.text = string.Empty;
     _designData = null;
@@ -85,7 +91,12 @@ public class DesignScrollItemDisplay : WrapObject {
         {
           // Size 4x4 is only a starting size, because LoadImage replaces it with the image's real
           // size.
+          if (_loadedTexture != null)
+          {
+            Destroy(_loadedTexture);
+          }
           Texture2D tex = new Texture2D(4, 4);
+          _loadedTexture = tex;
           FileStream binFileStream = fileInfo.OpenRead();
           byte[] bytes = new byte[fileInfo.Length];
           binFileStream.Read(bytes, 0, (int) fileInfo.Length);
@@ -145,8 +156,6 @@ public class DesignScrollItemDisplay : WrapObject {
         float clipHeight =  (transform.parent.parent.GetComponent<UIPanel>().finalClipRegion.w);
         //center of clipping region
         float clipCenter =(transform.parent.parent.GetComponent<UIPanel>().finalClipRegion.y);
-        //clipping offset
-        float clipOffset = transform.parent.parent.GetComponent<UIPanel>().clipOffset.y;
         // item y position
         float itemPos = (transform.localPosition.y + transform.parent.transform.localPosition.y);
         //bottom clip region shifted by half of size
@@ -155,7 +164,7 @@ public class DesignScrollItemDisplay : WrapObject {
         float top = itemPos - (0.5f* (transform.parent.GetComponent<UIWrapContent>().itemSize));
         
         //only play when the item lies within the clip box
-        play = ((top) < (clipCenter + (0.5f*clipHeight)))&&((bottom)> (clipOffset-(0.5f*clipHeight)));
+        play = ((top) < (clipCenter + (0.5f*clipHeight)))&&((bottom)> (clipCenter-(0.5f*clipHeight)));
       }
       
       if (play) 
