@@ -2115,7 +2115,7 @@ public class DesktopInputManager : MonoBehaviour
 
 
         // Middle button, simulated ctrl, several fingers or an active pan all go to the pan path.
-        if (isMouse3DownOnCanvas || isSimulatingMouse3Down || fingerCount > 1 || ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.CameraPan)
+        if (isMouse3DownOnCanvas || isSimulatingMouse3Down || fingerCount > 1 || (ShapeManager.Instance != null && ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.CameraPan))
         {
 			// Marks the call as simulated so that OnDragMF doesn't recompute isMouse3DownOnCanvas,
 			// which has already been set by the middle-button down.
@@ -2128,6 +2128,11 @@ public class DesktopInputManager : MonoBehaviour
         }
         else
         {
+            if (ShapeManager.Instance == null)
+            {
+                return;
+            }
+
             if (ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.CameraZoom)
             {
                 Vector3 currentD = position - previousPosition;
@@ -2282,7 +2287,7 @@ public class DesktopInputManager : MonoBehaviour
                                 Vector3 point = groupKing.transform.localToWorldMatrix.MultiplyPoint(bounds.center + new Vector3(0f, 0f, bounds.extents.z));
                                 // Local mode uses the front face of the group's collision mesh,
                                 // along its local z.
-                                plane = new Plane(view.transform.forward, Vector3.Dot(view.transform.forward, point));
+                                plane = new Plane(view.transform.forward, -Vector3.Dot(view.transform.forward, point));
                             }
                         }
                     }
