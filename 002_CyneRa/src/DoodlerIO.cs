@@ -63,13 +63,19 @@ using DataModel;
 		{
 			XmlSerializer xmls = new XmlSerializer(typeof(Doodle));
 			
-			// A missing file or bad XML throws out of here, and the stream is then left unclosed;
+			// A missing file or bad XML throws out of here;
 			// the string overload below catches instead.
 			Stream s = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
 			
-			Doodle d = (Doodle)xmls.Deserialize(s);
-			
-			s.Close();
+			Doodle d;
+			try
+			{
+				d = (Doodle)xmls.Deserialize(s);
+			}
+			finally
+			{
+				s.Close();
+			}
 			
 			painter.LoadDoodle(d);
 		}
@@ -192,7 +198,9 @@ using DataModel;
 				texture.Apply();
 			}
 			
-			texture = ScaleTexture(texture, targetWidth, targetHeight);
+			Texture2D scaled = ScaleTexture(texture, targetWidth, targetHeight);
+			Destroy(texture);
+			texture = scaled;
 			var jpgBytes = texture.EncodeToJPG();
 			Destroy(texture);
 			return jpgBytes;
