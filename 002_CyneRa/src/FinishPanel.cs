@@ -345,10 +345,10 @@ public class FinishPanel : MonoBehaviour
                 texture = new Texture2D(4, 4, TextureFormat.RGB24, false);
             }
 
-            // On the PVRTC path, a size mismatch leaves texture null, so texture.width throws
-            // here. LoadImage resizes the 4x4 placeholder. A result of 8 pixels or less on either
+            // On the PVRTC path, a size mismatch leaves texture null, which is treated as invalid.
+            // LoadImage resizes the 4x4 placeholder. A result of 8 pixels or less on either
             // side is treated as invalid.
-            if ((!useSmallThumbnail && !texture.LoadImage(data)) || texture.width <= 8 || texture.height <= 8)
+            if (texture == null || (!useSmallThumbnail && !texture.LoadImage(data)) || texture.width <= 8 || texture.height <= 8)
             {
                 texture = null;
                 Debug.Log("File " + imageFile.Name + " is not a valid texture.");
@@ -369,6 +369,7 @@ public class FinishPanel : MonoBehaviour
         // localized "with" text, otherwise after it.
         if (authorName != "")
         {
+            polaroidAuthorLabel.gameObject.SetActive(true);
             var authorWith = LanguageManager.Instance.GetTextValue("DetailsPanel1");
             if (ArabicFixer.IsCurrentLanguageArabic)
             {
@@ -735,7 +736,7 @@ public class FinishPanel : MonoBehaviour
         string errorMessageKey = string.Empty;
 
         bool emailValid = System.Text.RegularExpressions.Regex.IsMatch(emailInput.value.Trim(),
-                @"^[A-Z0-9._%+-]+@(?:[A-Z0-9-]+\.)+(?:[A-Z]{2,4}|museum)$",
+                @"^[A-Z0-9._%+-]+@(?:[A-Z0-9-]+\.)+(?:[A-Z]{2,}|museum)$",
                                                          System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
         // The inner non-empty branch is unreachable, because this condition already requires the
@@ -799,10 +800,16 @@ public class FinishPanel : MonoBehaviour
 
                 DesignInfo designInfo = ShapeManager.Instance.GetDesign();
 
+                string description = descriptionInput.value;
+                if (ArabicFixer.HasArabicCharacters(description) && descriptionInput.GetComponent<SL_NGUIInput>())
+                {
+                    description = descriptionInput.GetComponent<SL_NGUIInput>().textBeforeFixes;
+                }
+
                 SocialManager.Instance.SubmitDesignToCompetition(
                     Competition.Instance.currentCompetitionDetails.id,
                     designInfo.globalUID,
-                    descriptionInput.value,
+                    description,
                     ageRangePopup.value,
                     false,
                     Competition.Instance.gameObject,
