@@ -141,7 +141,8 @@ public class FoldOutList : MonoBehaviour
             if (i > index)
             {
                 _childButtons[i].GetComponent<UIButton>().onClick[0].parameters[0].value = i - 1;
-				_childButtons[i].transform.GetChild(_childButtons[i].transform.childCount - 1).gameObject.GetComponent<UIButton>().onClick[0].parameters[0].value = i - 1;
+                var deleteClick = _childButtons[i].transform.GetChild(_childButtons[i].transform.childCount - 1).gameObject.GetComponent<UIButton>().onClick;
+                if (deleteClick.Count > 0) deleteClick[0].parameters[0].value = i - 1;
                 iTween.MoveTo(_childButtons[i].gameObject, iTween.Hash(
                     "position", _childButtons[i - 1].transform.localPosition,
                     "islocal", true,
