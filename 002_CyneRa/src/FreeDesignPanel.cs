@@ -16,14 +16,11 @@ public class FreeDesignPanel : MonoBehaviour
     private void OnDisable()
     {
         StopCoroutine("UpdateOtherModules");
-        if(_showingOtherModules)
+        for (int i = 0; i < otherModules.Length; i++)
         {
-            for (int i = 0; i < otherModules.Length; i++)
-            {
-                otherModules[i].SetActive(false);
-            }
-            _showingOtherModules = false;
+            otherModules[i].SetActive(false);
         }
+        _showingOtherModules = false;
     }
 
     public void ModuleButtonPressed(GameObject moduleButton)
