@@ -100,13 +100,12 @@ public class GameBrowseObject : WrapObject
 
         float widthPanel = GameBrowser.Instance.gridPanel.GetComponent<UIPanel>().finalClipRegion.w;
         float clipRegionY = GameBrowser.Instance.gridPanel.GetComponent<UIPanel>().finalClipRegion.y;
-        float clipOffsetY = GameBrowser.Instance.gridPanel.GetComponent<UIPanel>().clipOffset.y;
         // The item's y position inside the panel is its own local y plus its parent's.
         float itemYPos = transform.localPosition.y + transform.parent.transform.localPosition.y;
         float topYPos = itemYPos + 0.5f * transform.parent.GetComponent<UIWrapContent>().itemSize;
         // The pop sound plays only when the item's vertical span overlaps the panel's clip area,
         // so items loaded off screen make no sound.
-        if (itemYPos - 0.5f * transform.parent.GetComponent<UIWrapContent>().itemSize < clipRegionY + 0.5f * widthPanel && topYPos > clipOffsetY - 0.5f * widthPanel)
+        if (itemYPos - 0.5f * transform.parent.GetComponent<UIWrapContent>().itemSize < clipRegionY + 0.5f * widthPanel && topYPos > clipRegionY - 0.5f * widthPanel)
         {
             MasterAudio.PlaySoundAndForget("ItemPopIn", pitch: HelperExtension.GetRandomMusicalPitch());
         }
