@@ -365,6 +365,10 @@ public class GameBrowser : MonoBehaviour
 
         for (int i = 0; i < templateItems.Length; i++)
         {
+            if (templateDesigns[i] == null)
+            {
+                continue;
+            }
             // Outside English cultures the titles are blanked to a space, as they are not
             // localized; the space keeps the label non-empty.
             if (!SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode.StartsWith("en"))
@@ -1012,6 +1016,7 @@ public class GameBrowser : MonoBehaviour
             shareGameLoading.SetActive(true);
             shareGameTitleLabel.text = SmartLocalization.LanguageManager.Instance.GetTextValue("MazeManiaAlive");
             shareGamePanel.SetActive(true);
+            _lastAddedGameId = challengeId;
 
             if (_favouriteUsers.Count == 0)
             {
@@ -1027,9 +1032,6 @@ public class GameBrowser : MonoBehaviour
             sortButtonPopup.SetSelectedByTitle("new");
             statusButtonPopup.SetSelectedByTitle("all");
             gameScroller.Search("world", "new", "all", 0, true);
-           
-            _lastAddedGameId = challengeId;
-
         }
     }
 
