@@ -569,9 +569,8 @@ public class GameKit : MakerGame
 			
 			item.itemAtoms.Add(new DataModel.DataModelGameKitAtom());
 			item.itemAtoms[2].type = DataModelGameKitDataType.DESIGN;
-			// Needs at least one entry in previousDesigns. With an empty list this index is -1 and
-			// throws.
-			item.itemAtoms[2].str = previousDesigns[previousDesigns.Count - 1].globalUID;
+			// Links to the top of previousDesigns, or to the root design when the list is empty.
+			item.itemAtoms[2].str = PreviousDesign.globalUID;
 			
 			script.Deserialise(item.itemAtoms);
 			script.UpdateUI(false);
@@ -718,6 +717,7 @@ public class GameKit : MakerGame
 			parameters[3].v2 = ReferenceManagerSplash.Instance.editorShapesCamera.transform.localScale;
 										
 			eventTrigger.NewCommand(GameKitScript.Script.CommandMoveCamera, parameters);			
+			customObjectItem.itemAtoms = itemObj.GetComponent<GameKitScript.Script>().Serialise();
 		}
 	}
 
