@@ -46,7 +46,11 @@ namespace GameKitScript{
 			{
 				v1 = new Vector3(floats[3], floats[4], floats[5]);
 			}
-			if (!Script.deserialising)
+			if (values.Length >= 9)
+			{
+				v2 = new Vector3(floats[6], floats[7], floats[8]);
+			}
+			if (!Script.deserialising && !parent.parent.parent.isRobot)
 			{
 				var script = parent.parent.parent;
 				var blockContainingScript = Singleton<World>.Instance.modifyTerrain.voxelObject.GetVoxelArrayPosition(script.gameObject.transform.position);
@@ -140,7 +144,7 @@ namespace GameKitScript{
 						parameters.Add (new Atom(this, t));
 					}
 					parent.parent.UpdateUI ();
-					return;
+					break;
 				}
 			}
 			if (!Script.deserialising && !this.parent.parent.isRobot)
