@@ -25,7 +25,7 @@ namespace GameKitScript
         public static EventType OnExit = new EventType("On Back Button");
 
         /// <summary>
-        /// Event names matter when loading: Deserialise finds events by name in this list only.
+        /// Event names matter when loading: Deserialise finds events by name in this list and RobotEventTypes.
         /// </summary>
         public static List<EventType> EventTypes = new List<EventType>
         {
@@ -66,7 +66,7 @@ namespace GameKitScript
         public static CommandType CommandSetTransform = new CommandType("Set Transform", new List<DataType> { DataType.Float, DataType.ThreeVectors }, false);
 
         /// <summary>
-        /// Saved scripts store command names, and Deserialise looks them up in this list only.
+        /// Saved scripts store command names, and Deserialise looks them up in this list and RobotCommandTypes.
         /// Renaming a type here stops older saves from loading.
         /// </summary>
         public static List<CommandType> CommandTypes = new List<CommandType>
@@ -217,9 +217,8 @@ namespace GameKitScript
                 {
                     foreach (var command in tEvent.commands)
                     {
-                        // Matches on linkFilterID, but commands with no parameters are skipped
-                        // even when their filter ID matches.
-                        if (command.parameters.Count > 0 && command.linkFilterID == linkID)
+                        // Matches on linkFilterID, whether or not the command has parameters.
+                        if (command.linkFilterID == linkID)
                         {
                             triggered = true;
                             Debug.Log("InvokingCommand " + command.command.name + " on script " + gameObject.name + " at " + transform.position);
@@ -630,10 +629,11 @@ namespace GameKitScript
                         patom.str = p.str;
                         patom.i = p.i;
                         patom.f = p.f;
-                        // Only v0 and v1 are written for parameters. The str, i and f fields are
+                        // v0, v1 and v2 are written for parameters. The str, i and f fields are
                         // copied for every parameter whatever its type.
                         patom.v0 = new SerializableVector3(p.v0.x, p.v0.y, p.v0.z);
                         patom.v1 = new SerializableVector3(p.v1.x, p.v1.y, p.v1.z);
+                        patom.v2 = new SerializableVector3(p.v2.x, p.v2.y, p.v2.z);
                         atomList.Add(patom);
                     }
                 }
@@ -672,9 +672,8 @@ namespace GameKitScript
                 {
                     currentEvent = null;
 
-                    // Names are matched only against EventTypes, so an event from RobotEventTypes,
-                    // such as "Program", is reported as unknown here and reading stops.
-                    foreach (var e in EventTypes)
+                    // Names are matched against EventTypes and RobotEventTypes.
+                    foreach (var e in EventTypes.Concat(RobotEventTypes))
                     {
                         if (e.name == atom.str)
                         {
@@ -703,9 +702,8 @@ namespace GameKitScript
 
                     currentCommand = null;
 
-                    // Names are matched only against CommandTypes. A robot command such as "Go
-                    // Forward" is not found here and reading stops.
-                    foreach (var c in CommandTypes)
+                    // Names are matched against CommandTypes and RobotCommandTypes.
+                    foreach (var c in CommandTypes.Concat(RobotCommandTypes))
                     {
                         if (c.name == atom.str)
                         {
