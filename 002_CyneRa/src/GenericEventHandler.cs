@@ -17,6 +17,10 @@ public class GenericEventHandler : MonoBehaviour {
 		UICamera.onClick += OnClick;
 	}
 	
+	void OnDestroy () {
+		UICamera.onClick -= OnClick;
+	}
+	
 	void OnClick (GameObject go) {
 		// Closes the open panel only when the click lands outside its collider, ignoring clicks on
 		// listed buttons and on the Popups layer.
