@@ -57,11 +57,11 @@ public class GetSnapShot : MonoBehaviour
 		}
 
 		// ReadPixels cannot read beyond the screen, so the size is clamped.
-		if (srcWidth > Screen.width) {
-			srcWidth = Screen.width;
+		if (srcWidth > Screen.width - offsetX) {
+			srcWidth = Screen.width - offsetX;
 		}
-		if (srcHeight > Screen.height) {
-			srcHeight = Screen.height;
+		if (srcHeight > Screen.height - offsetY) {
+			srcHeight = Screen.height - offsetY;
 		}
 		Debug.Log(" I will take " + srcWidth + "," + srcHeight + " from " + offsetX + "," + offsetY);
 
