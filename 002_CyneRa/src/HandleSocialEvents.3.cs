@@ -60,7 +60,7 @@ public partial class HandleSocialEvents : MonoBehaviour
     {
         if (ChallengeManager.Instance.checkpointRoot.activeSelf)
         {
-            ChallengeManager.Instance.AddPasswordResponse(true);
+            ChallengeManager.Instance.AddPasswordResponse((int)aData["result"] != 0);
             return;
         }
         if (UserSettings.Instance.popupPassword.popupType != PopupUserPassword.PopupType.NEW)
@@ -344,7 +344,8 @@ public partial class HandleSocialEvents : MonoBehaviour
                     {
                         HeroEditor.Instance.LoadHeroDataOnHero(PopupManager.Instance.currentUserPopup.hero, design.heroData);
                     }
-                    PopupManager.Instance.currentUserPopup.HeroLoaded();
+                    if (PopupManager.Instance.currentUserPopup != null)
+                        PopupManager.Instance.currentUserPopup.HeroLoaded();
                     PopupManager.Instance.loadingHeroesForUserPopup.Remove(design.globalUID);
                 }
                 else if (isLoggedIn) //my design loading their avatar
@@ -692,7 +693,7 @@ public partial class HandleSocialEvents : MonoBehaviour
         }
         if (serverDesign.ContainsKey("edit_time"))
         {
-            design.editingTime = float.Parse((string)serverDesign["edit_time"]);
+            design.editingTime = float.Parse((string)serverDesign["edit_time"], System.Globalization.CultureInfo.InvariantCulture);
         }
 
         if (serverDesign.ContainsKey("has_imported_data"))
