@@ -56,9 +56,10 @@ public partial class HandleSocialEvents : MonoBehaviour {
 			int update_id = int.Parse((string)aData["comment_id"]);
 			string update_text = (string)aData["updated_text"];
 			string designUID = (string)aData["design_id"];
-			// GetDesign can return null when the design is not cached. The loop below would then
-			// throw.
+			// GetDesign can return null when the design is not cached. The loop below is then
+			// skipped.
 			DesignInfo design = DesignManager.Instance.GetDesign(designUID);
+			if (design != null)
 			foreach (Comment.CommentData commentData in design.commentList) {
 				if (commentData.id == update_id) {
 					commentData.text = update_text;
@@ -509,7 +510,9 @@ public partial class HandleSocialEvents : MonoBehaviour {
 
 				GameBrowser.Instance.createGameLoading.SetActive(false);
 				GameBrowser.Instance.AddedGame(challengeId);
-				GameMaker.Instance.activeGame.SetTemplateDesign(null);
+				if (GameMaker.Instance.activeGame != null) {
+					GameMaker.Instance.activeGame.SetTemplateDesign(null);
+				}
 			}
 		}
 	}
