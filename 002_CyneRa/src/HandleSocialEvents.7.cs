@@ -407,6 +407,8 @@ public partial class HandleSocialEvents : MonoBehaviour {
                 for (int i = 0; i < ShapeExplorer.Instance.onDragShapeRelatedMeshes.Length; ++i)
                 {
                     OnDragShape shape = ShapeExplorer.Instance.onDragShapeRelatedMeshes[i];
+                    if (shape.GetMesh != null)
+                        shape.GetMesh.onTextureChangedE -= shape.OnTextureChanged;
 
                     if (i < meshesInfo.Length)
                     {
@@ -423,9 +425,8 @@ public partial class HandleSocialEvents : MonoBehaviour {
                         }
                         else
                         {
-                            // The handler is subscribed every time a slot is filled and never
-                            // removed here, so repeated replies add more subscriptions to the same
-                            // mesh.
+                            // The handler is subscribed every time a slot is filled, after the
+                            // slot's earlier mesh was unsubscribed above.
                             mesh.onTextureChangedE += shape.OnTextureChanged;
                             texture.mainTexture = mesh.GetTexture();
                             if (texture.mainTexture == null && !string.IsNullOrEmpty(mesh.pictureUrl) && !mesh.isTextureRequestRunning)
@@ -451,7 +452,7 @@ public partial class HandleSocialEvents : MonoBehaviour {
                     }
                 }
             }
-            else if( requestType == "GetHeroSlotMeshes")
+            else if( requestType == "GetHeroSlotMeshes" && meshesInfo != null)
             {
                 fType = (DataModel.MeshType)int.Parse((string)aData["meshType"]);
                 if (fType == MeshType.FaceFeature)
@@ -598,7 +599,8 @@ public partial class HandleSocialEvents : MonoBehaviour {
         if ((int)(aData["result"]) != 0)
         {
             // login success, proceed to sync
-            PopupManager.Instance.currentSyncUserPopup.TestOfflineCredentialsReply(true, startSync);
+            if (PopupManager.Instance.currentSyncUserPopup != null)
+                PopupManager.Instance.currentSyncUserPopup.TestOfflineCredentialsReply(true, startSync);
         }
         else
         {
@@ -715,8 +717,8 @@ public partial class HandleSocialEvents : MonoBehaviour {
         string designGlobalUID = (string)aData["clientData"];
         if ((int)(aData["result"]) != 0)
         {
-            // An empty clientData means the request came from the edit screen; in that case the
-            // design uid is taken from ShapeManager below.
+            // An empty clientData means the request came from the edit screen; otherwise a reply
+            // that lists missing meshes copies the design, and its new uid is taken below.
             bool wasOnEditScreen = designGlobalUID == "";
             moreMissingMeshes = aData.ContainsKey("not_all");
 
