@@ -145,14 +145,19 @@ public partial class HandleSocialEvents : MonoBehaviour
 			
 			if (m1.drawerID == 0 && m2.drawerID == 0)
 			{
-				if (m1.useCount <= m2.useCount)
+				if (m1.useCount < m2.useCount)
 					return 1;
-				else
+				else if (m1.useCount > m2.useCount)
 					return -1;
+				else
+					return 0;
 			}
 			
 			if (m1.drawerID > m2.drawerID)
 				return -1;
+			
+			if (m1.drawerID == m2.drawerID)
+				return 0;
 			
 			return 1;
 		}
