@@ -309,7 +309,8 @@ public partial class HandleSocialEvents : MonoBehaviour
 
         RemoveDeletedDesigns();
 
-        ChallengeManager.Instance.UpdateBuildingEnabledStates();
+        if (ChallengeManager.Instance != null)
+          ChallengeManager.Instance.UpdateBuildingEnabledStates();
 
         isWaitingForChallenges = true;
         isFetchingCompletedChallenges = true;
@@ -328,7 +329,8 @@ public partial class HandleSocialEvents : MonoBehaviour
         NotificationsManager.Instance.RegisterForNotifications();
       }
 
-      NotificationsManager.Instance.SwitchPollingStatus(true, true);
+      if (NotificationsManager.Instance)
+        NotificationsManager.Instance.SwitchPollingStatus(true, true);
 
     if (!SocialManager.Instance.syncInProgress && !SocialManager.Instance.offlineFromLogin)
         StartCoroutine(LoginManager.Instance.HideLoginScreen(showMakersIntro));
