@@ -37,6 +37,8 @@ public class HelpManager : MonoBehaviour
 	public MediaPlayer avProMovie;
 	public MediaPlayer avProMovieForCaptures;
 	string loadingUrl = "";
+	// The address of the video that last started playing, kept after loadingUrl is cleared.
+	string _startedUrl = "";
 	public GameObject avProVideoTexture;
 	public UITexture avProVideoTextureForCaptures;
 	public GameObject backgroundSprite;
@@ -152,7 +154,7 @@ public class HelpManager : MonoBehaviour
 			// The title is the last path segment with the extension removed, so ".../intro.mp4"
 			// becomes "intro". Replace removes every occurrence of the extension, not just the
 			// trailing one.
-			urlVideo.title = names[names.Length - 1].Replace(urlVideo.extension, "");
+			urlVideo.title = string.IsNullOrEmpty(urlVideo.extension) ? names[names.Length - 1] : names[names.Length - 1].Replace(urlVideo.extension, "");
 		}
 
 		AnalyticsManager.Instance.LogEvent("Video:Play:" + urlVideo.title);
@@ -282,6 +284,7 @@ public class HelpManager : MonoBehaviour
 		}
 		else if (SocialManager.Instance.m_bIsConnectedToInternet)
 		{
+			_requestInProgress = true;
 
 			// URL priority: Other and Url use their own path. Challenge and Competition take the
 			// URL from their manager. Anything else is built as "<server>/videos/<title>.mp4".
@@ -323,7 +326,10 @@ public class HelpManager : MonoBehaviour
 				// Remembered so the error handler can retry the same address once, and so
 				// SkipVideo can open it externally.
 				loadingUrl = url;
-				avProMovie.OpenVideoFromFile(MediaPlayer.FileLocation.AbsolutePathOrURL, url, true);
+				if (!_cancelRequest)
+				{
+					avProMovie.OpenVideoFromFile(MediaPlayer.FileLocation.AbsolutePathOrURL, url, true);
+				}
 
 				if (resizedReplayBtn == false)
 				{
@@ -457,6 +463,7 @@ public class HelpManager : MonoBehaviour
 	{
 		foreach (UISprite validButton in validHelpButtons)
 		{
+			if (!validButton) continue;
 			if (ShapeManager.Instance.GetDesign().designType == EnuDesignType.Gears)
 			{ // Hide Gears Shear button while tutorial in effect
 				if (validButton.transform.parent.name.Contains("Shear"))
@@ -759,6 +766,10 @@ public class HelpManager : MonoBehaviour
 			case MediaPlayerEvent.EventType.Started:
 				{
 					// Clearing the URL once playback starts means a later error is not retried.
+					if (loadingUrl != "")
+					{
+						_startedUrl = loadingUrl;
+					}
 					loadingUrl = "";
 				}
 				break;
@@ -784,7 +795,7 @@ public class HelpManager : MonoBehaviour
 				if (loadingUrl != "" && attempts == 0)
 				{
 					Debug.Log("Retrying once - " + loadingUrl);
-					avProMovie.OpenVideoFromFile(MediaPlayer.FileLocation.AbsolutePathOrURL, loadingUrl, true);
+					mp.OpenVideoFromFile(MediaPlayer.FileLocation.AbsolutePathOrURL, loadingUrl, true);
 					attempts++;
 					break;
 				}
@@ -832,7 +843,7 @@ public class HelpManager : MonoBehaviour
 	{
 		if (confirmed)
 		{
-			Application.OpenURL(loadingUrl);
+			Application.OpenURL(loadingUrl != "" ? loadingUrl : _startedUrl);
 			if (ChallengeManager.Instance.activeChallenge != null && ChallengeManager.Instance.activeChallenge.challengeType == Challenge.ChallengeType.video)
 			{
 				int challengeID = ChallengeManager.Instance.activeChallenge.id;
