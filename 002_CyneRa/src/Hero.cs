@@ -114,6 +114,8 @@ public class Hero : MonoBehaviour
     {
         foreach (Transform t in partTransforms)
         {
+            if (t == null)
+                continue;
             // Fetched for every part on each call, and r.materials gives per-renderer material
             // instances, so raising renderQueue only affects this hero.
             var renderers = t.GetComponentsInChildren<MeshRenderer>();
