@@ -470,7 +470,6 @@ public partial class HeroEditor : MonoBehaviour
       {
         UnityEngine.Debug.LogFormat("missing designDisplay.design with mesh_uid {0} when saving a look...",
           partSetup.meshUID);
-        return;
       }
       designPartFromMesh = designDisplay.displayedDesign;
       if (designPartFromMesh == null)
@@ -519,8 +518,8 @@ public partial class HeroEditor : MonoBehaviour
       title = "";
     }
 
-    // A hidden not-for-sale marker means the price field is parsed; a non-numeric entry makes
-    // int.Parse throw before anything is saved.
+    // A hidden not-for-sale marker means the price field is parsed; CompleteNewPart has made
+    // sure that it holds a number.
     int price = notForSaleObject.activeSelf ? -1 : int.Parse(meshPriceInput.value);
 
     //here, we make a copy of the hero design
@@ -914,9 +913,13 @@ public partial class HeroEditor : MonoBehaviour
       }
     }
 
-    if (setEditorHeroData)
+    if (setEditorHeroData && DesignManager.Instance.GetUserHero() != null)
     {
       DesignInfo userHero = DesignManager.Instance.GetUserHero();
+      if (userHero.heroData == null)
+      {
+        userHero.heroData = new DataModelHero();
+      }
       userHero.heroData.animationFrame = dataModelHero.animationFrame;
       userHero.heroData.animationName = dataModelHero.animationName;
       userHero.heroData.hairColor = dataModelHero.hairColor;

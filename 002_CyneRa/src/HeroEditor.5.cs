@@ -705,6 +705,12 @@ public partial class HeroEditor : MonoBehaviour
     public void CompleteNewPart ()
     {
 	    Debug.Log("Complete new part");
+	    // A price that is not a number leaves the title panel open before anything is saved.
+	    if (!notForSaleObject.activeSelf && !int.TryParse(meshPriceInput.value, out _))
+	    {
+		    meshTitlePanel.SetActive(true);
+		    return;
+	    }
 
 		needsSnapshot = true;
     
