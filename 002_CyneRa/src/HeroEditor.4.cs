@@ -86,9 +86,8 @@ public partial class HeroEditor : MonoBehaviour
             SocialManager.Instance.GetBasicMeshInfo(new List<string>() { meshUid }, HandleSocialEvents.Instance.gameObject);
 
             Debug.Log("Adding " + meshUid + " to _fetchingPartsForHero");
-            // Dictionary.Add throws if this uid is already waiting, so a second load of the same
-            // uncached mesh before the first reply arrives will fail here.
-            _fetchingPartsForHero.Add(meshUid, new HeroPartMountInfo(heroToUse));
+            // If this uid is already waiting, the newest request replaces the earlier entry.
+            _fetchingPartsForHero[meshUid] = new HeroPartMountInfo(heroToUse);
 
 
 
