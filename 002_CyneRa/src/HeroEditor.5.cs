@@ -486,7 +486,7 @@ public partial class HeroEditor : MonoBehaviour
 		
 		hero.GetComponent<Hero>().UpdateAnimation();
 		yield return new WaitForSeconds(0.5f);
-		BakeHeroMesh(ReferenceManagerSplash.Instance.editorHero.baseModelTransform.gameObject);
+		BakeHeroMesh(hero.baseModelTransform.gameObject);
 	}
 
 	void BakeHeroMesh (GameObject gobj)
@@ -499,11 +499,14 @@ public partial class HeroEditor : MonoBehaviour
 			Debug.LogWarning("Already has a meshcollider");
 			// DestroyImmediate removes the old collider before AddComponent runs, so only one mesh
 			// collider is ever left on the object.
+			if (col.sharedMesh != null && col.sharedMesh.name == "BakedHeroMesh")
+				Destroy(col.sharedMesh);
 			DestroyImmediate(col);
 		}
 		col = gobj.AddComponent<MeshCollider>();
 		
 		Mesh mesh = new Mesh();
+		mesh.name = "BakedHeroMesh";
 		gobj.GetComponent<SkinnedMeshRenderer>().BakeMesh(mesh);
 		
 		// this is a hack because the hero being scaled by 60 for the editor causes the bakemesh to be generated with huge vertices 
