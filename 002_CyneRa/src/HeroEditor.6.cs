@@ -228,7 +228,7 @@ public partial class HeroEditor:MonoBehaviour
         // Scales the hero so the chosen part's world scale becomes 60 on each axis. For example, a
         // hero local x scale of 1 with a part lossy x scale of 0.5 gives 120. Abs keeps the scale
         // positive even when the part is mirrored.
-        htransform.localScale=new Vector3(Mathf.Abs(60.0f*htransform.localScale.x/parent2.lossyScale.x),Mathf.Abs(60.0f*htransform.localScale.y/parent2.lossyScale.y),Mathf.Abs(60.0f*htransform.lossyScale.z/parent2.lossyScale.z));
+        htransform.localScale=new Vector3(Mathf.Abs(60.0f*htransform.localScale.x/parent2.lossyScale.x),Mathf.Abs(60.0f*htransform.localScale.y/parent2.lossyScale.y),Mathf.Abs(60.0f*htransform.localScale.z/parent2.lossyScale.z));
         // htransform is hero.transform, so multiplying by its own inverse resets the rotation to
         // identity. The result is exactly the -90 degree tilt about x.
         htransform.rotation*=Quaternion.Inverse(hero.transform.rotation);
