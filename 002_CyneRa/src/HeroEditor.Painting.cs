@@ -31,7 +31,7 @@ public partial class HeroEditor : MonoBehaviour
         if (part != null)
         {
             Debug.Log("Modify: pos " + part.position + " rot + " + part.rotation + " scale " + part.lossyScale);
-            _mainHeroTransform.localScale = new Vector3((60f * _mainHeroTransform.localScale.x) / part.lossyScale.x, (60f * _mainHeroTransform.localScale.y) / part.lossyScale.y, (60f * _mainHeroTransform.lossyScale.z) / part.lossyScale.z);
+            _mainHeroTransform.localScale = new Vector3((60f * _mainHeroTransform.localScale.x) / part.lossyScale.x, (60f * _mainHeroTransform.localScale.y) / part.lossyScale.y, (60f * _mainHeroTransform.localScale.z) / part.lossyScale.z);
             // The hero's own rotation is cancelled, then a fixed -90 degree tilt about X is
             // applied, so every slot faces the camera the same way.
             _mainHeroTransform.rotation *= Quaternion.Inverse(mainHero.transform.rotation);
