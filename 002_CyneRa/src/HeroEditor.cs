@@ -283,13 +283,13 @@ public partial class HeroEditor : MonoBehaviour
     public void UpButtonPressed()
     {
         upButton.SetActive(false);
-        tabButtonParent.localPosition = new Vector2(tabButtonParent.position.x, 0f);
+        tabButtonParent.localPosition = new Vector2(tabButtonParent.localPosition.x, 0f);
         downButton.SetActive(true);
     }
     public void DownButtonPressed()
     {
         downButton.SetActive(false);
-        tabButtonParent.localPosition = new Vector2(tabButtonParent.position.x, 108f);
+        tabButtonParent.localPosition = new Vector2(tabButtonParent.localPosition.x, 108f);
         upButton.SetActive(true);
     }
 
@@ -387,6 +387,10 @@ public partial class HeroEditor : MonoBehaviour
             }
         }
         catch (OverflowException)
+        {
+            meshPriceInput.value = _meshMinimumPrice.ToString();
+        }
+        catch (FormatException)
         {
             meshPriceInput.value = _meshMinimumPrice.ToString();
         }
@@ -613,11 +617,12 @@ public partial class HeroEditor : MonoBehaviour
         // run for the current slot
         CurrentScroller.Clear();
         // An empty filter shows every part; otherwise matching is a case-sensitive substring test
-        // on meshName. Reads meshesBySlot[selectedSlot] directly, so it needs a non-null entry for
-        // that slot.
+        // on meshName. Reads the slot's meshesBySlot entry (HandLeft's for HandLeftExtended), so it
+        // needs a non-null entry for that slot.
+        MeshType filterSlot = selectedSlot == MeshType.HandLeftExtended ? MeshType.HandLeft : selectedSlot;
         List<ISearchable> searchables = 
-            CurrentScroller.filter == string.Empty ? meshesBySlot[selectedSlot].ConvertAll(x => (ISearchable)x) :
-            meshesBySlot[selectedSlot].Where(x => x.meshName.Contains(CurrentScroller.filter)).ToList().ConvertAll(x => (ISearchable)x);
+            CurrentScroller.filter == string.Empty ? meshesBySlot[filterSlot].ConvertAll(x => (ISearchable)x) :
+            meshesBySlot[filterSlot].Where(x => x.meshName.Contains(CurrentScroller.filter)).ToList().ConvertAll(x => (ISearchable)x);
         CurrentScroller.AddSearchResults(searchables, 0, -1);
         CurrentScroller.scrollView.resetPositionNow = true;
     }
@@ -893,7 +898,7 @@ public partial class HeroEditor : MonoBehaviour
             yield return null;
         }
 
-        Debug.LogFormat("part scroller initialized! display all {0} {1} meshes", meshesBySlot[selectedSlot].Count, selectedSlot);
+        Debug.LogFormat("part scroller initialized! display all {0} {1} meshes", isbs.Count, selectedSlot);
         // show the meshes!
         CurrentScroller.AddSearchResults(isbs, 0, -1);
     }

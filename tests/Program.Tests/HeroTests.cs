@@ -149,6 +149,22 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void APriceLeftAsAMinusSignIsSetBackToTheMinimum()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                GamesTests.StartScenes(server);
+                HeroEditor editor = HeroEditor.Instance;
+                editor.ShowMeshTitlePanel();
+                UIInput price = editor.meshPriceInput;
+                price.isSelected = true;
+                price.value = "-";
+                price.isSelected = false;
+                Assert.Equal("0", price.value);
+            }
+        }
+
+        [Fact]
         public void SkinAndHairPaletteColoursPickedEarlierAreBackInTheNextSession()
         {
             using (var server = new GameServer.Server().Start())
