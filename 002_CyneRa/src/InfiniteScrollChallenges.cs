@@ -38,8 +38,11 @@ public class InfiniteScrollChallenges : InfiniteScroll
 
             noResultsObject.SetActive(false);
 
-            // These two types never store the new scope, sort or status, so each later call
-            // compares against the stored values.
+            // Store the new scope, sort and status so each later call compares against them.
+            _selectedScope = scope;
+            _selectedSort = sort;
+            _selectedStatus = status;
+            _previousAuthorId = authorId;
             SocialManager.Instance.SearchCustomChallenges("", -1, wrapContent.transform.childCount, challengeType, offset, sort, scope, status, false, GetCurrentSearchOptions(), HandleSocialEvents.Instance.gameObject, tag);
         }
         else
