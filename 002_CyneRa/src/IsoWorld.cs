@@ -96,6 +96,7 @@ public class IsoWorld : MonoBehaviour {
     [NonSerialized]
     private float _nextWave=0;
     private bool _updatingNoticeBoard;
+    private System.DateTime _noticeBoardDay;
 
 
     // AUDIO
@@ -123,9 +124,10 @@ public class IsoWorld : MonoBehaviour {
     void Update()
     {
         if (lookingAtDailyChallenge && noticeBoardAnim.gameObject.activeInHierarchy) {
-            // This is today's local midnight, so now plus 24 hours is the next midnight and the
-            // countdown shows the time left until then.
-            System.DateTime now = new System.DateTime(System.DateTime.Now.Year, System.DateTime.Now.Month, System.DateTime.Now.Day, 0,0,0);
+            // This is the local midnight that began the day the board was last refreshed, so now
+            // plus 24 hours is the next midnight and the countdown shows the time left until then.
+            if (_noticeBoardDay == default(System.DateTime)) _noticeBoardDay = System.DateTime.Today;
+            System.DateTime now = _noticeBoardDay;
             
             // Example: at 21:15:30 the span is 2:44:30, shown as "02", "44", "30". Hours never
             // reaches 24, so two digits always suffice.
@@ -134,8 +136,8 @@ public class IsoWorld : MonoBehaviour {
             dailyCounterMinutes.text = timeSinceChallengeUpdated.Minutes.ToString( "00" );
             dailyCounterSeconds.text = timeSinceChallengeUpdated.Seconds.ToString( "00" );
 
-            // The span only goes negative if the clock passes midnight before now is rebuilt,
-            // which is what triggers the refresh. The flag stops a second refresh while one is
+            // The span only goes negative once the clock passes that next midnight, which is
+            // what triggers the refresh. The flag stops a second refresh while one is
             // running.
             if (timeSinceChallengeUpdated < System.TimeSpan.Zero && !_updatingNoticeBoard) {
                 UpdateNoticeBoard();
@@ -198,6 +200,7 @@ public class IsoWorld : MonoBehaviour {
 
     public void UpdateNoticeBoard() {
         _updatingNoticeBoard = true;
+        _noticeBoardDay = System.DateTime.Today;
         Challenge challenge = MakerAssets.Instance.GetDailyChallenge();
 
         string title = challenge.title;
