@@ -719,6 +719,7 @@ public partial class LoginManager : MonoBehaviour
 
 		if (classesPopup.value == classesPopup.items[0])
 		{
+			numStudentsLabel.text = SocialManager.Instance.studentDetailsList.Count.ToString();
 			LoadGrid(SocialManager.Instance.studentDetailsList);
 			return;
 		}
