@@ -217,7 +217,7 @@ using DataModel;
                                 string sLevel = (string)userInfo["Level"];
                                 string sNumDesigns = (string)userInfo["NumDesigns"];
 
-                                string className = userInfo.ContainsKey("CategoryName") ? (string)userInfo["CategoryName"] : SocialManager.Instance.studentDetailsList[0].className;
+                                string className = userInfo.ContainsKey("CategoryName") ? (string)userInfo["CategoryName"] : (SocialManager.Instance.studentDetailsList.Count > 0 ? SocialManager.Instance.studentDetailsList[0].className : "");
 
                                 StudentDetails studentDetails = new StudentDetails(sUserUID, sUserName, sUserPictureURL, sLevel, sNumDesigns, className);
                                 SocialManager.Instance.studentDetailsList.Add(studentDetails);
@@ -963,7 +963,7 @@ using DataModel;
 							Instance.classNamesList = new List<string>();
 
 							foreach (Dictionary<string, object> userInfo in userInfos) {
-								string className = userInfo.ContainsKey("CategoryName") ? (string)userInfo["CategoryName"] : SocialManager.Instance.studentDetailsList[0].className;
+								string className = userInfo.ContainsKey("CategoryName") ? (string)userInfo["CategoryName"] : (SocialManager.Instance.studentDetailsList.Count > 0 ? SocialManager.Instance.studentDetailsList[0].className : "");
 								if (!string.IsNullOrEmpty(className) && !Instance.classNamesList.Contains(className))
 								{
 									Instance.classNamesList.Add(className);
@@ -1177,7 +1177,7 @@ using DataModel;
 						if (aData.ContainsKey("level_info")) {
 							Dictionary<string, object> levelInfo = (Dictionary<string, object>)aData["level_info"];
 							
-							SocialManager.Instance.tokens = aData.ContainsKey("tokens") ? int.Parse((string)levelInfo["tokens"]) : 0;
+							SocialManager.Instance.tokens = levelInfo.ContainsKey("tokens") ? int.Parse((string)levelInfo["tokens"]) : 0;
 							
 							int newLevel = int.Parse((string)levelInfo["level"]);
 
@@ -1545,8 +1545,8 @@ using DataModel;
 							if (NotificationsManager.Instance)
 							{
 								NotificationsManager.Instance.RegisterForNotifications();	
+								NotificationsManager.Instance.SwitchPollingStatus(true, false);
 							}
-							NotificationsManager.Instance.SwitchPollingStatus(true, false);
 						}
 						else {
 							if (result == "LoginUser" || result == "CreateAccountWithUsername")
