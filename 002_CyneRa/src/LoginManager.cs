@@ -170,6 +170,15 @@ public partial class LoginManager : MonoBehaviour {
 	public Renderer[] autoLoginLoadingDots;
 
 	void Start() {
+		PlayerPrefs.SetString("RequestDesignLoad", "");
+		if (languageSelectors == null || languageSelectors.Count == 0)
+		{ 
+			LanguageSelector[] temp = Resources.FindObjectsOfTypeAll<LanguageSelector>();
+			languageSelectors = new List<LanguageSelector>(temp);
+		}
+
+		visibleIdx = PerfManager.Instance.isSmallScreen ? 1 : 0;
+
 		if (!TimeZoneInfo.Local.Id.Contains("Australia"))
 		{
 			LanguageManager.Instance.ChangeLanguage("en-US");
@@ -181,16 +190,7 @@ public partial class LoginManager : MonoBehaviour {
 			}
 		}
 
-		PlayerPrefs.SetString("RequestDesignLoad", "");
-		if (languageSelectors == null || languageSelectors.Count == 0)
-		{ 
-			LanguageSelector[] temp = Resources.FindObjectsOfTypeAll<LanguageSelector>();
-			languageSelectors = new List<LanguageSelector>(temp);
-		}
-
 		LanguageManager.Instance.OnChangeLanguage += OnLanguageChanged;
-
-		visibleIdx = PerfManager.Instance.isSmallScreen ? 1 : 0;
 
 		//populate drop down list with previous users
 		string loadedList = PlayerPrefs.GetString("UserList", "");
@@ -285,7 +285,7 @@ public partial class LoginManager : MonoBehaviour {
 	    int idxStart = uri.IndexOf("://") + 3;
 	    int idxEnd = uri.IndexOf("?");
         if (idxEnd < 0)
-            idxEnd = uri.Length-1;
+            idxEnd = uri.Length;
 
         string urlType = uri.Substring(idxStart, idxEnd - idxStart);
 		UnityEngine.Debug.Log(urlType);
