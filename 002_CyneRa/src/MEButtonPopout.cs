@@ -73,8 +73,8 @@ public class MEButtonPopout : MonoBehaviour
 
             // Offset is (buttons.Length - fixedIndex) * gap - gap. With 3 buttons and gap 10, i=0
             // goes to 20 and i=2 to 0. With dontBlockPopoutButton every index shifts by one,
-            // giving 10, 0 and -10.
-            int fixedIndex = dontBlockPopoutButton ? i + 1 : i;
+            // giving 30, 20 and 10.
+            int fixedIndex = dontBlockPopoutButton ? i - 1 : i;
 
             if (direction == Direction.Left || direction == Direction.Right)
             {
