@@ -282,8 +282,8 @@ public class MECharacter : Hero
       // disengaged.
       engageDistance = GameMaker.Instance.activeGame != null ? 3f : Vector3.Distance(playerEngageTransform.position, transform.position) + 10f;
       SetDialogues();
-      // The handler is added on every init that reaches this line and is never removed in this
-      // class.
+      // The handler is removed before it is added again here, and removed on destroy.
+      LanguageManager.Instance.OnChangeLanguage -= OnLanguageChanged;
       LanguageManager.Instance.OnChangeLanguage += OnLanguageChanged;
     }
 
@@ -971,6 +971,7 @@ public class MECharacter : Hero
   private void OnDestroy()
   {
     MECharacterManager.Instance.UnregisterCharacter(this);
+    if (LanguageManager.HasInstance) LanguageManager.Instance.OnChangeLanguage -= OnLanguageChanged;
   }
   
   public void PlayAnimation( string animName, float delay = 0.0f )
