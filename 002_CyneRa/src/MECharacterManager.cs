@@ -142,9 +142,10 @@ public class MECharacterManager : MonoBehaviour
             // MaxValue stays in place when the timestamp is absent or fails to parse; a parsed
             // value is marked as UTC.
             var heroUpdatedAt = DateTime.MaxValue;
+            DateTime parsedHeroUpdatedAt;
 
-            if (aData.ContainsKey("heroUpdatedAt") && DateTime.TryParse((string)aData["heroUpdatedAt"], out heroUpdatedAt))
-                heroUpdatedAt = DateTime.SpecifyKind(heroUpdatedAt, DateTimeKind.Utc);
+            if (aData.ContainsKey("heroUpdatedAt") && DateTime.TryParse((string)aData["heroUpdatedAt"], out parsedHeroUpdatedAt))
+                heroUpdatedAt = DateTime.SpecifyKind(parsedHeroUpdatedAt, DateTimeKind.Utc);
 
             // Check if a hero was received
             if ((int)aData["result"] != 0)
