@@ -104,5 +104,11 @@ public class MECharacterStayAtPosition : MonoBehaviour
 		_character._anim.SetBool("move", false);
 		_character.navMeshAgent.isStopped = true;
 		_returning = false;
+
+		// Stop particle
+		if (movingBackParticle)
+		{
+			movingBackParticle.Stop();
+		}
 	}
 }
