@@ -1489,7 +1489,12 @@ public class MakerAssets : MonoBehaviour
             title = string.Format("{0:yyyy-MM-dd_hh-mm-ss-tt}", DateTime.Now);
         }
         GetSnapShot.Instance.snapShotTexture.name = title;
+        lastFileBrowserWasSuccessful = false;
         yield return StartCoroutine(ShowFileInput(FileInputType.Screenshot));
+        while (fileBrowserShowing)
+        {
+            yield return null;
+        }
         if (lastFileBrowserWasSuccessful && CompleteStepsHandler.Instance.buttonShields[2].activeSelf)
         {
             CompleteStepsHandler.Instance.AdvanceCompleteStep();
