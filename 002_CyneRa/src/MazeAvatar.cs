@@ -194,8 +194,8 @@ public class MazeAvatar : MonoBehaviour
 					Vector3 start = transform.position + new Vector3(0, 0, -0.3f);
 
 					var dir = _velocity[i] >= 0 ? 1 : 0;
-					Vector3 a = start += new Vector3(-0.29f, -0.29f, -0.29f);
-					Vector3 b = start += new Vector3(0.29f, 0.29f, 0.29f);
+					Vector3 a = start + new Vector3(-0.29f, -0.29f, -0.29f);
+					Vector3 b = start + new Vector3(0.29f, 0.29f, 0.29f);
 					a[i] = start[i];
 					b[i] = start[i] + (dir == 0 ? -0.3f + movement : 0.3f + movement);
 
