@@ -1447,6 +1447,7 @@ public class MazeMaker : MakerGame
         MasterAudio.StopAllOfSound("CountdownFull");
         MasterAudio.StopAllOfSound("MazeReveal");
         // Cancels a pending countdown so the timer never starts after leaving.
+        CancelInvoke("CreateCountdown");
         CancelInvoke("CountdownEnded");
         if (ReferenceManagerStart.Instance.toonCountdownObject != null)
         {
@@ -1640,6 +1641,7 @@ public class MazeMaker : MakerGame
         avatar.SetActive(false);
 
         _lavaPoints = null;
+        _icePoints = null;
 
 
         resetButton.SetActive(false);
