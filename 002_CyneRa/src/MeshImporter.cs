@@ -385,7 +385,10 @@ public class MeshImporter : MonoBehaviour
 
         _currentMeshObject = null;
 
-        AnalyticsManager.Instance.LogEvent("MeshImport:Cancelled");
+        if (!completed)
+        {
+            AnalyticsManager.Instance.LogEvent("MeshImport:Cancelled");
+        }
 
         // The palette is shown again only in the editor and outside the workspace, and stays
         // hidden for avatar, hero and doodler designs, and for competition designs that cannot be
@@ -712,6 +715,7 @@ public class MeshImporter : MonoBehaviour
 
         // Adjust the field of view around the object
         var distance = modelCamera.transform.position.magnitude;
+        var originalFieldOfView = modelCamera.fieldOfView;
         // Frustum height at the camera's distance from the origin; multiplying it by 4 and
         // converting back to a field of view makes the same object fill roughly a quarter of the
         // view in each direction.
@@ -732,9 +736,8 @@ public class MeshImporter : MonoBehaviour
         thumb.name = "MeshImporter SnapIcon thumb";
         var bytesThumb = thumb.EncodeToPNG();
 
-        // Dividing by 4 only roughly undoes the wider view, because field of view does not scale
-        // linearly with frustum height.
-        modelCamera.fieldOfView = modelCamera.fieldOfView / 4;
+        // The original field of view is put back for later imports and snapshots.
+        modelCamera.fieldOfView = originalFieldOfView;
 
         // save icons to be sent to the server
         File.WriteAllBytes(MakerAssets.PATH_MESHES + _currentDataModelMesh.uniqueID + ".png", bytesThumb);
@@ -797,8 +800,8 @@ public class MeshImporter : MonoBehaviour
                 _currentDataModelMesh.source_link = licenseUrl;
             }
 
-            // The submitted cost uses a 1 to 50 range; a slider value of 0.5 gives 25.
-            var cost = Mathf.Clamp(Mathf.RoundToInt(costSlider.value * 50), 1, 50);
+            // The submitted cost uses the same 1 to 25 range as the label.
+            var cost = Mathf.Clamp(Mathf.RoundToInt(costSlider.value * 25), 1, 25);
 
             var tagData = new DataModelTag();
             tagData.text = "_imported";
