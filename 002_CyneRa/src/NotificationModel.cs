@@ -46,7 +46,7 @@ public class GroupNotification : ISearchable
     /// <summary>
     /// Case-insensitive suffix check; throws if param2 is null.
     /// </summary>
-    public bool IsZip { get {return param2.EndsWith("zip", true, CultureInfo.CurrentCulture);} }
+    public bool IsZip { get {return param2.EndsWith("zip", StringComparison.OrdinalIgnoreCase);} }
 }
 
 public class SelectedNotificationInfo : ISearchable
