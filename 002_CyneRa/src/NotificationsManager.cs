@@ -84,7 +84,7 @@ public class NotificationsManager : MonoBehaviour
 					RemoveNotificationWithId(inAppNotifications[a].id);
 					// The shown item moves on after each removal, so the banner never keeps
 					// pointing at a removed notification.
-					SetNextInAppNotification(true);
+					if (!SetNextInAppNotification(true)) HideInAppNotifications();
 				}
 			}
 		}
@@ -420,7 +420,7 @@ public class NotificationsManager : MonoBehaviour
 			// we fool the coroutine to stop for a frame here so polling still switches properly
 			_fetchingNotifications = false;
 			yield return null;
-			SwitchPollingStatus(true, false);
+			SwitchPollingStatus(true, true);
 		}
 	}
 
@@ -610,11 +610,11 @@ public class NotificationsManager : MonoBehaviour
 
 	private IEnumerator AddChatbotResponses(List<InAppNotification> chatbotNotifications)
 	{
-		// The message text is the key. Two replies with the same message would make Add throw.
-		var chatbotResponses = new Dictionary<string, string>();//message, question
+		// Each reply keeps its own entry, even when two replies share the same message.
+		var chatbotResponses = new List<KeyValuePair<string, string>>();//message, question
 		
 		foreach (var notification in chatbotNotifications) {
-			chatbotResponses.Add(notification.message, notification.question);
+			chatbotResponses.Add(new KeyValuePair<string, string>(notification.message, notification.question));
 			// Each reply is closed on the server before it is shown, so it doesn't come back in
 			// the banner.
 			CloseNotification(notification.id, false, false);
@@ -1099,6 +1099,7 @@ public class NotificationsManager : MonoBehaviour
 	{
 		WWW www = new WWW(address);
 		yield return www;                                                                                           
+		if (!string.IsNullOrEmpty(www.error)) yield break;
 		Texture2D remoteTexture = null;
 		// The 4x4 size is only a placeholder. LoadImageIntoTexture resizes it to the downloaded
 		// image.
