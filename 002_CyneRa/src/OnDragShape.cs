@@ -130,7 +130,7 @@ public class OnDragShape : MonoBehaviour
             }
             else
             {
-                mouseDownLocation = UICamera.currentTouch.pos;
+                mouseDownLocation = UICamera.currentTouch != null ? UICamera.currentTouch.pos : Vector2.zero;
                 return;
             }
         }
@@ -360,7 +360,7 @@ public class OnDragShape : MonoBehaviour
             yield return null;
             if (isShape)
             {
-                ShapeManager.Instance.AddAndSelectShape(Vector3.zero, uniqueID, true, ShapeManager.Instance.GetDesign().designType != EnuDesignType.ToyDesigner);
+                ShapeManager.Instance.AddAndSelectShape(Vector3.zero, uniqueID, true, ShapeManager.Instance.GetDesign() == null || ShapeManager.Instance.GetDesign().designType != EnuDesignType.ToyDesigner);
             }
         }
         else
