@@ -49,6 +49,8 @@ public class OrderedDict<TKey, TValue>
         }
         set
         {
+            if (!dict.ContainsKey(i))
+                list.Add(i);
             dict[i] = value;
             vallistNeedsUpdate = true;
         }
@@ -92,16 +94,17 @@ public class OrderedDict<TKey, TValue>
 
     public void Add(TKey k, TValue v)
     {
-        list.Add(k);
         dict.Add(k, v);
+        list.Add(k);
         CheckSanity();
         vallistNeedsUpdate = true;
     }
 
     public void Insert(int n, TKey k, TValue v)
     {
-        // list.Insert runs before dict.Add, so a duplicate key leaves it in list after dict.Add
-        // throws.
+        // A duplicate key is rejected before list.Insert, so list and dict keep the same keys.
+        if (dict.ContainsKey(k))
+            throw new ArgumentException("An item with the same key has already been added.");
         list.Insert(n, k);
         dict.Add(k, v);
         CheckSanity();
