@@ -132,10 +132,9 @@ public class OutputSceneInfo : MonoBehaviour {
     {
         Component[] componentList;
         componentList = pObject.GetComponents<Component>();
-        // Component.name is the GameObject's name, shared by all components, so this sort does not
-        // order them by type. A missing script would be null here and throw in the comparer before
-        // the null check below.
-        System.Array.Sort(componentList, delegate (Component c1, Component c2) { return c1.name.CompareTo(c2.name); });
+        // Components are ordered by type name. A missing script is null here and is sorted first,
+        // then reported by the null check below.
+        System.Array.Sort(componentList, delegate (Component c1, Component c2) { if (c1 == null || c2 == null) return (c1 == null ? 0 : 1) - (c2 == null ? 0 : 1); return c1.GetType().Name.CompareTo(c2.GetType().Name); });
         for (int i = 0; i < componentList.Length; i++)
         {
             Component c = componentList[i];
