@@ -22,6 +22,7 @@ public class OverlayedTexture : MonoBehaviour {
 	public void Clear(){
 		StopCoroutine("OneFlash");
 		visible = false;
+		currentArea = null;
 	}
 
 	void OnGUI(){
