@@ -109,13 +109,18 @@ public class PaintCurveMeshComponent : MonoBehaviour
 			
 			float estLength = c.LengthAt(1.0f);
 			// Curves whose tube mesh fails are left out of both lists, so the loaded doodle can
-			// hold fewer curves than d, and their empty objects are not destroyed.
+			// hold fewer curves than d, and their empty objects are destroyed.
 			bool success = c.TubeMesh(cache, f.sharedMesh, (int)(estLength), 6, 1.5f, 1.0f, 1.0f, 0);
 			if (success) {
 				go.GetComponent<MeshCollider>().sharedMesh = f.sharedMesh;
 			
 				doodle.curves.Add(new FSA.Curve3(c));
 				curveGameObjects.Add(go);
+			}
+			else
+			{
+				Destroy(f.sharedMesh);
+				Destroy(go);
 			}
 		}
 		
@@ -446,6 +451,7 @@ public class PaintCurveMeshComponent : MonoBehaviour
 			// tries to select an existing curve.
 			if (currentCurve.Count < 2)
 			{
+				Destroy(currentGO.GetComponent<MeshFilter>().sharedMesh);
 				Destroy(currentGO);
 				if (PerfManager.Instance.IsLowMemoryDevice())
 				{
