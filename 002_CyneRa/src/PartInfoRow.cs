@@ -29,8 +29,12 @@ public class PartInfoRow : MonoBehaviour
 
     public void CostInputDeselected()
     {
-        // int.Parse throws on empty or non-numeric text.
-        int val = int.Parse(costInput.value);
+        // Empty or non-numeric text falls back to the stored cost.
+        int val;
+        if (!int.TryParse(costInput.value, out val))
+        {
+            val = _dataModelMesh.cost;
+        }
         if (val > 50)
         {
             val = 50;
@@ -62,8 +66,8 @@ public class PartInfoRow : MonoBehaviour
 
     public void SaveMesh()
     {
-        // Saves whatever the input holds; the 0 to 50 range relies on the deselect and button
-        // handlers having run first.
+        // Applies the deselect handling first so the saved cost stays in the 0 to 50 range.
+        CostInputDeselected();
         var cost = int.Parse(costInput.value);
 
         _dataModelMesh.cost = cost;
