@@ -186,7 +186,7 @@ public class PhotoSelector : MonoBehaviour {
 
                 // Scales both ratios so the larger is 1: with w = 2 and h = 1.5, h becomes 0.75
                 // and w 1.
-                if (w > 1 || h > 1) {
+                if (w > 0 || h > 0) {
                     if (w > h) {
                         h = h / w;
                         w = 1;
