@@ -225,9 +225,11 @@ public class PlayUITests : CyneRaUITest {
 			} else if (activity.screenTest) {
 				Debug.Log("TEST: asserting grid equality");
 
-				// Loops over the live results, so gridHits needs at least that many entries. Any
-				// extra recorded entries are not checked.
+				// The live and recorded counts must match, then each live result is compared with
+				// its recorded entry.
 				string[] moadScraplog = ActivityRecorder.Instance.GetScreenTestResults();
+
+				Assert.AreEqual(activity.gridHits.Count(), moadScraplog.Length);
 
 				for (int i = 0; i < moadScraplog.Length; i++) {
 					Assert.AreEqual(activity.gridHits[i], moadScraplog[i]);
@@ -258,9 +260,7 @@ public class PlayUITests : CyneRaUITest {
 					_scrollViewPath = activity.objectPath;
 					var go = GameObject.Find(activity.objectPath);
 
-					if (go != null) {
-						_scrollView = go.GetComponent<UIScrollView>();
-					}
+					_scrollView = go != null ? go.GetComponent<UIScrollView>() : null;
 				}
 
 				Assert.IsNotNull(_scrollView);
