@@ -135,13 +135,13 @@ public class PopulateAssets : MonoBehaviour
 
 		// Picks the ordering list by target grid: voxel grid uses the current voxel category,
 		// shape panel grid the current category, and any other grid the toy designer drawer list.
-		List<string> idList = (grid == ReferenceManagerStart.Instance.shape3DInVoxelGrid) ? HandleSocialEvents.Instance.meshInVoxelCategoriesIds[UserSettings.Instance.currentCategoryVoxel] :
-			(grid == ReferenceManagerStart.Instance.shape3DInShapePanelGrid) ? HandleSocialEvents.Instance.meshInCategoriesIds[UserSettings.Instance.currentCategory] : HandleSocialEvents.Instance.meshInToyDesignerDrawerIDs;
+		List<string> idList = (grid == ReferenceManagerStart.Instance.shape3DInVoxelGrid) ? (HandleSocialEvents.Instance.meshInVoxelCategoriesIds.ContainsKey(UserSettings.Instance.currentCategoryVoxel) ? HandleSocialEvents.Instance.meshInVoxelCategoriesIds[UserSettings.Instance.currentCategoryVoxel] : null) :
+			(grid == ReferenceManagerStart.Instance.shape3DInShapePanelGrid) ? (HandleSocialEvents.Instance.meshInCategoriesIds.ContainsKey(UserSettings.Instance.currentCategory) ? HandleSocialEvents.Instance.meshInCategoriesIds[UserSettings.Instance.currentCategory] : null) : HandleSocialEvents.Instance.meshInToyDesignerDrawerIDs;
 
 
 		// A caller-supplied index wins; otherwise the position is looked up in the id list chosen
 		// by which grid is the target.
-		int newIndex = (index != -1) ? index : idList.IndexOf(keyId);
+		int newIndex = (index != -1) ? index : (idList != null ? idList.IndexOf(keyId) : -1);
 
 		// The name is a zero-padded index, e.g. index 7 gives "007" and a locked mesh gives
 		// "locked007"; the name is set from this index so the order of the list is kept. An id not
@@ -1180,24 +1180,30 @@ public class PopulateAssets : MonoBehaviour
 
 				}
 
+				UIScrollView voxelFillPanel = shapeExplorer ? ShapeExplorer.Instance.searchPanelScrollView : ReferenceManagerStart.Instance.shape3DInVoxelDraggablePanel;
+
 				if (!grid.gameObject.activeInHierarchy) {
 
 					grid.repositionNow = true;
-					ReferenceManagerStart.Instance.shape3DInVoxelDraggablePanel.resetPositionNow = true;
+					voxelFillPanel.resetPositionNow = true;
 
 				} else {
 
 					grid.Reposition ();
 
 					if (clear) {
-					ReferenceManagerStart.Instance.shape3DInVoxelDraggablePanel.ResetPosition ();
+					voxelFillPanel.ResetPosition ();
 					}
 
 				}
 
 
 
-				displayedEditorCategoryVoxel = catToFill;
+				if (shapeExplorer) {
+					_displayedShapeExplorerCategory = catToFill;
+				} else {
+					displayedEditorCategoryVoxel = catToFill;
+				}
 
 				if(VoxelPanelManager.Instance && VoxelPanelManager.Instance.shapesLoadingIndicator.activeSelf)
 				{
