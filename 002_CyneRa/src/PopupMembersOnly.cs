@@ -432,6 +432,7 @@ public class PopupMembersOnly : MonoBehaviour
     {
         if (success)
         {
+            this._sentEmail = true;
             this.SetPanel(PopupMembersOnly.PanelType.Sent);
         }
         else
