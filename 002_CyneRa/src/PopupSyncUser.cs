@@ -178,6 +178,8 @@ public class PopupSyncUser : MonoBehaviour
 
 	public void TeacherWithNoUserAccount(string suggestedUsername, string teacherEmail)
 	{
+		// The password comes from the panel that asked the server
+		this._teacherPasswordOverride = (enterPasswordPanel.activeSelf ? this.enterPasswordInput : this.passwordInput).value.Trim();
 		enterPasswordPanel.SetActive(false);
 		loadingPanel.SetActive(false);
 		nameTakenHeaderLabel.color = Colours.Instance.turquoise;
@@ -190,7 +192,6 @@ public class PopupSyncUser : MonoBehaviour
         
 		// Take a copy of these just in case
 		SocialManager.Instance.teacherEmail = teacherEmail;
-		this._teacherPasswordOverride = this.passwordInput.value.Trim();
 	}
 
 	public void HaveAccountButtonPressed()
@@ -552,6 +553,10 @@ public class PopupSyncUser : MonoBehaviour
 
 	public void HeroChoiceComplete()
 	{
+		if(_selectedHeroIdx == -1)
+		{
+			return;
+		}
 		int hiddenHeroIdx = _selectedHeroIdx == 0 ? 1 : 0;
 		DesignManager.Instance.DeleteDesignConfirmation(true, _heroes[hiddenHeroIdx]);
 		HandleSocialEvents.Instance.SyncLocalToServerDesign();
