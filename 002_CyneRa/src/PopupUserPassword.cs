@@ -62,8 +62,6 @@ public class PopupUserPassword : MonoBehaviour {
                 }
                 else
                 {
-                    // Fallback must stay identical to the "None set" literal compared in
-                    // SubmitPassword.
                     currentPasswordInput.value = "None set";
                 }
 
@@ -119,7 +117,7 @@ public class PopupUserPassword : MonoBehaviour {
 
 
         string _currentPass = "None set";
-        if (currentPasswordInput)
+        if (currentPasswordInput && currentPasswordInput.enabled)
         {
             _currentPass = currentPasswordInput.value;
         }
@@ -184,7 +182,7 @@ public class PopupUserPassword : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// On failure the inputs and panels are left as they are; only the indicator is removed.
+	/// On failure the inputs are left as they are and the content panel is shown again.
 	/// </summary>
 	public void HidePasswordInputLoadingIndicator(bool hasSucceeded){
 		if(passwordInputLoadingIndicator){
@@ -198,16 +196,22 @@ public class PopupUserPassword : MonoBehaviour {
 			currentPasswordInput.gameObject.SetActive(true);
 			newPasswordInput.value = "";
 			currentPasswordLabel.enabled = true;
+		}
 
-			loadPanel.SetActive(false);
+		loadPanel.SetActive(false);
+		if(hasSucceeded){
 			donePanel.SetActive(true);
 			// The tick grows to full size over 0.5 s with an overshoot.
 			iTween.ScaleTo(tick, iTween.Hash("scale", Vector3.one, "time", 0.5f, "easetype", "easeOutBack"));
+		} else {
+			contentPanel.SetActive(true);
 		}
 	}
 
 	public void OnPasswordChanged(){
-		passwordUIInputBorder.color = passwordUIInputBorderColor;
+		if(passwordUIInputBorder != null){
+			passwordUIInputBorder.color = passwordUIInputBorderColor;
+		}
 	}
 
     /// <summary>
