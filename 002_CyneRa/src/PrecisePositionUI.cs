@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Globalization;
 using DataModel;
 using SmartLocalization;
 
@@ -212,7 +213,7 @@ public class PrecisePositionUI : PrecisionToolUIBase
 
 		Vector3 targetPosition = new Vector3();
 		// All three axes must parse, or nothing moves.
-		if (float.TryParse(valueX, out targetPosition.x) && float.TryParse(valueY, out targetPosition.y) && float.TryParse(valueZ, out targetPosition.z))
+		if (float.TryParse(valueX, NumberStyles.Float, CultureInfo.InvariantCulture, out targetPosition.x) && float.TryParse(valueY, NumberStyles.Float, CultureInfo.InvariantCulture, out targetPosition.y) && float.TryParse(valueZ, NumberStyles.Float, CultureInfo.InvariantCulture, out targetPosition.z))
 		{
 			// Each axis is limited to ±250 in the units typed, before the inch conversion below.
 			if (Mathf.Abs(targetPosition.x) > 250f || Mathf.Abs(targetPosition.y) > 250f || Mathf.Abs(targetPosition.z) > 250f)

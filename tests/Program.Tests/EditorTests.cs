@@ -1249,6 +1249,35 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void PositionTypedWithADecimalCommaOnAGermanDeviceMovesTheShapeByThatFraction()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out _);
+                var culture = System.Globalization.CultureInfo.CurrentCulture;
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE"); // comma decimals, dot groups
+                try
+                {
+                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                    Click(Icon(editor.cachedShapeUIs[ShapeUIType.MoveIcon]));
+                    UIInput x = PrecisionToolUIManager.Instance.precisionSideUIDict[PrecisionUIType.Position].transform.Find("_inputX").GetComponent<UIInput>();
+                    Vector3 at = cube.transform.position;
+                    float shown = float.Parse(x.value.Split(' ')[0]);
+                    x.isSelected = true;
+                    x.value = "2,5";
+                    x.Submit();
+                    Assert.Equal(at.x + 2.5f - shown, cube.transform.position.x, 3);
+                }
+                finally
+                {
+                    System.Globalization.CultureInfo.CurrentCulture = culture;
+                }
+            }
+        }
+
+        [Fact]
         public void SelectedShapeDraggedWithTheMouseMovesAndShowsItsDisplacementAndControlZTakesItBackControlYAgain()
         {
             Engine.Reset();
