@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading;
 using SmartLocalization;
 using UnityEngine;
@@ -72,6 +73,8 @@ public class PrinterManager : MonoBehaviour
 	public Dictionary<string, bool>	printerIPsFoundInSearch;
 
 	private Coroutine setupProgressBarUpdateFunction;
+
+	private Coroutine apModeProgressBarUpdateFunction;
 
 	public UploadProgressBar printingProgressBar;
 
@@ -353,8 +356,8 @@ public class PrinterManager : MonoBehaviour
 
 						modeWasJustSet = true;
 						SearchForPrinters();
-						// startTime is not reset, so this second wait shares the same 10 s window
-						// and may end at once.
+						// startTime is reset, so this second search gets its own 10 s window.
+						startTime = Time.time;
 						while (connectionProcessStatus == EnuConnectionProcessState.SearchingAfterSTA && Time.time - startTime < 10f)
 						{
 							yield return null;
@@ -1522,7 +1525,7 @@ public class PrinterManager : MonoBehaviour
 			phoneConnectionStep4Contents.SetActive(false);
 			phonePrinterListProgressBar.transform.parent.gameObject.SetActive(true);
 			phonePrinterListProgressBar.ResetBar();
-			StartCoroutine(UpdateProgressBar(30f, phonePrinterListProgressBar, 21));
+			apModeProgressBarUpdateFunction = StartCoroutine(UpdateProgressBar(30f, phonePrinterListProgressBar, 21));
 			_printerResetSinceLastSearch = true;
 			currentPrinter = defaultPrinter;
 		}
@@ -1531,7 +1534,10 @@ public class PrinterManager : MonoBehaviour
 	public void OnSetAPMode(string status)
 	{
 		Debug.Log("OnSetAPMode(" + status + ")");
-		StopCoroutine("UpdateProgressBar");
+		if (apModeProgressBarUpdateFunction != null)
+		{
+			StopCoroutine(apModeProgressBarUpdateFunction);
+		}
 		phonePrinterListProgressBar.transform.parent.gameObject.SetActive(false);
 		if (status == "Success")
 		{
@@ -1675,7 +1681,7 @@ public class PrinterManager : MonoBehaviour
 		// Parse throws on a non-numeric reading. From 190 upward the nozzle is treated as hot, and
 		// loading goes ahead 3 s after the last such reading. Each new reading restarts that
 		// delay.
-		float num = float.Parse(temperature);
+		float num = float.Parse(temperature, CultureInfo.InvariantCulture);
 		if (num < 75f)
 		{
 			phoneSetupTemperatureLabel.color = new Color32(0, 173, 168, 255);
@@ -1947,8 +1953,8 @@ public class PrinterManager : MonoBehaviour
 		// separated by a single '/'.
 		if (array.Length == 2)
 		{
-			float num = float.Parse(array[0]);
-			float num2 = float.Parse(array[1]);
+			float num = float.Parse(array[0], CultureInfo.InvariantCulture);
+			float num2 = float.Parse(array[1], CultureInfo.InvariantCulture);
 			// Both readings are shown as their distance from 8. The lines are placed 2 units per
 			// unit of that distance. Example: "3.5/2.25" shows 4.50 and 5.75, with lines at y 9
 			// and 11.5. Any count other than two parts is only logged.
@@ -2189,7 +2195,7 @@ public class PrinterManager : MonoBehaviour
 				}
 				else if (aData.ContainsKey("remain"))
 				{
-					float sliceRemain = float.Parse((string)aData["remain"]);
+					float sliceRemain = float.Parse((string)aData["remain"], CultureInfo.InvariantCulture);
 					// The server reports only the time remaining, so the total is estimated as
 					// elapsed plus remaining. Example: 20 s elapsed with "60" remaining gives
 					// 0.25.
@@ -2334,14 +2340,18 @@ public class PrinterManager : MonoBehaviour
 		if (designUid != string.Empty)
 		{
 			DesignInfo designInfo = DesignManager.Instance.GetDesign(designUid);
-			if (designInfo != null && designInfo.snapshotThumbnail != null)
+			if (designInfo == null)
+			{
+				designUid = string.Empty;
+			}
+			else if (designInfo.snapshotThumbnail != null)
 			{
 				nowPrintingDesignTexture.mainTexture = designInfo.GetThumbnailSnapshot();
 			}
 			else
 			{
 				nowPrintingLoadingIcon.gameObject.SetActive(true);
-				// If DesignManager has no entry for this uid, designInfo is null here.
+				// Only reached when DesignManager has an entry for this uid.
 				yield return SocialManager.Instance.LoadTexturePerformQuery(designInfo.thumbnailUrl, "", 2);
 				if (designUid == _printingUid)
 				{
@@ -2386,7 +2396,7 @@ public class PrinterManager : MonoBehaviour
 			// 125 s at 0.25 gives 500, which becomes 510. 503 also becomes 510, so the estimate
 			// never lands exactly on a multiple.
 			estimatedTotal = (1 + estimatedTotal / 10) * 10;
-			int	estimatedRemaining = estimatedTotal - seconds;
+			int	estimatedRemaining = estimatedTotal - (int)elapsed;
 			int estimatedRemainingMinutes = estimatedRemaining / 60;
 			int estimatedRemainingHours = estimatedRemainingMinutes / 60;
 			estimatedRemainingMinutes = estimatedRemainingMinutes % 60;
@@ -2401,7 +2411,7 @@ public class PrinterManager : MonoBehaviour
 	public void OnPrintUploadProgress(string progress)
 	{
 		Debug.Log("Upload progress " + progress);
-		float num = float.Parse(progress) / 100f;
+		float num = float.Parse(progress, CultureInfo.InvariantCulture) / 100f;
 		printingProgressBar.sliderValue = num;
 		SetPrintStatusInfoForTime(num);
 	}
@@ -2425,13 +2435,13 @@ public class PrinterManager : MonoBehaviour
 		float num3 = 0f;
 		if (array.Length > 1)
 		{
-			float num4 = float.Parse(array[0]);
-			float num5 = float.Parse(array[1]);
+			float num4 = float.Parse(array[0], CultureInfo.InvariantCulture);
+			float num5 = float.Parse(array[1], CultureInfo.InvariantCulture);
 			num3 = num4 / num5;
 		}
 		else
 		{
-			num3 = float.Parse(progress) / 100f;
+			num3 = float.Parse(progress, CultureInfo.InvariantCulture) / 100f;
 		}
 		printingProgressBar.sliderValue = num + num2 * num3;
 		SetPrintStatusInfoForTime(num3);
@@ -2476,8 +2486,8 @@ public class PrinterManager : MonoBehaviour
 			});
 			// Expects "Heating/current/target". Example: "Heating/120/200" fills the bar to 0.6.
 			// Fewer than three parts throws here.
-			float num = float.Parse(array[1]);
-			float num2 = float.Parse(array[2]);
+			float num = float.Parse(array[1], CultureInfo.InvariantCulture);
+			float num2 = float.Parse(array[2], CultureInfo.InvariantCulture);
 			printingProgressBar.sliderValue = num / num2;
 			phonePrintStatusInfoLabel.text = LanguageManager.Instance.GetTextValue("PrinterProgressHeatingInfo") + num + "º / " + num2 + "º";
 			phonePrintStatus1Info.SetActive(false);
@@ -2526,7 +2536,10 @@ public class PrinterManager : MonoBehaviour
 			// and the start time, and the elapsed time would restart on every report.
 			if (previousPrintStatus != status)
 			{
-				StopCoroutine(printingProgressBarUpdateFunction);
+				if (printingProgressBarUpdateFunction != null)
+				{
+					StopCoroutine(printingProgressBarUpdateFunction);
+				}
 				printingProgressBar.ResetBar();
 				printingProgressBarUpdateFunction = StartCoroutine(GetProgressWhilePrinting());
 				_startTime = Time.time;
