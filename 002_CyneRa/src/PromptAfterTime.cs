@@ -42,13 +42,12 @@ public class PromptAfterTime : MonoBehaviour
 
 	public void ManualPause()
 	{
-		_active = false;
+		_active = true;
 	}
 	public void ManualResume()
 	{
-		// Resumes only if this object is itself active; while inactive the flag stays false, so
-		// the timer keeps running toward the next Show.
-		_active = gameObject.activeSelf;
+		// Counting resumes unless the prompt is already showing.
+		_active = prompt.activeSelf;
 	}
 
 	private void Show()
