@@ -302,9 +302,8 @@ public class QuizDisplay : UIBase
 						float y = Mathf.Clamp(tokenCounter.transform.localPosition.y + 100, 240, float.PositiveInfinity);
 						GameObject dropToken = NGUITools.AddChild(dropTokenParent.gameObject, dropTokenPrefab);
 
-						// i % 1 is always 0, so xDirection is always -1. For example, token 3 sits
-						// at z = -21.
-						int xDirection = i % 1 == 0 ? -1 : 1;
+						// Tokens alternate sides. For example, token 3 sits at z = 21.
+						int xDirection = i % 2 == 0 ? -1 : 1;
 
 						float x = i * 7 * xDirection;
 
@@ -351,6 +350,7 @@ public class QuizDisplay : UIBase
 
 			_stage = Stage.WaitingForAnswer;
 			_stageProgressTime = Time.time;
+			_selectedAnswer = null;
 
 			MasterAudio.PlaySoundAndForget("QuizThinking", 1, null, 0, "QuizThinking");
 
@@ -616,16 +616,19 @@ public class QuizDisplay : UIBase
 			confetti = true;
 		}
 
-		ChallengeManager.Instance.CreateLocalUserChallenge(ChallengeManager.Instance.activeChallenge, "", "complete", System.DateTime.Now, mainScore, bonusScore);
-
-		ChallengeManager.Instance.CompleteActiveChallenge();
-
-		if (mainScore + bonusScore > ChallengeManager.Instance.activeChallenge.quizScore)
+		if (ChallengeManager.Instance.activeChallenge != null)
 		{
-			ChallengeObject chal = ChallengeManager.Instance.GetChallengeObjectById(ChallengeManager.Instance.activeChallenge.id);
-			chal.challenge.quizScore = mainScore + bonusScore;
-			chal.challenge.quizQuestions = _questions.Count;
-			chal.ConfigureToStatus(false);
+			ChallengeManager.Instance.CreateLocalUserChallenge(ChallengeManager.Instance.activeChallenge, "", "complete", System.DateTime.Now, mainScore, bonusScore);
+
+			ChallengeManager.Instance.CompleteActiveChallenge();
+
+			if (mainScore + bonusScore > ChallengeManager.Instance.activeChallenge.quizScore)
+			{
+				ChallengeObject chal = ChallengeManager.Instance.GetChallengeObjectById(ChallengeManager.Instance.activeChallenge.id);
+				chal.challenge.quizScore = mainScore + bonusScore;
+				chal.challenge.quizQuestions = _questions.Count;
+				chal.ConfigureToStatus(false);
+			}
 		}
 
 		ShowTitle(lang.GetTextValue("QuizEndHeader1"), lang.GetTextValue("QuizStartHeader2"), resultString, confetti);
