@@ -159,6 +159,7 @@ public class ReplayLearnUIUnit : UIBase {
             }
         } else {
             descriptionLabel.text = "Begin";
+            unfixedArabicDescriptionText = "";
         }
         descriptionAudioReader.Reset();
         learnBoxAnimator.Play("change");
