@@ -527,10 +527,11 @@ public class ReplayManager : MonoBehaviour {
                 {
                     GameObject bs3 = state3.GetShape();
                     if(bs3 == null) continue;
-                    if(bs3.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID != string.Empty){ noShapesAreGrouped = true; break; }
+                    if(bs3.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID != string.Empty){ noShapesAreGrouped = false; break; }
                 }
                 // The replay shape is ungrouped while its linked learner shape is grouped. The
-                // learner shape is flagged for change unless exactly one shape is selected.
+                // learner shape is flagged for change unless exactly one shape is selected and no
+                // replay shape is grouped.
                 if(ShapeManager.Instance.selectedShapes.Count == 1 && noShapesAreGrouped)
                 {
                     // do nothing
