@@ -27,6 +27,7 @@ public class ReplayerGrabberManager : MonoBehaviour
 	public void SetPlayPauseReplayer(bool to)
 	{
 		ReplayManager.Instance.IsPlaying = to;
+		ReplayManager.Instance.ReplayerUIManager.SetPlayPauseButton(ReplayManager.Instance.IsPlaying);
 	}
 
 	public void ToggleReplay()
