@@ -165,6 +165,10 @@ public class ReplayerScoreManager : MonoBehaviour
 					// group and how many are expected: 5 found against 3 expected adds 2.
 					foreach (var group in groupsUserToShape)
 					{
+						if (group.Value == "")
+						{
+							continue;
+						}
 						int expectedCount = numForEachGroup[group.Key];
 						int actualCount = 0;
 
@@ -185,7 +189,10 @@ public class ReplayerScoreManager : MonoBehaviour
 
 					// Integer arithmetic: with 3 mismatches over 8 shapes this gives 100 - 300 / 8
 					// = 63. Zero shapes in the list would divide by zero.
-					score = 100 - 100 * groupedShapesForUser / ReplayManager.Instance.CurrentReplayerState.shapeStatesList.Count;
+					if (ReplayManager.Instance.CurrentReplayerState != null)
+					{
+						score = 100 - 100 * groupedShapesForUser / ReplayManager.Instance.CurrentReplayerState.shapeStatesList.Count;
+					}
 					scoreIgnoringColour = score;
 				}
 			}
