@@ -187,6 +187,7 @@ public class ReportGenerator : MonoBehaviour
         List<DesignInfo> designs = new List<DesignInfo>();
         List<UserChallenge> userChallenges = new List<UserChallenge>();
         Texture2D hero = null;
+        List<Texture2D> loadedTextures = new List<Texture2D>();
         int yieldCount = 0;
         if (Directory.Exists(user.rootPath + Path.DirectorySeparatorChar + "Designs"))
         {
@@ -215,6 +216,7 @@ public class ReportGenerator : MonoBehaviour
                 if (File.Exists(imagePath))
                 {
                     Texture2D tex = new Texture2D(0, 0);
+                    loadedTextures.Add(tex);
                     tex.LoadImage(File.ReadAllBytes(imagePath));
                     info.snapshotThumbnail = tex;
                     // The user's own Hero design becomes the profile picture; it is left out of
@@ -301,6 +303,11 @@ public class ReportGenerator : MonoBehaviour
         }
 
         yield return StartCoroutine(GenerateReportDocument(user.username, ui, designs, userChallenges, hero, allDesigns));
+
+        foreach (Texture2D loaded in loadedTextures)
+        {
+            Destroy(loaded);
+        }
     }
 
     UserChallenge GetUserChallenge(int userID, string designID, List<UserChallenge> userChallenges)
