@@ -23,7 +23,11 @@ public class ReportMessageIconScreen : MonoBehaviour
         this.message.text = instance.GetTextValue(message, true);
         this.suggestion.text = instance.GetTextValue(suggestion, true);
         // Only the icon for the given type is switched on. Icons shown by an earlier call are
-        // never turned off here.
+        // turned off first.
+        this.iconLikeMind.SetActive(false);
+        this.iconHard.SetActive(false);
+        this.iconMissionStar.SetActive(false);
+        this.iconBrokenHeart.SetActive(false);
         switch (type)
         {
             case EnuMessageIconScreenType.LikeMind:
