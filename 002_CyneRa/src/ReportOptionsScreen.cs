@@ -49,9 +49,8 @@ public class ReportOptionsScreen : MonoBehaviour
         this.message.text = instance.GetTextValue(message, true);
         for (int i = 0; i < optionsLabel.Length; i++)
         {
-            // This checks the existing label text, not the incoming key, so a label left empty in
-            // the scene is never localized.
-            if (!string.IsNullOrEmpty(this.optionsLabel[i].text))
+            // This checks the incoming key, so an empty key leaves the scene label as it is.
+            if (!string.IsNullOrEmpty(optionsLabel[i]))
             {
                 this.optionsLabel[i].text = instance.GetTextValue(optionsLabel[i], true);
             }
