@@ -314,7 +314,7 @@ public class Search : MonoBehaviour
         if (nType == 10) nType = -1;
 
         // Owned designs are filtered locally and never sent to the server.
-        if (DesignManager.Instance.buttonMyDesigns.isSelected || selectedScope == "Mine")
+        if (DesignManager.Instance.buttonMyDesigns.isSelected || CurrentSelectedScope == "Mine")
         {
             DesignManager.Instance.ShowFilteredOwnedDesigns(sMyDesignsOrderBy, sInput);
         }
@@ -346,7 +346,7 @@ public class Search : MonoBehaviour
             if (DesignManager.Instance.currentModule == EnuDesignType.Competition &&
                 DesignManager.Instance.buttonCurrentEntries.isSelected)
                 competitionId = Competition.Instance.currentCompetitionDetails.id;
-            var scope = selectedScope;
+            var scope = CurrentSelectedScope;
 
             var sortBy = sCurrentOrderBy;
             // Competitions and challenge searches ignore the user's filters and use hot plus the

@@ -293,6 +293,34 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void HairShopsMineScopeSearchesTheUsersOwnPartsAndNotTheServer()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // A's hair part; B's hair shop lists it until B picks the shop's scope Mine (the gallery's own scope stays World).
+                GamesTests.NewUserWithHero(server, "MineSeller");
+                HeroEditor editor = OpenHeroFromTheProfile();
+                DesignInfo hair = DesignManager.Instance.GetDesign(MakePart(editor, "Hair", "Cone hair", 0).designUid);
+                Assert.True(AccountsTests.RunUntil(() => hair.isSynced));
+                GamesTests.NewUserWithHero(server, "MineBuyer");
+                editor = OpenHeroFromTheProfile();
+                editor.SlotSelected("Hair");
+                EventDelegate.Execute(editor.partPanel.transform.Find("shopButton").GetComponent<UIButton>().onClick);
+                Assert.Equal(new[] { hair.globalUID }, GalleryTests.Listed(1).Select(d => d.globalUID));
+                Search.Instance.OnSortButtonClicked("Mine");
+
+                // A search then filters B's own parts, none of them hair, and asks the server nothing.
+                int asked = server.Gateway.Received.Count(m => m == "GetMatchingLevels");
+                Search.Instance.searchInput.value = "cone";
+                Search.Instance.SearchButtonPressed();
+                for (int i = 0; i < 30; i++) Engine.Step();
+                Assert.Equal(asked, server.Gateway.Received.Count(m => m == "GetMatchingLevels"));
+                Assert.DoesNotContain(DesignManager.Instance.wrapContent.transform.Cast<Transform>().Select(t => t.GetComponent<BrowserItemClick>()),
+                    t => t.gameObject.activeSelf && t.designInfo != null);
+            }
+        }
+
+        [Fact]
         public void HeroButtonFromAMazesEditorOpensTheUsersHeroWithNoGameAndTheMazeKeepsItsBlocks()
         {
             using (var server = new GameServer.Server().Start())
