@@ -195,7 +195,7 @@ public class SelectedNotificationDisplay : WrapObject
     {
         if (_authorCoroutine != null)
         {
-            StopCoroutine(_authorCoroutine);
+            SocialManager.Instance.StopCoroutine(_authorCoroutine);
         }
         authorTex.mainTexture = null;
         authorLoading.SetActive(true);
@@ -505,7 +505,6 @@ public class SelectedNotificationDisplay : WrapObject
     /// </summary>
     public void UpdateCommentRate(bool isLikeButton)
     {
-        if (SocialManager.IsLoggedIn && SocialManager.IsConnectedToInternet)
         {
             if (SocialManager.IsLoggedIn)
             {
