@@ -461,9 +461,10 @@ public class ShapeCanvas : MonoBehaviour {
                 }
 
                 if (forceRegenerate) {
-					// The shape is queued and no view is created. shapeObject was already made
-					// above, so an empty GameObject stays in the scene.
+					// The shape is queued and no view is created, so the empty shapeObject made
+					// above is destroyed.
 					shapesToGenerateByBoolean.Add(dataShape);
+					Destroy(shapeObject);
 					return null;
                 }
             } else { 
@@ -913,9 +914,8 @@ public class ShapeCanvas : MonoBehaviour {
 						}
                         
 						// Results from designs saved before 3.86 are shifted so they land where
-						// the older placement put them. Note that this check calls StartsWith
-						// before the null check on the next line.
-						if( editCanvasSaveInfo.appVersion.StartsWith("v3") ) {
+						// the older placement put them.
+						if( editCanvasSaveInfo.appVersion != null && editCanvasSaveInfo.appVersion.StartsWith("v3") ) {
 							float appVersion = editCanvasSaveInfo.appVersion != null && editCanvasSaveInfo.appVersion.Length > 3 ? float.Parse(editCanvasSaveInfo.appVersion.Substring(1, 1) + "." + editCanvasSaveInfo.appVersion.Substring(3).Replace(".", "")) : 0f;
 							Debug.Log( "Design app version is " + appVersion );
                             if( appVersion < 3.86f ) {
@@ -956,9 +956,10 @@ public class ShapeCanvas : MonoBehaviour {
 						break;
 					} else {
 						failedShapes.Add( dms );
-						// Failed shapes stay queued for this pass and get re-added after the loop.
-						// Removing them here would cause them to be picked up again straight away.
-						break; //delay failed shapes being removed to prevent infinite loop
+						// Failed shapes leave the queue for the rest of this run and get re-added
+						// after the loop, so they are not picked up again straight away.
+						shapesToGenerateByBoolean.Remove( dms );
+						break; //failed shapes are re-added after the loop to prevent an infinite loop
 					}
 				}
             }
@@ -966,7 +967,7 @@ public class ShapeCanvas : MonoBehaviour {
 				shapesToGenerateByBoolean.Remove(generated); //don't do the same shape twice
 				generated = null;
 				generatedObject = null;
-			} else {
+			} else if (generated == null || shapesToGenerateByBoolean.Contains(generated)) {
 				break;
 			}
         }
@@ -1470,7 +1471,7 @@ public class ShapeCanvas : MonoBehaviour {
                     textComponent.FontId = fontName;
                     // Non-Chinese fonts keep only printable ASCII, code points 32 to 126. Other
                     // characters become spaces, and the cleaned text is written back to the shape.
-                    if (!fontName.StartsWith("FangSong") && !fontName.StartsWith("Microsoft YaHei") && !fontName.StartsWith("Microsoft KaiTi")) {
+                    if (!fontName.StartsWith("FangSong") && !fontName.StartsWith("Microsoft YaHei") && !fontName.StartsWith("Microsoft KaiTi") && !fontName.StartsWith("KaiTi")) {
 						for (int i = 0; i < text.Length; i++) {
 							if (text[i] < (char)32 || text[i] >= (char)127) text = text.Replace(text[i], ' ');
 						}
@@ -1946,16 +1947,15 @@ public class ShapeCanvas : MonoBehaviour {
 			foreach (UndoRedoState state in undo.shapeStatesList) {
 				GameObject shapeObject = GetShapeById(state.shapeID);
 				if (shapeObject != null) {
-					// Meshes are matched to shapes by position in the list, counting only shapes
-					// that were found.
+					// Meshes are matched to shapes by position in the list.
 					DataModelMesh newMesh = MeshManager.Instance.GetMeshData( newMeshUIDs[undoMeshIndex] );
 
 					ViewShape viewShape = shapeObject.GetComponent<ViewShape>();
 					viewShape.dataModelShape.modelBase.meshUID = newMesh.uniqueID;
 					viewShape.SetMeshInfo(newMesh);
 					state.ExtractInformation(false);
-					undoMeshIndex++;
 				}
+				undoMeshIndex++;
 			}
 		}
 
@@ -2334,7 +2334,10 @@ public class ShapeCanvas : MonoBehaviour {
 			}
 			foreach (UndoRedoState state in redo.shapeStatesList) {
 	            GameObject shapeObject = GetShapeById( state.shapeID );
-				// There is no null check here, unlike the undo path. A missing shape throws.
+				// A missing shape is skipped, as on the undo path.
+				if( shapeObject == null ) {
+					continue;
+				}
 				Vector3 shapeScale = shapeObject.GetComponent<ViewShape>().dataModelShape.GetScale( 0f );
 				ViewShape viewShape = state.ExtractInformation(animate);
 				if( animate ) {
@@ -2428,14 +2431,13 @@ public class ShapeCanvas : MonoBehaviour {
             // The merged result is restored first. AddShape rebuilds its mesh from createdByShapes
             // when the mesh is not cached.
             ViewShape generatedViewShape = UnDoDeletedObjects(redo.shapeStatesList[0], enableCollision); //for merge shapes, this datamodelshape has the createdbyShapes value set, so AddShape generates it with boolean operations
-			if( animate ) {
-				// This dereferences the result before the null check below, so a deferred merge
-				// throws here.
+			if( animate && generatedViewShape != null ) {
+				// The result is hidden here and faded in when the step sequence starts.
 				generatedViewShape.GetComponent<Renderer>().enabled = false;
 				//Fade in
 				_stepSequence.OnStart(() => generatedViewShape.RevealIn(ReplayManager.Instance.StepTime ));
 
-			} else {
+			} else if( generatedViewShape != null ) {
 				generatedViewShape.CancelReveal();
 			}
 	        if (generatedViewShape != null) {
@@ -2510,8 +2512,8 @@ public class ShapeCanvas : MonoBehaviour {
 					viewShape.dataModelShape.modelBase.meshUID = newMesh.uniqueID;
 					viewShape.SetMeshInfo(newMesh);
 					state.ExtractInformation(false);
-					undoMeshIndex++;
 				}
+				undoMeshIndex++;
 			}
 		}
 
@@ -2539,9 +2541,18 @@ public class ShapeCanvas : MonoBehaviour {
 					textComponent.FontId = fontName;
 					textComponent.Text = text;
 					textComponent.RebuildMesh();
-					// Unlike the undo path, this uses the indexer, which throws if the text mesh
-					// is not cached.
-					DataModelMesh textMesh = MeshManager.Instance.Meshes[dms.modelBase.meshUID];
+					// As on the undo path, a text mesh that is not cached is created.
+					DataModelMesh textMesh = MeshManager.Instance.GetMeshData( dms.modelBase.meshUID );
+					if(textMesh == null) {
+						textMesh = new DataModelMesh();
+						textMesh.meshName = "Text";
+						textMesh.SetLocalisedName("Text");
+						textMesh.uniqueID = dms.modelBase.meshUID;
+						textMesh.tagDatas = new List<DataModel.DataModelTag>();
+						textMesh.isText = true;
+						textMesh.isGenerated = true;
+						MeshManager.Instance.AddMeshData(textMesh);
+					}
 					Mesh txMesh = ShapeManager.Instance.shapeCanvas.Text3d.GetComponent<MeshFilter>().mesh;
 					txMesh.name = "Text3d " + text;
 					textMesh.isBaseDataLoaded = true;
@@ -2708,7 +2719,7 @@ public class ShapeCanvas : MonoBehaviour {
 					animationFrame = editCanvasSaveInfo.heroData.animationFrame,
 					animationName = editCanvasSaveInfo.heroData.animationName,
 					hairColor = editCanvasSaveInfo.heroData.hairColor,
-					parts = new List<DataHeroPartSetup>(editCanvasSaveInfo.heroData.parts),
+					parts = editCanvasSaveInfo.heroData.parts != null ? new List<DataHeroPartSetup>(editCanvasSaveInfo.heroData.parts) : new List<DataHeroPartSetup>(),
 					skinColor = editCanvasSaveInfo.heroData.skinColor
 				}, editCanvasSaveInfo.lastChange, redo.username
 			);
