@@ -439,7 +439,8 @@ public class ShapeEditor : MonoBehaviour
 
             // On edit, the hidden original renderer is shown again; CreateOrEditShape hid it while
             // editing.
-            mesh.OnMeshChanged();
+            if (mesh != null)
+                mesh.OnMeshChanged();
         }
 
         // Capture only runs for a new shape or when exactly one shape was being edited.
