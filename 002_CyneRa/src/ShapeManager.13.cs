@@ -722,7 +722,7 @@ public partial class ShapeManager : MonoBehaviour
             HelpManager.Instance.OnHelpButtonClicked();
         }
 
-        if (ReferenceManagerStart.Instance.challengePanel.activeSelf)
+        if (ReferenceManagerStart.Instance && ReferenceManagerStart.Instance.challengePanel.activeSelf)
         {
             ChallengeManager.Instance.GetStartedButtonPressed();
         }
@@ -773,9 +773,9 @@ public partial class ShapeManager : MonoBehaviour
                         }
                         else
                         {
-                            if (viewShape.wireframeObject.GetComponent<MeshRenderer>().material != desiredMaterial)
+                            if (viewShape.wireframeObject.GetComponent<MeshRenderer>().sharedMaterial != desiredMaterial)
                             {
-                                viewShape.wireframeObject.GetComponent<MeshRenderer>().material = desiredMaterial;
+                                viewShape.wireframeObject.GetComponent<MeshRenderer>().sharedMaterial = desiredMaterial;
                             }
 
                             viewShape.wireframeObject.SetActive(true);
