@@ -245,6 +245,8 @@ public partial class ShapeManager : MonoBehaviour
             // Because the selection matches the initial shapes again, the grouping undo entry is
             // removed.
             shape.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID = _initialGroups[shape.GetComponent<ViewShape>().dataModelShape.modelBase.shapeID];
+            if (shape.GetComponent<ViewShape>().dataModelShape.modelBase.groupUID == string.Empty)
+                shape.GetComponent<ViewShape>().dataModelShape.modelBase.isGroupKing = false;
         }
         selectedShapes.Clear();
         selectedShapes.AddRange(_initialShapes);
@@ -357,9 +359,9 @@ public partial class ShapeManager : MonoBehaviour
 
         var defaultValue = designType == EnuDesignType.ToyDesigner ? 1 : 0;
 
-        // All shaper editors share one preference key, so a setting saved in one is read by the
-        // others.
-        if (DesignInfo.IsShaperEditor(designType))
+        // All shaper editors and Hero share one preference key, so a setting saved in one is read
+        // by the others.
+        if (DesignInfo.IsShaperEditor(designType) || designType == EnuDesignType.Hero)
             designType = EnuDesignType.Shaper;
 
         return PlayerPrefs.GetInt("OptionScaleProportional-" + designType.ToString(), defaultValue) == 1;
@@ -371,7 +373,7 @@ public partial class ShapeManager : MonoBehaviour
         {
             proportional = newOption;
             var designType = shapeCanvas != null ? shapeCanvas.designType : EnuDesignType.Shaper;
-            // Hero also writes to the Shaper key, but the getter reads Hero under its own key.
+            // Hero shares the Shaper key, as in the getter.
             if (DesignInfo.IsShaperEditor(designType) || designType == EnuDesignType.Hero)
                 designType = EnuDesignType.Shaper;
             PlayerPrefs.SetInt("OptionScaleProportional-" + designType.ToString(), proportional ? 1 : 0);
@@ -463,7 +465,7 @@ public partial class ShapeManager : MonoBehaviour
         ViewShape viewShape = GetGroupKing().GetComponent<ViewShape>();
         //control points are calculated as if the bounds were zero degrees
         Vector3 controlPointWorld = (viewShape.transform.localToWorldMatrix).MultiplyPoint(currentSelectionBounds.center);
-        Vector3 zeroRotWorldSelectionControlsRight = (viewShape.transform.localToWorldMatrix).MultiplyVector(selectionControlsRightNormalised);
+        Vector3 zeroRotWorldSelectionControlsRight = (viewShape.transform.localToWorldMatrix).MultiplyVector(selectionControlsRightNormalised).normalized;
         Debug.DrawLine(controlPointWorld, controlPointWorld + (zeroRotWorldSelectionControlsRight * 5f), Color.white, 5);
         foreach (GameObject obj in selectedShapes)
         {
