@@ -76,15 +76,20 @@ public partial class ShapeManager : MonoBehaviour
                             if (viewShape.wireframeObject == null)
                             {
                                 // When the wireframe object is first created, the shape's own
-                                // renderer is left enabled. Only later calls that reuse the object
-                                // hide it.
+                                // renderer is hidden straight away, as for later calls that reuse
+                                // the object.
                                 viewShape.wireframeObject = viewShape.AddWireframeObject(viewShape.transform, viewShape.meshForDisplay, newMat, 0f);
+                                if (viewShape.wireframeObject != null)
+                                    shapeGO.GetComponent<Renderer>().enabled = false;
                             }
                             else
                             {
                                 if (viewShape.wireframeObject.GetComponent<MeshRenderer>().material != newMat)
                                 {
+                                    Material oldMat = viewShape.wireframeObject.GetComponent<MeshRenderer>().sharedMaterial;
                                     viewShape.wireframeObject.GetComponent<MeshRenderer>().material = newMat;
+                                    if (oldMat != wireframeMaterialNotInGroup && oldMat != wireframeMaterialInGroup && oldMat != wireframeMaterialMaker3DObject)
+                                        Destroy(oldMat);
                                 }
                                 viewShape.wireframeObject.SetActive(true);
                                 shapeGO.GetComponent<Renderer>().enabled = false;
@@ -229,7 +234,7 @@ public partial class ShapeManager : MonoBehaviour
         IsRotationHandlesOn = false; // Not sure what this is used for, but can't hurt
 
         /* Testing a theory out (box overriding any shape interactions with ray cast) beta version */
-        if (MeshManager.Instance.GetMeshData(uniqueID).meshType == DataModel.MeshType.MESH_BOX && shapeCanvas.shapesDict.Count > 0)
+        if (dataMeshModel != null && dataMeshModel.meshType == DataModel.MeshType.MESH_BOX && shapeCanvas.shapesDict.Count > 0)
         {
             // Each further box is placed 0.4 radians further around a circle of radius 60, keeping
             // the caller's Z. For example the first one goes to angle -0.4, at about (55.3,
@@ -242,6 +247,11 @@ public partial class ShapeManager : MonoBehaviour
         GameObject obj = AddShape("", uniqueID, pos, false, "", "", !applyingBoolean, scaleOverride);
 
         HideLoadingIndicator();
+
+        if (obj == null)
+        {
+            return null;
+        }
 
         if (!doNotSelect)
         {
@@ -301,7 +311,7 @@ public partial class ShapeManager : MonoBehaviour
         IsRotationHandlesOn = false; // Not sure what this is used for, but can't hurt
 
         /* Testing a theory out (box overriding any shape interactions with ray cast) beta version */
-        if (MeshManager.Instance.GetMeshData(uniqueID).meshType == DataModel.MeshType.MESH_BOX && shapeCanvas.shapes.Count > 0)
+        if (dataMeshModel != null && dataMeshModel.meshType == DataModel.MeshType.MESH_BOX && shapeCanvas.shapes.Count > 0)
         {
             addAngle -= 0.4f;
             pos = new Vector3(60 * Mathf.Cos(addAngle), 60 * Mathf.Sin(addAngle), pos.z);
@@ -310,6 +320,12 @@ public partial class ShapeManager : MonoBehaviour
         // Need to do the stuff adding new shape directly after creation inside AddNewShape
         // Always add no undo - using plan of adding all at end.
         GameObject obj = shapeCanvas.AddShape("", uniqueID, pos, false, "", "", false, scaleOverride);
+
+        if (obj == null)
+        {
+            HideLoadingIndicator();
+            return null;
+        }
 
         var viewShape = obj.GetComponent<ViewShape>();
 
@@ -597,6 +613,7 @@ public partial class ShapeManager : MonoBehaviour
                 tween.PlayForward();
             }
 
+            CancelInvoke("HideSaveIcon");
             Invoke("HideSaveIcon", 3);
         }
     }

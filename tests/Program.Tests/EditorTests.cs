@@ -447,6 +447,27 @@ namespace Program.Tests
                 Assert.Same(second.GetComponent<GFGear>(), gears.poweredGear);
             }
         }
+
+        [Fact]
+        public void GearTappedPastTheMachinesLimitIsRefusedAndTheLastGearStaysSelected()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address, EnuDesignType.Gears);
+                OnDragShape gear = ReferenceManagerStart.Instance.shape3DInGearsGrid.GetComponentsInChildren<OnDragShape>().Single(i => i.uniqueID == "involute-gear");
+                // The gear tapped once more than the machine takes (its check lets one past the limit through).
+                int allowed = GearsManager.Instance.maxGears + 1;
+                for (int n = 0; n <= allowed; n++)
+                {
+                    gear.TriggerOnPress();
+                    for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                }
+                Assert.Equal(allowed, editor.shapeCanvas.shapesDict.Count);
+                Assert.Equal(new[] { editor.shapeCanvas.shapes.Last() }, editor.selectedShapes);
+            }
+        }
     
         // The printer connection popup, opened by its button: its list of the printers found.
         static PrinterManager OpenPrinterList()
