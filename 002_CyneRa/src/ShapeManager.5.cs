@@ -140,7 +140,7 @@ public partial class ShapeManager : MonoBehaviour
 			{
 				_customDesign.snapshotTexture = GetSnapShot.Instance.snapShotTexture;
 			}
-			else if (HeroEditor.Instance._painting || HeroEditor.Instance.inPartSubedit || HeroEditor.Instance.savingLook)
+			else if (HeroEditor.Instance._painting || HeroEditor.Instance.inPartSubedit || HeroEditor.Instance.savingLook || (_mesh != null && _mesh.meshType == (DataModel.MeshType)115))
 			{
 				// The painting, subedit and look paths read _mesh without a check, so _mesh must
 				// be set when any of those flags is on.
@@ -163,7 +163,7 @@ public partial class ShapeManager : MonoBehaviour
 			offsetX = (int)(0.5f * (float)(Screen.width - snapshotWidth));
 			offsetY = (int)(0.5f * (float)(Screen.height - snapshotHeight));
 			editorFOV = 114.59156f * Mathf.Atan((float)Screen.height * Mathf.Tan((float)Math.PI / 180f * fov * 0.5f) / (0.75f * (float)snapshotHeight));
-			homeFOV = 114.59156f * Mathf.Atan((float)Screen.height * Mathf.Tan((float)Math.PI / 180f * ReferenceManagerSplash.Instance.home3DSceneCamera.fieldOfView * 0.5f) / (0.75f * (float)snapshotHeight));
+			homeFOV = 114.59156f * Mathf.Atan((float)Screen.height * Mathf.Tan((float)Math.PI / 180f * homeCameraFOV * 0.5f) / (0.75f * (float)snapshotHeight));
 			ReferenceManagerSplash.Instance.editorShapesCamera.fieldOfView = editorFOV;
 			ReferenceManagerSplash.Instance.home3DSceneCamera.fieldOfView = homeFOV;
 			yield return StartCoroutine(GetSnapShot.Instance.TakeScreenshotSection(offsetX, offsetY, snapshotWidth, snapshotHeight, ((shapeCanvas.designType == EnuDesignType.Hero || HeroEditor.Instance.inPartSubedit) && _customDesign == null) ? true : false, 0f));
@@ -202,14 +202,14 @@ public partial class ShapeManager : MonoBehaviour
 		{
 			// OpenWrite does not truncate an existing file. SetLength(0) clears it before writing,
 			// so that a shorter PNG leaves no stale trailing bytes.
-			Stream stream = new FileInfo(MakerAssets.PATH_MESHES + _mesh.uniqueID + ".png").OpenWrite();
 			byte[] bytes = _mesh.texture.EncodeToPNG();
+			Stream stream = new FileInfo(MakerAssets.PATH_MESHES + _mesh.uniqueID + ".png").OpenWrite();
 			stream.SetLength(0L);
 			stream.Flush();
 			stream.Write(bytes, 0, bytes.Length);
 			stream.Close();
-			stream = new FileInfo(MakerAssets.PATH_MESHES + _mesh.uniqueID + "_lrg.png").OpenWrite();
 			bytes = _mesh.largeTexture.EncodeToPNG();
+			stream = new FileInfo(MakerAssets.PATH_MESHES + _mesh.uniqueID + "_lrg.png").OpenWrite();
 			stream.SetLength(0L);
 			stream.Flush();
 			stream.Write(bytes, 0, bytes.Length);
