@@ -517,6 +517,8 @@ public partial class ShapeManager : MonoBehaviour
                 return shapeSelected.gameObject;
         }
         
+        if (selectedShapes.Count == 0)
+            return null;
         //king shape missing, make the first selected shape the king
         selectedShapes [0].GetComponent <ViewShape> ().dataModelShape.modelBase.isGroupKing = true;
         return selectedShapes [0];
