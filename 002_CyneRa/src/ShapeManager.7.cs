@@ -353,6 +353,7 @@ public partial class ShapeManager : MonoBehaviour
         //Hide any unselected text layers that are edited to be empty
         List<GameObject> unselectedEmptyText = new List<GameObject>(selectedShapes);
         List<GameObject> shapesToDelete = new List<GameObject>();
+        List<DesignEditorState> undoneTextStates = new List<DesignEditorState>();
         foreach (KeyValuePair<int, GameObject> p in Instance.shapeCanvas.shapesDict)
         {
             GameObject shape = p.Value;
@@ -365,14 +366,18 @@ public partial class ShapeManager : MonoBehaviour
                 shapesToDelete.Add(shape);
                 DesignEditorState undoStateToFind = null;
                 int undoIndex = shapeCanvas.undoStates.Count - 1;
-                // Walks back from the newest undo state until a TextAdded one is taken. Index 0 is
-                // never read.
-                while (undoIndex > 0 && (undoStateToFind == null || undoStateToFind.actionType != UndoRedoType.TextAdded))
+                // Walks back from the newest undo state until a TextAdded one not yet undone is
+                // taken.
+                while (undoIndex >= 0 && (undoStateToFind == null || undoStateToFind.actionType != UndoRedoType.TextAdded || undoneTextStates.Contains(undoStateToFind)))
                 {
                     undoStateToFind = shapeCanvas.undoStates[undoIndex];
                     undoIndex--;
                 }
-                shapeCanvas.Undo(undoStateToFind, false, true);
+                if (undoStateToFind != null && undoStateToFind.actionType == UndoRedoType.TextAdded && !undoneTextStates.Contains(undoStateToFind))
+                {
+                    undoneTextStates.Add(undoStateToFind);
+                    shapeCanvas.Undo(undoStateToFind, false, true);
+                }
             }
             // Every shape's Selected flag is synced, including those about to be deleted.
             vs.Selected = isSelected;
@@ -785,6 +790,7 @@ public partial class ShapeManager : MonoBehaviour
                     }
 
                     snap = Physics.Raycast(ray, out hit, Mathf.Infinity, layerMask);
+                    vsSnap = snap ? hit.collider.gameObject.GetComponent<ViewShape>() : null;
                 }
 
                 if (snap)
