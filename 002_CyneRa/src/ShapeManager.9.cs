@@ -361,9 +361,9 @@ public partial class ShapeManager : MonoBehaviour {
 
         //If shape has a mechanical joint, rotate the connected shape to prevent intersection
         if (shape != null) {
-            // This looks up ViewShape on the manager's own object, not on the shape argument, so
-            // this block runs only if that object carries a gear ViewShape.
-            ViewShape vShape = this.GetComponent<ViewShape>();
+            // This looks up ViewShape on the shape argument, so this block runs only if that
+            // shape carries a gear ViewShape.
+            ViewShape vShape = shape.GetComponent<ViewShape>();
             if (vShape && vShape.IsGear) {
                 foreach (ViewShape connectedShape in vShape.connectedShapes) {
                     if (vShape.IsGear && connectedShape.IsGear) {
@@ -393,7 +393,7 @@ public partial class ShapeManager : MonoBehaviour {
 
 		//If shape has a mechanical joint, rotate the connected shape to prevent intersection
 		if( shape != null ) {
-			ViewShape vShape = this.GetComponent<ViewShape>();
+			ViewShape vShape = shape.GetComponent<ViewShape>();
 			if(vShape && vShape.IsGear) {
 				foreach(ViewShape connectedShape in vShape.connectedShapes) {
 					if(vShape.IsGear && connectedShape.IsGear ) {
@@ -541,23 +541,24 @@ public partial class ShapeManager : MonoBehaviour {
 
 		foreach(GameObject shape in selectedShapes) {
 
-            ViewShape viewShape2 = shape.GetComponent<ViewShape>();
+            // The recursive call for a joined shape extrudes that shape, else each selected shape.
+            ViewShape viewShape2 = joinedShape != null ? viewShape : shape.GetComponent<ViewShape>();
 
 			if( MeshManager.Instance.GetMeshData(viewShape2.dataModelShape.modelBase.meshUID).meshType == MeshType.gear ) {
 
                 if (forcedZDimension != -1) {
                     // For forced sizes on gears, the delta becomes current thickness minus target,
                     // so Extrude moves the thickness toward the target.
-                    worldDelta.z = viewShape._gearGen.thickness - forcedZDimension;
+                    worldDelta.z = viewShape2._gearGen.thickness - forcedZDimension;
                 }
 
 				// Extrude returns the delta it actually applied, which may be smaller after
 				// clamping. It is zero when nothing changed, which stops the joined recursion.
-				worldDelta.z = viewShape.Extrude(worldDelta.z, currentTime);
+				worldDelta.z = viewShape2.Extrude(worldDelta.z, currentTime);
 
                 // Half the applied delta shifts the gear so it grows symmetrically instead of only
                 // from one face.
-                viewShape.Move( viewShape.transform.localToWorldMatrix.MultiplyVector( 0.5f * worldDelta), currentTime, true, true);
+                viewShape2.Move( viewShape2.transform.localToWorldMatrix.MultiplyVector( 0.5f * worldDelta), currentTime, true, true);
 
 				if(joinedViewShape != null) {
 					if(worldDelta.z != 0 ) {
