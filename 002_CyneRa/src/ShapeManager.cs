@@ -453,11 +453,12 @@ public partial class ShapeManager : MonoBehaviour
 	
 	public static void SetVectorLineCamera (Camera cam, bool destroy = false)
 	{
+		Camera oldCam = VectorLine.GetCamera();
 		VectorLine.SetCamera(cam);
-		// The camera destroyed is whichever camera Vectrosity reports after SetCamera, which is
-		// the one just set.
-		if(destroy)
-			Destroy(VectorLine.GetCamera().gameObject);
+		// The camera destroyed is whichever camera Vectrosity reported before SetCamera, which is
+		// the one being replaced.
+		if(destroy && oldCam != null && oldCam != cam)
+			Destroy(oldCam.gameObject);
 	}
 
 	public void HideLoadingIndicator()
@@ -482,7 +483,7 @@ public partial class ShapeManager : MonoBehaviour
 
 		// The black, spinner-free look is applied to the current indicator, whether it was just
 		// created or already existed.
-		if (blackWithNoSpinner) 
+		if (blackWithNoSpinner && loadingIndicator) 
 		{
 			UISprite bg = loadingIndicator.transform.Find("Background (Overlay)").GetComponent<UISprite>();
 			bg.color = new Color(0, 0, 0, bg.color.a);
@@ -546,8 +547,9 @@ public partial class ShapeManager : MonoBehaviour
 		float angle = UIProgressBar.current.value;
 
 		MegaBend bend = selectedShapes[0].GetComponent<MegaBend>();
-		if (bend != null)
-			bend.angle = angle * 360;
+		if (bend == null)
+			return;
+		bend.angle = angle * 360;
 
 		foreach(Transform child in selectedShapes[0].transform)
 			child.gameObject.GetComponent<MegaBend>().angle = bend.angle;
