@@ -334,10 +334,9 @@ public class SimplePopup : MonoBehaviour
 		clickLabel.text = languageManager.GetTextValue("PopupContent79");
 		linkLabel.text = languageManager.GetTextValue("PopupContent80");
 
-		// Only the shown code decides the branch: linkLabel.text + 1 appends the digit "1", so
-		// this tests whether the click text contains the link text followed by "1", not the link
-		// text alone.
-		if (clickLabel.text.Contains (linkLabel.text + 1)) {
+		// Only the shown code decides the branch: this tests whether the click text contains the
+		// link text.
+		if (clickLabel.text.Contains (linkLabel.text)) {
 			string _b = linkLabel.text;
 			// Remove keeps only the text before the first match, so linkLabel briefly holds that
 			// prefix and its width can be used to place the link right after it.
@@ -371,7 +370,7 @@ public class SimplePopup : MonoBehaviour
 		
 	public void ToggleModuleSelectObjects(bool visible)
 	{
-		GetComponentInChildren<UniflowGallery>().ShowingTutorial(true);
+		GetComponentInChildren<UniflowGallery>().ShowingTutorial(visible);
 	}
 
 	/// <summary>
@@ -462,7 +461,10 @@ public class SimplePopup : MonoBehaviour
 			}
 		}
 
-		PopupManager.Instance.CurrentPopup = null;
+		if (PopupManager.Instance.CurrentPopup == this)
+		{
+			PopupManager.Instance.CurrentPopup = null;
+		}
 		Destroy(gameObject);
 	}
 
@@ -486,7 +488,10 @@ public class SimplePopup : MonoBehaviour
 			}
 		}
 
-		PopupManager.Instance.CurrentPopup = null;
+		if (PopupManager.Instance.CurrentPopup == this)
+		{
+			PopupManager.Instance.CurrentPopup = null;
+		}
 
 		// Every center close restores the mesh camera if the importer panel is open, and restores
 		// the create-account popup's colliders, whichever dialog this was.
@@ -519,7 +524,10 @@ public class SimplePopup : MonoBehaviour
 			}
 		}
 
-		PopupManager.Instance.CurrentPopup = null;
+		if (PopupManager.Instance.CurrentPopup == this)
+		{
+			PopupManager.Instance.CurrentPopup = null;
+		}
 		Destroy(gameObject);
 	}
 
@@ -537,7 +545,10 @@ public class SimplePopup : MonoBehaviour
 			}
 		}
 
-		PopupManager.Instance.CurrentPopup = null;
+		if (PopupManager.Instance.CurrentPopup == this)
+		{
+			PopupManager.Instance.CurrentPopup = null;
+		}
 		Destroy(gameObject);
 	}
 
@@ -556,7 +567,10 @@ public class SimplePopup : MonoBehaviour
 			}
 		}
 
-		PopupManager.Instance.CurrentPopup = null;
+		if (PopupManager.Instance.CurrentPopup == this)
+		{
+			PopupManager.Instance.CurrentPopup = null;
+		}
 		Destroy(gameObject);
 	}
 
