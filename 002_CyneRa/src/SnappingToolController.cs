@@ -263,6 +263,7 @@ public class SnappingToolController : MonoBehaviour
         if (to)
         {
             _panelRoot.SetActive(true);
+            _cachedPaletteButtonState = ReferenceManagerStart.Instance.paletteButtons[0].transform.parent.gameObject.activeSelf;
             ReferenceManagerStart.Instance.paletteButtons[0].transform.parent.gameObject.SetActive(!to);
         }
         else
