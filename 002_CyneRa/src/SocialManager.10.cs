@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using DataModel;
 using SmartLocalization;
@@ -823,10 +824,10 @@ public partial class SocialManager : MonoBehaviour
         form.AddField("version", this.appVersion);
         form.AddField("method", "SliceDesignForPrinting");
         form.AddField("DesignUID", sDesignUID);
-        // The floats are turned into strings with the current culture, so the decimal separator
-        // can differ by device, for example "0.5" or "0,5".
-        form.AddField("SpeedQuality", speedQuality.ToString());
-        form.AddField("Strength", strength.ToString());
+        // The floats are turned into strings with the invariant culture, so the decimal separator
+        // is the same on every device, for example "0.5".
+        form.AddField("SpeedQuality", speedQuality.ToString(CultureInfo.InvariantCulture));
+        form.AddField("Strength", strength.ToString(CultureInfo.InvariantCulture));
         // GenerateSupports is sent as 1 or 0.
         form.AddField("GenerateSupports", generateSupports ? 1 : 0);
         form.AddField("printer", currentPrinter);
