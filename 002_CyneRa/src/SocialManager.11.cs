@@ -634,7 +634,6 @@ public partial class SocialManager : MonoBehaviour
 			if (lm && fdata.ContainsKey("msgKey"))
 				msg = lm.GetTextValue((string)fdata["msgKey"]);
 			else
-			if(fdata.ContainsKey("msgKey"))
 				msg = (string)fdata["msg"];
 		}
 
@@ -730,7 +729,7 @@ public partial class SocialManager : MonoBehaviour
 	                        !GetHeroDesignCache.cachedCharacters.Contains(encodedMeCharID) || 
 	                        cachedCharsFile.LastWriteTime <= charUpdatedTime)
 	                    {
-		                    var maybeProbablyCachedFile = UnityEngine.Application.streamingAssetsPath + meCharId + ".tar.gz";
+		                    var maybeProbablyCachedFile = Path.Combine(UnityEngine.Application.streamingAssetsPath, meCharId + ".tar.gz");
 		                    if (new FileInfo(maybeProbablyCachedFile).Exists && buildTime > charUpdatedTime)
 		                    {
 			                    GetHeroDesignCache.GenerateCache(maybeProbablyCachedFile, MakerAssets.PATH_ME_CHARACTERS + meCharId, meCharId);
