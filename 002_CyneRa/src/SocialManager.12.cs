@@ -145,8 +145,8 @@ public partial class SocialManager : MonoBehaviour
             {
                 try
                 {
-                    var webClient = new System.Net.WebClient();
-                    webClient.DownloadFile(requestUri, filePath);
+                    using (var webClient = new System.Net.WebClient())
+                        webClient.DownloadFile(requestUri, filePath);
                     isWebClientDownloadFile = true;
                 }
                 catch (System.Exception ex)
