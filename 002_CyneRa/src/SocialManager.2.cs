@@ -71,6 +71,7 @@ public partial class SocialManager : MonoBehaviour
 
 	IEnumerator InternetConnectionManager()
 	{
+		int run = ++connectionManagerRun;
 		initialConnectionTestInProgress = true;
 		m_bAbortConnectionTest = false;
 
@@ -85,6 +86,10 @@ public partial class SocialManager : MonoBehaviour
 		while (initialConnectionTestInProgress || !LoginManager.Instance.hasStarted) //wait for connection test to complete, wait for login panel to initialise. don't want UI messing over
 		{
 			yield return null;
+		}
+		if (run != connectionManagerRun)
+		{
+			yield break;
 		}
 		bool bAutoLogIn = PlayerPrefs.GetInt("AutoLogin", 0) == 1;
 		if (isImageMaker)
@@ -179,6 +184,10 @@ public partial class SocialManager : MonoBehaviour
 		// found a connection; forced offline mode pauses testing.
 		while (true)
 		{
+			if (run != connectionManagerRun)
+			{
+				yield break;
+			}
 			// m_fLastQueryTime is set before the test starts, so the interval is measured from
 			// test start, not end.
 			if(forcedOfflineMode || (Time.time - m_fLastQueryTime) < (m_bIsConnectedToInternet ? m_nTestExistingInternetConnectionInterval : m_nTestMissingInternetConnectionInterval))
@@ -579,11 +588,15 @@ public partial class SocialManager : MonoBehaviour
 		}
 	}
 
+	// A newer run of InternetConnectionManager makes older runs end their loop.
+	private int connectionManagerRun;
+
 	public void GoOfflineOrTryHTTP(bool tryAgain)
 	{
 		if (tryAgain)
 		{
-			// StopCoroutine with a fresh enumerator does not match the running instance.
+			// StopCoroutine with a fresh enumerator does not match the running instance; that one
+			// ends itself once it sees the newer run.
 			StopCoroutine(InternetConnectionManager());
 			StartCoroutine(InternetConnectionManager());
 		}
@@ -715,7 +728,7 @@ public partial class SocialManager : MonoBehaviour
 					{
 						if (www.uploadProgress > 0 && www.uploadProgress < lowest)
 						{
-							lowest = www.progress;
+							lowest = www.uploadProgress;
 						}
 					}
 					else
@@ -725,7 +738,7 @@ public partial class SocialManager : MonoBehaviour
 						{
 							if (nativeWebRequest.uploadProgress > 0 && nativeWebRequest.uploadProgress < lowest)
 							{
-								lowest = nativeWebRequest.progress;
+								lowest = nativeWebRequest.uploadProgress;
 							}
 						}
 					}
