@@ -74,6 +74,7 @@ public partial class SocialManager : MonoBehaviour {
 				if(currentUserID != 0 && sMethod != "LogoutUser" && currentUserID != m_nUserID) {
 					Debug.Log("Aborting method " + sMethod + " due to user changing from " + currentUserID + " to " + m_nUserID);
 					aborted = true;
+					requestInProgress = false;
 					yield break;
 				}
 
@@ -132,12 +133,17 @@ public partial class SocialManager : MonoBehaviour {
 					if(cancelSTLUpload && sMethod == "UploadMeshForValidation") {
 						DisposeRequest(request);
 						cancelSTLUpload = false;
+						requestInProgress = false;
 						yield break;
 					}
 
 					if(currentUserID != 0 && sMethod != "LogoutUser" && currentUserID != m_nUserID) {
 						Debug.Log("Aborting method " + sMethod + " due to user changing from " + currentUserID + " to " + m_nUserID);
 						aborted = true;
+						DisposeRequest(request);
+						if(requestNative != null)
+							CloseHttpWebRequest(requestNative);
+						requestInProgress = false;
 						yield break;
 					}
 
