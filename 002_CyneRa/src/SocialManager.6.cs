@@ -187,10 +187,12 @@ public partial class SocialManager : MonoBehaviour {
                 imageUploads [blobName] = "success";
                 connected = true;
             }
-            // Only the native request is closed explicitly here. Both references are cleared
-            // afterwards.
+            // The native request is closed and the web request disposed here. Both references are
+            // cleared afterwards.
             if (requestNative != null)
                 CloseHttpWebRequest(requestNative);
+            if (requestWWW != null)
+                requestWWW.Dispose ();
             requestNative = null;
             requestWWW = null;
         }
