@@ -786,11 +786,11 @@ public partial class SocialManager : MonoBehaviour
                         // for the texture created above. A payload shorter than 67 bytes would
                         // give a negative array length here.
                         int pvrOffset = 67;
-                        // This branch reads requestWWW directly, so a .pvr location only decodes
-                        // when it came through the WWW path; through the web pipe requestWWW stays
-                        // null.
-                        byte[] texbytes = new byte[requestWWW.bytesDownloaded - pvrOffset];
-                        System.Buffer.BlockCopy(requestWWW.bytes, pvrOffset, texbytes, 0, requestWWW.bytesDownloaded - pvrOffset);
+                        // The payload is read from whichever request type was used, WWW or web
+                        // pipe.
+                        byte[] rawBytes = GetRequestBytes(request);
+                        byte[] texbytes = new byte[rawBytes.Length - pvrOffset];
+                        System.Buffer.BlockCopy(rawBytes, pvrOffset, texbytes, 0, rawBytes.Length - pvrOffset);
 
                         tex.LoadRawTextureData(texbytes);
                         tex.Apply();
@@ -976,7 +976,7 @@ public partial class SocialManager : MonoBehaviour
         // tempImages here for later processing.
         RequestWithImage requestInfo = (RequestWithImage) result.AsyncState;
         HttpWebResponse response = requestInfo.request.EndGetResponse(result) as HttpWebResponse;
-        // Only JPEG responses are handled; any other content type leaves the response open and the
+        // Only JPEG responses are handled; any other content type closes the response and the
         // request never reaches tempImages.
         if (response.ContentType == "image/jpeg")
         {
@@ -1012,6 +1012,10 @@ public partial class SocialManager : MonoBehaviour
                 requestInfo.data = imageBytes;
                 tempImages.Add(requestInfo);
             }
+        }
+        else
+        {
+            response.Close();
         }
     }
     #endregion
