@@ -34,7 +34,7 @@ public partial class SocialManager : MonoBehaviour
 					SelectedGalleryItem.Instance.tapMe.SetActive (true);
 				}
 			}
-			else
+			else if (pReceiver)
 			{
 				var comp = pReceiver.GetComponent<BrowserItemClick>();
 				if (comp != null && comp.realIndex == indexInGallery)
@@ -257,6 +257,7 @@ public partial class SocialManager : MonoBehaviour
 				
 				if (h.Response != null && h.Response.StatusCode >= 200 && h.Response.StatusCode < 299)
 				{	
+					GameObject.Destroy(tex);
 					tex = h.Response.DataAsTexture2D;
 					connected = true;
 				}
@@ -563,7 +564,7 @@ public partial class SocialManager : MonoBehaviour
 		form.AddField("token", sToken);
 		form.AddField("who_can_comment", value);
 		form.AddField("method", "UpdateWhoCanComment");
-		StartCoroutine(PerformQuery(m_sServiceUrl, form, "UpdateWhoCanComment", null));
+		StartCoroutine(PerformQuery(m_sServiceUrl, form, "UpdateWhoCanComment", pReceiver));
 	}
 
 	public void AddComment(string sDesignID, string sDate, string sCommentText, int nLatestCommentID, GameObject pReceiver, int parentId = -1, string mentions = "", int replyToId = -1, int fakeId = 0)
