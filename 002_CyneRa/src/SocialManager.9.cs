@@ -788,6 +788,7 @@ public partial class SocialManager : MonoBehaviour
                 FileStream o = pFile.OpenWrite();
                 o.SetLength(0);
                 o.Flush();
+                bool gcodeFailed = false;
                 if (gcodeDownload)
                 {
                     try
@@ -812,6 +813,7 @@ public partial class SocialManager : MonoBehaviour
                     catch (Exception e)
                     {
                         Debug.Log("Exception decompressing gcode " + e.Message);
+                        gcodeFailed = true;
                     }
                 }
                 else
@@ -819,13 +821,20 @@ public partial class SocialManager : MonoBehaviour
                     o.Write(data, 0, data.Length);
                 }
                 o.Close();
+                if (gcodeFailed)
+                {
+                    pFile.Delete();
+                }
                 
                 if (gcodeDownload)
                 {
                     // Stores the suffix under the bare UID so the full file name can be rebuilt
                     // later.
-                    PlayerPrefs.SetString(uid, filenameSuffix);
-                    PrinterManager.Instance.OnGcodeReceived(uid + filenameSuffix);
+                    if (!gcodeFailed)
+                    {
+                        PlayerPrefs.SetString(uid, filenameSuffix);
+                        PrinterManager.Instance.OnGcodeReceived(uid + filenameSuffix);
+                    }
                 }
                 else
                 {
@@ -951,7 +960,7 @@ public partial class SocialManager : MonoBehaviour
         // including the current request.
         if (_useWWW == false)
         {
-            if (designDownload)
+            if (designDownload || gcodeDownload)
             {
                 _activeFileDownloadRequests.Remove(requestBestHTTP);
             }
@@ -970,7 +979,7 @@ public partial class SocialManager : MonoBehaviour
         }
         else
         {
-            if (designDownload)
+            if (designDownload || gcodeDownload)
             {
                 _activeFileDownloads.Remove(request);
             }
