@@ -100,9 +100,9 @@ public class SpeechBubble : MonoBehaviour
 
             if (ArabicFixer.IsCurrentLanguageArabic)
             {
-                // Arabic is reshaped against the current label width so its line breaks fit the
-                // bubble.
-                speechText = ArabicFixer.GetCorrectMultiLineText(speechText, speechLabel.width, speechLabel.bitmapFont, speechLabel.ArabicFontSize);
+                // Arabic is reshaped against the label width plus the Arabic margin so its line
+                // breaks fit the bubble.
+                speechText = ArabicFixer.GetCorrectMultiLineText(speechText, originalLabelWidth, speechLabel.bitmapFont, speechLabel.ArabicFontSize);
             }
 
 
