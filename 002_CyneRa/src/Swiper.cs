@@ -72,10 +72,10 @@ public class Swiper : MonoBehaviour
             }
             var newScale = buttonBackgrounds[i].transform.localScale;
             // get the y scale to be shorter depending on how far away we are
-            newScale.y = maxYScale - (xPos / 1.5f);
+            newScale.y = Mathf.Max(minYScale, maxYScale - (xPos / 1.5f));
             // Width uses the height as its base, so backgrounds stay square whatever their first
             // width.
-            newScale.x = maxYScale - (xPos / 1.5f);
+            newScale.x = Mathf.Max(minYScale, maxYScale - (xPos / 1.5f));
             buttonBackgrounds[i].transform.localScale = newScale;
         }
     }
