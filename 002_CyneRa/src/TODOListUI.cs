@@ -220,8 +220,15 @@ public class TODOListUI : MonoBehaviour
                 TODOList.Instance.StartCoroutine(TODOList.Instance.ShowNewTasksWhenClear(newTasks));
             }
 
-            // Children were appended at the end, so layout is redone on the next enable.
-            _repositionNow = true;
+            // Children were appended at the end, so layout is redone now, or on the next enable if hidden.
+            if (taskGrid.gameObject.activeInHierarchy)
+            {
+                StartCoroutine("RepositionTasks");
+            }
+            else
+            {
+                _repositionNow = true;
+            }
         }
     }
 
@@ -254,7 +261,7 @@ public class TODOListUI : MonoBehaviour
         taskCompleteGO.transform.localPosition = Vector3.zero;
         taskCompleteGO.transform.localRotation = Quaternion.identity;
         taskCompleteGO.transform.localScale = Vector3.one;
-        taskCompleteGO.name = taskCompletePopupPrefab.name;
+        taskCompleteGO.name = popupNewTaskPrefab.name;
         currentNewTaskPopup = taskCompleteGO.GetComponent<PopupTODONew>();
         currentNewTaskPopup.AddTasks(tasks);
     }
