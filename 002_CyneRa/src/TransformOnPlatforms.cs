@@ -45,9 +45,13 @@ public class TransformOnPlatforms : MonoBehaviour {
             isChromebook = true;
         }
         
-        // Only the windows flag is checked; the other platform flags and skipChromebook have no
-        // effect.
-        if (windows) {
+        // The platform flags select where the changes apply; skipChromebook has no effect.
+        bool onPlatform = (iOS && Application.platform == RuntimePlatform.IPhonePlayer)
+            || (android && Application.platform == RuntimePlatform.Android)
+            || (windows && Application.platform == RuntimePlatform.WindowsPlayer)
+            || (mac && Application.platform == RuntimePlatform.OSXPlayer)
+            || (editor && Application.isEditor);
+        if (onPlatform) {
             if (disable) {
                 this.gameObject.SetActive(false);
             }

@@ -29,6 +29,7 @@ namespace UnityEngine
 
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.WindowsPlayer;
         public static bool isPlaying { get { return true; } }
+        public static bool isEditor { get { return platform == RuntimePlatform.WindowsEditor || platform == RuntimePlatform.OSXEditor || platform == RuntimePlatform.LinuxEditor; } }
         public static bool isFocused { get { return true; } }
         public static bool runInBackground { get; set; }
         public static string version { get; set; } = "1.0";
