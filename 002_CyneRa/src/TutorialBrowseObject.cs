@@ -34,6 +34,8 @@ public class TutorialBrowseObject : WrapObject
 	Vector3 originalAuthorPosition;
 	UILabel.Overflow originalTitleOverflow;
 	UILabel.Overflow originalAuthorOverflow;
+	int originalTitleWidth;
+	int originalAuthorWidth;
 	Challenge _challenge;
     public override void SetData(ISearchable isearchable)
 	{
@@ -46,6 +48,8 @@ public class TutorialBrowseObject : WrapObject
 			originalAuthorPosition = authorLabel.transform.position;
 			originalTitleOverflow = titleLabel.overflowMethod;
 			originalAuthorOverflow = authorLabel.overflowMethod;
+			originalTitleWidth = titleLabel.width;
+			originalAuthorWidth = authorLabel.width;
 			labelsInit = true;
 		}
 
@@ -69,10 +73,12 @@ public class TutorialBrowseObject : WrapObject
 			authorLabel.text = _challenge.authorName + " " + LanguageManager.Instance.GetTextValue ("DetailsPanel1");
 		}
 		else {
-			// Positions are saved but not restored here, and the width set for Arabic stays.
+			// Positions are saved but not restored here.
 			if (hasBeenArabic) {
 				titleLabel.overflowMethod = originalTitleOverflow;
 				authorLabel.overflowMethod = originalAuthorOverflow;
+				titleLabel.width = originalTitleWidth;
+				authorLabel.width = originalAuthorWidth;
 				titleLabel.alignment = originalTitleAlignment;
 				authorLabel.alignment = originalAuthorAlignment;
 				hasBeenArabic = false;
@@ -133,7 +139,6 @@ public class TutorialBrowseObject : WrapObject
 			{
 				float panelHeight = transform.parent.parent.GetComponent<UIPanel>().finalClipRegion.w;
 				float panelTop = transform.parent.parent.GetComponent<UIPanel>().finalClipRegion.y;
-			    float panelOffset = transform.parent.parent.GetComponent<UIPanel>().clipOffset.y;
                 Vector3 pos = transform.localPosition + transform.parent.transform.localPosition;
 
                 float top = pos.y + 0.5f * transform.parent.GetComponent<UIWrapContent>().itemSize;
@@ -141,7 +146,7 @@ public class TutorialBrowseObject : WrapObject
 
                 // The pop sound plays only if the entry overlaps the panel's clip area vertically;
                 // it always plays when the parent is not a wrap content inside a panel.
-                visibleInPanel = (bottom < (panelTop + 0.5f * panelHeight) && top > (panelOffset - 0.5f * panelHeight));
+                visibleInPanel = (bottom < (panelTop + 0.5f * panelHeight) && top > (panelTop - 0.5f * panelHeight));
 			}
 
 			if (visibleInPanel)
