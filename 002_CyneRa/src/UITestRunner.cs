@@ -53,6 +53,8 @@ public class UITestRunner : MonoBehaviour
 		yield return tests.PlayUITest();
 		Debug.Log("Okay, we're done here.");
 		// Written only if no error or exception was logged. HandleLog quits first otherwise.
+		if (testsFailed)
+			yield break;
 		var f = File.CreateText("done");
 		f.WriteLine("All tests passed ok!");
 		f.Write(logfile);
@@ -85,6 +87,7 @@ public class UITestRunner : MonoBehaviour
 	public string currentTest;
 	public UITestRunner.Tests runTest;
 	bool testsRunning = false;
+	bool testsFailed = false;
 	/// <summary>
 	/// testsRunning makes the coroutine and log hook start only once, and the skip message log only
 	/// once.
@@ -110,6 +113,11 @@ public class UITestRunner : MonoBehaviour
 		}
 	}
 
+	void OnDestroy()
+	{
+		Application.logMessageReceived -= HandleLog;
+	}
+
 	void HandleLog(string logString, string stackTrace, LogType type)
 	{
 		// Any error or exception ends the run. The log so far and the failure go to "done" before
@@ -119,6 +127,7 @@ public class UITestRunner : MonoBehaviour
 			var f = File.CreateText("done");
 			f.Write(logfile);
 			f.WriteLine("Aborting due to fatal " + logString + " at " + stackTrace);
+			testsFailed = true;
 			f.Close();
 			Application.Quit();
 		}
