@@ -305,6 +305,15 @@ public class UniflowGallery : MonoBehaviour
 			ChangeThumbnailTexture(galleryModuleIndex, _defaultGalleryTexture);
 			_timer = 0f;
 		}
+
+		if (!_fetchingFeaturedDesign)
+		{
+			_timer -= Time.deltaTime;
+			if (_timer <= 0f)
+			{
+				UpdateFeaturedDesignThumbnail();
+			}
+		}
 				
 		// Enter opens the selected module only when neither the import panel nor a text popup is
 		// open, since those own the keyboard.
