@@ -733,12 +733,12 @@ public class UserSettings : MonoBehaviour
         }
     }
     /// <summary>
-    /// Walks backwards so RemoveAt does not skip entries. Awards for a different user id are
+    /// Walks forwards, oldest first, stepping the index back after RemoveAt so no entry is skipped. Awards for a different user id are
     /// dropped without being shown.
     /// </summary>
     public void ProcessIncomingPoints()
     {
-        for (int i = incomingPointsAwards.Count - 1; i >= 0; i--)
+        for (int i = 0; i < incomingPointsAwards.Count; i++)
         {
             if (SocialManager.Instance.m_nUserID == incomingPointsAwards[i].userId)
             {
@@ -747,7 +747,7 @@ public class UserSettings : MonoBehaviour
                             incomingPointsAwards[i].userLevel,incomingPointsAwards[i].levelName,
                             incomingPointsAwards[i].tokens, false);
             }
-            incomingPointsAwards.RemoveAt(i);
+            incomingPointsAwards.RemoveAt(i--);
         }
     }
     /// <summary>
