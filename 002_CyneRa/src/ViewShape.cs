@@ -436,6 +436,10 @@ public class ViewShape : MonoBehaviour
 		}
 		else
 		{
+			if (meshForCollision != null && meshForCollision != meshForDisplay)
+			{
+				Destroy(meshForCollision);
+			}
 			meshForCollision = MeshManager.Instance.GetMesh(dataModelMesh.Clone());
 		}
 
@@ -2048,11 +2052,11 @@ public class ViewShape : MonoBehaviour
 
 		Color32 col = mat.color;
 
-		// Each divide is truncated to an int, so a value only shows as nonzero once it reaches
-		// 255. A metallic of 0.8, for example, becomes 0 in the name.
-		int iMetallic = (int)(metallic / 255.0f);
-		int iSmoothness = (int)(smoothness / 255.0f);
-		int iNormalStrength = (int)(normalStrength / 255.0f);
+		// Each value is scaled to 0..255 and truncated to an int. A metallic of 0.8, for example,
+		// becomes 204 in the name.
+		int iMetallic = (int)(metallic * 255.0f);
+		int iSmoothness = (int)(smoothness * 255.0f);
+		int iNormalStrength = (int)(normalStrength * 255.0f);
 
 		mat.name = "Shape-" + col.r.ToString("X") + col.g.ToString("X") + col.b.ToString("X") + "." + iMetallic.ToString("X") + "." + iSmoothness.ToString("X") + "." + iNormalStrength.ToString("X");
 		
@@ -2562,7 +2566,7 @@ public class ViewShape : MonoBehaviour
 			float scaleX = limit / bounds.size.x;
 			float scaleY = limit / bounds.size.y;
 
-			Vector2 resizeVec = Vector2.one;
+			Vector3 resizeVec = Vector3.one;
 			resizeVec.x = scaleX > 1.0f ? scaleX : 1.0f;
 			resizeVec.y = scaleY > 1.0f ? scaleY : 1.0f;
 			Scale(vCenter, resizeVec, true, fTime);
