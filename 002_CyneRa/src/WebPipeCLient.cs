@@ -132,7 +132,7 @@ public class WebPipeClient
         if (url.Contains(" "))
         {
             Debug.LogError("Un-escaped spaces got to webpipe in url \"" + url + "\". Please fix this upstream.");
-            url = UnityEngine.Networking.UnityWebRequest.EscapeURL(url);
+            url = url.Replace(" ", "%20");
         }
 
         // Request line is space-separated: id, url, timeout, headers, body, method. Headers and
@@ -184,6 +184,8 @@ public class WebPipeClient
 
         if (!replyPipe.IsConnected && clockStart.ElapsedMilliseconds >= timeout * 1000)
         {
+            request.error = "Reply pipe timed out";
+            request.isDone = true;
             RequestPipeReset();
             Debug.LogError("Reply pipe timed out, this is the requested url: ");
             Debug.LogError(url);
@@ -282,6 +284,8 @@ public class WebPipeClient
                 request.error = "timed out " + clockStart.ElapsedMilliseconds;
                 request.isDone = true;
             }
+
+            replyPipe.Dispose();
         }
     }
 
@@ -301,9 +305,16 @@ public class WebPipeClient
     {
         var crash_log = "";
 
-        if (!myProcess.HasExited)
+        try
         {
-            myProcess.Kill();
+            if (!myProcess.HasExited)
+            {
+                myProcess.Kill();
+            }
+        }
+        catch (Exception e)
+        {
+            Debug.LogError(e.ToString());
         }
 
         try
@@ -389,7 +400,7 @@ public class WebPipeClient
         }
 
         // Marks every request in this table as finished with "Killed" so no caller keeps waiting.
-        foreach (var kvp in nativeWebRequests)
+        foreach (var kvp in httpWebRequests)
         {
             kvp.Value.error = "Killed";
             kvp.Value.isDone = true;
