@@ -20,6 +20,8 @@ namespace WindowsUpdate
             streams.Clear();
             versions.Clear();
             patches.Clear();
+            defaultStream = null;
+            selectedStream = null;
 
             string[] lines = NetworkHelper.DownloadText("https://updates.example/versions/win/index").Split('\n');
 
