@@ -28,6 +28,7 @@ public class Zombie : MonoBehaviour {
 	void Awake(){
 		_anim = GetComponentInChildren<Animator>();
 		_mazeMaker = GameMaker.Instance.activeGame as MazeMaker;
+		_rot = model.transform.localRotation;
 	}
 
 	void Update () {
