@@ -68,9 +68,13 @@ public class UserChallenge : DataModel.DataModelUserChallenge
 		// value is kept even if the parse fails.
 		if(DateTime.TryParse(userChallenge.updatedAt.ToString(SocialManager.TIMESTAMP_FORMAT), out updatedAt)){
 			updatedAt = DateTime.SpecifyKind(updatedAt, System.DateTimeKind.Utc);
+		}else{
+			updatedAt = userChallenge.updatedAt;
 		}
 		if(DateTime.TryParse(userChallenge.createdAt.ToString(SocialManager.TIMESTAMP_FORMAT), out createdAt)){
 			createdAt = DateTime.SpecifyKind(createdAt, System.DateTimeKind.Utc);
+		}else{
+			createdAt = userChallenge.createdAt;
 		}
 		return true;
 	}
