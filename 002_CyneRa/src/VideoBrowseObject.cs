@@ -62,12 +62,11 @@ public class VideoBrowseObject : WrapObject {
 
             var panelWidth = transform.parent.parent.GetComponent<UIPanel>().finalClipRegion.w;
             var panelCenter = transform.parent.parent.GetComponent<UIPanel>().finalClipRegion.y;
-            var panelOffset = transform.parent.parent.GetComponent<UIPanel>().clipOffset.y;
 
             var itemBottom = transform.localPosition.y + transform.parent.transform.localPosition.y;
             var itemTop = itemBottom + 0.5f * transform.parent.GetComponent<UIWrapContent>().itemSize;
 
-            audio = (itemBottom - 0.5f * transform.parent.GetComponent<UIWrapContent>().itemSize < panelCenter + 0.5f * panelWidth) && (itemTop > panelOffset - 0.5f * panelWidth);
+            audio = (itemBottom - 0.5f * transform.parent.GetComponent<UIWrapContent>().itemSize < panelCenter + 0.5f * panelWidth) && (itemTop > panelCenter - 0.5f * panelWidth);
         }
 
         if (audio)  MasterAudio.PlaySoundAndForget("ItemPopIn", 1f, HelperExtension.GetRandomMusicalPitch());
