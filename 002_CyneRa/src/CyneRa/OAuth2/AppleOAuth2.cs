@@ -16,6 +16,7 @@ namespace CyneRa.OAuth2
     {
         private const string serviceName = "apple";
         private const string oAuthMethod = "LoginWithAppleOAuth";
+        private static HttpListener activeListener = null;
 
         public static AppleAuth.IAppleAuthManager appleAuthManager;
 
@@ -52,14 +53,25 @@ namespace CyneRa.OAuth2
             }
 
             IntPtr currentWindow = StandaloneForeGrounder.StandaloneGetActiveWindow();
-            var http = new HttpListener();
+            // Release the listener of an earlier attempt that never received a redirect
+            if (activeListener != null) activeListener.Close();
+            var http = activeListener = new HttpListener();
             int port = OAuth2Utils.GetRandomUnusedPort(0, 0);
             OAuth2Utils.StartHttpListener(http, port);
 
             string state = OAuth2Utils.GenarateStateWithLocalPort(port);
             UnityEngine.Application.OpenURL(string.Format(authorizationParams, authorizationEndpoint, Uri.EscapeDataString(registeredRedirectURI), clientID, state));
 
-            HttpListenerContext context = await http.GetContextAsync();
+            HttpListenerContext context;
+            try
+            {
+                context = await http.GetContextAsync();
+            }
+            catch (Exception) when (http != activeListener)
+            {
+                // Closed by a newer login attempt
+                return;
+            }
             OAuth2Utils.StopHttpListener(currentWindow, http, context);
 
             LoginManager.Instance.ShowLoadingIndicator();
@@ -72,7 +84,7 @@ namespace CyneRa.OAuth2
             string code = context.Request.QueryString.Get("code");
             if (code == null || context.Request.QueryString.Get("state") == null)
             {
-                OAuth2Utils.ShowErrorPopup("[{0}] Malformed authorization response. {1}", serviceName, context.Request.QueryString.ToString());
+                OAuth2Utils.ShowErrorPopup("[{0}] Malformed authorization response. {1}", serviceName, context.Request.Url.Query);
                 return;
             }
             if (context.Request.QueryString.Get("state") != state)
