@@ -32,6 +32,7 @@ namespace CyneRa.OAuth2
         /// LoginWithOAuth2 call, which can come later in another callback.
         /// </summary>
         private static bool isLogInProcess = false;
+        private static HttpListener activeListener = null;
 
         /// <summary>
         /// Loads provider settings once; a second fetch happens only while one of the five values
@@ -87,7 +88,9 @@ namespace CyneRa.OAuth2
 
             // Captured before the browser opens so StopHttpListener can return to this window.
             IntPtr currentWindow = StandaloneForeGrounder.StandaloneGetActiveWindow();
-            var http = new HttpListener();
+            // Release the listener of an earlier attempt that never received a redirect
+            if (activeListener != null) activeListener.Close();
+            var http = activeListener = new HttpListener();
 
             // Creates HttpListener object for listening to Http response
             int port = OAuth2Utils.GetRandomUnusedPort();
@@ -100,7 +103,16 @@ namespace CyneRa.OAuth2
             UnityEngine.Application.OpenURL(CreateAuthorizationRequest(state, registeredRedirectURI));
 
             // Wait for authorization code
-            HttpListenerContext context = await http.GetContextAsync();
+            HttpListenerContext context;
+            try
+            {
+                context = await http.GetContextAsync();
+            }
+            catch (Exception) when (http != activeListener)
+            {
+                // Closed by a newer login attempt
+                return;
+            }
             // The listener handles a single request; it is stopped right after the first one,
             // whether or not that request turns out valid.
             OAuth2Utils.StopHttpListener(currentWindow, http, context);
@@ -120,7 +132,7 @@ namespace CyneRa.OAuth2
             if (context.Request.QueryString.Get("code") == null ||
                 context.Request.QueryString.Get("state") == null)
             {
-                OAuth2Utils.ShowErrorPopup("[{0}] Malformed authorization response. {1}", serviceName, context.Request.QueryString.ToString());
+                OAuth2Utils.ShowErrorPopup("[{0}] Malformed authorization response. {1}", serviceName, context.Request.Url.Query);
                 isLogInProcess = false;
                 return;
             }
