@@ -39,6 +39,7 @@ namespace CyneRa.OAuth2
         /// PerformCodeExchange.
         /// </summary>
         private static bool isLogInProcess = false;
+        private static HttpListener activeListener = null;
 
         /// <summary>
         /// Loads provider settings once; a second fetch happens only while one of the seven values
@@ -100,7 +101,9 @@ namespace CyneRa.OAuth2
 
             // Captured before the browser opens so StopHttpListener can return to this window.
             IntPtr currentWindow = StandaloneForeGrounder.StandaloneGetActiveWindow();
-            var http = new HttpListener();
+            // Release the listener of an earlier attempt that never received a redirect
+            if (activeListener != null) activeListener.Close();
+            var http = activeListener = new HttpListener();
 
             // Creates HttpListener object for listening to Http response
             string redirectURI = OAuth2Utils.StartHttpListener(http);
@@ -109,7 +112,16 @@ namespace CyneRa.OAuth2
             UnityEngine.Application.OpenURL(CreateAuthorizationRequest(state, redirectURI));
 
             // Wait for authorization code
-            HttpListenerContext context = await http.GetContextAsync();
+            HttpListenerContext context;
+            try
+            {
+                context = await http.GetContextAsync();
+            }
+            catch (Exception) when (http != activeListener)
+            {
+                // Closed by a newer login attempt
+                return;
+            }
             // The listener handles a single request; it is stopped right after the first one,
             // whether or not that request turns out valid.
             OAuth2Utils.StopHttpListener(currentWindow, http, context);
@@ -129,7 +141,7 @@ namespace CyneRa.OAuth2
             if (context.Request.QueryString.Get("code") == null ||
                 context.Request.QueryString.Get("state") == null)
             {
-                OAuth2Utils.ShowErrorPopup("[{0}] Malformed authorization response. {1}", serviceName, context.Request.QueryString.ToString());
+                OAuth2Utils.ShowErrorPopup("[{0}] Malformed authorization response. {1}", serviceName, context.Request.Url.Query);
                 isLogInProcess = false;
                 return;
             }
@@ -237,7 +249,7 @@ namespace CyneRa.OAuth2
 
                 // An error reply deserializes without access_token, so it is shown to the user
                 // along with the raw body.
-                if (token.access_token == null)
+                if (token == null || token.access_token == null)
                 {
                     OAuth2Utils.ShowErrorPopup("[{0}] Could not get access token ({1})", serviceName, result);
                     isLogInProcess = false;
