@@ -17,6 +17,12 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void EmailWithATopLevelDomainOfMoreThanFourLettersIsAccepted()
+        {
+            Assert.True(InputValidation.IsEmailCorrect("teacher@school.academy"));
+        }
+
+        [Fact]
         public void GzipRoundTripsDesignBytes()
         {
             var data = System.Text.Encoding.UTF8.GetBytes(new string('a', 1000) + "design");

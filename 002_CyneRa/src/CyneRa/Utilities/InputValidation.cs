@@ -4,7 +4,7 @@ namespace CyneRa.Utilities
 {
     public class InputValidation
     {
-        public const string emailValidationRegex = @"^[A-Z0-9._%+-]+@(?:[A-Z0-9-]+\.)+(?:[A-Z]{2,4}|museum)$";
+        public const string emailValidationRegex = @"^[A-Z0-9._%+-]+@(?:[A-Z0-9-]+\.)+(?:[A-Z]{2,}|museum)$";
         public const string usernameValidationRegex = "[^!@#$%^&*()<>?/|~`;:\"'\\,+=]";
 
         public static bool IsEmailCorrect(string email)
