@@ -86,6 +86,7 @@ public class CGALHelper : MonoBehaviour
 	public static Mesh FlipMeshInDirection(Mesh targetMesh, float xDir, float yDir, float zDir)
     {
 		Mesh originalMesh = new Mesh();
+		originalMesh.indexFormat = targetMesh.indexFormat;
 		Vector3[] originalVertices = new Vector3[targetMesh.vertexCount];
 
 		//negatively scaled objects flip all their vertices over their pivots
@@ -117,21 +118,21 @@ public class CGALHelper : MonoBehaviour
 		bool result = true;
 		for (int i = 0; i < objs.Length; i++)
 		{
-			result = FreeObject(objs[i], type);
+			result &= FreeObject(objs[i], type);
 		}
 		return result;
     }
 
     /// <summary>
-    /// Only PointerType.Mesh is freed, through Marshal.FreeHGlobal, so the pointer must come from
-    /// an HGlobal allocation. Other types are left allocated and return false. Exceptions are
+    /// PointerType.Mesh and PointerType.DotNet (the Marshal.StringToHGlobalAnsi buffers) are freed
+    /// through Marshal.FreeHGlobal. Other types are left allocated and return false. Exceptions are
     /// logged, not rethrown.
     /// </summary>
     public static bool FreeObject(IntPtr obj, PointerType type)
     {
 		try
 		{
-			if (type == PointerType.Mesh)
+			if (type == PointerType.Mesh || type == PointerType.DotNet)
 			{
 				Marshal.FreeHGlobal(obj);
 			}

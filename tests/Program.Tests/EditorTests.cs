@@ -447,6 +447,27 @@ namespace Program.Tests
                 Assert.Same(second.GetComponent<GFGear>(), gears.poweredGear);
             }
         }
+
+        [Fact]
+        public void GearTappedPastTheMachinesLimitIsRefusedAndTheLastGearStaysSelected()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = OpenEditor(server.Address, EnuDesignType.Gears);
+                OnDragShape gear = ReferenceManagerStart.Instance.shape3DInGearsGrid.GetComponentsInChildren<OnDragShape>().Single(i => i.uniqueID == "involute-gear");
+                // The gear tapped once more than the machine takes (its check lets one past the limit through).
+                int allowed = GearsManager.Instance.maxGears + 1;
+                for (int n = 0; n <= allowed; n++)
+                {
+                    gear.TriggerOnPress();
+                    for (int i = 0; i < 10; i++) Engine.Step(0.02f);
+                }
+                Assert.Equal(allowed, editor.shapeCanvas.shapesDict.Count);
+                Assert.Equal(new[] { editor.shapeCanvas.shapes.Last() }, editor.selectedShapes);
+            }
+        }
     
         // The printer connection popup, opened by its button: its list of the printers found.
         static PrinterManager OpenPrinterList()
@@ -1245,6 +1266,35 @@ namespace Program.Tests
                 }
                 Press(KeyCode.Z, KeyCode.LeftControl);
                 Assert.Equal(0f, Quaternion.Angle(turned, cylinder.transform.rotation), 1);
+            }
+        }
+
+        [Fact]
+        public void PositionTypedWithADecimalCommaOnAGermanDeviceMovesTheShapeByThatFraction()
+        {
+            Engine.Reset();
+            NewDataRoot();
+            using (var server = new GameServer.Server().Start())
+            {
+                ShapeManager editor = EditorWithTwoShapes(server.Address, out GameObject cube, out _);
+                var culture = System.Globalization.CultureInfo.CurrentCulture;
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE"); // comma decimals, dot groups
+                try
+                {
+                    for (int i = 0; i < 20; i++) Engine.Step(0.02f);
+                    Click(Icon(editor.cachedShapeUIs[ShapeUIType.MoveIcon]));
+                    UIInput x = PrecisionToolUIManager.Instance.precisionSideUIDict[PrecisionUIType.Position].transform.Find("_inputX").GetComponent<UIInput>();
+                    Vector3 at = cube.transform.position;
+                    float shown = float.Parse(x.value.Split(' ')[0]);
+                    x.isSelected = true;
+                    x.value = "2,5";
+                    x.Submit();
+                    Assert.Equal(at.x + 2.5f - shown, cube.transform.position.x, 3);
+                }
+                finally
+                {
+                    System.Globalization.CultureInfo.CurrentCulture = culture;
+                }
             }
         }
 
