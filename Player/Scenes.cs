@@ -347,11 +347,11 @@ namespace Player
             // The world's click marker shows where a click sends the hero (IsoWorld.MoveHeroToLocation); the hero editor's
             // panel shows when a hero opens in the editor (DesignManager.ConfigureEditor).
             "IsoWorld.clickMarker", "ReferenceManagerStart.heroPanel",
-            // The editors' side panels and tab buttons show as an editor opens (ShapeManager.3.cs:458-504, DesignManager.4.cs:231, 289, 322;
+            // The editors' side panels and tab buttons show as an editor opens (ShapeManager.3.cs:458-504, DesignManager.GoToEditor.cs:231, 289, 322;
             // EventManager.cs:361); closing it hides them (EventManager.cs:378-381).
             "ReferenceManagerStart.slidePanel3D", "ReferenceManagerStart.slidePanelVoxel", "ReferenceManagerStart.slidePanelDoodler",
             "ReferenceManagerStart.tabButtonParent",
-            // The block-size panel shows with the voxel panel's slide and the tools tab (PanelSlider.cs:245-248, DesignManager.8.cs:88-91).
+            // The block-size panel shows with the voxel panel's slide and the tools tab (PanelSlider.cs:245-248, DesignManager.EditorTabs.cs:88-91).
             "ReferenceManagerStart.blockSizePanel",
             // The share panels' user button marks a user shared with, or picked with the keys, once he is (ChallengeBrowser.cs:429, SuggestionInput.cs:443).
             "AtUserButton.done", "AtUserButton.selected",
@@ -360,7 +360,7 @@ namespace Player
             "LoginManager.realNamePanel", "LoginManager.thanksPanel", "LoginManager.teacherPasswordPanel", "LoginManager.productKeyFailObject",
             "LoginManager.followUsernameNotFoundError", "LoginManager.tellMeMoreErrorEmail", "LoginManager.newUserLoadingIndicator",
             "LoginManager.forgotPasswordLoadingIndicator", "LoginManager.classChoiceLoading", "LoginManager.realNameLoadingIndicator",
-            // The gallery's and design page's popups, purchase controls and spinners, shown when asked for (DesignManager.3.cs, SelectedGalleryItem.cs).
+            // The gallery's and design page's popups, purchase controls and spinners, shown when asked for (DesignManager.GalleryView.cs, SelectedGalleryItem.cs).
             "DesignManager.multiClassPopup", "DesignManager.wearItNowLoadingIndicator", "DesignManager.buyDesignControls",
             "SelectedGalleryItem.deleteCommentConfirmPanel", "SelectedGalleryItem.yesNoPanel", "SelectedGalleryItem.buyDesignPanel",
             "SelectedGalleryItem.authorPictureLoadingIndicator", "CommentList.mainLoadingIndicator", "ReferenceManagerSplash.overlayPanel",
@@ -371,7 +371,7 @@ namespace Player
             "PopupSyncUser.nameTakenError", "PopupSyncUser.nameTakenLoading", "PopupUserPassword.loadPanel", "TextInputPopup.incorrectEmailError",
             "TextInputPopup.missingNameError", "TextInputPopup.missingSchoolError", "SimplePopup.incorrectPasswordRegion", "UserPopup.heroLoading",
             "ButtonPopup.popupPanel", "MEButtonPopout.panel",
-            // The editor's token award, flash, shields, background colour panel and top message, each at its event (NotificationsManager, ShapeManager, DesignManager.8).
+            // The editor's token award, flash, shields, background colour panel and top message, each at its event (NotificationsManager, ShapeManager, DesignManager.EditorTabs.cs).
             "ReferenceManagerStart.tokenAwardPanel", "ReferenceManagerStart.flashObject", "ReferenceManagerStart.panelShield",
             "ReferenceManagerStart.backgroundCustomColorPanel", "ShapeManager.messagePanel", "ShapeExplorer.outOfOrderSign",
             // The hero editor's price warnings and not-for-sale list, shown when a price or part is refused (HeroEditor.Edit.cs:583, HeroEditor.2.cs:714).
@@ -607,9 +607,9 @@ namespace Player
             if (c is UserSettings) ((UserSettings)c).buttonMessagesPopup.isMessagesPopup = true;
             // The type menu offers the kinds of the gallery shown (ButtonPopup.cs:190-221).
             if (c is DesignManager) ((DesignManager)c).searchTypeOptions.isDesignTypePopup = true;
-            // The profile's object, by the name that a design's data fetched for it is sent back to (DesignManager.4.cs:448).
+            // The profile's object, by the name that a design's data fetched for it is sent back to (DesignManager.GoToEditor.cs:448).
             if (c is UserSettings) c.gameObject.name = "User Settings";
-            // The competition's object, by the name that an entry's data fetched for it is sent back to (DesignManager.4.cs:444).
+            // The competition's object, by the name that an entry's data fetched for it is sent back to (DesignManager.GoToEditor.cs:444).
             if (c is Competition) c.gameObject.name = "competition_manager";
             // The zone's banner loading sign shows as the zone opens and is hidden only while it shows (Competition.cs:329, 381-384):
             // it stands under the zone's panel, with the zone's back button (ZoneBackButtonPress, that no code calls: the scene wires it).
@@ -798,11 +798,11 @@ namespace Player
                     }
                 // The zone's banner, sort buttons, entry button, countdown, referee and panels show only with the zone (Competition.cs:262, 469-475, 267;
                 // EventManager.cs:428-430): they stand under its panel, which its back and the top bar's tabs hide (Competition.cs:251). The
-                // entry's description panel shows in the editor, without the zone (DesignManager.5.cs:207-208), and stays beside it.
+                // entry's description panel shows in the editor, without the zone (DesignManager.FinishGoToEditor.cs:207-208), and stays beside it.
                 foreach (var part in new[] { startRefs.bannerPanel, startRefs.competitionSortButtons, startRefs.competitionCountdown,
                     startRefs.zoneUiPanel, startRefs.zoneIsoPanel, startRefs.refereeSpeechBubble.gameObject, startRefs.currentEntryIcon.gameObject })
                     part.transform.SetParent(zone.zonePanel.transform, false);
-                // The block-size panel belongs to the voxel editor's tools tab (DesignManager.8.cs:88): it stands in the voxel panel,
+                // The block-size panel belongs to the voxel editor's tools tab (DesignManager.EditorTabs.cs:88): it stands in the voxel panel,
                 // which only the voxel editor shows and leaving the editor hides (ShapeManager.3.cs:479-485, EventManager.cs:380).
                 startRefs.blockSizePanel.transform.SetParent(startRefs.slidePanelVoxel.transform, false);
                 // Its slider stands in it, at its start (a block of 1), and sets the block size as it moves (ReferenceManagerStart.SetBlockSize;
@@ -811,7 +811,7 @@ namespace Player
                 startRefs.blockSizeSlider.Set(0, false);
                 EventDelegate.Add(startRefs.blockSizeSlider.onChange, startRefs.SetBlockSize);
                 // The nine blocker tools are the voxel panel's too (SelectedBlockerMode; the voxel editor, the maze and the kit pick them,
-                // DesignManager.5.cs:146-162, MazeMaker.cs:244-250, GameKit.cs:1021): they stand in it, one group under one root, so that
+                // DesignManager.FinishGoToEditor.cs:146-162, MazeMaker.cs:244-250, GameKit.cs:1021): they stand in it, one group under one root, so that
                 // selecting one deselects the others (UIButtonSelectable.cs:35-38). A press on one is a press in the open panel, which the
                 // outside-click handler skips (GenericEventHandler.cs:23-27; here the panel's collider has no extent, a press no hit point).
                 var tools = Child(startRefs.slidePanelVoxel.gameObject, "tools");
@@ -825,7 +825,7 @@ namespace Player
                     outsideClicks.buttonsToSkip.Add(tool.gameObject);
                 }
                 // The add and subtract tools set a stroke's mode by their names (EventManager.cs:939-948: ButtonDestroy clears destroy mode, ButtonPlace sets it),
-                // also when the game selects one by its OnClick (DesignManager.5.cs:146-151, MazeMaker.cs:533, GameKit.cs:1021): their selection runs that click.
+                // also when the game selects one by its OnClick (DesignManager.FinishGoToEditor.cs:146-151, MazeMaker.cs:533, GameKit.cs:1021): their selection runs that click.
                 startRefs.selectableAdd.name = "ButtonDestroy";
                 startRefs.selectableSubtract.name = "ButtonPlace";
                 foreach (var tool in new[] { startRefs.selectableAdd, startRefs.selectableSubtract })
@@ -1063,7 +1063,7 @@ namespace Player
                 }
             }
             // The doodler: its painter's tube materials, and DoodlerIO over that painter, beside it and awake from the scene's start: the
-            // model drawer is filled when the editor first opens, before the doodler object shows (DesignManager.4.cs:509, PopulateAssets.cs:631).
+            // model drawer is filled when the editor first opens, before the doodler object shows (DesignManager.GoToEditor.cs:509, PopulateAssets.cs:631).
             var editorRefs = c as ReferenceManagerEditor;
             if (editorRefs != null && editorRefs.doodlerPainter != null && editorRefs.doodlerObject != null)
             {
@@ -1515,11 +1515,11 @@ namespace Player
             if (c is DesignManager)
                 foreach (var finish in new[] { ((DesignManager)c).regularFinishPanel, ((DesignManager)c).competitionFinishPanel })
                     finish.rateChallengeStars = finish.rateChallengeStars.Take(5).Select((star, i) => { star.name = (i + 1).ToString(); return star; }).ToArray();
-            // The editor's buy controls (the curator's question, shown at DesignManager.3.cs:238) hold the button that buys the
-            // design opened (DesignManager.3.cs:267).
+            // The editor's buy controls (the curator's question, shown at DesignManager.GalleryView.cs:238) hold the button that buys the
+            // design opened (DesignManager.GalleryView.cs:267).
             if (c is DesignManager && ((DesignManager)c).buyDesignControls.transform.Find("Button (Buy)") == null)
                 Child(((DesignManager)c).buyDesignControls, "Button (Buy)").AddComponent<UIButton>().onClick.Add(new EventDelegate((DesignManager)c, "PurchaseActiveDesign"));
-            // Its wear-it-now button, shown once a look is bought (DesignManager.3.cs:295), puts the look on (HeroEditor.6.cs:83); the
+            // Its wear-it-now button, shown once a look is bought (DesignManager.GalleryView.cs:295), puts the look on (HeroEditor.6.cs:83); the
             // hero editor comes after this manager, so it is found at the press.
             if (c is DesignManager && ((DesignManager)c).wearItNowButton.GetComponent<UIButton>() == null)
                 ((DesignManager)c).wearItNowButton.AddComponent<UIButton>().onClick.Add(new EventDelegate(() => HeroEditor.Instance.WearItNowButtonClicked()));

@@ -243,8 +243,8 @@ public class Competition : MonoBehaviour
 			}
 		}
 		// Over the game browser, or the profile opened over it, the zone opens as from the world: the browser is left with its game
-		// and its place, as the tabs leave it (else the entry is taken for the game's, DesignManager.5.cs:345-352), and the
-		// challenges tab is selected, under which the editor is left for the zone (DesignManager.7.cs:610-614).
+		// and its place, as the tabs leave it (else the entry is taken for the game's, DesignManager.FinishGoToEditor.cs:345-352), and the
+		// challenges tab is selected, under which the editor is left for the zone (DesignManager.LeaveEditor.cs:610-614).
 		else if (GameMaker.Instance.gameBrowserPanel.activeSelf)
 		{
 			HomeMenu.Instance.LeaveChallengeScreenAndProfile();

@@ -92,12 +92,12 @@ public class HomeMenu : MonoBehaviour
     /// <summary>A tab pressed while an editor is enabled, also under the profile opened over it by the me tab, stops a game that
     /// plays in it as back stops it (LoginManager.5.cs:798-803), then leaves the editor as the first commit leaves it for a tab:
     /// LeaveEditor with the tab saves a changed design, closes the editor, then opens the selected tab's screen, the game's way
-    /// out (LeftEditor) or the competition zone (DesignManager.7.cs:14, 610-686). Its
-    /// challenges branch configures the challenge screen (DesignManager.7.cs:636) in the root that an editor opened from that
+    /// out (LeftEditor) or the competition zone (DesignManager.LeaveEditor.cs:14, 610-686). Its
+    /// challenges branch configures the challenge screen (DesignManager.LeaveEditor.cs:636) in the root that an editor opened from that
     /// screen keeps shown; the profile over the world hid the screen and the root's cameras, its hero button or the gallery and my
     /// designs tabs the root (UserSettings.cs:2201-2205, 2639-2640): shown first, as the challenges tab shows them with no editor.
     /// The gallery and my designs tabs list their designs first, under the left design's page that LeaveEditor shows
-    /// (DesignManager.7.cs:667-684), and leave what the tab leaves with no editor once the editor is left (a changed design's save
+    /// (DesignManager.LeaveEditor.cs:667-684), and leave what the tab leaves with no editor once the editor is left (a changed design's save
     /// leaves it some frames later, ShapeManager.5.cs:265; a game's LeftEditor opens its browser first), as the author search
     /// from the editor waits for it (DesignManager._SearchUserInGalleryWhenReady). An enabled editor hides the top bar: the login
     /// shows it and presses the challenges tab over the editor that it restored (LoginManager.3.cs:229-263, 345-346), kept.</summary>
@@ -152,7 +152,7 @@ public class HomeMenu : MonoBehaviour
             DesignManager.Instance.SetGalleryType(DesignManager.GalleryType.Regular);
             DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonGallery);
         };
-        // LeaveEditor shows the left design's page, also with no design selected (a new one, DesignManager.7.cs:666-671): that
+        // LeaveEditor shows the left design's page, also with no design selected (a new one, DesignManager.LeaveEditor.cs:666-671): that
         // page is closed as the gallery deselects its item (SetCurrentGalleryItem(null)), and the list shows alone.
         Action openScreen = () =>
         {

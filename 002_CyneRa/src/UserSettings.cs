@@ -2629,7 +2629,7 @@ public class UserSettings : MonoBehaviour
 		}
 
 		// A game's editor under the profile is left first, as its back leaves it (a playing game stopped first, LoginManager.5.cs:798-803):
-		// the game's LeftEditor and the maze kept as its template need the game (DesignManager.7.cs:602-609, 690-697); the browser it
+		// the game's LeftEditor and the maze kept as its template need the game (DesignManager.LeaveEditor.cs:602-609, 690-697); the browser it
 		// shows again is left with its game below.
 		if (GameMaker.Instance.activeGame != null && ShapeManager.Instance.isEditorEnabled)
 		{
@@ -2647,7 +2647,7 @@ public class UserSettings : MonoBehaviour
 		// HeroEditor.StartCustomPartTutorial): its ground and doors are not met by the editor's click, and the editor's cameras are back.
 		IsoWorld.Instance.ToggleVisibility(false);
 		// The game browser that the profile opened over is left with its game and its place, as its back leaves them
-		// (GameBrowser.BackButtonPressed): the hero loaded next is the user's, not the game's (DesignManager.5.cs:345-352).
+		// (GameBrowser.BackButtonPressed): the hero loaded next is the user's, not the game's (DesignManager.FinishGoToEditor.cs:345-352).
 		if (GameMaker.Instance.gameBrowserPanel.activeSelf)
 		{
 			GameMaker.Instance.HideGameBrowser();

@@ -42,7 +42,7 @@ public class World : Singleton<World>
         ClearAllData();
         if (string.IsNullOrEmpty(otherData))
         {
-            // A design with no data yet starts at the size last typed in a voxel design (DesignManager.6.cs:300-304), else at the
+            // A design with no data yet starts at the size last typed in a voxel design (DesignManager.BackgroundAndPlatform.cs:300-304), else at the
             // volume's starting 32, and the platform and its size inputs show it.
             if (modifyTerrain.voxelObject != null) DesignManager.Instance.SetPlatformSize(PlayerPrefs.GetInt("BlockerEditingSizeY", 32), PlayerPrefs.GetInt("BlockerEditingSizeX", 32), PlayerPrefs.GetInt("BlockerEditingSizeZ", 32), EnuDesignType.Voxel, false, true);
             return false;

@@ -273,7 +273,7 @@ namespace GameServer
         }
 
         // A bought design is copied to the buyer under the new uid the game chose; its price goes from the buyer's tokens to the owner's.
-        // With ignoreCopy (the editor's buy controls, whose game took the price by AwardTokens first: DesignManager.3.cs:277) the owner
+        // With ignoreCopy (the editor's buy controls, whose game took the price by AwardTokens first: DesignManager.GalleryView.cs:277) the owner
         // is paid and nothing more.
         Dictionary<string, object> PurchaseDesign(User user, Dictionary<string, string> f)
         {

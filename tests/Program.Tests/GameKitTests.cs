@@ -115,7 +115,7 @@ namespace Program.Tests
                 for (int i = 0; i < 5; i++) Engine.Step(0.02f);
                 // The item keeps its script in the design, Win Game too, picked last with no value typed (its new row reports it at its start).
                 Assert.Equal(new[] { "On Load", "On Ready", "On Touch", "Add Points", "5", "Win Game" }, item.itemAtoms.Select(a => a.type == DataModelGameKitDataType.Int ? a.i.ToString() : a.str).Take(6));
-                // The tools tab's click closes the script editor (DesignManager.8.cs:94-97) and a swatch's drops the picked item: a click
+                // The tools tab's click closes the script editor (DesignManager.EditorTabs.cs:94-97) and a swatch's drops the picked item: a click
                 // on the floor away from the items lays a block (Ctrl+Z takes it back), and one on the placed item selects it again and
                 // opens its script editor, with no block laid.
                 ReferenceManagerStart.Instance.toolsTabButton.OnClick();
