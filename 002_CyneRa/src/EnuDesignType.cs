@@ -49,6 +49,6 @@ public enum EnuDesignType
 	HeroLeftHand = 114,
 	HeroMergedSkin = 116,
 	HeroLook = 117,
-	// Head accessories, listed in the head slot (HandleSocialEvents.6.cs:667); the head slot's shop asks for them (HeroEditor.6.cs:73).
+	// Head accessories, listed in the head slot (HandleSocialEvents.MeshReplies.cs:667); the head slot's shop asks for them (HeroEditor.6.cs:73).
 	HeroMaleCatEars = 118,
 }
