@@ -374,7 +374,7 @@ namespace Player
             // The editor's token award, flash, shields, background colour panel and top message, each at its event (NotificationsManager, ShapeManager, DesignManager.EditorTabs.cs).
             "ReferenceManagerStart.tokenAwardPanel", "ReferenceManagerStart.flashObject", "ReferenceManagerStart.panelShield",
             "ReferenceManagerStart.backgroundCustomColorPanel", "ShapeManager.messagePanel", "ShapeExplorer.outOfOrderSign",
-            // The hero editor's price warnings and not-for-sale list, shown when a price or part is refused (HeroEditor.Edit.cs:583, HeroEditor.2.cs:714).
+            // The hero editor's price warnings and not-for-sale list, shown when a price or part is refused (HeroEditor.Edit.cs:583, HeroEditor.Looks.cs:714).
             "HeroEditor.minimumPriceDetailPanel", "HeroEditor.minimumPriceWarningPanel", "HeroEditor.partNotForSalePanel",
             // The finish's panels show when it opens on its standard panel, or records, or shares (CompleteStepsHandler.ResetToStandardPanel, ClearForRecord).
             "CompleteStepsHandler.broadcastPanel", "CompleteStepsHandler.recordMasterPanel", "CompleteStepsHandler.standardMasterPanel",
@@ -1519,7 +1519,7 @@ namespace Player
             // design opened (DesignManager.GalleryView.cs:267).
             if (c is DesignManager && ((DesignManager)c).buyDesignControls.transform.Find("Button (Buy)") == null)
                 Child(((DesignManager)c).buyDesignControls, "Button (Buy)").AddComponent<UIButton>().onClick.Add(new EventDelegate((DesignManager)c, "PurchaseActiveDesign"));
-            // Its wear-it-now button, shown once a look is bought (DesignManager.GalleryView.cs:295), puts the look on (HeroEditor.6.cs:83); the
+            // Its wear-it-now button, shown once a look is bought (DesignManager.GalleryView.cs:295), puts the look on (HeroEditor.PartClicks.cs:83); the
             // hero editor comes after this manager, so it is found at the press.
             if (c is DesignManager && ((DesignManager)c).wearItNowButton.GetComponent<UIButton>() == null)
                 ((DesignManager)c).wearItNowButton.AddComponent<UIButton>().onClick.Add(new EventDelegate(() => HeroEditor.Instance.WearItNowButtonClicked()));

@@ -25,8 +25,8 @@ public enum EnuDesignType
 	Lair,
 	Unreal,
 
-	// A part made in a hero slot is saved as (EnuDesignType)slot (HeroEditor.6.cs:278), and the slot's shop asks for it by the
-	// slot's MeshType name (HeroEditor.6.cs:75, Search.cs:99): each part type is its slot's MeshType value, under that name too.
+	// A part made in a hero slot is saved as (EnuDesignType)slot (HeroEditor.PartClicks.cs:278), and the slot's shop asks for it by the
+	// slot's MeshType name (HeroEditor.PartClicks.cs:75, Search.cs:99): each part type is its slot's MeshType value, under that name too.
 	// HeroBeard bounds the hero parts in the gallery (SelectedGalleryItem.cs:890, 1802), so it names the first slot.
 	HeroHair = 100,
 	HeroBeard = 100,
@@ -49,6 +49,6 @@ public enum EnuDesignType
 	HeroLeftHand = 114,
 	HeroMergedSkin = 116,
 	HeroLook = 117,
-	// Head accessories, listed in the head slot (HandleSocialEvents.MeshReplies.cs:667); the head slot's shop asks for them (HeroEditor.6.cs:73).
+	// Head accessories, listed in the head slot (HandleSocialEvents.MeshReplies.cs:667); the head slot's shop asks for them (HeroEditor.PartClicks.cs:73).
 	HeroMaleCatEars = 118,
 }

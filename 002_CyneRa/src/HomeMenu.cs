@@ -147,7 +147,7 @@ public class HomeMenu : MonoBehaviour
         Action listScreen = () =>
         {
             // The design gallery of all types, as an author search goes back to it (DesignManager.cs:419): a hero slot's shop left the
-            // hero gallery on that slot's part type (HeroEditor.6.cs:70-76), also over the hero editor that the tab leaves.
+            // hero gallery on that slot's part type (HeroEditor.PartClicks.cs:70-76), also over the hero editor that the tab leaves.
             if (DesignManager.Instance.galleryType == DesignManager.GalleryType.Hero) Search.Instance.CurrentSelectedType = "All";
             DesignManager.Instance.SetGalleryType(DesignManager.GalleryType.Regular);
             DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonGallery);

@@ -576,7 +576,7 @@ namespace Program.Tests
                 Assert.Equal(70, sm.tokens);
 
                 // The look again, opened in the editor from its page: the curator's buy controls buy it, charged once (its purchase takes
-                // the price on the server: HeroEditor.2.cs:805), so that the game and the server agree and its maker is paid once; the wear-it-now
+                // the price on the server: HeroEditor.Looks.cs:805), so that the game and the server agree and its maker is paid once; the wear-it-now
                 // button puts it on B's hero, opened in the hero editor (and kept by the server: see the fresh start below).
                 int cleoTokens = server.Gateway.TokensOf("Cleo");
                 tile(look).gameObject.SendMessage("OnClick");

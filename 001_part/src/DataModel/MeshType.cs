@@ -59,7 +59,7 @@ namespace DataModel
         hat = 102,
         Head = 102,
         HeadExtended = 102,
-        // Head accessories: listed in the head slot (HandleSocialEvents.MeshReplies.cs:667), whose shop asks for them (HeroEditor.6.cs:73);
+        // Head accessories: listed in the head slot (HandleSocialEvents.MeshReplies.cs:667), whose shop asks for them (HeroEditor.PartClicks.cs:73);
         // declared where it stood, so that the slots' names above keep their positions.
         HeadAccessory = 118,
         Helmet = 102,
