@@ -270,7 +270,7 @@ namespace Player
             "LoginManager.massLoginScreen", "LoginManager.usernamePanel", "LoginManager.classChoicePanel", "LoginManager.createNewUserPanel", "LoginManager.loginStep1_5",
             // The new user's "let's create" panel shows when the login-or-new panel's create button is pressed (LoginManager.CreateNewButtonPressed).
             "LoginManager.letsCreatePanel",
-            // The welcome panel shows once an account is made (LoginManager.2.cs:381); ConfigureLoginScreen hides it (LoginManager.3.cs:590).
+            // The welcome panel shows once an account is made (LoginManager.NewUser.cs:381); ConfigureLoginScreen hides it (LoginManager.LoginScreen.cs:590).
             "LoginManager.welcomeUserPanel",
             "LoginManager.loginStep3a", "ChallengeManager.checkpointRoot", "ChallengeManager.rootObject", "LevelUpStinger.rootObject",
             "MeshImporter.panel", "HomeMenu.topBar", "Competition.zonePanel", "DesignManager.selectedGalleryItemRoot",
@@ -323,7 +323,7 @@ namespace Player
             // The finish panels show when a design is finished (FinishPanel.cs:387), their rating when a challenge is rated.
             "FinishPanel.rateChallengePanel", "FinishPanel.rootPanel",
             // The competition zone's banner shows by its info button (Competition.GoToInfoPanel), an entry's description when opened,
-            // its terms when asked for (back closes them first in a competition, LoginManager.5.cs:619-623).
+            // its terms when asked for (back closes them first in a competition, LoginManager.Buttons.cs:619-623).
             "Competition.descriptionPanel_loadingObject", "Competition.zone_bannerLoadingIndicator", "Competition.competitionDescriptionPanel",
             "ReferenceManagerStart.bannerPanel", "ReferenceManagerStart.competitionTermsAndConditionsPanel",
             // The comment row that the design page's list copies: hidden, while its copies show.
@@ -355,7 +355,7 @@ namespace Player
             "ReferenceManagerStart.blockSizePanel",
             // The share panels' user button marks a user shared with, or picked with the keys, once he is (ChallengeBrowser.cs:429, SuggestionInput.cs:443).
             "AtUserButton.done", "AtUserButton.selected",
-            // The login screen's steps, errors and spinners, each shown at its step, press or reply (LoginManager.2-6, ChallengeManager.ShowClassFlowIfNeeded).
+            // The login screen's steps, errors and spinners, each shown at its step, press or reply (the LoginManager pieces, ChallengeManager.ShowClassFlowIfNeeded).
             "LoginManager.classesPopup", "LoginManager.ipDetectedPanel", "LoginManager.offlineAddPasswordPanel", "LoginManager.parentCarerPanel",
             "LoginManager.realNamePanel", "LoginManager.thanksPanel", "LoginManager.teacherPasswordPanel", "LoginManager.productKeyFailObject",
             "LoginManager.followUsernameNotFoundError", "LoginManager.tellMeMoreErrorEmail", "LoginManager.newUserLoadingIndicator",
@@ -506,7 +506,7 @@ namespace Player
                 login.loginBackButton.transform.SetParent(login.loginUserPanel.transform, false);
                 login.loginBackButton.transform.localPosition = new Vector3(-1.5f, 1, 10);
                 login.loginBackButton.GetComponent<UISprite>().depth = 1;
-                // The welcome panel holds the new user's name and its next button (LoginManager.2.cs:379-381), which goes on into the game.
+                // The welcome panel holds the new user's name and its next button (LoginManager.NewUser.cs:379-381), which goes on into the game.
                 foreach (var next in login.welcomeUserNextButton)
                 {
                     EventDelegate.Add(next.onClick, login.WelcomeNextButtonPressed);
@@ -1670,7 +1670,7 @@ namespace Player
             // No challenge map is loaded when the scene starts.
             if (challenges != null) challenges.currentLoadedChallenges = ChallengeManager.ChallengeLocation.navigationMap;
             // The challenge screen, the root's first child, holds its map: the profile hides it while the root stays open,
-            // and back shows it again (UserSettings.cs:2203, LoginManager.5.cs:636).
+            // and back shows it again (UserSettings.cs:2203, LoginManager.Buttons.cs:636).
             // The training lab's rooms show only within the challenge screen (ChallengeManager.cs:834-905, 1064-1068): they stand in it beside its map.
             if (challenges != null && challenges.rootObject.transform.childCount == 0)
             {

@@ -81,7 +81,7 @@ public class HomeMenu : MonoBehaviour
             // sets the browser's for its list only) the screen leaves the browser, and so its game, as its back does (GameBrowser.BackButtonPressed).
             if (!AtGameBrowser())
                 GameMaker.Instance.activeGame = null;
-            // Over the competition zone (also back there, LoginManager.5.cs:711-713) the zone is left as its own back button leaves it.
+            // Over the competition zone (also back there, LoginManager.Buttons.cs:711-713) the zone is left as its own back button leaves it.
             if (Competition.Instance.zonePanel.activeSelf)
                 Competition.Instance.ZoneBackButtonPress();
             else
@@ -90,7 +90,7 @@ public class HomeMenu : MonoBehaviour
     }
 
     /// <summary>A tab pressed while an editor is enabled, also under the profile opened over it by the me tab, stops a game that
-    /// plays in it as back stops it (LoginManager.5.cs:798-803), then leaves the editor as the first commit leaves it for a tab:
+    /// plays in it as back stops it (LoginManager.Buttons.cs:798-803), then leaves the editor as the first commit leaves it for a tab:
     /// LeaveEditor with the tab saves a changed design, closes the editor, then opens the selected tab's screen, the game's way
     /// out (LeftEditor) or the competition zone (DesignManager.LeaveEditor.cs:14, 610-686). Its
     /// challenges branch configures the challenge screen (DesignManager.LeaveEditor.cs:636) in the root that an editor opened from that
@@ -100,7 +100,7 @@ public class HomeMenu : MonoBehaviour
     /// (DesignManager.LeaveEditor.cs:667-684), and leave what the tab leaves with no editor once the editor is left (a changed design's save
     /// leaves it some frames later, ShapeManager.5.cs:265; a game's LeftEditor opens its browser first), as the author search
     /// from the editor waits for it (DesignManager._SearchUserInGalleryWhenReady). An enabled editor hides the top bar: the login
-    /// shows it and presses the challenges tab over the editor that it restored (LoginManager.3.cs:229-263, 345-346), kept.</summary>
+    /// shows it and presses the challenges tab over the editor that it restored (LoginManager.LoginScreen.cs:229-263, 345-346), kept.</summary>
     bool LeftEditorFor(UIButtonSelectable tab, Action listScreen = null, Action openScreen = null)
     {
         if (!ShapeManager.Instance.isEditorEnabled || topBar.activeSelf)
@@ -188,7 +188,7 @@ public class HomeMenu : MonoBehaviour
     /// game: the world's place, as back gives), as the challenge tab leaves the profile
     /// (ChallengeManager.ShowChallengeScreen); before their screen shows, as closing the profile turns home's cameras off. The
     /// challenge screen that the profile hid (UserSettings.cs:2203) is shown again under its hidden root, as the profile's back
-    /// shows it (LoginManager.5.cs:636). The zone is left as its back button leaves it (Competition.ZoneBackButtonPress). The
+    /// shows it (LoginManager.Buttons.cs:636). The zone is left as its back button leaves it (Competition.ZoneBackButtonPress). The
     /// competition banner pressed over the game browser leaves them so too (Competition.OnCompetitionNotificationClicked).</summary>
     internal void LeaveChallengeScreenAndProfile()
     {

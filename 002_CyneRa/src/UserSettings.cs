@@ -2628,7 +2628,7 @@ public class UserSettings : MonoBehaviour
 			}
 		}
 
-		// A game's editor under the profile is left first, as its back leaves it (a playing game stopped first, LoginManager.5.cs:798-803):
+		// A game's editor under the profile is left first, as its back leaves it (a playing game stopped first, LoginManager.Buttons.cs:798-803):
 		// the game's LeftEditor and the maze kept as its template need the game (DesignManager.LeaveEditor.cs:602-609, 690-697); the browser it
 		// shows again is left with its game below.
 		if (GameMaker.Instance.activeGame != null && ShapeManager.Instance.isEditorEnabled)

@@ -63,7 +63,7 @@ namespace Program.Tests
             Assert.False(cm.popupTutorialUnlockedAt.activeSelf || cm.popupTutorialGameZoneLocked.activeSelf);
             ClickDoor(DoorType.game);
             Assert.True(AccountsTests.RunUntil(() => cm.popupTutorialUnlockedAt.activeSelf));
-            // The world opens at level 3 (LoginManager.4.cs:1206): the server credits the user 200 points, the next login counts them.
+            // The world opens at level 3 (LoginManager.Replies.cs:1206): the server credits the user 200 points, the next login counts them.
             server.Gateway.CreditPoints(SocialManager.Instance.m_sUsername, 200);
             AccountsTests.StartAgain(server);
             // The game cabinet's door, clicked: the hero walks to it and goes in; the browser opens on the maze, at its
