@@ -347,7 +347,7 @@ namespace Player
             // The world's click marker shows where a click sends the hero (IsoWorld.MoveHeroToLocation); the hero editor's
             // panel shows when a hero opens in the editor (DesignManager.ConfigureEditor).
             "IsoWorld.clickMarker", "ReferenceManagerStart.heroPanel",
-            // The editors' side panels and tab buttons show as an editor opens (ShapeManager.3.cs:458-504, DesignManager.GoToEditor.cs:231, 289, 322;
+            // The editors' side panels and tab buttons show as an editor opens (ShapeManager.AddShapes.cs:458-504, DesignManager.GoToEditor.cs:231, 289, 322;
             // EventManager.cs:361); closing it hides them (EventManager.cs:378-381).
             "ReferenceManagerStart.slidePanel3D", "ReferenceManagerStart.slidePanelVoxel", "ReferenceManagerStart.slidePanelDoodler",
             "ReferenceManagerStart.tabButtonParent",
@@ -803,7 +803,7 @@ namespace Player
                     startRefs.zoneUiPanel, startRefs.zoneIsoPanel, startRefs.refereeSpeechBubble.gameObject, startRefs.currentEntryIcon.gameObject })
                     part.transform.SetParent(zone.zonePanel.transform, false);
                 // The block-size panel belongs to the voxel editor's tools tab (DesignManager.EditorTabs.cs:88): it stands in the voxel panel,
-                // which only the voxel editor shows and leaving the editor hides (ShapeManager.3.cs:479-485, EventManager.cs:380).
+                // which only the voxel editor shows and leaving the editor hides (ShapeManager.AddShapes.cs:479-485, EventManager.cs:380).
                 startRefs.blockSizePanel.transform.SetParent(startRefs.slidePanelVoxel.transform, false);
                 // Its slider stands in it, at its start (a block of 1), and sets the block size as it moves (ReferenceManagerStart.SetBlockSize;
                 // MazeMaker.cs:264, 320, GameKit.cs:242 set it back).
@@ -945,7 +945,7 @@ namespace Player
                 // bend and capture have no ShapeUIType; the boolean icon's side panel picks subtract or intersect). Each
                 // control is a collider on the layer that the editor's press ray meets, with the controls' tag (the made ones
                 // take both as they are made); the menu's icons stand beside the menu control (SelectionIconPlace). They are the
-                // menu's items, which the editor hides (_menuItemParent, ShapeManager.11.cs:25-27, made only when the scene has
+                // menu's items, which the editor hides (_menuItemParent, ShapeManager.ManipulationControls.cs:25-27, made only when the scene has
                 // none, 530) and the menu control's tap shows (its menuRoot, DesktopInputManager.cs:1654): hidden until then.
                 int controls = LayerMask.NameToLayer("ManipulationControls"), placed = 0;
                 editor.panelManipulationControl.layer = controls;
@@ -990,8 +990,8 @@ namespace Player
                     if (type == ShapeUIType.MenuIcon) prefab.GetComponent<MenuControl>().menuRoot = menu; // the menu's items above
                     Engine.FillSerializedFields(prefab.AddComponent<UIButtonSelectable>(), 1);
                     prefab.AddComponent<BoxCollider>().size = ControlSize;
-                    // The four corner controls (ShapeManager.11.cs:548-553) are saved hidden: a copy shows once placed round a selection
-                    // (ShapeManager.11.cs:727-729), and one made with no selection (a press on the empty canvas, ShapeManager.3.cs:676-683) stays hidden.
+                    // The four corner controls (ShapeManager.ManipulationControls.cs:548-553) are saved hidden: a copy shows once placed round a selection
+                    // (ShapeManager.ManipulationControls.cs:727-729), and one made with no selection (a press on the empty canvas, ShapeManager.AddShapes.cs:676-683) stays hidden.
                     if (type == ShapeUIType.MenuIcon || type == ShapeUIType.MoveIcon || type == ShapeUIType.RotateIcon || type == ShapeUIType.ScaleIcon)
                     {
                         prefab.AddComponent<SelectionIconPlace>().corner = true;
@@ -999,14 +999,14 @@ namespace Player
                     }
                     editor.shapeUIPrefabs[type] = prefab;
                 }
-                // Extrude goes with the selection's controls, which the editor shows and hides (ShapeManager.11.cs:20-47, the menu control at
+                // Extrude goes with the selection's controls, which the editor shows and hides (ShapeManager.ManipulationControls.cs:20-47, the menu control at
                 // 288-292) without it: it stands on the menu control (its edge's first end), a child of that prefab that each made menu control holds.
                 editor.cachedShapeUIs[ShapeUIType.ExtrudeIcon].transform.SetParent(editor.shapeUIPrefabs[ShapeUIType.MenuIcon].transform, false);
                 editor.cachedShapeUIs[ShapeUIType.ExtrudeIcon] = null;
                 // The rotation tool's handles (a prefab, copied when first shown): one an axis and a free one, each a control
                 // named as the editor's press handler knows it (DesktopInputManager.cs:1166-1200), each a ring round its axis, the free one round the diagonal.
                 // The handler, at the selection's centre, is scaled so that 20 units are at least half the selection's diagonal
-                // (ShapeManager.11.cs:707): the axis rings have a radius of 25, outside the selection, the free one 33, outside them. However the
+                // (ShapeManager.ManipulationControls.cs:707): the axis rings have a radius of 25, outside the selection, the free one 33, outside them. However the
                 // handler is turned, each ring shows a curve (a line when seen edge-on) that the others, in other planes, cross at a few points
                 // only, and that an icon covers only in part: each has spots where a press meets it alone.
                 var handler = editor.rotationHandlePrefab.AddComponent<RotationHandler>();
@@ -1019,7 +1019,7 @@ namespace Player
                         : axis == RotationHandlerType.Z ? Vector3.forward : Vector3.one.normalized, axis == RotationHandlerType.Free ? 33 : 25);
                     handler.rotationHandleAxis[axis] = new GameObjectList { gameobjects = { handle } };
                 }
-                // A free drag turns by the mouse's move times this curve's value at the controls' scale (ShapeManager.9.cs:755):
+                // A free drag turns by the mouse's move times this curve's value at the controls' scale (ShapeManager.RotateAndExtrude.cs:755):
                 // a plain 3 degrees a unit, as an axis drag turns (180 degrees over 60 units).
                 editor.freeRotateSpeedCurveByScalar = new AnimationCurve(new Keyframe(0, 3));
             }
@@ -1853,7 +1853,7 @@ namespace Player
     /// controls, at opposite corners): however small the selection (a single block), and seen at a slant, a press on it
     /// meets no icon. The places are the controls' own, less that shift.
     /// The menu's items (slot 1 on) are laid on the screen, facing the camera at the menu control's depth, in rows of three
-    /// beside the drawn menu control, 1.2 icons apart as the editor steps its menu items (ShapeManager.11.cs:637-638): on the
+    /// beside the drawn menu control, 1.2 icons apart as the editor steps its menu items (ShapeManager.ManipulationControls.cs:637-638): on the
     /// first of the four sides round it, away from the selection's middle first, where all are on the screen and none meets
     /// another control shown; however the corner controls' face stands and the view is turned.</summary>
     public class SelectionIconPlace : MonoBehaviour

@@ -98,7 +98,7 @@ public class HomeMenu : MonoBehaviour
     /// designs tabs the root (UserSettings.cs:2201-2205, 2639-2640): shown first, as the challenges tab shows them with no editor.
     /// The gallery and my designs tabs list their designs first, under the left design's page that LeaveEditor shows
     /// (DesignManager.LeaveEditor.cs:667-684), and leave what the tab leaves with no editor once the editor is left (a changed design's save
-    /// leaves it some frames later, ShapeManager.5.cs:265; a game's LeftEditor opens its browser first), as the author search
+    /// leaves it some frames later, ShapeManager.SaveAndLoad.cs:265; a game's LeftEditor opens its browser first), as the author search
     /// from the editor waits for it (DesignManager._SearchUserInGalleryWhenReady). An enabled editor hides the top bar: the login
     /// shows it and presses the challenges tab over the editor that it restored (LoginManager.LoginScreen.cs:229-263, 345-346), kept.</summary>
     bool LeftEditorFor(UIButtonSelectable tab, Action listScreen = null, Action openScreen = null)
@@ -184,7 +184,7 @@ public class HomeMenu : MonoBehaviour
 
     /// <summary>The gallery and my designs tabs leave the world, the challenge screen, the profile, the competition zone and the
     /// game browser with its game and its place (as the browser's own ways out leave them, GameBrowser.cs:795-799, 826-838, so that
-    /// the next design is not taken for the game's, ShapeManager.5.cs:401-405, and the challenge screen opens no page with no
+    /// the next design is not taken for the game's, ShapeManager.SaveAndLoad.cs:401-405, and the challenge screen opens no page with no
     /// game: the world's place, as back gives), as the challenge tab leaves the profile
     /// (ChallengeManager.ShowChallengeScreen); before their screen shows, as closing the profile turns home's cameras off. The
     /// challenge screen that the profile hid (UserSettings.cs:2203) is shown again under its hidden root, as the profile's back
