@@ -491,7 +491,7 @@ namespace Player
                 // Its buttons press its handlers: they stand on the login-or-new panel (loginOptionFirstPanels[0], LoginManager.Awake;
                 // the panel that BackToLoginOrNewPanel shows again) in the login screen camera's view, the log-in button below its
                 // middle, the create button above it, drawn over the scene behind them; the tooltip is off until creating is
-                // locked (SocialManager.2.cs:398).
+                // locked (SocialManager.Connection.cs:398).
                 foreach (var button in login.loginButton.Concat(login.createNewButton))
                 {
                     bool create = Array.IndexOf(login.createNewButton, button) >= 0;

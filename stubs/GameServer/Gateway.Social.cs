@@ -162,7 +162,7 @@ namespace GameServer
             return id != "" && submissions.Any(s => s["competition_id"] == id && s["design_id"] == d["DesignUID"]);
         }
 
-        // The asked module (Type), where one is asked; heroes (type 5) only in the hero gallery (HeroGallery, SocialManager.7.cs:98-101).
+        // The asked module (Type), where one is asked; heroes (type 5) only in the hero gallery (HeroGallery, SocialManager.DesignRequests.cs:98-101).
         // None asked ("All", Search.cs:313) is the game's own rule (Search.DoesDesignMatchType, Search.cs:108-117): the hero gallery
         // holds the hero types (from 100), another gallery the designs below 100 but heroes, and looks.
         static bool OfType(Dictionary<string, string> d, Dictionary<string, string> f)
