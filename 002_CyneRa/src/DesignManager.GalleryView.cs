@@ -270,7 +270,7 @@ public partial class DesignManager : MonoBehaviour
         if (!SocialManager.Instance.isTeacher && selectedDesign.cost > 0)
         {
             var cost = selectedDesign.cost;
-            // A look's purchase takes the price on the server (HeroEditor.2.cs:805), so only the game's count is charged here.
+            // A look's purchase takes the price on the server (HeroEditor.Looks.cs:805), so only the game's count is charged here.
             if (selectedDesign.designType == EnuDesignType.HeroLook)
                 SocialManager.Instance.GainedTokens(-cost, true, true);
             else
