@@ -429,7 +429,7 @@ public class ChallengeManager : MonoBehaviour
 		TODOList.Instance.DidTask(TODOList.Objective.EnterTrainingLab);
 
 		// if the user is still mid-onboarding... or is doing an advanced path
-		if ((Onboarding.Instance.onboardingActive && (int) Onboarding.Instance.phase > 8) ||
+		if ((Onboarding.Instance.onboardingActive && Onboarding.Instance.phase > Onboarding.Phase.AdvancedTutorialIntro) ||
 			(!Onboarding.Instance.onboardingActive && UserSettings.Instance.userLevel >= 3))
 		{
 			OpenChallengeChoice();
@@ -721,15 +721,15 @@ public class ChallengeManager : MonoBehaviour
 		// isoworld
 		else if (currentLocation == ChallengeLocation.navigationMap)
 		{
-			if (!Onboarding.Instance.onboardingActive || (int) Onboarding.Instance.phase != 0)
+			if (!Onboarding.Instance.onboardingActive || Onboarding.Instance.phase != Onboarding.Phase.NewUserIntro)
 			{
 				ReferenceManagerSplash.Instance.editorHero.gameObject.SetActive(true);
 			}
 
 			// update the character's parent
 			bool currentlyInCurriculum =
-				((int) Onboarding.Instance.phase > 1) &&
-				((int) Onboarding.Instance.phase < 6);
+				(Onboarding.Instance.phase > Onboarding.Phase.WaitingForLevel3) &&
+				(Onboarding.Instance.phase < Onboarding.Phase.UnlockWorldIntro);
 
 			if (currentlyInCurriculum)
 			{
@@ -766,9 +766,9 @@ public class ChallengeManager : MonoBehaviour
                 // 1. if the user hasn't unlocked the world yet, get them used to the position by showing the empty room first
                 // 2. regardless of whether the user has explored the world before... move the zoom camera target to the right place
                 // (and restore the position after the zoom is complete
-				var cameraTarget = 	!Onboarding.Instance.onboardingActive || (int)Onboarding.Instance.phase == 0 ? IsoWorld.Instance.worldUnlockedCameraTarget :
-					(int)Onboarding.Instance.phase > 6 ? IsoWorld.Instance.currentMapDefaultCameraTarget :
-					(int)Onboarding.Instance.phase >= 4 ? IsoWorld.Instance.challengeCentralCameraTarget : IsoWorld.Instance.trainingLabCameraTarget;
+				var cameraTarget = 	!Onboarding.Instance.onboardingActive || Onboarding.Instance.phase == Onboarding.Phase.NewUserIntro ? IsoWorld.Instance.worldUnlockedCameraTarget :
+					Onboarding.Instance.phase > Onboarding.Phase.UnlockWorldIntro ? IsoWorld.Instance.currentMapDefaultCameraTarget :
+					Onboarding.Instance.phase >= Onboarding.Phase.WaitingForCurriculum ? IsoWorld.Instance.challengeCentralCameraTarget : IsoWorld.Instance.trainingLabCameraTarget;
 
 				if (Onboarding.Instance.phase == Onboarding.Phase.UnlockWorldIntro && UserSettings.Instance.GetCodeID() == 0)
 				{
@@ -790,7 +790,7 @@ public class ChallengeManager : MonoBehaviour
 					IsoWorld.Instance.cameraTarget.transform.localPosition = Vector3.zero;
 					IsoWorld.Instance.cameraTarget.transform.parent = cameraTargetXform;
 
-					IsoWorld.Instance.isoWorldCamera.orthographicSize = (int)Onboarding.Instance.phase == 0 ? IsoWorld.Instance.worldUnlockedIsoCameraSize : IsoWorld.Instance.IsoCameraSize;
+					IsoWorld.Instance.isoWorldCamera.orthographicSize = Onboarding.Instance.phase == Onboarding.Phase.NewUserIntro ? IsoWorld.Instance.worldUnlockedIsoCameraSize : IsoWorld.Instance.IsoCameraSize;
 
 					// force a reset if necessary
 					if (currentlyInCurriculum)
