@@ -1897,7 +1897,7 @@ public class ChallengeManager : MonoBehaviour
 		{
 			// With no page or target id, open the page holding the challenge whose idx equals
 			// numCompleted. With numCompleted 7 and PerPage 6 this is page 2.
-			page = 1 + (int)(numCompleted / PerPage);
+			page = 1 + numCompleted / PerPage;
 			openPage = page;
 		}
 		else if (page == -1)

@@ -344,7 +344,7 @@ public class DisplayGesture : MonoBehaviour
         {
             _line.points3 = PointsInLine(_start, _gesture.transform.position, PopupTutorials.Instance.dragLineSteps).ToArray();
         }
-        float[] d = new float[(int)PopupTutorials.Instance.dragLineSteps - 1];
+        float[] d = new float[PopupTutorials.Instance.dragLineSteps - 1];
         for (int i = 0; i < PopupTutorials.Instance.dragLineSteps - 1; i++)
         {
             d[i] = i * (PopupTutorials.Instance.dragLineWidth / PopupTutorials.Instance.dragLineSteps);
@@ -377,7 +377,7 @@ public class DisplayGesture : MonoBehaviour
         {
             if (SystemInfo.deviceModel.ToLower().Contains("chromebook"))
             {
-                _gesture = NGUITools.AddChild(ReferenceManagerStart.Instance.gesturesParent.gameObject, Resources.Load("gestures/altDrag") as GameObject as GameObject);
+                _gesture = NGUITools.AddChild(ReferenceManagerStart.Instance.gesturesParent.gameObject, Resources.Load("gestures/altDrag") as GameObject);
             }
             else
             {

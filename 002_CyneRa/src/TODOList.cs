@@ -219,7 +219,7 @@ public class TODOList : MonoBehaviour
                 // time_remaining is parsed as a clock time read as hours, minutes and seconds
                 // left, plus one second; "02:30:15" gives 9016 seconds. If parsing fails, the
                 // default DateTime gives 1 second.
-                TimeSpan t = new TimeSpan(tempTime.Hour, tempTime.Minute, (int)Mathf.Clamp(tempTime.Second+1, 0, 60));
+                TimeSpan t = new TimeSpan(tempTime.Hour, tempTime.Minute, Mathf.Clamp(tempTime.Second+1, 0, 60));
 				float tot = (int)t.TotalSeconds;
 				expiresAt = Time.realtimeSinceStartup + tot;
 				hasExpiry = true;

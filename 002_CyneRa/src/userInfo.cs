@@ -66,7 +66,7 @@ public class UserInfo : DataModel.DataModelUser
 		byte[] buffer = Serialize();
 		// The file is named by the signed-in user ID, not by any field of this object.
 		FileInfo fileInfo = new FileInfo(MakerAssets.PATH_USER_ROOT + SocialManager.Instance.m_nUserID + ".user");
-		FileStream fileStream = (FileStream)fileInfo.OpenWrite();
+		FileStream fileStream = fileInfo.OpenWrite();
 		// OpenWrite keeps existing bytes, so truncation stops a shorter buffer leaving a stale
 		// tail.
 		fileStream.SetLength(0);
