@@ -459,7 +459,7 @@ public partial class ShapeManager : MonoBehaviour
                             viewShape.GearToothCountRefresh();
 
 
-                            viewShape.gearPinholesVisible = viewShape.IsShapeTooSmallForPinholes();
+                            viewShape.gearPinholesVisible = viewShape.IsShapeLargeEnoughForPinholes();
                             if (viewShape.gearPinholesVisible)
                             {
                                 viewShape.GearPinholeRefresh();
@@ -519,7 +519,7 @@ public partial class ShapeManager : MonoBehaviour
                                     //update radius of the connected gear, which might have increased/decreased from overlaps
                                     isConnectedShape._gearGen.ggp.GenerateGear(isConnectedShape._gearGen);
                                     //make sure update pinholes visibility and gear mesh colliders to refresh the ray cast closer to mesh boundaries
-                                    isConnectedShape.gearPinholesVisible = isConnectedShape.IsShapeTooSmallForPinholes();
+                                    isConnectedShape.gearPinholesVisible = isConnectedShape.IsShapeLargeEnoughForPinholes();
 
                                     if (isConnectedShape.gearPinholesVisible)
                                     {

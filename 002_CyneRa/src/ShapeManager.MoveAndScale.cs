@@ -893,7 +893,7 @@ public partial class ShapeManager : MonoBehaviour
         // Pinhole state for gears is refreshed only after a typed size.
         if (desiredSize != -1 && aViewShape.IsGear)
         {
-            aViewShape.gearPinholesVisible = aViewShape.IsShapeTooSmallForPinholes();
+            aViewShape.gearPinholesVisible = aViewShape.IsShapeLargeEnoughForPinholes();
 
             if (aViewShape.gearPinholesVisible)
                 aViewShape.GearPinholeRefresh();

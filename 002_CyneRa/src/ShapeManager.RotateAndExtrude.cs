@@ -153,7 +153,7 @@ public partial class ShapeManager : MonoBehaviour {
 			if( viewShape.IsGear ) {
 				// The result is stored in gearPinholesVisible as returned, and the pinholes are
 				// rebuilt only when that value is true.
-				viewShape.gearPinholesVisible = viewShape.IsShapeTooSmallForPinholes();
+				viewShape.gearPinholesVisible = viewShape.IsShapeLargeEnoughForPinholes();
 				if( viewShape.gearPinholesVisible ) {
 					viewShape.GearPinholeRefresh();
 				}

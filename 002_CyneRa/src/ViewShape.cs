@@ -761,7 +761,7 @@ public class ViewShape : MonoBehaviour
 				GFGear joinedGear = joinedShape._gearGen.gear;
 				ConnectingRod rod = GearsManager.Instance.GetShapesConnectingRod(this, joinedShape);
 				// A rod is assumed to exist for any joined gear; without one this throws.
-				rod.UpdatePlacement(IsShapeTooSmallForPinholes());
+				rod.UpdatePlacement(IsShapeLargeEnoughForPinholes());
 			}
 		}
 		else
@@ -1728,15 +1728,15 @@ public class ViewShape : MonoBehaviour
 		}
 	}
 
-	public bool IsShapeTooSmallForPinholes()
+	public bool IsShapeLargeEnoughForPinholes()
 	{
 		if (!IsGear)
 		{
 			return false;
 		}
 
-		// Pin holes count as too small when the holes' reach plus the required excess is still
-		// smaller than the gear's inner radius (radius minus tip length). In that case the
+		// The gear is large enough for pin holes when the holes' reach plus the required excess is
+		// still smaller than the gear's inner radius (radius minus tip length). In that case the
 		// subtractor renderers are shown.
 		float pinDiameter = GearsManager.Instance.pinholeRadius * 2;
 		float smallestPinholeSize = GearsManager.Instance.pinholeRadius + GearsManager.Instance.pinSubtractorGap + pinDiameter;
@@ -2145,7 +2145,7 @@ public class ViewShape : MonoBehaviour
 		}
 
 		// gearPinholesVisible is set to the result of the too-small test.
-		gearPinholesVisible = IsShapeTooSmallForPinholes();
+		gearPinholesVisible = IsShapeLargeEnoughForPinholes();
 
 		colliderNeedsUpdating = true;
 		
