@@ -1194,7 +1194,7 @@ public class MakerAssets : MonoBehaviour
                 }
             }
         }
-        else if ((int)currentInputType == 0 || currentInputType == FileInputType.Photo)
+        else if (currentInputType == FileInputType.Stl || currentInputType == FileInputType.Photo)
         {
             string extension = Path.GetExtension(path).ToUpper();
             Debug.Log("FileSelectedCallback " + path + " extension " + extension);
@@ -1202,7 +1202,7 @@ public class MakerAssets : MonoBehaviour
             {
                 PickerCancelled();
                 LanguageManager localization = LanguageManager.Instance;
-                PopupManager.Instance.ShowInfoPopup(((int)currentInputType == 0) ? localization.GetTextValue("PopupTitle47") : localization.GetTextValue("PopupTitle49"), localization.GetTextValue("PopupContent34"), localization.GetTextValue("ButtonOk"));
+                PopupManager.Instance.ShowInfoPopup((currentInputType == FileInputType.Stl) ? localization.GetTextValue("PopupTitle47") : localization.GetTextValue("PopupTitle49"), localization.GetTextValue("PopupContent34"), localization.GetTextValue("ButtonOk"));
             }
             else
             {
@@ -1543,7 +1543,7 @@ public class MakerAssets : MonoBehaviour
         if (stringData == "")
         {
             LanguageManager localization = LanguageManager.Instance;
-            PopupManager.Instance.ShowInfoPopup(((int)currentInputType == 0) ? localization.GetTextValue("PopupTitle47") : localization.GetTextValue("PopupTitle49"), localization.GetTextValue("PopupContent34"), localization.GetTextValue("ButtonOk"));
+            PopupManager.Instance.ShowInfoPopup((currentInputType == FileInputType.Stl) ? localization.GetTextValue("PopupTitle47") : localization.GetTextValue("PopupTitle49"), localization.GetTextValue("PopupContent34"), localization.GetTextValue("ButtonOk"));
         }
         else
         {
@@ -1599,7 +1599,7 @@ public class MakerAssets : MonoBehaviour
                 else
                 {
                     LanguageManager localization = LanguageManager.Instance;
-                    PopupManager.Instance.ShowInfoPopup(((int)currentInputType == 0) ? localization.GetTextValue("PopupTitle47") : localization.GetTextValue("PopupTitle49"), localization.GetTextValue("PopupContent11"), localization.GetTextValue("ButtonOk"));
+                    PopupManager.Instance.ShowInfoPopup((currentInputType == FileInputType.Stl) ? localization.GetTextValue("PopupTitle47") : localization.GetTextValue("PopupTitle49"), localization.GetTextValue("PopupContent11"), localization.GetTextValue("ButtonOk"));
                 }
             }
         }
@@ -1618,13 +1618,13 @@ public class MakerAssets : MonoBehaviour
             else
             {
                 LanguageManager localization = LanguageManager.Instance;
-                PopupManager.Instance.ShowInfoPopup(((int)currentInputType == 0) ? localization.GetTextValue("PopupTitle47") : localization.GetTextValue("PopupTitle49"), localization.GetTextValue("PopupContent34"), localization.GetTextValue("ButtonOk"));
+                PopupManager.Instance.ShowInfoPopup((currentInputType == FileInputType.Stl) ? localization.GetTextValue("PopupTitle47") : localization.GetTextValue("PopupTitle49"), localization.GetTextValue("PopupContent34"), localization.GetTextValue("ButtonOk"));
             }
         }
         catch (System.Exception)
         {
             LanguageManager localization = LanguageManager.Instance;
-            PopupManager.Instance.ShowInfoPopup(((int)currentInputType == 0) ? localization.GetTextValue("PopupTitle47") : localization.GetTextValue("PopupTitle49"), localization.GetTextValue("PopupContent11"), localization.GetTextValue("ButtonOk"));
+            PopupManager.Instance.ShowInfoPopup((currentInputType == FileInputType.Stl) ? localization.GetTextValue("PopupTitle47") : localization.GetTextValue("PopupTitle49"), localization.GetTextValue("PopupContent11"), localization.GetTextValue("ButtonOk"));
         }
     }
 
