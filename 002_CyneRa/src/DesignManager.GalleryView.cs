@@ -39,7 +39,7 @@ public partial class DesignManager : MonoBehaviour
             Instance.ConfigureGalleryOnlineState();
         }
 
-        if (currentGallery == buttonGallery || currentGallery == (UIButtonSelectable)buttonOtherUsersDesigns)
+        if (currentGallery == buttonGallery || currentGallery == buttonOtherUsersDesigns)
         {
             // Mark the end of the gallery if there are no more designs to show
             if ((startIndex != 0 && designList.Count < wrapContent.columnCount) ||

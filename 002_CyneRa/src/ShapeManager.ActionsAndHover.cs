@@ -159,7 +159,7 @@ public partial class ShapeManager : MonoBehaviour
             // Pitch depends on the distance of the wrapped angle from 180. At 0 or 360 it is 1.8
             // and at 180 it is 1.0. The % keeps the sign, so -90 gives |90 - 180| = 90, which
             // means pitch 1.4.
-            float pitch = 1f + 0.8f * Mathf.InverseLerp(0f, 180, Mathf.Abs(Mathf.Abs(CachedRotationDelta % (float)360) - 180));
+            float pitch = 1f + 0.8f * Mathf.InverseLerp(0f, 180, Mathf.Abs(Mathf.Abs(CachedRotationDelta % 360f) - 180));
 
             if (changeRot22)
             {

@@ -444,7 +444,7 @@ public partial class ShapeManager : MonoBehaviour
 				Destroy (particle.gameObject);
 			}
 	        var smokeBulkParticleEmissionModule = smokeBulkParticle.emission;
-	        smokeBulkParticleEmissionModule.SetBurst(0, new ParticleSystem.Burst(0f, (float)20, 1, 0.01f));
+	        smokeBulkParticleEmissionModule.SetBurst(0, new ParticleSystem.Burst(0f, 20f, 1, 0.01f));
 
             var explodeParticleEmissionModule = explodeParticle.emission;
             explodeParticleEmissionModule.SetBurst(0, new ParticleSystem.Burst(0f, (float) 20, 1, 0.01f));

@@ -86,7 +86,7 @@ public class UserChallenge : DataModel.DataModelUserChallenge
 		// can be built.
 		string filename=MakerAssets.PATH_USER_CHALLENGES+userId+"_"+challengeId+"_"+designUID+".uchl";
 		FileInfo fileInfo = new FileInfo(filename);
-		FileStream fileStream = (FileStream)fileInfo.OpenWrite();
+		FileStream fileStream = fileInfo.OpenWrite();
 		// OpenWrite does not truncate, so the length is cleared to avoid leftover bytes from a
 		// longer old file.
 		fileStream.SetLength(0);
