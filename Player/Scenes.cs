@@ -270,7 +270,7 @@ namespace Player
             "LoginManager.massLoginScreen", "LoginManager.usernamePanel", "LoginManager.classChoicePanel", "LoginManager.createNewUserPanel", "LoginManager.loginStep1_5",
             // The new user's "let's create" panel shows when the login-or-new panel's create button is pressed (LoginManager.CreateNewButtonPressed).
             "LoginManager.letsCreatePanel",
-            // The welcome panel shows once an account is made (LoginManager.2.cs:381); ConfigureLoginScreen hides it (LoginManager.3.cs:590).
+            // The welcome panel shows once an account is made (LoginManager.NewUser.cs:381); ConfigureLoginScreen hides it (LoginManager.LoginScreen.cs:590).
             "LoginManager.welcomeUserPanel",
             "LoginManager.loginStep3a", "ChallengeManager.checkpointRoot", "ChallengeManager.rootObject", "LevelUpStinger.rootObject",
             "MeshImporter.panel", "HomeMenu.topBar", "Competition.zonePanel", "DesignManager.selectedGalleryItemRoot",
@@ -323,7 +323,7 @@ namespace Player
             // The finish panels show when a design is finished (FinishPanel.cs:387), their rating when a challenge is rated.
             "FinishPanel.rateChallengePanel", "FinishPanel.rootPanel",
             // The competition zone's banner shows by its info button (Competition.GoToInfoPanel), an entry's description when opened,
-            // its terms when asked for (back closes them first in a competition, LoginManager.5.cs:619-623).
+            // its terms when asked for (back closes them first in a competition, LoginManager.Buttons.cs:619-623).
             "Competition.descriptionPanel_loadingObject", "Competition.zone_bannerLoadingIndicator", "Competition.competitionDescriptionPanel",
             "ReferenceManagerStart.bannerPanel", "ReferenceManagerStart.competitionTermsAndConditionsPanel",
             // The comment row that the design page's list copies: hidden, while its copies show.
@@ -347,20 +347,20 @@ namespace Player
             // The world's click marker shows where a click sends the hero (IsoWorld.MoveHeroToLocation); the hero editor's
             // panel shows when a hero opens in the editor (DesignManager.ConfigureEditor).
             "IsoWorld.clickMarker", "ReferenceManagerStart.heroPanel",
-            // The editors' side panels and tab buttons show as an editor opens (ShapeManager.3.cs:458-504, DesignManager.4.cs:231, 289, 322;
+            // The editors' side panels and tab buttons show as an editor opens (ShapeManager.AddShapes.cs:458-504, DesignManager.GoToEditor.cs:231, 289, 322;
             // EventManager.cs:361); closing it hides them (EventManager.cs:378-381).
             "ReferenceManagerStart.slidePanel3D", "ReferenceManagerStart.slidePanelVoxel", "ReferenceManagerStart.slidePanelDoodler",
             "ReferenceManagerStart.tabButtonParent",
-            // The block-size panel shows with the voxel panel's slide and the tools tab (PanelSlider.cs:245-248, DesignManager.8.cs:88-91).
+            // The block-size panel shows with the voxel panel's slide and the tools tab (PanelSlider.cs:245-248, DesignManager.EditorTabs.cs:88-91).
             "ReferenceManagerStart.blockSizePanel",
             // The share panels' user button marks a user shared with, or picked with the keys, once he is (ChallengeBrowser.cs:429, SuggestionInput.cs:443).
             "AtUserButton.done", "AtUserButton.selected",
-            // The login screen's steps, errors and spinners, each shown at its step, press or reply (LoginManager.2-6, ChallengeManager.ShowClassFlowIfNeeded).
+            // The login screen's steps, errors and spinners, each shown at its step, press or reply (the LoginManager pieces, ChallengeManager.ShowClassFlowIfNeeded).
             "LoginManager.classesPopup", "LoginManager.ipDetectedPanel", "LoginManager.offlineAddPasswordPanel", "LoginManager.parentCarerPanel",
             "LoginManager.realNamePanel", "LoginManager.thanksPanel", "LoginManager.teacherPasswordPanel", "LoginManager.productKeyFailObject",
             "LoginManager.followUsernameNotFoundError", "LoginManager.tellMeMoreErrorEmail", "LoginManager.newUserLoadingIndicator",
             "LoginManager.forgotPasswordLoadingIndicator", "LoginManager.classChoiceLoading", "LoginManager.realNameLoadingIndicator",
-            // The gallery's and design page's popups, purchase controls and spinners, shown when asked for (DesignManager.3.cs, SelectedGalleryItem.cs).
+            // The gallery's and design page's popups, purchase controls and spinners, shown when asked for (DesignManager.GalleryView.cs, SelectedGalleryItem.cs).
             "DesignManager.multiClassPopup", "DesignManager.wearItNowLoadingIndicator", "DesignManager.buyDesignControls",
             "SelectedGalleryItem.deleteCommentConfirmPanel", "SelectedGalleryItem.yesNoPanel", "SelectedGalleryItem.buyDesignPanel",
             "SelectedGalleryItem.authorPictureLoadingIndicator", "CommentList.mainLoadingIndicator", "ReferenceManagerSplash.overlayPanel",
@@ -371,10 +371,10 @@ namespace Player
             "PopupSyncUser.nameTakenError", "PopupSyncUser.nameTakenLoading", "PopupUserPassword.loadPanel", "TextInputPopup.incorrectEmailError",
             "TextInputPopup.missingNameError", "TextInputPopup.missingSchoolError", "SimplePopup.incorrectPasswordRegion", "UserPopup.heroLoading",
             "ButtonPopup.popupPanel", "MEButtonPopout.panel",
-            // The editor's token award, flash, shields, background colour panel and top message, each at its event (NotificationsManager, ShapeManager, DesignManager.8).
+            // The editor's token award, flash, shields, background colour panel and top message, each at its event (NotificationsManager, ShapeManager, DesignManager.EditorTabs.cs).
             "ReferenceManagerStart.tokenAwardPanel", "ReferenceManagerStart.flashObject", "ReferenceManagerStart.panelShield",
             "ReferenceManagerStart.backgroundCustomColorPanel", "ShapeManager.messagePanel", "ShapeExplorer.outOfOrderSign",
-            // The hero editor's price warnings and not-for-sale list, shown when a price or part is refused (HeroEditor.Edit.cs:583, HeroEditor.2.cs:714).
+            // The hero editor's price warnings and not-for-sale list, shown when a price or part is refused (HeroEditor.Edit.cs:583, HeroEditor.Looks.cs:714).
             "HeroEditor.minimumPriceDetailPanel", "HeroEditor.minimumPriceWarningPanel", "HeroEditor.partNotForSalePanel",
             // The finish's panels show when it opens on its standard panel, or records, or shares (CompleteStepsHandler.ResetToStandardPanel, ClearForRecord).
             "CompleteStepsHandler.broadcastPanel", "CompleteStepsHandler.recordMasterPanel", "CompleteStepsHandler.standardMasterPanel",
@@ -491,7 +491,7 @@ namespace Player
                 // Its buttons press its handlers: they stand on the login-or-new panel (loginOptionFirstPanels[0], LoginManager.Awake;
                 // the panel that BackToLoginOrNewPanel shows again) in the login screen camera's view, the log-in button below its
                 // middle, the create button above it, drawn over the scene behind them; the tooltip is off until creating is
-                // locked (SocialManager.2.cs:398).
+                // locked (SocialManager.Connection.cs:398).
                 foreach (var button in login.loginButton.Concat(login.createNewButton))
                 {
                     bool create = Array.IndexOf(login.createNewButton, button) >= 0;
@@ -506,7 +506,7 @@ namespace Player
                 login.loginBackButton.transform.SetParent(login.loginUserPanel.transform, false);
                 login.loginBackButton.transform.localPosition = new Vector3(-1.5f, 1, 10);
                 login.loginBackButton.GetComponent<UISprite>().depth = 1;
-                // The welcome panel holds the new user's name and its next button (LoginManager.2.cs:379-381), which goes on into the game.
+                // The welcome panel holds the new user's name and its next button (LoginManager.NewUser.cs:379-381), which goes on into the game.
                 foreach (var next in login.welcomeUserNextButton)
                 {
                     EventDelegate.Add(next.onClick, login.WelcomeNextButtonPressed);
@@ -607,9 +607,9 @@ namespace Player
             if (c is UserSettings) ((UserSettings)c).buttonMessagesPopup.isMessagesPopup = true;
             // The type menu offers the kinds of the gallery shown (ButtonPopup.cs:190-221).
             if (c is DesignManager) ((DesignManager)c).searchTypeOptions.isDesignTypePopup = true;
-            // The profile's object, by the name that a design's data fetched for it is sent back to (DesignManager.4.cs:448).
+            // The profile's object, by the name that a design's data fetched for it is sent back to (DesignManager.GoToEditor.cs:448).
             if (c is UserSettings) c.gameObject.name = "User Settings";
-            // The competition's object, by the name that an entry's data fetched for it is sent back to (DesignManager.4.cs:444).
+            // The competition's object, by the name that an entry's data fetched for it is sent back to (DesignManager.GoToEditor.cs:444).
             if (c is Competition) c.gameObject.name = "competition_manager";
             // The zone's banner loading sign shows as the zone opens and is hidden only while it shows (Competition.cs:329, 381-384):
             // it stands under the zone's panel, with the zone's back button (ZoneBackButtonPress, that no code calls: the scene wires it).
@@ -798,12 +798,12 @@ namespace Player
                     }
                 // The zone's banner, sort buttons, entry button, countdown, referee and panels show only with the zone (Competition.cs:262, 469-475, 267;
                 // EventManager.cs:428-430): they stand under its panel, which its back and the top bar's tabs hide (Competition.cs:251). The
-                // entry's description panel shows in the editor, without the zone (DesignManager.5.cs:207-208), and stays beside it.
+                // entry's description panel shows in the editor, without the zone (DesignManager.FinishGoToEditor.cs:207-208), and stays beside it.
                 foreach (var part in new[] { startRefs.bannerPanel, startRefs.competitionSortButtons, startRefs.competitionCountdown,
                     startRefs.zoneUiPanel, startRefs.zoneIsoPanel, startRefs.refereeSpeechBubble.gameObject, startRefs.currentEntryIcon.gameObject })
                     part.transform.SetParent(zone.zonePanel.transform, false);
-                // The block-size panel belongs to the voxel editor's tools tab (DesignManager.8.cs:88): it stands in the voxel panel,
-                // which only the voxel editor shows and leaving the editor hides (ShapeManager.3.cs:479-485, EventManager.cs:380).
+                // The block-size panel belongs to the voxel editor's tools tab (DesignManager.EditorTabs.cs:88): it stands in the voxel panel,
+                // which only the voxel editor shows and leaving the editor hides (ShapeManager.AddShapes.cs:479-485, EventManager.cs:380).
                 startRefs.blockSizePanel.transform.SetParent(startRefs.slidePanelVoxel.transform, false);
                 // Its slider stands in it, at its start (a block of 1), and sets the block size as it moves (ReferenceManagerStart.SetBlockSize;
                 // MazeMaker.cs:264, 320, GameKit.cs:242 set it back).
@@ -811,7 +811,7 @@ namespace Player
                 startRefs.blockSizeSlider.Set(0, false);
                 EventDelegate.Add(startRefs.blockSizeSlider.onChange, startRefs.SetBlockSize);
                 // The nine blocker tools are the voxel panel's too (SelectedBlockerMode; the voxel editor, the maze and the kit pick them,
-                // DesignManager.5.cs:146-162, MazeMaker.cs:244-250, GameKit.cs:1021): they stand in it, one group under one root, so that
+                // DesignManager.FinishGoToEditor.cs:146-162, MazeMaker.cs:244-250, GameKit.cs:1021): they stand in it, one group under one root, so that
                 // selecting one deselects the others (UIButtonSelectable.cs:35-38). A press on one is a press in the open panel, which the
                 // outside-click handler skips (GenericEventHandler.cs:23-27; here the panel's collider has no extent, a press no hit point).
                 var tools = Child(startRefs.slidePanelVoxel.gameObject, "tools");
@@ -825,7 +825,7 @@ namespace Player
                     outsideClicks.buttonsToSkip.Add(tool.gameObject);
                 }
                 // The add and subtract tools set a stroke's mode by their names (EventManager.cs:939-948: ButtonDestroy clears destroy mode, ButtonPlace sets it),
-                // also when the game selects one by its OnClick (DesignManager.5.cs:146-151, MazeMaker.cs:533, GameKit.cs:1021): their selection runs that click.
+                // also when the game selects one by its OnClick (DesignManager.FinishGoToEditor.cs:146-151, MazeMaker.cs:533, GameKit.cs:1021): their selection runs that click.
                 startRefs.selectableAdd.name = "ButtonDestroy";
                 startRefs.selectableSubtract.name = "ButtonPlace";
                 foreach (var tool in new[] { startRefs.selectableAdd, startRefs.selectableSubtract })
@@ -945,7 +945,7 @@ namespace Player
                 // bend and capture have no ShapeUIType; the boolean icon's side panel picks subtract or intersect). Each
                 // control is a collider on the layer that the editor's press ray meets, with the controls' tag (the made ones
                 // take both as they are made); the menu's icons stand beside the menu control (SelectionIconPlace). They are the
-                // menu's items, which the editor hides (_menuItemParent, ShapeManager.11.cs:25-27, made only when the scene has
+                // menu's items, which the editor hides (_menuItemParent, ShapeManager.ManipulationControls.cs:25-27, made only when the scene has
                 // none, 530) and the menu control's tap shows (its menuRoot, DesktopInputManager.cs:1654): hidden until then.
                 int controls = LayerMask.NameToLayer("ManipulationControls"), placed = 0;
                 editor.panelManipulationControl.layer = controls;
@@ -990,8 +990,8 @@ namespace Player
                     if (type == ShapeUIType.MenuIcon) prefab.GetComponent<MenuControl>().menuRoot = menu; // the menu's items above
                     Engine.FillSerializedFields(prefab.AddComponent<UIButtonSelectable>(), 1);
                     prefab.AddComponent<BoxCollider>().size = ControlSize;
-                    // The four corner controls (ShapeManager.11.cs:548-553) are saved hidden: a copy shows once placed round a selection
-                    // (ShapeManager.11.cs:727-729), and one made with no selection (a press on the empty canvas, ShapeManager.3.cs:676-683) stays hidden.
+                    // The four corner controls (ShapeManager.ManipulationControls.cs:548-553) are saved hidden: a copy shows once placed round a selection
+                    // (ShapeManager.ManipulationControls.cs:727-729), and one made with no selection (a press on the empty canvas, ShapeManager.AddShapes.cs:676-683) stays hidden.
                     if (type == ShapeUIType.MenuIcon || type == ShapeUIType.MoveIcon || type == ShapeUIType.RotateIcon || type == ShapeUIType.ScaleIcon)
                     {
                         prefab.AddComponent<SelectionIconPlace>().corner = true;
@@ -999,14 +999,14 @@ namespace Player
                     }
                     editor.shapeUIPrefabs[type] = prefab;
                 }
-                // Extrude goes with the selection's controls, which the editor shows and hides (ShapeManager.11.cs:20-47, the menu control at
+                // Extrude goes with the selection's controls, which the editor shows and hides (ShapeManager.ManipulationControls.cs:20-47, the menu control at
                 // 288-292) without it: it stands on the menu control (its edge's first end), a child of that prefab that each made menu control holds.
                 editor.cachedShapeUIs[ShapeUIType.ExtrudeIcon].transform.SetParent(editor.shapeUIPrefabs[ShapeUIType.MenuIcon].transform, false);
                 editor.cachedShapeUIs[ShapeUIType.ExtrudeIcon] = null;
                 // The rotation tool's handles (a prefab, copied when first shown): one an axis and a free one, each a control
                 // named as the editor's press handler knows it (DesktopInputManager.cs:1166-1200), each a ring round its axis, the free one round the diagonal.
                 // The handler, at the selection's centre, is scaled so that 20 units are at least half the selection's diagonal
-                // (ShapeManager.11.cs:707): the axis rings have a radius of 25, outside the selection, the free one 33, outside them. However the
+                // (ShapeManager.ManipulationControls.cs:707): the axis rings have a radius of 25, outside the selection, the free one 33, outside them. However the
                 // handler is turned, each ring shows a curve (a line when seen edge-on) that the others, in other planes, cross at a few points
                 // only, and that an icon covers only in part: each has spots where a press meets it alone.
                 var handler = editor.rotationHandlePrefab.AddComponent<RotationHandler>();
@@ -1019,7 +1019,7 @@ namespace Player
                         : axis == RotationHandlerType.Z ? Vector3.forward : Vector3.one.normalized, axis == RotationHandlerType.Free ? 33 : 25);
                     handler.rotationHandleAxis[axis] = new GameObjectList { gameobjects = { handle } };
                 }
-                // A free drag turns by the mouse's move times this curve's value at the controls' scale (ShapeManager.9.cs:755):
+                // A free drag turns by the mouse's move times this curve's value at the controls' scale (ShapeManager.RotateAndExtrude.cs:755):
                 // a plain 3 degrees a unit, as an axis drag turns (180 degrees over 60 units).
                 editor.freeRotateSpeedCurveByScalar = new AnimationCurve(new Keyframe(0, 3));
             }
@@ -1063,7 +1063,7 @@ namespace Player
                 }
             }
             // The doodler: its painter's tube materials, and DoodlerIO over that painter, beside it and awake from the scene's start: the
-            // model drawer is filled when the editor first opens, before the doodler object shows (DesignManager.4.cs:509, PopulateAssets.cs:631).
+            // model drawer is filled when the editor first opens, before the doodler object shows (DesignManager.GoToEditor.cs:509, PopulateAssets.cs:631).
             var editorRefs = c as ReferenceManagerEditor;
             if (editorRefs != null && editorRefs.doodlerPainter != null && editorRefs.doodlerObject != null)
             {
@@ -1515,11 +1515,11 @@ namespace Player
             if (c is DesignManager)
                 foreach (var finish in new[] { ((DesignManager)c).regularFinishPanel, ((DesignManager)c).competitionFinishPanel })
                     finish.rateChallengeStars = finish.rateChallengeStars.Take(5).Select((star, i) => { star.name = (i + 1).ToString(); return star; }).ToArray();
-            // The editor's buy controls (the curator's question, shown at DesignManager.3.cs:238) hold the button that buys the
-            // design opened (DesignManager.3.cs:267).
+            // The editor's buy controls (the curator's question, shown at DesignManager.GalleryView.cs:238) hold the button that buys the
+            // design opened (DesignManager.GalleryView.cs:267).
             if (c is DesignManager && ((DesignManager)c).buyDesignControls.transform.Find("Button (Buy)") == null)
                 Child(((DesignManager)c).buyDesignControls, "Button (Buy)").AddComponent<UIButton>().onClick.Add(new EventDelegate((DesignManager)c, "PurchaseActiveDesign"));
-            // Its wear-it-now button, shown once a look is bought (DesignManager.3.cs:295), puts the look on (HeroEditor.6.cs:83); the
+            // Its wear-it-now button, shown once a look is bought (DesignManager.GalleryView.cs:295), puts the look on (HeroEditor.PartClicks.cs:83); the
             // hero editor comes after this manager, so it is found at the press.
             if (c is DesignManager && ((DesignManager)c).wearItNowButton.GetComponent<UIButton>() == null)
                 ((DesignManager)c).wearItNowButton.AddComponent<UIButton>().onClick.Add(new EventDelegate(() => HeroEditor.Instance.WearItNowButtonClicked()));
@@ -1670,7 +1670,7 @@ namespace Player
             // No challenge map is loaded when the scene starts.
             if (challenges != null) challenges.currentLoadedChallenges = ChallengeManager.ChallengeLocation.navigationMap;
             // The challenge screen, the root's first child, holds its map: the profile hides it while the root stays open,
-            // and back shows it again (UserSettings.cs:2203, LoginManager.5.cs:636).
+            // and back shows it again (UserSettings.cs:2203, LoginManager.Buttons.cs:636).
             // The training lab's rooms show only within the challenge screen (ChallengeManager.cs:834-905, 1064-1068): they stand in it beside its map.
             if (challenges != null && challenges.rootObject.transform.childCount == 0)
             {
@@ -1853,7 +1853,7 @@ namespace Player
     /// controls, at opposite corners): however small the selection (a single block), and seen at a slant, a press on it
     /// meets no icon. The places are the controls' own, less that shift.
     /// The menu's items (slot 1 on) are laid on the screen, facing the camera at the menu control's depth, in rows of three
-    /// beside the drawn menu control, 1.2 icons apart as the editor steps its menu items (ShapeManager.11.cs:637-638): on the
+    /// beside the drawn menu control, 1.2 icons apart as the editor steps its menu items (ShapeManager.ManipulationControls.cs:637-638): on the
     /// first of the four sides round it, away from the selection's middle first, where all are on the screen and none meets
     /// another control shown; however the corner controls' face stands and the view is turned.</summary>
     public class SelectionIconPlace : MonoBehaviour

@@ -81,7 +81,7 @@ public class HomeMenu : MonoBehaviour
             // sets the browser's for its list only) the screen leaves the browser, and so its game, as its back does (GameBrowser.BackButtonPressed).
             if (!AtGameBrowser())
                 GameMaker.Instance.activeGame = null;
-            // Over the competition zone (also back there, LoginManager.5.cs:711-713) the zone is left as its own back button leaves it.
+            // Over the competition zone (also back there, LoginManager.Buttons.cs:711-713) the zone is left as its own back button leaves it.
             if (Competition.Instance.zonePanel.activeSelf)
                 Competition.Instance.ZoneBackButtonPress();
             else
@@ -90,17 +90,17 @@ public class HomeMenu : MonoBehaviour
     }
 
     /// <summary>A tab pressed while an editor is enabled, also under the profile opened over it by the me tab, stops a game that
-    /// plays in it as back stops it (LoginManager.5.cs:798-803), then leaves the editor as the first commit leaves it for a tab:
+    /// plays in it as back stops it (LoginManager.Buttons.cs:798-803), then leaves the editor as the first commit leaves it for a tab:
     /// LeaveEditor with the tab saves a changed design, closes the editor, then opens the selected tab's screen, the game's way
-    /// out (LeftEditor) or the competition zone (DesignManager.7.cs:14, 610-686). Its
-    /// challenges branch configures the challenge screen (DesignManager.7.cs:636) in the root that an editor opened from that
+    /// out (LeftEditor) or the competition zone (DesignManager.LeaveEditor.cs:14, 610-686). Its
+    /// challenges branch configures the challenge screen (DesignManager.LeaveEditor.cs:636) in the root that an editor opened from that
     /// screen keeps shown; the profile over the world hid the screen and the root's cameras, its hero button or the gallery and my
     /// designs tabs the root (UserSettings.cs:2201-2205, 2639-2640): shown first, as the challenges tab shows them with no editor.
     /// The gallery and my designs tabs list their designs first, under the left design's page that LeaveEditor shows
-    /// (DesignManager.7.cs:667-684), and leave what the tab leaves with no editor once the editor is left (a changed design's save
-    /// leaves it some frames later, ShapeManager.5.cs:265; a game's LeftEditor opens its browser first), as the author search
+    /// (DesignManager.LeaveEditor.cs:667-684), and leave what the tab leaves with no editor once the editor is left (a changed design's save
+    /// leaves it some frames later, ShapeManager.SaveAndLoad.cs:265; a game's LeftEditor opens its browser first), as the author search
     /// from the editor waits for it (DesignManager._SearchUserInGalleryWhenReady). An enabled editor hides the top bar: the login
-    /// shows it and presses the challenges tab over the editor that it restored (LoginManager.3.cs:229-263, 345-346), kept.</summary>
+    /// shows it and presses the challenges tab over the editor that it restored (LoginManager.LoginScreen.cs:229-263, 345-346), kept.</summary>
     bool LeftEditorFor(UIButtonSelectable tab, Action listScreen = null, Action openScreen = null)
     {
         if (!ShapeManager.Instance.isEditorEnabled || topBar.activeSelf)
@@ -147,12 +147,12 @@ public class HomeMenu : MonoBehaviour
         Action listScreen = () =>
         {
             // The design gallery of all types, as an author search goes back to it (DesignManager.cs:419): a hero slot's shop left the
-            // hero gallery on that slot's part type (HeroEditor.6.cs:70-76), also over the hero editor that the tab leaves.
+            // hero gallery on that slot's part type (HeroEditor.PartClicks.cs:70-76), also over the hero editor that the tab leaves.
             if (DesignManager.Instance.galleryType == DesignManager.GalleryType.Hero) Search.Instance.CurrentSelectedType = "All";
             DesignManager.Instance.SetGalleryType(DesignManager.GalleryType.Regular);
             DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonGallery);
         };
-        // LeaveEditor shows the left design's page, also with no design selected (a new one, DesignManager.7.cs:666-671): that
+        // LeaveEditor shows the left design's page, also with no design selected (a new one, DesignManager.LeaveEditor.cs:666-671): that
         // page is closed as the gallery deselects its item (SetCurrentGalleryItem(null)), and the list shows alone.
         Action openScreen = () =>
         {
@@ -184,11 +184,11 @@ public class HomeMenu : MonoBehaviour
 
     /// <summary>The gallery and my designs tabs leave the world, the challenge screen, the profile, the competition zone and the
     /// game browser with its game and its place (as the browser's own ways out leave them, GameBrowser.cs:795-799, 826-838, so that
-    /// the next design is not taken for the game's, ShapeManager.5.cs:401-405, and the challenge screen opens no page with no
+    /// the next design is not taken for the game's, ShapeManager.SaveAndLoad.cs:401-405, and the challenge screen opens no page with no
     /// game: the world's place, as back gives), as the challenge tab leaves the profile
     /// (ChallengeManager.ShowChallengeScreen); before their screen shows, as closing the profile turns home's cameras off. The
     /// challenge screen that the profile hid (UserSettings.cs:2203) is shown again under its hidden root, as the profile's back
-    /// shows it (LoginManager.5.cs:636). The zone is left as its back button leaves it (Competition.ZoneBackButtonPress). The
+    /// shows it (LoginManager.Buttons.cs:636). The zone is left as its back button leaves it (Competition.ZoneBackButtonPress). The
     /// competition banner pressed over the game browser leaves them so too (Competition.OnCompetitionNotificationClicked).</summary>
     internal void LeaveChallengeScreenAndProfile()
     {
