@@ -16,7 +16,6 @@ namespace CyneRa.OAuth2
     {
         private const string serviceName = "apple";
         private const string oAuthMethod = "LoginWithAppleOAuth";
-        private static HttpListener activeListener = null;
 
         public static AppleAuth.IAppleAuthManager appleAuthManager;
 
@@ -53,25 +52,15 @@ namespace CyneRa.OAuth2
             }
 
             IntPtr currentWindow = StandaloneForeGrounder.StandaloneGetActiveWindow();
-            // Release the listener of an earlier attempt that never received a redirect
-            if (activeListener != null) activeListener.Close();
-            var http = activeListener = new HttpListener();
+            var http = new HttpListener();
             int port = OAuth2Utils.GetRandomUnusedPort(0, 0);
             OAuth2Utils.StartHttpListener(http, port);
 
             string state = OAuth2Utils.GenarateStateWithLocalPort(port);
             UnityEngine.Application.OpenURL(string.Format(authorizationParams, authorizationEndpoint, Uri.EscapeDataString(registeredRedirectURI), clientID, state));
 
-            HttpListenerContext context;
-            try
-            {
-                context = await http.GetContextAsync();
-            }
-            catch (Exception) when (http != activeListener)
-            {
-                // Closed by a newer login attempt
-                return;
-            }
+            HttpListenerContext context = await OAuth2Utils.WaitForRedirect(serviceName, http);
+            if (context == null) return;
             OAuth2Utils.StopHttpListener(currentWindow, http, context);
 
             LoginManager.Instance.ShowLoadingIndicator();

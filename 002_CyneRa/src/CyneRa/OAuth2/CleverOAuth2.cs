@@ -32,7 +32,6 @@ namespace CyneRa.OAuth2
         /// LoginWithOAuth2 call, which can come later in another callback.
         /// </summary>
         private static bool isLogInProcess = false;
-        private static HttpListener activeListener = null;
 
         /// <summary>
         /// Loads provider settings once; a second fetch happens only while one of the five values
@@ -88,9 +87,7 @@ namespace CyneRa.OAuth2
 
             // Captured before the browser opens so StopHttpListener can return to this window.
             IntPtr currentWindow = StandaloneForeGrounder.StandaloneGetActiveWindow();
-            // Release the listener of an earlier attempt that never received a redirect
-            if (activeListener != null) activeListener.Close();
-            var http = activeListener = new HttpListener();
+            var http = new HttpListener();
 
             // Creates HttpListener object for listening to Http response
             int port = OAuth2Utils.GetRandomUnusedPort();
@@ -103,16 +100,8 @@ namespace CyneRa.OAuth2
             UnityEngine.Application.OpenURL(CreateAuthorizationRequest(state, registeredRedirectURI));
 
             // Wait for authorization code
-            HttpListenerContext context;
-            try
-            {
-                context = await http.GetContextAsync();
-            }
-            catch (Exception) when (http != activeListener)
-            {
-                // Closed by a newer login attempt
-                return;
-            }
+            HttpListenerContext context = await OAuth2Utils.WaitForRedirect(serviceName, http);
+            if (context == null) return;
             // The listener handles a single request; it is stopped right after the first one,
             // whether or not that request turns out valid.
             OAuth2Utils.StopHttpListener(currentWindow, http, context);

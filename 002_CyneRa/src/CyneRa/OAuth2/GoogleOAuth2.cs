@@ -36,7 +36,6 @@ namespace CyneRa.OAuth2
         /// </summary>
         private static string userInfoEndpoint = "https://www.googleapis.com/oauth2/v3/userinfo";
         private static bool isLogInProcess = false;
-        private static HttpListener activeListener = null;
 
         /// <summary>
         /// Loads provider settings once; a second fetch happens only while one of the seven values
@@ -106,9 +105,7 @@ namespace CyneRa.OAuth2
 
             // Captured before the browser opens so StopHttpListener can return to this window.
             IntPtr currentWindow = StandaloneForeGrounder.StandaloneGetActiveWindow();
-            // Release the listener of an earlier attempt that never received a redirect
-            if (activeListener != null) activeListener.Close();
-            var http = activeListener = new HttpListener();
+            var http = new HttpListener();
 
             // Creates HttpListener object for listening to Http response
             string redirectURI = OAuth2Utils.StartHttpListener(http);
@@ -117,16 +114,8 @@ namespace CyneRa.OAuth2
             UnityEngine.Application.OpenURL(CreateAuthorizationRequest(state, code_challenge, redirectURI));
 
             // Wait for authorization code
-            HttpListenerContext context;
-            try
-            {
-                context = await http.GetContextAsync();
-            }
-            catch (Exception) when (http != activeListener)
-            {
-                // Closed by a newer login attempt
-                return;
-            }
+            HttpListenerContext context = await OAuth2Utils.WaitForRedirect(serviceName, http);
+            if (context == null) return;
             // The listener handles a single request; it is stopped right after the first one,
             // whether or not that request turns out valid.
             OAuth2Utils.StopHttpListener(currentWindow, http, context);

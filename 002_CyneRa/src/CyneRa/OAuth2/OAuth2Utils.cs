@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -54,6 +55,33 @@ namespace CyneRa.OAuth2
             http.Prefixes.Add(url);
             http.Start();
             return url;
+        }
+
+        // Each service's listener that waits for the redirect of its latest login attempt.
+        private static readonly Dictionary<string, HttpListener> waitingListeners = new Dictionary<string, HttpListener>();
+
+        /// <summary>
+        /// Waits for the redirect to http, after closing the listener of the service's earlier attempt
+        /// that never received one. Returns null when a newer attempt of the service closes http.
+        /// </summary>
+        public static async Task<HttpListenerContext> WaitForRedirect(string oAuthService, HttpListener http)
+        {
+            HttpListener earlier;
+            if (waitingListeners.TryGetValue(oAuthService, out earlier)) earlier.Close();
+            waitingListeners[oAuthService] = http;
+            try
+            {
+                return await http.GetContextAsync();
+            }
+            catch (Exception) when (!(waitingListeners.TryGetValue(oAuthService, out earlier) && earlier == http))
+            {
+                // Closed by a newer login attempt
+                return null;
+            }
+            finally
+            {
+                if (waitingListeners.TryGetValue(oAuthService, out earlier) && earlier == http) waitingListeners.Remove(oAuthService);
+            }
         }
 
         public static void StopHttpListener(IntPtr currentWindow, HttpListener http, HttpListenerContext context)

@@ -24,8 +24,6 @@ namespace CyneRa.OAuth2
         
         static bool isLogInProcess = false;
 
-        static HttpListener activeListener = null;
-
         const string serviceName = "schoology";
         const string oAuthMethod = "LoginWithSchoologyOAuth";
         const string codeChallengeMethod = "S256";
@@ -85,13 +83,7 @@ namespace CyneRa.OAuth2
             // Pause fullscreen mode 
             var currentWindow = StandaloneForeGrounder.StandaloneGetActiveWindow();
 
-            if (activeListener != null)
-            {
-                activeListener.Close();
-            }
-
             HttpListener http = new HttpListener();
-            activeListener = http;
 
             // Create State with Local port
             string state = OAuth2Utils.GenarateStateWithLocalPort();
@@ -101,24 +93,8 @@ namespace CyneRa.OAuth2
 
             Application.OpenURL(CreateAuthorizationRequest(state, nonce, authorizationToken, code_challenge, url));
 
-            HttpListenerContext context;
-            try
-            {
-                context = await http.GetContextAsync();
-            }
-            catch (ObjectDisposedException)
-            {
-                return;
-            }
-            catch (HttpListenerException)
-            {
-                return;
-            }
-
-            if (activeListener == http)
-            {
-                activeListener = null;
-            }
+            HttpListenerContext context = await OAuth2Utils.WaitForRedirect(serviceName, http);
+            if (context == null) return;
 
             // Closing http post listening
             OAuth2Utils.StopHttpListener(currentWindow, http, context);

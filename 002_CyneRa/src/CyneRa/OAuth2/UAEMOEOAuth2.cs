@@ -20,8 +20,6 @@ namespace CyneRa.OAuth2
 
         static bool isLogInProcess = false;
 
-        static HttpListener activeListener = null;
-
         public const string serviceName = "belvolin";
         const string oAuthMethod = "LoginWithUAEMOEOAuth";
 
@@ -77,14 +75,7 @@ namespace CyneRa.OAuth2
             // Pause fullscreen mode 
             var currentWindow = StandaloneForeGrounder.StandaloneGetActiveWindow();
 
-            // Release the listener of an earlier attempt that never received a redirect
-            if (activeListener != null)
-            {
-                activeListener.Close();
-            }
-
             HttpListener http = new HttpListener();
-            activeListener = http;
 
             // This value must be set, when Authorisation Server has a state and such response must be sent back to the Client
             int unusedPort = OAuth2Utils.GetRandomUnusedPort(0, 0);
@@ -100,25 +91,8 @@ namespace CyneRa.OAuth2
 
             Application.OpenURL(CreateAuthorizationRequest(state, registeredRedirectURI));
 
-            HttpListenerContext context;
-            try
-            {
-                context = await http.GetContextAsync();
-            }
-            catch (Exception)
-            {
-                if (http != activeListener)
-                {
-                    // Listener was closed by a newer login attempt
-                    return;
-                }
-                throw;
-            }
-
-            if (activeListener == http)
-            {
-                activeListener = null;
-            }
+            HttpListenerContext context = await OAuth2Utils.WaitForRedirect(serviceName, http);
+            if (context == null) return;
 
             // Closing http post listening
             OAuth2Utils.StopHttpListener(currentWindow, http, context);
