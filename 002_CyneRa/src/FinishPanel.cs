@@ -736,7 +736,7 @@ public class FinishPanel : MonoBehaviour
         string errorMessageKey = string.Empty;
 
         bool emailValid = System.Text.RegularExpressions.Regex.IsMatch(emailInput.value.Trim(),
-                @"^[A-Z0-9._%+-]+@(?:[A-Z0-9-]+\.)+(?:[A-Z]{2,}|museum)$",
+                CyneRa.Utilities.InputValidation.emailValidationRegex,
                                                          System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
         // The inner non-empty branch is unreachable, because this condition already requires the

@@ -379,7 +379,7 @@ public partial class LoginManager : MonoBehaviour
             return;
         }
 
-        if (tellMeMoreEmailInput[visibleIdx].value.Trim() == string.Empty || Regex.IsMatch(tellMeMoreEmailInput[visibleIdx].value, @"^[A-Z0-9._%+-]+@(?:[A-Z0-9-]+\.)+(?:[A-Z]{2,}|museum)$", RegexOptions.IgnoreCase) == false)
+        if (tellMeMoreEmailInput[visibleIdx].value.Trim() == string.Empty || Regex.IsMatch(tellMeMoreEmailInput[visibleIdx].value, CyneRa.Utilities.InputValidation.emailValidationRegex, RegexOptions.IgnoreCase) == false)
         {
             // Email error
             iTween.Stop(tellMeMoreErrorEmail[visibleIdx]);

@@ -120,7 +120,7 @@ public class TextInputPopup : MonoBehaviour {
 			
 			if (type == EnuTextInputPopupType.SendSTLEmail || type == EnuTextInputPopupType.SendSTLEmailGears) {
 				if (SocialManager.IsLoggedIn && !SocialManager.IsDefaultUser){
-					Regex rgx3 = new Regex( @"^[A-Z0-9._%+-]+@(?:[A-Z0-9-]+\.)+(?:[A-Z]{2,}|museum)$", RegexOptions.IgnoreCase );
+					Regex rgx3 = new Regex( CyneRa.Utilities.InputValidation.emailValidationRegex, RegexOptions.IgnoreCase );
 					if(rgx3.IsMatch(SocialManager.Instance.m_sEmail))
 						emailInput.value = SocialManager.Instance.m_sEmail;
 				}
@@ -181,7 +181,7 @@ public class TextInputPopup : MonoBehaviour {
 				{
 					content = emailInput.value.Trim();
 					emailInput.value = content;
-					rgx = new Regex( @"^[A-Z0-9._%+-]+@(?:[A-Z0-9-]+\.)+(?:[A-Z]{2,}|museum)$", RegexOptions.IgnoreCase );
+					rgx = new Regex( CyneRa.Utilities.InputValidation.emailValidationRegex, RegexOptions.IgnoreCase );
 					if(content == "" || !rgx.IsMatch(content)) {
 						AnalyticsManager.Instance.LogEvent("Popup:Fail:Email", (int)type);
 						ShowEmailError();
@@ -265,7 +265,7 @@ public class TextInputPopup : MonoBehaviour {
 
 				content = emailInput.value.Trim();
 				emailInput.value = content;
-				rgx = new Regex( @"^[A-Z0-9._%+-]+@(?:[A-Z0-9-]+\.)+(?:[A-Z]{2,}|museum)$", RegexOptions.IgnoreCase );
+				rgx = new Regex( CyneRa.Utilities.InputValidation.emailValidationRegex, RegexOptions.IgnoreCase );
 				if(!rgx.IsMatch(content)) {
 					incorrectEmailError.transform.localScale = Vector3.zero;
 					incorrectEmailError.SetActive(true);
