@@ -1444,6 +1444,24 @@ public class ShapeCanvas : MonoBehaviour {
 	}
 
 	/// <summary>
+	/// The mesh data of a text shape by its uid; one that is not cached is made and added.
+	/// </summary>
+	DataModelMesh GetOrAddTextMesh(string meshUID) {
+		DataModelMesh textMesh = MeshManager.Instance.GetMeshData(meshUID);
+		if (textMesh == null) {
+			textMesh = new DataModelMesh();
+			textMesh.meshName = "Text";
+			textMesh.SetLocalisedName("Text");
+			textMesh.uniqueID = meshUID;
+			textMesh.tagDatas = new List<DataModel.DataModelTag>();
+			textMesh.isText = true;
+			textMesh.isGenerated = true;
+			MeshManager.Instance.AddMeshData(textMesh);
+		}
+		return textMesh;
+	}
+
+	/// <summary>
 	/// Builds text meshes from the text shapes and checks every other shape's mesh, including
 	/// shapes created in undo steps. Gears designs skip this.
 	/// </summary>
@@ -1481,17 +1499,7 @@ public class ShapeCanvas : MonoBehaviour {
 					textComponent.Text = text;
                     textComponent.RebuildMesh();
 
-                    DataModelMesh textMesh = MeshManager.Instance.GetMeshData(statMeshUID);
-                    if(textMesh == null) {
-                        textMesh = new DataModelMesh();
-                        textMesh.meshName = "Text";
-                        textMesh.SetLocalisedName("Text");
-                        textMesh.uniqueID = statMeshUID;
-                        textMesh.tagDatas = new List<DataModel.DataModelTag>();
-                        textMesh.isText = true;
-                        textMesh.isGenerated = true;
-                        MeshManager.Instance.AddMeshData(textMesh);
-                    }
+                    DataModelMesh textMesh = GetOrAddTextMesh(statMeshUID);
                     // A non-text mesh with this UID is left untouched and the shape is skipped.
                     if(textMesh.isText == false) {
                         Debug.LogError("Mesh data id found for text object, but existing mesh isn't text - would be overwritten");
@@ -1979,17 +1987,7 @@ public class ShapeCanvas : MonoBehaviour {
 					textComponent.Text = text;
 					textComponent.RebuildMesh();
 
-					DataModelMesh textMesh = MeshManager.Instance.GetMeshData( dms.modelBase.meshUID );
-                    if(textMesh == null) {
-                        textMesh = new DataModelMesh();
-                        textMesh.meshName = "Text";
-                        textMesh.SetLocalisedName("Text");
-                        textMesh.uniqueID = dms.modelBase.meshUID;
-                        textMesh.tagDatas = new List<DataModel.DataModelTag>();
-                        textMesh.isText = true;
-                        textMesh.isGenerated = true;
-                        MeshManager.Instance.AddMeshData(textMesh);
-                    }
+					DataModelMesh textMesh = GetOrAddTextMesh(dms.modelBase.meshUID);
                     if (textMesh.isText == false) {
                         Debug.LogError("Mesh data id found for text object, but existing mesh isn't text - would be overwritten");
                         continue;
@@ -2542,17 +2540,7 @@ public class ShapeCanvas : MonoBehaviour {
 					textComponent.Text = text;
 					textComponent.RebuildMesh();
 					// As on the undo path, a text mesh that is not cached is created.
-					DataModelMesh textMesh = MeshManager.Instance.GetMeshData( dms.modelBase.meshUID );
-					if(textMesh == null) {
-						textMesh = new DataModelMesh();
-						textMesh.meshName = "Text";
-						textMesh.SetLocalisedName("Text");
-						textMesh.uniqueID = dms.modelBase.meshUID;
-						textMesh.tagDatas = new List<DataModel.DataModelTag>();
-						textMesh.isText = true;
-						textMesh.isGenerated = true;
-						MeshManager.Instance.AddMeshData(textMesh);
-					}
+					DataModelMesh textMesh = GetOrAddTextMesh(dms.modelBase.meshUID);
 					Mesh txMesh = ShapeManager.Instance.shapeCanvas.Text3d.GetComponent<MeshFilter>().mesh;
 					txMesh.name = "Text3d " + text;
 					textMesh.isBaseDataLoaded = true;
