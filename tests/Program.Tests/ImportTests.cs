@@ -155,11 +155,16 @@ namespace Program.Tests
                         Assert.Equal(0f, error.GetComponent<UISprite>().color.a);
                         Assert.True(importer.panel.activeSelf);
                     }
+                    // The cost slider at 0.4 shows 10 tokens; the shape is submitted and kept at that cost.
+                    importer.costSlider.value = 0.4f;
+                    importer.CostSliderMoved(importer.costSlider);
                     importer.licenseToggle.value = true;
                     importer.NextButtonPressed();
                     Assert.True(AccountsTests.RunUntil(() => !importer.panel.activeSelf && server.Gateway.Received.Contains("AddMeshToDrawer")));
                     Assert.True(MeshManager.Instance.GetMeshData(uid).isInDrawer);
                     Assert.True(AccountsTests.RunUntil(() => server.Gateway.Drawers.Values.Any(d => d.Contains(uid)) && server.Gateway.Received.Contains("EditMesh")));
+                    Assert.Equal("10", importer.selectedTokenCostLabel.text);
+                    Assert.Equal(10, MeshManager.Instance.GetMeshData(uid).cost);
                     // The "shape ready" popup's OK closes it.
                     PopupManager.Instance.CurrentPopup.buttonCenter.gameObject.SendMessage("OnClick");
                     for (int i = 0; i < 10; i++) Engine.Step(0.02f);
@@ -187,40 +192,6 @@ namespace Program.Tests
                     Assert.Equal(shapes + 1, editor.shapeCanvas.shapesDict.Count);
                     Assert.Equal(uid, editor.selectedShapes.Single().GetComponent<ViewShape>().dataModelShape.modelBase.meshUID);
                 }
-            }
-        }
-
-        [Fact]
-        public void ImportedShapeIsPricedAtTheCostItsLabelShows()
-        {
-            Engine.Reset();
-            EditorTests.NewDataRoot();
-            using (var server = new GameServer.Server().Start())
-            {
-                ShapeManager editor = EditorTests.OpenEditor(server.Address);
-                DesignsTests.LogIn(server, "Pricer");
-                editor.LoadDesign(null, null, null, EnuDesignType.Shaper, true, false);
-                var nm = NotificationsManager.Instance;
-                var importer = MeshImporter.Instance;
-                string path = Path.Combine(Application.dataRoot, "wedge.stl");
-                File.WriteAllText(path, "solid w\nfacet normal 0 0 1\nouter loop\nvertex 0 0 0\nvertex 20 0 0\nvertex 0 10 5\nendloop\nendfacet\nendsolid w\n");
-                Pick(path);
-                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Uploads.Count == 1 && !importer.uploadProgressObject.activeSelf));
-                SocialManager.Instance.CheckGroupNotifications(nm.gameObject);
-                Assert.True(AccountsTests.RunUntil(() => nm.currentlyDisplayedInAppNotification != null && nm.currentlyDisplayedInAppNotification.type == "mesh_ready"));
-                nm.inAppNotificationObject.GetComponent<UIButton>().OnClick();
-                Assert.True(AccountsTests.RunUntil(() => importer.CurrentObject != null && !importer.loadingProgressObject.activeSelf));
-                for (int stage = 1; stage < importer.tabButtons.Length; stage++) importer.NextButtonPressed();
-
-                // The cost slider at 0.4 shows 10 tokens; the shape is submitted and kept at that cost.
-                importer.costSlider.value = 0.4f;
-                importer.CostSliderMoved(importer.costSlider);
-                importer.OnYesOrNoLicenseButtonPressed("yes");
-                importer.licenseToggle.value = true;
-                importer.NextButtonPressed();
-                Assert.True(AccountsTests.RunUntil(() => server.Gateway.Received.Contains("EditMesh")));
-                Assert.Equal("10", importer.selectedTokenCostLabel.text);
-                Assert.Equal(10, MeshManager.Instance.GetMeshData(server.Gateway.Uploads.Keys.Single()).cost);
             }
         }
 
