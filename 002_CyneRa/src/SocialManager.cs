@@ -266,8 +266,8 @@ public partial class SocialManager : MonoBehaviour
 
     public static bool IsEmail(string text)
     {
-        string emailValidPatter = "^([\\w\\.\\-]+)@([\\w\\-]+)((\\.(\\w){2,3})+)$";
-        Regex rx = new Regex(emailValidPatter);
+        string emailValidPatter = InputValidation.emailValidationRegex;
+        Regex rx = new Regex(emailValidPatter, RegexOptions.IgnoreCase);
         return rx.Match(text).Success;
     }
 

@@ -20,6 +20,7 @@ namespace Program.Tests
         public void EmailWithATopLevelDomainOfMoreThanFourLettersIsAccepted()
         {
             Assert.True(InputValidation.IsEmailCorrect("teacher@school.academy"));
+            Assert.True(SocialManager.IsEmail("teacher@school.academy"));
         }
 
         [Fact]
