@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Collections.Generic;
+using System.Globalization;
 
 /// <summary>
 /// Writes Wavefront OBJ/MTL. The static offsets carry index state across meshes in one file, so
@@ -31,18 +32,18 @@ public class ObjExporter {
 			Vector3 v = mf.transform.TransformPoint(vv);
         	// X is negated to turn Unity's left-handed coordinates into OBJ's right-handed ones;
         	// the face winding below is swapped to match.
-        	sb.Append(string.Format("v {0} {1} {2}\n",-v.x,v.y,v.z));
+        	sb.Append(string.Format(CultureInfo.InvariantCulture, "v {0} {1} {2}\n",-v.x,v.y,v.z));
 		}
 		sb.Append("\n");
 		foreach(Vector3 nn in m.normals) 
 		{
 			Vector3 v = mf.transform.TransformDirection(nn);
-			sb.Append(string.Format("vn {0} {1} {2}\n",-v.x, v.y, v.z));
+			sb.Append(string.Format(CultureInfo.InvariantCulture, "vn {0} {1} {2}\n",-v.x, v.y, v.z));
 		}
 		sb.Append("\n");
 		foreach(Vector3 v in m.uv) 
 		{
-			sb.Append(string.Format("vt {0} {1}\n", v.x, v.y));
+			sb.Append(string.Format(CultureInfo.InvariantCulture, "vt {0} {1}\n", v.x, v.y));
 		}
 		for (int material=0; material < m.subMeshCount; material ++) 
 		{

@@ -1352,14 +1352,18 @@ namespace Program.Tests
                 Assert.Equal(drawn.curves.Select(c => c.Points), DoodlerIO.Instance.GetDoodlerDataModel().curves.Select(c => c.points.Select(p => new Vector3(p.x, p.y, p.z)).ToList()));
 
                 string cwd = Directory.GetCurrentDirectory();
+                var culture = System.Globalization.CultureInfo.CurrentCulture;
                 try
                 {
                     Directory.SetCurrentDirectory(root);
+                    System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE"); // a device with comma decimals
                     DoodlerIO.Instance.SaveGeometry("doodle");
                 }
-                finally { Directory.SetCurrentDirectory(cwd); }
-                // The base model and the two tubes.
-                EditorTests.AssertFacesStayInTheirGroups(File.ReadAllLines(Path.Combine(root, "ExportedObj", "doodle.obj")), 3);
+                finally { Directory.SetCurrentDirectory(cwd); System.Globalization.CultureInfo.CurrentCulture = culture; }
+                // The base model and the two tubes, their numbers written with decimal points whatever the device's language.
+                string[] obj = File.ReadAllLines(Path.Combine(root, "ExportedObj", "doodle.obj"));
+                EditorTests.AssertFacesStayInTheirGroups(obj, 3);
+                Assert.DoesNotContain(obj, line => line.Contains(','));
                 Assert.Equal(Vector3.zero, painter.transform.localEulerAngles);
             }
         }
