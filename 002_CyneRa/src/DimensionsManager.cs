@@ -409,17 +409,15 @@ public class DimensionsManager : MonoBehaviour {
 
         if (Single.TryParse(cleanedUpDimensionString, out dimensionValue))
         {
-            // The clamp runs before the inch conversion, so an imperial entry is compared against
-            // the maximum as if it were millimetres.
-            if (dimensionValue > ShapeManager.Instance.maximumShapeScale)
-            {
-                dimensionValue = ShapeManager.Instance.maximumShapeScale;
-            }
-
             // If using imperial measurements, convert dimension to millimetres
             if (UsingImperialSystem)
             {
                 dimensionValue = dimensionValue * INCH_TO_MM;
+            }
+
+            if (dimensionValue > ShapeManager.Instance.maximumShapeScale)
+            {
+                dimensionValue = ShapeManager.Instance.maximumShapeScale;
             }
 
             // The input's name decides which dimension changes; names outside the three labels map
