@@ -35,7 +35,12 @@ namespace CyneRa.Utilities
 
         public static void EncodePNGToFile(Texture2D texture, string path)
         {
-            FileStream czB = new FileInfo(path += ".png").OpenWrite();
+            if (Path.GetExtension(path) == "")
+            {
+                path += ".png";
+            }
+
+            FileStream czB = new FileInfo(path).OpenWrite();
 
             try
             {
