@@ -824,10 +824,10 @@ namespace Player
                     tool.transform.SetParent(tools.transform, false);
                     outsideClicks.buttonsToSkip.Add(tool.gameObject);
                 }
-                // The add and subtract tools set a stroke's mode by their names (EventManager.cs:939-948: ButtonDestroy clears destroy mode, ButtonPlace sets it),
+                // The add and subtract tools set a stroke's mode by their names (EventManager.cs:939-947: ButtonPlace clears destroy mode, ButtonDestroy sets it),
                 // also when the game selects one by its OnClick (DesignManager.FinishGoToEditor.cs:146-151, MazeMaker.cs:533, GameKit.cs:1021): their selection runs that click.
-                startRefs.selectableAdd.name = "ButtonDestroy";
-                startRefs.selectableSubtract.name = "ButtonPlace";
+                startRefs.selectableAdd.name = "ButtonPlace";
+                startRefs.selectableSubtract.name = "ButtonDestroy";
                 foreach (var tool in new[] { startRefs.selectableAdd, startRefs.selectableSubtract })
                     tool.onClickWhenSelecting.Add(new EventDelegate(Button(tool.gameObject, EventManager.enuClickType.SetBlockerMode).OnClick));
                 // The palette's swatches stand in a row of their own, which the editor shows and hides.

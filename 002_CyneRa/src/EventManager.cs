@@ -937,14 +937,13 @@ public class EventManager : MonoBehaviour
 			SelectedGalleryItem.Instance.CancelComment();
 			break;
 		case enuClickType.SetBlockerMode:
-			// As written, ButtonPlace sets destroyMode true and ButtonDestroy sets it false.
 			if (base.name == "ButtonPlace")
 			{
-				Singleton<World>.Instance.modifyTerrain.destroyMode = true;
+				Singleton<World>.Instance.modifyTerrain.destroyMode = false;
 			}
 			else if (base.name == "ButtonDestroy")
 			{
-				Singleton<World>.Instance.modifyTerrain.destroyMode = false;
+				Singleton<World>.Instance.modifyTerrain.destroyMode = true;
 			}
 			break;
 		case enuClickType.ShowModulePurchase:
