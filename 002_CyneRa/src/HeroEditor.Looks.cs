@@ -828,7 +828,10 @@ public partial class HeroEditor : MonoBehaviour
     }
 
     loadingParts.Clear();
-    _fetchingPartsForHero.Clear();
+    foreach (string meshUid in _fetchingPartsForHero.Where(pending => pending.Value.heroToUse == editorHero).Select(pending => pending.Key).ToList())
+    {
+      _fetchingPartsForHero.Remove(meshUid);
+    }
 
     editorHero.skinColour = dataModelHero.skinColor == null
       ? Color.white

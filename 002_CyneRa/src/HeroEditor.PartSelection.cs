@@ -10,10 +10,14 @@ public partial class HeroEditor : MonoBehaviour
 {
 	public void LoadHeroDataOnHero(Hero hero, DataModelHero dataModelHero, bool ignoreAura = false)
 	{
-		// The hero and the pending-fetch table are reset first. This keeps parts from an earlier
-		// look, or their late downloads, from mixing into this one.
+		// The hero and its entries in the pending-fetch table are reset first. This keeps parts
+		// from an earlier look, or their late downloads, from mixing into this one, while other
+		// heroes still wait for theirs.
 		hero.Clear(hero == ReferenceManagerSplash.Instance.editorHero);
-		_fetchingPartsForHero.Clear();
+		foreach (string meshUid in _fetchingPartsForHero.Where(pending => pending.Value.heroToUse == hero).Select(pending => pending.Key).ToList())
+		{
+			_fetchingPartsForHero.Remove(meshUid);
+		}
 
 		// Colours
 		hero.skinColour = dataModelHero.skinColor != null ? DataModelShape.SerializableColorToColor32(dataModelHero.skinColor) : Color.white;

@@ -62,6 +62,36 @@ namespace Program.Tests
             Assert.Equal("nose-2", hero.noseTransform.GetComponentInChildren<HeroPart>().meshUid);
             Assert.Null(hero.hairTransform.GetComponentInChildren<HeroPart>());
         }
+
+        [Fact]
+        public void TwoFiguresLoadedOneAfterTheOtherBothWearThePartsThatTheyWaitedFor()
+        {
+            using (var server = new GameServer.Server().Start())
+            {
+                // Two parts that a maker uploaded; on another machine, which has neither, the hero and a character of the world
+                // take a look each, the second while the first still waits for its part from the server.
+                GamesTests.StartScenes(server);
+                UploadParts(server, GamesTests.LogIn(server, "FarMaker"), ("far-hair", "Spiky", MeshType.Hair), ("far-nose", "Button", MeshType.Nose),
+                    ("far-eyes", "Round", MeshType.Eye));
+                GamesTests.StartScenes(server);
+                GamesTests.LogIn(server, "FarVisitor");
+                GamesTests.LeaveDefaultHero();
+                Assert.True(AccountsTests.RunUntil(() => IsoWorld.Instance.missionMakerCharacter.HasSpawned));
+                HeroEditor editor = HeroEditor.Instance;
+                Hero hero = ReferenceManagerSplash.Instance.editorHero, character = IsoWorld.Instance.missionMakerCharacter.GetComponent<Hero>();
+                editor.LoadHeroDataOnHero(hero, new DataModelHero { parts = new List<DataHeroPartSetup> { new DataHeroPartSetup { meshUID = "far-hair" } } });
+                editor.LoadHeroDataOnHero(character, new DataModelHero { parts = new List<DataHeroPartSetup> { new DataHeroPartSetup { meshUID = "far-nose" } } });
+                Assert.True(AccountsTests.RunUntil(() => hero.hairTransform.GetComponentInChildren<HeroPart>() != null
+                    && character.noseTransform.GetComponentInChildren<HeroPart>() != null));
+                Assert.Equal("far-hair", hero.hairTransform.GetComponentInChildren<HeroPart>().meshUid);
+                Assert.Equal("far-nose", character.noseTransform.GetComponentInChildren<HeroPart>().meshUid);
+                // The character takes another look, and the hero the user's own while it waits: it wears that part too.
+                editor.LoadHeroDataOnHero(character, new DataModelHero { parts = new List<DataHeroPartSetup> { new DataHeroPartSetup { meshUID = "far-eyes" } } });
+                editor.LoadHeroFromData(DesignManager.Instance.GetUserHero().heroData);
+                Assert.True(AccountsTests.RunUntil(() => character.eyeTransform.GetComponentInChildren<HeroPart>() != null));
+                Assert.Equal("far-eyes", character.eyeTransform.GetComponentInChildren<HeroPart>().meshUid);
+            }
+        }
     
 
         [Fact]
