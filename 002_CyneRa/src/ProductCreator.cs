@@ -1214,7 +1214,7 @@ public class ProductCreator : MonoBehaviour
 
 		if (meshTypeForTest == 1)
 		{
-			ShapeManager.Instance.shapeCanvas.shapes[2].GetComponent<ViewShape>().meshForDisplay.RecalculateBounds();
+			ShapeManager.Instance.shapeCanvas.shapes[0].GetComponent<ViewShape>().meshForDisplay.RecalculateBounds();
 			ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.GetComponent<Blur>().blurSpread = 0.2f;
 		}
 
