@@ -390,7 +390,7 @@ public class ProductCreator : MonoBehaviour
 			waiting = false;
 		} else if (sRequestType == "GetFailedGenerateRequest") {
             int result = (int)aData["result"];
-            if (result != (int)EnuLoginResults.SUCCESS) {
+            if (result == (int)EnuLoginResults.SUCCESS) {
                 ProductObject po;
                 po = new ProductObject();
                 Dictionary<string, object> request = (Dictionary<string, object>)aData["request"];

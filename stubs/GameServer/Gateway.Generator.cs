@@ -4,6 +4,7 @@
 // The methods that the image maker sends (GetQueuePriority, PreviewDesign with its GeneratorType, the
 // SetDesign* results, SetMeshProcessed, LogGenerateFail, LogHighGenerateCount) are answered from those queues
 // and designs; a result is kept as a file that the server serves, and its message is taken off the queue.
+// In its failure mode it asks for the logged failures again (GetFailedGenerateRequest), each once, oldest first.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -21,11 +22,12 @@ namespace GameServer
         }
 
         static readonly HashSet<string> GeneratorMethods = new HashSet<string> { "GetQueuePriority", "SetDesignImage", "SetDesignSTL",
-            "SetDesignGcode", "SetDesignBabylon", "SetDesignGlb", "SetMeshProcessed", "LogGenerateFail", "LogHighGenerateCount" };
+            "SetDesignGcode", "SetDesignBabylon", "SetDesignGlb", "SetMeshProcessed", "LogGenerateFail", "LogHighGenerateCount", "GetFailedGenerateRequest" };
 
         readonly Dictionary<string, List<QueueMessage>> queues = new Dictionary<string, List<QueueMessage>>();
         /// <summary>Failures that the image maker logged (LogGenerateFail), oldest first: the form fields as sent.</summary>
         public readonly List<Dictionary<string, string>> GenerateFails = new List<Dictionary<string, string>>();
+        int failuresHandedOut;
 
         /// <summary>Puts a message on a job queue (a queue is made by its first message); returns its id.</summary>
         public string Enqueue(string queue, string text)
@@ -123,6 +125,14 @@ namespace GameServer
                 return Reply(1);
             }
             if (method == "LogHighGenerateCount") return Reply(1);
+            if (method == "GetFailedGenerateRequest")
+            {
+                // The next logged failure, its attempts the count of its design's failures.
+                if (failuresHandedOut == GenerateFails.Count) return Fail("No failed requests");
+                var failed = GenerateFails[failuresHandedOut++];
+                return Reply(1, "request", new Dictionary<string, object> { { "message_id", Get(failed, "MessageID") }, { "design_uid", Get(failed, "DesignUID") },
+                    { "attempts", GenerateFails.Count(g => Get(g, "DesignUID") == Get(failed, "DesignUID")).ToString(CultureInfo.InvariantCulture) } });
+            }
             List<QueueMessage> queue;
             var message = Message(f, out queue);
             if (message == null) return Reply(0, "msg", "Message not found", "MessageID", Get(f, "MessageID"), "PopReceipt", Get(f, "PopReceipt"));

@@ -13,11 +13,12 @@ namespace Program.Tests
     /// </summary>
     public class GeneratorTests : IDisposable
     {
-        // The image maker sets the window to its small size (PerfManager), which outlives Engine.Reset: the next
-        // test starts with the stand-in's own window again.
+        // The image maker sets the window to its small size (PerfManager), and its failure mode (a static of
+        // ProductCreator), which outlive Engine.Reset: the next test starts with them as a new process has them.
         public void Dispose()
         {
             Screen.SetResolution(1280, 720, false);
+            ProductCreator.attemptFailures = false;
         }
 
         static void StartGame(GameServer.Server server, string generator = null)
@@ -107,6 +108,13 @@ namespace Program.Tests
                 Assert.Equal(uids[2], fail["DesignUID"]);
                 Assert.Equal("Design is empty", fail["ErrorMessage"]);
                 Assert.Equal("stl-queue", fail["QueueName"]);
+
+                // Started again with a request sub-type file beside its data folder, the image maker works in its failure
+                // mode: the logged failure comes back from the server, and the empty design is tried and logged again.
+                StartGame(server, "STLFile");
+                File.WriteAllText(Path.Combine(Application.dataPath, "..", "request_sub_type.txt"), "");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.GenerateFails.Count == 2));
+                Assert.Equal(uids[2], server.Gateway.GenerateFails[1]["DesignUID"]);
             }
         }
 
