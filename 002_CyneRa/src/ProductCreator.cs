@@ -1397,7 +1397,7 @@ public class ProductCreator : MonoBehaviour
 					ReferenceManagerSplash.Instance.home3DSceneCamera.fieldOfView = homeFOV;
 					yield return StartCoroutine(GetSnapShot.Instance.TakeScreenshotSection(x, y, textureWidth, textureHeight, true));
 					Texture2D partIconTexture = GetSnapShot.Instance.snapShotTexture;
-					SocialManager.Instance.EditMeshIcons(currentDesign.meshUid, partIconTexture.EncodeToPNG(), partTexture.EncodeToPNG(), null, null, HandleSocialEvents.Instance.gameObject);
+					yield return StartCoroutine(SocialManager.Instance.EditMeshIcons(currentDesign.meshUid, partIconTexture.EncodeToPNG(), partTexture.EncodeToPNG(), null, null, HandleSocialEvents.Instance.gameObject));
 					Destroy(partTexture);
 					Destroy(partIconTexture);
 				}

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using DataModel;
 using UnityEngine;
 using Xunit;
 
@@ -164,6 +165,27 @@ namespace Program.Tests
                 var layers = gcodes.Select(g => int.Parse(g.Split(";LAYER_COUNT:")[1].Split('\n')[0])).ToArray();
                 Assert.True(layers[1] > layers[0]);
                 Assert.Empty(server.Gateway.GenerateFails);
+            }
+        }
+
+        [Fact]
+        public void HeroLookComesBackFromTheImageMakerWithItsPictureAndItsPartsIcons()
+        {
+            using (var server = new GameServer.Server().Start().StartTls(443))
+            {
+                GamesTests.NewUserWithHero(server, "LookMaker");
+                HeroEditor editor = HeroPartsTests.OpenHeroFromTheProfile();
+                HeroPartsTests.MakeNose(editor, "Red nose", 3);
+                DataModelMesh look = HeroPartsTests.SaveLook(editor, "Clown");
+                DesignInfo design = DesignManager.Instance.GetDesign(look.designUid);
+                Assert.True(AccountsTests.RunUntil(() => design.isSynced));
+                int sent = server.Gateway.Received.Count;
+
+                // The look's picture is sent, then the icons of its mesh (taken from the hero's head) are uploaded.
+                StartGame(server, "Image");
+                Assert.True(PlayerTests.Steps(() => !server.Gateway.Queued("image-queue").Contains(design.globalUID)
+                    && server.Gateway.Received.LastIndexOf("EditMeshIcons") >= sent, 6000));
+                Assert.NotNull(server.Gateway.File("images/" + design.globalUID + ".jpg"));
             }
         }
 
