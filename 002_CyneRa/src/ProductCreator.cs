@@ -390,7 +390,7 @@ public class ProductCreator : MonoBehaviour
 			waiting = false;
 		} else if (sRequestType == "GetFailedGenerateRequest") {
             int result = (int)aData["result"];
-            if (result != (int)EnuLoginResults.SUCCESS) {
+            if (result == (int)EnuLoginResults.SUCCESS) {
                 ProductObject po;
                 po = new ProductObject();
                 Dictionary<string, object> request = (Dictionary<string, object>)aData["request"];
@@ -1214,7 +1214,7 @@ public class ProductCreator : MonoBehaviour
 
 		if (meshTypeForTest == 1)
 		{
-			ShapeManager.Instance.shapeCanvas.shapes[2].GetComponent<ViewShape>().meshForDisplay.RecalculateBounds();
+			ShapeManager.Instance.shapeCanvas.shapes[0].GetComponent<ViewShape>().meshForDisplay.RecalculateBounds();
 			ReferenceManagerSplash.Instance.editorShapesCamera.gameObject.GetComponent<Blur>().blurSpread = 0.2f;
 		}
 
@@ -1397,7 +1397,7 @@ public class ProductCreator : MonoBehaviour
 					ReferenceManagerSplash.Instance.home3DSceneCamera.fieldOfView = homeFOV;
 					yield return StartCoroutine(GetSnapShot.Instance.TakeScreenshotSection(x, y, textureWidth, textureHeight, true));
 					Texture2D partIconTexture = GetSnapShot.Instance.snapShotTexture;
-					SocialManager.Instance.EditMeshIcons(currentDesign.meshUid, partIconTexture.EncodeToPNG(), partTexture.EncodeToPNG(), null, null, HandleSocialEvents.Instance.gameObject);
+					yield return StartCoroutine(SocialManager.Instance.EditMeshIcons(currentDesign.meshUid, partIconTexture.EncodeToPNG(), partTexture.EncodeToPNG(), null, null, HandleSocialEvents.Instance.gameObject));
 					Destroy(partTexture);
 					Destroy(partIconTexture);
 				}

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using DataModel;
 using UnityEngine;
 using Xunit;
 
@@ -13,11 +14,12 @@ namespace Program.Tests
     /// </summary>
     public class GeneratorTests : IDisposable
     {
-        // The image maker sets the window to its small size (PerfManager), which outlives Engine.Reset: the next
-        // test starts with the stand-in's own window again.
+        // The image maker sets the window to its small size (PerfManager), and its failure mode (a static of
+        // ProductCreator), which outlive Engine.Reset: the next test starts with them as a new process has them.
         public void Dispose()
         {
             Screen.SetResolution(1280, 720, false);
+            ProductCreator.attemptFailures = false;
         }
 
         static void StartGame(GameServer.Server server, string generator = null)
@@ -107,6 +109,13 @@ namespace Program.Tests
                 Assert.Equal(uids[2], fail["DesignUID"]);
                 Assert.Equal("Design is empty", fail["ErrorMessage"]);
                 Assert.Equal("stl-queue", fail["QueueName"]);
+
+                // Started again with a request sub-type file beside its data folder, the image maker works in its failure
+                // mode: the logged failure comes back from the server, and the empty design is tried and logged again.
+                StartGame(server, "STLFile");
+                File.WriteAllText(Path.Combine(Application.dataPath, "..", "request_sub_type.txt"), "");
+                Assert.True(AccountsTests.RunUntil(() => server.Gateway.GenerateFails.Count == 2));
+                Assert.Equal(uids[2], server.Gateway.GenerateFails[1]["DesignUID"]);
             }
         }
 
@@ -156,6 +165,27 @@ namespace Program.Tests
                 var layers = gcodes.Select(g => int.Parse(g.Split(";LAYER_COUNT:")[1].Split('\n')[0])).ToArray();
                 Assert.True(layers[1] > layers[0]);
                 Assert.Empty(server.Gateway.GenerateFails);
+            }
+        }
+
+        [Fact]
+        public void HeroLookComesBackFromTheImageMakerWithItsPictureAndItsPartsIcons()
+        {
+            using (var server = new GameServer.Server().Start().StartTls(443))
+            {
+                GamesTests.NewUserWithHero(server, "LookMaker");
+                HeroEditor editor = HeroPartsTests.OpenHeroFromTheProfile();
+                HeroPartsTests.MakeNose(editor, "Red nose", 3);
+                DataModelMesh look = HeroPartsTests.SaveLook(editor, "Clown");
+                DesignInfo design = DesignManager.Instance.GetDesign(look.designUid);
+                Assert.True(AccountsTests.RunUntil(() => design.isSynced));
+                int sent = server.Gateway.Received.Count;
+
+                // The look's picture is sent, then the icons of its mesh (taken from the hero's head) are uploaded.
+                StartGame(server, "Image");
+                Assert.True(PlayerTests.Steps(() => !server.Gateway.Queued("image-queue").Contains(design.globalUID)
+                    && server.Gateway.Received.LastIndexOf("EditMeshIcons") >= sent, 6000));
+                Assert.NotNull(server.Gateway.File("images/" + design.globalUID + ".jpg"));
             }
         }
 
