@@ -433,7 +433,7 @@ public class InfiniteScroll : MonoBehaviour
                     if (wrapObject == null)
                         continue;
 
-                    if (searchableList[i].GetValue() == null)
+                    if (searchableList[i] == null || searchableList[i].GetValue() == null)
                         continue;
 
                     wrapObject.gameObject.SetActive(true);
