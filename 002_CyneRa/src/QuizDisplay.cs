@@ -642,8 +642,8 @@ public class QuizDisplay : UIBase
 	{
 		Debug.Log("QUIZ: Got a response!");
 
-		// A nonzero result means success. Anything else is only logged, and the quiz waits with no
-		// data.
+		// A nonzero result means success. A failed answer asks the question again; a failed load ends
+		// the quiz on its title.
 		if ((int)data["result"] != 0)
 		{
 
@@ -727,7 +727,23 @@ public class QuizDisplay : UIBase
 		}
 		else
 		{
-			Debug.LogError("QUIZ: Something went wrong with the load. Do something sane here pls?");
+			Debug.LogError("QUIZ: " + (string)data["request_type"] + " failed: " + data["msg"]);
+
+			LanguageManager lang = LanguageManager.Instance;
+			if ((string)data["request_type"] == "SubmitQuizAnswer")
+			{
+				PopupManager.Instance.ShowInfoPopup(lang.GetTextValue("PopupTitle17"), (string)data["msg"], lang.GetTextValue("ButtonOk"), null);
+				// The chosen answer goes back to its place and the others show again, as after a
+				// wrong answer.
+				GetSelectedQuestion().transform.DOKill();
+				ShowCurrentQuestion(false);
+			}
+			else
+			{
+				// The title tells why, and its button leaves the quiz, as at its end.
+				ShowTitle(lang.GetTextValue("PopupTitle17"), lang.GetTextValue("QuizStartHeader2"), (string)data["msg"]);
+				_stage = Stage.GameOver;
+			}
 		}
 	}
 

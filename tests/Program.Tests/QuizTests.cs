@@ -76,5 +76,50 @@ namespace Program.Tests
                 Assert.Empty(failures);
             }
         }
+
+        // A new user's quiz challenge started from the daily challenges: its quiz, once shown.
+        static QuizDisplay StartQuiz(string user, GameServer.Server server, bool serverDown)
+        {
+            GamesTests.NewUserWithHero(server, user);
+            ChallengeManager cm = ChallengeManager.Instance;
+            cm.EnterDailyChallenges();
+            Assert.True(AccountsTests.RunUntil(() => cm.locationsFetchedThisSession[(int)ChallengeManager.ChallengeLocation.dailyChallenges]));
+            if (serverDown) server.Dispose();
+            cm.challengeObjects.First(o => o.challenge != null && o.challenge.title == "Shapes quiz").startButton.OnClick();
+            Assert.True(AccountsTests.RunUntil(() => GameMaker.GetGameKit().GetCurrentQuizUI(false) != null));
+            return GameMaker.GetGameKit().GetCurrentQuizUI(false);
+        }
+
+        [Fact]
+        public void QuizFailingToReachTheServerTellsWhyAndLetsThePlayerOn()
+        {
+            // The connection drops as an answer is sent: the failure is told, and the same question is asked again.
+            using (var server = new GameServer.Server().Start())
+            {
+                QuizDisplay quiz = StartQuiz("QuizCutOff", server, false);
+                Assert.True(AccountsTests.RunUntil(() => Count(server, "GetQuizData") == 1));
+                quiz.TitleNextButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => quiz.questionLabel.text == "Which shape has six square faces?"));
+                server.Dispose();
+                Assert.True(AccountsTests.RunUntil(() => quiz.GetStage() == QuizDisplay.Stage.WaitingForAnswer));
+                quiz.answerTable.GetComponentsInChildren<QuizAnswerUIUnit>(true).Single(u => u.answerButton.label.text == "A cube").OnClick();
+                Assert.Equal(QuizDisplay.Stage.JustAnswered, quiz.GetStage());
+                Assert.True(AccountsTests.RunUntil(() => quiz.GetStage() == QuizDisplay.Stage.WaitingForAnswer));
+                Assert.Equal("PopupTitle17", GameObject.Find("PopupInfo").GetComponent<SimplePopup>().titleLabel.text);
+                Assert.True(quiz.questionBox.activeSelf);
+                Assert.All(quiz.answerTable.GetComponentsInChildren<QuizAnswerUIUnit>(true), u => Assert.True(u.scaleTransform.gameObject.activeSelf));
+                Assert.Equal(-1, quiz.currentQuestionScore);
+            }
+            // Down before the quiz loads: its title tells why, and its button leaves the quiz.
+            using (var server = new GameServer.Server().Start())
+            {
+                QuizDisplay quiz = StartQuiz("QuizNoLoad", server, true);
+                Assert.True(AccountsTests.RunUntil(() => quiz.GetStage() == QuizDisplay.Stage.GameOver));
+                Assert.True(quiz.titleRootPanel.activeSelf);
+                Assert.Equal("PopupTitle17", quiz.titleLetsPlayLabel.text);
+                quiz.TitleNextButtonPressed();
+                Assert.True(AccountsTests.RunUntil(() => quiz == null));
+            }
+        }
     }
 }
