@@ -133,9 +133,9 @@ public class SuggestionInput : MonoBehaviour
     {
         for (int i = 0; i < _validAts.Count; i++)
         {
-            // Tags after the cursor move by one for each typed or deleted character; this assumes
-            // a single-character edit per update.
-            if (_input.cursorPosition < _validAts[i].startIndex)
+            // Tags at or after a typed character (just before the cursor), or after a deleted one
+            // (at the cursor), move by one; this assumes a single-character edit per update.
+            if (_previousLength < _input.value.Length ? _input.cursorPosition - 1 <= _validAts[i].startIndex : _input.cursorPosition < _validAts[i].startIndex)
             {
                 if (_previousLength < _input.value.Length)
                 {

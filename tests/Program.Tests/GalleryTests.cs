@@ -351,6 +351,24 @@ namespace Program.Tests
                 nm = NotificationsManager.Instance;
                 Assert.True(AccountsTests.RunUntil(() => nm.inAppNotifications.Count == 3 && nm.inAppNotificationObject.activeSelf));
                 Assert.Equal(new[] { "comment", "comment", "user_mention" }, nm.inAppNotifications.Select(n => n.type).OrderBy(t => t));
+
+                // On her design's page she types in front of a name she picked: the picked name keeps its place in the text, so
+                // the comment marks the names as typed.
+                OpenGallery(cara[0], ann[1], ann[0])[2].gameObject.SendMessage("OnClick");
+                page = SelectedGalleryItem.Instance;
+                Assert.True(AccountsTests.RunUntil(() => !page.commentList.mainLoadingIndicator.activeSelf));
+                input = page.commentInput;
+                suggest = input.GetComponent<SuggestionInput>();
+                Action pick = () => { Engine.Step(); Engine.Step(); suggest.suggestionGrid.GetComponentsInChildren<AtUserButton>()[0].GetComponent<UIButton>().OnClick(); };
+                // A key typed at the cursor: the text takes it there and the cursor moves past it, which the input sees in its frame.
+                Action<int, string> typeAt = (at, text) => { foreach (var ch in text) { input.Set(input.value.Insert(at, ch.ToString()), false); input.cursorPosition = ++at; Engine.Step(); } };
+                // She picks C's name and types "@Bo " in front of it.
+                input.isSelected = true;
+                type("@Ca");
+                pick();
+                typeAt(0, "@Bo ");
+                EditorTests.Press(KeyCode.Return);
+                Assert.True(AccountsTests.RunUntil(() => page.commentList.commentList.Any(c => c.commentData.text == "[c][9E58A2]@Bo[-][/c] [c][9E58A2]@Cara[-][/c]" && c.commentData.id > 0)));
             }
         }
 
