@@ -655,6 +655,14 @@ public class SuggestionInput : MonoBehaviour
         // A trailing space is added unless the student typed one, so the cursor ends past the
         // name.
         newInput = newInput.Insert(wordIndex, (suggestion.StartsWith("@") ? "" : "@") + suggestion + ((pressedSpace ? "" : " ")));
+        // Tags after the replaced word move by as many characters as the text grew.
+        foreach (ValidAt validAt in _validAts)
+        {
+            if (validAt.startIndex > wordIndex)
+            {
+                validAt.startIndex += newInput.Length - _input.value.Length;
+            }
+        }
         
         // if we didn't press space when adding the name (which means we used the validAts method) then ignore space until someone hits enter
         if (!pressedSpace)

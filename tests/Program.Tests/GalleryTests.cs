@@ -352,8 +352,8 @@ namespace Program.Tests
                 Assert.True(AccountsTests.RunUntil(() => nm.inAppNotifications.Count == 3 && nm.inAppNotificationObject.activeSelf));
                 Assert.Equal(new[] { "comment", "comment", "user_mention" }, nm.inAppNotifications.Select(n => n.type).OrderBy(t => t));
 
-                // On her design's page she types in front of a name she picked: the picked name keeps its place in the text, so
-                // the comment marks the names as typed.
+                // On her design's page she types in front of a name she picked, and picks a name in front of another: each picked
+                // name keeps its place in the text, so the comment marks the names as typed.
                 OpenGallery(cara[0], ann[1], ann[0])[2].gameObject.SendMessage("OnClick");
                 page = SelectedGalleryItem.Instance;
                 Assert.True(AccountsTests.RunUntil(() => !page.commentList.mainLoadingIndicator.activeSelf));
@@ -369,6 +369,14 @@ namespace Program.Tests
                 typeAt(0, "@Bo ");
                 EditorTests.Press(KeyCode.Return);
                 Assert.True(AccountsTests.RunUntil(() => page.commentList.commentList.Any(c => c.commentData.text == "[c][9E58A2]@Bo[-][/c] [c][9E58A2]@Cara[-][/c]" && c.commentData.id > 0)));
+                // She types "@C @Bo @Ca", picks C's name, then clicks back into "@C" and picks it there too.
+                input.isSelected = true;
+                foreach (var word in new[] { "@C", " @Bo", " @Ca" }) { type(word); Engine.Step(); }
+                pick();
+                input.cursorPosition = 2;
+                pick();
+                EditorTests.Press(KeyCode.Return);
+                Assert.True(AccountsTests.RunUntil(() => page.commentList.commentList.Any(c => c.commentData.text == "[c][9E58A2]@Cara[-][/c]  [c][9E58A2]@Bo[-][/c] [c][9E58A2]@Cara[-][/c]" && c.commentData.id > 0)));
             }
         }
 
