@@ -133,9 +133,9 @@ public class SuggestionInput : MonoBehaviour
     {
         for (int i = 0; i < _validAts.Count; i++)
         {
-            // Tags after the cursor move by one for each typed or deleted character; this assumes
-            // a single-character edit per update.
-            if (_input.cursorPosition < _validAts[i].startIndex)
+            // Tags at or after a typed character (just before the cursor), or after a deleted one
+            // (at the cursor), move by one; this assumes a single-character edit per update.
+            if (_previousLength < _input.value.Length ? _input.cursorPosition - 1 <= _validAts[i].startIndex : _input.cursorPosition < _validAts[i].startIndex)
             {
                 if (_previousLength < _input.value.Length)
                 {
@@ -655,6 +655,14 @@ public class SuggestionInput : MonoBehaviour
         // A trailing space is added unless the student typed one, so the cursor ends past the
         // name.
         newInput = newInput.Insert(wordIndex, (suggestion.StartsWith("@") ? "" : "@") + suggestion + ((pressedSpace ? "" : " ")));
+        // Tags after the replaced word move by as many characters as the text grew.
+        foreach (ValidAt validAt in _validAts)
+        {
+            if (validAt.startIndex > wordIndex)
+            {
+                validAt.startIndex += newInput.Length - _input.value.Length;
+            }
+        }
         
         // if we didn't press space when adding the name (which means we used the validAts method) then ignore space until someone hits enter
         if (!pressedSpace)
