@@ -2368,13 +2368,14 @@ public class ChallengeManager : MonoBehaviour
 		if (Onboarding.Instance.phase == Onboarding.Phase.CurriculumIntro ||
 			Onboarding.Instance.phase == Onboarding.Phase.WaitingForCurriculum)
 		{
-			// make sure nothing occupies idx 0, or the dummy challenge will be duplicated
-			foreach (var challenge in result)
+			// make sure nothing occupies idx 0, or the dummy challenge will be duplicated. The whole
+			// list moves up one, once: a later call finds idx 0 free and leaves the list as it is.
+			if (challenges.Exists(s => s.idx == 0))
 			{
-				// This changes idx on the shared Challenge objects themselves. Each call during
-				// these phases shifts them again, which in turn moves which challenges later pages
-				// select.
-				challenge.idx += 1;
+				foreach (var challenge in challenges)
+				{
+					challenge.idx += 1;
+				}
 			}
 
 			// onboarding -> curriculum is such a rare occurrence that it's fine for it to be rather complicated
@@ -2382,9 +2383,12 @@ public class ChallengeManager : MonoBehaviour
 			if (dummyChallenge != null)
 			{
 				result.Insert(0, dummyChallenge);
-				// Drops the last entry so the page keeps its size after the dummy is inserted. If
-				// the page had no challenges, the dummy is the one removed.
-				result.RemoveAt(result.Count - 1);
+				// Drops the last entry when the dummy takes the page over its size; moved up one,
+				// that challenge opens the next page.
+				if (result.Count > PerPage)
+				{
+					result.RemoveAt(result.Count - 1);
+				}
 			}
 			else
 			{

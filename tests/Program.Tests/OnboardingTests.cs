@@ -134,6 +134,16 @@ namespace Program.Tests
                 cm.ExitChallengeMap();
                 GamesTests.ClickDoor(DoorType.academy);
                 Assert.True(AccountsTests.RunUntil(() => cm.challengeObjects.Any(o => o.challenge == onboarding.dummyCurriculumChallenge)));
+                // The lab's own two challenges follow it, one place up, however often the challenges tab fills the page again.
+                Func<string[]> page = () => cm.challengeObjects.Where(o => o.gameObject.activeSelf).Select(o => o.challenge.id + ":" + o.challenge.idx).ToArray();
+                string[] shown = page();
+                Assert.Equal(practiceId + ":0", shown[0]);
+                Assert.Equal(new[] { "1", "2" }, shown.Skip(1).Select(c => c.Split(':')[0]).OrderBy(id => id));
+                for (int press = 0; press < 6; press++)
+                {
+                    HomeMenu.Instance.ChallengeTabSelected();
+                    Assert.Equal(shown, page());
+                }
                 cm.challengeObjects.First(o => o.challenge == onboarding.dummyCurriculumChallenge).startButton.OnClick();
                 PopupManager.Instance.CurrentPopup.buttonRight.gameObject.SendMessage("OnClick");
                 ChallengeGalleryTests.BuildAndFinish().CloseChallengeRating();
