@@ -1249,11 +1249,9 @@ public class ChallengeManager : MonoBehaviour
 		{
 			if (challenges[i].id == challengeId)
 			{
-				// Page number for the challenge's list position, computed as
-				// floor((i+1)/(PerPage+1))+1. With PerPage 6, positions 0..4 give page 1 and
-				// position 5 gives page 2, so this is not the same split as GetChallengesFromPage,
-				// which puts positions 0..5 on page 1.
-				return Mathf.FloorToInt((float)(i+1) / (float)(PerPage+1)) + 1;
+				// Page number for the challenge's list position, the same split as
+				// GetChallengesFromPage: with PerPage 6, positions 0..5 give page 1 and 6..11 page 2.
+				return Mathf.FloorToInt((float)i / (float)PerPage) + 1;
 			}
 		}
 		return -1;
