@@ -1831,7 +1831,7 @@ public class ChallengeManager : MonoBehaviour
 					{
 						localUserChallenge.isSynced = true;
 						localUserChallenge.updatedAt = serverUpdatedAt;
-						localUserChallenge.status = challenge.Status;
+						localUserChallenge.status = userChallengeStatus;
 						localUserChallenge.Save();
 					}
 					
