@@ -2238,7 +2238,7 @@ public class ChallengeManager : MonoBehaviour
 	{
 		foreach (var cO in challengeObjects)
 		{
-			if (cO.challenge.UserDesignUID == userDesignUD)
+			if (cO.challenge != null && cO.challenge.UserDesignUID == userDesignUD)
 			{
 				Debug.Log("do i need to set status on this challengeObject's challenge...?");
 				cO.ConfigureToStatus(false);
