@@ -1249,11 +1249,9 @@ public class ChallengeManager : MonoBehaviour
 		{
 			if (challenges[i].id == challengeId)
 			{
-				// Page number for the challenge's list position, computed as
-				// floor((i+1)/(PerPage+1))+1. With PerPage 6, positions 0..4 give page 1 and
-				// position 5 gives page 2, so this is not the same split as GetChallengesFromPage,
-				// which puts positions 0..5 on page 1.
-				return Mathf.FloorToInt((float)(i+1) / (float)(PerPage+1)) + 1;
+				// Page number for the challenge's list position, the same split as
+				// GetChallengesFromPage: with PerPage 6, positions 0..5 give page 1 and 6..11 page 2.
+				return Mathf.FloorToInt((float)i / (float)PerPage) + 1;
 			}
 		}
 		return -1;
@@ -1833,7 +1831,7 @@ public class ChallengeManager : MonoBehaviour
 					{
 						localUserChallenge.isSynced = true;
 						localUserChallenge.updatedAt = serverUpdatedAt;
-						localUserChallenge.status = challenge.Status;
+						localUserChallenge.status = userChallengeStatus;
 						localUserChallenge.Save();
 					}
 					
@@ -2240,7 +2238,7 @@ public class ChallengeManager : MonoBehaviour
 	{
 		foreach (var cO in challengeObjects)
 		{
-			if (cO.challenge.UserDesignUID == userDesignUD)
+			if (cO.challenge != null && cO.challenge.UserDesignUID == userDesignUD)
 			{
 				Debug.Log("do i need to set status on this challengeObject's challenge...?");
 				cO.ConfigureToStatus(false);
@@ -2368,13 +2366,14 @@ public class ChallengeManager : MonoBehaviour
 		if (Onboarding.Instance.phase == Onboarding.Phase.CurriculumIntro ||
 			Onboarding.Instance.phase == Onboarding.Phase.WaitingForCurriculum)
 		{
-			// make sure nothing occupies idx 0, or the dummy challenge will be duplicated
-			foreach (var challenge in result)
+			// make sure nothing occupies idx 0, or the dummy challenge will be duplicated. The whole
+			// list moves up one, once: a later call finds idx 0 free and leaves the list as it is.
+			if (challenges.Exists(s => s.idx == 0))
 			{
-				// This changes idx on the shared Challenge objects themselves. Each call during
-				// these phases shifts them again, which in turn moves which challenges later pages
-				// select.
-				challenge.idx += 1;
+				foreach (var challenge in challenges)
+				{
+					challenge.idx += 1;
+				}
 			}
 
 			// onboarding -> curriculum is such a rare occurrence that it's fine for it to be rather complicated
@@ -2382,9 +2381,12 @@ public class ChallengeManager : MonoBehaviour
 			if (dummyChallenge != null)
 			{
 				result.Insert(0, dummyChallenge);
-				// Drops the last entry so the page keeps its size after the dummy is inserted. If
-				// the page had no challenges, the dummy is the one removed.
-				result.RemoveAt(result.Count - 1);
+				// Drops the last entry when the dummy takes the page over its size; moved up one,
+				// that challenge opens the next page.
+				if (result.Count > PerPage)
+				{
+					result.RemoveAt(result.Count - 1);
+				}
 			}
 			else
 			{
