@@ -828,10 +828,7 @@ public partial class HeroEditor : MonoBehaviour
     }
 
     loadingParts.Clear();
-    foreach (string meshUid in _fetchingPartsForHero.Where(pending => pending.Value.heroToUse == editorHero).Select(pending => pending.Key).ToList())
-    {
-      _fetchingPartsForHero.Remove(meshUid);
-    }
+    ForgetPendingParts(editorHero);
 
     editorHero.skinColour = dataModelHero.skinColor == null
       ? Color.white

@@ -8,16 +8,24 @@ using UnityEngine;
 
 public partial class HeroEditor : MonoBehaviour
 {
+	/// <summary>
+	/// Takes the hero's part downloads out of the pending-fetch table; other heroes' stay.
+	/// </summary>
+	void ForgetPendingParts(Hero hero)
+	{
+		foreach (string meshUid in _fetchingPartsForHero.Where(pending => pending.Value.heroToUse == hero).Select(pending => pending.Key).ToList())
+		{
+			_fetchingPartsForHero.Remove(meshUid);
+		}
+	}
+
 	public void LoadHeroDataOnHero(Hero hero, DataModelHero dataModelHero, bool ignoreAura = false)
 	{
 		// The hero and its entries in the pending-fetch table are reset first. This keeps parts
 		// from an earlier look, or their late downloads, from mixing into this one, while other
 		// heroes still wait for theirs.
 		hero.Clear(hero == ReferenceManagerSplash.Instance.editorHero);
-		foreach (string meshUid in _fetchingPartsForHero.Where(pending => pending.Value.heroToUse == hero).Select(pending => pending.Key).ToList())
-		{
-			_fetchingPartsForHero.Remove(meshUid);
-		}
+		ForgetPendingParts(hero);
 
 		// Colours
 		hero.skinColour = dataModelHero.skinColor != null ? DataModelShape.SerializableColorToColor32(dataModelHero.skinColor) : Color.white;
